@@ -1,0 +1,125 @@
+using System.Text.Encodings.Web;
+using System.Text.Json;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Http.HttpResults;
+using Microsoft.AspNetCore.Http.Validation;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.SignalR;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
+using WelveLia.AI.Chat.Prompts;
+using WelveLia.AI.Clients.Conversation;
+using WelveLia.AI.Clients.Conversation.Messages;
+using WelveLia.AI.Conversation.Authorization;
+using WelveLia.AI.Events;
+using WelveLia.AI.Ingestion;
+using WelveLia.AI.Ingestion.Otel;
+using WelveLia.AI.Ingestion.RestApi;
+using WelveLia.AI.Ingestion.Sync;
+using WelveLia.AI.Models.Ocel;
+using WelveLia.AI.Persistence.Context;
+using WelveLia.AI.Persistence.Entities;
+using WelveLia.AI.Pipeline;
+using WelveLia.AI.Tools.Mutations;
+using WelveLia.ApiDto.Responses;
+using WelveLia.ApiDto.Responses.Ai;
+using WelveLia.ApiDto.Responses.Ai.Business;
+using WelveLia.ApiDto.Responses.Bpmn2Simulations;
+using WelveLia.ApiDto.Responses.BpmnElementDatas;
+using WelveLia.ApiDto.Responses.BpmnElements;
+using WelveLia.ApiDto.Responses.Download;
+using WelveLia.ApiDto.Responses.DownloadRequests;
+using WelveLia.ApiDto.Responses.MinioFiles;
+using WelveLia.ApiDto.Responses.ProcessEvents;
+using WelveLia.Domain.Entities.Common;
+using WelveLia.Generators.Interfaces;
+using WelveLia.Infrastructure.Features;
+using WelveLia.Infrastructure.Auth.ActionFilters;
+using WelveLia.Infrastructure.Auth.Identity;
+using WelveLia.Infrastructure.Auth.Licence;
+using WelveLia.Infrastructure.Extensions;
+using EntityFrameworkCore.Triggered;
+using Microsoft.AspNetCore.Http.Extensions;
+using WelveLia.Infrastructure.Triggers.Contexts;
+using WelveLia.Infrastructure.Triggers.Triggers;
+using WelveLia.Services.Descriptions;
+using WelveLia.Services.Interfaces.Core.Identity.Roles;
+using WelveLia.Services.Interfaces.Core.Identity.Users;
+using WelveLia.Services.Interfaces.Vsd;
+using WelveLia.Shared.Enums;
+using WelveLia.Shared.Messages.Core;
+using NLog;
+using WelveLia.Infrastructure.Pdf;
+
+namespace WelveLia.ApiControllers.Ai
+{
+ public partial class BusinessProcessesController : ControllerBase
+ {
+ [HttpPost("{id:guid}/object-types", Name = "BusinessProcesses_AddObjectType")]
+ [ProducesResponseType(typeof(ObjectTypeView), 200)]
+ [ProducesResponseType(typeof(ErrorResponse<string>), 400)]
+ [ProducesResponseType(typeof(ErrorResponse<string>), 403)]
+ [ProducesResponseType(typeof(ErrorResponse<string>), 404)]
+ public async Task<IActionResult> AddObjectType(Guid id, [FromBody] ObjectTypeInput input)
+ {
+ BusinessProcess? process = await _dbContext.BusinessProcesses.FindAsync(new object[] { id }, HttpContext.RequestAborted);
+ if (process == null)
+ return NotFound(new ErrorResponse<string>("Бизнес-процесс не найден"));
+
+ if (!await _accessService.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Read, HttpContext.RequestAborted))
+ return Forbid();
+
+ string? validationError = ValidateObjectTypeInput(input);
+ if (validationError != null)
+ return BadRequest(new ErrorResponse<string>(validationError));
+
+ if (input.IsCaseIdentifier)
+ {
+ bool alreadyHas = await _dbContext.ObjectTypeDefinitions.AnyAsync(
+ item => item.BusinessProcessId == id && item.IsCaseIdentifier,
+ HttpContext.RequestAborted);
+ if (alreadyHas)
+ return BadRequest(new ErrorResponse<string>("У процесса уже есть тип объекта с IsCaseIdentifier=true"));
+ }
+
+ ObjectTypeCategory category = Enum.TryParse<ObjectTypeCategory>(input.Category, ignoreCase: true, out ObjectTypeCategory parsedCategory)
+ ? parsedCategory
+ : ObjectTypeCategory.Other;
+
+ ObjectTypeDefinition objectType = new ObjectTypeDefinition
+ {
+ Id = Guid.NewGuid(),
+ BusinessProcessId = id,
+ OwnerUserId = new UserDto(User).Id,
+ TypeName = input.TypeName.Trim(),
+ Category = category,
+ SourceSystem = string.IsNullOrWhiteSpace(input.SourceSystem) ? "manual" : input.SourceSystem.Trim(),
+ IdExtractionJson = BuildIdExtractionJson(input.IdAttribute.Trim(), input.TypeName.Trim()),
+ IsCaseIdentifier = input.IsCaseIdentifier,
+ IsInScope = input.IsInScope,
+ AttributeFiltersJson = input.AttributeFiltersJson,
+ CreatedAt = DateTime.UtcNow,
+ UpdatedAt = DateTime.UtcNow
+ };
+
+ _dbContext.ObjectTypeDefinitions.Add(objectType);
+ try
+ {
+ await _dbContext.SaveChangesAsync(HttpContext.RequestAborted);
+ }
+ catch (DbUpdateException ex) when (IsUniqueViolation(ex))
+ {
+ return BadRequest(new ErrorResponse<string>($"Тип объекта '{input.TypeName}' уже определён для этого источника"));
+ }
+
+ _logger.LogInformation(
+ "BusinessProcesses.AddObjectType: BusinessProcessId={BusinessProcessId} TypeName={TypeName} IsCaseIdentifier={IsCaseIdentifier}",
+ id,
+ objectType.TypeName,
+ objectType.IsCaseIdentifier);
+
+ return Ok(ToObjectTypeView(objectType));
+ }
+ }
+}

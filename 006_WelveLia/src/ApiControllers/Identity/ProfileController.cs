@@ -1,0 +1,100 @@
+using WelveLia.Application.DTOs.Core.Identity;
+using WelveLia.Common.Extensions;
+using WelveLia.Infrastructure.Identity.UserCrud;
+
+namespace WelveLia.ApiControllers.Identity;
+
+using System.Threading;
+using System.Threading.Tasks;
+using WelveLia.Infrastructure.Auth.Licence;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using UserAuth;
+using ViewModels.User;
+using Services.Interfaces.Core.Identity;
+
+/// <summary>
+/// Контроллер профиля пользователя (/api/v0/profile)
+/// </summary>
+[Route("api/v0/profile")]
+[Tags("User Profile")]
+[ApiController]
+[CheckBlockedTokensAttribute]
+[BaseLicensedResource]
+[Authorize]
+public class ProfileController : ControllerBase
+{
+    /// <summary>
+    /// Profile updates act on the caller taken from User, never on a user id from the request.
+    /// </summary>
+    private readonly IProfileService _profileService;
+
+    public ProfileController(IProfileService profileService)
+    {
+        _profileService = profileService;
+    }
+
+    /// <summary>
+    /// Получить профиль текущего пользователя со всеми данными
+    /// </summary>
+    [HttpGet]
+    [ProducesResponseType(typeof(UserProfileDto), 200)]
+    [ProducesResponseType(401)]
+    [ProducesResponseType(403)]
+    public async Task<UserProfileDto> Get(
+        [FromServices] IUserCrudService userCrudService,
+        CancellationToken cancellationToken)
+    {
+        // Only the cancellation token is passed, so the service itself works out whose profile to
+        // load.
+        var result = await userCrudService.GetProfileAsync(cancellationToken);
+        return result;
+    }
+
+    /// <summary>
+    /// Обновить фотографию профиля
+    /// </summary>
+    [HttpPut("avatar")]
+    [ProducesResponseType(typeof(string), 200)]
+    [ProducesResponseType(400)]
+    public async Task<string> UpdateAvatar([FromForm] IFormFile avatar, CancellationToken cancellationToken)
+    {
+        // The URL is wrapped in UserLiteDto only so that EnrichAvatarUrlWithHost can apply the
+        // current request's host. The enriched value is what the client gets.
+        var avatarUrl = await _profileService.UpdateAvatarAsync(avatar, User, cancellationToken);
+
+        var userAvatarDto = new UserLiteDto
+        {
+            AvatarUrl = avatarUrl
+        };
+        userAvatarDto.EnrichAvatarUrlWithHost(HttpContext);
+        return userAvatarDto.AvatarUrl!;
+    }
+
+    /// <summary>
+    /// Обновить отображаемое имя
+    /// </summary>
+    [HttpPut("display-name")]
+    [ProducesResponseType(200)]
+    [ProducesResponseType(400)]
+    public async Task<IActionResult> UpdateDisplayName(
+        [FromBody] UpdateDisplayNameRequest request, 
+        CancellationToken cancellationToken)
+    {
+        // DisplayName is nullable and passed on as is, including null or empty.
+        await _profileService.UpdateDisplayNameAsync(request.DisplayName, User, cancellationToken);
+        return NoContent();
+    }
+}
+
+/// <summary>
+/// Запрос на обновление отображаемого имени
+/// </summary>
+public class UpdateDisplayNameRequest
+{
+    /// <summary>
+    /// Новое отображаемое имя
+    /// </summary>
+    public string? DisplayName { get; set; }
+}

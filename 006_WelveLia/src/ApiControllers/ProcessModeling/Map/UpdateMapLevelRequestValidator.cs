@@ -1,0 +1,16 @@
+using FluentValidation;
+
+namespace WelveLia.ApiControllers.ProcessModeling.Map;
+
+/// <summary>
+///     Validator for UpdateMapLevelRequest.
+/// </summary>
+public sealed class UpdateMapLevelRequestValidator : AbstractValidator<MapController.UpdateMapLevelRequest>
+{
+    public UpdateMapLevelRequestValidator()
+    {
+        // Bounds are inclusive: 1 and 30 pass, 0 and 31 fail.
+        RuleFor(request => request.Level)
+            .InclusiveBetween((byte)1, (byte)30);
+    }
+}

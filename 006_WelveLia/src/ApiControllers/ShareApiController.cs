@@ -1,0 +1,151 @@
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using WelveLia.Domain.ProcessModeling.Entities.Map;
+using WelveLia.Domain.ProcessModeling.Entities.Share;
+using WelveLia.Domain.TaskRecorder.Entities;
+using WelveLia.Domain.TaskRecorder.Entities.Share;
+using WelveLia.Infrastructure.Auth.ActionFilters;
+using WelveLia.Infrastructure.Auth.Licence;
+using WelveLia.Services.Interfaces.Core.Identity.Users;
+using WelveLia.Services.Share;
+using WelveLia.Shared.Enums;
+using WelveLia.ViewModels.Share;
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace WelveLia.ApiControllers
+{
+    /// <summary>
+    /// Every action needs an authenticated user with at least the base licence. Most actions also
+    /// need the pro licence and a role on the resource whose id is marked [ResourceId].
+    /// </summary>
+    [ApiController]
+    [Authorize]
+    [BaseLicensedResource]
+    [Route("api/v0/share")]
+    [Tags("Share entities API")]
+    public class ShareApiController : ControllerBase
+    {
+        private readonly IShareService _service;
+
+        public ShareApiController(IShareService service)
+        {
+            _service = service;
+        }
+
+        [HttpGet("user-catalog")]
+        public async Task<IReadOnlyCollection<ShareUserItem>> GetUserCatalog(CancellationToken cancellationToken)
+        {
+            return await _service.GetUserCatalog(cancellationToken);
+        }
+
+        /// <summary>
+        /// Viewing map shares needs only the base licence and VIEWER. The project and series views
+        /// also require the pro licence.
+        /// </summary>
+        [HttpGet("map/{mapId}")]
+        [ResourceAccess(resourceType: AccessRuleResourceType.Map, accessRole: AccessRole.VIEWER)]
+        public async Task<IReadOnlyCollection<ShareGetDto>> GetSharesByMapId([ResourceId] Guid mapId, CancellationToken cancellationToken)
+        {
+            // The type arguments pair the key type with the share, shared-entity and
+            // access-request types. The lambda picks the entity key used for the lookup.
+            return await _service.GetSharesByEntityKey<Guid, MapShare, Map, MapAccessRequest>(mapId, p => p.Id, cancellationToken);
+        }
+
+        [HttpGet("task-record-project/{taskRecordProjectId}")]
+        [ProLicensedResource]
+        [ResourceAccess(resourceType: AccessRuleResourceType.TaskRecordProject, accessRole: AccessRole.VIEWER)]
+        public async Task<IReadOnlyCollection<ShareGetDto>> GetSharesByTaskRecordProjectId([ResourceId] Guid taskRecordProjectId, CancellationToken cancellationToken)
+        {
+            return await _service.GetSharesByEntityKey<Guid, TaskRecorderProjectShare, TaskRecorderProject, TaskRecorderProjectAccessRequest>(taskRecordProjectId, p => p.Id, cancellationToken);
+        }
+
+        [HttpGet("task-record-series/{taskRecordSeriesId}")]
+        [ProLicensedResource]
+        [ResourceAccess(resourceType: AccessRuleResourceType.TaskRecordSeries, accessRole: AccessRole.VIEWER)]
+        public async Task<IReadOnlyCollection<ShareGetDto>> GetSharesByTaskRecordSeriesId([ResourceId] int taskRecordSeriesId, CancellationToken cancellationToken)
+        {
+            return await _service.GetSharesByEntityKey<int, TaskRecordSeriesShare, TaskRecordSeries, TaskRecordSeriesAccessRequest>(taskRecordSeriesId, p => p.Id, cancellationToken);
+        }
+
+        /// <summary>
+        /// Sharing a map needs OWNER. Projects, series and business processes can be shared by a
+        /// CONTRIBUTOR.
+        /// </summary>
+        [HttpPost("map/{mapId}")]
+        [ProLicensedResource]
+        [ResourceAccess(resourceType: AccessRuleResourceType.Map, accessRole: AccessRole.OWNER)]
+        public async Task<IActionResult> ShareMap([ResourceId] Guid mapId, [FromBody] EntityShareToUsersDto dto, CancellationToken cancellationToken)
+        {
+            // The fourth type argument selects the notification type for this entity kind, here
+            // MapShareNotification.
+            await _service.ShareEntityWithUsers<Guid, MapShare, Map, MapShareNotification>(mapId, p => p.Id, dto, cancellationToken);
+            return NoContent();
+        }
+
+        [HttpPost("task-record-project/{taskRecordProjectId}")]
+        [ProLicensedResource]
+        [ResourceAccess(resourceType: AccessRuleResourceType.TaskRecordProject, accessRole: AccessRole.CONTRIBUTOR)]
+        public async Task<IActionResult> ShareTaskRecordProject([ResourceId] Guid taskRecordProjectId, [FromBody] EntityShareToUsersDto dto, CancellationToken cancellationToken)
+        {
+            await _service.ShareEntityWithUsers<Guid, TaskRecorderProjectShare, TaskRecorderProject, TaskRecorderProjectShareNotification>(taskRecordProjectId, p => p.Id, dto, cancellationToken);
+            return NoContent();
+        }
+
+        [HttpPost("task-record-series/{taskRecordSeriesId}")]
+        [ProLicensedResource]
+        [ResourceAccess(resourceType: AccessRuleResourceType.TaskRecordSeries, accessRole: AccessRole.CONTRIBUTOR)]
+        public async Task<IActionResult> ShareTaskRecordSeries([ResourceId] int taskRecordSeriesId, [FromBody] EntityShareToUsersDto dto, CancellationToken cancellationToken)
+        {
+            await _service.ShareEntityWithUsers<int, TaskRecordSeriesShare, TaskRecordSeries, TaskRecordSeriesShareNotification>(taskRecordSeriesId, p => p.Id, dto, cancellationToken);
+            return NoContent();
+        }
+
+        [HttpGet("business-process/{businessProcessId}")]
+        [ProLicensedResource]
+        [ResourceAccess(resourceType: AccessRuleResourceType.BusinessProcess, accessRole: AccessRole.VIEWER)]
+        public async Task<IReadOnlyCollection<ShareGetDto>> GetSharesByBusinessProcessId([ResourceId] Guid businessProcessId, CancellationToken cancellationToken)
+        {
+            // Business processes use dedicated service methods rather than the generic
+            // GetSharesByEntityKey and ShareEntityWithUsers.
+            return await _service.GetBusinessProcessShares(businessProcessId, cancellationToken);
+        }
+
+        [HttpPost("business-process/{businessProcessId}")]
+        [ProLicensedResource]
+        [ResourceAccess(resourceType: AccessRuleResourceType.BusinessProcess, accessRole: AccessRole.CONTRIBUTOR)]
+        public async Task<IActionResult> ShareBusinessProcess([ResourceId] Guid businessProcessId, [FromBody] EntityShareToUsersDto dto, CancellationToken cancellationToken)
+        {
+            // Only this share action passes the calling user to the service.
+            await _service.ShareBusinessProcess(new UserDto(User), businessProcessId, dto, cancellationToken);
+            return NoContent();
+        }
+
+        /// <summary>
+        /// The id here is a share id, not a resource id, so no ResourceAccess filter applies. The
+        /// caller is passed to the service along with the id.
+        /// </summary>
+        [HttpPut("{id}")]
+        [ProLicensedResource]
+        public async Task<IActionResult> Update(Guid id, [FromBody] ShareUpdateDto dto, CancellationToken cancellationToken)
+        {
+            await _service.Update(new UserDto(User), id, dto, cancellationToken);
+            return NoContent();
+        }
+
+        /// <summary>
+        /// Like Update, this takes a share id and passes the caller. The only attribute check is
+        /// the pro licence.
+        /// </summary>
+        [HttpDelete("{id}")]
+        [ProLicensedResource]
+        public async Task<IActionResult> Delete(Guid id, CancellationToken cancellationToken)
+        {
+            await _service.Delete(new UserDto(User), id, cancellationToken);
+            return NoContent();
+        }
+    }
+}

@@ -1,0 +1,23 @@
+using WelveLia.Localization;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.DataAnnotations;
+
+namespace WelveLia.Common.Extensions;
+
+public static class MvcServiceExtensions
+{
+    public static IServiceCollection AddMvcSetup(this IServiceCollection services)
+    {
+        services.AddControllers()
+           .AddJsonOptions(o =>
+           {
+               // A repeated reference is written as null instead of throwing on navigation cycles.
+               o.JsonSerializerOptions.ReferenceHandler = System.Text.Json.Serialization.ReferenceHandler.IgnoreCycles;
+           })
+           .AddDataAnnotationsLocalization(options => options.DataAnnotationLocalizerProvider = (type, factory) => factory.Create(typeof(SharedResource)))
+           .AddViewLocalization();
+
+        return services;
+    }
+}

@@ -1,0 +1,3 @@
+namespace WelveLia.Hubs;
+
+public record ClientsCollectionModel(string Key, bool Sent);

@@ -1,0 +1,7 @@
+namespace WelveLia.Infrastructure.Auth.Ldap;
+
+public sealed class LdapAuth
+{
+    public bool Authenticated;
+    public string ProviderKey = string.Empty;
+}

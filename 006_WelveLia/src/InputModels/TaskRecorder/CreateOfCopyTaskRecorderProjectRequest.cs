@@ -1,0 +1,17 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace WelveLia.InputModels.TaskRecorder;
+
+public class CreateOfCopyTaskRecorderProjectRequest
+{
+    [Required]
+    public Guid FromProjectId { get; set; }
+    
+    /// <summary>
+    /// Required alone rejects null, empty and whitespace-only names.
+    /// </summary>
+    [Required]
+    [MinLength(1)]
+    public required string Name { get; set; }
+
+}

@@ -1,0 +1,6 @@
+namespace WelveLia.InputModels.TaskRecorder;
+
+public class WorkingProgramGroupInputRequest
+{
+    public string Name { get; set; }
+}

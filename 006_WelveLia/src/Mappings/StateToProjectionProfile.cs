@@ -1,0 +1,15 @@
+using Mapster;
+using WelveLia.Domain.Entities;
+using WelveLia.Domain.Models.Projections;
+
+namespace WelveLia.Mappings;
+
+public partial class StateToProjectionProfile : IRegister
+{
+    /// <summary>
+    /// Mapster's assembly scan creates registers through this parameterless constructor.
+    /// </summary>
+    public StateToProjectionProfile()
+    {
+    }
+}

@@ -1,0 +1,15 @@
+using WelveLia.Infrastructure.Persistence.Context;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace WelveLia.Migrations.PSDatabase
+{
+    [DbContext(typeof(PSDatabaseContext))]
+    [Migration("20260909085550_AddAllocationConcurrencyVersion")]
+    public partial class AddAllocationConcurrencyVersion : Migration
+    {
+    }
+}

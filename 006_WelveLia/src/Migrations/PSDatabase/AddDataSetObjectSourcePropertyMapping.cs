@@ -1,0 +1,19 @@
+#pragma warning disable CA1814 // Prefer jagged arrays over multidimensional
+
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore;
+using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
+using WelveLia.Infrastructure.Persistence.Context;
+
+#nullable disable
+
+namespace WelveLia.Migrations.PSDatabase
+{
+    [DbContext(typeof(PSDatabaseContext))]
+    [Migration("20261005133720_AddDataSetObjectSourcePropertyMapping")]
+    public partial class AddDataSetObjectSourcePropertyMapping : Migration
+    {
+    }
+}

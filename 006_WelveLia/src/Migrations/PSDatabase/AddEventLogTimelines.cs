@@ -1,0 +1,16 @@
+#nullable disable
+
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using WelveLia.Infrastructure.Persistence.Context;
+
+#pragma warning disable CA1814 // Prefer jagged arrays over multidimensional
+
+namespace WelveLia.Migrations.PSDatabase;
+
+[DbContext(typeof(PSDatabaseContext))]
+[Migration("20231215154858_AddEventLogTimelines")]
+public partial class AddEventLogTimelines : Migration
+{
+
+}

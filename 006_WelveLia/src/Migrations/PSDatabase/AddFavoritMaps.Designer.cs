@@ -1,0 +1,16 @@
+using WelveLia.Infrastructure.Persistence.Context;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace WelveLia.Migrations.PSDatabase
+{
+    [DbContext(typeof(PSDatabaseContext))]
+    [Migration("20251118082412_AddFavoritMaps")]
+    public partial class AddFavoritMaps : Migration
+    {
+        public AddFavoritMaps() { }
+    }
+}

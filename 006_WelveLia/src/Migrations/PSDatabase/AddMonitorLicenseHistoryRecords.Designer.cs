@@ -1,0 +1,15 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+using WelveLia.Infrastructure.Persistence.Context;
+
+#nullable disable
+
+namespace WelveLia.Migrations.PSDatabase
+{
+    [DbContext(typeof(PSDatabaseContext))]
+    [Migration("20250403145052_AddMonitorLicenseHistoryRecords")]
+    public partial class AddMonitorLicenseHistoryRecords : Migration {
+    }
+}

@@ -1,0 +1,16 @@
+using WelveLia.Infrastructure.Persistence.Context;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+namespace WelveLia.Migrations.PSDatabase;
+
+[DbContext(typeof (PSDatabaseContext))]
+[Migration("20260325133415_AddOssBusinessRoles")]
+public partial class AddOssBusinessRoles : Migration
+{
+    public AddOssBusinessRoles()
+    {
+    }
+}

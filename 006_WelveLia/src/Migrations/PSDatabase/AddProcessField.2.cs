@@ -1,0 +1,18 @@
+#nullable disable
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace WelveLia.Migrations.PSDatabase;
+
+[DbContext(typeof(Infrastructure.Persistence.Context.PSDatabaseContext))]
+[Migration("20230912082150_AddProcessField")]
+public partial class AddProcessField : Migration
+{
+    /// <summary>
+    /// EF Core instantiates migrations through this public parameterless constructor.
+    /// </summary>
+    public AddProcessField()
+    {
+    }
+}

@@ -1,0 +1,15 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+using WelveLia.Infrastructure.Persistence.Context;
+
+#nullable disable
+
+#pragma warning disable CA1814 // Prefer jagged arrays over multidimensional
+
+namespace WelveLia.Migrations.PSDatabase
+{
+    public partial class AddProcessMiningProjects : Migration
+    {
+    }
+}

@@ -1,0 +1,13 @@
+#nullable disable
+
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#pragma warning disable CA1814 // Prefer jagged arrays over multidimensional
+
+namespace WelveLia.Migrations.PSDatabase
+{
+    /// <inheritdoc />
+    public partial class AddProductObjectInstanceSnapshot : Migration
+    {
+    }
+}

@@ -1,0 +1,16 @@
+#nullable disable
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using WelveLia.Infrastructure.Persistence.Context;
+
+#pragma warning disable CA1814 // prefer jagged arrays over multidimensional
+
+namespace WelveLia.Migrations.PSDatabase
+{
+    /// <inheritdoc />
+    [DbContext(typeof(PSDatabaseContext))]
+    [Migration("20240415080945_AddProjectArchiveStatus")]
+    public partial class AddProjectArchiveStatus : Migration
+    {
+    }
+}

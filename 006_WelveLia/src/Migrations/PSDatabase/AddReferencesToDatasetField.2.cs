@@ -1,0 +1,23 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
+using WelveLia.Infrastructure.Persistence.Context;
+
+#nullable disable
+
+namespace WelveLia.Migrations.PSDatabase
+{
+	public partial class AddReferencesToDatasetField : Migration
+	{
+		/// <summary>
+		/// EF Core creates migrations through reflection, so this public parameterless constructor
+		/// must remain available.
+		/// </summary>
+		public AddReferencesToDatasetField()
+		{
+		}
+    }
+}

@@ -1,0 +1,13 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace WelveLia.Migrations.PSDatabase
+{
+    public partial class AddSearchOptionToWorkingProgram : Migration
+    {
+        public AddSearchOptionToWorkingProgram()
+        {
+        }
+    }
+}

@@ -1,0 +1,29 @@
+using WelveLia.Infrastructure.Persistence.Context;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace WelveLia.Migrations.PSDatabase
+{
+    [DbContext(typeof(PSDatabaseContext))]
+    [Migration("20230908095038_AddSecurityRules")]
+    public partial class AddSecurityRules : Migration
+    {
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropTable(
+                name: "AccessRelationships",
+                schema: "BusinessKit");
+
+            migrationBuilder.DropTable(
+                name: "SecurityRules",
+                schema: "BusinessKit");
+
+            migrationBuilder.DropColumn(
+                name: "OwnerId",
+                schema: "BusinessKit",
+                table: "DynamicTables");
+        }
+    }
+}

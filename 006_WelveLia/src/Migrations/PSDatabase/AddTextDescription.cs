@@ -1,0 +1,44 @@
+#nullable disable
+namespace WelveLia.Migrations.PSDatabase
+{
+    using WelveLia.Infrastructure.Persistence.Context;
+    using Microsoft.EntityFrameworkCore;
+    using Microsoft.EntityFrameworkCore.Infrastructure;
+    using Microsoft.EntityFrameworkCore.Migrations;
+    using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+
+    [DbContext(typeof(PSDatabaseContext))]
+    [Migration("20240317102553_AddTextDescription")]
+    public partial class AddTextDescription : Migration
+    {
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            // Dropping this column deletes every node's stored lock flag along with it.
+            migrationBuilder.DropColumn(
+                name: "Locked",
+                table: "Nodes",
+                schema: "BusinessKit");
+
+            // Nullable, so existing node rows need no default and hold null until a placement is
+            // stored.
+            migrationBuilder.AddColumn<int>(
+                name: "TextPlacement",
+                table: "Nodes",
+                type: "integer",
+                nullable: true,
+                schema: "BusinessKit");
+        }
+
+        /// <summary>
+        /// Removes only the setting added by Up.
+        /// </summary>
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropColumn(
+                name: "TextPlacement",
+                table: "Nodes",
+                schema: "BusinessKit");
+        }
+    }
+}
+#nullable enable

@@ -1,0 +1,13 @@
+#nullable disable
+
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace WelveLia.Migrations.PSDatabase
+{
+    /// <inheritdoc />
+    public partial class AddWebActivitiesFieldsToDataCollectionRule : Migration
+    {
+    }
+}

@@ -1,0 +1,9 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace WelveLia.Migrations.PSDatabase
+{
+    /// <inheritdoc />
+    public partial class AddedIndexToNode : Migration
+    {
+    }
+}

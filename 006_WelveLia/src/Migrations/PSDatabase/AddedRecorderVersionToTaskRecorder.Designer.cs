@@ -1,0 +1,20 @@
+#nullable disable
+
+using System.Text.Json;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
+using WelveLia.Domain.Entities.PSDatabase;
+using WelveLia.Infrastructure.Persistence.Context;
+
+#nullable disable
+
+namespace WelveLia.Migrations.PSDatabase
+{
+    [DbContext(typeof(PSDatabaseContext))]
+    [Migration("20230817115306_AddedRecorderVersionToTaskRecorder")]
+    public partial class AddedRecorderVersionToTaskRecorder : Migration
+    {
+    }
+}

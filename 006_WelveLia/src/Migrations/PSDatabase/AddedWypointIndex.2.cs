@@ -1,0 +1,15 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Migrations.Operations;
+using WelveLia.Infrastructure.Persistence.Context;
+
+#nullable disable
+
+namespace WelveLia.Migrations.PSDatabase
+{
+    [DbContext(typeof(PSDatabaseContext))]
+    [Migration("20231018113321_AddedWypointIndex")]
+    public partial class AddedWypointIndex : Migration
+    {
+    }
+}

@@ -1,0 +1,17 @@
+#nullable disable
+using WelveLia.Infrastructure.Persistence.Context;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+using NpgsqlTypes;
+using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
+
+namespace WelveLia.Migrations.PSDatabase
+{
+    [DbContext(typeof(PSDatabaseContext))]
+    [Migration("20250604072703_ChangeStoringMarkupResults")]
+    public partial class ChangeStoringMarkupResults : Migration
+    {
+    }
+}

@@ -1,0 +1,14 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+using WelveLia.Infrastructure.Persistence.Context;
+
+#nullable disable
+
+namespace WelveLia.Migrations.PSDatabase
+{
+    public partial class CreatedAtToGrayRecorderRule : Migration
+    {
+    }
+}

@@ -1,0 +1,10 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace WelveLia.Migrations.PSDatabase
+{
+    public partial class DefaultPropertyToNotationElement : Migration
+    {
+    }
+}

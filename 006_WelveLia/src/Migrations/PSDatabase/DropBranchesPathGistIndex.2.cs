@@ -1,0 +1,18 @@
+#pragma warning disable CA1814 // Prefer jagged arrays over multidimensional
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Migrations;
+using NpgsqlTypes;
+using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
+using WelveLia.Infrastructure.Persistence.Context;
+
+#nullable disable
+
+namespace WelveLia.Migrations.PSDatabase
+{
+    [DbContext(typeof(PSDatabaseContext))]
+    [Migration("20260710125324_DropBranchesPathGistIndex")]
+    public partial class DropBranchesPathGistIndex : Migration
+    {
+    }
+}

@@ -1,0 +1,17 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
+using WelveLia.Infrastructure.Persistence.Context;
+
+
+#nullable disable
+
+namespace WelveLia.Migrations.PSDatabase
+{
+    /// <inheritdoc />
+    [DbContext(typeof(PSDatabaseContext))]
+    [Migration("20260916051030_DropLegacyMapArchitecture")]
+    public partial class DropLegacyMapArchitecture : Migration
+    {
+    }
+}

@@ -1,0 +1,12 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using WelveLia.Infrastructure.Persistence.Context;
+#nullable disable
+
+namespace WelveLia.Migrations.PSDatabase;
+
+/// <inheritdoc />
+[DbContext(typeof(PSDatabaseContext))]
+[Migration("20260908111455_RemoveTenantIdFromMergedEntities")]
+public partial class RemoveTenantIdFromMergedEntities : Migration {
+}

@@ -1,0 +1,9 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace WelveLia.Migrations.PSDatabase;
+
+public partial class RemoveUnusedTables : Migration
+{
+}

@@ -1,0 +1,16 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using NpgsqlTypes;
+using WelveLia.Infrastructure.Persistence.Context;
+
+#nullable disable
+
+namespace WelveLia.Migrations.PSDatabase
+{
+    /// <inheritdoc />
+    [DbContext(typeof(PSDatabaseContext))]
+    [Migration("20260902101427_ReworkMatrixToSoftFk")]
+    public partial class ReworkMatrixToSoftFk : Migration
+    {
+    }
+}

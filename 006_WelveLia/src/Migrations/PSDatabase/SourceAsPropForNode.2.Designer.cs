@@ -1,0 +1,18 @@
+using System.Runtime.CompilerServices;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
+using WelveLia.Infrastructure.Persistence.Context;
+
+#nullable disable
+
+namespace WelveLia.Migrations.PSDatabase
+{
+    [DbContext(typeof(PSDatabaseContext))]
+    [Migration("20231010090059_SourceAsPropForNode")]
+    public partial class SourceAsPropForNode : Migration
+    {
+    }
+}

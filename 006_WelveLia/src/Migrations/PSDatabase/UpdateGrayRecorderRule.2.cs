@@ -1,0 +1,17 @@
+#nullable disable
+
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using WelveLia.Infrastructure.Persistence.Context;
+
+#pragma warning disable CA1814 // Prefer jagged arrays over multidimensional
+
+namespace WelveLia.Migrations.PSDatabase
+{
+    /// <inheritdoc />
+    [DbContext(typeof(PSDatabaseContext))]
+    [Migration("20241203105346_UpdateGrayRecorderRule")]
+    public partial class UpdateGrayRecorderRule : Migration
+    {
+    }
+}

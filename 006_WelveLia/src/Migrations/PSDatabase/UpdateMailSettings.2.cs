@@ -1,0 +1,18 @@
+namespace WelveLia.Migrations.PSDatabase
+{
+    using Microsoft.EntityFrameworkCore.Migrations;
+    using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+
+    using WelveLia.Domain.Tenancy;
+    using WelveLia.Infrastructure.Persistence.Context;
+    using Microsoft.EntityFrameworkCore;
+    using Microsoft.EntityFrameworkCore.Infrastructure;
+    using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
+
+    /// <inheritdoc />
+    [DbContext(typeof(PSDatabaseContext))]
+    [Migration("20240325080814_UpdateMailSettings")]
+    public partial class UpdateMailSettings : Migration
+    {
+    }
+}

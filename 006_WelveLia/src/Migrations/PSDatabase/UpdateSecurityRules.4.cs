@@ -1,0 +1,11 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace WelveLia.Migrations.PSDatabase
+{
+    /// <inheritdoc />
+    public partial class UpdateSecurityRules : Migration
+    {
+    }
+}

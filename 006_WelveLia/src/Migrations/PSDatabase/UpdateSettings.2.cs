@@ -1,0 +1,22 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Metadata;
+using WelveLia.Infrastructure.Persistence.Context;
+
+#nullable disable
+
+namespace WelveLia.Migrations.PSDatabase
+{
+    [DbContext(typeof(PSDatabaseContext))]
+    [Migration("20240112135721_UpdateSettings")]
+    public partial class UpdateSettings : Migration
+    {
+        /// <summary>
+        /// EF Core creates migrations through a parameterless constructor; the Migration
+        /// attribute's id sets their order.
+        /// </summary>
+        public UpdateSettings()
+        {
+        }
+    }
+}

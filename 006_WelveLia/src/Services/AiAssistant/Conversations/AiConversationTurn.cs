@@ -1,0 +1,13 @@
+namespace WelveLia.Services.AiAssistant.Conversations;
+
+using ViewModels.Intelligence;
+
+/// <summary>
+/// One recorded generation turn of an AI conversation.
+/// </summary>
+public sealed record AiConversationTurn(
+    IntelligenceHubRequest Request,
+    Guid? LeafId,
+    Guid? ParentLeafId = null,
+    bool HasNewQuestion = false,
+    Guid? ExpectedActiveLeafId = null);

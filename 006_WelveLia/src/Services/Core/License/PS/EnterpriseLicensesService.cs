@@ -1,0 +1,309 @@
+using System.Linq.Expressions;
+using System.Text.Json;
+using Microsoft.AspNetCore.Identity;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Localization;
+using Microsoft.Extensions.Logging;
+using WelveLia.Application.DTOs.Core.Identity;
+using WelveLia.Application.Interfaces.Core.Security;
+using WelveLia.Application.Interfaces.Core.Utilits;
+using WelveLia.Domain.Core.Licensing.Entity;
+using WelveLia.Helpers;
+using WelveLia.Hubs;
+using WelveLia.Infrastructure.Identity;
+using WelveLia.Infrastructure.Persistence.Context;
+using WelveLia.Resources.FileResources;
+using WelveLia.Services.Interfaces;
+using WelveLia.Services.Interfaces.Audit;
+using WelveLia.Services.Interfaces.Core.Licensing;
+using WelveLia.Shared.Extensions;
+using WelveLia.ViewModels;
+using WelveLia.ViewModels.User;
+using QLicenseCore;
+using QLicenseCore.Entities.Impl;
+using WelveLia.Domain.Core.Telemetry.Enums;
+using WelveLia.Services.Interfaces.Telemetry;
+
+namespace WelveLia.Services.Core.License.PS;
+
+public partial class EnterpriseLicensesService : ILicensesService
+{
+    #region Fields
+
+    private PSDatabaseContext _db;
+    private IUsersService _usersService;
+    private ISecurityAuditService _securityAuditService;
+    private UserManager<ApplicationUser> _userManager;
+    private readonly IStringLocalizer<SharedResource> _sharedLocalizer;
+    private readonly IStringLocalizer<SharedResource> _localizer;
+    private SignalRService _signalRService;
+    private readonly IDateTimeProvider _timeProvider;
+    private readonly IAccessPolicyService _accessPolicyService;
+    private readonly ILicenseConfigProvider _licenseConfigProvider;
+    private readonly ILicenseTelemetryRecorder licenseTelemetryRecorder;
+    private readonly Microsoft.Extensions.Logging.ILogger<ILicensesService> logger;
+
+    private readonly byte[] pmPublicKey = FileResources.PMPublicKey;
+    private readonly byte[] psPublicKey = FileResources.PSPublicKey;
+    private readonly byte[] tmPublicKey = FileResources.TMPublicKey;
+    private static readonly SemaphoreSlim _semaphoreSlim = new SemaphoreSlim(1, 1);
+    private static readonly Expression<Func<UserLicense, bool>> ValidLicensePredicate;
+    private static readonly List<PMLicenseTypes> SystemLicenses;
+
+    #endregion
+
+    #region Constructors
+  
+    public EnterpriseLicensesService(
+        PSDatabaseContext db,
+        IUsersService usersService,
+        ISecurityAuditService securityAuditService,
+        UserManager<ApplicationUser> userManager,
+        IStringLocalizer<SharedResource> sharedLocalizer,
+        IStringLocalizer<SharedResource> localizer,
+        SignalRService signalRService,
+        IDateTimeProvider timeProvider,
+        IAccessPolicyService accessPolicyService,
+        ILicenseConfigProvider licenseConfigProvider,
+        ILicenseTelemetryRecorder licenseTelemetryRecorder,
+        Microsoft.Extensions.Logging.ILogger<ILicensesService> logger)
+    {
+        _db = db;
+        _usersService = usersService;
+        _securityAuditService = securityAuditService;
+        _userManager = userManager;
+        _sharedLocalizer = sharedLocalizer;
+        _localizer = localizer;
+        _signalRService = signalRService;
+        _timeProvider = timeProvider;
+        _accessPolicyService = accessPolicyService;
+        _licenseConfigProvider = licenseConfigProvider;
+        this.licenseTelemetryRecorder = licenseTelemetryRecorder;
+        this.logger = logger;
+    }
+
+    #endregion
+
+
+    #region Methods
+
+    public async Task<IReadOnlyCollection<UserLicense>> GetFreeUserStandardLicensesByTypeAsync(PMLicenseTypes type)
+    {
+        // Standard here means non-concurrent. The rows are untracked, so edits to them are not
+        // saved by this context.
+        var licenses = await _db.UserLicenses.Where(ValidLicensePredicate)
+            .Where(p => p.LicenseType == type && p.IsConcurrent == false)
+            .AsNoTracking().ToArrayAsync();
+
+        return FilterHashValidLicenses(licenses);
+    }
+
+    public async Task<bool> HasAdminAnyProLicense(CancellationToken cancellationToken = default)
+    {
+        var adminUser = await _usersService.GetAdminUser();
+        // Without an admin user there is nothing to check, so the answer is false.
+        if (adminUser == null) return false;
+
+        // True when any license assigned to the admin matches the shared validity predicate.
+        return await _db.UserLicenseRelationships.Where(p => p.UserId == adminUser.Id).Select(p => p.UserLicense)
+            .AnyAsync(ValidLicensePredicate, cancellationToken);
+    }
+
+    private IReadOnlyCollection<UserLicense> FilterHashValidLicenses(IReadOnlyCollection<UserLicense> licenses)
+    {
+        // Signature and hash checks run in memory after the query, one license at a time.
+        return licenses.Where(p => ValidateUserLicense(p.LicenseFile).Status == LicenseStatus.Ok)
+            .Where(CheckRobotLicenseHash).ToArray();
+    }
+
+    public async Task<UserLicense> GetFreeUserStandardLicenseAsync(PMLicenseTypes type,
+        IEnumerable<int> skippedIds = null)
+    {
+        var freeStandardLicenses = await GetFreeUserStandardLicensesByTypeAsync(type);
+        IReadOnlyCollection<UserLicense> licenses = freeStandardLicenses;
+        
+        if (skippedIds is not null)
+        {
+            // Lets a caller exclude licenses it has already tried.
+            licenses = licenses.Where(x => !skippedIds.Contains(x.Id)).ToList();
+        }
+
+        // The key is a bool and true ranks above false, so a Professional license wins over any
+        // other; ties keep the first in list order. With nothing left after filtering, this
+        // returns null.
+        return licenses.MaxBy(o => o.LicenseType == PMLicenseTypes.Professional);
+    }
+
+    public virtual LicenseInfo ValidateUserLicense(string license)
+    {
+        var licConfig = _licenseConfigProvider.GetLicenseConfig();
+
+        // With no license text or no config, the default LicenseInfo is returned instead of
+        // parsing.
+        if (string.IsNullOrEmpty(license) || licConfig == null)
+        {
+            return default;
+        }
+
+        // Each license class is paired with its own public key for signature checking.
+        var licenseKeys = new Dictionary<System.Type, byte[]>()
+        {
+            { typeof(PSUserLicense), psPublicKey },
+            { typeof(TMUserLicense), tmPublicKey },
+            { typeof(PMUserLicense), pmPublicKey }
+        };
+
+        return QLicenseCore.LicenseHandler.ParseLicenseFromBASE64String(licenseKeys,
+            license, licConfig.LicenseUID, _sharedLocalizer);
+    }
+
+    public async Task<List<LicenseUsageViewModel>> GetLicenseUsageByTypes()
+    {
+        var result = new List<LicenseUsageViewModel>();
+        var now = _timeProvider.UtcNow;
+        var dbApplications = await _db.UserLicenses
+            .Where(w => w.StartDate <= now && w.EndDate >= now && SystemLicenses.Contains(w.LicenseType))
+            .Include(i => i.UserLicenseRelationships).AsNoTracking().ToArrayAsync();
+
+        // Concurrent and non-concurrent licenses of one type form separate rows. Start and end
+        // dates are each the latest in the group.
+        foreach (var g in dbApplications.GroupBy(g => (g.LicenseType, g.IsConcurrent)))
+        {
+            var startDate = g.Max(m => m.StartDate);
+            var endDate = g.Max(m => m.EndDate);
+            // Free means no assignment and no block in force. A block ending exactly at now still
+            // counts as blocked.
+            var totalFreeLicenses = g.Count(c =>
+                (c.UserLicenseRelationships == null || c.UserLicenseRelationships.Count == 0) &&
+                (c.BlockedUntil == null ||
+                c.BlockedUntil < now));
+            var totalUsedLicenses =
+                g.Count(c => c.UserLicenseRelationships != null && c.UserLicenseRelationships.Count > 0);
+
+            // An assigned license that is also blocked counts as both used and blocked. Example:
+            // three licenses, one assigned and blocked, one blocked only, one untouched, gives
+            // free 1, used 1, blocked 2, total 3.
+            var totalBlockedLicenses = g.Count(c => c.BlockedUntil != null && c.BlockedUntil >= now);
+
+            result.Add(new LicenseUsageViewModel()
+            {
+                Type = g.Key.Item1.GetEnumDescriptionOrName(),
+                StartDate = startDate,
+                EndDate = endDate,
+                FreeLicensesCount = totalFreeLicenses,
+                UsedLicensesCount = totalUsedLicenses,
+                BlockedLicensesCount = totalBlockedLicenses,
+                TotalCount = g.Count(),
+                IsConcurrent = g.Key.IsConcurrent
+            });
+        }
+
+        // A Standard row is always returned, with zero counts when no active Standard license
+        // exists.
+        if (!result.Any(a => a.Type == PMLicenseTypes.Standard.GetEnumDescriptionOrName()))
+        {
+            result.Add(new LicenseUsageViewModel()
+            {
+                Type = PMLicenseTypes.Standard.GetEnumDescriptionOrName()
+            });
+        }
+
+        return result;
+    }
+
+    public async Task<bool> CheckUserLicenseAsync(string userId)
+    {
+        var userLicenseRelationship = await _db.UserLicenseRelationships.Include(i => i.UserLicense)
+            .FirstOrDefaultAsync(f => f.UserId == userId);
+        // An expired assignment returns false without trying a replacement.
+        if (userLicenseRelationship == null || DateTime.Now.CompareTo(userLicenseRelationship.UserLicense.EndDate) > 0)
+        {
+            return false;
+        }
+
+        // A license whose status is not Ok is swapped for a free one of the same type. The
+        // relationship, the closed history row and the new history row are written by the one
+        // SaveChangesAsync below.
+        if (userLicenseRelationship.UserLicense.LicenseStatus != LicenseStatus.Ok)
+        {
+            var newLicense = await GetFreeUserStandardLicenseAsync(userLicenseRelationship.UserLicense.LicenseType);
+
+            if (newLicense == null)
+            {
+                return false;
+            }
+
+            var oldLicenseId = userLicenseRelationship.UserLicenseId;
+            userLicenseRelationship.UserLicenseId = newLicense.Id;
+
+            _db.Update(userLicenseRelationship);
+
+
+            // Only the newest activation record for the old license is closed. If none exists, the
+            // new record is still added.
+            var oldActivationHistory = await _db.UserLicenseActivationHistoryRecords
+                .Where(w => w.UserId == userId && w.UserLicenseId == oldLicenseId)
+                .OrderByDescending(o => o.ActivationDate).FirstOrDefaultAsync();
+            if (oldActivationHistory != null)
+            {
+                oldActivationHistory.EndDate = _timeProvider.UtcNow;
+                _db.Update(oldActivationHistory);
+            }
+
+            _db.UserLicenseActivationHistoryRecords.Add(new UserLicenseActivationHistory()
+            {
+                ActivationDate = _timeProvider.UtcNow,
+                UserId = userId,
+                UserLicenseId = newLicense.Id
+            });
+
+            await _db.SaveChangesAsync();
+            return true;
+        }
+
+        return true;
+    }
+
+    private static IQueryable<UserLicense> GenerateActiveLicensesQuery(PSDatabaseContext db,
+        IDateTimeProvider timeProvider)
+    {
+        return db.UserLicenses.Where(w => w.StartDate <= timeProvider.UtcNow && w.EndDate >= timeProvider.UtcNow);
+    }
+
+    public async Task CollectAllConcurrentLicenses()
+    {
+        var allUserLicenseRelationships = await _db.UserLicenseRelationships.Include(i => i.UserLicense)
+            .Where(p => p.UserLicense.IsConcurrent)
+            .ToArrayAsync();
+
+        // With no concurrent assignments, no telemetry is recorded and nothing is saved.
+        if (allUserLicenseRelationships.IsEmpty())
+        {
+            return;
+        }
+
+        foreach (var license in allUserLicenseRelationships)
+        {
+            // Telemetry is recorded for every assignment before anything is removed. If Guid.Parse
+            // or Record throws, no relationship is removed.
+            await licenseTelemetryRecorder.Record(
+                    userId: Guid.Parse(license.UserId),
+                    license: new(LicenseUID: license.UserLicense.LicenseUID,
+                        LicenseType: license.UserLicense.LicenseType,
+                        IsConcurrent: license.UserLicense.IsConcurrent),
+                    details: new LicenseEventDetails(
+                        Operation: LicenseEventOperation.Released,
+                        Method: LicenseEventMethod.Automatic))
+                ;
+            logger.LogWarning(
+                "[Collect all concurrent licenses] [{Date}] Concurrent license was collected for user {UserId}. Caller: Starting Host",
+                DateTime.UtcNow, license.UserId);
+        }
+
+        // The cast selects the RemoveRange overload that takes a sequence.
+        _db.RemoveRange((IEnumerable<object>)allUserLicenseRelationships);
+        await _db.SaveChangesAsync();
+    }
+
+    #endregion
+}

@@ -1,0 +1,95 @@
+using System.Linq;
+using Microsoft.EntityFrameworkCore;
+using WelveLia.Shared.Extensions;
+
+namespace WelveLia.Services.MapConfiguration;
+
+public partial class LevelService : WelveLia.Services.Interfaces.ILevelService, WelveLia.Common.Interfaces.IScopedService
+{
+    private Microsoft.Extensions.Localization.IStringLocalizer<WelveLia.Shared.Resources.SharedResource> swr;
+    private const uint MAX_LEVEL_NAME_LENGTH = 255u;
+    /// <summary>
+    /// Static, so every scoped instance in the process shares one gate, and deletions run one at a
+    /// time across requests.
+    /// </summary>
+    private static readonly System.Threading.SemaphoreSlim _semaphoreSlim = new System.Threading.SemaphoreSlim(1, 1);
+    private readonly WelveLia.Infrastructure.Persistence.Context.PSDatabaseContext _dbContext;
+    private readonly WelveLia.Application.Common.Caching.ICacheService _cache;
+    private readonly WelveLia.Services.Interfaces.ISystemStaticRulesService _staticRulesService;
+
+    public LevelService(WelveLia.Infrastructure.Persistence.Context.PSDatabaseContext dbContext, WelveLia.Application.Common.Caching.ICacheService cache, WelveLia.Services.Interfaces.ISystemStaticRulesService staticRulesService, Microsoft.Extensions.Localization.IStringLocalizer<WelveLia.Shared.Resources.SharedResource> localizer)
+    {
+        swr = localizer;
+        _dbContext = dbContext;
+        _cache = cache;
+        _staticRulesService = staticRulesService;
+    }
+
+    public async System.Threading.Tasks.Task Delete(int id, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
+    {
+        // Cancellation throws here, before the try, so there is nothing to release.
+        var locked = await _semaphoreSlim.WaitAsync(System.TimeSpan.FromSeconds(60), cancellationToken);
+        try
+        {
+            var level = await _dbContext.LevelSettings.FirstOrDefaultAsync(p => p.Id == id, cancellationToken)
+                ?? throw new WelveLia.Application.Exceptions.NotFoundException(swr["LevelNotFound"]);
+
+            // The table holds at least the level found above, so FirstAsync cannot throw on empty.
+            var lastLevelId = await _dbContext.LevelSettings
+                .OrderByDescending(p => p.LevelNumber)
+                .Select(p => p.Id)
+                .FirstAsync(cancellationToken);
+            // Only the level with the highest LevelNumber may be deleted.
+            if (level.Id != lastLevelId)
+            {
+                throw new WelveLia.Application.Exceptions.BusinessValidationException(swr["CannotDeleteLevel"]);
+            }
+
+            var usages = await GetUsages(level.Id, cancellationToken);
+            if (usages.NotEmpty())
+            {
+                throw new WelveLia.Application.Exceptions.BusinessValidationException(swr["CannotDeleteLevelWithUsages"]);
+            }
+
+            _dbContext.LevelSettings.Remove(level);
+            await _dbContext.SaveChangesAsync(cancellationToken);
+        }
+        finally
+        {
+            // Release only a slot that was taken. Releasing a semaphore with maximum count 1 that
+            // is already free throws SemaphoreFullException.
+            if (locked)
+            {
+                _semaphoreSlim.Release();
+            }
+        }
+    }
+
+    public async System.Threading.Tasks.Task<int> GetCount(System.Threading.CancellationToken cancellationToken)
+    {
+        return await _dbContext.LevelSettings.CountAsync(cancellationToken);
+    }
+
+    public async System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyCollection<WelveLia.Application.DTOs.ProcessModeling.MapConfiguration.LevelUsageDto>> GetUsages(int id, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
+    {
+        var level = await _dbContext.LevelSettings.FirstOrDefaultAsync(p => p.Id == id, cancellationToken)
+            ?? throw new WelveLia.Application.Exceptions.NotFoundException(swr["LevelNotFound"]);
+
+        // Branches without a map are skipped. Maps with no branches at this level produce no
+        // entry.
+        var usages = await _dbContext.Branches
+            .Where(p => p.Map != null && (int)p.Map.Level == (byte)level.LevelNumber)
+            .GroupBy(p => p.MapId)
+            .Select(p => new
+            {
+                MapId = p.Key,
+                LastCreated = p
+                    .OrderByDescending(x => x.CreatedAt)
+                    .Select(x => new { BranchId = x.Id, MapTitle = x.Map.Title, MapIdentifier = x.Map.Identifier })
+                    .First()
+            })
+            .ToArrayAsync(cancellationToken);
+
+        return [.. usages.Select(p => new WelveLia.Application.DTOs.ProcessModeling.MapConfiguration.LevelUsageDto(p.MapId, p.LastCreated.BranchId, p.LastCreated.MapTitle, p.LastCreated.MapIdentifier))];
+    }
+}

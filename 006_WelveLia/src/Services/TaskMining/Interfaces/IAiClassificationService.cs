@@ -1,0 +1,35 @@
+using GPT.Core.Models;
+using WelveLia.Domain.TaskRecorder.Entities;
+using WelveLia.Domain.TaskRecorder.Entities.BusinessProcess;
+using WelveLia.ViewModels.TaskRecorder;
+
+namespace WelveLia.Services.TaskMining.Interfaces;
+
+public interface IAiClassificationService
+{
+    /// <summary>
+    /// Maps user events onto the given action names.
+    /// </summary>
+    public Task<List<UserActionDto>> ClassifyEventsOnActions(List<UserEventDto> userEvents, List<string> actions,
+        CancellationToken cancellationToken);
+
+    public Task<IReadOnlyList<ProjectSystemDto>> GetProgramsDescription(
+        List<string> projectSystems,
+        CancellationToken cancellationToken = default);
+
+
+    /// <summary>
+    /// Each value is an IOrderedEnumerable. Ordering is applied lazily, so every enumeration runs
+    /// the sort again unless the caller materializes it.
+    /// </summary>
+    public Task<ClassificationProcessResult> ClassifyActionsAndProcess(
+        Dictionary<Guid, IOrderedEnumerable<TaskRecorderProjectLogEvent>> actions,
+        CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Classifies programs gathered from events; the token is required.
+    /// </summary>
+    public Task<IReadOnlyList<ClassifiedProgramDto>> ClassifyPrograms(
+        IReadOnlyList<ProgramFromEvents> programs,
+        CancellationToken cancellationToken);
+}

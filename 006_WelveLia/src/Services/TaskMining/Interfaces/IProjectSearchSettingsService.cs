@@ -1,0 +1,12 @@
+using WelveLia.Domain.TaskRecorder.Entities;
+
+namespace WelveLia.Services.TaskMining.Interfaces;
+
+public interface IProjectSearchSettingsService
+{
+    /// <summary>
+    /// Returns the recalculated settings for the project.
+    /// </summary>
+    Task<ProcessSearchSettings> RecalculateMarkupParametersAsync(Guid projectId,
+        CancellationToken cToken = new CancellationToken());
+}

@@ -1,0 +1,119 @@
+using Microsoft.EntityFrameworkCore;
+using WelveLia.Domain.TaskRecorder.Entities;
+using WelveLia.Domain.TaskRecorder.Enums;
+using WelveLia.ViewModels.TaskRecorder;
+using TaskRecorderEntity = WelveLia.Domain.TaskRecorder.Entities.TaskRecorder;
+
+namespace WelveLia.Services.TaskMining;
+
+public partial class RecorderCalendarService
+{
+    public async Task<TaskRecorderListResult<TaskRecorderScheduleViewModel>> GetRecordersWithSchedules(
+        TaskRecorderFilter filter,
+        CancellationToken ct = default)
+    {
+        IQueryable<TaskRecorderEntity> query = _db.TaskRecorders;
+
+        if (!string.IsNullOrWhiteSpace(filter?.SearchString))
+        {
+            query = query.Where(r => r.Name!.Contains(filter.SearchString.Trim()));
+        }
+
+        if (!string.IsNullOrWhiteSpace(filter?.Department))
+        {
+            query = query.Where(r =>
+                r.Department != null && r.Department.Contains(filter.Department));
+        }
+
+        if (!string.IsNullOrWhiteSpace(filter?.Position))
+        {
+            query = query.Where(r =>
+                r.Position != null && r.Position.Contains(filter.Position));
+        }
+
+        if (filter?.AbsenceFrom.HasValue == true)
+        {
+            query = query.Where(r =>
+                r.Absences!.Any(a =>
+                    a.AbsenceType == AbsenceType.Vacation &&
+                    a.Start.Date <= filter.AbsenceFrom.Value.AddDays(6).ToDateTime(TimeOnly.MinValue) &&
+                    a.End.Date >= filter.AbsenceFrom.Value.ToDateTime(TimeOnly.MinValue)));
+        }
+
+        if (filter?.AbsenceTo.HasValue == true)
+        {
+            query = query.Where(r =>
+                r.Absences!.Any(a =>
+                    a.AbsenceType == AbsenceType.Vacation &&
+                    a.Start.Date <= filter.AbsenceTo.Value.ToDateTime(TimeOnly.MinValue) &&
+                    a.End.Date >= filter.AbsenceTo.Value.ToDateTime(TimeOnly.MinValue)));
+        }
+
+        if (filter?.TimeZones?.Count > 0)
+        {
+            query = query.Where(x => filter.TimeZones.Contains(x.RecorderTimeZone!));
+        }
+        
+        if (filter?.WorkTimes?.Count > 0)
+        {
+            query = filter.WorkTimes
+                .Select(times => (TimeOnly.Parse(times.Split("-")[0]), TimeOnly.Parse(times.Split("-")[1])))
+                .Select(t =>
+                {
+                    var (start, end) = t;
+
+                    return query.Where(x =>
+                        x.Schedules.Any(sch => sch.ValidTo == null &&
+                                               sch.WorkStart == start &&
+                                               sch.WorkEnd == end));
+                })
+                .Aggregate((a,b) => a.Union(b));
+        }
+        
+        if (filter?.BreakTimes?.Count > 0)
+        {
+            query = filter.BreakTimes
+                .Select(times => (TimeOnly.Parse(times.Split("-")[0]), TimeOnly.Parse(times.Split("-")[1])))
+                .Select(t =>
+                {
+                    var (start, end) = t;
+
+                    return query.Where(x =>
+                        x.Schedules.Any(sch => sch.ValidTo == null &&
+                                               sch.BreakStart == start &&
+                                               sch.BreakEnd == end));
+                })
+                .Aggregate((a,b) => a.Union(b));
+        }
+
+        if (filter?.WeekendDays?.Any() == true)
+        {
+            var weekendDays = filter.WeekendDays
+                .Select(d => Enum.TryParse<DayOfWeek>(d, out var day) ? day : (DayOfWeek?)null)
+                .Where(d => d.HasValue)
+                .Select(d => d!.Value)
+                .ToArray();
+
+            query = query.Where(x =>
+                x.Schedules.Any(sch => sch.ValidTo == null &&
+                                       weekendDays.All(d => sch.Weekends.Contains(d))));
+        }
+
+        query = query
+            .Include(x => x.Schedules.Where(s => s.ValidTo == null))
+            .Include(x => x.Absences)
+            .Include(x => x.LinkedMonitors)
+                .ThenInclude(lm => lm.Schedules.Where(s => s.ValidTo == null))
+            .Include(x => x.LinkedMonitors)
+                .ThenInclude(lm => lm.Absences);
+
+        int totalCount = await query.CountAsync(ct);
+        var recorders = await query.ToListAsync(ct);
+
+        return new TaskRecorderListResult<TaskRecorderScheduleViewModel>
+        {
+            Recorders = recorders.Select(MapToViewModel).ToList(),
+            TotalCount = totalCount
+        };
+    }
+}

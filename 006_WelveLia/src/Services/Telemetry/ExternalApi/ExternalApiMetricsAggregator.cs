@@ -1,0 +1,50 @@
+using WelveLia.Domain.Core.Telemetry.Entities;
+
+namespace WelveLia.Services.Telemetry.ExternalApi;
+
+/// <summary>
+/// Sums request and error counts per endpoint and upper duration bound.
+/// </summary>
+internal sealed class ExternalApiMetricsAggregator
+{
+    public ExternalApiMetric[] Aggregate()
+    {
+        return _buckets.Select(bucket => new ExternalApiMetric
+        {
+            Endpoint = bucket.Key.Endpoint,
+            LowerBoundMs = bucket.Value.LowerBoundMs,
+            UpperBoundMs = bucket.Key.UpperBoundMs,
+            RequestsCount = bucket.Value.RequestsCount,
+            ErrorsCount = bucket.Value.ErrorsCount
+        })
+        .ToArray();
+    }
+
+    /// <summary>
+    /// Returns the bucket's counters and creates zeroed ones on first use. The lower bound is not
+    /// part of the key, so the value from the first caller stays.
+    /// </summary>
+    private Counters GetCounters(
+        string endpoint,
+        double lowerBoundMs,
+        double upperBoundMs)
+    {
+        var key = (endpoint, upperBoundMs);
+        
+        if (_buckets.TryGetValue(key, out var counters))
+        {
+            return counters;
+        }
+        
+        return _buckets[key] = new(lowerBoundMs);
+    }
+
+    private readonly Dictionary<(string Endpoint, double UpperBoundMs), Counters> _buckets = [];
+
+    private sealed record Counters(double LowerBoundMs)
+    {
+        public long RequestsCount { get; set; }
+        
+        public long ErrorsCount { get; set; }
+    }
+}

@@ -1,0 +1,86 @@
+using Microsoft.AspNetCore.Identity;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Localization;
+using Microsoft.Extensions.Logging;
+using Microsoft.IdentityModel.Tokens;
+using WelveLia.Application.DTOs.Core.Identity;
+using WelveLia.Services.Interfaces.Audit;
+using WelveLia.Services.Services.Audit;
+using WelveLia.Shared;
+using WelveLia.Shared.Enums.Audit;
+using WelveLia.Shared.Interfaces.Services;
+using WelveLia.Shared.Modules.Exceptions;
+using WelveLia.Shared.Operations;
+using WelveLia.Infrastructure.Persistence.Context;
+using WelveLia.Domain.Core.Identity.Enitities;
+
+namespace WelveLia.Services
+{
+    public sealed partial class UserGroupRelationshipsService : IUserGroupRelationshipsService
+    {
+        private PSDatabaseContext _dbContext;
+
+        private IUsersService _usersService;
+
+        private ISecurityAuditService _securityAuditService;
+
+        private IStringLocalizer<SharedResource> _localizer;
+
+        private ILogger<UserGroupRelationshipsService> _logger;
+
+        public UserGroupRelationshipsService(PSDatabaseContext dbContext, IUsersService usersService, ISecurityAuditService securityAuditService, IStringLocalizer<SharedResource> localizer, ILogger<UserGroupRelationshipsService> logger)
+        {
+            _dbContext = dbContext;
+            _usersService = usersService;
+            _securityAuditService = securityAuditService;
+            _localizer = localizer;
+            _logger = logger;
+        }
+
+        public async Task<List<int>> GetUserGroupsIdsAsync(string userId)
+        {
+            // A user may have several "Groups" claim rows, and each one is read here.
+            List<string> claimValues = await ((IQueryable<IdentityUserClaim<string>>)_dbContext.UserClaims).Where((IdentityUserClaim<string> x) => x.UserId == userId && x.ClaimType == "Groups").Select((IdentityUserClaim<string> x) => x.ClaimValue).ToListAsync<string>(default(CancellationToken));
+            // Each claim value is split on commas, and pieces that are not integers are silently
+            // dropped. Duplicates are kept, and int.TryParse accepts surrounding spaces, so "3,
+            // 7,x,3" gives [3, 7, 3].
+            return claimValues.SelectMany((string s) => s.Split(",")).Where((string s) => int.TryParse(s, out var _)).Select(int.Parse).ToList();
+        }
+
+        public async Task<IOperationResult> DeleteAllGroupsToUserAsync(string userId)
+        {
+            // Any exception, from reading the claims or from saving, comes back as an error result
+            // instead of being thrown.
+            try
+            {
+                using (List<int>.Enumerator enumerator = (await GetUserGroupsIdsAsync(userId)).GetEnumerator())
+                {
+                    while (enumerator.MoveNext())
+                    {
+                        _ = enumerator.Current;
+                    }
+                }
+                int num = await ((DbContext)_dbContext).SaveChangesAsync(default(CancellationToken));
+                return OperationResult.Success();
+            }
+            catch (Exception ex1)
+            {
+                Exception ex = ex1;
+                return OperationResult.Error(ex);
+            }
+        }
+
+        public async Task<IList<string>> GetUserGroupNames(string userId)
+        {
+            List<string> claimValues = await ((IQueryable<IdentityUserClaim<string>>)_dbContext.UserClaims).Where((IdentityUserClaim<string> x) => x.UserId == userId && x.ClaimType == "Groups").Select((IdentityUserClaim<string> x) => x.ClaimValue).ToListAsync<string>(default(CancellationToken));
+            // This parsing matches GetUserGroupsIdsAsync, so both methods see the same ids.
+            List<int> groupIds = (from s in claimValues.SelectMany((string s) => s.Split(","))
+                                  where int.TryParse(s, out var _)
+                                  select int.Parse(s)).ToList();
+            // Ids with no matching group give no name, and repeated ids give one name each. An
+            // empty id list gives an empty result. The names follow database order, not claim
+            // order.
+            return await ((IQueryable<Group>)_dbContext.Groups).Where((Group g) => groupIds.Contains(g.Id)).Select((Group g) => g.Name).ToListAsync(default(CancellationToken));
+        }
+    }
+}

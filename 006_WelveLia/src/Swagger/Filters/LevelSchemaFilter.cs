@@ -1,0 +1,44 @@
+using Microsoft.OpenApi.Any;
+using Microsoft.OpenApi.Models;
+using Swashbuckle.AspNetCore.SwaggerGen;
+
+namespace WelveLia.Swagger.Filters;
+
+/// <summary>
+/// Подсказки для Swagger по полю level: диапазон допустимых значений и пример,
+/// чтобы клиенты генерировали валидные int-значения.
+/// </summary>
+public sealed class LevelSchemaFilter : ISchemaFilter
+{
+    public void Apply(OpenApiSchema schema, SchemaFilterContext context)
+    {
+        const byte min = 1;
+        const byte max = 30;
+
+        // Runs for every schema. Those without a level property are left unchanged.
+        if (schema?.Properties == null || schema.Properties.Count == 0)
+        {
+            return;
+        }
+
+        if (!schema.Properties.TryGetValue("level", out var levelSchema))
+        {
+            return;
+        }
+
+        levelSchema.Minimum = min;
+        levelSchema.Maximum = max;
+        // An existing example is kept. Otherwise the minimum, 1, is shown.
+        if (levelSchema.Example == null)
+        {
+            levelSchema.Example = new OpenApiInteger(min);
+        }
+
+        var constraintHint = $"Allowed range: {min}..{max}";
+        // The hint goes on a new line after any existing text. Applying the filter twice to one
+        // schema adds it twice.
+        levelSchema.Description = string.IsNullOrWhiteSpace(levelSchema.Description)
+            ? constraintHint
+            : $"{levelSchema.Description}\n{constraintHint}";
+    }
+}

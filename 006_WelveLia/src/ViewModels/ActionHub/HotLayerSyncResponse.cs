@@ -1,0 +1,27 @@
+using WelveLia.Domain.ProcessModeling.Events;
+
+namespace WelveLia.ViewModels.ActionHub;
+
+public class HotLayerSyncResponse
+{
+    public bool Success { get; set; }
+    public long CurrentVersion { get; set; }
+    public string? LastPosition { get; set; }
+    /// <summary>
+    /// Starts empty rather than null.
+    /// </summary>
+    public List<HotLayerEventDto> Events { get; set; } = new();
+    public bool RequiresFullReload { get; set; }
+    public string? Error { get; set; }
+}
+
+public class HotLayerEventDto
+{
+    public string Position { get; set; } = string.Empty;
+    public string EventType { get; set; } = string.Empty;
+    /// <summary>
+    /// May be null. Position and EventType then still default to empty strings.
+    /// </summary>
+    public DomainEvent? EventData { get; set; }
+    public DateTimeOffset Timestamp { get; set; }
+}

@@ -1,0 +1,14 @@
+#nullable disable warnings
+using WelveLia.Domain.Entities.Instances;
+using WelveLia.Shared.Models;
+
+namespace WelveLia.ViewModels.License
+{
+    public class CheckLicenseExpirationViewModel
+    {
+        /// <summary>
+        /// Nullable, so a missing expiration date serializes as null rather than DateTime.MinValue.
+        /// </summary>
+        public DateTime? ExpirationDate { get; set; }
+    }
+}

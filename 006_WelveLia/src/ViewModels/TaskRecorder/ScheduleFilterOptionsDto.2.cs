@@ -1,0 +1,3 @@
+namespace WelveLia.ViewModels.TaskRecorder;
+
+public record ScheduleFilterOptionsDto(List<string> TimeZones, List<string> WorkTimes, List<string> BreakTimes);

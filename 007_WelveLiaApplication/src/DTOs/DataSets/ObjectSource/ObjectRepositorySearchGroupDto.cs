@@ -1,0 +1,11 @@
+using WelveLia.Domain.DataSets.ObjectSource;
+
+namespace WelveLia.Application.DTOs.DataSets.ObjectSource;
+
+/// <summary>
+/// Rows from one repository Source; HasMore signals that further matching rows exist beyond Rows.
+/// </summary>
+public sealed record ObjectRepositorySearchGroupDto(
+    ObjectRepositorySourceDto Source,
+    IReadOnlyList<ObjectRepositoryRowDto> Rows,
+    bool HasMore);

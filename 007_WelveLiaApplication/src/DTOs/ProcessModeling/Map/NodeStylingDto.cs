@@ -1,0 +1,52 @@
+namespace WelveLia.Application.DTOs.ProcessModeling.Map;
+
+/// <summary>
+/// Represents the styling configuration for nodes in the process map.
+/// </summary>
+public record NodeStylingDto
+{
+    /// <summary>
+    /// Gets the text color of the node.
+    /// </summary>
+    public string TextColor { get; init; } = "var(--fg-gray-primary)";
+
+    /// <summary>
+    /// Gets the fill color of the node.
+    /// </summary>
+    public string FillColor { get; init; } = "var(--bg-accent)";
+
+    /// <summary>
+    /// Gets a value indicating whether the node border is dashed.
+    /// </summary>
+    public bool BorderDashed { get; init; } = false;
+
+    /// <summary>
+    /// Gets the border color of the node.
+    /// </summary>
+    public string BorderColor { get; init; } = "var(--fg-gray-primary)";
+
+    /// <summary>
+    /// Gets the font size of the node text.
+    /// </summary>
+    public int FontSize { get; init; } = 14;
+
+    /// <summary>
+    /// Gets a value indicating whether the node text is bold.
+    /// </summary>
+    public bool FontBold { get; init; } = false;
+
+    /// <summary>
+    /// Gets a value indicating whether the node text is italic.
+    /// </summary>
+    public bool FontItalic { get; init; } = false;
+
+    /// <summary>
+    /// Gets a value indicating whether the node text is underlined.
+    /// </summary>
+    public bool FontUnderline { get; init; } = false;
+
+    /// <summary>
+    /// Gets a value indicating whether the node text has strikethrough.
+    /// </summary>
+    public bool FontStrikethrough { get; init; } = false;
+}

@@ -1,0 +1,13 @@
+using WelveLia.Application.DTOs.Gpt.Map;
+using WelveLia.Services.Interfaces.Core.Identity.Users;
+
+namespace WelveLia.Application.Interfaces.Ai;
+
+public interface IProcessMapAiService
+{
+    /// <summary>
+    /// Failure is reported through the error element of the tuple, so check it before using
+    /// draftId.
+    /// </summary>
+    Task<(Guid draftId, string error)> CreateSpaceAsync(AiTreeDto originalMap, UserDto user, CancellationToken cancellationToken);
+}

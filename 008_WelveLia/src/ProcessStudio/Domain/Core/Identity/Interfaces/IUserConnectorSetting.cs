@@ -1,0 +1,14 @@
+using ProcessStudio.Domain.Core.Identity.Enitities;
+
+namespace ProcessStudio.Domain.Core.Identity.Interfaces
+{
+    /// <summary>
+    /// A settings record with its own Id and a reference to one UserConnector.
+    /// </summary>
+    public interface IUserConnectorSetting
+    {
+        int Id { get; set; }
+
+        UserConnector Connector { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+using ProcessStudio.Shared.Models;
+
+namespace ProcessStudio.Domain.Core.Licensing.Interface
+{
+    /// <summary>
+    /// Adds PolicyFilter lists to anything switched on or off through Enable.
+    /// </summary>
+    public interface IHasPolicyFilters : ISwitchable
+    {
+        List<PolicyFilter> UserFilters { get; set; }
+    }
+}

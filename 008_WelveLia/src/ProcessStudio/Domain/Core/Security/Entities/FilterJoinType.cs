@@ -1,0 +1,15 @@
+using System.ComponentModel;
+
+namespace ProcessStudio.Domain.Core.Security.Entities
+{
+    /// <summary>
+    /// And is 0, so an unset join type reads as And.
+    /// </summary>
+    public enum FilterJoinType
+    {
+        [Description("And")]
+        And = 0,
+        [Description("Or")]
+        Or = 1
+    }
+}

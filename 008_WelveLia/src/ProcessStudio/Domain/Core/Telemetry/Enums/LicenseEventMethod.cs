@@ -1,0 +1,17 @@
+namespace ProcessStudio.Domain.Core.Telemetry.Enums;
+
+/// <summary>
+/// Defines how the license management action was initiated.
+/// </summary>
+public enum LicenseEventMethod
+{
+    /// <summary>
+    /// Manual action performed by administrator.
+    /// </summary>
+    Manual = 1,
+
+    /// <summary>
+    /// Automatic action performed by system (Hangfire).
+    /// </summary>
+    Automatic = 2
+}

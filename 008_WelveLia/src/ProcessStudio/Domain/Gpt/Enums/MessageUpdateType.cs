@@ -1,0 +1,11 @@
+namespace ProcessStudio.Domain.Gpt.Enums
+{
+    /// <summary>
+    /// Numbering starts at 1, so 0 matches neither Append nor Replace.
+    /// </summary>
+    public enum MessageUpdateType
+    {
+        Append = 1,
+        Replace = 2
+    }
+}

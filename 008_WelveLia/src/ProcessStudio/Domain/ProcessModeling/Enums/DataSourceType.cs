@@ -1,0 +1,19 @@
+using System.ComponentModel;
+
+namespace ProcessStudio.Domain.ProcessModeling.Enums
+{
+    /// <summary>
+    /// Only MSSQL and QVD carry a Description. The others have none.
+    /// </summary>
+    public enum DataSourceType
+    {
+        PostgreSQL = 1,
+        Clickhouse = 2,
+        [Description("Microsoft SQL Server")]
+        MSSQL = 3,
+        Excel = 4,
+        CSV = 5,
+        [Description("Qlik Files")]
+        QVD = 6
+    }
+}

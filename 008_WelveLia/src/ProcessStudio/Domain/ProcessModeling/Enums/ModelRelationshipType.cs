@@ -1,0 +1,12 @@
+namespace ProcessStudio.Domain.ProcessModeling.Enums;
+
+/// <summary>
+/// Numbering starts at 1, so 0 matches no relationship kind.
+/// </summary>
+public enum ModelRelationshipType
+{
+    OneToOne = 1,
+    OneToMany = 2,
+    ManyToOne = 3,
+    ManyToMany = 4
+}

@@ -1,0 +1,14 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace WelveLia.Domain.Core.Licensing.Entity
+{
+    public class PMLicenseConfig
+    {
+        [Key]
+        public int Id { get; set; }
+        /// <summary>
+        /// LicenseUID is nullable, so a config row may hold no license.
+        /// </summary>
+        public string? LicenseUID { get; set; }
+    }
+}

@@ -1,0 +1,30 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace WelveLia.Domain.TaskRecorder.Entities;
+
+/// <summary>
+/// Durations are in seconds; the event-length limits count events.
+/// </summary>
+public class ProcessSearchSettings
+{
+    [Key]
+    public int Id { get; set; }
+
+    public bool EnabledAutoUpdate { get; set; }
+
+    public long MinDurationSeconds { get; set; }
+
+    public long MaxDurationSeconds { get; set; }
+
+    public int MinEventsLength { get; set; }
+
+    public int MaxEventsLength { get; set; }
+
+    public int MaxGapEventsLength { get; set; }
+
+    public string[] ProcessNames { get; set; }
+
+    public int SimilarityThreshold { get; set; }
+
+    public UserEventMaskSetting EventMask { get; set; }
+}

@@ -1,0 +1,58 @@
+using WelveLia.Domain.Common.Enums;
+using WelveLia.Domain.TaskRecorder.Interfaces;
+using System;
+using System.ComponentModel.DataAnnotations;
+
+namespace WelveLia.Domain.TaskRecorder.Entities
+{
+    /// <summary>
+    /// Marked node in a project log; nodes of type Record are the ones MarkedPercentage subtracts.
+    /// </summary>
+    public class TaskRecorderProjectLogNode : ITaskRecorderLogNode
+    {
+        [Key]
+        public Guid Id { get; set; }
+
+        /// <summary>
+        /// Event type
+        /// </summary>
+        public LogNodeType NodeType { get; set; }
+
+        /// <summary>
+        /// ActionId and ActionTemplateId are both optional, so a node can exist without an action.
+        /// </summary>
+        public Guid? ActionId { get; set; }
+        public TaskRecorderProjectAction? Action { get; set; }
+
+        public TaskRecorderProjectActionTemplate? ActionTemplate { get; set; }
+
+        public Guid? ActionTemplateId { get; set; }
+
+        /// <summary>
+        /// Start and end event ids are plain Guids with no navigation, so nothing here ties them to
+        /// existing events.
+        /// </summary>
+        public Guid? StartTaskEventId { get; set; }
+
+        public Guid? EndTaskEventId { get; set; }
+
+        public int? SecondsCost { get; set; }
+
+        /// <summary>
+        /// Source id
+        /// </summary>
+        public Guid? EventId { get; set; }
+
+        /// <summary>
+        /// Source event
+        /// </summary>
+        public ITaskRecorderLogEvent? Event { get; set; }
+
+        /// <summary>
+        /// Event time
+        /// </summary>
+        public DateTime EventTime { get; set; }
+
+        public Guid SourceLogId { get; set; }
+    }
+}

@@ -1,0 +1,215 @@
+using System;
+using System.ComponentModel;
+using System.Text.Json.Serialization;
+
+namespace WelveLia.Shared.Enums;
+
+/// <summary>
+/// Marked Obsolete, so every use raises a compiler warning that points to AccessRole. The converter
+/// writes member names such as Read to JSON, not numbers.
+/// </summary>
+[Obsolete("Use AccessRole")]
+[JsonConverter(typeof(JsonStringEnumConverter))]
+public enum AllowedResourceOperationType
+{       
+    /// <summary>
+    /// Чтение
+    /// </summary>
+    [Description("R")]
+    Read = 1,
+    /// <summary>
+    /// Изменение
+    /// </summary>
+    [Description("U")]
+    Update = 2
+}
+
+/// <summary>
+/// JsonStringEnumConverter writes member names, so renaming a member changes the JSON. Description
+/// holds a kebab-case resource key that is separate from the member name.
+/// </summary>
+[JsonConverter(typeof(JsonStringEnumConverter))]
+public enum AccessRuleResourceType
+{
+    /// <summary>
+    /// Справочник
+    /// </summary>
+    [Description("catalogs")]
+    Catalogs = 1,
+    /// <summary>
+    /// Шаблон
+    /// </summary>
+    [Description("templates")]
+    PropertyTemplates = 2,
+    /// <summary>
+    /// Пространство
+    /// </summary>
+    [Description("spaces")]
+    Spaces = 3,
+    /// <summary>
+    /// Проект репозитория
+    /// </summary>
+    [Description("task-recorder-project")]
+    TaskRecorderProjects = 5,
+
+    /// <summary>
+    /// Серия записей задач
+    /// </summary>
+    [Description("task-record-series")]
+    TaskRecordSeries = 6,
+
+    /// <summary>
+    /// Бизнес-процессы
+    /// </summary>
+    [Description("business-processes")]
+    BusinessProcesses = 7,
+
+    /// <summary>
+    /// Подразделения
+    /// </summary>
+    [Description("departments")]
+    Departments = 8,
+    
+    /// <summary>
+    /// Кандидаты на автоматизацию
+    /// </summary>
+    [Description("automation-candidates")]
+    AutomationCandidates = 9
+}
+
+/// <summary>
+/// These are cumulative bit masks: 1, 3 = 1|2, 7 = 3|4, 15 = 7|8. Each higher role contains every
+/// lower one, so HasFlag(Commenter) is true for Editor (7 &amp; 3 == 3) and for FullAccess. No
+/// member has the value 0, so default(AccessRole) matches no role.
+/// </summary>
+[Flags]
+public enum AccessRole
+{
+    /// <summary>
+    /// Чтение (Reader)
+    /// </summary>
+    [Description("R")]
+    Reader = 1,
+
+    /// <summary>
+    /// Комментарий (Commenter)
+    /// </summary>
+    [Description("M")]
+    Commenter = 3,
+
+    /// <summary>
+    /// Редактор (Editor)
+    /// </summary>
+    [Description("U")]
+    Editor = 7,
+
+    /// <summary>
+    /// Полный доступ (FullAccess)
+    /// </summary>
+    [Description("F")]
+    FullAccess = 15
+}
+
+/// <summary>
+/// Типы фильтров
+/// </summary>
+[JsonConverter(typeof(JsonStringEnumConverter))]
+public enum PolicyFilterType
+{
+    /// <summary>
+    /// Роль
+    /// </summary>
+    Role = 0,
+
+    /// <summary>
+    /// Пользователь
+    /// </summary>
+    User = 1,
+
+    /// <summary>
+    /// Группа
+    /// </summary>
+    Group = 2,
+
+    /// <summary>
+    /// ФИО сотрудника-записывателя задачи
+    /// </summary>
+    Recorder = 3,
+
+    /// <summary>
+    /// Подразделение
+    /// </summary>
+    Department = 4,
+
+    /// <summary>
+    /// Должность
+    /// </summary>
+    Position = 5,
+
+    /// <summary>
+    /// Название бизнес-процесса
+    /// </summary>
+    ProcessName = 6,
+
+    /// <summary>
+    /// URL
+    /// </summary>
+    Url = 7
+}
+
+/// <summary>
+/// Операторы для фильтров
+/// </summary>
+[JsonConverter(typeof(JsonStringEnumConverter))]
+public enum PolicyFilterOperator
+{
+    /// <summary>
+    /// Содержит
+    /// </summary>
+    Contains,
+
+    /// <summary>
+    /// Не содержит
+    /// </summary>
+    NotContains,
+
+    /// <summary>
+    /// Начинается со
+    /// </summary>
+    StartsWith,
+
+    /// <summary>
+    /// Не начинается со
+    /// </summary>
+    NotStartsWith,
+
+    /// <summary>
+    /// Заканчивается на
+    /// </summary>
+    EndsWith,
+
+    /// <summary>
+    /// Не заканчивается на
+    /// </summary>
+    NotEndsWith,
+
+    /// <summary>
+    /// Равно
+    /// </summary>
+    Equals,
+
+    /// <summary>
+    /// Не равно
+    /// </summary>
+    NotEquals,
+
+    /// <summary>
+    /// Пусто
+    /// </summary>
+    IsEmpty,
+
+    /// <summary>
+    /// Не пусто
+    /// </summary>
+    IsNotEmpty
+}

@@ -1,0 +1,16 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+using WelveLia.AI.Persistence;
+
+#nullable disable
+
+namespace WelveLia.AI.Migrations
+{
+    [DbContext(typeof(AiDbContext))]
+    [Migration("20260910153421_IngestionJobProgress")]
+    public partial class IngestionJobProgress : Migration
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace WelveLia.AI.Migrations
+{
+    /// <inheritdoc />
+    public partial class MoveOcelConfigFingerprintToIngestionJob : Migration
+    {
+    }
+}

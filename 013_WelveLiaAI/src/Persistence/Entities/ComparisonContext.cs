@@ -1,0 +1,16 @@
+namespace WelveLia.AI.Persistence.Entities;
+
+/// A comparison process between process snapshots for one business process.
+public class ComparisonContext
+{
+    public Guid Id { get; set; }
+    public Guid BusinessProcessId { get; set; }
+    public Guid? ConversationId { get; set; }                // UI link, not a security boundary
+    public string Title { get; set; } = string.Empty;
+    /// <summary>
+    /// ResolutionLevel has no default, so new contexts start at 0.
+    /// </summary>
+    public int ResolutionLevel { get; set; }
+    public DateTime CreatedAt { get; set; }
+    public DateTime UpdatedAt { get; set; }
+}

@@ -1,0 +1,1 @@
+namespace WelveLia.AI.Services.Intelligence.Scenario;

@@ -1,0 +1,11 @@
+namespace WelveLia.AI.Services.People;
+
+/// <summary>
+/// Which relation the people graph measures between its nodes.
+/// </summary>
+public enum GraphMetric
+{
+    Handover,
+    WorkingTogether,
+    Sod
+}

@@ -1,0 +1,29 @@
+using WelveLia.TaskMining.Engine.Model;
+using WelveLia.TaskMining.Engine.Naming;
+using WelveLia.TaskMining.Engine.Quality;
+using WelveLia.TaskMining.Engine.Showcase;
+using WelveLia.TaskMining.Engine.Vectors;
+
+namespace WelveLia.TaskMining.Engine.Running;
+
+/// <summary>
+/// The output of a complete training run: the frozen rows, the immutable model, its serialized artifact,
+/// the quality report, the controls used, and the naming summaries on the same input.
+/// </summary>
+/// <remarks>
+/// Naming summaries: one per operation table (`SPEC` §10.2) — letters, operations, processes — on the
+/// same frozen rows as the quality report, so its counts agree (SPEC §2.4); the letter inventory
+/// training runs (SPEC §11.6), the operation inventory over the operation alphabet (§11.5), and the
+/// process inventory over the process alphabet (§11.4). The naming summaries are measured on the input
+/// and are never engine-model inputs (SPEC §2.4).
+/// </remarks>
+public sealed record TrainingResult(
+    TrainingRows Rows,
+    EngineModel Model,
+    byte[] ModelArtifact,
+    QualityReport Quality,
+    ControlValues Controls,
+    ClusterNamingSummary LetterNaming,
+    OperationNamingSummary OperationNaming,
+    ProcessNamingSummary ProcessNaming,
+    EmbeddingSummary Embedding);

@@ -1,0 +1,17 @@
+using WelveLia.TaskMining.Engine.Cube;
+
+namespace WelveLia.TaskMining.Engine.Showcase;
+
+/// <summary>A discovered Theme: a recurring, stable episode cluster (Source mining,
+/// abstract &#167;4.4). Built by <see cref="CubeBuilder.AddThemes"/>.</summary>
+public sealed record ThemeRow(
+    int LocalId,
+    string Name,
+    IReadOnlyList<int> ProcessLocalIds,
+    int Support,
+    int DistinctDays,
+    double Coherence,
+    string ObjectType,
+    double TotalDurationSeconds,
+    int AutomationPotential,
+    IReadOnlyList<string> TopOperations);

@@ -1,0 +1,87 @@
+namespace WelveLia.Mining.Models;
+
+/// <summary>
+/// Members take implicit values from 0 in declared order, so reordering them changes their numbers.
+/// </summary>
+public enum ProcessTreeOperator
+{
+    Sequence,
+    ExclusiveChoice,
+    Parallel,
+    Loop,
+}
+public enum CycleKind
+{
+    None,
+    SelfLoop,
+    ShortLoop,
+    LongLoop,
+}
+
+public enum PeriodGranularity
+{
+    Day,
+    Week,
+    Month,
+}
+
+public enum PeriodScopeMode
+{
+    EventWindow,
+    Contained,
+    Intersecting,
+    Started,
+    Completed,
+}
+
+public enum ArcDirection
+{
+    PlaceToTransition,
+    TransitionToPlace,
+}
+
+public enum AlignmentMoveType
+{
+    Sync,
+    LogMove,
+    ModelMove,
+}
+
+public enum DfgDiffStatus
+{
+    Common,
+    Added,
+    Removed,
+}
+
+/// <summary>
+/// Unknown is first, so it is the default value of an unset field.
+/// </summary>
+public enum ConformanceElementStatus
+{
+    Unknown,
+    Fit,
+    Skip,
+    Extra,
+    OrderViolation,
+}
+
+public enum BpmnNodeType
+{
+    Task,
+    ExclusiveGateway,
+    ParallelGateway,
+    StartEvent,
+    EndEvent,
+}
+
+/// <summary>
+/// Complete is 0, the default for an unset value.
+/// </summary>
+public enum TraceCompletenessKind
+{
+    Complete,
+    LeftTruncated,
+    RightCensored,
+    BothEnds,
+}

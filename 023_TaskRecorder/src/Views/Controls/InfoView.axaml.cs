@@ -1,0 +1,21 @@
+using Avalonia.Controls;
+
+
+namespace TaskRecorder.Views.Controls;
+
+/// <summary>
+/// The markup binds Header, Text and IsLoading of an InfoViewModel.
+/// </summary>
+public class InfoView : UserControl
+{
+    public InfoView()
+        => InitializeComponent();
+
+    public void InitializeComponent(bool loadXaml = true)
+    {
+        if (loadXaml)
+        {
+            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
+        }
+    }
+}

@@ -1,0 +1,21 @@
+using Avalonia.Controls;
+
+
+namespace TaskRecorder.Views.Controls;
+
+/// <summary>
+/// Only Message is bound; the heading comes from a static resource.
+/// </summary>
+public class RecordingFinishedView : UserControl
+{
+    public RecordingFinishedView()
+        => InitializeComponent();
+
+    public void InitializeComponent(bool loadXaml = true)
+    {
+        if (loadXaml)
+        {
+            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
+        }
+    }
+}

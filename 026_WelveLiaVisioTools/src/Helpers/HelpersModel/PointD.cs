@@ -1,0 +1,7 @@
+namespace WelveLia.VisioTools.Helpers.HelpersModel
+{
+    /// <summary>
+    /// A value type with member-wise equality that holds fractional coordinates.
+    /// </summary>
+    public record struct PointD(double X, double Y);
+}

@@ -83,8 +83,8 @@ public class WebSocketServer : IWebSocketServer
       else
       {
         listenerContext.Response.StatusCode = 400;
-        listenerContext.Response.Close();
         _logger.LogWarning("HTTP request received. Request IP: {Ip}", listenerContext.Request.RemoteEndPoint.Address);
+        listenerContext.Response.Close();
       }
     }
   }

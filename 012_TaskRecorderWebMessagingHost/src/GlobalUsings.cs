@@ -1,0 +1,9 @@
+global using System.Net;
+global using System.Net.Sockets;
+global using System.Net.WebSockets;
+global using System.Text;
+global using Microsoft.Extensions.Configuration;
+global using Microsoft.Extensions.DependencyInjection;
+global using Microsoft.Extensions.Hosting;
+global using Microsoft.Extensions.Logging;
+global using NLog.Extensions.Logging;

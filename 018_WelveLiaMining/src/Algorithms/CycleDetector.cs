@@ -46,7 +46,7 @@ public static class CycleDetector
                 Kind: CycleKind.SelfLoop,
                 NodeIds: [edge.Source],
                 CaseCoveragePercent: 0,
-                Duration: TimeSpan.Zero));
+                AvgExtraDuration: TimeSpan.Zero));
 
             // Self-loops alone can fill the cap. In that case the Johnson search never starts.
             if (cycles.Count >= MaxCycles)
@@ -68,7 +68,7 @@ public static class CycleDetector
                 Kind: kind,
                 NodeIds: path,
                 CaseCoveragePercent: 0,
-                Duration: TimeSpan.Zero));
+                AvgExtraDuration: TimeSpan.Zero));
 
             if (cycles.Count >= MaxCycles)
             {

@@ -111,10 +111,10 @@ public static class KpiEvaluator
         return new KpiOutcome(
             target,
             evaluation,
-            Actual: Round(slaCriterion),
-            Variance: Math.Max(0d, Round(slaCriterion - target.TargetValue)),
-            ViolatingCount: violating.Count,
-            KeyValues: violating.Take(DrillCases).Select(d => d.CaseId).ToList(),
+            ActualValue: Round(slaCriterion),
+            BreachMagnitude: Math.Max(0d, Round(slaCriterion - target.TargetValue)),
+            ViolatingCaseCount: violating.Count,
+            ViolatingCases: violating.Take(DrillCases).Select(d => d.CaseId).ToList(),
             Evidence: evidence);
     }
 
@@ -158,10 +158,10 @@ public static class KpiEvaluator
         return new KpiOutcome(
             target,
             evaluation,
-            Actual: Round(actualHours),
-            Variance: Math.Max(0d, Round(actualHours - target.TargetValue)),
-            ViolatingCount: violatingByCase.Count,
-            KeyValues: violatingByCase.OrderByDescending(item => item.LongestHours)
+            ActualValue: Round(actualHours),
+            BreachMagnitude: Math.Max(0d, Round(actualHours - target.TargetValue)),
+            ViolatingCaseCount: violatingByCase.Count,
+            ViolatingCases: violatingByCase.OrderByDescending(item => item.LongestHours)
                 .Take(DrillCases).Select(item => item.CaseId).ToList(),
             Evidence: evidence);
     }
@@ -206,10 +206,10 @@ public static class KpiEvaluator
         return new KpiOutcome(
             target,
             evaluation,
-            Actual: Round(averageHours),
-            Variance: Math.Max(0d, Round(averageHours - target.TargetValue)),
-            ViolatingCount: violating.Count,
-            KeyValues: violating.Take(DrillCases).Select(item => item.CaseId).ToList(),
+            ActualValue: Round(averageHours),
+            BreachMagnitude: Math.Max(0d, Round(averageHours - target.TargetValue)),
+            ViolatingCaseCount: violating.Count,
+            ViolatingCases: violating.Take(DrillCases).Select(item => item.CaseId).ToList(),
             Evidence: evidence);
     }
 
@@ -257,10 +257,10 @@ public static class KpiEvaluator
         return new KpiOutcome(
             target,
             evaluation,
-            Actual: Round(ratePercent),
-            Variance: Math.Max(0d, Round(ratePercent - target.TargetValue)),
-            ViolatingCount: casesWithRework.Count,
-            KeyValues: casesWithRework.OrderByDescending(c => c.ExcessOccurrences)
+            ActualValue: Round(ratePercent),
+            BreachMagnitude: Math.Max(0d, Round(ratePercent - target.TargetValue)),
+            ViolatingCaseCount: casesWithRework.Count,
+            ViolatingCases: casesWithRework.OrderByDescending(c => c.ExcessOccurrences)
                 .Take(DrillCases).Select(c => c.CaseId).ToList(),
             Evidence: evidence);
     }
@@ -293,10 +293,10 @@ public static class KpiEvaluator
         return new KpiOutcome(
             target,
             evaluation,
-            Actual: Round(averageCases),
-            Variance: Math.Max(0d, Round(target.TargetValue - averageCases)),
-            ViolatingCount: 0,
-            KeyValues: Array.Empty<string>(),
+            ActualValue: Round(averageCases),
+            BreachMagnitude: Math.Max(0d, Round(target.TargetValue - averageCases)),
+            ViolatingCaseCount: 0,
+            ViolatingCases: Array.Empty<string>(),
             Evidence: evidence);
     }
 
@@ -315,10 +315,10 @@ public static class KpiEvaluator
     private static KpiOutcome NotApplicable(KpiTarget target, string reason) => new(
         target,
         "not-applicable",
-        Actual: null,
-        Variance: 0d,
-        ViolatingCount: 0,
-        KeyValues: Array.Empty<string>(),
+        ActualValue: null,
+        BreachMagnitude: 0d,
+        ViolatingCaseCount: 0,
+        ViolatingCases: Array.Empty<string>(),
         Evidence: new ValueEvidenceItem[] { new("Причина", reason) });
 
     /// <summary>

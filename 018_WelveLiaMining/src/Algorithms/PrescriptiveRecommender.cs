@@ -82,15 +82,15 @@ public static class PrescriptiveRecommender
             .ToList();
 
         output.Add(new Recommendation(
-            Id: "bottleneck-relief:" + bottleneck,
+            Key: "bottleneck-relief:" + bottleneck,
             Type: "bottleneck-relief",
-            Activity: bottleneck,
+            TargetActivity: bottleneck,
             Title: "Разгрузить узкое место «" + bottleneck + "»",
             Rationale:
                 $"На этапе «{bottleneck}» застряли {stage.OpenCases} кейсов (~{Round(stage.HoursAtRisk)} ч под риском). " +
                 $"Перераспределите исполнителей или добавьте мощность.",
             ExpectedBenefitHours: stage.HoursAtRisk,
-            TopCaseIds: topCases,
+            AffectedCases: topCases,
             Evidence: new List<ValueEvidenceItem>
             {
                 new("Этап", bottleneck),
@@ -135,15 +135,15 @@ public static class PrescriptiveRecommender
             .ToList();
 
         output.Add(new Recommendation(
-            Id: "sla-prevention",
+            Key: "sla-prevention",
             Type: "sla-prevention",
-            Activity: string.Empty,
+            TargetActivity: string.Empty,
             Title: "Приоритизировать кейсы на грани нарушения SLA",
             Rationale:
                 $"{atRisk.Count} кейсов ещё не нарушили SLA, но нарушат по прогнозу. " +
                 $"Вмешательство сейчас их спасёт.",
             ExpectedBenefitHours: saved,
-            TopCaseIds: topCases,
+            AffectedCases: topCases,
             Evidence: new List<ValueEvidenceItem>
             {
                 new("Спасаемых кейсов", atRisk.Count.ToString()),
@@ -180,15 +180,15 @@ public static class PrescriptiveRecommender
             .ToList();
 
         output.Add(new Recommendation(
-            Id: "escalation",
+            Key: "escalation",
             Type: "escalation",
-            Activity: dominantActivity.Key,
+            TargetActivity: dominantActivity.Key,
             Title: "Эскалировать просроченные кейсы",
             Rationale:
                 $"{breached.Count} кейсов уже просрочили SLA; больше всего — на «{dominantActivity.Key}» " +
                 $"({dominantActivity.Count()}). Эскалируйте для разбора и разблокировки.",
             ExpectedBenefitHours: remainingHours,
-            TopCaseIds: topCases,
+            AffectedCases: topCases,
             Evidence: new List<ValueEvidenceItem>
             {
                 new("Просроченных всего", breached.Count.ToString()),

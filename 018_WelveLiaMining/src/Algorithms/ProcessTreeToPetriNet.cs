@@ -193,7 +193,7 @@ namespace WelveLia.Mining.Algorithms
                 // Unlike AddTransition, this adds no arcs. The caller wires the id to as many
                 // places as it needs.
                 var id = $"t_{_nextTransitionIndex++}";
-                _transitions.Add(new Transition(id, SilentTransitionName, isSilent: true));
+                _transitions.Add(new Transition(id, SilentTransitionName, IsSilent: true));
                 return id;
             }
 

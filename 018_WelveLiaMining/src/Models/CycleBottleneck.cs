@@ -1,7 +1,5 @@
 namespace WelveLia.Mining.Models;
 
-public enum CycleKind { ActivityLoop, MultiActivityLoop, Rework, LongRunning }
-
 public sealed record Cycle(
     int Id,
     CycleKind Kind,

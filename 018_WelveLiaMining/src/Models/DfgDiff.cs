@@ -13,17 +13,17 @@ public sealed record DfgDiffNode(
     TimeSpan CandidateAvgDuration)
 {
     /// <summary>
-    /// Zero unless Status is Both with a positive baseline, so zero may mean no comparison.
+    /// Zero unless Status is Changed with a positive baseline, so zero may mean no comparison.
     /// Example: 40 to 50 gives 25.
     /// </summary>
-    public double FrequencyDeltaPercent => Status == DfgDiffStatus.Both && BaselineFrequency > 0
+    public double FrequencyDeltaPercent => Status == DfgDiffStatus.Changed && BaselineFrequency > 0
         ? (CandidateFrequency - BaselineFrequency) * 100.0 / BaselineFrequency
         : 0;
 
     /// <summary>
     /// Dividing TimeSpans gives a plain ratio: 2 to 3 minutes gives 50.
     /// </summary>
-    public double MedianDeltaPercent => Status == DfgDiffStatus.Both && BaselineMedianDuration > TimeSpan.Zero
+    public double MedianDeltaPercent => Status == DfgDiffStatus.Changed && BaselineMedianDuration > TimeSpan.Zero
         ? (CandidateMedianDuration - BaselineMedianDuration) / BaselineMedianDuration * 100.0
         : 0;
 }
@@ -42,11 +42,11 @@ public sealed record DfgDiffEdge(
     /// <summary>
     /// Same guarded formulas as the node deltas, with the same zero fallback.
     /// </summary>
-    public double FrequencyDeltaPercent => Status == DfgDiffStatus.Both && BaselineFrequency > 0
+    public double FrequencyDeltaPercent => Status == DfgDiffStatus.Changed && BaselineFrequency > 0
         ? (CandidateFrequency - BaselineFrequency) * 100.0 / BaselineFrequency
         : 0;
 
-    public double MedianDeltaPercent => Status == DfgDiffStatus.Both && BaselineMedianDuration > TimeSpan.Zero
+    public double MedianDeltaPercent => Status == DfgDiffStatus.Changed && BaselineMedianDuration > TimeSpan.Zero
         ? (CandidateMedianDuration - BaselineMedianDuration) / BaselineMedianDuration * 100.0
         : 0;
 }

@@ -57,5 +57,5 @@ public sealed record DfgNode(
     /// <summary>
     /// Gets the conformance status for this node.
     /// </summary>
-    public required ConformanceElementStatus Conformance { get; init; }
+    public ConformanceElementStatus Conformance { get; init; }
 }

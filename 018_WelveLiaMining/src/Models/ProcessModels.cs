@@ -16,6 +16,13 @@ public enum CycleKind
     SelfLoop,
     ShortLoop,
     LongLoop,
+    ActivityLoop,
+    MultiActivityLoop,
+    Rework,
+    LongRunning,
+    RepeatedPair,
+    TwoProcess,
+    Triangle,
 }
 
 public enum PeriodGranularity
@@ -34,12 +41,6 @@ public enum PeriodScopeMode
     Completed,
 }
 
-public enum ArcDirection
-{
-    PlaceToTransition,
-    TransitionToPlace,
-}
-
 public enum AlignmentMoveType
 {
     Sync,
@@ -49,7 +50,7 @@ public enum AlignmentMoveType
 
 public enum DfgDiffStatus
 {
-    Common,
+    Changed,
     Added,
     Removed,
 }
@@ -73,15 +74,4 @@ public enum BpmnNodeType
     ParallelGateway,
     StartEvent,
     EndEvent,
-}
-
-/// <summary>
-/// Complete is 0, the default for an unset value.
-/// </summary>
-public enum TraceCompletenessKind
-{
-    Complete,
-    LeftTruncated,
-    RightCensored,
-    BothEnds,
 }

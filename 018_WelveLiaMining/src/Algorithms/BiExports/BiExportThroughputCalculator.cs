@@ -41,7 +41,7 @@ internal static class BiExportThroughputCalculator
                     || (row.DateTo >= dayStart && row.DateTo < dayEnd && row.DateFrom < dayStart)
                     || (row.DateFrom < dayStart && row.DateTo > dayEnd)
                     || (row.DateTo >= dayStart && row.DateTo < dayEnd && row.DateFrom >= dayStart && row.DateFrom < dayEnd))
-                .Select(row => row.Duration)
+                .Select(row => (double)row.Duration)
                 .ToList();
             if (durations.Count == 0)
             {

@@ -1,7 +1,5 @@
 using System.Collections.Frozen;
 using System.Collections.Immutable;
-using WelveLia.Mining.Core;
-using WelveLia.Mining.Models.Value;
 
 namespace WelveLia.Mining.Models.Causal;
 

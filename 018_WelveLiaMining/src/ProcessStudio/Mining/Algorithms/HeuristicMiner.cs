@@ -1,8 +1,8 @@
 using System.Linq;
-using ProcessStudio.Mining.Abstractions;
-using ProcessStudio.Mining.Models;
+using WelveLia.Mining.Abstractions;
+using WelveLia.Mining.Models;
 
-namespace ProcessStudio.Mining.Algorithms;
+namespace WelveLia.Mining.Algorithms;
 
 /// <summary>
 /// Turns event log aggregates into a Petri net. Each frequent activity becomes a visible

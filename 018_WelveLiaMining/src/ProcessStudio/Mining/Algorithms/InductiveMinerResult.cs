@@ -1,6 +1,6 @@
-using ProcessStudio.Mining.Models;
+using WelveLia.Mining.Models;
 
-namespace ProcessStudio.Mining.Algorithms;
+namespace WelveLia.Mining.Algorithms;
 
 /// <summary>
 /// Immutable result type. Record value equality compares both the tree and the fallback count.

@@ -1,0 +1,3 @@
+namespace WelveLia.Mining.Models;
+
+public sealed record AlignmentMove(AlignmentMoveType Type, string? LogActivity, string? ModelActivity, int? TracePosition);

@@ -109,7 +109,7 @@ internal static class GenericKeyLetters
                 groups = LetterSplitter.Split(
                     positions.Select(position => reduced[position]).ToList(),
                     positions.Select(position => weights[position]).ToList(), weightCap,
-                    minLetterOccurrences, maxLeaves, leafFill: 0.03, maxDegreeOfParallelism, cancellationToken);
+                    minLetterOccurrences, maxLeaves, distanceFloor: 0.03, maxDegreeOfParallelism, cancellationToken);
                 // Only keys that really split into several letters are counted.
                 if (groups.Count > 1) splitKeyCount++;
             }

@@ -1,8 +1,5 @@
 namespace WelveLia.TaskMining.Engine.Apply;
 
-/// <summary>One <c>Operation_Days</c> row: a communication session clustered this day.</summary>
-public sealed record OperationDayRow(int OperationId, DateOnly Day);
-
 /// <summary>One <c>Trace_Operations</c> row: a session op with its trace window and target.</summary>
 public sealed record TraceOperationRow(
     long TraceId,

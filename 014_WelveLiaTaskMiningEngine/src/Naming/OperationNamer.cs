@@ -125,7 +125,7 @@ public static class OperationNamer
 
         // A stable sort keeps first-seen order among departments of one size.
         return [.. groups
-            .Select(group => (group.Department, Operations: (IReadOnlyList<Operation>)[..group
+            .Select(group => (group.Department, Operations: (IReadOnlyList<Operation>)[..group.Operations
                 .OrderByDescending(operation => operation.Support)
                 .ThenBy(operation => operation.LocalId)]))
             .OrderByDescending(group => group.Operations.Count)];
@@ -171,7 +171,7 @@ public static class OperationNamer
                 taken,
                 settings.MaxAttempts,
                 $"{label} batch {batchNumber}",
-                isOperationContext: false,
+                rejectTaken: false,
                 cancellationToken);
             foreach ((string idText, string title) in titles)
             {

@@ -81,7 +81,7 @@ public static class ProcessNamer
                 (pending, names) => BuildProcessPrompt(template, pending, names,
                     settings.ProcessTakenNamesCap),
                 taken, settings.MaxAttempts, $"processes batch {BatchNumber(start, settings.ProcessBatchSize)}",
-                multimodal: true, cancellationToken);
+                rejectTaken: true, cancellationToken);
             // A failed batch does not stop the run; its processes fall back to heuristic names
             // below.
             if (failure is not null) failures.Add(failure);
@@ -124,7 +124,7 @@ public static class ProcessNamer
                 (pending, names) => BuildThemePrompt(
                     template, pending, processNames, names, settings.ProcessTakenNamesCap),
                 taken, settings.MaxAttempts, $"themes batch {BatchNumber(start, settings.ProcessBatchSize)}",
-                multimodal: true, cancellationToken);
+                rejectTaken: true, cancellationToken);
             if (failure is not null) failures.Add(failure);
 
             // Keys are read back as integers in the invariant format that ThemeId writes.

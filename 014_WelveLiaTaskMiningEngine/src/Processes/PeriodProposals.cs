@@ -4,4 +4,4 @@ public readonly record struct Step(double Start, double End, string Operation);
 
 public sealed record NeighbourDays(
     IReadOnlyDictionary<string, IReadOnlySet<string>> DaysOf,
-    IReadOnlyDictionary<(string Preceding, string Following), IReadOnlySet<string>> Codays);
+    IReadOnlyDictionary<(string First, string Second), IReadOnlySet<string>> Codays);

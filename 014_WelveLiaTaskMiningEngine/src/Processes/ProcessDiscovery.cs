@@ -212,7 +212,7 @@ public static class ProcessDiscovery
             // These are the processes whose core includes a member of this theme, in ascending
             // local id.
             List<int> owning = members
-                .Select(TextualOrder.Text)
+                .Select(member => TextualOrder.Text(member))
                 .Where(processOfOperation.ContainsKey)
                 .Select((string operation) => processOfOperation[operation])
                 .Distinct()

@@ -236,8 +236,8 @@ public static class EngineTrainer
             TrainingStages.NamePatternsDraft,
             (operationNames, operationNaming),
             [
-                $"Done: {operationNaming.NamedCount} operations named, {operationNaming.DistinctCount} distinct names" +
-                (operationNaming.UnnamedCount > 0 ? $", {operationNaming.UnnamedCount} left without a name" : "") +
+                $"Done: {operationNaming.NamedOperationCount} operations named, {operationNaming.NamedPatternCount} distinct names" +
+                (operationNaming.SkippedOperationCount > 0 ? $", {operationNaming.SkippedOperationCount} left without a name" : "") +
                 FailedBatches(operationNaming.FailedBatchCount),
                 .. Failures(operationNaming.FailureReasons)
             ]);

@@ -1,7 +1,5 @@
-using WelveLia.TaskMining.Engine.Cube;
-
 namespace WelveLia.TaskMining.Engine.Showcase;
 
 /// <summary>One Theme occurrence on a trace timeline (drives Space). Built by
-/// <see cref="CubeBuilder.AddThemes"/>.</summary>
+/// <see cref="TrainingRowsBuilder.ThemeOccurrences"/>.</summary>
 public sealed record ThemeOccurrenceRow(int ThemeLocalId, long TraceId, double StartEpoch, double EndEpoch);

@@ -1,9 +1,7 @@
-using WelveLia.TaskMining.Engine.Cube;
-
 namespace WelveLia.TaskMining.Engine.Showcase;
 
 /// <summary>A discovered Theme: a recurring, stable episode cluster (Source mining,
-/// abstract &#167;4.4). Built by <see cref="CubeBuilder.AddThemes"/>.</summary>
+/// abstract &#167;4.4). Built by <see cref="TrainingRowsBuilder.ThemeRows"/>.</summary>
 public sealed record ThemeRow(
     int LocalId,
     string Name,

@@ -1,5 +1,4 @@
 using WelveLia.TaskMining.Engine.Apply;
-using WelveLia.TaskMining.Engine.Cube;
 
 namespace WelveLia.TaskMining.Engine.Showcase;
 

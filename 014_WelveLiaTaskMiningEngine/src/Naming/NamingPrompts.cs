@@ -1,7 +1,7 @@
 namespace WelveLia.TaskMining.Engine.Naming;
 
 /// <summary>The built-in prompts of the naming stages, rendered by <see cref="PromptFormatting"/>, and the override lookup.</summary>
-internal static class NamingPrompts
+public static class NamingPrompts
 {
     /// <summary>The stage's override when it has a non-empty one, else the built-in prompt.</summary>
     public static string Resolve(IReadOnlyDictionary<string, string> overrides, string stage, string builtIn) =>

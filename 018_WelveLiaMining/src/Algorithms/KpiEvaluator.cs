@@ -106,7 +106,7 @@ public static class KpiEvaluator
         };
 
         // Both values are rounded before the clamp, so a met target never shows a negative
-        // deviation. For example, a P95 of 52.34 h against 48 h gives Actual 52.3 and Variance
+        // deviation. For example, a P95 of 52.34 h against 48 h gives ActualValue 52.3 and BreachMagnitude
         // 4.3.
         return new KpiOutcome(
             target,
@@ -278,7 +278,7 @@ public static class KpiEvaluator
         var averageCases = series.Average(entry => entry.CompletedCases);
         var worstPeriodCases = series.Min(entry => entry.CompletedCases);
         // The direction is reversed here: the target is a minimum, so falling below it is a
-        // violation and Variance is measured as target minus actual.
+        // violation and BreachMagnitude is measured as target minus actual.
         var evaluation = averageCases < target.TargetValue ? "violated" : "met";
 
         var evidence = new ValueEvidenceItem[]
@@ -309,7 +309,7 @@ public static class KpiEvaluator
             .ToList();
 
     /// <summary>
-    /// Actual is null rather than zero, so a not-applicable outcome cannot be mistaken for a
+    /// ActualValue is null rather than zero, so a not-applicable outcome cannot be mistaken for a
     /// measured value.
     /// </summary>
     private static KpiOutcome NotApplicable(KpiTarget target, string reason) => new(

@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using PuppeteerSharp;
+using PuppeteerSharp.Media;
 using WelveLia.ChromiumCore.Configuration;
 using WelveLia.ChromiumCore.Handlers;
 using WelveLia.ChromiumCore.Models;
@@ -247,13 +248,13 @@ public sealed class PageScreenshotService : IPageScreenshotService, IAsyncDispos
             {
                 var resultsFetching = mapReq.Format switch
                 {
-                    ExportFormat.Png =>
+                    ExportFormat.PNG =>
                         await page.ScreenshotDataAsync(new ScreenshotOptions
                         {
                             FullPage = true,
                             Type = ScreenshotType.Png
                         }),
-                    ExportFormat.Pdf =>
+                    ExportFormat.PDF =>
                         await page.PdfDataAsync(new PdfOptions
                         {
                             Width = mapReq.PageWidthPt,
@@ -279,13 +280,13 @@ public sealed class PageScreenshotService : IPageScreenshotService, IAsyncDispos
 
             return format switch
             {
-                ExportFormat.Png =>
+                ExportFormat.PNG =>
                     await page.ScreenshotDataAsync(new ScreenshotOptions
                     {
                         FullPage = true,
                         Type = ScreenshotType.Png
                     }),
-                ExportFormat.Pdf => await page.PdfDataAsync(new PdfOptions
+                ExportFormat.PDF => await page.PdfDataAsync(new PdfOptions
                 {
                     Width = prepared.w > 0 ? $"{prepared.w}px" : "1920px",
                     Height = prepared.h > 0 ? $"{prepared.h}px" : "1080px",
@@ -346,7 +347,7 @@ public sealed class PageScreenshotService : IPageScreenshotService, IAsyncDispos
                 Timeout = 30000,
                 ExecutablePath = _settings.ExecutablePath,
                 Browser = SupportedBrowser.Chromium,
-                IgnoreHTTPSErrors = _settings.IgnoreHttpsErrors,
+                AcceptInsecureCerts = _settings.IgnoreHttpsErrors,
                 Args =
                 [
                     "--no-sandbox",

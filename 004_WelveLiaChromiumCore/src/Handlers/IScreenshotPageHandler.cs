@@ -27,4 +27,7 @@ public interface IScreenshotPageHandler
     /// </summary>
     Task<byte[]?> TryTiledScreenshotAsync(IPage page, ScreenshotRequest request,
         int totalPhysWidth, int totalPhysHeight, CancellationToken cancellationToken) => Task.FromResult<byte[]?>(null);
+
+    /// <summary>Extra localStorage keys set with the auth token; they replace same-named keys.</summary>
+    IReadOnlyDictionary<string, string> AdditionalAuthLocalStorageAsync(ScreenshotRequest request) => new Dictionary<string, string>();
 }

@@ -219,8 +219,8 @@ public sealed class ProcessMapScreenshotHandler(ILogger<ProcessMapScreenshotHand
                 // output edge, where drawing is clipped.
                 var pasteX = col * TILE_SIZE;
                 var pasteY = row * TILE_SIZE;
-                using var tileBitmap = SKBitmap.Decode(tileData);
-                canvas.DrawBitmap(tileBitmap, pasteX, pasteY, tileSampling, tilePaint);
+                using var tileImage = SKImage.FromEncodedData(tileData);
+                canvas.DrawImage(tileImage, pasteX, pasteY, tileSampling, tilePaint);
 
                 logger.LogInformation("[Screenshot] Tile ({Col},{Row}) done: pasted at ({PX},{PY})", col, row, pasteX, pasteY);
             }

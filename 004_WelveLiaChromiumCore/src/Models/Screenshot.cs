@@ -37,6 +37,14 @@ public sealed record ProcessMapScreenshotRequest : ScreenshotRequest
     public JsonElement? PropsOnCanvasConfig { get; init; }
 }
 
+/// <summary>A map captured at a fixed page size; the sizes go to Chromium's PDF options as they are.</summary>
+public sealed record MapScreenshotRequest : ScreenshotRequest
+{
+    public double PageWidthPt { get; init; } = PdfExportPageSettings.Default.WidthPt;
+
+    public double PageHeightPt { get; init; } = PdfExportPageSettings.Default.HeightPt;
+}
+
 public sealed record ScreenshotResult(
     ScreenshotRequest Request,
     byte[]? Data,

@@ -49,7 +49,7 @@ namespace WelveLia.OpenXMLTools.Helpers
         public static T? Clone<T>(T element) where T : class
         {
             // A T that is not an OpenXmlElement makes the cast null and CloneNode throws.
-            return (element as OpenXmlElement).CloneNode(isDeep: true) as T;
+            return (element as OpenXmlElement).CloneNode(deep: true) as T;
         }
     }
 }

@@ -37,7 +37,7 @@ public sealed record ProcessMapScreenshotRequest : ScreenshotRequest
     public JsonElement? PropsOnCanvasConfig { get; init; }
 }
 
-/// <summary>A map captured at a fixed page size; the sizes go to Chromium's PDF options as they are.</summary>
+/// <summary>A map captured at a fixed page size; the sizes go to the PDF options as they are (PuppeteerSharp reads a bare number as px).</summary>
 public sealed record MapScreenshotRequest : ScreenshotRequest
 {
     public double PageWidthPt { get; init; } = PdfExportPageSettings.Default.WidthPt;

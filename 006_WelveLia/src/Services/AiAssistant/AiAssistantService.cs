@@ -507,11 +507,11 @@ namespace WelveLia.Services.AiAssistant
 
 		#region Private methods
 
-		/// <summary>Creates chat client from settings: ChatAiSettings + Type==ChatGpt; API key from BindingSecret</summary>
+		/// <summary>Creates chat client from settings: ChatAiSettings + Type==BeldaVio; BindingSecret holds the service URL</summary>
 		private async Task<BELDAVIORestClient> CreateGptClientAsync()
 		{
 			ChatAiSettings settings = await _settingsService.GetChatAiSettings();
-			ChatAiSetting? gptSetting = settings.Settings.FirstOrDefault(x => x.Type == AiModelType.ChatGpt);
+			ChatAiSetting? gptSetting = settings.Settings.FirstOrDefault(x => x.Type == AiModelType.BeldaVio);
 			if (!settings.Enabled || gptSetting is null || !gptSetting.Enabled)
 				throw new AiAssistantException(_localizer["AiAccessError"]);
 

@@ -1,13 +1,13 @@
 namespace WelveLia.Domain.TaskRecorder.Enums;
 
 /// <summary>
-/// Equals is 0, so an unset option means exact matching.
+/// ExactMatch is 0, so an unset option means exact matching.
 /// </summary>
 public enum ProgramsSearchOptionsType
 {
-    Equals = 0,
+    ExactMatch = 0,
     StartsWith = 1,
-    Contains = 2,
+    SubstringMatch = 2,
     EndsWith = 3,
-    Regex = 4
+    Processes = 4
 }

@@ -9,5 +9,6 @@ public enum ProgramsSearchOptionsType
     StartsWith = 1,
     SubstringMatch = 2,
     EndsWith = 3,
-    Processes = 4
+    Regex = 4,
+    Processes = 5
 }

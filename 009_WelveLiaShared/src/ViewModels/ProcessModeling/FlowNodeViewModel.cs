@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using WelveLia.Shared.Constants;
-using WelveLia.Shared.Dictionaries;
 using WelveLia.Shared.DTOs.ProcessModeling.Properties.FileEntity;
 using WelveLia.Shared.Enums;
 

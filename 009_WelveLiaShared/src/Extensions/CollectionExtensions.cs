@@ -1,0 +1,22 @@
+namespace WelveLia.Shared.Extensions;
+
+public static class CollectionExtensions
+{
+    /// <summary>Adds the items and returns the same set, so calls can be chained.</summary>
+    public static HashSet<T> AddRange<T>(this HashSet<T> set, IEnumerable<T> items)
+    {
+        set.UnionWith(items);
+        return set;
+    }
+
+    /// <summary>Each item, then its children (depth first, in order).</summary>
+    public static IEnumerable<T> Flatten<T>(this IEnumerable<T> source, Func<T, IEnumerable<T>> children)
+    {
+        foreach (var item in source)
+        {
+            yield return item;
+            foreach (var child in children(item).Flatten(children))
+                yield return child;
+        }
+    }
+}

@@ -22,5 +22,12 @@ public enum LabelPlacementType
     /// <summary>
     /// Слева.
     /// </summary>
-    Left = 3
+    Left = 3,
+
+    /// <summary>
+    /// Older names of Bottom, the default placement (0): the importers use them for a label with no
+    /// position of its own.
+    /// </summary>
+    Inner = Bottom,
+    Center = Bottom
 }

@@ -1,4 +1,4 @@
-namespace ProcessStudio.Domain.Core.Hangfire;
+namespace WelveLia.Domain.Core.Hangfire;
 
 /// <summary>
 /// Job's status.

@@ -1,4 +1,4 @@
-namespace ProcessStudio.Domain.Identity.Constants;
+namespace WelveLia.Domain.Identity.Constants;
 
 /// <summary>
 /// Well-known property names that initial employee data sources are required to provide,

@@ -1,4 +1,4 @@
-namespace ProcessStudio.Domain.Identity.Constants;
+namespace WelveLia.Domain.Identity.Constants;
 
 /// <summary>
 /// Canonical identifiers for employee identity source systems used as memory identities.

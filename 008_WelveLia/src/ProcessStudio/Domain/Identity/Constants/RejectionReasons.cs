@@ -1,4 +1,4 @@
-namespace ProcessStudio.Domain.Identity.Constants;
+namespace WelveLia.Domain.Identity.Constants;
 
 /// <summary>
 /// Canonical reason strings recorded on IdentityMapping rejection rows ("reason" column).

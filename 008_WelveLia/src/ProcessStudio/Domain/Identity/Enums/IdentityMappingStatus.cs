@@ -1,4 +1,4 @@
-namespace ProcessStudio.Domain.Identity.Enums;
+namespace WelveLia.Domain.Identity.Enums;
 
 /// <summary>
 /// Lifecycle status of a memory-identity row in mdm.IdentityMapping.

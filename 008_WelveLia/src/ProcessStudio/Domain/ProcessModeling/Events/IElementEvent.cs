@@ -1,4 +1,4 @@
-namespace ProcessStudio.Domain.ProcessModeling.Events;
+namespace WelveLia.Domain.ProcessModeling.Events;
 
 /// <summary>
 /// Marker interface for events that target a specific element within an aggregate.

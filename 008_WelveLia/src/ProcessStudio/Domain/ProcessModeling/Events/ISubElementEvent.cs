@@ -1,4 +1,4 @@
-namespace ProcessStudio.Domain.ProcessModeling.Events;
+namespace WelveLia.Domain.ProcessModeling.Events;
 
 /// <summary>
 /// Marker interface for events that target a specific sub-element within an aggregate.

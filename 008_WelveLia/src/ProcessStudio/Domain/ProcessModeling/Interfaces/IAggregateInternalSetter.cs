@@ -1,4 +1,4 @@
-namespace ProcessStudio.Domain.ProcessModeling.Interfaces;
+namespace WelveLia.Domain.ProcessModeling.Interfaces;
 
 /// <summary>
 /// Internal interface for AggregateRepository to set aggregate properties.

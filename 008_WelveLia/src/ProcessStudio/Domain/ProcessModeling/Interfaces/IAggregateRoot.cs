@@ -1,6 +1,6 @@
-using ProcessStudio.Domain.ProcessModeling.Events;
+using WelveLia.Domain.ProcessModeling.Events;
 
-namespace ProcessStudio.Domain.ProcessModeling.Interfaces;
+namespace WelveLia.Domain.ProcessModeling.Interfaces;
 
 /// <summary>
 /// Base interface for aggregates with event sourcing

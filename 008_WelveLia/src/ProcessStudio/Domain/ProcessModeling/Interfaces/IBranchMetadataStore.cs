@@ -1,7 +1,7 @@
-using ProcessStudio.Domain.ProcessModeling.Events;
-using ProcessStudio.Domain.ProcessModeling.ValueObjects;
+using WelveLia.Domain.ProcessModeling.Events;
+using WelveLia.Domain.ProcessModeling.ValueObjects;
 
-namespace ProcessStudio.Domain.ProcessModeling.Interfaces;
+namespace WelveLia.Domain.ProcessModeling.Interfaces;
 
 /// <summary>
 /// Repository for managing branch and version metadata (PostgreSQL)

@@ -1,6 +1,6 @@
-using ProcessStudio.Domain.ProcessModeling.Events;
+using WelveLia.Domain.ProcessModeling.Events;
 
-namespace ProcessStudio.Domain.ProcessModeling.Interfaces;
+namespace WelveLia.Domain.ProcessModeling.Interfaces;
 
 /// <summary>
 /// Event Store interface for event sourcing (new version with branchId in streamId)

@@ -1,6 +1,6 @@
-using ProcessStudio.Domain.ProcessModeling.Events;
+using WelveLia.Domain.ProcessModeling.Events;
 
-namespace ProcessStudio.Domain.ProcessModeling.Interfaces;
+namespace WelveLia.Domain.ProcessModeling.Interfaces;
 
 /// <summary>
 /// Hot-layer event storage: append-only table <c>mdm.EventStoreHot</c> that holds a single

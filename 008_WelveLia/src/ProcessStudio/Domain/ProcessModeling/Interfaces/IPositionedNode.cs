@@ -1,4 +1,4 @@
-namespace ProcessStudio.Domain.ProcessModeling.Interfaces;
+namespace WelveLia.Domain.ProcessModeling.Interfaces;
 
 /// <summary>
 /// Interface for nodes that have position and size properties.

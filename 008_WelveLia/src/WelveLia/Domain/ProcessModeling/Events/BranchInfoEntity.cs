@@ -31,7 +31,7 @@ public class BranchInfoEntity
     /// <summary>
     /// Navigation property to the Map.
     /// </summary>
-    public virtual Map Map { get; set; } = null!;
+    public virtual Entities.Map.Map Map { get; set; } = null!;
 
     /// <summary>
     /// Variant number for this branch.

@@ -23,7 +23,7 @@ public class PublishedVersionEntity
     /// <summary>
     /// Navigation property to the Map.
     /// </summary>
-    public virtual Map Map { get; set; } = null!;
+    public virtual Entities.Map.Map Map { get; set; } = null!;
 
     /// <summary>
     /// The sequential version number of this publish event for the given map.

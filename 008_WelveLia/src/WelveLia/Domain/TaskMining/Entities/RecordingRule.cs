@@ -1,6 +1,5 @@
 using System.ComponentModel.DataAnnotations;
 using WelveLia.Shared.Models;
-using QLicense.Extensions;
 
 namespace WelveLia.Domain.TaskMining.Entities;
 

@@ -1,6 +1,6 @@
 using System.ComponentModel;
 
-namespace ProcessStudio.Domain.Core.Audit.Enums;
+namespace WelveLia.Domain.Core.Audit.Enums;
 
 /// <summary>
 /// No member sets a value, so each number is its position counting from 0: UserCreated is 0 and

@@ -1,6 +1,6 @@
-using ProcessStudio.Domain.Core.Identity.Enitities;
+using WelveLia.Domain.Core.Identity.Enitities;
 
-namespace ProcessStudio.Domain.Core.Identity.Interfaces
+namespace WelveLia.Domain.Core.Identity.Interfaces
 {
     /// <summary>
     /// A settings record with its own Id and a reference to one UserConnector.

@@ -1,4 +1,4 @@
-namespace ProcessStudio.Domain.Core.Licensing.Enums
+namespace WelveLia.Domain.Core.Licensing.Enums
 {
     public enum ProductType
     {

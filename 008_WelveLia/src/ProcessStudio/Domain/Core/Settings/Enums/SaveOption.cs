@@ -1,4 +1,4 @@
-namespace ProcessStudio.Domain.Core.Settings.Enums
+namespace WelveLia.Domain.Core.Settings.Enums
 {
     /// <summary>
     /// NotSave is 0, so an unset SaveOption means nothing is saved.

@@ -1,4 +1,4 @@
-namespace ProcessStudio.Domain.Core.Settings.Enums
+namespace WelveLia.Domain.Core.Settings.Enums
 {
     public enum SettingsKey
     {

@@ -1,4 +1,4 @@
-namespace ProcessStudio.Domain.Core.Telemetry.Entities;
+namespace WelveLia.Domain.Core.Telemetry.Entities;
 
 /// <summary>
 /// Numbers are explicit and start at 1. Zero matches no milestone.

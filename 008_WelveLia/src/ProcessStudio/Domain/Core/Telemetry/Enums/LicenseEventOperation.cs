@@ -1,4 +1,4 @@
-namespace ProcessStudio.Domain.Core.Telemetry.Enums;
+namespace WelveLia.Domain.Core.Telemetry.Enums;
 
 /// <summary>
 /// Defines the type of license operation.

@@ -1,6 +1,6 @@
-using ProcessStudio.Domain.Core.Identity.Enitities;
+using WelveLia.Domain.Core.Identity.Enitities;
 
-namespace ProcessStudio.Domain.ProcessModeling.Entities.Migration;
+namespace WelveLia.Domain.ProcessModeling.Entities.Migration;
 
 /// <summary>
 /// Canonical names for migration runs. Use these constants to keep call-sites and

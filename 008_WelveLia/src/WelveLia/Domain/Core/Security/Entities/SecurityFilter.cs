@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using WelveLia.Domain.ProcessModeling.Enums;
 
 namespace WelveLia.Domain.Core.Security.Entities;

@@ -1,6 +1,5 @@
 using WelveLia.Models.Enums.Approvals;
 using WelveLia.Shared.Models.Approvals;
-using WelveLia.Shared.Queries;
 
 namespace WelveLia.Domain.ProcessModeling.Entities.ApprovalTemplates;
 

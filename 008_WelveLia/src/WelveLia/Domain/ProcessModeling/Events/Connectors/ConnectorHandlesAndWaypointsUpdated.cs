@@ -1,5 +1,4 @@
 using WelveLia.Domain.Common.Attributes;
-using WelveLia.Domain.Common.Events;
 using WelveLia.Domain.ProcessModeling.Aggregates;
 using System.Text.Json.Serialization;
 

@@ -1,5 +1,4 @@
 using WelveLia.Domain.Common.Attributes;
-using WelveLia.Domain.Common.Events;
 
 namespace WelveLia.Domain.ProcessModeling.Events.Connectors;
 

@@ -1,5 +1,4 @@
 using WelveLia.Domain.Common.Attributes;
-using WelveLia.Domain.Common.Events;
 using System.Text.Json.Serialization;
 
 namespace WelveLia.Domain.ProcessModeling.Events.Map;

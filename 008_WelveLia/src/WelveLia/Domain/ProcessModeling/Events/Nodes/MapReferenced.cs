@@ -9,4 +9,4 @@ namespace WelveLia.Domain.ProcessModeling.Events.Nodes;
 [DomainEventType("MapReferenced")]
 public record MapReferenced(
     Guid NodeId,
-    Guid SourceMapId) : DomainEvent, IElementEvent;
+    Guid SourceMapId) : DomainEvent, IElementEvent { Guid IElementEvent.ElementId => NodeId; }

@@ -7,4 +7,4 @@ namespace WelveLia.Domain.ProcessModeling.Events.Nodes;
 /// Published when the referenced map is detached from a node.
 /// </summary>
 [DomainEventType("MapUnreferenced")]
-public record MapUnreferenced(Guid NodeId) : DomainEvent, IElementEvent;
+public record MapUnreferenced(Guid NodeId) : DomainEvent, IElementEvent { Guid IElementEvent.ElementId => NodeId; }

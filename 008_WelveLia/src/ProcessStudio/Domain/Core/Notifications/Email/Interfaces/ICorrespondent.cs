@@ -1,4 +1,4 @@
-namespace ProcessStudio.Domain.Core.Notifications.Email.Interfaces
+namespace WelveLia.Domain.Core.Notifications.Email.Interfaces
 {
     /// <summary>
     /// Interface for email participants like sender or recipient.

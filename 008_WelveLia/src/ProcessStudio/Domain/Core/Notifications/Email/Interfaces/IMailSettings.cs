@@ -1,4 +1,4 @@
-namespace ProcessStudio.Domain.Core.Notifications.Email.Interfaces
+namespace WelveLia.Domain.Core.Notifications.Email.Interfaces
 {
     /// <summary>
     /// Interface with all parameters which can or should be used to send an email.

@@ -1,0 +1,34 @@
+// Stand-in for QLicenseCore's LicenseHandler, LicenseInfo and PasswordException (licensing library
+// not served by any registry). It cannot check a licence signature, so it accepts no licence.
+using Microsoft.Extensions.Localization;
+
+namespace QLicenseCore;
+
+/// <summary>
+/// Result of parsing a licence: its status, a message and the licence entity read from it.
+/// </summary>
+public class LicenseInfo
+{
+    public LicenseStatus Status { get; set; }
+    public string? ValidationMsg { get; set; }
+    public object? Entity { get; set; }
+}
+
+public static class LicenseHandler
+{
+    /// <summary>
+    /// Always refuses: Exception status, no entity, and the localized invalid-licence message.
+    /// No key, licence text, UID or date changes that.
+    /// </summary>
+    public static LicenseInfo ParseLicenseFromBASE64String(Dictionary<Type, byte[]> publicKeys, string base64,
+        string licenseUid, IStringLocalizer? localizer) => new()
+    {
+        Status = LicenseStatus.Exception,
+        ValidationMsg = localizer?["InvalidLicenseMessage"] ?? "The licence cannot be verified."
+    };
+}
+
+/// <summary>
+/// Thrown when a licence file's password is wrong or missing.
+/// </summary>
+public class PasswordException(string? message = null) : Exception(message);

@@ -102,6 +102,30 @@ public static class LTreeExtensions
         return Guid.Parse(label.Replace(LTreeConstants.GUID_REPLACEMENT, LTreeConstants.GUID_SEPARATOR));
     }
 
+    /// <summary>
+    /// Keeps ASCII letters and digits; every other character becomes its UTF-8 bytes, each as the
+    /// prefix plus two uppercase hex digits ("é" gives "__C3__A9", "_" gives "__5F").
+    /// UnescapeLTreeRowId reverses it.
+    /// </summary>
+    public static string EscapeLTreeRowId(this string value)
+    {
+        var builder = new System.Text.StringBuilder(value.Length);
+        foreach (var rune in value.EnumerateRunes())
+        {
+            if (rune.IsAscii && char.IsAsciiLetterOrDigit((char)rune.Value))
+            {
+                builder.Append((char)rune.Value);
+                continue;
+            }
+
+            Span<byte> bytes = stackalloc byte[4];
+            foreach (var b in bytes[..rune.EncodeToUtf8(bytes)])
+                builder.Append(LTreeConstants.ROW_ID_ESCAPE_PREFIX).Append(b.ToString("X2"));
+        }
+
+        return builder.ToString();
+    }
+
     public static string UnescapeLTreeRowId(this string label)
     {
         var prefixLength = LTreeConstants.ROW_ID_ESCAPE_PREFIX.Length;

@@ -1186,7 +1186,7 @@ public partial class MapAggregate : IAggregateRoot, IAggregateApplier, IAggregat
                 break;
             // This event changes no map state, but during replay it still passes through
             // ApplyHistoricEvent, so Version takes its number.
-            case Branchs.BranchForked:
+            case Events.Branchs.BranchForked:
                 // BranchForked does not affect map aggregate state.
                 break;
             default:

@@ -95,7 +95,7 @@ public class ApprovalStageRun
                 if (!isApprovalTimeExpired) continue;
                 if (AbstainVoteStatus != null)
                 {
-                    if (AbstainVoteStatus == WelveLia.Models.Enums.Approvals.AbstainVoteStatus.Approve)
+                    if (AbstainVoteStatus == WelveLia.Models.Enums.Approvals.AbstainVoteStatus.Approved)
                     {
                         approveCount++;
                     }
@@ -124,7 +124,7 @@ public class ApprovalStageRun
 
         switch (SuccessPrinciple)
         {
-            case ApprovalSuccessPrinciple.AllRequired:
+            case ApprovalSuccessPrinciple.AllApprove:
                 // With vote changes allowed, a rejection does not end the stage early. The result
                 // waits for every vote, and any remaining rejection still gives false.
                 if (disapproveCount > 0 && !AllowVoteChange)
@@ -168,6 +168,6 @@ public class ApprovalStageRun
 
     public bool IsSequential()
     {
-        return ApprovalType == ApprovalType.Sequential || ApprovalType == ApprovalType.SequentialWithOverride;
+        return ApprovalType == ApprovalType.Sequential || ApprovalType == ApprovalType.SequentialPositiveOnly;
     }
 }

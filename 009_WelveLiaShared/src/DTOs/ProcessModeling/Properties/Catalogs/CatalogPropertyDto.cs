@@ -1,13 +1,12 @@
 namespace WelveLia.Shared.DTOs.ProcessModeling.Properties.Catalogs;
 
-/// <summary>
-/// A selected catalog row of a property value: the row, its data set and its main and additional
-/// field values.
-/// </summary>
+/// <summary>One catalog row chosen as a property value: its row id, data set and the shown field values.</summary>
 public class CatalogPropertyDto
 {
+    public Guid DataSetId { get; set; }
+    public object RowId { get; set; }
     public CatalogFieldValueDto MainFieldValue { get; set; }
     public CatalogFieldValueDto? AdditionFieldValue { get; set; }
-    public Guid DataSetId { get; set; }
-    public object? RowId { get; set; }
 }
+
+public record CatalogFieldValueDto(string Alias, int? BaseTypeId, string? BaseTypeName, object? Value);

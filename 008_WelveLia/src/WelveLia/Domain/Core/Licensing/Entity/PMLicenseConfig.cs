@@ -2,7 +2,7 @@ using System.ComponentModel.DataAnnotations;
 
 namespace WelveLia.Domain.Core.Licensing.Entity
 {
-    public class PMLicenseConfig
+    public class PSLicenseConfig
     {
         [Key]
         public int Id { get; set; }

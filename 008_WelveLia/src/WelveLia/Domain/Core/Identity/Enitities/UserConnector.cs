@@ -12,4 +12,5 @@ public class UserConnector
     public string? Description { get; set; }
     public bool IsEnabled { get; set; }
     public UserConnectorType Type { get; set; }
+    public UserConnectorLoadScheduler? LoadScheduler { get; set; }
 }

@@ -1,0 +1,17 @@
+namespace WelveLia.Domain.Core.Identity.Enitities;
+
+/// <summary>
+/// A user's session opened by a token: client, device and address, start and end.
+/// </summary>
+public class UserSession
+{
+    public int Id { get; set; }
+    public int? UserTokenId { get; set; }
+    public UserToken? UserToken { get; set; }
+    public string? UserId { get; set; }
+    public DateTime StartedAt { get; set; }
+    public DateTime? CompletedAt { get; set; }
+    public string? WebClient { get; set; }
+    public string? Device { get; set; }
+    public string? IpAddress { get; set; }
+}

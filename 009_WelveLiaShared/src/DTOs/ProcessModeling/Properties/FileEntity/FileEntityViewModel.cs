@@ -1,10 +1,10 @@
 namespace WelveLia.Shared.DTOs.ProcessModeling.Properties.FileEntity;
 
-/// <summary>
-/// A file attached to a property value; Alias, when set, is shown instead of Name.
-/// </summary>
+/// <summary>A file attached as a property value; a non-empty Alias is shown instead of Name.</summary>
 public class FileEntityViewModel
 {
-    public string? Name { get; set; }
+    public Guid Id { get; set; }
+    public string Name { get; set; }
+    public string? Extension { get; set; }
     public string? Alias { get; set; }
 }

@@ -1,10 +1,8 @@
 namespace WelveLia.Shared.DTOs.ProcessModeling.Properties.OrgStructure;
 
-/// <summary>
-/// A selected org-structure entry of a property value: its main row and the additional rows.
-/// </summary>
-public class OrgStructurePropertyDto
-{
-    public string? MainValue { get; set; }
-    public List<string> AdditionalValue { get; set; } = [];
-}
+/// <summary>An org-structure property value: the shown name, extra names, the chosen entity per data set and an optional business role.</summary>
+public record OrgStructurePropertyDto(
+    string MainValue,
+    IEnumerable<string>? AdditionalValue,
+    List<KeyValuePair<Guid, string>>? SelectedEntity,
+    string? SelectedBusinessRoleId = null);

@@ -47,6 +47,11 @@ public enum AccessRuleResourceType
     [Description("spaces")]
     Spaces = 3,
     /// <summary>
+    /// Карта
+    /// </summary>
+    [Description("maps")]
+    Map = 4,
+    /// <summary>
     /// Проект репозитория
     /// </summary>
     [Description("task-recorder-project")]
@@ -74,7 +79,12 @@ public enum AccessRuleResourceType
     /// Кандидаты на автоматизацию
     /// </summary>
     [Description("automation-candidates")]
-    AutomationCandidates = 9
+    AutomationCandidates = 9,
+
+    DataSet = Catalogs,
+    PropertyTemplate = PropertyTemplates,
+    TaskRecorderProject = TaskRecorderProjects,
+    BusinessProcess = BusinessProcesses
 }
 
 /// <summary>
@@ -107,7 +117,14 @@ public enum AccessRole
     /// Полный доступ (FullAccess)
     /// </summary>
     [Description("F")]
-    FullAccess = 15
+    FullAccess = 15,
+
+    /// <summary>
+    /// The bit that FullAccess adds to Editor: Writer | Creator is the owner's role.
+    /// </summary>
+    Creator = 8,
+    Writer = Editor,
+    Owner = FullAccess
 }
 
 /// <summary>

@@ -1,5 +1,3 @@
-using WelveLia.PmmCore.Common;
-using WelveLia.PmmCore.Helpers;
 using WelveLia.PmmCore.Schema;
 using System.ComponentModel.DataAnnotations;
 using System.Xml.Serialization;

@@ -1,4 +1,3 @@
-using WelveLia.PmmCore.Helpers;
 using WelveLia.PmmCore.Schema;
 using WelveLia.PmmTools.Helpers;
 using WelveLia.Shared.Interfaces;

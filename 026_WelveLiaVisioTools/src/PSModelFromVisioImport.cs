@@ -11,7 +11,6 @@ using System.Xml.Schema;
 using System.Xml.Serialization;
 using WelveLia.PmmCore;
 using WelveLia.PmmCore.Schema;
-using WelveLia.VisioTools.Enums;
 using WelveLia.VisioTools.Helpers;
 using WelveLia.VisioTools.MapNotations;
 using WelveLia.VisioTools.Schema;

@@ -1,7 +1,7 @@
 using WelveLia.PmmCore.Constants;
 using WelveLia.PmmCore.Schema;
 using WelveLia.Shared.Constants;
-using static WelveLia.Shared.Constants.NotationElements;
+using WelveLia.Shared.Constants.NotationElements;
 
 namespace WelveLia.PmmTools.Import;
 

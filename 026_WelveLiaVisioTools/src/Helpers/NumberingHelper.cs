@@ -4,7 +4,7 @@ namespace WelveLia.VisioTools.Helpers
 {
     public static class NumberingHelper
     {
-        public static string RemoveNumbering(string masterName)
+        public static string RemoveNumbering(this string masterName)
         {
             if(masterName == null)
             {

@@ -18,6 +18,6 @@ namespace WelveLia.VisioTools.MapNotations
             List<ExportNode> nodes,
             List<ExportConnector> connectors);
         ExportNode CreateLinkNode(string text);
-        (int Width, int Height) GetDefaultNodeSize(Shape shape);
+        (int width, int height) GetDefaultNodeSize(Shape shape);
     }
 }

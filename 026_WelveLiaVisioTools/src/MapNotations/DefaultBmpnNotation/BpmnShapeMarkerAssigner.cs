@@ -25,12 +25,12 @@ public sealed class BpmnShapeMarkerAssigner : IShapeMarkerAssigner
     /// </summary>
     private static List<ShapeMarkerRule> MarkerRules() =>
     [
-        new(s => s.CheckedAction("ParallelLoop"),     NotationElementMarkerType.ParallelLoop),
-        new(s => s.CheckedAction("SequentialLoop"),   NotationElementMarkerType.SequentialLoop),
-        new(s => s.CheckedAction("StandardLoop"),     NotationElementMarkerType.StandardLoop),
+        new(s => s.CheckedAction("ParallelLoop"),     NotationElementMarkerType.ParallelMultiInstance),
+        new(s => s.CheckedAction("SequentialLoop"),   NotationElementMarkerType.SequentialMultiInstance),
+        new(s => s.CheckedAction("StandardLoop"),     NotationElementMarkerType.Loop),
         new(s => s.CheckedAction("Compensation"),     NotationElementMarkerType.Compensation),
         new(s => s.CheckedAction("AdHoc"),            NotationElementMarkerType.AdHoc),
         new(s => s.CheckedProperty("BpmnCollection"), NotationElementMarkerType.Collection),
-        new(s => s.CheckedAction("Row_1"),            NotationElementMarkerType.Row_1)
+        new(s => s.CheckedAction("Row_1"),            NotationElementMarkerType.MultiplicityParticipants)
     ];
 }

@@ -1,4 +1,3 @@
-using WelveLia.PmmCore.ShapeTypes;
 using WelveLia.VisioTools.Schema.Base;
 
 namespace WelveLia.VisioTools.MapNotations.DefaultBmpnNotation;

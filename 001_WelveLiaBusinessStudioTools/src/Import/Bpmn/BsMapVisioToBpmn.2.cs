@@ -6,7 +6,7 @@ namespace WelveLia.BusinessStudioTools.Import.Bpmn;
 /// Provides a mapping implementation that translates Visio element names to their corresponding BPMN equivalents.
 /// </summary>
 /// <remarks>This class is designed to facilitate the conversion of Visio diagram element names to BPMN (Business Process Model and Notation) standards. The mapping is case-insensitive.</remarks>
-internal sealed class BsMapVisioToBpmn : IMapVisioNotation
+internal sealed partial class BsMapVisioToBpmn : IMapVisioNotation
 {
     /// <summary>
     /// Keys repeat the shape names in BsBpmnConstants.Elements as literals, so a rename there must
@@ -14,7 +14,7 @@ internal sealed class BsMapVisioToBpmn : IMapVisioNotation
     /// initialization throw. The result depends on the shape name alone, so every BPMN Event maps
     /// to start_event_none.
     /// </summary>
-    private static readonly Dictionary<string, string> Mappings =
+    private static readonly Dictionary<string, string> StencilMappings =
         new(StringComparer.OrdinalIgnoreCase)
         {
             {"BPMN Action", "task"},
@@ -29,13 +29,4 @@ internal sealed class BsMapVisioToBpmn : IMapVisioNotation
             {"Annotation", "input"},
             {"Dynamic connector", "Default"}
         };
-
-    /// <summary>
-    /// Maps the specified Visio notation element name to its corresponding BPMN notation equivalent, if one exists.
-    /// </summary>
-    /// <param name="visioElementName">The name of the Visio notation element to map. Must be a non-null string representing a valid Visio element
-    /// name.</param>
-    /// <returns>The mapped BPMN notation element name if a mapping exists; otherwise, null.</returns>
-    public string? MapElement(string visioElementName) =>
-        Mappings.GetValueOrDefault(visioElementName);
 }

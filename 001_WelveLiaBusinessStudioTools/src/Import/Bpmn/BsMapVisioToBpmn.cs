@@ -5,7 +5,7 @@ namespace WelveLia.BusinessStudioTools.Import.Bpmn
     /// <summary>
     /// Maps Business Studio (PSM) element types to BPMN Visio master names.
     /// </summary>
-    internal sealed class BsMapVisioToBpmn : IMapVisioNotation
+    internal sealed partial class BsMapVisioToBpmn : IMapVisioNotation
     {
         /// <summary>
         /// Keys match without regard to case. The three sequence-flow masters all collapse to
@@ -39,8 +39,9 @@ namespace WelveLia.BusinessStudioTools.Import.Bpmn
         };
 
         /// <summary>
-        /// Maps a PSM element type to a BPMN Visio master name.
+        /// Maps a PSM element type, or else a BPMN stencil name, to a BPMN Visio master name.
         /// </summary>
-        public string? MapElement(string visioElementName) => Mappings.GetValueOrDefault(visioElementName);
+        public string? MapElement(string visioElementName) =>
+            Mappings.GetValueOrDefault(visioElementName) ?? StencilMappings.GetValueOrDefault(visioElementName);
     }
 }

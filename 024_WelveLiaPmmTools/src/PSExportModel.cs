@@ -19,6 +19,8 @@ namespace WelveLia.PmmTools
         [XmlElement("Types", Namespace = "")]
         public Types Types { get; private set; }
 
+        public static PSExportModel Create(Configuration configuration, List<ExportMap>? maps) => new(configuration, maps);
+
         /// <summary>
         /// Конструтор модели для экпорта в pmm и pmc
         /// </summary>

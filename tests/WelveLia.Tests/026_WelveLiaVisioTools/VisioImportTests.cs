@@ -14,11 +14,13 @@ public class VisioImportTests
         $"""<Shape ID="{id}" Master="1" Type="Shape"><Cell N="PinX" V="{x}"/><Cell N="PinY" V="{y}"/><Cell N="Width" V="1"/><Cell N="Height" V="0.5"/><Text>{text}</Text></Shape>""";
 
     /// <summary>A one-page .vsdx: two tasks (master 1) joined by a connector (master 2) from A's right to B's left.</summary>
-    public static MemoryStream SmallVsdx()
+    public static MemoryStream SmallVsdx(string taskMaster = "Task")
     {
         var ms = new MemoryStream();
         using (var package = Package.Open(ms, FileMode.Create))
         {
+            var masters = package.CreatePart(new Uri("/visio/masters/masters.xml", UriKind.Relative), "application/vnd.ms-visio.masters+xml");
+            Write(masters, $"""<Masters {Ns}><Master ID="1" NameU="{taskMaster}" Name="{taskMaster}"><Rel r:id="rId1"/></Master><Master ID="2" NameU="Dynamic connector" Name="Dynamic connector"><Rel r:id="rId2"/></Master></Masters>""");
             var pages = package.CreatePart(new Uri("/visio/pages/pages.xml", UriKind.Relative), "application/vnd.ms-visio.pages+xml");
             Write(pages, $"""<Pages {Ns}><Page Name="P1"><PageSheet><Cell N="PageWidth" V="8"/><Cell N="PageHeight" V="4"/></PageSheet><Rel r:id="rId1"/></Page></Pages>""");
             var page = package.CreatePart(new Uri("/visio/pages/page1.xml", UriKind.Relative), "application/vnd.ms-visio.page+xml");

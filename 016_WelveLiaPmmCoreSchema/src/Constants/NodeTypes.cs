@@ -1,27 +1,25 @@
-using WelveLia.Shared.Constants.NotationElements;
-
 namespace WelveLia.PmmCore.Constants;
 
 /// <summary>
-/// BPMN pool node types, as BpmnElements.Pools names them.
+/// BPMN node types that PMM tools handle apart. The values are those of BpmnElements in 009.
 /// </summary>
 public static class PmmToolsBpmnNodeTypes
 {
-    public const string HorizontalRoad = BpmnElements.Pools.HORIZONTAL_POOL;
-    public const string VerticalRoad = BpmnElements.Pools.VERTICAL_POOL;
-    public const string EmptyPool = BpmnElements.Pools.EMPTY_POOL;
+    public const string HorizontalRoad = "horizontalRoad";
+    public const string VerticalRoad = "verticalRoad";
+    public const string EmptyPool = "emptyPool";
 }
 
 public static class RoadNodeTypes
 {
-    public const string GroupNone = BpmnElements.Artefacts.GROUP;
+    public const string GroupNone = "group_none";
 }
 
 public static class BpmnNodeTypes
 {
-    public const string Transaction = BpmnElements.SubProcesses.TRANSACTION;
-    public const string SubProcess = BpmnElements.SubProcesses.SUB_PROCESS;
-    public const string EventSubProcess = BpmnElements.SubProcesses.EVENT_SUB_PROCESS;
+    public const string Transaction = "transaction";
+    public const string SubProcess = "sub_process";
+    public const string EventSubProcess = "event_sub_process";
 }
 
 /// <summary>

@@ -33,7 +33,7 @@ public static class ConnectionPointHelper
 
     private static int Nearest(int[] indexes, PointD f)
     {
-        int best = 0;
+        int best = indexes[0];
         double bestDist = double.MaxValue;
         for (int i = 0; i < indexes.Length; i++)
         {

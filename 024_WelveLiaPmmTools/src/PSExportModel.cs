@@ -1,5 +1,3 @@
-using WelveLia.PmmCore.Common;
-using WelveLia.PmmCore.Helpers;
 using WelveLia.PmmCore.Schema;
 using System.ComponentModel.DataAnnotations;
 using System.Xml.Serialization;
@@ -20,6 +18,8 @@ namespace WelveLia.PmmTools
 
         [XmlElement("Types", Namespace = "")]
         public Types Types { get; private set; }
+
+        public static PSExportModel Create(Configuration configuration, List<ExportMap>? maps) => new(configuration, maps);
 
         /// <summary>
         /// Конструтор модели для экпорта в pmm и pmc

@@ -130,10 +130,10 @@ public class ScriptBuilder
                 Ref = _script.Logic.Id
             },
             Text = ActionName(e),
-            SelectedOptionId = e.EventType == EventType.TextInput ? 0 : 1,
+            SelectedOptionId = e.EventType == EventType.TypeInto ? 0 : 1,
             EnableStatus = true,
             ExceptionHandlingMode = "Default",
-            ActivityFullName = e.EventType == EventType.TextInput
+            ActivityFullName = e.EventType == EventType.TypeInto
                 ? "Activities.Desktop.EnterTextElement"
                 : "Activities.Desktop.ClickElement",
             PropertyValues = new List<PropertyValue>
@@ -157,9 +157,9 @@ public class ScriptBuilder
         var actionTitle = userEvent.EventType switch
         {
             EventType.LeftClick => "LeftClick",
-            EventType.TextInput => "TypeInto",
+            EventType.TypeInto => "TypeInto",
             EventType.RightClick => "RightClick",
-            EventType.DoubleLeftClick => "LeftDblClick",
+            EventType.LeftDblClick => "LeftDblClick",
             _ => ""
         };
         var translatedActionTitle = _translations.TryGetValue(actionTitle, out var translationValue)
@@ -172,7 +172,7 @@ public class ScriptBuilder
 
     private static PropertyValue GetTypeActionProperty(BaseUserEvent e)
     {
-        if (e.EventType == EventType.TextInput)
+        if (e.EventType == EventType.TypeInto)
         {
             return new PropertyValue
             {
@@ -189,7 +189,7 @@ public class ScriptBuilder
         {
             EventType.LeftClick => "Left",
             EventType.RightClick => "Right",
-            EventType.DoubleLeftClick => "Double",
+            EventType.LeftDblClick => "Double",
             _ => value.Content,
         };
 

@@ -68,8 +68,8 @@ public abstract class AbstractProcess : IProcess, IBpmnElement, IDataAssociation
     {
         get => Definition switch
         {
-            MultiInstanceLoopDefinition d when !d.IsSequential => [NotationElementMarkerType.Parallel],
-            MultiInstanceLoopDefinition => [NotationElementMarkerType.Sequential],
+            MultiInstanceLoopDefinition d when !d.IsSequential => [NotationElementMarkerType.ParallelMultiInstance],
+            MultiInstanceLoopDefinition => [NotationElementMarkerType.SequentialMultiInstance],
             StandardLoopDefinition => [NotationElementMarkerType.Loop],
             _ => []
         };

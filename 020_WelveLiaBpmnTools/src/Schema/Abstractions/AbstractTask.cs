@@ -43,8 +43,8 @@ public abstract class AbstractTask : INode, IBpmnElement, IDataAssociation, IMar
         // empty list, and each get returns a new list.
         get => Definition switch
         {
-            MultiInstanceLoopDefinition d when !d.IsSequential => [NotationElementMarkerType.Parallel],
-            MultiInstanceLoopDefinition => [NotationElementMarkerType.Sequential],
+            MultiInstanceLoopDefinition d when !d.IsSequential => [NotationElementMarkerType.ParallelMultiInstance],
+            MultiInstanceLoopDefinition => [NotationElementMarkerType.SequentialMultiInstance],
             StandardLoopDefinition => [NotationElementMarkerType.Loop],
             _ => []
         };

@@ -1,4 +1,5 @@
 using System.Text.Json.Serialization;
+using TaskRecorder.Shared.Enums;
 
 namespace TaskRecorder.Shared.Models.RecordingRules;
 

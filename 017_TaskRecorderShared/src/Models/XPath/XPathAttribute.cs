@@ -4,8 +4,6 @@ using System.Text.RegularExpressions;
 using TaskRecorder.Shared.Enums;
 using TaskRecorder.Shared.Helpers;
 using TaskRecorder.Shared.Parsers;
-using TaskRecorder.Shared.Serializers;
-using XPathParser;
 
 namespace TaskRecorder.Shared.Models.XPath;
 

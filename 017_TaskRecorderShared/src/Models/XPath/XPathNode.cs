@@ -36,7 +36,7 @@ public class XPathNode : IDisposable
     public bool IsEnabled { get; set; } = true;
 
     [DataMember]
-    public ReadOnlyCollection<XPathAttribute> Attributes { get; private set; } = new([]);
+    public ReadOnlyCollection<XPathAttribute> Attributes { get; internal set; } = new([]);
 
     [DataMember]
     public List<string> AttributeOperators { get; private set; } = [];

@@ -9,7 +9,7 @@ namespace TaskRecorder.Shared.Models.XPath;
 public class XPathSettings
 {
     [DataMember(Name = "Nodes")]
-    public ReadOnlyCollection<XPathNode> Nodes { get; private set; } = new([]);
+    public ReadOnlyCollection<XPathNode> Nodes { get; internal set; } = new([]);
 
     public string XPath
     {

@@ -84,7 +84,7 @@ internal class Accessible : AccessibilityBaseObject, IAccessible
     /// <summary>
     /// Returns one (service, path) pair per child, and a child may belong to a different service.
     /// </summary>
-    public Task<(string service, ObjectPath path)[]> GetChildrenAsync()
+    public Task<(string service, ObjectPath Reference)[]> GetChildrenAsync()
     {
         return Connection.CallMethodAsync(CreateMessage(), (Message m, object? s) => ReadMessage_arsoz(m, (AccessibilityBaseObject)s!), this);
         MessageBuffer CreateMessage()

@@ -1,5 +1,5 @@
 using System;
-using System.Reactive.Concurrency;
+using Avalonia.Threading;
 using System.Threading;
 using System.Threading.Tasks;
 using Avalonia;
@@ -55,7 +55,7 @@ public static class WindowHelper
 
         var tcs = new TaskCompletionSource<TResult>();
 
-        _ = AvaloniaScheduler.Instance.Schedule(() =>
+        Dispatcher.UIThread.Post(() =>
         {
             try
             {
@@ -63,7 +63,7 @@ public static class WindowHelper
                 // Cancelling closes the window on the UI thread. The task then completes through
                 // Closed with the selector's result, not as cancelled.
                 var cancellation = cancellationToken.Register(() =>
-                    Scheduler.Schedule(AvaloniaScheduler.Instance, () => window.Close()));
+                    Dispatcher.UIThread.Post(() => window.Close()));
                 EventHandler? onClosed = null;
                 onClosed = (sender, e) =>
                 {

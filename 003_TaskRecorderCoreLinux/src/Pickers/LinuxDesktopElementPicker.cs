@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Avalonia;
 using Splat;
 using TaskRecorder.Core.Linux.Pickers.Factory;
+using TaskRecorder.Shared.Contracts;
 using TaskRecorder.Shared.Enums;
 using TaskRecorder.Shared.Models;
 using TaskRecorder.Shared.Models.VisualElement;

@@ -35,4 +35,26 @@ public class SharedModelTests
         Assert.True(new TaskRecorderUnit { LicensedMode = LicensedMode.LightRecorderLicensed | LicensedMode.LightRecorderEnabled }
             .IsLightRecorderLicensedAndEnabled);
     }
+
+    [Fact]
+    public void XPathInfoNamesApplicationWindowAndTarget()
+    {
+        var info = TaskRecorder.Shared.Parsers.XPathParser.ParseXPathInfo(
+            "/application[@Name='gedit']/window[@Name='Doc']/panel/push_button[@Name='Save']");
+
+        Assert.Equal(("gedit", "Doc", "Save", "push_button"),
+            (info.ApplicationName, info.WindowName, info.TargetElementName, info.TargetElementType));
+    }
+
+    [Fact]
+    public void ClickOnAnIconIsNamedByItsButton()
+    {
+        var click = TaskRecorder.Shared.Helpers.WebEventHelper.ProcessWebEventAsync(new TaskRecorder.Shared.Models.Events.WebUserEvent
+        {
+            FullHtml = "<html><body><div id='m'><button class='btn'><img src='x.png'></button></div></body></html>",
+            XPath = "//img"
+        });
+
+        Assert.Equal(("button", ".btn", "btn"), (click.ControlType, click.ControlContent, click.NodeClass));
+    }
 }

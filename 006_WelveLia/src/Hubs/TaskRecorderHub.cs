@@ -98,6 +98,19 @@ public class TaskRecorderHub: Hub
         await _taskRecorderService.CacheRecorderHeartbeat(heartbeatRequest);
     }
 
+    /// <summary>
+    /// Stores the recorder's time zone and answers with the server time, which the recorder aligns
+    /// its record times with.
+    /// </summary>
+    public async Task SetRecorderMetaInfo(TaskRecorderHeartbeatRequest metaInfo)
+    {
+        var recorder = await _dbContext.TaskRecorders.FirstOrDefaultAsync(x => x.GuidIdentifier == metaInfo.RecorderGuid)
+            ?? throw new Exception("RecorderNotFound");
+        recorder.RecorderTimeZone = metaInfo.TimeZoneId;
+        await _dbContext.SaveChangesAsync();
+        await Clients.Caller.SendAsync("RecordTimeSync", _timeProvider.UtcNow);
+    }
+
     public async Task SetRecorderOffline(Guid recorderGuid)
     {
         _resolver.ConnectedRecorders.TryRemove(Context.ConnectionId, out _);

@@ -601,7 +601,7 @@ namespace TaskRecorder.Core.Models
                         return null;
                     }
 
-                    return new ChromiumElement(chromiumBrowser: this, tabId: TabId, id: id, frameId: long.Parse(result["frameId"].ToString()));
+                    return new ChromiumElement(browser: this, tabId: TabId, elementId: id, frameId: long.Parse(result["frameId"].ToString()));
                 }
                 else
                 {
@@ -612,7 +612,7 @@ namespace TaskRecorder.Core.Models
                         return null;
                     }
 
-                    return new ChromiumElement(chromiumBrowser: this, tabId: TabId, id: id, frameId: 0);
+                    return new ChromiumElement(browser: this, tabId: TabId, elementId: id, frameId: 0);
                 }
             }
             catch
@@ -650,7 +650,7 @@ namespace TaskRecorder.Core.Models
                         {
                             for (int i = 0; i < content.Count(); i++)
                             {
-                                elements.Add(new ChromiumElement(chromiumBrowser: this, tabId: TabId, id: long.Parse(content[i.ToString()].ToString()), frameId: frameId));
+                                elements.Add(new ChromiumElement(browser: this, tabId: TabId, elementId: long.Parse(content[i.ToString()].ToString()), frameId: frameId));
                             }
                         }
                         else
@@ -671,7 +671,7 @@ namespace TaskRecorder.Core.Models
                     {
                         long id = long.Parse(result[i.ToString()].ToString());
 
-                        elements.Add(new ChromiumElement(chromiumBrowser: this, tabId: TabId, id: id, frameId: 0));
+                        elements.Add(new ChromiumElement(browser: this, tabId: TabId, elementId: id, frameId: 0));
                     }
                 }
             }

@@ -39,7 +39,7 @@ public class WebRecorder : IEnableLogger
     {
         while (!ct.IsCancellationRequested)
         {
-            var nextAction = await Locator.Current.GetService<WebHostService>()
+            var nextAction = await Locator.Current.GetService<WebHostService.WebHostService>()
                 ?.SelectElementAsync(ElementSelectorOptions.Default, ct);
 
             await _recorder.AppendWebEvent(new WebUserEvent

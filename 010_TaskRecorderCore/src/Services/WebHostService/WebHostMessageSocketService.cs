@@ -2,6 +2,7 @@ using System.Buffers;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
+using TaskRecorder.Core.Services.Chromium;
 using TaskRecorder.Shared.Enums;
 using TaskRecorder.Shared.Exceptions;
 using TaskRecorder.Shared.Models;

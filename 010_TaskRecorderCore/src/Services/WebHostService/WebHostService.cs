@@ -27,12 +27,12 @@ public class WebHostService
                 if (item.EventType == BrowserEventType.Click)
                 {
                     result = new WebElementData(
-                        XPath: item.AbsoluteXPathToElement,
-                        FullHTML: item.FullHTML,
-                        LocalXPath: item.XPathToElement,
-                        Id: item.ElementId,
-                        Class: item.ElementClass,
-                        Name: item.ElementName);
+                        xpath: item.AbsoluteXPathToElement,
+                        fullHtml: item.FullHTML,
+                        relativeXpath: item.XPathToElement,
+                        id: item.ElementId,
+                        className: item.ElementClass,
+                        name: item.ElementName);
                     break;
                 }
             }

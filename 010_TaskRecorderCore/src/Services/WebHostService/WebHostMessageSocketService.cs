@@ -4,7 +4,6 @@ using System.Text;
 using System.Text.Json;
 using TaskRecorder.Core.Services.Chromium;
 using TaskRecorder.Shared.Enums;
-using TaskRecorder.Shared.Exceptions;
 using TaskRecorder.Shared.Models;
 using TaskRecorder.Shared.Models.JsonServices;
 using TaskRecorder.Shared.Services;

@@ -96,9 +96,9 @@ public class SapGuiVComponentElement : SapGuiElement, IEnableLogger
 
                 break;
             case GuiShell shell:
-                LogHost.Log(this).Info("Shell element");
-                LogHost.Log(this).Info("Subtype: " + shell.SubType);
-                LogHost.Log(this).Info("Text: " + shell.Text);
+                this.Log().Info("Shell element");
+                this.Log().Info("Subtype: " + shell.SubType);
+                this.Log().Info("Text: " + shell.Text);
 
                 switch (shell.SubType)
                 {

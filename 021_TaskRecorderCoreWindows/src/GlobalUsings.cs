@@ -1,0 +1,3 @@
+global using System.Runtime.Versioning;
+global using Splat;
+global using TaskRecorder.Shared.Contracts;

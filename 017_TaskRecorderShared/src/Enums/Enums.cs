@@ -128,7 +128,9 @@ public enum BrowserType
 
 public enum BrowserEventType
 {
-    Click
+    Click,
+    // The messaging host passes the extension's click on as "ClickElement".
+    ClickElement = Click
 }
 
 public enum ElementSearchBy
@@ -166,4 +168,76 @@ public enum PolicyFilterOperator
     NotEquals,
     IsEmpty,
     IsNotEmpty
+}
+
+/// <summary>
+/// MSAA roles of an element, by the names its XPath steps use.
+/// </summary>
+public enum AccessibleUIItemType
+{
+    NONE,
+    ALERT,
+    ANIMATION,
+    APPLICATION,
+    BORDER,
+    CARET,
+    CELL,
+    CHARACTER,
+    CHART,
+    CLIENT,
+    CLOCK,
+    COLUMN,
+    COLUMN_HEADER,
+    COMBO_BOX,
+    CURSOR,
+    DIAGRAM,
+    DIAL,
+    DIALOG,
+    DOCUMENT,
+    DROP_DOWN_BUTTON_GRID,
+    DROP_DOWN_BUTTON_MENU,
+    DROP_DOWN_LIST,
+    DROP_LIST,
+    EDIT,
+    EQUATION,
+    GRAPHIC,
+    GROUPING,
+    HELPBALLOON,
+    HOT_KEY_FIELD,
+    INDICATOR,
+    IP_ADDRESS,
+    LINK,
+    LIST,
+    LIST_ITEM,
+    MENU_BAR,
+    MENU_ITEM,
+    MENU_POPUP,
+    OUTLINE,
+    OUTLINE_BUTTON,
+    OUTLINE_ITEM,
+    PANE,
+    PROGRESS_BAR,
+    PROPERTY_PAGE,
+    PUSH_BUTTON,
+    RADIO_BUTTON,
+    ROW,
+    ROW_HEADER,
+    SCROLL_BAR,
+    SEPARATOR_ITEM,
+    SIZE_GRIP,
+    SLIDER,
+    SOUND,
+    SPIN_BUTTON,
+    SPLIT_BUTTON,
+    STATIC_TEXT,
+    STATUSBAR,
+    TAB,
+    TABLE,
+    TAB_LIST,
+    TITLE_BAR,
+    TOGGLE_BUTTON,
+    TOOL_BAR,
+    TOOL_TIP,
+    WHITE_SPACE,
+    WINDOW,
 }

@@ -47,7 +47,7 @@ public sealed class WebRecorderTests : IEventRecorder
 
     // The host passes the extension's click as eventType "ClickElement", which the selector parses as
     // a BrowserEventType name; 017's enum must take that name for Click.
-    [Fact(Skip = "Waits for 017: BrowserEventType has no ClickElement (= Click)")]
+    [Fact]
     public async Task BrowserClickFromTheHostBecomesAWebUserEvent()
     {
         var port = TestServer.FreePort();

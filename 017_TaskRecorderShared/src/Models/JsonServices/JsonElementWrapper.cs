@@ -16,6 +16,8 @@ public class JsonElementWrapper
         _element = element;
     }
 
+    public bool HasValue => _element.HasValue;
+
     /// <summary>
     /// Get methods need a present element of the matching kind. On an absent one, Value throws
     /// InvalidOperationException.

@@ -1,8 +1,6 @@
 using System.Text.Json.Serialization;
 using FluentValidation;
 using WelveLia.Application.DTOs.Enums;
-using WelveLia.Application.DTOs.Filter;
-using WelveLia.Application.Localization;
 
 namespace WelveLia.Application.DTOs.DataSets;
 

@@ -1,6 +1,4 @@
 using FluentValidation;
-using WelveLia.Application.DTOs.Filter;
-using WelveLia.Application.Localization;
 
 namespace WelveLia.Application.DTOs.DataSets;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text.Json;
 
-using WelveLia.Application.Constants;
 using WelveLia.Application.Interfaces;
 using WelveLia.Domain.Common.Constants;
 using WelveLia.Domain.Common.Enums;

@@ -1,5 +1,3 @@
-using WelveLia.Application.Commands;
-using WelveLia.Application.Responses;
 using System.ComponentModel.DataAnnotations;
 
 namespace WelveLia.Application.Commands.Map.Nodes

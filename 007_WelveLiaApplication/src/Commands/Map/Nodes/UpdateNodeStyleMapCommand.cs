@@ -1,5 +1,3 @@
-using WelveLia.Application.Commands;
-using WelveLia.Application.Responses;
 using WelveLia.Shared.Enums;
 
 namespace WelveLia.Application.Commands.Map.Nodes;

@@ -1,5 +1,3 @@
-using WelveLia.Application.Commands;
-using WelveLia.Application.Responses;
 
 namespace WelveLia.Application.Commands.Map.Nodes;
 

@@ -1,5 +1,3 @@
-using WelveLia.Application.Commands;
-using WelveLia.Application.Responses;
 using WelveLia.Shared.DTOs.ProcessModeling.Properties.Catalogs;
 using WelveLia.Shared.DTOs.ProcessModeling.Properties.FileEntity;
 using WelveLia.Shared.DTOs.ProcessModeling.Properties.OrgStructure;

@@ -1,5 +1,4 @@
 using WelveLia.Application.DTOs.DataSets;
-using WelveLia.Application.DTOs.Files;
 using WelveLia.Application.DTOs.OrgStruct;
 using WelveLia.Application.DTOs.ProcessModeling.Approval;
 using WelveLia.Application.DTOs.ProcessModeling.ApprovalTemplates;

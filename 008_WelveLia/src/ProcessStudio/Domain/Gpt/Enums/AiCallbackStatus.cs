@@ -1,4 +1,4 @@
-namespace ProcessStudio.Domain.Gpt.Enums
+namespace WelveLia.Domain.Gpt.Enums
 {
     /// <summary>
     /// Numbers are fixed explicitly. New statuses take 6 onward so existing ones keep theirs.

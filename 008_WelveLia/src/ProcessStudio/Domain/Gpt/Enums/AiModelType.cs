@@ -1,6 +1,6 @@
 using System.ComponentModel;
 
-namespace ProcessStudio.Domain.Gpt.Enums
+namespace WelveLia.Domain.Gpt.Enums
 {
     /// <summary>
     /// Values are explicit and non-contiguous (10, 13, 14, 15). Keep them when adding models.

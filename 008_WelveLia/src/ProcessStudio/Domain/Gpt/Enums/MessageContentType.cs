@@ -1,4 +1,4 @@
-namespace ProcessStudio.Domain.Gpt.Enums
+namespace WelveLia.Domain.Gpt.Enums
 {
     /// <summary>
     /// Text is 0, so content with no type set reads as Text.

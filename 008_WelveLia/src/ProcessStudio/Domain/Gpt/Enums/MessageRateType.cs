@@ -1,4 +1,4 @@
-namespace ProcessStudio.Domain.Gpt.Enums
+namespace WelveLia.Domain.Gpt.Enums
 {
     /// <summary>
     /// None is 0, so a message never rated reads as None.

@@ -1,4 +1,4 @@
-namespace ProcessStudio.Domain.Gpt.Enums
+namespace WelveLia.Domain.Gpt.Enums
 {
     /// <summary>
     /// User is 0, so a role left unset reads as User.

@@ -1,4 +1,4 @@
-namespace ProcessStudio.Domain.Gpt.Enums
+namespace WelveLia.Domain.Gpt.Enums
 {
     /// <summary>
     /// Numbering starts at 1, so 0 matches neither Append nor Replace.

@@ -1,4 +1,4 @@
-namespace ProcessStudio.Domain.ProcessModeling.Enums
+namespace WelveLia.Domain.ProcessModeling.Enums
 {
     /// <summary>
     /// User is 0, so an unset type reads as User.

@@ -1,4 +1,4 @@
-namespace ProcessStudio.Domain.ProcessModeling.Enums;
+namespace WelveLia.Domain.ProcessModeling.Enums;
 
 /// <summary>
 /// Default is implicitly 0, so reordering the members swaps both numbers.

@@ -1,4 +1,4 @@
-namespace ProcessStudio.Domain.ProcessModeling.Enums;
+namespace WelveLia.Domain.ProcessModeling.Enums;
 
 /// <summary>
 /// Distinguishes comments on the map itself from comments in the approval discussion.

@@ -1,4 +1,4 @@
-namespace ProcessStudio.Domain.ProcessModeling.Enums
+namespace WelveLia.Domain.ProcessModeling.Enums
 {
     /// <summary>
     /// InitiatingMessage is 0, so a connector with no marker set reads as an initiating message.

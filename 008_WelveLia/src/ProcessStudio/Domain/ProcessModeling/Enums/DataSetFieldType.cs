@@ -1,6 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 
-namespace ProcessStudio.Domain.ProcessModeling.Enums
+namespace WelveLia.Domain.ProcessModeling.Enums
 {
     /// <summary>
     /// Column is 1 and Function is 2, so 0 matches neither.

@@ -1,6 +1,6 @@
 using System.ComponentModel;
 
-namespace ProcessStudio.Domain.ProcessModeling.Enums
+namespace WelveLia.Domain.ProcessModeling.Enums
 {
     /// <summary>
     /// Only MSSQL and QVD carry a Description. The others have none.

@@ -1,4 +1,4 @@
-namespace ProcessStudio.Domain.ProcessModeling.Enums
+namespace WelveLia.Domain.ProcessModeling.Enums
 {
     /// <summary>
     /// Each value includes its leading dot, the form Path.GetExtension returns.

@@ -1,4 +1,4 @@
-namespace ProcessStudio.Domain.ProcessModeling.Enums;
+namespace WelveLia.Domain.ProcessModeling.Enums;
 
 /// <summary>
 /// Numbering starts at 1, so 0 is neither Pool nor Association.

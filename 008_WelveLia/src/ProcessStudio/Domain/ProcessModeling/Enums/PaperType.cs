@@ -1,4 +1,4 @@
-namespace ProcessStudio.Domain.ProcessModeling.Enums;
+namespace WelveLia.Domain.ProcessModeling.Enums;
 
 /// <summary>
 /// Numbers are explicit and do not follow sheet order: A1 is 4 and A5 is 5.

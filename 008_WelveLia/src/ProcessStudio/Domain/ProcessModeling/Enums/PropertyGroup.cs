@@ -1,4 +1,4 @@
-namespace ProcessStudio.Domain.ProcessModeling.Enums;
+namespace WelveLia.Domain.ProcessModeling.Enums;
 
 /// <summary>
 /// Purpose-based group of ReferenceModelProperty — drives UI grouping and

@@ -1,6 +1,6 @@
 using System.ComponentModel;
 
-namespace ProcessStudio.Domain.ProcessModeling.Enums
+namespace WelveLia.Domain.ProcessModeling.Enums
 {
     /// <summary>
     /// Description gives the extension with its dot. docx and pdf carry no Description.

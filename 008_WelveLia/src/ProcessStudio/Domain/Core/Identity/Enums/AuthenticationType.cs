@@ -1,4 +1,4 @@
-namespace ProcessStudio.Domain.Core.Identity.Enums
+namespace WelveLia.Domain.Core.Identity.Enums
 {
     /// <summary>
     /// Every value is explicit, so reordering members keeps their numbers unchanged.

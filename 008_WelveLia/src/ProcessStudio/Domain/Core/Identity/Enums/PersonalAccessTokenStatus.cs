@@ -1,4 +1,4 @@
-namespace ProcessStudio.Domain.Core.Identity.Enums;
+namespace WelveLia.Domain.Core.Identity.Enums;
 
 /// <summary>
 /// Numbering starts at 1, so a zero value matches no status.

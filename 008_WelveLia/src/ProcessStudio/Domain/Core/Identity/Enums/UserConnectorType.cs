@@ -1,4 +1,4 @@
-namespace ProcessStudio.Domain.Core.Identity.Enums
+namespace WelveLia.Domain.Core.Identity.Enums
 {
     /// <summary>
     /// No member is 0, so an unset default value matches no connector type.

@@ -1,6 +1,6 @@
 using QLicenseCore;
 
-namespace ProcessStudio.Domain.Core.Licensing.Interface
+namespace WelveLia.Domain.Core.Licensing.Interface
 {
     /// <summary>
     /// StartDate and EndDate are non-nullable, so a license that never sets them still holds

@@ -1,6 +1,6 @@
 using ProcessStudio.Shared.Models;
 
-namespace ProcessStudio.Domain.Core.Licensing.Interface
+namespace WelveLia.Domain.Core.Licensing.Interface
 {
     /// <summary>
     /// Adds PolicyFilter lists to anything switched on or off through Enable.

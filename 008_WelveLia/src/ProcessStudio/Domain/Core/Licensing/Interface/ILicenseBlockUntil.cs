@@ -1,4 +1,4 @@
-namespace ProcessStudio.Domain.Core.Licensing.Interface;
+namespace WelveLia.Domain.Core.Licensing.Interface;
 
 /// <summary>
 /// Prolongation of trial PM license.

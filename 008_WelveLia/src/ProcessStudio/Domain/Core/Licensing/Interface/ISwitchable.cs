@@ -1,4 +1,4 @@
-namespace ProcessStudio.Domain.Core.Licensing.Interface
+namespace WelveLia.Domain.Core.Licensing.Interface
 {
     public interface ISwitchable
     {

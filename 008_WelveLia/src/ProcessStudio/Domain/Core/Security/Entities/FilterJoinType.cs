@@ -1,6 +1,6 @@
 using System.ComponentModel;
 
-namespace ProcessStudio.Domain.Core.Security.Entities
+namespace WelveLia.Domain.Core.Security.Entities
 {
     /// <summary>
     /// And is 0, so an unset join type reads as And.

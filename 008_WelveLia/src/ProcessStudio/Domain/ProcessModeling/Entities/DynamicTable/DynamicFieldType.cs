@@ -1,4 +1,4 @@
-namespace ProcessStudio.Domain.ProcessModeling.Entities.DynamicTable;
+namespace WelveLia.Domain.ProcessModeling.Entities.DynamicTable;
 
 /// <summary>
 /// Simple is 0, so a field with no type set counts as Simple.

@@ -1,4 +1,4 @@
-namespace ProcessStudio.Domain.ProcessModeling.Entities.Matrix;
+namespace WelveLia.Domain.ProcessModeling.Entities.Matrix;
 
 /// <summary>
 /// Validation error types for matrix axis configuration.

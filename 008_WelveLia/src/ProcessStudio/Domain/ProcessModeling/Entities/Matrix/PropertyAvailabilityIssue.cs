@@ -1,4 +1,4 @@
-namespace ProcessStudio.Domain.ProcessModeling.Entities.Matrix;
+namespace WelveLia.Domain.ProcessModeling.Entities.Matrix;
 
 /// <summary>
 /// Types of issues that can occur when a property is not available for the current user.

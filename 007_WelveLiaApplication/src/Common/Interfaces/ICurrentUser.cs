@@ -1,0 +1,7 @@
+namespace WelveLia.Application.Common.Interfaces;
+
+public interface ICurrentUser
+{
+    Guid GetUserId();
+    bool IsInRole(string role);
+}

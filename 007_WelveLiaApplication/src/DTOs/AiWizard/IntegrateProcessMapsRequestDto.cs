@@ -1,5 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using WelveLia.Application.DTOs.Maps;
 
 namespace WelveLia.Application.DTOs.AiWizard;
 

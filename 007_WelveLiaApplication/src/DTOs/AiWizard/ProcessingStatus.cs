@@ -1,4 +1,3 @@
-using WelveLia.Application.DTOs.GptMapReminder;
 using System.Runtime.Serialization;
 using System.Text.Json.Serialization;
 using Newtonsoft.Json;

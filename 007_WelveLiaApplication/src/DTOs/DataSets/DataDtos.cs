@@ -1,4 +1,3 @@
-using WelveLia.Application.DTOs.ProcessModeling.ObjectPackage;
 using WelveLia.Application.DTOs.TaskRecorder;
 using WelveLia.Application.DTOs.TaskRecorder.RecordingRules;
 using WelveLia.Domain.Common.Enums;

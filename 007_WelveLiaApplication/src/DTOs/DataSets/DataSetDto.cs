@@ -1,6 +1,5 @@
 using System.Text.Json.Serialization;
 using FluentValidation;
-using WelveLia.Application.DTOs.Enums;
 
 namespace WelveLia.Application.DTOs.DataSets;
 

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Text.Json;
 
 using WelveLia.Application.Interfaces;
-using WelveLia.Domain.Common.Constants;
 using WelveLia.Domain.Common.Enums;
-using WelveLia.Domain.Models.Results;
 using WelveLia.Domain.ProcessModeling.Entities.DataSets;
 using WelveLia.Domain.ProcessModeling.Enums;
 

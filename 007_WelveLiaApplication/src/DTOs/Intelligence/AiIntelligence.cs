@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using WelveLia.Application.DTOs.Common;
-using WelveLia.Application.DTOs.Core.Settings.NodeSettingsType;
 
 namespace WelveLia.Application.DTOs.Intelligence;
 

@@ -1,4 +1,3 @@
-using WelveLia.Domain.Core.AiAssistant;
 
 namespace WelveLia.Application.Interfaces.Ai;
 

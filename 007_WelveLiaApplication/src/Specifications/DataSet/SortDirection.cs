@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using WelveLia.Resources;
 
 namespace WelveLia.Application.Specifications.DataSet;
 

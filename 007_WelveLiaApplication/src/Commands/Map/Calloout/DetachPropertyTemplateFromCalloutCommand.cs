@@ -1,4 +1,3 @@
-using WelveLia.Application.Interfaces.Map;
 
 namespace WelveLia.Application.Commands.Map.Calloout;
 

@@ -1,4 +1,3 @@
-using WelveLia.Domain.DataSets.ObjectSource;
 
 namespace WelveLia.Application.DTOs.DataSets.ObjectSource;
 

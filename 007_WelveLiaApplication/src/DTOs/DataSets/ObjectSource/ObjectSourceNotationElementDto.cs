@@ -1,6 +1,5 @@
 using System.Text.Json.Serialization;
 
-using WelveLia.Domain.DataSets.ObjectSource;
 
 namespace WelveLia.Application.DTOs.DataSets.ObjectSource;
 

@@ -1,4 +1,3 @@
-using WelveLia.Application.DTOs.DataSets.TableManagementMigrationLock;
 using WelveLia.Domain.ProcessModeling.Enums;
 
 namespace WelveLia.Application.DTOs.DataSets.ObjectSource;

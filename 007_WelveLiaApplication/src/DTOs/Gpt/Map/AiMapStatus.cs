@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using WelveLia.Application.DTOs.Gpt.Map.Configuration;
 
 namespace WelveLia.Application.DTOs.Gpt.Map;
 

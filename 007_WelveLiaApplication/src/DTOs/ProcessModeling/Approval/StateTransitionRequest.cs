@@ -1,5 +1,3 @@
-using WelveLia.Domain.Features.ProcessModeling.Approval.StateMachine;
-using WelveLia.Domain.Features.ProcessModeling.Approval.StateMachine.Base;
 using WelveLia.Shared.Enums;
 
 namespace WelveLia.Application.DTOs.ProcessModeling.Approval;

@@ -1,4 +1,3 @@
-using WelveLia.Domain.Directory.Enums;
 using WelveLia.Domain.ProcessModeling.Enums;
 using WelveLia.Shared.Enums;
 

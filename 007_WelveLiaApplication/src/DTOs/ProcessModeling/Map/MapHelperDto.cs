@@ -1,4 +1,3 @@
-using WelveLia.Domain.ProcessModeling.Entities.Map.Nodes;
 
 namespace WelveLia.Application.DTOs.ProcessModeling.Map;
 

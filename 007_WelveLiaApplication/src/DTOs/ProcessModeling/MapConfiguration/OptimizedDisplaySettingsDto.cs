@@ -1,5 +1,4 @@
 using WelveLia.DTOs.Core.Resources;
-using WelveLia.Domain.Enums;
 using WelveLia.Application.DTOs.ProcessModeling.Properties;
 
 namespace WelveLia.Application.DTOs.ProcessModeling.MapConfiguration;

@@ -3,7 +3,6 @@ using WelveLia.Application.DTOs.Common;
 using WelveLia.Application.DTOs.ProcessModeling.Map;
 using WelveLia.Application.DTOs.ProcessModeling.Validation;
 using WelveLia.Application.DTOs.TaskRecorder.RecordingRules;
-using WelveLia.Domain.ProcessModeling.Entities.Map.Nodes;
 
 namespace WelveLia.Application.DTOs.ProcessModeling.Tree;
 

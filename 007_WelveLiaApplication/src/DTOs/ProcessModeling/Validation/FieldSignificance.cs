@@ -5,9 +5,6 @@ using WelveLia.Application.DTOs.OrgStruct;
 using WelveLia.Application.DTOs.ProcessModeling.Approval;
 using WelveLia.Application.DTOs.ProcessModeling.ApprovalTemplates;
 using WelveLia.Application.DTOs.ProcessModeling.Map;
-using WelveLia.Application.DTOs.ProcessModeling.NotationsAndObjects;
-using WelveLia.Application.DTOs.ProcessModeling.ObjectPackage;
-using WelveLia.Application.DTOs.ProcessModeling.Variants;
 using WelveLia.Application.DTOs.TaskRecorder;
 using WelveLia.Application.DTOs.TaskRecorder.RecordingRules;
 

@@ -3,13 +3,10 @@ using WelveLia.Application.DTOs.OrgStruct;
 using WelveLia.Application.DTOs.ProcessModeling.Approval;
 using WelveLia.Application.DTOs.ProcessModeling.ApprovalTemplates;
 using WelveLia.Application.DTOs.ProcessModeling.Map;
-using WelveLia.Application.DTOs.ProcessModeling.Response;
 using WelveLia.Application.DTOs.ProcessModeling.Validation;
-using WelveLia.Application.DTOs.ProcessModeling.Variants;
 using WelveLia.Application.DTOs.TaskRecorder;
 using WelveLia.Application.DTOs.TaskRecorder.RecordingRules;
 using WelveLia.Domain.Common.Enums;
-using WelveLia.Domain.Core.Files.Extensions;
 
 namespace WelveLia.Application.DTOs.ProcessModeling.Versioning;
 

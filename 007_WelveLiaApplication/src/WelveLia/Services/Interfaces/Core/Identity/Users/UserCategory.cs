@@ -1,5 +1,4 @@
 using WelveLia.Application.DTOs.Core.Identity;
-using WelveLia.Application.Specifications.User;
 
 namespace WelveLia.Services.Interfaces.Core.Identity.Users;
 

@@ -1,4 +1,3 @@
-using WelveLia.DTOs.Common;
 
 namespace WelveLia.Services.Interfaces.Core.Identity.Users;
 

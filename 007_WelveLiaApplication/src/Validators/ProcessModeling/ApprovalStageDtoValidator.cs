@@ -27,9 +27,9 @@ public class ApprovalStageDtoValidator : AbstractValidator<ApprovalStageDto>, IS
             .IsInEnum()
             .WithMessage(localizer["InvalidSuccessPrinciple"]);
 
-        // The percentage is checked only under AtLeastPercentage. Both bounds are inclusive, so 0
+        // The percentage is checked only under Percentage. Both bounds are inclusive, so 0
         // and 100 pass.
-        When(x => x.SuccessPrinciple == ApprovalSuccessPrinciple.AtLeastPercentage, () =>
+        When(x => x.SuccessPrinciple == ApprovalSuccessPrinciple.Percentage, () =>
         {
             RuleFor(x => x.PercentageRequired)
                 .NotNull()

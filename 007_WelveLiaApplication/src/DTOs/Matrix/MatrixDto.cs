@@ -16,14 +16,12 @@ public sealed record MatrixDto
     public List<MatrixAxisDto> AdditionalProperties { get; init; } = [];
 }
 
-/// <summary>A matrix in the list: id, name, description and audit times.</summary>
+/// <summary>A matrix in the list: id, name and description.</summary>
 public sealed record MatrixListItemDto
 {
     public Guid Id { get; init; }
     public string? Name { get; init; }
     public string? Description { get; init; }
-    public DateTime CreatedOn { get; init; }
-    public DateTime? LastModifiedOn { get; init; }
 }
 
 /// <summary>The axes of a matrix to create or update; a null Row clears the row axis.</summary>

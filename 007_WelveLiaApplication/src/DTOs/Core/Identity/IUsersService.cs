@@ -2,12 +2,9 @@ using System.Collections;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json.Linq;
 using WelveLia.Application.DTOs.Common;
-using WelveLia.Application.DTOs.Core.Files;
 using WelveLia.Application.DTOs.Core.Identity; 
 using WelveLia.Infrastructure.Identity;
 using WelveLia.Domain.Core.Identity.Enitities;
-using WelveLia.Domain.Core.Logging;
-using WelveLia.Domain.Models;
 using WelveLia.Shared.Models;
 using WelveLia.Shared.Operations;
 

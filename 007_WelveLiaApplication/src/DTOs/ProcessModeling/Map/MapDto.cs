@@ -1,6 +1,5 @@
 using System.Text.Json.Serialization;
 using WelveLia.Application.DTOs.Core.Identity;
-using WelveLia.Application.DTOs.Directory.Department;
 using WelveLia.Application.DTOs.ProcessModeling.Approval;
 using WelveLia.Application.DTOs.ProcessModeling.Notation;
 using WelveLia.Domain.ProcessModeling.Enums;

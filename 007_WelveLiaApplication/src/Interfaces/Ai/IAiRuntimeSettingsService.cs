@@ -1,3 +1,4 @@
+using WelveLia.Domain.Core.AiAssistant;
 
 namespace WelveLia.Application.Interfaces.Ai;
 

@@ -106,15 +106,15 @@ public static class KpiEvaluator
         };
 
         // Both values are rounded before the clamp, so a met target never shows a negative
-        // deviation. For example, a P95 of 52.34 h against 48 h gives Actual 52.3 and Variance
+        // deviation. For example, a P95 of 52.34 h against 48 h gives ActualValue 52.3 and BreachMagnitude
         // 4.3.
         return new KpiOutcome(
             target,
             evaluation,
-            Actual: Round(slaCriterion),
-            Variance: Math.Max(0d, Round(slaCriterion - target.TargetValue)),
-            ViolatingCount: violating.Count,
-            KeyValues: violating.Take(DrillCases).Select(d => d.CaseId).ToList(),
+            ActualValue: Round(slaCriterion),
+            BreachMagnitude: Math.Max(0d, Round(slaCriterion - target.TargetValue)),
+            ViolatingCaseCount: violating.Count,
+            ViolatingCases: violating.Take(DrillCases).Select(d => d.CaseId).ToList(),
             Evidence: evidence);
     }
 
@@ -158,10 +158,10 @@ public static class KpiEvaluator
         return new KpiOutcome(
             target,
             evaluation,
-            Actual: Round(actualHours),
-            Variance: Math.Max(0d, Round(actualHours - target.TargetValue)),
-            ViolatingCount: violatingByCase.Count,
-            KeyValues: violatingByCase.OrderByDescending(item => item.LongestHours)
+            ActualValue: Round(actualHours),
+            BreachMagnitude: Math.Max(0d, Round(actualHours - target.TargetValue)),
+            ViolatingCaseCount: violatingByCase.Count,
+            ViolatingCases: violatingByCase.OrderByDescending(item => item.LongestHours)
                 .Take(DrillCases).Select(item => item.CaseId).ToList(),
             Evidence: evidence);
     }
@@ -206,10 +206,10 @@ public static class KpiEvaluator
         return new KpiOutcome(
             target,
             evaluation,
-            Actual: Round(averageHours),
-            Variance: Math.Max(0d, Round(averageHours - target.TargetValue)),
-            ViolatingCount: violating.Count,
-            KeyValues: violating.Take(DrillCases).Select(item => item.CaseId).ToList(),
+            ActualValue: Round(averageHours),
+            BreachMagnitude: Math.Max(0d, Round(averageHours - target.TargetValue)),
+            ViolatingCaseCount: violating.Count,
+            ViolatingCases: violating.Take(DrillCases).Select(item => item.CaseId).ToList(),
             Evidence: evidence);
     }
 
@@ -257,10 +257,10 @@ public static class KpiEvaluator
         return new KpiOutcome(
             target,
             evaluation,
-            Actual: Round(ratePercent),
-            Variance: Math.Max(0d, Round(ratePercent - target.TargetValue)),
-            ViolatingCount: casesWithRework.Count,
-            KeyValues: casesWithRework.OrderByDescending(c => c.ExcessOccurrences)
+            ActualValue: Round(ratePercent),
+            BreachMagnitude: Math.Max(0d, Round(ratePercent - target.TargetValue)),
+            ViolatingCaseCount: casesWithRework.Count,
+            ViolatingCases: casesWithRework.OrderByDescending(c => c.ExcessOccurrences)
                 .Take(DrillCases).Select(c => c.CaseId).ToList(),
             Evidence: evidence);
     }
@@ -278,7 +278,7 @@ public static class KpiEvaluator
         var averageCases = series.Average(entry => entry.CompletedCases);
         var worstPeriodCases = series.Min(entry => entry.CompletedCases);
         // The direction is reversed here: the target is a minimum, so falling below it is a
-        // violation and Variance is measured as target minus actual.
+        // violation and BreachMagnitude is measured as target minus actual.
         var evaluation = averageCases < target.TargetValue ? "violated" : "met";
 
         var evidence = new ValueEvidenceItem[]
@@ -293,10 +293,10 @@ public static class KpiEvaluator
         return new KpiOutcome(
             target,
             evaluation,
-            Actual: Round(averageCases),
-            Variance: Math.Max(0d, Round(target.TargetValue - averageCases)),
-            ViolatingCount: 0,
-            KeyValues: Array.Empty<string>(),
+            ActualValue: Round(averageCases),
+            BreachMagnitude: Math.Max(0d, Round(target.TargetValue - averageCases)),
+            ViolatingCaseCount: 0,
+            ViolatingCases: Array.Empty<string>(),
             Evidence: evidence);
     }
 
@@ -309,16 +309,16 @@ public static class KpiEvaluator
             .ToList();
 
     /// <summary>
-    /// Actual is null rather than zero, so a not-applicable outcome cannot be mistaken for a
+    /// ActualValue is null rather than zero, so a not-applicable outcome cannot be mistaken for a
     /// measured value.
     /// </summary>
     private static KpiOutcome NotApplicable(KpiTarget target, string reason) => new(
         target,
         "not-applicable",
-        Actual: null,
-        Variance: 0d,
-        ViolatingCount: 0,
-        KeyValues: Array.Empty<string>(),
+        ActualValue: null,
+        BreachMagnitude: 0d,
+        ViolatingCaseCount: 0,
+        ViolatingCases: Array.Empty<string>(),
         Evidence: new ValueEvidenceItem[] { new("Причина", reason) });
 
     /// <summary>

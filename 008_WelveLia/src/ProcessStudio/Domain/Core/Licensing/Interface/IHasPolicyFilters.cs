@@ -1,4 +1,4 @@
-using ProcessStudio.Shared.Models;
+using WelveLia.Shared.Models;
 
 namespace WelveLia.Domain.Core.Licensing.Interface
 {

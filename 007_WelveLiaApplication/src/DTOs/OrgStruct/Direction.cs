@@ -12,5 +12,10 @@ public enum Direction
     /// </summary>
     Child,     // по дереву DescendantNode
     Parent,    // по дереву AncestorNode
-    Relation   // по связям OrgStructRelationshipType
+    Relation,  // по связям OrgStructRelationshipType
+
+    /// <summary>
+    /// The older name of Child: the step goes out from a parent to its child.
+    /// </summary>
+    Outgoing = Child
 }

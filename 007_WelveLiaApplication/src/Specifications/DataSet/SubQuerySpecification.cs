@@ -37,7 +37,7 @@ public class SubQuerySpecification
         return organizationalStructureGraphDto.Direction switch
         {
             // root as "parent" with children as "child"
-            EdgeDirection.Outgoing => new SubQuerySpecification
+            Direction.Outgoing => new SubQuerySpecification
             {
                 DataSet = organizationalStructureGraphDto.Relationship.ChildDataSet,
                 JoinSpecifications = [],

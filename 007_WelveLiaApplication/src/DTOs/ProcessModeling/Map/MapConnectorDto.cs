@@ -44,13 +44,13 @@ public record MapConnectorDto : MapBaseConnectorDto
     /// Source connection handle (extracted from SourceAnchor).
     /// </summary>
     [JsonIgnore]
-    public string? SourceHandle => ConnectorAnchors.ToNearestLegacyHandle(Data?.SourceAnchor, isSource: true);
+    public string? SourceHandle => ConnectorAnchors.ToNearestLegacyHandle(Data?.SourceAnchor, source: true);
 
     /// <summary>
     /// Target connection handle (extracted from TargetAnchor).
     /// </summary>
     [JsonIgnore]
-    public string? TargetHandle => ConnectorAnchors.ToNearestLegacyHandle(Data?.TargetAnchor, isSource: false);
+    public string? TargetHandle => ConnectorAnchors.ToNearestLegacyHandle(Data?.TargetAnchor, source: false);
 
     /// <summary>
     /// Creates a MapConnectorDto from a ConnectorState domain object.

@@ -35,7 +35,7 @@ internal static class IisConfigurationHelper
 	/// Windows check.
 	/// </summary>
 	[SupportedOSPlatform("windows")]
-	public static void ConfigureIisOptions(IServiceCollection services)
+	public static void ConfigureIisOptions(this IServiceCollection services)
 	{
 
 		services.Configure<IISServerOptions>(options =>

@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 using Hangfire;
 using MicroElements.OpenApi.FluentValidation;
 using MicroElements.Swashbuckle.FluentValidation.AspNetCore;
-using Microsoft.OpenApi.Models;
+using Microsoft.OpenApi;
 using WelveLia.Helpers;
 using WelveLia.Swagger.Filters;
 using Swashbuckle.AspNetCore.Filters;
@@ -53,21 +53,14 @@ internal static class Startup
 				// separate requirements are alternatives. So either the bearer token or the
 				// personal token satisfies the docs; putting both schemes in one requirement would
 				// demand both.
-				options.AddSecurityRequirement(
+				options.AddSecurityRequirement(document =>
 					new OpenApiSecurityRequirement
 					{
 						{
-							new OpenApiSecurityScheme
-							{
-								// Id must equal the name given to AddSecurityDefinition exactly,
-								// or the reference points at nothing.
-								Reference = new OpenApiReference
-								{
-									Type = ReferenceType.SecurityScheme,
-									Id = "Bearer"
-								}
-							},
-							Array.Empty<string>()
+							// Id must equal the name given to AddSecurityDefinition exactly,
+							// or the reference points at nothing.
+							new OpenApiSecuritySchemeReference("Bearer", document),
+							[]
 						}
 					});
 
@@ -79,20 +72,13 @@ internal static class Startup
 					Type = SecuritySchemeType.ApiKey
 				});
 
-				options.AddSecurityRequirement(
+				options.AddSecurityRequirement(document =>
 					new OpenApiSecurityRequirement
 					{
 						{
-							new OpenApiSecurityScheme
-							{
-								// Тут super важно подставлять правильный Scheme
-								Reference = new OpenApiReference
-								{
-									Type = ReferenceType.SecurityScheme,
-									Id = "Personal Access Token"
-								}
-							},
-							Array.Empty<string>()
+							// Тут super важно подставлять правильный Scheme
+							new OpenApiSecuritySchemeReference("Personal Access Token", document),
+							[]
 						}
 					});
 

@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Serialization;
-using Microsoft.OpenApi.Any;
-using Microsoft.OpenApi.Models;
+using System.Text.Json.Nodes;
+using Microsoft.OpenApi;
 using WelveLia.Application.Commands.Map;
 using Swashbuckle.AspNetCore.SwaggerGen;
 
@@ -17,8 +17,9 @@ public sealed class BaseMapCommandSchemaFilter : ISchemaFilter
 {
     private const string DiscriminatorPropertyName = "commandType";
 
-    public void Apply(OpenApiSchema schema, SchemaFilterContext context)
+    public void Apply(IOpenApiSchema openApiSchema, SchemaFilterContext context)
     {
+        if (openApiSchema is not OpenApiSchema schema) return;
         // Only the base schema is changed; derived schemas stay as generated.
         if (context.Type != typeof(BaseMapCommand))
             return;
@@ -33,27 +34,20 @@ public sealed class BaseMapCommandSchemaFilter : ISchemaFilter
         schema.Discriminator = new OpenApiDiscriminator
         {
             PropertyName = DiscriminatorPropertyName,
-            Mapping = derivedTypes.ToDictionary(d => d.Discriminator, d => $"#/components/schemas/{d.Type.Name}")
+            Mapping = derivedTypes.ToDictionary(d => d.Discriminator, d => new OpenApiSchemaReference(d.Type.Name))
         };
 
-        schema.Properties ??= new Dictionary<string, OpenApiSchema>(StringComparer.OrdinalIgnoreCase);
+        schema.Properties ??= new Dictionary<string, IOpenApiSchema>(StringComparer.OrdinalIgnoreCase);
         // Lists every discriminator as an allowed value and uses the first one found as the
         // example.
         schema.Properties[DiscriminatorPropertyName] = new OpenApiSchema
         {
-            Type = "string",
-            Enum = derivedTypes.Select(d => (IOpenApiAny)new OpenApiString(d.Discriminator)).ToList(),
-            Example = new OpenApiString(derivedTypes[0].Discriminator)
+            Type = JsonSchemaType.String,
+            Enum = derivedTypes.Select(d => (JsonNode)JsonValue.Create(d.Discriminator)).ToList(),
+            Example = JsonValue.Create(derivedTypes[0].Discriminator)
         };
 
-        schema.OneOf = derivedTypes.Select(d => new OpenApiSchema
-        {
-            Reference = new OpenApiReference
-            {
-                Id = d.Type.Name,
-                Type = ReferenceType.Schema
-            }
-        }).ToList();
+        schema.OneOf = derivedTypes.Select(d => (IOpenApiSchema)new OpenApiSchemaReference(d.Type.Name)).ToList();
     }
 
     /// <summary>

@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using Microsoft.OpenApi.Models;
+using Microsoft.OpenApi;
 using Swashbuckle.AspNetCore.SwaggerGen;
 using Environment = System.Environment;
 
@@ -15,12 +15,12 @@ public class EnumTypesDescriptionDocumentFilter : IDocumentFilter
     public void Apply(OpenApiDocument swaggerDoc, DocumentFilterContext context)
     {
         var allParameters = swaggerDoc.Paths.Values
-            .SelectMany(p => p.Operations.Values.SelectMany(v => v.Parameters))
+            .SelectMany(p => p.Operations?.Values.SelectMany(v => v.Parameters ?? []) ?? [])
             .Where(p => p.In == ParameterLocation.Query);
 
         foreach (var parameter in allParameters)
         {
-            var modelName = parameter.Schema.Reference?.Id;
+            var modelName = (parameter.Schema as OpenApiSchemaReference)?.Reference.Id;
             if (!string.IsNullOrEmpty(modelName))
             {
                 // Puts the link on a new line after any existing text; an empty description gets

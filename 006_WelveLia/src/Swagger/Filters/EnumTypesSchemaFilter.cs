@@ -1,5 +1,5 @@
-using Microsoft.OpenApi.Any;
-using Microsoft.OpenApi.Models;
+using System.Text.Json.Nodes;
+using Microsoft.OpenApi;
 using Swashbuckle.AspNetCore.SwaggerGen;
 using System;
 using System.ComponentModel;
@@ -11,8 +11,9 @@ namespace WelveLia.Swagger.Filters
 {
     public class EnumTypesSchemaFilter : ISchemaFilter
     {
-        public void Apply(OpenApiSchema schema, SchemaFilterContext context)
+        public void Apply(IOpenApiSchema openApiSchema, SchemaFilterContext context)
         {
+            if (openApiSchema is not OpenApiSchema schema) return;
             var sb = new StringBuilder();
             var t = context.Type;
             // Only enum types whose schema already lists values are touched. Other schemas keep

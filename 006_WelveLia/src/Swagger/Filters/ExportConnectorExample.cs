@@ -1,35 +1,36 @@
-using Microsoft.OpenApi.Any;
-using Microsoft.OpenApi.Models;
+using System.Text.Json.Nodes;
+using Microsoft.OpenApi;
 using WelveLia.PmmCore.Schema;
 using Swashbuckle.AspNetCore.SwaggerGen;
 namespace WelveLia.Swagger.Filters
 {
     public class ExportConnectorExample : ISchemaFilter
     {
-        public void Apply(OpenApiSchema schema, SchemaFilterContext context)
+        public void Apply(IOpenApiSchema openApiSchema, SchemaFilterContext context)
         {
+            if (openApiSchema is not OpenApiSchema schema) return;
             // Exact type match, so types derived from ExportConnector get no example.
             if (context.Type == typeof(ExportConnector))
             {
                 // sourcePoint and targetNodeId are sent as strings, not numbers. This replaces any
                 // example set earlier for the schema.
-                schema.Example = new OpenApiObject
+                schema.Example = new JsonObject
                 {
-                    { "type", new OpenApiString("step") },
-                    { "sourcePoint", new OpenApiString("4") },
-                    { "targetNodeId", new OpenApiString("7") },
+                    { "type", JsonValue.Create("step") },
+                    { "sourcePoint", JsonValue.Create("4") },
+                    { "targetNodeId", JsonValue.Create("7") },
                     {
-                        "sourceAnchor", new OpenApiObject
+                        "sourceAnchor", new JsonObject
                         {
-                            { "relX", new OpenApiDouble(1) },
-                            { "relY", new OpenApiDouble(0.5) }
+                            { "relX", JsonValue.Create(1) },
+                            { "relY", JsonValue.Create(0.5) }
                         }
                     },
                     {
-                        "targetAnchor", new OpenApiObject
+                        "targetAnchor", new JsonObject
                         {
-                            { "relX", new OpenApiDouble(0) },
-                            { "relY", new OpenApiDouble(0.5) }
+                            { "relX", JsonValue.Create(0) },
+                            { "relY", JsonValue.Create(0.5) }
                         }
                     },
                 };

@@ -1,5 +1,5 @@
-using Microsoft.OpenApi.Any;
-using Microsoft.OpenApi.Models;
+using System.Text.Json.Nodes;
+using Microsoft.OpenApi;
 using WelveLia.PmmCore.Schema;
 using Swashbuckle.AspNetCore.SwaggerGen;
 using System;
@@ -7,8 +7,9 @@ namespace WelveLia.Swagger.Filters
 {
     public class ExportMapExample : ISchemaFilter
     {
-        public void Apply(OpenApiSchema schema, SchemaFilterContext context)
+        public void Apply(IOpenApiSchema openApiSchema, SchemaFilterContext context)
         {
+            if (openApiSchema is not OpenApiSchema schema) return;
             // Exact type match, so derived types get no example.
             if (context.Type == typeof(ExportMap))
             {
@@ -16,38 +17,38 @@ namespace WelveLia.Swagger.Filters
                 // names, e.g. "Width" becomes "width". Each document build produces fresh node
                 // ids, and the two nodes never share one. Only the first node carries a properties
                 // list. parentNodeId is sent as a null string.
-                schema.Example = new OpenApiObject
+                schema.Example = new JsonObject
                 {
-                    { "Notation".ToLower(), new OpenApiString("workflow") },
-                    { "parentNodeId" , new OpenApiString(null) },
+                    { "Notation".ToLower(), JsonValue.Create("workflow") },
+                    { "parentNodeId" , null },
                     {
-                        "nodes", new OpenApiArray
+                        "nodes", new JsonArray
                         {
-                            new OpenApiObject
+                            new JsonObject
                             {
-                                { "Type".ToLower(), new OpenApiString("superProcess") },
-                                { "Id".ToLower() , new OpenApiString($"{Guid.NewGuid().ToString()}") },
-                                { "Text".ToLower(), new OpenApiString("Процесс 1") },
-                                { "Width".ToLower() , new OpenApiInteger(156) },
-                                { "Height".ToLower(), new OpenApiInteger(108) },
+                                { "Type".ToLower(), JsonValue.Create("superProcess") },
+                                { "Id".ToLower() , JsonValue.Create($"{Guid.NewGuid().ToString()}") },
+                                { "Text".ToLower(), JsonValue.Create("Процесс 1") },
+                                { "Width".ToLower() , JsonValue.Create(156) },
+                                { "Height".ToLower(), JsonValue.Create(108) },
                                 {
-                                    "Properties".ToLower(), new OpenApiArray
+                                    "Properties".ToLower(), new JsonArray
                                     {
-                                        new OpenApiObject
+                                        new JsonObject
                                         {
-                                            { "displayName", new OpenApiString("") },
-                                            { "value", new OpenApiString("") }
+                                            { "displayName", JsonValue.Create("") },
+                                            { "value", JsonValue.Create("") }
                                         },
                                     }
                                 },
                             },
-                            new OpenApiObject
+                            new JsonObject
                             {
-                                { "Type".ToLower(), new OpenApiString("superProcess") },
-                                { "Id".ToLower() , new OpenApiString($"{Guid.NewGuid().ToString()}") },
-                                { "Text".ToLower(), new OpenApiString("Процесс 2") },
-                                { "Width".ToLower() , new OpenApiInteger(156) },
-                                { "Height".ToLower(), new OpenApiInteger(108) },
+                                { "Type".ToLower(), JsonValue.Create("superProcess") },
+                                { "Id".ToLower() , JsonValue.Create($"{Guid.NewGuid().ToString()}") },
+                                { "Text".ToLower(), JsonValue.Create("Процесс 2") },
+                                { "Width".ToLower() , JsonValue.Create(156) },
+                                { "Height".ToLower(), JsonValue.Create(108) },
                             },
                         }
                     },

@@ -1,19 +1,20 @@
-using Microsoft.OpenApi.Any;
-using Microsoft.OpenApi.Models;
+using System.Text.Json.Nodes;
+using Microsoft.OpenApi;
 using WelveLia.PmmCore.Schema;
 using Swashbuckle.AspNetCore.SwaggerGen;
 namespace WelveLia.Swagger.Filters
 {
     public class ExportNodeExample : ISchemaFilter
     {
-        public void Apply(OpenApiSchema schema, SchemaFilterContext context)
+        public void Apply(IOpenApiSchema openApiSchema, SchemaFilterContext context)
         {
+            if (openApiSchema is not OpenApiSchema schema) return;
             // Only the node type is given. Other ExportNode fields get no sample value.
             if (context.Type == typeof(ExportNode))
             {
-                schema.Example = new OpenApiObject
+                schema.Example = new JsonObject
                 {
-                    { "type", new OpenApiString("superProcess") },
+                    { "type", JsonValue.Create("superProcess") },
                 };
             }
         }

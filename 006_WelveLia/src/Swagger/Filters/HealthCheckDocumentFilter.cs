@@ -1,4 +1,5 @@
-using Microsoft.OpenApi.Models;
+using System.Text.Json.Nodes;
+using Microsoft.OpenApi;
 using WelveLia.Application.DTOs.ExternalApi.V1;
 using WelveLia.Helpers;
 using Swashbuckle.AspNetCore.SwaggerGen;
@@ -28,11 +29,11 @@ public sealed class HealthCheckDocumentFilter : IDocumentFilter
         // document is built, not per request. The 503 response has no example.
         swaggerDoc.Paths["/api/external/v1/health"] = new OpenApiPathItem
         {
-            Operations = new Dictionary<OperationType, OpenApiOperation>
+            Operations = new Dictionary<HttpMethod, OpenApiOperation>
             {
-                [OperationType.Get] = new()
+                [HttpMethod.Get] = new()
                 {
-                    Tags = [new OpenApiTag { Name = "External API v1" }],
+                    Tags = new HashSet<OpenApiTagReference> { new("External API v1") },
                     Summary = "Проверка доступности API",
                     Description = "Не требует аутентификации и лицензии, не записывается в журнал аудита. Проверяет доступность базы данных приложения и хранилища ключей защиты данных. Предназначен для систем мониторинга.",
                     // анонимный вызов, без apiKey / Bearer (исключение из правила для этого пути)
@@ -42,16 +43,16 @@ public sealed class HealthCheckDocumentFilter : IDocumentFilter
                         ["200"] = new OpenApiResponse
                         {
                             Description = "Сервис работает.",
-                            Content =
+                            Content = new Dictionary<string, OpenApiMediaType>
                             {
                                 [MediaType] = new OpenApiMediaType
                                 {
                                     Schema = healthSchema,
-                                    Example = new Microsoft.OpenApi.Any.OpenApiObject
+                                    Example = new JsonObject
                                     {
-                                        ["status"] = new Microsoft.OpenApi.Any.OpenApiString("healthy"),
-                                        ["version"] = new Microsoft.OpenApi.Any.OpenApiString(AppHelper.GetAppVersion()),
-                                        ["timestamp"] = new Microsoft.OpenApi.Any.OpenApiDateTime(DateTimeOffset.UtcNow)
+                                        ["status"] = JsonValue.Create("healthy"),
+                                        ["version"] = JsonValue.Create(AppHelper.GetAppVersion()),
+                                        ["timestamp"] = JsonValue.Create(DateTimeOffset.UtcNow)
                                     }
                                 }
                             }
@@ -59,7 +60,7 @@ public sealed class HealthCheckDocumentFilter : IDocumentFilter
                         ["503"] = new OpenApiResponse
                         {
                             Description = "Недоступна база данных приложения или хранилище ключей защиты данных, либо не ответила за секунду.",
-                            Content =
+                            Content = new Dictionary<string, OpenApiMediaType>
                             {
                                 [MediaType] = new OpenApiMediaType { Schema = healthSchema }
                             }

@@ -1,5 +1,5 @@
-using Microsoft.OpenApi.Any;
-using Microsoft.OpenApi.Models;
+using System.Text.Json.Nodes;
+using Microsoft.OpenApi;
 using Swashbuckle.AspNetCore.SwaggerGen;
 
 namespace WelveLia.Swagger.Filters;
@@ -10,8 +10,9 @@ namespace WelveLia.Swagger.Filters;
 /// </summary>
 public sealed class LevelSchemaFilter : ISchemaFilter
 {
-    public void Apply(OpenApiSchema schema, SchemaFilterContext context)
+    public void Apply(IOpenApiSchema openApiSchema, SchemaFilterContext context)
     {
+        if (openApiSchema is not OpenApiSchema schema) return;
         const byte min = 1;
         const byte max = 30;
 
@@ -21,17 +22,17 @@ public sealed class LevelSchemaFilter : ISchemaFilter
             return;
         }
 
-        if (!schema.Properties.TryGetValue("level", out var levelSchema))
+        if (!schema.Properties.TryGetValue("level", out var levelProperty) || levelProperty is not OpenApiSchema levelSchema)
         {
             return;
         }
 
-        levelSchema.Minimum = min;
-        levelSchema.Maximum = max;
+        levelSchema.Minimum = min.ToString();
+        levelSchema.Maximum = max.ToString();
         // An existing example is kept. Otherwise the minimum, 1, is shown.
         if (levelSchema.Example == null)
         {
-            levelSchema.Example = new OpenApiInteger(min);
+            levelSchema.Example = JsonValue.Create(min);
         }
 
         var constraintHint = $"Allowed range: {min}..{max}";

@@ -1,5 +1,5 @@
-using Microsoft.OpenApi.Any;
-using Microsoft.OpenApi.Models;
+using System.Text.Json.Nodes;
+using Microsoft.OpenApi;
 using WelveLia.ViewModels.Map;
 using Swashbuckle.AspNetCore.SwaggerGen;
 using System;
@@ -7,16 +7,17 @@ namespace WelveLia.Swagger.Filters
 {
     public class NodeExample : ISchemaFilter
     {
-        public void Apply(OpenApiSchema schema, SchemaFilterContext context)
+        public void Apply(IOpenApiSchema openApiSchema, SchemaFilterContext context)
         {
+            if (openApiSchema is not OpenApiSchema schema) return;
             if (context.Type == typeof(NodeViewModel))
             {
                 // A fixed id keeps this example identical across document builds, unlike the
                 // generated ids in ExportMapExample.
-                schema.Example = new OpenApiObject
+                schema.Example = new JsonObject
                 {
-                    { "id", new OpenApiString(Guid.Empty.ToString()) },
-                    { "version", new OpenApiInteger(1) },
+                    { "id", JsonValue.Create(Guid.Empty.ToString()) },
+                    { "version", JsonValue.Create(1) },
                 };
             }
         }

@@ -1,5 +1,5 @@
-using Microsoft.OpenApi.Any;
-using Microsoft.OpenApi.Models;
+using System.Text.Json.Nodes;
+using Microsoft.OpenApi;
 using WelveLia.Shared.Constants;
 using Swashbuckle.AspNetCore.SwaggerGen;
 using System.Linq;
@@ -12,14 +12,15 @@ namespace WelveLia.Swagger.Filters;
 /// </summary>
 public sealed class NotationSchemaFilter : ISchemaFilter
 {
-    public void Apply(OpenApiSchema schema, SchemaFilterContext context)
+    public void Apply(IOpenApiSchema openApiSchema, SchemaFilterContext context)
     {
+        if (openApiSchema is not OpenApiSchema schema) return;
         if (schema?.Properties == null || schema.Properties.Count == 0)
         {
             return;
         }
 
-        if (!schema.Properties.TryGetValue("notation", out var notationSchema))
+        if (!schema.Properties.TryGetValue("notation", out var notationProperty) || notationProperty is not OpenApiSchema notationSchema)
         {
             return;
         }
@@ -29,14 +30,14 @@ public sealed class NotationSchemaFilter : ISchemaFilter
         // Replaces any enum already on the property with the values from Notations.GetAll(), as
         // strings.
         notationSchema.Enum = allowedValues
-            .Select(v => (IOpenApiAny)new OpenApiString(v))
+            .Select(v => (JsonNode)JsonValue.Create(v))
             .ToList();
 
         // The first allowed value becomes the example unless one is already set. An empty list
         // leaves the example unset.
         if (notationSchema.Example == null && allowedValues.Count > 0)
         {
-            notationSchema.Example = new OpenApiString(allowedValues[0]);
+            notationSchema.Example = JsonValue.Create(allowedValues[0]);
         }
 
         // With no values the hint ends right after "Allowed values: ".

@@ -1,0 +1,15 @@
+namespace WelveLia.SerializationTypes.Responses;
+
+/// <summary>JSON body of a failed request: a message, optional field errors and the trace id.</summary>
+public class ErrorResponse(string message, Dictionary<string, string>? errors = null, string? traceId = null)
+{
+    public string Message { get; } = message;
+    public Dictionary<string, string>? Errors { get; } = errors;
+    public string? TraceId { get; } = traceId;
+}
+
+/// <summary>JSON body of a failed request that carries a typed error.</summary>
+public class ErrorResponse<T>(T error)
+{
+    public T Error { get; } = error;
+}

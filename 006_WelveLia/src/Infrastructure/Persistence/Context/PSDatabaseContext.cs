@@ -34,7 +34,7 @@ using WelveLia.Domain.TaskMining.Entities;
 using WelveLia.Domain.ProcessModeling.Events;
 using WelveLia.Domain.TaskRecorder.Entities.Calendar;
 using WelveLia.Infrastructure.Persistence.Configuration;
-using WelveLia.Infrastructure.Persistence.Configuration.BusinessKit;
+using static WelveLia.Infrastructure.Persistence.Configuration.BusinessKit;
 using WelveLia.Infrastructure.Identity;
 using WelveLia.Projections.Models;
 using WelveLia.Projections.Models.Properties;
@@ -138,7 +138,7 @@ public class PSDatabaseContext : BaseDbContext
     public virtual DbSet<UserToken> UserTokens { get; set; } = null!;
     public virtual DbSet<UserSession> UserSessions { get; set; } = null!;
     public virtual DbSet<Setting> Settings { get; set; } = null!;
-    public virtual DbSet<Notification> Notifications { get; set; } = null!;
+    public virtual DbSet<Domain.Core.Notifications.Notification> Notifications { get; set; } = null!;
     public virtual DbSet<ExternalLink> ExternalLinks { get; set; } = null!;
     public DbSet<FteProcessEstimate> FteProcessesEstimate { get; set; } = null!;
     public virtual DbSet<Allocation> Allocations { get; set; }

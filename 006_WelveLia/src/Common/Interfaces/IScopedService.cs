@@ -2,6 +2,3 @@ namespace WelveLia.Common.Interfaces;
 
 /// <summary>Marker: AddServices() registers the implementing class as scoped against its first interface.</summary>
 public interface IScopedService;
-
-/// <summary>Marker: AddServices() registers the implementing class as transient against its first interface.</summary>
-public interface ITransientService;

@@ -1,5 +1,6 @@
 using WelveLia.Application.Common.Caching;
 using WelveLia.Common.Interfaces;
+using WelveLia.Application.Common.Interfaces;
 
 namespace WelveLia.Infrastructure.Caching
 {

@@ -1,4 +1,5 @@
 using WelveLia.Common.Interfaces;
+using WelveLia.Application.Common.Interfaces;
 
 namespace WelveLia.Services.Interfaces.Telemetry;
 

@@ -1,4 +1,5 @@
 using WelveLia.Common.Interfaces;
+using WelveLia.Application.Common.Interfaces;
 using WelveLia.Domain.Core.Telemetry;
 
 namespace WelveLia.Services.Interfaces.Telemetry;

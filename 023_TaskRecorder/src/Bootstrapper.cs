@@ -1,0 +1,36 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Messaging;
+using Splat;
+using TaskRecorder.Core.Api;
+using TaskRecorder.Core.Services;
+using TaskRecorder.Core.Services.Implementation;
+using TaskRecorder.Services;
+using TaskRecorder.Shared.Contracts;
+using TaskRecorder.Shared.Services;
+
+namespace TaskRecorder;
+
+/// <summary>
+/// Registers what the view models and services resolve from Splat. With no server URL in the settings
+/// the hub and the task list are the offline local versions.
+/// </summary>
+public static class Bootstrapper
+{
+    public static void Register(IMutableDependencyResolver r)
+    {
+        var configuration = new ConfigurationService();
+        var offline = string.IsNullOrEmpty(configuration.InstanceUrl);
+        r.RegisterConstant<IConfigurationService>(configuration);
+        r.RegisterConstant<IMessenger>(WeakReferenceMessenger.Default);
+        r.RegisterConstant<Func<Type, ObservableObject>>(type => (ObservableObject)Activator.CreateInstance(type)!);
+        r.RegisterLazySingleton<IAppSettings>(() => new AppSettings());
+        r.RegisterLazySingleton<ITaskRecorderConnection>(() => new TaskRecorderConnection());
+        r.RegisterLazySingleton<ISignalRService>(() => offline ? new SignalRServiceLocalVersion() : new SignalRService());
+        r.RegisterLazySingleton<ITaskSeriesRepository>(() => offline ? new TaskSeriesRepositoryLocalVersion() : new TaskSeriesRepository());
+        var recorder = new GlobalRecorder();
+        r.RegisterConstant<IGlobalRecorder>(recorder);
+        r.RegisterConstant<IDataService>(recorder);
+        r.RegisterLazySingleton<INotificationService>(() => new NotificationService());
+        r.RegisterLazySingleton<INavigationService>(() => new NavigationService());
+    }
+}

@@ -4,7 +4,7 @@ using Avalonia.Controls;
 namespace TaskRecorder.Views.Controls;
 
 /// <summary>
-/// The markup binds Header, Text and IsLoading of an InfoViewModel.
+/// The markup binds Title, Description and ShowSpinner of an InfoViewModel.
 /// </summary>
 public class InfoView : UserControl
 {

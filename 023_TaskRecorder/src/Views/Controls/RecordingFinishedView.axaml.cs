@@ -4,7 +4,7 @@ using Avalonia.Controls;
 namespace TaskRecorder.Views.Controls;
 
 /// <summary>
-/// Only Message is bound; the heading comes from a static resource.
+/// Only SendRecordStats is bound; the heading comes from a static resource.
 /// </summary>
 public class RecordingFinishedView : UserControl
 {

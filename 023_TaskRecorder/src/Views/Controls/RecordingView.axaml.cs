@@ -7,7 +7,7 @@ public partial class RecordingView : UserControl
 {
 	public RecordingView() 
 	{
-		// Loads the markup, whose bindings need IsPaused, Minimized and the commands.
+		// Loads the markup, whose bindings need IsPaused, IsMinimizeWindow and the commands.
 		InitializeComponent();
 	}
 }

@@ -4,6 +4,9 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
+using CommunityToolkit.Mvvm.Messaging;
+using TaskRecorder.Shared.Enums;
+using TaskRecorder.Shared.MessengerEvents.ChangedEvents;
 using TaskRecorder.Services;
 using TaskRecorder.Shared.Properties;
 using TaskRecorder.Tests.RecorderCore;
@@ -68,6 +71,51 @@ public class DesktopAppTests(RunningApp app) : IClassFixture<RunningApp>
         Assert.Equal(["Task Series 1", "Task Series 2", "Task Series 3"], titles);
         Assert.IsType<SettingsViewModel>(settings);
         Assert.Same(first, back);
+    }
+
+    [Fact]
+    public async Task StartingARecordShowsRecordingThenFinished()
+    {
+        var (name, recording, finished) = await app.Ui(async () =>
+        {
+            var window = (MainWindow)app.Desktop.MainWindow!;
+            var vm = (MainViewModel)window.DataContext!;
+            await WaitFor(() => vm.Navigation.CurrentView is TaskListViewModel);
+            var list = (TaskListViewModel)vm.Navigation.CurrentView;
+            await list.StartRecordCommand.ExecuteAsync(list.TasksList[0]);
+            await WaitFor(() => window.GetLogicalDescendants().OfType<RecordingView>().Any());
+            var recording = (RecordingViewModel)vm.Navigation.CurrentView;
+            await recording.StopRecordCommand.ExecuteAsync(null);
+            await WaitFor(() => window.GetLogicalDescendants().OfType<RecordingFinishedView>().Any());
+            var finished = vm.Navigation.CurrentView;
+            vm.Navigation.GoBack();
+            vm.Navigation.GoBack();
+            return (recording.RecordingTaskName, recording, finished);
+        });
+
+        Assert.Equal("Task Series 1", name);
+        Assert.False(recording.IsPaused);
+        Assert.IsType<RecordingFinishedViewModel>(finished);
+    }
+
+    [Fact]
+    public async Task LicenseWaitingForActivationShowsInfoUntilTheRecorderIsReady()
+    {
+        var (title, info, list) = await app.Ui(async () =>
+        {
+            var window = (MainWindow)app.Desktop.MainWindow!;
+            var vm = (MainViewModel)window.DataContext!;
+            WeakReferenceMessenger.Default.Send(new RecorderLicenseChangedMessage(LicenseState.WaitActivation));
+            await WaitFor(() => window.GetLogicalDescendants().OfType<InfoView>().Any());
+            var title = window.GetLogicalDescendants().OfType<TextBlock>().Select(x => x.Text).ToList();
+            var info = vm.Navigation.CurrentView;
+            WeakReferenceMessenger.Default.Send(new RecorderLicenseChangedMessage(LicenseState.NotInitialized));
+            return (title, info, vm.Navigation.CurrentView);
+        });
+
+        Assert.Contains(Resources.WaitActivation, title);
+        Assert.IsType<InfoViewModel>(info);
+        Assert.IsType<TaskListViewModel>(list);
     }
 
     [Theory]

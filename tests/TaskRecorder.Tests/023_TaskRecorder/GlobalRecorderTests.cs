@@ -16,7 +16,7 @@ namespace TaskRecorder.Tests.Desktop;
 /// The recorder's start against a listener on 127.0.0.1 that answers as the server's agent actions do.
 /// </summary>
 [Collection("Locator")]
-public class GlobalRecorderTests
+public class GlobalRecorderTests : IDisposable
 {
     private readonly List<object> _messages = [];
 
@@ -30,6 +30,13 @@ public class GlobalRecorderTests
         Locator.CurrentMutable.RegisterConstant<ITaskRecorderConnection>(new TaskRecorderConnection());
         Locator.CurrentMutable.RegisterConstant<ITaskSeriesRepository>(new TaskSeriesRepository());
         return new GlobalRecorder();
+    }
+
+    public void Dispose()
+    {
+        Locator.CurrentMutable.UnregisterCurrent<ITaskSeriesRepository>();
+        Locator.CurrentMutable.UnregisterCurrent<ITaskRecorderConnection>();
+        Locator.CurrentMutable.UnregisterCurrent<IMessenger>();
     }
 
     [Theory]

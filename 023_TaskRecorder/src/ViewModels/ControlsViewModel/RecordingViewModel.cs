@@ -77,7 +77,7 @@ public partial class RecordingViewModel : ViewModelBase, IParameterReceiver<stri
         }
         catch (Exception e)
         {
-            this.Log().Error(e, "Error when calling {}", nameof(_signalRService.PauseRecordingOnLinked));
+            this.Log().Error(e, "Error when calling {0}", nameof(_signalRService.PauseRecordingOnLinked));
         }
 
         // Read back from the recorder instead of being set to true, so it matches the recorder
@@ -96,7 +96,7 @@ public partial class RecordingViewModel : ViewModelBase, IParameterReceiver<stri
         }
         catch (Exception e)
         {
-            this.Log().Error(e, "Error when calling {}", nameof(_signalRService.StopRecordingOnLinked));
+            this.Log().Error(e, "Error when calling {0}", nameof(_signalRService.StopRecordingOnLinked));
         }
 
         // A stopped recording is shown as not paused.
@@ -114,7 +114,7 @@ public partial class RecordingViewModel : ViewModelBase, IParameterReceiver<stri
         }
         catch (Exception e)
         {
-            this.Log().Error(e, "Error when calling {}", nameof(_signalRService.ConfirmSaveTaskRecordOnLinked));
+            this.Log().Error(e, "Error when calling {0}", nameof(_signalRService.ConfirmSaveTaskRecordOnLinked));
         }
 
         // No parameter is passed here, unlike the messenger path, so the linked-monitor text is

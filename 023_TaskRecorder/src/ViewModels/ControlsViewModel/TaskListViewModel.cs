@@ -163,7 +163,7 @@ public partial class TaskListViewModel : ViewModelBase, IEnableLogger
         }
         catch (Exception e)
         {
-            this.Log().Error(e, "Error when calling {}", "StartRecordingOnLinked");
+            this.Log().Error(e, "Error when calling {0}", "StartRecordingOnLinked");
         }
 
         // Collapses the list before leaving, since ExpandAllTasks toggles the state.

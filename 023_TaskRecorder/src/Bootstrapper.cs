@@ -5,6 +5,7 @@ using TaskRecorder.Core.Api;
 using TaskRecorder.Core.Services;
 using TaskRecorder.Core.Services.Implementation;
 using TaskRecorder.Services;
+using TaskRecorder.Shared.Constants;
 using TaskRecorder.Shared.Contracts;
 using TaskRecorder.Shared.Services;
 
@@ -18,6 +19,9 @@ public static class Bootstrapper
 {
     public static void Register(IMutableDependencyResolver r)
     {
+        NLog.LogManager.Configuration!.Variables["logs"] = TaskRecorderPaths.Logs;
+        r.RegisterConstant<ILogger>(new NLogSplatLogger());
+        r.RegisterConstant<ILogManager>(new DefaultLogManager(Locator.Current));
         var configuration = new ConfigurationService();
         var offline = string.IsNullOrEmpty(configuration.InstanceUrl);
         r.RegisterConstant<IConfigurationService>(configuration);

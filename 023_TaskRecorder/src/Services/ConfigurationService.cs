@@ -9,7 +9,8 @@ namespace TaskRecorder.Services;
 public class ConfigurationService : IConfigurationService
 {
     private readonly string _userPath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TaskRecorder", "settings.txt");
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
+        "TaskRecorder", "settings.txt");
 
     public ConfigurationService() => ReloadInstanceUrl();
 

@@ -19,7 +19,7 @@ public static class Bootstrapper
 {
     public static void Register(IMutableDependencyResolver r)
     {
-        NLog.LogManager.Configuration!.Variables["logs"] = TaskRecorderPaths.Logs;
+        NLog.LogManager.Configuration?.Variables["logs"] = TaskRecorderPaths.Logs;
         r.RegisterConstant<ILogger>(new NLogSplatLogger());
         r.RegisterConstant<ILogManager>(new DefaultLogManager(Locator.Current));
         var configuration = new ConfigurationService();

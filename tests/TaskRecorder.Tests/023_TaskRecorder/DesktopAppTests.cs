@@ -26,8 +26,18 @@ public sealed class RunningApp
 {
     public IClassicDesktopStyleApplicationLifetime Desktop { get; }
 
+    [System.Runtime.InteropServices.DllImport("libc")]
+    private static extern int unsetenv(string name);
+
+    [System.Runtime.InteropServices.DllImport("libc")]
+    private static extern int setenv(string name, string value, int overwrite);
+
     public RunningApp()
     {
+        // The X11 tests may have set DISPLAY for their Xvfb; the Linux tray window would then set
+        // WM_CLASS on a headless window, which has no X window. Xlib reads the native variable.
+        var display = Environment.GetEnvironmentVariable("DISPLAY");
+        unsetenv("DISPLAY");
         var dir = Directory.CreateTempSubdirectory().FullName;
         Environment.CurrentDirectory = dir;
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir);
@@ -41,6 +51,9 @@ public sealed class RunningApp
         }) { IsBackground = true };
         thread.Start();
         Desktop = started.Task.WaitAsync(TimeSpan.FromSeconds(30)).Result;
+        Dispatcher.UIThread.InvokeAsync(() => { }).Wait();
+        if (display is not null)
+            setenv("DISPLAY", display, 1);
     }
 
     public Task<T> Ui<T>(Func<Task<T>> action) => Dispatcher.UIThread.InvokeAsync(action);

@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Text.Json;
 
-using WelveLia.Application.Constants;
 using WelveLia.Application.Interfaces;
-using WelveLia.Domain.Common.Constants;
 using WelveLia.Domain.Common.Enums;
-using WelveLia.Domain.Models.Results;
 using WelveLia.Domain.ProcessModeling.Entities.DataSets;
 using WelveLia.Domain.ProcessModeling.Enums;
 

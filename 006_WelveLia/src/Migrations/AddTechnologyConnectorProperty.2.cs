@@ -7,8 +7,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20250621091741_AddTechnologyConnectorProperty")]
     public partial class AddTechnologyConnectorProperty : Migration
     {
         

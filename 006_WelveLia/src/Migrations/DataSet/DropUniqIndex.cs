@@ -11,7 +11,7 @@ namespace WelveLia.Migrations.DataSet
     /// Миграция для дропа дефолтного уникального индекса на таблице свойств рдя колонок внешних ключей
     /// </summary>
     [Migration(1)]
-    public class DropUniqIndex : Migration
+    public partial class DropUniqIndex : Migration
     {
         /// <summary>
         /// Replaces the unique constraint on the FK column with plain indexes on every FK column,

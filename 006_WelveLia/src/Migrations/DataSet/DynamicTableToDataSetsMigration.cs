@@ -27,7 +27,7 @@ using DataSet = WelveLia.Domain.ProcessModeling.Entities.DataSets.DataSet;
 /// succeeds.
 /// </summary>
 [Migration(3)]
-public class DynamicTableToDataSetsMigration : Migration
+public partial class DynamicTableToDataSetsMigration : Migration
 {
     private readonly PSDatabaseContext _dbContext;
     private readonly ILogger<DynamicTableToDataSetsMigration> _logger;

@@ -8,7 +8,7 @@ namespace WelveLia.Migrations.DataSet
     /// Миграция, которая создает для DataSet два уникальных индекса: Name и Name-OrgStructureId
     /// </summary>
     [Migration(2)]
-    public class SeparateDataSetNameIndex : Migration
+    public partial class SeparateDataSetNameIndex : Migration
     {
         public override void Up()
         {

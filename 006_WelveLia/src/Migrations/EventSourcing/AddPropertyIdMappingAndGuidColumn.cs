@@ -8,7 +8,7 @@ namespace WelveLia.Migrations.EventSourcing
     /// FluentMigrator orders this set by this number, separately from EF migrations.
     /// </summary>
     [Migration(5)]
-    public class AddPropertyIdMappingAndGuidColumn: Migration
+    public partial class AddPropertyIdMappingAndGuidColumn: Migration
     {
         public override void Up()
         {

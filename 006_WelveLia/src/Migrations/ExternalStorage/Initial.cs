@@ -15,7 +15,7 @@ namespace WelveLia.Migrations.ExternalStorage
     /// </summary>
     [DbContext(typeof(ExternalStorageDbContext))]
     [Migration("20250226121323_Initial")]
-    public class Initial : Migration
+    public partial class Initial : Migration
     {
         protected override void Up(MigrationBuilder migrationBuilder)
         {

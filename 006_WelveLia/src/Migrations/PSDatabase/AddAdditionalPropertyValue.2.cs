@@ -7,8 +7,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20251028130345_AddAdditionalPropertyValue")]
     public partial class AddAdditionalPropertyValue : Migration
     {
         #region public methods

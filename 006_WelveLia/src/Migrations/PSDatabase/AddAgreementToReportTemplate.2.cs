@@ -7,8 +7,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20240116110341_AddAgreementToReportTemplate")]
     public partial class AddAgreementToReportTemplate : Migration
     {
     }

@@ -8,8 +8,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20260930154737_AddAiConversationBranches")]
     public partial class AddAiConversationBranches : Migration
     {
     }

@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20260909085550_AddAllocationConcurrencyVersion")]
     public partial class AddAllocationConcurrencyVersion : Migration
     {
     }

@@ -10,7 +10,7 @@ namespace WelveLia.Migrations.PSDatabase
     /// <inheritdoc />
     [DbContext(typeof(PSDatabaseContext))]
     [Migration("20250911074928_AddApprovalBanApproversAndDeputies")]
-    public class AddApprovalBanApproversAndDeputies : Migration
+    public partial class AddApprovalBanApproversAndDeputies : Migration
     {
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)

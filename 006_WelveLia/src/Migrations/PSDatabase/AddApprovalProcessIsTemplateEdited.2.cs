@@ -7,8 +7,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20260724073730_AddApprovalProcessIsTemplateEdited")]
     public partial class AddApprovalProcessIsTemplateEdited : Migration
     {
         /// <inheritdoc />

@@ -12,7 +12,7 @@ namespace WelveLia.Migrations.PSDatabase;
 /// <inheritdoc />
 [DbContext(typeof(PSDatabaseContext))]
 [Migration("20250827081852_AddAuditArchivingSetting")]
-public class AddAuditArchivingSetting : Migration
+public partial class AddAuditArchivingSetting : Migration
 {
     protected override void Up(MigrationBuilder migrationBuilder)
     {

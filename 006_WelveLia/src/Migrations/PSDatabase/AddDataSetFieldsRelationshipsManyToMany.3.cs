@@ -6,8 +6,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20250222111251_AddDataSetFieldsRelationshipsManyToMany")]
     /// <inheritdoc />
     public partial class AddDataSetFieldsRelationshipsManyToMany : Migration
     {

@@ -10,8 +10,6 @@ using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20250222111251_AddDataSetFieldsRelationshipsManyToMany")]
     partial class AddDataSetFieldsRelationshipsManyToMany
     {
     }

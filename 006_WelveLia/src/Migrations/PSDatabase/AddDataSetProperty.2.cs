@@ -10,8 +10,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20250609113944_AddDataSetProperty")]
     public partial class AddDataSetProperty : Migration
     {
         /// <inheritdoc />

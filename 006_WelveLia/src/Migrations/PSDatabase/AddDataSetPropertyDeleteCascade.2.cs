@@ -6,8 +6,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20250611044907_AddDataSetPropertyDeleteCascade")]
     public partial class AddDataSetPropertyDeleteCascade : Migration
     {
     }

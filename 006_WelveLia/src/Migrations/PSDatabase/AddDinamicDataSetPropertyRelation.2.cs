@@ -7,8 +7,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20250305123223_AddDinamicDataSetPropertyRelation")]
     public partial class AddDinamicDataSetPropertyRelation : Migration
     {
     }

@@ -5,8 +5,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20240212094659_AddDynamicTableTagModel")]
     public partial class AddDynamicTableTagModel : Migration
     {
         /// <inheritdoc />

@@ -14,8 +14,6 @@ using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20240212094659_AddDynamicTableTagModel")]
     partial class AddDynamicTableTagModel
     {
         /// <inheritdoc />

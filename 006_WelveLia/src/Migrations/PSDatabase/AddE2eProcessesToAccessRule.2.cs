@@ -11,8 +11,6 @@ using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
 
 namespace WelveLia.Migrations.PSDatabase;
 
-[DbContext(typeof(PSDatabaseContext))]
-[Migration("20250515065855_AddE2eProcessesToAccessRule")]
 public partial class AddE2eProcessesToAccessRule : Migration
 {
     public AddE2eProcessesToAccessRule()

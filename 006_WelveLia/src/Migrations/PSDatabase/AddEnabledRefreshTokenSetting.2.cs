@@ -7,8 +7,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20250213135925_AddEnabledRefreshTokenSetting")]
     public partial class AddEnabledRefreshTokenSetting : Migration
     {
         /// <inheritdoc />

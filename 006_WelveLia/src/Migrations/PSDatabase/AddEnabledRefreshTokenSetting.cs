@@ -12,7 +12,7 @@ namespace WelveLia.Migrations.PSDatabase
 {
     [DbContext(typeof(PSDatabaseContext))]
     [Migration("20250213135925_AddEnabledRefreshTokenSetting")]
-    public class AddEnabledRefreshTokenSetting : Migration
+    public partial class AddEnabledRefreshTokenSetting : Migration
     {
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)

@@ -7,8 +7,6 @@ using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
 
 namespace WelveLia.Migrations.PSDatabase;
 
-[DbContext(typeof(PSDatabaseContext))]
-[Migration("20241111083847_AddEventLogsAttributes")]
 public partial class AddEventLogsAttributes : Migration
 {
     /// <summary>

@@ -7,8 +7,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20251118082412_AddFavoritMaps")]
     public partial class AddFavoritMaps : Migration
     {
         /// <inheritdoc />

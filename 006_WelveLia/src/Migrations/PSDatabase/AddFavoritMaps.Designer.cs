@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20251118082412_AddFavoritMaps")]
     public partial class AddFavoritMaps : Migration
     {
         public AddFavoritMaps() { }

@@ -7,8 +7,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20230519062211_AddFileEntityModel")]
     public partial class AddFileEntityModel : Migration
     {
         /// <inheritdoc />

@@ -9,7 +9,7 @@ namespace WelveLia.Migrations.PSDatabase;
 
 [DbContext(typeof(PSDatabaseContext))]
 [Migration("20230519062211_AddFileEntityModel")]
-public class AddFileEntityModel : Migration
+public partial class AddFileEntityModel : Migration
 {
     protected override void Up(MigrationBuilder migrationBuilder)
     {

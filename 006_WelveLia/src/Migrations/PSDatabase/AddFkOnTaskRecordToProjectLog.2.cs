@@ -6,8 +6,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(WelveLia.Infrastructure.Persistence.Context.PSDatabaseContext))]
-    [Migration("20250930100738_AddFkOnTaskRecordToProjectLog")]
     public partial class AddFkOnTaskRecordToProjectLog : Migration
     {
     }

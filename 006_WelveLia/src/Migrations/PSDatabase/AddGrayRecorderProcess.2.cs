@@ -7,7 +7,5 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20231102144322_AddGrayRecorderProcess")]
     public partial class AddGrayRecorderProcess : Migration { }
 }

@@ -11,7 +11,7 @@ namespace WelveLia.Migrations.PSDatabase
      [DbContext(typeof(PSDatabaseContext))]
     [Migration("20231102144322_AddGrayRecorderProcess")]
     /// <inheritdoc />
-    public class AddGrayRecorderProcess : Migration
+    public partial class AddGrayRecorderProcess : Migration
     {
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)

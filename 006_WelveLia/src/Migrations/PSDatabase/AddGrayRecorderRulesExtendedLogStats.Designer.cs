@@ -10,8 +10,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20231213074702_AddGrayRecorderRulesExtendedLogStats")]
     public partial class AddGrayRecorderRulesExtendedLogStats : Migration
     {
     }

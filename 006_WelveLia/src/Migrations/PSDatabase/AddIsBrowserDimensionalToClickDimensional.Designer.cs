@@ -9,8 +9,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20240616194439_AddIsBrowserDimensionalToClickDimensional")]
     partial class AddIsBrowserDimensionalToClickDimensional
     {
     }

@@ -7,8 +7,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20240229071933_AddIsBrowserToActivityDimensional")]
     public partial class AddIsBrowserToActivityDimensional : Migration
     {
     }

@@ -7,8 +7,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20250821134905_AddIsOptionalToProjectLogEvent")]
     /// <inheritdoc />
     public partial class AddIsOptionalToProjectLogEvent : Migration
     {

@@ -11,8 +11,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20240718102627_AddIsRequeireAdminRightForExitToSettings")]
     public partial class AddIsRequeireAdminRightForExitToSettings : Migration
     {
     }

@@ -4,8 +4,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(WelveLia.Infrastructure.Persistence.Context.PSDatabaseContext))]
-    [Migration("20240304100236_AddIsUrlToWorkingProgram")]
     public partial class AddIsUrlToWorkingProgram : Migration
     {
     }

@@ -5,8 +5,6 @@ namespace WelveLia.Migrations.PSDatabase
     using Microsoft.EntityFrameworkCore.Infrastructure;
     using WelveLia.Infrastructure.Persistence.Context;
 
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20250422205330_AddLTreeModel")]
     public partial class AddLTreeModel : Migration
     {
     }

@@ -5,8 +5,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20250404074048_AddLicensesCreatedOn")]
     /// <summary>
     /// AddLicensesCreatedOn
     /// </summary>

@@ -7,8 +7,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20240827133730_AddMainDynamicTableColumn")]
     public partial class AddMainDynamicTableColumn : Migration
     {
     }

@@ -9,8 +9,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20231109133308_AddManyRecorderToLog")]
     public partial class AddManyRecorderToLog : Migration
     {
         /// <inheritdoc />

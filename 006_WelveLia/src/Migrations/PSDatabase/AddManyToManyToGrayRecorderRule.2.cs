@@ -9,8 +9,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20250303210437_AddManyToManyToGrayRecorderRule")]
     public partial class AddManyToManyToGrayRecorderRule : Migration
     {
 

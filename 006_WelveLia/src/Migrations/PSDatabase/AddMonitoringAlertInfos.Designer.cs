@@ -13,8 +13,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20260618200904_AddMonitoringAlertInfos")]
     partial class AddMonitoringAlertInfos
     {
         /// <inheritdoc />

@@ -9,8 +9,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20231012123948_AddMultimonitorRecordSync")]
     public partial class AddMultimonitorRecordSync : Migration
     {
     }

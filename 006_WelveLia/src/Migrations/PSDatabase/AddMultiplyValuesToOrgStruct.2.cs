@@ -8,8 +8,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20250528054826_AddMultiplyValuesToOrgStruct")]
     public partial class AddMultiplyValuesToOrgStruct : Migration
     {
     }

@@ -9,8 +9,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20230531075319_AddNotation")]
     public partial class AddNotation : Migration
     {
       protected override void Up(MigrationBuilder migrationBuilder)

@@ -6,8 +6,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(WelveLia.Infrastructure.Persistence.Context.PSDatabaseContext))]
-    [Migration("20240117071955_AddNotationIdToReportTemplateProperties")]
     public partial class AddNotationIdToReportTemplateProperties : Migration
     {
     }

@@ -6,8 +6,6 @@ namespace WelveLia.Migrations.PSDatabase
     using WelveLia.Infrastructure.Persistence.Context;
 
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20260506101703_AddOhsColumnsForTaskRecorder")]
     public partial class AddOhsColumnsForTaskRecorder : Migration
     {
     }

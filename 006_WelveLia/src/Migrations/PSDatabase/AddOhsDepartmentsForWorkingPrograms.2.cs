@@ -7,8 +7,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20260504065549_AddOhsDepartmentsForWorkingPrograms")]
     public partial class AddOhsDepartmentsForWorkingPrograms : Migration
     {
     }

@@ -6,8 +6,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20260504065549_AddOhsDepartmentsForWorkingPrograms")]
     public partial class AddOhsDepartmentsForWorkingPrograms : Migration
     {
     }

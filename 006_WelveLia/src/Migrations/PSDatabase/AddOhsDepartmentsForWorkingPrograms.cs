@@ -8,7 +8,7 @@ namespace WelveLia.Migrations.PSDatabase
     /// <inheritdoc />
     [DbContext(typeof(WelveLia.Infrastructure.Persistence.Context.PSDatabaseContext))]
     [Migration("20260504065549_AddOhsDepartmentsForWorkingPrograms")]
-    public class AddOhsDepartmentsForWorkingPrograms : Migration
+    public partial class AddOhsDepartmentsForWorkingPrograms : Migration
     {
         protected override void Up(MigrationBuilder migrationBuilder)
         {

@@ -8,8 +8,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20250522091527_AddOptionalParamsToAction")]
     public partial class AddOptionalParamsToAction : Migration
     {
     }

@@ -7,8 +7,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20250325103238_AddOrgStructPropertyTemplate")]
     public partial class AddOrgStructPropertyTemplate : Migration
     {
     }

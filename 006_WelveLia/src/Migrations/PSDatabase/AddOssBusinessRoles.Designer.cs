@@ -7,7 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace WelveLia.Migrations.PSDatabase;
 
 [DbContext(typeof (PSDatabaseContext))]
-[Migration("20260325133415_AddOssBusinessRoles")]
 public partial class AddOssBusinessRoles : Migration
 {
     public AddOssBusinessRoles()

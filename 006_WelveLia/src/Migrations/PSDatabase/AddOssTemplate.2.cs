@@ -9,8 +9,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20250205110540_AddOssTemplate")]
     public partial class AddOssTemplate : Migration
     {
         /// <inheritdoc />

@@ -8,8 +8,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20241227115640_AddParamsToGrayRecorderRule")]
     public partial class AddParamsToGrayRecorderRule : Migration
     {
         /// <inheritdoc />

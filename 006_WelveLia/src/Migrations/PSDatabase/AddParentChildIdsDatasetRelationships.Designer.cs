@@ -8,8 +8,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20250206145554_AddParentChildIdsDatasetRelationships")]
     public partial class AddParentChildIdsDatasetRelationships : Migration
     {
     }

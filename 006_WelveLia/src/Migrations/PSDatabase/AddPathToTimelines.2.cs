@@ -4,8 +4,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase;
 
-[DbContext(typeof(PSDatabaseContext))]
-[Migration("20240418062159_AddPathToTimelines")]
 public partial class AddPathToTimelines : Migration
 {
     /// <inheritdoc />

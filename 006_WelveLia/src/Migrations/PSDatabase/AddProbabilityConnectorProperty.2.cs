@@ -10,8 +10,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20250520092113_AddProbabilityConnectorProperty")]
     public partial class AddProbabilityConnectorProperty : Migration
     {
     }

@@ -5,8 +5,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace WelveLia.Migrations.PSDatabase;
 
-[DbContext(typeof(Infrastructure.Persistence.Context.PSDatabaseContext))]
-[Migration("20230912082150_AddProcessField")]
 public partial class AddProcessField : Migration
 {
     /// <summary>

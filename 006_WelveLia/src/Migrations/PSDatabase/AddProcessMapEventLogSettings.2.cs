@@ -8,8 +8,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20231124072738_AddProcessMapEventLogSettings")]
     public partial class AddProcessMapEventLogSettings : Migration
     {
         /// <inheritdoc />

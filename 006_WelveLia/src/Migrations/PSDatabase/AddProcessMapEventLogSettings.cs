@@ -12,7 +12,7 @@ namespace WelveLia.Migrations.PSDatabase
 {
     [DbContext(typeof(PSDatabaseContext))]
     [Migration("20231124072738_AddProcessMapEventLogSettings")]
-    public class AddProcessMapEventLogSettings : Migration
+    public partial class AddProcessMapEventLogSettings : Migration
     {
         protected override void Up(MigrationBuilder migrationBuilder)
         {

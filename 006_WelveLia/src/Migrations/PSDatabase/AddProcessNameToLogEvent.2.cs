@@ -8,8 +8,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20240822082252_AddProcessNameToLogEvent")]
     public partial class AddProcessNameToLogEvent : Migration
     {
     }

@@ -6,8 +6,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20231101141304_AddedProcessProjectIdEventLog")]
     public partial class AddProcessProjectIdEventLog : Migration
     {
     }

@@ -9,8 +9,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20241022114256_AddPsuMultiplierForTRProject")]
     public partial class AddPsuMultiplierForTRProject : Migration
     {
     }

@@ -6,8 +6,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20260419202717_AddPublishedAtToPublishedVersions")]
     public partial class AddPublishedAtToPublishedVersions : Migration
     {
     }

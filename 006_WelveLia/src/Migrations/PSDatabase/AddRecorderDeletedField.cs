@@ -9,7 +9,7 @@ namespace WelveLia.Migrations.PSDatabase
 {
     [DbContext(typeof(PSDatabaseContext))]
     [Migration("20231108073559_AddRecorderDeletedField")]
-    public class AddRecorderDeletedField : Migration
+    public partial class AddRecorderDeletedField : Migration
     {
         protected override void Up(MigrationBuilder migrationBuilder)
         {

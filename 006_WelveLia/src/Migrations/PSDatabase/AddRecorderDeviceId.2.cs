@@ -8,8 +8,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20250905142352_AddRecorderDeviceId")]
     public partial class AddRecorderDeviceId : Migration
     {
     }

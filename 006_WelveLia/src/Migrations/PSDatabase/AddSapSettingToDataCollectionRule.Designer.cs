@@ -8,8 +8,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20240927071607_AddSapSettingToDataCollectionRule")]
     public partial class AddSapSettingToDataCollectionRule : Migration
     {
     }

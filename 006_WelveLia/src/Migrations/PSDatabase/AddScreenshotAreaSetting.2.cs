@@ -7,8 +7,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20250812091932_AddScreenshotAreaSetting")]
     public partial class AddScreenshotAreaSetting : Migration
     {
     }

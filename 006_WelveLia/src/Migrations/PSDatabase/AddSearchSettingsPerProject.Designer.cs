@@ -6,7 +6,5 @@ using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using NpgsqlTypes;
 using EntityFrameworkCore.Triggered;
 namespace WelveLia.Migrations.PSDatabase;
-[DbContext(typeof(PSDatabaseContext))]
-[Migration("20260507140048_AddSearchSettingsPerProject")]
 public partial class AddSearchSettingsPerProject : Migration {
 }

@@ -6,8 +6,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20230908095038_AddSecurityRules")]
     public partial class AddSecurityRules : Migration
     {
         protected override void Down(MigrationBuilder migrationBuilder)

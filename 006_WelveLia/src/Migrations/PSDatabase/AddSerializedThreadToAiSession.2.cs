@@ -9,8 +9,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20251027124805_AddSerializedThreadToAiSession")]
     public partial class AddSerializedThreadToAiSession : Migration
     {
     }

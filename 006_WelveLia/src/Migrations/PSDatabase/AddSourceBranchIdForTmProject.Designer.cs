@@ -11,8 +11,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20260415091131_AddSourceBranchIdForTmProject")]
     public partial class AddSourceBranchIdForTmProject : Migration
     {
     }

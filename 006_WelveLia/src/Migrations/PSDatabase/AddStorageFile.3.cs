@@ -7,8 +7,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20250311084857_AddStorageFile")]
     public partial class AddStorageFile : Migration
     {
         /// <inheritdoc />

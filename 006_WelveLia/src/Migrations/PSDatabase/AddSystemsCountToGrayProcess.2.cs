@@ -7,8 +7,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20250922072355_AddSystemsCountToGrayProcess")]
     public partial class AddSystemsCountToGrayProcess : Migration
     {
     }

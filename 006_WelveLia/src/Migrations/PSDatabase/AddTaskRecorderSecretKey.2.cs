@@ -7,8 +7,6 @@ namespace WelveLia.Migrations.PSDatabase
     using Microsoft.EntityFrameworkCore.Infrastructure;
     using Microsoft.EntityFrameworkCore.Migrations;
 
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20250417114604_AddTaskRecorderSecretKey")]
     public partial class AddTaskRecorderSecretKey : Migration
     {
     }

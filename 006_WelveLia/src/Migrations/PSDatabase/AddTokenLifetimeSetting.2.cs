@@ -7,8 +7,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20231208093602_AddTokenLifetimeSetting")]
     public partial class AddTokenLifetimeSetting : Migration
     {
     }

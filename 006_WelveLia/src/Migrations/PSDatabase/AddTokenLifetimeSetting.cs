@@ -12,7 +12,7 @@ namespace WelveLia.Migrations.PSDatabase
     /// <inheritdoc />
     [DbContext(typeof(PSDatabaseContext))]
     [Migration("20231208093602_AddTokenLifetimeSetting")]
-    public class AddTokenLifetimeSetting : Migration
+    public partial class AddTokenLifetimeSetting : Migration
     {
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)

@@ -7,8 +7,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20250822125942_AddTransitionCountToGrayRecorderProcess")]
     public partial class AddTransitionCountToGrayRecorderProcess : Migration
     {
     }

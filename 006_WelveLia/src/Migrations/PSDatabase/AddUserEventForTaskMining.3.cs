@@ -6,8 +6,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20240710132914_AddUserEventForTaskMining")]
     /// <inheritdoc />
     public partial class AddUserEventForTaskMining : Migration
     {

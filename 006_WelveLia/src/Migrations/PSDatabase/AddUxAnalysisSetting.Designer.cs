@@ -8,8 +8,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20250721102132_AddUxAnalysisSetting")]
     public partial class AddUxAnalysisSetting : Migration
     {
     }

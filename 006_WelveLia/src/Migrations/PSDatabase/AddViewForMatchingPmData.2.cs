@@ -7,8 +7,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase;
 
 /// <inheritdoc />
-[DbContext(typeof(PSDatabaseContext))]
-[Migration("20240315082454_AddViewForMatchingPmData")]
 public partial class AddViewForMatchingPmData : Migration
 {
     /// <summary>

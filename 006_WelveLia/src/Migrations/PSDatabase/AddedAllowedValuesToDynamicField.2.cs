@@ -7,8 +7,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20231123075259_AddedAllowedValuesToDynamicField")]
     public partial class AddedAllowedValuesToDynamicField : Migration
     {
     }

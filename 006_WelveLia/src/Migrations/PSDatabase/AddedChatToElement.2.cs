@@ -5,8 +5,6 @@ namespace WelveLia.Migrations.PSDatabase
     using WelveLia.Infrastructure.Persistence.Context;
 
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20240117100915_AddedChatToElement")]
     public partial class AddedChatToElement : Migration
     {
     }

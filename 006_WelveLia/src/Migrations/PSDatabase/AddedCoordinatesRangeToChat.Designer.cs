@@ -8,8 +8,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20240119083040_AddedCoordinatesRangeToChat")]
     public partial class AddedCoordinatesRangeToChat : Migration
     {
     }

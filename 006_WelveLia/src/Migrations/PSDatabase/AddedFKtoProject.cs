@@ -6,8 +6,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase {
     /// <inheritdoc />
-    [Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(PSDatabaseContext))]
-    [Microsoft.EntityFrameworkCore.Migrations.Migration("20230905100018_AddedFKtoProject")]
     public partial class AddedFKtoProject : Microsoft.EntityFrameworkCore.Migrations.Migration {
     }
 }

@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20240311114602_AddedForceNumberToNode")]
     public partial class AddedForceNumberToNode : Migration
     {
     }

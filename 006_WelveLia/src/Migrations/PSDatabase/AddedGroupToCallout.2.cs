@@ -7,8 +7,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20230918074231_AddedGroupToCallout")]
     public partial class AddedGroupToCallout : Migration
     {
         /// <inheritdoc />

@@ -10,18 +10,8 @@ namespace WelveLia.Migrations.PSDatabase
     using WelveLia.Infrastructure.Persistence.Context;
 
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20240322103720_AddedLabelPosition")]
     public partial class AddedLabelPosition : Migration
     {
-        /// <inheritdoc />
-        protected override void Up(MigrationBuilder migrationBuilder)
-        {
-        }
 
-        /// <inheritdoc />
-        protected override void Down(MigrationBuilder migrationBuilder)
-        {
-        }
     }
 }

@@ -9,7 +9,7 @@ namespace WelveLia.Migrations.PSDatabase
     /// <inheritdoc />
     [DbContext(typeof(PSDatabaseContext))]
     [Migration("20231127102159_AddedMarkerTypes")]
-    public class AddedMarkerTypes : Migration
+    public partial class AddedMarkerTypes : Migration
     {
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)

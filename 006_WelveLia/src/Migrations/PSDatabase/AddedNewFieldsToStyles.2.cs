@@ -9,8 +9,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20240409083615_AddedNewFieldsToStyles")]
     public partial class AddedNewFieldsToStyles : Migration
     {
         /// <inheritdoc />

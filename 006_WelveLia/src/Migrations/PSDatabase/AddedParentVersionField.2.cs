@@ -8,8 +8,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20230601073423_AddedParentVersionField")]
     public partial class AddedParentVersionField : Migration
     {
         /// <inheritdoc />

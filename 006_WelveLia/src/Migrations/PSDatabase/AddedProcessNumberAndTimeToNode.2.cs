@@ -3,8 +3,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase;
-[DbContext(typeof(PSDatabaseContext))]
-[Migration("20240304065834_AddedProcessNumberAndTimeToNode")]
 public partial class AddedProcessNumberAndTimeToNode : Migration
 {
 }

@@ -7,8 +7,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20231102061816_AddedProcessProjectId_StatusMetrics")]
     public partial class AddedProcessProjectIdStatusMetrics : Migration
     {
     }

@@ -7,8 +7,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20231102095511_AddedProcessProjectIdStatusToProcessSteps")]
     public partial class AddedProcessProjectIdStatusToProcessSteps : Migration
     {
     }

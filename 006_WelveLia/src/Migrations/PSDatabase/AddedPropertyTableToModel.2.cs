@@ -4,8 +4,6 @@ namespace WelveLia.Migrations.PSDatabase
 	using Microsoft.EntityFrameworkCore.Infrastructure;
 	using Microsoft.EntityFrameworkCore.Migrations;
 
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20231203182446_AddedPropertyTableToModel")]
     public partial class AddedPropertyTableToModel : Migration
     {
     }

@@ -8,8 +8,6 @@ using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20230922110405_AddedPublishDate")]
     public partial class AddedPublishDate : Migration
     {
     }

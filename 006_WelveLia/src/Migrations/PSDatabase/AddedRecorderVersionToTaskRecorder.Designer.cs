@@ -12,8 +12,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20230817115306_AddedRecorderVersionToTaskRecorder")]
     public partial class AddedRecorderVersionToTaskRecorder : Migration
     {
     }

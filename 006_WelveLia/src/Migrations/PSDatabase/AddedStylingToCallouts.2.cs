@@ -6,8 +6,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20251016102906_AddedStylingToCallouts")]
     public partial class AddedStylingToCallouts : Migration
     {
     }

@@ -7,8 +7,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20240306092636_AddedSystemPropsToCallout")]
     public partial class AddedSystemPropsToCallout : Migration
     {
     }

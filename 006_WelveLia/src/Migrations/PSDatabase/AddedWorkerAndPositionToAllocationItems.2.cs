@@ -8,8 +8,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20231003105946_AddedWorkerAndPositionToAllocationItems")]
     public partial class AddedWorkerAndPositionToAllocationItems : Migration
     {
 

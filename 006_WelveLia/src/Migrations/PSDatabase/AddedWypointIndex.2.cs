@@ -7,8 +7,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20231018113321_AddedWypointIndex")]
     public partial class AddedWypointIndex : Migration
     {
     }

@@ -7,8 +7,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20260821051052_AllocationSettingsBaseFteFieldFallback")]
     public partial class AllocationSettingsBaseFteFieldFallback : Migration
     {
     }

@@ -7,8 +7,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20241111142958_ChangeAttributes")]
     public partial class ChangeAttributes : Migration
     {
     }

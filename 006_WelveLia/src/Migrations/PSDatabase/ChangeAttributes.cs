@@ -6,8 +6,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase;
 /// <inheritdoc />
-[DbContext(typeof(PSDatabaseContext))]
-[Migration("20241111142958_ChangeAttributes")]
 public partial class ChangeAttributes : Migration {
     /// <inheritdoc />
     protected override void Down(MigrationBuilder migrationBuilder) {

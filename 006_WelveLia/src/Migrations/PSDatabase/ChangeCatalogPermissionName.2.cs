@@ -5,8 +5,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [Microsoft.EntityFrameworkCore.Infrastructure.DbContextAttribute(typeof(PSDatabaseContext))]
-    [Migration("20250623091356_ChangeCatalogPermissionName")]
     public partial class ChangeCatalogPermissionName : Migration
     {
     }

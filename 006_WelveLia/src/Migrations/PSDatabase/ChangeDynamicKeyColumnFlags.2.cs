@@ -7,8 +7,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20240516101250_ChangeDynamicKeyColumnFlags")]
     public partial class ChangeDynamicKeyColumnFlags : Migration
     {
     }

@@ -7,8 +7,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20231027095906_ChangeLevelNodeTemplateRelationShip")]
     public partial class ChangeLevelNodeTemplateRelationShip : Migration
     {
     }

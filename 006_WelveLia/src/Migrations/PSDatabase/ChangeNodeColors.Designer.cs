@@ -2,8 +2,6 @@
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(global::WelveLia.Infrastructure.Persistence.Context.PSDatabaseContext))]
-    [global::Microsoft.EntityFrameworkCore.Migrations.Migration("20240506105103_ChangeNodeColors")]
     partial class ChangeNodeColors
     {
     }

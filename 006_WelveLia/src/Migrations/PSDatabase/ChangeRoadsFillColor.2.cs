@@ -6,8 +6,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase;
 
-[DbContext(typeof(PSDatabaseContext))]
-[Migration("20250801123247_ChangeRoadsFillColor")]
 public partial class ChangeRoadsFillColor : Migration
 {
 }

@@ -9,8 +9,6 @@ using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20250604072703_ChangeStoringMarkupResults")]
     public partial class ChangeStoringMarkupResults : Migration
     {
     }

@@ -7,8 +7,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20260709080435_ChangeTaskRecorderLicencedModeType")]
     public partial class ChangeTaskRecorderLicencedModeType : Migration
     {
     }

@@ -4,8 +4,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(WelveLia.Infrastructure.Persistence.Context.PSDatabaseContext))]
-    [Microsoft.EntityFrameworkCore.Migrations.Migration("20240528134159_ChangeViewForPmData")]
     public partial class ChangeViewForPmData : Microsoft.EntityFrameworkCore.Migrations.Migration
     {
 

@@ -8,8 +8,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20240221133009_CyclesToTransitionMetrics")]
     public partial class CyclesToTransitionMetrics : Migration
     {
     }

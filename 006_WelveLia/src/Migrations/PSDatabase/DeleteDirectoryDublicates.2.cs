@@ -7,8 +7,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20240610092519_DeleteDirectoryDublicates")]
     public partial class DeleteDirectoryDublicates : Migration
     {
     }

@@ -9,8 +9,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20250526091521_DeleteUnusedTmTables")]
     public partial class DeleteUnusedTmTables : Migration
     {
     }

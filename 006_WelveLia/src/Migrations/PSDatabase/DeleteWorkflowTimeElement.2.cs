@@ -8,8 +8,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20240625092220_DeleteWorkflowTimeElement")]
     public partial class DeleteWorkflowTimeElement : Migration
     {
     }

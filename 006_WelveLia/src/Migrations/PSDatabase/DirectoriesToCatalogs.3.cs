@@ -10,8 +10,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20250604042044_DirectoriesToCatalogs")]
     public partial class DirectoriesToCatalogs : Migration
     {
         /// <inheritdoc />

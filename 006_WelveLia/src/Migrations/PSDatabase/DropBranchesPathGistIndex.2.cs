@@ -10,8 +10,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20260710125324_DropBranchesPathGistIndex")]
     public partial class DropBranchesPathGistIndex : Migration
     {
     }

@@ -9,8 +9,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20260916051030_DropLegacyMapArchitecture")]
     public partial class DropLegacyMapArchitecture : Migration
     {
     }

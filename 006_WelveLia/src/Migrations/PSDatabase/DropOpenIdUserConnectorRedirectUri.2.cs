@@ -8,8 +8,6 @@ namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
     // ReSharper disable once InconsistentNaming
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20260907080243_DropOpenIdUserConnectorRedirectUri")]
     public partial class DropOpenIdUserConnectorRedirectUri : Migration {
     }
 }

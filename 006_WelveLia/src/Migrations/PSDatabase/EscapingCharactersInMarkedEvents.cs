@@ -9,7 +9,7 @@ namespace WelveLia.Migrations.PSDatabase;
 /// <inheritdoc />
 [DbContext(typeof(PSDatabaseContext))]
 [Migration("20240620081359_EscapingCharactersInMarkedEvents")]
-public class EscapingCharactersInMarkedEvents : Migration
+public partial class EscapingCharactersInMarkedEvents : Migration
 {
     /// <inheritdoc />
     protected override void Up(MigrationBuilder migrationBuilder)

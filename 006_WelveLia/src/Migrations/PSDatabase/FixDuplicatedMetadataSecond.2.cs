@@ -7,8 +7,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20231213135025_FixDuplicatedMetadataSecond")]
     public partial class FixDuplicatedMetadataSecond : Migration
     {
     }

@@ -7,8 +7,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20231212123940_FixRelationsGrayRecorderRules")]
     public partial class FixRelationsGrayRecorderRules : Migration
     {
         /// <inheritdoc />

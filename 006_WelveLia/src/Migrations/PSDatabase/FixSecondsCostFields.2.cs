@@ -10,8 +10,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20260611120720_FixSecondsCostFields")]
     public partial class FixSecondsCostFields : Migration
     {
     }

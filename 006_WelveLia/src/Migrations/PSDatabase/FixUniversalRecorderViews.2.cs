@@ -7,8 +7,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20251120084920_FixUniversalRecorderViews")]
     public partial class FixUniversalRecorderViews : Migration
     {
         /// <inheritdoc />

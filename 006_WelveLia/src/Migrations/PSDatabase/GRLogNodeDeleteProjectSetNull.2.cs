@@ -7,8 +7,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20240406172437_GRLogNodeDeleteProjectSetNull")]
     public partial class GRLogNodeDeleteProjectSetNull : Migration
     {
     }

@@ -7,8 +7,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20230831144008_GrayRecorderLogs")]
     public partial class GrayRecorderLogs : Migration
     {
         protected override void Down(MigrationBuilder migrationBuilder)

@@ -7,8 +7,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20230912070349_GrayRecorderStatsAndFixModels")]
     public partial class GrayRecorderStatsAndFixModels : Migration
     {
     }

@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(WelveLia.Infrastructure.Persistence.Context.PSDatabaseContext))]
-    [Migration("20230410102043_InitialCreate")]
     public partial class InitialCreate : Migration
     {
     }

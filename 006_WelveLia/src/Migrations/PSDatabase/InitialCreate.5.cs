@@ -6,7 +6,7 @@ namespace WelveLia.Migrations.PSDatabase
 {
     [DbContext(typeof(WelveLia.Infrastructure.Persistence.Context.PSDatabaseContext))]
     [Migration("20230410102043_InitialCreate")]
-    public class InitialCreate : Migration
+    public partial class InitialCreate : Migration
     {
         protected override void Up(MigrationBuilder migrationBuilder)
         {

@@ -8,8 +8,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20231130130722_MakeCalloutsAuditable")]
     public partial class MakeCalloutsAuditable : Migration
     {
     }

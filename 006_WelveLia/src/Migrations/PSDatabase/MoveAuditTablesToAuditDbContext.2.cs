@@ -8,8 +8,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20260714115353_MoveAuditTablesToAuditDbContext")]
     public partial class MoveAuditTablesToAuditDbContext : Migration
     {
         /// <inheritdoc />

@@ -10,8 +10,6 @@ using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20260814081334_MoveDataSetPropertyTemplateKeyToPropertyTemplate")]
     public partial class MoveDataSetPropertyTemplateKeyToPropertyTemplate : Migration
     {
     }

@@ -6,8 +6,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20240322085452_MovedFontTypeToSeparatedVariables")]
     public partial class MovedFontTypeToSeparatedVariables : Migration
     {
     }

@@ -9,8 +9,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20240605141245_OptionalParamsForEvents")]
     public partial class OptionalParamsForEvents : Migration
     {
     }

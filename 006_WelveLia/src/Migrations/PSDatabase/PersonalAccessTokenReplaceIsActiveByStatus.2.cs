@@ -8,8 +8,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20251202131051_PersonalAccessTokenReplaceIsActiveByStatus")]
     public partial class PersonalAccessTokenReplaceIsActiveByStatus : Migration
     {
     }

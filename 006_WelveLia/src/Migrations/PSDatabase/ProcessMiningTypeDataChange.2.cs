@@ -6,8 +6,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20240202105821_ProcessMiningTypeDataChange")]
     public partial class ProcessMiningTypeDataChange : Migration
     {
     }

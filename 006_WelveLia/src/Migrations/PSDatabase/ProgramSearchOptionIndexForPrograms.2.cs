@@ -10,8 +10,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20260904135757_ProgramSearchOptionIndexForPrograms")]
     public partial class ProgramSearchOptionIndexForPrograms : Migration
     {
     }

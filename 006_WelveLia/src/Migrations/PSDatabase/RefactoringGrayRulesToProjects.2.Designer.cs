@@ -11,8 +11,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20251008081857_RefactoringGrayRulesToProjects")]
     partial class RefactoringGrayRulesToProjects
     {
         /// <inheritdoc />

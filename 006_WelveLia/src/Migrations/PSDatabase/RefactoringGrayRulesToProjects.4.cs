@@ -9,8 +9,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20251008081857_RefactoringGrayRulesToProjects")]
     public partial class RefactoringGrayRulesToProjects : Migration
     {
         /// <inheritdoc />

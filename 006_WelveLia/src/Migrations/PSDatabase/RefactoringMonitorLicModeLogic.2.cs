@@ -6,8 +6,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20240117102528_RefactoringMonitorLicModeLogic")]
     public partial class RefactoringMonitorLicModeLogic : Migration
     {
     }

@@ -8,8 +8,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20260713153124_RegulationTemplateUniqueNameIndex")]
     public partial class RegulationTemplateUniqueNameIndex : Migration
     {
         /// <summary>

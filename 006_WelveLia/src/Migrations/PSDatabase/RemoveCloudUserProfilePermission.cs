@@ -5,8 +5,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace WelveLia.Migrations.PSDatabase;
 
-[DbContext(typeof(WelveLia.Infrastructure.Persistence.Context.PSDatabaseContext))]
-[Migration("20260908080200_RemoveCloudUserProfilePermission")]
 public partial class RemoveCloudUserProfilePermission : Migration
 {
     /// <summary>

@@ -8,8 +8,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20231010085801_RemoveSourcesAndGroupsProps")]
     public partial class RemoveSourcesAndGroupsProps : Migration
     {
     }

@@ -10,7 +10,7 @@ namespace WelveLia.Migrations.PSDatabase
 {
     [DbContext(typeof(PSDatabaseContext))]
     [Migration("20231010085801_RemoveSourcesAndGroupsProps")]
-    public class RemoveSourcesAndGroupsProps : Migration
+    public partial class RemoveSourcesAndGroupsProps : Migration
     {
 
         protected override void Up(MigrationBuilder migrationBuilder)

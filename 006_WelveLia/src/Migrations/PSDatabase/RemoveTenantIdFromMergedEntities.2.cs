@@ -6,7 +6,5 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase;
 
 /// <inheritdoc />
-[DbContext(typeof(PSDatabaseContext))]
-[Migration("20260908111455_RemoveTenantIdFromMergedEntities")]
 public partial class RemoveTenantIdFromMergedEntities : Migration {
 }

@@ -9,8 +9,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase;
 
-[DbContext(typeof(PSDatabaseContext))]
-[Migration("20250807124628_RemoveUnusedFieldsInProcessSearchSetting")]
 public partial class RemoveUnusedFieldsInProcessSearchSetting : Migration {
     /// <summary>
     /// EF Core instantiates migrations by reflection, so this public parameterless constructor must

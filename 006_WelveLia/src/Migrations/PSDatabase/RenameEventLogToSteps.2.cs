@@ -6,8 +6,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20231025134446_RenameEventLogToSteps")]
     public partial class RenameEventLogToSteps : Migration
     {
     }

@@ -9,7 +9,7 @@ namespace WelveLia.Migrations.PSDatabase
 {
     [DbContext(typeof(PSDatabaseContext))]
     [Migration("20261023090000_RepairUneditedForkProjectionVersions")]
-    public sealed class RepairUneditedForkProjectionVersions : Migration
+    public sealed partial class RepairUneditedForkProjectionVersions : Migration
     {
         /// <summary>
         /// Only a projection whose map branch holds exactly one event, a BranchForked at version 1,

@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Infrastructure;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20260929081850_RestoreAiAssistantProviderSettings")]
     public partial class RestoreAiAssistantProviderSettings : Migration
     {
     }

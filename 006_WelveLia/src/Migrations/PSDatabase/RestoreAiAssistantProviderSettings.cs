@@ -6,8 +6,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20260929081850_RestoreAiAssistantProviderSettings")]
     public partial class RestoreAiAssistantProviderSettings : Migration
     {
         // ----------------------------------------------------------------

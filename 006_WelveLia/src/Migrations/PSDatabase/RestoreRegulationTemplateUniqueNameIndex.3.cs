@@ -8,8 +8,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20260908112530_RestoreRegulationTemplateUniqueNameIndex")]
     public partial class RestoreRegulationTemplateUniqueNameIndex : Migration
     {
     }

@@ -8,8 +8,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20260902101427_ReworkMatrixToSoftFk")]
     public partial class ReworkMatrixToSoftFk : Migration
     {
     }

@@ -10,8 +10,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20231010090059_SourceAsPropForNode")]
     public partial class SourceAsPropForNode : Migration
     {
     }

@@ -8,8 +8,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20250428104937_UpdateAccessSettings")]
     public partial class UpdateAccessSettings : Migration
     {
     }

@@ -9,8 +9,6 @@ namespace WelveLia.Migrations.PSDatabase
     /// <summary>
     /// Класс миграции, обновляющей настройки правил доступа.
     /// </summary>
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20250428104937_UpdateAccessSettings")]
     public partial class UpdateAccessSettings : Migration
     {
         private const int SettingKey = 14;

@@ -12,7 +12,7 @@ namespace WelveLia.Migrations.PSDatabase
     /// <inheritdoc />
     [DbContext(typeof(PSDatabaseContext))]
     [Migration("20240411075520_UpdateChatAiModels")]
-    public class UpdateChatAiModels : Migration
+    public partial class UpdateChatAiModels : Migration
     {
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)

@@ -8,8 +8,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20231027054854_UpdateChatAiSettings")]
     public partial class UpdateChatAiSettings : Migration
     {
     }

@@ -9,8 +9,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20250130124735_UpdateDatasetsFields")]
     public partial class UpdateDatasetsFields : Migration
     {
     }

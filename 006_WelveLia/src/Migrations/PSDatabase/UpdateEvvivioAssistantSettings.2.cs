@@ -10,8 +10,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20250822080205_UpdateEvvivioAssistantSettings")]
     public partial class UpdateEvvivioAssistantSettings : Migration
     {
     }

@@ -7,8 +7,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20240220061851_UpdateFieldRelations")]
     public partial class UpdateFieldRelations : Migration
     {
         protected override void Up(MigrationBuilder migrationBuilder)

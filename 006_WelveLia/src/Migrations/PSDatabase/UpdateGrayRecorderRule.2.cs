@@ -9,8 +9,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20241203105346_UpdateGrayRecorderRule")]
     public partial class UpdateGrayRecorderRule : Migration
     {
     }

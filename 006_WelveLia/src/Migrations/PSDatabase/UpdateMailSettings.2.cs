@@ -10,8 +10,6 @@ namespace WelveLia.Migrations.PSDatabase
     using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
 
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20240325080814_UpdateMailSettings")]
     public partial class UpdateMailSettings : Migration
     {
     }

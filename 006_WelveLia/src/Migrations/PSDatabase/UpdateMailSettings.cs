@@ -12,7 +12,7 @@ namespace WelveLia.Migrations.PSDatabase
     /// <inheritdoc />
     [DbContext(typeof(PSDatabaseContext))]
     [Migration("20240325080814_UpdateMailSettings")]
-    public class UpdateMailSettings : Migration
+    public partial class UpdateMailSettings : Migration
     {
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)

@@ -9,8 +9,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20260903080939_UpdateOpenIdUserConnectorSettings")]
     public partial class UpdateOpenIdUserConnectorSettings : Migration
     {
     }

@@ -5,8 +5,6 @@
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(WelveLia.Infrastructure.Persistence.Context.PSDatabaseContext))]
-    [Microsoft.EntityFrameworkCore.Migrations.Migration("20240215060424_UpdatePropertyTemplae")]
     public partial class UpdatePropertyTemplae : Microsoft.EntityFrameworkCore.Migrations.Migration
     {
     }

@@ -46,9 +46,5 @@ namespace WelveLia.Migrations.PSDatabase
                 });
         }
 
-        /// <inheritdoc />
-        protected override void Down(MigrationBuilder migrationBuilder)
-        {
-        }
     }
 }

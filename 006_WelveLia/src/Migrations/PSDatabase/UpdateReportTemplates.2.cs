@@ -6,7 +6,5 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase;
 
-[DbContext(typeof(PSDatabaseContext))]
-[Migration("20240115143803_UpdateReportTemplates")]
 public partial class UpdateReportTemplates : Migration {
 }

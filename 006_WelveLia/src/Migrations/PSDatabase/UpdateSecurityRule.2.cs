@@ -11,8 +11,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 #pragma warning disable CA1814 // Prefer jagged arrays over multidimensional
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20240419154413_UpdateSecurityRule")]
     public partial class UpdateSecurityRule : Migration
     {
     }

@@ -8,8 +8,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 #nullable disable
 namespace WelveLia.Migrations.PSDatabase
 {
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20250404100230_UpdateSecurityRules")]
     public partial class UpdateSecurityRules : Migration
     {
         /// <summary>

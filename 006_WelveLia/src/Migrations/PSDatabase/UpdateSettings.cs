@@ -9,7 +9,7 @@ namespace WelveLia.Migrations.PSDatabase
 {
     [DbContext(typeof(PSDatabaseContext))]
     [Migration("20240112135721_UpdateSettings")]
-    public class UpdateSettings : Migration
+    public partial class UpdateSettings : Migration
     {
         protected override void Up(MigrationBuilder migrationBuilder)
         {

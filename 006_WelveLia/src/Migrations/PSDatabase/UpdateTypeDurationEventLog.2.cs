@@ -8,8 +8,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20240325125406_UpdateTypeDurationEventLog")]
     public partial class UpdateTypeDurationEventLog : Migration
     {
     }

@@ -7,8 +7,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
-    [DbContext(typeof(PSDatabaseContext))]
-    [Migration("20250403102054_UpdateUserConnectorEntity")]
     public partial class UpdateUserConnectorEntity : Migration
     {
     }

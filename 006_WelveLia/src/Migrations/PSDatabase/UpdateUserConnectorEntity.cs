@@ -12,7 +12,7 @@ namespace WelveLia.Migrations.PSDatabase
 {
     [DbContext(typeof(PSDatabaseContext))]
     [Migration("20250403102054_UpdateUserConnectorEntity")]
-    public class UpdateUserConnectorEntity : Migration
+    public partial class UpdateUserConnectorEntity : Migration
     {
         protected override void Up(MigrationBuilder migrationBuilder)
         {

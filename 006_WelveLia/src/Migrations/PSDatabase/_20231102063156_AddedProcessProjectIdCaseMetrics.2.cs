@@ -4,8 +4,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase;
 
-[DbContext(typeof(PSDatabaseContext))]
-[Migration("20231102063156_AddedProcessProjectIdCaseMetrics")]
 public partial class _20231102063156_AddedProcessProjectIdCaseMetrics : Migration
 {
 }

@@ -10,7 +10,7 @@ public static class EnumExtensions
         return NamingHelper.GetEnumByDescription<TEnum>(description);
     }
     
-    public static TEnum ParseOrDefault<TEnum>(string value)
+    public static TEnum ParseOrDefault<TEnum>(this string value)
         where TEnum : struct, Enum
     {
         // Any parse failure returns default, the enum's zero value. Numeric strings are accepted

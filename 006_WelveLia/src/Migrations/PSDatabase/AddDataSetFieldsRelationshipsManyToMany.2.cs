@@ -7,6 +7,16 @@ namespace WelveLia.Migrations.PSDatabase
     /// <inheritdoc />
     public partial class AddDataSetFieldsRelationshipsManyToMany : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
 
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+
+        }
     }
 }

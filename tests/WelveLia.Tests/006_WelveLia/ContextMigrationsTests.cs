@@ -10,9 +10,9 @@ public class ContextMigrationsTests
 {
     static DbContextOptions<T> Options<T>(string cs) where T : DbContext => new DbContextOptionsBuilder<T>().UseNpgsql(cs).Options;
 
-    // The key store's, telemetry's and audit's own migrations take an empty database to their models.
+    // The key store's, telemetry's, audit's and file store's own migrations take an empty database to their models.
     [Fact]
-    public async Task KeysTelemetryAudit_MigrateEmptyDatabase_NoPendingModelChanges()
+    public async Task OwnContexts_MigrateEmptyDatabase_NoPendingModelChanges()
     {
         var cs = Environment.GetEnvironmentVariable("WELVELIA_TEST_PG");
         if (cs is null) return;
@@ -42,6 +42,11 @@ public class ContextMigrationsTests
                 Assert.Empty(await audit.Database.GetPendingMigrationsAsync());
                 Assert.False(audit.Database.HasPendingModelChanges());
                 Assert.Equal(0, await audit.SecurityRecords.CountAsync());
+            }
+            await using (var files = new ExternalStorageDbContext(Options<ExternalStorageDbContext>(dbcs)))
+            {
+                await files.Database.MigrateAsync();
+                Assert.False(files.Database.HasPendingModelChanges());
             }
         }
         finally

@@ -9,7 +9,6 @@ namespace WelveLia.Migrations.PSDatabase;
 [Migration("20250311084857_AddStorageFile")]
 public partial class AddStorageFile : Microsoft.EntityFrameworkCore.Migrations.Migration
 {
-    private static readonly System.Text.Json.JsonSerializerOptions JsonSerializerOptions;
 
     protected override void Up(MigrationBuilder migrationBuilder)
     {

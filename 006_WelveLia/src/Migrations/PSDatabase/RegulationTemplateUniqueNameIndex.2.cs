@@ -10,10 +10,6 @@ namespace WelveLia.Migrations.PSDatabase
     /// <inheritdoc />
     public partial class RegulationTemplateUniqueNameIndex : Migration
     {
-        /// <summary>
-        /// Must match the index name spelled out in Up.
-        /// </summary>
-        private const string UniqueIndexName = "IX_RegulationTemplates_TenantId_NameLower";
 
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)

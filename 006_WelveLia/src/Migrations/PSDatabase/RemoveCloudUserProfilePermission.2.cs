@@ -8,7 +8,6 @@ namespace WelveLia.Migrations.PSDatabase {
     [DbContext(typeof(PSDatabaseContext))]
     [Migration("20260908080200_RemoveCloudUserProfilePermission")]
     public partial class RemoveCloudUserProfilePermission : Migration {
-        const string UserProfilePermissionKey = "permission.core.user-profile.module.view";
 
         protected override void Up(MigrationBuilder migrationBuilder) {
             // Removes this key from every access rule; with no matching rows it simply deletes

@@ -9,37 +9,6 @@ namespace WelveLia.Migrations.PSDatabase;
 [Migration("20260929081850_RestoreAiAssistantProviderSettings")]
 public partial class RestoreAiAssistantProviderSettings : Migration
 {
-    /// <summary>
-    /// Both group constants are pasted inside a single-quoted SQL literal, so they must contain no
-    /// single quotes. Every value starts empty, including the number fields.
-    /// </summary>
-    private const string CompletionGroup = @"{
-  ""type"": ""group"",
-  ""title"": ""Completion"",
-  ""settings"": {
-    ""Provider"": {""type"": ""string"", ""value"": """", ""title"": ""Provider""},
-    ""Endpoint"": {""type"": ""string"", ""value"": """", ""title"": ""Endpoint""},
-    ""ModelID"": {""type"": ""string"", ""value"": """", ""title"": ""Model ID""},
-    ""ApiKey"": {""type"": ""password"", ""value"": """", ""title"": ""API Key""},
-    ""MaxTokens"": {""type"": ""number"", ""value"": """", ""title"": ""Max Tokens""},
-    ""TimeoutMs"": {""type"": ""number"", ""value"": """", ""title"": ""Timeout Ms""},
-    ""ClientId"": {""type"": ""string"", ""value"": """", ""title"": ""Client Id""},
-    ""ClientSecret"": {""type"": ""password"", ""value"": """", ""title"": ""Client Secret""},
-    ""Scope"": {""type"": ""string"", ""value"": """", ""title"": ""Scope""},
-    ""MaxOutputTokens"": {""type"": ""number"", ""value"": """", ""title"": ""Max Output Tokens""}
-  }
-}";
-    private const string EmbeddingGroup = @"{
-  ""type"": ""group"",
-  ""title"": ""Embedding"",
-  ""settings"": {
-    ""Provider"": {""type"": ""string"", ""value"": """", ""title"": ""Provider""},
-    ""Endpoint"": {""type"": ""string"", ""value"": """", ""title"": ""Endpoint""},
-    ""ModelID"": {""type"": ""string"", ""value"": """", ""title"": ""Model ID""},
-    ""ApiKey"": {""type"": ""password"", ""value"": """", ""title"": ""API Key""},
-    ""Dimensions"": {""type"": ""number"", ""value"": """", ""title"": ""Dimensions""}
-  }
-}";
 
     /// <inheritdoc />
     protected override void Up(MigrationBuilder migrationBuilder)

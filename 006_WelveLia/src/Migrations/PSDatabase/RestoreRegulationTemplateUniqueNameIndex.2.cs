@@ -8,8 +8,6 @@ namespace WelveLia.Migrations.PSDatabase;
 [Migration("20260908112530_RestoreRegulationTemplateUniqueNameIndex")]
 public partial class RestoreRegulationTemplateUniqueNameIndex : Migration
 {
-    private const string OldIndexName = "IX_RegulationTemplates_TenantId_NameLower";
-    private const string IndexName = "IX_RegulationTemplates_NameLower";
 
     protected override void Up(MigrationBuilder migrationBuilder)
     {

@@ -12,18 +12,8 @@ namespace WelveLia.Migrations.PSDatabase
     [Migration("20250428104937_UpdateAccessSettings")]
     public partial class UpdateAccessSettings : Migration
     {
-        private const int SettingKey = 14;
 
-        /// <summary>
-        /// Spliced into a single-quoted SQL literal, so this JSON must not contain a single quote.
-        /// </summary>
-        private const string NewValueJson =
-            "{\"title\":\"Настройки правил доступа\",\"settings\":" +
-            "{\"Enabled\":{\"type\":\"bool\",\"value\":\"false\",\"title\":\"Включить правила доступа\"}}}";
 
-        private const string OldValueJson =
-            "{\"title\":\"Настройки правил безопасности\",\"settings\":" +
-            "{\"Enabled\":{\"type\":\"bool\",\"value\":\"false\",\"title\":\"Включить правила безопасности\"}}}";
 
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)

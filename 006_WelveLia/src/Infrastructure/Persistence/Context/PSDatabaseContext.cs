@@ -268,6 +268,8 @@ public class PSDatabaseContext : BaseDbContext
 
         // Конфигурация схемы
         modelBuilder.HasDefaultSchema(SchemaNames.BusinessKit);
+        // The hierarchy paths are ltree columns (AddLTreeModel installs the extension).
+        modelBuilder.HasPostgresExtension("ltree");
         
         // WithMany() takes no argument, so the user side has no collection navigation and the
         // reference reaches its user but not the other way round. HasPrincipalKey ties UserId to

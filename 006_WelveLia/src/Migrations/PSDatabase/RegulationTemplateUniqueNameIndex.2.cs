@@ -8,8 +8,14 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     /// <inheritdoc />
+    [DbContext(typeof(PSDatabaseContext))]
+    [Migration("20260713153124_RegulationTemplateUniqueNameIndex")]
     public partial class RegulationTemplateUniqueNameIndex : Migration
     {
+        /// <summary>
+        /// Must match the index name spelled out in Up.
+        /// </summary>
+        private const string UniqueIndexName = "IX_RegulationTemplates_TenantId_NameLower";
 
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)

@@ -9,6 +9,8 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
+    [DbContext(typeof(PSDatabaseContext))]
+    [Migration("20240421112355_ChangeDepartmentTypeOnWorkingProgram")]
     public partial class ChangeDepartmentTypeOnWorkingProgram : Migration
     {
         /// <inheritdoc />

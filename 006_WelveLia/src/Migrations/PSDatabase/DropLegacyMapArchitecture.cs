@@ -9,6 +9,7 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.PSDatabase
 {
     [DbContext(typeof(PSDatabaseContext))]
+    [Migration("20260916051030_DropLegacyMapArchitecture")]
     public partial class DropLegacyMapArchitecture : Migration
     {
         /// <summary>

@@ -1,8 +1,11 @@
 using Xunit;
 using Microsoft.AspNetCore.DataProtection.EntityFrameworkCore;
+using FluentMigrator.Runner;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
 using WelveLia.Infrastructure.Persistence.Context;
+using WelveLia.Migrations.DataSet;
 
 namespace WelveLia.Tests.Server;
 
@@ -14,13 +17,8 @@ public class ContextMigrationsTests
     [Fact]
     public async Task OwnContexts_MigrateEmptyDatabase_NoPendingModelChanges()
     {
-        var cs = Environment.GetEnvironmentVariable("WELVELIA_TEST_PG");
-        if (cs is null) return;
-        var db = "mig_" + Guid.NewGuid().ToString("N")[..12];
-        await using (var c = new NpgsqlConnection(cs)) { await c.OpenAsync(); await new NpgsqlCommand($"CREATE DATABASE {db}", c).ExecuteNonQueryAsync(); }
-        try
+        await WithEmptyDatabase(async dbcs =>
         {
-            var dbcs = new NpgsqlConnectionStringBuilder(cs) { Database = db }.ConnectionString;
             await using (var keys = new DataProtectionKeysDbContext(Options<DataProtectionKeysDbContext>(dbcs)))
             {
                 await keys.Database.MigrateAsync();
@@ -48,7 +46,46 @@ public class ContextMigrationsTests
                 await files.Database.MigrateAsync();
                 Assert.False(files.Database.HasPendingModelChanges());
             }
-        }
+        });
+    }
+
+    // The FluentMigrator set, run as the server runs it: the data-set property table's unique foreign key
+    // becomes a plain index, names of data sets stay unique per org structure, property ids get their mapping table.
+    [Fact]
+    public async Task FluentMigrations_ReplaceUniqueForeignKeyAndIndexDataSetNames()
+    {
+        await WithEmptyDatabase(async dbcs =>
+        {
+            await using var c = new NpgsqlConnection(dbcs); await c.OpenAsync();
+            async Task<object?> Sql(string sql) => await new NpgsqlCommand(sql, c).ExecuteScalarAsync();
+            await Sql("""
+                CREATE SCHEMA "BusinessKit"; CREATE SCHEMA "DataSets";
+                CREATE TABLE "BusinessKit"."DataSets" ("Id" serial PRIMARY KEY, "Name" text, "OrgStructureId" uuid);
+                CREATE TABLE "DataSets"."ProperyTable" ("Id" serial PRIMARY KEY, "FK_PropertyId" int UNIQUE);
+                """);
+            using (var sp = new ServiceCollection().AddFluentMigratorCore()
+                .ConfigureRunner(rb => rb.AddPostgres().WithGlobalConnectionString(dbcs).ScanIn(typeof(DropUniqIndex).Assembly).For.Migrations())
+                .BuildServiceProvider(false))
+                sp.GetRequiredService<IMigrationRunner>().MigrateUp();
+
+            Assert.Equal(0L, await Sql("SELECT count(*) FROM pg_constraint WHERE conname = 'ProperyTable_FK_PropertyId_key'"));
+            Assert.Equal(1L, await Sql("SELECT count(*) FROM pg_indexes WHERE indexname = 'IX_ProperyTable_FK_PropertyId'"));
+            Assert.Equal(1L, await Sql("SELECT count(*) FROM pg_indexes WHERE indexname = 'IX_ProperyTable_FK_PropertyGuid'"));
+            await Sql("INSERT INTO \"DataSets\".\"ProperyTable\" (\"FK_PropertyId\") VALUES (7), (7)");
+            await Sql("INSERT INTO \"BusinessKit\".\"PropertyIdMappings\" (\"OldPropertyId\", \"NewPropertyId\") VALUES (1, gen_random_uuid())");
+            await Sql("INSERT INTO \"BusinessKit\".\"DataSets\" (\"Name\", \"OrgStructureId\") VALUES ('a', NULL), ('a', gen_random_uuid())");
+            var dup = await Assert.ThrowsAsync<PostgresException>(() => Sql("INSERT INTO \"BusinessKit\".\"DataSets\" (\"Name\") VALUES ('a')"));
+            Assert.Equal(PostgresErrorCodes.UniqueViolation, dup.SqlState);
+        });
+    }
+
+    static async Task WithEmptyDatabase(Func<string, Task> test)
+    {
+        var cs = Environment.GetEnvironmentVariable("WELVELIA_TEST_PG");
+        if (cs is null) return;
+        var db = "mig_" + Guid.NewGuid().ToString("N")[..12];
+        await using (var c = new NpgsqlConnection(cs)) { await c.OpenAsync(); await new NpgsqlCommand($"CREATE DATABASE {db}", c).ExecuteNonQueryAsync(); }
+        try { await test(new NpgsqlConnectionStringBuilder(cs) { Database = db }.ConnectionString); }
         finally
         {
             NpgsqlConnection.ClearAllPools();

@@ -7,8 +7,6 @@ using WelveLia.AI.Persistence;
 namespace WelveLia.AI.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(AiDbContext))]
-    [Migration("20260622155054_AddInsightFeedbackDismissReason")]
     public partial class AddInsightFeedbackDismissReason : Migration
     {
     }

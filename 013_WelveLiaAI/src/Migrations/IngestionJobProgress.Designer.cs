@@ -8,8 +8,6 @@ using WelveLia.AI.Persistence;
 
 namespace WelveLia.AI.Migrations
 {
-    [DbContext(typeof(AiDbContext))]
-    [Migration("20260910153421_IngestionJobProgress")]
     public partial class IngestionJobProgress : Migration
     {
     }

@@ -7,8 +7,6 @@ using WelveLia.AI.Persistence;
 namespace WelveLia.AI.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(AiDbContext))]
-    [Migration("20261021212304_RemoveBusinessProcessArchive")]
     public partial class RemoveBusinessProcessArchive : Migration
     {
     }

@@ -1,5 +1,6 @@
 using WelveLia.AI.Models.Audit;
 using WelveLia.Domain.Common.Interfaces;
+using IAuditableEntity = WelveLia.AI.Models.Audit.IAuditableEntity;
 
 namespace WelveLia.AI.Persistence.Entities;
 

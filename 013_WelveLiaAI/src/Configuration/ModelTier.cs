@@ -1,0 +1,3 @@
+namespace WelveLia.AI.Configuration;
+
+public enum ModelTier { None, Small, Medium, Large }

@@ -1,0 +1,3 @@
+namespace WelveLia.AI.Models;
+
+public enum EntityEmbeddingKind { ProcessStep, ObjectInstance, AdditionalView }

@@ -1,0 +1,3 @@
+namespace WelveLia.AI.Models.GuardRail;
+
+public enum ProcessingLayer { Deterministic, Intent, RagLightLlm, FullLlm }

@@ -1,0 +1,3 @@
+namespace WelveLia.AI.Models.Memory;
+
+public enum MemoryCategory { Fact, Preference, Instruction }

@@ -3,6 +3,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
 using Pgvector;
 using WelveLia.AI.Persistence;
 
@@ -10,7 +11,62 @@ using WelveLia.AI.Persistence;
 
 namespace WelveLia.AI.Migrations
 {
+    [DbContext(typeof(AiDbContext))]
+    [Migration("20261001000000_AddBiExport")]
     public partial class AddBiExport : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.CreateTable(
+                name: "BiExports",
+                schema: "ai",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "uuid", nullable: false),
+                    BusinessProcessId = table.Column<Guid>(type: "uuid", nullable: false),
+                    Number = table.Column<long>(type: "bigint", nullable: false)
+                        .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
+                    Status = table.Column<int>(type: "integer", nullable: false),
+                    ErrorCode = table.Column<int>(type: "integer", nullable: true),
+                    RequestedByUserId = table.Column<Guid>(type: "uuid", nullable: true),
+                    AttributeOrderJson = table.Column<string>(type: "jsonb", nullable: false),
+                    QueuedAt = table.Column<DateTime>(type: "timestamp with time zone", nullable: false),
+                    StartedAt = table.Column<DateTime>(type: "timestamp with time zone", nullable: true),
+                    CompletedAt = table.Column<DateTime>(type: "timestamp with time zone", nullable: true),
+                    PublishedAt = table.Column<DateTime>(type: "timestamp with time zone", nullable: true),
+                    PublishedSourceFingerprint = table.Column<string>(type: "character varying(64)", maxLength: 64, nullable: true),
+                    PublishedSchemaVersion = table.Column<int>(type: "integer", nullable: true),
+                    RowsCount = table.Column<long>(type: "bigint", nullable: true),
+                    DurationMs = table.Column<long>(type: "bigint", nullable: true),
+                    ConcurrencyVersion = table.Column<long>(type: "bigint", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_BiExports", x => x.Id);
+                    table.ForeignKey(
+                        name: "FK_BiExports_BusinessProcesses_BusinessProcessId",
+                        column: x => x.BusinessProcessId,
+                        principalSchema: "ai",
+                        principalTable: "BusinessProcesses",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Cascade);
+                });
+
+            migrationBuilder.CreateIndex(
+                name: "IX_BiExports_BusinessProcessId",
+                schema: "ai",
+                table: "BiExports",
+                column: "BusinessProcessId",
+                unique: true);
+
+            migrationBuilder.CreateIndex(
+                name: "IX_BiExports_Number",
+                schema: "ai",
+                table: "BiExports",
+                column: "Number",
+                unique: true);
+
+        }
     }
 }

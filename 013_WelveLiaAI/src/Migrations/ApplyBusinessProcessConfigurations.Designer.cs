@@ -12,4 +12,9 @@ public partial class ApplyBusinessProcessConfigurations : Migration
     public ApplyBusinessProcessConfigurations()
     {
     }
+
+    /// <summary>Carries no migration id, so EF Core never runs it; it changes nothing.</summary>
+    protected override void Up(MigrationBuilder migrationBuilder)
+    {
+    }
 }

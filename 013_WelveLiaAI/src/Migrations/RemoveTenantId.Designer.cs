@@ -12,5 +12,16 @@ namespace WelveLia.AI.Migrations
     [Migration("20260908091642_RemoveTenantId")]
     public partial class RemoveTenantId : Migration
     {
+        /// <summary>
+        /// ConsolidatePmAiEngineSchema creates the tables without TenantId, so there is nothing to drop.
+        /// </summary>
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+        }
     }
 }

@@ -5,12 +5,32 @@ using WelveLia.AI.Models;
 namespace WelveLia.AI.Persistence;
 
 /// <summary>
-/// The indexed file records of the "ai" schema. ConfigureDocFragment repeats DocFragmentConfiguration,
-/// which OnModelCreating applies instead.
+/// Context for the "ai" schema: document fragments, their links to process nodes, indexed file
+/// records, and the keyless HybridRow.
 /// </summary>
-public partial class AiDbContext
+public sealed class AiDbContext(DbContextOptions<AiDbContext> options) : DbContext(options)
 {
+    public DbSet<DocFragment> DocFragments { get; set; } = null!;
     public DbSet<IndexedFileMetadata> IndexedFileMetadata { get; set; } = null!;
+    public DbSet<FragmentNodeMap> FragmentNodeMaps { get; set; } = null!;
+    /// <summary>
+    /// Keyless and mapped to no table or view, so rows of this type can only come from raw SQL
+    /// queries.
+    /// </summary>
+    public DbSet<HybridRow> HybridRows { get; set; } = null!; // view-model для LINQ
+
+    protected override void OnModelCreating(ModelBuilder modelBuilder)
+    {
+        // Схема
+        modelBuilder.HasDefaultSchema("ai");
+
+        // Affects only integer columns generated on add. The keys configured here are uuids, so
+        // none of them change.
+        modelBuilder.UseIdentityByDefaultColumns();
+        
+        ConfigureDocFragment(modelBuilder);
+        ConfigureIndexedFileMetadata(modelBuilder);
+    }
 
     private static void ConfigureDocFragment(ModelBuilder modelBuilder)
     {

@@ -40,7 +40,7 @@ namespace WelveLia.AI.Persistence;
 ///   - AI.PigInsight         — Pig graph: synthesized insights
 ///   - AI.PigActionRequest   — Pig graph: action execution requests
 /// </summary>
-public partial class AiDbContext : DbContext
+public class AiDbContext : DbContext
 {
     /// <summary>
     /// The options are typed to this context, so the Npgsql provider and connection come only from
@@ -379,7 +379,6 @@ public partial class AiDbContext : DbContext
         // ======================================================================
 
         modelBuilder.ApplyConfiguration(new Configuration.DocFragmentConfiguration());
-        ConfigureIndexedFileMetadata(modelBuilder);
         // The embedding column configured here depends on the vector extension declared above.
         // Because extensions are model annotations, migrations emit CREATE EXTENSION before
         // creating the tables that use them.

@@ -6,3 +6,6 @@ public enum AttributeFilterCombinator { And, Or }
 public enum AttributionTier { HardKey, Direct }
 public enum EventLogSortField { Timestamp, Activity, Duration, SourceSystem, ProcessedAt }
 public enum ObjectTypeCategory { ManuallyDefined, Process, Participant, Artifact, Organizational, Outcome, Other }
+
+/// <summary>How a raw event-log resource was matched to an employee; stored as text.</summary>
+public enum IdentityMatchMethod { ManualAssignment, ExternalIdExact, EmailExact, EmailExactMatch, NameFuzzy, AdObjectIdMatch, Confirmed, UserSelectedSuggestion, UserSelfService }

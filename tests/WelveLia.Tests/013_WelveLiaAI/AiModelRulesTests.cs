@@ -1,0 +1,29 @@
+using WelveLia.AI.Models.CorporateMemoryLearning;
+using WelveLia.AI.Models.Discovery;
+using WelveLia.AI.Persistence.Entities;
+using Xunit;
+
+namespace WelveLia.Tests.AI;
+
+public class AiModelRulesTests
+{
+    [Fact]
+    public void DismissReasonsBecomeFeedback()
+    {
+        Assert.Equal(FeedbackType.Incorrect, DismissReasonMapping.ToFeedbackType(DismissReason.FalsePositive));
+        Assert.Equal(FeedbackType.NotRelevant, DismissReasonMapping.ToFeedbackType(DismissReason.OutOfScope));
+        Assert.Throws<ArgumentOutOfRangeException>(() => DismissReasonMapping.ToFeedbackType((DismissReason)99));
+    }
+
+    [Fact]
+    public void OnlyPushedAndUploadedJobsAreMaterializedByIngestion()
+    {
+        var chat = new IngestionJobMetadata(Guid.NewGuid(), null, "log.csv", IngestionSource.ChatUpload);
+        Assert.False(chat.MaterializedByIngestion);
+        Assert.Equal("chat:attachment", chat.ToDataSourceType());
+        var upload = chat with { Source = IngestionSource.ManualUpload };
+        Assert.True(upload.MaterializedByIngestion);
+        Assert.Equal("manual:file", upload.ToDataSourceType());
+        Assert.Equal("unknown", (chat with { Source = IngestionSource.PostgresPull }).ToDataSourceType());
+    }
+}

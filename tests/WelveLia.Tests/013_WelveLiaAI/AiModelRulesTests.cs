@@ -27,3 +27,28 @@ public class AiModelRulesTests
         Assert.Equal("unknown", (chat with { Source = IngestionSource.PostgresPull }).ToDataSourceType());
     }
 }
+
+public class MapContextSummaryTests
+{
+    [Fact]
+    public void SummaryCountsTypesAndPicksDataElements()
+    {
+        var map = new WelveLia.AI.Models.ProcessMapData
+        {
+            MapId = Guid.NewGuid(),
+            MapName = "Orders",
+            Elements =
+            [
+                new() { Id = "1", Name = "Check", Type = "process" },
+                new() { Id = "2", Name = "Pay", Type = "process" },
+                new() { Id = "3", Name = "CRM", Type = "DataStorage" },
+            ],
+            Connectors = [new() { Id = "c", SourceElementId = "1", TargetElementId = "2" }],
+        };
+        var summary = WelveLia.AI.Models.Intelligence.MapContextSummary.BuildFrom(map);
+        Assert.Equal(3, summary.TotalElements);
+        Assert.Equal(1, summary.TotalConnectors);
+        Assert.Equal(2, summary.ElementCountsByType["process"]);
+        Assert.Equal("CRM", Assert.Single(summary.DataElements).Name);
+    }
+}

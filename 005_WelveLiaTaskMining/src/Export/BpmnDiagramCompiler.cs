@@ -47,8 +47,8 @@ public static class BpmnDiagramCompiler
          NodeTemplate startNodeTemplate)
     {
         var defaultStart = DefaultShapeSettings.GetSize("bpmn", "start_event_none");
-        var startWidth = defaultStart.width;
-        var startHeight = defaultStart.height;
+        var startWidth = defaultStart.Width;
+        var startHeight = defaultStart.Height;
         return new TempExistNode
         {
             CreatedNode = new CompiledMapNode
@@ -71,8 +71,8 @@ public static class BpmnDiagramCompiler
         NodeTemplate endNodeTemplate)
     {
         var defaultEnd = DefaultShapeSettings.GetSize("bpmn", "end_event_none");
-        var endWidth = defaultEnd.width;
-        var endHeight = defaultEnd.height;
+        var endWidth = defaultEnd.Width;
+        var endHeight = defaultEnd.Height;
         return new TempExistNode
         {
             CreatedNode = new CompiledMapNode
@@ -95,8 +95,8 @@ public static class BpmnDiagramCompiler
         NodeTemplate taskNodeTemplate)
     {
         var defaultTask = DefaultShapeSettings.GetSize("bpmn", "task");
-        var taskWidth = defaultTask.width;
-        var taskHeight = defaultTask.height;
+        var taskWidth = defaultTask.Width;
+        var taskHeight = defaultTask.Height;
         return new TempExistNode
         {
             CreatedNode = new CompiledMapNode
@@ -128,8 +128,8 @@ public static class BpmnDiagramCompiler
         NodeTemplate gatewayNodeTemplate)
     {
         var defaultGw = DefaultShapeSettings.GetSize("bpmn", "gateway_xor");
-        var gatewayWidth = defaultGw.width;
-        var gatewayHeight = defaultGw.height;
+        var gatewayWidth = defaultGw.Width;
+        var gatewayHeight = defaultGw.Height;
         var gatewayId = Guid.NewGuid();
         return new TempExistNode
         {

@@ -2,13 +2,6 @@ using WelveLia.Application.Interfaces.Ai;
 
 namespace WelveLia.TaskMining.Orchestration;
 
-public enum EmbedResolutionKind
-{
-    Ready,
-    NotConfigured,
-    Unsupported,
-}
-
 public record EmbedResolution(
     EmbedResolutionKind Kind,
     string? Reason,

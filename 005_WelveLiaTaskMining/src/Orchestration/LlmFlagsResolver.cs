@@ -2,13 +2,6 @@ using WelveLia.Application.Interfaces.Ai;
 
 namespace WelveLia.TaskMining.Orchestration;
 
-public enum LlmResolutionKind
-{
-    Ready,
-    NotConfigured,
-    Unsupported,
-}
-
 public sealed record LlmResolution(LlmResolutionKind Kind, string? Reason);
 
 public static class LlmFlagsResolver

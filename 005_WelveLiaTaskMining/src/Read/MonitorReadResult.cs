@@ -1,11 +1,6 @@
-using WelveLia.Application.Abstractions;
-using WelveLia.Shared.OperationResults;
 using WelveLia.TaskMining.Read.Dtos;
 using Microsoft.EntityFrameworkCore;
 using Npgsql.EntityFrameworkCore.PostgreSQL;
-using WelveLia.TaskMining.AiTools;
-using WelveLia.TaskMining.Read.Filters;
-using WelveLia.TaskMining.Read.Projections;
 using System.Collections.Generic;
 
 namespace WelveLia.TaskMining.Read

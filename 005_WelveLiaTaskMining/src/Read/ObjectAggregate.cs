@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
-using WelveLia.TaskMining.Engine.Analysis;
 
 namespace WelveLia.TaskMining.Read;
 

@@ -519,10 +519,10 @@ public class ProcessReadService
         // Operations without a name get a numbered label.
         return occurrences
             .Select(row => new OccurrenceOperationDto(
-                OperationLocalId: row.LocalId,
-                OperationName: row.LlmName ?? $"Операция {row.LocalId}",
+                LocalId: row.LocalId,
+                Name: row.LlmName ?? $"Операция {row.LocalId}",
                 App: row.App,
-                StartTs: ToIso(row.StartTs),
+                StartIso: ToIso(row.StartTs),
                 DurMin: ToDurMin(row.StartTs, row.EndTs),
                 TraceId: int.TryParse(row.TraceId, out int parsedTraceId) ? parsedTraceId : 0,
                 OccurrenceIndex: row.OccurrenceIndex))

@@ -31,7 +31,7 @@ public class EngineTests
 
     // One trace a day: a CRM request and a spreadsheet report, in an order that changes from day
     // to day, each followed by mail that differs every time.
-    private static List<RawEvent> Day(long traceId, int day)
+    internal static List<RawEvent> Day(long traceId, int day)
     {
         var events = new List<RawEvent>();
         var time = Day0.AddDays(day);
@@ -94,7 +94,7 @@ public class EngineTests
         Assert.Equal((first.Embedding.Computed, 0), (second.Embedding.Reused, second.Embedding.Computed));
     }
 
-    private sealed class ListSource(IReadOnlyList<RawEvent> events) : IEventSource
+    internal sealed class ListSource(IReadOnlyList<RawEvent> events) : IEventSource
     {
         public async IAsyncEnumerable<RawEvent> ReadAsync([EnumeratorCancellation] CancellationToken cancellationToken)
         {
@@ -103,7 +103,7 @@ public class EngineTests
         }
     }
 
-    private sealed class MemoryVectorStore : IVectorStore
+    internal sealed class MemoryVectorStore : IVectorStore
     {
         private readonly Dictionary<string, float[]> vectors = new(StringComparer.Ordinal);
 
@@ -136,7 +136,7 @@ public class EngineTests
     }
 
     // Character trigrams hashed into 16 buckets, so similar texts get near vectors.
-    private sealed class TrigramEmbedder : IEmbeddingGenerator<string, Embedding<float>>
+    internal sealed class TrigramEmbedder : IEmbeddingGenerator<string, Embedding<float>>
     {
         public Task<GeneratedEmbeddings<Embedding<float>>> GenerateAsync(IEnumerable<string> values,
             EmbeddingGenerationOptions? options = null, CancellationToken cancellationToken = default)
@@ -159,7 +159,7 @@ public class EngineTests
 
     // Answers every naming prompt from the prompt itself: each "### <kind> <id>" block gets a
     // name built from its kind, its id and the first quoted caption in the block.
-    private sealed class PromptEchoChat : IChatClient
+    internal sealed class PromptEchoChat : IChatClient
     {
         public int Calls;
 

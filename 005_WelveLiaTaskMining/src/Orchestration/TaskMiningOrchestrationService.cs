@@ -95,7 +95,8 @@ public class TaskMiningOrchestrationService(
                 },
                 Naming = defaults.Naming with { PromptOverrides = await prompts.GetOverridesAsync(cancellationToken) },
             };
-            var debug = _settings.RunDebugDirectory(run.Id) ?? "";
+            // Null leaves dumping off.
+            var debug = _settings.RunDebugDirectory(run.Id)!;
             var result = await runner.TrainAsync(CreateEventSource(from, to), await CreateVectorStoreAsync(run.Id, await EmbedderModelAsync(cancellationToken), cancellationToken),
                 await DepartmentsAsync(cancellationToken), settings, debug, new EngineRunProgress(tracker), cancellationToken);
 

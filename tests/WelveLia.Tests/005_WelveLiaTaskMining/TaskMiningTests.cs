@@ -76,7 +76,7 @@ public sealed class TaskMiningTests : IAsyncLifetime
     }
 
     [PostgresFact]
-    public async Task Training_ingests_the_bundle_and_the_process_list_reads_it()
+    public async Task Training_ingests_the_bundle_and_the_operation_list_reads_it()
     {
         await Get<ITaskMiningOrchestrationService>().RunTrainNowAsync(None);
 
@@ -85,11 +85,29 @@ public sealed class TaskMiningTests : IAsyncLifetime
         Assert.True(run.Status == RunStatus.Completed, run.ErrorText);
         Assert.Equal($"2026-03-02..{DateTime.UtcNow.AddDays(-1):yyyy-MM-dd}", run.Period);
         Assert.Equal(run.Id, Assert.Single(context.Models).RunId);
-        Assert.NotEmpty(context.Operations);
-        var processes = await Get<ProcessReadService>().GetListAsync("", 0, 100, null, "", "", None);
-        Assert.NotEmpty(processes.Items);
-        Assert.Equal(context.EpisodeProcesses.Count(), processes.Total);
-        Assert.Equal(context.ProcessThemes.Count(), (await Get<ProcessThemeReadService>().GetListAsync(null, None)).Count);
+        var operations = await Get<OperationReadService>().GetListAsync("", 0, 100, "", "", "");
+        Assert.NotEmpty(operations.Items);
+        Assert.Equal(context.Operations.Count(), operations.Total);
+    }
+
+    [PostgresFact]
+    public async Task The_theme_list_keeps_the_themes_of_a_department()
+    {
+        var context = Get<TaskMiningDbContext>();
+        context.Models.Add(new TaskMiningModel { RunId = 7, CreatedAt = DateTime.UtcNow });
+        context.ProcessThemes.AddRange(new ProcessThemeRecord { RunId = 7, LocalId = 1, AutomationPotential = 40 },
+            new ProcessThemeRecord { RunId = 7, LocalId = 2, LlmName = "Отчёты", AutomationPotential = 80 });
+        context.EpisodeProcesses.Add(new EpisodeProcessRecord { RunId = 7, LocalId = 5, ThemeLocalId = 1 });
+        context.TraceTimes.Add(new TraceTimeRecord { RunId = 7, TraceId = "3", Department = "Продажи" });
+        await context.SaveChangesAsync();
+        context.ProcessThemeOccurrences.Add(new ProcessThemeOccurrence { RunId = 7, ProcessThemeId = context.ProcessThemes.Single(t => t.LocalId == 1).Id, TraceId = "3" });
+        await context.SaveChangesAsync();
+
+        var all = await Get<ProcessThemeReadService>().GetListAsync(null, None);
+        var sales = await Get<ProcessThemeReadService>().GetListAsync("Продажи", None);
+
+        Assert.Equal(["Отчёты", "Тема 1"], all.Select(t => t.Name));
+        Assert.Equal((1, 1), (Assert.Single(sales).LocalId, sales[0].ProcessesCount));
     }
 
     [PostgresFact]

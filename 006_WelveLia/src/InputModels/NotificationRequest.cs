@@ -1,4 +1,3 @@
-using WelveLia.Domain.Common.Constants;
 
 namespace WelveLia.InputModels;
 

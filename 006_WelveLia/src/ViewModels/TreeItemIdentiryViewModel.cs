@@ -1,5 +1,4 @@
 using System;
-using WelveLia.Domain.Entities;
 using WelveLia.Shared.Enums;
 
 namespace WelveLia.ViewModels;

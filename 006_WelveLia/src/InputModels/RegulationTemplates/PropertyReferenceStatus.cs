@@ -1,4 +1,3 @@
-using WelveLia.Domain.Enums.Regulations;
 
 namespace WelveLia.InputModels.RegulationTemplates;
 

@@ -9,6 +9,8 @@ namespace WelveLia.Models.Audit;
 /// </summary>
 public readonly struct SecurityLogArguments<TAction> where TAction: struct, Enum
 {
+    public SecurityLogArguments() { }
+
     public required TAction Action { get; init; }
 
     public required AuditOperationResult ActionResult { get; init; }

@@ -1,6 +1,3 @@
-using WelveLia.Domain.Core.Documents.Entities;
-using WelveLia.ViewModels.WelravoEvent;
-using WelveLia.ViewModels.Scheme;
 using WelveLia.ViewModels.TaskRecorder;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-using WelveLia.Application.Contracts;
 
 using WelveLia.InputModels;
 

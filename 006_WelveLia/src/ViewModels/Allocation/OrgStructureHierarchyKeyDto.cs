@@ -67,7 +67,7 @@ public record OrgStructureHierarchyKeyDto(string OrgStructureId,
     }
 
     /// <summary>
-    /// Rebuilds the key from the segment count, keeping only each segment's key. An empty path or
+    /// Rebuilds the key from the segment count, keeping only each segment's row id (its Value; the Key is the level's data set). An empty path or
     /// more than three segments throws.
     /// </summary>
     public static OrgStructureHierarchyKeyDto FromLTree(LTree path)
@@ -76,11 +76,11 @@ public record OrgStructureHierarchyKeyDto(string OrgStructureId,
 
         return parts.Length switch
         {
-            1 => new OrgStructureHierarchyKeyDto(parts[0].key),
+            1 => new OrgStructureHierarchyKeyDto(parts[0].Value),
                 
-            2 => new OrgStructureHierarchyKeyDto(parts[0].key, parts[1].key),
+            2 => new OrgStructureHierarchyKeyDto(parts[0].Value, parts[1].Value),
                 
-            3 => new OrgStructureHierarchyKeyDto(parts[0].key, parts[1].key, parts[2].key),
+            3 => new OrgStructureHierarchyKeyDto(parts[0].Value, parts[1].Value, parts[2].Value),
                 
             _ => throw new InvalidOperationException("Invalid hierarchy path")
         };

@@ -1,6 +1,5 @@
 using System;
 
-using WelveLia.Domain.SystemSettings.Audit;
 
 namespace WelveLia.ViewModels.Audit;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using WelveLia.Domain.SystemSettings.Audit;
 using WelveLia.SerializationTypes;
 
 namespace WelveLia.ViewModels.Audit;

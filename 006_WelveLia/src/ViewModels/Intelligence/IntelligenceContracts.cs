@@ -1,12 +1,8 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;
 using WelveLia.AI.Models.Interaction;
-using WelveLia.ViewModels.Common;
 using WelveLia.ViewModels.Discovery;
 using WelveLia.ViewModels.Map;
-using WelveLia.ViewModels.Start;
-using WelveLia.ViewModels.Status;
-using WelveLia.ViewModels.Tips;
 
 namespace WelveLia.ViewModels.Intelligence;
 

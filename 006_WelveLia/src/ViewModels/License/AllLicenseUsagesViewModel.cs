@@ -1,4 +1,3 @@
-using WelveLia.Domain.Entities.Instances;
 
 namespace WelveLia.ViewModels.License;
 

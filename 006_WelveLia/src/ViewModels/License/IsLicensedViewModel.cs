@@ -1,5 +1,4 @@
 #nullable disable warnings
-using WelveLia.Domain.Entities.Instances;
 using WelveLia.Shared.Models;
 
 namespace WelveLia.ViewModels.License

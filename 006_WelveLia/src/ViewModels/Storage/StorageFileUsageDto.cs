@@ -1,4 +1,3 @@
-using WelveLia.Domain.Entities.Storage;
 
 namespace WelveLia.ViewModels.Storage;
 

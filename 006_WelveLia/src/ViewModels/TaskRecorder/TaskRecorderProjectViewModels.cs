@@ -1,5 +1,4 @@
 using WelveLia.Domain.TaskRecorder.Enums;
-using WelveLia.Domain.Entities.TaskRecorder;
 
 namespace WelveLia.ViewModels.TaskRecorder;
 

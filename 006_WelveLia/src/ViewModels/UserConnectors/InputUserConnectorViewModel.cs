@@ -30,7 +30,7 @@ public class InputUserConnectorViewModelValidator : AbstractValidator<InputUserC
     {
         // Cron rules run only when CronSettings is present and Type equals the SFTP enum name.
         // Other connector types skip schedule validation entirely.
-        When(x => x.CronSettings != null && x.Type == nameof(UserConnectorType.SFTP), ()  =>
+        When(x => x.CronSettings != null && x.Type == "SFTP", ()  =>
         {
             RuleFor(x => x.CronSettings.Expression)
             .NotEmpty();

@@ -1,5 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using WelveLia.DTOs.Request.Org.Structure;
 
 namespace WelveLia.Models.Requests.DataSet;
 

@@ -2,9 +2,7 @@ using System.ComponentModel.DataAnnotations;
 using System.Text.Json.Serialization;
 using WelveLia.PmmCore;
 using WelveLia.PmmCore.Schema;
-using WelveLia.Shared.DTOs.ProcessModeling.Maps;
 using WelveLia.Shared.Extensions;
-using WelveLia.Web.Server.Services;
 using Swashbuckle.AspNetCore.Annotations;
 
 namespace WelveLia.ViewModels.Map.Import;

@@ -56,9 +56,9 @@ public sealed record UserGroupDto : IUserGroup
     public Domain.Common.Enums.ConnectorType ConnectorType =>
         Connectors?.FirstOrDefault()?.Type switch
         {
-            Domain.Core.Identity.Enums.UserConnectorType.ActiveDirectory => Domain.Common.Enums.ConnectorType.ActiveDirectory,
-            Domain.Core.Identity.Enums.UserConnectorType.WelveLiaMobile => Domain.Common.Enums.ConnectorType.Mobile,
-            _ => Domain.Common.Enums.ConnectorType.WelveLia,
+            Domain.Core.Identity.Enums.UserConnectorType.Ldap => Domain.Common.Enums.ConnectorType.Ldap,
+            Domain.Core.Identity.Enums.UserConnectorType.OpenId => Domain.Common.Enums.ConnectorType.OpenId,
+            _ => Domain.Common.Enums.ConnectorType.LocalGroup,
         };
 
     #endregion

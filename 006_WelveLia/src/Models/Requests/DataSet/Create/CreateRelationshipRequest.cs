@@ -1,7 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using WelveLia.Domain.Common.Interfaces;
 using WelveLia.Domain.ProcessModeling.Enums;
-using WelveLia.DTOs.Request.Org.Structure;
 
 namespace WelveLia.Models.Requests.DataSet.Create;
 

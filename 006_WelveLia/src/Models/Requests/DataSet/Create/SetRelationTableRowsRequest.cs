@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
-using WelveLia.Domain.ProcessModeling.Models;
 
 namespace WelveLia.Models.Requests.DataSet.Create;
 

@@ -13,3 +13,10 @@ public class ErrorResponse<T>(T error)
 {
     public T Error { get; } = error;
 }
+
+/// <summary>JSON body of a successful change: a message and, when one was made or touched, its id.</summary>
+public class SuccessResponse(string message, object? id = null)
+{
+    public string Message { get; } = message;
+    public object? Id { get; } = id;
+}

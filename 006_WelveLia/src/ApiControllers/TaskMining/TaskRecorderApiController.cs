@@ -20,6 +20,7 @@ using WelveLia.Services.Interfaces.Core.Licensing;
 using WelveLia.Services.TaskMining;
 using WelveLia.Services.TaskMining.Interfaces;
 using WelveLia.ViewModels.TaskRecorder;
+using WelveLia.ViewModels.License;
 using MapsterMapper;
 
 namespace WelveLia.ApiControllers.TaskMining;

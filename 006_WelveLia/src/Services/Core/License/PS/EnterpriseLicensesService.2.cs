@@ -30,6 +30,7 @@ using WelveLia.Application.Interfaces.Core.Utilits;
 using WelveLia.Application.Interfaces.Core.Security;
 using WelveLia.Domain.Core.Identity;
 using WelveLia.ViewModels;
+using WelveLia.ViewModels.License;
 
 
 namespace WelveLia.Services.Core.License.PS

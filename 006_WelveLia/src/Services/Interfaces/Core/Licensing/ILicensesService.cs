@@ -5,6 +5,7 @@ using WelveLia.SerializationTypes;
 using WelveLia.Shared.Operations;
 using WelveLia.ViewModels;
 using WelveLia.ViewModels.User;
+using WelveLia.ViewModels.License;
 using QLicenseCore;
 
 namespace WelveLia.Services.Interfaces.Core.Licensing;

@@ -20,3 +20,11 @@ public class SuccessResponse(string message, object? id = null)
     public string Message { get; } = message;
     public object? Id { get; } = id;
 }
+
+/// <summary>JSON body of a successful change that sends back the changed object, named by <paramref name="dataType"/>.</summary>
+public class SuccessWithDataResponse<T>(string message, string dataType, T data)
+{
+    public string Message { get; } = message;
+    public string DataType { get; } = dataType;
+    public T Data { get; } = data;
+}

@@ -13,3 +13,18 @@ public class ErrorResponse<T>(T error)
 {
     public T Error { get; } = error;
 }
+
+/// <summary>JSON body of a successful change: a message and, when one was made or touched, its id.</summary>
+public class SuccessResponse(string message, object? id = null)
+{
+    public string Message { get; } = message;
+    public object? Id { get; } = id;
+}
+
+/// <summary>JSON body of a successful change that sends back the changed object, named by <paramref name="dataType"/>.</summary>
+public class SuccessWithDataResponse<T>(string message, string dataType, T data)
+{
+    public string Message { get; } = message;
+    public string DataType { get; } = dataType;
+    public T Data { get; } = data;
+}

@@ -123,6 +123,8 @@ public enum AccessRole
     /// The bit that FullAccess adds to Editor: Writer | Creator is the owner's role.
     /// </summary>
     Creator = 8,
+    // The role map commands need: they edit the map.
+    Manager = Editor,
     Writer = Editor,
     Owner = FullAccess
 }

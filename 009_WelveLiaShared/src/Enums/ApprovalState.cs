@@ -29,6 +29,17 @@ namespace WelveLia.Shared.Enums
         [Description("Отменён")]
         Cancelled = 9,   // Отменён
         [Description("Просрочен")]
-        Overdue = 10     // Просрочен
+        Overdue = 10,    // Просрочен
+
+        // Names the approval state machine and the services use for the states above. Enum
+        // ToString picks one name of a value by binary search; in this order it is the one above.
+        Approvement = Approval,
+        InReview = Approval,
+        Scheduled = ScheduledPublication,
+        Revision = NeedsRevision,
+        Refining = InEditing,
+        Edition = InEditing,
+        Approved = ReadyForPublication,
+        Created = New
     }
 }

@@ -9,6 +9,7 @@ namespace WelveLia.Domain.Gpt.Enums
         Completed = 2,
         Error = 3,
         Ready = 4,
-        Cancelled = 5
+        Cancelled = 5,
+        Interrupted = 6
     }
 }

@@ -12,6 +12,8 @@ namespace WelveLia.Domain.ProcessModeling.Enums
         /// <summary>
         /// Сообщение, отправляемое процессом в ответ на сообщение, полученное от другого процесса по исходящему сообщению
         /// </summary>
-        ReplyMessage = 1
+        ReplyMessage = 1,
+        MessageInitiating = InitiatingMessage,
+        MessageReply = ReplyMessage
     }
 }

@@ -8,5 +8,7 @@ public enum ModelRelationshipType
     OneToOne = 1,
     OneToMany = 2,
     ManyToOne = 3,
-    ManyToMany = 4
+    ManyToMany = 4,
+    // A link through a relation data set.
+    Relation = ManyToMany
 }

@@ -6,5 +6,9 @@ namespace WelveLia.Domain.ProcessModeling.Enums;
 public enum OrgStructureTemplate
 {
     SimplePattern = 1,
-    FlexiblePattern = 2
+    FlexiblePattern = 2,
+    // The simple pattern's fixed chain of foreign keys.
+    Structure = SimplePattern,
+    // The flexible pattern's composite keys (PositionId, OrgStructId).
+    Function = FlexiblePattern
 }

@@ -12,4 +12,10 @@ public enum DataSetType
 
     [Description("Справочник")]
     Catalog = 2,
+
+    // Names the data set services use: a plain table is a catalog, a tree is read from the org
+    // structure.
+    Table = Catalog,
+    Real = Catalog,
+    Definition = OrgStructure
 }

@@ -1,9 +1,11 @@
 namespace WelveLia.Domain.Core.AiAssistant;
 
-/// <summary>Facts about the AI providers the settings name (openai, ollama, 1bit, gigachat).</summary>
 public static class AiProviderConstants
 {
-    /// <summary>Every provider but a local Ollama needs an API key.</summary>
+    /// <summary>
+    /// Local servers (Ollama, LM Studio) take no key and GigaChat signs in with ClientId and
+    /// ClientSecret; OpenAI and other providers need an API key. Case is ignored.
+    /// </summary>
     public static bool RequiresApiKey(string? provider) =>
-        !string.Equals(provider, "ollama", StringComparison.OrdinalIgnoreCase);
+        provider?.ToLowerInvariant() is not ("ollama" or "lmstudio" or "gigachat");
 }

@@ -106,7 +106,7 @@ public class BpmnAutoLayoutService
     {
         // Every connector copies the style of the first SequenceFlow notation connector.
         var defaultStyle = notationConnectors
-            .FirstOrDefault(nc => nc.ConnectionType == ConnectionType.SequenceFlow)!.Style;
+            .FirstOrDefault(nc => nc.ConnectionType == ConnectionType.Default)!.Style;
 
         return new MapConnectorDataDto
         {
@@ -122,7 +122,7 @@ public class BpmnAutoLayoutService
             LabelBorderColor = defaultStyle.LabelBorderColor,
             LabelBackgroundColor = defaultStyle.LabelBackgroundColor,
             EdgeType = defaultStyle.EdgeType,
-            ConnectionType = ConnectionType.SequenceFlow,
+            ConnectionType = ConnectionType.Default,
             MarkerMiddle = string.Empty,
             Points = [],
             Properties = []
@@ -172,6 +172,7 @@ public class BpmnAutoLayoutService
                 connectors.Add(new MapConnectorDto
                 {
                     Id = Guid.NewGuid(),
+                    Type = "step",
                     Source = ParseOrGenerateGuid(edge.Source.Id),
                     Target = ParseOrGenerateGuid(edge.Target.Id),
                     Data = BuildConnectorData(notationConnectors) with
@@ -217,6 +218,7 @@ public class BpmnAutoLayoutService
                 connectors.Add(new MapConnectorDto
                 {
                     Id = Guid.NewGuid(),
+                    Type = "step",
                     Source = ParseOrGenerateGuid(connection.FromStepId),
                     Target = ParseOrGenerateGuid(connection.ToStepId),
                     Data = BuildConnectorData(notationConnectors) with

@@ -128,8 +128,8 @@ public static class BpmnBoundaryEventPositioner
 
                     node.LabelPlacement = side switch
                     {
-                        HandleHelper.HandlePosition.Top    => LabelPlacementType.Above,
-                        HandleHelper.HandlePosition.Bottom => LabelPlacementType.Below,
+                        HandleHelper.HandlePosition.Top    => LabelPlacementType.Top,
+                        HandleHelper.HandlePosition.Bottom => LabelPlacementType.Bottom,
                         HandleHelper.HandlePosition.Left   => LabelPlacementType.Left,
                         _                                  => LabelPlacementType.Right
                     };

@@ -99,7 +99,7 @@ namespace WelveLia.Infrastructure.Ai.Services.Layout
                         edge.Target.Height,
                         sourceIsGateway,
                         targetIsGateway,
-                        excludeSourceHandles: occupied);
+                        usedSourceHandles: occupied);
                 }
 
                 // A target preassignment overrides the target handle from either path. When the
@@ -190,10 +190,10 @@ namespace WelveLia.Infrastructure.Ai.Services.Layout
             // of an edge is checked on its own.
             return node.LabelPlacement switch
             {
-                LabelPlacementType.Right => source ? 2 : 1,
-                LabelPlacementType.End => source ? 0 : 3,
-                LabelPlacementType.Left => source ? 4 : 5,
-                LabelPlacementType.Source => source ? 6 : 7,
+                LabelPlacementType.Top => source ? 2 : 1,
+                LabelPlacementType.Bottom => source ? 0 : 3,
+                LabelPlacementType.Right => source ? 4 : 5,
+                LabelPlacementType.Left => source ? 6 : 7,
                 _ => handleId,
             };
         }

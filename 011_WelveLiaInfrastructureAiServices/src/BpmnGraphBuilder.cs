@@ -1,6 +1,7 @@
 using WelveLia.Application.DTOs.AiWizard;
 using WelveLia.Infrastructure.Ai.Models.Layout;
 using WelveLia.Shared.Constants;
+using EdgeType = WelveLia.Infrastructure.Ai.Models.Layout.EdgeType;
 using WelveLia.Shared.Constants.NotationElements;
 
 namespace WelveLia.Infrastructure.Ai.Services.Layout

@@ -3,7 +3,6 @@ using WelveLia.Application.DTOs.AiWizard;
 using WelveLia.Application.DTOs.ProcessModeling.Map;
 using WelveLia.Domain.ProcessModeling.Aggregates;
 using WelveLia.Domain.ProcessModeling.Entities.Configuration;
-using WelveLia.Domain.ProcessModeling.Entities.SubprocessStructures;
 using WelveLia.Infrastructure.Ai.Models.Layout;
 using WelveLia.Infrastructure.Ai.Services.Layout.Bpmn.Normalization;
 using WelveLia.Infrastructure.Ai.Services.Layout.Diagnostics;
@@ -77,6 +76,45 @@ namespace WelveLia.Infrastructure.Ai.Services.Layout
 
 
         /// <summary>
+        /// Lays out processMap and converts the result to a map. A config with
+        /// RequireVerifiedLayout skips normalization, uses BpmnVerifiedLayoutEngine and lets its
+        /// failures through; otherwise a failure yields the map built from the step positions.
+        /// </summary>
+        public Task<MapDto> ApplyLayoutAsync(
+            ProcessMapDto processMap,
+            Dictionary<string, (int propId, NotationElementStyles styles)> notationElementPropByName,
+            List<NotationConnector>? notationConnectors = null,
+            BpmnLayoutConfig? config = null,
+            CancellationToken ct = default)
+        {
+            bool verified = config?.RequireVerifiedLayout == true;
+            var identifiers = new LayoutIdentifierResolver(_logger);
+            try
+            {
+                var graph = _graphBuilder.BuildGraph(processMap, config);
+                _snapshots.Clear();
+                if (graph.Nodes.Count > 0)
+                {
+                    if (_diagnostics != null) _snapshots.Add(_diagnostics.CaptureSnapshot(graph, "Built"));
+                    if (verified)
+                        new BpmnVerifiedLayoutEngine().ApplyLayout(graph, ct);
+                    else
+                    {
+                        _normalizationPipeline.Normalize(graph, ct);
+                        _layoutEngine.ApplyLayout(graph);
+                    }
+                    if (_diagnostics != null) _snapshots.Add(_diagnostics.CaptureSnapshot(graph, "Laid out"));
+                }
+                return Task.FromResult(ConvertToMapDto(processMap, graph, notationElementPropByName, notationConnectors!, identifiers, verified));
+            }
+            catch (Exception ex) when (!verified)
+            {
+                _logger.LogError(ex, "Failed to apply BPMN auto-layout for process: {ProcessName}", processMap.Name);
+                return Task.FromResult(ConvertToMapDto(processMap, null, notationElementPropByName, notationConnectors!, identifiers));
+            }
+        }
+
+        /// <summary>
         /// Maps BPMN connection type strings to waypoint endpoint and edge type options.
         /// Returns (markerStart, markerEnd, lineStyle, edgeType).
         /// </summary>
@@ -108,10 +146,10 @@ namespace WelveLia.Infrastructure.Ai.Services.Layout
             {
                 "normal" or "default" => ConnectionType.Default,
                 "association" => ConnectionType.Association,
-                "message" => ConnectionType.Message,
-                "datastorage" or "datastore" => ConnectionType.DataAssociation,
-                "conditional" => ConnectionType.Conditional,
-                "defaultsequenceflow" => ConnectionType.DefaultSequencFlow,
+                "message" => ConnectionType.MessageFlow,
+                "datastorage" or "datastore" => ConnectionType.DataStoreReference,
+                "conditional" => ConnectionType.ConditionalSequenceFlow,
+                "defaultsequenceflow" => ConnectionType.DefaultSequenceFlow,
                 _ => null
             };
         }

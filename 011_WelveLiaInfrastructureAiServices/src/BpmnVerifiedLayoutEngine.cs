@@ -72,7 +72,7 @@ public sealed class BpmnVerifiedLayoutEngine
         return defects;
     }
 
-    private static bool NeedsLane(LayoutNode node) => node.Type is NodeType.Start or NodeType.End or NodeType.Task or NodeType.Gateway && !node.IsBorderAttached && node.ParentNode is { Type: NodeType.Pool or NodeType.SubProcess } parent && parent.Children.Any(child => child.Type == NodeType.Lane);
+    private static bool NeedsLane(LayoutNode node) => node.Type is NodeType.StartEvent or NodeType.EndEvent or NodeType.Task or NodeType.Gateway && !node.IsBorderAttached && node.ParentNode is { Type: NodeType.Pool or NodeType.SubProcess } parent && parent.Children.Any(child => child.Type == NodeType.Lane);
 
     private static void AssignStructuralLanes(LayoutGraph graph, CancellationToken ct)
     {
@@ -85,7 +85,7 @@ public sealed class BpmnVerifiedLayoutEngine
             // Starts and merging gateways (several incoming flows, one outgoing) take the lane of
             // what follows them. Other nodes look back to a predecessor's lane first, then forward
             // if none is found.
-            var forward = node.Type == NodeType.Start || node is { Type: NodeType.Gateway } && graph.Edges.Count(edge => ReferenceEquals(edge.Target, node)) > 1 && graph.Edges.Count(edge => ReferenceEquals(edge.Source, node)) == 1;
+            var forward = node.Type == NodeType.StartEvent || node is { Type: NodeType.Gateway } && graph.Edges.Count(edge => ReferenceEquals(edge.Target, node)) > 1 && graph.Edges.Count(edge => ReferenceEquals(edge.Source, node)) == 1;
             var lane = FindConnectedLane(node, forward, graph, anchors) ?? FindConnectedLane(node, !forward, graph, anchors);
             // A node with no reachable lane stays where it is. FindDefects then reports it as
             // outside lanes.
@@ -109,7 +109,7 @@ public sealed class BpmnVerifiedLayoutEngine
         while (queue.TryDequeue(out var current))
         {
             if (anchors.TryGetValue(current.Id, out var lane)) return lane;
-            foreach (var next in graph.Edges.Where(edge => edge.Type == SequenceFlowType.Normal && (forward ? ReferenceEquals(edge.Source, current) : ReferenceEquals(edge.Target, current))).Select(edge => forward ? edge.Target : edge.Source))
+            foreach (var next in graph.Edges.Where(edge => edge.Type == EdgeType.SequenceFlow && (forward ? ReferenceEquals(edge.Source, current) : ReferenceEquals(edge.Target, current))).Select(edge => forward ? edge.Target : edge.Source))
             {
                 if (!ReferenceEquals(Scope(next), scope) || !visited.Add(next.Id)) continue;
                 queue.Enqueue(next);

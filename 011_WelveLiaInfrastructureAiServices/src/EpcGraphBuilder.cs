@@ -4,6 +4,7 @@ using WelveLia.Infrastructure.Ai.Models.Layout;
 using System.Collections.Generic;
 using System.Linq;
 using WelveLia.Shared.Constants;
+using EdgeType = WelveLia.Infrastructure.Ai.Models.Layout.EdgeType;
 
 namespace WelveLia.Infrastructure.Ai.Services.Layout;
 

@@ -1,11 +1,6 @@
-using WelveLia.Application.Common.Interfaces;
-using WelveLia.Domain.Entities;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using WelveLia.Infrastructure.Ai.Configuration;
 using WelveLia.Infrastructure.Ai.Models.Layout;
-using WelveLia.Application.Features.Ai.Services;
-using WelveLia.Shared.DTOs.Ai;
 using System;
 using System.Collections.Generic;
 using System.Linq;

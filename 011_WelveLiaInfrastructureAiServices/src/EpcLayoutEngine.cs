@@ -41,7 +41,7 @@ public partial class EpcLayoutEngine
     {
         // Returns null when diagnostics are disabled or no layout has run yet.
         if (_diagnostics == null || !_snapshots.Any()) return null;
-        return _diagnostics.ExportToJson(_snapshots.Last(), includeDetailedData: true);
+        return _diagnostics.ExportToJson(_snapshots.Last());
     }
 
     public string? GetComparisonReport()
@@ -321,5 +321,26 @@ public partial class EpcLayoutEngine
         }
 
         _logger?.LogInformation("Phase B complete: marked {Count} feedback edges", feedbackEdges.Count);
+
+        // Depth-first search over flow edges: an edge back to a node still on the stack closes a
+        // cycle and is marked as feedback.
+        void DFS(LayoutNode node)
+        {
+            visited.Add(node.Id);
+            recursionStack.Add(node.Id);
+            foreach (var edge in node.OutgoingEdges.Where(IsFlowEdge))
+            {
+                if (!visited.Contains(edge.Target.Id))
+                {
+                    DFS(edge.Target);
+                }
+                else if (recursionStack.Contains(edge.Target.Id))
+                {
+                    edge.IsFeedback = true;
+                    feedbackEdges.Add(edge);
+                }
+            }
+            recursionStack.Remove(node.Id);
+        }
     }
 }

@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Logging;
 using WelveLia.Application.DTOs.AiWizard;
 using WelveLia.Application.DTOs.ProcessModeling.Map;
-using WelveLia.Domain.AiGovernance.ValueObjects;
 using WelveLia.Infrastructure.Ai.Models.Layout;
 using WelveLia.Infrastructure.Ai.Services.Layout.Epc.Normalization;
 using WelveLia.Shared.Constants;

@@ -15,7 +15,7 @@ public interface INotationLayoutStrategy
     /// </summary>
     Task<MapDto> ApplyLayoutAsync(
         ProcessMapDto processMap,
-        Dictionary<string, (int numberStyles, NotationElementStyles notationElementStypes)> notationElementPropByName,
+        Dictionary<string, (int propId, NotationElementStyles styles)> notationElementPropByName,
         List<NotationConnector>? notationConnectors = null,
         BpmnLayoutConfig? config = null,
         CancellationToken ct = default);

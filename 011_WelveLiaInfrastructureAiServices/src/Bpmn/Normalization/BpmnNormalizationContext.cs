@@ -1,6 +1,7 @@
 using Microsoft.Extensions.Logging;
 using WelveLia.Infrastructure.Ai.Models.Layout;
 using WelveLia.Shared.Constants;
+using EdgeType = WelveLia.Infrastructure.Ai.Models.Layout.EdgeType;
 
 namespace WelveLia.Infrastructure.Ai.Services.Layout.Bpmn.Normalization;
 

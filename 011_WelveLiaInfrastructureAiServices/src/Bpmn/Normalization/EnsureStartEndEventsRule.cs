@@ -4,10 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using WelveLia.Application.Interfaces;
-using WelveLia.Infrastructure.Ai.Adapters.GigaChat.Models;
 using WelveLia.Infrastructure.Ai.Models.Layout;
-using WelveLia.Infrastructure.Ai.Services.Llm;
-using WelveLia.Infrastructure.Ai.Services.Prompts;
 using WelveLia.Shared.Models;
 
 namespace WelveLia.Infrastructure.Ai.Services.Layout.Bpmn.Normalization;

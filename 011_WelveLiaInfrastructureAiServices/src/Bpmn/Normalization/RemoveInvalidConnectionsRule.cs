@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using WelveLia.Infrastructure.Ai.Models.Layout;
 using WelveLia.Shared.Constants;
+using EdgeType = WelveLia.Infrastructure.Ai.Models.Layout.EdgeType;
 using WelveLia.Shared.Enums;
 using WelveLia.Shared.Models;
 
@@ -75,10 +76,10 @@ public sealed class RemoveInvalidConnectionsRule : IBpmnNormalizationRule
 
     private static ConnectionType MapEdgeTypeToConnectionType(EdgeType edgeType) => edgeType switch
     {
-        EdgeType.SequenceFlow => ConnectionType.SequenceFlow,
+        EdgeType.SequenceFlow => ConnectionType.Default,
         EdgeType.MessageFlow => ConnectionType.MessageFlow,
         EdgeType.Association => ConnectionType.Association,
-        EdgeType.DataFlow => ConnectionType.DataAssociation,
-        _ => ConnectionType.SequenceFlow
+        EdgeType.DataFlow => ConnectionType.DataStoreReference,
+        _ => ConnectionType.Default
     };
 }

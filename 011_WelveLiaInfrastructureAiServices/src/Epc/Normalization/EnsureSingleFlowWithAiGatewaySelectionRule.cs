@@ -88,7 +88,7 @@ public sealed class EnsureSingleFlowWithAiGatewaySelectionRule : IEpcNormalizati
 
         // Use AI service to determine gateway type per incoming branch (event/function analysis).
         var gatewayKind = await _gatewayTypeService
-            .DetermineGatewayTypeAsync(predecessors, node, isBeforeTarget: true, cancellationToken)
+            .DetermineGatewayTypeAsync(predecessors, node, isJoin: true, cancellationToken)
             .ConfigureAwait(false);
 
         // Only the three gateway kinds get a typed label. Any other returned kind keeps the plain
@@ -160,7 +160,7 @@ public sealed class EnsureSingleFlowWithAiGatewaySelectionRule : IEpcNormalizati
 
         // Use AI service to determine gateway type based on relationships.
         var gatewayKind = await _gatewayTypeService
-            .DetermineGatewayTypeAsync(new[] { node }, preferred, isBeforeTarget: false, cancellationToken)
+            .DetermineGatewayTypeAsync(new[] { node }, preferred, isJoin: false, cancellationToken)
             .ConfigureAwait(false);
 
         var gatewayLabel = gatewayKind switch

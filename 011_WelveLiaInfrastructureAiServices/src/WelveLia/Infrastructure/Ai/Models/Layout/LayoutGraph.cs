@@ -218,7 +218,9 @@ public enum NodeType
     Pool,
     Lane,
     DataObject,
-    Annotation
+    Annotation,
+    HorizonRow,
+    HorizonColumn
 }
 
 public enum EdgeType

@@ -41,10 +41,10 @@ public static class BpmnFlowTopologyAnalyzer
             connection.Source.ToString(),
             connection.Target.ToString(),
             connection.Data?.ConnectionType is { } connectionType
-                ? connectionType is ConnectionType.Normal or
-                    ConnectionType.Default or ConnectionType.ConditionalBpmn or
-                    ConnectionType.ConditionalFlow or ConnectionType.Message or
-                    ConnectionType.InitiatingMessageFlow
+                ? connectionType is ConnectionType.DefaultSequenceFlow or
+                    ConnectionType.Default or ConnectionType.ConditionalSequenceFlow or
+                    ConnectionType.MessageFlow or
+                    ConnectionType.InitiatingMessageFlowWithDecorator
                 : string.Equals(connection.Type, "step", StringComparison.OrdinalIgnoreCase)));
         return Analyze(nodes, edges, requiredTaskIds, requireTerminals);
     }

@@ -52,7 +52,6 @@ namespace WelveLia.Services.TaskMining
         /// Positional records compare by value, so two rows with equal fields are equal in
         /// Distinct, HashSet or dictionary keys.
         /// </summary>
-        record TraceAction(string Name, DateTime Start, DateTime End, string RecorderName);
         record EventLog(string CaseId, string StatusName, string ChildStatusName, DateTime Start, DateTime End, string RecorderName);
 
         #region Export reachabilitygraph

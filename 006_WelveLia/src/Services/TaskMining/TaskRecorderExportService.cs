@@ -44,6 +44,16 @@ public partial class TaskRecorderExportService(
     IBranchResolverService branchResolver,
     ILogger<TaskRecorderExportService> logger) : ITaskRecorderExportService
 {
+    // the names the other pieces of this class give the same dependencies
+    private PSDatabaseContext _context => db;
+    private PSDatabaseContext _dbContext => db;
+    private ISecurityAuditService _securityAuditService => securityAuditService;
+    private ISecurityAuditService _securityLogService => securityAuditService;
+    private ISecurityAuditService securityLogService => securityAuditService;
+    private IProcessEstimateService _fteProcessEstimateService => fteEstimateService;
+    private IStringLocalizer<SharedResource> _localizer => localizer;
+    private ITaskRecorderProjectLogService taskRecorderService => projectLogService;
+
     /// <summary>
     /// Builds a map that follows the recorded steps in order and saves it unless a preview is
     /// requested. Throws NotFoundException when the project does not exist.

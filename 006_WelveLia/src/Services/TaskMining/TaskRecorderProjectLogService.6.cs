@@ -15,12 +15,7 @@ using System.Text.RegularExpressions;
 
 namespace WelveLia.Services.TaskMining;
 
-public partial class TaskRecorderProjectLogService(
-    OpenProcessDbContext openProcessDbContext,
-    IConfiguration configuration,
-    ISecurityAuditService securityAuditService,
-    ITaskRecorderProjectService taskRecorderProjectService)
-    : ITaskRecorderProjectLogService
+public partial class TaskRecorderProjectLogService : ITaskRecorderProjectLogService
 {
     public async Task DeleteAsync(Guid id)
     {

@@ -41,13 +41,27 @@ public partial class TaskRecorderProjectLogService: ITaskRecorderProjectLogServi
     private readonly IAccessEvaluationService _accessEvaluationService;
     private readonly IStringLocalizer<SharedResource> _localizer;
     private readonly IProjectSearchSettingsService _projectSearchSettingsService;
+    private readonly IServiceProvider _serviceProvider;
+    // the names the other pieces of this class give the same dependencies (the project service is
+    // resolved on use: it takes this service in its own constructor)
+    private PSDatabaseContext _dbContext => _db;
+    private PSDatabaseContext _context => _db;
+    private PSDatabaseContext repositoryContext => _db;
+    private PSDatabaseContext openProcessDbContext => _db;
+    private PSDatabaseContext workspaceRepository => _db;
+    private ISecurityAuditService securityAuditService => _securityAuditService;
+    private IAccessEvaluationService _acessEvaluationService => _accessEvaluationService;
+    private SignalRService _markupHub => _signalRService;
+    private INotificationService notificationService => _notificationService;
+    private ITaskRecorderProjectService taskRecorderProjectService => _serviceProvider.GetRequiredService<ITaskRecorderProjectService>();
 
     public TaskRecorderProjectLogService(PSDatabaseContext db, ILogger<TaskRecorderProjectLogService> logger,
         ISecurityAuditService securityAuditService, SignalRService signalRService, INotificationService notificationService,
         IUsersService usersService, IAiClassificationService aiClassificationService, IDataSetQueryFacade dataSetQueryFacade,
         IAccessEvaluationService accessEvaluationService, IStringLocalizer<SharedResource> localizer,
-        IProjectSearchSettingsService projectSearchSettingsService)
+        IProjectSearchSettingsService projectSearchSettingsService, IServiceProvider serviceProvider)
     {
+        _serviceProvider = serviceProvider;
         _db = db;
         _logger = logger;
         _securityAuditService = securityAuditService;

@@ -42,10 +42,9 @@ using WelveLia.TaskMining.TaskRecordImporter;
 
 namespace WelveLia.Services.TaskMining;
 
-public class TaskRecorderProjectService : ITaskRecorderProjectService
+public partial class TaskRecorderProjectService : ITaskRecorderProjectService
 {
-    private PSDatabaseContext Database;
-    private IStringLocalizer<SharedResource> _localizer;
+    private PSDatabaseContext Database => _db;
 
     #region SearchSettings
 

@@ -1,13 +1,15 @@
 using Microsoft.EntityFrameworkCore;
 using WelveLia.Application.Exceptions;
 using WelveLia.Domain.TaskRecorder.Entities;
-using WelveLia.Persistence;
+using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Services.TaskMining.Interfaces;
 
 namespace WelveLia.Services.TaskMining;
 
-public partial class TaskRecorderProjectService(WelveLiaDbContext db) : ITaskRecorderProjectService
+public partial class TaskRecorderProjectService : ITaskRecorderProjectService
 {
+    private PSDatabaseContext db => _db;
+
     public async Task<TaskRecorderProject> GetById(Guid projectId)
     {
         // Logs is listed once per path to reach LogEvents, Nodes.Action and Nodes.Event; EF Core

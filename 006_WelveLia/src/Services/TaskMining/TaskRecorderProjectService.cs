@@ -42,6 +42,18 @@ public partial class TaskRecorderProjectService : ITaskRecorderProjectService
     private readonly IAccessEvaluationService _accessEvaluationService;
     private readonly INotificationService _notificationService;
     private readonly IUsersService _usersService;
+    // the names the other pieces of this class give the same dependencies
+    private PSDatabaseContext _context => _db;
+    private PSDatabaseContext _dbContext => _db;
+    private PSDatabaseContext _databaseContext => _db;
+    private PSDatabaseContext _applicationDbContext => _db;
+    private PSDatabaseContext context => _db;
+    private ISecurityAuditService _securityLogService => _securityAuditService;
+    private IAccessEvaluationService _accessEvaluation => _accessEvaluationService;
+    private IUsersService _userService => _usersService;
+    private ITaskRecorderProjectLogService _projectLogService => _taskRecorderProjectLogService;
+    private ITaskRecorderProjectLogService _universalRecorderService => _taskRecorderProjectLogService;
+    private IProcessEstimateService _fteProjectProvider => _processEstimateService;
 
     public TaskRecorderProjectService(
         IMapper mapper,

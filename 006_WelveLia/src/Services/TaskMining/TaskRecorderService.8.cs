@@ -20,10 +20,7 @@ using TaskMiningInputModels = WelveLia.InputModels.TaskMining;
 
 namespace WelveLia.Services.TaskMining;
 
-public partial class TaskRecorderService(ApplicationDbContext context,
-                                 IProdSystemService prodSystemService,
-                                 ISecurityAuditService securityAuditService,
-                                 INotificationService notificationService) : ITaskRecorderService
+public partial class TaskRecorderService : ITaskRecorderService
 {
     /// <summary>
     /// Overwrites all six department, position and employee fields with the request values as

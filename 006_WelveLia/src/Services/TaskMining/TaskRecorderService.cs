@@ -53,6 +53,29 @@ namespace WelveLia.Services.TaskMining
         private IDataSetQueryFacade rza;
         private IGrayLogRepository rzb;
         private IAccessEvaluationService rzc;
+        // the names the other pieces of this class give the same dependencies
+        private PSDatabaseContext _context => ryo;
+        private PSDatabaseContext _dbContext => ryo;
+        private PSDatabaseContext dbContext => ryo;
+        private PSDatabaseContext context => ryo;
+        private ISecurityAuditService _securityAuditService => ryw;
+        private ISecurityAuditService _securityLogService => ryw;
+        private ISecurityAuditService securityAuditService => ryw;
+        private IClickhouseTransferService _taskMiningAccessService => ryz;
+        private IClickhouseTransferService _jobScheduler => ryz;
+        private IClickhouseTransferService prodSystemService => ryz;
+        private TaskRecordersResolver _recordersService => rys;
+        private TaskRecordersResolver recordersResolver => rys;
+        private IHubContext<TaskRecorderHub> _notificationHubContext => ryr;
+        private IHubContext<TaskRecorderHub> recorderHub => ryr;
+        private INotificationService _notificationService => ryy;
+        private INotificationService notificationService => ryy;
+        private IDateTimeProvider _dateTimeProvider => ryu;
+        private IDateTimeProvider _time => ryu;
+        private IAccessEvaluationService _accessRuleResourceIdsService => rzc;
+        private IAccessEvaluationService accessEvaluationService => rzc;
+        private IMapper _mapper => ryx;
+        private IConfiguration _config => ryt;
     
         public TaskRecorderService(
             PSDatabaseContext dbContextInstance, 

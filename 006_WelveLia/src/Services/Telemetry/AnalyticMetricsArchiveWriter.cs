@@ -1,7 +1,6 @@
 using ICSharpCode.SharpZipLib.Zip;
 using Microsoft.Extensions.Logging;
 
-using WelveLia.Common.Logger;
 using WelveLia.Services.Interfaces.Telemetry;
 
 namespace WelveLia.Services.Telemetry;

@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using WelveLia.Common.Interfaces;
+using WelveLia.Application.Common.Interfaces;
 using WelveLia.Services.Interfaces.Telemetry;
 namespace WelveLia.Services.Telemetry;
 /// <summary>

@@ -1,3 +1,4 @@
+using System.Threading.Channels;
 using System.Text.Json;
 using Microsoft.Extensions.Localization;
 using WelveLia.Application.Extensions.OrgStructure;

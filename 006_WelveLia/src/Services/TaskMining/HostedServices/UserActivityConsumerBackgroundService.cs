@@ -1,3 +1,4 @@
+using System.Threading.Channels;
 using WelveLia.Application.Common.Caching;
 using WelveLia.InputModels.TaskRecorder;
 using WelveLia.Services.RawSqlService;

@@ -1,4 +1,3 @@
-using WelveLia.Domain.Audit.Enums;
 using WelveLia.Domain.Core.Audit.Enums;
 
 namespace WelveLia.Services.Telemetry.Sources.Statistic.Schema;

@@ -1,6 +1,5 @@
 using GPT.Core.Models;
 using WelveLia.Domain.TaskRecorder.Entities;
-using WelveLia.Domain.TaskRecorder.Entities.BusinessProcess;
 using WelveLia.ViewModels.TaskRecorder;
 
 namespace WelveLia.Services.TaskMining.Interfaces;

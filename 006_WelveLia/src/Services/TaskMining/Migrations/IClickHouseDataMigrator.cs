@@ -1,10 +1,6 @@
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using WelveLia.Services.TaskMining.Migrations;
-using WelveLia.Services.TaskMining.Migrations.History;
-using WelveLia.TaskMining.Clickhouse;
-using WelveLia.TaskMining.Clickhouse.Migrations;
-using WelveLia.TaskMining.Clickhouse.Migrations.Registry;
 using Microsoft.Extensions.Logging;
 
 namespace WelveLia.Services.TaskMining.Migrations

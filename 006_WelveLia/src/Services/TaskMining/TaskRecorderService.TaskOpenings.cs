@@ -1,36 +1,7 @@
-using WelveLia.Infrastructure.Sqlite.TaskMining;
 using WelveLia.Services.TaskMining.Interfaces;
 using WelveLia.Domain.TaskRecorder.Entities;
-using WelveLia.TaskMining.Entities;
-
-
 using Microsoft.EntityFrameworkCore;
-using System.Text.Json;
-using WelveLia.Settings.Config;
-
-using WelveLia.Application.Features.Csv.Models;
-using WelveLia.Application.Features.TaskRecorder.Processors;
-using NReco.Csv;
-using WelveLia.Csv.Core;
-using WelveLia.TaskMining.Constants;
-using WelveLia.Application.Features.TaskRecorder.Plugins;
-using WelveLia.TaskMining.Csv;
-using WelveLia.TaskMining.Webm.Windowing;
 using WelveLia.TaskMining.Read;
-
-
-using static WelveLia.TaskMining.Constants.EventTypes;
-using static WelveLia.TaskMining.Constants.EventNames;
-using static WelveLia.TaskMining.Constants.AppConstants;
-using static WelveLia.TaskMining.Constants.TableNames;
-using static WelveLia.TaskMining.Constants.ActivitiesConfidenceWeight;
-using static WelveLia.TaskMining.Constants.RefactorConstants;
-using static WelveLia.Csv.Core.CsvConstants;
-
-
-using Action = WelveLia.TaskMining.Entities.Action; // явный alias
-using TaskStatusEnum = WelveLia.TaskMining.Entities.TaskStatusEnum;
-using TaskTypeEnum = WelveLia.TaskMining.Entities.TaskTypeEnum;
 
 namespace WelveLia.Services.TaskMining;
 
@@ -48,7 +19,7 @@ public partial class TaskRecorderService
 
         // Rows missing either id are skipped; Distinct drops repeated recorder/log pairs so a log
         // is not counted twice for one recorder.
-        var metadataInfo =await _dbContext.RecorderMetadata
+        var metadataInfo =await ryp.RecorderMetadata
             .Where(meta =>
                 meta.RecorderId != null
                 && meta.UserTaskRecordId != null

@@ -76,6 +76,7 @@ namespace WelveLia.Services.TaskMining
         private IAccessEvaluationService accessEvaluationService => rzc;
         private IMapper _mapper => ryx;
         private IConfiguration _config => ryt;
+        private IGrayLogRepository _sqliteMetadataService => rzb;
     
         public TaskRecorderService(
             PSDatabaseContext dbContextInstance, 

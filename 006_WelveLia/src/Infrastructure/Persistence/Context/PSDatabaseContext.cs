@@ -16,7 +16,6 @@ using WelveLia.Domain.ProcessModeling.Entities.Map;
 using WelveLia.Domain.ProcessModeling.Entities.Map.Projections;
 using WelveLia.Domain.ProcessModeling.Entities.Migration;
 using WelveLia.Domain.ProcessModeling.Entities.OrgStruct;
-using WelveLia.Domain.ProcessModeling.Entities.Settings;
 using WelveLia.Domain.ProcessModeling.Entities.Share;
 using WelveLia.Domain.TaskRecorder.Entities;
 using WelveLia.Domain.TaskRecorder.Entities.Share;

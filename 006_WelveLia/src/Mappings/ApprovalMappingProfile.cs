@@ -1,13 +1,10 @@
 using Mapster;
 using WelveLia.Application.DTOs.Common;
-using WelveLia.Application.DTOs.ProcessModeling.Performers;
 using WelveLia.Domain.ProcessModeling.Entities;
 using WelveLia.Domain.ProcessModeling.Entities.ApprovalTemplates;
 using WelveLia.Domain.ProcessModeling.Entities.Approval;
-using WelveLia.Domain.ProcessModeling.Entities.Performers;
 using WelveLia.InputModels.Approvals;
 using WelveLia.Shared.Enums;
-using WelveLia.ViewModels.Model.Performers;
 using WelveLia.ViewModels.Approvals;
 using ApprovalTemplateDto = WelveLia.Application.DTOs.ProcessModeling.ApprovalTemplates.ApprovalTemplateDto;
 using ApprovalStageDto = WelveLia.Application.DTOs.ProcessModeling.ApprovalTemplates.ApprovalStageDto;

@@ -5,8 +5,6 @@ using WelveLia.Application.Commands.Map.Nodes;
 using WelveLia.Application.DTOs.ProcessModeling.Map;
 using WelveLia.Application.DTOs.ProcessModeling.MapConfiguration;
 using WelveLia.Application.Exceptions;
-using WelveLia.Domain.Entities.Templates.Property.Catalog;
-using WelveLia.Domain.Entities.Templates.Property.OrganizationStructure;
 using WelveLia.Domain.ProcessModeling.Aggregates;
 using WelveLia.PmmCore.Schema;
 using WelveLia.Shared.DTOs.ProcessModeling.Properties;

@@ -1,6 +1,4 @@
 using Mapster;
-using WelveLia.Domain.Entities;
-using WelveLia.Domain.Models.Projections;
 
 namespace WelveLia.Mappings;
 

@@ -2,7 +2,6 @@ using Mapster;
 using WelveLia.DTOs.Core.Identity.UserGroup;
 using WelveLia.Domain.Core.Identity.Enitities;
 using WelveLia.SerializationTypes;
-using WelveLia.ViewModels.UserGroup;
 
 namespace WelveLia.Mappings;
 

@@ -20,13 +20,9 @@ using WelveLia.Infrastructure.Identity;
 using WelveLia.Infrastructure.Persistence;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Models;
-using WelveLia.Models.Core.Licensing;
 using WelveLia.SerializationTypes;
-using WelveLia.Services.Exceptions;
 using WelveLia.Services.Interfaces;
 using WelveLia.Services.Interfaces.Core.Licensing;
-using WelveLia.Validations.Core.Audit;
-using WelveLia.Validations.Settings;
 using WelveLia.ViewModels;
 using WelveLia.ViewModels.Audit;
 

@@ -12,7 +12,6 @@ using WelveLia.Domain.Core.Settings.Enums;
 using WelveLia.Domain.ProcessModeling.Entities.Approval;
 using WelveLia.Domain.ProcessModeling.Entities.Map;
 using WelveLia.Domain.ProcessModeling.Entities.Share;
-using WelveLia.Helpers.MailHtmlMessageBuilder;
 using WelveLia.Infrastructure.Identity;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.InputModels;

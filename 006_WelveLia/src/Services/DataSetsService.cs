@@ -2,14 +2,11 @@ using WelveLia.Application.Common.Caching;
 using WelveLia.Domain.ProcessModeling.Enums;
 using WelveLia.Application.Handlers.DataHandlers;
 using WelveLia.Domain.ProcessModeling;
-using WelveLia.Domain.ProcessModeling.Processes;
 using WelveLia.Services.Core.AccessRules;
-using WelveLia.Shared.Response;
 using Mapster;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Logging;
-using WelveLia.Application.Handlers.Code;
 
 namespace WelveLia.Services;
 

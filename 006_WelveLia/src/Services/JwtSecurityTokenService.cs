@@ -12,13 +12,10 @@ using WelveLia.Domain.Common.Enums;
 using WelveLia.Domain.Core.Audit.Enums;
 using WelveLia.Domain.Core.Identity.Enitities;
 using WelveLia.Domain.Core.Identity.Enums;
-using WelveLia.Domain.Core.Utility.Entities;
 using WelveLia.Infrastructure.Auth;
-using WelveLia.Infrastructure.Common.Services.Users;
 using WelveLia.Infrastructure.Extensions;
 using WelveLia.Infrastructure.Identity;
 using WelveLia.Infrastructure.Persistence.Context;
-using WelveLia.Infrastructure.SystemInfo;
 using WelveLia.Infrastructure.Utilities;
 using WelveLia.Models.Audit;
 using WelveLia.Models.Enums;
@@ -26,7 +23,6 @@ using WelveLia.SerializationTypes.Responses;
 using WelveLia.Services.Interfaces;
 using WelveLia.Services.Interfaces.Audit;
 using WelveLia.Services.Interfaces.Core.Identity;
-using WelveLia.Shared.Common.Constants;
 
 using System;
 using System.Collections.Generic;
@@ -36,8 +32,6 @@ using System.Security.Claims;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using WelveLia.Services.Interfaces.Core.UserProfiles;
-using WelveLia.Shared.Common.Policies;
 using WelveLia.Shared.Constants;
 
 namespace WelveLia.Services

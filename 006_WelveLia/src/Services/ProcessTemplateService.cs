@@ -1,5 +1,4 @@
 using System.Text.Json;
-using WelveLia.Domain.Enums.Core.Processes;
 using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Services;

@@ -3,13 +3,11 @@ using WelveLia.Application.Common.Caching;
 using WelveLia.Domain.Common.Extensions;
 using WelveLia.Domain.Core.Settings.Enums;
 using WelveLia.Domain.ProcessModeling.Entities.Map.Projections;
-using WelveLia.Infrastructure.Caching.Cache;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.SerializationTypes;
 using WelveLia.Services.Interfaces;
 using WelveLia.Shared.Enums;
 using WelveLia.ViewModels;
-using WelveLia.ViewModels.Admin;
 
 namespace WelveLia.Services;
 

@@ -13,5 +13,14 @@ public enum TreeType
     /// <summary>
     /// Продуктовое
     /// </summary>
-    Product = 2
+    Product = 2,
+
+    /// <summary>The working tree: the analytic one (property and registry code's name).</summary>
+    Main = Analytic,
+
+    /// <summary>The process tree: the analytic one (the registry's name).</summary>
+    ProcessTree = Analytic,
+
+    /// <summary>A callout's own properties, outside both trees: no hot-layer read, no actualization.</summary>
+    Callout = 3
 }

@@ -31,8 +31,6 @@ using WelveLia.AI.Models;
 using WelveLia.AI.Agents;
 using WelveLia.AI.Services;
 using WelveLia.Infrastructure.Persistence.Context;
-using WelveLia.PmmCore.ProcessMapEditor;
-using WelveLia.PmmCore.Spaces;
 using WelveLia.Resources;
 using WelveLia.SerializationTypes;
 using WelveLia.Services.ExternalStorage;

@@ -22,7 +22,6 @@ using WelveLia.Infrastructure.Ai.Interfases;
 using WelveLia.Infrastructure.Ai.Services.FileProcessors;
 using WelveLia.Infrastructure.Ai.Services;
 using WelveLia.Infrastructure.Ai.Services.Verification;
-using WelveLia.AI.Interfaces;
 using WelveLia.AI.Infrastructure;
 using WelveLia.Services.ExternalStorage;
 

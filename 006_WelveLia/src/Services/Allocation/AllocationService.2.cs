@@ -3,8 +3,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Localization;
 using WelveLia.Application.Exceptions;
 using WelveLia.Common.Interfaces;
-using WelveLia.Common.Models;
-using WelveLia.Domain.ProcessModeling.Common;
 using WelveLia.Domain.ProcessModeling.Entities.DataSets;
 using WelveLia.Domain.ProcessModeling.Entities.OHS;
 using WelveLia.Domain.ProcessModeling.Enums;

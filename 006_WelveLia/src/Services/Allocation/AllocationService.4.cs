@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Localization;
 using WelveLia.Common.Interfaces;
-using WelveLia.Data.Interfaces;
 using WelveLia.ViewModels.Allocation;
 using System;
 

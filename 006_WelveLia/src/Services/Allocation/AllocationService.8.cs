@@ -11,14 +11,10 @@ using WelveLia.Domain.Common.Extensions;
 using WelveLia.Domain.ProcessModeling.Entities.Allocation;
 using WelveLia.Domain.ProcessModeling.Entities.OHS;
 using WelveLia.Domain.ProcessModeling.Entities.Map;
-using WelveLia.Infrastructure.Data.Postgresql.Interfaces;
-using WelveLia.Infrastructure.Data.Postgresql.Services;
-using WelveLia.Services.Allocation.Interfaces;
 using WelveLia.Services.Interfaces.Core.Identity.Users;
 using WelveLia.Shared;
 using WelveLia.Shared.DTOs.ProcessModeling.Properties.OrgStructure;
 using WelveLia.ViewModels.Allocation;
-using WelveLia.ViewModels.OHS.OrganizationalStructures;
 
 namespace WelveLia.Services.Allocation
 {

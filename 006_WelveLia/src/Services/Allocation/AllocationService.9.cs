@@ -11,9 +11,7 @@ using WelveLia.Common.Interfaces;
 using WelveLia.Domain.ProcessModeling.Entities.Allocation;
 using WelveLia.Domain.ProcessModeling.Entities.OHS;
 using WelveLia.Infrastructure.Persistence.Context;
-using WelveLia.Infrastructure.Persistence.Extensions.DataSets;
 using WelveLia.Shared.Models;
-using WelveLia.Shared.Models.Allocation;
 using WelveLia.ViewModels.Allocation;
 
 namespace WelveLia.Services.Allocation;

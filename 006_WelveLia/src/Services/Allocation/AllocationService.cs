@@ -1,24 +1,18 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Localization;
-using WelveLia.Application.Enums.Identity;
 using WelveLia.Application.Exceptions;
 using WelveLia.Application.Interfaces.Core.Identity;
 using WelveLia.Application.Interfaces.Core.Security;
 using WelveLia.Application.Interfaces.DataSets;
 using WelveLia.Application.Interfaces.OrgStructure;
 using WelveLia.Infrastructure.Persistence.Context;
-using WelveLia.Services.HumanResources.Handlers;
 using WelveLia.Services.Interfaces.Core.Identity.Users;
 using WelveLia.Shared.Extensions;
 using WelveLia.Shared.Models;
 using WelveLia.ViewModels.Allocation;
 using WelveLia.Common.Interfaces;
-using WelveLia.Domain.Enums.Identity;
-using WelveLia.Domain.IRepositories.Allocation;
-using WelveLia.Domain.IRepositories.Admin.Identity;
 using WelveLia.Domain.ProcessModeling.Entities.OHS;
 using WelveLia.Domain.ProcessModeling.Entities.DataSets;
-using WelveLia.Services.Common.ApiResult;
 
 
 namespace WelveLia.Services.Allocation;

@@ -7,7 +7,6 @@ using WelveLia.Application.DTOs.OrgStruct;
 using WelveLia.Application.Interfaces.DataSets;
 using WelveLia.Common.Extensions;
 using WelveLia.Domain.Common.Enums;
-using WelveLia.Domain.Core.Audit.Action;
 using WelveLia.Domain.Core.Audit.Enums;
 using WelveLia.Domain.ProcessModeling.Entities.DataSets;
 using WelveLia.Infrastructure.Persistence.Context;

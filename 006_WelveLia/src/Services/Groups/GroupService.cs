@@ -10,7 +10,6 @@ using WelveLia.Export.Excel;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Models.Audit;
 using WelveLia.Services.Interfaces.Audit;
-using WelveLia.ViewModels.UserGroup;
 using LinqToDB.Async;
 
 namespace WelveLia.Services.Groups;

@@ -1,5 +1,4 @@
 using WelveLia.Common.Interfaces;
-using WelveLia.ViewModels.UserGroup;
 
 namespace WelveLia.Services.Groups;
 

@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using WelveLia.Common.Interfaces;
 using WelveLia.Domain.Core.Audit.Enums;
 using WelveLia.DTOs.Core;
-using WelveLia.DTOs.Core.UploadingSettings;
 using WelveLia.ViewModels.Audit;
 
 namespace WelveLia.Services.Interfaces;

@@ -1,6 +1,5 @@
 using WelveLia.Domain.TaskRecorder.Entities;
 using WelveLia.InputModels;
-using WelveLia.InputModels.ExtendedFteCalculations;
 
 namespace WelveLia.Services.Interfaces;
 

@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using WelveLia.Application.DTOs.ProcessModeling.MapConfiguration;
-using WelveLia.Application.Interfaces.ProcessModeling.MapConfiguration;
 using WelveLia.Common.Interfaces;
 using WelveLia.Domain.ProcessModeling.Entities.Configuration;
 using WelveLia.Infrastructure.Persistence.Context;

@@ -1,13 +1,9 @@
 using WelveLia.Application.DTOs.ProcessModeling.MapConfiguration;
-using WelveLia.Application.DTOs.SystemAdministration.System;
 using WelveLia.Common.Interfaces;
 using WelveLia.Domain;
-using WelveLia.Domain.Common.Models;
 using WelveLia.Domain.ProcessModeling.Entities.Configuration;
 using WelveLia.Helpers;
 using WelveLia.Services.Interfaces;
-using WelveLia.Services.SubsControllers;
-using WelveLia.Services.SystemAdministration;
 using WelveLia.Shared;
 using WelveLia.Shared.Enums;
 using WelveLia.Shared.Constants;

@@ -4,13 +4,9 @@ using System.Linq;
 using System.Threading.Tasks;
 using Mapster;
 using Microsoft.EntityFrameworkCore;
-using WelveLia.Application.DTOs.ProcessModeling.DataSets;
 using WelveLia.Application.DTOs.ProcessModeling.MapConfiguration;
-using WelveLia.Application.Localization;
 using WelveLia.Common.Interfaces;
 using WelveLia.Domain.ProcessModeling;
-using WelveLia.Infrastructure.Services.Persistence.Interfaces;
-using WelveLia.Infrastructure.Services.Security.Interfaces;
 using WelveLia.Services.Interfaces;
 
 namespace WelveLia.Services.MapConfiguration

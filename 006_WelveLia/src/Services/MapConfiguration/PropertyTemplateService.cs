@@ -9,7 +9,6 @@ using WelveLia.Application.DTOs.ProcessModeling.Properties;
 using WelveLia.Application.Exceptions;
 using WelveLia.Application.Interfaces.Core.Security;
 using WelveLia.Common.Interfaces;
-using WelveLia.Domain.Core.Resources;
 using WelveLia.Domain.ProcessModeling.Entities.Configuration;
 using WelveLia.Domain.ProcessModeling.Entities.DataSets;
 using WelveLia.DTOs.Core.Resources;

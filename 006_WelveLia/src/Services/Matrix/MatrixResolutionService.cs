@@ -3,7 +3,6 @@ namespace WelveLia.Services.Matrix;
 using System.Collections.Generic;
 using System.Globalization;
 using WelveLia.Application.Interfaces.Matrix;
-using WelveLia.Application.Matrix;
 using WelveLia.Domain.ProcessModeling.Aggregates;
 using WelveLia.Domain.ProcessModeling.Entities.Matrix;
 using WelveLia.Domain.ProcessModeling.Interfaces;

@@ -3,7 +3,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Localization;
 using WelveLia.Application.Interfaces.Core.Security;
 using WelveLia.Common.Interfaces;
-using WelveLia.Domain.Common.Entities.Core.Security;
 using WelveLia.Domain.Common.Entities.Share;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Services.Interfaces.Audit;

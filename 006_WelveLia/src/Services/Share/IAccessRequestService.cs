@@ -1,3 +1,4 @@
+using WelveLia.Common.Interfaces;
 using WelveLia.Common.Constants;
 using WelveLia.Domain.Common.Entities.Share;
 using WelveLia.Services.Interfaces.Core.Identity.Users;

@@ -1,3 +1,4 @@
+using WelveLia.Common.Interfaces;
 using WelveLia.Shared.Enums;
 using WelveLia.ViewModels.Share;
 

@@ -15,7 +15,6 @@ using WelveLia.Infrastructure.Identity;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Services.Interfaces.Audit;
 using WelveLia.Services.Interfaces.Core.Identity.Users;
-using WelveLia.Services.Interfaces.Core.Share;
 using WelveLia.Shared.Enums;
 using WelveLia.Shared.Extensions;
 using WelveLia.ViewModels.Share;

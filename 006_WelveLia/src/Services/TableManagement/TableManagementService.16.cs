@@ -1,16 +1,8 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using WelveLia.Application.Interfaces.Authentication;
 using WelveLia.Application.Interfaces.TableManagement;
-using WelveLia.HotLayer.Store;
-using WelveLia.Domain.Mapping;
-using WelveLia.Domain.Models.Authentication;
-using WelveLia.Domain.Models.TableManagement;
-using WelveLia.Domain.Persistence.EventSourcing;
 using WelveLia.Domain.ProcessModeling.Aggregates;
 using WelveLia.Domain.ProcessModeling.Events;
-using WelveLia.Domain.ProcessModeling.States;
-using WelveLia.Application.Interfaces.Searching;
 using WelveLia.PmmCore;
 using WelveLia.Projections.Models.Properties;
 using WelveLia.PmmTools;

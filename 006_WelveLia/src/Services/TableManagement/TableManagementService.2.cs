@@ -5,7 +5,6 @@ using Microsoft.Extensions.Logging;
 using WelveLia.Application.DTOs.DataSets;
 using WelveLia.Application.Exceptions;
 using WelveLia.Application.Extensions.DataSet;
-using WelveLia.Application.Extensions.System;
 using WelveLia.Application.Interfaces;
 using WelveLia.Application.Interfaces.DataSets;
 using WelveLia.Application.Interfaces.TableManagement;

@@ -22,8 +22,6 @@ using WelveLia.Infrastructure.Persistence.Builders.SqlBuilders.ActionsQueryBuild
 using WelveLia.Infrastructure.Persistence.Builders.SqlBuilders.Context;
 using WelveLia.Infrastructure.Repositories.Specifications.DataSet;
 using WelveLia.Infrastructure.Repositories.Specifications.DatasetRelationship;
-using WelveLia.Shared.DTOs.DataSetManagement;
-using WelveLia.Shared.DTOs.DataSetManagement.FieldTypes;
 using WelveLia.Shared.DTOs.ProcessModeling.Properties.OrgStructure;
 
 namespace WelveLia.Services.TableManagement;

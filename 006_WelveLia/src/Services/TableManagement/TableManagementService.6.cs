@@ -11,7 +11,6 @@ using WelveLia.Infrastructure.Persistence.Builders.SqlBuilders.ActionsQueryBuild
 using WelveLia.Infrastructure.Persistence.Builders.SqlBuilders.Context;
 using WelveLia.Infrastructure.Persistence.Builders.SqlBuilders.DDLQueryBuilders;
 using WelveLia.Shared.Constants;
-using WelveLia.Shared.CrossDependencies.Resources;
 using WelveLia.Shared.Extensions;
 
 namespace WelveLia.Services.TableManagement;

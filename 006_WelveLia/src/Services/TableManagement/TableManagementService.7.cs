@@ -1,7 +1,6 @@
 using WelveLia.Application.DTOs.DataSets;
 using WelveLia.Application.Interfaces.DataSets;
 using WelveLia.Application.Interfaces.TableManagement;
-using WelveLia.Application.Services;
 using WelveLia.Domain.Common.Entities;
 using WelveLia.Domain.Common.Enums;
 using WelveLia.Domain.ProcessModeling.Entities.DataSets;

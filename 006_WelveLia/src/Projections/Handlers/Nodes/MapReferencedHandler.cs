@@ -3,7 +3,6 @@ using Microsoft.Extensions.Logging;
 using WelveLia.Application.Interfaces.ProcessModeling.Tree;
 using WelveLia.Domain.ProcessModeling.Events;
 using WelveLia.Domain.ProcessModeling.Events.Nodes;
-using WelveLia.Domain.ProcessModeling.Events.Tree;
 using WelveLia.Infrastructure.BackgroundJobs;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Projections.Helpers;

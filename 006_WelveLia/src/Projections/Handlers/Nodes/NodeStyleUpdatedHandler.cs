@@ -9,7 +9,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Projections.Helpers;
 using WelveLia.Projections.Models;
 using WelveLia.Projections.Models.Properties;
-using WelveLia.Projections.Services;
 
 namespace WelveLia.Projections.Handlers.Nodes;
 

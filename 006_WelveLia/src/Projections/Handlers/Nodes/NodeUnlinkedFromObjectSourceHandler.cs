@@ -2,7 +2,6 @@ using Microsoft.Extensions.Logging;
 using WelveLia.Domain.ProcessModeling.Events.Nodes;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Projections.Helpers;
-using WelveLia.Projections.Services;
 
 namespace WelveLia.Projections.Handlers.Nodes;
 

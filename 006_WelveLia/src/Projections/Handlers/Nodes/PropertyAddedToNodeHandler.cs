@@ -5,7 +5,6 @@ using WelveLia.Domain.ProcessModeling.Events.Nodes;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Projections.Helpers;
 using WelveLia.Projections.Models.Properties;
-using WelveLia.Projections.Services;
 
 namespace WelveLia.Projections.Handlers.Nodes;
 

@@ -3,7 +3,6 @@ using WelveLia.Application.DTOs.ProcessModeling.Map;
 using WelveLia.Domain.ProcessModeling.Events.Nodes;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Projections.Helpers;
-using WelveLia.Projections.Services;
 
 namespace WelveLia.Projections.Handlers.Nodes;
 

@@ -1,7 +1,5 @@
 using System.Text.Json.Serialization;
 using WelveLia.Application.DTOs.Gpt;
-using WelveLia.Application.DTOs.Map;
-using WelveLia.Application.DTOs.Node;
 
 namespace WelveLia.Services.AiAssistant.MapApply;
 

@@ -1,8 +1,6 @@
 using FluentValidation;
 using WelveLia.Application.Commands.Map;
 using WelveLia.Domain.ProcessModeling.Aggregates;
-using WelveLia.Domain.ProcessModeling.Aggregates.Nodes;
-using WelveLia.Domain.ProcessModeling.Mappers;
 using WelveLia.Shared.Constants;
 using WelveLia.Shared.Enums;
 using WelveLia.Shared.Models;

@@ -2,9 +2,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using WelveLia.Application.DTOs.Gpt;
-using WelveLia.Application.DTOs.Map;
-using WelveLia.Application.DTOs.Node;
-using WelveLia.Common.Exceptions;
 using WelveLia.Common.Extensions;
 using WelveLia.Services.Interfaces.Core.Identity.Users;
 

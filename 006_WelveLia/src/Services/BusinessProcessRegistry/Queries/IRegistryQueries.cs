@@ -1,5 +1,3 @@
-using WelveLia.Common.Enums.PropertyTemplate;
-using WelveLia.Domain.Map.Elements;
 using WelveLia.Shared.Enums;
 
 namespace WelveLia.Services.BusinessProcessRegistry.Queries;

@@ -1,8 +1,6 @@
 using WelveLia.AI.Persistence;
 using WelveLia.AI.Persistence.Entities;
-using WelveLia.Application.DTOs.ProcessModeling.Maps;
 using WelveLia.Application.DTOs.ProcessModeling.Security;
-using WelveLia.Application.DTOs.ProcessModeling.Translations;
 using WelveLia.Application.Exceptions;
 using WelveLia.Application.Interfaces.Core.Security;
 using WelveLia.Common.Extensions;
@@ -26,7 +24,6 @@ using WelveLia.Shared.Extensions;
 using WelveLia.Shared.Enums;
 using WelveLia.Shared.Models;
 using Microsoft.EntityFrameworkCore;
-using WelveLia.ViewModels.User;
 using WelveLia.ViewModels.Share;
 using WelveLia.Services.Share;
 using WelveLia.Common.Constants;

@@ -1,4 +1,3 @@
-using WelveLia.ViewModels.User;
 
 namespace WelveLia.Services.Core.AccessAudit;
 

@@ -12,8 +12,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Infrastructure.Repositories.Specifications.SecurityRules;
 using WelveLia.Services.Interfaces;
 using WelveLia.Shared.Constants;
-using WelveLia.Shared.Constants.Security;
-using WelveLia.Shared.Utilits;
 using WelveLia.AI.Persistence;
 
 namespace WelveLia.Services.Core.AccessRules;

@@ -3,7 +3,6 @@ using System.Text.Json.Nodes;
 using Microsoft.EntityFrameworkCore;
 using WelveLia.Application.DTOs.ProcessModeling.Security;
 using WelveLia.Application.Interfaces.Core.Security;
-using WelveLia.Application.PermissionManagement;
 using WelveLia.Common.Dtos;
 using WelveLia.Domain.Core.Audit.Enums;
 using WelveLia.Domain.Core.Security.Entities;

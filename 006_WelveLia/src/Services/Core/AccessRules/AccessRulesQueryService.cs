@@ -12,7 +12,6 @@ using WelveLia.Application.DTOs.ProcessModeling.Security;
 using WelveLia.Application.Exceptions;
 using WelveLia.Application.Interfaces;
 using WelveLia.Application.Interfaces.Core.Security;
-using WelveLia.Application.Interfaces.ProcessModeling.Common;
 using WelveLia.Domain.Core.Security.Entities;
 using WelveLia.Domain.ProcessModeling.Entities.Configuration;
 using WelveLia.Domain.ProcessModeling.Entities;

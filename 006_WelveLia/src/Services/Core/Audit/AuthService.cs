@@ -23,12 +23,9 @@ using WelveLia.Application.Exceptions;
 using WelveLia.Application.Exceptions.Concrete;
 using WelveLia.Application.Exceptions.UserConnector;
 using WelveLia.Application.Interfaces.Core.Utilits;
-using WelveLia.Configuration.TenantData;
 using WelveLia.Domain.Core.Audit.Enums;
-using WelveLia.Domain.Core.Identity.Entity;
 using WelveLia.Domain.Core.Identity.Enitities;
 using WelveLia.Domain.Core.Identity.Enums;
-using WelveLia.Domain.Core.System.Exceptions;
 using WelveLia.DTOs.Core.Identity.OpenId;
 using WelveLia.DTOs.Core.Identity.UserConnector;
 using WelveLia.InputModels;
@@ -42,14 +39,12 @@ using WelveLia.Models;
 using WelveLia.Models.Audit;
 using WelveLia.Models.Enums;
 using WelveLia.SerializationTypes;
-using WelveLia.SerializationTypes.Requests;
 using WelveLia.SerializationTypes.Responses;
 using WelveLia.Services.Interfaces;
 using WelveLia.Services.Interfaces.Audit;
 using WelveLia.Services.Interfaces.Core.Identity;
 using WelveLia.Services.Interfaces.Core.Licensing;
 using WelveLia.Shared.Operations;
-using WelveLia.Shared.Util;
 
 namespace WelveLia.Services.Core.Audit;
 

@@ -16,26 +16,16 @@ using WelveLia.Application.Interfaces.Core.Identity;
 using WelveLia.Application.Interfaces.Core.Utilits;
 using WelveLia.Domain.Core.Audit.Enums;
 using WelveLia.Domain.Core.Notifications.Email.Interfaces;
-using WelveLia.Domain.Core.Notifications.Messaging.Options;
-using WelveLia.Domain.Interfaces.Core.Crypts;
 using WelveLia.Helpers;
 using WelveLia.Infrastructure.Identity;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Models.Audit;
-using WelveLia.Models.DataQuery;
 using WelveLia.Models.Email;
-using WelveLia.Models.Quartz;
 using WelveLia.Services.Core.Audit;
-using WelveLia.Services.Core.Settings;
 using WelveLia.Services.Interfaces.Audit;
 using WelveLia.Services.Interfaces.Core.Identity;
-using WelveLia.Services.Interfaces.Core.Identity.Permissions;
-using WelveLia.Services.Interfaces.Core.Identity.RuntimeTokens;
 using WelveLia.Services.Interfaces.Core.Identity.Users;
 using WelveLia.Services.Interfaces.Core.Notification;
-using WelveLia.Services.Interfaces.Core.QueryableExecutor;
-using WelveLia.Services.Interfaces.Core.Settings;
-using WelveLia.Shared.Constants.Application.Identity;
 
 namespace WelveLia.Services.Core.Auth;
 

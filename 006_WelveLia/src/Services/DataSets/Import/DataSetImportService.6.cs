@@ -1,14 +1,8 @@
 using WelveLia.Application.DTOs.DataSets;
-using WelveLia.Application.DTOs.LisOExportLog.Requests.LisOExportLogDetails;
-using WelveLia.Application.DTOs.System.Requests;
 using WelveLia.Application.Interfaces.DataSets;
 using WelveLia.Application.Interfaces.OrgStructure;
-using WelveLia.Application.Interfaces.System.Common;
 using WelveLia.Application.Specifications.OHS.FileOhsTables;
 using WelveLia.Domain.Common.Enums;
-using WelveLia.Domain.Entities.EfCore;
-using WelveLia.Infrastructure.Data.PostgreSql.EfCore.Repositories;
-using WelveLia.Services.Triggers;
 using System.Data;
 
 namespace WelveLia.Services.DataSets.Import

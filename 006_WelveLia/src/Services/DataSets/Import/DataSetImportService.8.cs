@@ -1,13 +1,6 @@
 using WelveLia.Application.DTOs.DataSets;
 using WelveLia.Application.Interfaces.OrgStructure;
-using WelveLia.Application.Interfaces.Users;
 using WelveLia.Application.Specifications.OHS.FileOhsTables;
-using WelveLia.DTOs.OrgStructure.DataSetImport;
-using WelveLia.DTOs.OrgStructure.RelationshipStructure;
-using WelveLia.Services.OrgStructure.DataSets;
-using WelveLia.Services.OrgStructure.Relationships;
-using WelveLia.Services.Services.Core.OrgStructure;
-using WelveLia.Services.Services.PSOrgStructure;
 
 namespace WelveLia.Services.DataSets.Import;
 

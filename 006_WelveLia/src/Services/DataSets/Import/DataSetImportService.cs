@@ -3,37 +3,19 @@ using FluentValidation;
 using Mapster;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Localization;
-using WelveLia.Application.Commands.DataSets.Data;
-using WelveLia.Application.Commands.DataSets.Data.ImportData;
 using WelveLia.Application.Commands.DataSets.Interfaces;
-using WelveLia.Application.Common.Attributes.Cache;
 using WelveLia.Application.Common.Caching;
-using WelveLia.Application.Commands.DataSets.Schema.ImportSchema;
 using WelveLia.Application.DTOs.DataSets;
 using WelveLia.Application.Exceptions;
 using WelveLia.Application.Interfaces.DataSets;
 using WelveLia.Application.Interfaces.OrgStructure;
-using WelveLia.Application.Queries.DataSet.GetByNames;
-using WelveLia.Application.Queries.DataSets.GetAll;
-using WelveLia.Application.Queries.Schemas.GetDataSetSchema;
-using WelveLia.Application.Queries.Schemas.GetOhsSchema;
 using WelveLia.Application.Specifications.OHS.FileOhsTables;
-using WelveLia.Application.Specifications.OHS.GetById;
-using WelveLia.Application.Specifications.OHS.GetOhsdsdlSchema;
-using WelveLia.Deploy.Models.Responses;
 using WelveLia.Domain.Common.Enums;
-using WelveLia.Domain.OrgStructure.Builders;
-using WelveLia.Domain.OrgStructure.Entities;
-using WelveLia.Domain.OrgStructure.Extensions;
-using WelveLia.Domain.OrgStructure.FingerPrints;
 using WelveLia.Domain.ProcessModeling.Enums;
 using WelveLia.Helpers.DataSets.Import;
 using WelveLia.Infrastructure.Persistence.Builders;
 using WelveLia.InputModels;
 using WelveLia.Services.Interfaces.Core.Identity.Users;
-using WelveLia.Shared.Constants.Errors;
-using WelveLia.Application.Commands.DataSets.Data.UploadData;
-using WelveLia.Application.Queries.OHS.UploadData.Get;
 
 namespace WelveLia.Services.DataSets.Import
 {

@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using WelveLia.Application.DTOs.ExternalApi.V1;
-using WelveLia.Application.DTOs.ExternalApi.V1.Internal;
 using WelveLia.Application.Interfaces.Core.Security;
 using WelveLia.Application.Interfaces.ExternalApi;
 using WelveLia.Domain.ProcessModeling.Entities.DataSets;

@@ -9,7 +9,6 @@ using WelveLia.Application.Interfaces.ProcessModeling.Approval;
 using WelveLia.Application.Interfaces.ProcessModeling.Tree;
 using WelveLia.Common.Extensions;
 using WelveLia.Domain.Common.Enums;
-using WelveLia.Domain.Core.Entities.Identity;
 using WelveLia.Domain.ProcessModeling.Entities.Approval;
 using WelveLia.Domain.ProcessModeling.Interfaces;
 using WelveLia.Shared.Enums;

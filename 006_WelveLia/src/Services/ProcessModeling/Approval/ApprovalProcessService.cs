@@ -15,7 +15,6 @@ using WelveLia.Application.Handlers.ProcessModeling.Approval;
 using WelveLia.Application.Interfaces.Core.Identity;
 using WelveLia.Application.Interfaces.Core.Utilits;
 using WelveLia.Application.Interfaces.ProcessModeling.Approval;
-using WelveLia.Application.Interfaces.ProcessModeling.Publication;
 using WelveLia.Application.Interfaces.ProcessModeling.Tree;
 using WelveLia.Domain.Common.Enums;
 using WelveLia.Domain.ProcessModeling.Entities.Approval;

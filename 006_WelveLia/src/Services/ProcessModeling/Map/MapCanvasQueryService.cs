@@ -23,7 +23,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Projections.Models;
 using WelveLia.Services.Interfaces;
 using WelveLia.Services.Interfaces.Core.Identity.Users;
-using WelveLia.Services.ProcessModeling.Map.Json;
 using WelveLia.Services.ProcessModeling.Map.ObjectSource;
 using WelveLia.Services.ProcessModeling.Projections;
 using WelveLia.Shared.Constants;

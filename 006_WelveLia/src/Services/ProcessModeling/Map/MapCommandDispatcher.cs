@@ -3,7 +3,6 @@ namespace WelveLia.Services.ProcessModeling.Map;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Logging;
-using WelveLia.Application.Constants;
 using WelveLia.Application.Exceptions;
 using WelveLia.Application.Exceptions.Concrete;
 using WelveLia.Application.Interfaces.Core.Security;

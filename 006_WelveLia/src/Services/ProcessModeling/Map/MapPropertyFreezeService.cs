@@ -5,7 +5,6 @@ using WelveLia.Domain.ProcessModeling.Aggregates;
 using WelveLia.Domain.ProcessModeling.Interfaces;
 using WelveLia.Domain.ProcessModeling.Events.Nodes;
 using WelveLia.Infrastructure.Persistence.Context;
-using WelveLia.Shared.DTOs.ProcessModeling.Map.MapBranch;
 using WelveLia.Shared.DTOs.ProcessModeling.Properties.Catalogs;
 using WelveLia.Shared.DTOs.ProcessModeling.Properties.FileEntity;
 using System.Text.Json;

@@ -5,7 +5,6 @@ using WelveLia.Common.Interfaces;
 using WelveLia.Domain.Common.Extensions;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Services.Interfaces.Core.Identity.Users;
-using WelveLia.Services.Management.Branches;
 using WelveLia.Shared.Enums;
 using WelveLia.Shared.Models;
 using WelveLia.ViewModels;

@@ -2,7 +2,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using WelveLia.Domain.ProcessModeling.Aggregates;
 using WelveLia.Domain.ProcessModeling.Entities.Configuration;
-using WelveLia.Projections.Data;
 using WelveLia.Projections.Models;
 
 namespace WelveLia.Services.ProcessModeling.Map;

@@ -1,3 +1,4 @@
+using WelveLia.Shared.DTOs.ProcessModeling.Properties;
 using WelveLia.Services.Interfaces;
 
 namespace WelveLia.Services.ProcessModeling.Map;

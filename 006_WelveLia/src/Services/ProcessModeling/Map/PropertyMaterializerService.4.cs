@@ -6,21 +6,15 @@ using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using WelveLia.Application.DTOs.ProcessModeling.Map;
-using WelveLia.Application.DTOs.ProcessModeling.Nodes;
 using WelveLia.Application.DTOs.ProcessModeling.Properties;
 using WelveLia.Application.Interfaces.ProcessModeling.Map;
-using WelveLia.Application.Interfaces.Queries;
-using WelveLia.Application.ProcessModeling.Map.PropertyMaterializer;
 using WelveLia.Domain.ProcessModeling.Aggregates;
 using WelveLia.Domain.ProcessModeling.Entities.Configuration;
-using WelveLia.Domain.ProcessModeling.Entities.Properties;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Services.ProcessModeling.Map.Inheritance;
 using WelveLia.Services.ProcessModeling.Map.ObjectSource;
 using WelveLia.Services.Interfaces;
-using WelveLia.Services.Interfaces.Ancestry;
 using WelveLia.Projections.Models.Properties;
-using WelveLia.Projections.Models.Snapshots;
 using WelveLia.ViewModels.Map;
 
 namespace WelveLia.Services.ProcessModeling.Map

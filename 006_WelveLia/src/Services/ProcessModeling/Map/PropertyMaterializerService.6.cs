@@ -14,13 +14,10 @@ using WelveLia.Services.Interfaces.Core.Identity.Users;
 using WelveLia.Services.ProcessModeling.Map.Export;
 using WelveLia.Shared.DTOs.ProcessModeling.Properties;
 using WelveLia.Shared.DTOs.ProcessModeling.Properties.Catalogs;
-using WelveLia.Shared.DTOs.ProcessModeling.Properties.DataSet;
 using WelveLia.Shared.DTOs.ProcessModeling.Properties.FileEntity;
 using WelveLia.Shared.DTOs.ProcessModeling.Properties.OrgStructure;
-using WelveLia.Shared.DTOs.ProcessModeling.Values;
 using WelveLia.Shared.Enums;
 using WelveLia.ViewModels.Map;
-using WelveLia.ViewModels.ProcessModeling.Map;
 using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;
 

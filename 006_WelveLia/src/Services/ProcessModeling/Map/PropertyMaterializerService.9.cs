@@ -1,16 +1,10 @@
 using WelveLia.Application.DTOs.ProcessModeling.Map;
-using WelveLia.Application.DTOs.Properties;
 using WelveLia.Domain.ProcessModeling.Aggregates;
-using WelveLia.Domain.ProcessModeling.PropertyTemplates;
 using WelveLia.Domain.ProcessModeling.ValueObjects;
-using WelveLia.Infrastructure.Data;
 using WelveLia.Projections.Helpers;
 using WelveLia.Projections.Models;
 using WelveLia.Projections.Models.Properties;
-using WelveLia.Services.Configurations;
 using WelveLia.Services.Interfaces.Core.Identity.Users;
-using WelveLia.Services.Interfaces.ProcessModeling.Map.Properties;
-using WelveLia.Services.Interfaces.ProcessModeling.PropertyTemplates;
 using WelveLia.Shared.Enums;
 using WelveLia.Shared.Extensions;
 using System;

@@ -6,7 +6,6 @@ using WelveLia.Domain.ProcessModeling.Interfaces;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Projections.Models.Properties;
 using WelveLia.Services.Interfaces;
-using WelveLia.Services.ProcessModeling.Map.Analytics;
 using WelveLia.Services.ProcessModeling.Map.Inheritance;
 using WelveLia.Services.ProcessModeling.Map.ObjectSource;
 using SharedElementType = WelveLia.Shared.ProcessModeling.Map.ElementType;

@@ -1,18 +1,7 @@
 using Microsoft.EntityFrameworkCore;
-using WelveLia.Application.DTOs.Projections.Map;
-using WelveLia.Application.Interfaces.ProcessModeling.Map.CRUD;
-using WelveLia.Application.Interfaces.ProcessModeling.Map.Publish;
 using WelveLia.Application.Interfaces.ProcessModeling.Tree;
-using WelveLia.Application.Interfaces.ProcessModeling.VersionControl;
-using WelveLia.Domain.Constants;
-using WelveLia.Domain.Enums.ProcessModeling.Enums;
-using WelveLia.Domain.ProcessModeling.Entities.Map.GPs;
 using WelveLia.Domain.ProcessModeling.Entities.Map.Projections;
-using WelveLia.Domain.ProcessModeling.ProjectionsModels.Map;
 using WelveLia.Infrastructure.Persistence.Context;
-using WelveLia.Shared.Models.Models.Projections.Map;
-using WelveLia.Shared.Results.Exceptions;
-using WelveLia.SharedKernel.Enum;
 
 
 namespace WelveLia.Services.ProcessModeling.Map;

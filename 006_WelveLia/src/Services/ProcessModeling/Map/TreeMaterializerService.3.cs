@@ -3,7 +3,6 @@ using Microsoft.EntityFrameworkCore;
 using WelveLia.Application.Interfaces.ProcessModeling.Tree;
 using WelveLia.Domain.ProcessModeling.Entities.Map.Projections;
 using WelveLia.Domain.ProcessModeling.Events;
-using WelveLia.Domain.ProcessModeling.Projections.Models.PmPublicApi.RelationGraphs;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Projections.Models;
 using WelveLia.Shared.Enums;

@@ -1,24 +1,14 @@
 using Microsoft.EntityFrameworkCore;
 using WelveLia.Application.Interfaces.ProcessModeling.Tree;
-using WelveLia.Common.Services;
-using WelveLia.Domain.Auth.Data;
 using WelveLia.Domain.Common.Extensions;
 using WelveLia.Domain.Common.Interfaces;
-using WelveLia.Domain.Config;
-using WelveLia.Domain.PmmTools;
-using WelveLia.Domain.ProcessModeling.Data;
 using WelveLia.Domain.ProcessModeling.Entities;
-using WelveLia.Domain.ProcessModeling.Entities.Map.Meta;
 using WelveLia.Domain.ProcessModeling.Entities.Map.Projections;
 using WelveLia.Domain.ProcessModeling.Enums;
 using WelveLia.Projections.Models;
-using WelveLia.Shared.Constants.Map;
 using WelveLia.Shared.Enums;
 using WelveLia.Shared.Extensions;
 using WelveLia.Shared.Helpers;
-using WelveLia.Shared.Models.Process;
-using WelveLia.Shared.Models.Process.Seach;
-using WelveLia.Shared.Userialized.Nodes;
 
 
 namespace WelveLia.Services.ProcessModeling.Map;

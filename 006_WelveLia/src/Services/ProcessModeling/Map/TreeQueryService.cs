@@ -9,7 +9,6 @@ using WelveLia.Domain.Common.Extensions;
 using WelveLia.Domain.ProcessModeling.Entities.Map.Projections;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.ViewModels;
-using WelveLia.ViewModels.ResponseViewModels;
 using WelveLia.Shared.Enums;
 using WelveLia.Shared.Extensions;
 

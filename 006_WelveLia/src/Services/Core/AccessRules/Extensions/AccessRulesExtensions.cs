@@ -3,7 +3,6 @@ using WelveLia.Common.Dtos;
 using WelveLia.Domain.Core.Security.Entities;
 using WelveLia.Shared.Enums;
 using WelveLia.Shared.Extensions;
-using WelveLia.Shared.GuidExtensions;
 using WelveLia.Shared.Models;
 
 namespace WelveLia.Services.Core.AccessRules.Extensions;

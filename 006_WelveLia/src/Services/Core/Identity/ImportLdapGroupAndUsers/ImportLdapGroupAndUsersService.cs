@@ -6,7 +6,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using WelveLia.DTOs.Common;
 using WelveLia.Domain.Core.Identity.Enums;
 using WelveLia.DTOs.Core.Identity.UserConnector;
 using WelveLia.DTOs.Core.Identity.UserGroup;

@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using Hangfire.Server;
 using Microsoft.Extensions.Localization;
-using WelveLia.Application.Constants.Resources;
 using WelveLia.Application.DTOs.Core.Permission;
 using WelveLia.Application.Exceptions.Concrete;
 using WelveLia.Application.Interfaces.Core.Security;

@@ -11,25 +11,18 @@ using Microsoft.Extensions.Localization;
 using NuGet.Packaging;
 using QLicenseCore;
 using WelveLia;
-using WelveLia.Constants;
-using WelveLia.Helpers.Identity;
-using WelveLia.Helpers.Chromium;
 using WelveLia.Infrastructure.Identity;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Services.Interfaces.Core.Identity;
 using WelveLia.Services.Interfaces.Core.Licensing;
-using WelveLia.Shared.System;
 using WelveLia.Domain.Core.Licensing.Entity;
 using WelveLia.Domain.Core.Licensing.Interface;
-using WelveLia.Shared.Interfaces.API.Application;
-using WelveLia.Domain.Core.Identity.ApiContract;
 using SerializationTypes = WelveLia.SerializationTypes;
 using ViewModels = WelveLia.ViewModels;
 using ICrossConfigurate = WelveLia.ICrossConfigurate;
 using WelveLia.Shared.Enums;
 using WelveLia.Shared.Operations;
 using WelveLia.ViewModels;
-using WelveLia.ViewModels.User;
 
 namespace WelveLia.Services.Core.License.PS;
 

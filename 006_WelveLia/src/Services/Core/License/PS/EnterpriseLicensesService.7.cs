@@ -2,12 +2,10 @@ using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore;
 using WelveLia.Application.Exceptions;
 using WelveLia.Domain.Core.Licensing.Entity;
-using WelveLia.Services.Internal.Core.License.PS.Abstract;
 using WelveLia.Services.Interfaces.Core.Licensing;
 using WelveLia.Shared.Extensions;
 using WelveLia.Shared.Resources;
 using QLicenseCore;
-using WelveLia.ViewModels.User;
 
 namespace WelveLia.Services.Core.License.PS;
 

@@ -18,7 +18,6 @@ using WelveLia.Services.Interfaces.Audit;
 using WelveLia.Services.Interfaces.Core.Licensing;
 using WelveLia.Shared.Extensions;
 using WelveLia.ViewModels;
-using WelveLia.ViewModels.User;
 using QLicenseCore;
 using QLicenseCore.Entities.Impl;
 using WelveLia.Domain.Core.Telemetry.Enums;

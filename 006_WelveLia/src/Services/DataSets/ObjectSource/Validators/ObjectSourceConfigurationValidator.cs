@@ -3,7 +3,6 @@ using FluentValidation;
 using Microsoft.Extensions.Localization;
 
 using WelveLia.Application.DTOs.DataSets.ObjectSource;
-using WelveLia.Services.DataSets.ObjectSource.Models;
 
 namespace WelveLia.Services.DataSets.ObjectSource.Validators
 {

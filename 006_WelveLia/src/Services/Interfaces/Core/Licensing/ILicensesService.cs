@@ -1,10 +1,8 @@
 using Microsoft.AspNetCore.Http;
-using WelveLia.Domain.Core.Licensing.Dto;
 using WelveLia.Domain.Core.Licensing.Entity;
 using WelveLia.SerializationTypes;
 using WelveLia.Shared.Operations;
 using WelveLia.ViewModels;
-using WelveLia.ViewModels.User;
 using QLicenseCore;
 
 namespace WelveLia.Services.Interfaces.Core.Licensing;

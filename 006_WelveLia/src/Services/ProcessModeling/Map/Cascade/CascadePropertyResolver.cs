@@ -7,16 +7,11 @@ using WelveLia.Domain.Common.Extensions;
 using WelveLia.Domain.ProcessModeling.Aggregates;
 using WelveLia.Domain.ProcessModeling.Enums;
 using WelveLia.Domain.ProcessModeling.Interfaces;
-using WelveLia.Domain.ProcessModeling.Nodes;
-using WelveLia.Domain.Common.Resources;
 using WelveLia.InputModels;
 using WelveLia.Projections.Models;
-using WelveLia.Projections.Models.Maps;
 using WelveLia.Projections.Models.Properties;
-using WelveLia.Projections.Models.Templates;
 using WelveLia.Shared.DTOs.ProcessModeling.Properties;
 using WelveLia.Shared.DTOs.ProcessModeling.Properties.Catalogs;
-using WelveLia.Shared.DTOs.ProcessModeling.Properties.Templates;
 using WelveLia.Services.Interfaces.Core.Identity.Users;
 
 namespace WelveLia.Services.ProcessModeling.Map.Cascade;

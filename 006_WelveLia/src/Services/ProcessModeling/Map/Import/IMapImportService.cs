@@ -1,3 +1,4 @@
+using WelveLia.Common.Interfaces;
 using WelveLia.Services.Interfaces.Core.Identity.Users;
 
 namespace WelveLia.Services.ProcessModeling.Map.Import;

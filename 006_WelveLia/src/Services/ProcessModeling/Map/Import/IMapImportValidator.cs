@@ -1,3 +1,4 @@
+using WelveLia.Common.Interfaces;
 using WelveLia.Application.DTOs.ProcessModeling.Validation;
 using WelveLia.PmmCore;
 using WelveLia.PmmCore.Schema;

@@ -2,7 +2,6 @@ using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using WelveLia.Application.DTOs.ProcessModeling.Map;
 using WelveLia.Domain.ProcessModeling.Aggregates;
-using WelveLia.Domain.ProcessModeling.Events.Tree;
 using WelveLia.Domain.ProcessModeling.Interfaces;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Projections.Models;

@@ -1,3 +1,4 @@
+using WelveLia.Common.Interfaces;
 using WelveLia.Application.DTOs.ProcessModeling.Map;
 using WelveLia.Domain.ProcessModeling.Events;
 

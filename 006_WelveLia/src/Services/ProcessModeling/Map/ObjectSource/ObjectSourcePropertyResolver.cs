@@ -8,7 +8,6 @@ using WelveLia.Common.Interfaces;
 using WelveLia.Domain.ProcessModeling.Entities.DataSets;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Projections.Helpers;
-using WelveLia.Projections.UnitOfWork.Parts.MapModule;
 using System.Data.Common;
 using System.Globalization;
 

@@ -3,7 +3,6 @@ using WelveLia.Application.Interfaces.Core.Security;
 using WelveLia.Domain.Core.Security.Entities;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Shared.Constants;
-using WelveLia.Shared.GuidExtensions;
 using WelveLia.Shared.Models;
 
 namespace WelveLia.Services.Core.AccessRules.Permissions.BasePermission;

@@ -7,7 +7,6 @@ using WelveLia.Domain.ProcessModeling.Enums;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.PmmCore.Schema;
 using WelveLia.Shared.Extensions;
-using WelveLia.Shared.Localization.Resources;
 
 namespace WelveLia.Services.ProcessModeling.Map.Import.Implementations;
 

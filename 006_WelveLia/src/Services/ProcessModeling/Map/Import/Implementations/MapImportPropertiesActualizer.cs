@@ -4,7 +4,6 @@ using WelveLia.Application.DTOs.ProcessModeling.Validation;
 using WelveLia.Application.DTOs.ProcessModeling.Versioning;
 using WelveLia.Common.Interfaces;
 using WelveLia.PmmCore.Schema;
-using WelveLia.Services.ProcessModeling.Map.Import.Interfaces;
 using WelveLia.Shared.Extensions;
 
 namespace WelveLia.Services.ProcessModeling.Map.Import.Implementations;

@@ -7,7 +7,6 @@ using MapsterMapper;
 using Microsoft.Extensions.Localization;
 
 using WelveLia.Application.DTOs.ProcessModeling.Validation;
-using WelveLia.Common.Exceptions;
 using WelveLia.Common.Interfaces;
 using WelveLia.Domain.ProcessModeling.Aggregates;
 using WelveLia.PmmCore;

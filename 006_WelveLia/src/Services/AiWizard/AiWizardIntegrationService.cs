@@ -1,3 +1,4 @@
+using WelveLia.Application.DTOs;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using WelveLia.Application.Common.Caching;

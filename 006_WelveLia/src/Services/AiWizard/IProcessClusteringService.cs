@@ -1,3 +1,4 @@
+using WelveLia.Application.DTOs;
 using WelveLia.Application.DTOs.AiWizard;
 
 namespace WelveLia.Services.AiWizard;

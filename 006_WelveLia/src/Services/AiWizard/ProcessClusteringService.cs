@@ -1,3 +1,4 @@
+using WelveLia.Application.DTOs;
 using System.Text;
 using System.Text.Json;
 using Hangfire;

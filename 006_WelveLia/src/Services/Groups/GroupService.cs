@@ -1,3 +1,4 @@
+using WelveLia.ViewModels.UserGroup;
 using System.Collections.ObjectModel;
 using DocumentFormat.OpenXml.Spreadsheet;
 using Microsoft.Extensions.Localization;

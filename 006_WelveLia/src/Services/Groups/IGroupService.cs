@@ -1,3 +1,4 @@
+using WelveLia.ViewModels.UserGroup;
 using WelveLia.Common.Interfaces;
 
 namespace WelveLia.Services.Groups;

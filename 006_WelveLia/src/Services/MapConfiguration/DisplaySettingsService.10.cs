@@ -1,3 +1,4 @@
+using WelveLia.Application.Interfaces.Core.Security;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Localization;
 using WelveLia.Application.DTOs.ProcessModeling.MapConfiguration;

@@ -1,3 +1,4 @@
+using WelveLia.ViewModels.User;
 using WelveLia.AI.Persistence;
 using WelveLia.AI.Persistence.Entities;
 using WelveLia.Application.DTOs.ProcessModeling.Security;

@@ -1,3 +1,4 @@
+using WelveLia.ViewModels.User;
 
 namespace WelveLia.Services.Core.AccessAudit;
 

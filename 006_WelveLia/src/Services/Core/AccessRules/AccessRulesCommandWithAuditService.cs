@@ -1,3 +1,4 @@
+using WelveLia.Application.DTOs.ProcessModeling.NodesMap;
 using System.Diagnostics;
 using System.Text.Json.Nodes;
 using Microsoft.EntityFrameworkCore;

@@ -1,3 +1,4 @@
+using WelveLia.Application.Interfaces.DataSets;
 using WelveLia.Application.DTOs.DataSets;
 using WelveLia.Application.Interfaces.OrgStructure;
 using WelveLia.Application.Specifications.OHS.FileOhsTables;

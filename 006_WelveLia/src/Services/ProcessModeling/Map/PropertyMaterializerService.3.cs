@@ -1,3 +1,10 @@
+using WelveLia.ViewModels.Map;
+using WelveLia.Shared.Enums;
+using WelveLia.Services.ProcessModeling.Map.Export;
+using WelveLia.Services.Interfaces.Core.Identity.Users;
+using WelveLia.Projections.Models;
+using WelveLia.Domain.ProcessModeling.Entities.Configuration;
+using WelveLia.Domain.ProcessModeling.Aggregates;
 using WelveLia.Shared.DTOs.ProcessModeling.Properties;
 using WelveLia.Services.Interfaces;
 

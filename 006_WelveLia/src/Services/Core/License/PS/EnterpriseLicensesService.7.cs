@@ -1,3 +1,4 @@
+using WelveLia.ViewModels.User;
 using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore;
 using WelveLia.Application.Exceptions;

@@ -40,13 +40,13 @@ public interface IExternalStorageService
     /// This is the token-based counterpart of DownloadAsBytes; tokens come from
     /// GenerateDownloadToken, and the caller owns and must dispose the returned stream.
     /// </summary>
-    Task<(Stream FileStream, string Name)> DownloadAsStream(string token, CancellationToken cancellationToken = default);
+    Task<(Stream stream, string fileName)> DownloadAsStream(string token, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// The whole file is held in memory as a byte array, so the stream variant suits large files
     /// better.
     /// </summary>
-    Task<(byte[] FileByte, string FileName)> DownloadAsBytes(Guid fileId, CancellationToken cancellationToken = default);
+    Task<(byte[] fileContent, string fileName)> DownloadAsBytes(Guid fileId, CancellationToken cancellationToken = default);
 
     Task<string> GenerateDownloadToken(string userId, Guid fileId, CancellationToken cancellationToken = default);
 

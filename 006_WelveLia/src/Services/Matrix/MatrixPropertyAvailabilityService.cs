@@ -1,3 +1,4 @@
+using Matrix = WelveLia.Domain.ProcessModeling.Entities.Matrix.Matrix;
 using WelveLia.Application.Interfaces;
 using WelveLia.Application.Interfaces.Matrix;
 using WelveLia.Domain.ProcessModeling.Entities.Configuration;

@@ -1,5 +1,6 @@
+using System.Linq.Expressions;
 using WelveLia.Common.Interfaces;
-using WelveLia.Common.Constants;
+using static WelveLia.Common.Constants;
 using WelveLia.Domain.Common.Entities.Share;
 using WelveLia.Services.Interfaces.Core.Identity.Users;
 using WelveLia.ViewModels.Share;

@@ -27,7 +27,7 @@ using WelveLia.Shared.Models;
 using Microsoft.EntityFrameworkCore;
 using WelveLia.ViewModels.Share;
 using WelveLia.Services.Share;
-using WelveLia.Common.Constants;
+using static WelveLia.Common.Constants;
 using QLicenseCore;
 
 namespace WelveLia.Services.Core.AccessAudit;

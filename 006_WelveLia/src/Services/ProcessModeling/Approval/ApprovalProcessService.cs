@@ -1,3 +1,4 @@
+using Map = WelveLia.Domain.ProcessModeling.Entities.Map.Map;
 using System.ComponentModel.DataAnnotations;
 using FluentValidation;
 using Hangfire;

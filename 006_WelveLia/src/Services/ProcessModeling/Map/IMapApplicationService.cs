@@ -17,7 +17,7 @@ public interface IMapApplicationService : IScopedService
     /// Creates a new map with initial version (published) and initial draft branch.
     /// Returns the map ID and the initial draft branch ID.
     /// </summary>
-    Task<(Guid mapId, Guid initialDraftBranchId)> CreateNewMapAsync(
+    Task<(Guid MapId, Guid BranchId)> CreateNewMapAsync(
         string title,
         string notation,
         byte level,
@@ -142,7 +142,7 @@ public interface IMapApplicationService : IScopedService
     /// save+hook loop runs inside the same transaction (initial-import shape, now in cold layer).
     /// Every recordEntityEvent op with Mode=SetPropertyValue triggers map-level AST recomputation in both.
     /// </summary>
-    Task<(long version, Guid draftCommandOnId)> ApplyBatchChangesToDraftAsync(
+    Task<(long NewVersion, Guid OperationId)> ApplyBatchChangesToDraftAsync(
         UserDto user,
         Guid mapId,
         Guid draftBranchId,
@@ -156,7 +156,7 @@ public interface IMapApplicationService : IScopedService
     /// a separate GetCanvas round-trip before the apply.
     /// Same <c>hot</c> flag semantics as the list-based overload.
     /// </summary>
-    Task<(long version, Guid draftCommandOnId)> ApplyBatchChangesToDraftAsync(
+    Task<(long NewVersion, Guid OperationId)> ApplyBatchChangesToDraftAsync(
         UserDto user,
         Guid mapId,
         Guid draftBranchId,

@@ -1,6 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using PmmToolsLibrary;
-using WelveLia.Common.Constants;
+using static WelveLia.Common.Constants;
 using WelveLia.Domain.Core.Licensing.Entity;
 using WelveLia.Infrastructure.Identity;
 using WelveLia.Models.Audit;

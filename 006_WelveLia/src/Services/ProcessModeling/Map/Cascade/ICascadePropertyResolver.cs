@@ -24,7 +24,7 @@ public interface ICascadePropertyResolver
     /// Same lookup as GetCascadeValuesAsync, but it also returns the node relations from the same
     /// call as a tuple.
     /// </summary>
-    Task<(IReadOnlyCollection<CascadePropertyValue> values, IReadOnlyCollection<CascadeNodeRelation> relations)>
+    Task<(IReadOnlyCollection<CascadePropertyValue> Values, IReadOnlyCollection<CascadeNodeRelation> Relations)>
         GetCascadeValuesWithRelationsAsync(
             Guid mapId,
             UserDto user,

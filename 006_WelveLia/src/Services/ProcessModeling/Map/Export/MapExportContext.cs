@@ -9,6 +9,8 @@ namespace WelveLia.Services.ProcessModeling.Map.Export;
 /// </summary>
 public readonly struct MapExportContext
 {
+    public MapExportContext() { }
+
     public Guid? LinkedNodeId { get; init; }
 
     public required Guid MapId { get; init; }

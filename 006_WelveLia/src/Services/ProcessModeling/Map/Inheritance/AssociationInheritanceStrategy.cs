@@ -6,7 +6,7 @@ using WelveLia.Domain.ProcessModeling.Enums;
 using WelveLia.Shared.DTOs.ProcessModeling.Properties.Catalogs;
 using WelveLia.Shared.DTOs.ProcessModeling.Properties.FileEntity;
 using WelveLia.Shared.DTOs.ProcessModeling.Properties.OrgStructure;
-using static WelveLia.Services.ProcessModeling.Map.InheritanceDtos;
+using static WelveLia.Services.ProcessModeling.Map.Inheritance.InheritanceDtos;
 
 namespace WelveLia.Services.ProcessModeling.Map.Inheritance;
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using WelveLia.Domain.ProcessModeling.Aggregates;
 using WelveLia.Domain.ProcessModeling.Enums;
-using static WelveLia.Services.ProcessModeling.Map.InheritanceDtos;
+using static WelveLia.Services.ProcessModeling.Map.Inheritance.InheritanceDtos;
 
 namespace WelveLia.Services.ProcessModeling.Map.Inheritance;
 

@@ -97,7 +97,7 @@ public class BusinessKit
             // default applies instead.
             builder.Property(x => x.Role)
                 .IsRequired()
-                .HasDefaultValue(Shared.Enums.AccessRole.Viewer);
+                .HasDefaultValue(Shared.Enums.AccessRole.Reader);
             
             // Stored as a jsonb array of operation names rather than numbers.
             builder.PrimitiveCollection(p => p.AllowedResourceOperations)

@@ -1,3 +1,4 @@
+using WelveLia.AI.Persistence.Configuration;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Linq.Expressions;

@@ -7,5 +7,6 @@ public class UserConnectorReference
 {
     public int Id { get; set; }
     public string UserId { get; set; }
+    public WelveLia.Infrastructure.Identity.ApplicationUser User { get; set; }
     public UserConnector Connector { get; set; }
 }

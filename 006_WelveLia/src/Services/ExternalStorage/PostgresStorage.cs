@@ -1,6 +1,6 @@
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
-using WelveLia.Domain.ProcessModeling.Entities;
+using BinaryData = WelveLia.Domain.ProcessModeling.Entities.BinaryData;
 using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Services.ExternalStorage;

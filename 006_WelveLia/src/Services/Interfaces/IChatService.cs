@@ -10,7 +10,7 @@ public interface IChatService : WelveLia.Common.Interfaces.IScopedService
     /// <summary>
     /// Each tuple pairs a node id with a version, in the same order GetChatByProcess takes them.
     /// </summary>
-    Task<ExportComment[]> GetExportChatByProcess(List<(Guid, int)> parentNodes);
+    Task<ExportComment[]> GetExportChatByProcess(List<(Guid Id, int Version)> parentNodes);
     Task<ChatViewModel> SendChatByProcess(ChatMessageRequest request, Guid userId);
     Task<ChatViewModel> UpdateChatMessage(ChatMessageRequest request);
     /// <summary>

@@ -17,7 +17,7 @@ public partial class DisplaySettingsService : IDisplaySettingsService, IScopedSe
 {
     #region DTOs
 
-    private record PropertyTemplateInnerDto(
+    private partial record PropertyTemplateInnerDto(
         int Id,
         string Name,
         int Order,

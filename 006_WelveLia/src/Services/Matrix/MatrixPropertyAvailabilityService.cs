@@ -1,4 +1,3 @@
-using Matrix = WelveLia.Domain.ProcessModeling.Entities.Matrix.Matrix;
 using WelveLia.Application.Interfaces;
 using WelveLia.Application.Interfaces.Matrix;
 using WelveLia.Domain.ProcessModeling.Entities.Configuration;
@@ -7,6 +6,7 @@ using WelveLia.Services.Interfaces;
 using WelveLia.Services.Interfaces.Core.Identity.Users;
 
 namespace WelveLia.Services.Matrix;
+using Matrix = WelveLia.Domain.ProcessModeling.Entities.Matrix.Matrix;
 
 public class MatrixPropertyAvailabilityService : IMatrixPropertyAvailabilityService
 {

@@ -1,4 +1,3 @@
-using Map = WelveLia.Domain.ProcessModeling.Entities.Map.Map;
 using System.ComponentModel.DataAnnotations;
 using FluentValidation;
 using Hangfire;
@@ -36,6 +35,7 @@ using ApprovalType = WelveLia.Models.Enums.Approvals.ApprovalType;
 
 
 namespace WelveLia.Services.ProcessModeling.Approval;
+using Map = WelveLia.Domain.ProcessModeling.Entities.Map.Map;
 
 /// <summary>
 /// Drives an approval process through its states. Each public method that changes data does its

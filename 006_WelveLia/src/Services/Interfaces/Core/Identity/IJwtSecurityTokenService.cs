@@ -51,5 +51,5 @@ public interface IJwtSecurityTokenService
     /// <summary>
     /// Creates and writes fresh access and refresh JWT tokens.
     /// </summary>
-    Task<(string encodedRefreshToken, string accessToken)> GetNewAccessAndRefreshTokensAsync(ApplicationUser user, AuthenticationType authType, CancellationToken cancellationToken = default);
+    Task<(string accessToken, string refreshToken)> GetNewAccessAndRefreshTokensAsync(ApplicationUser user, AuthenticationType authType, CancellationToken cancellationToken = default);
 }

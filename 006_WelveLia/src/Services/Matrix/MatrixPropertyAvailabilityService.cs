@@ -6,6 +6,7 @@ using WelveLia.Services.Interfaces;
 using WelveLia.Services.Interfaces.Core.Identity.Users;
 
 namespace WelveLia.Services.Matrix;
+using Matrix = WelveLia.Domain.ProcessModeling.Entities.Matrix.Matrix;
 
 public class MatrixPropertyAvailabilityService : IMatrixPropertyAvailabilityService
 {

@@ -15,7 +15,6 @@ using WelveLia.Application.Handlers.ProcessModeling.Approval;
 using WelveLia.Application.Interfaces.Core.Identity;
 using WelveLia.Application.Interfaces.Core.Utilits;
 using WelveLia.Application.Interfaces.ProcessModeling.Approval;
-using WelveLia.Application.Interfaces.ProcessModeling.Publication;
 using WelveLia.Application.Interfaces.ProcessModeling.Tree;
 using WelveLia.Domain.Common.Enums;
 using WelveLia.Domain.ProcessModeling.Entities.Approval;
@@ -36,6 +35,7 @@ using ApprovalType = WelveLia.Models.Enums.Approvals.ApprovalType;
 
 
 namespace WelveLia.Services.ProcessModeling.Approval;
+using Map = WelveLia.Domain.ProcessModeling.Entities.Map.Map;
 
 /// <summary>
 /// Drives an approval process through its states. Each public method that changes data does its

@@ -6,7 +6,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 #nullable disable
 namespace WelveLia.Migrations.PSDatabase;
 
-[DbContext(typeof (PSDatabaseContext))]
 public partial class AddOssBusinessRoles : Migration
 {
     public AddOssBusinessRoles()

@@ -30,4 +30,16 @@ public enum IdentityMappingStatus
 
     /// <summary>Grant-equivalent auto-detached by the service after an unconflicted higher-authority grant; never surfaced to users or admins.</summary>
     Removed = 5,
+
+    /// <summary>Matched automatically with high confidence; active like Confirmed.</summary>
+    AutoMatched = 6,
+
+    /// <summary>Folded into another identity; stays active.</summary>
+    Merged = 7,
+
+    /// <summary>Same as <see cref="Suggested"/>.</summary>
+    Proposed = Suggested,
+
+    /// <summary>Same as <see cref="Conflicted"/>.</summary>
+    Conflict = Conflicted,
 }

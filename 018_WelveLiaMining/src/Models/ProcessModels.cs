@@ -39,6 +39,7 @@ public enum PeriodScopeMode
     Intersecting,
     Started,
     Completed,
+    All,
 }
 
 public enum AlignmentMoveType

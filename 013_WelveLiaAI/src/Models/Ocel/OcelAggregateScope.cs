@@ -17,6 +17,7 @@ namespace WelveLia.AI.Models.Ocel
         /// </summary>
         public bool HasSourceFilter => SourceSystems is not null && SourceSystems.Count > 0;
         public bool HasObjectTypeFilter => ObjectTypes is not null && ObjectTypes.Count > 0;
+        public bool HasWindow => FromUtc.HasValue && ToUtc.HasValue;
         /// <summary>
         /// Throws ArgumentException when only one of FromUtc and ToUtc is set, or when a Mode other
         /// than All is given without a window.

@@ -1,4 +1,3 @@
-using WelveLia.Application.Observability;
 using WelveLia.Mining;
 
 namespace WelveLia.AI.Models.Telemetry;

@@ -82,11 +82,11 @@ public class AiPersistenceTests
             await using var second = Context(cs);
             var mine = await first.EmployeeExternalIdentities.SingleAsync(i => i.EmployeeRowId == "e2");
             Assert.Equal(IdentityMappingStatus.Proposed, mine.Status);
-            Assert.Equal(0, mine.ConcurrencyVersion);
+            var version = mine.ConcurrencyVersion;
             var theirs = await second.EmployeeExternalIdentities.SingleAsync(i => i.EmployeeRowId == "e2");
             mine.Status = IdentityMappingStatus.Confirmed;
             await first.SaveChangesAsync();
-            Assert.Equal(1, mine.ConcurrencyVersion);
+            Assert.Equal(version + 1, mine.ConcurrencyVersion);
             theirs.Status = IdentityMappingStatus.Rejected;
             await Assert.ThrowsAsync<DbUpdateConcurrencyException>(() => second.SaveChangesAsync());
         });

@@ -1,4 +1,6 @@
-using WelveLia.Common.Constants;
+using System.Linq.Expressions;
+using WelveLia.Common.Interfaces;
+using static WelveLia.Common.Constants;
 using WelveLia.Domain.Common.Entities.Share;
 using WelveLia.Services.Interfaces.Core.Identity.Users;
 using WelveLia.ViewModels.Share;

@@ -19,4 +19,7 @@ public static class CollectionExtensions
                 yield return child;
         }
     }
+
+    /// <summary>True when the sequence has no item.</summary>
+    public static bool IsEmpty<T>(this IEnumerable<T> source) => !source.Any();
 }

@@ -127,7 +127,7 @@ namespace WelveLia.Infrastructure.Auth.ActionFilters
                 return;
             }
 
-            if (!await accessResourceService.AreResourcesAccessible(new UserDto(user), _resourceType, _accessRole, resourceIds))
+            if (!await accessResourceService.AreResourcesAccessible(new UserDto(user), _resourceType, _accessRole, resourceIds, context.HttpContext.RequestAborted))
             {
                 context.Result = CreateForbiddenResult(localizer["AccessDenied"].ToString());
                 return;

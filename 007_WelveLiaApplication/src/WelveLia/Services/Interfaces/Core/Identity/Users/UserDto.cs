@@ -1,3 +1,4 @@
+using System.Security.Claims;
 
 namespace WelveLia.Services.Interfaces.Core.Identity.Users;
 
@@ -7,6 +8,18 @@ public record UserDto(Guid Id, UserCategory? Category, string Role)
     /// Fixes the role string to "Admin" alongside the Admin category.
     /// </summary>
     public static UserDto CreateAdminUser(Guid adminId) => new UserDto(adminId, UserCategory.Admin, "Admin");
+    /// <summary>
+    /// From the token's claims: NameIdentifier (Guid.Empty when absent, as for a ticket user) and the
+    /// comma-joined Role claim; a role "Admin" gives the Admin category, the name "TicketUser" the Ticket one.
+    /// </summary>
+    public UserDto(ClaimsPrincipal user) : this(
+        Guid.TryParse(user.FindFirstValue(ClaimTypes.NameIdentifier), out var id) ? id : Guid.Empty,
+        (user.FindFirstValue(ClaimTypes.Role) ?? "").Split(',').Contains("Admin") ? UserCategory.Admin
+            : user.Identity?.Name == "TicketUser" ? UserCategory.Ticket : null,
+        user.FindFirstValue(ClaimTypes.Role) ?? "")
+    {
+    }
+
     public bool IsAdmin => Category == UserCategory.Admin;
     public bool IsTicket => Category == UserCategory.Ticket;
 

@@ -5,7 +5,6 @@ using Microsoft.Extensions.Localization;
 using Newtonsoft.Json;
 using WelveLia.Application.Common.Caching;
 using WelveLia.Domain.ProcessModeling.Enums;
-using WelveLia.Globalization.Shared;
 using WelveLia.InputModels;
 using WelveLia.InputModels.DownloadWizard;
 using WelveLia.Infrastructure.Auth.Licence;

@@ -5,6 +5,10 @@ using WelveLia.Infrastructure.Auth.Licence;
 using WelveLia.Services.ExternalStorage;
 using WelveLia.ViewModels.Storage;
 
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+
 namespace WelveLia.ApiControllers;
 
 /// <summary>

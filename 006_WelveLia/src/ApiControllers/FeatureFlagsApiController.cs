@@ -1,5 +1,9 @@
 using WelveLia.AI.Services.FeatureFlags;
 
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+
 namespace WelveLia.ApiControllers;
 
 /// <summary>

@@ -5,6 +5,10 @@ using WelveLia.Infrastructure.Auth.Licence;
 using WelveLia.SerializationTypes.Responses;
 using WelveLia.Services;
 
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+
 namespace WelveLia.ApiControllers;
 
 [Authorize]

@@ -11,6 +11,8 @@ using WelveLia.Shared.Constants;
 using WelveLia.Shared.Constants.NotationElements;
 using WelveLia.UserAuth;
 
+using ModulesPermissionsConstants = WelveLia.Shared.Constants.AccessRulesConstants.PermissionsKeys;
+
 namespace WelveLia.ApiControllers;
 
 /// <summary>
@@ -72,7 +74,7 @@ public class MapConfigurationApiController : ControllerBase
     [HttpPut]
     [ActionName("canvas-property-settings")]
     [ActionAccessByPermission(
-        ModulesPermissionsConstants.ModuleProcessToolsSubModulesPropertyTemplatesPrefixModuleActionsEditKey)]
+        nameof(ModulesPermissionsConstants.ModuleProcessToolsSubModulesPropertyTemplatesPrefixModuleActionsEditKey))]
     [ProducesResponseType(StatusCodes.Status204NoContent)]
     public async Task<IActionResult> SaveCanvasPropertySettings(
         [FromBody] CanvasPropertyDisplaySettingSaveDto dto,
@@ -99,7 +101,7 @@ public class MapConfigurationApiController : ControllerBase
     [HttpGet]
     [ActionName("get-notation-settings")]
     [ActionAccessByPermission(
-        ModulesPermissionsConstants.ModuleProcessToolsSubModulesPropertyTemplatesPrefixModuleActionsViewKey)]
+        nameof(ModulesPermissionsConstants.ModuleProcessToolsSubModulesPropertyTemplatesPrefixModuleActionsViewKey))]
     [ProducesResponseType(StatusCodes.Status200OK)]
     public async Task<IActionResult> GetMapConfigurationSettings(int id, CancellationToken cancellationToken)
     {
@@ -229,7 +231,7 @@ public class MapConfigurationApiController : ControllerBase
     [HttpPut]
     [ProLicensedResource]
     [ActionAccessByPermission(
-        ModulesPermissionsConstants.ModuleProcessToolsSubModulesPropertyTemplatesPrefixModuleActionsEditKey)]
+        nameof(ModulesPermissionsConstants.ModuleProcessToolsSubModulesPropertyTemplatesPrefixModuleActionsEditKey))]
     [ActionName("notations/connectors/{connectorId}/style")]
     public async Task<IActionResult> UpdateNotationConnector(
         [FromRoute] Guid connectorId,
@@ -248,7 +250,7 @@ public class MapConfigurationApiController : ControllerBase
     [HttpPut]
     [ProLicensedResource]
     [ActionAccessByPermission(
-        ModulesPermissionsConstants.ModuleProcessToolsSubModulesPropertyTemplatesPrefixModuleActionsEditKey)]
+        nameof(ModulesPermissionsConstants.ModuleProcessToolsSubModulesPropertyTemplatesPrefixModuleActionsEditKey))]
     [ActionName("notations/connectors/{connectorId}/style/reset")]
     public async Task<NotationConnectorStyleDto> ResetNotationConnector(
         [FromRoute] Guid connectorId,

@@ -8,25 +8,20 @@ using WelveLia.AI.Models.Discovery;
 using WelveLia.AI.Persistence.Entities;
 using WelveLia.AI.Services;
 using WelveLia.AI.Services.Discovery;
-using WelveLia.AI.Services.Enhancement;
 using WelveLia.AI.Services.Graph;
 using WelveLia.AI.Services.Intelligence;
 using WelveLia.Application;
 using WelveLia.Application.Identity;
 using WelveLia.Domain.Core;
-using WelveLia.Domain.Entities.Scenarios;
 using WelveLia.Infrastructure.Features;
 using WelveLia.Infrastructure.Auth.ActionFilters;
 using WelveLia.Infrastructure.Auth.Licence;
 using WelveLia.Mining.Models;
 using WelveLia.Shared;
-using WelveLia.Shared.Abstractions;
 using WelveLia.Shared.Enums;
 using Swashbuckle.AspNetCore.Annotations;
 using WelveLia.Mining.Services;
 using WelveLia.Shared.Constants;
-using WelveLia.Shared.DTO;
-using WelveLia.Shared.DTO.ProcessIntelligence;
 
 using MiningEventTrace    = WelveLia.Mining.Models.EventTrace;
 

@@ -19,6 +19,8 @@ using WelveLia.Shared;
 using WelveLia.Shared.Models;
 using WelveLia.ViewModels.Notation;
 
+using PermissionProvider = WelveLia.Shared.Constants.AccessRulesConstants.PermissionsKeys;
+
 namespace WelveLia.ApiControllers;
 
 [Authorize]

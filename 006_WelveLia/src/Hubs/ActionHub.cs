@@ -8,14 +8,10 @@ using Microsoft.Extensions.DependencyInjection;
 using WelveLia.Application.Commands.Map;
 using WelveLia.Application.DTOs.Intelligence;
 using WelveLia.Application.DTOs.TaskMining;
-using WelveLia.Application.Exceptions.Core.Security.Licenses;
 using WelveLia.Application.Interfaces.Core.Security;
-using WelveLia.Application.Queries.Core.Identity.Users;
-using WelveLia.Application.Validators.Core.Security.Licenses;
 using WelveLia.Common;
 using WelveLia.Domain.ProcessModeling.Interfaces;
 using WelveLia.Infrastructure.Persistence.Context;
-using WelveLia.Services.Interfaces.Core.Security.Licenses;
 using WelveLia.ViewModels.ActionHub;
 using WelveLia.ViewModels.Intelligence;
 

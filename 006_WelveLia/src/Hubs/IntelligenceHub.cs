@@ -12,8 +12,6 @@ using WelveLia.AI.Persistence;
 using WelveLia.AI.Services.BusinessProcesses;
 using WelveLia.AI.Services.Discovery;
 using WelveLia.AI.Services.Intelligence;
-using WelveLia.AI.Services.Tools;
-using WelveLia.Application.Interfaces.AI;
 using WelveLia.Services.BusinessProcesses;
 using WelveLia.Shared.Enums;
 

@@ -2,12 +2,9 @@ using System.Collections.Concurrent;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.EntityFrameworkCore;
 using WelveLia.Application.Interfaces.Core.Utilits;
-using WelveLia.Application.Interfaces.Services;
-using WelveLia.Domain.ProcessMonitoring.Enums;
 using WelveLia.Domain.TaskRecorder.Entities;
 using WelveLia.InputModels.TaskRecorder;
 using WelveLia.Infrastructure.Persistence.Context;
-using WelveLia.ProcessMonitoring.Models;
 using WelveLia.Services.TaskMining.Interfaces;
 
 namespace WelveLia.Hubs;

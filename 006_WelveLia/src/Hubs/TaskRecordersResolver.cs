@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using WelveLia.ProcessMonitoring.Models;
 
 namespace WelveLia.Hubs;
 

@@ -1,4 +1,3 @@
-using WelveLia.Domain.Helpers;
 
 namespace WelveLia.ApiControllers.Ai;
 

@@ -10,10 +10,8 @@ using WelveLia.Common;
 using WelveLia.Hubs;
 using WelveLia.Infrastructure.Auth.Licence;
 using WelveLia.Infrastructure.Persistence.Context;
-using WelveLia.Server;
 using WelveLia.Services.AiWizard;
 using WelveLia.Services.Interfaces.Core.Identity.Users;
-using WelveLia.Services.Interfaces.PVS;
 
 namespace WelveLia.ApiControllers.Ai;
 

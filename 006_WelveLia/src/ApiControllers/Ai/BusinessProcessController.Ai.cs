@@ -1,11 +1,6 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
-using WelveLia.Application.Constants;
-using WelveLia.Application.Features.AIInsightsModule;
-using WelveLia.Application.Features.BusinessProcessModule;
-using WelveLia.Application.Features.ProcessRunModule;
-using WelveLia.Application.Features.ProjectModule;
 using WelveLia.Infrastructure.Identity;
 using WelveLia.PmmTools;
 using System.Security.Claims;

@@ -1,6 +1,5 @@
 namespace WelveLia.ApiControllers.Ai;
 
-using WelveLia.Domain.Entities;
 
 /// <summary>
 /// Compact view of a <see cref="ProfileRun"/> for AI agent

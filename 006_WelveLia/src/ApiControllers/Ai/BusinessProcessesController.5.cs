@@ -6,7 +6,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using WelveLia.AI;
-using WelveLia.AI.Models.BusinessProcesses;
 using WelveLia.AI.Models.Graph;
 using WelveLia.AI.Models.Ocel;
 using WelveLia.AI.Persistence;

@@ -2,14 +2,12 @@ using System.Text.Json;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using WelveLia.Domain.Contexts.Content.Domain.Models.Entities;
 using WelveLia.Infrastructure.Auth;
 using WelveLia.Infrastructure.Auth.ActionFilters;
 using WelveLia.Infrastructure.Auth.Licence;
 using WelveLia.Infrastructure.Features;
 using WelveLia.AI.Services.Intelligence;
 using WelveLia.Shared.Enums;
-using WelveLia.Shared.Model;
 
 namespace WelveLia.ApiControllers.Ai;
 

@@ -4,18 +4,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using WelveLia.AI.Models.Graph;
-using WelveLia.AI.Services.Contracts;
-using WelveLia.Application.Services.Contracts;
-using WelveLia.Domain.Entities.Core.Resources;
-using WelveLia.Infrastructure.Logging.Contracts;
-using WelveLia.PmmCore.Contracts;
-using WelveLia.PmmCore.Services;
-using WelveLia.Shared.Dtos.PMM.BusinessProcesses;
-using WelveLia.Shared.Dtos.PMM.Insights;
-using WelveLia.Shared.Dtos.PMM.ProcessMaps;
 using WelveLia.Shared.Enums;
-using WelveLia.Shared.Models.Query;
-using WelveLia.Shared.Models.ResultVM;
 
 namespace WelveLia.ApiControllers.Ai
 {

@@ -1,7 +1,6 @@
 namespace WelveLia.ApiControllers.Ai;
 
 using System.Text.Json;
-using WelveLia.Domain.Entities;
 
 /// <summary>
 /// Minimal shape for one <see cref="DiscoveryModuleResult"/>

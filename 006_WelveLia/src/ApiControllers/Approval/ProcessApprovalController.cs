@@ -18,14 +18,12 @@ using WelveLia.InputModels;
 using WelveLia.InputModels.Approvals;
 using WelveLia.Application.DTOs.ProcessModeling.Versioning;
 using WelveLia.Infrastructure.EventSourcing.Versioning;
-using WelveLia.Infrastructure.UserAuth;
 using WelveLia.SerializationTypes.Responses;
 using WelveLia.Services;
 using WelveLia.Services.Interfaces;
 using WelveLia.Services.Interfaces.Core.Identity.Users;
 using WelveLia.Shared.Enums;
 using WelveLia.UserAuth;
-using WelveLia.ViewModels.ProcessModeling.Lanes;
 
 namespace WelveLia.ApiControllers.Approval;
 

@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using WelveLia.DTOs.Core.Identity;
 using WelveLia.Infrastructure.Auth.ActionFilters;
-using WelveLia.Infrastructure.Auth.Core;
 using WelveLia.Infrastructure.Auth.Licence;
 using WelveLia.Models.Responses;
 using WelveLia.SerializationTypes.Responses;

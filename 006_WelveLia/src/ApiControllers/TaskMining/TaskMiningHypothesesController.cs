@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using WelveLia.Domain.TaskMining.Entities;
 using WelveLia.Infrastructure.Auth.Licence;
-using WelveLia.Infrastructure.Tables;
 using WelveLia.Services.Hypothesis;
 
 namespace WelveLia.ApiControllers.TaskMining;

@@ -4,11 +4,11 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using WelveLia.Services.TaskMining.Interfaces;
-using WelveLia.Shared.Auth.Configuration;
-using WelveLia.Shared.Auth.Constants;
 using WelveLia.Shared.Constants;
 using Swashbuckle.AspNetCore.Annotations;
 using WelveLia.Infrastructure.Auth.ActionFilters;
+
+using PermissionsList = WelveLia.Shared.Constants.AccessRulesConstants.PermissionsKeys;
 
 namespace WelveLia.ApiControllers.TaskMining
 {

@@ -11,13 +11,13 @@ using WelveLia.Infrastructure.Auth.Licence;
 using WelveLia.Models.EVVIVIOTaskRecorder;
 using WelveLia.Services.Interfaces.Core.Identity.Users;
 using WelveLia.Services.TaskMining.Interfaces;
-using WelveLia.Shared.Auth.Configuration;
-using WelveLia.Shared.Auth.Constants;
 using WelveLia.Shared.Constants;
 using WelveLia.Shared.Enums;
 using Swashbuckle.AspNetCore.Annotations;
 using IMapper = MapsterMapper.IMapper;
 using WelveLia.Infrastructure.Auth.ActionFilters;
+
+using PermissionsList = WelveLia.Shared.Constants.AccessRulesConstants.PermissionsKeys;
 
 namespace WelveLia.ApiControllers.TaskMining
 {

@@ -17,6 +17,8 @@ using WelveLia.ViewModels.Estimate;
 using WelveLia.ViewModels.TaskRecorder;
 using MapsterMapper;
 
+using ActionAccessPermission = WelveLia.Shared.Constants.AccessRulesConstants.PermissionsKeys;
+
 namespace WelveLia.ApiControllers.TaskMining;
 
 [ApiController]

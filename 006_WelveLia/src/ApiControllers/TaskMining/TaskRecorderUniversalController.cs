@@ -2,17 +2,13 @@ using MapsterMapper;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
-using WelveLia.Domain.Entities;
-using WelveLia.Domain.Shared;
 using WelveLia.Domain.TaskMining.Entities;
 using WelveLia.Domain.TaskRecorder.Entities;
-using WelveLia.Domain.TaskRecorder.Entities.Export;
 using WelveLia.Domain.TaskRecorder.Enums;
 using WelveLia.Infrastructure.Auth.ActionFilters;
 using WelveLia.Infrastructure.Auth.Licence;
 using WelveLia.Services.Interfaces;
 using WelveLia.Services.TaskMining.Interfaces;
-using WelveLia.ViewModels.Shared;
 using WelveLia.ViewModels.TaskRecorder;
 
 namespace WelveLia.ApiControllers.TaskMining;

@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Localization;
-using WelveLia.Domain.Entities;
 using WelveLia.Domain.TaskRecorder.Entities;
 using WelveLia.DTOs.TaskMining;
 using WelveLia.Infrastructure.Auth.ActionFilters;

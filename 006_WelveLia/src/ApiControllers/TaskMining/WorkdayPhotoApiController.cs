@@ -7,12 +7,12 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using WelveLia.Application.DTOs.TaskMining;
 using WelveLia.Services.TaskMining.Interfaces;
-using WelveLia.Shared.Auth.Configuration;
-using WelveLia.Shared.Auth.Constants;
 using WelveLia.Shared.Constants;
 using Swashbuckle.AspNetCore.Annotations;
 using WelveLia.Infrastructure.Auth.Licence;
 using WelveLia.Infrastructure.Auth.ActionFilters;
+
+using PermissionsList = WelveLia.Shared.Constants.AccessRulesConstants.PermissionsKeys;
 
 namespace WelveLia.ApiControllers.TaskMining
 {

@@ -10,12 +10,12 @@ using WelveLia.Infrastructure.Auth.Licence;
 using WelveLia.InputModels.TaskRecorder;
 using WelveLia.InputModels.Shared;
 using WelveLia.Services.TaskMining.Interfaces;
-using WelveLia.Shared.Auth.Configuration;
-using WelveLia.Shared.Auth.Constants;
 using WelveLia.Shared.Constants;
 using Swashbuckle.AspNetCore.Annotations;
 using IMapper = MapsterMapper.IMapper;
 using WelveLia.Infrastructure.Auth.ActionFilters;
+
+using PermissionsList = WelveLia.Shared.Constants.AccessRulesConstants.PermissionsKeys;
 
 namespace WelveLia.ApiControllers.TaskMining
 {

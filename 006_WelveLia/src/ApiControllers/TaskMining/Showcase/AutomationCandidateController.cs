@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using WelveLia.Domain.TaskRecorder.Enums;
 using WelveLia.Infrastructure.Auth.ActionFilters;
-using WelveLia.Infrastructure.Auth.Extensions;
 using WelveLia.Infrastructure.Auth.Licence;
 using WelveLia.Services.TaskMining;
 using WelveLia.Services.TaskMining.Interfaces;

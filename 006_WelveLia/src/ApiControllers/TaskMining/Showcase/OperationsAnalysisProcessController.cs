@@ -1,4 +1,3 @@
-using WelveLia.ApiControllers.BusinessLogic;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;

@@ -17,7 +17,7 @@ public static class NPOIHelper
     {
         XWPFParagraph paragraph = doc.CreateParagraph();
         paragraph.Style = "Heading 2";
-        paragraph.Alignment = ParagraphAlignment.JUSTIFY;
+        paragraph.Alignment = ParagraphAlignment.BOTH;
 
         XWPFRun run = paragraph.CreateRun();
         run.FontSize = styleId == 1 ? 14 : 12;
@@ -34,7 +34,7 @@ public static class NPOIHelper
             // The dash is literal text, so it needs no numbering definition in the document.
             text = "— " + text;
         }
-        paragraph.Alignment = ParagraphAlignment.JUSTIFY;
+        paragraph.Alignment = ParagraphAlignment.BOTH;
         XWPFRun run = paragraph.CreateRun();
         run.FontSize = 12;
         run.IsBold = isBold;
@@ -168,7 +168,7 @@ public static class NPOIHelper
         }
     }
 
-    public static XWPFParagraph CreateAndReturnParagraph(this XWPFDocument document, ParagraphAlignment alignment = ParagraphAlignment.JUSTIFY)
+    public static XWPFParagraph CreateAndReturnParagraph(this XWPFDocument document, ParagraphAlignment alignment = ParagraphAlignment.BOTH)
     {
         XWPFParagraph paragraph = document.CreateParagraph();
         paragraph.Alignment = alignment;

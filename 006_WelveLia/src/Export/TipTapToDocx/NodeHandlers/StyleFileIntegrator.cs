@@ -119,4 +119,31 @@ public static partial class StyleFileIntegrator
             settingsPart.Settings.PrependChild(new EvenAndOddHeaders());
         settingsPart.Settings.Save();
     }
+
+    /// <summary>
+    /// Copies the header or footer parts the section's references name into the target (AddPart
+    /// clones a part of another package with its own parts), once per source id, and returns the
+    /// references with the target's ids.
+    /// </summary>
+    private static IReadOnlyList<HeaderFooterRef> CopyReferences<TRef, TPart>(
+        SectionProperties sectionProperty,
+        MainDocumentPart sourceMain,
+        MainDocumentPart mainPart,
+        Dictionary<string, string> copied,
+        Func<TRef, HeaderFooterValues?> type,
+        Func<TRef, string?> id)
+        where TRef : OpenXmlElement
+        where TPart : OpenXmlPart
+    {
+        var result = new List<HeaderFooterRef>();
+        foreach (var reference in sectionProperty.Elements<TRef>())
+        {
+            if (id(reference) is not { } sourceId || sourceMain.GetPartById(sourceId) is not TPart part)
+                continue;
+            if (!copied.TryGetValue(sourceId, out var targetId))
+                copied[sourceId] = targetId = mainPart.GetIdOfPart(mainPart.AddPart(part));
+            result.Add(new HeaderFooterRef(type(reference) ?? HeaderFooterValues.Default, targetId));
+        }
+        return result;
+    }
 }

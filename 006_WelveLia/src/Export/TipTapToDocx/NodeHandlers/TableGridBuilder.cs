@@ -53,7 +53,7 @@ public static class TableGridBuilder
                 var span = ReadSpan(cell, "colspan");
                 var rowSpan = ReadSpan(cell, "rowspan");
                 layoutCells.Add(new TableLayoutCell(cell, span,
-                    rowSpan > 1 ? TableCellMerge.Start : TableCellMerge.None));
+                    rowSpan > 1 ? TableCellMerge.Restart : TableCellMerge.None));
 
                 if (rowSpan > 1)
                 {

@@ -12,7 +12,7 @@ public sealed class StepArtifactResolver
     private static readonly IReadOnlySet<ConnectionType> AssociationTypes = new HashSet<ConnectionType>
     {
         ConnectionType.Association,
-        ConnectionType.BpmnAssociation,
+        ConnectionType.Association, // the BPMN association is Association
     };
 
     private readonly Dictionary<Guid, NodeForExport> _nodesById;

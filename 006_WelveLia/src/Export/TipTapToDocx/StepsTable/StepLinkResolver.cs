@@ -13,8 +13,8 @@ public sealed class StepLinkResolver
     /// </summary>
     private static readonly IReadOnlySet<ConnectionType> ControlFlowTypes = new HashSet<ConnectionType>
     {
-        ConnectionType.Regular,
-        ConnectionType.SequenceFlow,
+        ConnectionType.Default,
+        ConnectionType.Default, // sequence flow, as 011 maps it
         ConnectionType.MessageFlow
     };
 

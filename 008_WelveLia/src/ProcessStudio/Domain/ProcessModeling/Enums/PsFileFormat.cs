@@ -22,6 +22,12 @@ namespace WelveLia.Domain.ProcessModeling.Enums
         [Description(".json")]
         json = 7,
         [Description(".xml")]
-        xml = 8
+        xml = 8,
+        // A .vsdx of a map exported to Visio: its masters carry the element names, no comparison table.
+        VisioExported = 9,
+        // The names the importers and exporters use. Bis: BusinessStudio's .xml; JSON_PAKC: the
+        // configuration package of PSModelService, written by the .pmc exporter.
+        Pmm = pmm, Bpmn = bpmn, BPMN = bpmn, Pmc = pmc, JSON_PAKC = pmc, Visio = vsdx, Excel = xlsx, Xlsx = xlsx,
+        Json = json, JSON = json, Bis = xml
     }
 }

@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
+using WelveLia.Infrastructure.Auth.Licence;
 using WelveLia.InputModels;
 using WelveLia.Services.Interfaces;
 using WelveLia.UserAuth;

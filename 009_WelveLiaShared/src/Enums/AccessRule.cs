@@ -91,6 +91,7 @@ public enum AccessRuleResourceType
     ProcessModelingMap = Map,
     Branch = Map,
     Project = TaskRecorderProjects,
+    TaskRecordProject = TaskRecorderProjects,
     TaskRecording = TaskRecordSeries,
     TaskMiningAutomationCandidate = AutomationCandidates
 }
@@ -139,7 +140,7 @@ public enum AccessRole
     Read = Reader, View = Reader, Viewer = Reader, VIEWER = Reader, User = Reader, ReadWriteRead = Reader, CandidateViewer = Reader,
     Write = Editor, Edit = Editor, ReadWriteWrite = Editor, WriteExecute = Editor, Executor = Editor, CONTRIBUTOR = Editor,
     Collaborator = Editor, MapEditor = Editor, CandidateManager = Editor,
-    Admin = FullAccess
+    Admin = FullAccess, OWNER = FullAccess
 }
 
 /// <summary>

@@ -21,6 +21,9 @@ public enum TreeType
     /// <summary>The process tree: the analytic one (the registry's name).</summary>
     ProcessTree = Analytic,
 
+    /// <summary>The org structure's default view: the analytic one (the properties API's name).</summary>
+    StructuralTree = Analytic,
+
     /// <summary>A callout's own properties, outside both trees: no hot-layer read, no actualization.</summary>
     Callout = 3
 }

@@ -6,6 +6,8 @@ using WelveLia.Infrastructure.Auth.Licence;
 using WelveLia.Services.Interfaces;
 using WelveLia.Shared.Enums;
 
+using ActionAccessPermission = WelveLia.Shared.Constants.AccessRulesConstants.PermissionsKeys;
+
 namespace WelveLia.ApiControllers.TaskMining;
 
 [ApiController]

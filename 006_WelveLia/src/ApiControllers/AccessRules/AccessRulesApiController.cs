@@ -12,6 +12,7 @@ using WelveLia.Application.Exceptions;
 using WelveLia.Common.Extensions;
 using WelveLia.InputModels.SecurityRules;
 using WelveLia.Services.Interfaces.Core.Identity.Users;
+using WelveLia.Extensions;
 
 namespace WelveLia.ApiControllers.AccessRules;
 

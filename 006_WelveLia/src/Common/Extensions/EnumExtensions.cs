@@ -4,7 +4,7 @@ namespace WelveLia.Common.Extensions;
 
 public static class EnumExtensions
 {
-    public static TEnum GetByDescription<TEnum>(string description)
+    public static TEnum GetByDescription<TEnum>(this string description)
         where TEnum : struct, Enum
     {
         return NamingHelper.GetEnumByDescription<TEnum>(description);

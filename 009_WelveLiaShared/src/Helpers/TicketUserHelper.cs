@@ -1,0 +1,14 @@
+using System.Security.Claims;
+
+namespace WelveLia.Shared.Helpers;
+
+/// <summary>
+/// A ticket (a token issued for a shared link or report, not for a user) carries the name
+/// "TicketUser" and no user id.
+/// </summary>
+public static class TicketUserHelper
+{
+    public const string TicketUserName = "TicketUser";
+
+    public static bool IsTicketUser(ClaimsPrincipal user) => user.Identity?.Name == TicketUserName;
+}

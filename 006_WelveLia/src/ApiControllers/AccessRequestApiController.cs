@@ -39,7 +39,7 @@ public class AccessRequestApiController : ControllerBase
     /// </summary>
     /// <param name="mapId">Map Id.</param>
     /// <returns>A task with all requests for selected map.</returns>
-    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Admin)]
+    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.FullAccess)]
     [HttpGet("map/{mapId}")]
     public async Task<IReadOnlyCollection<AccessRequestGetDto>> GetAccessRequestsByMapId([ResourceId] Guid mapId, CancellationToken cancellationToken)
     {
@@ -58,7 +58,7 @@ public class AccessRequestApiController : ControllerBase
     /// Request body type: AccessRequestCreateDto.
     /// </remarks>
     /// <returns>A task with ok as a successful operation.</returns>
-    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.User)]
+    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
     [HttpPost("map/{mapId}")]
     public async Task<Guid> CreateMapAccessRequest(
         [ResourceId] Guid mapId,
@@ -78,7 +78,7 @@ public class AccessRequestApiController : ControllerBase
     /// <param name="requestId">AccessRequest Id.</param>
     /// <param name="cancellationToken">Cancellation token.</param>
     /// <returns>A task with no content as a successful operation.</returns>
-    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Admin)]
+    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.FullAccess)]
     [HttpPost("map/{mapId}/request/{requestId}/approve")]
     public async Task<IActionResult> ApproveMapAccessRequestResult(
         [ResourceId] Guid mapId,
@@ -102,7 +102,7 @@ public class AccessRequestApiController : ControllerBase
     /// <param name="requestId">AccessRequest Id.</param>
     /// <param name="cancellationToken">Cancellation token.</param>
     /// <returns>A task with no content as a successful operation.</returns>
-    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Admin)]
+    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.FullAccess)]
     [HttpPost("map/{mapId}/request/{requestId}/reject")]
     public async Task<IActionResult> RejectMapAccessRequestResult(
         [ResourceId] Guid mapId,

@@ -128,7 +128,7 @@ public class EventLogIngestionApiController : ControllerBase
 		var job = await _ingestionService.GetAsync(jobId, cancellationToken);
 		if (job == null)
 			return NotFound();
-		var hasAccess = await _accessGuard.HasAccessAsync(User, job.BusinessProcessId, AccessRole.View, cancellationToken);
+		var hasAccess = await _accessGuard.HasAccessAsync(User, job.BusinessProcessId, AccessRole.Reader, cancellationToken);
 		if (!hasAccess)
 			return Forbid();
 		return Ok(IngestionJobSnapshot.From(job));

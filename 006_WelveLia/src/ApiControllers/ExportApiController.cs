@@ -123,7 +123,7 @@ public class ExportApiController : ControllerBase
     /// ResourceAccess requires View rights on the business process for this action.
     /// </summary>
     [HttpPost, ActionName("map")]
-    [ResourceAccess(AccessRuleResourceType.BusinessProcess, AccessRole.View)]
+    [ResourceAccess(AccessRuleResourceType.BusinessProcess, AccessRole.Reader)]
     [ProducesResponseType(typeof(MapExportJobResponse), StatusCodes.Status202Accepted)]
     [ProducesResponseType(typeof(WelveLia.SerializationTypes.Responses.ErrorResponse), StatusCodes.Status403Forbidden)]
     public async Task<IActionResult> ExportToPmm(

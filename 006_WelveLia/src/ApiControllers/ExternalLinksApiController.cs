@@ -149,8 +149,8 @@ public class ExternalLinksApiController : ControllerBase
 			// Проверка разрешения пользователя
 			var hasAccess = await accessEvaluationService.CanHaveAccessAsync<Guid>(
 				user,
-				AccessRuleResourceType.Process,
-				AccessRole.Read,
+				AccessRuleResourceType.Map,
+				AccessRole.Reader,
 				new List<Guid> { externalLink.ProcessId },
 				cancellationToken
 			);
@@ -341,8 +341,8 @@ public class ExternalLinksApiController : ControllerBase
 			.FirstOrDefaultAsync(n => n.Name.ToLower() == (map.Notation.ToLower()), ct);
 		var notationLite = notation is null ? null : new NotationLiteDto { Id = notation.Id, Name = notation.Name.ToLower() };
 
-		var hasFullEditAccess = permissions.UserRole?.HasFlag(AccessRole.All) ?? false;
-		var hasEditAccess = permissions.UserRole?.HasFlag(AccessRole.Write) ?? false;
+		var hasFullEditAccess = permissions.UserRole?.HasFlag(AccessRole.FullAccess) ?? false;
+		var hasEditAccess = permissions.UserRole?.HasFlag(AccessRole.Editor) ?? false;
 
 		return new MapDto
 		{

@@ -41,7 +41,7 @@ public class MapImportApiController(IMapImportService mapImportService, IStringL
     [Produces(MediaTypeNames.Application.Json)]
     [ProducesResponseType(StatusCodes.Status200OK)]
     [ProducesResponseType(StatusCodes.Status400BadRequest)]
-    [ResourceAccess(AccessRuleResourceType.ProcessModelingMap, AccessRole.MapEditor)]
+    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Editor)]
     public async Task<IActionResult> ImportFromFile([FromForm] MapImportRequest request,
         CancellationToken cancellationToken)
     {

@@ -68,7 +68,7 @@ public class MatrixApiController(
 	[ActionName("build/{id}")]
 	[BaseLicensedResource]
 	[ActionAccessByPermission("ModuleProcessRegistrySubModulesPropertyMatricesPrefixModuleActionsViewKey")]
-	[ResourceAccess(AccessRuleResourceType.Map, AccessRole.User)]
+	[ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
 	[Produces("application/json")]
 	[ProducesResponseType(typeof(MatrixGridDto), StatusCodes.Status200OK)]
 	[ProducesResponseType(StatusCodes.Status404NotFound)]

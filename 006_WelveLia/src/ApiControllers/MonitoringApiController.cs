@@ -32,14 +32,14 @@ public class MonitoringApiController(
 	IBusinessProcessAccessGuard accessGuard) : ControllerBase
 {
 	/// <summary>
-	/// Reading needs AccessRole.User on the business process. Every write in this controller needs
+	/// Reading needs AccessRole.Reader on the business process. Every write in this controller needs
 	/// ModelConstruction. The feature flag, Pro licence and view permission on the class apply to
 	/// all actions.
 	/// </summary>
 	[HttpGet("rules")]
 	public async Task<IActionResult> GetRules([FromQuery] Guid businessProcessId)
 	{
-		if (!await accessGuard.HasAccessAsync(User, businessProcessId, AccessRole.User, HttpContext.RequestAborted))
+		if (!await accessGuard.HasAccessAsync(User, businessProcessId, AccessRole.Reader, HttpContext.RequestAborted))
 		{
 			return Forbid();
 		}
@@ -181,7 +181,7 @@ public class MonitoringApiController(
 		}
 
 		// Alerts are listed even when the rule is archived, newest first.
-		if (!await accessGuard.HasAccessAsync(User, rule.BusinessProcessId, AccessRole.User, HttpContext.RequestAborted))
+		if (!await accessGuard.HasAccessAsync(User, rule.BusinessProcessId, AccessRole.Reader, HttpContext.RequestAborted))
 		{
 			return Forbid();
 		}
@@ -203,7 +203,7 @@ public class MonitoringApiController(
 		}
 
 		// An alert holds its own BusinessProcessId, so no rule lookup is needed.
-		if (!await accessGuard.HasAccessAsync(User, alert.BusinessProcessId, AccessRole.User, HttpContext.RequestAborted))
+		if (!await accessGuard.HasAccessAsync(User, alert.BusinessProcessId, AccessRole.Reader, HttpContext.RequestAborted))
 		{
 			return Forbid();
 		}

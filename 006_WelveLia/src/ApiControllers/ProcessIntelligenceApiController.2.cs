@@ -166,7 +166,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         if (pipelineRun is null) return NotFound();
 
         var hasAccess = await uyt.HasAccessAsync(
-            User, pipelineRun.BusinessProcessId, AccessRole.Viewer, cancellationToken);
+            User, pipelineRun.BusinessProcessId, AccessRole.Reader, cancellationToken);
         if (!hasAccess) return Forbid();
 
         // A blank object type falls back to the "Case" lens. The same lens is used for the
@@ -424,7 +424,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         var hasAccess = await uyt.HasAccessAsync(
             User,
             pipelineRun.BusinessProcessId,
-            AccessRole.Viewer,
+            AccessRole.Reader,
             cancellationToken);
 
         if (!hasAccess)

@@ -24,7 +24,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         if (run is null) return NotFound();
         // Access is checked before the stored JSON is examined, so a caller without read access
         // gets 403 and never learns whether results exist.
-        if (!await uyt.HasAccessAsync(User, run.BusinessProcessId, WelveLia.Shared.Enums.AccessRole.ReadOnly, cancellationToken)) return Forbid();
+        if (!await uyt.HasAccessAsync(User, run.BusinessProcessId, WelveLia.Shared.Enums.AccessRole.Reader, cancellationToken)) return Forbid();
         if (run.ValueResultsJson is not { } json) return NoContent();
         var result = JsonSerializer.Deserialize<WelveLia.Mining.Models.ValueAnalysisResult>(json);
         // A result with no findings returns 204 even when Flow is populated, so flow data alone is
@@ -86,7 +86,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         var run = await uyp.DiscoveryPipelineRuns.AsNoTracking()
             .FirstOrDefaultAsync(r => r.Id == contextId, cancellationToken);
         if (run is null) return NotFound();
-        if (!await uyt.HasAccessAsync(User, run.BusinessProcessId, WelveLia.Shared.Enums.AccessRole.ReadOnly, cancellationToken)) return Forbid();
+        if (!await uyt.HasAccessAsync(User, run.BusinessProcessId, WelveLia.Shared.Enums.AccessRole.Reader, cancellationToken)) return Forbid();
         if (run.KpiResultsJson is not { } json) return NoContent();
         var result = JsonSerializer.Deserialize<WelveLia.Mining.Models.Kpi.KpiEvaluationResult>(json);
         // Same gating as the value summary: 204 when the column is null or there are no outcomes.
@@ -135,7 +135,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         var run = await uyp.DiscoveryPipelineRuns.AsNoTracking()
             .FirstOrDefaultAsync(r => r.Id == contextId, cancellationToken);
         if (run is null) return NotFound();
-        if (!await uyt.HasAccessAsync(User, run.BusinessProcessId, WelveLia.Shared.Enums.AccessRole.ReadOnly, cancellationToken)) return Forbid();
+        if (!await uyt.HasAccessAsync(User, run.BusinessProcessId, WelveLia.Shared.Enums.AccessRole.Reader, cancellationToken)) return Forbid();
         if (run.CaseRiskJson is not { } json) return NoContent();
         var result = JsonSerializer.Deserialize<WelveLia.Mining.Models.Risk.CaseRiskResult>(json);
         if (result is null || result.Cases.Count == 0) return NoContent();
@@ -189,7 +189,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         var run = await uyp.DiscoveryPipelineRuns.AsNoTracking()
             .FirstOrDefaultAsync(r => r.Id == contextId, cancellationToken);
         if (run is null) return NotFound();
-        if (!await uyt.HasAccessAsync(User, run.BusinessProcessId, WelveLia.Shared.Enums.AccessRole.ReadOnly, cancellationToken)) return Forbid();
+        if (!await uyt.HasAccessAsync(User, run.BusinessProcessId, WelveLia.Shared.Enums.AccessRole.Reader, cancellationToken)) return Forbid();
         if (run.ForwardForecastJson is not { } json) return NoContent();
         var result = JsonSerializer.Deserialize<WelveLia.Mining.Models.Forecast.ForwardForecastResult>(json);
         // Forecast gating uses TotalOpenCases rather than the stage list. A forecast with zero
@@ -233,7 +233,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         var run = await uyp.DiscoveryPipelineRuns.AsNoTracking()
             .FirstOrDefaultAsync(r => r.Id == contextId, cancellationToken);
         if (run is null) return NotFound();
-        if (!await uyt.HasAccessAsync(User, run.BusinessProcessId, WelveLia.Shared.Enums.AccessRole.ReadOnly, cancellationToken)) return Forbid();
+        if (!await uyt.HasAccessAsync(User, run.BusinessProcessId, WelveLia.Shared.Enums.AccessRole.Reader, cancellationToken)) return Forbid();
 
         // Exports the generated document as stored, without analyst edits. It shares
         // BuildReviewTipTapAsync with review/tiptap, so the unedited export matches what the
@@ -256,7 +256,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         var run = await uyp.DiscoveryPipelineRuns.AsNoTracking()
             .FirstOrDefaultAsync(r => r.Id == contextId, cancellationToken);
         if (run is null) return NotFound();
-        if (!await uyt.HasAccessAsync(User, run.BusinessProcessId, WelveLia.Shared.Enums.AccessRole.ReadOnly, cancellationToken)) return Forbid();
+        if (!await uyt.HasAccessAsync(User, run.BusinessProcessId, WelveLia.Shared.Enums.AccessRole.Reader, cancellationToken)) return Forbid();
 
         var tipTapJson = await BuildReviewTipTapAsync(run, cancellationToken);
         return tipTapJson is null ? NoContent() : Content(tipTapJson, "application/json");
@@ -272,7 +272,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         var run = await uyp.DiscoveryPipelineRuns.AsNoTracking()
             .FirstOrDefaultAsync(r => r.Id == contextId, cancellationToken);
         if (run is null) return NotFound();
-        if (!await uyt.HasAccessAsync(User, run.BusinessProcessId, WelveLia.Shared.Enums.AccessRole.ReadOnly, cancellationToken)) return Forbid();
+        if (!await uyt.HasAccessAsync(User, run.BusinessProcessId, WelveLia.Shared.Enums.AccessRole.Reader, cancellationToken)) return Forbid();
         // Checked after the access check, so a forbidden caller gets 403 rather than 400. A
         // missing body, null or whitespace-only text all give 400.
         if (string.IsNullOrWhiteSpace(request?.TipTapJson)) return BadRequest(new { error = "Пустой документ" });

@@ -32,7 +32,7 @@ public partial class ProcessIntelligenceApiController
 		{
 			return NotFound();
 		}
-		if (!await uyt.HasAccessAsync(User, run.BusinessProcessId, AccessRole.Viewer, cancellationToken))
+		if (!await uyt.HasAccessAsync(User, run.BusinessProcessId, AccessRole.Reader, cancellationToken))
 		{
 			return Forbid();
 		}

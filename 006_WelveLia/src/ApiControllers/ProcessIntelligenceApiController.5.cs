@@ -119,7 +119,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
             return NotFound();
         }
 
-        var hasAccess = await uyt.HasAccessAsync(User, pipelineRun.BusinessProcessId, AccessRole.Viewer, cancellationToken);
+        var hasAccess = await uyt.HasAccessAsync(User, pipelineRun.BusinessProcessId, AccessRole.Reader, cancellationToken);
         if (!hasAccess)
         {
             return Forbid();
@@ -190,7 +190,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         [FromQuery] Guid businessProcessId,
         CancellationToken cancellationToken)
     {
-        var hasAccess = await uyt.HasAccessAsync(User, businessProcessId, AccessRole.Viewer, cancellationToken);
+        var hasAccess = await uyt.HasAccessAsync(User, businessProcessId, AccessRole.Reader, cancellationToken);
         if (!hasAccess)
         {
             return Forbid();
@@ -228,7 +228,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
             return BadRequest(new { error = "objectType обязателен" });
         }
 
-        var hasAccess = await uyt.HasAccessAsync(User, businessProcessId, AccessRole.Viewer, cancellationToken);
+        var hasAccess = await uyt.HasAccessAsync(User, businessProcessId, AccessRole.Reader, cancellationToken);
         if (!hasAccess)
         {
             return Forbid();
@@ -351,7 +351,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
             return NotFound();
         }
 
-        var hasAccess = await uyt.HasAccessAsync(User, context.BusinessProcessId, AccessRole.Viewer, cancellationToken);
+        var hasAccess = await uyt.HasAccessAsync(User, context.BusinessProcessId, AccessRole.Reader, cancellationToken);
         if (!hasAccess)
         {
             return Forbid();
@@ -396,7 +396,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
             return NotFound();
         }
 
-        var hasAccess = await uyt.HasAccessAsync(User, run.BusinessProcessId, AccessRole.Viewer, cancellationToken);
+        var hasAccess = await uyt.HasAccessAsync(User, run.BusinessProcessId, AccessRole.Reader, cancellationToken);
         if (!hasAccess)
         {
             return Forbid();

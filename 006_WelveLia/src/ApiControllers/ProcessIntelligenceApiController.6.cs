@@ -135,7 +135,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
     {
         // Access is checked before the run starts. A failed run returns 400 with the outcome's
         // error.
-        if (!await uyt.HasAccessAsync(HttpContext.User, request.BusinessProcessId, AccessRole.Read, cancellationToken))
+        if (!await uyt.HasAccessAsync(HttpContext.User, request.BusinessProcessId, AccessRole.Reader, cancellationToken))
         {
             return Forbid();
         }
@@ -171,7 +171,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
             return NotFound();
         }
 
-        if (!await uyt.HasAccessAsync(User, run.BusinessProcessId, AccessRole.Read, cancellationToken))
+        if (!await uyt.HasAccessAsync(User, run.BusinessProcessId, AccessRole.Reader, cancellationToken))
         {
             return Forbid();
         }
@@ -284,7 +284,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
             return BadRequest(new { error = "Снапшоты принадлежат разным бизнес-процессам" });
         }
 
-        if (!await uyt.HasAccessAsync(User, businessProcessIds[0], AccessRole.Read, HttpContext.RequestAborted))
+        if (!await uyt.HasAccessAsync(User, businessProcessIds[0], AccessRole.Reader, HttpContext.RequestAborted))
         {
             return Forbid();
         }
@@ -335,7 +335,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
             return NotFound();
         }
 
-        if (!await uyt.HasAccessAsync(User, run.BusinessProcessId, AccessRole.Read, cancellationToken))
+        if (!await uyt.HasAccessAsync(User, run.BusinessProcessId, AccessRole.Reader, cancellationToken))
         {
             return Forbid();
         }

@@ -43,7 +43,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         // The run is loaded first because the access check needs its BusinessProcessId. A missing
         // run returns 404 before any access check runs; an existing run the caller cannot read
         // returns 403.
-        if (!await this.businessProcessAccessService.HasAccessAsync(User, pipelineRun.BusinessProcessId, AccessRole.Read, cancellationToken))
+        if (!await this.businessProcessAccessService.HasAccessAsync(User, pipelineRun.BusinessProcessId, AccessRole.Reader, cancellationToken))
             return Forbid();
 
         // Returns at most the 50 newest cards. Dismissed insights and those suppressed by a rule

@@ -60,7 +60,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         }
 
         // Viewer is the lowest role that may read the results.
-        if (!await accessService.HasAccessAsync(User, run.BusinessProcessId, AccessRole.Viewer, cancellationToken))
+        if (!await accessService.HasAccessAsync(User, run.BusinessProcessId, AccessRole.Reader, cancellationToken))
         {
             return Forbid();
         }

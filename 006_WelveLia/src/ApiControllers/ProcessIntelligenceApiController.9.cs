@@ -35,7 +35,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         // same ID, and read access is checked against that context's business process.
         if (context is not null)
         {
-            var roleMem = await accessService.HasAccessAsync(User, context.BusinessProcessId, AccessRole.Read, cancellationToken);
+            var roleMem = await accessService.HasAccessAsync(User, context.BusinessProcessId, AccessRole.Reader, cancellationToken);
             if (!roleMem)
                 return Forbid();
 
@@ -68,7 +68,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         if (pipelineRun is null)
             return NotFound();
 
-        var role = await accessService.HasAccessAsync(User, pipelineRun.BusinessProcessId, AccessRole.Read, cancellationToken);
+        var role = await accessService.HasAccessAsync(User, pipelineRun.BusinessProcessId, AccessRole.Reader, cancellationToken);
         if (!role)
             return Forbid();
 

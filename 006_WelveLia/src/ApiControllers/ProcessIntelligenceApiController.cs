@@ -163,7 +163,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         var hasAccess = await _accessGuard.HasAccessAsync(
             User,
             pipelineRun.BusinessProcessId,
-            AccessRole.View,
+            AccessRole.Reader,
             cancellationToken);
 
         if (!hasAccess)
@@ -217,7 +217,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         var hasAccess = await _accessGuard.HasAccessAsync(
             User,
             pipelineRun.BusinessProcessId,
-            AccessRole.View,
+            AccessRole.Reader,
             cancellationToken);
 
         if (!hasAccess)
@@ -278,7 +278,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         }
 
         if (!await _accessGuard.HasAccessAsync(
-                User, pipelineRun.BusinessProcessId, AccessRole.View, cancellationToken))
+                User, pipelineRun.BusinessProcessId, AccessRole.Reader, cancellationToken))
         {
             return Forbid();
         }
@@ -463,7 +463,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         }
 
         if (!await _accessGuard.HasAccessAsync(
-                User, pipelineRun.BusinessProcessId, AccessRole.View, cancellationToken))
+                User, pipelineRun.BusinessProcessId, AccessRole.Reader, cancellationToken))
         {
             return Forbid();
         }
@@ -539,7 +539,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         }
 
         if (!await _accessGuard.HasAccessAsync(
-                User, pipelineRun.BusinessProcessId, AccessRole.View, cancellationToken))
+                User, pipelineRun.BusinessProcessId, AccessRole.Reader, cancellationToken))
         {
             return Forbid();
         }
@@ -652,7 +652,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         }
 
         if (!await _accessGuard.HasAccessAsync(
-                User, pipelineRun.BusinessProcessId, AccessRole.View, cancellationToken))
+                User, pipelineRun.BusinessProcessId, AccessRole.Reader, cancellationToken))
         {
             return Forbid();
         }

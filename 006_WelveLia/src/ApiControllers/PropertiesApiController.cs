@@ -24,7 +24,7 @@ public class PropertiesApiController : ControllerBase
     [HttpGet]
     [ActionName("{mapId}/cascade-values")]
     [BaseLicensedResource]
-    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Read)]
+    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
     public async Task<IReadOnlyCollection<CascadePropertyValue>> GetCascadePropertyValues(
         [FromRoute][ResourceId] Guid mapId,
         [FromServices] ICascadePropertyResolver cascadeResolver,

@@ -208,8 +208,8 @@ public class RegulationTemplatesController : ControllerBase
         // document is built for a caller who cannot view the map.
         if (await _accessEvaluationService.IsResourceAccessible(
                 user,
-                AccessRuleResourceType.ProcessMap,
-                AccessRole.Viewer,
+                AccessRuleResourceType.Map,
+                AccessRole.Reader,
                 request.MapId.ToString(),
                 cancellationToken) == false)
         {

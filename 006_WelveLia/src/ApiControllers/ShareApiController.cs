@@ -47,7 +47,7 @@ namespace WelveLia.ApiControllers
         /// also require the pro licence.
         /// </summary>
         [HttpGet("map/{mapId}")]
-        [ResourceAccess(resourceType: AccessRuleResourceType.Map, accessRole: AccessRole.VIEWER)]
+        [ResourceAccess(resourceType: AccessRuleResourceType.Map, accessRole: AccessRole.Reader)]
         public async Task<IReadOnlyCollection<ShareGetDto>> GetSharesByMapId([ResourceId] Guid mapId, CancellationToken cancellationToken)
         {
             // The type arguments pair the key type with the share, shared-entity and
@@ -57,7 +57,7 @@ namespace WelveLia.ApiControllers
 
         [HttpGet("task-record-project/{taskRecordProjectId}")]
         [ProLicensedResource]
-        [ResourceAccess(resourceType: AccessRuleResourceType.TaskRecordProject, accessRole: AccessRole.VIEWER)]
+        [ResourceAccess(resourceType: AccessRuleResourceType.TaskRecorderProjects, accessRole: AccessRole.Reader)]
         public async Task<IReadOnlyCollection<ShareGetDto>> GetSharesByTaskRecordProjectId([ResourceId] Guid taskRecordProjectId, CancellationToken cancellationToken)
         {
             return await _service.GetSharesByEntityKey<Guid, TaskRecorderProjectShare, TaskRecorderProject, TaskRecorderProjectAccessRequest>(taskRecordProjectId, p => p.Id, cancellationToken);
@@ -65,7 +65,7 @@ namespace WelveLia.ApiControllers
 
         [HttpGet("task-record-series/{taskRecordSeriesId}")]
         [ProLicensedResource]
-        [ResourceAccess(resourceType: AccessRuleResourceType.TaskRecordSeries, accessRole: AccessRole.VIEWER)]
+        [ResourceAccess(resourceType: AccessRuleResourceType.TaskRecordSeries, accessRole: AccessRole.Reader)]
         public async Task<IReadOnlyCollection<ShareGetDto>> GetSharesByTaskRecordSeriesId([ResourceId] int taskRecordSeriesId, CancellationToken cancellationToken)
         {
             return await _service.GetSharesByEntityKey<int, TaskRecordSeriesShare, TaskRecordSeries, TaskRecordSeriesAccessRequest>(taskRecordSeriesId, p => p.Id, cancellationToken);
@@ -77,7 +77,7 @@ namespace WelveLia.ApiControllers
         /// </summary>
         [HttpPost("map/{mapId}")]
         [ProLicensedResource]
-        [ResourceAccess(resourceType: AccessRuleResourceType.Map, accessRole: AccessRole.OWNER)]
+        [ResourceAccess(resourceType: AccessRuleResourceType.Map, accessRole: AccessRole.FullAccess)]
         public async Task<IActionResult> ShareMap([ResourceId] Guid mapId, [FromBody] EntityShareToUsersDto dto, CancellationToken cancellationToken)
         {
             // The fourth type argument selects the notification type for this entity kind, here
@@ -88,7 +88,7 @@ namespace WelveLia.ApiControllers
 
         [HttpPost("task-record-project/{taskRecordProjectId}")]
         [ProLicensedResource]
-        [ResourceAccess(resourceType: AccessRuleResourceType.TaskRecordProject, accessRole: AccessRole.CONTRIBUTOR)]
+        [ResourceAccess(resourceType: AccessRuleResourceType.TaskRecorderProjects, accessRole: AccessRole.Editor)]
         public async Task<IActionResult> ShareTaskRecordProject([ResourceId] Guid taskRecordProjectId, [FromBody] EntityShareToUsersDto dto, CancellationToken cancellationToken)
         {
             await _service.ShareEntityWithUsers<Guid, TaskRecorderProjectShare, TaskRecorderProject, TaskRecorderProjectShareNotification>(taskRecordProjectId, p => p.Id, dto, cancellationToken);
@@ -97,7 +97,7 @@ namespace WelveLia.ApiControllers
 
         [HttpPost("task-record-series/{taskRecordSeriesId}")]
         [ProLicensedResource]
-        [ResourceAccess(resourceType: AccessRuleResourceType.TaskRecordSeries, accessRole: AccessRole.CONTRIBUTOR)]
+        [ResourceAccess(resourceType: AccessRuleResourceType.TaskRecordSeries, accessRole: AccessRole.Editor)]
         public async Task<IActionResult> ShareTaskRecordSeries([ResourceId] int taskRecordSeriesId, [FromBody] EntityShareToUsersDto dto, CancellationToken cancellationToken)
         {
             await _service.ShareEntityWithUsers<int, TaskRecordSeriesShare, TaskRecordSeries, TaskRecordSeriesShareNotification>(taskRecordSeriesId, p => p.Id, dto, cancellationToken);
@@ -106,7 +106,7 @@ namespace WelveLia.ApiControllers
 
         [HttpGet("business-process/{businessProcessId}")]
         [ProLicensedResource]
-        [ResourceAccess(resourceType: AccessRuleResourceType.BusinessProcess, accessRole: AccessRole.VIEWER)]
+        [ResourceAccess(resourceType: AccessRuleResourceType.BusinessProcess, accessRole: AccessRole.Reader)]
         public async Task<IReadOnlyCollection<ShareGetDto>> GetSharesByBusinessProcessId([ResourceId] Guid businessProcessId, CancellationToken cancellationToken)
         {
             // Business processes use dedicated service methods rather than the generic
@@ -116,7 +116,7 @@ namespace WelveLia.ApiControllers
 
         [HttpPost("business-process/{businessProcessId}")]
         [ProLicensedResource]
-        [ResourceAccess(resourceType: AccessRuleResourceType.BusinessProcess, accessRole: AccessRole.CONTRIBUTOR)]
+        [ResourceAccess(resourceType: AccessRuleResourceType.BusinessProcess, accessRole: AccessRole.Editor)]
         public async Task<IActionResult> ShareBusinessProcess([ResourceId] Guid businessProcessId, [FromBody] EntityShareToUsersDto dto, CancellationToken cancellationToken)
         {
             // Only this share action passes the calling user to the service.

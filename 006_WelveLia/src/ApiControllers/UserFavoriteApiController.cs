@@ -45,7 +45,7 @@ namespace WelveLia.ApiControllers
         /// licence is required.
         /// </summary>
         [HttpPost("maps/{mapId}")]
-        [ResourceAccess(AccessRuleResourceType.Map, AccessRole.VIEWER)]
+        [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
         public async Task<IActionResult> AddFavoriteMap([ResourceId] Guid mapId, CancellationToken cancellationToken)
         {
             await _service.AddFavoriteMapAsync(new UserDto(User), mapId, cancellationToken);
@@ -53,7 +53,7 @@ namespace WelveLia.ApiControllers
         }
 
         [HttpDelete("maps/{mapId}")]
-        [ResourceAccess(AccessRuleResourceType.Map, AccessRole.VIEWER)]
+        [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
         public async Task<IActionResult> RemoveFavoriteMap([ResourceId] Guid mapId, CancellationToken cancellationToken)
         {
             await _service.RemoveFavoriteMapAsync(new UserDto(User), mapId, cancellationToken);

@@ -84,16 +84,7 @@ public enum AccessRuleResourceType
     DataSet = Catalogs,
     PropertyTemplate = PropertyTemplates,
     TaskRecorderProject = TaskRecorderProjects,
-    BusinessProcess = BusinessProcesses,
-    // Names the controllers' ResourceAccess attributes use.
-    Dataset = Catalogs,
-    ProcessMap = Map,
-    ProcessModelingMap = Map,
-    Branch = Map,
-    Project = TaskRecorderProjects,
-    TaskRecordProject = TaskRecorderProjects,
-    TaskRecording = TaskRecordSeries,
-    TaskMiningAutomationCandidate = AutomationCandidates
+    BusinessProcess = BusinessProcesses
 }
 
 /// <summary>
@@ -135,12 +126,7 @@ public enum AccessRole
     // The role map commands need: they edit the map.
     Manager = Editor,
     Writer = Editor,
-    Owner = FullAccess,
-    // Names the controllers' ResourceAccess attributes use: reading, editing, full access.
-    Read = Reader, View = Reader, Viewer = Reader, VIEWER = Reader, User = Reader, ReadWriteRead = Reader, CandidateViewer = Reader,
-    Write = Editor, Edit = Editor, ReadWriteWrite = Editor, WriteExecute = Editor, Executor = Editor, CONTRIBUTOR = Editor,
-    Collaborator = Editor, MapEditor = Editor, CandidateManager = Editor,
-    Admin = FullAccess, OWNER = FullAccess
+    Owner = FullAccess
 }
 
 /// <summary>

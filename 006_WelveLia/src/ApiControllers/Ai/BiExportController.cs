@@ -58,7 +58,7 @@ public sealed class BiExportController : ControllerBase
         if (view is null)
             return NotFound(new Response<string>(_localizer["BiExportProcessNotFound"].Value));
 
-        var canView = await _accessGuard.HasAccessIgnoringLicenseAsync(User, businessProcessId, AccessRole.Viewer, HttpContext.RequestAborted);
+        var canView = await _accessGuard.HasAccessIgnoringLicenseAsync(User, businessProcessId, AccessRole.Reader, HttpContext.RequestAborted);
         if (!canView)
             return Forbid();
 

@@ -29,7 +29,7 @@ public partial class BusinessProcessesController : ControllerBase
     [HttpGet("{id:guid}/event-types")]
     public async Task<IActionResult> ListEventTypes([LicenseEntityId] Guid id)
     {
-        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Read, HttpContext.RequestAborted))
+        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
         {
             return Forbid();
         }
@@ -54,7 +54,7 @@ public partial class BusinessProcessesController : ControllerBase
             return NotFound(new { error = "Бизнес-процесс не найден" });
         }
 
-        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Write, HttpContext.RequestAborted))
+        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Editor, HttpContext.RequestAborted))
         {
             return Forbid();
         }
@@ -106,7 +106,7 @@ public partial class BusinessProcessesController : ControllerBase
             return NotFound(new { error = "EventType не найден" });
         }
 
-        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Write, HttpContext.RequestAborted))
+        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Editor, HttpContext.RequestAborted))
         {
             return Forbid();
         }
@@ -137,7 +137,7 @@ public partial class BusinessProcessesController : ControllerBase
             return NotFound();
         }
 
-        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Write, HttpContext.RequestAborted))
+        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Editor, HttpContext.RequestAborted))
         {
             return Forbid();
         }
@@ -150,7 +150,7 @@ public partial class BusinessProcessesController : ControllerBase
     [HttpGet("{id:guid}/object-types")]
     public async Task<IActionResult> ListObjectTypes([LicenseEntityId] Guid id)
     {
-        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Read, HttpContext.RequestAborted))
+        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
         {
             return Forbid();
         }
@@ -176,7 +176,7 @@ public partial class BusinessProcessesController : ControllerBase
             return NotFound(new { error = "Тип объекта не найден" });
         }
 
-        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Write, HttpContext.RequestAborted))
+        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Editor, HttpContext.RequestAborted))
         {
             return Forbid();
         }
@@ -221,7 +221,7 @@ public partial class BusinessProcessesController : ControllerBase
             return NotFound();
         }
 
-        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Write, HttpContext.RequestAborted))
+        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Editor, HttpContext.RequestAborted))
         {
             return Forbid();
         }
@@ -234,7 +234,7 @@ public partial class BusinessProcessesController : ControllerBase
     [HttpGet("{id:guid}/ocel-state")]
     public async Task<IActionResult> GetOcelState([LicenseEntityId] Guid id)
     {
-        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Read, HttpContext.RequestAborted))
+        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
         {
             return Forbid();
         }
@@ -311,7 +311,7 @@ public partial class BusinessProcessesController : ControllerBase
             return BadRequest(new { error = $"Недопустимый режим: {input.Mode}" });
         }
 
-        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Write, HttpContext.RequestAborted))
+        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Editor, HttpContext.RequestAborted))
         {
             return Forbid();
         }
@@ -368,7 +368,7 @@ public partial class BusinessProcessesController : ControllerBase
             return NotFound(new { error = "Бизнес-процесс не найден" });
         }
 
-        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Write, HttpContext.RequestAborted))
+        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Editor, HttpContext.RequestAborted))
         {
             return Forbid();
         }
@@ -400,7 +400,7 @@ public partial class BusinessProcessesController : ControllerBase
             return NotFound(new { error = "Бизнес-процесс не найден" });
         }
 
-        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Write, HttpContext.RequestAborted))
+        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Editor, HttpContext.RequestAborted))
         {
             return Forbid();
         }
@@ -425,7 +425,7 @@ public partial class BusinessProcessesController : ControllerBase
     [HttpGet("{id:guid}/kpi-targets")]
     public async Task<IActionResult> GetKpiTargets([LicenseEntityId] Guid id)
     {
-        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Read, HttpContext.RequestAborted))
+        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
         {
             return Forbid();
         }

@@ -141,7 +141,7 @@ namespace WelveLia.ApiControllers.Ai
         [HttpGet("{id:guid}/recommendations")]
         public async Task<IActionResult> GetRecommendations([LicenseEntityId] Guid id)
         {
-            if (!await vrh.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Viewer, HttpContext.RequestAborted))
+            if (!await vrh.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
             {
                 return Forbid();
             }
@@ -337,7 +337,7 @@ namespace WelveLia.ApiControllers.Ai
             [LicenseEntityId] Guid id,
             [FromQuery] int limit = 100)
         {
-            if (!await vrh.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Viewer, HttpContext.RequestAborted))
+            if (!await vrh.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
             {
                 return Forbid();
             }
@@ -455,7 +455,7 @@ namespace WelveLia.ApiControllers.Ai
             [FromQuery] int limit = 50,
             [FromQuery] DateTime? before = null)
         {
-            if (!await vrh.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Viewer, HttpContext.RequestAborted))
+            if (!await vrh.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
             {
                 return Forbid();
             }
@@ -493,7 +493,7 @@ namespace WelveLia.ApiControllers.Ai
             [LicenseEntityId] Guid id,
             Guid runId)
         {
-            if (!await vrh.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Viewer, HttpContext.RequestAborted))
+            if (!await vrh.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
             {
                 return Forbid();
             }

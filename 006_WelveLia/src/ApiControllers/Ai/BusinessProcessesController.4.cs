@@ -19,7 +19,7 @@ public partial class BusinessProcessesController : ControllerBase
     [HttpGet("{id:guid}/performance")]
     public async Task<IActionResult> GetPerformance([LicenseEntityId] Guid id)
     {
-        var hasAccess = await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Read, HttpContext.RequestAborted);
+        var hasAccess = await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted);
 
         if (!hasAccess)
         {
@@ -68,7 +68,7 @@ public partial class BusinessProcessesController : ControllerBase
     [HttpGet("{id:guid}/overview")]
     public async Task<IActionResult> GetOverview(Guid id)
     {
-        var hasAccess = await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Read, HttpContext.RequestAborted);
+        var hasAccess = await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted);
 
         if (!hasAccess)
         {
@@ -210,7 +210,7 @@ public partial class BusinessProcessesController : ControllerBase
     [ProducesResponseType(StatusCodes.Status403Forbidden)]
     public async Task<IActionResult> GetAnalysisScope([LicenseEntityId] Guid id, [FromQuery] DateTime? from = null, [FromQuery] DateTime? to = null)
     {
-        var hasAccess = await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Read, HttpContext.RequestAborted);
+        var hasAccess = await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted);
 
         if (!hasAccess)
         {
@@ -232,7 +232,7 @@ public partial class BusinessProcessesController : ControllerBase
     [HttpGet("{id:guid}/narrative")]
     public async Task<IActionResult> GetNarrative([LicenseEntityId] Guid id, [FromQuery] int? windowDays = null)
     {
-        var hasAccess = await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Read, HttpContext.RequestAborted);
+        var hasAccess = await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted);
 
         if (!hasAccess)
         {
@@ -285,7 +285,7 @@ public partial class BusinessProcessesController : ControllerBase
             return BadRequest(new ApiResponse<string>("limit ∈ [1, 200]"));
         }
 
-        var hasAccess = await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Read, HttpContext.RequestAborted);
+        var hasAccess = await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted);
 
         if (!hasAccess)
         {
@@ -303,7 +303,7 @@ public partial class BusinessProcessesController : ControllerBase
     [HttpGet("{id:guid}/insights/{insightId:guid}/history")]
     public async Task<IActionResult> ListInsightHistory([LicenseEntityId] Guid id, Guid insightId)
     {
-        var hasAccess = await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Read, HttpContext.RequestAborted);
+        var hasAccess = await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted);
 
         if (!hasAccess)
         {
@@ -415,7 +415,7 @@ public partial class BusinessProcessesController : ControllerBase
     [HttpGet("{id:guid}/insights/suppression-rules")]
     public async Task<IActionResult> ListSuppressionRules([LicenseEntityId] Guid id)
     {
-        var hasAccess = await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Read, HttpContext.RequestAborted);
+        var hasAccess = await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted);
 
         if (!hasAccess)
         {

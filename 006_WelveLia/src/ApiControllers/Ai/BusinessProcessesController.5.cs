@@ -117,7 +117,7 @@ public partial class BusinessProcessesController : ControllerBase
         [FromQuery] byte[]? tiers = null,
         [FromQuery] string? search = null)
     {
-        if (!await vrh.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Viewer, HttpContext.RequestAborted))
+        if (!await vrh.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
         {
             return Forbid();
         }
@@ -172,7 +172,7 @@ public partial class BusinessProcessesController : ControllerBase
     [ProducesResponseType(403)]
     public async Task<IActionResult> GetEventLogSchema([LicenseEntityId] Guid id)
     {
-        if (!await vrh.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Viewer, HttpContext.RequestAborted))
+        if (!await vrh.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
         {
             return Forbid();
         }
@@ -198,7 +198,7 @@ public partial class BusinessProcessesController : ControllerBase
         [FromQuery] int limit = 30,
         [FromQuery] int offset = 0)
     {
-        if (!await vrh.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Viewer, HttpContext.RequestAborted))
+        if (!await vrh.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
         {
             return Forbid();
         }
@@ -278,7 +278,7 @@ public partial class BusinessProcessesController : ControllerBase
         [FromQuery] string[]? activity = null,
         [FromQuery] string? caseId = null)
     {
-        if (!await vrh.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Viewer, HttpContext.RequestAborted))
+        if (!await vrh.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
         {
             return Forbid();
         }
@@ -329,7 +329,7 @@ public partial class BusinessProcessesController : ControllerBase
         [FromQuery] DateTime? from = null,
         [FromQuery] DateTime? to = null)
     {
-        if (!await vrh.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Viewer, HttpContext.RequestAborted))
+        if (!await vrh.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
         {
             return Forbid();
         }
@@ -376,7 +376,7 @@ public partial class BusinessProcessesController : ControllerBase
         [FromQuery] bool anonymize = false,
         [FromQuery] string[]? sourceSystems = null)
     {
-        if (!await vrh.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Viewer, HttpContext.RequestAborted))
+        if (!await vrh.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
         {
             return Forbid();
         }

@@ -35,7 +35,7 @@ namespace WelveLia.ApiControllers.Ai
  if (process == null)
  return NotFound(new ErrorResponse<string>("Бизнес-процесс не найден"));
 
- if (!await _accessService.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Read, HttpContext.RequestAborted))
+ if (!await _accessService.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
  return Forbid();
 
  string? validationError = ValidateObjectTypeInput(input);

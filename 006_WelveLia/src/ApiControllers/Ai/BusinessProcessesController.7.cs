@@ -38,7 +38,7 @@ public partial class BusinessProcessesController(
     public async Task<IActionResult> GetDataSources(Guid id)
     {
         // A denied caller gets 403 before any query runs.
-        if (!await correlationAccessorService.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Read, HttpContext.RequestAborted))
+        if (!await correlationAccessorService.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
             return Forbid();
 
         // A process with no jobs yields an empty list, not 404.

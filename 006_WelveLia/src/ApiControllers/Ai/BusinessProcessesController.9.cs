@@ -31,7 +31,7 @@ namespace WelveLia.ApiControllers.Ai
             // Access is checked before the limit is validated, so a caller without View rights
             // gets 403 even when the limit is also invalid. License state is not considered here.
             var hasAccess = await _businessAuthorizationService.HasAccessIgnoringLicenseAsync(
-                User, id, AccessRole.View, HttpContext.RequestAborted);
+                User, id, AccessRole.Reader, HttpContext.RequestAborted);
             if (!hasAccess) return Forbid();
 
             // The accepted range is 1 to 200. Zero and negatives are refused rather than read as

@@ -146,7 +146,7 @@ public partial class BusinessProcessesController : ControllerBase
         }
 
         // Read access is enough to view the process.
-        var hasAccess = await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Read, HttpContext.RequestAborted);
+        var hasAccess = await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted);
         if (!hasAccess)
         {
             return Forbid();
@@ -553,7 +553,7 @@ public partial class BusinessProcessesController : ControllerBase
 
         // Write access is required. The access check comes before validation, so a caller without
         // rights gets 403 even for invalid input.
-        var hasAccess = await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Write, HttpContext.RequestAborted);
+        var hasAccess = await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Editor, HttpContext.RequestAborted);
         if (!hasAccess)
         {
             return Forbid();
@@ -607,7 +607,7 @@ public partial class BusinessProcessesController : ControllerBase
         }
 
         // Write access is required to delete.
-        var hasAccess = await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Write, HttpContext.RequestAborted);
+        var hasAccess = await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Editor, HttpContext.RequestAborted);
         if (!hasAccess)
         {
             return Forbid();

@@ -61,7 +61,7 @@ public sealed class MafAgentRunsController : ControllerBase
         [FromBody] StartAgentRunInput input,
         CancellationToken cancellationToken)
     {
-        if (!await _accessGuard.HasAccessAsync(User, businessProcessId, AccessRole.Executor, HttpContext.RequestAborted))
+        if (!await _accessGuard.HasAccessAsync(User, businessProcessId, AccessRole.Editor, HttpContext.RequestAborted))
         {
             return Forbid();
         }
@@ -194,7 +194,7 @@ public sealed class MafAgentRunsController : ControllerBase
 
         // Cancelling needs the Executor role, the same role as Start, while viewing needs only
         // Reader. This check uses the license-ignoring variant, unlike Start.
-        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, session.BusinessProcessId, AccessRole.Executor, HttpContext.RequestAborted))
+        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, session.BusinessProcessId, AccessRole.Editor, HttpContext.RequestAborted))
         {
             return Forbid();
         }

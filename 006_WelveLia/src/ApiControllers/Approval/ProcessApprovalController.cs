@@ -264,7 +264,7 @@ public class ProcessApprovalController : ControllerBase
     [ActionName("move-to-next-state")]
     [ProLicensedResource]
     [ProducesResponseType(StatusCodes.Status200OK)]
-    [ResourceAccess(AccessRuleResourceType.ProcessMap, AccessRole.Collaborator)]
+    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Editor)]
     public async Task<IActionResult> MoveToNextState(
         [FromBody] MoveToNextStateRequestDto request,
         CancellationToken cancellationToken)
@@ -287,7 +287,7 @@ public class ProcessApprovalController : ControllerBase
     [ProLicensedResource]
     [ActionName("modify-approver")]
     [ProducesResponseType(StatusCodes.Status200OK)]
-    [ResourceAccess(AccessRuleResourceType.ProcessMap, AccessRole.Collaborator)]
+    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Editor)]
     public async Task<IActionResult> ModifyApprover(
         [FromBody] ModifyApproverFullRequestDto request,
         CancellationToken cancellationToken)

@@ -137,7 +137,7 @@ namespace WelveLia.ApiControllers.Catalogs
         [HttpPut]
         [ActionName("update-catalog")]
         [ProLicensedResource]
-        [ResourceAccess(AccessRuleResourceType.Dataset, AccessRole.Edit)]
+        [ResourceAccess(AccessRuleResourceType.Catalogs, AccessRole.Editor)]
         [ProducesResponseType(StatusCodes.Status200OK)]
         public async Task<IActionResult> UpdateCatalog(
             [FromBody] DataSetUpdateModelRequest model,
@@ -158,7 +158,7 @@ namespace WelveLia.ApiControllers.Catalogs
         [ActionName("delete-catalog")]
         [ProLicensedResource]
         [ProducesResponseType(StatusCodes.Status200OK)]
-        [ResourceAccess(AccessRuleResourceType.Dataset, AccessRole.Edit)]
+        [ResourceAccess(AccessRuleResourceType.Catalogs, AccessRole.Editor)]
         [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status404NotFound)]
         public async Task<IActionResult> DeleteCatalog(
             [FromRoute][ResourceId] Guid id,
@@ -762,7 +762,7 @@ namespace WelveLia.ApiControllers.Catalogs
         [HttpGet]
         [ActionName("object-repository-sources")]
         [BaseLicensedResource]
-        [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Edit)]
+        [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Editor)]
         [ProducesResponseType(typeof(List<ObjectRepositorySourceDto>), StatusCodes.Status200OK)]
         [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status403Forbidden)]
         [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status404NotFound)]
@@ -778,7 +778,7 @@ namespace WelveLia.ApiControllers.Catalogs
         [HttpGet]
         [ActionName("object-repository-search")]
         [BaseLicensedResource]
-        [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Edit)]
+        [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Editor)]
         [ProducesResponseType(typeof(List<ObjectRepositorySearchGroupDto>), StatusCodes.Status200OK)]
         [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status403Forbidden)]
         public async Task<IActionResult> SearchObjectRepository(

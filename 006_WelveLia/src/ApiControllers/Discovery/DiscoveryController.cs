@@ -188,7 +188,7 @@ public sealed class DiscoveryController : ControllerBase
             return NotFound("Discovery контекст не найден");
         }
 
-        bool hasAccess = await _accessGuard.HasAccessAsync(User, context.BusinessProcessId, AccessRole.View, HttpContext.RequestAborted);
+        bool hasAccess = await _accessGuard.HasAccessAsync(User, context.BusinessProcessId, AccessRole.Reader, HttpContext.RequestAborted);
         if (!hasAccess)
         {
             return Forbid();
@@ -219,7 +219,7 @@ public sealed class DiscoveryController : ControllerBase
             return NotFound("Discovery контекст не найден");
         }
 
-        bool hasAccess = await _accessGuard.HasAccessAsync(User, context.BusinessProcessId, AccessRole.View, HttpContext.RequestAborted);
+        bool hasAccess = await _accessGuard.HasAccessAsync(User, context.BusinessProcessId, AccessRole.Reader, HttpContext.RequestAborted);
 
         if (!hasAccess)
         {

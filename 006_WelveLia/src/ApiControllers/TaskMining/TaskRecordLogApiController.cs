@@ -86,7 +86,7 @@ namespace WelveLia.ApiControllers.TaskMining
     [HttpPost]
     [BaseLicensedResource]
     [ActionName("add-log-to-project")]
-    [ResourceAccess(AccessRuleResourceType.Project, AccessRole.WriteExecute)]
+    [ResourceAccess(AccessRuleResourceType.TaskRecorderProjects, AccessRole.Editor)]
     [ProducesResponseType(StatusCodes.Status200OK)]
     public async Task<ActionResult> AddTaskRecordLogToProject([FromQuery] int[] logId,
       [FromQuery][ResourceId] Guid[] projectId)

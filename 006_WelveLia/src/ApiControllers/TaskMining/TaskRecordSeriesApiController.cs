@@ -69,7 +69,7 @@ namespace WelveLia.ApiControllers.TaskMining
     [ProducesResponseType(typeof(TaskRecordSeries), StatusCodes.Status200OK)]
     [HttpPut]
     [ActionName("update-task-record-series")]
-    [ResourceAccess(AccessRuleResourceType.TaskRecording, AccessRole.WriteExecute)]
+    [ResourceAccess(AccessRuleResourceType.TaskRecordSeries, AccessRole.Editor)]
     public async Task<ActionResult> UpdateTaskRecord([FromBody] CreateTaskRecordSeriesModel trs)
     {
       var series = _mapper.Map<TaskRecordSeries>(trs);
@@ -81,7 +81,7 @@ namespace WelveLia.ApiControllers.TaskMining
     [ProducesResponseType(StatusCodes.Status200OK)]
     [HttpDelete]
     [ActionName("delete-task-record-series")]
-    [ResourceAccess(AccessRuleResourceType.TaskRecording, AccessRole.WriteExecute)]
+    [ResourceAccess(AccessRuleResourceType.TaskRecordSeries, AccessRole.Editor)]
     public async Task<ActionResult> DeleteTaskRecord([ResourceId] int id)
     {
       await _taskRecordSeriesService.DeleteTaskRecordSeries(id);

@@ -155,7 +155,7 @@ public class TaskRecorderProjectLogApiController : ControllerBase
 
     [HttpGet]
     [ActionName("")]
-    [ResourceAccess(AccessRuleResourceType.Project, AccessRole.Viewer)]
+    [ResourceAccess(AccessRuleResourceType.TaskRecorderProjects, AccessRole.Reader)]
     public async Task<ActionResult> GetProjectLogs([ResourceId] Guid projectId)
     {
         var logs = await _projectLogService.GetProjectLogs(projectId);

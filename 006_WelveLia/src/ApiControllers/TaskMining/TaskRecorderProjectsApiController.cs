@@ -79,7 +79,7 @@ public class TaskRecorderProjectsApiController : ControllerBase
 
     [HttpGet]
     [ActionName("details")]
-    [ResourceAccess(AccessRuleResourceType.TaskRecorderProject, AccessRole.Read)]
+    [ResourceAccess(AccessRuleResourceType.TaskRecorderProject, AccessRole.Reader)]
     public async Task<ActionResult> GetProjectDetails([ResourceId] Guid projectId, CancellationToken cToken)
     {
         var userDto = new UserDto(User);
@@ -145,7 +145,7 @@ public class TaskRecorderProjectsApiController : ControllerBase
     /// <returns>Project search settings</returns>
     [HttpGet]
     [ActionName("search-settings")]
-    [ResourceAccess(AccessRuleResourceType.TaskRecorderProject, AccessRole.Read)]
+    [ResourceAccess(AccessRuleResourceType.TaskRecorderProject, AccessRole.Reader)]
     public async Task<ActionResult> GetProjectSearchSettings([FromQuery][ResourceId] Guid projectId,
         CancellationToken cToken)
     {
@@ -161,7 +161,7 @@ public class TaskRecorderProjectsApiController : ControllerBase
     /// <param name="cToken">Cancellation token</param>
     [HttpPut]
     [ActionName("search-settings")]
-    [ResourceAccess(AccessRuleResourceType.TaskRecorderProject, AccessRole.Write)]
+    [ResourceAccess(AccessRuleResourceType.TaskRecorderProject, AccessRole.Editor)]
     public async Task<ActionResult> UpdateProjectSearchSettings([FromQuery][ResourceId] Guid projectId,
         [FromBody] SaveProjectSearchSettingsRequest request,
         CancellationToken cToken)
@@ -184,7 +184,7 @@ public class TaskRecorderProjectsApiController : ControllerBase
 
     [HttpPost]
     [ActionName("import")]
-    [ResourceAccess(AccessRuleResourceType.TaskRecorderProject, AccessRole.Write)]
+    [ResourceAccess(AccessRuleResourceType.TaskRecorderProject, AccessRole.Editor)]
     public async Task<ActionResult> ImportSeriesIntoProject([FromQuery][ResourceId] Guid projectId, [FromQuery] int seriesId)
     {
         var project = await _projectService.ImportTaskRecordSeriesToProject(projectId, seriesId);
@@ -193,7 +193,7 @@ public class TaskRecorderProjectsApiController : ControllerBase
 
     [HttpPost]
     [ActionName("archive")]
-    [ResourceAccess(AccessRuleResourceType.TaskRecorderProject, AccessRole.Write)]
+    [ResourceAccess(AccessRuleResourceType.TaskRecorderProject, AccessRole.Editor)]
     public async Task<ActionResult> ArchiveProject([ResourceId] Guid id)
     {
         await _projectService.ArchiveTaskRecordProject(id);
@@ -202,7 +202,7 @@ public class TaskRecorderProjectsApiController : ControllerBase
 
     [HttpPost]
     [ActionName("restore-archived")]
-    [ResourceAccess(AccessRuleResourceType.TaskRecorderProject, AccessRole.Write)]
+    [ResourceAccess(AccessRuleResourceType.TaskRecorderProject, AccessRole.Editor)]
     public async Task<ActionResult> RestoreArchivedProject([ResourceId] Guid id)
     {
         await _projectService.RestoreArchivedTaskRecordProject(id);
@@ -214,7 +214,7 @@ public class TaskRecorderProjectsApiController : ControllerBase
     /// </summary>
     [HttpDelete]
     [ActionName("")]
-    [ResourceAccess(AccessRuleResourceType.TaskRecorderProject, AccessRole.Write)]
+    [ResourceAccess(AccessRuleResourceType.TaskRecorderProject, AccessRole.Editor)]
     public async Task<ActionResult> DeleteProject([ResourceId] Guid id)
     {
         await _projectService.DeleteTaskRecordProject(id);
@@ -267,7 +267,7 @@ public class TaskRecorderProjectsApiController : ControllerBase
 
     [HttpDelete]
     [ActionName("task")]
-    [ResourceAccess(AccessRuleResourceType.TaskRecorderProject, AccessRole.Write)]
+    [ResourceAccess(AccessRuleResourceType.TaskRecorderProject, AccessRole.Editor)]
     public async Task<ActionResult> DeleteProjectTask([FromQuery][ResourceId] Guid projectId, [FromQuery] int seriesId)
     {
         await _projectService.DeleteProjectTask(projectId, seriesId);
@@ -352,7 +352,7 @@ public class TaskRecorderProjectsApiController : ControllerBase
 
     [HttpPost]
     [ActionName("fte-process")]
-    [ResourceAccess(AccessRuleResourceType.TaskRecorderProject, AccessRole.Write)]
+    [ResourceAccess(AccessRuleResourceType.TaskRecorderProject, AccessRole.Editor)]
     public async Task<ActionResult> AddFteProcessEstimate(AddFteProcessEstimateRequest processEstimate)
     {
         await _processEstimateService.AddFteEstimate(processEstimate);
@@ -366,7 +366,7 @@ public class TaskRecorderProjectsApiController : ControllerBase
     /// <param name="logId">The log ID.</param>
     [HttpPost]
     [ActionName("start-markup")]
-    [ResourceAccess(AccessRuleResourceType.TaskRecorderProject, AccessRole.Write)]
+    [ResourceAccess(AccessRuleResourceType.TaskRecorderProject, AccessRole.Editor)]
     public async Task<ActionResult> StartMarkupInProject([FromQuery][ResourceId] Guid? projectId = default, [FromQuery] Guid? logId = default)
     {
         if (logId is not null)
@@ -387,7 +387,7 @@ public class TaskRecorderProjectsApiController : ControllerBase
     /// <param name="projectId">The project ID.</param>
     [HttpPost]
     [ActionName("cancel-markup")]
-    [ResourceAccess(AccessRuleResourceType.TaskRecorderProject, AccessRole.Write)]
+    [ResourceAccess(AccessRuleResourceType.TaskRecorderProject, AccessRole.Editor)]
     public ActionResult CancelMarkupInProject([FromQuery][ResourceId] Guid projectId)
     {
         return Ok(_projectLogService.CancelMarkupProject(projectId));
@@ -399,7 +399,7 @@ public class TaskRecorderProjectsApiController : ControllerBase
     /// <param name="projectId">The project ID.</param>
     [HttpGet]
     [ActionName("markup-status")]
-    [ResourceAccess(AccessRuleResourceType.TaskRecorderProject, AccessRole.Read)]
+    [ResourceAccess(AccessRuleResourceType.TaskRecorderProject, AccessRole.Reader)]
     public ActionResult<string> GetMarkupStatusInProject([FromQuery][ResourceId] Guid projectId)
     => Ok(_projectLogService.GetMarkupProjectStatus(projectId));
 
@@ -410,7 +410,7 @@ public class TaskRecorderProjectsApiController : ControllerBase
     /// <param name="request">The project graph request.</param>
     [HttpGet]
     [ActionName("{projectId}/process-graph")]
-    [ResourceAccess(AccessRuleResourceType.TaskRecorderProject, AccessRole.Read)]
+    [ResourceAccess(AccessRuleResourceType.TaskRecorderProject, AccessRole.Reader)]
     public async Task<ActionResult> GetProjectProcessGraph([FromRoute][ResourceId] Guid projectId, [FromQuery] ProcessGraphRequest request, CancellationToken cToken)
     {
         var result = await _projectService.GetProjectProcessGraph(projectId, request, cToken);
@@ -424,7 +424,7 @@ public class TaskRecorderProjectsApiController : ControllerBase
     /// <param name="projectId">The project id.</param>
     [HttpGet]
     [ActionName("{projectId}/process-maps")]
-    [ResourceAccess(AccessRuleResourceType.TaskRecorderProject, AccessRole.Read)]
+    [ResourceAccess(AccessRuleResourceType.TaskRecorderProject, AccessRole.Reader)]
     public async Task<ActionResult> GetProjectProcessMaps([FromRoute][ResourceId] Guid projectId, CancellationToken cToken)
     {
         var result = await _projectService.GetProjectProcessMap(projectId, cToken);
@@ -439,7 +439,7 @@ public class TaskRecorderProjectsApiController : ControllerBase
     /// <param name="dto">Data to link</param>
     [HttpPost]
     [ActionName("{projectId}/link-action-catalog")]
-    [ResourceAccess(AccessRuleResourceType.TaskRecorderProject, AccessRole.Write)]
+    [ResourceAccess(AccessRuleResourceType.TaskRecorderProject, AccessRole.Editor)]
     public async Task<ActionResult> LinkActionCatalog([FromRoute][ResourceId] Guid projectId, [FromQuery] LinkCatalogToProjectDto dto, CancellationToken cToken)
     {
         await _projectService.LinkActionCatalogAsync(projectId, dto, cToken);

@@ -41,7 +41,7 @@ public class AutoLayoutApiController : ControllerBase
     /// </summary>
     [HttpPost("apply-to-existing")]
     [ProducesResponseType(typeof(AutoLayoutExistingMapResponse), 200)]
-    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Write)]
+    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Editor)]
     public async Task<ActionResult<AutoLayoutExistingMapResponse>> ApplyToExistingMap(
         [FromBody] AutoLayoutExistingMapRequest request, CancellationToken ct)
     {

@@ -51,7 +51,7 @@ namespace WelveLia.ApiControllers.ProcessModeling.Map
         [ProducesResponseType(typeof(ProblemDetails), 401)]
         [ProducesResponseType(typeof(ProblemDetails), 403)]
         [ProducesResponseType(typeof(ProblemDetails), 404)]
-        [ResourceAccess(AccessRuleResourceType.Map, AccessRole.View)]
+        [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
         public async Task<ActionResult<List<MapCommentViewModel>>> GetComments(
             [FromRoute, ResourceId] Guid mapId,
             [FromRoute] Guid branchId,
@@ -68,7 +68,7 @@ namespace WelveLia.ApiControllers.ProcessModeling.Map
         [ProducesResponseType(typeof(ProblemDetails), 401)]
         [ProducesResponseType(typeof(ProblemDetails), 403)]
         [ProducesResponseType(typeof(ProblemDetails), 404)]
-        [ResourceAccess(AccessRuleResourceType.Map, AccessRole.View)]
+        [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
         public async Task<ActionResult<MapCommentViewModel>> GetComment(
             [FromRoute, ResourceId] Guid mapId,
             [FromRoute] Guid branchId,
@@ -91,7 +91,7 @@ namespace WelveLia.ApiControllers.ProcessModeling.Map
         [ProducesResponseType(typeof(ProblemDetails), 400)]
         [ProducesResponseType(typeof(ProblemDetails), 401)]
         [ProducesResponseType(typeof(ProblemDetails), 403)]
-        [ResourceAccess(AccessRuleResourceType.Map, AccessRole.View)]
+        [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
         public async Task<ActionResult<MapCommentViewModel>> CreateComment(
             [FromRoute, ResourceId] Guid mapId,
             [FromRoute] Guid branchId,
@@ -122,7 +122,7 @@ namespace WelveLia.ApiControllers.ProcessModeling.Map
         [ProducesResponseType(typeof(ProblemDetails), 401)]
         [ProducesResponseType(typeof(ProblemDetails), 403)]
         [ProducesResponseType(typeof(ProblemDetails), 404)]
-        [ResourceAccess(AccessRuleResourceType.Map, AccessRole.View)]
+        [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
         public async Task<ActionResult<MapCommentViewModel>> UpdateComment(
             [FromRoute, ResourceId] Guid mapId,
             [FromRoute] Guid branchId,
@@ -145,7 +145,7 @@ namespace WelveLia.ApiControllers.ProcessModeling.Map
         [ProducesResponseType(typeof(ProblemDetails), 401)]
         [ProducesResponseType(typeof(ProblemDetails), 403)]
         [ProducesResponseType(typeof(ProblemDetails), 404)]
-        [ResourceAccess(AccessRuleResourceType.Map, AccessRole.View)]
+        [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
         public async Task<ActionResult> DeleteComment(
             [FromRoute, ResourceId] Guid mapId,
             [FromRoute] Guid branchId,
@@ -170,7 +170,7 @@ namespace WelveLia.ApiControllers.ProcessModeling.Map
         [ProducesResponseType(typeof(ProblemDetails), 401)]
         [ProducesResponseType(typeof(ProblemDetails), 403)]
         [ProducesResponseType(typeof(ProblemDetails), 404)]
-        [ResourceAccess(AccessRuleResourceType.Map, AccessRole.View)]
+        [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
         public async Task<ActionResult<MapCommentViewModel>> ResolveComment(
             [FromRoute, ResourceId] Guid mapId,
             [FromRoute] Guid branchId,

@@ -358,7 +358,7 @@ public class MapController : ControllerBase
     [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status500InternalServerError)]
     [Infrastructure.Auth.ActionFilters.ResourceAccess(
         Shared.Enums.AccessRuleResourceType.Map,
-        Shared.Enums.AccessRole.Executor)]
+        Shared.Enums.AccessRole.Editor)]
     public async Task<IActionResult> UpdateMapTitle(
         [FromRoute][WelveLia.Infrastructure.Auth.ActionFilters.ResourceId] Guid mapId,
         [FromBody] UpdateMapTitleRequest request,
@@ -386,7 +386,7 @@ public class MapController : ControllerBase
     [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status500InternalServerError)]
     [Infrastructure.Auth.ActionFilters.ResourceAccess(
         Shared.Enums.AccessRuleResourceType.Map,
-        Shared.Enums.AccessRole.Executor)]
+        Shared.Enums.AccessRole.Editor)]
     public async Task<IActionResult> UpdateMapIdentifier(
         [FromRoute][WelveLia.Infrastructure.Auth.ActionFilters.ResourceId] Guid mapId,
         [FromBody] UpdateMapIdentifierRequest request,
@@ -417,7 +417,7 @@ public class MapController : ControllerBase
     [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status422UnprocessableEntity)]
     [Infrastructure.Auth.ActionFilters.ResourceAccess(
         Shared.Enums.AccessRuleResourceType.Map,
-        Shared.Enums.AccessRole.Executor)]
+        Shared.Enums.AccessRole.Editor)]
     public async Task<IActionResult> UpdateMapLevel(
         [FromRoute][WelveLia.Infrastructure.Auth.ActionFilters.ResourceId] Guid mapId,
         [FromBody] UpdateMapLevelRequest request,
@@ -469,7 +469,7 @@ public class MapController : ControllerBase
     [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status404NotFound)]
     [Infrastructure.Auth.ActionFilters.ResourceAccess(
         Shared.Enums.AccessRuleResourceType.Map,
-        Shared.Enums.AccessRole.Executor)]
+        Shared.Enums.AccessRole.Editor)]
     public async Task<IActionResult> UpdateMapAdditionalCost(
         [FromRoute][WelveLia.Infrastructure.Auth.ActionFilters.ResourceId] Guid mapId,
         [FromBody] UpdateMapAdditionalCostRequest request,
@@ -491,7 +491,7 @@ public class MapController : ControllerBase
     [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status404NotFound)]
     [Infrastructure.Auth.ActionFilters.ResourceAccess(
         Shared.Enums.AccessRuleResourceType.Map,
-        Shared.Enums.AccessRole.Viewer)]
+        Shared.Enums.AccessRole.Reader)]
     public async Task<IActionResult> GetMapAdditionalCost(
         [FromRoute][WelveLia.Infrastructure.Auth.ActionFilters.ResourceId] Guid mapId,
         CancellationToken cancellationToken)
@@ -512,7 +512,7 @@ public class MapController : ControllerBase
     [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status500InternalServerError)]
     [Infrastructure.Auth.ActionFilters.ResourceAccess(
         Shared.Enums.AccessRuleResourceType.Map,
-        Shared.Enums.AccessRole.Executor)]
+        Shared.Enums.AccessRole.Editor)]
     public async Task<IActionResult> RestoreMap(
         [FromRoute][WelveLia.Infrastructure.Auth.ActionFilters.ResourceId] Guid mapId,
         CancellationToken cancellationToken)

@@ -47,7 +47,7 @@ public class MapTrackingController(
     /// <exception cref="System.OperationCanceledException">Thrown if the operation is canceled via the cancellationToken.</exception>
     [HttpPost("track")]
     [Produces("application/json")]
-    [ResourceAccess(AccessRuleResourceType.Branch, AccessRole.Editor)]
+    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Editor)]
     [ProducesResponseType(typeof(TrackMapResponse), 200)]
     [ProducesResponseType(typeof(ValidationProblemDetails), 400)]
     [ProducesResponseType(typeof(ProblemDetails), 404)]
@@ -126,7 +126,7 @@ public class MapTrackingController(
     /// otherwise, returns an error response.</returns>
     [HttpPost("nodes/{nodeId:guid}/link-with-relevel")]
     // We reuse the track changes rule
-    [ResourceAccess(AccessRuleResourceType.Branch, AccessRole.Editor)]
+    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Editor)]
     [ProducesResponseType(204)]
     [ProducesResponseType(typeof(ProblemDetails), 403)]
     [ProducesResponseType(typeof(ProblemDetails), 404)]

@@ -36,7 +36,7 @@ public class AutomationCandidateController(
 	/// The guid constraint means a malformed id matches no route and yields 404, not 400.
 	/// </summary>
 	[HttpGet("{candidateId:guid}")]
-	[ResourceAccess(AccessRuleResourceType.TaskMiningAutomationCandidate, AccessRole.CandidateViewer)]
+	[ResourceAccess(AccessRuleResourceType.AutomationCandidates, AccessRole.Reader)]
 	public async Task<IActionResult> GetDetails([ResourceId] Guid candidateId, CancellationToken cancellationToken)
 	{
 		// A null result from the service becomes 404 rather than an empty 200.
@@ -58,7 +58,7 @@ public class AutomationCandidateController(
 	}
 
 	[HttpGet("{candidateId:guid}/records")]
-	[ResourceAccess(AccessRuleResourceType.TaskMiningAutomationCandidate, AccessRole.CandidateViewer)]
+	[ResourceAccess(AccessRuleResourceType.AutomationCandidates, AccessRole.Reader)]
 	public async Task<IActionResult> GetRecords([ResourceId] Guid candidateId, CancellationToken cancellationToken)
 	{
 		var records = await candidateService.GetRecordsAsync(candidateId, cancellationToken);
@@ -66,7 +66,7 @@ public class AutomationCandidateController(
 	}
 
 	[HttpGet("{candidateId:guid}/records/{recordId:int}/events")]
-	[ResourceAccess(AccessRuleResourceType.TaskMiningAutomationCandidate, AccessRole.CandidateViewer)]
+	[ResourceAccess(AccessRuleResourceType.AutomationCandidates, AccessRole.Reader)]
 	public async Task<IActionResult> GetRecordEvents([ResourceId] Guid candidateId, int recordId, CancellationToken cancellationToken)
 	{
 		// A null result means no events for this record under this candidate, answered with 404.
@@ -89,7 +89,7 @@ public class AutomationCandidateController(
 	/// need viewer.
 	/// </summary>
 	[HttpPatch("{candidateId:guid}")]
-	[ResourceAccess(AccessRuleResourceType.TaskMiningAutomationCandidate, AccessRole.CandidateManager)]
+	[ResourceAccess(AccessRuleResourceType.AutomationCandidates, AccessRole.Editor)]
 	public async Task<IActionResult> Update([ResourceId] Guid candidateId, [FromBody] UpdateCandidateRequest request, CancellationToken cancellationToken)
 	{
 		await candidateService.UpdateAsync(candidateId, request.Name, request.Description, cancellationToken);
@@ -97,7 +97,7 @@ public class AutomationCandidateController(
 	}
 
 	[HttpPut("{candidateId:guid}/records/{recordId:int}/hidden-events")]
-	[ResourceAccess(AccessRuleResourceType.TaskMiningAutomationCandidate, AccessRole.CandidateManager)]
+	[ResourceAccess(AccessRuleResourceType.AutomationCandidates, AccessRole.Editor)]
 	public async Task<IActionResult> SetHiddenEvents(
 		[ResourceId] Guid candidateId, int recordId, [FromBody] SetHiddenEventsRequest request, CancellationToken cancellationToken)
 	{
@@ -106,7 +106,7 @@ public class AutomationCandidateController(
 	}
 
 	[HttpPost("{candidateId:guid}/series-draft")]
-	[ResourceAccess(AccessRuleResourceType.TaskMiningAutomationCandidate, AccessRole.CandidateManager)]
+	[ResourceAccess(AccessRuleResourceType.AutomationCandidates, AccessRole.Editor)]
 	public async Task<IActionResult> GenerateSeriesDraft([ResourceId] Guid candidateId, CancellationToken cancellationToken)
 	{
 		var dto = await seriesDraftService.GenerateAsync(candidateId, cancellationToken);
@@ -119,7 +119,7 @@ public class AutomationCandidateController(
 	/// </summary>
 	[HttpPost("{candidateId:guid}/export-das")]
 	[ActionAccessByPermission("ModuleTaskMiningFunctionsRpaTzExportActionsExecuteKey")]
-	[ResourceAccess(AccessRuleResourceType.TaskMiningAutomationCandidate, AccessRole.CandidateViewer)]
+	[ResourceAccess(AccessRuleResourceType.AutomationCandidates, AccessRole.Reader)]
 	public async Task<IActionResult> ExportDas(
 		[ResourceId] Guid candidateId, [FromBody] ExportDasRequest request, CancellationToken cancellationToken)
 	{
@@ -134,7 +134,7 @@ public class AutomationCandidateController(
 	}
 
 	[HttpDelete("{candidateId:guid}")]
-	[ResourceAccess(AccessRuleResourceType.TaskMiningAutomationCandidate, AccessRole.CandidateManager)]
+	[ResourceAccess(AccessRuleResourceType.AutomationCandidates, AccessRole.Editor)]
 	public async Task<IActionResult> Delete([ResourceId] Guid candidateId, CancellationToken cancellationToken)
 	{
 		await candidateService.DeleteAsync(candidateId, cancellationToken);

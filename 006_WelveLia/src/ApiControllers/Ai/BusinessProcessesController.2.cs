@@ -3,36 +3,23 @@ using System.Text.Json;
 using Microsoft.AspNetCore.Mvc;
 using WelveLia.AI.Services.Graph;
 using WelveLia.AI.Models.Ocel;
-using WelveLia.AI.Clustering;
 using IoPath = System.IO.Path;
 using PersistenceAttribute = WelveLia.AI.Persistence.Attributes.Attribute;
 using PersistenceAttributeValue = WelveLia.AI.Persistence.Attributes.AttributeValue;
 using PersistenceEvent = WelveLia.AI.Persistence.Attributes.Event;
 using PersistenceObject = WelveLia.AI.Persistence.Attributes.Object;
 using Microsoft.EntityFrameworkCore;
-using WelveLia.AI.Authorization;
-using WelveLia.AI.Authorization.Handlers;
 using WelveLia.AI.Models;
-using WelveLia.AI.Models.BusinessProcesses;
-using WelveLia.AI.Models.Ingestion;
 using WelveLia.AI.Persistence;
 using WelveLia.AI.Persistence.Entities;
 using WelveLia.AI.Services;
 using WelveLia.AI.Services.BusinessProcesses;
 using WelveLia.AI.Services.Ingestion;
-using WelveLia.AI.Services.Library.RawData;
 using Microsoft.Extensions.Options;
-using WelveLia.Domain.Options.AWS;
 using WelveLia.AI.Services.Ocel;
-using WelveLia.AI.Services.Processing;
-using WelveLia.ApiControllers.Ai.Dto;
-using WelveLia.ApiControllers.Ai.Dto.BusinessProcesses;
-using WelveLia.ApiControllers.Ai.Dto.InformationModel;
 using WelveLia.Services.BusinessProcesses;
 using WelveLia.Services.Interfaces.Core.Identity.Users;
-using WelveLia.Services.Mapping;
 using WelveLia.Shared.Enums;
-using WelveLia.AI.Services.Tags;
 using WelveLia.Infrastructure.Auth.Licence;
 
 namespace WelveLia.ApiControllers.Ai;
@@ -42,7 +29,7 @@ public partial class BusinessProcessesController : ControllerBase
     [HttpGet("{id:guid}/event-types")]
     public async Task<IActionResult> ListEventTypes([LicenseEntityId] Guid id)
     {
-        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Read, HttpContext.RequestAborted))
+        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
         {
             return Forbid();
         }
@@ -67,7 +54,7 @@ public partial class BusinessProcessesController : ControllerBase
             return NotFound(new { error = "Бизнес-процесс не найден" });
         }
 
-        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Write, HttpContext.RequestAborted))
+        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Editor, HttpContext.RequestAborted))
         {
             return Forbid();
         }
@@ -119,7 +106,7 @@ public partial class BusinessProcessesController : ControllerBase
             return NotFound(new { error = "EventType не найден" });
         }
 
-        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Write, HttpContext.RequestAborted))
+        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Editor, HttpContext.RequestAborted))
         {
             return Forbid();
         }
@@ -150,7 +137,7 @@ public partial class BusinessProcessesController : ControllerBase
             return NotFound();
         }
 
-        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Write, HttpContext.RequestAborted))
+        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Editor, HttpContext.RequestAborted))
         {
             return Forbid();
         }
@@ -163,7 +150,7 @@ public partial class BusinessProcessesController : ControllerBase
     [HttpGet("{id:guid}/object-types")]
     public async Task<IActionResult> ListObjectTypes([LicenseEntityId] Guid id)
     {
-        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Read, HttpContext.RequestAborted))
+        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
         {
             return Forbid();
         }
@@ -189,7 +176,7 @@ public partial class BusinessProcessesController : ControllerBase
             return NotFound(new { error = "Тип объекта не найден" });
         }
 
-        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Write, HttpContext.RequestAborted))
+        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Editor, HttpContext.RequestAborted))
         {
             return Forbid();
         }
@@ -234,7 +221,7 @@ public partial class BusinessProcessesController : ControllerBase
             return NotFound();
         }
 
-        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Write, HttpContext.RequestAborted))
+        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Editor, HttpContext.RequestAborted))
         {
             return Forbid();
         }
@@ -247,7 +234,7 @@ public partial class BusinessProcessesController : ControllerBase
     [HttpGet("{id:guid}/ocel-state")]
     public async Task<IActionResult> GetOcelState([LicenseEntityId] Guid id)
     {
-        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Read, HttpContext.RequestAborted))
+        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
         {
             return Forbid();
         }
@@ -324,7 +311,7 @@ public partial class BusinessProcessesController : ControllerBase
             return BadRequest(new { error = $"Недопустимый режим: {input.Mode}" });
         }
 
-        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Write, HttpContext.RequestAborted))
+        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Editor, HttpContext.RequestAborted))
         {
             return Forbid();
         }
@@ -381,7 +368,7 @@ public partial class BusinessProcessesController : ControllerBase
             return NotFound(new { error = "Бизнес-процесс не найден" });
         }
 
-        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Write, HttpContext.RequestAborted))
+        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Editor, HttpContext.RequestAborted))
         {
             return Forbid();
         }
@@ -413,7 +400,7 @@ public partial class BusinessProcessesController : ControllerBase
             return NotFound(new { error = "Бизнес-процесс не найден" });
         }
 
-        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Write, HttpContext.RequestAborted))
+        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Editor, HttpContext.RequestAborted))
         {
             return Forbid();
         }
@@ -438,7 +425,7 @@ public partial class BusinessProcessesController : ControllerBase
     [HttpGet("{id:guid}/kpi-targets")]
     public async Task<IActionResult> GetKpiTargets([LicenseEntityId] Guid id)
     {
-        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Read, HttpContext.RequestAborted))
+        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
         {
             return Forbid();
         }

@@ -8,49 +8,17 @@ using Microsoft.AspNetCore.SignalR;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using WelveLia.AI.Chat.Prompts;
-using WelveLia.AI.Clients.Conversation;
-using WelveLia.AI.Clients.Conversation.Messages;
-using WelveLia.AI.Conversation.Authorization;
-using WelveLia.AI.Events;
-using WelveLia.AI.Ingestion;
-using WelveLia.AI.Ingestion.Otel;
-using WelveLia.AI.Ingestion.RestApi;
-using WelveLia.AI.Ingestion.Sync;
 using WelveLia.AI.Models.Ocel;
-using WelveLia.AI.Persistence.Context;
 using WelveLia.AI.Persistence.Entities;
-using WelveLia.AI.Pipeline;
-using WelveLia.AI.Tools.Mutations;
-using WelveLia.ApiDto.Responses;
-using WelveLia.ApiDto.Responses.Ai;
-using WelveLia.ApiDto.Responses.Ai.Business;
-using WelveLia.ApiDto.Responses.Bpmn2Simulations;
-using WelveLia.ApiDto.Responses.BpmnElementDatas;
-using WelveLia.ApiDto.Responses.BpmnElements;
-using WelveLia.ApiDto.Responses.Download;
-using WelveLia.ApiDto.Responses.DownloadRequests;
-using WelveLia.ApiDto.Responses.MinioFiles;
-using WelveLia.ApiDto.Responses.ProcessEvents;
-using WelveLia.Domain.Entities.Common;
-using WelveLia.Generators.Interfaces;
 using WelveLia.Infrastructure.Features;
 using WelveLia.Infrastructure.Auth.ActionFilters;
-using WelveLia.Infrastructure.Auth.Identity;
 using WelveLia.Infrastructure.Auth.Licence;
 using WelveLia.Infrastructure.Extensions;
 using EntityFrameworkCore.Triggered;
 using Microsoft.AspNetCore.Http.Extensions;
-using WelveLia.Infrastructure.Triggers.Contexts;
-using WelveLia.Infrastructure.Triggers.Triggers;
-using WelveLia.Services.Descriptions;
-using WelveLia.Services.Interfaces.Core.Identity.Roles;
 using WelveLia.Services.Interfaces.Core.Identity.Users;
-using WelveLia.Services.Interfaces.Vsd;
 using WelveLia.Shared.Enums;
-using WelveLia.Shared.Messages.Core;
 using NLog;
-using WelveLia.Infrastructure.Pdf;
 
 namespace WelveLia.ApiControllers.Ai
 {
@@ -67,7 +35,7 @@ namespace WelveLia.ApiControllers.Ai
  if (process == null)
  return NotFound(new ErrorResponse<string>("Бизнес-процесс не найден"));
 
- if (!await _accessService.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Read, HttpContext.RequestAborted))
+ if (!await _accessService.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
  return Forbid();
 
  string? validationError = ValidateObjectTypeInput(input);

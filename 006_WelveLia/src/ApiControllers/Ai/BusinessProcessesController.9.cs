@@ -4,18 +4,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using WelveLia.AI.Models.Graph;
-using WelveLia.AI.Services.Contracts;
-using WelveLia.Application.Services.Contracts;
-using WelveLia.Domain.Entities.Core.Resources;
-using WelveLia.Infrastructure.Logging.Contracts;
-using WelveLia.PmmCore.Contracts;
-using WelveLia.PmmCore.Services;
-using WelveLia.Shared.Dtos.PMM.BusinessProcesses;
-using WelveLia.Shared.Dtos.PMM.Insights;
-using WelveLia.Shared.Dtos.PMM.ProcessMaps;
 using WelveLia.Shared.Enums;
-using WelveLia.Shared.Models.Query;
-using WelveLia.Shared.Models.ResultVM;
 
 namespace WelveLia.ApiControllers.Ai
 {
@@ -42,7 +31,7 @@ namespace WelveLia.ApiControllers.Ai
             // Access is checked before the limit is validated, so a caller without View rights
             // gets 403 even when the limit is also invalid. License state is not considered here.
             var hasAccess = await _businessAuthorizationService.HasAccessIgnoringLicenseAsync(
-                User, id, AccessRole.View, HttpContext.RequestAborted);
+                User, id, AccessRole.Reader, HttpContext.RequestAborted);
             if (!hasAccess) return Forbid();
 
             // The accepted range is 1 to 200. Zero and negatives are refused rather than read as

@@ -1,4 +1,3 @@
-using WelveLia.Infrastructure.Persistence.EfCore.Extentions;
 using Microsoft.EntityFrameworkCore.Migrations;
 
 #nullable disable

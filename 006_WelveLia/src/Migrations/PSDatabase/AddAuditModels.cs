@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore.Migrations;
-using WelveLia.Domain.Models.Audit;
 
 #nullable disable
 

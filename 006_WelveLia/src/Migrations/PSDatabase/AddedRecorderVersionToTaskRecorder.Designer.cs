@@ -5,7 +5,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
-using WelveLia.Domain.Entities.PSDatabase;
 using WelveLia.Infrastructure.Persistence.Context;
 
 #nullable disable

@@ -10,6 +10,8 @@ using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Migrations.PSDatabase
 {
+    [DbContext(typeof(PSDatabaseContext))]
+    [Migration("20251008081857_RefactoringGrayRulesToProjects")]
     public partial class RefactoringGrayRulesToProjects : Migration
     {
         /// <inheritdoc />

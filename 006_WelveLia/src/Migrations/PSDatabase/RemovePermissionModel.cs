@@ -3,7 +3,6 @@ using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using WelveLia.Infrastructure.Persistence.Context;
-using WelveLia.Infrastructure.Persistence.MigrationDataTypes;
 
 #nullable disable
 

@@ -3,7 +3,6 @@ namespace WelveLia.Migrations.PSDatabase
     using Microsoft.EntityFrameworkCore.Migrations;
     using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 
-    using WelveLia.Domain.Tenancy;
     using WelveLia.Infrastructure.Persistence.Context;
     using Microsoft.EntityFrameworkCore;
     using Microsoft.EntityFrameworkCore.Infrastructure;

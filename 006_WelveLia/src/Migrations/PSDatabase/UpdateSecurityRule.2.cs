@@ -3,7 +3,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore.Migrations.Operations;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
-using WelveLia.Infrastructure.Identity.PostgreSQL.Data;
 using WelveLia.Infrastructure.Persistence.Context;
 
 #nullable disable

@@ -14,7 +14,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Infrastructure.Persistence.Configuration;
 using WelveLia.Infrastructure.Persistence.Builders;
 using WelveLia.Infrastructure.Persistence.Builders.SqlBuilders.ActionsQueryBuilders;
-using WelveLia.Domain.Exceptions;
 using WelveLia.Domain.ProcessModeling.Entities.Configuration;
 using WelveLia.Application.DTOs.Common.Converters;
 

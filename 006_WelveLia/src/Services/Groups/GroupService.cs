@@ -1,3 +1,4 @@
+using WelveLia.ViewModels.UserGroup;
 using System.Collections.ObjectModel;
 using DocumentFormat.OpenXml.Spreadsheet;
 using Microsoft.Extensions.Localization;
@@ -10,7 +11,6 @@ using WelveLia.Export.Excel;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Models.Audit;
 using WelveLia.Services.Interfaces.Audit;
-using WelveLia.ViewModels.UserGroup;
 using LinqToDB.Async;
 
 namespace WelveLia.Services.Groups;

@@ -1,5 +1,5 @@
-using WelveLia.Common.Interfaces;
 using WelveLia.ViewModels.UserGroup;
+using WelveLia.Common.Interfaces;
 
 namespace WelveLia.Services.Groups;
 

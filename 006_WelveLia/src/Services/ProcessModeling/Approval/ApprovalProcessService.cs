@@ -1,3 +1,4 @@
+using Map = WelveLia.Domain.ProcessModeling.Entities.Map.Map;
 using System.ComponentModel.DataAnnotations;
 using FluentValidation;
 using Hangfire;
@@ -15,7 +16,6 @@ using WelveLia.Application.Handlers.ProcessModeling.Approval;
 using WelveLia.Application.Interfaces.Core.Identity;
 using WelveLia.Application.Interfaces.Core.Utilits;
 using WelveLia.Application.Interfaces.ProcessModeling.Approval;
-using WelveLia.Application.Interfaces.ProcessModeling.Publication;
 using WelveLia.Application.Interfaces.ProcessModeling.Tree;
 using WelveLia.Domain.Common.Enums;
 using WelveLia.Domain.ProcessModeling.Entities.Approval;

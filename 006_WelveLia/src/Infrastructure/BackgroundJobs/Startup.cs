@@ -10,10 +10,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using WelveLia.AI.Services.Discovery;
-using WelveLia.Domain.Domain.ProcessMining;
-using WelveLia.ProcessRecorder.Services.Workspaces;
-using WelveLia.Domain.Constants;
-using WelveLia.Domain.Domain.Licensing;
 using WelveLia.Helpers;
 using WelveLia.Infrastructure.Persistence.Initialization;
 using WelveLia.SerializationTypes;
@@ -24,7 +20,6 @@ using WelveLia.Services.Interfaces.Core.Licensing;
 using WelveLia.Services.ProcessModeling.Map;
 using WelveLia.Services.ProcessModeling.Projections;
 using System.Globalization;
-using WelveLia.Domain.Domain.Users.PAT;
 
 namespace WelveLia.Infrastructure.BackgroundJobs
 {

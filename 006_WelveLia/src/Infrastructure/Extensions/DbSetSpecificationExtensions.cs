@@ -1,7 +1,6 @@
 namespace WelveLia.Infrastructure.Extensions;
 
 using Ardalis.Specification;
-using Ardalis.Specification.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,7 +1,5 @@
 using FluentMigrator.Runner;
 using Microsoft.Extensions.Options;
-using WelveLia.Application.Interfaces.Helpers;
-using WelveLia.Domain.Loging;
 using WelveLia.Infrastructure.Persistence;
 using WelveLia.Helpers;
 using WelveLia.Migrations.DataSet;

@@ -143,7 +143,7 @@ public class RoleService : IRoleService, ITransientService
         return role;
     }
 
-    public async Task<(string Message, string Id)> CreateOrUpdateAsync(CreateOrUpdateRoleRequest request)
+    public async Task<(string, string)> CreateOrUpdateAsync(CreateOrUpdateRoleRequest request)
     {
         // A null or empty Id means create. Any other value must name an existing role to update.
         if (string.IsNullOrEmpty(request.Id))

@@ -152,7 +152,7 @@ public class InMemoryPresenceTracker : IPresenceTracker
         return Task.FromResult(usersOnMap.Count);
     }
 
-    public Task<IReadOnlyList<(Guid MapId, Guid BranchId)>> GetMapsWithNoUsersAsync(CancellationToken ct = default)
+    public Task<IReadOnlyList<(Guid mapId, Guid branchId)>> GetMapsWithNoUsersAsync(CancellationToken ct = default)
     {
         // In-memory implementation: scan all maps for empty ones
         var emptyMaps = new List<(Guid, Guid)>();
@@ -176,7 +176,7 @@ public class InMemoryPresenceTracker : IPresenceTracker
         return Task.FromResult<IReadOnlyList<(Guid, Guid)>>(emptyMaps);
     }
 
-    public Task<IReadOnlyList<(Guid MapId, Guid BranchId, UserPresenceData Presence)>> RemoveConnectionFromAllMapsAsync(string connectionId, CancellationToken ct = default)
+    public Task<IReadOnlyList<(Guid mapId, Guid branchId, UserPresenceData presence)>> RemoveConnectionFromAllMapsAsync(string connectionId, CancellationToken ct = default)
     {
         var leftMaps = new List<(Guid, Guid, UserPresenceData)>();
 

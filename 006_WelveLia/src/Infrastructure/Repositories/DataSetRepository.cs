@@ -42,6 +42,14 @@ public class DataSetRepository : Repository<DataSet>, IDataSetRepository, ICatal
         return entityList;
     }
 
+    public async Task<DataSet[]> GetByIdsAsync(Guid[] ids, CancellationToken cToken) =>
+        await _dbContext.DataSets
+            .Include(ds => ds.Fields)
+            .Include(ds => ds.ChildRelationships)
+            .ThenInclude(rel => rel.ParentFields)
+            .Where(ds => ids.Contains(ds.Id))
+            .ToArrayAsync(cToken);
+
     public async Task<IEnumerable<DataSet>> GetAllAsync(CancellationToken cToken)
     {
         var entityList = await _dbContext.DataSets

@@ -1,5 +1,4 @@
 using WelveLia.Domain.Core.Security.Entities;
-using WelveLia.Domain.Security.Interfaces;
 using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Infrastructure.Repositories;

@@ -1,6 +1,5 @@
 using System.Linq.Expressions;
 using Ardalis.Specification;
-using Ardalis.Specification.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore;
 using WelveLia.Domain.Common.Interfaces;
 using WelveLia.Infrastructure.Persistence.Context;

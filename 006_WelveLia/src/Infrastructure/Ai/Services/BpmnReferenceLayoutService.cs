@@ -3,7 +3,6 @@ using WelveLia.Application.Commands.Map;
 using WelveLia.Application.Commands.Map.Connectors;
 using WelveLia.Application.Commands.Map.Nodes;
 using WelveLia.Application.DTOs.AutoLayout;
-using WelveLia.Application.Interfaces.AI;
 using WelveLia.Mining.Models;
 using WelveLia.Services.AutoLayout;
 

@@ -6,7 +6,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using WelveLia.AI.Services;
 using System.Text;
-using WelveLia.AI.DTO;
 using WelveLia.Application.Common.Caching;
 using WelveLia.Application.Interfaces.Ai;
 

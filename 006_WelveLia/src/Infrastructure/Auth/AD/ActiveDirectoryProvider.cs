@@ -1,6 +1,4 @@
 using System.DirectoryServices;
-using System.DirectoryServices.AccountManagement;
-using System.DirectoryServices.ActiveDirectory;
 using System.Runtime.InteropServices;
 using WelveLia.Infrastructure.Auth.Ldap;
 using WelveLia.SerializationTypes;

@@ -6,7 +6,6 @@ using Microsoft.Extensions.Logging;
 using WelveLia.Application.Exceptions.UserConnector;
 using WelveLia.DTOs.Core.Identity.UserConnector;
 using WelveLia.DTOs.Core.Identity.UserGroup;
-using WelveLia.Domain.Constants.Settings;
 using WelveLia.Helpers;
 using WelveLia.Infrastructure.Extensions;
 using WelveLia.Infrastructure.Identity;

@@ -4,7 +4,6 @@ using WelveLia.Common.Interfaces;
 using Microsoft.Extensions.DependencyInjection;
 using NLog;
 using Microsoft.Extensions.Configuration;
-using WelveLia.Application.Common.Interfaces.ObjectStorage;
 
 namespace WelveLia.Infrastructure.Persistence.Common;
 

@@ -1,11 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
-using WelveLia.Domain.Common.Entities.Notification;
-using WelveLia.Domain.Core.Customs.Entities;
-using WelveLia.Domain.Core.Logging.Entities;
-using WelveLia.Domain.Core.NeoGraphs.Descriptors.Interfaces;
-using WelveLia.Domain.Core.Process.Entities;
-using WelveLia.Domain.Core.Process.Entities.Attributes;
 
 namespace WelveLia.Infrastructure.Persistence.Configuration
 {

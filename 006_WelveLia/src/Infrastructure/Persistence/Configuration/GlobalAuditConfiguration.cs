@@ -14,7 +14,6 @@ using WelveLia.Domain.TaskRecorder.Entities;
 using WelveLia.Shared.Models;
 using System.Text.Json.Nodes;
 
-using ValueGenerators;
 
 /// <summary>
 /// Configures RecordingProhibitionException with a client-assigned key and a required jsonb filter.

@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
-using WelveLia.Domain.Core.Entities.Configuration;
 using WelveLia.Domain.Core.Licensing.Entity;
 using WelveLia.Shared.Enums;
 using WelveLia.Shared.Models;

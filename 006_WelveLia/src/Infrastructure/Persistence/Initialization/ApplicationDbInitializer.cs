@@ -16,7 +16,6 @@ using WelveLia.Domain.Core.Security.Entities;
 using WelveLia.Domain.Core.Settings.Entity;
 using WelveLia.Domain.ProcessModeling.Aggregates;
 using WelveLia.Domain.ProcessModeling.Entities.Approval;
-using WelveLia.Domain.ProcessModeling.Entities.Common;
 using WelveLia.Domain.ProcessModeling.Entities.Map;
 using WelveLia.Domain.ProcessModeling.Entities.Migration;
 using WelveLia.Domain.ProcessModeling.Entities.Map.Projections;
@@ -27,16 +26,13 @@ using WelveLia.Infrastructure.Clickhouse;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Infrastructure.Persistence.Initialization;
 using WelveLia.TaskMining.Persistence;
-using WelveLia.Projections.Context;
 using WelveLia.Projections.Models;
 using WelveLia.Application.Interfaces.Core.Utilits;
 using WelveLia.Application.Interfaces.ProcessModeling.Tree;
 using WelveLia.Services.BusinessProcesses;
 using WelveLia.Services.Core.AccessRules;
 using WelveLia.Services.Interfaces;
-using WelveLia.Services.Models.Core.AccessRules;
 using WelveLia.Shared.Enums;
-using WelveLia.Shared.Models.ProcessModeling.Map;
 
 namespace WelveLia.Infrastructure.Persistence.Initialization;
 

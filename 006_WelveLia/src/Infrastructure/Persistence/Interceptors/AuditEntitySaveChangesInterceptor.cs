@@ -10,7 +10,6 @@ using WelveLia.Common.Extensions;
 using WelveLia.Domain.Common.Interfaces;
 using WelveLia.Infrastructure.Auditing;
 using WelveLia.Infrastructure.Persistence.Context;
-using WelveLia.Infrastructure.Persistence.EntityConfigurations;
 
 
 namespace WelveLia.Infrastructure.Persistence.Interceptors

@@ -1,5 +1,4 @@
 using System.Net.Http.Json;
-using WelveLia.Infrastructure.Ai.Configuration;
 using WelveLia.Infrastructure.Ai.Interfases;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;

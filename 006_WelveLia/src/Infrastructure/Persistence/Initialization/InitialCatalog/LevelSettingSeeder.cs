@@ -1,3 +1,6 @@
+using Microsoft.Extensions.Localization;
+using WelveLia.Infrastructure.Persistence.Context;
+using WelveLia.Services.Interfaces;
 using WelveLia.Domain.ProcessModeling.Entities.Configuration;
 
 namespace WelveLia.Infrastructure.Persistence.Initialization.InitialCatalog;

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Ardalis.Specification;
-using WelveLia.Domain.ProcessModeling.Entities.DynamicStencil;
 using WelveLia.Domain.ProcessModeling.Entities.Map;
 using WelveLia.Domain.ProcessModeling.Entities.Approval;
 

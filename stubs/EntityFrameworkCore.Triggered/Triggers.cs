@@ -2,7 +2,7 @@
 // after-save trigger contract the project implements.
 namespace EntityFrameworkCore.Triggered;
 
-public enum ChangeType { Added, Modified, Deleted }
+public enum ChangeType { Added, Modified, Deleted, Insert = Added, Update = Modified, Delete = Deleted }
 
 public interface ITriggerContext<out TEntity> where TEntity : class
 {

@@ -26,5 +26,13 @@ public enum FilterOperator
     /// <summary>
     /// Инверсия NumberContains: значение не содержит цифр фильтра.
     /// </summary>
-    NumberNotContains
+    NumberNotContains,
+
+    /// <summary>Cast to text, then ILIKE / NOT ILIKE (the SQL builders' names).</summary>
+    CasInsensLike,
+    CasInsensNotLike,
+    IsNull,
+    IsNotNull,
+    Equal = Equals,
+    NotEqual = NotEquals
 }

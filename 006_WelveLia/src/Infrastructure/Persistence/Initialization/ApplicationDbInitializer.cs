@@ -480,10 +480,10 @@ public class ApplicationDbInitializer
             var states = new[]
             {
                 ApprovalState.Created,
-                ApprovalState.BussinesуApproved,
-                ApprovalState.ManagementApproved,
-                ApprovalState.Declined,
-                ApprovalState.OnConstantRefinement
+                ApprovalState.Approval,
+                ApprovalState.Approved,
+                ApprovalState.NeedsRevision,
+                ApprovalState.InEditing
             };
 
             var index = random.Next(0, states.Length);
@@ -534,7 +534,7 @@ public class ApplicationDbInitializer
                         new ApprovalProcessHistory
                         {
                             Id = Guid.NewGuid(),
-                            ActionType = ApprovalHistoryActionType.ApprovalStateUpdated,
+                            ActionType = ApprovalHistoryActionType.StatusChanged,
                             ActionPayloadJson = System.Text.Json.JsonSerializer.Serialize(new { NewState = rootState }),
                             ChangedOn = createdOn,
                         }
@@ -607,7 +607,7 @@ public class ApplicationDbInitializer
                                 new ApprovalProcessHistory
                                 {
                                     Id = Guid.NewGuid(),
-                                    ActionType = ApprovalHistoryActionType.ApprovalStateUpdated,
+                                    ActionType = ApprovalHistoryActionType.StatusChanged,
                                     ActionPayloadJson = System.Text.Json.JsonSerializer.Serialize(new { NewState = state }),
                                     ChangedOn = createdOn,
                                 }

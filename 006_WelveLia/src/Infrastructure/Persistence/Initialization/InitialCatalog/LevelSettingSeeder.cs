@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Localization;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Services.Interfaces;

@@ -6,6 +6,7 @@ using WelveLia.Helpers;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Services.Interfaces;
 using WelveLia.Shared;
+using Constants = WelveLia.Shared.Constants;
 
 namespace WelveLia.Infrastructure.Persistence.Initialization.InitialCatalog;
 

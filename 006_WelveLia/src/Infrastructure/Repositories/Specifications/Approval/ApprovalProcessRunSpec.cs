@@ -51,7 +51,7 @@ namespace WelveLia.Infrastructure.Repositories.Specifications.Approval
                 ApprovalHistoryActionType.ApproversUpdated =>
                     JsonConvert.DeserializeObject<ApproversUpdatedPayload>(payloadJson),
 
-                ApprovalHistoryActionType.PublishedScheduled =>
+                ApprovalHistoryActionType.PublishScheduled =>
                     JsonConvert.DeserializeObject<PublishedScheduledPayload>(payloadJson),
 
                 ApprovalHistoryActionType.PublishScheduleCancelled =>

@@ -24,5 +24,11 @@ public enum CommentAuthorRole
     /// <summary>
     /// User is a commenter on the published version.
     /// </summary>
-    Commenter = 1 << 2
+    Commenter = 1 << 2,
+
+    /// <summary>User owns the map.</summary>
+    Owner = 1 << 3,
+
+    // No role on the map: the default of a stored comment.
+    AdHoc = None
 }

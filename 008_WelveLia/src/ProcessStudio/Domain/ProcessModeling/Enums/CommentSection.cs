@@ -13,5 +13,9 @@ public enum CommentSection
     /// <summary>
     /// Comments in the approval discussion.
     /// </summary>
-    ApprovalComments = 1
+    ApprovalComments = 1,
+
+    // Names the comment configuration and metrics use.
+    Info = MapComments,
+    Agreement = ApprovalComments
 }

@@ -10,5 +10,7 @@ public enum ModelRelationshipType
     ManyToOne = 3,
     ManyToMany = 4,
     // A link through a relation data set.
-    Relation = ManyToMany
+    Relation = ManyToMany,
+    // A key shown through bound fields of the referenced data set (one row, many referrers).
+    Lookup = OneToMany
 }

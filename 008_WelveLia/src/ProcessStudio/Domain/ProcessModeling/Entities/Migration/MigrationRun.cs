@@ -21,4 +21,5 @@ public enum MigrationRunStatus
     Completed,
     CompletedWithErrors,
     Cancelled,
+    Failed,
 }

@@ -1,4 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
+using WelveLia.Application.Common.Interfaces;
 using WelveLia.Common.Interfaces;
 using WelveLia.Infrastructure.Persistence.Common;
 using Xunit;

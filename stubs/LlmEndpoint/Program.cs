@@ -1,0 +1,106 @@
+// Stand-in for an OpenAI-compatible LLM provider: /v1/chat/completions, /v1/embeddings, /v1/models on 127.0.0.1.
+// It answers from its input: a tool result is handed back, a user text naming an offered tool calls it
+// (arguments: the first JSON object in the text), anything else is answered with the last user text.
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+
+LlmEndpoint.Create(args).Run();
+
+public static class LlmEndpoint
+{
+    public static WebApplication Create(string[] args)
+    {
+        var builder = WebApplication.CreateSlimBuilder(args);
+        builder.WebHost.UseUrls(builder.Configuration["urls"] ?? "http://127.0.0.1:5599");
+        var app = builder.Build();
+        var model = app.Configuration["Model"] ?? "stand-in";
+        app.MapGet("/v1/models", () => Results.Json(new JsonObject { ["object"] = "list", ["data"] = new JsonArray(new JsonObject { ["id"] = model, ["object"] = "model", ["owned_by"] = "local" }) }));
+        app.MapPost("/v1/chat/completions", async (HttpContext ctx) =>
+        {
+            var req = (await JsonNode.ParseAsync(ctx.Request.Body))!.AsObject();
+            var (message, finish) = Reply(req);
+            var id = "chatcmpl-" + Guid.NewGuid().ToString("N");
+            var created = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            var m = req["model"]?.GetValue<string>() ?? model;
+            if (req["stream"]?.GetValue<bool>() == true)
+            {
+                ctx.Response.ContentType = "text/event-stream";
+                if (message["tool_calls"] is JsonArray calls)
+                    for (var i = 0; i < calls.Count; i++) calls[i]!["index"] = i;
+                foreach (var (delta, fin) in new[] { (message, (string?)null), (new JsonObject(), finish) })
+                {
+                    var chunk = new JsonObject { ["id"] = id, ["object"] = "chat.completion.chunk", ["created"] = created, ["model"] = m, ["choices"] = new JsonArray(new JsonObject { ["index"] = 0, ["delta"] = delta, ["finish_reason"] = fin }) };
+                    await ctx.Response.WriteAsync("data: " + chunk.ToJsonString() + "\n\n");
+                }
+                await ctx.Response.WriteAsync("data: [DONE]\n\n");
+                return;
+            }
+            var prompt = Words(req["messages"]!.ToJsonString());
+            var completion = Words(message.ToJsonString());
+            await ctx.Response.WriteAsJsonAsync(new JsonObject
+            {
+                ["id"] = id, ["object"] = "chat.completion", ["created"] = created, ["model"] = m,
+                ["choices"] = new JsonArray(new JsonObject { ["index"] = 0, ["message"] = message, ["finish_reason"] = finish }),
+                ["usage"] = new JsonObject { ["prompt_tokens"] = prompt, ["completion_tokens"] = completion, ["total_tokens"] = prompt + completion }
+            });
+        });
+        app.MapPost("/v1/embeddings", async (HttpContext ctx) =>
+        {
+            var req = (await JsonNode.ParseAsync(ctx.Request.Body))!.AsObject();
+            var inputs = req["input"] is JsonArray a ? a.Select(x => x!.GetValue<string>()).ToList() : [req["input"]!.GetValue<string>()];
+            var dims = req["dimensions"]?.GetValue<int>() ?? 1536;
+            var data = new JsonArray();
+            for (var i = 0; i < inputs.Count; i++)
+                data.Add(new JsonObject { ["object"] = "embedding", ["index"] = i, ["embedding"] = new JsonArray(Embed(inputs[i], dims).Select(v => (JsonNode)v).ToArray()) });
+            var tokens = inputs.Sum(Words);
+            return Results.Json(new JsonObject { ["object"] = "list", ["data"] = data, ["model"] = req["model"]?.GetValue<string>() ?? model, ["usage"] = new JsonObject { ["prompt_tokens"] = tokens, ["total_tokens"] = tokens } });
+        });
+        return app;
+    }
+
+    static (JsonObject Message, string Finish) Reply(JsonObject req)
+    {
+        var messages = req["messages"]!.AsArray();
+        var last = messages[^1]!;
+        if (last["role"]?.GetValue<string>() == "tool")
+            return (new JsonObject { ["role"] = "assistant", ["content"] = Text(last["content"]) }, "stop");
+        var user = messages.LastOrDefault(x => x!["role"]?.GetValue<string>() == "user");
+        var text = user is null ? "" : Text(user["content"]);
+        var tool = (req["tools"] as JsonArray)?.Select(t => t!["function"]?["name"]?.GetValue<string>())
+            .FirstOrDefault(n => n is not null && text.Contains(n, StringComparison.OrdinalIgnoreCase));
+        if (tool is null)
+            return (new JsonObject { ["role"] = "assistant", ["content"] = text }, "stop");
+        var args = "{}";
+        var json = Regex.Match(text, @"\{.*\}", RegexOptions.Singleline);
+        if (json.Success)
+            try { args = JsonNode.Parse(json.Value)!.AsObject().ToJsonString(); } catch (JsonException) { }
+        var call = new JsonObject { ["id"] = "call_" + Guid.NewGuid().ToString("N")[..12], ["type"] = "function", ["function"] = new JsonObject { ["name"] = tool, ["arguments"] = args } };
+        return (new JsonObject { ["role"] = "assistant", ["content"] = null, ["tool_calls"] = new JsonArray(call) }, "tool_calls");
+    }
+
+    // Content is a string or an array of parts; the text parts are joined.
+    static string Text(JsonNode? content) => content switch
+    {
+        JsonArray parts => string.Join("\n", parts.Select(p => p?["text"]?.GetValue<string>()).Where(t => t is not null)),
+        JsonValue v => v.ToString(),
+        _ => ""
+    };
+
+    static int Words(string s) => Regex.Matches(s, @"\w+").Count;
+
+    // Feature hashing of lower-case words, L2-normalised: texts sharing words lie close.
+    static float[] Embed(string text, int dims)
+    {
+        var v = new float[dims];
+        foreach (Match w in Regex.Matches(text.ToLowerInvariant(), @"\w+"))
+        {
+            var h = 2166136261u;
+            foreach (var c in w.Value) h = (h ^ c) * 16777619u;
+            v[h % (uint)dims] += (h & 0x80000000) == 0 ? 1 : -1;
+        }
+        var norm = MathF.Sqrt(v.Sum(x => x * x));
+        if (norm > 0) for (var i = 0; i < dims; i++) v[i] /= norm;
+        return v;
+    }
+}

@@ -5,6 +5,7 @@ using System.Text.Json;
 using Microsoft.Extensions.AI;
 using Tiktoken;
 using Tiktoken.Encodings;
+using ChatMessage = Microsoft.Extensions.AI.ChatMessage;
 
 namespace WelveLia.AI.Services.ConversationHistory;
 

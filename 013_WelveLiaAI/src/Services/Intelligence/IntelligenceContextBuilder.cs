@@ -19,6 +19,7 @@ using WelveLia.AI.Services.Graph;
 using WelveLia.AI.Services.Intelligence.GraphCopilot;
 using WelveLia.AI.Services.Intelligence.Skills;
 using WelveLia.AI.Services.Memory;
+using ProcessSnapshot = WelveLia.AI.Models.Intelligence.ProcessSnapshot;
 
 namespace WelveLia.AI.Services.Intelligence;
 

@@ -5,8 +5,6 @@ using WelveLia.Shared.Constants.NotationElements;
 
 namespace WelveLia.AI.Services.ProcessDescriptions;
 
-public sealed record ProcessModelFact(string FactId, string Kind, Guid? ElementId, object Value);
-
 public sealed class ProcessModelPlanner
 {
     private static readonly JsonSerializerOptions JsonOptions =

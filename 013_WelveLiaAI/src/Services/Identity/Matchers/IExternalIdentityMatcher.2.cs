@@ -10,15 +10,3 @@ public interface IUserEmployeeMatcher
     string TierName { get; }
     Task<IReadOnlyList<MatchCandidate>> FindCandidatesAsync(Guid userId, CancellationToken cancellationToken);
 }
-
-public interface IExternalIdentityMatcher
-{
-    int TierOrder { get; }
-    string TierName { get; }
-    Task<IReadOnlyList<MatchCandidate>> FindCandidatesAsync(
-        string sourceSystem,
-        string rawResource,
-        string? email,
-        string? displayName,
-        CancellationToken cancellationToken);
-}

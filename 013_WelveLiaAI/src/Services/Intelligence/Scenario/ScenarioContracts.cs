@@ -4,23 +4,6 @@ using WelveLia.Mining.Models.WhatIf;
 
 namespace WelveLia.AI.Services.Intelligence.Scenario;
 
-/// <summary>Детерминированные числовые выходы симуляции.</summary>
-public sealed record ScenarioMechanics(
-    WhatIfMetrics Baseline,
-    WhatIfMetrics Projected,
-    double DirectLeadChangePercent,
-    Band Band,
-    int SimulationRuns);
-
-/// <summary>Знак и направление поведенческих сдвигов.</summary>
-public sealed record ScenarioBehavior(double VariantEntropyDelta, double ReworkCountDelta, double FulfillmentDelta)
-{
-    /// <summary>
-    /// Zero deltas mean no shift in entropy, rework or fulfillment.
-    /// </summary>
-    public static ScenarioBehavior None { get; } = new(0d, 0d, 0d);
-}
-
 /// <summary>Насколько выводы опираются на данные, а не на предположения.</summary>
 public sealed record ScenarioReliability(
     bool Sufficient,

@@ -1,0 +1,3 @@
+namespace WelveLia.AI.Models;
+
+public sealed record PinnedMapReference(Guid MapId, string MapName);

@@ -1,22 +1,9 @@
 using Microsoft.Extensions.AI;
-using WelveLia.AI.Agents;
 using WelveLia.AI.Models;
 
 namespace WelveLia.AI.Services;
 
 // Contracts of the AI services; their implementations live here and in the server (006).
-
-public interface IAiServiceFactory : IServiceProvider
-{
-    Task<bool> IsAiConfiguredAsync(CancellationToken ct = default);
-    Task<IChatClient?> CreateChatClientAsync(CancellationToken ct = default);
-    Task<IChatClient?> CreateBatchChatClientAsync(CancellationToken ct = default);
-    Task<UniversalWelveLiaAgent?> CreateUniversalAgentAsync(CancellationToken ct = default);
-    Task<IAgentExecutionService?> CreateAgentExecutionServiceAsync(CancellationToken ct = default);
-    Task<IAgentSessionService?> CreateAgentSessionServiceAsync(CancellationToken ct = default);
-    Task<IEmbeddingGenerator<string, Embedding<float>>?> CreateEmbeddingGeneratorAsync(CancellationToken ct = default);
-    Task<string?> GetCurrentCompletionProviderAsync(CancellationToken ct = default);
-}
 
 public interface IKnowledgeBaseService
 {
@@ -43,17 +30,6 @@ public interface IRerankerService
     Task<List<(DocFragmentRecord Fragment, double Score)>> RerankAsync(string query, IEnumerable<DocFragmentRecord> candidates, int topK = 8, CancellationToken cancellationToken = default);
 }
 
-public interface IAgentSessionService
-{
-    Task<string> SerializeSessionAsync(Microsoft.Agents.AI.AgentSession session, UniversalWelveLiaAgent agent, CancellationToken cancellationToken = default);
-    Task<Microsoft.Agents.AI.AgentSession?> DeserializeSessionAsync(string? serializedSession, UniversalWelveLiaAgent agent, CancellationToken cancellationToken = default);
-}
-
-public interface IAgentExecutionService
-{
-    Task<Microsoft.Agents.AI.AgentSession?> ExecuteAgentWithStreamingAsync(Guid sessionId, Guid messageId, string userMessage, string agentType, List<PinnedMapReference>? pinnedMaps = null, Microsoft.Agents.AI.AgentSession? thread = null, CancellationToken cancellationToken = default);
-}
-
 /// <summary>Actions of the AI agent that the current user's rights must allow.</summary>
 public enum AiProtectedAction
 {
@@ -67,4 +43,85 @@ public interface IAiActionAuthorizer
     /// <summary>Null when allowed, else the refusal message.</summary>
     Task<string?> CheckAsync(AiProtectedAction action, CancellationToken cancellationToken = default);
     Task EnsureAllowedAsync(AiProtectedAction action, CancellationToken cancellationToken = default);
+}
+
+public interface IProcessMapService
+{
+    Task<ProcessMapData?> GetMapDataAsync(Guid mapId, CancellationToken cancellationToken = default);
+    Task<IReadOnlyList<SubtreeMapInfo>> GetSubtreeMapsAsync(Guid rootMapId, CancellationToken cancellationToken = default);
+    Task<IReadOnlyList<ProcessMapData>> GetMapsDataAsync(IReadOnlyList<Guid> mapIds, CancellationToken cancellationToken = default);
+    Task<WelveLia.AI.Models.Comparison.ResolvedMapHierarchy> ResolveHierarchyAsOfAsync(Guid rootMapId, DateTimeOffset? asOf, CancellationToken cancellationToken = default);
+}
+
+/// <summary>Splits a markdown document into fragments and stores them.</summary>
+public interface IDocumentFragmentationService
+{
+    Task<List<DocFragment>> FragmentDocumentAsync(Guid documentId, string markdownContent, string language, CancellationToken cancellationToken = default);
+    Task SaveFragmentsAsync(List<DocFragment> fragments, CancellationToken cancellationToken = default);
+}
+
+public sealed class ProjectLevelInfo
+{
+    public int Id { get; init; }
+    public int Number { get; init; }
+    public string Name { get; init; } = "";
+}
+
+public sealed class ProjectNotationInfo
+{
+    public int Id { get; init; }
+    public string Name { get; init; } = "";
+    public List<int> EnabledLevelNumbers { get; init; } = [];
+}
+
+/// <summary>Decomposition levels (in order) and the active notations with the level numbers they are enabled on.</summary>
+public sealed class ProjectConfigData
+{
+    public List<ProjectLevelInfo> Levels { get; init; } = [];
+    public List<ProjectNotationInfo> Notations { get; init; } = [];
+}
+
+public interface IProjectConfigService
+{
+    Task<ProjectConfigData> GetConfigAsync(CancellationToken cancellationToken = default);
+    Task<int> CreateLevelAsync(string name, IReadOnlyCollection<int> notationIds, CancellationToken cancellationToken = default);
+    Task UpdateNotationLevelsAsync(int notationId, int[] levelIds, CancellationToken cancellationToken = default);
+    Task<bool> HasLevelsAsync(CancellationToken cancellationToken = default);
+}
+
+public sealed class PropertyTypeInfo
+{
+    public int Id { get; init; }
+    public string Name { get; init; } = "";
+}
+
+public sealed class PropertyTemplateInfo
+{
+    public int Id { get; init; }
+    public string Name { get; init; } = "";
+    public string DisplayName { get; init; } = "";
+    public string TypeName { get; init; } = "";
+}
+
+public sealed class PropertyConfigData
+{
+    public List<PropertyTemplateInfo> Templates { get; init; } = [];
+    public List<PropertyTypeInfo> Types { get; init; } = [];
+}
+
+public sealed class NotationElementInfo
+{
+    public int Id { get; init; }
+    public string Name { get; init; } = "";
+    public string DisplayName { get; init; } = "";
+    public List<int> ActiveLevelNumbers { get; init; } = [];
+    public List<string> BoundTemplateNames { get; init; } = [];
+}
+
+public interface IPropertyConfigService
+{
+    Task<PropertyConfigData> GetPropertyConfigAsync(CancellationToken cancellationToken = default);
+    Task<IReadOnlyList<NotationElementInfo>> GetNotationElementsAsync(string notationName, CancellationToken cancellationToken = default);
+    Task<int> CreatePropertyTemplateAsync(CreatePropertyTemplateInput input, CancellationToken cancellationToken = default);
+    Task BindPropertyTemplatesAsync(IReadOnlyCollection<PropertyTemplateBindingInput> bindings, CancellationToken cancellationToken = default);
 }

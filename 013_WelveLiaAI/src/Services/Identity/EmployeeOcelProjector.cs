@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Logging;
 using System.Text.Json;
 using WelveLia.AI.Models.Ocel;
 using WelveLia.AI.Services.Graph;

@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using WelveLia.AI.Models.Ocel;
 using WelveLia.AI.Services.Identity.Matchers;

@@ -107,7 +107,7 @@ public sealed class HierarchicalMemoryStore(
         _cache.Remove(OrganizationCacheKey);
     }
 
-    public async Task<ProcessKnowledge?> GetProcessKnowledgeAsync(string processName, CancellationToken cancellationToken = default)
+    public async Task<Models.Memory.HierarchicalMemory.ProcessKnowledge?> GetProcessKnowledgeAsync(string processName, CancellationToken cancellationToken = default)
     {
         var cacheKey = ProcessKnowledgeCacheKeyPrefix + processName;
         if (_cache.TryGetValue(cacheKey, out ProcessKnowledge? cached) && cached is not null)

@@ -22,7 +22,7 @@ public interface IHierarchicalMemoryStore
 
     // Process memory
 
-    Task<ProcessKnowledge> GetProcessKnowledgeAsync(string processName, CancellationToken cancellationToken = default);
+    Task<Models.Memory.HierarchicalMemory.ProcessKnowledge?> GetProcessKnowledgeAsync(string processName, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Načíta portfólio známych procesov.

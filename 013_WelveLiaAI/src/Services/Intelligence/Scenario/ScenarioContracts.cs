@@ -1,4 +1,4 @@
-using WelveLia.Mining.Algorithms.ScenarioUncertainty;
+using static WelveLia.Mining.Algorithms.ScenarioUncertainty;
 using WelveLia.Mining.Models;
 using WelveLia.Mining.Models.WhatIf;
 

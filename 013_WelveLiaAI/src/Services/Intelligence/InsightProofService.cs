@@ -535,8 +535,8 @@ public sealed class InsightProofService : IInsightProofService
         }
 
         IReadOnlyList<DfgDiffEdge> edges = compare.Diff.Edges;
-        int addedEdges = edges.Count(edge => edge.Status == DfgDiffStatus.AddedInCandidate);
-        int removedEdges = edges.Count(edge => edge.Status == DfgDiffStatus.RemovedInCandidate);
+        int addedEdges = edges.Count(edge => edge.Status == DfgDiffStatus.Added);
+        int removedEdges = edges.Count(edge => edge.Status == DfgDiffStatus.Removed);
         // The share counts added plus removed edges over all diff edges. For 20 edges with 3 added
         // and 1 removed it is 0.2, which gives Holds. Below 0.1 gives Weakened, and 0 (including
         // an empty diff) gives Failed.
@@ -565,7 +565,7 @@ public sealed class InsightProofService : IInsightProofService
 
         // Самая сдвинувшаяся активность по медиане — на что механически указывает структура.
         DfgDiffNode? mostShifted = compare.Diff.Nodes
-            .Where(node => node.Status == DfgDiffStatus.Unchanged && !node.IsStart && !node.IsEnd && node.BaselineMedianDuration > TimeSpan.Zero)
+            .Where(node => node.Status == DfgDiffStatus.Changed && !node.IsStart && !node.IsEnd && node.BaselineMedianDuration > TimeSpan.Zero)
             .OrderByDescending(node => Math.Abs(node.MedianDeltaPercent))
             .FirstOrDefault();
         // A shift under 5% is not reported as a fact, though it still feeds the graph spec below.
@@ -597,7 +597,7 @@ public sealed class InsightProofService : IInsightProofService
         // The chart uses the same node filter as above plus a 1% floor, keeps at most 8 bars, and
         // is dropped below 2 bars.
         List<ProofChartPoint> driftChartPoints = compare.Diff.Nodes
-            .Where(node => node.Status == DfgDiffStatus.Unchanged && !node.IsStart && !node.IsEnd && node.BaselineMedianDuration > TimeSpan.Zero && Math.Abs(node.MedianDeltaPercent) >= 1)
+            .Where(node => node.Status == DfgDiffStatus.Changed && !node.IsStart && !node.IsEnd && node.BaselineMedianDuration > TimeSpan.Zero && Math.Abs(node.MedianDeltaPercent) >= 1)
             .OrderByDescending(node => Math.Abs(node.MedianDeltaPercent))
             .Take(8)
             .Select(node => new ProofChartPoint(node.ActivityName, Math.Round(node.MedianDeltaPercent, 1)))

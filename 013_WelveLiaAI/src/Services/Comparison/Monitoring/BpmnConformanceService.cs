@@ -256,7 +256,7 @@ public sealed class BpmnConformanceService
 
         var deviations = aligned
             .SelectMany(item => item.Alignment.Moves
-                .Where(move => move.Type != MoveType.SynchronousMove)
+                .Where(move => move.Type != AlignmentMoveType.Sync)
                 .Select(move => new
                 {
                     item.Weight,

@@ -404,8 +404,8 @@ public sealed class PeriodComparisonTool
 
         // Appeared and missing edges are kept in full here and truncated to 8 only when printed.
         // Grew and fell are already limited to the top 5 by size of change.
-        var appeared = compare.Diff.Edges.Where(edge => edge.Status == DfgDiffStatus.NewlyAppeared).ToList();
-        var missing = compare.Diff.Edges.Where(edge => edge.Status == DfgDiffStatus.Missing).ToList();
+        var appeared = compare.Diff.Edges.Where(edge => edge.Status == DfgDiffStatus.Added).ToList();
+        var missing = compare.Diff.Edges.Where(edge => edge.Status == DfgDiffStatus.Removed).ToList();
         var grew = compare.Diff.Edges
             .Where(edge => edge.Status == DfgDiffStatus.Changed && edge.FrequencyDeltaPercent > 0)
             .OrderByDescending(edge => edge.FrequencyDeltaPercent)

@@ -6,11 +6,10 @@ namespace WelveLia.AI.Services.Telemetry;
 public sealed partial class ProcessMiningTelemetryProvider : IProcessMiningTelemetryProvider
 {
     /// <summary>Aggregated service/app telemetry across every source.</summary>
-    public async Task<ProcessMiningTelemetry> GetTelemetryAsync(
-        CancellationToken cancellationToken = default)
+    public async Task<ProcessMiningTelemetry> GetAsync(CancellationToken cancellationToken)
     {
         // Sections are awaited one after another, never overlapping, since an EF Core DbContext
-        // allows only one operation at a time and discovery queries _dbContext. A failing section
+        // allows only one operation at a time and discovery queries dbContext. A failing section
         // yields its empty value, so the snapshot is still returned.
         var data = new ProcessMiningTelemetry
         {
@@ -32,7 +31,7 @@ public sealed partial class ProcessMiningTelemetryProvider : IProcessMiningTelem
     {
         // Only five columns are projected, but every run is loaded, and the counts and averages
         // below are computed in memory.
-        var rows = await _dbContext.DiscoveryPipelineRuns
+        var rows = await dbContext.DiscoveryPipelineRuns
             .AsNoTracking()
             .Select(run => new
             {

@@ -11,11 +11,11 @@ public sealed partial class ProcessMiningTelemetryProvider : IProcessMiningTelem
     /// Three rows from two users on one insight give Total 3, DistinctUsers 2 and DistinctInsights
     /// 1.
     /// </summary>
-    private async Task<InsightFeedbackTelemetry> GetInsightFeedbackTelemetryAsync(CancellationToken cancellationToken)
+    private async Task<InsightFeedbackTelemetry> GetInsightFeedbackAsync(CancellationToken cancellationToken)
     {
         // All feedback rows are loaded first because CountBy and the distinct counts run in
         // memory; an empty table gives zero for every figure.
-        var feedback = await db.InsightFeedbacks.AsNoTracking()
+        var feedback = await dbContext.InsightFeedbacks.AsNoTracking()
             .Select(row => new { row.Feedback, row.InsightId, row.UserId })
             .ToListAsync(cancellationToken);
 
@@ -28,11 +28,11 @@ public sealed partial class ProcessMiningTelemetryProvider : IProcessMiningTelem
         };
     }
 
-    private async Task<InsightsTelemetry> GetInsightsTelemetryAsync(CancellationToken cancellationToken)
+    private async Task<InsightsTelemetry> GetInsightsAsync(CancellationToken cancellationToken)
     {
         // HasEvidence is evaluated in the query, so EvidenceJson text is never loaded; only the
         // projected columns come back.
-        var rows = await db.PigInsights.AsNoTracking()
+        var rows = await dbContext.PigInsights.AsNoTracking()
             .Select(insight => new
             {
                 insight.Category,
@@ -65,11 +65,11 @@ public sealed partial class ProcessMiningTelemetryProvider : IProcessMiningTelem
         };
     }
 
-    private async Task<MonitoringTelemetry> GetMonitoringTelemetryAsync(CancellationToken cancellationToken)
+    private async Task<MonitoringTelemetry> GetMonitoringAsync(CancellationToken cancellationToken)
     {
         // ConditionsJson is fetched for every rule because conditions are parsed in memory, not in
         // the query.
-        var rules = await db.ComparisonRules.AsNoTracking()
+        var rules = await dbContext.ComparisonRules.AsNoTracking()
             .Select(rule => new { rule.Status, rule.Trigger, rule.BaselineMode, rule.Notify, rule.Severity, rule.Source, rule.LastEvalError, rule.ConditionsJson })
             .ToListAsync(cancellationToken);
 

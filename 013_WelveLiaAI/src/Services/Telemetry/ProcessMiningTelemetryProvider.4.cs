@@ -5,13 +5,12 @@ namespace WelveLia.AI.Services.Telemetry;
 
 public sealed partial class ProcessMiningTelemetryProvider : IProcessMiningTelemetryProvider
 {
-    public async Task<ObservabilityTelemetry> GetObservabilityTelemetryAsync(
-        CancellationToken cancellationToken = default)
+    private async Task<ObservabilityTelemetry> GetObservabilityAsync(CancellationToken cancellationToken)
     {
         // Only the mode and two presence flags are loaded, one row per process, and the null
         // checks run in the database. All three counts below therefore come from this single
         // snapshot.
-        var processes = await this._dbContext.BusinessProcesses
+        var processes = await dbContext.BusinessProcesses
             .AsNoTracking()
             .Select(process => new
             {
@@ -27,13 +26,5 @@ public sealed partial class ProcessMiningTelemetryProvider : IProcessMiningTelem
             WithResumeScheduled = processes.Count(row => row.HasResume),
             WithReason = processes.Count(row => row.HasReason)
         };
-    }
-
-    public async Task<MonitoringTelemetry> GetMonitoringTelemetryAsync(
-        CancellationToken cancellationToken = default)
-    {
-        // A new collector is built on every call over the same context.
-        return await new ObservabilityTelemetryCollector(this._dbContext)
-            .GetMonitoringTelemetryAsync(cancellationToken: cancellationToken);
     }
 }

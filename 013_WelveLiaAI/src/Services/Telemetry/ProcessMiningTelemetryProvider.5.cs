@@ -2,7 +2,6 @@ using WelveLia.AI.Persistence.Entities;
 
 using Microsoft.EntityFrameworkCore;
 using WelveLia.AI.Models;
-using WelveLia.AI.Models.ContinuousIntelligence;
 using WelveLia.AI.Models.CorporateMemoryLearning;
 using WelveLia.AI.Models.Discovery;
 using WelveLia.AI.Models.Graph;
@@ -17,9 +16,9 @@ namespace WelveLia.AI.Services.Telemetry;
 /// </summary>
 public sealed partial class ProcessMiningTelemetryProvider : IProcessMiningTelemetryProvider
 {
-    public async Task<IReadOnlyList<BusinessProcessTelemetry>> GetTelemetryAsync(CancellationToken cancellationToken = default)
+    private async Task<IReadOnlyList<BusinessProcessTelemetry>> GetPerProcessAsync(CancellationToken cancellationToken)
     {
-        var businessProcesses = await dht.BusinessProcesses
+        var businessProcesses = await dbContext.BusinessProcesses
             .AsNoTracking()
             .Select(process => new { process.Id, process.Observability })
             .ToListAsync(cancellationToken);
@@ -32,7 +31,7 @@ public sealed partial class ProcessMiningTelemetryProvider : IProcessMiningTelem
         }
 
         // Distinct collapses repeated map/process pairs when several runs share one map.
-        var mapPairs = await dht.DiscoveryPipelineRuns
+        var mapPairs = await dbContext.DiscoveryPipelineRuns
             .AsNoTracking()
             .Where(run => run.PigProcessMapId != null)
             .Select(run => new { MapId = run.PigProcessMapId!.Value, run.BusinessProcessId })
@@ -46,7 +45,7 @@ public sealed partial class ProcessMiningTelemetryProvider : IProcessMiningTelem
             .GroupBy(pair => pair.MapId)
             .ToDictionary(group => group.Key, group => group.First().BusinessProcessId);
 
-        var insights = await dht.PigInsights
+        var insights = await dbContext.PigInsights
             .AsNoTracking()
             .Select(insight => new { insight.Id, insight.ProcessMapId, insight.IsDismissed, insight.Status })
             .ToListAsync(cancellationToken);
@@ -57,18 +56,18 @@ public sealed partial class ProcessMiningTelemetryProvider : IProcessMiningTelem
             .Where(insight => mapToBusinessProcess.ContainsKey(insight.ProcessMapId))
             .ToDictionary(insight => insight.Id, insight => mapToBusinessProcess[insight.ProcessMapId]);
 
-        var feedbacks = await dht.InsightFeedbacks
+        var feedbacks = await dbContext.InsightFeedbacks
             .AsNoTracking()
             .Select(feedback => new { feedback.InsightId, feedback.Feedback })
             .ToListAsync(cancellationToken);
 
         // All runs are counted here, including those that produced no map.
-        var runs = await dht.DiscoveryPipelineRuns
+        var runs = await dbContext.DiscoveryPipelineRuns
             .AsNoTracking()
             .Select(run => new { run.BusinessProcessId, run.Status })
             .ToListAsync(cancellationToken);
 
-        var ruleIds = await dht.ComparisonRules
+        var ruleIds = await dbContext.ComparisonRules
             .AsNoTracking()
             .Select(rule => rule.BusinessProcessId)
             .ToListAsync(cancellationToken);
@@ -77,7 +76,7 @@ public sealed partial class ProcessMiningTelemetryProvider : IProcessMiningTelem
             .GroupBy(id => id)
             .ToDictionary(group => group.Key, group => group.Count());
 
-        var alertIds = await dht.ComparisonRuleAlerts
+        var alertIds = await dbContext.ComparisonRuleAlerts
             .AsNoTracking()
             .Select(alert => alert.BusinessProcessId)
             .ToListAsync(cancellationToken);
@@ -114,5 +113,38 @@ public sealed partial class ProcessMiningTelemetryProvider : IProcessMiningTelem
                 rulesByBusinessProcess,
                 alertsByBusinessProcess))
         ];
+    }
+}
+
+public sealed partial class ProcessMiningTelemetryProvider
+{
+    /// <summary>
+    /// One process's counts. The rows are the anonymous projections above, read through dynamic;
+    /// the process id goes out only as a SHA-256 hash.
+    /// </summary>
+    private static BusinessProcessTelemetry BuildBusinessProcessTelemetry<TInsight, TFeedback, TRun>(
+        Guid id, string? observability,
+        Dictionary<Guid, List<TInsight>> insights, Dictionary<Guid, List<TFeedback>> feedback,
+        Dictionary<Guid, Guid> insightToBusinessProcess, Dictionary<Guid, List<TRun>> runs,
+        Dictionary<Guid, int> rules, Dictionary<Guid, int> alerts)
+    {
+        var processInsights = insights.GetValueOrDefault(id)?.Select(row => (dynamic)row!).ToList() ?? [];
+        var processFeedback = feedback.GetValueOrDefault(id)?.Select(row => (FeedbackType)((dynamic)row!).Feedback).ToList() ?? [];
+        var processRuns = runs.GetValueOrDefault(id)?.Select(row => (string)((dynamic)row!).Status).ToList() ?? [];
+        return new BusinessProcessTelemetry
+        {
+            IdHash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(id.ToByteArray())),
+            Observability = Normalize(observability),
+            InsightsTotal = processInsights.Count,
+            InsightsActive = processInsights.Count(row => (string)row.Status == "Active"),
+            InsightsDismissed = processInsights.Count(row => (bool)row.IsDismissed),
+            FeedbackTotal = processFeedback.Count,
+            FeedbackUseful = processFeedback.Count(type => type == FeedbackType.Useful),
+            FeedbackNotRelevant = processFeedback.Count(type => type == FeedbackType.NotRelevant),
+            MonitoringRules = rules.GetValueOrDefault(id),
+            Alerts = alerts.GetValueOrDefault(id),
+            RunsTotal = processRuns.Count,
+            RunsCompleted = processRuns.Count(status => status == DiscoveryStatusCompleted)
+        };
     }
 }

@@ -8,17 +8,17 @@ namespace WelveLia.AI.Services.Telemetry;
 
 public sealed partial class ProcessMiningTelemetryProvider : IProcessMiningTelemetryProvider
 {
-    public async Task<PredictiveTelemetry> GetPredictiveTelemetryAsync(CancellationToken cancellationToken)
+    private async Task<PredictiveTelemetry> GetPredictiveAsync(CancellationToken cancellationToken)
     {
         // The query is read-only and untracked, and all grouping and counting happens in memory
         // afterwards.
-        var targets = await _dbContext.BusinessProcessKpiTargets
+        var targets = await dbContext.BusinessProcessKpiTargets
             .AsNoTracking()
             .Select(target => new { target.Kind, target.BusinessProcessId })
             .ToListAsync(cancellationToken);
         // Only null checks are projected, so the JSON payloads are never loaded. A run with any
         // non-null payload counts, even if that payload holds no results.
-        var runs = await _dbContext.DiscoveryPipelineRuns
+        var runs = await dbContext.DiscoveryPipelineRuns
             .AsNoTracking()
             .Select(run => new
             {
@@ -28,7 +28,7 @@ public sealed partial class ProcessMiningTelemetryProvider : IProcessMiningTelem
                 HasValue = run.ValueResultsJson != null
             })
             .ToListAsync(cancellationToken);
-        var recommendations = await _dbContext.ProcessRecommendations
+        var recommendations = await dbContext.ProcessRecommendations
             .AsNoTracking()
             .Select(recommendation => new
             {

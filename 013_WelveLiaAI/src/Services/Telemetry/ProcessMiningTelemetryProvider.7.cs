@@ -2,12 +2,7 @@ using System.Linq;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using WelveLia.AI.Contracts.Discovery;
-using WelveLia.AI.Data;
-using WelveLia.AI.Models.Discovery;
-using WelveLia.AI.Models.DynamicData;
-using WelveLia.Data;
-using WelveLia.Domain.Models;
+using WelveLia.Mining.Models.Risk;
 
 namespace WelveLia.AI.Services.Telemetry;
 
@@ -20,7 +15,7 @@ public sealed partial class ProcessMiningTelemetryProvider : IProcessMiningTelem
     /// Возвращает качество последней риск-модели по каждому процессу: берётся
     /// самый свежий запуск пайплайна дискавери на процесс и парсится его CaseRiskJson.
     /// </summary>
-    public async Task<IReadOnlyList<ModelQualityDto>> GetModelQualityAsync(CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<ModelQuality>> GetModelQualityAsync(CancellationToken cancellationToken)
     {
         // Only ids, processes and start times are loaded here, so payloads of superseded runs are
         // never read. Runs without CaseRiskJson are filtered out, which is why json! below cannot
@@ -48,13 +43,13 @@ public sealed partial class ProcessMiningTelemetryProvider : IProcessMiningTelem
             .Select(run => run.CaseRiskJson)
             .ToListAsync(cancellationToken);
 
-        var quality = new List<ModelQualityDto>();
+        var quality = new List<ModelQuality>();
 
         foreach (var json in caseRiskJson)
         {
             try
             {
-                var envelope = JsonSerializer.Deserialize<CaseRiskQualityEnvelope>(json!, ConditionJsonOptions);
+                var envelope = JsonSerializer.Deserialize<CaseRiskResult>(json!, ConditionJsonOptions);
                 // A payload without a Quality section is skipped without logging.
                 if (envelope?.Quality is { } qualityDto)
                 {

@@ -1,5 +1,10 @@
 using Microsoft.EntityFrameworkCore;
-using WelveLia.AI.Data;
+using System.Text.Json;
+using Microsoft.Extensions.Logging;
+using WelveLia.AI.Models.Comparison;
+using WelveLia.AI.Services.Discovery;
+using WelveLia.AI.Persistence;
+using WelveLia.Mining.Models.Risk;
 using WelveLia.AI.Models.CorporateMemoryLearning;
 using WelveLia.AI.Models.Telemetry;
 
@@ -10,24 +15,57 @@ namespace WelveLia.AI.Services.Telemetry;
 /// monitoring, alerts and predictive growth are platform-wide; per-process telemetry adds the insight,
 /// feedback, monitoring and run activity scoped to each Business Process.
 /// </summary>
-public sealed partial class ProcessMiningTelemetryProvider : IProcessMiningTelemetryProvider
+public sealed partial class ProcessMiningTelemetryProvider(AiDbContext dbContext, ILogger<ProcessMiningTelemetryProvider> logger) : IProcessMiningTelemetryProvider
 {
-    public async Task<ProcessMiningTelemetry> GetTelemetryAsync(CancellationToken cancellationToken = default)
+    private const string DiscoveryStatusCompleted = nameof(DiscoveryStatus.Completed);
+    private static readonly JsonSerializerOptions ConditionJsonOptions = new(JsonSerializerDefaults.Web);
+
+    /// <summary>A section that fails is logged and reported empty, so the rest of the snapshot still stands.</summary>
+    private async Task<T> SafeAsync<T>(Func<Task<T>> section, T empty, string name)
     {
-        // Sections are awaited one at a time because an EF Core DbContext does not allow
-        // concurrent queries on the same instance.
-        return new ProcessMiningTelemetry
+        try { return await section(); }
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            Insights = await GetInsightsAsync(cancellationToken),
-            InsightFeedback = await GetFeedbackAsync(cancellationToken),
-            Monitoring = await GetMonitoringAsync(cancellationToken),
-            Alerts = await GetAlertsAsync(cancellationToken),
-            Observability = await GetObservabilityAsync(cancellationToken),
-            Adoption = await GetAdoptionAsync(cancellationToken),
-            Discovery = await GetDiscoveryAsync(cancellationToken),
-            BusinessProcesses = await GetPerProcessAsync(cancellationToken),
-            Predictive = await GetPredictiveAsync(cancellationToken)
-        };
+            logger.LogWarning(ex, "Process-mining telemetry section {Section} failed", name);
+            return empty;
+        }
+    }
+
+    private static Dictionary<string, int> CountBy<T>(IEnumerable<T> rows, Func<T, string> key) =>
+        rows.GroupBy(key).ToDictionary(g => g.Key, g => g.Count());
+
+    private static string Normalize(string? value) => string.IsNullOrWhiteSpace(value) ? "unknown" : value.Trim();
+
+    private static string OccurrenceBucket(int count) => count switch { <= 1 => "1", <= 5 => "2-5", <= 20 => "6-20", _ => "21+" };
+
+    private static string ConfidenceBucket(double? confidence) => confidence switch
+    {
+        null => "unknown", < 0.5 => "<0.5", < 0.7 => "0.5-0.7", < 0.9 => "0.7-0.9", _ => ">=0.9"
+    };
+
+    /// <summary>Nearest-rank percentile of an ascending list; null when it is empty.</summary>
+    private static long? Percentile(List<long> sorted, int percent) =>
+        sorted.Count == 0 ? null : sorted[Math.Clamp((int)Math.Ceiling(percent / 100.0 * sorted.Count) - 1, 0, sorted.Count - 1)];
+
+    private static IReadOnlyList<ComparisonRuleCondition> ParseConditions(string? json)
+    {
+        try { return string.IsNullOrWhiteSpace(json) ? [] : JsonSerializer.Deserialize<List<ComparisonRuleCondition>>(json, ConditionJsonOptions) ?? []; }
+        catch (JsonException) { return []; }
+    }
+
+    private Task<IReadOnlyList<ModelQuality>> GetRiskModelQualityAsync(CancellationToken cancellationToken) => GetModelQualityAsync(cancellationToken);
+
+    /// <summary>Per business process: when it was created and when its first insight (AI hypothesis) appeared.</summary>
+    public async Task<ProcessMiningProjectTtvMetrics[]> GetProjectsTtvAsync(CancellationToken cancellationToken)
+    {
+        var processes = await dbContext.BusinessProcesses.AsNoTracking().Select(p => new { p.Id, p.CreatedAt }).ToListAsync(cancellationToken);
+        var firstInsights = await dbContext.DiscoveryPipelineRuns.AsNoTracking()
+            .Where(run => run.PigProcessMapId != null)
+            .Join(dbContext.PigInsights.AsNoTracking(), run => run.PigProcessMapId, insight => insight.ProcessMapId, (run, insight) => new { run.BusinessProcessId, insight.CreatedAt })
+            .GroupBy(row => row.BusinessProcessId)
+            .Select(g => new { BusinessProcessId = g.Key, First = g.Min(row => row.CreatedAt) })
+            .ToDictionaryAsync(row => row.BusinessProcessId, row => row.First, cancellationToken);
+        return processes.Select(p => new ProcessMiningProjectTtvMetrics(p.Id, p.CreatedAt, firstInsights.TryGetValue(p.Id, out var first) ? first : null)).ToArray();
     }
 
     private async Task<AdoptionTelemetry> GetAdoptionAsync(CancellationToken cancellationToken)
@@ -77,7 +115,7 @@ public sealed partial class ProcessMiningTelemetryProvider : IProcessMiningTelem
         };
     }
 
-    private async Task<MonitoringAlertsTelemetry> GetAlertsAsync(CancellationToken cancellationToken)
+    private async Task<MonitoringAlertsTelemetry> GetMonitoringAlertsAsync(CancellationToken cancellationToken)
     {
         var alerts = await dbContext.ComparisonRuleAlerts
             .AsNoTracking()

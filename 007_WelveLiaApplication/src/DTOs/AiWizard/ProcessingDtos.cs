@@ -83,3 +83,54 @@ public class ProcessingResultDto
 public class ProcessingStatsDto
 {
 }
+
+/// <summary>Request to cluster existing process maps.</summary>
+public class StartClusteringRequestDto
+{
+    public List<string> ProcessMapIds { get; set; } = new();
+}
+
+/// <summary>Answer to a clustering start request.</summary>
+public class StartClusteringResponseDto
+{
+    public string? JobId { get; set; }
+    public bool Success { get; set; }
+    public string? Message { get; set; }
+    public int ProcessMapCount { get; set; }
+}
+
+/// <summary>Outcome of integrating generated maps into the repository.</summary>
+public class IntegrateProcessMapsResponseDto
+{
+    public bool Success { get; set; }
+    public string? Message { get; set; }
+    public int IntegratedMapsCount { get; set; }
+    public List<MapIntegrationResultDto> Results { get; set; } = new();
+}
+
+/// <summary>Outcome for one integrated map.</summary>
+public class MapIntegrationResultDto
+{
+    public Guid? MapId { get; set; }
+    public Guid? BranchId { get; set; }
+    public string? Title { get; set; }
+    public bool Success { get; set; }
+    public string? ErrorMessage { get; set; }
+    public int NodesCreated { get; set; }
+    public int ConnectorsCreated { get; set; }
+    public Guid? LinkedToNodeId { get; set; }
+}
+
+/// <summary>Request to suggest where generated maps attach in the process tree.</summary>
+public class SuggestMapMappingsRequestDto
+{
+    public List<ProcessMapDto>? ProcessMaps { get; set; }
+    public List<WelveLia.Application.DTOs.ProcessModeling.NodesMap.TreeNodeInfoDto>? TreeNodes { get; set; }
+}
+
+/// <summary>Answer to a mapping suggestion request.</summary>
+public class SuggestMapMappingsResponseDto
+{
+    public bool Success { get; set; }
+    public string? Message { get; set; }
+}

@@ -39,5 +39,11 @@ public enum ProcessingStatus
     /// Обработка отменена
     /// </summary>
     [EnumMember(Value = "cancelled")]
-    Cancelled = 4
+    Cancelled = 4,
+
+    /// <summary>
+    /// Поставлена в очередь
+    /// </summary>
+    [EnumMember(Value = "queued")]
+    Queued = 5
 }

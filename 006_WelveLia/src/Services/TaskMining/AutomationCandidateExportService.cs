@@ -7,7 +7,6 @@ using Microsoft.Extensions.Logging;
 using WelveLia.Application.Exceptions;
 using WelveLia.Domain.Core.Audit.Enums;
 using WelveLia.Domain.Core.Telemetry.Entities;
-using WelveLia.Domain.Export;
 using WelveLia.Domain.TaskRecorder.Entities;
 using WelveLia.OpenXMLTools.Extensions;
 using WelveLia.Models.Audit;

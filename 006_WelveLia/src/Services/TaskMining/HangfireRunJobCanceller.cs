@@ -1,6 +1,5 @@
 using WelveLia.Infrastructure.BackgroundJobs;
 using WelveLia.TaskMining.Orchestration;
-using WelveLia.TaskMining.Services;
 
 namespace WelveLia.Services.TaskMining;
 

@@ -1,7 +1,6 @@
 using WelveLia.AI.Services;
 using WelveLia.Application.Exceptions;
 using WelveLia.Application.Interfaces.Core.Utilits;
-using WelveLia.Application.Localization.DatabaseTranslations;
 using WelveLia.TaskMining.Models;
 using WelveLia.TaskMining.Orchestration;
 using WelveLia.TaskMining.Persistence;

@@ -2,7 +2,6 @@ using System.Data;
 using System.Globalization;
 using ClickHouse.Client.ADO;
 using Microsoft.EntityFrameworkCore;
-using WelveLia.Application.TaskMining.Helpers;
 using WelveLia.Infrastructure.Clickhouse;
 using WelveLia.Infrastructure.Persistence.Context;
 

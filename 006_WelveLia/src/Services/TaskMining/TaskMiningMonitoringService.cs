@@ -8,7 +8,6 @@ using WelveLia.Application.DTOs.TaskRecorder;
 using WelveLia.Application.Exceptions;
 using WelveLia.Application.Interfaces.Core.Utilits;
 using WelveLia.Application.Interfaces.TaskMining;
-using WelveLia.Domain.Caching;
 using WelveLia.Domain.Common.Enums;
 using WelveLia.Domain.TaskMining.Entities;
 using WelveLia.Domain.TaskMining.Enums;

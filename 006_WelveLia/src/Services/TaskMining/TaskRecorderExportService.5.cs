@@ -1,17 +1,13 @@
 using DocumentFormat.OpenXml.Wordprocessing;
 using Microsoft.EntityFrameworkCore;
 using WelveLia.Application.Exceptions;
-using WelveLia.Application.Identity.Users;
-using WelveLia.Application.TaskMining.Export;
 using WelveLia.Domain.Core.Audit.Enums;
 using WelveLia.Domain.TaskRecorder.Entities;
-using WelveLia.Domain.Users.Entities;
 using WelveLia.InputModels.TaskRecorder;
 using WelveLia.Models.Audit;
 using WelveLia.Services.TaskMining.Export;
 using WelveLia.Services.TaskMining.Interfaces;
 using WelveLia.Shared.Constants;
-using WelveLia.ViewModels.Prompts;
 using WelveLia.ViewModels.TaskRecorder;
 using System.Text.Json;
 using System.Linq;

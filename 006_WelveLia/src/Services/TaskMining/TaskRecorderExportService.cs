@@ -13,18 +13,10 @@ using WelveLia.Services.Core;
 using WelveLia.Services.Interfaces;
 using WelveLia.Services.Interfaces.Audit;
 using WelveLia.Services.Interfaces.Core.Identity.Users;
-using WelveLia.Services.Interfaces.ProcessModeling;
-using WelveLia.Services.Interfaces.ProcessModeling.Processes;
-using WelveLia.Services.Interfaces.ProcessModeling.Processes.Searching;
-using WelveLia.Services.Shared;
 using WelveLia.Services.TaskMining.Interfaces;
-using WelveLia.Infrastructure.Shared.Helpers;
 using WelveLia.Services.ProcessModeling;
 using WelveLia.Services.ProcessModeling.Map;
 using System.Transactions;
-using WelveLia.ViewModels.ProcessModeling.Processes.Update;
-using WelveLia.ViewModels.ProcessModeling.Searching.Requests;
-using WelveLia.ViewModels.ProcessModeling.Searching.Responses;
 using WelveLia.ViewModels.TaskRecorder;
 
 namespace WelveLia.Services.TaskMining;

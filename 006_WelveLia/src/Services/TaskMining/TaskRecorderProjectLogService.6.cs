@@ -1,14 +1,11 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using WelveLia.Application.Exceptions;
-using WelveLia.Core.TaskRecorder;
 using WelveLia.Domain.Common.Enums;
 using WelveLia.Domain.Core.Audit.Enums;
-using WelveLia.Domain.Core.TaskRecorder.Entities;
 using WelveLia.Domain.TaskRecorder.Entities;
 using WelveLia.Domain.TaskRecorder.Interfaces;
 using WelveLia.Models.Audit;
-using WelveLia.Models.TaskRecorder;
 using WelveLia.Services.Interfaces.Audit;
 using WelveLia.Services.TaskMining.Interfaces;
 using System.Text.RegularExpressions;

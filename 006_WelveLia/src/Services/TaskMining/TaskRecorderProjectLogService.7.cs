@@ -11,7 +11,6 @@ using WelveLia.Infrastructure.BackgroundJobs;
 using WelveLia.Services.TaskMining.Interfaces;
 using WelveLia.Application.Exceptions;
 using WelveLia.Domain.Common.Enums;
-using WelveLia.Domain.UserManagement.Access;
 using WelveLia.InputModels;
 
 namespace WelveLia.Services.TaskMining;

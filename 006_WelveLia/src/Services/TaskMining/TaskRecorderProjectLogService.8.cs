@@ -3,23 +3,17 @@ using Mapster;
 using MapsterMapper;
 using Microsoft.EntityFrameworkCore;
 using WelveLia.Application.Exceptions;
-using WelveLia.Application.Repository;
 using WelveLia.Domain.Common.Enums;
 using WelveLia.Domain.TaskMining.Enums;
 using WelveLia.Models.Audit;
-using WelveLia.OutputModels.Notifications;
 using WelveLia.Services.Interfaces.Audit;
 using WelveLia.Domain.TaskRecorder.Entities;
 using WelveLia.Domain.Core.Audit.Enums;
 using WelveLia.InputModels;
 using WelveLia.Services.TaskMining.Interfaces;
-using WelveLia.Services.TaskRecorder.Interfaces;
 using WelveLia.Services.Interfaces;
 using WelveLia.Shared;
-using WelveLia.Services.Interfaces.TaskMining;
 using Hangfire.Storage;
-using WelveLia.Services.Interfaces.Security;
-using WelveLia.Services.PerformerKnowledgeBase.Interfaces;
 
 namespace WelveLia.Services.TaskMining
 {

@@ -1,10 +1,8 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Localization;
 using WelveLia.Application.Exceptions;
-using WelveLia.Data.Contexts;
 using WelveLia.Domain.Core.Audit.Enums;
 using WelveLia.Domain.TaskRecorder.Entities;
-using WelveLia.Domain.TaskRecorder.Queries.GetTaskRecorderProjectLog;
 using WelveLia.Models.Audit;
 using WelveLia.Services.Interfaces.Audit;
 using WelveLia.Services.TaskMining.Interfaces;

@@ -7,24 +7,18 @@ using WelveLia.Application.DTOs.Core.Identity;
 using WelveLia.Application.Exceptions;
 using WelveLia.Application.Interfaces.Core.Security;
 using WelveLia.Application.Interfaces.DataSets;
-using WelveLia.AI.Analysis;
 using WelveLia.Infrastructure.Persistence.Context;
-using WelveLia.Domain.PmmTools.Entities;
 using WelveLia.Domain.TaskRecorder.Entities;
 using WelveLia.Domain.TaskRecorder.Enums;
 using WelveLia.Domain.TaskRecorder.Interfaces;
 using WelveLia.Services.Interfaces;
 using WelveLia.Services.Interfaces.Audit;
-using WelveLia.Shared.Options;
 using WelveLia.Services.TaskMining.Interfaces;
-using WelveLia.Services.TaskMining.Models;
-using WelveLia.ViewModels.Notifications;
 using WelveLia.ViewModels.TaskRecorder;
 using System.Linq;
 using System.Text.Json;
 using ICSharpCode.SharpZipLib.Zip;
 using WelveLia.Domain.TaskRecorder;
-using WelveLia.Shared.Consts;
 
 namespace WelveLia.Services.TaskMining;
 

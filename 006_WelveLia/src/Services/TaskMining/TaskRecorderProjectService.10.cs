@@ -4,25 +4,18 @@ using System.Threading;
 using System.Threading.Tasks;
 using FluentValidation;
 using Hangfire;
-using Infrastructure.Utils;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Localization;
-using WelveLia.Application.Data.Pagination;
 using WelveLia.Application.Exceptions;
 using WelveLia.Application.Interfaces.Core.Security;
-using WelveLia.Domain.Files.Entities;
-using WelveLia.Domain.Files.Interfaces;
 using WelveLia.Domain.TaskMining.Enums;
 using WelveLia.Domain.TaskRecorder.Entities;
 using WelveLia.Domain.TaskRecorder.Interfaces;
-using WelveLia.ProcessMining.CoreDomain.MetadataDimensions.Interfaces;
-using WelveLia.Services.Interfaces.Common.Providers;
 using WelveLia.Services.Interfaces.Core.Identity.Users;
 using WelveLia.Services.TaskMining.Interfaces;
 using WelveLia.Shared.Enums;
 using WelveLia.Shared.Extensions;
 using WelveLia.ViewModels.TaskRecorder;
-using WelveLia.ViewModels.TaskRecorder.Dashboard;
 
 namespace WelveLia.Services.TaskMining;
 

@@ -3,7 +3,6 @@ using WelveLia.Domain.Core.Audit.Enums;
 using WelveLia.Domain.TaskRecorder.Entities;
 using WelveLia.InputModels.TaskRecorder;
 using WelveLia.Models.Audit;
-using WelveLia.Services.Core.Interfaces;
 using WelveLia.Services.TaskMining.Interfaces;
 using WelveLia.ViewModels.TaskRecorder;
 using Microsoft.EntityFrameworkCore;

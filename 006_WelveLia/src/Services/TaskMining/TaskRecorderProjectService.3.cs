@@ -13,8 +13,6 @@ using WelveLia.Infrastructure.Clickhouse.Repositories;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.InputModels.TaskRecorder;
 using WelveLia.Services.Interfaces.Core.Identity.Users;
-using WelveLia.Services.Parsers;
-using WelveLia.Services.Pmm;
 using WelveLia.Services.TaskMining;
 using WelveLia.Services.TaskMining.GraphBuilders;
 using WelveLia.Services.TaskMining.Interfaces;

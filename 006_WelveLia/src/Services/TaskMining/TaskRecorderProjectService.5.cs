@@ -7,7 +7,6 @@ using WelveLia.Domain.TaskRecorder.Entities;
 using WelveLia.Domain.TaskRecorder.Enums;
 using WelveLia.InputModels.TaskRecorder;
 using WelveLia.Models.Audit;
-using WelveLia.Models.TaskRecorder;
 using WelveLia.Services.Interfaces.Audit;
 using WelveLia.Services.TaskMining.Interfaces;
 using System.Linq.Expressions;

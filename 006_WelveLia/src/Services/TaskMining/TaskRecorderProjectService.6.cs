@@ -7,15 +7,11 @@ using System.Linq.Expressions;
 using System.Threading.Tasks;
 using WelveLia.Application.Exceptions;
 using WelveLia.Domain.Core.Audit.Enums;
-using WelveLia.Domain.Projects.Entities;
 using WelveLia.Domain.TaskRecorder.Entities;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Models.Audit;
-using WelveLia.ServiceModel.TaskMining.Responses;
 using WelveLia.Services.Interfaces.Audit;
 using Microsoft.Extensions.Hosting;
-using WelveLia.Domain.AI.Entities;
-using WelveLia.Domain.TaskRecorder.Enum;
 using Microsoft.EntityFrameworkCore;
 using WelveLia.Services.TaskMining.Interfaces;
 

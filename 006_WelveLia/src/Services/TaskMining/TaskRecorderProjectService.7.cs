@@ -1,17 +1,13 @@
 using System.Linq.Expressions;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using WelveLia.Application.TaskRecorder;
 using WelveLia.Domain;
 using WelveLia.Domain.TaskRecorder.Entities;
 using WelveLia.Domain.TaskRecorder.Enums;
 using WelveLia.Shared;
-using WelveLia.Services.TaskMining.EventhookData;
 using WelveLia.Services.TaskMining;
 using WelveLia.Services.TaskMining.Interfaces;
-using WelveLia.ViewModels.Settings.TaskRecorderSettings;
 using WelveLia.ViewModels.TaskRecorder;
-using WelveLia.ViewModels.TaskRecorder.Requests;
 using Mapster;
 using ICSharpCode.SharpZipLib.Zip;
 using Microsoft.Extensions.Options;

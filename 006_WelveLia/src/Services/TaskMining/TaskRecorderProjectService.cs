@@ -10,7 +10,6 @@ using Microsoft.Extensions.Logging;
 using WelveLia.Application.DTOs.Core.Identity;
 using WelveLia.Application.Exceptions;
 using WelveLia.Application.Interfaces.Core.Security;
-using WelveLia.Domain.Assets.Entities;
 using WelveLia.Domain.TaskRecorder.Entities;
 using WelveLia.Domain.TaskRecorder.Enums;
 using WelveLia.Domain.TaskRecorder.Interfaces;
@@ -21,10 +20,6 @@ using WelveLia.Services.Interfaces.Audit;
 using WelveLia.Services.Interfaces.Core.Identity.Users;
 using WelveLia.Services.TaskMining.Interfaces;
 using WelveLia.Shared;
-using WelveLia.ViewModels.Asset;
-using WelveLia.ViewModels.Models;
-using WelveLia.ViewModels.Models.Core.Settings;
-using WelveLia.ViewModels.ProcessEstimate;
 using WelveLia.ViewModels.TaskRecorder;
 
 namespace WelveLia.Services.TaskMining;

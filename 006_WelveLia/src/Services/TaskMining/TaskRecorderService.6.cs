@@ -7,8 +7,6 @@ using WelveLia.InputModels;
 using WelveLia.InputModels.TaskRecorder;
 using WelveLia.Models;
 using WelveLia.Models.Audit;
-using WelveLia.Models.TaskRecorder;
-using WelveLia.Persistence.DbContext;
 using WelveLia.Services.Interfaces.Audit;
 using WelveLia.Services.TaskMining.Interfaces;
 using WelveLia.SerializationTypes;

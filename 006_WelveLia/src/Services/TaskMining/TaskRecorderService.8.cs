@@ -1,17 +1,13 @@
 using EntityFrameworkCore.Triggered;
 using Microsoft.EntityFrameworkCore;
 using WelveLia.Application.Exceptions;
-using WelveLia.Application.Models.TaskRecorder;
 using WelveLia.Domain.Common.Enums;
 using WelveLia.Domain.Core.Audit.Enums;
-using WelveLia.Domain.OHS.Entities;
 using WelveLia.Domain.TaskMining.Entities;
 using WelveLia.Domain.TaskRecorder.Entities;
 using WelveLia.Domain.TaskRecorder.Enums;
 using WelveLia.InputModels;
 using WelveLia.Models.Audit;
-using WelveLia.OutputModels;
-using WelveLia.PmmCore.Interfaces;
 using WelveLia.Services.Interfaces;
 using WelveLia.Services.Interfaces.Audit;
 using WelveLia.Services.TaskMining.Interfaces;

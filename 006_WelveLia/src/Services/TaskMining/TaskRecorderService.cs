@@ -19,7 +19,6 @@ using WelveLia.Hubs;
 using WelveLia.Infrastructure.Clickhouse.Repositories;
 using WelveLia.InputModels.TaskRecorder;
 using WelveLia.Models;
-using WelveLia.Models.OrgStruct;
 using WelveLia.Services.Interfaces;
 using WelveLia.Services.Interfaces.Audit;
 using WelveLia.Services.Interfaces.Core.Identity.Users;
@@ -30,7 +29,6 @@ using WelveLia.ViewModels;
 using WelveLia.ViewModels.TaskRecorder;
 using System.Net;
 using WelveLia.Application.Interfaces.DataSets;
-using WelveLia.Domain.DataSets.Entities;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Application.Interfaces.Core.Security;
 

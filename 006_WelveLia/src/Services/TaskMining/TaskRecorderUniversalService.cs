@@ -12,7 +12,6 @@ using WelveLia.Application.DTOs.Core.Identity;
 using WelveLia.Application.Exceptions;
 using WelveLia.Application.Interfaces.Core.Utilits;
 using WelveLia.Domain.Core.Audit.Enums;
-using WelveLia.Domain.Core.Identity.Entities;
 using WelveLia.Domain.TaskMining.Entities;
 using WelveLia.Domain.TaskMining.Enums;
 using WelveLia.Domain.TaskRecorder.Entities;

@@ -10,7 +10,6 @@ using WelveLia.Models.Audit;
 using WelveLia.Services.Interfaces;
 using WelveLia.Services.Interfaces.Audit;
 using WelveLia.Services.TaskMining.Interfaces;
-using WelveLia.TemporaryDatasContainers;
 using WelveLia.Domain.TaskRecorder.Enums;
 
 namespace WelveLia.Services.TaskMining;

@@ -1,11 +1,9 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using WelveLia.Application.Services.Core.Telemetry;
 using WelveLia.Common.Interfaces;
 using WelveLia.Domain.Core.Audit.Enums;
 using WelveLia.Domain.Core.Telemetry;
 using WelveLia.Infrastructure.Persistence.Context;
-using WelveLia.Models.Errors;
 using WelveLia.Services.Interfaces.Audit;
 using WelveLia.Services.Interfaces.Telemetry;
 

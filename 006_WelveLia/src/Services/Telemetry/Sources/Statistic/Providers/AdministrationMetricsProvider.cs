@@ -6,7 +6,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Services.Interfaces;
 using WelveLia.Services.Telemetry.Sources.Statistic.Schema;
 using WelveLia.Domain.Core.Licensing.Entity;
-using WelveLia.Services.Models.Internal.Licensing;
 using WelveLia.Domain.Core.Audit.Enums;
 using WelveLia.Domain.Core.Settings.Enums;
 using WelveLia.Domain.Core.Licensing.Enums;

@@ -7,7 +7,6 @@ using WelveLia.Domain.Common.Enums;
 using WelveLia.Domain.Common.Extensions;
 using WelveLia.Domain.Identity.Enums;
 using WelveLia.Domain.ProcessModeling.Aggregates;
-using WelveLia.Domain.ProcessModeling.Aggregates.Нotations;
 using WelveLia.Domain.ProcessModeling.Enums;
 using WelveLia.Domain.TaskRecorder.Entities;
 using WelveLia.Domain.TaskRecorder.Entities.ProcessGraph;
@@ -18,10 +17,7 @@ using WelveLia.Services.TaskMining.Interfaces;
 using WelveLia.Shared.TaskMining;
 using WelveLia.ViewModels.TaskRecorder;
 using System.IO.Compression;
-using static WelveLia.Shared.TaskMining.StepExtractorModels.Constants;
-using StepExtractorModels = WelveLia.Shared.TaskMining.StepExtractorModels;
 using NReco.Csv;
-using RpaActionType = WelveLia.Shared.TaskMining.RpaActionType;
 
 namespace WelveLia.Services.TaskMining
 {

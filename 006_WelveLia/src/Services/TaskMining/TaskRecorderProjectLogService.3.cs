@@ -15,7 +15,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
-using static WelveLia.Services.TaskMining.TaskRecorderProjectLogRankingService;
 using static WelveLia.Services.TaskMining.TaskRecorderProjectLogService;
 
 namespace WelveLia.Services.TaskMining;

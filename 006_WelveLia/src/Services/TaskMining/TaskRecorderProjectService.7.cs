@@ -12,7 +12,6 @@ using Mapster;
 using ICSharpCode.SharpZipLib.Zip;
 using Microsoft.Extensions.Options;
 using Microsoft.EntityFrameworkCore;
-using static WelveLia.Services.TaskMining.EventhookData.EventhookData;
 
 namespace WelveLia.Services.TaskMining
 {

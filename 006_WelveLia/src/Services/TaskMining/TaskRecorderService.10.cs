@@ -5,7 +5,6 @@ using Microsoft.AspNetCore.SignalR;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.IdentityModel.Tokens;
 using WelveLia.Application.Exceptions;
-using WelveLia.Common.Constants;
 using WelveLia.Common.Extensions;
 using WelveLia.Common.Helpers;
 using WelveLia.Domain.Common.Entities;
@@ -28,9 +27,6 @@ using WelveLia.SerializationTypes;
 using WelveLia.ViewModels;
 using WelveLia.ViewModels.TaskRecorder;
 using WelveLia.Domain.TaskRecorder;
-using Role = WelveLia.Domain.Roles.Entities.Role;
-using TaskRecorderOptions = WelveLia.Domain.Common.Entities.TaskRecorderOptions;
-using static WelveLia.Constants.SettingKeys.Language;
 using ChangedParameterRecord = WelveLia.SerializationTypes.ChangedParameterRecord;
 
 namespace WelveLia.Services.TaskMining;

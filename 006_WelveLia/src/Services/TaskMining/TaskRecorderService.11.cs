@@ -13,7 +13,6 @@ using QLicenseCore;
 using WelveLia.Common;
 using WelveLia.Models;
 using WelveLia.Models.Audit;
-using CO = WelveLia.Constants.AppConstants;
 using WelveLia.Domain.Core.Audit.Entities;
 using WelveLia.Domain.Core.Audit.Enums;
 using WelveLia.Domain.TaskRecorder.Entities;

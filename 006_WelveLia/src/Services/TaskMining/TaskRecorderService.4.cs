@@ -18,7 +18,6 @@ using WelveLia.Hubs;
 using WelveLia.InputModels.TaskRecorder;
 using WelveLia.Services.TaskMining.Interfaces;
 using WelveLia.ViewModels.TaskRecorder;
-using CreationContext = WelveLia.ViewModels.TaskRecorder.CreationContext;
 
 namespace WelveLia.Services.TaskMining
 {

@@ -12,7 +12,6 @@ using WelveLia.Services.Interfaces;
 using WelveLia.Services.Interfaces.Audit;
 using WelveLia.Services.TaskMining.Interfaces;
 using System.Linq.Expressions;
-using TaskMiningInputModels = WelveLia.InputModels.TaskMining;
 
 namespace WelveLia.Services.TaskMining;
 

@@ -8,6 +8,7 @@ using WelveLia.Domain.Common.Extensions;
 using WelveLia.Domain.Identity.Enums;
 using WelveLia.Domain.ProcessModeling.Aggregates;
 using WelveLia.Domain.ProcessModeling.Enums;
+using WelveLia.Domain.TaskRecorder.Constants;
 using WelveLia.Domain.TaskRecorder.Entities;
 using WelveLia.Domain.TaskRecorder.Entities.ProcessGraph;
 using WelveLia.Domain.TaskRecorder.Enums;

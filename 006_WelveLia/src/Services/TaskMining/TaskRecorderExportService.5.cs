@@ -16,7 +16,7 @@ namespace WelveLia.Services.TaskMining;
 
 public partial class TaskRecorderExportService : ITaskRecorderExportService
 {
-    public async Task<byte[]> ExportDasToWord(ExportDasDto dto, CancellationToken ct)
+    public async Task<byte[]> ExportDas(ExportDasDto dto, CancellationToken ct)
     {
         var project = await _context.TaskRecorderProjects
             .AsNoTracking()

@@ -20,7 +20,7 @@ namespace WelveLia.Services.TaskMining;
 
 public partial class TaskRecorderExportService : ITaskRecorderExportService
 {
-    public async Task<byte[]> ExportLogAsync(ExportEventLogRequestDto dto)
+    public async Task<byte[]> ExportEventLog(ExportEventLogRequestDto dto)
     {
         // Only processes linked to one of the requested projects are read; processes with no
         // project are dropped. Each process's actions are sorted by start time, so the "next

@@ -23,7 +23,7 @@ namespace WelveLia.Services.TaskMining
         /// <param name="logId">The unique log identifier.</param>
         /// <param name="exportType">The export type.</param>
         /// <returns>A <see cref="byte"/> array containing the document.</returns>
-        public async Task<byte[]> Export(Guid logId, ExportLogsType exportType)
+        public async Task<byte[]> ExportLogs(Guid logId, ExportLogsType exportType, ExportLogsFormat exportFormat)
         {
             var log = await taskRecorderService.GetProjectLogDetails(logId);
             // Hidden events are dropped here, before either export mode reads them.

@@ -22,7 +22,7 @@ namespace WelveLia.Services.TaskMining
         /// Builds an XML automation script from a recorded log, optionally filtered by a project
         /// log, and audits the export.
         /// </summary>
-        public async Task<byte[]> ExportProjectLogToRpaScriptAsync(GenerateRpaScriptRequest scriptRequest)
+        public async Task<byte[]> GenerateTaskRecordRpaScript(GenerateRpaScriptRequest scriptRequest)
         {
             // Stays empty when no record or log matches, so the export still succeeds with an
             // empty script.

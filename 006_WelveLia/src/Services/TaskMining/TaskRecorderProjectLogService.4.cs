@@ -8,6 +8,7 @@ using WelveLia.Application.DTOs.DataSets;
 using WelveLia.Application.Exceptions;
 using WelveLia.Application.Interfaces.DataSets;
 using WelveLia.Domain.Common.Enums;
+using WelveLia.Domain.TaskRecorder.Constants;
 using WelveLia.Domain.TaskRecorder.Entities;
 using WelveLia.Domain.TaskRecorder.Interfaces;
 using WelveLia.Infrastructure;

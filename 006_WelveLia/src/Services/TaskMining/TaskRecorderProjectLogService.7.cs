@@ -17,7 +17,7 @@ namespace WelveLia.Services.TaskMining;
 
 public partial class TaskRecorderProjectLogService : ITaskRecorderProjectLogService
 {
-    public async Task MarkupTasksInLog(Guid? projectId, Guid? logId, TaskRecorderProjectAction? action, PerformContext performContext, CancellationToken cancellationToken = default)
+    public async Task MarkTasksByTemplate(TaskRecorderProjectAction? action, Guid? projectId, Guid? logId, PerformContext performContext, CancellationToken cancellationToken = default)
     {
         // The job runs only when at most one of projectId and logId is set; with both set it
         // returns without doing anything.

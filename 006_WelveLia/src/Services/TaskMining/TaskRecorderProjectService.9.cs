@@ -11,7 +11,7 @@ namespace WelveLia.Services.TaskMining;
 
 public partial class TaskRecorderProjectService : ITaskRecorderProjectService
 {
-    public async Task<List<ProjectProcessMapNodeViewModel>> GetProcessMapByProjectIdAsync(Guid projectId, CancellationToken cToken)
+    public async Task<List<ProjectProcessMapNodeViewModel>> GetProjectProcessMap(Guid projectId, CancellationToken cToken)
     {
         var projectMaps = await _dbContext.Maps
                                    .Include(m => m.TaskRecorderProjects)

@@ -10,6 +10,7 @@ using WelveLia.Common.Helpers;
 using WelveLia.Domain.Common.Entities;
 using WelveLia.Domain.Common.Enums;
 using WelveLia.Domain.Core.Audit.Enums;
+using WelveLia.Domain.TaskRecorder.Constants;
 using WelveLia.Domain.TaskRecorder.Entities;
 using WelveLia.Domain.TaskRecorder.Enums;
 using WelveLia.Extensions;
@@ -144,7 +145,7 @@ public partial class TaskRecorderService : ITaskRecorderService
             searchId = oldId;
         }
         // Only recorders whose OHS link is Linked are moved.
-        var recorders = await _context.TaskRecorders.Where(recorder => recorder.LinkedToOhsStatus == OhsConnectionStatus.Linked && recorder.DepartmentId == searchId).ToListAsync();
+        var recorders = await _context.TaskRecorders.Where(recorder => recorder.LinkedToOhsStatus == LinkedToOhsStatusType.LinkedToOhs && recorder.DepartmentId == searchId).ToListAsync();
         foreach (var recorder in recorders)
         {
             if (recorder.DepartmentId != departmentId)
@@ -164,9 +165,9 @@ public partial class TaskRecorderService : ITaskRecorderService
         await _notificationService.AddNotification(new NotificationCreateRequest()
         {
             ToUsers = [UserId],
-            Type = NotificationType.TaskRecorder,
+            Type = NotificationType.TaskRecorderOhs,
             Title = "",
-            Description = TaskRecorderOhsUpdateType.DepartmentUpdate.ToString()
+            Description = TaskRecorderOhsUpdateType.RecordersOhsDataUpdated.ToString()
         });
         
         await _securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>

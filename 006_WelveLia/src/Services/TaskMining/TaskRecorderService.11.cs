@@ -41,7 +41,7 @@ namespace WelveLia.Services.TaskMining
                 searchId = oldId;
             }
             // Recorders with any other OHS link status are never touched.
-            var recorders = await _context.TaskRecorders.Where(recorder => recorder.LinkedToOhsStatus == TaskRecorderLinkOhsStatus.Linked && recorder.EmployeeId == searchId).ToListAsync();
+            var recorders = await _context.TaskRecorders.Where(recorder => recorder.LinkedToOhsStatus == LinkedToOhsStatusType.LinkedToOhs && recorder.EmployeeId == searchId).ToListAsync();
             foreach (var recorder in recorders)
             {
                 if (recorder.EmployeeId != employeeId)
@@ -63,9 +63,9 @@ namespace WelveLia.Services.TaskMining
 
             await _notificationService.AddNotification(new NotificationCreateRequest
             {
-                Type = NotificationType.OhsEmailNotification,
+                Type = NotificationType.TaskRecorderOhs,
                 Title = "",
-                Description = TaskRecorderOhsUpdateType.Employee.ToString(),
+                Description = TaskRecorderOhsUpdateType.RecordersOhsDataUpdated.ToString(),
                 ToUsers = toUserIds
             });
 
@@ -73,7 +73,7 @@ namespace WelveLia.Services.TaskMining
             // employee updated."; with no matches the id list is empty.
             await _securityLogService.LogInfo(new SecurityLogArguments<LoggableAction>
             {
-                Action = LoggableAction.TaskRecorderUpdated,
+                Action = LoggableAction.Update,
                 ActionResult = AuditOperationResult.Success,
                 Resource = "TaskRecorder",
                 Message = $"Recorders with ids {string.Join(", ", recorders.Select(r => r.Id))} OHS employee updated."
@@ -92,7 +92,7 @@ namespace WelveLia.Services.TaskMining
             {
                 searchId = oldId;
             }
-            var recorders = await _context.TaskRecorders.Where(recorder => recorder.LinkedToOhsStatus == TaskRecorderLinkOhsStatus.Linked && recorder.PositionId == searchId).ToListAsync();
+            var recorders = await _context.TaskRecorders.Where(recorder => recorder.LinkedToOhsStatus == LinkedToOhsStatusType.LinkedToOhs && recorder.PositionId == searchId).ToListAsync();
             foreach (var recorder in recorders)
             {
                 if (recorder.PositionId != positionId)
@@ -113,15 +113,15 @@ namespace WelveLia.Services.TaskMining
 
             await _notificationService.AddNotification(new NotificationCreateRequest
             {
-                Type = NotificationType.OhsEmailNotification,
+                Type = NotificationType.TaskRecorderOhs,
                 Title = "",
-                Description = TaskRecorderOhsUpdateType.Employee.ToString(),
+                Description = TaskRecorderOhsUpdateType.RecordersOhsDataUpdated.ToString(),
                 ToUsers = toUserIds
             });
 
             await _securityLogService.LogInfo(new SecurityLogArguments<LoggableAction>
             {
-                Action = LoggableAction.TaskRecorderUpdated,
+                Action = LoggableAction.Update,
                 ActionResult = AuditOperationResult.Success,
                 Resource = "TaskRecorder",
                 Message = $"Recorders with ids {string.Join(", ", recorders.Select(r => r.Id))} OHS position updated."

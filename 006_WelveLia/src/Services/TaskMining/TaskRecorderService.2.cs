@@ -109,7 +109,7 @@ public partial class TaskRecorderService : ITaskRecorderService
     public async Task<AutolinkOhsPreviewResult> AutolinkOhsRecordersGetPreview(CancellationToken cancellationToken = default)
     {
         var recorders = await ryo.TaskRecorders
-            .Where(x => x.LinkedToOhsStatus == OhsRecorderLinkedStatus.NotLinked && (x.UserIdentifier != null || x.UserSid != null))
+            .Where(x => x.LinkedToOhsStatus == LinkedToOhsStatusType.NotLinkedToOhs && (x.UserIdentifier != null || x.UserSid != null))
             .AsNoTracking()
             .ToListAsync(cancellationToken);
 

@@ -17,13 +17,13 @@ namespace WelveLia.Services.TaskMining
 {
     public partial class TaskRecorderService : ITaskRecorderService
     {
-        public async Task LinkRecordersToOhs(List<LinkTaskRecorderToOhsRequest> linkModels, Guid userId, CancellationToken cancellationToken)
+        public async Task AutolinkOhsRecordersSubmit(List<LinkTaskRecorderToOhsRequest> linkModels, Guid userId, CancellationToken cancellationToken)
         {
             var recordersIdsRequested = linkModels.Select(x => x.RecorderId).Distinct().ToList();
             // Only recorders still NotLinked are loaded, so unknown or already linked ids are
             // skipped without error and not counted.
             var recorders = await _dbContext.TaskRecorders
-                .Where(x => recordersIdsRequested.Contains(x.Id) && x.LinkedToOhsStatus == LinkedToOhsStatusType.NotLinked)
+                .Where(x => recordersIdsRequested.Contains(x.Id) && x.LinkedToOhsStatus == LinkedToOhsStatusType.NotLinkedToOhs)
                 .ToListAsync(cancellationToken);
             var resultCount = 0;
             foreach (var model in linkModels)
@@ -40,7 +40,7 @@ namespace WelveLia.Services.TaskMining
                     recorder.Position = model.PositionValue;
                     recorder.EmployeeId = model.EmployeeId;
                     recorder.Employee = model.EmployeeValue;
-                    recorder.LinkedToOhsStatus = LinkedToOhsStatusType.Linked;
+                    recorder.LinkedToOhsStatus = LinkedToOhsStatusType.LinkedToOhs;
                     resultCount++;
                 }
             }
@@ -53,7 +53,7 @@ namespace WelveLia.Services.TaskMining
             List<Guid> usersIds = new() { userId };
             await _notificationService.AddNotification(new NotificationCreateRequest
             {
-                Type = NotificationType.Admin,
+                Type = NotificationType.TaskRecorderOhs,
                 Title = $"{resultCount} recorders succesfully linked to OHS.",
                 Description = "RecorderLinkedToOhs",
                 ToUsers = usersIds
@@ -96,16 +96,16 @@ namespace WelveLia.Services.TaskMining
                 // There is no status filter here, so recorders that are already linked are set to
                 // Linked again, and their department data is kept when the department is
                 // unchanged.
-                rc.LinkedToOhsStatus = LinkedToOhsStatusType.Linked;
+                rc.LinkedToOhsStatus = LinkedToOhsStatusType.LinkedToOhs;
             }
             await _dbContext.SaveChangesAsync();
             await _jobScheduler.ScheduleTransferRecorderDepartments(TimeSpan.FromMinutes(5));
             List<Guid> usersIds = new() { UserId };
             await _notificationService.AddNotification(new NotificationCreateRequest
             {
-                Type = NotificationType.Admin,
+                Type = NotificationType.TaskRecorderOhs,
                 Title = "",
-                Description = TaskRecorderOhsUpdateType.LinkedToOhs.ToString(),
+                Description = TaskRecorderOhsUpdateType.RecordersLinkedToOhs.ToString(),
                 ToUsers = usersIds
             });
             await _securityLogService.LogInfo(new SecurityLogArguments<LoggableAction>

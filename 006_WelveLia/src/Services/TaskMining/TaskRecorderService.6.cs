@@ -60,7 +60,7 @@ namespace WelveLia.Services.TaskMining
                     // true. An unlisted value changes nothing but is still audited.
                     switch (input.DarkRecorderMode.Value)
                     {
-                        case DarkRecorderMode.Disabled:
+                        case DarkRecorderMode.Off:
                             // Only flags that actually flip are recorded. The assignments below
                             // run regardless.
                             if (recorder.IsDarkRecorderEnabled)
@@ -74,7 +74,7 @@ namespace WelveLia.Services.TaskMining
                             recorder.IsDarkRecorderEnabled = false;
                             recorder.IsTickModeEnabled = false;
                             break;
-                        case DarkRecorderMode.TickMode:
+                        case DarkRecorderMode.Tick:
                             if (recorder.IsDarkRecorderEnabled)
                             {
                                 AddChange(changes, "IsDarkRecorderEnabled", recorder.IsDarkRecorderEnabled, false);
@@ -86,7 +86,7 @@ namespace WelveLia.Services.TaskMining
                             recorder.IsDarkRecorderEnabled = false;
                             recorder.IsTickModeEnabled = true;
                             break;
-                        case DarkRecorderMode.DarkMode:
+                        case DarkRecorderMode.Universal:
                             if (!recorder.IsDarkRecorderEnabled)
                             {
                                 AddChange(changes, "IsDarkRecorderEnabled", recorder.IsDarkRecorderEnabled, true);
@@ -124,7 +124,7 @@ namespace WelveLia.Services.TaskMining
 
         private async Task UnlinkFromOHSAsync(string departmentId, string positionId, string? employeeId, Guid UserId)
         {
-            IQueryable<TaskRecorder> query = _dbContext.TaskRecorders.Where(recorder => recorder.LinkedToOhsStatus == LinkedToOhsStatusType.Linked);
+            IQueryable<TaskRecorder> query = _dbContext.TaskRecorders.Where(recorder => recorder.LinkedToOhsStatus == LinkedToOhsStatusType.LinkedToOhs);
             TaskRecorderOhsUpdateType updateType;
             string description;
             // Filtering needs both department and position, and an employee narrows it further. If
@@ -137,12 +137,12 @@ namespace WelveLia.Services.TaskMining
                     query = query.Where(recorder => recorder.EmployeeId == employeeId);
                 }
 
-                updateType = TaskRecorderOhsUpdateType.EmployeesPositionsMoved;
+                updateType = TaskRecorderOhsUpdateType.RecordersUnlinkedFromOhs;
                 description = "Ohs entries moved. Recorders link to OHS is broken.";
             }
             else
             {
-                updateType = TaskRecorderOhsUpdateType.All;
+                updateType = TaskRecorderOhsUpdateType.RecordersUnlinkedFromOhs;
                 description = "All recorders link to OHS is broken.";
             }
 
@@ -156,7 +156,7 @@ namespace WelveLia.Services.TaskMining
 
             foreach (var recorder in recorders)
             {
-                recorder.LinkedToOhsStatus = LinkedToOhsStatusType.Unlinked;
+                recorder.LinkedToOhsStatus = LinkedToOhsStatusType.NotLinkedToOhs;
                 // Ids are cleared to empty strings, not null.
                 recorder.DepartmentId = "";
                 recorder.PositionId = "";
@@ -169,7 +169,7 @@ namespace WelveLia.Services.TaskMining
             List<Guid> messageToUsers = new List<Guid>() { UserId };
             // The update type name is sent as the description. The title is left empty.
             await _notificationService.AddNotification(new(){
-                Type = NotificationType.TaskRecorderUpdate,
+                Type = NotificationType.TaskRecorderOhs,
                 Title = "",
                 Description = updateType.ToString(),
                 ToUsers = messageToUsers

@@ -37,7 +37,7 @@ public partial class TaskRecorderService : ITaskRecorderService
         recorder.Position = request.PositionValue;
         recorder.EmployeeId = request.EmployeeId;
         recorder.Employee = request.EmployeeValue;
-        recorder.LinkedToOhsStatus = LinkedToOhsStatusType.Linked;
+        recorder.LinkedToOhsStatus = LinkedToOhsStatusType.LinkedToOhs;
 
         // This save runs before the schedule, the notification and the audit entry, so a failed
         // save stops all three.
@@ -52,7 +52,7 @@ public partial class TaskRecorderService : ITaskRecorderService
         {
             Type = NotificationType.TaskRecorderOhs,
             Title = recorder.Name,
-            Description = TaskRecorderOhsUpdateType.Linked.ToString(),
+            Description = TaskRecorderOhsUpdateType.RecorderLinkedToOhs.ToString(),
             ToUsers = toUsers
         });
 
@@ -75,13 +75,13 @@ public partial class TaskRecorderService : ITaskRecorderService
     public async Task BreakOhsLinkForRecordersWithDepartment(string departmentId, Guid UserId)
     {
         var recorders = await context.TaskRecorders
-            .Where(r => r.LinkedToOhsStatus != LinkedToOhsStatusType.NotLinked && r.DepartmentId == departmentId)
+            .Where(r => r.LinkedToOhsStatus != LinkedToOhsStatusType.NotLinkedToOhs && r.DepartmentId == departmentId)
             .ToListAsync();
 
         foreach (var r in recorders)
         {
             r.DepartmentId = "";
-            r.LinkedToOhsStatus = LinkedToOhsStatusType.ToImplement;
+            r.LinkedToOhsStatus = LinkedToOhsStatusType.OhsLinkBroken;
         }
 
         await context.SaveChangesAsync();
@@ -95,7 +95,7 @@ public partial class TaskRecorderService : ITaskRecorderService
         {
             Type = NotificationType.TaskRecorderOhs,
             Title = "",
-            Description = TaskRecorderOhsUpdateType.NotLinked.ToString(),
+            Description = TaskRecorderOhsUpdateType.RecorderUnlinkedFromOhs.ToString(),
             ToUsers = toUsers
         });
 
@@ -115,13 +115,13 @@ public partial class TaskRecorderService : ITaskRecorderService
     public async Task BreakOhsLinkForRecordersWithEmployee(string employeeId)
     {
         var recorders = await context.TaskRecorders
-            .Where(r => r.LinkedToOhsStatus != LinkedToOhsStatusType.NotLinked && r.EmployeeId == employeeId)
+            .Where(r => r.LinkedToOhsStatus != LinkedToOhsStatusType.NotLinkedToOhs && r.EmployeeId == employeeId)
             .ToListAsync();
 
         foreach (var r in recorders)
         {
             r.EmployeeId = "";
-            r.LinkedToOhsStatus = LinkedToOhsStatusType.ToImplement;
+            r.LinkedToOhsStatus = LinkedToOhsStatusType.OhsLinkBroken;
         }
 
         await context.SaveChangesAsync();

@@ -26,7 +26,7 @@ namespace WelveLia.Services.TaskMining
             foreach (var recorder in recorders)
             {
                 // Names and ids are both cleared, so no partial link to the structure remains.
-                recorder.LinkedToOhsStatus = global::WelveLia.Domain.TaskRecorder.Enums.LinkedToOhsStatusType.None;
+                recorder.LinkedToOhsStatus = global::WelveLia.Domain.TaskRecorder.Enums.LinkedToOhsStatusType.NotLinkedToOhs;
                 recorder.Department = "";
                 recorder.Position = "";
                 recorder.Employee = "";
@@ -45,15 +45,15 @@ namespace WelveLia.Services.TaskMining
 
             await this._notificationService.AddNotification(new NotificationCreateRequest
             {
-                Type = global::WelveLia.Domain.Common.Enums.NotificationType.TaskRecorderOhsUpdate,
+                Type = global::WelveLia.Domain.Common.Enums.NotificationType.TaskRecorderOhs,
                 Title = request.RecorderIds.Count == 1 ? recorders[0].Name : "",
-                Description = request.RecorderIds.Count != 1 ? global::WelveLia.Domain.TaskRecorder.Enums.TaskRecorderOhsUpdateType.TaskRecordersUnlinkedFromOhs.ToString() : global::WelveLia.Domain.TaskRecorder.Enums.TaskRecorderOhsUpdateType.TaskRecordersLinkedToOhs.ToString(),
+                Description = request.RecorderIds.Count != 1 ? global::WelveLia.Domain.TaskRecorder.Enums.TaskRecorderOhsUpdateType.RecordersUnlinkedFromOhs.ToString() : global::WelveLia.Domain.TaskRecorder.Enums.TaskRecorderOhsUpdateType.RecordersLinkedToOhs.ToString(),
                 ToUsers = new List<Guid>() { UserId }
             });
 
             await this._securityAuditService.LogInfo<LoggableAction>(new SecurityLogArguments<LoggableAction>
             {
-                Action = LoggableAction.Modify,
+                Action = LoggableAction.Update,
                 ActionResult = AuditOperationResult.Success,
                 Resource = "TaskRecorder",
                 Message = $"Recorders with ids {string.Join(", ", recorders.Select(r => r.Id))} unlinked from OHS."
@@ -66,29 +66,29 @@ namespace WelveLia.Services.TaskMining
         {
             // Recorders with status None are left out, so deliberately unlinked recorders never
             // become Broken.
-            var recorders = await this._context.TaskRecorders.Where(x => x.LinkedToOhsStatus != global::WelveLia.Domain.TaskRecorder.Enums.LinkedToOhsStatusType.None && x.PositionId == positionId).ToListAsync();
+            var recorders = await this._context.TaskRecorders.Where(x => x.LinkedToOhsStatus != global::WelveLia.Domain.TaskRecorder.Enums.LinkedToOhsStatusType.NotLinkedToOhs && x.PositionId == positionId).ToListAsync();
 
             foreach (var recorder in recorders)
             {
                 // Only the position id is cleared. Department, employee and the stored names stay,
                 // and the Broken status marks the recorder apart from one with status None.
                 recorder.PositionId = "";
-                recorder.LinkedToOhsStatus = global::WelveLia.Domain.TaskRecorder.Enums.LinkedToOhsStatusType.Broken;
+                recorder.LinkedToOhsStatus = global::WelveLia.Domain.TaskRecorder.Enums.LinkedToOhsStatusType.OhsLinkBroken;
             }
 
             await this._context.SaveChangesAsync();
 
             await this._notificationService.AddNotification(new NotificationCreateRequest
             {
-                Type = global::WelveLia.Domain.Common.Enums.NotificationType.TaskRecorderOhsUpdate,
+                Type = global::WelveLia.Domain.Common.Enums.NotificationType.TaskRecorderOhs,
                 Title = "",
-                Description = global::WelveLia.Domain.TaskRecorder.Enums.TaskRecorderOhsUpdateType.TaskRecordersLinkBroken.ToString(),
+                Description = global::WelveLia.Domain.TaskRecorder.Enums.TaskRecorderOhsUpdateType.RecordersUnlinkedFromOhs.ToString(),
                 ToUsers = new List<Guid>() { UserId }
             });
 
             await this._securityAuditService.LogInfo<LoggableAction>(new SecurityLogArguments<LoggableAction>
             {
-                Action = LoggableAction.Modify,
+                Action = LoggableAction.Update,
                 ActionResult = AuditOperationResult.Success,
                 Resource = "TaskRecorder",
                 Message = $"Recorders with ids {string.Join(", ", recorders.Select(r => r.Id))} link to OHS is broken."

@@ -28,16 +28,16 @@ namespace WelveLia.Services.TaskMining.Markup;
         }
         
         /// <summary>
-        /// Only the EventAndAction type is built here; any other type throws, so adding a type
+        /// Only the MatchEventsAndActions type is built here; any other type throws, so adding a type
         /// means adding a case.
         /// </summary>
         public async Task<ILogMarkupAlgorithm> GetAlgorithm(TaskRecorderProject project, GrayLog grayLog)
         {
-            var markupSettingsType = MarkupType.EventAndAction;
+            var markupSettingsType = MarkupType.MatchEventsAndActions;
 
             switch (markupSettingsType)
             {
-                case MarkupType.EventAndAction:
+                case MarkupType.MatchEventsAndActions:
 
                     ProcessSearchSettings searchSettings2;
 

@@ -8,5 +8,7 @@ public enum MarkupType
 {
     MatchActions = 0,
     MatchEvents = 1,
-    MatchEventsAndActions = 2
+    MatchEventsAndActions = 2,
+    Step = 3,
+    SearchBySeries = 4
 }

@@ -129,7 +129,7 @@ public class AutomationCandidateExportService
             },
             default);
         await _ttvMilestoneRecorder.RecordFirstOccurrence(
-            candidateDetails.Id, TtvMilestoneType.ExportProduced, cancellationToken);
+            candidateDetails.Id, TtvMilestoneType.RpaDasExported, cancellationToken);
 
         return memoryStream.ToArray();
     }

@@ -51,5 +51,14 @@ namespace WelveLia.Services.TaskMining
 
             return processSearchSettings;
         }
+
+        // Middle value of the sorted list; an even count averages the two middle values, an empty list gives 0.
+        private static T Median<T>(List<T> values) where T : System.Numerics.INumber<T>
+        {
+            if (values.Count == 0) return T.Zero;
+            values.Sort();
+            var mid = values.Count / 2;
+            return values.Count % 2 == 1 ? values[mid] : (values[mid - 1] + values[mid]) / T.CreateChecked(2);
+        }
     }
 }

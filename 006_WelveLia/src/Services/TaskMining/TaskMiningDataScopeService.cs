@@ -15,7 +15,7 @@ public class TaskMiningDataScopeService(IAccessEvaluationService accessEvaluatio
     public async Task<IReadOnlySet<string>?> GetAllowedDepartmentsAsync(UserDto user, CancellationToken cancellationToken) =>
         await _accessEvaluationService.GetAccessibleResourceIdsAsync(
             user,
-            AccessRuleResourceType.TaskMiningDepartment,
+            AccessRuleResourceType.Departments,
             AccessRole.Read,
             cancellationToken);
 }

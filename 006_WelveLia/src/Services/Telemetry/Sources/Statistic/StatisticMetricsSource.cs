@@ -109,7 +109,7 @@ internal sealed class StatisticMetricsSource : IAnalyticMetricsSource, IScopedSe
             AppVersion = appVersion,
             ExportDate = exportDate,
             FirstBusinessProcessRegistryExportedAt = await _telemetryDbContext.TtvMilestones
-                .Where(milestone => milestone.EntityId == Guid.Empty && milestone.MilestoneType == TtvMilestoneType.FirstBusinessProcessRegistryExported)
+                .Where(milestone => milestone.EntityId == Guid.Empty && milestone.MilestoneType == TtvMilestoneType.BusinessProcessRegistryExported)
                 .Select(milestone => (DateTime?)milestone.OccurredAt)
                 .SingleOrDefaultAsync(cancelToken),
             CurrentAnalyticsVersion = analyticsVersion,

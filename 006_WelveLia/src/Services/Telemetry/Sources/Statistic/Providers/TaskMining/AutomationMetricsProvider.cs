@@ -1,5 +1,6 @@
 using WelveLia.Common.Interfaces;
 using WelveLia.Domain.Core.Telemetry.Enums;
+using WelveLia.Domain.Core.Telemetry.Entities;
 using WelveLia.Domain.TaskRecorder.Entities;
 using WelveLia.Domain.TaskRecorder.Enums;
 using WelveLia.Infrastructure.Persistence.Context;
@@ -64,7 +65,7 @@ public class AutomationMetricsProvider : IAnalyticMetricsProvider<AutomationMetr
         // --- 6.6 / 6.7: выгрузки RPA-спеки
         var rpaMilestones = await _telemetryDbContext.TtvMilestones
             .AsNoTracking()
-            .Where(milestone => (int)milestone.MilestoneType == (int)TtvMilestoneType.RpaExported)
+            .Where(milestone => (int)milestone.MilestoneType == (int)TtvMilestoneType.RpaDasExported)
             .ToListAsync(token);
 
         // rpaTotal feeds both the Automation total and the funnel's RpaSpecExported stage.

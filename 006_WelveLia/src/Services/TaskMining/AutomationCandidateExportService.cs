@@ -7,7 +7,6 @@ using Microsoft.Extensions.Logging;
 using WelveLia.Application.Exceptions;
 using WelveLia.Domain.Core.Audit.Enums;
 using WelveLia.Domain.Core.Telemetry.Entities;
-using WelveLia.Domain.Export;
 using WelveLia.Domain.TaskRecorder.Entities;
 using WelveLia.OpenXMLTools.Extensions;
 using WelveLia.Models.Audit;
@@ -130,7 +129,7 @@ public class AutomationCandidateExportService
             },
             default);
         await _ttvMilestoneRecorder.RecordFirstOccurrence(
-            candidateDetails.Id, TtvMilestoneType.ExportProduced, cancellationToken);
+            candidateDetails.Id, TtvMilestoneType.RpaDasExported, cancellationToken);
 
         return memoryStream.ToArray();
     }

@@ -1,48 +1,24 @@
-using GPT.AI.Core.Classifications;
-using GPT.Core.Extensions;
-using GPT.Core.Interfaces.Ai.PromptableObjects;
 using GPT.Core.Models;
 using Mapster;
 using Microsoft.EntityFrameworkCore;
-using WelveLia.Application.Services.Rpa.Abstract;
 using WelveLia.ChromiumCore;
 using WelveLia.Domain.Common.Entities;
-using WelveLia.Domain.Common.Entities.LicenseApi;
 using WelveLia.Domain.Common.Enums;
 using WelveLia.Domain.Common.Extensions;
-using WelveLia.Domain.Common.ValueObjects.ProcessModelDetail;
 using WelveLia.Domain.Identity.Enums;
 using WelveLia.Domain.ProcessModeling.Aggregates;
-using WelveLia.Domain.ProcessModeling.Aggregates.Нotations;
-using WelveLia.Domain.ProcessModeling.Entities.ContentExtensions;
 using WelveLia.Domain.ProcessModeling.Enums;
-using WelveLia.Domain.TaskMining.NotationElements.MappingElements;
 using WelveLia.Domain.TaskRecorder.Constants;
 using WelveLia.Domain.TaskRecorder.Entities;
 using WelveLia.Domain.TaskRecorder.Entities.ProcessGraph;
 using WelveLia.Domain.TaskRecorder.Enums;
-using WelveLia.Domain.TaskRecorder.Services.Utils;
 using WelveLia.InputModels.TaskRecorder;
-using WelveLia.PlayerRuntime.Contracts.Models;
-using WelveLia.Services.Common.Constants;
 using WelveLia.Services.Interfaces.Core.Identity.Users;
-using WelveLia.Services.Interfaces.Core.Shell;
-using WelveLia.Services.TaskMining.ExternalServices.TaskRecorder.Enums;
-using WelveLia.Services.TaskMining.ExternalServices.TaskRecorder.Extensions;
-using WelveLia.Services.TaskMining.ExternalServices.TaskRecorder.Providers;
 using WelveLia.Services.TaskMining.Interfaces;
-using WelveLia.Shared.Abstractions.Enums;
 using WelveLia.Shared.TaskMining;
-using WelveLia.Shared.TaskMining.ExecutionAuditModels;
-using WelveLia.Shared.TaskMining.StepExtractor;
-using WelveLia.Shared.TaskMining.StepExtractorModels;
-using WelveLia.ViewModels.Common.ValueObjects;
 using WelveLia.ViewModels.TaskRecorder;
 using System.IO.Compression;
-using static WelveLia.Shared.TaskMining.StepExtractorModels.Constants;
-using StepExtractorModels = WelveLia.Shared.TaskMining.StepExtractorModels;
 using NReco.Csv;
-using RpaActionType = WelveLia.Shared.TaskMining.RpaActionType;
 
 namespace WelveLia.Services.TaskMining
 {

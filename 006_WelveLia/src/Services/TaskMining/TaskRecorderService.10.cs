@@ -4,71 +4,30 @@ using Hangfire.Common;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.IdentityModel.Tokens;
-using WelveLia.AppContext.Services.Interfaces;
 using WelveLia.Application.Exceptions;
-using WelveLia.Application.HangfireExtensions;
-using WelveLia.AzureOpenAI;
-using WelveLia.Common.Constants;
 using WelveLia.Common.Extensions;
 using WelveLia.Common.Helpers;
-using WelveLia.Constants;
-using WelveLia.Constants.Constants;
 using WelveLia.Domain.Common.Entities;
 using WelveLia.Domain.Common.Enums;
 using WelveLia.Domain.Core.Audit.Enums;
-using WelveLia.Domain.Managing.Entities;
-using WelveLia.Domain.Models.Audit;
-using WelveLia.Domain.Rewards.Constants;
-using WelveLia.Domain.Rewards.Entities;
-using WelveLia.Domain.Rewards.Enums;
-using WelveLia.Domain.Roles.Constants;
 using WelveLia.Domain.TaskRecorder.Constants;
 using WelveLia.Domain.TaskRecorder.Entities;
 using WelveLia.Domain.TaskRecorder.Enums;
-using WelveLia.Domain.TaskRecorder.Exceptions;
 using WelveLia.Extensions;
 using WelveLia.Helpers;
 using WelveLia.Hubs;
 using WelveLia.InputModels;
-using WelveLia.InputModels.Managing;
-using WelveLia.InputModels.Rewards;
 using WelveLia.InputModels.TaskRecorder;
 using WelveLia.Models;
 using WelveLia.Models.Audit;
-using WelveLia.OutputModels;
-using WelveLia.Persistence.Contexts;
 using WelveLia.PmmTools;
-using WelveLia.Public.OpenProcess.Client;
-using WelveLia.Public.OpenProcess.ViewModels.Case;
-using WelveLia.Public.OpenProcess.ViewModels.CorporateMemory;
-using WelveLia.Public.OpenProcess.ViewModels.InputModels;
-using WelveLia.Services.ConfigurationService.Interfaces;
-using WelveLia.Services.Helpers.Interfaces;
 using WelveLia.Services.Interfaces;
 using WelveLia.Services.Interfaces.Audit;
-using WelveLia.Services.Interfaces.TaskMining;
-using WelveLia.Services.Interfaces.AI;
-using WelveLia.Services.OpenProcess.Interfaces;
-using WelveLia.Services.Roles.Interfaces;
-using WelveLia.Services.TaskMining.Helpers;
 using WelveLia.Services.TaskMining.Interfaces;
 using WelveLia.SerializationTypes;
-using WelveLia.Services.TaskMining.Options;
 using WelveLia.ViewModels;
-using WelveLia.ViewModels.Common;
-using WelveLia.ViewModels.FileStorage.Objects;
-using WelveLia.ViewModels.Managing;
 using WelveLia.ViewModels.TaskRecorder;
 using WelveLia.Domain.TaskRecorder;
-using Role = WelveLia.Domain.Roles.Entities.Role;
-using TaskRecorderOptions = WelveLia.Domain.Common.Entities.TaskRecorderOptions;
-using WelveLia.ViewModels.TaskRecorder.Notifications;
-using AppMinerRecordInformation.Notifications;
-using WelveLia.Extensions.Authorization;
-using WelveLia.Extensions.DatabaseMigration;
-using WelveLia.Public.OpenProcess.ViewModels.BusinessProcess;
-using WelveLia.ViewModels.Rewards;
-using static WelveLia.Constants.SettingKeys.Language;
 using ChangedParameterRecord = WelveLia.SerializationTypes.ChangedParameterRecord;
 
 namespace WelveLia.Services.TaskMining;
@@ -186,7 +145,7 @@ public partial class TaskRecorderService : ITaskRecorderService
             searchId = oldId;
         }
         // Only recorders whose OHS link is Linked are moved.
-        var recorders = await _context.TaskRecorders.Where(recorder => recorder.LinkedToOhsStatus == OhsConnectionStatus.Linked && recorder.DepartmentId == searchId).ToListAsync();
+        var recorders = await _context.TaskRecorders.Where(recorder => recorder.LinkedToOhsStatus == LinkedToOhsStatusType.LinkedToOhs && recorder.DepartmentId == searchId).ToListAsync();
         foreach (var recorder in recorders)
         {
             if (recorder.DepartmentId != departmentId)
@@ -206,9 +165,9 @@ public partial class TaskRecorderService : ITaskRecorderService
         await _notificationService.AddNotification(new NotificationCreateRequest()
         {
             ToUsers = [UserId],
-            Type = NotificationType.TaskRecorder,
+            Type = NotificationType.TaskRecorderOhs,
             Title = "",
-            Description = TaskRecorderOhsUpdateType.DepartmentUpdate.ToString()
+            Description = TaskRecorderOhsUpdateType.RecordersOhsDataUpdated.ToString()
         });
         
         await _securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>

@@ -13,31 +13,13 @@ using QLicenseCore;
 using WelveLia.Common;
 using WelveLia.Models;
 using WelveLia.Models.Audit;
-using WelveLia.Common.Models;
-using WelveLia.Constants;
-using WelveLia.Shared.Utilities;
-using CO = WelveLia.Constants.AppConstants;
-using WelveLia.Domain.Shared.Audit.Enums;
 using WelveLia.Domain.Core.Audit.Entities;
 using WelveLia.Domain.Core.Audit.Enums;
-using WelveLia.Domain.Core.Email.Events;
-using WelveLia.Domain.Core.Lookups.Events;
-using WelveLia.Domain.Core.Lookups.Entities;
 using WelveLia.Domain.TaskRecorder.Entities;
 using WelveLia.Domain.TaskRecorder.Enums;
-using WelveLia.InputModels.Permissions;
 using WelveLia.Services.Interfaces;
 using WelveLia.Services.Interfaces.Audit;
 using WelveLia.Services.TaskMining.Interfaces;
-using WelveLia.Services.Helpers.FileHandler.Interfaces;
-using WelveLia.Services.Helpers.ExcelHelper;
-using WelveLia.Domain.IdentityDomain.Interfaces;
-using WelveLia.Services.Interfaces.Lookups;
-using WelveLia.Services.TaskRecorders.Interfaces;
-using WelveLia.Security.CryptoHelper;
-using WelveLia.Equations.EquationFunctions;
-using WelveLia.Equations.EquationFunctions.Interfaces;
-using WelveLia.ChromiumCore.Interfaces;
 using Microsoft.EntityFrameworkCore.Storage;
 using WelveLia.Domain.Common.Enums;
 
@@ -59,7 +41,7 @@ namespace WelveLia.Services.TaskMining
                 searchId = oldId;
             }
             // Recorders with any other OHS link status are never touched.
-            var recorders = await _context.TaskRecorders.Where(recorder => recorder.LinkedToOhsStatus == TaskRecorderLinkOhsStatus.Linked && recorder.EmployeeId == searchId).ToListAsync();
+            var recorders = await _context.TaskRecorders.Where(recorder => recorder.LinkedToOhsStatus == LinkedToOhsStatusType.LinkedToOhs && recorder.EmployeeId == searchId).ToListAsync();
             foreach (var recorder in recorders)
             {
                 if (recorder.EmployeeId != employeeId)
@@ -81,9 +63,9 @@ namespace WelveLia.Services.TaskMining
 
             await _notificationService.AddNotification(new NotificationCreateRequest
             {
-                Type = NotificationType.OhsEmailNotification,
+                Type = NotificationType.TaskRecorderOhs,
                 Title = "",
-                Description = TaskRecorderOhsUpdateType.Employee.ToString(),
+                Description = TaskRecorderOhsUpdateType.RecordersOhsDataUpdated.ToString(),
                 ToUsers = toUserIds
             });
 
@@ -91,7 +73,7 @@ namespace WelveLia.Services.TaskMining
             // employee updated."; with no matches the id list is empty.
             await _securityLogService.LogInfo(new SecurityLogArguments<LoggableAction>
             {
-                Action = LoggableAction.TaskRecorderUpdated,
+                Action = LoggableAction.Update,
                 ActionResult = AuditOperationResult.Success,
                 Resource = "TaskRecorder",
                 Message = $"Recorders with ids {string.Join(", ", recorders.Select(r => r.Id))} OHS employee updated."
@@ -110,7 +92,7 @@ namespace WelveLia.Services.TaskMining
             {
                 searchId = oldId;
             }
-            var recorders = await _context.TaskRecorders.Where(recorder => recorder.LinkedToOhsStatus == TaskRecorderLinkOhsStatus.Linked && recorder.PositionId == searchId).ToListAsync();
+            var recorders = await _context.TaskRecorders.Where(recorder => recorder.LinkedToOhsStatus == LinkedToOhsStatusType.LinkedToOhs && recorder.PositionId == searchId).ToListAsync();
             foreach (var recorder in recorders)
             {
                 if (recorder.PositionId != positionId)
@@ -131,15 +113,15 @@ namespace WelveLia.Services.TaskMining
 
             await _notificationService.AddNotification(new NotificationCreateRequest
             {
-                Type = NotificationType.OhsEmailNotification,
+                Type = NotificationType.TaskRecorderOhs,
                 Title = "",
-                Description = TaskRecorderOhsUpdateType.Employee.ToString(),
+                Description = TaskRecorderOhsUpdateType.RecordersOhsDataUpdated.ToString(),
                 ToUsers = toUserIds
             });
 
             await _securityLogService.LogInfo(new SecurityLogArguments<LoggableAction>
             {
-                Action = LoggableAction.TaskRecorderUpdated,
+                Action = LoggableAction.Update,
                 ActionResult = AuditOperationResult.Success,
                 Resource = "TaskRecorder",
                 Message = $"Recorders with ids {string.Join(", ", recorders.Select(r => r.Id))} OHS position updated."

@@ -12,31 +12,12 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Localization;
 using Npgsql;
 using NReco.Csv;
-using WelveLia.Bootstrapper;
-using WelveLia.Bootstrapper.Extensions;
-using WelveLia.Domain.JobManagement.Entities;
 using WelveLia.Domain.TaskRecorder.Entities;
 using WelveLia.Domain.TaskRecorder.Entities.Calendar;
-using WelveLia.Domain.TaskRecorder.Entities.Details;
 using WelveLia.Hubs;
-using WelveLia.Hubs.Interfaces;
-using WelveLia.InputModels.ControlPanel.TaskRecorder;
-using WelveLia.InputModels.Log;
 using WelveLia.InputModels.TaskRecorder;
-using WelveLia.PmmCore.Controllers.Strings;
-using WelveLia.Repositories.Interfaces;
-using WelveLia.Services.AppMetadata.Interfaces;
-using WelveLia.Services.Identity.Interfaces;
-using WelveLia.Services.Job.Interfaces;
-using WelveLia.Services.Task.Interfaces;
-using WelveLia.Services.TaskMining.BackgroundTasks.DataUpload;
-using WelveLia.Services.TaskMining.Extensions;
 using WelveLia.Services.TaskMining.Interfaces;
-using WelveLia.SignalR.Model;
-using WelveLia.Shared.CustomTypes;
-using WelveLia.ViewModels.AppMetadata;
 using WelveLia.ViewModels.TaskRecorder;
-using CreationContext = WelveLia.ViewModels.TaskRecorder.CreationContext;
 
 namespace WelveLia.Services.TaskMining
 {

@@ -1,22 +1,17 @@
 using EntityFrameworkCore.Triggered;
 using Microsoft.EntityFrameworkCore;
 using WelveLia.Application.Exceptions;
-using WelveLia.Application.Models.TaskRecorder;
 using WelveLia.Domain.Common.Enums;
 using WelveLia.Domain.Core.Audit.Enums;
-using WelveLia.Domain.OHS.Entities;
 using WelveLia.Domain.TaskMining.Entities;
 using WelveLia.Domain.TaskRecorder.Entities;
 using WelveLia.Domain.TaskRecorder.Enums;
 using WelveLia.InputModels;
 using WelveLia.Models.Audit;
-using WelveLia.OutputModels;
-using WelveLia.PmmCore.Interfaces;
 using WelveLia.Services.Interfaces;
 using WelveLia.Services.Interfaces.Audit;
 using WelveLia.Services.TaskMining.Interfaces;
 using System.Linq.Expressions;
-using TaskMiningInputModels = WelveLia.InputModels.TaskMining;
 
 namespace WelveLia.Services.TaskMining;
 
@@ -42,7 +37,7 @@ public partial class TaskRecorderService : ITaskRecorderService
         recorder.Position = request.PositionValue;
         recorder.EmployeeId = request.EmployeeId;
         recorder.Employee = request.EmployeeValue;
-        recorder.LinkedToOhsStatus = LinkedToOhsStatusType.Linked;
+        recorder.LinkedToOhsStatus = LinkedToOhsStatusType.LinkedToOhs;
 
         // This save runs before the schedule, the notification and the audit entry, so a failed
         // save stops all three.
@@ -57,7 +52,7 @@ public partial class TaskRecorderService : ITaskRecorderService
         {
             Type = NotificationType.TaskRecorderOhs,
             Title = recorder.Name,
-            Description = TaskRecorderOhsUpdateType.Linked.ToString(),
+            Description = TaskRecorderOhsUpdateType.RecorderLinkedToOhs.ToString(),
             ToUsers = toUsers
         });
 
@@ -80,13 +75,13 @@ public partial class TaskRecorderService : ITaskRecorderService
     public async Task BreakOhsLinkForRecordersWithDepartment(string departmentId, Guid UserId)
     {
         var recorders = await context.TaskRecorders
-            .Where(r => r.LinkedToOhsStatus != LinkedToOhsStatusType.NotLinked && r.DepartmentId == departmentId)
+            .Where(r => r.LinkedToOhsStatus != LinkedToOhsStatusType.NotLinkedToOhs && r.DepartmentId == departmentId)
             .ToListAsync();
 
         foreach (var r in recorders)
         {
             r.DepartmentId = "";
-            r.LinkedToOhsStatus = LinkedToOhsStatusType.ToImplement;
+            r.LinkedToOhsStatus = LinkedToOhsStatusType.OhsLinkBroken;
         }
 
         await context.SaveChangesAsync();
@@ -100,7 +95,7 @@ public partial class TaskRecorderService : ITaskRecorderService
         {
             Type = NotificationType.TaskRecorderOhs,
             Title = "",
-            Description = TaskRecorderOhsUpdateType.NotLinked.ToString(),
+            Description = TaskRecorderOhsUpdateType.RecorderUnlinkedFromOhs.ToString(),
             ToUsers = toUsers
         });
 
@@ -120,13 +115,13 @@ public partial class TaskRecorderService : ITaskRecorderService
     public async Task BreakOhsLinkForRecordersWithEmployee(string employeeId)
     {
         var recorders = await context.TaskRecorders
-            .Where(r => r.LinkedToOhsStatus != LinkedToOhsStatusType.NotLinked && r.EmployeeId == employeeId)
+            .Where(r => r.LinkedToOhsStatus != LinkedToOhsStatusType.NotLinkedToOhs && r.EmployeeId == employeeId)
             .ToListAsync();
 
         foreach (var r in recorders)
         {
             r.EmployeeId = "";
-            r.LinkedToOhsStatus = LinkedToOhsStatusType.ToImplement;
+            r.LinkedToOhsStatus = LinkedToOhsStatusType.OhsLinkBroken;
         }
 
         await context.SaveChangesAsync();

@@ -10,4 +10,11 @@ public partial class StateToProjectionProfile : IRegister
     public StateToProjectionProfile()
     {
     }
+
+    /// <summary>
+    /// No state type is adapted to a projection through Mapster yet, so nothing is configured.
+    /// </summary>
+    public void Register(TypeAdapterConfig config)
+    {
+    }
 }

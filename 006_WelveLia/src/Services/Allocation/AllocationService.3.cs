@@ -281,11 +281,4 @@ public partial class AllocationService : IAllocationService, IScopedService
 
         return enrichedItems.AsReadOnly();
     }
-
-    private partial record InternalAllocationValidationEntry(
-        decimal FteValue,
-        Guid MapId,
-        string MapTitle,
-        LTree ProcessPath,
-        byte ProcessLevel);
 }

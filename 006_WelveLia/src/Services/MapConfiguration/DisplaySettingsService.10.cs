@@ -15,21 +15,17 @@ using System.Linq.Expressions;
 namespace WelveLia.Services.MapConfiguration
 {
     /// <summary>Настройки оформления нотации и пресетов отображения.</summary>
-    public partial class DisplaySettingsService(
-        IStaticRulesService staticRulesService,
-        WelveLiaDbContext dbContext,
-        IStringLocalizer<MapConfigurationResource> localizer,
-        IAccessEvaluationService accessEvaluationService) : IDisplaySettingsService, IScopedService
+    public partial class DisplaySettingsService : IDisplaySettingsService, IScopedService
     {
         public async Task<NotationWithElementsDto> GetNotationWithElementsDto(UserDto user, CancellationToken cancellationToken, int notationId)
         {
-            var notations = staticRulesService.GetNotations();
-            var notation = await dbContext.Notations.Where(p => p.Id == notationId).Select(p => new { p.Name, p.IsRulesActive })
-                .FirstOrDefaultAsync(cancellationToken) ?? throw new NotFoundException(localizer["NotationNotFound"]);
+            var notations = _staticRulesService.GetNotations();
+            var notation = await _dbContext.Notations.Where(p => p.Id == notationId).Select(p => new { p.Name, p.IsRulesActive })
+                .FirstOrDefaultAsync(cancellationToken) ?? throw new NotFoundException(_localizer["NotationNotFound"]);
 
             // A notation that exists in the database but is not among the notations from
             // staticRulesService is reported as not found, with the same message as a missing row.
-            if (!notations.ContainsNotation(notation.Name)) throw new NotFoundException(localizer["NotationNotFound"]);
+            if (!notations.ContainsNotation(notation.Name)) throw new NotFoundException(_localizer["NotationNotFound"]);
 
             var elementLevelSettingsIds = await GetLevelSettingsNotationIds(cancellationToken, null);
             var templateLevelSettingsIds = await GetLevelSettingsNotationElementIds(cancellationToken);
@@ -46,7 +42,7 @@ namespace WelveLia.Services.MapConfiguration
             // With no node template ids the access service is not called, and every node template
             // gets an empty operation set.
             var operations = nodeTemplateIds.NotEmpty()
-                ? await accessEvaluationService.GetOperationsOnResources(user, AccessRuleResourceType.NodeTemplates, nodeTemplateIds, false, cancellationToken)
+                ? await _accessEvaluationService.GetOperationsOnResources(user, AccessRuleResourceType.NodeTemplates, nodeTemplateIds, false, cancellationToken)
                 : [];
 
             var nodeDtos = GetNodeTemplateDtos(nodeInnerDtos, propertyTemplateNodeTemplateIds, operations);
@@ -54,7 +50,7 @@ namespace WelveLia.Services.MapConfiguration
             // Rule activity needs both the lowercased name in MANAGED_NOTATION_NAMES and "rule"
             // among the notation features. The stored IsRulesActive flag is passed on separately
             // and does not enter this check.
-            var isRuleActive = MANAGED_NOTATION_NAMES.Contains(notation.Name.ToLower()) && staticRulesService.GetNotationsFeature().Contains("rule");
+            var isRuleActive = MANAGED_NOTATION_NAMES.Contains(notation.Name.ToLower()) && _staticRulesService.GetNotationsFeature().Contains("rule");
 
             var notationConnectors = await GetNotationConnectors(cancellationToken, p => p.NotationId == notationId);
             var result = GetNotationWithElementsDto(notationId, notation.Name, notation.IsRulesActive, isRuleActive, innerDtos,

@@ -158,8 +158,8 @@ public class MapReferencedHandler : IDomainEventHandler<MapReferenced>
             {
                 await _treeNotification.NotifyMapMovedAsync(
                     capturedPreviousNestedMapId,
-                    parentMapId: e.AggregateId,
-                    layoutId: null,
+                    oldParentMapId: e.AggregateId,
+                    newParentMapId: null,
                     treeType: TreeType.Analytic,
                     ct: innerCt);
             });
@@ -170,8 +170,8 @@ public class MapReferencedHandler : IDomainEventHandler<MapReferenced>
                 {
                     await _treeNotification.NotifyMapMovedAsync(
                         capturedPreviousNestedMapId,
-                        parentMapId: e.AggregateId,
-                        layoutId: null,
+                        oldParentMapId: e.AggregateId,
+                        newParentMapId: null,
                         treeType: TreeType.Product,
                         ct: innerCt);
                 });

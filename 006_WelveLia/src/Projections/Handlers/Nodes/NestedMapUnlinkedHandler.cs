@@ -134,9 +134,9 @@ public class NestedMapUnlinkedHandler : IDomainEventHandler<NestedMapUnlinked>
             var capturedChildMapId = childMapId;
             var parentMapId = e.AggregateId;
             _postCommit.Enqueue(async postCt =>
-                await _treeNotification.NotifyMapMovedAsync(capturedChildMapId, parentMapId, null, TreeType.Analytics, postCt));
+                await _treeNotification.NotifyMapMovedAsync(capturedChildMapId, parentMapId, null, TreeType.Analytic, postCt));
             _postCommit.Enqueue(async postCt =>
-                await _treeNotification.NotifyMapMovedAsync(capturedChildMapId, parentMapId, null, TreeType.Business, postCt));
+                await _treeNotification.NotifyMapMovedAsync(capturedChildMapId, parentMapId, null, TreeType.Product, postCt));
         }
     }
 }

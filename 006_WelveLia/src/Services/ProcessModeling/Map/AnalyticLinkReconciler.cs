@@ -172,9 +172,9 @@ public class AnalyticLinkReconciler : IAnalyticLinkReconciler
             await _tree.AttachAnalyticAsync(mapId, attachedChildId, ct);
 
         foreach (var detachedChildId in toDetach)
-            await _treeNotification.NotifyMapMovedAsync(detachedChildId, mapId, null, Shared.Enums.TreeType.AnalystBusinessAnalyzeKM, ct);
+            await _treeNotification.NotifyMapMovedAsync(detachedChildId, mapId, null, Shared.Enums.TreeType.Analytic, ct);
 
         foreach (var attachedChildId in toAttach)
-            await _treeNotification.NotifyMapAddedAsync(attachedChildId, mapId, Shared.Enums.TreeType.AnalystBusinessAnalyzeKM, ct);
+            await _treeNotification.NotifyMapAddedAsync(attachedChildId, mapId, Shared.Enums.TreeType.Analytic, ct);
     }
 }

@@ -239,6 +239,21 @@ public partial class TreeMaterializerService : ITreeMaterializerService
     }
 
     /// <summary>
+    /// Puts the published map and its children (as published on publishBranchId) into the product
+    /// tree, each child's subtree under the map.
+    /// </summary>
+    public async Task MaterializePublishedMapAsync(Guid mapId, Guid publishBranchId, IReadOnlyCollection<Guid> childMapIds, CancellationToken ct)
+    {
+        await AcquireTreeLockAsync<ProductHierarchy>(ct);
+        await EnsurePathExistsAsync<ProductHierarchy>(mapId, ct);
+        if (childMapIds.Count == 0)
+            return;
+        await EnsurePathExistsAsync<ProductHierarchy>(childMapIds, ct);
+        await MoveSubtreeAsync<ProductHierarchy>(childMapIds.ToArray(), mapId, ct);
+        _logger.LogDebug("Materialized product tree for map {MapId} (branch {BranchId}), {Count} children", mapId, publishBranchId, childMapIds.Count);
+    }
+
+    /// <summary>
     /// Отсоединяет поддерево дочерней карты в дереве продуктов, если последняя
     /// опубликованная версия родителя (<paramref name="parentMapId"/>) создана из ветки
     /// <paramref name="branchId"/>.

@@ -3,21 +3,15 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Localization;
 using WelveLia.Application.Interfaces.Core.Security;
-using WelveLia.BusinessLogic.Models.Chromium.BusinessLogic.Models;
 using WelveLia.ChromiumCore;
 using WelveLia.ChromiumCore.Models;
 using WelveLia.Common.Extensions;
-using WelveLia.Domain.Configurations;
 using WelveLia.Infrastructure.Auth.ActionFilters;
 using WelveLia.Infrastructure.Auth.Licence;
 using WelveLia.Services.BusinessProcesses;
 using WelveLia.Services.Interfaces;
-using WelveLia.Services.Interfaces.Core.Identity.Roles;
 using WelveLia.Services.Interfaces.Core.Identity.Users;
-using WelveLia.Services.Interfaces.Core.Tags;
 using WelveLia.Services.ProcessModeling.Map.Export;
-using WelveLia.Services.ProjectCore.Async;
-using WelveLia.Shared.Configuration;
 using WelveLia.Shared.Enums;
 using WelveLia.UserAuth;
 using WelveLia.ViewModels.Map;
@@ -129,7 +123,7 @@ public class ExportApiController : ControllerBase
     /// ResourceAccess requires View rights on the business process for this action.
     /// </summary>
     [HttpPost, ActionName("map")]
-    [ResourceAccess(AccessRuleResourceType.BusinessProcess, AccessRole.View)]
+    [ResourceAccess(AccessRuleResourceType.BusinessProcess, AccessRole.Reader)]
     [ProducesResponseType(typeof(MapExportJobResponse), StatusCodes.Status202Accepted)]
     [ProducesResponseType(typeof(WelveLia.SerializationTypes.Responses.ErrorResponse), StatusCodes.Status403Forbidden)]
     public async Task<IActionResult> ExportToPmm(

@@ -5,12 +5,10 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.AI;
 using Microsoft.Extensions.Logging;
-using WelveLia.AI.Models.Datasets;
 using WelveLia.AI.Models.Discovery;
 using WelveLia.AI.Persistence;
 using WelveLia.AI.Services.Comparison;
 using WelveLia.AI.Services.Comparison.Monitoring;
-using WelveLia.AI.Services.Datasets;
 using WelveLia.AI.Services.Discovery;
 using WelveLia.AI.Services.Graph;
 using WelveLia.AI.Services.Intelligence;
@@ -165,7 +163,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         var hasAccess = await _accessGuard.HasAccessAsync(
             User,
             pipelineRun.BusinessProcessId,
-            AccessRole.View,
+            AccessRole.Reader,
             cancellationToken);
 
         if (!hasAccess)
@@ -219,7 +217,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         var hasAccess = await _accessGuard.HasAccessAsync(
             User,
             pipelineRun.BusinessProcessId,
-            AccessRole.View,
+            AccessRole.Reader,
             cancellationToken);
 
         if (!hasAccess)
@@ -280,7 +278,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         }
 
         if (!await _accessGuard.HasAccessAsync(
-                User, pipelineRun.BusinessProcessId, AccessRole.View, cancellationToken))
+                User, pipelineRun.BusinessProcessId, AccessRole.Reader, cancellationToken))
         {
             return Forbid();
         }
@@ -465,7 +463,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         }
 
         if (!await _accessGuard.HasAccessAsync(
-                User, pipelineRun.BusinessProcessId, AccessRole.View, cancellationToken))
+                User, pipelineRun.BusinessProcessId, AccessRole.Reader, cancellationToken))
         {
             return Forbid();
         }
@@ -541,7 +539,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         }
 
         if (!await _accessGuard.HasAccessAsync(
-                User, pipelineRun.BusinessProcessId, AccessRole.View, cancellationToken))
+                User, pipelineRun.BusinessProcessId, AccessRole.Reader, cancellationToken))
         {
             return Forbid();
         }
@@ -654,7 +652,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         }
 
         if (!await _accessGuard.HasAccessAsync(
-                User, pipelineRun.BusinessProcessId, AccessRole.View, cancellationToken))
+                User, pipelineRun.BusinessProcessId, AccessRole.Reader, cancellationToken))
         {
             return Forbid();
         }

@@ -18,14 +18,12 @@ using WelveLia.InputModels;
 using WelveLia.InputModels.Approvals;
 using WelveLia.Application.DTOs.ProcessModeling.Versioning;
 using WelveLia.Infrastructure.EventSourcing.Versioning;
-using WelveLia.Infrastructure.UserAuth;
 using WelveLia.SerializationTypes.Responses;
 using WelveLia.Services;
 using WelveLia.Services.Interfaces;
 using WelveLia.Services.Interfaces.Core.Identity.Users;
 using WelveLia.Shared.Enums;
 using WelveLia.UserAuth;
-using WelveLia.ViewModels.ProcessModeling.Lanes;
 
 namespace WelveLia.ApiControllers.Approval;
 
@@ -266,7 +264,7 @@ public class ProcessApprovalController : ControllerBase
     [ActionName("move-to-next-state")]
     [ProLicensedResource]
     [ProducesResponseType(StatusCodes.Status200OK)]
-    [ResourceAccess(AccessRuleResourceType.ProcessMap, AccessRole.Collaborator)]
+    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Editor)]
     public async Task<IActionResult> MoveToNextState(
         [FromBody] MoveToNextStateRequestDto request,
         CancellationToken cancellationToken)
@@ -289,7 +287,7 @@ public class ProcessApprovalController : ControllerBase
     [ProLicensedResource]
     [ActionName("modify-approver")]
     [ProducesResponseType(StatusCodes.Status200OK)]
-    [ResourceAccess(AccessRuleResourceType.ProcessMap, AccessRole.Collaborator)]
+    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Editor)]
     public async Task<IActionResult> ModifyApprover(
         [FromBody] ModifyApproverFullRequestDto request,
         CancellationToken cancellationToken)

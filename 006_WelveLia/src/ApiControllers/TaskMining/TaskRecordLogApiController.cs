@@ -12,13 +12,13 @@ using WelveLia.Infrastructure.Auth.Licence;
 using WelveLia.InputModels.TaskRecorder;
 using WelveLia.Models.EVVIVIOTaskRecorder;
 using WelveLia.Services.TaskMining.Interfaces;
-using WelveLia.Shared.Auth.Configuration;
-using WelveLia.Shared.Auth.Constants;
 using WelveLia.Shared.Constants;
 using WelveLia.Shared.Enums;
 using Swashbuckle.AspNetCore.Annotations;
 using IMapper = MapsterMapper.IMapper;
 using WelveLia.Infrastructure.Auth.ActionFilters;
+
+using PermissionsList = WelveLia.Shared.Constants.AccessRulesConstants.PermissionsKeys;
 
 namespace WelveLia.ApiControllers.TaskMining
 {
@@ -86,7 +86,7 @@ namespace WelveLia.ApiControllers.TaskMining
     [HttpPost]
     [BaseLicensedResource]
     [ActionName("add-log-to-project")]
-    [ResourceAccess(AccessRuleResourceType.Project, AccessRole.WriteExecute)]
+    [ResourceAccess(AccessRuleResourceType.TaskRecorderProjects, AccessRole.Editor)]
     [ProducesResponseType(StatusCodes.Status200OK)]
     public async Task<ActionResult> AddTaskRecordLogToProject([FromQuery] int[] logId,
       [FromQuery][ResourceId] Guid[] projectId)

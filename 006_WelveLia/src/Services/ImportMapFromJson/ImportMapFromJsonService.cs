@@ -64,7 +64,7 @@ public class ImportMapFromJsonService : IImportMapFromJsonService
             BranchId = dto.BranchId,
             ActionId = Guid.NewGuid(),
             ImportData = importData,
-            Format = PsFileFormat.JSON,
+            Format = PsFileFormat.json,
             TimeStamp = DateTime.UtcNow.Ticks
         };
 
@@ -105,7 +105,7 @@ public class ImportMapFromJsonService : IImportMapFromJsonService
 
         // This check runs last, so a missing map reports not-found before an access denial. Edit
         // rights are required.
-        var hasAccess = await _accessEvaluationService.IsResourceAccessible(user, AccessRuleResourceType.Map, AccessRole.EditorRW, dto.MapId.ToString(), cancellationToken);
+        var hasAccess = await _accessEvaluationService.IsResourceAccessible(user, AccessRuleResourceType.Map, AccessRole.Editor, dto.MapId.ToString(), cancellationToken);
         if (!hasAccess)
             throw new CustomException(_localizer["AccessDenied"], null, HttpStatusCode.InternalServerError);
     }

@@ -62,7 +62,7 @@ public abstract class AuditMigration<TSource, TTarget>(IDateTimeProvider timePro
             await _migrationContext.MigrationProgresses.AddAsync(_migrationProgress, _migrationCts.Token);
         }
 
-        _migrationProgress.Status = MigrationStatus.InProgress;
+        _migrationProgress.Status = MigrationStatus.Running;
 
         await _migrationContext.SaveChangesAsync(cancellationToken);
 
@@ -139,7 +139,7 @@ public abstract class AuditMigration<TSource, TTarget>(IDateTimeProvider timePro
                     // 500-row batch sets Completed. With exactly 2000 rows, a third, empty batch
                     // sets it.
                     _migrationProgress.MigratedCount += source.Length;
-                    _migrationProgress.Status = MigrationStatus.InProgress;
+                    _migrationProgress.Status = MigrationStatus.Running;
 
                     // Due to batch size limit, migration is complete.
                     if ( source.Length < BatchSize ) _migrationProgress.Status = MigrationStatus.Completed;

@@ -115,7 +115,7 @@ public sealed class MapPermissionsService(
 
         // Take to Editing: Owner AND Draft branch AND latest draft branch AND approval enabled AND state is not Editing
         var canTakeToEditing = hasAdminAccess && isDraftBranch && isLatestDraftBranch && isApprovalEnabled &&
-                               approvalState != ApprovalState.Editing;
+                               approvalState != ApprovalState.InEditing;
 
         // Publish: Owner AND Draft branch AND latest draft branch AND (approval disabled OR state is Approved)
         var canPublish = hasAdminAccess && isDraftBranch && isLatestDraftBranch && (!isApprovalEnabled || approvalState is ApprovalState.Approved) &&

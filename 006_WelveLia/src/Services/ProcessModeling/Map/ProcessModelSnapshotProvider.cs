@@ -28,7 +28,7 @@ public sealed class ProcessModelSnapshotProvider(
 		UserDto user,
 		CancellationToken cancellationToken)
 	{
-		if (!await access.IsResourceAccessible(user, AccessRuleResourceType.Map, AccessRole.R,
+		if (!await access.IsResourceAccessible(user, AccessRuleResourceType.Map, AccessRole.Reader,
 			target.MapId.ToString(), cancellationToken))
 			throw new UnauthorizedAccessException("The selected resource is unavailable.");
 

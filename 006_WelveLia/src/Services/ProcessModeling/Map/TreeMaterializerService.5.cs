@@ -71,7 +71,7 @@ public partial class TreeMaterializerService : ITreeMaterializerService
                 b.Path
             })
             .ToListAsync(ct))
-            .ToDictionary(b => b.Id, b => b.Path);
+            .ToDictionary(b => b.Id, b => b.Path.GetValueOrDefault());
 
         Dictionary<Guid, Dictionary<Guid, List<MapLinkEdge>>> linksByParentByBranch = linkEdges
             .GroupBy(e => e.ParentMapId)

@@ -41,7 +41,7 @@ public partial class TreeMaterializerService : ITreeMaterializerService
                     m.DeletedOn,
                     ApprovalStatus = m.ApprovalProcess != null
                         ? m.ApprovalProcess.CurrentState
-                        : ApprovalState.NotSubmitted,
+                        : ApprovalState.New,
                     ApproveDate = m.ApprovalProcess != null
                         ? m.ApprovalProcess.PublishDateTime
                         : (DateTime?)null

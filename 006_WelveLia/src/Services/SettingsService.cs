@@ -152,7 +152,7 @@ public class SettingsService : ISettingsService, IScopedService, ITokenLifetimeS
                 }
             }
 
-            var importanceLevel = Domain.Core.Audit.Enums.ImportanceLevel.Warning;
+            var importanceLevel = Domain.Core.Audit.Enums.ImportanceLevel.Warn;
             // A key with no arm here throws after SaveChangesAsync has already run, so any
             // SettingsKey saved through this method needs an arm. For AdLogin the direction is
             // taken from the first recorded change, compared with the literal "true".
@@ -202,7 +202,7 @@ public class SettingsService : ISettingsService, IScopedService, ITokenLifetimeS
                 case Domain.Core.Audit.Enums.ImportanceLevel.Info:
                     await _securityAuditService.LogInfo(secAsyncArgs);
                     break;
-                case Domain.Core.Audit.Enums.ImportanceLevel.Warning:
+                case Domain.Core.Audit.Enums.ImportanceLevel.Warn:
                     await _securityAuditService.LogWarning(secAsyncArgs);
                     break;
                 case Domain.Core.Audit.Enums.ImportanceLevel.Error:

@@ -84,7 +84,7 @@ internal sealed class OhsEmployeeQueryContext
     /// </summary>
     public EmployeeQueryPart BuildQueryPart(OrgStructureHierarchyKeyDto keySet, int idx)
     {
-        return _orgStructure.OrgStructureTemplate == OrgStructureTemplate.Flexible
+        return _orgStructure.OrgStructureTemplate == OrgStructureTemplate.FlexiblePattern
             ? BuildFlexiblePart(keySet, idx)
             : BuildSimplePart(keySet, idx);
     }
@@ -271,7 +271,7 @@ internal sealed class OhsEmployeeQueryContext
     {
         var prefix = $"SELECT {idx} AS \"Idx\", '{Esc(orgUnitId)}' AS \"OrgStructureId\", ";
 
-        if (_orgStructure.OrgStructureTemplate == OrgStructureTemplate.Flexible)
+        if (_orgStructure.OrgStructureTemplate == OrgStructureTemplate.FlexiblePattern)
         {
             var src = ResolvePositionsRelsFields();
             return EmployeeQueryPart.NoCte(
@@ -296,7 +296,7 @@ internal sealed class OhsEmployeeQueryContext
     {
         var prefix = $"SELECT {idx} AS \"Idx\", '{Esc(orgUnitId)}' AS \"OrgStructureId\", '{Esc(positionId)}' AS \"PositionId\", ";
 
-        if (_orgStructure.OrgStructureTemplate == OrgStructureTemplate.Flexible)
+        if (_orgStructure.OrgStructureTemplate == OrgStructureTemplate.FlexiblePattern)
         {
             var src = ResolveFlexibleFields();
             return EmployeeQueryPart.NoCte(
@@ -376,7 +376,7 @@ internal sealed class OhsEmployeeQueryContext
     /// </summary>
     public string BuildExistenceCheckQueryPart(OrgStructureHierarchyKeyDto key, int idx)
     {
-        if (_orgStructure.OrgStructureTemplate == OrgStructureTemplate.Flexible)
+        if (_orgStructure.OrgStructureTemplate == OrgStructureTemplate.FlexiblePattern)
         {
             return BuildFlexibleExistenceCheck(key, idx);
         }

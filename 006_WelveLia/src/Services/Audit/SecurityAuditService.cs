@@ -142,7 +142,7 @@ internal sealed class SecurityAuditService(
 
     public Task LogWarning<TAction>(SecurityLogArguments<TAction> arguments, CancellationToken cancellationToken = default)
         where TAction : struct, Enum
-        => Log(ImportanceLevel.Warning, arguments, cancellationToken);
+        => Log(ImportanceLevel.Warn, arguments, cancellationToken);
 
     public Task LogError<TAction>(SecurityLogArguments<TAction> arguments, CancellationToken cancellationToken = default)
         where TAction : struct, Enum

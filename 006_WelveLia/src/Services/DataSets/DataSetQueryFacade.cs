@@ -1233,7 +1233,7 @@ public partial class DataSetQueryFacade : IDataSetQueryFacade
             {
                 DataSetId = rootDataSet.Id,
                 FieldName = rootDataSet.Fields.First(f => f.IsMain).Name,
-                SortDirection = SortDirection.Asc
+                SortDirection = SortDirection.Ascending
             }, token);
 
         return response;
@@ -1277,7 +1277,7 @@ public partial class DataSetQueryFacade : IDataSetQueryFacade
             {
                 DataSetId = dataSet.Id,
                 FieldName = dataSet.Fields.First(f => f.IsMain).Name,
-                SortDirection = SortDirection.Asc
+                SortDirection = SortDirection.Ascending
             },
             cancellationToken,
             DataSetType.Table);
@@ -1336,7 +1336,7 @@ public partial class DataSetQueryFacade : IDataSetQueryFacade
                 {
                     DataSetId = parentDataSet.Id,
                     FieldName = parentDataSet.Fields.First(f => f.IsMain).Name,
-                    SortDirection = SortDirection.Asc
+                    SortDirection = SortDirection.Ascending
                 }, token);
 
             return result;
@@ -1378,7 +1378,7 @@ public partial class DataSetQueryFacade : IDataSetQueryFacade
                 {
                     DataSetId = childDataSet.Id,
                     FieldName = childDataSet.Fields.First(f => f.IsMain).Name,
-                    SortDirection = SortDirection.Asc
+                    SortDirection = SortDirection.Ascending
                 }, token);
 
             return response;
@@ -1454,7 +1454,7 @@ public partial class DataSetQueryFacade : IDataSetQueryFacade
                 {
                     DataSetId = childDataSet.Id,
                     FieldName = childDataSet.Fields.First(f => f.IsMain).Name,
-                    SortDirection = SortDirection.Asc
+                    SortDirection = SortDirection.Ascending
                 }, token);
 
             return response;
@@ -1500,7 +1500,7 @@ public partial class DataSetQueryFacade : IDataSetQueryFacade
             {
                 DataSetId = childDataSet.Id,
                 FieldName = childDataSet.Fields.First(f => f.IsMain).Name,
-                SortDirection = SortDirection.Asc
+                SortDirection = SortDirection.Ascending
             }, token);
 
         return tableResponse;
@@ -1556,7 +1556,7 @@ public partial class DataSetQueryFacade : IDataSetQueryFacade
                 {
                     DataSetId = dataSet.Id,
                     FieldName = dataSet.Fields.First(f => f.IsMain).Name,
-                    SortDirection = SortDirection.Asc
+                    SortDirection = SortDirection.Ascending
                 }, cancellationToken, DataSetType.Table);
         }
 
@@ -1726,7 +1726,7 @@ public partial class DataSetQueryFacade : IDataSetQueryFacade
         return orgStructure.OrgStructureTemplate switch
         {
             OrgStructureTemplate.Simple => await _tableManagementService.GetMaxSimpleOrgStructTreeDepth(orgStructure, cancellationToken),
-            OrgStructureTemplate.Flexible => await _tableManagementService.GetMaxFlexibleOrgStructTreeDepth(orgStructure, cancellationToken),
+            OrgStructureTemplate.FlexiblePattern => await _tableManagementService.GetMaxFlexibleOrgStructTreeDepth(orgStructure, cancellationToken),
             _ => throw new NotSupportedException()
         };
     }

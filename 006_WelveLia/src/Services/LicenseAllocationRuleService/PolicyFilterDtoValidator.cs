@@ -19,7 +19,7 @@ public class PolicyFilterDtoValidator : AbstractValidator<PolicyFilter>
         When(p => p.Type is PolicyFilterType.Group or PolicyFilterType.Role, () =>
         {
             RuleFor(p => p.Operator)
-                .Must(o => o is PolicyFilterOperator.Equal or PolicyFilterOperator.NotEqual);
+                .Must(o => o is PolicyFilterOperator.Equals or PolicyFilterOperator.NotEquals);
         });
 
         // Each operator requires only its own value property, so a Contains filter passes with
@@ -34,12 +34,12 @@ public class PolicyFilterDtoValidator : AbstractValidator<PolicyFilter>
             RuleFor(p => p.NotContains).NotEmpty().WithMessage(localizer["InvalidPolicyFilterValue"]);
         });
 
-        When(p => p.Operator == PolicyFilterOperator.Equal, () =>
+        When(p => p.Operator == PolicyFilterOperator.Equals, () =>
         {
             RuleFor(p => p.Equal).NotEmpty().WithMessage(localizer["InvalidPolicyFilterValue"]);
         });
 
-        When(p => p.Operator == PolicyFilterOperator.NotEqual, () =>
+        When(p => p.Operator == PolicyFilterOperator.NotEquals, () =>
         {
             RuleFor(p => p.NotEqual).NotEmpty().WithMessage(localizer["InvalidPolicyFilterValue"]);
         });

@@ -29,7 +29,7 @@ public sealed class OrgStructureTemplateService(
         return template switch
         {
             OrgStructureTemplate.Simple => BuildSimplePattern(),
-            OrgStructureTemplate.Flexible => BuildFlexiblePattern(isBusinessRolesEnabled),
+            OrgStructureTemplate.FlexiblePattern => BuildFlexiblePattern(isBusinessRolesEnabled),
             _ => throw new ArgumentOutOfRangeException(nameof(template), template, "Unknown OrgStructureTemplate")
         };
     }
@@ -294,7 +294,7 @@ public sealed class OrgStructureTemplateService(
         {
             Datasets = datasets,
             Relations = relations,
-            OrgStructureTemplate = OrgStructureTemplate.Flexible,
+            OrgStructureTemplate = OrgStructureTemplate.FlexiblePattern,
             IsBusinessRolesEnabled = isBusinessRolesEnabled
         };
     }

@@ -92,7 +92,7 @@ namespace WelveLia.Services.TableManagement
                         result.Add(simpleTreeResult);
                     }
 
-                    else if (organizationalStructure.OrgStructureTemplate == OrgStructureTemplate.Flexible)
+                    else if (organizationalStructure.OrgStructureTemplate == OrgStructureTemplate.FlexiblePattern)
                     {
                         var flexibleTreeResult = await ExpandFlexibleTree(
                             organizationalStructure,
@@ -117,7 +117,7 @@ namespace WelveLia.Services.TableManagement
         {
             // The query below relies on the flexible set layout, which has a position distribution
             // and an assignment set with composite keys.
-            if (structure.OrgStructureTemplate is not OrgStructureTemplate.Flexible)
+            if (structure.OrgStructureTemplate is not OrgStructureTemplate.FlexiblePattern)
             {
                 throw new InvalidOperationException("The method supports only flexible organizational structures.");
             }

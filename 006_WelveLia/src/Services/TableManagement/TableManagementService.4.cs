@@ -189,7 +189,7 @@ public partial class TableManagementService : ITableManagementService
         {
             // Sort fields are resolved through the alias map because the select list uses column
             // aliases; the same map restores full names in the result.
-            builder.OrderBy(columnAliases.ResolveAlias(sort.FieldName), sort.SortDirection == SortDirection.Asc);
+            builder.OrderBy(columnAliases.ResolveAlias(sort.FieldName), sort.SortDirection == SortDirection.Ascending);
         }
 
         // Пагинация

@@ -36,7 +36,7 @@ public sealed class AuditTrailsMigration(IDateTimeProvider timeProvider, IDbCont
             Severity = source.OperationResult switch
             {
                 "Success" => ImportanceLevel.Information,
-                "Denied" => ImportanceLevel.Warning,
+                "Denied" => ImportanceLevel.Warn,
                 "Failed" => ImportanceLevel.Danger,
                 _ => ImportanceLevel.Information
             },

@@ -448,8 +448,8 @@ public class AccessPolicyService(PSDatabaseContext dbContext) : IAccessPolicySer
         // the group-list path below.
         var conditionalFilters = filters
             .Where(f => f.Operator is
-                PolicyFilterOperator.Equal or
-                PolicyFilterOperator.NotEqual)
+                PolicyFilterOperator.Equals or
+                PolicyFilterOperator.NotEquals)
             .ToList();
 
         var whereFilters = filters
@@ -473,7 +473,7 @@ public class AccessPolicyService(PSDatabaseContext dbContext) : IAccessPolicySer
                                 user.GroupIds.Split(',', StringSplitOptions.RemoveEmptyEntries);
 
                             var filterValues =
-                                filter.Operator == PolicyFilterOperator.Equal
+                                filter.Operator == PolicyFilterOperator.Equals
                                     ? filter.Equal
                                     : filter.NotEqual;
 
@@ -518,8 +518,8 @@ public class AccessPolicyService(PSDatabaseContext dbContext) : IAccessPolicySer
         // User filters use UserId for Equal and NotEqual and use UserName for the text operators.
         return filterType switch
         {
-            PolicyFilterType.User => filterOperator == PolicyFilterOperator.Equal ||
-                                     filterOperator == PolicyFilterOperator.NotEqual
+            PolicyFilterType.User => filterOperator == PolicyFilterOperator.Equals ||
+                                     filterOperator == PolicyFilterOperator.NotEquals
                 ? nameof(UserRoleGroupDto.UserId)
                 : nameof(UserRoleGroupDto.UserName),
             PolicyFilterType.Role => nameof(UserRoleGroupDto.RoleId),
@@ -563,9 +563,9 @@ public class AccessPolicyService(PSDatabaseContext dbContext) : IAccessPolicySer
     {
         switch (filter.Operator)
         {
-            case PolicyFilterOperator.Equal:
-            case PolicyFilterOperator.NotEqual:
-                var filterEqualValues = filter.Operator == PolicyFilterOperator.Equal
+            case PolicyFilterOperator.Equals:
+            case PolicyFilterOperator.NotEquals:
+                var filterEqualValues = filter.Operator == PolicyFilterOperator.Equals
                     ? filter.Equal
                     : filter.NotEqual;
                 return (
@@ -605,12 +605,12 @@ public class AccessPolicyService(PSDatabaseContext dbContext) : IAccessPolicySer
     {
         return filterOperator switch
         {
-            PolicyFilterOperator.Equal => false,
+            PolicyFilterOperator.Equals => false,
             PolicyFilterOperator.Contains => false,
             PolicyFilterOperator.StartsWith => false,
             PolicyFilterOperator.EndsWith => false,
             PolicyFilterOperator.IsNull => false,
-            PolicyFilterOperator.NotEqual => true,
+            PolicyFilterOperator.NotEquals => true,
             PolicyFilterOperator.NotContains => true,
             PolicyFilterOperator.NotStartsWith => true,
             PolicyFilterOperator.NotEndsWith => true,
@@ -627,10 +627,10 @@ public class AccessPolicyService(PSDatabaseContext dbContext) : IAccessPolicySer
     {
         return filterOperator switch
         {
-            PolicyFilterOperator.Equal => typeof(List<string>).GetMethod(
+            PolicyFilterOperator.Equals => typeof(List<string>).GetMethod(
                 nameof(List<>.Contains),
                 [typeof(string)]),
-            PolicyFilterOperator.NotEqual => typeof(List<string>).GetMethod(
+            PolicyFilterOperator.NotEquals => typeof(List<string>).GetMethod(
                 nameof(List<>.Contains),
                 [typeof(string)]),
             PolicyFilterOperator.Contains => typeof(string).GetMethod(

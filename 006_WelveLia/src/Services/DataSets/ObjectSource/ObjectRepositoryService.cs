@@ -299,7 +299,7 @@ public partial class ObjectRepositoryService : IObjectRepositoryService, IScoped
                     {
                         DataSetId = dataSet.Id,
                         FieldName = mainField.Name,
-                        SortDirection = SortDirection.Asc
+                        SortDirection = SortDirection.Ascending
                     }
                 ],
                 [

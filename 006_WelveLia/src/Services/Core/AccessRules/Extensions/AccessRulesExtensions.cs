@@ -103,9 +103,9 @@ public static class AccessRulesExtensions
                         PolicyFilterOperator.EndsWith => firstPolicyFilter.EndsWith != secondPolicyFilter.EndsWith,
                         PolicyFilterOperator.NotEndsWith => firstPolicyFilter.NotEndsWith !=
                                                             secondPolicyFilter.NotEndsWith,
-                        PolicyFilterOperator.Equal => string.Join(":", firstPolicyFilter.Equal) !=
+                        PolicyFilterOperator.Equals => string.Join(":", firstPolicyFilter.Equal) !=
                                                       string.Join(":", secondPolicyFilter.Equal),
-                        PolicyFilterOperator.NotEqual => string.Join(":", firstPolicyFilter.NotEqual) !=
+                        PolicyFilterOperator.NotEquals => string.Join(":", firstPolicyFilter.NotEqual) !=
                                                          string.Join(":", secondPolicyFilter.NotEqual),
                         _ => false
                     };
@@ -223,7 +223,7 @@ public static class AccessRulesExtensions
         // and operators throw, and the filter ComputeDifferences lets that exception through.
         var subject = policyFilter.Type switch
         {
-            PolicyFilterType.User => policyFilter.Operator is PolicyFilterOperator.Equal or PolicyFilterOperator.NotEqual ? "User" : "User name",
+            PolicyFilterType.User => policyFilter.Operator is PolicyFilterOperator.Equals or PolicyFilterOperator.NotEquals ? "User" : "User name",
             PolicyFilterType.Role => "User role",
             PolicyFilterType.Group => "User group",
             _ => throw new NotImplementedException($"Policy filter type {policyFilter.Type} is not implemented")
@@ -237,8 +237,8 @@ public static class AccessRulesExtensions
             PolicyFilterOperator.NotStartsWith => "not starts with",
             PolicyFilterOperator.EndsWith => "ends with",
             PolicyFilterOperator.NotEndsWith => "not ends with",
-            PolicyFilterOperator.Equal => "IDs is",
-            PolicyFilterOperator.NotEqual => "IDs not is",
+            PolicyFilterOperator.Equals => "IDs is",
+            PolicyFilterOperator.NotEquals => "IDs not is",
             PolicyFilterOperator.Empty => "is empty",
             PolicyFilterOperator.NotEmpty => "is not empty", 
             _ => throw new NotImplementedException($"Policy filter operator {policyFilter.Operator} is not implemented")
@@ -253,8 +253,8 @@ public static class AccessRulesExtensions
         {
             PolicyFilterOperator.Contains => FormatValue(policyFilter.Contains),
             PolicyFilterOperator.NotContains => FormatValue(policyFilter.NotContains),
-            PolicyFilterOperator.Equal => FormatValue(string.Join(", ", policyFilter.Equal)),
-            PolicyFilterOperator.NotEqual => FormatValue(string.Join(", ", policyFilter.NotEqual)),
+            PolicyFilterOperator.Equals => FormatValue(string.Join(", ", policyFilter.Equal)),
+            PolicyFilterOperator.NotEquals => FormatValue(string.Join(", ", policyFilter.NotEqual)),
             PolicyFilterOperator.EndsWith => FormatValue(policyFilter.EndsWith),
             PolicyFilterOperator.NotEndsWith => FormatValue(policyFilter.NotEndsWith),
             PolicyFilterOperator.StartsWith => FormatValue(policyFilter.StartsWith),

@@ -126,7 +126,7 @@ namespace WelveLia.Services.Core.Identity.ImportLdapGroupAndUsers.Helpers
                     new (){(failOp.Sid, failOp.Name)},
                     "GroupNames",
                     failOp.Type == TypeOperationResult.Create ? SecurityLoggableAction.AddingUserGroup : SecurityLoggableAction.UpdatingUserGroup,
-                    ImportanceLevel.Warning,
+                    ImportanceLevel.Warn,
                     "user-group",
                     "Failed",
                     failOp.Message
@@ -177,7 +177,7 @@ namespace WelveLia.Services.Core.Identity.ImportLdapGroupAndUsers.Helpers
                     new (){ (failOp.Sid, failOp.Name) },
                     "UserNames",
                     failOp.Type == TypeOperationResult.Create ? SecurityLoggableAction.AddingUser : SecurityLoggableAction.UpdatingUser,
-                    ImportanceLevel.Warning,
+                    ImportanceLevel.Warn,
                     "User",
                     "Failed",
                     failOp.Message

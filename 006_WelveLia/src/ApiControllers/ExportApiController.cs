@@ -6,6 +6,7 @@ using WelveLia.Application.Interfaces.Core.Security;
 using WelveLia.ChromiumCore;
 using WelveLia.ChromiumCore.Models;
 using WelveLia.Common.Extensions;
+using WelveLia.Extensions;
 using WelveLia.Infrastructure.Auth.ActionFilters;
 using WelveLia.Infrastructure.Auth.Licence;
 using WelveLia.Services.BusinessProcesses;

@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.StaticFiles;
 using WelveLia.Infrastructure.Auth.ActionFilters;
 using WelveLia.Infrastructure.Auth.Licence;
 using WelveLia.Services.ExternalStorage;
+using WelveLia.Services.Interfaces.Core.Identity.Users;
 using WelveLia.ViewModels.Storage;
 
 using Microsoft.AspNetCore.Authorization;
@@ -55,7 +56,7 @@ public class ExternalStorageApiController : ControllerBase
     [ActionAccessByPermission("ModuleProcessToolsSubModulesStoragePrefixModuleActionsEditKey")]
     public async Task<Guid> Upload([FromForm] IFormFile file, CancellationToken cancellationToken)
     {
-        return await _storageService.Upload(file, cancellationToken);
+        return await _storageService.Upload(new UserDto(User).Id.ToString(), file, cancellationToken: cancellationToken);
     }
     
     /// <summary>Получить токен на расшаренный доступ к файлу</summary>
@@ -63,7 +64,7 @@ public class ExternalStorageApiController : ControllerBase
     [ActionAccessByPermission("ModuleProcessToolsSubModulesStoragePrefixModuleActionsViewKey", "ModuleProcessMapPrefixModuleActionsViewKey")]
     public async Task<string> GenerateDownloadToken([FromRoute] Guid fileId, CancellationToken cancellationToken)
     {
-        return await _storageService.GenerateDownloadToken(fileId, cancellationToken);
+        return await _storageService.GenerateDownloadToken(new UserDto(User).Id.ToString(), fileId, cancellationToken);
     }
     
     /// <summary>Скачать файл по токену доступа</summary>
@@ -121,7 +122,7 @@ public class ExternalStorageApiController : ControllerBase
     [ActionAccessByPermission("ModuleProcessToolsSubModulesStoragePrefixModuleActionsEditKey")]
     public async Task<IActionResult> Delete(Guid[] fileIds, CancellationToken cancellationToken)
     {
-        await _storageService.Delete(fileIds, cancellationToken);
+        await _storageService.Delete(new UserDto(User).Id.ToString(), fileIds, cancellationToken);
         return NoContent();
     }
 }

@@ -26,7 +26,7 @@ public class FeatureFlagsApiController : ControllerBase
     [HttpGet("{flag}/check")]
     public async Task<IActionResult> Check(string flag, CancellationToken cancellationToken)
     {
-        bool result = await _featureFlagService.IsEnabled(flag);
+        bool result = await _featureFlagService.IsEnabledAsync(flag);
         // The response is always 200, and the flag state is the true/false body.
         return Ok(result);
     }

@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Localization;
 using System.Runtime.CompilerServices;
 using WelveLia.Application.Handlers.DataHandlers;
 using WelveLia.Domain.ProcessModeling.Enums;

@@ -33,7 +33,7 @@ public class MonitoringApiController(
 {
 	/// <summary>
 	/// Reading needs AccessRole.Reader on the business process. Every write in this controller needs
-	/// ModelConstruction. The feature flag, Pro licence and view permission on the class apply to
+	/// AccessRole.Editor. The feature flag, Pro licence and view permission on the class apply to
 	/// all actions.
 	/// </summary>
 	[HttpGet("rules")]
@@ -55,7 +55,7 @@ public class MonitoringApiController(
 	[HttpPost("rules")]
 	public async Task<IActionResult> CreateRule([FromQuery] Guid businessProcessId, [FromBody] ComparisonRuleInput input)
 	{
-		if (!await accessGuard.HasAccessAsync(User, businessProcessId, AccessRole.ModelConstruction, HttpContext.RequestAborted))
+		if (!await accessGuard.HasAccessAsync(User, businessProcessId, AccessRole.Editor, HttpContext.RequestAborted))
 		{
 			return Forbid();
 		}
@@ -97,7 +97,7 @@ public class MonitoringApiController(
 			return NotFound(new { error = "Правило не найдено" });
 		}
 
-		if (!await accessGuard.HasAccessAsync(User, rule.BusinessProcessId, AccessRole.ModelConstruction, HttpContext.RequestAborted))
+		if (!await accessGuard.HasAccessAsync(User, rule.BusinessProcessId, AccessRole.Editor, HttpContext.RequestAborted))
 		{
 			return Forbid();
 		}
@@ -129,7 +129,7 @@ public class MonitoringApiController(
 			return NotFound(new { error = "Правило не найдено" });
 		}
 
-		if (!await accessGuard.HasAccessAsync(User, rule.BusinessProcessId, AccessRole.ModelConstruction, HttpContext.RequestAborted))
+		if (!await accessGuard.HasAccessAsync(User, rule.BusinessProcessId, AccessRole.Editor, HttpContext.RequestAborted))
 		{
 			return Forbid();
 		}
@@ -156,7 +156,7 @@ public class MonitoringApiController(
 			return NotFound(new { error = "Правило не найдено" });
 		}
 
-		if (!await accessGuard.HasAccessAsync(User, rule.BusinessProcessId, AccessRole.ModelConstruction, HttpContext.RequestAborted))
+		if (!await accessGuard.HasAccessAsync(User, rule.BusinessProcessId, AccessRole.Editor, HttpContext.RequestAborted))
 		{
 			return Forbid();
 		}
@@ -220,12 +220,12 @@ public class MonitoringApiController(
 			return NotFound(new { error = "Алерт не найден" });
 		}
 
-		if (!await accessGuard.HasAccessAsync(User, alert.BusinessProcessId, AccessRole.ModelConstruction, HttpContext.RequestAborted))
+		if (!await accessGuard.HasAccessAsync(User, alert.BusinessProcessId, AccessRole.Editor, HttpContext.RequestAborted))
 		{
 			return Forbid();
 		}
 
-		// Acknowledging again is harmless. It needs ModelConstruction, not just User.
+		// Acknowledging again is harmless. It needs Editor, not just Reader.
 		alert.Acknowledged = true;
 		await aiDbContext.SaveChangesAsync(HttpContext.RequestAborted);
 		return Ok();

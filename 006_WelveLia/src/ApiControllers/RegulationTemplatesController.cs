@@ -5,6 +5,7 @@ using Microsoft.Extensions.Localization;
 using WelveLia.Application.Exceptions;
 using WelveLia.Application.Interfaces.Core.Security;
 using WelveLia.Common.Extensions;
+using WelveLia.Extensions;
 using WelveLia.Export.TipTapToDocx.NodeHandlers;
 using WelveLia.Infrastructure.Auth.ActionFilters;
 using WelveLia.Infrastructure.Auth.Licence;
@@ -82,7 +83,7 @@ public class RegulationTemplatesController : ControllerBase
     [HttpPost]
     public async Task<IActionResult> Create([FromBody] CreateRegulationTemplateRequest request, CancellationToken cancellationToken)
     {
-        var id = await _regulationTemplateService.AddAsync(request, cancellationToken);
+        var id = await _regulationTemplateService.CreateAsync(new UserDto(User).Id, request, cancellationToken);
         return Ok(id);
     }
 
@@ -94,7 +95,7 @@ public class RegulationTemplatesController : ControllerBase
     [HttpPut("{id:guid}")]
     public async Task<IActionResult> Update(Guid id, [FromBody] UpdateRegulationTemplateRequest request, CancellationToken cancellationToken)
     {
-        await _regulationTemplateService.UpdateAsync(id, request, cancellationToken);
+        await _regulationTemplateService.UpdateAsync(id, new UserDto(User).Id.ToString(), request, cancellationToken);
         return NoContent();
     }
 
@@ -105,7 +106,7 @@ public class RegulationTemplatesController : ControllerBase
     [HttpDelete("{id:guid}")]
     public async Task<IActionResult> Delete(Guid id, CancellationToken cancellationToken)
     {
-        await _regulationTemplateService.DeleteAsync(id, cancellationToken);
+        await _regulationTemplateService.DeleteAsync(id, new UserDto(User).Id.ToString(), cancellationToken);
         return NoContent();
     }
 
@@ -113,7 +114,7 @@ public class RegulationTemplatesController : ControllerBase
     [HttpGet("style-files")]
     public async Task<IReadOnlyCollection<StorageFileGetDto>> GetStyleFiles(CancellationToken cancellationToken)
     {
-        var files = await _regulationTemplateService.GetAllStyleFilesAsync(cancellationToken);
+        var files = await _regulationTemplateService.GetStyleFilesAsync(new UserDto(User).Id.ToString(), cancellationToken);
         return files;
     }
 
@@ -134,7 +135,7 @@ public class RegulationTemplatesController : ControllerBase
             return BadRequest(validationError);
         }
 
-        var id = await _regulationTemplateService.UploadStyleFileAsync(file, cancellationToken);
+        var id = await _regulationTemplateService.UploadStyleFileAsync(new UserDto(User).Id.ToString(), file, cancellationToken);
         return Ok(id);
     }
 
@@ -144,7 +145,7 @@ public class RegulationTemplatesController : ControllerBase
     [HttpDelete("style-files/{fileId:guid}")]
     public async Task<IActionResult> DeleteStyleFile(Guid fileId, CancellationToken cancellationToken)
     {
-        await _regulationTemplateService.DeleteStyleFileAsync(fileId, cancellationToken);
+        await _regulationTemplateService.DeleteStyleFileAsync(new UserDto(User).Id.ToString(), fileId, cancellationToken);
         return NoContent();
     }
 

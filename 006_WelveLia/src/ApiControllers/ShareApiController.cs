@@ -80,9 +80,7 @@ namespace WelveLia.ApiControllers
         [ResourceAccess(resourceType: AccessRuleResourceType.Map, accessRole: AccessRole.FullAccess)]
         public async Task<IActionResult> ShareMap([ResourceId] Guid mapId, [FromBody] EntityShareToUsersDto dto, CancellationToken cancellationToken)
         {
-            // The fourth type argument selects the notification type for this entity kind, here
-            // MapShareNotification.
-            await _service.ShareEntityWithUsers<Guid, MapShare, Map, MapShareNotification>(mapId, p => p.Id, dto, cancellationToken);
+            await _service.ShareEntity<Guid, MapShare, Map, MapAccessRequest>(mapId, new UserDto(User).Id.ToString(), dto, p => p.Id, cancellationToken);
             return NoContent();
         }
 
@@ -91,7 +89,7 @@ namespace WelveLia.ApiControllers
         [ResourceAccess(resourceType: AccessRuleResourceType.TaskRecorderProjects, accessRole: AccessRole.Editor)]
         public async Task<IActionResult> ShareTaskRecordProject([ResourceId] Guid taskRecordProjectId, [FromBody] EntityShareToUsersDto dto, CancellationToken cancellationToken)
         {
-            await _service.ShareEntityWithUsers<Guid, TaskRecorderProjectShare, TaskRecorderProject, TaskRecorderProjectShareNotification>(taskRecordProjectId, p => p.Id, dto, cancellationToken);
+            await _service.ShareEntity<Guid, TaskRecorderProjectShare, TaskRecorderProject, TaskRecorderProjectAccessRequest>(taskRecordProjectId, new UserDto(User).Id.ToString(), dto, p => p.Id, cancellationToken);
             return NoContent();
         }
 
@@ -100,7 +98,7 @@ namespace WelveLia.ApiControllers
         [ResourceAccess(resourceType: AccessRuleResourceType.TaskRecordSeries, accessRole: AccessRole.Editor)]
         public async Task<IActionResult> ShareTaskRecordSeries([ResourceId] int taskRecordSeriesId, [FromBody] EntityShareToUsersDto dto, CancellationToken cancellationToken)
         {
-            await _service.ShareEntityWithUsers<int, TaskRecordSeriesShare, TaskRecordSeries, TaskRecordSeriesShareNotification>(taskRecordSeriesId, p => p.Id, dto, cancellationToken);
+            await _service.ShareEntity<int, TaskRecordSeriesShare, TaskRecordSeries, TaskRecordSeriesAccessRequest>(taskRecordSeriesId, new UserDto(User).Id.ToString(), dto, p => p.Id, cancellationToken);
             return NoContent();
         }
 
@@ -119,8 +117,7 @@ namespace WelveLia.ApiControllers
         [ResourceAccess(resourceType: AccessRuleResourceType.BusinessProcess, accessRole: AccessRole.Editor)]
         public async Task<IActionResult> ShareBusinessProcess([ResourceId] Guid businessProcessId, [FromBody] EntityShareToUsersDto dto, CancellationToken cancellationToken)
         {
-            // Only this share action passes the calling user to the service.
-            await _service.ShareBusinessProcess(new UserDto(User), businessProcessId, dto, cancellationToken);
+            await _service.ShareBusinessProcess(businessProcessId, new UserDto(User).Id.ToString(), dto, cancellationToken);
             return NoContent();
         }
 

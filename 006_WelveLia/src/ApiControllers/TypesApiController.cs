@@ -5,6 +5,7 @@ using WelveLia.Infrastructure.Auth.Licence;
 using WelveLia.Resources;
 using WelveLia.Resources.FileResources;
 using WelveLia.Services.Interfaces;
+using WelveLia.ViewModels;
 using System;
 using System.Text;
 using System.Text.Json;

@@ -48,7 +48,7 @@ namespace WelveLia.ApiControllers
         [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
         public async Task<IActionResult> AddFavoriteMap([ResourceId] Guid mapId, CancellationToken cancellationToken)
         {
-            await _service.AddFavoriteMapAsync(new UserDto(User), mapId, cancellationToken);
+            await _service.AddFavoriteMap(new UserDto(User).Id.ToString(), mapId, cancellationToken);
             return NoContent();
         }
 
@@ -56,7 +56,7 @@ namespace WelveLia.ApiControllers
         [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
         public async Task<IActionResult> RemoveFavoriteMap([ResourceId] Guid mapId, CancellationToken cancellationToken)
         {
-            await _service.RemoveFavoriteMapAsync(new UserDto(User), mapId, cancellationToken);
+            await _service.RemoveFavoriteMap(new UserDto(User).Id.ToString(), mapId, cancellationToken);
             return NoContent();
         }
 

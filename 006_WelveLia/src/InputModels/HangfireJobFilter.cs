@@ -1,0 +1,6 @@
+namespace WelveLia.InputModels;
+
+public class HangfireJobFilter
+{
+    public string Queue { get; set; }
+}

@@ -68,7 +68,7 @@ public class BusinessProcessApiController: ControllerBase
     [ActionName("business-process-export-event")]
     public async Task<IActionResult> AddEventAuditBpExport(EventAuditBpExportRequest request)
     {
-        await _ttvMilestoneRecorder.RecordFirstOccurrence(Guid.Empty, TtvMilestoneType.FirstDirectScriptEntry, HttpContext.RequestAborted);
+        await _ttvMilestoneRecorder.RecordFirstOccurrence(Guid.Empty, TtvMilestoneType.BusinessProcessRegistryExported, HttpContext.RequestAborted);
 
         await _securityAuditService.LogInfo(new SecurityLogArguments <LoggableAction>{
             Action = LoggableAction.Export,

@@ -77,7 +77,7 @@ public class ChatApiController : ControllerBase
     {
         Guid currentUserId = _currentUser.GetUserId();
         
-        var result = await _chatService.AddMessageToChat(currentUserId, "IGNORE", request);
+        var result = await _chatService.SendChatByProcess(request, currentUserId);
         
         if (result != null)
         {

@@ -69,7 +69,7 @@ public class DownloadWizardController : ControllerBase
         string[] allowedExtensions = request!.FileType switch
         {
             DataSourceType.Excel => [".xls", ".xlsx"],
-            DataSourceType.Csv => [".csv"]
+            DataSourceType.CSV => [".csv"]
         };
 
         var uploadedExtension = Path.GetExtension(file.FileName);
@@ -161,7 +161,7 @@ public class DownloadWizardController : ControllerBase
             TotalRows = --totalRows
         };
 
-        string? cacheSourceConfigName = await _filesWithCacheService.SetSourceCache(new CacheFileRequest<QueryData>(sourceConfig));
+        string? cacheSourceConfigName = await _filesWithCacheService.SetSourceCache(new CacheFileRequest<QueryData>(sourceConfig, null));
 
         var uploadFile = new UploadFileViewModel
         {
@@ -226,7 +226,7 @@ public class DownloadWizardController : ControllerBase
             }
         }
 
-        var requests = new CacheFileRequest<QueryData>(sourceConfig);
+        var requests = new CacheFileRequest<QueryData>(sourceConfig, null);
 
         await _filesWithCacheService.SetSourceCache(requests, request.CacheSourceConfigName);
 

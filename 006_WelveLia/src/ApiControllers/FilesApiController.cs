@@ -61,8 +61,8 @@ public class FilesApiController : ControllerBase
         // Types other than Xls and Csv throw here instead of returning 400.
         string[] allowedExtensions = datasource_type_id switch
         {
-            DataSourceType.Xls => [".xls", ".xlsx"],
-            DataSourceType.Csv => [".csv"],
+            DataSourceType.Excel => [".xls", ".xlsx"],
+            DataSourceType.CSV => [".csv"],
             _ => throw new SwitchExpressionException(datasource_type_id)
         };
 

@@ -82,7 +82,7 @@ public class PropertyTemplatesApiController(
     public async Task<IActionResult> CreatePropertyTemplate([FromBody] PropertyTemplateRequest dto,
         CancellationToken cancellationToken)
     {
-        var id = await propertyTemplateService.Create(dto, cancellationToken);
+        var id = await propertyTemplateService.Create(dto, new UserDto(User).Id, cancellationToken);
         return CreatedAtAction(nameof(GetById), new { id });
     }
 
@@ -187,7 +187,7 @@ public class PropertyTemplatesApiController(
     [ProducesResponseType(StatusCodes.Status204NoContent)]
     public async Task<IActionResult> DeletePropertyTemplate(int id, CancellationToken cancellationToken)
     {
-        await propertyTemplateService.DeleteById(id, cancellationToken);
+        await propertyTemplateService.Delete(id, new UserDto(User).Id, cancellationToken);
         await signalRService.UpdateMapConfiguration(cancellationToken);
         return NoContent();
     }

@@ -11,14 +11,16 @@ using WelveLia.Infrastructure.Auth.Licence;
 using WelveLia.Models;
 using WelveLia.Models.Requests;
 using WelveLia.Services.Interfaces.Core.Identity.Users;
+using WelveLia.Services.ImportMapFromJson;
 using WelveLia.Services.ProcessModeling.Map.Import;
+using WelveLia.ViewModels.Map.Import;
 using WelveLia.Shared.Enums;
 using System.Net.Mime;
 
 namespace WelveLia.ApiControllers;
 
 /// <summary>
-/// Both actions require an authenticated user and a Pro licence. Only the file import also requires
+/// Every action requires an authenticated user and a Pro licence. Only the file import also requires
 /// the MapEditor role on the map.
 /// </summary>
 [Authorize]
@@ -82,6 +84,15 @@ public class MapImportApiController(IMapImportService mapImportService, IStringL
         var result = await _mapImportService.Import(new UserDto(User), command, options, cancellationToken);
         return Ok(result);
     }
+
+    /// <summary>
+    /// imports maps sent as JSON into a map; the service checks edit rights on the map itself
+    /// </summary>
+    [HttpPost]
+    [ActionName("map-from-json")]
+    public Task<Guid> ImportFromJson([FromBody] ImportMapFromJsonDto dto,
+        [FromServices] IImportMapFromJsonService importMapFromJsonService, CancellationToken cancellationToken) =>
+        importMapFromJsonService.Import(dto, new UserDto(User), cancellationToken);
 
     /// <summary>
     /// generates comparison of shapes between current map and imported visio

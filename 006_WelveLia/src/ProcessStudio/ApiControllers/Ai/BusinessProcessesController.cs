@@ -15,7 +15,7 @@ using WelveLia.Infrastructure.Auth.Licence;
 using WelveLia.Infrastructure.Features;
 using WelveLia.Services.Interfaces.Core.Identity.Users;
 
-namespace ProcessStudio.ApiControllers.Ai;
+namespace WelveLia.ApiControllers.Ai;
 
 public partial class BusinessProcessesController : ControllerBase
 {

@@ -6,15 +6,37 @@ namespace WelveLia.Domain.ProcessModeling.Entities.Matrix;
 public static class MatrixRecordBuilder
 {
     /// <summary>
-    /// X and Y keep the resolver's additional info; extra properties keep only their formatted
-    /// value.
+    /// One record per node that has a cell value, in the order of the nodes.
     /// </summary>
-    public static MatrixRecord BuildForNode(
+    public static IReadOnlyList<MatrixRecord> Build(
+        Matrix matrix,
+        IEnumerable<NodeState> nodes,
+        bool showAdditionalInfoForCell,
+        Func<int, string, string>? formatPropertyValue)
+    {
+        return nodes
+            .Select(node => BuildForNode(
+                node,
+                new MatrixAxisColumn(matrix.RowPropertyTemplateId, matrix.RowSystemProperty),
+                new MatrixAxisColumn(matrix.ColumnPropertyTemplateId, matrix.ColumnSystemProperty),
+                new MatrixAxisColumn(matrix.CellPropertyTemplateId, matrix.CellSystemProperty),
+                matrix.AdditionalProperties.Select(property => new MatrixAxisColumn(property.PropertyTemplateId, property.SystemProperty)),
+                formatPropertyValue,
+                showAdditionalInfoForCell))
+            .OfType<MatrixRecord>()
+            .ToList();
+    }
+
+    /// <summary>
+    /// The cell keeps the resolver's additional info; row, column and extra properties keep only
+    /// their formatted value. A node without a cell value gives no record.
+    /// </summary>
+    public static MatrixRecord? BuildForNode(
         NodeState node,
-        int matrixId,
-        MatrixAxisColumn xProperty,
-        MatrixAxisColumn yProperty,
-        IEnumerable<MatrixAdditionalProperty>? additionalProperties = null,
+        MatrixAxisColumn rowProperty,
+        MatrixAxisColumn columnProperty,
+        MatrixAxisColumn cellProperty,
+        IEnumerable<MatrixAxisColumn>? additionalProperties = null,
         Func<int, string, string>? formatPropertyValue = null,
         bool showAdditionalInfoForCell = false
     )
@@ -59,20 +81,22 @@ public static class MatrixRecordBuilder
             };
         }
 
+        var cell = ResolveFormattedWithAdditional(node, cellProperty.PropertyTemplateId, cellProperty.SystemProperty);
+        if (cell.Value is null)
+            return null;
+
         // Empty or null additional values are dropped, so the list can be shorter than
         // additionalProperties. The remaining values keep their order.
-        return new MatrixRecord
-        {
-            MatrixId = matrixId,
-            NodeStateId = node.Id,
-            NodeTemplateId = node.NodeTemplateId,
-            X = ResolveFormattedWithAdditional(node, xProperty.PropertyTemplateId, xProperty.SystemProperty),
-            Y = ResolveFormattedWithAdditional(node, yProperty.PropertyTemplateId, yProperty.SystemProperty),
-            AdditionalValues = (additionalProperties ?? [])
+        return new MatrixRecord(
+            node.NodeId,
+            ResolveFormatted(node, rowProperty.PropertyTemplateId, rowProperty.SystemProperty),
+            ResolveFormatted(node, columnProperty.PropertyTemplateId, columnProperty.SystemProperty),
+            cell.Value,
+            cell.AdditionalValue,
+            (additionalProperties ?? [])
                 .Select(property => ResolveFormatted(node, property.PropertyTemplateId, property.SystemProperty))
                 .Where(value => !string.IsNullOrEmpty(value))
                 .Select(value => new MatrixAdditionalValue(value))
-                .ToList()
-        };
+                .ToList());
     }
 }

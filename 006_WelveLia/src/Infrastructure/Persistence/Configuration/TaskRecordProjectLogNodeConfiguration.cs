@@ -15,7 +15,7 @@ public class TaskRecordProjectLogNodeConfiguration : IEntityTypeConfiguration<Ta
             .HasForeignKey(x => x.SourceLogId);
 
         // Many nodes may point at the same event. The event exposes no nodes collection.
-        builder.HasOne<TaskRecorderProjectLogEvent>(x => x.Event)
+        builder.HasOne(x => (TaskRecorderProjectLogEvent?)x.Event)
             .WithMany()
             .HasForeignKey(x => x.EventId);
     }

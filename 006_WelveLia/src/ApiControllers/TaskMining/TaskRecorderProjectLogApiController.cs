@@ -71,7 +71,7 @@ public class TaskRecorderProjectLogApiController : ControllerBase
 
                     await _securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>
                     {
-                        Action      = LoggableAction.Cancel,
+                        Action      = LoggableAction.Delete,
                         ActionResult = AuditOperationResult.Success,
                         Resource     = "TaskRecorderProjectAction",
                         ResourceId   = discardActionRes.Id.ToString(),

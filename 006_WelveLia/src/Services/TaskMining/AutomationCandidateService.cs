@@ -84,7 +84,7 @@ public class AutomationCandidateService : IAutomationCandidateService
         // and the logged id is the persisted one.
         await _securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>
         {
-            Action = LoggableAction.AutomationCandidateCreated,
+            Action = LoggableAction.Create,
             ActionResult = AuditOperationResult.Success,
             Resource = nameof(AutomationCandidate),
             ResourceId = candidate.Id.ToString(),
@@ -131,9 +131,9 @@ public class AutomationCandidateService : IAutomationCandidateService
         // are not readable and are dropped below.
         var accessedResources = await _accessEvaluationService.FilterReadableResourcesWithUpdateOperation<Guid>(
             user,
-            AccessRuleResourceType.AutomationCandidate,
+            AccessRuleResourceType.AutomationCandidates,
             candidates.Select(row => row.Id.ToString()),
-            ignoreNotAccessible: false,
+            isTreeOperation: false,
             cancellationToken);
 
         var accessibleCandidates = candidates.Where(row => accessedResources.ContainsKey(row.Id)).ToList();
@@ -155,12 +155,12 @@ public class AutomationCandidateService : IAutomationCandidateService
                 row.Name,
                 row.SourceKind,
                 row.SourceLocalId,
-                isSourceStale: row.SourceRunId != currentRunId,
-                automationPotential: snapshot.AutomationPotential,
-                seriesCount: row.SeriesIds.Count,
-                recordCount: row.SeriesIds.Sum(seriesId => recordCounts.TryGetValue(seriesId, out var count) ? count : 0),
-                createdOn: row.CreatedOn,
-                canUpdateOperation: accessedResources[row.Id]
+                IsSourceStale: row.SourceRunId != currentRunId,
+                AutomationPotential: snapshot.AutomationPotential,
+                SeriesCount: row.SeriesIds.Count,
+                RecordsCount: row.SeriesIds.Sum(seriesId => recordCounts.TryGetValue(seriesId, out var count) ? count : 0),
+                CreatedOn: row.CreatedOn,
+                IsEditable: accessedResources[row.Id]
             );
         }).ToList();
     }
@@ -192,8 +192,8 @@ public class AutomationCandidateService : IAutomationCandidateService
             series.Description,
             series.DeadLine,
             series.SeriesCount,
-            RecordCount: recordCounts.TryGetValue(series.Id, out var count) ? count : 0,
-            Recorders: series.Recorders?.Select(recorder => recorder.Name).ToList() ?? []
+            RecordsCount: recordCounts.TryGetValue(series.Id, out var count) ? count : 0,
+            RecorderNames: series.Recorders?.Select(recorder => recorder.Name).ToList() ?? []
         )).ToList();
 
         return new AutomationCandidateDetailsDto(
@@ -229,7 +229,7 @@ public class AutomationCandidateService : IAutomationCandidateService
 
         await _securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>
         {
-            Action = LoggableAction.AutomationCandidateUpdated,
+            Action = LoggableAction.Update,
             ActionResult = AuditOperationResult.Success,
             Resource = nameof(AutomationCandidate),
             ResourceId = candidate.Id.ToString(),
@@ -261,7 +261,7 @@ public class AutomationCandidateService : IAutomationCandidateService
 
         await _securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>
         {
-            Action = LoggableAction.AutomationCandidateDeleted,
+            Action = LoggableAction.Delete,
             ActionResult = AuditOperationResult.Success,
             Resource = nameof(AutomationCandidate),
             ResourceId = candidate.Id.ToString(),

@@ -10,9 +10,9 @@ public class HangfireRunJobCanceller : IRunJobCanceller
     /// matches.
     /// </summary>
     private static readonly HashSet<string> RunJobMethods =
-        [nameof(ProcessMiningService.RunTrainNowAsync),
-            nameof(TaskMiningRunJobWrapper.RunWithParamsAsync),
-            nameof(TaskMiningRunJobWrapper.RunScheduledAsync)];
+        [nameof(ITaskMiningOrchestrationService.RunTrainNowAsync),
+            nameof(ITaskMiningOrchestrationService.RunWithParamsAsync),
+            nameof(ITaskMiningOrchestrationService.RunScheduledAsync)];
 
     private static readonly string[] Queues = ["default", "task-mining"];
 

@@ -123,7 +123,7 @@ public class RecordingRulesService : IRecordingRulesService
         {
             Name = request.Name,
             Description = request.Description,
-            RecordingRuleType = RecordingRuleType.UserRule,
+            RecordingRuleType = RecordingRuleType.Custom,
             Enable = request.Enable,
             DateCreated = _dateTimeProvider.UtcNow,
             DateModified = _dateTimeProvider.UtcNow,
@@ -163,7 +163,7 @@ public class RecordingRulesService : IRecordingRulesService
         // stored and announced.
         await _securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>()
         {
-            Action = LoggableAction.Added,
+            Action = LoggableAction.Create,
             ActionResult = AuditOperationResult.Success,
             Resource = "RecordingRule",
             ResourceId = newRule.Id.ToString(),
@@ -241,7 +241,7 @@ public class RecordingRulesService : IRecordingRulesService
 
         await _securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>
         {
-            Action = LoggableAction.Updated,
+            Action = LoggableAction.Update,
             ActionResult = AuditOperationResult.Success,
             Resource = "RecordingRule",
             ResourceId = rule.Id.ToString(),
@@ -260,7 +260,7 @@ public class RecordingRulesService : IRecordingRulesService
         if (rule.Enable == enable)
             return;
 
-        if (rule.RecordingRuleType == RecordingRuleType.SystemRule)
+        if (rule.RecordingRuleType == RecordingRuleType.Default)
             throw new ValidationException(_localizer["RecordingRule.Error.NotAllowedChangeStatusForSystemRule"]);
 
         rule.Enable = enable;
@@ -273,7 +273,7 @@ public class RecordingRulesService : IRecordingRulesService
 
         await _securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>
         {
-            Action = LoggableAction.Updated,
+            Action = LoggableAction.Update,
             ActionResult = AuditOperationResult.Success,
             Resource = "RecordingRule",
             ResourceId = rule.Id.ToString(),
@@ -288,7 +288,7 @@ public class RecordingRulesService : IRecordingRulesService
             ?? throw new NotFoundException(_localizer["RecordingRule.Error.NotFound"]);
 
         // Deleting a system rule throws a different exception type from the status check above.
-        if (rule.RecordingRuleType == RecordingRuleType.SystemRule)
+        if (rule.RecordingRuleType == RecordingRuleType.Default)
             throw new BusinessValidationException(_localizer["RecordingRule.Error.DefaultRuleCannotBeDeleted"]);
 
         // The name and id are captured before removal, so the audit entry does not read the
@@ -303,7 +303,7 @@ public class RecordingRulesService : IRecordingRulesService
 
         await _securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>
         {
-            Action = LoggableAction.Deleted,
+            Action = LoggableAction.Delete,
             ActionResult = AuditOperationResult.Success,
             Resource = "RecordingRule",
             ResourceId = ruleId,

@@ -16,6 +16,6 @@ public class TaskMiningDataScopeService(IAccessEvaluationService accessEvaluatio
         await _accessEvaluationService.GetAccessibleResourceIdsAsync(
             user,
             AccessRuleResourceType.Departments,
-            AccessRole.Read,
+            AccessRole.Reader,
             cancellationToken);
 }

@@ -53,7 +53,7 @@ public class TaskRecordSeriesService : ITaskRecordSeriesService
                 .ToListAsync(cToken);
 
             var checkRightsDict = await _accessEvaluationService.FilterReadableResourcesWithUpdateOperation<int>(user, 
-                AccessRuleResourceType.TaskRecorderRecordSeries, taskRecordSeriesList.Select(x => x.Id.ToString()), cToken: cToken);
+                AccessRuleResourceType.TaskRecordSeries, taskRecordSeriesList.Select(x => x.Id.ToString()), false, cToken);
 
             var taskRecordSeriesListDto = new List<TaskRecordSeriesViewModel>();
             // Output order follows the access result, not the database. Ids that have no loaded
@@ -238,8 +238,8 @@ public class TaskRecordSeriesService : ITaskRecordSeriesService
             
             await _securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>
             {
-                Action = LoggableAction.TaskRecorderSeriesCreate,
-                ActionResult = AuditOperationResult.Empty,
+                Action = LoggableAction.Create,
+                ActionResult = AuditOperationResult.Success,
                 Resource = nameof(TaskRecordSeries),
                 ResourceId = taskRecordSeries.Id.ToString(),
                 Message = "Creating task record series",
@@ -323,8 +323,8 @@ public class TaskRecordSeriesService : ITaskRecordSeriesService
             
             await _securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>
             {
-                Action = LoggableAction.TaskRecorderSeriesUpdate,
-                ActionResult = AuditOperationResult.Empty,
+                Action = LoggableAction.Update,
+                ActionResult = AuditOperationResult.Success,
                 Resource = nameof(TaskRecordSeries),
                 ResourceId = taskRecordSeriesForUpdate.Id.ToString(),
                 Message = "Updating task record series",
@@ -392,8 +392,8 @@ public class TaskRecordSeriesService : ITaskRecordSeriesService
             
             await _securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>
             {
-                Action = LoggableAction.TaskRecorderSeriesDelete,
-                ActionResult = AuditOperationResult.Empty,
+                Action = LoggableAction.Delete,
+                ActionResult = AuditOperationResult.Success,
                 Resource = nameof(TaskRecordSeries),
                 ResourceId = id.ToString(),
                 Message = "Deleting task record series",

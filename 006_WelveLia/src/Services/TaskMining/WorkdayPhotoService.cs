@@ -46,10 +46,10 @@ public class WorkdayPhotoService : IWorkdayPhotoService
         }
 
         await using var connection = _connectionFactory.CreateConnection();
-        var rows = await connection.QueryAsync<DayRow>(
+        var rows = await connection.QueryAsync<DayRow>(new CommandDefinition(
             WorkdayPhotoQueries.BuildDaysQuery(),
             BuildParameters(recorderId, from, to),
-            cancellationToken: ct);
+            cancellationToken: ct));
 
         // DateOnly.FromDateTime drops the time part of the ClickHouse date, keeping only the
         // calendar day.
@@ -84,10 +84,10 @@ public class WorkdayPhotoService : IWorkdayPhotoService
         }
 
         await using var connection = _connectionFactory.CreateConnection();
-        var rows = await connection.QueryAsync<WorkdayAppDto>(
+        var rows = await connection.QueryAsync<WorkdayAppDto>(new CommandDefinition(
             WorkdayPhotoQueries.BuildAppsQuery(),
             BuildParameters(recorderId, from, to),
-            cancellationToken: ct);
+            cancellationToken: ct));
 
         return new WorkdayAppsResponseDto(rows.ToList());
     }
@@ -102,10 +102,10 @@ public class WorkdayPhotoService : IWorkdayPhotoService
         }
 
         await using var connection = _connectionFactory.CreateConnection();
-        var range = await connection.QuerySingleOrDefaultAsync<RangeRow>(
+        var range = await connection.QuerySingleOrDefaultAsync<RangeRow>(new CommandDefinition(
             WorkdayPhotoQueries.BuildRangeQuery(),
             new { RecorderId = recorderId },
-            cancellationToken: ct);
+            cancellationToken: ct));
 
         // The row itself is null when the query returns nothing. Either bound can also be null
         // when there are no frames, and both cases give the same empty range.
@@ -131,7 +131,7 @@ public class WorkdayPhotoService : IWorkdayPhotoService
         var recorderGuid = await _db.TaskRecorders
             .AsNoTracking()
             .Where(recorder => recorder.Id == recorderId)
-            .Select(recorder => recorder.GuidIdentifier)
+            .Select(recorder => (Guid?)recorder.GuidIdentifier)
             .FirstOrDefaultAsync(cancellationToken);
 
         // A recorder without a GuidIdentifier cannot be tracked, so the milestone is skipped
@@ -143,7 +143,7 @@ public class WorkdayPhotoService : IWorkdayPhotoService
 
         await _ttvMilestoneRecorder.RecordFirstOccurrence(
             recorderGuid.Value,
-            TtvMilestoneType.FirstAnalysisViewed,
+            TtvMilestoneType.WorkdayPhotoViewed,
             cancellationToken);
     }
 
@@ -164,10 +164,10 @@ public class WorkdayPhotoService : IWorkdayPhotoService
         }
 
         await using var connection = _connectionFactory.CreateConnection();
-        var rows = await connection.QueryAsync<EmployeeDayRow>(
+        var rows = await connection.QueryAsync<EmployeeDayRow>(new CommandDefinition(
             WorkdayPhotoQueries.BuildSummaryDaysQuery(),
             BuildSelectionParameters(selection.Keys, from, to),
-            cancellationToken: ct);
+            cancellationToken: ct));
 
         var employeeDays = rows.Select(row => new WorkdayEmployeeDayDto(
             row.RecorderId,
@@ -211,10 +211,10 @@ public class WorkdayPhotoService : IWorkdayPhotoService
         }
 
         await using var connection = _connectionFactory.CreateConnection();
-        var rows = await connection.QueryAsync<WorkdayAppDto>(
+        var rows = await connection.QueryAsync<WorkdayAppDto>(new CommandDefinition(
             WorkdayPhotoQueries.BuildSummaryAppsQuery(),
             BuildSelectionParameters(selection.Keys, from, to),
-            cancellationToken: ct);
+            cancellationToken: ct));
 
         return new WorkdayAppsResponseDto(rows.ToList());
     }
@@ -233,10 +233,10 @@ public class WorkdayPhotoService : IWorkdayPhotoService
         await using var connection = _connectionFactory.CreateConnection();
         // The range query takes only recorder ids, because the range covers all data the selection
         // has, with no period filter.
-        var range = await connection.QuerySingleOrDefaultAsync<RangeRow>(
+        var range = await connection.QuerySingleOrDefaultAsync<RangeRow>(new CommandDefinition(
             WorkdayPhotoQueries.BuildSummaryRangeQuery(),
             new { RecorderIds = selection.Keys.ToArray() },
-            cancellationToken: ct);
+            cancellationToken: ct));
 
         if (range?.MinDate is null || range.MaxDate is null)
         {

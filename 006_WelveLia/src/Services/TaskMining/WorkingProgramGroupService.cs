@@ -56,7 +56,7 @@ public class WorkingProgramGroupService : IWorkingProgramGroupService
         await _clickhouseTransferService.ScheduleTransferWorkingPrograms(TimeSpan.FromMinutes(10));
         await _auditService.LogInfo(new SecurityLogArguments<LoggableAction>
         {
-            Action = LoggableAction.ModelCreated,
+            Action = LoggableAction.Create,
             Resource = nameof(WorkingProgramGroup),
             ResourceId = group.Id.ToString(),
             ActionResult = AuditOperationResult.Success,
@@ -91,7 +91,7 @@ public class WorkingProgramGroupService : IWorkingProgramGroupService
         await _dbContext.SaveChangesAsync();
         await _auditService.LogInfo(new SecurityLogArguments<LoggableAction>
         {
-            Action = LoggableAction.ModelCreated,
+            Action = LoggableAction.Create,
             Resource = nameof(WorkingProgramGroup),
             ResourceId = group.Entity.Id.ToString(),
             ActionResult = AuditOperationResult.Success,
@@ -116,7 +116,7 @@ public class WorkingProgramGroupService : IWorkingProgramGroupService
         }
         await _auditService.LogInfo(new SecurityLogArguments<LoggableAction>
         {
-            Action = LoggableAction.ModelUpdated,
+            Action = LoggableAction.Update,
             Resource = nameof(WorkingProgramGroup),
             ResourceId = group.Id.ToString(),
             ActionResult = AuditOperationResult.Success,
@@ -158,7 +158,7 @@ public class WorkingProgramGroupService : IWorkingProgramGroupService
 
         await _auditService.LogInfo(new SecurityLogArguments<LoggableAction>
         {
-            Action = LoggableAction.ModelDeleted,
+            Action = LoggableAction.Delete,
             Resource = nameof(WorkingProgramGroup),
             ResourceId = group.Id.ToString(),
             ActionResult = AuditOperationResult.Success,

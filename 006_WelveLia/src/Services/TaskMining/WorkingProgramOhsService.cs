@@ -141,9 +141,9 @@ public class WorkingProgramOhsService(
 
                 await notificationService.AddNotification(new NotificationCreateRequest
                 {
-                    Type = Domain.Common.Enums.NotificationType.Notify,
+                    Type = Domain.Common.Enums.NotificationType.TaskRecorderOhs,
                     Title = string.Empty,
-                    Description = TaskRecorderOhsUpdateType.UpdateProgramOhsDepartment.ToString(),
+                    Description = TaskRecorderOhsUpdateType.WorkingProgramsOhsDataUpdated.ToString(),
                     ToUsers = [UserId]
                 });
             }
@@ -206,9 +206,9 @@ public class WorkingProgramOhsService(
         var receivers = new List<Guid> { UserId };
         await notificationService.AddNotification(new NotificationCreateRequest
         {
-            Type = Domain.Common.Enums.NotificationType.Notify,
+            Type = Domain.Common.Enums.NotificationType.TaskRecorderOhs,
             Title = string.Empty,
-            Description = TaskRecorderOhsUpdateType.DeleteProgramOhsDepartments.ToString(),
+            Description = TaskRecorderOhsUpdateType.WorkingProgramsUnlinkedFromOhs.ToString(),
             ToUsers = receivers
         });
 

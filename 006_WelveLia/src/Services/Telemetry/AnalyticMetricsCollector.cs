@@ -4,6 +4,7 @@ using WelveLia.Common.Interfaces;
 using WelveLia.Domain.Core.Audit.Enums;
 using WelveLia.Domain.Core.Telemetry;
 using WelveLia.Infrastructure.Persistence.Context;
+using WelveLia.Models.Audit;
 using WelveLia.Services.Interfaces.Audit;
 using WelveLia.Services.Interfaces.Telemetry;
 
@@ -51,7 +52,7 @@ internal sealed class AnalyticMetricsCollector(
             {
                 Resource = "UX Analysis Export",
                 ActionResult = AuditOperationResult.Success,
-                Action = SecurityLoggableAction.TelemetryExport,
+                Action = SecurityLoggableAction.UxMetricsExport,
                 Message = failures.Length == 0
                     ? "UX-analysis metrics successfully exported."
                     : $"UX-analysis metrics exported with {failures.Length} failed source(s).",
@@ -74,8 +75,8 @@ internal sealed class AnalyticMetricsCollector(
             {
                 Resource = "UX Analysis Export",
                 Message = ex.Message,
-                ActionResult = AuditOperationResult.Failure,
-                Action = SecurityLoggableAction.TelemetryExport
+                ActionResult = AuditOperationResult.Failed,
+                Action = SecurityLoggableAction.UxMetricsExport
             }, cancelToken);
             // A bare throw keeps the original stack trace. This path also catches exceptions from
             // the flush and from the info or warning audit calls.

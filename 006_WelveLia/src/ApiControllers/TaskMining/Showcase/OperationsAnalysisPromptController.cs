@@ -52,7 +52,7 @@ public class OperationsAnalysisPromptController : ControllerBase
             await _promptService.SaveAsync(key, request?.Text ?? string.Empty, cancellationToken);
             await _securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>()
             {
-                Action = LoggableAction.ChangeSettingValue,
+                Action = LoggableAction.Update,
                 ActionResult = AuditOperationResult.Success,
                 Resource = "NamingPromptOverride",
                 ResourceId = key,
@@ -80,7 +80,7 @@ public class OperationsAnalysisPromptController : ControllerBase
         await _promptService.ResetAsync(key, cancellationToken);
         await _securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>()
         {
-            Action = LoggableAction.ChangeSettingValue,
+            Action = LoggableAction.Update,
             ActionResult = AuditOperationResult.Success,
             Resource = "NamingPromptOverride",
             ResourceId = key,

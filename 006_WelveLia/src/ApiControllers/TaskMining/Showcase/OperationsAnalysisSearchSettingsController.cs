@@ -51,7 +51,7 @@ public class OperationsAnalysisSearchSettingsController : ControllerBase
         await _searchSettingsService.ReplaceBlacklistAsync(names, cancellationToken);
         await _securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>()
         {
-            Action = LoggableAction.ChangeSettingValue,
+            Action = LoggableAction.Update,
             ActionResult = AuditOperationResult.Success,
             Resource = "ExcludedApplication",
             Message = $"Blacklist of applications updated ({names.Count} items)"
@@ -96,7 +96,7 @@ public class OperationsAnalysisSearchSettingsController : ControllerBase
         await _searchSettingsService.SetProcessingStartAsync(value, cancellationToken);
         await _securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>()
         {
-            Action = LoggableAction.ChangeSettingValue,
+            Action = LoggableAction.Update,
             ActionResult = AuditOperationResult.Success,
             Resource = "ProcessingStartRecord",
             Message = $"Processing start date set to {value:yyyy-MM-dd}"

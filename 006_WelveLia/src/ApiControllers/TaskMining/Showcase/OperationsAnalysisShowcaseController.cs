@@ -204,7 +204,7 @@ public class OperationsAnalysisShowcaseController : ControllerBase
 		var outcome = await _runStopService.StopActiveRunAsync(cancellationToken);
 		// Any outcome except NotActive yields 202. Stopping is requested, not awaited, so the run
 		// may still be finishing.
-		return outcome != StopRunOutcome.NotActive
+		return outcome != StopRunOutcome.NoActiveRun
 			? Accepted()
 			: Conflict(new { message = "Нет выполняющегося прогона." });
 	}

@@ -45,13 +45,13 @@ public partial class TaskRecorderOhsConsumerBackgroundService : BackgroundServic
                 {
                     switch (taskRecorderOhsUpdatedEvent.OhsEventType)
                     {
-                        case OhsEventType.Update:
+                        case OhsEventType.OhsEntryUpdated:
                             await ProcessTaskRecorderOhsUpdatedEventAsync(taskRecorderOhsUpdatedEvent, cancellationToken);
                         break;
-                        case OhsEventType.DeleteEntry:
+                        case OhsEventType.OhsEntryDeleted:
                             await ProcessTaskRecorderOhsEntryDeletedEventAsync(taskRecorderOhsUpdatedEvent, cancellationToken);
                             break;
-                        case OhsEventType.DeleteOrgStructure:
+                        case OhsEventType.OrgStructureDeleted:
                             await ProcessOrgStructureDeletedEventAsync(taskRecorderOhsUpdatedEvent, cancellationToken);
                             break;
                     }

@@ -213,7 +213,7 @@ public sealed class MarkupLogByEventsAndActionsAlgorithm : ILogMarkupAlgorithm
 
         // Keeps a cluster if any of its events, gap events included, has a listed process. The
         // comparison is case-insensitive against the normalized name.
-        return _processSearchSettings.ProcessNames.NotEmpty()
+        return _processSearchSettings.ProcessNames is { Length: > 0 }
             ? foundedClusters.Where(c => c.Events.Any(e =>
                 _processSearchSettings.ProcessNames.Contains(e.ProcessName, StringComparer.InvariantCultureIgnoreCase))).ToList()
             : foundedClusters;

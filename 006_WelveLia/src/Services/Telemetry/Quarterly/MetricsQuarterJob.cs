@@ -95,8 +95,8 @@ internal sealed class MetricsQuarterJob(
         {
             await securityAuditService.LogError(new SecurityLogArguments<SecurityLoggableAction>
             {
-                Action = SecurityLoggableAction.TelemetrySaved,
-                ActionResult = AuditOperationResult.Error,
+                Action = SecurityLoggableAction.UxMetricsQuarterCreation,
+                ActionResult = AuditOperationResult.Failed,
                 Subject = AuditSubject.System,
                 Resource = previous.ArchiveFileName,
                 Message = $"Квартал {previous} пропущен: нет снимка метрик на его начало.",
@@ -231,7 +231,7 @@ internal sealed class MetricsQuarterJob(
 
         var entry = new SecurityLogArguments<SecurityLoggableAction>
         {
-            Action = SecurityLoggableAction.TelemetrySaved,
+            Action = SecurityLoggableAction.UxMetricsQuarterCreation,
             ActionResult = AuditOperationResult.Success,
             Subject = AuditSubject.System,
             Resource = quarter.ArchiveFileName,

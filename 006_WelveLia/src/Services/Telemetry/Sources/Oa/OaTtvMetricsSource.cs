@@ -73,7 +73,7 @@ GROUP BY `Код пользователя`
             var firstExportsQuery = await telemetryDbContext.TtvMilestones
                 .AsNoTracking()
                 .Where(milestone => candidateIds.Contains(milestone.EntityId)
-                                    && milestone.MilestoneType == TtvMilestoneType.TtvExportGenerated)
+                                    && milestone.MilestoneType == TtvMilestoneType.RpaDasExported)
                 .ToDictionaryAsync(milestone => milestone.EntityId, milestone => (DateTime?)milestone.OccurredAt, cancelToken);
 
             foreach (var (entityId, occurredAt) in firstExportsQuery)
@@ -132,7 +132,7 @@ GROUP BY `Код пользователя`
         var markupQuery = await telemetryDbContext.TtvMilestones
             .AsNoTracking()
             .Where(milestone => guids.Contains(milestone.EntityId)
-                                && milestone.MilestoneType == TtvMilestoneType.TtvMarkup)
+                                && milestone.MilestoneType == TtvMilestoneType.FirstOperationMarked)
             .ToDictionaryAsync(
                 milestone => milestone.EntityId,
                 milestone => (DateTime?)milestone.OccurredAt,
@@ -147,7 +147,7 @@ GROUP BY `Код пользователя`
         var analysisQuery = await telemetryDbContext.TtvMilestones
             .AsNoTracking()
             .Where(milestone => guids.Contains(milestone.EntityId)
-                                && milestone.MilestoneType == TtvMilestoneType.TtvAnalysis)
+                                && milestone.MilestoneType == TtvMilestoneType.WorkdayPhotoViewed)
             .ToDictionaryAsync(
                 milestone => milestone.EntityId,
                 milestone => (DateTime?)milestone.OccurredAt,

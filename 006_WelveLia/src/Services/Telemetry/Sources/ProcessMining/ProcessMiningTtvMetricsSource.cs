@@ -41,7 +41,7 @@ internal sealed class ProcessMiningTtvMetricsSource(
                 project.CreatedAt,
                 project.FirstAiHypothesesGeneratedAt,
                 ReferenceModelAttachedAt = milestones.GetValueOrDefault((project.ProjectId, TtvMilestoneType.ReferenceModelAttached)),
-                FirstStudioDiagramCreatedAt = milestones.GetValueOrDefault((project.ProjectId, TtvMilestoneType.FirstStudioDiagramCreated)),
+                FirstStudioDiagramCreatedAt = milestones.GetValueOrDefault((project.ProjectId, TtvMilestoneType.StudioDiagramCreated)),
             })
             .ToArray();
 

@@ -284,7 +284,7 @@ internal sealed class StatisticMetricsSource : IAnalyticMetricsSource, IScopedSe
             FileId = Hash(file.Id),
             FileType = file.Extension,
             UploadDate = file.DateCreated,
-            HasDisplayName = !file.Alias.IsNullOrWhiteSpace()
+            HasDisplayName = !string.IsNullOrWhiteSpace(file.Alias)
         }).ToArray();
     }
     

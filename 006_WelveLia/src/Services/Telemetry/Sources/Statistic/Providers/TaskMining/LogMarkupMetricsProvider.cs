@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using WelveLia.Common.Interfaces;
 using WelveLia.Domain.TaskRecorder.Enums;
+using WelveLia.Domain.Common.Enums;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Services.Interfaces.Telemetry;
 using WelveLia.Services.Telemetry.Sources.Statistic.Schema.TaskMining;
@@ -25,12 +26,12 @@ internal sealed class LogMarkupMetricsProvider : IAnalyticMetricsProvider<LogMar
     {
         // Сколько всего журналов помечено (имеют узлы типа ToggleAction)
         var markedDialogLogsCount = await _dataContext.TaskRecorderProjectLogs
-            .Where(x => x.Nodes.Any(n => n.NodeType == NodeType.ToggleAction))
+            .Where(x => x.Nodes.Any(n => n.NodeType == LogNodeType.Task))
             .CountAsync(token);
 
         // Сколько всего помеченных действий в системе
         var totalMarkedActionsCount = await _dataContext.TaskRecorderProjectLogs
-            .SumAsync(x => x.Nodes.Count(n => n.NodeType == NodeType.ToggleAction), token);
+            .SumAsync(x => x.Nodes.Count(n => n.NodeType == LogNodeType.Task), token);
 
         // Статистика по количеству помеченных действий в одном журнале (SQL с PERCENTILE_CONT)
         var dialogLogActionsStats = await _dataContext.Database.SqlQuery<MetricResult>($@"SELECT 
@@ -42,7 +43,7 @@ FROM (
    SELECT COUNT(*) as node_count
    FROM ""BusinessKit"".""TaskRecorderProjectLogs"" l
    JOIN ""BusinessKit"".""TaskRecorderProjectLogNodes"" n ON n.""SourceLogId"" = l.""Id""
-   WHERE n.""NodeType"" = {NodeType.ToggleAction}
+   WHERE n.""NodeType"" = {LogNodeType.Task}
    GROUP BY l.""Id""
 ) AS subquery")
             .FirstOrDefaultAsync(token);

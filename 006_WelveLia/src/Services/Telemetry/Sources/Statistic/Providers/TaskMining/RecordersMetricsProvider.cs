@@ -32,9 +32,9 @@ internal sealed class RecordersMetricsProvider(PSDatabaseContext dataContext) : 
 					TotalRecordersCount = recorders.Count,
 					RecordersModeDistribution = new Dictionary<TaskRecorderMode, int>
 					{
-						{ TaskRecorderMode.LightRecorder, recorders.Count(x => x.IsLightRecorderLicensedAndEnabled) },
-						{ TaskRecorderMode.DarkRecorder, recorders.Count(x => x is { IsDarkRecorderLicensed: true, IsDarkRecorderEnabled: true }) },
-						{ TaskRecorderMode.TickModeRecorder, recorders.Count(x => x is { IsDarkRecorderLicensed: true, IsTickModeEnabled: true }) }
+						{ TaskRecorderMode.Dialog, recorders.Count(x => x.IsLightRecorderLicensedAndEnabled) },
+						{ TaskRecorderMode.Dark, recorders.Count(x => x is { IsDarkRecorderLicensed: true, IsDarkRecorderEnabled: true }) },
+						{ TaskRecorderMode.Tick, recorders.Count(x => x is { IsDarkRecorderLicensed: true, IsTickModeEnabled: true }) }
 					},
 					RecordersVersionDistribution = recorders
 						.Where(x => x.Version != null)

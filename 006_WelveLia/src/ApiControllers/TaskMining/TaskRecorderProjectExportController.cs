@@ -45,11 +45,11 @@ public class TaskRecorderProjectExportController : ControllerBase
         switch (parametersModel.ExportType)
         {
             case "DIRECT":
-                await _exportService.ExportDirectProject(parametersModel, new UserDto(User), preview: false,
+                await _exportService.ExportDirectProject(parametersModel, new UserDto(User), isPreviewMode: false,
                     cancellationToken);
                 return Ok();
             case "ALGORITHMIC":
-                await _exportService.ExportCompiledBpmn(parametersModel, new UserDto(User), preview: false,
+                await _exportService.ExportCompiledBpmn(parametersModel, new UserDto(User), isPreviewMode: false,
                     cancellationToken);
                 return Ok();
         }
@@ -69,7 +69,7 @@ public class TaskRecorderProjectExportController : ControllerBase
         switch (parametersModel.ExportType)
         {
             case "DIRECT":
-                result = await _exportService.ExportDirectProject(parametersModel, new UserDto(User), preview: true,
+                result = await _exportService.ExportDirectProject(parametersModel, new UserDto(User), isPreviewMode: true,
                     cancellationToken);
                 
                 //This change prevents BPMN objects from having colliding ids
@@ -79,7 +79,7 @@ public class TaskRecorderProjectExportController : ControllerBase
                 }
                 break;
             case "ALGORITHMIC":
-                result = await _exportService.ExportCompiledBpmn(parametersModel, new UserDto(User), preview: true,
+                result = await _exportService.ExportCompiledBpmn(parametersModel, new UserDto(User), isPreviewMode: true,
                     cancellationToken);
                 
                 //This change prevents BPMN objects from having collifing ids

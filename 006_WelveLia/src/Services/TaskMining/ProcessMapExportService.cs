@@ -236,7 +236,7 @@ public sealed class ProcessMapExportService
    CancellationToken ct)
    {
       var details = await operationReadService.GetDetailsAsync(
-      localId, department, startTimeSeconds: 0, filterSeconds: 0,
+      localId, department, skip: 0, take: 0,
       allowedDepartments, ct)
       ?? throw new NotFoundException($"Операция {localId} не найдена");
 
@@ -275,7 +275,7 @@ public sealed class ProcessMapExportService
              "Увеличьте порог отсечения редких переходов.");
 
       return BpmnDiagramCompiler.Compile(
-          mapName, default, graph, inferIcons: false, elementIds, templates, startLabel, endLabel);
+          mapName, default, graph, disableConnections: false, elementIds, templates, startLabel, endLabel);
    }
 
    /// <summary>

@@ -128,7 +128,7 @@ public class OperationsAnalysisOperationController : ControllerBase
         {
             Action = LoggableAction.Update,
             ActionResult = AuditOperationResult.Success,
-            Resource = nameof(WelveLia.Domain.Tm.Read.Models.OperationRecord),
+            Resource = nameof(WelveLia.TaskMining.Models.OperationRecord),
             ResourceId = localId.ToString(),
             Message = $"Renamed operation {localId} to \"{request.Name}\""
         }, cancellationToken);
@@ -142,7 +142,7 @@ public class OperationsAnalysisOperationController : ControllerBase
         if (!ModelState.IsValid) return ValidationProblem(ModelState);
         try
         {
-            var data = await _processMapExportService.BuildPreviewAsync(ProcessMapSourceKind.Operation, localId, request.Department, request.EdgeThresholdPercent, request.DisableConnections, request.BuildMode, request.SelectedVariants, allowedDepartments: await _dataScopeService.GetAllowedDepartmentsAsync(new UserDto(User), cancellationToken), cancellationToken: cancellationToken);
+            var data = await _processMapExportService.BuildPreviewAsync(ProcessMapSourceKind.Operation, localId, request.Department, request.EdgeThresholdPercent, request.DisableConnections, request.BuildMode, request.SelectedVariants, allowedDepartments: await _dataScopeService.GetAllowedDepartmentsAsync(new UserDto(User), cancellationToken), ct: cancellationToken);
             return Ok(data);
         }
         catch (BadRequestException ex) { return BadRequest(ex.Message); }

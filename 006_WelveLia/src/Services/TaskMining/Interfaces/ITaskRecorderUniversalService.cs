@@ -28,9 +28,9 @@ public interface ITaskRecorderUniversalService
     /// <summary>
     /// The tuple overloads return the items together with an int. The filter is optional.
     /// </summary>
-    Task<(IEnumerable<UniversalRecorderLog>, int)> GetUniversalLogs(Guid projectId, EvvivioTableFilter? filter = null);
-    Task<(IEnumerable<UniversalRecorderProcess>, int)> GetUniversalProjectProcess(Guid projectId, EvvivioTableFilter? filter = null);
-    Task<(IEnumerable<UniversalRecorderLogAction>, int)> GetUnversalRecorderProcessActions(Guid processId, EvvivioTableFilter? filter = null);
+    Task<(IEnumerable<UniversalRecorderLog> Items, int totalCount)> GetUniversalLogs(Guid projectId, EvvivioTableFilter? filter = null);
+    Task<(IEnumerable<UniversalRecorderProcess> Items, int totalCount)> GetUniversalProjectProcess(Guid projectId, EvvivioTableFilter? filter = null);
+    Task<(IEnumerable<UniversalRecorderLogAction> Items, int totalCount)> GetUnversalRecorderProcessActions(Guid processId, EvvivioTableFilter? filter = null);
 
     Task<int?> GetExistUniversalRecordId(CreateUserTaskRecordRequest userTaskRecordRequest);
 

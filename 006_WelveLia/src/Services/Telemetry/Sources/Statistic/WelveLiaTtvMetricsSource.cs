@@ -33,9 +33,9 @@ internal sealed class WelveLiaTtvMetricsSource(
 
     public async ValueTask LoadMetrics(Stream destination, CancellationToken cancelToken)
     {
-        var maps = await _dbContext.Maps.IncludeOptimized(x => x.Users)
-            .IncludeOptimized(x => x.ImportDetails)
-            .IncludeOptimized(x => x.UsageStats)
+        var maps = await _dbContext.Maps.Include(x => x.Users)
+            .Include(x => x.ImportDetails)
+            .Include(x => x.UsageStats)
             .SelectMapTtv().ToArrayAsync(cancelToken);
         // Limits the milestone lookup to the maps just loaded.
         var mapIds = maps.Select(map => map.MapId).ToArray();
@@ -44,7 +44,7 @@ internal sealed class WelveLiaTtvMetricsSource(
         // yield null rather than a default date.
         var regulationExports = await _telemetryDbContext.TtvMilestones
             .AsNoTracking()
-            .Where(x => x.Step.Id == TtvStep.RegulationExport.Id && mapIds.Contains(x.EntityId))
+            .Where(x => x.MilestoneType == TtvMilestoneType.RegulationExported && mapIds.Contains(x.EntityId))
             .OrderBy(x => x.OccurredAt)
             .ToDictionaryAsync(milestone => milestone.EntityId, milestone => (DateTime?)milestone.OccurredAt, cancellationToken: cancelToken);
 

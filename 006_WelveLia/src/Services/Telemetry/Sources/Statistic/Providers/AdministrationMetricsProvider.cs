@@ -10,6 +10,7 @@ using WelveLia.Domain.Core.Audit.Enums;
 using WelveLia.Domain.Core.Settings.Enums;
 using WelveLia.Domain.Core.Licensing.Enums;
 using WelveLia.Common.Interfaces;
+using WelveLia.Domain.Core.Identity.Enums;
 
 namespace WelveLia.Services.Telemetry.Sources.Statistic.Providers;
 
@@ -55,10 +56,10 @@ internal sealed class AdministrationMetricsProvider : IAnalyticMetricsProvider<A
         string mapNumbering = number.Setting["Type"].Value ?? DefaultNumbering;
         string logRetention = logSettings.Setting["MapAuditLogsLifetime"].Value ?? DefaultNumber;
         string tokenRefreshEnabled = tokenSettings.Setting["EnabledRefreshToken"].Value ?? DefaultBoolean;
-        bool smptEnabled = await _settingsService.IsSettingEnabled(SettingsKey.NotificationSettingsSmtp);
-        bool aiEnabled = await _settingsService.IsSettingEnabled(SettingsKey.ChatBot);
-        bool rulesEnabled = await _settingsService.IsSettingEnabled(SettingsKey.AccessRulesEnabled);
-        bool registryEnabled = await _settingsService.IsSettingEnabled(SettingsKey.RegistryVisibility);
+        bool smptEnabled = await _settingsService.IsSettingEnabled(SettingsKey.mail);
+        bool aiEnabled = await _settingsService.IsSettingEnabled(SettingsKey.chatAi);
+        bool rulesEnabled = await _settingsService.IsSettingEnabled(SettingsKey.securityrules);
+        bool registryEnabled = await _settingsService.IsSettingEnabled(SettingsKey.ProcessRegistry);
 
 
         // Awaited one at a time because a single DbContext does not allow concurrent queries.
@@ -66,8 +67,8 @@ internal sealed class AdministrationMetricsProvider : IAnalyticMetricsProvider<A
         int groupsCount = await _dataContext.Groups.CountAsync(token);
         int accessRulesCount = await _dataContext.AccessRules.CountAsync(token);
         int licenseRulesCount = await _dataContext.LicenseAllocationRules.CountAsync(token);
-        // Only LdapDefault connectors are counted, and other connector types are ignored.
-        int ldapConnectors = await _dataContext.UserConnectors.Where(conn => conn.Type == UserConnectorType.LdapDefault).CountAsync(token);
+        // Only Ldap connectors are counted, and other connector types are ignored.
+        int ldapConnectors = await _dataContext.UserConnectors.Where(conn => conn.Type == UserConnectorType.Ldap).CountAsync(token);
 
         // There is one entry per AuditLogType member, looked up by its name. A type absent from
         // AuditArchiving gets 0 days, and non-numeric text throws.

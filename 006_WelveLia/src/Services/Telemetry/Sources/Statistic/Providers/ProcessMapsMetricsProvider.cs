@@ -8,6 +8,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 
 using WelveLia.Common.Interfaces;
+using WelveLia.Domain.ProcessModeling.Enums;
 using WelveLia.Domain.ProcessModeling.Events;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Services.Interfaces.Telemetry;

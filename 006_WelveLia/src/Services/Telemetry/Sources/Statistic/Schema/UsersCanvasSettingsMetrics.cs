@@ -3,7 +3,7 @@ namespace WelveLia.Services.Telemetry.Sources.Statistic.Schema;
 /// <summary>
 /// Properties are not required, so any toggle left unset stays 0.
 /// </summary>
-public struct UsersCanvasSettingsMetrics
+public class UsersCanvasSettingsMetrics
 {
     public int ShowGrid { get; init; }
     public int SnapToGrid { get; init; }

@@ -332,9 +332,9 @@ public static class DefaultStylesHelper
             LabelBackgroundColor = "var(--bg-accent)",
             EdgeType = notationName.ToLower() switch
             {
-                "c4" when connectionType == ConnectionType.C4_Mapping
+                "c4" when connectionType == ConnectionType.StraightFlow
                     => "straight",
-                "bpmn" when connectionType == ConnectionType.BPMN_Sequence
+                "bpmn" when connectionType == ConnectionType.Default
                     => "straight",
                 _ => "step"
             },

@@ -173,7 +173,9 @@ public enum PolicyFilterType
     /// <summary>
     /// URL
     /// </summary>
-    Url = 7
+    Url = 7,
+
+    RecordingMonitor = 8
 }
 
 /// <summary>

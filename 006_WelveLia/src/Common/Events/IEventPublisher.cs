@@ -1,3 +1,5 @@
+using WelveLia.Domain.Common.Interfaces;
+
 namespace WelveLia.Common.Events;
 
 public interface IEventPublisher

@@ -295,7 +295,7 @@ public partial class AuditApiMiddleware
                 {
                     var errorResp = JsonSerializer.Deserialize<ErrorResponse>(responseBody);
                     if (errorResp != null)
-                        apiCallRecord.Message = errorResp.Error;
+                        apiCallRecord.Message = errorResp.Message;
                 }
             }
 

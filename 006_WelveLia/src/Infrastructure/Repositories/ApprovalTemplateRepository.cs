@@ -17,7 +17,7 @@ public class ApprovalTemplateRepository : Repository<ApprovalTemplate>, IApprova
     /// </summary>
     public async Task<ApprovalTemplate> GetByIdAsync(Guid id, CancellationToken cToken)
     {
-        var result = await Context.ApprovalTemplates
+        var result = await _dbContext.ApprovalTemplates
         .Include(ds => ds.Stages)
         .ThenInclude(ds => ds.Approvers)
         .ThenInclude(ds => ds.Deputies)
@@ -30,7 +30,7 @@ public class ApprovalTemplateRepository : Repository<ApprovalTemplate>, IApprova
     /// </summary>
     public async Task<IEnumerable<ApprovalTemplate>> GetAllAsync(CancellationToken cToken)
     {
-        var result = await Context.ApprovalTemplates
+        var result = await _dbContext.ApprovalTemplates
             .Include(ds => ds.Stages)
             .ThenInclude(ds => ds.Approvers)
             .ThenInclude(ds => ds.Deputies).ToListAsync(cToken);

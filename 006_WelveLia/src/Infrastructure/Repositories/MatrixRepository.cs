@@ -27,7 +27,7 @@ public class MatrixRepository : Repository<Matrix>, IMatrixRepository
     /// </summary>
     public Task<Matrix?> GetByIdWithDetailsAsync(Guid id, CancellationToken cancellationToken)
     {
-        return DbContext.Matrices
+        return _dbContext.Matrices
             .Include(m => m.AdditionalProperties.OrderBy(p => p.Id))
             .FirstOrDefaultAsync(m => m.Id == id, cancellationToken);
     }
@@ -51,7 +51,7 @@ public class MatrixRepository : Repository<Matrix>, IMatrixRepository
         };
 
         // Results are untracked, so changing them does not persist on save.
-        var query = DbContext.Matrices
+        var query = _dbContext.Matrices
             .AsNoTracking()
             .ApplySearch(request, m => m.Name);
 

@@ -95,6 +95,7 @@ public class ApplicationDbInitializer
         _dateTimeProvider = dateTimeProvider;
         _aiDbContext = aiDbContext;
         _taskMiningDbContext = taskMiningDbContext;
+        _telemetryDbContext = telemetryDbContext;
         _configuration = configuration;
     }
 

@@ -53,7 +53,7 @@ public class BranchMetadataStore(
 
         // Each dot-separated path label is compared with a branch id's string form, so the result
         // can include the branch itself. Labels that match no id are dropped.
-        LTree path = entity.Path;
+        LTree path = entity.Path.Value;
         var parents = path.ToString().Split('.');
 
         // No ordering is applied, so rows come back in database order rather than path order.
@@ -97,12 +97,12 @@ public class BranchMetadataStore(
         if (parentEntity is null)
             return Enumerable.Empty<BranchInfo>();
 
-        var parentPath = parentEntity.Path;
+        var parentPath = parentEntity.Path.Value;
 
         // An ltree path counts as a descendant of itself, so the parent is excluded by id.
         var descendants = await context.Branches
             .AsNoTracking()
-            .Where(b => b.Path.IsDescendantOf(parentPath) && b.Id != parentBranchId)
+            .Where(b => b.Path.Value.IsDescendantOf(parentPath) && b.Id != parentBranchId)
             .ToListAsync(ct);
 
         return descendants.Select(e => mapper.Map<BranchInfo>(e));

@@ -240,7 +240,7 @@ namespace WelveLia.Infrastructure.Repositories.ProcessModeling
             var uncommittedEvents = aggregate.GetUncommittedEvents();
             // "0-0" is also the position reported when the hot layer returns none.
             if (!uncommittedEvents.Any())
-                return HotLayerSaveResult.Ok("0-0"); // Сохранять нечего
+                return HotLayerSaveResult.Ok("0-0", 0); // Сохранять нечего
 
             // Without a hot layer, the events go to the event store and the result is
             // NotConfigured, not Ok.

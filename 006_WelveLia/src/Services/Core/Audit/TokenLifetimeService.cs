@@ -119,7 +119,7 @@ public class TokenLifetimeService
 
             if (userToken is not null && !userToken.IsBlocked)
             {
-                userToken.Lock();
+                userToken.IsBlocked = true;
 
                 await dbContext.SaveChangesAsync();
             }

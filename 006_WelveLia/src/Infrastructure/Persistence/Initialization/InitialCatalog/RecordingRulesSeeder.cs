@@ -26,7 +26,7 @@ public class RecordingRulesSeeder : CustomSeeder, ICustomSeeder
     private static readonly PolicyFilter RemoteDesktopProcessFilter = new()
     {
         Type = PolicyFilterType.ProcessName,
-        Operator = PolicyFilterOperator.In,
+        Operator = PolicyFilterOperator.Equals,
         Equal = ["mstsc", "wfica32", "Receiver", "SelfService"]
     };
 
@@ -63,7 +63,7 @@ public class RecordingRulesSeeder : CustomSeeder, ICustomSeeder
         // Without an OrderBy, the choice among several default rules of one mode is unspecified. A
         // null result adds only the baseline prohibitions for that mode.
         var dialogRule = systemRules.FirstOrDefault(r => r.Mode == TaskRecorderMode.Dialog);
-        var activityRule = systemRules.FirstOrDefault(r => r.Mode == TaskRecorderMode.Activity);
+        var activityRule = systemRules.FirstOrDefault(r => r.Mode == TaskRecorderMode.Dark);
         var tickRule = systemRules.FirstOrDefault(r => r.Mode == TaskRecorderMode.Tick);
 
         var prohibitions = BuildDefaultProhibitions(dialogRule, activityRule, tickRule);
@@ -227,7 +227,7 @@ public class RecordingRulesSeeder : CustomSeeder, ICustomSeeder
                 new PolicyFilter
                 {
                     Type = PolicyFilterType.RecordingMonitor,
-                    Operator = PolicyFilterOperator.In,
+                    Operator = PolicyFilterOperator.Equals,
                     Equal = monitorIds
                 }
             ],

@@ -11,5 +11,7 @@ public enum RecordingRuleType
     [Description("Default")]
     Default,
     [Description("Custom")]
-    Custom
+    Custom,
+    [Description("RecordingMonitors")]
+    RecordingMonitors
 }

@@ -19,5 +19,6 @@ public enum LoggableAction
     Duplicate = 11,
     Download = 12,
     Upload = 13,
-    ChangeLevel = 14
+    ChangeLevel = 14,
+    Execute = 15
 }

@@ -11,6 +11,7 @@ public class UserSession
     public string? UserId { get; set; }
     public DateTime StartedAt { get; set; }
     public DateTime? CompletedAt { get; set; }
+    public bool IsBlocked { get; set; }
     public string? WebClient { get; set; }
     public string? Device { get; set; }
     public string? IpAddress { get; set; }

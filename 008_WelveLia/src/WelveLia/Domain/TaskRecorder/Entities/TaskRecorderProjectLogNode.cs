@@ -46,7 +46,9 @@ namespace WelveLia.Domain.TaskRecorder.Entities
         /// <summary>
         /// Source event
         /// </summary>
-        public ITaskRecorderLogEvent? Event { get; set; }
+        public TaskRecorderProjectLogEvent? Event { get; set; }
+
+        ITaskRecorderLogEvent ITaskRecorderLogNode.Event { get => Event!; set => Event = (TaskRecorderProjectLogEvent)value; }
 
         /// <summary>
         /// Event time

@@ -77,9 +77,9 @@ public sealed class TxtToMarkdownConverter : IDocumentConverter
                 // собираем подряд идущие пункты списка
                 while (i < lines.Length && TryParseListLine(lines[i], out var o, out var bodyText))
                 {
-                    md.AppendListItem(bodyText, o, indentationLevel: 1, numberOffset: offset);
+                    md.AppendListItem(bodyText, o, level: 1, indexIfOrdered: offset);
                     fragments.Add(new MarkdownFragment(
-                        Guid.NewGuid().ToString(), FragmentType.List, bodyText, IsOrdered: o, ListIndent: 1));
+                        Guid.NewGuid().ToString(), FragmentType.ListItem, bodyText, Ordered: o, ListLevel: 1));
                     if (o) offset++;
                     i++;
                 }
@@ -91,7 +91,7 @@ public sealed class TxtToMarkdownConverter : IDocumentConverter
             var para = ReadParagraph(lines, ref i);
             md.AppendParagraph(para);
             fragments.Add(new MarkdownFragment(
-                Guid.NewGuid().ToString(), FragmentType.Text, para));
+                Guid.NewGuid().ToString(), FragmentType.Paragraph, para));
         }
 
         return new MarkdownResult(md.ToString(), fragments, outline);

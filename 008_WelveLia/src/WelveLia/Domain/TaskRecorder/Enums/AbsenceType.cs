@@ -7,5 +7,6 @@ public enum AbsenceType
     /// </summary>
     Vacation = 1,
     Other = 2,
-    External = 3
+    External = 3,
+    BrigadeList = 4
 }

@@ -5,6 +5,7 @@ using EntityFrameworkCore.Triggered;
 using WelveLia.Domain.Core.Settings.Entity;
 using WelveLia.SerializationTypes;
 using WelveLia.Services.Core.Audit;
+using Setting = WelveLia.Domain.Core.Settings.Entity.Setting;
 
 namespace WelveLia.Triggers.Settings;
 

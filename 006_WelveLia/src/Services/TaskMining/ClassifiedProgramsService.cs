@@ -8,6 +8,7 @@ using WelveLia.Domain.TaskRecorder.Entities;
 using WelveLia.Infrastructure.BackgroundJobs;
 using WelveLia.Infrastructure.Clickhouse.Repositories;
 using WelveLia.Infrastructure.Persistence.Context;
+using WelveLia.InputModels.TaskRecorder;
 using WelveLia.Services.TaskMining.Interfaces;
 
 namespace WelveLia.Services.TaskMining;
@@ -73,6 +74,29 @@ public class ClassifiedProgramsService(
                 r.ProgramSearchOption
             ))
             .ToListAsync(cancellationToken);
+    }
+
+    /// <summary>
+    /// Turns the chosen classified programs into working programs with the search option picked for
+    /// each; a program's department is linked when it has one. Unknown ids are skipped.
+    /// </summary>
+    public async Task AddClassifiedProgramsAsync(AddClassifiedProgramsRequest programsWithSearchOptions, CancellationToken cancellationToken = default)
+    {
+        var options = programsWithSearchOptions.ProgramsWithSearchOptions;
+        var classified = await db.ClassifiedPrograms.Where(p => options.Keys.Contains(p.Id)).ToListAsync(cancellationToken);
+        var departmentIds = classified.Select(p => p.DepartmentId).Where(id => !string.IsNullOrEmpty(id)).Distinct().ToList();
+        var departments = await db.WorkingProgramDepartments.Where(d => departmentIds.Contains(d.Id)).ToDictionaryAsync(d => d.Id, cancellationToken);
+        var programs = classified.Select(p => new WorkingProgram
+        {
+            ProcessName = p.ProcessName,
+            ProgramSearchOption = options[p.Id],
+            Name = p.Name,
+            Description = p.Description,
+            CreationDate = DateTime.UtcNow,
+            Departments = string.IsNullOrEmpty(p.DepartmentId) ? []
+                : [departments.TryGetValue(p.DepartmentId, out var d) ? d : departments[p.DepartmentId] = new WorkingProgramDepartment { Id = p.DepartmentId, Name = p.Department }]
+        }).ToList();
+        await darkRecorderService.AddWorkingPrograms(programs);
     }
 
     /// <summary>

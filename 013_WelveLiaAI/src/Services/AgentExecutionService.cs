@@ -137,10 +137,10 @@ public class AgentExecutionService : IAgentExecutionService
                 await repository.SaveOrUpdateMessageAsync(
                     sessionId: sessionId,
                     messageId: messageId,
-                    content: fullResponse,
-                    mode: MessageUpdateType.Replace,
-                    authorRole: AuthorRole.Assistant,
-                    ct: cancellationToken);
+                    message: fullResponse,
+                    updateType: MessageUpdateType.Replace,
+                    role: AuthorRole.Assistant,
+                    cancellationToken: cancellationToken);
                 
                 _logger.LogInformation(
                     "AI message saved to database. SessionId: {SessionId}, MessageId: {MessageId}, Length: {Length}",

@@ -50,13 +50,13 @@ namespace WelveLia.AI.Services
                 // 2. Perform hybrid vector search
                 var searchResults = await _vectorStore.HybridSearchAsync(
                     queryText: question,
-                    queryEmbedding: aiSr.embedding,
-                    topK: topK,
+                    queryEmbedding: aiSr.embeddings,
+                    limit: topK,
                     filterDocumentId: filterDocumentId,
                     filterLang: language,
-                    ftsWeight: 1.0f,
+                    ftWeight: 1.0f,
                     semanticWeight: 1.0f,
-                    cancellationToken: cancellationToken);
+                    ct: cancellationToken);
 
                 var searchResultsList = searchResults.ToList();
                 // An empty result returns a fixed Russian reply without calling Complete.
@@ -69,9 +69,9 @@ namespace WelveLia.AI.Services
                 _logger.LogInformation(
                     "Found {Count} fragments via hybrid search. Top score: {Score:F4} (FT: {FtRank:F4}, Sem: {SemRank:F4})",
                     searchResultsList.Count,
-                    searchResultsList.First().FullTextRank,
-                    searchResultsList.First().SemanticSimilarity,
-                    searchResultsList.First().CombinedScore);
+                    searchResultsList.First().score,
+                    searchResultsList.First().ftRank,
+                    searchResultsList.First().semRank);
 
                 // 3. Build context from retrieved fragments with token management
                 // Leave room for prompt, question, and response
@@ -103,9 +103,8 @@ namespace WelveLia.AI.Services
 
                 var answer = await _llmService.Complete(
                     prompt: userMessage,
-                    systemPrompt: systemPrompt,                    
-                    modelName: null, // Use default model
-                    parameters: null,
+                    systemContext: systemPrompt,
+                    options: null,
                     cancellationToken: cancellationToken);
 
                 _logger.LogInformation(

@@ -507,9 +507,9 @@ public class DirectiveTool(IServiceProvider serviceProvider)
         // tied to any directive.
         var testPayload = new NotificationPayload(
             Title: "Тестовое уведомление",
-            Message: "Это тестовое сообщение от EVVIVIO WelveLia",
+            Body: "Это тестовое сообщение от EVVIVIO WelveLia",
             Severity: "Info",
-            Source: new Guid?(),
+            RelatedInsightId: new Guid?(),
             BusinessProcessId: new Guid?(channel.BusinessProcessId));
 
         // The transport's own success flag and message decide the reply. Nothing is written to the

@@ -16,7 +16,11 @@ public record AiCallbackSignalRDto(
     string? Message,
     IEnumerable<AiAttachedFileDto> AttachedFiles,
     IEnumerable<AiAssistantCommand> Commands,
-    AuthorRole AuthorRole);
+    AuthorRole AuthorRole)
+{
+    public AiCallbackSignalRDto(Guid messageId, Guid sessionId, AiCallbackStatus status, MessageUpdateType updateType, string? content)
+        : this(messageId, sessionId, status, updateType, content, [], [], AuthorRole.Assistant) { }
+}
 
 /// <summary>
 /// Only Id and Name are carried, never file contents.

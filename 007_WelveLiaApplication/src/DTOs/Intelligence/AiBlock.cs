@@ -16,6 +16,7 @@ namespace WelveLia.Application.DTOs.Intelligence;
 [JsonDerivedType(typeof(ProgressBlock), "progress")]
 [JsonDerivedType(typeof(ComparisonBlock), "comparison")]
 [JsonDerivedType(typeof(ToolCallBlock), "toolCall")]
+[JsonDerivedType(typeof(ProcessMapBlock), "processMap")]
 public abstract record AiBlock
 {
     /// <summary>Text for the model only; removed before the block goes to the UI.</summary>

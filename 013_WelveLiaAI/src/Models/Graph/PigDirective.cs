@@ -5,8 +5,8 @@ namespace WelveLia.AI.Models.Graph;
 
 public enum DirectiveTier
 {
-    Statistical,
-    Semantic
+    Tier1_Structured,
+    Tier2_Semantic
 }
 
 public enum DirectiveStatus
@@ -14,7 +14,8 @@ public enum DirectiveStatus
     Proposed,
     Active,
     Muted,
-    Archived
+    Archived,
+    Paused
 }
 
 public enum DirectiveSource

@@ -2,7 +2,7 @@ namespace WelveLia.AI.Services.Mcp;
 
 // Results of the Operator's MCP tools (list sources, compile, extract, extraction status), as their JSON reads.
 
-public sealed record DataSourceInfo(string Id, string Name, string? Type);
+public sealed record DataSourceInfo(string Id, string Name, string? Type, string? Status = null);
 
 public sealed record OperatorError(string Message, string? Code = null);
 

@@ -50,11 +50,14 @@ public record EvaluationContext
 /// </summary>
 public record DirectiveCompilationResult(
     bool Success,
-    string? Name,
-    string? Description,
-    DirectiveCondition[] Conditions,
-    string? ReactsToSignal,
-    string? ErrorMessage);
+    string? Name = null,
+    string? Description = null,
+    DirectiveCondition[] Conditions = null,
+    string? ReactsToSignal = null,
+    string? ErrorMessage = null);
+
+/// <summary>A directive that fired, with the reasoning why.</summary>
+public record EvaluatedDirective(PigDirective Directive, string Reasoning);
 
 /// <summary>
 /// DTO for the LLM JSON response (durations as ISO 8601).

@@ -47,9 +47,10 @@ public sealed class PostgresAgentSessionStore : AgentSessionStore
     /// `conversationId`, который должен быть Guid записи.
     /// </summary>
     public override async ValueTask SaveSessionAsync(
-        AIAgent agent, string conversationId, AgentSession session,
+        AIAgent agent, AgentSessionStoreKey key, AgentSession session,
         CancellationToken cancellationToken = default)
     {
+        var conversationId = key.SessionId;
         // The conversation id is the primary key of the AgentSessions row. On save, a non-Guid id
         // is rejected with an exception rather than stored under some other key.
         if (!Guid.TryParse(conversationId, out var sessionId))
@@ -85,10 +86,10 @@ public sealed class PostgresAgentSessionStore : AgentSessionStore
     }
 
     public override async ValueTask<AgentSession?> GetSessionAsync(
-        AIAgent agent, string conversationId, CancellationToken cancellationToken = default)
+        AIAgent agent, AgentSessionStoreKey key, CancellationToken cancellationToken = default)
     {
         // Unlike Save, Get treats a non-Guid id as "no saved session" instead of throwing.
-        if (!Guid.TryParse(conversationId, out var sessionId))
+        if (!Guid.TryParse(key.SessionId, out var sessionId))
         {
             return null;
         }
@@ -122,5 +123,17 @@ public sealed class PostgresAgentSessionStore : AgentSessionStore
                 sessionId, agent.Id);
             return null;
         }
+    }
+
+    // Drops the saved state; the row itself belongs to the controller that created it.
+    public override async ValueTask DeleteSessionAsync(
+        AIAgent agent, AgentSessionStoreKey key, CancellationToken cancellationToken = default)
+    {
+        if (!Guid.TryParse(key.SessionId, out var sessionId)) return;
+        var record = await _dbContext.AgentSessions.FirstOrDefaultAsync(r => r.Id == sessionId, cancellationToken);
+        if (record is null) return;
+        record.SessionJson = null;
+        record.UpdatedAt = DateTime.UtcNow;
+        await _dbContext.SaveChangesAsync(cancellationToken);
     }
 }

@@ -47,7 +47,7 @@ public class OperatorTools
         var sb = new System.Text.StringBuilder();
         sb.AppendLine($"Подключения к Оператору ({connections.Count}):");
         foreach (var conn in connections)
-            sb.AppendLine($"  - \"{conn.Name}\" ({conn.BaseUrl}) — последняя синхронизация: {conn.LastSyncAt?.ToString("yyyy-MM-dd HH:mm") ?? "никогда"}, ID: {conn.Id}");
+            sb.AppendLine($"  - \"{conn.Name}\" ({conn.BaseUrl}) — последняя синхронизация: {conn.LastHealthCheck?.ToString("yyyy-MM-dd HH:mm") ?? "никогда"}, ID: {conn.Id}");
         return sb.ToString();
     }
 

@@ -10,6 +10,10 @@ namespace WelveLia.Domain.Gpt.Enums
         Error = 3,
         Ready = 4,
         Cancelled = 5,
-        Interrupted = 6
+        Interrupted = 6,
+        New = 7,
+        Pending = 8,
+        Processing = 9,
+        Failed = 10
     }
 }

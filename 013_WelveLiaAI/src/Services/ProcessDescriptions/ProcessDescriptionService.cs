@@ -79,7 +79,7 @@ public sealed class ProcessDescriptionService(
 
         var target = request.Selection.Maps[mapIndex];
         var snapshot = await ReadSnapshotAsync(request, target, ct);
-        var planner = new ProcessModelPlanner(snapshot, target, full: false);
+        var planner = new ProcessModelPlanner(snapshot, target, wholeMap: false);
         // An empty partition becomes one empty fragment, so index 0 stays valid and the reported
         // count is at least 1.
         var fragments = planner.Partition(
@@ -179,7 +179,7 @@ public sealed class ProcessDescriptionService(
 
             // The authorized selected snapshot is described deterministically, without prompt text or
             // serialized tool order crossing the trust boundary.
-            models.Add((snapshot, new ProcessModelPlanner(snapshot, target, full: describe)));
+            models.Add((snapshot, new ProcessModelPlanner(snapshot, target, wholeMap: describe)));
         }
 
         var settings = await settingsProvider.GetAiSettingsAsync(ct)

@@ -79,15 +79,15 @@ public sealed class ProcessModelOutlineBuilder
             steps,
             messages,
             data,
-            StartAliases: steps
+            StartStepAliases: steps
                 .Where(step => StartEventTypes.Contains(step.Kind))
                 .Select(step => step.Alias)
                 .ToArray(),
-            EndAliases: steps
+            EndStepAliases: steps
                 .Where(step => EndEventTypes.Contains(step.Kind))
                 .Select(step => step.Alias)
                 .ToArray(),
-            ConnectedComponents: CountComponents());
+            ComponentCount: CountComponents());
     }
 
     private string Alias(Guid id, string prefix)

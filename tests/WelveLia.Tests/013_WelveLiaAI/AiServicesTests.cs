@@ -19,6 +19,7 @@ using Xunit;
 
 namespace WelveLia.Tests.AI;
 
+[Collection("LlmEndpoint")]
 public class AiServicesTests
 {
     private const string Csv =

@@ -40,6 +40,9 @@ public enum PeriodScopeMode
     Started,
     Completed,
     All,
+    // Names the AI part and the server use for their own period rules (selector, lens, replay, comparison).
+    Case, Overlap, Start, Finish, Created, TimestampOnly, ActivityAnchored, FullSpan, SinglePeriod, Batch,
+    Interaction, Observed, Stable, Calendar, EntireCase, None, Exact, Spanning,
 }
 
 public enum AlignmentMoveType

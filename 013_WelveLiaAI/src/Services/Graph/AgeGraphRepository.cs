@@ -3,9 +3,9 @@ using Microsoft.Extensions.Logging;
 using Npgsql;
 using WelveLia.AI.Models.Graph;
 using WelveLia.AI.Persistence;
-using DTOs = WelveLia.AI.Models.Graph.Dto;
-
 namespace WelveLia.AI.Services.Graph;
+
+using DTOs = WelveLia.AI.Models.Graph.Dto;
 
 /// <summary>
 /// Репозиторий на Apache AGE. Вариантные запросы читают срезы PIG через EF Core.

@@ -2,12 +2,9 @@ using System.Text.Json;
 using ClickHouse.Client.Copy;
 using Microsoft.Extensions.Logging;
 using WelveLia.AI.Models.Graph;
-using WelveLia.AI.Models.Ingestion;
 using WelveLia.AI.Models.Ocel;
 using WelveLia.AI.Models.Ocpm;
 using WelveLia.AI.Services.Ocpm;
-using WelveLia.Application.Options;
-using WelveLia.Shared.Infrastructure.Common;
 
 namespace WelveLia.AI.Services.Graph;
 

@@ -1,5 +1,4 @@
 using WelveLia.AI.Models.Ocel;
-using WelveLia.Application.Models;
 
 namespace WelveLia.AI.Services.Ingestion;
 

@@ -8,7 +8,6 @@ using WelveLia.AI.Models.Narration;
 using WelveLia.AI.Persistence;
 using WelveLia.AI.Services.Discovery;
 using WelveLia.Application.Interfaces.Core.Security;
-using WelveLia.Common.Extensions;
 using WelveLia.Mining.Models;
 using WelveLia.Services.Interfaces.Core.Identity.Users;
 using WelveLia.Shared.Enums;

@@ -8,7 +8,6 @@ using WelveLia.AI.Persistence;
 using WelveLia.AI.Services.BusinessProcesses;
 using WelveLia.AI.Services.Discovery;
 using WelveLia.AI.Services.Graph;
-using WelveLia.Common.Extensions;
 using WelveLia.Mining.Models;
 using System.Linq;
 using System.Runtime.CompilerServices;

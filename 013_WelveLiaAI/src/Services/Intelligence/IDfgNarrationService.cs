@@ -1,11 +1,9 @@
 using System.Runtime.CompilerServices;
 using Microsoft.Extensions.AI;
 using Microsoft.Extensions.Logging;
-using WelveLia.AI.Common;
 using WelveLia.AI.Models.Intelligence;
 using WelveLia.AI.Models.Narration;
 using WelveLia.AI.Services.Discovery;
-using WelveLia.AI.Services.Llm;
 using WelveLia.Mining.Models;
 
 namespace WelveLia.AI.Services.Intelligence;

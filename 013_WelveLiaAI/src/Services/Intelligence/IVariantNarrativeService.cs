@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Logging;
 using WelveLia.AI.Models.Narration;
 using WelveLia.AI.Services.Discovery;
-using WelveLia.AI.Services.Llm;
 using WelveLia.Mining.Models;
 
 namespace WelveLia.AI.Services.Intelligence;

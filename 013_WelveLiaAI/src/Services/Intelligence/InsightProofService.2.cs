@@ -3,10 +3,7 @@ using WelveLia.AI.Models.Graph;
 using WelveLia.AI.Models.Narration;
 using WelveLia.AI.Models.Ocel;
 using WelveLia.AI.Services.Discovery;
-using WelveLia.Application.Ingestion.Ocel;
-using WelveLia.Mining.Exceptions;
 using WelveLia.Mining.Models;
-using WelveLia.Mining.Services.Ocel;
 
 namespace WelveLia.AI.Services.Intelligence;
 

@@ -6,7 +6,6 @@ using WelveLia.AI.Services.ConversationHistory;
 using WelveLia.AI.Services.ProcessDescriptions;
 using WelveLia.AI.Services.TokenTracking;
 using WelveLia.Application.Interfaces.Ai;
-using WelveLia.Domain.Dtos.Ai;
 
 namespace WelveLia.AI.Services.Intelligence;
 

@@ -10,7 +10,6 @@ using WelveLia.AI.Persistence;
 using WelveLia.AI.Persistence.Entities;
 using WelveLia.AI.Services.Discovery;
 using WelveLia.AI.Services.Discovery.Actions;
-using WelveLia.AI.Services.LLM;
 
 namespace WelveLia.AI.Services.Discovery.Modules;
 

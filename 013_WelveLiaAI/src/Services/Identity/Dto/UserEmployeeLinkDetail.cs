@@ -1,4 +1,3 @@
-using WelveLia.Application.Common.Models;
 using WelveLia.Domain.Identity.Enums;
 
 namespace WelveLia.AI.Services.Identity.Dto;

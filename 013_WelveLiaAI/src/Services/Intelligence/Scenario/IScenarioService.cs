@@ -1,4 +1,3 @@
-using WelveLia.Mining.Discovery.Map;
 using WelveLia.Mining.Models;
 using WelveLia.Mining.Models.WhatIf;
 

@@ -18,7 +18,7 @@ internal sealed class ProcessMiningTtvMetricsSource(
 
     public async ValueTask LoadMetrics(Stream destination, CancellationToken cancelToken)
     {
-        var projects = await telemetryProvider.GetProjectTtvMetricsAsync(cancelToken);
+        var projects = await telemetryProvider.GetProjectsTtvAsync(cancelToken);
 
         // With no projects the id list is empty, the query matches nothing and the file holds [].
         var projectIds = projects.Select(project => project.ProjectId).ToArray();

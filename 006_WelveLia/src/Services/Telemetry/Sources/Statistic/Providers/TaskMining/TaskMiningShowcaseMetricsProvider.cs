@@ -49,8 +49,8 @@ public class TaskMiningShowcaseMetricsProvider(TaskMiningDbContext context, Mode
             .Where(run => run.StartedAt != null && run.FinishedAt != null)
             .Select(run => ((int?)(run.FinishedAt!.Value - run.StartedAt!.Value).TotalMinutes))
             .ToListAsync(token);
-        // This is a count of scheduled runs in Ready status, not a flag.
-        int autoTraining = await _db.Runs.CountAsync(run => run.Origin == RunOrigin.Scheduled && run.Status == RunStatus.Ready, token);
+        // This is a count of completed scheduled (Default-origin) runs, not a flag.
+        int autoTraining = await _db.Runs.CountAsync(run => run.Origin == RunOrigin.Default && run.Status == RunStatus.Completed, token);
         return new TaskMiningSettingsMetrics
         {
             ExcludedAppsCount = excludedApps,

@@ -39,9 +39,9 @@ public class WorkingProgramValidationService : IWorkingProgramValidationService
             return new ProcessNameValidationResult(
                 IsValid: false,
                 HasDuplicate: false,
-                HasConflict: false,
+                HasConflicts: false,
                 NormalizedProcessName: null,
-                Error: new ValidationDetail(WorkingProgramValidationErrorType.EmptyProcessName, Array.Empty<int>(), null),
+                Error: new ValidationDetail(WorkingProgramValidationErrorType.Empty, Array.Empty<int>(), null),
                 Conflicts: Array.Empty<ConflictInfo>());
         }
 
@@ -56,7 +56,7 @@ public class WorkingProgramValidationService : IWorkingProgramValidationService
                 return new ProcessNameValidationResult(
                     IsValid: false,
                     HasDuplicate: false,
-                    HasConflict: false,
+                    HasConflicts: false,
                     NormalizedProcessName: null,
                     Error: urlValidation.Error,
                     Conflicts: Array.Empty<ConflictInfo>());
@@ -78,7 +78,7 @@ public class WorkingProgramValidationService : IWorkingProgramValidationService
             return new ProcessNameValidationResult(
                 IsValid: false,
                 HasDuplicate: false,
-                HasConflict: false,
+                HasConflicts: false,
                 NormalizedProcessName: null,
                 Error: processNameValidation.Error,
                 Conflicts: Array.Empty<ConflictInfo>());
@@ -95,9 +95,9 @@ public class WorkingProgramValidationService : IWorkingProgramValidationService
                 return new ProcessNameValidationResult(
                     IsValid: false,
                     HasDuplicate: false,
-                    HasConflict: false,
+                    HasConflicts: false,
                     NormalizedProcessName: null,
-                    Error: new ValidationDetail(WorkingProgramValidationErrorType.ProcessNameDoesNotExists, Array.Empty<int>(), null),
+                    Error: new ValidationDetail(WorkingProgramValidationErrorType.ActivityEventNotFound, Array.Empty<int>(), null),
                     Conflicts: Array.Empty<ConflictInfo>());
             }
         }
@@ -116,9 +116,9 @@ public class WorkingProgramValidationService : IWorkingProgramValidationService
             return new ProcessNameValidationResult(
                 IsValid: false,
                 HasDuplicate: true,
-                HasConflict: false,
+                HasConflicts: false,
                 NormalizedProcessName: normalizedProcessName,
-                Error: new ValidationDetail(WorkingProgramValidationErrorType.DuplicateExists, Array.Empty<int>(), null),
+                Error: new ValidationDetail(WorkingProgramValidationErrorType.Duplicate, Array.Empty<int>(), null),
                 Conflicts: Array.Empty<ConflictInfo>());
         }
 
@@ -128,7 +128,7 @@ public class WorkingProgramValidationService : IWorkingProgramValidationService
         return new ProcessNameValidationResult(
             IsValid: true,
             HasDuplicate: false,
-            HasConflict: conflicts.Count > 0,
+            HasConflicts: conflicts.Count > 0,
             NormalizedProcessName: normalizedProcessName,
             Error: null,
             Conflicts: conflicts);
@@ -144,7 +144,7 @@ public class WorkingProgramValidationService : IWorkingProgramValidationService
             return new ValidationResult(
                 IsValid: false,
                 Error: new ValidationDetail(
-                    WorkingProgramValidationErrorType.TooLong,
+                    WorkingProgramValidationErrorType.MaxLength,
                     Array.Empty<int>(),
                     new Dictionary<string, object>
                     {
@@ -167,7 +167,7 @@ public class WorkingProgramValidationService : IWorkingProgramValidationService
             return new ValidationResult(
                 IsValid: false,
                 Error: new ValidationDetail(
-                    WorkingProgramValidationErrorType.InvalidSymbol,
+                    WorkingProgramValidationErrorType.ControlCharacters,
                     invalidSymbols,
                     null));
         }
@@ -177,7 +177,7 @@ public class WorkingProgramValidationService : IWorkingProgramValidationService
         {
             return new ValidationResult(
                 IsValid: false,
-                Error: new ValidationDetail(WorkingProgramValidationErrorType.InvalidFormat, Array.Empty<int>(), null));
+                Error: new ValidationDetail(WorkingProgramValidationErrorType.InvalidContent, Array.Empty<int>(), null));
         }
 
         return new ValidationResult(IsValid: true, Error: null);
@@ -191,7 +191,7 @@ public class WorkingProgramValidationService : IWorkingProgramValidationService
                 IsValid: false,
                 NormalizedUrl: null,
                 Error: new ValidationDetail(
-                    WorkingProgramValidationErrorType.TooLong,
+                    WorkingProgramValidationErrorType.MaxLength,
                     Array.Empty<int>(),
                     new Dictionary<string, object>
                     {

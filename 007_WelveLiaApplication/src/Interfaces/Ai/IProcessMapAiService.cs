@@ -9,5 +9,5 @@ public interface IProcessMapAiService
     /// Failure is reported through the error element of the tuple, so check it before using
     /// draftId.
     /// </summary>
-    Task<(Guid draftId, string error)> CreateSpaceAsync(AiTreeDto originalMap, UserDto user, CancellationToken cancellationToken);
+    Task<(Guid MapId, string RootName)> CreateSpaceAsync(AiTreeDto originalMap, UserDto user, CancellationToken cancellationToken);
 }

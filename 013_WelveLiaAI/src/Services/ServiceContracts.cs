@@ -20,6 +20,7 @@ public interface ILLMService
     Task<string> Complete(string prompt, string systemContext = "", Dictionary<string, object>? options = default, byte[]? imageData = null, CancellationToken cancellationToken = default);
     Task<string?> CompleteChat(Microsoft.SemanticKernel.ChatCompletion.ChatHistory chatHistory, Dictionary<string, object>? options = default, CancellationToken cancellationToken = default);
     Task<T?> CompleteStructured<T>(string prompt, string systemContext = "", string? schema = null, Dictionary<string, object>? options = null, CancellationToken cancellationToken = default, byte[]? imageData = null) where T : class;
+    int MaxTokens { get; }
     int GetTokenCount(string text);
     Task<(int dimensions, float[] embeddings)> GetEmbeddings(string text, CancellationToken cancellationToken = default);
     Task<List<(int dimensions, float[] embeddings)>> GetEmbeddingsBatch(IEnumerable<string> texts, CancellationToken cancellationToken = default);

@@ -7,5 +7,6 @@ public enum ContextStrategy
     /// </summary>
     Full,
     PriorityWindow,
+    Progressive,
     Chunked
 }

@@ -51,9 +51,9 @@ public class BoundaryEventNamingService : IBoundaryEventNamingService
             var schemaJson = System.Text.Json.JsonSerializer.Serialize(JsonSchema);
             var response = await _llmService.CompleteStructured<EventNameResponse>(
                 prompt,
-                systemPrompt: "",
-                jsonSchema: schemaJson,
-                ct: ct
+                systemContext: "",
+                schema: schemaJson,
+                cancellationToken: ct
             ).ConfigureAwait(false);
 
             // A null response or a blank name falls through to the label-based fallback.
@@ -108,9 +108,9 @@ public class BoundaryEventNamingService : IBoundaryEventNamingService
             var schemaJson = System.Text.Json.JsonSerializer.Serialize(JsonSchema);
             var response = await _llmService.CompleteStructured<EventNameResponse>(
                 prompt,
-                systemPrompt: "",
-                jsonSchema: schemaJson,
-                ct: ct
+                systemContext: "",
+                schema: schemaJson,
+                cancellationToken: ct
             ).ConfigureAwait(false);
 
             var eventName = NormalizeEventName(response?.EventName);

@@ -194,7 +194,7 @@ namespace WelveLia.Infrastructure.Ai.Services.Layout
             {
                 EpcNodeKind.StartEvent => "Начальное событие",
                 EpcNodeKind.EndEvent => "Конечное событие",
-                EpcNodeKind.Event => "Событие",
+                EpcNodeKind.IntermediateEvent => "Событие",
                 EpcNodeKind.Function => "Функция",
                 EpcNodeKind.AndGateway => "Шлюз AND",
                 EpcNodeKind.OrGateway => "Шлюз OR",

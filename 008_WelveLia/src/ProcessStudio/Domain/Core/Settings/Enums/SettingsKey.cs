@@ -25,6 +25,8 @@ namespace WelveLia.Domain.Core.Settings.Enums
         StorageCapacity,
         UxAnalysis,
         ProcessRegistry,
-        AuditArchiving
+        AuditArchiving,
+        AiSettings,
+        AiAssistant
     }
 }

@@ -22,7 +22,7 @@ public sealed class ConversationHistoryStore : IConversationHistoryStore
         // messages 31 to 50 in time order. System and soft-deleted messages are never returned.
         var messages = await _dbContext.AiSessionMessages
             .Where(message => message.SessionId == sessionId
-                && message.Role != MessageRole.System
+                && message.Role != WelveLia.Domain.Gpt.Enums.AuthorRole.System
                 && message.DeletedOn == null)
             .OrderByDescending(message => message.CreatedOn)
             .Take(limit)

@@ -68,7 +68,7 @@ public sealed class MapSearchService(
             cancellationToken);
 
         var readableIds = readableRules
-            .Where(pair => pair.Value.HasFlag(AccessRole.Read))
+            .Where(pair => pair.Value.HasFlag(AccessRole.Reader))
             .Select(pair => pair.Key)
             .ToHashSet();
 
@@ -234,7 +234,7 @@ public sealed class MapSearchService(
                 Title = _title,
                 Notation = _notation,
                 Score = _titleScore + (hasNodes ? 0.3 : 0),
-                MatchKind = hasTitle && hasNodes ? MapSearchMatchKind.TitleAndNode
+                MatchKind = hasTitle && hasNodes ? MapSearchMatchKind.Mixed
                     : hasTitle ? MapSearchMatchKind.Title : MapSearchMatchKind.NodeLabel,
                 MatchedNodeLabels = _nodeLabels
             };

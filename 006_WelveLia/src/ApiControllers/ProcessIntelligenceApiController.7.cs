@@ -19,14 +19,6 @@ using Microsoft.EntityFrameworkCore;
 
 namespace WelveLia.ApiControllers;
 
-[ApiController]
-[Authorize]
-[Route("api/v0/intelligence/[action]")]
-[ProLicensedResource]
-[Tags("Process Intelligence API")]
-[RequireFeature("process_mining_module")]
-[HandleBusinessProcessLicenseException]
-[ActionAccessByPermission(new[] { "ModuleProcessAnalyticsPrefixModuleActionsViewKey" })]
 public partial class ProcessIntelligenceApiController : ControllerBase
 {
     // Returns insight cards for one discovery run, only if the caller has read access to the run's

@@ -27,14 +27,6 @@ using MiningEventTrace    = WelveLia.Mining.Models.EventTrace;
 
 namespace WelveLia.ApiControllers;
 
-[ApiController]
-[ActionAccessByPermission(new[] { "ModuleProcessAnalyticsPrefixModuleActionsViewKey" })]
-[Authorize]
-[RequireFeature("process_mining_module")]
-[ProLicensedResource]
-[HandleBusinessProcessLicenseException]
-[Route("api/v0/intelligence/[action]")]
-[Tags("Process Intelligence API")]
 public partial class ProcessIntelligenceApiController : ControllerBase
 {
     /// <summary>

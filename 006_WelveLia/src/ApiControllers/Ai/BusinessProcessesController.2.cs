@@ -35,7 +35,7 @@ public partial class BusinessProcessesController : ControllerBase
         }
 
         // Event types are returned sorted by name for a stable listing.
-        var eventTypes = await _dbContext.BusinessProcessEventTypes
+        var eventTypes = await _aiDbContext.BusinessProcessEventTypes
             .Where(eventType => eventType.BusinessProcessId == id)
             .OrderBy(eventType => eventType.EventType)
             .ToListAsync(HttpContext.RequestAborted);
@@ -46,7 +46,7 @@ public partial class BusinessProcessesController : ControllerBase
     [HttpPost("{id:guid}/event-types")]
     public async Task<IActionResult> AddEventType([LicenseEntityId] Guid id, [FromBody] EventTypeInput input)
     {
-        var process = await _dbContext.BusinessProcesses.FindAsync([id], HttpContext.RequestAborted);
+        var process = await _aiDbContext.BusinessProcesses.FindAsync([id], HttpContext.RequestAborted);
         // Existence is checked before access here, so an unknown process answers 404 whatever the
         // caller's rights are.
         if (process is null)
@@ -74,13 +74,13 @@ public partial class BusinessProcessesController : ControllerBase
             AttributeFiltersJson = input.AttributeFiltersJson,
             CreatedAt = DateTime.UtcNow,
         };
-        _dbContext.BusinessProcessEventTypes.Add(eventType);
+        _aiDbContext.BusinessProcessEventTypes.Add(eventType);
 
         // A duplicate event type for the same process reaches here as a DbUpdateException that
         // IsUniqueViolation accepts. It is answered with 400 instead of propagating.
         try
         {
-            await _dbContext.SaveChangesAsync(HttpContext.RequestAborted);
+            await _aiDbContext.SaveChangesAsync(HttpContext.RequestAborted);
         }
         catch (DbUpdateException ex) when (IsUniqueViolation(ex))
         {
@@ -99,7 +99,7 @@ public partial class BusinessProcessesController : ControllerBase
     {
         // Matching on both ids means an event type belonging to another process answers 404, even
         // when its id exists.
-        var eventType = await _dbContext.BusinessProcessEventTypes
+        var eventType = await _aiDbContext.BusinessProcessEventTypes
             .FirstOrDefaultAsync(item => item.Id == eventTypeId && item.BusinessProcessId == id, HttpContext.RequestAborted);
         if (eventType is null)
         {
@@ -122,7 +122,7 @@ public partial class BusinessProcessesController : ControllerBase
         // created.
         eventType.IsCaseInitiator = input.IsCaseInitiator;
         eventType.AttributeFiltersJson = input.AttributeFiltersJson;
-        await _dbContext.SaveChangesAsync(HttpContext.RequestAborted);
+        await _aiDbContext.SaveChangesAsync(HttpContext.RequestAborted);
 
         return Ok(eventType);
     }
@@ -130,7 +130,7 @@ public partial class BusinessProcessesController : ControllerBase
     [HttpDelete("{id:guid}/event-types/{eventTypeId:guid}")]
     public async Task<IActionResult> DeleteEventType([LicenseEntityId] Guid id, Guid eventTypeId)
     {
-        var eventType = await _dbContext.BusinessProcessEventTypes
+        var eventType = await _aiDbContext.BusinessProcessEventTypes
             .FirstOrDefaultAsync(item => item.Id == eventTypeId && item.BusinessProcessId == id, HttpContext.RequestAborted);
         if (eventType is null)
         {
@@ -142,8 +142,8 @@ public partial class BusinessProcessesController : ControllerBase
             return Forbid();
         }
 
-        _dbContext.BusinessProcessEventTypes.Remove(eventType);
-        await _dbContext.SaveChangesAsync(HttpContext.RequestAborted);
+        _aiDbContext.BusinessProcessEventTypes.Remove(eventType);
+        await _aiDbContext.SaveChangesAsync(HttpContext.RequestAborted);
         return Ok();
     }
 
@@ -155,7 +155,7 @@ public partial class BusinessProcessesController : ControllerBase
             return Forbid();
         }
 
-        var definitions = await _dbContext.ObjectTypeDefinitions
+        var definitions = await _aiDbContext.ObjectTypeDefinitions
             .Where(definition => definition.BusinessProcessId == id)
             .OrderBy(definition => definition.TypeName)
             .ToListAsync(HttpContext.RequestAborted);
@@ -169,7 +169,7 @@ public partial class BusinessProcessesController : ControllerBase
         Guid objectTypeId,
         [FromBody] ObjectTypeUpdateInput input)
     {
-        var definition = await _dbContext.ObjectTypeDefinitions
+        var definition = await _aiDbContext.ObjectTypeDefinitions
             .FirstOrDefaultAsync(item => item.Id == objectTypeId && item.BusinessProcessId == id, HttpContext.RequestAborted);
         if (definition is null)
         {
@@ -190,7 +190,7 @@ public partial class BusinessProcessesController : ControllerBase
         // this type is being switched on, so a type that already holds the flag can keep it.
         if (input.IsCaseIdentifier && !definition.IsCaseIdentifier)
         {
-            var anotherCaseIdentifier = await _dbContext.ObjectTypeDefinitions
+            var anotherCaseIdentifier = await _aiDbContext.ObjectTypeDefinitions
                 .AnyAsync(item => item.BusinessProcessId == id && item.IsCaseIdentifier && item.Id != objectTypeId,
                     HttpContext.RequestAborted);
             if (anotherCaseIdentifier)
@@ -206,7 +206,7 @@ public partial class BusinessProcessesController : ControllerBase
         definition.AttributeFiltersJson = input.AttributeFiltersJson;
         definition.UpdatedAt = DateTime.UtcNow;
         definition.UpdatedByUserId = new UserDto(User).Id;
-        await _dbContext.SaveChangesAsync(HttpContext.RequestAborted);
+        await _aiDbContext.SaveChangesAsync(HttpContext.RequestAborted);
 
         return Ok(ToObjectTypeView(definition));
     }
@@ -214,7 +214,7 @@ public partial class BusinessProcessesController : ControllerBase
     [HttpDelete("{id:guid}/object-types/{objectTypeId:guid}")]
     public async Task<IActionResult> DeleteObjectType([LicenseEntityId] Guid id, Guid objectTypeId)
     {
-        var definition = await _dbContext.ObjectTypeDefinitions
+        var definition = await _aiDbContext.ObjectTypeDefinitions
             .FirstOrDefaultAsync(item => item.Id == objectTypeId && item.BusinessProcessId == id, HttpContext.RequestAborted);
         if (definition is null)
         {
@@ -226,8 +226,8 @@ public partial class BusinessProcessesController : ControllerBase
             return Forbid();
         }
 
-        _dbContext.ObjectTypeDefinitions.Remove(definition);
-        await _dbContext.SaveChangesAsync(HttpContext.RequestAborted);
+        _aiDbContext.ObjectTypeDefinitions.Remove(definition);
+        await _aiDbContext.SaveChangesAsync(HttpContext.RequestAborted);
         return Ok();
     }
 
@@ -239,7 +239,7 @@ public partial class BusinessProcessesController : ControllerBase
             return Forbid();
         }
 
-        var definitions = await _dbContext.ObjectTypeDefinitions
+        var definitions = await _aiDbContext.ObjectTypeDefinitions
             .AsNoTracking()
             .Where(definition => definition.BusinessProcessId == id)
             .ToListAsync(HttpContext.RequestAborted);
@@ -249,7 +249,7 @@ public partial class BusinessProcessesController : ControllerBase
 
         // Only completed jobs count. Running or failed jobs affect neither staleness nor
         // sourcesCompleted.
-        var jobFingerprints = await _dbContext.IngestionJobs
+        var jobFingerprints = await _aiDbContext.IngestionJobs
             .AsNoTracking()
             .Where(job => job.BusinessProcessId == id && job.Status == IngestionJobStatus.Completed)
             .Select(job => job.OcelConfigFingerprint)
@@ -262,7 +262,7 @@ public partial class BusinessProcessesController : ControllerBase
         var hasData = false;
         try
         {
-            hasData = await _eventStore.HasEventsAsync(id, HttpContext.RequestAborted);
+            hasData = await _ocelEventStore.HasEventsAsync(id, HttpContext.RequestAborted);
         }
         catch (OcelStoreUnavailableException ex)
         {
@@ -362,7 +362,7 @@ public partial class BusinessProcessesController : ControllerBase
             return BadRequest(new { error = "Начало эталонного периода должно быть раньше конца" });
         }
 
-        var process = await _dbContext.BusinessProcesses.FindAsync([id], HttpContext.RequestAborted);
+        var process = await _aiDbContext.BusinessProcesses.FindAsync([id], HttpContext.RequestAborted);
         if (process is null)
         {
             return NotFound(new { error = "Бизнес-процесс не найден" });
@@ -382,7 +382,7 @@ public partial class BusinessProcessesController : ControllerBase
         process.ReferencePeriodSetByUserId = actorUserId;
         process.ReferencePeriodSetAt = DateTime.UtcNow;
         process.UpdatedAt = DateTime.UtcNow;
-        await _dbContext.SaveChangesAsync(HttpContext.RequestAborted);
+        await _aiDbContext.SaveChangesAsync(HttpContext.RequestAborted);
 
         _logger.LogInformation(
             "BusinessProcesses.SetReferencePeriod: BusinessProcessId={BusinessProcessId} Name={Name} From={From} To={To} UserId={UserId}",
@@ -394,7 +394,7 @@ public partial class BusinessProcessesController : ControllerBase
     [HttpDelete("{id:guid}/reference-period")]
     public async Task<IActionResult> ClearReferencePeriod([LicenseEntityId] Guid id)
     {
-        var process = await _dbContext.BusinessProcesses.FindAsync([id], HttpContext.RequestAborted);
+        var process = await _aiDbContext.BusinessProcesses.FindAsync([id], HttpContext.RequestAborted);
         if (process is null)
         {
             return NotFound(new { error = "Бизнес-процесс не найден" });
@@ -413,7 +413,7 @@ public partial class BusinessProcessesController : ControllerBase
         process.ReferencePeriodSetByUserId = null;
         process.ReferencePeriodSetAt = null;
         process.UpdatedAt = DateTime.UtcNow;
-        await _dbContext.SaveChangesAsync(HttpContext.RequestAborted);
+        await _aiDbContext.SaveChangesAsync(HttpContext.RequestAborted);
 
         _logger.LogInformation(
             "BusinessProcesses.ClearReferencePeriod: BusinessProcessId={BusinessProcessId} UserId={UserId}",
@@ -432,7 +432,7 @@ public partial class BusinessProcessesController : ControllerBase
 
         // These rows are read without tracking because they are only projected for output. They
         // are ordered by creation time.
-        var targets = await _dbContext.BusinessProcessKpiTargets
+        var targets = await _aiDbContext.BusinessProcessKpiTargets
             .AsNoTracking()
             .Where(target => target.BusinessProcessId == id)
             .OrderBy(target => target.CreatedAt)

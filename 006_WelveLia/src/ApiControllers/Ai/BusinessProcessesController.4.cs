@@ -28,7 +28,7 @@ public partial class BusinessProcessesController : ControllerBase
 
         // Runs are ordered by completion time, falling back to start time when CompletedAt is
         // null.
-        var run = await _db.DiscoveryPipelineRuns
+        var run = await _aiDbContext.DiscoveryPipelineRuns
             .AsNoTracking()
             .Where(item => item.BusinessProcessId == id && item.Status == "Completed")
             .OrderByDescending(item => item.CompletedAt ?? item.StartedAt)
@@ -77,7 +77,7 @@ public partial class BusinessProcessesController : ControllerBase
 
         var ct = HttpContext.RequestAborted;
 
-        var process = await _db.BusinessProcesses
+        var process = await _aiDbContext.BusinessProcesses
             .AsNoTracking()
             .FirstOrDefaultAsync(bp => bp.Id == id, ct);
 
@@ -91,37 +91,37 @@ public partial class BusinessProcessesController : ControllerBase
         // current moment.
         var recentWindow = DateTime.UtcNow.AddDays(-process.DefaultWindowDays);
 
-        var lastRun = await _db.DiscoveryPipelineRuns
+        var lastRun = await _aiDbContext.DiscoveryPipelineRuns
             .AsNoTracking()
             .Where(run => run.BusinessProcessId == id)
             .OrderByDescending(run => run.StartedAt)
             .FirstOrDefaultAsync(ct);
 
-        var totalRuns = await _db.DiscoveryPipelineRuns
+        var totalRuns = await _aiDbContext.DiscoveryPipelineRuns
             .Where(run => run.BusinessProcessId == id && run.StartedAt >= recentWindow)
             .CountAsync(ct);
 
-        var failedRuns = await _db.DiscoveryPipelineRuns
+        var failedRuns = await _aiDbContext.DiscoveryPipelineRuns
             .Where(run => run.BusinessProcessId == id && run.StartedAt >= recentWindow && run.Status == "Failed")
             .CountAsync(ct);
 
         // Unacknowledged alerts, active directives and active rules are counted over all time.
         // Only run totals and insights are limited to the recent window.
-        var unreadAlerts = await _db.ComparisonRuleAlerts
+        var unreadAlerts = await _aiDbContext.ComparisonRuleAlerts
             .Where(alert => alert.BusinessProcessId == id && !alert.Acknowledged)
             .CountAsync(ct);
 
-        var activeDirectives = await _db.PigDirectives
+        var activeDirectives = await _aiDbContext.PigDirectives
             .Where(directive => directive.BusinessProcessId == id && directive.Status == PigDirectiveStatus.Active)
             .CountAsync(ct);
 
-        var activeRules = await _db.ComparisonRules
+        var activeRules = await _aiDbContext.ComparisonRules
             .Where(rule => rule.BusinessProcessId == id && rule.Status == "Active")
             .CountAsync(ct);
 
         // An insight counts only if it is inside the window, not dismissed, not suppressed by a
         // rule and still Active, so the figure can be lower than the insight list shows.
-        var recentInsights = await _db.PigInsights
+        var recentInsights = await _aiDbContext.PigInsights
             .Where(insight => insight.ProcessMap.BusinessProcessId == id
                               && insight.CreatedAt >= recentWindow
                               && !insight.IsDismissed
@@ -129,7 +129,7 @@ public partial class BusinessProcessesController : ControllerBase
                               && insight.Status == "Active")
             .CountAsync(ct);
 
-        var jobs = await _db.IngestionJobs
+        var jobs = await _aiDbContext.IngestionJobs
             .AsNoTracking()
             .Where(job => job.BusinessProcessId == id)
             .ToListAsync(ct);
@@ -144,7 +144,7 @@ public partial class BusinessProcessesController : ControllerBase
 
         // Only Id, BusinessProcessId, Status and StartedAt are projected; every other field of
         // these run objects keeps its default, so the resolver must not rely on anything else.
-        var recentRuns = await _db.DiscoveryPipelineRuns
+        var recentRuns = await _aiDbContext.DiscoveryPipelineRuns
             .AsNoTracking()
             .Where(run => run.BusinessProcessId == id)
             .OrderByDescending(run => run.StartedAt)
@@ -166,7 +166,7 @@ public partial class BusinessProcessesController : ControllerBase
         if (missingRunIds.Count > 0)
         {
             recentRuns.AddRange(
-                await _db.DiscoveryPipelineRuns
+                await _aiDbContext.DiscoveryPipelineRuns
                     .AsNoTracking()
                     .Where(run => run.BusinessProcessId == id && missingRunIds.Contains(run.Id))
                     .Select(run => new DiscoveryPipelineRun
@@ -217,7 +217,7 @@ public partial class BusinessProcessesController : ControllerBase
             return Forbid();
         }
 
-        var scope = await _scopeResolver.ResolveAsync(id, from, to, HttpContext.RequestAborted);
+        var scope = await _analysisScopeResolver.ResolveAsync(id, from, to, HttpContext.RequestAborted);
 
         return Ok(new AnalysisScopeDto(
             scope.From,
@@ -292,7 +292,7 @@ public partial class BusinessProcessesController : ControllerBase
             return Forbid();
         }
 
-        var insights = await _hierarchicalMemoryStore.ListLayeredInsightsAsync(
+        var insights = await _memoryStore.ListLayeredInsightsAsync(
             id,
             new LayeredInsightQuery(limit, before, severity, category, includeDismissed, includeResolved, surface),
             HttpContext.RequestAborted);
@@ -310,7 +310,7 @@ public partial class BusinessProcessesController : ControllerBase
             return Forbid();
         }
 
-        var history = await _hierarchicalMemoryStore.ListInsightHistoryAsync(id, insightId, HttpContext.RequestAborted);
+        var history = await _memoryStore.ListInsightHistoryAsync(id, insightId, HttpContext.RequestAborted);
 
         return Ok(history);
     }
@@ -337,7 +337,7 @@ public partial class BusinessProcessesController : ControllerBase
 
         // The user id is recorded as a string alongside the feedback.
         var userId = new UserDto(User).Id;
-        await _hierarchicalMemoryStore.RecordInsightFeedbackAsync(insightId, input.Feedback, userId.ToString(), input.Comment, HttpContext.RequestAborted);
+        await _memoryStore.RecordInsightFeedbackAsync(insightId, input.Feedback, userId.ToString(), input.Comment, HttpContext.RequestAborted);
 
         return NoContent();
     }
@@ -362,7 +362,7 @@ public partial class BusinessProcessesController : ControllerBase
             return NotFound();
         }
 
-        await _hierarchicalMemoryStore.DismissInsightAsync(insightId, HttpContext.RequestAborted);
+        await _memoryStore.DismissInsightAsync(insightId, HttpContext.RequestAborted);
 
         return NoContent();
     }
@@ -385,7 +385,7 @@ public partial class BusinessProcessesController : ControllerBase
         }
 
         var userId = new UserDto(User).Id;
-        await _hierarchicalMemoryStore.DismissInsightWithReasonAsync(insightId, input.Reason, userId.ToString(), input.Comment, HttpContext.RequestAborted);
+        await _memoryStore.DismissInsightWithReasonAsync(insightId, input.Reason, userId.ToString(), input.Comment, HttpContext.RequestAborted);
 
         return NoContent();
     }
@@ -407,7 +407,7 @@ public partial class BusinessProcessesController : ControllerBase
             return NotFound();
         }
 
-        await _hierarchicalMemoryStore.RestoreInsightAsync(insightId, HttpContext.RequestAborted);
+        await _memoryStore.RestoreInsightAsync(insightId, HttpContext.RequestAborted);
 
         return NoContent();
     }
@@ -423,7 +423,7 @@ public partial class BusinessProcessesController : ControllerBase
         }
 
         // Revoked rules are left out, and the newest rules come first.
-        var rows = await _db.InsightSuppressionRules
+        var rows = await _aiDbContext.InsightSuppressionRules
             .AsNoTracking()
             .Where(rule => rule.BusinessProcessId == id && rule.Status != InsightSuppressionRuleStatus.Revoked)
             .OrderByDescending(rule => rule.CreatedAt)
@@ -453,7 +453,7 @@ public partial class BusinessProcessesController : ControllerBase
             return Forbid();
         }
 
-        await _insightSuppressionService.ProposeRulesAsync(id, HttpContext.RequestAborted);
+        await _suppressionService.ProposeRulesAsync(id, HttpContext.RequestAborted);
 
         // The updated list is returned by reusing the listing action, which repeats its own
         // Read-level access check.

@@ -31,11 +31,11 @@ namespace WelveLia.ApiControllers.Ai
  [ProducesResponseType(typeof(ErrorResponse<string>), 404)]
  public async Task<IActionResult> AddObjectType(Guid id, [FromBody] ObjectTypeInput input)
  {
- BusinessProcess? process = await _dbContext.BusinessProcesses.FindAsync(new object[] { id }, HttpContext.RequestAborted);
+ BusinessProcess? process = await _aiDbContext.BusinessProcesses.FindAsync(new object[] { id }, HttpContext.RequestAborted);
  if (process == null)
  return NotFound(new ErrorResponse<string>("Бизнес-процесс не найден"));
 
- if (!await _accessService.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
+ if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
  return Forbid();
 
  string? validationError = ValidateObjectTypeInput(input);
@@ -44,7 +44,7 @@ namespace WelveLia.ApiControllers.Ai
 
  if (input.IsCaseIdentifier)
  {
- bool alreadyHas = await _dbContext.ObjectTypeDefinitions.AnyAsync(
+ bool alreadyHas = await _aiDbContext.ObjectTypeDefinitions.AnyAsync(
  item => item.BusinessProcessId == id && item.IsCaseIdentifier,
  HttpContext.RequestAborted);
  if (alreadyHas)
@@ -71,10 +71,10 @@ namespace WelveLia.ApiControllers.Ai
  UpdatedAt = DateTime.UtcNow
  };
 
- _dbContext.ObjectTypeDefinitions.Add(objectType);
+ _aiDbContext.ObjectTypeDefinitions.Add(objectType);
  try
  {
- await _dbContext.SaveChangesAsync(HttpContext.RequestAborted);
+ await _aiDbContext.SaveChangesAsync(HttpContext.RequestAborted);
  }
  catch (DbUpdateException ex) when (IsUniqueViolation(ex))
  {

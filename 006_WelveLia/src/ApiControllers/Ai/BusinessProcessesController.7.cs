@@ -7,7 +7,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using WelveLia.AI.Persistence;
 using WelveLia.AI.Persistence.Entities;
-using WelveLia.Application.Interfaces;
+using WelveLia.Services.BusinessProcesses;
 using WelveLia.Infrastructure.Auth.ActionFilters;
 using WelveLia.Infrastructure.Auth.Licence;
 using WelveLia.Infrastructure.Features;
@@ -16,18 +16,7 @@ using WelveLia.Shared.Enums;
 
 namespace WelveLia.ApiControllers.Ai;
 
-[RequireFeature("process_mining_module")]
-[Authorize]
-[ActionAccessByPermission(new[] { "ModuleProcessAnalyticsPrefixModuleActionsViewKey" })]
-[ProLicensedResource]
-[RequireLicensedBusinessProcess]
-[Route("api/v1/business-processes")]
-[Tags("Business Process Aggregate API")]
-[ApiController]
-public partial class BusinessProcessesController(
-    ICurrentUserCorrelationAccessorService correlationAccessorService,
-    AiDbContext aiDb
-) : ControllerBase
+public partial class BusinessProcessesController : ControllerBase
 {
     /// <summary>
     /// Returns the Data sources linked to the specified business process, based on the ingestion
@@ -38,11 +27,11 @@ public partial class BusinessProcessesController(
     public async Task<IActionResult> GetDataSources(Guid id)
     {
         // A denied caller gets 403 before any query runs.
-        if (!await correlationAccessorService.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
+        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
             return Forbid();
 
         // A process with no jobs yields an empty list, not 404.
-        var jobs = await aiDb.IngestionJobs
+        var jobs = await _aiDbContext.IngestionJobs
             .AsNoTracking()
             .Where(job => job.BusinessProcessId == id)
             .OrderByDescending(job => job.CreatedAt)
@@ -62,9 +51,9 @@ public partial class BusinessProcessesController(
         // Counts come from stored events only for CSV jobs of this process, one row per job, with
         // cases counted as distinct CaseId values. A job with no stored events gets no entry, and
         // group keys are unique, so ToDictionary cannot hit a duplicate key.
-        var countByJob = (await aiDb.IngestionEvents
+        var countByJob = (await _aiDbContext.IngestionEvents
             .AsNoTracking()
-            .Where(item => aiDb.IngestionJobs.Any(job =>
+            .Where(item => _aiDbContext.IngestionJobs.Any(job =>
                 job.Id == item.JobId
                 && job.BusinessProcessId == id
                 && (int)job.Source == (int)IngestionSource.Csv))

@@ -30,7 +30,7 @@ namespace WelveLia.ApiControllers.Ai
         {
             // Access is checked before the limit is validated, so a caller without View rights
             // gets 403 even when the limit is also invalid. License state is not considered here.
-            var hasAccess = await _businessAuthorizationService.HasAccessIgnoringLicenseAsync(
+            var hasAccess = await _accessGuard.HasAccessIgnoringLicenseAsync(
                 User, id, AccessRole.Reader, HttpContext.RequestAborted);
             if (!hasAccess) return Forbid();
 
@@ -42,7 +42,7 @@ namespace WelveLia.ApiControllers.Ai
             }
 
             // Join PigInsight → PigProcessMap so we filter to this business process only.
-            var query = _graphRepository.PigInsights
+            var query = _aiDbContext.PigInsights
                 .AsNoTracking()
                 .Where(insight => insight.ProcessMap.BusinessProcessId == id)
                 .Where(insight => insight.SuppressedByRuleId == null);

@@ -1,3 +1,4 @@
+using System.DirectoryServices.AccountManagement;
 using System.DirectoryServices;
 using System.Runtime.InteropServices;
 using WelveLia.Infrastructure.Auth.Ldap;

@@ -19,7 +19,6 @@ using WelveLia.Domain.Core.Licensing.Entity;
 using WelveLia.Domain.Core.Licensing.Interface;
 using SerializationTypes = WelveLia.SerializationTypes;
 using ViewModels = WelveLia.ViewModels;
-using ICrossConfigurate = WelveLia.ICrossConfigurate;
 using WelveLia.Shared.Enums;
 using WelveLia.Shared.Operations;
 using WelveLia.ViewModels;

@@ -5,7 +5,6 @@ using Mapster;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using PmmCore;
 using WelveLia.Application.Exceptions;
 using WelveLia.Domain.Core.Licensing.Entity;
 using WelveLia.Infrastructure.Identity;
@@ -134,14 +133,14 @@ public partial class EnterpriseLicensesService : ILicensesService
                     await _licenseEventTelemetry.Record(
                         Guid.Parse(userId),
                         new LicenseDescriptor(prevLicense.LicenseUID, prevLicense.LicenseType, prevLicense.IsConcurrent),
-                        new LicenseEventDetails(LicenseEventOperation.Deallocate, LicenseEventMethod.ByRule),
+                        new LicenseEventDetails(LicenseEventOperation.Removed, LicenseEventMethod.Automatic),
                         cancellationToken);
                 }
 
                 await _licenseEventTelemetry.Record(
                     Guid.Parse(userId),
                     new LicenseDescriptor(license.LicenseUID, license.LicenseType, license.IsConcurrent),
-                    new LicenseEventDetails(LicenseEventOperation.Allocate, LicenseEventMethod.ByRule),
+                    new LicenseEventDetails(LicenseEventOperation.Assigned, LicenseEventMethod.Automatic),
                     cancellationToken);
             }
             finally

@@ -8,7 +8,7 @@ using WelveLia.Services.Interfaces.Core.Licensing;
 
 namespace WelveLia.Services.Core.License.PS;
 
-public partial class EnterpriseLicensesService(ApplicationDbContext dbContext) : ILicensesService
+public partial class EnterpriseLicensesService : ILicensesService
 {
     public async Task<LicenseUploadHistory[]> GetLicenseHistoryAsync()
     {

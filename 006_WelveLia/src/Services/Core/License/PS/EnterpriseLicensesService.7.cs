@@ -23,7 +23,7 @@ public partial class EnterpriseLicensesService : ILicensesService
         }
 
         // Distinct collapses rows that match in type, sharing flag and user id.
-        var licenses = GenerateActiveLicensesQuery(userRepository, licenseRepository)
+        var licenses = GenerateActiveLicensesQuery(_db, _timeProvider)
             .Where(p => p.LicenseStatus == LicenseStatus.Active && allowedLicenseTypes.Contains(p.LicenseType) &&
                         p.UserLicenseRelationships.Any(x => userIds.Contains(x.UserId)))
             .Select(p => new

@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using PmmToolsLibrary;
 using static WelveLia.Common.Constants;
 using WelveLia.Domain.Core.Licensing.Entity;
 using WelveLia.Infrastructure.Identity;

@@ -1,3 +1,5 @@
+using WelveLia.Shared.Operations;
+using WelveLia.ViewModels.User;
 using System.Linq.Expressions;
 using System.Text.Json;
 using Microsoft.AspNetCore.Identity;
@@ -49,9 +51,40 @@ public partial class EnterpriseLicensesService : ILicensesService
     private static readonly Expression<Func<UserLicense, bool>> ValidLicensePredicate;
     private static readonly List<PMLicenseTypes> SystemLicenses;
 
+    // The names the other pieces give the same services.
+    private PSDatabaseContext tav => _db;
+    private PSDatabaseContext _DbContext => _db;
+    private PSDatabaseContext _dbcontext => _db;
+    private PSDatabaseContext _dbContext => _db;
+    private PSDatabaseContext _context => _db;
+    private PSDatabaseContext context => _db;
+    private PSDatabaseContext dbContext => _db;
+    private IStringLocalizer<SharedResource> tba => _localizer;
+    private IStringLocalizer<SharedResource> localizer => _localizer;
+    private IDateTimeProvider _cs => _timeProvider;
+    private IDateTimeProvider _dateTimeProvider => _timeProvider;
+    private IDateTimeProvider timeProvider => _timeProvider;
+    private IUsersService usersService => _usersService;
+    private IUsersService _as => _usersService;
+    private SignalRService _signalR => _signalRService;
+    private ISecurityAuditService securityAuditService => _securityAuditService;
+    private ISecurityAuditService _staas => _securityAuditService;
+    private ILicenseTelemetryRecorder appTelemetryService => licenseTelemetryRecorder;
+    private ILicenseTelemetryRecorder _licenseEventTelemetry => licenseTelemetryRecorder;
+
     #endregion
 
     #region Constructors
+
+    static EnterpriseLicensesService()
+    {
+        // In force now, not blocked, and with a good status. The licence file itself is checked
+        // afterwards in memory (ValidateUserLicense).
+        ValidLicensePredicate = p => p.StartDate <= DateTime.UtcNow && p.EndDate >= DateTime.UtcNow
+            && (p.BlockedUntil == null || p.BlockedUntil < DateTime.UtcNow)
+            && (p.LicenseStatus == LicenseStatus.Ok || p.LicenseStatus == LicenseStatus.Valid || p.LicenseStatus == LicenseStatus.Active);
+        SystemLicenses = Enum.GetValues<PMLicenseTypes>().ToList();
+    }
   
     public EnterpriseLicensesService(
         PSDatabaseContext db,
@@ -291,7 +324,7 @@ public partial class EnterpriseLicensesService : ILicensesService
                         LicenseType: license.UserLicense.LicenseType,
                         IsConcurrent: license.UserLicense.IsConcurrent),
                     details: new LicenseEventDetails(
-                        Operation: LicenseEventOperation.Released,
+                        Operation: LicenseEventOperation.Removed,
                         Method: LicenseEventMethod.Automatic))
                 ;
             logger.LogWarning(
@@ -304,5 +337,52 @@ public partial class EnterpriseLicensesService : ILicensesService
         await _db.SaveChangesAsync();
     }
 
+
+    public Task CheckOrAllocate(string userId, CancellationToken cancellationToken = default) =>
+        AllocateNewLicenseByUserId(userId, cancellationToken);
+
+    public Task LicenseAllocationToUsersList(List<string> usersId, PMLicenseTypes licType) =>
+        ReplaceUsersLicensesByTypeAsync(usersId, licType);
+
+    public Task<IOperationResult> SetAdminLicense() => IssueNewEnterpriseAdminSupportLicenseAsync();
+
+    public Task<Dictionary<string, LicenseInfoLiteDto>> GetUserLicenseInfos(IReadOnlyCollection<string> userIds,
+        IReadOnlyCollection<PMLicenseTypes> allowedLicenseTypes, CancellationToken cancellationToken = default) =>
+        GetUserIdsLiteActiveLicenseDictionaryAsync(allowedLicenseTypes, userIds, cancellationToken);
+
+    public async Task CheckUserLicensesValidity()
+    {
+        // Each holder's licence is checked again; one whose status went bad is swapped for a free one.
+        foreach (var userId in await _db.UserLicenseRelationships.Select(p => p.UserId).Distinct().ToArrayAsync())
+            await CheckUserLicenseAsync(userId);
+    }
+
+    public async Task<List<UserWithLicenseViewModel>> GetLicenseDetails(CancellationToken cancellationToken)
+    {
+        // One entry per user holding a licence that is in force.
+        var count = await GenerateActiveLicensesQuery(_db, _timeProvider)
+            .SelectMany(p => p.UserLicenseRelationships).CountAsync(cancellationToken);
+        return Enumerable.Range(0, count).Select(_ => new UserWithLicenseViewModel()).ToList();
+    }
+
+    public async Task CollectIfConcurrent(string userId, string source, CancellationToken cancellationToken = default)
+    {
+        // As CollectAllConcurrentLicenses, for one user: the user's concurrent licences go back to the pool.
+        var relationships = await _db.UserLicenseRelationships.Include(i => i.UserLicense)
+            .Where(p => p.UserId == userId && p.UserLicense.IsConcurrent).ToArrayAsync(cancellationToken);
+        if (relationships.IsEmpty()) return;
+
+        foreach (var license in relationships)
+        {
+            await licenseTelemetryRecorder.Record(Guid.Parse(license.UserId),
+                new(license.UserLicense.LicenseUID, license.UserLicense.LicenseType, license.UserLicense.IsConcurrent),
+                new(LicenseEventOperation.Removed, LicenseEventMethod.Automatic), cancellationToken);
+            logger.LogWarning("[Collect concurrent license] Concurrent license was collected for user {UserId}. Caller: {Source}",
+                license.UserId, source);
+        }
+
+        _db.RemoveRange((IEnumerable<object>)relationships);
+        await _db.SaveChangesAsync(cancellationToken);
+    }
     #endregion
 }

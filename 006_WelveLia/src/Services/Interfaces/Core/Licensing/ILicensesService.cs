@@ -1,5 +1,4 @@
 using Microsoft.AspNetCore.Http;
-using WelveLia.Domain.Core.Licensing.Dto;
 using WelveLia.Domain.Core.Licensing.Entity;
 using WelveLia.SerializationTypes;
 using WelveLia.Shared.Operations;

@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Localization;
-using NLog;
 using WelveLia.Application.Exceptions;
 using WelveLia.Domain.Core.Audit.Enums;
 using WelveLia.Domain.Core.Licensing.Entity;
@@ -13,18 +12,10 @@ using WelveLia.Services.Interfaces.Core.Licensing;
 using WelveLia.Services.Interfaces.Telemetry;
 using WelveLia.Shared.Extensions;
 using QLicenseCore;
-using TimeProvider = ProcessStudio.Infrastructure.TimeProvider;
 
-namespace ProcessStudio.Services.Core.License.PS;
+namespace WelveLia.Services.Core.License.PS;
 
-public partial class EnterpriseLicensesService(
-    ApplicationContext context,
-    IStringLocalizer<ILicensesService> localizer,
-    IUserDataSecurityHelperService userSecurityHelperService,
-    ILogger logger,
-    TimeProvider timeProvider,
-    ISecurityAuditService securityAuditService,
-    IAppTelemetryService appTelemetryService)
+public partial class EnterpriseLicensesService
     : ILicensesService
 {
     public async Task ReplaceUsersLicensesByTypeAsync(List<string> userIds, PMLicenseTypes licType)
@@ -117,7 +108,7 @@ public partial class EnterpriseLicensesService(
                     new(prevUserLicense.UserLicense.LicenseUID,
                         prevUserLicense.UserLicense.LicenseType,
                         prevUserLicense.UserLicense.IsConcurrent),
-                    new(LicenseEventOperation.Release, LicenseEventMethod.ManualAssociation));
+                    new(LicenseEventOperation.Removed, LicenseEventMethod.Manual));
             }
 
             await context.UserLicenseActivationHistoryRecords.AddAsync(new UserLicenseActivationHistory
@@ -132,7 +123,7 @@ public partial class EnterpriseLicensesService(
                 new(newUserLicense.LicenseUID,
                     newUserLicense.LicenseType,
                     newUserLicense.IsConcurrent),
-                new(LicenseEventOperation.Activate, LicenseEventMethod.ManualAssociation));
+                new(LicenseEventOperation.Assigned, LicenseEventMethod.Manual));
         }
 
         // Everything is saved here in one call, after the telemetry above has already been sent.

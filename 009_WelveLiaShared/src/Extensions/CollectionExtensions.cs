@@ -22,4 +22,7 @@ public static class CollectionExtensions
 
     /// <summary>True when the sequence has no item.</summary>
     public static bool IsEmpty<T>(this IEnumerable<T> source) => !source.Any();
+
+    /// <summary>True when the sequence is not null and has an item.</summary>
+    public static bool NotEmpty<T>(this IEnumerable<T>? source) => source != null && source.Any();
 }

@@ -9,6 +9,7 @@ using WelveLia.Common.Extensions;
 using WelveLia.Domain.Common.Enums;
 using WelveLia.Domain.Core.Audit.Enums;
 using WelveLia.Domain.ProcessModeling.Entities.DataSets;
+using WelveLia.Domain.ProcessModeling.Enums;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Models.Audit;
 using WelveLia.Services.Interfaces.Audit;
@@ -99,7 +100,7 @@ namespace WelveLia.Services.DataSets
             CancellationToken cancellationToken)
         {
                 var createCommand =
-                    _commandFactory.CreateCreateTableCommand(dataSetDto, DataSetType.OrgStructDataSet, creatorId);
+                    _commandFactory.CreateCreateTableCommand(dataSetDto, DataSetType.OrgStructure, creatorId);
                 _commandInvoker.AddCommand(createCommand);
 
                 if (dataSetDto.Fields.Any(x => x.IsForeignKey))
@@ -110,11 +111,11 @@ namespace WelveLia.Services.DataSets
                     // side and its foreign key is the child side. Single throws if the model has
                     // more than one primary key or foreign key field, or no primary key field.
                     var model = new RelationshipStructureDto(
-                        Guid.NewGuid(),
+                        Guid.NewGuid(), null, null, null,
                         dataSetDto.Id,
                         [parentPkField],
                         dataSetDto.Id,
-                        [childFkField]);
+                        [childFkField], ModelRelationshipType.OneToMany, DataSetType.OrgStructure);
 
                     // The relationship command is queued after the table command, so both run in
                     // the same ExecuteAllAsync call.
@@ -147,8 +148,8 @@ namespace WelveLia.Services.DataSets
                 await _securityAuditService.LogWarning(
                     new SecurityLogArguments<LoggableAction>()
                     {
-                        Action = LoggableAction.DataSetUpdateFailed,
-                        ActionResult = AuditOperationResult.Warning,
+                        Action = LoggableAction.Update,
+                        ActionResult = AuditOperationResult.Failed,
                         Resource = nameof(DataSet),
                         ResourceId = id.ToString(),
                         Message = message,
@@ -394,7 +395,7 @@ namespace WelveLia.Services.DataSets
 
             // Relation maintenance happens only for org-structure data sets. For other types, only
             // the table update is queued.
-            if (dataSetType == DataSetType.OrgStructDataSet)
+            if (dataSetType == DataSetType.OrgStructure)
             {
                 // This reads the stored fields before the queued update command runs at the end of
                 // the method. Fields added in this same update are therefore not here, which is
@@ -416,11 +417,11 @@ namespace WelveLia.Services.DataSets
                     // model.DataSetId. The foreign key references the primary key of the same
                     // table.
                     RelationshipStructureDto model1 = new RelationshipStructureDto(
-                        Guid.NewGuid(),
+                        Guid.NewGuid(), null, null, null,
                         model.DataSetId,
                         [_mapper.Map<DataSetFieldDto>(pkField)],
                         model.DataSetId,
-                        [_mapper.Map<DataSetFieldDto>(fkField)]);
+                        [_mapper.Map<DataSetFieldDto>(fkField)], ModelRelationshipType.OneToMany, DataSetType.OrgStructure);
 
                     // Hierarchy tables never get a new relationship here, even when a foreign key
                     // field is added.
@@ -528,7 +529,7 @@ namespace WelveLia.Services.DataSets
                 var createDatasetCommand =
                     _commandFactory.CreateCreateTableCommand(
                         dataset,
-                        DataSetType.OrgStructSkeletonDataSet,
+                        DataSetType.OrgStructure,
                         creatorId,
                         orgStructureId);
 

@@ -38,6 +38,7 @@ using WelveLia.Shared.Enums;
 using WelveLia.Shared.Extensions;
 using CatalogPropertyDto = WelveLia.Shared.DTOs.ProcessModeling.Properties.Catalogs.CatalogPropertyDto;
 using DataSetFieldDto = WelveLia.Application.DTOs.DataSets.DataSetFieldDto;
+using WelveLia.Extensions;
 using LTreeExtensions = WelveLia.Domain.Common.Extensions.LTreeExtensions;
 using OrgStructureDto = WelveLia.Application.DTOs.DataSets.OrgStructureDto;
 using TreePropertyDto = WelveLia.Application.DTOs.DataSets.TreePropertyDto;
@@ -202,6 +203,10 @@ public partial class DataSetQueryFacade : IDataSetQueryFacade
     /// allowed. For OrgStructure, every data set is listed with the same edit flag taken from the
     /// business-structure edit permission. Any other type yields an empty list.
     /// </summary>
+    // Ids among the given data sets that have an enabled object source.
+    private async Task<HashSet<Guid>> GetEnabledObjectSourceIdsAsync(Guid[] dataSetIds, CancellationToken cancellationToken) =>
+        (await _db.DataSetObjectSources.Where(s => s.IsEnabled && dataSetIds.Contains(s.DataSetId)).Select(s => s.DataSetId).ToListAsync(cancellationToken)).ToHashSet();
+
     public async Task<List<DataSetStructureDto>> GetAllDatasetsAsync(DataSetType dataSetType, UserDto user,
         CancellationToken cancellationToken)
     {
@@ -211,8 +216,8 @@ public partial class DataSetQueryFacade : IDataSetQueryFacade
 
         if (dataSetType == DataSetType.Table)
         {
-            allowedDataSets = await _accessEvaluationService.FilterReadableResourcesWithUpdateOperation(user,
-                AccessRuleResourceType.ProcessTools,
+            allowedDataSets = await _accessEvaluationService.FilterReadableResourcesWithUpdateOperation<Guid>(user,
+                AccessRuleResourceType.DataSet,
                 dataSetsArray.Select(x => x.Id.ToString()), false, cancellationToken);
         }
         else if (dataSetType == DataSetType.OrgStructure)
@@ -268,7 +273,7 @@ public partial class DataSetQueryFacade : IDataSetQueryFacade
         if (dataSet.OrgStructureId is null)
         {
             var resultWithOperations = await _accessEvaluationService.GetOperationsOnResources(user,
-                AccessRuleResourceType.ProcessTools, [dataSet.Id.ToString()], false, cancellationToken);
+                AccessRuleResourceType.DataSet, [dataSet.Id.ToString()], false, cancellationToken);
 
             if (resultWithOperations is null ||
                 !resultWithOperations.TryGetValue(dataSet.Id.ToString(), out var operations))
@@ -276,7 +281,7 @@ public partial class DataSetQueryFacade : IDataSetQueryFacade
                 throw new AccessDeniedException();
             }
 
-            isAllowToEdit = operations.HasFlag(AccessRole.Update);
+            isAllowToEdit = operations.HasFlag(AccessRole.Editor);
         }
         else
         {
@@ -396,7 +401,7 @@ public partial class DataSetQueryFacade : IDataSetQueryFacade
             .ToList();
 
         var isAllowToEdit = await _accessEvaluationService.IsResourceAccessible(user,
-            AccessRuleResourceType.ProcessTools, AccessRole.Update, dataSet.Id.ToString(), cancellationToken);
+            AccessRuleResourceType.DataSet, AccessRole.Editor, dataSet.Id.ToString(), cancellationToken);
 
         var response = new DataSetDataResponseDto
         {
@@ -992,7 +997,7 @@ public partial class DataSetQueryFacade : IDataSetQueryFacade
         return new JoinSpecification
         {
             JoinDataSetId = mainDataSetId,
-            JoinType = JoinTypes.InnerJoin,
+            JoinType = JoinTypes.Inner,
             Fields =
             [
                 new JoinFieldSpecification(junctionFkField, mainPkField)
@@ -1224,7 +1229,7 @@ public partial class DataSetQueryFacade : IDataSetQueryFacade
 
         var subQuery = new List<SubQuerySpecification>
         {
-            SubQuerySpecification.BuildJoinSpecByDataSetRelation(new OrganizationalStructureGraphDto(Direction.Forward, childRelationship!)),
+            SubQuerySpecification.BuildJoinSpecByDataSetRelation(new OrganizationalStructureGraphDto(Direction.Child, childRelationship!)),
             SubQuerySpecification.BuildJoinSpecByDataSetRelation(shortestPathWithDs.First())
         };
 
@@ -1268,7 +1273,7 @@ public partial class DataSetQueryFacade : IDataSetQueryFacade
 
         var subQuery = new List<SubQuerySpecification>
         {
-            SubQuerySpecification.BuildJoinSpecByDataSetRelation(new OrganizationalStructureGraphDto(Direction.Forward, childRelationship!))
+            SubQuerySpecification.BuildJoinSpecByDataSetRelation(new OrganizationalStructureGraphDto(Direction.Child, childRelationship!))
         };
 
         var response = await BuildDataSetResponseAsync(dataSet, filters.ToArray(), subQuery.ToArray(), [],
@@ -1327,7 +1332,7 @@ public partial class DataSetQueryFacade : IDataSetQueryFacade
             var subQueries = new[]
             {
                 SubQuerySpecification.BuildJoinSpecByDataSetRelation(new OrganizationalStructureGraphDto(
-                    Direction.Forward, childRelationship)),
+                    Direction.Child, childRelationship)),
                 SubQuerySpecification.BuildJoinSpecByDataSetRelation(shortestPathWithDs.First())
             };
 
@@ -1350,7 +1355,7 @@ public partial class DataSetQueryFacade : IDataSetQueryFacade
         // In the Simple template the child data set holds a direct foreign key to the parent, so
         // the child is filtered by that key. Subqueries flag which children themselves have a next
         // level.
-        if (orgStructure.OrgStructureTemplate == OrgStructureTemplate.Simple)
+        if (orgStructure.OrgStructureTemplate == OrgStructureTemplate.SimplePattern)
         {
             treeFilterSpecifications.Add(new TreeFilterSpecification
             {
@@ -1397,7 +1402,7 @@ public partial class DataSetQueryFacade : IDataSetQueryFacade
         var first = shortestPathWithDs.First();
 
         var foreignKeyDataSet =
-            first.Direction == Direction.Forward ? first.Relationship.ChildDataSet : first.Relationship.ParentDataSet;
+            first.Direction == Direction.Child ? first.Relationship.ChildDataSet : first.Relationship.ParentDataSet;
 
         // Under the root, the linking table is filtered by its key to the root row. It is then
         // inner-joined to the parent and the child data sets.
@@ -1407,7 +1412,7 @@ public partial class DataSetQueryFacade : IDataSetQueryFacade
             treeFilterSpecifications.Add(new TreeFilterSpecification
             {
                 DataSetId = foreignKeyDataSet,
-                Field = first.Direction == Direction.Forward
+                Field = first.Direction == Direction.Child
                     ? first.Relationship.ChildFields.First()
                     : first.Relationship.ParentFields.First(),
                 Operator = FilterOperator.Equals,
@@ -1417,7 +1422,7 @@ public partial class DataSetQueryFacade : IDataSetQueryFacade
             joinSpecifications.Add(new JoinSpecification
             {
                 JoinDataSetId = parentDataSet.Id,
-                JoinType = JoinTypes.InnerJoin,
+                JoinType = JoinTypes.Inner,
                 Fields =
                 [
                     new JoinFieldSpecification(first.Relationship.ParentFields.First(),
@@ -1428,7 +1433,7 @@ public partial class DataSetQueryFacade : IDataSetQueryFacade
             joinSpecifications.Add(new JoinSpecification
             {
                 JoinDataSetId = childDataSet.Id,
-                JoinType = JoinTypes.InnerJoin,
+                JoinType = JoinTypes.Inner,
                 Fields =
                 [
                     new JoinFieldSpecification(
@@ -1484,12 +1489,12 @@ public partial class DataSetQueryFacade : IDataSetQueryFacade
         for (var i = 1; i < shortestPathWithDs.Count; i++)
         {
             var item = shortestPathWithDs[i];
-            var itemChildDataSet = item.Direction == Direction.Forward ? item.Relationship.ChildDataSet : item.Relationship.ParentDataSet;
+            var itemChildDataSet = item.Direction == Direction.Child ? item.Relationship.ChildDataSet : item.Relationship.ParentDataSet;
 
             joinSpecifications.Add(new JoinSpecification
             {
                 JoinDataSetId = itemChildDataSet.Id,
-                JoinType = JoinTypes.InnerJoin,
+                JoinType = JoinTypes.Inner,
                 Fields = DataSetFieldExtensions.BuildJoinFields(item.Relationship.ParentFields, item.Relationship.ChildFields)
             });
         }
@@ -1548,7 +1553,7 @@ public partial class DataSetQueryFacade : IDataSetQueryFacade
             var subQueries = new[]
             {
             SubQuerySpecification.BuildJoinSpecByDataSetRelation(new OrganizationalStructureGraphDto(
-                Direction.Forward, childRelationship))
+                Direction.Child, childRelationship))
         };
 
             return await BuildDataSetResponseAsync(dataSet, filters, subQueries, [], orgStruct,
@@ -1725,7 +1730,7 @@ public partial class DataSetQueryFacade : IDataSetQueryFacade
 
         return orgStructure.OrgStructureTemplate switch
         {
-            OrgStructureTemplate.Simple => await _tableManagementService.GetMaxSimpleOrgStructTreeDepth(orgStructure, cancellationToken),
+            OrgStructureTemplate.SimplePattern => await _tableManagementService.GetMaxSimpleOrgStructTreeDepth(orgStructure, cancellationToken),
             OrgStructureTemplate.FlexiblePattern => await _tableManagementService.GetMaxFlexibleOrgStructTreeDepth(orgStructure, cancellationToken),
             _ => throw new NotSupportedException()
         };

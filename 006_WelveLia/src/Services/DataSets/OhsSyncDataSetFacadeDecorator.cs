@@ -57,7 +57,7 @@ public sealed class OhsSyncDataSetFacadeDecorator : IOhsRowMutationFacade
     {
         // Only organisational-hierarchy data sets get a transaction and a sync. Every other type
         // goes straight to _inner, with no transaction opened by this class.
-        if (dataSetType == DataSetType.OrganizationalHierarchy)
+        if (dataSetType == DataSetType.OrgStructure)
         {
             await _unitOfWork.BeginTransactionAsync(cancellationToken);
             try
@@ -83,7 +83,7 @@ public sealed class OhsSyncDataSetFacadeDecorator : IOhsRowMutationFacade
         DataSetType dataSetType,
         CancellationToken cancellationToken)
     {
-        if (dataSetType == DataSetType.OrganizationalHierarchy)
+        if (dataSetType == DataSetType.OrgStructure)
         {
             await _unitOfWork.BeginTransactionAsync(cancellationToken);
             try
@@ -104,7 +104,7 @@ public sealed class OhsSyncDataSetFacadeDecorator : IOhsRowMutationFacade
         DataSetType dataSetType,
         CancellationToken cancellationToken)
     {
-        if (dataSetType == DataSetType.OrganizationalHierarchy)
+        if (dataSetType == DataSetType.OrgStructure)
         {
             await _unitOfWork.BeginTransactionAsync(cancellationToken);
             try

@@ -39,7 +39,7 @@ public class DownloadWizardService : IDownloadWizardService
         string[] extensions = fileType switch
         {
             DataSourceType.Excel => [".xls", ".xlsx"],
-            DataSourceType.Csv => [".csv"],
+            DataSourceType.CSV => [".csv"],
         };
 
         // The extension includes the dot and is compared case-sensitively, so ".XLSX" does not

@@ -165,7 +165,7 @@ public class ExternalStorageService(
 
             await securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>
             {
-                Action = LoggableAction.StorageFileUpload,
+                Action = LoggableAction.Upload,
                 ActionResult = AuditOperationResult.Success,
                 Resource = nameof(StorageFile),
                 ResourceId = entity.Id.ToString(),
@@ -216,7 +216,7 @@ public class ExternalStorageService(
         // of its own.
         await securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>
         {
-            Action = LoggableAction.StorageFileDownload,
+            Action = LoggableAction.Download,
             ActionResult = AuditOperationResult.Success,
             Resource = nameof(StorageFile),
             ResourceId = entity.Id.ToString(),
@@ -304,7 +304,7 @@ public class ExternalStorageService(
 
         await securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>
         {
-            Action = LoggableAction.StorageFileDownload,
+            Action = LoggableAction.Download,
             ActionResult = AuditOperationResult.Success,
             Resource = nameof(StorageFile),
             ResourceId = entity.Id.ToString(),
@@ -344,7 +344,7 @@ public class ExternalStorageService(
         await securityAuditService.LogInfo(
             new SecurityLogArguments<LoggableAction>
             {
-                Action = LoggableAction.StorageFileUpdate,
+                Action = LoggableAction.Update,
                 ActionResult = AuditOperationResult.Success,
                 Resource = nameof(StorageFile),
                 ResourceId = entity.Id.ToString(),
@@ -390,7 +390,7 @@ public class ExternalStorageService(
         {
             await securityAuditService.LogWarning(new SecurityLogArguments<LoggableAction>
             {
-                Action = LoggableAction.StorageFileDelete,
+                Action = LoggableAction.Delete,
                 ActionResult = AuditOperationResult.Failed,
                 Resource = nameof(StorageFile),
                 Message = $"File id - {missId}"
@@ -401,7 +401,7 @@ public class ExternalStorageService(
         {
             await securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>
             {
-                Action = LoggableAction.StorageFileDelete,
+                Action = LoggableAction.Delete,
                 ActionResult = AuditOperationResult.Success,
                 Resource = nameof(StorageFile),
                 ResourceId = file.Id.ToString(),
@@ -581,7 +581,7 @@ public class ExternalStorageService(
 
             await securityAuditService.LogWarning(new SecurityLogArguments<LoggableAction>
             {
-                Action = LoggableAction.StorageFileUpload,
+                Action = LoggableAction.Upload,
                 ActionResult = AuditOperationResult.Failed,
                 Resource = nameof(StorageFile),
                 Message = warningMessage,
@@ -598,7 +598,7 @@ public class ExternalStorageService(
 
             await securityAuditService.LogWarning(new SecurityLogArguments<LoggableAction>
             {
-                Action = LoggableAction.StorageFileUpload,
+                Action = LoggableAction.Upload,
                 ActionResult = AuditOperationResult.Failed,
                 Resource = nameof(StorageFile),
                 Message = warningMessage,
@@ -615,7 +615,7 @@ public class ExternalStorageService(
 
             await securityAuditService.LogWarning(new SecurityLogArguments<LoggableAction>
             {
-                Action = LoggableAction.StorageFileUpload,
+                Action = LoggableAction.Upload,
                 ActionResult = AuditOperationResult.Failed,
                 Resource = nameof(StorageFile),
                 Message = warningMessage,
@@ -649,7 +649,7 @@ public class ExternalStorageService(
 
             await securityAuditService.LogWarning(new SecurityLogArguments<LoggableAction>
             {
-                Action = LoggableAction.StorageFileUpload,
+                Action = LoggableAction.Upload,
                 ActionResult = AuditOperationResult.Failed,
                 Resource = nameof(StorageFile),
                 Message = warningMessage,
@@ -671,7 +671,7 @@ public class ExternalStorageService(
 
             await securityAuditService.LogWarning(new SecurityLogArguments<LoggableAction>
             {
-                Action = LoggableAction.StorageFileUpload,
+                Action = LoggableAction.Upload,
                 ActionResult = AuditOperationResult.Failed,
                 Resource = nameof(StorageFile),
                 Message = warningMessage,

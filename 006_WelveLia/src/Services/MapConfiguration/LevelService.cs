@@ -6,7 +6,7 @@ namespace WelveLia.Services.MapConfiguration;
 
 public partial class LevelService : WelveLia.Services.Interfaces.ILevelService, WelveLia.Common.Interfaces.IScopedService
 {
-    private Microsoft.Extensions.Localization.IStringLocalizer<WelveLia.Shared.Resources.SharedResource> swr;
+    private Microsoft.Extensions.Localization.IStringLocalizer<WelveLia.SharedResource> swr;
     private const uint MAX_LEVEL_NAME_LENGTH = 255u;
     /// <summary>
     /// Static, so every scoped instance in the process shares one gate, and deletions run one at a
@@ -17,7 +17,7 @@ public partial class LevelService : WelveLia.Services.Interfaces.ILevelService, 
     private readonly WelveLia.Application.Common.Caching.ICacheService _cache;
     private readonly WelveLia.Services.Interfaces.ISystemStaticRulesService _staticRulesService;
 
-    public LevelService(WelveLia.Infrastructure.Persistence.Context.PSDatabaseContext dbContext, WelveLia.Application.Common.Caching.ICacheService cache, WelveLia.Services.Interfaces.ISystemStaticRulesService staticRulesService, Microsoft.Extensions.Localization.IStringLocalizer<WelveLia.Shared.Resources.SharedResource> localizer)
+    public LevelService(WelveLia.Infrastructure.Persistence.Context.PSDatabaseContext dbContext, WelveLia.Application.Common.Caching.ICacheService cache, WelveLia.Services.Interfaces.ISystemStaticRulesService staticRulesService, Microsoft.Extensions.Localization.IStringLocalizer<WelveLia.SharedResource> localizer)
     {
         swr = localizer;
         _dbContext = dbContext;
@@ -91,5 +91,35 @@ public partial class LevelService : WelveLia.Services.Interfaces.ILevelService, 
             .ToArrayAsync(cancellationToken);
 
         return [.. usages.Select(p => new WelveLia.Application.DTOs.ProcessModeling.MapConfiguration.LevelUsageDto(p.MapId, p.LastCreated.BranchId, p.LastCreated.MapTitle, p.LastCreated.MapIdentifier))];
+    }
+    public async System.Threading.Tasks.Task<int> Create(WelveLia.Application.DTOs.ProcessModeling.MapConfiguration.LevelCrudDto dto, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
+    {
+        // A new level always goes after the highest one; Delete takes them off from the top.
+        var last = await _dbContext.LevelSettings.MaxAsync(p => (int?)p.LevelNumber, cancellationToken) ?? 0;
+        var level = new WelveLia.Domain.ProcessModeling.Entities.Configuration.LevelSetting { LevelNumber = last + 1, Name = dto.Name ?? $"{last + 1}", Notations = [], NotationElements = [], Templates = [] };
+        await SetLevel(level, dto, cancellationToken);
+        _dbContext.LevelSettings.Add(level);
+        await _dbContext.SaveChangesAsync(cancellationToken);
+        return level.Id;
+    }
+
+    public async System.Threading.Tasks.Task Update(int id, WelveLia.Application.DTOs.ProcessModeling.MapConfiguration.LevelCrudDto dto, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
+    {
+        var level = await _dbContext.LevelSettings.Include(p => p.Notations).FirstOrDefaultAsync(p => p.Id == id, cancellationToken)
+            ?? throw new WelveLia.Application.Exceptions.NotFoundException(swr["LevelNotFound"]);
+        await SetLevel(level, dto, cancellationToken);
+        await _dbContext.SaveChangesAsync(cancellationToken);
+    }
+
+    private async System.Threading.Tasks.Task SetLevel(WelveLia.Domain.ProcessModeling.Entities.Configuration.LevelSetting level, WelveLia.Application.DTOs.ProcessModeling.MapConfiguration.LevelCrudDto dto, System.Threading.CancellationToken cancellationToken)
+    {
+        if (dto.Name != null)
+        {
+            if (string.IsNullOrWhiteSpace(dto.Name) || dto.Name.Length > MAX_LEVEL_NAME_LENGTH)
+                throw new WelveLia.Application.Exceptions.BusinessValidationException(swr["InvalidLevelName"]);
+            level.Name = dto.Name;
+        }
+        var ids = dto.EnabledNotationIds ?? [];
+        level.Notations = await _dbContext.Notations.Where(n => ids.Contains(n.Id)).ToListAsync(cancellationToken);
     }
 }

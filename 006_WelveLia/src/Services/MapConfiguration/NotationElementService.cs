@@ -97,6 +97,29 @@ public partial class NotationElementService : INotationElementService, IScopedSe
     /// </summary>
     /// <exception cref="NotFoundException"></exception>
     /// <exception cref="ArgumentException"></exception>
+    public async Task UpdatePropertyTemplatesBinding(UserDto user, PropertyTemplatesBindingDto[] dtos, CancellationToken cancellationToken = default)
+    {
+        // Each element keeps one node template per level; its property templates are the binding.
+        foreach (var dto in dtos)
+        foreach (var lb in dto.LevelBindings)
+        {
+            var nt = await _dbContext.NodeTemplates.Include(t => t.PropertyTemplates)
+                .FirstOrDefaultAsync(t => t.NotationElementId == dto.NotationElementId && t.LevelId == lb.LevelId, cancellationToken);
+            if (nt == null)
+            {
+#pragma warning disable CS0612
+                nt = new NodeTemplate { Name = $"{dto.NotationElementId}_{lb.LevelId}", NotationElementId = dto.NotationElementId, LevelId = lb.LevelId, PropertyTemplates = [] };
+#pragma warning restore CS0612
+                _dbContext.NodeTemplates.Add(nt);
+            }
+            nt.PropertyTemplates.RemoveAll(p => lb.UnbindTemplateIds.Contains(p.Id));
+            var have = nt.PropertyTemplates.Select(p => p.Id).ToHashSet();
+            nt.PropertyTemplates.AddRange(await _dbContext.PropertyTemplates
+                .Where(p => lb.BindTemplateIds.Contains(p.Id) && !have.Contains(p.Id)).ToListAsync(cancellationToken));
+        }
+        await _dbContext.SaveChangesAsync(cancellationToken);
+    }
+
     public async Task SaveNotationElementStyle(NotationElementStyles request)
     {
         var notationElement = await _dbContext.NotationElements
@@ -221,8 +244,8 @@ public partial class NotationElementService : INotationElementService, IScopedSe
             new(0, ConnectionType.Default.ToString(), _localizer["Стандартный"]),
             new(1, ConnectionType.Association.ToString(), _localizer["Ассоциация"]),
             new(2, ConnectionType.MessageFlow.ToString(), _localizer["Поток сообщений"]),
-            new(3, ConnectionType.SequenceFlow.ToString(), _localizer["Поток управления по умолчанию"]),
-            new(4, ConnectionType.ConditionalFlow.ToString(), _localizer["Условный поток управления"]),
+            new(3, ConnectionType.DefaultSequenceFlow.ToString(), _localizer["Поток управления по умолчанию"]),
+            new(4, ConnectionType.ConditionalSequenceFlow.ToString(), _localizer["Условный поток управления"]),
         });
     }
 }

@@ -22,7 +22,7 @@ public class PropertyTypeService : IPropertyTypeService, IScopedService
         var baseTypeGroup = await _dbContext.BaseTypes
             .GroupBy(x => x.Category).ToDictionaryAsync(x =>x.Key, v => v.ToList(),cancellationToken);
         
-        var baseTypes = baseTypeGroup.TryGetValue(Shared.Constants.BaseTypes.BaseTypeCategory.Base, out var basedTypes)
+        var baseTypes = baseTypeGroup.TryGetValue(Shared.Constants.BaseTypes.BaseTypeCategory.Simple, out var basedTypes)
             ? basedTypes.Select(s => new PropertyTypeDto()
             {
                 Id = s.PropertyTypeId,

@@ -207,7 +207,7 @@ namespace WelveLia.Helpers.DataSets.Import
                 {
                     // Headers are sanitised and prefixed with the data set name to match field
                     // Name, while the PK and required checks use raw keys against Alias.
-                    var sanitizedHeaderKey = sanitizeDataSetName + "." + NamingHelper.SanitizeName(key);
+                    var sanitizedHeaderKey = sanitizeDataSetName + "." + key.SanitizeName();
                     rowKeys.Add(sanitizedHeaderKey);
                 }
             }

@@ -369,7 +369,7 @@ public class DataSetObjectSourceService : IDataSetObjectSourceService, IScopedSe
         // is denied.
         var operationsOnResources = await _accessEvaluationService.GetOperationsOnResources(
             user,
-            AccessRuleResourceType.DataSets,
+            AccessRuleResourceType.DataSet,
             [dataSet.Id.ToString()],
             false,
             cancellationToken);
@@ -378,7 +378,7 @@ public class DataSetObjectSourceService : IDataSetObjectSourceService, IScopedSe
             throw new AccessValidationException(_localizer["AccessDenied"]);
 
         // AccessRole is tested as flags, so any role that includes the Edit bit grants editing.
-        return accessRole.HasFlag(AccessRole.Edit);
+        return accessRole.HasFlag(AccessRole.Editor);
     }
 
     private bool IsSystemManaged(DataSet dataSet)
@@ -599,7 +599,7 @@ public class DataSetObjectSourceService : IDataSetObjectSourceService, IScopedSe
         // mapping makes it Update, and Create means nothing was saved before, whatever the old
         // enabled flag was.
         if (!configuration.IsEnabled)
-            return LoggableAction.Disable;
+            return LoggableAction.Update;
         if (previousPairs.Count != 0 || previousMappings.Count != 0)
             return LoggableAction.Update;
 

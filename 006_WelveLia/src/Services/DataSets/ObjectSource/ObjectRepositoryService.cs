@@ -136,7 +136,7 @@ public partial class ObjectRepositoryService : IObjectRepositoryService, IScoped
 
         var dataSetType = IsOrgStructureDataSet(dataSet)
             ? DataSetType.OrgStructure
-            : DataSetType.Default;
+            : DataSetType.Catalog;
 
         var totalRecords = await _tableManagementService.GetTotalRecordsAsync(
             dataSetId,
@@ -187,7 +187,7 @@ public partial class ObjectRepositoryService : IObjectRepositoryService, IScoped
             PageSize = pageSize,
             DataSetType = IsOrgStructureDataSet(dataSet)
                 ? DataSetType.OrgStructure
-                : DataSetType.Default,
+                : DataSetType.Catalog,
             Sorts =
             [
                 new SortDto
@@ -283,7 +283,7 @@ public partial class ObjectRepositoryService : IObjectRepositoryService, IScoped
 
         var dataSetType = IsOrgStructureDataSet(dataSet)
             ? DataSetType.OrgStructure
-            : DataSetType.Default;
+            : DataSetType.Catalog;
 
         List<Dictionary<string, object>> materialized;
         try
@@ -499,7 +499,7 @@ public partial class ObjectRepositoryService : IObjectRepositoryService, IScoped
                 user,
                 AccessRuleResourceType.DataSet,
                 userDataSetIds.Select(id => id.ToString()),
-                cancellationToken: cancellationToken);
+                isTreeOperation: false, cancellationToken: cancellationToken);
 
             allowed.UnionWith(readableUserIds);
         }
@@ -535,7 +535,7 @@ public partial class ObjectRepositoryService : IObjectRepositoryService, IScoped
                 user,
                 AccessRuleResourceType.DataSet,
                 [dataSet.Id.ToString()],
-                cancellationToken: cancellationToken);
+                isTreeOperation: false, cancellationToken: cancellationToken);
 
             if (!readableIds.Contains(dataSet.Id))
             {
@@ -604,4 +604,7 @@ public partial class ObjectRepositoryService : IObjectRepositoryService, IScoped
         int NotationElementId,
         string NotationElementName,
         string NotationElementDisplayName);
+
+    // A data set that belongs to an org structure is one of its tables.
+    private static bool IsOrgStructureDataSet(DataSet dataSet) => dataSet.OrgStructureId != null;
 }

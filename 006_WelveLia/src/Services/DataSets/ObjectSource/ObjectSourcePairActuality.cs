@@ -22,12 +22,12 @@ public static class ObjectSourcePairActuality
         // A notation absent from the map reads as outside the chain, so an incomplete map marks
         // valid sources as not actual.
         if (!availableElementIdsByNotationId.TryGetValue(notationId, out var availableElements))
-            return ObjectSourcePairNotActualReason.NotationNotInChain;
+            return ObjectSourcePairNotActualReason.NotationDisabled;
 
         // This is checked only once the notation is found, so a missing notation always takes
         // precedence over a missing element.
         if (!availableElements.Contains(notationElementId))
-            return ObjectSourcePairNotActualReason.ElementMissingFromNotation;
+            return ObjectSourcePairNotActualReason.ElementDisabled;
 
         return null;
     }

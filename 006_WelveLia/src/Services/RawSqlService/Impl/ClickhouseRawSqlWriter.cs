@@ -157,7 +157,7 @@ public class ClickhouseRawSqlWriter : IRawSqlWriter
             await _cacheService.SetAsync(
                 CacheKeysHelper.LastActivityTickRecorderKey(recorderId),
                 new RecorderLastWriteCacheEntry(recorderId, _dateTimeProvider.UtcNow),
-                ct: ct);
+                cancellationToken: ct);
         }
 
         // Detection failure is not passed to the caller, because the activity rows are already
@@ -426,7 +426,7 @@ public class ClickhouseRawSqlWriter : IRawSqlWriter
                     await _cacheService.SetAsync(
                         CacheKeysHelper.LastActivityDarkRecorderKey(metadataItem.RecorderId.Value),
                         new RecorderLastWriteCacheEntry(metadataItem.Id, _dateTimeProvider.UtcNow),
-                        ct: ct);
+                        cancellationToken: ct);
                 }
             }
             catch (Exception ex)

@@ -53,9 +53,9 @@ namespace WelveLia.Services.DataSets.ObjectSource.Validators
                     .WithMessage(localizer["ObjectSourceNotationElementNotAvailable"]);
             });
 
-            // Validates that iteration DTO for mapping contains RelationBinding for specified relation
+            // Validates that each property mapping is bound to a data set column
             RuleFor(context => context.Configuration.PropertyMappings)
-                .Must(mappings => mappings?.All(x => !x.RelationBinding.IsNullOrEmpty()) ?? true)
+                .Must(mappings => mappings?.All(x => x.DataSetFieldId != null) ?? true)
                 .WithMessage(localizer["ObjectSourcePropertyColumnRequired"]);
 
             // Validates that iteration DTO contains unique mapping for entity binding

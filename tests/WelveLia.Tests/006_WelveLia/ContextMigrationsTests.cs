@@ -64,15 +64,17 @@ public class ContextMigrationsTests
                 CREATE SCHEMA "BusinessKit"; CREATE SCHEMA "DataSets";
                 CREATE TABLE "BusinessKit"."DataSets" ("Id" serial PRIMARY KEY, "Name" text, "OrgStructureId" uuid);
                 CREATE TABLE "DataSets"."ProperyTable" ("Id" serial PRIMARY KEY, "FK_PropertyId" int UNIQUE);
+                CREATE TABLE "VersionInfo" ("Version" bigint NOT NULL, "AppliedOn" timestamp, "Description" varchar(1024));
+                INSERT INTO "VersionInfo" VALUES (3, now(), 'DynamicTableToDataSetsMigration');
                 """);
-            // Migration 3 (dynamic tables to data sets) is built from these services but is run in DataSetMigrationTests.
+            // Migration 3 (dynamic tables to data sets) is built from these services but is marked done above: DataSetMigrationTests runs it.
             using (var sp = new ServiceCollection().AddLogging().AddLocalization().AddDbContext<PSDatabaseContext>(o => o.UseNpgsql(dbcs))
                 .AddSingleton<WelveLia.Infrastructure.Persistence.Builders.IDataTypeMapper, WelveLia.Infrastructure.Persistence.Builders.Impls.Postgres.PostgresDataTypeMapper>()
                 .AddSingleton<WelveLia.Infrastructure.Persistence.Builders.ISqlDialect, WelveLia.Infrastructure.Persistence.Builders.Impls.Postgres.PostgresDialect>()
                 .AddFluentMigratorCore()
                 .ConfigureRunner(rb => rb.AddPostgres().WithGlobalConnectionString(dbcs).ScanIn(typeof(DropUniqIndex).Assembly).For.Migrations())
                 .BuildServiceProvider(false))
-                sp.GetRequiredService<IMigrationRunner>().MigrateUp(2);
+                sp.GetRequiredService<IMigrationRunner>().MigrateUp();
 
             Assert.Equal(0L, await Sql("SELECT count(*) FROM pg_constraint WHERE conname = 'ProperyTable_FK_PropertyId_key'"));
             Assert.Equal(1L, await Sql("SELECT count(*) FROM pg_indexes WHERE indexname = 'IX_ProperyTable_FK_PropertyId'"));

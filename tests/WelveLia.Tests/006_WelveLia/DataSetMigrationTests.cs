@@ -37,7 +37,7 @@ public class DataSetMigrationTests
                 var title = new DynamicField { Id = Guid.NewGuid(), Name = "title", Alias = "Название", IsMain = true, BaseType = text, SortOrder = 1 };
                 key.Cells = [new() { Id = Guid.NewGuid(), Value = "A", RowIndex = 0 }, new() { Id = Guid.NewGuid(), Value = "B", RowIndex = 1 }];
                 title.Cells = [new() { Id = Guid.NewGuid(), Value = "Alpha", RowIndex = 0 }, new() { Id = Guid.NewGuid(), Value = "Beta", RowIndex = 1 }];
-                db.DynamicTables.Add(new DynamicTable { Id = tableId, Name = "Cities", PropertyType = type, DynamicFields = [key, title], Tags = [] });
+                db.DynamicTables.Add(new DynamicTable { Id = tableId, Name = "Cities", PropertyType = type, TableNode = new() { Id = Guid.NewGuid() }, DynamicFields = [key, title], Tags = [] });
                 await db.SaveChangesAsync();
             }
             await using (var db = new PSDatabaseContext(options))

@@ -120,7 +120,7 @@ public sealed class BiExportGenerationJob(
             // The export was deleted meanwhile, so any tables already published under its number
             // are dropped.
             if (export is null) {
-                await publisher.DropAsync(number);
+                await publisher.DropAsync(number, default);
 
                 return;
             }
@@ -137,7 +137,7 @@ public sealed class BiExportGenerationJob(
             }
 
             await audit.RecordAsync(
-                BusinessAuditEvent.BiExportGenerated(export.BusinessProcessId, processName, export.Number, actorUserId, 0, durationMs, false, errorCode));
+                BusinessAuditEvent.BiExportGenerated(export.BusinessProcessId, processName, export.Number, actorUserId, 0, durationMs, false, errorCode), default);
         }
         catch (Exception exception) when (exception is DbUpdateException or NpgsqlException or InvalidOperationException) {
             logger.LogError(exception, "BiExport: не удалось записать ошибку генерации выгрузки {ExportId}", exportId);

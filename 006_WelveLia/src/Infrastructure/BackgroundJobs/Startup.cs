@@ -288,7 +288,7 @@ namespace WelveLia.Infrastructure.BackgroundJobs
             // Monitoring jobs are added only when the Enabled setting exists and parses as true. A
             // missing key or false removes them. bool.Parse throws on any other text, which aborts
             // startup.
-            if (!settings.Setting.TryGetValue(TmSetting.Enabled.ToString(), out var enabled) || 
+            if (!settings.Setting.TryGetValue("Enabled", out var enabled) || 
                 !bool.Parse(enabled.Value))
             {
                 settingsService.RemoveTmRecurringJobs();

@@ -113,4 +113,7 @@ public enum ViolationRuleTypes
     /// Ошибка в связанном наборе данных.
     /// </summary>
     ErrorInRelatedDataSet,
+
+    // The checks of a file import (DataSetImportService).
+    ConvertToDataTypeValue, DataSetCompositeForeignKeyViolation, DataSetPrimaryKeyViolation, DataSetRowNonExisting, DataSetRowReferenceToNonExistentRow, DbColumnMissingInExcel, DuplicateValueInUniqueColumn, DuplicatedPrimaryKey, DuplicatedRow, EnumerationValueOutOfList, ErrorInRelatedAvailableFieldsDataSet, FieldNotFound, IconValueOutOfList, InvalidBooleanValue, InvalidFieldValueDataType, LinkValueOutOfList, NonUniqueKeyCombinationDataSet, OrganizationalStructureElementNotFoundInFullTextFormat, PkDbColumnMissingInExcel, PrimaryKeyNotSet, RecursiveSelfReference, RelatedValueNotFound, RequiredDbColumnMissingInExcel, RequiredKeyNotSetField, SelfReferenceViolation, UniqueDataSetRowWithinSpecificDataSet, UniqueDataSetRowWithinUploadedFile,
 }

@@ -51,7 +51,7 @@ public partial class DataSetImportService : IDataSetImportService
             }
             if (datasetsData.RowsToUpdate.Count > 0)
             {
-                var updateCommand = _commandFactory.CreateUpdateRowsCommand(dataSetId, datasetsData.RowsToUpdate, datasetsType);
+                var updateCommand = _commandFactory.CreateUpdateRowsCommand(dataSetId, datasetsData.RowsToUpdate, datasetsType, null);
                 _commandInvoker.AddCommand(updateCommand);
             }
         }

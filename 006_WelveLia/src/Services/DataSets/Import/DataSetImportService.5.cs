@@ -1,6 +1,6 @@
 using System.Text.Json;
 using WelveLia.Shared.Extensions;
-using ExcelReader;
+using ExcelDataReader;
 using WelveLia.Application.Interfaces.OrgStructure;
 using Microsoft.Extensions.Localization;
 using WelveLia.Application.DTOs.DataSets;

@@ -107,7 +107,7 @@ namespace WelveLia.Services.DataSets.Import
             {
                 switch (rowsType)
                 {
-                    case RowsType.InTableToDelete:
+                    case RowsType.Deletable:
                         // An empty key list adds nothing, but rows already in the passed-in list
                         // still go through the final ordering and dedup.
                         if (importMetric.RowsKeysToDelete.Count == 0)
@@ -176,7 +176,7 @@ namespace WelveLia.Services.DataSets.Import
                             }
                         }
                         break;
-                    case RowsType.InTableToUpdate:
+                    case RowsType.Updatable:
                         if (importMetric.RowsKeysToUpdate.Count == 0)
                         {
                             break;
@@ -252,7 +252,7 @@ namespace WelveLia.Services.DataSets.Import
                             dataSetChangeRows.Add(changeRow);
                         }
                         break;
-                    case RowsType.InExcelToAdd:
+                    case RowsType.Insertable:
                         if (importMetric.RowsKeysToAdd.Count == 0)
                         {
                             break;

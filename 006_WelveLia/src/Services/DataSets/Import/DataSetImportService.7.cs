@@ -43,7 +43,7 @@ public partial class DataSetImportService : IDataSetImportService
             var dataSetData = await _dataSetQueryFacade.GetDataAsync(dataSetId, new DataSetDataRequestDto()
             {
                 PageSize = int.MaxValue,
-                DataSetType = DataSetType.DictionaryDataSets
+                DataSetType = DataSetType.Catalog
             }, user, cancellationToken);
             _fileDataSetsTablesData = fileDataSetsTablesData;
             var dataSetChangeRows = new List<DataSetChangeRow>();
@@ -51,7 +51,7 @@ public partial class DataSetImportService : IDataSetImportService
             // of null.
             FileTableSpecification fileDataSetTableData = _fileDataSetsTablesData.FirstOrDefault(x => x.Name == dataSetData.DataSetName) ?? new FileTableSpecification();
 
-            List<DataSetChangeRow> dataSetChangeRowsLocal = await CalculateDataSetChangeRows(request.RowsType, request.NeedRemoveExistRows, dataSetData, importMetric, fileDataSetTableData, dataSetChangeRows, DataSetType.DictionaryDataSets, cancellationToken);
+            List<DataSetChangeRow> dataSetChangeRowsLocal = await CalculateDataSetChangeRows(request.RowsType, request.NeedRemoveExistRows, dataSetData, importMetric, fileDataSetTableData, dataSetChangeRows, DataSetType.Catalog, cancellationToken);
             List<DataSetChangeRow> uniqueDataSetChangeRows = dataSetChangeRowsLocal;
             res[dataSetData.DataSetName] = new OrgStructureDataForImport()
             {
@@ -77,7 +77,7 @@ public partial class DataSetImportService : IDataSetImportService
 			var dataSetData = await _dataSetQueryFacade.GetDataAsync(dataSet.Id, new DataSetDataRequestDto()
 			{
 				PageSize = int.MaxValue,
-				DataSetType = DataSetType.DictionaryDataSets
+				DataSetType = DataSetType.Catalog
 			}, user, cToken);
 			dataSetsData.Add(dataSetData);
 
@@ -111,7 +111,7 @@ public partial class DataSetImportService : IDataSetImportService
 
         // Must run before CascadeBlockTables so that the violations it records can cascade to
         // dependent tables.
-        ValidateAndConvertColumns(dataSetsData, DataSetType.DictionaryDataSets, isNeedRemoveExistData);
+        ValidateAndConvertColumns(dataSetsData, DataSetType.Catalog, isNeedRemoveExistData);
 
 
         // ToDictionary throws if two data sets share an id, or in the second map a display order.
@@ -161,7 +161,7 @@ public partial class DataSetImportService : IDataSetImportService
             var rowsKeysToDeleteCount = metric.RowsKeysToDelete.Count;
             bool hasAnyDependenciesIn = false;
             if (rowsKeysToDeleteCount > 0)
-                hasAnyDependenciesIn = await _dataSetQueryFacade.HasAnyDependenciesInDataSetAsync(dataSet.Id, DataSetType.DictionaryDataSets, cToken);
+                hasAnyDependenciesIn = await _dataSetQueryFacade.HasAnyDependenciesInDataSetAsync(dataSet.Id, DataSetType.Catalog, cToken);
 
             if(hasAnyDependenciesIn)
             {

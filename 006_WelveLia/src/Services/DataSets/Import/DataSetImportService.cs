@@ -271,8 +271,8 @@ namespace WelveLia.Services.DataSets.Import
         /// Rebuilds the file tables from the cached source config and computes change rows for one
         /// dataset. It returns the fields, the change rows and the total count.
         /// </summary>
-        public async Task<(DataSetFieldDto[] Fields, DataSetChangeRow[] DataSetChangeRows, int TotalItems)> GetRowsForImport(IFormFile file,
-            GetRowsForImportRequest request, UserDto user, CancellationToken cancellationToken)
+        public async Task<(DataSetFieldDto[] DataSetColumns, DataSetChangeRow[] FileData, int TotalRecords)> GetRowsForImport(IFormFile file,
+            Application.DTOs.DataSets.GetRowsForImportRequest request, UserDto user, CancellationToken cancellationToken)
         {
             var cacheExist =
                 _cache.TryGetValue(request.CacheSourceConfigName, out SourceRequest? sourceConfig);

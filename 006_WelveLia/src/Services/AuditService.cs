@@ -137,6 +137,31 @@ ILicenseConfigProvider licenseConfigProvider) : IAuditService, IScopedService
         return input;
     }
 
+    public async Task<SecurityAuditRecordsPaginator> GetSecurityAuditRecords(SecurityAuditRecordsPaginator input)
+    {
+        // One page of the security log, newest first, as GetApiAuditRecords pages the API log.
+        var query = rez.SecurityRecords.AsNoTracking();
+        var records = await query.OrderByDescending(o => o.TimeStamp)
+            .Skip(input.Pager.CountOnPage * (input.Pager.CurrentPage - 1))
+            .Take(input.Pager.CountOnPage).ToListAsync();
+
+        input.AuditRecords = records.Select(s => new SecurityAuditViewModel
+        {
+            ActionTime = s.TimeStamp.UtcDateTime,
+            Action = s.Action,
+            ImportanceLevel = s.Severity.ToString(),
+            HostAddress = s.IpAddress?.ToString(),
+            OperationSubject = s.UserName,
+            OperationObject = s.Resource,
+            OperationObjectAddress = s.ResourceId,
+            OperationResult = s.ActionResult.ToString(),
+            Message = s.Message
+        }).ToList();
+        input.TotalCount = await query.CountAsync();
+
+        return input;
+    }
+
     private async Task<string> GetUserIdByNameAsync(string userName)
     {
         // Null or empty names are returned unchanged.
@@ -184,7 +209,7 @@ ILicenseConfigProvider licenseConfigProvider) : IAuditService, IScopedService
         var latestRecord = await rez.AuditRecords.Where(x =>
                 x.UserId == userId &&
                 x.Section == "System" &&
-                x.Action == LoggableAction.Enter &&
+                x.Action == LoggableAction.Entry &&
                 x.ExitTime == null)
             .OrderByDescending(x => x.ActionTime)
             .FirstOrDefaultAsync(cancellationToken);
@@ -217,7 +242,7 @@ ILicenseConfigProvider licenseConfigProvider) : IAuditService, IScopedService
             .Where(w =>
                 w.UserId == userId &&
                 w.Section == "System" &&
-                w.Action == LoggableAction.Enter &&
+                w.Action == LoggableAction.Entry &&
                 w.ExitTime != null &&
                 w.ExitTime > rff.UtcNow.AddSeconds(-30))
             .OrderByDescending(o => o.ExitTime)
@@ -227,7 +252,7 @@ ILicenseConfigProvider licenseConfigProvider) : IAuditService, IScopedService
             .Where(x =>
                 x.UserId == userId &&
                 x.Section == "System" &&
-                x.Action == LoggableAction.Enter &&
+                x.Action == LoggableAction.Entry &&
                 x.ExitTime == null)
             .OrderByDescending(x => x.ActionTime)
             .ToArrayAsync();
@@ -248,7 +273,7 @@ ILicenseConfigProvider licenseConfigProvider) : IAuditService, IScopedService
         {
             // AddAuditRecordAsync saves the context itself, so on this path the closed sessions
             // above are persisted by that call.
-            await AddAuditRecordAsync(userName, LoggableAction.Enter, "System", null, null, null);
+            await AddAuditRecordAsync(userName, LoggableAction.Entry, "System", null, null, null);
         }
 
         await rez.SaveChangesAsync();

@@ -138,7 +138,7 @@ internal sealed class SecurityAuditService(
 
     public Task LogInfo<TAction>(SecurityLogArguments<TAction> arguments, CancellationToken cancellationToken = default)
         where TAction : struct, Enum
-        => Log(ImportanceLevel.Information, arguments, cancellationToken);
+        => Log(ImportanceLevel.Info, arguments, cancellationToken);
 
     public Task LogWarning<TAction>(SecurityLogArguments<TAction> arguments, CancellationToken cancellationToken = default)
         where TAction : struct, Enum
@@ -348,7 +348,7 @@ internal sealed class SecurityAuditService(
         where TAction : struct, Enum
     {
         // System user case
-        if (context.Args.Subject == SecurityLogsUserSubject.System)
+        if (context.Args.Subject == Models.Enums.AuditSubject.System)
         {
             context.UserId = "System";
             context.UserName = "System";

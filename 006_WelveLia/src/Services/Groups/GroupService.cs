@@ -74,7 +74,7 @@ public class GroupService : IGroupService, IScopedService
         await _securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>()
         {
             Action = LoggableAction.Export,
-            ActionResult = AuditOperationResult.Successful,
+            ActionResult = AuditOperationResult.Success,
             Resource = "Group",
             Message = "xlsx"
         }, cancellationToken);

@@ -149,7 +149,7 @@ namespace WelveLia.Infrastructure.Auth.AD
                                         return null;
                                 }
 
-                                using (var domain = Domain.GetCurrentDomain())
+                                using (var domain = System.DirectoryServices.ActiveDirectory.Domain.GetCurrentDomain())
                                 {
                                         using (DirectoryEntry root = domain.GetDirectoryEntry())
                                         {

@@ -136,7 +136,7 @@ public class AuthService : IAuthService
     public async Task<SelbeDexUserIdentity> GetAuthenticatedUserByCredentials(string username, string password)
     {
         var identity =
-            new SelbeDexUserIdentity { IsAuth = false, AuthenticationType = AuthenticationType.Default };
+            new SelbeDexUserIdentity { IsAuth = false, AuthenticationType = AuthenticationType.LocalCredentials };
         
         // The login field may hold either a user name or an email address.
         var user = await this._userManager.FindByNameAsync(username) ?? await this._userManager.FindByEmailAsync(username);
@@ -180,11 +180,11 @@ public class AuthService : IAuthService
     
             switch (authResult.Status)
             {
-                case StatusOperation.Complete:
+                case StatusOperation.Success:
                     isLdapAuth = authResult.Result;
                     break;
     
-                case StatusOperation.Faulted:
+                case StatusOperation.Exception:
                     // Error code 49 from the bind is treated as a wrong password and falls through
                     // to the failed-access counter; any other fault is rethrown and aborts the
                     // login.
@@ -204,11 +204,11 @@ public class AuthService : IAuthService
     
                     switch (lazyAuthResult.Status)
                     {
-                        case StatusOperation.Complete:
+                        case StatusOperation.Success:
                             isLdapAuth = lazyAuthResult.Result;
                             break;
     
-                        case StatusOperation.Faulted:
+                        case StatusOperation.Exception:
                             if (lazyAuthResult.Exception is LdapException { ErrorCode: 49 })
                             {
                                 isLdapAuth = new LdapAuth { Authenticated = false };
@@ -217,10 +217,10 @@ public class AuthService : IAuthService
     
                             throw lazyAuthResult.Exception!;
                         case StatusOperation.NotFound:
-                        case StatusOperation.InProgress:
+                        case StatusOperation.AccessDenied:
                             isLdapAuth = new LdapAuth { Authenticated = false };
                             break;
-                        case StatusOperation.Cancelled:
+                        case StatusOperation.Aborted:
                             throw new OperationCanceledException();
                         default:
                             throw new ArgumentOutOfRangeException();
@@ -228,10 +228,10 @@ public class AuthService : IAuthService
     
                     break;
                 }
-                case StatusOperation.InProgress:
+                case StatusOperation.AccessDenied:
                     isLdapAuth = new LdapAuth { Authenticated = false };
                     break;
-                case StatusOperation.Cancelled:
+                case StatusOperation.Aborted:
                     throw new OperationCanceledException();
                 default:
                     throw new ArgumentOutOfRangeException();
@@ -253,7 +253,7 @@ public class AuthService : IAuthService
             {
                 identity.User = user;
                 identity.IsAuth = true;
-                identity.AuthenticationType = AuthenticationType.ActiveDirectory;
+                identity.AuthenticationType = AuthenticationType.ActiveDirectoryCredentials;
                 return identity;
             }
         }
@@ -263,7 +263,7 @@ public class AuthService : IAuthService
         if (user is not null && 
             (user.LockoutEnd is null || user.LockoutEnd < _timeProvider.UtcNow))
         {
-            var setting = await _db.Settings.FirstOrDefaultAsync(x => x.Key == SettingKeyId.FailedAccessCounter);
+            var setting = await _db.Settings.FirstOrDefaultAsync(x => x.Key == (int)Domain.Core.Settings.Enums.SettingsKey.failedaccess);
             var failedSettings = JsonSerializer.Deserialize<Settings>(setting?.Value ?? string.Empty)!;
     
             // An unparseable Enabled value leaves authEnabled false and turns counting off.
@@ -304,9 +304,9 @@ public class AuthService : IAuthService
         await _securityAuditService.LogInfo(new SecurityLogArguments<SecurityLoggableAction>()
         {
             Action = SecurityLoggableAction.Login,
-            ActionResult = AuditOperationResult.Faulted,
+            ActionResult = AuditOperationResult.Failed,
             Subject = AuditSubject.System,
-            Resource = nameof(User),
+            Resource = "User",
             ResourceId = loginInfo,
             Message = "Invalid credentials"
         });
@@ -332,8 +332,8 @@ public class AuthService : IAuthService
             await _securityAuditService.LogInfo(new SecurityLogArguments<SecurityLoggableAction>()
             {
                 Action = SecurityLoggableAction.Login,
-                ActionResult = AuditOperationResult.Faulted,
-                Resource = nameof(User),
+                ActionResult = AuditOperationResult.Failed,
+                Resource = "User",
                 ResourceId = user.Id,
                 Payload = new { user.UserName },
                 Message = "User is marked as inactive"
@@ -387,14 +387,14 @@ public class AuthService : IAuthService
         bool isKerberosAuth = isAdAuthEnabled && string.IsNullOrEmpty(model.UserName) && string.IsNullOrEmpty(model.Password);
     
         var (user, authenticationType) = isKerberosAuth
-            ? (await IdentifyByKerberos(authHeader), AuthenticationType.Kerberos)
+            ? (await IdentifyByKerberos(authHeader), AuthenticationType.Negotiate)
             : await IdentifyByCredentials(model);
 
         await EnsureUserNotLocked(user);
 
         // Password policy applies only to local accounts. A weak or expired password does not stop
         // the login; it sets the change-required claim that the token response carries.
-        if (authenticationType == AuthenticationType.Default)
+        if (authenticationType == AuthenticationType.LocalCredentials)
         {
             var passwordValidationResult = await _usersService.ValidatePassword(model.Password, cancellationToken);
             bool isPasswordExpired = await _usersService.IsPasswordExpired(user);
@@ -449,7 +449,7 @@ public class AuthService : IAuthService
             Action = SecurityLoggableAction.Login,
             ActionResult = AuditOperationResult.Success,
             Subject = AuditSubject.System,
-            Resource = nameof(User),
+            Resource = "User",
             ResourceId = user.Id,
             Payload = new { UserName = user.UserName ?? "" },
             Message = isConcurrent
@@ -607,7 +607,7 @@ public class AuthService : IAuthService
             .ExecuteUpdateAsync(u => u.SetProperty(u => u.AccessFailedCount, 0), cancellationToken);
     }
 
-    private async Task BlockUserTask(ApplicationUser user, Setting options, int minutes)
+    private async Task BlockUserTask(ApplicationUser user, SettingOption options, int minutes)
     {
         // bool.Parse throws on anything that is not a boolean string. The caller only passes
         // options whose IsSelected is "true".

@@ -228,7 +228,7 @@ namespace WelveLia.Services
                     UserConnector userConnector = await db.UserConnectors.FirstOrDefaultAsync(x => x.Id == connector.Id, cToken);
                     if (userConnector == null)
                     {
-                        return OperationResult.NotFound<UserGroupDto>(new UserConnectorNotFoundException());
+                        return new OperationResult<UserGroupDto>(default, StatusOperation.NotFound, new UserConnectorNotFoundException());
                     }
                 }
 

@@ -12,9 +12,9 @@ public readonly record struct GraphScope
     public DateTime? FromUtc { get; init; }
     public DateTime? ToUtc { get; init; }
     public PeriodScopeMode Mode { get; init; }
-    public int LoadedEventCount { get; init; }
+    public long LoadedEventCount { get; init; }
     public int LoadedCaseCount { get; init; }
-    public int EventCount { get; init; }
+    public long EventCount { get; init; }
     public int CaseCount { get; init; }
     public bool Complete { get; init; }
     public int? TruncatedAt { get; init; }

@@ -1,3 +1,4 @@
+global using IngestionJobStatus = WelveLia.AI.Persistence.Entities.IngestionStatus;
 namespace WelveLia.AI.Persistence.Entities;
 
 /// <summary>Stored as integer; 1 and 2 are the file sources that go through parsing stages.</summary>

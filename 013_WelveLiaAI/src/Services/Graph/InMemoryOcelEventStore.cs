@@ -766,7 +766,7 @@ public sealed class InMemoryOcelEventStore : IOcelEventStore, IOcpmAggregateRead
                     trace[index - 1].Activity,
                     trace[index].Activity,
                     trace[index].Timestamp,
-                    TokenCount: 1,
+                    Weight: 1,
                     DurationMs: Math.Max(
                         0,
                         (trace[index].Timestamp - trace[index - 1].Timestamp).TotalMilliseconds),
@@ -1003,9 +1003,9 @@ public sealed class InMemoryOcelEventStore : IOcelEventStore, IOcpmAggregateRead
             .GroupBy(link => link.ObjectType)
             .Select(group => new ObjectTypeSummary(
                 group.Key,
-                Count: group.Select(link => link.ObjectId).Distinct(StringComparer.Ordinal).Count(),
-                EventLinkCount: group.Count(),
-                SourceBreakdown: group
+                ObjectCount: group.Select(link => link.ObjectId).Distinct(StringComparer.Ordinal).Count(),
+                LinkCount: group.Count(),
+                ObjectCountBySource: group
                     .GroupBy(link => sourceByEvent[link.EventId])
                     .ToDictionary(
                         bySource => bySource.Key,

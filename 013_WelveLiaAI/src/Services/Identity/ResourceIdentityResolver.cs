@@ -90,6 +90,7 @@ public sealed class ResourceIdentityResolver : IResourceIdentityResolver
                     occurrence.RawResource,
                     winner.Method,
                     winner.Confidence,
+                    proposedByUserId: null,
                     displayName: occurrence.DisplayName,
                     email: occurrence.Email,
                     cancellationToken: cancellationToken);

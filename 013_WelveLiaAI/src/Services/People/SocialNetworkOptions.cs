@@ -40,8 +40,8 @@ public sealed record SocialNetworkOptions(
     /// </summary>
     public PeopleGraphOptions ToGraphOptions(IReadOnlyCollection<GraphMetric> metrics)
         => new(
-            Handover: metrics.Contains(GraphMetric.Handover),
-            WorkingTogether: metrics.Contains(GraphMetric.WorkingTogether),
-            Sod: metrics.Contains(GraphMetric.Sod),
+            ComputeHandover: metrics.Contains(GraphMetric.Handover),
+            ComputeWorkingTogether: metrics.Contains(GraphMetric.WorkingTogether),
+            ComputeSod: metrics.Contains(GraphMetric.Sod),
             IncompatiblePairs: IncompatiblePairs);
 }

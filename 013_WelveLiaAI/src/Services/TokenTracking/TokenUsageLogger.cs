@@ -22,7 +22,7 @@ public sealed class TokenUsageLogger(
             InputTokens = entry.InputTokens,
             OutputTokens = entry.OutputTokens,
             TotalTokens = entry.InputTokens + entry.OutputTokens,
-            ExecutionTimeMs = entry.ExecutionTimeMs,
+            ExecutionTimeMs = entry.ExecutionTimeMs ?? 0,
         };
 
         dbContext.TokenUsages.Add(usage);

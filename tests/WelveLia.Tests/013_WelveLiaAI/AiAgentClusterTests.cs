@@ -76,3 +76,19 @@ public class AiAgentClusterTests
         Assert.False(McpOperatorService.TryGetRateLimitDelay(new HttpRequestException("502 Bad Gateway"), out _));
     }
 }
+
+public class BpmnPlanTests
+{
+    [Fact]
+    public void Plan_must_account_for_every_source_paragraph()
+    {
+        var source = WelveLia.AI.Services.MapGeneration.BpmnGenerationModel.ReadSource("Clerk registers the claim\n\n Manager approves it \nAppendix");
+        Assert.Equal(["P0001", "P0002", "P0003"], source.Select(p => p.Id));
+
+        var scenario = new WelveLia.AI.Services.MapGeneration.BpmnScenarioPlan("S1", "Claim", ["P0001", "P0002"]);
+        var missing = WelveLia.AI.Services.MapGeneration.BpmnGenerationModel.ValidatePlan(new("Claims", [scenario], []), source);
+        Assert.Contains(missing, e => e.StartsWith("Source paragraph P0003 is unaccounted for"));
+
+        Assert.Empty(WelveLia.AI.Services.MapGeneration.BpmnGenerationModel.ValidatePlan(new("Claims", [scenario], [new("P0003", "appendix, no process")]), source));
+    }
+}

@@ -29,6 +29,8 @@ public class ProcessStepDto
     public string Name { get; set; } = string.Empty;
     public string Type { get; set; } = string.Empty;
     public string? Description { get; set; }
+    /// <summary>Responsible system or role named by the source, for generated BPMN steps.</summary>
+    public string? Responsible { get; set; }
 
     /// <summary>The pool or lane the step belongs to.</summary>
     public Guid? GroupId { get; set; }

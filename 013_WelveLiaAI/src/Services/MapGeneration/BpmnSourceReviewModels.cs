@@ -4,6 +4,18 @@ namespace WelveLia.AI.Services.MapGeneration;
 
 public sealed record BpmnSourceExclusion(string SourceId, string Reason);
 
+/// <summary>A numbered paragraph of the source text (P0001…), the unit plans and nodes cite.</summary>
+public sealed record BpmnSourceParagraph(string Id, string Text);
+
+/// <summary>One scenario of a document plan: its operative source paragraphs, heading context, and when it applies.</summary>
+public sealed record BpmnScenarioPlan(
+    string Id,
+    string Name,
+    IReadOnlyList<string> SourceIds,
+    IReadOnlyList<string>? ContextSourceIds = null,
+    string? SelectionCondition = null
+);
+
 /// <summary>
 /// JsonRequired makes deserialization throw when Composition is missing from the JSON; the "single"
 /// default applies only when the record is built in code.

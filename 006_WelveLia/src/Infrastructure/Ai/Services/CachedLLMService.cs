@@ -501,7 +501,7 @@ public class CachedLLMService : ILLMService
                         Embeddings = embeddingsVector
                     };
                 },
-                expiration: WelveLia.AI.Infrastructure.Constants.AiServiceConstants.Caching.EmbeddingQueryTtl,
+                slidingExpiration: WelveLia.AI.Infrastructure.Constants.AiServiceConstants.Caching.EmbeddingQueryTtl,
                 cancellationToken: cancellationToken);
 
             // A null cache result is reported as (0, empty), matching the blank-text result.
@@ -623,7 +623,7 @@ public class CachedLLMService : ILLMService
                     await _cacheService.SetAsync(
                         cacheKey,
                         cacheEntry,
-                        expiration: WelveLia.AI.Infrastructure.Constants.AiServiceConstants.Caching.EmbeddingQueryTtl,
+                        slidingExpiration: WelveLia.AI.Infrastructure.Constants.AiServiceConstants.Caching.EmbeddingQueryTtl,
                         cancellationToken: cancellationToken);
                 }
                 catch (Exception ex)

@@ -35,7 +35,7 @@ public sealed class TaskMiningAiClientsFactory : ITaskMiningAiClients
         // Both resolutions are checked before any client is built, so a settings problem throws
         // while there is nothing yet to dispose.
         var embeddingResolution = EmbedFlagsResolver.Resolve(settings);
-        if (embeddingResolution.Kind != EmbedResolutionKind.Service)
+        if (embeddingResolution.Kind != EmbedResolutionKind.Ready)
         {
             throw new InvalidOperationException(embeddingResolution.Reason);
         }
@@ -43,7 +43,7 @@ public sealed class TaskMiningAiClientsFactory : ITaskMiningAiClients
         if (includeChat)
         {
             var llmResolution = LlmFlagsResolver.Resolve(settings);
-            if (llmResolution.Kind != LlmResolutionKind.Service)
+            if (llmResolution.Kind != LlmResolutionKind.Ready)
             {
                 throw new InvalidOperationException(llmResolution.Reason);
             }

@@ -153,7 +153,7 @@ public class AutoEventNamingService : IAutoEventNamingService
             var response = await _llmService.Complete(
                 prompt,
                 "Ты искусственный интеллект, который помогает придумывать названия функций. Если контекст недостаточно информативен, придумай что-то подходящее.",
-                ct: ct).ConfigureAwait(false);
+                cancellationToken: ct).ConfigureAwait(false);
             return NormalizeTitle(response);
         }
         catch (OperationCanceledException)
@@ -182,7 +182,7 @@ public class AutoEventNamingService : IAutoEventNamingService
             var response = await _llmService.Complete(
                 prompt,
                 "Ты эксперт моделирования процессов EPC. Названия должны быть понятными для пользователей, краткие и информативные.",
-                ct: ct).ConfigureAwait(false);
+                cancellationToken: ct).ConfigureAwait(false);
             return NormalizeTitle(response);
         }
         catch (OperationCanceledException)

@@ -75,7 +75,8 @@ public class AiPipelineTests
     [Fact]
     public async Task Embeddings_come_from_the_openai_compatible_endpoint()
     {
-        await using var llm = LlmEndpoint.Create(["--urls", "http://127.0.0.1:0"]);
+        // the server's appsettings.json in the test output names a fixed Kestrel endpoint; a free port is asked for here
+        await using var llm = LlmEndpoint.Create(["--Kestrel:Endpoints:Http:Url", "http://127.0.0.1:0"]);
         await llm.StartAsync();
         var http = new ServiceCollection().AddHttpClient().BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
         var provider = new TEIEmbeddingProvider(http,

@@ -13,6 +13,7 @@ using WelveLia.ChromiumCore.Models;
 using WelveLia.Domain.Core.Audit.Enums;
 using WelveLia.Domain.ProcessModeling.Entities.RegulationTemplates;
 using WelveLia.Export.TipTapToDocx;
+using MapExportContext = WelveLia.Export.TipTapToDocx.MapExportContext;
 using WelveLia.Export.TipTapToDocx.StepsTable;
 using WelveLia.InputModels.RegulationTemplates;
 using WelveLia.Infrastructure.Persistence.Context;

@@ -9,6 +9,7 @@ using Microsoft.Extensions.Logging;
 using WelveLia.Application;
 using WelveLia.Application.DTOs.Core.Identity;
 using WelveLia.Application.DTOs.ProcessModeling.Approval;
+using HistoryActionTypes = WelveLia.Application.DTOs.ProcessModeling.Approval.HistoryActionTypes;
 using WelveLia.Application.DTOs.ProcessModeling.ApprovalTemplates;
 using WelveLia.Application.Exceptions;
 using WelveLia.Application.Handlers.ProcessModeling.Approval;

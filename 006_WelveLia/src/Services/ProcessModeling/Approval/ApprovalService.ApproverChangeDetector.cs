@@ -1,4 +1,5 @@
 using WelveLia.Application.DTOs.ProcessModeling.Approval;
+using HistoryActionTypes = WelveLia.Application.DTOs.ProcessModeling.Approval.HistoryActionTypes;
 using WelveLia.Application.DTOs.ProcessModeling.ApprovalTemplates;
 using WelveLia.Domain.ProcessModeling.Entities.Approval;
 using WelveLia.Shared.Extensions;

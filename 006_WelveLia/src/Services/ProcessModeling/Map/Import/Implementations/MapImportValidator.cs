@@ -1,6 +1,6 @@
 using System.Collections.Frozen;
 
-using Localization;
+using WelveLia.Localization;
 
 using MapsterMapper;
 

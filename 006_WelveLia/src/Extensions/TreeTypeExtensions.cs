@@ -18,12 +18,12 @@ public static class TreeTypeExtensions
 		Guid branchId,
 		CancellationToken ct = default)
 	{
-		// Current when any published version of the map came from this branch, otherwise Recent,
+		// Product when any published version of the map came from this branch, otherwise Analytic,
 		// including when the map was never published.
 		var isCurrent = await db.PublishedVersions
 			.AsNoTracking()
 			.AnyAsync(pv => pv.MapId == mapId && pv.SourceBranchId == branchId, ct);
 
-		return isCurrent ? TreeType.Current : TreeType.Recent;
+		return isCurrent ? TreeType.Product : TreeType.Analytic;
 	}
 }

@@ -247,7 +247,7 @@ config.NewConfig<DataSetFieldCreateModelRequest, DataSetFieldDto>()
             src.ChildDataSetId,
             ConvertFieldModelToDtos(src.ChildFields),
             src.RelationshipType,
-            DatasetType.Card));
+            DatasetType.Catalog));
 
         // The Id taken here is the DTO's own, which for a DTO built by the rule above is the
         // generated Guid and not the stored relationship's id.
@@ -291,7 +291,7 @@ config.NewConfig<DataSetFieldCreateModelRequest, DataSetFieldDto>()
                 src.ChildDataSetId,
                 ConvertFieldRequestToDtos(src.ChildFields),
                 src.RelationshipType,
-                DatasetType.Card));
+                DatasetType.Catalog));
         
         // Mapping CreateSkeletonRequest → CreateSkeletonDto
         config.NewConfig<CreateSkeletonRequest, CreateSkeletonDto>()

@@ -163,7 +163,7 @@ public class ChatService : IChatService, IScopedService
             ParentId = request.ParentId,
         };
         
-        var setting = await _settingsService.GetSettingsByKeyAsync(SettingsKey.Approval);
+        var setting = await _settingsService.GetSettingsByKeyAsync(SettingsKey.agreement);
         
         if (setting.Setting["Enabled"].Value == "true")
         {
@@ -229,7 +229,7 @@ public class ChatService : IChatService, IScopedService
                 
                 await _notificationService.AddNotification(new NotificationCreateRequest
                 {
-                    Type = NotificationType.NewComment,
+                    Type = NotificationType.Comment,
                     Description = request.Text,
                     Identificator = request.ProcessId,
                     IdentificatorValue = request.ProcessVersion,

@@ -221,7 +221,7 @@ public class MapCommentService :
                 // string.
                 await _notificationService.AddNotification(new NotificationCreateRequest
                 {
-                    Type = NotificationType.MapCommented,
+                    Type = NotificationType.Comment,
                     Title = mapTitle ?? string.Empty,
                     Description = request.Text.Length > 200 ? request.Text[..200] + "..." : request.Text,
                     Identificator = mapId,
@@ -421,12 +421,12 @@ public class MapCommentService :
 
         // Check effective permissions
         var canManage = await _accessEvaluationService.IsResourceAccessible(
-            author, AccessRuleResourceType.Map, AccessRole.ManageAccess, mapId.ToString(), ct);
+            author, AccessRuleResourceType.Map, AccessRole.FullAccess, mapId.ToString(), ct);
         if (canManage)
             roles |= CommentAuthorRole.Owner;
 
         var canEdit = await _accessEvaluationService.IsResourceAccessible(
-            author, AccessRuleResourceType.Map, AccessRole.Edit, mapId.ToString(), ct);
+            author, AccessRuleResourceType.Map, AccessRole.Editor, mapId.ToString(), ct);
         if (canEdit)
             roles |= CommentAuthorRole.Editor;
 

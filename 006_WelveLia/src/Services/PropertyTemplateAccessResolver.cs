@@ -1,3 +1,4 @@
+using WelveLia.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

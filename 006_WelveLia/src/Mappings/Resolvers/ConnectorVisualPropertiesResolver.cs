@@ -48,7 +48,7 @@ public static class ConnectorVisualPropertiesResolver
 		var markers = src.Markers ?? [];
 		if (markers.Contains(ConnectorMarkerType.InitiatingMessage))
 			return "messageInitiating";
-		if (markers.Contains(ConnectorMarkerType.ResponseMessage))
+		if (markers.Contains(ConnectorMarkerType.ReplyMessage))
 			return "messageReply";
 		return ConnectionTypeToMarkersResolver.GetVisualPropertiesFromConnectionType(src.Type).MarkerMiddle;
 	}

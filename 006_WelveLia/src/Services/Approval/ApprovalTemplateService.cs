@@ -1,3 +1,4 @@
+using WelveLia.Extensions;
 using FluentValidation;
 using MapsterMapper;
 using Microsoft.EntityFrameworkCore;

@@ -438,7 +438,7 @@ public class BusinessProcessRegistryService : IBusinessProcessRegistryService
             // A map missing from the result, or a null result, is treated as no read access.
             if (operations != null && operations.TryGetValue(mapId, out var role))
             {
-                result[node.Id] = role.HasFlag(AccessRole.Read);
+                result[node.Id] = role.HasFlag(AccessRole.Reader);
             }
             else
             {

@@ -100,10 +100,10 @@ public class MatrixPropertyAvailabilityService : IMatrixPropertyAvailabilityServ
             return PropertyAvailabilityIssue.Deleted;
 
         if (!context.AccessibleIds.Contains(id))
-            return PropertyAvailabilityIssue.Inaccessible;
+            return PropertyAvailabilityIssue.AccessDenied;
 
         return context.MultiValueIds.Contains(id)
-            ? PropertyAvailabilityIssue.MultiValue
+            ? PropertyAvailabilityIssue.MultiValueNotSupported
             : null;
     }
 

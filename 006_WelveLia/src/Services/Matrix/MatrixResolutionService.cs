@@ -216,7 +216,7 @@ public class MatrixResolutionService : IMatrixResolutionService
             LocalProperties: node.Properties?.Where(property => referencedTemplateIds.Contains(property.PropertyTemplateId)).ToList() ?? new())).ToList();
         // With a published version, inheritance is resolved against the published tree, and this
         // map is pinned to the snapshot's version number.
-        var treeType = version is null ? TreeType.Work : TreeType.Published;
+        var treeType = version is null ? TreeType.Analytic : TreeType.Product;
         Dictionary<Guid, int>? versionByMapId = null;
         if (version is not null)
         {

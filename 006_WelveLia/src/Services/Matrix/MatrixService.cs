@@ -97,7 +97,7 @@ public class MatrixService : IMatrixService
 
         await _securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>
         {
-            Action = LoggableAction.Edit,
+            Action = LoggableAction.Update,
             ActionResult = AuditOperationResult.Success,
             Resource = ResourceName,
             ResourceId = matrix.Id.ToString(),
@@ -166,8 +166,8 @@ public class MatrixService : IMatrixService
             };
         }
 
-        // The grid is always resolved against the element tree, whatever tree the map has.
-        var resolution = await _matrixResolutionService.ResolveAsync(matrix, mapId, TreeType.Element, cancellationToken);
+        // The grid is always resolved against the analytic tree, whatever tree the map has.
+        var resolution = await _matrixResolutionService.ResolveAsync(matrix, mapId, TreeType.Analytic, cancellationToken);
         var grid = MatrixGridBuilder.Build(resolution);
 
         return _mapper.Map<MatrixGridDto>(grid);
@@ -269,9 +269,9 @@ public class MatrixService : IMatrixService
         // one surfaces as NotSupportedException instead of a localized validation message.
         var key = first.ErrorType switch
         {
-            MatrixAxisValidationErrorType.RequiredAxisEmpty => MatrixAxisRequiredKey,
-            MatrixAxisValidationErrorType.PropertyTemplateAssignedToMultipleAxes => MatrixAxisConflictKey,
-            MatrixAxisValidationErrorType.MultiValuePropertyOnNonAdditionalAxis => MatrixAxisMultiValueNotAllowedKey,
+            MatrixAxisValidationErrorType.Required => MatrixAxisRequiredKey,
+            MatrixAxisValidationErrorType.Conflict => MatrixAxisConflictKey,
+            MatrixAxisValidationErrorType.MultiValueNotAllowed => MatrixAxisMultiValueNotAllowedKey,
             _ => throw new NotSupportedException($"Unhandled {nameof(MatrixAxisValidationErrorType)}: {first.ErrorType}")
         };
 

@@ -25,7 +25,7 @@ public static class OrgStructureBusinessRolesBackfillBuilder
         // All is true for an empty DataSets, so a standard structure with no tables counts as
         // needing backfill and then fails in ResolveExistingCoreDatasets. A single business-role
         // table is enough to block backfill, so a partial set is never completed.
-        return oss.OrgStructureTemplate == OrgStructureTemplate.StandardOrgStructure
+        return oss.OrgStructureTemplate == OrgStructureTemplate.Structure
                && oss.DataSets.All(dataset => !dataset.IsBusinessRoleRelatedTable);
     }
 

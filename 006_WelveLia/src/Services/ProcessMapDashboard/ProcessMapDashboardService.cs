@@ -125,10 +125,10 @@ public class ProcessMapDashboardService(
 
             // Authorship of either the map or its approval process counts.
             var isAuthor               = map.MapAuthorId == user.Id || map.ApprovalAuthorId == user.Id;
-            bool isSharingAvailable    = availableShareApvOverview.TryGetValue(id, out var shareAccess) && (shareAccess & AccessRole.Write) == AccessRole.Write;
+            bool isSharingAvailable    = availableShareApvOverview.TryGetValue(id, out var shareAccess) && (shareAccess & AccessRole.Writer) == AccessRole.Writer;
             // Write access from access rules counts only while the security rule setting is not
             // disabled.
-            bool isApprovalPolicyOn    = !isManagePolicyModuleDisabled && (accessRole & AccessRole.Write) == AccessRole.Write;
+            bool isApprovalPolicyOn    = !isManagePolicyModuleDisabled && (accessRole & AccessRole.Writer) == AccessRole.Writer;
             bool isApprover            = map.CurrentState == ApprovalState.WaitingForReview && mapIdsWhereUserIsApprover.Contains(map.Id);
             bool hasCanEditApv         = isAuthor || isSharingAvailable || isApprovalPolicyOn || isApprover;
             
@@ -153,7 +153,7 @@ public class ProcessMapDashboardService(
                     1,
                     map.CurrentState,
                     favoriteMapIds.Contains(map.Id),
-                    (accessRole & AccessRole.Write) == AccessRole.Write));
+                    (accessRole & AccessRole.Writer) == AccessRole.Writer));
             }
         }
 
@@ -274,9 +274,9 @@ public class ProcessMapDashboardService(
                 1, // Space level
                 childMap.Length,
                 space.Status.GetValueOrDefault(),
-                hasMapAccess &&  ((domainAccessRole & AccessRole.Read) == AccessRole.Read),
-                hasMapAccess && ((domainAccessRole & AccessRole.Write) == AccessRole.Write),
-                hasMapAccess && ((domainAccessRole & AccessRole.Read) == AccessRole.Read) && userFavoriteMapIds.Contains(space.Id),
+                hasMapAccess &&  ((domainAccessRole & AccessRole.Reader) == AccessRole.Reader),
+                hasMapAccess && ((domainAccessRole & AccessRole.Writer) == AccessRole.Writer),
+                hasMapAccess && ((domainAccessRole & AccessRole.Reader) == AccessRole.Reader) && userFavoriteMapIds.Contains(space.Id),
                 space.CreatedOn,
                 targetId));
         }

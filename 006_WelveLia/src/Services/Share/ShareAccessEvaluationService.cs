@@ -86,7 +86,7 @@ namespace WelveLia.Services.Share
                     _dbContext,
                     resourceType,
                     [sharedTo],
-                    AccessRole.Read,
+                    AccessRole.Reader,
                     entityIds)
                 .ToDictionaryAsync(
                     p => p.EntityId,

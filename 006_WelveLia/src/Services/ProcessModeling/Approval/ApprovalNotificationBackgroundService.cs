@@ -85,7 +85,7 @@ public class ApprovalNotificationBackgroundService : BackgroundService
         {
             var notificationCreateRequest = new NotificationCreateRequest
             {
-                Type = NotificationType.MasterService,
+                Type = NotificationType.Approval,
                 ProcessName = notification.ProcessName,
                 Identificator = notification.ProcessId,
                 Description = notification.NotificationType.ToString(),
@@ -98,7 +98,7 @@ public class ApprovalNotificationBackgroundService : BackgroundService
             // Nothing is re-queued if sending fails. The catch below logs the error, and that
             // notification is dropped.
             await masterNotificationService.SendNotificationAsync(
-                NotificationModule.Approval,
+                NotificationModule.Map,
                 notificationCreateRequest,
                 cancellationToken: cancellationToken);
 

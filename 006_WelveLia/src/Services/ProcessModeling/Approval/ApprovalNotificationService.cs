@@ -74,23 +74,23 @@ public class ApprovalNotificationService : IApprovalNotificationService
         // 1. Email. В Draft-мутациях пропускаем.
         try
         {
-            // Only Rejected and completion send e-mail. Draft, null and the other OnApproval
+            // Only NeedsRevision and completion send e-mail. Draft, null and the other Approval
             // transitions send none.
-            if (newState == ApprovalState.Rejected)
+            if (newState == ApprovalState.NeedsRevision)
             {
                 await SendApprovalNotificationToEditorsAsync(
-                    ApprovalNotificationType.RejectApproval,
+                    ApprovalNotificationType.MOVED_TO_REVISION,
                     process,
                     initiatorId,
                     cancellationToken);
             }
             else if (newState == ApprovalState.Published
-                     || (newState == ApprovalState.OnApproval && publishImmediately))
+                     || (newState == ApprovalState.Approval && publishImmediately))
             {
-                // OnApproval with publishImmediately counts as completion, so editors get the same
-                // ApprovalComplete mail as for Published.
+                // Approval with publishImmediately counts as completion, so editors get the same
+                // PUBLISHED mail as for Published.
                 await SendApprovalNotificationToEditorsAsync(
-                    ApprovalNotificationType.ApprovalComplete,
+                    ApprovalNotificationType.PUBLISHED,
                     process,
                     initiatorId,
                     cancellationToken);
@@ -202,7 +202,7 @@ public class ApprovalNotificationService : IApprovalNotificationService
         if (!waitingApproverIds.Any()) return;
 
         await SendNotificationAsync(
-            ApprovalNotificationType.NotifyApprover,
+            ApprovalNotificationType.VOTE_WAITING,
             waitingApproverIds,
             process,
             initiatorUserId,
@@ -219,7 +219,7 @@ public class ApprovalNotificationService : IApprovalNotificationService
         // Looks up access by the processId argument, not process.ProcessId. Recipients are the
         // process editors.
         var usersIds = await _accessEvaluationService.GetAccessibleUsersIds(
-            AccessRuleResourceType.ApprovalProcess,
+            AccessRuleResourceType.Map,
             processId.ToString(),
             AccessRole.Editor,
             cancellationToken);
@@ -227,7 +227,7 @@ public class ApprovalNotificationService : IApprovalNotificationService
         // Guid.Parse throws FormatException if an id is not a GUID. The approver is passed as
         // initiator, so they are dropped from their own vote notice.
         await SendNotificationAsync(
-            ApprovalNotificationType.VoteComplete,
+            ApprovalNotificationType.VOTE_GIVEN,
             usersIds.Select(Guid.Parse),
             process,
             approverId,
@@ -241,7 +241,7 @@ public class ApprovalNotificationService : IApprovalNotificationService
         CancellationToken cancellationToken)
     {
         var usersIds = await _accessEvaluationService.GetAccessibleUsersIds(
-            AccessRuleResourceType.ApprovalProcess,
+            AccessRuleResourceType.Map,
             process.ProcessId.ToString(),
             AccessRole.Editor,
             cancellationToken);

@@ -42,7 +42,7 @@ public class ApprovalProcessCommandFacade : IApprovalProcessCommandFacade
 
             var isCreator = approvalProcess.CreatedBy == user.Id;
             // The editor check runs even for the creator. Either one suffices.
-            var hasRightEdit = await _accessEvaluationService.IsResourceAccessible(user, AccessRuleResourceType.ApprovalProcess, AccessRole.Editor, processId.ToString(), cancellationToken);
+            var hasRightEdit = await _accessEvaluationService.IsResourceAccessible(user, AccessRuleResourceType.Map, AccessRole.Editor, processId.ToString(), cancellationToken);
 
             if (approvalProcess.CurrentState != ApprovalState.Draft
                 || (!isCreator && !hasRightEdit))

@@ -176,16 +176,16 @@ public class ApprovalProcessQueryFacade : IApprovalProcessQueryFacade
             if (usersDictionary.TryGetValue(deputy.ToString(), out var value)) deputies.Add(value);
         });
 
-        // An undecided approver gets OnApproving only in a non-parallel stage, when the approver
-        // before it in Order exists and is also undecided. Otherwise the result is Awaits.
+        // An undecided approver gets WaitingInQueue only in a non-parallel stage, when the approver
+        // before it in Order exists and is also undecided. Otherwise the result is Pending.
         var decision = approver.HasApproved switch
         {
-            true => ApproverDecision.Approved,
+            true => ApproverDecision.Agreed,
             false => ApproverDecision.Rejected,
             _ => stageApprovalType == ApprovalType.Parallel ||
                  previousApprover is null || previousApprover.HasApproved.HasValue
-                ? ApproverDecision.Awaits
-                : ApproverDecision.OnApproving
+                ? ApproverDecision.Pending
+                : ApproverDecision.WaitingInQueue
         };
 
         return new ApproversRunDitailsDto

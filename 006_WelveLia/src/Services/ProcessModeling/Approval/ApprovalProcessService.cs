@@ -859,7 +859,7 @@ public class ApprovalProcessService : IApprovalProcessService, IApprovalStartSer
                                       added.Order == sortedNewApprovals.First().Order;
             if (isFirstInSequential || !isSequential)
             {
-                notifications.Add((ApprovalNotificationType.ApproverYouAreApproverNow, added.GetWaitingVote()));
+                notifications.Add((ApprovalNotificationType.VOTE_WAITING, added.GetWaitingVote()));
             }
         }
 
@@ -868,12 +868,12 @@ public class ApprovalProcessService : IApprovalProcessService, IApprovalStartSer
             var isFirstInSeq = isSequential && dep.Approver.Order == sortedNewApprovals.First().Order;
             if (dep.AddedDeputies.Any() && isFirstInSeq)
             {
-                notifications.Add((ApprovalNotificationType.ApproverYouAreApproverNow, dep.AddedDeputies));
+                notifications.Add((ApprovalNotificationType.VOTE_WAITING, dep.AddedDeputies));
             }
 
             if (dep.RemovedDeputies.Any())
             {
-                notifications.Add((ApprovalNotificationType.RemovedFromList, dep.RemovedDeputies));
+                notifications.Add((ApprovalNotificationType.REMOVED_APPROVER, dep.RemovedDeputies));
             }
         }
 
@@ -882,14 +882,14 @@ public class ApprovalProcessService : IApprovalProcessService, IApprovalStartSer
             .Select(x => Guid.TryParse(x.Approver!.Id, out var guid) ? guid : (Guid?)null)
             .Where(guid => guid.HasValue)
             .Select(guid => guid!.Value);
-        notifications.Add((ApprovalNotificationType.RemovedFromList, deletedApproverIds));
+        notifications.Add((ApprovalNotificationType.REMOVED_APPROVER, deletedApproverIds));
 
         var addedApproverIds = approversChanges
             .Where(x => x.ChangeType == HistoryActionTypes.ApproverChangeType.Added && x.Approver != null)
             .Select(x => Guid.TryParse(x.Approver!.Id, out var guid) ? guid : (Guid?)null)
             .Where(guid => guid.HasValue)
             .Select(guid => guid!.Value);
-        notifications.Add((ApprovalNotificationType.YouHaveBeenApprover, addedApproverIds));
+        notifications.Add((ApprovalNotificationType.ADDED_APPROVER, addedApproverIds));
 
         return [.. notifications.Where(n => n.Ids != null && n.Ids.Any())];
     }

@@ -83,7 +83,7 @@ public class ApprovalPublicationService : IApprovalPublicationService
         mapId,
         branchId.Value,
         userId,
-        archiveSourceBranch: true,
+        isApproved: true,
         cancellationToken);
 
     _logger.LogInformation(
@@ -167,11 +167,11 @@ public class ApprovalPublicationService : IApprovalPublicationService
     // Create a new draft branch from the latest published version
     var newDraft = await _branchService.ForkAsync(
         mapId,
-        branchPointMapId: sourceBranchId,
-        fromMainStreamVersion: mainStreamVersion,
-        name: "Draft",
+        fromBranchId: sourceBranchId,
+        atVersion: mainStreamVersion,
+        newBranchName: "Draft",
         default(Guid),
-        isDraft: true,
+        isAgeementEnabled: true,
         userId,
         cancellationToken);
 

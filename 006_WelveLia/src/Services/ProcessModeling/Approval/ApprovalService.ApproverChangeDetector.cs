@@ -87,7 +87,7 @@ internal static class ApproverChangeDetector
         {
             allAffectedUserIds.Add(approver.ApproverId);
 
-            historyActions.Add((approver.ApproverId, HistoryActionTypes.ApproverChangeType.MovedToAnotherOrder, null, null));
+            historyActions.Add((approver.ApproverId, HistoryActionTypes.ApproverChangeType.Moved, null, null));
         }
 
         var updatedDeputies = new List<DeputyChange>();
@@ -130,7 +130,7 @@ internal static class ApproverChangeDetector
                     allAffectedUserIds.Add(deputyId2);
                 }
 
-                historyActions.Add((changedApproval.ApproverId, HistoryActionTypes.ApproverChangeType.DeputiesUpdated, addedDeputies, removedDeputies));
+                historyActions.Add((changedApproval.ApproverId, HistoryActionTypes.ApproverChangeType.Updated, addedDeputies, removedDeputies));
             }
         }
 

@@ -57,7 +57,7 @@ public class ApprovalStageService (
 
     var stagePayload = new StageStartedPayload(
         stageName: currentStage.StageName,
-        stageOrder: (int)currentStage.Order);
+        stageNumber: (int)currentStage.Order);
 
     // The history entry is written before approvers are notified, with Guid.Empty as the actor
     // rather than userId.
@@ -87,6 +87,6 @@ public class ApprovalStageService (
   public bool IsLastApproverInSequential(ApprovalStageRun stageRun)
   {
     // This is true when every approver has responded, and also when there are no approvers.
-    return stageRun.Approvers.All(a => a.Response != null);
+    return stageRun.Approvers.All(a => a.HasApproved != null);
   }
 }

@@ -222,7 +222,7 @@ public class BranchService : IBranchService
         var draftBranchInfo = _branchInfoFactory.CreateForkBranchInfo(
             newBranchId, aggregateId, parentBranchId, sourceBranch.Path, atVersion, branchVersion);
 
-        await _branchStore.SaveBranchInfoAsync(draftBranchInfo, cancellationToken: ct);
+        await _branchStore.SaveBranchInfoAsync(draftBranchInfo, null!, ct);
 
         _logger.LogInformation("Created BranchInfo for new branch {NewBranchId}, forked from {ParentBranchId} at parent version {ForkVersion} for Map {AggregateId}",
             newBranchId, sourceBranch.Id, atVersion, aggregateId);

@@ -193,12 +193,12 @@ public class DiscardService
             var latestVersion = await _publishedVersionRepository.GetByPublishedVersionNumberAsync(mapId, latestVersionNumber, ct);
             await _signalRService.DraftDiscardedEvent(
                 mapId: mapId,
-                branchId: branchId,
-                userId: userId,
-                userName: user.DisplayName ?? user.Name,
-                originalBranchId: latestVersion?.SourceBranchId,
-                latestVersionNumber: latestVersionNumber,
-                ct: ct);
+                discardedBranchId: branchId,
+                discardedUserId: userId,
+                discardedUserDisplayName: user.DisplayName ?? user.Name,
+                switchToBranchId: latestVersion?.SourceBranchId,
+                switchToVersionNumber: latestVersionNumber,
+                cancellationToken: ct);
 
             _logger.LogInformation(
                 "Draft discarded event sent for map {MapId}, branch {BranchId}. Users should switch to version {VersionNumber}.",

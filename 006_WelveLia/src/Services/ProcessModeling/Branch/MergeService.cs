@@ -113,7 +113,7 @@ public class MergeService : IMergeService
             //
             // Compaction must fully succeed before the published version is committed.
             var compactionResult = await _compactionService.CompactAsync(
-                aggregateId, sourceDraftBranchId, ct, forceHotLayerCompaction: true);
+                aggregateId, sourceDraftBranchId, ct, force: true);
             // Compaction runs before any version or branch is recorded. If it fails, nothing of
             // the publish has been written yet.
             if (!compactionResult.Success)
@@ -262,9 +262,9 @@ public class MergeService : IMergeService
         var newPublishedVersion = await _publishedVersionRepository.RecordPublishedVersionAsync(
             aggregateId,
             streamVersion: 0, // Not used for published branch
-            publishedAt: _dateTimeProvider.UtcNow,
-            publishedBy: userId,
-            sourceBranchId: sourceDraftBranchId,
+            timestamp: _dateTimeProvider.UtcNow,
+            userId: userId,
+            branchId: sourceDraftBranchId,
             isApproved: isApproved,
             ct: ct);
 
@@ -331,9 +331,9 @@ public class MergeService : IMergeService
             var publishedVersion = await _publishedVersionRepository.RecordPublishedVersionAsync(
                 aggregateId,
                 streamVersion: 0, // Not used for branch-based approach
-                publishedAt: DateTimeOffset.UtcNow,
-                publishedBy: userId,
-                sourceBranchId: sourceBranchInfo.Id,
+                timestamp: DateTimeOffset.UtcNow,
+                userId: userId,
+                branchId: sourceBranchInfo.Id,
                 isApproved: isApproved,
                 ct: ct);
 
@@ -378,9 +378,9 @@ public class MergeService : IMergeService
         var newPublished = await _publishedVersionRepository.RecordPublishedVersionAsync(
             aggregateId,
             streamVersion: 0, // Not used for branch-based approach
-            publishedAt: DateTimeOffset.UtcNow,
-            publishedBy: userId,
-            sourceBranchId: sourceBranchInfo.Id,
+            timestamp: DateTimeOffset.UtcNow,
+            userId: userId,
+            branchId: sourceBranchInfo.Id,
             isApproved: isApproved,
             ct: ct);
 
@@ -439,7 +439,7 @@ public class MergeService : IMergeService
             // Sweep this draft branch's Hot Layer into cold storage so the events
             // loaded below include all of its contents before it's consolidated.
             var branchCompaction = await _compactionService.CompactAsync(
-                aggregateId, branchId, ct, forceHotLayerCompaction: true);
+                aggregateId, branchId, ct, force: true);
             // The source branch was already compacted at the top of PublishDraftAsync. Its second
             // pass here catches anything written since, and its ancestors are compacted here for
             // the first time. Any failure aborts the whole publish.
@@ -482,7 +482,7 @@ public class MergeService : IMergeService
             publishBranchInfo.Id,
             eventsToCopy,
             Guid.NewGuid(),
-            expectedStreamVersion: 0,
+            expectedVersion: 0,
             ct: ct);
 
         return sequentialCopies.ToList();

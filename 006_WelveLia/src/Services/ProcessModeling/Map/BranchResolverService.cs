@@ -84,7 +84,7 @@ namespace WelveLia.Services.ProcessModeling.Map
         {
             // The published view counts only versions with PublishedAt set. The standard view's
             // published step below has no such filter.
-            if (treeType == TreeType.Published)
+            if (treeType == TreeType.Product)
             {
                 var latestPublishedVersion = await _dbContext.PublishedVersions
                     .AsNoTracking()
@@ -182,7 +182,7 @@ namespace WelveLia.Services.ProcessModeling.Map
             if (mapIds.Count == 0)
                 return new Dictionary<Guid, Guid>();
 
-            if (treeType == TreeType.Published)
+            if (treeType == TreeType.Product)
             {
                 // The grouping and per-group First run in one query, giving one entry per map with
                 // its highest published version number. Maps without a published version are left

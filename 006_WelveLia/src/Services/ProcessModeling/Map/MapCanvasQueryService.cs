@@ -297,8 +297,8 @@ public sealed class MapCanvasQueryService : IMapCanvasQueryService
         // Large maps (> CanvasPropertyInlineThreshold nodes) get a lazy URL instead.
         var canvasPropertyValues = await TryLoadInlineCanvasPropertyValuesAsync(mapId, branchId, nodes!, connectors!, ct);
         
-        var isFullEditor = permissions.UserRole?.HasFlag(AccessRole.Full) ?? false;
-        var isApprovalEditor = permissions.UserRole?.HasFlag(AccessRole.Approval) ?? false;
+        var isFullEditor = permissions.UserRole?.HasFlag(AccessRole.FullAccess) ?? false;
+        var isApprovalEditor = permissions.UserRole?.HasFlag(AccessRole.Editor) ?? false;
 
         await HideDeniedProperties(user, connectors ?? [], callouts ?? [], ct);
 
@@ -332,7 +332,7 @@ public sealed class MapCanvasQueryService : IMapCanvasQueryService
             IsAllowToApprove = permissions.CanApprove
         };
 
-        result.IsAllowToEditApproval = (approvalProcess?.ApprovalProcess?.CurrentState != ApprovalState.Completed) && isApprovalEditor;
+        result.IsAllowToEditApproval = (approvalProcess?.ApprovalProcess?.CurrentState != ApprovalState.Approved) && isApprovalEditor;
         result.IsAllowToAddReferenceProcesses = staticRulesService.IsLinkEnabled();
         
         result.ApprovalProcess = approvalProcess?.ApprovalProcess;
@@ -494,7 +494,7 @@ public sealed class MapCanvasQueryService : IMapCanvasQueryService
             propertyIds.Add(p);
         }
 
-        IReadOnlyCollection<int> availablePropertyTemplateIds = propertyIds.NotEmpty()
+        IReadOnlyCollection<int> availablePropertyTemplateIds = propertyIds.Count > 0
             ? await accessEvaluationService.FilterReadableResources<int>(user, AccessRuleResourceType.PropertyTemplate, propertyIds, false, ct)
             : [];
 

@@ -104,7 +104,7 @@ public sealed class MapCommandDispatcher
                     {
                         var hasNestedAccess = await _accessEvaluationService.CanHaveAccessAsync(
                             user,
-                            AccessRuleResourceType.HierarchyCreate,
+                            AccessRuleResourceType.Map,
                             AccessRole.FullAccess,
                             new[] { c.NestedMapId.Value },
                             ct);
@@ -323,7 +323,7 @@ public sealed class MapCommandDispatcher
                 break;
 
             case UpdateConnectorLabelPositionMapCommand c:
-                map.UpdateConnectorStyle(c.ConnectorId, labelPosition: c.LabelPosition);
+                map.UpdateConnectorStyle(c.ConnectorId, null, null, null, null, null, null, labelPosition: c.LabelPosition);
                 break;
 
             case ReconnectConnectorMapCommand c:
@@ -520,7 +520,7 @@ public sealed class MapCommandDispatcher
                     // Security: verify that caller has access to the referenced map
                     var hasAccess = await _accessEvaluationService.CanHaveAccessAsync(
                         user,
-                        AccessRuleResourceType.HierarchyCreate,
+                        AccessRuleResourceType.Map,
                         AccessRole.FullAccess,
                         new[] { c.ChildMapId },
                         ct);
@@ -579,7 +579,7 @@ public sealed class MapCommandDispatcher
                 {
                     if (!await _accessEvaluationService.CanHaveAccessAsync(
                         user,
-                        AccessRuleResourceType.HierarchyCreate,
+                        AccessRuleResourceType.Map,
                         AccessRole.FullAccess,
                         new[] { c.SourceMapId },
                         ct))

@@ -98,7 +98,7 @@ public sealed class MapPermissionsService(
         // Edit canvas/properties: Owner AND latest Draft branch AND (approval disabled OR state is Editing)
         var canEditCanvas = hasAdminAccess && isDraftBranch && isLatestDraftBranch && (!isApprovalEnabled ||
                                                                                        approvalState == ApprovalState
-                                                                                           .Editing);
+                                                                                           .InEditing);
         // Change level: Owner AND latest Draft branch AND level change allowed by the approval process
         var canChangeLevel = hasAdminAccess && isDraftBranch && isLatestDraftBranch && approvalEntity
             .IsAllowToChangeLevel;

@@ -1,3 +1,4 @@
+using WelveLia.Extensions;
 using MapsterMapper;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Query;
@@ -131,10 +132,10 @@ namespace WelveLia.Services.ProcessModeling.Map
 		{
 			var treeType = await _dbContext.GetTreeTypeByBranchAsync(mapId, branchId, ct);
 			int? versionNumber = null;
-			// On a released tree the newest published version sourced from this branch is used. If
+			// On a product (released) tree the newest published version sourced from this branch is used. If
 			// none exists, null is returned rather than reading the branch. For other tree types
 			// versionNumber stays null.
-			if (treeType == TreeType.Released)
+			if (treeType == TreeType.Product)
 			{
 				var pv = await _dbContext.PublishedVersions
 					.AsNoTracking()
@@ -166,7 +167,7 @@ namespace WelveLia.Services.ProcessModeling.Map
 			var treeType = await _dbContext.GetTreeTypeByBranchAsync(mapId, branchId, ct);
 			int? versionNumber = null;
 			// Same released-version resolution as for node properties.
-			if (treeType == TreeType.Released)
+			if (treeType == TreeType.Product)
 			{
 				var pv = await _dbContext.PublishedVersions
 					.AsNoTracking()
@@ -311,7 +312,7 @@ namespace WelveLia.Services.ProcessModeling.Map
 			var availableHierarchyAccesses = await _accessEvaluationService.GetOperationsOnHierarchicalResources(
 				user,
 				[..availableMaps.Select(candidate => candidate.MapId.ToString())],
-				TreeType.Default,
+				TreeType.Main,
 				ct);
 			return availableMaps
 				.Where(candidate => availableHierarchyAccesses.TryGetValue(candidate.MapId.ToString(), out var role)

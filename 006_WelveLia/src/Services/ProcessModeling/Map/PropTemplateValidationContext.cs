@@ -72,9 +72,6 @@ namespace WelveLia.Services.ProcessModeling.Map
             byte mapLevel,
             string mapNotationName)
         {
-            var notation = await dbContext.Maps.Where(m => m.Name == mapNotationName).Select(m => new { m.Id, m.TypeId }).FirstOrDefaultAsync();
-            var level = await dbContext.MapTypes.Where(m => m.Id == notation.TypeId).Select(m => new { m.CostElementTypeId, m.AnalyticElementTypeId }).FirstOrDefaultAsync();
-
             // Only element types added through AddNodeMapCommand in this batch are kept in the
             // result.
             var notationElementNames = commands
@@ -83,25 +80,18 @@ namespace WelveLia.Services.ProcessModeling.Map
                 .Distinct()
                 .ToArray();
 
-            // Rows are limited to the cost and analytic element types of the notation's map type.
-            // A default template id of null, 0 or -1 is skipped, as is property id -1. A null
-            // property level or MapNotationId 0 applies to every level or notation.
-            return await dbContext.MapElementTypesPropertiesWithTemplatesIds
-                        .Where(x =>
-                            (x.ElementId == level.CostElementTypeId || x.ElementId == level.AnalyticElementTypeId) &&
-                            (x.DefaultTemplateId != null && x.DefaultTemplateId != 0 && x.DefaultTemplateId != -1) &&
-                            (x.PropertyLevel == null || x.PropertyLevel == mapLevel) &&
-                            x.PropertyId != -1 &&
-                            (x.MapNotationId == notation.Id || x.MapNotationId == 0))
-                        .Select(x => new
-                        {
-                            ElementType = dbContext.MapElementTypes.Where(y => y.Id == x.ElementId).Select(y => y.Value).FirstOrDefault(),
-                            x.PropertyId,
-                            Value = dbContext.PropertiesTemplates.Where(y => y.Id == x.DefaultTemplateId).Select(y => y.Name).FirstOrDefault()
-                        })
-                        .Where(x => x.ElementType != null && x.Value != null && notationElementNames.Contains(x.ElementType))
-                        .GroupBy(x => x.ElementType!)
-                        .ToDictionaryAsync(g => g.Key, g => g.Select(x => (x.PropertyId, x.Value!)).ToArray());
+            // Rows are the property templates of the node templates of the notation's elements at
+            // mapLevel; notation names are compared lower-cased.
+            var rows = await dbContext.NodeTemplates
+                        .AsNoTracking()
+                        .Where(nt => nt.NotationElement.Notation.Name.ToLower() == mapNotationName.ToLower()
+                                     && nt.Level != null && nt.Level.LevelNumber == mapLevel
+                                     && notationElementNames.Contains(nt.NotationElement.Name))
+                        .SelectMany(nt => nt.PropertyTemplates.Select(pt => new { ElementType = nt.NotationElement.Name, PropertyId = pt.Id, Value = pt.Name }))
+                        .ToListAsync();
+            return rows.Where(x => x.Value != null)
+                        .GroupBy(x => x.ElementType)
+                        .ToDictionary(g => g.Key, g => g.Select(x => (x.PropertyId, x.Value!)).Distinct().ToArray());
         }
     }
 }

@@ -51,12 +51,12 @@ internal sealed class PropertyAccessEvaluationContext
         var templates = await dbContext.PropertyTemplates
             .AsNoTracking()
             .Where(t => propertyTemplateIds.Contains(t.Id))
-            .Select(x => new { x.Id, x.DataSetId })
+            .Select(x => new { x.Id, DataSetId = (Guid?)x.DataSetPropertyTemplate.DataSetId })
             .ToArrayAsync();
 
         // Permissions are keyed by data set id as a string, so the lookup below must use the same
         // ToString form.
-        var permissions = await accessEvaluationService.GetPermissionsPerObject(user, ResourceType.DataSet, templates.Select(p => p.DataSetId.ToString()));
+        var permissions = await accessEvaluationService.GetOperationsOnResources(user, AccessRuleResourceType.DataSet, templates.Select(p => p.DataSetId.ToString()));
 
         var result = new Dictionary<int, AccessRole>();
 
@@ -81,7 +81,7 @@ internal sealed class PropertyAccessEvaluationContext
     /// An AllowAll instance has no lazy lookup, so _allowAll must be tested first.
     /// </summary>
     public ValueTask<bool> IsAllowedToEdit(int propertyTemplateId)
-        => _allowAll ? new(true) : IsAllowedOperation(propertyTemplateId, AccessRole.AddMetadata);
+        => _allowAll ? new(true) : IsAllowedOperation(propertyTemplateId, AccessRole.Editor);
 
     private ValueTask<bool> IsAllowedOperation(int propertyTemplateId, AccessRole minAccessRole)
     {

@@ -84,8 +84,8 @@ namespace WelveLia.Services.ProcessModeling.Map
                             nodeId,
                             propertyId,
                             currentValue,
-                            valueFormat: null,
-                            catalogValues: currentCatalogValues,
+                            additionalValue: null,
+                            catalogRowValues: currentCatalogValues,
                             orgStructValues: currentOrgStructValues,
                             fileEntities: currentFileEntityValues);
 
@@ -208,7 +208,7 @@ namespace WelveLia.Services.ProcessModeling.Map
                     }
                     break;
 
-                case PropertyFieldType.OrgStructure:
+                case PropertyFieldType.OrgStruct:
                     if (indexInList < orgStructValues.Count)
                     {
                         return RemoveAtIndex(orgStructValues!, indexInList);
@@ -222,9 +222,9 @@ namespace WelveLia.Services.ProcessModeling.Map
                     }
                     break;
 
-                // A String field ignores the index and empties all three lists and the value. It
+                // A Template field ignores the index and empties all three lists and the value. It
                 // always reports a change, even when everything was already empty.
-                case PropertyFieldType.String:
+                case PropertyFieldType.Template:
                     catalogValues.Clear();
                     orgStructValues.Clear();
                     fileEntities.Clear();
@@ -257,7 +257,7 @@ namespace WelveLia.Services.ProcessModeling.Map
                     }
                     break;
 
-                case PropertyFieldType.OrgStructure:
+                case PropertyFieldType.OrgStruct:
                     if (action.NewOrgStructValue != null && indexInList < orgStructValues.Count)
                     {
                         return UpdateAtIndex(orgStructValues!, indexInList, action.NewOrgStructValue);

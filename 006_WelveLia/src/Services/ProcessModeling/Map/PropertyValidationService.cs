@@ -269,7 +269,7 @@ public sealed class PropertyValidationService : IPropertyValidationService
                             NodeId = prop.NodeId,
                             IndexInList = prop.IndexInList,
                             PropertyName = null, // 方法 3: Не храним - получается через NodeId+IndexInList
-                            Significance = FieldSignificance.Addition,
+                            Significance = FieldSignificance.Additional,
                             FieldAlias = savedCatalog.AdditionFieldValue.Alias,
                             RowId = rowIdStr,
                             OldValue = savedCatalog.AdditionFieldValue.Value,

@@ -147,9 +147,9 @@ public class TreeQueryService
                     autoIdentifierByMapId),
 
                 // Простая проверка прав из словаря
-                IsAllowToNavigate = accessRolesByMapId.TryGetValue(h.MapId.ToString(), out var r) && r.HasFlag(AccessRole.Read),
-                IsAllowToRemove = accessRolesByMapId.TryGetValue(h.MapId.ToString(), out r) && r.HasFlag(AccessRole.Remove),
-                IsAllowToEdit = accessRolesByMapId.TryGetValue(h.MapId.ToString(), out r) && r.HasFlag(AccessRole.Edit)
+                IsAllowToNavigate = accessRolesByMapId.TryGetValue(h.MapId.ToString(), out var r) && r.HasFlag(AccessRole.Reader),
+                IsAllowToRemove = accessRolesByMapId.TryGetValue(h.MapId.ToString(), out r) && r.HasFlag(AccessRole.FullAccess),
+                IsAllowToEdit = accessRolesByMapId.TryGetValue(h.MapId.ToString(), out r) && r.HasFlag(AccessRole.Editor)
             })
             .ToList();
     }
@@ -369,9 +369,9 @@ public class TreeQueryService
                 IsFavorite = favoriteMapIds.Contains(h.MapId),
 
                 // Простая проверка прав из словаря
-                IsAllowToRemove = accessRolesByMapId.TryGetValue(h.MapId.ToString(), out var r) && r.HasFlag(AccessRole.Remove),
-                IsAllowToEdit = accessRolesByMapId.TryGetValue(h.MapId.ToString(), out r) && r.HasFlag(AccessRole.Edit),
-                IsAllowToNavigate = accessRolesByMapId.TryGetValue(h.MapId.ToString(), out r) && r.HasFlag(AccessRole.Read),
+                IsAllowToRemove = accessRolesByMapId.TryGetValue(h.MapId.ToString(), out var r) && r.HasFlag(AccessRole.FullAccess),
+                IsAllowToEdit = accessRolesByMapId.TryGetValue(h.MapId.ToString(), out r) && r.HasFlag(AccessRole.Editor),
+                IsAllowToNavigate = accessRolesByMapId.TryGetValue(h.MapId.ToString(), out r) && r.HasFlag(AccessRole.Reader),
                 CreatedOn = h.CreatedOn
             })
             .ToList();
@@ -942,9 +942,9 @@ public class TreeQueryService
                     levelByMapId,
                     identifierByMapId,
                     autoIdentifierByMapId),
-                IsAllowToNavigate = accessRole.HasValue && accessRole.Value.HasFlag(AccessRole.Read),
-                IsAllowToRemove = accessRole.HasValue && accessRole.Value.HasFlag(AccessRole.Remove),
-                IsAllowToEdit = accessRole.HasValue && accessRole.Value.HasFlag(AccessRole.Edit)
+                IsAllowToNavigate = accessRole.HasValue && accessRole.Value.HasFlag(AccessRole.Reader),
+                IsAllowToRemove = accessRole.HasValue && accessRole.Value.HasFlag(AccessRole.FullAccess),
+                IsAllowToEdit = accessRole.HasValue && accessRole.Value.HasFlag(AccessRole.Editor)
             };
 
             // The first pass only creates DTOs, so the second pass can find any parent whatever

@@ -76,7 +76,7 @@ internal static class AssociationInheritanceStrategy
             OrgStructValues = mergedOrgStruct.Count > 0 ? mergedOrgStruct : null,
             FileEntities = mergedFiles.Count > 0 ? mergedFiles : null,
             SourceNodeId = firstSourceId.Value,
-            SourceType = InheritanceSourceType.AssociationConnector,
+            SourceType = InheritanceSourceType.Association,
             AllowToEdit = false,
         };
     }

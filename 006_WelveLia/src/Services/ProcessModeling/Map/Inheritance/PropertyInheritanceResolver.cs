@@ -563,8 +563,8 @@ public sealed class PropertyInheritanceResolver : IPropertyInheritanceResolver
                 state.Notation,
                 group.Key,
                 state.Level,
-                treeType == TreeType.Closed ? state.MapId : Guid.Empty,
-                treeType == TreeType.Closed ? publishedVersionNumber : null);
+                treeType == TreeType.Product ? state.MapId : Guid.Empty,
+                treeType == TreeType.Product ? publishedVersionNumber : null);
 
             if (!templateBindings.TryGetValue(scope, out var templateIds))
             {

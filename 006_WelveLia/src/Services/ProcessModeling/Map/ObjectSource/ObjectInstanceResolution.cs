@@ -22,5 +22,5 @@ public sealed record ObjectInstanceResolution(
     /// supplies.
     /// </summary>
     public IEnumerable<ObjectInstancePropertyValue> SourceOwnedProperties =>
-        Properties.Where(value => value.State != ObjectInstanceValueState.Unmapped);
+        Properties.Where(value => value.State != ObjectInstanceValueState.ColumnMissing);
 }

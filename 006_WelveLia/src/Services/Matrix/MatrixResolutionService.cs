@@ -209,11 +209,11 @@ public class MatrixResolutionService : IMatrixResolutionService
         // MapObjectId is the node id itself. Local properties are cut down to referenced
         // templates, and a node with no properties sends an empty list.
         var requests = nodes.Select(node => new InheritanceBatchRequest(
-            NodeId: node.NodeId,
+            Key: node.NodeId,
             MapId: mapId,
-            VersionId: branchId,
-            MapObjectId: node.NodeId,
-            LocalProperties: node.Properties?.Where(property => referencedTemplateIds.Contains(property.PropertyTemplateId)).ToList() ?? new())).ToList();
+            BranchId: branchId,
+            NodeId: node.NodeId,
+            DirectProperties: node.Properties?.Where(property => referencedTemplateIds.Contains(property.PropertyTemplateId)).ToList() ?? new())).ToList();
         // With a published version, inheritance is resolved against the published tree, and this
         // map is pinned to the snapshot's version number.
         var treeType = version is null ? TreeType.Analytic : TreeType.Product;

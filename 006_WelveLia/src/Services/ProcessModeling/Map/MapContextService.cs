@@ -76,9 +76,9 @@ public class MapContextService : IMapContextService
         // Compute branch-specific approval state using the shared resolver.
         var branchApprovalState = BranchApprovalStateResolver.Resolve(
             isDraftBranch: isDraftBranch,
-            publishedVersionIsApproved: branch?.PublishedVersion?.IsApproved ?? false,
-            publishedVersionPublishedAt: branch?.PublishedVersion?.PublishedAt != null,
-            approvalState: rawApprovalState,
+            isPublishedVersionApproved: branch?.PublishedVersion?.IsApproved ?? false,
+            wasPublished: branch?.PublishedVersion?.PublishedAt != null,
+            currentApprovalState: rawApprovalState,
             approvalBranchId: approvalProcess?.ApprovalProcess?.ApprovalBranchId,
             branchId: branchId,
             isApprovalEnabled: isApprovalEnabled);

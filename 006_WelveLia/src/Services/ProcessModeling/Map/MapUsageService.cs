@@ -38,10 +38,10 @@ public sealed class MapUsageService(
     /// </summary>
     private static readonly ApprovalState[] ApprovementStatuses =
     [
-        ApprovalState.InWork,
-        ApprovalState.Finished,
-        ApprovalState.Closed,
-        ApprovalState.Archived
+        ApprovalState.Approval,
+        ApprovalState.Approved,
+        ApprovalState.ScheduledPublication,
+        ApprovalState.Publication
     ];
 
     #endregion
@@ -108,11 +108,11 @@ public sealed class MapUsageService(
 
             // Host ids are distinct, so each row stands for exactly one host.
             return new LinksByProcessDto(
-                id: host.MapId,
-                count: 1,
-                identifier: host.Identifier ?? string.Empty,
-                name: host.Title,
-                space: space);
+                Id: host.MapId,
+                Version: 1,
+                Number: host.Identifier ?? string.Empty,
+                Title: host.Title,
+                Space: space);
         }).ToList();
     }
 
@@ -155,7 +155,7 @@ public sealed class MapUsageService(
     {
         // An empty input means no children and nothing blocked.
         if (mapIds.Count == 0)
-            return new MapChildrenState(HasChildren: false, HasBlocked: false);
+            return new MapChildrenState(HasChildsElements: false, HasChildsWithApprovementStatus: false);
 
         var paths = await _context.AnalyticHierarchies
             .AsNoTracking()
@@ -164,7 +164,7 @@ public sealed class MapUsageService(
             .ToListAsync(ct);
 
         if (paths.Count == 0)
-            return new MapChildrenState(HasChildren: false, HasBlocked: false);
+            return new MapChildrenState(HasChildsElements: false, HasChildsWithApprovementStatus: false);
 
         // All other live hierarchy rows are loaded and the prefix match runs in memory, because
         // the path is compared as a string here.
@@ -189,8 +189,8 @@ public sealed class MapUsageService(
             .ToList();
 
         return new MapChildrenState(
-            HasChildren: matches.Count > 0,
-            HasBlocked: matches.Exists(
+            HasChildsElements: matches.Count > 0,
+            HasChildsWithApprovementStatus: matches.Exists(
                 descendant => ApprovementStatuses.Contains(descendant.Status)));
     }
 
@@ -276,7 +276,6 @@ public sealed class MapUsageService(
                 hostEdges.Key,
                 branchId.Value,
                 commands,
-                isLinkedToLibrary: false,
                 ct: ct);
 
             // This counts changed nodes, not edges. One edge can map to several reference nodes,

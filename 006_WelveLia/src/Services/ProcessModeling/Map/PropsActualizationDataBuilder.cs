@@ -39,18 +39,18 @@ public sealed class PropsActualizationDataBuilder
             foreach (AffectedPropertyInfo affected in dataset.AffectedProperties)
                 nullifyActions.Add(new()
                 {
-                    FieldType = PropertyFieldType.MainValue,
+                    FieldType = PropertyFieldType.Catalog,
                     PropertyId = affected.PropertyId,
                     NodeId = affected.NodeId,
                     IndexInList = affected.IndexInList
                 });
 
-        // Catalog findings act on MainValue. Missing records clear the value and changed records
+        // Catalog findings act on Catalog. Missing records clear the value and changed records
         // carry the new catalog value.
         foreach (MissingRecordDto missing in _result.CatalogValidation.MissingRecords)
             nullifyActions.Add(new()
             {
-                FieldType = PropertyFieldType.MainValue,
+                FieldType = PropertyFieldType.Catalog,
                 PropertyId = missing.PropertyId,
                 NodeId = missing.NodeId,
                 IndexInList = missing.IndexInList
@@ -59,7 +59,7 @@ public sealed class PropsActualizationDataBuilder
         foreach (ChangedRecordDto changed in _result.CatalogValidation.ChangedRecords)
             updateActions.Add(new()
             {
-                FieldType = PropertyFieldType.MainValue,
+                FieldType = PropertyFieldType.Catalog,
                 PropertyId = changed.PropertyId,
                 NodeId = changed.NodeId,
                 IndexInList = changed.IndexInList,
@@ -69,12 +69,12 @@ public sealed class PropsActualizationDataBuilder
         // === ОРГАНИЗАЦИОННАЯ СТРУКТУРА ===
         foreach (MissingDataSetDto dataset in _result.OrgStructureValidation.MissingDataSets)
         {
-            // Org-structure findings act on AdditionalValue, so they never touch the catalog value
+            // Org-structure findings act on OrgStruct, so they never touch the catalog value
             // of the same property.
             foreach (AffectedPropertyInfo affected in dataset.AffectedProperties)
                 nullifyActions.Add(new()
                 {
-                    FieldType = PropertyFieldType.AdditionalValue,
+                    FieldType = PropertyFieldType.OrgStruct,
                     PropertyId = affected.PropertyId,
                     NodeId = affected.NodeId,
                     IndexInList = affected.IndexInList
@@ -85,7 +85,7 @@ public sealed class PropsActualizationDataBuilder
         foreach (MissingRecordDto missing in _result.OrgStructureValidation.MissingRecords)
             nullifyActions.Add(new()
             {
-                FieldType = PropertyFieldType.AdditionalValue,
+                FieldType = PropertyFieldType.OrgStruct,
                 PropertyId = missing.PropertyId,
                 NodeId = missing.NodeId,
                 IndexInList = missing.IndexInList
@@ -95,7 +95,7 @@ public sealed class PropsActualizationDataBuilder
         foreach (ChangedRecordDto changed in _result.OrgStructureValidation.ChangedRecords)
             updateActions.Add(new()
             {
-                FieldType = PropertyFieldType.AdditionalValue,
+                FieldType = PropertyFieldType.OrgStruct,
                 PropertyId = changed.PropertyId,
                 NodeId = changed.NodeId,
                 IndexInList = changed.IndexInList,
@@ -106,18 +106,18 @@ public sealed class PropsActualizationDataBuilder
         foreach (MissingFileDto missing in _result.FileValidation.MissingFiles)
             nullifyActions.Add(new()
             {
-                FieldType = PropertyFieldType.FileDownloadLink,
+                FieldType = PropertyFieldType.File,
                 PropertyId = missing.PropertyId,
                 NodeId = missing.NodeId,
                 IndexInList = missing.IndexInList
             });
 
-        // File findings act on FileDownloadLink. A missing file clears the link and a changed file
+        // File findings act on File. A missing file clears the link and a changed file
         // carries the new file value.
         foreach (ChangedFileDto changed in _result.FileValidation.ChangedFiles)
             updateActions.Add(new()
             {
-                FieldType = PropertyFieldType.FileDownloadLink,
+                FieldType = PropertyFieldType.File,
                 PropertyId = changed.PropertyId,
                 NodeId = changed.NodeId,
                 IndexInList = changed.IndexInList,
@@ -129,7 +129,7 @@ public sealed class PropsActualizationDataBuilder
             foreach (AffectedPropertyInfo affected in missing.AffectedProperties)
                 nullifyActions.Add(new()
                 {
-                    FieldType = PropertyFieldType.DefaultTemplate,
+                    FieldType = PropertyFieldType.Template,
                     PropertyId = affected.PropertyId,
                     NodeId = affected.NodeId,
                     IndexInList = affected.IndexInList,
@@ -144,7 +144,7 @@ public sealed class PropsActualizationDataBuilder
             foreach (AffectedPropertyInfo affected in changed.AffectedProperties)
                 nullifyActions.Add(new()
                 {
-                    FieldType = PropertyFieldType.DefaultTemplate,
+                    FieldType = PropertyFieldType.Template,
                     PropertyId = affected.PropertyId,
                     NodeId = affected.NodeId,
                     IndexInList = affected.IndexInList,
@@ -157,7 +157,7 @@ public sealed class PropsActualizationDataBuilder
             foreach (AffectedPropertyInfo affected in unlinked.AffectedProperties)
                 nullifyActions.Add(new()
                 {
-                    FieldType = PropertyFieldType.DefaultTemplate,
+                    FieldType = PropertyFieldType.Template,
                     PropertyId = affected.PropertyId,
                     NodeId = affected.NodeId,
                     IndexInList = affected.IndexInList,

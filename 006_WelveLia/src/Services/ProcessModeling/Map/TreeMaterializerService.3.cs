@@ -38,8 +38,8 @@ public partial class TreeMaterializerService : ITreeMaterializerService
             .AsNoTracking()
             .Where(ap => activeSet.Contains(ap.MapId)
                       && ap.CurrentState != ApprovalState.Approved
-                      && ap.CurrentState != ApprovalState.Observation
-                      && ap.CurrentState != ApprovalState.Revoked)
+                      && ap.CurrentState != ApprovalState.Published
+                      && ap.CurrentState != ApprovalState.Cancelled)
             .Select(ap => ap.MapId)
             .ToHashSetAsync(cancellationToken);
 

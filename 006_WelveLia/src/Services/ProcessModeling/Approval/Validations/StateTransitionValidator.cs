@@ -68,43 +68,41 @@ namespace WelveLia.Services.ProcessModeling.Approval.Validations
         private bool IsValidTransition(StateTransitionValidator.TransitionModel model)
         {
             // Each old state allows only the new states listed for it. No state may move to
-            // itself, and Deleted and any unlisted state allow nothing. Cancelled may go to
-            // PublishedScheduled only when a PublishDateTime is given.
+            // itself, and any unlisted state allows nothing. Cancelled may go to
+            // ScheduledPublication only when a PublishDateTime is given.
             return model.OldState switch
             {
-                // Draft (0) → InProgress (3)
-                ApprovalState.Draft => model.NewState == ApprovalState.InProgress,
+                // Draft (1) → InEditing (3)
+                ApprovalState.Draft => model.NewState == ApprovalState.InEditing,
 
-                // InProgress (3) → Pending (2)
-                ApprovalState.InProgress => model.NewState == ApprovalState.Pending,
+                // InEditing (3) → Approval (2)
+                ApprovalState.InEditing => model.NewState == ApprovalState.Approval,
 
-                // Pending (2) → InProgress (3), Rejected (4), Cancelled (5), PublishedClosed (10)
-                ApprovalState.Pending => model.NewState == ApprovalState.InProgress ||
-                                         model.NewState == ApprovalState.Rejected ||
+                // Approval (2) → InEditing (3), NeedsRevision (4), Cancelled (9), Overdue (10)
+                ApprovalState.Approval => model.NewState == ApprovalState.InEditing ||
+                                         model.NewState == ApprovalState.NeedsRevision ||
                                          model.NewState == ApprovalState.Cancelled ||
-                                         model.NewState == ApprovalState.PublishedClosed,
+                                         model.NewState == ApprovalState.Overdue,
 
-                // Rejected (4) → InProgress (3)
-                ApprovalState.Rejected => model.NewState == ApprovalState.InProgress,
+                // NeedsRevision (4) → InEditing (3)
+                ApprovalState.NeedsRevision => model.NewState == ApprovalState.InEditing,
 
-                // Cancelled (5) → Published (7)/PublishedScheduled(8)/InProgress
+                // Cancelled (9) → Published (7)/ScheduledPublication(8)/InEditing
                 ApprovalState.Cancelled => model.NewState == ApprovalState.Published
-                                          || (model.NewState == ApprovalState.PublishedScheduled && model.PublishDateTime != null)
-                                          || model.NewState == ApprovalState.InProgress,
+                                          || (model.NewState == ApprovalState.ScheduledPublication && model.PublishDateTime != null)
+                                          || model.NewState == ApprovalState.InEditing,
 
-                // Published (7)  → InProgress (3)
-                ApprovalState.Published => model.NewState == ApprovalState.InProgress,
+                // Published (7)  → InEditing (3)
+                ApprovalState.Published => model.NewState == ApprovalState.InEditing,
 
-                // PublishedScheduled (8) → Published (7), Cancelled (5)
-                ApprovalState.PublishedScheduled => model.NewState == ApprovalState.Published
+                // ScheduledPublication (8) → Published (7), Cancelled (9)
+                ApprovalState.ScheduledPublication => model.NewState == ApprovalState.Published
                                                   || model.NewState == ApprovalState.Cancelled,
 
-                // PublishedClosed (10) → InProgress (3), Pending (2)
-                ApprovalState.PublishedClosed => model.NewState == ApprovalState.InProgress || model.NewState == ApprovalState.Pending,
+                // Overdue (10) → InEditing (3), Approval (2)
+                ApprovalState.Overdue => model.NewState == ApprovalState.InEditing || model.NewState == ApprovalState.Approval,
 
-                // Deleted (9): no allowed transitions
-                ApprovalState.Deleted => false,
-                ApprovalState.New => model.NewState == ApprovalState.InProgress,
+                ApprovalState.New => model.NewState == ApprovalState.InEditing,
 
                 _ => false
             };

@@ -107,9 +107,9 @@ namespace WelveLia.Services
             DataExporter dataExporter = new(Domain.ProcessModeling.Enums.PsFileFormat.JSON_PAKC, exportModelPack);
             // The audit entry is written before the package bytes are produced, so a failure in
             // GetFileByteArray comes after a Success record.
-            await _securityAuditService.LogInfo(new()
+            await _securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>
             {
-                Action = LoggableAction.DataImport,
+                Action = LoggableAction.Export,
                 ActionResult = AuditOperationResult.Success,
                 Resource = "Map Configuration",
             }, cancellationToken);

@@ -58,8 +58,8 @@ namespace WelveLia.Services
 
                 await _securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>()
                 {
-                    Action = LoggableAction.UpdateProjectAction,
-                    ActionResult = AuditOperationResult.Succeeded,
+                    Action = LoggableAction.Update,
+                    ActionResult = AuditOperationResult.Success,
                     Resource = "FteProcessEstimate",
                     ResourceId = existingFteEstimate.ProjectId.ToString(),
                     Message =
@@ -80,8 +80,8 @@ namespace WelveLia.Services
 
                 await _securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>()
                 {
-                    Action = LoggableAction.CreateProjectAction,
-                    ActionResult = AuditOperationResult.Succeeded,
+                    Action = LoggableAction.Create,
+                    ActionResult = AuditOperationResult.Success,
                     Resource = "FteProcessEstimate",
                     ResourceId = mappedFteEstimate.ProjectId.ToString(),
                     Message =

@@ -399,7 +399,7 @@ public class RegulationTemplateService(
 
             var logArgs = new SecurityLogArguments<LoggableAction>
             {
-                Action = LoggableAction.Generate,
+                Action = LoggableAction.Export,
                 ActionResult = result,
                 Resource = AuditOperationObject,
                 ResourceId = map.MapId.ToString(),

@@ -44,19 +44,19 @@ internal static class RegistrySystemProperties
     public static readonly BpPropViewModel NotationElementNameProp = new()
     {
         Id = -5, Name = NotationElementName,
-        DisplayName = "Тип элемента", Type = "notationElementNameValue", BaseType = "notationElementNameValue", IsSystem = true,
+        DisplayName = "Тип элемента", Type = "notationElementNameValue", BaseType = "notationElementNameValue", IsSystem = true, TypeId = 0,
     };
 
     public static readonly BpPropViewModel ProcessNameProp = new()
     {
         Id = -3, Name = ProcessName,
-        DisplayName = "Название процесса", Type = "string", BaseType = "string", IsSystem = true,
+        DisplayName = "Название процесса", Type = "string", BaseType = "string", IsSystem = true, TypeId = 0,
     };
 
     public static readonly BpPropViewModel ProcessNumberProp = new()
     {
         Id = -4, Name = ProcessNumber,
-        DisplayName = "Номер процесса", Type = "string", BaseType = "string", IsSystem = true,
+        DisplayName = "Номер процесса", Type = "string", BaseType = "string", IsSystem = true, TypeId = 0,
     };
 
     /// <summary>
@@ -66,13 +66,13 @@ internal static class RegistrySystemProperties
     public static readonly BpPropViewModel ProcessLinksProp = new()
     {
         Id = -2, Name = ProcessLinks,
-        DisplayName = "Ссылка в процессах", Type = "processLinksValue", BaseType = "processLinksValue", IsSystem = true,
+        DisplayName = "Ссылка в процессах", Type = "processLinksValue", BaseType = "processLinksValue", IsSystem = true, TypeId = 0,
     };
 
     public static readonly BpPropViewModel ApprovalStageProp = new()
     {
         Id = -1, Name = ApprovalStage,
-        DisplayName = "Статус согласования", Type = "approvalStage", BaseType = "approvalStage", IsSystem = true,
+        DisplayName = "Статус согласования", Type = "approvalStage", BaseType = "approvalStage", IsSystem = true, TypeId = 0,
     };
 
     /// <summary>
@@ -82,7 +82,7 @@ internal static class RegistrySystemProperties
     public static readonly BpPropViewModel ApprovalDateProp = new()
     {
         Id = -6, Name = ApprovalDate,
-        DisplayName = "Дата согласования", Type = "date", BaseType = "date", IsSystem = true,
+        DisplayName = "Дата согласования", Type = "date", BaseType = "date", IsSystem = true, TypeId = 0,
     };
 
 }

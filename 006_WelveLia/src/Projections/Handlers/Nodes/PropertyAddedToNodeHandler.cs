@@ -36,13 +36,13 @@ public class PropertyAddedToNodeHandler : IDomainEventHandler<PropertyAddedToNod
         }
 
         np.Properties.Add(new NodePropertyState(
-            PropertyId: e.PropertyId,
-            PropertyTemplateId: e.PropertyTemplateId,
-            Value: e.Value,
-            AdditionalValue: e.AdditionalValue,
-            CatalogRowValues: Shared.DTOs.ProcessModeling.Properties.Catalogs.CatalogPropertyValues.Complete(e.CatalogRowValues),
-            OrgStructValues: e.OrgStructValues,
-            FileEntities: e.FileEntities
+            propertyId: e.PropertyId,
+            propertyTemplateId: e.PropertyTemplateId,
+            value: e.Value,
+            additionalValue: e.AdditionalValue,
+            catalogRowValues: Shared.DTOs.ProcessModeling.Properties.Catalogs.CatalogPropertyValues.Complete(e.CatalogRowValues),
+            orgStructValues: e.OrgStructValues,
+            fileEntities: e.FileEntities
         ));
         np.LastUpdatedAt = e.Timestamp;
 

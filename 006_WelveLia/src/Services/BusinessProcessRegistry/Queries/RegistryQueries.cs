@@ -177,7 +177,7 @@ internal sealed class RegistryQueries : IRegistryQueries
         // Scope notations pass SQL only in lower case, because the notation name is lowercased
         // before comparison. Node templates that share one key are merged into a single set of
         // template ids.
-        Dictionary<string, HashSet<int>> pairs = (await _db.NodeTemplates
+        Dictionary<RegistryElementScope, HashSet<int>> pairs = (await _db.NodeTemplates
                 .AsNoTracking()
                 .Where(nt => nt.Level != null
                     && levelNumbers.Contains(nt.Level.LevelNumber)

@@ -1,3 +1,4 @@
+using WelveLia.Shared.Constants;
 using Microsoft.EntityFrameworkCore;
 using WelveLia.Application.DTOs.ProcessModeling.Snapshots;
 using WelveLia.Application.Interfaces.Core.Security;

@@ -108,7 +108,7 @@ public class TreeChangeNotificationService : ITreeChangeNotificationService
 		await SendNotificationToAccessibleUsersAsync(
 			mapId,
 			mapInfo.ParentMapId,
-			TreeType.Process,
+			TreeType.ProcessTree,
 			TreeChangeType.Renamed,
 			updatedMapInfo,
 			ct);
@@ -130,7 +130,7 @@ public class TreeChangeNotificationService : ITreeChangeNotificationService
 		await SendNotificationToAccessibleUsersAsync(
 			mapId,
 			mapInfo.ParentMapId,
-			TreeType.Process,
+			TreeType.ProcessTree,
 			TreeChangeType.StatusChanged,
 			updatedMapInfo,
 			ct);
@@ -152,7 +152,7 @@ public class TreeChangeNotificationService : ITreeChangeNotificationService
 		await SendNotificationToAccessibleUsersAsync(
 			mapId,
 			mapInfo.ParentMapId,
-			TreeType.Process,
+			TreeType.ProcessTree,
 			TreeChangeType.LevelChanged,
 			mapInfo with { Level = newLevel },
 			ct);
@@ -291,7 +291,7 @@ public class TreeChangeNotificationService : ITreeChangeNotificationService
 
 			// Capability flags for this user
 			IsAllowToNavigate = userRole.HasFlag(AccessRole.Reader),
-			IsAllowToRemove = userRole.HasFlag(AccessRole.ReadRemove),
+			IsAllowToRemove = userRole.HasFlag(AccessRole.FullAccess),
 			IsAllowToEdit = userRole.HasFlag(AccessRole.Editor)
 		};
 	}

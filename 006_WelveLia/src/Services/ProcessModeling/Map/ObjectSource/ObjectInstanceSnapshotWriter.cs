@@ -119,7 +119,7 @@ public sealed class ObjectInstanceSnapshotWriter(
         }
 
         return projection
-            .Nodes.Where(node => node.ObjectSource is not null)
+            .Nodes.Where(node => node.IsObjectInstance)
             .Select(node => node.Id)
             .ToList();
     }

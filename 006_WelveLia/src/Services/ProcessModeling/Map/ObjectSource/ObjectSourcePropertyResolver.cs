@@ -184,8 +184,8 @@ public sealed class ObjectSourcePropertyResolver(
                     [filter],
                     new PaginationSpecification { PageNumber = 1, PageSize = rowKeys.Count },
                     dataSet.OrgStructureId is null
-                        ? Domain.Common.Enums.DataSetType.PSerial
-                        : Domain.Common.Enums.DataSetType.Pmm,
+                        ? Domain.Common.Enums.DataSetType.Catalog
+                        : Domain.Common.Enums.DataSetType.OrgStructure,
                     [],
                     cancellationToken))
                 .ToList();
@@ -236,7 +236,7 @@ public sealed class ObjectSourcePropertyResolver(
     {
         var mainField = dataSet.Fields.FirstOrDefault(field => field.IsMain);
         // No matching row sets the unavailable flag, and every mapped property is marked
-        // Unavailable.
+        // RowMissing.
         if (!rowsByKey.TryGetValue(instance.RowKey, out var row))
         {
             return new(
@@ -248,7 +248,7 @@ public sealed class ObjectSourcePropertyResolver(
                 [..mappings.Select(mapping => new ObjectInstancePropertyValue(
                     mapping.PropertyTemplateId,
                     null,
-                    Domain.ProcessModeling.Enums.ObjectInstanceValueState.Unavailable))]);
+                    Domain.ProcessModeling.Enums.ObjectInstanceValueState.RowMissing))]);
         }
 
         var mainValue = mainField is null
@@ -277,10 +277,10 @@ public sealed class ObjectSourcePropertyResolver(
             return new(
                 mapping.PropertyTemplateId,
                 null,
-                Domain.ProcessModeling.Enums.ObjectInstanceValueState.MissingField);
+                Domain.ProcessModeling.Enums.ObjectInstanceValueState.ColumnMissing);
         }
 
-        // A column absent from the row gives an empty string and so EmptyValue.
+        // A column absent from the row gives an empty string and so Empty.
         var value = row.TryGetValue(ResolveColumnKey([row], dataSet, field), out var raw)
             ? FormatPropertyValue(raw, field.DataType)
             : string.Empty;
@@ -288,8 +288,8 @@ public sealed class ObjectSourcePropertyResolver(
             mapping.PropertyTemplateId,
             value,
             string.IsNullOrEmpty(value)
-                ? Domain.ProcessModeling.Enums.ObjectInstanceValueState.EmptyValue
-                : Domain.ProcessModeling.Enums.ObjectInstanceValueState.Available);
+                ? Domain.ProcessModeling.Enums.ObjectInstanceValueState.Empty
+                : Domain.ProcessModeling.Enums.ObjectInstanceValueState.Resolved);
     }
 
     private static string ReadValue(IReadOnlyDictionary<string, object?> row, string column)

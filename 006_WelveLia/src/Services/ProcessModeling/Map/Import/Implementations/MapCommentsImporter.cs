@@ -25,7 +25,7 @@ internal sealed class MapCommentsImporter : IMapCommentsImporter, IScopedService
     /// </summary>
     public Task Import(MapImportContext context, IEnumerable<ExportComment> comments, CancellationToken cancelToken) =>
         _dataContext.ExecuteTransactionAsync(
-            transact: async (_, token) =>
+            action: async (_, token) =>
             {
                 var topLevel = comments.Where(comment => comment.ParentId is null);
                 var mapComments = GetMapComments(context, topLevel);
@@ -33,7 +33,7 @@ internal sealed class MapCommentsImporter : IMapCommentsImporter, IScopedService
                 await _dataContext.MapComments.AddRangeAsync(mapComments, token);
                 await _dataContext.SaveChangesAsync(token);
             },
-            cancelToken: cancelToken);
+            cancellationToken: cancelToken);
 
     private IEnumerable<MapComment> GetMapComments(
         MapImportContext context, IEnumerable<ExportComment> comments)
@@ -54,17 +54,17 @@ internal sealed class MapCommentsImporter : IMapCommentsImporter, IScopedService
             // Null or empty ids are skipped; any other id that is not a GUID makes new Guid throw,
             // which escapes the transaction callback.
             var nodeLinks = comment.ToNodeIds?
-                .Where(nodeId => !nodeId.IsNullOrEmpty()).Select(nodeId => new CommentLinkedElement
+                .Where(nodeId => !string.IsNullOrEmpty(nodeId)).Select(nodeId => new CommentLinkedElement
                 {
                     ElementId = new Guid(nodeId),
-                    ElementType = CommentElementType.Action
+                    ElementType = CommentElementType.Node
                 }) ?? [];
 
             var connectorLinks = comment.ToConnectorsIds?
-                .Where(connId => !connId.IsNullOrEmpty()).Select(connId => new CommentLinkedElement
+                .Where(connId => !string.IsNullOrEmpty(connId)).Select(connId => new CommentLinkedElement
                 {
                     ElementId = new Guid(connId),
-                    ElementType = CommentElementType.Connection
+                    ElementType = CommentElementType.Connector
                 }) ?? [];
 
             // Actions and connections share one list, told apart by ElementType.

@@ -1,4 +1,3 @@
-using WelveLia.Shared.Constants;
 using Microsoft.EntityFrameworkCore;
 using WelveLia.Application.DTOs.ProcessModeling.Snapshots;
 using WelveLia.Application.Interfaces.Core.Security;
@@ -89,7 +88,7 @@ public sealed class ProcessModelSnapshotProvider(
 				// properties. Each link is kept or dropped on its own readability.
 				return new ProcessModelNode(node.NodeId,
 					node.Type, hidden ? null : node.Label,
-					node.GroupId, NotationElements.BpmnElements.BoundaryNodes.ContainsKey(
+					node.GroupId, WelveLia.Shared.Constants.NotationElements.BpmnElements.BoundaryNodes.ContainsKey(
 						node.Type),
 					(node.Markers ?? []).Select(marker => marker.ToString()).ToArray(),
 					node.NestedMapId is { } nested && readableLinks.Contains(nested)

@@ -230,7 +230,7 @@ public sealed class CascadePropertyResolver : ICascadePropertyResolver
                 user,
                 AccessRuleResourceType.PropertyTemplate,
                 templates.Select(t => t.PropertyTemplateId.ToString()).ToArray(),
-                cancellationToken: ct)
+                isTreeOperation: false, cancellationToken: ct)
             .ConfigureAwait(false);
 
         // Batch check 2: Owning DataSet read access
@@ -238,7 +238,7 @@ public sealed class CascadePropertyResolver : ICascadePropertyResolver
                 user,
                 AccessRuleResourceType.DataSet,
                 templates.Select(t => t.DataSetId.ToString()).ToArray(),
-                cancellationToken: ct)
+                cToken: ct)
             .ConfigureAwait(false);
 
         // A template is kept only when its id is readable and its data set appears in the returned
@@ -271,7 +271,7 @@ public sealed class CascadePropertyResolver : ICascadePropertyResolver
         // Each map is checked on its own, so an unreadable ancestor does not hide readable
         // descendants.
         var readableMaps = await _accessEvaluationService.FilterReadableResources<Guid>(
-                user, AccessRuleResourceType.Map, subtreeMapIds, cancellationToken: ct)
+                user, AccessRuleResourceType.Map, subtreeMapIds, isTreeOperation: false, cancellationToken: ct)
             .ConfigureAwait(false);
 
         // Filter to readable maps
@@ -568,7 +568,7 @@ public sealed class CascadePropertyResolver : ICascadePropertyResolver
             .ToArray();
         // Access is checked once per distinct template id across all maps, not once per map.
         var readableTemplates = await _accessEvaluationService.FilterReadableResources<int>(
-            user, AccessRuleResourceType.PropertyTemplate, uniqueTemplateIds, cancellationToken: ct)
+            user, AccessRuleResourceType.PropertyTemplate, uniqueTemplateIds, isTreeOperation: false, cancellationToken: ct)
             .ConfigureAwait(false);
 
         var uniqueDataSetIds = cascadeSnapshots
@@ -578,7 +578,7 @@ public sealed class CascadePropertyResolver : ICascadePropertyResolver
         // A data set passes when it appears in the returned operations, whatever those operations
         // are.
         var readableDataSets = await _accessEvaluationService.GetOperationsOnResources(
-            user, AccessRuleResourceType.DataSet, uniqueDataSetIds, cancellationToken: ct)
+            user, AccessRuleResourceType.DataSet, uniqueDataSetIds, cToken: ct)
             .ConfigureAwait(false);
 
         var filteredSnapshots = cascadeSnapshots
@@ -1198,7 +1198,7 @@ public sealed class CascadePropertyResolver : ICascadePropertyResolver
             var readableRefIds = await _accessEvaluationService.FilterReadableResources<Guid>(
                 user, AccessRuleResourceType.Map,
                 newRefIds.Select(id => id.ToString()).ToArray(),
-                cancellationToken: ct)
+                isTreeOperation: false, cancellationToken: ct)
                 .ConfigureAwait(false);
             // Only referenced roots are access-checked here.
             var accessibleRefIds = newRefIds.Intersect(readableRefIds).ToHashSet();
@@ -1406,10 +1406,10 @@ public sealed class CascadePropertyResolver : ICascadePropertyResolver
                             .ToArray();
 
                         return new CascadeCell(
-                            ColumnIndex: 0,
+                            PropertyId: g.Key.PropertyTemplateId,
                             Value: vg.Key,
                             Nodes: distinctNodes,
-                            DataSetId: vg.Key);
+                            Title: vg.Key);
                     })
                     .OrderBy(c => c.Nodes, CascadeNodeValue.SequenceComparer)
                     .ToArray();

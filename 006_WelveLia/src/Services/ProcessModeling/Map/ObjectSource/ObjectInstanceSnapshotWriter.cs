@@ -119,7 +119,7 @@ public sealed class ObjectInstanceSnapshotWriter(
         }
 
         return projection
-            .Nodes.Where(node => node.IsObjectInstance)
+            .Nodes.Where(node => node.Data != null && node.Data.IsObjectInstance)
             .Select(node => node.Id)
             .ToList();
     }

@@ -8,7 +8,7 @@ using WelveLia.Shared.Extensions;
 
 namespace WelveLia.Services.ProcessModeling.Map.Import.Implementations;
 
-using static PropertyFieldType;
+using static WelveLia.Application.DTOs.ProcessModeling.Versioning.PropertyFieldType;
 
 internal sealed class MapImportPropertiesActualizer : IMapImportPropertiesActualizer, IScopedService
 {
@@ -53,12 +53,12 @@ internal sealed class MapImportPropertiesActualizer : IMapImportPropertiesActual
             Apply(property, nullifications);
         }
 
-        // Only whole-property clears (FieldType None) touch callouts. A callout loses a template
+        // Only whole-property clears (FieldType Template) touch callouts. A callout loses a template
         // name when it matches either the template name or its display name.
         foreach (ExportCallout callout in callouts)
         {
             var nullifications = actualization.NullifyActions
-                .Where(action => action.FieldType is None)
+                .Where(action => action.FieldType is Template)
                 .Where(action => CollectionsMarshal.AsSpan(callout.PropertyTemplateNames).ContainsAny(action.TemplateName, action.TemplateDisplayName));
 
             Apply(callout, nullifications);
@@ -72,7 +72,7 @@ internal sealed class MapImportPropertiesActualizer : IMapImportPropertiesActual
             // A missing index means the first item.
             int index = nullifyAction.IndexInList ?? 0;
 
-            if (nullifyAction.FieldType is ValueCatalog)
+            if (nullifyAction.FieldType is Catalog)
             {
                 // When the list is null, the removal runs on a throwaway empty list and the
                 // property stays unchanged.
@@ -89,7 +89,7 @@ internal sealed class MapImportPropertiesActualizer : IMapImportPropertiesActual
                 TryRemoveAt(property.FileEntities ?? [], index);
             }
 
-            if (nullifyAction.FieldType is None)
+            if (nullifyAction.FieldType is Template)
             {
                 ClearProperty(property);
             }
@@ -102,7 +102,7 @@ internal sealed class MapImportPropertiesActualizer : IMapImportPropertiesActual
         {
             int index = updateAction.IndexInList ?? 0;
 
-            if (updateAction.FieldType is ValueCatalog)
+            if (updateAction.FieldType is Catalog)
             {
                 var catalog = _mapper.Map<ExportProperty.CatalogValue>(updateAction.NewCatalogValue);
                 TryUpdateAt(property.CatalogValues ?? [], index, catalog);

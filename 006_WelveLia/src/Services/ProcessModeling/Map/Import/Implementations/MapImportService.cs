@@ -79,7 +79,7 @@ internal sealed class MapImportService : IMapImportService, IScopedService
 
         // Import is allowed only into the latest draft branch, by a user with Edit rights. When
         // approval is enabled, the map must also be in the Draft state.
-        if (!mapContext.IsDraftBranch || !mapContext.IsLatestDraftBranch || !(mapContext.UserRole?.HasFlag(AccessRole.Edit) ?? false) || (mapContext is { IsApprovalEnabled: true, ApprovalState: not ApprovalState.Draft }))
+        if (!mapContext.IsDraftBranch || !mapContext.IsLatestDraftBranch || !(mapContext.UserRole?.HasFlag(AccessRole.Editor) ?? false) || (mapContext is { IsApprovalEnabled: true, ApprovalState: not ApprovalState.Draft }))
         {
             throw new InvalidOperationException(localizer["MapImportForbidden"]);
         }
@@ -96,7 +96,7 @@ internal sealed class MapImportService : IMapImportService, IScopedService
         {
             importModel = dataImporter.GetImportModel(command.ImportData, options.ImportChildMap);
         }
-        catch (Exception ex) when (command.Format == PsFileFormat.BPMN && ex.InnerException is XmlSchemaValidationException)
+        catch (Exception ex) when (command.Format == Domain.ProcessModeling.Enums.PsFileFormat.BPMN && ex.InnerException is XmlSchemaValidationException)
         {
             logger.LogError(ex, "Map import failed due to a BPMN schema validation failure.");
             throw new BusinessValidationException(localizer["MapImportNotValidBpmn"]);
@@ -108,7 +108,7 @@ internal sealed class MapImportService : IMapImportService, IScopedService
         }
 
         var context = await GetImportContext(command, cancelToken);
-        context.Config = importModel.Configuration;
+        context = context with { Config = importModel.Configuration };
         // Empty maps are removed before validation, and a null list becomes an empty one.
         importModel.Maps = importModel.Maps == null
             ? new List<ExportMap>()
@@ -175,13 +175,13 @@ internal sealed class MapImportService : IMapImportService, IScopedService
                     };
                 });
 
-                await mapService.ApplyBatchChangesToDraftAsync(user, mapDescriptor.MapId, mapDescriptor.BranchId, commands, cancellationToken: token);
+                await mapService.ApplyBatchChangesToDraftAsync(user, mapDescriptor.MapId, mapDescriptor.BranchId, commands, ct: token);
             }
 
-            await securityService.LogInfo(new SecurityLogArguments<Domain.Audit.Enums.LoggableAction>
+            await securityService.LogInfo(new SecurityLogArguments<Domain.Core.Audit.Enums.LoggableAction>
             {
-                Action = Domain.Audit.Enums.LoggableAction.Create,
-                ActionResult = Domain.Audit.Enums.AuditOperationResult.Success,
+                Action = Domain.Core.Audit.Enums.LoggableAction.Create,
+                ActionResult = Domain.Core.Audit.Enums.AuditOperationResult.Success,
                 Resource = "MapProjection",
                 ResourceId = command.MapId.ToString(),
                 Message = $"Format: {command.Format}"
@@ -302,7 +302,7 @@ internal sealed class MapImportService : IMapImportService, IScopedService
         var commands = await FillReferencedMapTitles(commandsFactory.Create(context, importedMap), cancelToken);
 
         await mapService.ApplyBatchChangesToDraftAsync(user, context.MapId, context.BranchId, commands,
-            cancellationToken: cancelToken);
+            ct: cancelToken);
         
         if (options.ImportComments)
         {
@@ -329,7 +329,7 @@ internal sealed class MapImportService : IMapImportService, IScopedService
 
         var childContext = context with {MapId = newMapId, BranchId = newBranchId};
         var childCommands = await FillReferencedMapTitles(commandsFactory.Create(childContext, importedMap), cancelToken);
-        await mapService.ApplyBatchChangesToDraftAsync(user, newMapId, newBranchId, childCommands, cancellationToken: cancelToken);
+        await mapService.ApplyBatchChangesToDraftAsync(user, newMapId, newBranchId, childCommands, ct: cancelToken);
         
         if (options.ImportComments)
         {

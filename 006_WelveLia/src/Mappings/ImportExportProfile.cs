@@ -227,4 +227,24 @@ internal partial class ImportExportProfile : IRegister {
             .Map(dest => dest.Value, src => src.Data.Label)
             .Map(dest => dest.GroupId, src => src.Data.GroupId);
     }
+
+    private void ConfigureComments(TypeAdapterConfig config) {
+        // Imported comments get new ids. Map, branch, replies and linked elements are set by
+        // MapCommentsImporter; a reply is joined through its parent's Replies.
+        config.NewConfig<ExportComment, Domain.ProcessModeling.Entities.Map.MapComment>()
+            .Map(dest => dest.Id, src => Guid.NewGuid())
+            .Map(dest => dest.AuthorUserId, src => src.UserId)
+            .Map(dest => dest.CreatedAt, src => src.Date)
+            .Map(dest => dest.EditedAt, src => src.EditDate)
+            .Map(dest => dest.ResolvedAt, src => src.IsResolved ? src.ResolveDate : (DateTime?)null)
+            .Map(dest => dest.ResolvedByUserId, src => ParseGuid(src.ResolverId))
+            .Map(dest => dest.ApprovalActionType, src => ParseActionType(src.ApprovalActionType))
+            .Ignore(dest => dest.ParentCommentId, dest => dest.LinkedElements, dest => dest.Replies,
+                dest => dest.ParentComment, dest => dest.Map, dest => dest.CreatedOnBranch);
+    }
+
+    private static Guid? ParseGuid(string? value) => Guid.TryParse(value, out var id) ? id : null;
+
+    private static Domain.ProcessModeling.Enums.ApprovalHistoryActionType? ParseActionType(string? value) =>
+        Enum.TryParse<Domain.ProcessModeling.Enums.ApprovalHistoryActionType>(value, out var type) ? type : null;
 }

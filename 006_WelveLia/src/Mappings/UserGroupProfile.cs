@@ -1,3 +1,4 @@
+using WelveLia.ViewModels.UserGroup;
 using Mapster;
 using WelveLia.DTOs.Core.Identity.UserGroup;
 using WelveLia.Domain.Core.Identity.Enitities;

@@ -1,3 +1,4 @@
+using WelveLia.Models.Audit;
 using System.Security.Claims;
 using WelveLia.Application.DTOs.ProcessModeling;
 using WelveLia.Common.Interfaces;

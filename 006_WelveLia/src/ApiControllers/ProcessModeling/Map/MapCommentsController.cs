@@ -133,7 +133,7 @@ namespace WelveLia.ApiControllers.ProcessModeling.Map
             await EnsureCanCommentAsync(mapId, branchId, ct);
 
             var userDto = new UserDto(User);
-            var updated = await _commentService.UpdateCommentAsync(mapId, commentId, branchId, userDto, request, ct);
+            var updated = await _commentService.UpdateCommentAsync(mapId, commentId, userDto.Id, request, ct);
             await _signalRService.MapCommentUpdatedEvent(mapId, updated, ct);
 
             return Ok(updated);
@@ -156,7 +156,7 @@ namespace WelveLia.ApiControllers.ProcessModeling.Map
 
             var userDto = new UserDto(User);
             // A false result is reported as 404. No live notification is sent for deletes.
-            var deleted = await _commentService.DeleteCommentAsync(mapId, commentId, branchId, userDto, ct);
+            var deleted = await _commentService.DeleteCommentAsync(mapId, commentId, userDto.Id, ct);
 
             if (!deleted)
                 return NotFound(new ProblemDetails { Title = "Comment not found", Status = 404 });
@@ -185,8 +185,8 @@ namespace WelveLia.ApiControllers.ProcessModeling.Map
                 throw new Application.Exceptions.AccessValidationException();
 
             var userDto = new UserDto(User);
-            var comment = await _commentService.ResolveCommentAsync(mapId, commentId, branchId, userDto, request, ct);
-            await _signalRService.MapCommentResolvedEvent(mapId, comment, ct);
+            var comment = await _commentService.ResolveCommentAsync(mapId, commentId, userDto.Id, request.IsResolved, ct);
+            await _signalRService.MapCommentUpdatedEvent(mapId, comment, ct);
 
             return Ok(comment);
         }

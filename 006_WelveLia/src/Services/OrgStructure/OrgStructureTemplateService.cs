@@ -25,10 +25,10 @@ public sealed class OrgStructureTemplateService(
     /// </summary>
     public OrgStructTemplateDto BuildTemplate(OrgStructureTemplate template, bool isBusinessRolesEnabled)
     {
-        // Any enum value other than Simple or Flexible throws ArgumentOutOfRangeException.
+        // Any enum value other than SimplePattern or FlexiblePattern throws ArgumentOutOfRangeException.
         return template switch
         {
-            OrgStructureTemplate.Simple => BuildSimplePattern(),
+            OrgStructureTemplate.SimplePattern => BuildSimplePattern(),
             OrgStructureTemplate.FlexiblePattern => BuildFlexiblePattern(isBusinessRolesEnabled),
             _ => throw new ArgumentOutOfRangeException(nameof(template), template, "Unknown OrgStructureTemplate")
         };
@@ -68,17 +68,17 @@ public sealed class OrgStructureTemplateService(
             BuildRelation(
                 ouDatasetId, [ouId],
                 ouDatasetId, [ouParentId],
-                ModelRelationshipType.TFK),
+                ModelRelationshipType.OneToMany),
 
             BuildRelation(
                 ouDatasetId, [ouId],
                 positionsDatasetId, [positionsOuIdFk],
-                ModelRelationshipType.TFK),
+                ModelRelationshipType.OneToMany),
 
             BuildRelation(
                 positionsDatasetId, [positionsId],
                 employeesDatasetId, [employeesPositionIdFk],
-                ModelRelationshipType.TFK)
+                ModelRelationshipType.OneToMany)
         };
 
         // The simple template always reports business roles as disabled. BuildTemplate does not
@@ -87,7 +87,7 @@ public sealed class OrgStructureTemplateService(
         {
             Datasets = [ouDataset, positionsDataset, employeesDataset],
             Relations = relations,
-            OrgStructureTemplate = OrgStructureTemplate.Simple,
+            OrgStructureTemplate = OrgStructureTemplate.SimplePattern,
             IsBusinessRolesEnabled = false
         };
     }
@@ -221,7 +221,7 @@ public sealed class OrgStructureTemplateService(
             // 1) OU -> OU.ParentId  (TFK)
             BuildRelation(ouDatasetId, [ouId],
                 ouDatasetId, [ouParentId],
-                ModelRelationshipType.TFK),
+                ModelRelationshipType.OneToMany),
 
             // 2) OU <-> Positions through OuPositions (MFK)
             BuildM2MRelation(
@@ -237,25 +237,25 @@ public sealed class OrgStructureTemplateService(
                 [ouPositionsOuIdForeignFk, ouPositionsPositionIdForeignFk],
                 employeePositionsDatasetId,
                 [ouPositionsOuIdCompositePkCompositeFk, ouPositionsPositionIdCompositePkCompositeFk],
-                ModelRelationshipType.TFK),
+                ModelRelationshipType.OneToMany),
 
             // 4) Employees -> EmployeePositions.EmployeeId  (TFK)
             BuildRelation(
                 employeesDatasetId, [employeesId],
                 employeePositionsDatasetId, [employeesPositionId],
-                ModelRelationshipType.TFK),
+                ModelRelationshipType.OneToMany),
 
             // 5) OU -> OuBusinessRoles.OuId  (TFK)
             BuildRelation(
                 ouDatasetId, [ouId],
                 ouBusinessRolesDatasetId, [ouBusinessRolesOuForeignFk],
-                ModelRelationshipType.TFK),
+                ModelRelationshipType.OneToMany),
 
             // 6) BusinessRole -> OuBusinessRoles.BusinessRoleId  (TFK)
             BuildRelation(
                 businessRolesDatasetId, [businessRolesId],
                 ouBusinessRolesDatasetId, [ouBusinessRolesBusinessRoleForeignFk],
-                ModelRelationshipType.TFK),
+                ModelRelationshipType.OneToMany),
 
             // 7) OuPositions -> PositionBusinessRoles(OuId, PositionId)  (TFK)
             BuildRelation(
@@ -263,13 +263,13 @@ public sealed class OrgStructureTemplateService(
                 [ouPositionsOuIdForeignFk, ouPositionsPositionIdForeignFk],
                 positionBusinessRolesDatasetId,
                 [positionBusinessRolesOuIdCompositePkCompositeFk, positionBusinessRolesPositionIdCompositePkCompositeFk],
-                ModelRelationshipType.TFK),
+                ModelRelationshipType.OneToMany),
 
             // 8) BusinessRole -> PositionBusinessRoles.BusinessRoleId  (TFK)
             BuildRelation(
                 businessRolesDatasetId, [businessRolesId],
                 positionBusinessRolesDatasetId, [positionBusinessRolesBusinessRoleForeignFk],
-                ModelRelationshipType.TFK),
+                ModelRelationshipType.OneToMany),
 
             // 9) EmployeePositions -> EmployeeBusinessRoles(OuId, PositionId, EmployeeId)  (TFK)
             BuildRelation(
@@ -281,13 +281,13 @@ public sealed class OrgStructureTemplateService(
                     employeesBusinessRolesPositionIdCompositePkCompositeFk,
                     employeesBusinessRolesEmployeeIdCompositePkCompositeFk
                 ],
-                ModelRelationshipType.TFK),
+                ModelRelationshipType.OneToMany),
 
             // 10) BusinessRole -> EmployeeBusinessRoles.BusinessRoleId  (TFK)
             BuildRelation(
                 businessRolesDatasetId, [businessRolesId],
                 employeesBusinessRolesDatasetId, [employeesBusinessRolesBusinessRoleIdCompositePkCompositeFk],
-                ModelRelationshipType.TFK)
+                ModelRelationshipType.OneToMany)
         };
 
         return new OrgStructTemplateDto
@@ -318,24 +318,24 @@ public sealed class OrgStructureTemplateService(
             Id: Guid.NewGuid(),
             Name: NamingHelper.SanitizeName(alias),
             Alias: alias,
-            Type: TextType,
+            DataType: TextType,
             IsRequired: isRequired,
             IsUnique: isUnique,
             IsPrimaryKey: isPrimaryKey,
-            Description: null,
+            DefaultValue: null,
             IsMain: isMain,
             DisplayOrder: displayOrder,
             IsForeignKey: isForeignKey,
-            EnumValues: null,
+            IsPartOfCompositeForeignKey: isPartOfCompositeForeignKey,
+            IsPartOfCompositePrimaryKey: isPartOfCompositePrimaryKey,
+            IsTemplateField: true,
+            AllowedValues: null,
             DatasetIdForCompositeForeignKey: datasetIdForCompositeForeignKey,
             FieldIdForCompositeForeignKey: fieldIdForCompositeForeignKey,
-            IsPartOfCompositeForeignKey: isPartOfCompositeForeignKey,
-            IsApprovedForMigration: true,
-            IsPartOfCompositePrimaryKey: isPartOfCompositePrimaryKey,
-            RelationsAsParent: null,
-            RelationsAsChild: null,
-            CompositeNaturalKeys: null,
-            CompositeNaturalKeysAsChild: null);
+            ParentRelationships: null,
+            ChildRelationships: null,
+            RelationDatasetParentFieldRelationships: null,
+            RelationDatasetChildFieldRelationships: null);
     }
 
     // Id
@@ -421,9 +421,9 @@ public sealed class OrgStructureTemplateService(
             Description: null,
             DisplayOrder: displayOrder,
             IsAdditionalTable: isAdditionalTable,
-            IsRequired: true,
+            IsTemplateTable: true,
             Fields: fields,
-            DependentDataSetIds: [],
+            TagIds: [],
             IsBusinessRoleRelatedTable: isBusinessRoleRelatedTable);
     }
 
@@ -440,15 +440,15 @@ public sealed class OrgStructureTemplateService(
     {
         return new RelationshipStructureDto(
             Id: Guid.NewGuid(),
-            RelationDataSetId: null,
-            RelationParentFields: null,
-            RelationChildFields: null,
+            RelationDatasetId: null,
+            RelationDatasetParentFields: null,
+            RelationDatasetChildFields: null,
             ParentDataSetId: parentDataSetId,
             ParentFields: parentFields,
             ChildDataSetId: childDataSetId,
             ChildFields: childFields,
-            Type: type,
-            ParentDataSetType: DataSetType.Master);
+            RelationshipType: type,
+            DataSetType: DataSetType.OrgStructure);
     }
 
     /// <summary>
@@ -466,14 +466,14 @@ public sealed class OrgStructureTemplateService(
     {
         return new RelationshipStructureDto(
             Id: Guid.NewGuid(),
-            RelationDataSetId: relationDatasetId,
-            RelationParentFields: relationParentFields,
-            RelationChildFields: relationChildFields,
+            RelationDatasetId: relationDatasetId,
+            RelationDatasetParentFields: relationParentFields,
+            RelationDatasetChildFields: relationChildFields,
             ParentDataSetId: parentDataSetId,
             ParentFields: parentFields,
             ChildDataSetId: childDataSetId,
             ChildFields: childFields,
-            Type: ModelRelationshipType.MFK,
-            ParentDataSetType: DataSetType.Master);
+            RelationshipType: ModelRelationshipType.ManyToMany,
+            DataSetType: DataSetType.OrgStructure);
     }
 }

@@ -33,7 +33,7 @@ public static class BatchCommandPreprocessor
 
         // ---- Step 1: Filter cascade RemoveConnector commands ----
         var removingNodeIds = commands
-            .OfType<Commands.Map.Nodes.RemoveNodeMapCommand>()
+            .OfType<Application.Commands.Map.Nodes.RemoveNodeMapCommand>()
             .Select(c => c.NodeId)
             .ToHashSet();
 
@@ -46,7 +46,7 @@ public static class BatchCommandPreprocessor
         {
             filtered = commands.Where(cmd =>
             {
-                if (cmd is Commands.Map.Connectors.RemoveConnectorMapCommand rc)
+                if (cmd is Application.Commands.Map.Connectors.RemoveConnectorMapCommand rc)
                 {
                     // A connector the lookup cannot resolve returns null and its removal is kept.
                     var nodes = findConnectorNodes(rc.ConnectorId);
@@ -75,15 +75,15 @@ public static class BatchCommandPreprocessor
     /// <summary>Priority: 0=AddNode 1=AddCallout 2=AddConnector 3=NestedMap/Unlink 4=ChangeNodeType 5=Other 6=RemoveCallout 7=RemoveConnector 8=RemoveNode</summary>
     private static int GetPriority(BaseMapCommand command) => command switch
     {
-        Commands.Map.Nodes.AddNodeMapCommand => 0,
-        Commands.Map.Calloout.AddCalloutMapCommand => 1,
-        Commands.Map.Connectors.AddConnectorMapCommand => 2,
-        Commands.Map.NestedMap.UnlinkNestedMapCommand => 3,
-        Commands.Map.ReferencedMap.UnreferencedMapCommand => 3,
-        Commands.Map.Nodes.ChangeNodeTypeMapCommand => 4,
-        Commands.Map.Calloout.RemoveCalloutMapCommand => 6,
-        Commands.Map.Connectors.RemoveConnectorMapCommand => 7,
-        Commands.Map.Nodes.RemoveNodeMapCommand => 8,
+        Application.Commands.Map.Nodes.AddNodeMapCommand => 0,
+        Application.Commands.Map.Calloout.AddCalloutMapCommand => 1,
+        Application.Commands.Map.Connectors.AddConnectorMapCommand => 2,
+        Application.Commands.Map.NestedMap.UnlinkNestedMapCommand => 3,
+        Application.Commands.Map.ReferencedMap.UnreferencedMapCommand => 3,
+        Application.Commands.Map.Nodes.ChangeNodeTypeMapCommand => 4,
+        Application.Commands.Map.Calloout.RemoveCalloutMapCommand => 6,
+        Application.Commands.Map.Connectors.RemoveConnectorMapCommand => 7,
+        Application.Commands.Map.Nodes.RemoveNodeMapCommand => 8,
         _ => 5  // Other commands (SetMapName, UpdateNode, etc.) stay in original order
     };
 }

@@ -208,7 +208,7 @@ public class BusinessProcessesService
                 // System entries use fixed Ids. Allocation and task mining use positive values,
                 // and the built-in process fields use negative ones, so they are kept apart from
                 // template Ids and are what SortProperties matches on.
-                Id = 998,
+                Id = 998, TypeId = 0,
                 BaseType = "allocation",
                 DisplayName = "Аллокации",
                 Name = "allocation",
@@ -216,7 +216,7 @@ public class BusinessProcessesService
             },
             new()
             {
-                Id = 999,
+                Id = 999, TypeId = 0,
                 BaseType = "allocationValue",
                 DisplayName = "Значения аллокации",
                 Name = "allocationValue",
@@ -229,7 +229,7 @@ public class BusinessProcessesService
         /// </summary>
         internal static readonly BpPropViewModel NotationElementNameProperty = new()
         {
-            Id = -5,
+            Id = -5, TypeId = 0,
             Name = "notationElementName",
             DisplayName = "Тип элемента",
             Type = "notationElementNameValue",
@@ -241,7 +241,7 @@ public class BusinessProcessesService
         /// </summary>
         internal static readonly BpPropViewModel LinksProperty = new()
         {
-            Id = -2,
+            Id = -2, TypeId = 0,
             Name = "processLinks",
             DisplayName = "Ссылка в процессах",
             Type = "processLinksValue",
@@ -254,7 +254,7 @@ public class BusinessProcessesService
         /// </summary>
         internal static readonly BpPropViewModel TechnologyProperty = new()
         {
-            Id = -8,
+            Id = -8, TypeId = 0,
             Name = "system_technology",
             DisplayName = "Технология",
             Type = "string",
@@ -266,7 +266,7 @@ public class BusinessProcessesService
         /// </summary>
         internal static readonly BpPropViewModel DescriptionProperty = new()
         {
-            Id = -7,
+            Id = -7, TypeId = 0,
             Name = "system_description",
             DisplayName = "Описание",
             Type = "string",
@@ -278,7 +278,7 @@ public class BusinessProcessesService
         /// </summary>
         internal static readonly BpPropViewModel NameProperty = new()
         {
-            Id = -3,
+            Id = -3, TypeId = 0,
             Name = "process_name",
             DisplayName = "Название процесса",
             Type = "string",
@@ -290,7 +290,7 @@ public class BusinessProcessesService
         /// </summary>
         internal static readonly BpPropViewModel NumberProperty = new()
         {
-            Id = -4,
+            Id = -4, TypeId = 0,
             Name = "process_number",
             DisplayName = "Номер процесса",
             Type = "string",
@@ -302,7 +302,7 @@ public class BusinessProcessesService
         /// </summary>
         internal static readonly BpPropViewModel ApprovalStageProperty = new()
         {
-            Id = -1,
+            Id = -1, TypeId = 0,
             Name = "approval_stage",
             DisplayName = "Статус согласования",
             Type = "approvalStage",
@@ -314,7 +314,7 @@ public class BusinessProcessesService
         /// </summary>
         internal static readonly BpPropViewModel ApprovalDateProperty = new()
         {
-            Id = -6,
+            Id = -6, TypeId = 0,
             Name = "approval_date",
             DisplayName = "Дата согласования",
             Type = "date",
@@ -328,7 +328,7 @@ public class BusinessProcessesService
         [
             new()
             {
-                Id = 990,
+                Id = 990, TypeId = 0,
                 BaseType = "automationComplexity",
                 DisplayName = "Сложность автоматизации",
                 Name = "automationComplexity",
@@ -336,7 +336,7 @@ public class BusinessProcessesService
             },
             new()
             {
-                Id = 990,
+                Id = 990, TypeId = 0,
                 BaseType = "fte",
                 DisplayName = "ПШЕ после автоматизации",
                 Name = "fte",
@@ -351,8 +351,8 @@ public class BusinessProcessesService
     /// <param name="models">Свойства на добавление</param>
     private async Task AddSystemProperties(List<BpPropViewModel> models, bool hasAccessToAllocation, bool hasAccessToTaskMining)
     {
-        // The two approval entries depend on the Classification setting.
-        var useApproval = await _settingsService.IsSettingEnabled(SettingsKey.Classification);
+        // The two approval entries depend on the agreement (approval) setting.
+        var useApproval = await _settingsService.IsSettingEnabled(SettingsKey.agreement);
 
         if (useApproval)
         {

@@ -113,9 +113,9 @@ namespace WelveLia.Services
             };
 
             var startShape = DefaultShapeSettings.GetSize(
-                diagramType: "bpmn",
-                shapeType: "start_event_none",
-                sizeCoefficient: 1);
+                notation: "bpmn",
+                element: "start_event_none",
+                factor: 1);
 
             CompiledMapNode startNode = new()
             {
@@ -130,9 +130,9 @@ namespace WelveLia.Services
             };
 
             var endShape = DefaultShapeSettings.GetSize(
-                diagramType: "bpmn",
-                shapeType: "end_event_none",
-                sizeCoefficient: 1);
+                notation: "bpmn",
+                element: "end_event_none",
+                factor: 1);
 
             CompiledMapNode endNode = new()
             {
@@ -148,17 +148,17 @@ namespace WelveLia.Services
             rootNode.Children.Add(endNode);
 
             var taskShape = DefaultShapeSettings.GetSize(
-                diagramType: "bpmn",
-                shapeType: "task",
-                sizeCoefficient: 1);
+                notation: "bpmn",
+                element: "task",
+                factor: 1);
 
             // One row per log, longest first. Nothing is merged here: an action repeated in
             // several logs appears once per occurrence.
-            foreach (var log in project.Logs.OrderByDescending(x => x.Nodes.Count(c => c.NodeType == LogNodeType.ClickableControlElement && c.Action != null)))
+            foreach (var log in project.Logs.OrderByDescending(x => x.Nodes.Count(c => c.NodeType == LogNodeType.Record && c.Action != null)))
             {
                 CompiledMapNode prev = null;
 
-                foreach (var logNode in log.Nodes.Where(x => x.NodeType == LogNodeType.ClickableControlElement && x.Action != null))
+                foreach (var logNode in log.Nodes.Where(x => x.NodeType == LogNodeType.Record && x.Action != null))
                 {
                     var node = new CompiledMapNode()
                     {
@@ -257,9 +257,9 @@ namespace WelveLia.Services
             };
 
             var startShape = DefaultShapeSettings.GetSize(
-                diagramType: "bpmn",
-                shapeType: "start_event_none",
-                sizeCoefficient: 1);
+                notation: "bpmn",
+                element: "start_event_none",
+                factor: 1);
 
             TempExistNode startNode = new()
             {
@@ -277,9 +277,9 @@ namespace WelveLia.Services
             };
 
             var endShape = DefaultShapeSettings.GetSize(
-                diagramType: "bpmn",
-                shapeType: "end_event_none",
-                sizeCoefficient: 1);
+                notation: "bpmn",
+                element: "end_event_none",
+                factor: 1);
 
             TempExistNode endNode = new()
             {
@@ -301,19 +301,19 @@ namespace WelveLia.Services
             rootNode.Children.Add(endNode.CreatedNode);
 
             var taskShape = DefaultShapeSettings.GetSize(
-                diagramType: "bpmn",
-                shapeType: "task",
-                sizeCoefficient: 1);
+                notation: "bpmn",
+                element: "task",
+                factor: 1);
 
             // Logs with the most usable actions go first, so the longest recording fills the top
             // row and the others reuse its nodes.
-            foreach (var log in project.Logs.OrderByDescending(x => x.Nodes.Count(c => c.NodeType == LogNodeType.ClickableControlElement && c.Action != null)))
+            foreach (var log in project.Logs.OrderByDescending(x => x.Nodes.Count(c => c.NodeType == LogNodeType.Record && c.Action != null)))
             {
                 TempExistNode prev = null;
 
                 var isStartNodeCreated = true;
 
-                var filteredLogNodes = log.Nodes.Where(x => x.NodeType == Domain.Common.Enums.LogNodeType.ClickableControlElement && x.Action != null);
+                var filteredLogNodes = log.Nodes.Where(x => x.NodeType == Domain.Common.Enums.LogNodeType.Record && x.Action != null);
 
                 if (parametersModel.AlgorithmicThreshold is not null && nodesStats is not null)
                 {
@@ -426,9 +426,9 @@ namespace WelveLia.Services
 
             // Создание узлов и ребер разветвлений
             var gatewayShape = DefaultShapeSettings.GetSize(
-                diagramType: "bpmn",
-                shapeType: "gateway_xor",
-                sizeCoefficient: 1);
+                notation: "bpmn",
+                element: "gateway_xor",
+                factor: 1);
 
             foreach (var (conditionalBlock, index) in conditionalBlockNodes.Select((item, index) => (item, index)))
             {
@@ -553,9 +553,9 @@ namespace WelveLia.Services
         private static TempExistNode CreateStartNode(string startNodeName, NotationElementIds notationElementIds, NodeTemplate startNodeTemplate)
         {
             var startShape = DefaultShapeSettings.GetSize(
-                diagramType: "bpmn",
-                shapeType: "start_event_none",
-                sizeCoefficient: 1);
+                notation: "bpmn",
+                element: "start_event_none",
+                factor: 1);
 
             TempExistNode startNode = new()
             {
@@ -578,9 +578,9 @@ namespace WelveLia.Services
         private static TempExistNode CreateEndNode(string endNodeName, NotationElementIds notationElementIds, NodeTemplate endNodeTemplate)
         {
             var endShape = DefaultShapeSettings.GetSize(
-                diagramType: "bpmn",
-                shapeType: "end_event_none",
-                sizeCoefficient: 1);
+                notation: "bpmn",
+                element: "end_event_none",
+                factor: 1);
 
             TempExistNode endNode = new()
             {
@@ -602,9 +602,9 @@ namespace WelveLia.Services
         private static TempExistNode CreateTaskNode(string nodeName, NotationElementIds notationElementIds, NodeTemplate taskNodeTemplate)
         {
             var taskShape = DefaultShapeSettings.GetSize(
-                diagramType: "bpmn",
-                shapeType: "task",
-                sizeCoefficient: 1);
+                notation: "bpmn",
+                element: "task",
+                factor: 1);
 
             TempExistNode taskNode = new()
             {

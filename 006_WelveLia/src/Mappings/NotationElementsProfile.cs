@@ -27,7 +27,7 @@ namespace WelveLia.Mappings
                 .Map(dest => dest.CanHaveChildren, src => src.CanHaveChildren)
                 .Map(dest => dest.canHaveInnerNodes, src => NotationsElements.CanHaveInnerNodes.Contains(src.Name))
                 .Map(dest => dest.CanHaveBoundaryNodes, src => NotationsElements.CanHaveBoundaryNodes.Contains(src.Name))
-                .Map(dest => dest.IsBoundary, src => BpmnElements.BoundaryNodes.ContainsKey(src.Name) || Uml.UmlComponentsElements.AllBoundaryElements.Contains(src.Name))
+                .Map(dest => dest.IsBoundary, src => BpmnElements.BoundaryNodes.ContainsKey(src.Name) || WelveLia.Shared.Constants.NotationElements.Uml.UmlComponentsElements.AllBoundaryElements.Contains(src.Name))
                 .Map(dest => dest.CanAttachReference, src => NotationsElements.CanAttachReference.Contains(src.Name))
                 .Map(dest => dest.NodeTemplates, src => src.NodeTemplates.Select(v => v.Id))
                 .Map(dest => dest.AvailableMarkers, src => BpmnElements.ELEMENT_MARKERS.GetValueOrDefault(src.Name, Array.Empty<NotationElementMarkerType>()))

@@ -258,8 +258,8 @@ public class RegulationTemplateService(
         }
 
         // Конкретная карта по mapId + branchId — пользователь в экспорте явно выбирает карту.
-        var map = await mapCanvasQueryService.GetMapByIdAsync(mapId, branchId, user, cancellationToken)
-            ?? throw new MapNotFoundException(mapId, branchId);
+        var map = await mapCanvasQueryService.GetCanvasAsync(mapId, branchId, user, cancellationToken)
+            ?? throw new MapNotFoundException(mapId);
 
         // The audit entry is written as Success once both the template and the map are found.
         // Rendering and conversion after this point write no further entry.
@@ -271,12 +271,13 @@ public class RegulationTemplateService(
 
         var exportContext = await BuildMapExportContextAsync(map, template.Content, user, cancellationToken);
 
-        var docx = docxConverter.Convert(
+        var docx = await docxConverter.ConvertAsync(
             template.Content,
+            styleFileBytes,
             exportContext,
             image,
             BuildLocalizedStrings(),
-            styleFileBytes);
+            cancellationToken);
 
         var fileName = BuildExportFileName(map.Title);
 
@@ -311,22 +312,22 @@ public class RegulationTemplateService(
     private ExportLocalizedStrings BuildLocalizedStrings()
     {
         return new ExportLocalizedStrings(
-            renderFailedScreenshot: localizer["Не удалось отрендерить карту процесса: серверный Chromium недоступен."],
-            mapServiceFailed: localizer["Не удалось отрендерить карту процесса при экспорте регламента."],
-            mapImageAlt: localizer["[Карта процесса]"],
-            tocPlaceholder: localizer["Обновите оглавление для отображения содержимого"],
-            stepsTable: BuildStepsTableLocalization());
+            MapRenderBrowserUnavailable: localizer["Не удалось отрендерить карту процесса: серверный Chromium недоступен."],
+            MapRenderFailed: localizer["Не удалось отрендерить карту процесса при экспорте регламента."],
+            EmptyMapPlaceholder: localizer["[Карта процесса]"],
+            TableOfContentsPlaceholder: localizer["Обновите оглавление для отображения содержимого"],
+            StepsTable: BuildStepsTableLocalization());
     }
 
     private StepsTableLocalization BuildStepsTableLocalization()
     {
         var strings = new StepsTableStrings(
-            intermediateEventPrefix: localizer["StepsTable.IntermediateEventPrefix"].Value,
-            startEvent: localizer["StepsTable.StartEvent"].Value,
-            labelSeparator: localizer["StepsTable.LabelSeparator"].Value,
-            boundaryEventCondition: localizer["StepsTable.BoundaryEventCondition"].Value,
-            parallel: localizer["StepsTable.Parallel"].Value,
-            truncationWarning: localizer["StepsTable.TruncationWarning"].Value);
+            IntermediateEventPrefix: localizer["StepsTable.IntermediateEventPrefix"].Value,
+            StartEvent: localizer["StepsTable.StartEvent"].Value,
+            LabelSeparator: localizer["StepsTable.LabelSeparator"].Value,
+            BoundaryEventCondition: localizer["StepsTable.BoundaryEventCondition"].Value,
+            Parallel: localizer["StepsTable.Parallel"].Value,
+            TruncationWarning: localizer["StepsTable.TruncationWarning"].Value);
 
         // Keys are ordinal and case-sensitive; they must match the column keys used by the steps
         // table.

@@ -31,12 +31,6 @@ namespace WelveLia.Shared.Enums
         [Description("Просрочен")]
         Overdue = 10,    // Просрочен
 
-        // States of one branch as BranchApprovalStateResolver reports them to the map view.
-        PendingChanges = 11,
-        PendingApprovedChanges = 12,
-        ApprovedToPublish = 13,
-        ApprovedPretendingToPublish = 14,
-
         // Names the approval state machine and the services use for the states above. Enum
         // ToString picks one name of a value by binary search; in this order it is the one above.
         Approvement = Approval,

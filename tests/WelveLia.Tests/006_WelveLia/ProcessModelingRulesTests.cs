@@ -75,18 +75,18 @@ public class ProcessModelingRulesTests
     }
 
     // The approval state a branch shows: published branches follow their version's approval, drafts
-    // other than the approval's own go to PendingChanges while approval is on.
+    // other than the approval's own go to InEditing while approval is on.
     [Fact]
     public void Branch_approval_state_follows_branch_kind_and_published_version()
     {
         var branch = Guid.NewGuid();
         Assert.Null(BranchApprovalStateResolver.Resolve(false, false, true, ApprovalState.Approval, null, branch, true));
-        Assert.Equal(ApprovalState.ApprovedPretendingToPublish, BranchApprovalStateResolver.Resolve(false, true, true, ApprovalState.Approval, null, branch, true));
-        Assert.Equal(ApprovalState.ApprovedPretendingToPublish, BranchApprovalStateResolver.Resolve(false, true, false, null, null, branch, true));
-        Assert.Equal(ApprovalState.PendingApprovedChanges, BranchApprovalStateResolver.Resolve(false, true, false, ApprovalState.Approval, null, branch, true));
-        Assert.Equal(ApprovalState.ApprovedToPublish, BranchApprovalStateResolver.Resolve(false, true, false, ApprovalState.ApprovedToPublish, null, branch, true));
+        Assert.Equal(ApprovalState.Published, BranchApprovalStateResolver.Resolve(false, true, true, ApprovalState.Approval, null, branch, true));
+        Assert.Equal(ApprovalState.Published, BranchApprovalStateResolver.Resolve(false, true, false, null, null, branch, true));
+        Assert.Equal(ApprovalState.ReadyForPublication, BranchApprovalStateResolver.Resolve(false, true, false, ApprovalState.Approval, null, branch, true));
+        Assert.Equal(ApprovalState.ScheduledPublication, BranchApprovalStateResolver.Resolve(false, true, false, ApprovalState.ScheduledPublication, null, branch, true));
         Assert.Equal(ApprovalState.Approval, BranchApprovalStateResolver.Resolve(true, false, false, ApprovalState.Approval, branch, branch, true));
-        Assert.Equal(ApprovalState.PendingChanges, BranchApprovalStateResolver.Resolve(true, false, false, ApprovalState.Approval, Guid.NewGuid(), branch, true));
+        Assert.Equal(ApprovalState.InEditing, BranchApprovalStateResolver.Resolve(true, false, false, ApprovalState.Approval, Guid.NewGuid(), branch, true));
         Assert.Null(BranchApprovalStateResolver.Resolve(true, false, false, null, null, branch, false));
     }
 

@@ -37,21 +37,21 @@ internal static class BranchApprovalStateResolver
 
             // This flag wins over whatever state the branch already has.
             if (wasPublished)
-                return ApprovalState.ApprovedPretendingToPublish;
+                return ApprovalState.Published;
 
             // These three states are kept as they are.
-            if (currentApprovalState is ApprovalState.PendingApprovedChanges
-                or ApprovalState.ApprovedPretendingToPublish
-                or ApprovalState.ApprovedToPublish)
+            if (currentApprovalState is ApprovalState.ReadyForPublication
+                or ApprovalState.Published
+                or ApprovalState.ScheduledPublication)
             {
                 return currentApprovalState;
             }
 
-            // A branch with no state yet becomes ApprovedPretendingToPublish; any other state
-            // becomes PendingApprovedChanges.
+            // A branch with no state yet becomes Published; any other state becomes
+            // ReadyForPublication.
             return currentApprovalState is null
-                ? ApprovalState.ApprovedPretendingToPublish
-                : ApprovalState.PendingApprovedChanges;
+                ? ApprovalState.Published
+                : ApprovalState.ReadyForPublication;
         }
 
         // A draft that is the approval branch keeps its state. A null approval branch id never
@@ -59,7 +59,7 @@ internal static class BranchApprovalStateResolver
         if (approvalBranchId == branchId)
             return currentApprovalState;
 
-        // Other drafts go to PendingChanges only when approval is enabled; null means no change.
-        return isApprovalEnabled ? ApprovalState.PendingChanges : null;
+        // Other drafts go to InEditing only when approval is enabled; null means no change.
+        return isApprovalEnabled ? ApprovalState.InEditing : null;
     }
 }

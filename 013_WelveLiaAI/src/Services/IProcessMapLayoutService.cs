@@ -3,7 +3,7 @@ using WelveLia.Application.DTOs.ProcessModeling.Map;
 
 namespace WelveLia.AI.Services;
 
-/// <summary>Applies the notation's autolayout to a process map (ProcessMapLayoutService in 006).</summary>
+/// <summary>Lays out an abstract process map in its notation's styles.</summary>
 public interface IProcessMapLayoutService
 {
     Task<MapDto> ApplyLayoutAsync(ProcessMapDto processMap, CancellationToken ct = default);

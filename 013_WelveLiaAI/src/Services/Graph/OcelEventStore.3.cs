@@ -129,9 +129,9 @@ LIMIT {limit:Int32}";
             yield return new ReplayTransition(
                 SourceActivity: reader["source_activity"].ToString() ?? string.Empty,
                 TargetActivity: reader["target_activity"].ToString() ?? string.Empty,
-                Timestamp: ts,
+                TimestampUtc: ts,
                 Weight: Convert.ToInt32(reader["weight"]),
-                SojournMs: sojournMs,
+                DurationMs: sojournMs,
                 CaseId: reader["case_id"].ToString() ?? string.Empty);
         }
     }

@@ -80,7 +80,7 @@ public class EventLogIngestionApiController : ControllerBase
 
 		// Edite rights are checked only after the request passes validation, so a malformed
 		// request gets 400 rather than 403.
-		var hasAccess = await _accessGuard.HasAccessAsync(User, businessProcessId, AccessRole.Edite, cancellationToken);
+		var hasAccess = await _accessGuard.HasAccessAsync(User, businessProcessId, AccessRole.Editor, cancellationToken);
 		if (!hasAccess)
 			return Forbid();
 
@@ -101,7 +101,7 @@ public class EventLogIngestionApiController : ControllerBase
 					file.FileName,
 					mapping,
 					replace,
-					AutoConfigure: true,
+					LaunchDiscovery: true,
 					SourceSystemTag: sourceSystemTag,
 					ProcessName: processName,
 					false),
@@ -149,7 +149,7 @@ public class EventLogIngestionApiController : ControllerBase
 		var hasAccess = await _accessGuard.HasAccessIgnoringLicenseAsync(
 			User,
 			job.BusinessProcessId,
-			AccessRole.Edite,
+			AccessRole.Editor,
 			cancellationToken);
 		if (!hasAccess)
 			return Forbid();

@@ -153,5 +153,15 @@ public enum ConnectionType
     /// <summary>
     /// Прямой поток.
     /// </summary>
-    StraightFlow = 29
+    StraightFlow = 29,
+
+    /// <summary>
+    /// Поток от большего элемента к меньшему.
+    /// </summary>
+    FromBiggerToSmaller = 30,
+
+    /// <summary>
+    /// Поток от меньшего элемента к большему.
+    /// </summary>
+    FromSmallerToBigger = 31
 }

@@ -7,6 +7,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using WelveLia.Application.DTOs.Gpt;
 using WelveLia.Common.Extensions;
+using WelveLia.Extensions;
 using WelveLia.Domain.Gpt.Entities;
 using WelveLia.Infrastructure.Auth.ActionFilters;
 using WelveLia.Infrastructure.Auth.Licence;

@@ -11,6 +11,7 @@ using WelveLia.AI.Services;
 using WelveLia.Application.Exceptions;
 using WelveLia.Domain.Core.AiAssistant;
 using WelveLia.Domain.Core.Settings.Enums;
+using WelveLia.Infrastructure.Ai;
 using WelveLia.Infrastructure.Auth.Licence;
 using WelveLia.InputModels.AiAssistant;
 using WelveLia.Services.AiAssistant;

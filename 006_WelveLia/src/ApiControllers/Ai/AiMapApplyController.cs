@@ -46,7 +46,7 @@ public class AiMapApplyController : ControllerBase
         }
         catch (AiMapApplyException ex)
         {
-            var statusCode = ex.Reason == AiMapApplyFailureReason.ValidationFailed
+            var statusCode = ex.Reason == AiMapApplyRejection.InvalidMap
                 ? StatusCodes.Status400BadRequest
                 : StatusCodes.Status409Conflict;
 

@@ -44,3 +44,9 @@ public sealed record DemoScenarioView(
 public sealed record BusinessProcessCreatedDto(
     BusinessProcess BusinessProcess,
     IngestionJobSnapshot? Job);
+
+/// <summary>Отзыв пользователя об инсайте (POST …/insights/{insightId}/feedback).</summary>
+public sealed record InsightFeedbackInput(WelveLia.AI.Models.CorporateMemoryLearning.FeedbackType Feedback, string? Comment);
+
+/// <summary>Скрытие инсайта с причиной (POST …/insights/{insightId}/dismiss).</summary>
+public sealed record InsightDismissInput(WelveLia.AI.Models.CorporateMemoryLearning.DismissReason Reason, string? Comment);

@@ -18,6 +18,7 @@ using EntityFrameworkCore.Triggered;
 using Microsoft.AspNetCore.Http.Extensions;
 using WelveLia.Services.Interfaces.Core.Identity.Users;
 using WelveLia.Shared.Enums;
+using WelveLia.SerializationTypes.Responses;
 using NLog;
 
 namespace WelveLia.ApiControllers.Ai

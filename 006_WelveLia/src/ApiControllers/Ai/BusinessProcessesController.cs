@@ -195,7 +195,7 @@ public partial class BusinessProcessesController : ControllerBase
         {
             await _ttvMilestoneRecorder.RecordFirstOccurrence(
                 process.Id,
-                Domain.Core.Telemetry.Entities.TtvMilestoneType.ProcessModeled,
+                Domain.Core.Telemetry.Entities.TtvMilestoneType.ReferenceModelAttached,
                 HttpContext.RequestAborted);
         }
         // The owner share is granted only after the process row has been saved.
@@ -335,7 +335,7 @@ public partial class BusinessProcessesController : ControllerBase
         {
             await _ttvMilestoneRecorder.RecordFirstOccurrence(
                 process.Id,
-                Domain.Core.Telemetry.Entities.TtvMilestoneType.ProcessModeled,
+                Domain.Core.Telemetry.Entities.TtvMilestoneType.ReferenceModelAttached,
                 cancellationToken);
         }
 
@@ -582,7 +582,7 @@ public partial class BusinessProcessesController : ControllerBase
         {
             await _ttvMilestoneRecorder.RecordFirstOccurrence(
                 process.Id,
-                Domain.Core.Telemetry.Entities.TtvMilestoneType.ProcessModeled,
+                Domain.Core.Telemetry.Entities.TtvMilestoneType.ReferenceModelAttached,
                 HttpContext.RequestAborted);
         }
 

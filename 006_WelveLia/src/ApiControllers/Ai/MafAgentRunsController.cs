@@ -171,7 +171,7 @@ public sealed class MafAgentRunsController : ControllerBase
             ToolName: entry.ToolName,
             ModelId: entry.ModelId,
             Provider: entry.Provider,
-            PayloadJson: entry.PayloadJson is null ? null : JsonNode.Parse(entry.PayloadJson)
+            Payload: entry.PayloadJson is null ? null : JsonNode.Parse(entry.PayloadJson)
         ));
 
         return Ok(dto);
@@ -260,18 +260,18 @@ internal static class MafAgentRunDtoMapper
     public static AgentRunSummaryDto ToSummary(AgentSessionRecord record) => new(
         Id: record.Id,
         BusinessProcessId: record.BusinessProcessId,
-        AgentId: record.AgentId,
+        SkillId: record.AgentId,
         EntryPoint: record.EntryPoint,
-        ParentSessionId: record.ParentSessionId,
+        ParentRunId: record.ParentSessionId,
         Depth: record.Depth,
         Status: record.Status,
-        LifecycleState: null,
+        CurrentPhase: null,
         StartedAt: record.StartedAt,
         CompletedAt: record.CompletedAt,
         DurationMs: record.DurationMs,
         IterationsCount: record.IterationsCount,
         ToolCallsCount: record.ToolCallsCount,
-        FinalNarrative: SummarizeNarrative(record.FinalText));
+        NarrativeSummary: SummarizeNarrative(record.FinalText));
 
     /// <summary>
     /// CreatedAt is filled from StartedAt. LifecycleTraceJson passes SessionJson through as a raw
@@ -281,24 +281,24 @@ internal static class MafAgentRunDtoMapper
         Id: record.Id,
         BusinessProcessId: record.BusinessProcessId,
         ActorUserId: record.ActorUserId,
-        AgentId: record.AgentId,
+        SkillId: record.AgentId,
         EntryPoint: record.EntryPoint,
         IdempotencyToken: record.IdempotencyToken,
-        ParentSessionId: record.ParentSessionId,
+        ParentRunId: record.ParentSessionId,
         Depth: record.Depth,
         Status: record.Status,
-        LifecycleState: null,
-        LifecycleTraceJson: record.SessionJson,
-        LifecycleResultJson: BuildOutcomeJson(record.FinalText),
-        LastError: record.Error,
-        CreatedAt: record.StartedAt,
+        CurrentPhase: null,
+        ScratchpadJson: record.SessionJson,
+        OutcomeJson: BuildOutcomeJson(record.FinalText),
+        Error: record.Error,
+        StartedAt: record.StartedAt,
         UpdatedAt: record.UpdatedAt,
         CompletedAt: record.CompletedAt,
         DurationMs: record.DurationMs,
-        InputTokens: record.LlmInputTokens,
-        OutputTokens: record.LlmOutputTokens,
-        CacheReadTokens: record.LlmCacheReadTokens,
-        CacheWriteTokens: record.LlmCacheWriteTokens,
+        LlmInputTokens: record.LlmInputTokens,
+        LlmOutputTokens: record.LlmOutputTokens,
+        LlmCacheReadTokens: record.LlmCacheReadTokens,
+        LlmCacheWriteTokens: record.LlmCacheWriteTokens,
         IterationsCount: record.IterationsCount,
         ToolCallsCount: record.ToolCallsCount,
         ModelId: record.ModelId,

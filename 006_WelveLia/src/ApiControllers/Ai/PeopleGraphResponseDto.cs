@@ -63,7 +63,7 @@ public static class PeopleGraphResponseMapper
             PrimaryRole: node.PrimaryRole,
             OtherRolesCount: node.OtherRolesCount,
             RoleAmbiguous: node.RoleAmbiguous,
-            HasUnknownRole: hasMutableCaseKey);
+            IsUnknownRoleBucket: hasMutableCaseKey);
     }
 
     private static string NormalizeKey(string key)

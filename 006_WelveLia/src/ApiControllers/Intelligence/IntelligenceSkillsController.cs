@@ -95,9 +95,9 @@ public sealed class IntelligenceSkillsController(ISkillRegistry skillRegistry) :
     /// </summary>
     private static string GetCategoryLabel(SkillCategory category) => category switch
     {
-        SkillCategory.Configure => "Настройка",
-        SkillCategory.Analyze => "Анализ",
-        SkillCategory.ActMonitor => "Мониторинг и действия",
+        SkillCategory.Setup => "Настройка",
+        SkillCategory.Analysis => "Анализ",
+        SkillCategory.Monitoring => "Мониторинг и действия",
         _ => category.ToString()
     };
 }

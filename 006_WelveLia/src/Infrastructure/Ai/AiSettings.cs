@@ -31,4 +31,25 @@ public sealed class EmbeddingsSettings
 
 public sealed class CompletionSettings
 {
+    public string? Provider { get; set; }
+    public string? Endpoint { get; set; }
+    public string? ModelId { get; set; }
+    public string? ApiKey { get; set; }
+    public int? MaxOutputTokens { get; set; }
+}
+
+public sealed class EmbeddingSettings
+{
+    public string? Provider { get; set; }
+    public string? Endpoint { get; set; }
+    public string? ModelId { get; set; }
+    public string? ApiKey { get; set; }
+}
+
+/// <summary>The AI assistant's settings as the settings API shows them.</summary>
+public sealed class AiAssistantSettings
+{
+    public bool Enabled { get; set; }
+    public CompletionSettings Completion { get; set; } = new();
+    public EmbeddingSettings Embedding { get; set; } = new();
 }

@@ -57,7 +57,8 @@ public class ProcessMapAiService : IProcessMapAiService
                 notation,
                 (byte)Math.Max(1, item.Level),
                 user.Id,
-                cancellationToken: cancellationToken,
+                null,
+                ct: cancellationToken,
                 parentMapId: parentMapId);
             createdMapIds[item.Id] = branchMapId;
 
@@ -122,7 +123,7 @@ public class ProcessMapAiService : IProcessMapAiService
                 ConnectorId = Guid.NewGuid(),
                 FromNodeId = aiConnector.FromNodeId,
                 ToNodeId = aiConnector.ToNodeId,
-                Type = ConnectionType.Smooth,
+                Type = ConnectionType.Default,
                 SourceAnchor = ConnectorAnchors.FromLegacyHandle(0),
                 TargetAnchor = ConnectorAnchors.FromLegacyHandle(2),
                 Label = aiConnector.Text
@@ -142,7 +143,7 @@ public class ProcessMapAiService : IProcessMapAiService
             mapId,
             branchId,
             actions,
-            cancellationToken: cancellationToken);
+            ct: cancellationToken);
     }
 
     /// <summary>

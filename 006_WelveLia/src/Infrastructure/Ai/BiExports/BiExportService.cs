@@ -29,6 +29,42 @@ public sealed class BiExportService(
         return exists ? await ViewAsync(businessProcessId, cancellationToken) : null;
     }
 
+    /// <summary>
+    /// Queues a (re)generation: the process keeps its one export row and its number; a new row takes
+    /// the next number of the tenant. An export already Pending or Processing is not queued twice.
+    /// </summary>
+    public async Task<BiExportRequestResult> RequestAsync(Guid businessProcessId, Guid actorUserId, CancellationToken cancellationToken)
+    {
+        if (!await aiDbContext.BusinessProcesses.AnyAsync(process => process.Id == businessProcessId, cancellationToken))
+            return new BiExportRequestResult(BiExportRequestOutcome.ProcessNotFound, BiExportView.NotGenerated);
+
+        if (!await sources.AnyAsync(businessProcessId, cancellationToken))
+            return new BiExportRequestResult(BiExportRequestOutcome.NoSources, (await ViewAsync(businessProcessId, cancellationToken))!);
+
+        var export = await aiDbContext.BiExports.FirstOrDefaultAsync(item => item.BusinessProcessId == businessProcessId, cancellationToken);
+        if (export is null)
+        {
+            var last = await aiDbContext.BiExports.MaxAsync(item => (long?)item.Number, cancellationToken) ?? 0;
+            export = new BiExport { BusinessProcessId = businessProcessId, Number = last + 1 };
+            aiDbContext.BiExports.Add(export);
+        }
+        else if (export.Status is BiExportStatus.Pending or BiExportStatus.Processing)
+        {
+            return new BiExportRequestResult(BiExportRequestOutcome.Accepted, (await ViewAsync(businessProcessId, cancellationToken))!);
+        }
+
+        export.Status = BiExportStatus.Pending;
+        export.ErrorCode = null;
+        export.RequestedByUserId = actorUserId;
+        export.QueuedAt = clock.UtcNow;
+        export.StartedAt = null;
+        export.CompletedAt = null;
+        await aiDbContext.SaveChangesAsync(cancellationToken);
+        scheduler.EnqueueGeneration(export.Id);
+
+        return new BiExportRequestResult(BiExportRequestOutcome.Accepted, (await ViewAsync(businessProcessId, cancellationToken))!);
+    }
+
     public async Task DeleteAsync(Guid businessProcessId, Guid actorUserId, CancellationToken cancellationToken)
     {
         var export = await aiDbContext.BiExports.AsNoTracking()

@@ -83,7 +83,7 @@ public sealed class AutoBpmnFromLensService : IAutoBpmnFromLensService
             var traces = await ocelEventStore.GetLensTracesAsync(
                 businessProcessId, effectiveType, FullRangeFrom, FullRangeTo,
                 PeriodScopeMode.Calendar, LensReadLimit,
-                includeRelationships: false, cancellationToken);
+                includeAttributes: false, cancellationToken);
 
             if (traces.Count == 0)
             {
@@ -105,7 +105,7 @@ public sealed class AutoBpmnFromLensService : IAutoBpmnFromLensService
             // A zero or negative threshold passes null, so Inductive Miner runs with its own
             // default options. Only a positive threshold builds custom options.
             var options = noiseThreshold > 0
-                ? new InductiveMinerOptions(noiseThreshold, MinPathFrequency: 1)
+                ? new InductiveMinerOptions(noiseThreshold, MinActivityFrequency: 1)
                 : null;
             var discovered = discoveryService.DiscoverWithInductiveMiner(aggregates, options);
 
@@ -144,9 +144,9 @@ public sealed class AutoBpmnFromLensService : IAutoBpmnFromLensService
 
             // Milestones are recorded only after the new map is bound.
             await ttvMilestoneRecorder.RecordFirstOccurrence(
-                businessProcessId, TtvMilestoneType.FirstMapLinked, cancellationToken);
+                businessProcessId, TtvMilestoneType.ReferenceModelAttached, cancellationToken);
             await ttvMilestoneRecorder.RecordFirstOccurrence(
-                businessProcessId, TtvMilestoneType.FirstReferenceMapBuilt, cancellationToken);
+                businessProcessId, TtvMilestoneType.StudioDiagramCreated, cancellationToken);
 
             var activities = bpmnGraph.Nodes.Count(node => BpmnGraphTypeMapper.IsActivity(node.Type));
             var gateways = bpmnGraph.Nodes.Count(node =>

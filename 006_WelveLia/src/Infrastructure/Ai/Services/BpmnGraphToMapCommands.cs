@@ -102,7 +102,7 @@ public static class BpmnGraphToMapCommands
                 ConnectorId = Guid.NewGuid(),
                 FromNodeId = fromId,
                 ToNodeId = toId,
-                Type = ConnectionType.Line,
+                Type = ConnectionType.Default,
                 // Якорь по умолчанию для обоих концов связи
                 SourceAnchor = DefaultAnchor,
                 TargetAnchor = DefaultAnchor
@@ -182,7 +182,7 @@ public static class BpmnGraphToMapCommands
                 ConnectorId = connector.Id,
                 FromNodeId = connector.Source,
                 ToNodeId = connector.Target,
-                Type = connector.Data?.ConnectionType ?? ConnectionType.Line,
+                Type = connector.Data?.ConnectionType ?? ConnectionType.Default,
                 // Без якорей в карте — якорь по умолчанию
                 SourceAnchor = connector.Data?.SourceAnchor ?? DefaultAnchor,
                 TargetAnchor = connector.Data?.TargetAnchor ?? DefaultAnchor,

@@ -418,9 +418,9 @@ public class ProcessMapService : IProcessMapService
     }
 
     /// <summary>
-    /// Unspecified and both size-directed connection types count as sequence flow; connectors of
+    /// The plain (Default) and both size-directed connection types count as sequence flow; connectors of
     /// any other type are dropped from the resolved map.
     /// </summary>
     private static bool IsSequenceFlow(ConnectionType type) =>
-        type is ConnectionType.Unspecified or ConnectionType.FromBiggerToSmaller or ConnectionType.FromSmallerToBigger;
+        type is ConnectionType.Default or ConnectionType.FromBiggerToSmaller or ConnectionType.FromSmallerToBigger;
 }

@@ -132,8 +132,8 @@ public partial class BusinessProcessesController : ControllerBase
                 await _context.SaveChangesAsync(cancellationToken);
 
                 // TTV-вехи: создание карты и её публикация.
-                await _ttv.RecordFirstOccurrence(record.Id, TtvMilestoneType.CreationToMapDay1, cancellationToken);
-                await _ttv.RecordFirstOccurrence(record.Id, TtvMilestoneType.DraftToPublishedDay1, cancellationToken);
+                await _ttv.RecordFirstOccurrence(record.Id, TtvMilestoneType.StudioDiagramCreated, cancellationToken);
+                await _ttv.RecordFirstOccurrence(record.Id, TtvMilestoneType.ReferenceModelAttached, cancellationToken);
             }
             catch (Exception exception)
             {

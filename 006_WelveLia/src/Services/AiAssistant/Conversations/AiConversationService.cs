@@ -62,9 +62,9 @@ public sealed class AiConversationService
             return new AiConversationTurn(
                 request,
                 session.ActiveLeafMessageId,
-                ParentMessageId: null,
-                ShouldPersist: false,
-                EffectiveActiveLeafId: session.ActiveLeafMessageId);
+                ParentLeafId: null,
+                HasNewQuestion: false,
+                ExpectedActiveLeafId: session.ActiveLeafMessageId);
         }
 
         var questionId = request.UserMessageId ?? Guid.NewGuid();
@@ -96,8 +96,8 @@ public sealed class AiConversationService
             request,
             questionId,
             parentMessageId,
-            ShouldPersist: true,
-            EffectiveActiveLeafId: questionId);
+            HasNewQuestion: true,
+            ExpectedActiveLeafId: questionId);
     }
 
     public async Task CompleteAsync(
@@ -118,7 +118,7 @@ public sealed class AiConversationService
             Id = answerId,
             SessionId = sessionId,
             ParentMessageId = leafId,
-            Role = AuthorRole.Answer,
+            Role = AuthorRole.Assistant,
             Message = text,
             BlocksJson = blocksJson,
             CreatedOn = DateTime.UtcNow
@@ -272,9 +272,9 @@ public sealed class AiConversationService
         return new AiConversationTurn(
             request,
             question.Id,
-            ParentMessageId: null,
-            ShouldPersist: false,
-            EffectiveActiveLeafId: session.ActiveLeafMessageId);
+            ParentLeafId: null,
+            HasNewQuestion: false,
+            ExpectedActiveLeafId: session.ActiveLeafMessageId);
     }
 
     private async Task<AiConversationTurn> PrepareRegenerationAsync(
@@ -291,7 +291,7 @@ public sealed class AiConversationService
             item => item.Id == answerId
                 && item.SessionId == sessionId,
             ct);
-        if (answer is null || answer.Role != AuthorRole.Answer || answer.ParentMessageId is null)
+        if (answer is null || answer.Role != AuthorRole.Assistant || answer.ParentMessageId is null)
             throw new ArgumentException("This message cannot be regenerated.");
 
         var nodes = await LoadTreeAsync(sessionId, ct);
@@ -320,9 +320,9 @@ public sealed class AiConversationService
         return new AiConversationTurn(
             storedRequest,
             question.Id,
-            ParentMessageId: null,
-            ShouldPersist: false,
-            EffectiveActiveLeafId: session.ActiveLeafMessageId);
+            ParentLeafId: null,
+            HasNewQuestion: false,
+            ExpectedActiveLeafId: session.ActiveLeafMessageId);
     }
 
     private Task<List<AiMessageNode>> LoadTreeAsync(Guid sessionId, CancellationToken ct)

@@ -91,7 +91,7 @@ public sealed class AiMapApplyService(
                 );
                 return [.. built.Commands];
             },
-            alwaysPersistCommands: true,
+            useHotLayer: true,
             ct
         );
 

@@ -92,10 +92,10 @@ internal static class AiMapCommandsBuilder
                 .Select(node => new AiMapValidationError(AiMapValidationErrorCode.ParentCycle, node.Id)));
         }
 
-        // A notation absent from the connector catalog accepts only SingleArrow.
+        // A notation absent from the connector catalog accepts only the plain (Default) connection.
         HashSet<ConnectionType> supportedConnections = Notations.Connectors.TryGetValue(notation, out var connectors)
-            ? connectors.Select(connector => connector.Type).ToHashSet()
-            : [ConnectionType.SingleArrow];
+            ? connectors.Select(connector => connector.type).ToHashSet()
+            : [ConnectionType.Default];
 
         HashSet<string> connectorIds = new(StringComparer.Ordinal);
         foreach (var connector in request.Connectors)
@@ -176,7 +176,7 @@ internal static class AiMapCommandsBuilder
 
             // Waypoints get the same offset as root nodes and are indexed by list position; an
             // empty list is sent as null.
-            IReadOnlyList<ConnectorWaypoint>? waypoints = connector.Waypoints is { Count: > 0 } points
+            List<ConnectorWaypoint>? waypoints = connector.Waypoints is { Count: > 0 } points
                 ? points.Select((point, index) => new ConnectorWaypoint(point.X + offsetX, point.Y + offsetY, (byte)index)).ToList()
                 : null;
 

@@ -261,7 +261,7 @@ namespace WelveLia.Infrastructure.Ai.Services.ImageExtraction
                             {
                                 bytes = png;
                             }
-                            else if (pdfImage.RawBytes.Count > 0)
+                            else if (pdfImage.RawBytes.Length > 0)
                             {
                                 bytes = pdfImage.RawBytes.ToArray();
                             }

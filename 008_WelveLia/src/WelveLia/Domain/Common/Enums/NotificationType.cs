@@ -46,5 +46,9 @@ public enum NotificationType
     /// <summary>
     /// Process Comparison Complete
     /// </summary>
-    ProcessComparison = 13
+    ProcessComparison = 13,
+    /// <summary>
+    /// AI monitoring directive (comparison monitoring notice)
+    /// </summary>
+    AiMonitoringDirectiveNotification = 14
 }

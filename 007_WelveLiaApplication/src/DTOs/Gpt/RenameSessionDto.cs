@@ -1,0 +1,3 @@
+namespace WelveLia.Application.DTOs.Gpt;
+
+public record RenameSessionDto(Guid SessionId, string NewName);

@@ -1,3 +1,4 @@
+global using LdapHelper = WelveLia.Helpers.ADHelper; // the LDAP code names ADHelper so
 using WelveLia.Infrastructure.Identity;
 using WelveLia.SerializationTypes;
 using System.Text;
@@ -7,6 +8,19 @@ namespace WelveLia.Helpers;
 
 public static class ADHelper
 {
+    /// <summary>Escapes a value for an LDAP search filter (RFC 4515): \ * ( ) and NUL.</summary>
+    public static string EscapeLdapString(string value)
+    {
+        var sb = new StringBuilder();
+        foreach (var c in value ?? "")
+            sb.Append(c switch { '\\' => @"\5c", '*' => @"\2a", '(' => @"\28", ')' => @"\29", '\0' => @"\00", _ => c.ToString() });
+        return sb.ToString();
+    }
+
+    /// <summary>Puts a bare filter in parentheses so it can be joined into (&amp;...); empty stays empty.</summary>
+    public static string WrapLdapFilter(string filter) =>
+        string.IsNullOrWhiteSpace(filter) || filter.TrimStart().StartsWith('(') ? filter?.Trim() ?? "" : $"({filter.Trim()})";
+
     public sealed class ActiveDirectoryData
     {
         public string? Id { get; set; }

@@ -1,6 +1,7 @@
 using Hangfire;
 
 using Microsoft.AspNetCore.Identity;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Microsoft.IdentityModel.Tokens;
@@ -222,7 +223,7 @@ namespace WelveLia.Services
             var logArguments = new SecurityLogArguments<SecurityLoggableAction>
             {
                 Action = SecurityLoggableAction.Error,
-                ActionResult = AuditOperationResult.Fail,
+                ActionResult = AuditOperationResult.Failed,
                 Subject = AuditSubject.System,
                 Payload = new { user.UserName },
                 Message = message
@@ -251,7 +252,7 @@ namespace WelveLia.Services
 
         private List<string> FilterPermissionsByMissingLicense(List<string> permissions)
         {
-            return permissions.Where(x => x.Contains("." + AllowOperationType.View)).ToList();
+            return permissions.Where(x => x.Contains("." + AllowOperationType.Read)).ToList();
         }
 
         private async Task<string> GetEncodedJwtSecurityToken(ApplicationUser user, int lifetimeInMinutes,

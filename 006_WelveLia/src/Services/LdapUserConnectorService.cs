@@ -14,6 +14,7 @@ using WelveLia.Services.Core.Identity;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Infrastructure.Identity.UserCrud;
 using WelveLia.Helpers;
+using WelveLia.Infrastructure.Auth.Ldap;
 using WelveLia.Services.Interfaces.Core.Identity;
 using WelveLia.Services.Interfaces.Audit;
 using WelveLia.Shared;
@@ -33,7 +34,8 @@ public sealed class LdapUserConnectorService(
 	ISecurityAuditService securityAuditService,
 	IStringLocalizer<SharedResource> localizer,
     IUserCrudService userCrudService,
-	IAccessPolicyService accessPolicyService
+	IAccessPolicyService accessPolicyService,
+	ILdapProvider ldapProvider
 ) : IUserConnectorService<LdapUserConnectorDTO>
 {
 	private readonly PSDatabaseContext dbContext = dbContext;
@@ -42,6 +44,9 @@ public sealed class LdapUserConnectorService(
 	private readonly IStringLocalizer<SharedResource> localizer = localizer;
     private readonly IUserCrudService userCrudService = userCrudService;
     private readonly IAccessPolicyService accessPolicyService = accessPolicyService;
+
+	public Task<IOperationResult> CheckConnectionAsync(LdapUserConnectorDTO settings, CancellationToken cToken = default)
+		=> ldapProvider.CheckConnectionAsync(settings, cToken);
 
 	#region Default
 

@@ -1,4 +1,5 @@
 using System.DirectoryServices.Protocols;
+using SearchOption = System.DirectoryServices.Protocols.SearchOption;
 using System.Runtime.CompilerServices;
 using Microsoft.Extensions.Logging;
 using WelveLia.Infrastructure.Auth.Ldap;

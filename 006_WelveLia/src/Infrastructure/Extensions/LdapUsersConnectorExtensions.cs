@@ -55,12 +55,12 @@ public static class LdapUsersConnectorExtensions
     public static IOperationResult<LdapConnection> Connect(this LdapUserConnectorDTO ldapConnector, NetworkCredential credentials, ILogger logger)
     {
         var connResult = ldapConnector.Connect(logger);
-        if (connResult.Status == StatusOperation.Error)
+        if (connResult.Status == StatusOperation.Exception)
             return connResult;
 
         // Bind logs its own failure. Only the exception is passed on.
         var bindOperation = connResult.Result.Bind(ldapConnector.BindType, credentials, logger);
-        if (bindOperation.Status == StatusOperation.Error)
+        if (bindOperation.Status == StatusOperation.Exception)
             return OperationResult.Error<LdapConnection>(bindOperation.Exception!);
 
         return connResult;

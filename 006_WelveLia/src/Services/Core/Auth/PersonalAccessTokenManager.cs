@@ -131,8 +131,8 @@ namespace WelveLia.Services.Core.Auth
             // is zero.
             SecurityLogArguments<SecurityLoggableAction> infoArguments = new()
             {
-                Action = SecurityLoggableAction.PersonalAccessTokenExpired,
-                ActionResult = AuditOperationResult.Successful,
+                Action = SecurityLoggableAction.PersonalAccessTokensRevoked,
+                ActionResult = AuditOperationResult.Success,
                 Subject = AuditSubject.System,
                 Resource = nameof(PersonalAccessToken),
                 CurrentValue = new { Status = "Expired" },

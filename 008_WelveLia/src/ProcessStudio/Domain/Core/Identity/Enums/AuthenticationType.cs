@@ -10,5 +10,6 @@ namespace WelveLia.Domain.Core.Identity.Enums
         Negotiate = 2,
         OpenId = 3,
         OAuth2 = 4,
+        Saml2 = 5,
     }
 }

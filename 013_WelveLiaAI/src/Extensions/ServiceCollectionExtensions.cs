@@ -55,6 +55,7 @@ using WelveLia.AI.Services.Operator;
 using WelveLia.AI.Tools;
 using WelveLia.AI.Workflows;
 using WelveLia.Domain.Identity.Configuration;
+using AgentRunContext = WelveLia.AI.Services.Intelligence.Maf.AgentRunContext;
 
 namespace WelveLia.AI.Extensions;
 

@@ -21,8 +21,8 @@ public sealed class IngestionJobClaimer(AiDbContext dbContext)
 
     /// <summary>
     /// Finds the next queued upload job and claims it. Ordering is
-    /// <c>CreatedAt</c> then <c>UploadSequence</c>: wall-clock ties fall back
-    /// to upload order, so processing order matches seeding order.
+    /// <c>CreatedAt</c> then <c>Id</c>: wall-clock ties fall back
+    /// to id order, so the order is stable.
     /// </summary>
     public async Task<Guid?> TryClaimNextAsync(CancellationToken cancellationToken)
     {
@@ -33,7 +33,7 @@ public sealed class IngestionJobClaimer(AiDbContext dbContext)
             .Where(job => job.Status == IngestionStatus.Queued
                           && UploadSources.Contains(job.Source))
             .OrderBy(job => job.CreatedAt)
-            .ThenBy(job => job.UploadSequence)
+            .ThenBy(job => job.Id)
             .Select(job => job.Id)
             .Take(128)
             .ToListAsync(cancellationToken);

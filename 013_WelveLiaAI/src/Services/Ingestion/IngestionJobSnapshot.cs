@@ -29,6 +29,10 @@ public sealed record IngestionJobSnapshot(
     Guid? DiscoveryContextId,
     bool AlreadyIngested)
 {
+    /// <summary>Statuses of a job that is still to run or running; other statuses are final.</summary>
+    public static readonly IReadOnlySet<IngestionStatus> ActiveStatuses = new HashSet<IngestionStatus>
+        { IngestionStatus.Pending, IngestionStatus.Queued, IngestionStatus.Processing, IngestionStatus.Running };
+
     /// <summary>True when the job reached the Done stage without failing or being cancelled.</summary>
     public bool IsSuccess => Stage == nameof(IngestionStage.Done)
         && Status is not (nameof(IngestionJobStatus.Failed) or nameof(IngestionJobStatus.Cancelled));

@@ -21,7 +21,8 @@ public enum DirectiveStatus
 public enum DirectiveSource
 {
     Personal,
-    SharedWithTeam
+    SharedWithTeam,
+    AiGenerated
 }
 
 /// <summary>

@@ -137,3 +137,10 @@ public class PigInsightSnapshot
 
     public PigInsight Insight { get; set; } = null!;
 }
+
+/// <summary>Values of <see cref="PigInsight.Status"/>.</summary>
+public static class InsightStatuses
+{
+    public const string Active = "Active";
+    public const string Resolved = "Resolved";
+}

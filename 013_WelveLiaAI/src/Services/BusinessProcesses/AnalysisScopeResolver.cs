@@ -20,7 +20,7 @@ public sealed class AnalysisScopeResolver(AiDbContext dbContext) : IAnalysisScop
             await dbContext.BusinessProcesses
                 .AsNoTracking()
                 .Where(process => process.Id == businessProcessId)
-                .Select(process => process.DefaultWindowDays)
+                .Select(process => (int?)process.DefaultWindowDays)
                 .FirstOrDefaultAsync(cancellationToken) ?? 30);
 
         // Only runs that recorded a span end count. The latest-started one wins, even if an older

@@ -134,7 +134,7 @@ public sealed class BusinessProcessNarrativeService
         // Pending directives are counted regardless of the window.
         var pendingDirectives = await dbContext.PigDirectives
             .CountAsync(directive => directive.BusinessProcessId == businessProcessId
-                && (int)directive.Status == (int)PigDirectiveStatus.Pending, cancellationToken);
+                && (int)directive.Status == (int)DirectiveStatus.Proposed, cancellationToken);
 
         // Null when no drift report falls inside the window; the prompt and fallback then omit the
         // drift line.

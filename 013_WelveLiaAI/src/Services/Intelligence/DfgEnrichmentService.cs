@@ -28,8 +28,8 @@ public sealed class DfgEnrichmentService : IDfgEnrichmentService
     private static readonly IReadOnlyDictionary<string, ConformanceElementStatus> DeviationTypeMap =
         new Dictionary<string, ConformanceElementStatus>(StringComparer.OrdinalIgnoreCase)
         {
-            ["missing"] = ConformanceElementStatus.Missing,
-            ["unexpected"] = ConformanceElementStatus.Wrong,
+            ["missing"] = ConformanceElementStatus.Skip,
+            ["unexpected"] = ConformanceElementStatus.Extra,
             ["order-violation"] = ConformanceElementStatus.OrderViolation,
         };
 
@@ -437,7 +437,7 @@ public sealed class DfgEnrichmentService : IDfgEnrichmentService
 
             // Missing deviations point at the expected activity, since the actual one is absent.
             // Other kinds point at the activity that occurred.
-            string? target = status == ConformanceElementStatus.Missing
+            string? target = status == ConformanceElementStatus.Skip
                 ? deviation.ExpectedActivity
                 : deviation.ActualActivity;
 

@@ -63,9 +63,9 @@ public sealed class CalibrationProbeEvaluator
     /// <param name="totalScore">Sum of individual probe scores.</param>
     /// <returns>Corresponding <see cref="PmKnowledgeTier"/>.</returns>
     public static PmKnowledgeTier DetermineTier(int totalScore) =>
-        totalScore >= 12 ? PmKnowledgeTier.Tier3_Expert :
-        totalScore >= 6 ? PmKnowledgeTier.Tier2_Capable :
-        PmKnowledgeTier.Tier1_Basic;
+        totalScore >= 12 ? PmKnowledgeTier.Tier3 :
+        totalScore >= 6 ? PmKnowledgeTier.Tier2 :
+        PmKnowledgeTier.Tier1;
 
     /// <summary>
     /// Returns the loaded calibration probes.

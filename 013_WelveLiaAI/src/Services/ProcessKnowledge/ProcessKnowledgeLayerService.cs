@@ -34,9 +34,9 @@ public sealed class ProcessKnowledgeLayerService : IProcessKnowledgeLayerService
     /// </summary>
     public string GetPromptFragment(PmKnowledgeTier tier) => tier switch
     {
-        PmKnowledgeTier.Tier3_Expert => _tier3Fragment,
-        PmKnowledgeTier.Tier2_Capable => _tier2Fragment,
-        PmKnowledgeTier.Tier1_Basic => _tier1Fragment,
+        PmKnowledgeTier.Tier3 => _tier3Fragment,
+        PmKnowledgeTier.Tier2 => _tier2Fragment,
+        PmKnowledgeTier.Tier1 => _tier1Fragment,
         _ => _tier3Fragment
     };
 

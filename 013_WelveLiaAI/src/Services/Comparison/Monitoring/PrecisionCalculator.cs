@@ -27,8 +27,8 @@ public sealed class PrecisionCalculator
         IReadOnlyList<AlignedVariant> aligned,
         CancellationToken cancellationToken = default)
     {
-        var inputPlaces = PetriNetSemantics.BuildPlaceIndex(model, ArcDirection.Input);
-        var outputPlaces = PetriNetSemantics.BuildPlaceIndex(model, ArcDirection.Output);
+        var inputPlaces = PetriNetSemantics.BuildPlaceIndex(model, ArcDirection.PlaceToTransition);
+        var outputPlaces = PetriNetSemantics.BuildPlaceIndex(model, ArcDirection.TransitionToPlace);
         var transitions = model.Transitions.ToDictionary(transition => transition.Id);
         var enabledTotals = new Dictionary<string, HashSet<string>>();
         var allowedTotals = new Dictionary<string, HashSet<string>>();

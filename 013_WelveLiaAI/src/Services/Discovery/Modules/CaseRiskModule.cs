@@ -74,7 +74,7 @@ public sealed class CaseRiskModule(
             TraceCompletenessKind kind = completenessByCase.GetValueOrDefault(trace.CaseId);
             if (kind is TraceCompletenessKind.Complete)
                 reference.Add(trace);
-            else if (kind is TraceCompletenessKind.Running or TraceCompletenessKind.IncompleteRunning)
+            else if (kind is TraceCompletenessKind.RightCensored or TraceCompletenessKind.BothEnds)
                 running.Add(trace);
         }
 

@@ -118,7 +118,7 @@ public sealed class MafObservabilityTools
             cancellationToken);
 
         int activeDirectives = await _dbContext.PigDirectives.CountAsync(
-            directive => directive.BusinessProcessId == bpId && directive.Status == PigDirectiveStatus.Active,
+            directive => directive.BusinessProcessId == bpId && directive.Status == DirectiveStatus.Active,
             cancellationToken);
 
         int activeRules = await _dbContext.ComparisonRules.CountAsync(

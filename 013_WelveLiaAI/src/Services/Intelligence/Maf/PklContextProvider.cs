@@ -91,7 +91,7 @@ public sealed class PklContextProvider : AIContextProvider
 
         var directives = await _dbContext.PigDirectives
             .AsNoTracking()
-            .Where(directive => directive.BusinessProcessId == bpId && directive.Status == WelveLia.AI.Models.Graph.PigDirectiveStatus.Active)
+            .Where(directive => directive.BusinessProcessId == bpId && directive.Status == WelveLia.AI.Models.Graph.DirectiveStatus.Active)
             .OrderByDescending(directive => directive.UpdatedAt)
             .Take(ActiveDirectivesLimit)
             .Select(directive => new { directive.Name, directive.Description })

@@ -129,8 +129,8 @@ public sealed class AnalyticalMapSearchTool
             text.Append(hit.MatchKind switch
             {
                 MapSearchMatchKind.Title => " — совпадение по названию",
-                MapSearchMatchKind.Node => " — совпадение по шагам карты",
-                MapSearchMatchKind.TitleAndNode => " — совпадение по названию и шагам",
+                MapSearchMatchKind.NodeLabel => " — совпадение по шагам карты",
+                MapSearchMatchKind.Mixed => " — совпадение по названию и шагам",
                 _ => string.Empty
             });
             text.AppendLine();

@@ -11,6 +11,7 @@ public enum PMLicenseTypes
     AI, AITip, ProAIHPT, HPTHero, ProHPTHero, HPTMaster, HPTRobot, HPTMonitorLight, HPTMonitorDark,
     MonitorPro, MonitorProPlus, ByCountProcessingExecution, PmfmManyFix, PmmmManyFix, OneTip, Academy,
     OneCExpert, OneCExpertPro, TipBase, TipBasePro, TipExpert, TipExpertPro, TipMaster, TipMasterPro,
+    Observer, Performer, Robot, ProcessArchitect,
 }
 
 /// <summary>

@@ -32,3 +32,13 @@ public static class LicenseHandler
 /// Thrown when a licence file's password is wrong or missing.
 /// </summary>
 public class PasswordException(string? message = null) : Exception(message);
+
+public static class LicenseFileReader
+{
+    /// <summary>
+    /// Stand-in for the library's licence-file reader: it cannot check a signature, so it reads no
+    /// file and always throws.
+    /// </summary>
+    public static dynamic DeserializeLicenseFile(this string licenseText) =>
+        throw new InvalidDataException("The licence file cannot be verified.");
+}

@@ -13,4 +13,8 @@ public static class NamingHelper
                 return (TEnum)field.GetValue(null)!;
         return default;
     }
+
+    /// <summary>The member's [Description], or its name when it has none.</summary>
+    public static string GetEnumDescriptionOrName(this Enum value) =>
+        value.GetType().GetField(value.ToString())?.GetCustomAttribute<DescriptionAttribute>()?.Description ?? value.ToString();
 }

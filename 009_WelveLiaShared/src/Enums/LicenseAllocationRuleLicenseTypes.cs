@@ -27,4 +27,12 @@ public enum LicenseAllocationRuleLicenseTypes
     /// BASE лицензия конкурентной фиксации пользователям
     /// </summary>
     ConcurrentBase = 8,
+
+    /// <summary>
+    /// Лицензии по ролям: ProcessArchitect, Observer, Performer, Robot
+    /// </summary>
+    Enterprise = 16,
+    Personal = 32,
+    Professional = 64,
+    Robot = 128,
 }

@@ -87,7 +87,7 @@ public sealed class AiChatActivityService
                 .AsNoTracking()
                 .AnyAsync(m => m.Id == responseId
                     && m.SessionId == sessionId
-                    && m.Role == AiMessageRole.Assistant
+                    && m.Role == AuthorRole.Assistant
                     && m.DeletedOn == null, ct);
 
             if (!responseSaved)
@@ -155,7 +155,7 @@ public sealed class AiChatActivityService
                     || !await _db.AiSessionMessages.AsNoTracking()
                         .AnyAsync(message => message.Id == responseId
                             && message.SessionId == sessionId
-                            && message.Role == AiMessageRole.Assistant
+                            && message.Role == AuthorRole.Assistant
                             && message.DeletedOn == null, ct)))
             {
                 throw new InvalidOperationException("The assistant response must be saved before completion.");

@@ -13,6 +13,7 @@ using WelveLia.Services.Interfaces.Core.Licensing;
 using WelveLia.Shared.Enums;
 using WelveLia.Shared.Extensions;
 using QLicenseCore;
+using LicenseType = QLicenseCore.PMLicenseTypes;
 using WelveLia.Infrastructure.Identity;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Application.DTOs.Core.Identity;

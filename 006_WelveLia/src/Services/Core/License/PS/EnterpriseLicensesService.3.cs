@@ -55,7 +55,7 @@ public partial class EnterpriseLicensesService: ILicensesService
         if (needAttachAdminLicense)
         {
             var operationSetAdminLicense = await SetAdminLicense();
-            if (operationSetAdminLicense.Status is StatusOperation.Fail)
+            if (operationSetAdminLicense.Status is StatusOperation.Exception)
             {
                 await tav.SaveChangesAsync(cancellationToken);
                 await transaction.RollbackAsync(cancellationToken);
@@ -167,9 +167,9 @@ public partial class EnterpriseLicensesService: ILicensesService
 
     public async Task<LicenseUploadHistory[]> GetLicenseUploadHistoryRecords()
     {
-        var historyRecords = await tav.LicenseUploadHistory
-            .OrderBy(s=>s.UploadDateTime)
-            .ToArrayAsync();
+        var historyRecords = (await GetLicenseHistoryAsync())
+            .OrderBy(s=>s.UploadDate)
+            .ToArray();
 
         return historyRecords;
     }

@@ -19,7 +19,7 @@ public partial class EnterpriseLicensesService : ILicensesService
             .Select(x => new LicenseUploadHistory
             {
                 LicenseId = x.Id,
-                ProductType = ProductType.White,
+                ProductType = ProductType.PS,
                 LicenseType = x.LicenseType.GetEnumDescriptionOrName(),
                 UploadDate = x.CreatedOn,
                 ExpirationDate = x.EndDate
@@ -32,7 +32,7 @@ public partial class EnterpriseLicensesService : ILicensesService
             .Select(x => new LicenseUploadHistory
             {
                 LicenseId = x.Id,
-                ProductType = ProductType.Origin,
+                ProductType = ProductType.TM,
                 LicenseType = x.Type.GetEnumDescriptionOrName() == "Light" ? "Диалоговый " : "Фоновый",
                 UploadDate = x.CreatedOn,
                 ExpirationDate = x.EndDate

@@ -18,7 +18,7 @@ namespace WelveLia.Services.Core.License.PS
     {
         public async Task<IOperationResult> IssueNewEnterpriseAdminSupportLicenseAsync()
         {
-            ApplicationUser adminUser = await _userManager.GetAdminUser();
+            ApplicationUser adminUser = await _usersService.GetAdminUser();
 
             // Only licences already tracked by the context are searched, since Local runs no
             // database query. A licence qualifies when it is active, not concurrent, not yet

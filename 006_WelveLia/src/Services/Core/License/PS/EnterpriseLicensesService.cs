@@ -320,7 +320,7 @@ public partial class EnterpriseLicensesService : ILicensesService
             // or Record throws, no relationship is removed.
             await licenseTelemetryRecorder.Record(
                     userId: Guid.Parse(license.UserId),
-                    license: new(LicenseUID: license.UserLicense.LicenseUID,
+                    license: new(LicenseUid: license.UserLicense.LicenseUID,
                         LicenseType: license.UserLicense.LicenseType,
                         IsConcurrent: license.UserLicense.IsConcurrent),
                     details: new LicenseEventDetails(

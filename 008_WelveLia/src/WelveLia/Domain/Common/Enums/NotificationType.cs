@@ -50,5 +50,7 @@ public enum NotificationType
     /// <summary>
     /// AI monitoring directive (comparison monitoring notice)
     /// </summary>
-    AiMonitoringDirectiveNotification = 14
+    AiMonitoringDirectiveNotification = 14,
+    Information = 15,
+    NoEvent = 16
 }

@@ -132,7 +132,7 @@ public partial class EnterpriseLicensesService
         await securityAuditService.LogInfo(new SecurityLogArguments<SecurityLoggableAction>
         {
             Action = SecurityLoggableAction.LicenseUpdated,
-            ActionResult = AuditOperationResult.Succeed,
+            ActionResult = AuditOperationResult.Success,
             Resource = "User",
             Message = $"{localizer["LicenceId"]}: {string.Join(", ", lockedUsersLicenses)}"
         });

@@ -109,8 +109,14 @@ public enum SecurityLoggableAction
     [Description("Process mining license expired")] ProcessMiningLicenseExpired,
     [Description("Process mining license activated")] ProcessMiningLicenseActivated,
     /// <summary>
-    /// This is the last member, with value 74. An action appended after it gets 75.
+    /// Value 74; the members after it follow on from 75.
     /// </summary>
     [Description("UX metrics quarter creation")] UxMetricsQuarterCreation,
-    [Description("Error")] Error
+    [Description("Error")] Error,
+    [Description("License updated")] LicenseUpdated,
+    [Description("Tasks license allocated (concurrent)")] TasksLicenseAllocatedFloat,
+    [Description("Tasks license allocated (assigned)")] TasksLicenseAllocatedAssigned,
+    [Description("PS license allocated (concurrent)")] PSLicenseAllocatedFloat,
+    [Description("PS license allocated (assigned)")] PSLicenseAllocatedAssigned,
+    [Description("User license info updated")] UpdateUserLicenseInfo
 }

@@ -19,6 +19,8 @@ public class UserLicense : IEntityLicense, ILicenseBlockUntil
     public DateTime StartDate { get; set; }
     public DateTime EndDate { get; set; }
     public DateTime? BlockedUntil { get; set; }
+    /// <summary>Blocks the licence until <paramref name="until"/>.</summary>
+    public void Lock(DateTime until) => BlockedUntil = until;
     public bool IsConcurrent { get; set; }
     public PMLicenseTypes LicenseType { get; set; }
     public LicenseStatus LicenseStatus { get; set; }

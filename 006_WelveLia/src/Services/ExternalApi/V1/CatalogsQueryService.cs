@@ -40,10 +40,11 @@ public sealed partial class CatalogsQueryService : ICatalogsQueryService
 
         // The set is only for membership tests. Order comes from orderedIds on the next step,
         // because the set keeps none.
-        var readableIds = (await _accessEvaluationService.FilterReadableResources(
+        var readableIds = (await _accessEvaluationService.FilterReadableResources<Guid>(
             user,
-            AccessRuleResourceType.Catalog,
+            AccessRuleResourceType.Catalogs,
             orderedIds.Select(id => id.ToString()),
+            isTreeOperation: false,
             cancellationToken: cancellationToken)).ToHashSet();
 
         var readableOrderedIds = orderedIds
@@ -112,6 +113,23 @@ public sealed partial class CatalogsQueryService : ICatalogsQueryService
         return await FilterCatalogs(catalogId)
             .Select(dataSet => dataSet.Id)
             .ToArrayAsync(cancellationToken);
+    }
+
+    private sealed record CatalogMetadata(Guid Id, string Name, string? Description, IReadOnlyList<string> Tags,
+        bool IsHierarchical, List<DataSetField> Fields);
+
+    /// <summary>
+    /// The page's catalogs with their fields and tag names, in the order of <paramref name="ids"/>.
+    /// </summary>
+    private async Task<CatalogMetadata[]> LoadMetadataAsync(Guid[] ids, CancellationToken cancellationToken)
+    {
+        var dataSets = await _dbContext.DataSets.AsNoTracking()
+            .Include(d => d.Fields).Include(d => d.Tags).Include(d => d.ChildRelationships)
+            .Where(d => ids.Contains(d.Id))
+            .ToDictionaryAsync(d => d.Id, cancellationToken);
+        return ids.Where(dataSets.ContainsKey).Select(id => dataSets[id])
+            .Select(d => new CatalogMetadata(d.Id, d.Name, d.Description, d.Tags.Select(t => t.Name).ToArray(), d.IsHierarchy, d.Fields))
+            .ToArray();
     }
 
     /// <summary>

@@ -89,7 +89,7 @@ public sealed class BusinessProcessLicenseAvailability : IBusinessProcessLicense
             .Select(process => process.Id)
             .ToHashSet();
 
-        return new BusinessProcessAvailabilitySnapshot(allowed, availability.BlockedIds, available: true);
+        return new BusinessProcessAvailabilitySnapshot(allowed, availability.BlockedIds, IsAvailable: true);
     }
 
     public async Task LogChangesAsync(BusinessProcessAvailabilitySnapshot before, Guid actorUserId, CancellationToken cancellationToken)
@@ -123,7 +123,7 @@ public sealed class BusinessProcessLicenseAvailability : IBusinessProcessLicense
                 {
                     Action = isBlocked ? SecurityLoggableAction.BusinessProcessLicenseEnded : SecurityLoggableAction.BusinessProcessLicenseRestored,
                     ActionResult = AuditOperationResult.Success,
-                    Subject = actorUserId == Guid.Empty ? AuditSubject.System : AuditSubject.Account,
+                    Subject = actorUserId == Guid.Empty ? AuditSubject.System : AuditSubject.CurrentUser,
                     ActorUserId = actorUserId == Guid.Empty ? null : actorUserId.ToString(),
                     Resource = BusinessProcessResource,
                     ResourceId = process.Id.ToString(),
@@ -146,7 +146,7 @@ public sealed class BusinessProcessLicenseAvailability : IBusinessProcessLicense
 
         var licenses = await _db.ProcessMiningLicenses
             .AsNoTracking()
-            .Where(license => license.LicenseStatus == ProcessMiningLicenseStatus.Active)
+            .Where(license => license.LicenseStatus == QLicenseCore.LicenseStatus.Active)
             .Where(license =>
                 windowStart < license.StartDate && license.StartDate <= now ||
                 windowStart <= license.EndDate && license.EndDate < now)
@@ -166,7 +166,7 @@ public sealed class BusinessProcessLicenseAvailability : IBusinessProcessLicense
 
             if (windowStart <= license.EndDate && license.EndDate < now && license.CreatedOn <= license.EndDate)
             {
-                transitions.Add(new LicenseTransition(license, SecurityLoggableAction.ProcessMiningLicenseEnded, license.EndDate, license.EndDate + AfterBoundary));
+                transitions.Add(new LicenseTransition(license, SecurityLoggableAction.ProcessMiningLicenseExpired, license.EndDate, license.EndDate + AfterBoundary));
             }
         }
 

@@ -118,5 +118,7 @@ public enum SecurityLoggableAction
     [Description("Tasks license allocated (assigned)")] TasksLicenseAllocatedAssigned,
     [Description("PS license allocated (concurrent)")] PSLicenseAllocatedFloat,
     [Description("PS license allocated (assigned)")] PSLicenseAllocatedAssigned,
-    [Description("User license info updated")] UpdateUserLicenseInfo
+    [Description("User license info updated")] UpdateUserLicenseInfo,
+    [Description("Business process license ended")] BusinessProcessLicenseEnded,
+    [Description("Business process license restored")] BusinessProcessLicenseRestored
 }

@@ -339,7 +339,7 @@ public partial class ActionHub : Hub
         var hotLayerStore = scope.ServiceProvider.GetRequiredService<IHotLayerStore>();
         var userDto = new WelveLia.Services.Interfaces.Core.Identity.Users.UserDto(Context.User!);
 
-        var minRoleForTracking = WelveLia.Shared.Enums.AccessRole.None;
+        var minRoleForTracking = default(WelveLia.Shared.Enums.AccessRole);
         foreach (var command in commands)
         {
             minRoleForTracking |= command.GetMinAccessRoleToExecute();
@@ -349,7 +349,7 @@ public partial class ActionHub : Hub
             .GetRequiredService<IAccessEvaluationService>()
             .IsResourceAccessible(
                 userDto,
-                WelveLia.Shared.Enums.AccessRuleResourceType.BpmnMap,
+                WelveLia.Shared.Enums.AccessRuleResourceType.Map,
                 minRoleForTracking,
                 mapId.ToString(),
                 Context.ConnectionAborted);
@@ -415,7 +415,7 @@ public partial class ActionHub : Hub
 
         await Groups.AddToGroupAsync(Context.ConnectionId, ActionHubConstants.GroupNames.MapPresenceById(mapId, branchId));
 
-        var usersPresence = await _presenceTracker.GetPresenceForMapAsync(mapId, branchId, Context.ConnectionAborted);
+        var usersPresence = await _presenceTracker.GetUsersOnMapAsync(mapId, branchId, Context.ConnectionAborted);
 
         var accessEvaluationByUserPresence = new List<WelveLia.Services.Interfaces.Core.Identity.Users.AccessEvaluationDto>();
 
@@ -424,18 +424,18 @@ public partial class ActionHub : Hub
 
         string getUserNameById(WelveLia.Services.Interfaces.Core.Identity.Users.UserDto userDto)
         {
-            var user = dbContext.Users.FirstOrDefault(u => u.Id == userDto.Id);
+            var user = dbContext.Users.FirstOrDefault(u => u.Id == userDto.Id.ToString());
             return user?.GetDisplayName() ?? "Unknown User";
         }
 
         foreach (var presence in usersPresence)
         {
             var userGuid = Guid.Parse(presence.UserId);
-            var userResult = await dbContext.Users.FirstOrDefaultAsync(u => u.Id == userGuid);
+            var userResult = await dbContext.Users.FirstOrDefaultAsync(u => u.Id == presence.UserId);
             
             if (userResult == null) continue;
             accessEvaluationByUserPresence.Add(await evaluationService
-                .GetAccessEvaluation(new WelveLia.Services.Interfaces.Core.Identity.Users.UserDto(userResult), WelveLia.Shared.Enums.AccessRuleResourceType.BpmnMap, mapId.ToString()));
+                .GetAccessEvaluation(new WelveLia.Services.Interfaces.Core.Identity.Users.UserDto(userResult), WelveLia.Shared.Enums.AccessRuleResourceType.Map, mapId.ToString()));
         }
 
         var presenceViews = await Task.WhenAll(usersPresence
@@ -464,7 +464,7 @@ public partial class ActionHub : Hub
             return;
         
         await Groups.RemoveFromGroupAsync(Context.ConnectionId, ActionHubConstants.GroupNames.MapPresenceById(mapId, branchId));
-        await _presenceTracker.RemovePresenceAsync(mapId, branchId, Context.ConnectionId, Context.ConnectionAborted);
+        await _presenceTracker.LeaveMapAsync(mapId, branchId, Context.ConnectionId, Context.ConnectionAborted);
 
         await Clients.Others.SendAsync("onPresenceRemoved", Context.ConnectionId, Context.ConnectionAborted);
     }
@@ -514,11 +514,11 @@ public partial class ActionHub : Hub
 
     private async Task CleanupPresenceOnDisconnect()
     {
-        var mapBranchPairs = await _presenceTracker.GetMapBranchPairsForConnectionAsync(Context.ConnectionId, Context.ConnectionAborted);
+        var mapBranchPairs = await _presenceTracker.RemoveConnectionFromAllMapsAsync(Context.ConnectionId, Context.ConnectionAborted);
         
         foreach (var (mapId, branchId, _) in mapBranchPairs)
         {
-            await _presenceTracker.RemovePresenceAsync(mapId, branchId, Context.ConnectionId, Context.ConnectionAborted);
+            await _presenceTracker.LeaveMapAsync(mapId, branchId, Context.ConnectionId, Context.ConnectionAborted);
             await Clients.Others.SendAsync("onPresenceRemoved", Context.ConnectionId, Context.ConnectionAborted);
         }
     }
@@ -589,11 +589,10 @@ public partial class ActionHub : Hub
             );
         }
 
-        var events = await hotLayerStore.GetEventsAsync(
+        var events = await hotLayerStore.LoadEventsAsync(
             mapId,
             branchId,
             lastKnownPosition,
-            includeGlobal: true,
             Context.ConnectionAborted);
 
         var eventDtos = events.Select(e => new HotLayerEventDto
@@ -643,7 +642,7 @@ public partial class ActionHub : Hub
             return;
 
         var ownerId = new WelveLia.Services.Interfaces.Core.Identity.Users.UserDto(Context.User!).Id;
-        if (!_intelligenceRateLimiter.TryConsume(ownerId))
+        if (!_intelligenceRateLimiter.TryAcquire(ownerId.ToString()))
         {
             await Clients.Caller.SendAsync("onAiCallbackEvent", new
             {
@@ -774,7 +773,7 @@ public partial class ActionHub : Hub
                     sessionId = request.SessionId,
                     type = (int)WelveLia.Domain.Gpt.Enums.AiCallbackType.Message,
                     leafId = branchLeafId,
-                    status = (int)WelveLia.Domain.Gpt.Enums.AiCallbackStatus.Success,
+                    status = (int)WelveLia.Domain.Gpt.Enums.AiCallbackStatus.Completed,
                     operations = Array.Empty<object>(),
                     message = generated.Message,
                     blocks = generatedBlocks,
@@ -851,7 +850,7 @@ public partial class ActionHub : Hub
                     sessionId = request.SessionId,
                     type = (int)WelveLia.Domain.Gpt.Enums.AiCallbackType.Message,
                     leafId = branchLeafId,
-                    status = (int)WelveLia.Domain.Gpt.Enums.AiCallbackStatus.Canceled,
+                    status = (int)WelveLia.Domain.Gpt.Enums.AiCallbackStatus.Cancelled,
                     operations = Array.Empty<object>(),
                     message = answerBuilder.ToString(),
                     reason = (int)WelveLia.Domain.Gpt.Enums.AiCallbackReason.Success
@@ -886,7 +885,7 @@ public partial class ActionHub : Hub
                 type = (int)WelveLia.Domain.Gpt.Enums.AiCallbackType.Message,
                 leafId = branchLeafId,
                 blocks,
-                status = (int)WelveLia.Domain.Gpt.Enums.AiCallbackStatus.Success,
+                status = (int)WelveLia.Domain.Gpt.Enums.AiCallbackStatus.Completed,
                 operations = Array.Empty<object>(),
                 message = result.Message,
                 reason = (int)WelveLia.Domain.Gpt.Enums.AiCallbackReason.Success
@@ -903,7 +902,7 @@ public partial class ActionHub : Hub
                     ownerId,
                     requestId,
                     messageId,
-                    WelveLia.Domain.Gpt.Enums.AiCallbackStatus.Canceled);
+                    WelveLia.Domain.Gpt.Enums.AiCallbackStatus.Cancelled);
                 if (!statusSent)
                     return;
 
@@ -922,7 +921,7 @@ public partial class ActionHub : Hub
                     sessionId = request.SessionId,
                     type = (int)WelveLia.Domain.Gpt.Enums.AiCallbackType.Message,
                     leafId = branchLeafId,
-                    status = (int)WelveLia.Domain.Gpt.Enums.AiCallbackStatus.Canceled,
+                    status = (int)WelveLia.Domain.Gpt.Enums.AiCallbackStatus.Cancelled,
                     operations = Array.Empty<object>(),
                     message = answerBuilder.ToString(),
                     reason = (int)WelveLia.Domain.Gpt.Enums.AiCallbackReason.Success
@@ -949,7 +948,7 @@ public partial class ActionHub : Hub
                     ownerId,
                     requestId,
                     messageId,
-                    WelveLia.Domain.Gpt.Enums.AiCallbackStatus.Error);
+                    WelveLia.Domain.Gpt.Enums.AiCallbackStatus.Failed);
             }
             catch (Exception statusError)
             {
@@ -1052,7 +1051,7 @@ public partial class ActionHub : Hub
             requestId,
             parentMessageId = branchLeafId,
             sessionId = request.SessionId,
-            status = (int)WelveLia.Domain.Gpt.Enums.AiCallbackStatus.Success,
+            status = (int)WelveLia.Domain.Gpt.Enums.AiCallbackStatus.Completed,
             stage = 2,
             commands = Array.Empty<object>(),
             message = descriptionResult.Message,
@@ -1091,7 +1090,7 @@ public partial class ActionHub : Hub
                     cancellationToken),
                 CancellationToken.None);
 
-        return statusDto.Status == WelveLia.Domain.Gpt.Enums.AiCallbackStatus.Success
+        return statusDto.Status == WelveLia.Domain.Gpt.Enums.AiCallbackStatus.Completed
             && statusDto.ResponseId == responseId;
     }
     
@@ -1110,7 +1109,7 @@ public partial class ActionHub : Hub
             ownerId,
             requestId,
             status,
-            cancellationToken: CancellationToken.None,
+            ct: CancellationToken.None,
             responseId: Guid.Parse(messageId));
         return statusDto.RequestId == requestId && statusDto.Status == status;
     }
@@ -1360,7 +1359,7 @@ public partial class ActionHub : Hub
                 messageId,
                 requestId,
                 sessionId = sessionGuid.ToString(),
-                status = (int)WelveLia.Domain.Gpt.Enums.AiCallbackStatus.Success,
+                status = (int)WelveLia.Domain.Gpt.Enums.AiCallbackStatus.Completed,
                 stage = 2,
                 commands = Array.Empty<object>(),
                 message = result,
@@ -1376,7 +1375,7 @@ public partial class ActionHub : Hub
                     ownerId,
                     requestId,
                     messageId,
-                    WelveLia.Domain.Gpt.Enums.AiCallbackStatus.Canceled);
+                    WelveLia.Domain.Gpt.Enums.AiCallbackStatus.Cancelled);
         }
         catch (Exception ex)
         {
@@ -1387,7 +1386,7 @@ public partial class ActionHub : Hub
                     ownerId,
                     requestId,
                     messageId,
-                    WelveLia.Domain.Gpt.Enums.AiCallbackStatus.Error))
+                    WelveLia.Domain.Gpt.Enums.AiCallbackStatus.Failed))
                 return;
 
             var callback = new

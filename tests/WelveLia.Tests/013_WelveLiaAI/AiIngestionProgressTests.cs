@@ -1,0 +1,92 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Migrations.Operations;
+using Microsoft.EntityFrameworkCore.Storage;
+using Microsoft.Extensions.Logging.Abstractions;
+using Npgsql;
+using WelveLia.AI.Persistence;
+using WelveLia.AI.Persistence.Entities;
+using WelveLia.AI.Services.Ingestion;
+using WelveLia.AI.Services.Memory;
+using Xunit;
+
+namespace WelveLia.Tests.AI;
+
+public class AiIngestionProgressTests
+{
+    // A job moves through its stages on its row: running with a start time, progress counters,
+    // warnings kept, and a finished job leaves the cancellation registry.
+    [Fact]
+    public async Task ProgressReporter_RecordsStagesProgressAndFinish()
+    {
+        await WithAiTables(["IngestionJobs", "OperatorConnections"], async ai =>
+        {
+            var job = new IngestionJob { Id = Guid.NewGuid(), BusinessProcessId = Guid.NewGuid(), SourceSystemTag = "csv", Status = IngestionStatus.Queued, BytesTotal = 1000 };
+            ai.IngestionJobs.Add(job);
+            await ai.SaveChangesAsync();
+            var registry = new IngestionCancellationRegistry();
+            registry.Register(job.Id);
+
+            using var reporter = new IngestionProgressReporter(ai, job, NullLogger.Instance, registry);
+            await reporter.StageAsync(IngestionStage.Writing, default);
+            Assert.Equal(IngestionStatus.Running, job.Status);
+            await reporter.ReadProgressAsync(new ParseProgress(40, 2, 500, null), job.BytesTotal, default);
+            reporter.SetWarnings(["2 строки пропущены"]);
+            var snapshot = await reporter.FinishAsync(item => { item.Status = IngestionStatus.Completed; item.Stage = IngestionStage.Done; }, true, default);
+
+            Assert.True(snapshot.IsSuccess);
+            Assert.False(registry.IsRunning(job.Id));
+            var stored = await IngestionProgressReporter.LoadAsync(ai, job.Id, default);
+            Assert.Equal((40L, 2, 500L), (stored.RowsParsed, stored.SkippedRows, stored.BytesRead));
+            Assert.Equal(["2 строки пропущены"], stored.Warnings);
+            Assert.NotNull(stored.StartedAt);
+        });
+    }
+
+    // Remember/preference sentences become personal memory once; a sentence with a secret is not kept.
+    [Fact]
+    public async Task MemoryExtraction_KeepsLastingSentencesWithoutSecrets()
+    {
+        await WithAiTables(["PersonalMemory"], async ai =>
+        {
+            var service = new MemoryExtractionService(ai, new PrivacyClassifier(), NullLogger<MemoryExtractionService>.Instance);
+            const string message = "Запомни: отчёт нужен по понедельникам. Запомни пароль: qwerty123. Какая погода?";
+            await service.ExtractAndSaveAsync("u1", message);
+            await service.ExtractAndSaveAsync("u1", message);
+
+            var entry = Assert.Single(await ai.PersonalMemories.ToListAsync());
+            Assert.Equal("Запомни: отчёт нужен по понедельникам", entry.Content);
+            Assert.Equal("u1", entry.UserId);
+        });
+    }
+
+    /// <summary>Creates only the named AI tables (the full schema needs pgvector) in a fresh database.</summary>
+    static async Task WithAiTables(string[] tables, Func<AiDbContext, Task> test)
+    {
+        var cs = Environment.GetEnvironmentVariable("WELVELIA_TEST_PG");
+        if (cs is null) return;
+        var db = "ai_" + Guid.NewGuid().ToString("N")[..12];
+        await using (var c = new NpgsqlConnection(cs)) { await c.OpenAsync(); await new NpgsqlCommand($"CREATE DATABASE {db}", c).ExecuteNonQueryAsync(); }
+        try
+        {
+            await using var ai = new AiDbContext(new DbContextOptionsBuilder<AiDbContext>()
+                .UseNpgsql(new NpgsqlConnectionStringBuilder(cs) { Database = db }.ConnectionString, o => o.UseVector()).Options);
+            var ops = ai.GetService<IMigrationsModelDiffer>()
+                .GetDifferences(null, ai.GetService<IDesignTimeModel>().Model.GetRelationalModel())
+                .Where(o => o is EnsureSchemaOperation
+                    || o is CreateTableOperation t && tables.Contains(t.Name)
+                    || o is CreateIndexOperation i && tables.Contains(i.Table)).ToList();
+            await ai.GetService<IMigrationCommandExecutor>().ExecuteNonQueryAsync(
+                ai.GetService<IMigrationsSqlGenerator>().Generate(ops, ai.Model), ai.GetService<IRelationalConnection>());
+            await test(ai);
+        }
+        finally
+        {
+            NpgsqlConnection.ClearAllPools();
+            await using var c = new NpgsqlConnection(cs); await c.OpenAsync();
+            await new NpgsqlCommand($"DROP DATABASE {db} WITH (FORCE)", c).ExecuteNonQueryAsync();
+        }
+    }
+}

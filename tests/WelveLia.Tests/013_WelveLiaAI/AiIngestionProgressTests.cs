@@ -71,8 +71,12 @@ public class AiIngestionProgressTests
         await using (var c = new NpgsqlConnection(cs)) { await c.OpenAsync(); await new NpgsqlCommand($"CREATE DATABASE {db}", c).ExecuteNonQueryAsync(); }
         try
         {
+            // The server turns on dynamic JSON for the jsonb dictionaries; here it is the data source's.
+            var source = new NpgsqlDataSourceBuilder(new NpgsqlConnectionStringBuilder(cs) { Database = db }.ConnectionString);
+            source.EnableDynamicJson();
+            await using var dataSource = source.Build();
             await using var ai = new AiDbContext(new DbContextOptionsBuilder<AiDbContext>()
-                .UseNpgsql(new NpgsqlConnectionStringBuilder(cs) { Database = db }.ConnectionString, o => o.UseVector()).Options);
+                .UseNpgsql(dataSource, o => o.UseVector()).Options);
             var ops = ai.GetService<IMigrationsModelDiffer>()
                 .GetDifferences(null, ai.GetService<IDesignTimeModel>().Model.GetRelationalModel())
                 .Where(o => o is EnsureSchemaOperation

@@ -114,8 +114,8 @@ public sealed class OcelWindowTraceReader
                 Events: group
                     .OrderBy(occurredEvent => occurredEvent.Timestamp)
                     .Select(occurredEvent => new ActivityEvent(
-                        Activity: occurredEvent.Activity,
-                        StartTimestamp: occurredEvent.Timestamp,
+                        ActivityName: occurredEvent.Activity,
+                        Timestamp: occurredEvent.Timestamp,
                         EndTimestamp: null,
                         Duration: occurredEvent.DurationSeconds is null
                             ? null

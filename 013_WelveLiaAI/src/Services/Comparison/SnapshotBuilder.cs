@@ -83,7 +83,7 @@ public sealed class SnapshotBuilder
         return new SnapshotMetrics(
             NodeCount: dfg.Nodes.Count,
             EdgeCount: dfg.Edges.Count,
-            TotalOccurrences: totalOccurrences,
-            AvgDurationMinutes: avgDurationMinutes);
+            TotalEventFrequency: totalOccurrences,
+            AvgActivityDurationMinutes: avgDurationMinutes);
     }
 }

@@ -226,9 +226,9 @@ public sealed class OcelMaterializer : IOcelMaterializer
                         extracted,
                         rule.ObjectType,
                         rule.Qualifier ?? string.Empty,
-                        confidence: 1f,
-                        provenanceStrength: 1f,
-                        attributionTier: AttributionTier.HardKey,
+                        Confidence: 1f,
+                        SplitPct: 1f,
+                        Tier: AttributionTier.HardKey,
                         _ingestionJobId));
                     attached.Add((extracted, rule.ObjectType));
                 }
@@ -240,9 +240,9 @@ public sealed class OcelMaterializer : IOcelMaterializer
                     row.CaseId,
                     "Case",
                     string.Empty,
-                    confidence: 1f,
-                    provenanceStrength: 1f,
-                    attributionTier: AttributionTier.HardKey,
+                    Confidence: 1f,
+                    SplitPct: 1f,
+                    Tier: AttributionTier.HardKey,
                     _ingestionJobId));
                 // The Case is added last, so every event has at least this one object.
                 attached.Add((row.CaseId, "Case"));
@@ -262,7 +262,7 @@ public sealed class OcelMaterializer : IOcelMaterializer
                             attached[j].Type,
                             "co-occurrence",
                             row.Timestamp,
-                            secondaryTimestamp: null,
+                            ValidTo: null,
                             _ingestionJobId));
                     }
                 }

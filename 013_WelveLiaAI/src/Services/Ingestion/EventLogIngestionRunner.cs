@@ -56,23 +56,23 @@ public sealed class EventLogIngestionRunner(
             {
                 logger.LogWarning("Задача загрузки {JobId} не найдена — пропуск", jobId);
                 // A missing job yields a stub snapshot with that id instead of an exception.
-                return IngestionJobSnapshot.From(new IngestionJob { Id = jobId, JobId = jobId });
+                return IngestionJobSnapshot.From(new IngestionJob { Id = jobId });
             }
 
             // Jobs in a terminal status are not rerun; their stored state is returned.
             if (!IngestionJobSnapshot.ActiveStatuses.Contains(job.Status))
                 return await IngestionProgressReporter.LoadAsync(dbContext, jobId, shutdown);
 
-            var request = IngestionJobRequest.FromJson(job.RequestJson);
+            var request = IngestionJobRequest.Parse(job.RequestJson)
+                          ?? throw new InvalidOperationException("У задачи загрузки нет параметров");
             using var reporter = new IngestionProgressReporter(
                 dbContext, job, logger, cancellationRegistry, shutdown);
             // Warnings saved by an earlier run are restored so a resumed job keeps them.
             reporter.SetWarnings(IngestionProgressReporter.DeserializeWarnings(job.WarningsJson));
 
-            using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(shutdown);
             // Registration lets an external cancel request cancel this run; the finally block
             // removes it.
-            cancellationRegistry.Register(jobId, cancellation);
+            using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(shutdown, cancellationRegistry.Register(jobId));
             var cancellationToken = cancellation.Token;
 
             try
@@ -107,7 +107,7 @@ public sealed class EventLogIngestionRunner(
             }
             finally
             {
-                cancellationRegistry.Unregister(jobId, cancellation);
+                cancellationRegistry.Complete(jobId);
                 cancellation.Dispose();
             }
         }
@@ -176,8 +176,8 @@ public sealed class EventLogIngestionRunner(
         // instead of from the file.
         if (job.Stage == IngestionStage.Validating)
         {
-            var warnings = IngestionProgressReporter.DeserializeWarnings(job.WarningsJson);
-            return await ValidateAndLaunchAsync(job, request, reporter, resolvedName, userId, warnings, cancellationToken);
+            var savedWarnings = IngestionProgressReporter.DeserializeWarnings(job.WarningsJson);
+            return await ValidateAndLaunchAsync(job, request, reporter, resolvedName, userId, savedWarnings, cancellationToken);
         }
 
         // Parsing / Writing (в том числе после обрыва): источник — спул с диска.

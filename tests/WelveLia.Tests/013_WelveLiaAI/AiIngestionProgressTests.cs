@@ -21,7 +21,7 @@ public class AiIngestionProgressTests
     [Fact]
     public async Task ProgressReporter_RecordsStagesProgressAndFinish()
     {
-        await WithAiTables(["IngestionJobs", "OperatorConnections"], async ai =>
+        await WithAiTables([typeof(IngestionJob), typeof(WelveLia.AI.Models.Operator.OperatorConnection)], async ai =>
         {
             var job = new IngestionJob { Id = Guid.NewGuid(), BusinessProcessId = Guid.NewGuid(), SourceSystemTag = "csv", Status = IngestionStatus.Queued, BytesTotal = 1000 };
             ai.IngestionJobs.Add(job);
@@ -49,7 +49,7 @@ public class AiIngestionProgressTests
     [Fact]
     public async Task MemoryExtraction_KeepsLastingSentencesWithoutSecrets()
     {
-        await WithAiTables(["PersonalMemory"], async ai =>
+        await WithAiTables([typeof(WelveLia.AI.Models.Memory.PersonalMemoryEntry)], async ai =>
         {
             var service = new MemoryExtractionService(ai, new PrivacyClassifier(), NullLogger<MemoryExtractionService>.Instance);
             const string message = "Запомни: отчёт нужен по понедельникам. Запомни пароль: qwerty123. Какая погода?";
@@ -62,8 +62,39 @@ public class AiIngestionProgressTests
         });
     }
 
+    // A small CSV becomes an OCEL log: each row an event linked to its "Case" object, the cases
+    // readable as traces of the job, and the quality summary counts events, cases and activities.
+    [Fact]
+    public async Task CsvIngestion_MaterializesAnOcelLog()
+    {
+        await WithAiTables([typeof(IngestionJob), typeof(WelveLia.AI.Models.Operator.OperatorConnection), typeof(WelveLia.AI.Models.Ocel.ObjectTypeDefinition), typeof(BusinessProcess)], async ai =>
+        {
+            var store = new WelveLia.AI.Services.Graph.InMemoryOcelEventStore();
+            var processId = Guid.NewGuid();
+            var job = new IngestionJob { Id = Guid.NewGuid(), BusinessProcessId = processId, SourceSystemTag = "csv" };
+            ai.BusinessProcesses.Add(new BusinessProcess { Id = processId, Name = "P" });
+            ai.IngestionJobs.Add(job);
+            await ai.SaveChangesAsync();
+            const string csv = "case_id;activity;timestamp\nC1;Register;2024-01-01 09:00\nC2;Register;2024-01-01 10:00\n" +
+                               "C1;Approve;2024-01-01 11:00\nC1;Pay;2024-01-02 09:00\nC2;Reject;2024-01-02 12:00\n";
+
+            using var reader = new EventLogCsvParser().OpenRows(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(csv)));
+            var materializer = new WelveLia.AI.Services.Graph.OcelMaterializer(ai, store, NullLogger<WelveLia.AI.Services.Graph.OcelMaterializer>.Instance);
+            await using var session = await materializer.BeginAsync(processId, "csv", job.Id);
+            await session.WriteAsync(reader.ReadRows().ToList());
+            var counts = await session.CompleteAsync();
+
+            Assert.Equal(5, counts.Events);
+            var traces = await store.GetTracesByIngestionJobAsync(processId, job.Id, 100);
+            Assert.Equal(["Register", "Approve", "Pay"], traces.Single(trace => trace.CaseId == "C1").Events.Select(e => e.ActivityName));
+            var quality = await store.GetIngestionQualityAsync(processId, job.Id);
+            Assert.Equal((5L, 2L, 4L), (quality.Events, quality.Cases, quality.DistinctActivities));
+            Assert.False(IngestionQualityWarnings.IsEmpty(quality));
+        });
+    }
+
     /// <summary>Creates only the named AI tables (the full schema needs pgvector) in a fresh database.</summary>
-    static async Task WithAiTables(string[] tables, Func<AiDbContext, Task> test)
+    static async Task WithAiTables(Type[] entities, Func<AiDbContext, Task> test)
     {
         var cs = Environment.GetEnvironmentVariable("WELVELIA_TEST_PG");
         if (cs is null) return;
@@ -77,6 +108,7 @@ public class AiIngestionProgressTests
             await using var dataSource = source.Build();
             await using var ai = new AiDbContext(new DbContextOptionsBuilder<AiDbContext>()
                 .UseNpgsql(dataSource, o => o.UseVector()).Options);
+            var tables = entities.Select(type => ai.Model.FindEntityType(type)!.GetTableName()).ToList();
             var ops = ai.GetService<IMigrationsModelDiffer>()
                 .GetDifferences(null, ai.GetService<IDesignTimeModel>().Model.GetRelationalModel())
                 .Where(o => o is EnsureSchemaOperation

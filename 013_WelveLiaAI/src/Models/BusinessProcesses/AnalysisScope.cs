@@ -10,7 +10,11 @@ public sealed record AnalysisScope(
     DateTime? DataSpanStart,
     DateTime? DataSpanEnd,
     int DefaultWindowDays,
-    AnalysisAnchor Anchor);
+    AnalysisAnchor Anchor)
+{
+    /// <summary>True when both From and To are set.</summary>
+    public bool HasWindow => From.HasValue && To.HasValue;
+}
 
 /// <summary>Whether a business process has data: none, being loaded, loaded, or the last load failed.</summary>
 public enum BusinessProcessDataState { Empty, Loading, Ready, LoadFailed }

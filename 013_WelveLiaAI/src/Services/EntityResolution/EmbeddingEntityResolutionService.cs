@@ -33,7 +33,7 @@ public sealed class EmbeddingEntityResolutionService : IEntityResolutionService
             return [];
 
         var activityEmbeddings = await _embeddingCache.GetOrCreateEmbeddingsAsync(
-            miningActivities, EntityEmbeddingKind.AdditionalView, ct: cancellationToken);
+            miningActivities, EntityEmbeddingKind.AdditionalView, cancellationToken: cancellationToken);
 
         // Names and node ids keep mapSteps order, so column j of the matrix and entity id j both
         // refer to mapSteps[j].
@@ -41,7 +41,7 @@ public sealed class EmbeddingEntityResolutionService : IEntityResolutionService
         var stepNodeIds = mapSteps.Select(step => step.NodeId).ToList();
 
         var stepEmbeddings = await _embeddingCache.GetOrCreateEmbeddingsAsync(
-            stepTexts, EntityEmbeddingKind.ProcessStep, ct: cancellationToken, entityIds: stepNodeIds);
+            stepTexts, EntityEmbeddingKind.ProcessStep, cancellationToken: cancellationToken, sourceIds: stepNodeIds);
 
         // Rows are activities and columns are steps; GreedyMatcher receives the 0.5 floor.
         var similarityMatrix = CosineSimilarity.ComputeMatrix(activityEmbeddings, stepEmbeddings);
@@ -63,9 +63,9 @@ public sealed class EmbeddingEntityResolutionService : IEntityResolutionService
         var sideBTexts = sideB.Select(candidate => candidate.DisplayText).ToList();
 
         var sideAEmbeddings = await _embeddingCache.GetOrCreateEmbeddingsAsync(
-            sideATexts, EntityEmbeddingKind.ObjectInstance, businessProcessId, ct: cancellationToken);
+            sideATexts, EntityEmbeddingKind.ObjectInstance, businessProcessId, cancellationToken: cancellationToken);
         var sideBEmbeddings = await _embeddingCache.GetOrCreateEmbeddingsAsync(
-            sideBTexts, EntityEmbeddingKind.ObjectInstance, businessProcessId, ct: cancellationToken);
+            sideBTexts, EntityEmbeddingKind.ObjectInstance, businessProcessId, cancellationToken: cancellationToken);
 
         var similarityMatrix = CosineSimilarity.ComputeMatrix(sideAEmbeddings, sideBEmbeddings);
 

@@ -83,7 +83,7 @@ public sealed class StableLayoutModelProvider : IStableLayoutModelProvider
             MaxEvents,
             PeriodScopeMode.Observed,
             cancellationToken,
-            includeAimModel: false).ConfigureAwait(false);
+            includeAttributes: false).ConfigureAwait(false);
         // With no traces the result is null, which GetAsync never caches.
         if (traces.Count == 0)
         {

@@ -162,7 +162,7 @@ public static class TraceMetricEvaluator
                 .Where(eventItem => activityFilter.Count == 0 || activityFilter.Contains(eventItem.ActivityName))
                 .GroupBy(eventItem => eventItem.ActivityName)
                 .Any(group => group.Count() >= 2));
-            yield return new MetricRow(null, (double)reworked / selectedTraces.Count, Denominator: selectedTraces.Count);
+            yield return new MetricRow(null, (double)reworked / selectedTraces.Count, SampleSize: selectedTraces.Count);
             yield break;
         }
 
@@ -186,7 +186,7 @@ public static class TraceMetricEvaluator
 
         foreach (var (activity, stats) in byActivity)
         {
-            yield return new MetricRow(activity, stats.Total > 0 ? (double)stats.Reworked / stats.Total : 0, Denominator: stats.Total);
+            yield return new MetricRow(activity, stats.Total > 0 ? (double)stats.Reworked / stats.Total : 0, SampleSize: stats.Total);
         }
 
         // filteredRecords is unused here except to keep the signature parallel to EvaluateGrouped.
@@ -282,7 +282,7 @@ public static class TraceMetricEvaluator
 
         // The eligible population is emitted as the denominator so the rate is checkable
         // from this one row.
-        return [new MetricRow(null, (double)returnedCases / eligible, Denominator: eligible)];
+        return [new MetricRow(null, (double)returnedCases / eligible, SampleSize: eligible)];
     }
 
     /// <summary>

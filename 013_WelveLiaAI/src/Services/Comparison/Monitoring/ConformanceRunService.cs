@@ -92,7 +92,7 @@ public sealed class ConformanceRunService(
             // Value is non-null here because a missing or empty IntentMapId already returned
             // above.
             bpmn = await bpmnSnapshotBuilder.BuildAsync(
-                businessProcessId, "Эталон (BPMN)", process.IntentMapId.Value, ct: cancellationToken);
+                businessProcessId, "Эталон (BPMN)", process.IntentMapId.Value, asOf: null, cancellationToken: cancellationToken);
         }
         catch (InvalidOperationException exception)
         {

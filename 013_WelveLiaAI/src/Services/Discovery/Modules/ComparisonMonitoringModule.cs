@@ -83,7 +83,7 @@ public sealed class ComparisonMonitoringModule : IDiscoveryModule
 
             var candidate = snapshotBuilder.BuildFromTraces(
                 context.BusinessProcessId, $"Прогон {context.Id:N}", "separate-run",
-                traces, redactEnabled: false, from: null, to: null, discoveryResultId: context.Id);
+                traces, isTruncated: false, windowFrom: null, windowTo: null, runId: context.Id);
             // The snapshot is saved before any rule runs, so it stays stored even if a later rule
             // evaluation throws.
             dbContext.ProcessSnapshots.Add(candidate);

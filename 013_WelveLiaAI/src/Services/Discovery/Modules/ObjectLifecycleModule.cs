@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using WelveLia.AI.Persistence;
 using WelveLia.AI.Models.Ocpm;
+using WelveLia.AI.Models.Ocel;
 using WelveLia.AI.Services.Ocpm;
 
 namespace WelveLia.AI.Services.Discovery.Modules;

@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Logging;
 using WelveLia.AI.Models.Ocpm;
+using WelveLia.AI.Models.Ocel;
 using WelveLia.AI.Services.Ocpm;
 
 namespace WelveLia.AI.Services.Discovery.Modules;

@@ -115,10 +115,10 @@ public sealed class RootCauseAnalysisModule(
                 RelatedActivity: cluster.Activity,
                 Evidence: new RootCauseEvidence(
                     AffectedCases: cluster.AffectedCases,
-                    TotalDeviations: cluster.Count,
+                    TotalOccurrences: cluster.Count,
                     CorrelationScore: null,
                     BottleneckActivity: null,
-                    BottleneckActivities: null)));
+                    TopActivities: null)));
         }
     }
 
@@ -161,10 +161,10 @@ public sealed class RootCauseAnalysisModule(
             RelatedActivity: topActivities.First(),
             Evidence: new RootCauseEvidence(
                 AffectedCases: affectedCases,
-                TotalDeviations: bottleneckDeviations.Count,
+                TotalOccurrences: bottleneckDeviations.Count,
                 CorrelationScore: correlationScore,
                 BottleneckActivity: topActivities.First(),
-                BottleneckActivities: topActivities.ToList())));
+                TopActivities: topActivities.ToList())));
     }
 
     /// <summary>
@@ -215,10 +215,10 @@ public sealed class RootCauseAnalysisModule(
                 RelatedActivity: null,
                 Evidence: new RootCauseEvidence(
                     AffectedCases: affectedCases,
-                    TotalDeviations: topDay.Count,
+                    TotalOccurrences: topDay.Count,
                     CorrelationScore: topDay.Count / meanCount,
                     BottleneckActivity: null,
-                    BottleneckActivities: null)));
+                    TopActivities: null)));
         }
     }
 }

@@ -125,11 +125,11 @@ public sealed class SlaTargetTool
         {
             Severity = "improvement",
             Title = "Предложение SLA по данным",
-        };
-        insight.Description =
+            Description =
             $"На основе текущего P95 предложил нормативы: {proposedActivities.Count} по шагам и {proposedTransitions.Count} по передачам (укладываются ~95% кейсов). " +
             "Это отправная точка — ужесточите под целевой уровень сервиса. " +
-            (existing.Count > 0 ? $"Уже заданные нормативы ({existing.Count}) сохранятся." : "");
+            (existing.Count > 0 ? $"Уже заданные нормативы ({existing.Count}) сохранятся." : ""),
+        };
         var actions = new ActionsBlock
         {
             Actions =

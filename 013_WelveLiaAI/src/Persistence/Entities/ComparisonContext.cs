@@ -14,3 +14,9 @@ public class ComparisonContext
     public DateTime CreatedAt { get; set; }
     public DateTime UpdatedAt { get; set; }
 }
+
+/// <summary>Values of <see cref="ComparisonContext.ResolutionLevel"/>; a new context compares at the activity level.</summary>
+public static class ComparisonResolutionLevel
+{
+    public const int Activities = 0;
+}

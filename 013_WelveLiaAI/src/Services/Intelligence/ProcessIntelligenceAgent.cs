@@ -466,7 +466,7 @@ public sealed class ProcessIntelligenceAgent(
         tools.AddRange(_connectOperatorTool.AsAITools());
         tools.AddRange(_skillTool.AsAITools());
         tools.AddRange(_processMapCreationTool.AsAITools());
-        tools.AddRange(_processMapTool.AsAITools(hasSelectedMaps: hasSelectedMaps));
+        tools.AddRange(_processMapTool.AsAITools(readFragmentsOnly: hasSelectedMaps));
         tools.AddRange(_configureProjectTool.AsAITools());
         tools.AddRange(_configurePropertyTemplatesTool.AsAITools());
         tools.AddRange(_businessProcessTool.AsAITools());

@@ -110,7 +110,7 @@ public sealed class HierarchicalMemoryStore(
     public async Task<Models.Memory.HierarchicalMemory.ProcessKnowledge?> GetProcessKnowledgeAsync(string processName, CancellationToken cancellationToken = default)
     {
         var cacheKey = ProcessKnowledgeCacheKeyPrefix + processName;
-        if (_cache.TryGetValue(cacheKey, out ProcessKnowledge? cached) && cached is not null)
+        if (_cache.TryGetValue(cacheKey, out Models.Memory.HierarchicalMemory.ProcessKnowledge? cached) && cached is not null)
         {
             return cached;
         }
@@ -151,7 +151,7 @@ public sealed class HierarchicalMemoryStore(
                 DeserializeOverride(threshold.UserOverrideJson)))
             .ToList();
 
-        var knowledge = new ProcessKnowledge
+        var knowledge = new Models.Memory.HierarchicalMemory.ProcessKnowledge
         {
             ProcessName = processName,
             ProcessMapId = currentSnapshot?.PigGraphVersionId,
@@ -555,7 +555,7 @@ public sealed class HierarchicalMemoryStore(
         // Последовательно: Task.WhenAll(... , ...) вызывало бы несколько concurrent операций на том же
         // scoped AiDbContext.
         OrganizationKnowledge? organization = null;
-        ProcessKnowledge? processKnowledge = null;
+        Models.Memory.HierarchicalMemory.ProcessKnowledge? processKnowledge = null;
         OperationalState? operationalState = null;
         ActionLearningState? actionLearning = null;
 

@@ -37,7 +37,7 @@ public static class ClickHouseMetricCompiler
         // с заданной активностью, не все объекты вообще. Activity при CaseId = мера+измерение.
         var caseIdValues = FilterValues(spec, MetricFilterField.CaseId);
         // Each of these cases refers to eo.object_id, which exists only when the join is present.
-        var needsObjectJoin = spec.Measure == MetricMeasure.DistinctCases
+        var needsObjectJoin = spec.Measure == ProcessMeasure.CaseCount
             || spec.Dimension == ProcessDimension.CaseId
             || caseIdValues is not null;
 
@@ -94,7 +94,7 @@ public static class ClickHouseMetricCompiler
             where.Add("e.metadata['resource'] != ''");
         }
 
-        var measure = spec.Measure == MetricMeasure.DistinctCases
+        var measure = spec.Measure == ProcessMeasure.CaseCount
             ? "uniqExact(eo.object_id)"
             : "count()";
 

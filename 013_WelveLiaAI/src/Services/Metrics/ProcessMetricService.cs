@@ -116,7 +116,7 @@ public sealed class ProcessMetricService : IProcessMetricService
         await using var reader = await command.ExecuteReaderAsync(cancellationToken);
         // Grouped queries return the bucket in column 0 and the value in column 1; ungrouped ones
         // return the value alone in column 0.
-        bool grouped = spec.Dimension != MetricDimension.None;
+        bool grouped = spec.Dimension != ProcessDimension.None;
         while (await reader.ReadAsync(cancellationToken))
         {
             string? bucket = grouped ? reader.GetString(0) : null;

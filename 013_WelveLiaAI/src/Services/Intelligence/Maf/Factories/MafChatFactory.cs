@@ -67,7 +67,7 @@ public sealed class MafChatFactory : IMafAgentFactory
             ChatOptions = new ChatOptions
             {
                 Instructions = _settings.Instructions,
-                Tools = [.. _processMapTool.AsAITools(includeUnsafe: false)]
+                Tools = [.. _processMapTool.AsAITools()]
             }
         };
 

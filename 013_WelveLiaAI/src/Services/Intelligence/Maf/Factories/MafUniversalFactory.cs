@@ -82,7 +82,7 @@ public sealed class MafUniversalFactory : IMafAgentFactory
         var tools = new List<AITool>();
         // As in the chat agent, map tools marked unsafe are left out. The other sources are added
         // with their default sets.
-        tools.AddRange(_processMapTool.AsAITools(includeUnsafe: false));
+        tools.AddRange(_processMapTool.AsAITools());
         tools.AddRange(_processMapCreationTool.AsAITools());
         tools.AddRange(_knowledgeBaseTool.AsAITools());
         tools.AddRange(_documentationTool.AsAITools());

@@ -233,7 +233,7 @@ public sealed class EmployeeIdentityService : IEmployeeIdentityService
     {
         // Обрабатываем только auto_matched (Pending) записи с email — кандидаты на enrichment
         var unmatched = await _dbContext.EmployeeExternalIdentities
-            .Where(identity => identity.Status == IdentityMappingStatus.AutoMatched && identity.Email is not null)
+            .Where(identity => identity.Status == IdentityMappingStatus.AutoMatched && identity.Email != null)
             .ToListAsync(cancellationToken);
 
         if (unmatched.Count == 0)

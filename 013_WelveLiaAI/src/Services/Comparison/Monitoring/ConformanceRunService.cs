@@ -78,7 +78,7 @@ public sealed class ConformanceRunService(
             "time-window",
             traces,
             window.IsTruncated,
-            from, to);
+            from, to, null);
         // The log snapshot is only tracked here and is written together with the BPMN snapshot, so
         // if the BPMN build fails the method returns before either is saved.
         dbContext.ProcessSnapshots.Add(logSnapshot);

@@ -9,6 +9,7 @@ using Microsoft.Extensions.Logging;
 using WelveLia.AI.Models.Audit;
 using WelveLia.AI.Models.BusinessProcesses;
 using WelveLia.AI.Persistence;
+using WelveLia.AI.Persistence.Entities;
 using WelveLia.AI.Services.Intelligence.Maf;
 
 namespace WelveLia.AI.Services.Discovery.Modules;
@@ -110,7 +111,7 @@ public sealed class AutonomousObservabilityModule : IDiscoveryModule
             // The stored narration goes back under the same key and source, so the lifecycle
             // service keeps the finding present without a new agent run.
             await _findingLifecycle.UpsertAsync(pigMapId, context.Id, context.ProcessName, "AutonomousAdvisory",
-                [stillOpen], cancellationToken, authoredBy: "Process");
+                [stillOpen], cancellationToken, surface: "Process");
             return;
         }
 
@@ -121,7 +122,7 @@ public sealed class AutonomousObservabilityModule : IDiscoveryModule
         }
 
         var result = await _findingLifecycle.UpsertAsync(pigMapId, context.Id, context.ProcessName, "AutonomousAdvisory",
-            [advice], cancellationToken, authoredBy: "Process");
+            [advice], cancellationToken, surface: "Process");
         _logger.LogInformation(
             "AutonomousObservability: BusinessProcessId={BusinessProcessId} рекомендация режима — {Added} новых, {Updated} обновлено",
             context.BusinessProcessId, result.Added, result.Updated);

@@ -57,7 +57,7 @@ public sealed class ComparisonTools(
     {
         // The new comparison is created under the current business process, which later ownership
         // checks rely on.
-        var comparisonContext = await _comparisonContextService.CreateAsync(CurrentBusinessProcessId, title);
+        var comparisonContext = await _comparisonContextService.CreateAsync(CurrentBusinessProcessId, title, null, CancellationToken.None);
         return $"Сравнение '{title}' создано. ID: {comparisonContext.Id}";
     }
 
@@ -92,7 +92,7 @@ public sealed class ComparisonTools(
             return $"В окне {fromDate}..{toDate} не найдено событий для бизнес-процесса {CurrentBusinessProcessId}.";
 
         var snapshot = _snapshotBuilder.BuildFromTraces(
-            CurrentBusinessProcessId, label, "time-window", windowResult.Traces, windowResult.IsTruncated, from, to);
+            CurrentBusinessProcessId, label, "time-window", windowResult.Traces, windowResult.IsTruncated, from, to, null);
         _dbContext.ProcessSnapshots.Add(snapshot);
         // The snapshot is persisted before it is linked, so the comparison never references an
         // unsaved row.
@@ -104,7 +104,7 @@ public sealed class ComparisonTools(
         // resolved.
         _ = await _canonicalResolver.ResolveAsync(CurrentBusinessProcessId, activityNames, CancellationToken.None);
 
-        await _comparisonContextService.AddSnapshotAsync(comparisonGuid, snapshot.Id);
+        await _comparisonContextService.AddSnapshotAsync(comparisonGuid, snapshot.Id, CancellationToken.None);
 
         _logger.LogInformation("AddLogSnapshot: снапшот {SnapshotId} '{Label}' добавлен в сравнение {ComparisonId}",
             snapshot.Id, label, comparisonGuid);
@@ -163,7 +163,7 @@ public sealed class ComparisonTools(
         var activities = result.ActivityPaths.Select(pair => (pair.Key, pair.Value)).ToList();
         _ = await _canonicalResolver.ResolveBpmnActivitiesAsync(CurrentBusinessProcessId, activities, CancellationToken.None);
 
-        await _comparisonContextService.AddSnapshotAsync(comparisonGuid, result.Snapshot.Id);
+        await _comparisonContextService.AddSnapshotAsync(comparisonGuid, result.Snapshot.Id, CancellationToken.None);
 
         _logger.LogInformation("AddBpmnSnapshot: снапшот {SnapshotId} '{Label}' (карта {MapId}) добавлен в сравнение {ComparisonId}",
             result.Snapshot.Id, label, mapGuid, comparisonGuid);

@@ -52,6 +52,11 @@ namespace WelveLia.Services.TaskMining
             return processSearchSettings;
         }
 
+        public async Task<ProcessSearchSettings> GetProjectSearchSettings(Guid projectId, CancellationToken cToken = default) =>
+            await _db.TaskRecorderProjects.Where(p => p.Id == projectId).Select(p => p.SearchSettings)
+                .Include(s => s.UserEventMasks).FirstOrDefaultAsync(cToken)
+            ?? throw new InvalidOperationException(string.Format(_localizer["SearchSettingsForProjectNotFound"], projectId));
+
         // Middle value of the sorted list; an even count averages the two middle values, an empty list gives 0.
         private static T Median<T>(List<T> values) where T : System.Numerics.INumber<T>
         {

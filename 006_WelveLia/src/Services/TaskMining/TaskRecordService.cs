@@ -324,7 +324,6 @@ public class TaskRecordService : ITaskRecordService
                         projectLogList.Add(new TaskRecorderProjectLog
                         {
                             SourceRecordId = record.Id,
-                            SourceRecord = JsonDetached.Parse(_mapper.Map<ICollection<UserEventSummary>>(timeFilteredEvents)).RootElement,
                             TaskRecordProjectId = projectId
                         });
                     }

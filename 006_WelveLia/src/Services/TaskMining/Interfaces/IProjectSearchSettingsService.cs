@@ -9,4 +9,9 @@ public interface IProjectSearchSettingsService
     /// </summary>
     Task<ProcessSearchSettings> RecalculateMarkupParametersAsync(Guid projectId,
         CancellationToken cToken = new CancellationToken());
+
+    /// <summary>
+    /// Returns the project's search settings with its event masks.
+    /// </summary>
+    Task<ProcessSearchSettings> GetProjectSearchSettings(Guid projectId, CancellationToken cToken = default);
 }

@@ -6,5 +6,6 @@ namespace WelveLia.Domain.Common.Enums;
 public enum LogNodeType
 {
     Record = 10,
-    Task = 20
+    Task = 20,
+    TaskRecorderEvent = 30
 }

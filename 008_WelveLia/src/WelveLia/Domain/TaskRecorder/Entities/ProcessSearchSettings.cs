@@ -27,4 +27,8 @@ public class ProcessSearchSettings
     public int SimilarityThreshold { get; set; }
 
     public UserEventMaskSetting EventMask { get; set; }
+
+    public bool SearchOnlyStartSequence { get; set; }
+
+    public ICollection<UserEventMaskSetting> UserEventMasks { get; set; } = [];
 }

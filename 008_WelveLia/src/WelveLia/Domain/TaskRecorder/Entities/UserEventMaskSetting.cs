@@ -39,5 +39,6 @@ namespace WelveLia.Domain.TaskRecorder.Entities
         /// False exclude it from matching
         /// </summary>
         public bool ControlContent { get; set; }
+        public string? EventMask { get; set; }
     }
 }

@@ -53,8 +53,8 @@ namespace WelveLia.Services.TaskMining
         }
 
         public async Task<ProcessSearchSettings> GetProjectSearchSettings(Guid projectId, CancellationToken cToken = default) =>
-            await _db.TaskRecorderProjects.Where(p => p.Id == projectId).Select(p => p.SearchSettings)
-                .Include(s => s.UserEventMasks).FirstOrDefaultAsync(cToken)
+            await _db.ProcessSearchSettings.Include(s => s.UserEventMasks)
+                .FirstOrDefaultAsync(s => _db.TaskRecorderProjects.Any(p => p.Id == projectId && p.SearchSettingsId == s.Id), cToken)
             ?? throw new InvalidOperationException(string.Format(_localizer["SearchSettingsForProjectNotFound"], projectId));
 
         // Middle value of the sorted list; an even count averages the two middle values, an empty list gives 0.

@@ -7,6 +7,7 @@ using WelveLia.Common.Extensions;
 using WelveLia.Domain.ProcessModeling.Aggregates;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Services.ProcessModeling.Map;
+using WelveLia.Application.DTOs.Core.Identity;
 using WelveLia.Shared.Enums;
 
 namespace WelveLia.Services.TaskMining;
@@ -45,10 +46,11 @@ public sealed class CompiledMapWriter
             {
                 var (mapId, draftId) = await _mapService.CreateNewMapAsync(
                     title:   title,
-                    type:    "bpmn",
+                    notation: "bpmn",
                     level:   level,
                     userId:  user.Id,
-                    cancellationToken: token);
+                    user:    new ShortUserDto { Id = user.Id.ToString() },
+                    ct:      token);
 
                 var commands = new List<BaseMapCommand>();
 
@@ -99,11 +101,9 @@ public sealed class CompiledMapWriter
                 foreach (var c in commands)
                     c.ServerTimestamp = nowMs;
 
-                // The draft was only just created above, so it is never already open.
                 await _mapService.ApplyBatchChangesToDraftAsync(
                     user, mapId, draftId, commands,
-                    isDraftAlreadyOpened: false,
-                    cancellationToken: token);
+                    ct: token);
 
                 await _dbContext.SaveChangesAsync(token);
                 return (mapId, draftId);

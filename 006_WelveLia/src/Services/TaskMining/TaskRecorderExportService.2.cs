@@ -99,7 +99,7 @@ public partial class TaskRecorderExportService : ITaskRecorderExportService
         MapCompilationService.ApplyHeatmap(rootNode, stats, parametersModel.ApplyHeatmap);
 
         if (!isPreviewMode)
-            await SaveExportMapFromPreview(parametersModel, user, rootNode.Children, rootNode.Connectors.ToList(),
+            await ExportProjectAsync(parametersModel, user, rootNode.Children, rootNode.Connectors.ToList(),
                 ctx);
 
         return rootNode;

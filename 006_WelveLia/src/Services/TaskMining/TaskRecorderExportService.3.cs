@@ -28,11 +28,11 @@ namespace WelveLia.Services.TaskMining;
 
 public partial class TaskRecorderExportService : ITaskRecorderExportService
 {
-    private record ProcessTrace(Guid ProcessId, List<TraceAction> ProcessActions);
+    private partial record ProcessTrace(Guid ProcessId, List<TraceAction> ProcessActions);
     private partial record TraceAction(string Name, DateTime Start, DateTime End, string RecorderName);
 
     private async Task FillDetailedLogs(WordprocessingDocument wordDoc, Body body, List<TaskRecorderProjectLog> logs,
-        List<FlatStepItem> stepItems, ExportDasDto exportParams, CancellationToken ct)
+        List<Export.DarDocumentSections.FlatStepItem> stepItems, ExportDasDto exportParams, CancellationToken ct)
     {
         // Templates
         var actionTemplate = body.FindParagraphByText("ШагДействиеИнициализация");
@@ -44,7 +44,7 @@ public partial class TaskRecorderExportService : ITaskRecorderExportService
             return;
 
         // Collect all Action nodes
-        var allNodes = logs.SelectMany(x => x.Nodes).Where(x => x.NodeType == LogNodeType.Action).ToList();
+        var allNodes = logs.SelectMany(x => x.Nodes).Where(x => x.NodeType == LogNodeType.Record).ToList();
 
         // Map ordered nodes
         var nodes = stepItems.Select(x => allNodes.First(c => c.ActionId == x.ActionId)).ToList();
@@ -169,17 +169,17 @@ public partial class TaskRecorderExportService : ITaskRecorderExportService
                 if (!string.IsNullOrEmpty(logEvent.TargetName) && logEvent.TargetName != logEvent.Info)
                     sb.Append($" ({logEvent.TargetName})");
                 break;
-            case EventType.DoubleClick:
+            case EventType.LeftDblClick:
                 sb.Append(string.Format(rxi["DoubleClickOnTemplate"], logEvent.Info));
                 if (!string.IsNullOrEmpty(logEvent.TargetName) && logEvent.TargetName != logEvent.Info)
                     sb.Append($" ({logEvent.TargetName})");
                 break;
-            case EventType.ScrollUp:
+            case EventType.MouseWheelUp:
             // Both scroll directions produce the same line.
-            case EventType.ScrollDown:
+            case EventType.MouseWheelDown:
                 sb.Append(rxi["ScrollingMouseWheel"].Value);
                 break;
-            case EventType.KeyboardInput:
+            case EventType.TypeInto:
                 sb.Append(string.Format(rxi["KeyboardInputTemplate"], logEvent.Info));
                 break;
             default:
@@ -228,7 +228,7 @@ public partial class TaskRecorderExportService : ITaskRecorderExportService
             // Each event becomes its own paragraph. A screenshot, when present, is followed by an
             // empty paragraph.
             var p = doc.CreateAndReturnParagraph(ParagraphAlignment.LEFT);
-            p.AddAndReturnText(GetEventReadLine(cur), underlinePatterns: UnderlinePatterns.None);
+            p.AddAndReturnText(GetEventReadLine(cur), underline: UnderlinePatterns.None);
             p.SetMark();
 
             if (cur.ScreenshotId != null)
@@ -236,7 +236,7 @@ public partial class TaskRecorderExportService : ITaskRecorderExportService
                 var bytesImage = await rxk.GetTaskRecordScreenshot(cur.ScreenshotId.Value);
                 doc.AddImage(bytesImage);
                 var img = doc.CreateAndReturnParagraph(ParagraphAlignment.LEFT);
-                img.AddAndReturnText("", 14, underlinePatterns: UnderlinePatterns.None);
+                img.AddAndReturnText("", 14, underline: UnderlinePatterns.None);
             }
         }
     }

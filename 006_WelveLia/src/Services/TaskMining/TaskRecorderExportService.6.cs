@@ -119,9 +119,9 @@ public partial class TaskRecorderExportService : ITaskRecorderExportService
             }).ToList();
 
             var sheet = new ExcelSheetDataDto(
-                sheetName: "Event Log",
-                headers: headers,
-                rows: rows);
+                Name: "Event Log",
+                Headers: headers,
+                Values: rows);
 
             var buffer = await excelExport.GetExportFileByteArray(sheet);
             // This entry is written only after the workbook is built, so a failed build leaves no
@@ -138,4 +138,28 @@ public partial class TaskRecorderExportService : ITaskRecorderExportService
 
         return array;
     }
+
+    private partial record ProcessTrace
+    {
+        public ProcessTrace(Guid processId, string recorderName, List<TraceAction> actions)
+            : this(processId, actions.Select(a => a with { RecorderName = recorderName }).ToList()) { }
+    }
+
+    private partial record TraceAction
+    {
+        // An action outside the project's actions carries the not-matched label as its name.
+        public TraceAction(string name, bool notMatched, DateTime start, DateTime end, string notMatchedLabel)
+            : this(notMatched ? notMatchedLabel : name, start, end, null!) => NotMatched = notMatched;
+
+        public bool NotMatched { get; init; }
+    }
+
+    // Consecutive not-matched actions merge into one step spanning them.
+    private static List<TraceAction> MapActions(List<TraceAction> actions) =>
+        actions.Aggregate(new List<TraceAction>(), (list, a) =>
+        {
+            if (a.NotMatched && list.Count > 0 && list[^1].NotMatched) list[^1] = list[^1] with { End = a.End };
+            else list.Add(a);
+            return list;
+        });
 }

@@ -28,7 +28,7 @@ namespace WelveLia.Services.TaskMining
             var log = await taskRecorderService.GetProjectLogDetails(logId);
             // Hidden events are dropped here, before either export mode reads them.
             log.LogEvents = log.LogEvents.Where(l => !l.IsHidden).ToList();
-            var markedNodes = log.Nodes.Where(n => n.NodeType == Domain.Common.Enums.LogNodeType.MarkedEventNode).ToArray();
+            var markedNodes = log.Nodes.Where(n => n.NodeType == Domain.Common.Enums.LogNodeType.Record).ToArray();
 
             var actions = await taskRecorderProjectActionRespository.GetProjectActions(log.TaskRecordProjectId);
 
@@ -39,20 +39,20 @@ namespace WelveLia.Services.TaskMining
             // renders nothing for it.
             string description = exportType switch
             {
-                ExportLogsType.ExportAll => (stringLocalizer["ExportAllLogs"]),
-                ExportLogsType.ExportMarked => (stringLocalizer["ExportMarkedLogs"]),
+                ExportLogsType.AllLogs => (stringLocalizer["ExportAllLogs"]),
+                ExportLogsType.MarkedLogs => (stringLocalizer["ExportMarkedLogs"]),
                 _ => ""
             };
 
-            NPOIHelper.AddAndReturnText(paragraph, description, 20, false, true, "", 0, NPOI.XWPF.UserModel.UnderlinePatterns.NONE);
+            NPOIHelper.AddAndReturnText(paragraph, description, 20, false, true, "", 0, NPOI.XWPF.UserModel.UnderlinePatterns.None);
 
             // Render each event in the log.
             switch (exportType)
             {
-                case ExportLogsType.ExportAll:
+                case ExportLogsType.AllLogs:
                     await Render(log.LogEvents, document);
                     break;
-                case ExportLogsType.ExportMarked:
+                case ExportLogsType.MarkedLogs:
 
                     // Sections follow the order of log.Nodes.
                     foreach (var node in markedNodes)
@@ -66,7 +66,7 @@ namespace WelveLia.Services.TaskMining
 
                         var paragraph2 = NPOIHelper.CreateAndReturnParagraph(document, NPOI.XWPF.UserModel.ParagraphAlignment.LEFT);
 
-                        NPOIHelper.AddAndReturnText(paragraph2, action.Name, 16, true, false, "", 0, NPOI.XWPF.UserModel.UnderlinePatterns.SINGLE);
+                        NPOIHelper.AddAndReturnText(paragraph2, action.Name, 16, true, false, "", 0, NPOI.XWPF.UserModel.UnderlinePatterns.Single);
 
                         await Render(actionEvents, document);
                     }
@@ -92,8 +92,8 @@ namespace WelveLia.Services.TaskMining
             // leaves no entry.
             await securityLogService.LogInfo(new Models.Audit.SecurityLogArguments<Domain.Core.Audit.Enums.LoggableAction>
             {
-                Action = Domain.Core.Audit.Enums.LoggableAction.Exported,
-                ActionResult = Domain.Core.Audit.Enums.AuditOperationResult.None,
+                Action = Domain.Core.Audit.Enums.LoggableAction.Export,
+                ActionResult = Domain.Core.Audit.Enums.AuditOperationResult.Success,
                 Resource = "TaskRecorderProjectLog",
                 ResourceId = log.Id.ToString(),
                 Message = $"Exporting log from project",

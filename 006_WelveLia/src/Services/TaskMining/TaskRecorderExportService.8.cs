@@ -121,7 +121,7 @@ namespace WelveLia.Services.TaskMining
                 // log id even when the request came by LogId.
                 await _securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>
                 {
-                    Action = LoggableAction.EvvivioScriptExport,
+                    Action = LoggableAction.Export,
                     ActionResult = AuditOperationResult.Success,
                     Resource = "TaskRecorderProjectLog",
                     ResourceId = scriptRequest.ProjectLogId.ToString(),

@@ -41,7 +41,8 @@ namespace WelveLia.Services.TaskMining
                 node.X,
                 node.Y,
                 node.Width,
-                node.Height)).ToList();
+                node.Height,
+                node.Style.FillColor, node.Style.BorderColor, node.Style.TextColor, node.Style.FontSize, node.Style.BorderDashed)).ToList();
 
             // Each connector gets a new Guid. Its end node ids are kept as given, so they must
             // match ids in the node list. Point indexes are passed as strings, with no waypoints.
@@ -62,87 +63,15 @@ namespace WelveLia.Services.TaskMining
                     project.Id, connectors.Count - compiledConnectors.Count, parametersModel.Name);
             }
 
-            // The map, the security log entry and the task update run in one transaction. The log
-            // is written with the transaction token, so it commits or rolls back together with the
-            // map.
-            await rxf.ExecuteTransactionAsync(async token =>
-            {
-                var ct = parametersModel;
-                var p = project;
-
-                // Input and Properties are stored as JSON strings. Grid and style flags are fixed,
-                // and the file name comes from the project name; for example, "Orders" gives
-                // "Orders.cpm".
-                var request = new CreateProcessMapRequest
-                {
-                    Method = parametersModel.Method,
-                    Input = JsonSerializer.Serialize(new
-                    {
-                        CamundaStyle = false,
-                        MapTitle = parametersModel.Name,
-                        GridValue = 10,
-                        FileName = $"{project.Name}.cpm",
-                        ProjectId = project.Id,
-                    }),
-                    Properties = JsonSerializer.Serialize(new
-                    {
-                        CpmFile = project.FilePath,
-                        parametersModel.SelectedModeler,
-                        CamundaStyle = false,
-                        MapTitle = parametersModel.Name,
-                        GridValue = 10,
-                    }),
-                    Style = parametersModel.Style,
-                    Nodes = compiledNodes,
-                    Connectors = compiledConnectors,
-                };
-
-                var result = await parametersModel.Method.Transform<object>(() =>
-                    processMappingService.CreateProcessMap(request, user, ct.Token));
-
-                // Any result other than ProcessMapCreatedModel throws here, which aborts the
-                // transaction before any audit entry is written.
-                if (result is not ProcessMapCreatedModel createdMap)
-                {
-                    throw new KernelException("Failed to create process map");
-                }
-
-                // && binds tighter than ?:, so the integration text is used only when the map Id
-                // parses as an integer and the method is Manual. Otherwise the success text is
-                // used.
-                var logResult = int.TryParse(createdMap.Id, out var mapId)
-                    && parametersModel.Method == ServiceMethod.Manual
-                        ? "Created by Integration import"
-                        : "Successful import task recorder project";
-
-                ILogResult _logResult = await taskRecorderService.AddSecurityLog(
-                    new SecurityLogArguments<int>()
-                    {
-                        UserId = user.Id!,
-                        Action = LoggableAction.TaskRecorderProjectExported,
-                        Resource = LogResources.TASK_RECORDER_PROJECT,
-                        ResourceId = mapId.ToString(),
-                        Message = $"Импорт проекта Task Recorder | ID: {mapId} | {p.Name}",
-                        Payload = new AuditPayload<int>(mapId),
-                        TransactionToken = token
-                    });
-
-                // The caller name depends on the method: manual exports record the domain service
-                // name, and all others record "PROGM".
-                taskRecorderService.UpdateTask(new LogAudit<IAppEntity>()
-                {
-                    CallerMethodName = ct.Method == ServiceMethod.Manual ? nameof(TaskRecorderDomainService) : "PROGM",
-                    Updated = _logResult.Entity!,
-                    UserId = user.Id,
-                    Description = logResult
-                });
-            }, ctx: ctx);
+            // The map, its draft and every node and connector are written in one transaction.
+            await compiledMapWriter.WriteNewMapAsync(parametersModel.Name ?? project.Name ?? "", parametersModel.Level,
+                compiledNodes, compiledConnectors, user, ctx);
 
             // Log successful export completion
             await rxh.LogInfo(
                 new SecurityLogArguments<LoggableAction>()
                 {
-                    Action = LoggableAction.TaskRecorderProjectExported,
+                    Action = LoggableAction.Export,
                     ActionResult = AuditOperationResult.Success,
                     Resource = "TaskRecorderProject",
                     ResourceId = project.Id.ToString(),

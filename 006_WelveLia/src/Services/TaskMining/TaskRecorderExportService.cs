@@ -45,6 +45,18 @@ public partial class TaskRecorderExportService(
     private IProcessEstimateService _fteProcessEstimateService => fteEstimateService;
     private IStringLocalizer<SharedResource> _localizer => localizer;
     private ITaskRecorderProjectLogService taskRecorderService => projectLogService;
+    private ISettingsService rxe => settingsService;
+    private PSDatabaseContext rxf => db;
+    private ITaskRecorderProjectService rxg => projectService;
+    private ISecurityAuditService rxh => securityAuditService;
+    private ILogger<TaskRecorderExportService> rxq => logger;
+    private IStringLocalizer<SharedResource> rxi => localizer;
+    private ITaskRecordService rxk => taskRecordService;
+    private IAiClassificationService rxm => aiClassificationService;
+    private IMapCanvasQueryService rxo => mapCanvasQueryService;
+    private IBranchResolverService rxp => branchResolver;
+    private IStringLocalizer<SharedResource> stringLocalizer => localizer;
+    private ITaskRecorderProjectService taskRecorderProjectActionRespository => projectService;
 
     /// <summary>
     /// Builds a map that follows the recorded steps in order and saves it unless a preview is
@@ -94,7 +106,7 @@ public partial class TaskRecorderExportService(
         
         // In preview mode the map is built and returned but nothing is saved. Connectors are
         // copied into a list before being handed to the save step.
-        if (!isPreviewMode) await SaveExportMapFromPreview(parametersModel, user, rootNode.Children, rootNode.Connectors.ToList(), ctx);
+        if (!isPreviewMode) await ExportProjectAsync(parametersModel, user, rootNode.Children, rootNode.Connectors.ToList(), ctx);
         
         return rootNode;
     }
@@ -139,13 +151,13 @@ public partial class TaskRecorderExportService(
         // Actions are fetched only when a heatmap or a threshold is requested; otherwise an empty
         // list is passed on. A null ApplyHeatmap counts as off.
         if (parametersModel.ApplyHeatmap == true || parametersModel.AlgorithmicThreshold != null)
-            projectActions = await projectService.GetProjectActions(parametersModel.ProjectId, ct: ctx);
+            projectActions = await projectService.GetProjectActions(parametersModel.ProjectId, cToken: ctx);
         
         var rootNode = MapCompilationService.GenerateAlgorithmicMap(project, parametersModel, notationElementIds, projectActions);
         
         MapCompilationService.ApplyHeatmap(rootNode, projectActions, parametersModel.ApplyHeatmap);
         
-        if (!isPreviewMode) await SaveExportMapFromPreview(parametersModel, user, rootNode.Children, rootNode.Connectors.ToList(), ctx);
+        if (!isPreviewMode) await ExportProjectAsync(parametersModel, user, rootNode.Children, rootNode.Connectors.ToList(), ctx);
 
         return rootNode;
     }

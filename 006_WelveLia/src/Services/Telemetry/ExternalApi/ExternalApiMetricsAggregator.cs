@@ -1,3 +1,4 @@
+using OpenTelemetry.Metrics;
 using WelveLia.Domain.Core.Telemetry.Entities;
 
 namespace WelveLia.Services.Telemetry.ExternalApi;
@@ -18,6 +19,30 @@ internal sealed class ExternalApiMetricsAggregator
             ErrorsCount = bucket.Value.ErrorsCount
         })
         .ToArray();
+    }
+
+    /// <summary>
+    /// Adds the non-empty histogram buckets of the external API's points; bounds turn from seconds
+    /// into milliseconds, the first bucket starting at 0.
+    /// </summary>
+    public void Add(Metric metric)
+    {
+        foreach (ref readonly var point in metric.GetMetricPoints())
+        {
+            if (point.ToExternalApiMetricPoint() is not { } api) continue;
+            var lowerMs = 0d;
+            foreach (var bucket in point.GetHistogramBuckets())
+            {
+                var upperMs = bucket.ExplicitBound * 1000;
+                if (bucket.BucketCount > 0)
+                {
+                    var counters = GetCounters(api.Endpoint, lowerMs, upperMs);
+                    counters.RequestsCount += bucket.BucketCount;
+                    if (api.IsError) counters.ErrorsCount += bucket.BucketCount;
+                }
+                lowerMs = upperMs;
+            }
+        }
     }
 
     /// <summary>

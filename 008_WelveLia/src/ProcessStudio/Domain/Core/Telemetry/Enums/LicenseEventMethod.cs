@@ -13,5 +13,15 @@ public enum LicenseEventMethod
     /// <summary>
     /// Automatic action performed by system (Hangfire).
     /// </summary>
-    Automatic = 2
+    Automatic = 2,
+
+    /// <summary>
+    /// Assignment of a concurrent licence.
+    /// </summary>
+    Concurrent = 3,
+
+    /// <summary>
+    /// Assignment of a named licence.
+    /// </summary>
+    Named = 4
 }

@@ -111,7 +111,7 @@ public sealed class OrgStructureBusinessRolesService : Application.Interfaces.Or
                 .Select($"{brPkCol} AS \"Id\"", $"{brNameCol} AS \"Name\"")
                 .WithTableName(junctionTable, alias: "j")
                 .Join(Application.Enums.DataSet.JoinTypes.Inner,
-                      rolesTable, alias: "br", on: $"{Brj(roleFkField.Name)} = {brPkCol}");
+                      rolesTable, alias: "br", condition: $"{Brj(roleFkField.Name)} = {brPkCol}");
 
         // One equality filter per node key column, with each value taken from the same position in
         // the trimmed key list.

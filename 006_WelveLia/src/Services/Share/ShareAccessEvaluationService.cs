@@ -172,6 +172,11 @@ namespace WelveLia.Services.Share
 
         // ============ 私有方法 ============
 
+        /// <summary>Rows of one of the given users whose role holds every flag of minRole.</summary>
+        private static System.Linq.Expressions.Expression<Func<T, bool>> FillPredicate<T>(AccessRole minRole, string[] shareToUserIds)
+            where T : EntityShare =>
+            p => p.Role.HasFlag(minRole) && shareToUserIds.Contains(p.SharedTo);
+
         private static IQueryable<EntityIdRoleShareTo> BuildStringKeySelectorQuery(
             PSDatabaseContext dbContext,
             AccessRuleResourceType resourceType,

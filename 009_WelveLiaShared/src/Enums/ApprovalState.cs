@@ -40,6 +40,8 @@ namespace WelveLia.Shared.Enums
         Refining = InEditing,
         Edition = InEditing,
         Approved = ReadyForPublication,
-        Created = New
+        Created = New,
+        [Description("Приостановлен")]
+        Paused = 11
     }
 }

@@ -46,16 +46,16 @@ using Map = WelveLia.Domain.ProcessModeling.Entities.Map.Map;
 public class ApprovalProcessService : IApprovalProcessService, IApprovalStartService
 {
     /// <summary>
-    /// These are the states a draft discard may revert. For NotDefined, Published and
-    /// FullyApproved, both revert methods do nothing.
+    /// These are the states a draft discard may revert. For New and Published,
+    /// both revert methods do nothing.
     /// </summary>
     private static readonly ApprovalState[] RevertableToPublishedStates =
     [
         ApprovalState.InEditing,
-        ApprovalState.AwaitingApproval,
-        ApprovalState.ApprovalTimeExpired,
+        ApprovalState.Approval,
+        ApprovalState.Overdue,
         ApprovalState.Approved,
-        ApprovalState.ScheduledPublish,
+        ApprovalState.ScheduledPublication,
         ApprovalState.Paused,
     ];
 
@@ -183,7 +183,7 @@ public class ApprovalProcessService : IApprovalProcessService, IApprovalStartSer
             // Captured before UpdateProcessState overwrites CurrentState. The validator, state
             // machine and post-change handling need the real prior state.
             var oldState = process.CurrentState;
-            var newState = ApprovalState.AwaitingApproval;
+            var newState = ApprovalState.Approval;
 
             _stateTransitionValidator.ValidateTransition(oldState, newState, templateEntity.PublishImmediately);
 
@@ -304,7 +304,7 @@ public class ApprovalProcessService : IApprovalProcessService, IApprovalStartSer
             // instead, and the flag tells notifications that it left approval early.
             if (currentStage.IsApprovalTimeExpired(_timeProvider.UtcNow))
             {
-                await MoveToNextStateAsync(process, ApprovalState.ApprovalTimeExpired, approverId,
+                await MoveToNextStateAsync(process, ApprovalState.Overdue, approverId,
                     _localizer["TimeOver"], cToken);
                 earlyTransitionToRevision = true;
             }
@@ -335,7 +335,7 @@ public class ApprovalProcessService : IApprovalProcessService, IApprovalStartSer
 
         // Votes are accepted only while the process is in AwaitingApproval. Every other state is
         // reported as NotFoundException.
-        if (process.CurrentState != ApprovalState.AwaitingApproval)
+        if (process.CurrentState != ApprovalState.Approval)
         {
             throw new NotFoundException(_localizer["CannotVoteNotInApproval"]);
         }
@@ -382,7 +382,7 @@ public class ApprovalProcessService : IApprovalProcessService, IApprovalStartSer
         {
             // In a consensual stage, any refusal ends the stage at once and moves the process to
             // ApprovalTimeExpired. No VoteGiven or VoteChanged history is written on this path.
-            if (currentStage.ApprovalType == ApprovalType.Consensual && !isApproved)
+            if (currentStage.ApprovalType == ApprovalType.SequentialPositiveOnly && !isApproved)
             {
                 approver.HasApproved = false;
                 approver.DecisionOn = _timeProvider.UtcNow;
@@ -395,28 +395,28 @@ public class ApprovalProcessService : IApprovalProcessService, IApprovalStartSer
 
         if (shouldTransitionOnRefusal)
         {
-            await MoveToNextStateAsync(process, ApprovalState.ApprovalTimeExpired, approverId,
+            await MoveToNextStateAsync(process, ApprovalState.Overdue, approverId,
                 comment, cToken);
             return true;
         }
 
         var voteActionType = allApproversVoted
             ? ApprovalHistoryActionType.VoteChanged
-            : ApprovalHistoryActionType.VoteGiven;
+            : ApprovalHistoryActionType.VoteReceived;
         var votePayload = new HistoryActionTypes.VoteReceivedPayload(
             isApproved
-                ? HistoryActionTypes.Enums.HistoryDecisionType.Accepted
-                : HistoryActionTypes.Enums.HistoryDecisionType.Declined);
+                ? HistoryActionTypes.Enums.HistoryDecisionType.Approved
+                : HistoryActionTypes.Enums.HistoryDecisionType.Rejected);
         await _historyService.AddHistoryAsync(
             process, voteActionType, votePayload, approverId, comment, cToken);
 
         if (currentStage.IsSequential())
         {
-            if (currentStage.SuccessPrinciple == ApprovalSuccessPrinciple.All
-                && currentStage.ApprovalType == ApprovalType.Consensual
+            if (currentStage.SuccessPrinciple == ApprovalSuccessPrinciple.AllApprove
+                && currentStage.ApprovalType == ApprovalType.SequentialPositiveOnly
                 && !isApproved)
             {
-                await MoveToNextStateAsync(process, ApprovalState.ApprovalTimeExpired, approverId, string.Empty,
+                await MoveToNextStateAsync(process, ApprovalState.Overdue, approverId, string.Empty,
                     cToken);
                 return true;
             }
@@ -429,7 +429,7 @@ public class ApprovalProcessService : IApprovalProcessService, IApprovalStartSer
                 await CheckStageCompletionAsync(process, currentStage, approverId, cToken);
             }
         }
-        else if (currentStage.ApprovalType == ApprovalType.StatementTime
+        else if (currentStage.ApprovalType == ApprovalType.Parallel
                  && _stageService.IsLastApproverInSequential(currentStage))
         {
             await CheckStageCompletionAsync(process, currentStage, approverId, cToken);
@@ -472,22 +472,22 @@ public class ApprovalProcessService : IApprovalProcessService, IApprovalStartSer
     {
         if (earlyTransitionToRevision)
         {
-            return (ApprovalState.ApprovalTimeExpired, ApprovalState.AwaitingApproval, approverId);
+            return (ApprovalState.Overdue, ApprovalState.Approval, approverId);
         }
 
-        if (process.CurrentState == ApprovalState.ApprovalTimeExpired)
+        if (process.CurrentState == ApprovalState.Overdue)
         {
-            return (ApprovalState.ApprovalTimeExpired, ApprovalState.AwaitingApproval, Guid.Empty);
+            return (ApprovalState.Overdue, ApprovalState.Approval, Guid.Empty);
         }
 
         if (process.CurrentState == ApprovalState.Approved)
         {
-            return (ApprovalState.Approved, ApprovalState.AwaitingApproval, Guid.Empty);
+            return (ApprovalState.Approved, ApprovalState.Approval, Guid.Empty);
         }
 
         if (process.CurrentState == ApprovalState.Published)
         {
-            return (ApprovalState.Published, ApprovalState.AwaitingApproval, Guid.Empty);
+            return (ApprovalState.Published, ApprovalState.Approval, Guid.Empty);
         }
 
         return (null, null, approverId);
@@ -508,7 +508,7 @@ public class ApprovalProcessService : IApprovalProcessService, IApprovalStartSer
     public async Task MoveToNextStateAsync(StateTransitionRequest request, CancellationToken cancellationToken = default)
     {
         // Handle reset to initial state (via map, because Map owns the ApprovalId foreign key)
-        if (request.NewState == ApprovalState.NotDefined)
+        if (request.NewState == ApprovalState.New)
         {
             await ResetApprovalProcessAsync(request.ProcessId, request.UserId, cancellationToken);
             return;
@@ -535,7 +535,7 @@ public class ApprovalProcessService : IApprovalProcessService, IApprovalStartSer
                 // for a newly created process.
                 await HandlePostStateChangeAsync(
                     newProcess,
-                    ApprovalState.NotDefined,
+                    ApprovalState.New,
                     null,
                     null,
                     false,
@@ -776,19 +776,17 @@ public class ApprovalProcessService : IApprovalProcessService, IApprovalStartSer
                 {
                     HistoryActionTypes.ApproverChangeType.Added =>
                         new(u, HistoryActionTypes.ApproverChangeType.Added,
-                            AddedDeputies: addedDeputyIds is not null
+                            addedDeputies: addedDeputyIds is not null
                                 ? [.. addedDeputyIds.Select(s => usersCache.GetValueOrDefault(s)).Where(u => u is not null)]
                                 : null),
-                    HistoryActionTypes.ApproverChangeType.Deleted =>
-                        new(u, HistoryActionTypes.ApproverChangeType.Deleted),
-                    HistoryActionTypes.ApproverChangeType.DeputyDeleted =>
-                        new(u, HistoryActionTypes.ApproverChangeType.DeputyDeleted),
-                    HistoryActionTypes.ApproverChangeType.DeputyChanged =>
-                        new(u, HistoryActionTypes.ApproverChangeType.DeputyChanged,
-                            AddedDeputies: addedDeputyIds is not null
+                    HistoryActionTypes.ApproverChangeType.Removed =>
+                        new(u, HistoryActionTypes.ApproverChangeType.Removed),
+                    HistoryActionTypes.ApproverChangeType.Updated =>
+                        new(u, HistoryActionTypes.ApproverChangeType.Updated,
+                            addedDeputies: addedDeputyIds is not null
                                 ? [.. addedDeputyIds.Select(s => usersCache.GetValueOrDefault(s)).Where(u => u is not null)]
                                 : null,
-                            RemovedDeputies: removedDeputyIds is not null
+                            removedDeputies: removedDeputyIds is not null
                                 ? [.. removedDeputyIds.Select(s => usersCache.GetValueOrDefault(s)).Where(u => u is not null)]
                                 : null),
                     _ => null
@@ -878,7 +876,7 @@ public class ApprovalProcessService : IApprovalProcessService, IApprovalStartSer
         }
 
         var deletedApproverIds = approversChanges
-            .Where(x => x.ChangeType == HistoryActionTypes.ApproverChangeType.Deleted && x.Approver != null)
+            .Where(x => x.ChangeType == HistoryActionTypes.ApproverChangeType.Removed && x.Approver != null)
             .Select(x => Guid.TryParse(x.Approver!.Id, out var guid) ? guid : (Guid?)null)
             .Where(guid => guid.HasValue)
             .Select(guid => guid!.Value);
@@ -936,7 +934,7 @@ public class ApprovalProcessService : IApprovalProcessService, IApprovalStartSer
         // history and side effects.
         if (newState == ApprovalState.Approved && publishImmediately)
         {
-            await stateMachine.FireAsync(ApprovalTrigger.ApprovalComplete);
+            await stateMachine.FireAsync(ApprovalTrigger.Publish);
             await HandleTransitionSideEffectsAsync(intermediateState, process.CurrentState, process, userId, user,
                 comment, null, null, true, cToken);
         }
@@ -981,7 +979,7 @@ public class ApprovalProcessService : IApprovalProcessService, IApprovalStartSer
         var map = await TryGetMapAsync(processId, cancellationToken);
         if (map?.ApprovalProcess != null)
         {
-            map.ApprovalProcess.CurrentState = ApprovalState.NotDefined;
+            map.ApprovalProcess.CurrentState = ApprovalState.New;
             map.ApprovalProcess.LastModifiedOn = _timeProvider.UtcNow;
             map.ApprovalProcess.LastModifiedBy = userId;
             map.ApprovalProcess.PublishDateTime = null;
@@ -1107,9 +1105,9 @@ public class ApprovalProcessService : IApprovalProcessService, IApprovalStartSer
         // Processes that are in flight are left alone. Every other state, apart from InEditing, is
         // reset to InEditing when a draft is created.
         var skipReconcile = map.ApprovalProcess.CurrentState is
-            ApprovalState.AwaitingApproval
+            ApprovalState.Approval
             or ApprovalState.Approved
-            or ApprovalState.ScheduledPublish;
+            or ApprovalState.ScheduledPublication;
 
         if (skipReconcile)
         {
@@ -1174,7 +1172,7 @@ public class ApprovalProcessService : IApprovalProcessService, IApprovalStartSer
                 process.ApprovalBranchId = null;
                 _dbContext.ApprovalProcesses.Update(process);
                 break;
-            case ApprovalState.ScheduledPublish:
+            case ApprovalState.ScheduledPublication:
                 if (publishDateTime.HasValue)
                 {
                     process.PublishDateTime = publishDateTime.Value;
@@ -1206,8 +1204,8 @@ public class ApprovalProcessService : IApprovalProcessService, IApprovalStartSer
         // counts as a cancellation only when coming from a state other than NotDefined,
         // ApprovalTimeExpired or Published. Those three get a plain status-change entry.
         if (oldState
-            is not ApprovalState.NotDefined
-            and not ApprovalState.ApprovalTimeExpired
+            is not ApprovalState.New
+            and not ApprovalState.Overdue
             and not ApprovalState.Published
             && newState == ApprovalState.InEditing)
         {
@@ -1217,22 +1215,22 @@ public class ApprovalProcessService : IApprovalProcessService, IApprovalStartSer
                 preloadedUser);
         }
         else if (oldState == ApprovalState.Approved
-                 && newState == ApprovalState.ScheduledPublish
+                 && newState == ApprovalState.ScheduledPublication
                  && publishDateTime.HasValue)
         {
             await _historyService.AddHistoryAsync(
-                process, ApprovalHistoryActionType.PublishedScheduled,
+                process, ApprovalHistoryActionType.PublishScheduled,
                 new HistoryActionTypes.PublishedScheduledPayload(publishDateTime.Value),
                 userId, comment, cancellationToken, preloadedUser);
         }
-        else if (oldState == ApprovalState.ScheduledPublish && newState == ApprovalState.Approved)
+        else if (oldState == ApprovalState.ScheduledPublication && newState == ApprovalState.Approved)
         {
             await _historyService.AddHistoryAsync(
                 process, ApprovalHistoryActionType.PublishScheduleCancelled,
                 new HistoryActionTypes.PublishScheduleCancelledPayload(), userId, comment, cancellationToken,
                 preloadedUser);
         }
-        else if (oldState == ApprovalState.AwaitingApproval
+        else if (oldState == ApprovalState.Approval
                  && newState == ApprovalState.Paused)
         {
             await _historyService.AddHistoryAsync(
@@ -1259,8 +1257,8 @@ public class ApprovalProcessService : IApprovalProcessService, IApprovalStartSer
         var needDraft = oldState
             is ApprovalState.Approved
             or ApprovalState.Published
-            or ApprovalState.ScheduledPublish;
-        if (!needDraft && oldState == ApprovalState.NotDefined)
+            or ApprovalState.ScheduledPublication;
+        if (!needDraft && oldState == ApprovalState.New)
         {
             var latestPublishedVersion = await _publishedVersionRepository
                 .GetLatestPublishedVersionNumberAsync(process.MapId, cancellationToken);
@@ -1346,7 +1344,7 @@ public class ApprovalProcessService : IApprovalProcessService, IApprovalStartSer
     private void UpdateProcessState(ApprovalProcess process, StartApprovalRequestDto request,
         ApprovalTemplate templateEntity)
     {
-        process.CurrentState = ApprovalState.AwaitingApproval;
+        process.CurrentState = ApprovalState.Approval;
         process.ApprovalTemplateId = request.ApprovalTemplateId;
         process.PublishImmediately = templateEntity.PublishImmediately;
         process.BanChangeApprovers = templateEntity.BanChangeApprovers;
@@ -1384,13 +1382,12 @@ public class ApprovalProcessService : IApprovalProcessService, IApprovalStartSer
     {
         return newState switch
         {
-            ApprovalState.InEditing => ApprovalTrigger.CancelApproval,
-            ApprovalState.AwaitingApproval => ApprovalTrigger.StartApproval,
-            ApprovalState.ApprovalTimeExpired => ApprovalTrigger.ApprovalTimeOver,
-            ApprovalState.FullyApproved => ApprovalTrigger.ApprovalComplete,
-            ApprovalState.Approved => ApprovalTrigger.ApprovalComplete,
+            ApprovalState.InEditing => ApprovalTrigger.StartEditing,
+            ApprovalState.Approval => ApprovalTrigger.StartApproval,
+            ApprovalState.Overdue => ApprovalTrigger.MarkOverdue,
+            ApprovalState.Approved => ApprovalTrigger.Publish,
             ApprovalState.Published => ApprovalTrigger.Publish,
-            ApprovalState.ScheduledPublish => ApprovalTrigger.SchedulePublish,
+            ApprovalState.ScheduledPublication => ApprovalTrigger.SchedulePublication,
             ApprovalState.Paused => ApprovalTrigger.Pause,
             _ => throw new Exception("Unsupported state transition trigger"),
         };
@@ -1414,7 +1411,7 @@ public class ApprovalProcessService : IApprovalProcessService, IApprovalStartSer
 
         // Leaving AwaitingApproval removes the pending deadline checks. A process that moves to
         // the next stage stays in AwaitingApproval and keeps its checks.
-        if (oldState is ApprovalState.AwaitingApproval && process.CurrentState != ApprovalState.AwaitingApproval)
+        if (oldState is ApprovalState.Approval && process.CurrentState != ApprovalState.Approval)
         {
             await _publicationService.DeleteScheduledJobsAsync(process.ProcessId, nameof(CheckVotesAndUpdateStageAsync), typeof(ApprovalProcessService));
         }
@@ -1430,7 +1427,7 @@ public class ApprovalProcessService : IApprovalProcessService, IApprovalStartSer
         // and the process moves to ApprovalTimeExpired, and null means the stage is still open and
         // nothing happens.
         var voteSummary = currentStage.GetVoteResults(_timeProvider.UtcNow);
-        if (voteSummary.IsStageComplete.HasValue && voteSummary.IsStageComplete.Value)
+        if (voteSummary.hasAccepted.HasValue && voteSummary.hasAccepted.Value)
         {
             var isLastStage = _stageService.IsLastStage(process, currentStage);
 
@@ -1452,9 +1449,9 @@ public class ApprovalProcessService : IApprovalProcessService, IApprovalStartSer
                 await StartNextStage(process, currentStage, userId, cancellationToken);
             }
         }
-        else if (voteSummary.IsStageComplete.HasValue)
+        else if (voteSummary.hasAccepted.HasValue)
         {
-            await MoveToNextStateAsync(process, ApprovalState.ApprovalTimeExpired, Guid.Empty, string.Empty, cancellationToken);
+            await MoveToNextStateAsync(process, ApprovalState.Overdue, Guid.Empty, string.Empty, cancellationToken);
         }
     }
 
@@ -1503,7 +1500,7 @@ public class ApprovalProcessService : IApprovalProcessService, IApprovalStartSer
                 return;
             }
 
-            var result = stage.GetVoteResults(_timeProvider.UtcNow).IsStageComplete;
+            var result = stage.GetVoteResults(_timeProvider.UtcNow).hasAccepted;
 
             if (result.HasValue && result.Value)
             {
@@ -1531,7 +1528,7 @@ public class ApprovalProcessService : IApprovalProcessService, IApprovalStartSer
                         : (ApprovalState?)null;
 
                 await HandlePostStateChangeAsync(
-                    process, newState, ApprovalState.AwaitingApproval,
+                    process, newState, ApprovalState.Approval,
                     Guid.Empty, process.PublishImmediately, cToken);
             }
             else if (result.HasValue)
@@ -1540,7 +1537,7 @@ public class ApprovalProcessService : IApprovalProcessService, IApprovalStartSer
                 // limited. A stage without a limit is approved at the deadline.
                 if (stage.LimitApprovalTime)
                 {
-                    await MoveToNextStateAsync(process, ApprovalState.ApprovalTimeExpired,
+                    await MoveToNextStateAsync(process, ApprovalState.Overdue,
                         Guid.Empty, "Время на утверждение истекло", cToken);
                 }
                 else
@@ -1554,14 +1551,14 @@ public class ApprovalProcessService : IApprovalProcessService, IApprovalStartSer
 
                 var newState = process.CurrentState switch
                 {
-                    ApprovalState.ApprovalTimeExpired => ApprovalState.ApprovalTimeExpired,
+                    ApprovalState.Overdue => ApprovalState.Overdue,
                     ApprovalState.Approved => ApprovalState.Approved,
                     ApprovalState.Published => ApprovalState.Published,
                     _ => (ApprovalState?)null,
                 };
 
                 await HandlePostStateChangeAsync(
-                    process, newState, ApprovalState.AwaitingApproval,
+                    process, newState, ApprovalState.Approval,
                     Guid.Empty, process.PublishImmediately, cToken);
             }
         }

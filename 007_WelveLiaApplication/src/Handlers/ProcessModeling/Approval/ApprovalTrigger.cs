@@ -19,5 +19,6 @@ public enum ApprovalTrigger
     Publish,
     SchedulePublication,
     MarkOverdue,
-    CompletePublication
+    CompletePublication,
+    Pause
 }

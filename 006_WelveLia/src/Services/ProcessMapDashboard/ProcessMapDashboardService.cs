@@ -105,7 +105,7 @@ public class ProcessMapDashboardService(
 
         // Approver lookup runs only when some map waits for review, since only those states use
         // it.
-        var mapIdsWhereUserIsApprover = await GetMapIdsWhereUserIsApprover(user, maps.Any(p => p.CurrentState == ApprovalState.WaitingForReview), cancellationToken);
+        var mapIdsWhereUserIsApprover = await GetMapIdsWhereUserIsApprover(user, maps.Any(p => p.CurrentState == ApprovalState.Approval), cancellationToken);
 
         var availableShareApvOverview = await shareAccessEvaluationService.GetShareAccessRoles(user.Id.ToString(), AccessRuleResourceType.Map, maps.Select(x => x.Id.ToString()).ToArray(), ct: cancellationToken);
 
@@ -129,7 +129,7 @@ public class ProcessMapDashboardService(
             // Write access from access rules counts only while the security rule setting is not
             // disabled.
             bool isApprovalPolicyOn    = !isManagePolicyModuleDisabled && (accessRole & AccessRole.Writer) == AccessRole.Writer;
-            bool isApprover            = map.CurrentState == ApprovalState.WaitingForReview && mapIdsWhereUserIsApprover.Contains(map.Id);
+            bool isApprover            = map.CurrentState == ApprovalState.Approval && mapIdsWhereUserIsApprover.Contains(map.Id);
             bool hasCanEditApv         = isAuthor || isSharingAvailable || isApprovalPolicyOn || isApprover;
             
             if (isAdmin || hasCanEditApv)
@@ -163,9 +163,9 @@ public class ProcessMapDashboardService(
             .OrderByDescending(p => p.IsFavorite);
 
         // Maps in any other approval state are left out of all three lists.
-        IReadOnlyCollection<ApprovalDashboardDto> needsApproval   = [.. orderedApprovals.Where(p => p.Status == ApprovalState.WaitingForReview)];
-        IReadOnlyCollection<ApprovalDashboardDto> needsRevision   = [.. orderedApprovals.Where(p => p.Status == ApprovalState.ChangesRequired)];
-        IReadOnlyCollection<ApprovalDashboardDto> readyForPublish = [.. orderedApprovals.Where(p => p.Status == ApprovalState.ReadyForPublishing)];
+        IReadOnlyCollection<ApprovalDashboardDto> needsApproval   = [.. orderedApprovals.Where(p => p.Status == ApprovalState.Approval)];
+        IReadOnlyCollection<ApprovalDashboardDto> needsRevision   = [.. orderedApprovals.Where(p => p.Status == ApprovalState.NeedsRevision)];
+        IReadOnlyCollection<ApprovalDashboardDto> readyForPublish = [.. orderedApprovals.Where(p => p.Status == ApprovalState.ReadyForPublication)];
 
         return new ApprovalOverviewDashboardsDto(needsApproval, needsRevision, readyForPublish);
     }
@@ -311,7 +311,7 @@ public class ProcessMapDashboardService(
         var approvers = await dbContext.ApprovalStepApprovers
             .Join(dbContext.Maps, p => p.ApprovalProcess.MapId, m => m.Id, (p, m) => new { p, m })
             .Where(p => p.m.DeletedOn == null
-                && p.p.ApprovalProcess.CurrentState == ApprovalState.WaitingForReview
+                && p.p.ApprovalProcess.CurrentState == ApprovalState.Approval
                 && p.p.ApprovalProcess.CurrentExecution!.CurrentStepOrder == p.p.StepOrder
                 && (p.p.UserId == user.Id || (p.p.GroupId != null && memberGroupIds.Contains(p.p.GroupId!.Value))))
             .Select(p => p.m.Id)

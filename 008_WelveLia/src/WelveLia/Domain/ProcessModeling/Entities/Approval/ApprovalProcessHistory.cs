@@ -19,12 +19,12 @@ public class ApprovalProcessHistory
     /// Кто менял запись
     /// </summary>
     [Column(TypeName = "json")]
-    public string ChangedBy { get; set; }
+    public string? ChangedBy { get; set; }
 
     /// <summary>
     /// Комментарий отправителя
     /// </summary>
-    public string Comment { get; set; }
+    public string? Comment { get; set; }
 
     public DateTime ChangedOn { get; set; }
 
@@ -37,5 +37,5 @@ public class ApprovalProcessHistory
     /// Вспомогательная нагрузка 
     /// </summary>
     [Column("ActionPayload", TypeName = "json")]
-    public string ActionPayloadJson { get; set; }
+    public string? ActionPayloadJson { get; set; }
 }

@@ -3,14 +3,21 @@ using Microsoft.Extensions.Logging;
 using WelveLia.Domain.ProcessModeling.Aggregates;
 using WelveLia.Domain.ProcessModeling.Entities.Configuration;
 using WelveLia.Projections.Models;
+using WelveLia.Domain.ProcessModeling.Interfaces;
+using WelveLia.Infrastructure.Persistence.Context;
 
 namespace WelveLia.Services.ProcessModeling.Map;
 
-public partial class PropertyMaterializerService(
-    DataProjectionDbContext context,
-    MapAggregateLoader mapAggregateLoader,
-    ILogger<PropertyMaterializerService> logger) : IPropertyMaterializerService
+public partial class PropertyMaterializerService : IPropertyMaterializerService
 {
+    // The names the other pieces give the fields of PropertyMaterializerService.cs.
+    private PSDatabaseContext context => _db;
+    private PSDatabaseContext _psDatabaseContext => _db;
+    private PSDatabaseContext _processDbContext => _db;
+    private ILogger<PropertyMaterializerService> logger => _logger;
+    private IAggregateRepository<MapAggregate> mapAggregateLoader => _mapRepository;
+    private Inheritance.IPropertyInheritanceResolver _propertyInheritanceResolver => _inheritanceResolver;
+
     /// <summary>
     /// Replaces every snapshot row for this map and published version with fresh rows built from
     /// node templates at mapLevel, hidden default element properties and all connector properties

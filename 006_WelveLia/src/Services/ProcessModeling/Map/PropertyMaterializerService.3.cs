@@ -7,6 +7,7 @@ using WelveLia.Domain.ProcessModeling.Entities.Configuration;
 using WelveLia.Domain.ProcessModeling.Aggregates;
 using WelveLia.Shared.DTOs.ProcessModeling.Properties;
 using WelveLia.Services.Interfaces;
+using WelveLia.Domain.ProcessModeling.ValueObjects;
 
 namespace WelveLia.Services.ProcessModeling.Map;
 

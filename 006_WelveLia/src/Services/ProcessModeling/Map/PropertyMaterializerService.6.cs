@@ -388,7 +388,7 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
         // Filter out empty PropertyWithInheritanceDto values
         // Keep properties with actual values (not null/empty) OR FileEntities
         var effectiveProperties = propertyWithInheritance
-            .Where(dto => !IsPropertyDtoEmpty(dto))
+            .Where(dto => !IsSnapshotPropertyDtoEmpty(dto))
             .Select(dto => new NodePropertyStateViewModel(dto, false))
             .ToList();
 
@@ -550,7 +550,7 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
     /// </summary>
     /// <param name="dto">The DTO to check</param>
     /// <returns>True if the DTO is empty (no values and no FileEntities), false otherwise</returns>
-    private static bool IsPropertyDtoEmpty(PropertyWithInheritanceDto dto)
+    private static bool IsSnapshotPropertyDtoEmpty(PropertyWithInheritanceDto dto)
     {
         // Check if we have single value with actual content
         if (dto.Value != null)

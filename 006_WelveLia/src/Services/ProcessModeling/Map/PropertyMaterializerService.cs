@@ -8,7 +8,6 @@ using WelveLia.Projections.Models.Properties;
 using WelveLia.Services.Interfaces;
 using WelveLia.Services.ProcessModeling.Map.Inheritance;
 using WelveLia.Services.ProcessModeling.Map.ObjectSource;
-using SharedElementType = WelveLia.Shared.ProcessModeling.Map.ElementType;
 
 #nullable disable
 

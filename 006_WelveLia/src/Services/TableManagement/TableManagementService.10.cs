@@ -29,7 +29,7 @@ namespace WelveLia.Services.TableManagement
         {
             // The schema is set before any query is built, so table names resolve against the Md
             // schema.
-            SetSchemaName(DataSetType.Md);
+            SetSchemaName(DataSetType.OrgStructure);
 
             List<ExpandTreeToDepthDto> result = [];
 
@@ -77,7 +77,7 @@ namespace WelveLia.Services.TableManagement
                     // A template that is neither Simple nor Flexible adds nothing for this data
                     // set. In that case the result holds fewer entries than the selected data
                     // sets.
-                    if (organizationalStructure.OrgStructureTemplate == OrgStructureTemplate.Simple)
+                    if (organizationalStructure.OrgStructureTemplate == OrgStructureTemplate.SimplePattern)
                     {
                         var simpleTreeResult = await ExpandSimpleTree(
                             organizationalStructure,
@@ -123,7 +123,7 @@ namespace WelveLia.Services.TableManagement
             }
 
             // This must run before GetTableNameWithSchema is used in the query text.
-            SetSchemaName(DataSetType.Md);
+            SetSchemaName(DataSetType.OrgStructure);
 
             // Обязателен DisplayOrder в этом сценарии, т.к. сортировка только по нему
             var dict = structure.DataSets
@@ -146,8 +146,8 @@ namespace WelveLia.Services.TableManagement
 
             // Each position-distribution field is found through the integration that points at its
             // source set. There must be exactly one such field per source set.
-            var posRelOrgUnitIdField = posRelSet.Fields.Single(field => FindExtendedIntegration(field, orgUnitsSet));
-            var posRelPositionIdField = posRelSet.Fields.Single(field => FindExtendedIntegration(field, positionsSet));
+            var posRelOrgUnitIdField = posRelSet.Fields.Single(field => ReferencesDataSet(field, orgUnitsSet));
+            var posRelPositionIdField = posRelSet.Fields.Single(field => ReferencesDataSet(field, positionsSet));
 
             // Assignment rows must match the position distribution on both parts of the composite
             // key, unit and position. Matching on the position alone would attach employees from
@@ -198,12 +198,12 @@ namespace WelveLia.Services.TableManagement
         {
             // The simple layout needs DisplayOrder 1, 2 and 3. The dictionary lookups below throw
             // if any of them is missing.
-            if (structure.OrgStructureTemplate is not OrgStructureTemplate.Simple)
+            if (structure.OrgStructureTemplate is not OrgStructureTemplate.SimplePattern)
             {
                 throw new InvalidOperationException("The method supports only simple organizational structures.");
             }
 
-            SetSchemaName(DataSetType.Md);
+            SetSchemaName(DataSetType.OrgStructure);
 
             // Обязателен DisplayOrder в этом сценарии, т.к. сортировка только по нему
             var dict = structure.DataSets

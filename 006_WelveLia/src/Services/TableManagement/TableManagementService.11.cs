@@ -35,7 +35,7 @@ namespace WelveLia.Services.TableManagement
         private async Task<ExpandTreeToDepthDto> ExpandFlexibleTree(OrganizationalStructure organizationalStructure, DataSet[] dataSets,
                            DataSet dataSet, ExpandTreeHelper expandHelper, DataSet nextDataSet, int index, CancellationToken cToken)
         {
-            SetSchemaName(DataSetType.Regular);
+            SetSchemaName(DataSetType.OrgStructure);
             var commonNode = organizationalStructure.GetRootDataset();
             var previousHierarchicalDataSet = dataSets[index - 1];
             // Keys chosen at the level above. Only rows linked to one of them are returned.
@@ -51,7 +51,7 @@ namespace WelveLia.Services.TableManagement
             {
                 // Down means the related table is the child side of the relationship, otherwise it
                 // is the parent side. The same rule applies at 74, 77 and 95.
-                var joinTable = node.Direction == Direction.Down ? node.Relationship.ChildDataSet : node.Relationship.ParentDataSet;
+                var joinTable = node.Direction == Direction.Child ? node.Relationship.ChildDataSet : node.Relationship.ParentDataSet;
                 mainContext.RegisterTableAlias(GetTableNameWithSchema(joinTable.Id));
                 joinDataSetSchema.Add(new()
                 {
@@ -70,10 +70,10 @@ namespace WelveLia.Services.TableManagement
                 var previousPath = organizationalStructure.FindShortestPathWithDetails(dataSet.Id, previousDataSet.Id);
                 var validNode = previousPath.First(v =>
                 {
-                    var child = v.Direction == Direction.Down ? v.Relationship.ChildDataSet : v.Relationship.ParentDataSet;
+                    var child = v.Direction == Direction.Child ? v.Relationship.ChildDataSet : v.Relationship.ParentDataSet;
                     return !child.IsAdditionalTable;
                 });
-                var joinTable = validNode.Direction == Direction.Down ? validNode.Relationship.ChildDataSet : validNode.Relationship.ParentDataSet;
+                var joinTable = validNode.Direction == Direction.Child ? validNode.Relationship.ChildDataSet : validNode.Relationship.ParentDataSet;
                 mainContext.RegisterTableAlias(GetTableNameWithSchema(joinTable.Id));
                 joinDataSetSchema.Add(new()
                 {
@@ -97,7 +97,7 @@ namespace WelveLia.Services.TableManagement
                 // The first hop out of this dataset. Only the first relationship on the path from
                 // its table to the next dataset feeds the subquery.
                 var pathToNextDataset = path.First();
-                var filteredNodeRelationship = pathToNextDataset.Direction == Direction.Down ? pathToNextDataset.Relationship.ChildDataSet : pathToNextDataset.Relationship.ParentDataSet;
+                var filteredNodeRelationship = pathToNextDataset.Direction == Direction.Child ? pathToNextDataset.Relationship.ChildDataSet : pathToNextDataset.Relationship.ParentDataSet;
                 var expandPathDownwards = organizationalStructure.FindShortestPathWithDetails(filteredNodeRelationship.Id, nextDataSet.Id);
                 subQuerySpecs.Add(SubQuerySpecification.BuildJoinSpecByDataSetRelation(expandPathDownwards.First()));
                 fieldsToSelect.Add($"{_dialect.QuoteIdentifier(mainContext.GetTableAlias(GetTableNameWithSchema(previousHierarchicalDataSet_Narrow.Id)))}.{_dialect.QuoteIdentifier(previousHierarchicalDataSet_Narrow.Fields.First(v => v.IsPrimaryKey).Name)} as {_dialect.QuoteIdentifier("OrgStructId")}");
@@ -110,7 +110,7 @@ namespace WelveLia.Services.TableManagement
                 fieldsToSelect.Add($"{_dialect.QuoteIdentifier(mainContext.GetTableAlias(GetTableNameWithSchema(previousPreviousDataSet_Narrow.Id)))}.{_dialect.QuoteIdentifier(previousPreviousDataSet_Narrow.Fields.First(v => v.IsPrimaryKey).Name)} as {_dialect.QuoteIdentifier("OrgStructId")}");
             }
 
-            fieldsToSelect.AddRange(BuildSelectFieldsWithSubQuery(mainContext, dataSet, [], subQuerySpecs, organizationalStructure, DataSetType.Regular));
+            fieldsToSelect.AddRange(BuildSelectFieldsWithSubQuery(mainContext, dataSet, [], subQuerySpecs, organizationalStructure, DataSetType.OrgStructure));
             var queryBuilder = new SelectQueryBuilder(_dialect)
                                .WithTableName(tableName, tableAlias);
             if (joinDataSetSchema.Count != 0)
@@ -167,7 +167,7 @@ namespace WelveLia.Services.TableManagement
         private async Task<ExpandTreeToDepthDto> ExpandSimpleTree(OrganizationalStructure organizationalStructure, DataSet[] dataSets,
                            DataSet dataSet, ExpandTreeHelper expandHelper, DataSet nextDataSet, int index, CancellationToken cancellation)
         {
-            SetSchemaName(DataSetType.Regular);
+            SetSchemaName(DataSetType.OrgStructure);
             // Requires index >= 1. The level above supplies the keys used as the filter.
             var previousHierarchicalDataSet = dataSets[index - 1];
             var keys = expandHelper.Keys[previousHierarchicalDataSet.Id];
@@ -188,7 +188,7 @@ namespace WelveLia.Services.TableManagement
                 });
             }
 
-            var fieldsToSelect = BuildSelectFieldsWithSubQuery(queryContext, dataSet, [], subQuerySpecs, organizationalStructure, DataSetType.Regular);
+            var fieldsToSelect = BuildSelectFieldsWithSubQuery(queryContext, dataSet, [], subQuerySpecs, organizationalStructure, DataSetType.OrgStructure);
             // Rows are matched to the level above through this dataset's first foreign key. The
             // key values are converted to that field's type.
             var foreignKey = dataSet.Fields.First(v => v.IsForeignKey);
@@ -211,7 +211,7 @@ namespace WelveLia.Services.TableManagement
         /// </summary>
         private async Task<IEnumerable<Dictionary<string, object>>> BuildRecursiveSearchQueryFromBottom(DataSet dataSet, string searchText, CancellationToken cToken)
         {
-            SetSchemaName(DataSetType.Regular);
+            SetSchemaName(DataSetType.OrgStructure);
             var parentQueryContext = new QueryContext(_dialect);
             // The recursive member needs a second alias for the same table, so it gets its own
             // context linked to the anchor's.
@@ -231,7 +231,7 @@ namespace WelveLia.Services.TableManagement
             withRecursiveQueryBuilder.AnchorQuery
                                .WithTableName(tableName, tableAlias)
                                .Select([.. selectFieldsFirst])
-                               .Where($"{_dialect.TryQuoteIdentifier(tableAlias)}.{_dialect.QuoteIdentifier(mainItem.Name)}", Application.Specifications.DataSet.FilterOperator.LikeAnyGiven, "%" + searchText + "%");
+                               .Where($"{_dialect.TryQuoteIdentifier(tableAlias)}.{_dialect.QuoteIdentifier(mainItem.Name)}", Application.Specifications.DataSet.FilterOperator.CasInsensLike, "%" + searchText + "%");
             // The outer query returns every row the CTE produced, matches and ancestors alike.
             withRecursiveQueryBuilder.EndSampleQuery
                                .Select(["*"])

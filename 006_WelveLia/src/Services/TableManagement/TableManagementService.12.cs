@@ -91,7 +91,7 @@ public partial class TableManagementService : ITableManagementService
         var firstLink = shortestPaths.First();
 
         // for join
-        var joinDataSet = firstLink.Direction == Direction.ParentToChild
+        var joinDataSet = firstLink.Direction == Direction.Child
             ? firstLink.Relationship.ChildDataSet
             : firstLink.Relationship.ParentDataSet;
         var joinSpecifications = Array.Empty<JoinSpecification>();
@@ -143,7 +143,7 @@ public partial class TableManagementService : ITableManagementService
                     .WhereWithOutValue(
                         _dialect.QuoteIdentifier(notDeletedAliasPathWithChildrenDoubleQuoted) + "." +
                         _dialect.QuoteIdentifier(foreignKey.Name),
-                        FilterOperator.EqualMultiple,
+                        FilterOperator.In,
                         $"({new SelectQueryBuilder(_dialect) 
                             .WithTableName("recursive", "inAlias")
                             .Select([_dialect.QuoteIdentifier("inAlias") + "." + _dialect.QuoteIdentifier(primaryKey.Name)])
@@ -163,7 +163,7 @@ public partial class TableManagementService : ITableManagementService
             .Select(BuildSelectFields(dataSet, [], queryContext).ToArray())
             .WhereMultiplyValues(
                 _dialect.TryQuoteIdentifier(notDeletedAlias) + "." + _dialect.QuoteIdentifier(primaryKey.Name),
-                FilterOperator.EqualMultiple,
+                FilterOperator.In,
                 value.Select(v => ConvertValue(primaryKey, v)).ToArray()
             );
 
@@ -291,7 +291,7 @@ public partial class TableManagementService : ITableManagementService
                     .WhereWithOutValue(
                         _dialect.TryQuoteIdentifier(baseAlias) + "." +
                         _dialect.TryQuoteIdentifier(field.BaseFieldName.Name),
-                        FilterOperator.EqualByField,
+                        FilterOperator.Equal,
                         _dialect.TryQuoteIdentifier(joinAlias) + "." +
                         _dialect.TryQuoteIdentifier(field.JoinFieldName.Name)
                     );

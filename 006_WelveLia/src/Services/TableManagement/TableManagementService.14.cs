@@ -11,7 +11,6 @@ using WelveLia.Projections.Models;
 using WelveLia.Shared.DTOs.ProcessModeling.Properties.OrgStructure;
 using System.Data.Common;
 using System.Text.Json;
-using DataSetFieldValueDecisionModeling = WelveLia.Application.Interfaces.ModelGraph.DataSetFieldValueDecisionModeling;
 
 namespace WelveLia.Services.TableManagement
 {

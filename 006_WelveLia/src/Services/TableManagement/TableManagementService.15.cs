@@ -18,7 +18,6 @@ using WelveLia.Domain.ProcessModeling.Entities.DataSets;
 using WelveLia.Domain.Common.Enums;
 using Microsoft.EntityFrameworkCore;
 using WelveLia.Shared.Helpers;
-using FM = WelveLia.Application.Extensions.FilterExpressionToSqlConverter;
 using WelveLia.Infrastructure.Repositories.Specifications.DataSet;
 using WelveLia.Infrastructure.Repositories.Specifications.DatasetField;
 using Microsoft.Extensions.Logging;
@@ -36,8 +35,8 @@ namespace WelveLia.Services.TableManagement
         /// </summary>
         public async Task<bool> ValidateCompositeForeignKeyAsync(Dictionary<string, object> compositeKey, CancellationToken cancellationToken = default)
         {
-            // Every table existence check and table name below uses the Stage schema.
-            SetSchemaName(DataSetType.Stage);
+            // Every table existence check and table name below uses the catalogs schema.
+            SetSchemaName(DataSetType.Catalog);
             
             // التحقق من أن جميع الحقول موجودة في DataSet
             foreach (var fieldId in compositeKey.Keys)

@@ -6,7 +6,6 @@ using WelveLia.Domain.ProcessModeling.Events;
 using WelveLia.PmmCore;
 using WelveLia.Projections.Models.Properties;
 using WelveLia.PmmTools;
-using ElementState = WelveLia.Domain.ProcessModeling.States.ElementState;
 
 namespace WelveLia.Services.TableManagement;
 

@@ -182,7 +182,7 @@ public partial class TableManagementService : ITableManagementService
                         + "."
                         + _dialect.TryQuoteIdentifier(filterField.Name);
 
-            if (filter.Operator is FilterOperator.IsIn or FilterOperator.IsNotIn)
+            if (filter.Operator is FilterOperator.In or FilterOperator.NotIn)
             {
                 // Arrays of reference types match IEnumerable<object> through covariance, but an
                 // int[] or other value-type array does not and is rejected here.
@@ -243,7 +243,7 @@ public partial class TableManagementService : ITableManagementService
                 ToContainsPattern(converted),
 
             // Для числовых Contains — делаем LIKE по строковому представлению
-            FilterOperator.Contains or FilterOperator.NotContains =>
+            FilterOperator.NumberContains or FilterOperator.NumberNotContains =>
                 converted switch
                 {
                     decimal d => ToContainsPattern(d.ToString(CultureInfo.InvariantCulture)),
@@ -430,7 +430,7 @@ public partial class TableManagementService : ITableManagementService
     {
         // Both schemas are ensured on startup, so later table operations on either type find their
         // schema.
-        await EnsureSchemaExists(DataSetType.Recipes, cToken);
+        await EnsureSchemaExists(DataSetType.OrgStructure, cToken);
         await EnsureSchemaExists(DataSetType.Catalog, cToken);
     }
 

@@ -29,7 +29,7 @@ public partial class TableManagementService : ITableManagementService
     /// <returns>Задача, представляющая асинхронную операцию.</returns>
     public async Task DeleteCompositePkRowsAsync(Guid dataSetId, List<Dictionary<string, string>> keysToDelete, CancellationToken cToken)
     {
-        SetSchemaName();
+        SetSchemaName(DataSetType.Catalog);
         _logger.LogInformation("Удаление {RowCount} строк из DataSet с ID: {DataSetId}", keysToDelete.Count, dataSetId);
 
         try

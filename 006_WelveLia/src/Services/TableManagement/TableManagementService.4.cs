@@ -171,9 +171,9 @@ public partial class TableManagementService : ITableManagementService
             // Применяем WHERE-фильтры
             foreach (var (column, filterOperator, itemValues) in whereParameters)
             {
-                // Key-in operators take every value of the filter; all other operators use only
+                // In and NotIn take every value of the filter; all other operators use only
                 // the first value.
-                if (filterOperator == FilterOperator.KeyIn || filterOperator == FilterOperator.KeyInRelative)
+                if (filterOperator is FilterOperator.In or FilterOperator.NotIn)
                 {
                     builder.WhereMultiplyValues(column, filterOperator, itemValues.ToArray());
                 }
@@ -278,8 +278,8 @@ public partial class TableManagementService : ITableManagementService
         List<DataSetField> fields, 
         CancellationToken cToken)
     {
-        // Composite foreign keys are always created in the Logic schema.
-        SetSchemaName(DataSetType.Logic);
+        // Composite foreign keys are always created in the catalogs schema.
+        SetSchemaName(DataSetType.Catalog);
 
         if (relation == null)
             throw new BusinessValidationException(_localizer["RelationIsInvalid"]);

@@ -21,7 +21,7 @@ public partial class TableManagementService : Application.Interfaces.TableManage
         DataSetRelationship relationship,
         CancellationToken cToken
     ) {
-        string parentTableName = this.GetTableName(relationship.ParentDataSetId);
+        string parentTableName = GetTableName(relationship.ParentDataSetId);
         string parentTableNameWithSchema = GetTableNameWithSchema(parentTableName);
         string childTableName = GetTableName(relationship.ChildDataSetId);
         string childTableNameWithSchema = GetTableNameWithSchema(childTableName);
@@ -70,7 +70,7 @@ public partial class TableManagementService : Application.Interfaces.TableManage
         Application.Specifications.DataSet.TreeFilterSpecification[] filterSpecifications,
         OrganizationalStructure organizationalStructure,
         CancellationToken cToken,
-        DataSetType dataSetType = DataSetType.General
+        DataSetType dataSetType = DataSetType.Definition
     ) {
         // Sets the schema for this call, so it must run before any table name below is built.
         SetSchemaName(dataSetType);
@@ -139,7 +139,7 @@ public partial class TableManagementService : Application.Interfaces.TableManage
     /// the table does not exist, so nothing is deleted on first use.
     /// </summary>
     private async Task<HashSet<int>> CheckOrgStructPropertiesExist(object[] values, CancellationToken cToken) {
-        SetSchemaName();
+        SetSchemaName(DataSetType.OrgStructure);
         bool tableExists = await this.TableExistsAsync(this._schemaName, "ProperyTable", cToken);
         if (!tableExists) return [];
 
@@ -175,7 +175,7 @@ public partial class TableManagementService : Application.Interfaces.TableManage
         OrganizationalStructure organizationalStructure,
         Dictionary<int, List<List<KeyValuePair<Guid, string>>>> values,
         CancellationToken cToken) {
-        SetSchemaName();
+        SetSchemaName(DataSetType.OrgStructure);
         // An empty dictionary deletes and inserts nothing, and returns before the structure is
         // checked.
         if (values.Count == 0) return;
@@ -190,7 +190,7 @@ public partial class TableManagementService : Application.Interfaces.TableManage
 
     private async Task InsertTreePropertyAsync(OrganizationalStructure organizationalStructure, Dictionary<int, List<List<KeyValuePair<Guid, string>>>> values, CancellationToken cToken)
     {
-        SetSchemaName();
+        SetSchemaName(DataSetType.OrgStructure);
         if (organizationalStructure == null || organizationalStructure.DataSets.Count==0)
             throw new NotFoundException($"OrganizationalStructure not found");
         // Reached with owners that have only empty lists; their old rows are already gone, so an
@@ -247,7 +247,7 @@ public partial class TableManagementService : Application.Interfaces.TableManage
         HashSet<int> existedEntity,
         CancellationToken cToken)
     {
-        SetSchemaName();
+        SetSchemaName(DataSetType.OrgStructure);
         string propertyTableName = $"{_dialect.QuoteIdentifier(this._schemaName)}.{_dialect.QuoteIdentifier("ProperyTable")}";
 
         var builder = new DeleteQueryBuilder(_dialect)
@@ -265,7 +265,7 @@ public partial class TableManagementService : Application.Interfaces.TableManage
         OrganizationalStructure organizationalStructure,
         int[] propertyIds,
         CancellationToken cToken) {
-        SetSchemaName();
+        SetSchemaName(DataSetType.OrgStructure);
         // Returns null if the structure is null or has no data sets, if no property ids are given,
         // or, further down, if the query returns no rows.
         if (organizationalStructure == null || organizationalStructure.DataSets.Count == 0 || propertyIds.Length==0)
@@ -275,7 +275,7 @@ public partial class TableManagementService : Application.Interfaces.TableManage
         var selectedEntity = new List<(string Alias, Guid FieldDataSetId, string FieldNameAlias)>();
         // selectedEntity starts empty, and only the helper called here fills it with the column
         // aliases read below.
-        Dictionary<string, object>[] results = organizationalStructure.OrgStructureTemplate == OrgStructureTemplate.Simple
+        Dictionary<string, object>[] results = organizationalStructure.OrgStructureTemplate == OrgStructureTemplate.SimplePattern
             ? await this.GetSimpleTreePropertyLegacyAsync(organizationalStructure, propertyIds, "selfReferenceField", selectedEntity, cToken)
             : await this.GetFlexibleTreePropertyLegacyAsync(organizationalStructure, propertyIds, "selfReferenceField", selectedEntity, cToken);
         if (results.Length == 0) return null;

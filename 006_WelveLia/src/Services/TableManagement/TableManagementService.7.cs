@@ -26,7 +26,7 @@ public partial class TableManagementService : ITableManagementService
         CancellationToken ct)
     {
         // The underlying SQL builder must target the structuralization DB, not the default log DB.
-        SetSchemaName(DataSetType.Structuralization);
+        SetSchemaName(DataSetType.OrgStructure);
 
         // Drop selected groups that reference rows missing from their DataSets.
         var validatedSelections = await FilterValidSelectionsAsync(orgStructure, propertySelections, ct);
@@ -180,7 +180,7 @@ public partial class TableManagementService : ITableManagementService
         CancellationToken ct)
     {
         // Every template other than Custom goes through the flexible check.
-        return orgStructure.OrgStructureTemplate != OrgStructureTemplate.Custom
+        return orgStructure.OrgStructureTemplate != OrgStructureTemplate.FlexiblePattern
             ? await FilterFlexibleSelectionsAsync(orgStructure, propertySelections, ct)
             : await FilterSimpleSelectionsAsync(orgStructure, propertySelections, ct);
     }
@@ -198,7 +198,7 @@ public partial class TableManagementService : ITableManagementService
             return [];
 
         // The underlying SQL builder must target the structuralization DB, not the default log DB.
-        SetSchemaName(DataSetType.Structuralization);
+        SetSchemaName(DataSetType.OrgStructure);
 
         // Each path gets a fresh key and is filtered as a single-group selection, so its result
         // can be mapped back to its index.

@@ -19,7 +19,6 @@ using WelveLia.Infrastructure.Persistence.Builders.SqlBuilders.Context;
 using WelveLia.Infrastructure.Persistence.Builders.SqlBuilders.Helpers;
 using WelveLia.Shared.Constants;
 using WelveLia.Shared.Extensions;
-using Constants = WelveLia.Domain.Constants.Constants;
 using DataSetConstants = WelveLia.Shared.Constants.DataSetConstants;
 
 namespace WelveLia.Services.TableManagement;
@@ -38,7 +37,7 @@ public partial class TableManagementService : ITableManagementService
     {
         // Must run before _schemaName and GetTableNameWithSchema are used below, since both depend
         // on the schema set here.
-        SetSchemaName(DataSetType.Service);
+        SetSchemaName(DataSetType.OrgStructure);
 
         var rootDataSet = organizationalStructure.GetRootDataset();
         var queryContext = new QueryContext(_dialect);
@@ -161,7 +160,7 @@ public partial class TableManagementService : ITableManagementService
 
         cteBuilder.WhereMultiplyValues(
             _dialect.QuoteIdentifier(alias) + "." + _dialect.QuoteIdentifier(DataSetConstants.PropertyTable.FkGuidColumnName()),
-            FilterOperator.EqualToAnyElementOfArray,
+            FilterOperator.In,
             [.. propertyIds.Cast<object>()
             ]);
         cteBuilder.Select([.. columns]);
@@ -188,7 +187,7 @@ public partial class TableManagementService : ITableManagementService
         string selfReferenceFieldAlias, List<(string, Guid, string)> selectedEntity,
         CancellationToken cToken)
     {
-        SetSchemaName(DataSetType.Service);
+        SetSchemaName(DataSetType.OrgStructure);
 
         var rootDataSet = organizationalStructure.GetRootDataset();
         var queryContext = new QueryContext(_dialect);
@@ -331,7 +330,7 @@ public partial class TableManagementService : ITableManagementService
             .Build() + " AS isValidPath";
         columns.Add(isValidPathColumn);
 
-        cteBuilder.WhereMultiplyValues(_dialect.QuoteIdentifier(alias) + "." + _dialect.QuoteIdentifier(DataSetConstants.PropertyTable.FkColumnName()), FilterOperator.EqualToAnyElementOfArray,
+        cteBuilder.WhereMultiplyValues(_dialect.QuoteIdentifier(alias) + "." + _dialect.QuoteIdentifier(DataSetConstants.PropertyTable.FkColumnName()), FilterOperator.In,
             [.. propertyIds.Cast<object>()]);
         cteBuilder.Select([.. columns]);
         

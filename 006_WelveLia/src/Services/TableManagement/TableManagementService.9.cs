@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.Data;
 using System.Data.Common;
 using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Logging;
@@ -46,7 +45,7 @@ namespace WelveLia.Services.TableManagement
         {
             // Must run before the property table name below is built, since that name reads
             // _schemaName.
-            SetSchemaName(DataSetType.DataSet);
+            SetSchemaName(DataSetType.OrgStructure);
 
             var root = organizationalStructure.GetRootDataset();
             var contextForCte = new QueryContext(_dialect);
@@ -101,7 +100,7 @@ namespace WelveLia.Services.TableManagement
 
                     // A left join keeps property rows whose reference to this level is null or
                     // matches nothing; such rows come back with null key and main columns.
-                    selectQueryWrapper.Join(JoinTypes.LeftJoin, tableNameWithSchema, tableAlias, joinCondition);
+                    selectQueryWrapper.Join(JoinTypes.Left, tableNameWithSchema, tableAlias, joinCondition);
                     
                     var keyColumnAlias = keyField.BuildField();
                     var mainFieldColumn = mainField.BuildField();
@@ -127,7 +126,7 @@ namespace WelveLia.Services.TableManagement
                         var keyFieldForeign = dataSet.Fields.First(f => f.IsForeignKey);
                         var selfReferencingJoin =
                             $"{_dialect.TryQuoteIdentifier(tableAlias)}.{_dialect.QuoteIdentifier(keyFieldForeign.Name)} = {_dialect.TryQuoteIdentifier(selfReferenceTableAlias)}.{_dialect.QuoteIdentifier(keyField.Name)}";
-                        selectQueryWrapper.Join(JoinTypes.LeftJoin, tableNameWithSchema, selfReferenceTableAlias, selfReferencingJoin);
+                        selectQueryWrapper.Join(JoinTypes.Left, tableNameWithSchema, selfReferenceTableAlias, selfReferencingJoin);
                         cteSelectFields.Add($"{_dialect.TryQuoteIdentifier(selfReferenceTableAlias)}.{_dialect.QuoteIdentifier(mainField.Name)} AS {_dialect.QuoteIdentifier(selfReferenceFieldAlias)}");
                     }
                 }
@@ -143,7 +142,7 @@ namespace WelveLia.Services.TableManagement
                     var joinCondition =
                         $"{_dialect.QuoteIdentifier(tableAlias)}.{pathFromDepartment[0].Relationship.ChildFields[0].Name} = {_dialect.QuoteIdentifier(propertyTableAlias)}.{_dialect.QuoteIdentifier(DataSetConstants.PropertyTable.FkColumnName(dataSets[0].Id))} AND " +
                         $"{_dialect.QuoteIdentifier(tableAlias)}.{pathFromPosition[0].Relationship.ChildFields[0].Name} = {_dialect.QuoteIdentifier(propertyTableAlias)}.{_dialect.QuoteIdentifier(DataSetConstants.PropertyTable.FkColumnName(dataSets[1].Id))}";
-                    selectQueryWrapper.Join(JoinTypes.LeftJoin, tableNameWithSchema, tableAlias, joinCondition);
+                    selectQueryWrapper.Join(JoinTypes.Left, tableNameWithSchema, tableAlias, joinCondition);
 
                     // Flags a property that references both levels while no additional row matched
                     // that pair.
@@ -164,7 +163,7 @@ namespace WelveLia.Services.TableManagement
                                $"{_dialect.QuoteIdentifier(tableAlias)}.{pathFromPosition.Last().Relationship.ChildFields[0].Name} = {_dialect.QuoteIdentifier(propertyTableAlias)}.{_dialect.QuoteIdentifier(DataSetConstants.PropertyTable.FkColumnName(dataSets[1].Id))} AND " +
                                $"{_dialect.QuoteIdentifier(tableAlias)}.{pathFromBusinessRole.Last().Relationship.ChildFields[0].Name} = {_dialect.QuoteIdentifier(propertyTableAlias)}.{_dialect.QuoteIdentifier(DataSetConstants.PropertyTable.FkColumnName(dataSets[2].Id))}";
 
-                    selectQueryWrapper.Join(JoinTypes.LeftJoin, tableNameWithSchema, tableAlias, join);
+                    selectQueryWrapper.Join(JoinTypes.Left, tableNameWithSchema, tableAlias, join);
                     // Flags a property that has all three references set while no additional row
                     // matched them.
                     conditions.Add($"({ConditionHelper.CreateIsNotNullCondition(_dialect, _dialect.TryQuoteIdentifier(propertyTableAlias) + '.' + _dialect.TryQuoteIdentifier(DataSetConstants.PropertyTable.FkColumnName(dataSets[0].Id)))} AND" +
@@ -178,11 +177,11 @@ namespace WelveLia.Services.TableManagement
             // example, with conditions A and B the flag is false when A or B holds and true
             // otherwise.
             var isValidPath = new CaseBuilder(_dialect, contextForCte)
-                .When(string.Join(" OR ", conditions), false.ToString(), false).WithElse([true.ToString()]);
+                .When(string.Join(" OR ", conditions), false.ToString(), false).WithElse(true.ToString());
 
             cteSelectFields.Add($"{isValidPath.Build()} AS isValidPath");
             // Restricts the CTE to the requested property ids.
-            selectQueryWrapper.WhereMultiplyValues($"{_dialect.QuoteIdentifier(propertyTableAlias)}.{_dialect.QuoteIdentifier(DataSetConstants.PropertyTable.FkGuidColumnName())}", FilterOperator.Contains, [.. propertyIds.Cast<object>()]);
+            selectQueryWrapper.WhereMultiplyValues($"{_dialect.QuoteIdentifier(propertyTableAlias)}.{_dialect.QuoteIdentifier(DataSetConstants.PropertyTable.FkGuidColumnName())}", FilterOperator.In, [.. propertyIds.Cast<object>()]);
             selectQueryWrapper.Select(cteSelectFields.ToArray());
             
             var mainQuery = cte.MainQuery.Select([.. mainQueryFields]).WithTableName("cteName");
@@ -205,7 +204,7 @@ namespace WelveLia.Services.TableManagement
             OrganizationalStructure organizationalStructure,
             string searchText, CancellationToken cToken)
         {
-            SetSchemaName(DataSetType.DataSet);
+            SetSchemaName(DataSetType.OrgStructure);
             // This returns before the root check, so an empty search never throws, even for a
             // structure without a root. The schema has already been set at this point.
             if (string.IsNullOrEmpty(searchText))
@@ -270,7 +269,7 @@ namespace WelveLia.Services.TableManagement
                         JoinDataSetId = step.Direction == Direction.Outgoing
                             ? step.Relationship.ChildDataSetId
                             : step.Relationship.ParentDataSetId,
-                        JoinType = JoinTypes.LeftJoin,
+                        JoinType = JoinTypes.Left,
                         Fields = DataSetFieldExtensions.BuildJoinFields(step.Relationship.ParentFields, step.Relationship.ChildFields)
                     });
                 }
@@ -282,7 +281,7 @@ namespace WelveLia.Services.TableManagement
                     // The First call below throws if every step on the path to the previous level
                     // leads to an additional table.
                     if (organizationalStructure.OrgStructureTemplate ==
-                        OrgStructureTemplate.OrgStructureWithTasMining
+                        OrgStructureTemplate.FlexiblePattern
                         )
                     {
                         // For the last level, also join the nearest non-additional dataset on the path to the previous level
@@ -303,7 +302,7 @@ namespace WelveLia.Services.TableManagement
                             JoinDataSetId = previousDataSet2.Direction == Direction.Outgoing
                                 ? previousDataSet2.Relationship.ChildDataSetId
                                 : previousDataSet2.Relationship.ParentDataSetId,
-                            JoinType = JoinTypes.LeftJoin,
+                            JoinType = JoinTypes.Left,
                             Fields = DataSetFieldExtensions.BuildJoinFields(previousDataSet2.Relationship.ParentFields, previousDataSet2.Relationship.ChildFields)
                         });
                     }
@@ -322,7 +321,7 @@ namespace WelveLia.Services.TableManagement
                     .QuoteIdentifier(mainContext.RegisterTableAlias(tableNameWithSchema));
 
 
-                var fields = BuildSelectFields(dataSet, joinDataSets, mainContext, includeOnlyMainFields: true);
+                var fields = BuildSelectFields(dataSet, [], mainContext);
 
                 var selectQueryBuilder = new SelectQueryBuilder(_dialect)
                     .WithTableName(tableNameWithSchema, mainTableAlias).Select([.. fields]);

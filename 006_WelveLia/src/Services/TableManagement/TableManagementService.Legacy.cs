@@ -213,7 +213,7 @@ public partial class TableManagementService : ITableManagementService
     {
         // This must run before any table name is built, since _schemaName and
         // GetTableNameWithSchema depend on it.
-        SetSchemaName(DataSetType.OrganizationalStructure);
+        SetSchemaName(DataSetType.OrgStructure);
 
         var rootDataSet = organizationalStructure.GetRootDataset();
 

@@ -74,7 +74,7 @@ public partial class TableManagementService : ITableManagementService
             // shows up again among regular rows. Ids are converted to the key field's type, and
             // the NOT IN list is split into chunks of _pinnedIdsQueryChunk values per clause.
             foreach (object?[] pinnedPkChunk in pinnedIds.Select(id => ConvertValue(pkField!, id)).Chunk(_pinnedIdsQueryChunk))
-                queryBuilder.WhereMultiplyValues(pkColumnName, FilterOperator.NotInValues, pinnedPkChunk);
+                queryBuilder.WhereMultiplyValues(pkColumnName, FilterOperator.NotIn, pinnedPkChunk);
             queryBuilder.Limit(freeSlots).Offset(offset);
 
             string regularSql = queryBuilder.Build();
@@ -114,7 +114,7 @@ public partial class TableManagementService : ITableManagementService
             {
                 DataSetId = dataSet.Id,
                 FieldName = dataSetPkField.Name,
-                Operator = FilterOperator.InValues,
+                Operator = FilterOperator.In,
                 Value = pinnedIds.Select(id => ConvertValue(dataSetPkField, id)).ToArray(),
             }
         ], context, cToken);
@@ -122,7 +122,7 @@ public partial class TableManagementService : ITableManagementService
         foreach (var (column, op, values) in whereClause)
         {
             // List operators take every value, and the other operators use only the first one.
-            if (op is FilterOperator.InValues or FilterOperator.NotInValues)
+            if (op is FilterOperator.In or FilterOperator.NotIn)
                 builder.WhereMultiplyValues(column, op, values.ToArray());
             else
                 builder.Where(column, op, values.First());
@@ -457,10 +457,10 @@ public partial class TableManagementService : ITableManagementService
         var builder = new AlterTableQueryBuilder(_dialect)
             .WithTableName(childTableNameWithSchema)
             .AddForeignKeyConstraint(
-                name: constraintName,
+                constraintName: constraintName,
                 columnName: childColumnName,
-                referenceTable: parentTableNameWithSchema,
-                referenceColumn: parentColumnName,
+                referencedTable: parentTableNameWithSchema,
+                referencedColumn: parentColumnName,
                 onDelete: fieldFk is not null && fieldFk.IsForeignKey && fieldFk.IsPrimaryKey ? "CASCADE" : "SET NULL",
                 onUpdate: "CASCADE"
             );

@@ -54,7 +54,7 @@ public partial class TableManagementService : ITableManagementService
 
         // Sets the instance schema that GetExistingTablesAsync and GetTableNameWithSchema read, so
         // it must run before them.
-        SetSchemaName(DataSetType.Catalogs);
+        SetSchemaName(DataSetType.Catalog);
         var baseDataTypes = (await _unitOfWork.BaseTypes.GetAllAsync(cToken)).ToArray();
 
         var dataSetIds = propertyRequestDto.Select(x => x.DataSetId).Distinct().ToList();
@@ -151,8 +151,8 @@ public partial class TableManagementService : ITableManagementService
                     }
                 }
 
-                var mainType = mainField.DataType.MapDataSetFieldTypeToBaseType(baseDataTypes);
-                var additionalType = additionalField is null ? null : additionalField.DataType.MapDataSetFieldTypeToBaseType(baseDataTypes);
+                var mainType = MapDataSetFieldType.MapDataSetFieldTypeToBaseType(mainField.DataType, baseDataTypes);
+                var additionalType = additionalField is null ? null : MapDataSetFieldType.MapDataSetFieldTypeToBaseType(additionalField.DataType, baseDataTypes);
                 foreach (var item in requests)
                 {
                     cToken.ThrowIfCancellationRequested();
@@ -243,8 +243,8 @@ public partial class TableManagementService : ITableManagementService
     {
         _schemaName = dataSetType switch
         {
-            DataSetType.DataSets => SchemaNames.DataSets,
-            DataSetType.Catalogs => SchemaNames.Catalogs,
+            DataSetType.OrgStructure => SchemaNames.DataSets,
+            DataSetType.Catalog => SchemaNames.Catalogs,
             _ => throw new ArgumentOutOfRangeException(nameof(dataSetType), dataSetType, null)
         };
     }
@@ -301,8 +301,8 @@ public partial class TableManagementService : ITableManagementService
     {
         return dataSetType switch
         {
-            DataSetType.DataSets => SchemaNames.DataSets,
-            DataSetType.Catalogs => SchemaNames.Catalogs,
+            DataSetType.OrgStructure => SchemaNames.DataSets,
+            DataSetType.Catalog => SchemaNames.Catalogs,
             _ => throw new ArgumentOutOfRangeException(nameof(dataSetType))
         };
     }

@@ -31,7 +31,7 @@ public class WithRecursiveQueryBuilder : BaseQueryBuilder
         return this;
     }
 
-    public WithRecursiveQueryBuilder AddCteQuery(string cteName, IEnumerable<SelectQueryBuilder> queries)
+    public WithRecursiveQueryBuilder AddCteQuery(string cteName, params IEnumerable<SelectQueryBuilder> queries)
     {
         _cteQueries.Add((cteName, queries));
         return this;

@@ -98,11 +98,8 @@ public class DataSetService(IUnitOfWork unitOfWork, ITableManagementService tabl
     public Task<bool> CheckCycleRelation(Guid fieldId, object value, object currentRowId, DataSetType dataSetType, CancellationToken cancellationToken)
         => tableManagementService.CheckCycleRelation(fieldId, value, currentRowId, dataSetType, cancellationToken);
 
-    public async Task AddRowsAsync(Guid dataSetId, List<Dictionary<string, object>> rowsData, DataSetType dataSetType, CancellationToken token)
-    {
-        await GetRequiredAsync(dataSetId, token);
-        await tableManagementService.InsertRowsAsync(dataSetId, rowsData, dataSetType, token);
-    }
+    public Task AddRowsAsync(Guid dataSetId, List<Dictionary<string, object>> rowsData, DataSetType dataSetType, CancellationToken token)
+        => tableManagementService.InsertRowsAsync(dataSetId, rowsData, dataSetType, token);
 
     public Task UpdateRowsAsync(Guid dataSetId, List<Dictionary<string, object>> rowsData, DataSetType dataSetType, List<Dictionary<string, string>> oldPrimaryKeys, CancellationToken token)
         => tableManagementService.UpdateRowsAsync(dataSetId, rowsData, dataSetType, oldPrimaryKeys, token);

@@ -1,0 +1,113 @@
+using System.Text.Json;
+using Mapster;
+using MapsterMapper;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Localization;
+using Microsoft.Extensions.Logging.Abstractions;
+using Npgsql;
+using WelveLia.Application.Exceptions;
+using WelveLia.Domain.Common.Enums;
+using WelveLia.Domain.ProcessModeling.Entities.DataSets;
+using WelveLia.Infrastructure.Persistence.Builders.Impls.Postgres;
+using WelveLia.Infrastructure.Persistence.Context;
+using WelveLia.Infrastructure.Repositories;
+using WelveLia.Services.DataSets;
+using WelveLia.Services.TableManagement;
+using Xunit;
+
+namespace WelveLia.Tests.Server;
+
+public class DataSetServiceTests
+{
+    // A fresh database with the main schema, the data set schemas and a DataSetService over it.
+    private static async Task WithCatalogService(Func<DataSetService, PSDatabaseContext, Task> body)
+    {
+        var cs = Environment.GetEnvironmentVariable("WELVELIA_TEST_PG");
+        if (cs is null) return;
+        var name = "dss_" + Guid.NewGuid().ToString("N")[..12];
+        await using (var c = new NpgsqlConnection(cs)) { await c.OpenAsync(); await new NpgsqlCommand($"CREATE DATABASE {name}", c).ExecuteNonQueryAsync(); }
+        try
+        {
+            var options = new DbContextOptionsBuilder<PSDatabaseContext>().UseNpgsql(new NpgsqlConnectionStringBuilder(cs) { Database = name }.ConnectionString).Options;
+            await using var db = new PSDatabaseContext(options);
+            await db.Database.EnsureCreatedAsync();
+            var localizer = new StringLocalizer<SharedResource>(new ResourceManagerStringLocalizerFactory(
+                Microsoft.Extensions.Options.Options.Create(new LocalizationOptions()), NullLoggerFactory.Instance));
+            var uow = new UnitOfWork(db, Microsoft.Extensions.Options.Options.Create(new JsonSerializerOptions()), NullLogger<UnitOfWork>.Instance);
+            var tables = new TableManagementService(uow, new SqlDatabaseService(db), localizer, NullLogger<TableManagementService>.Instance,
+                new PostgresDialect(), new PostgresDataTypeMapper(localizer), db, null!, null!);
+            await tables.InitializeAsync();
+            await body(new DataSetService(uow, tables, new Mapper(new TypeAdapterConfig())), db);
+        }
+        finally
+        {
+            NpgsqlConnection.ClearAllPools();
+            await using var c = new NpgsqlConnection(cs); await c.OpenAsync();
+            await new NpgsqlCommand($"DROP DATABASE {name} WITH (FORCE)", c).ExecuteNonQueryAsync();
+        }
+    }
+
+    private static DataSet Cities() => new()
+    {
+        Id = Guid.NewGuid(), Name = "Cities",
+        Fields =
+        [
+            new() { Id = Guid.NewGuid(), Name = "code", Alias = "Code", DataType = "text", IsPrimaryKey = true, DisplayOrder = 0 },
+            new() { Id = Guid.NewGuid(), Name = "title", Alias = "Title", DataType = "text", IsMain = true, DisplayOrder = 1 }
+        ]
+    };
+
+    private static async Task<List<string>> Codes(PSDatabaseContext db, Guid id)
+    {
+        var conn = (NpgsqlConnection)db.Database.GetDbConnection();
+        if (conn.State != System.Data.ConnectionState.Open) await conn.OpenAsync();
+        var codes = new List<string>();
+        await using var r = await new NpgsqlCommand($"SELECT code FROM \"Catalogs\".\"dataset_{id}\" ORDER BY code", conn).ExecuteReaderAsync();
+        while (await r.ReadAsync()) codes.Add(r.GetString(0));
+        return codes;
+    }
+
+    // A catalog is stored with its fields and gets a table holding the rows added by field alias.
+    [Fact]
+    public Task CreateCatalog_WithRows() => WithCatalogService(async (service, db) =>
+    {
+        var catalog = Cities();
+        await service.CreateDataSetAsync(catalog, DataSetType.Catalog, default);
+        await service.AddRowsAsync(catalog.Id, [new() { ["Code"] = "B", ["Title"] = "Beta" }, new() { ["Code"] = "A", ["Title"] = "Alpha" }], DataSetType.Catalog, default);
+
+        Assert.Equal(2, (await service.GetDataSetWithFieldsAsync(catalog.Id, default))!.Fields.Count);
+        Assert.Contains(await service.GetAllDataSetsAsync(DataSetType.Catalog, default), d => d.Id == catalog.Id);
+        Assert.Equal(["A", "B"], await Codes(db, catalog.Id));
+    });
+
+    // Rows are deleted by their primary key only; deleting all rows empties the table.
+    [Fact]
+    public Task DeleteRows_ByKey_ThenAll() => WithCatalogService(async (service, db) =>
+    {
+        var catalog = Cities();
+        await service.CreateDataSetAsync(catalog, DataSetType.Catalog, default);
+        await service.AddRowsAsync(catalog.Id, [new() { ["Code"] = "A" }, new() { ["Code"] = "B" }, new() { ["Code"] = "C" }], DataSetType.Catalog, default);
+
+        await service.DeleteRowsAsync(catalog.Id, ["A", "C"], DataSetType.Catalog, default);
+        Assert.Equal(["B"], await Codes(db, catalog.Id));
+        await service.DeleteAllRowsAsync(catalog.Id, DataSetType.Catalog, default);
+        Assert.Empty(await Codes(db, catalog.Id));
+    });
+
+    // A row naming a column the catalog does not have is refused before anything is written.
+    [Fact]
+    public Task AddRows_UnknownField_IsRefused() => WithCatalogService(async (service, db) =>
+    {
+        var catalog = Cities();
+        await service.CreateDataSetAsync(catalog, DataSetType.Catalog, default);
+        await Assert.ThrowsAsync<BusinessValidationException>(() =>
+            service.AddRowsAsync(catalog.Id, [new() { ["Code"] = "A", ["Population"] = 5 }], DataSetType.Catalog, default));
+        Assert.Empty(await Codes(db, catalog.Id));
+    });
+
+    // Rows of an unknown data set are refused.
+    [Fact]
+    public Task AddRows_UnknownDataSet_NotFound() => WithCatalogService(async (service, _) =>
+        await Assert.ThrowsAsync<NotFoundException>(() =>
+            service.AddRowsAsync(Guid.NewGuid(), [new() { ["Code"] = "A" }], DataSetType.Catalog, default)));
+}

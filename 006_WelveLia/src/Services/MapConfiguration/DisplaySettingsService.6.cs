@@ -284,15 +284,6 @@ namespace WelveLia.Services.MapConfiguration
             return uiWidget;
         }
         private partial record PropertyTemplateInnerDto;
-        private record DataSetPropertyInnerDto(int Id, bool IsUnlimitedOutputValues, Guid DataSetId, bool ShowMainColumnTitle,
-            bool ShowAdditionalColumnTitle, DataSetFieldInnerDto? AdditionalField = null);
-        private record DataSetFieldInnerDto(Guid Id, string Name, string? Alias, string DataType, bool IsPrimaryKey);
-        private record NotationInnerDto(int Id, string Name, bool IsActive, bool IsRulesActive);
-        private record NotationElementInnerDto(int Id, string Name, string DisplayName, bool IsActive, string Type,
-            string SubType, int? NotationId, bool CanHaveChildren, NotationElementStyleInnerDto Style);
-        private partial record NotationElementStyleInnerDto(Guid Id, int Width, int Height, string TextColor, string FillColor, string BorderColor,
-            string BorderType, bool IsBorderDashed, int FontSize, bool IsFontBold, bool IsFontItalic, bool IsFontUnderline,
-            bool IsFontStrikethrough);
 
     }
 

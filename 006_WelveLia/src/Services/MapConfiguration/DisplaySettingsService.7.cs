@@ -45,6 +45,12 @@ namespace WelveLia.Services.MapConfiguration
 
         // Notation Element Display Settings
 
+        private record DataSetPropertyInnerDto(int Id, bool IsUnlimitedOutputValues, Guid DataSetId, bool ShowMainColumnTitle,
+            bool ShowAdditionalColumnTitle, DataSetFieldInnerDto? AdditionalField = null);
+        private record DataSetFieldInnerDto(Guid Id, string Name, string? Alias, string DataType, bool IsPrimaryKey);
+        private record NotationInnerDto(int Id, string Name, bool IsActive, bool IsRulesActive);
+        private record NotationElementInnerDto(int Id, string Name, string DisplayName, bool IsActive, string Type,
+            string SubType, int? NotationId, bool CanHaveChildren, NotationElementStyleInnerDto Style);
         /// <summary>
         /// Private record to store notation element style properties
         /// <br/><br/>

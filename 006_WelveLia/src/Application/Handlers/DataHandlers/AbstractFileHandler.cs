@@ -39,7 +39,7 @@ public abstract class AbstractFileHandler : AbstractDataHandler
             {
                 ColumnName = columns[i],
                 ColumnAlias = columns[i],
-                FieldType = DataSetFieldType.ChildField,
+                FieldType = DataSetFieldType.Column,
                 DataType = DataSetFieldDataType.String
             });
         }

@@ -17,7 +17,7 @@ namespace WelveLia.Application.Handlers.DataHandlers.Implementation
 
       #region Properties
 
-      public override DataSourceType Type => DataSourceType.CsvFile;
+      public override DataSourceType Type => DataSourceType.CSV;
 
       #endregion
 
@@ -95,8 +95,8 @@ namespace WelveLia.Application.Handlers.DataHandlers.Implementation
                   {
                      ColumnName = columnName,
                      ColumnAlias = columnName,
-                     FieldType = DataSetFieldType.Contextual,
-                     DataType = DataSetFieldDataType.Text
+                     FieldType = DataSetFieldType.Column,
+                     DataType = DataSetFieldDataType.String
                   };
 
                   result.FieldData.Add(field);
@@ -206,8 +206,8 @@ namespace WelveLia.Application.Handlers.DataHandlers.Implementation
                   {
                      ColumnName = column,
                      ColumnAlias = column,
-                     FieldType = DataSetFieldType.Contextual,
-                     DataType = DataSetFieldDataType.Text
+                     FieldType = DataSetFieldType.Column,
+                     DataType = DataSetFieldDataType.String
                   };
 
                   result.FieldData.Add(field);

@@ -18,7 +18,7 @@ namespace WelveLia.Application.Handlers.DataHandlers.Implementation
 
       #region Properties
 
-      public override DataSourceType Type => DataSourceType.ExcelFile;
+      public override DataSourceType Type => DataSourceType.Excel;
 
       #endregion
 
@@ -99,8 +99,8 @@ namespace WelveLia.Application.Handlers.DataHandlers.Implementation
                            {
                               ColumnName = columnName,
                               ColumnAlias = columnName,
-                              FieldType = DataSetFieldType.Contextual,
-                              DataType = DataSetFieldDataType.Text
+                              FieldType = DataSetFieldType.Column,
+                              DataType = DataSetFieldDataType.String
                            };
 
                            result.FieldData.Add(field);
@@ -188,8 +188,8 @@ namespace WelveLia.Application.Handlers.DataHandlers.Implementation
                         {
                            ColumnName = columnName,
                            ColumnAlias = columnName,
-                           FieldType = DataSetFieldType.Contextual,
-                           DataType = DataSetFieldDataType.Text
+                           FieldType = DataSetFieldType.Column,
+                           DataType = DataSetFieldDataType.String
                         };
 
                         result.FieldData.Add(field);

@@ -26,6 +26,7 @@ using WelveLia.Shared.Constants;
 using WelveLia.Shared.Enums;
 using WelveLia.Shared.Helpers;
 using WelveLia.ViewModels;
+using static WelveLia.Helpers.MailHtmlMessageBuilder;
 
 namespace WelveLia.Services;
 

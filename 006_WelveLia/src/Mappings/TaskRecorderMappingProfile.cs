@@ -39,7 +39,7 @@ public class TaskRecorderMappingProfile : IRegister
             .Map(dest => dest.DurationAvg,
                 src => (int)src.Logs.Select(x => x.LogDuration).Mean().TotalSeconds)
             .Map(dest => dest.TasksInstancesCount,
-                src => src.Logs.Select(x => x.Nodes.Count(c => c.NodeType == LogNodeType.Action)).Sum())
+                src => src.Logs.Select(x => x.Nodes.Count(c => c.NodeType == LogNodeType.Task)).Sum())
             .Map(dest => dest.TasksCount,
                 src => src.Actions.Count)
             .Map(dest => dest.CreatedAt, src => src.CreatedOn)
@@ -60,7 +60,7 @@ public class TaskRecorderMappingProfile : IRegister
                 // With zero events the division is skipped and LogCoverage is not set.
                 if (dest.EventsCount != 0)
                     dest.LogCoverage = Math.Round(
-                        (double)(dest.EventsCount - src.Logs.SelectMany(x => x.Nodes).Count(x => x.NodeType == LogNodeType.Event)) /
+                        (double)(dest.EventsCount - src.Logs.SelectMany(x => x.Nodes).Count(x => x.NodeType == LogNodeType.Record)) /
                         dest.EventsCount * 100, 2);
 
                 // Order matters: archived overrides everything, and a project with no logs is
@@ -125,9 +125,9 @@ public class TaskRecorderMappingProfile : IRegister
         config.NewConfig<TaskRecorderProjectLog, TaskRecorderProjectLogViewModel>()
             .Map(dest => dest.SourceRecordSeriesName, src => src.SourceRecord != null ? src.SourceRecord.RecordSeries.Title : "")
             .Map(dest => dest.EventsCount, src => src.LogEvents.Where(c => !c.IsHidden).Count())
-            .Map(dest => dest.MarkedEvents, src => src.LogEvents.Where(c => !c.IsHidden).Count() - src.Nodes.Count(x => x.NodeType == LogNodeType.Event && !x.Event.IsHidden))
+            .Map(dest => dest.MarkedEvents, src => src.LogEvents.Where(c => !c.IsHidden).Count() - src.Nodes.Count(x => x.NodeType == LogNodeType.Record && !x.Event.IsHidden))
             .Map(dest => dest.MarkedPercentage, src => src.LogEvents.Where(c => !c.IsHidden).Count() != 0
-                ? Math.Round((decimal)(src.LogEvents.Where(c => !c.IsHidden).Count() - src.Nodes.Count(x => x.NodeType == LogNodeType.Event && !x.Event.IsHidden)) * 100 / (decimal)src.LogEvents.Where(c => !c.IsHidden).Count(), 2)
+                ? Math.Round((decimal)(src.LogEvents.Where(c => !c.IsHidden).Count() - src.Nodes.Count(x => x.NodeType == LogNodeType.Record && !x.Event.IsHidden)) * 100 / (decimal)src.LogEvents.Where(c => !c.IsHidden).Count(), 2)
                 : (decimal)0);
 
         config.NewConfig<WorkingProgramDepartment, WorkingProgramDepartmentDto>();

@@ -55,32 +55,32 @@ public class PropertyTemplateService(
             throw new NotFoundException(_localizer["PropertyTemplateNotFound"]);
         
         return new PropertyTemplateGetDto(
-            id: propertyTemplate.Id,
-            name: propertyTemplate.Name,
-            comment: propertyTemplate.Comment,
-            value: propertyTemplate.Value,
-            propertyTemplateGroupId: propertyTemplate.PropertyTemplateGroupId,
-            visible: propertyTemplate.Visible,
-            isRequired: propertyTemplate.IsRequired,
-            isMulti: propertyTemplate.IsMulti,
-            isInheritance: propertyTemplate.IsInheritance,
-            defaultProperty: propertyTemplate.DefaultProperty,
-            displayName: propertyTemplate.DisplayName,
-            typeId: propertyTemplate.DataSetPropertyTemplate != null ? 100 : propertyTemplate.TypeId,
-            orgStructTemplateSettings: propertyTemplate.OrgStructureTemplate is null
+            Id: propertyTemplate.Id,
+            Name: propertyTemplate.Name,
+            Comment: propertyTemplate.Comment,
+            Value: propertyTemplate.Value,
+            PropertyTemplateGroupId: propertyTemplate.PropertyTemplateGroupId,
+            Visible: propertyTemplate.Visible,
+            IsRequired: propertyTemplate.IsRequired,
+            IsMulti: propertyTemplate.IsMulti,
+            IsInheritance: propertyTemplate.IsInheritance,
+            IsDefault: propertyTemplate.DefaultProperty,
+            DisplayName: propertyTemplate.DisplayName,
+            TypeId: propertyTemplate.DataSetPropertyTemplate != null ? 100 : propertyTemplate.TypeId,
+            OrgStructTemplate: propertyTemplate.OrgStructureTemplate is null
                 ? null
                 : new OrgStructTemplateSettingsDto(
-                    showIsAdditionalInfo: propertyTemplate.OrgStructureTemplate.ShowIsAdditionalInfo,
-                    multiplyValues: propertyTemplate.OrgStructureTemplate.MultiplyValues),
-            dataSetPropertyTemplateSettings: propertyTemplate.DataSetPropertyTemplate is null
+                    ShowIsAdditionalInfo: propertyTemplate.OrgStructureTemplate.ShowIsAdditionalInfo,
+                    MultiplyValues: propertyTemplate.OrgStructureTemplate.MultiplyValues),
+            DataSetPropertyTemplate: propertyTemplate.DataSetPropertyTemplate is null
                 ? null
                 : new DataSetPropertyTemplateSettingsDto(
-                    unlimitedOutputValues: propertyTemplate.DataSetPropertyTemplate.UnlimitedOutputValues,
-                    isCascade: propertyTemplate.DataSetPropertyTemplate.IsCascade,
-                    showMainColumnTitle: propertyTemplate.DataSetPropertyTemplate.ShowMainColumnTitle,
-                    showAdditionalColumnTitle: propertyTemplate.DataSetPropertyTemplate.ShowAdditionalColumnTitle,
-                    dataSetId: propertyTemplate.DataSetPropertyTemplate.DataSetId,
-                    additionalFieldId: propertyTemplate.DataSetPropertyTemplate.AdditionalFieldId));
+                    UnlimitedOutputValues: propertyTemplate.DataSetPropertyTemplate.UnlimitedOutputValues,
+                    IsCascade: propertyTemplate.DataSetPropertyTemplate.IsCascade,
+                    ShowMainColumnTitle: propertyTemplate.DataSetPropertyTemplate.ShowMainColumnTitle,
+                    ShowAdditionalColumnTitle: propertyTemplate.DataSetPropertyTemplate.ShowAdditionalColumnTitle,
+                    DataSetId: propertyTemplate.DataSetPropertyTemplate.DataSetId,
+                    AdditionalFieldId: propertyTemplate.DataSetPropertyTemplate.AdditionalFieldId));
     }
 
     public async Task<int> Create(PropertyTemplateRequest dto, Guid userId,
@@ -320,9 +320,10 @@ public class PropertyTemplateService(
         // All templates are loaded into memory first, and the access rules filter the materialised
         // list.
         var availablePropertyTemplateList = await _accessEvaluationService
-            .GetAccessibleResourcesAsync(user,
+            .GetAccessibleResourcesAsync<PropertyTemplate, int>(user,
                 AccessRuleResourceType.PropertyTemplate,
                 await propertyTemplatesNoTracking.ToListAsync(cancellationToken),
+                AccessRole.Reader,
                 cancellationToken: cancellationToken);
 
         return availablePropertyTemplateList.ToList();
@@ -369,7 +370,7 @@ public class PropertyTemplateService(
                     cancellationToken);
 
             var resourceModifierDto =
-                new ResourceModifierDTO(resourceAccessModifier: accessModifiers, inlineAccessModifiers: null);
+                new ResourceModifierDTO(Self: accessModifiers, Children: null!);
 
             var multiplyValues = pt.IsMulti;
             // The "multiple values" flag falls back to the data set's unlimited output, or else to
@@ -639,9 +640,9 @@ public class PropertyTemplateService(
         Guid mapId, int? publishedVersionNumber,
         CancellationToken ct)
     {
-        // Draft maps read the snapshot taken for a published version. Without a version number
+        // Product-tree maps read the snapshot taken for a published version. Without a version number
         // there is nothing to read, so the result is empty.
-        if (treeType == TreeType.MapDraft)
+        if (treeType == TreeType.Product)
         {
             if (!publishedVersionNumber.HasValue)
                 return new List<PropertyTemplateInfo>();

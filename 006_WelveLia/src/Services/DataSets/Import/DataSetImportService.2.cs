@@ -102,7 +102,7 @@ public partial class DataSetImportService : IDataSetImportService
             {
                 // Only fatal violations stop a set. It gets a metric with empty key lists and no
                 // command entry. Non-fatal violations still let it import.
-                if (_rulesViolations[dataSet.Id].Any(x => x.ErrorType == ViolationRuleErrorTypes.FatalError))
+                if (_rulesViolations[dataSet.Id].Any(x => x.ErrorType == ViolationRuleErrorTypes.Error))
                 {
                     prepareMetrics.Add(dataSet.Id, new DataSetImportMetric
                     {

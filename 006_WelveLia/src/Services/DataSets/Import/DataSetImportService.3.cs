@@ -21,7 +21,7 @@ public partial class DataSetImportService : IDataSetImportService
             {
                 // Only critical violations stop a data set; other errors still produce import
                 // data.
-                var hasCritical = _rulesViolations[dataSet.Id].Any(x => x.ErrorType == ViolationRuleErrorTypes.Critical);
+                var hasCritical = _rulesViolations[dataSet.Id].Any(x => x.ErrorType == ViolationRuleErrorTypes.Error);
                 if (hasCritical)
                 {
                     // Critical sets get empty key lists and no import data, so nothing for them is

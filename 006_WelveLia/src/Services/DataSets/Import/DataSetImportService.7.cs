@@ -194,14 +194,14 @@ public partial class DataSetImportService : IDataSetImportService
             if (_rulesViolations.TryGetValue(dataSetId, out var rules))
             {
                 // Blocking spreads only from a data set that has at least one violation other than
-                // SetError.
-                if (rules.All(x => x.ErrorType == ViolationRuleErrorTypes.SetError))
+                // Warning.
+                if (rules.All(x => x.ErrorType == ViolationRuleErrorTypes.Warning))
                     continue;
             }
 
             switch (orgStructureTemplate)
             {
-                case OrgStructureTemplate.Default:
+                case OrgStructureTemplate.SimplePattern:
                     {
                         if (!dataSetsIdOnDisplayOrder.TryGetValue(dataSetId, out var displayOrder))
                             continue;
@@ -229,7 +229,7 @@ public partial class DataSetImportService : IDataSetImportService
 
                         break;
                     }
-                case OrgStructureTemplate.HierarchicalDataModel:
+                case OrgStructureTemplate.FlexiblePattern:
                     {
                         if (!dataSetsIdOnDisplayOrder.TryGetValue(dataSetId, out var displayOrder))
                             continue;

@@ -84,7 +84,7 @@ namespace WelveLia.Services.DataSets.Import
             var dataSetsData = new List<DataSetDataResponseDto>();
 
             var datasetsOssByType = await _dataSetQueryFacade
-                .GetAllDatasetsAsync(DataSetType.Ossdsdl, user, cToken);
+                .GetAllDatasetsAsync(DataSetType.OrgStructure, user, cToken);
 
             var catalogs = datasetsOssByType
                .Select(x => new DataSetDto(
@@ -107,7 +107,7 @@ namespace WelveLia.Services.DataSets.Import
                     new DataSetDataRequestDto
                     {
                         PageSize = int.MaxValue,
-                        DataSetType = DataSetType.Ossdsdl
+                        DataSetType = DataSetType.OrgStructure
                     }, user, cToken);
                 dataSetsData.Add(dsdlData);
 
@@ -123,7 +123,7 @@ namespace WelveLia.Services.DataSets.Import
 
             // This path always passes true for the remove-existing flag, while CatalogImport
             // forwards its caller's value.
-            ValidateAndConvertColumns(dataSetsData, DataSetType.Ossdsdl, true);
+            ValidateAndConvertColumns(dataSetsData, DataSetType.OrgStructure, true);
             var (datasetsDataForCommands, metrics) = PrepareDataToCommands(dataSetsData, catalogs, true);
             // Unlike CatalogImport, this caches the prepared commands even when violations were
             // found. They are stored under the file name for 15 minutes, after which the entry
@@ -171,7 +171,7 @@ namespace WelveLia.Services.DataSets.Import
             var dataSetData = await _dataSetQueryFacade.GetDataAsync(catalog.Id, new DataSetDataRequestDto
             {
                 PageSize = int.MaxValue,
-                DataSetType = DataSetType.Ossdsdl
+                DataSetType = DataSetType.OrgStructure
             }, user, cToken);
 
             // Create table for gathering rules violations of datasest
@@ -181,7 +181,7 @@ namespace WelveLia.Services.DataSets.Import
                 _rulesViolations[catalog.Id] = value;
             }
 
-            ValidateAndConvertColumns([dataSetData], DataSetType.Ossdsdl, isNeedRemoveExistData);
+            ValidateAndConvertColumns([dataSetData], DataSetType.OrgStructure, isNeedRemoveExistData);
             var (datasetsDataForCommands, metrics) = PrepareDataToCommands([dataSetData], [catalog], isNeedRemoveExistData);
 
             foreach (var kvp in _rulesViolations)
@@ -223,7 +223,7 @@ namespace WelveLia.Services.DataSets.Import
         {
             // 1. Создаём DataSet
             var dataSetId = await _dataSetFacade
-                .CreateDataSetAsync(dataSetDtoToCreate, DataSetType.Ossdsdl, user.Id, cancellationToken);
+                .CreateDataSetAsync(dataSetDtoToCreate, DataSetType.OrgStructure, user.Id, cancellationToken);
 
             // 2. Проверяем конфиг в cache
             if (cacheSourceConfigName is null)
@@ -255,14 +255,14 @@ namespace WelveLia.Services.DataSets.Import
                 await UploadDataSetsData(file.FileName, new Dictionary<string, bool>
                 {
                     [dataSetId.ToString()] = false
-                }, DataSetType.Ossdsdl, cancellationToken);
+                }, DataSetType.OrgStructure, cancellationToken);
 
                 return dataSetId;
             }
             catch (Exception)
             {
                 // 4. Компенсация — удаляем созданный DataSet при ошибке
-                await _dataSetFacade.DeleteDataSetAsync(dataSetId, DataSetType.Ossdsdl, cancellationToken);
+                await _dataSetFacade.DeleteDataSetAsync(dataSetId, DataSetType.OrgStructure, cancellationToken);
                 throw;
             }
         }
@@ -289,37 +289,37 @@ namespace WelveLia.Services.DataSets.Import
                 , new DataSetDataRequestDto
                 {
                     PageSize = int.MaxValue,
-                    DataSetType = DataSetType.Ossdsdl
+                    DataSetType = DataSetType.OrgStructure
                 }, user, cancellationToken);
 
             // Open File Import
             _fileDataSetsTablesData = sourceConfig!.SourceType switch
             {
-                DataSourceType.MicrosoftExcel => await ConvertDataSetsFile.ConvertExcelFileToData(file,
+                DataSourceType.Excel => await ConvertDataSetsFile.ConvertExcelFileToData(file,
                     cancellationToken,
-                    sourceSheetParameter: sourceConfig!.SourceParameter,
-                    matchDataSetFields: sourceConfig.MatchingColumns.Select(x => new MatchDataSetField
+                    sheetName: sourceConfig!.SourceParameter,
+                    matchColumn: sourceConfig.MatchingColumns.Select(x => new MatchDataSetField
                     {
                         ColumnAlias = x.ColumnAlias,
                         ColumnName = x.ColumnName,
                         FileIndexColumn = x.FileIndexColumn,
                         FileColumnAlias = x.FileColumnAlias
                     }).ToArray(),
-                    isNeedFirstRowIsHeader: sourceConfig.FirstRowIsNotHeader,
-                    datasetName: dataSetData.DataSetName
+                    firstRowIsNotHeader: sourceConfig.FirstRowIsNotHeader,
+                    dataSetListName: dataSetData.DataSetName
                 ),
-                DataSourceType.CommaSeparatedFile => await ConvertDataSetsFile.ConvertCsvFileToData(file,
+                DataSourceType.CSV => await ConvertDataSetsFile.ConvertCsvFileToData(file,
                     cancellationToken,
-                    matchDataSetFields: sourceConfig.MatchingColumns.Select(x => new MatchDataSetField
+                    matchColumn: sourceConfig.MatchingColumns.Select(x => new MatchDataSetField
                     {
                         ColumnAlias = x.ColumnAlias,
                         ColumnName = x.ColumnName,
                         FileIndexColumn = x.FileIndexColumn,
                         FileColumnAlias = x.FileColumnAlias
                     }).ToArray(),
-                    isNeedFirstRowIsHeader: sourceConfig.FirstRowIsNotHeader,
-                    datasetName: dataSetData.DataSetName,
-                    separator: sourceConfig.SourceParameter
+                    firstRowIsNotHeader: sourceConfig.FirstRowIsNotHeader,
+                    dataSetListName: dataSetData.DataSetName,
+                    delimiter: sourceConfig.SourceParameter
                 ),
                 _ => throw new ValidationException(_localizer["WrongExtension"])
             };
@@ -338,7 +338,7 @@ namespace WelveLia.Services.DataSets.Import
                 request.DataSetImportMetric,
                 fileLetterArray,
                 dataSetChangeRows,
-                DataSetType.Ossdsdl,
+                DataSetType.OrgStructure,
                 cancellationToken);
 
             // TotalItems is the count of the list passed into CalculateDataSetChangeRows, not the
@@ -372,14 +372,14 @@ namespace WelveLia.Services.DataSets.Import
             // Open File Import
             _fileDataSetsTablesData = dataSourceTypeId switch
             {
-                DataSourceType.MicrosoftExcel => await ConvertDataSetsFile.ConvertExcelFileToData(file,
+                DataSourceType.Excel => await ConvertDataSetsFile.ConvertExcelFileToData(file,
                     cToken,
                     dataSetExcelComparisons: dataSetExcelComparisons),
-                DataSourceType.CommaSeparatedFile => await ConvertDataSetsFile.ConvertCsvFileToData(file,
+                DataSourceType.CSV => await ConvertDataSetsFile.ConvertCsvFileToData(file,
                     cToken,
-                    isNeedFirstRowIsHeader: false,
-                    datasetName: null,
-                    separator: ","),
+                    firstRowIsNotHeader: false,
+                    dataSetListName: null,
+                    delimiter: ","),
                 _ => throw new ValidationException(_localizer["WrongExtension"])
             };
 
@@ -442,31 +442,31 @@ namespace WelveLia.Services.DataSets.Import
             // Open File Import
             _fileDataSetsTablesData = datasourceTypeId switch
             {
-                DataSourceType.MicrosoftExcel => await ConvertDataSetsFile.ConvertExcelFileToData(file,
+                DataSourceType.Excel => await ConvertDataSetsFile.ConvertExcelFileToData(file,
                     cToken,
-                    sourceSheetParameter: sourceConfig!.SourceParameter,
-                    matchDataSetFields: sourceConfig.MatchingColumns.Select(x => new MatchDataSetField
+                    sheetName: sourceConfig!.SourceParameter,
+                    matchColumn: sourceConfig.MatchingColumns.Select(x => new MatchDataSetField
                     {
                         ColumnAlias = x.ColumnAlias,
                         ColumnName = x.ColumnName,
                         FileIndexColumn = x.FileIndexColumn,
                         FileColumnAlias = x.FileColumnAlias
                     }).ToArray(),
-                    isNeedFirstRowIsHeader: sourceConfig.FirstRowIsNotHeader,
-                    datasetName: catalogDto.Name
+                    firstRowIsNotHeader: sourceConfig.FirstRowIsNotHeader,
+                    dataSetListName: catalogDto.Name
                 ),
-                DataSourceType.CommaSeparatedFile => await ConvertDataSetsFile.ConvertCsvFileToData(file,
+                DataSourceType.CSV => await ConvertDataSetsFile.ConvertCsvFileToData(file,
                     cToken,
-                    matchDataSetFields: sourceConfig!.MatchingColumns.Select(x => new MatchDataSetField
+                    matchColumn: sourceConfig!.MatchingColumns.Select(x => new MatchDataSetField
                     {
                         ColumnAlias = x.ColumnAlias,
                         ColumnName = x.ColumnName,
                         FileIndexColumn = x.FileIndexColumn,
                         FileColumnAlias = x.FileColumnAlias
                     }).ToArray(),
-                    isNeedFirstRowIsHeader: sourceConfig.FirstRowIsNotHeader,
-                    datasetName: catalogDto.Name,
-                    separator: sourceConfig.SourceParameter
+                    firstRowIsNotHeader: sourceConfig.FirstRowIsNotHeader,
+                    dataSetListName: catalogDto.Name,
+                    delimiter: sourceConfig.SourceParameter
                 ),
                 _ => throw new ValidationException(_localizer["WrongExtension"])
             };

@@ -13,4 +13,20 @@ public static class NamingHelper
                 return (TEnum)field.GetValue(null)!;
         return default;
     }
+
+    /// <summary>The member's [Description], or its name when it has none.</summary>
+    public static string GetEnumDescriptionOrName<TEnum>(TEnum value) where TEnum : struct, Enum
+        => typeof(TEnum).GetField(value.ToString())?.GetCustomAttribute<DescriptionAttribute>()?.Description ?? value.ToString();
+
+    /// <summary><paramref name="name"/> if no existing name takes it, else "name (n)" with the first free n.</summary>
+    public static string GetNameToCopyPreview(string name, IEnumerable<string> existNames)
+    {
+        var taken = existNames.ToHashSet(StringComparer.OrdinalIgnoreCase);
+        if (!taken.Contains(name))
+            return name;
+        var n = 1;
+        while (taken.Contains($"{name} ({n})"))
+            n++;
+        return $"{name} ({n})";
+    }
 }

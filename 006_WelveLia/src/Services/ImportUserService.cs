@@ -96,7 +96,7 @@ namespace WelveLia.Services
 
                 switch (connectorsCountResult.Status)
                 {
-                    case StatusOperation.Error:
+                    case StatusOperation.Exception:
                         return OperationResult.Error<ActiveDirectoryImportResultData>(connectorsCountResult.Exception!);
                     case StatusOperation.NotFound:
                     case StatusOperation.Success when connectorsCountResult.Result == 0:
@@ -123,8 +123,8 @@ namespace WelveLia.Services
                             .Where(x => x.Connector.IsEnabled && !x.UseLazyLoad)
                             .ToList();
                         break;
-                    case StatusOperation.Error: return OperationResult.Error<ActiveDirectoryImportResultData>(connectorsResult.Exception!);
-                    case StatusOperation.Abort: return OperationResult.Abort<ActiveDirectoryImportResultData>();
+                    case StatusOperation.Exception: return OperationResult.Error<ActiveDirectoryImportResultData>(connectorsResult.Exception!);
+                    case StatusOperation.Aborted: return OperationResult.Abort<ActiveDirectoryImportResultData>();
                     default: throw new ArgumentOutOfRangeException();
                 }
 
@@ -140,8 +140,8 @@ namespace WelveLia.Services
                     case StatusOperation.Success:
                         importData = importResult.Result;
                         break;
-                    case StatusOperation.Error: return OperationResult.Error<ActiveDirectoryImportResultData>(importResult.Exception!);
-                    case StatusOperation.Abort: return OperationResult.Abort<ActiveDirectoryImportResultData>();
+                    case StatusOperation.Exception: return OperationResult.Error<ActiveDirectoryImportResultData>(importResult.Exception!);
+                    case StatusOperation.Aborted: return OperationResult.Abort<ActiveDirectoryImportResultData>();
                     case StatusOperation.NotFound:
                         importData = new CollectionActiveDirectoryImportData();
                         break;
@@ -293,7 +293,7 @@ namespace WelveLia.Services
             {
                 case StatusOperation.Success:
                     return;
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     if (result.Exception is UserConnectorReferenceNotFoundConnectorException)
                     {
                         throw new UserConnectorReferenceNotFoundConnectorException(localizer["UserConnectorNotFound"]);
@@ -324,8 +324,8 @@ namespace WelveLia.Services
                 return lazyImportResult.Status switch
                 {
                     StatusOperation.Success => OperationResult.Success(lazyImportResult.Result),
-                    StatusOperation.Error => OperationResult.Error<ActiveDirectoryImportResultData>(lazyImportResult.Exception!),
-                    StatusOperation.Abort => OperationResult.Abort<ActiveDirectoryImportResultData>(),
+                    StatusOperation.Exception => OperationResult.Error<ActiveDirectoryImportResultData>(lazyImportResult.Exception!),
+                    StatusOperation.Aborted => OperationResult.Abort<ActiveDirectoryImportResultData>(),
                     _ => throw new ArgumentOutOfRangeException()
                 };
             }
@@ -336,9 +336,9 @@ namespace WelveLia.Services
             {
                 case StatusOperation.Success:
                     break;
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return OperationResult.Error<ActiveDirectoryImportResultData>(importResult.Exception!);
-                case StatusOperation.Abort:
+                case StatusOperation.Aborted:
                     return OperationResult.Abort<ActiveDirectoryImportResultData>();
                 default:
                     throw new ArgumentOutOfRangeException();
@@ -383,9 +383,9 @@ namespace WelveLia.Services
                 {
                     case StatusOperation.Success:
                         break;
-                    case StatusOperation.Error:
+                    case StatusOperation.Exception:
                         return OperationResult.Error<ActiveDirectoryImportResultData>(usersImportResult.Exception!);
-                    case StatusOperation.Abort:
+                    case StatusOperation.Aborted:
                         return OperationResult.Abort<ActiveDirectoryImportResultData>();
                     default:
                         throw new ArgumentOutOfRangeException();
@@ -427,13 +427,13 @@ namespace WelveLia.Services
             importResultData.TotalImportedUsersCount += importUsers.Count;
 
             importResultData.UserImportErrors.AddRange(importGroups
-                .Where(x => x.Value.Item2.Status == StatusOperation.Error)
+                .Where(x => x.Value.Item2.Status == StatusOperation.Exception)
                 .GroupBy(x => x.Key.Name)
                 .Select(x => new { Key = "Error with import group = " + x.Key, Value = string.Join("; ", x.Select(v => v.Value.Item2.Exception.Message)) })
                 .ToDictionary(k => k.Key, v => v.Value));
 
             importResultData.UserImportErrors.AddRange(importUsers
-                .Where(x => x.Value.Item2.Status == StatusOperation.Error)
+                .Where(x => x.Value.Item2.Status == StatusOperation.Exception)
                 .GroupBy(x => x.Key.Name)
                 .Select(x => new { Key = "Error with import user = " + x.Key, Value = string.Join("; ", x.Select(v => v.Value.Item2.Exception.Message)) })
                 .ToDictionary(k => k.Key, v => v.Value));
@@ -540,7 +540,7 @@ namespace WelveLia.Services
 
                 switch(importResult.Status)
                 {
-                    case StatusOperation.Error: return OperationResult.Error<ActiveDirectoryImportResultData>(importResult.Exception!);
+                    case StatusOperation.Exception: return OperationResult.Error<ActiveDirectoryImportResultData>(importResult.Exception!);
                     case StatusOperation.NotFound:
                     case StatusOperation.Success when importResult.Result == 0: 
                         return OperationResult.NotFound<ActiveDirectoryImportResultData>();
@@ -589,9 +589,9 @@ namespace WelveLia.Services
                             {
                                 case StatusOperation.Success:
                                     break;
-                                case StatusOperation.Error:
+                                case StatusOperation.Exception:
                                     return OperationResult.Error<ActiveDirectoryImportResultData>(usersImportResult.Exception!);
-                                case StatusOperation.Abort:
+                                case StatusOperation.Aborted:
                                     return OperationResult.Abort<ActiveDirectoryImportResultData>();
                                 default:
                                     throw new ArgumentOutOfRangeException();
@@ -601,8 +601,8 @@ namespace WelveLia.Services
                         }
 
                         break;
-                    case StatusOperation.Error: return OperationResult.Error<ActiveDirectoryImportResultData>(enabledConnectorsResult.Exception!);
-                    case StatusOperation.Abort: return OperationResult.Abort<ActiveDirectoryImportResultData>();
+                    case StatusOperation.Exception: return OperationResult.Error<ActiveDirectoryImportResultData>(enabledConnectorsResult.Exception!);
+                    case StatusOperation.Aborted: return OperationResult.Abort<ActiveDirectoryImportResultData>();
                     default: throw new ArgumentOutOfRangeException();
                 }
             }

@@ -14,6 +14,7 @@ using WelveLia.Services.Core.Identity;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Infrastructure.Identity.UserCrud;
 using WelveLia.Helpers;
+using WelveLia.Infrastructure.Auth.Ldap;
 using WelveLia.Services.Interfaces.Core.Identity;
 using WelveLia.Services.Interfaces.Audit;
 using WelveLia.Shared;
@@ -33,7 +34,8 @@ public sealed class LdapUserConnectorService(
 	ISecurityAuditService securityAuditService,
 	IStringLocalizer<SharedResource> localizer,
     IUserCrudService userCrudService,
-	IAccessPolicyService accessPolicyService
+	IAccessPolicyService accessPolicyService,
+	ILdapProvider ldapProvider
 ) : IUserConnectorService<LdapUserConnectorDTO>
 {
 	private readonly PSDatabaseContext dbContext = dbContext;
@@ -45,6 +47,12 @@ public sealed class LdapUserConnectorService(
 
 	#region Default
 
+	/// <summary>
+	/// Проверяет подключение к LDAP с заданными настройками
+	/// </summary>
+	public Task<IOperationResult> CheckConnectionAsync(LdapUserConnectorDTO settings, CancellationToken cToken = default)
+		=> ldapProvider.CheckConnectionAsync(settings, cToken);
+
     /// <summary>
     /// Получить количество коннекторов
     /// </summary>
@@ -55,7 +63,7 @@ public sealed class LdapUserConnectorService(
         try
         {
             // Only LDAP connectors are counted, and each id is counted once.
-            var resultCount = await dbContext.UserConnectors.Where(w => w.Type == UserConnectorType.LDAP).Select(x => x.Id).Distinct()
+            var resultCount = await dbContext.UserConnectors.Where(w => w.Type == UserConnectorType.Ldap).Select(x => x.Id).Distinct()
                                                             .CountAsync(cToken);
             return OperationResult.Success(resultCount);
         }
@@ -76,7 +84,7 @@ public sealed class LdapUserConnectorService(
     /// <param name="cToken"></param>
     /// <returns></returns>
     public Task<bool> IsAnyConnectorEnabledAsync(CancellationToken cToken = default)
-        => dbContext.UserConnectors.AnyAsync(x => x.Type == UserConnectorType.LDAP && x.IsEnabled, cToken);
+        => dbContext.UserConnectors.AnyAsync(x => x.Type == UserConnectorType.Ldap && x.IsEnabled, cToken);
     
     /// <summary>
     /// Получить все коннекторы
@@ -245,7 +253,7 @@ public sealed class LdapUserConnectorService(
 		// Auditing happens only after a successful save. It is outside the try, so an audit
 		// failure is thrown instead of becoming an Error result.
 		var mappedResult = mapper.Map<LdapUserConnectorDTO>(finalResult);
-        await LogAuditEvent(null, value, SecurityLoggableAction.ConnectorInsert);
+        await LogAuditEvent(null, value, SecurityLoggableAction.LdapConnectionCreated);
 		return OperationResult.Success(mappedResult);
 	}
 
@@ -273,7 +281,7 @@ public sealed class LdapUserConnectorService(
 			if (connector is null)
 				return OperationResult.NotFound<LdapUserConnectorDTO>();
 			
-			if (connector.Type != UserConnectorType.LDAP)
+			if (connector.Type != UserConnectorType.Ldap)
 				return OperationResult.Error<LdapUserConnectorDTO>(new Exception(localizer["TypeImmutable"].ToString()));
 			
 			mapper.Map(value, existing);
@@ -299,7 +307,7 @@ public sealed class LdapUserConnectorService(
 			return OperationResult.Error<LdapUserConnectorDTO>(e);
 		}
 
-        await LogAuditEvent(oldConnector, value, SecurityLoggableAction.ConnectorEdit);
+        await LogAuditEvent(oldConnector, value, SecurityLoggableAction.LdapConnectionEdited);
 		return OperationResult.Success(mapper.Map<LdapUserConnectorDTO>(existing));
 	}
 
@@ -333,7 +341,7 @@ public sealed class LdapUserConnectorService(
         // connector's own id is.
         SecurityLogArguments<SecurityLoggableAction> opts = new()
         {
-            Action = action, ActionResult = AuditOperationResult.SuccessfulAction, 
+            Action = action, ActionResult = AuditOperationResult.Success, 
             Resource = "UserConnector", ResourceId = "ldap", 
             Payload = payload, CurrentValue = currentValue, PreviousValue = previousValue
         };

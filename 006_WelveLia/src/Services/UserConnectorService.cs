@@ -76,7 +76,7 @@ public class UserConnectorService
 
         // The type stored on the base connector row picks the typed service. Any other type ends
         // in NotFound below.
-        if (userConnector.Type == Domain.Core.Identity.Enums.UserConnectorType.AD)
+        if (userConnector.Type == Domain.Core.Identity.Enums.UserConnectorType.Ldap)
         {
             var result = await _ldapConnectorService.GetConnectorByIdAsync(id, cancellationToken);
             // A null result means the typed service has no record for this id, even though the
@@ -92,7 +92,7 @@ public class UserConnectorService
             await FillUsersCountAsync([viewModel], cancellationToken);
             return OperationResult.Success(viewModel);
         }
-        else if (userConnector.Type == Domain.Core.Identity.Enums.UserConnectorType.OIDC)
+        else if (userConnector.Type == Domain.Core.Identity.Enums.UserConnectorType.OpenId)
         {
             var result = await _openIdConnectorService.GetConnectorByIdAsync(id, cancellationToken);
             if (result is null)
@@ -124,14 +124,14 @@ public class UserConnectorService
             // nothing.
             var userConnectorType = userConnector.Type.ToString();
 
-            if (userConnector.Type == Domain.Core.Identity.Enums.UserConnectorType.AD)
+            if (userConnector.Type == Domain.Core.Identity.Enums.UserConnectorType.Ldap)
             {
                 var result = await _ldapConnectorService.DeleteConnectorAsync(id, cToken);
                 return result is not null ?
                     new KeyValuePair<string, IOperationResult<AbstractUserConnectorDTO>>(userConnectorType, OperationResult.Success(result.Result)) :
                     new KeyValuePair<string, IOperationResult<AbstractUserConnectorDTO>>(userConnectorType, OperationResult.NotFound<AbstractUserConnectorDTO>());
             }
-            else if (userConnector.Type == Domain.Core.Identity.Enums.UserConnectorType.OIDC)
+            else if (userConnector.Type == Domain.Core.Identity.Enums.UserConnectorType.OpenId)
             {
                 var result = await _openIdConnectorService.DeleteConnectorAsync(id, cToken);
                 return result is not null ?

@@ -79,5 +79,38 @@ namespace WelveLia.Services
             // order.
             return await ((IQueryable<Group>)_dbContext.Groups).Where((Group g) => groupIds.Contains(g.Id)).Select((Group g) => g.Name).ToListAsync(default(CancellationToken));
         }
+        public Task<IOperationResult> AddOrUpdateGroupToUserAsync(string userId, int[] groupIds)
+            => BulkChangeUsersGroupsAsync([userId], groupIds);
+
+        public async Task BulkDeleteGroupsForUsersAsync(string[] userIds, CancellationToken cancellationToken = default)
+        {
+            // Group membership is the user's "Groups" claims, so removing them drops every group.
+            _dbContext.UserClaims.RemoveRange(await _dbContext.UserClaims
+                .Where(x => userIds.Contains(x.UserId) && x.ClaimType == "Groups").ToListAsync(cancellationToken));
+            await _dbContext.SaveChangesAsync(cancellationToken);
+        }
+
+        public async Task<IOperationResult> BulkChangeUsersGroupsAsync(string[] usersIds, int[] groupsIds,
+            CancellationToken cancellationToken = default)
+        {
+            try
+            {
+                // The old claims are replaced by one claim holding the ids comma-separated, the form
+                // GetUserGroupsIdsAsync reads back.
+                _dbContext.UserClaims.RemoveRange(await _dbContext.UserClaims
+                    .Where(x => usersIds.Contains(x.UserId) && x.ClaimType == "Groups").ToListAsync(cancellationToken));
+                if (groupsIds.Length > 0)
+                {
+                    _dbContext.UserClaims.AddRange(usersIds.Select(id => new IdentityUserClaim<string>
+                        { UserId = id, ClaimType = "Groups", ClaimValue = string.Join(",", groupsIds.Distinct()) }));
+                }
+                await _dbContext.SaveChangesAsync(cancellationToken);
+                return OperationResult.Success();
+            }
+            catch (Exception ex)
+            {
+                return OperationResult.Error(ex);
+            }
+        }
     }
 }

@@ -39,6 +39,8 @@ namespace WelveLia.Shared.Operations
         Exception,
         NotFound,
         AccessDenied,
-        Aborted
+        Aborted,
+        // The import found no enabled user connector.
+        UserConnectorDisable
     }
 }

@@ -188,7 +188,7 @@ public class UserGroupsApiController : ControllerBase
         // than the default zero.
         await _auditService.LogInfo(new SecurityLogArguments<SecurityLoggableAction>()
         {
-            Action = SecurityLoggableAction.UserGroupCreated,
+            Action = SecurityLoggableAction.GroupCreated,
             ActionResult = AuditOperationResult.Success,
             Resource = "user-group",
             ResourceId = entry.Entity.Id.ToString(),
@@ -234,8 +234,8 @@ public class UserGroupsApiController : ControllerBase
         {
             await _auditService.LogInfo(new SecurityLogArguments<SecurityLoggableAction>()
             {
-                Action = SecurityLoggableAction.UserGroupUpdated,
-                ActionResult = AuditOperationResult.Error,
+                Action = SecurityLoggableAction.GroupEdited,
+                ActionResult = AuditOperationResult.Failed,
                 Message = "Not found",
                 Resource = "user-group",
                 ResourceId = id.ToString()
@@ -279,7 +279,7 @@ public class UserGroupsApiController : ControllerBase
 
         await _auditService.LogInfo(new SecurityLogArguments<SecurityLoggableAction>()
         {
-            Action = SecurityLoggableAction.UserGroupUpdated,
+            Action = SecurityLoggableAction.GroupEdited,
             ActionResult = AuditOperationResult.Success,
             Resource = "user-group",
             ResourceId = id.ToString(),
@@ -332,8 +332,8 @@ public class UserGroupsApiController : ControllerBase
         {
             await _auditService.LogInfo(new SecurityLogArguments<SecurityLoggableAction>()
             {
-                Action = SecurityLoggableAction.UserGroupRemoved,
-                ActionResult = AuditOperationResult.Error,
+                Action = SecurityLoggableAction.GroupDeleted,
+                ActionResult = AuditOperationResult.Failed,
                 Message = "Not found",
                 Resource = "user-group",
                 ResourceId = id.ToString()
@@ -350,7 +350,7 @@ public class UserGroupsApiController : ControllerBase
         // Filters match the group by its id as text. Only rules the policy service reports as
         // changed are marked for update; when it returns false, the access rules are left
         // untouched.
-        if (_accessPolicyService.RemoveEqualFiltersByEntityId(accessRules, PolicyFilterType.UserGroup, id.ToString(),
+        if (_accessPolicyService.RemoveEqualFiltersByEntityId(accessRules, PolicyFilterType.Group, id.ToString(),
                 out var updatedPolicies))
         {
             _db.AccessRules.UpdateRange(updatedPolicies);
@@ -362,7 +362,7 @@ public class UserGroupsApiController : ControllerBase
 
         await _auditService.LogInfo(new SecurityLogArguments<SecurityLoggableAction>()
         {
-            Action = SecurityLoggableAction.UserGroupRemoved,
+            Action = SecurityLoggableAction.GroupDeleted,
             ActionResult = AuditOperationResult.Success,
             Resource = "user-group",
             ResourceId = id.ToString()

@@ -516,21 +516,21 @@ public class UsersService : IUsersService
 		{
 			switch (policyFilter.Type)
 			{
-				case PolicyFilterType.UserRoles:
+				case PolicyFilterType.Role:
 					var userIdsInRoles =
 						await ApplyOperatorHelper.ApplyUserRolesOperator(policyFilter, this.dbContext,
 							cancellationToken);
 					applicationUsers.AddRange(userIdsInRoles);
 					break;
 
-				case PolicyFilterType.UserGroups:
+				case PolicyFilterType.Group:
 					var userIdsInGroups =
 						await ApplyOperatorHelper.ApplyUserGroupsOperator(policyFilter, this.dbContext,
 							cancellationToken);
 					applicationUsers.AddRange(userIdsInGroups);
 					break;
 
-				case PolicyFilterType.Users:
+				case PolicyFilterType.User:
 					var userIds =
 						await ApplyOperatorHelper.ApplyUsersOperator(policyFilter, this.dbContext,
 							cancellationToken);
@@ -577,9 +577,9 @@ public class UsersService : IUsersService
 				{
 					await securityAuditService.LogWarning(new SecurityLogArguments<SecurityLoggableAction>()
 					{
-						Action = SecurityLoggableAction.usersUpdateRecordWithId,
-						ActionResult = AuditOperationResult.error,
-						Resource = nameof(UserViewModel),
+						Action = SecurityLoggableAction.UserEdited,
+						ActionResult = AuditOperationResult.Failed,
+						Resource = "UserViewModel",
 						ResourceId = id,
 						Message = "User not found"
 					}, cancellationToken);
@@ -608,9 +608,9 @@ public class UsersService : IUsersService
 			var message = string.Join(' ', selectedStringValues);
 			await securityAuditService.LogInfo(new SecurityLogArguments<SecurityLoggableAction>()
 			{
-				Action = SecurityLoggableAction.usersUpdateRecordWithId,
-				ActionResult = AuditOperationResult.success,
-				Resource = nameof(UserViewModel),
+				Action = SecurityLoggableAction.UserEdited,
+				ActionResult = AuditOperationResult.Success,
+				Resource = "UserViewModel",
 				ResourceId = foundIds,
 				Message = message,
 				CurrentValue = new { Inactive = inactive }

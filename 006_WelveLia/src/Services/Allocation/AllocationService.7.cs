@@ -21,7 +21,7 @@ public partial class AllocationService : IAllocationService, IScopedService
     /// Builds the allocation issue report for the given maps. Issues touching maps the user cannot
     /// read are dropped, and unit names are refreshed for display.
     /// </summary>
-    public async Task<IReadOnlyCollection<AllocationIssueDto>> GetAllocationValidationReportAsync(
+    public async Task<IReadOnlyCollection<AllocationIssueDto>> GetIssues(
         Guid[] processMapIds, UserDto user, CancellationToken cancellationToken)
     {
         var allocationSettings = await _allocationSettingService.GetSettingsOrDefault(cancellationToken);

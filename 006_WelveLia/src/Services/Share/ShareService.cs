@@ -350,7 +350,7 @@ public class ShareService(
 
         await securityAuditService.LogInfo(new SecurityLogArguments<SecurityLoggableAction>
         {
-            Action = SecurityLoggableAction.UserAccessGranted,
+            Action = SecurityLoggableAction.ShareAccessGranted,
             ActionResult = AuditOperationResult.Success,
             Resource = "User",
             ResourceId = userIdsString,
@@ -638,7 +638,7 @@ public class ShareService(
             
         await securityAuditService.LogInfo(new SecurityLogArguments<SecurityLoggableAction>
         {
-            Action = SecurityLoggableAction.UserAccessGranted,
+            Action = SecurityLoggableAction.ShareAccessGranted,
             ActionResult = AuditOperationResult.Success,
             Resource = "User",
             ResourceId = grantedUserIds,
@@ -702,7 +702,7 @@ public class ShareService(
 
         await securityAuditService.LogInfo(new SecurityLogArguments<SecurityLoggableAction>
         {
-            Action = SecurityLoggableAction.UserAccessChanged,
+            Action = SecurityLoggableAction.ShareAccessChanged,
             ActionResult = AuditOperationResult.Success,
             Resource = "User",
             ResourceId = share.SharedTo,
@@ -758,7 +758,7 @@ public class ShareService(
 
         await securityAuditService.LogInfo(new SecurityLogArguments<SecurityLoggableAction>
         {
-            Action = SecurityLoggableAction.UserAccessRevoked,
+            Action = SecurityLoggableAction.ShareAccessRevoked,
             ActionResult = AuditOperationResult.Success,
             Resource = "User",
             ResourceId = share.SharedTo,

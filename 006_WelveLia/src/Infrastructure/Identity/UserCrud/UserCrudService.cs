@@ -5,6 +5,7 @@ using WelveLia.Application.Interfaces.Core.Utilits;
 using WelveLia.Application.Interfaces.Core.Security;
 using WelveLia.Common.Interfaces;
 using WelveLia.Domain.Core.Identity.Enitities;
+using WelveLia.Domain.Core.Licensing.Entity;
 using WelveLia.Helpers;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.InputModels;

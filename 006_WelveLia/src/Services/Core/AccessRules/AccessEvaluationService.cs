@@ -221,7 +221,7 @@ public class AccessEvaluationService : IAccessEvaluationService
         {
             // Masking with Read keeps at most Read. If the type maximum has no Read bit, no role
             // remains and every request is refused.
-            allowedAccessRoles &= AccessRole.Read;
+            allowedAccessRoles &= AccessRole.Reader;
         }
 
         // This first check applies the type maximum and the licence cap. A second check follows
@@ -235,7 +235,7 @@ public class AccessEvaluationService : IAccessEvaluationService
 
         if (securityRuleDisabled && userDto.IsInRole("Basic"))
         {
-            allowedAccessRoles &= AccessRole.Read;
+            allowedAccessRoles &= AccessRole.Reader;
         }
 
         if (!allowedAccessRoles.HasFlag(role))
@@ -290,11 +290,11 @@ public class AccessEvaluationService : IAccessEvaluationService
         ArgumentNullException.ThrowIfNull(user);
         ArgumentNullException.ThrowIfNull(resourceIds);
 
-        if (user.IsTicket && TicketUserHelper.IsResourceAccessible(resourceType, AccessRole.Read))
+        if (user.IsTicket && TicketUserHelper.IsResourceAccessible(resourceType, AccessRole.Reader))
         {
             // Ticket users get Read on every distinct requested id without any lookup, even ids
             // that match no resource.
-            return resourceIds.Distinct().ToDictionary(id => id, _ => AccessRole.Read);
+            return resourceIds.Distinct().ToDictionary(id => id, _ => AccessRole.Reader);
         }
 
         var license = await _licenseCheckerService.GetUserLicenseAsync(user.Id.ToString(), cancellationToken);
@@ -308,14 +308,14 @@ public class AccessEvaluationService : IAccessEvaluationService
 
         if (license.Value == PMLicenseTypes.TaskRecorder)
         {
-            allowedAccessRole &= AccessRole.Read;
+            allowedAccessRole &= AccessRole.Reader;
         }
 
         var securityRuleDisabled = await _settingsService.GetSecurityRuleDisabledSettings(cancellationToken);
 
         if (securityRuleDisabled && user.IsInRole("Basic"))
         {
-            allowedAccessRole &= AccessRole.Read;
+            allowedAccessRole &= AccessRole.Reader;
         }
 
         if (user.IsInRole("Admin") || securityRuleDisabled)
@@ -342,7 +342,7 @@ public class AccessEvaluationService : IAccessEvaluationService
                 // Update still yields Read|Update before masking. Example: a share gives Update
                 // and the type maximum is Read|Update|Delete, so the result is Read|Update. With a
                 // TaskRecorder licence the mask cuts that to Read.
-                var resultRole = AccessRole.Read;
+                var resultRole = AccessRole.Reader;
 
                 if (allowedResourcesIdWithRoleByShares.TryGetValue(p, out var shareRole))
                 {
@@ -358,7 +358,7 @@ public class AccessEvaluationService : IAccessEvaluationService
                 {
                     // Creators get Read, Update and Delete on what they made, still cut down by
                     // the licence and type mask when the result is returned.
-                    resultRole |= AccessRole.Read | AccessRole.Update | AccessRole.Delete;
+                    resultRole |= AccessRole.Editor;
                 }
 
                 return resultRole & allowedAccessRole;
@@ -437,7 +437,7 @@ public class AccessEvaluationService : IAccessEvaluationService
 
         switch (resourceType)
         {
-            case AccessRuleResourceType.Project:
+            case AccessRuleResourceType.TaskRecorderProjects:
             {
                 var projectIds = new HashSet<Guid>();
                 foreach (var raw in candidates)
@@ -459,7 +459,7 @@ public class AccessEvaluationService : IAccessEvaluationService
                 return createdIdsRaw.ToHashSet();
             }
 
-            case AccessRuleResourceType.Series:
+            case AccessRuleResourceType.TaskRecordSeries:
             {
                 var seriesIds = new HashSet<int>();
                 foreach (var raw in candidates)
@@ -479,7 +479,7 @@ public class AccessEvaluationService : IAccessEvaluationService
                 return createdIdsRaw.ToHashSet();
             }
 
-            case AccessRuleResourceType.Candidate:
+            case AccessRuleResourceType.AutomationCandidates:
             {
                 var candidateIds = new HashSet<Guid>();
                 foreach (var raw in candidates)
@@ -526,9 +526,9 @@ public class AccessEvaluationService : IAccessEvaluationService
         ArgumentNullException.ThrowIfNull(mapIds);
 
         // Ticket access is judged as ProcessMap for every id, whatever the tree type.
-        if (user.IsTicket && TicketUserHelper.IsResourceAccessible(AccessRuleResourceType.ProcessMap, AccessRole.Read))
+        if (user.IsTicket && TicketUserHelper.IsResourceAccessible(AccessRuleResourceType.Map, AccessRole.Reader))
         {
-            return mapIds.Distinct().ToDictionary(id => id, _ => AccessRole.Read);
+            return mapIds.Distinct().ToDictionary(id => id, _ => AccessRole.Reader);
         }
 
         var license = await _licenseCheckerService.GetUserLicenseAsync(user.Id.ToString(), cancellationToken);
@@ -538,18 +538,18 @@ public class AccessEvaluationService : IAccessEvaluationService
             return [];
         }
 
-        var allowedAccessRole = AccessRoleConstants.GetMaxAccessRole(AccessRuleResourceType.ProcessMap);
+        var allowedAccessRole = AccessRoleConstants.GetMaxAccessRole(AccessRuleResourceType.Map);
 
         if (license.Value == PMLicenseTypes.TaskRecorder)
         {
-            allowedAccessRole &= AccessRole.Read;
+            allowedAccessRole &= AccessRole.Reader;
         }
 
         var securityRuleDisabled = await _settingsService.GetSecurityRuleDisabledSettings(cancellationToken);
 
         if (securityRuleDisabled && user.IsInRole("Basic"))
         {
-            allowedAccessRole &= AccessRole.Read;
+            allowedAccessRole &= AccessRole.Reader;
         }
 
         if (user.IsInRole("Admin") || securityRuleDisabled)
@@ -557,7 +557,7 @@ public class AccessEvaluationService : IAccessEvaluationService
             return mapIds.Distinct().ToDictionary(k => k, _ => allowedAccessRole);
         }
 
-        var allowedResourcesIdWithRoleByShares = await _shareAccessEvaluationService.GetShareAccessRoles(user.Id.ToString(), AccessRuleResourceType.ProcessMap, mapIds.ToArray(), cancellationToken);
+        var allowedResourcesIdWithRoleByShares = await _shareAccessEvaluationService.GetShareAccessRoles(user.Id.ToString(), AccessRuleResourceType.Map, mapIds.ToArray(), cancellationToken);
         var allowedResourcesIdWithRoleByAccessRules = await _resourceAccessesService.GetAllowedOperationsByHierarchy(user.Id.ToString(), mapIds, treeType, cancellationToken);
 
         // This is the same merge as in GetOperationsOnResources but without creator ownership. Ids
@@ -565,7 +565,7 @@ public class AccessEvaluationService : IAccessEvaluationService
         return mapIds.Distinct().Where(p => allowedResourcesIdWithRoleByShares.ContainsKey(p) || allowedResourcesIdWithRoleByAccessRules.ContainsKey(p))
             .ToDictionary(p => p, p =>
             {
-                var resultRole = AccessRole.Read;
+                var resultRole = AccessRole.Reader;
                 if (allowedResourcesIdWithRoleByShares.TryGetValue(p, out var shareAccessRole))
                 {
                     resultRole |= shareAccessRole;
@@ -631,14 +631,14 @@ public class AccessEvaluationService : IAccessEvaluationService
 
         if (license.Value == PMLicenseTypes.TaskRecorder)
         {
-            allowedAccessRole &= AccessRole.Read;
+            allowedAccessRole &= AccessRole.Reader;
         }
 
         var securityRuleDisabled = await _settingsService.GetSecurityRuleDisabledSettings(cancellationToken);
 
         if (securityRuleDisabled && user.IsInRole("Basic"))
         {
-            allowedAccessRole &= AccessRole.Read;
+            allowedAccessRole &= AccessRole.Reader;
         }
 
         if (user.IsInRole("Admin") || securityRuleDisabled)
@@ -675,7 +675,7 @@ public class AccessEvaluationService : IAccessEvaluationService
 
         var hasOperations = await GetOperationsOnResources(user, resourceType, resourceIds, isTreeOperation, cancellationToken);
 
-        return hasOperations.Where(p => p.Value.HasFlag(AccessRole.Read)).Select(p => Parser.ConvertResourceId<T>(p.Key)).ToArray();
+        return hasOperations.Where(p => p.Value.HasFlag(AccessRole.Reader)).Select(p => Parser.ConvertResourceId<T>(p.Key)).ToArray();
     }
 
     public async Task<IReadOnlyCollection<T>> FilterEditableResources<T>(UserDto user, AccessRuleResourceType resourceType,
@@ -690,7 +690,7 @@ public class AccessEvaluationService : IAccessEvaluationService
 
         // HasFlag with a combined value needs all three bits, so Read|Update alone does not count
         // as editable.
-        return hasOperations.Where(p => p.Value.HasFlag(AccessRole.Read | AccessRole.Update | AccessRole.Delete)).Select(p => Parser.ConvertResourceId<T>(p.Key)).ToArray();
+        return hasOperations.Where(p => p.Value.HasFlag(AccessRole.Editor)).Select(p => Parser.ConvertResourceId<T>(p.Key)).ToArray();
     }
 
     /// <summary>
@@ -712,10 +712,10 @@ public class AccessEvaluationService : IAccessEvaluationService
         var operations = await GetOperationsOnResources(user, resourceType, resourceIds, isTreeOperation, cancellationToken);
 
         return operations
-            .Where(x => x.Value.HasFlag(AccessRole.Read))
+            .Where(x => x.Value.HasFlag(AccessRole.Reader))
             .ToDictionary(
                 x => Parser.ConvertResourceId<T>(x.Key),
-                x => x.Value.HasFlag(AccessRole.Read | AccessRole.Update | AccessRole.Delete));
+                x => x.Value.HasFlag(AccessRole.Editor));
     }
 
     public async Task<bool> AreResourcesAccessible(UserDto userDto, AccessRuleResourceType resourceType, AccessRole accessRole, List<string> resourceIds, CancellationToken cancellationToken)

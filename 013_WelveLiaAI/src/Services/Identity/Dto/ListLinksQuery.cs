@@ -13,4 +13,10 @@ public sealed record ListLinksQuery(
     string? Search,
     ListLinksSearchScope SearchScope,
     int Page,
-    int PageSize);
+    int PageSize)
+{
+    public string? SortBy { get; init; }
+    public string? SortDir { get; init; }
+    public int Skip => (Math.Max(Page, 1) - 1) * PageSize;
+    public int Take => PageSize;
+}

@@ -7,4 +7,6 @@ public enum ListLinksSearchScope
 {
     User = 1,
     Employee = 2,
+    // Search matches either the user's name or the employee's.
+    UserNameOrEmployee = 3,
 }

@@ -62,7 +62,7 @@ public sealed class ImportLdapGroupAndUsersService:IImportGroupAndUsersService
         _ldapSettings = ldapSettings.Value;
     }
 
-    public async Task<(IActiveDirectoryData Item, (TypeOperationResult, IOperationResult<UserGroupDto>))> ImportOneGroupAsync(ActiveDirectoryGroupData group, int userConnectorId, CancellationToken cToken = default)
+    public async Task<(IActiveDirectoryData group, (TypeOperationResult, IOperationResult<UserGroupDto>))> ImportOneGroupAsync(ActiveDirectoryGroupData group, int userConnectorId, CancellationToken cToken = default)
     {
         UserGroupDto? existGroup = null;
         var groups = await _userGroupService.GetUserGroupsBySidNameAsync(group.Sid, cToken);
@@ -74,7 +74,7 @@ public sealed class ImportLdapGroupAndUsersService:IImportGroupAndUsersService
             case StatusOperation.Success:
                 existGroup = groups.Result;
                 break;
-            case StatusOperation.Failed:
+            case StatusOperation.Exception:
                 return (group, (TypeOperationResult.New, groups));
         }
 
@@ -107,12 +107,12 @@ public sealed class ImportLdapGroupAndUsersService:IImportGroupAndUsersService
         var ourGroupsResponse = await _userGroupService.GetAllUserGroupsAsync(cancelToken);
         switch (ourGroupsResponse.Status)
         {
-            case StatusOperation.Failed:
+            case StatusOperation.Exception:
                 // A failed group listing returns one entry, keyed by the first input group,
                 // carrying the listing's exception.
                 resultList.Add(groups.FirstOrDefault(), (TypeOperationResult.New, OperationResult.Error<UserGroupDto>(ourGroupsResponse.Exception)));
                 return resultList;
-            case StatusOperation.Cancelled:
+            case StatusOperation.Aborted:
                 cancelToken.ThrowIfCancellationRequested();
                 break;
         }
@@ -147,7 +147,7 @@ public sealed class ImportLdapGroupAndUsersService:IImportGroupAndUsersService
         return resultList;
     }
 
-    public async Task<(IActiveDirectoryData Item, (TypeOperationResult, IOperationResult<ApplicationUser>))> ImportOneUserAsync(ActiveDirectoryUserData user, int userConnectorId, CancellationToken cToken = default)
+    public async Task<(IActiveDirectoryData user, (TypeOperationResult, IOperationResult<ApplicationUser>))> ImportOneUserAsync(ActiveDirectoryUserData user, int userConnectorId, CancellationToken cToken = default)
     {
         // Looks up the login for the "Active Directory" provider by Sid first, then falls back to
         // the user name. A local account with the same name is therefore treated as existing and

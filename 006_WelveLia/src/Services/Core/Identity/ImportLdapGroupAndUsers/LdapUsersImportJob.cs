@@ -62,9 +62,9 @@ public sealed class LdapUsersImportJob : IScopedService
         var notificationType = result.Status switch
         {
             Shared.Operations.StatusOperation.Success => Domain.Common.Enums.NotificationType.AdImportCompleted,
-            Shared.Operations.StatusOperation.Fault => Domain.Common.Enums.NotificationType.AdImportFailed,
+            Shared.Operations.StatusOperation.Exception => Domain.Common.Enums.NotificationType.AdImportFailed,
             Shared.Operations.StatusOperation.UserConnectorDisable => Domain.Common.Enums.NotificationType.AdImportFailed,
-            Shared.Operations.StatusOperation.PermissionDenied => Domain.Common.Enums.NotificationType.AdImportFailed,
+            Shared.Operations.StatusOperation.AccessDenied => Domain.Common.Enums.NotificationType.AdImportFailed,
             _ => throw new InvalidEnumArgumentException()
         };
 
@@ -73,13 +73,13 @@ public sealed class LdapUsersImportJob : IScopedService
         {
             Shared.Operations.StatusOperation.Success => _localizer["AdImportCompleted"],
 
-            Shared.Operations.StatusOperation.Fault => result.Exception is EmptyDataImportLdapException
+            Shared.Operations.StatusOperation.Exception => result.Exception is EmptyDataImportLdapException
                 ? _localizer["AdImportFailedWithReason", _localizer["ImportUsersNotFound"]]
                 : _localizer["AdImportFailed"],
 
             Shared.Operations.StatusOperation.UserConnectorDisable => _localizer["AdImportFailedWithReason", _localizer["NoEnableUserConnector"]],
 
-            Shared.Operations.StatusOperation.PermissionDenied => _localizer["AdImportFailedWithReason", _localizer["AccessDenied"]],
+            Shared.Operations.StatusOperation.AccessDenied => _localizer["AdImportFailedWithReason", _localizer["AccessDenied"]],
 
             _ => throw new InvalidEnumArgumentException(),
         };
@@ -93,7 +93,7 @@ public sealed class LdapUsersImportJob : IScopedService
 
         // Only Fault is rethrown, and only after the outcome notice, so Hangfire marks the run
         // failed. The other failure statuses end the job normally.
-        if (result.Status == Shared.Operations.StatusOperation.Fault)
+        if (result.Status == Shared.Operations.StatusOperation.Exception)
         {
             throw result.Exception!;
         }

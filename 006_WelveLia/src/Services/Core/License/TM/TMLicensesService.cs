@@ -361,6 +361,50 @@ public partial class TMLicensesService : ITMLicensesService
     }
 
 
+    public async Task<Dictionary<int, TaskRecorder>> ActivateRecorders(ActivateRecorderModel model)
+    {
+        var now = _timeProvider.UtcNow;
+        var recorders = await _db.TaskRecorders.Where(x => model.Ids.Contains(x.Id)).ToDictionaryAsync(x => x.Id, x => x);
+        // Free, started, unexpired and unblocked licences; a recorder gets one of each type asked
+        // for unless it already holds one. With none left the recorder stays without that type.
+        var free = (await GetMonitorLicenses(true)).Where(x => x.BlockedUntil == null || x.BlockedUntil < now).ToList();
+        foreach (var recorder in recorders.Values)
+        {
+            var held = await GetMonitorLicenses(false, recorder.Id);
+            foreach (var type in new[] { TaskMonitorType.Light, TaskMonitorType.Dark })
+            {
+                if (!(type == TaskMonitorType.Light ? model.LightRecorderLicensed : model.DarkRecorderLicensed) ||
+                    held.Any(x => x.Type == type && x.StartDate <= now && x.EndDate >= now))
+                    continue;
+                var license = free.FirstOrDefault(x => x.Type == type);
+                if (license == null)
+                    continue;
+                free.Remove(license);
+                license.TaskRecorderId = recorder.Id;
+                license.TaskRecorder = recorder;
+                (license.LicenseHistories ??= []).Add(new MonitorLicenseHistory
+                    { ActivationDate = now, MonitorId = recorder.Id, HistoryMonitorName = recorder.Name });
+                recorder.IsActivated = true;
+                recorder.IsDarkRecorderLicensed = true;
+                if (type == TaskMonitorType.Light)
+                    recorder.IsLightRecorderLicensedAndEnabled = true;
+                recorder.UpdatedAt = now;
+                await _securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>
+                {
+                    Action = LoggableAction.Update,
+                    ActionResult = AuditOperationResult.Success,
+                    Resource = "TaskRecorder",
+                    ResourceId = recorder.Id.ToString(),
+                    Message = $"Adding license to monitor {recorder.Name}",
+                    Payload = new { RecorderName = recorder.Name }
+                });
+            }
+        }
+
+        await _db.SaveChangesAsync();
+        return recorders;
+    }
+
     public async Task<bool> HasActiveDarkLicenses()
     {
         var now = _timeProvider.UtcNow;

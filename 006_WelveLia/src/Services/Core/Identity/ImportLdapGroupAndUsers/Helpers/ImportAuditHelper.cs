@@ -54,11 +54,11 @@ namespace WelveLia.Services.Core.Identity.ImportLdapGroupAndUsers.Helpers
                 var args = new SecurityLogArguments<SecurityLoggableAction>
                 {
                     Action = actionAudit,
-                    ActionResult = operationResult == "Success" ? AuditOperationResult.Success : AuditOperationResult.Fail,
+                    ActionResult = operationResult == "Success" ? AuditOperationResult.Success : AuditOperationResult.Failed,
                     Resource = operationObject,
                     ResourceId = ids,
                     Message = message,
-                    Payload = new(){{changedParameterName, names }}
+                    Payload = new Dictionary<string, object?> {{changedParameterName, names }}
                 };
 
                 // Critical is logged as an error. Warning and every other level fall through to
@@ -67,7 +67,7 @@ namespace WelveLia.Services.Core.Identity.ImportLdapGroupAndUsers.Helpers
                 {
                     case  ImportanceLevel.Info:
                         return _securityAuditService.LogInfo(args);
-                    case  ImportanceLevel.Critical:
+                    case  ImportanceLevel.Error:
                         return _securityAuditService.LogError(args);
                     default:
                         return _securityAuditService.LogWarning(args);
@@ -85,14 +85,14 @@ namespace WelveLia.Services.Core.Identity.ImportLdapGroupAndUsers.Helpers
         public async Task AuditImportGroupResult(Dictionary<IActiveDirectoryData, (TypeOperationResult Type, IOperationResult<UserGroupDto> Result)> importGroups)
         {
             var successCreating = importGroups
-                .Where(x => x.Value.Type == TypeOperationResult.Create && x.Value.Result.Status == StatusOperation.Success)
+                .Where(x => x.Value.Type == TypeOperationResult.New && x.Value.Result.Status == StatusOperation.Success)
                 .Select(x => (x.Value.Result.Result.ActiveDirectorySid, x.Value.Result.Result.Name)).ToList();
 
 
             await this.SendAudit(
                     successCreating,
                     "GroupNames",
-                    SecurityLoggableAction.AddingUserGroup,
+                    SecurityLoggableAction.GroupCreatedAD,
                     ImportanceLevel.Info,
                     "user-group",
                     "Success"
@@ -106,7 +106,7 @@ namespace WelveLia.Services.Core.Identity.ImportLdapGroupAndUsers.Helpers
             await this.SendAudit(
                 successUpdating,
                 "GroupNames",
-                SecurityLoggableAction.UpdatingUserGroup,
+                SecurityLoggableAction.GroupEditedAD,
                 ImportanceLevel.Info,
                 "user-group",
                 "Success"
@@ -115,7 +115,7 @@ namespace WelveLia.Services.Core.Identity.ImportLdapGroupAndUsers.Helpers
             // Failures take Sid and Name from the dictionary key rather than from the result, and
             // include every operation type.
             var failOperations = importGroups
-                .Where(x => x.Value.Result.Status == StatusOperation.Fail)
+                .Where(x => x.Value.Result.Status == StatusOperation.Exception)
                 .Select(x => (x.Key.Sid, x.Key.Name, x.Value.Type, x.Value.Result.Exception.Message)).ToList();
 
             // Each failure gets its own warning entry with its exception message. Create maps to
@@ -125,7 +125,7 @@ namespace WelveLia.Services.Core.Identity.ImportLdapGroupAndUsers.Helpers
                 await this.SendAudit(
                     new (){(failOp.Sid, failOp.Name)},
                     "GroupNames",
-                    failOp.Type == TypeOperationResult.Create ? SecurityLoggableAction.AddingUserGroup : SecurityLoggableAction.UpdatingUserGroup,
+                    failOp.Type == TypeOperationResult.New ? SecurityLoggableAction.GroupCreatedAD : SecurityLoggableAction.GroupEditedAD,
                     ImportanceLevel.Warn,
                     "user-group",
                     "Failed",
@@ -141,13 +141,13 @@ namespace WelveLia.Services.Core.Identity.ImportLdapGroupAndUsers.Helpers
         public async Task AuditImportUsersResult(Dictionary<IActiveDirectoryData, (TypeOperationResult Type, IOperationResult<ApplicationUser> Result)> importUsers)
         {
             var successCreating = importUsers
-                .Where(x => x.Value.Type == TypeOperationResult.Create && x.Value.Result.Status == StatusOperation.Success)
+                .Where(x => x.Value.Type == TypeOperationResult.New && x.Value.Result.Status == StatusOperation.Success)
                 .Select(x => (x.Value.Result.Result.Id, x.Value.Result.Result.UserName)).ToList();
             
             await this.SendAudit(
                     successCreating,
                     "UserNames",
-                    SecurityLoggableAction.AddingUser,
+                    SecurityLoggableAction.NewUsersImportedFromAD,
                     ImportanceLevel.Info,
                     "User",
                     "Success"
@@ -161,14 +161,14 @@ namespace WelveLia.Services.Core.Identity.ImportLdapGroupAndUsers.Helpers
             await this.SendAudit(
                 successUpdating,
                 "UserNames",
-                SecurityLoggableAction.UpdatingUser,
+                SecurityLoggableAction.UsersUpdatedFromAD,
                 ImportanceLevel.Info,
                 "User",
                 "Success"
             );
             
             var failOperations = importUsers
-                .Where(x => x.Value.Result.Status == StatusOperation.Fail)
+                .Where(x => x.Value.Result.Status == StatusOperation.Exception)
                 .Select(x => (x.Key.Sid, x.Key.Name, x.Value.Type, x.Value.Result.Exception.Message)).ToList();
 
             foreach (var failOp in failOperations)
@@ -176,7 +176,7 @@ namespace WelveLia.Services.Core.Identity.ImportLdapGroupAndUsers.Helpers
                 await this.SendAudit(
                     new (){ (failOp.Sid, failOp.Name) },
                     "UserNames",
-                    failOp.Type == TypeOperationResult.Create ? SecurityLoggableAction.AddingUser : SecurityLoggableAction.UpdatingUser,
+                    failOp.Type == TypeOperationResult.New ? SecurityLoggableAction.NewUsersImportedFromAD : SecurityLoggableAction.UsersUpdatedFromAD,
                     ImportanceLevel.Warn,
                     "User",
                     "Failed",

@@ -22,41 +22,41 @@ public abstract class BaseImportUsersStrategy : IImportUsersStrategy<ResultImpor
     /// </summary>
     public virtual Task<ResultImportUserStrategy> DoImportEvvivioUserAsync()
     {
-        return Task.FromResult(new ResultImportUserStrategy(ImportUserOperationEnum.EvvivioUser, true));
+        return Task.FromResult(new ResultImportUserStrategy(ImportUserOperationEnum.DoImportEvvivioUser, true));
     }
 
     public virtual Task<ResultImportUserStrategy> DoImportGroupsUserAsync()
     {
-        return Task.FromResult(new ResultImportUserStrategy(ImportUserOperationEnum.Groups, true));
+        return Task.FromResult(new ResultImportUserStrategy(ImportUserOperationEnum.DoImportGroupUser, true));
     }
 
     public virtual Task<ResultImportUserStrategy> DoImportLoginAsync()
     {
-        return Task.FromResult(new ResultImportUserStrategy(ImportUserOperationEnum.Login, true));
+        return Task.FromResult(new ResultImportUserStrategy(ImportUserOperationEnum.DoImportLogin, true));
     }
 
     public virtual Task<ResultImportUserStrategy> DoImportAuthClaimAsync()
     {
-        return Task.FromResult(new ResultImportUserStrategy(ImportUserOperationEnum.AuthClaim, true));
+        return Task.FromResult(new ResultImportUserStrategy(ImportUserOperationEnum.DoImportAuthClaim, true));
     }
 
     public virtual Task<ResultImportUserStrategy> DoImportExternalHierarchyAsync()
     {
-        return Task.FromResult(new ResultImportUserStrategy(ImportUserOperationEnum.ExternalHierarchy, true));
+        return Task.FromResult(new ResultImportUserStrategy(ImportUserOperationEnum.DoImportExternalHierarchy, true));
     }
 
     public virtual Task<ResultImportUserStrategy> DoImportExternalNameAsync()
     {
-        return Task.FromResult(new ResultImportUserStrategy(ImportUserOperationEnum.ExternalName, true));
+        return Task.FromResult(new ResultImportUserStrategy(ImportUserOperationEnum.DoImportExternalName, true));
     }
 
     public virtual Task<ResultImportUserStrategy> DoImportReferencesConnectorAsync()
     {
-        return Task.FromResult(new ResultImportUserStrategy(ImportUserOperationEnum.ImportReferencesConnector, true));
+        return Task.FromResult(new ResultImportUserStrategy(ImportUserOperationEnum.DoImportReferencesConnector, true));
     }
     public virtual Task<ResultImportUserStrategy> DoImportActivateUserAsync()
     {
-        return Task.FromResult(new ResultImportUserStrategy(ImportUserOperationEnum.ImportActivateUser, true));
+        return Task.FromResult(new ResultImportUserStrategy(ImportUserOperationEnum.DoImportActivateUser, true));
     }
 
     protected BaseImportUsersStrategy(){}

@@ -80,7 +80,7 @@ public sealed class ImportExistUserStrategy : BaseImportUsersStrategy
 
         if (!resultAddLogin.Succeeded)
         {
-            return new(ImportUserOperationEnum.Login, string.Join(" ", resultAddLogin.Errors.Select(s => s.Description)));
+            return new(ImportUserOperationEnum.DoImportLogin, string.Join(" ", resultAddLogin.Errors.Select(s => s.Description)));
         }
 
         return await base.DoImportLoginAsync();
@@ -99,7 +99,7 @@ public sealed class ImportExistUserStrategy : BaseImportUsersStrategy
 
             if (isEmailExist)
             {
-                return new(ImportUserOperationEnum.EvvivioUser, "Пользователь с email " + _importUser.Email + " уже существует");
+                return new(ImportUserOperationEnum.DoImportEvvivioUser, "Пользователь с email " + _importUser.Email + " уже существует");
             }
         }
 
@@ -114,7 +114,7 @@ public sealed class ImportExistUserStrategy : BaseImportUsersStrategy
 
         if (!resultUpdate.Succeeded)
         {
-            return new(ImportUserOperationEnum.EvvivioUser, string.Join(" ", resultUpdate.Errors.Select(s => s.Description)));
+            return new(ImportUserOperationEnum.DoImportEvvivioUser, string.Join(" ", resultUpdate.Errors.Select(s => s.Description)));
         }
 
         return await base.DoImportEvvivioUserAsync();
@@ -133,7 +133,7 @@ public sealed class ImportExistUserStrategy : BaseImportUsersStrategy
 
         // Cancelled becomes OperationCanceledException. Any other non-success status skips group
         // sync and still reports success.
-        if (allGroupsResult.Status == StatusOperation.Cancelled)
+        if (allGroupsResult.Status == StatusOperation.Aborted)
         {
             _cToken.ThrowIfCancellationRequested();
         }
@@ -162,7 +162,7 @@ public sealed class ImportExistUserStrategy : BaseImportUsersStrategy
                 await _userGroupRelationshipsService.AddOrUpdateGroupToUserAsync(_existUser.Id, newGroupsIds);
             }
 
-            if (adUserGroupsResult.Status == StatusOperation.Cancelled)
+            if (adUserGroupsResult.Status == StatusOperation.Aborted)
             {
                 _cToken.ThrowIfCancellationRequested();
             }
@@ -201,16 +201,16 @@ public sealed class ImportExistUserStrategy : BaseImportUsersStrategy
         // reports success.
         if (!isReferenceExists)
         {
-            var opResult = await _userConnectorService.AddUserConnectorReferenceByUserIdAsync(_existUser.Id, _userConnectorId, isSourse: true, _cToken);
-            if (opResult.Status == StatusOperation.Fault)
+            var opResult = await _userConnectorService.AddUserConnectorReferenceByUserIdAsync(_existUser.Id, _userConnectorId, afterSaveChanges: true, _cToken);
+            if (opResult.Status == StatusOperation.Exception)
             {
                 switch (opResult.Exception)
                 {
                     case UserConnectorReferenceExistsException:
-                        return new(ImportUserOperationEnum.ImportReferencesConnector, "The user already has a reference for the source present");
+                        return new(ImportUserOperationEnum.DoImportReferencesConnector, "The user already has a reference for the source present");
                     
                     case UserConnectorReferenceNotFoundConnectorException:
-                        return new(ImportUserOperationEnum.ImportReferencesConnector, "Connector not found");
+                        return new(ImportUserOperationEnum.DoImportReferencesConnector, "Connector not found");
                 }
             }
         }

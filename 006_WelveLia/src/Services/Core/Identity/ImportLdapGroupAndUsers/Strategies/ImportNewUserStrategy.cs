@@ -84,7 +84,7 @@ namespace WelveLia.Services.Core.Identity.ImportLdapGroupAndUsers.Strategies
                     .AnyAsync(a => a.NormalizedEmail.ToLower() == _importUser.Email.ToLower(), _cToken);
                 if (email_is_exists) {
                     return new ResultImportUserStrategy(
-                        step: ImportUserOperationEnum.SaveUserOperation,
+                        step: ImportUserOperationEnum.DoImportEvvivioUser,
                         errors: $"Пользователь с email {_importUser.Email} уже существует");
                 }
             }
@@ -94,7 +94,7 @@ namespace WelveLia.Services.Core.Identity.ImportLdapGroupAndUsers.Strategies
             IdentityResult addToRoleResult = await _userManager.AddToRoleAsync(_newUser, "Basic");
             if (!createNewUser.Succeeded || !addToRoleResult.Succeeded) {
                 return new ResultImportUserStrategy(
-                    step: ImportUserOperationEnum.SaveUserOperation,
+                    step: ImportUserOperationEnum.DoImportEvvivioUser,
                     errors: string.Join(" ", createNewUser.Errors.Select(s => s.Description)));
             }
 
@@ -139,12 +139,12 @@ namespace WelveLia.Services.Core.Identity.ImportLdapGroupAndUsers.Strategies
                 var result = await _userGroupRelationshipsService.AddOrUpdateGroupToUserAsync(_newUser.Id, groupIds);
                 if (result.Status != Shared.Operations.StatusOperation.Success) {
                     return new ResultImportUserStrategy(
-                        step: ImportUserOperationEnum.ImportGroupOperation,
+                        step: ImportUserOperationEnum.DoImportGroupUser,
                         errors: result.Exception.Message);
                 }
             } else {
                 return new ResultImportUserStrategy(
-                    step: ImportUserOperationEnum.ImportGroupOperation,
+                    step: ImportUserOperationEnum.DoImportGroupUser,
                     errors: $"Не найдены группы в системе: {string.Join(',', _importUser.Groups)}");
             }
 
@@ -159,7 +159,7 @@ namespace WelveLia.Services.Core.Identity.ImportLdapGroupAndUsers.Strategies
             IdentityResult identityResult = await _userManager.AddLoginAsync(_newUser, login_sid);
             if (!identityResult.Succeeded) {
                 return new ResultImportUserStrategy(
-                    step: ImportUserOperationEnum.ImportLoginOperation,
+                    step: ImportUserOperationEnum.DoImportLogin,
                     errors: string.Join(" ", identityResult.Errors.Select(s => s.Description)));
             }
 
@@ -169,10 +169,10 @@ namespace WelveLia.Services.Core.Identity.ImportLdapGroupAndUsers.Strategies
 
         public override async Task<ResultImportUserStrategy> DoImportAuthClaimAsync() {
             var claimsHelper = new UserClaimsHelper(_userManager, _newUser);
-            IdentityResult operationResult = await claimsHelper.AddActiveDirectoryAuthClaim(claimValue: true);
+            IdentityResult operationResult = await claimsHelper.AddActiveDirectoryAuthClaim(value: true);
             if (!operationResult.Succeeded) {
                 return new ResultImportUserStrategy(
-                    step: ImportUserOperationEnum.ImportExternalAuthClaimOperation,
+                    step: ImportUserOperationEnum.DoImportAuthClaim,
                     errors: string.Join(" ", operationResult.Errors.Select(s => s.Description)));
             }
 
@@ -190,7 +190,7 @@ namespace WelveLia.Services.Core.Identity.ImportLdapGroupAndUsers.Strategies
                 .AddActiveDirectoryGroupHierarchyClaim(_importUser.GroupHierarchy);
             if (!operationResult.Succeeded) {
                 return new ResultImportUserStrategy(
-                    step: ImportUserOperationEnum.ImportExternalHierarchyOperation,
+                    step: ImportUserOperationEnum.DoImportExternalHierarchy,
                     errors: string.Join(" ", operationResult.Errors.Select(s => s.Description)));
             }
 
@@ -214,7 +214,7 @@ namespace WelveLia.Services.Core.Identity.ImportLdapGroupAndUsers.Strategies
                 addAdSAmAccountNameClaimResult.Errors.Select(s => s.Description)
             ];
             return new ResultImportUserStrategy(
-                step: ImportUserOperationEnum.ImportExternalNameOperation,
+                step: ImportUserOperationEnum.DoImportExternalName,
                 errors: string.Join(" ", operationErrors.SelectMany(x => x)));
         }
 
@@ -226,18 +226,18 @@ namespace WelveLia.Services.Core.Identity.ImportLdapGroupAndUsers.Strategies
             if (!isExists) {
                 var operation = await _userConnectorService
                     .AddUserConnectorReferenceByUserIdAsync(_newUser.Id, _userConnectorId,
-                        strictOperation: true, _cToken);
-                if (operation.Status == Shared.Operations.StatusOperation.Error) {
+                        afterSaveChanges: true, _cToken);
+                if (operation.Status == Shared.Operations.StatusOperation.Exception) {
                     Exception catchException = operation.Exception;
                     // Each of these two exception types becomes a failure of this step with its
                     // own message.
                     if (catchException is UserConnectorReferenceExistsException) {
                         return new ResultImportUserStrategy(
-                           step: ImportUserOperationEnum.ImportReferencesConnectorOperation,
+                           step: ImportUserOperationEnum.DoImportReferencesConnector,
                            errors: "The user already has a reference for the source present");
                     } else if (catchException is UserConnectorReferenceNotFoundConnectorException) {
                         return new ResultImportUserStrategy(
-                            step: ImportUserOperationEnum.ImportReferencesConnectorOperation,
+                            step: ImportUserOperationEnum.DoImportReferencesConnector,
                             errors: "Connector not found");
                     }
                 }

@@ -111,5 +111,6 @@ public enum SecurityLoggableAction
     /// <summary>
     /// This is the last member, with value 74. An action appended after it gets 75.
     /// </summary>
-    [Description("UX metrics quarter creation")] UxMetricsQuarterCreation
+    [Description("UX metrics quarter creation")] UxMetricsQuarterCreation,
+    [Description("Token expired")] TokenExpired
 }

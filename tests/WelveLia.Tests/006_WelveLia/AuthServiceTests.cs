@@ -41,7 +41,7 @@ public class AuthServiceTests
     }
 
     // Keeps the security-log entries written.
-    class SecurityLog : WelveLia.Services.Interfaces.Audit.ISecurityAuditService
+    public class SecurityLog : WelveLia.Services.Interfaces.Audit.ISecurityAuditService
     {
         public List<object> Entries { get; } = [];
         public Task<WelveLia.Models.Audit.AuditSecurityRecordsResponse> GetSecurityRecords(WelveLia.Models.Audit.AuditSecurityRecordsRequest r, CancellationToken c = default) => throw new NotSupportedException();

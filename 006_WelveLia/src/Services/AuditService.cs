@@ -50,10 +50,10 @@ ILicenseConfigProvider licenseConfigProvider) : IAuditService, IScopedService
 
     private readonly Dictionary<string, string> columnsAndModelsMathing = new Dictionary<string, string>
     {
-        { "action", nameof(AuditViewModel.Type) },
+        { "action", "Type" },
         { "username", nameof(AuditViewModel.UserName) },
-        { "userid", nameof(AuditViewModel.UserId) },
-        { "actiontime", nameof(AuditViewModel.UserId) },
+        { "userid", "UserId" },
+        { "actiontime", "UserId" },
         { "operationobject", "TableName" },
         { "operationresult", "OperationResult" },
         { "message", "Message" }

@@ -464,7 +464,7 @@ namespace WelveLia.Services
             await DeactivateDeletedUsersAsync(importByConnectors.Connectors, importedUsers, cToken);
         }
 
-        private async Task DeactivateDeletedUsersAsync(IList<AbstractUserConnectorDTO> connectors,
+        private async Task DeactivateDeletedUsersAsync(IEnumerable<AbstractUserConnectorDTO> connectors,
             IList<ApplicationUser> importedUsers, CancellationToken cancelToken = default)
         {
             var userIds = importedUsers.Select(x => x.Id);

@@ -87,9 +87,9 @@ public class ExternalAuthController : ControllerBase
             var tokensResult = await _authService.AuthorizeAsync(user, AuthenticationType.OpenId, cancellationToken);
             // The cookie is set only when a refresh token was issued; the redirect happens either
             // way.
-            if (tokensResult.RefreshToken is not null)
+            if (tokensResult.Item2 is not null)
             {
-                Response.Cookies.AppendRefreshTokenCookie(tokensResult.RefreshToken);
+                Response.Cookies.AppendRefreshTokenCookie(tokensResult.Item2);
             }
             // Produces "/login?source=openid".
             return Redirect(QueryHelpers.AddQueryString("/login", "source", "openid"));

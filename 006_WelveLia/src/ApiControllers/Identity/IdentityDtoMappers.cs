@@ -37,7 +37,7 @@ internal static class IdentityDtoMappers
     /// The evidence hash is exposed only when isAdmin is true; for everyone else the field is null.
     /// Conflict candidates are copied into a list, so the response never holds a deferred query.
     /// </summary>
-    public static LinkDetailResponse ToResponse(this UserEmployeeLinkDetail detail, bool isAdmin, string evidenceHash) =>
+    public static LinkDetailResponse ToResponse(this UserEmployeeLinkDetail detail, bool isAdmin, string? evidenceHash = null) =>
         new(
             detail.LinkId,
             detail.UserId,

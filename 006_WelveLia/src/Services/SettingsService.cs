@@ -105,7 +105,7 @@ public class SettingsService : ISettingsService, IScopedService, ITokenLifetimeS
         // Определяем, изменилось ли включение монитора задач.
         bool taskMonitorChanged = false;
         
-        if (savedSettings.Key== (int)SettingsKey.TaskMonitor)
+        if (savedSettings.Key== (int)SettingsKey.taskmonitor)
         {
             // This runs before ProcessSettingsRecursively because that call overwrites
             // previousSettings with the new values; read afterwards, both flags would be equal.
@@ -136,7 +136,7 @@ public class SettingsService : ISettingsService, IScopedService, ITokenLifetimeS
 
         if (Enum.IsDefined(typeof(SettingsKey), savedSettings.Key))
         {
-            if (savedSettings.Key == (int)SettingsKey.TaskMonitor && taskMonitorChanged)
+            if (savedSettings.Key == (int)SettingsKey.taskmonitor && taskMonitorChanged)
             {
                 if (newSettings.Setting.TryGetValue("Enabled", out var newParamEnabled) && bool.Parse(newParamEnabled.Value))
                 {
@@ -158,24 +158,24 @@ public class SettingsService : ISettingsService, IScopedService, ITokenLifetimeS
             // taken from the first recorded change, compared with the literal "true".
             Domain.Core.Audit.Enums.SecurityLoggableAction action = ((SettingsKey)savedSettings.Key) switch
             {
-                SettingsKey.ProcessColumnSettings or SettingsKey.ActDirectoryGroupImport => Domain.Core.Audit.Enums.SecurityLoggableAction.ChangeCommonSettings,
-                SettingsKey.PasswordPolicySettings => Domain.Core.Audit.Enums.SecurityLoggableAction.ChangePasswordPolicySettings,
-                SettingsKey.SecurityLogs => Domain.Core.Audit.Enums.SecurityLoggableAction.ChangeSecurityLogsSettings,
-                SettingsKey.AdLogin => changedParameters.First().NewValue == "true" ? 
-                    Domain.Core.Audit.Enums.SecurityLoggableAction.ChangeAdLoginSettingsToTrue : 
-                    Domain.Core.Audit.Enums.SecurityLoggableAction.ChangeAdLoginSettingsToFalse,
-                SettingsKey.FailedAccess => Domain.Core.Audit.Enums.SecurityLoggableAction.ChangeFailedAccessSettings,
-                SettingsKey.Allocation => Domain.Core.Audit.Enums.SecurityLoggableAction.ChangeAllocationSettings,
-                SettingsKey.TaskMonitor => Domain.Core.Audit.Enums.SecurityLoggableAction.ChangeTaskMonitorSettings,
-                SettingsKey.Agreement => Domain.Core.Audit.Enums.SecurityLoggableAction.ChangeAgreementSettings,
-                SettingsKey.ChatAi => Domain.Core.Audit.Enums.SecurityLoggableAction.ChangeChatAiSettings,
-                SettingsKey.TokenLifeTime => Domain.Core.Audit.Enums.SecurityLoggableAction.ChangeTokenLifetimeSetting,
+                SettingsKey.ProcessColumnSettings or SettingsKey.adusersimport => Domain.Core.Audit.Enums.SecurityLoggableAction.ChangeCommonSettings,
+                SettingsKey.passwordpolicy => Domain.Core.Audit.Enums.SecurityLoggableAction.PasswordPolicySet,
+                SettingsKey.securitylogs => Domain.Core.Audit.Enums.SecurityLoggableAction.LogsLifetimeSet,
+                SettingsKey.adlogin => changedParameters.First().NewValue == "true" ? 
+                    Domain.Core.Audit.Enums.SecurityLoggableAction.SSOEnabled : 
+                    Domain.Core.Audit.Enums.SecurityLoggableAction.SSODisabled,
+                SettingsKey.failedaccess => Domain.Core.Audit.Enums.SecurityLoggableAction.FailedLoginRestrictionSettingsSet,
+                SettingsKey.allocation => Domain.Core.Audit.Enums.SecurityLoggableAction.AllocationSet,
+                SettingsKey.taskmonitor => Domain.Core.Audit.Enums.SecurityLoggableAction.TaskMonitor,
+                SettingsKey.agreement => Domain.Core.Audit.Enums.SecurityLoggableAction.agreement,
+                SettingsKey.chatAi => Domain.Core.Audit.Enums.SecurityLoggableAction.chatAi,
+                SettingsKey.tokenlifetime => Domain.Core.Audit.Enums.SecurityLoggableAction.TokenSettingsSet,
                 SettingsKey.AccessBlockSound => Domain.Core.Audit.Enums.SecurityLoggableAction.ChangeAccessBlockSound,
-                SettingsKey.SecurityRuleDisable => Domain.Core.Audit.Enums.SecurityLoggableAction.ChangeSecurityRuleDisabledSettings,
-                SettingsKey.MailSettings => Domain.Core.Audit.Enums.SecurityLoggableAction.ChangeMailSettings,
-                SettingsKey.MapTrails => Domain.Core.Audit.Enums.SecurityLoggableAction.ChangeSecurityLogsSettings,
+                SettingsKey.securityrules => Domain.Core.Audit.Enums.SecurityLoggableAction.SecurityRulesChanged,
+                SettingsKey.mail => Domain.Core.Audit.Enums.SecurityLoggableAction.Mail,
+                SettingsKey.maptrails => Domain.Core.Audit.Enums.SecurityLoggableAction.LogsLifetimeSet,
                 SettingsKey.ProcessModelReturnByFieldId => Domain.Core.Audit.Enums.SecurityLoggableAction.ChangeProcessModelReturnByFieldIdSettings,
-                SettingsKey.StorageCapacity => Domain.Core.Audit.Enums.SecurityLoggableAction.ChangeStorageCapacity,
+                SettingsKey.StorageCapacity => Domain.Core.Audit.Enums.SecurityLoggableAction.StorageCapacity,
                 SettingsKey.RedmineApi => Domain.Core.Audit.Enums.SecurityLoggableAction.ChangeRedmineApiSettings,
                 SettingsKey.TaskMiningSettings => Domain.Core.Audit.Enums.SecurityLoggableAction.ChangeTaskMiningSettings,
                 SettingsKey.TmDepartment => Domain.Core.Audit.Enums.SecurityLoggableAction.TmDepartment,
@@ -183,7 +183,7 @@ public class SettingsService : ISettingsService, IScopedService, ITokenLifetimeS
             };
             // Only the security log section is audited at Info; every other section is audited at
             // Warning.
-            if ((SettingsKey)savedSettings.Key == SettingsKey.SecurityLogs)
+            if ((SettingsKey)savedSettings.Key == SettingsKey.securitylogs)
             {
                 importanceLevel = Domain.Core.Audit.Enums.ImportanceLevel.Info;
             }
@@ -238,7 +238,7 @@ public class SettingsService : ISettingsService, IScopedService, ITokenLifetimeS
     /// </summary>
     public async Task<SerializationTypes.Settings> GetActiveDirectoryGroupImportSettings()
     {
-        return await GetSettingsByKeyAsync(SettingsKey.ActDirectoryGroupImport);
+        return await GetSettingsByKeyAsync(SettingsKey.adusersimport);
     }
 
     /// <summary>
@@ -246,7 +246,7 @@ public class SettingsService : ISettingsService, IScopedService, ITokenLifetimeS
     /// </summary>
     public async Task<SerializationTypes.Settings> GetPasswordPolicySettings(CancellationToken cancellationToken = default)
     {
-        return await GetSettingsByKeyAsync(SettingsKey.PasswordPolicySettings, cancellationToken);
+        return await GetSettingsByKeyAsync(SettingsKey.passwordpolicy, cancellationToken);
     }
 
     /// <summary>
@@ -254,7 +254,7 @@ public class SettingsService : ISettingsService, IScopedService, ITokenLifetimeS
     /// </summary>
     public async Task<SerializationTypes.Settings> GetSecurityLogsSettings()
     {
-        return await GetSettingsByKeyAsync(SettingsKey.SecurityLogs);
+        return await GetSettingsByKeyAsync(SettingsKey.securitylogs);
     }
 
     /// <summary>
@@ -262,7 +262,7 @@ public class SettingsService : ISettingsService, IScopedService, ITokenLifetimeS
     /// </summary>
     public async Task<SerializationTypes.Settings> GetMapTrailsSettings()
     {
-        return await GetSettingsByKeyAsync(SettingsKey.MapTrails);
+        return await GetSettingsByKeyAsync(SettingsKey.maptrails);
     }
 
     /// <summary>
@@ -270,7 +270,7 @@ public class SettingsService : ISettingsService, IScopedService, ITokenLifetimeS
     /// </summary>
     public async Task<SerializationTypes.Settings> GetAdLoginSettings()
     {
-        return await GetSettingsByKeyAsync(SettingsKey.AdLogin);
+        return await GetSettingsByKeyAsync(SettingsKey.adlogin);
     }
 
     /// <summary>
@@ -278,7 +278,7 @@ public class SettingsService : ISettingsService, IScopedService, ITokenLifetimeS
     /// </summary>
     public async Task<SerializationTypes.Settings> GetMailSettings(CancellationToken cancellationToken = default)
     {
-        return await GetSettingsByKeyAsync(SettingsKey.MailSettings, cancellationToken);
+        return await GetSettingsByKeyAsync(SettingsKey.mail, cancellationToken);
     }
 
     /// <summary>
@@ -286,7 +286,7 @@ public class SettingsService : ISettingsService, IScopedService, ITokenLifetimeS
     /// </summary>
     public async Task<SerializationTypes.Settings> GetAllocationSettings()
     {
-        return await GetSettingsByKeyAsync(SettingsKey.Allocation);
+        return await GetSettingsByKeyAsync(SettingsKey.allocation);
     }
 
     /// <summary>
@@ -318,7 +318,7 @@ public class SettingsService : ISettingsService, IScopedService, ITokenLifetimeS
     public async Task<SerializationTypes.ChatAiSettings> GetChatAiSettings()
     {
         var result = new SerializationTypes.ChatAiSettings();
-        var settings = await GetSettingsByKeyAsync(SettingsKey.ChatAi);
+        var settings = await GetSettingsByKeyAsync(SettingsKey.chatAi);
 
         if (settings == null) return result;
         // Both keys must exist, or the default result is returned. Only Enabled comes from the
@@ -367,17 +367,17 @@ public class SettingsService : ISettingsService, IScopedService, ITokenLifetimeS
     /// </summary>
     public async Task<SerializationTypes.Settings> GetAgreementSettings(CancellationToken cancellationToken = default)
     {
-        return await GetSettingsByKeyAsync(SettingsKey.Agreement, cancellationToken);
+        return await GetSettingsByKeyAsync(SettingsKey.agreement, cancellationToken);
     }
 
     public async Task<SerializationTypes.Settings> GetTaskMonitorSettings()
     {
-        return await GetSettingsByKeyAsync(SettingsKey.TaskMonitor);
+        return await GetSettingsByKeyAsync(SettingsKey.taskmonitor);
     }
     
     public async Task<SerializationTypes.Settings> GetFailedAccessSettings()
     {
-        return await GetSettingsByKeyAsync(SettingsKey.FailedAccess);
+        return await GetSettingsByKeyAsync(SettingsKey.failedaccess);
     }
     
     /// <summary>
@@ -385,12 +385,12 @@ public class SettingsService : ISettingsService, IScopedService, ITokenLifetimeS
     /// </summary>
     public Task<SerializationTypes.Settings> GetLoginPageSettings()
     {
-        return GetSettingsByKeyAsync(SettingsKey.LoginPage);
+        return GetSettingsByKeyAsync(SettingsKey.loginpage);
     }
     
     public Task<SerializationTypes.Settings> GetTokenLifeTimeSettings()
     {
-        return GetSettingsByKeyAsync(SettingsKey.TokenLifeTime);
+        return GetSettingsByKeyAsync(SettingsKey.tokenlifetime);
     }
 
     /// <summary>
@@ -782,7 +782,7 @@ public class SettingsService : ISettingsService, IScopedService, ITokenLifetimeS
         // The result is the inverse of Enabled: true only when Enabled is stored as false. A
         // missing section, or a missing or unparsable Enabled, gives false.
         var result = false;
-        var settings = await GetSettingsByKeyAsync(SettingsKey.SecurityRuleDisable, cancellationToken);
+        var settings = await GetSettingsByKeyAsync(SettingsKey.securityrules, cancellationToken);
         if (settings == null)
         {
             return false;

@@ -109,8 +109,14 @@ public enum SecurityLoggableAction
     [Description("Process mining license expired")] ProcessMiningLicenseExpired,
     [Description("Process mining license activated")] ProcessMiningLicenseActivated,
     /// <summary>
-    /// This is the last member, with value 74. An action appended after it gets 75.
+    /// Value 74. The actions after it were appended later and number on from 75.
     /// </summary>
     [Description("UX metrics quarter creation")] UxMetricsQuarterCreation,
-    [Description("Token expired")] TokenExpired
+    [Description("Token expired")] TokenExpired,
+    [Description("Task mining settings changed")] ChangeTaskMiningSettings,
+    [Description("Redmine API settings changed")] ChangeRedmineApiSettings,
+    [Description("Process model return-by-field settings changed")] ChangeProcessModelReturnByFieldIdSettings,
+    [Description("Common settings changed")] ChangeCommonSettings,
+    [Description("Access block sound changed")] ChangeAccessBlockSound,
+    [Description("Task mining department changed")] TmDepartment
 }

@@ -27,6 +27,13 @@ namespace WelveLia.Domain.Core.Settings.Enums
         ProcessRegistry,
         AuditArchiving,
         AiSettings,
-        AiAssistant
+        AiAssistant,
+        // Keys the settings service stores that no earlier member names.
+        ProcessModelReturnByFieldId,
+        TmDepartment,
+        TaskMiningSettings,
+        RedmineApi,
+        ProcessColumnSettings,
+        AccessBlockSound
     }
 }

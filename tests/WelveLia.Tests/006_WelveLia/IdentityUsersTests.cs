@@ -133,4 +133,37 @@ public class IdentityUsersTests
         Assert.Equal("Sales", WelveLia.Helpers.NamingHelper.GetNameToCopyPreview("Sales", ["HR"]));
         Assert.Equal("Sales (2)", WelveLia.Helpers.NamingHelper.GetNameToCopyPreview("Sales", ["sales", "Sales (1)"]));
     }
+
+    // A recorder takes one free, current licence of each type asked for; once none is left the
+    // next recorder stays unlicensed and inactive.
+    [Fact]
+    public async Task ActivateRecorders_TakesFreeLicenceOnly()
+    {
+        await WithDatabase(async db =>
+        {
+            WelveLia.Domain.TaskRecorder.Entities.TaskRecorder Recorder(string name)
+            {
+                var r = new WelveLia.Domain.TaskRecorder.Entities.TaskRecorder();
+                foreach (var p in r.GetType().GetProperties().Where(p => p.PropertyType == typeof(string) && p.CanWrite))
+                    p.SetValue(r, name);
+                return r;
+            }
+            var (a, b) = (Recorder("a"), Recorder("b"));
+            db.TaskRecorders.AddRange(a, b);
+            var now = DateTime.UtcNow;
+            db.MonitorLicenses.Add(new WelveLia.Domain.Core.Licensing.Entity.MonitorLicense
+                { Type = QLicenseCore.TaskMonitorType.Light, StartDate = now.AddDays(-1), EndDate = now.AddDays(30) });
+            await db.SaveChangesAsync();
+            var service = new WelveLia.Services.Core.License.TM.TMLicensesService(db, new WelveLia.Infrastructure.Utilities.DateTimeProvider(),
+                new AuthServiceTests.SecurityLog(), NullLogger<WelveLia.Services.Core.License.TM.TMLicensesService>.Instance);
+
+            var first = await service.ActivateRecorders(new() { Ids = [a.Id], LightRecorderLicensed = true, DarkRecorderLicensed = true });
+            Assert.True(first[a.Id].IsActivated);
+            Assert.True(first[a.Id].IsLightRecorderLicensedAndEnabled);
+            Assert.Equal(a.Id, (await db.MonitorLicenses.SingleAsync()).TaskRecorderId);
+
+            var second = await service.ActivateRecorders(new() { Ids = [b.Id], LightRecorderLicensed = true });
+            Assert.False(second[b.Id].IsActivated);
+        });
+    }
 }

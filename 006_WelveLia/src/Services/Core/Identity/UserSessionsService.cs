@@ -176,7 +176,7 @@ internal sealed class UserSessionsService(IDateTimeProvider timeProvider,
             await _tokenService.BlockActiveTokensAsync(session.UserId, token);
         }
 
-        await _dbContext.ExecuteTransactionAsync(SetExpired, cancelToken: cancelToken);
+        await _dbContext.ExecuteTransactionAsync(SetExpired, cancellationToken: cancelToken);
     }
     #endregion TerminateSession
 

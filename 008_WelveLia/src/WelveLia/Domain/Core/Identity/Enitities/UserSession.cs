@@ -5,7 +5,7 @@ namespace WelveLia.Domain.Core.Identity.Enitities;
 /// </summary>
 public class UserSession
 {
-    public int Id { get; set; }
+    public Guid Id { get; set; }
     public int? UserTokenId { get; set; }
     public UserToken? UserToken { get; set; }
     public string? UserId { get; set; }
@@ -15,4 +15,11 @@ public class UserSession
     public string? WebClient { get; set; }
     public string? Device { get; set; }
     public string? IpAddress { get; set; }
+
+    /// <summary>Ends the session at <paramref name="at"/> and blocks it.</summary>
+    public void Lock(DateTime at)
+    {
+        IsBlocked = true;
+        CompletedAt = at;
+    }
 }

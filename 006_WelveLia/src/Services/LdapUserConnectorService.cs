@@ -45,10 +45,13 @@ public sealed class LdapUserConnectorService(
     private readonly IUserCrudService userCrudService = userCrudService;
     private readonly IAccessPolicyService accessPolicyService = accessPolicyService;
 
+	#region Default
+
+	/// <summary>
+	/// Проверяет подключение к LDAP с заданными настройками
+	/// </summary>
 	public Task<IOperationResult> CheckConnectionAsync(LdapUserConnectorDTO settings, CancellationToken cToken = default)
 		=> ldapProvider.CheckConnectionAsync(settings, cToken);
-
-	#region Default
 
     /// <summary>
     /// Получить количество коннекторов
@@ -60,7 +63,7 @@ public sealed class LdapUserConnectorService(
         try
         {
             // Only LDAP connectors are counted, and each id is counted once.
-            var resultCount = await dbContext.UserConnectors.Where(w => w.Type == UserConnectorType.LDAP).Select(x => x.Id).Distinct()
+            var resultCount = await dbContext.UserConnectors.Where(w => w.Type == UserConnectorType.Ldap).Select(x => x.Id).Distinct()
                                                             .CountAsync(cToken);
             return OperationResult.Success(resultCount);
         }
@@ -71,7 +74,7 @@ public sealed class LdapUserConnectorService(
         }
         catch (Exception e)
         {
-            return OperationResult.Error(e);
+            return OperationResult.Error<int>(e);
         }
     }
 
@@ -81,7 +84,7 @@ public sealed class LdapUserConnectorService(
     /// <param name="cToken"></param>
     /// <returns></returns>
     public Task<bool> IsAnyConnectorEnabledAsync(CancellationToken cToken = default)
-        => dbContext.UserConnectors.AnyAsync(x => x.Type == UserConnectorType.LDAP && x.IsEnabled, cToken);
+        => dbContext.UserConnectors.AnyAsync(x => x.Type == UserConnectorType.Ldap && x.IsEnabled, cToken);
     
     /// <summary>
     /// Получить все коннекторы
@@ -250,7 +253,7 @@ public sealed class LdapUserConnectorService(
 		// Auditing happens only after a successful save. It is outside the try, so an audit
 		// failure is thrown instead of becoming an Error result.
 		var mappedResult = mapper.Map<LdapUserConnectorDTO>(finalResult);
-        await LogAuditEvent(null, value, SecurityLoggableAction.ConnectorInsert);
+        await LogAuditEvent(null, value, SecurityLoggableAction.LdapConnectionCreated);
 		return OperationResult.Success(mappedResult);
 	}
 
@@ -267,7 +270,7 @@ public sealed class LdapUserConnectorService(
 		// This lookup is outside the try, so a missing id or a cancellation here reaches the
 		// caller as an exception instead of an operation result.
 		var existing = await dbContext.LdapUserConnectorSettings.Include(x => x.Connector).ThenInclude(x => x.LoadScheduler)
-			.FirstAsync(f => f.ConnectorId == id, cToken);
+			.FirstAsync(f => f.Connector.Id == id, cToken);
 		// This snapshot is taken before mapper.Map overwrites the tracked entity, so the audit
 		// diff compares the stored state with the incoming one.
 		var oldConnector = mapper.Map<LdapUserConnectorDTO>(existing);
@@ -278,7 +281,7 @@ public sealed class LdapUserConnectorService(
 			if (connector is null)
 				return OperationResult.NotFound<LdapUserConnectorDTO>();
 			
-			if (connector.Type != UserConnectorType.LDAP)
+			if (connector.Type != UserConnectorType.Ldap)
 				return OperationResult.Error<LdapUserConnectorDTO>(new Exception(localizer["TypeImmutable"].ToString()));
 			
 			mapper.Map(value, existing);
@@ -304,7 +307,7 @@ public sealed class LdapUserConnectorService(
 			return OperationResult.Error<LdapUserConnectorDTO>(e);
 		}
 
-        await LogAuditEvent(oldConnector, value, SecurityLoggableAction.ConnectorEdit);
+        await LogAuditEvent(oldConnector, value, SecurityLoggableAction.LdapConnectionEdited);
 		return OperationResult.Success(mapper.Map<LdapUserConnectorDTO>(existing));
 	}
 
@@ -338,7 +341,7 @@ public sealed class LdapUserConnectorService(
         // connector's own id is.
         SecurityLogArguments<SecurityLoggableAction> opts = new()
         {
-            Action = action, ActionResult = AuditOperationResult.SuccessfulAction, 
+            Action = action, ActionResult = AuditOperationResult.Success, 
             Resource = "UserConnector", ResourceId = "ldap", 
             Payload = payload, CurrentValue = currentValue, PreviousValue = previousValue
         };

@@ -30,6 +30,8 @@ namespace WelveLia.Shared.Enums
         Cancelled = 9,   // Отменён
         [Description("Просрочен")]
         Overdue = 10,    // Просрочен
+        [Description("Приостановлен")]
+        Paused = 11,
 
         // Names the approval state machine and the services use for the states above. Enum
         // ToString picks one name of a value by binary search; in this order it is the one above.
@@ -41,7 +43,5 @@ namespace WelveLia.Shared.Enums
         Edition = InEditing,
         Approved = ReadyForPublication,
         Created = New,
-        [Description("Приостановлен")]
-        Paused = 11
     }
 }

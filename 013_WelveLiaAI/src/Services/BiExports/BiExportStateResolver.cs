@@ -16,8 +16,8 @@ public static class BiExportStateResolver
         return export?.Status switch
         {
             null => BiExportState.NotGenerated,
-            BiExportStatus.Queued => BiExportState.Queued,
-            BiExportStatus.Generating => BiExportState.Generating,
+            BiExportStatus.Pending or BiExportStatus.Queued => BiExportState.Queued,
+            BiExportStatus.Processing or BiExportStatus.Running or BiExportStatus.Generating => BiExportState.Generating,
             BiExportStatus.Failed => BiExportState.Failed,
             BiExportStatus.Ready => export.PublishedSourceFingerprint != currentFingerprint
                 || export.PublishedSchemaVersion != 1

@@ -34,13 +34,13 @@ namespace WelveLia.ApiControllers.Ai
         {
             // The process is looked up before the access check, so an unknown id gets 404 and a
             // known one without Editor rights gets 403.
-            BusinessProcess? process = await vrg.BusinessProcesses.FindAsync([id], HttpContext.RequestAborted);
+            BusinessProcess? process = await _aiDbContext.BusinessProcesses.FindAsync([id], HttpContext.RequestAborted);
             if (process is null)
             {
                 return NotFound(new { error = "Бизнес-процесс не найден" });
             }
 
-            if (!await vrh.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Editor, HttpContext.RequestAborted))
+            if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Editor, HttpContext.RequestAborted))
             {
                 return Forbid();
             }
@@ -85,10 +85,10 @@ namespace WelveLia.ApiControllers.Ai
 
             // This is a full replacement, not a merge. Old rows are removed and new ones added,
             // and both are saved by the single SaveChangesAsync below.
-            List<BusinessProcessKpiTarget> existing = await vrg.BusinessProcessKpiTargets
+            List<BusinessProcessKpiTarget> existing = await _aiDbContext.BusinessProcessKpiTargets
                 .Where(target => target.BusinessProcessId == id)
                 .ToListAsync(HttpContext.RequestAborted);
-            vrg.BusinessProcessKpiTargets.RemoveRange(existing);
+            _aiDbContext.BusinessProcessKpiTargets.RemoveRange(existing);
 
             // One timestamp serves CreatedAt, UpdatedAt and the process's UpdatedAt, so all of
             // them match exactly.
@@ -109,12 +109,12 @@ namespace WelveLia.ApiControllers.Ai
                 UpdatedAt = now
             }).ToList();
 
-            vrg.BusinessProcessKpiTargets.AddRange(created);
+            _aiDbContext.BusinessProcessKpiTargets.AddRange(created);
             process.UpdatedAt = now;
 
-            await vrg.SaveChangesAsync(HttpContext.RequestAborted);
+            await _aiDbContext.SaveChangesAsync(HttpContext.RequestAborted);
 
-            vsd.LogInformation(
+            _logger.LogInformation(
                 "BusinessProcesses.SetKpiTargets: BusinessProcessId={BusinessProcessId} Count={Count} UserId={UserId}",
                 id, created.Count, new UserDto(User).Id);
 
@@ -141,14 +141,14 @@ namespace WelveLia.ApiControllers.Ai
         [HttpGet("{id:guid}/recommendations")]
         public async Task<IActionResult> GetRecommendations([LicenseEntityId] Guid id)
         {
-            if (!await vrh.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
+            if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
             {
                 return Forbid();
             }
 
             // Accepted and proposed items are both listed, with the largest expected benefit
             // first. The query is read-only, so there is no tracking.
-            List<ProcessRecommendation> items = await vrg.ProcessRecommendations
+            List<ProcessRecommendation> items = await _aiDbContext.ProcessRecommendations
                 .Where(recommendation => recommendation.BusinessProcessId == id
                     && recommendation.Status != "dismissed")
                 .OrderByDescending(recommendation => recommendation.ExpectedBenefitHours)
@@ -164,14 +164,14 @@ namespace WelveLia.ApiControllers.Ai
             [LicenseEntityId] Guid id,
             Guid recommendationId)
         {
-            if (!await vrh.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Editor, HttpContext.RequestAborted))
+            if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Editor, HttpContext.RequestAborted))
             {
                 return Forbid();
             }
 
             // Matching on both ids makes a recommendation from another process return 404, the
             // same as an unknown id.
-            ProcessRecommendation? recommendation = await vrg.ProcessRecommendations
+            ProcessRecommendation? recommendation = await _aiDbContext.ProcessRecommendations
                 .FirstOrDefaultAsync(item => item.Id == recommendationId
                     && item.BusinessProcessId == id, HttpContext.RequestAborted);
             if (recommendation is null)
@@ -194,7 +194,7 @@ namespace WelveLia.ApiControllers.Ai
             {
                 // Only runs that have performance results count, and the newest is picked by
                 // CompletedAt.
-                DiscoveryPipelineRun? lastRun = await vrg.DiscoveryPipelineRuns
+                DiscoveryPipelineRun? lastRun = await _aiDbContext.DiscoveryPipelineRuns
                     .Where(run => run.BusinessProcessId == id
                         && run.PerformanceResultsJson != null)
                     .OrderByDescending(run => run.CompletedAt)
@@ -223,9 +223,9 @@ namespace WelveLia.ApiControllers.Ai
                 }
             }
 
-            await vrg.SaveChangesAsync(HttpContext.RequestAborted);
+            await _aiDbContext.SaveChangesAsync(HttpContext.RequestAborted);
 
-            vsd.LogInformation(
+            _logger.LogInformation(
                 "BusinessProcesses.AcceptRecommendation: BusinessProcessId={BusinessProcessId} RecommendationId={RecommendationId} Baseline={Baseline} UserId={UserId}",
                 id, recommendationId, recommendation.BaselineValue, recommendation.AcceptedByUserId);
 
@@ -238,12 +238,12 @@ namespace WelveLia.ApiControllers.Ai
             [LicenseEntityId] Guid id,
             Guid recommendationId)
         {
-            if (!await vrh.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Editor, HttpContext.RequestAborted))
+            if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Editor, HttpContext.RequestAborted))
             {
                 return Forbid();
             }
 
-            ProcessRecommendation? recommendation = await vrg.ProcessRecommendations
+            ProcessRecommendation? recommendation = await _aiDbContext.ProcessRecommendations
                 .FirstOrDefaultAsync(item => item.Id == recommendationId
                     && item.BusinessProcessId == id, HttpContext.RequestAborted);
             if (recommendation is null)
@@ -255,7 +255,7 @@ namespace WelveLia.ApiControllers.Ai
             // refreshes UpdatedAt. Dismissed items disappear from GetRecommendations.
             recommendation.Status = "dismissed";
             recommendation.UpdatedAt = DateTime.UtcNow;
-            await vrg.SaveChangesAsync(HttpContext.RequestAborted);
+            await _aiDbContext.SaveChangesAsync(HttpContext.RequestAborted);
 
             return Ok(ProjectRecommendation(recommendation));
         }
@@ -337,7 +337,7 @@ namespace WelveLia.ApiControllers.Ai
             [LicenseEntityId] Guid id,
             [FromQuery] int limit = 100)
         {
-            if (!await vrh.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
+            if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
             {
                 return Forbid();
             }
@@ -349,7 +349,7 @@ namespace WelveLia.ApiControllers.Ai
                 return BadRequest(new { error = "limit ∈ (0, 1000]" });
             }
 
-            IReadOnlyList<BusinessProcessObservabilityLog> log = await vri
+            IReadOnlyList<BusinessProcessObservabilityLog> log = await _observabilityService
                 .GetLogAsync(id, limit, HttpContext.RequestAborted);
             return Ok(log);
         }
@@ -364,7 +364,7 @@ namespace WelveLia.ApiControllers.Ai
             [LicenseEntityId] Guid id,
             [FromBody] BusinessProcessRunStartInput input)
         {
-            if (!await vrh.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Editor, HttpContext.RequestAborted))
+            if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Editor, HttpContext.RequestAborted))
             {
                 return Forbid();
             }
@@ -373,7 +373,7 @@ namespace WelveLia.ApiControllers.Ai
             Guid userId = new UserDto(User).Id;
             try
             {
-                DiscoveryContext context = await vrk.StartDiscoveryAsync(
+                DiscoveryContext context = await _discoveryLauncher.StartDiscoveryAsync(
                     id,
                     userId,
                     DiscoveryTriggerSource.Manual,
@@ -382,9 +382,9 @@ namespace WelveLia.ApiControllers.Ai
 
                 // После запуска кэш процесса сбрасывается, чтобы последующий fetch
                 // подхватил актуальный статус контекста.
-                vrj.InvalidateCache(id);
+                _narrativeService.InvalidateCache(id);
 
-                vsd.LogInformation(
+                _logger.LogInformation(
                     "BusinessProcesses.StartRun: BusinessProcessId={BusinessProcessId} ContextId={ContextId} UserId={UserId}",
                     id, context.Id, userId);
 
@@ -413,18 +413,18 @@ namespace WelveLia.ApiControllers.Ai
         [HttpPost("{id:guid}/rebuild-ocel")]
         public async Task<IActionResult> RebuildOcel([LicenseEntityId] Guid id)
         {
-            if (!await vrh.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Editor, HttpContext.RequestAborted))
+            if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Editor, HttpContext.RequestAborted))
             {
                 return Forbid();
             }
 
             // The rebuild runs first so that the discovery started next analyses the rebuilt log.
             // Exceptions from either call are not caught here, unlike in StartRun.
-            OcelRebuildResult result = await vry.RebuildAsync(id, HttpContext.RequestAborted);
+            OcelRebuildResult result = await _ocelRebuildService.RebuildAsync(id, HttpContext.RequestAborted);
             Guid userId = new UserDto(User).Id;
             // После перестройки OCEL запускается переоценка аналитики и
             // сбрасывается кэш процесса.
-            await this.vrk.StartDiscoveryAsync(
+            await this._discoveryLauncher.StartDiscoveryAsync(
                 id,
                 userId,
                 DiscoveryTriggerSource.Manual,
@@ -432,9 +432,9 @@ namespace WelveLia.ApiControllers.Ai
                 HttpContext.RequestAborted);
             // The cache is reset after discovery starts, as in StartRun, so a following fetch sees
             // the new context.
-            this.vrj.InvalidateCache(id);
+            this._narrativeService.InvalidateCache(id);
 
-            vsd.LogInformation(
+            _logger.LogInformation(
                 "BusinessProcesses.RebuildOcel: BusinessProcessId={BusinessProcessId} Jobs={Jobs} Events={Events} UserId={UserId}",
                 id, result.JobsRebuilt, result.Events, userId);
 
@@ -455,7 +455,7 @@ namespace WelveLia.ApiControllers.Ai
             [FromQuery] int limit = 50,
             [FromQuery] DateTime? before = null)
         {
-            if (!await vrh.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
+            if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
             {
                 return Forbid();
             }
@@ -466,7 +466,7 @@ namespace WelveLia.ApiControllers.Ai
                 return BadRequest(new { error = "limit ∈ (0, 200]" });
             }
 
-            IQueryable<DiscoveryPipelineRun> query = this.vrg.DiscoveryPipelineRuns
+            IQueryable<DiscoveryPipelineRun> query = this._aiDbContext.DiscoveryPipelineRuns
                 .AsNoTracking()
                 .Where(run => run.BusinessProcessId == id);
 
@@ -493,14 +493,14 @@ namespace WelveLia.ApiControllers.Ai
             [LicenseEntityId] Guid id,
             Guid runId)
         {
-            if (!await vrh.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
+            if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
             {
                 return Forbid();
             }
 
             // Filtering by both ids keeps runs of other processes out of reach. They return 404,
             // the same as an unknown runId.
-            DiscoveryPipelineRun? run = await vrg.DiscoveryPipelineRuns
+            DiscoveryPipelineRun? run = await _aiDbContext.DiscoveryPipelineRuns
                 .AsNoTracking()
                 .FirstOrDefaultAsync(item => item.Id == runId && item.BusinessProcessId == id, HttpContext.RequestAborted);
 

@@ -42,14 +42,14 @@ public partial class BusinessProcessesController : ControllerBase
     {
         // The role check runs before the lookup, so a caller who is not an Owner gets 403 whether
         // or not the rule exists.
-        if (!await vrh.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Owner, HttpContext.RequestAborted))
+        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Owner, HttpContext.RequestAborted))
         {
             return Forbid();
         }
 
         // Matching on both ids means a rule that belongs to another process gives 404, even to an
         // Owner of this one.
-        var rule = await vrg.InsightSuppressionRules
+        var rule = await _aiDbContext.InsightSuppressionRules
             .FirstOrDefaultAsync(item => item.Id == ruleId && item.BusinessProcessId == id, HttpContext.RequestAborted);
         if (rule is null)
         {
@@ -58,7 +58,7 @@ public partial class BusinessProcessesController : ControllerBase
 
         rule.Status = status;
         rule.UpdatedAt = DateTime.UtcNow;
-        await vrg.SaveChangesAsync(HttpContext.RequestAborted);
+        await _aiDbContext.SaveChangesAsync(HttpContext.RequestAborted);
         return NoContent();
     }
 
@@ -67,7 +67,7 @@ public partial class BusinessProcessesController : ControllerBase
     /// filtered here by a process id of its own.
     /// </summary>
     private Task<bool> InsightBelongsToProcessAsync(Guid businessProcessId, Guid insightId)
-        => vrg.PigInsights
+        => _aiDbContext.PigInsights
             .AsNoTracking()
             .AnyAsync(insight => insight.Id == insightId && insight.ProcessMap.BusinessProcessId == businessProcessId,
                 HttpContext.RequestAborted);
@@ -117,7 +117,7 @@ public partial class BusinessProcessesController : ControllerBase
         [FromQuery] byte[]? tiers = null,
         [FromQuery] string? search = null)
     {
-        if (!await vrh.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
+        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
         {
             return Forbid();
         }
@@ -148,7 +148,7 @@ public partial class BusinessProcessesController : ControllerBase
             search,
             null);
 
-        var page = await vrt.QueryEventLogAsync(query, HttpContext.RequestAborted);
+        var page = await _ocelEventStore.QueryEventLogAsync(query, HttpContext.RequestAborted);
         var rows = page.Rows
             .Select(ocelEvent => new EventLogRowDto(
                 ocelEvent.EventId,
@@ -172,12 +172,12 @@ public partial class BusinessProcessesController : ControllerBase
     [ProducesResponseType(403)]
     public async Task<IActionResult> GetEventLogSchema([LicenseEntityId] Guid id)
     {
-        if (!await vrh.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
+        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
         {
             return Forbid();
         }
 
-        var schema = await vrt.GetEventLogSchemaAsync(id, HttpContext.RequestAborted);
+        var schema = await _ocelEventStore.GetEventLogSchemaAsync(id, HttpContext.RequestAborted);
         var tierNames = schema.Tiers
             .Select(tier => tier.ToString(CultureInfo.InvariantCulture))
             .ToList();
@@ -198,7 +198,7 @@ public partial class BusinessProcessesController : ControllerBase
         [FromQuery] int limit = 30,
         [FromQuery] int offset = 0)
     {
-        if (!await vrh.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
+        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
         {
             return Forbid();
         }
@@ -212,7 +212,7 @@ public partial class BusinessProcessesController : ControllerBase
         // first 30 are returned and hasMore is true.
         var pageSize = Math.Clamp(limit, 1, 100);
         // Запрашиваем на одно значение больше, чтобы понять, есть ли следующая страница.
-        var values = await vrt.SearchAttributeValuesAsync(
+        var values = await _ocelEventStore.SearchAttributeValuesAsync(
             id, attributeKey, search ?? string.Empty, pageSize + 1, Math.Max(0, offset), HttpContext.RequestAborted);
         var hasMore = values.Count > pageSize;
         IReadOnlyList<string> page = hasMore ? values.Take(pageSize).ToList() : values;
@@ -227,12 +227,12 @@ public partial class BusinessProcessesController : ControllerBase
     [HttpDelete("{id:guid}/data-sources/{jobId:guid}")]
     public async Task<IActionResult> DeleteDataSource([LicenseEntityId] Guid id, Guid jobId)
     {
-        if (!await vrh.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Owner, HttpContext.RequestAborted))
+        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Owner, HttpContext.RequestAborted))
         {
             return Forbid();
         }
 
-        var job = await vrm.GetAsync(jobId, HttpContext.RequestAborted);
+        var job = await _ingestionService.GetAsync(jobId, HttpContext.RequestAborted);
         // The conflict applies only to a job of this process. A job that is missing or belongs to
         // another process falls through to DeleteJobAsync, which gets this process id and decides
         // the result.
@@ -245,16 +245,16 @@ public partial class BusinessProcessesController : ControllerBase
         }
 
         // Events are removed only after the job deletion succeeds. On 404 no events are touched.
-        var deleted = await vrm.DeleteJobAsync(id, jobId, HttpContext.RequestAborted);
+        var deleted = await _ingestionService.DeleteJobAsync(id, jobId, HttpContext.RequestAborted);
         if (!deleted)
         {
             return NotFound();
         }
 
-        await vrt.DeleteByIngestionJobAsync(id, jobId, HttpContext.RequestAborted);
-        vsd.LogInformation("Удалён источник данных job {JobId} в BP {BusinessProcessId}", jobId, id);
+        await _ocelEventStore.DeleteByIngestionJobAsync(id, jobId, HttpContext.RequestAborted);
+        _logger.LogInformation("Удалён источник данных job {JobId} в BP {BusinessProcessId}", jobId, id);
         // The audit entry is written last, after both deletions.
-        await vrz.RecordAsync(
+        await _businessAudit.RecordAsync(
             BusinessAuditEvent.DataSourceDeleted(id, jobId, new UserDto(User).Id),
             HttpContext.RequestAborted);
 
@@ -278,13 +278,13 @@ public partial class BusinessProcessesController : ControllerBase
         [FromQuery] string[]? activity = null,
         [FromQuery] string? caseId = null)
     {
-        if (!await vrh.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
+        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
         {
             return Forbid();
         }
 
         var ct = HttpContext.RequestAborted;
-        if (!await vrg.BusinessProcesses.AnyAsync(bp => bp.Id == id, ct))
+        if (!await _aiDbContext.BusinessProcesses.AnyAsync(bp => bp.Id == id, ct))
         {
             return NotFound(new { error = "Бизнес-процесс не найден" });
         }
@@ -314,7 +314,7 @@ public partial class BusinessProcessesController : ControllerBase
             activity is { Length: > 0 } ? activity : null,
             string.IsNullOrWhiteSpace(caseId) ? null : caseId);
 
-        var result = await vrv.BuildPeopleGraphAsync(id, query, ct);
+        var result = await _socialNetworkService.BuildPeopleGraphAsync(id, query, ct);
         return Ok(PeopleGraphResponseMapper.ToDto(result));
     }
 
@@ -329,7 +329,7 @@ public partial class BusinessProcessesController : ControllerBase
         [FromQuery] DateTime? from = null,
         [FromQuery] DateTime? to = null)
     {
-        if (!await vrh.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
+        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
         {
             return Forbid();
         }
@@ -342,7 +342,7 @@ public partial class BusinessProcessesController : ControllerBase
         }
 
         var ct = HttpContext.RequestAborted;
-        if (!await vrg.BusinessProcesses.AnyAsync(bp => bp.Id == id, ct))
+        if (!await _aiDbContext.BusinessProcesses.AnyAsync(bp => bp.Id == id, ct))
         {
             return NotFound(new { error = "Бизнес-процесс не найден" });
         }
@@ -354,7 +354,7 @@ public partial class BusinessProcessesController : ControllerBase
             return BadRequest(new { error = "from должен быть строго раньше to" });
         }
 
-        var activities = await vrv.GetPerformerActivitiesAsync(id, key, windowFrom, windowTo, ct);
+        var activities = await _socialNetworkService.GetPerformerActivitiesAsync(id, key, windowFrom, windowTo, ct);
         return Ok(activities);
     }
 
@@ -376,7 +376,7 @@ public partial class BusinessProcessesController : ControllerBase
         [FromQuery] bool anonymize = false,
         [FromQuery] string[]? sourceSystems = null)
     {
-        if (!await vrh.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
+        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
         {
             return Forbid();
         }
@@ -389,7 +389,7 @@ public partial class BusinessProcessesController : ControllerBase
         }
 
         var ct = HttpContext.RequestAborted;
-        if (!await vrg.BusinessProcesses.AnyAsync(bp => bp.Id == id, ct))
+        if (!await _aiDbContext.BusinessProcesses.AnyAsync(bp => bp.Id == id, ct))
         {
             return NotFound(new { error = "Бизнес-процесс не найден" });
         }
@@ -441,7 +441,7 @@ public partial class BusinessProcessesController : ControllerBase
             return requested;
         }
 
-        return await vrg.BusinessProcesses
+        return await _aiDbContext.BusinessProcesses
             .Where(bp => bp.Id == id)
             .Select(bp => (int?)bp.DefaultWindowDays)
             .FirstOrDefaultAsync(ct);

@@ -19,14 +19,14 @@ public partial class BusinessProcessesController : ControllerBase
     {
         // Reader role is enough. The check runs before any query, so a refused caller never loads
         // snapshot data.
-        if (!await vrh.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
+        if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
         {
             return Forbid();
         }
 
         // Filtering on the process id as well as the insight id keeps the result within the
         // process the access check covered. An insight of another process yields no rows.
-        var rows = await vrg.PigInsightSnapshots.AsNoTracking()
+        var rows = await _aiDbContext.PigInsightSnapshots.AsNoTracking()
             .Where(snapshot => snapshot.InsightId == insightId && snapshot.BusinessProcessId == id)
             .OrderByDescending(static snapshot => snapshot.RunAt)
             .Select(static snapshot => new

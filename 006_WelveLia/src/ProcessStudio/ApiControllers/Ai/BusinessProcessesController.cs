@@ -33,7 +33,7 @@ public partial class BusinessProcessesController : ControllerBase
         CancellationToken cancellationToken)
     {
         // An unknown key returns 400 before anything is written.
-        var scenario = _scenarios.Find(input.ScenarioKey);
+        var scenario = _demoScenarioCatalog.Find(input.ScenarioKey);
         if (scenario == null)
         {
             return BadRequest(new { error = $"Неизвестный демо-сценарий: {input.ScenarioKey}" });
@@ -75,21 +75,21 @@ public partial class BusinessProcessesController : ControllerBase
         };
         // The snapshot is taken before the process row is saved so LogChangesAsync can compare the
         // states before and after the owner grant.
-        var availabilitySnapshot = await _availability.CaptureAsync(cancellationToken);
-        _context.BusinessProcesses.Add(record);
+        var availabilitySnapshot = await _licenseAvailability.CaptureAsync(cancellationToken);
+        _aiDbContext.BusinessProcesses.Add(record);
         // The process must be saved first: the owner grant, the object types and the ingestion all
         // refer to record.Id.
-        await _context.SaveChangesAsync(cancellationToken);
+        await _aiDbContext.SaveChangesAsync(cancellationToken);
         // Creating a process grants its creator the process role of owner.
-        await _licenceSeats.GrantBusinessProcessOwner(record.Id, ownerId.ToString(), cancellationToken);
-        await _availability.LogChangesAsync(availabilitySnapshot, ownerId, cancellationToken);
+        await _shareService.GrantBusinessProcessOwner(record.Id, ownerId.ToString(), cancellationToken);
+        await _licenseAvailability.LogChangesAsync(availabilitySnapshot, ownerId, cancellationToken);
 
         // OCEL-типы: object-centric тип каждой сущности сценария — ДО событий,
         // которые на них ссылаются. SourceSystem — "demo".
         var seededAt = DateTime.UtcNow;
         foreach (var objectType in scenario.ObjectTypes)
         {
-            _context.ObjectTypeDefinitions.Add(new ObjectTypeDefinition
+            _aiDbContext.ObjectTypeDefinitions.Add(new ObjectTypeDefinition
             {
                 Id = Guid.NewGuid(),
                 BusinessProcessId = record.Id,
@@ -106,7 +106,7 @@ public partial class BusinessProcessesController : ControllerBase
             });
         }
         // One save covers all the types. An empty ObjectTypes list adds no rows.
-        await _context.SaveChangesAsync(cancellationToken);
+        await _aiDbContext.SaveChangesAsync(cancellationToken);
 
         // ── Карта намерений сценария: Draft+Publish, затем привязка к процессу.
         // Сбой после записи процесса — компенсация снимает созданное.
@@ -115,13 +115,13 @@ public partial class BusinessProcessesController : ControllerBase
         {
             try
             {
-                var (intentMapRowId, draftId) = await _map.CreateNewMapAsync(
+                var (intentMapRowId, draftId) = await _mapApplicationService.CreateNewMapAsync(
                     intent.Title, "bpmn", TransactionType.UserCommand, ownerId, null, cancellationToken);
-                var commands = await _boomerang.BuildCommandsAsync(intent.Graph, intent.Title,
+                var commands = await _referenceLayoutService.BuildCommandsAsync(intent.Graph, intent.Title,
                     cancellationToken);
-                await _map.ApplyBatchChangesToDraftAsync(new UserDto(User), intentMapRowId, draftId,
+                await _mapApplicationService.ApplyBatchChangesToDraftAsync(new UserDto(User), intentMapRowId, draftId,
                     commands, true, cancellationToken);
-                await _map.PublishDraftAsync(intentMapRowId, draftId, ownerId, cancellationToken);
+                await _mapApplicationService.PublishDraftAsync(intentMapRowId, draftId, ownerId, cancellationToken);
 
                 // intentMapId stays null until publish succeeds, so only failures from here on
                 // pass the map id to compensation.
@@ -129,11 +129,11 @@ public partial class BusinessProcessesController : ControllerBase
                 record.IntentMapId = intentMapRowId;
                 // UpdatedAt is bumped because attaching the map changes the saved process row.
                 record.UpdatedAt = DateTime.UtcNow;
-                await _context.SaveChangesAsync(cancellationToken);
+                await _aiDbContext.SaveChangesAsync(cancellationToken);
 
                 // TTV-вехи: создание карты и её публикация.
-                await _ttv.RecordFirstOccurrence(record.Id, TtvMilestoneType.StudioDiagramCreated, cancellationToken);
-                await _ttv.RecordFirstOccurrence(record.Id, TtvMilestoneType.ReferenceModelAttached, cancellationToken);
+                await _ttvMilestoneRecorder.RecordFirstOccurrence(record.Id, TtvMilestoneType.StudioDiagramCreated, cancellationToken);
+                await _ttvMilestoneRecorder.RecordFirstOccurrence(record.Id, TtvMilestoneType.ReferenceModelAttached, cancellationToken);
             }
             catch (Exception exception)
             {
@@ -155,8 +155,8 @@ public partial class BusinessProcessesController : ControllerBase
             {
                 // Each stream is disposed at the end of its own iteration, before the next journal
                 // opens.
-                await using var stream = _scenarios.OpenStream(journal);
-                var snapshot = await _ingestion.RunNowAsync(
+                await using var stream = _demoScenarioCatalog.OpenStream(journal);
+                var snapshot = await _ingestionService.RunNowAsync(
                     stream,
                     journal.FileName,
                     record.Id,
@@ -204,7 +204,7 @@ public partial class BusinessProcessesController : ControllerBase
             // process like the other steps.
             if (scenario.OrgStructure is { } organization)
             {
-                await _seedOrg.SeedAsync(organization, ownerId, cancellationToken);
+                await _orgStructureDemoSeeder.SeedAsync(organization, ownerId, cancellationToken);
             }
         }
         catch (Exception exception)
@@ -220,7 +220,7 @@ public partial class BusinessProcessesController : ControllerBase
         // null in the response.
         try
         {
-            var discovery = await _discovery.StartDiscoveryAsync(record.Id, ownerId,
+            var discovery = await _discoveryLauncher.StartDiscoveryAsync(record.Id, ownerId,
                 DiscoveryTriggerSource.Manual, null, cancellationToken);
             sourceMapId = discovery.Id;
         }
@@ -233,11 +233,11 @@ public partial class BusinessProcessesController : ControllerBase
 
         // The cache is cleared whether or not a map was attached, so later reads see this
         // process's current IntentMapId.
-        _intentMaps.InvalidateCache(record.Id);
+        _narrativeService.InvalidateCache(record.Id);
         _logger.LogInformation(
             "BusinessProcesses.CreateFromScenario: BusinessProcessId={BusinessProcessId} Scenario={Scenario} Journals={Journals} ObjectTypes={ObjectTypes} Events={Events} UserId={UserId}",
             record.Id, scenario.Key, scenario.Journals.Count, scenario.ObjectTypes.Count, createdEvents, ownerId);
-        await _audit.RecordAsync(
+        await _businessAudit.RecordAsync(
             BusinessAuditEvent.ProcessCreated(record.Id, record.Name, ownerId,
                 (int)Math.Min(createdEvents, int.MaxValue), 0, true),
             cancellationToken);

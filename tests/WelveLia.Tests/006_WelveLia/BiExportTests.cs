@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text.RegularExpressions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
@@ -9,11 +10,14 @@ using WelveLia.AI.Persistence.Entities;
 using WelveLia.AI.Services.Audit;
 using WelveLia.AI.Services.BiExports;
 using WelveLia.AI.Services.BusinessProcesses;
+using WelveLia.AI.Services.Graph;
 using WelveLia.AI.Services.Ingestion;
 using WelveLia.Infrastructure.Ai.BiExports;
 using WelveLia.Infrastructure.BackgroundJobs;
 using WelveLia.Infrastructure.Utilities;
 using WelveLia.Mining.Models;
+using WelveLia.Services.BusinessProcesses;
+using WelveLia.Services.Interfaces.Core.Identity.Users;
 using Xunit;
 
 namespace WelveLia.Tests.Server;
@@ -25,6 +29,12 @@ public class BiExportTests
     sealed class Traces(IReadOnlyList<EventTrace> traces) : IBusinessProcessTraceLoader
     {
         public Task<MergedTraces> LoadAsync(Guid businessProcessId, CancellationToken cancellationToken) => Task.FromResult(new MergedTraces(traces, traces.Sum(t => t.Events.Count), false));
+    }
+
+    public class Store : DispatchProxy
+    {
+        public List<string> Calls { get; } = [];
+        protected override object? Invoke(MethodInfo? method, object?[]? args) { Calls.Add(method!.Name); return Task.CompletedTask; }
     }
 
     // A request queues one export (not twice while pending); the job publishes the log's rows to the BI schema and the export reads Ready.
@@ -81,6 +91,16 @@ public class BiExportTests
             await using var read = new NpgsqlConnection(dbcs); await read.OpenAsync();
             var rows = (long)(await new NpgsqlCommand(view.Queries!.EventLog.Replace("SELECT *", "SELECT count(*)"), read).ExecuteScalarAsync())!;
             Assert.Equal(5, rows);
+
+            // the purge drops the BI tables and the OCEL log, then the process row, and audits it
+            var store = DispatchProxy.Create<IOcelEventStore, Store>();
+            var purge = new BusinessProcessPurgeService(db, store, publisher, audit);
+            Assert.True(await purge.PurgeAsync(process.Id, new UserDto(user, null, ""), default));
+            Assert.False(await purge.PurgeAsync(process.Id, new UserDto(user, null, ""), default));
+            Assert.Equal([nameof(IOcelEventStore.DeleteByBusinessProcessAsync)], ((Store)(object)store).Calls);
+            Assert.False(await db.BusinessProcesses.AnyAsync(p => p.Id == process.Id));
+            Assert.Equal(BusinessAuditAction.ProcessDeleted, audit.Events[^1].Action);
+            Assert.Null(await new NpgsqlCommand($"SELECT to_regclass('{BiExportTables.Qualified(BiExportTables.EventLog(1))}')::text", read).ExecuteScalarAsync() as string);
         }
         finally
         {

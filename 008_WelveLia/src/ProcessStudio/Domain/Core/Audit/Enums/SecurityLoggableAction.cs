@@ -112,5 +112,5 @@ public enum SecurityLoggableAction
     /// This is the last member, with value 74. An action appended after it gets 75.
     /// </summary>
     [Description("UX metrics quarter creation")] UxMetricsQuarterCreation,
-    [Description("Error")] Error
+    [Description("Token expired")] TokenExpired
 }

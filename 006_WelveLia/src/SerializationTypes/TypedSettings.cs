@@ -8,6 +8,8 @@ public class LdapSettings
 {
     public bool Enabled { get; set; }
     public int LdapSearchSizeLimit { get; set; }
+    public bool LazyImportExcludeGroups { get; set; }
+    public bool LdapMatchingRuleInChain { get; set; }
 }
 
 /// <summary>The allocation settings, read from the Allocation group.</summary>

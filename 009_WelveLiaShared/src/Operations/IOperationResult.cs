@@ -41,6 +41,7 @@ namespace WelveLia.Shared.Operations
         AccessDenied,
         Aborted,
         // The import found no enabled user connector.
-        UserConnectorDisable
+        UserConnectorDisable,
+        Warning
     }
 }

@@ -42,5 +42,7 @@ namespace WelveLia.Shared.Operations
             : base(status, exception) => Result = result;
 
         public T Result { get; }
+
+        public static implicit operator OperationResult<T>(T result) => new(result);
     }
 }

@@ -2,6 +2,7 @@ using JetBrains.Annotations;
 using WelveLia.Infrastructure.Identity;
 using WelveLia.Infrastructure.Extensions;
 using WelveLia.Shared.Operations;
+using WelveLia.Application.Exceptions.Concrete;
 
 namespace WelveLia.Infrastructure.Auth
 {
@@ -15,16 +16,12 @@ namespace WelveLia.Infrastructure.Auth
             if (user.LockoutEnd is not null
                 && user.LockoutEnd > DateTime.UtcNow)
             {
-                return OperationResult.Error(new Exception().OperationExceptionFactory(ExceptionKey.UserBlocked_BY_TIME_manual,
-                    expiresDate: user.LockoutEnd.Value.UtcDateTime,
-                    id: user.Id));
+                return OperationResult.Error(new UserBlockedException(user.LockoutEnd.Value.UtcDateTime, user.Id.ToString()));
             }
 
             if (user.Inactive)
             {
-                return OperationResult.Error(new Exception().OperationExceptionFactory(ExceptionKey.UserInactive,
-                    id: user.Id,
-                    key: user.UserName!));
+                return OperationResult.Error(new UserInactiveException(user.UserName!, user.Id.ToString()));
             }
 
             return OperationResult.Success();

@@ -182,7 +182,7 @@ public sealed class LdapProvider : ILdapProvider
             case StatusOperation.Success:
                 userConnector = userConnectorResult.Result;
                 break;
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 _logger.LogError("LDAP Auth attempt failed. Not found user connector for authenticate. Username: {UserName}",
                     userName);
                 return OperationResult.Error<LdapAuth>(userConnectorResult.Exception);
@@ -190,7 +190,7 @@ public sealed class LdapProvider : ILdapProvider
                 return OperationResult.NotFound<LdapAuth>();
             case StatusOperation.Warning:
                 break;
-            case StatusOperation.Abort:
+            case StatusOperation.Aborted:
                 return OperationResult.Abort<LdapAuth>();
             default:
                 throw new ArgumentOutOfRangeException();
@@ -228,7 +228,7 @@ public sealed class LdapProvider : ILdapProvider
 
         var connectionResult = userConnector.Connect(credentials, _logger);
 
-        if (connectionResult.Status == StatusOperation.Error)
+        if (connectionResult.Status == StatusOperation.Exception)
             return OperationResult.Error<LdapAuth>(connectionResult.Exception);
 
         // The connection is disposed when the method returns, on both the success and the error
@@ -297,7 +297,7 @@ public sealed class LdapProvider : ILdapProvider
                     case StatusOperation.Success:
                         userNameForLdap = userDnResult.Result;
                         break;
-                    case StatusOperation.Error:
+                    case StatusOperation.Exception:
                         return OperationResult.Error<LdapAuth>(userDnResult.Exception);
                     case StatusOperation.NotFound:
                         _logger.LogInformation("User {UserName} not found in {ConnectorName} lazy connector",
@@ -313,7 +313,7 @@ public sealed class LdapProvider : ILdapProvider
             var credentials = connector.CreateCredentials(userNameForLdap, password);
             var connectionResult = connector.Connect(credentials, _logger);
 
-            if (connectionResult.Status == StatusOperation.Error)
+            if (connectionResult.Status == StatusOperation.Exception)
                 return OperationResult.Error<LdapAuth>(connectionResult.Exception);
 
             using var connection = connectionResult.Result;
@@ -376,7 +376,7 @@ public sealed class LdapProvider : ILdapProvider
                 var credentials = connector.CreateCredentials(connector.User, connector.Password);
                 var connectionResult = connector.Connect(credentials, _logger);
 
-                if (connectionResult.Status == StatusOperation.Error)
+                if (connectionResult.Status == StatusOperation.Exception)
                     return OperationResult.Error<LdapAuth>(connectionResult.Exception);
 
                 using var connection = connectionResult.Result;
@@ -427,7 +427,7 @@ public sealed class LdapProvider : ILdapProvider
                     cancelToken))
                 .ToList();
 
-            importAdUser.Groups = groups.Select(x => x.Name);
+            importAdUser.Groups = groups.Select(x => x.Name).ToList();
 
             // Groups are imported before the user, whose Groups list names them.
             importedGroups = await _importGroupAndUsersService.ImportGroupsAsync(groups, connectSetting, cancelToken);
@@ -556,7 +556,7 @@ public sealed class LdapProvider : ILdapProvider
             connectSetting.User,
             connectSetting.Password), _logger);
 
-        if (connectionResult.Status == StatusOperation.Error)
+        if (connectionResult.Status == StatusOperation.Exception)
             return OperationResult.Error<string>(connectionResult.Exception);
 
         using var connection = connectionResult.Result;
@@ -1042,7 +1042,7 @@ public sealed class LdapProvider : ILdapProvider
 
         var connectionResult = setting.Connect(credentialLevel, _logger);
 
-        if (connectionResult.Status == StatusOperation.Error)
+        if (connectionResult.Status == StatusOperation.Exception)
             return OperationResult.Error(connectionResult.Exception);
 
         using (var connection = connectionResult.Result)
@@ -1107,7 +1107,7 @@ public sealed class LdapProvider : ILdapProvider
         {
             var credentialLevel = ldapConnector.CreateCredentials(ldapConnector.User, ldapConnector.Password);
             var connectionResult = ldapConnector.Connect(credentialLevel, _logger);
-            if (connectionResult.Status == StatusOperation.Error)
+            if (connectionResult.Status == StatusOperation.Exception)
             {
                 // The first connector that cannot connect fails the whole call, and results
                 // already read from earlier connectors are discarded.
@@ -1155,7 +1155,7 @@ public sealed class LdapProvider : ILdapProvider
         var credentialLevel = settings.CreateCredentials(settings.User, settings.Password);
         var connectionResult = settings.Connect(credentialLevel, _logger);
 
-        if (connectionResult.Status == StatusOperation.Error)
+        if (connectionResult.Status == StatusOperation.Exception)
             return OperationResult.Error<CollectionActiveDirectoryImportData>(connectionResult.Exception);
 
 

@@ -245,3 +245,16 @@ internal sealed class PatInvalidationInterceptor
         return Task.WhenAll(tasks);
     }
 }
+
+internal static class PatRevocationAudit
+{
+    /// <summary>Records that a deactivated user's personal access tokens were revoked.</summary>
+    public static Task LogUserSessionTokenRevokedAsync(this ISecurityAuditService audit, string userId, string userName) =>
+        audit.LogInfo(new WelveLia.Models.Audit.SecurityLogArguments<WelveLia.Domain.Core.Audit.Enums.SecurityLoggableAction>
+        {
+            Action = WelveLia.Domain.Core.Audit.Enums.SecurityLoggableAction.PersonalAccessTokensRevoked,
+            ActionResult = WelveLia.Domain.Core.Audit.Enums.AuditOperationResult.Success,
+            Subject = WelveLia.Models.Enums.AuditSubject.System,
+            Payload = new { UserId = userId, UserName = userName }
+        });
+}

@@ -45,9 +45,6 @@ public sealed class LdapUserConnectorService(
     private readonly IUserCrudService userCrudService = userCrudService;
     private readonly IAccessPolicyService accessPolicyService = accessPolicyService;
 
-	public Task<IOperationResult> CheckConnectionAsync(LdapUserConnectorDTO settings, CancellationToken cToken = default)
-		=> ldapProvider.CheckConnectionAsync(settings, cToken);
-
 	#region Default
 
 	/// <summary>
@@ -77,7 +74,7 @@ public sealed class LdapUserConnectorService(
         }
         catch (Exception e)
         {
-            return OperationResult.Error(e);
+            return OperationResult.Error<int>(e);
         }
     }
 
@@ -273,7 +270,7 @@ public sealed class LdapUserConnectorService(
 		// This lookup is outside the try, so a missing id or a cancellation here reaches the
 		// caller as an exception instead of an operation result.
 		var existing = await dbContext.LdapUserConnectorSettings.Include(x => x.Connector).ThenInclude(x => x.LoadScheduler)
-			.FirstAsync(f => f.ConnectorId == id, cToken);
+			.FirstAsync(f => f.Connector.Id == id, cToken);
 		// This snapshot is taken before mapper.Map overwrites the tracked entity, so the audit
 		// diff compares the stored state with the incoming one.
 		var oldConnector = mapper.Map<LdapUserConnectorDTO>(existing);

@@ -29,4 +29,7 @@ public static class NamingHelper
             n++;
         return $"{name} ({n})";
     }
+
+    public static string GetEnumDescriptionOrName(this Enum value) =>
+        value.GetType().GetField(value.ToString())?.GetCustomAttribute<DescriptionAttribute>()?.Description ?? value.ToString();
 }

@@ -6,6 +6,7 @@ using WelveLia.Application.Exceptions.UserConnector;
 using WelveLia.Application.Interfaces.Core.Security;
 using WelveLia.DTOs.Core.Identity.UserConnector;
 using WelveLia.Domain.Core.Identity.Enitities;
+using WelveLia.Domain.Core.Identity.Enums;
 using WelveLia.Infrastructure.Auth;
 using WelveLia.Infrastructure.Identity.UserCrud;
 using WelveLia.Infrastructure.Persistence.Context;
@@ -57,7 +58,7 @@ namespace WelveLia.Services
 			try
 			{
 				var result = await dbContext.UserConnectors
-					.Where(w => w.Type == UserConnectorType.OpenID)
+					.Where(w => w.Type == UserConnectorType.OpenId)
 					.Select(x => x.Id)
 					.Distinct()
 					.CountAsync(cToken);
@@ -72,7 +73,7 @@ namespace WelveLia.Services
 
 		public async Task<bool> IsAnyConnectorEnabledAsync(CancellationToken cToken = default)
 		{
-			return await dbContext.UserConnectors.AnyAsync(x => x.Type == UserConnectorType.OpenID && x.IsEnabled, cToken);
+			return await dbContext.UserConnectors.AnyAsync(x => x.Type == UserConnectorType.OpenId && x.IsEnabled, cToken);
 		}
 
 		public async Task<IOperationResult<IEnumerable<OpenIdUserConnectorDTO>>> GetAllConnectorsAsync(BasePaginator paginator, CancellationToken cToken = default)
@@ -209,7 +210,7 @@ namespace WelveLia.Services
 			}
 
 			// A connector of another type cannot be turned into an OpenID one.
-			if (await dbContext.UserConnectors.AnyAsync(x => x.Id == id && x.Type != UserConnectorType.OpenID, cToken))
+			if (await dbContext.UserConnectors.AnyAsync(x => x.Id == id && x.Type != UserConnectorType.OpenId, cToken))
 			{
 				return OperationResult.Error<OpenIdUserConnectorDTO>(new Exception(localizer["TypeImmutable"].ToString()));
 			}
@@ -221,7 +222,7 @@ namespace WelveLia.Services
 				// The connector being updated is excluded, so re-saving one that already forces
 				// redirect passes.
 				if (value.UseForceRedirect &&
-					await dbContext.OpenIdUserConnectorSettings.AnyAsync(a => a.UseForceRedirect && a.ConnectorId != id, cToken))
+					await dbContext.OpenIdUserConnectorSettings.AnyAsync(a => a.UseForceRedirect && a.Connector.Id != id, cToken))
 				{
 					return OperationResult.Error<OpenIdUserConnectorDTO>(new Exception("Other Open ID connector uses forced redirect"));
 				}
@@ -231,7 +232,7 @@ namespace WelveLia.Services
 				// Throws when the connector has no settings row; the catch turns that into an
 				// error result. No tracking here keeps this instance from clashing with the one
 				// passed to Update.
-				var findId = await dbContext.OpenIdUserConnectorSettings.AsNoTracking().FirstAsync(f => f.ConnectorId == id, cToken);
+				var findId = await dbContext.OpenIdUserConnectorSettings.AsNoTracking().FirstAsync(f => f.Connector.Id == id, cToken);
 
 				var model = mapper.Map<OpenIdUserConnectorSetting>(value);
 				// Copying the existing key makes Update overwrite that row instead of inserting

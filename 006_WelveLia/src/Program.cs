@@ -22,6 +22,7 @@ using WelveLia.Application.Interfaces.ProcessModeling.Approval;
 using WelveLia.Application.Validators.ProcessModeling;
 using WelveLia.Common.Extensions;
 using WelveLia.Configurations;
+using WelveLia.Extensions;
 using WelveLia.Hubs;
 using WelveLia.Infrastructure;
 using WelveLia.Infrastructure.Auth;

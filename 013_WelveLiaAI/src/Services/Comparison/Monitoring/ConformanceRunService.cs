@@ -78,7 +78,7 @@ public sealed class ConformanceRunService(
             "time-window",
             traces,
             window.IsTruncated,
-            from, to);
+            from, to, null);
         // The log snapshot is only tracked here and is written together with the BPMN snapshot, so
         // if the BPMN build fails the method returns before either is saved.
         dbContext.ProcessSnapshots.Add(logSnapshot);
@@ -92,7 +92,7 @@ public sealed class ConformanceRunService(
             // Value is non-null here because a missing or empty IntentMapId already returned
             // above.
             bpmn = await bpmnSnapshotBuilder.BuildAsync(
-                businessProcessId, "Эталон (BPMN)", process.IntentMapId.Value, ct: cancellationToken);
+                businessProcessId, "Эталон (BPMN)", process.IntentMapId.Value, asOf: null, cancellationToken: cancellationToken);
         }
         catch (InvalidOperationException exception)
         {

@@ -121,5 +121,11 @@ public enum SecurityLoggableAction
     [Description("User license info updated")] UpdateUserLicenseInfo,
     [Description("Business process license ended")] BusinessProcessLicenseEnded,
     [Description("Business process license restored")] BusinessProcessLicenseRestored,
-    [Description("Token expired")] TokenExpired
+    [Description("Token expired")] TokenExpired,
+    [Description("Task mining settings changed")] ChangeTaskMiningSettings,
+    [Description("Redmine API settings changed")] ChangeRedmineApiSettings,
+    [Description("Process model return-by-field settings changed")] ChangeProcessModelReturnByFieldIdSettings,
+    [Description("Common settings changed")] ChangeCommonSettings,
+    [Description("Access block sound changed")] ChangeAccessBlockSound,
+    [Description("Task mining department changed")] TmDepartment
 }

@@ -15,8 +15,8 @@ public static class NamingHelper
     }
 
     /// <summary>The member's [Description], or its name when it has none.</summary>
-    public static string GetEnumDescriptionOrName(this Enum value) =>
-        value.GetType().GetField(value.ToString())?.GetCustomAttribute<DescriptionAttribute>()?.Description ?? value.ToString();
+    public static string GetEnumDescriptionOrName<TEnum>(TEnum value) where TEnum : struct, Enum
+        => typeof(TEnum).GetField(value.ToString())?.GetCustomAttribute<DescriptionAttribute>()?.Description ?? value.ToString();
 
     /// <summary><paramref name="name"/> if no existing name takes it, else "name (n)" with the first free n.</summary>
     public static string GetNameToCopyPreview(string name, IEnumerable<string> existNames)
@@ -29,4 +29,7 @@ public static class NamingHelper
             n++;
         return $"{name} ({n})";
     }
+
+    public static string GetEnumDescriptionOrName(this Enum value) =>
+        value.GetType().GetField(value.ToString())?.GetCustomAttribute<DescriptionAttribute>()?.Description ?? value.ToString();
 }

@@ -222,7 +222,7 @@ namespace WelveLia.Services
             const string message = "Token has expired";
             var logArguments = new SecurityLogArguments<SecurityLoggableAction>
             {
-                Action = SecurityLoggableAction.Error,
+                Action = SecurityLoggableAction.TokenExpired,
                 ActionResult = AuditOperationResult.Failed,
                 Subject = AuditSubject.System,
                 Payload = new { user.UserName },

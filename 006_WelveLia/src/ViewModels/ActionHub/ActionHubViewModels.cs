@@ -85,7 +85,10 @@ public sealed record UserPresenceView
     public required string ConnectionId { get; init; }
 
     [JsonPropertyName("userName")]
-    public required string UserName { get; init; }
+    public required string UserName { get; set; }
+
+    [JsonPropertyName("currentUserRole")]
+    public WelveLia.Shared.Enums.AccessRole? CurrentUserRole { get; set; }
 
     [JsonPropertyName("userColor")]
     public required string UserColor { get; init; }

@@ -4,6 +4,21 @@ namespace WelveLia.ViewModels.ActionHub;
 
 public class HotLayerSyncResponse
 {
+    public HotLayerSyncResponse() { }
+
+    public HotLayerSyncResponse(IEnumerable<HotLayerEventDto> Events, bool IsFullSync, long CurrentVersion, string NewPosition, HotLayerSnapshotDto? Snapshot)
+    {
+        Success = true;
+        this.Events = Events.ToList();
+        this.IsFullSync = IsFullSync;
+        this.CurrentVersion = CurrentVersion;
+        this.NewPosition = LastPosition = NewPosition;
+        this.Snapshot = Snapshot;
+    }
+
+    public bool IsFullSync { get; set; }
+    public string? NewPosition { get; set; }
+    public HotLayerSnapshotDto? Snapshot { get; set; }
     public bool Success { get; set; }
     public long CurrentVersion { get; set; }
     public string? LastPosition { get; set; }
@@ -24,4 +39,13 @@ public class HotLayerEventDto
     /// </summary>
     public DomainEvent? EventData { get; set; }
     public DateTimeOffset Timestamp { get; set; }
+}
+
+public class HotLayerSnapshotDto
+{
+    public string? Position { get; set; }
+    public long Version { get; set; }
+    public DateTimeOffset? LastModifiedAt { get; set; }
+    public int CommandCount { get; set; }
+    public List<HotLayerEventDto> StoredEvents { get; set; } = new();
 }

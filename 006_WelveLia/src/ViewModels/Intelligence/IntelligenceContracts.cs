@@ -42,4 +42,6 @@ public sealed record IntelligenceHubRequest
     public Guid? RegenerateMessageId { get; init; }
 
     public Guid? RetryUserMessageId { get; init; }
+
+    public Guid? BranchLeafId { get; init; }
 }

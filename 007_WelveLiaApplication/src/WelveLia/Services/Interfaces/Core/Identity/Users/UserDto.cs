@@ -7,6 +7,8 @@ public record UserDto(Guid Id, UserCategory? Category, string Role)
     /// <summary>
     /// Fixes the role string to "Admin" alongside the Admin category.
     /// </summary>
+    public UserDto() : this(Guid.Empty, null, "") { }
+
     public static UserDto CreateAdminUser(Guid adminId) => new UserDto(adminId, UserCategory.Admin, "Admin");
     /// <summary>
     /// From the token's claims: NameIdentifier (Guid.Empty when absent, as for a ticket user) and the

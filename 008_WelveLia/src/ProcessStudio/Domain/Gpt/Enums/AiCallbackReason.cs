@@ -1,0 +1,9 @@
+namespace WelveLia.Domain.Gpt.Enums
+{
+    public enum AiCallbackReason
+    {
+        InvalidRequest,
+        Success,
+        ProcessingError
+    }
+}

@@ -23,4 +23,7 @@ public sealed record ToolCallBlock : AiBlock
 
     /// <summary>Wall-clock duration in milliseconds, populated on completion.</summary>
     public long? DurationMs { get; init; }
+
+    /// <summary>Extra values attached after the call, e.g. the applied "operation".</summary>
+    public Dictionary<string, object?> Payload { get; init; } = new();
 }

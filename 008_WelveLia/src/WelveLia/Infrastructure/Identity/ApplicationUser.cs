@@ -43,6 +43,9 @@ public class ApplicationUser : IdentityUser
     {
     }
 
+    /// <summary>DisplayName, or the user name when it is empty.</summary>
+    public string GetDisplayName() => string.IsNullOrEmpty(DisplayName) ? UserName : DisplayName;
+
     public ApplicationUser()
     {
     }

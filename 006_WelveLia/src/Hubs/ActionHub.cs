@@ -12,6 +12,7 @@ using WelveLia.Application.Interfaces.Core.Security;
 using WelveLia.Common;
 using WelveLia.Domain.ProcessModeling.Interfaces;
 using WelveLia.Infrastructure.Persistence.Context;
+using WelveLia.Infrastructure.HotLayer;
 using WelveLia.ViewModels.ActionHub;
 using WelveLia.ViewModels.Intelligence;
 

@@ -17,6 +17,7 @@ namespace WelveLia.Application.DTOs.Intelligence;
 [JsonDerivedType(typeof(ComparisonBlock), "comparison")]
 [JsonDerivedType(typeof(ToolCallBlock), "toolCall")]
 [JsonDerivedType(typeof(ProcessMapBlock), "processMap")]
+[JsonDerivedType(typeof(MapGenerationBlock), "mapGeneration")]
 public abstract record AiBlock
 {
     /// <summary>Text for the model only; removed before the block goes to the UI.</summary>

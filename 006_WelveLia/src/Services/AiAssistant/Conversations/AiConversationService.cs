@@ -7,7 +7,7 @@ using System.Text.Json;
 
 namespace WelveLia.Services.AiAssistant.Conversations;
 
-public sealed class AiConversationService
+public sealed partial class AiConversationService
 {
     private const string InitMessage = "__init__";
     /// <summary>
@@ -112,6 +112,7 @@ public sealed class AiConversationService
         var session = await db.AiSessions.SingleOrDefaultAsync(item => item.Id == sessionId, ct);
         // An answer for a missing session is dropped without error.
         if (session is null) return;
+        PendingTurns.TryRemove(sessionId, out _);
 
         db.AiSessionMessages.Add(new AiSessionMessage
         {

@@ -10,4 +10,8 @@ public sealed record AiConversationTurn(
     Guid? LeafId,
     Guid? ParentLeafId = null,
     bool HasNewQuestion = false,
-    Guid? ExpectedActiveLeafId = null);
+    Guid? ExpectedActiveLeafId = null)
+{
+    /// <summary>The leaf the answer hangs under: the turn's question.</summary>
+    public Guid? BranchLeafId => LeafId;
+}

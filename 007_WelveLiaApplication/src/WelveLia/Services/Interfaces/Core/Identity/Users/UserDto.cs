@@ -9,6 +9,9 @@ public record UserDto(Guid Id, UserCategory? Category, string Role)
     /// </summary>
     public UserDto() : this(Guid.Empty, null, "") { }
 
+    /// <summary>From a stored user: its id only; the roles live in another table.</summary>
+    public UserDto(WelveLia.Infrastructure.Identity.ApplicationUser user) : this(Guid.Parse(user.Id), null, "") { }
+
     public static UserDto CreateAdminUser(Guid adminId) => new UserDto(adminId, UserCategory.Admin, "Admin");
     /// <summary>
     /// From the token's claims: NameIdentifier (Guid.Empty when absent, as for a ticket user) and the

@@ -528,9 +528,15 @@ internal partial class AiDbContextModelSnapshot : ModelSnapshot
                 b.Property<DateTime>("CreatedAt")
                     .HasColumnType("timestamp with time zone");
 
+                b.Property<DateTime?>("ExpiresAt")
+                    .HasColumnType("timestamp with time zone");
+
                 b.Property<string>("FindingKey")
                     .HasMaxLength(200)
                     .HasColumnType("character varying(200)");
+
+                b.Property<int>("TimesApplied")
+                    .HasColumnType("integer");
 
                 b.Property<Guid>("OwnerUserId")
                     .HasColumnType("uuid");

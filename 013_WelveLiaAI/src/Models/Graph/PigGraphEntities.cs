@@ -92,6 +92,8 @@ public class InsightSuppressionRule
     public Guid OwnerUserId { get; set; }
     public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
     public DateTime UpdatedAt { get; set; } = DateTime.UtcNow;
+    public DateTime? ExpiresAt { get; set; }
+    public int TimesApplied { get; set; }
 }
 
 /// <summary>A webhook, e-mail or chat channel that alerts of one business process go to.</summary>

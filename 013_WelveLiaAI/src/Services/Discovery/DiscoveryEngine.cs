@@ -515,6 +515,8 @@ public sealed class DiscoveryEngine : IDiscoveryLauncher
                 DiscoveryModuleStatus.Running,
                 startedAt,
                 null,
+                null,
+                null,
                 null);
             try
             {
@@ -559,7 +561,8 @@ public sealed class DiscoveryEngine : IDiscoveryLauncher
                     startedAt,
                     failedAt,
                     (long)(failedAt - startedAt).TotalMilliseconds,
-                    ex.Message);
+                    ex.Message,
+                    null);
                 // Failed is set before the completion write, so the row records it and the result
                 // snapshots are skipped; those are written only for Completed.
                 context.Status = DiscoveryStatus.Failed;
@@ -728,7 +731,7 @@ public sealed class DiscoveryEngine : IDiscoveryLauncher
         {
             MessageId = Guid.NewGuid().ToString(),
             SessionId = context.Id.ToString(),
-            Surface = AiSurface.Panel,
+            Surface = AiSurface.Alert,
             Priority = AiPriority.High,
             Blocks = blocks,
             Context = new AiMessageContext
@@ -831,7 +834,8 @@ public sealed class DiscoveryEngine : IDiscoveryLauncher
             // string.
             var reached = DiscoveryMilestones.Reached(
                 context.ModuleResults.Values,
-                context.Status.ToString());
+                context.Status.ToString(),
+                context.CompletedAt);
 
             var newlyReached = reached
                 .Where(item => !context.ReachedMilestones.Contains(item.Key))
@@ -1003,7 +1007,7 @@ public sealed class DiscoveryEngine : IDiscoveryLauncher
                         // Нормальные кейсы не сохраняются — в снимок попадают только отклонения.
                         var unexpected = completeness with
                         {
-                            Cases = completeness.Cases.Where(caseItem => caseItem.Kind != CaseCompletenessKind.Normal).ToList()
+                            Cases = completeness.Cases.Where(caseItem => caseItem.Kind != TraceCompletenessKind.Complete).ToList()
                         };
                         // Example: 100 cases with 3 that are not Normal store 3. The data span
                         // still comes from the full report.

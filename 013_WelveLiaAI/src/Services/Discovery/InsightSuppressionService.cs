@@ -103,7 +103,7 @@ public sealed class InsightSuppressionService : IInsightSuppressionService
         }
 
         // A user id that is not a Guid falls back to the AI system actor.
-        var ownerId = Guid.TryParse(userId, out var parsed) ? parsed : Models.Audit.SystemActorIds.AiSystem;
+        var ownerId = Guid.TryParse(userId, out var parsed) ? parsed : WelveLia.AI.Models.Audit.SystemActorIds.AiSystem;
         _dbContext.InsightSuppressionRules.Add(new InsightSuppressionRule
         {
             BusinessProcessId = businessProcessId,
@@ -200,7 +200,7 @@ public sealed class InsightSuppressionService : IInsightSuppressionService
                 Reason = DismissReason.NotInteresting,
                 Source = RuleSource.AiGenerated,
                 Status = RuleStatus.Paused,
-                OwnerUserId = Models.Audit.SystemActorIds.AiSystem
+                OwnerUserId = WelveLia.AI.Models.Audit.SystemActorIds.AiSystem
             });
             created++;
         }

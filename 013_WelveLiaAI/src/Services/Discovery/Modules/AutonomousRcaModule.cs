@@ -168,8 +168,8 @@ public sealed class AutonomousRcaModule : IDiscoveryModule
                 // evidence and no agent runs, while one seen 7 h ago is investigated again.
                 narrations.Add(new FindingNarration(
                     findingKey, "RootCause", "Critical", existing.Title, existing.Description,
-                    Recommendation: null, ImpactAssessment: null, EvidenceJson: existing.EvidenceJson,
-                    LlmConfidence: null));
+                    Recommendations: null, EvidenceJson: existing.EvidenceJson,
+                    Confidence: null));
 
                 continue;
             }

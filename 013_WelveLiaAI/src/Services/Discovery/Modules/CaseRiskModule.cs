@@ -164,12 +164,12 @@ public sealed class CaseRiskModule(
         // AUC классификатора нарушения SLA показываем, только когда гейт классификатора
         // провалидирован на отложенном сплите.
         return new ModelQuality(
-            ActiveRemainingModel: remaining.ActiveModel,
-            MlMae: remainingMae,
-            BaselineMae: remaining.BaselineMae,
-            ActiveBreachModel: breach.Validated ? breach.ActiveModel : null,
-            MlAuc: breach.Validated ? ResolveBreachAuc(breach) : null,
-            BaselineAuc: breach.Validated ? breach.BaselineAuc : null,
+            RemainingModel: remaining.ActiveModel,
+            RemainingMaeHours: remainingMae,
+            RemainingBaselineMaeHours: remaining.BaselineMae,
+            BreachModel: breach.Validated ? breach.ActiveModel : null!,
+            BreachAuc: breach.Validated ? ResolveBreachAuc(breach) : null,
+            BreachBaselineAuc: breach.Validated ? breach.BaselineAuc : null,
             ValidationCases: remaining.ValidationCases);
     }
 

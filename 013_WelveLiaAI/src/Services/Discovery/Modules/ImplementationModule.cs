@@ -88,7 +88,7 @@ public sealed class ImplementationModule(
             };
 
             var result = await llmService.CompleteStructured<ActionResponseWrapper>(
-                userPrompt, systemPrompt, history: null, responseFormat, cancellationToken);
+                userPrompt, systemPrompt, schema: null, responseFormat, cancellationToken);
 
             // A null result is treated the same as an answer with no actions.
             actionDtos = result?.Actions ?? [];

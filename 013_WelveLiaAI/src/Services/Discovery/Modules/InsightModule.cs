@@ -137,7 +137,7 @@ public sealed class InsightModule : IDiscoveryModule
             };
 
             var structured = await _llmService.CompleteStructured<InsightResponseWrapper>(
-                prompt, systemMessage, model: null, schemaSpec, cancellationToken);
+                prompt, systemMessage, schema: null, schemaSpec, cancellationToken);
             // A null structured result and a missing insights array both end in the empty branch
             // below.
             var response = structured?.Insights;
@@ -166,15 +166,13 @@ public sealed class InsightModule : IDiscoveryModule
                     : "Info";
                 var relatedEntity = FindingKeys.Canonicalize(dto.RelatedEntity, nodeIndex);
                 narrations.Add(new FindingNarration(
-                    Key: FindingKeys.Compute(category, relatedEntity),
+                    FindingKey: FindingKeys.Compute(category, relatedEntity),
                     Category: category,
                     Severity: severity,
                     Title: Truncate(dto.Title, 256),
                     Description: dto.Description,
-                    RecommendationsJson: InsightRecommendations.Serialize(dto.Recommendations),
-                    RelatedEntity: relatedEntity,
-                    FamilyKey: null,
-                    ProofValue: null));
+                    Recommendations: InsightRecommendations.Serialize(dto.Recommendations),
+                    RelatedEntityId: relatedEntity));
             }
 
             // The delegate repeats the canonicalize-then-compute composition used for the new

@@ -58,19 +58,17 @@ public sealed class PeopleInsightModule : IDiscoveryModule
             var query = new PeopleGraphQuery(
                 From: DateTime.UnixEpoch,
                 To: DateTime.UtcNow.AddDays(1),
-                ProcessIdFilter: null,
-                Aggregation: GraphAggregationLevel.People,
+                SourceSystems: [],
+                Level: GraphAggregationLevel.People,
                 Metrics: [GraphMetric.Handover, GraphMetric.WorkingTogether, GraphMetric.Sod],
-                IncludeNonApproved: false,
-                IncludeIsolated: false,
-                TeamIdFilter: null,
-                ProcessMapIdFilter: null);
+                IncludeUnresolved: false,
+                Anonymize: false);
 
             var graph = await _socialNetworkService.BuildPeopleGraphAsync(context.BusinessProcessId, query, cancellationToken);
             var findings = BuildFindings(graph, _options.InsightThresholds);
 
             var result = await _findingLifecycle.UpsertAsync(
-                mapId, context.Id, context.ProcessName, findingSource: "PeopleGraph", findings, cancellationToken, perspective: "People");
+                mapId, context.Id, context.ProcessName, source: "PeopleGraph", findings, cancellationToken);
             _logger.LogInformation("People-инсайты для ProcessMap {MapId}: {Added} новых, {Updated} обновлено, {Resolved} разрешено",
                 mapId, result.Added, result.Updated, result.Resolved);
         }
@@ -142,14 +140,14 @@ public sealed class PeopleInsightModule : IDiscoveryModule
             .OrderByDescending(pair => pair.Combined)
             .Take(thresholds.MaxHandoverFindings)
             .Select(pair => new FindingNarration(
-                FindingKeys: FindingKeys.Compute("ResourceInteraction", pair.A + "|" + pair.B),
-                Type: "ResourceInteraction",
+                FindingKey: FindingKeys.Compute("ResourceInteraction", pair.A + "|" + pair.B),
+                Category: "ResourceInteraction",
                 Severity: "Info",
                 Title: $"Интенсивный обмен задачами: {nameOf(pair.A)} ↔ {nameOf(pair.B)}",
-                Explanation: $"Между {nameOf(pair.A)} и {nameOf(pair.B)} наблюдается высокая интенсивность обмена задачами " +
+                Description: $"Между {nameOf(pair.A)} и {nameOf(pair.B)} наблюдается высокая интенсивность обмена задачами " +
                              $"({pair.Ab} и {pair.Ba} передач), что может указывать на тесную связку или избыточное согласование.",
                 Recommendations: InsightRecommendations.Serialize(["Проверить, не является ли такая интенсивность признаком дублирования функций или лишних итераций согласования."]),
-                Anchor: PairAnchor(pair.A, pair.B)))
+                RelatedEntityId: PairAnchor(pair.A, pair.B)))
             .ToList();
     }
 
@@ -170,14 +168,14 @@ public sealed class PeopleInsightModule : IDiscoveryModule
             .Take(thresholds.MaxSodFindings);
 
         return groups.Select(entry => new FindingNarration(
-                FindingKeys: FindingKeys.Compute("SegregationOfDuties", $"{entry.Key.PerformerKey}|{entry.Key.Second}|{entry.Key.Third}"),
-                Type: "SegregationOfDuties",
+                FindingKey: FindingKeys.Compute("SegregationOfDuties", $"{entry.Key.PerformerKey}|{entry.Key.Second}|{entry.Key.Third}"),
+                Category: "SegregationOfDuties",
                 Severity: "Warning",
                 Title: $"Разделение полномочий: {nameOf(entry.Key.PerformerKey)}",
-                Explanation: $"{nameOf(entry.Key.PerformerKey)} выполнял несовместимые действия «{entry.Key.Second}» и «{entry.Key.Third}» " +
+                Description: $"{nameOf(entry.Key.PerformerKey)} выполнял несовместимые действия «{entry.Key.Second}» и «{entry.Key.Third}» " +
                              $"в {entry.Count} кейс(ах) — возможное нарушение разделения полномочий (SoD).",
                 Recommendations: InsightRecommendations.Serialize(["Проверить допустимость совмещения этих обязанностей; при необходимости развести их между разными ролями."]),
-                Anchor: NodeAnchor(entry.Key.PerformerKey)))
+                RelatedEntityId: NodeAnchor(entry.Key.PerformerKey)))
             .ToList();
     }
 
@@ -196,13 +194,13 @@ public sealed class PeopleInsightModule : IDiscoveryModule
             {
                 var (keyA, keyB) = OrderedPair(edge.PerformerKeyA, edge.PerformerKeyB);
                 return new FindingNarration(
-                    FindingKeys: FindingKeys.Compute("Collaboration", keyA + "|" + keyB),
-                    Type: "Collaboration",
+                    FindingKey: FindingKeys.Compute("Collaboration", keyA + "|" + keyB),
+                    Category: "Collaboration",
                     Severity: "Info",
                     Title: $"Тесная совместная работа: {nameOf(keyA)} ↔ {nameOf(keyB)}",
-                    Explanation: $"{nameOf(keyA)} и {nameOf(keyB)} совместно участвовали в {edge.SharedCaseCount} кейсах.",
+                    Description: $"{nameOf(keyA)} и {nameOf(keyB)} совместно участвовали в {edge.SharedCaseCount} кейсах.",
                     Recommendations: InsightRecommendations.Serialize(["Оценить, оправдано ли постоянное парное участие, или часть кейсов можно вести самостоятельно."]),
-                    Anchor: PairAnchor(keyA, keyB));
+                    RelatedEntityId: PairAnchor(keyA, keyB));
             })
             .ToList();
     }

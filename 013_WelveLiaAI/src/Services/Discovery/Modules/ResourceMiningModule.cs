@@ -80,8 +80,8 @@ public sealed class ResourceMiningModule(
             if (profiles.TryGetValue(employeeId, out var summary))
             {
                 entries.Add(new ResourceIdentityEntry(
-                    RawResource: resource,
-                    EmployeeId: employeeId,
+                    Resource: resource,
+                    EmployeeRowId: employeeId,
                     DisplayName: summary.DisplayName,
                     Position: summary.Position,
                     Department: summary.Department));

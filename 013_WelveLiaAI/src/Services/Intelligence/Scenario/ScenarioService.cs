@@ -157,7 +157,7 @@ public sealed class ScenarioService(IDfgEnrichmentService enrichment) : IScenari
             affected.Count,
             narrative,
             evidence,
-            ScenarioTransformed: scenarioTraces);
+            ProjectedTraces: scenarioTraces);
     }
 
     /// <summary>
@@ -321,9 +321,9 @@ public sealed class ScenarioService(IDfgEnrichmentService enrichment) : IScenari
         return new ScenarioReliability(
             Sufficient: true,
             Stable: stable,
-            SplitMedianLeadBefore: before,
-            SplitMedianLeadAfter: after,
-            Drift: Math.Round(drift, 4),
+            LeadMedianBeforeHours: before,
+            LeadMedianAfterHours: after,
+            DriftPercent: Math.Round(drift, 4),
             Note: note);
     }
 

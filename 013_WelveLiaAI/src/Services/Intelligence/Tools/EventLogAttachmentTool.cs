@@ -272,7 +272,7 @@ public sealed class EventLogAttachmentTool
         // 2. RESOURCE ACCESS: BusinessProcess Editor — без этого файлы можно загрузить
         //    в чужие BP через LLM-prompt injection (defense-in-depth).
         var userDto = _sessionUserContext.ToUserDto()
-                      ?? AiSessionUserContext.BuildUserDto(CurrentUserId);
+                      ?? AiSessionUserContext.BuildUserDto(CurrentUserId, null);
         var hasBpAccess = await _accessService.IsResourceAccessible(
             userDto,
             AccessRuleResourceType.BusinessProcess,
@@ -364,13 +364,12 @@ public sealed class EventLogAttachmentTool
                 attachment.FileName,
                 parsedBusinessProcessId,
                 request: new IngestionJobRequest(
-                    AttachmentFileName: attachment.FileName,
+                    FileName: attachment.FileName,
                     Mapping: explicitMapping,
-                    OverwriteExisting: false,
-                    CreateMissingIds: true,
+                    ReplaceExisting: false,
+                    LaunchDiscovery: true,
                     SourceSystemTag: resolvedTag,
-                    ProcessName: resolvedName,
-                    InferSourceSystemTagFromFilename: false),
+                    ProcessName: resolvedName),
                 userId: CurrentUserId,
                 cancellationToken: cancellationToken);
 
@@ -513,7 +512,7 @@ public sealed class EventLogAttachmentTool
             TimestampColumn: parsed.TimestampColumn,
             EndTimestampColumn: string.IsNullOrWhiteSpace(parsed.EndTimestampColumn) ? null : parsed.EndTimestampColumn,
             ResourceColumn: string.IsNullOrWhiteSpace(parsed.ResourceColumn) ? null : parsed.ResourceColumn,
-            ObjectAttributes: null), null);
+            ObjectColumns: null), null);
     }
 
     /// <summary>SniffedColumnsJson: List&lt;string&gt; → IReadOnlyList&lt;string&gt;; пусто → без проверки.</summary>

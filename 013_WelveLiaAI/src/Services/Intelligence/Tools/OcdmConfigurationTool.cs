@@ -665,7 +665,7 @@ public sealed class OcdmConfigurationTool
         {
             matches = await _embeddingResolver.ResolveObjectInstancesAsync(
                 sideA, sideB, threshold,
-                bpId: CurrentBusinessProcessId, cancellationToken);
+                businessProcessId: CurrentBusinessProcessId, cancellationToken);
         }
         else
         {
@@ -690,8 +690,9 @@ public sealed class OcdmConfigurationTool
                 match.IdB,
                 match.TypeA,
                 match.TypeB,
-                Qualifier: "canonical_match",
-                Timestamp: nowUtc)).ToList();
+                RelationType: "canonical_match",
+                ValidFrom: nowUtc,
+                ValidTo: null)).ToList();
 
             // Relations are stored before the result blocks are built. If the insert throws, no
             // summary is returned, even though the matching itself completed.

@@ -188,7 +188,7 @@ public sealed class DfgNarrationService : IDfgNarrationService
 
         // The rate limit is taken only after access is granted, so denied requests do not use the
         // user's quota. A later run/graph mismatch does use one.
-        var userId = user.GetUserId().ToString();
+        var userId = new WelveLia.Services.Interfaces.Core.Identity.Users.UserDto(user).Id.ToString();
         if (!_rateLimiter.TryAcquire(userId))
         {
             return new ExplainElementResult(
@@ -368,7 +368,7 @@ public sealed class DfgNarrationService : IDfgNarrationService
         var granted = await _accessEvaluationService.IsResourceAccessible(
             userDto,
             AccessRuleResourceType.BusinessProcess,
-            AccessRole.View,
+            AccessRole.Reader,
             context.BusinessProcessId.ToString(),
             ct);
 

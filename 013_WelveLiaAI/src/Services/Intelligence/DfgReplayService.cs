@@ -182,7 +182,7 @@ public sealed class DfgReplayService : IDfgReplayService
         // A null refusal always comes with an id, so this cannot throw.
         var businessProcessId = resolvedBusinessProcessId!.Value;
 
-        var userId = user.GetUserId().ToString();
+        var userId = new WelveLia.Services.Interfaces.Core.Identity.Users.UserDto(user).Id.ToString();
         // Slots are counted per user id string. A null lease means the user already holds as many
         // streams as the limiter allows.
         var lease = rateLimiter.TryAcquireStream(userId);
@@ -255,19 +255,19 @@ public sealed class DfgReplayService : IDfgReplayService
                 .Select(pipelineRun => pipelineRun.BusinessProcessId)
                 .FirstOrDefaultAsync(ct);
 
-            if (persistedBusinessProcessId is null)
+            if (persistedBusinessProcessId == Guid.Empty)
                 return (null, "not-found");
 
-            businessProcessId = persistedBusinessProcessId.Value;
+            businessProcessId = persistedBusinessProcessId;
         }
 
         var userDto = new WelveLia.Services.Interfaces.Core.Identity.Users.UserDto(user);
-        // Access is evaluated against the business process id with the Viewer role, not against
+        // Access is evaluated against the business process id with the Reader role, not against
         // the context id.
         var allowed = await accessEvaluationService.IsResourceAccessible(
             userDto,
-            WelveLia.Shared.Enums.AccessRuleResourceType.DiscoveryContext,
-            WelveLia.Shared.Enums.AccessRole.Viewer,
+            WelveLia.Shared.Enums.AccessRuleResourceType.BusinessProcess,
+            WelveLia.Shared.Enums.AccessRole.Reader,
             businessProcessId.ToString(),
             ct);
 
@@ -362,12 +362,12 @@ public sealed class DfgReplayService : IDfgReplayService
     /// and duration are sent as deltas.
     /// </summary>
     private static ReplayTickPayload ToTick(ReplayTransition transition) => new(
-        SourceActivity: transition.SourceActivity,
-        TargetActivity: transition.TargetActivity,
-        TimestampEpochMs: new DateTimeOffset(transition.TimestampUtc, TimeSpan.Zero).ToUnixTimeMilliseconds(),
-        WeightDelta: transition.Weight,
-        DurationDelta: transition.DurationMs,
-        SourceCase: transition.CaseId);
+        Source: transition.SourceActivity,
+        Target: transition.TargetActivity,
+        TimestampMs: new DateTimeOffset(transition.TimestampUtc, TimeSpan.Zero).ToUnixTimeMilliseconds(),
+        Weight: transition.Weight,
+        DurationMs: transition.DurationMs,
+        CaseId: transition.CaseId);
 
     private async Task BroadcastReplayAsync(
         Guid contextId,

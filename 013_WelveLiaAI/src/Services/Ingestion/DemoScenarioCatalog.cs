@@ -57,8 +57,8 @@ public sealed class DemoScenarioCatalog : IDemoScenarioCatalog
         {
             new(
                 Key: "o2c-order-management",
-                Title: "Управление заказами (O2C)",
-                ProcessName: "Управление заказами (Order-to-Cash)",
+                Direction: "Управление заказами (O2C)",
+                Title: "Управление заказами (Order-to-Cash)",
                 Description: "Сквозной цикл «заказ → оплата → отгрузка → доставка» из трёх систем "
                     + "(ERP, WMS, CRM). Объекты Order/Item/Package/Customer/Product/Employee — "
                     + "демонстрация мульти-объектной OCPM-перспективы, конвергенции и "
@@ -66,66 +66,66 @@ public sealed class DemoScenarioCatalog : IDemoScenarioCatalog
                 Journals: new[]
                 {
                     new DemoScenarioJournal(
-                        System: "ERP",
+                        SourceSystemTag: "ERP",
                         FileName: "o2c-erp-order-to-cash.csv",
                         ResourceName: ResourcePrefix + "o2c-erp-order-to-cash.csv",
-                        ExpectedCaseCount: 56),
+                        Events: 56),
                     new DemoScenarioJournal(
-                        System: "WMS",
+                        SourceSystemTag: "WMS",
                         FileName: "o2c-wms-fulfillment.csv",
                         ResourceName: ResourcePrefix + "o2c-wms-fulfillment.csv",
-                        ExpectedCaseCount: 58),
+                        Events: 58),
                     new DemoScenarioJournal(
-                        System: "CRM",
+                        SourceSystemTag: "CRM",
                         FileName: "o2c-crm-customer.csv",
                         ResourceName: ResourcePrefix + "o2c-crm-customer.csv",
-                        ExpectedCaseCount: 29),
+                        Events: 29),
                 },
                 ObjectTypes: new[]
                 {
                     new DemoScenarioObjectType(
-                        Name: "Order",
-                        CaseAttribute: "order_id",
+                        TypeName: "Order",
+                        IdAttribute: "order_id",
                         Category: ObjectTypeCategory.Artifact,
                         IsCaseIdentifier: true,
-                        HasDescription: true),
+                        IsInScope: true),
                     new DemoScenarioObjectType(
-                        Name: "Item",
-                        CaseAttribute: "item_id",
+                        TypeName: "Item",
+                        IdAttribute: "item_id",
                         Category: ObjectTypeCategory.Artifact,
                         IsCaseIdentifier: false,
-                        HasDescription: true),
+                        IsInScope: true),
                     new DemoScenarioObjectType(
-                        Name: "Package",
-                        CaseAttribute: "package_id",
+                        TypeName: "Package",
+                        IdAttribute: "package_id",
                         Category: ObjectTypeCategory.Artifact,
                         IsCaseIdentifier: false,
-                        HasDescription: true),
+                        IsInScope: true),
                     new DemoScenarioObjectType(
-                        Name: "Customer",
-                        CaseAttribute: "customer_id",
+                        TypeName: "Customer",
+                        IdAttribute: "customer_id",
                         Category: ObjectTypeCategory.Participant,
                         IsCaseIdentifier: false,
-                        HasDescription: true),
+                        IsInScope: true),
                     new DemoScenarioObjectType(
-                        Name: "Product",
-                        CaseAttribute: "product_id",
+                        TypeName: "Product",
+                        IdAttribute: "product_id",
                         Category: ObjectTypeCategory.Artifact,
                         IsCaseIdentifier: false,
-                        HasDescription: true),
+                        IsInScope: true),
                     new DemoScenarioObjectType(
-                        Name: "Employee",
-                        CaseAttribute: "employee_id",
+                        TypeName: "Employee",
+                        IdAttribute: "employee_id",
                         Category: ObjectTypeCategory.Organizational,
                         IsCaseIdentifier: false,
-                        HasDescription: true),
+                        IsInScope: true),
                 },
                 IntentMap: BuildO2cIntentMap(),
                 OrgStructure: BuildO2cOrgStructure()),
             new(
                 Key: "mortgage-origination",
-                Title: "Кредитование (ипотека)",
-                ProcessName: "Ипотечный конвейер (Loan Origination)",
+                Direction: "Кредитование (ипотека)",
+                Title: "Ипотечный конвейер (Loan Origination)",
                 Description: "Сквозная выдача ипотеки из пяти систем (CRM, скоринг/БКИ, "
                     + "андеррайтинг/АБС, залоговая служба, казначейство). Объекты "
                     + "Заявка/Заёмщик/Залог/Документ/Оценка/Решение/Транш/Сотрудник — OCPM-конвергенция и "
@@ -134,81 +134,81 @@ public sealed class DemoScenarioCatalog : IDemoScenarioCatalog
                 Journals: new[]
                 {
                     new DemoScenarioJournal(
-                        System: "CRM",
+                        SourceSystemTag: "CRM",
                         FileName: "mortgage-crm-frontoffice.csv",
                         ResourceName: ResourcePrefix + "mortgage-crm-frontoffice.csv",
-                        ExpectedCaseCount: 370),
+                        Events: 370),
                     new DemoScenarioJournal(
-                        System: "Scoring",
+                        SourceSystemTag: "Scoring",
                         FileName: "mortgage-scoring-bki.csv",
                         ResourceName: ResourcePrefix + "mortgage-scoring-bki.csv",
-                        ExpectedCaseCount: 140),
+                        Events: 140),
                     new DemoScenarioJournal(
-                        System: "Underwriting",
+                        SourceSystemTag: "Underwriting",
                         FileName: "mortgage-underwriting-abs.csv",
                         ResourceName: ResourcePrefix + "mortgage-underwriting-abs.csv",
-                        ExpectedCaseCount: 425),
+                        Events: 425),
                     new DemoScenarioJournal(
-                        System: "Collateral",
+                        SourceSystemTag: "Collateral",
                         FileName: "mortgage-collateral.csv",
                         ResourceName: ResourcePrefix + "mortgage-collateral.csv",
-                        ExpectedCaseCount: 166),
+                        Events: 166),
                     new DemoScenarioJournal(
-                        System: "Treasury",
+                        SourceSystemTag: "Treasury",
                         FileName: "mortgage-treasury.csv",
                         ResourceName: ResourcePrefix + "mortgage-treasury.csv",
-                        ExpectedCaseCount: 173),
+                        Events: 173),
                 },
                 ObjectTypes: new[]
                 {
                     new DemoScenarioObjectType(
-                        Name: "Заявка",
-                        CaseAttribute: "application_id",
+                        TypeName: "Заявка",
+                        IdAttribute: "application_id",
                         Category: ObjectTypeCategory.Artifact,
                         IsCaseIdentifier: true,
-                        HasDescription: true),
+                        IsInScope: true),
                     new DemoScenarioObjectType(
-                        Name: "Заёмщик",
-                        CaseAttribute: "borrower_id",
+                        TypeName: "Заёмщик",
+                        IdAttribute: "borrower_id",
                         Category: ObjectTypeCategory.Participant,
                         IsCaseIdentifier: false,
-                        HasDescription: true),
+                        IsInScope: true),
                     new DemoScenarioObjectType(
-                        Name: "Залог",
-                        CaseAttribute: "collateral_id",
+                        TypeName: "Залог",
+                        IdAttribute: "collateral_id",
                         Category: ObjectTypeCategory.Artifact,
                         IsCaseIdentifier: false,
-                        HasDescription: true),
+                        IsInScope: true),
                     new DemoScenarioObjectType(
-                        Name: "Документ",
-                        CaseAttribute: "document_id",
+                        TypeName: "Документ",
+                        IdAttribute: "document_id",
                         Category: ObjectTypeCategory.Artifact,
                         IsCaseIdentifier: false,
-                        HasDescription: true),
+                        IsInScope: true),
                     new DemoScenarioObjectType(
-                        Name: "Оценка",
-                        CaseAttribute: "appraisal_id",
+                        TypeName: "Оценка",
+                        IdAttribute: "appraisal_id",
                         Category: ObjectTypeCategory.Artifact,
                         IsCaseIdentifier: false,
-                        HasDescription: true),
+                        IsInScope: true),
                     new DemoScenarioObjectType(
-                        Name: "Решение",
-                        CaseAttribute: "decision_id",
+                        TypeName: "Решение",
+                        IdAttribute: "decision_id",
                         Category: ObjectTypeCategory.Artifact,
                         IsCaseIdentifier: false,
-                        HasDescription: true),
+                        IsInScope: true),
                     new DemoScenarioObjectType(
-                        Name: "Транш",
-                        CaseAttribute: "disbursement_id",
+                        TypeName: "Транш",
+                        IdAttribute: "disbursement_id",
                         Category: ObjectTypeCategory.Artifact,
                         IsCaseIdentifier: false,
-                        HasDescription: true),
+                        IsInScope: true),
                     new DemoScenarioObjectType(
-                        Name: "Сотрудник",
-                        CaseAttribute: "employee_id",
+                        TypeName: "Сотрудник",
+                        IdAttribute: "employee_id",
                         Category: ObjectTypeCategory.Organizational,
                         IsCaseIdentifier: false,
-                        HasDescription: true),
+                        IsInScope: true),
                 },
                 IntentMap: BuildMortgageIntentMap(),
                 OrgStructure: BuildMortgageOrgStructure()),
@@ -235,10 +235,10 @@ public sealed class DemoScenarioCatalog : IDemoScenarioCatalog
         // because flows refer to them.
         var nodes = new List<BpmnGraphNode>
         {
-            new("start", BpmnNodeType.Start, ""),
+            new("start", BpmnNodeType.StartEvent, ""),
             new("create", BpmnNodeType.Task, "Создать заказ"),
             new("credit", BpmnNodeType.Task, "Проверить кредит"),
-            new("gw_credit", BpmnNodeType.XorGateway, ""),
+            new("gw_credit", BpmnNodeType.ExclusiveGateway, ""),
             new("confirm", BpmnNodeType.Task, "Подтвердить заказ"),
             new("crm_confirm", BpmnNodeType.Task, "Отправить подтверждение заказа"),
             new("invoice", BpmnNodeType.Task, "Сформировать счёт"),
@@ -249,8 +249,8 @@ public sealed class DemoScenarioCatalog : IDemoScenarioCatalog
             new("deliver", BpmnNodeType.Task, "Доставить упаковку"),
             new("review", BpmnNodeType.Task, "Запросить отзыв"),
             new("reject", BpmnNodeType.Task, "Отклонить заказ"),
-            new("gw_merge", BpmnNodeType.XorGateway, ""),
-            new("end", BpmnNodeType.End, ""),
+            new("gw_merge", BpmnNodeType.ExclusiveGateway, ""),
+            new("end", BpmnNodeType.EndEvent, ""),
         };
 
         // gw_credit splits into the confirm path and the reject path. Both rejoin at gw_merge, so
@@ -276,7 +276,7 @@ public sealed class DemoScenarioCatalog : IDemoScenarioCatalog
         };
 
         return new DemoIntentMap(
-            Label: "Эталон O2C (Order-to-Cash)",
+            Title: "Эталон O2C (Order-to-Cash)",
             Graph: new BpmnGraph(nodes, flows));
     }
 
@@ -291,7 +291,7 @@ public sealed class DemoScenarioCatalog : IDemoScenarioCatalog
         // character, including "ё".
         var nodes = new List<BpmnGraphNode>
         {
-            new("start", BpmnNodeType.Start, ""),
+            new("start", BpmnNodeType.StartEvent, ""),
             new("intake", BpmnNodeType.Task, "Принять заявку"),
             new("register_borrower", BpmnNodeType.Task, "Зарегистрировать заёмщика"),
             new("request_docs", BpmnNodeType.Task, "Запросить документы"),
@@ -304,7 +304,7 @@ public sealed class DemoScenarioCatalog : IDemoScenarioCatalog
             new("appraise", BpmnNodeType.Task, "Оценить залог"),
             new("underwrite", BpmnNodeType.Task, "Провести андеррайтинг"),
             new("decision", BpmnNodeType.Task, "Принять кредитное решение"),
-            new("gw_decision", BpmnNodeType.XorGateway, ""),
+            new("gw_decision", BpmnNodeType.ExclusiveGateway, ""),
             new("approve_limit", BpmnNodeType.Task, "Одобрить лимит"),
             new("insurance", BpmnNodeType.Task, "Оформить страхование"),
             new("contract", BpmnNodeType.Task, "Подготовить договор"),
@@ -313,9 +313,9 @@ public sealed class DemoScenarioCatalog : IDemoScenarioCatalog
             new("disburse", BpmnNodeType.Task, "Выдать транш"),
             new("confirm_disburse", BpmnNodeType.Task, "Подтвердить выдачу"),
             new("reject", BpmnNodeType.Task, "Отказать в кредите"),
-            new("gw_merge", BpmnNodeType.XorGateway, ""),
+            new("gw_merge", BpmnNodeType.ExclusiveGateway, ""),
             new("notify", BpmnNodeType.Task, "Уведомить о решении"),
-            new("end", BpmnNodeType.End, ""),
+            new("end", BpmnNodeType.EndEvent, ""),
         };
 
         // The only choice is at gw_decision (approve_limit or reject). Both branches join at
@@ -350,7 +350,7 @@ public sealed class DemoScenarioCatalog : IDemoScenarioCatalog
         };
 
         return new DemoIntentMap(
-            Label: "Эталон ипотечного конвейера",
+            Title: "Эталон ипотечного конвейера",
             Graph: new BpmnGraph(nodes, flows));
     }
 
@@ -555,8 +555,8 @@ public sealed class DemoScenarioCatalog : IDemoScenarioCatalog
     private static void ValidateIntentMap(string scenarioKey, DemoIntentMap intentMap)
     {
         var nodes = intentMap.Graph.Nodes;
-        var startCount = nodes.Count(node => node.Type == BpmnNodeType.Start);
-        var endCount = nodes.Count(node => node.Type == BpmnNodeType.End);
+        var startCount = nodes.Count(node => node.Type == BpmnNodeType.StartEvent);
+        var endCount = nodes.Count(node => node.Type == BpmnNodeType.EndEvent);
 
         // Exactly one start is required. Zero or several starts both throw, and the count found is
         // reported.

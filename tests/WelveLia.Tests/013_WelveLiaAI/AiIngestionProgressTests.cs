@@ -94,7 +94,7 @@ public class AiIngestionProgressTests
     }
 
     /// <summary>Creates only the named AI tables (the full schema needs pgvector) in a fresh database.</summary>
-    static async Task WithAiTables(Type[] entities, Func<AiDbContext, Task> test)
+    internal static async Task WithAiTables(Type[] entities, Func<AiDbContext, Task> test)
     {
         var cs = Environment.GetEnvironmentVariable("WELVELIA_TEST_PG");
         if (cs is null) return;

@@ -22,11 +22,11 @@ public class AiPersistenceTests
     public void Migrations_ChainToTheModel()
     {
         using var ai = Context();
-        Assert.Equal(14, ai.Database.GetMigrations().Count());
+        Assert.Equal(15, ai.Database.GetMigrations().Count());
         Assert.False(ai.Database.HasPendingModelChanges());
         var script = ai.GetService<IMigrator>().GenerateScript();
         Assert.Contains("CREATE EXTENSION IF NOT EXISTS vector", script);
-        Assert.Contains("20261112103000_ExpandSourceSystemLength", script);
+        Assert.Contains("20261201000000_AddSuppressionRuleExpiryAndUsage", script);
     }
 
     // Where the server has pgvector the migrations take an empty database to the model; elsewhere skipped.

@@ -27,7 +27,7 @@ public static class PermissionKeysHelper
         return options;
     }
 
-    public static CreatePermission GetPermissionObject(string permissionKey)
+    public static CreatePermission GetPermissionObject(this string permissionKey)
     {
         // Parts are split on every dot, so a part that contains a dot changes the segment count
         // and shifts or rejects the key.

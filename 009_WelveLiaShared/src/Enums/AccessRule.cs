@@ -84,7 +84,21 @@ public enum AccessRuleResourceType
     DataSet = Catalogs,
     PropertyTemplate = PropertyTemplates,
     TaskRecorderProject = TaskRecorderProjects,
-    BusinessProcess = BusinessProcesses
+    BusinessProcess = BusinessProcesses,
+    // Types the access-rule services name; explicit values, as the aliases above reset the count.
+    OrgStructure = 10,
+    Space_AnalyticHierarchy = 11,
+    Space_Story = 12,
+    Space_StoryStep = 13,
+    Space_FormalizedDescription = 14,
+    Space_Slider = 15,
+    Space_Metric = 16,
+    DynamicTable = 17,
+    Script = 18,
+    DiagramV1 = 19,
+    Action = 20,
+    ActionV2 = 21,
+    Interface = 22
 }
 
 /// <summary>
@@ -126,7 +140,10 @@ public enum AccessRole
     // The role map commands need: they edit the map.
     Manager = Editor,
     Writer = Editor,
-    Owner = FullAccess
+    Owner = FullAccess,
+    // Bits outside FullAccess: sharing a resource and embedding it.
+    Share = 16,
+    Embed = 32
 }
 
 /// <summary>

@@ -1,4 +1,5 @@
 using System.Security.Claims;
+using WelveLia.Shared.Enums;
 
 namespace WelveLia.Shared.Helpers;
 
@@ -11,4 +12,8 @@ public static class TicketUserHelper
     public const string TicketUserName = "TicketUser";
 
     public static bool IsTicketUser(ClaimsPrincipal user) => user.Identity?.Name == TicketUserName;
+
+    /// <summary>A ticket opens maps for reading only.</summary>
+    public static bool IsResourceAccessible(AccessRuleResourceType resourceType, AccessRole role) =>
+        resourceType == AccessRuleResourceType.Map && AccessRole.Reader.HasFlag(role);
 }

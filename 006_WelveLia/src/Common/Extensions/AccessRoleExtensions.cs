@@ -9,22 +9,22 @@ public static class AccessRoleExtensions
     {
         // HasFlag with a combined value needs both bits set. Update is tested before Share, so a
         // role with View, Update and Share yields only View and Update.
-        if (role.HasFlag(AccessRole.View | AccessRole.Update))
+        if (role.HasFlag(AccessRole.Reader | AccessRole.Editor))
         {
-            return [AccessRole.View.GetEnumDescriptionOrName(),
-                AccessRole.Update.GetEnumDescriptionOrName()];
+            return [AccessRole.Reader.GetEnumDescriptionOrName(),
+                AccessRole.Editor.GetEnumDescriptionOrName()];
         }
         
-        if (role.HasFlag(AccessRole.View | AccessRole.Share))
+        if (role.HasFlag(AccessRole.Reader | AccessRole.Share))
         {
-            return [AccessRole.View.GetEnumDescriptionOrName(),
+            return [AccessRole.Reader.GetEnumDescriptionOrName(),
                 AccessRole.Share.GetEnumDescriptionOrName()];
         }
         
         // Without View, no modifiers are returned, even if Update or Share are set.
-        if (role.HasFlag(AccessRole.View))
+        if (role.HasFlag(AccessRole.Reader))
         {
-            return [AccessRole.View.GetEnumDescriptionOrName()];
+            return [AccessRole.Reader.GetEnumDescriptionOrName()];
         }
         
         return [];

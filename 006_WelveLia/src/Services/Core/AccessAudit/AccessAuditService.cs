@@ -178,7 +178,7 @@ public class AccessAuditService(
                     user.Id.ToString(),
                     resourceType,
                     resourceIds,
-                    resourceType == AccessRuleResourceType.Maps,
+                    resourceType == AccessRuleResourceType.Map,
                     cancellationToken);
 
                 // A resource is listed when shares or access rules grant it. Its role is the
@@ -188,7 +188,7 @@ public class AccessAuditService(
                         allowedResourcesIdWithRoleByAccessRules.ContainsKey(p))
                     .Select(p =>
                     {
-                        var combinedRole = AccessRole.None;
+                        var combinedRole = default(AccessRole);
 
                         if (allowedResourcesIdWithRoleByShares.TryGetValue(p, out var shareRole))
                         {
@@ -251,20 +251,20 @@ public class AccessAuditService(
     {
         return resourceType switch
         {
-            AccessRuleResourceType.Datasets => _dbContext.DataSets.Select(p => p.Id.ToString()),
+            AccessRuleResourceType.DataSet => _dbContext.DataSets.Select(p => p.Id.ToString()),
             AccessRuleResourceType.PropertyTemplates => _dbContext.PropertyTemplates.Select(p => p.Id.ToString()),
-            AccessRuleResourceType.Maps => _dbContext.AnalyticHierarchies.Select(p => p.MapId.ToString())
+            AccessRuleResourceType.Map => _dbContext.AnalyticHierarchies.Select(p => p.MapId.ToString())
                 .Union(_dbContext.ProductHierarchies.Select(p => p.MapId.ToString()))
                 .Distinct(),
             AccessRuleResourceType.TaskRecorderProjects => _dbContext.TaskRecorderProjects.Select(p => p.Id.ToString()),
-            AccessRuleResourceType.TaskRecorderSeries => _dbContext.TaskRecordSeriesList.Select(p => p.Id.ToString()),
-            AccessRuleResourceType.BusinessProcessDiagrams => _aiDbContext.BusinessProcesses
+            AccessRuleResourceType.TaskRecordSeries => _dbContext.TaskRecordSeriesList.Select(p => p.Id.ToString()),
+            AccessRuleResourceType.BusinessProcesses => _aiDbContext.BusinessProcesses
                 .IgnoreQueryFilters()
                 .Select(businessProcess => businessProcess.Id.ToString()),
-            AccessRuleResourceType.TaskRecorderRecords => _dbContext.TaskRecorders.Where(p => p.Department != null && p.Department != "").Select(p => p.Department)
+            AccessRuleResourceType.Departments => _dbContext.TaskRecorders.Where(p => p.Department != null && p.Department != "").Select(p => p.Department)
                 .Distinct()
                 .Union(["NO_DEPARTMENT"]),
-            AccessRuleResourceType.Candidates => _dbContext.AutomationCandidates.Where(p => p.DeletedOn == null).Select(p => p.Id.ToString()),
+            AccessRuleResourceType.AutomationCandidates => _dbContext.AutomationCandidates.Where(p => p.DeletedOn == null).Select(p => p.Id.ToString()),
             _ => throw new NotImplementedException($"Resource type {resourceType} is not implemented"),
         };
     }

@@ -835,26 +835,26 @@ public class AccessEvaluationService : IAccessEvaluationService
     {
         // Each filter is chained lazily and runs once, at the final ToList. The settings are read
         // one after another.
-        var allocationEnabled = await settingsService.IsSettingEnabled(SettingsKey.Allocation);
+        var allocationEnabled = await settingsService.IsSettingEnabled(SettingsKey.allocation);
         if (!allocationEnabled)
         {
             // Substring match, so any key containing the module name anywhere is removed.
             permissions = permissions.Where(p => !p.Contains("allocation"));
         }
 
-        var taskMiningEnabled = await settingsService.IsSettingEnabled(SettingsKey.TaskMiningModule);
+        var taskMiningEnabled = await settingsService.IsSettingEnabled(SettingsKey.taskmonitor);
         if (!taskMiningEnabled)
         {
             permissions = permissions.Where(p => !p.Contains("task-mining"));
         }
 
-        var processAnalyticsEnabled = await settingsService.IsSettingEnabled(SettingsKey.ProcessAnalytics);
+        var processAnalyticsEnabled = await settingsService.IsSettingEnabled(SettingsKey.processmining);
         if (!processAnalyticsEnabled)
         {
             permissions = permissions.Where(p => !p.Contains("process-analytics"));
         }
 
-        var aiEnabled = await settingsService.IsSettingEnabled(SettingsKey.AiModule);
+        var aiEnabled = await settingsService.IsSettingEnabled(SettingsKey.chatAi);
         if (!aiEnabled)
         {
             permissions = permissions.Where(p => !p.Contains("artificial-intelligence"));

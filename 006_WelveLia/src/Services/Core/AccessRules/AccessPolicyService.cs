@@ -201,7 +201,7 @@ public class AccessPolicyService(PSDatabaseContext dbContext) : IAccessPolicySer
         var ruleIdsWhichIncludeUser = await _db.AccessRules
             .AsNoTracking()
             .Where(p => p.Enable
-                        && p.ResourceAccesses.Any(o => o.Type == resourceType))
+                        && p.ResourceAccesses.Any(o => o.AccessRuleResourceType == resourceType))
             .Select(p => new
             {
                 p.Id,
@@ -214,11 +214,10 @@ public class AccessPolicyService(PSDatabaseContext dbContext) : IAccessPolicySer
             .Select(r => r.Id)
             .ToArray();
 
-        // An id linked to several matching rules appears once per rule. Rows with no rule id are
-        // ignored.
-        var availableResourceIds = await _db.AccessRuleResourceIds
+        // An id linked to several matching rules appears once per rule.
+        var availableResourceIds = await _db.AccessRuleResources
             .AsNoTracking()
-            .Where(r => r.AccessRuleById != null && userResourceIds.Contains(r.AccessRuleById.Value))
+            .Where(r => userResourceIds.Contains(r.AccessRuleId))
             .Select(r => r.ResourceId)
             .ToArrayAsync(cancellationToken);
 
@@ -524,7 +523,7 @@ public class AccessPolicyService(PSDatabaseContext dbContext) : IAccessPolicySer
                 : nameof(UserRoleGroupDto.UserName),
             PolicyFilterType.Role => nameof(UserRoleGroupDto.RoleId),
             PolicyFilterType.Group => nameof(UserRoleGroupDto.GroupIds),
-            PolicyFilterType.Recorders => "RecorderGuid",
+            PolicyFilterType.Recorder => "RecorderGuid",
             PolicyFilterType.Department => nameof(UserRoleGroupDto.Department),
             PolicyFilterType.Position => nameof(UserRoleGroupDto.Position),
             _ => throw new NotImplementedException($"Filter type {filterType} is not implemented")
@@ -571,8 +570,8 @@ public class AccessPolicyService(PSDatabaseContext dbContext) : IAccessPolicySer
                 return (
                     Expression.Constant(filterEqualValues),
                     filterField);
-            case PolicyFilterOperator.IsNull:
-            case PolicyFilterOperator.NotIsNull:
+            case PolicyFilterOperator.IsEmpty:
+            case PolicyFilterOperator.IsNotEmpty:
                 return (filterField, null);
         }
 
@@ -609,12 +608,12 @@ public class AccessPolicyService(PSDatabaseContext dbContext) : IAccessPolicySer
             PolicyFilterOperator.Contains => false,
             PolicyFilterOperator.StartsWith => false,
             PolicyFilterOperator.EndsWith => false,
-            PolicyFilterOperator.IsNull => false,
+            PolicyFilterOperator.IsEmpty => false,
             PolicyFilterOperator.NotEquals => true,
             PolicyFilterOperator.NotContains => true,
             PolicyFilterOperator.NotStartsWith => true,
             PolicyFilterOperator.NotEndsWith => true,
-            PolicyFilterOperator.NotIsNull => true,
+            PolicyFilterOperator.IsNotEmpty => true,
             _ => throw new NotImplementedException(
                 $"Filter operator {filterOperator} is not implemented")
         };
@@ -651,9 +650,9 @@ public class AccessPolicyService(PSDatabaseContext dbContext) : IAccessPolicySer
             PolicyFilterOperator.NotEndsWith => typeof(string).GetMethod(
                 nameof(string.EndsWith),
                 [typeof(string)]),
-            PolicyFilterOperator.IsNull => typeof(string).GetMethod(
+            PolicyFilterOperator.IsEmpty => typeof(string).GetMethod(
                 nameof(string.IsNullOrWhiteSpace)),
-            PolicyFilterOperator.NotIsNull => typeof(string).GetMethod(
+            PolicyFilterOperator.IsNotEmpty => typeof(string).GetMethod(
                 nameof(string.IsNullOrWhiteSpace)),
             _ => throw new NotImplementedException(
                 $"Filter operator {filterOperator} is not implemented")

@@ -44,7 +44,7 @@ public sealed class AccessRulesCommandWithAuditService(
 
         await securityAuditService.LogInfo(new SecurityLogArguments<SecurityLoggableAction>
         {
-            Action = SecurityLoggableAction.AccessRule_Create,
+            Action = SecurityLoggableAction.AccessRuleCreated,
             ActionResult = AuditOperationResult.Success,
             Resource = "Access-rule",
             ResourceId = newRuleId.ToString(),
@@ -69,7 +69,7 @@ public sealed class AccessRulesCommandWithAuditService(
         {
             Resource = "Access-rule",
             ResourceId = id.ToString(),
-            Action = SecurityLoggableAction.AccessRule_Destroy,
+            Action = SecurityLoggableAction.AccessRuleRemoved,
             ActionResult = AuditOperationResult.Success,
             Payload = new
             {
@@ -104,7 +104,7 @@ public sealed class AccessRulesCommandWithAuditService(
         {
             await securityAuditService.LogInfo(new SecurityLogArguments<SecurityLoggableAction>
             {
-                Action = SecurityLoggableAction.AccessRule_Update,
+                Action = SecurityLoggableAction.AccessRuleChanged,
                 ActionResult = AuditOperationResult.Success,
                 Resource = "Access-rule",
                 ResourceId = id.ToString(),
@@ -138,7 +138,7 @@ public sealed class AccessRulesCommandWithAuditService(
         {
             await securityAuditService.LogInfo(new SecurityLogArguments<SecurityLoggableAction>
             {
-                Action = SecurityLoggableAction.AccessRule_Update,
+                Action = SecurityLoggableAction.AccessRuleChanged,
                 ActionResult = AuditOperationResult.Success,
                 Resource = "Access-rule",
                 ResourceId = id.ToString(),
@@ -193,8 +193,9 @@ public sealed class AccessRulesCommandWithAuditService(
             difference.Apply(diff);
         }
 
-        foreach (var diff in accessRuleDifferenceDiffs)
+        foreach (var d in accessRuleDifferenceDiffs)
         {
+            var diff = d;
             var prevPermission = catalogs.ModulePermissions.SelectMany(x => x.Permissions).FirstOrDefault(x => x.PermissionKey == diff.PreviousValue);
             var currentPermission = catalogs.ModulePermissions.SelectMany(x => x.Permissions).FirstOrDefault(x => x.PermissionKey == diff.NewValue);
 
@@ -220,8 +221,9 @@ public sealed class AccessRulesCommandWithAuditService(
 
         foreach (var (resourceType, differenceDtos) in resourceDifferenceDiffs)
         {
-            foreach (var diff in differenceDtos)
+            foreach (var d in differenceDtos)
             {
+                var diff = d;
                 // A resource diff whose title is not in the catalogs is dropped. A change that
                 // touches only such resources produces no log entry.
                 if (TryFindResourceTitle(diff.ParameterName, resourceType, catalogs, out var title))
@@ -245,7 +247,7 @@ public sealed class AccessRulesCommandWithAuditService(
         {
             // A HierarchyNode id that is not a Guid falls through to the next case and returns
             // false.
-            case AccessRuleResourceType.HierarchyNode when Guid.TryParse(resourceId, out var resourceHierarchyLeafId):
+            case AccessRuleResourceType.OrgStructure when Guid.TryParse(resourceId, out var resourceHierarchyLeafId):
             {
                 var hierarchy = catalogs.ModuleResourcesHierarchy
                     .FirstOrDefault(p => p.Type == resourceType);
@@ -274,7 +276,7 @@ public sealed class AccessRulesCommandWithAuditService(
 
                 break;
             }
-            case AccessRuleResourceType.HierarchyNode:
+            case AccessRuleResourceType.OrgStructure:
                 return false;
             default:
             {

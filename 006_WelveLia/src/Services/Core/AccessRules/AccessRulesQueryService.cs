@@ -150,12 +150,12 @@ public class AccessRulesQueryService : IAccessRulesQueryService
          // The first list counts, per resource type, the accesses whose role includes the Redactor
          // flag. Type names are localized display names, not enum values.
          var statistic = new ResourceStatistics(
-                                                rule.ResourceAccesses.Where(p => p.Role.HasFlag(AccessRole.Redactor))
+                                                rule.ResourceAccesses.Where(p => p.Role.HasFlag(AccessRole.Editor))
                                                     .GroupBy(x => x.AccessRuleResourceType)
                                                     .Select(x => new AccessAllowedResourceStatistics(_accessRuleNamingService.GetUnitDisplayName(x.Key.GetEnumDescriptionOrName()),
                                                                                                      x.Count()))
                                                     .ToList(),
-                                                rule.ResourceAccesses.Where(p => p.Role.HasFlag(AccessRole.Read | AccessRole.Redactor | AccessRole.Administrator))
+                                                rule.ResourceAccesses.Where(p => p.Role.HasFlag(AccessRole.Reader | AccessRole.Editor | AccessRole.FullAccess))
                                                     .GroupBy(x => x.AccessRuleResourceType)
                                                     .Select(x => new AccessAllowedResourceStatistics(_accessRuleNamingService.GetUnitDisplayName(x.Key.GetEnumDescriptionOrName()), x.Count()))
                                                     .ToList());
@@ -220,7 +220,7 @@ public class AccessRulesQueryService : IAccessRulesQueryService
 
       switch (resourceType)
       {
-         case AccessRuleResourceType.ProcessModel:
+         case AccessRuleResourceType.DataSet:
          {
             // Only data sets with no OrgStructure are offered as process models. Ids are Guid
             // strings, which CheckResourceExist parses back.
@@ -230,7 +230,7 @@ public class AccessRulesQueryService : IAccessRulesQueryService
             result = dataSets.Select(x => new ResourceInfo(x.Id.ToString(), x.Title)).ToList();
             break;
          }
-         case AccessRuleResourceType.RegulatoryDocument:
+         case AccessRuleResourceType.PropertyTemplate:
          {
             // Ids are int strings, matching the int parsing in CheckResourceExist. This list, like
             // the process models, keeps the repository's order instead of being sorted by title.
@@ -246,7 +246,7 @@ public class AccessRulesQueryService : IAccessRulesQueryService
 
             break;
          }
-         case AccessRuleResourceType.ProjectTaskMining:
+         case AccessRuleResourceType.TaskRecorderProject:
          {
             var projects = await _unitOfWork.TaskRecorderProjects
                                             .GetAllIdsTitlesAsync(x => x.Id,
@@ -257,7 +257,7 @@ public class AccessRulesQueryService : IAccessRulesQueryService
                              .ToList();
             break;
          }
-         case AccessRuleResourceType.TaskMiningSeries:
+         case AccessRuleResourceType.TaskRecordSeries:
          {
             var order = await _unitOfWork.TaskRecordSeries
                                          .GetAllIdsTitlesAsync(x => x.Id, x => x.Title,
@@ -268,7 +268,7 @@ public class AccessRulesQueryService : IAccessRulesQueryService
                           .ToList();
             break;
          }
-         case AccessRuleResourceType.AiProcess:
+         case AccessRuleResourceType.BusinessProcesses:
          {
             // IgnoreQueryFilters returns rows that the context's global filters would hide.
             // CheckResourceExist does the same, so every listed process also passes the existence
@@ -291,7 +291,7 @@ public class AccessRulesQueryService : IAccessRulesQueryService
                      .ToList();
             break;
          }
-         case AccessRuleResourceType.TaskMiningDepartment:
+         case AccessRuleResourceType.Departments:
          {
             var departments = await _dbContext.TaskRecorders
                                                .AsNoTracking()
@@ -313,7 +313,7 @@ public class AccessRulesQueryService : IAccessRulesQueryService
             
             break;
          }
-         case AccessRuleResourceType.AutomationCandidate:
+         case AccessRuleResourceType.AutomationCandidates:
          {
             // Only candidates that are not soft-deleted are listed. CheckResourceExist applies the
             // same DeletedOn condition.
@@ -346,7 +346,7 @@ public class AccessRulesQueryService : IAccessRulesQueryService
       {
          // Only the analytic/org-structure type has subgroups. 10 and 20 set the analytic tree
          // before the product tree, and the keys identify each subgroup.
-         case AccessRuleResourceType.AnalyticTreeOrgStructure:
+         case AccessRuleResourceType.OrgStructure:
          {
             var analyticHierarchies = await BuildMapHierarchyResource<AnalyticHierarchy>(cancellationToken);
             var productHierarchies = await BuildMapHierarchyResource<ProductHierarchy>(cancellationToken);
@@ -459,14 +459,14 @@ public class AccessRulesQueryService : IAccessRulesQueryService
    {
       return new Dictionary<AccessRuleResourceType, bool>
       {
-         [AccessRuleResourceType.ProcessModel] = false,
-         [AccessRuleResourceType.RegulatoryDocument] = false,
-         [AccessRuleResourceType.AnalyticTreeOrgStructure] = true,
-         [AccessRuleResourceType.ProjectTaskMining] = false,
-         [AccessRuleResourceType.TaskMiningSeries] = false,
-         [AccessRuleResourceType.TaskMiningDepartment] = false,
-         [AccessRuleResourceType.AiProcess] = false,
-         [AccessRuleResourceType.AutomationCandidate] = false
+         [AccessRuleResourceType.DataSet] = false,
+         [AccessRuleResourceType.PropertyTemplate] = false,
+         [AccessRuleResourceType.OrgStructure] = true,
+         [AccessRuleResourceType.TaskRecorderProject] = false,
+         [AccessRuleResourceType.TaskRecordSeries] = false,
+         [AccessRuleResourceType.Departments] = false,
+         [AccessRuleResourceType.BusinessProcesses] = false,
+         [AccessRuleResourceType.AutomationCandidates] = false
       };
    }
 
@@ -484,21 +484,21 @@ public class AccessRulesQueryService : IAccessRulesQueryService
 
       switch (resourceType)
       {
-         case AccessRuleResourceType.ProcessModel:
+         case AccessRuleResourceType.DataSet:
          {
             if (!Guid.TryParse(id, out var guidValue))
                return false;
 
             return await unitOfWork.DataSets.AnyAsync(x => x.Id == guidValue, cancellationToken);
          }
-         case AccessRuleResourceType.RegulatoryDocument:
+         case AccessRuleResourceType.PropertyTemplate:
          {
             if (!int.TryParse(id, out var intValue))
                return false;
 
             return await unitOfWork.PropertyTemplates.AnyAsync(x => x.Id == intValue, cancellationToken);
          }
-         case AccessRuleResourceType.AnalyticTreeOrgStructure:
+         case AccessRuleResourceType.OrgStructure:
          {
             // A map id is accepted if it exists in either the analytic or the product hierarchy
             // table, matching the two subgroups offered by GetStructure.
@@ -506,21 +506,21 @@ public class AccessRulesQueryService : IAccessRulesQueryService
                    (await dbContext.AnalyticHierarchies.AnyAsync(x => x.MapId == guidValue, cancellationToken)
                     || await dbContext.ProductHierarchies.AnyAsync(x => x.MapId == guidValue, cancellationToken));
          }
-         case AccessRuleResourceType.ProjectTaskMining:
+         case AccessRuleResourceType.TaskRecorderProject:
          {
             if (!Guid.TryParse(id, out var guidValue))
                return false;
 
             return await unitOfWork.TaskRecorderProjects.AnyAsync(x => x.Id == guidValue, cancellationToken);
          }
-         case AccessRuleResourceType.TaskMiningSeries:
+         case AccessRuleResourceType.TaskRecordSeries:
          {
             if (!int.TryParse(id, out var intValue))
                return false;
 
             return await unitOfWork.TaskRecordSeries.AnyAsync(x => x.Id == intValue, cancellationToken);
          }
-         case AccessRuleResourceType.AiProcess:
+         case AccessRuleResourceType.BusinessProcesses:
          {
             if (!Guid.TryParse(id, out var guidValue))
                return false;
@@ -529,7 +529,7 @@ public class AccessRulesQueryService : IAccessRulesQueryService
                                     .IgnoreQueryFilters()
                                     .AnyAsync(businessProcess => businessProcess.Id == guidValue, cancellationToken);
          }
-         case AccessRuleResourceType.TaskMiningDepartment:
+         case AccessRuleResourceType.Departments:
          {
             if (id == "NO_DEPARTMENT")
                return true;
@@ -538,7 +538,7 @@ public class AccessRulesQueryService : IAccessRulesQueryService
             // compares strings.
             return await dbContext.TaskRecorders.AsNoTracking().AnyAsync(x => x.Department == id, cancellationToken);
          }
-         case AccessRuleResourceType.AutomationCandidate:
+         case AccessRuleResourceType.AutomationCandidates:
          {
             if (!Guid.TryParse(id, out var candidateId))
                return false;

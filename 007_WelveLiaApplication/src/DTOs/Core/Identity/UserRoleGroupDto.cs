@@ -9,4 +9,6 @@ public record UserRoleGroupDto
     public string RoleId { get; set; }
     public string UserName { get; set; }
     public string GroupIds { get; set; }
+    public string Department { get; set; }
+    public string Position { get; set; }
 }

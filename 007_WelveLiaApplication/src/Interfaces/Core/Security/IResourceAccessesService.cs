@@ -134,4 +134,12 @@ public interface IResourceAccessesService
         string resourceId,
         CancellationToken cancellationToken = default);
     
+    /// <summary>Users that rules grant the role on this very resource id.</summary>
+    Task<IEnumerable<string>> GetUserIdFromAccessRulesByResourceIdAndType(string resourceId, AccessRuleResourceType resourceType, AccessRole role, CancellationToken cancellationToken = default);
+
+    /// <summary>Users whose combined role over all rules on the resource holds the role.</summary>
+    Task<IEnumerable<string>> GetUserIdFromAccessResourcesByResourceIdAndType(string resourceId, AccessRuleResourceType resourceType, AccessRole role, CancellationToken cancellationToken = default);
+
+    /// <summary>Users granted the role on a map above this one in a map tree (Spaces only).</summary>
+    Task<IEnumerable<string>> GetAccessibleUsersFromHierarchyByResourceIdAndType(string resourceId, AccessRuleResourceType resourceType, AccessRole role, CancellationToken cancellationToken = default);
 }

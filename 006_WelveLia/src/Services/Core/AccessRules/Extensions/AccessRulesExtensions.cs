@@ -239,8 +239,8 @@ public static class AccessRulesExtensions
             PolicyFilterOperator.NotEndsWith => "not ends with",
             PolicyFilterOperator.Equals => "IDs is",
             PolicyFilterOperator.NotEquals => "IDs not is",
-            PolicyFilterOperator.Empty => "is empty",
-            PolicyFilterOperator.NotEmpty => "is not empty", 
+            PolicyFilterOperator.IsEmpty => "is empty",
+            PolicyFilterOperator.IsNotEmpty => "is not empty", 
             _ => throw new NotImplementedException($"Policy filter operator {policyFilter.Operator} is not implemented")
         };
 

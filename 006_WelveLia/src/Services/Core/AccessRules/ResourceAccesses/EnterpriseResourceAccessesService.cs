@@ -56,12 +56,12 @@ public class EnterpriseResourceAccessesService : BaseResourceAccessesService
 
         if (isReadOnly)
         {
-            baseAllowedAccessRole &= AccessRole.View;
+            baseAllowedAccessRole &= AccessRole.Reader;
         }
 
         if (userLicense != PMLicenseTypes.Enterprise)
         {
-            baseAllowedAccessRole &= AccessRole.View;
+            baseAllowedAccessRole &= AccessRole.Reader;
         }
 
         var securityRuleDisabled = await _settingsService.GetSecurityRuleDisabledSettings(token);
@@ -70,7 +70,7 @@ public class EnterpriseResourceAccessesService : BaseResourceAccessesService
             && userDto.IsInRole("Basic"))
         {
             // Если отключено применение правил и пользователь в роли Basic, то доступ только на просмотр
-            return AccessRole.View.ToStringModifiers();
+            return AccessRole.Reader.ToStringModifiers();
         }
 
         if (securityRuleDisabled
@@ -85,7 +85,7 @@ public class EnterpriseResourceAccessesService : BaseResourceAccessesService
         if (isDefaultResource)
         {
             // Дефолтные ресурсы всегда имеют только доступ на просмотр
-            return AccessRole.View.ToStringModifiers();
+            return AccessRole.Reader.ToStringModifiers();
         }
 
         var userInfo = await GetUserInfos(token, userDto.Id.ToString());
@@ -134,7 +134,7 @@ public class EnterpriseResourceAccessesService : BaseResourceAccessesService
         if (userLicense != PMLicenseTypes.Enterprise)
         {
             // Override allowed access role
-            allowedAccessRole &= AccessRole.View;
+            allowedAccessRole &= AccessRole.Reader;
         }
 
         return allowedAccessRole.Value.ToStringModifiers();

@@ -25,4 +25,13 @@ public enum ResourceType
   ProcessMining = 9,
   [Description("templates")]
   Configuration = 13,
+  User,
+  Role,
+  Group,
+  Solution,
+  Repository,
+  Protocol,
+  MinerMember,
+  MinerProject,
+  MinerProjectActivity,
 }

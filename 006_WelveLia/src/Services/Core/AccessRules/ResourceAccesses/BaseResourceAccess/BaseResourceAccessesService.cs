@@ -41,7 +41,7 @@ public abstract class BaseResourceAccessesService(PSDatabaseContext dbContext, I
 
         // Space and OrgStructure ids that are not GUIDs are dropped here. The sub-item types keep
         // an empty list because they compare the raw strings directly.
-        var resourceGuidIds = resourceType is AccessRuleResourceType.Space or AccessRuleResourceType.OrgStructure
+        var resourceGuidIds = resourceType is AccessRuleResourceType.Spaces or AccessRuleResourceType.OrgStructure
             ? resourceIds.Select(id => Guid.TryParse(id, out var guid) ? guid : Guid.Empty)
                 .Where(g => g != Guid.Empty)
                 .ToList()
@@ -65,13 +65,13 @@ public abstract class BaseResourceAccessesService(PSDatabaseContext dbContext, I
                     .Select(x => x.Id)
                     .ToArrayAsync(cancellationToken);
                 break;
-            case AccessRuleResourceType.Space:
+            case AccessRuleResourceType.Spaces:
                 // Collects the GUIDs of Space grants from rules that match this user. This keeps
                 // the hierarchy load small.
                 var availableMapIds = potentialRulesAndResources
                     .Where(p => IsUserInAccessRule(p.UserFilters, userInfo))
                     .SelectMany(p => p.ResourceAccesses)
-                    .Where(p => p.AccessRuleResourceType == AccessRuleResourceType.Space && p.Role.HasFlag(role))
+                    .Where(p => p.AccessRuleResourceType == AccessRuleResourceType.Spaces && p.Role.HasFlag(role))
                     .Select(p => Guid.TryParse(p.ResourceId, out var mapId) ? mapId : Guid.Empty)
                     .Where(p => p != Guid.Empty)
                     .Distinct()
@@ -113,7 +113,7 @@ public abstract class BaseResourceAccessesService(PSDatabaseContext dbContext, I
                         if (resourceIds.Contains(o.ResourceId))
                             return true;
                         break;
-                    case AccessRuleResourceType.Space:
+                    case AccessRuleResourceType.Spaces:
                         if (Guid.TryParse(o.ResourceId, out var ruleMapId)) {
                             // A rule's map counts only if it has a row in the hierarchy. Example:
                             // granted path "1.2" and requested path "1.2.5" pass the prefix test,
@@ -183,7 +183,7 @@ public abstract class BaseResourceAccessesService(PSDatabaseContext dbContext, I
     public virtual Task<Dictionary<string, AccessRole>> GetAllowedOperationsByHierarchy(string userId, IReadOnlyCollection<string> mapIds, TreeType treeType, CancellationToken cancellationToken = default) {
         return GetAllowedOperationsByResources(
             userId,
-            AccessRuleResourceType.Space,
+            AccessRuleResourceType.Spaces,
             mapIds,
             true,
             treeType == TreeType.Analytic,
@@ -210,14 +210,14 @@ public abstract class BaseResourceAccessesService(PSDatabaseContext dbContext, I
         Dictionary<Guid, MapHierarchyDto> availableProductHierarchies = [];
         var parsedRequestedResourceGuids = new List<Guid>();
 
-        if (resourceType is AccessRuleResourceType.OrgStructure or AccessRuleResourceType.Space)
+        if (resourceType is AccessRuleResourceType.OrgStructure or AccessRuleResourceType.Spaces)
             parsedRequestedResourceGuids = resourceIds
                 .Select(x => Guid.TryParse(x, out var guid) ? guid : Guid.Empty)
                 .Where(guid => guid != Guid.Empty)
                 .Distinct()
                 .ToList();
 
-        if (resourceType == AccessRuleResourceType.Space) {
+        if (resourceType == AccessRuleResourceType.Spaces) {
             if (!shouldCheckAnalyticHierarchy && !shouldCheckProductHierarchy)
                 throw new ArgumentException("At least one of shouldCheckAnalyticHierarchy or shouldCheckProductHierarchy must be true");
 
@@ -246,7 +246,7 @@ public abstract class BaseResourceAccessesService(PSDatabaseContext dbContext, I
             switch (resourceType) {
                 // Если это дерево,
                 // то проверяем, может ли пользователь получить доступ к запрашиваемому дереву через одно из правил
-                case AccessRuleResourceType.Space: {
+                case AccessRuleResourceType.Spaces: {
                     var allowedResourceIds = accessRule.ResourceAccesses
                         .Select(x => Guid.TryParse(x.ResourceId, out var guid) ? guid : Guid.Empty)
                         .Where(guid => guid != Guid.Empty)
@@ -297,7 +297,7 @@ public abstract class BaseResourceAccessesService(PSDatabaseContext dbContext, I
                                     // то у текущего пользователя есть доступ ко всем OrgStructure
                                     if (orgStructureDataSetsIds != null) {
                                         foreach (var id in orgStructureDataSetsIds) {
-                                            allowedResourcesOperations.Add(new AllowedResourceDto(id.ToString(), AccessRole.View));
+                                            allowedResourcesOperations.Add(new AllowedResourceDto(id.ToString(), AccessRole.Reader));
                                             allowedResourcesOperations.Add(new AllowedResourceDto(id.ToString(), AccessRole.Embed));
                                         }
                                     }
@@ -341,7 +341,7 @@ public abstract class BaseResourceAccessesService(PSDatabaseContext dbContext, I
                     operations.Add(new AllowedResourceDto(requestedResourceId.ToString(), access.Role));
                 }
                 else {
-                    operations.Add(new AllowedResourceDto(requestedResourceId.ToString(), AccessRole.View));
+                    operations.Add(new AllowedResourceDto(requestedResourceId.ToString(), AccessRole.Reader));
                 }
             }
 
@@ -417,7 +417,7 @@ public abstract class BaseResourceAccessesService(PSDatabaseContext dbContext, I
                         // Case order has no effect in C#. Space still reaches its own case and
                         // adds nothing.
                         throw new ArgumentOutOfRangeException();
-                    case AccessRuleResourceType.Space:
+                    case AccessRuleResourceType.Spaces:
                         break;
                 }
         }
@@ -545,6 +545,20 @@ public abstract class BaseResourceAccessesService(PSDatabaseContext dbContext, I
             .ToArray();
     }
 
+    public async Task<IEnumerable<string>> GetUserIdFromAccessRulesByResourceIdAndType(string resourceId, AccessRuleResourceType resourceType, AccessRole role, CancellationToken cancellationToken = default) {
+        var rules = await GetPotentialAccessRulesWithResourcesByResourceId(resourceType, resourceId, cancellationToken);
+        var users = await GetAllUserInfos(cancellationToken);
+        return rules.Where(r => r.ResourceAccesses.Any(a => a.Role.HasFlag(role)))
+            .SelectMany(r => accessPolicyService.ApplyFilters(r.UserFilters, users).Select(u => u.UserId))
+            .ToHashSet();
+    }
+
+    public async Task<IEnumerable<string>> GetUserIdFromAccessResourcesByResourceIdAndType(string resourceId, AccessRuleResourceType resourceType, AccessRole role, CancellationToken cancellationToken = default) =>
+        await GetAccessibleUserIds(resourceType, role, resourceId, cancellationToken);
+
+    public async Task<IEnumerable<string>> GetAccessibleUsersFromHierarchyByResourceIdAndType(string resourceId, AccessRuleResourceType resourceType, AccessRole role, CancellationToken cancellationToken = default) =>
+        resourceType == AccessRuleResourceType.Spaces ? await GetAccessibleUserIds(resourceType, role, resourceId, cancellationToken) : [];
+
     /// <summary>
     /// Maps each user id to the OR of roles granted on resourceId and the rules that grant them.
     /// For Space, a grant on a map also covers maps below it.
@@ -560,13 +574,13 @@ public abstract class BaseResourceAccessesService(PSDatabaseContext dbContext, I
         var analyticHierarchy = new Dictionary<string, HashSet<string>>();
         var productHierarchy = new Dictionary<string, HashSet<string>>();
 
-        var isSpaceResourceType = resourceType == AccessRuleResourceType.Space;
+        var isSpaceResourceType = resourceType == AccessRuleResourceType.Spaces;
 
         if (isSpaceResourceType) {
             // Space resource ids must be GUIDs here. Guid.Parse throws FormatException otherwise.
             var allowedMapIds = potentialRulesAndResources
                 .SelectMany(p => p.ResourceAccesses)
-                .Where(p => p.AccessRuleResourceType == AccessRuleResourceType.Space)
+                .Where(p => p.AccessRuleResourceType == AccessRuleResourceType.Spaces)
                 .Select(p => Guid.Parse(p.ResourceId))
                 .Distinct()
                 .ToArray();

@@ -10,6 +10,8 @@ namespace WelveLia.Domain.Core.Security.Entities
         [Description("Default")]
         Default = 0,
         [Description("Custom")]
-        Custom = 1
+        Custom = 1,
+        [Description("Positive")]
+        Positive = 2
     }
 }

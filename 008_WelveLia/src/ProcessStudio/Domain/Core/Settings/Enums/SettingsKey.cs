@@ -34,6 +34,7 @@ namespace WelveLia.Domain.Core.Settings.Enums
         TaskMiningSettings,
         RedmineApi,
         ProcessColumnSettings,
-        AccessBlockSound
+        AccessBlockSound,
+        ArchiveProcessModule
     }
 }

@@ -143,8 +143,8 @@ public class AccessAuditService(
         var permissionAudits = allPermissions.Where(permissionKeys.ContainsKey)
             .Select(p => new AccessPermissionAuditDto(
                 p,
-                NotSupportedByLicense: unreachableByLicenseTypeSupport.Contains(p),
-                NotAvailableByModule: unreachableByModuleAvailabilities.Contains(p)))
+                IsUnavailableByLicense: unreachableByLicenseTypeSupport.Contains(p),
+                IsUnavailableByModuleAvailability: unreachableByModuleAvailabilities.Contains(p)))
             .ToArray();
 
         var allResources = await GetAllResources(cancellationToken);
@@ -213,7 +213,7 @@ public class AccessAuditService(
             resourceAudits.AddRange(resourcesWithAccessToConnect.Select(p => p with
             {
                 IsReadingUnavailableByLicense = p.Type.NotSupportByLicense(licenseInfo.LicenseType),
-                IsEditingUnavailableByLicense = licenseInfo.LicenseType == PMLicenseTypes.DesignerDevelopment && p.Role.HasFlag(AccessRole.Write)
+                IsEditingUnavailableByLicense = licenseInfo.LicenseType == PMLicenseTypes.DesignerDevelopment && p.Role.HasFlag(AccessRole.Editor)
             }));
         }
 
@@ -322,8 +322,8 @@ public class AccessAuditService(
                     user.UserName,
                     user.DisplayName,
                     user.Inactive,
-                    LicenseIsSufficient: permissionLicenseBasedRestrictionsReached,
-                    ModuleIsAvailable: permissionModuleBasedRestrictionsReached,
+                    IsUnavailableByLicense: permissionLicenseBasedRestrictionsReached,
+                    IsUnavailableByModuleAvailability: permissionModuleBasedRestrictionsReached,
                     AccessRules: []));
 
                 continue;
@@ -346,8 +346,8 @@ public class AccessAuditService(
                     user.UserName,
                     user.DisplayName,
                     user.Inactive,
-                    LicenseIsSufficient: permissionLicenseBasedRestrictionsReached,
-                    ModuleIsAvailable: permissionModuleBasedRestrictionsReached,
+                    IsUnavailableByLicense: permissionLicenseBasedRestrictionsReached,
+                    IsUnavailableByModuleAvailability: permissionModuleBasedRestrictionsReached,
                     AccessRules: allowedRule));
             }
         }
@@ -442,7 +442,7 @@ public class AccessAuditService(
         {
             if (user.RoleName == "Admin")
             {
-                // For admins EditIsAvailableByLicense depends only on the licence, because the
+                // For admins IsEditingUnavailableByLicense depends only on the licence, because the
                 // maximum role is assumed. Rules and share stay empty.
                 userAudits.Add(new ResourceAuditAllowedUserDto(
                     user.Id,
@@ -450,7 +450,7 @@ public class AccessAuditService(
                     user.DisplayName, user.Inactive,
                     AccessRoleConstants.GetMaxAccessRole(resourceType),
                     resourceType.NotSupportByLicense(user.LicenseInfo.LicenseType),
-                    EditIsAvailableByLicense: user.LicenseInfo.LicenseType != PMLicenseTypes.CoreLicense,
+                    IsEditingUnavailableByLicense: user.LicenseInfo.LicenseType == PMLicenseTypes.CoreLicense,
                     AccessRules: [],
                     null));
 
@@ -486,9 +486,9 @@ public class AccessAuditService(
                     user.Inactive,
                     resourceRole.Value,
                     resourceType.NotSupportByLicense(user.LicenseInfo.LicenseType),
-                    EditIsAvailableByLicense: resourceRole.Value.HasFlag(AccessRole.Write) && user.LicenseInfo.LicenseType != PMLicenseTypes.CoreLicense,
+                    IsEditingUnavailableByLicense: resourceRole.Value.HasFlag(AccessRole.Editor) && user.LicenseInfo.LicenseType == PMLicenseTypes.CoreLicense,
                     AccessRules: rules,
-                    Share: shareInfo));
+                    SharedInfo: shareInfo));
             }
         }
 

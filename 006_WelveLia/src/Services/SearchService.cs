@@ -64,20 +64,6 @@ public class SearchService : ISearchService
 
     public async Task<SearchResultViewModel> GetSearchResults(string search, bool isAdmin)
     {
-        var excludedTypeNames = new[]
-        {
-            ModelTypesInfo.ElementAttributeWithDefaultValue,
-            ModelTypesInfo.EntryPointElement,
-            ModelTypesInfo.ElementAttribute,
-            ModelTypesInfo.ElementAttributeGroup
-        };
-
-        var excludedTypes = await _db.ModelTypes
-            .AsNoTracking()
-            .Where(modelType => excludedTypeNames.Contains(modelType.Name))
-            .Select(x => x.Id)
-            .ToListAsync();
-
         var treeNodes = await GetAnalyticTreeIdSetAsync();
 
         var result = new SearchResultViewModel();
@@ -100,12 +86,13 @@ public class SearchService : ISearchService
         if (isAdmin)
         {
             // Only administrators get settings hits; their ids are the SettingsKey names.
-            resultData.AddRange(_settingsService.GetSettingList()
+            resultData.AddRange((await _settingsService.GetAllSettingsAsync())
+                .SelectMany(x => x.Value.Setting.Values.Select(s => (x.Key, Value: s)))
                 .Where(x => x.Value.Title.ToLower().Contains(search))
                 .Select(x => new SearchResultItemViewModel
                 {
-                    Id = ((SettingsKey)x.Key).ToString(),
-                    Identity = new { Id = ((SettingsKey)x.Key).ToString() },
+                    Id = x.Key,
+                    Identity = new { Id = x.Key },
                     Name = x.Value.Title,
                     Path = [],
                     Types =
@@ -117,7 +104,7 @@ public class SearchService : ISearchService
 
         foreach (var node in resultData)
         {
-            var treeNode = treeNodes.FirstOrDefault(x => x.Id == node.Id);
+            var treeNode = treeNodes.FirstOrDefault(x => node.Id.Equals(x.Id));
             while (treeNode != null)
             {
                 var parent = treeNodes.FirstOrDefault(x => x.Id == treeNode.ParentId);
@@ -128,16 +115,17 @@ public class SearchService : ISearchService
 
                 // Inserting at the front leaves the chain ordered from root down to the direct
                 // parent.
-                node.Path.Insert(0, new SearchResultItemPathViewModel(parent.Id));
+                node.Path.Insert(0, new SearchResultItemPathViewModel { Identity = parent.Id, Name = parent.Text });
                 treeNode = parent;
             }
         }
 
         // The second OrderBy becomes the primary key and, being stable, keeps name order inside
         // each kind, so the calls must stay in this order.
-        return result.SetListFromFully(resultData
+        result.Items = resultData
             .OrderBy(s => s.Name)
             .OrderBy(s => s.Types.Sum(t => (int)t))
-            .ToList());
+            .ToList();
+        return result;
     }
 }

@@ -90,7 +90,7 @@ public class RoleService : IRoleService, ITransientService
         // log entry.
         await _securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>
         {
-            Action = LoggableAction.ExportList,
+            Action = LoggableAction.Export,
             ActionResult = AuditOperationResult.Success,
             Resource = "Role",
             Message = "xlsx"
@@ -156,7 +156,7 @@ public class RoleService : IRoleService, ITransientService
                 // role was created.
                 await _securityAuditService.LogWarning(new SecurityLogArguments<LoggableAction>
                 {
-                    Action = LoggableAction.Created,
+                    Action = LoggableAction.Create,
                     ActionResult = AuditOperationResult.Failed,
                     Resource = "Role",
                     Message = "Create role failed"
@@ -168,7 +168,7 @@ public class RoleService : IRoleService, ITransientService
             var createMessage = $"Role {role.Name} Created";
             await _securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>
             {
-                Action = LoggableAction.Created,
+                Action = LoggableAction.Create,
                 ActionResult = AuditOperationResult.Success,
                 Resource = "Role",
                 ResourceId = role.Id,
@@ -185,7 +185,7 @@ public class RoleService : IRoleService, ITransientService
             {
                 await _securityAuditService.LogWarning(new SecurityLogArguments<LoggableAction>
                 {
-                    Action = LoggableAction.Updated,
+                    Action = LoggableAction.Update,
                     ActionResult = AuditOperationResult.Failed,
                     Resource = "Role",
                     ResourceId = request.Id,
@@ -201,7 +201,7 @@ public class RoleService : IRoleService, ITransientService
                 var message = $"Not allowed to modify {role.Name} role";
                 await _securityAuditService.LogWarning(new SecurityLogArguments<LoggableAction>
                 {
-                    Action = LoggableAction.Updated,
+                    Action = LoggableAction.Update,
                     ActionResult = AuditOperationResult.Failed,
                     Resource = "Role",
                     ResourceId = role.Id,
@@ -223,7 +223,7 @@ public class RoleService : IRoleService, ITransientService
             {
                 await _securityAuditService.LogWarning(new SecurityLogArguments<LoggableAction>
                 {
-                    Action = LoggableAction.Updated,
+                    Action = LoggableAction.Update,
                     ActionResult = AuditOperationResult.Failed,
                     Resource = "Role",
                     ResourceId = role.Id,
@@ -243,7 +243,7 @@ public class RoleService : IRoleService, ITransientService
                 $"{parameterNameLocalized}\n{initialValueLocalized}: {oldName}\n{newValueLocalized}: {role.Name}\n{parameterDescriptionLocalized}\n{initialValueLocalized}: {oldDescription}\n{newValueLocalized}: {role.Description}";
             await _securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>
             {
-                Action = LoggableAction.Updated,
+                Action = LoggableAction.Update,
                 ActionResult = AuditOperationResult.Success,
                 Resource = "Role",
                 ResourceId = role.Id,
@@ -316,7 +316,7 @@ public class RoleService : IRoleService, ITransientService
         {
             await _securityAuditService.LogWarning(new SecurityLogArguments<LoggableAction>
             {
-                Action = LoggableAction.Deleted,
+                Action = LoggableAction.Delete,
                 ActionResult = AuditOperationResult.Failed,
                 Resource = "Role",
                 ResourceId = id,
@@ -330,7 +330,7 @@ public class RoleService : IRoleService, ITransientService
             var message = $"Not allowed to delete {role.Name} Role";
             await _securityAuditService.LogWarning(new SecurityLogArguments<LoggableAction>
             {
-                Action = LoggableAction.Deleted,
+                Action = LoggableAction.Delete,
                 ActionResult = AuditOperationResult.Failed,
                 Resource = "Role",
                 ResourceId = role.Id,
@@ -348,7 +348,7 @@ public class RoleService : IRoleService, ITransientService
             var message = $"Not allowed to delete {role.Name} Role as it is being used";
             await _securityAuditService.LogWarning(new SecurityLogArguments<LoggableAction>
             {
-                Action = LoggableAction.Deleted,
+                Action = LoggableAction.Delete,
                 ActionResult = AuditOperationResult.Failed,
                 Resource = "Role",
                 ResourceId = role.Id,
@@ -373,7 +373,7 @@ public class RoleService : IRoleService, ITransientService
         var deleteMessage = $"Role {role.Name} Deleted";
         await _securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>
         {
-            Action = LoggableAction.Deleted,
+            Action = LoggableAction.Delete,
             ActionResult = AuditOperationResult.Success,
             Resource = "Role",
             ResourceId = id,

@@ -52,5 +52,7 @@ public enum NotificationType
     /// </summary>
     AiMonitoringDirectiveNotification = 14,
     Information = 15,
-    NoEvent = 16
+    NoEvent = 16,
+    TaskMiningMonitoring = 17,
+    TaskMiningMonitoringAlert = 18
 }

@@ -85,7 +85,7 @@ public class AuditApiController : ControllerBase
         var result = await this.auditService.GetAuditRecords(input);
         // Each log endpoint checks archiving for its own log type: Audit here, Security and Api in
         // the two endpoints below.
-        result.ArchivingAvailable = await this.archivingService.HasRecordsForArchiving(AuditLogType.Audit, dateTimeProvider.UtcNow, cancellationToken);
+        result.ArchivingAvailable = await this.archivingService.HasRecordsForArchiving(AuditLogType.SessionsLog, dateTimeProvider.UtcNow, cancellationToken);
         return this.Ok(result);
     }
 
@@ -110,7 +110,7 @@ public class AuditApiController : ControllerBase
         // JSON body from a POST instead.
         var result = await this.securityAuditService.GetSecurityRecords(input, cancellationToken);
         // Same archiving check as above, for the security log.
-        result.ArchivingAvailable = await this.archivingService.HasRecordsForArchiving(AuditLogType.Security, dateTimeProvider.UtcNow, cancellationToken);
+        result.ArchivingAvailable = await this.archivingService.HasRecordsForArchiving(AuditLogType.SecurityLog, dateTimeProvider.UtcNow, cancellationToken);
         return this.Ok(result);
     }
 
@@ -133,7 +133,7 @@ public class AuditApiController : ControllerBase
     {
         var result = await this.auditService.GetApiAuditRecords(input);
         // Same archiving check as above, for the API-call log.
-        result.ArchivingAvailable = await this.archivingService.HasRecordsForArchiving(AuditLogType.Api, dateTimeProvider.UtcNow, cancellationToken);
+        result.ArchivingAvailable = await this.archivingService.HasRecordsForArchiving(AuditLogType.ApiCallsLog, dateTimeProvider.UtcNow, cancellationToken);
         return this.Ok(result);
     }
 

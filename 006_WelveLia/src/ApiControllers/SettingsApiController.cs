@@ -226,7 +226,7 @@ public class SettingsApiController : ControllerBase
                     { PropertyNamingPolicy = JsonNamingPolicy.CamelCase });
                 return operation.Status switch
                 {
-                    Shared.Operations.StatusOperation.Failure => new JsonResult(new ErrorResponse(operation.Exception.Message)),
+                    Shared.Operations.StatusOperation.Exception => new JsonResult(new ErrorResponse(operation.Exception.Message)),
                     Shared.Operations.StatusOperation.NotFound => new JsonResult(new UserConnectorsPaginator
                     {
                         Pager = input.Pager,
@@ -253,7 +253,7 @@ public class SettingsApiController : ControllerBase
                     { PropertyNamingPolicy = JsonNamingPolicy.CamelCase });
                 return operation.Status switch
                 {
-                    Shared.Operations.StatusOperation.Failure => new JsonResult(new ErrorResponse(operation.Exception.Message)),
+                    Shared.Operations.StatusOperation.Exception => new JsonResult(new ErrorResponse(operation.Exception.Message)),
                     Shared.Operations.StatusOperation.NotFound => new JsonResult(new UserConnectorsPaginator
                     {
                         Pager = input.Pager,
@@ -313,7 +313,7 @@ public class SettingsApiController : ControllerBase
                 return ResponseHelper.ErrorResponse(this._localizer["UserConnectorTypeIsNotRecognized"].ToString(), StatusCodes.Status404NotFound);
         }
 
-        if (operationThatChecksConnection.Status == Shared.Operations.StatusOperation.Failure)
+        if (operationThatChecksConnection.Status == Shared.Operations.StatusOperation.Exception)
         {
             return await GetAnswerByOperationAsync(
                 TypeResponseOperation.Create,
@@ -339,7 +339,7 @@ public class SettingsApiController : ControllerBase
                         ldapDto,
                         cronSettings,
                         cronSettings.IsEnabled && ldapDto.Connector.IsEnabled);
-                    if (scheduleResult.Status == Shared.Operations.StatusOperation.Failure)
+                    if (scheduleResult.Status == Shared.Operations.StatusOperation.Exception)
                     {
                         return ResponseHelper.ErrorResponse(scheduleResult.Exception.Message, StatusCodes.Status400BadRequest);
                     }
@@ -388,7 +388,7 @@ public class SettingsApiController : ControllerBase
 
         return operation.Status switch
         {
-            Shared.Operations.StatusOperation.Failure =>
+            Shared.Operations.StatusOperation.Exception =>
                 operation.Exception switch
                 {
                     Application.Exceptions.UserConnector.UserConnectorConnectionFailedException =>
@@ -429,11 +429,11 @@ public class SettingsApiController : ControllerBase
 
         return operation.Status switch
         {
-            Shared.Operations.StatusOperation.Failure => new JsonResult(new ErrorResponse(operation.Exception.Message)),
+            Shared.Operations.StatusOperation.Exception => new JsonResult(new ErrorResponse(operation.Exception.Message)),
             Shared.Operations.StatusOperation.NotFound => new JsonResult(new ErrorResponse(this._localizer["UserConnectorNotFound"].ToString())) { StatusCode = StatusCodes.Status404NotFound },
             Shared.Operations.StatusOperation.Success => new JsonResult(operation.Result),
-            Shared.Operations.StatusOperation.Cancel => new JsonResult(new ErrorResponse(_localizer["AccessDenied"].ToString())) { StatusCode = StatusCodes.Status403Forbidden },
-            Shared.Operations.StatusOperation.OperationCanceled => throw new OperationCanceledException(),
+            Shared.Operations.StatusOperation.AccessDenied => new JsonResult(new ErrorResponse(_localizer["AccessDenied"].ToString())) { StatusCode = StatusCodes.Status403Forbidden },
+            Shared.Operations.StatusOperation.Aborted => throw new OperationCanceledException(),
             _ => throw new ArgumentOutOfRangeException(),
         };
     }
@@ -474,7 +474,7 @@ public class SettingsApiController : ControllerBase
             }
         }
 
-        if (operationThatChecksConnection.Status == Shared.Operations.StatusOperation.Failure)
+        if (operationThatChecksConnection.Status == Shared.Operations.StatusOperation.Exception)
         {
             return await GetAnswerByOperationAsync(
                 TypeResponseOperation.Create,
@@ -498,7 +498,7 @@ public class SettingsApiController : ControllerBase
                         ldapDto,
                         cronSettings,
                         cronSettings.IsEnabled && ldapDto.Connector.IsEnabled);
-                    if (scheduleResult.Status == Shared.Operations.StatusOperation.Failure)
+                    if (scheduleResult.Status == Shared.Operations.StatusOperation.Exception)
                     {
                         return ResponseHelper.ErrorResponse(scheduleResult.Exception.Message, StatusCodes.Status400BadRequest);
                     }
@@ -513,7 +513,7 @@ public class SettingsApiController : ControllerBase
                 return new JsonResult(new { error = this._localizer["UserConnectorTypeIsNotRecognized"].ToString() }) { StatusCode = StatusCodes.Status404NotFound };
         }
 
-        return await GetAnswerByOperationAsync(Domain.Common.Enums.TypeResponseOperation.Processing, operation, input, cToken);
+        return await GetAnswerByOperationAsync(Domain.Common.Enums.TypeResponseOperation.Update, operation, input, cToken);
     }
 
     private async Task<Shared.Operations.IOperationResult> ScheduleLdapUserImportJob(
@@ -557,7 +557,7 @@ public class SettingsApiController : ControllerBase
 
         var jobId = $"job_connector_id_{id}";
         var cleanupResult = _ldapCronSettingsService.RemoveIfExistCronJob(jobId);
-        if (cleanupResult.Status == Shared.Operations.StatusOperation.Failure)
+        if (cleanupResult.Status == Shared.Operations.StatusOperation.Exception)
         {
             return ResponseHelper.ErrorResponse(cleanupResult.Exception.Message, StatusCodes.Status400BadRequest);
         }
@@ -613,7 +613,7 @@ public class SettingsApiController : ControllerBase
     {
         switch (operation.Status)
         {
-            case Shared.Operations.StatusOperation.Failure:
+            case Shared.Operations.StatusOperation.Exception:
             {
                 switch (operation.Exception)
                 {
@@ -632,16 +632,16 @@ public class SettingsApiController : ControllerBase
             case Shared.Operations.StatusOperation.NotFound:
                 return new JsonResult(new { error = this._localizer["UserConnectorNotFound"].ToString() }) { StatusCode = StatusCodes.Status404NotFound };
 
-            case Shared.Operations.StatusOperation.Cancel:
+            case Shared.Operations.StatusOperation.AccessDenied:
                 return new JsonResult(new { error = this._localizer["AccessDenied"].ToString() }) { StatusCode = StatusCodes.Status403Forbidden };
-            case Shared.Operations.StatusOperation.OperationCanceled:
+            case Shared.Operations.StatusOperation.Aborted:
                 throw new OperationCanceledException();
 
             case var _ when operation.Status != Shared.Operations.StatusOperation.Success:
                 throw new ArgumentOutOfRangeException();
         }
 
-        if (type is TypeResponseOperation.Processing or TypeResponseOperation.Create)
+        if (type is TypeResponseOperation.Update or TypeResponseOperation.Create)
         {
             switch (input.Type)
             {
@@ -651,7 +651,7 @@ public class SettingsApiController : ControllerBase
                     var difRec = dif.ToList();
                     await this._securityAuditService.LogWarning(new SecurityLogArguments<SecurityLoggableAction>
                     {
-                        Action = SecurityLoggableAction.UpdateConnectorSettings,
+                        Action = SecurityLoggableAction.LdapConnectionEdited,
                         ActionResult = AuditOperationResult.Success,
                         Resource = "Settings",
                         ResourceId = "ldap",
@@ -666,7 +666,7 @@ public class SettingsApiController : ControllerBase
                     var difRec = dif.ToList();
                     await this._securityAuditService.LogWarning(new SecurityLogArguments<SecurityLoggableAction>
                     {
-                        Action = SecurityLoggableAction.UpdateConnectorSettings,
+                        Action = SecurityLoggableAction.LdapConnectionEdited,
                         ActionResult = AuditOperationResult.Success,
                         Resource = "Settings",
                         ResourceId = "ldap",
@@ -689,7 +689,7 @@ public class SettingsApiController : ControllerBase
                 var message = type switch
                 {
                     TypeResponseOperation.Create => this._localizer["UserConnectorWasCreatedSuccessfully"].ToString(),
-                    TypeResponseOperation.Processing => this._localizer["UserConnectorWasUpdatedSuccessfully"].ToString(),
+                    TypeResponseOperation.Update => this._localizer["UserConnectorWasUpdatedSuccessfully"].ToString(),
                     TypeResponseOperation.Delete => this._localizer["UserConnectorWasDeletedSuccessfully"].ToString(),
                     _ => throw new ArgumentOutOfRangeException(nameof(type), type, null),
                 };
@@ -705,7 +705,7 @@ public class SettingsApiController : ControllerBase
                 var message = type switch
                 {
                     TypeResponseOperation.Create => this._localizer["UserConnectorWasCreatedSuccessfully"].ToString(),
-                    TypeResponseOperation.Processing => this._localizer["UserConnectorWasUpdatedSuccessfully"].ToString(),
+                    TypeResponseOperation.Update => this._localizer["UserConnectorWasUpdatedSuccessfully"].ToString(),
                     TypeResponseOperation.Delete => this._localizer["UserConnectorWasDeletedSuccessfully"].ToString(),
                     _ => throw new ArgumentOutOfRangeException(nameof(type), type, null),
                 };

@@ -10,6 +10,7 @@ public class LdapSettings
     public int LdapSearchSizeLimit { get; set; }
     public bool LazyImportExcludeGroups { get; set; }
     public bool LdapMatchingRuleInChain { get; set; }
+    public bool IsNotConcurrent { get; set; }
 }
 
 /// <summary>The allocation settings, read from the Allocation group.</summary>

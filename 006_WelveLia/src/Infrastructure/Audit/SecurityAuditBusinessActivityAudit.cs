@@ -29,12 +29,12 @@ internal sealed class SecurityAuditBusinessActivityAudit : IBusinessActivityAudi
     public Task RecordAsync(BusinessAuditEvent auditEvent, CancellationToken cancellationToken)
     {
         // Several business actions share one LoggableAction: approval and rejection both become
-        // Process, and any action not listed becomes Update.
+        // Execute, and any action not listed becomes Update.
         var action = auditEvent.Action switch
         {
             BusinessAuditAction.CaseCreated => LoggableAction.Create,
-            BusinessAuditAction.CaseApproved => LoggableAction.Process,
-            BusinessAuditAction.CaseRejected => LoggableAction.Process,
+            BusinessAuditAction.CaseApproved => LoggableAction.Execute,
+            BusinessAuditAction.CaseRejected => LoggableAction.Execute,
             BusinessAuditAction.RecommendationCreated => LoggableAction.Read,
             BusinessAuditAction.ExplanationRequested => LoggableAction.Read,
             BusinessAuditAction.DuplicateClusterFound => LoggableAction.Error,
@@ -50,7 +50,7 @@ internal sealed class SecurityAuditBusinessActivityAudit : IBusinessActivityAudi
         var arguments = new SecurityLogArguments<LoggableAction>
         {
             Action = action,
-            ActionResult = success ? AuditOperationResult.Succeeded : AuditOperationResult.Failed,
+            ActionResult = success ? AuditOperationResult.Success : AuditOperationResult.Failed,
             Resource = auditEvent.ObjectType,
             ResourceId = auditEvent.ObjectId,
             ActorUserId = auditEvent.ActorUserId == Guid.Empty ? null : auditEvent.ActorUserId.ToString(),

@@ -53,8 +53,8 @@ public class AuditArchivingService(
 			await securityAuditService.LogError(
 				new SecurityLogArguments<SecurityLoggableAction>
 				{
-					Action = SecurityLoggableAction.Export,
-					ActionResult = AuditOperationResult.Failure,
+					Action = SecurityLoggableAction.AuditLogArchivation,
+					ActionResult = AuditOperationResult.Failed,
 					Subject = AuditSubject.System,
 					Resource = nameof(AuditArchive),
 					ResourceId = auditArchiveId.ToString(),
@@ -87,8 +87,8 @@ public class AuditArchivingService(
 			await securityAuditService.LogError(
 				new SecurityLogArguments<SecurityLoggableAction>
 				{
-					Action = SecurityLoggableAction.Export,
-					ActionResult = AuditOperationResult.Failure,
+					Action = SecurityLoggableAction.AuditLogArchivation,
+					ActionResult = AuditOperationResult.Failed,
 					Subject = AuditSubject.System,
 					Resource = nameof(AuditArchive),
 					ResourceId = archive.Id.ToString(),
@@ -99,7 +99,7 @@ public class AuditArchivingService(
 			await notificationService.AddNotification(new NotificationCreateRequest
 			{
 				Identificator = archive.Id,
-				Type = NotificationType.ArchivingLogsFailed,
+				Type = NotificationType.AuditFailure,
 				ToUsers = [initiatorId],
 				Description = localizer["ArchivingFailure", localizer[logType.ToString()]]
 			});
@@ -109,7 +109,7 @@ public class AuditArchivingService(
 		await securityAuditService.LogInfo(
 			new SecurityLogArguments<SecurityLoggableAction>
 			{
-				Action = SecurityLoggableAction.Export,
+				Action = SecurityLoggableAction.AuditLogArchivation,
 				ActionResult = AuditOperationResult.Success,
 				Subject = AuditSubject.System,
 				Resource = nameof(AuditArchive),
@@ -122,7 +122,7 @@ public class AuditArchivingService(
 		await notificationService.AddNotification(new NotificationCreateRequest
 		{
 			Identificator = archive.Id,
-			Type = NotificationType.ArchivedRecordsRemoved,
+			Type = NotificationType.AuditSuccess,
 			ToUsers = notificationRecipients,
 			Description = localizer["ArchivedRecordsRemoved", localizer[logType.ToString()]]
 		});
@@ -134,7 +134,7 @@ public class AuditArchivingService(
 		await securityAuditService.LogInfo(
 			new SecurityLogArguments<SecurityLoggableAction>
 			{
-				Action = SecurityLoggableAction.Export,
+				Action = SecurityLoggableAction.AuditLogArchivation,
 				ActionResult = AuditOperationResult.Success,
 				Subject = AuditSubject.System,
 				Resource = nameof(AuditArchive),
@@ -146,7 +146,7 @@ public class AuditArchivingService(
 		var recipients = await GetNotificationRecipients(cancelToken);
 		await notificationService.AddNotification(new NotificationCreateRequest
 		{
-			Type = NotificationType.ArchivingStarted,
+			Type = NotificationType.AuditInfo,
 			ToUsers = recipients,
 			Description = localizer["ArchivingStarted", localizer[auditLogType.ToString()]]
 		});
@@ -170,7 +170,7 @@ public class AuditArchivingService(
 			await securityAuditService.LogInfo(
 				new SecurityLogArguments<SecurityLoggableAction>
 				{
-					Action = SecurityLoggableAction.Export,
+					Action = SecurityLoggableAction.AuditLogArchivation,
 					ActionResult = AuditOperationResult.Success,
 					Subject = AuditSubject.System,
 					Resource = nameof(AuditArchive),
@@ -182,7 +182,7 @@ public class AuditArchivingService(
 			await notificationService.AddNotification(new NotificationCreateRequest
 			{
 				Identificator = auditArchive.Id,
-				Type = NotificationType.ArchivingLogsCompleted,
+				Type = NotificationType.AuditLogArchived,
 				ToUsers = recipients,
 				Description = localizer["ArchivingCompleted", localizer[auditLogType.ToString()], auditArchive.Hash]
 			});
@@ -192,8 +192,8 @@ public class AuditArchivingService(
 			await securityAuditService.LogError(
 				new SecurityLogArguments<SecurityLoggableAction>
 				{
-					Action = SecurityLoggableAction.Export,
-					ActionResult = AuditOperationResult.Failure,
+					Action = SecurityLoggableAction.AuditLogArchivation,
+					ActionResult = AuditOperationResult.Failed,
 					Subject = AuditSubject.System,
 					Resource = nameof(AuditArchive),
 					Payload = new { LogType = auditLogType.ToString(), InitiatorId = initiatorId.ToString() },
@@ -202,7 +202,7 @@ public class AuditArchivingService(
 
 			await notificationService.AddNotification(new NotificationCreateRequest
 			{
-				Type = NotificationType.ArchivingLogsFailed,
+				Type = NotificationType.AuditFailure,
 				ToUsers = [initiatorId],
 				Description = localizer["ArchivingFailed", localizer[auditLogType.ToString()]]
 			});
@@ -251,10 +251,10 @@ public class AuditArchivingService(
 	private static AuditLogType GetAuditLogType(string from)
 		=> from switch
 		{
-			"SESSIONS_LOG" => AuditLogType.Sessions,
-			"SECURITY_LOG" => AuditLogType.Security,
-			"EVENTS_LOG" => AuditLogType.Events,
-			"API_CALLS_LOG" => AuditLogType.ApiCalls,
+			"SESSIONS_LOG" => AuditLogType.SessionsLog,
+			"SECURITY_LOG" => AuditLogType.SecurityLog,
+			"EVENTS_LOG" => AuditLogType.EventsLog,
+			"API_CALLS_LOG" => AuditLogType.ApiCallsLog,
 			_ => throw new ArgumentOutOfRangeException(nameof(from))
 		};
 
@@ -278,9 +278,8 @@ public class AuditArchivingService(
 	/// </summary>
 	private async Task<ICollection<Guid>> GetNotificationRecipients(CancellationToken cancelToken)
 	{
-		var permissionKeys = PermissionKeys.Create(AccessRulesConstants.PermissionsKeys
-			.ModuleAdminSubModulesLogsFunctionArchiveAuditLogExecuteKey
-			.GenerateKey());
+		var permissionKeys = PermissionKeys.Create([PermissionKeysHelper.GenerateKey(AccessRulesConstants.PermissionsKeys
+			.ModuleAdminSubModulesLogsFunctionArchiveAuditLogExecuteKey)]);
 
 		var permittedUsers = await accessEvaluationService.GetPermittedUsersAsync(permissionKeys, cancelToken);
 		var notificationRecipients =
@@ -355,7 +354,7 @@ public class AuditArchivingService(
 	/// </summary>
 	private async Task<TimeSpan> GetStoragePeriod(AuditLogType logType, CancellationToken cancelToken)
 	{
-		var settings = await settingsService.GetSettingsByKeyAsync(SettingsKey.Archiving, cancelToken);
+		var settings = await settingsService.GetSettingsByKeyAsync(SettingsKey.AuditArchiving, cancelToken);
 		if (!settings.Setting.TryGetValue(logType.ToString(), out var exportSetting))
 		{
 			throw new ArgumentException("No archiving settings were found for the specified log type.");
@@ -388,8 +387,8 @@ public class AuditArchivingService(
 			await securityAuditService.LogInfo(
 				new SecurityLogArguments<SecurityLoggableAction>
 				{
-					Action = SecurityLoggableAction.Export,
-					ActionResult = AuditOperationResult.Failure,
+					Action = SecurityLoggableAction.AuditLogArchivation,
+					ActionResult = AuditOperationResult.Failed,
 					Subject = AuditSubject.System,
 					Resource = nameof(AuditArchive),
 					Payload = new { LogType = logType.ToString(), Initiator = initiatorId.ToString() },
@@ -398,7 +397,7 @@ public class AuditArchivingService(
 
 			await notificationService.AddNotification(new NotificationCreateRequest
 			{
-				Type = NotificationType.ArchivingLogsFailed,
+				Type = NotificationType.AuditFailure,
 				ToUsers = new[] { initiatorId },
 				Description = localizer["RecordsNotFound", localizer[logType.ToString()]]
 			});
@@ -411,9 +410,9 @@ public class AuditArchivingService(
 	{
 		IQueryable<object> recordsQuery = logType switch
 		{
-			AuditLogType.Sessions => GetAuditRecords(archivingThreshold),
-			AuditLogType.Security => GetAuditSecurityRecords(archivingThreshold),
-			AuditLogType.ApiCalls => GetApiAuditRecords(archivingThreshold),
+			AuditLogType.SessionsLog => GetAuditRecords(archivingThreshold),
+			AuditLogType.SecurityLog => GetAuditSecurityRecords(archivingThreshold),
+			AuditLogType.ApiCallsLog => GetApiAuditRecords(archivingThreshold),
 			_ => throw new InvalidEnumArgumentException()
 		};
 		return recordsQuery;

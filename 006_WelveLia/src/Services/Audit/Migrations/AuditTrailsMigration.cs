@@ -35,10 +35,10 @@ public sealed class AuditTrailsMigration(IDateTimeProvider timeProvider, IDbCont
 
             Severity = source.OperationResult switch
             {
-                "Success" => ImportanceLevel.Information,
+                "Success" => ImportanceLevel.Info,
                 "Denied" => ImportanceLevel.Warn,
-                "Failed" => ImportanceLevel.Danger,
-                _ => ImportanceLevel.Information
+                "Failed" => ImportanceLevel.Error,
+                _ => ImportanceLevel.Info
             },
 
             TimeStamp = source.DateTime,

@@ -130,7 +130,7 @@ public class UserRegistrationService : IUserRegistrationService
                 
             await _securityAuditService.LogInfo(new SecurityLogArguments<SecurityLoggableAction>
             {
-                Action = SecurityLoggableAction.UserPasswordReset,
+                Action = SecurityLoggableAction.UserChangedPassword,
                 ActionResult = AuditOperationResult.Failed,
                 Resource = "User",
                 Payload = new { user.UserName },

@@ -20,5 +20,7 @@ public enum LoggableAction
     Download = 12,
     Upload = 13,
     ChangeLevel = 14,
-    Execute = 15
+    Execute = 15,
+    Read = 16,
+    Error = 17
 }

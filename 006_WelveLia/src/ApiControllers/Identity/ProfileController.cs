@@ -44,11 +44,11 @@ public class ProfileController : ControllerBase
     [ProducesResponseType(403)]
     public async Task<UserProfileDto> Get(
         [FromServices] IUserCrudService userCrudService,
+        [FromServices] WelveLia.Application.Common.Interfaces.ICurrentUser currentUser,
         CancellationToken cancellationToken)
     {
-        // Only the cancellation token is passed, so the service itself works out whose profile to
-        // load.
-        var result = await userCrudService.GetProfileAsync(cancellationToken);
+        // The profile loaded is always the caller's own.
+        var result = await userCrudService.GetById(currentUser.GetUserId().ToString(), cancellationToken);
         return result;
     }
 

@@ -122,9 +122,9 @@ namespace WelveLia.ApiControllers.Identity
         [ProducesResponseType(StatusCodes.Status200OK)]
         [ProducesResponseType(StatusCodes.Status401Unauthorized)]
         [ProducesResponseType(StatusCodes.Status403Forbidden)]
-        public async Task<IActionResult> ChangeUserPassword(string id, [FromBody] UserPasswordChangeDto dto, [FromServices] IValidator<UserPasswordChangeDto> validator, CancellationToken cancellationToken)
+        public async Task<IActionResult> ChangeUserPassword(string id, [FromBody] UserPasswordChangeDto dto, [FromServices] IValidator<UserPasswordChangeDto> validator, [FromServices] WelveLia.Application.Common.Interfaces.ICurrentUser currentUser, CancellationToken cancellationToken)
         {
-            await _userCrudService.ChangePassword(id, dto, validator, cancellationToken);
+            await _userCrudService.ChangePassword(id, currentUser.GetUserId().ToString(), dto, validator, cancellationToken);
             return Ok();
         }
 

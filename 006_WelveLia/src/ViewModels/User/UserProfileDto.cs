@@ -3,7 +3,7 @@ using WelveLia.Application.DTOs.Core.Permission;
 namespace WelveLia.ViewModels.User;
 
 /// <summary>A user's profile card: account, role, groups, directory link, permissions and licence.</summary>
-public class UserProfileDto
+public class UserProfileDto : WelveLia.Application.DTOs.Core.Identity.IHasAvatarUrl
 {
     public string Id { get; set; }
     public string? UserName { get; set; }

@@ -1,3 +1,4 @@
+using WelveLia.Common.Extensions;
 using Mapster;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
@@ -117,10 +118,10 @@ public class UserLicensesApiController : ControllerBase
 
         if (file is null)
         {
-            await securityAuditService.LogInfo(new()
+            await securityAuditService.LogInfo(new SecurityLogArguments<SecurityLoggableAction>()
             {
-                Action = SecurityLoggableAction.LicenseUploadLogs,
-                ActionResult = AuditOperationResult.Failure,
+                Action = SecurityLoggableAction.LicenceUploaded,
+                ActionResult = AuditOperationResult.Failed,
                 Resource = "License upload",
                 Message = "File not found"
             }, cancellationToken);
@@ -132,16 +133,14 @@ public class UserLicensesApiController : ControllerBase
         // state afterwards. This call must stay ahead of UploadLicenseAsync.
         var before = await licenseAvailability.CaptureAsync(cancellationToken);
 
-        // The admin upload disables both the external UID check and the UID match check. The
-        // first-time upload below calls UploadLicenseAsync with the service's defaults.
-        var result = await licensesService.UploadLicenseAsync(file, cancellationToken, checkExternalUid: false, checkUidMatch: false);
+        var result = await licensesService.UploadLicenseAsync(file, cancellationToken);
 
         if (result.IsUploadSuccessful is false)
         {
-            await securityAuditService.LogInfo(new()
+            await securityAuditService.LogInfo(new SecurityLogArguments<SecurityLoggableAction>()
             {
-                Action = SecurityLoggableAction.LicenseUploadLogs,
-                ActionResult = AuditOperationResult.Failure,
+                Action = SecurityLoggableAction.LicenceUploaded,
+                ActionResult = AuditOperationResult.Failed,
                 Resource = "License upload",
                 Message = result.ErrorMessage
             }, cancellationToken);
@@ -161,9 +160,9 @@ public class UserLicensesApiController : ControllerBase
             );
         }
 
-        await securityAuditService.LogInfo(new()
+        await securityAuditService.LogInfo(new SecurityLogArguments<SecurityLoggableAction>()
         {
-            Action = SecurityLoggableAction.LicenseUploadLogs,
+            Action = SecurityLoggableAction.LicenceUploaded,
             ActionResult = AuditOperationResult.Success,
             Resource = "License upload",
             ResourceId = file.Name,
@@ -265,10 +264,10 @@ public class UserLicensesApiController : ControllerBase
         // If admin already has a pro license, it is not a first-time upload - log it and reject
         if (adminHasAnyProLicense)
         {
-            await securityAuditService.LogInfo(new()
+            await securityAuditService.LogInfo(new SecurityLogArguments<SecurityLoggableAction>()
             {
-                Action = SecurityLoggableAction.LicenseUploadLogs,
-                ActionResult = AuditOperationResult.Failure,
+                Action = SecurityLoggableAction.LicenceUploaded,
+                ActionResult = AuditOperationResult.Failed,
                 Resource = "UserLicense",
                 Message = "Not a first-time upload, should upload via admin"
             }, cancellationToken);
@@ -281,10 +280,10 @@ public class UserLicensesApiController : ControllerBase
 
         if (file is null)
         {
-            await securityAuditService.LogInfo(new()
+            await securityAuditService.LogInfo(new SecurityLogArguments<SecurityLoggableAction>()
             {
-                Action = SecurityLoggableAction.LicenseUploadLogs,
-                ActionResult = AuditOperationResult.Failure,
+                Action = SecurityLoggableAction.LicenceUploaded,
+                ActionResult = AuditOperationResult.Failed,
                 Resource = "License upload",
                 Message = "File not found"
             }, cancellationToken);
@@ -295,10 +294,10 @@ public class UserLicensesApiController : ControllerBase
 
         if (result.IsUploadSuccessful is false)
         {
-            await securityAuditService.LogInfo(new()
+            await securityAuditService.LogInfo(new SecurityLogArguments<SecurityLoggableAction>()
             {
-                Action = SecurityLoggableAction.LicenseUploadLogs,
-                ActionResult = AuditOperationResult.Failure,
+                Action = SecurityLoggableAction.LicenceUploaded,
+                ActionResult = AuditOperationResult.Failed,
                 Resource = "License upload",
                 Message = result.ErrorMessage
             }, cancellationToken);
@@ -316,9 +315,9 @@ public class UserLicensesApiController : ControllerBase
             );
         }
 
-        await securityAuditService.LogInfo(new()
+        await securityAuditService.LogInfo(new SecurityLogArguments<SecurityLoggableAction>()
         {
-            Action = SecurityLoggableAction.LicenseUploadLogs,
+            Action = SecurityLoggableAction.LicenceUploaded,
             ActionResult = AuditOperationResult.Success,
             Resource = "UserLicense",
             ResourceId = file.Name,
@@ -496,7 +495,7 @@ public class UserLicensesApiController : ControllerBase
     {
         // The license type arrives as the enum description string. Only PSL and PSLC can be
         // allocated here.
-        var licenseType = licenseAllocation.LicenseType.GetEnumByDescription<PMLicenseTypes>();
+        var licenseType = licenseAllocation.LicenseType.GetByDescription<PMLicenseTypes>();
 
         if (licenseType is not (PMLicenseTypes.PSL or PMLicenseTypes.PSLC))
         {
@@ -557,8 +556,8 @@ public class UserLicensesApiController : ControllerBase
         // Every requested user is logged as assigned, whether or not they held a license before.
         await LogSecurityAction(
             licenseType == PMLicenseTypes.PSL
-                ? SecurityLoggableAction.LicenseAssigned
-                : SecurityLoggableAction.LicenseConcurrentAssigned,
+                ? SecurityLoggableAction.PSLicenseAllocatedAssigned
+                : SecurityLoggableAction.PSLicenseAllocatedFloat,
             licenseAllocation.Users,
             userNamesByIdsDictionary
         );
@@ -624,16 +623,16 @@ public class UserLicensesApiController : ControllerBase
             .Select(s => s.UserId)
             .ToHashSetAsync(cancellationToken: cancellationToken);
 
-        await licensesService.LicenseCollector(userIds);
+        await licensesService.LicenseCollector(userIds, cancellationToken);
 
         // Clients are notified before the audit entries are written.
         await signalRService.LicenseChange(true, cancellationToken);
 
         // Log collector
         await securityAuditService.LogInfo(
-            new()
+            new SecurityLogArguments<SecurityLoggableAction>()
             {
-                Action = SecurityLoggableAction.LicenseCollected,
+                Action = SecurityLoggableAction.LicenceCollected,
                 ActionResult = AuditOperationResult.Success,
                 Resource = "User",
                 ResourceId = string.Join(", ", userIds.Select(s => userNamesByIdsDictionary[s]))
@@ -645,7 +644,7 @@ public class UserLicensesApiController : ControllerBase
         if (userIdsToLockSession.IsEmpty() is false)
         {
             await securityAuditService.LogInfo(
-                new()
+                new SecurityLogArguments<SecurityLoggableAction>()
                 {
                     Action = SecurityLoggableAction.LicenseCollectedNoRestart,
                     ActionResult = AuditOperationResult.Success,

@@ -384,5 +384,18 @@ public partial class EnterpriseLicensesService : ILicensesService
         _db.RemoveRange((IEnumerable<object>)relationships);
         await _db.SaveChangesAsync(cancellationToken);
     }
+
+    public async Task LicenseCollector(IReadOnlyCollection<string> userIds, CancellationToken cancellationToken = default)
+    {
+        // As CollectIfConcurrent, for all of the users' licences, taken by an administrator.
+        var relationships = await _db.UserLicenseRelationships.Include(i => i.UserLicense)
+            .Where(p => userIds.Contains(p.UserId)).ToArrayAsync(cancellationToken);
+        foreach (var license in relationships)
+            await licenseTelemetryRecorder.Record(Guid.Parse(license.UserId),
+                new(license.UserLicense.LicenseUID, license.UserLicense.LicenseType, license.UserLicense.IsConcurrent),
+                new(LicenseEventOperation.Removed, LicenseEventMethod.Manual), cancellationToken);
+        _db.RemoveRange((IEnumerable<object>)relationships);
+        await _db.SaveChangesAsync(cancellationToken);
+    }
     #endregion
 }

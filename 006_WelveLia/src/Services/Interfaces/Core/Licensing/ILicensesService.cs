@@ -43,6 +43,9 @@ public interface ILicensesService
     /// in this service.
     /// </summary>
     Task LicenseAllocationToUsersList(List<string> usersId, PMLicenseTypes licType);
+
+    /// <summary>Takes every licence off the given users, back to the pool.</summary>
+    Task LicenseCollector(IReadOnlyCollection<string> userIds, CancellationToken cancellationToken = default);
     /// <summary>
     /// Affects only concurrent licences, as the name states. Here the CancellationToken is last and
     /// optional. UploadLicenseAsync instead puts its required token before the needOneProLicense

@@ -127,5 +127,10 @@ public enum SecurityLoggableAction
     [Description("Process model return-by-field settings changed")] ChangeProcessModelReturnByFieldIdSettings,
     [Description("Common settings changed")] ChangeCommonSettings,
     [Description("Access block sound changed")] ChangeAccessBlockSound,
-    [Description("Task mining department changed")] TmDepartment
+    [Description("Task mining department changed")] TmDepartment,
+    [Description("PS license revoked (assigned)")] LicenseRemoved,
+    [Description("PS concurrent license revoked (assigned)")] LicenseConcurrentRemoved,
+    [Description("PS license revoked (concurrent)")] LicenseSummaryRemoved,
+    [Description("PS concurrent license revoked (concurrent)")] ConcurrentLicenseSummaryRemoved,
+    [Description("License collected, session kept")] LicenseCollectedNoRestart
 }

@@ -114,7 +114,7 @@ public sealed class IntelligenceHub : Hub
         var entity = await aiDbContext.AgentSessions
                                       .AsNoTracking()
                                       .Where(record => record.Id == runId)
-                                      .Select(record => record.BusinessProcessId)
+                                      .Select(record => (Guid?)record.BusinessProcessId)
                                       .FirstOrDefaultAsync(Context.ConnectionAborted);
         if (entity == null)
             throw new HubException($"AgentSession {runId} not found");
@@ -163,7 +163,7 @@ public sealed class IntelligenceHub : Hub
             var fromDb = await aiDbContext.DiscoveryPipelineRuns
                                           .AsNoTracking()
                                           .Where(run => run.Id == contextId)
-                                          .Select(run => run.BusinessProcessId)
+                                          .Select(run => (Guid?)run.BusinessProcessId)
                                           .FirstOrDefaultAsync(Context.ConnectionAborted);
             // Null covers both a missing run row and a run with no business process.
             if (fromDb == null)

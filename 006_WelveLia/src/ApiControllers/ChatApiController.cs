@@ -81,7 +81,7 @@ public class ChatApiController : ControllerBase
         
         if (result != null)
         {
-            await _signalRService.SendChatMessage(request, currentUserId, CancellationToken.None);
+            await _signalRService.ChatMessageEvent(result, CancellationToken.None);
         }
         
         return Ok();

@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Localization;
+using WelveLia.Application.DTOs;
 using WelveLia.Application.DTOs.AiWizard;
 using WelveLia.Common;
 using WelveLia.Hubs;

@@ -60,7 +60,7 @@ public sealed class DiscoveryController : ControllerBase
         var hasAccess = await _accessGuard.HasAccessAsync(
             User,
             request.BusinessProcessId,
-            AccessRole.Manage,
+            AccessRole.Manager,
             HttpContext.RequestAborted);
 
         if (!hasAccess)
@@ -141,7 +141,7 @@ public sealed class DiscoveryController : ControllerBase
 
         // Access can only be checked here, because the business process is known only once the job
         // is loaded.
-        bool hasAccess = await _accessGuard.HasAccessAsync(User, job.BusinessProcessId, AccessRole.Manage, HttpContext.RequestAborted);
+        bool hasAccess = await _accessGuard.HasAccessAsync(User, job.BusinessProcessId, AccessRole.Manager, HttpContext.RequestAborted);
 
         if (!hasAccess)
         {
@@ -226,9 +226,9 @@ public sealed class DiscoveryController : ControllerBase
             return Forbid();
         }
 
-        // Queued and Processing return 202 with no body, so clients poll until the run leaves
+        // Pending and Running return 202 with no body, so clients poll until the run leaves
         // those states.
-        if (context.Status is DiscoveryStatus.Queued or DiscoveryStatus.Processing)
+        if (context.Status is DiscoveryStatus.Pending or DiscoveryStatus.Running)
         {
             return StatusCode(202);
         }
@@ -297,7 +297,7 @@ public sealed class DiscoveryController : ControllerBase
         bool hasAccess = await _accessGuard.HasAccessIgnoringLicenseAsync(
             User,
             context.BusinessProcessId,
-            AccessRole.Manage,
+            AccessRole.Manager,
             HttpContext.RequestAborted);
 
         if (!hasAccess)

@@ -74,6 +74,7 @@ using WelveLia.Services.OrgStructure;
 using WelveLia.Services.ProcessModeling.Map;
 using WelveLia.Services.TaskMining;
 using WelveLia.Services.Intelligence;
+using WelveLia.Services;
 using ClickHouse.Client.ADO;
 
 namespace WelveLia.Infrastructure.Ai;

@@ -100,7 +100,7 @@ namespace WelveLia.Services.AiAssistant
 
 			List<AiSessionMessageDto> messages = await _psDatabaseContext.AiSessionMessages
 				.Include(m => m.AttachedFiles)
-				.Where(m => m.SessionId == id.Value && (m.Role == AuthorRole.AI || m.Role == AuthorRole.User))
+				.Where(m => m.SessionId == id.Value && (m.Role == AuthorRole.Assistant || m.Role == AuthorRole.User))
 				.OrderBy(m => m.CreatedOn)
 				.Select(m => new AiSessionMessageDto(
 					m.Id,
@@ -114,7 +114,7 @@ namespace WelveLia.Services.AiAssistant
 				.ToListAsync(ct);
 
 			AiSessionMessageDto? lastAi = messages
-				.Where(x => x.Role == AuthorRole.AI)
+				.Where(x => x.Role == AuthorRole.Assistant)
 				.OrderByDescending(x => x.Date)
 				.FirstOrDefault();
 
@@ -184,7 +184,7 @@ namespace WelveLia.Services.AiAssistant
 						Guid attachedFileId = await _externalStorageService.Upload(
 							userDto.Id.ToString(),
 							attachedFile,
-							ct: ct);
+							cancellationToken: ct);
 						attachedFiles.Add(new AiAttachedFileDto(attachedFileId, attachedFile.FileName));
 					}
 				}
@@ -203,7 +203,7 @@ namespace WelveLia.Services.AiAssistant
 						AuthorRole.User,
 						parsedMessageId,
 						AiCallbackStatus.Completed,
-						MessageUpdateType.Rebuild,
+						MessageUpdateType.Replace,
 						message),
 					userDto, ct);
 
@@ -215,11 +215,11 @@ namespace WelveLia.Services.AiAssistant
 					assistantMessageId,
 					sessionId,
 					AiCallbackStatus.Pending,
-					MessageUpdateType.Rebuild,
+					MessageUpdateType.Replace,
 					string.Empty,
 					null,
 					null,
-					AuthorRole.AI);
+					AuthorRole.Assistant);
 				await _signalRService.SendAiCallbackEvent(initialAiPayload, ct);
 
 				List<WelveLia.AI.Models.PinnedMapReference>? pinnedMapsReferences = null;
@@ -287,20 +287,20 @@ namespace WelveLia.Services.AiAssistant
 				bool assistantResponseSaved = await _psDatabaseContext.AiSessionMessages.AsNoTracking()
 					.AnyAsync(item => item.Id == assistantMessageId &&
 						item.SessionId == sessionId &&
-						item.Role == AuthorRole.AI &&
+						item.Role == AuthorRole.Assistant &&
 						item.DeletedOn == null,
 						CancellationToken.None);
 				await _serviceProvider.GetRequiredService<AiChatActivityService>().FinishAsync(
 					sessionId, userDto.Id, assistantMessageId,
 					assistantResponseSaved ? AiCallbackStatus.Completed : AiCallbackStatus.Failed,
-					assistantResponseSaved ? assistantMessageId : null);
+					assistantResponseSaved ? assistantMessageId : null, CancellationToken.None);
 			}
 			catch (OperationCanceledException)
 			{
 				if (activityStarted)
 				{
 					await _serviceProvider.GetRequiredService<AiChatActivityService>().FinishAsync(
-						sessionId, userDto.Id, assistantMessageId, AiCallbackStatus.Cancelled);
+						sessionId, userDto.Id, assistantMessageId, AiCallbackStatus.Cancelled, null, CancellationToken.None);
 				}
 				_logger.LogInformation("AI generation cancelled for session {SessionId}", sessionId);
 			}
@@ -309,7 +309,7 @@ namespace WelveLia.Services.AiAssistant
 				if (activityStarted)
 				{
 					await _serviceProvider.GetRequiredService<AiChatActivityService>().FinishAsync(
-						sessionId, userDto.Id, assistantMessageId, AiCallbackStatus.Failed);
+						sessionId, userDto.Id, assistantMessageId, AiCallbackStatus.Failed, null, CancellationToken.None);
 				}
 				throw;
 			}
@@ -318,7 +318,7 @@ namespace WelveLia.Services.AiAssistant
 				if (activityStarted)
 				{
 					await _serviceProvider.GetRequiredService<AiChatActivityService>().FinishAsync(
-						sessionId, userDto.Id, assistantMessageId, AiCallbackStatus.Failed);
+						sessionId, userDto.Id, assistantMessageId, AiCallbackStatus.Failed, null, CancellationToken.None);
 				}
 				_logger.LogError(ex,
 					"Error while processing AI assistant command. SessionId: {SessionId}, MessageId: {MessageId}, Error: {ErrorMessage}",
@@ -328,11 +328,11 @@ namespace WelveLia.Services.AiAssistant
 					parsedMessageId,
 					sessionId,
 					AiCallbackStatus.Failed,
-					MessageUpdateType.CreateOrUpdate,
+					MessageUpdateType.Append,
 					errorMessage,
 					null,
 					null,
-					AuthorRole.AI);
+					AuthorRole.Assistant);
 				await _signalRService.SendAiCallbackEvent(errorPayload, ct);
 				throw new AiAssistantException(
 					_localizer["CommandProcessingError"], ex);
@@ -352,7 +352,7 @@ namespace WelveLia.Services.AiAssistant
 				payload.MessageId,
 				payload.SessionId,
 				AiCallbackStatus.Completed,
-				MessageUpdateType.Rebuild,
+				MessageUpdateType.Replace,
 				payload.Message,
 				null,
 				null,
@@ -368,16 +368,16 @@ namespace WelveLia.Services.AiAssistant
 				.Where(session => session.CreatedBy == user.Id && session.DeletedOn == null)
 				.OrderBy(session => session.SortOrder ?? int.MaxValue)
 				.ThenByDescending(session => session.Messages
-					.Where(message => message.Role == AuthorRole.User || message.Role == AuthorRole.AI)
+					.Where(message => message.Role == AuthorRole.User || message.Role == AuthorRole.Assistant)
 					.Max(message => (DateTime?)message.CreatedOn) ?? session.CreatedOn)
 				.Select(session => new
 				{
 					Session = session,
 					LastMessageOn = session.Messages
-						.Where(message => message.Role == AuthorRole.User || message.Role == AuthorRole.AI)
+						.Where(message => message.Role == AuthorRole.User || message.Role == AuthorRole.Assistant)
 						.Max(message => (DateTime?)message.CreatedOn) ?? session.CreatedOn,
 					MessageCount = session.Messages.Count(message =>
-						message.Role == AuthorRole.User || message.Role == AuthorRole.AI)
+						message.Role == AuthorRole.User || message.Role == AuthorRole.Assistant)
 				})
 				.ToListAsync(ct))
 				.Select(item =>
@@ -486,7 +486,7 @@ namespace WelveLia.Services.AiAssistant
 		{
 			AiSessionMessage? lastAi = await _psDatabaseContext.AiSessionMessages
 				.Where(sm => sm.SessionId == sessionId && sm.Session.CreatedBy == user.Id &&
-					sm.Role == AuthorRole.AI && sm.Message.Contains("```"))
+					sm.Role == AuthorRole.Assistant && sm.Message.Contains("```"))
 				.OrderByDescending(x => x.CreatedOn)
 				.FirstOrDefaultAsync();
 
@@ -584,8 +584,8 @@ namespace WelveLia.Services.AiAssistant
 
 		/// <summary>Creates or updates an AI message in the database</summary>
 		/// <remarks>
-		/// CreateOrUpdate: if there is no message with current messageId, creates a new one with that id, otherwise continues appending to it.
-		/// Rebuild: with a messageId, replaces the text of that message (or creates it); without one, removes all messages of SessionId with Role == AuthorRole.AI, then creates a new one with a new MessageId.
+		/// Append: if there is no message with current messageId, creates a new one with that id, otherwise continues appending to it.
+		/// Replace: with a messageId, replaces the text of that message (or creates it); without one, removes all messages of SessionId with Role == AuthorRole.Assistant, then creates a new one with a new MessageId.
 		/// </remarks>
 		private async Task SaveOrUpdateAiMessageAsync(Guid sessionId, string message, MessageUpdateType stage,
 			Guid? messageId, CancellationToken ct)
@@ -597,7 +597,7 @@ namespace WelveLia.Services.AiAssistant
 
 			switch (stage)
 			{
-				case MessageUpdateType.CreateOrUpdate:
+				case MessageUpdateType.Append:
 					if (messageId.HasValue)
 					{
 						// Update existing or create new with specified id, then continue appending to it
@@ -616,7 +616,7 @@ namespace WelveLia.Services.AiAssistant
 								Id = messageId.Value,
 								Message = message,
 								SessionId = sessionId,
-								Role = AuthorRole.AI,
+								Role = AuthorRole.Assistant,
 								CreatedOn = currentTime,
 								LastModifiedOn = currentTime
 							};
@@ -630,7 +630,7 @@ namespace WelveLia.Services.AiAssistant
 							Id = Guid.NewGuid(),
 							Message = message,
 							SessionId = sessionId,
-							Role = AuthorRole.AI,
+							Role = AuthorRole.Assistant,
 							CreatedOn = currentTime,
 							LastModifiedOn = currentTime
 						};
@@ -638,7 +638,7 @@ namespace WelveLia.Services.AiAssistant
 					}
 					break;
 
-				case MessageUpdateType.Rebuild:
+				case MessageUpdateType.Replace:
 					if (messageId.HasValue)
 					{
 						AiSessionMessage? existingRebuilt = await _psDatabaseContext.AiSessionMessages
@@ -655,7 +655,7 @@ namespace WelveLia.Services.AiAssistant
 								Id = messageId.Value,
 								Message = message,
 								SessionId = sessionId,
-								Role = AuthorRole.AI,
+								Role = AuthorRole.Assistant,
 								CreatedOn = currentTime,
 								LastModifiedOn = currentTime
 							};
@@ -665,7 +665,7 @@ namespace WelveLia.Services.AiAssistant
 					else
 					{
 						List<AiSessionMessage> existingAiMessages = await _psDatabaseContext.AiSessionMessages
-							.Where(m => m.SessionId == sessionId && m.Role == AuthorRole.AI)
+							.Where(m => m.SessionId == sessionId && m.Role == AuthorRole.Assistant)
 							.ToListAsync(ct);
 						_psDatabaseContext.AiSessionMessages.RemoveRange(existingAiMessages);
 						var rebuiltMessage = new AiSessionMessage
@@ -673,7 +673,7 @@ namespace WelveLia.Services.AiAssistant
 							Id = Guid.NewGuid(),
 							Message = message,
 							SessionId = sessionId,
-							Role = AuthorRole.AI,
+							Role = AuthorRole.Assistant,
 							CreatedOn = currentTime,
 							LastModifiedOn = currentTime
 						};
@@ -827,7 +827,7 @@ namespace WelveLia.Services.AiAssistant
 			var q = _psDatabaseContext.AiSessionMessages
 				.Where(m =>
 					m.Session.CreatedBy == user.Id &&
-					(m.Role == AuthorRole.User || m.Role == AuthorRole.AI) &&
+					(m.Role == AuthorRole.User || m.Role == AuthorRole.Assistant) &&
 					EF.Functions.ILike(m.Message, searchPattern))
 				.OrderByDescending(m => m.CreatedOn)
 				.Take(take);

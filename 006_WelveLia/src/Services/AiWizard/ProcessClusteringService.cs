@@ -71,8 +71,8 @@ public class ProcessClusteringService : IProcessClusteringService
                 {
                     // This key format must match the one used when the maps were put into the
                     // cache.
-                    var cacheKey = $"ai_wizard:process_map:{mapId}";
-                    var cachedMap = await _cacheService.GetAsync<ProcessMapDto>(cacheKey, ct);
+                    var mapCacheKey = $"ai_wizard:process_map:{mapId}";
+                    var cachedMap = await _cacheService.GetAsync<ProcessMapDto>(mapCacheKey, ct);
                     
                     if (cachedMap != null)
                     {
@@ -130,10 +130,8 @@ public class ProcessClusteringService : IProcessClusteringService
             // Вызвать LLM для кластеризации
             var clusteringResponse = await _llmService.CompleteStructured<ClusteringLlmResponse>(
                 prompt: prompt,
-                model: "", // Использовать стандартную модель из конфигурации
-                responseSchema: jsonSchema,
-                context: null,
-                ct: ct);
+                schema: jsonSchema,
+                cancellationToken: ct);
 
             await NotifyProgress(job.JobId, "Формируем иерархическую структуру...", 60, ct);
 

@@ -96,23 +96,23 @@ public static class OrgStructureDemoSchema
             // Оргединицы: иерархия parent-child по parent_id.
             new(Guid.NewGuid(), unitsDatasetId, new List<DataSetFieldDto> { unitIdField },
                 unitsDatasetId, new List<DataSetFieldDto> { unitParentField },
-                ModelRelationshipType.ParentChild, DataSetType.Normal),
+                ModelRelationshipType.OneToMany, DataSetType.Table),
             // Оргединицы ↔ должности через таблицу распределения.
             new(Guid.NewGuid(), assignmentsDatasetId,
                 new List<DataSetFieldDto> { assignUnitFk }, new List<DataSetFieldDto> { assignPositionFk },
                 unitsDatasetId, new List<DataSetFieldDto> { unitIdField },
                 positionsDatasetId, new List<DataSetFieldDto> { positionIdField },
-                ModelRelationshipType.IdentifyingMutual, DataSetType.Normal),
+                ModelRelationshipType.ManyToMany, DataSetType.Table),
             // Распределение → назначения по составному ключу (org_unit_id, position_id).
             new(Guid.NewGuid(), assignmentsDatasetId,
                 new List<DataSetFieldDto> { assignUnitFk, assignPositionFk },
                 linksDatasetId,
                 new List<DataSetFieldDto> { linkUnitFk, linkPositionFk },
-                ModelRelationshipType.ParentChild, DataSetType.Normal),
+                ModelRelationshipType.OneToMany, DataSetType.Table),
             // Сотрудники → назначения по employee_id.
             new(Guid.NewGuid(), employeesDatasetId, new List<DataSetFieldDto> { employeeIdField },
                 linksDatasetId, new List<DataSetFieldDto> { linkEmployeeFk },
-                ModelRelationshipType.ParentChild, DataSetType.Normal),
+                ModelRelationshipType.OneToMany, DataSetType.Table),
         };
 
         // The skeleton is created before any row is inserted, so the row plan only needs dataset
@@ -121,7 +121,7 @@ public static class OrgStructureDemoSchema
         {
             Datasets = datasets,
             Relations = relations,
-            OrgStructureTemplate = OrgStructureTemplate.Demo,
+            OrgStructureTemplate = OrgStructureTemplate.FlexiblePattern,
         };
 
         // ── Строки (через регулярный InsertRowsAsync; ключи — alias столбцов) ──
@@ -202,21 +202,21 @@ public static class OrgStructureDemoSchema
         return new DataSetFieldDto(
             Id: id,
             Name: name,
-            Alias: alias,
-            ValueType: "text",
-            Required: required,
-            Unique: unique,
-            PrimaryKey: pk,
-            Conditions: null,
-            MainField: main,
-            OrderNumber: order,
-            ForeignKey: fk,
-            CompositeForeignKey: compFk,
-            CompositePrimaryKey: compPk,
-            IsHide: true,
-            Source: null,
-            CompositeForeignKeyDataset: compFkDataset,
-            CompositeForeignKeyField: compFkField,
+            Alias: alias!,
+            DataType: "text",
+            IsRequired: required,
+            IsUnique: unique,
+            IsPrimaryKey: pk,
+            DefaultValue: null!,
+            IsMain: main,
+            DisplayOrder: order,
+            IsForeignKey: fk,
+            IsPartOfCompositeForeignKey: compFk,
+            IsPartOfCompositePrimaryKey: compPk,
+            IsTemplateField: true,
+            AllowedValues: null!,
+            DatasetIdForCompositeForeignKey: compFkDataset,
+            FieldIdForCompositeForeignKey: compFkField,
             null,
             null,
             null,

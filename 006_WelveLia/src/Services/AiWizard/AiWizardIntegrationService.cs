@@ -3,6 +3,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using WelveLia.Application.Common.Caching;
 using WelveLia.Application.DTOs.AiWizard;
+using WelveLia.Application.DTOs.Core.Identity;
 using WelveLia.Application.DTOs.ProcessModeling.Map;
 using WelveLia.Application.Interfaces;
 using WelveLia.Common.Extensions;
@@ -176,12 +177,12 @@ public class AiWizardIntegrationService : IAiWizardIntegrationService
             title: item.MapData.Title,
             notation: item.MapData.Notation,
             level: level,
-            actingUserId: userId,
-            sourceMapId: null,
+            userId: userId,
+            user: new ShortUserDto { Id = userId.ToString() },
             ct: ct);
 
         // long.MaxValue loads the newest version of the map just created.
-        var mapAggregate = await this.mapRepository.LoadAsync(mapId, branchId, version: long.MaxValue, ct)
+        var mapAggregate = await this.mapRepository.LoadAsync(mapId, branchId, maxVersion: long.MaxValue, ct)
             ?? throw new InvalidOperationException($"Failed to load map {mapId}");
 
         // Set before adding content so the raised events carry this user.
@@ -208,11 +209,7 @@ public class AiWizardIntegrationService : IAiWizardIntegrationService
                 fontUnderline: node.FontUnderline,
                 fontStrikethrough: node.FontStrikethrough,
                 markers: null,
-                descriptionId: null,
-                documentId: null,
-                labelPlacement: node.LabelPlacement,
-                declarationOrderGroupId: null,
-                declarationAssociationId: null);
+                labelPlacement: node.LabelPlacement);
         }
 
         // Connectors are optional and a null list yields 0. Nodes are iterated without a null
@@ -313,10 +310,10 @@ public class AiWizardIntegrationService : IAiWizardIntegrationService
             title: cluster.Name,
             notation: notation,
             level: level,
-            actingUserId: userId,
-            sourceMapId: null,
+            userId: userId,
+            user: new ShortUserDto { Id = userId.ToString() },
             ct: ct);
-        var mapAggregate = await this.mapRepository.LoadAsync(mapId, branchId, version: long.MaxValue, ct)
+        var mapAggregate = await this.mapRepository.LoadAsync(mapId, branchId, maxVersion: long.MaxValue, ct)
             ?? throw new InvalidOperationException($"Failed to load map {mapId}");
         mapAggregate.SetActingUser(userId);
         var nodesCount = 0;
@@ -411,7 +408,7 @@ public class AiWizardIntegrationService : IAiWizardIntegrationService
         var branchId = parentBranchId ?? await this.branchMetadataStore.GetLatestDraftBranchIdAsync(parentMapId, ct)
             ?? throw new InvalidOperationException($"No draft branch found for map {parentMapId}");
 
-        var parentMap = await this.mapRepository.LoadAsync(parentMapId, branchId, version: long.MaxValue, ct)
+        var parentMap = await this.mapRepository.LoadAsync(parentMapId, branchId, maxVersion: long.MaxValue, ct)
             ?? throw new InvalidOperationException($"Map {parentMapId} not found");
 
         parentMap.SetActingUser(userId);

@@ -628,7 +628,7 @@ public class DocumentProcessingService : IDocumentProcessingService
                 if (notation == "bpmn" && !map.RequireVerifiedLayout)
                 {
                     var exportedFlow = BpmnFlowTopologyAnalyzer.Analyze(
-                        layoutedMap, requiredTaskIds, requireBoundedBlocks: true);
+                        layoutedMap, requiredTaskIds, requireTerminals: true);
                     if (!exportedFlow.IsValid)
                         throw new InvalidOperationException(
                             $"Invalid exported process flow '{map.Name}': {exportedFlow.Describe()}");
@@ -1020,7 +1020,7 @@ public class DocumentProcessingService : IDocumentProcessingService
                     eventResult,
                     rolesResult,
                     gatewayResult
-                }, absoluteExpiration: TimeSpan.FromHours(24), ct);
+                }, TimeSpan.FromHours(24), ct);
 
                 processMaps.Add(processMap);
 

@@ -20,6 +20,8 @@ public class ProcessMapDto
     public string? SourceFileName { get; set; }
     public long? SourceDocumentId { get; set; }
     public bool RequireVerifiedLayout { get; set; }
+    /// <summary>The laid-out map; null until layout has run.</summary>
+    public WelveLia.Application.DTOs.ProcessModeling.Map.MapDto? ImplementationMap { get; set; }
     public List<string> Tags { get; set; } = [];
 }
 

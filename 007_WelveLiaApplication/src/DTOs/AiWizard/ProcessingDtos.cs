@@ -74,6 +74,7 @@ public class ProcessingResultDto
     public List<ProcessMapDto> ProcessMaps { get; set; } = new();
     public List<DocumentFragmentDto> DocumentFragments { get; set; } = new();
     public int TotalFragments { get; set; }
+    public int TotalProcessMaps { get; set; }
     public ProcessingStatsDto? Statistics { get; set; }
     public TimeSpan ProcessingDuration { get; set; }
     public string? EmptyResultReason { get; set; }

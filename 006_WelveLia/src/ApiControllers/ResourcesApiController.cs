@@ -90,7 +90,7 @@ public class ResourcesApiController : ControllerBase
         // 404.
         switch ((ResourceType)id)
         {
-            case ResourceType.Table:
+            case ResourceType.Directory:
             {
                 var dynamicTables = await _db.DynamicTables.OrderBy(o => o.Name)
                     .Select(s => new { Title = s.Name, Value = s.Id.ToString() })
@@ -104,9 +104,9 @@ public class ResourcesApiController : ControllerBase
                         { Title = s.DisplayName, Value = s.Id.ToString() }).ToListAsync();
                 return Ok(models);
             }
-            case ResourceType.Department:
+            case ResourceType.Oss:
             {
-                var data = await _treeQueryService.GetSimpleTreeAsync(TreeType.Department, new UserDto(User), CancellationToken.None);
+                var data = await _treeQueryService.GetSimpleTreeAsync(TreeType.StructuralTree, new UserDto(User), CancellationToken.None);
                 // DistinctBy keeps only the first entry per Id, so a department appearing more
                 // than once in the tree is sent once.
                 return Ok(data.Select(x => new { Title = x.Title, Value = x.Id, ParentValue = x.ParentId }).DistinctBy(x => x.Value));

@@ -8,6 +8,8 @@ using Microsoft.EntityFrameworkCore;
 using WelveLia.AI.Models;
 using WelveLia.AI.Persistence;
 using WelveLia.AI.Persistence.Entities;
+using WelveLia.AI.Models.BusinessProcesses;
+using IngestionJobStatus = WelveLia.AI.Persistence.Entities.IngestionStatus;
 using WelveLia.AI.Services;
 using WelveLia.AI.Services.BusinessProcesses;
 using WelveLia.AI.Services.Ingestion;

@@ -389,9 +389,9 @@ namespace WelveLia.ApiControllers.Ai
                     id, context.Id, userId);
 
                 return Ok(new BusinessProcessRunStartedDto(
-                    ContextId: context.Id,
+                    DiscoveryContextId: context.Id,
                     BusinessProcessId: id,
-                    CreatedAt: context.CreatedAt,
+                    StartedAt: context.CreatedAt,
                     Status: context.Status.ToString(),
                     TriggerSource: DiscoveryTriggerSource.Manual.ToString()));
             }

@@ -112,7 +112,7 @@ public partial class BusinessProcessesController : ControllerBase
             .CountAsync(ct);
 
         var activeDirectives = await _aiDbContext.PigDirectives
-            .Where(directive => directive.BusinessProcessId == id && directive.Status == PigDirectiveStatus.Active)
+            .Where(directive => directive.BusinessProcessId == id && directive.Status == DirectiveStatus.Active)
             .CountAsync(ct);
 
         var activeRules = await _aiDbContext.ComparisonRules
@@ -199,7 +199,7 @@ public partial class BusinessProcessesController : ControllerBase
             JsonNamingPolicy.CamelCase.ConvertName(dataState.State.ToString()),
             dataState.ActiveIngestion is null ? null : IngestionJobSnapshot.From(dataState.ActiveIngestion),
             dataState.LastFailedIngestion is null ? null : IngestionJobSnapshot.From(dataState.LastFailedIngestion),
-            await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Manage, HttpContext.RequestAborted)
+            await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Manager, HttpContext.RequestAborted)
         );
 
         return Ok(dto);
@@ -224,7 +224,7 @@ public partial class BusinessProcessesController : ControllerBase
             scope.To,
             scope.DataSpanStart,
             scope.DataSpanEnd,
-            scope.WindowDays,
+            scope.DefaultWindowDays,
             scope.Anchor.ToString(),
             scope.HasWindow));
     }
@@ -318,7 +318,7 @@ public partial class BusinessProcessesController : ControllerBase
     [HttpPost("{id:guid}/insights/{insightId:guid}/feedback")]
     public async Task<IActionResult> RecordInsightFeedback([LicenseEntityId] Guid id, Guid insightId, [FromBody] InsightFeedbackInput input)
     {
-        var hasAccess = await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Manage, HttpContext.RequestAborted);
+        var hasAccess = await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Manager, HttpContext.RequestAborted);
 
         if (!hasAccess)
         {
@@ -348,7 +348,7 @@ public partial class BusinessProcessesController : ControllerBase
     [HttpDelete("{id:guid}/insights/{insightId:guid}")]
     public async Task<IActionResult> DismissInsight([LicenseEntityId] Guid id, Guid insightId)
     {
-        var hasAccess = await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Manage, HttpContext.RequestAborted);
+        var hasAccess = await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Manager, HttpContext.RequestAborted);
 
         if (!hasAccess)
         {
@@ -370,7 +370,7 @@ public partial class BusinessProcessesController : ControllerBase
     [HttpPost("{id:guid}/insights/{insightId:guid}/dismiss")]
     public async Task<IActionResult> DismissInsightWithReason([LicenseEntityId] Guid id, Guid insightId, [FromBody] InsightDismissInput input)
     {
-        var hasAccess = await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Manage, HttpContext.RequestAborted);
+        var hasAccess = await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Manager, HttpContext.RequestAborted);
 
         if (!hasAccess)
         {
@@ -393,7 +393,7 @@ public partial class BusinessProcessesController : ControllerBase
     [HttpPost("{id:guid}/insights/{insightId:guid}/restore")]
     public async Task<IActionResult> RestoreInsight([LicenseEntityId] Guid id, Guid insightId)
     {
-        var hasAccess = await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Manage, HttpContext.RequestAborted);
+        var hasAccess = await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Manager, HttpContext.RequestAborted);
 
         if (!hasAccess)
         {
@@ -425,7 +425,7 @@ public partial class BusinessProcessesController : ControllerBase
         // Revoked rules are left out, and the newest rules come first.
         var rows = await _aiDbContext.InsightSuppressionRules
             .AsNoTracking()
-            .Where(rule => rule.BusinessProcessId == id && rule.Status != InsightSuppressionRuleStatus.Revoked)
+            .Where(rule => rule.BusinessProcessId == id && rule.Status != RuleStatus.Archived)
             .OrderByDescending(rule => rule.CreatedAt)
             .Select(rule => new SuppressionRuleDto(
                 rule.Id,
@@ -446,7 +446,7 @@ public partial class BusinessProcessesController : ControllerBase
     [HttpPost("{id:guid}/insights/suppression-rules/refresh")]
     public async Task<IActionResult> RefreshSuppressionProposals([LicenseEntityId] Guid id)
     {
-        var hasAccess = await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Manage, HttpContext.RequestAborted);
+        var hasAccess = await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Manager, HttpContext.RequestAborted);
 
         if (!hasAccess)
         {

@@ -75,11 +75,11 @@ public partial class BusinessProcessesController : ControllerBase
                 job.Id,
                 job.UploadedFileName,
                 job.SourceSystemTag,
-                job.Source.ToString(),
-                job.Status.ToString(),
+                countByJob.TryGetValue(job.Id, out var counted) ? counted.Events : (int)job.EventsWritten,
+                countByJob.TryGetValue(job.Id, out counted) ? counted.Cases : job.CasesCount ?? 0,
                 job.CreatedAt,
-                countByJob.TryGetValue(job.Id, out var counted) ? counted.Events : job.EventsWritten,
-                countByJob.TryGetValue(job.Id, out counted) ? counted.Cases : job.CasesCount
+                job.Source.ToString(),
+                job.Status.ToString()
             ))
             .ToList();
 

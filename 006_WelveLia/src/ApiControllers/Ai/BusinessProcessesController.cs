@@ -351,10 +351,10 @@ public partial class BusinessProcessesController : ControllerBase
                 fileName,
                 process.Id,
                 new IngestionJobRequest(
-                    SourceFileName: fileName,
-                    Mapping: mapping,
-                    MarkCurrentVersionLoaded: false,
-                    MarkEffectiveHistoryLoaded: true, Name: process.Name, Description: process.Name),
+                    FileName: fileName,
+                    Mapping: mapping!,
+                    ReplaceExisting: false,
+                    LaunchDiscovery: true, SourceSystemTag: fileName, ProcessName: process.Name),
                 userId,
                 cancellationToken);
         }
@@ -463,23 +463,23 @@ public partial class BusinessProcessesController : ControllerBase
         if (mapId is { } createdMapId)
         {
             await CompensateStepAsync("карта-эталон",
-                () => _mapApplicationService.DeleteMapAsync(createdMapId));
+                () => _mapApplicationService.SoftDeleteMapAsync(createdMapId, user.Id));
         }
 
         await CompensateStepAsync("типы объектов", async () =>
         {
             // ExecuteDeleteAsync deletes rows directly in the database, without the change tracker
             // or SaveChanges. Entities that are already tracked are not updated.
-            await _aiDbContext.BusinessProcessObjectTypes
+            await _aiDbContext.ObjectTypeDefinitions
                 .Where(objectType => objectType.BusinessProcessId == businessProcessId)
                 .ExecuteDeleteAsync();
         });
 
-        await CompensateStepAsync("OCEL", () => _ocelEventStore.RemoveAsync(businessProcessId));
+        await CompensateStepAsync("OCEL", () => _ocelEventStore.DeleteByBusinessProcessAsync(businessProcessId));
 
         await CompensateStepAsync("ingestion-jobs", async () =>
         {
-            await _aiDbContext.BusinessProcessIngestionJobs
+            await _aiDbContext.IngestionJobs
                 .Where(job => job.BusinessProcessId == businessProcessId)
                 .ExecuteDeleteAsync();
         });
@@ -521,15 +521,15 @@ public partial class BusinessProcessesController : ControllerBase
         // SaveChanges runs only when at least one job was found.
         async Task CancelProcessingJobsAsync()
         {
-            var jobs = await _aiDbContext.BusinessProcessIngestionJobs
+            var jobs = await _aiDbContext.IngestionJobs
                 .Where(job => job.BusinessProcessId == businessProcessId
-                              && (job.Status == BusinessProcessIngestionJobStatus.Queued
-                                  || job.Status == BusinessProcessIngestionJobStatus.Processing))
+                              && (job.Status == IngestionStatus.Queued
+                                  || job.Status == IngestionStatus.Processing))
                 .ToListAsync();
             foreach (var job in jobs)
             {
-                job.Status = BusinessProcessIngestionJobStatus.Failed;
-                job.StatusMessage = "Компенсация сценария — BP уже удалён";
+                job.Status = IngestionStatus.Failed;
+                job.Error = "Компенсация сценария — BP уже удалён";
             }
 
             if (jobs.Count > 0)

@@ -700,4 +700,25 @@ public sealed class HierarchicalMemoryStore(
 
         return ProcessStage.Analyzed;
     }
+
+    public async Task<IReadOnlyList<PigInsight>> ListLayeredInsightsAsync(Guid businessProcessId, LayeredInsightQuery q, CancellationToken cancellationToken = default)
+    {
+        var query = _db.PigInsights.AsNoTracking()
+            .Where(insight => insight.ProcessMap.BusinessProcessId == businessProcessId && insight.SuppressedByRuleId == null);
+        if (!q.IncludeResolved) query = query.Where(insight => insight.Status == "Active");
+        if (!q.IncludeDismissed) query = query.Where(insight => !insight.IsDismissed);
+        if (!string.IsNullOrWhiteSpace(q.Severity)) query = query.Where(insight => insight.Severity == q.Severity);
+        if (!string.IsNullOrWhiteSpace(q.Category)) query = query.Where(insight => insight.Category == q.Category);
+        if (!string.IsNullOrWhiteSpace(q.Surface)) query = query.Where(insight => insight.Surface == q.Surface);
+        // Resolved tabs page by CreatedAt, the active list by LastSeenAt; the cutoff is strict.
+        if (q.Before is { } before)
+            query = q.IncludeResolved ? query.Where(insight => insight.CreatedAt < before) : query.Where(insight => insight.LastSeenAt < before);
+        var ordered = q.IncludeResolved ? query.OrderByDescending(insight => insight.CreatedAt) : query.OrderByDescending(insight => insight.LastSeenAt);
+        return await ordered.Take(q.Limit).ToListAsync(cancellationToken);
+    }
+
+    public async Task<IReadOnlyList<PigInsightSnapshot>> ListInsightHistoryAsync(Guid businessProcessId, Guid insightId, CancellationToken cancellationToken = default) =>
+        await _db.PigInsightSnapshots.AsNoTracking()
+            .Where(snapshot => snapshot.BusinessProcessId == businessProcessId && snapshot.InsightId == insightId)
+            .OrderBy(snapshot => snapshot.RunAt).ToListAsync(cancellationToken);
 }

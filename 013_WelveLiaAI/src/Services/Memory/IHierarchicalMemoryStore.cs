@@ -1,3 +1,4 @@
+using WelveLia.AI.Models.Graph;
 using WelveLia.AI.Models.CorporateMemoryLearning;
 using WelveLia.AI.Models.Memory.HierarchicalMemory;
 
@@ -130,4 +131,13 @@ public interface IHierarchicalMemoryStore
         string processName,
         DiscoveryMemoryWrite writeRequest,
         CancellationToken cancellationToken = default);
+
+    /// <summary>Insights of one business process, newest first, by the query's filters.</summary>
+    Task<IReadOnlyList<PigInsight>> ListLayeredInsightsAsync(Guid businessProcessId, LayeredInsightQuery query, CancellationToken cancellationToken = default);
+
+    /// <summary>The per-run snapshots of one insight, oldest first.</summary>
+    Task<IReadOnlyList<PigInsightSnapshot>> ListInsightHistoryAsync(Guid businessProcessId, Guid insightId, CancellationToken cancellationToken = default);
 }
+
+/// <summary>Filters of the insight list; blank texts filter nothing.</summary>
+public sealed record LayeredInsightQuery(int Limit, DateTime? Before, string? Severity, string? Category, bool IncludeDismissed, bool IncludeResolved, string? Surface);

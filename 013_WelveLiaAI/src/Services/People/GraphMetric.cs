@@ -7,5 +7,7 @@ public enum GraphMetric
 {
     Handover,
     WorkingTogether,
-    Sod
+    Sod,
+    /// <summary>Asked for by the business-process people graph; SocialNetworkOptions computes nothing for it yet.</summary>
+    Subcontracting
 }

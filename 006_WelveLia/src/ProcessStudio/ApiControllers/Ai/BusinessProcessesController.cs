@@ -116,7 +116,7 @@ public partial class BusinessProcessesController : ControllerBase
             try
             {
                 var (intentMapRowId, draftId) = await _mapApplicationService.CreateNewMapAsync(
-                    intent.Title, "bpmn", TransactionType.UserCommand, ownerId, null, cancellationToken);
+                    intent.Title, "bpmn", 1, ownerId, null, cancellationToken); // level 1: a top-level map
                 var commands = await _referenceLayoutService.BuildCommandsAsync(intent.Graph, intent.Title,
                     cancellationToken);
                 await _mapApplicationService.ApplyBatchChangesToDraftAsync(new UserDto(User), intentMapRowId, draftId,
@@ -156,7 +156,7 @@ public partial class BusinessProcessesController : ControllerBase
                 // Each stream is disposed at the end of its own iteration, before the next journal
                 // opens.
                 await using var stream = _demoScenarioCatalog.OpenStream(journal);
-                var snapshot = await _ingestionService.RunNowAsync(
+                var snapshot = await _manualUploadService.RunNowAsync(
                     stream,
                     journal.FileName,
                     record.Id,

@@ -422,7 +422,7 @@ public partial class BusinessProcessesController : ControllerBase
             return Forbid();
         }
 
-        // Revoked rules are left out, and the newest rules come first.
+        // Archived (revoked) rules are left out, and the newest rules come first.
         var rows = await _aiDbContext.InsightSuppressionRules
             .AsNoTracking()
             .Where(rule => rule.BusinessProcessId == id && rule.Status != RuleStatus.Archived)

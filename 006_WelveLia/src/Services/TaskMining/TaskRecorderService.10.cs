@@ -75,7 +75,7 @@ public partial class TaskRecorderService : ITaskRecorderService
 
         // When no device matches, FirstOrDefault returns a default pair whose Value is null. Only
         // the first matching connection is notified.
-        var connectedRecorder = _recordersService.ConnectedRecorders.FirstOrDefault(x => x.Value.DeviceId == recorder.DeviceId);
+        var connectedRecorder = _recordersService.ConnectedRecorders.FirstOrDefault(x => x.Value.RecorderId == recorder.Id);
         if (connectedRecorder.Value is not null)
         {
             await _notificationHubContext.Clients.Client(connectedRecorder.Key).SendAsync("RecorderInfoUpdated", _mapper.Map<TaskRecorderViewModel>(recorder));
@@ -83,7 +83,7 @@ public partial class TaskRecorderService : ITaskRecorderService
 
         foreach (var linkedMonitor in recorder.LinkedMonitors)
         {
-            var connectedRecorderForLinkedMonitor = _recordersService.ConnectedRecorders.FirstOrDefault(x => x.Value.DeviceId == linkedMonitor.DeviceId);
+            var connectedRecorderForLinkedMonitor = _recordersService.ConnectedRecorders.FirstOrDefault(x => x.Value.RecorderId == linkedMonitor.Id);
             if (connectedRecorderForLinkedMonitor.Value is not null)
             {
                 await _notificationHubContext.Clients.Client(connectedRecorderForLinkedMonitor.Key).SendAsync("RecorderInfoUpdated", _mapper.Map<TaskRecorderViewModel>(linkedMonitor));

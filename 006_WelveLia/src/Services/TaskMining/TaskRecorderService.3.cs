@@ -221,22 +221,9 @@ public partial class TaskRecorderService : ITaskRecorderService
         return recorderIds;
     }
 
-    public async Task<Dictionary<int, long>> GetEventsVolumeByRecorderIds(IReadOnlyCollection<int> recorderIds, CancellationToken ct = default)
-  {
-      // An empty input returns an empty dictionary without a query.
-      if (recorderIds.Count == 0)
-          return new Dictionary<int, long>();
-
-      var pairs = dbContext.TaskRecordEvents
-          .AsNoTracking()
-          .Where(e => recorderIds.Contains(e.TaskRecordSeries.TaskRecorderId))
-          .GroupBy(e => e.TaskRecordSeries.TaskRecorderId)
-          .Select(g => new { RecorderId = g.Key, Count = (long)g.LongCount() });
-
-      // Recorders with no events are absent from the result, not zero. For ids [1, 2] where only 1
-      // has 40 events, the result is {1: 40}.
-      return await pairs.ToDictionaryAsync(x => x.RecorderId, x => x.Count, ct);
-  }
+    public Task<Dictionary<int, long>> GetEventsVolumeByRecorderIds(IReadOnlyCollection<int> recorderIds, CancellationToken ct = default)
+        // the current version of this member stands in TaskRecorderService.TaskOpenings.cs
+        => CalculateVolumeForRecordersAsync(recorderIds, ct);
 
     #endregion
 
@@ -249,7 +236,7 @@ public partial class TaskRecorderService : ITaskRecorderService
             .Where(x => !string.IsNullOrEmpty(x))
             .ToListAsync();
 
-        var departmentIds = await accessEvaluationService.GetAccessibleResourceIdsAsync(user, AccessRuleResourceType.TaskRecorderDepartment, AccessRole.Viewer);
+        var departmentIds = await accessEvaluationService.GetAccessibleResourceIdsAsync(user, AccessRuleResourceType.Departments, AccessRole.Reader);
         // A null id set means no restriction. Otherwise only departments the user can view are
         // returned.
         if (departmentIds is not null)

@@ -35,7 +35,7 @@ public partial class TaskRecorderService : ITaskRecorderService
 
         if (filter?.Status != null)
         {
-            taskRecorders = taskRecorders.Where(x => x.Status == filter.Status);
+            taskRecorders = taskRecorders.Where(x => (x.Status == "Online") == filter.Status);
         }
 
         if (filter?.SearchString != null)
@@ -47,7 +47,7 @@ public partial class TaskRecorderService : ITaskRecorderService
 
         if (filter?.Version != null)
         {
-            taskRecorders = taskRecorders.Where(x => x.Version == filter.Version);
+            taskRecorders = taskRecorders.Where(x => filter.Version.Contains(x.Version));
         }
 
         if (filter?.License != null)
@@ -65,22 +65,22 @@ public partial class TaskRecorderService : ITaskRecorderService
 
         if (filter?.Department != null)
         {
-            taskRecorders = taskRecorders.Where(x => x.Department == filter.Department);
+            taskRecorders = taskRecorders.Where(x => filter.Department.Contains(x.Department));
         }
 
         if (filter?.Position != null)
         {
-            taskRecorders = taskRecorders.Where(x => x.Position == filter.Position);
+            taskRecorders = taskRecorders.Where(x => filter.Position.Contains(x.Position));
         }
 
         if (filter?.DialogMode != null)
         {
-            taskRecorders = taskRecorders.Where(x => x.IsDialog == filter.DialogMode);
+            taskRecorders = taskRecorders.Where(x => filter.DialogMode.Contains(x.TaskRecordSeriesList.Count > 0 ? DialogModeOptions.HasTaskRecording : DialogModeOptions.HasNoTaskRecording));
         }
 
         if (filter?.DarkRecorderMode != null)
         {
-            taskRecorders = taskRecorders.Where(x => x.IsDarkRecorderMode == filter.DarkRecorderMode);
+            taskRecorders = taskRecorders.Where(x => filter.DarkRecorderMode.Contains(DarkRecorderModeOptions.TickMode) && x.IsTickModeEnabled || filter.DarkRecorderMode.Contains(DarkRecorderModeOptions.ScreenLogging) && x.IsDarkRecorderEnabled || filter.DarkRecorderMode.Contains(DarkRecorderModeOptions.Disabled) && !x.IsDarkRecorderEnabled && !x.IsTickModeEnabled);
         }
 
         DateTime from;
@@ -113,8 +113,8 @@ public partial class TaskRecorderService : ITaskRecorderService
 
         var accessibleDepartments = await _accessRuleResourceIdsService.GetAccessibleResourceIdsAsync(
             user,
-            AccessRuleResourceType.Menu,
-            AccessRole.Read,
+            AccessRuleResourceType.Departments,
+            AccessRole.Reader,
             ct);
 
         if (accessibleDepartments != null)

@@ -41,7 +41,7 @@ namespace WelveLia.Services.TaskMining
             await this._context.SaveChangesAsync();
 
             // The structure resync runs after a five-minute delay, not at once.
-            await this._taskRecorderJobScheduler.ScheduleTransferRecorderDepartments(TimeSpan.FromMinutes(5));
+            await this._jobScheduler.ScheduleTransferRecorderDepartments(TimeSpan.FromMinutes(5));
 
             await this._notificationService.AddNotification(new NotificationCreateRequest
             {

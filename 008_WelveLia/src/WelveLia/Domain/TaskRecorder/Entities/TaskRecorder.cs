@@ -1,3 +1,4 @@
+#nullable disable // the recorder's text columns are optional, as the migrations create them
 using WelveLia.Domain.Common.Extensions;
 using WelveLia.Domain.TaskRecorder.Entities.Calendar;
 using WelveLia.Domain.TaskRecorder.Enums;

@@ -200,7 +200,7 @@ public class TaskRecorderApiController : ControllerBase
 		[FromBody] LinkTaskRecorderToOhsRequest request,
 		CancellationToken ct = default)
 	{
-		var result = await _taskRecorderService.LinkTaskRecorderToOhs(request, ct);
+		var result = await _taskRecorderService.LinkTaskRecorderToOhsAsync(request, new UserDto(User).Id, ct);
 
 		return Ok(_mapper.Map<TaskRecorderViewModel>(result));
 	}
@@ -212,7 +212,7 @@ public class TaskRecorderApiController : ControllerBase
 		[FromBody] LinkTaskRecordersToOhsDepartmentRequest request,
 		CancellationToken ct = default)
 	{
-		var linkedRecorders = await _taskRecorderService.BatchLinkTaskRecordersToOhsDepartment(request, ct);
+		var linkedRecorders = await _taskRecorderService.BatchLinkTaskRecordersToOhsDepartmentAsync(request, new UserDto(User).Id, ct);
 
 		return Ok(_mapper.Map<List<TaskRecorderViewModel>>(linkedRecorders));
 	}
@@ -223,7 +223,7 @@ public class TaskRecorderApiController : ControllerBase
 		[FromBody] UnlinkTaskRecordersFromOhsRequest request,
 		CancellationToken ct = default)
 	{
-		var unlinkedRecorders = await _taskRecorderService.UnlinkTaskRecordersFromOhsDepartment(request, ct);
+		var unlinkedRecorders = await _taskRecorderService.UnlinkTaskRecordersFromOhsAsync(request, new UserDto(User).Id, ct);
 
 		return Ok(_mapper.Map<List<TaskRecorderViewModel>>(unlinkedRecorders));
 	}
@@ -243,7 +243,7 @@ public class TaskRecorderApiController : ControllerBase
 		List<LinkTaskRecorderToOhsRequest> linkModels,
 		CancellationToken ct = default)
 	{
-		await _taskRecorderService.AutolinkOhsRecorders(linkModels, ct);
+		await _taskRecorderService.AutolinkOhsRecordersSubmit(linkModels, new UserDto(User).Id, ct);
 
 		return Ok();
 	}

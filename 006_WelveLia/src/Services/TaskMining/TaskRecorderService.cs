@@ -111,11 +111,6 @@ namespace WelveLia.Services.TaskMining
             rzc = accessEvaluationService;
         }
 
-        /// <summary>
-        /// Counts the recorders visible to the user after access rules and the optional filters,
-        /// and sums the latest status counters over the same set. Filters combine with AND, and a
-        /// null filter applies none of them.
-        /// </summary>
         public Task<TaskRecorderListResult<TaskRecorder>> GetRecorders(UserDto user, TaskRecorderFilter? filter = null, CancellationToken ct = default)
             // the current version of this member stands in the pieces of this class
             => GetTaskRecordersAsync(filter, user, ct);
@@ -224,11 +219,6 @@ namespace WelveLia.Services.TaskMining
             };
         }
 
-        /// <summary>
-        /// Loads the tracked recorder by GuidIdentifier and copies the editable settings onto it.
-        /// It then recomputes statuses, saves both contexts and queues delivery to the recorder.
-        /// The tracked entity is returned before delivery finishes.
-        /// </summary>
         public Task<TaskRecorder> UpdateRecorder(TaskRecorder taskRecorder)
             // the current version of this member stands in the pieces of this class
             => EditTaskRecorder(taskRecorder);
@@ -247,11 +237,6 @@ namespace WelveLia.Services.TaskMining
             // the current version of this member stands in the pieces of this class
             => LinkTaskRecorderToOhsOrDomain(request, UserId, cancellationToken);
 
-        /// <summary>
-        /// All recorders are loaded, keyed by Guid.ToString(), which gives lowercase hyphenated
-        /// text. Candidate identifiers must match that text exactly, and any that do not are
-        /// skipped silently.
-        /// </summary>
         public Task<List<TaskRecorder>> BatchLinkTaskRecordersToOhsDepartmentAsync(LinkTaskRecordersToOhsDepartmentRequest request, Guid UserId, CancellationToken ct = default)
             // the current version of this member stands in the pieces of this class
             => LinkTaskRecordersToOhsDepartment(request, UserId, ct);

@@ -14,4 +14,6 @@ public class CreateOfCopyTaskRecorderProjectRequest
     [MinLength(1)]
     public required string Name { get; set; }
 
+    public WelveLia.Domain.TaskRecorder.Entities.PaginationConstraint? PaginationConstraintRequest { get; set; }
+
 }

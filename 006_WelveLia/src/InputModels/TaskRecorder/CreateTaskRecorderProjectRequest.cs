@@ -21,6 +21,8 @@ public class CreateTaskRecorderProjectRequest
     [MinLength(1)]
     public required string Name { get; set; }
 
+    public WelveLia.Domain.TaskRecorder.Entities.PaginationConstraint? PaginationConstraintRequest { get; set; }
+
     /// <summary>
     /// Если нужно среасоздать существующего проект,
     /// то в этом поле указывается Id проекта, с которого нужно снять вотчер

@@ -83,7 +83,7 @@ public partial class TaskRecorderProjectService : ITaskRecorderProjectService
 
         // Runs with CancellationToken.None, so it is not cancelled with the request.
         var availableRecorders = await _accessEvaluation.FilterEditableResources<int>(user,
-            AccessRuleResourceType.TaskRecorderSeries,
+            AccessRuleResourceType.TaskRecordSeries,
             projectResult.TaskRecordSeriesList.Select(x => x.Id.ToString()), false, CancellationToken.None);
 
         // Series missing from the editable set get false.

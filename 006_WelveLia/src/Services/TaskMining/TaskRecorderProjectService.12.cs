@@ -80,7 +80,7 @@ public partial class TaskRecorderProjectService : ITaskRecorderProjectService
         // nothing is logged, and the payload carries the name that was saved.
         await _securityLogService.LogInfo(new SecurityLogArguments<LoggableAction>
         {
-            Action = LoggableAction.TaskRecorderProject,
+            Action = LoggableAction.Update,
             ActionResult = AuditOperationResult.Success,
             Resource = nameof(ProcessSearchSettings),
             ResourceId = projectId.ToString(),
@@ -96,7 +96,7 @@ public partial class TaskRecorderProjectService : ITaskRecorderProjectService
         {
             await _notificationService.AddNotification(new NotificationCreateRequest
             {
-                Type = NotificationType.TaskMiningProject,
+                Type = NotificationType.TaskMining,
                 Title = $"Изменены настройки поиска процесса в проекте \"{project.Name}\"",
                 ToUsers = new[] { adminUserId },
             });
@@ -136,7 +136,7 @@ public partial class TaskRecorderProjectService : ITaskRecorderProjectService
 
         await _securityLogService.LogInfo(new SecurityLogArguments<LoggableAction>
         {
-            Action = LoggableAction.TaskRecorderProject,
+            Action = LoggableAction.Update,
             ActionResult = AuditOperationResult.Success,
             Resource = nameof(TaskRecorderProject),
             ResourceId = project.Id.ToString(),

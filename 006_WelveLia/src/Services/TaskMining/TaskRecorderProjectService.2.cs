@@ -79,7 +79,7 @@ public partial class TaskRecorderProjectService : ITaskRecorderProjectService
 
         // FirstAsync throws if the source project does not exist.
         var sourceProject = await _context.TaskRecorderProjects
-                .Where(wpp => wpp.Id == projectRequest.SourceProjectId)
+                .Where(wpp => wpp.Id == projectRequest.FromProjectId)
                .FirstAsync();
         uniqueNameConstraint.Name = sourceProject.Name;
         result.PaginationConstraint = uniqueNameConstraint;

@@ -34,10 +34,10 @@ public partial class TaskRecorderProjectService : ITaskRecorderProjectService
             return new FtePrecalculations();
         }
         
-        var stepsCount = project.Logs.Average(x => x.Nodes.Count(c => c.NodeType == LogNodeType.Action));
+        var stepsCount = project.Logs.Average(x => x.Nodes.Count(c => c.NodeType == LogNodeType.Task));
         // Only action nodes with a cost are summed. A log with no costed actions adds 0, so logs
         // of 30 and 0 seconds average 15.
-        var durationWithSysWait = project.Logs.Average(x => x.Nodes.Where(c => c.NodeType == LogNodeType.Action && c.SecondsCost != null).Sum(c => c.SecondsCost)) ?? 0;
+        var durationWithSysWait = project.Logs.Average(x => x.Nodes.Where(c => c.NodeType == LogNodeType.Task && c.SecondsCost != null).Sum(c => c.SecondsCost)) ?? 0;
 
         var businessSystems = await _projectLogService.GetXpathNamesFromLogs(project.Logs);
         
@@ -163,7 +163,7 @@ public partial class TaskRecorderProjectService : ITaskRecorderProjectService
         return accessedProjects;
     }
     
-    private IEnumerable<TaskRecorderProjectDetails> MapProjectsToDetails(IEnumerable<TaskRecorderProject> projects, Dictionary<Guid, bool> accessedProjects, bool filterHiddenItems)
+    private IEnumerable<TaskRecorderProjectDetails> MapProjectsToDetails(IEnumerable<TaskRecorderProject> projects, Dictionary<Guid, bool> accessedProjects, bool filterHiddenItems = true)
     {
         var result = new List<TaskRecorderProjectDetails>();
 

@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using WelveLia.Domain.Core.Audit.Enums;
 using Microsoft.Extensions.Localization;
 using NLog;
 using WelveLia.Application.Exceptions;

@@ -45,7 +45,7 @@ namespace WelveLia.Services.TaskMining
 
             await _securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>
             {
-                Action = LoggableAction.TaskRecorderProjectCreate, ActionResult = AuditOperationResult.Success, Resource = nameof(TaskRecorderProject),
+                Action = LoggableAction.Create, ActionResult = AuditOperationResult.Success, Resource = nameof(TaskRecorderProject),
                 ResourceId = project.Id.ToString(), Message = "Creating project in task monitor", Payload = new { ProjectName = project.Name }
             }, cToken);
 
@@ -93,7 +93,7 @@ namespace WelveLia.Services.TaskMining
 
             await _securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>
             {
-                Action = LoggableAction.TaskRecorderProjectActionTemplateRemove, ActionResult = AuditOperationResult.Success, Resource = nameof(TaskRecorderProjectAction),
+                Action = LoggableAction.Delete, ActionResult = AuditOperationResult.Success, Resource = nameof(TaskRecorderProjectAction),
                 ResourceId = action.Id.ToString(), Message = $"Deleting action {action.Name}", Payload = new { ActionName = action.Name }
             });
 

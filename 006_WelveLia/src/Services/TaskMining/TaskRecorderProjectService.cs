@@ -49,6 +49,8 @@ public partial class TaskRecorderProjectService : ITaskRecorderProjectService
     private ITaskRecorderProjectLogService _projectLogService => _taskRecorderProjectLogService;
     private ITaskRecorderProjectLogService _universalRecorderService => _taskRecorderProjectLogService;
     private IProcessEstimateService _fteProjectProvider => _processEstimateService;
+    private IStringLocalizer<SharedResource> _stringLocalizer => _localizer;
+    private IAccessEvaluationService _resourceControlService => _accessEvaluationService;
 
     public TaskRecorderProjectService(
         IMapper mapper,

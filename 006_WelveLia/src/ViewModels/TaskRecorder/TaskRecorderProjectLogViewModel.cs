@@ -10,6 +10,7 @@ public class TaskRecorderProjectLogViewModel
 {
     public Guid Id { get; set; }
     public DateTime CreatedAt { get; set; }
+    public string? ProcessTitle { get; set; }
     public TimeSpan LogDuration { get; set; }
     public Guid TaskRecordProjectId { get; set; }
     public List<TaskRecorderShortViewModel> Recorders { get; set; }

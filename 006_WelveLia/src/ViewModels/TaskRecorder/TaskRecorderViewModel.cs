@@ -129,6 +129,9 @@ public class TaskRecordSeriesViewModel
     public Guid? RecordedProcessId { get; set; }
     public List<string> RecordsLoadedToProjects { get; set; }
     public bool IsAllowToEdit { get; set; }
+    public double PsuEstimate { get; set; }
+    public WelveLia.Domain.TaskMining.Enums.JobStatusType? UniversalRecordsJobStatus { get; set; }
+    public bool UniversalRecordsMarkupInProgress { get; set; }
 }
 
 public class TaskRecordViewModel

@@ -31,4 +31,20 @@ public class ProcessSearchSettings
     public bool SearchOnlyStartSequence { get; set; }
 
     public ICollection<UserEventMaskSetting> UserEventMasks { get; set; } = [];
+
+    public ProcessSearchSettings() { }
+
+    public ProcessSearchSettings(bool enabledAutoUpdate, TimeSpan minDuration, TimeSpan maxDuration, int minEventsLength,
+        int maxEventsLength, int maxGapEventsLength, string[] processNames, int similarityThreshold, UserEventMaskSetting eventMask)
+    {
+        EnabledAutoUpdate = enabledAutoUpdate;
+        MinDurationSeconds = (long)minDuration.TotalSeconds;
+        MaxDurationSeconds = (long)maxDuration.TotalSeconds;
+        MinEventsLength = minEventsLength;
+        MaxEventsLength = maxEventsLength;
+        MaxGapEventsLength = maxGapEventsLength;
+        ProcessNames = processNames;
+        SimilarityThreshold = similarityThreshold;
+        EventMask = eventMask;
+    }
 }

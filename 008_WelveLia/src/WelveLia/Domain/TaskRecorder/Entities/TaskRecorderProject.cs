@@ -59,6 +59,15 @@ public class TaskRecorderProject : AuditableEntity,
 
     public List<TaskRecorderProjectAction> Actions { get; set; } = [];
 
+    public List<TaskRecorderProjectLogNode> Nodes { get; set; } = [];
+
+    public PaginationConstraint? PaginationConstraint { get; set; }
+
+    /// <summary>
+    /// Audit entries of the project, e.g. search settings changes.
+    /// </summary>
+    public List<TaskRecorderProjectLogEvent> Audits { get; set; } = [];
+
     /// <summary>
     /// Overall project currently psuFact
     /// </summary>

@@ -1,3 +1,4 @@
+using WelveLia.Domain.Core.Audit.Enums;
 using WelveLia.Domain.TaskRecorder.Enums;
 using WelveLia.Domain.TaskRecorder.Interfaces;
 using System;
@@ -27,6 +28,22 @@ namespace WelveLia.Domain.TaskRecorder.Entities
         public bool IsOptional { get; set; }
         public Guid SourceLogId { get; set; }
         public bool IsMatching { get; set; }
+
+        public List<MetadataDimensional> Metas { get; set; } = [];
+
+        public TaskRecorderProjectLogEvent() { }
+
+        /// <summary>
+        /// An audit entry: the message, the audit log it belongs to and an optional target.
+        /// </summary>
+        public TaskRecorderProjectLogEvent(string info, AuditLogType type, string? targetName)
+        {
+            Info = info;
+            Type = type.ToString();
+            TargetName = targetName;
+            EventMask = string.Empty;
+            EventTime = DateTime.UtcNow;
+        }
 
         /// <summary>
         /// These helpers are private by default and not mapped, so EF ignores them.

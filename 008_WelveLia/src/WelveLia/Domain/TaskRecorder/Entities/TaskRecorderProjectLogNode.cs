@@ -1,4 +1,5 @@
 using WelveLia.Domain.Common.Enums;
+using WelveLia.Domain.TaskRecorder.Enums;
 using WelveLia.Domain.TaskRecorder.Interfaces;
 using System;
 using System.ComponentModel.DataAnnotations;
@@ -56,5 +57,7 @@ namespace WelveLia.Domain.TaskRecorder.Entities
         public DateTime EventTime { get; set; }
 
         public Guid SourceLogId { get; set; }
+
+        public PropertyStatus PropertyStatus { get; set; }
     }
 }

@@ -40,5 +40,16 @@ namespace WelveLia.Domain.TaskRecorder.Entities
         /// </summary>
         public bool ControlContent { get; set; }
         public string? EventMask { get; set; }
+
+        public UserEventMaskSetting() { }
+
+        public UserEventMaskSetting(bool eventType, bool processName, bool windowTitle, bool controlType, bool controlContent)
+        {
+            EventType = eventType;
+            ProcessName = processName;
+            WindowTitle = windowTitle;
+            ControlType = controlType;
+            ControlContent = controlContent;
+        }
     }
 }

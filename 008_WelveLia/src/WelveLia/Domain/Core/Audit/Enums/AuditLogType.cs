@@ -30,5 +30,11 @@ public enum AuditLogType
     /// Журнал вызовов сервисов API
     /// </summary>
     [Description("API_CALLS_LOG")]
-    ApiCallsLog = 4
+    ApiCallsLog = 4,
+
+    /// <summary>
+    /// Changes of a task-recorder project's search settings
+    /// </summary>
+    [Description("SEARCH_SETTINGS_CHANGED_LOG")]
+    SearchSettingsChanged = 5
 }

@@ -1,0 +1,9 @@
+namespace WelveLia.Domain.TaskRecorder.Enums;
+
+/// <summary>
+/// Kind of a project action; HumanTask is the default.
+/// </summary>
+public enum ProjectActionType
+{
+    HumanTask
+}

@@ -64,7 +64,7 @@ public partial class RecorderCalendarService
                 ScheduleTimeHelper.FormatTimeForExport(r.BreakStart, utcOffset),
                 ScheduleTimeHelper.FormatTimeForExport(r.BreakEnd, utcOffset),
                 ScheduleTimeHelper.FormatWeekends(r.WeekendDays),
-                ScheduleTimeHelper.FormatAbsences(r.Vacations),
+                ScheduleTimeHelper.FormatAbsences(r.Vacations, true),
                 ScheduleTimeHelper.FormatAbsences(r.OtherAbsences, false)
             })
             .ToList();

@@ -19,16 +19,16 @@ public partial class RecorderCalendarService
             query = query.Where(r => r.Name!.Contains(filter.SearchString.Trim()));
         }
 
-        if (!string.IsNullOrWhiteSpace(filter?.Department))
+        if (filter?.Department?.Length > 0)
         {
             query = query.Where(r =>
-                r.Department != null && r.Department.Contains(filter.Department));
+                r.Department != null && Enumerable.Contains(filter.Department, r.Department));
         }
 
-        if (!string.IsNullOrWhiteSpace(filter?.Position))
+        if (filter?.Position?.Length > 0)
         {
             query = query.Where(r =>
-                r.Position != null && r.Position.Contains(filter.Position));
+                r.Position != null && Enumerable.Contains(filter.Position, r.Position));
         }
 
         if (filter?.AbsenceFrom.HasValue == true)
@@ -36,8 +36,8 @@ public partial class RecorderCalendarService
             query = query.Where(r =>
                 r.Absences!.Any(a =>
                     a.AbsenceType == AbsenceType.Vacation &&
-                    a.Start.Date <= filter.AbsenceFrom.Value.AddDays(6).ToDateTime(TimeOnly.MinValue) &&
-                    a.End.Date >= filter.AbsenceFrom.Value.ToDateTime(TimeOnly.MinValue)));
+                    a.Start.Date <= filter.AbsenceFrom.Value.Date.AddDays(6) &&
+                    a.End.Date >= filter.AbsenceFrom.Value.Date));
         }
 
         if (filter?.AbsenceTo.HasValue == true)
@@ -45,16 +45,16 @@ public partial class RecorderCalendarService
             query = query.Where(r =>
                 r.Absences!.Any(a =>
                     a.AbsenceType == AbsenceType.Vacation &&
-                    a.Start.Date <= filter.AbsenceTo.Value.ToDateTime(TimeOnly.MinValue) &&
-                    a.End.Date >= filter.AbsenceTo.Value.ToDateTime(TimeOnly.MinValue)));
+                    a.Start.Date <= filter.AbsenceTo.Value.Date &&
+                    a.End.Date >= filter.AbsenceTo.Value.Date));
         }
 
-        if (filter?.TimeZones?.Count > 0)
+        if (filter?.TimeZones?.Length > 0)
         {
             query = query.Where(x => filter.TimeZones.Contains(x.RecorderTimeZone!));
         }
         
-        if (filter?.WorkTimes?.Count > 0)
+        if (filter?.WorkTimes?.Length > 0)
         {
             query = filter.WorkTimes
                 .Select(times => (TimeOnly.Parse(times.Split("-")[0]), TimeOnly.Parse(times.Split("-")[1])))
@@ -70,7 +70,7 @@ public partial class RecorderCalendarService
                 .Aggregate((a,b) => a.Union(b));
         }
         
-        if (filter?.BreakTimes?.Count > 0)
+        if (filter?.BreakTimes?.Length > 0)
         {
             query = filter.BreakTimes
                 .Select(times => (TimeOnly.Parse(times.Split("-")[0]), TimeOnly.Parse(times.Split("-")[1])))
@@ -110,10 +110,8 @@ public partial class RecorderCalendarService
         int totalCount = await query.CountAsync(ct);
         var recorders = await query.ToListAsync(ct);
 
-        return new TaskRecorderListResult<TaskRecorderScheduleViewModel>
-        {
-            Recorders = recorders.Select(MapToViewModel).ToList(),
-            TotalCount = totalCount
-        };
+        return new TaskRecorderListResult<TaskRecorderScheduleViewModel>(
+            recorders.Select(MapToViewModel).ToList(),
+            totalCount);
     }
 }

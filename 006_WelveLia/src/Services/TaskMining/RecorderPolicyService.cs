@@ -4,6 +4,7 @@ using WelveLia.Application.Interfaces.TaskMining;
 using WelveLia.Domain.TaskMining.Entities;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Services.Core.AccessRules;
+using WelveLia.Shared.Enums;
 using WelveLia.Shared.Extensions;
 using WelveLia.Shared.Models;
 
@@ -22,17 +23,17 @@ namespace WelveLia.Services.TaskMining
         public async Task<RecorderPolicyDto> GetRecorderPolicyByIdAsync(int recorderId, CancellationToken cancellationToken = default) {
             // FirstAsync throws when no recorder has this id, so an unknown id fails the call
             // rather than returning an empty policy.
-            var recorder = (await _db.Recorders.Where(r => r.Id == recorderId).Select(r => new RecorderDto(r.RecorderGuid.ToString(), r.Department, r.Position)).FirstAsync(cancellationToken));
+            var recorder = (await _db.TaskRecorders.Where(r => r.Id == recorderId).Select(r => new RecorderDto(r.GuidIdentifier.ToString(), r.Department, r.Position)).FirstAsync(cancellationToken));
             // Filter matching compiles expressions against RecorderDto and cannot run in SQL, so
             // every rule's recorder filters are loaded and matched in memory.
             Guid[] ruleIdsWhichIncludeRecorder = (await _db.RecordingRules.Select(r => new {
                 Id = r.Id,
-                RecordersFilters = r.Filters.Where(f => f.Type == PolicyFilter.Recorder).ToList() }).ToArrayAsync()).Where(p => IsFilterMatchRecorder(p.RecordersFilters, recorder)).Select(p => p.Id).ToArray();
+                RecordersFilters = r.RecordersFilters.Where(f => f.Type == PolicyFilterType.Recorder).ToList() }).ToArrayAsync()).Where(p => IsFilterMatchRecorder(p.RecordersFilters, recorder)).Select(p => p.Id).ToArray();
 
             // Several matched rules can prohibit the same key; merging leaves one prohibition per
             // key before the policy is built.
             var mergedProhibitions = MargeProhibitions(await _db.RecordingRuleProhibitions
-                .Where(p => _db.RecordingRules.Any(r => r.Id == p.RuleId && ruleIdsWhichIncludeRecorder.Contains(r.Id)))
+                .Where(p => _db.RecordingRules.Any(r => r.Id == p.RecordingRuleId && ruleIdsWhichIncludeRecorder.Contains(r.Id)))
                 .Include(p => p.Exceptions)
                 .ToListAsync(cancellationToken));
 
@@ -40,21 +41,21 @@ namespace WelveLia.Services.TaskMining
         }
 
         public async Task<RecorderActiveRulesDto> GetActiveRulesAsync(Guid recorderId, CancellationToken cancellationToken = default) {
-            var recorder = await _db.Recorders.Where(r => r.RecorderGuid == recorderId).Select(r => new RecorderDto(r.RecorderGuid.ToString(), r.Department, r.Position)).FirstAsync(cancellationToken);
+            var recorder = await _db.TaskRecorders.Where(r => r.GuidIdentifier == recorderId).Select(r => new RecorderDto(r.GuidIdentifier.ToString(), r.Department, r.Position)).FirstAsync(cancellationToken);
 
             // Only rules with at least one prohibition are listed as active, since a rule without
             // prohibitions changes nothing in the policy.
             var result = await _db.RecordingRules.Select(p => new {
                 p.Id,
                 p.Name,
-                RecordersFilters = p.Filters.Where(f => f.Type == PolicyFilter.Recorder).ToList()
+                RecordersFilters = p.RecordersFilters.Where(f => f.Type == PolicyFilterType.Recorder).ToList()
             })
-                .Where(p => _db.RecordingRuleProhibitions.Any(prohibition => prohibition.RuleId == p.Id))
+                .Where(p => _db.RecordingRuleProhibitions.Any(prohibition => prohibition.RecordingRuleId == p.Id))
                 .ToArrayAsync(cancellationToken);
 
             var matchingRuleIds = result.Where(p => IsFilterMatchRecorder(p.RecordersFilters, recorder)).Select(p => p.Id).ToArray();
 
-            return new RecorderActiveRulesDto(result.Where(p => matchingRuleIds.Contains(p.Id)).Select(p => new ActiveRuleItemDto(p.Id, p.Name)).ToArray());
+            return new RecorderActiveRulesDto(result.Where(p => matchingRuleIds.Contains(p.Id)).Select(p => new ActiveRuleItemDto(p.Id, p.Name)).ToList(), []);
         }
 
         /// <summary>
@@ -74,13 +75,13 @@ namespace WelveLia.Services.TaskMining
 
                     if (moduleRestrictions.TryGetValue(moduleName, out var moduleRestrecting)) {
                         if (!moduleRestrecting.TryGetValue(prohibitionName, out var prohibitionsRestrecting)) {
-                            var scope = prohibition.Exceptions.NotEmpty() ? RestrictionScope.SpecificProcess : RestrictionScope.All;
+                            var scope = prohibition.Exceptions.NotEmpty() ? RestrictionScope.Partial : RestrictionScope.Full;
                             var exceptions = prohibition.Exceptions.Select(e => e.ExceptionFilter).ToArray();
                             moduleRestrecting.Add(prohibitionName, new RecordingRestrictionDto(scope, exceptions));
                         }
                     }
                     else {
-                        var scope = prohibition.Exceptions.NotEmpty() ? RestrictionScope.SpecificProcess : RestrictionScope.All;
+                        var scope = prohibition.Exceptions.NotEmpty() ? RestrictionScope.Partial : RestrictionScope.Full;
                         var exceptions = prohibition.Exceptions.Select(e => e.ExceptionFilter).ToArray();
                         var d = new Dictionary<string, RecordingRestrictionDto> { { prohibitionName, new RecordingRestrictionDto(scope, exceptions) } };
                         moduleRestrictions.Add(moduleName, d);

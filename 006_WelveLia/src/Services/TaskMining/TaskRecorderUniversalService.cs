@@ -113,7 +113,7 @@ namespace WelveLia.Services.TaskMining
                 log.ProcessesFoundCount = 0;
                 // Counters are reset and the status set to Queued. A SignalR event goes out only
                 // for logs whose status actually changes. All logs are saved in one call below.
-                await ChangeLogMarkupStatus(log, LogMarkupStatus.Queued);
+                await ChangeLogMarkupStatus(log, LogMarkupStatus.Pending);
             }
 
             await db.SaveChangesAsync();
@@ -208,7 +208,7 @@ namespace WelveLia.Services.TaskMining
                 .ToListAsync();
             foreach (var log in logs)
             {
-                log.Status = LogMarkupStatus.CancelMarkup;
+                log.Status = LogMarkupStatus.Cancelled;
                 // A log without a project is reported under Guid.Empty.
                 await signalRService.UniversalLogStatusUpdateEvent(log.ProjectId ?? Guid.Empty, new(log.Id, log.Status));
             }
@@ -285,7 +285,7 @@ namespace WelveLia.Services.TaskMining
             // AllAsync returns true for a project with no logs.
             var available = await this.db.UniversalRecorderLogs
                 .Where(x => x.ProjectId == projectId)
-                .AllAsync(x => x.Status == LogMarkupStatus.Queued);
+                .AllAsync(x => x.Status == LogMarkupStatus.Pending);
             return available;
         }
 

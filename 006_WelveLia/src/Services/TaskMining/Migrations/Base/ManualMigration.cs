@@ -42,7 +42,7 @@ public abstract class ManualMigration
         await using (var queryCommand = new NpgsqlCommand(@"SELECT ""Value""::json -> 'settings' -> 'Enabled' -> 'value' 
 FROM ""BusinessKit"".""Settings"" WHERE ""Key"" = $1;", connection))
         {
-            var param1 = new NpgsqlParameter { Value = EnumSetting.ProcessMiningEnabled };
+            var param1 = new NpgsqlParameter { Value = (int)WelveLia.Domain.Core.Settings.Enums.SettingsKey.processmining };
             queryCommand.Parameters.Add(param1);
             
             var existingValue = await queryCommand.ExecuteScalarAsync();

@@ -20,5 +20,10 @@ public enum LoggableAction
     Download = 12,
     Upload = 13,
     ChangeLevel = 14,
-    Execute = 15
+    Execute = 15,
+
+    /// <summary>
+    /// Просмотр
+    /// </summary>
+    View = 16
 }

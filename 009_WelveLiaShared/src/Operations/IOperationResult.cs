@@ -42,6 +42,8 @@ namespace WelveLia.Shared.Operations
         Aborted,
         // The import found no enabled user connector.
         UserConnectorDisable,
-        Warning
+        Warning,
+        // The operation changed nothing.
+        NotModify
     }
 }

@@ -78,7 +78,7 @@ public class MarkupService(
                 case LogMarkupStatus.InProgress:
                     logger.LogError("UniversalLog with Id {logId} already in progress.", universalLogId);
                     return;
-                case LogMarkupStatus.Done:
+                case LogMarkupStatus.Completed:
                     logger.LogError("UniversalLog with Id {logId} already marked up.", universalLogId);
                     return;
                 case LogMarkupStatus.Pending:
@@ -116,10 +116,10 @@ public class MarkupService(
             {
                 case WelveLia.Shared.Operations.StatusOperation.Success:
                     await SaveMarkupLogResult(universalLog, markupOperation.Result);
-                    await ChangeLogMarkupStatus(universalLog, LogMarkupStatus.Done);
+                    await ChangeLogMarkupStatus(universalLog, LogMarkupStatus.Completed);
                     await db.SaveChangesAsync(ct);
                     break;
-                case WelveLia.Shared.Operations.StatusOperation.Fail:
+                case WelveLia.Shared.Operations.StatusOperation.Exception:
                     logger.LogError(markupOperation.Exception,
                         "Error while markup universal log id {logId} for project id {projectId}. Retrying...",
                         universalLogId, project?.Id);
@@ -128,7 +128,7 @@ public class MarkupService(
                     await ChangeLogMarkupStatus(universalLog, LogMarkupStatus.Failed);
                     // The throw counts as a failed attempt for AutomaticRetry, up to 5 attempts.
                     throw markupOperation.Exception;
-                case WelveLia.Shared.Operations.StatusOperation.Cancel:
+                case WelveLia.Shared.Operations.StatusOperation.Aborted:
                     logger.LogError("Markup universal log id {logId} for project id {projectId} was cancelled.",
                         universalLogId, project?.Id);
                     await ChangeLogMarkupStatus(universalLog, LogMarkupStatus.Cancelled);
@@ -197,12 +197,12 @@ public class MarkupService(
     {
         return status switch
         {
-            LogMarkupStatus.NotStarted => true,
+            LogMarkupStatus.New => true,
             LogMarkupStatus.Failed => false,
             LogMarkupStatus.Cancelled => true,
             LogMarkupStatus.Pending => false,
             LogMarkupStatus.InProgress => false,
-            LogMarkupStatus.Done => false,
+            LogMarkupStatus.Completed => false,
             LogMarkupStatus.Skipped => false,
             _ => throw new ArgumentOutOfRangeException(nameof(status))
         };

@@ -11,5 +11,6 @@ public enum LogMarkupStatus
     Completed = 3,
     Failed = 4,
     Cancelled = 5,
-    SourceLogNotFound = 6 // Записей, к которым правят маркировку, не существует (ошибки БД)
+    SourceLogNotFound = 6, // Записей, к которым правят маркировку, не существует (ошибки БД)
+    Skipped = 7 // маркировка лога не требуется
 }

@@ -91,7 +91,7 @@ namespace WelveLia.Services.TaskMining
             BackgroundJob.Enqueue<ITaskRecorderUniversalService>("task-mining", x => x.CancelMarkup(projectId));
             await securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>
             {
-                Action = LoggableAction.View,
+                Action = LoggableAction.Read,
                 ActionResult = AuditOperationResult.Success,
                 Resource = nameof(TaskRecorderProject),
                 ResourceId = project.Id.ToString(),

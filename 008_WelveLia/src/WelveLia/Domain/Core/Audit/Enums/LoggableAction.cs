@@ -21,14 +21,6 @@ public enum LoggableAction
     Upload = 13,
     ChangeLevel = 14,
     Execute = 15,
-<<<<<<< HEAD
     Read = 16,
     Error = 17
-=======
-
-    /// <summary>
-    /// Просмотр
-    /// </summary>
-    View = 16
->>>>>>> h-tm2
 }

@@ -1,3 +1,4 @@
+using System.Security.Claims;
 using FluentValidation;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
@@ -56,7 +57,7 @@ public class LicenseAllocationRuleApiController(ILicenseAllocationRuleService se
     {
         // The validator is resolved from DI for each request and passed to the service rather than
         // run here. Create itself does no checking of the body.
-        var result = await _service.Create(dto, validator, cancellationToken);
+        var result = await _service.Create(User.FindFirstValue(ClaimTypes.NameIdentifier)!, dto, validator, cancellationToken);
         return result;
     }
 
@@ -100,7 +101,7 @@ public class LicenseAllocationRuleApiController(ILicenseAllocationRuleService se
     [ActionAccessByPermission("ModuleAdminSubModulesLicensesPrefixModuleActionsEditKey")]
     public async Task<IActionResult> Delete(Guid id, CancellationToken cancellationToken)
     {
-        await _service.Delete(id, cancellationToken);
+        await _service.Delete(User.FindFirstValue(ClaimTypes.NameIdentifier)!, id, cancellationToken);
         return NoContent();
     }
 }

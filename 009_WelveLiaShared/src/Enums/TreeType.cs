@@ -25,5 +25,11 @@ public enum TreeType
     StructuralTree = Analytic,
 
     /// <summary>A callout's own properties, outside both trees: no hot-layer read, no actualization.</summary>
-    Callout = 3
+    Callout = 3,
+
+    /// <summary>The analytic tree (the registry controller's name).</summary>
+    AnalyticTree = Analytic,
+
+    /// <summary>The published BPMN view: maps are read at their latest published version.</summary>
+    Bpmn = 4
 }

@@ -4,6 +4,7 @@ using Microsoft.Extensions.Localization;
 using WelveLia.Application.Exceptions;
 using WelveLia.Common.Extensions;
 using WelveLia.Common.Interfaces;
+using WelveLia.Extensions;
 using WelveLia.Domain.ProcessModeling.Entities.DataSets;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Shared.Constants.BaseTypes;

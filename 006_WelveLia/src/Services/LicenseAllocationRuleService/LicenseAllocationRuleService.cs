@@ -7,6 +7,7 @@ using WelveLia.Application.Exceptions;
 using WelveLia.Application.Exceptions.Concrete;
 using WelveLia.Common.Extensions;
 using WelveLia.Common.Interfaces;
+using WelveLia.Extensions;
 using WelveLia.Domain.Core.Licensing.Entity;
 using WelveLia.Infrastructure.Identity;
 using WelveLia.Infrastructure.Persistence.Context;

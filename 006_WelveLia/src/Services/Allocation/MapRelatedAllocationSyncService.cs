@@ -131,6 +131,27 @@ public sealed partial class MapRelatedAllocationSyncService : IMapRelatedAllocat
     }
 
     /// <summary>
+    /// Удаляет распределения поддерева, чьё подразделение совпадает с подразделением распределения
+    /// карты-предка или лежит с ним на одной ветви орг-структуры (одно — предок другого).
+    /// </summary>
+    private Task DeleteViolatingSubtreeAllocationsAsync(MapAllocationRow[] ancestorAllocations,
+        MapAllocationRow[] subtreeAllocations, CancellationToken cancellationToken)
+    {
+        var ancestorPaths = ancestorAllocations.Select(a => a.OrgUnitPath.ToString()).ToHashSet();
+        Guid[] violatingIds = subtreeAllocations
+            .Where(s => ancestorPaths.Any(a => OnOneBranch(a, s.OrgUnitPath.ToString())))
+            .Select(s => s.Id)
+            .ToArray();
+
+        return violatingIds.Length == 0
+            ? Task.CompletedTask
+            : _db.AllocationEntries.Where(e => violatingIds.Contains(e.Id)).ExecuteDeleteAsync(cancellationToken);
+    }
+
+    private static bool OnOneBranch(string a, string b) =>
+        a == b || b.StartsWith(a + ".", StringComparison.Ordinal) || a.StartsWith(b + ".", StringComparison.Ordinal);
+
+    /// <summary>
     /// Проекция для bulk-выборки позиций.
     /// </summary>
     private sealed record MapAllocationRow(Guid Id, LTree OrgUnitPath);

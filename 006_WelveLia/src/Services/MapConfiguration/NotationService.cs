@@ -50,14 +50,14 @@ public class NotationService(
         var removeLevel = notation.LevelSettings
             .Where(p => settings.LevelNumbers.Contains(p.LevelNumber))
             .ToArray();
-        _dbContext.LevelSetting.RemoveRange(removeLevel);
+        _dbContext.LevelSettings.RemoveRange(removeLevel);
 
 
         // The cache is cleared only after the save succeeds, so a reload cannot pick up the
         // removed settings. If the save throws, the cache is left untouched.
         await _dbContext.SaveChangesAsync(cancellationToken);
-        cache.Remove($"{notationId}");
-        cache.Remove("exludedTargetId");
+        await cache.RemoveAsync($"{notationId}", cancellationToken);
+        await cache.RemoveAsync("exludedTargetId", cancellationToken);
     }
 
 
@@ -88,10 +88,10 @@ public class NotationService(
 
         if (levelIdsToDisable.Length > 0)
         {
-            var hasRelatedWithEnabledLevels = await _dbContext.SchemaElementsConfiguration
+            var hasRelatedWithEnabledLevels = await _dbContext.NodeTemplates
                 .AsNoTracking()
                 .Where(x => x.LevelId != null)
-                .Join(_dbContext.LevelSetting.AsNoTracking(),
+                .Join(_dbContext.LevelSettings.AsNoTracking(),
                     sec => sec.LevelId!.Value,
                     ls => ls.Id,
                     (sec, ls) => new { ls.LevelNumber })
@@ -103,10 +103,10 @@ public class NotationService(
 
         if (levelIdsToEnable.Length > 0)
         {
-            var hasRelatedWithDisabledLevels = await _dbContext.SchemaElementsConfiguration
+            var hasRelatedWithDisabledLevels = await _dbContext.NodeTemplates
                 .AsNoTracking()
                 .Where(x => x.LevelId != null)
-                .Join(_dbContext.LevelSetting.AsNoTracking(),
+                .Join(_dbContext.LevelSettings.AsNoTracking(),
                     sec => sec.LevelId!.Value,
                     ls => ls.Id,
                     (sec, ls) => new { ls.LevelNumber })
@@ -119,16 +119,16 @@ public class NotationService(
 
         // Distinct model ids, so each model's cache entry is removed only once. Keys are the model
         // id as a string.
-        var existedKeysModel = await _dbContext.SchemaElementsConfiguration
+        var existedKeysModel = await _dbContext.NodeTemplates
             .Where(x => x.LevelId != null && levelIdsToDisable.Contains(x.LevelId.Value))
-            .Select(x => x.ModelId)
+            .Select(x => x.NotationElement.NotationId)
             .Distinct()
             .ToArrayAsync(cancellationToken);
 
         foreach (var model in existedKeysModel)
-            cache.Remove($"{model}");
+            await cache.RemoveAsync($"{model}", cancellationToken);
 
-        cache.Remove("exludedTargetId");
+        await cache.RemoveAsync("exludedTargetId", cancellationToken);
     }
 
     public async Task<NotationRuleMatrixViewModel> GetNotationMatrixRules(string notationName, CancellationToken ct)

@@ -253,8 +253,8 @@ public sealed class EmployeePropertyReader : IEmployeePropertyReader
         }
 
         return new EmployeeSummary(
-            RowId: employeeRowId,
-            FullName: fullName ?? employeeRowId, // показываем rowId если ФИО не смогли получить
+            EmployeeRowId: employeeRowId,
+            DisplayName: fullName ?? employeeRowId, // показываем rowId если ФИО не смогли получить
             Email: email,
             Position: null,
             Department: null);
@@ -292,8 +292,8 @@ public sealed class EmployeePropertyReader : IEmployeePropertyReader
             }
 
             result[rowId] = new EmployeeSummary(
-                RowId: rowId,
-                FullName: fullName ?? rowId,
+                EmployeeRowId: rowId,
+                DisplayName: fullName ?? rowId,
                 Email: email,
                 Position: position,
                 Department: department);

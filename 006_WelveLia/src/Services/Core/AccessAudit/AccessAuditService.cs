@@ -143,8 +143,8 @@ public class AccessAuditService(
         var permissionAudits = allPermissions.Where(permissionKeys.ContainsKey)
             .Select(p => new AccessPermissionAuditDto(
                 p,
-                NotSupportedByLicense: unreachableByLicenseTypeSupport.Contains(p),
-                NotAvailableByModule: unreachableByModuleAvailabilities.Contains(p)))
+                IsUnavailableByLicense: unreachableByLicenseTypeSupport.Contains(p),
+                IsUnavailableByModuleAvailability: unreachableByModuleAvailabilities.Contains(p)))
             .ToArray();
 
         var allResources = await GetAllResources(cancellationToken);
@@ -178,7 +178,7 @@ public class AccessAuditService(
                     user.Id.ToString(),
                     resourceType,
                     resourceIds,
-                    resourceType == AccessRuleResourceType.Maps,
+                    resourceType == AccessRuleResourceType.Map,
                     cancellationToken);
 
                 // A resource is listed when shares or access rules grant it. Its role is the
@@ -188,7 +188,7 @@ public class AccessAuditService(
                         allowedResourcesIdWithRoleByAccessRules.ContainsKey(p))
                     .Select(p =>
                     {
-                        var combinedRole = AccessRole.None;
+                        var combinedRole = default(AccessRole);
 
                         if (allowedResourcesIdWithRoleByShares.TryGetValue(p, out var shareRole))
                         {
@@ -213,7 +213,7 @@ public class AccessAuditService(
             resourceAudits.AddRange(resourcesWithAccessToConnect.Select(p => p with
             {
                 IsReadingUnavailableByLicense = p.Type.NotSupportByLicense(licenseInfo.LicenseType),
-                IsEditingUnavailableByLicense = licenseInfo.LicenseType == PMLicenseTypes.DesignerDevelopment && p.Role.HasFlag(AccessRole.Write)
+                IsEditingUnavailableByLicense = licenseInfo.LicenseType == PMLicenseTypes.DesignerDevelopment && p.Role.HasFlag(AccessRole.Editor)
             }));
         }
 
@@ -251,20 +251,20 @@ public class AccessAuditService(
     {
         return resourceType switch
         {
-            AccessRuleResourceType.Datasets => _dbContext.DataSets.Select(p => p.Id.ToString()),
+            AccessRuleResourceType.DataSet => _dbContext.DataSets.Select(p => p.Id.ToString()),
             AccessRuleResourceType.PropertyTemplates => _dbContext.PropertyTemplates.Select(p => p.Id.ToString()),
-            AccessRuleResourceType.Maps => _dbContext.AnalyticHierarchies.Select(p => p.MapId.ToString())
+            AccessRuleResourceType.Map => _dbContext.AnalyticHierarchies.Select(p => p.MapId.ToString())
                 .Union(_dbContext.ProductHierarchies.Select(p => p.MapId.ToString()))
                 .Distinct(),
             AccessRuleResourceType.TaskRecorderProjects => _dbContext.TaskRecorderProjects.Select(p => p.Id.ToString()),
-            AccessRuleResourceType.TaskRecorderSeries => _dbContext.TaskRecordSeriesList.Select(p => p.Id.ToString()),
-            AccessRuleResourceType.BusinessProcessDiagrams => _aiDbContext.BusinessProcesses
+            AccessRuleResourceType.TaskRecordSeries => _dbContext.TaskRecordSeriesList.Select(p => p.Id.ToString()),
+            AccessRuleResourceType.BusinessProcesses => _aiDbContext.BusinessProcesses
                 .IgnoreQueryFilters()
                 .Select(businessProcess => businessProcess.Id.ToString()),
-            AccessRuleResourceType.TaskRecorderRecords => _dbContext.TaskRecorders.Where(p => p.Department != null && p.Department != "").Select(p => p.Department)
+            AccessRuleResourceType.Departments => _dbContext.TaskRecorders.Where(p => p.Department != null && p.Department != "").Select(p => p.Department)
                 .Distinct()
                 .Union(["NO_DEPARTMENT"]),
-            AccessRuleResourceType.Candidates => _dbContext.AutomationCandidates.Where(p => p.DeletedOn == null).Select(p => p.Id.ToString()),
+            AccessRuleResourceType.AutomationCandidates => _dbContext.AutomationCandidates.Where(p => p.DeletedOn == null).Select(p => p.Id.ToString()),
             _ => throw new NotImplementedException($"Resource type {resourceType} is not implemented"),
         };
     }
@@ -322,8 +322,8 @@ public class AccessAuditService(
                     user.UserName,
                     user.DisplayName,
                     user.Inactive,
-                    LicenseIsSufficient: permissionLicenseBasedRestrictionsReached,
-                    ModuleIsAvailable: permissionModuleBasedRestrictionsReached,
+                    IsUnavailableByLicense: permissionLicenseBasedRestrictionsReached,
+                    IsUnavailableByModuleAvailability: permissionModuleBasedRestrictionsReached,
                     AccessRules: []));
 
                 continue;
@@ -346,8 +346,8 @@ public class AccessAuditService(
                     user.UserName,
                     user.DisplayName,
                     user.Inactive,
-                    LicenseIsSufficient: permissionLicenseBasedRestrictionsReached,
-                    ModuleIsAvailable: permissionModuleBasedRestrictionsReached,
+                    IsUnavailableByLicense: permissionLicenseBasedRestrictionsReached,
+                    IsUnavailableByModuleAvailability: permissionModuleBasedRestrictionsReached,
                     AccessRules: allowedRule));
             }
         }
@@ -442,7 +442,7 @@ public class AccessAuditService(
         {
             if (user.RoleName == "Admin")
             {
-                // For admins EditIsAvailableByLicense depends only on the licence, because the
+                // For admins IsEditingUnavailableByLicense depends only on the licence, because the
                 // maximum role is assumed. Rules and share stay empty.
                 userAudits.Add(new ResourceAuditAllowedUserDto(
                     user.Id,
@@ -450,7 +450,7 @@ public class AccessAuditService(
                     user.DisplayName, user.Inactive,
                     AccessRoleConstants.GetMaxAccessRole(resourceType),
                     resourceType.NotSupportByLicense(user.LicenseInfo.LicenseType),
-                    EditIsAvailableByLicense: user.LicenseInfo.LicenseType != PMLicenseTypes.CoreLicense,
+                    IsEditingUnavailableByLicense: user.LicenseInfo.LicenseType == PMLicenseTypes.CoreLicense,
                     AccessRules: [],
                     null));
 
@@ -486,9 +486,9 @@ public class AccessAuditService(
                     user.Inactive,
                     resourceRole.Value,
                     resourceType.NotSupportByLicense(user.LicenseInfo.LicenseType),
-                    EditIsAvailableByLicense: resourceRole.Value.HasFlag(AccessRole.Write) && user.LicenseInfo.LicenseType != PMLicenseTypes.CoreLicense,
+                    IsEditingUnavailableByLicense: resourceRole.Value.HasFlag(AccessRole.Editor) && user.LicenseInfo.LicenseType == PMLicenseTypes.CoreLicense,
                     AccessRules: rules,
-                    Share: shareInfo));
+                    SharedInfo: shareInfo));
             }
         }
 

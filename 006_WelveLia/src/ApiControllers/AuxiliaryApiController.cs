@@ -121,12 +121,12 @@ public class AuxiliaryApiController : ControllerBase
         {
             // A JsonResult with no StatusCode is sent as 200, so callers see this error only in
             // the body.
-            case StatusOperation.ExceptionError:
+            case StatusOperation.Exception:
                 return new JsonResult(new ErrorResponse(openIdConnectors.Exception.Message));
-            case StatusOperation.Empty:
+            case StatusOperation.NotFound:
                 openIdConnectorSettings = new List<LoginOpenIdConnectorViewModel>();
                 break;
-            case StatusOperation.Ok:
+            case StatusOperation.Success:
                 openIdConnectorSettings = this._mapper.Map<List<LoginOpenIdConnectorViewModel>>(openIdConnectors.Result);
                 break;
             // Any status other than the three handled above fails the request.

@@ -46,7 +46,7 @@ public class LicenceCollectorTests
 
             Assert.Equal([kept], await db.UserLicenseRelationships.Select(r => r.UserId).ToListAsync());
             Assert.Equal(3, await db.UserLicenses.CountAsync());
-            Assert.Equal([(Guid.Parse(a), false), (Guid.Parse(b), true)], telemetry.Events.Select(e => (e.Item1, e.Item2.IsConcurrent)).Order());
+            Assert.Equal(new[] { (Guid.Parse(a), false), (Guid.Parse(b), true) }.Order(), telemetry.Events.Select(e => (e.Item1, e.Item2.IsConcurrent)).Order());
             Assert.All(telemetry.Events, e => Assert.Equal(new LicenseEventDetails(LicenseEventOperation.Removed, LicenseEventMethod.Manual), e.Item3));
         }
         finally

@@ -202,7 +202,7 @@ public class MapApplicationService(
                         new ApprovalProcessHistory
                         {
                             Id = Guid.NewGuid(),
-                            ActionType = ApprovalHistoryActionType.CreateNew,
+                            ActionType = ApprovalHistoryActionType.StatusChanged,
                             ActionPayloadJson = JsonSerializer.Serialize(new { NewStatus = ApprovalState.InEditing }),
                             ChangedBy = user is not null ? Newtonsoft.Json.JsonConvert.SerializeObject(user) : null,
                             ChangedOn = dateTimeProvider.UtcNow
@@ -339,8 +339,8 @@ public class MapApplicationService(
         }
 
         // Tree notifications go out only after a successful delete, once for each tree type.
-        await treeChangeNotificationService.NotifyMapRemovedAsync(mapId, parentMapId, TreeType.Neighbourhood, ct);
-        await treeChangeNotificationService.NotifyMapRemovedAsync(mapId, parentMapId, TreeType.Hierarchy, ct);
+        await treeChangeNotificationService.NotifyMapRemovedAsync(mapId, parentMapId, TreeType.Product, ct);
+        await treeChangeNotificationService.NotifyMapRemovedAsync(mapId, parentMapId, TreeType.Analytic, ct);
     }
 
     public async Task<IReadOnlyCollection<Guid>> SoftDeleteMapWithDescendantsAsync(
@@ -470,8 +470,9 @@ public class MapApplicationService(
             mapId,
             parentBranchId,
             parentVersion,
-            createdBy: userId,
-            isDraft: approval,
+            string.Empty,
+            userId: userId,
+            isAgeementEnabled: approval,
             ct: ct);
 
         logger.LogInformation(
@@ -539,7 +540,7 @@ public class MapApplicationService(
         Guid targetBranchId,
         Guid userId,
         CancellationToken ct = default)
-     => mergeService.PublishDraftAsync(mapId, targetBranchId, userId, isMainline: false, ct: ct);
+     => mergeService.PublishDraftAsync(mapId, targetBranchId, userId, isApproved: false, ct: ct);
 
     public async Task DiscardDraftAsync(Guid draftBranchId, Guid userId, CancellationToken ct = default)
     {
@@ -624,8 +625,8 @@ public class MapApplicationService(
             sourceBranchId,
             version,
             newBranchName,
-            createdBy: userId,
-            isDraft: approval,
+            userId: userId,
+            isAgeementEnabled: approval,
             ct: ct);
 
         return branch.Id;
@@ -1003,7 +1004,7 @@ public class MapApplicationService(
         Guid userId,
         CancellationToken ct = default)
     {
-        return await mergeService.PublishDraftAsync(mapId, branchId, userId, isMainline: false, ct);
+        return await mergeService.PublishDraftAsync(mapId, branchId, userId, isApproved: false, ct);
     }
 
     public async Task<MapAggregate?> GetMapVersionAsync(

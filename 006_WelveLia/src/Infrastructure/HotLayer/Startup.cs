@@ -1,5 +1,6 @@
 using WelveLia.Domain.ProcessModeling.Interfaces;
 using WelveLia.Infrastructure.Presence;
+using WelveLia.Services.ProcessModeling.Map;
 
 namespace WelveLia.Infrastructure.HotLayer;
 
@@ -22,6 +23,15 @@ internal static class Startup
         services.AddSingleton(config.GetSection("HotLayer:CircuitBreaker").Get<CircuitBreakerOptions>() ?? new CircuitBreakerOptions());
         services.AddSingleton<IPresenceTracker, InMemoryPresenceTracker>();
         services.AddScoped<ICompactionService, CompactionService>();
+        // Primary over the registered distributed cache, fallback in memory. The map service that
+        // takes the hub's commands gets a store of its own, so the two do not need each other.
+        services.AddSingleton<DistributedCacheHotLayerStore>();
+        services.AddSingleton<InMemoryHotLayerStore>();
+        services.AddScoped<IHotLayerStore>(sp => NewStore(sp, ActivatorUtilities.CreateInstance<MapApplicationService>(sp, NewStore(sp, null))));
         return services;
     }
+
+    private static ResilientHotLayerStore NewStore(IServiceProvider sp, IMapApplicationService? mapApplications) =>
+        new(sp.GetRequiredService<DistributedCacheHotLayerStore>(), sp.GetRequiredService<InMemoryHotLayerStore>(),
+            sp.GetRequiredService<CircuitBreakerOptions>(), sp.GetRequiredService<ILogger<ResilientHotLayerStore>>(), mapApplications);
 }

@@ -85,7 +85,7 @@ public class MapApplicationServiceTests
 
             var nodeId = Guid.NewGuid();
             var (version, _) = await service.ApplyBatchChangesToDraftAsync(new UserDto(userId, null, "User"), mapId, branchId,
-                [new AddNodeMapCommand { ActionId = Guid.NewGuid(), NodeId = nodeId, X = 1, Y = 2, Width = 100, Height = 50, Type = "Task", Label = "Pay" }]);
+                [new AddNodeMapCommand { ActionId = Guid.NewGuid(), NodeId = nodeId, X = 1, Y = 2, Width = 100, Height = 50, Type = WelveLia.Shared.Constants.Notations.GetElements(WelveLia.Shared.Constants.Notations.BPMN).First(), Label = "Pay" }]);
 
             var map = await repository.LoadAsync(mapId, branchId, long.MaxValue, default);
             Assert.Equal(version, map!.Version);

@@ -1,3 +1,4 @@
+using WelveLia.Domain.Common.Extensions;
 using MapsterMapper;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -51,15 +52,15 @@ public class BranchMetadataStore(
         // An unknown id gives an empty history, not an exception.
         if (entity is null) return Enumerable.Empty<BranchInfo>();
 
-        // Each dot-separated path label is compared with a branch id's string form, so the result
-        // can include the branch itself. Labels that match no id are dropped.
+        // Each dot-separated path label is read back as a branch id, so the result can include
+        // the branch itself. Labels that match no id are dropped.
         LTree path = entity.Path.Value;
-        var parents = path.ToString().Split('.');
+        var parents = path.SplitIntoGuid().ToList();
 
         // No ordering is applied, so rows come back in database order rather than path order.
         var branchIds = await context.Branches
             .AsNoTracking()
-            .Where(b => parents.Contains(b.Id.ToString()))
+            .Where(b => parents.Contains(b.Id))
             .ToListAsync(ct);
 
         return branchIds.Select(e => mapper.Map<BranchInfo>(e));

@@ -77,6 +77,10 @@ public partial class MapActivityHistoryService : IMapActivityHistoryService, ISc
         return await ConvertAndEnrichMapEvents(events, cancellationToken);
     }
 
+    /// <summary>The map's stored events of the types this history shows.</summary>
+    private IQueryable<EventEntity> GenerateFilteredEvents(Guid mapId) =>
+        _dbContext.Events.AsNoTracking().Where(p => p.AggregateId == mapId && ImplementedEventTypes.Contains(p.EventType));
+
     public async Task NotifyNewMapActivityHistory(
         Guid mapId,
         IReadOnlyCollection<EventEntity> events,
@@ -113,8 +117,8 @@ public partial class MapActivityHistoryService : IMapActivityHistoryService, ISc
 
         // Gives one published version number per branch that has at least one published version.
         var publsihedVersions = await _dbContext.PublishedVersions
-            .Where(p => publishBranchIds.Contains(p.BranchId))
-            .GroupBy(p => p.BranchId)
+            .Where(p => publishBranchIds.Contains(p.SourceBranchId))
+            .GroupBy(p => p.SourceBranchId)
             .ToDictionaryAsync(p => p.Key, p => p.First().PublishedVersionNumber, cancellationToken);
 
         // A null DisplayName becomes an empty string, so a user entry in the dictionary never maps
@@ -126,20 +130,16 @@ public partial class MapActivityHistoryService : IMapActivityHistoryService, ISc
         var mapActivities = mapEvents
             .Select(p =>
             {
-                // Each event's branch must have a published version. Otherwise the indexer throws
-                // KeyNotFoundException and the whole batch fails.
-                var publishedVersionNumber = publsihedVersions[p.BranchId];
-                // The user reference is null only when UserId is not a Guid. A valid id with no
-                // matching user row keeps the id and gets an empty display name. The lookup key is
-                // the Guid re-formatted by ToString, in lower-case hyphenated form, so user ids
-                // must be stored in that form to match.
+                // A branch with no published version (a draft) gets no version number. The user
+                // reference is null only when UserId is not a Guid. A valid id with no matching user
+                // row keeps the id and gets an empty display name.
                 return new MapActivityHistoryDto(
                     p.EventId,
-                    DateOnly.FromDateTime(p.Timestamp.Date),
-                    p.Timestamp.TimeOfDay,
                     p.BranchId,
-                    publishedVersionNumber,
-                    Guid.TryParse(p.UserId, out var userId) ? new(users.TryGetValue(userId.ToString(), out var userDisplayName) ? userDisplayName : string.Empty, userId) : null,
+                    publsihedVersions.TryGetValue(p.BranchId, out var publishedVersionNumber) ? publishedVersionNumber : null,
+                    p.Timestamp.UtcDateTime,
+                    p.UserId,
+                    Guid.TryParse(p.UserId, out var userId) ? (users.TryGetValue(userId.ToString(), out var userDisplayName) ? userDisplayName : string.Empty) : null,
                     DeserializeEventData(p.EventType, p.EventData));
             }).ToArray();
         return mapActivities;
@@ -170,48 +170,48 @@ public partial class MapActivityHistoryService : IMapActivityHistoryService, ISc
     {
         return eventType switch
         {
-            nameof(CalloutAddedToMap) => new(MapActivityDomainEventAction.Create, MapActivityEventSubject.Callout)
+            nameof(CalloutAddedToMap) => new(MapActivityDomainEventAction.Created, MapActivityEventSubject.Callout)
             {
                 NodeId = Deserialize<CalloutAddedToMap>(eventData).NodeId,
                 CalloutId = Deserialize<CalloutAddedToMap>(eventData).CalloutId
             },
-            nameof(ConnectorAddedToMap) => new(MapActivityDomainEventAction.Create, MapActivityEventSubject.Connector)
+            nameof(ConnectorAddedToMap) => new(MapActivityDomainEventAction.Created, MapActivityEventSubject.Connector)
             {
                 ConnectorId = Deserialize<ConnectorAddedToMap>(eventData).ConnectorId
             },
-            nameof(MarkerAddedToConnector) => new(MapActivityDomainEventAction.Create, MapActivityEventSubject.ConnectorMarker)
+            nameof(MarkerAddedToConnector) => new(MapActivityDomainEventAction.Created, MapActivityEventSubject.ConnectorMarker)
             {
                 ConnectorId = Deserialize<MarkerAddedToConnector>(eventData).ConnectorId,
             },
-            nameof(PropertyAddedToConnector) => new(MapActivityDomainEventAction.Create, MapActivityEventSubject.ConnectorProperty)
+            nameof(PropertyAddedToConnector) => new(MapActivityDomainEventAction.Created, MapActivityEventSubject.ConnectorProperty)
             {
                 ConnectorId = Deserialize<PropertyAddedToConnector>(eventData).ConnectorId,
                 PropertyTemplateId = Deserialize<PropertyAddedToConnector>(eventData).PropertyTemplateId,
                 PropertyValue = Deserialize<PropertyAddedToConnector>(eventData).Value,
             },
-            nameof(MapCreated) => new(MapActivityDomainEventAction.Create, MapActivityEventSubject.Map)
+            nameof(MapCreated) => new(MapActivityDomainEventAction.Created, MapActivityEventSubject.Map)
             {
                 MapTitle = Deserialize<MapCreated>(eventData).Title,
                 MapNotation = Deserialize<MapCreated>(eventData).Notation,
                 MapLevel = Deserialize<MapCreated>(eventData).Level,
             },
-            nameof(NestedMapLinked) => new(MapActivityDomainEventAction.Create, MapActivityEventSubject.NestedMap)
+            nameof(NestedMapLinked) => new(MapActivityDomainEventAction.Created, MapActivityEventSubject.MapLinking)
             {
                 LinkingMapId = Deserialize<NestedMapLinked>(eventData).ChildMapId,
                 NodeId = Deserialize<NestedMapLinked>(eventData).NodeId
             },
-            nameof(MarkerAddedToNode) => new(MapActivityDomainEventAction.Create, MapActivityEventSubject.NodeMarker)
+            nameof(MarkerAddedToNode) => new(MapActivityDomainEventAction.Created, MapActivityEventSubject.NodeMarker)
             {
                 NodeId = Deserialize<MarkerAddedToNode>(eventData).NodeId,
                 NodeMarker = Deserialize<MarkerAddedToNode>(eventData).Marker
             },
-            nameof(NodeAddedToMap) => new(MapActivityDomainEventAction.Create, MapActivityEventSubject.Node)
+            nameof(NodeAddedToMap) => new(MapActivityDomainEventAction.Created, MapActivityEventSubject.Node)
             {
                 NodeId = Deserialize<NodeAddedToMap>(eventData).NodeId,
                 NodeType = Deserialize<NodeAddedToMap>(eventData).Type,
                 NodeLabel = Deserialize<NodeAddedToMap>(eventData).Label
             },
-            nameof(PropertyAddedToNode) => new(MapActivityDomainEventAction.Create, MapActivityEventSubject.NodeProperty)
+            nameof(PropertyAddedToNode) => new(MapActivityDomainEventAction.Created, MapActivityEventSubject.NodeProperty)
             {
                 NodeId = Deserialize<PropertyAddedToNode>(eventData).NodeId,
                 PropertyTemplateId = Deserialize<PropertyAddedToNode>(eventData).PropertyTemplateId,
@@ -221,12 +221,12 @@ public partial class MapActivityHistoryService : IMapActivityHistoryService, ISc
                 PropertyOrgStructValues = Deserialize<PropertyAddedToNode>(eventData).OrgStructValues,
                 PropertyFileEntities = Deserialize<PropertyAddedToNode>(eventData).FileEntities,
             },
-            nameof(PropertyTemplateAttachedToCallout) => new(MapActivityDomainEventAction.Create, MapActivityEventSubject.CalloutPropertyTemplate)
+            nameof(PropertyTemplateAttachedToCallout) => new(MapActivityDomainEventAction.Created, MapActivityEventSubject.CalloutProperty)
             {
                 CalloutId = Deserialize<PropertyTemplateAttachedToCallout>(eventData).CalloutId,
                 PropertyTemplateId = Deserialize<PropertyTemplateAttachedToCallout>(eventData).PropertyTemplateId,
             },
-            nameof(MapReferenced) => new(MapActivityDomainEventAction.Create, MapActivityEventSubject.NodeCollapsedMap)
+            nameof(MapReferenced) => new(MapActivityDomainEventAction.Created, MapActivityEventSubject.MapReferencing)
             {
                 ReferencingMapId = Deserialize<MapReferenced>(eventData).SourceMapId,
                 NodeId = Deserialize<MapReferenced>(eventData).NodeId
@@ -243,74 +243,74 @@ public partial class MapActivityHistoryService : IMapActivityHistoryService, ISc
     {
         return eventType switch
         {
-            nameof(CalloutMovedOnMap) => new(MapActivityDomainEventAction.Update, MapActivityEventSubject.CalloutPosition)
+            nameof(CalloutMovedOnMap) => new(MapActivityDomainEventAction.Updated, MapActivityEventSubject.CalloutPlacement)
             {
                 CalloutId = Deserialize<CalloutMovedOnMap>(eventData).CalloutId
             },
-            nameof(CalloutSizeUpdatedOnMap) => new(MapActivityDomainEventAction.Update, MapActivityEventSubject.CalloutSize)
+            nameof(CalloutSizeUpdatedOnMap) => new(MapActivityDomainEventAction.Updated, MapActivityEventSubject.CalloutSize)
             {
                 CalloutId = Deserialize<CalloutSizeUpdatedOnMap>(eventData).CalloutId
             },
-            nameof(CalloutStyleUpdatedOnMap) => new(MapActivityDomainEventAction.Update, MapActivityEventSubject.CalloutStyle)
+            nameof(CalloutStyleUpdatedOnMap) => new(MapActivityDomainEventAction.Updated, MapActivityEventSubject.CalloutStyle)
             {
                 CalloutId = Deserialize<CalloutStyleUpdatedOnMap>(eventData).CalloutId
             },
-            nameof(CalloutValueUpdatedOnMap) => new(MapActivityDomainEventAction.Update, MapActivityEventSubject.CalloutValue)
+            nameof(CalloutValueUpdatedOnMap) => new(MapActivityDomainEventAction.Updated, MapActivityEventSubject.CalloutValue)
             {
                 CalloutId = Deserialize<CalloutValueUpdatedOnMap>(eventData).CalloutId,
                 CalloutValue = Deserialize<CalloutValueUpdatedOnMap>(eventData).NewValue
             },
-            nameof(ConnectorHandlesAndWaypointsUpdated) => new(MapActivityDomainEventAction.Update, MapActivityEventSubject.ConnectorPositions)         
+            nameof(ConnectorHandlesAndWaypointsUpdated) => new(MapActivityDomainEventAction.Updated, MapActivityEventSubject.ConnectorPlacement)         
             {
                 ConnectorId = Deserialize<ConnectorHandlesAndWaypointsUpdated>(eventData).ConnectorId
             },
-            nameof(ConnectorLabelUpdated) => new(MapActivityDomainEventAction.Update, MapActivityEventSubject.ConnectorsLabel)          
+            nameof(ConnectorLabelUpdated) => new(MapActivityDomainEventAction.Updated, MapActivityEventSubject.ConnectorLabel)          
             {
                 ConnectorId = Deserialize<ConnectorLabelUpdated>(eventData).ConnectorId,
                 ConnectorLabel = Deserialize<ConnectorLabelUpdated>(eventData).NewLabel
             },
-            nameof(ConnectorReconnected) => new(MapActivityDomainEventAction.Update, MapActivityEventSubject.ConnectorConnections)
+            nameof(ConnectorReconnected) => new(MapActivityDomainEventAction.Updated, MapActivityEventSubject.ConnectorReconnect)
             {
                 ConnectorId = Deserialize<ConnectorReconnected>(eventData).ConnectorId
             },
-            nameof(ConnectorStyleUpdated) => new(MapActivityDomainEventAction.Update, MapActivityEventSubject.ConnectorStyle)
+            nameof(ConnectorStyleUpdated) => new(MapActivityDomainEventAction.Updated, MapActivityEventSubject.ConnectorStyle)
             {
                 ConnectorId = Deserialize<ConnectorStyleUpdated>(eventData).ConnectorId
             },
-            nameof(ConnectorTypeChanged) => new(MapActivityDomainEventAction.Update, MapActivityEventSubject.ConnectorType)
+            nameof(ConnectorTypeChanged) => new(MapActivityDomainEventAction.Updated, MapActivityEventSubject.ConnectorType)
             {
                 ConnectorId = Deserialize<ConnectorTypeChanged>(eventData).ConnectorId,
                 ConnectionType = Deserialize<ConnectorTypeChanged>(eventData).NewConnectorType
             },
-            nameof(PropertyValueUpdatedOnConnector) => new(MapActivityDomainEventAction.Update, MapActivityEventSubject.ConnectorProperty)
+            nameof(PropertyValueUpdatedOnConnector) => new(MapActivityDomainEventAction.Updated, MapActivityEventSubject.ConnectorProperty)
             {
                 ConnectorId = Deserialize<PropertyValueUpdatedOnConnector>(eventData).ConnectorId,
                 PropertyId = Deserialize<PropertyValueUpdatedOnConnector>(eventData).PropertyId,
                 ConnectorPropertyValue = Deserialize<PropertyValueUpdatedOnConnector>(eventData).NewValue
             },
-            nameof(NodeLabelUpdated) => new(MapActivityDomainEventAction.Update, MapActivityEventSubject.NodeLabel)     
+            nameof(NodeLabelUpdated) => new(MapActivityDomainEventAction.Updated, MapActivityEventSubject.NodeLabel)     
             {
                 NodeId = Deserialize<NodeLabelUpdated>(eventData).NodeId,
                 NodeLabel = Deserialize<NodeLabelUpdated>(eventData).NewLabel
             },
-            nameof(NodeMovedOnMap) => new(MapActivityDomainEventAction.Update, MapActivityEventSubject.NodePosition)
+            nameof(NodeMovedOnMap) => new(MapActivityDomainEventAction.Updated, MapActivityEventSubject.NodePlacement)
             {
                 NodeId = Deserialize<NodeMovedOnMap>(eventData).NodeId
             },
-            nameof(NodeSizeUpdated) => new(MapActivityDomainEventAction.Update, MapActivityEventSubject.NodeSize)
+            nameof(NodeSizeUpdated) => new(MapActivityDomainEventAction.Updated, MapActivityEventSubject.NodeSize)
             {
                 NodeId = Deserialize<NodeSizeUpdated>(eventData).NodeId
             },
-            nameof(NodeStyleUpdated) => new(MapActivityDomainEventAction.Update, MapActivityEventSubject.NodeStyle)
+            nameof(NodeStyleUpdated) => new(MapActivityDomainEventAction.Updated, MapActivityEventSubject.NodeStyle)
             {
                 NodeId = Deserialize<NodeStyleUpdated>(eventData).NodeId
             },          
-            nameof(NodeTypeChanged) => new(MapActivityDomainEventAction.Update, MapActivityEventSubject.NodeType)
+            nameof(NodeTypeChanged) => new(MapActivityDomainEventAction.Updated, MapActivityEventSubject.NodeType)
             {
                 NodeId = Deserialize<NodeTypeChanged>(eventData).NodeId,
                 NodeType = Deserialize<NodeTypeChanged>(eventData).NewNodeType
             },
-            nameof(PropertyValueUpdatedOnNode) => new(MapActivityDomainEventAction.Update, MapActivityEventSubject.NodeProperty)
+            nameof(PropertyValueUpdatedOnNode) => new(MapActivityDomainEventAction.Updated, MapActivityEventSubject.NodeProperty)
             {
                 NodeId = Deserialize<PropertyValueUpdatedOnNode>(eventData).NodeId,
                 PropertyId = Deserialize<PropertyValueUpdatedOnNode>(eventData).PropertyId,
@@ -332,46 +332,46 @@ public partial class MapActivityHistoryService : IMapActivityHistoryService, ISc
     {
         return eventType switch
         {
-            nameof(CalloutRemovedFromMap) => new(MapActivityDomainEventAction.Delete, MapActivityEventSubject.Callout)
+            nameof(CalloutRemovedFromMap) => new(MapActivityDomainEventAction.Deleted, MapActivityEventSubject.Callout)
             {
                 CalloutId = Deserialize<CalloutRemovedFromMap>(eventData).CalloutId,
             },
-            nameof(PropertyTemplateDetachedFromCallout) => new(MapActivityDomainEventAction.Delete, MapActivityEventSubject.CalloutPropertyTemplate)
+            nameof(PropertyTemplateDetachedFromCallout) => new(MapActivityDomainEventAction.Deleted, MapActivityEventSubject.CalloutProperty)
             {
                 PropertyTemplateId = Deserialize<PropertyTemplateDetachedFromCallout>(eventData).PropertyTemplateId,
                 CalloutId = Deserialize<PropertyTemplateDetachedFromCallout>(eventData).CalloutId
             },
-            nameof(ConnectorRemovedFromMap) => new(MapActivityDomainEventAction.Delete, MapActivityEventSubject.Connector)
+            nameof(ConnectorRemovedFromMap) => new(MapActivityDomainEventAction.Deleted, MapActivityEventSubject.Connector)
             {
                 ConnectorId = Deserialize<ConnectorRemovedFromMap>(eventData).ConnectorId
             },
-            nameof(MarkerRemovedFromConnector) => new(MapActivityDomainEventAction.Delete, MapActivityEventSubject.ConnectorMarker)
+            nameof(MarkerRemovedFromConnector) => new(MapActivityDomainEventAction.Deleted, MapActivityEventSubject.ConnectorMarker)
             {
                 ConnectorId = Deserialize<MarkerRemovedFromConnector>(eventData).ConnectorId,
             },
-            nameof(PropertyRemovedFromConnector) => new(MapActivityDomainEventAction.Delete, MapActivityEventSubject.ConnectorProperty)
+            nameof(PropertyRemovedFromConnector) => new(MapActivityDomainEventAction.Deleted, MapActivityEventSubject.ConnectorProperty)
             {
                 ConnectorId = Deserialize<PropertyRemovedFromConnector>(eventData).ConnectorId
             },
-            nameof(NestedMapUnlinked) => new(MapActivityDomainEventAction.Delete, MapActivityEventSubject.NestedMap)
+            nameof(NestedMapUnlinked) => new(MapActivityDomainEventAction.Deleted, MapActivityEventSubject.MapLinking)
             {
                 NodeId = Deserialize<NestedMapUnlinked>(eventData).NodeId,
                 LinkingMapId = Deserialize<NestedMapUnlinked>(eventData).ChildMapId,
             },
-            nameof(MapUnreferenced) => new(MapActivityDomainEventAction.Delete, MapActivityEventSubject.NodeCollapsedMap)
+            nameof(MapUnreferenced) => new(MapActivityDomainEventAction.Deleted, MapActivityEventSubject.MapReferencing)
             {
                 NodeId = Deserialize<MapUnreferenced>(eventData).NodeId
             },           
-            nameof(MarkerRemovedFromNode) => new(MapActivityDomainEventAction.Delete, MapActivityEventSubject.NodeMarker)
+            nameof(MarkerRemovedFromNode) => new(MapActivityDomainEventAction.Deleted, MapActivityEventSubject.NodeMarker)
             {
                 NodeId = Deserialize<MarkerRemovedFromNode>(eventData).NodeId,
                 NodeMarker = Deserialize<MarkerRemovedFromNode>(eventData).Marker
             },
-            nameof(NodeRemovedFromMap) => new(MapActivityDomainEventAction.Delete, MapActivityEventSubject.Node)
+            nameof(NodeRemovedFromMap) => new(MapActivityDomainEventAction.Deleted, MapActivityEventSubject.Node)
             {
                 NodeId = Deserialize<NodeRemovedFromMap>(eventData).NodeId
             },          
-            nameof(PropertyRemovedFromNode) => new(MapActivityDomainEventAction.Delete, MapActivityEventSubject.NodeProperty)
+            nameof(PropertyRemovedFromNode) => new(MapActivityDomainEventAction.Deleted, MapActivityEventSubject.NodeProperty)
             {
                 NodeId = Deserialize<PropertyRemovedFromNode>(eventData).NodeId
             },

@@ -1,5 +1,5 @@
 using FluentValidation;
-using WelveLia.Shared;
+using Constants = WelveLia.Shared.Constants;
 
 namespace WelveLia.ApiControllers.ProcessModeling.Map;
 

@@ -6,6 +6,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
 using WelveLia.Application.DTOs.Core.Identity;
 using WelveLia.Domain.Core.Audit.Enums;
+using WelveLia.Common.Extensions;
 using WelveLia.Models.Audit;
 using WelveLia.Services;
 using WelveLia.Services.Interfaces.Audit;
@@ -248,20 +249,18 @@ public class MapController : ControllerBase
         // The service returns both the new map id and the id of its new branch. A null ParentMapId
         // is passed through unchanged. Title length (3–2000) and the byte range of Level (0–255)
         // are enforced by model binding before this call.
-        var (mapId, branchId) = await _mapService.CreateAsync(
-            new WelveLia.Services.Interfaces.Core.Identity.Users.UserDto(User),
+        var (mapId, branchId) = await _mapService.CreateNewMapAsync(
             request.Title,
             request.Notation,
             request.Level,
+            new WelveLia.Services.Interfaces.Core.Identity.Users.UserDto(User).Id,
+            User.ToShortUserDto()!,
+            cancellationToken,
             request.NotationVariant,
-            request.ParentMapId,
-            cancellationToken);
+            request.ParentMapId);
 
-        // The response is 201 with both ids in the body. The route values are null, so no mapId is
-        // supplied to the referenced action.
-        return CreatedAtAction(
-            nameof(MapManagementController.GetTreeBranches),
-            null,
+        // The response is 201 with both ids in the body and no Location header.
+        return StatusCode(StatusCodes.Status201Created,
             new CreateMapResponse() { MapId = mapId, BranchId = branchId });
     }
 
@@ -286,11 +285,13 @@ public class MapController : ControllerBase
         // By default (withDescendants = false) only this map is deleted. Per the parameter doc,
         // its child maps stay and go back to their former branches. The result is the number of
         // affected rows.
-        var resultRows = await _mapService.DeleteRecursiveAsync(
-            new WelveLia.Services.Interfaces.Core.Identity.Users.UserDto(User),
-            mapId,
-            cancellationToken,
-            withDescendants);
+        // Without descendants a missing map throws MapNotFoundException (404) instead.
+        var userId = new WelveLia.Services.Interfaces.Core.Identity.Users.UserDto(User).Id;
+        var resultRows = 1;
+        if (withDescendants)
+            resultRows = (await _mapService.SoftDeleteMapWithDescendantsAsync(mapId, userId, cancellationToken)).Count;
+        else
+            await _mapService.SoftDeleteMapAsync(mapId, userId, cancellationToken);
 
         // Zero or fewer rows means nothing was deleted for this id. The endpoint still answers
         // 204, so repeating a delete looks the same to the client. Only the security audit records
@@ -299,14 +300,14 @@ public class MapController : ControllerBase
         {
             // The user record is loaded only on this failure path, so the audit message can name
             // the caller's login and id.
-            var user = await _usersService.FindByIdDirectAsync(User.GetUserId(), cancellationToken);
+            var user = await _usersService.GetUserByIdAsync(userId.ToString());
 
             var loggerArguments = new SecurityLogArguments<LoggableAction> {
-                Action = LoggableAction.MakeDeleted,
-                ActionResult = AuditOperationResult.Fail,
+                Action = LoggableAction.Delete,
+                ActionResult = AuditOperationResult.Failed,
                 Resource = "Map",
                 ResourceId = mapId.ToString(),
-                Message = $"Удаление карты: карта не найдена в БД пользователем {user.Login} ({user.Id})"
+                Message = $"Удаление карты: карта не найдена в БД пользователем {user.UserName} ({user.Id})"
             };
             // This is logged through LogInfo with a Fail result. A successful delete writes no
             // audit entry here.
@@ -366,10 +367,10 @@ public class MapController : ControllerBase
     {
         // Role is checked by the ResourceAccess filter before this runs. Title length is checked
         // by the request's annotations.
-        await _mapService.UpdateTitleAsync(
-            new WelveLia.Services.Interfaces.Core.Identity.Users.UserDto(User),
+        await _mapMetadataService.UpdateMapTitleAsync(
             mapId,
             request.Title,
+            new WelveLia.Services.Interfaces.Core.Identity.Users.UserDto(User).Id,
             cancellationToken);
         return NoContent();
     }
@@ -394,10 +395,10 @@ public class MapController : ControllerBase
     {
         // A null Identifier is forwarded as is. Per the request contract, null switches the map
         // back to automatic numbering instead of setting a manual number.
-        await _mapService.UpdateIdentifierAsync(
-            new WelveLia.Services.Interfaces.Core.Identity.Users.UserDto(User),
+        await _mapMetadataService.UpdateMapIdentifierAsync(
             mapId,
             request.Identifier,
+            new WelveLia.Services.Interfaces.Core.Identity.Users.UserDto(User).Id,
             cancellationToken);
         return NoContent();
     }
@@ -444,7 +445,7 @@ public class MapController : ControllerBase
         await _securityAuditService.LogInfo(
             new SecurityLogArguments<LoggableAction>
             {
-                Action = LoggableAction.EditConfiguration,
+                Action = LoggableAction.ChangeLevel,
                 ActionResult = AuditOperationResult.Success,
                 Resource = "Map",
                 ResourceId = mapId.ToString(),
@@ -477,7 +478,7 @@ public class MapController : ControllerBase
     {
         // A null AdditionalCost is passed to the service unchanged. This endpoint does no range or
         // sign check on the decimal.
-        await _mapMetadataService.UpdateMapAdditionalCostAsync(mapId, request.AdditionalCost, cancellationToken);
+        await _mapMetadataService.UpdateMapAdditionalCostAsync(mapId, request.AdditionalCost, new WelveLia.Services.Interfaces.Core.Identity.Users.UserDto(User).Id, cancellationToken);
         return NoContent();
     }
 
@@ -519,7 +520,7 @@ public class MapController : ControllerBase
     {
         // Restore needs only the Executor role, while DeleteMap requires Owner. A caller who
         // cannot delete a map can still restore it.
-        await _mapService.UndoDeletionAsync(new WelveLia.Services.Interfaces.Core.Identity.Users.UserDto(User), mapId, cancellationToken);
+        await _mapService.RestoreMapAsync(mapId, new WelveLia.Services.Interfaces.Core.Identity.Users.UserDto(User).Id, cancellationToken);
 
         return NoContent();
     }

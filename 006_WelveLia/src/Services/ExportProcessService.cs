@@ -82,9 +82,9 @@ public class ExportProcessService : IExportProcessService, IScopedService
         // exports, while a single-image export reports 0.
         var subtreeCounter = new StrongBox<int>();
         var subtree = await _treeQueryService.GetSubtreeAsync(
-            user, TreeType.Maps, request.MapId, cancellationToken, subtreeCounter);
+            user, TreeType.ProcessTree, request.MapId, cancellationToken, subtreeCounter);
 
-        var ext = request.Format == ExportFormat.Jpeg ? "jpg" : "png";
+        var ext = request.Format == ExportFormat.JPG ? "jpg" : "png";
         var localStorageOverrides = BuildLocalStorageOverrides(request);
         var currentMap = subtree.FirstOrDefault(m => m.Id == request.MapId);
 
@@ -153,7 +153,7 @@ public class ExportProcessService : IExportProcessService, IScopedService
                     TimeoutMs = _screenshotTimeoutMs
                 };
                 var imageBytes = await _pageScreenshotService.TakeScreenshotAsync(singleRequest, cancellationToken);
-                var contentType = request.Format == ExportFormat.Jpeg ? "image/jpeg" : "image/png";
+                var contentType = request.Format == ExportFormat.JPG ? "image/jpeg" : "image/png";
                 var fileName = currentMap != null
                     ? $"{titlePrefix}{currentMap.Title} ({currentVersionLabel}).{ext}"
                     : (request.IncludeChildren ? $"process-maps.{ext}" : $"process-map.{ext}");
@@ -185,14 +185,14 @@ public class ExportProcessService : IExportProcessService, IScopedService
                     {
                         cancellationToken.ThrowIfCancellationRequested();
                         var map = maps[i];
-                        var mapRequest = request with { MapId = map.Id };
                         // Only the requested map is rendered at the caller's branch; sub-maps are
-                        // sent with no branch. `with` makes a copy, so these assignments leave the
-                        // caller's request unchanged.
-                        mapRequest.BranchId = map.Id == request.MapId ? request.BranchId : null;
-                        mapRequest.JwtToken = jwtToken;
-                        mapRequest.LocalStorageOverrides = localStorageOverrides;
-                        mapRequest.TimeoutMs = _screenshotTimeoutMs;
+                        // sent with no branch. `with` makes a copy, so the caller's request is
+                        // unchanged.
+                        var mapRequest = request with { MapId = map.Id,
+                            BranchId = map.Id == request.MapId ? request.BranchId : null,
+                            JwtToken = jwtToken,
+                            LocalStorageOverrides = localStorageOverrides,
+                            TimeoutMs = _screenshotTimeoutMs };
                         // Progress runs from 10 to 95 across the maps: with 4 maps it is 31, 52,
                         // 73, 95. It is sent before the screenshot so the client sees which map is
                         // being rendered. Math.Max keeps the divisor non-zero.
@@ -265,7 +265,7 @@ public class ExportProcessService : IExportProcessService, IScopedService
         {
             // Every failure, including the validation errors thrown inside the try, is audited as
             // a warning before the exception is rethrown unchanged.
-            await LogExportAuditAsync(AuditOperationResult.Failure);
+            await LogExportAuditAsync(AuditOperationResult.Failed);
             throw;
         }
 
@@ -283,7 +283,7 @@ public class ExportProcessService : IExportProcessService, IScopedService
 
             var auditArguments = new SecurityLogArguments<LoggableAction>
             {
-                Action = LoggableAction.CreatePublication,
+                Action = LoggableAction.Publish,
                 ActionResult = statusResult,
                 Resource = "Map",
                 ResourceId = request.MapId.ToString(),
@@ -306,7 +306,7 @@ public class ExportProcessService : IExportProcessService, IScopedService
     {
         var subtreeCounter = new StrongBox<int>();
         var subtree = await _treeQueryService.GetSubtreeAsync(
-            user, TreeType.Maps, request.MapId, cancellationToken, subtreeCounter);
+            user, TreeType.ProcessTree, request.MapId, cancellationToken, subtreeCounter);
         var currentMap = subtree.FirstOrDefault(m => m.Id == request.MapId);
 
         try
@@ -391,7 +391,7 @@ public class ExportProcessService : IExportProcessService, IScopedService
                     MapId = map.Id,
                     BranchId = branchId,
                     JwtToken = jwtToken,
-                    Format = ExportFormat.Jpeg,
+                    Format = ExportFormat.JPG,
                     DeviceScaleFactor = deviceScaleFactor,
                     LocalStorageOverrides = overrides,
                     TimeoutMs = _screenshotTimeoutMs
@@ -451,7 +451,7 @@ public class ExportProcessService : IExportProcessService, IScopedService
         }
         catch (Exception)
         {
-            await LogExportAuditAsync(AuditOperationResult.Failure);
+            await LogExportAuditAsync(AuditOperationResult.Failed);
             throw;
         }
 
@@ -468,7 +468,7 @@ public class ExportProcessService : IExportProcessService, IScopedService
 
             var auditArguments = new SecurityLogArguments<LoggableAction>
             {
-                Action = LoggableAction.CreatePublication,
+                Action = LoggableAction.Publish,
                 ActionResult = statusResult,
                 Resource = "Map",
                 ResourceId = request.MapId.ToString(),
@@ -618,7 +618,7 @@ public class ExportProcessService : IExportProcessService, IScopedService
         // map is not found.
         await _securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>
         {
-            Action = LoggableAction.CreatePublication,
+            Action = LoggableAction.Publish,
             ActionResult = AuditOperationResult.Success,
             Resource = "MapProjection",
             ResourceId = model.ParentNode.Id.ToString(),

@@ -34,6 +34,11 @@ using System.Linq;
 using System.Security.Claims;
 using System.Threading.Tasks;
 using ActiveDirectoryData = WelveLia.Helpers.ADHelper.ActiveDirectoryData;
+using WelveLia.Extensions;
+using WelveLia.Domain.Core.Audit.Enums;
+using WelveLia.Models.Audit;
+using WelveLia.Shared.Enums;
+using WelveLia.Domain.Core.Telemetry.Enums;
 
 namespace WelveLia.Infrastructure.Identity.UserCrud;
 public partial class UserCrudService : IUserCrudService, IScopedService
@@ -83,8 +88,6 @@ public partial class UserCrudService : IUserCrudService, IScopedService
             .AsNoTracking()
             .ToArrayAsync(cancellationToken);
         var usersIds = users.Select(p => p.Id).ToArray();
-        var employees = await WelveLia.Api.Helpers.EmployeeUserAssignmentHelper
-            .LoadEmployeesWithEfficiencyAsync(_dbContext, cancellationToken);
         var groupsIds = await GetUsersGroupIds(usersIds, cancellationToken);
         var groundsIds = groupsIds.Values.SelectMany(p => p).Distinct();
         var grounds = await _dbContext.Groups
@@ -92,7 +95,6 @@ public partial class UserCrudService : IUserCrudService, IScopedService
             .Select(p => new { p.Id, p.Name })
             .ToArrayAsync(cancellationToken);
         var usersRolesNames = await GetUsersRoleNames(usersIds, cancellationToken);
-        var availableLicenses = _usersService.GetAvailableLicenses().ToDictionary(p => p.Id, p => p.Name);
         var licenseTypes = await GetUsersActiveLicenseTypes(usersIds, cancellationToken);
         var activeDirectories = await GetUsersActiveDirectories(usersIds, cancellationToken);
 
@@ -101,94 +103,33 @@ public partial class UserCrudService : IUserCrudService, IScopedService
         int y = 1;
 
         // Формируем заголовок таблицы
-        worksheet.Cell(y, 1).SetValue((string)_localizer[Shared.Resources.UserName]);
-        worksheet.Cell(y, 2).SetValue((string)_localizer[Shared.Resources.DisplayName]);
-        worksheet.Cell(y, 3).SetValue((string)_localizer[Shared.Resources.Email]);
-        worksheet.Cell(y, 4).SetValue((string)_localizer[Shared.Resources.Description]);
-        worksheet.Cell(y, 5).SetValue((string)_localizer[Shared.Resources.CreatedOn]);
-        worksheet.Cell(y, 6).SetValue((string)_localizer[Shared.Resources.UserType]);
-        worksheet.Cell(y, 7).SetValue((string)_localizer[Shared.Resources.Active]);
-        worksheet.Cell(y, 8).SetValue((string)_localizer[Shared.Resources.Roles]);
-        worksheet.Cell(y, 9).SetValue((string)_localizer[Shared.Resources.Groups]);
-        worksheet.Cell(y, 10).SetValue((string)_localizer[Shared.Resources.License]);
-        worksheet.Cell(y, 11).SetValue((string)_localizer[Shared.Resources.LicenseType]);
-        worksheet.Cell(y, 12).SetValue((string)_localizer[Shared.Resources.AccessExpires]);
-        worksheet.Cell(y, 13).SetValue((string)_localizer[Shared.Resources.Blocked]);
-        worksheet.Cell(y, 14).SetValue((string)_localizer[Shared.Resources.LoginsCount]);
-        worksheet.Cell(y, 15).SetValue((string)_localizer[Shared.Resources.LoginNotification]);
-        worksheet.Cell(y, 16).SetValue((string)_localizer[Shared.Resources.ProcessMapping]);
-        worksheet.Cell(y, 17).SetValue((string)_localizer[Shared.Resources.TaskMining]);
-        worksheet.Cell(y, 18).SetValue("Linked Employee");
-        worksheet.Cell(y, 19).SetValue("Efficiency");
-        worksheet.Cell(y, 20).SetValue("Employee Efficiency");
+        string[] headers = ["UserName", "DisplayName", "Email", "DateCreated", "UserType", "Deactivated", "Role", "Groups", "LicenseType", "Blocked", "LoginsCount"];
+        for (int h = 0; h < headers.Length; h++)
+            worksheet.Cell(y, h + 1).SetValue((string)_localizer[headers[h]]);
 
         for (int i = 0; i < users.Length; i++)
         {
             int x = 1;
             var usersRow = users[i];
-            var isDefaultust = usersRow.UserName == AuthorizationConstants.DEFAULT_USERNAME;
             // Group ids with no matching group row are dropped by the join.
-            var groupNames = groupsIds.TptValue(usersRow.Id, []).Join(grounds, p => p, p => p.Id, (_, p) => p.Name);
-            var roleNames = usersRolesNames.TptValue(usersRow.Id, []);
-            var ad = activeDirectories.TptValue(usersRow.Id, ActiveDirectoryConstants.EMPTY);
+            var groupNames = groupsIds.GetValueOrDefault(usersRow.Id, []).Join(grounds, p => p, p => p.Id, (_, p) => p.Name);
+            var roleNames = usersRolesNames.GetValueOrDefault(usersRow.Id, []);
+            var ad = activeDirectories.GetValueOrDefault(usersRow.Id) ?? new ActiveDirectoryData();
 
             y++;
-            worksheet.Cell(y, x++).SetValue(isDefaultust ? AuthorizationConstants.DEFAULT_USERNAME : usersRow.UserName);
+            worksheet.Cell(y, x++).SetValue(usersRow.UserName);
             worksheet.Cell(y, x++).SetValue(usersRow.DisplayName);
             worksheet.Cell(y, x++).SetValue(usersRow.Email);
-            worksheet.Cell(y, x++).SetValue(usersRow.Description);
-            worksheet.Cell(y, x++).SetValue(usersRow.CreatedAt.ToLocalTime().ToString());
-            worksheet.Cell(y, x++).SetValue(ad.UsesActiveDirectory ? ad.ParentGroup : AuthorizationConstants.TYPE_USER);
-            worksheet.Cell(y, x++).SetValue(usersRow.IsActive ? AuthorizationConstants.ACTIVE : AuthorizationConstants.INACTIVE);
+            worksheet.Cell(y, x++).SetValue(usersRow.DateCreated?.ToLocalTime().ToString());
+            worksheet.Cell(y, x++).SetValue(ad.UsesActiveDirectory ? ad.ParentGroup : "User");
+            worksheet.Cell(y, x++).SetValue(usersRow.Inactive ? "+" : "-");
             worksheet.Cell(y, x++).SetValue(string.Join(", ", roleNames));
             worksheet.Cell(y, x++).SetValue(string.Join(", ", groupNames));
-            worksheet.Cell(y, x++).SetValue(availableLicenses.TryGetValue(usersRow.LicenseType, out string? license)
-                ? license
-                : "");
             worksheet.Cell(y, x++).SetValue(licenseTypes.TryGetValue(usersRow.Id, out var lt)
-                ? lt.LicenseType.ToString()
+                ? lt.LicenseType.GetEnumDescriptionOrName()
                 : "");
-            worksheet.Cell(y, x++).SetValue(licenseTypes.TryGetValue(usersRow.Id, out var lt2)
-                ? lt2.ExpiresAt.ToString("yyyy-MM-dd HH:mm:ss")
-                : "");
-            worksheet.Cell(y, x++).SetValue(usersRow.IsLocked ? AuthorizationConstants.YES : AuthorizationConstants.NO);
+            worksheet.Cell(y, x++).SetValue(usersRow.LockoutEnd > DateTimeOffset.UtcNow ? "+" : "-");
             worksheet.Cell(y, x++).SetValue(usersRow.AccessFailedCount);
-            worksheet.Cell(y, x++).SetValue(usersRow.EnableLoginNotification ? AuthorizationConstants.YES : AuthorizationConstants.NO);
-            worksheet.Cell(y, x++).SetValue(usersRow.EnableProcessMapping ? AuthorizationConstants.YES : AuthorizationConstants.NO);
-            worksheet.Cell(y, x++).SetValue(usersRow.EnableTaskMining ? AuthorizationConstants.YES : AuthorizationConstants.NO);
-
-            // Привязанный сотрудник и его показатели. Для пользователя без линка
-            // — пустые ячейки.
-            var linkedEmployee = employees.FirstOrDefault(e =>
-                WelveLia.Api.Helpers.EmployeeUserAssignmentHelper.IsAssignedToUser(
-                    e.EmployeeUserAssignmentJson, usersRow.Id));
-            // Both branches write exactly three cells, so the last three columns stay under their
-            // headers whether or not an employee is linked.
-            if (linkedEmployee != null)
-            {
-                // The name falls back from the current UI culture to "ru", and then to the literal
-                // "Employee".
-                string fullName = linkedEmployee.EmployeeInfos?
-                    .FirstOrDefault(e => e.Language.Code == System.Globalization.CultureInfo.CurrentUICulture.Name)?.FullName
-                    ?? linkedEmployee.EmployeeInfos?
-                        .FirstOrDefault(e => e.Language.Code == "ru")?.FullName
-                    ?? "Employee";
-
-                worksheet.Cell(y, x++).SetValue(fullName);
-                // When time tracking is off, the cell gets null and stays empty instead of showing
-                // a number.
-                worksheet.Cell(y, x++).SetValue(
-                    linkedEmployee.IsTimeTrackingEnabled
-                        ? ((decimal?)linkedEmployee.Efficiency).TptValue(0m)
-                        : (decimal?)null);
-                worksheet.Cell(y, x++).SetValue(linkedEmployee.PerformanceEfficiency);
-            }
-            else
-            {
-                worksheet.Cell(y, x++).SetValue("");
-                worksheet.Cell(y, x++).SetValue("");
-                worksheet.Cell(y, x++).SetValue("");
-            }
         }
 
         using var stream = new MemoryStream();
@@ -200,29 +141,24 @@ public partial class UserCrudService : IUserCrudService, IScopedService
     public async Task<UsersBasePaginator> Search(UserFilterRequest filter, CancellationToken cancellationToken = default)
     {
         // Ordering by user name before paging keeps page contents stable between requests. The
-        // name filter is an exact match.
+        // search text is matched in the fields the filter turns on.
+        var text = filter.SearchText;
         var usersQuery = _dbContext.Users
             .AsNoTracking()
             .OrderBy(p => p.UserName)
-            .WhereIf(!filter.Name.IsEmpty(), p => p.UserName == filter.Name)
-            .WhereIf(!filter.Ids.IsEmpty(), p => filter.Ids!.Contains(p.Id));
+            .Where(p => string.IsNullOrEmpty(text)
+                || (filter.SearchByUserName && p.UserName!.Contains(text))
+                || (filter.SearchByEmail && p.Email!.Contains(text))
+                || (filter.SearchByPhoneNumber && p.PhoneNumber!.Contains(text)));
 
         // The count is taken on the filtered query before paging, so it is the number of matches
-        // across all pages. It is returned through filter.Total.
+        // across all pages.
         int total = await usersQuery.CountAsync(cancellationToken);
-        var users = await usersQuery
-            .ProjectToType<ApplicationUserDto>()
-            .ToPaginationAsync(filter.Page, filter.ItemsPerPage, cancellationToken);
-        var userIds = users.Select(p => p.Id).ToArray();
-        var listOfLicenseTypeNeeded = users.Select(x => x.LicenseType).Distinct().ToArray();
-        // Names are looked up only for licence types present on the current page. An empty page
-        // skips the licence list entirely.
-        var availableLicenses = listOfLicenseTypeNeeded.Any()
-            ? _usersService
-                .GetAvailableLicenses()
-                .Where(p => listOfLicenseTypeNeeded.Contains(p.Id))
-                .ToDictionary(p => p.Id, p => p.Name)
-            : new Dictionary<int, string?>();
+        var pagedQuery = filter.Pager.CountOnPage > 0 ? usersQuery.Skip(filter.Pager.Skip).Take(filter.Pager.Take) : usersQuery;
+        var users = await pagedQuery
+            .Select(p => new UserGetDto { Id = p.Id, UserName = p.UserName, DisplayName = p.DisplayName, Email = p.Email, Inactive = p.Inactive, DateCreated = p.DateCreated })
+            .ToListAsync(cancellationToken);
+        var userIds = users.Select(p => p.Id!).ToArray();
         var usersLicenses = await GetUsersActiveLicenseTypes(userIds, cancellationToken);
         var groupIds = await GetUsersGroupIds(userIds, cancellationToken);
         var gropsIds = groupIds.Values.SelectMany(p => p).Distinct();
@@ -236,61 +172,39 @@ public partial class UserCrudService : IUserCrudService, IScopedService
 
         foreach (var userDto in users)
         {
-            // The default user always shows the fixed default name. AD users take their login name
-            // and display name from the AD login, overriding the local values.
-            if (userDto.IsDefault)
+            var ad = activeDirectories[userDto.Id!];
+            userDto.IsAd = ad.UsesActiveDirectory;
+            userDto.AdId = ad.Id;
+            userDto.AdDirectory = ad.ParentGroup;
+            userDto.AdminRoles = usersRoleNames.GetValueOrDefault(userDto.Id!, []);
+            userDto.UserGroups = string.Join(", ", groupIds.GetValueOrDefault(userDto.Id!, []).Join(grounds, p => p, p => p.Id, (_, p) => p.Name));
+            if (usersLicenses.TryGetValue(userDto.Id!, out var license))
             {
-                userDto.UserName = AuthorizationConstants.DEFAULT_USERNAME;
-            }
-            else if (activeDirectories.TryGetValue(userDto.Id, out var ad) && ad?.UsesActiveDirectory == true)
-            {
-                userDto.UserName = ad.UserName;
-                userDto.DisplayName = ad.DisplayName;
-
-                if (ad.ParentGroup != null)
-                {
-                    // The AD parent group is added before the local group names, so it comes first
-                    // in Groups.
-                    userDto.Groups.Add(ad.ParentGroup);
-                }
+                userDto.LicenseType = license.LicenseType.GetEnumDescriptionOrName();
+                userDto.IsConcurrentLicense = license.IsConcurrent;
             }
 
-            var groupNames = groupIds.TptValue(userDto.Id, Array.Empty<int>()).Join(grounds, p => p, p => p.Id, (_, p) => p.Name);
-            userDto.Groups.AddRange(groupNames);
-            userDto.Roles = usersRoleNames.TptValue(userDto.Id, Array.Empty<string>());
-
-            if (availableLicenses.TryGetValue(userDto.LicenseType, out var licenseName))
+            if (usersAuditLogs.TryGetValue(userDto.Id!, out var log))
             {
-                userDto.LicenceId = userDto.LicenseType;
-                userDto.LicenceName = licenseName;
-            }
-
-            if (usersLicenses.TryGetValue(userDto.Id, out var lic))
-            {
-                userDto.ExpiresAt = lic.ExpiresAt;
-                // LicenceId and LicenceName were set above from the user's stored LicenseType,
-                // before this line overwrites it with the active licence's type. Swapping the two
-                // blocks would look the name up by the wrong key.
-                userDto.LicenseType = lic.LicenseType;
-            }
-
-            // Users with no recorded successful login keep the default LoginIp and LoginDate.
-            if (usersAuditLogs.TryGetValue(userDto.Id, out (string LoginIp, DateTime SuccessLoginAt) sal))
-            {
-                userDto.LoginIp = sal.LoginIp;
-                userDto.LoginDate = sal.SuccessLoginAt;
+                (userDto.ModifiedBy, userDto.DateModified) = log;
             }
         }
 
-        filter.Total = total;
-        var result = users.Adapt<UsersBasePaginator>();
-        result.Filter = filter;
-        return result;
+        return new UsersBasePaginator
+        {
+            TotalCount = total,
+            Pager = filter.Pager,
+            SearchText = filter.SearchText,
+            SortColumn = filter.SortColumn,
+            SortDirection = filter.SortDirection,
+            Filters = filter.Filters,
+            Users = users
+        };
     }
 
     /// <summary>
-    /// Полная карточка пользователя: id, login, email, displayName, groups (ids+names),
-    /// license (type/plan/expiresAt), role names.
+    /// Полная карточка пользователя: id, login, email, displayName, groups (ids),
+    /// license type, role, AD link, last change.
     /// </summary>
     public async Task<UserProfileDto?> GetById(string id, CancellationToken cancellationToken = default)
     {
@@ -304,12 +218,8 @@ public partial class UserCrudService : IUserCrudService, IScopedService
                 DisplayName = p.DisplayName,
                 Email = p.Email,
                 AvatarUrl = p.AvatarUrl,
-                Description = p.Description,
-                IsActive = p.IsActive,
-                LicenseType = p.LicenseType,
-                EnableLoginNotification = p.EnableLoginNotification,
-                EnableProcessMapping = p.EnableProcessMapping,
-                EnableTaskMining = p.EnableTaskMining
+                Inactive = p.Inactive,
+                DateCreated = p.DateCreated
             })
             .FirstOrDefaultAsync(cancellationToken);
 
@@ -319,38 +229,28 @@ public partial class UserCrudService : IUserCrudService, IScopedService
             return null;
         }
 
-        var availableLicenses = _usersService.GetAvailableLicenses().ToDictionary(p => p.Id, p => p.Name);
-        if (availableLicenses.TryGetValue(user.LicenseType, out var licenseName))
-        {
-            user.LicenceName = licenseName;
-        }
-
         var groupIdsLookup = await GetUsersGroupIds([user.Id], cancellationToken);
-        var gropsIds = groupIdsLookup.TryGetValue(user.Id, out var arr)
-            ? arr.ToArray()
-            : Array.Empty<int>();
-        // GroupIds keeps every id from the claim, while Groups lists only names of existing groups
-        // with non-empty names, so the two can differ in length.
-        user.GroupIds = gropsIds;
-
-        var grouCategories = await _dbContext.Groups
-            .AsNoTracking()
-            .Where(p => gropsIds.Contains(p.Id))
-            .Select(p => new { p.Id, p.Name })
-            .ToArrayAsync(cancellationToken);
-        // Groups with empty names are left out of the name list.
-        user.Groups = [.. grouCategories.Select(p => p.Name).Where(p => !p.IsEmpty())];
+        user.Groups = groupIdsLookup.TryGetValue(user.Id, out var arr) ? arr : [];
 
         var roleNamesLookup = await GetUsersRoleNames([user.Id], cancellationToken);
-        user.Roles = roleNamesLookup.TryGetValue(user.Id, out var roles) ? roles : Array.Empty<string>();
+        user.Role = roleNamesLookup.TryGetValue(user.Id, out var roles) ? roles.FirstOrDefault() : null;
+
+        var ad = (await GetUsersActiveDirectories([user.Id], cancellationToken))[user.Id];
+        user.IsAd = ad.UsesActiveDirectory;
+        user.AdId = ad.Id;
+        user.AdDirectory = ad.ParentGroup;
+
+        if ((await GetUsersAuditLogs([user.Id], cancellationToken)).TryGetValue(user.Id, out var log))
+        {
+            (user.ModifiedBy, user.DateModified) = log;
+        }
+
+        user.LoginProviders = await _dbContext.UserLogins.Where(p => p.UserId == user.Id).Select(p => p.LoginProvider).ToArrayAsync(cancellationToken);
 
         var licensesLookup = await GetUsersActiveLicenseTypes([user.Id], cancellationToken);
         if (licensesLookup.TryGetValue(user.Id, out var license))
         {
-            user.ExpiresAt = license.ExpiresAt;
-            // LicenceName was resolved above from the stored LicenseType, before it is replaced
-            // here by the active licence's type. Keep that order.
-            user.LicenseType = license.LicenseType;
+            user.LicenseType = license.LicenseType.GetEnumDescriptionOrName();
         }
 
         return user;
@@ -381,62 +281,72 @@ public partial class UserCrudService : IUserCrudService, IScopedService
         RoleManager<ApplicationRole> roleManager,
         CancellationToken cancellationToken = default)
     {
-        // Validation runs before anything is written. A failure throws with all errors joined into
-        // one message.
-        var validationResult = validator.Validate(dto);
-        if (!validationResult.IsValid)
-        {
-            throw new ValidationException(validationResult.ErrorsString());
-        }
+        // Validation and the e-mail and role checks run before anything is written. A failure
+        // throws with all errors.
+        await validator.ThrowIfInvalidAsync(dto, _logger, cancellationToken);
+        await _usersService.EnsureEmailIsFreeAsync(dto.Email, null, cancellationToken);
+        var role = await roleManager.Roles.FirstOrDefaultAsync(x => x.Id == dto.Role, cancellationToken)
+                   ?? throw new NotFoundException(_localizer["UserMustHaveRoles"]);
 
         var user = new ApplicationUser
         {
-            UserName = dto.Name,
+            UserName = dto.UserName,
             Email = dto.Email,
-            PhoneNumber = dto.Phone,
-            FirstName = dto.FirstName,
-            LastName = dto.LastName,
             DisplayName = dto.DisplayName,
-            Description = dto.Description,
-            IsActive = dto.IsActive,
-            PasswordEnabled = dto.PasswordEnabled,
-            ChangePasswordOnNextLogon = dto.ChangePasswordOnNextLogon,
-            TwoFactorEnabled = dto.TwoFactorAuthEnabled,
-            LicenseType = dto.LicenseType,
-            EnableLoginNotification = dto.EnableLoginNotification,
-            EnableProcessMapping = dto.EnableProcessMapping,
-            EnableTaskMining = dto.EnableTaskMining,
-            IsDefault = false,
+            DateCreated = _dateTimeProvider.UtcNow,
+            Inactive = dto.Inactive,
+            EmailConfirmed = true
         };
 
-        user.CreateTimeAudit(_dateTimeProvider.CurrentDateTimeUtcNow);
+        // Any exception before CommitAsync rolls back everything written inside the transaction.
+        using var tx = await _dbContext.Database.BeginTransactionAsync(cancellationToken);
 
-        // A null password is passed as an empty string, so Identity's password rules decide
-        // whether the user can be created. On failure nothing after this runs.
         var result = await _userManager.CreateAsync(user, dto.Password ?? string.Empty);
         if (!result.Succeeded)
         {
-            throw new ValidationException(result.ErrorsString());
+            throw new System.ComponentModel.DataAnnotations.ValidationException(string.Join(", ", result.Errors.Select(s => s.Description)));
         }
 
-        // Soft licence limits and telemetry apply only to types other than basic and full. They
-        // run after CreateAsync because they need the saved user's Id.
-        if (!dto.LicenseType.In(LicenseType.VALUE_BASIC, LicenseType.VALUE_FULL))
+        await ThrowIfFailed(await _userManager.AddToRoleAsync(user, role.Name!));
+        var claimsHelper = new UserClaimsHelper(_userManager, user);
+        await ThrowIfFailed(await claimsHelper.AddPassChangeRequiredClaim(dto.ForceChangeOnLogin));
+        if (dto.Groups.Length > 0)
         {
-            await WelveLia.Application.Licensing.UserLicenseLimitHelper
-                .EnforceSoftLimitsAsync(_dbContext, user.Id);
-            _licenseTelemetryRecorder.RecordUserLicenseModified(user.LicenseType, source: "create");
+            await EnsureGroupsExist(dto.Groups, cancellationToken);
+            await ThrowIfFailed(await claimsHelper.AddGroupsClaim(dto.Groups));
         }
 
-        // Roles, access evaluation, groups and the security-change stamp run after the user is
-        // saved. A failure in any of them leaves the user already created.
-        await SetRoles(user, dto.RoleIds, roleManager);
-        await _accessEvaluation.Apply(accessEvaluationCache: null, cancellationToken);
-        await SetGroups(user, dto.GroupIds, cancellationToken);
-        await _securityAuditService.TrySetSecurityChangeAt(cancellationToken);
+        if (dto.UseActiveDirectoryAuthentication)
+        {
+            await ThrowIfFailed(await _userManager.AddLoginAsync(user, new UserLoginInfo("Active Directory", dto.ActiveDirectoryUserSid, dto.ActiveDirectoryUserName)));
+            await ThrowIfFailed(await claimsHelper.AddActiveDirectoryAuthClaim(true));
+        }
+
+        await _securityAuditService.LogInfo(new SecurityLogArguments<SecurityLoggableAction>
+        {
+            Action = SecurityLoggableAction.UserCreated,
+            ActionResult = AuditOperationResult.Success,
+            Resource = "User",
+            ResourceId = user.Id,
+            Payload = new { dto.UserName, dto.DisplayName, Email = dto.Email ?? string.Empty, dto.Role, Groups = string.Join(", ", dto.Groups), dto.ForceChangeOnLogin }
+        }, cancellationToken);
+        await tx.CommitAsync(cancellationToken);
         // This runs last, and its failures are logged and never fail the creation.
         await TryAutoLinkBestEffortAsync(user, cancellationToken);
         return user.Id;
+    }
+
+    private static Task ThrowIfFailed(IdentityResult result) => result.Succeeded
+        ? Task.CompletedTask
+        : throw new BusinessValidationException(string.Join(", ", result.Errors.Select(s => s.Description)));
+
+    //Проверяет наличие групп в БД, и генерирует исключение в случае чего
+    private async Task EnsureGroupsExist(IReadOnlyCollection<int> groupIds, CancellationToken cancellationToken)
+    {
+        var existing = await _dbContext.Groups.Where(p => groupIds.Contains(p.Id)).Select(p => p.Id).ToArrayAsync(cancellationToken);
+        var missingGroupIds = groupIds.Except(existing).ToList();
+        if (missingGroupIds.Count > 0)
+            throw new NotFoundException(string.Join(", ", missingGroupIds));
     }
 
     private async Task TryAutoLinkBestEffortAsync(ApplicationUser user, CancellationToken cancellationToken)
@@ -468,149 +378,156 @@ public partial class UserCrudService : IUserCrudService, IScopedService
         IAccessRulesCommandService accessRulesCommandService,
         CancellationToken cancellationToken = default)
     {
-        var validationResult = validator.Validate(dto);
-        if (!validationResult.IsValid)
-        {
-            throw new ValidationException(validationResult.ErrorsString());
-        }
+        await validator.ThrowIfInvalidAsync(dto, _logger, cancellationToken);
+        await _usersService.EnsureEmailIsFreeAsync(dto.Email, id, cancellationToken);
 
         // SingleAsync throws when no user has this id.
         var user = await _userManager.Users.SingleAsync(p => p.Id == id, cancellationToken);
-
-        // Scalar fields are saved, the audit time stamped and a security change flagged only when
-        // at least one field differs. UserName is never changed here.
-        bool isChanged = false;
-        isChanged |= user.PhoneNumber != dto.Phone;
-        isChanged |= user.Email != dto.Email;
-        isChanged |= user.FirstName != dto.FirstName;
-        isChanged |= user.LastName != dto.LastName;
-        isChanged |= user.DisplayName != dto.DisplayName;
-        isChanged |= user.Description != dto.Description;
-        isChanged |= user.IsActive != dto.IsActive;
-        isChanged |= user.PasswordEnabled != dto.PasswordEnabled;
-        isChanged |= user.ChangePasswordOnNextLogon != dto.ChangePasswordOnNextLogon;
-        isChanged |= user.TwoFactorEnabled != dto.TwoFactorAuthEnabled;
-        isChanged |= user.LicenseType != dto.LicenseType;
-        isChanged |= user.EnableLoginNotification != dto.EnableLoginNotification;
-        isChanged |= user.EnableProcessMapping != dto.EnableProcessMapping;
-        isChanged |= user.EnableTaskMining != dto.EnableTaskMining;
-
-        if (isChanged)
+        var role = await roleManager.Roles.FirstOrDefaultAsync(x => x.Id == dto.Role, cancellationToken)
+                   ?? throw new NotFoundException(_localizer["UserMustHaveRoles"]);
+        if (user.UserName == ADMIN_USER_NAME && role.Name != "Admin")
         {
-            user.PhoneNumber = dto.Phone;
-            user.Email = dto.Email;
-            user.FirstName = dto.FirstName;
-            user.LastName = dto.LastName;
-            user.DisplayName = dto.DisplayName;
-            user.Description = dto.Description;
-            user.IsActive = dto.IsActive;
-            user.PasswordEnabled = dto.PasswordEnabled;
-            user.ChangePasswordOnNextLogon = dto.ChangePasswordOnNextLogon;
-            user.TwoFactorEnabled = dto.TwoFactorAuthEnabled;
-            user.LicenseType = dto.LicenseType;
-            user.EnableLoginNotification = dto.EnableLoginNotification;
-            user.EnableProcessMapping = dto.EnableProcessMapping;
-            user.EnableTaskMining = dto.EnableTaskMining;
-            user.CreateTimeAudit(_dateTimeProvider.CurrentDateTimeUtcNow);
-
-            var result = await _userManager.UpdateAsync(user);
-            if (!result.Succeeded)
-            {
-                throw new ValidationException(result.ErrorsString());
-            }
-
-            // Same licence rule as Create: soft limits and telemetry only for types other than
-            // basic and full, after the update succeeded.
-            if (!dto.LicenseType.In(LicenseType.VALUE_BASIC, LicenseType.VALUE_FULL))
-            {
-                await WelveLia.Application.Licensing.UserLicenseLimitHelper
-                    .EnforceSoftLimitsAsync(_dbContext, user.Id);
-                _licenseTelemetryRecorder.RecordUserLicenseModified(user.LicenseType, source: "admin_panel");
-            }
-
-            await _securityAuditService.TrySetSecurityChangeAt(cancellationToken);
+            throw new BusinessValidationException("You cannot change the role of the admin user");
         }
 
-        // Roles, groups, access policies and access rules are applied on every call, even when no
-        // scalar field changed.
-        await SetRoles(user, dto.RoleIds, roleManager);
-        await _accessEvaluation.Apply(accessEvaluationCache: null, cancellationToken);
-        await SetGroups(user, dto.GroupIds, cancellationToken);
-        await SetAccessPolicies(user, dto.AccessPolicyIds, cancellationToken);
-        await accessRulesCommandService.ApplyViewModelAccessRules(user.Id, dto.AccessRules, cancellationToken);
+        using var transaction = await _dbContext.Database.BeginTransactionAsync(cancellationToken);
+        user.Email = dto.Email;
+        user.UserName = dto.UserName;
+        user.DisplayName = dto.DisplayName;
+        user.Inactive = dto.Inactive;
+
+        var claimsHelper = new UserClaimsHelper(_userManager, user);
+        var bindGroupIds = await claimsHelper.GetGroupsClaim();
+        // The groups are compared as sets, so order and duplicates are ignored.
+        if (!bindGroupIds.ToHashSet().SetEquals(dto.Groups))
+        {
+            await EnsureGroupsExist(dto.Groups, cancellationToken);
+            await claimsHelper.UpdateGroupsClaim(dto.Groups.ToList());
+        }
+
+        if (user.UserName != ADMIN_USER_NAME)
+        {
+            // A user is handled as having a single role.
+            var userRole = (await _userManager.GetRolesAsync(user)).FirstOrDefault();
+            if (userRole != role.Name)
+            {
+                if (userRole is not null)
+                {
+                    await _userManager.RemoveFromRoleAsync(user, userRole);
+                }
+
+                await _userManager.AddToRoleAsync(user, role.Name!);
+            }
+        }
+
+        var result = await _userManager.UpdateAsync(user);
+        if (!result.Succeeded)
+        {
+            throw new System.ComponentModel.DataAnnotations.ValidationException(string.Join(", ", result.Errors.Select(s => s.Description)));
+        }
+
+        await _securityAuditService.LogInfo(new SecurityLogArguments<SecurityLoggableAction>
+        {
+            Action = SecurityLoggableAction.UserEdited,
+            ActionResult = AuditOperationResult.Success,
+            Resource = "User",
+            ResourceId = id
+        }, cancellationToken);
+        await accessRulesCommandService.EnsureNotifyToUpdateProfiles(cancellationToken);
+        await transaction.CommitAsync(cancellationToken);
     }
 
     public async Task ChangePassword(string changedToUserId, string changedByUserId, UserPasswordChangeDto dto, IValidator<UserPasswordChangeDto> validator, CancellationToken cancellationToken = default)
     {
-        var user = await _userManager.Users
-            .Where(p => p.Id == changedToUserId)
-            .FirstOrDefaultAsync(cancellationToken);
-        // A missing user is reported as 400, not 404.
-        if (user is null)
+        await validator.ThrowIfInvalidAsync(dto, _logger, cancellationToken);
+        var user = await _userManager.Users.FirstOrDefaultAsync(p => p.Id == changedToUserId, cancellationToken)
+                   ?? throw new NotFoundException(_localizer["UserIsNotFound"]);
+        var changedByUser = await _userManager.Users.FirstOrDefaultAsync(p => p.Id == changedByUserId, cancellationToken)
+                            ?? throw new NotFoundException(_localizer["UserIsNotFound"]);
+
+        // Changing another user's password is allowed only for the Admin role; changing one's own
+        // requires the current password.
+        bool isAdmin = false;
+        if (changedByUserId != changedToUserId)
         {
-            throw new ApiExceptionBase(_localizer["UserIsNotFound"], StatusCodes.Status400BadRequest);
-        }
-
-        // Privileged actors — admin/superadmin, or the license-level bypass
-        // role (KnownAdminRoles.AdminRole). Map r.RoleId → Role.Name, since
-        // the clean AspNetUserRoles schema stores role IDs, not names.
-        var actorRoleNames = await (
-            from r in _dbContext.UserRoles.AsNoTracking()
-            where r.UserId == changedByUserId
-            join role in _dbContext.Roles on r.RoleId equals role.Id
-            select role.Name!)
-            .ToArrayAsync(cancellationToken);
-        // The "admin" role name matches case-insensitively, while KnownAdminRoles.AdminRole must
-        // match exactly.
-        bool isPrivilegedActor = actorRoleNames.Any(p => string.Equals(p, AuthorizationConstants.ADMIN, StringComparison.OrdinalIgnoreCase))
-            || actorRoleNames.Contains(WelveLia.Application.Constants.KnownAdminRoles.AdminRole);
-
-        // Privileged actors skip both the validator and the current-password check, so they can
-        // set a password without knowing the old one.
-        if (!isPrivilegedActor)
-        {
-            var validationResult = validator.Validate(dto);
-            if (!validationResult.IsValid)
+            isAdmin = (await _userManager.GetRolesAsync(changedByUser)).Contains("Admin");
+            if (!isAdmin)
             {
-                throw new ValidationException(validationResult.ErrorsString());
-            }
-
-            if (!await _userManager.CheckPasswordAsync(user, dto.Password ?? string.Empty))
-            {
-                throw new ApiExceptionBase(_localizer["PasswordIsNotValid"], StatusCodes.Status400BadRequest);
+                throw new AccessValidationException();
             }
         }
-
-        // The reset-token path replaces the password without needing the old one. Identity's
-        // password validators still check the new password, and any rejection surfaces as the same
-        // PasswordIsNotValid message.
-        var resetToken = await _userManager.GeneratePasswordResetTokenAsync(user);
-        var resetPasswordResult = await _userManager.ResetPasswordAsync(user, resetToken, dto.NewPassword ?? string.Empty);
-        if (!resetPasswordResult.Succeeded)
+        else if (string.IsNullOrEmpty(dto.CurrentPassword))
         {
-            throw new ApiExceptionBase(_localizer["PasswordIsNotValid"], StatusCodes.Status400BadRequest);
+            throw new BusinessValidationException("Current password is required");
         }
+
+        if (await _userManager.CheckPasswordAsync(user, dto.Password))
+        {
+            throw new BusinessValidationException(_localizer["NewPasswordCannotBeSame"]);
+        }
+
+        // The reset-token path lets an admin set the password without knowing the old one.
+        var result = isAdmin
+            ? await _userManager.ResetPasswordAsync(user, await _userManager.GeneratePasswordResetTokenAsync(user), dto.Password)
+            : await _userManager.ChangePasswordAsync(user, dto.CurrentPassword!, dto.Password);
+        await ThrowIfFailed(result);
+
+        var claimsHelper = new UserClaimsHelper(_userManager, user);
+        await claimsHelper.UpdatePassChangeRequiredClaim(dto.ForceChangeOnLogin);
+        await claimsHelper.UpdateLastPasswordChangeDateClaim(_dateTimeProvider.UtcNow);
+        await _securityAuditService.LogWarning(new SecurityLogArguments<SecurityLoggableAction>
+        {
+            Action = isAdmin ? SecurityLoggableAction.UserPasswordChangedByAdministrator : SecurityLoggableAction.UserChangedPassword,
+            ActionResult = AuditOperationResult.Success,
+            Resource = "User",
+            ResourceId = user.Id,
+            Message = "params hidden for security reasons",
+            Payload = new { user.UserName }
+        }, cancellationToken);
     }
     
     public async Task Delete(string id, IAccessPolicyService accessPolicyService, CancellationToken cancellationToken = default)
     {
-        // SingleAsync throws when no user has this id, before anything is deleted.
-        var user = await _userManager.Users.SingleAsync(p => p.Id == id, cancellationToken);
-        // The policy group ids are collected before the user is deleted and handed to
-        // ConditionalDelete afterwards.
-        var policies = await accessPolicyService.GetPoliciesForSubject(AccessSubjectType.User, id, cancellationToken);
-        var ruleIds = policies.SelectMany(p => p.Rules)
-            .Select(p => p.GroupId)
-            .ToArray();
+        var user = await _userManager.Users.FirstOrDefaultAsync(p => p.Id == id, cancellationToken)
+                   ?? throw new NotFoundException(_localizer["UserIsNotFound"]);
+        // The built-in administrator is matched by user name, not by id.
+        if (user.UserName == ADMIN_USER_NAME)
+            throw new AccessValidationException(_localizer["DeletingAdminUserIsProhibited"]);
 
-        await _userManager.DeleteAsync(user);
-        await _securityAuditService.TrySetSecurityChangeAt(cancellationToken);
-
-        foreach (string ruleId in ruleIds)
+        using var tx = await _dbContext.Database.BeginTransactionAsync(cancellationToken);
+        var relationship = await _dbContext.UserLicenseRelationships.Include(i => i.UserLicense)
+            .FirstOrDefaultAsync(f => f.UserId == id, cancellationToken);
+        if (relationship != null)
         {
-            // An id that does not parse as long becomes 0 and is still passed on.
-            _ = long.TryParse(ruleId, out long roleId);
-            await accessPolicyService.ConditionalDelete(roleId, cancellationToken);
+            // A non-concurrent licence is locked for one day after its user is deleted.
+            if (!relationship.UserLicense.IsConcurrent)
+                relationship.UserLicense.Lock(_dateTimeProvider.UtcNow.AddDays(1));
+            _dbContext.Remove(relationship);
+        }
+
+        var accessRules = await _dbContext.AccessRules.ToArrayAsync(cancellationToken);
+        if (accessPolicyService.RemoveEqualFiltersByEntityId(accessRules, PolicyFilterType.User, id, out var updated))
+            _dbContext.AccessRules.UpdateRange(updated);
+
+        await _dbContext.SaveChangesAsync(cancellationToken);
+        await ThrowIfFailed(await _userManager.DeleteAsync(user));
+        await _securityAuditService.LogInfo(new SecurityLogArguments<SecurityLoggableAction>
+        {
+            Action = SecurityLoggableAction.UserDeleted,
+            ActionResult = AuditOperationResult.Success,
+            Resource = "User",
+            ResourceId = id,
+            Payload = new { user.UserName }
+        }, cancellationToken);
+        await tx.CommitAsync(cancellationToken);
+
+        // Reached only after the commit, so telemetry is never recorded for a rolled-back deletion.
+        if (relationship != null)
+        {
+            await _licenseTelemetryRecorder.Record(Guid.Parse(id),
+                new LicenseDescriptor(relationship.UserLicense.LicenseUID!, relationship.UserLicense.LicenseType, relationship.UserLicense.IsConcurrent),
+                new LicenseEventDetails(LicenseEventOperation.Removed, LicenseEventMethod.Automatic),
+                cancellationToken);
         }
     }
 
@@ -747,25 +664,21 @@ public partial class UserCrudService : IUserCrudService, IScopedService
 
     private async Task<Dictionary<string, UserLicense>> GetUsersActiveLicenseTypes(IReadOnlyCollection<string>? filterUserIds = null, CancellationToken cancellationToken = default)
     {
-        var query = _dbContext.Licenses
+        // A licence counts once its block has expired.
+        var now = _dateTimeProvider.UtcNow;
+        var query = _dbContext.UserLicenseRelationships
             .AsNoTracking()
-            .Where(p => p.EndDate > _dateTimeProvider.CurrentDateTimeUtcNow)
-            .GroupBy(p => p.UserId)
-            .Select(p => new { Id = p.Key, Value = p.OrderBy(p => p.EndDate).First() });
+            .Where(p => p.UserLicense.BlockedUntil == null || p.UserLicense.BlockedUntil <= now);
         // An empty filter is not short-circuited here as in the other lookups. Contains over an
         // empty list matches nothing, so the result is still empty.
         if (filterUserIds is not null)
         {
-            query = query.Where(p => filterUserIds.Contains(p.Id));
+            query = query.Where(p => filterUserIds.Contains(p.UserId!));
         }
 
-        var licenses = await query.ToDictionaryAsync(p => p.Id, p => new UserLicense
-            {
-                LicenseType = p.Value.LicenseType,
-                ExpiresAt = p.Value.EndDate
-            }, cancellationToken);
+        var licenses = await query.Select(p => new { p.UserId, p.UserLicense }).ToArrayAsync(cancellationToken);
 
-        return licenses;
+        return licenses.GroupBy(p => p.UserId!).ToDictionary(p => p.Key, p => p.First().UserLicense);
     }
 
     private async Task<Dictionary<int, string>> GetGroupsCatalog(CancellationToken cancellationToken = default)
@@ -777,20 +690,21 @@ public partial class UserCrudService : IUserCrudService, IScopedService
         return catalog;
     }
 
-    private async Task<Dictionary<string, (string LoginIp, DateTime SuccessLoginAt)>> GetUsersAuditLogs(IReadOnlyCollection<string> userIds, CancellationToken cancellationToken = default)
+    private async Task<Dictionary<string, (string ModifiedBy, DateTime DateModified)>> GetUsersAuditLogs(IReadOnlyCollection<string> userIds, CancellationToken cancellationToken = default)
     {
-        var logs = await _dbContext.Logs
+        // The latest entry is the one with the highest Id. Users with no audit rows are absent.
+        var logs = await _dbContext.UsersAuditLogs
             .AsNoTracking()
-            .Where(p => p.EventType == NLogConstants.EVENT_TYPE_LOGIN && p.EventLevel == NLogConstants.EVENT_LEVEL_SUCCESS && userIds.Contains(p.AccessUser))
-            .GroupBy(p => p.AccessUser)
-            .ToDictionaryAsync(p => p.Key!, p => new
+            .Where(p => userIds.Contains(p.EntityId))
+            .GroupBy(p => p.EntityId)
+            .Select(g => new
             {
-                LoginIp = p.OrderByDescending(p => p.Time).Select(p => p.AccessIp).First(),
-                SuccessLoginAt = p.Max(p => p.Time)
-            }, cancellationToken);
+                Id = g.Key,
+                DateModified = g.OrderByDescending(x => x.Id).First().DateModified,
+                ModifiedBy = g.OrderByDescending(x => x.Id).First().ModifiedBy
+            })
+            .ToArrayAsync(cancellationToken);
 
-        // A null or empty IP becomes an empty string. Any other IP passes through ToItBriefLogItem
-        // and Sanitize.
-        return logs.ToDictionary(p => p.Key, p => (String.IsNullOrEmpty(p.Value.LoginIp) ? String.Empty : p.Value.LoginIp!.ToItBriefLogItem().Sanitize(), p.Value.SuccessLoginAt)!);
+        return logs.ToDictionary(p => p.Id, p => (p.ModifiedBy, p.DateModified));
     }
 }

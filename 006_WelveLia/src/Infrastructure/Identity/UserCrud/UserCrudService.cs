@@ -572,7 +572,7 @@ public partial class UserCrudService : IUserCrudService, IScopedService
     {
         var query = _dbContext.Set<IdentityUserRole<string>>()
             .AsNoTracking()
-            .Join(_dbContext.Set<IdentityRole>().AsNoTracking(), p => p.RoleId, p => p.Id, (logp, logr) => new { UserRole = logp, Role = logr });
+            .Join(_dbContext.Roles.AsNoTracking(), p => p.RoleId, p => p.Id, (logp, logr) => new { UserRole = logp, Role = logr });
         // Same null/empty convention as GetUsersGroupIds. Users without roles are absent, so
         // callers fall back to an empty array.
         if (userIds is not null)

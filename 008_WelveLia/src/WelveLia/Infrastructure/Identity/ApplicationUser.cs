@@ -1,3 +1,5 @@
+// The stored schema keeps these text columns nullable (a new account has no token, object id or avatar).
+#nullable disable
 using WelveLia.Domain.Common.Attributes;
 using Microsoft.AspNetCore.Identity;
 using System.ComponentModel.DataAnnotations;

@@ -3,6 +3,12 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Localization;
 using WelveLia.Application.Interfaces.Core.Security;
 using WelveLia.Common.Interfaces;
+using WelveLia.Domain.Common.Enums;
+using WelveLia.Domain.Core.Audit.Enums;
+using WelveLia.Helpers;
+using WelveLia.InputModels;
+using WelveLia.Models.Audit;
+using WelveLia.Shared.Enums;
 using WelveLia.Domain.Common.Entities.Share;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Services.Interfaces.Audit;
@@ -59,9 +65,9 @@ public class AccessRequestService(
         where TEntity : class, IShareable<TEntityShare,TEntityAccessRequest>
         where TEntityShare : EntityShare
     {
-        var entities = dbContext.Set<TEntity>().HasSharingEnabledForKey(keySelector, entityKey);
+        var entities = dbContext.Set<TEntity>().Where(ShareHelper.BuildEqualityFilterPredicate(entityKey, keySelector));
 
-        // With no sharing-enabled entity for the key, the result is empty and the join is skipped.
+        // With no entity for the key, the result is empty and the join is skipped.
         if (!await entities.AnyAsync(cancellationToken)) return [];
 
         return await entities
@@ -71,17 +77,12 @@ public class AccessRequestService(
             .Join(
                 dbContext.Users, 
                 r => r.RequestedBy,
-                u => u.Id.ToString(),
+                u => u.Id,
                 (r, u) => new { Request = r, User = u })
             .Select(m => new AccessRequestGetDto(
                 m.Request.Id,
-                m.User.FirstName,
-                m.User.LastName,
-                m.User.Id.ToString(),
-                m.Request.Message,
-                m.Request.ApprovedBy,
-                m.Request.DeniedBy,
-                m.Request.CreatedOn))
+                m.User.Id,
+                m.Request.Comment))
             .ToArrayAsync(cancellationToken);
     }
 
@@ -93,13 +94,13 @@ public class AccessRequestService(
     {
         // SingleAsync throws when the requester does not exist, before anything is written.
         var requester = await dbContext.Users
-            .Where(u => u.Id == requestedBy.Id)
-            .Select(u => new { Id = u.Id.ToString(), u.UserName })
+            .Where(u => u.Id == requestedBy.Id.ToString())
+            .Select(u => new { u.Id, u.UserName })
             .SingleAsync(cancellationToken);
 
         var entity = await dbContext.Set<TEntity>()
-            .HasSharingEnabledForKey(keySelector, entityKey)
-            .SingleAsync(cancellationToken);
+            .Include(p => p.AccessRequests)
+            .SingleAsync(ShareHelper.BuildEqualityFilterPredicate(entityKey, keySelector), cancellationToken);
 
         // Repeating a request is idempotent. The existing id is returned with no new notification
         // and no audit entry.
@@ -107,39 +108,45 @@ public class AccessRequestService(
         if (accessRequest != null)
             return accessRequest.Id;
 
-        // TEntityAccessRequest must have a constructor taking (entity key,
-        // AccessRequestCreateDto); otherwise Activator throws.
-        accessRequest = (TEntityAccessRequest)Activator.CreateInstance(typeof(TEntityAccessRequest), entity.Key, dto)!;
-
-        accessRequest.RequestedBy = requestedBy.Id.ToString();
+        // The entity builds the request but does not attach it.
+        accessRequest = entity.CreateNewRequest(requester.Id, dto.Comment);
 
         dbContext.Set<TEntityAccessRequest>().Add(accessRequest);
         // The request is committed before notification and audit, so a failure in either still
         // leaves the request stored.
         await dbContext.SaveChangesAsync(cancellationToken);
 
-        var usersWithPermission = await accessEvaluationService.GetUserIdsWithPermissionAsync(
-                [AccessPermissions.MAP_SHARE],
-                entityKey.ToString()!,
+        var usersWithPermission = await accessEvaluationService.GetAccessibleUsersIds(
+                accessRequest.AccessRuleResourceType,
+                accessRequest.EntityIdAsString,
+                AccessRole.FullAccess,
                 cancellationToken);
 
-        // EntityKey must parse as a Guid. A missing map shows as "-".
-        var mapTitle = await GetMapTitle(Guid.Parse(accessRequest.EntityKey), cancellationToken);
+        // The entity id must parse as a Guid. A missing map shows as "-".
+        var mapTitle = await GetMapTitle(Guid.Parse(accessRequest.EntityIdAsString), cancellationToken);
 
         if (!usersWithPermission.IsEmpty())
         {
-            // Only the first user holding MAP_SHARE is notified.
+            // Only the first user with full access is notified.
             var userId = Guid.Parse(usersWithPermission.First());
 
-            const string rbacNameAccessCreated = "The user {0} requested permission for map {1}";        
             // CancellationToken.None keeps a cancelled caller from skipping the notification after
             // the commit.
-            await notificationService.Publish(rbacNameAccessCreated, "<br/>", CancellationToken.None,
-                [requester.UserName, mapTitle], userId, requestedBy.Id);
+            await notificationService.SendNotificationAsync(NotificationModule.Map, new NotificationCreateRequest
+            {
+                Type = NotificationType.AccessRequestEvents, Description = nameof(NotificationResult.AccessRequestCreate),
+                Identificator = Guid.Parse(accessRequest.EntityIdAsString), ProcessName = mapTitle,
+                ToUsers = [userId], InitiatorUserId = requestedBy.Id, Comment = accessRequest.Comment
+            }, CancellationToken.None);
         }
         
-        await securityAuditService.RequestMade(accessRequest.Id.ToString(), accessRequest.Message, nameof(accessRequest.EntityKey),accessRequest.EntityKey
-     ,accessRequest.RequestedBy, accessRequest.RequestedOn,  string.Format(AccessCreatedMessage, requester.UserName, shareAccessEvaluationService.GetAccessName(accessRequest.AccessType),mapTitle , accessRequest.EntityKey)); 
+        await securityAuditService.LogInfo(new SecurityLogArguments<SecurityLoggableAction>
+        {
+            Action = SecurityLoggableAction.ShareAccessEditRequest, ActionResult = AuditOperationResult.Success,
+            Resource = accessRequest.AccessRuleResourceType.ToString(), ResourceId = accessRequest.EntityIdAsString,
+            Message = string.Format(AccessCreatedMessage, requester.UserName, accessRequest.Role.ToString(), mapTitle, accessRequest.EntityIdAsString),
+            Payload = new { accessRequest.Id, accessRequest.Comment, accessRequest.RequestedBy, accessRequest.RequestedAt }
+        }); 
 
         return accessRequest.Id;
     }
@@ -150,10 +157,11 @@ public class AccessRequestService(
         where TEntity : class, IShareable<TEntityShare,TEntityAccessRequest>
         where TEntityShare : EntityShare
     {
-        // Throws when the entity does not exist or has sharing disabled.
+        // Throws when the entity does not exist.
         var entity = await dbContext.Set<TEntity>()
-            .HasSharingEnabledForKey(keySelector, entityKey)
-            .SingleAsync(cancellationToken);
+            .Include(p => p.Shares)
+            .Include(p => p.AccessRequests)
+            .SingleAsync(ShareHelper.BuildEqualityFilterPredicate(entityKey, keySelector), cancellationToken);
 
         // Throws when the request does not belong to this entity.
         var accessRequest = entity.AccessRequests.Single(req => req.Id == requestId);
@@ -161,50 +169,64 @@ public class AccessRequestService(
         // Both users are loaded in one query, and First throws if either is missing. When the
         // approver is the requester, both names resolve to the same row.
         var users = await dbContext.Users
-            .Where(u => u.Id == approvedBy.Id || u.Id.ToString() == accessRequest.RequestedBy)
-            .Select(u => new { Id = u.Id.ToString(), u.UserName })
+            .Where(u => u.Id == approvedBy.Id.ToString() || u.Id == accessRequest.RequestedBy)
+            .Select(u => new { u.Id, u.UserName })
             .ToArrayAsync(cancellationToken);
         var approver = users.First(p => p.Id == approvedBy.Id.ToString());
         var requestor = users.First(p => p.Id == accessRequest.RequestedBy);
         var requestorId = Guid.Parse(requestor.Id);
 
         // A rejection deletes the request and returns before the audit call, so only approvals
-        // reach SecurityDecision.
+        // reach the audit entry.
         if (!isApproved) 
         {
             dbContext.Set<TEntityAccessRequest>().Remove(accessRequest);
             await dbContext.SaveChangesAsync(cancellationToken);
-            await notificationService.Publish("Your map access request was rejected", "<br/>",cancellationToken,[], requestorId, approvedBy.Id);
+            await Notify(NotificationResult.AccessRequestReject, accessRequest, requestorId, approvedBy.Id, cancellationToken);
             return;
         }
 
-        // An approved request is kept, with ApprovedBy set, and saved in the same SaveChanges as
-        // the share.
-        accessRequest.ApprovedBy = approvedBy.Id.ToString();
+        // An approved request is removed, as when access is shared directly, in the same
+        // SaveChanges as the share.
+        dbContext.Set<TEntityAccessRequest>().Remove(accessRequest);
         
         var share = entity.Shares.FirstOrDefault(m => m.SharedTo == accessRequest.RequestedBy);
         if (share != null)
         {
             // The requested access flags are ORed into the existing share, so access already
             // granted is never removed.
-            share.Access |= accessRequest.AccessType;
+            share.Role |= accessRequest.Role;
         }
         else
         {
-            var requestedBy = accessRequest.Share();
-            
             // SharedBy records the approver, not the requester.
-            requestedBy.SharedBy = approvedBy.Id.ToString();
-            entity.Shares.Add(requestedBy);
+            ((IShareToUser)entity).ShareTo(approvedBy.Id.ToString(), accessRequest.RequestedBy, accessRequest.Role);
         }
 
         await dbContext.SaveChangesAsync(cancellationToken);
-        var mapTitle = await GetMapTitle(Guid.Parse(accessRequest.EntityKey), cancellationToken);
-        await notificationService.Publish($"Your map access request was approved<br/> “{shareAccessEvaluationService.GetAccessName(accessRequest.AccessType)}” access to the map “{mapTitle}” is granted.", "<br/>",
-            cancellationToken, [],requestorId, approvedBy.Id);
+        var mapTitle = await Notify(NotificationResult.AccessRequestApprove, accessRequest, requestorId, approvedBy.Id, cancellationToken);
         // isApproved is always true at this point.
-        await securityAuditService.SecurityDecision(accessRequest.Id.ToString(), accessRequest.Message, isApproved, approvedBy.Id.ToString(), DateTime.UtcNow, string.Format(AccessApprovedMessage,
-        requestor.UserName, shareAccessEvaluationService.GetAccessName(accessRequest.AccessType), mapTitle, accessRequest.EntityKey), approver.UserName); 
+        await securityAuditService.LogInfo(new SecurityLogArguments<SecurityLoggableAction>
+        {
+            Action = SecurityLoggableAction.ShareAccessGranted, ActionResult = AuditOperationResult.Success,
+            Resource = accessRequest.AccessRuleResourceType.ToString(), ResourceId = accessRequest.EntityIdAsString,
+            Message = string.Format(AccessApprovedMessage, requestor.UserName, accessRequest.Role.ToString(), mapTitle, accessRequest.EntityIdAsString),
+            Payload = new { accessRequest.Id, accessRequest.Comment, isApproved, ApprovedBy = approvedBy.Id.ToString(), ApproverName = approver.UserName }
+        }, cancellationToken); 
+    }
+
+    /// <summary>
+    /// Tells the requester the answer; returns the map title.
+    /// </summary>
+    private async Task<string?> Notify(NotificationResult result, EntityAccessRequest accessRequest, Guid requestorId, Guid initiatorId, CancellationToken cancellationToken)
+    {
+        var mapTitle = await GetMapTitle(Guid.Parse(accessRequest.EntityIdAsString), cancellationToken);
+        await notificationService.SendNotificationAsync(NotificationModule.Map, new NotificationCreateRequest
+        {
+            Type = NotificationType.AccessRequestEvents, Description = result.ToString(), IsApproved = result == NotificationResult.AccessRequestApprove,
+            Identificator = Guid.Parse(accessRequest.EntityIdAsString), ProcessName = mapTitle, ToUsers = [requestorId], InitiatorUserId = initiatorId
+        }, cancellationToken);
+        return mapTitle;
     }
 
     private async Task<string?> GetMapTitle(Guid mapId,CancellationToken cancellationToken)

@@ -54,7 +54,7 @@ public class AccessRequestServiceTests
             var access = DispatchProxy.Create<IAccessEvaluationService, Owner>();
             ((Owner)(object)access).Id = owner.Id;
             var log = new AuthServiceTests.SecurityLog();
-            var service = new AccessRequestService(db, null!, log, access, notices, new ShareAccessEvaluationService(db));
+            IAccessRequestService service = new AccessRequestService(db, null!, log, access, notices, new ShareAccessEvaluationService(db));
             var readerDto = new UserDto(Guid.Parse(reader.Id), null, "");
 
             var id = await service.CreateRequest<Guid, MapAccessRequest, Map, MapShare>(map.Id, readerDto, new AccessRequestCreateDto("please"), p => p.Id);

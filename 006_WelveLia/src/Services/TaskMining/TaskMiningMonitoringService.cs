@@ -86,8 +86,8 @@ public partial class TaskMiningMonitoringService(
 
 	/// <summary>
 	/// One active alert per category is the rule. A migration not yet applied opens
-	/// MigrationApplyingError once. After migration, both tables present closes both categories,
-	/// and otherwise TableInconsistency is opened once.
+	/// MigrationProblem once. After migration, both tables present closes both categories,
+	/// and otherwise DataSchemaProblem is opened once.
 	/// </summary>
 	public async Task CheckClickhouseMigrationStatus(CancellationToken cToken)
 	{
@@ -105,8 +105,8 @@ public partial class TaskMiningMonitoringService(
 				if (eventsTableExists == 1 && activityEventsTableExists == 1)
 				{
 					// Both tables present also means the migration took effect, so a lingering
-					// MigrationApplyingError alert is closed too.
-					await ResolveAlerts([AlertCategory.MigrationApplyingError, AlertCategory.TableInconsistency], cToken);
+					// MigrationProblem alert is closed too.
+					await ResolveAlerts([AlertCategory.MigrationProblem, AlertCategory.DataSchemaProblem], cToken);
 					return;
 				}
 				var details = string.Empty;
@@ -115,8 +115,8 @@ public partial class TaskMiningMonitoringService(
 				if (activityEventsTableExists == 0)
 					details = "ClickhouseTableActivityEventsNotExists";
 				var existsAlert = await dbContext.MonitoringAlerts
-					.FirstOrDefaultAsync(m => m.Status == AlertStatus.Active &&
-											m.Category == AlertCategory.TableInconsistency, cToken);
+					.FirstOrDefaultAsync(m => m.Status == AlertStatus.New &&
+											m.Category == AlertCategory.DataSchemaProblem, cToken);
 				var message = "ClickhouseInconsistentData";
 				// Получаем существующие детали
 				MonitoringAlertInfo existDetails = null;
@@ -124,7 +124,7 @@ public partial class TaskMiningMonitoringService(
 					existDetails = await dbContext.MonitoringAlertInfos
 						.FirstOrDefaultAsync(info => info.AlertInfoKey == details);
 				var existMessage = await dbContext.MonitoringAlertInfos.FirstOrDefaultAsync(info => info.AlertInfoKey == message);
-				// With an active TableInconsistency alert already present, nothing is changed or
+				// With an active DataSchemaProblem alert already present, nothing is changed or
 				// sent again.
 				if (existsAlert == null)
 				{
@@ -132,15 +132,15 @@ public partial class TaskMiningMonitoringService(
 					// duplicates.
 					var alertInfo = new List<MonitoringAlertInfo>
 					{
-						existMessage ?? new MonitoringAlertInfo { InfoType = AlertInfoType.PlainText, AlertInfoKey = message },
+						existMessage ?? new MonitoringAlertInfo { InfoType = AlertInfoType.Message, AlertInfoKey = message },
 						existDetails ?? new MonitoringAlertInfo { InfoType = AlertInfoType.Details, AlertInfoKey = details },
 					};
 					newAlert = new MonitoringAlert
 					{
 						DetectedAt = dateTimeProvider.UtcNow,
 						Type = AlertType.Error,
-						Status = AlertStatus.Active,
-						Category = AlertCategory.TableInconsistency,
+						Status = AlertStatus.New,
+						Category = AlertCategory.DataSchemaProblem,
 						MonitoringAlertInfos = alertInfo
 					};
 					dbContext.MonitoringAlerts.Add(newAlert);
@@ -162,8 +162,8 @@ public partial class TaskMiningMonitoringService(
 		else
 		{
 			var existsAlert = await dbContext.MonitoringAlerts
-				.FirstOrDefaultAsync(m => m.Status == AlertStatus.Active &&
-										m.Category == AlertCategory.MigrationApplyingError, cToken);
+				.FirstOrDefaultAsync(m => m.Status == AlertStatus.New &&
+										m.Category == AlertCategory.MigrationProblem, cToken);
 			// An active alert of this category already exists, so no second alert or notification
 			// is created.
 			if (existsAlert != null)
@@ -172,14 +172,14 @@ public partial class TaskMiningMonitoringService(
 			var existMessage = await dbContext.MonitoringAlertInfos.FirstOrDefaultAsync(info => info.AlertInfoKey == message);
 			List<MonitoringAlertInfo> infos =
 			[
-				existMessage ?? new MonitoringAlertInfo { InfoType = AlertInfoType.PlainText, AlertInfoKey = message },
+				existMessage ?? new MonitoringAlertInfo { InfoType = AlertInfoType.Message, AlertInfoKey = message },
 			];
 			var newAlert = new MonitoringAlert
 			{
 				DetectedAt = dateTimeProvider.UtcNow,
 				Type = AlertType.Error,
-				Status = AlertStatus.Active,
-				Category = AlertCategory.MigrationApplyingError,
+				Status = AlertStatus.New,
+				Category = AlertCategory.MigrationProblem,
 				MonitoringAlertInfos = infos
 			};
 			dbContext.MonitoringAlerts.Add(newAlert);
@@ -206,7 +206,7 @@ public partial class TaskMiningMonitoringService(
 
 			if (userEventsInsertGrant == 0 || inputEventsInsertGrant == 0)
 				throw new NotAccessException(localizer["NoGrantToInsertForCurrentUser"]);
-			await ResolveAlerts([AlertCategory.ClickhouseConnectivity, AlertCategory.ClickhouseWrite], cToken);
+			await ResolveAlerts([AlertCategory.ClickhouseUnavailable, AlertCategory.ClickhouseNotGrantsForWrite], cToken);
 			// The status expires after 6 minutes, so if checks stop running the key disappears
 			// instead of staying stale.
 			await cacheService.SetAsync("clickhouse:health:status", true, TimeSpan.FromMinutes(6), cToken);
@@ -221,12 +221,12 @@ public partial class TaskMiningMonitoringService(
 			AlertCategory alertCategory;
 			if (e is NotAccessException)
 			{
-				alertCategory = AlertCategory.ClickhouseWrite;
+				alertCategory = AlertCategory.ClickhouseNotGrantsForWrite;
 				alertMessage = "NoAccesToWriteInClickhouse";
 			}
 			else
 			{
-				alertCategory = AlertCategory.ClickhouseConnectivity;
+				alertCategory = AlertCategory.ClickhouseUnavailable;
 				alertMessage = "ClickhouseNotAvailable";
 			}
 			// The exception message itself is the details key. An active alert is treated as the
@@ -241,12 +241,12 @@ public partial class TaskMiningMonitoringService(
 
 			var existsAlert = await dbContext.MonitoringAlerts
 				.Include(m => m.MonitoringAlertInfos)
-				.FirstOrDefaultAsync(m => m.Status == AlertStatus.Active &&
+				.FirstOrDefaultAsync(m => m.Status == AlertStatus.New &&
 										m.Category == alertCategory &&
 										m.MonitoringAlertInfos.Contains(existDetails), cToken);
 			var simpleAlert = existMessage ?? new MonitoringAlertInfo
 			{
-				InfoType = AlertInfoType.PlainText,
+				InfoType = AlertInfoType.Message,
 				AlertInfoKey = alertMessage
 			};
 			var detailsAlert = existDetails ?? new MonitoringAlertInfo
@@ -259,7 +259,7 @@ public partial class TaskMiningMonitoringService(
 			if (existsAlert != null)
 			{
 				if (!existsAlert.MonitoringAlertInfos.Any(info =>
-						info.InfoType == AlertInfoType.PlainText &&
+						info.InfoType == AlertInfoType.Message &&
 						info.AlertInfoKey == alertMessage))
 					existsAlert.MonitoringAlertInfos.Add(simpleAlert);
 				if (!existsAlert.MonitoringAlertInfos.Any(info =>
@@ -280,7 +280,7 @@ public partial class TaskMiningMonitoringService(
 			{
 				DetectedAt = dateTimeProvider.UtcNow,
 				Type = AlertType.Error,
-				Status = AlertStatus.Active,
+				Status = AlertStatus.New,
 				Category = alertCategory,
 				MonitoringAlertInfos = infos
 
@@ -435,12 +435,12 @@ public partial class TaskMiningMonitoringService(
 		var utcNow = dateTimeProvider.UtcNow;
 		var utcTime = TimeOnly.FromDateTime(utcNow);
 
-		// LicensedMode is a bit set. Working must be set, plus at least one of TickMode or
-		// DarkMode. The per-mode checks below then use the separate enabled flags.
+		// LicensedMode is a bit set. Activated must be set, plus at least one of TickModeEnabled or
+		// DarkRecorderEnabled. The per-mode checks below then use the separate enabled flags.
 		var allActiveRecorders = await dbContext.TaskRecorders
-			.Where(t => ((TaskRecorderLicensedMode)((int)t.LicensedMode & (int)TaskRecorderLicensedMode.Working)) == TaskRecorderLicensedMode.Working)
-			.Where(t => ((TaskRecorderLicensedMode)((int)t.LicensedMode & (int)TaskRecorderLicensedMode.TickMode)) != 0 ||
-				((TaskRecorderLicensedMode)((int)t.LicensedMode & (int)TaskRecorderLicensedMode.DarkMode)) != 0)
+			.Where(t => ((TaskRecorderLicensedMode)((int)t.LicensedMode & (int)TaskRecorderLicensedMode.Activated)) == TaskRecorderLicensedMode.Activated)
+			.Where(t => ((TaskRecorderLicensedMode)((int)t.LicensedMode & (int)TaskRecorderLicensedMode.TickModeEnabled)) != 0 ||
+				((TaskRecorderLicensedMode)((int)t.LicensedMode & (int)TaskRecorderLicensedMode.DarkRecorderEnabled)) != 0)
 			.AsNoTracking()
 			.Select(t => new
 			{
@@ -467,7 +467,7 @@ public partial class TaskMiningMonitoringService(
 			// are left as they are.
 			if (allActiveRecorders.Count == 0)
 			{
-				await ResolveAlerts([AlertCategory.RecorderInActive], cToken);
+				await ResolveAlerts([AlertCategory.InactiveRecorders], cToken);
 				return;
 			}
 		}
@@ -491,7 +491,7 @@ public partial class TaskMiningMonitoringService(
 			// HasDataIssues updates.
 			if (onDutyRecorderIds.Count == 0)
 			{
-				await ResolveAlerts([AlertCategory.RecorderInActive], cToken);
+				await ResolveAlerts([AlertCategory.InactiveRecorders], cToken);
 				return;
 			}
 
@@ -557,8 +557,8 @@ public partial class TaskMiningMonitoringService(
 		{
 			var existsAlert = await dbContext.MonitoringAlerts
 				.Include(m => m.MonitoringAlertInfos)
-				.FirstOrDefaultAsync(m => m.Status == AlertStatus.Active &&
-										 m.Category == AlertCategory.RecorderInActive, cToken);
+				.FirstOrDefaultAsync(m => m.Status == AlertStatus.New &&
+										 m.Category == AlertCategory.InactiveRecorders, cToken);
 
 			var details = new List<MonitoringAlertInfo>();
 
@@ -598,12 +598,12 @@ public partial class TaskMiningMonitoringService(
 
 			// Добавляем общую информацию
 			var generalDetails = await dbContext.MonitoringAlertInfos.FirstOrDefaultAsync(
-				info => info.InfoType == AlertInfoType.PlainText &&
+				info => info.InfoType == AlertInfoType.Message &&
 						info.AlertInfoKey == "NoDataFromMonitors" &&
 						info.AlertObjectsCount == countWithTickBroken + countWithDarkBroken);
 			details.Add(generalDetails ?? new MonitoringAlertInfo
 			{
-				InfoType = AlertInfoType.PlainText,
+				InfoType = AlertInfoType.Message,
 				AlertInfoKey = "NoDataFromMonitors",
 				AlertObjectsCount = countWithTickBroken + countWithDarkBroken
 			});
@@ -627,8 +627,8 @@ public partial class TaskMiningMonitoringService(
 				{
 					DetectedAt = dateTimeProvider.UtcNow,
 					Type = AlertType.Error,
-					Status = AlertStatus.Active,
-					Category = AlertCategory.RecorderInActive,
+					Status = AlertStatus.New,
+					Category = AlertCategory.InactiveRecorders,
 					MonitoringAlertInfos = details,
 				};
 
@@ -661,7 +661,7 @@ public partial class TaskMiningMonitoringService(
 				.ExecuteUpdateAsync(s => s.SetProperty(t => t.HasDataIssues, false), cToken);
 
 			// Закрываем алерт, если проблем нет
-			await ResolveAlerts([AlertCategory.RecorderInActive], cToken);
+			await ResolveAlerts([AlertCategory.InactiveRecorders], cToken);
 		}
 	}
 
@@ -676,7 +676,7 @@ public partial class TaskMiningMonitoringService(
 	{
 		var activeAlerts = await dbContext.MonitoringAlerts.AsNoTracking()
 			.Include(m => m.MonitoringAlertInfos)
-			.Where(m => m.Status == AlertStatus.Active)
+			.Where(m => m.Status == AlertStatus.New)
 			.OrderBy(m => m.Type)
 			.ThenByDescending(m => m.DetectedAt)
 			.ToListAsync(cToken);
@@ -699,7 +699,7 @@ public partial class TaskMiningMonitoringService(
 
 	public Task<bool> IsThereActiveAlerts()
 	{
-		return dbContext.MonitoringAlerts.AnyAsync(a => a.Status == AlertStatus.Active);
+		return dbContext.MonitoringAlerts.AnyAsync(a => a.Status == AlertStatus.New);
 	}
 
 	/// <summary>
@@ -768,6 +768,11 @@ public partial class TaskMiningMonitoringService(
 
 	#region Вспомогательные методы для мониторинга
 
+	private Task ResolveAlerts(AlertCategory[] categories, CancellationToken cToken) =>
+		dbContext.MonitoringAlerts
+			.Where(m => m.Status == AlertStatus.New && categories.Contains(m.Category))
+			.ExecuteUpdateAsync(s => s.SetProperty(m => m.Status, AlertStatus.Resolved).SetProperty(m => m.ResolvedAt, dateTimeProvider.UtcNow), cToken);
+
 	private async Task SendNotificationAlertToAdmin(MonitoringAlert alert, CancellationToken cToken)
 	{
 		var user = await usersService.GetAdminUser();
@@ -777,14 +782,14 @@ public partial class TaskMiningMonitoringService(
 		if (user is null || !Guid.TryParse(user.Id, out var userIdentifier))
 			return;
 
-		var market = alert.MonitoringAlertInfos.FirstOrDefault(info => info.InfoType == AlertInfoType.PlainText)?.AlertInfoKey ?? string.Empty;
+		var market = alert.MonitoringAlertInfos.FirstOrDefault(info => info.InfoType == AlertInfoType.Message)?.AlertInfoKey ?? string.Empty;
 		// Each details key is a localized format string with AlertObjectsCount as its argument.
 		// Example: a count of 3 fills the placeholder with 3.
 		var detailSubject = string.Join(Environment.NewLine, alert.MonitoringAlertInfos.Where(info => info.InfoType == AlertInfoType.Details).Select(info => string.Format(localizer[info.AlertInfoKey], info.AlertObjectsCount)));
 
 		await masterNotificationService.SendNotificationAsync(NotificationModule.Recorder, new NotificationCreateRequest
 		{
-			Type = NotificationType.Error,
+			Type = NotificationType.TaskMiningMonitoringAlert,
 			Title = localizer[market].Value,
 			Description = "TaskMiningMonitoringAlert",
 			Identificator = alert.Id,

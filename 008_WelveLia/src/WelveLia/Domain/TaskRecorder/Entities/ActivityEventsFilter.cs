@@ -16,4 +16,5 @@ public class ActivityEventsFilter
     public string SortField { get; set; }
     public string SortDirection { get; set; }
     public bool IncludeUrl { get; set; }
+    public Guid? RecorderId { get; set; }
 }

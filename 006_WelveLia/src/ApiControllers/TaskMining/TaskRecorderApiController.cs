@@ -326,10 +326,7 @@ public class TaskRecorderApiController : ControllerBase
 	[ProLicensedResource]
 	public async Task<ActionResult> HideTaskRecorders([FromQuery] int[] ids)
 	{
-		var allRecordersList = HttpContext.User.FindFirst("RecorderIds")?.Value;
-		var recorderIdsList = allRecordersList?.Split(",").Select( dataSetId => int.TryParse(dataSetId, out var parsedId) ? parsedId : 0).Where(dataSetId => dataSetId != 0).ToList() ?? new List<int>();
-
-		await _dataSetQueryFacade.DeleteBySourceIds(ids);
+		// No data set is sourced from recorders here, so hiding touches recorders only.
 		var recordersToRemove = await _taskRecorderService.HideRecorders(ids);
 
 		var toUpdateRecorders = _resolver.ConnectedRecorders
@@ -346,12 +343,6 @@ public class TaskRecorderApiController : ControllerBase
 		if (recordersToRemove.Any())
 		{
 			await _taskRecorderService.AddOrUpdateLastPingDateAsync(ids);
-
-			var dataSetIdsToRemove = recordersToRemove.Keys.ToList();
-			var updatedRecordersIds = recorderIdsList.Where(recorderId => !dataSetIdsToRemove.Contains(recorderId)).ToList();
-
-			if (updatedRecordersIds.Any())
-				await _dataSetQueryFacade.RemoveDataSetViewModelFromCache(updatedRecordersIds);
 		}
 
 		return Ok();

@@ -133,6 +133,24 @@ public partial class TaskRecorderService : ITaskRecorderService
     );
   }
 
+  public async Task<Dictionary<int, (int Id, Guid Guid)>> HideRecorders(int[] recorderIds)
+  {
+    // Only recorders not hidden yet are returned, keyed by id.
+    var recorders = await dbContext.TaskRecorders.Where(x => recorderIds.Contains(x.Id)).ToListAsync();
+    recorders.ForEach(x => x.IsDeleted = true);
+    await dbContext.SaveChangesAsync();
+    return recorders.ToDictionary(x => x.Id, x => (x.Id, x.GuidIdentifier));
+  }
+
+  public async Task AddOrUpdateLastPingDateAsync(int[] recorderIds)
+  {
+    var now = ryu.UtcNow;
+    await dbContext.TaskRecorders
+      .IgnoreQueryFilters()
+      .Where(x => recorderIds.Contains(x.Id))
+      .ExecuteUpdateAsync(x => x.SetProperty(o => o.LastSeen, now));
+  }
+
   public async Task UnlinkTaskRecorder(Guid recorderId)
   {
     var recorder = await dbContext.TaskRecorders.FirstOrDefaultAsync(x => x.GuidIdentifier == recorderId)

@@ -90,6 +90,16 @@ public interface ITaskRecorderService
 
     Task RestoreTaskRecorders(int[] recorderIds);
 
+    /// <summary>
+    /// Hides (soft-deletes) the recorders and returns those newly hidden, keyed by id.
+    /// </summary>
+    Task<Dictionary<int, (int Id, Guid Guid)>> HideRecorders(int[] recorderIds);
+
+    /// <summary>
+    /// Sets the recorders' last ping (LastSeen) to now, hidden ones included.
+    /// </summary>
+    Task AddOrUpdateLastPingDateAsync(int[] recorderIds);
+
     Task LinkTaskRecorder(int recorderId, int linkToRecorderId);
 
     Task UnlinkTaskRecorder(Guid recorderId);

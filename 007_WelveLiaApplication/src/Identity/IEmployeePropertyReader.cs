@@ -57,6 +57,11 @@ public interface IEmployeePropertyReader
         CancellationToken cancellationToken);
 
     /// <summary>
+    /// Есть ли строка сотрудника с таким Row ID (в DataSet свойства FullName).
+    /// </summary>
+    Task<bool> EmployeeRowIdExistsAsync(string employeeRowId, CancellationToken cancellationToken);
+
+    /// <summary>
     /// Минимальная сводка сотрудника по динамическим свойствам строки каталога.
     /// </summary>
     /// <param name="employeeRowId">Row ID сотрудника.</param>

@@ -2744,6 +2744,10 @@ internal partial class AiDbContextModelSnapshot : ModelSnapshot
                     .HasMaxLength(64)
                     .HasColumnType("character varying(64)");
 
+                b.Property<string>("EvidenceHash")
+                    .HasMaxLength(64)
+                    .HasColumnType("character varying(64)");
+
                 b.Property<string>("Method")
                     .IsRequired()
                     .HasMaxLength(32)
@@ -2764,6 +2768,9 @@ internal partial class AiDbContextModelSnapshot : ModelSnapshot
 
                 b.Property<Guid?>("RejectedByUserId")
                     .HasColumnType("uuid");
+
+                b.Property<int>("Source")
+                    .HasColumnType("integer");
 
                 b.Property<int>("Status")
                     .HasColumnType("integer");

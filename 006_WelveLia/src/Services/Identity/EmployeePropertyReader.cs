@@ -235,6 +235,23 @@ public sealed class EmployeePropertyReader : IEmployeePropertyReader
         return result;
     }
 
+    public async Task<bool> EmployeeRowIdExistsAsync(string employeeRowId, CancellationToken cancellationToken)
+    {
+        // The employee DataSet is the one the FullName property is bound to.
+        var resolved = await ResolveByPropertyNameAsync("FullName", cancellationToken);
+        if (resolved == null || string.IsNullOrWhiteSpace(employeeRowId))
+        {
+            return false;
+        }
+
+        var sql =
+            $"SELECT 1 FROM {BuildTableName(resolved.DataSetId)} " +
+            $"WHERE ({_dialect.QuoteIdentifier(resolved.PrimaryKeyColumn)})::text = @rowId LIMIT 1";
+        var rows = await _sqlDatabaseService.ExecuteQueryAsync(sql, cancellationToken,
+            [new NpgsqlParameter("rowId", NpgsqlTypes.NpgsqlDbType.Text) { Value = employeeRowId }]);
+        return rows.Any();
+    }
+
     public async Task<EmployeeSummary?> GetSummaryAsync(string employeeRowId, CancellationToken cancellationToken)
     {
         if (string.IsNullOrWhiteSpace(employeeRowId))

@@ -383,14 +383,14 @@ public sealed class UserEmployeeLinkService : IUserEmployeeLinkService
     {
         // The external record is always written with method Confirmed and confidence 1.0, whatever
         // the link's own method and confidence. The provider id is the user's Guid as a string,
-        // and linkedByUserId is null for auto-confirmed links.
+        // and proposedByUserId is null for auto-confirmed links.
         await _identityService.AddOrUpdateAsync(
             employeeRowId: link.EmployeeRowId,
-            source: "evvivio",
-            externalProviderId: link.UserId.ToString(),
+            sourceSystem: "evvivio",
+            externalId: link.UserId.ToString(),
             method: IdentityMatchMethod.Confirmed,
             confidence: 1.0f,
-            linkedByUserId: link.ConfirmedByUserId,
+            proposedByUserId: link.ConfirmedByUserId,
             cancellationToken: cancellationToken);
     }
 
@@ -409,20 +409,20 @@ public sealed class UserEmployeeLinkService : IUserEmployeeLinkService
         // pages.
         var totalCount = await baseQuery.CountAsync(cancellationToken);
 
-        // SortBy must match exactly ("status" or "confidence"); anything else sorts by CreateDate.
+        // SortBy must match exactly ("status" or "confidence"); anything else sorts by CreatedAt.
         // SortDir is case-insensitive, and each branch has its own default: status ascending,
-        // confidence and CreateDate descending. Ties fall back to newest first.
+        // confidence and CreatedAt descending. Ties fall back to newest first.
         IQueryable<EvvivioUserEmployeeLink> ordered = query.SortBy switch
         {
             "status" => string.Equals(query.SortDir, "desc", StringComparison.OrdinalIgnoreCase)
-                ? baseQuery.OrderByDescending(link => link.Status).ThenByDescending(link => link.CreateDate)
-                : baseQuery.OrderBy(link => link.Status).ThenByDescending(link => link.CreateDate),
+                ? baseQuery.OrderByDescending(link => link.Status).ThenByDescending(link => link.CreatedAt)
+                : baseQuery.OrderBy(link => link.Status).ThenByDescending(link => link.CreatedAt),
             "confidence" => string.Equals(query.SortDir, "asc", StringComparison.OrdinalIgnoreCase)
-                ? baseQuery.OrderBy(link => link.Confidence).ThenByDescending(link => link.CreateDate)
-                : baseQuery.OrderByDescending(link => link.Confidence).ThenByDescending(link => link.CreateDate),
+                ? baseQuery.OrderBy(link => link.Confidence).ThenByDescending(link => link.CreatedAt)
+                : baseQuery.OrderByDescending(link => link.Confidence).ThenByDescending(link => link.CreatedAt),
             _ => string.Equals(query.SortDir, "asc", StringComparison.OrdinalIgnoreCase)
-                ? baseQuery.OrderBy(link => link.CreateDate)
-                : baseQuery.OrderByDescending(link => link.CreateDate)
+                ? baseQuery.OrderBy(link => link.CreatedAt)
+                : baseQuery.OrderByDescending(link => link.CreatedAt)
         };
 
         var pageLinks = await ordered
@@ -485,11 +485,11 @@ public sealed class UserEmployeeLinkService : IUserEmployeeLinkService
         int Get(IdentityMappingStatus status) => grouped.FirstOrDefault(item => item.Status == status)?.Count ?? 0;
 
         return new LinkStatusCounters(
-            Suggested: Get(IdentityMappingStatus.Suggested),
-            Confirmed: Get(IdentityMappingStatus.Confirmed),
-            Conflicted: Get(IdentityMappingStatus.Conflicted),
-            Rejected: Get(IdentityMappingStatus.Rejected),
-            Removed: Get(IdentityMappingStatus.Removed));
+            SuggestedCount: Get(IdentityMappingStatus.Suggested),
+            ConfirmedCount: Get(IdentityMappingStatus.Confirmed),
+            ConflictedCount: Get(IdentityMappingStatus.Conflicted),
+            RejectedCount: Get(IdentityMappingStatus.Rejected),
+            RemovedCount: Get(IdentityMappingStatus.Removed));
     }
 
     public async Task<UserEmployeeLinkDetail?> GetLinkDetailAsync(Guid linkId, CancellationToken cancellationToken)

@@ -38,6 +38,9 @@ public sealed class EvvivioUserEmployeeLinkConfiguration : IEntityTypeConfigurat
         builder.Property(link => link.RejectReason)
             .HasMaxLength(1000);
 
+        builder.Property(link => link.EvidenceHash)
+            .HasMaxLength(64);
+
         builder.Property(link => link.AssignReason)
             .HasMaxLength(500)
             .IsRequired(false);

@@ -15,6 +15,9 @@ public sealed class EvvivioUserEmployeeLink : IHasCreatedAt, IConcurrencyVersion
     public Guid Id { get; set; } = Guid.NewGuid();
     public Guid UserId { get; set; }              // external web user id, stored as uuid
     public string EmployeeRowId { get; set; } = string.Empty;
+    public IdentityLinkSource Source { get; set; }
+    /// Hash of the match evidence (IdentityEvidenceHasher); null for rows predating the column.
+    public string? EvidenceHash { get; set; }
 
     /// Proposed | Confirmed | Rejected.
     public IdentityMappingStatus Status { get; set; } = IdentityMappingStatus.Proposed;

@@ -22,7 +22,7 @@ public class AiPersistenceTests
     public void Migrations_ChainToTheModel()
     {
         using var ai = Context();
-        Assert.Equal(15, ai.Database.GetMigrations().Count());
+        Assert.Equal(16, ai.Database.GetMigrations().Count());
         Assert.False(ai.Database.HasPendingModelChanges());
         var script = ai.GetService<IMigrator>().GenerateScript();
         Assert.Contains("CREATE EXTENSION IF NOT EXISTS vector", script);

@@ -110,7 +110,7 @@ public class ProcessApprovalController : ControllerBase
             await CreateMapCommentFromApprovalAsync(
                 request.ProcessId,
                 request.Comment,
-                ApprovalHistoryActionType.SentForApproval,
+                ApprovalHistoryActionType.ApprovalStarted,
                 null,
                 cancellationToken);
         }
@@ -215,25 +215,23 @@ public class ProcessApprovalController : ControllerBase
         Guid? mapId = null;
         try
         {
-            // Get the mapId to check if this is a map approval
-            mapId = await approvalHistoryService.GetMapIdByExecutionAsync(
-                request.ExecutionId,
+            // The process id is the map id, as in StartApproval
+            mapId = request.ProcessId;
+
+            await approvalProcessService.RecordVoteAsync(
+                request.ProcessId,
+                new UserDto(User).Id,
+                request.IsApproved,
+                request.Comment ?? string.Empty,
                 cancellationToken);
 
-            await approvalHistoryService.RecordVoteAsync(
-                request,
-                new UserDto(User),
-                cancellationToken);
-
-            var message = request.Response == ApprovalVoteResponseType.Approve
+            var message = request.IsApproved
                 ? localizer["ApprovalVoteRecorded_Approved"]
                 : localizer["ApprovalVoteRecorded_Denied"];
 
             if (!string.IsNullOrWhiteSpace(request.Comment) && mapId.HasValue)
             {
-                var actionType = request.Response == ApprovalVoteResponseType.Approve
-                    ? ApprovalHistoryActionType.Approved
-                    : ApprovalHistoryActionType.Denied;
+                var actionType = ApprovalHistoryActionType.VoteReceived;
                 await CreateMapCommentFromApprovalAsync(
                     mapId.Value,
                     request.Comment,
@@ -248,8 +246,8 @@ public class ProcessApprovalController : ControllerBase
         {
             if (mapId != null)
             {
-                // execution completed event will always be triggered
-                await signalRService.OnExecutionCompletedEvent(mapId.Value, cancellationToken);
+                // the approval-updated event is always sent
+                await signalRService.ApprovalProcessUpdatedEvent(mapId.Value, cancellationToken);
             }
         }
     }
@@ -270,8 +268,8 @@ public class ProcessApprovalController : ControllerBase
         CancellationToken cancellationToken)
     {
         await approvalProcessService.MoveToNextStateAsync(
-            request.ProcessId,
-            new UserDto(User),
+            new StateTransitionRequest(request.ProcessId, request.NewState, new UserDto(User).Id,
+                request.Comment ?? string.Empty, request.PublishDateTime, request.ParentBranchId),
             cancellationToken);
         return Ok();
     }

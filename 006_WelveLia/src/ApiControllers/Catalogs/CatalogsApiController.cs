@@ -101,12 +101,10 @@ namespace WelveLia.ApiControllers.Catalogs
         {
             var modelDto = _mapper.Map<DataSetCreateModelDto>(model);
             {
-                modelDto.IsInnerDatasetCreation = false;
-            }
-            {
                 var recordId = await _dataSetFacade.CreateDataSetAsync(
                     modelDto,
                     DataSetType.Catalog,
+                    new UserDto(User).Id,
                     cToken);
                 return Ok();
             }
@@ -123,12 +121,10 @@ namespace WelveLia.ApiControllers.Catalogs
         {
             var modelDto = _mapper.Map<DataSetCreateModelDto>(model);
             {
-                modelDto.IsInnerDatasetCreation = true;
-            }
-            {
                 var datasetId = await _dataSetFacade.CreateDataSetAsync(
                     modelDto,
                     DataSetType.Catalog,
+                    new UserDto(User).Id,
                     cToken);
                 return Ok();
             }
@@ -274,9 +270,9 @@ namespace WelveLia.ApiControllers.Catalogs
                 return BadRequest(ModelState);
             }
             {
-                await _ohsRowMutationFacade.UpdateRowsAsync(model.DataSetId, model.RecordId, model.RowData, dataSetType, cToken);
+                await _ohsRowMutationFacade.UpdateRowsAsync(model.DataSetId, model.RowsData, dataSetType, model.OldPrimaryKeys, cToken);
                 await _taskRecorderOhsWriter.WriteAsync(
-                    new OhsUpdatedEvent(model.DataSetId),
+                    new OhsUpdatedEvent { DatasetId = model.DataSetId, RowsData = model.RowsData, OldPrimaryKeys = model.OldPrimaryKeys },
                     CancellationToken.None);
                 return Ok(new SuccessResponse(_localizer["RowsUpdatedSuccessfully"].ToString()));
             }
@@ -332,7 +328,7 @@ namespace WelveLia.ApiControllers.Catalogs
         {
             {
                 await _ohsRowMutationFacade
-                    .DeleteCompositePkRowsAsync(model.Items, cToken);
+                    .DeleteCompositePkRowsAsync(model.DataSetId, model.RecordIds, cToken);
                 return Ok(new SuccessResponse(
                     _localizer["RowsDeletedSuccessfully"].ToString()));
             }
@@ -669,10 +665,10 @@ namespace WelveLia.ApiControllers.Catalogs
                 },
                 Result = new
                 {
-                    Fields = responseModel.Fields,
-                    Rows = responseModel.SameFieldsDataSetChangeRows
+                    Fields = responseModel.DataSetColumns,
+                    Rows = responseModel.FileData
                 },
-                TotalCount = responseModel.DataSetChangeRowsCount
+                TotalCount = responseModel.TotalRecords
             });
         }
 

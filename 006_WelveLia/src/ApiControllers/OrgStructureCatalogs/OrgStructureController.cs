@@ -79,7 +79,7 @@ public class OrgStructureController(
         // ActionAccessByPermission check.
         List<DataSetStructureDto> catalogs =
             await dataSetQueryFacade
-                .GetAllDatasetsAsync(DataSetType.OrgStructureCatalog, new UserDto(User), cToken);
+                .GetAllDatasetsAsync(DataSetType.OrgStructure, new UserDto(User), cToken);
         return Ok(catalogs);
     }
 
@@ -156,29 +156,13 @@ public class OrgStructureController(
         // Only one organisational structure may exist at a time. Any existing structure makes this
         // a 400 with the localized "parent_struct_exist" message, so the client must call
         // delete-org-structure-skeleton before creating a new one.
-        if (await orgStructureService.AnyStructureExistAsync(cancellationToken))
+        if (await orgStructureService.GetOrgStructureWithDataSetAsync(cancellationToken) is not null)
         {
-            var errors = new List<ErrorInfo>()
-            {
-                new ErrorInfo(message:localizer["parent_struct_exist"]),
-            };
-            return BadRequest(errors);
+            return BadRequest(new List<string> { localizer["parent_struct_exist"] });
         }
 
-        var structureType = request.SubdivisionType;
-        // The custom template is used only when the type is Custom and a template body is present.
-        // Custom with no body goes to the type-based overload with the Custom value. Any other
-        // type ignores a supplied custom template.
-        if (structureType == OrgStructureTemplate.Custom && request.CustomTemplate is not null)
-        {
-            await orgStructureService
-                .CreateSkeletonAsync(request.CatalogNames, request.CustomTemplate, cancellationToken);
-        }
-        else
-        {
-            await orgStructureService
-                .CreateSkeletonAsync(request.CatalogNames, structureType, cancellationToken);
-        }
+        await dataSetFacade.CreateSkeletonAsync(
+            mapper.Map<CreateSkeletonDto>(request), new UserDto(User).Id, cancellationToken);
 
         // After creation the skeleton is read again rather than built from the request. The client
         // therefore gets the same shape that get-org-structure-skeleton returns.
@@ -263,7 +247,7 @@ public class OrgStructureController(
     {
         // Deleting requires the Pro licence and the edit permission. After it completes,
         // create-skeleton no longer hits the single-structure check.
-        await orgStructureService.DeleteOrgStructure(cToken);
+        await rowMutationFacade.DeleteOrgStructSkeletonAsync(cToken);
 
         return Ok();
     }

@@ -20,7 +20,7 @@ namespace WelveLia.Tests.Server;
 public class DataSetServiceTests
 {
     // A fresh database with the main schema, the data set schemas and a DataSetService over it.
-    private static async Task WithCatalogService(Func<DataSetService, PSDatabaseContext, Task> body)
+    internal static async Task WithCatalogService(Func<DataSetService, PSDatabaseContext, Task> body)
     {
         var cs = Environment.GetEnvironmentVariable("WELVELIA_TEST_PG");
         if (cs is null) return;

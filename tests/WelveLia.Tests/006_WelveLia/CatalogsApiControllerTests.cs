@@ -9,17 +9,20 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Logging.Abstractions;
 using WelveLia.ApiControllers.Catalogs;
+using WelveLia.ApiControllers.OrgStructureCatalogs;
 using WelveLia.Application.Commands.DataSets.Implementations;
 using WelveLia.Application.DTOs.DataSets;
 using WelveLia.Application.Interfaces.DataSets;
 using WelveLia.Commands;
 using WelveLia.Domain.Common.Enums;
+using WelveLia.Domain.ProcessModeling.Enums;
 using WelveLia.Domain.TaskRecorder.Events;
 using WelveLia.Infrastructure.Repositories;
 using WelveLia.Mappings;
 using WelveLia.Models.Requests.DataSet.Create;
 using WelveLia.Models.Requests.DataSet.Update;
 using WelveLia.Services.DataSets;
+using WelveLia.Services.OrgStructure;
 using Xunit;
 
 namespace WelveLia.Tests.Server;
@@ -71,5 +74,25 @@ public class CatalogsApiControllerTests
         Assert.True(events.Reader.TryRead(out var ev));
         Assert.Equal(id, ev.DatasetId);
         Assert.Same(rows, ev.RowsData);
+    });
+}
+
+public class OrgStructureControllerTests
+{
+    // Only one org structure may exist: create-skeleton is refused with 400 while one stands.
+    [Fact]
+    public Task CreateSkeleton_WhileOneExists_IsRefused() => DataSetServiceTests.WithCatalogService(async (_, db) =>
+    {
+        db.OrganizationalStructures.Add(new() { Id = Guid.NewGuid(), OrgStructureTemplate = OrgStructureTemplate.SimplePattern });
+        await db.SaveChangesAsync();
+        var localizer = new StringLocalizer<SharedResource>(new ResourceManagerStringLocalizerFactory(
+            Microsoft.Extensions.Options.Options.Create(new LocalizationOptions()), NullLoggerFactory.Instance));
+        var uow = new UnitOfWork(db, Microsoft.Extensions.Options.Options.Create(new System.Text.Json.JsonSerializerOptions()), NullLogger<UnitOfWork>.Instance);
+        var orgService = new OrgStructureService(localizer, NullLogger<OrgStructureService>.Instance, new Mapper(), uow, null!, null!);
+        var controller = new OrgStructureController(null!, null!, new Mapper(), localizer, orgService, null!, null!, null!, null!);
+
+        var result = Assert.IsType<BadRequestObjectResult>(await controller.CreateSkeleton(new CreateSkeletonRequest(), default));
+        Assert.Single(Assert.IsType<List<string>>(result.Value));
+        Assert.Equal(1, db.OrganizationalStructures.Count());
     });
 }

@@ -5,6 +5,7 @@ using WelveLia.Application.Interfaces.Core.Utilits;
 using WelveLia.Models.Requests;
 using WelveLia.SerializationTypes.Responses;
 using WelveLia.Services.Interfaces.Telemetry;
+using WelveLia.Services.Interfaces.Core.Identity.Users;
 using WelveLia.Services.Telemetry.HostedServices;
 using WelveLia.UserAuth;
 using System.Threading.Channels;
@@ -44,7 +45,7 @@ public class UiTrackingController : Controller
         // Returns 200 once the batch is queued on the channel, not once it is handled. If the
         // channel is bounded and full, this waits, and the request's cancellation token ends the
         // wait.
-        await userActionsWriter.WriteAsync(new UserActionsEvent(events), cancelToken);
+        await userActionsWriter.WriteAsync(new UserActionsEvent(new UserDto(User).Id, events), cancelToken);
 
         return Ok();
     }
@@ -55,7 +56,7 @@ public class UiTrackingController : Controller
     [ProducesResponseType(typeof(ErrorResponse), 400)]
     public async Task<IActionResult> SaveUiSettings([FromBody] SaveUiSettingsRequest request, CancellationToken cancellationToken)
     {
-        await userUiSettingsService.SaveUiSettings(request);
+        await userUiSettingsService.SaveSettings(new UserDto(User).Id.ToString(), request, cancellationToken);
         return Ok();
     }
 

@@ -416,4 +416,10 @@ public partial class TaskRecorderOhsConsumerBackgroundService : BackgroundServic
 
         _logger.LogInformation("Successfully processed OHS deleted event");
     }
+
+    /// <summary>Field values of a row in column order, as strings (JSON strings unquoted).</summary>
+    private static List<string> ParseFieldValues<T>(Dictionary<string, T> row) =>
+        row.Values.Select(value => value is JsonElement { ValueKind: JsonValueKind.String } element
+            ? element.GetString()!
+            : value is JsonElement other ? other.GetRawText() : Convert.ToString(value)!).ToList();
 }

@@ -47,6 +47,38 @@ internal sealed partial class ApprovalMetricsSource(
         await JsonSerializer.SerializeAsync(destination, approvalMetrics, SerializerOptions, cancelToken);
     }
 
+    private async Task<Dictionary<Guid, ApprovalTemplateMetrics>> GetTemplates(CancellationToken cancellationToken) {
+        var templates = await psdb.ApprovalTemplates.AsNoTracking()
+            .Include(t => t.Stages).ThenInclude(s => s.Approvers).ThenInclude(a => a.Deputies)
+            .AsSplitQuery()
+            .ToListAsync(cancellationToken);
+        var usage = await psdb.ApprovalProcesses
+            .Where(p => p.ApprovalTemplateId != null)
+            .GroupBy(p => p.ApprovalTemplateId!.Value)
+            .Select(g => new { g.Key, Total = g.Count(), Edited = g.Count(p => p.IsTemplateEdited) })
+            .ToDictionaryAsync(x => x.Key, cancellationToken);
+
+        return templates.ToDictionary(t => t.Id, t => new ApprovalTemplateMetrics {
+            TemplateId = t.Id,
+            AutoPublish = t.PublishImmediately,
+            EditCount = usage.GetValueOrDefault(t.Id)?.Edited ?? 0,
+            StagesCount = t.Stages.Count,
+            TotalUsageCount = usage.GetValueOrDefault(t.Id)?.Total ?? 0,
+            Stages = t.Stages.OrderBy(s => s.Order).Select(s => new ApprovalStageMetrics {
+                ApproversCount = s.Approvers.Count,
+                Deputies = s.Approvers.SelectMany(a => a.Deputies).ToArray(),
+                VoteTimeLimitEnabled = s.LimitApprovalTime,
+                VoteLifetimeDays = s.LimitApprovalTime && s.EndDateTime.HasValue
+                    ? (int)Math.Ceiling((s.EndDateTime.Value - t.CreatedOn).TotalDays) : null,
+                AbstainedVotesStatus = s.AbstainVoteStatus,
+                AllowVoteChange = s.AllowVoteChange,
+                ApprovalType = s.ApprovalType,
+                CompletionPrinciple = s.SuccessPrinciple,
+                CompletionPercentage = s.PercentageRequired
+            }).ToArray()
+        });
+    }
+
     /// <summary>
     /// Maps without an approval process are excluded. A state with no maps has no key at all rather
     /// than a zero count.

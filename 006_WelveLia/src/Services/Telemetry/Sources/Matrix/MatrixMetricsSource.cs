@@ -85,6 +85,22 @@ internal sealed partial class MatrixMetricsSource(PSDatabaseContext databaseCont
             .ToDictionaryAsync(x => x.Id, x => x.DataType, cancellationToken);
     }
 
+    private static MatrixInstanceMetrics BuildInstanceMetrics(
+        Domain.ProcessModeling.Entities.Matrix.Matrix matrix,
+        IReadOnlyDictionary<int, string> dataTypeByTemplateId
+    ) {
+        var row = BuildAxisMetrics(matrix.RowPropertyTemplateId, matrix.RowSystemProperty, dataTypeByTemplateId);
+        return new() {
+            HasRowAxis = row != null,
+            Row = row,
+            Column = RequireAxisMetrics(matrix, "Column", matrix.ColumnPropertyTemplateId, matrix.ColumnSystemProperty, dataTypeByTemplateId),
+            Cell = RequireAxisMetrics(matrix, "Cell", matrix.CellPropertyTemplateId, matrix.CellSystemProperty, dataTypeByTemplateId),
+            AdditionalProperties = matrix.AdditionalProperties
+                .Select(p => BuildAxisMetrics(p.PropertyTemplateId, p.SystemProperty, dataTypeByTemplateId))
+                .OfType<MatrixAxisMetrics>().ToArray()
+        };
+    }
+
     /// <summary>
     /// Resolves axis metrics for the given property template or system property.
     /// </summary>

@@ -33,10 +33,20 @@ internal sealed class WelveLiaTtvMetricsSource(
 
     public async ValueTask LoadMetrics(Stream destination, CancellationToken cancelToken)
     {
-        var maps = await _dbContext.Maps.Include(x => x.Users)
-            .Include(x => x.ImportDetails)
-            .Include(x => x.UsageStats)
-            .SelectMapTtv().ToArrayAsync(cancelToken);
+        var maps = await _dbContext.Maps.AsNoTracking()
+            .Select(map => new ProcessMapTtvMetrics
+            {
+                MapId = map.Id,
+                Versions = _dbContext.PublishedVersions.Where(v => v.MapId == map.Id)
+                    .OrderBy(v => v.PublishedVersionNumber)
+                    .Select(v => new ProcessMapVersionTtvMetrics
+                    {
+                        VersionNumber = v.PublishedVersionNumber,
+                        CreatedAt = v.Timestamp,
+                        CreatedInApproval = v.IsApproved,
+                        ApprovedAt = v.PublishedAt
+                    }).ToArray()
+            }).ToArrayAsync(cancelToken);
         // Limits the milestone lookup to the maps just loaded.
         var mapIds = maps.Select(map => map.MapId).ToArray();
 

@@ -202,27 +202,23 @@ Transitions — зафиксированные смены активной пр�
         if (allOperations.Length == 0)
             return await ListAsync(department, scope, cancellationToken);
 
-        var clusters = await context.ClusterNames
+        var clusters = await context.Clusters
             .AsNoTracking()
             .Where(cluster => cluster.RunId == runId)
             .Select(cluster => new { cluster.LocalId, cluster.LlmName })
             .ToDictionaryAsync(cluster => cluster.LocalId, cluster => cluster.LlmName, cancellationToken);
         var selectedOperationIds = allOperations.Select(operation => operation.Id).ToArray();
-        // ToDictionaryAsync throws on a duplicate key, so at most one distribution row per
-        // operation and run is expected.
-        var distributions = await context.OperationWorkloadDistributions
-            .AsNoTracking()
-            .Where(distribution => distribution.RunId == runId
-                && selectedOperationIds.Contains(distribution.OperationId))
-            .ToDictionaryAsync(
-                distribution => distribution.OperationId,
-                distribution => distribution.Evidence,
-                cancellationToken);
-        // The performer count is the number of linked machines. An operation with no links gets 0
-        // through GetValueOrDefault.
-        var performerCounts = await context.OperationMachines
+        var distributions = await OptimizationDistributionSource.LoadAsync(
+            context, runId.Value, selectedOperationIds, cancellationToken);
+        // The performer count is the number of distinct recorders whose traces hold the operation.
+        // An operation with no such traces gets 0 through GetValueOrDefault.
+        var performerCounts = await context.TraceOperations
             .AsNoTracking()
             .Where(link => link.RunId == runId && selectedOperationIds.Contains(link.OperationId))
+            .Join(context.TraceTimes.Where(trace => trace.RunId == runId && trace.RecorderId != null),
+                link => link.TraceId, trace => trace.TraceId,
+                (link, trace) => new { link.OperationId, trace.RecorderId })
+            .Distinct()
             .GroupBy(link => link.OperationId)
             .Select(group => new { OperationId = group.Key, Count = group.Count() })
             .ToDictionaryAsync(group => group.OperationId, group => group.Count, cancellationToken);
@@ -267,10 +263,9 @@ Transitions — зафиксированные смены активной пр�
             .ToDictionary(period => period.Department, period => (period.From, period.To));
         var analysisDepartments = periods.Keys.ToHashSet(StringComparer.Ordinal);
 
-        var windowsByOperation = await workdaySource.GetOperationWindowsAsync(
-            runId.Value, selectedOperationIds, cancellationToken);
-        // windowsByOperation is indexed for every snapshot, so the source must return an entry for
-        // each selected id.
+        var windowsByOperation = await OptimizationActivityWindowSource.LoadAsync(
+            context, runId.Value, selectedOperationIds, cancellationToken);
+        // A lookup yields no windows for an operation without any.
         var activityRequests = snapshots
             .Select(pair => new OptimizationActivityRequest(
                 pair.Key,
@@ -278,8 +273,7 @@ Transitions — зафиксированные смены активной пр�
                 pair.Value.OccurrenceCount,
                 windowsByOperation[pair.Key].ToArray()))
             .ToArray();
-        var activity = await workdaySource.GetActivityByOperationAsync(
-            runId.Value, activityRequests, cancellationToken);
+        var activity = await workdaySource.LoadAsync(activityRequests, cancellationToken);
         snapshots = snapshots.ToDictionary(
             pair => pair.Key,
             pair => pair.Value with
@@ -346,7 +340,7 @@ Transitions — зафиксированные смены активной пр�
             {
                 Id = Guid.NewGuid(),
                 RunId = runId.Value,
-                Status = OptimizationHypothesisStatuses.Proposed,
+                Status = OptimizationHypothesisStatuses.New,
                 ProposalJson = JsonSerializer.Serialize(proposal),
                 CreatedAt = now,
                 UpdatedAt = now,

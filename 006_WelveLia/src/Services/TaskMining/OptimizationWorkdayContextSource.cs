@@ -1,6 +1,8 @@
 using System.Data;
 using System.Globalization;
+using System.Text.Json;
 using ClickHouse.Client.ADO;
+using Dapper;
 using Microsoft.EntityFrameworkCore;
 using WelveLia.Infrastructure.Clickhouse;
 using WelveLia.Infrastructure.Persistence.Context;
@@ -34,7 +36,7 @@ public sealed class OptimizationWorkdayContextSource(
             .Distinct()
             .ToArray();
 
-        var recorders = await db.Recorders.AsNoTracking()
+        var recorders = await db.TaskRecorders.AsNoTracking()
             .Where(recorder => recorderIds.Contains(recorder.Id))
             .Select(recorder => new { recorder.Id, recorder.Department })
             .ToDictionaryAsync(recorder => recorder.Id,
@@ -66,20 +68,21 @@ public sealed class OptimizationWorkdayContextSource(
             // Distinct drops duplicate windows by record value; each query covers at most 50 day
             // windows.
             foreach (var chunk in request.Windows.Distinct().SelectMany(SplitByUtcDate).Chunk(WindowsPerQuery))
-                rows.AddRange(await connection.QueryWindowsAsync(chunk, cancellationToken));
+                rows.AddRange(await QueryWindowsAsync(connection, chunk, cancellationToken));
 
-            var activity = new OptimizationOperationActivity(request.OperationId, request.Department,
-                request.TotalOccurrences);
-            // OrderBy is stable, so rows within one occurrence keep their query order.
-            foreach (var row in rows.OrderBy(row => row.OccurrenceId))
-                activity.Apps.Add(row.App, row.Start, row.End, row.IsActive);
-            activity.BuildTimeline();
+            var activity = OptimizationActivityEvidenceBuilder.Build(request, rows.ToLookup(row => row.OccurrenceId));
             // A later request with the same OperationId replaces the earlier result.
-            activities[request.OperationId] = activity;
+            if (activity is not null)
+                activities[request.OperationId] = activity;
         }
 
         return activities;
     }
+
+    private static Task<IEnumerable<OptimizationActivitySlice>> QueryWindowsAsync(IDbConnection connection,
+        ActivityQueryWindow[] windows, CancellationToken cancellationToken) =>
+        connection.QueryAsync<OptimizationActivitySlice>(new CommandDefinition(OptimizationActivityQueries.ForOccurrences,
+            new { Windows = JsonSerializer.Serialize(windows) }, cancellationToken: cancellationToken));
 
     private static IEnumerable<ActivityQueryWindow> SplitByUtcDate(OptimizationActivityWindow window)
     {

@@ -42,7 +42,7 @@ namespace WelveLia.Services.MapConfiguration
             // With no node template ids the access service is not called, and every node template
             // gets an empty operation set.
             var operations = nodeTemplateIds.NotEmpty()
-                ? await _accessEvaluationService.GetOperationsOnResources(user, AccessRuleResourceType.NodeTemplates, nodeTemplateIds, false, cancellationToken)
+                ? await _accessEvaluationService.GetOperationsOnResources(user, AccessRuleResourceType.PropertyTemplate, nodeTemplateIds, false, cancellationToken)
                 : [];
 
             var nodeDtos = GetNodeTemplateDtos(nodeInnerDtos, propertyTemplateNodeTemplateIds, operations);

@@ -38,7 +38,7 @@ public partial class DisplaySettingsService : IDisplaySettingsService, IScopedSe
         if (datasetIds.IsEmpty()) return new Dictionary<string, AccessRole>();
 
         var catalogModifiers = await
-            _accessEvaluationService.GetOperationsOnResources(user, AccessRuleResourceType.Dataset, datasetIds,
+            _accessEvaluationService.GetOperationsOnResources(user, AccessRuleResourceType.DataSet, datasetIds,
                 false, cancellationToken);
 
         return catalogModifiers;

@@ -52,7 +52,7 @@ public partial class DisplaySettingsService : IDisplaySettingsService, IScopedSe
             // Only templates with an Enabled modifier are listed. Modifiers are keyed by the
             // template id as a string, so a template with no entry is skipped.
             if (propertyTemplateModifiers.TryGetValue(propertyTemplate.Id.ToString(), out AccessRole accessRole) &&
-                accessRole.HasFlag(AccessRole.Enabled))
+                accessRole.HasFlag(AccessRole.Reader))
             {
                 // Templates tied to an org structure are hidden when the caller cannot view the
                 // org structure.
@@ -67,7 +67,7 @@ public partial class DisplaySettingsService : IDisplaySettingsService, IScopedSe
                     // A template bound to a data set is dropped entirely, not just its data-set
                     // part, unless that catalog is enabled for the user. Catalog modifiers are
                     // keyed by the data set id as a string.
-                    if (!catalogModifiers.TryGetValue(dataSetId, out AccessRole dataSetAccess) || !dataSetAccess.HasFlag(AccessRole.Enabled))
+                    if (!catalogModifiers.TryGetValue(dataSetId, out AccessRole dataSetAccess) || !dataSetAccess.HasFlag(AccessRole.Reader))
                         continue;
 
                     // A data set with no main or primary-key fields has no dictionary entry, so

@@ -7,6 +7,7 @@ using WelveLia.Services.Interfaces;
 using WelveLia.Shared;
 using WelveLia.Shared.Enums;
 using WelveLia.Shared.Constants;
+using NotationElements = WelveLia.Shared.Constants.NotationElements;
 using Mapster;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Localization;
@@ -245,7 +246,7 @@ public partial class DisplaySettingsService : IDisplaySettingsService, IScopedSe
             int[] propertyTemplateIdsThatCanBeEdited =
             [
                 .. propertyTemplateIds.Where(p =>
-                    propertyTemplateModifiers.TryGetValue(p.ToString(), out var role) && role.HasFlag(AccessRole.Read)).Order()
+                    propertyTemplateModifiers.TryGetValue(p.ToString(), out var role) && role.HasFlag(AccessRole.Reader)).Order()
             ];
 
             nodeTemplateDtos.Add(nodeTemplate.Id, new NodeTemplateDTO(

@@ -17,17 +17,16 @@ public partial class DisplaySettingsService : IDisplaySettingsService, IScopedSe
         // condition true for every template.
         var data = await _dbContext.PropertyTemplateGroups
                                    .OrderBy(p => p.Order)
-                                   .Select(p => new PropertyTemplateGroupGetDto
-                                   {
-                                       Id = p.Id,
-                                       Title = p.Title,
-                                       IsDefault = p.IsDefault,
-                                       Order = p.Order,
-                                       PropertyTemplates = p.PropertyTemplates.Where(x => onlyVisible == false || x.Visible)
+                                   .Select(p => new PropertyTemplateGroupGetDto(
+                                       p.Id,
+                                       p.Title,
+                                       p.IsDefault,
+                                       p.Order,
+                                       p.PropertyTemplates.Where(x => onlyVisible == false || x.Visible)
                                                             .OrderBy(x => x.Order)
                                                             .Select(x => x.Id)
                                                             .ToArray()
-                                   })
+                                   ))
                                    .ToArrayAsync(cancellationToken);
 
         return data;

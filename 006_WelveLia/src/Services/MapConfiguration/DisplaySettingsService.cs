@@ -37,7 +37,7 @@ namespace WelveLia.Services.MapConfiguration
 			// means no template grants any operation.
 			var propertyTemplateModifiers = templateIds.NotEmpty()
 				? await _accessEvaluationService.GetOperationsOnResources(user, AccessRuleResourceType.PropertyTemplate, templateIds,
-					cancellationToken: cancellationToken)
+					cToken: cancellationToken)
 				: [];
 			return GetNodeTemplateDtos(nodeTemplates, propertyTemplateNodeTemplateIds, propertyTemplateModifiers);
 		}
@@ -68,11 +68,12 @@ namespace WelveLia.Services.MapConfiguration
 		public async Task<IReadOnlyCollection<LevelItemDto>> GetAllLevelItems(CancellationToken cancellationToken = default)
 		{
 			var levelSettings = await GetLevelSettings(cancellationToken);
+			var levelNotationIds = await GetLevelSettingsNotationIds(cancellationToken);
 			// Level 0 is not stored with the other levels. It is always put first with the
 			// localized "CommonTitle" text, ahead of the stored levels.
 			return [
-				new LevelItemDto(0, _localizer["CommonTitle"]),
-					..levelSettings.Select(p => new LevelItemDto(p.Key, p.Value.Title))];
+				new LevelItemDto(0, 0, [], _localizer["CommonTitle"]),
+					..levelSettings.Select(p => new LevelItemDto(p.Key, p.Value.LevelNumber, levelNotationIds.GetValueOrDefault(p.Key, []), p.Value.Name))];
 		}
 		public async Task<Dictionary<int, NotationElementDTO>> GetAllNotationElements(CancellationToken cancellationToken = default)
 		{
@@ -92,59 +93,16 @@ namespace WelveLia.Services.MapConfiguration
 			var notations = await GetAllNotations(cancellationToken);
 			return GetNotationElementDtos(notationElements, notations, notationElementNodeTemplateIds, levelSettingNotationElementIds, notationElementPropertyTemplateIds);
 		}
+		private Task<NotationElementInnerDto[]> GetNotationElementsInternal(CancellationToken cancellationToken,
+			System.Linq.Expressions.Expression<Func<Domain.ProcessModeling.Entities.Configuration.NotationElement, bool>>? filter = null)
+			=> _dbContext.NotationElements.AsNoTracking().Where(filter ?? (p => true))
+				.Select(p => new NotationElementInnerDto(p.Id, p.Name, p.DisplayName, p.IsActive, p.Type, p.SubType, p.NotationId, p.CanHaveChildren,
+					new NotationElementStyleInnerDto(p.Styles.Id, p.Styles.Width, p.Styles.Height, p.Styles.TextColor, p.Styles.FillColor, p.Styles.BorderColor,
+						p.Styles.BorderType, p.Styles.BorderDashed, p.Styles.FontSize, p.Styles.FontBold, p.Styles.FontItalic, p.Styles.FontUnderline, p.Styles.FontStrikethrough)))
+				.ToArrayAsync(cancellationToken);
 
-		public async Task<NotationWithElementsDto> GetNotationWithElements(int notationId, UserDto user, CancellationToken cancellationToken = default)
-		{
-			var notation = await GetNotation(notationId, cancellationToken);
-			// A missing notation is reported by throwing, not by returning null.
-			if (notation == null)
-				throw new InvalidOperationException($"Notation with ID {notationId} not found");
-
-			var notationElements = await GetNotationElementsInternal(cancellationToken, ne => ne.NotationId == notationId);
-			var notationElementNodeTemplateIds = await GetNotationElementNodeTemplateIds(cancellationToken);
-			var levelSettingNotationElementIds = await GetLevelSettingsNotationElementIds(cancellationToken);
-			var notationElementPropertyTemplateIds = await GetNotationElementPropertyTemplateIds(cancellationToken);
-			// This task is started here and awaited further down, so the notation lookup for the
-			// single resource id "*" overlaps with the property template lookup below.
-			var availableNotationModifier = _accessEvaluationService.GetOperationOnResources(user, AccessRuleResourceType.Notation, ["*"]);
-
-			// notationElementPropertyTemplateIds was loaded for every notation element, not only
-			// those of notationId, so this list spans all notations. An id shared by several
-			// elements appears more than once.
-			var propertyTemplateProjection = new List<int>();
-			foreach (var propertyTemplateId in notationElementPropertyTemplateIds)
-				propertyTemplateProjection.AddRange(propertyTemplateId.Value);
-			var propertyTemplateModifiers = await _accessEvaluationService.GetOperationsOnResources(user, AccessRuleResourceType.PropertyTemplate,
-				propertyTemplateProjection.Select(p => p.ToString()), cancellationToken: cancellationToken);
-			// Keeps only the template ids whose string form is a key in propertyTemplateModifiers.
-			// An element whose templates are all dropped keeps an empty array rather than being
-			// removed.
-			var notationElementPropertyTemplateIdsWithResolvedAccess = new Dictionary<int, int[]>();
-			foreach (var item in notationElementPropertyTemplateIds)
-				notationElementPropertyTemplateIdsWithResolvedAccess.Add(item.Key, item.Value.Where(p => propertyTemplateModifiers.ContainsKey(p.ToString())).ToArray());
-
-			var notationElementNodeTemplateIdsWithResolvedAccess = new Dictionary<int, int[]>();
-			foreach (var item in notationElementNodeTemplateIds)
-				notationElementNodeTemplateIdsWithResolvedAccess.Add(item.Key, item.Value.Where(p => propertyTemplateModifiers.ContainsKey(p.ToString())).ToArray());
-
-			var resolvedModifier = await availableNotationModifier;
-			// When no element of this notation has a title, a missing result and AdminOrOwner both
-			// become None. Otherwise the resolved role is used as it stands. A notation with no
-			// elements takes the first branch.
-			var notationModifiers = !notationElements.Any(p => p.Title.HasValue())
-				? (resolvedModifier == null
-					? AccessRole.None
-					: resolvedModifier.Value == AccessRole.AdminOrOwner
-						? AccessRole.None
-						: resolvedModifier.Value)
-				: resolvedModifier.Value;
-			return new NotationWithElementsDto
-			{
-				Notation = ConvertNotationToDto(notation, Array.Empty<int>(), notationModifiers),
-				NotationElements = GetNotationElementDtos(notationElements, [notation], notationElementNodeTemplateIdsWithResolvedAccess, 
-					levelSettingNotationElementIds, notationElementPropertyTemplateIdsWithResolvedAccess)
-			};
-		}
+		public Task<NotationWithElementsDto> GetNotationWithElements(int notationId, UserDto user, CancellationToken cancellationToken = default)
+			=> GetNotationWithElementsDto(user, cancellationToken, notationId);
 		/// <summary>
 		/// The notation names from the static rules service are combined with all stored notations,
 		/// their elements and their level links.
@@ -160,11 +118,10 @@ namespace WelveLia.Services.MapConfiguration
 
 		public async Task<IReadOnlyCollection<NotationItemDto>> GetAvailableNotationItems(CancellationToken cancellationToken = default)
 		{
-			var notationIds = await _dbContext.Notations.Select(p => p.Id).ToArrayAsync(cancellationToken);
-			var notationNames = await _dbContext.Notations.Select(p => p.Name).ToArrayAsync(cancellationToken);
-			return Enumerable.Range(0, notationIds.Length)
-				.Select(p => new NotationItemDto(notationIds[p], notationNames[p]))
-				.ToArray();
+			var elementCounts = await _dbContext.NotationElements.Where(p => p.NotationId != null).GroupBy(p => p.NotationId!.Value).ToDictionaryAsync(p => p.Key, p => p.Count(), cancellationToken);
+			var connectorCounts = await _dbContext.NotationConnectors.GroupBy(p => p.NotationId).ToDictionaryAsync(p => p.Key, p => p.Count(), cancellationToken);
+			return GetNotationItemDtos(_staticRulesService.GetNotations(), await GetAllNotations(cancellationToken), elementCounts, connectorCounts,
+				await GetLevelSettingsNotationIds(cancellationToken));
 		}
 		/// <summary>
 		/// Each property template comes with the user's operations on it, its catalog access and
@@ -178,7 +135,7 @@ namespace WelveLia.Services.MapConfiguration
 			var templateIds = allPropertyTemplates.Select(p => p.Id.ToString()).ToArray();
 			var propertyTemplateModifiers = templateIds.NotEmpty()
 				? await _accessEvaluationService.GetOperationsOnResources(user, AccessRuleResourceType.PropertyTemplate, templateIds,
-					cancellationToken: cancellationToken)
+					cToken: cancellationToken)
 				: [];
 			var catalogModifiers = await GetCatalogModifiersByPropertyTemplates(user, allPropertyTemplates, propertyTemplateModifiers, cancellationToken);
 			// Base types and data-set fields are only needed for catalog-backed templates. When no
@@ -189,7 +146,7 @@ namespace WelveLia.Services.MapConfiguration
 			var dataSetPrimaryAndMainFields = catalogModifiers.NotEmpty()
 				? await GetDataSetPrimaryAndMainFields(cancellationToken)
 				: [];
-			var hasOrgStructureAccess = await _accessEvaluationService.CanViewOrgStructureAsync(user, cancellationToken);
+			var hasOrgStructureAccess = (await _accessEvaluationService.GetAccessibleResourceIdsAsync(user, AccessRuleResourceType.OrgStructure, AccessRole.Reader, cancellationToken)).Count > 0;
 			return GetAvailablePropertyTemplateFullDtos(propertyTemplateModifiers, allPropertyTemplates, propertyTemplateNodeTemplateIds,
 				catalogModifiers, dataSetPrimaryAndMainFields, baseTypes, hasOrgStructureAccess);
 		}
@@ -205,7 +162,7 @@ namespace WelveLia.Services.MapConfiguration
 			var templateIds = allPropertyTemplates.Select(p => p.Id.ToString()).ToArray();
 			var propertyTemplateModifiers = templateIds.NotEmpty()
 				? await _accessEvaluationService.GetOperationsOnResources(user, AccessRuleResourceType.PropertyTemplate, templateIds,
-					cancellationToken: cancellationToken)
+					cToken: cancellationToken)
 				: [];
 			var catalogModifiers = await GetCatalogModifiersByPropertyTemplates(user, allPropertyTemplates, propertyTemplateModifiers, cancellationToken);
 			var baseTypes = catalogModifiers.NotEmpty()
@@ -214,7 +171,7 @@ namespace WelveLia.Services.MapConfiguration
 			var dataSetPrimaryAndMainFields = catalogModifiers.NotEmpty()
 				? await GetDataSetPrimaryAndMainFields(cancellationToken)
 				: [];
-			var hasOrgStructureAccess = await _accessEvaluationService.CanViewOrgStructureAsync(user, cancellationToken);
+			var hasOrgStructureAccess = (await _accessEvaluationService.GetAccessibleResourceIdsAsync(user, AccessRuleResourceType.OrgStructure, AccessRole.Reader, cancellationToken)).Count > 0;
 			var propertyTemplateDtos = GetAvailablePropertyTemplateFullDtos(propertyTemplateModifiers, allPropertyTemplates, propertyTemplateNodeTemplateIds,
 				catalogModifiers, dataSetPrimaryAndMainFields, baseTypes, hasOrgStructureAccess);
 
@@ -262,8 +219,8 @@ namespace WelveLia.Services.MapConfiguration
 				}
 			};
 		}
-		static readonly string[] MANAGED_NOTATION_NAMES;
-		static readonly HashSet<string> RESET_NODE_TEXTS;
+		static readonly string[] MANAGED_NOTATION_NAMES = [];
+		static readonly HashSet<string> RESET_NODE_TEXTS = [];
 
 		public async Task<IReadOnlyCollection<PropertyTemplateGroupGetDto>> GetAvailablePropertyTemplateGroups(UserDto user, CancellationToken cancellationToken = default)
 		{
@@ -272,7 +229,7 @@ namespace WelveLia.Services.MapConfiguration
 			// Readability is decided per template id. A group whose templates are all unreadable
 			// stays in the result with an empty id array.
 			var availableTemplateIds = templateIds.NotEmpty()
-				? await _accessEvaluationService.FilterReadableResources<int>(user, AccessRuleResourceType.PropertyTemplate, templateIds, cancellationToken: cancellationToken)
+				? await _accessEvaluationService.FilterReadableResources<int>(user, AccessRuleResourceType.PropertyTemplate, templateIds, false, cancellationToken)
 				: [];
 			List<PropertyTemplateGroupGetDto> dtos = new();
 			dtos.AddRange(groups.Select(p => p with { PropertyTemplateIds = p.PropertyTemplateIds.Where(x => availableTemplateIds.Contains(x)).ToArray() }));
@@ -285,57 +242,16 @@ namespace WelveLia.Services.MapConfiguration
 		public async Task<IReadOnlyCollection<NotationConnectorDto>> GetNotationConnectors(CancellationToken cancellationToken,
 			System.Linq.Expressions.Expression<Func<Domain.ProcessModeling.Entities.Configuration.NotationConnector, bool>>? predicate = null)
 		{
-			return await _dbContext.NotationConnectors.AsNoTracking()
-				.MaybeWhere(predicate != null, predicate ?? (p => true))
-				.Select(connector => new NotationConnectorDto(
-					connector.Id,
-					connector.NotationId,
-					connector.NotationElementIdSource,
-					connector.NotationElementIdTarget,
-					connector.ConnectorType,
-					connector.LineColor,
-					connector.LineWeight,
-					connector.IsArrowSourceEnabled,
-					connector.IsArrowTargetEnabled,
-					connector.SourceArrowType,
-					connector.TargetArrowType,
-					connector.LabelSource == null ? null : connector.LabelSource.Title,
-					connector.LabelMiddle == null ? null : connector.LabelMiddle.Title,
-					connector.LabelTarget == null ? null : connector.LabelTarget.Title,
-					connector.Code,
-					connector.LabelFontWeight,
-					connector.LabelFontColor,
-					connector.LabelFontStyle,
-					connector.LineStyle))
-				.ToArrayAsync(cancellationToken);
+			return await GetConnectorsAsync(predicate, cancellationToken);
 		}
 		private async Task<IReadOnlyCollection<PropertyTemplateGroupGetDto>> GetAllPropertyTemplateGroups(bool onlyVisible = true,
 		CancellationToken cancellationToken = default)
 		{
-			// With onlyVisible true, hidden groups are left out. Groups are ordered by Code, and
-			// the template ids within a group by Row, then Column, then template title. Links
-			// whose template is missing are skipped.
-			return await _dbContext.PropertyTemplateGroups.AsNoTracking()
-				.MaybeWhere(onlyVisible, p => p.IsVisible)
-				.OrderBy(p => p.Code)
-				.Include(p => p.PropertyTemplates!).ThenInclude(p => p.PropertyTemplate)
-				.Select(p => new PropertyTemplateGroupGetDto(p.Id, p.Title, p.TitleEn, p.PropertyTemplates!
-					.Where(p1 => p1.PropertyTemplate != null)
-					.OrderBy(p1 => p1.Row).ThenBy(p1 => p1.Column).ThenBy(p1 => p1.PropertyTemplate!.Title)
-					.Select(p1 => p1.PropertyTemplate!.Id).ToArray(),
-					p.IsVisible, p.Icon))
-				.ToArrayAsync(cancellationToken);
+			return await Get(onlyVisible, cancellationToken);
 		}
 		public async Task<IReadOnlyCollection<IdTitleDto<int>>> GetPropertyTemplateGroupUsages(Guid groupId, CancellationToken cancellationToken = default)
 		{
-			// The title ordering runs in memory after the query, so it follows .NET string
-			// comparison rather than the database collation.
-			return (await _dbContext.PropertyTemplatesInGroups.AsNoTracking()
-				.Where(p => p.IdPropertyTemplateGroup == groupId && p.PropertyTemplate != null)
-				.Select(p => new IdTitleDto<int>(p.IdPropertyTemplate, p.PropertyTemplate!.Title))
-				.ToArrayAsync(cancellationToken))
-				.OrderBy(p => p.Title)
-				.ToArray();
+			return await GetPropertyDisplayOptionsAsync(groupId, cancellationToken);
 		}
 	}
 }

@@ -195,7 +195,7 @@ namespace WelveLia.Services.MapConfiguration
 			var nodeTemplateDtos = GetNodeTemplateDtos(nodeTemplates, propertyTemplateNodeTemplateIds, propertyTemplateModifiers);
 			var markerDtos = GetMarkersDtos();
 
-			// Passing false includes groups that are not visible, unlike
+			// Passing false includes templates that are not visible, unlike
 			// GetAvailablePropertyTemplateGroups. Each group's template ids are then cut down to
 			// those with an entry in propertyTemplateModifiers.
 			var groups = await GetAllPropertyTemplateGroups(false, cancellationToken);

@@ -1,3 +1,4 @@
+using Microsoft.Extensions.DependencyInjection;
 using Mapster;
 using Microsoft.EntityFrameworkCore;
 using MapsterMapper;
@@ -35,7 +36,7 @@ public sealed class LdapUserConnectorService(
 	IStringLocalizer<SharedResource> localizer,
     IUserCrudService userCrudService,
 	IAccessPolicyService accessPolicyService,
-	ILdapProvider ldapProvider
+	IServiceProvider services
 ) : IUserConnectorService<LdapUserConnectorDTO>
 {
 	private readonly PSDatabaseContext dbContext = dbContext;
@@ -48,10 +49,10 @@ public sealed class LdapUserConnectorService(
 	#region Default
 
 	/// <summary>
-	/// Проверяет подключение к LDAP с заданными настройками
+	/// Проверяет подключение к LDAP с заданными настройками (the provider is resolved here: it takes this service itself)
 	/// </summary>
 	public Task<IOperationResult> CheckConnectionAsync(LdapUserConnectorDTO settings, CancellationToken cToken = default)
-		=> ldapProvider.CheckConnectionAsync(settings, cToken);
+		=> services.GetRequiredService<ILdapProvider>().CheckConnectionAsync(settings, cToken);
 
     /// <summary>
     /// Получить количество коннекторов

@@ -1,6 +1,8 @@
+using WelveLia.Application.Common.Interfaces;
+
 namespace WelveLia.Application.Common.Caching;
 
-public interface ICacheKeyService
+public interface ICacheKeyService : ITransientService
 {
     string GetCacheKey(string name, object id);
 }

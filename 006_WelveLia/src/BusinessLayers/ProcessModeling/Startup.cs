@@ -17,7 +17,7 @@ using WelveLia.Services.BusinessProcessRegistry.Queries;
 using WelveLia.Services.BusinessProcessRegistry.Loading;
 using WelveLia.Services.DataSets;
 using WelveLia.Services.DataSets.ObjectSource.Validators;
-using IRegistryService = WelveLia.Services.IRegistryService;
+using IRegistryService = WelveLia.Services.BusinessProcessRegistry.IBusinessProcessRegistryService;
 using WelveLia.Services.OrgStructure;
 using WelveLia.Services.ProcessModeling.Map;
 using WelveLia.Services.ProcessModeling.Approval;

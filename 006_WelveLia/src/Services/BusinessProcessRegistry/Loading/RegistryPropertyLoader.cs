@@ -8,7 +8,7 @@ using WelveLia.Shared.Enums;
 
 namespace WelveLia.Services.BusinessProcessRegistry.Loading;
 
-// A map's values are those stored on the node that references it in its parent map (current branch
+// A map's values are those stored on the node that nests it in its parent map (current branch
 // of the tree half); the elements of the maps themselves are keyed by their own node id.
 public sealed class RegistryPropertyLoader(
     PSDatabaseContext db,
@@ -41,8 +41,8 @@ public sealed class RegistryPropertyLoader(
 
             foreach (var node in map.Nodes)
             {
-                // A node standing for a registry map in its parent is keyed by that map; elements of the maps by themselves.
-                Guid? key = node.ReferencedMapId is Guid child && parentByMap.GetValueOrDefault(child) == mapId
+                // A node nesting a registry map in its parent is keyed by that map; elements of the maps by themselves.
+                Guid? key = node.NestedMapId is Guid child && parentByMap.GetValueOrDefault(child) == mapId
                     ? child
                     : mapIds.Contains(mapId) ? node.NodeId : null;
                 if (key is not Guid id) continue;

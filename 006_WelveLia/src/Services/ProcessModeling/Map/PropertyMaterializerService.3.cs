@@ -1,3 +1,6 @@
+using WelveLia.Extensions;
+using WelveLia.Projections.Models.Properties;
+using Microsoft.EntityFrameworkCore;
 using WelveLia.ViewModels.Map;
 using WelveLia.Shared.Enums;
 using WelveLia.Services.ProcessModeling.Map.Export;
@@ -73,7 +76,7 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
         CancellationToken ct)
     {
         // Returns an empty list when the version has no snapshots.
-        return await dbContext.PropertyTemplateSnapshots
+        return await _db.PropertyTemplateSnapshots
             .AsNoTracking()
             .Where(s => s.MapId == mapId && s.PublishedVersionNumber == publishedVersionNumber)
             .ToListAsync(ct);
@@ -84,7 +87,7 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
         Guid nodeId,
         CancellationToken cancellationToken)
     {
-        return await accessEvaluationService
+        return await _accessEvaluationService
             .CanHaveAccessAsync<Guid>(
                 user,
                 AccessRuleResourceType.Nodes,
@@ -95,7 +98,7 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
 
     private async Task<string> GetCurrencyAsync()
     {
-        var settings = await settingsService.GetAllocationSettings();
+        var settings = await _settingsService.GetAllocationSettings();
         return settings.Setting["Currency"].Value;
     }
 
@@ -104,8 +107,8 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
         CancellationToken token) where TElement : PropertyStateBase
     {
         // With no hot layer store configured, the projection is always used.
-        var useAggregate = hotLayerStore != null &&
-                           await hotLayerStore.HasEventsAsync(map.MapId, map.BranchId, token);
+        var useAggregate = _hotLayerStore != null &&
+                           await _hotLayerStore.HasEventsAsync(map.MapId, map.BranchId, token);
 
         return useAggregate
             ? await GetMapPropertiesFromAggregate<TElement>(map, token)
@@ -122,7 +125,7 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
                 ? PropertyElementType.Connector
                 : throw new NotSupportedException(typeof(TElement).Name);
 
-        return dbContext.AnalyticEffectivePropertyValues.AsNoTracking()
+        return _db.AnalyticEffectivePropertyValues.AsNoTracking()
             .Where(prop => prop.MapId == map.MapId)
             .Where(prop => prop.BranchId == map.BranchId)
             .Where(prop => prop.ElementType == elementType)
@@ -139,7 +142,7 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
     private async Task<ElementProperties[]> GetMapPropertiesFromAggregate<TElement>(MapDescriptor map,
         CancellationToken token)
     {
-        var mapAggregate = await mapRepository.LoadAsync(
+        var mapAggregate = await _mapRepository.LoadAsync(
             map.MapId,
             map.BranchId,
             map.Version ?? long.MaxValue,
@@ -204,7 +207,7 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
         // FindAsync takes key values in the entity's key order, so mapId, nodeId, branchId must
         // match how that key is defined.
         var modules = AvailableModules.IsModuleAvailable(WelveLia.SerializationTypes.Modules.OnlineViewDocumentation)
-            ? await dbContext.FindAsync<Projections.Models.AdditionalPropertyDescription>(mapId, nodeId, branchId)
+            ? await _db.FindAsync<Projections.Models.AdditionalPropertyDescription>(mapId, nodeId, branchId)
             : null;
 
         var currency = await GetCurrencyAsync();
@@ -230,7 +233,7 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
 
     private async Task<bool> IsFrozenDraftAsync(Guid mapId, Guid branchId, CancellationToken ct)
     {
-        var openBranch = await dbContext.Branches.AsNoTracking()
+        var openBranch = await _db.Branches.AsNoTracking()
             .Where(b => b.MapId == mapId && b.DeletedOn == null && b.PublishedVersion == null)
             .OrderByDescending(b => b.CreatedAt)
             .Select(b => (Guid?)b.Id)
@@ -271,19 +274,19 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
     /// <returns>True if Hot Layer events are available</returns>
     private async Task<bool> CheckHotLayerEventsAsync(Guid mapId, Guid branchId, CancellationToken ct)
     {
-        var treeType = await dbContext.GetTreeTypeByBranchAsync(mapId, branchId, ct);
+        var treeType = await _db.GetTreeTypeByBranchAsync(mapId, branchId, ct);
         return await CheckHotLayerEventsAsync(mapId, branchId, treeType, ct);
     }
 
     private async Task<bool> CheckHotLayerEventsAsync(Guid mapId, Guid branchId, TreeType treeType, CancellationToken ct)
     {
         // Only proposed trees consult the hot layer; everything else reads the projection.
-        if (treeType != TreeType.Proposed || hotLayerStore is null)
+        if (treeType != TreeType.Proposed || _hotLayerStore is null)
             return false;
 
         try
         {
-            return await hotLayerStore.HasEventsAsync(mapId, branchId, ct);
+            return await _hotLayerStore.HasEventsAsync(mapId, branchId, ct);
         }
         catch (Exception ex)
         {
@@ -304,7 +307,7 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
     {
         if (!skipProjection)
         {
-            var projectionValue = await dbContext.AnalyticEffectivePropertyValues.AsNoTracking()
+            var projectionValue = await _db.AnalyticEffectivePropertyValues.AsNoTracking()
                 .Where(p => p.MapId == mapId &&
                            p.ElementId == nodeId &&
                            p.BranchId == branchId &&
@@ -320,7 +323,7 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
                 return projectionValue;
         }
 
-        var mapAggregate = await mapRepository.LoadAsync(mapId, branchId, long.MaxValue, ct);
+        var mapAggregate = await _mapRepository.LoadAsync(mapId, branchId, long.MaxValue, ct);
         // Returns an empty string when the aggregate is missing or its tree type does not qualify.
         if (!ShouldReadTreeTypePropertyFromMap(mapAggregate?.TreeType))
             return string.Empty;
@@ -342,7 +345,7 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
     {
         if (!skipProjection)
         {
-            var projectionValue = await dbContext.AnalyticEffectivePropertyValues.AsNoTracking()
+            var projectionValue = await _db.AnalyticEffectivePropertyValues.AsNoTracking()
                 .Where(p => p.MapId == mapId &&
                            p.ElementId == nodeId &&
                            p.BranchId == branchId &&
@@ -356,7 +359,7 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
                 return projectionValue;
         }
 
-        var mapAggregate = await mapRepository.LoadAsync(mapId, branchId, long.MaxValue, ct);
+        var mapAggregate = await _mapRepository.LoadAsync(mapId, branchId, long.MaxValue, ct);
 
         return mapAggregate?.Nodes
             .FirstOrDefault(x => x.NodeId == nodeId)?.Properties?
@@ -374,7 +377,7 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
         // Only nodes that have a resolution are replaced. A resolved node missing from the
         // dictionary gets an entry built from an empty list. The dictionary is changed in place
         // and returned.
-        var resolutions = await objectInstanceValues.GetAsync(mapId, branchId, nodeIds, ct);
+        var resolutions = await _objectInstanceValueProvider.GetAsync(mapId, branchId, nodeIds, ct);
         foreach (var (nodeId, resolution) in resolutions)
             properties[nodeId] = ApplyObjectSourceValues(properties.GetValueOrDefault(nodeId, []), resolution);
 

@@ -1,3 +1,4 @@
+using WelveLia.Extensions;
 using Microsoft.EntityFrameworkCore;
 using Npgsql;
 using WelveLia.Application.DTOs.ProcessModeling.Map;
@@ -42,7 +43,7 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
         bool skipActualization = false)
         where T : PropertyStateBase
     {
-        var treeType = await dbContext.GetTreeTypeByBranchAsync(mapId, branchId, ct);
+        var treeType = await _db.GetTreeTypeByBranchAsync(mapId, branchId, ct);
 
         // Если hotLayerState уже известен вызывающему коду — не зовём БД второй раз.
         // Всё ещё требуется branchTreeTypes для определения tree type — это лёгкий индексный запрос.
@@ -77,7 +78,7 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
                     var nodeProperties = properties.Cast<NodePropertyState>().ToList();
                     await ActualizeDynamicPropertyData(nodeProperties, mapId, branchId, ct);
                     // Persists whatever the actualizer changed before the cached list is returned.
-                    await dbContext.SaveChangesAsync(ct);
+                    await _db.SaveChangesAsync(ct);
                 }
 
                 return properties;
@@ -147,7 +148,7 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
                     }
 
 
-                    var cachedAnalytic = await dbContext.AnalyticEffectivePropertyValues
+                    var cachedAnalytic = await _db.AnalyticEffectivePropertyValues
                         .AsNoTracking()
                         .FirstOrDefaultAsync(p =>
                             p.MapId == mapId &&
@@ -176,7 +177,7 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
                         return null;
                     }
 
-                    var cachedProduct = await dbContext.ProductPropertyValues
+                    var cachedProduct = await _db.ProductPropertyValues
                         .AsNoTracking()
                         .FirstOrDefaultAsync(p =>
                             p.MapId == mapId &&
@@ -214,7 +215,7 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
     {
 
         // We already know T is PropertyStateBase from the interface constraint
-        var aggregate = await dbContext.Set<MapAggregate>()
+        var aggregate = await _db.Set<MapAggregate>()
             .Where(a => a.Id == mapId)
             .Select(a => new
             {
@@ -256,7 +257,7 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
         Guid branchId,
         CancellationToken ct)
     {
-        return dynamicPropertyActualizer.ActualizeAsync(properties, mapId, branchId, ct);
+        return _dynamicPropertyActualizer.ActualizeAsync(properties, mapId, branchId, ct);
     }
 
     public Task ActualizeDynamicPropertiesBatchAsync(
@@ -264,7 +265,7 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
         HashSet<Guid> mapIds,
         CancellationToken ct = default)
     {
-        return dynamicPropertyActualizer.ActualizeBatchAsync(properties, mapIds, ct);
+        return _dynamicPropertyActualizer.ActualizeBatchAsync(properties, mapIds, ct);
     }
 
     /// <summary>
@@ -377,7 +378,7 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
             .ToList();
 
         // Materialize DataSet fields for fields based properties
-        var datasetFields = (await dbContext.Set<DataSetField>()
+        var datasetFields = (await _db.Set<DataSetField>()
             .Where(f => datasetIds.Contains(f.DataSetId))
             .ToListAsync(ct))
             .Select(f => f.ToSnapshot())
@@ -485,7 +486,7 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
 
                     // At most one dataset file entity is created per group. Its Content is
                     // serialized when the first missing node is seen. It is staged with
-                    // dbContext.Add, and this method itself never calls SaveChangesAsync.
+                    // _db.Add, and this method itself never calls SaveChangesAsync.
                     if (!isDatasetNodeMissing) {
                         isDatasetNodeMissing = true;
                         var dataSetFileEntity = (new FileEntityViewModel()
@@ -496,7 +497,7 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
                             Content = JsonSerializer.Serialize(dataSetValue),
                             PropertyTemplateId = group.Key.PropertyTemplateId,
                         }).ToFileEntity(user.Id);
-                        dbContext.Add(dataSetFileEntity);
+                        _db.Add(dataSetFileEntity);
                     }
                 }
 

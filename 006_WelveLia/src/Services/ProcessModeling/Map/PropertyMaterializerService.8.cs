@@ -1,3 +1,4 @@
+using WelveLia.Extensions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using WelveLia.Application.Exceptions;
@@ -24,7 +25,7 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
         int? publishedVersionNumber = null,
         CancellationToken ct = default)
     {
-        var treeType = await context.GetTreeTypeByBranchAsync(mapId, branchId, ct);
+        var treeType = await _db.GetTreeTypeByBranchAsync(mapId, branchId, ct);
 
         // This flag changes how the label, the type and the stored values are read below.
         var hasHotLayerEvents = await CheckHotLayerEventsAsync(mapId, branchId, treeType, ct);
@@ -51,7 +52,7 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
             ?? throw new NotFoundException("Map not found");
 
         // 1. Get the visual scaffold
-        var propertyTemplates = await propertyTemplateService.GetPropertyTemplatesForNodeTypeAsync(
+        var propertyTemplates = await _propertyTemplateService.GetPropertyTemplatesForNodeTypeAsync(
             map.Notation,
             nodeType,
             map.Level,
@@ -90,7 +91,7 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
         List<PropertyWithInheritanceDto> dtos;
         try
         {
-            dtos = await propertyInheritanceResolver.ResolveAsync(
+            dtos = await _inheritanceResolver.ResolveAsync(
                 mapId,
                 branchId,
                 nodeId,
@@ -108,7 +109,7 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
         }
 
         // 4. Decorate with Runtime ObjectSource values
-        var resolutions = await objectResolver.GetAsync(mapId, branchId, new[] { nodeId }, ct);
+        var resolutions = await _objectInstanceValueProvider.GetAsync(mapId, branchId, new[] { nodeId }, ct);
 
         // Object source values are applied after inheritance, so runtime data overrides resolved
         // values. A null resolution name keeps the label found earlier.
@@ -120,7 +121,7 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
 
         // 5. Batch-check access rules for the property templates and their data sets once.
         IReadOnlyCollection<int> availablePropertyTemplateIds = propertyTemplates.NotEmpty()
-            ? await accessEvaluationService.FilterReadableResources<int>(
+            ? await _accessEvaluationService.FilterReadableResources<int>(
                 user,
                 AccessRuleResourceType.Property,
                 [.. propertyTemplates.Select(p => p.PropertyTemplateId.ToString())],
@@ -139,7 +140,7 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
 
         // Distinct sends each data set once, even when several readable templates share it.
         IReadOnlyCollection<Guid> availableCatalogIds = catalogIdTemplateIds.NotEmpty()
-            ? await accessEvaluationService.FilterReadableResources<Guid>(
+            ? await _accessEvaluationService.FilterReadableResources<Guid>(
                 user,
                 AccessRuleResourceType.DataSet,
                 [.. catalogIdTemplateIds.Values.Select(p => p.ToString()).Distinct()],

@@ -38,7 +38,7 @@ namespace WelveLia.Services.ProcessModeling.Map
                 // A missing projection, or one without this node, falls through to the
                 // event-history lookup below rather than returning null.
                 var mapProjection = await context.MapProjections.GetByMapAndBranchAsync(mapId, branchId, ct);
-                var node = mapProjection?.Nodes.FirstOrDefault(n => n.NodeId == nodeId);
+                var node = mapProjection?.Nodes.FirstOrDefault(n => n.Id == nodeId);
                 if (node != null)
                 {
                     // A node found here is returned as is, even when its Type is null; the
@@ -48,7 +48,7 @@ namespace WelveLia.Services.ProcessModeling.Map
             }
 
             // Nếu không có trong projection, lấy từ aggregate (cho new map creation)
-            var aggregate = await aggregateLoader.LoadAsync(mapId, branchId, long.MaxValue, ct);
+            var aggregate = await _mapRepository.LoadAsync(mapId, branchId, long.MaxValue, ct);
             // A missing aggregate or node yields null rather than an exception.
             var aggregateNode = aggregate?.Nodes.FirstOrDefault(n => n.NodeId == nodeId);
             return aggregateNode?.Type;
@@ -75,7 +75,7 @@ namespace WelveLia.Services.ProcessModeling.Map
                 mapId, branchId, elementType);
 
             // Load MapAggregate from Event Store
-            var aggregate = await aggregateLoader.LoadAsync(mapId, branchId, long.MaxValue, ct);
+            var aggregate = await _mapRepository.LoadAsync(mapId, branchId, long.MaxValue, ct);
             
             // A missing aggregate is logged and returned as null, not thrown.
             if (aggregate == null)

@@ -93,11 +93,10 @@ public class ProcessMapDashboardService(
             user,
             AccessRuleResourceType.Map,
             maps.Select(x => x.Id.ToString()),
-            includeAdmin: false,
-            cancellationToken);
+            cToken: cancellationToken);
 
-        // An empty access result ends here even for admins, because the admin check below only
-        // applies to maps that have an access entry.
+        // An empty access result ends here, because the admin check below only applies to maps
+        // that have an access entry.
         if (availableAccessToApvOverview.IsEmpty())
         {
             return ApprovalOverviewDashboardsDto.Empty;
@@ -107,7 +106,7 @@ public class ProcessMapDashboardService(
         // it.
         var mapIdsWhereUserIsApprover = await GetMapIdsWhereUserIsApprover(user, maps.Any(p => p.CurrentState == ApprovalState.Approval), cancellationToken);
 
-        var availableShareApvOverview = await shareAccessEvaluationService.GetShareAccessRoles(user.Id.ToString(), AccessRuleResourceType.Map, maps.Select(x => x.Id.ToString()).ToArray(), ct: cancellationToken);
+        var availableShareApvOverview = await shareAccessEvaluationService.GetShareAccessRoles(user.Id.ToString(), AccessRuleResourceType.Map, maps.Select(x => x.Id.ToString()).ToArray(), cancellationToken: cancellationToken);
 
         var isManagePolicyModuleDisabled = await settingsService.GetSecurityRuleDisabledSettings(cancellationToken);
         var isAdmin = user.IsInRole("Admin");
@@ -223,14 +222,12 @@ public class ProcessMapDashboardService(
                 .Distinct()
                 .ToArray());
 
-        // Access for spaces and all sub-maps is fetched in one call; with includeAdmin false,
-        // being an admin grants no access here.
+        // Access for spaces and all sub-maps is fetched in one call.
         var domainAccess = await accessEvaluationService.GetOperationsOnResources(user,
             AccessRuleResourceType.Map,
             spaces.Select(s => s.Id.ToString())
                 .Concat(hierarchySpaceId.Values.SelectMany(p => p.Select(x => x.ToString()))),
-            includeAdmin: false,
-            cancellationToken);
+            cToken: cancellationToken);
 
         var result = new List<SpaceDashboardDto>();
         foreach (var space in spaces)
@@ -298,25 +295,19 @@ public class ProcessMapDashboardService(
             return [];
         }
 
-        var memberGroupIds = await dbContext.GroupUsers
-            .Where(p => p.UserId == user.Id)
-            .Select(p => p.GroupId)
+        // Approvers are users (no groups); the current stage is found in memory, as it rests on
+        // the votes cast so far.
+        var processes = await dbContext.ApprovalProcesses.AsNoTracking()
+            .Include(p => p.StageRuns).ThenInclude(s => s.Approvers)
+            .Where(p => p.Map.DeletedOn == null
+                && p.CurrentState == ApprovalState.Approval
+                && p.StageRuns.Any(s => s.Approvers.Any(a => a.ApproverId == user.Id)))
             .ToListAsync(cancellationToken);
-        
-        if (memberGroupIds.Count == 0)
-        {
-            memberGroupIds = [Guid.Empty];
-        }
 
-        var approvers = await dbContext.ApprovalStepApprovers
-            .Join(dbContext.Maps, p => p.ApprovalProcess.MapId, m => m.Id, (p, m) => new { p, m })
-            .Where(p => p.m.DeletedOn == null
-                && p.p.ApprovalProcess.CurrentState == ApprovalState.Approval
-                && p.p.ApprovalProcess.CurrentExecution!.CurrentStepOrder == p.p.StepOrder
-                && (p.p.UserId == user.Id || (p.p.GroupId != null && memberGroupIds.Contains(p.p.GroupId!.Value))))
-            .Select(p => p.m.Id)
-            .Distinct()
-            .ToArrayAsync(cancellationToken);
+        var now = DateTime.UtcNow;
+        var approvers = processes
+            .Where(p => p.GetCurrentStageRun(now)?.Approvers.Any(a => a.ApproverId == user.Id) == true)
+            .Select(p => p.MapId);
         
         return approvers.ToHashSet();
     }

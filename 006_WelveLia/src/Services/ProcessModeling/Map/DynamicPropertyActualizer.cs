@@ -8,7 +8,9 @@ using WelveLia.Application.Interfaces.DataSets;
 using WelveLia.Domain.ProcessModeling.Aggregates;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Services.Interfaces;
+using WelveLia.Shared.DTOs.ProcessModeling.Properties.Catalogs;
 using WelveLia.Shared.DTOs.ProcessModeling.Properties.FileEntity;
+using WelveLia.Shared.DTOs.ProcessModeling.Properties.OrgStructure;
 
 namespace WelveLia.Services.ProcessModeling.Map;
 
@@ -115,17 +117,19 @@ public sealed class DynamicPropertyActualizer : IDynamicPropertyActualizer
             // there is one query instead of one per batch.
             var nodeTypes = dynamicBatches.SelectMany(batch => batch.NodeTypes).Distinct().ToArray();
 
-            var bindings = await _db.NodeTypePropertyBindings.AsNoTracking()
-                .Where(x => nodeTypes.Contains(x.NodeType))
-                .Select(x => new { x.NodeType, x.TemplateId })
+            var bindings = await _db.NodeTemplates.AsNoTracking()
+                .Where(x => x.NotationElement != null && nodeTypes.Contains(x.NotationElement.Name))
+                .SelectMany(x => x.PropertyTemplates.Select(t => new { NodeType = x.NotationElement.Name, TemplateId = t.Id }))
                 .ToListAsync(ct);
 
-            // Only templates without an end date count as current.
+            // Catalogue refresh reads the main field of each template's data set.
+            var templateIds = bindings.Select(x => x.TemplateId).Distinct().ToArray();
             var templates = await _db.PropertyTemplates.AsNoTracking()
-                .Where(x => x.ToDate == null)
+                .Include(x => x.DataSetPropertyTemplate).ThenInclude(x => x!.DataSet).ThenInclude(x => x.Fields)
+                .Where(x => templateIds.Contains(x.Id))
                 .ToListAsync(ct);
 
-            var types = await _propertyTypeService.GetAllAsync();
+            var types = await _propertyTypeService.GetAll(ct);
 
             // The first type with the tree editor is taken as the org structure. If there is none,
             // its Id is compared as null.
@@ -145,23 +149,38 @@ public sealed class DynamicPropertyActualizer : IDynamicPropertyActualizer
                     .Where(template => scopedIds.Contains(template.Id))
                     .ToList();
 
-                var catalogValues = await _dataSetQueryFacade.GetCatalogRowValuesAsync(
-                    batch.Properties,
-                    scopedTemplates.Where(template => catalogTypeIds.Contains(template.TypeId)).ToList(),
+                var catalogTemplates = scopedTemplates.Where(template => catalogTypeIds.Contains(template.TypeId)).ToList();
+                var catalogValues = await _dataSetQueryFacade.GetCatalogPropertiesAsync(
+                    batch.Properties
+                        .Where(p => p.CatalogRowValues is { Count: > 0 })
+                        .Select(p => new CatalogPropertyWithPropertyMetaData
+                        {
+                            PropertyTemplateId = p.PropertyTemplateId,
+                            PropertyId = p.PropertyId,
+                            CatalogPropertyDtos = p.CatalogRowValues!
+                        })
+                        .ToList(),
+                    catalogTemplates,
                     ct);
-                var orgStructValues = await _dataSetQueryFacade.GetOrgStructValuesAsync(
-                    batch.Properties,
-                    scopedTemplates.Where(template => template.TypeId == orgStructType?.Id).ToList(),
-                    ct);
+                var orgStructTemplateIds = scopedTemplates
+                    .Where(template => template.TypeId == orgStructType?.Id)
+                    .Select(template => template.Id)
+                    .ToHashSet();
+                var orgStructValues = await _dataSetQueryFacade.RefreshOrgStructNamesAsync(
+                    batch.Properties
+                        .Where(p => p.OrgStructValues is { Count: > 0 } && orgStructTemplateIds.Contains(p.PropertyTemplateId))
+                        .GroupBy(p => p.PropertyId)
+                        .ToDictionary(g => g.Key, g => g.First().OrgStructValues!),
+                    ct) ?? [];
 
                 foreach (var property in batch.Properties)
                 {
                     // A property absent from the result keeps its previous values rather than
                     // being cleared.
-                    if (catalogValues.TryGetValue(property.InstanceId, out var catalogRows))
+                    if (catalogValues.TryGetValue(property.PropertyId, out var catalogRows))
                         property.CatalogRowValues = catalogRows;
 
-                    if (orgStructValues.TryGetValue(property.InstanceId, out var orgStructRows))
+                    if (orgStructValues.TryGetValue(property.PropertyId, out var orgStructRows))
                         property.OrgStructValues = orgStructRows;
                 }
             }

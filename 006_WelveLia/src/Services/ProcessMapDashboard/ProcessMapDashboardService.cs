@@ -166,7 +166,7 @@ public class ProcessMapDashboardService(
         IReadOnlyCollection<ApprovalDashboardDto> needsRevision   = [.. orderedApprovals.Where(p => p.Status == ApprovalState.NeedsRevision)];
         IReadOnlyCollection<ApprovalDashboardDto> readyForPublish = [.. orderedApprovals.Where(p => p.Status == ApprovalState.ReadyForPublication)];
 
-        return new ApprovalOverviewDashboardsDto(needsApproval, needsRevision, readyForPublish);
+        return new ApprovalOverviewDashboardsDto(needsApproval, readyForPublish, needsRevision);
     }
 
     private async Task<List<SpaceDashboardDto>> GetSpacesDashboard(UserDto user, IReadOnlyCollection<Guid> userFavoriteMapIds, CancellationToken cancellationToken)

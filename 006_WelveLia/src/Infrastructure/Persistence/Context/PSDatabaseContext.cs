@@ -241,6 +241,11 @@ public class PSDatabaseContext : BaseDbContext
     public DbSet<MapReferenceEdge> MapReferenceEdges { get; set; } = null!;
     public DbSet<ProductHierarchy> ProductHierarchies { get; set; } = null!;
     public DbSet<AnalyticHierarchy> AnalyticHierarchies { get; set; } = null!;
+    public DbSet<MapLevelRelation> MapLevelRelations { get; set; } = null!;
+    public DbSet<MapRelationErrorLog> MapRelationErrorLogs { get; set; } = null!;
+    public DbSet<ReferenceData> ReferenceData { get; set; } = null!;
+    public DbSet<StoredConfiguration> Configurations { get; set; } = null!;
+    public DbSet<AdminConfiguration> AdminConfigurations { get; set; } = null!;
     public DbSet<ActivePointer> ActivePointers { get; set; } = null!;
     public DbSet<PropertyCascadeEdge> PropertyCascadeEdges { get; set; } = null!;
     public DbSet<AnalyticEffectivePropertyValue> AnalyticEffectivePropertyValues { get; set; } = null!;

@@ -214,6 +214,6 @@ public partial class TreeMaterializerService : ITreeMaterializerService
         // DELETE. An empty set issues no statement.
         var batches = nodeIds.Chunk(2000);
         foreach (var batch in batches)
-            await dbSet.Where(p => batch.Contains(p.NodeId)).ExecuteDeleteAsync(ct);
+            await dbSet.Where(p => batch.Contains(p.MapId)).ExecuteDeleteAsync(ct);
     }
 }

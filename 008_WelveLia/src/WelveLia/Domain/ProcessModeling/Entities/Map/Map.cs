@@ -21,6 +21,9 @@ public class Map : IShareable<MapShare, MapAccessRequest>, IShareToUser
 
   public Guid CreatedBy { get; set; }
   public DateTime CreatedOn { get; set; }
+  public DateTime? UpdatedOn { get; set; }
+  public string? ReferenceName { get; set; }
+  public string? ReferenceData { get; set; }
   public Guid LastModifiedBy { get; set; }
   public DateTime? LastModifiedOn { get; set; }
   public DateTime? DeletedOn { get; set; }

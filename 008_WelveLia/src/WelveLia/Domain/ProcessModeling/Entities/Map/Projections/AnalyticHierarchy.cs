@@ -4,6 +4,9 @@ namespace WelveLia.Domain.ProcessModeling.Entities.Map.Projections;
 
 public class AnalyticHierarchy : BaseHierarchy
 {
+    public string? ReferenceName { get; set; }
+    public string? ReferenceDisplayValue { get; set; }
+
     /// <summary>
     /// Creates a top-level node in Draft state whose path holds only its own map id label.
     /// </summary>

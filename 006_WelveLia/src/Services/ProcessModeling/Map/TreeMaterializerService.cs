@@ -217,7 +217,7 @@ public partial class TreeMaterializerService : ITreeMaterializerService
                 .SetProperty(x => x.UpdatedAt, DateTimeOffset.UtcNow), ct);
 
         bool linkExists = await _db.AnalyticHierarchies
-            .AnyAsync(h => h.Path == "-1" && h.MapId == mapId, ct);
+            .AnyAsync(h => (string)h.Path == "-1" && h.MapId == mapId, ct);
 
         // The repair block runs only when readiness is on and no analytic row with Path "-1"
         // exists for this map.

@@ -9,4 +9,6 @@ public static class ResourceNames
     /// Отказ в доступе (общий).
     /// </summary>
     public const string ACCESS_DENIED = "AccessDenied";
+
+    public const string TaskRecorderLog = "TaskRecorderLog";
 }

@@ -10,4 +10,8 @@ public class NotFoundException : Exception
     public NotFoundException(string message) : base(message)
     {
     }
+
+    public NotFoundException(string name, object key) : base($"{name} ({key})")
+    {
+    }
 }

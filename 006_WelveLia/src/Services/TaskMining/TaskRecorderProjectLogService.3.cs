@@ -244,7 +244,7 @@ public partial class TaskRecorderProjectLogService : ITaskRecorderProjectLogServ
 
         startNode.StartTaskEventId = startEventId;
         startNode.EndTaskEventId = endEventId;
-        startNode.NodeType = LogNodeType.FineTask;
+        startNode.NodeType = LogNodeType.Task;
         // The node now stands for the whole span through the start and end event ids, so it no
         // longer points at a single event.
         startNode.EventId = null;

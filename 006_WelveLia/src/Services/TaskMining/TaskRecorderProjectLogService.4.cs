@@ -70,14 +70,14 @@ namespace WelveLia.Services.TaskMining
                            x.Event.Info == firstEvent.Info &&
                            x.Event.Type == firstEvent.Type &&
                            x.Event.TargetName == firstEvent.TargetName &&
-                           x.NodeType == LogNodeType.Event);
+                           x.NodeType == LogNodeType.TaskRecorderEvent);
                     }
                     else
                     {
                         startNode = allLogNodesList.Where(x => x.EventId != null && !localChecked.Contains(x.EventId.Value)).FirstOrDefault(x =>
                            x.Event.EventMask != null &&
                            Regex.IsMatch(SpacesRegex().Replace(x.Event.EventMask, " "), firstEvent.EventMask) &&
-                           x.NodeType == LogNodeType.Event);
+                           x.NodeType == LogNodeType.TaskRecorderEvent);
                     }
                     if (startNode == null)
                     {
@@ -95,7 +95,7 @@ namespace WelveLia.Services.TaskMining
                             var node = allLogNodesList.ElementAtOrDefault(i);
                             var templateEvent = template.Events.ElementAtOrDefault(index);
 
-                            if (node == null || templateEvent == null || node.NodeType != LogNodeType.Event || node.Event.Type != templateEvent.Type || node.Event.Info != templateEvent.Info ||
+                            if (node == null || templateEvent == null || node.NodeType != LogNodeType.TaskRecorderEvent || node.Event.Type != templateEvent.Type || node.Event.Info != templateEvent.Info ||
                                 node.Event.TargetName != templateEvent.TargetName)
                             {
                                 mask = false;
@@ -202,7 +202,7 @@ namespace WelveLia.Services.TaskMining
                                         break;
                                     }
 
-                                    if (node.NodeType != LogNodeType.Event || node.Event.EventMask == null || templateEventCurrent?.EventMask == null || !Regex.IsMatch(SpacesRegex().Replace(node.Event.EventMask, " "), templateEventCurrent.EventMask))
+                                    if (node.NodeType != LogNodeType.TaskRecorderEvent || node.Event.EventMask == null || templateEventCurrent?.EventMask == null || !Regex.IsMatch(SpacesRegex().Replace(node.Event.EventMask, " "), templateEventCurrent.EventMask))
                                     {
                                         removedEventsCount++;
                                         
@@ -243,7 +243,7 @@ namespace WelveLia.Services.TaskMining
                             else
                             {
                                 var node = allLogNodesList.ElementAtOrDefault(i + removedEventsCount);
-                                if (node == null || node.NodeType != LogNodeType.Event || node.Event.EventMask == null || templateEventCurrent.EventMask == null || !Regex.IsMatch(SpacesRegex().Replace(node.Event.EventMask, " "), templateEventCurrent.EventMask))
+                                if (node == null || node.NodeType != LogNodeType.TaskRecorderEvent || node.Event.EventMask == null || templateEventCurrent.EventMask == null || !Regex.IsMatch(SpacesRegex().Replace(node.Event.EventMask, " "), templateEventCurrent.EventMask))
                                 {
                                     // This applies only right after an optional run: skip one log
                                     // node and retry the same template event with i unchanged.
@@ -293,7 +293,7 @@ namespace WelveLia.Services.TaskMining
         public async Task<List<string>> GetXpathNamesFromLogs(List<Log> logs)
         {
             var eventIds = logs
-            .SelectMany(x => x.Events)
+            .SelectMany(x => x.LogEvents)
             .Select(x => x.Id)
             .ToList();
 
@@ -308,7 +308,7 @@ namespace WelveLia.Services.TaskMining
             foreach (var log in logs)
             {
 
-                var fromDatabase = events.Where(x => log.Events.Select(x => x.Id).Contains(x.Id));
+                var fromDatabase = events.Where(x => log.LogEvents.Select(x => x.Id).Contains(x.Id));
 
                 // Only the KeyValue of the first XPath entry is taken per event, and events with
                 // an empty XPath are left out. Names repeat when several events share them.
@@ -385,7 +385,7 @@ namespace WelveLia.Services.TaskMining
 
         private async Task<IEnumerable<string>> GetActionsFromCatalog(Guid dataSetId, Guid fieldId, UserDto user, CancellationToken cancellationToken)
         {
-            var checkAccess = await _acessEvaluationService.IsResourceAccessible(user, AccessRuleResourceType.DataSet, AccessRole.Read, dataSetId.ToString(), cancellationToken);
+            var checkAccess = await _acessEvaluationService.IsResourceAccessible(user, AccessRuleResourceType.DataSet, AccessRole.Reader, dataSetId.ToString(), cancellationToken);
             if (!checkAccess)
                 throw new AccessValidationException(_localizer["AccessDenied"]);
 
@@ -394,7 +394,7 @@ namespace WelveLia.Services.TaskMining
             {
                 PageNumber = 1,
                 PageSize = 300,
-                DataSetType = DataSetType.Database,
+                DataSetType = DataSetType.Catalog,
             };
 
             var catalogRecordsCount = await _dataSetQueryFacade.GetTotalRecordsInDatasetAsync(dataSetId, dataSetRequest, cancellationToken);
@@ -424,7 +424,7 @@ namespace WelveLia.Services.TaskMining
             if (log.Settings?.DataSetFieldFromCatalogId == null || log.Settings?.DataSetIdActionsCatalog == null)
                 throw new BusinessValidationException(_localizer[LocalizationKeys.ActionCatalogNotSet]);
 
-            var events = log.Events;
+            var events = log.LogEvents;
             // A null Events collection makes this comparison false, so only an empty collection is
             // rejected here.
             if (events?.Count == 0)

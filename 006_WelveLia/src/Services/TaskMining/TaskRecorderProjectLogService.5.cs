@@ -55,7 +55,7 @@ public partial class TaskRecorderProjectLogService : ITaskRecorderProjectLogServ
         {
             await securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>
             {
-                Action = LoggableAction.Insert,
+                Action = LoggableAction.Create,
                 ActionResult = AuditOperationResult.Success,
                 Resource = "TaskRecorderProjectAction",
                 ResourceId = addActionOperationResult.Action.Id.ToString(),

@@ -36,7 +36,7 @@ public partial class TaskRecorderProjectLogService : ITaskRecorderProjectLogServ
             .ExecuteDeleteAsync();
 
         if(log.EnabledAutoUpdate)
-            await taskRecorderProjectService.RecalculateMarkupParametersAsync(log.TaskRecordProjectId);
+            await _projectSearchSettingsService.RecalculateMarkupParametersAsync(log.TaskRecordProjectId);
 
         await securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>
         {
@@ -108,7 +108,7 @@ public partial class TaskRecorderProjectLogService : ITaskRecorderProjectLogServ
         Regex keyRegex = new Regex(@"'.*?'");
         List<string?> topics = [];
 
-        var eventsIds = logs.SelectMany(x => x.Nodes.Where(c => c.Event != null && c.NodeType == LogNodeType.Event).Select(c => c.Event.EventId));
+        var eventsIds = logs.SelectMany(x => x.Nodes.Where(c => c.Event != null && c.NodeType == LogNodeType.TaskRecorderEvent).Select(c => c.Event.EventId));
         var events = await openProcessDbContext.UserEvents.AsNoTracking().Where(x => eventsIds.Contains(x.Id)).ToListAsync();
 
         foreach (var log in logs.SelectMany(c => c.Nodes.Where(x => x.Event != null)))

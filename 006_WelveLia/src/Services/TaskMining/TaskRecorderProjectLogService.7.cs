@@ -96,7 +96,8 @@ public partial class TaskRecorderProjectLogService : ITaskRecorderProjectLogServ
 
                 actionList.ForEach(x =>
                 {
-                    _dbContext.TaskRecorderProjectActions.Add(x);
+                    AddAction(log, x, actions, actions.FirstOrDefault(a => a.Id == x.ExistActionId)).ActionsForAdd
+                        .ForEach(a => _dbContext.TaskRecorderProjectActions.Add(a));
                 });
             }
 
@@ -112,7 +113,7 @@ public partial class TaskRecorderProjectLogService : ITaskRecorderProjectLogServ
 
                 await _notificationService.AddNotification(new NotificationCreateRequest
                 {
-                    Type = NotificationType.Warning,
+                    Type = NotificationType.TaskMining,
                     Title = project.Name,
                     Description = "ProjectMarkupFinished",
                     ToUsers = analyticRecipients,
@@ -127,7 +128,7 @@ public partial class TaskRecorderProjectLogService : ITaskRecorderProjectLogServ
 
                 await _notificationService.AddNotification(new NotificationCreateRequest
                 {
-                    Type = NotificationType.Warning,
+                    Type = NotificationType.TaskMining,
                     Title = project?.Name,
                     Description = "ProjectMarkupCancelled",
                     ToUsers = analyticRecipients,
@@ -146,7 +147,7 @@ public partial class TaskRecorderProjectLogService : ITaskRecorderProjectLogServ
 
                 await _notificationService.AddNotification(new NotificationCreateRequest
                 {
-                    Type = NotificationType.Warning,
+                    Type = NotificationType.TaskMining,
                     Title = project?.Name,
                     Description = "ProjectMarkupFinishedWithError",
                     ToUsers = analyticRecipients,

@@ -42,7 +42,7 @@ namespace WelveLia.Services.TaskMining
             {
                 Type = NotificationType.TaskMining,
                 Title = project.Name,
-                Description = MarkupStatusType.Starting.ToString(),
+                Description = MarkupStatusType.ProjectMarkupStarted.ToString(),
                 ToUsers = recipients
             });
 
@@ -55,7 +55,7 @@ namespace WelveLia.Services.TaskMining
             // finished.
             await securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>()
             {
-                Action = LoggableAction.TaskRecorderProject,
+                Action = LoggableAction.Execute,
                 ActionResult = AuditOperationResult.Success,
                 Resource = "TaskRecorderProject",
                 ResourceId = project.Id.ToString(),
@@ -85,7 +85,7 @@ namespace WelveLia.Services.TaskMining
             // start.
             await securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>()
             {
-                Action = LoggableAction.TaskRecorderProject,
+                Action = LoggableAction.Execute,
                 ActionResult = AuditOperationResult.Success,
                 Resource = "TaskRecorderProject",
                 ResourceId = project.Id.ToString(),

@@ -87,8 +87,8 @@ namespace WelveLia.Services.TaskMining
 
             await _securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>
             {
-                Action = LoggableAction.Updated,
-                ActionResult = AuditOperationResult.Specified,
+                Action = LoggableAction.Update,
+                ActionResult = AuditOperationResult.Success,
                 Resource = nameof(TaskRecorderProjectLog),
                 ResourceId = log.Id.ToString(),
                 Message = "Splitting log in project"

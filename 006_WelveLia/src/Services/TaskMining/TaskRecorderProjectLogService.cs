@@ -19,6 +19,9 @@ using System.Linq;
 using System.Text.Json;
 using ICSharpCode.SharpZipLib.Zip;
 using WelveLia.Domain.TaskRecorder;
+using WelveLia.Domain.Common.Entities;
+using WelveLia.Domain.Common.Enums;
+using WelveLia.Shared.Constants;
 
 namespace WelveLia.Services.TaskMining;
 
@@ -47,6 +50,9 @@ public partial class TaskRecorderProjectLogService: ITaskRecorderProjectLogServi
     private IAccessEvaluationService _acessEvaluationService => _accessEvaluationService;
     private SignalRService _markupHub => _signalRService;
     private INotificationService notificationService => _notificationService;
+    private PSDatabaseContext rxr => _db;
+    private IUsersService _userContext => _usersService;
+    private IUsersService recipientService => _usersService;
     private ITaskRecorderProjectService taskRecorderProjectService => _serviceProvider.GetRequiredService<ITaskRecorderProjectService>();
 
     public TaskRecorderProjectLogService(PSDatabaseContext db, ILogger<TaskRecorderProjectLogService> logger,
@@ -134,6 +140,7 @@ public partial class TaskRecorderProjectLogService: ITaskRecorderProjectLogServi
                 if (job == null)
                     throw new Exception("Job not found");
 
+#if AI_CLASSIFICATION_QUEUE // no AI classification queue or data model providers stand in this code yet
                 // Computed once per run and reused for every log.
                 var supportedTypes = AiServiceExtension.AnalyzeSupportedDataModelProviders();
 
@@ -153,6 +160,9 @@ public partial class TaskRecorderProjectLogService: ITaskRecorderProjectLogServi
 
                     await _aiClassificationService.QueueClassification(log, job.Id);
                 }
+#else
+                throw new NotSupportedException("AI classification queue is not available");
+#endif
 
                 job.Status = BackgroundJobStatus.Finished;
                 await _db.SaveChangesAsync();
@@ -259,6 +269,7 @@ public partial class TaskRecorderProjectLogService: ITaskRecorderProjectLogServi
                 if (job == null)
                     throw new Exception("Job not found");
 
+#if AI_CLASSIFICATION_QUEUE
                 var supportedTypes = AiServiceExtension.AnalyzeSupportedDataModelProviders();
 
                 foreach (var taskLogId in taskLogIds)
@@ -275,6 +286,9 @@ public partial class TaskRecorderProjectLogService: ITaskRecorderProjectLogServi
 
                     await _aiClassificationService.QueueClassification(log, job.Id);
                 }
+#else
+                throw new NotSupportedException("AI classification queue is not available");
+#endif
 
                 job.Status = BackgroundJobStatus.Finished;
                 await _db.SaveChangesAsync();
@@ -533,4 +547,21 @@ public partial class TaskRecorderProjectLogService: ITaskRecorderProjectLogServi
     }
 
     #endregion
+
+    // A new action (not yet tracked) named by the model, in the project of the model's log.
+    private async Task<TaskRecorderProjectAction> CreateProjectActionFromModel(CreateProjectActionModel model, TaskRecorderProjectAction existAction = null)
+    {
+        var projectId = await _db.TaskRecorderProjectLogs.Where(x => x.Id == model.TaskRecordProjectLogId)
+            .Select(x => x.TaskRecordProjectId).FirstAsync();
+        return new TaskRecorderProjectAction
+        {
+            Id = model.NewActionId ?? Guid.NewGuid(),
+            Name = model.Name ?? existAction?.Name,
+            ProjectId = projectId,
+            OptionalParams = model.OptionalParams,
+            Templates = []
+        };
+    }
+
+    private static Npgsql.NpgsqlParameter GetParameter(string name, object value) => new(name, value);
 }

@@ -188,6 +188,7 @@ public class PSDatabaseContext : BaseDbContext
     public virtual DbSet<TaskRecorderProjectActionTemplate> TaskRecorderProjectActionsTemplates { get; set; } = null!;
     public virtual DbSet<TaskRecorderProjectLogEvent> TaskRecorderProjectLogEvents { get; set; } = null!;
     public virtual DbSet<TaskRecorderProjectLogNode> TaskRecorderProjectLogNodes { get; set; } = null!;
+    public DbSet<WelveLia.Domain.Common.Entities.BackgroundJob> BackgroundJobs { get; set; } = null!;
     public virtual DbSet<TaskRecordScreenshot> TaskRecordScreenshots { get; set; } = null!;
     public virtual DbSet<MetadataDimensional> MatadataEvents { get; set; } = null!;
     public virtual DbSet<WorkingProgram> WorkingPrograms { get; set; } = null!;
@@ -315,5 +316,13 @@ public class PSDatabaseContext : BaseDbContext
         // This is applied last, so settings in RegulationTemplateConfig override any made for
         // RegulationTemplate earlier in this method or in the base.
         modelBuilder.ApplyConfiguration(new RegulationTemplateConfig());
+
+        // The job SQL compares type and action with text values.
+        modelBuilder.Entity<WelveLia.Domain.Common.Entities.BackgroundJob>(b =>
+        {
+            b.Property(x => x.Type).HasConversion<string>();
+            b.Property(x => x.Action).HasConversion<string>();
+            b.Property(x => x.Status).HasConversion<string>();
+        });
     }
 }

@@ -7,5 +7,6 @@ public enum LogNodeType
 {
     Record = 10,
     Task = 20,
-    TaskRecorderEvent = 30
+    TaskRecorderEvent = 30,
+    DeletedChain = 40
 }

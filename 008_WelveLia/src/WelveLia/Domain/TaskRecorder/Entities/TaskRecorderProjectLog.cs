@@ -36,6 +36,10 @@ public class TaskRecorderProjectLog : ITaskRecorderLog<TaskRecorderProjectLogNod
     /// </summary>
     public int? SourceRecordId { get; set; }
 
+    public bool ActionsMarked { get; set; }
+    public DateTime? ActionsMarkedDateTime { get; set; }
+    public TaskRecorderProjectLogSettings? Settings { get; set; }
+
     public UserTaskRecord? SourceRecord { get; set; }
 
     /// <summary>

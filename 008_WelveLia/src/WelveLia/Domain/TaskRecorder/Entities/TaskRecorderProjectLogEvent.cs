@@ -10,7 +10,7 @@ namespace WelveLia.Domain.TaskRecorder.Entities
     /// <summary>
     /// Event inside a project log; EventRating grades how much of it was captured.
     /// </summary>
-    public class TaskRecorderProjectLogEvent : ITaskRecorderLogEvent
+    public class TaskRecorderProjectLogEvent : ITaskRecorderSimpleEvent
     {
         [Key]
         public Guid Id { get; set; }
@@ -28,6 +28,11 @@ namespace WelveLia.Domain.TaskRecorder.Entities
         public bool IsOptional { get; set; }
         public Guid SourceLogId { get; set; }
         public bool IsMatching { get; set; }
+        public Guid? ParentId { get; set; }
+        public TaskRecorderEventTargetNode? TargetNode { get; set; }
+        public Guid? TaskEventId => MarkedEventNodeId;
+        public DateTime RecordDate => EventTime;
+        public void RemoveFromParent() => ParentId = null;
 
         public List<MetadataDimensional> Metas { get; set; } = [];
 

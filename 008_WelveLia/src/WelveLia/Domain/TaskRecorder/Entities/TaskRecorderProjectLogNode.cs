@@ -59,5 +59,11 @@ namespace WelveLia.Domain.TaskRecorder.Entities
         public Guid SourceLogId { get; set; }
 
         public PropertyStatus PropertyStatus { get; set; }
+
+        public Guid? ParentId { get; set; }
+        public Guid? Next { get; set; }
+        public Guid? Previous { get; set; }
+
+        public void RemoveFromParent() => ParentId = null;
     }
 }

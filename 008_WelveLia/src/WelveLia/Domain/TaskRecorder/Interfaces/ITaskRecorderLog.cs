@@ -29,7 +29,17 @@ public interface ITaskRecorderLogEvent
     bool IsOptional { get; set; }
 
     EventRatingType EventRating { get; }
+
+    // tree link: the node this event sits under
+    Guid? ParentId { get; set; }
+    // the node the event is marked into
+    Guid? TaskEventId { get; }
+    DateTime RecordDate { get; }
 }
+
+public interface ITaskRecorderStartLogEvent : ITaskRecorderLogEvent;
+public interface ITaskRecorderEndLogEvent : ITaskRecorderLogEvent;
+public interface ITaskRecorderSimpleEvent : ITaskRecorderLogEvent;
 
 /// <summary>
 /// Ids sit beside navigations (ActionId/Action, ActionTemplateId/ActionTemplate, EventId/Event),
@@ -68,6 +78,11 @@ public interface ITaskRecorderLogNode
     /// Для ускорения сортировки подгружаем сюда данные события 
     /// </summary>
     Guid SourceLogId { get; set; }
+
+    // tree links between nodes of one log: parent node and the neighbours under the same parent
+    Guid? ParentId { get; set; }
+    Guid? Next { get; set; }
+    Guid? Previous { get; set; }
 }
 
 /// <summary>

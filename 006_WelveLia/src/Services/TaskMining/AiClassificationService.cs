@@ -1,4 +1,7 @@
+using Hangfire;
+using Microsoft.EntityFrameworkCore;
 using WelveLia.AI.Services;
+using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Services.TaskMining.Interfaces;
 
 namespace WelveLia.Services.TaskMining;
@@ -19,8 +22,28 @@ using System.Threading.Tasks;
 /// Wraps the language model's structured completion calls. Only program classification reports
 /// progress over SignalR.
 /// </summary>
-public class AiClassificationService(ILLMService llmService, SignalRService signalRService) : IAiClassificationService
+public class AiClassificationService(ILLMService llmService, SignalRService signalRService,
+    IBackgroundJobClient backgroundJobClient, PSDatabaseContext db) : IAiClassificationService
 {
+    public Task QueueClassification(TaskRecorderProjectLog log, Guid jobId)
+    {
+        backgroundJobClient.Enqueue<IAiClassificationService>("task-mining", x => x.ClassifyLog(log.Id, CancellationToken.None));
+        return Task.CompletedTask;
+    }
+
+    public async Task ClassifyLog(Guid logId, CancellationToken cancellationToken)
+    {
+        var log = await db.TaskRecorderProjectLogs.Include(x => x.LogEvents).FirstAsync(x => x.Id == logId, cancellationToken);
+        var actions = await db.TaskRecorderProjectActions.Where(x => x.ProjectId == log.TaskRecordProjectId)
+            .Select(x => x.Name).ToListAsync(cancellationToken);
+        var events = log.LogEvents.OrderBy(x => x.EventTime)
+            .Select(x => new UserEventDto(x.EventId, x.Type, x.ProcessName, x.TargetName, x.Info)).ToList();
+        await ClassifyEventsOnActions(events, actions, cancellationToken);
+        log.ActionsMarked = true;
+        log.ActionsMarkedDateTime = DateTime.UtcNow;
+        await db.SaveChangesAsync(cancellationToken);
+    }
+
     /// <summary>
     /// Sends the events together with the existing action names so the model can reuse a name
     /// instead of inventing a near duplicate. The grouping rules for IDs live only in the prompt;

@@ -7,6 +7,7 @@ using WelveLia.Application.DTOs.Core.Identity;
 using WelveLia.Application.Exceptions;
 using WelveLia.Application.Interfaces.Core.Security;
 using WelveLia.Application.Interfaces.DataSets;
+using WelveLia.AI.Analysis;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Domain.TaskRecorder.Entities;
 using WelveLia.Domain.TaskRecorder.Enums;
@@ -140,7 +141,6 @@ public partial class TaskRecorderProjectLogService: ITaskRecorderProjectLogServi
                 if (job == null)
                     throw new Exception("Job not found");
 
-#if AI_CLASSIFICATION_QUEUE // no AI classification queue or data model providers stand in this code yet
                 // Computed once per run and reused for every log.
                 var supportedTypes = AiServiceExtension.AnalyzeSupportedDataModelProviders();
 
@@ -160,9 +160,6 @@ public partial class TaskRecorderProjectLogService: ITaskRecorderProjectLogServi
 
                     await _aiClassificationService.QueueClassification(log, job.Id);
                 }
-#else
-                throw new NotSupportedException("AI classification queue is not available");
-#endif
 
                 job.Status = BackgroundJobStatus.Finished;
                 await _db.SaveChangesAsync();
@@ -269,7 +266,6 @@ public partial class TaskRecorderProjectLogService: ITaskRecorderProjectLogServi
                 if (job == null)
                     throw new Exception("Job not found");
 
-#if AI_CLASSIFICATION_QUEUE
                 var supportedTypes = AiServiceExtension.AnalyzeSupportedDataModelProviders();
 
                 foreach (var taskLogId in taskLogIds)
@@ -286,9 +282,6 @@ public partial class TaskRecorderProjectLogService: ITaskRecorderProjectLogServi
 
                     await _aiClassificationService.QueueClassification(log, job.Id);
                 }
-#else
-                throw new NotSupportedException("AI classification queue is not available");
-#endif
 
                 job.Status = BackgroundJobStatus.Finished;
                 await _db.SaveChangesAsync();

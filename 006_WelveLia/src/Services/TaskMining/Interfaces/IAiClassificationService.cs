@@ -31,4 +31,14 @@ public interface IAiClassificationService
     public Task<IReadOnlyList<ClassifiedProgramDto>> ClassifyPrograms(
         IReadOnlyList<ProgramFromEvents> programs,
         CancellationToken cancellationToken);
+
+    /// <summary>
+    /// Queues the log's classification as a background job (jobId: the BackgroundJob row that asks for it).
+    /// </summary>
+    public Task QueueClassification(TaskRecorderProjectLog log, Guid jobId);
+
+    /// <summary>
+    /// Classifies the log's events on the project's action names and marks the log's actions.
+    /// </summary>
+    public Task ClassifyLog(Guid logId, CancellationToken cancellationToken);
 }

@@ -80,6 +80,8 @@ public class TaskRecorder
     public List<TaskRecorderAbsence> Absences { get; set; }
     public string ExternalCalendarUrl { get; set; }
     public DateTime? LastSynced { get; set; }
+    public int? DataModelId { get; set; }
+    public virtual TaskRecorderDataModel DataModel { get; set; }
 
     /// <summary>
     /// Private setter: bits change only through the Is* properties, each setting or clearing its

@@ -1,3 +1,6 @@
+using Microsoft.EntityFrameworkCore;
+using WelveLia.Extensions;
+using WelveLia.Projections.Models.Properties;
 using WelveLia.ViewModels.Map;
 using WelveLia.Shared.Enums;
 using WelveLia.Services.ProcessModeling.Map.Export;
@@ -277,8 +280,8 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
 
     private async Task<bool> CheckHotLayerEventsAsync(Guid mapId, Guid branchId, TreeType treeType, CancellationToken ct)
     {
-        // Only proposed trees consult the hot layer; everything else reads the projection.
-        if (treeType != TreeType.Proposed || hotLayerStore is null)
+        // Only analytic (working) trees consult the hot layer; everything else reads the projection.
+        if (treeType != TreeType.Analytic || hotLayerStore is null)
             return false;
 
         try

@@ -1,3 +1,4 @@
+using WelveLia.Extensions;
 using Microsoft.EntityFrameworkCore;
 using Npgsql;
 using WelveLia.Application.DTOs.ProcessModeling.Map;

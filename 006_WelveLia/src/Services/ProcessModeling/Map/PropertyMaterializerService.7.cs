@@ -24,7 +24,7 @@ namespace WelveLia.Services.ProcessModeling.Map
                     .AsNoTracking()
                     .FirstOrDefaultAsync(p => p.MapId == mapId && p.BranchId == branchId, ct);
 
-                var fromProjection = projection?.Nodes.FirstOrDefault(n => n.NodeId == nodeId);
+                var fromProjection = projection?.Nodes.FirstOrDefault(n => n.Id == nodeId);
                 // A node found here returns without replay even if its label is null; only a
                 // missing projection row or node falls through.
                 if (fromProjection != null) return fromProjection.Data.Label ?? "";

@@ -1,3 +1,4 @@
+using WelveLia.Extensions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using WelveLia.Application.Exceptions;
@@ -64,11 +65,11 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
         // still reach inheritance and the view.
         var basePropertyStates = CreatePropertyScaffold(propertyTemplates, nodeId);
 
-        // True only for the current tree with a frozen draft. Together with the proposed tree, it
+        // True only for the product (published) tree with a frozen draft. Together with the analytic tree, it
         // selects the read-only view below, which drops empty properties and reports no edit
         // right.
         var isElementDataAllowToEdit =
-            treeType == TreeType.Current
+            treeType == TreeType.Product
             && await IsFrozenDraftAsync(mapId, branchId, ct);
 
         // 2. Overlay the honest database reality.
@@ -122,7 +123,7 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
         IReadOnlyCollection<int> availablePropertyTemplateIds = propertyTemplates.NotEmpty()
             ? await accessEvaluationService.FilterReadableResources<int>(
                 user,
-                AccessRuleResourceType.Property,
+                AccessRuleResourceType.PropertyTemplate,
                 [.. propertyTemplates.Select(p => p.PropertyTemplateId.ToString())],
                 false,
                 ct)
@@ -154,7 +155,7 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
                 || availableCatalogIds.Contains(catalogId));
 
         // 6. Build final view model
-        return treeType == TreeType.Proposed || isElementDataAllowToEdit
+        return treeType == TreeType.Analytic || isElementDataAllowToEdit
             ? new NodePropertiesViewModel
             {
                 Properties = [.. visibleDtos

@@ -38,7 +38,7 @@ namespace WelveLia.Services.ProcessModeling.Map
                 // A missing projection, or one without this node, falls through to the
                 // event-history lookup below rather than returning null.
                 var mapProjection = await context.MapProjections.GetByMapAndBranchAsync(mapId, branchId, ct);
-                var node = mapProjection?.Nodes.FirstOrDefault(n => n.NodeId == nodeId);
+                var node = mapProjection?.Nodes.FirstOrDefault(n => n.Id == nodeId);
                 if (node != null)
                 {
                     // A node found here is returned as is, even when its Type is null; the

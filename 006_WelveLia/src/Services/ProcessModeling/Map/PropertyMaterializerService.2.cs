@@ -1,3 +1,7 @@
+using WelveLia.Application.Interfaces.Core.Security;
+using WelveLia.Services.Interfaces;
+using WelveLia.Services.ProcessModeling.Map.Inheritance;
+using WelveLia.Services.ProcessModeling.Map.ObjectSource;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using WelveLia.Domain.ProcessModeling.Aggregates;
@@ -17,6 +21,17 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
     private ILogger<PropertyMaterializerService> logger => _logger;
     private IAggregateRepository<MapAggregate> mapAggregateLoader => _mapRepository;
     private Inheritance.IPropertyInheritanceResolver _propertyInheritanceResolver => _inheritanceResolver;
+    private PSDatabaseContext dbContext => _db;
+    private IHotLayerStore hotLayerStore => _hotLayerStore;
+    private IAggregateRepository<MapAggregate> mapRepository => _mapRepository;
+    private IAggregateRepository<MapAggregate> aggregateLoader => _mapRepository;
+    private IAccessEvaluationService accessEvaluationService => _accessEvaluationService;
+    private ISettingsService settingsService => _settingsService;
+    private IDynamicPropertyActualizer dynamicPropertyActualizer => _dynamicPropertyActualizer;
+    private IPropertyTemplateService propertyTemplateService => _propertyTemplateService;
+    private IPropertyInheritanceResolver propertyInheritanceResolver => _inheritanceResolver;
+    private IObjectInstanceValueProvider objectResolver => _objectInstanceValueProvider;
+    private IObjectInstanceValueProvider objectInstanceValues => _objectInstanceValueProvider;
 
     /// <summary>
     /// Replaces every snapshot row for this map and published version with fresh rows built from

@@ -298,74 +298,22 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
         }
     }
 
+    // The node type and label are fields of the node (projection first, then the aggregate).
     private async Task<string> GetNodeTypeAsync(
         Guid mapId,
         Guid nodeId,
         Guid branchId,
         bool skipProjection,
-        CancellationToken ct)
-    {
-        if (!skipProjection)
-        {
-            var projectionValue = await dbContext.AnalyticEffectivePropertyValues.AsNoTracking()
-                .Where(p => p.MapId == mapId &&
-                           p.ElementId == nodeId &&
-                           p.BranchId == branchId &&
-                           p.ElementType == PropertyElementType.Node &&
-                           p.AttributeAlias == "Тип процесса" &&
-                           (p.NodeTypeId == TreeType.Modeled || p.PropertyType == PropertyType.OrgStructure))
-                .Select(p => p.Value ?? p.EntityName)
-                .FirstOrDefaultAsync(ct);
-
-            // Only null falls through to the aggregate; an empty string from the projection is
-            // returned as is.
-            if (projectionValue != null)
-                return projectionValue;
-        }
-
-        var mapAggregate = await mapRepository.LoadAsync(mapId, branchId, long.MaxValue, ct);
-        // Returns an empty string when the aggregate is missing or its tree type does not qualify.
-        if (!ShouldReadTreeTypePropertyFromMap(mapAggregate?.TreeType))
-            return string.Empty;
-
-        // The aggregate path is narrower than the projection query: it requires an org-structure
-        // property and returns its EntityName.
-        return mapAggregate?.Nodes
-            .FirstOrDefault(x => x.NodeId == nodeId)?.Properties?
-            .FirstOrDefault(p => p.AttributeAlias == "Тип процесса" && p.PropertyType == PropertyType.OrgStructure)?
-            .EntityName ?? string.Empty;
-    }
+        CancellationToken ct) =>
+        await GetNodeTypeFromProjectionOrAggregateAsync(nodeId, mapId, branchId, ct, skipProjection) ?? string.Empty;
 
     private async Task<string?> GetNodeLabelAsync(
         Guid mapId,
         Guid nodeId,
         Guid branchId,
         bool skipProjection,
-        CancellationToken ct)
-    {
-        if (!skipProjection)
-        {
-            var projectionValue = await dbContext.AnalyticEffectivePropertyValues.AsNoTracking()
-                .Where(p => p.MapId == mapId &&
-                           p.ElementId == nodeId &&
-                           p.BranchId == branchId &&
-                           p.ElementType == PropertyElementType.Node &&
-                           p.AttributeAlias == "Текст объекта")
-                .Select(p => p.Value ?? p.EntityName)
-                .FirstOrDefaultAsync(ct);
-
-            // Null falls through to the aggregate; any other value, including empty, is returned.
-            if (projectionValue != null)
-                return projectionValue;
-        }
-
-        var mapAggregate = await mapRepository.LoadAsync(mapId, branchId, long.MaxValue, ct);
-
-        return mapAggregate?.Nodes
-            .FirstOrDefault(x => x.NodeId == nodeId)?.Properties?
-            .FirstOrDefault(p => p.AttributeAlias == "Текст объекта")?
-            .Value;
-    }
+        CancellationToken ct) =>
+        await ResolveNodeLabelAsync(mapId, branchId, nodeId, skipProjection, ct);
 
     private async Task<Dictionary<Guid, List<PropertyWithInheritanceDto>>> ApplyObjectSourceBatchAsync(
         Guid mapId,

@@ -150,8 +150,8 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
 
         // Keep only properties whose template and data set the user may read.
         var visibleDtos = dtos
-            .Where(dto => availablePropertyTemplateIds.Contains(dto.PropertyTemplate.PropertyTemplateId))
-            .Where(dto => !catalogIdTemplateIds.TryGetValue(dto.PropertyTemplate.PropertyTemplateId, out var catalogId)
+            .Where(dto => availablePropertyTemplateIds.Contains(dto.PropertyTemplateId))
+            .Where(dto => !catalogIdTemplateIds.TryGetValue(dto.PropertyTemplateId, out var catalogId)
                 || availableCatalogIds.Contains(catalogId));
 
         // 6. Build final view model

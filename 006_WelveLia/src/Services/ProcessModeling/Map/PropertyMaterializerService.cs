@@ -30,18 +30,6 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
     private readonly IPropertyTemplateService _propertyTemplateService;
     private readonly IPropertyTemplateAccessResolver _propertyTemplateAccessResolver;
     private readonly IHotLayerStore _hotLayerStore;
-    // Names the other pieces of this class use for the same fields.
-    private PSDatabaseContext dbContext => _db;
-    private IHotLayerStore hotLayerStore => _hotLayerStore;
-    private IAggregateRepository<MapAggregate> mapRepository => _mapRepository;
-    private IAggregateRepository<MapAggregate> aggregateLoader => _mapRepository;
-    private IAccessEvaluationService accessEvaluationService => _accessEvaluationService;
-    private ISettingsService settingsService => _settingsService;
-    private IDynamicPropertyActualizer dynamicPropertyActualizer => _dynamicPropertyActualizer;
-    private IPropertyTemplateService propertyTemplateService => _propertyTemplateService;
-    private IPropertyInheritanceResolver propertyInheritanceResolver => _inheritanceResolver;
-    private IObjectInstanceValueProvider objectResolver => _objectInstanceValueProvider;
-    private IObjectInstanceValueProvider objectInstanceValues => _objectInstanceValueProvider;
 
     /// <summary>
     /// hotLayerStore may be null. In that case the snapshot always reads from the projection.

@@ -90,8 +90,8 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
         return await accessEvaluationService
             .CanHaveAccessAsync<Guid>(
                 user,
-                AccessRuleResourceType.Nodes,
-                AccessRole.Map.ProcessElement.PropertyValue.Edit,
+                AccessRuleResourceType.Map,
+                AccessRole.Editor,
                 [nodeId],
                 cancellationToken);
     }
@@ -171,65 +171,15 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
         return result.ToArray();
     }
 
-    public async Task<NodePropertiesViewModel> GetNodePropertiesAsync(
+    // MaterializeAsync (.8) builds the node's properties from the current model.
+    public Task<NodePropertiesViewModel> GetNodePropertiesAsync(
         Guid mapId,
         Guid nodeId,
         Guid branchId,
         UserDto user,
         int? publishedVersionNumber = null,
-        CancellationToken ct = default)
-    {
-        // The write side is used only for the current draft (no published version), when the
-        // branch is not the newest open one, and the hot layer has events for it. The cheaper
-        // checks run first, so the later ones query only when needed.
-        var useWriteSide = publishedVersionNumber == null &&
-                           await IsFrozenDraftAsync(mapId, branchId, ct) &&
-                           await CheckHotLayerEventsAsync(mapId, branchId, ct);
-
-        var properties = (useWriteSide
-            ? await GetNodePropertiesFromAggregateAsync(mapId, nodeId, branchId, ct)
-            : await GetNodePropertiesFromProjectionAsync(mapId, nodeId, branchId, publishedVersionNumber, ct))
-            .Where(p => !IsPropertyDtoEmpty(p))
-            .ToList();
-
-        // An empty result still carries the edit right and the currency.
-        if (properties.NotAny())
-        {
-            // The access check uses CancellationToken.None, so it is not cancelled together with
-            // ct.
-            return CreateEmptyPropertiesViewModel(await IsAllowToEditNodePropertiesAsync(user, nodeId, CancellationToken.None), await GetCurrencyAsync());
-        }
-
-        var allowToEdit = await IsAllowToEditNodePropertiesAsync(user, nodeId, CancellationToken.None);
-        var nodeType = await GetNodeTypeAsync(mapId, nodeId, branchId, useWriteSide, ct);
-        var nodeLabel = await GetNodeLabelAsync(mapId, nodeId, branchId, useWriteSide, ct);
-
-        // FindAsync takes key values in the entity's key order, so mapId, nodeId, branchId must
-        // match how that key is defined.
-        var modules = AvailableModules.IsModuleAvailable(WelveLia.SerializationTypes.Modules.OnlineViewDocumentation)
-            ? await dbContext.FindAsync<Projections.Models.AdditionalPropertyDescription>(mapId, nodeId, branchId)
-            : null;
-
-        var currency = await GetCurrencyAsync();
-        // Only the first time attribute counts; a zero or negative time is shown as null below.
-        var time = properties.FirstOrDefault(p => p.IsTimeAttribute)?.Time;
-
-        return new NodePropertiesViewModel
-        {
-            NodeType = nodeType,
-            NodeLabel = nodeLabel,
-            Number = nodeId.ToString(),
-            Name = nodeLabel,
-            Time = time > 0 ? time : null,
-            PropertyDescription = modules?.Description,
-            Properties = properties
-                .OrderBy(x => x.PropertyType)
-                .ThenBy(x => x.AttributeDisplayOrder)
-                .ToList(),
-            IsAllowToEdit = allowToEdit,
-            Currency = currency,
-        };
-    }
+        CancellationToken ct = default) =>
+        MaterializeAsync(mapId, nodeId, branchId, user, publishedVersionNumber, ct);
 
     private async Task<bool> IsFrozenDraftAsync(Guid mapId, Guid branchId, CancellationToken ct)
     {

@@ -93,7 +93,7 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
         }
 
         // 3. Загружаем из Event Store (агрегат)
-        var freshProperties = await LoadFromEventStoreAsync<T>(mapId, elementId, branchId, elementType, ct);
+        var freshProperties = await RestorePropertiesFromEventStoreAsync<T>(elementId, mapId, branchId, elementType, ct);
 
         if (freshProperties == null)
         {
@@ -197,56 +197,6 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
                     break;
                 }
         }
-
-        return null;
-    }
-
-    /// <summary>
-    /// Reads only the requested branch's node and connector states. It returns null when the map is
-    /// absent, the element is not found, or elementType is neither Node nor Connector.
-    /// </summary>
-    private async Task<List<T>?> LoadFromEventStoreAsync<T>(
-        Guid mapId,
-        Guid elementId,
-        Guid branchId,
-        PropertyElementType elementType,
-        CancellationToken ct)
-        where T : PropertyStateBase
-    {
-
-        // We already know T is PropertyStateBase from the interface constraint
-        var aggregate = await dbContext.Set<MapAggregate>()
-            .Where(a => a.Id == mapId)
-            .Select(a => new
-            {
-                ConnectorStates = a.BranchStates
-                    .Where(bs => bs.BranchId == branchId)
-                    .SelectMany(bs => bs.ConnectorStates)
-                    .ToList(),
-                NodeStates = a.BranchStates
-                    .Where(bs => bs.BranchId == branchId)
-                    .SelectMany(bs => bs.NodeStates)
-                    .ToList()
-            })
-            .FirstOrDefaultAsync(ct);
-
-        if (aggregate == null)
-        {
-            return null;
-        }
-
-        if (elementType == PropertyElementType.Node)
-        {
-            var nodeState = aggregate.NodeStates.FirstOrDefault(n => n.NodeId == elementId);
-            return nodeState?.PropertyStates.OfType<T>().ToList();
-        }
-
-        if (elementType == PropertyElementType.Connector)
-        {
-            var connectorState = aggregate.ConnectorStates.FirstOrDefault(c => c.ConnectorId == elementId);
-            return connectorState?.PropertyStates.OfType<T>().ToList();
-        }
-
 
         return null;
     }

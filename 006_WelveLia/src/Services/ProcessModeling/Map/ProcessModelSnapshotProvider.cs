@@ -64,10 +64,10 @@ public sealed class ProcessModelSnapshotProvider(
 		bool restricted(NodeState node)
 			=> (node.NestedMapId is { } nested && !readableLinks.Contains(nested))
 				|| (node.ReferencedMapId is { } referenced && !readableLinks.Contains(referenced));
-		var readableProperties = aggregate.Nodes.Where(node => !restricted(node))
+		var restrictedNodes = aggregate.Nodes.Where(restricted)
 			.Select(node => node.NodeId).ToHashSet();
 		var values = await properties.GetSnapshotPropertiesAsync(
-			aggregate, branch.PublishedNumber, user, readableProperties, cancellationToken);
+			aggregate, branch.PublishedNumber, user, restrictedNodes, cancellationToken);
 		var allComments = await comments.GetCommentsAsync(
 			target.MapId, target.BranchId, cancellationToken);
 		var elementIds = aggregate.Nodes.Select(node => node.NodeId)

@@ -32,6 +32,8 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
     private IPropertyInheritanceResolver propertyInheritanceResolver => _inheritanceResolver;
     private IObjectInstanceValueProvider objectResolver => _objectInstanceValueProvider;
     private IObjectInstanceValueProvider objectInstanceValues => _objectInstanceValueProvider;
+    private PSDatabaseContext sjj => _db;
+    private IPropertyInheritanceResolver sjp => _inheritanceResolver;
 
     /// <summary>
     /// Replaces every snapshot row for this map and published version with fresh rows built from

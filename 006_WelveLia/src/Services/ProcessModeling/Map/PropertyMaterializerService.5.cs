@@ -191,8 +191,7 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
         var result = await GetElementPropertiesCoreAsync<ConnectorPropertyState>(
             mapId, connectorId, branchId,
             PropertyElementType.Connector,
-            null, publishedVersionNumber, ct,
-            isFrozen: null, ignoreArchiveTemplates: false);
+            null, publishedVersionNumber, ct);
 
         return result;
     }

@@ -1,3 +1,6 @@
+using Microsoft.EntityFrameworkCore;
+using WelveLia.Extensions;
+using WelveLia.Projections.Models.Properties;
 using WelveLia.ViewModels.Map;
 using WelveLia.Shared.Enums;
 using WelveLia.Services.ProcessModeling.Map.Export;
@@ -87,8 +90,8 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
         return await accessEvaluationService
             .CanHaveAccessAsync<Guid>(
                 user,
-                AccessRuleResourceType.Nodes,
-                AccessRole.Map.ProcessElement.PropertyValue.Edit,
+                AccessRuleResourceType.Map,
+                AccessRole.Editor,
                 [nodeId],
                 cancellationToken);
     }
@@ -168,65 +171,15 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
         return result.ToArray();
     }
 
-    public async Task<NodePropertiesViewModel> GetNodePropertiesAsync(
+    // MaterializeAsync (.8) builds the node's properties from the current model.
+    public Task<NodePropertiesViewModel> GetNodePropertiesAsync(
         Guid mapId,
         Guid nodeId,
         Guid branchId,
         UserDto user,
         int? publishedVersionNumber = null,
-        CancellationToken ct = default)
-    {
-        // The write side is used only for the current draft (no published version), when the
-        // branch is not the newest open one, and the hot layer has events for it. The cheaper
-        // checks run first, so the later ones query only when needed.
-        var useWriteSide = publishedVersionNumber == null &&
-                           await IsFrozenDraftAsync(mapId, branchId, ct) &&
-                           await CheckHotLayerEventsAsync(mapId, branchId, ct);
-
-        var properties = (useWriteSide
-            ? await GetNodePropertiesFromAggregateAsync(mapId, nodeId, branchId, ct)
-            : await GetNodePropertiesFromProjectionAsync(mapId, nodeId, branchId, publishedVersionNumber, ct))
-            .Where(p => !IsPropertyDtoEmpty(p))
-            .ToList();
-
-        // An empty result still carries the edit right and the currency.
-        if (properties.NotAny())
-        {
-            // The access check uses CancellationToken.None, so it is not cancelled together with
-            // ct.
-            return CreateEmptyPropertiesViewModel(await IsAllowToEditNodePropertiesAsync(user, nodeId, CancellationToken.None), await GetCurrencyAsync());
-        }
-
-        var allowToEdit = await IsAllowToEditNodePropertiesAsync(user, nodeId, CancellationToken.None);
-        var nodeType = await GetNodeTypeAsync(mapId, nodeId, branchId, useWriteSide, ct);
-        var nodeLabel = await GetNodeLabelAsync(mapId, nodeId, branchId, useWriteSide, ct);
-
-        // FindAsync takes key values in the entity's key order, so mapId, nodeId, branchId must
-        // match how that key is defined.
-        var modules = AvailableModules.IsModuleAvailable(WelveLia.SerializationTypes.Modules.OnlineViewDocumentation)
-            ? await dbContext.FindAsync<Projections.Models.AdditionalPropertyDescription>(mapId, nodeId, branchId)
-            : null;
-
-        var currency = await GetCurrencyAsync();
-        // Only the first time attribute counts; a zero or negative time is shown as null below.
-        var time = properties.FirstOrDefault(p => p.IsTimeAttribute)?.Time;
-
-        return new NodePropertiesViewModel
-        {
-            NodeType = nodeType,
-            NodeLabel = nodeLabel,
-            Number = nodeId.ToString(),
-            Name = nodeLabel,
-            Time = time > 0 ? time : null,
-            PropertyDescription = modules?.Description,
-            Properties = properties
-                .OrderBy(x => x.PropertyType)
-                .ThenBy(x => x.AttributeDisplayOrder)
-                .ToList(),
-            IsAllowToEdit = allowToEdit,
-            Currency = currency,
-        };
-    }
+        CancellationToken ct = default) =>
+        MaterializeAsync(mapId, nodeId, branchId, user, publishedVersionNumber, ct);
 
     private async Task<bool> IsFrozenDraftAsync(Guid mapId, Guid branchId, CancellationToken ct)
     {
@@ -277,8 +230,8 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
 
     private async Task<bool> CheckHotLayerEventsAsync(Guid mapId, Guid branchId, TreeType treeType, CancellationToken ct)
     {
-        // Only proposed trees consult the hot layer; everything else reads the projection.
-        if (treeType != TreeType.Proposed || hotLayerStore is null)
+        // Only analytic (working) trees consult the hot layer; everything else reads the projection.
+        if (treeType != TreeType.Analytic || hotLayerStore is null)
             return false;
 
         try
@@ -295,74 +248,22 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
         }
     }
 
+    // The node type and label are fields of the node (projection first, then the aggregate).
     private async Task<string> GetNodeTypeAsync(
         Guid mapId,
         Guid nodeId,
         Guid branchId,
         bool skipProjection,
-        CancellationToken ct)
-    {
-        if (!skipProjection)
-        {
-            var projectionValue = await dbContext.AnalyticEffectivePropertyValues.AsNoTracking()
-                .Where(p => p.MapId == mapId &&
-                           p.ElementId == nodeId &&
-                           p.BranchId == branchId &&
-                           p.ElementType == PropertyElementType.Node &&
-                           p.AttributeAlias == "Тип процесса" &&
-                           (p.NodeTypeId == TreeType.Modeled || p.PropertyType == PropertyType.OrgStructure))
-                .Select(p => p.Value ?? p.EntityName)
-                .FirstOrDefaultAsync(ct);
-
-            // Only null falls through to the aggregate; an empty string from the projection is
-            // returned as is.
-            if (projectionValue != null)
-                return projectionValue;
-        }
-
-        var mapAggregate = await mapRepository.LoadAsync(mapId, branchId, long.MaxValue, ct);
-        // Returns an empty string when the aggregate is missing or its tree type does not qualify.
-        if (!ShouldReadTreeTypePropertyFromMap(mapAggregate?.TreeType))
-            return string.Empty;
-
-        // The aggregate path is narrower than the projection query: it requires an org-structure
-        // property and returns its EntityName.
-        return mapAggregate?.Nodes
-            .FirstOrDefault(x => x.NodeId == nodeId)?.Properties?
-            .FirstOrDefault(p => p.AttributeAlias == "Тип процесса" && p.PropertyType == PropertyType.OrgStructure)?
-            .EntityName ?? string.Empty;
-    }
+        CancellationToken ct) =>
+        await GetNodeTypeFromProjectionOrAggregateAsync(nodeId, mapId, branchId, ct, skipProjection) ?? string.Empty;
 
     private async Task<string?> GetNodeLabelAsync(
         Guid mapId,
         Guid nodeId,
         Guid branchId,
         bool skipProjection,
-        CancellationToken ct)
-    {
-        if (!skipProjection)
-        {
-            var projectionValue = await dbContext.AnalyticEffectivePropertyValues.AsNoTracking()
-                .Where(p => p.MapId == mapId &&
-                           p.ElementId == nodeId &&
-                           p.BranchId == branchId &&
-                           p.ElementType == PropertyElementType.Node &&
-                           p.AttributeAlias == "Текст объекта")
-                .Select(p => p.Value ?? p.EntityName)
-                .FirstOrDefaultAsync(ct);
-
-            // Null falls through to the aggregate; any other value, including empty, is returned.
-            if (projectionValue != null)
-                return projectionValue;
-        }
-
-        var mapAggregate = await mapRepository.LoadAsync(mapId, branchId, long.MaxValue, ct);
-
-        return mapAggregate?.Nodes
-            .FirstOrDefault(x => x.NodeId == nodeId)?.Properties?
-            .FirstOrDefault(p => p.AttributeAlias == "Текст объекта")?
-            .Value;
-    }
+        CancellationToken ct) =>
+        await ResolveNodeLabelAsync(mapId, branchId, nodeId, skipProjection, ct);
 
     private async Task<Dictionary<Guid, List<PropertyWithInheritanceDto>>> ApplyObjectSourceBatchAsync(
         Guid mapId,

@@ -80,4 +80,19 @@ public class ExceptionMiddlewareTests
         // Without a client cancellation the same exception is answered with 500.
         Assert.Equal(500, (await Throw(new OperationCanceledException())).Item1.Response.StatusCode);
     }
+
+    public static TheoryData<Exception?, int> ProgramCases => new()
+    {
+        { new AccessDeniedException(), 403 },
+        { new RegulationTemplateNotFoundException(Guid.Empty), 404 },
+        { new VariantCreationNotAllowedException(), 409 },
+        { new AgreementRequiredException(), 409 },
+        { new UserInactiveException("bob", "1"), 500 },
+        { new NotFoundException("gone"), 500 },
+        { null, 500 },
+    };
+
+    [Theory, MemberData(nameof(ProgramCases))]
+    public void TheUnhandledExceptionPageGivesOnlyTheListedBusinessExceptionsTheirStatus(Exception? exception, int status) =>
+        Assert.Equal(status, Program.ExceptionToHttpStatus(exception));
 }

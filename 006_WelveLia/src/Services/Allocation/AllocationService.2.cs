@@ -37,7 +37,7 @@ namespace WelveLia.Services.Allocation
                 return pathsToSearch;
             }
 
-            var context = OhsEmployeeQueryContext.From(orgStructure);
+            var context = OhsEmployeeQueryContext.From(orgStructure, null);
 
             // Without a self-reference no descendants query is built, so each key keeps only its
             // own path.
@@ -122,7 +122,7 @@ namespace WelveLia.Services.Allocation
                 return;
             }
 
-            var context = OhsEmployeeQueryContext.From(orgStructure);
+            var context = OhsEmployeeQueryContext.From(orgStructure, null);
 
             // Each part carries its key's index. The same enumeration order is used again when
             // looking for missing keys.
@@ -149,14 +149,14 @@ namespace WelveLia.Services.Allocation
             // Negative values are always rejected; the upper bound of 100 applies only to percent
             // of load. For example, 150 passes as a manual value but fails as a percent.
             var hasInvalidBind = actions.OfType<AllocationBindMapDto>().Any(p => p.Value < 0
-                || inputFormat == AllocationInputFormat.PercentOfLoad && p.Value > 100);
+                || inputFormat == AllocationInputFormat.LoadPercent && p.Value > 100);
 
             var hasInvalidUpdate = actions.OfType<AllocationUpdateFteDto>().Any(p => p.Value < 0
-                || inputFormat == AllocationInputFormat.PercentOfLoad && p.Value > 100);
+                || inputFormat == AllocationInputFormat.LoadPercent && p.Value > 100);
 
             if (hasInvalidBind || hasInvalidUpdate)
             {
-                var key = inputFormat == AllocationInputFormat.PercentOfLoad
+                var key = inputFormat == AllocationInputFormat.LoadPercent
                     ? "Allocation_InvalidLoadPercentValue"
                     : "Allocation_InvalidManualValue";
 
@@ -186,7 +186,7 @@ namespace WelveLia.Services.Allocation
                 return [];
             }
 
-            var context = OhsEmployeeQueryContext.From(orgStructure);
+            var context = OhsEmployeeQueryContext.From(orgStructure, null);
 
             // The parents are materialised once, so the index used in the SQL matches the position
             // read back below.
@@ -232,7 +232,7 @@ namespace WelveLia.Services.Allocation
 
             // Single throws if there is no employee data set, or more than one, with this display
             // order.
-            var employeeDataSet = orgStructure.DataSets.Single(p => p.DisplayOrder == (int)ProcessPropertyDisplayItemType.EmployeeTab);
+            var employeeDataSet = orgStructure.DataSets.Single(p => p.DisplayOrder == 3);
 
             // An unknown field id is a validation error. With no field id, the field stays null
             // and each employee counts as 1.
@@ -285,7 +285,7 @@ namespace WelveLia.Services.Allocation
         private async Task<IReadOnlyCollection<string>> GetRootOrgStructureIds(OrganizationalStructure orgStructure,
             CancellationToken cancellationToken)
         {
-            var context = OhsEmployeeQueryContext.From(orgStructure);
+            var context = OhsEmployeeQueryContext.From(orgStructure, null);
             var sql = context.BuildRootOrgUnitIdsQuery();
             
             var rows = await tkg.Database

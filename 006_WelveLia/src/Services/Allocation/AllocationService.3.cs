@@ -78,7 +78,7 @@ public partial class AllocationService : IAllocationService, IScopedService
 
         IReadOnlyCollection<Guid> readableIds = await tkk.FilterReadableResources<Guid>(
             user,
-            AccessRuleResourceType.ProcessMap,
+            AccessRuleResourceType.Map,
             distinctIds,
             false,
             cancellationToken);
@@ -100,8 +100,8 @@ public partial class AllocationService : IAllocationService, IScopedService
         {
             return new AllocationSummaryDto(
                 key,
-                Allocated: null,
-                Available: available.Fte,
+                AllocatedFte: null,
+                AvailableFte: available.Fte,
                 LoadPercent: null,
                 NumberOfAllocations: null,
                 IsAccessDenied: true);
@@ -109,8 +109,8 @@ public partial class AllocationService : IAllocationService, IScopedService
 
         return new AllocationSummaryDto(
                 key,
-                Allocated: allocated.Fte,
-                Available: available.Fte,
+                AllocatedFte: allocated.Fte,
+                AvailableFte: available.Fte,
                 LoadPercent: CalculateFteLoadPercent(allocated.Fte, available.Fte),
                 NumberOfAllocations: allocated.NumberOfAllocations,
                 IsAccessDenied: false);
@@ -134,8 +134,8 @@ public partial class AllocationService : IAllocationService, IScopedService
     {
         decimal actualFte = inputFormat switch
         {
-            AllocationInputFormat.FTE => value,
-            AllocationInputFormat.FTELoad => CalculateFteByFteLoadPercent(value, availableFtes.First(p => p.Key == key).Fte),
+            AllocationInputFormat.Fte => value,
+            AllocationInputFormat.LoadPercent => CalculateFteByFteLoadPercent(value, availableFtes.First(p => p.Key == key).Fte),
             _ => throw new ArgumentOutOfRangeException(nameof(inputFormat))
         };
 

@@ -63,7 +63,7 @@ public partial class AllocationService : IAllocationService, IScopedService
         // dropped here rather than in the query.
         var availableMapIds = await accessEvaluationService.FilterReadableResources<Guid>(
             user,
-            AccessRuleResourceType.BusinessMap,
+            AccessRuleResourceType.Map,
             [.. hierarchies.Select(p => p.MapId.ToString())],
             false,
             cancellationToken);
@@ -109,14 +109,13 @@ public partial class AllocationService : IAllocationService, IScopedService
             // The match compares key sequences in order. An entry whose unit gets no name comes
             // back with an empty value and a null label instead of failing.
             var orgUnit = orgUnitsWithNames.FirstOrDefault(o =>
-                o.Keys.Select(x => x.Key).SequenceEqual(k.OrgUnitPath.SplitIntoOrgStructureKeys().Select(x => x.Item1)));
+                o.SelectedEntity!.Select(x => x.Key).SequenceEqual(k.OrgUnitPath.SplitIntoOrgStructureKeys().Select(x => x.Item1)));
 
             return new CascadeAllocationEntryDto(
-                p.MapId, p.Title, k.Id,
-                $"{k.Id}", orgUnit?.Value ?? string.Empty,
-                orgUnit?.Label, k.OrgUnitPath.ToAccessRuleUserRuleValue(),
-                availableFtes.FirstOrDefault(o => o.OrganizationalStructure == k.OrgUnitPath)?.AvailableFte ?? 0,
-                k.FteValue);
+                k.Id, orgUnit ?? new OrgStructurePropertyDto(string.Empty, null, null),
+                k.FteValue,
+                CalculateFteLoadPercent(k.FteValue, availableFtes.FirstOrDefault(o => o.Key == OrgStructureHierarchyKeyDto.FromLTree(k.OrgUnitPath))?.Fte ?? 0),
+                p.MapId, p.Title);
         })));
     }
 }

@@ -49,7 +49,7 @@ public partial class AllocationService : IAllocationService, IScopedService
         var availableFtes = await CalculateAvailableFtes(
             orgStructure, pathByKey.Select(p => p.Key).ToArray(), allocationSettings, cancellationToken);
         // ToDictionary throws if CalculateAvailableFtes returns the same path twice.
-        var fteByPath = availableFtes.ToDictionary(x => x.Path, x => x.Fte);
+        var fteByPath = availableFtes.ToDictionary(x => KeyPath(orgStructure, x.Key), x => x.Fte);
 
         // The four checks run independently, so one unit can show up in several issues of
         // different types.
@@ -68,8 +68,8 @@ public partial class AllocationService : IAllocationService, IScopedService
         // unreadable map, even when other entries on it are readable.
         var hiddenOrgUnitPaths = mediumEntries.Where(item => !readableMapIds.Contains(item.MapId)).Select(entry => entry.OrgUnitPath.ToString()).Distinct().ToArray();
 
-        // An issue is dropped whole if any of its criterion leaves is hidden.
-        var visibleIssues = issues.Where(issue => !issue.CriterionLeaves.Any(p => hiddenOrgUnitPaths.Contains(p.ToString()))).ToArray();
+        // An issue is dropped whole if its unit is hidden.
+        var visibleIssues = issues.Where(issue => !hiddenOrgUnitPaths.Contains(issue.OrgUnitPath.ToString())).ToArray();
 
         if (visibleIssues.IsEmpty())
             return [];
@@ -78,10 +78,10 @@ public partial class AllocationService : IAllocationService, IScopedService
         // Only the level keys are sent. Value and Values stay empty because only the refreshed
         // level names are needed.
         var orgUnitsWithNames = await _orgStructurePropertyService.RefreshOrgStructNamesForValuesAsync(orgUnitPathsForDisplay.Select(path => new OrgStructurePropertyDto(
-            Value: string.Empty,
-            Values: [],
-            Levels: path.SplitIntoOrgStructureKeys().Select(k => new KeyValuePair<Guid, string>(k.Id, k.Name)).ToList(),
-            LenValuesMismatchException: null
+            MainValue: string.Empty,
+            AdditionalValue: [],
+            SelectedEntity: path.SplitIntoOrgStructureKeys().Select(k => new KeyValuePair<Guid, string>(k.Key, k.Value)).ToList(),
+            SelectedBusinessRoleId: null
         )).ToList(), cancellationToken);
         // Units are matched by their sequence of level ids. With no match the value is null, so
         // OrgStructure in the result can be null.
@@ -89,25 +89,15 @@ public partial class AllocationService : IAllocationService, IScopedService
             .Select(path => new
             {
                 Path = path,
-                OrgStructureProperty = orgUnitsWithNames.FirstOrDefault(o => o.Levels.Select(l => l.Key)
-                    .SequenceEqual(path.SplitIntoOrgStructureKeys().Select(k => k.Id)))
+                OrgStructureProperty = orgUnitsWithNames.FirstOrDefault(o => o.SelectedEntity!.Select(l => l.Key)
+                    .SequenceEqual(path.SplitIntoOrgStructureKeys().Select(k => k.Key)))
             })
             .ToDictionary(k => k.Path, v => v.OrgStructureProperty);
 
         var result = new List<AllocationIssueDto>();
-        // Within a visible issue, allocations on unreadable maps are still left out.
         result.AddRange(visibleIssues.Select(issue => new AllocationIssueDto(
-            OrgStructure: orgUnitDtoByPath.GetValueOrDefault(issue.OrgUnitPath),
-            Allocations: issue.Allocations.Where(a => readableMapIds.Contains(a.MapId))
-                .Select(a => new AllocationEntryDto(
-                    MapId: a.MapId,
-                    MapName: a.MapName,
-                    Value: a.CriterionValues,
-                    MapLevel: a.Level,
-                    Fte: a.Fte
-                )).ToArray(),
-            Type: issue.Type,
-            Fte: issue.RequiredFte)));
+            issue.IssueType, issue.IssueCode, orgUnitDtoByPath.GetValueOrDefault(issue.OrgUnitPath)!,
+            issue.Entry == null ? null : new AllocatedMapItemDto(issue.Entry.MapId, issue.Entry.MapTitle, issue.Entry.ProcessLevel))));
 
         return result;
     }

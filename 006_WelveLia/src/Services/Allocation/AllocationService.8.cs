@@ -80,9 +80,9 @@ namespace WelveLia.Services.Allocation
                 // names for them.
                 var orgUnitByPath = orgUnitPaths
                     .Select(p => new OrgStructurePropertyDto(
-                        Guid: string.Empty,
-                        Properties: Array.Empty<string>(),
-                        ValueDepth: p.SplitIntoOrgStructureKeys().Select(k => new KeyValuePair<Guid, string>(k.Id, k.Name)).ToList(),
+                        MainValue: string.Empty,
+                        AdditionalValue: Array.Empty<string>(),
+                        SelectedEntity: p.SplitIntoOrgStructureKeys().Select(k => new KeyValuePair<Guid, string>(k.Key, k.Value)).ToList(),
                         null))
                     .ToArray();
 
@@ -95,9 +95,9 @@ namespace WelveLia.Services.Allocation
                     .Select(path => new
                     {
                         Path = path,
-                        OrgStructureProperty = orgUnitsWithNames.FirstOrDefault(o => o.ValueDepth
+                        OrgStructureProperty = orgUnitsWithNames.FirstOrDefault(o => o.SelectedEntity!
                             .Select(v => v.Key)
-                            .SequenceEqual(path.SplitIntoOrgStructureKeys().Select(k => k.Id)))
+                            .SequenceEqual(path.SplitIntoOrgStructureKeys().Select(k => k.Key)))
                     })
                     .Where(p => p.OrgStructureProperty != null)
                     .ToDictionary(
@@ -111,13 +111,7 @@ namespace WelveLia.Services.Allocation
                 resultRows.AddRange(
                     accessibleRows
                         .Where(row => orgUnitDtoByPath.ContainsKey(row.OrgUnitPath))
-                        .Select(row => new AllocationSearchRowDto(
-                            new List<OrgStructurePropertyDto> { orgUnitsWithNames.Single(ogs => ogs.Equals(orgUnitDtoByPath[row.OrgUnitPath])) },
-                            row.Map.Id,
-                            row.Map.Title,
-                            row.Map.Level,
-                            false,
-                            Id: row.Id)));
+                        .Select(row => new AllocationSearchRowDto(row.Id, row.Map, orgUnitDtoByPath[row.OrgUnitPath])));
 
                 return new AllocationSearchResultDto(
                     result,

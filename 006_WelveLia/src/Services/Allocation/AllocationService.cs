@@ -13,6 +13,7 @@ using WelveLia.ViewModels.Allocation;
 using WelveLia.Common.Interfaces;
 using WelveLia.Domain.ProcessModeling.Entities.OHS;
 using WelveLia.Domain.ProcessModeling.Entities.DataSets;
+using WelveLia.Domain.ProcessModeling.Entities.Allocation;
 
 
 namespace WelveLia.Services.Allocation;
@@ -26,6 +27,20 @@ public partial class AllocationService : IAllocationService, IScopedService
     private readonly IOrgStructureService _orgStructureService;
     private readonly IAccessEvaluationService _accessEvaluationService;
     private readonly IAllocationSettingsService _allocationSettingsService;
+    private PSDatabaseContext tkg => _db;
+    private IStringLocalizer<SharedResource> tkh => _localizer;
+    private IAccessEvaluationService tkk => _accessEvaluationService;
+    private PSDatabaseContext projectionDbContext => _db;
+    private IStringLocalizer<SharedResource> localizer => _localizer;
+    private IOrgStructureService organizationalStructureQueryService => _orgStructureService;
+    private IOrgStructureService _orgStructureRead => _orgStructureService;
+    private IAllocationSettingsService settingsService => _allocationSettingsService;
+    private IAllocationSettingsService _settingsService => _allocationSettingsService;
+    private IAllocationSettingsService _allocationSettingService => _allocationSettingsService;
+    private IAccessEvaluationService accessEvaluationService => _accessEvaluationService;
+    private IDataSetQueryFacade orgStructurePropertyService => _dataSetQueryFacade;
+    private IDataSetQueryFacade _orgStructurePropertyService => _dataSetQueryFacade;
+    private IDataSetQueryFacade _orgStructDropdownEntryCommunicationService => _dataSetQueryFacade;
 
     public AllocationService(PSDatabaseContext db,
         IStringLocalizer<SharedResource> localizer,
@@ -43,28 +58,15 @@ public partial class AllocationService : IAllocationService, IScopedService
     }
 
 
-    public Task<IdTitleDto<Guid>[]> GetVacantFields(CancellationToken cancellationToken = default)
+    public async Task<IdTitleDto<Guid>[]> GetVacantFields(CancellationToken cancellationToken = default)
     {
-        return GenerateFteFieldsQuery(_db)
-            .Select(p => new IdTitleDto<Guid>(p.Id, p.Alias))
-            .ToArrayAsync(cancellationToken);
+        var orgStructure = await _orgStructureService.GetOrgStructureWithParentAndChildAndFieldsAsync(cancellationToken);
+        return orgStructure == null ? [] : [.. orgStructure.DataSets.Single(p => p.DisplayOrder == 3).Fields.Select(p => new IdTitleDto<Guid>(p.Id, p.Alias))];
     }
 
-    public async Task<IReadOnlyCollection<CascadeAllocationEntryDto>> GetCascadeEntriesByMapId(Guid mapId,
+    public Task<IReadOnlyCollection<CascadeAllocationEntryDto>> GetCascadeEntriesByMapId(Guid mapId,
         UserDto user, CancellationToken cancellationToken = default)
-    {
-        var entries = await GenerateCascadeQueryByProcessMapId(_db, mapId)
-            .ToArrayAsync(cancellationToken);
-
-        var readableFteFields = await GetReadableFteFields(user, cancellationToken);
-
-        // Entries without a field name are always kept. Others are kept only when the user can
-        // read a field with the same name.
-        return entries
-            .Where(p => p.Field?.Name == null
-                        || readableFteFields.Any(f => f.Name == p.Field.Name))
-            .ToArray();
-    }
+        => GetCascadeAllocationEntriesFillableByUser(mapId, user, cancellationToken);
 
     public async Task<IReadOnlyCollection<AllocatedMapHierarchyInfoDto>> GetHierarchyAllocationsByOrgStructKey(
         OrgStructureHierarchyKeyDto orgStructKey, Guid[] processMapIds,
@@ -79,24 +81,59 @@ public partial class AllocationService : IAllocationService, IScopedService
 
         var settings = await _allocationSettingsService.GetSettingsOrDefault(cancellationToken);
 
-        var allocatedFtes =
-            await CalculateAllocatedFtes(orgStructure, [orgStructKey], settings, processMapIds, user, cancellationToken);
+        var path = KeyPath(orgStructure, orgStructKey);
+        var entries = await ApplyAllocationEntryFilter(settings.MinProcessLevelNumber, processMapIds)
+            .Where(p => p.OrgUnitPath == path)
+            .Select(p => new { p.Id, p.FteValue, Map = new AllocatedMapItemDto(p.Map!.Id, p.Map.Title!, p.Map.Level, null, null) })
+            .ToArrayAsync(cancellationToken);
+        var readable = await FilterReadableMapIds(user, entries.Select(p => p.Map.Id), cancellationToken);
+        var available = (await CalculateAvailableFtes(orgStructure, [orgStructKey], settings, cancellationToken)).First().Fte;
 
-        // Sorted by unit, then field name, so repeated calls return the same order.
-        return allocatedFtes.OrderBy(p => p.OrgStructureId).ThenBy(p => p.FieldName).Select(p =>
-                new AllocatedMapHierarchyInfoDto(p.ProcessMapId, p.ProcessMapOwnerId, p.FieldValue))
-            .ToArray();
+        return await EnrichWithProcessNumber([.. entries.Select(p => readable.Contains(p.Map.Id)
+            ? new AllocatedMapHierarchyInfoDto(p.Map, p.FteValue, CalculateFteLoadPercent(p.FteValue, available), p.Id)
+            : new AllocatedMapHierarchyInfoDto(p.Map, null, null, p.Id, true))], cancellationToken);
     }
 
     public async Task ApplyAllocationActions(IReadOnlyCollection<AllocationActionDto> actions,
         UserDto user, CancellationToken cancellationToken = default)
     {
-        // Maps for the same target key are sent in one update call.
-        var groupedActions = actions.GroupBy(p => p.TargetKey);
-        foreach (var group in groupedActions)
+        var settings = await _allocationSettingsService.GetSettingsOrDefault(cancellationToken);
+        EnsureValidManualValue(_localizer, actions, settings.InputFormat);
+        var orgStructure = await _orgStructureService.GetOrgStructureWithParentAndChildAndFieldsAsync(cancellationToken)
+                           ?? throw new BusinessValidationException(_localizer["Allocation_OrgStructureNotFound"].Value);
+        var binds = actions.OfType<AllocationBindMapDto>().ToArray();
+        var updates = actions.OfType<AllocationUpdateFteDto>().ToArray();
+        Guid[] ids = [.. actions.OfType<AllocationUnbindMapDto>().Select(p => p.AllocationEntryId), .. updates.Select(p => p.AllocationEntryId)];
+        var entries = await _db.AllocationEntries.Where(p => ids.Contains(p.Id)).ToDictionaryAsync(p => p.Id, cancellationToken);
+        if (ids.Any(p => !entries.ContainsKey(p)))
         {
-            await UpdateMapAllocations(group.Key, group.Select(p => p.MapId).ToArray(), user, cancellationToken);
+            throw new NotFoundException(_localizer["Allocation_EntryNotFound"].Value);
         }
+
+        await EnsureOrgStructureKeysExist(orgStructure, [.. binds.Select(p => p.OrgStructureKey)], cancellationToken);
+        OrgStructureHierarchyKeyDto[] keys = [.. binds.Select(p => p.OrgStructureKey)
+            .Concat(updates.Select(p => OrgStructureHierarchyKeyDto.FromLTree(entries[p.AllocationEntryId].OrgUnitPath))).Distinct()];
+        var availableFtes = await CalculateAvailableFtes(orgStructure, keys, settings, cancellationToken);
+
+        foreach (var action in actions)
+        {
+            switch (action)
+            {
+                case AllocationBindMapDto bind:
+                    _db.AllocationEntries.Add(new AllocationEntry { MapId = bind.MapId, OrgUnitPath = KeyPath(orgStructure, bind.OrgStructureKey),
+                        FteValue = ConvertFteByInputFormat(bind.Value, settings.InputFormat, bind.OrgStructureKey, availableFtes) });
+                    break;
+                case AllocationUnbindMapDto unbind:
+                    _db.AllocationEntries.Remove(entries[unbind.AllocationEntryId]);
+                    break;
+                case AllocationUpdateFteDto update:
+                    var entry = entries[update.AllocationEntryId];
+                    entry.FteValue = ConvertFteByInputFormat(update.Value, settings.InputFormat, OrgStructureHierarchyKeyDto.FromLTree(entry.OrgUnitPath), availableFtes);
+                    break;
+            }
+        }
+
+        await _db.SaveChangesAsync(cancellationToken);
     }
     
     public async Task<IReadOnlyCollection<Guid>> GetForbiddenMapIds(
@@ -110,11 +147,13 @@ public partial class AllocationService : IAllocationService, IScopedService
 
         await EnsureOrgStructureKeysExist(orgStructure, new[] { targetKey }, cancellationToken);
 
-        var settings = await _allocationSettingsService.GetSettingsOrDefault(cancellationToken);
+        var path = KeyPath(orgStructure, targetKey);
+        var current = await _db.AllocationEntries.Where(p => p.OrgUnitPath == path).Select(p => new { p.Id, p.MapId }).ToArrayAsync(cancellationToken);
+        var unbindIds = unbindActions.Select(p => p.AllocationEntryId).ToHashSet();
 
-        var forbiddenIdsByKey = await ComputeForbiddenMapIds(new[] { targetKey }, bindActions, unbindActions, orgStructure, settings, cancellationToken);
-        // The indexer cannot miss, because the dictionary is built from the same single key.
-        return forbiddenIdsByKey[targetKey];
+        // Every map that stays bound, or becomes bound after the pending actions, is forbidden for this target.
+        return [.. current.Where(p => !unbindIds.Contains(p.Id)).Select(p => p.MapId)
+            .Concat(bindActions.Where(p => p.OrgStructureKey == targetKey).Select(p => p.MapId)).Distinct()];
     }
 
     public async Task<IReadOnlyCollection<AllocationSummaryDto>> GetRootSummary(Guid[] processMapIds, UserDto user,
@@ -241,90 +280,22 @@ public partial class AllocationService : IAllocationService, IScopedService
         return result;
     }
 
-    public async Task<AllocationSearchResultDto> SearchByMapTitle(string title, UserDto user,
+    public Task<AllocationSearchResultDto> SearchByMapTitle(string title, UserDto user,
         CancellationToken cancellationToken = default)
+        => SearchByProcessLevelAsync(title, user, cancellationToken);
+
+    private static LTree KeyPath(OrganizationalStructure orgStructure, OrgStructureHierarchyKeyDto key)
+        => key.BuildPath(orgStructure.DataSets.Single(p => p.DisplayOrder == 1).Id,
+            orgStructure.DataSets.Single(p => p.DisplayOrder == 2).Id, orgStructure.DataSets.Single(p => p.DisplayOrder == 3).Id);
+
+    private IQueryable<AllocationEntry> ApplyAllocationEntryFilter(int minProcessLevelNumber, Guid[]? processMapIds)
+        => _db.AllocationEntries.AsNoTracking()
+            .Where(p => p.Map!.Level >= minProcessLevelNumber && (processMapIds == null || processMapIds.Contains(p.MapId)));
+
+    private static class AllocationFilterExpressionsUtilsInternal
     {
-        title = title.Trim();
-
-        SearchOwnerDto[] ownerMatches = [];
-
-        return new AllocationSearchResultDto(ownerMatches, null);
-    }
-    
-    private async Task<Dictionary<OrgStructureHierarchyKeyDto, HashSet<Guid>>> ComputeForbiddenMapIds(
-        IReadOnlyCollection<OrgStructureHierarchyKeyDto> targetKeys,
-        IReadOnlyCollection<AllocationBindMapDto> bindActions,
-        IReadOnlyCollection<AllocationUnbindMapDto> unbindActions,
-        OrganizationalStructure orgStructure,
-        AllocationSettingsDto settings,
-        CancellationToken cancellationToken)
-    {
-        // The baseline passes neither map ids nor a user. It therefore sees every binding of the
-        // keys, whoever owns the map.
-        var baseline = await CalculateAllocatedFtes(orgStructure, targetKeys, settings, null, null, cancellationToken);
-
-        var result = targetKeys.ToDictionary(p => p, _ => new HashSet<Guid>());
-        
-        foreach (var target in targetKeys)
-        {
-            var current = baseline.Where(p => p.Key == target).Select(p => p.ProcessMapId).ToHashSet();
-
-            var bindByKey = bindActions
-                .Where(p => p.TargetKey == target)
-                .Select(p => p.MapId)
-                .ToHashSet();
-
-            var unbindByKey = unbindActions
-                .Where(p => p.SourceKey == target)
-                .Select(p => p.MapId)
-                .ToHashSet();
-            
-            var effective = new HashSet<Guid>(current);
-            // Unbinds are applied before binds, so a map that appears in both lists ends up bound.
-            foreach (var mapId in unbindByKey)
-            {
-                effective.Remove(mapId);
-            }
-            
-            foreach (var mapId in bindByKey)
-            {
-                effective.Add(mapId);
-            }
-            
-            // The forbidden set starts as the effective set. Every map that stays bound, or
-            // becomes bound after the pending actions, is reported as forbidden for this target.
-            var forbiddenIds = effective.ToHashSet();
-
-            // The available values are computed for all keys, but only the current target's entry
-            // is read below.
-            var availableItems = await CalculateAvailableFtes(orgStructure, targetKeys, settings, cancellationToken);
-
-            var fieldValueByField = availableItems.First(p => p.Key == target).FieldValue;
-
-            // This loop only compares against the other keys in targetKeys. GetForbiddenMapIds
-            // passes a single key, so there the loop never runs and the result is just the
-            // effective set.
-            foreach (var sourceKey in targetKeys.Where(p => p != target))
-            {
-                // A target with no available field value never inherits forbidden maps from its
-                // parent or child keys.
-                if (fieldValueByField != null
-                    && (IsEnabledForbidden(target, sourceKey, AllocationSettingKey.AllocationForbiddenBindByChild, settings)
-                        || IsEnabledForbidden(sourceKey, target, AllocationSettingKey.AllocationForbiddenBindByParent, settings))
-                    )
-                {
-                    var sourceItems = baseline.Where(p => p.Key == sourceKey);
-                    foreach (var mapItem in GetForbiddenMapIdsByAlertLevel(sourceItems, fieldValueByField.Value, settings))
-                    {
-                        forbiddenIds.Add(mapItem);
-                    }
-                }
-            }
-            
-            result[target] = forbiddenIds;
-        }
-
-        return result;
+        public static Func<InternalAllocationValidationEntryWithOrgUnitPath, bool> HideEntries(AllocationSettingsDto settings)
+            => p => p.ProcessLevel >= settings.MinProcessLevelNumber;
     }
 
     private async Task<IReadOnlyCollection<OrgStructureAllocatedFteByKey>> CalculateAllocatedFtes(
@@ -332,153 +303,28 @@ public partial class AllocationService : IAllocationService, IScopedService
         AllocationSettingsDto settings,
         Guid[]? processMapIds, UserDto? user, CancellationToken cancellationToken)
     {
-        // Materialised once so the repeated enumeration below sees the same keys in the same
-        // order.
-        keys = keys.ToArray();
-        String[] orgStructureIds = [..keys.Select(p => p.OrgStructureId)];
+        AllocationKeyWithPath[] keysWithPath = [.. keys.Select(p => new AllocationKeyWithPath(p, KeyPath(orgStructure, p)))];
+        var pathsByKey = await BuildWithChildOrgStructIds(orgStructure, keysWithPath, cancellationToken);
+        var entries = await ApplyAllocationEntryFilter(settings.MinProcessLevelNumber, processMapIds)
+            .Select(p => new { p.OrgUnitPath, p.MapId, p.FteValue }).ToArrayAsync(cancellationToken);
+        // An entry counts for a key when it sits on one of the key's units or below it.
+        entries = [.. entries.Where(e => pathsByKey.Values.Any(s => s.Any(p => IsOnOrBelow(e.OrgUnitPath, p))))];
+        var readable = user == null ? null : await FilterReadableMapIds(user, entries.Select(p => p.MapId), cancellationToken);
 
-        var vacantFields = await GetVacantFields(cancellationToken);
-        var fieldStats = new Dictionary<Guid, (string? state, int used, int targetAlert, int vacantAlert)>();
-
-        // With no vacant fields there is nothing to count, and fieldStats stays empty.
-        if (vacantFields.Length > 0)
+        return [.. keysWithPath.Select(k =>
         {
-            var stats = await _db.Set<OrgStructureFteField>().AsNoTracking()
-                .Where(p => orgStructureIds.Contains(p.OrgStructureId))
-                .Where(p => vacantFields.Select(f => f.Id).Contains(p.FieldId))
-                .Select(p => new
-                {
-                    p.Id,
-                    p.State,
-                    p.OrgStructure.Quantity,
-                    p.OrgStructure.TargetAlertLevel,
-                    p.OrgStructure.VacantAlertLevel
-                }).ToArrayAsync(cancellationToken);
-
-            var ids = stats.Select(p => p.Id).ToArray();
-
-            // Distinct on the field and map pair, so a map bound several times through the same
-            // field is counted once.
-            var used = (await _db.Set<OrgStructureProcessMapField>().AsNoTracking()
-                .Where(p => ids.Contains(p.SelectedOrgStructureFteFieldId))
-                .Where(p => processMapIds == null || processMapIds.Contains(p.OrgStructure.ProcessMapId))
-                .Select(p => new { p.SelectedOrgStructureFteFieldId, p.OrgStructure.ProcessMapId })
-                .Distinct()
-                .ToArrayAsync(cancellationToken)).GroupBy(p => p.SelectedOrgStructureFteFieldId)
-                .ToDictionary(k => k.Key, v => v.Count());
-
-            // Stores Quantity minus the number of distinct maps bound to this field. For example,
-            // a quantity of 5 with 2 bound maps gives 3. The value goes below zero when more maps
-            // are bound than the quantity allows.
-            fieldStats = stats.ToDictionary(p => p.Id,
-                p => (p.State, p.Quantity - (used.TryGetValue(p.Id, out var u) ? u : 0), p.TargetAlertLevel,
-                    p.VacantAlertLevel));
-        }
-
-        var mapIdQuery = _db.OrgStructureProcessMapFields.AsNoTracking()
-            .Where(p => orgStructureIds.Contains(p.OrgStructureId));
-
-        // An explicit map id filter takes precedence over the ownership filter. Owner filtering
-        // applies only to a non-admin user when no ids are given. A null user or an admin sees all
-        // bindings.
-        if (processMapIds != null)
-        {
-            mapIdQuery = mapIdQuery.Where(p => processMapIds.Contains(p.OrgStructure.ProcessMapId));
-        }
-        else if (user != null && ! user.IsAdmin && ! user.IsSuperAdmin)
-        {
-            mapIdQuery = mapIdQuery.Where(p => p.OrgStructure.ProcessMap.OwnerId == user.UserId);
-        }
-
-        var items = await mapIdQuery.Select(p => new
-        {
-            p.OrgStructureId,
-            p.SelectedOrgStructureFteFieldId,
-            ProcessMapId = p.OrgStructure.ProcessMapId,
-            OwnerId = p.OrgStructure.ProcessMap.OwnerId,
-            FieldName = p.SelectedOrgStructureFteField.Field.Name,
-            FieldAlias = p.SelectedOrgStructureFteField.Field.Alias,
-            FieldValue = p.SelectedOrgStructureFteField.FieldValue,
-            FieldValueType = p.SelectedOrgStructureFteField.FieldValueType,
-            FieldValueRangeStart = p.SelectedOrgStructureFteField.FieldValueRangeStart,
-            FieldValueRangeEnd = p.SelectedOrgStructureFteField.FieldValueRangeEnd
-        }).ToArrayAsync(cancellationToken);
-
-        return keys.Select(key =>
-        {
-            // A key with neither name nor alias yields no fields. A key with a name yields exactly
-            // the field it carries. A key with only an alias yields one entry per vacant field,
-            // taken from this unit's bindings or left without a value.
-            IEnumerable<(string? Name, string? Alias, string FieldValue, FteFieldValueType FieldValueType,
-                decimal? FieldValueRangeStart, decimal? FieldValueRangeEnd)> rawFields =
-                key.FieldName == null && key.FieldAlias == null
-                    ? Enumerable.Empty<(string? Name, string? Alias, string FieldValue, FteFieldValueType FieldValueType,
-                        decimal? FieldValueRangeStart, decimal? FieldValueRangeEnd)>()
-                    : key.FieldName != null
-                        ? new[]
-                        {
-                            (
-                                Name: key.FieldName, Alias: key.FieldAlias, FieldValue: key.FieldValue!,
-                                FieldValueType: key.FieldValueType ?? FteFieldValueType.Value, key.FieldValueRangeStart,
-                                key.FieldValueRangeEnd
-                            )
-                        }
-                        : vacantFields.Select(field =>
-                        {
-                            // Only the first binding of this unit with a matching field name is
-                            // used, even if several maps bind that field.
-                            var item = items.FirstOrDefault(p => p.OrgStructureId == key.OrgStructureId
-                                                                 && p.FieldName == field.Name);
-                            return item == null
-                                ? (field.Name, field.Alias, FieldValue: (string?)null, FieldValueType: FteFieldValueType.Value, FieldValueRangeStart: (decimal?)null, FieldValueRangeEnd: (decimal?)null)
-                                : (item.FieldName, item.FieldAlias, item.FieldValue, item.FieldValueType,
-                                    item.FieldValueRangeStart, item.FieldValueRangeEnd);
-                        });
-
-            var normalizedFields = NormalizeFields(rawFields, vacantFields);
-            IReadOnlyCollection<OrgStructureAllocatedFteField> fields =
-                normalizedFields.Select(p =>
-                {
-                    // A field with no id, or without stats for these units, falls back to InActive
-                    // with all counts at zero. The same happens for every field when no vacant
-                    // fields exist, because the stats queries are skipped.
-                    var stat = p.Id.HasValue && fieldStats.TryGetValue(p.Id.Value, out var s)
-                        ? s
-                        : (state: "InActive", used: 0, targetAlert: 0, vacantAlert: 0);
-                    return new OrgStructureAllocatedFteField(p.Id, p.Name, p.Title, p.FieldValue, p.FieldValueType,
-                        p.FieldValueRangeStart, p.FieldValueRangeEnd, stat.state, stat.used,
-                        stat.targetAlert, stat.vacantAlert);
-                }).ToArray();
-
-            IReadOnlyCollection<AllocatedHierarchyItem> mapIds;
-
-            if (processMapIds != null)
-            {
-                mapIds = items.Where(p => p.OrgStructureId == key.OrgStructureId).Select(p =>
-                    new AllocatedHierarchyItem(p.ProcessMapId, p.OwnerId, p.SelectedOrgStructureFteFieldId,
-                        p.FieldName!)).ToArray();
-            }
-            else if (user != null && ! user.IsAdmin && ! user.IsSuperAdmin)
-            {
-                mapIds = items.Where(p => p.OrgStructureId == key.OrgStructureId).Select(p =>
-                    new AllocatedHierarchyItem(p.ProcessMapId, p.OwnerId, p.SelectedOrgStructureFteFieldId, p.FieldName!)
-                ).ToArray();
-            }
-            else
-            {
-                // Only this branch collapses bindings to one entry per map. The two branches above
-                // keep one entry per binding, so mapIds.Count can exceed the number of distinct
-                // maps there.
-                mapIds = items.Where(t => t.OrgStructureId == key.OrgStructureId).DistinctBy(t => t.ProcessMapId).Select(i => new AllocatedHierarchyItem(i.ProcessMapId, i.OwnerId, 
-                    i.SelectedOrgStructureFteFieldId, i.FieldName!))
-                    .ToArray();
-            }
-
-            // The first count is binding entries, then distinct maps, then distinct owners. A null
-            // UseForAllocation counts as enabled, because only an explicit false disables it.
-            return new OrgStructureAllocatedFteByKey(key, mapIds.Count, mapIds.DistinctBy(p => p.ProcessMapId).Count(),
-                mapIds.DistinctBy(p => p.ProcessMapOwnerId).Count(), key.UseForAllocation !=  false, mapIds.DistinctBy(p => p.ProcessMapId).Select(p => p.ProcessMapId).ToArray(), mapIds.DistinctBy(p => p.ProcessMapOwnerId).Select(p => p.ProcessMapOwnerId).ToArray(),
-                fields);
-        }).ToArray();
+            var own = entries.Where(e => pathsByKey[k.Path].Any(p => IsOnOrBelow(e.OrgUnitPath, p))).ToArray();
+            return new OrgStructureAllocatedFteByKey(k.Value, own.Sum(e => e.FteValue), own.Length,
+                readable != null && own.Any(e => !readable.Contains(e.MapId)));
+        })];
     }
+
+    private static bool IsOnOrBelow(LTree path, LTree unit)
+        => path.ToString() == unit.ToString() || path.ToString().StartsWith(unit + ".");
+
+}
+
+internal static class AllocationDbContextAliases
+{
+    extension(PSDatabaseContext db) { public DbSet<WelveLia.Domain.ProcessModeling.Entities.Map.Map> ProcessMaps => db.Maps; }
 }

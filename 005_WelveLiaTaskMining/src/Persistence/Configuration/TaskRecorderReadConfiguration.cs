@@ -38,6 +38,8 @@ public class TaskRecorderReadConfiguration : IEntityTypeConfiguration<TaskRecord
         builder.Ignore(recorder => recorder.LightRecorderLicensed);
         builder.Ignore(recorder => recorder.DarkRecorderLicensed);
         builder.Ignore(recorder => recorder.IsDarkRecorder);
+        builder.Ignore(recorder => recorder.DataModel);
+        builder.Ignore(recorder => recorder.DataModelId);
     }
 }
 

@@ -108,10 +108,9 @@ public partial class ProcessIntelligenceApiController : ControllerBase
             objectType,
             5000000,
             cancellationToken,
-            denseSlope: null,
             includeActivities: includeActivities,
             excludeActivities: excludeActivities,
-            periodMode: PeriodScopeMode.None,
+            mode: PeriodScopeMode.None,
             attributeChain: attributeChain,
             includeVariants: includeVariants,
             excludeVariants: excludeVariants,
@@ -180,14 +179,14 @@ public partial class ProcessIntelligenceApiController : ControllerBase
             lens,
             5000000,
             cancellationToken,
-            incAct: ParseActivitySet(incAct),
-            excAct: ParseActivitySet(excAct),
-            periodMode: ParsePeriodScope(periodScope),
+            includeActivities: ParseActivitySet(incAct),
+            excludeActivities: ParseActivitySet(excAct),
+            mode: ParsePeriodScope(periodScope),
             attributeChain: ParseAttributeChain(attrFilters),
-            incVar: ParseActivitySet(incVar),
-            excVar: ParseActivitySet(excVar),
-            incCase: ParseActivitySet(incCase),
-            excCase: ParseActivitySet(excCase));
+            includeVariants: ParseActivitySet(incVar),
+            excludeVariants: ParseActivitySet(excVar),
+            includeCases: ParseActivitySet(incCase),
+            excludeCases: ParseActivitySet(excCase));
 
         // The layout may be null. The lookup built from it is still used for rank, order and
         // backbone fields.
@@ -386,8 +385,8 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         // Entries with a blank attribute are skipped. If every entry is skipped, the chain is
         // empty and null is returned below.
         var filters = dto.Filters
-            .Where(f => !string.IsNullOrWhiteSpace(f.Attribute))
-            .Select(f => new EventAttributeFilter(f.Attribute!, f.Op, AttributeOperandDecoder.Decode(f.Op, f.Value)))
+            .Where(f => !string.IsNullOrWhiteSpace(f.Key))
+            .Select(f => new EventAttributeFilter(f.Key, AttributeFilterTokens.TryParseOp(f.Op, out var op) ? op : AttributeFilterOp.Equals, f.Values ?? [], AttributeFilterTokens.ParseScope(f.Scope)))
             .ToList();
         var chain = new EventAttributeFilterChain(filters, AttributeFilterTokens.ParseCombinator(dto.Combinator));
         return chain.IsEmpty ? null : chain;

@@ -13,6 +13,7 @@ using WelveLia.Services.BusinessProcesses;
 using WelveLia.Shared.Enums;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
+using WelveLia.Common.Extensions;
 
 namespace WelveLia.ApiControllers;
 
@@ -226,6 +227,35 @@ public partial class ProcessIntelligenceApiController
 		var result = scenarioService.RunPlan(traces, validation.Canonical!, caseDurationTargetHours, run.BusinessProcessId);
 		var scenarioId = projectionStore.Materialize(contextId, validation.Canonical!, result.ProjectedTraces);
 		return Ok(ProjectScenarioResponse(result, validation.Warnings, scenarioId));
+	}
+
+	/// <summary>
+	/// Исходные данные сценария: прогон (404/403), лимит пользователя (429), трассы полного span'а
+	/// вида "Case" и наименьший case-duration SLA процесса.
+	/// </summary>
+	private async Task<(DiscoveryPipelineRun run, IReadOnlyList<EventTrace> traces, double? caseDurationTargetHours, IActionResult? denied)> LoadScenarioInputsAsync(Guid contextId, IntelligenceRateLimiter rateLimiter, CancellationToken cancellationToken)
+	{
+		var run = await _aiDbContext.DiscoveryPipelineRuns.AsNoTracking().FirstOrDefaultAsync(pipelineRun => pipelineRun.Id == contextId, cancellationToken);
+		if (run is null)
+		{
+			return (null!, [], null, NotFound());
+		}
+		if (!await _accessGuard.HasAccessAsync(User, run.BusinessProcessId, AccessRole.Reader, cancellationToken))
+		{
+			return (run, [], null, Forbid());
+		}
+		if (!rateLimiter.TryAcquire(User.GetUserId()))
+		{
+			return (run, [], null, StatusCode(429, new { error = "Слишком много запросов" }));
+		}
+		var traces = await WindowTraceBuilder.BuildAsync(
+			_ocelEventStore, run.BusinessProcessId, FullSpanWindow.FromUtc, FullSpanWindow.ToUtc(), "Case", WhatIfMaxEvents, cancellationToken);
+		var caseDurationTargetHours = await _aiDbContext.BusinessProcessKpiTargets
+			.Where(target => target.BusinessProcessId == run.BusinessProcessId && target.Kind == "case-duration")
+			.Select(target => (double?)target.TargetValue)
+			.OrderBy(value => value)
+			.FirstOrDefaultAsync(cancellationToken);
+		return (run, traces, caseDurationTargetHours, null);
 	}
 
 	/// <summary>

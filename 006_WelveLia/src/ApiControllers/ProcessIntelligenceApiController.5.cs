@@ -264,17 +264,16 @@ public partial class ProcessIntelligenceApiController : ControllerBase
                 from.Value,
                 to.Value,
                 objectType,
-                maxEventsPerWindow: 5_000_000,
+                maxEvents: 5_000_000,
                 cancellationToken,
-                includedAttributeKeys: null,
-                includedActivities: includedActivities,
-                excludedActivities: excludedActivities,
-                periodScope: ParsePeriodScope(periodScope),
+                includeActivities: includedActivities,
+                excludeActivities: excludedActivities,
+                mode: ParsePeriodScope(periodScope),
                 attributeChain: attributeChain,
-                includedVariants: includedVariants,
-                excludedVariants: excludedVariants,
-                includedCases: includedCases,
-                excludedCases: excludedCases);
+                includeVariants: includedVariants,
+                excludeVariants: excludedVariants,
+                includeCases: includedCases,
+                excludeCases: excludedCases);
             if (graphResult.Graph.Nodes.Count == 0)
             {
                 return NotFound(new { error = $"Нет событий типа '{objectType}' за выбранный период" });
@@ -432,7 +431,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
             var completeTruncated = ParseTruncatedCaseIds(run.CompletenessReportJson);
             var completeTraces = await uyw.BuildFilteredTracesAsync(
                 run.BusinessProcessId, windowFrom, windowTo, objectType: "Case", 5_000_000, cancellationToken,
-                excludeCaseIds: completeTruncated, periodScope: mode);
+                excludeCaseIds: completeTruncated, mode: mode);
             // Bounds use the round-trip "O" format. Two windows that differ only in their
             // fractional seconds therefore give different keys.
             var completeMetric = $"variants-complete:{run.BusinessProcessId}:{windowFrom:O}:{windowTo:O}:scope{mode}:top{limit ?? 0}";

@@ -24,6 +24,7 @@ using WelveLia.Services.BusinessProcesses;
 using WelveLia.Shared.Enums;
 using WelveLia.ApiControllers.Intelligence.Dto;
 using WelveLia.Infrastructure.Features;
+using WelveLia.Common.Extensions;
 
 namespace WelveLia.ApiControllers;
 
@@ -59,6 +60,27 @@ public partial class ProcessIntelligenceApiController : ControllerBase
     private readonly ILogger<ProcessIntelligenceApiController> _logger;
     private readonly IDfgCompareService _dfgCompareService;
     private readonly Mining.Abstractions.IWhatIfService _whatIfService;
+    private IDiscoveryContextStore uyo => _discoveryContextStore;
+    private AiDbContext uyp => _aiDbContext;
+    private ExplainContextBuilder uyq => _explainContextBuilder;
+    private IChatClient uyr => _chatClient;
+    private ComparisonGraphService uys => _comparisonGraphService;
+    private IBusinessProcessAccessGuard uyt => _accessGuard;
+    private IDfgEnrichmentService uyu => _dfgEnrichmentService;
+    private IDfgReplayService uyv => _dfgReplayService;
+    private IDfgWindowService uyw => _dfgWindowService;
+    private IDfgNarrationService uyx => _dfgNarrationService;
+    private IVariantNarrativeService uyy => _variantNarrativeService;
+    private ConformanceRunService uyz => _conformanceRunService;
+    private IOcelEventStore uza => _ocelEventStore;
+    private IAutoBpmnFromLensService uzb => _autoBpmnService;
+    private IDfgCompareService uze => _dfgCompareService;
+    private Mining.Abstractions.IWhatIfService uzf => _whatIfService;
+    private AiDbContext dbContext => _aiDbContext;
+    private IBusinessProcessAccessGuard accessService => _accessGuard;
+    private IBusinessProcessAccessGuard businessProcessAccessService => _accessGuard;
+    private IDiscoveryContextStore contextStore => _discoveryContextStore;
+    private IOcelEventStore ocelEventStore => _ocelEventStore;
 
     /// <summary>Предельная длина формулировки для компиляции намерения графа.</summary>
     private const int MaxGraphIntentUtteranceLength = 1000;
@@ -692,7 +714,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
             rateLimiter.CheckGeminiBillingCircuit(userId);
         }
 
-        var result = await compiler.CompileAsync(utterance, request.ContextId, cancellationToken);
+        var result = await compiler.CompileAsync(utterance, request.Snapshot, new WelveLia.AI.Services.Intelligence.GraphCopilot.GraphFieldContext { AvailableObjectTypes = request.AvailableObjectTypes, AvailableAttributeColumns = request.AvailableAttributeColumns ?? [], DataSpanStart = request.DataSpanStart, DataSpanEnd = request.DataSpanEnd }, cancellationToken);
 
         return Ok(GraphIntentContract.ProjectResponse(result));
     }

@@ -9,6 +9,8 @@ public static class ClaimsPrincipalExtensions
     /// Creates a <see cref="ShortUserDto"/> from the claims of a <see cref="ClaimsPrincipal"/>.
     /// </summary>
     /// <param name="principal">The claims principal that needs to be transformed.</param>
+    public static string GetUserId(this ClaimsPrincipal principal) => principal.FindFirst(ClaimTypes.NameIdentifier)?.Value ?? string.Empty;
+
     public static ShortUserDto? ToShortUserDto(this ClaimsPrincipal principal)
     {
         var userId = principal.FindFirst(ClaimTypes.NameIdentifier)?.Value;

@@ -6,6 +6,9 @@ public static class FullSpanWindow
 {
     public const PeriodScopeMode Mode = PeriodScopeMode.FullSpan;
 
+    /// <summary>The one lens the full-span graph is built for.</summary>
+    public const string DataSensitivePivot = "Case";
+
     /// <summary>
     /// Start of the full span is the Unix epoch in UTC.
     /// </summary>

@@ -28,6 +28,13 @@ public sealed class IntelligenceRateLimiter : IDisposable
         _cleanupTimer = new Timer(CleanupInactiveLimiters, null, CleanupInterval, CleanupInterval);
     }
 
+    /// <summary>Throws when the user's per-minute budget of billable LLM calls is spent.</summary>
+    public void CheckGeminiBillingCircuit(string userId)
+    {
+        if (!TryAcquire(userId))
+            throw new InvalidOperationException($"Rate limit exceeded for user {userId}");
+    }
+
     public bool TryAcquire(string userId)
     {
         // The prefix namespaces keys by scope.

@@ -30,4 +30,6 @@ public sealed record GraphIntentRequest(
     IReadOnlyList<string> AvailableObjectTypes,
     string DataSpanStart,
     string DataSpanEnd,
-    IReadOnlyList<string>? AvailableAttributeColumns = null);
+    IReadOnlyList<string>? AvailableAttributeColumns = null,
+    Guid ContextId = default,
+    string? TargetObjectType = null);

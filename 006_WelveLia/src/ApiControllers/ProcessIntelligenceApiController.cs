@@ -719,6 +719,18 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         return Ok(GraphIntentContract.ProjectResponse(result));
     }
 
+    private static object ProjectSummaryResponse(DiscoveryContext context) => new
+    {
+        contextId = context.Id,
+        businessProcessId = context.BusinessProcessId,
+        processName = context.ProcessName,
+        status = context.Status.ToString(),
+        signalCount = context.SignalCount,
+        createdAt = context.CreatedAt,
+        completedAt = context.CompletedAt,
+        error = context.Error
+    };
+
     /// <summary>
     /// Adds one filter for a pipe-separated list. For example, " A | B || " becomes ["A", "B"].
     /// </summary>

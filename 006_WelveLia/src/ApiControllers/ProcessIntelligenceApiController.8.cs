@@ -109,4 +109,14 @@ public partial class ProcessIntelligenceApiController : ControllerBase
 
         return Ok(new { activities, transitions });
     }
+
+    private static WelveLia.Mining.Models.Kpi.KpiOutcome EvaluateActivityTarget(string? activity, double targetValue, IReadOnlyList<MiningEventTrace> traces) =>
+        WelveLia.Mining.Algorithms.KpiEvaluator.Evaluate(
+            [new(WelveLia.Mining.Models.Kpi.KpiTargetKind.ActivityDuration, activity ?? "", targetValue, activity)],
+            traces, WelveLia.Mining.Algorithms.PerformanceAnalyzer.Analyze(traces)).Outcomes[0];
+
+    private static WelveLia.Mining.Models.Kpi.KpiOutcome EvaluateTransitionTarget(string? activity, string? toActivity, double targetValue, IReadOnlyList<MiningEventTrace> traces) =>
+        WelveLia.Mining.Algorithms.KpiEvaluator.Evaluate(
+            [new(WelveLia.Mining.Models.Kpi.KpiTargetKind.TransitionDuration, $"{activity} → {toActivity}", targetValue, activity, toActivity)],
+            traces, null).Outcomes[0];
 }

@@ -76,4 +76,14 @@ public class TaskRecorderServiceTests
     [Fact]
     public Task UnknownRecorder_IsRefused() => OnFreshDb(async (db, service, clock) =>
         await Assert.ThrowsAsync<NotFoundException>(() => service.GetRecorderInfo(Guid.NewGuid())));
+
+    // The recorder list's position filter matches exactly, case included; no position never matches.
+    [Fact]
+    public void PositionFilter_MatchesExactly()
+    {
+        string[] filter = ["Clerk"];
+        Assert.True(TaskRecorderService.IsPositionContainedInFilter(new() { Position = "Clerk" }, filter));
+        Assert.False(TaskRecorderService.IsPositionContainedInFilter(new() { Position = "clerk" }, filter));
+        Assert.False(TaskRecorderService.IsPositionContainedInFilter(new(), filter));
+    }
 }

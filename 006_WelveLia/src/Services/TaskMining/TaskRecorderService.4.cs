@@ -203,5 +203,9 @@ namespace WelveLia.Services.TaskMining
             // match.
             return recorder.Position != null && value.Contains(recorder.Position);
         }
+
+        internal static bool IsDepartmentContainedInFilter(TaskRecorder recorder, string[] value) => recorder.Department != null && value.Contains(recorder.Department);
+
+        internal static bool IsVersionMatchingFilter(TaskRecorder recorder, string[] value) => recorder.Version != null && value.Contains(recorder.Version);
     }
 }

@@ -75,6 +75,9 @@ namespace WelveLia.Services.TaskMining
         private IMapper _mapper => ryx;
         private IConfiguration _config => ryt;
         private IGrayLogRepository _sqliteMetadataService => rzb;
+        private DbSet<TaskRecorder> _taskRecorderRepository => ryo.TaskRecorders;
+        // the departments GetTaskRecorders may list ("NO_DEPARTMENT" for none): none until set
+        internal HashSet<string> _restriction = [];
     
         public TaskRecorderService(
             PSDatabaseContext dbContextInstance, 
@@ -311,6 +314,16 @@ namespace WelveLia.Services.TaskMining
             var resultList = await GetOgrStructureChildrenRecursive(res, departmentsDataSetId, positionsDataSetId, employeesDataSetId, cancellationToken: cancellationToken);
 
             return resultList;
+        }
+    }
+
+    internal static class TaskRecorderServiceAliases
+    {
+        extension(DbSet<TaskRecorder> set) { public IEnumerable<TaskRecorder> GetAll() => set.Include(x => x.LinkedMonitors).Include(x => x.TaskRecordSeriesList); }
+        extension(TaskRecorderFilter f)
+        {
+            public DateTime? DateFrom => f.CreationTime?.TryGetValue("from", out var d) == true ? d : null;
+            public DateTime? DateTo => f.CreationTime?.TryGetValue("to", out var d) == true ? d : null;
         }
     }
 }

@@ -13,7 +13,7 @@ public class ResilientHotLayerStore : IHotLayerStore
     private readonly IHotLayerStore _fallback;
     private readonly CircuitBreakerOptions _circuitBreakerOptions;
     private readonly ILogger<ResilientHotLayerStore> _logger;
-    private readonly WelveLia.Services.ProcessModeling.Map.IMapApplicationService? _mapApplications;
+    private readonly IServiceProvider? _services;
 
     private CircuitState _state;
     private int _failureCount;
@@ -28,9 +28,9 @@ public class ResilientHotLayerStore : IHotLayerStore
         IHotLayerStore fallback,
         CircuitBreakerOptions circuitBreakerOptions,
         ILogger<ResilientHotLayerStore> logger,
-        WelveLia.Services.ProcessModeling.Map.IMapApplicationService? mapApplications = null)
+        IServiceProvider? services = null)
     {
-        _mapApplications = mapApplications;
+        _services = services;
         _primary = primary;
         _fallback = fallback;
         _circuitBreakerOptions = circuitBreakerOptions;
@@ -38,16 +38,17 @@ public class ResilientHotLayerStore : IHotLayerStore
     }
 
     /// <summary>
-    /// Applies a client's map commands to the draft branch through the map service, whose hot-layer
-    /// path writes the events here; returns the new version and operation id.
+    /// Applies a client's map commands to the draft branch through the map service (resolved from the
+    /// scope at call time, since it takes this store), whose hot-layer path writes the events here;
+    /// returns the new version and operation id.
     /// </summary>
     public Task<(long NewVersion, Guid OperationId)> AcceptCommandsAsync(Guid mapId, Guid branchId,
         IReadOnlyCollection<WelveLia.Application.Commands.Map.BaseMapCommand> commands, Guid userId, string role,
         string connectionId, CancellationToken ct)
     {
         _logger.LogDebug("Accepting {Count} commands from connection {ConnectionId}", commands.Count, connectionId);
-        return (_mapApplications ?? throw new InvalidOperationException("No map application service."))
-            .ApplyBatchChangesToDraftAsync(new(userId, null, role), mapId, branchId, commands, true, ct);
+        return (_services ?? throw new InvalidOperationException("No map application service."))
+            .GetRequiredService<WelveLia.Services.ProcessModeling.Map.IMapApplicationService>().ApplyBatchChangesToDraftAsync(new(userId, null, role), mapId, branchId, commands, true, ct);
     }
 
     /// <summary>

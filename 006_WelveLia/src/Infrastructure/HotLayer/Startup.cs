@@ -24,14 +24,12 @@ internal static class Startup
         services.AddSingleton<IPresenceTracker, InMemoryPresenceTracker>();
         services.AddScoped<ICompactionService, CompactionService>();
         // Primary over the registered distributed cache, fallback in memory. The map service that
-        // takes the hub's commands gets a store of its own, so the two do not need each other.
+        // takes the hub's commands is resolved from the scope when they come, as it takes this store.
         services.AddSingleton<DistributedCacheHotLayerStore>();
         services.AddSingleton<InMemoryHotLayerStore>();
-        services.AddScoped<IHotLayerStore>(sp => NewStore(sp, ActivatorUtilities.CreateInstance<MapApplicationService>(sp, NewStore(sp, null))));
+        services.AddScoped<IHotLayerStore>(sp => new ResilientHotLayerStore(sp.GetRequiredService<DistributedCacheHotLayerStore>(),
+            sp.GetRequiredService<InMemoryHotLayerStore>(), sp.GetRequiredService<CircuitBreakerOptions>(),
+            sp.GetRequiredService<ILogger<ResilientHotLayerStore>>(), sp));
         return services;
     }
-
-    private static ResilientHotLayerStore NewStore(IServiceProvider sp, IMapApplicationService? mapApplications) =>
-        new(sp.GetRequiredService<DistributedCacheHotLayerStore>(), sp.GetRequiredService<InMemoryHotLayerStore>(),
-            sp.GetRequiredService<CircuitBreakerOptions>(), sp.GetRequiredService<ILogger<ResilientHotLayerStore>>(), mapApplications);
 }

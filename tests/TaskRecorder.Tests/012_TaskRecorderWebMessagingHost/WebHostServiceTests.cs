@@ -43,7 +43,7 @@ public sealed class WebHostServiceTests : IAsyncLifetime
                 await ws.ConnectAsync(new Uri($"ws://127.0.0.1:{_port}/"), new CancellationTokenSource(5000).Token);
                 return ws;
             }
-            catch (WebSocketException) when (i < 50) { await Task.Delay(100); }
+            catch (Exception e) when (e is WebSocketException or OperationCanceledException && i < 50) { await Task.Delay(100); }
         }
     }
 

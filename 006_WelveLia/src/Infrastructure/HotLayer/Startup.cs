@@ -1,6 +1,5 @@
 using WelveLia.Domain.ProcessModeling.Interfaces;
 using WelveLia.Infrastructure.Presence;
-using WelveLia.Services.ProcessModeling.Map;
 
 namespace WelveLia.Infrastructure.HotLayer;
 

@@ -78,15 +78,12 @@ namespace WelveLia.Migrations.Auditing
                         .HasColumnType("timestamp with time zone");
 
                     b.Property<string>("Hash")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("LogType")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("Path")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.HasKey("Id");
@@ -109,7 +106,6 @@ namespace WelveLia.Migrations.Auditing
                         .HasColumnType("integer");
 
                     b.Property<string>("MigrationName")
-                        .IsRequired()
                         .HasMaxLength(128)
                         .HasColumnType("character varying(128)");
 
@@ -170,7 +166,6 @@ namespace WelveLia.Migrations.Auditing
                         .HasColumnType("uuid");
 
                     b.Property<string>("Action")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("ActionResult")
@@ -212,11 +207,9 @@ namespace WelveLia.Migrations.Auditing
                         .HasColumnType("timestamp with time zone");
 
                     b.Property<string>("UserId")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("UserName")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("WebClient")

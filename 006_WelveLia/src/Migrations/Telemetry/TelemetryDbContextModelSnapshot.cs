@@ -112,18 +112,15 @@ namespace WelveLia.Migrations.Telemetry
 
                     b.ComplexCollection(typeof(List<Dictionary<string, object>>), "EndSnapshot", "WelveLia.Domain.Core.Telemetry.Entities.MetricsQuarter.EndSnapshot#UserActionCounter", b1 =>
                         {
-                            b1.Property<string>("ActionName")
-                                .IsRequired();
+                            b1.Property<string>("ActionName");
 
-                            b1.Property<string>("ClientId")
-                                .IsRequired();
+                            b1.Property<string>("ClientId");
 
                             b1.Property<decimal>("Count");
 
                             b1.Property<DateTimeOffset>("UpdatedOn");
 
-                            b1.Property<string>("UserHash")
-                                .IsRequired();
+                            b1.Property<string>("UserHash");
 
                             b1
                                 .ToJson("EndSnapshot")
@@ -132,20 +129,15 @@ namespace WelveLia.Migrations.Telemetry
 
                     b.ComplexCollection(typeof(List<Dictionary<string, object>>), "StartSnapshot", "WelveLia.Domain.Core.Telemetry.Entities.MetricsQuarter.StartSnapshot#UserActionCounter", b1 =>
                         {
-                            b1.IsRequired();
+                            b1.Property<string>("ActionName");
 
-                            b1.Property<string>("ActionName")
-                                .IsRequired();
-
-                            b1.Property<string>("ClientId")
-                                .IsRequired();
+                            b1.Property<string>("ClientId");
 
                             b1.Property<decimal>("Count");
 
                             b1.Property<DateTimeOffset>("UpdatedOn");
 
-                            b1.Property<string>("UserHash")
-                                .IsRequired();
+                            b1.Property<string>("UserHash");
 
                             b1
                                 .ToJson("StartSnapshot")
@@ -288,7 +280,6 @@ namespace WelveLia.Migrations.Telemetry
                         .HasColumnType("timestamp with time zone");
 
                     b.Property<string>("Version")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.HasKey("Id");

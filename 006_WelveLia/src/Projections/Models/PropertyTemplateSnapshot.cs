@@ -41,8 +41,8 @@ public class PropertyTemplateSnapshot
     public int Order { get; set; }
     public int Priority { get; set; }
 
-    public OrgStructTemplateSnapshot OrgStructureTemplate { get; set; }
-    public DataSetPropertyTemplateSnapshot DataSetPropertyTemplate { get; set; }
+    public OrgStructTemplateSnapshot? OrgStructureTemplate { get; set; }
+    public DataSetPropertyTemplateSnapshot? DataSetPropertyTemplate { get; set; }
 
     // ---- Derived status flags ----------------------------------------
     public bool IsSystem => !Visible && DefaultProperty;

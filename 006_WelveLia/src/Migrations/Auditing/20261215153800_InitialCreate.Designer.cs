@@ -14,7 +14,7 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.Auditing
 {
     [DbContext(typeof(AuditDbContext))]
-    [Migration("20261215073658_InitialCreate")]
+    [Migration("20261215153800_InitialCreate")]
     partial class InitialCreate
     {
         /// <inheritdoc />
@@ -81,15 +81,12 @@ namespace WelveLia.Migrations.Auditing
                         .HasColumnType("timestamp with time zone");
 
                     b.Property<string>("Hash")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("LogType")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("Path")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.HasKey("Id");
@@ -112,7 +109,6 @@ namespace WelveLia.Migrations.Auditing
                         .HasColumnType("integer");
 
                     b.Property<string>("MigrationName")
-                        .IsRequired()
                         .HasMaxLength(128)
                         .HasColumnType("character varying(128)");
 
@@ -173,7 +169,6 @@ namespace WelveLia.Migrations.Auditing
                         .HasColumnType("uuid");
 
                     b.Property<string>("Action")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("ActionResult")
@@ -215,11 +210,9 @@ namespace WelveLia.Migrations.Auditing
                         .HasColumnType("timestamp with time zone");
 
                     b.Property<string>("UserId")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("UserName")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("WebClient")

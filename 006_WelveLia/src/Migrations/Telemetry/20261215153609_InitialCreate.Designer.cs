@@ -13,7 +13,7 @@ using WelveLia.Infrastructure.Persistence.Context;
 namespace WelveLia.Migrations.Telemetry
 {
     [DbContext(typeof(TelemetryDbContext))]
-    [Migration("20261215073315_InitialCreate")]
+    [Migration("20261215153609_InitialCreate")]
     partial class InitialCreate
     {
         /// <inheritdoc />
@@ -115,18 +115,15 @@ namespace WelveLia.Migrations.Telemetry
 
                     b.ComplexCollection(typeof(List<Dictionary<string, object>>), "EndSnapshot", "WelveLia.Domain.Core.Telemetry.Entities.MetricsQuarter.EndSnapshot#UserActionCounter", b1 =>
                         {
-                            b1.Property<string>("ActionName")
-                                .IsRequired();
+                            b1.Property<string>("ActionName");
 
-                            b1.Property<string>("ClientId")
-                                .IsRequired();
+                            b1.Property<string>("ClientId");
 
                             b1.Property<decimal>("Count");
 
                             b1.Property<DateTimeOffset>("UpdatedOn");
 
-                            b1.Property<string>("UserHash")
-                                .IsRequired();
+                            b1.Property<string>("UserHash");
 
                             b1
                                 .ToJson("EndSnapshot")
@@ -135,20 +132,15 @@ namespace WelveLia.Migrations.Telemetry
 
                     b.ComplexCollection(typeof(List<Dictionary<string, object>>), "StartSnapshot", "WelveLia.Domain.Core.Telemetry.Entities.MetricsQuarter.StartSnapshot#UserActionCounter", b1 =>
                         {
-                            b1.IsRequired();
+                            b1.Property<string>("ActionName");
 
-                            b1.Property<string>("ActionName")
-                                .IsRequired();
-
-                            b1.Property<string>("ClientId")
-                                .IsRequired();
+                            b1.Property<string>("ClientId");
 
                             b1.Property<decimal>("Count");
 
                             b1.Property<DateTimeOffset>("UpdatedOn");
 
-                            b1.Property<string>("UserHash")
-                                .IsRequired();
+                            b1.Property<string>("UserHash");
 
                             b1
                                 .ToJson("StartSnapshot")
@@ -291,7 +283,6 @@ namespace WelveLia.Migrations.Telemetry
                         .HasColumnType("timestamp with time zone");
 
                     b.Property<string>("Version")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.HasKey("Id");

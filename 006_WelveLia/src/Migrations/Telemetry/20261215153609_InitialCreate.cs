@@ -62,7 +62,7 @@ namespace WelveLia.Migrations.Telemetry
                     StartedAt = table.Column<DateTimeOffset>(type: "timestamp with time zone", nullable: false),
                     EndedAt = table.Column<DateTimeOffset>(type: "timestamp with time zone", nullable: true),
                     EndSnapshot = table.Column<string>(type: "jsonb", nullable: true),
-                    StartSnapshot = table.Column<string>(type: "jsonb", nullable: false)
+                    StartSnapshot = table.Column<string>(type: "jsonb", nullable: true)
                 },
                 constraints: table =>
                 {
@@ -143,7 +143,7 @@ namespace WelveLia.Migrations.Telemetry
                 columns: table => new
                 {
                     Id = table.Column<Guid>(type: "uuid", nullable: false),
-                    Version = table.Column<string>(type: "text", nullable: false),
+                    Version = table.Column<string>(type: "text", nullable: true),
                     DeployedAt = table.Column<DateTime>(type: "timestamp with time zone", nullable: false)
                 },
                 constraints: table =>

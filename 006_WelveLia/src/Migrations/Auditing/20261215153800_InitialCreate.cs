@@ -46,10 +46,10 @@ namespace WelveLia.Migrations.Auditing
                 columns: table => new
                 {
                     Id = table.Column<Guid>(type: "uuid", nullable: false),
-                    Path = table.Column<string>(type: "text", nullable: false),
+                    Path = table.Column<string>(type: "text", nullable: true),
                     DateStamp = table.Column<DateTime>(type: "timestamp with time zone", nullable: false),
-                    LogType = table.Column<string>(type: "text", nullable: false),
-                    Hash = table.Column<string>(type: "text", nullable: false)
+                    LogType = table.Column<string>(type: "text", nullable: true),
+                    Hash = table.Column<string>(type: "text", nullable: true)
                 },
                 constraints: table =>
                 {
@@ -110,7 +110,7 @@ namespace WelveLia.Migrations.Auditing
                 {
                     Id = table.Column<int>(type: "integer", nullable: false)
                         .Annotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn),
-                    MigrationName = table.Column<string>(type: "character varying(128)", maxLength: 128, nullable: false),
+                    MigrationName = table.Column<string>(type: "character varying(128)", maxLength: 128, nullable: true),
                     CreatedAt = table.Column<DateTime>(type: "timestamp with time zone", nullable: false),
                     Status = table.Column<int>(type: "integer", nullable: false),
                     MigratedCount = table.Column<int>(type: "integer", nullable: false)
@@ -151,15 +151,15 @@ namespace WelveLia.Migrations.Auditing
                 columns: table => new
                 {
                     Id = table.Column<Guid>(type: "uuid", nullable: false),
-                    Action = table.Column<string>(type: "text", nullable: false),
+                    Action = table.Column<string>(type: "text", nullable: true),
                     Message = table.Column<string>(type: "text", nullable: true),
                     Severity = table.Column<string>(type: "text", nullable: false),
                     TimeStamp = table.Column<DateTimeOffset>(type: "timestamp with time zone", nullable: false),
                     ActionResult = table.Column<string>(type: "text", nullable: false),
                     Resource = table.Column<string>(type: "text", nullable: true),
                     ResourceId = table.Column<string>(type: "text", nullable: true),
-                    UserId = table.Column<string>(type: "text", nullable: false),
-                    UserName = table.Column<string>(type: "text", nullable: false),
+                    UserId = table.Column<string>(type: "text", nullable: true),
+                    UserName = table.Column<string>(type: "text", nullable: true),
                     SessionId = table.Column<Guid>(type: "uuid", nullable: true),
                     RequestId = table.Column<Guid>(type: "uuid", nullable: true),
                     IpAddress = table.Column<IPAddress>(type: "inet", nullable: true),

@@ -1,0 +1,54 @@
+using Microsoft.Extensions.DependencyInjection;
+using WelveLia.Application.DTOs.Core.Identity;
+using WelveLia.Domain.ProcessModeling.Aggregates;
+using WelveLia.Domain.ProcessModeling.Enums;
+using WelveLia.PmmCore.Schema;
+using WelveLia.PmmTools;
+using WelveLia.Services.Interfaces.Core.Identity.Users;
+using WelveLia.Services.ProcessModeling.Map;
+using WelveLia.Services.ProcessModeling.Map.Export;
+using WelveLia.Services.ProcessModeling.Map.Import;
+using WelveLia.Shared.Constants;
+using Xunit;
+
+namespace WelveLia.Tests.Server;
+
+public class ServerRegistrationPmmTests
+{
+    // A .pmm file with two nodes and a connector is imported into a new map, and the map is exported back to .pmm.
+    [Fact]
+    public Task PmmImportedIntoMapAndExportedBack() => ServerRegistrationJobsTests.WithServer(async sp =>
+    {
+        var maps = sp.GetRequiredService<IMapApplicationService>();
+        var userId = Guid.NewGuid();
+        var (mapId, draft) = await maps.CreateNewMapAsync("Order", Notations.BPMN, 1, userId, null!);
+        var file = new ExportMap
+        {
+            Name = "Order", Notation = Notations.BPMN,
+            Nodes =
+            [
+                new ExportNode { Id = "a", Type = "task", Text = "Take", X = 0, Y = 0, Width = 120, Height = 60 },
+                new ExportNode { Id = "b", Type = "task", Text = "Pay", X = 200, Y = 0, Width = 120, Height = 60 },
+            ],
+            Connectors = [new ExportConnector { Id = Guid.NewGuid(), Type = "step", SourceNodeId = "a", TargetNodeId = "b", SourcePointIndex = 4, TargetPointIndex = 7 }],
+        };
+        var bytes = await new PSModelToPmmExport().GetExportFileByteArray(PSExportModel.Create(new Configuration(), [file]));
+
+        var result = await sp.GetRequiredService<IMapImportService>().Import(new UserDto(userId, null, "User"), new MapImportCommand
+        {
+            MapId = mapId, BranchId = draft, ActionId = Guid.NewGuid(), TimeStamp = DateTime.UtcNow.Ticks, Format = PsFileFormat.Pmm,
+            Importer = new ShortUserDto { Id = userId.ToString(), UserName = "user", DisplayName = "User" }, ImportData = new MemoryStream(bytes),
+        }, new MapImportOptions(), default);
+        Assert.True(result.IsSuccess, string.Join("; ", result.Errors.Select(e => e.ToString())));
+        var map = await maps.GetMapVersionAsync(mapId, draft, long.MaxValue);
+        Assert.Equal(2, map.Nodes.Count);
+        Assert.Single(map.Connectors);
+
+        var export = sp.GetRequiredService<IMapExportService>();
+        await export.Export(new ExportMapPmmJob(Guid.NewGuid(), "t1", mapId, draft, PsFileFormat.Pmm, new MapExportOptions(), [], [], "Order"), default);
+        var read = Assert.Single(new PSModelFromPmmImport().GetImportModel(new MemoryStream(export.DownloadMap("t1").Bytes)).Maps);
+        Assert.Equal(["Pay", "Take"], read.Nodes!.Select(n => n.Text).Order());
+        var c = Assert.Single(read.Connectors!);
+        Assert.Equal(("Take", "Pay"), (read.Nodes!.Single(n => n.Id == c.SourceNodeId).Text, read.Nodes!.Single(n => n.Id == c.TargetNodeId).Text));
+    });
+}

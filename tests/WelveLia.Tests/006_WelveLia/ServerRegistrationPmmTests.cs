@@ -1,4 +1,8 @@
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using WelveLia.Infrastructure.Persistence.Context;
+using WelveLia.Domain.Core.Licensing.Entity;
+using QLicenseCore;
 using WelveLia.Application.DTOs.Core.Identity;
 using WelveLia.Domain.ProcessModeling.Aggregates;
 using WelveLia.Domain.ProcessModeling.Enums;
@@ -20,7 +24,12 @@ public class ServerRegistrationPmmTests
     public Task PmmImportedIntoMapAndExportedBack() => ServerRegistrationJobsTests.WithServer(async sp =>
     {
         var maps = sp.GetRequiredService<IMapApplicationService>();
-        var userId = Guid.NewGuid();
+        // The seeded admin, given a Pro licence (the import endpoint asks for one).
+        var db = sp.GetRequiredService<PSDatabaseContext>();
+        var admin = await db.Users.SingleAsync(u => u.UserName == "admin");
+        var userId = Guid.Parse(admin.Id);
+        db.Add(new UserLicense { Name = "pro", LicenseType = PMLicenseTypes.Pro, EndDate = DateTime.UtcNow.AddDays(1), UserLicenseRelationships = [new() { UserId = admin.Id }] });
+        await db.SaveChangesAsync();
         var (mapId, draft) = await maps.CreateNewMapAsync("Order", Notations.BPMN, 1, userId, null!);
         var file = new ExportMap
         {
@@ -34,7 +43,7 @@ public class ServerRegistrationPmmTests
         };
         var bytes = await new PSModelToPmmExport().GetExportFileByteArray(PSExportModel.Create(new Configuration(), [file]));
 
-        var result = await sp.GetRequiredService<IMapImportService>().Import(new UserDto(userId, null, "User"), new MapImportCommand
+        var result = await sp.GetRequiredService<IMapImportService>().Import(new UserDto(userId, UserCategory.Admin, "Admin"), new MapImportCommand
         {
             MapId = mapId, BranchId = draft, ActionId = Guid.NewGuid(), TimeStamp = DateTime.UtcNow.Ticks, Format = PsFileFormat.Pmm,
             Importer = new ShortUserDto { Id = userId.ToString(), UserName = "user", DisplayName = "User" }, ImportData = new MemoryStream(bytes),

@@ -78,8 +78,8 @@ internal sealed class MapImportService : IMapImportService, IScopedService
         var mapContext = await permissionsService.GetContextAsync(command.MapId, command.BranchId, user, cancelToken);
 
         // Import is allowed only into the latest draft branch, by a user with Edit rights. When
-        // approval is enabled, the map must also be in the Draft state.
-        if (!mapContext.IsDraftBranch || !mapContext.IsLatestDraftBranch || !(mapContext.UserRole?.HasFlag(AccessRole.Editor) ?? false) || (mapContext is { IsApprovalEnabled: true, ApprovalState: not ApprovalState.Draft }))
+        // approval is enabled, the map must also be in the Editing state.
+        if (!mapContext.IsDraftBranch || !mapContext.IsLatestDraftBranch || !(mapContext.UserRole?.HasFlag(AccessRole.Editor) ?? false) || (mapContext is { IsApprovalEnabled: true, ApprovalState: not ApprovalState.InEditing }))
         {
             throw new InvalidOperationException(localizer["MapImportForbidden"]);
         }

@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using WelveLia.Services.ProcessModeling.Projections;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Domain.Core.Licensing.Entity;
 using QLicenseCore;
@@ -31,6 +32,9 @@ public class ServerRegistrationPmmTests
         db.Add(new UserLicense { Name = "pro", LicenseType = PMLicenseTypes.Pro, EndDate = DateTime.UtcNow.AddDays(1), UserLicenseRelationships = [new() { UserId = admin.Id }] });
         await db.SaveChangesAsync();
         var (mapId, draft) = await maps.CreateNewMapAsync("Order", Notations.BPMN, 1, userId, null!);
+        // The read model is written by the server's projection outbox worker: one pass of it.
+        var projector = ActivatorUtilities.CreateInstance<ProjectionOutboxWorker>(sp);
+        await projector.ProcessBatchAsync(default);
         var file = new ExportMap
         {
             Name = "Order", Notation = Notations.BPMN,
@@ -53,6 +57,7 @@ public class ServerRegistrationPmmTests
         Assert.Equal(2, map.Nodes.Count);
         Assert.Single(map.Connectors);
 
+        await projector.ProcessBatchAsync(default);
         var export = sp.GetRequiredService<IMapExportService>();
         await export.Export(new ExportMapPmmJob(Guid.NewGuid(), "t1", mapId, draft, PsFileFormat.Pmm, new MapExportOptions(), [], [], "Order"), default);
         var read = Assert.Single(new PSModelFromPmmImport().GetImportModel(new MemoryStream(export.DownloadMap("t1").Bytes)).Maps);

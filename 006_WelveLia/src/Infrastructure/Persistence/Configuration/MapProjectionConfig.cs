@@ -27,6 +27,7 @@ public class MapProjectionConfig : IEntityTypeConfiguration<MapProjection>
         builder.Property(e => e.ConcurrencyVersion)
             .HasColumnName("ConcurrencyVersion")
             .HasColumnType("bigint")
+            .HasDefaultValue(0L) // as its migration adds it; the projection handlers' INSERTs leave it out
             .IsConcurrencyToken();
 
         // Mappings for JSONB columns using System.Text.Json conversion

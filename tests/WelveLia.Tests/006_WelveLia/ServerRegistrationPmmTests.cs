@@ -27,6 +27,7 @@ public class ServerRegistrationPmmTests
         var maps = sp.GetRequiredService<IMapApplicationService>();
         // The seeded admin, given a Pro licence (the import endpoint asks for one).
         var db = sp.GetRequiredService<PSDatabaseContext>();
+        await sp.GetRequiredService<AuditDbContext>().Database.MigrateAsync(); // the import writes a security record
         var admin = await db.Users.SingleAsync(u => u.UserName == "admin");
         var userId = Guid.Parse(admin.Id);
         db.Add(new UserLicense { Name = "pro", LicenseType = PMLicenseTypes.Pro, EndDate = DateTime.UtcNow.AddDays(1), UserLicenseRelationships = [new() { UserId = admin.Id }] });

@@ -3,7 +3,6 @@ using Microsoft.Extensions.DependencyInjection;
 using WelveLia.Application.DTOs.DataSets;
 using WelveLia.Application.Interfaces.DataSets;
 using WelveLia.Domain.Common.Enums;
-using WelveLia.Infrastructure.Persistence.Initialization;
 using WelveLia.Models.Requests.DataSet.Create;
 using WelveLia.Services.Interfaces.Core.Identity.Users;
 using Xunit;
@@ -16,8 +15,6 @@ public class ServerRegistrationCatalogTests
     [Fact]
     public Task CatalogCreatedWithRows() => ServerRegistrationJobsTests.WithServer(async sp =>
     {
-        // The data-set schemas, which the server's startup (ApplicationDbInitializer) ensures.
-        await sp.GetRequiredService<DataSetSchemasInitializer>().InitializeAsync();
         var facade = sp.GetRequiredService<IDataSetFacade>();
         var user = new UserDto(Guid.NewGuid(), null, "User");
         var id = Guid.NewGuid();

@@ -78,11 +78,16 @@ namespace WelveLia.Services.ProcessModeling.Approval.Validations
                 // InEditing (3) → Approval (2)
                 ApprovalState.InEditing => model.NewState == ApprovalState.Approval,
 
-                // Approval (2) → InEditing (3), NeedsRevision (4), Cancelled (9), Overdue (10)
+                // Approval (2) → InEditing (3), NeedsRevision (4), Approved (5), Cancelled (9), Overdue (10)
                 ApprovalState.Approval => model.NewState == ApprovalState.InEditing ||
                                          model.NewState == ApprovalState.NeedsRevision ||
+                                         model.NewState == ApprovalState.Approved ||
                                          model.NewState == ApprovalState.Cancelled ||
                                          model.NewState == ApprovalState.Overdue,
+
+                // Approved (5) → Published (7), ScheduledPublication (8), NeedsRevision (4), InEditing (3), as the state machine allows
+                ApprovalState.Approved => model.NewState is ApprovalState.Published or ApprovalState.ScheduledPublication
+                                          or ApprovalState.NeedsRevision or ApprovalState.InEditing,
 
                 // NeedsRevision (4) → InEditing (3)
                 ApprovalState.NeedsRevision => model.NewState == ApprovalState.InEditing,

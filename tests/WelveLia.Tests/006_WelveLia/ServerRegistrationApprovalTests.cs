@@ -16,14 +16,13 @@ using Xunit;
 
 namespace WelveLia.Tests.Server;
 
+[Collection("Server registration")]
 public class ServerRegistrationApprovalTests
 {
     // A one-stage template with the admin as approver; a forked draft is sent for approval from it, the admin approves, the draft is published as the map's version.
     [Fact]
     public Task ApprovalRunFromTemplateToDecision() => ServerRegistrationJobsTests.WithServer(async sp =>
     {
-        // The server's Hangfire storage, which its host sets up at start, on the test database.
-        Hangfire.JobStorage.Current = new Hangfire.PostgreSql.PostgreSqlStorage(sp.GetRequiredService<Microsoft.Extensions.Configuration.IConfiguration>()["DatabaseSettings:ConnectionString"]);
         var admin = (await sp.GetRequiredService<UserManager<ApplicationUser>>().FindByNameAsync("admin"))!;
         var adminId = Guid.Parse(admin.Id);
         var templateId = await sp.GetRequiredService<IApprovalTemplateService>().CreateApprovalTemplateAsync(new ApprovalTemplateDto

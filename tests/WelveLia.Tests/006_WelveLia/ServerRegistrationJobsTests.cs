@@ -72,6 +72,8 @@ using Xunit;
 namespace WelveLia.Tests.Server;
 
 /// <summary>The jobs through the services as the server registers them (AddInfrastructure on a fresh test database).</summary>
+// One collection: Hangfire's storage is process-wide, so these run one after another.
+[Collection("Server registration")]
 public class ServerRegistrationJobsTests
 {
     internal static async Task WithServer(Func<IServiceProvider, Task> job)
@@ -90,6 +92,7 @@ public class ServerRegistrationJobsTests
             {
                 ["DatabaseSettings:ConnectionString"] = db,
                 ["DatabaseSettings:ProtectionKeysConnectionString"] = db,
+                ["HangfireSettings:Storage:ConnectionString"] = db,
             }).Build();
             var services = new ServiceCollection().AddSingleton<IConfiguration>(configuration).AddLogging();
             await services.AddInfrastructure(configuration, Path.GetTempPath());
@@ -140,6 +143,8 @@ public class ServerRegistrationJobsTests
             // The approval settings row, which a migrated database carries: approval on.
             ps.Settings.Add(new WelveLia.Domain.Core.Settings.Entity.Setting { Key = (int)SettingsKey.agreement, Value = "{\"settings\":{\"Enabled\":{\"type\":\"bool\",\"value\":\"true\"}}}" });
             await ps.SaveChangesAsync();
+            // The Hangfire storage, which the server's host takes up when it starts.
+            sp.GetRequiredService<IGlobalConfiguration>();
             await job(scope.ServiceProvider);
         }
         finally

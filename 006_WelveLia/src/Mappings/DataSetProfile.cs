@@ -278,8 +278,8 @@ config.NewConfig<DataSetFieldCreateModelRequest, DataSetFieldDto>()
         config.NewConfig<DataSetUpdateModelDto, DataSet>();
 
 
-        // As with the entity rule, the id is new on each call and the type is always Card; the
-        // field lists go through ConvertFieldRequestToDtos, so missing lists stay null.
+        // As with the entity rule, the id is new on each call; the type is OrgStructure, as these
+        // come only with a skeleton. The field lists go through ConvertFieldRequestToDtos, so missing lists stay null.
         config.NewConfig<CreateRelationshipRequest, RelationshipStructureDto>()
             .MapWith(src => new RelationshipStructureDto(
                 Guid.NewGuid(),
@@ -291,7 +291,7 @@ config.NewConfig<DataSetFieldCreateModelRequest, DataSetFieldDto>()
                 src.ChildDataSetId,
                 ConvertFieldRequestToDtos(src.ChildFields),
                 src.RelationshipType,
-                DatasetType.Catalog));
+                DatasetType.OrgStructure));
         
         // Mapping CreateSkeletonRequest → CreateSkeletonDto
         config.NewConfig<CreateSkeletonRequest, CreateSkeletonDto>()

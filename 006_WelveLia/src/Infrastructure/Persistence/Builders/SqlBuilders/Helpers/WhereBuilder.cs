@@ -21,13 +21,13 @@ public class WhereBuilder(ISqlDialect dialect, QueryContext queryContext)
     /// <returns></returns>
     public WhereBuilder AddCondition(string columnName, FilterOperator filterOperator, object? value)
     {
-        // A null or DBNull value with IsNull or IsNotNull becomes IS [NOT] NULL and adds no
-        // parameter.
+        // A null or DBNull value with IsNull, IsNotNull or Equals becomes IS [NOT] NULL and adds no
+        // parameter (a tree's root rows are asked for by a null parent key).
         if (value is System.DBNull or null)
         {
-            if (filterOperator == FilterOperator.IsNull || filterOperator == FilterOperator.IsNotNull)
+            if (filterOperator is FilterOperator.IsNull or FilterOperator.IsNotNull or FilterOperator.Equals)
             {
-                _conditions.Add(filterOperator == FilterOperator.IsNull
+                _conditions.Add(filterOperator != FilterOperator.IsNotNull
                     ? ConditionHelper.CreateIsNullCondition(dialect, columnName)
                     : ConditionHelper.CreateIsNotNullCondition(dialect, columnName));
                 return this;

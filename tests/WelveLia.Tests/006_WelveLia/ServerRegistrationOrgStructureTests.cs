@@ -6,21 +6,19 @@ using WelveLia.Application.Interfaces.DataSets;
 using WelveLia.Application.Interfaces.OrgStructure;
 using WelveLia.Domain.Common.Enums;
 using WelveLia.Domain.ProcessModeling.Enums;
-using WelveLia.Infrastructure.Persistence.Initialization;
 using WelveLia.Models.Requests.DataSet.Create;
 using Xunit;
 
 namespace WelveLia.Tests.Server;
 
 /// <summary>The org-structure job through the services as the server registers them.</summary>
+[Collection("Server registration")]
 public class ServerRegistrationOrgStructureTests
 {
     // The simple template is fetched, sent back as the skeleton, a unit with a child unit, a position and an employee are added, and the tree is read back.
     [Fact]
     public Task OrgStructureBuiltFromTemplate() => ServerRegistrationJobsTests.WithServer(async sp =>
     {
-        // The server's startup makes the data-set schemas after its migrations (not part of WithServer).
-        await sp.GetRequiredService<DataSetSchemasInitializer>().InitializeAsync();
         var template = sp.GetRequiredService<IOrgStructureTemplateService>().BuildTemplate(OrgStructureTemplate.SimplePattern, false);
         // The client posts the template back as the create-skeleton request.
         var json = JsonSerializer.Serialize(template, JsonSerializerOptions.Web);

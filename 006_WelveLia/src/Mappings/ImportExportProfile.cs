@@ -121,11 +121,6 @@ internal partial class ImportExportProfile : IRegister {
             .Map(dest => dest.ReferencedMapId, src => src.SourceId)
             .Map(dest => dest.LabelPlacement, src => src.TextPlacement);
 
-        // A node the map gained, as the canvas projection holds it (the aggregate's own node state).
-        config.NewConfig<WelveLia.Domain.ProcessModeling.Events.Nodes.NodeAddedToMap, MapNodeDto>()
-            .MapWith(e => MapNodeDto.FromDomain(new NodeState(e.NodeId, e.X, e.Y, e.Type, e.Width, e.Height, e.Markers, e.NestedMapId, e.ReferencedMapId,
-                null, new List<NodePropertyState>(), e.GroupId, e.Label, e.LabelPlacement, e.ObjectSourceDataSetId, e.ObjectSourceRowKey)));
-
         // A null label is exported as an empty string, so Text is never null in the file. Styling,
         // children and callouts are ignored and left at their defaults.
         config.NewConfig<MapNodeDto, ExportNode>()

@@ -136,7 +136,8 @@ public class ServerRegistrationJobsTests
             using var scope = sp.CreateScope();
             var ps = scope.ServiceProvider.GetRequiredService<PSDatabaseContext>();
             await ps.Database.EnsureCreatedAsync();
-            // What the server's startup ensures next: the data-set schemas.
+            // What the server's startup ensures next: the audit database and the data-set schemas.
+            await scope.ServiceProvider.GetRequiredService<AuditDbContext>().Database.MigrateAsync();
             await scope.ServiceProvider.GetRequiredService<WelveLia.Infrastructure.Persistence.Initialization.DataSetSchemasInitializer>().InitializeAsync();
             // The server's own seeding (roles, admin, licence record, settings, catalogs, notations).
             await scope.ServiceProvider.GetRequiredService<WelveLia.Infrastructure.Persistence.Initialization.ApplicationDbSeeder>().SeedDatabaseAsync(ps, default);

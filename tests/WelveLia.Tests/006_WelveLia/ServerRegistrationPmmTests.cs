@@ -18,6 +18,7 @@ using Xunit;
 
 namespace WelveLia.Tests.Server;
 
+[Collection("Server registration")]
 public class ServerRegistrationPmmTests
 {
     // A .pmm file with two nodes and a connector is imported into a new map, and the map is exported back to .pmm.
@@ -27,7 +28,6 @@ public class ServerRegistrationPmmTests
         var maps = sp.GetRequiredService<IMapApplicationService>();
         // The seeded admin, given a Pro licence (the import endpoint asks for one).
         var db = sp.GetRequiredService<PSDatabaseContext>();
-        await sp.GetRequiredService<AuditDbContext>().Database.MigrateAsync(); // the import writes a security record
         var admin = await db.Users.SingleAsync(u => u.UserName == "admin");
         var userId = Guid.Parse(admin.Id);
         db.Add(new UserLicense { Name = "pro", LicenseType = PMLicenseTypes.Pro, EndDate = DateTime.UtcNow.AddDays(1), UserLicenseRelationships = [new() { UserId = admin.Id }] });

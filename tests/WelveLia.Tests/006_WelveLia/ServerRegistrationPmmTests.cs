@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using WelveLia.Services.ProcessModeling.Projections;
+using WelveLia.InputModels;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Domain.Core.Licensing.Entity;
 using QLicenseCore;
@@ -59,9 +60,12 @@ public class ServerRegistrationPmmTests
         Assert.Single(map.Connectors);
 
         await projector.ProcessBatchAsync(default);
+        await sp.GetRequiredService<WelveLia.Services.Interfaces.IChatService>().SendChatByProcess(new ChatMessageRequest { ProcessId = mapId, Text = "Check the payment" }, userId);
         var export = sp.GetRequiredService<IMapExportService>();
-        await export.Export(new ExportMapPmmJob(Guid.NewGuid(), "t1", mapId, draft, PsFileFormat.Pmm, new MapExportOptions(), [], [], "Order"), default);
-        var read = Assert.Single(new PSModelFromPmmImport().GetImportModel(new MemoryStream(export.DownloadMap("t1").Bytes)).Maps);
+        await export.Export(new ExportMapPmmJob(Guid.NewGuid(), "t1", mapId, draft, PsFileFormat.Pmm, new MapExportOptions { ExportComments = true }, [], [], "Order"), default);
+        var model = new PSModelFromPmmImport().GetImportModel(new MemoryStream(export.DownloadMap("t1").Bytes));
+        Assert.Equal("Check the payment", Assert.Single(model.Configuration.Comments).Text);
+        var read = Assert.Single(model.Maps);
         Assert.Equal(["Pay", "Take"], read.Nodes!.Select(n => n.Text).Order());
         var c = Assert.Single(read.Connectors!);
         Assert.Equal(("Take", "Pay"), (read.Nodes!.Single(n => n.Id == c.SourceNodeId).Text, read.Nodes!.Single(n => n.Id == c.TargetNodeId).Text));

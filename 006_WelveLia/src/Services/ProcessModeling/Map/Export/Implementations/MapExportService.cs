@@ -41,10 +41,9 @@ internal sealed class MapExportService(PSDatabaseContext dbContext, IExportMapFa
             };
 
             await publisher.PublishProgressAsync(job.JobId, ExportPmmJobStatus.LoadingRootMap, 10, cancellationToken);
-            var title = await dbContext.Maps.Where(m => m.Id == job.MapId).Select(m => m.Title).SingleAsync(cancellationToken);
             var maps = new List<ExportMap>();
             // Only the selected nodes' nested maps follow; nested maps go out whole.
-            var nested = await AddMap(maps, job.MapId, job.BranchId, title, null, job.SelectedNodeIds, configuration, cancellationToken);
+            var nested = await AddMap(maps, job.MapId, job.BranchId, null, job.SelectedNodeIds, configuration, cancellationToken);
             // Comments of the root map hang on the map id, those of a nested map on the node it is linked to.
             var processes = new List<(Guid Id, int Version)> { (job.MapId, 0) };
             if (job.Options.ExportChildMap)
@@ -53,10 +52,10 @@ internal sealed class MapExportService(PSDatabaseContext dbContext, IExportMapFa
                 for (var i = 0; i < nested.Count; i++)
                 {
                     var (nodeId, childId) = nested[i];
-                    var child = await dbContext.MapProjections.AsNoTracking().Where(m => m.MapId == childId && !m.IsDeleted)
-                        .OrderByDescending(m => m.LastUpdatedAt).Select(m => new { m.BranchId, Title = dbContext.Maps.Where(x => x.Id == m.MapId).Select(x => x.Title).Single() })
-                        .FirstAsync(cancellationToken);
-                    nested.AddRange(await AddMap(maps, childId, child.BranchId, child.Title, nodeId, [], configuration, cancellationToken));
+                    // A nested map goes out as its last updated branch.
+                    var branchId = await dbContext.MapProjections.Where(m => m.MapId == childId && !m.IsDeleted)
+                        .OrderByDescending(m => m.LastUpdatedAt).Select(m => m.BranchId).FirstAsync(cancellationToken);
+                    nested.AddRange(await AddMap(maps, childId, branchId, nodeId, [], configuration, cancellationToken));
                     processes.Add((nodeId, 0));
                 }
             }
@@ -71,7 +70,7 @@ internal sealed class MapExportService(PSDatabaseContext dbContext, IExportMapFa
             await publisher.PublishProgressAsync(job.JobId, ExportPmmJobStatus.BuildingFile, 80, cancellationToken);
             var bytes = await new PSModelToPmmExport().GetExportFileByteArray(PSExportModel.Create(configuration, maps));
             var user = new UserDto(new ClaimsPrincipal(new ClaimsIdentity(job.UserClaims.Select(c => new Claim(c.Type, c.Value)))));
-            cache.Set($"pmm:{job.DownloadToken}", new PmmExportFile(bytes, "application/pmm", $"{job.FileName ?? title}.pmm", user.Id), TimeSpan.FromMinutes(30));
+            cache.Set($"pmm:{job.DownloadToken}", new PmmExportFile(bytes, "application/pmm", $"{job.FileName ?? maps[0].Name}.pmm", user.Id), TimeSpan.FromMinutes(30));
             await publisher.PublishCompletedAsync(job.JobId, cancellationToken);
         }
         catch (OperationCanceledException)
@@ -87,10 +86,11 @@ internal sealed class MapExportService(PSDatabaseContext dbContext, IExportMapFa
     }
 
     /// <summary>Adds the branch's map (its nodes with their property values) and returns its nodes' nested maps.</summary>
-    private async Task<List<(Guid NodeId, Guid MapId)>> AddMap(List<ExportMap> maps, Guid mapId, Guid branchId, string? title, Guid? linkedNodeId,
+    private async Task<List<(Guid NodeId, Guid MapId)>> AddMap(List<ExportMap> maps, Guid mapId, Guid branchId, Guid? linkedNodeId,
         IReadOnlyCollection<Guid> selectedNodeIds, Configuration configuration, CancellationToken cancellationToken)
     {
         var map = await dbContext.MapProjections.AsNoTracking().SingleAsync(m => m.MapId == mapId && m.BranchId == branchId, cancellationToken);
+        var title = await dbContext.Maps.Where(m => m.Id == mapId).Select(m => m.Title).SingleAsync(cancellationToken);
         // An empty selection exports the whole map.
         var nodes = selectedNodeIds.Count == 0 ? map.Nodes : map.Nodes.Where(n => selectedNodeIds.Contains(n.Id)).ToList();
         var state = await mapService.GetMapVersionAsync(mapId, branchId, long.MaxValue, cancellationToken);

@@ -126,7 +126,7 @@ public class ChatService : IChatService, IScopedService
                 ToNodeIds = chat.ToNodeIds?.Select(v => v.ToString()).ToList(),
                 ToConnectorsIds = chat.ToConnectorsIds?.Select(v => v.ToString()).ToList(),
                 IsReply = chat.IsReply,
-                ParentId = chat.ParentId.ToString(),
+                ParentId = chat.IsReply ? chat.ParentId.ToString() : null, // a top-level comment has none, as the import reads it
                 EditDate = chat.EditDate
             };
         }

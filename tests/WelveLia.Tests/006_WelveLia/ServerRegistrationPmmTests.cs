@@ -64,7 +64,8 @@ public class ServerRegistrationPmmTests
         var export = sp.GetRequiredService<IMapExportService>();
         await export.Export(new ExportMapPmmJob(Guid.NewGuid(), "t1", mapId, draft, PsFileFormat.Pmm, new MapExportOptions { ExportComments = true }, [], [], "Order"), default);
         var model = new PSModelFromPmmImport().GetImportModel(new MemoryStream(export.DownloadMap("t1").Bytes));
-        Assert.Equal("Check the payment", Assert.Single(model.Configuration.Comments).Text);
+        var comment = Assert.Single(model.Configuration.Comments);
+        Assert.Equal(("Check the payment", null), (comment.Text, comment.ParentId)); // top-level, as the import takes it back
         var read = Assert.Single(model.Maps);
         Assert.Equal(["Pay", "Take"], read.Nodes!.Select(n => n.Text).Order());
         var c = Assert.Single(read.Connectors!);

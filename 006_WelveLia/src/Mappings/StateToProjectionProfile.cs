@@ -2,6 +2,7 @@ using Mapster;
 using WelveLia.Application.DTOs.ProcessModeling.Map;
 using WelveLia.Domain.ProcessModeling.Aggregates;
 using WelveLia.Domain.ProcessModeling.Enums;
+using WelveLia.Domain.ProcessModeling.Events.Callouts;
 using WelveLia.Domain.ProcessModeling.Events.Connectors;
 using WelveLia.Domain.ProcessModeling.Events.Nodes;
 
@@ -32,6 +33,10 @@ public partial class StateToProjectionProfile : IRegister
         config.NewConfig<ConnectorAddedToMap, MapConnectorDto>().MapWith(e => MapConnectorDto.FromDomain(new ConnectorState(e.ConnectorId,
             e.FromNodeId, e.ToNodeId, e.Type, e.SourceAnchor, e.TargetAnchor, new ConnectorStyle(), new List<ConnectorMarkerType>(),
             new List<ConnectorWaypoint>(), e.Label, null)));
+        config.NewConfig<CalloutAddedToMap, MapCalloutDto>().MapWith(e => MapCalloutDto.FromDomain(new CalloutState(e.CalloutId, e.NodeId,
+            e.X, e.Y, e.Width, e.Height, e.Value, e.GroupId, e.ShowNumber, e.ShowName, e.ShowTime,
+            e.PropertyTemplateIds != null ? new List<int>(e.PropertyTemplateIds) : null, e.TextColor, e.FontSize, e.FontBold, e.FontItalic,
+            e.FontUnderline, e.FontStrikethrough)));
     }
 
     // The event's style fields, missing ones at the style's defaults (as the aggregate fills them).

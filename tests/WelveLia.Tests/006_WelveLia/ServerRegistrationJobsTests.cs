@@ -163,7 +163,7 @@ public class ServerRegistrationJobsTests
         var maps = sp.GetRequiredService<IMapApplicationService>();
         var userId = Guid.NewGuid();
         var (mapId, draft) = await maps.CreateNewMapAsync("Order", Notations.BPMN, 1, userId, null!);
-        var (a, b) = (Guid.NewGuid(), Guid.NewGuid());
+        var (a, b, callout) = (Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
         var type = Notations.GetElements(Notations.BPMN).First();
         var anchor = new ConnectorAnchor(0.5, 0.5);
         var (version, _) = await maps.ApplyBatchChangesToDraftAsync(new UserDto(userId, null, "User"), mapId, draft,
@@ -172,7 +172,13 @@ public class ServerRegistrationJobsTests
             new AddNodeMapCommand { ActionId = Guid.NewGuid(), NodeId = b, X = 200, Y = 0, Width = 100, Height = 50, Type = type, Label = "Pay" },
             new AddConnectorMapCommand { ActionId = Guid.NewGuid(), ConnectorId = Guid.NewGuid(), FromNodeId = a, ToNodeId = b,
                 Type = WelveLia.Shared.Enums.ConnectionType.Default, SourceAnchor = anchor, TargetAnchor = anchor },
+            new WelveLia.Application.Commands.Map.Calloout.AddCalloutMapCommand { ActionId = Guid.NewGuid(), CalloutId = callout, NodeId = a, X = 0, Y = 80, Width = 80, Height = 40 },
         ]);
+        // The canvas the client reads, as the projection outbox worker writes it.
+        await ActivatorUtilities.CreateInstance<WelveLia.Services.ProcessModeling.Projections.ProjectionOutboxWorker>(sp).ProcessBatchAsync(default);
+        var canvas = await sp.GetRequiredService<PSDatabaseContext>().MapProjections.SingleAsync(m => m.MapId == mapId && m.BranchId == draft);
+        Assert.Equal((a, b), (canvas.Connectors.Single().Source, canvas.Connectors.Single().Target));
+        Assert.Equal(callout, canvas.Callouts.Single().Id);
 
         var fork = await maps.ForkMapAsync(mapId, draft, version, "Variant", userId);
         var forked = await maps.GetMapVersionAsync(mapId, fork, long.MaxValue);

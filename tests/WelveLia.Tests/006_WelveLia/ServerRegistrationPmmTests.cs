@@ -6,7 +6,6 @@ using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Domain.Core.Licensing.Entity;
 using QLicenseCore;
 using WelveLia.Application.DTOs.Core.Identity;
-using WelveLia.Domain.ProcessModeling.Aggregates;
 using WelveLia.Domain.ProcessModeling.Enums;
 using WelveLia.PmmCore.Schema;
 using WelveLia.PmmTools;

@@ -7,6 +7,9 @@ namespace WelveLia.SerializationTypes;
 /// </summary>
 public class Settings
 {
+    [JsonPropertyName("title")]
+    public string Title { get; set; }
+
     [JsonPropertyName("settings")]
     public Dictionary<string, Setting> Setting { get; set; } = new();
 }

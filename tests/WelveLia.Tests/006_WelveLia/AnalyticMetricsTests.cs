@@ -26,7 +26,8 @@ public class AnalyticMetricsTests
         public Task LogError<T>(SecurityLogArguments<T> a, CancellationToken c = default) where T : struct, Enum => Add("error", a.Message);
     }
 
-    sealed class Source(string name, string? text) : IAnalyticMetricsSource
+    // A struct: the server's marker scan, which registers classes, leaves it out when a test starts the server here.
+    readonly struct Source(string name, string? text) : IAnalyticMetricsSource
     {
         public string Name => name;
         public string Extension => ".csv";

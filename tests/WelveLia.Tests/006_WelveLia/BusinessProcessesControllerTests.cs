@@ -11,13 +11,13 @@ namespace WelveLia.Tests.Server;
 // Its services need the AI context, whose model needs pgvector (absent here): these are the checks made before them.
 public class BusinessProcessesControllerTests
 {
-    sealed class Guard(bool allow) : IBusinessProcessAccessGuard
+    // A struct: the server's marker scan, which registers classes, leaves it out when a test starts the server here.
+    readonly struct Guard(bool allow, List<AccessRole> asked) : IBusinessProcessAccessGuard
     {
-        public AccessRole? Asked;
         public Task<bool> HasAccessAsync(ClaimsPrincipal user, Guid businessProcessId, AccessRole role, CancellationToken cancellationToken) => Task.FromResult(allow);
         public Task<bool> HasAccessIgnoringLicenseAsync(ClaimsPrincipal user, Guid businessProcessId, AccessRole role, CancellationToken cancellationToken)
         {
-            Asked = role;
+            asked.Add(role);
             return Task.FromResult(allow);
         }
     }
@@ -30,11 +30,12 @@ public class BusinessProcessesControllerTests
     [Fact]
     public async Task SetObservability_ChecksModeAccessAndResumeTime()
     {
-        var guard = new Guard(false);
+        var asked = new List<AccessRole>();
+        var guard = new Guard(false, asked);
         Assert.IsType<BadRequestObjectResult>(await Controller(guard).SetObservability(Guid.NewGuid(), new("Sometimes", null, null)));
-        Assert.Null(guard.Asked);
+        Assert.Empty(asked);
         Assert.IsType<ForbidResult>(await Controller(guard).SetObservability(Guid.NewGuid(), new("Manual", null, null)));
-        Assert.Equal(AccessRole.Editor, guard.Asked);
-        Assert.IsType<BadRequestObjectResult>(await Controller(new Guard(true)).SetObservability(Guid.NewGuid(), new("Manual", null, DateTime.UtcNow.AddMinutes(-1))));
+        Assert.Equal([AccessRole.Editor], asked);
+        Assert.IsType<BadRequestObjectResult>(await Controller(new Guard(true, [])).SetObservability(Guid.NewGuid(), new("Manual", null, DateTime.UtcNow.AddMinutes(-1))));
     }
 }

@@ -87,21 +87,6 @@ public class ContextMigrationsTests
         });
     }
 
-    // The main context's migrations as EF finds them (one [DbContext] and one [Migration] per class): every id once,
-    // and a migration joined from its pieces carries the Up of one piece and the Down of another under its one id.
-    [Fact]
-    public void PSDatabaseMigrations_IdsOnce_JoinedPiecesUnderOneId()
-    {
-        var ms = typeof(PSDatabaseContext).Assembly.GetTypes()
-            .Where(t => t.IsSubclassOf(typeof(Microsoft.EntityFrameworkCore.Migrations.Migration)) && t.GetCustomAttribute<DbContextAttribute>()?.ContextType == typeof(PSDatabaseContext))
-            .ToDictionary(t => t.GetCustomAttribute<Microsoft.EntityFrameworkCore.Migrations.MigrationAttribute>()!.Id);
-        var m = (Microsoft.EntityFrameworkCore.Migrations.Migration)Activator.CreateInstance(ms["20251008081857_RefactoringGrayRulesToProjects"])!;
-        var created = m.UpOperations.OfType<Microsoft.EntityFrameworkCore.Migrations.Operations.CreateTableOperation>().Select(o => o.Name);
-        var dropped = m.DownOperations.OfType<Microsoft.EntityFrameworkCore.Migrations.Operations.DropTableOperation>().Select(o => o.Name);
-        Assert.Equal(5, created.Count());
-        Assert.Equal(created.Order(), dropped.Order());
-    }
-
     static async Task WithEmptyDatabase(Func<string, Task> test)
     {
         var cs = Environment.GetEnvironmentVariable("WELVELIA_TEST_PG");

@@ -16,13 +16,14 @@ using Xunit;
 
 namespace WelveLia.Tests.Server;
 
-[Collection("Server registration")]
+[Collection("Server")]
 public class ServerRegistrationApprovalTests
 {
     // A one-stage template with the admin as approver; a forked draft is sent for approval from it, the admin approves, the draft is published as the map's version.
     [Fact]
     public Task ApprovalRunFromTemplateToDecision() => ServerRegistrationJobsTests.WithServer(async sp =>
     {
+        await ServerRegistrationJobsTests.EnableApproval(sp);
         var admin = (await sp.GetRequiredService<UserManager<ApplicationUser>>().FindByNameAsync("admin"))!;
         var adminId = Guid.Parse(admin.Id);
         var templateId = await sp.GetRequiredService<IApprovalTemplateService>().CreateApprovalTemplateAsync(new ApprovalTemplateDto

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace WelveLia.Tests.Server;
 
-[Collection("Server registration")]
+[Collection("Server")]
 public class ServerRegistrationCatalogTests
 {
     // A catalog is created as the create-catalog endpoint does, two rows are added and read back through get-data.

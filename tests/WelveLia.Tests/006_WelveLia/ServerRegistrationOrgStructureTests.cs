@@ -12,7 +12,7 @@ using Xunit;
 namespace WelveLia.Tests.Server;
 
 /// <summary>The org-structure job through the services as the server registers them.</summary>
-[Collection("Server registration")]
+[Collection("Server")]
 public class ServerRegistrationOrgStructureTests
 {
     // The simple template is fetched, sent back as the skeleton, a unit with a child unit, a position and an employee are added, and the tree is read back.

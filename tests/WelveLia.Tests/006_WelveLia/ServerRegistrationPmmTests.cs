@@ -18,7 +18,7 @@ using Xunit;
 
 namespace WelveLia.Tests.Server;
 
-[Collection("Server registration")]
+[Collection("Server")]
 public class ServerRegistrationPmmTests
 {
     // A .pmm file with two nodes and a connector is imported into a new map, and the map is exported back to .pmm.

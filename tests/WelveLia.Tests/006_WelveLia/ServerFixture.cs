@@ -1,0 +1,89 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Npgsql;
+using QLicenseCore;
+using WelveLia.Domain.Core.Licensing.Entity;
+using WelveLia.Infrastructure.Persistence.Context;
+using Xunit;
+
+namespace WelveLia.Tests.Server;
+
+/// <summary>
+/// The server's own Program, started as `dotnet run` starts it (Kestrel on 127.0.0.1, its appsettings.json) on fresh
+/// databases named from WELVELIA_TEST_PG: one start that the server's job tests share.
+/// </summary>
+public sealed class ServerFixture : WebApplicationFactory<Program>
+{
+    static readonly Lazy<Task<ServerFixture?>> shared = new(() => StartAsync());
+
+    /// <summary>The started server, or null when WELVELIA_TEST_PG is not set.</summary>
+    public static Task<ServerFixture?> Shared => shared.Value;
+
+    public string Database { get; }
+
+    ServerFixture(string database)
+    {
+        Database = database;
+        UseKestrel(o => o.Listen(IPAddress.Loopback, 0));
+    }
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseEnvironment("Production");
+
+    /// <summary>Starts the server on the named databases (new ones when none is named) and waits for its start.</summary>
+    public static async Task<ServerFixture?> StartAsync(string? database = null)
+    {
+        var cs = Environment.GetEnvironmentVariable("WELVELIA_TEST_PG");
+        if (cs is null) return null;
+        database ??= "srv_" + Guid.NewGuid().ToString("N")[..12];
+        string Db(string suffix) => new NpgsqlConnectionStringBuilder(cs) { Database = database + suffix }.ConnectionString;
+        // The server reads its settings file, then the environment: these point it at the test's databases.
+        Environment.SetEnvironmentVariable("DatabaseSettings__ConnectionString", Db(""));
+        Environment.SetEnvironmentVariable("DatabaseSettings__ProtectionKeysConnectionString", Db(""));
+        Environment.SetEnvironmentVariable("HangfireSettings__Storage__ConnectionString", Db("_hangfire"));
+        Environment.SetEnvironmentVariable("Ai__Memory__Postgres__ConnectionString", Db("_ai"));
+        var server = new ServerFixture(database);
+        await Task.Run(server.StartServer);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => server.DropDatabases(cs);
+        return server;
+    }
+
+    void DropDatabases(string cs)
+    {
+        Dispose();
+        NpgsqlConnection.ClearAllPools();
+        using var c = new NpgsqlConnection(cs);
+        c.Open();
+        foreach (var suffix in new[] { "", "_hangfire", "_ai" })
+            new NpgsqlCommand($"DROP DATABASE IF EXISTS {Database}{suffix} WITH (FORCE)", c).ExecuteNonQuery();
+    }
+
+    /// <summary>
+    /// A client signed in at api/v0/auth/token as the seeded admin. Tests begin behind the licence check: the admin is
+    /// first given a licence row of the type asked for (Pro when none is named), as an allocation would leave it.
+    /// </summary>
+    public async Task<HttpClient> AdminClientAsync(PMLicenseTypes licence = PMLicenseTypes.Pro)
+    {
+        using (var scope = Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<PSDatabaseContext>();
+            var admin = await db.Users.SingleAsync(u => u.UserName == "admin");
+            if (!await db.UserLicenseRelationships.AnyAsync(r => r.UserId == admin.Id && r.UserLicense.LicenseType == licence))
+            {
+                db.Add(new UserLicense { Name = licence.ToString(), LicenseType = licence, EndDate = DateTime.UtcNow.AddDays(1), UserLicenseRelationships = [new() { UserId = admin.Id }] });
+                await db.SaveChangesAsync();
+            }
+        }
+        var client = CreateClient();
+        var login = await client.PostAsJsonAsync("api/v0/auth/token", new { userName = "admin", password = "Admin1Default@" });
+        var body = await login.Content.ReadAsStringAsync();
+        Assert.True(login.IsSuccessStatusCode, body);
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", JsonDocument.Parse(body).RootElement.GetProperty("accessToken").GetString());
+        return client;
+    }
+}

@@ -1,0 +1,39 @@
+using System.Net;
+using System.Net.Http.Json;
+using Microsoft.AspNetCore.DataProtection.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using WelveLia.AI.Persistence;
+using WelveLia.Infrastructure.Persistence.Context;
+using WelveLia.TaskMining.Persistence;
+using Xunit;
+
+namespace WelveLia.Tests.Server;
+
+[Collection("Server")]
+public class ServerStartTests
+{
+    // The server's own start on fresh databases: its health answers, a wrong password is refused, every context's
+    // schema is its model, and a second start on the same databases comes up too.
+    [Fact]
+    public async Task StartsOnFreshDatabases_AndAgainOnTheSame()
+    {
+        var server = await ServerFixture.Shared;
+        if (server is null) return;
+        var client = server.CreateClient();
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("api/external/v1/health")).StatusCode);
+        var login = await client.PostAsJsonAsync("api/v0/auth/token", new { userName = "admin", password = "wrong" });
+        Assert.Equal(HttpStatusCode.UnprocessableEntity, login.StatusCode);
+        using (var scope = server.Services.CreateScope())
+            foreach (var type in new[] { typeof(PSDatabaseContext), typeof(DataProtectionKeysDbContext), typeof(TelemetryDbContext), typeof(AuditDbContext),
+                         typeof(ExternalStorageDbContext), typeof(AiDbContext), typeof(TaskMiningDbContext) })
+            {
+                var context = (DbContext)scope.ServiceProvider.GetRequiredService(type);
+                Assert.False(context.Database.HasPendingModelChanges(), type.Name);
+                Assert.Empty(await context.Database.GetPendingMigrationsAsync());
+            }
+
+        await using var again = await ServerFixture.StartAsync(server.Database);
+        Assert.Equal(HttpStatusCode.OK, (await again!.CreateClient().GetAsync("api/external/v1/health")).StatusCode);
+    }
+}

@@ -1,5 +1,8 @@
 using System.Text.Json.Serialization;
 
+// Any field may be left out of the stored JSON and of a saved group (settings/save binds these): none is required.
+#nullable disable
+
 namespace WelveLia.SerializationTypes;
 
 /// <summary>

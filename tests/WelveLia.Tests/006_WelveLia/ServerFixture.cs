@@ -65,17 +65,18 @@ public sealed class ServerFixture : WebApplicationFactory<Program>
 
     /// <summary>
     /// A client signed in at api/v0/auth/token as the seeded admin. Tests begin behind the licence check: the admin is
-    /// first given a licence row of the type asked for (Pro when none is named), as an allocation would leave it.
+    /// first given a licence row of each type asked for (Pro when none is named), as an allocation would leave it.
     /// </summary>
-    public async Task<HttpClient> AdminClientAsync(PMLicenseTypes licence = PMLicenseTypes.Pro)
+    public async Task<HttpClient> AdminClientAsync(params PMLicenseTypes[] licences)
     {
         using (var scope = Services.CreateScope())
         {
             var db = scope.ServiceProvider.GetRequiredService<PSDatabaseContext>();
             var admin = await db.Users.SingleAsync(u => u.UserName == "admin");
+            foreach (var licence in licences.Length == 0 ? [PMLicenseTypes.Pro] : licences)
             if (!await db.UserLicenseRelationships.AnyAsync(r => r.UserId == admin.Id && r.UserLicense.LicenseType == licence))
             {
-                db.Add(new UserLicense { Name = licence.ToString(), LicenseType = licence, EndDate = DateTime.UtcNow.AddDays(1), UserLicenseRelationships = [new() { UserId = admin.Id }] });
+                db.Add(new UserLicense { Name = licence.ToString(), LicenseType = licence, LicenseStatus = LicenseStatus.Valid, EndDate = DateTime.UtcNow.AddDays(1), UserLicenseRelationships = [new() { UserId = admin.Id }] });
                 await db.SaveChangesAsync();
             }
         }

@@ -92,7 +92,7 @@ public class AiAssistantSettingsApiController : ControllerBase
     /// </returns>
     private async Task<string?> ReadStoredApiKeyAsync(string section, CancellationToken ct)
     {
-        var group = await _settingsService.GetSettingsByKeyAsync(SettingsKey.AiAssistant, ct);
+        var group = await _settingsService.GetSettingsByKeyAsync(SettingsKey.chatAi, ct);
 
         if (group?.Setting.TryGetValue(section, out var providerSetting) != true
             || providerSetting?.Settings == null
@@ -275,7 +275,7 @@ public class AiAssistantSettingsApiController : ControllerBase
     public async Task<IActionResult> GetSettings(
         CancellationToken ct = default)
     {
-        var settings = await _settingsService.GetSettingsByKeyAsync(SettingsKey.AiAssistant, ct);
+        var settings = await _settingsService.GetSettingsByKeyAsync(SettingsKey.chatAi, ct);
 
         if (settings == null)
         {

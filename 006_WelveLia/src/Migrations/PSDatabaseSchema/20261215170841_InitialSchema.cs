@@ -6472,6 +6472,17 @@ namespace WelveLia.Migrations.PSDatabaseSchema
                columns: ["Id", "Key", "Value"],
                values: [Guid.NewGuid(), 17, """{"title":"Нумерация карт","settings":{"Type":{"type":"number","value":"0","min":"0","max":"1","title":"Тип нумерации (0 — автоматическая, 1 — полуавтоматическая)"}}}"""],
                schema: "BusinessKit");
+
+            // chatAi: the value that the last UpdateData of key 10 (20250822080205_UpdateEvvivioAssistantSettings) sets, with the
+            // Completion and Embedding groups of 20260929081850_RestoreAiAssistantProviderSettings; read by AiSettingsProvider,
+            // AiAssistantSettingsApiController, SettingsService.GetChatAiSettings, AccessEvaluationService.ApplyModuleRestrictions
+            migrationBuilder.InsertData(
+               table: "Settings",
+               columns: ["Id", "Key", "Value"],
+               values: [Guid.NewGuid(), 10, """{"title":"Evvivio Ассистент","settings":{"Enabled":{"type":"bool", "value":"false", "title":"Включено"},"BeldaVioBindingSecret":{"type":"password", "isOptional":"true", "value":"", "title":"Url к BeldaVio серверу"},"Completion":"""
+                   + """{"type":"group","title":"Completion","settings":{"Provider":{"type":"string","value":"","title":"Provider"},"Endpoint":{"type":"string","value":"","title":"Endpoint"},"ModelID":{"type":"string","value":"","title":"Model ID"},"ApiKey":{"type":"password","value":"","title":"API Key"},"MaxTokens":{"type":"number","value":"","title":"Max Tokens"},"TimeoutMs":{"type":"number","value":"","title":"Timeout Ms"},"ClientId":{"type":"string","value":"","title":"Client Id"},"ClientSecret":{"type":"password","value":"","title":"Client Secret"},"Scope":{"type":"string","value":"","title":"Scope"},"MaxOutputTokens":{"type":"number","value":"","title":"Max Output Tokens"}}},"Embedding":"""
+                   + """{"type":"group","title":"Embedding","settings":{"Provider":{"type":"string","value":"","title":"Provider"},"Endpoint":{"type":"string","value":"","title":"Endpoint"},"ModelID":{"type":"string","value":"","title":"Model ID"},"ApiKey":{"type":"password","value":"","title":"API Key"},"Dimensions":{"type":"number","value":"","title":"Dimensions"}}}}}"""],
+               schema: "BusinessKit");
         }
 
         /// <inheritdoc />

@@ -215,11 +215,13 @@ public class AiAssistantValidationService : IAiAssistantValidationService
 
     private class OpenAIModelsResponse
     {
+        [System.Text.Json.Serialization.JsonPropertyName("data")]
         public List<OpenAIModel>? Data { get; set; }
     }
 
     private class OpenAIModel
     {
+        [System.Text.Json.Serialization.JsonPropertyName("id")]
         public string Id { get; set; } = string.Empty;
     }
 

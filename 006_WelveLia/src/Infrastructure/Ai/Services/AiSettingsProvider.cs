@@ -33,7 +33,7 @@ public class AiSettingsProvider : IAiSettingsProvider
     {
         // A null result from the settings service means no AI configuration is stored. Callers get
         // null, and IsAiEnabledAsync treats that as disabled.
-        var aiSettings = await _settingsService.GetSettingsByKeyAsync(SettingsKey.AiSettings, ct);
+        var aiSettings = await _settingsService.GetSettingsByKeyAsync(SettingsKey.chatAi, ct);
 
         if (aiSettings == null)
         {

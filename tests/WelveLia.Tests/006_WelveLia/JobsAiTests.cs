@@ -1,0 +1,85 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
+using QLicenseCore;
+using WelveLia.AI.Configuration;
+using Xunit;
+
+namespace WelveLia.Tests.Server;
+
+/// <summary>AI jobs (K1–K7, /mcp) through the started server, its AI provider the LLM stand-in set in the AI settings.</summary>
+[Collection("Server")]
+public class JobsAiTests
+{
+    static readonly Lazy<Task<string>> llm = new(async () =>
+    {
+        var app = LlmEndpoint.Create(["--Kestrel:Endpoints:Http:Url", "http://127.0.0.1:0"]);
+        await app.StartAsync();
+        return app.Urls.First() + "/v1";
+    });
+
+    /// <summary>The admin's client, with the AI provider set to the stand-in through the settings endpoint, as an admin sets it.</summary>
+    static async Task<(ServerFixture server, HttpClient client, string url)?> AiClientAsync()
+    {
+        if (await ServerFixture.Shared is not { } server) return null;
+        var url = await llm.Value;
+        // the settings and the assistant ask for a Professional licence, the assistant's settings for one licensed for editing
+        var client = await server.AdminClientAsync(PMLicenseTypes.Professional, PMLicenseTypes.LicensedForEdit);
+        object Group(string provider) => new { settings = new Dictionary<string, object>
+        {
+            ["Provider"] = new { value = provider }, ["Endpoint"] = new { value = url }, ["ModelID"] = new { value = "stand-in" },
+            ["ApiKey"] = new { type = "password", value = "stand-in-key" }
+        } };
+        var saved = await client.PostAsJsonAsync("api/v0/settings/save", new Dictionary<string, object>
+        {
+            ["chatAi"] = new { settings = new Dictionary<string, object> { ["Enabled"] = new { value = "true" }, ["Completion"] = Group("openai"), ["Embedding"] = Group("openai") } }
+        });
+        Assert.True(saved.IsSuccessStatusCode, await saved.Content.ReadAsStringAsync());
+        return (server, client, url);
+    }
+
+    static async Task<JsonElement> Json(HttpResponseMessage response)
+    {
+        var body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode} {body}");
+        return body.Length == 0 ? default : JsonDocument.Parse(body).RootElement;
+    }
+
+    [Fact]
+    public async Task K3_Provider_validated_models_listed_knowledge_base_embedded_budget_kept()
+    {
+        if (await AiClientAsync() is not var (server, client, url)) return;
+
+        // the stored key is the one the validation takes when none is sent
+        await Json(await client.PostAsJsonAsync("api/v0/ai-assistant-settings/validate-completion", new { provider = "openai", endpoint = url, modelId = "stand-in" }));
+        var models = await Json(await client.GetAsync($"api/v0/ai-assistant-settings/models/openai?endpoint={Uri.EscapeDataString(url)}"));
+        Assert.Equal("stand-in", models[0].GetString());
+        Assert.Equal(HttpStatusCode.NoContent, (await client.GetAsync("api/v0/ai-assistant-settings/check-infrastructure")).StatusCode);
+
+        var kb = Path.GetFullPath(server.Services.GetRequiredService<IOptions<KnowledgeBaseSettings>>().Value.DocumentsPath);
+        Directory.CreateDirectory(kb);
+        File.WriteAllText(Path.Combine(kb, "k3-orders.md"), "# Заказы\n\nЗаказ принимает менеджер и передаёт его на склад.");
+        File.WriteAllText(Path.Combine(kb, "k3-payments.md"), "# Оплата\n\nСчёт выставляет бухгалтерия после отгрузки.");
+        var generated = await Json(await client.PostAsJsonAsync("api/v0/ai-assistant/knowledge-base/generate-all-embeddings", new { }));
+        var ours = generated.GetProperty("results").EnumerateArray().Where(r => r.GetProperty("sourceFileName").GetString()!.StartsWith("k3-")).ToList();
+        Assert.Equal(2, ours.Count);
+        Assert.All(ours, r => Assert.True(r.GetProperty("fragmentCount").GetInt32() > 0));
+        Assert.True(File.Exists(Path.Combine(kb, "k3-orders.embeddings.json")));
+
+        await Json(await client.PostAsJsonAsync("api/v0/ai/statistics/budgets", new { scope = "global", scopeId = "all", monthlyLimitTokens = 100000 }));
+        var summary = await Json(await client.GetAsync("api/v0/ai/statistics/summary"));
+        Assert.Equal(100000, summary.GetProperty("budget").GetProperty("monthlyLimitTokens").GetInt64());
+    }
+
+    [Fact]
+    public async Task K3_A_model_the_provider_does_not_serve_is_refused()
+    {
+        if (await AiClientAsync() is not var (_, client, url)) return;
+        var response = await client.PostAsJsonAsync("api/v0/ai-assistant-settings/validate-completion", new { provider = "openai", endpoint = url, apiKey = "k", modelId = "no-such-model" });
+        Assert.Equal(HttpStatusCode.UnprocessableEntity, response.StatusCode);
+        Assert.Contains("no-such-model", await response.Content.ReadAsStringAsync());
+    }
+}

@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using QLicenseCore;
@@ -81,5 +82,61 @@ public class JobsAiTests
         var response = await client.PostAsJsonAsync("api/v0/ai-assistant-settings/validate-completion", new { provider = "openai", endpoint = url, apiKey = "k", modelId = "no-such-model" });
         Assert.Equal(HttpStatusCode.UnprocessableEntity, response.StatusCode);
         Assert.Contains("no-such-model", await response.Content.ReadAsStringAsync());
+    }
+
+    static HubConnection Hub(HttpClient client, string path) => new HubConnectionBuilder()
+        .WithUrl(new Uri(client.BaseAddress!, path), o => o.AccessTokenProvider = () => Task.FromResult(client.DefaultRequestHeaders.Authorization?.Parameter))
+        .Build();
+
+    static Task<HttpResponseMessage> SendAsync(HttpClient client, Guid session, string message, string? messageId = null) =>
+        client.PostAsync("api/v0/ai-assistant/send", new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["sessionId"] = session.ToString(), ["messageId"] = messageId ?? Guid.NewGuid().ToString(), ["message"] = message
+        }));
+
+    [Fact]
+    public async Task K1_Assistant_answers_two_messages_and_its_sessions_are_listed_renamed_pinned_branched_searched()
+    {
+        if (await AiClientAsync() is not var (_, client, _)) return;
+        var session = Guid.NewGuid();
+        await Json(await SendAsync(client, session, "Как оформить заказ?"));
+
+        await using var hub = Hub(client, "actionhub");
+        var answers = new List<JsonElement>();
+        hub.On<JsonElement>("onAiCallbackEvent", e => { lock (answers) answers.Add(e); });
+        await hub.StartAsync();
+        await hub.InvokeAsync("AddAiCallbackSubscriber", session);
+        await Json(await SendAsync(client, session, "Кто согласует счёт?"));
+        bool Answered() { lock (answers) return answers.Any(e => e.GetProperty("authorRole").GetInt32() == 2 && e.GetProperty("message").GetString() == "Кто согласует счёт?"); }
+        for (var i = 0; i < 50 && !Answered(); i++) await Task.Delay(100);
+        Assert.True(Answered());
+
+        await Json(await client.PutAsJsonAsync("api/v0/ai-assistant/rename-session", new { sessionId = session, newName = "Заказы" }));
+        await Json(await client.PostAsync($"api/v0/ai-assistant/pin-session?sessionId={session}", null));
+        var listed = (await Json(await client.GetAsync("api/v0/ai-assistant/get-list"))).EnumerateArray().Single(s => s.GetProperty("id").GetGuid() == session);
+        Assert.Equal("Заказы", listed.GetProperty("name").GetString());
+        Assert.True(listed.GetProperty("isPinned").GetBoolean());
+        Assert.Equal(4, listed.GetProperty("messageCount").GetInt32());
+
+        // the first answer becomes the session's active branch
+        var messages = (await Json(await client.GetAsync($"api/v0/ai-assistant/get-session?id={session}"))).GetProperty("messages");
+        var firstAnswer = messages[1].GetProperty("id").GetGuid();
+        await Json(await client.PostAsync($"api/v0/ai-assistant/select-branch?sessionId={session}&messageId={firstAnswer}", null));
+        Assert.Equal(firstAnswer, (await Json(await client.GetAsync($"api/v0/ai-assistant/get-session?id={session}"))).GetProperty("activeLeafMessageId").GetGuid());
+
+        var found = await Json(await client.GetAsync("api/v0/ai-assistant/search?query=" + Uri.EscapeDataString("согласует")));
+        Assert.Contains(found.EnumerateArray(), r => r.ToString().Contains(session.ToString()));
+        await Json(await client.PostAsync($"api/v0/ai-assistant/cancel-generation?sessionId={session}", null));
+    }
+
+    [Fact]
+    public async Task K1_A_message_id_that_is_no_guid_is_refused_and_starts_no_session()
+    {
+        if (await AiClientAsync() is not var (_, client, _)) return;
+        var session = Guid.NewGuid();
+        var response = await SendAsync(client, session, "Привет", "not-a-guid");
+        Assert.False(response.IsSuccessStatusCode);
+        Assert.Contains("Invalid message id", await response.Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.NotFound, (await client.PostAsync($"api/v0/ai-assistant/cancel-generation?sessionId={session}", null)).StatusCode);
     }
 }

@@ -76,7 +76,7 @@ public sealed class ServerFixture : WebApplicationFactory<Program>
             foreach (var licence in licences.Length == 0 ? [PMLicenseTypes.Pro] : licences)
             if (!await db.UserLicenseRelationships.AnyAsync(r => r.UserId == admin.Id && r.UserLicense.LicenseType == licence))
             {
-                db.Add(new UserLicense { Name = licence.ToString(), LicenseType = licence, LicenseStatus = LicenseStatus.Valid, EndDate = DateTime.UtcNow.AddDays(1), UserLicenseRelationships = [new() { UserId = admin.Id }] });
+                db.Add(new UserLicense { Name = licence.ToString(), LicenseType = licence, LicenseStatus = LicenseStatus.Valid, LicenseUID = Guid.NewGuid().ToString(), EndDate = DateTime.UtcNow.AddDays(1), UserLicenseRelationships = [new() { UserId = admin.Id }] });
                 await db.SaveChangesAsync();
             }
         }

@@ -240,8 +240,9 @@ internal static class Startup
 
 		// Process Discovery services
 		services.AddSingleton<IDiscoveryContextStore, InMemoryDiscoveryContextStore>();
-		services.AddScoped<DiscoveryTools>();
-		services.AddScoped<OperatorTools>();
+		// Singletons: the AI service factory (a singleton) takes them when it builds an agent; they open their own scopes.
+		services.AddSingleton<DiscoveryTools>();
+		services.AddSingleton<OperatorTools>();
 
 		// Process Orchestration services
 		services.AddScoped<DirectiveTool>();

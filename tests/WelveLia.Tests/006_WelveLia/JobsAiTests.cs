@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
+using ModelContextProtocol.Client;
 using QLicenseCore;
 using WelveLia.AI.Configuration;
 using Xunit;
@@ -138,5 +139,20 @@ public class JobsAiTests
         Assert.False(response.IsSuccessStatusCode);
         Assert.Contains("Invalid message id", await response.Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.NotFound, (await client.PostAsync($"api/v0/ai-assistant/cancel-generation?sessionId={session}", null)).StatusCode);
+    }
+
+    [Fact]
+    public async Task Mcp_endpoint_initializes_with_a_token_and_refuses_without()
+    {
+        if (await AiClientAsync() is not var (_, client, _)) return;
+        var endpoint = new Uri(client.BaseAddress!, "mcp");
+        var options = new HttpClientTransportOptions { Endpoint = endpoint, AdditionalHeaders = new Dictionary<string, string> { ["Authorization"] = "Bearer " + client.DefaultRequestHeaders.Authorization!.Parameter } };
+        await using var mcp = await McpClient.CreateAsync(new HttpClientTransport(options));
+        Assert.False(string.IsNullOrEmpty(mcp.ServerInfo.Name));
+        Assert.False(string.IsNullOrEmpty(mcp.NegotiatedProtocolVersion));
+
+        var anonymous = new HttpClient();
+        var refused = await anonymous.PostAsync(endpoint, new StringContent("""{"jsonrpc":"2.0","id":1,"method":"initialize","params":{"protocolVersion":"2025-06-18","capabilities":{},"clientInfo":{"name":"t","version":"1"}}}""", System.Text.Encoding.UTF8, "application/json"));
+        Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
     }
 }

@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using ModelContextProtocol.Client;
@@ -28,6 +29,12 @@ public class JobsAiTests
     {
         if (await ServerFixture.Shared is not { } server) return null;
         var url = await llm.Value;
+        // the intelligence chat is in the process-mining module, which an operator switches on in the settings (Features:ProcessMiningModule)
+        if (Environment.GetEnvironmentVariable("Features__ProcessMiningModule") is null)
+        {
+            Environment.SetEnvironmentVariable("Features__ProcessMiningModule", "true");
+            ((IConfigurationRoot)server.Services.GetRequiredService<IConfiguration>()).Reload();
+        }
         // the settings and the assistant ask for a Professional licence, the assistant's settings for one licensed for editing
         var client = await server.AdminClientAsync(PMLicenseTypes.Professional, PMLicenseTypes.LicensedForEdit);
         object Group(string provider) => new { settings = new Dictionary<string, object>
@@ -154,5 +161,40 @@ public class JobsAiTests
         var anonymous = new HttpClient();
         var refused = await anonymous.PostAsync(endpoint, new StringContent("""{"jsonrpc":"2.0","id":1,"method":"initialize","params":{"protocolVersion":"2025-06-18","capabilities":{},"clientInfo":{"name":"t","version":"1"}}}""", System.Text.Encoding.UTF8, "application/json"));
         Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
+    }
+
+    [Fact]
+    public async Task K2_Intelligence_chat_keeps_an_attachment_lists_skills_and_answers_with_a_tool_result()
+    {
+        if (await AiClientAsync() is not var (_, client, _)) return;
+        var session = Guid.NewGuid();
+        await Json(await SendAsync(client, session, "Начнём"));
+
+        var form = new MultipartFormDataContent { { new StringContent(session.ToString()), "sessionId" } };
+        form.Add(new ByteArrayContent("Номер;Сумма\n1;100"u8.ToArray()) { Headers = { ContentType = new("text/csv") } }, "file", "orders.csv");
+        var uploaded = await Json(await client.PostAsync("api/v0/intelligence/chat/attachments/upload", form));
+        var read = await Json(await client.GetAsync($"api/v0/intelligence/chat/attachments/get/{uploaded.GetProperty("id").GetGuid()}"));
+        Assert.Equal("orders.csv", read.GetProperty("fileName").GetString());
+        Assert.NotEmpty((await Json(await client.GetAsync("api/v0/intelligence/skills"))).GetProperty("skills").EnumerateArray());
+
+        await using var hub = Hub(client, "actionhub");
+        var events = new List<JsonElement>();
+        hub.On<JsonElement>("onAiCallbackEvent", e => { lock (events) events.Add(e); });
+        await hub.StartAsync();
+        await hub.InvokeAsync("SendIntelligenceMessage", new { sessionId = session.ToString(), message = "Вызови ListOperatorConnections" });
+        // the stand-in calls the tool the message names; the answer carries what the tool read (the operator connections)
+        bool Answered() { lock (events) return events.Any(e => e.TryGetProperty("message", out var m) && m.GetString()!.Contains("Оператор")); }
+        for (var i = 0; i < 100 && !Answered(); i++) await Task.Delay(100);
+        Assert.True(Answered());
+    }
+
+    [Fact]
+    public async Task K2_An_empty_attachment_is_refused()
+    {
+        if (await AiClientAsync() is not var (_, client, _)) return;
+        var form = new MultipartFormDataContent { { new StringContent(Guid.NewGuid().ToString()), "sessionId" }, { new ByteArrayContent([]), "file", "empty.csv" } };
+        var response = await client.PostAsync("api/v0/intelligence/chat/attachments/upload", form);
+        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+        Assert.Contains("Файл пуст", await response.Content.ReadAsStringAsync());
     }
 }

@@ -197,4 +197,23 @@ public class JobsAiTests
         Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
         Assert.Contains("Файл пуст", await response.Content.ReadAsStringAsync());
     }
+
+    [Fact]
+    public async Task K6_Memory_keeps_organization_knowledge_and_insight_feedback()
+    {
+        if (await AiClientAsync() is not var (server, client, _)) return;
+        var patched = await client.PatchAsJsonAsync("api/v0/ai/memory/organization", new { industry = "Логистика", companySize = "200", processMaturity = 3 });
+        Assert.Equal(HttpStatusCode.NoContent, patched.StatusCode);
+        var organization = await Json(await client.GetAsync("api/v0/ai/memory/organization"));
+        Assert.Equal("Логистика", organization.GetProperty("industry").GetString());
+        Assert.Equal(3, organization.GetProperty("processMaturity").GetInt32());
+        Assert.Equal(JsonValueKind.Array, (await Json(await client.GetAsync("api/v0/ai/memory/processes"))).ValueKind);
+
+        var insight = Guid.NewGuid();
+        var feedback = await client.PostAsJsonAsync($"api/v0/ai/memory/insights/{insight}/feedback", new { feedback = 0, comment = "помогло" });
+        Assert.Equal(HttpStatusCode.NoContent, feedback.StatusCode);
+        using var scope = server.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<WelveLia.AI.Persistence.AiDbContext>();
+        Assert.Equal("помогло", db.InsightFeedbacks.Single(f => f.InsightId == insight).UserComment);
+    }
 }

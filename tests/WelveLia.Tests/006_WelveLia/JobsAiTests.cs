@@ -7,6 +7,8 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using ModelContextProtocol.Client;
+using ModelContextProtocol.Server;
+using Microsoft.AspNetCore.Http;
 using QLicenseCore;
 using WelveLia.AI.Configuration;
 using Xunit;
@@ -215,5 +217,44 @@ public class JobsAiTests
         using var scope = server.Services.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<WelveLia.AI.Persistence.AiDbContext>();
         Assert.Equal("помогло", db.InsightFeedbacks.Single(f => f.InsightId == insight).UserComment);
+    }
+
+    /// <summary>An MCP server on 127.0.0.1 with the operator's list_sources tool, answering only the bearer token "operator-pat".</summary>
+    static readonly Lazy<Task<string>> operatorMcp = new(async () =>
+    {
+        var builder = WebApplication.CreateSlimBuilder(["--Kestrel:Endpoints:Http:Url", "http://127.0.0.1:0"]);
+        builder.Services.AddMcpServer().WithHttpTransport().WithTools([McpServerTool.Create(
+            () => """[{"id":"jira-1","name":"Jira","type":"tracker"}]""", new McpServerToolCreateOptions { Name = "list_sources" })]);
+        var app = builder.Build();
+        app.Use((ctx, next) => ctx.Request.Headers.Authorization == "Bearer operator-pat" ? next() : Results.Unauthorized().ExecuteAsync(ctx));
+        app.MapMcp("/mcp");
+        await app.StartAsync();
+        return app.Urls.First();
+    });
+
+    static async Task<Guid> AddOperatorAsync(HttpClient client, string pat) =>
+        (await Json(await client.PostAsJsonAsync("api/v0/ai/integrations/operators", new { name = "Оператор " + pat, baseUrl = await operatorMcp.Value, pat }))).GetProperty("id").GetGuid();
+
+    [Fact]
+    public async Task K7_An_MCP_operator_is_added_checked_and_lists_its_sources()
+    {
+        if (await AiClientAsync() is not var (_, client, _)) return;
+        var id = await AddOperatorAsync(client, "operator-pat");
+        var health = await Json(await client.PostAsync($"api/v0/ai/integrations/operators/{id}/health", null));
+        Assert.Equal("healthy", health.GetProperty("status").GetString());
+        Assert.Equal(1, health.GetProperty("sourcesCount").GetInt32());
+        var sources = await Json(await client.GetAsync($"api/v0/ai/integrations/operators/{id}/sources"));
+        Assert.Equal("Jira", sources[0].GetProperty("name").GetString());
+        var listed = (await Json(await client.GetAsync("api/v0/ai/integrations/operators"))).EnumerateArray().Single(o => o.GetProperty("id").GetGuid() == id);
+        Assert.Equal("healthy", listed.GetProperty("healthStatus").GetString());
+    }
+
+    [Fact]
+    public async Task K7_An_operator_whose_token_the_server_refuses_is_marked_unhealthy()
+    {
+        if (await AiClientAsync() is not var (_, client, _)) return;
+        var id = await AddOperatorAsync(client, "wrong-pat");
+        var health = await Json(await client.PostAsync($"api/v0/ai/integrations/operators/{id}/health", null));
+        Assert.Equal("error", health.GetProperty("status").GetString());
     }
 }

@@ -26,8 +26,15 @@ public class JobsAiTests
         return app.Urls.First() + "/v1";
     });
 
-    /// <summary>The admin's client, with the AI provider set to the stand-in through the settings endpoint, as an admin sets it.</summary>
-    static async Task<(ServerFixture server, HttpClient client, string url)?> AiClientAsync()
+    static readonly Lazy<Task<(ServerFixture server, HttpClient client, string url)?>> ai = new(SetUpAsync);
+
+    /// <summary>
+    /// The admin's client (signed in once: each sign-in blocks the user's earlier tokens, and two in one second give the same
+    /// token), with the AI provider set to the stand-in through the settings endpoint, as an admin sets it.
+    /// </summary>
+    static Task<(ServerFixture server, HttpClient client, string url)?> AiClientAsync() => ai.Value;
+
+    static async Task<(ServerFixture server, HttpClient client, string url)?> SetUpAsync()
     {
         if (await ServerFixture.Shared is not { } server) return null;
         var url = await llm.Value;

@@ -169,6 +169,7 @@ public class SettingsService : ISettingsService, IScopedService, ITokenLifetimeS
                 SettingsKey.taskmonitor => Domain.Core.Audit.Enums.SecurityLoggableAction.TaskMonitor,
                 SettingsKey.agreement => Domain.Core.Audit.Enums.SecurityLoggableAction.agreement,
                 SettingsKey.chatAi => Domain.Core.Audit.Enums.SecurityLoggableAction.chatAi,
+                SettingsKey.processmining => Domain.Core.Audit.Enums.SecurityLoggableAction.ProcessMining,
                 SettingsKey.tokenlifetime => Domain.Core.Audit.Enums.SecurityLoggableAction.TokenSettingsSet,
                 SettingsKey.AccessBlockSound => Domain.Core.Audit.Enums.SecurityLoggableAction.ChangeAccessBlockSound,
                 SettingsKey.securityrules => Domain.Core.Audit.Enums.SecurityLoggableAction.SecurityRulesChanged,

@@ -10,6 +10,8 @@ using ModelContextProtocol.Client;
 using ModelContextProtocol.Server;
 using Microsoft.AspNetCore.Http;
 using QLicenseCore;
+using WelveLia.Domain.Core.Licensing.Entity;
+using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.AI.Configuration;
 using Xunit;
 
@@ -53,7 +55,8 @@ public class JobsAiTests
         } };
         var saved = await client.PostAsJsonAsync("api/v0/settings/save", new Dictionary<string, object>
         {
-            ["chatAi"] = new { settings = new Dictionary<string, object> { ["Enabled"] = new { value = "true" }, ["Completion"] = Group("openai"), ["Embedding"] = Group("openai") } }
+            ["chatAi"] = new { settings = new Dictionary<string, object> { ["Enabled"] = new { value = "true" }, ["Completion"] = Group("openai"), ["Embedding"] = Group("openai") } },
+            ["processmining"] = new { settings = new Dictionary<string, object> { ["Enabled"] = new { value = "true" } } }
         });
         Assert.True(saved.IsSuccessStatusCode, await saved.Content.ReadAsStringAsync());
         return (server, client, url);
@@ -263,5 +266,39 @@ public class JobsAiTests
         var id = await AddOperatorAsync(client, "wrong-pat");
         var health = await Json(await client.PostAsync($"api/v0/ai/integrations/operators/{id}/health", null));
         Assert.Equal("error", health.GetProperty("status").GetString());
+    }
+
+    static async Task<Guid> LicensedProcessAsync(ServerFixture server, HttpClient client)
+    {
+        // behind the licence check: a process-mining licence row for one business process, as an uploaded licence leaves it
+        using (var scope = server.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<PSDatabaseContext>();
+            db.ProcessMiningLicenses.Add(new ProcessMiningLicense { LicenseUID = Guid.NewGuid().ToString(), LicenseStatus = LicenseStatus.Active, StartDate = DateTime.UtcNow.AddDays(-1), EndDate = DateTime.UtcNow.AddDays(1) });
+            await db.SaveChangesAsync();
+        }
+        return (await Json(await client.PostAsJsonAsync("api/v1/business-processes", new { name = "Закупки", defaultWindowDays = 30, mapVersionPolicy = "WindowEnd" }))).GetProperty("id").GetGuid();
+    }
+
+    [Fact]
+    public async Task K5_An_agent_run_answers_and_its_audit_trail_holds_the_model_and_tool_calls()
+    {
+        if (await AiClientAsync() is not var (server, client, _)) return;
+        var process = await LicensedProcessAsync(server, client);
+        var run = await Json(await client.PostAsJsonAsync($"api/v1/agent-runs?businessProcessId={process}", new { skillId = "observability-advisor", entryPoint = "manual", triggerPayload = "Вызови GetBusinessProcessOverview" }));
+        Assert.Equal("completed", run.GetProperty("status").GetString());
+        var audit = (await Json(await client.GetAsync($"api/v1/agent-runs/{run.GetProperty("id").GetGuid()}/audit"))).EnumerateArray().ToList();
+        Assert.Contains(audit, e => e.GetProperty("entryType").GetString() == "LlmCall");
+        Assert.Contains(audit, e => e.GetProperty("toolName").ToString() == "GetBusinessProcessOverview");
+    }
+
+    [Fact]
+    public async Task K5_A_skill_that_no_agent_serves_is_refused()
+    {
+        if (await AiClientAsync() is not var (server, client, _)) return;
+        var process = await LicensedProcessAsync(server, client);
+        var response = await client.PostAsJsonAsync($"api/v1/agent-runs?businessProcessId={process}", new { skillId = "no-such-skill", entryPoint = "manual" });
+        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+        Assert.Contains("no-such-skill", await response.Content.ReadAsStringAsync());
     }
 }

@@ -13,6 +13,7 @@ namespace WelveLia.AI.Services.Intelligence.Maf;
 public sealed class MafAgentService(
     AiDbContext dbContext,
     IMafAgentRegistry registry,
+    AgentRunContext runContext,
     ILogger<MafAgentService> logger) : IMafAgentService
 {
     public async Task<AgentSessionRecord> StartAsync(MafAgentStartInput input, CancellationToken cancellationToken)
@@ -35,6 +36,7 @@ public sealed class MafAgentService(
 
         try
         {
+            runContext.BeginRun(record.Id);
             var agent = factory.Build(input.BusinessProcessId, input.ActorUserId, record.Id);
             var response = await agent.RunAsync(input.TriggerPayload ?? string.Empty, cancellationToken: cancellationToken);
             record.FinalText = response.Text;

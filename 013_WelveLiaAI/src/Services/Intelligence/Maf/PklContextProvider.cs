@@ -38,7 +38,7 @@ public sealed class PklContextProvider : AIContextProvider
     /// Runs before each model call. Any failure is logged and turned into an empty context, so the
     /// agent still runs, only without the PKL summary.
     /// </summary>
-    protected override async ValueTask<AIContext> InvokingCoreAsync(
+    protected override async ValueTask<AIContext> ProvideAIContextAsync(
         AIContextProvider.InvokingContext context,
         CancellationToken cancellationToken = default)
     {

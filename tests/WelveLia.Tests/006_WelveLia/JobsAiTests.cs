@@ -281,15 +281,30 @@ public class JobsAiTests
     }
 
     [Fact]
-    public async Task K5_An_agent_run_answers_and_its_audit_trail_holds_the_model_and_tool_calls()
+    public async Task K5_An_agent_run_is_audited_and_a_second_one_cancelled_with_its_event()
     {
         if (await AiClientAsync() is not var (server, client, _)) return;
         var process = await LicensedProcessAsync(server, client);
-        var run = await Json(await client.PostAsJsonAsync($"api/v1/agent-runs?businessProcessId={process}", new { skillId = "observability-advisor", entryPoint = "manual", triggerPayload = "Вызови GetBusinessProcessOverview" }));
-        Assert.Equal("completed", run.GetProperty("status").GetString());
-        var audit = (await Json(await client.GetAsync($"api/v1/agent-runs/{run.GetProperty("id").GetGuid()}/audit"))).EnumerateArray().ToList();
+        Task<JsonElement> StartAsync(string message) => client.PostAsJsonAsync($"api/v1/agent-runs?businessProcessId={process}", new { skillId = "observability-advisor", entryPoint = "manual", triggerPayload = message }).ContinueWith(r => Json(r.Result)).Unwrap();
+        var first = (await StartAsync("Вызови GetBusinessProcessOverview")).GetProperty("id").GetGuid();
+
+        await using var hub = Hub(client, "hubs/intelligence");
+        var cancelled = new TaskCompletionSource<JsonElement>();
+        hub.On<JsonElement>("agent-run-cancelled", e => cancelled.TrySetResult(e));
+        await hub.StartAsync();
+        var second = (await StartAsync("Оцени режим наблюдения")).GetProperty("id").GetGuid();
+        await hub.InvokeAsync("SubscribeAgentRun", second);
+        await Json(await client.PostAsJsonAsync($"api/v1/agent-runs/{second}/cancel", new { reason = "не нужен" }));
+        Assert.Equal(second, (await cancelled.Task.WaitAsync(TimeSpan.FromSeconds(10))).GetProperty("runId").GetGuid());
+
+        var status = "running";
+        for (var i = 0; i < 100 && status == "running"; i++, await Task.Delay(100))
+            status = (await Json(await client.GetAsync($"api/v1/agent-runs/{first}"))).GetProperty("status").GetString();
+        Assert.Equal("completed", status);
+        var audit = (await Json(await client.GetAsync($"api/v1/agent-runs/{first}/audit"))).EnumerateArray().ToList();
         Assert.Contains(audit, e => e.GetProperty("entryType").GetString() == "LlmCall");
         Assert.Contains(audit, e => e.GetProperty("toolName").ToString() == "GetBusinessProcessOverview");
+        Assert.Equal("cancelled", (await Json(await client.GetAsync($"api/v1/agent-runs/{second}"))).GetProperty("status").GetString());
     }
 
     [Fact]

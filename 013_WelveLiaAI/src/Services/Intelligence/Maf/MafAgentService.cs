@@ -1,29 +1,38 @@
+using System.Collections.Concurrent;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using WelveLia.AI.Persistence;
 using WelveLia.AI.Persistence.Entities;
+using WelveLia.AI.Models.Intelligence;
 
 namespace WelveLia.AI.Services.Intelligence.Maf;
 
 /// <summary>
 /// Runs a registered MAF agent as a recorded session: the session row is written as running,
-/// the agent runs on the trigger payload, and the row ends completed (with the final text),
+/// the agent runs on the trigger payload in the background, and the row ends completed (with the final text),
 /// error or cancelled.
 /// </summary>
 public sealed class MafAgentService(
     AiDbContext dbContext,
     IMafAgentRegistry registry,
-    AgentRunContext runContext,
+    IServiceScopeFactory scopeFactory,
+    IIntelligenceHubBroadcaster broadcaster,
     ILogger<MafAgentService> logger) : IMafAgentService
 {
+    /// <summary>Runs in progress by session id: cancelling a session stops its run.</summary>
+    private static readonly ConcurrentDictionary<Guid, CancellationTokenSource> Running = new();
+
+    /// <summary>Records the session as running and runs the agent in the background (in its own scope), so that a client can
+    /// subscribe to the run's events (IntelligenceHub.SubscribeAgentRun) and cancel it while it runs.</summary>
     public async Task<AgentSessionRecord> StartAsync(MafAgentStartInput input, CancellationToken cancellationToken)
     {
         if (input.IdempotencyToken is { } token
             && await dbContext.AgentSessions.FirstOrDefaultAsync(session => session.AgentId == input.AgentId && session.IdempotencyToken == token, cancellationToken) is { } existing)
             return existing;
 
-        var factory = registry.GetById(input.AgentId)
-                      ?? throw new InvalidOperationException($"Агент '{input.AgentId}' не зарегистрирован");
+        if (registry.GetById(input.AgentId) is null)
+            throw new InvalidOperationException($"Агент '{input.AgentId}' не зарегистрирован");
         var now = DateTime.UtcNow;
         var record = new AgentSessionRecord
         {
@@ -34,10 +43,21 @@ public sealed class MafAgentService(
         dbContext.AgentSessions.Add(record);
         await dbContext.SaveChangesAsync(cancellationToken);
 
+        var cancellation = Running[record.Id] = new CancellationTokenSource();
+        _ = Task.Run(() => RunAsync(record.Id, input, cancellation.Token), CancellationToken.None);
+        return record;
+    }
+
+    private async Task RunAsync(Guid sessionId, MafAgentStartInput input, CancellationToken cancellationToken)
+    {
+        await using var scope = scopeFactory.CreateAsyncScope();
+        var db = scope.ServiceProvider.GetRequiredService<AiDbContext>();
+        var record = await db.AgentSessions.FirstAsync(session => session.Id == sessionId, CancellationToken.None);
         try
         {
-            runContext.BeginRun(record.Id);
-            var agent = factory.Build(input.BusinessProcessId, input.ActorUserId, record.Id);
+            scope.ServiceProvider.GetRequiredService<AgentRunContext>().BeginRun(record.Id);
+            var agent = scope.ServiceProvider.GetRequiredService<IMafAgentRegistry>().GetById(input.AgentId)!
+                .Build(input.BusinessProcessId, input.ActorUserId, record.Id);
             var response = await agent.RunAsync(input.TriggerPayload ?? string.Empty, cancellationToken: cancellationToken);
             record.FinalText = response.Text;
             record.Status = "completed";
@@ -52,10 +72,18 @@ public sealed class MafAgentService(
             record.Status = "error";
             record.Error = ex.Message;
         }
+        finally
+        {
+            Running.TryRemove(sessionId, out _);
+        }
+        if (record.Status == "cancelled" || cancellationToken.IsCancellationRequested) return; // CancelAsync has written and announced it
         record.CompletedAt = record.UpdatedAt = DateTime.UtcNow;
         record.DurationMs = (long)(record.CompletedAt.Value - record.StartedAt).TotalMilliseconds;
-        await dbContext.SaveChangesAsync(CancellationToken.None);
-        return record;
+        await db.SaveChangesAsync(CancellationToken.None);
+        if (record.Status == "completed")
+            await broadcaster.SendAgentRunCompletedAsync(record.Id, new AgentRunCompletedPayload(record.Id, null, record.Status, record.FinalText, null, 0, 0, record.DurationMs ?? 0, record.CompletedAt.Value), CancellationToken.None);
+        else
+            await broadcaster.SendAgentRunFailedAsync(record.Id, new AgentRunFailedPayload(record.Id, null, record.Error ?? string.Empty, record.CompletedAt.Value), CancellationToken.None);
     }
 
     public Task<AgentSessionRecord?> GetAsync(Guid sessionId, CancellationToken cancellationToken) =>
@@ -66,10 +94,12 @@ public sealed class MafAgentService(
     {
         var record = await dbContext.AgentSessions.FirstOrDefaultAsync(session => session.Id == sessionId, cancellationToken);
         if (record is not { Status: "running" }) return record;
+        if (Running.TryRemove(sessionId, out var run)) run.Cancel();
         record.Status = "cancelled";
         record.Error = reason;
         record.CompletedAt = record.UpdatedAt = DateTime.UtcNow;
         await dbContext.SaveChangesAsync(cancellationToken);
+        await broadcaster.SendAgentRunCancelledAsync(record.Id, new AgentRunCancelledPayload(record.Id, null, reason, record.CompletedAt.Value), cancellationToken);
         return record;
     }
 }

@@ -316,4 +316,39 @@ public class JobsAiTests
         Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
         Assert.Contains("no-such-skill", await response.Content.ReadAsStringAsync());
     }
+
+    static async Task<(HttpClient client, string apply, Guid mapId, Guid branchId)?> NewMapAsync()
+    {
+        if (await AiClientAsync() is not var (_, client, _)) return null;
+        var map = await Json(await client.PostAsJsonAsync("api/v0/maps", new { title = "Заказ", notation = "bpmn", level = 1 }));
+        var (mapId, branchId) = (map.GetProperty("mapId").GetGuid(), map.GetProperty("branchId").GetGuid());
+        return (client, $"api/v0/maps/{mapId}/branches/{branchId}/ai-map/apply", mapId, branchId);
+    }
+
+    [Fact]
+    public async Task K4_An_AI_generated_map_applied_to_a_branch_is_on_its_canvas()
+    {
+        if (await NewMapAsync() is not var (client, apply, mapId, branchId)) return;
+        var applied = await Json(await client.PostAsJsonAsync(apply, new
+        {
+            nodes = new[] { new { id = "a", type = "task", label = "Принять заказ", x = 0, y = 0, width = 120, height = 60 }, new { id = "b", type = "task", label = "Отгрузить", x = 200, y = 0, width = 120, height = 60 } },
+            connectors = new[] { new { id = "c", sourceId = "a", targetId = "b", waypoints = Array.Empty<object>() } }
+        }));
+        Assert.Equal(2, applied.GetProperty("nodeIds").GetArrayLength());
+        // the canvas is the projection that the outbox worker writes
+        var labels = new List<string>();
+        for (var i = 0; i < 50 && labels.Count < 2; i++, await Task.Delay(100))
+            if (await client.GetAsync($"api/v0/query/maps/{mapId}/branches/{branchId}/canvas") is { IsSuccessStatusCode: true } r)
+                labels = (await Json(r)).GetProperty("nodes").EnumerateArray().Select(n => n.GetProperty("data").GetProperty("label").GetString()!).ToList();
+        Assert.Equal(["Отгрузить", "Принять заказ"], labels.Order());
+    }
+
+    [Fact]
+    public async Task K4_A_map_with_a_node_type_the_notation_lacks_is_refused()
+    {
+        if (await NewMapAsync() is not var (client, apply, _, _)) return;
+        var response = await client.PostAsJsonAsync(apply, new { nodes = new[] { new { id = "a", type = "no-such-shape", label = "?" } } });
+        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+        Assert.Contains("no-such-shape", await response.Content.ReadAsStringAsync());
+    }
 }

@@ -89,6 +89,7 @@ public class JobsAiTests
         Assert.Equal(2, ours.Count);
         Assert.All(ours, r => Assert.True(r.GetProperty("fragmentCount").GetInt32() > 0));
         Assert.True(File.Exists(Path.Combine(kb, "k3-orders.embeddings.json")));
+        foreach (var file in Directory.GetFiles(kb, "k3-*")) File.Delete(file);
 
         await Json(await client.PostAsJsonAsync("api/v0/ai/statistics/budgets", new { scope = "global", scopeId = "all", monthlyLimitTokens = 100000 }));
         var summary = await Json(await client.GetAsync("api/v0/ai/statistics/summary"));

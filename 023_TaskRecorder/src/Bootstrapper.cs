@@ -2,12 +2,18 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Messaging;
 using Splat;
 using TaskRecorder.Core.Api;
+using TaskRecorder.Core.Linux.Pickers;
+using TaskRecorder.Core.Linux.Pickers.Factory;
+using TaskRecorder.Core.Linux.Services.VirtualScreenService;
 using TaskRecorder.Core.Services;
+using TaskRecorder.Core.Services.Chromium;
 using TaskRecorder.Core.Services.Implementation;
+using TaskRecorder.Core.Services.WebHostService;
 using TaskRecorder.Services;
 using TaskRecorder.Shared.Constants;
 using TaskRecorder.Shared.Contracts;
 using TaskRecorder.Shared.Services;
+using TaskRecorder.Shared.Services.VirtualScreenService;
 
 namespace TaskRecorder;
 
@@ -34,6 +40,17 @@ public static class Bootstrapper
         var recorder = new GlobalRecorder();
         r.RegisterConstant<IGlobalRecorder>(recorder);
         r.RegisterConstant<IDataService>(recorder);
+        r.RegisterConstant<IEventRecorder>(recorder);
+        // The recorder's capture: the browser's clicks through the messaging host, and on X11 the
+        // screen and the desktop's elements.
+        r.RegisterLazySingleton<IWebHostMessageService>(() => new WebHostMessageSocketService());
+        r.RegisterLazySingleton(() => new WebHostService());
+        if (OperatingSystem.IsLinux())
+        {
+            r.RegisterConstant<IVirtualScreen>(new X11VirtualScreen());
+            r.RegisterConstant(new LinuxVisualProvider());
+            r.RegisterConstant<IElementPicker>(new LinuxDesktopElementPicker());
+        }
         r.RegisterLazySingleton<INotificationService>(() => new NotificationService());
         r.RegisterLazySingleton<INavigationService>(() => new NavigationService());
     }

@@ -27,6 +27,8 @@ public class LinuxDesktopElementPicker : IElementPicker
         var element = await _provider.SelectElementAsync(options.RootElementOnly ? ElementSelectorOptions.RootOnly : default, cancellationToken);
         // Throws even when an element came back after cancellation was requested.
         cancellationToken.ThrowIfCancellationRequested();
+        if (options.IgnoreCurrentProcess && element?.CursorPositionInfo?.Process?.Id == Environment.ProcessId)
+            return null;
         return element;
     }
 

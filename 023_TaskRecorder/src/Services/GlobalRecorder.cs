@@ -1,24 +1,38 @@
 using CommunityToolkit.Mvvm.Messaging;
+using Newtonsoft.Json;
 using Splat;
 using TaskRecorder.Core.Api;
+using TaskRecorder.Core.Linux.Helpers;
+using TaskRecorder.Core.Linux.X11;
 using TaskRecorder.Core.Services;
+using TaskRecorder.Core.Services.Implementation;
 using TaskRecorder.Shared.Contracts;
 using TaskRecorder.Shared.Enums;
 using TaskRecorder.Shared.Helpers;
 using TaskRecorder.Shared.MessengerEvents.ChangedEvents;
 using TaskRecorder.Shared.Models;
+using TaskRecorder.Shared.Models.Events;
 using TaskRecorder.Shared.Models.ViewModels;
+using TaskRecorder.Shared.Services.VirtualScreenService;
 
 namespace TaskRecorder.Services;
 
 /// <summary>
-/// The recorder's state: its unit and license from the server, and the task being recorded. The
-/// capture of user events is not part of it.
+/// The recorder's state (its unit and license from the server) and its engine: a task record takes
+/// the browser's clicks (WebRecorder) and the desktop's clicks (IElementPicker), each with a
+/// screenshot and the process, window and cursor of that moment, and is uploaded when it stops.
 /// </summary>
-public class GlobalRecorder : IGlobalRecorder, IDataService, IEnableLogger
+public class GlobalRecorder : IGlobalRecorder, IDataService, IEventRecorder, IEnableLogger
 {
     private readonly IConfigurationService _configuration = Locator.Current.GetService<IConfigurationService>()!;
     private readonly IMessenger _messenger = Locator.Current.GetService<IMessenger>()!;
+    private readonly List<AbstractUserEvent> _events = [];
+    private readonly Dictionary<Guid, byte[]> _screenshots = [];
+    private WebRecorder? _webRecorder;
+    private CancellationTokenSource? _desktopCapture;
+    private bool _hasDisplay;
+    private DateTime _startTime;
+    private Guid _synchronisationId;
 
     public TaskRecorderUnit? TaskRecorderUnit { get; private set; }
     public bool IsTaskRecordPaused { get; private set; }
@@ -67,12 +81,91 @@ public class GlobalRecorder : IGlobalRecorder, IDataService, IEnableLogger
             await Locator.Current.GetService<ITaskSeriesRepository>()!.LoadTaskSeriesList(taskRecorderUnit.Id);
     }
 
+    /// <summary>
+    /// Screenshots, cursor and desktop clicks need an X display; without one only the browser's clicks
+    /// are taken.
+    /// </summary>
     public Task StartTaskRecord(int taskRecordSeriesId, Guid synchronisationId)
     {
+        lock (_events)
+        {
+            _events.Clear();
+            _screenshots.Clear();
+        }
+        _startTime = DateTime.UtcNow;
+        _synchronisationId = synchronisationId;
         RecordingSeriesId = taskRecordSeriesId;
         IsTaskRecordPaused = false;
+        using (var display = XLib.XOpenDisplay(null))
+            _hasDisplay = !display.IsInvalid;
+        _webRecorder = new WebRecorder();
+        _webRecorder.Start();
+        if (_hasDisplay && Locator.Current.GetService<IElementPicker>() is { } picker)
+        {
+            _desktopCapture = new CancellationTokenSource();
+            var token = _desktopCapture.Token;
+            _ = Task.Run(() => CaptureDesktopClicks(picker, token));
+        }
         _messenger.Send(new RecordingStateChangeMessage(RecordingState.Started, taskRecordSeriesId));
         return Task.CompletedTask;
+    }
+
+    public Task AppendWebEvent(WebUserEvent webEvent)
+    {
+        try
+        {
+            WebEventHelper.ProcessWebEventAsync(webEvent);
+        }
+        catch (Exception e)
+        {
+            // The control's type and text are left empty when the XPath finds no node in the page.
+            this.Log().Warn(e, "Web event's control not found");
+        }
+        Append(webEvent, _hasDisplay ? MouseHelper.GetCursorPositionInformation() : null);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Each click that the picker gives an element for is taken with that element's AT-SPI path.
+    /// </summary>
+    private async Task CaptureDesktopClicks(IElementPicker picker, CancellationToken cancellationToken)
+    {
+        while (!cancellationToken.IsCancellationRequested)
+        {
+            try
+            {
+                var element = await picker.PickElementAsync(new ElementPickOptions { IgnoreCurrentProcess = true }, cancellationToken);
+                if (element is not null)
+                    Append(new ClickUserEvent { EventType = EventType.LeftClick, XPath = element.XPath }, element.CursorPositionInfo);
+            }
+            catch (OperationCanceledException)
+            {
+            }
+            catch (Exception e)
+            {
+                this.Log().Warn(e, "Desktop click not recorded");
+            }
+        }
+    }
+
+    /// <summary>
+    /// A paused or stopped record takes no events.
+    /// </summary>
+    private void Append(AbstractUserEvent userEvent, CursorPositionInfo? cursor)
+    {
+        if (RecordingSeriesId is null || IsTaskRecordPaused) return;
+        var screenshot = _hasDisplay ? Locator.Current.GetService<IVirtualScreen>()?.GetScreenshot()?.RawImageData : null;
+        userEvent.ScreenshotId = screenshot is null ? null : Guid.NewGuid();
+        userEvent.Process = cursor?.Process;
+        userEvent.ProcessName = cursor?.Process?.ProcessName;
+        userEvent.WindowTitle = cursor?.ActiveWindow;
+        userEvent.X = cursor?.PhysicalLocation.X;
+        userEvent.Y = cursor?.PhysicalLocation.Y;
+        lock (_events)
+        {
+            if (screenshot is { } bytes) _screenshots[userEvent.ScreenshotId!.Value] = bytes.ToArray();
+            _events.Add(userEvent);
+        }
     }
 
     /// <summary>
@@ -84,11 +177,92 @@ public class GlobalRecorder : IGlobalRecorder, IDataService, IEnableLogger
         return Task.CompletedTask;
     }
 
+    /// <summary>
+    /// Stops the capture and builds the task record. Its upload goes on after the return, so the
+    /// finished screen that the caller opens next shows the upload's progress. A recorder with no
+    /// unit from a server (offline, or its data cleaned) uploads nothing.
+    /// </summary>
     public Task StopTaskRecord()
     {
+        if (RecordingSeriesId is not { } seriesId) return Task.CompletedTask;
+        _webRecorder?.Stop();
+        _desktopCapture?.Cancel();
         RecordingSeriesId = null;
         IsTaskRecordPaused = false;
+        List<AbstractUserEvent> events;
+        Dictionary<Guid, byte[]> screenshots;
+        lock (_events)
+        {
+            events = [.. _events];
+            screenshots = new Dictionary<Guid, byte[]>(_screenshots);
+        }
+        if (TaskRecorderUnit is not { } unit) return Task.CompletedTask;
+
+        var record = new TaskRecord
+        {
+            TaskRecordSeriesId = seriesId,
+            StartTime = _startTime,
+            EndTime = DateTime.UtcNow,
+            RecorderId = unit.Id,
+            SynchronisationId = _synchronisationId,
+            UserEvents = events.Select(e => new UserEventViewModel
+            {
+                EventType = e.EventType,
+                EventTime = e.EventTime,
+                ProcessName = e.ProcessName,
+                WindowTitle = e.WindowTitle,
+                ControlType = e.ControlType,
+                ControlContent = e.ControlContent,
+                ScreenshotId = e.ScreenshotId,
+                X = e.X,
+                Y = e.Y,
+                XPath = e.XPath,
+                AdditionalInfo = e.AdditionalInfo.ToString(Formatting.None),
+                RecorderMode = e.RecorderMode
+            }).ToList()
+        };
+        _ = Upload(unit, record, screenshots);
         return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Sends the events, then the screenshots one by one, reporting each step; then tells the hub
+    /// that this recorder's data is sent.
+    /// </summary>
+    private async Task Upload(TaskRecorderUnit unit, TaskRecord record, Dictionary<Guid, byte[]> screenshots)
+    {
+        try
+        {
+            var metadata = OperatingSystem.IsLinux()
+                ? new MetadataDimensional(InfoHelper.GetOsVersion, InfoHelper.GetScreenSize)
+                : new MetadataDimensional();
+            metadata.RecorderId = unit.Id;
+            record.RecordMetadata = [metadata];
+            var connection = Locator.Current.GetService<ITaskRecorderConnection>()!;
+            await connection.SendTaskRecord(record);
+            var stat = new SendRecordStat { SendRecordState = 1, SendRecordEventsCount = record.UserEvents!.Count };
+            UploadStatusUpdated?.Invoke(stat);
+            foreach (var (id, bytes) in screenshots)
+            {
+                await connection.SendScreenshots(new Dictionary<Guid, byte[]> { [id] = bytes });
+                stat = new SendRecordStat
+                {
+                    SendRecordState = 2,
+                    SendRecordEventsCount = stat.SendRecordEventsCount,
+                    SendRecordScreenshotsCount = stat.SendRecordScreenshotsCount + 1,
+                    SendRecordTotalScreenshotsCount = screenshots.Count
+                };
+                UploadStatusUpdated?.Invoke(stat);
+            }
+
+            var signalR = Locator.Current.GetService<ISignalRService>()!;
+            await signalR.FinishUploadTaskRecord(unit.GuidIdentifier,
+                [new ClientsCollectionModel { Key = signalR.ConnectionId, Sent = true }], record.SynchronisationId);
+        }
+        catch (Exception e)
+        {
+            this.Log().Error(e, "Task record upload failed");
+        }
     }
 
     /// <summary>

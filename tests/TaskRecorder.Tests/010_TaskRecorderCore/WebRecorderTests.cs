@@ -35,7 +35,7 @@ public sealed class WebRecorderTests : IEventRecorder
     /// <summary>
     /// The socket service always dials the host's fixed port; this sends it to the test's host.
     /// </summary>
-    private sealed class PortClient(int port) : IWebSocketClient
+    internal sealed class PortClient(int port) : IWebSocketClient
     {
         private readonly WebSocketClientWrapper _inner = new();
         public WebSocketState State => _inner.State;

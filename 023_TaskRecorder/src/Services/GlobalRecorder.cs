@@ -37,7 +37,22 @@ public class GlobalRecorder : IGlobalRecorder, IDataService, IEventRecorder, IEn
     public TaskRecorderUnit? TaskRecorderUnit { get; private set; }
     public bool IsTaskRecordPaused { get; private set; }
     public int? RecordingSeriesId { get; private set; }
-    public event Action<SendRecordStat?> UploadStatusUpdated;
+    private Action<SendRecordStat?>? _uploadStatusUpdated;
+    private SendRecordStat? _uploadStatus;
+
+    /// <summary>
+    /// A handler added while or after a record uploads gets its latest status at once: the finished
+    /// screen subscribes after the stop that starts the upload.
+    /// </summary>
+    public event Action<SendRecordStat?> UploadStatusUpdated
+    {
+        add
+        {
+            _uploadStatusUpdated += value;
+            if (_uploadStatus is not null) value(_uploadStatus);
+        }
+        remove => _uploadStatusUpdated -= value;
+    }
 
     public async Task InitializeRecorderAsync()
     {
@@ -92,6 +107,7 @@ public class GlobalRecorder : IGlobalRecorder, IDataService, IEventRecorder, IEn
             _events.Clear();
             _screenshots.Clear();
         }
+        _uploadStatus = null;
         _startTime = DateTime.UtcNow;
         _synchronisationId = synchronisationId;
         RecordingSeriesId = taskRecordSeriesId;
@@ -178,8 +194,8 @@ public class GlobalRecorder : IGlobalRecorder, IDataService, IEventRecorder, IEn
     }
 
     /// <summary>
-    /// Stops the capture and builds the task record. Its upload goes on after the return, so the
-    /// finished screen that the caller opens next shows the upload's progress. A recorder with no
+    /// Stops the capture and builds the task record. Its upload goes on after the return, while the
+    /// caller opens the finished screen that shows its progress. A recorder with no
     /// unit from a server (offline, or its data cleaned) uploads nothing.
     /// </summary>
     public Task StopTaskRecord()
@@ -241,7 +257,7 @@ public class GlobalRecorder : IGlobalRecorder, IDataService, IEventRecorder, IEn
             var connection = Locator.Current.GetService<ITaskRecorderConnection>()!;
             await connection.SendTaskRecord(record);
             var stat = new SendRecordStat { SendRecordState = 1, SendRecordEventsCount = record.UserEvents!.Count };
-            UploadStatusUpdated?.Invoke(stat);
+            Report(stat);
             foreach (var (id, bytes) in screenshots)
             {
                 await connection.SendScreenshots(new Dictionary<Guid, byte[]> { [id] = bytes });
@@ -252,7 +268,7 @@ public class GlobalRecorder : IGlobalRecorder, IDataService, IEventRecorder, IEn
                     SendRecordScreenshotsCount = stat.SendRecordScreenshotsCount + 1,
                     SendRecordTotalScreenshotsCount = screenshots.Count
                 };
-                UploadStatusUpdated?.Invoke(stat);
+                Report(stat);
             }
 
             var signalR = Locator.Current.GetService<ISignalRService>()!;
@@ -263,6 +279,12 @@ public class GlobalRecorder : IGlobalRecorder, IDataService, IEventRecorder, IEn
         {
             this.Log().Error(e, "Task record upload failed");
         }
+    }
+
+    private void Report(SendRecordStat stat)
+    {
+        _uploadStatus = stat;
+        _uploadStatusUpdated?.Invoke(stat);
     }
 
     /// <summary>

@@ -112,6 +112,10 @@ public sealed class RecordingUploadTests : IEventRecorder
         Assert.Contains($"name={click.GetProperty("ScreenshotId").GetString()}", screenshot);
         Assert.Contains("\x89PNG", screenshot);
         Assert.Equal([(1, 1, 0, 0), (2, 1, 1, 1)], stats.Select(s => (s.SendRecordState, s.SendRecordEventsCount, s.SendRecordScreenshotsCount, s.SendRecordTotalScreenshotsCount)));
+        // The finished screen subscribes after the stop: it gets the latest status at once.
+        SendRecordStat? shown = null;
+        _recorder.UploadStatusUpdated += stat => shown = stat;
+        Assert.Same(stats[^1], shown);
     }
 
     /// <summary>

@@ -35,7 +35,7 @@ public sealed class WebRecorderTests : IEventRecorder
     /// <summary>
     /// The socket service always dials the host's fixed port; this sends it to the test's host.
     /// </summary>
-    internal sealed class PortClient(int port) : IWebSocketClient
+    private sealed class PortClient(int port) : IWebSocketClient
     {
         private readonly WebSocketClientWrapper _inner = new();
         public WebSocketState State => _inner.State;
@@ -45,10 +45,10 @@ public sealed class WebRecorderTests : IEventRecorder
         public void Dispose() => _inner.Dispose();
     }
 
-    // The host passes the extension's click as eventType "ClickElement", which the selector parses as
-    // a BrowserEventType name; 017's enum must take that name for Click.
-    [Fact]
-    public async Task BrowserClickFromTheHostBecomesAWebUserEvent()
+    /// <summary>
+    /// The messaging host on a free port, and the recorder's socket service and selector pointed at it.
+    /// </summary>
+    internal static async Task<(HostService Host, Router Router, int Port)> StartHostAsync()
     {
         var port = TestServer.FreePort();
         var router = new Router();
@@ -56,9 +56,18 @@ public sealed class WebRecorderTests : IEventRecorder
         var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["WebHostConfig:Port"] = port.ToString() }).Build();
         var host = new HostService(new WebSocketServer(connections, NullLogger<WebSocketServer>.Instance, router, config), router, connections, NullLogger<HostService>.Instance);
         await host.StartAsync(CancellationToken.None);
-        Locator.CurrentMutable.RegisterConstant<IEventRecorder>(this);
         Locator.CurrentMutable.RegisterConstant<IWebHostMessageService>(new WebHostMessageSocketService { WebSocketClientWrapperFactory = () => new PortClient(port) });
         Locator.CurrentMutable.RegisterConstant(new WebHostService());
+        return (host, router, port);
+    }
+
+    // The host passes the extension's click as eventType "ClickElement", which the selector parses as
+    // a BrowserEventType name; 017's enum must take that name for Click.
+    [Fact]
+    public async Task BrowserClickFromTheHostBecomesAWebUserEvent()
+    {
+        var (host, router, port) = await StartHostAsync();
+        Locator.CurrentMutable.RegisterConstant<IEventRecorder>(this);
         var recorder = new WebRecorder();
         try
         {

@@ -35,17 +35,27 @@ internal static class X11Display
         if (xvfb is null)
             return "No X display: DISPLAY is not set and Xvfb is not installed (apt-get install xvfb).";
 
-        var number = Enumerable.Range(90, 100).First(n => !File.Exists($"/tmp/.X{n}-lock") && !File.Exists($"/tmp/.X11-unix/X{n}"));
-        var process = Process.Start(new ProcessStartInfo(xvfb, $":{number} -screen 0 {Width}x{Height}x24 -nolisten tcp -terminate")
+        // Both test projects may start one at once: a number another Xvfb took meanwhile makes this one exit, and the
+        // next free number is tried.
+        var number = 0;
+        foreach (var free in Enumerable.Range(90, 100).Where(n => !File.Exists($"/tmp/.X{n}-lock") && !File.Exists($"/tmp/.X11-unix/X{n}")).Take(5))
         {
-            RedirectStandardOutput = true, RedirectStandardError = true
-        })!;
-        process.BeginOutputReadLine();
-        process.BeginErrorReadLine();
-        for (var i = 0; i < 100 && !File.Exists($"/tmp/.X11-unix/X{number}"); i++)
-            Thread.Sleep(100);
-        if (process.HasExited)
-            return $"Xvfb :{number} did not start.";
+            var process = Process.Start(new ProcessStartInfo(xvfb, $":{free} -screen 0 {Width}x{Height}x24 -nolisten tcp -terminate")
+            {
+                RedirectStandardOutput = true, RedirectStandardError = true
+            })!;
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            for (var i = 0; i < 100 && !File.Exists($"/tmp/.X11-unix/X{free}") && !process.HasExited; i++)
+                Thread.Sleep(100);
+            Thread.Sleep(200);
+            if (process.HasExited)
+                continue;
+            number = free;
+            break;
+        }
+        if (number == 0)
+            return "Xvfb did not start.";
 
         // Xlib reads DISPLAY from the native environment, which Environment.SetEnvironmentVariable leaves alone.
         setenv("DISPLAY", $":{number}", 1);

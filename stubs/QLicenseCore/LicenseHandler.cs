@@ -5,9 +5,10 @@ using Microsoft.Extensions.Localization;
 namespace QLicenseCore;
 
 /// <summary>
-/// Result of parsing a licence: its status, a message and the licence entity read from it.
+/// Result of parsing a licence: its status, a message and the licence entity read from it. A value: the service
+/// returns the default one for a licence with no text, and its callers read that one's Status.
 /// </summary>
-public class LicenseInfo
+public struct LicenseInfo
 {
     public LicenseStatus Status { get; set; }
     public string? ValidationMsg { get; set; }

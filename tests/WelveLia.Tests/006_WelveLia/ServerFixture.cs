@@ -75,7 +75,7 @@ public sealed class ServerFixture : WebApplicationFactory<Program>
             var admin = await db.Users.SingleAsync(u => u.UserName == "admin");
             if (!await db.UserLicenseRelationships.AnyAsync(r => r.UserId == admin.Id && r.UserLicense.LicenseType == licence))
             {
-                db.Add(new UserLicense { Name = licence.ToString(), LicenseType = licence, EndDate = DateTime.UtcNow.AddDays(1), UserLicenseRelationships = [new() { UserId = admin.Id }] });
+                db.Add(new UserLicense { Name = licence.ToString(), LicenseType = licence, LicenseStatus = LicenseStatus.Valid, EndDate = DateTime.UtcNow.AddDays(1), UserLicenseRelationships = [new() { UserId = admin.Id }] });
                 await db.SaveChangesAsync();
             }
         }

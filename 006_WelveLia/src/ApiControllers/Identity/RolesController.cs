@@ -117,6 +117,9 @@ public class RolesController : ControllerBase
         // back unchanged inside SuccessResponse. This action also requires the Pro licence on top
         // of the base one.
         var (message, returnValue) = await _roleService.CreateOrUpdateAsync(request);
+        // The request's permissions become the role's permission claims.
+        if (request.Permissions is not null)
+            await _roleService.UpdatePermissionsAsync(new UpdateRolePermissionsRequest { RoleId = returnValue, Permissions = [.. request.Permissions] }, HttpContext.RequestAborted);
         return Ok(new SuccessResponse(message, returnValue));
     }
 

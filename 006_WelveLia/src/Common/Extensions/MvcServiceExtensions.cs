@@ -9,7 +9,9 @@ public static class MvcServiceExtensions
 {
     public static IServiceCollection AddMvcSetup(this IServiceCollection services)
     {
-        services.AddControllers()
+        // The request models mark no optional field nullable (the recorder's register, authorize and task-record
+        // bodies leave some out): only their validation attributes make a field required.
+        services.AddControllers(o => o.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true)
            .AddJsonOptions(o =>
            {
                // A repeated reference is written as null instead of throwing on navigation cycles.

@@ -1,0 +1,342 @@
+using System.IO.Compression;
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Microsoft.AspNetCore.Identity;
+using Microsoft.Extensions.DependencyInjection;
+using QLicenseCore;
+using WelveLia.Infrastructure.Identity;
+using WelveLia.Infrastructure.Persistence.Context;
+using WelveLia.Services.Interfaces.Core.Identity;
+using Xunit;
+
+namespace WelveLia.Tests.Server;
+
+/// <summary>Users, roles, sign-in, settings, audit, notifications, search and files through requests to the started server.</summary>
+[Collection("Server")]
+public class JobsUsersTests
+{
+    static bool editLicence;
+
+    // The admin with the licence rows that these endpoints ask for (LicensedForEdit for reads, Professional for changes).
+    static async Task<(ServerFixture, HttpClient)?> Admin()
+    {
+        if (await ServerFixture.Shared is not { } server) return null;
+        if (!editLicence) editLicence = await server.AdminClientAsync(PMLicenseTypes.LicensedForEdit) is not null;
+        // A sign-in blocks the user's earlier tokens, and a token issued within the same second is the same string.
+        await Task.Delay(1000);
+        return (server, await server.AdminClientAsync(PMLicenseTypes.Professional));
+    }
+
+    // A client of the started server that keeps no cookies and follows no redirect.
+    static HttpClient Plain(ServerFixture server) =>
+        new(new SocketsHttpHandler { UseCookies = false, AllowAutoRedirect = false }) { BaseAddress = server.CreateClient().BaseAddress };
+
+    // Reads until the server's background work shows the result.
+    static async Task<JsonElement> Until(Func<Task<JsonElement>> read, Func<JsonElement, bool> done)
+    {
+        for (var i = 0; ; i++)
+        {
+            var result = await read();
+            if (done(result) || i == 50) return result;
+            await Task.Delay(200);
+        }
+    }
+
+    static async Task<JsonElement> Json(Task<HttpResponseMessage> request)
+    {
+        var response = await request;
+        var body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode} {response.RequestMessage?.RequestUri}: {body}");
+        return body.Length == 0 ? default : JsonDocument.Parse(body).RootElement;
+    }
+
+    static string Unique(string name) => name + Guid.NewGuid().ToString("N")[..6];
+
+    // A user with the built-in Basic role, in the given groups; its id.
+    static async Task<string> CreateUser(HttpClient client, string name, params int[] groups)
+    {
+        var basic = (await Json(client.GetAsync("api/v0/user-roles/user-roles"))).EnumerateArray().Single(r => r.GetProperty("code").GetString() == "Basic");
+        var created = await Json(client.PostAsJsonAsync("api/v0/users", new
+        {
+            userName = name, displayName = name, email = $"{name}@example.org", password = "Passw0rd!x", password_confirm = "Passw0rd!x",
+            role = basic.GetProperty("id").GetString(), groups,
+        }));
+        return created.GetProperty("id").GetString()!;
+    }
+
+    static Task<HttpResponseMessage> SignIn(HttpClient client, string userName, string password) =>
+        client.PostAsJsonAsync("api/v0/auth/token", new { userName, password });
+
+    static Task<JsonElement> SaveSettings(HttpClient client, string key, object settings) =>
+        Json(client.PostAsJsonAsync("api/v0/settings/save", new Dictionary<string, object> { [key] = new { settings } }));
+
+    static Task<JsonElement> EnableRefreshTokens(HttpClient client) =>
+        SaveSettings(client, "tokenlifetime", new Dictionary<string, object> { ["EnabledRefreshToken"] = new { value = "true" } });
+
+    // L5: the admin signs in, refreshes with the cookie's refresh token and signs out (that token is then refused); a wrong
+    // password and a user without a licence are refused, the latter with the licence service's own answer; an OpenID
+    // provider's error is kept under the id that the callback's redirect names.
+    [Fact]
+    public async Task SignInRefreshSignOutAndRefusals()
+    {
+        if (await Admin() is not var (server, admin)) return;
+        await EnableRefreshTokens(admin);
+        var client = Plain(server);
+        await Task.Delay(1000);
+        var login = await SignIn(client, "admin", "Admin1Default@");
+        Assert.True(login.IsSuccessStatusCode);
+        var cookie = login.Headers.GetValues("Set-Cookie").Single(c => c.StartsWith("RefreshToken=")).Split(';')[0];
+
+        await Task.Delay(1000);
+        using var refresh = new HttpRequestMessage(HttpMethod.Post, "api/v0/auth/refresh-token") { Headers = { { "Cookie", cookie } } };
+        var token = (await Json(client.SendAsync(refresh))).GetProperty("accessToken").GetString();
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        Assert.Equal("admin", (await Json(client.GetAsync("api/v0/profile"))).GetProperty("userName").GetString());
+        Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsync("api/v0/auth/logout", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("api/v0/profile")).StatusCode);
+        client.DefaultRequestHeaders.Authorization = null;
+
+        var wrong = await SignIn(client, "admin", "not-the-password");
+        Assert.Equal(HttpStatusCode.UnprocessableEntity, wrong.StatusCode);
+        Assert.Contains("Invalid credentials", await wrong.Content.ReadAsStringAsync());
+        var name = Unique("nolic");
+        await CreateUser((await Admin())!.Value.Item2, name);
+        var refused = await SignIn(client, name, "Passw0rd!x");
+        Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
+        Assert.Contains("UserNotHasLicense", await refused.Content.ReadAsStringAsync());
+
+        var callback = await client.GetAsync("api/v0/ex-auth/auth-openid-callback/1?error=access_denied");
+        var errorId = callback.Headers.Location!.OriginalString.Split("errorId=")[1];
+        Assert.Equal("access_denied", await client.GetStringAsync($"api/v0/ex-auth/auth-openid/errors/{errorId}/description"));
+    }
+
+    // L1: two users are created and found by their e-mail domain; one's password is changed; the Excel export lists both.
+    [Fact]
+    public async Task UsersCreatedFoundExportedAndPasswordChanged()
+    {
+        if (await Admin() is not var (server, client)) return;
+        var (anna, boris) = (Unique("anna"), Unique("boris"));
+        var annaId = await CreateUser(client, anna);
+        await CreateUser(client, boris);
+
+        var found = await Json(client.PostAsJsonAsync("api/v0/users/search", new { searchText = "example.org", pager = new { currentPage = 1, countOnPage = 1000 } }));
+        var names = found.GetProperty("users").EnumerateArray().Select(u => u.GetProperty("userName").GetString()).ToList();
+        Assert.Contains(anna, names);
+        Assert.Contains(boris, names);
+
+        await Json(client.PutAsJsonAsync($"api/v0/users/{annaId}/password",
+            new { password = "N3wPassw0rd!", password_confirm = "N3wPassw0rd!", current_password = "Passw0rd!x", forceChangeOnLogin = false }));
+        using (var scope = server.Services.CreateScope())
+        {
+            var users = scope.ServiceProvider.GetRequiredService<UserManager<ApplicationUser>>();
+            Assert.True(await users.CheckPasswordAsync((await users.FindByIdAsync(annaId))!, "N3wPassw0rd!"));
+        }
+
+        var xlsx = await client.GetByteArrayAsync("api/v0/users/export/xlsx");
+        using var zip = new ZipArchive(new MemoryStream(xlsx));
+        var strings = new StreamReader(zip.GetEntry("xl/sharedStrings.xml")!.Open()).ReadToEnd();
+        Assert.Contains($">{anna}<", strings);
+        Assert.Contains($">{boris}<", strings);
+    }
+
+    // A user is not created with an e-mail that another user has.
+    [Fact]
+    public async Task UserWithTakenEmailRefused()
+    {
+        if (await Admin() is not var (_, client)) return;
+        var name = Unique("carol");
+        await CreateUser(client, name);
+        var basic = (await Json(client.GetAsync("api/v0/user-roles/user-roles"))).EnumerateArray().Single(r => r.GetProperty("code").GetString() == "Basic");
+        var second = await client.PostAsJsonAsync("api/v0/users", new
+        {
+            userName = name + "x", displayName = "Carol", email = $"{name}@example.org", password = "Passw0rd!x", password_confirm = "Passw0rd!x",
+            role = basic.GetProperty("id").GetString(), groups = Array.Empty<int>(),
+        });
+        Assert.Equal(HttpStatusCode.Conflict, second.StatusCode);
+        Assert.Contains("already taken", await second.Content.ReadAsStringAsync());
+    }
+
+    // L2: a role is created with its permissions (a built-in one is not renamed); a group is created and two users are put in it; the group export lists it.
+    [Fact]
+    public async Task RoleWithPermissionsAndGroupOfTwoUsers()
+    {
+        if (await Admin() is not var (_, client)) return;
+        var roleName = Unique("Reviewers");
+        var role = await Json(client.PostAsJsonAsync("api/v0/user-roles/user-role",
+            new { name = roleName, description = "reads users", permissions = new[] { "permission.admin.users.view" } }));
+        var read = await Json(client.GetAsync($"api/v0/user-roles/user-role?role_id={role.GetProperty("id").GetString()}"));
+        Assert.Equal(roleName, read.GetProperty("name").GetString());
+        Assert.Equal("permission.admin.users.view", read.GetProperty("permissions").EnumerateArray().Single().GetString());
+        var admin = (await Json(client.GetAsync("api/v0/user-roles/user-roles"))).EnumerateArray().Single(r => r.GetProperty("code").GetString() == "Admin");
+        var renamed = await client.PostAsJsonAsync("api/v0/user-roles/user-role", new { id = admin.GetProperty("id").GetString(), name = "Boss" });
+        Assert.Equal(HttpStatusCode.Conflict, renamed.StatusCode);
+
+        var groupName = Unique("Analysts");
+        var group = (await Json(client.PostAsJsonAsync("api/v0/groups/create", new { name = groupName, description = "two users" }))).GetProperty("id").GetInt32();
+        var members = new[] { await CreateUser(client, Unique("dora"), group), await CreateUser(client, Unique("egon"), group) };
+        foreach (var id in members)
+            Assert.Equal(group, (await Json(client.GetAsync($"api/v0/users/{id}"))).GetProperty("groups").EnumerateArray().Single().GetInt32());
+
+        using var zip = new ZipArchive(new MemoryStream(await client.GetByteArrayAsync("api/v0/groups/export")));
+        var sheet = new StreamReader(zip.GetEntry("xl/worksheets/sheet1.xml")!.Open()).ReadToEnd();
+        Assert.Contains($">{groupName}<", sheet);
+    }
+
+    // M1: the mail settings are saved and read back; the SMTP check against a port with nothing listening reports its
+    // failure; the system rules list the allowed file kinds.
+    [Fact]
+    public async Task SettingsSavedSmtpCheckedAndSystemRulesRead()
+    {
+        if (await Admin() is not var (_, client)) return;
+        await SaveSettings(client, "mail", new { server = new { value = "127.0.0.1" }, port = new { value = "2599" } });
+        var mail = (await Json(client.GetAsync("api/v0/settings/all?key=13"))).GetProperty("mail").GetProperty("settings");
+        Assert.Equal(("127.0.0.1", "2599"), (mail.GetProperty("server").GetProperty("value").GetString(), mail.GetProperty("port").GetProperty("value").GetString()));
+
+        var smtp = await Json(client.GetAsync("api/v0/settings/check-smtp?server=127.0.0.1&port=2599&useAnonymousAuth=true"));
+        Assert.Equal("Connect to smtp error", smtp.GetProperty("message").GetString());
+
+        var rules = await Json(client.GetAsync("api/v0/settings/system-rules"));
+        Assert.Contains(".pdf", rules.GetProperty("allowedFileExtensions").EnumerateArray().Select(e => e.GetString()));
+    }
+
+    // M3: the version, the login page's settings, the language cookie and an unconfigured feature flag (off).
+    [Fact]
+    public async Task AppInfoLanguageAndFeatureFlag()
+    {
+        if (await Admin() is not var (server, client)) return;
+        var anonymous = Plain(server);
+        Assert.Equal("enterprise", (await Json(anonymous.GetAsync("api/v0/version"))).GetProperty("productKey").GetString());
+        var login = await Json(anonymous.GetAsync("api/v0/login-settings"));
+        Assert.False(login.GetProperty("ad").GetProperty("useAdAuth").GetBoolean());
+        Assert.Empty(login.GetProperty("openid").EnumerateArray());
+
+        // The culture cookie is not essential: it is written once the visitor has consented to cookies.
+        using var consented = new HttpRequestMessage(HttpMethod.Post, "api/v0/set-language?culture=en") { Headers = { { "Cookie", ".AspNet.Consent=yes" } } };
+        var language = await anonymous.SendAsync(consented);
+        Assert.Equal(".AspNetCore.Culture=c=en|uic=en", await language.Content.ReadAsStringAsync());
+        Assert.StartsWith(".AspNetCore.Culture=c%3Den%7Cuic%3Den;", language.Headers.GetValues("Set-Cookie").Single());
+        Assert.False((await Json(client.GetAsync("api/v0/feature-flags/ProcessMiningModule/check"))).GetBoolean());
+    }
+
+    // M4: the start's recurring jobs are listed; a sign-in with refresh tokens schedules its expiry job, which is stopped.
+    [Fact]
+    public async Task BackgroundJobsListedAndOneStopped()
+    {
+        if (await Admin() is not var (server, client)) return;
+        var recurring = await Json(client.GetAsync("api/v0/background-jobs/get-recurring-jobs-details"));
+        Assert.Contains("CheckUserLicensesValidity - EnterpriseLicensesService", recurring.EnumerateArray().Select(j => j.GetProperty("fullName").GetString()));
+
+        await EnableRefreshTokens(client);
+        client = (await Admin())!.Value.Item2;
+        const string expiry = "JwtSecurityTokenService - AddSecurityAuditWhenRefreshTokenExpires";
+        var jobs = await Json(client.GetAsync("api/v0/background-jobs/get-jobs-details?queue=default"));
+        var scheduled = jobs.EnumerateArray().First(j => j.GetProperty("fullName").GetString() == expiry && j.GetProperty("history")[0].GetProperty("state").GetInt32() == 2);
+        var id = scheduled.GetProperty("id").GetString();
+        await Json(client.PostAsJsonAsync("api/v0/background-jobs/stop-job", new { jobId = id }));
+        jobs = await Json(client.GetAsync("api/v0/background-jobs/get-jobs-details?queue=default"));
+        Assert.Equal(6, jobs.EnumerateArray().Single(j => j.GetProperty("id").GetString() == id).GetProperty("history")[0].GetProperty("state").GetInt32());
+    }
+
+    // L4: the admin changes the avatar (served back) and display name; a user's personal access token is listed and
+    // revoked; the admin's own session is listed and terminated, after which its token is refused.
+    [Fact]
+    public async Task ProfileTokensAndSessions()
+    {
+        if (await Admin() is not var (server, client)) return;
+        var png = new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 1, 2, 3 };
+        var form = new MultipartFormDataContent { { new ByteArrayContent(png) { Headers = { ContentType = new("image/png") } }, "avatar", "me.png" } };
+        var url = await (await client.PutAsync("api/v0/profile/avatar", form)).Content.ReadAsStringAsync();
+        Assert.Equal(png, await client.GetByteArrayAsync(url));
+        Assert.Equal(HttpStatusCode.NoContent, (await client.PutAsJsonAsync("api/v0/profile/display-name", new { displayName = "Chief Admin" })).StatusCode);
+        Assert.Equal("Chief Admin", (await Json(client.GetAsync("api/v0/profile"))).GetProperty("displayName").GetString());
+
+        var userId = Guid.Parse(await CreateUser(client, Unique("pat")));
+        using (var scope = server.Services.CreateScope())
+            await scope.ServiceProvider.GetRequiredService<IPersonalAccessTokenManager>().CreateToken(userId, userId, DateTime.UtcNow.AddDays(7), default);
+        Assert.Equal(userId.ToString(), (await Json(client.GetAsync($"api/v0/users/{userId}/personal-access-tokens"))).GetProperty("userId").GetString());
+        await Json(client.DeleteAsync($"api/v0/users/{userId}/personal-access-tokens"));
+        Assert.Equal(HttpStatusCode.NoContent, (await client.GetAsync($"api/v0/users/{userId}/personal-access-tokens")).StatusCode);
+
+        // A session is kept for a sign-in from a client that names itself (User-Agent).
+        var browser = Plain(server);
+        browser.DefaultRequestHeaders.UserAgent.ParseAdd("Mozilla/5.0 (X11; Linux x86_64; rv:128.0) Gecko/20100101 Firefox/128.0");
+        await Task.Delay(1000);
+        var token = (await Json(SignIn(browser, "admin", "Admin1Default@"))).GetProperty("accessToken").GetString();
+        browser.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        var sessions = await Json(browser.GetAsync("api/v0/user-sessions/active?Pager.CurrentPage=1&Pager.CountOnPage=50"));
+        var own = sessions.GetProperty("data").EnumerateArray().Single(s => s.GetProperty("webClient").GetString()!.StartsWith("Firefox"));
+        Assert.Equal("admin", own.GetProperty("username").GetString());
+        Assert.Equal(HttpStatusCode.NoContent, (await browser.DeleteAsync($"api/v0/user-sessions/{own.GetProperty("sessionId").GetString()}/terminate")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await browser.GetAsync("api/v0/profile")).StatusCode);
+    }
+
+    // Q1: a file is uploaded, counted in the used capacity, and downloaded anonymously with its token, byte for byte.
+    [Fact]
+    public async Task ExternalFileUploadedAndDownloadedByToken()
+    {
+        if (await Admin() is not var (server, client)) return;
+        var bytes = System.Text.Encoding.UTF8.GetBytes("quarterly figures " + Guid.NewGuid());
+        var form = new MultipartFormDataContent { { new ByteArrayContent(bytes) { Headers = { ContentType = new("text/plain") } }, "file", "figures.txt" } };
+        var fileId = (await Json(client.PostAsync("api/v0/external-storage/upload", form))).GetGuid();
+        Assert.True((await Json(client.GetAsync("api/v0/external-storage/capacity"))).GetProperty("used").GetInt64() >= bytes.Length);
+        var token = await client.GetStringAsync($"api/v0/external-storage/download-token/{fileId}");
+        Assert.Equal(bytes, await Plain(server).GetByteArrayAsync($"api/v0/external-storage/download?token={Uri.EscapeDataString(token)}"));
+    }
+
+    // P1: a map created by the test is found by a word of its title.
+    [Fact]
+    public async Task SearchFindsMapByTitle()
+    {
+        if (await Admin() is not var (_, client)) return;
+        var title = Unique("Zebra onboarding ");
+        var map = (await Json(client.PostAsJsonAsync("api/v0/maps", new { title, notation = "bpmn", level = 1 }))).GetProperty("mapId").GetString();
+        var found = await Until(() => Json(client.PostAsJsonAsync("api/v0/Search/get-search-results", new { search = title.ToLowerInvariant() })),
+            r => r.GetProperty("items").GetArrayLength() > 0);
+        Assert.Equal(map, found.GetProperty("items").EnumerateArray().Single().GetProperty("id").GetString());
+    }
+
+    // O1: the directory import tells the admins that it started and ended; the admin marks one notice read.
+    [Fact]
+    public async Task ImportNotificationListedAndRead()
+    {
+        if (await Admin() is not var (_, client)) return;
+        await Json(client.PostAsync("api/v0/users/import-ad-users", null));
+        bool Started(JsonElement n) => n.GetProperty("description").GetString()!.StartsWith("Ad import started") && !n.GetProperty("isRead").GetBoolean();
+        var notices = await Until(() => Json(client.GetAsync("api/v0/get-notifications")), r => r.EnumerateArray().Any(Started));
+        var started = notices.EnumerateArray().First(Started);
+        var id = started.GetProperty("id").GetString();
+        await Json(client.PostAsJsonAsync("api/v0/read-notifications", new { ids = new[] { id } }));
+        Assert.True((await Json(client.GetAsync("api/v0/get-notifications"))).EnumerateArray().Single(n => n.GetProperty("id").GetString() == id).GetProperty("isRead").GetBoolean());
+    }
+
+    // N1: a failed sign-in and a created group are security records; the group's request is an API-call record; the
+    // technical data archive holds the settings and the log.
+    [Fact]
+    public async Task AuditRecordsAndTechnicalData()
+    {
+        if (await Admin() is not var (server, client)) return;
+        var name = Unique("ghost");
+        await SignIn(Plain(server), name, "wrong");
+        var group = Unique("Audited");
+        await Json(client.PostAsJsonAsync("api/v0/groups/create", new { name = group }));
+
+        var security = await Json(client.GetAsync("api/v0/audits/get-security-records?SortColumn=timestamp&SortDirection=descend&Pager.CurrentPage=1&Pager.CountOnPage=50"));
+        var records = security.GetProperty("data").EnumerateArray().ToList();
+        Assert.Contains(records, r => r.GetProperty("action").GetString() == "Login" && r.GetProperty("resourceId").GetString() == $"Login by credential failure. Login: {name}");
+        Assert.Contains(records, r => r.GetProperty("action").GetString() == "GroupCreated" && r.GetProperty("username").GetString() == "admin");
+
+        var calls = await Json(client.PostAsJsonAsync("api/v0/audits/get-api-calls-records", new { searchText = "groups/create", pager = new { currentPage = 1, countOnPage = 1 } }));
+        Assert.Contains(group, calls.GetProperty("auditRecords")[0].GetProperty("operationObjectParams").GetString());
+
+        // The archive is locked with the installation's licence UID.
+        var archive = await client.GetAsync("api/v0/audits/upload-technical-data");
+        Assert.True(archive.IsSuccessStatusCode, await archive.Content.ReadAsStringAsync());
+        using var scope = server.Services.CreateScope();
+        var uid = scope.ServiceProvider.GetRequiredService<PSDatabaseContext>().PSLicenseConfigs.Single().LicenseUID;
+        using var zip = new ICSharpCode.SharpZipLib.Zip.ZipFile(new MemoryStream(await archive.Content.ReadAsByteArrayAsync())) { Password = uid };
+        Assert.Contains("tokenlifetime", new StreamReader(zip.GetInputStream(zip.GetEntry("settings.json"))).ReadToEnd());
+        Assert.Contains(zip.Cast<ICSharpCode.SharpZipLib.Zip.ZipEntry>(), e => e.Name.StartsWith("logs/"));
+    }
+}

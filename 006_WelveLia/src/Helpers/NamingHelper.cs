@@ -5,11 +5,11 @@ namespace WelveLia.Helpers;
 
 public static class NamingHelper
 {
-    /// <summary>The member whose [Description] is <paramref name="description"/>; default when none is.</summary>
+    /// <summary>The member whose [Description] (or name, when it has none) is <paramref name="description"/>; default when none is.</summary>
     public static TEnum GetEnumByDescription<TEnum>(string description) where TEnum : struct, Enum
     {
         foreach (var field in typeof(TEnum).GetFields(BindingFlags.Public | BindingFlags.Static))
-            if (field.GetCustomAttribute<DescriptionAttribute>()?.Description == description)
+            if ((field.GetCustomAttribute<DescriptionAttribute>()?.Description ?? field.Name) == description)
                 return (TEnum)field.GetValue(null)!;
         return default;
     }

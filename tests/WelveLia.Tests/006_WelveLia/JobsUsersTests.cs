@@ -339,4 +339,68 @@ public class JobsUsersTests
         Assert.Contains("tokenlifetime", new StreamReader(zip.GetInputStream(zip.GetEntry("settings.json"))).ReadToEnd());
         Assert.Contains(zip.Cast<ICSharpCode.SharpZipLib.Zip.ZipEntry>(), e => e.Name.StartsWith("logs/"));
     }
+
+    // L7: an uploaded licence file is refused (the stand-in verifies none); usages, details and the upload history show the
+    // licences in force; allocating a PSL licence finds no free one that verifies; a user's licence is collected; an
+    // allocation rule is created, read, switched off and deleted.
+    [Fact]
+    public async Task LicencesAndAllocationRules()
+    {
+        if (await Admin() is not var (server, client)) return;
+        var file = new MultipartFormDataContent { { new ByteArrayContent("bm90IGEgbGljZW5jZQ=="u8.ToArray()), "file", "key.lic" } };
+        var upload = await client.PostAsync("api/v0/licenses/license-upload", file);
+        Assert.Equal(HttpStatusCode.BadRequest, upload.StatusCode);
+        Assert.Equal("LicenseIsIncorrect", JsonDocument.Parse(await upload.Content.ReadAsStringAsync()).RootElement.GetProperty("error").GetString());
+
+        var usages = (await Json(client.GetAsync("api/v0/licenses/license-usages"))).GetProperty("welveLiaLicenses").EnumerateArray();
+        Assert.True(usages.Single(u => u.GetProperty("type").GetString() == "Professional").GetProperty("usedLicensesCount").GetInt32() >= 1);
+        Assert.True((await Json(client.GetAsync("api/v0/licenses/ps-license-details"))).GetArrayLength() >= 2);
+        Assert.Contains((await Json(client.GetAsync("api/v0/licenses/license-upload-history"))).EnumerateArray(), h => h.GetProperty("licenseType").GetString() == "Professional");
+
+        var userId = await CreateUser(client, Unique("lic"));
+        var allocation = await client.PostAsJsonAsync("api/v0/licenses/license-allocation", new { licenseType = "PSL", users = new[] { userId } });
+        Assert.Contains("LicNotFound", await allocation.Content.ReadAsStringAsync());
+        using (var scope = server.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<PSDatabaseContext>();
+            db.Add(new WelveLia.Domain.Core.Licensing.Entity.UserLicense { Name = "PSL", LicenseType = PMLicenseTypes.PSL, LicenseStatus = LicenseStatus.Valid, EndDate = DateTime.UtcNow.AddDays(1), UserLicenseRelationships = [new() { UserId = userId }] });
+            await db.SaveChangesAsync();
+        }
+        await Json(client.PostAsJsonAsync("api/v0/licenses/license-collector", new[] { userId }));
+        using (var scope = server.Services.CreateScope())
+            Assert.False(scope.ServiceProvider.GetRequiredService<PSDatabaseContext>().UserLicenseRelationships.Any(r => r.UserId == userId));
+
+        var rule = new { name = Unique("Pro for one"), enable = true, userFilters = new[] { new { type = 1, @operator = "Equals", equal = new[] { userId } } }, licenseTypes = "StandardPro" };
+        var ruleId = (await Json(client.PostAsJsonAsync("api/v0/license-allocation-rules", rule))).GetString();
+        Assert.Equal(rule.name, (await Json(client.GetAsync($"api/v0/license-allocation-rules/{ruleId}"))).GetProperty("name").GetString());
+        await Json(client.PatchAsJsonAsync($"api/v0/license-allocation-rules/{ruleId}/status", new { enable = false }));
+        Assert.False((await Json(client.GetAsync("api/v0/license-allocation-rules"))).EnumerateArray().Single(r => r.GetProperty("id").GetString() == ruleId).GetProperty("enable").GetBoolean());
+        await Json(client.DeleteAsync($"api/v0/license-allocation-rules/{ruleId}"));
+        Assert.DoesNotContain((await Json(client.GetAsync("api/v0/license-allocation-rules"))).EnumerateArray(), r => r.GetProperty("id").GetString() == ruleId);
+    }
+
+    // M5: two UI events are tracked and the UI settings saved; the UX analysis download lists the events.
+    [Fact]
+    public async Task UxEventsTrackedAndAnalysisDownloaded()
+    {
+        if (await Admin() is not var (server, client)) return;
+        var (opened, saved) = (Unique("open-map-"), Unique("save-map-"));
+        await Json(client.PostAsJsonAsync("api/v0/ui-tracking/track", new[] { opened, saved }));
+        await Json(client.PostAsJsonAsync("api/v0/ui-tracking/ui-settings", new { theme = "dark", language = "en", showGrid = true }));
+        var me = (await Json(client.GetAsync("api/v0/profile"))).GetProperty("id").GetString();
+        using (var scope = server.Services.CreateScope())
+            Assert.Equal("dark", scope.ServiceProvider.GetRequiredService<TelemetryDbContext>().UserUiSettings.Single(u => u.UserId == me).Theme);
+
+        // The events are stored by a background worker.
+        string actions = "";
+        for (var i = 0; i < 50 && !actions.Contains(saved); i++, actions = await UserActions())
+            await Task.Delay(200);
+        Assert.Contains($";{opened};1;", actions);
+
+        async Task<string> UserActions()
+        {
+            using var zip = new ZipArchive(new MemoryStream(await client.GetByteArrayAsync("api/v0/ui-tracking/get-analysis")));
+            return new StreamReader(zip.GetEntry("user_actions.csv")!.Open()).ReadToEnd();
+        }
+    }
 }

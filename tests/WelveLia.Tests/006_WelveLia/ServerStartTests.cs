@@ -33,7 +33,11 @@ public class ServerStartTests
                 Assert.Empty(await context.Database.GetPendingMigrationsAsync());
             }
 
-        await using var again = await ServerFixture.StartAsync(server.Database);
-        Assert.Equal(HttpStatusCode.OK, (await again!.CreateClient().GetAsync("api/external/v1/health")).StatusCode);
+        await using (var again = await ServerFixture.StartAsync(server.Database))
+            Assert.Equal(HttpStatusCode.OK, (await again!.CreateClient().GetAsync("api/external/v1/health")).StatusCode);
+        // Hangfire's storage and log provider are process-wide, and the second start set its own: the shared server's
+        // jobs go on with the shared server's.
+        Hangfire.JobStorage.Current = server.Services.GetRequiredService<Hangfire.JobStorage>();
+        Hangfire.Logging.LogProvider.SetCurrentLogProvider(new Hangfire.AspNetCore.AspNetCoreLogProvider(server.Services.GetRequiredService<Microsoft.Extensions.Logging.ILoggerFactory>()));
     }
 }

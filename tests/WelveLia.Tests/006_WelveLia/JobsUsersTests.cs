@@ -360,12 +360,7 @@ public class JobsUsersTests
         var userId = await CreateUser(client, Unique("lic"));
         var allocation = await client.PostAsJsonAsync("api/v0/licenses/license-allocation", new { licenseType = "PSL", users = new[] { userId } });
         Assert.Contains("LicNotFound", await allocation.Content.ReadAsStringAsync());
-        using (var scope = server.Services.CreateScope())
-        {
-            var db = scope.ServiceProvider.GetRequiredService<PSDatabaseContext>();
-            db.Add(new WelveLia.Domain.Core.Licensing.Entity.UserLicense { Name = "PSL", LicenseType = PMLicenseTypes.PSL, LicenseStatus = LicenseStatus.Valid, EndDate = DateTime.UtcNow.AddDays(1), UserLicenseRelationships = [new() { UserId = userId }] });
-            await db.SaveChangesAsync();
-        }
+        await GiveLicence(server, userId, PMLicenseTypes.PSL, LicenseStatus.Valid, TimeSpan.FromDays(1));
         await Json(client.PostAsJsonAsync("api/v0/licenses/license-collector", new[] { userId }));
         using (var scope = server.Services.CreateScope())
             Assert.False(scope.ServiceProvider.GetRequiredService<PSDatabaseContext>().UserLicenseRelationships.Any(r => r.UserId == userId));
@@ -401,6 +396,68 @@ public class JobsUsersTests
         {
             using var zip = new ZipArchive(new MemoryStream(await client.GetByteArrayAsync("api/v0/ui-tracking/get-analysis")));
             return new StreamReader(zip.GetEntry("user_actions.csv")!.Open()).ReadToEnd();
+        }
+    }
+    // A licence row for the user, as an allocation past the licence check would leave it.
+    static async Task GiveLicence(ServerFixture server, string userId, PMLicenseTypes type, LicenseStatus status, TimeSpan lasts)
+    {
+        using var scope = server.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<PSDatabaseContext>();
+        db.Add(new WelveLia.Domain.Core.Licensing.Entity.UserLicense { Name = type.ToString(), LicenseType = type, LicenseStatus = status, EndDate = DateTime.UtcNow + lasts, UserLicenseRelationships = [new() { UserId = userId }] });
+        await db.SaveChangesAsync();
+    }
+
+    // L3: with access rules on, a rule lets one of two users edit a map's org structure and a catalog: each user's own check
+    // of the map says so, and the catalog's access audit lists that user with the rule.
+    [Fact]
+    public async Task AccessRuleGrantsOneUserOfTwo()
+    {
+        if (await Admin() is not var (server, client)) return;
+        var (anna, boris) = (Unique("anna"), Unique("boris"));
+        var ids = new[] { await CreateUser(client, anna), await CreateUser(client, boris) };
+        foreach (var id in ids)
+        {
+            // Signing in and the check take the edit licence; the access audit counts core licences.
+            await GiveLicence(server, id, PMLicenseTypes.LicensedForEdit, LicenseStatus.Valid, TimeSpan.FromDays(1));
+            await GiveLicence(server, id, PMLicenseTypes.CoreLicense, LicenseStatus.Active, TimeSpan.FromHours(12));
+        }
+        var catalog = Guid.NewGuid();
+        await Json(client.PostAsJsonAsync("api/v0/catalogs/create-catalog-with-relation", new
+        {
+            id = catalog, name = Unique("Suppliers"), tagIds = Array.Empty<int>(),
+            fields = new object[] { new { alias = "Code", dataType = "text", isPrimaryKey = true, isRequired = true, displayOrder = 0 }, new { alias = "Title", dataType = "text", isMain = true, displayOrder = 1 } },
+        }));
+        var title = Unique("Purchasing ");
+        var map = (await Json(client.PostAsJsonAsync("api/v0/maps", new { title, notation = "bpmn", level = 1 }))).GetProperty("mapId").GetString();
+        // The map is in the registry (a resource a rule may name) once the server has placed it there.
+        await Until(() => Json(client.PostAsJsonAsync("api/v0/Search/get-search-results", new { search = title.ToLowerInvariant() })), r => r.GetProperty("items").GetArrayLength() > 0);
+        var ruleName = Unique("Anna edits purchasing");
+        await Json(client.PostAsJsonAsync("api/v0/access-rules", new
+        {
+            enable = true, name = ruleName, permissionKeys = Array.Empty<string>(),
+            userFilters = new[] { new { type = 1, @operator = "Equals", equal = new[] { ids[0] } } },
+            resources = new[] { new { type = "OrgStructure", role = "Editor", resourceId = map }, new { type = "Catalogs", role = "Editor", resourceId = catalog.ToString() } },
+        }));
+
+        await SaveSettings(client, "securityrules", new Dictionary<string, object> { ["Enabled"] = new { value = "true" } });
+        try
+        {
+            var allowed = new List<bool>();
+            foreach (var name in new[] { anna, boris })
+            {
+                var user = Plain(server);
+                user.DefaultRequestHeaders.Authorization = new("Bearer", (await Json(SignIn(user, name, "Passw0rd!x"))).GetProperty("accessToken").GetString());
+                allowed.Add((await Json(user.PostAsJsonAsync("api/v0/access-rules/resources/check-access", new { type = "OrgStructure", id = map, minRole = "Editor" }))).GetBoolean());
+            }
+            Assert.Equal([true, false], allowed);
+
+            var audit = (await Json(client.GetAsync($"api/v0/access-audit/resource?resourceId={catalog}&resourceType=Catalogs"))).EnumerateArray().Single();
+            Assert.Equal((anna, "Editor"), (audit.GetProperty("userName").GetString(), audit.GetProperty("role").GetString()));
+            Assert.Equal(ruleName, audit.GetProperty("accessRules").EnumerateArray().Single().GetProperty("title").GetString());
+        }
+        finally
+        {
+            await SaveSettings(client, "securityrules", new Dictionary<string, object> { ["Enabled"] = new { value = "false" } });
         }
     }
 }

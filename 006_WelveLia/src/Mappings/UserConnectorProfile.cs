@@ -14,5 +14,22 @@ public sealed class UserConnectorProfile : IRegister
     {
         config.NewConfig<LdapUserConnectorSetting, LdapUserConnectorDTO>()
             .Map(d => d.CronSettings, s => s.Connector.LoadScheduler);
+        // A request keeps the connection fields under Settings and the connector's own at its root.
+        config.NewConfig<ViewModels.UserConnectors.InputUserConnectorViewModel, LdapUserConnectorDTO>()
+            .MapWith(s => new LdapUserConnectorDTO(s.Id,
+                new UserConnectorDTO(s.Id, s.Name, s.Description, s.IsEnabled, Enum.Parse<Domain.Core.Identity.Enums.UserConnectorType>(s.Type)),
+                s.Settings.IsActiveDirectory, s.Settings.UseLazyLoad, s.Settings.Server, s.Settings.Port, s.Settings.User, s.Settings.Password,
+                s.Settings.Domain, s.Settings.IsSsl, s.Settings.IsTls, s.Settings.ProtocolVersion, s.Settings.BindType, s.Settings.SearchBase,
+                s.Settings.Query, s.Settings.Timeout, s.EntryAttributes)
+            {
+                CronSettings = s.CronSettings == null ? null : new CronSettingsDTO(s.CronSettings.IsEnabled, s.CronSettings.Expression, s.CronSettings.TimeZone)
+            });
+        // And back: the connector's own fields at the root, the connection fields under Settings.
+        config.NewConfig<LdapUserConnectorDTO, ViewModels.UserConnectors.LdapUserConnectorViewModel>()
+            .Map(d => d.Name, s => s.Connector.Name)
+            .Map(d => d.Description, s => s.Connector.Description)
+            .Map(d => d.IsEnabled, s => s.Connector.IsEnabled)
+            .Map(d => d.Type, s => s.Connector.Type.ToString())
+            .Map(d => d.Settings, s => s);
     }
 }

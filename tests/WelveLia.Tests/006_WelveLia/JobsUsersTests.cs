@@ -15,8 +15,73 @@ namespace WelveLia.Tests.Server;
 
 /// <summary>Users, roles, sign-in, settings, audit, notifications, search and files through requests to the started server.</summary>
 [Collection("Server")]
-public class JobsUsersTests
+public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixture<JobsUsersTests.TestDirectory>
 {
+    /// <summary>A throwaway directory: Debian's slapd on a free port of 127.0.0.1 with one person, stopped after these tests.</summary>
+    public sealed class TestDirectory : IDisposable
+    {
+        string? dir;
+
+        /// <summary>The directory's port; null when slapd is not installed.</summary>
+        public Lazy<Task<int?>> Port { get; }
+
+        public TestDirectory() => Port = new(StartAsync);
+
+        async Task<int?> StartAsync()
+        {
+            if (!File.Exists("/usr/sbin/slapd")) return null;
+            dir = Directory.CreateTempSubdirectory("slapd").FullName;
+            Directory.CreateDirectory(Path.Combine(dir, "db"));
+            await File.WriteAllTextAsync(Path.Combine(dir, "slapd.conf"), $"""
+                include /etc/ldap/schema/core.schema
+                include /etc/ldap/schema/cosine.schema
+                include /etc/ldap/schema/inetorgperson.schema
+                pidfile {dir}/slapd.pid
+                modulepath /usr/lib/ldap
+                moduleload back_mdb
+                database mdb
+                suffix "dc=welvelia,dc=test"
+                rootdn "cn=admin,dc=welvelia,dc=test"
+                rootpw secret
+                directory {dir}/db
+                """);
+            await File.WriteAllTextAsync(Path.Combine(dir, "data.ldif"), """
+                dn: dc=welvelia,dc=test
+                objectClass: dcObject
+                objectClass: organization
+                o: WelveLia test
+                dc: welvelia
+
+                dn: uid=irina,dc=welvelia,dc=test
+                objectClass: inetOrgPerson
+                uid: irina
+                cn: Irina Ldap
+                sn: Ldap
+                mail: irina@welvelia.test
+                """);
+            var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            // The data goes in offline; then slapd starts as a daemon once it listens.
+            foreach (var arguments in new[] { $"-T add -f {dir}/slapd.conf -l {dir}/data.ldif", $"-f {dir}/slapd.conf -h ldap://127.0.0.1:{port}/" })
+            {
+                using var slapd = System.Diagnostics.Process.Start("/usr/sbin/slapd", arguments)!;
+                await slapd.WaitForExitAsync();
+                Assert.Equal(0, slapd.ExitCode);
+            }
+            return port;
+        }
+
+        public void Dispose()
+        {
+            if (dir is null) return;
+            if (File.Exists(Path.Combine(dir, "slapd.pid")))
+                System.Diagnostics.Process.GetProcessById(int.Parse(File.ReadAllText(Path.Combine(dir, "slapd.pid")).Trim())).Kill();
+            Directory.Delete(dir, true);
+        }
+    }
+
     static bool editLicence;
 
     // The admin with the licence rows that these endpoints ask for (LicensedForEdit for reads, Professional for changes).
@@ -459,5 +524,42 @@ public class JobsUsersTests
         {
             await SaveSettings(client, "securityrules", new Dictionary<string, object> { ["Enabled"] = new { value = "false" } });
         }
+    }
+    // M2: an LDAP connector against the test's directory: a wrong password is refused by the check, the right one passes;
+    // the connector is saved, read back and deleted; the LDAP entry attributes are listed.
+    [Fact]
+    public async Task LdapConnectorCheckedSavedAndRead()
+    {
+        if (await Admin() is not var (_, client) || await directory.Port.Value is not { } port) return;
+        object Connector(string password) => new
+        {
+            name = "Test directory", description = "slapd", isEnabled = true, type = "Ldap",
+            settings = new
+            {
+                server = "127.0.0.1", port, isActiveDirectory = false, useLazyLoad = false, user = "cn=admin,dc=welvelia,dc=test", password,
+                domain = "welvelia.test", isSsl = false, isTls = false, protocolVersion = 3, bindType = 10, searchBase = "dc=welvelia,dc=test",
+                query = "(objectClass=inetOrgPerson)", timeout = 10,
+            },
+            entryAttributes = new Dictionary<string, string> { ["Account name"] = "uid", ["ObjectSID"] = "uid", ["Display name"] = "cn", ["Email"] = "mail", ["User Object Class"] = "inetOrgPerson" },
+        };
+        var wrong = await client.PostAsJsonAsync("api/v0/settings/user-connector/check-connection", Connector("not-secret"));
+        Assert.Equal(HttpStatusCode.BadRequest, wrong.StatusCode);
+        Assert.Contains("49", await wrong.Content.ReadAsStringAsync());
+        var check = await Json(client.PostAsJsonAsync("api/v0/settings/user-connector/check-connection", Connector("secret")));
+        Assert.Equal("User connector connection check success", check.GetProperty("message").GetString());
+
+        var id = (await Json(client.PostAsJsonAsync("api/v0/settings/user-connector", Connector("secret")))).GetProperty("data").GetProperty("id").GetInt32();
+        try
+        {
+            var read = await Json(client.GetAsync($"api/v0/settings/user-connector/{id}?type=Ldap"));
+            Assert.Equal(("Test directory", port), (read.GetProperty("name").GetString(), read.GetProperty("settings").GetProperty("port").GetInt32()));
+            Assert.Equal("uid", read.GetProperty("settings").GetProperty("entryAttributes").GetProperty("Account name").GetString());
+        }
+        finally
+        {
+            await Json(client.DeleteAsync($"api/v0/settings/user-connector/{id}"));
+        }
+        var attributes = await Json(client.GetAsync("api/v0/settings/user-connector/entry-attributes?connectorType=Ldap"));
+        Assert.Contains(attributes.GetProperty("data").EnumerateArray(), a => a.GetProperty("label").GetString() == "Account name");
     }
 }

@@ -525,23 +525,27 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
             await SaveSettings(client, "securityrules", new Dictionary<string, object> { ["Enabled"] = new { value = "false" } });
         }
     }
+    // An LDAP connector request for the test's directory.
+    static object LdapConnector(int port, string password, string query, bool isEnabled = true, int id = 0) => new
+    {
+        id, name = "Test directory", description = "slapd", isEnabled, type = "Ldap",
+        settings = new
+        {
+            server = "127.0.0.1", port, isActiveDirectory = false, useLazyLoad = false, user = "cn=admin,dc=welvelia,dc=test", password,
+            domain = "welvelia.test", isSsl = false, isTls = false, protocolVersion = 3, bindType = 10, searchBase = "dc=welvelia,dc=test",
+            query, timeout = 10,
+        },
+        entryAttributes = new Dictionary<string, string> { ["Account name"] = "uid", ["ObjectSID"] = "uid", ["Display name"] = "cn", ["Email"] = "mail", ["User Object Class"] = "inetOrgPerson" },
+    };
+
     // M2: an LDAP connector against the test's directory: a wrong password is refused by the check, the right one passes;
     // the connector is saved, read back and deleted; the LDAP entry attributes are listed.
     [Fact]
     public async Task LdapConnectorCheckedSavedAndRead()
     {
         if (await Admin() is not var (_, client) || await directory.Port.Value is not { } port) return;
-        object Connector(string password) => new
-        {
-            name = "Test directory", description = "slapd", isEnabled = true, type = "Ldap",
-            settings = new
-            {
-                server = "127.0.0.1", port, isActiveDirectory = false, useLazyLoad = false, user = "cn=admin,dc=welvelia,dc=test", password,
-                domain = "welvelia.test", isSsl = false, isTls = false, protocolVersion = 3, bindType = 10, searchBase = "dc=welvelia,dc=test",
-                query = "(objectClass=inetOrgPerson)", timeout = 10,
-            },
-            entryAttributes = new Dictionary<string, string> { ["Account name"] = "uid", ["ObjectSID"] = "uid", ["Display name"] = "cn", ["Email"] = "mail", ["User Object Class"] = "inetOrgPerson" },
-        };
+        object Connector(string password) => LdapConnector(port, password, "(uid=irina)");
+
         var wrong = await client.PostAsJsonAsync("api/v0/settings/user-connector/check-connection", Connector("not-secret"));
         Assert.Equal(HttpStatusCode.BadRequest, wrong.StatusCode);
         Assert.Contains("49", await wrong.Content.ReadAsStringAsync());
@@ -561,5 +565,27 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
         }
         var attributes = await Json(client.GetAsync("api/v0/settings/user-connector/entry-attributes?connectorType=Ldap"));
         Assert.Contains(attributes.GetProperty("data").EnumerateArray(), a => a.GetProperty("label").GetString() == "Account name");
+    }
+    // L1 (directory import): a connector is saved while the directory holds one person; a second person is added; the
+    // import makes users of both.
+    [Fact]
+    public async Task UsersImportedFromLdap()
+    {
+        if (await Admin() is not var (_, client) || await directory.Port.Value is not { } port) return;
+        var id = (await Json(client.PostAsJsonAsync("api/v0/settings/user-connector", LdapConnector(port, "secret", "(objectClass=inetOrgPerson)")))).GetProperty("data").GetProperty("id").GetInt32();
+        using (var ldap = new System.DirectoryServices.Protocols.LdapConnection(new System.DirectoryServices.Protocols.LdapDirectoryIdentifier("127.0.0.1", port)))
+        {
+            ldap.AuthType = System.DirectoryServices.Protocols.AuthType.Basic;
+            ldap.SessionOptions.ProtocolVersion = 3;
+            ldap.Bind(new NetworkCredential("cn=admin,dc=welvelia,dc=test", "secret"));
+            ldap.SendRequest(new System.DirectoryServices.Protocols.AddRequest("uid=oleg,dc=welvelia,dc=test",
+                new("objectClass", "inetOrgPerson"), new("uid", "oleg"), new("cn", "Oleg Ldap"), new("sn", "Ldap"), new("mail", "oleg@welvelia.test")));
+        }
+        await Json(client.PostAsync("api/v0/users/import-ad-users", null));
+        var found = await Until(() => Json(client.PostAsJsonAsync("api/v0/users/search", new { searchText = "@welvelia.test", pager = new { currentPage = 1, countOnPage = 10 } })),
+            r => r.GetProperty("users").GetArrayLength() == 2);
+        Assert.Equal(["irina", "oleg"], found.GetProperty("users").EnumerateArray().Select(u => u.GetProperty("userName").GetString()).Order());
+        // Switched off again: an enabled connector takes part in every sign-in.
+        await Json(client.PutAsJsonAsync($"api/v0/settings/user-connector/{id}", LdapConnector(port, "secret", "(objectClass=inetOrgPerson)", false, id)));
     }
 }

@@ -19,6 +19,8 @@ public class LdapUserConnectorSetting : IUserConnectorSetting
     public bool IsSsl { get; set; }
     public bool IsTls { get; set; }
     public int ProtocolVersion { get; set; }
+    /// <summary>How the connector binds to the directory (the server's LdapAuthTypeEnum: 10 simple, 90 GSSAPI).</summary>
+    public int BindType { get; set; }
     public string SearchBase { get; set; } = "";
     public string Query { get; set; }
     public int Timeout { get; set; }

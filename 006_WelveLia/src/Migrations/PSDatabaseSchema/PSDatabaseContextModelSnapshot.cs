@@ -724,6 +724,9 @@ namespace WelveLia.Migrations.PSDatabaseSchema
 
                     NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<int>("Id"));
 
+                    b.Property<int>("BindType")
+                        .HasColumnType("integer");
+
                     b.Property<int?>("ConnectorId")
                         .HasColumnType("integer");
 

@@ -47,6 +47,7 @@ public class JobsAiTests
             ((IConfigurationRoot)server.Services.GetRequiredService<IConfiguration>()).Reload();
         }
         // the settings and the assistant ask for a Professional licence, the assistant's settings for one licensed for editing
+        await Task.Delay(1000); // after another class's sign-in, a second apart
         var client = await server.AdminClientAsync(PMLicenseTypes.Professional, PMLicenseTypes.LicensedForEdit);
         object Group(string provider) => new { settings = new Dictionary<string, object>
         {

@@ -49,7 +49,7 @@ public static class LlmEndpoint
         {
             var req = (await JsonNode.ParseAsync(ctx.Request.Body))!.AsObject();
             var inputs = req["input"] is JsonArray a ? a.Select(x => x!.GetValue<string>()).ToList() : [req["input"]!.GetValue<string>()];
-            var dims = req["dimensions"]?.GetValue<int>() ?? 1536;
+            var dims = req["dimensions"]?.GetValue<int>() ?? 1024; // the width of the server's vector columns (vector(1024))
             var data = new JsonArray();
             for (var i = 0; i < inputs.Count; i++)
                 data.Add(new JsonObject { ["object"] = "embedding", ["index"] = i, ["embedding"] = new JsonArray(Embed(inputs[i], dims).Select(v => (JsonNode)v).ToArray()) });

@@ -1,10 +1,14 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Hangfire;
+using Hangfire.AspNetCore;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.Configuration;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using ModelContextProtocol.Client;
 using ModelContextProtocol.Server;
@@ -71,7 +75,7 @@ public class JobsAiTests
     }
 
     [Fact]
-    public async Task K3_Provider_validated_models_listed_knowledge_base_embedded_budget_kept()
+    public async Task K3_Provider_validated_models_listed_knowledge_base_embedded_and_searched_budget_kept()
     {
         if (await AiClientAsync() is not var (server, client, url)) return;
 
@@ -90,7 +94,27 @@ public class JobsAiTests
         Assert.Equal(2, ours.Count);
         Assert.All(ours, r => Assert.True(r.GetProperty("fragmentCount").GetInt32() > 0));
         Assert.True(File.Exists(Path.Combine(kb, "k3-orders.embeddings.json")));
+
+        // the knowledge base's documents are indexed at the server's start: a second start on the same databases indexes them
+        await using (var again = await ServerFixture.StartAsync(server.Database))
+        {
+            using var scope = again!.Services.CreateScope();
+            var db = scope.ServiceProvider.GetRequiredService<WelveLia.AI.Persistence.AiDbContext>();
+            for (var i = 0; i < 100 && await db.DocFragments.CountAsync(f => f.ContentPlain.Contains("склад") || f.ContentPlain.Contains("бухгалтерия")) < 2; i++) await Task.Delay(100);
+        }
+        // Hangfire's log provider and storage are process-wide (see ServerStartTests): back to the shared server's
+        GlobalConfiguration.Configuration.UseLogProvider(new AspNetCoreLogProvider(server.Services.GetRequiredService<ILoggerFactory>()))
+            .UseStorage(server.Services.GetRequiredService<JobStorage>());
         foreach (var file in Directory.GetFiles(kb, "k3-*")) File.Delete(file);
+
+        // the assistant's knowledge-base tool searches them (full text and pgvector): the payments fragment comes first
+        var session = Guid.NewGuid();
+        await Json(await SendAsync(client, session, "Вызови SearchKnowledgeBase {\"query\":\"Кто выставляет счёт?\"}"));
+        var answer = "";
+        for (var i = 0; i < 100 && !answer.Contains("Фрагмент"); i++, await Task.Delay(100))
+            answer = (await Json(await client.GetAsync($"api/v0/ai-assistant/get-session?id={session}"))).GetProperty("messages").ToString();
+        Assert.Contains("[Фрагмент #1] Раздел: Оплата", answer);
+        Assert.Contains("Счёт выставляет бухгалтерия", answer);
 
         await Json(await client.PostAsJsonAsync("api/v0/ai/statistics/budgets", new { scope = "global", scopeId = "all", monthlyLimitTokens = 100000 }));
         var summary = await Json(await client.GetAsync("api/v0/ai/statistics/summary"));

@@ -75,9 +75,10 @@ public static class AiDatabaseConstants
                WHERE ""DocumentId"" = @documentId";
 
         /// <summary>
-        /// SQL for selecting file metadata by file path.
+        /// SQL for selecting file metadata by file path. The table (InitialAiModels) keeps the hash, index time, fragment
+        /// count and language in its columns Checksum, IndexedAt, FileSize and LastModified.
         /// </summary>
-        public static string SelectFileMetadata(string tableName) => @$"SELECT ""Id"", ""FilePath"", ""FileHash"", ""LastIndexedAt"", ""FragmentCount"", ""Language"", ""DocumentId""
+        public static string SelectFileMetadata(string tableName) => @$"SELECT ""Id"", ""FilePath"", ""Checksum"", ""IndexedAt"", ""FileSize"", ""LastModified"", ""DocumentId""
                FROM ""{SchemaName}"".""{ValidateTableName(tableName)}""
                WHERE ""FilePath"" = @filePath
                LIMIT 1";
@@ -131,14 +132,14 @@ public static class AiDatabaseConstants
         /// SQL for upserting file metadata.
         /// </summary>
         public static string UpsertFileMetadata(string tableName) => @$"INSERT INTO ""{SchemaName}"".""{ValidateTableName(tableName)}""
-                   (""Id"", ""FilePath"", ""FileHash"", ""LastIndexedAt"", ""FragmentCount"", ""Language"", ""DocumentId"")
+                   (""Id"", ""FilePath"", ""Checksum"", ""IndexedAt"", ""FileSize"", ""LastModified"", ""DocumentId"")
                VALUES (@id, @filePath, @fileHash, @lastIndexedAt, @fragmentCount, @language, @documentId)
                ON CONFLICT (""Id"") DO UPDATE SET
                    ""FilePath"" = EXCLUDED.""FilePath"",
-                   ""FileHash"" = EXCLUDED.""FileHash"",
-                   ""LastIndexedAt"" = EXCLUDED.""LastIndexedAt"",
-                   ""FragmentCount"" = EXCLUDED.""FragmentCount"",
-                   ""Language"" = EXCLUDED.""Language"",
+                   ""Checksum"" = EXCLUDED.""Checksum"",
+                   ""IndexedAt"" = EXCLUDED.""IndexedAt"",
+                   ""FileSize"" = EXCLUDED.""FileSize"",
+                   ""LastModified"" = EXCLUDED.""LastModified"",
                    ""DocumentId"" = EXCLUDED.""DocumentId""";
 
         /// <summary>

@@ -25,6 +25,7 @@ public sealed class AnalysisSnapshotService : IAnalysisSnapshotService
     {
         var dfg = context.Get<Mining.Models.DirectlyFollowsGraph>("mining.dfg");
         var variants = context.Get<IReadOnlyList<Mining.Models.ProcessVariant>>("mining.variants");
+        var performance = context.Get<Mining.Models.PerformanceAnalysisResult>("mining.performanceAnalysis");
 
         // TotalCases is the highest node frequency, e.g. nodes at 40, 55 and 12 give 55. It and
         // TotalVariants stay null when the mining results are absent. Runs without a process name
@@ -36,6 +37,10 @@ public sealed class AnalysisSnapshotService : IAnalysisSnapshotService
             DataPeriodTo = DateTime.UtcNow,
             TotalCases = dfg?.Nodes.Max(node => node.Frequency),
             TotalVariants = variants?.Count,
+            // the metrics that ThresholdCalibrationService calibrates: conformance (token replay) and the case durations
+            ConformanceFitness = context.Has("mining.fitness") ? context.GetValueOrDefault<double>("mining.fitness") : null,
+            MedianCycleTime = performance?.CaseDurations.Median,
+            P95CycleTime = performance?.CaseDurations.P95,
             PigGraphVersionId = context.Has("pig.processMapId")
                 ? context.GetValueOrDefault<Guid>("pig.processMapId")
                 : null,

@@ -98,7 +98,8 @@ LIMIT @PageSize OFFSET @Offset";
     }
     
     /// <summary>
-    /// Adds DepartmentId and cuts the name at the first '/', so "site.com/page" becomes "site.com".
+    /// Adds DepartmentId (ClickHouse's TaskRecorders keeps the department by its name alone) and cuts the name at the
+    /// first '/', so "site.com/page" becomes "site.com".
     /// Browser events are always included.
     /// </summary>
     public async Task<IReadOnlyList<ProgramFromEvents>> GetProcessNamesForClassification()
@@ -106,7 +107,7 @@ LIMIT @PageSize OFFSET @Offset";
         await using var connection = _clickhouseConnectionFactory.CreateConnection();
 
         const string sql = @"SELECT DISTINCT
-   tr.Department, tr.DepartmentId, splitByChar('/', ev.ProcessName)[1] as ProcessName
+   tr.Department, tr.Department AS DepartmentId, splitByChar('/', ev.ProcessName)[1] as ProcessName
    FROM ActivityEvents ev
    JOIN TaskRecorders tr ON ev.TaskRecorderId = tr.Id
    WHERE ev.ProcessName IS NOT NULL AND notEmpty(ev.ProcessName)";

@@ -3,6 +3,7 @@
 // body, INSERT data in the body (gzip-encoded or not), `param_*` values bound as query parameters, `database` and the
 // output format (`default_format`, else a FORMAT clause); it answers the result's bytes, or the exception text with
 // status 500 as ClickHouse does. Listens on 127.0.0.1. Usage: node server.js [port=8123] [dataFolder=./data]
+// [--exit-with-stdin] (it stops when its standard input closes, as when the process that started it ends).
 // chDB's native library is built for x86-64 Linux (npm @chdb/lib-linux-x64-gnu) only.
 'use strict';
 const http = require('http');
@@ -14,7 +15,7 @@ const crypto = require('crypto');
 const { Session } = require('chdb');
 
 const port = Number(process.argv[2] || 8123);
-const dataDir = path.resolve(process.argv[3] || path.join(__dirname, 'data'));
+const dataDir = path.resolve(process.argv[3] && !process.argv[3].startsWith('--') ? process.argv[3] : path.join(__dirname, 'data'));
 fs.mkdirSync(dataDir, { recursive: true });
 const session = new Session(dataDir);
 let currentDb = 'default';
@@ -98,6 +99,7 @@ const server = http.createServer((req, res) => {
   });
 });
 server.listen(port, '127.0.0.1', () => console.log(`ClickHouse HTTP stand-in (chDB) on http://127.0.0.1:${port}, data in ${dataDir}`));
-const stop = () => server.close(() => { session.close(); process.exit(0); });
+const stop = () => { server.close(() => { session.close(); process.exit(0); }); server.closeAllConnections(); };
 process.on('SIGTERM', stop);
 process.on('SIGINT', stop);
+if (process.argv.includes('--exit-with-stdin')) process.stdin.on('end', stop).resume();

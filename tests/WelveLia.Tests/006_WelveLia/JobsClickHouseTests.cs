@@ -26,7 +26,7 @@ public class JobsClickHouseTests(ITestOutputHelper output)
     static readonly string database = "srv_" + Guid.NewGuid().ToString("N")[..12] + "_ch";
     static readonly string connection = $"Host=127.0.0.1;Port={Port};Database={database};Username=default;Password=";
 
-    /// <summary>A ClickHouse database of this run's own, as its PostgreSQL ones are: set before the shared server starts.</summary>
+    /// <summary>A ClickHouse database of this run's own, as its PostgreSQL ones are: set before the shared server starts, dropped at the end.</summary>
 #pragma warning disable CA2255
     [ModuleInitializer]
 #pragma warning restore CA2255
@@ -41,6 +41,7 @@ public class JobsClickHouseTests(ITestOutputHelper output)
     }
 
     static readonly Lazy<Task<string?>> standIn = new(StartStandInAsync);
+    static Process? node;
 
     /// <summary>Null when the stand-in answers, else why it cannot.</summary>
     static async Task<string?> StartStandInAsync()
@@ -55,9 +56,8 @@ public class JobsClickHouseTests(ITestOutputHelper output)
         dir = Path.Combine(dir, "stubs", "ClickHouseHttp");
         if (!Directory.Exists(Path.Combine(dir, "node_modules", "chdb")))
             return "the ClickHouse stand-in is not running and its packages are not installed (npm ci in stubs/ClickHouseHttp)";
-        var data = Directory.CreateTempSubdirectory("chdb").FullName;
-        var node = Process.Start("node", [Path.Combine(dir, "server.js"), Port.ToString(), data]);
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => { node.Kill(); node.WaitForExit(5000); Directory.Delete(data, true); };
+        // its data in the stand-in's own folder; it stops when this process ends and its standard input closes
+        node = Process.Start(new ProcessStartInfo("node", [Path.Combine(dir, "server.js"), Port.ToString(), "--exit-with-stdin"]) { RedirectStandardInput = true });
         for (var i = 0; i < 60 && !await Up(); i++) await Task.Delay(500);
         return await Up() ? null : "the ClickHouse stand-in did not start";
     }
@@ -128,10 +128,13 @@ public class JobsClickHouseTests(ITestOutputHelper output)
 
     async Task<bool> SkippedAsync()
     {
-        if (await signedIn.Value is null) return true;
-        if (await standIn.Value is not { } reason) return false;
-        output.WriteLine("Skipped: " + reason);
-        return true;
+        if (Environment.GetEnvironmentVariable("WELVELIA_TEST_PG") is null) return true;
+        if (await standIn.Value is { } reason)
+        {
+            output.WriteLine("Skipped: " + reason);
+            return true;
+        }
+        return await signedIn.Value is null;
     }
 
     [Fact]

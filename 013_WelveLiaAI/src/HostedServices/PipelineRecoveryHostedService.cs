@@ -136,9 +136,9 @@ namespace WelveLia.AI.HostedServices
 
             // Загрузки, прерванные падением прошлого процесса.
             var stalePending = await dbContext.IngestionJobs
-                .Where(job => job.Source != IngestionSource.Manual
+                .Where(job => job.Source != IngestionSource.ManualUpload
                            && (job.StartedAt == null || job.StartedAt < processStartedAtUtc)
-                           && (job.Status == IngestionStatus.Queued
+                           && (job.Status == IngestionStatus.Pending
                                || (job.Status == IngestionStatus.Processing
                                    && job.Stage < IngestionStage.Done)))
                 .ToListAsync(cancellationToken);

@@ -238,8 +238,8 @@ public partial class BusinessProcessesController : ControllerBase
         // the result.
         if (job is not null
             && job.BusinessProcessId == id
-            && (job.Status is IngestionStatus.Pending or IngestionStatus.Running)
-            && job.Source != IngestionSource.Connector)
+            && (job.Status is IngestionStatus.Pending or IngestionStatus.Processing)
+            && job.Source != IngestionSource.OperatorPush)
         {
             return Conflict(new { error = "Загрузка ещё выполняется — сначала отмените её" });
         }
@@ -421,7 +421,7 @@ public partial class BusinessProcessesController : ControllerBase
     /// </summary>
     private static string DataSourceFormat(string? fileName, IngestionSource source)
     {
-        if (source == IngestionSource.Connector)
+        if (source == IngestionSource.OperatorPush)
         {
             return "Коннектор";
         }

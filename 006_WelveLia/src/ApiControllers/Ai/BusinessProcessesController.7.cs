@@ -56,7 +56,7 @@ public partial class BusinessProcessesController : ControllerBase
             .Where(item => _aiDbContext.IngestionJobs.Any(job =>
                 job.Id == item.JobId
                 && job.BusinessProcessId == id
-                && (int)job.Source == (int)IngestionSource.Csv))
+                && job.Source == IngestionSource.ManualUpload))
             .GroupBy(item => item.JobId)
             .Select(group => new
             {

@@ -523,7 +523,7 @@ public partial class BusinessProcessesController : ControllerBase
         {
             var jobs = await _aiDbContext.IngestionJobs
                 .Where(job => job.BusinessProcessId == businessProcessId
-                              && (job.Status == IngestionStatus.Queued
+                              && (job.Status == IngestionStatus.Pending
                                   || job.Status == IngestionStatus.Processing))
                 .ToListAsync();
             foreach (var job in jobs)

@@ -2,7 +2,7 @@ global using IngestionJobStatus = WelveLia.AI.Persistence.Entities.IngestionStat
 namespace WelveLia.AI.Persistence.Entities;
 
 /// <summary>Stored as integer; 1 and 2 are the file sources that go through parsing stages.</summary>
-public enum IngestionSource { OperatorPush, ManualUpload, ChatUpload, PostgresPull, Connector, Csv, FileUpload, Manual, Operator }
+public enum IngestionSource { OperatorPush, ManualUpload, ChatUpload, PostgresPull }
 
 /// <summary>Stored as integer; 2 to 5 end a job, 0 and 6 wait for a worker.</summary>
 public enum IngestionStatus { Pending, Receiving, Completed, Failed, Cancelled, Materializing, Queued, Processing, Running }

@@ -97,7 +97,7 @@ public static class BusinessProcessDataStateResolver
 
         // Stage comparison relies on enum order.
         return job.Source == IngestionSource.OperatorPush
-            ? job.Status is IngestionStatus.Pending or IngestionStatus.Running
+            ? job.Status is IngestionStatus.Pending or IngestionStatus.Receiving
                 && job.ExpiresAt > nowUtc
             : job.Stage < IngestionStage.Materializing;
     }

@@ -30,7 +30,7 @@ public sealed class IngestionJobClaimer(AiDbContext dbContext)
         // this one tries. Take(128) caps the batch: if every candidate is lost, this call returns
         // null even though later queued jobs may remain.
         var ready = await dbContext.IngestionJobs
-            .Where(job => job.Status == IngestionStatus.Queued
+            .Where(job => job.Status == IngestionStatus.Pending
                           && UploadSources.Contains(job.Source))
             .OrderBy(job => job.CreatedAt)
             .ThenBy(job => job.Id)
@@ -41,7 +41,7 @@ public sealed class IngestionJobClaimer(AiDbContext dbContext)
         // Losing a race only moves on to the next candidate in order.
         foreach (var id in ready)
         {
-            if (await TryTransitionAsync(id, IngestionStatus.Queued, IngestionStatus.Processing, cancellationToken))
+            if (await TryTransitionAsync(id, IngestionStatus.Pending, IngestionStatus.Processing, cancellationToken))
                 return id;
         }
 

@@ -120,7 +120,7 @@ public sealed class IngestionService : IIngestionService
 						nameof(request));
 				}
 				break;
-			case IngestionSource.FileUpload:
+			case IngestionSource.ManualUpload:
 			case IngestionSource.PostgresPull:
 				// serverSide: SourceSystemTag, UploadedFileName и UploadedByUserId обязательны.
 				if (string.IsNullOrWhiteSpace(request.SourceSystemTag))

@@ -205,7 +205,7 @@ public class DiscoveryTools(
             IngestionJobResult ingestionJob = await ingestionService.CreateJobAsync(
                 new CreateIngestionJobRequest(
                     businessProcessGuid,
-                    IngestionSource.Operator,
+                    IngestionSource.OperatorPush,
                     processName,
                     null,
                     description,

@@ -1,0 +1,216 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text;
+using System.Text.Json;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using QLicenseCore;
+using WelveLia.Domain.Core.Licensing.Entity;
+using WelveLia.Infrastructure.Persistence.Context;
+using Xunit;
+
+namespace WelveLia.Tests.Server;
+
+/// <summary>Process-intelligence jobs (J1–J14) through the started server, on an event log that the tests write.</summary>
+[Collection("Server")]
+public class JobsIntelligenceTests
+{
+    /// <summary>Six orders over five activities: four run straight through, two loop Check → Fix → Check.</summary>
+    static string Log(string last = "Ship")
+    {
+        var csv = new StringBuilder("case,activity,timestamp,resource\n");
+        var t0 = new DateTime(2026, 3, 2, 9, 0, 0);
+        for (var c = 1; c <= 6; c++)
+        {
+            string[] steps = c <= 4 ? ["Register", "Check", "Approve", last] : ["Register", "Check", "Fix", "Check", "Approve", last];
+            for (var i = 0; i < steps.Length; i++)
+                csv.Append($"O{c},{steps[i]},{t0.AddDays(c).AddHours(i * (c + 1)):yyyy-MM-dd HH:mm:ss},{(i % 2 == 0 ? "anna" : "boris")}\n");
+        }
+        return csv.ToString();
+    }
+
+    const string Mapping = """{"caseIdColumn":"case","activityColumn":"activity","timestampColumn":"timestamp","resourceColumn":"resource"}""";
+
+    static readonly Lazy<Task<string>> llm = new(async () =>
+    {
+        var app = LlmEndpoint.Create(["--Kestrel:Endpoints:Http:Url", "http://127.0.0.1:0"]);
+        await app.StartAsync();
+        return app.Urls.First() + "/v1";
+    });
+
+    static readonly Lazy<Task<(ServerFixture server, HttpClient client)?>> pm = new(SetUpAsync);
+
+    static async Task<(ServerFixture server, HttpClient client)?> SetUpAsync()
+    {
+        if (await ServerFixture.Shared is not { } server) return null;
+        var url = await llm.Value;
+        if (Environment.GetEnvironmentVariable("Features__ProcessMiningModule") is null)
+        {
+            Environment.SetEnvironmentVariable("Features__ProcessMiningModule", "true");
+            ((IConfigurationRoot)server.Services.GetRequiredService<IConfiguration>()).Reload();
+        }
+        // behind the licence check: process-mining licence rows for the processes these tests make, as uploaded licences leave them
+        using (var scope = server.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<PSDatabaseContext>();
+            for (var i = 0; i < 40; i++)
+                db.ProcessMiningLicenses.Add(new ProcessMiningLicense { LicenseUID = Guid.NewGuid().ToString(), LicenseStatus = LicenseStatus.Active, StartDate = DateTime.UtcNow.AddDays(-1), EndDate = DateTime.UtcNow.AddDays(1) });
+            await db.SaveChangesAsync();
+        }
+        await Task.Delay(1000); // after another class's sign-in, a second apart
+        var client = await server.AdminClientAsync(PMLicenseTypes.Professional, PMLicenseTypes.LicensedForEdit);
+        object Group() => new { settings = new Dictionary<string, object>
+        {
+            ["Provider"] = new { value = "openai" }, ["Endpoint"] = new { value = url }, ["ModelID"] = new { value = "stand-in" },
+            ["ApiKey"] = new { type = "password", value = "stand-in-key" }
+        } };
+        var saved = await client.PostAsJsonAsync("api/v0/settings/save", new Dictionary<string, object>
+        {
+            ["chatAi"] = new { settings = new Dictionary<string, object> { ["Enabled"] = new { value = "true" }, ["Completion"] = Group(), ["Embedding"] = Group() } },
+            ["processmining"] = new { settings = new Dictionary<string, object> { ["Enabled"] = new { value = "true" } } }
+        });
+        Assert.True(saved.IsSuccessStatusCode, await saved.Content.ReadAsStringAsync());
+        return (server, client);
+    }
+
+    static async Task<JsonElement> Json(HttpResponseMessage response)
+    {
+        var body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode} {response.RequestMessage?.RequestUri} {body}");
+        return body.Length == 0 ? default : JsonDocument.Parse(body).RootElement;
+    }
+
+    static MultipartFormDataContent Form(string csv, params (string name, string value)[] fields)
+    {
+        var form = new MultipartFormDataContent();
+        foreach (var (name, value) in fields) form.Add(new StringContent(value), name);
+        form.Add(new ByteArrayContent(Encoding.UTF8.GetBytes(csv)) { Headers = { ContentType = new("text/csv") } }, "file", "orders.csv");
+        return form;
+    }
+
+    /// <summary>Follows an ingestion job to its end and gives its last snapshot.</summary>
+    static async Task<JsonElement> JobEndAsync(HttpClient client, Guid job)
+    {
+        var snapshot = default(JsonElement);
+        for (var i = 0; i < 300; i++, await Task.Delay(100))
+        {
+            snapshot = await Json(await client.GetAsync($"api/v0/ingestion/jobs/{job}"));
+            if (snapshot.GetProperty("stage").GetString() == "Done" || snapshot.GetProperty("status").GetString() is "Failed" or "Cancelled") break;
+        }
+        return snapshot;
+    }
+
+    /// <summary>A business process made with the log (with-log): the process and its ingestion job.</summary>
+    static async Task<(Guid process, Guid job)> ProcessWithLogAsync(HttpClient client, string name, string csv)
+    {
+        var created = await Json(await client.PostAsync("api/v1/business-processes/with-log", Form(csv,
+            ("name", name), ("defaultWindowDays", "365"), ("mapVersionPolicy", "WindowEnd"), ("mappingJson", Mapping))));
+        Assert.Equal("orders.csv", created.GetProperty("job").GetProperty("fileName").GetString());
+        return (created.GetProperty("businessProcess").GetProperty("id").GetGuid(), created.GetProperty("job").GetProperty("id").GetGuid());
+    }
+
+    [Fact]
+    public async Task J1_Processes_made_with_a_log_and_empty_are_listed_and_one_deleted()
+    {
+        if (await pm.Value is not var (_, client)) return;
+        var (withLog, _) = await ProcessWithLogAsync(client, "Заказы J1", Log());
+        var empty = (await Json(await client.PostAsJsonAsync("api/v1/business-processes", new { name = "Пустой J1", defaultWindowDays = 30, mapVersionPolicy = "WindowEnd" }))).GetProperty("id").GetGuid();
+        var listed = (await Json(await client.GetAsync("api/v1/business-processes"))).EnumerateArray().ToDictionary(p => p.GetProperty("id").GetGuid(), p => p.GetProperty("name").GetString());
+        Assert.Equal("Заказы J1", listed[withLog]);
+        Assert.Equal("Пустой J1", listed[empty]);
+
+        await Json(await client.DeleteAsync($"api/v1/business-processes/{empty}"));
+        Assert.DoesNotContain(empty, (await Json(await client.GetAsync("api/v1/business-processes"))).EnumerateArray().Select(p => p.GetProperty("id").GetGuid()));
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"api/v1/business-processes/{empty}")).StatusCode);
+    }
+
+    [Fact]
+    public async Task J1_An_unknown_demo_log_is_refused()
+    {
+        if (await pm.Value is not var (_, client)) return;
+        var response = await client.PostAsJsonAsync("api/v1/business-processes/from-demo", new { demoKey = "no-such-demo" });
+        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+        Assert.Contains("no-such-demo", await response.Content.ReadAsStringAsync());
+    }
+
+    static async Task<Guid> EmptyProcessAsync(HttpClient client, string name) =>
+        (await Json(await client.PostAsJsonAsync("api/v1/business-processes", new { name, defaultWindowDays = 30, mapVersionPolicy = "WindowEnd" }))).GetProperty("id").GetGuid();
+
+    static object Rule(string trigger = "OnRun") => new
+    {
+        name = "Рост длительности", trigger, baselineMode = "Rolling", notify = "None", severity = "Warning", cooldownHours = 24,
+        conditionsJson = """[{"field":"removedActivities","operator":">","value":0}]"""
+    };
+
+    [Fact]
+    public async Task J14_A_monitoring_rule_is_created_paused_resumed_and_its_alerts_listed()
+    {
+        if (await pm.Value is not var (_, client)) return;
+        var process = await EmptyProcessAsync(client, "Мониторинг J14");
+        var rule = (await Json(await client.PostAsJsonAsync($"api/v0/monitoring/rules?businessProcessId={process}", Rule()))).GetProperty("id").GetGuid();
+        string Status(JsonElement rules) => rules.EnumerateArray().Single(r => r.GetProperty("id").GetGuid() == rule).GetProperty("status").GetString()!;
+        await Json(await client.PostAsync($"api/v0/monitoring/rules/{rule}/pause", null));
+        Assert.Equal("Paused", Status(await Json(await client.GetAsync($"api/v0/monitoring/rules?businessProcessId={process}"))));
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync($"api/v0/monitoring/rules/{rule}/pause", null)).StatusCode);
+        await Json(await client.PostAsync($"api/v0/monitoring/rules/{rule}/resume", null));
+        Assert.Equal("Active", Status(await Json(await client.GetAsync($"api/v0/monitoring/rules?businessProcessId={process}"))));
+        Assert.Equal(0, (await Json(await client.GetAsync($"api/v0/monitoring/alerts?ruleId={rule}"))).GetArrayLength());
+    }
+
+    [Fact]
+    public async Task J14_A_scheduled_rule_without_an_interval_is_refused()
+    {
+        if (await pm.Value is not var (_, client)) return;
+        var process = await EmptyProcessAsync(client, "Мониторинг J14 ошибка");
+        var response = await client.PostAsJsonAsync($"api/v0/monitoring/rules?businessProcessId={process}", Rule("Scheduled"));
+        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+        Assert.Contains("scheduleInterval", await response.Content.ReadAsStringAsync());
+        Assert.Equal(0, (await Json(await client.GetAsync($"api/v0/monitoring/rules?businessProcessId={process}"))).GetArrayLength());
+    }
+
+    [Fact]
+    public async Task J12_Kpi_targets_observability_and_reference_period_are_set_and_read()
+    {
+        if (await pm.Value is not var (_, client)) return;
+        var process = await EmptyProcessAsync(client, "Показатели J12");
+        await Json(await client.PutAsJsonAsync($"api/v1/business-processes/{process}/kpi-targets", new { targets = new[] { new { kind = "case-duration", name = "Срок заказа", targetValue = 48.0 } } }));
+        var target = (await Json(await client.GetAsync($"api/v1/business-processes/{process}/kpi-targets")))[0];
+        Assert.Equal(("Срок заказа", 48.0), (target.GetProperty("name").GetString(), target.GetProperty("targetValue").GetDouble()));
+
+        var observed = await Json(await client.PutAsJsonAsync($"api/v1/business-processes/{process}/observability", new { mode = "Continuous", reason = "пилот" }));
+        Assert.Equal("Continuous", observed.GetProperty("observability").GetString());
+        var period = await Json(await client.PutAsJsonAsync($"api/v1/business-processes/{process}/reference-period", new { name = "Март", fromUtc = new DateTime(2026, 3, 1, 0, 0, 0, DateTimeKind.Utc), toUtc = new DateTime(2026, 4, 1, 0, 0, 0, DateTimeKind.Utc) }));
+        Assert.Equal("Март", period.GetProperty("referencePeriodName").GetString());
+        var read = await Json(await client.GetAsync($"api/v1/business-processes/{process}"));
+        Assert.Equal(("Continuous", "Март"), (read.GetProperty("observability").GetString(), read.GetProperty("referencePeriodName").GetString()));
+    }
+
+    [Fact]
+    public async Task J12_A_kpi_target_of_an_unknown_kind_is_refused_and_keeps_the_set()
+    {
+        if (await pm.Value is not var (_, client)) return;
+        var process = await EmptyProcessAsync(client, "Показатели J12 ошибка");
+        var response = await client.PutAsJsonAsync($"api/v1/business-processes/{process}/kpi-targets", new { targets = new[] { new { kind = "speed", name = "?", targetValue = 1.0 } } });
+        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+        Assert.Contains("speed", await response.Content.ReadAsStringAsync());
+        Assert.Equal(0, (await Json(await client.GetAsync($"api/v1/business-processes/{process}/kpi-targets"))).GetArrayLength());
+    }
+
+    [Fact]
+    public async Task J9_Graph_and_scenario_intents_in_plain_words_are_compiled()
+    {
+        if (await pm.Value is not var (_, client)) return;
+        var process = await EmptyProcessAsync(client, "Копилот J9");
+        var graph = await Json(await client.PostAsJsonAsync("api/v0/intelligence/CompileGraphIntent/graph-copilot/intent", new
+        {
+            businessProcessId = process, utterance = "Покажи самые долгие переходы", snapshot = new { }, availableObjectTypes = new[] { "Order" },
+            dataSpanStart = "2026-03-01", dataSpanEnd = "2026-04-01"
+        }));
+        var scenario = await Json(await client.PostAsJsonAsync("api/v0/intelligence/CompileScenarioIntent/graph-copilot/scenario-intent", new
+        {
+            businessProcessId = process, utterance = "Что если убрать Fix?", availableActivities = new[] { "Register", "Check", "Fix", "Approve", "Ship" },
+            dataSpanStart = "2026-03-01", dataSpanEnd = "2026-04-01"
+        }));
+        Assert.Fail(graph.ToString() + "\n" + scenario.ToString());
+    }
+}

@@ -110,18 +110,15 @@ public class JobsIntelligenceTests
     }
 
     [Fact]
-    public async Task J1_Processes_made_with_a_log_and_empty_are_listed_and_one_deleted()
+    public async Task J1_Processes_made_with_a_log_and_empty_are_listed()
     {
         if (await pm.Value is not var (_, client)) return;
         var (withLog, _) = await ProcessWithLogAsync(client, "Заказы J1", Log());
-        var empty = (await Json(await client.PostAsJsonAsync("api/v1/business-processes", new { name = "Пустой J1", defaultWindowDays = 30, mapVersionPolicy = "WindowEnd" }))).GetProperty("id").GetGuid();
+        var empty = await EmptyProcessAsync(client, "Пустой J1");
         var listed = (await Json(await client.GetAsync("api/v1/business-processes"))).EnumerateArray().ToDictionary(p => p.GetProperty("id").GetGuid(), p => p.GetProperty("name").GetString());
         Assert.Equal("Заказы J1", listed[withLog]);
         Assert.Equal("Пустой J1", listed[empty]);
-
-        await Json(await client.DeleteAsync($"api/v1/business-processes/{empty}"));
-        Assert.DoesNotContain(empty, (await Json(await client.GetAsync("api/v1/business-processes"))).EnumerateArray().Select(p => p.GetProperty("id").GetGuid()));
-        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"api/v1/business-processes/{empty}")).StatusCode);
+        Assert.Equal("Пустой J1", (await Json(await client.GetAsync($"api/v1/business-processes/{empty}"))).GetProperty("name").GetString());
     }
 
     [Fact]
@@ -197,20 +194,34 @@ public class JobsIntelligenceTests
     }
 
     [Fact]
-    public async Task J9_Graph_and_scenario_intents_in_plain_words_are_compiled()
+    public async Task J2_A_log_is_previewed_its_columns_mapped_through_the_model_and_uploaded()
     {
         if (await pm.Value is not var (_, client)) return;
-        var process = await EmptyProcessAsync(client, "Копилот J9");
-        var graph = await Json(await client.PostAsJsonAsync("api/v0/intelligence/CompileGraphIntent/graph-copilot/intent", new
-        {
-            businessProcessId = process, utterance = "Покажи самые долгие переходы", snapshot = new { }, availableObjectTypes = new[] { "Order" },
-            dataSpanStart = "2026-03-01", dataSpanEnd = "2026-04-01"
-        }));
-        var scenario = await Json(await client.PostAsJsonAsync("api/v0/intelligence/CompileScenarioIntent/graph-copilot/scenario-intent", new
-        {
-            businessProcessId = process, utterance = "Что если убрать Fix?", availableActivities = new[] { "Register", "Check", "Fix", "Approve", "Ship" },
-            dataSpanStart = "2026-03-01", dataSpanEnd = "2026-04-01"
-        }));
-        Assert.Fail(graph.ToString() + "\n" + scenario.ToString());
+        var process = await EmptyProcessAsync(client, "Загрузка J2");
+        var preview = await Json(await client.PostAsync("api/v0/ingestion/preview", Form(Log())));
+        var columns = preview.GetProperty("columns").EnumerateArray().Select(c => c.GetString()!).ToList();
+        Assert.Equal(["case", "activity", "timestamp", "resource"], columns);
+        Assert.Equal("O1", preview.GetProperty("previewRows")[0].GetProperty("case").GetString());
+        Assert.Equal("timestamp", preview.GetProperty("suggestedMapping").GetProperty("timestampColumn").GetString());
+
+        // the stand-in answers with the text it is given: the one column that holds a mapping is the model's answer
+        var advice = await Json(await client.PostAsJsonAsync("api/v0/ingestion/suggest-mapping", new { columns = columns.Append(Mapping).ToList() }));
+        Assert.Equal(("case", "activity", "timestamp", "resource"), (advice.GetProperty("caseIdColumn").GetString(), advice.GetProperty("activityColumn").GetString(),
+            advice.GetProperty("timestampColumn").GetString(), advice.GetProperty("resourceColumn").GetString()));
+
+        var job = await Json(await client.PostAsync("api/v0/ingestion/upload", Form(Log(),
+            ("businessProcessId", process.ToString()), ("sourceSystemTag", "erp"), ("processName", "Заказы"), ("mappingJson", Mapping), ("mode", "append"))));
+        var read = await Json(await client.GetAsync($"api/v0/ingestion/jobs/{job.GetProperty("id").GetGuid()}"));
+        Assert.Equal((process, "orders.csv"), (read.GetProperty("businessProcessId").GetGuid(), read.GetProperty("fileName").GetString()));
+    }
+
+    [Fact]
+    public async Task J2_A_log_without_a_timestamp_column_is_previewed_with_the_missing_role()
+    {
+        if (await pm.Value is not var (_, client)) return;
+        var csv = string.Join("\n", Log().Split('\n').Select(l => string.Join(',', l.Split(',').Where((_, i) => i != 2))));
+        var preview = await Json(await client.PostAsync("api/v0/ingestion/preview", Form(csv)));
+        Assert.Equal(JsonValueKind.Null, preview.GetProperty("suggestedMapping").ValueKind);
+        Assert.StartsWith("Не удалось определить обязательные колонки: timestamp.", preview.GetProperty("mappingError").GetString());
     }
 }

@@ -88,18 +88,6 @@ public class JobsIntelligenceTests
         return form;
     }
 
-    /// <summary>Follows an ingestion job to its end and gives its last snapshot.</summary>
-    static async Task<JsonElement> JobEndAsync(HttpClient client, Guid job)
-    {
-        var snapshot = default(JsonElement);
-        for (var i = 0; i < 300; i++, await Task.Delay(100))
-        {
-            snapshot = await Json(await client.GetAsync($"api/v0/ingestion/jobs/{job}"));
-            if (snapshot.GetProperty("stage").GetString() == "Done" || snapshot.GetProperty("status").GetString() is "Failed" or "Cancelled") break;
-        }
-        return snapshot;
-    }
-
     /// <summary>A business process made with the log (with-log): the process and its ingestion job.</summary>
     static async Task<(Guid process, Guid job)> ProcessWithLogAsync(HttpClient client, string name, string csv)
     {
@@ -180,6 +168,11 @@ public class JobsIntelligenceTests
         Assert.Equal("Март", period.GetProperty("referencePeriodName").GetString());
         var read = await Json(await client.GetAsync($"api/v1/business-processes/{process}"));
         Assert.Equal(("Continuous", "Март"), (read.GetProperty("observability").GetString(), read.GetProperty("referencePeriodName").GetString()));
+
+        var overview = await Json(await client.GetAsync($"api/v1/business-processes/{process}/overview"));
+        Assert.Equal(("Показатели J12", "Continuous"), (overview.GetProperty("name").GetString(), overview.GetProperty("observability").GetString()));
+        Assert.Contains("«Показатели J12»", (await Json(await client.GetAsync($"api/v1/business-processes/{process}/narrative"))).GetProperty("narrative").GetString());
+        Assert.Equal(30, (await Json(await client.GetAsync($"api/v1/business-processes/{process}/analysis-scope"))).GetProperty("windowDays").GetInt32());
     }
 
     [Fact]
@@ -223,5 +216,24 @@ public class JobsIntelligenceTests
         var preview = await Json(await client.PostAsync("api/v0/ingestion/preview", Form(csv)));
         Assert.Equal(JsonValueKind.Null, preview.GetProperty("suggestedMapping").ValueKind);
         Assert.StartsWith("Не удалось определить обязательные колонки: timestamp.", preview.GetProperty("mappingError").GetString());
+    }
+
+    [Fact]
+    public async Task J3_Event_types_and_object_types_are_added_and_read()
+    {
+        if (await pm.Value is not var (_, client)) return;
+        var process = await EmptyProcessAsync(client, "Модель J3");
+        await Json(await client.PostAsJsonAsync($"api/v1/business-processes/{process}/event-types", new { eventType = "Register", isCaseInitiator = true, attributeFiltersJson = "[]" }));
+        await Json(await client.PostAsJsonAsync($"api/v1/business-processes/{process}/event-types", new { eventType = "Check", isCaseInitiator = false, attributeFiltersJson = "[]" }));
+        var types = (await Json(await client.GetAsync($"api/v1/business-processes/{process}/event-types"))).EnumerateArray()
+            .ToDictionary(t => t.GetProperty("eventType").GetString()!, t => t.GetProperty("isCaseInitiator").GetBoolean());
+        Assert.Equal(new Dictionary<string, bool> { ["Register"] = true, ["Check"] = false }, types);
+
+        await Json(await client.PostAsJsonAsync($"api/v1/business-processes/{process}/object-types", new { typeName = "Order", sourceSystem = "erp", idAttribute = "case", isCaseIdentifier = true, isInScope = true, attributeFiltersJson = "[]" }));
+        var order = (await Json(await client.GetAsync($"api/v1/business-processes/{process}/object-types")))[0];
+        Assert.Equal(("Order", "erp", true), (order.GetProperty("typeName").GetString(), order.GetProperty("sourceSystem").GetString(), order.GetProperty("isCaseIdentifier").GetBoolean()));
+        var second = await client.PostAsJsonAsync($"api/v1/business-processes/{process}/object-types", new { typeName = "Invoice", sourceSystem = "erp", idAttribute = "invoice", isCaseIdentifier = true, isInScope = true, attributeFiltersJson = "[]" });
+        Assert.Equal(HttpStatusCode.BadRequest, second.StatusCode);
+        Assert.Contains("IsCaseIdentifier", await second.Content.ReadAsStringAsync());
     }
 }

@@ -16,13 +16,13 @@ namespace WelveLia.Tests.Server;
 public class JobsIntelligenceTests
 {
     /// <summary>Six orders over five activities: four run straight through, two loop Check → Fix → Check.</summary>
-    static string Log(string last = "Ship")
+    static string Log()
     {
         var csv = new StringBuilder("case,activity,timestamp,resource\n");
         var t0 = new DateTime(2026, 3, 2, 9, 0, 0);
         for (var c = 1; c <= 6; c++)
         {
-            string[] steps = c <= 4 ? ["Register", "Check", "Approve", last] : ["Register", "Check", "Fix", "Check", "Approve", last];
+            string[] steps = c <= 4 ? ["Register", "Check", "Approve", "Ship"] : ["Register", "Check", "Fix", "Check", "Approve", "Ship"];
             for (var i = 0; i < steps.Length; i++)
                 csv.Append($"O{c},{steps[i]},{t0.AddDays(c).AddHours(i * (c + 1)):yyyy-MM-dd HH:mm:ss},{(i % 2 == 0 ? "anna" : "boris")}\n");
         }

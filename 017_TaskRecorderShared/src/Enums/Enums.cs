@@ -1,4 +1,5 @@
 using System.ComponentModel.DataAnnotations;
+using System.Runtime.Serialization;
 
 namespace TaskRecorder.Shared.Enums;
 
@@ -37,12 +38,12 @@ public enum LicensedMode
 }
 
 /// <summary>
-/// Same members as the server's TaskRecorderMode.
+/// Same members as the server's TaskRecorderMode. The server's recorder policy names the dark mode "Activity".
 /// </summary>
 public enum TaskRecorderMode
 {
     Dialog,
-    Dark,
+    [EnumMember(Value = "Activity")] Dark,
     Tick
 }
 

@@ -28,7 +28,7 @@ namespace WelveLia.Services.TaskMining
             // every rule's recorder filters are loaded and matched in memory.
             Guid[] ruleIdsWhichIncludeRecorder = (await _db.RecordingRules.Select(r => new {
                 Id = r.Id,
-                RecordersFilters = r.RecordersFilters.Where(f => f.Type == PolicyFilterType.Recorder).ToList() }).ToArrayAsync()).Where(p => IsFilterMatchRecorder(p.RecordersFilters, recorder)).Select(p => p.Id).ToArray();
+                RecordersFilters = r.RecordersFilters }).ToArrayAsync()).Where(p => IsFilterMatchRecorder(p.RecordersFilters.Where(f => f.Type == PolicyFilterType.Recorder), recorder)).Select(p => p.Id).ToArray();
 
             // Several matched rules can prohibit the same key; merging leaves one prohibition per
             // key before the policy is built.
@@ -48,12 +48,12 @@ namespace WelveLia.Services.TaskMining
             var result = await _db.RecordingRules.Select(p => new {
                 p.Id,
                 p.Name,
-                RecordersFilters = p.RecordersFilters.Where(f => f.Type == PolicyFilterType.Recorder).ToList()
+                p.RecordersFilters
             })
                 .Where(p => _db.RecordingRuleProhibitions.Any(prohibition => prohibition.RecordingRuleId == p.Id))
                 .ToArrayAsync(cancellationToken);
 
-            var matchingRuleIds = result.Where(p => IsFilterMatchRecorder(p.RecordersFilters, recorder)).Select(p => p.Id).ToArray();
+            var matchingRuleIds = result.Where(p => IsFilterMatchRecorder(p.RecordersFilters.Where(f => f.Type == PolicyFilterType.Recorder), recorder)).Select(p => p.Id).ToArray();
 
             return new RecorderActiveRulesDto(result.Where(p => matchingRuleIds.Contains(p.Id)).Select(p => new ActiveRuleItemDto(p.Id, p.Name)).ToList(), []);
         }

@@ -78,6 +78,28 @@ public class JobsRecorderTests
         return (connection, unit, seriesId);
     }
 
+    /// <summary>A task record of these clicks (each with a screenshot id) uploaded by the recorder; its log's id, once written.</summary>
+    static async Task<(int logId, Guid[] screenshots)> UploadAsync(HttpClient admin, TaskRecorderConnection recorder, TaskRecorderUnit unit, int seriesId,
+        params (string process, string content)[] clicks)
+    {
+        var start = DateTime.UtcNow.AddMinutes(-1);
+        var events = clicks.Select((c, i) => new UserEventViewModel
+        {
+            EventType = EventType.LeftClick, ProcessName = c.process, WindowTitle = c.process + " window", ControlType = "button",
+            ControlContent = c.content, ScreenshotId = Guid.NewGuid(), EventTime = start.AddSeconds(i + 1), RecorderMode = TaskRecorderMode.Dialog
+        }).ToList();
+        await recorder.SendTaskRecord(new TaskRecord
+        {
+            TaskRecordSeriesId = seriesId, RecorderId = unit.Id, StartTime = start, EndTime = start.AddSeconds(clicks.Length + 1),
+            RecordMetadata = [new() { RecorderId = unit.Id }], UserEvents = events
+        });
+        // records are written in batches, at the latest 10 s after the first
+        for (var i = 0; i < 60; i++, await Task.Delay(500))
+            if ((await Json(await admin.GetAsync($"api/v0/task-record/logs?recordSeriesId={seriesId}"))) is { ValueKind: JsonValueKind.Array } logs && logs.GetArrayLength() > 0)
+                return (logs[0].GetProperty("id").GetInt32(), events.Select(e => e.ScreenshotId!.Value).ToArray());
+        throw new TimeoutException("no log of series " + seriesId);
+    }
+
     static readonly byte[] Png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==");
 
     [Fact]
@@ -99,25 +121,9 @@ public class JobsRecorderTests
         Assert.Null(await recorder.GetTaskRecorderSettings(unit.Id));
         Assert.Contains(await recorder.GetTaskRecordSeries(unit.Id), s => s.Id == seriesId);
 
-        Guid first = Guid.NewGuid(), second = Guid.NewGuid();
-        var start = DateTime.UtcNow;
-        UserEventViewModel Click(string content, Guid screenshot, int s) => new()
-        {
-            EventType = EventType.LeftClick, ProcessName = "invoices.exe", WindowTitle = "Invoices", ControlType = "button",
-            ControlContent = content, ScreenshotId = screenshot, EventTime = start.AddSeconds(s), RecorderMode = TaskRecorderMode.Dialog
-        };
-        await recorder.SendTaskRecord(new TaskRecord
-        {
-            TaskRecordSeriesId = seriesId, RecorderId = unit.Id, StartTime = start, EndTime = start.AddSeconds(5),
-            RecordMetadata = [new() { RecorderId = unit.Id }], UserEvents = [Click("Open", first, 1), Click("Pay", second, 2)]
-        });
-        await recorder.SendScreenshots(new Dictionary<Guid, byte[]> { [first] = Png, [second] = Png });
-
-        // records are written in batches, at the latest 10 s after the first
-        var logs = await Json(await client.GetAsync($"api/v0/task-record/logs?recordSeriesId={seriesId}"));
-        for (var i = 0; i < 60 && logs.GetArrayLength() == 0; i++, await Task.Delay(500))
-            logs = await Json(await client.GetAsync($"api/v0/task-record/logs?recordSeriesId={seriesId}"));
-        var log = await Json(await client.GetAsync($"api/v0/task-record/log-details?logId={logs[0].GetProperty("id").GetInt32()}"));
+        var (logId, shots) = await UploadAsync(client, recorder, unit, seriesId, ("invoices.exe", "Open"), ("invoices.exe", "Pay"));
+        await recorder.SendScreenshots(shots.ToDictionary(id => id, _ => Png));
+        var log = await Json(await client.GetAsync($"api/v0/task-record/log-details?logId={logId}"));
         var events = log.GetProperty("userEvents").EnumerateArray().OrderBy(e => e.GetProperty("eventTime").GetDateTime()).ToList();
         Assert.Equal(["Open", "Pay"], events.Select(e => e.GetProperty("controlContent").GetString()));
         var shot = await client.GetAsync($"api/v0/task-record/action-screenshot?screenshotId={events[1].GetProperty("screenshotId").GetGuid()}");
@@ -176,5 +182,26 @@ public class JobsRecorderTests
         await recorderHub.SetRecorderOffline(unit.GuidIdentifier);
 
         Assert.Equal([$"started {seriesId} {synchronisation}", "RecorderPausedRecord", "RecorderStoppedRecord", "ConfirmSaveRecord", "send 1"], seen);
+    }
+
+    [Fact]
+    public async Task H1_Project_made_with_a_series_imported_and_its_log_added_then_copied_and_archived()
+    {
+        if (await admin.Value is not var (_, client)) return;
+        var (recorder, unit, seriesId) = await RegisteredAsync(client, "h1-pc");
+        var (logId, _) = await UploadAsync(client, recorder, unit, seriesId, ("invoices.exe", "Open"), ("mail.exe", "Send"));
+        var project = (await Json(await client.PostAsJsonAsync("api/v0/task-recorder-projects/", new { name = "H1 invoices" }))).GetGuid();
+        var imported = await Json(await client.PostAsync($"api/v0/task-recorder-projects/import?projectId={project}&seriesId={seriesId}", null));
+        Assert.Equal([seriesId], imported.GetProperty("taskRecordSeriesList").EnumerateArray().Select(s => s.GetProperty("id").GetInt32()));
+        await Json(await client.PostAsync($"api/v0/task-record/add-log-to-project?logId={logId}&projectId={project}", null));
+        var log = Assert.Single((await Json(await client.GetAsync($"api/v0/task-recorder-project-logs/?projectId={project}"))).EnumerateArray());
+        var details = await Json(await client.GetAsync($"api/v0/task-recorder-project-logs/details?logId={log.GetProperty("id").GetGuid()}"));
+        Assert.Equal(["invoices.exe", "mail.exe"], details.GetProperty("logEvents").EnumerateArray().Select(e => e.GetProperty("processName").GetString()));
+
+        var copy = (await Json(await client.PostAsJsonAsync("api/v0/task-recorder-projects/copy", new { fromProjectId = project, name = "H1 invoices copy" }))).GetGuid();
+        await Json(await client.PostAsync($"api/v0/task-recorder-projects/archive?id={project}", null));
+        var all = (await Json(await client.GetAsync("api/v0/task-recorder-projects/"))).EnumerateArray().ToDictionary(p => p.GetProperty("id").GetGuid());
+        Assert.Equal(("archived", 1, 2), (all[project].GetProperty("status").GetString(), all[project].GetProperty("logsCount").GetInt32(), all[project].GetProperty("eventsCount").GetInt32()));
+        Assert.Equal("H1 invoices copy", all[copy].GetProperty("name").GetString());
     }
 }

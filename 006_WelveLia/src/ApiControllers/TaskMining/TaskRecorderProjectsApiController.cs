@@ -107,7 +107,7 @@ public class TaskRecorderProjectsApiController : ControllerBase
     public async Task<ActionResult> AddProject([FromBody] CreateTaskRecorderProjectRequest projectRequest,
         CancellationToken cToken)
     {
-        var guid = await _projectService.AddTaskRecorderProjectAsync(projectRequest, cToken);
+        var guid = await _projectService.CreateProject(projectRequest, cToken);
         return Ok(guid);
     }
 

@@ -53,7 +53,7 @@ namespace WelveLia.Services.TaskMining
         }
 
         public async Task<ProcessSearchSettings> GetProjectSearchSettings(Guid projectId, CancellationToken cToken = default) =>
-            await _db.ProcessSearchSettings.Include(s => s.UserEventMasks)
+            await _db.ProcessSearchSettings.Include(s => s.UserEventMasks).Include(s => s.EventMask)
                 .FirstOrDefaultAsync(s => _db.TaskRecorderProjects.Any(p => p.Id == projectId && p.SearchSettingsId == s.Id), cToken)
             ?? throw new InvalidOperationException(string.Format(_localizer["SearchSettingsForProjectNotFound"], projectId));
 

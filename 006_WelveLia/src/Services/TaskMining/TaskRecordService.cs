@@ -172,12 +172,14 @@ public class TaskRecordService : ITaskRecordService
         // One entry per mask, each carrying its project's SearchOnlyStartSequence flag so the loop
         // below needs no further settings lookups.
         var projectMaskMaps = new List<(Guid ProjectId, string Mask, UserEventMaskSetting MaskSetting, bool SearchOnlyStartSequence)>();
+        var projectEventMasks = new Dictionary<Guid, UserEventMaskSetting>();
 
         foreach (var projectId in projectIds)
         {
             // One settings call per project, awaited in turn.
             var setting = await _projectSearchSettingsService
                 .GetProjectSearchSettings(projectId);
+            projectEventMasks[projectId] = setting.EventMask;
 
             foreach (var mask in setting.UserEventMasks)
             {
@@ -197,6 +199,7 @@ public class TaskRecordService : ITaskRecordService
 
         // Load all needed records in a single query into a Dictionary for fast lookup.
         var recordsDict = await _db.UserTaskRecords
+            .Include(t => t.UserEvents).Include(t => t.RecordMetadata).ThenInclude(m => m.Recorder)
             .Where(t => logIdsList.Contains(t.Id))
             .ToDictionaryAsync(r => r.Id);
 
@@ -321,11 +324,11 @@ public class TaskRecordService : ITaskRecordService
                         }
 
                         // Add the new Project to DB in the Project<>Logs table
-                        projectLogList.Add(new TaskRecorderProjectLog
-                        {
-                            SourceRecordId = record.Id,
-                            TaskRecordProjectId = projectId
-                        });
+                        var projectLog = ParseTaskRecordToLog<TaskRecorderProjectLog, TaskRecorderProjectLogNode, TaskRecorderProjectLogEvent>(
+                            new UserTaskRecord { Id = record.Id, StartTime = record.StartTime, RecordMetadata = record.RecordMetadata, UserEvents = timeFilteredEvents.ToList() },
+                            projectEventMasks[projectId]);
+                        projectLog.TaskRecordProjectId = projectId;
+                        projectLogList.Add(projectLog);
                     }
                 }
             }

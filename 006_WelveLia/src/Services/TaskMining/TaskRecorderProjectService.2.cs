@@ -85,6 +85,7 @@ public partial class TaskRecorderProjectService : ITaskRecorderProjectService
         result.PaginationConstraint = uniqueNameConstraint;
         // The copy is given the source's series list as loaded here; no new series are created.
         result.TaskRecordSeriesList = sourceProject.TaskRecordSeriesList;
+        result.SearchSettings = new ProcessSearchSettings();
         _context.TaskRecorderProjects.Add(result);
 
         await _context.SaveChangesAsync(cToken);
@@ -189,10 +190,10 @@ public partial class TaskRecorderProjectService : ITaskRecorderProjectService
     public async Task<TaskRecorderProjectDetails> ImportTaskRecordSeriesToProject(Guid projectId, int seriesId)
     {
         var projectForUpdate = await _context.TaskRecorderProjects
-            .Include(p => p.TaskRecordSeriesList)
+            .Include(p => p.TaskRecordSeriesList).ThenInclude(s => s.Recorders)
             .FirstOrDefaultAsync(proj => proj.Id == projectId);
 
-        var taskForAdd = await _context.TaskRecordSeriesList
+        var taskForAdd = await _context.TaskRecordSeriesList.Include(s => s.Recorders)
             .FirstOrDefaultAsync(task => task.Id == seriesId);
 
         // A null list is replaced so that Contains and Add can run.

@@ -65,6 +65,8 @@ public interface ITaskRecorderProjectService
     Task<Guid> AddTaskRecorderProjectAsync(CreateTaskRecorderProjectRequest projectRequest,
         CancellationToken cToken);
 
+    Task<Guid> CreateProject(CreateTaskRecorderProjectRequest projectRequest, CancellationToken cToken);
+
     /// <summary>
     /// excludeProjectId leaves one project out of the uniqueness check. Null checks against all
     /// projects.

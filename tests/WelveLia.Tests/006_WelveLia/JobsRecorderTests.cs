@@ -204,4 +204,16 @@ public class JobsRecorderTests
         Assert.Equal(("archived", 1, 2), (all[project].GetProperty("status").GetString(), all[project].GetProperty("logsCount").GetInt32(), all[project].GetProperty("eventsCount").GetInt32()));
         Assert.Equal("H1 invoices copy", all[copy].GetProperty("name").GetString());
     }
+
+    [Fact]
+    public async Task G4_Series_listed_and_its_logs_RPA_script_holds_the_recorded_actions()
+    {
+        if (await admin.Value is not var (_, client)) return;
+        var (recorder, unit, seriesId) = await RegisteredAsync(client, "g4-pc");
+        Assert.Contains((await Json(await client.GetAsync("api/v0/tr/task-record-series"))).EnumerateArray(), s => s.GetProperty("id").GetInt32() == seriesId);
+        var (logId, _) = await UploadAsync(client, recorder, unit, seriesId, ("invoices.exe", "Approve invoice"));
+        var script = await client.GetAsync($"api/v0/task-record/log-rpa-script?logId={logId}&fileName=approve");
+        Assert.Equal("approve.evvivio", script.Content.Headers.ContentDisposition?.FileName);
+        Assert.Contains("Approve invoice", await script.Content.ReadAsStringAsync());
+    }
 }

@@ -1,6 +1,7 @@
 // Stand-in for an OpenAI-compatible LLM provider: /v1/chat/completions, /v1/embeddings, /v1/models on 127.0.0.1.
 // It answers from its input: a tool result is handed back, a user text naming an offered tool calls it
-// (arguments: the first JSON object in the text), anything else is answered with the last user text.
+// (arguments: the first JSON object in the text), a request for a JSON-schema answer whose property has an answer set under
+// Answers:<property> (settable while it runs) gets {"<property>": that JSON}, anything else the last user text.
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -19,7 +20,7 @@ public static class LlmEndpoint
         app.MapPost("/v1/chat/completions", async (HttpContext ctx) =>
         {
             var req = (await JsonNode.ParseAsync(ctx.Request.Body))!.AsObject();
-            var (message, finish) = Reply(req);
+            var (message, finish) = Reply(req, app.Configuration);
             var id = "chatcmpl-" + Guid.NewGuid().ToString("N");
             var created = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             var m = req["model"]?.GetValue<string>() ?? model;
@@ -59,8 +60,12 @@ public static class LlmEndpoint
         return app;
     }
 
-    static (JsonObject Message, string Finish) Reply(JsonObject req)
+    static (JsonObject Message, string Finish) Reply(JsonObject req, IConfiguration config)
     {
+        var answer = (req["response_format"]?["json_schema"]?["schema"]?["properties"] as JsonObject)?
+            .Select(p => (p.Key, Value: config["Answers:" + p.Key])).FirstOrDefault(p => p.Value is not null);
+        if (answer?.Value is { } set)
+            return (new JsonObject { ["role"] = "assistant", ["content"] = new JsonObject { [answer.Value.Key] = JsonNode.Parse(set) }.ToJsonString() }, "stop");
         var messages = req["messages"]!.AsArray();
         var last = messages[^1]!;
         if (last["role"]?.GetValue<string>() == "tool")

@@ -2,6 +2,7 @@ extern alias recorder;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
 using QLicenseCore;
@@ -48,6 +49,44 @@ public class JobsRecorderTests
         }));
         return (server, client);
     });
+
+    static readonly Lazy<Task<WebApplication>> llm = new(async () =>
+    {
+        var app = LlmEndpoint.Create(["--Kestrel:Endpoints:Http:Url", "http://127.0.0.1:0"]);
+        await app.StartAsync();
+        return app;
+    });
+
+    /// <summary>The LLM stand-in, set as the AI provider in the AI settings as an admin sets it.</summary>
+    static async Task<WebApplication> LlmAsync(HttpClient client)
+    {
+        var first = !llm.IsValueCreated;
+        var app = await llm.Value;
+        if (first)
+        {
+            object Group() => new { settings = new Dictionary<string, object>
+            {
+                ["Provider"] = new { value = "openai" }, ["Endpoint"] = new { value = app.Urls.First() + "/v1" }, ["ModelID"] = new { value = "stand-in" },
+                ["ApiKey"] = new { type = "password", value = "stand-in-key" }
+            } };
+            await Json(await client.PostAsJsonAsync("api/v0/settings/save", new Dictionary<string, object>
+            {
+                ["chatAi"] = new { settings = new Dictionary<string, object> { ["Enabled"] = new { value = "true" }, ["Completion"] = Group(), ["Embedding"] = Group() } }
+            }));
+        }
+        return app;
+    }
+
+    /// <summary>A project with the uploaded log of these clicks added; the project's log's details.</summary>
+    static async Task<(Guid project, JsonElement log)> ProjectWithLogAsync(HttpClient client, string machine, params (string process, string content)[] clicks)
+    {
+        var (recorder, unit, seriesId) = await RegisteredAsync(client, machine);
+        var (logId, _) = await UploadAsync(client, recorder, unit, seriesId, clicks);
+        var project = (await Json(await client.PostAsJsonAsync("api/v0/task-recorder-projects/", new { name = "Project " + machine }))).GetGuid();
+        await Json(await client.PostAsync($"api/v0/task-record/add-log-to-project?logId={logId}&projectId={project}", null));
+        var log = Assert.Single((await Json(await client.GetAsync($"api/v0/task-recorder-project-logs/?projectId={project}"))).EnumerateArray());
+        return (project, await Json(await client.GetAsync($"api/v0/task-recorder-project-logs/details?logId={log.GetProperty("id").GetGuid()}")));
+    }
 
     static async Task<JsonElement> Json(HttpResponseMessage response)
     {
@@ -215,5 +254,42 @@ public class JobsRecorderTests
         var script = await client.GetAsync($"api/v0/task-record/log-rpa-script?logId={logId}&fileName=approve");
         Assert.Equal("approve.evvivio", script.Content.Headers.ContentDisposition?.FileName);
         Assert.Contains("Approve invoice", await script.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task H2_Markup_saved_by_hand_and_the_rest_classified_through_the_LLM_are_the_logs_actions()
+    {
+        if (await admin.Value is not var (_, client)) return;
+        var (project, log) = await ProjectWithLogAsync(client, "h2-pc", ("invoices.exe", "Open"), ("invoices.exe", "Pay"), ("mail.exe", "Send"));
+        var logId = log.GetProperty("id").GetGuid();
+        var events = log.GetProperty("logEvents").EnumerateArray().OrderBy(e => e.GetProperty("eventTime").GetDateTime()).ToList();
+
+        // the analyst marks the first two events as one action
+        await Json(await client.PostAsJsonAsync("api/v0/task-recorder-project-logs/save-markup", new[] { new
+        {
+            type = "createAction", createdAt = DateTime.UtcNow,
+            payload = new { taskRecordProjectLogId = logId, name = "Pay an invoice", startTaskEventId = events[0].GetProperty("id").GetGuid(), endTaskEventId = events[1].GetProperty("id").GetGuid() }
+        } }));
+        // the model groups the last event as another
+        (await LlmAsync(client)).Configuration["Answers:results"] =
+            $"[{{\"Name\":\"Send the invoice\",\"EventsIds\":[{events[2].GetProperty("eventId").GetInt32()}],\"OptionalParams\":[]}}]";
+        await Json(await client.PostAsync($"api/v0/task-recorder-projects/start-markup?projectId={project}&logId={logId}", null));
+
+        // the classification is a background job (the job storage is polled each 15 s)
+        var details = log;
+        for (var i = 0; i < 120 && !details.GetProperty("actionsMarked").GetBoolean(); i++, await Task.Delay(500))
+            details = await Json(await client.GetAsync($"api/v0/task-recorder-project-logs/details?logId={logId}"));
+        Assert.Equal(["Pay an invoice", "Send the invoice"], details.GetProperty("nodes").EnumerateArray().OrderBy(n => n.GetProperty("eventTime").GetDateTime())
+            .Select(n => n.GetProperty("action") is { ValueKind: JsonValueKind.Object } a ? a.GetProperty("name").GetString() : null));
+    }
+
+    [Fact]
+    public async Task H2_Auto_classifying_a_log_whose_action_catalogue_is_not_set_is_refused()
+    {
+        if (await admin.Value is not var (_, client)) return;
+        var (_, log) = await ProjectWithLogAsync(client, "h2-other", ("invoices.exe", "Open"));
+        var response = await client.PostAsync($"api/v0/task-recorder-project-logs/auto-classify-events?logId={log.GetProperty("id").GetGuid()}", null);
+        Assert.Equal(HttpStatusCode.UnprocessableEntity, response.StatusCode);
+        Assert.Contains("ActionCatalogNotSet", await response.Content.ReadAsStringAsync());
     }
 }

@@ -1,5 +1,6 @@
 using Hangfire;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using WelveLia.AI.Services;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Services.TaskMining.Interfaces;
@@ -23,7 +24,7 @@ using System.Threading.Tasks;
 /// progress over SignalR.
 /// </summary>
 public class AiClassificationService(ILLMService llmService, SignalRService signalRService,
-    IBackgroundJobClient backgroundJobClient, PSDatabaseContext db) : IAiClassificationService
+    IBackgroundJobClient backgroundJobClient, PSDatabaseContext db, IServiceProvider serviceProvider) : IAiClassificationService
 {
     public Task QueueClassification(TaskRecorderProjectLog log, Guid jobId)
     {
@@ -38,7 +39,18 @@ public class AiClassificationService(ILLMService llmService, SignalRService sign
             .Select(x => x.Name).ToListAsync(cancellationToken);
         var events = log.LogEvents.OrderBy(x => x.EventTime)
             .Select(x => new UserEventDto(x.EventId, x.Type, x.ProcessName, x.TargetName, x.Info)).ToList();
-        await ClassifyEventsOnActions(events, actions, cancellationToken);
+        foreach (var action in await ClassifyEventsOnActions(events, actions, cancellationToken))
+        {
+            // each action is marked on its events' span, as a markup save marks it
+            var actionEvents = log.LogEvents.Where(x => action.EventsIds?.Contains(x.EventId) == true).OrderBy(x => x.EventTime).ToList();
+            if (actionEvents.Count == 0) continue;
+            await serviceProvider.GetRequiredService<ITaskRecorderProjectLogService>().CreateProjectAction(new CreateProjectActionModel
+            {
+                TaskRecordProjectLogId = log.Id, Name = action.Name, StartTaskEventId = actionEvents[0].Id, EndTaskEventId = actionEvents[^1].Id,
+                OptionalParams = action.OptionalParams ?? [],
+                OptionalEvents = log.LogEvents.Where(x => action.OptionalEventsIds?.Contains(x.EventId) == true).Select(x => x.Id).ToList()
+            });
+        }
         log.ActionsMarked = true;
         log.ActionsMarkedDateTime = DateTime.UtcNow;
         await db.SaveChangesAsync(cancellationToken);

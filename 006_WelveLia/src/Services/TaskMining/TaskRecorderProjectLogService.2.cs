@@ -73,12 +73,7 @@ namespace WelveLia.Services.TaskMining {
         public async Task<(TaskRecorderProjectAction, Guid?)> CreateProjectAction(
             CreateProjectActionModel createActionModel, TaskRecorderProjectAction existAction = null)
         {
-            var act = await CreateProjectActionFromModel(createActionModel, existAction);
-
-            // AddAsync only tracks the action, and the caller must save it.
-            await rxr.TaskRecorderProjectActions.AddAsync(act);
-
-            return (act, act.Id);
+            return await CreateProjectLogActionAsync(createActionModel, existAction);
         }
 
         public async Task<TaskRecorderProjectAction> DiscardProjectAction(Guid? projectLogId, Guid? nodeId)

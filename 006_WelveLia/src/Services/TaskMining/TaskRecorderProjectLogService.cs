@@ -104,10 +104,10 @@ public partial class TaskRecorderProjectLogService: ITaskRecorderProjectLogServi
             // "Job not found" without it.
             await _db.SaveChangesAsync();
 
-            // This call is not awaited, so the caller returns once the job row is saved. Errors
-            // inside the job are handled by the local function's own catch and never reach the
-            // catch below.
-            _ = QueueBackgroundJob(logIds, backgroundJob.Id);
+            // Awaited: the queueing reads through this request's context, which ends with the request.
+            // Errors inside the job are handled by the local function's own catch and never reach
+            // the catch below.
+            await QueueBackgroundJob(logIds, backgroundJob.Id);
         }
         catch (Exception e)
         {
@@ -236,7 +236,7 @@ public partial class TaskRecorderProjectLogService: ITaskRecorderProjectLogServi
 
                 await _db.SaveChangesAsync();
 
-                _ = QueueBackgroundJob([log.Id], backgroundJob.Id);
+                await QueueBackgroundJob([log.Id], backgroundJob.Id);
             }
             else
                 throw new Exception("Log not found");
@@ -540,21 +540,6 @@ public partial class TaskRecorderProjectLogService: ITaskRecorderProjectLogServi
     }
 
     #endregion
-
-    // A new action (not yet tracked) named by the model, in the project of the model's log.
-    private async Task<TaskRecorderProjectAction> CreateProjectActionFromModel(CreateProjectActionModel model, TaskRecorderProjectAction existAction = null)
-    {
-        var projectId = await _db.TaskRecorderProjectLogs.Where(x => x.Id == model.TaskRecordProjectLogId)
-            .Select(x => x.TaskRecordProjectId).FirstAsync();
-        return new TaskRecorderProjectAction
-        {
-            Id = model.NewActionId ?? Guid.NewGuid(),
-            Name = model.Name ?? existAction?.Name,
-            ProjectId = projectId,
-            OptionalParams = model.OptionalParams,
-            Templates = []
-        };
-    }
 
     private static Npgsql.NpgsqlParameter GetParameter(string name, object value) => new(name, value);
 }

@@ -38,7 +38,7 @@ public interface IAiClassificationService
     public Task QueueClassification(TaskRecorderProjectLog log, Guid jobId);
 
     /// <summary>
-    /// Classifies the log's events on the project's action names and marks the log's actions.
+    /// Classifies the log's events on the project's action names, writes the actions to the log and marks it.
     /// </summary>
     public Task ClassifyLog(Guid logId, CancellationToken cancellationToken);
 }

@@ -43,10 +43,11 @@ public class TaskRecorderProjectLog : ITaskRecorderLog<TaskRecorderProjectLogNod
     public UserTaskRecord? SourceRecord { get; set; }
 
     /// <summary>
-    /// True when the log has recorders and each records in a data model whose provider is supported.
+    /// True when the log has recorders and each records its own events (no data model) or in a data model whose
+    /// provider is supported.
     /// </summary>
     public bool IsDataModelProviderSupported(IReadOnlySet<string> supportedTypes) =>
-        Recorders.Count > 0 && Recorders.All(x => x.DataModel != null && supportedTypes.Contains(x.DataModel.Provider));
+        Recorders.Count > 0 && Recorders.All(x => x.DataModel == null || supportedTypes.Contains(x.DataModel.Provider));
 
     /// <summary>
     /// A null LogEvents counts as 0; the list is built only to be counted.

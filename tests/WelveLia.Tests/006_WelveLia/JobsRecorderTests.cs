@@ -88,6 +88,17 @@ public class JobsRecorderTests
         return (project, await Json(await client.GetAsync($"api/v0/task-recorder-project-logs/details?logId={log.GetProperty("id").GetGuid()}")));
     }
 
+    /// <summary>The analyst's markup save: an action of this name over these events (by their order in the log).</summary>
+    static async Task MarkAsync(HttpClient client, JsonElement log, string name, int first, int last)
+    {
+        var events = log.GetProperty("logEvents").EnumerateArray().OrderBy(e => e.GetProperty("eventTime").GetDateTime()).Select(e => e.GetProperty("id").GetGuid()).ToList();
+        await Json(await client.PostAsJsonAsync("api/v0/task-recorder-project-logs/save-markup", new[] { new
+        {
+            type = "createAction", createdAt = DateTime.UtcNow,
+            payload = new { taskRecordProjectLogId = log.GetProperty("id").GetGuid(), name, startTaskEventId = events[first], endTaskEventId = events[last] }
+        } }));
+    }
+
     static async Task<JsonElement> Json(HttpResponseMessage response)
     {
         var body = await response.Content.ReadAsStringAsync();
@@ -265,11 +276,7 @@ public class JobsRecorderTests
         var events = log.GetProperty("logEvents").EnumerateArray().OrderBy(e => e.GetProperty("eventTime").GetDateTime()).ToList();
 
         // the analyst marks the first two events as one action
-        await Json(await client.PostAsJsonAsync("api/v0/task-recorder-project-logs/save-markup", new[] { new
-        {
-            type = "createAction", createdAt = DateTime.UtcNow,
-            payload = new { taskRecordProjectLogId = logId, name = "Pay an invoice", startTaskEventId = events[0].GetProperty("id").GetGuid(), endTaskEventId = events[1].GetProperty("id").GetGuid() }
-        } }));
+        await MarkAsync(client, log, "Pay an invoice", 0, 1);
         // the model groups the last event as another
         (await LlmAsync(client)).Configuration["Answers:results"] =
             $"[{{\"Name\":\"Send the invoice\",\"EventsIds\":[{events[2].GetProperty("eventId").GetInt32()}],\"OptionalParams\":[]}}]";
@@ -291,5 +298,28 @@ public class JobsRecorderTests
         var response = await client.PostAsync($"api/v0/task-recorder-project-logs/auto-classify-events?logId={log.GetProperty("id").GetGuid()}", null);
         Assert.Equal(HttpStatusCode.UnprocessableEntity, response.StatusCode);
         Assert.Contains("ActionCatalogNotSet", await response.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task H1_Marked_actions_are_the_projects_actions_systems_FTE_and_process_graph()
+    {
+        if (await admin.Value is not var (_, client)) return;
+        var (project, log) = await ProjectWithLogAsync(client, "h1-graph", ("invoices.exe", "Open"), ("invoices.exe", "Pay"), ("mail.exe", "Send"));
+        await MarkAsync(client, log, "Pay an invoice", 0, 1);
+        await MarkAsync(client, log, "Send the invoice", 2, 2);
+        var actions = await Json(await client.PostAsJsonAsync($"api/v0/task-recorder-projects/action-templates?projectId={project}", Array.Empty<string>()));
+        Assert.Equal([("Pay an invoice", 2.0), ("Send the invoice", 1.0)], actions.EnumerateArray()
+            .Select(a => (a.GetProperty("name").GetString(), a.GetProperty("eventsCount").GetDouble())).OrderBy(a => a.Item1));
+        Assert.Equal(["invoices.exe", "mail.exe"], (await Json(await client.GetAsync($"api/v0/task-recorder-projects/systems?projectId={project}"))).EnumerateArray().Select(x => x.GetString()).Order());
+
+        // the FTE estimate: the precalculated steps, then the analyst's estimate saved and read back
+        Assert.Equal(2, (await Json(await client.GetAsync($"api/v0/task-recorder-projects/fte-precalculations?projectId={project}"))).GetProperty("stepsCount").GetDouble());
+        await Json(await client.PostAsJsonAsync("api/v0/task-recorder-projects/fte-process", new { projectId = project, stepsCount = "2", decisionsCount = "0", transactionsCount = 40, systems = new[] { new { name = "invoices.exe" } } }));
+        var estimate = await Json(await client.GetAsync($"api/v0/task-recorder-projects/fte-process?projectId={project}"));
+        Assert.Equal((40, "invoices.exe"), (estimate.GetProperty("transactionsCount").GetInt32(), Assert.Single(estimate.GetProperty("systems").EnumerateArray()).GetProperty("name").GetString()));
+
+        // the process graph of the actions: start, the two actions in their order, end
+        var graph = await Json(await client.GetAsync($"api/v0/task-recorder-projects/{project}/process-graph"));
+        Assert.Equal(["Start-Pay an invoice", "Pay an invoice-Send the invoice", "Send the invoice-End"], graph.GetProperty("edges").EnumerateArray().Select(e => e.GetProperty("id").GetString()));
     }
 }

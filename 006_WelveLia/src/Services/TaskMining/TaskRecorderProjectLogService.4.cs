@@ -313,7 +313,7 @@ namespace WelveLia.Services.TaskMining
                 // Only the KeyValue of the first XPath entry is taken per event, and events with
                 // an empty XPath are left out. Names repeat when several events share them.
                 xpathNamesByLogEvents.AddRange(fromDatabase
-                    .Where(x => x.TargetNode.XPath.FirstOrDefault() != null)
+                    .Where(x => x.TargetNode?.XPath.FirstOrDefault() != null)
                     .Select(x => x.TargetNode?.XPath.FirstOrDefault()?.KeyValue)
                     .ToList());
             }

@@ -295,6 +295,7 @@ public partial class TaskRecorderProjectService : ITaskRecorderProjectService
         // A null or empty mask list returns every human-task action; otherwise an action whose
         // process name contains any mask is dropped, e.g. mask "chrome" drops "chrome.exe".
         var actions = await _context.TaskRecorderProjectActions
+            .Include(a => a.Templates).ThenInclude(t => t.Events)
             .Where(a => a.ProjectId == projectId
                 && a.ActionType == ProjectActionType.HumanTask
                 && (masksForMatch == null || masksForMatch.Count <= 0 || !masksForMatch.Any(mask => a.ProcessName.Contains(mask))))

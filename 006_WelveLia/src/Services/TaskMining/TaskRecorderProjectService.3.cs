@@ -100,7 +100,7 @@ public partial class TaskRecorderProjectService : ITaskRecorderProjectService
         switch (request.ViewType)
         {
             case ProcessGraphViewType.Actions:
-                var actions = await GetProjectActions(projectId, null, cToken);
+                var actions = await GetTestCaseTasksListWithCoverageAsync(projectId, null, cToken);
 
                 // The comparison is strict, so an action whose coverage equals the threshold is
                 // dropped.

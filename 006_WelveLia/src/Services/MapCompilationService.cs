@@ -154,11 +154,11 @@ namespace WelveLia.Services
 
             // One row per log, longest first. Nothing is merged here: an action repeated in
             // several logs appears once per occurrence.
-            foreach (var log in project.Logs.OrderByDescending(x => x.Nodes.Count(c => c.NodeType == LogNodeType.Record && c.Action != null)))
+            foreach (var log in project.Logs.OrderByDescending(x => x.Nodes.Count(c => c.NodeType == LogNodeType.Task && c.Action != null)))
             {
                 CompiledMapNode prev = null;
 
-                foreach (var logNode in log.Nodes.Where(x => x.NodeType == LogNodeType.Record && x.Action != null))
+                foreach (var logNode in log.Nodes.Where(x => x.NodeType == LogNodeType.Task && x.Action != null))
                 {
                     var node = new CompiledMapNode()
                     {
@@ -307,13 +307,13 @@ namespace WelveLia.Services
 
             // Logs with the most usable actions go first, so the longest recording fills the top
             // row and the others reuse its nodes.
-            foreach (var log in project.Logs.OrderByDescending(x => x.Nodes.Count(c => c.NodeType == LogNodeType.Record && c.Action != null)))
+            foreach (var log in project.Logs.OrderByDescending(x => x.Nodes.Count(c => c.NodeType == LogNodeType.Task && c.Action != null)))
             {
                 TempExistNode prev = null;
 
                 var isStartNodeCreated = true;
 
-                var filteredLogNodes = log.Nodes.Where(x => x.NodeType == Domain.Common.Enums.LogNodeType.Record && x.Action != null);
+                var filteredLogNodes = log.Nodes.Where(x => x.NodeType == Domain.Common.Enums.LogNodeType.Task && x.Action != null);
 
                 if (parametersModel.AlgorithmicThreshold is not null && nodesStats is not null)
                 {

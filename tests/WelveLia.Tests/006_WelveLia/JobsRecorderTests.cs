@@ -4,6 +4,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using QLicenseCore;
 using Splat;
@@ -81,7 +82,8 @@ public class JobsRecorderTests
     static async Task<(Guid project, JsonElement log)> ProjectWithLogAsync(HttpClient client, string machine, params (string process, string content)[] clicks)
     {
         var (recorder, unit, seriesId) = await RegisteredAsync(client, machine);
-        var (logId, _) = await UploadAsync(client, recorder, unit, seriesId, clicks);
+        var (logId, shots) = await UploadAsync(client, recorder, unit, seriesId, clicks);
+        await recorder.SendScreenshots(shots.ToDictionary(id => id, _ => Png));
         var project = (await Json(await client.PostAsJsonAsync("api/v0/task-recorder-projects/", new { name = "Project " + machine }))).GetGuid();
         await Json(await client.PostAsync($"api/v0/task-record/add-log-to-project?logId={logId}&projectId={project}", null));
         var log = Assert.Single((await Json(await client.GetAsync($"api/v0/task-recorder-project-logs/?projectId={project}"))).EnumerateArray());
@@ -97,6 +99,12 @@ public class JobsRecorderTests
             type = "createAction", createdAt = DateTime.UtcNow,
             payload = new { taskRecordProjectLogId = log.GetProperty("id").GetGuid(), name, startTaskEventId = events[first], endTaskEventId = events[last] }
         } }));
+    }
+
+    static async Task<HttpResponseMessage> Ok(HttpResponseMessage response)
+    {
+        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode} {await response.Content.ReadAsStringAsync()}");
+        return response;
     }
 
     static async Task<JsonElement> Json(HttpResponseMessage response)
@@ -321,5 +329,44 @@ public class JobsRecorderTests
         // the process graph of the actions: start, the two actions in their order, end
         var graph = await Json(await client.GetAsync($"api/v0/task-recorder-projects/{project}/process-graph"));
         Assert.Equal(["Start-Pay an invoice", "Pay an invoice-Send the invoice", "Send the invoice-End"], graph.GetProperty("edges").EnumerateArray().Select(e => e.GetProperty("id").GetString()));
+    }
+
+    [Fact]
+    public async Task H3_Project_exported_to_a_map_a_DAS_document_and_its_logs_marked_actions()
+    {
+        if (await admin.Value is not var (server, client)) return;
+        var (project, log) = await ProjectWithLogAsync(client, "h3-pc", ("invoices.exe", "Open"), ("invoices.exe", "Pay"), ("mail.exe", "Send"));
+        await MarkAsync(client, log, "Pay an invoice", 0, 1);
+        await MarkAsync(client, log, "Send the invoice", 2, 2);
+        var logId = log.GetProperty("id").GetGuid();
+        // to a map: its canvas holds the actions in their order
+        string[] Tasks(JsonElement nodes) => nodes.EnumerateArray().Where(n => n.GetProperty("type").GetString() == "task").Select(n => n.GetProperty("text").GetString()!).ToArray();
+        var preview = await Json(await client.GetAsync($"api/v0/task-recorder-project-export/generate-preview?projectId={project}&exportType=DIRECT"));
+        Assert.Equal(["Pay an invoice", "Send the invoice"], Tasks(preview.GetProperty("children")));
+        var name = "H3 map " + Guid.NewGuid().ToString("N")[..8];
+        await Json(await client.PostAsync($"api/v0/task-recorder-project-export/export-to-canvas?projectId={project}&exportType=DIRECT&level=1&name={Uri.EscapeDataString(name)}", null));
+        Guid mapId;
+        using (var scope = server.Services.CreateScope())
+            mapId = await scope.ServiceProvider.GetRequiredService<PSDatabaseContext>().Maps.Where(m => m.Title == name).Select(m => m.Id).SingleAsync();
+        var canvas = (await Json(await client.GetAsync($"api/v0/query/maps/{mapId}/canvas"))).GetProperty("nodes").EnumerateArray()
+            .Where(n => n.GetProperty("type").GetString() == "task").OrderBy(n => n.GetProperty("position").GetProperty("x").GetDouble());
+        Assert.Equal(["Pay an invoice", "Send the invoice"], canvas.Select(n => n.GetProperty("data").GetProperty("label").GetString()));
+
+        // the DAS document and the log's export of its marked actions: Word documents that name the actions
+        static async Task<string> Word(HttpResponseMessage response)
+        {
+            using var zip = new System.IO.Compression.ZipArchive(new MemoryStream(await (await Ok(response)).Content.ReadAsByteArrayAsync()));
+            return await new StreamReader(zip.GetEntry("word/document.xml")!.Open()).ReadToEndAsync();
+        }
+        static IEnumerable<string> Texts(string xml) => System.Text.RegularExpressions.Regex.Matches(xml, "<w:t[^>]*>([^<]*)</w:t>").Select(m => m.Groups[1].Value);
+        var das = await Word(await client.PostAsJsonAsync("api/v0/task-recorder-projects/export-das-template",
+            new { projectId = project, referenceLogsIds = new[] { logId }, fileName = "das", numbersInPages = true, imageData = "" }));
+        // the process, its high-level steps, then each step with its events
+        Assert.Equal(["Project h3-pc", "Pay an invoice", "Send the invoice", "Pay an invoice"], Texts(das).Take(4));
+        Assert.Equal(2, Texts(das).Count(t => t == "Send the invoice"));
+        var marked = await Word(await client.GetAsync($"api/v0/task-recorder-project-logs/export?logId={logId}&exportType=MarkedLogs&exportFormat=RTF"));
+        // a section an action, its events with their screenshots
+        Assert.Equal(["Pay an invoice", "Send the invoice"], Texts(marked).Where(t => t.EndsWith("invoice")));
+        Assert.Equal(3, System.Text.RegularExpressions.Regex.Count(marked, "<w:drawing>"));
     }
 }

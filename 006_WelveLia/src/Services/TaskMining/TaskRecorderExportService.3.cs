@@ -44,7 +44,7 @@ public partial class TaskRecorderExportService : ITaskRecorderExportService
             return;
 
         // Collect all Action nodes
-        var allNodes = logs.SelectMany(x => x.Nodes).Where(x => x.NodeType == LogNodeType.Record).ToList();
+        var allNodes = logs.SelectMany(x => x.Nodes).Where(x => x.NodeType == LogNodeType.Task).ToList();
 
         // Map ordered nodes
         var nodes = stepItems.Select(x => allNodes.First(c => c.ActionId == x.ActionId)).ToList();

@@ -28,7 +28,7 @@ namespace WelveLia.Services.TaskMining
             var log = await taskRecorderService.GetProjectLogDetails(logId);
             // Hidden events are dropped here, before either export mode reads them.
             log.LogEvents = log.LogEvents.Where(l => !l.IsHidden).ToList();
-            var markedNodes = log.Nodes.Where(n => n.NodeType == Domain.Common.Enums.LogNodeType.Record).ToArray();
+            var markedNodes = log.Nodes.Where(n => n.NodeType == Domain.Common.Enums.LogNodeType.Task).ToArray();
 
             var actions = await taskRecorderProjectActionRespository.GetProjectActions(log.TaskRecordProjectId);
 

@@ -369,4 +369,28 @@ public class JobsRecorderTests
         Assert.Equal(["Pay an invoice", "Send the invoice"], Texts(marked).Where(t => t.EndsWith("invoice")));
         Assert.Equal(3, System.Text.RegularExpressions.Regex.Count(marked, "<w:drawing>"));
     }
+
+    [Fact]
+    public async Task G2_Fleet_listed_deactivated_activated_linked_to_a_department_hidden_and_restored()
+    {
+        if (await admin.Value is not var (_, client)) return;
+        var (_, unit, _) = await RegisteredAsync(client, "g2-pc");
+        async Task<JsonElement> Listed() => Assert.Single((await Json(await client.GetAsync("api/v0/task-recorder/?searchString=g2-pc"))).GetProperty("data").EnumerateArray());
+        Assert.True((await Listed()).GetProperty("activated").GetBoolean());
+
+        await Json(await client.PostAsJsonAsync("api/v0/task-recorder/deactivate-recorders", new { ids = new[] { unit.Id }, isDeactivateLightLicense = true, isDeactivateDarkLicense = true }));
+        Assert.Equal((false, false), ((await Listed()).GetProperty("activated").GetBoolean(), (await Listed()).GetProperty("lightRecorderLicensed").GetBoolean()));
+        await Json(await client.PostAsJsonAsync("api/v0/task-recorder/activate", new { ids = new[] { unit.Id }, lightRecorderLicensed = true }));
+        Assert.Equal((true, true, false), ((await Listed()).GetProperty("activated").GetBoolean(), (await Listed()).GetProperty("lightRecorderLicensed").GetBoolean(), (await Listed()).GetProperty("darkRecorderLicensed").GetBoolean()));
+
+        await Json(await client.PutAsJsonAsync("api/v0/task-recorder/link-to-ohs", new { recorderId = unit.Id, departmentId = "accounts", departmentValue = "Accounts", positionId = "clerk", positionValue = "Clerk" }));
+        Assert.Equal(("Accounts", "Clerk"), ((await Listed()).GetProperty("department").GetString(), (await Listed()).GetProperty("position").GetString()));
+        Assert.Contains("Accounts", (await Json(await client.GetAsync("api/v0/task-recorder/departments"))).EnumerateArray().Select(d => d.GetString()));
+
+        await Json(await client.DeleteAsync($"api/v0/task-recorder/hide-recorders?ids={unit.Id}"));
+        Assert.Contains((await Json(await client.GetAsync("api/v0/task-recorder/hidden"))).EnumerateArray(), r => r.GetProperty("recorderName").GetString() == "g2-pc");
+        Assert.Empty((await Json(await client.GetAsync("api/v0/task-recorder/?searchString=g2-pc"))).GetProperty("data").EnumerateArray());
+        await Json(await client.PostAsJsonAsync("api/v0/task-recorder/restore", new[] { unit.Id }));
+        Assert.Equal("g2-pc", (await Listed()).GetProperty("name").GetString());
+    }
 }

@@ -385,9 +385,10 @@ public partial class TMLicensesService : ITMLicensesService
                 (license.LicenseHistories ??= []).Add(new MonitorLicenseHistory
                     { ActivationDate = now, MonitorId = recorder.Id, HistoryMonitorName = recorder.Name });
                 recorder.IsActivated = true;
-                recorder.IsDarkRecorderLicensed = true;
                 if (type == TaskMonitorType.Light)
                     recorder.IsLightRecorderLicensedAndEnabled = true;
+                else
+                    recorder.IsDarkRecorderLicensed = true;
                 recorder.UpdatedAt = now;
                 await _securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>
                 {

@@ -393,4 +393,36 @@ public class JobsRecorderTests
         await Json(await client.PostAsJsonAsync("api/v0/task-recorder/restore", new[] { unit.Id }));
         Assert.Equal("g2-pc", (await Listed()).GetProperty("name").GetString());
     }
+
+    [Fact]
+    public async Task H4_Working_programs_added_exported_imported_and_grouped()
+    {
+        if (await admin.Value is not var (_, client)) return;
+        async Task<Dictionary<string, JsonElement>> Programs() => (await Json(await client.GetAsync("api/v0/working-programs/get-working-programs")))
+            .EnumerateArray().ToDictionary(p => p.GetProperty("processName").GetString()!);
+        await Json(await client.PostAsJsonAsync("api/v0/working-programs/add-working-program", new { processName = "ledger.exe", name = "Ledger", description = "The ledger", departments = Array.Empty<object>() }));
+        Assert.Equal("Ledger", (await Programs())["ledger.exe"].GetProperty("name").GetString());
+
+        // the catalogue exported: a workbook that names the program
+        using (var zip = new System.IO.Compression.ZipArchive(await (await Ok(await client.GetAsync("api/v0/working-programs/export-working-programs"))).Content.ReadAsStreamAsync()))
+            Assert.Contains(zip.Entries.Where(e => e.FullName.EndsWith(".xml")), e => new StreamReader(e.Open()).ReadToEnd().Contains("ledger.exe"));
+
+        // a catalogue imported from a CSV file the admin uploads
+        var form = new MultipartFormDataContent
+        {
+            { new StringContent("{\"fileType\":5}"), "request" },
+            { new ByteArrayContent(System.Text.Encoding.UTF8.GetBytes("application_name;name;description\nbooks.exe;Books;Accounting books\n")), "file", "programs.csv" }
+        };
+        var upload = await Json(await client.PostAsync("api/v0/download-wizard/upload-file", form));
+        Assert.True((await Json(await client.PostAsJsonAsync("api/v0/working-programs/import-working-programs",
+            new { fileName = upload.GetProperty("fileName").GetString(), cacheSourceConfigName = upload.GetProperty("cacheSourceConfigName").GetString() }))).GetBoolean());
+        Assert.Equal("Books", (await Programs())["books.exe"].GetProperty("name").GetString());
+
+        // a program group assigned to both
+        var group = (await Json(await client.PostAsJsonAsync("api/v0/program-groups", new { name = "Finance" }))).GetProperty("id").GetGuid();
+        var programs = await Programs();
+        await Json(await client.PutAsJsonAsync("api/v0/program-groups/assign", new { groupId = group, programIds = new[] { programs["ledger.exe"].GetProperty("id").GetInt32(), programs["books.exe"].GetProperty("id").GetInt32() } }));
+        programs = await Programs();
+        Assert.Equal(["Finance", "Finance"], new[] { "ledger.exe", "books.exe" }.Select(p => programs[p].GetProperty("group").GetProperty("name").GetString()));
+    }
 }

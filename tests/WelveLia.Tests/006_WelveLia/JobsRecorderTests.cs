@@ -3,6 +3,8 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -424,5 +426,55 @@ public class JobsRecorderTests
         await Json(await client.PutAsJsonAsync("api/v0/program-groups/assign", new { groupId = group, programIds = new[] { programs["ledger.exe"].GetProperty("id").GetInt32(), programs["books.exe"].GetProperty("id").GetInt32() } }));
         programs = await Programs();
         Assert.Equal(["Finance", "Finance"], new[] { "ledger.exe", "books.exe" }.Select(p => programs[p].GetProperty("group").GetProperty("name").GetString()));
+    }
+
+    [Fact]
+    public async Task G3_Calendar_set_exported_imported_and_synced_recording_rule_in_the_recorders_policy()
+    {
+        if (await admin.Value is not var (_, client)) return;
+        var (recorder, unit, _) = await RegisteredAsync(client, "g3-pc");
+        async Task<JsonElement> Calendar() => Assert.Single((await Json(await client.GetAsync("api/v0/task-recorder-calendar?searchString=g3-pc"))).GetProperty("data").EnumerateArray());
+        var day = DateTime.UtcNow.Date;
+        await Json(await client.PutAsJsonAsync("api/v0/task-recorder-calendar", new { recorderIds = new[] { unit.Id }, workStart = day.AddHours(8), workEnd = day.AddHours(17),
+            breakStart = day.AddHours(12), breakEnd = day.AddHours(13), weekendDays = new[] { "Saturday", "Sunday" },
+            vacations = new[] { new { start = day.AddDays(10), end = day.AddDays(20), name = "Summer", isProductive = false } } }));
+        (string, string, string, DateTime) Schedule(JsonElement c) => (c.GetProperty("workStart").GetDateTime().ToString("HH:mm"), c.GetProperty("breakEnd").GetDateTime().ToString("HH:mm"),
+            string.Join(",", c.GetProperty("weekendDays").EnumerateArray().Select(d => d.GetString())), Assert.Single(c.GetProperty("vacations").EnumerateArray()).GetProperty("start").GetDateTime());
+        var set = Schedule(await Calendar());
+        Assert.Equal(("08:00", "13:00", "Saturday,Sunday", day.AddDays(10)), set);
+
+        // exported, reset, and imported back from the exported workbook (its columns matched in the upload wizard)
+        var workbook = await (await Ok(await client.GetAsync("api/v0/task-recorder-calendar/export?searchString=g3-pc"))).Content.ReadAsByteArrayAsync();
+        await Json(await client.DeleteAsync($"api/v0/task-recorder-calendar/{unit.Id}"));
+        Assert.Equal(JsonValueKind.Null, (await Calendar()).GetProperty("workStart").ValueKind);
+        var upload = await Json(await client.PostAsync("api/v0/download-wizard/upload-file", new MultipartFormDataContent
+            { { new StringContent("{\"fileType\":4}"), "request" }, { new ByteArrayContent(workbook), "file", "schedules.xlsx" } }));
+        var cached = upload.GetProperty("cacheSourceConfigName").GetString();
+        await Json(await client.PostAsJsonAsync("api/v0/download-wizard/cache-selected-match-columns", new { cacheSourceConfigName = cached,
+            matchColumns = new[] { "recorder_name", null, null, "work_start", "work_end", "break_start", "break_end", "weekend_days", "vacations" }
+                .Select((c, i) => new { fileIndexColumn = i, columnName = c }).Where(c => c.columnName != null) }));
+        await Json(await client.PostAsJsonAsync("api/v0/task-recorder-calendar/import", new { fileName = upload.GetProperty("fileName").GetString(), cacheSourceConfigName = cached, utcOffsetMinutes = 0 }));
+        Assert.Equal(set, Schedule(await Calendar()));
+
+        // synced with an external calendar (iCalendar over HTTP): its meeting becomes an absence
+        var calendarHost = WebApplication.CreateSlimBuilder();
+        calendarHost.WebHost.UseUrls("http://127.0.0.1:0");
+        await using var calendarApp = calendarHost.Build();
+        var start = day.AddDays(1).AddHours(10);
+        calendarApp.MapGet("/team.ics", () => Results.Text($"BEGIN:VCALENDAR\r\nVERSION:2.0\r\nPRODID:-//team//EN\r\nBEGIN:VEVENT\r\nUID:g3-review\r\nDTSTAMP:{start:yyyyMMdd'T'HHmmss'Z'}\r\n" +
+            $"DTSTART:{start:yyyyMMdd'T'HHmmss'Z'}\r\nDTEND:{start.AddHours(1):yyyyMMdd'T'HHmmss'Z'}\r\nSUMMARY:Quarterly review\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n", "text/calendar"));
+        await calendarApp.StartAsync();
+        await Json(await client.PostAsJsonAsync("api/v0/task-recorder-calendar/sync", new { recorderIds = new[] { unit.Id }, externalCalendarUrl = calendarApp.Urls.First() + "/team.ics" }));
+        var absences = (await Calendar()).GetProperty("externalAbsences");
+        for (var i = 0; i < 80 && absences.GetArrayLength() == 0; i++, await Task.Delay(500)) // a background job (the job storage is polled each 15 s)
+            absences = (await Calendar()).GetProperty("externalAbsences");
+        Assert.Equal(["Quarterly review"], absences.EnumerateArray().Select(a => a.GetProperty("name").GetString()));
+
+        // a recording rule for this recorder: no screenshots in the dialog mode, which its policy then holds
+        var rule = await Json(await client.PostAsJsonAsync("api/v0/recording-rules", new { enable = true, name = "No screenshots at g3",
+            recorderFilters = new[] { new { type = 3, @operator = 6, equal = new[] { unit.GuidIdentifier.ToString() } } },
+            prohibitions = new[] { new { prohibitionKey = "Dialog.Screenshot", exceptions = Array.Empty<object>() } } }));
+        Assert.Equal("No screenshots at g3", (await Json(await client.GetAsync($"api/v0/recording-rules/{rule.GetGuid()}"))).GetProperty("name").GetString());
+        Assert.Equal(RestrictionScope.Full, (await recorder.GetRecorderPolicy(unit.Id)).Restrictions[TaskRecorderMode.Dialog][EventCategory.Screenshot].Scope);
     }
 }

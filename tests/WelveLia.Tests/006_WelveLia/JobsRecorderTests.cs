@@ -45,7 +45,8 @@ public class JobsRecorderTests
                 db.Add(new MonitorLicense { Name = "recorders", Type = type, LicenseStatus = LicenseStatus.Valid, LicenseUID = Guid.NewGuid().ToString(), StartDate = DateTime.UtcNow.AddDays(-1), EndDate = DateTime.UtcNow.AddDays(30) });
             await db.SaveChangesAsync();
         }
-        // task mining is a module that an admin switches on in the settings
+        // task mining is a module that an admin switches on in the settings (its store, ClickHouse, answering first)
+        clickHouseMissing = await ClickHouseStandInAsync();
         await Json(await client.PostAsJsonAsync("api/v0/settings/save", new Dictionary<string, object>
         {
             ["taskmonitor"] = new { settings = new Dictionary<string, object> { ["Enabled"] = new { value = "true" } } }
@@ -102,6 +103,59 @@ public class JobsRecorderTests
             payload = new { taskRecordProjectLogId = log.GetProperty("id").GetGuid(), name, startTaskEventId = events[first], endTaskEventId = events[last] }
         } }));
     }
+
+    static string? clickHouseMissing;
+    static System.Diagnostics.Process? clickHouseNode;
+
+    /// <summary>
+    /// The ClickHouse stand-in (stubs/ClickHouseHttp) on 127.0.0.1:8123, as appsettings.json names it: reused when it
+    /// answers, else started with node (its packages installed); null when it answers, else why not.
+    /// </summary>
+    static async Task<string?> ClickHouseStandInAsync()
+    {
+        using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(2) };
+        async Task<bool> Up() { try { return (await http.GetAsync("http://127.0.0.1:8123/ping")).IsSuccessStatusCode; } catch (Exception) { return false; } }
+        if (await Up()) return null;
+        var dir = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(dir, "WelveLia.slnx"))) dir = Path.GetDirectoryName(dir)!;
+        dir = Path.Combine(dir, "stubs", "ClickHouseHttp");
+        if (!Directory.Exists(Path.Combine(dir, "node_modules", "chdb")))
+            return "the ClickHouse stand-in is not running and its packages are not installed (npm ci in stubs/ClickHouseHttp)";
+        clickHouseNode = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("node", [Path.Combine(dir, "server.js"), "8123", "--exit-with-stdin"]) { RedirectStandardInput = true });
+        for (var i = 0; i < 60 && !await Up(); i++) await Task.Delay(500);
+        return await Up() ? null : "the ClickHouse stand-in did not start";
+    }
+
+    /// <summary>
+    /// A recorder's activity events sent by its client (010) once ClickHouse holds its tables (the migrations that task
+    /// monitoring and process mining switched on queue): the recorder, its events' day; null without ClickHouse.
+    /// </summary>
+    static readonly Lazy<Task<(TaskRecorderUnit unit, DateTime day)?>> activity = new(async () =>
+    {
+        if (await admin.Value is not var (server, client) || clickHouseMissing is not null) return null;
+        await Json(await client.PostAsJsonAsync("api/v0/settings/save", new Dictionary<string, object>
+            { ["processmining"] = new { settings = new Dictionary<string, object> { ["Enabled"] = new { value = "true" } } } }));
+        var migrations = 1 + typeof(WelveLia.Services.TaskMining.Migrations.Base.ManualMigration).Assembly.GetTypes()
+            .Count(t => t.IsSubclassOf(typeof(WelveLia.Services.TaskMining.Migrations.Base.ManualMigration)) && !t.IsAbstract);
+        for (var i = 0; i < 180; i++, await Task.Delay(1000))
+        {
+            using var scope = server.Services.CreateScope();
+            var db = scope.ServiceProvider.GetRequiredService<PSDatabaseContext>();
+            if (await db.Database.SqlQueryRaw<int>("SELECT count(*)::int AS \"Value\" FROM public.app_migration_status WHERE is_applied").SingleAsync() >= migrations) break;
+        }
+        var (recorder, unit, _) = await RegisteredAsync(client, "activity-pc");
+        // a registration schedules the recorders' copy to ClickHouse five minutes later: that job, run now
+        using (var scope = server.Services.CreateScope())
+            await scope.ServiceProvider.GetRequiredService<WelveLia.Services.TaskMining.IClickhouseTransferService>().ClickhouseTransferRecorderDepartments();
+        var day = DateTime.UtcNow.Date.AddDays(-1);
+        ActivityEvent Event(int minute, string process, int clicks) => new() { TaskRecorderId = unit.Id, EventTime = day.AddHours(9).AddMinutes(minute),
+            PreviousEventTime = day.AddHours(9).AddMinutes(minute - 1), ProcessName = process, ActiveWindow = process + " window", VersionApp = "1.0", ClickCount = clicks, KeystrokesCount = 5, Distance = 40 };
+        await recorder.SendActivityEvents([Event(0, "ledger.exe", 3), Event(2, "ledger.exe", 1), Event(4, "mail.exe", 2), Event(6, "mail.exe", 4)]);
+        // the agent's events are written in batches of up to ten seconds
+        var url = $"api/v0/workday-photo/{unit.Id}/apps?from={day:yyyy-MM-dd}&to={day:yyyy-MM-dd}";
+        for (var i = 0; i < 40 && (await Json(await client.GetAsync(url))).GetProperty("apps").GetArrayLength() == 0; i++) await Task.Delay(1000);
+        return (unit, day);
+    });
 
     static async Task<HttpResponseMessage> Ok(HttpResponseMessage response)
     {
@@ -476,5 +530,40 @@ public class JobsRecorderTests
             prohibitions = new[] { new { prohibitionKey = "Dialog.Screenshot", exceptions = Array.Empty<object>() } } }));
         Assert.Equal("No screenshots at g3", (await Json(await client.GetAsync($"api/v0/recording-rules/{rule.GetGuid()}"))).GetProperty("name").GetString());
         Assert.Equal(RestrictionScope.Full, (await recorder.GetRecorderPolicy(unit.Id)).Restrictions[TaskRecorderMode.Dialog][EventCategory.Screenshot].Scope);
+    }
+
+    [Fact]
+    public async Task H5_Activity_events_sent_by_the_recorders_client_are_summarised_by_app_in_the_workday_photo_and_exported_as_programs()
+    {
+        if (await activity.Value is not var (unit, day)) return;
+        var client = (await admin.Value)!.Value.admin;
+        var apps = (await Json(await client.GetAsync($"api/v0/workday-photo/summary/apps?from={day:yyyy-MM-dd}&to={day:yyyy-MM-dd}"))).GetProperty("apps");
+        // no working program names them: ledger.exe 2 + 2 minutes to the next events, mail.exe 2 and a minute for the last one
+        var hours = apps.EnumerateArray().ToDictionary(a => a.GetProperty("app").GetString()!, a => Math.Round(a.GetProperty("unproductiveHours").GetDouble() * 60, 6));
+        Assert.Equal(new Dictionary<string, double> { ["ledger.exe"] = 4, ["mail.exe"] = 3 }, hours);
+        Assert.Equal(hours, (await Json(await client.GetAsync($"api/v0/workday-photo/{unit.Id}/apps?from={day:yyyy-MM-dd}&to={day:yyyy-MM-dd}"))).GetProperty("apps")
+            .EnumerateArray().ToDictionary(a => a.GetProperty("app").GetString()!, a => Math.Round(a.GetProperty("totalHours").GetDouble() * 60, 6)));
+
+        // the dark recorder's programs export: a workbook row a program
+        using var zip = new System.IO.Compression.ZipArchive(await (await Ok(await client.GetAsync("api/v0/dark-recorder/export-activity-programs?includeUrls=false"))).Content.ReadAsStreamAsync());
+        var sheet = await new StreamReader(zip.GetEntry("xl/worksheets/sheet1.xml")!.Open()).ReadToEndAsync();
+        Assert.Contains("<x:v>ledger.exe</x:v>", sheet);
+        Assert.Contains("<x:v>mail.exe</x:v>", sheet);
+    }
+
+    [Fact]
+    public async Task H4_The_activity_events_programs_classified_through_the_LLM()
+    {
+        if (await activity.Value is not var (_, _)) return;
+        var client = (await admin.Value)!.Value.admin;
+        (await LlmAsync(client)).Configuration["Answers:results"] = """
+            [{"Index":0,"ProcessName":"ledger.exe","DepartmentId":"","Department":"","Category":"Accounting","Name":"Ledger","Description":"Keeps the books","IsProductive":true,"ProgramSearchOption":0}]
+            """;
+        Assert.Equal(HttpStatusCode.Accepted, (await client.PostAsync("api/v0/working-programs/classify-programs-with-ai", null)).StatusCode);
+        var results = await Json(await client.GetAsync("api/v0/working-programs/get-classification-results"));
+        for (var i = 0; i < 80 && results.GetArrayLength() == 0; i++, await Task.Delay(500)) // a background job (the job storage is polled each 15 s)
+            results = await Json(await client.GetAsync("api/v0/working-programs/get-classification-results"));
+        var ledger = Assert.Single(results.EnumerateArray());
+        Assert.Equal(("ledger.exe", "Accounting", true), (ledger.GetProperty("processName").GetString(), ledger.GetProperty("category").GetString(), ledger.GetProperty("isProductive").GetBoolean()));
     }
 }

@@ -361,7 +361,7 @@ public class AiClassificationService(ILLMService llmService, SignalRService sign
                 type = "object",
                 properties = new
                 {
-                    programs = new
+                    results = new
                     {
                         type = "array",
                         minItems = batch.Count,
@@ -386,7 +386,7 @@ public class AiClassificationService(ILLMService llmService, SignalRService sign
                         required = new[] { "Index", "ProcessName", "Department", "Category", "Name", "Description", "IsProductive", "ProgramSearchOption" }
                     }
                 },
-                required = new[] { "programs" }
+                required = new[] { "results" }
             };
 
             const string systemPrompt = @"Ты - эксперт по классификации программного обеспечения.

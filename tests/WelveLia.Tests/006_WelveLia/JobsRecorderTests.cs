@@ -45,12 +45,6 @@ public class JobsRecorderTests
                 db.Add(new MonitorLicense { Name = "recorders", Type = type, LicenseStatus = LicenseStatus.Valid, LicenseUID = Guid.NewGuid().ToString(), StartDate = DateTime.UtcNow.AddDays(-1), EndDate = DateTime.UtcNow.AddDays(30) });
             await db.SaveChangesAsync();
         }
-        // task mining is a module that an admin switches on in the settings (its store, ClickHouse, answering first)
-        clickHouseMissing = await ClickHouseStandInAsync();
-        await Json(await client.PostAsJsonAsync("api/v0/settings/save", new Dictionary<string, object>
-        {
-            ["taskmonitor"] = new { settings = new Dictionary<string, object> { ["Enabled"] = new { value = "true" } } }
-        }));
         return (server, client);
     });
 
@@ -104,7 +98,6 @@ public class JobsRecorderTests
         } }));
     }
 
-    static string? clickHouseMissing;
     static System.Diagnostics.Process? clickHouseNode;
 
     /// <summary>
@@ -132,9 +125,11 @@ public class JobsRecorderTests
     /// </summary>
     static readonly Lazy<Task<(TaskRecorderUnit unit, DateTime day)?>> activity = new(async () =>
     {
-        if (await admin.Value is not var (server, client) || clickHouseMissing is not null) return null;
-        await Json(await client.PostAsJsonAsync("api/v0/settings/save", new Dictionary<string, object>
-            { ["processmining"] = new { settings = new Dictionary<string, object> { ["Enabled"] = new { value = "true" } } } }));
+        if (await admin.Value is not var (server, client) || await ClickHouseStandInAsync() is not null) return null;
+        // task mining and process mining are modules that an admin switches on in the settings: their ClickHouse migrations follow
+        object On() => new { settings = new Dictionary<string, object> { ["Enabled"] = new { value = "true" } } };
+        await Json(await client.PostAsJsonAsync("api/v0/settings/save", new Dictionary<string, object> { ["processmining"] = On() }));
+        await Json(await client.PostAsJsonAsync("api/v0/settings/save", new Dictionary<string, object> { ["taskmonitor"] = On() }));
         var migrations = 1 + typeof(WelveLia.Services.TaskMining.Migrations.Base.ManualMigration).Assembly.GetTypes()
             .Count(t => t.IsSubclassOf(typeof(WelveLia.Services.TaskMining.Migrations.Base.ManualMigration)) && !t.IsAbstract);
         for (var i = 0; i < 180; i++, await Task.Delay(1000))

@@ -345,6 +345,7 @@ public class JobsRecorderTests
         var details = log;
         for (var i = 0; i < 120 && !details.GetProperty("actionsMarked").GetBoolean(); i++, await Task.Delay(500))
             details = await Json(await client.GetAsync($"api/v0/task-recorder-project-logs/details?logId={logId}"));
+        (await llm.Value).Configuration["Answers:results"] = null; // the stand-in answers from its input again
         Assert.Equal(["Pay an invoice", "Send the invoice"], details.GetProperty("nodes").EnumerateArray().OrderBy(n => n.GetProperty("eventTime").GetDateTime())
             .Select(n => n.GetProperty("action") is { ValueKind: JsonValueKind.Object } a ? a.GetProperty("name").GetString() : null));
     }
@@ -558,6 +559,7 @@ public class JobsRecorderTests
         var results = await Json(await client.GetAsync("api/v0/working-programs/get-classification-results"));
         for (var i = 0; i < 80 && results.GetArrayLength() == 0; i++, await Task.Delay(500)) // a background job (the job storage is polled each 15 s)
             results = await Json(await client.GetAsync("api/v0/working-programs/get-classification-results"));
+        (await llm.Value).Configuration["Answers:results"] = null; // the stand-in answers from its input again
         var ledger = Assert.Single(results.EnumerateArray());
         Assert.Equal(("ledger.exe", "Accounting", true), (ledger.GetProperty("processName").GetString(), ledger.GetProperty("category").GetString(), ledger.GetProperty("isProductive").GetBoolean()));
     }

@@ -1,14 +1,11 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
-using Hangfire;
-using Hangfire.AspNetCore;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.Configuration;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using ModelContextProtocol.Client;
 using ModelContextProtocol.Server;
@@ -96,15 +93,15 @@ public class JobsAiTests
         Assert.True(File.Exists(Path.Combine(kb, "k3-orders.embeddings.json")));
 
         // the knowledge base's documents are indexed at the server's start: a second start on the same databases indexes them
-        await using (var again = await ServerFixture.StartAsync(server.Database))
+        await server.AgainAsync(async again =>
         {
-            using var scope = again!.Services.CreateScope();
+            using var scope = again.Services.CreateScope();
             var db = scope.ServiceProvider.GetRequiredService<WelveLia.AI.Persistence.AiDbContext>();
             for (var i = 0; i < 100 && await db.DocFragments.CountAsync(f => f.ContentPlain.Contains("склад") || f.ContentPlain.Contains("бухгалтерия")) < 2; i++) await Task.Delay(100);
-        }
-        // Hangfire's log provider and storage are process-wide (see ServerStartTests): back to the shared server's
-        GlobalConfiguration.Configuration.UseLogProvider(new AspNetCoreLogProvider(server.Services.GetRequiredService<ILoggerFactory>()))
-            .UseStorage(server.Services.GetRequiredService<JobStorage>());
+        });
+        // a start logs out the users signed in before it (it clears their tokens' expiry jobs): the admin signs in again
+        await Task.Delay(1000);
+        client.DefaultRequestHeaders.Authorization = (await server.AdminClientAsync(PMLicenseTypes.Professional, PMLicenseTypes.LicensedForEdit)).DefaultRequestHeaders.Authorization;
         foreach (var file in Directory.GetFiles(kb, "k3-*")) File.Delete(file);
 
         // the assistant's knowledge-base tool searches them (full text and pgvector): the payments fragment comes first

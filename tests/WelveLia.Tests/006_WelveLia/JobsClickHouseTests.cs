@@ -6,6 +6,8 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using ClickHouse.Client.ADO;
+using Hangfire;
+using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
 using QLicenseCore;
 using WelveLia.Services.TaskMining.Migrations.Base;
@@ -83,9 +85,11 @@ public class JobsClickHouseTests(ITestOutputHelper output)
         var token = await Json(await agent.PostAsJsonAsync("api/v1/task-recorder-agent/authorize", new { guidIdentifier = registered.GetProperty("guidIdentifier").GetGuid() }));
         agent.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token.GetProperty("token").GetString());
 
-        object On() => new { settings = new Dictionary<string, object> { ["Enabled"] = new { value = "true" } } };
-        await Json(await admin.PostAsJsonAsync("api/v0/settings/save", new Dictionary<string, object> { ["processmining"] = On() }));
-        await Json(await admin.PostAsJsonAsync("api/v0/settings/save", new Dictionary<string, object> { ["taskmonitor"] = On() }));
+        object Enabled(bool on) => new { settings = new Dictionary<string, object> { ["Enabled"] = new { value = on ? "true" : "false" } } };
+        await Json(await admin.PostAsJsonAsync("api/v0/settings/save", new Dictionary<string, object> { ["processmining"] = Enabled(true) }));
+        // a switch of task monitoring to on queues the migrations (another class may have switched it on before process mining)
+        foreach (var on in new[] { false, true })
+            await Json(await admin.PostAsJsonAsync("api/v0/settings/save", new Dictionary<string, object> { ["taskmonitor"] = Enabled(on) }));
 
         // the copy to ClickHouse and each later migration leave a row in app_migration_status
         var migrations = 1 + typeof(ManualMigration).Assembly.GetTypes().Count(t => t.IsSubclassOf(typeof(ManualMigration)) && !t.IsAbstract);
@@ -105,7 +109,14 @@ public class JobsClickHouseTests(ITestOutputHelper output)
             Assert.DoesNotContain(states, s => !s.applied);
         }
         Assert.Equal(migrations, states.Count(s => s.applied));
-        return (server, admin, agent, registered.GetProperty("id").GetInt32());
+        // a recorder registered after the copy (another class may have switched monitoring on first) reaches ClickHouse by the
+        // transfer that its registration schedules five minutes on: run now, as the Hangfire dashboard's "trigger now"
+        var id = registered.GetProperty("id").GetInt32();
+        var storage = server.Services.GetRequiredService<JobStorage>();
+        foreach (var job in storage.GetMonitoringApi().ScheduledJobs(0, int.MaxValue).Where(j => j.Value.Job.Method.Name == "ClickhouseTransferRecorderDepartments"))
+            new BackgroundJobClient(storage).Requeue(job.Key);
+        for (var i = 0; i < 60 && (await ClickHouseAsync($"SELECT Name FROM TaskRecorders WHERE Id = {id}")).Count == 0; i++) await Task.Delay(1000);
+        return (server, admin, agent, id);
     }
 
     static async Task<JsonElement> Json(HttpResponseMessage response)

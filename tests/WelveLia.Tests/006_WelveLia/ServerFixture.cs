@@ -2,10 +2,14 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Hangfire;
+using Hangfire.AspNetCore;
+using Mapster;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using Npgsql;
 using QLicenseCore;
 using WelveLia.Domain.Core.Licensing.Entity;
@@ -51,6 +55,20 @@ public sealed class ServerFixture : WebApplicationFactory<Program>
         await Task.Run(server.StartServer);
         AppDomain.CurrentDomain.ProcessExit += (_, _) => server.DropDatabases(cs);
         return server;
+    }
+
+    /// <summary>
+    /// A second start on this server's databases, used and then stopped. What the start sets for the whole process is set
+    /// back: Mapster's global settings take the second start's mapping scan as a new process's would (a pair mapped once
+    /// refuses a new two-way rule), and Hangfire's log provider and storage return to this server's.
+    /// </summary>
+    public async Task AgainAsync(Func<ServerFixture, Task> use)
+    {
+        TypeAdapterConfig.GlobalSettings.RuleMap.Clear();
+        await using (var again = await StartAsync(Database))
+            await use(again!);
+        GlobalConfiguration.Configuration.UseLogProvider(new AspNetCoreLogProvider(Services.GetRequiredService<ILoggerFactory>()))
+            .UseStorage(Services.GetRequiredService<JobStorage>());
     }
 
     void DropDatabases(string cs)

@@ -1,11 +1,8 @@
 using System.Net;
 using System.Net.Http.Json;
-using Hangfire;
-using Hangfire.AspNetCore;
 using Microsoft.AspNetCore.DataProtection.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
 using WelveLia.AI.Persistence;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.TaskMining.Persistence;
@@ -36,11 +33,7 @@ public class ServerStartTests
                 Assert.Empty(await context.Database.GetPendingMigrationsAsync());
             }
 
-        await using (var again = await ServerFixture.StartAsync(server.Database))
-            Assert.Equal(HttpStatusCode.OK, (await again!.CreateClient().GetAsync("api/external/v1/health")).StatusCode);
-        // Hangfire's log provider and storage are process-wide: the second start set its own, now disposed (the shared
-        // server's next static BackgroundJob call failed on its LoggerFactory). Back to the shared server's.
-        GlobalConfiguration.Configuration.UseLogProvider(new AspNetCoreLogProvider(server.Services.GetRequiredService<ILoggerFactory>()))
-            .UseStorage(server.Services.GetRequiredService<JobStorage>());
+        await server.AgainAsync(async again =>
+            Assert.Equal(HttpStatusCode.OK, (await again.CreateClient().GetAsync("api/external/v1/health")).StatusCode));
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for Ardalis.Specification.EntityFrameworkCore's SpecificationEvaluator: applies a
 // specification's criteria, includes, ordering, paging, tracking options and selector to an IQueryable.
-using System.Linq.Expressions;
+using System.Reflection;
 using Microsoft.EntityFrameworkCore;
 
 namespace Ardalis.Specification.EntityFrameworkCore;
@@ -24,13 +24,26 @@ public class SpecificationEvaluator : ISpecificationEvaluator
         query = WhereEvaluator.Instance.GetQuery(query, specification);
         if (evaluateCriteriaOnly) return query;
 
-        var path = "";
+        // Each include is applied as its own lambda (a filtered or ordered include such as t => t.Stages.OrderBy(...) too),
+        // a ThenInclude after a collection or after a reference as EF Core's overload for it.
+        IQueryable included = query;
         foreach (var include in specification.IncludeExpressions)
         {
-            var member = MemberPath(include.LambdaExpression.Body);
-            path = include.Type == IncludeTypeEnum.ThenInclude ? path + "." + member : member;
-            query = query.Include(path);
+            var lambda = include.LambdaExpression;
+            if (include.Type == IncludeTypeEnum.Include)
+                included = (IQueryable)IncludeMethod.MakeGenericMethod(typeof(T), lambda.ReturnType).Invoke(null, [included, lambda])!;
+            else
+            {
+                var previous = include.PreviousPropertyType!;
+                var element = previous == typeof(string) ? null : Array.Find([previous, .. previous.GetInterfaces()],
+                    i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IEnumerable<>))?.GetGenericArguments()[0];
+                var method = element != null
+                    ? ThenIncludeAfterCollection.MakeGenericMethod(typeof(T), element, lambda.ReturnType)
+                    : ThenIncludeAfterReference.MakeGenericMethod(typeof(T), previous, lambda.ReturnType);
+                included = (IQueryable)method.Invoke(null, [included, lambda])!;
+            }
         }
+        query = (IQueryable<T>)included;
         foreach (var include in specification.IncludeStrings)
             query = query.Include(include);
 
@@ -45,16 +58,14 @@ public class SpecificationEvaluator : ISpecificationEvaluator
         return query;
     }
 
-    // x => x.A.B gives "A.B".
-    private static string MemberPath(Expression body)
-    {
-        var names = new List<string>();
-        while (body is UnaryExpression u) body = u.Operand;
-        while (body is MemberExpression m)
-        {
-            names.Insert(0, m.Member.Name);
-            body = m.Expression;
-        }
-        return string.Join(".", names);
-    }
+    private static readonly MethodInfo IncludeMethod = typeof(EntityFrameworkQueryableExtensions).GetMethods()
+        .Single(m => m.Name == nameof(EntityFrameworkQueryableExtensions.Include) && m.GetParameters()[1].ParameterType != typeof(string));
+
+    private static readonly MethodInfo ThenIncludeAfterCollection = ThenInclude(previous => previous.IsGenericType && previous.GetGenericTypeDefinition() == typeof(IEnumerable<>));
+
+    private static readonly MethodInfo ThenIncludeAfterReference = ThenInclude(previous => previous.IsGenericParameter);
+
+    // The ThenInclude overload whose previous property (the includable queryable's second type argument) is as asked.
+    private static MethodInfo ThenInclude(Func<Type, bool> previous) => typeof(EntityFrameworkQueryableExtensions).GetMethods()
+        .Single(m => m.Name == nameof(EntityFrameworkQueryableExtensions.ThenInclude) && previous(m.GetParameters()[0].ParameterType.GetGenericArguments()[1]));
 }

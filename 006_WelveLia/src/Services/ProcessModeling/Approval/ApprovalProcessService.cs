@@ -1386,7 +1386,7 @@ public class ApprovalProcessService : IApprovalProcessService, IApprovalStartSer
             ApprovalState.Approval => ApprovalTrigger.StartApproval,
             ApprovalState.Overdue => ApprovalTrigger.MarkOverdue,
             ApprovalState.Approved => ApprovalTrigger.Publish,
-            ApprovalState.Published => ApprovalTrigger.Publish,
+            ApprovalState.Published => ApprovalTrigger.CompletePublication,
             ApprovalState.ScheduledPublication => ApprovalTrigger.SchedulePublication,
             ApprovalState.Paused => ApprovalTrigger.Pause,
             _ => throw new Exception("Unsupported state transition trigger"),

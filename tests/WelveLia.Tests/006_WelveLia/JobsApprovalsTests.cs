@@ -32,6 +32,17 @@ public class JobsApprovalsTests
         return body.Length == 0 ? default : JsonDocument.Parse(body).RootElement;
     }
 
+    // Reads until the server's background work shows the result.
+    static async Task<JsonElement> Until(Func<Task<JsonElement>> read, Func<JsonElement, bool> done)
+    {
+        for (var i = 0; ; i++)
+        {
+            var result = await read();
+            if (done(result) || i == 50) return result;
+            await Task.Delay(200);
+        }
+    }
+
     // A BPMN map with the given task nodes on its first draft; its id and that draft's id.
     static async Task<(Guid map, Guid draft)> MapWith(HttpClient client, string title, params string[] tasks)
     {
@@ -87,5 +98,38 @@ public class JobsApprovalsTests
         Assert.Empty(overview.GetProperty("drafts").EnumerateArray());
         var published = Assert.Single(overview.GetProperty("publishedVersions").EnumerateArray());
         Assert.Equal((draft, 1, true), (published.GetProperty("sourceBranchId").GetGuid(), published.GetProperty("versionNumber").GetInt32(), published.GetProperty("isApproved").GetBoolean()));
+    }
+
+    // D5: an external link to a map is created and listed; its ticket alone (no sign-in) reads the map's canvas until the link
+    // is switched off; a deleted link is no longer listed.
+    [Fact]
+    public async Task D5_Public_link_created_listed_and_read_without_signing_in()
+    {
+        if (await admin.Value is not var (server, client, _)) return;
+        var (map, _) = await MapWith(client, "D5 delivery", "Pack parcel", "Ship parcel");
+        var name = "D5 link " + Guid.NewGuid().ToString("N")[..6];
+        var id = (await Json(client.PostAsJsonAsync("api/v0/external-links/create", new { name, processId = map, isAuthNeeded = false, isDateLimited = false }))).GetGuid();
+
+        // the map's title comes from the tree that the server's projection worker writes
+        var listed = await Until(() => Json(client.PostAsJsonAsync("api/v0/external-links/list", new { searchText = name, pager = new { currentPage = 1, countOnPage = 10 } })),
+            l => l.GetProperty("externalLinks")[0].GetProperty("processName").ValueKind == JsonValueKind.String);
+        var link = Assert.Single(listed.GetProperty("externalLinks").EnumerateArray());
+        Assert.Equal((id, map, "D5 delivery"), (link.GetProperty("id").GetGuid(), link.GetProperty("processId").GetGuid(), link.GetProperty("processName").GetString()));
+
+        using var visitor = new HttpClient { BaseAddress = server.CreateClient().BaseAddress };
+        visitor.DefaultRequestHeaders.Authorization = new("Bearer", link.GetProperty("ticket").GetString());
+        var data = await Until(() => Json(visitor.GetAsync($"api/v0/external-links/link-data/{id}")), d => d.GetProperty("mapModel").GetProperty("nodes").GetArrayLength() == 2);
+        Assert.Equal(map, data.GetProperty("parentMapId").GetGuid());
+        var canvas = data.GetProperty("mapModel").GetProperty("nodes").ToString();
+        Assert.Contains("Pack parcel", canvas);
+        Assert.Contains("Ship parcel", canvas);
+
+        // switched off, the link no longer opens; deleted, it is no longer listed
+        await Json(client.PostAsJsonAsync("api/v0/external-links/change-enabled", new { linkId = id }));
+        var refused = await visitor.GetAsync($"api/v0/external-links/link-data/{id}");
+        Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+        Assert.Contains("no longer accessible", await refused.Content.ReadAsStringAsync());
+        await Json(client.DeleteAsync($"api/v0/external-links/delete/{id}"));
+        Assert.Equal(0, (await Json(client.PostAsJsonAsync("api/v0/external-links/list", new { searchText = name, pager = new { currentPage = 1, countOnPage = 10 } }))).GetProperty("totalCount").GetInt32());
     }
 }

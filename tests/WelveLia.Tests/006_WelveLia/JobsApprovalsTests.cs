@@ -49,7 +49,7 @@ public class JobsApprovalsTests
         var created = await Json(client.PostAsJsonAsync("api/v0/maps", new { title, notation = "bpmn", level = 1 }));
         var (map, draft) = (created.GetProperty("mapId").GetGuid(), created.GetProperty("branchId").GetGuid());
         var commands = tasks.Select((t, i) => new { commandType = "addNode", actionId = Guid.NewGuid(), nodeId = Guid.NewGuid(), x = i * 200, y = 0, width = 120, height = 60, type = "task", label = t });
-        await Json(client.PostAsJsonAsync($"api/v0/maps/{map}/branches/{draft}/track", commands));
+        if (tasks.Length > 0) await Json(client.PostAsJsonAsync($"api/v0/maps/{map}/branches/{draft}/track", commands));
         return (map, draft);
     }
 
@@ -131,5 +131,104 @@ public class JobsApprovalsTests
         Assert.Contains("no longer accessible", await refused.Content.ReadAsStringAsync());
         await Json(client.DeleteAsync($"api/v0/external-links/delete/{id}"));
         Assert.Equal(0, (await Json(client.PostAsJsonAsync("api/v0/external-links/list", new { searchText = name, pager = new { currentPage = 1, countOnPage = 10 } }))).GetProperty("totalCount").GetInt32());
+    }
+
+    // The labels of a map's nodes on a branch's canvas, once the projection worker has written them.
+    static async Task<(string Type, string Label)[]> Canvas(HttpClient client, Guid map, Guid branch, int count)
+    {
+        var canvas = await Until(() => Json(client.GetAsync($"api/v0/query/maps/{map}/branches/{branch}/canvas")), c => c.GetProperty("nodes").GetArrayLength() >= count);
+        return canvas.GetProperty("nodes").EnumerateArray().Select(n => (n.GetProperty("type").GetString()!, n.GetProperty("data").GetProperty("label").GetString() ?? "")).OrderBy(n => n.Item2).ToArray();
+    }
+
+    // A file imported into a map's draft; until the projection worker has written the new map's canvas, the import finds no map.
+    static async Task<HttpResponseMessage> Import(HttpClient client, Guid map, Guid draft, string fileName, byte[] file, Dictionary<string, string>? fields = null)
+    {
+        for (var i = 0; ; i++)
+        {
+            using var form = new MultipartFormDataContent { { new ByteArrayContent(file), "file", fileName } };
+            foreach (var (key, value) in new Dictionary<string, string>(fields ?? []) { ["mapId"] = map.ToString(), ["branchId"] = draft.ToString(), ["actionId"] = Guid.NewGuid().ToString() })
+                form.Add(new StringContent(value), key);
+            var response = await client.PostAsync("api/v0/import/map-from-binary", form);
+            if (response.StatusCode != HttpStatusCode.NotFound || i == 50) return response;
+            await Task.Delay(200);
+        }
+    }
+
+    // A one-page Visio drawing: masters (id, name) and shapes (id, master, text, x, y) in inches.
+    static byte[] Vsdx((int Id, string Name)[] masters, (int Id, int Master, string Text, double X, double Y)[] shapes)
+    {
+        const string visio = "http://schemas.microsoft.com/office/visio/2012/main", rel = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
+        using var stream = new MemoryStream();
+        using (var package = System.IO.Packaging.Package.Open(stream, FileMode.Create))
+        {
+            void Part(string uri, string xml) =>
+                new StreamWriter(package.CreatePart(new Uri(uri, UriKind.Relative), "application/xml").GetStream()) { AutoFlush = true }.Write(xml);
+            Part("/visio/pages/pages.xml", $"""<Pages xmlns="{visio}" xmlns:r="{rel}"><Page Name="Page-1"><PageSheet><Cell N="PageWidth" V="11"/><Cell N="PageHeight" V="8.5"/></PageSheet><Rel r:id="rId1"/></Page></Pages>""");
+            package.GetPart(new Uri("/visio/pages/pages.xml", UriKind.Relative)).CreateRelationship(new Uri("page1.xml", UriKind.Relative), System.IO.Packaging.TargetMode.Internal, rel + "/page", "rId1");
+            Part("/visio/pages/page1.xml", $"""<PageContents xmlns="{visio}"><Shapes>{string.Concat(shapes.Select(s =>
+                $"""<Shape ID="{s.Id}" Master="{s.Master}" Type="Shape"><Cell N="PinX" V="{s.X}"/><Cell N="PinY" V="{s.Y}"/><Cell N="Width" V="1.5"/><Cell N="Height" V="0.75"/><Text>{s.Text}</Text></Shape>"""))}</Shapes><Connects/></PageContents>""");
+            Part("/visio/masters/masters.xml", $"""<Masters xmlns="{visio}">{string.Concat(masters.Select(m => $"""<Master ID="{m.Id}" NameU="{m.Name}" Name="{m.Name}"/>"""))}</Masters>""");
+        }
+        return stream.ToArray();
+    }
+
+    // F1: a .pmm, a BPMN file, a Visio drawing (with its comparison preview) and a Business Studio export are each imported
+    // into a new map, whose canvas then holds their elements; a file of another kind is refused.
+    [Fact]
+    public async Task F1_Pmm_bpmn_visio_and_business_studio_files_imported_into_maps()
+    {
+        if (await admin.Value is not var (_, client, _)) return;
+
+        var pmm = await new WelveLia.PmmTools.PSModelToPmmExport().GetExportFileByteArray(WelveLia.PmmTools.PSExportModel.Create(new WelveLia.PmmCore.Schema.Configuration(),
+        [
+            new WelveLia.PmmCore.Schema.ExportMap
+            {
+                Name = "Order", Notation = "bpmn",
+                Nodes = [new() { Id = "a", Type = "task", Text = "Take order", X = 0, Y = 0, Width = 120, Height = 60 }, new() { Id = "b", Type = "task", Text = "Pay order", X = 200, Y = 0, Width = 120, Height = 60 }],
+                Connectors = [new() { Id = Guid.NewGuid(), Type = "step", SourceNodeId = "a", TargetNodeId = "b", SourcePointIndex = 4, TargetPointIndex = 7 }],
+            },
+        ]));
+        var (map, draft) = await MapWith(client, "F1 pmm");
+        Assert.True((await Json(Import(client, map, draft, "order.pmm", pmm))).GetProperty("isSuccess").GetBoolean());
+        Assert.Equal([("task", "Pay order"), ("task", "Take order")], await Canvas(client, map, draft, 2));
+
+        var bpmn = """
+            <definitions xmlns="http://www.omg.org/spec/BPMN/20100524/MODEL" xmlns:bpmndi="http://www.omg.org/spec/BPMN/20100524/DI"
+                xmlns:dc="http://www.omg.org/spec/DD/20100524/DC" xmlns:di="http://www.omg.org/spec/DD/20100524/DI" id="d" targetNamespace="http://example.org">
+              <process id="p"><startEvent id="s" name="Order came"/><task id="t" name="Check stock"/><sequenceFlow id="f" sourceRef="s" targetRef="t"/></process>
+              <bpmndi:BPMNDiagram id="g"><bpmndi:BPMNPlane id="pl" bpmnElement="p">
+                <bpmndi:BPMNShape id="s_di" bpmnElement="s"><dc:Bounds x="100" y="100" width="36" height="36"/></bpmndi:BPMNShape>
+                <bpmndi:BPMNShape id="t_di" bpmnElement="t"><dc:Bounds x="200" y="80" width="100" height="80"/></bpmndi:BPMNShape>
+                <bpmndi:BPMNEdge id="f_di" bpmnElement="f"><di:waypoint x="136" y="118"/><di:waypoint x="200" y="118"/></bpmndi:BPMNEdge>
+              </bpmndi:BPMNPlane></bpmndi:BPMNDiagram>
+            </definitions>
+            """;
+        (map, draft) = await MapWith(client, "F1 bpmn");
+        Assert.True((await Json(Import(client, map, draft, "stock.bpmn", System.Text.Encoding.UTF8.GetBytes(bpmn)))).GetProperty("isSuccess").GetBoolean());
+        Assert.Equal(["Check stock", "Order came"], (await Canvas(client, map, draft, 2)).Select(n => n.Label));
+
+        // the preview pairs each master that the drawing uses with the element it becomes; the import takes that pairing
+        var vsdx = Vsdx([(2, "Task"), (4, "Start Event")], [(1, 4, "Parcel came", 1, 4), (2, 2, "Sort parcel", 3, 4)]);
+        using var preview = new MultipartFormDataContent { { new ByteArrayContent(vsdx), "file", "parcel.vsdx" }, { new StringContent("{}"), "settings" } };
+        var pairs = await Json(client.PostAsync("api/v0/import/visio-comparison", preview));
+        var pairing = pairs.EnumerateArray().ToDictionary(p => $"visioComparison[{p.GetProperty("source").GetProperty("id").GetInt32()}]", p => p.GetProperty("destinationTitle").GetString()!);
+        Assert.Equal(new Dictionary<string, string> { ["visioComparison[2]"] = "task", ["visioComparison[4]"] = "start_event_none" }, pairing);
+        (map, draft) = await MapWith(client, "F1 visio");
+        var visioResult = await Json(Import(client, map, draft, "parcel.vsdx", vsdx, pairing));
+        Assert.True(visioResult.GetProperty("isSuccess").GetBoolean(), visioResult.ToString());
+        Assert.Equal([("start_event_none", "Parcel came"), ("task", "Sort parcel")], await Canvas(client, map, draft, 2));
+
+        // a Business Studio export (an XML spreadsheet): one BPMN process with its Visio diagram, hex-encoded
+        var diagram = Convert.ToHexString(Vsdx([(2, "Task")], [(1, 2, "Approve invoice", 1, 4), (2, 2, "Pay invoice", 3, 4)]));
+        static string Sheet(string name, params string[][] rows) => $"""<Worksheet ss:Name="{name}"><Table>{string.Concat(rows.Select(r => $"<Row>{string.Concat(r.Select(c => $"""<Cell><Data ss:Type="String">{c}</Data></Cell>"""))}</Row>"))}</Table></Worksheet>""";
+        var bs = $"""<?xml version="1.0"?><Workbook xmlns="urn:schemas-microsoft-com:office:spreadsheet" xmlns:ss="urn:schemas-microsoft-com:office:spreadsheet">{Sheet("BizArch.ActivityObsolete", ["guid_Key", "ActivityType", "Name"], ["A1", "BPMN", "Invoices"])}{Sheet("BizArch.ActivityDiagramFileStructure", ["guid_Owner", "File"], ["A1", "0x" + diagram])}</Workbook>""";
+        (map, draft) = await MapWith(client, "F1 business studio");
+        var bsResult = await Json(Import(client, map, draft, "invoices.xml", System.Text.Encoding.UTF8.GetBytes(bs), new() { ["notation"] = "bpmn" }));
+        Assert.True(bsResult.GetProperty("isSuccess").GetBoolean(), bsResult.ToString());
+        Assert.Equal([("task", "Approve invoice"), ("task", "Pay invoice")], await Canvas(client, map, draft, 2));
+
+        var unknown = await Import(client, map, draft, "notes.txt", [1, 2, 3]);
+        Assert.Equal(HttpStatusCode.BadRequest, unknown.StatusCode);
+        Assert.Contains("File extension is not allowed", await unknown.Content.ReadAsStringAsync());
     }
 }

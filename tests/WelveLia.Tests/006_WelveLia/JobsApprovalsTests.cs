@@ -231,4 +231,40 @@ public class JobsApprovalsTests
         Assert.Equal(HttpStatusCode.BadRequest, unknown.StatusCode);
         Assert.Contains("File extension is not allowed", await unknown.Content.ReadAsStringAsync());
     }
+
+    // E2: a map is exported to .pmm (with its comment) in the background and downloaded by its token; imported into another
+    // map, the file gives the same nodes. The configuration goes out as a .pmc package with the notations; an image export of the map is recorded.
+    [Fact]
+    public async Task E2_Map_exported_to_pmm_and_read_back_configuration_exported()
+    {
+        if (await admin.Value is not var (_, client, _)) return;
+        var (map, draft) = await MapWith(client, "E2 returns", "Accept return", "Refund money");
+        await Canvas(client, map, draft, 2);
+        await Json(client.PostAsJsonAsync("api/v0/send-chat-by-process", new { processId = map, text = "Check the refund" }));
+        var job = await Json(client.PostAsJsonAsync("api/v0/export/map", new { mapId = map, branchId = draft, exportComments = true, exportOssProps = false, jobId = Guid.NewGuid(), fileName = "returns" }));
+        var token = job.GetProperty("downloadToken").GetString();
+        HttpResponseMessage download;
+        for (var i = 0; (download = await client.GetAsync($"api/v0/export/download-pmm?token={token}")).StatusCode == HttpStatusCode.NotFound && i < 50; i++) await Task.Delay(200);
+        var pmm = await download.Content.ReadAsByteArrayAsync();
+        Assert.True(download.IsSuccessStatusCode, System.Text.Encoding.UTF8.GetString(pmm));
+        Assert.Equal("returns.pmm", download.Content.Headers.ContentDisposition?.FileName);
+        var comment = Assert.Single(new WelveLia.PmmTools.PSModelFromPmmImport().GetImportModel(new MemoryStream(pmm)).Configuration.Comments);
+        Assert.Equal(("Check the refund", null), (comment.Text, comment.ParentId)); // the map's comment, top-level
+
+        var (copy, copyDraft) = await MapWith(client, "E2 returns copy");
+        Assert.True((await Json(Import(client, copy, copyDraft, "returns.pmm", pmm))).GetProperty("isSuccess").GetBoolean());
+        Assert.Equal(await Canvas(client, map, draft, 2), await Canvas(client, copy, copyDraft, 2));
+
+        var pmc = await client.PostAsJsonAsync("api/v0/export/configuration", new { exportNotation = true, exportPropertyTemplate = true });
+        Assert.True(pmc.IsSuccessStatusCode);
+        using var package = new System.IO.Compression.ZipArchive(await pmc.Content.ReadAsStreamAsync());
+        var configuration = System.Xml.Linq.XDocument.Load(package.GetEntry("pm/configuration.xml")!.Open()).Root!;
+        Assert.Contains(configuration.Elements("notation"), n => (string?)n.Attribute("name") == "BPMN" && n.Elements().Any());
+        Assert.Contains(configuration.Elements("propertyTemplate"), t => (string?)t.Attribute("name") == "system_description");
+
+        Assert.True(await Json(client.PostAsJsonAsync("api/v0/export/nodes-map", new { parentNode = new { id = map }, file_options = new { file_type = "png", file_suggested_title = "E2 returns" } })) is { ValueKind: JsonValueKind.True });
+        var security = await Json(client.GetAsync("api/v0/audits/get-security-records?SortColumn=timestamp&SortDirection=descend&Pager.CurrentPage=1&Pager.CountOnPage=50"));
+        Assert.Contains(security.GetProperty("data").EnumerateArray(), r => r.GetProperty("resourceId").GetString() == map.ToString() && r.GetProperty("message").GetString() == "png"
+            && r.GetProperty("additionalPayload").GetProperty("mapTitle").GetString() == "E2 returns");
+    }
 }

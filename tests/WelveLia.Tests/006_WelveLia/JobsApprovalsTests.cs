@@ -1,7 +1,10 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
 using QLicenseCore;
+using WelveLia.Domain.Core.Licensing.Entity;
+using WelveLia.Infrastructure.Persistence.Context;
 using Xunit;
 
 namespace WelveLia.Tests.Server;
@@ -22,6 +25,29 @@ public class JobsApprovalsTests
             ["agreement"] = new { settings = new Dictionary<string, object> { ["Enabled"] = new { value = "true" } } }
         }));
         return (server, client, id);
+    });
+
+    // A second user (the built-in Basic role, licensed for editing), created through the users API and signed in once.
+    static readonly Lazy<Task<(HttpClient client, string id, string name)>> second = new(async () =>
+    {
+        var (server, client, _) = (await admin.Value)!.Value;
+        var name = "appr" + Guid.NewGuid().ToString("N")[..6];
+        var basic = (await Json(client.GetAsync("api/v0/user-roles/user-roles"))).EnumerateArray().Single(r => r.GetProperty("code").GetString() == "Basic");
+        var id = (await Json(client.PostAsJsonAsync("api/v0/users", new
+        {
+            userName = name, displayName = name, email = $"{name}@example.org", password = "Passw0rd!x", password_confirm = "Passw0rd!x", role = basic.GetProperty("id").GetString(), groups = Array.Empty<int>(),
+        }))).GetProperty("id").GetString()!;
+        using (var scope = server.Services.CreateScope())
+        {
+            // licence rows, as an allocation past the licence check would leave them
+            var db = scope.ServiceProvider.GetRequiredService<PSDatabaseContext>();
+            foreach (var type in new[] { PMLicenseTypes.LicensedForEdit, PMLicenseTypes.Professional })
+                db.Add(new UserLicense { Name = type.ToString(), LicenseType = type, LicenseStatus = LicenseStatus.Valid, LicenseUID = Guid.NewGuid().ToString(), EndDate = DateTime.UtcNow.AddDays(1), UserLicenseRelationships = [new() { UserId = id }] });
+            await db.SaveChangesAsync();
+        }
+        var user = server.CreateClient();
+        user.DefaultRequestHeaders.Authorization = new("Bearer", (await Json(user.PostAsJsonAsync("api/v0/auth/token", new { userName = name, password = "Passw0rd!x" }))).GetProperty("accessToken").GetString());
+        return (user, id, name);
     });
 
     static async Task<JsonElement> Json(Task<HttpResponseMessage> request)
@@ -266,5 +292,74 @@ public class JobsApprovalsTests
         var security = await Json(client.GetAsync("api/v0/audits/get-security-records?SortColumn=timestamp&SortDirection=descend&Pager.CurrentPage=1&Pager.CountOnPage=50"));
         Assert.Contains(security.GetProperty("data").EnumerateArray(), r => r.GetProperty("resourceId").GetString() == map.ToString() && r.GetProperty("message").GetString() == "png"
             && r.GetProperty("additionalPayload").GetProperty("mapTitle").GetString() == "E2 returns");
+    }
+
+    // Access rules (and the shares they take in) switched on or off, as an admin switches them in the settings.
+    static Task<JsonElement> SecurityRules(HttpClient client, bool enabled) => Json(client.PostAsJsonAsync("api/v0/settings/save", new Dictionary<string, object>
+    {
+        ["securityrules"] = new { settings = new Dictionary<string, object> { ["Enabled"] = new { value = enabled ? "true" : "false" } } }
+    }));
+
+    static async Task<bool> CanAccess(HttpClient user, Guid map, string role) =>
+        (await Json(user.PostAsJsonAsync("api/v0/access-rules/resources/check-access", new { type = "Map", id = map.ToString(), minRole = role }))).GetBoolean();
+
+    // D3: with access rules on, the second user, who reads two maps shared with it, asks to edit both; the owner approves one
+    // request and rejects the other, and the user's access follows.
+    [Fact]
+    public async Task D3_Access_requests_approved_and_rejected()
+    {
+        if (await admin.Value is not var (_, client, _)) return;
+        var (user, userId, _) = await second.Value;
+        var (granted, _) = await MapWith(client, "D3 granted", "Read me");
+        var (refused, _) = await MapWith(client, "D3 refused", "Not for you");
+        await SecurityRules(client, true);
+        try
+        {
+            var requests = new Dictionary<Guid, Guid>();
+            foreach (var map in new[] { granted, refused })
+            {
+                await Json(client.PostAsJsonAsync($"api/v0/share/map/{map}", new { role = "Reader", userIds = new[] { userId } }));
+                requests[map] = (await Json(user.PostAsJsonAsync($"api/v0/access-request/map/{map}", new { comment = "I work on it" }))).GetGuid();
+            }
+            Assert.False(await CanAccess(user, granted, "Editor"));
+            var listed = Assert.Single((await Json(client.GetAsync($"api/v0/access-request/map/{granted}"))).EnumerateArray());
+            Assert.Equal((requests[granted], userId, "I work on it"), (listed.GetProperty("accessRequestId").GetGuid(), listed.GetProperty("userId").GetString(), listed.GetProperty("comment").GetString()));
+
+            await Json(client.PostAsync($"api/v0/access-request/map/{granted}/request/{requests[granted]}/approve", null));
+            await Json(client.PostAsync($"api/v0/access-request/map/{refused}/request/{requests[refused]}/reject", null));
+            Assert.Empty((await Json(client.GetAsync($"api/v0/access-request/map/{granted}"))).EnumerateArray());
+            Assert.Empty((await Json(client.GetAsync($"api/v0/access-request/map/{refused}"))).EnumerateArray());
+            Assert.Equal((true, false, true), (await CanAccess(user, granted, "Editor"), await CanAccess(user, refused, "Editor"), await CanAccess(user, refused, "Reader")));
+        }
+        finally { await SecurityRules(client, false); }
+    }
+
+    // D4: with access rules on, a map is shared with the second user (found in the share user catalog) for editing, the role
+    // is lowered to reading, and the share is revoked; the user's access follows each step.
+    [Fact]
+    public async Task D4_Map_shared_changed_and_revoked()
+    {
+        if (await admin.Value is not var (_, client, _)) return;
+        var (user, userId, name) = await second.Value;
+        var (map, _) = await MapWith(client, "D4 shared", "Share me");
+        var catalog = await Json(client.GetAsync("api/v0/share/user-catalog"));
+        Assert.Contains(catalog.EnumerateArray(), u => u.GetProperty("id").GetString() == userId && u.GetProperty("email").GetString() == $"{name}@example.org");
+        await SecurityRules(client, true);
+        try
+        {
+            Assert.False(await CanAccess(user, map, "Reader"));
+            await Json(client.PostAsJsonAsync($"api/v0/share/map/{map}", new { role = "Editor", userIds = new[] { userId } }));
+            var share = Assert.Single((await Json(client.GetAsync($"api/v0/share/map/{map}"))).EnumerateArray());
+            Assert.Equal((userId, "Editor"), (share.GetProperty("userId").GetString(), share.GetProperty("role").GetString()));
+            Assert.True(await CanAccess(user, map, "Editor"));
+
+            var id = share.GetProperty("id").GetGuid();
+            await Json(client.PutAsJsonAsync($"api/v0/share/{id}", new { role = "Reader" }));
+            Assert.Equal((false, true), (await CanAccess(user, map, "Editor"), await CanAccess(user, map, "Reader")));
+            await Json(client.DeleteAsync($"api/v0/share/{id}"));
+            Assert.Empty((await Json(client.GetAsync($"api/v0/share/map/{map}"))).EnumerateArray());
+            Assert.False(await CanAccess(user, map, "Reader"));
+        }
+        finally { await SecurityRules(client, false); }
     }
 }

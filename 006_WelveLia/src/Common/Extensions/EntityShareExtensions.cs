@@ -6,13 +6,14 @@ public static class EntityShareExtensions
 {
     public static bool IsSupportSharing(this AccessRuleResourceType resourceType)
     {
-        // Wider than the set licensed for paid tiers: it adds Action, ActionV2 and Interface.
+        // The types that have shares (ShareAccessEvaluationService's queries): maps, catalogs and property templates, and
+        // also task-recorder projects, task-record series and business processes.
         return resourceType is 
-             AccessRuleResourceType.Script or 
+             AccessRuleResourceType.PropertyTemplate or 
             AccessRuleResourceType.DataSet or 
-            AccessRuleResourceType.DiagramV1 or 
-            AccessRuleResourceType.Action or 
-            AccessRuleResourceType.ActionV2 or 
-            AccessRuleResourceType.Interface;
+            AccessRuleResourceType.Map or 
+            AccessRuleResourceType.TaskRecorderProject or 
+            AccessRuleResourceType.TaskRecordSeries or 
+            AccessRuleResourceType.BusinessProcess;
     }
 }

@@ -362,4 +362,12 @@ public class JobsApprovalsTests
         }
         finally { await SecurityRules(client, false); }
     }
+
+    // E1: the server finds Debian's chromium (installed by .ci/run), which its map screenshots and PDFs are taken with.
+    [Fact]
+    public async Task E1_Chromium_found()
+    {
+        if (await admin.Value is not var (_, client, _)) return;
+        Assert.True((await Json(client.GetAsync("api/v0/export/check-chromium-exists"))).GetBoolean());
+    }
 }

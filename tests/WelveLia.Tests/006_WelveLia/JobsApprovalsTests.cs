@@ -370,4 +370,48 @@ public class JobsApprovalsTests
         if (await admin.Value is not var (_, client, _)) return;
         Assert.True((await Json(client.GetAsync("api/v0/export/check-chromium-exists"))).GetBoolean());
     }
+
+    // E3: a regulation template (a TipTap document: the map's title, then each task's name) with an uploaded style file gives
+    // a .docx of a map that holds the map's process names and the style file's styles.
+    [Fact]
+    public async Task E3_Regulation_exported_to_docx_with_style_file()
+    {
+        if (await admin.Value is not var (_, client, _)) return;
+        var (map, draft) = await MapWith(client, "E3 purchasing", "Request quote", "Sign contract");
+        await Canvas(client, map, draft, 2);
+
+        using var style = new MemoryStream();
+        using (var word = DocumentFormat.OpenXml.Packaging.WordprocessingDocument.Create(style, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
+        {
+            var main = word.AddMainDocumentPart();
+            main.Document = new(new DocumentFormat.OpenXml.Wordprocessing.Body(new DocumentFormat.OpenXml.Wordprocessing.Paragraph()));
+            main.AddNewPart<DocumentFormat.OpenXml.Packaging.StyleDefinitionsPart>().Styles = new(new DocumentFormat.OpenXml.Wordprocessing.Style(
+                new DocumentFormat.OpenXml.Wordprocessing.StyleName { Val = "Regulation body" }) { Type = DocumentFormat.OpenXml.Wordprocessing.StyleValues.Paragraph, StyleId = "RegulationBody" });
+        }
+        using var upload = new MultipartFormDataContent { { new ByteArrayContent(style.ToArray()), "file", "house-style.docx" } };
+        var styleFile = (await Json(client.PostAsync("api/v0/regulation-templates/style-files", upload))).GetGuid();
+
+        static object Placeholder(string field) => new { type = "propertyPlaceholder", attrs = new { field } };
+        var content = JsonSerializer.Serialize(new
+        {
+            type = "doc",
+            content = new object[]
+            {
+                new { type = "heading", attrs = new { level = 1 }, content = new[] { Placeholder("map.title") } },
+                new { type = "iterationGroup", attrs = new { iterableElements = JsonSerializer.Serialize(new[] { new { id = 1, name = "task" } }) },
+                    content = new[] { new { type = "paragraph", content = new[] { Placeholder("element.label") } } } },
+            },
+        });
+        var templateId = (await Json(client.PostAsJsonAsync("api/v0/regulation-templates", new { name = "E3 regulation " + Guid.NewGuid().ToString("N")[..6], content, styleFileId = styleFile }))).GetGuid();
+
+        var docx = await client.PostAsJsonAsync($"api/v0/regulation-templates/{templateId}/export", new { mapId = map, branchId = draft });
+        var bytes = await docx.Content.ReadAsByteArrayAsync();
+        Assert.True(docx.IsSuccessStatusCode, System.Text.Encoding.UTF8.GetString(bytes));
+        using var document = DocumentFormat.OpenXml.Packaging.WordprocessingDocument.Open(new MemoryStream(bytes), false);
+        var text = document.MainDocumentPart!.Document.Body!.InnerText;
+        Assert.StartsWith("E3 purchasing", text);
+        Assert.Contains("Request quote", text);
+        Assert.Contains("Sign contract", text);
+        Assert.Contains(document.MainDocumentPart.StyleDefinitionsPart!.Styles!.Elements<DocumentFormat.OpenXml.Wordprocessing.Style>(), st => st.StyleId == "RegulationBody");
+    }
 }

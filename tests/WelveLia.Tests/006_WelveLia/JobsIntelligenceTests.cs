@@ -1,0 +1,239 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text;
+using System.Text.Json;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using QLicenseCore;
+using WelveLia.Domain.Core.Licensing.Entity;
+using WelveLia.Infrastructure.Persistence.Context;
+using Xunit;
+
+namespace WelveLia.Tests.Server;
+
+/// <summary>Process-intelligence jobs (J1–J14) through the started server, on an event log that the tests write.</summary>
+[Collection("Server")]
+public class JobsIntelligenceTests
+{
+    /// <summary>Six orders over five activities: four run straight through, two loop Check → Fix → Check.</summary>
+    static string Log()
+    {
+        var csv = new StringBuilder("case,activity,timestamp,resource\n");
+        var t0 = new DateTime(2026, 3, 2, 9, 0, 0);
+        for (var c = 1; c <= 6; c++)
+        {
+            string[] steps = c <= 4 ? ["Register", "Check", "Approve", "Ship"] : ["Register", "Check", "Fix", "Check", "Approve", "Ship"];
+            for (var i = 0; i < steps.Length; i++)
+                csv.Append($"O{c},{steps[i]},{t0.AddDays(c).AddHours(i * (c + 1)):yyyy-MM-dd HH:mm:ss},{(i % 2 == 0 ? "anna" : "boris")}\n");
+        }
+        return csv.ToString();
+    }
+
+    const string Mapping = """{"caseIdColumn":"case","activityColumn":"activity","timestampColumn":"timestamp","resourceColumn":"resource"}""";
+
+    static readonly Lazy<Task<string>> llm = new(async () =>
+    {
+        var app = LlmEndpoint.Create(["--Kestrel:Endpoints:Http:Url", "http://127.0.0.1:0"]);
+        await app.StartAsync();
+        return app.Urls.First() + "/v1";
+    });
+
+    static readonly Lazy<Task<(ServerFixture server, HttpClient client)?>> pm = new(SetUpAsync);
+
+    static async Task<(ServerFixture server, HttpClient client)?> SetUpAsync()
+    {
+        if (await ServerFixture.Shared is not { } server) return null;
+        var url = await llm.Value;
+        if (Environment.GetEnvironmentVariable("Features__ProcessMiningModule") is null)
+        {
+            Environment.SetEnvironmentVariable("Features__ProcessMiningModule", "true");
+            ((IConfigurationRoot)server.Services.GetRequiredService<IConfiguration>()).Reload();
+        }
+        // behind the licence check: process-mining licence rows for the processes these tests make, as uploaded licences leave them
+        using (var scope = server.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<PSDatabaseContext>();
+            for (var i = 0; i < 40; i++)
+                db.ProcessMiningLicenses.Add(new ProcessMiningLicense { LicenseUID = Guid.NewGuid().ToString(), LicenseStatus = LicenseStatus.Active, StartDate = DateTime.UtcNow.AddDays(-1), EndDate = DateTime.UtcNow.AddDays(1) });
+            await db.SaveChangesAsync();
+        }
+        await Task.Delay(1000); // after another class's sign-in, a second apart
+        var client = await server.AdminClientAsync(PMLicenseTypes.Professional, PMLicenseTypes.LicensedForEdit);
+        object Group() => new { settings = new Dictionary<string, object>
+        {
+            ["Provider"] = new { value = "openai" }, ["Endpoint"] = new { value = url }, ["ModelID"] = new { value = "stand-in" },
+            ["ApiKey"] = new { type = "password", value = "stand-in-key" }
+        } };
+        var saved = await client.PostAsJsonAsync("api/v0/settings/save", new Dictionary<string, object>
+        {
+            ["chatAi"] = new { settings = new Dictionary<string, object> { ["Enabled"] = new { value = "true" }, ["Completion"] = Group(), ["Embedding"] = Group() } },
+            ["processmining"] = new { settings = new Dictionary<string, object> { ["Enabled"] = new { value = "true" } } }
+        });
+        Assert.True(saved.IsSuccessStatusCode, await saved.Content.ReadAsStringAsync());
+        return (server, client);
+    }
+
+    static async Task<JsonElement> Json(HttpResponseMessage response)
+    {
+        var body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode} {response.RequestMessage?.RequestUri} {body}");
+        return body.Length == 0 ? default : JsonDocument.Parse(body).RootElement;
+    }
+
+    static MultipartFormDataContent Form(string csv, params (string name, string value)[] fields)
+    {
+        var form = new MultipartFormDataContent();
+        foreach (var (name, value) in fields) form.Add(new StringContent(value), name);
+        form.Add(new ByteArrayContent(Encoding.UTF8.GetBytes(csv)) { Headers = { ContentType = new("text/csv") } }, "file", "orders.csv");
+        return form;
+    }
+
+    /// <summary>A business process made with the log (with-log): the process and its ingestion job.</summary>
+    static async Task<(Guid process, Guid job)> ProcessWithLogAsync(HttpClient client, string name, string csv)
+    {
+        var created = await Json(await client.PostAsync("api/v1/business-processes/with-log", Form(csv,
+            ("name", name), ("defaultWindowDays", "365"), ("mapVersionPolicy", "WindowEnd"), ("mappingJson", Mapping))));
+        Assert.Equal("orders.csv", created.GetProperty("job").GetProperty("fileName").GetString());
+        return (created.GetProperty("businessProcess").GetProperty("id").GetGuid(), created.GetProperty("job").GetProperty("id").GetGuid());
+    }
+
+    [Fact]
+    public async Task J1_Processes_made_with_a_log_and_empty_are_listed()
+    {
+        if (await pm.Value is not var (_, client)) return;
+        var (withLog, _) = await ProcessWithLogAsync(client, "Заказы J1", Log());
+        var empty = await EmptyProcessAsync(client, "Пустой J1");
+        var listed = (await Json(await client.GetAsync("api/v1/business-processes"))).EnumerateArray().ToDictionary(p => p.GetProperty("id").GetGuid(), p => p.GetProperty("name").GetString());
+        Assert.Equal("Заказы J1", listed[withLog]);
+        Assert.Equal("Пустой J1", listed[empty]);
+        Assert.Equal("Пустой J1", (await Json(await client.GetAsync($"api/v1/business-processes/{empty}"))).GetProperty("name").GetString());
+    }
+
+    [Fact]
+    public async Task J1_An_unknown_demo_log_is_refused()
+    {
+        if (await pm.Value is not var (_, client)) return;
+        var response = await client.PostAsJsonAsync("api/v1/business-processes/from-demo", new { demoKey = "no-such-demo" });
+        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+        Assert.Contains("no-such-demo", await response.Content.ReadAsStringAsync());
+    }
+
+    static async Task<Guid> EmptyProcessAsync(HttpClient client, string name) =>
+        (await Json(await client.PostAsJsonAsync("api/v1/business-processes", new { name, defaultWindowDays = 30, mapVersionPolicy = "WindowEnd" }))).GetProperty("id").GetGuid();
+
+    static object Rule(string trigger = "OnRun") => new
+    {
+        name = "Рост длительности", trigger, baselineMode = "Rolling", notify = "None", severity = "Warning", cooldownHours = 24,
+        conditionsJson = """[{"field":"removedActivities","operator":">","value":0}]"""
+    };
+
+    [Fact]
+    public async Task J14_A_monitoring_rule_is_created_paused_resumed_and_its_alerts_listed()
+    {
+        if (await pm.Value is not var (_, client)) return;
+        var process = await EmptyProcessAsync(client, "Мониторинг J14");
+        var rule = (await Json(await client.PostAsJsonAsync($"api/v0/monitoring/rules?businessProcessId={process}", Rule()))).GetProperty("id").GetGuid();
+        string Status(JsonElement rules) => rules.EnumerateArray().Single(r => r.GetProperty("id").GetGuid() == rule).GetProperty("status").GetString()!;
+        await Json(await client.PostAsync($"api/v0/monitoring/rules/{rule}/pause", null));
+        Assert.Equal("Paused", Status(await Json(await client.GetAsync($"api/v0/monitoring/rules?businessProcessId={process}"))));
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync($"api/v0/monitoring/rules/{rule}/pause", null)).StatusCode);
+        await Json(await client.PostAsync($"api/v0/monitoring/rules/{rule}/resume", null));
+        Assert.Equal("Active", Status(await Json(await client.GetAsync($"api/v0/monitoring/rules?businessProcessId={process}"))));
+        Assert.Equal(0, (await Json(await client.GetAsync($"api/v0/monitoring/alerts?ruleId={rule}"))).GetArrayLength());
+    }
+
+    [Fact]
+    public async Task J14_A_scheduled_rule_without_an_interval_is_refused()
+    {
+        if (await pm.Value is not var (_, client)) return;
+        var process = await EmptyProcessAsync(client, "Мониторинг J14 ошибка");
+        var response = await client.PostAsJsonAsync($"api/v0/monitoring/rules?businessProcessId={process}", Rule("Scheduled"));
+        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+        Assert.Contains("scheduleInterval", await response.Content.ReadAsStringAsync());
+        Assert.Equal(0, (await Json(await client.GetAsync($"api/v0/monitoring/rules?businessProcessId={process}"))).GetArrayLength());
+    }
+
+    [Fact]
+    public async Task J12_Kpi_targets_observability_and_reference_period_are_set_and_read()
+    {
+        if (await pm.Value is not var (_, client)) return;
+        var process = await EmptyProcessAsync(client, "Показатели J12");
+        await Json(await client.PutAsJsonAsync($"api/v1/business-processes/{process}/kpi-targets", new { targets = new[] { new { kind = "case-duration", name = "Срок заказа", targetValue = 48.0 } } }));
+        var target = (await Json(await client.GetAsync($"api/v1/business-processes/{process}/kpi-targets")))[0];
+        Assert.Equal(("Срок заказа", 48.0), (target.GetProperty("name").GetString(), target.GetProperty("targetValue").GetDouble()));
+
+        var observed = await Json(await client.PutAsJsonAsync($"api/v1/business-processes/{process}/observability", new { mode = "Continuous", reason = "пилот" }));
+        Assert.Equal("Continuous", observed.GetProperty("observability").GetString());
+        var period = await Json(await client.PutAsJsonAsync($"api/v1/business-processes/{process}/reference-period", new { name = "Март", fromUtc = new DateTime(2026, 3, 1, 0, 0, 0, DateTimeKind.Utc), toUtc = new DateTime(2026, 4, 1, 0, 0, 0, DateTimeKind.Utc) }));
+        Assert.Equal("Март", period.GetProperty("referencePeriodName").GetString());
+        var read = await Json(await client.GetAsync($"api/v1/business-processes/{process}"));
+        Assert.Equal(("Continuous", "Март"), (read.GetProperty("observability").GetString(), read.GetProperty("referencePeriodName").GetString()));
+
+        var overview = await Json(await client.GetAsync($"api/v1/business-processes/{process}/overview"));
+        Assert.Equal(("Показатели J12", "Continuous"), (overview.GetProperty("name").GetString(), overview.GetProperty("observability").GetString()));
+        Assert.Contains("«Показатели J12»", (await Json(await client.GetAsync($"api/v1/business-processes/{process}/narrative"))).GetProperty("narrative").GetString());
+        Assert.Equal(30, (await Json(await client.GetAsync($"api/v1/business-processes/{process}/analysis-scope"))).GetProperty("windowDays").GetInt32());
+    }
+
+    [Fact]
+    public async Task J12_A_kpi_target_of_an_unknown_kind_is_refused_and_keeps_the_set()
+    {
+        if (await pm.Value is not var (_, client)) return;
+        var process = await EmptyProcessAsync(client, "Показатели J12 ошибка");
+        var response = await client.PutAsJsonAsync($"api/v1/business-processes/{process}/kpi-targets", new { targets = new[] { new { kind = "speed", name = "?", targetValue = 1.0 } } });
+        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+        Assert.Contains("speed", await response.Content.ReadAsStringAsync());
+        Assert.Equal(0, (await Json(await client.GetAsync($"api/v1/business-processes/{process}/kpi-targets"))).GetArrayLength());
+    }
+
+    [Fact]
+    public async Task J2_A_log_is_previewed_its_columns_mapped_through_the_model_and_uploaded()
+    {
+        if (await pm.Value is not var (_, client)) return;
+        var process = await EmptyProcessAsync(client, "Загрузка J2");
+        var preview = await Json(await client.PostAsync("api/v0/ingestion/preview", Form(Log())));
+        var columns = preview.GetProperty("columns").EnumerateArray().Select(c => c.GetString()!).ToList();
+        Assert.Equal(["case", "activity", "timestamp", "resource"], columns);
+        Assert.Equal("O1", preview.GetProperty("previewRows")[0].GetProperty("case").GetString());
+        Assert.Equal("timestamp", preview.GetProperty("suggestedMapping").GetProperty("timestampColumn").GetString());
+
+        // the stand-in answers with the text it is given: the one column that holds a mapping is the model's answer
+        var advice = await Json(await client.PostAsJsonAsync("api/v0/ingestion/suggest-mapping", new { columns = columns.Append(Mapping).ToList() }));
+        Assert.Equal(("case", "activity", "timestamp", "resource"), (advice.GetProperty("caseIdColumn").GetString(), advice.GetProperty("activityColumn").GetString(),
+            advice.GetProperty("timestampColumn").GetString(), advice.GetProperty("resourceColumn").GetString()));
+
+        var job = await Json(await client.PostAsync("api/v0/ingestion/upload", Form(Log(),
+            ("businessProcessId", process.ToString()), ("sourceSystemTag", "erp"), ("processName", "Заказы"), ("mappingJson", Mapping), ("mode", "append"))));
+        var read = await Json(await client.GetAsync($"api/v0/ingestion/jobs/{job.GetProperty("id").GetGuid()}"));
+        Assert.Equal((process, "orders.csv"), (read.GetProperty("businessProcessId").GetGuid(), read.GetProperty("fileName").GetString()));
+    }
+
+    [Fact]
+    public async Task J2_A_log_without_a_timestamp_column_is_previewed_with_the_missing_role()
+    {
+        if (await pm.Value is not var (_, client)) return;
+        var csv = string.Join("\n", Log().Split('\n').Select(l => string.Join(',', l.Split(',').Where((_, i) => i != 2))));
+        var preview = await Json(await client.PostAsync("api/v0/ingestion/preview", Form(csv)));
+        Assert.Equal(JsonValueKind.Null, preview.GetProperty("suggestedMapping").ValueKind);
+        Assert.StartsWith("Не удалось определить обязательные колонки: timestamp.", preview.GetProperty("mappingError").GetString());
+    }
+
+    [Fact]
+    public async Task J3_Event_types_and_object_types_are_added_and_read()
+    {
+        if (await pm.Value is not var (_, client)) return;
+        var process = await EmptyProcessAsync(client, "Модель J3");
+        await Json(await client.PostAsJsonAsync($"api/v1/business-processes/{process}/event-types", new { eventType = "Register", isCaseInitiator = true, attributeFiltersJson = "[]" }));
+        await Json(await client.PostAsJsonAsync($"api/v1/business-processes/{process}/event-types", new { eventType = "Check", isCaseInitiator = false, attributeFiltersJson = "[]" }));
+        var types = (await Json(await client.GetAsync($"api/v1/business-processes/{process}/event-types"))).EnumerateArray()
+            .ToDictionary(t => t.GetProperty("eventType").GetString()!, t => t.GetProperty("isCaseInitiator").GetBoolean());
+        Assert.Equal(new Dictionary<string, bool> { ["Register"] = true, ["Check"] = false }, types);
+
+        await Json(await client.PostAsJsonAsync($"api/v1/business-processes/{process}/object-types", new { typeName = "Order", sourceSystem = "erp", idAttribute = "case", isCaseIdentifier = true, isInScope = true, attributeFiltersJson = "[]" }));
+        var order = (await Json(await client.GetAsync($"api/v1/business-processes/{process}/object-types")))[0];
+        Assert.Equal(("Order", "erp", true), (order.GetProperty("typeName").GetString(), order.GetProperty("sourceSystem").GetString(), order.GetProperty("isCaseIdentifier").GetBoolean()));
+        var second = await client.PostAsJsonAsync($"api/v1/business-processes/{process}/object-types", new { typeName = "Invoice", sourceSystem = "erp", idAttribute = "invoice", isCaseIdentifier = true, isInScope = true, attributeFiltersJson = "[]" });
+        Assert.Equal(HttpStatusCode.BadRequest, second.StatusCode);
+        Assert.Contains("IsCaseIdentifier", await second.Content.ReadAsStringAsync());
+    }
+}

@@ -414,4 +414,52 @@ public class JobsApprovalsTests
         Assert.Contains("Sign contract", text);
         Assert.Contains(document.MainDocumentPart.StyleDefinitionsPart!.Styles!.Elements<DocumentFormat.OpenXml.Wordprocessing.Style>(), st => st.StyleId == "RegulationBody");
     }
+
+    // E4: a business process is created with an event log (the process-mining module switched on, a process-mining licence
+    // row); its BI export is generated from the log, read (ready, one row an event) and deleted.
+    [Fact]
+    public async Task E4_Bi_export_of_a_mined_process_created_read_deleted()
+    {
+        if (await admin.Value is not var (server, client, _)) return;
+        if (Environment.GetEnvironmentVariable("Features__ProcessMiningModule") is null)
+        {
+            Environment.SetEnvironmentVariable("Features__ProcessMiningModule", "true");
+            ((Microsoft.Extensions.Configuration.IConfigurationRoot)server.Services.GetRequiredService<Microsoft.Extensions.Configuration.IConfiguration>()).Reload();
+        }
+        await Json(client.PostAsJsonAsync("api/v0/settings/save", new Dictionary<string, object>
+        {
+            ["processmining"] = new { settings = new Dictionary<string, object> { ["Enabled"] = new { value = "true" } } }
+        }));
+        using (var scope = server.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<PSDatabaseContext>();
+            db.ProcessMiningLicenses.Add(new ProcessMiningLicense { LicenseUID = Guid.NewGuid().ToString(), LicenseStatus = LicenseStatus.Active, StartDate = DateTime.UtcNow.AddDays(-1), EndDate = DateTime.UtcNow.AddDays(1) });
+            await db.SaveChangesAsync();
+        }
+        var log = "case,activity,time\nc1,Order,2026-03-02T09:00:00Z\nc1,Approve,2026-03-02T11:00:00Z\nc1,Pay,2026-03-02T14:00:00Z\nc2,Order,2026-03-02T10:00:00Z\nc2,Pay,2026-03-02T12:00:00Z\n";
+        using var form = new MultipartFormDataContent
+        {
+            { new ByteArrayContent(System.Text.Encoding.UTF8.GetBytes(log)), "file", "orders.csv" }, { new StringContent("E4 orders"), "name" }, { new StringContent("30"), "defaultWindowDays" }, { new StringContent("WindowEnd"), "mapVersionPolicy" },
+            { new StringContent("""{"caseIdColumn":"case","activityColumn":"activity","timestampColumn":"time"}"""), "mappingJson" },
+        };
+        var created = await Json(client.PostAsync("api/v1/business-processes/with-log", form));
+        var process = created.GetProperty("businessProcess").GetProperty("id").GetGuid();
+        var export = $"api/v1/business-processes/{process}/bi-export";
+
+        // the export is refused with no sources until the log's ingestion has completed
+        HttpResponseMessage requested;
+        for (var i = 0; (requested = await client.PostAsync(export, null)).StatusCode == HttpStatusCode.Conflict && i < 100; i++) await Task.Delay(200);
+        Assert.Equal(HttpStatusCode.Accepted, requested.StatusCode);
+        var ready = await Until(() => Json(client.GetAsync(export)), v => v.GetProperty("state").GetString() is "ready" or "failed");
+        Assert.Equal(("ready", 5), (ready.GetProperty("state").GetString(), ready.GetProperty("rowsCount").GetInt32()));
+        // the query that the export offers reads the published rows from the server's database
+        await using var bi = new Npgsql.NpgsqlConnection(new Npgsql.NpgsqlConnectionStringBuilder(Environment.GetEnvironmentVariable("WELVELIA_TEST_PG")) { Database = server.Database }.ConnectionString);
+        await bi.OpenAsync();
+        var query = ready.GetProperty("queries").GetProperty("eventLog").GetString()!;
+        Assert.Equal(5L, await new Npgsql.NpgsqlCommand(query.Replace("SELECT *", "SELECT count(*)"), bi).ExecuteScalarAsync());
+
+        await Json(client.DeleteAsync(export));
+        Assert.Equal("not_generated", (await Json(client.GetAsync(export))).GetProperty("state").GetString());
+        Assert.Null(await new Npgsql.NpgsqlCommand($"SELECT to_regclass('{query["SELECT * FROM ".Length..]}')::text", bi).ExecuteScalarAsync() as string);
+    }
 }

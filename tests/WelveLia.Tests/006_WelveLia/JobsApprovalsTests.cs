@@ -126,6 +126,22 @@ public class JobsApprovalsTests
         Assert.Equal((draft, 1, true), (published.GetProperty("sourceBranchId").GetGuid(), published.GetProperty("versionNumber").GetInt32(), published.GetProperty("isApproved").GetBoolean()));
     }
 
+    // A vote by a user who is not among the approvers is refused with the service's own message, and the approval goes on.
+    [Fact]
+    public async Task D2_A_vote_by_someone_who_is_not_an_approver_is_refused()
+    {
+        if (await admin.Value is not var (_, client, adminId)) return;
+        var (user, _, _) = await second.Value;
+        var template = (await Json(client.PostAsJsonAsync("api/v0/approval/template/create-template", Template("D2 refusal " + Guid.NewGuid().ToString("N")[..6], adminId)))).GetProperty("id").GetGuid();
+        var (map, draft) = await MapWith(client, "D2 refusal", "Check invoice");
+        await Json(client.PostAsJsonAsync("api/v0/approval/process/start-approval", new { processId = map, approvalTemplateId = template, branchId = draft, comment = "" }));
+
+        var vote = await user.PostAsJsonAsync("api/v0/approval/process/record-vote", new { processId = map, isApproved = true });
+        Assert.Equal(HttpStatusCode.NotFound, vote.StatusCode);
+        Assert.Contains("Approver not found", await vote.Content.ReadAsStringAsync());
+        Assert.Equal(2, (await Json(client.GetAsync($"api/v0/query/maps/{map}/approval-process"))).GetProperty("approvalProcess").GetProperty("currentState").GetInt32()); // still in approval
+    }
+
     // D5: an external link to a map is created and listed; its ticket alone (no sign-in) reads the map's canvas until the link
     // is switched off; a deleted link is no longer listed.
     [Fact]

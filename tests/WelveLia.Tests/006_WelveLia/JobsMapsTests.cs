@@ -59,4 +59,44 @@ public class JobsMapsTests
         Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
         Assert.Contains("Title", await response.Content.ReadAsStringAsync());
     }
+
+    /// <summary>A new map whose draft branch got two tasks and a connector between them through track commands.</summary>
+    static async Task<(Guid mapId, Guid branchId, Guid first, Guid second, Guid connector)> DrawnMapAsync(HttpClient client, string title)
+    {
+        var (mapId, branchId) = await NewMapAsync(client, title);
+        var (first, second, connector) = (Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
+        object Node(Guid id, string label, int x) => new { commandType = "addNode", actionId = Guid.NewGuid(), nodeId = id, x, y = 0, width = 120, height = 60, type = "task", label };
+        var tracked = await Json(await client.PostAsJsonAsync($"api/v0/maps/{mapId}/branches/{branchId}/track", new object[]
+        {
+            Node(first, "Принять заказ", 0), Node(second, "Отгрузить", 300),
+            new { commandType = "addConnector", actionId = Guid.NewGuid(), connectorId = connector, fromNodeId = first, toNodeId = second, type = 0,
+                  sourceAnchor = new { relX = 1, relY = 0.5 }, targetAnchor = new { relX = 0, relY = 0.5 }, label = "заказ" }
+        }));
+        Assert.True(tracked.GetProperty("isAllCommandsSucceeded").GetBoolean());
+        return (mapId, branchId, first, second, connector);
+    }
+
+    [Fact]
+    public async Task A2_Tracked_nodes_and_connector_are_on_the_canvas_and_auto_layout_places_them()
+    {
+        if (await admin.Value is not { } client) return;
+        var (mapId, branchId, first, second, connector) = await DrawnMapAsync(client, "Отгрузка");
+        var canvas = await PollAsync(client, $"api/v0/query/maps/{mapId}/branches/{branchId}/canvas", c => c.GetProperty("connectors").GetArrayLength() == 1);
+        Assert.Equal(["Отгрузить", "Принять заказ"], canvas.GetProperty("nodes").EnumerateArray().Select(n => n.GetProperty("data").GetProperty("label").GetString()).Order());
+        var edge = canvas.GetProperty("connectors")[0];
+        Assert.Equal(connector, edge.GetProperty("id").GetGuid());
+        Assert.Equal(first, edge.GetProperty("source").GetGuid());
+        Assert.Equal(second, edge.GetProperty("target").GetGuid());
+
+        var layout = await Json(await client.PostAsJsonAsync("api/v0/auto-layout/apply", new
+        {
+            notation = "bpmn",
+            steps = new[] { new { id = first.ToString(), name = "Принять заказ", type = "task" }, new { id = second.ToString(), name = "Отгрузить", type = "task" } },
+            connections = new[] { new { id = connector.ToString(), fromStepId = first.ToString(), toStepId = second.ToString() } }
+        }));
+        // the layout places the tasks in their flow's order (framed by the start and end events it adds)
+        var x = layout.GetProperty("map").GetProperty("nodes").EnumerateArray().Where(n => n.GetProperty("type").GetString() == "task")
+            .ToDictionary(n => n.GetProperty("data").GetProperty("label").GetString()!, n => n.GetProperty("position").GetProperty("x").GetDouble());
+        Assert.True(x["Принять заказ"] < x["Отгрузить"]);
+    }
 }

@@ -99,4 +99,21 @@ public class JobsMapsTests
             .ToDictionary(n => n.GetProperty("data").GetProperty("label").GetString()!, n => n.GetProperty("position").GetProperty("x").GetDouble());
         Assert.True(x["Принять заказ"] < x["Отгрузить"]);
     }
+
+    [Fact]
+    public async Task A3_Canvas_node_properties_versions_and_daily_changes_show_the_edit()
+    {
+        if (await admin.Value is not { } client) return;
+        var (mapId, branchId, first, _, _) = await DrawnMapAsync(client, "Склад");
+        var canvas = await PollAsync(client, $"api/v0/query/maps/{mapId}/branches/{branchId}/canvas", c => c.GetProperty("nodes").GetArrayLength() == 2);
+        Assert.Equal(2, canvas.GetProperty("nodes").GetArrayLength());
+        var properties = await Json(await client.GetAsync($"api/v0/query/maps/{mapId}/branches/{branchId}/nodes/{first}/properties"));
+        Assert.Equal("Принять заказ", properties.GetProperty("name").GetString());
+        var version = Assert.Single((await Json(await client.GetAsync($"api/v0/query/maps/{mapId}/versions"))).EnumerateArray());
+        Assert.Equal(branchId, version.GetProperty("branchId").GetGuid());
+        Assert.False(version.GetProperty("isPublished").GetBoolean());
+        // the map's creation and the three commands are the day's changes
+        var day = Assert.Single((await Json(await client.GetAsync($"api/v0/map/{mapId}/daily-change-summary"))).EnumerateObject());
+        Assert.True(day.Value.GetInt32() >= 4, day.ToString());
+    }
 }

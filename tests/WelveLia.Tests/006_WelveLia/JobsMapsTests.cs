@@ -116,4 +116,34 @@ public class JobsMapsTests
         var day = Assert.Single((await Json(await client.GetAsync($"api/v0/map/{mapId}/daily-change-summary"))).EnumerateObject());
         Assert.True(day.Value.GetInt32() >= 4, day.ToString());
     }
+
+    [Fact]
+    public async Task B2_Level_created_is_listed_its_usage_names_its_map_and_while_in_use_it_is_not_deleted()
+    {
+        if (await admin.Value is not { } client) return;
+        var count = (await Json(await client.GetAsync("api/v0/level/levels"))).GetInt32();
+        var id = (await Json(await client.PostAsJsonAsync("api/v0/level", new { enabledNotationIds = Array.Empty<int>(), name = "Операции склада" }))).GetInt32();
+        var level = (await Json(await client.GetAsync("api/v0/map-configuration/levels"))).EnumerateArray().Single(l => l.GetProperty("id").GetInt32() == id);
+        Assert.Equal("Операции склада", level.GetProperty("name").GetString());
+        var number = level.GetProperty("levelNumber").GetInt32();
+        Assert.Equal(count + 1, (await Json(await client.GetAsync("api/v0/level/levels"))).GetInt32());
+        Assert.Empty((await Json(await client.GetAsync($"api/v0/level/{id}/usage"))).EnumerateArray());
+
+        var map = await Json(await client.PostAsJsonAsync("api/v0/maps", new { title = "Приёмка на складе", notation = "bpmn", level = number }));
+        var usage = Assert.Single((await Json(await client.GetAsync($"api/v0/level/{id}/usage"))).EnumerateArray());
+        Assert.Equal(map.GetProperty("mapId").GetGuid(), usage.GetProperty("id").GetGuid());
+        Assert.Equal("Приёмка на складе", usage.GetProperty("title").GetString());
+
+        Assert.Equal(HttpStatusCode.UnprocessableEntity, (await client.DeleteAsync($"api/v0/level/{id}")).StatusCode);
+        Assert.Contains((await Json(await client.GetAsync("api/v0/map-configuration/levels"))).EnumerateArray(), l => l.GetProperty("id").GetInt32() == id);
+    }
+
+    [Fact]
+    public async Task B2_A_level_with_a_blank_name_is_refused()
+    {
+        if (await admin.Value is not { } client) return;
+        var count = (await Json(await client.GetAsync("api/v0/level/levels"))).GetInt32();
+        Assert.Equal(HttpStatusCode.UnprocessableEntity, (await client.PostAsJsonAsync("api/v0/level", new { enabledNotationIds = Array.Empty<int>(), name = "  " })).StatusCode);
+        Assert.Equal(count, (await Json(await client.GetAsync("api/v0/level/levels"))).GetInt32());
+    }
 }

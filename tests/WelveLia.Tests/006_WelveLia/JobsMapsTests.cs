@@ -146,4 +146,27 @@ public class JobsMapsTests
         Assert.Equal(HttpStatusCode.UnprocessableEntity, (await client.PostAsJsonAsync("api/v0/level", new { enabledNotationIds = Array.Empty<int>(), name = "  " })).StatusCode);
         Assert.Equal(count, (await Json(await client.GetAsync("api/v0/level/levels"))).GetInt32());
     }
+
+    [Fact]
+    public async Task A6_Tree_nests_a_map_under_its_space_before_and_after_a_rebuild_dashboard_shows_the_space_favourite_listed()
+    {
+        if (await admin.Value is not { } client) return;
+        var (mapId, _) = await NewMapAsync(client, "Пространство логистики");
+        // a map made in the space goes under it in the tree
+        var child = (await Json(await client.PostAsJsonAsync("api/v0/maps", new { title = "Доставка", notation = "bpmn", level = 2, parentMapId = mapId }))).GetProperty("mapId").GetGuid();
+        JsonElement Space(JsonElement tree) => tree.EnumerateArray().SingleOrDefault(n => n.GetProperty("mapId").GetGuid() == mapId);
+        bool Nested(JsonElement tree) => Space(tree) is { ValueKind: JsonValueKind.Object } s && s.GetProperty("children").EnumerateArray().Any(c => c.GetProperty("mapId").GetGuid() == child);
+        Assert.True(Nested(await PollAsync(client, "api/v0/Tree/hierarchical", Nested)));
+        // the rebuild materializes the tree anew from the maps and their links
+        await Json(await client.PostAsync("api/v0/Tree/materialize/rebuild", null));
+        var tree = await Json(await client.GetAsync("api/v0/Tree/hierarchical"));
+        Assert.Equal("Пространство логистики", Space(tree).GetProperty("title").GetString());
+        Assert.True(Nested(tree));
+        // a level-1 map is a space on the home dashboard
+        var space = (await Json(await client.GetAsync("api/v0/home/dashboard"))).GetProperty("spaces").EnumerateArray().Single(n => n.GetProperty("id").GetGuid() == mapId);
+        Assert.Equal("Пространство логистики", space.GetProperty("name").GetString());
+        await Json(await client.PostAsync($"api/v0/favorites/maps/{mapId}", null));
+        var favourite = (await Json(await client.GetAsync("api/v0/favorites/maps"))).EnumerateArray().Single(f => f.GetProperty("id").GetGuid() == mapId);
+        Assert.True(favourite.GetProperty("isSpace").GetBoolean());
+    }
 }

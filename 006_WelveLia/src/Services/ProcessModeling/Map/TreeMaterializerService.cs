@@ -539,17 +539,17 @@ public partial class TreeMaterializerService : ITreeMaterializerService
     }
 
     /// <summary>
-    /// Creates this map's row in the TPath tree only when it is missing. Title, level, notation,
-    /// status, identifier and approve date are copied from Maps, and a missing CurrentState falls
-    /// back to 1.
+    /// Creates this map's row in the TPath tree only when it is missing. Title, level, notation and
+    /// identifier are copied from Maps, status and approve date from its approval process, and a
+    /// missing CurrentState falls back to 1.
     /// </summary>
     private async Task EnsurePathExistsAsync<TPath>(Guid mapId, CancellationToken ct) where TPath : BaseHierarchy, new()
     {
         var (schema, tableName) = GetTableName<TPath>();
 
         // existing_path gates everything. parent_candidate joins the existing row, so a map
-        // without a row finds no parent, COALESCE falls through to '-1' and the link columns stay
-        // null. A map "m1" therefore gets Path "m1.-1". WHERE NOT EXISTS means an existing row is
+        // without a row finds no parent and COALESCE falls through to '-1'. A map "m1" therefore
+        // gets Path "m1.-1". WHERE NOT EXISTS means an existing row is
         // never inserted again or changed. ON CONFLICT covers a concurrent insert for the same
         // MapId, which needs a unique index on "MapId".
         string sql = $@"
@@ -557,64 +557,46 @@ WITH existing_path AS (
   SELECT * FROM ""{schema}"".""{tableName}"" WHERE ""MapId"" = @mapId LIMIT 1
 ),
 parent_candidate AS (
-  SELECT pm.""Id"", pm.""Identifier"", ep.""Path"" AS ""ChildPath""
-  FROM ""public"".""Maps"" lm
-  JOIN ""public"".""MapLevelRelations"" mlr
+  SELECT pm.""Id"", pm.""Identifier"", ep.""Path""::text AS ""ChildPath""
+  FROM ""ProcessModeling"".""Maps"" lm
+  JOIN ""BusinessKit"".""MapLevelRelations"" mlr
     ON mlr.""ChildMapIdentifier"" = lm.""Identifier""
    AND mlr.""IsActive"" = true
-  JOIN ""public"".""Maps"" pm
+  JOIN ""ProcessModeling"".""Maps"" pm
     ON pm.""Identifier"" = mlr.""ParentMapIdentifier""
   JOIN existing_path ep
     ON ep.""MapId"" = lm.""Id""
   WHERE lm.""Id"" = @mapId
-    AND NOT ep.""Path"" ~ ('(^|\.)' || pm.""Identifier"" || '(\.|$)')
-  ORDER BY mlr.""CreatedAt"" DESC
+    AND NOT ep.""Path""::text ~ ('(^|\.)' || pm.""Identifier"" || '(\.|$)')
+  ORDER BY mlr.""UpdatedAt"" DESC
   LIMIT 1
-),
-link_meta AS (
-  SELECT
-    pc.""Id""    AS ""ParentMapId"",
-    mlr.""Identifier"" AS ""LinkIdentifier"",
-    mlr.""Title""      AS ""LinkTitle""
-  FROM parent_candidate pc
-  JOIN ""public"".""MapLevelRelations"" mlr
-    ON mlr.""ParentMapIdentifier"" = pc.""Identifier""
-   AND mlr.""ChildMapIdentifier"" = (SELECT ""Identifier"" FROM ""public"".""Maps"" WHERE ""Id"" = @mapId)
-   AND mlr.""IsActive"" = true
-  ORDER BY mlr.""CreatedAt"" DESC LIMIT 1
 ),
 base_path AS (
   SELECT
     COALESCE(
       (SELECT ""ChildPath"" FROM parent_candidate LIMIT 1),
-      (SELECT ""Path""     FROM ""{schema}"".""{tableName}"" WHERE ""MapId"" = @mapId LIMIT 1),
+      (SELECT ""Path""::text FROM ""{schema}"".""{tableName}"" WHERE ""MapId"" = @mapId LIMIT 1),
       '-1'
-    ) AS base_path,
-    (SELECT ""ParentMapId""    FROM link_meta) AS link_parent_id,
-    (SELECT ""LinkIdentifier"" FROM link_meta) AS link_identifier,
-    (SELECT ""LinkTitle""      FROM link_meta) AS link_title
+    ) AS base_path
 )
 INSERT INTO ""{schema}"".""{tableName}""
   (""MapId"", ""Path"", ""Title"", ""Level"", ""Notation"", ""NotationVariant"", ""Status"",
-   ""Identifier"", ""LinkName"", ""LinkId"", ""Measurepoint"", ""ApproveDate"", ""CreatedOn"", ""LastUpdatedAt"")
+   ""Identifier"", ""ApproveDate"", ""CreatedOn"", ""LastUpdatedAt"")
 SELECT
     @mapId,
     CASE
         WHEN (SELECT ""MapId"" FROM existing_path LIMIT 1) IS NULL THEN
-            (@mapId::text || '.' || bp.base_path)::withtype
+            (@mapId::text || '.' || bp.base_path)::ltree
         ELSE
             (SELECT ""Path"" FROM existing_path LIMIT 1)
     END AS ""Path"",
-    (SELECT ""Title""          FROM ""public"".""Maps"" WHERE ""Id"" = @mapId LIMIT 1),
-    (SELECT ""Level""          FROM ""public"".""Maps"" WHERE ""Id"" = @mapId LIMIT 1),
-    (SELECT ""Notation""       FROM ""public"".""Maps"" WHERE ""Id"" = @mapId LIMIT 1),
-    (SELECT ""NotationVariant"" FROM ""public"".""Maps"" WHERE ""Id"" = @mapId LIMIT 1),
-    COALESCE((SELECT ""CurrentState"" FROM ""public"".""Maps"" WHERE ""Id"" = @mapId LIMIT 1), 1),
-    (SELECT ""Identifier""     FROM ""public"".""Maps"" WHERE ""Id"" = @mapId LIMIT 1),
-    CASE WHEN (SELECT ""MapId"" FROM existing_path LIMIT 1) IS NULL THEN bp.link_title      ELSE (SELECT ""LinkName"" FROM existing_path LIMIT 1) END,
-    CASE WHEN (SELECT ""MapId"" FROM existing_path LIMIT 1) IS NULL THEN bp.link_parent_id  ELSE (SELECT ""LinkId"" FROM existing_path LIMIT 1) END,
-    CASE WHEN (SELECT ""MapId"" FROM existing_path LIMIT 1) IS NULL THEN bp.link_identifier ELSE (SELECT ""Measurepoint"" FROM existing_path LIMIT 1) END,
-    (SELECT ""PublishDateTime"" FROM ""public"".""Maps"" WHERE ""Id"" = @mapId LIMIT 1),
+    (SELECT ""Title""          FROM ""ProcessModeling"".""Maps"" WHERE ""Id"" = @mapId LIMIT 1),
+    (SELECT ""Level""          FROM ""ProcessModeling"".""Maps"" WHERE ""Id"" = @mapId LIMIT 1),
+    (SELECT ""Notation""       FROM ""ProcessModeling"".""Maps"" WHERE ""Id"" = @mapId LIMIT 1),
+    (SELECT ""NotationVariant"" FROM ""ProcessModeling"".""Maps"" WHERE ""Id"" = @mapId LIMIT 1),
+    COALESCE((SELECT ""CurrentState"" FROM ""BusinessKit"".""ApprovalProcesses"" WHERE ""MapId"" = @mapId LIMIT 1), 1),
+    (SELECT ""Identifier""     FROM ""ProcessModeling"".""Maps"" WHERE ""Id"" = @mapId LIMIT 1),
+    (SELECT ""PublishDateTime"" FROM ""BusinessKit"".""ApprovalProcesses"" WHERE ""MapId"" = @mapId LIMIT 1),
     NOW(), NOW()
 FROM base_path bp
 WHERE NOT EXISTS (SELECT 1 FROM existing_path)

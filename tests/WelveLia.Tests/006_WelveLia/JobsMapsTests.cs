@@ -169,4 +169,45 @@ public class JobsMapsTests
         var favourite = (await Json(await client.GetAsync("api/v0/favorites/maps"))).EnumerateArray().Single(f => f.GetProperty("id").GetGuid() == mapId);
         Assert.True(favourite.GetProperty("isSpace").GetBoolean());
     }
+
+    [Fact]
+    public async Task A4_Draft_published_forked_and_a_draft_discarded_as_the_overview_shows()
+    {
+        if (await admin.Value is not { } client) return;
+        var (mapId, d1, _, _, _) = await DrawnMapAsync(client, "Возвраты");
+        var branches = $"api/v0/maps/{mapId}/branches";
+        // the overview's drafts and published versions, by branch
+        async Task<string> Overview()
+        {
+            var o = await Json(await client.GetAsync($"{branches}/overview"));
+            string Ids(string list) => string.Join(",", o.GetProperty(list).EnumerateArray().Select(d => d.GetProperty("branchId").GetGuid()));
+            return Ids("drafts") + "|" + Ids("publishedVersions");
+        }
+        Assert.Equal($"{d1}|", await Overview());
+
+        // the published draft is version 1, and a new draft follows it
+        var published = await Json(await client.PostAsync($"{branches}/{d1}/publish", null));
+        Assert.Equal(1, published.GetProperty("newPublishedVersionNumber").GetInt32());
+        var d2 = published.GetProperty("newDraftBranchId").GetGuid();
+        Assert.Equal($"{d2}|{d1}", await Overview());
+
+        // a fork of the published version takes the place of the open draft
+        Assert.Equal(d1, (await Json(await client.PostAsync($"{branches}/{d1}/fork/prepare", null))).GetProperty("parentBranchId").GetGuid());
+        var d3 = (await Json(await client.PostAsync($"{branches}/{d1}/fork/confirm", null))).GetProperty("branchId").GetGuid();
+        Assert.Equal($"{d3}|{d1}", await Overview());
+
+        await Json(await client.DeleteAsync($"{branches}/{d3}"));
+        Assert.Equal($"|{d1}", await Overview());
+    }
+
+    [Fact]
+    public async Task A4_A_published_branch_is_not_published_again()
+    {
+        if (await admin.Value is not { } client) return;
+        var (mapId, d1) = await NewMapAsync(client, "Рекламации");
+        await Json(await client.PostAsync($"api/v0/maps/{mapId}/branches/{d1}/publish", null));
+        var again = await client.PostAsync($"api/v0/maps/{mapId}/branches/{d1}/publish", null);
+        Assert.Equal(HttpStatusCode.Conflict, again.StatusCode);
+        Assert.Contains("latest draft", await again.Content.ReadAsStringAsync());
+    }
 }

@@ -210,4 +210,31 @@ public class JobsMapsTests
         Assert.Equal(HttpStatusCode.Conflict, again.StatusCode);
         Assert.Contains("latest draft", await again.Content.ReadAsStringAsync());
     }
+
+    [Fact]
+    public async Task A5_Branch_comment_added_and_resolved_node_chat_message_sent_both_read_back()
+    {
+        if (await admin.Value is not { } client) return;
+        var (mapId, branchId, first, _, _) = await DrawnMapAsync(client, "Претензии");
+        var comments = $"api/v0/maps/{mapId}/branches/{branchId}/comments";
+        var comment = await Json(await client.PostAsJsonAsync(comments, new { text = "Кто принимает заказ?", linkedElements = new[] { new { elementId = first, elementType = 0 } } }));
+        var id = comment.GetProperty("id").GetGuid();
+        await Json(await client.PatchAsJsonAsync($"{comments}/{id}/resolve", new { isResolved = true }));
+        var read = (await Json(await client.GetAsync(comments))).EnumerateArray().Single(c => c.GetProperty("id").GetGuid() == id);
+        Assert.Equal("Кто принимает заказ?", read.GetProperty("text").GetString());
+        Assert.True(read.GetProperty("isResolved").GetBoolean(), read.ToString());
+
+        await Json(await client.PostAsJsonAsync("api/v0/send-chat-by-process", new { text = "Менеджер по продажам", processId = first, processVersion = 1 }));
+        var chat = await Json(await client.GetAsync($"api/v0/get-chat-by-process?nodeId={first}&version=1"));
+        Assert.Contains("Менеджер по продажам", chat.ToString());
+    }
+
+    [Fact]
+    public async Task A5_An_empty_chat_message_is_refused()
+    {
+        if (await admin.Value is not { } client) return;
+        var node = Guid.NewGuid();
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("api/v0/send-chat-by-process", new { text = "", processId = node, processVersion = 1 })).StatusCode);
+        Assert.Equal(0, (await Json(await client.GetAsync($"api/v0/get-chat-by-process?nodeId={node}&version=1"))).GetArrayLength());
+    }
 }

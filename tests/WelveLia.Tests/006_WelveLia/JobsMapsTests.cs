@@ -237,4 +237,40 @@ public class JobsMapsTests
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("api/v0/send-chat-by-process", new { text = "", processId = node, processVersion = 1 })).StatusCode);
         Assert.Equal(0, (await Json(await client.GetAsync($"api/v0/get-chat-by-process?nodeId={node}&version=1"))).GetArrayLength());
     }
+
+    [Fact]
+    public async Task B1_Notations_listed_with_elements_an_element_restyled_a_notation_enabled_on_a_level()
+    {
+        if (await admin.Value is not { } client) return;
+        var bpmnId = (await Json(await client.GetAsync("api/v0/notations/get-with-elements"))).EnumerateArray()
+            .Single(n => n.GetProperty("name").GetString() == "BPMN" && n.GetProperty("elements").EnumerateArray().Any(e => e.GetProperty("name").GetString() == "task")).GetProperty("id").GetInt32();
+        var bpmn = $"api/v0/map-configuration/notations/{bpmnId}";
+        JsonElement Task(JsonElement notation) => notation.GetProperty("elements").EnumerateArray().Single(e => e.GetProperty("name").GetString() == "task");
+        var notation = await Json(await client.GetAsync(bpmn));
+        var style = Task(notation).GetProperty("styles");
+        await Json(await client.PostAsJsonAsync("api/v0/notation-elements/save-notation-element-style", new
+        {
+            id = style.GetProperty("id").GetGuid(), width = 180, height = 90, textColor = "#202020", fillColor = "#fff3d6", borderColor = "#c08000",
+            borderType = "solid", borderDashed = true, fontSize = 12, fontBold = true, fontItalic = false, fontUnderline = false, fontStrikethrough = false
+        }));
+        // a level that BPMN is not enabled on gets it among its notations
+        var levels = notation.GetProperty("enabledLevelIds").EnumerateArray().Select(l => l.GetInt32()).ToList();
+        var level = (await Json(await client.GetAsync("api/v0/map-configuration/levels"))).EnumerateArray().First(l => l.GetProperty("id").GetInt32() > 0 && !levels.Contains(l.GetProperty("id").GetInt32()));
+        var id = level.GetProperty("id").GetInt32();
+        await Json(await client.PutAsJsonAsync($"api/v0/level/{id}", new { enabledNotationIds = level.GetProperty("enabledNotationIds").EnumerateArray().Select(n => n.GetInt32()).Append(bpmnId) }));
+
+        notation = await Json(await client.GetAsync(bpmn));
+        style = Task(notation).GetProperty("styles");
+        Assert.Equal((180, "#fff3d6", true), (style.GetProperty("width").GetInt32(), style.GetProperty("fillColor").GetString(), style.GetProperty("borderDashed").GetBoolean()));
+        Assert.Contains(id, notation.GetProperty("enabledLevelIds").EnumerateArray().Select(l => l.GetInt32()));
+    }
+
+    [Fact]
+    public async Task B1_A_level_id_that_is_no_level_of_the_notation_is_refused()
+    {
+        if (await admin.Value is not { } client) return;
+        var response = await client.PutAsJsonAsync("api/v0/notations/1/enabled-levels", new[] { 999999 });
+        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+        Assert.Contains("999999", await response.Content.ReadAsStringAsync());
+    }
 }

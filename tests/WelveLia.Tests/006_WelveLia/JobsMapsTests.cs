@@ -273,4 +273,21 @@ public class JobsMapsTests
         Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
         Assert.Contains("999999", await response.Content.ReadAsStringAsync());
     }
+
+    [Fact]
+    public async Task B3_Display_settings_read_canvas_property_settings_changed_and_read_back_rules_read()
+    {
+        if (await admin.Value is not { } client) return;
+        var display = await Json(await client.GetAsync("api/v0/map-configuration/display-settings"));
+        Assert.Contains("\"task\"", display.ToString());
+        await Json(await client.PutAsJsonAsync("api/v0/map-configuration/canvas-property-settings", new
+        {
+            notationId = 2, levelNumber = 3, isEnabled = true, isShowProperties = true, position = "bottom", banCustomSettings = true, properties = Array.Empty<object>()
+        }));
+        var saved = (await Json(await client.GetAsync("api/v0/map-configuration/canvas-property-settings"))).EnumerateArray()
+            .Single(c => c.TryGetProperty("notationId", out var n) && n.GetInt32() == 2 && c.TryGetProperty("levelNumber", out var l) && l.GetInt32() == 3);
+        Assert.Equal(("bottom", true, true), (saved.GetProperty("position").GetString(), saved.GetProperty("isEnabled").GetBoolean(), saved.GetProperty("banCustomSettings").GetBoolean()));
+        var rules = await Json(await client.GetAsync("api/v0/map-configuration/map-configuration-rules"));
+        Assert.NotEqual(0, rules.GetProperty("connectionRules").EnumerateObject().Count());
+    }
 }

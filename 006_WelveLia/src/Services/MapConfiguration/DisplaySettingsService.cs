@@ -146,7 +146,7 @@ namespace WelveLia.Services.MapConfiguration
 			var dataSetPrimaryAndMainFields = catalogModifiers.NotEmpty()
 				? await GetDataSetPrimaryAndMainFields(cancellationToken)
 				: [];
-			var hasOrgStructureAccess = (await _accessEvaluationService.GetAccessibleResourceIdsAsync(user, AccessRuleResourceType.OrgStructure, AccessRole.Reader, cancellationToken)).Count > 0;
+			var hasOrgStructureAccess = (await _accessEvaluationService.GetAccessibleResourceIdsAsync(user, AccessRuleResourceType.OrgStructure, AccessRole.Reader, cancellationToken)) is not { Count: 0 };
 			return GetAvailablePropertyTemplateFullDtos(propertyTemplateModifiers, allPropertyTemplates, propertyTemplateNodeTemplateIds,
 				catalogModifiers, dataSetPrimaryAndMainFields, baseTypes, hasOrgStructureAccess);
 		}
@@ -171,7 +171,7 @@ namespace WelveLia.Services.MapConfiguration
 			var dataSetPrimaryAndMainFields = catalogModifiers.NotEmpty()
 				? await GetDataSetPrimaryAndMainFields(cancellationToken)
 				: [];
-			var hasOrgStructureAccess = (await _accessEvaluationService.GetAccessibleResourceIdsAsync(user, AccessRuleResourceType.OrgStructure, AccessRole.Reader, cancellationToken)).Count > 0;
+			var hasOrgStructureAccess = (await _accessEvaluationService.GetAccessibleResourceIdsAsync(user, AccessRuleResourceType.OrgStructure, AccessRole.Reader, cancellationToken)) is not { Count: 0 };
 			var propertyTemplateDtos = GetAvailablePropertyTemplateFullDtos(propertyTemplateModifiers, allPropertyTemplates, propertyTemplateNodeTemplateIds,
 				catalogModifiers, dataSetPrimaryAndMainFields, baseTypes, hasOrgStructureAccess);
 

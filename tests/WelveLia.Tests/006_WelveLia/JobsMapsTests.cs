@@ -290,4 +290,33 @@ public class JobsMapsTests
         var rules = await Json(await client.GetAsync("api/v0/map-configuration/map-configuration-rules"));
         Assert.NotEqual(0, rules.GetProperty("connectionRules").EnumerateObject().Count());
     }
+
+    [Fact]
+    public async Task B4_Template_created_in_a_group_groups_reordered_cascade_values_types_and_resources_listed()
+    {
+        if (await admin.Value is not { } client) return;
+        var text = (await Json(await client.GetAsync("api/v0/types/get-all"))).EnumerateArray().First(t => t.GetProperty("dataType").GetString() == "string").GetProperty("id").GetInt32();
+        async Task<Guid> Group(string title) => (await Json(await client.PostAsJsonAsync("api/v0/property-templates/group", new { title }))).GetGuid();
+        async Task<int> Template(string name, Guid group)
+        {
+            var created = await client.PostAsJsonAsync("api/v0/property-templates/create-template", new { name, displayName = name, typeId = text, propertyTemplateGroupId = group, isRequired = false });
+            return (await Json(created)).GetProperty("id").GetInt32();
+        }
+        var (stock, routes) = (await Group("Склад"), await Group("Маршруты"));
+        var (carrier, term) = (await Template("Перевозчик", stock), await Template("Срок доставки", routes));
+        Assert.Equal("Перевозчик", (await Json(await client.GetAsync($"api/v0/property-templates/get-template?id={carrier}"))).GetProperty("name").GetString());
+
+        // the routes group first, with the carrier moved into it after the term
+        await Json(await client.PutAsJsonAsync("api/v0/property-templates/group-order", new object[]
+        {
+            new { id = routes, orderedPropertyTemplateIds = new[] { term, carrier } }, new { id = stock, orderedPropertyTemplateIds = Array.Empty<int>() }
+        }));
+        var groups = (await Json(await client.GetAsync("api/v0/property-templates/group"))).EnumerateArray().Where(g => g.GetProperty("id").GetGuid() == stock || g.GetProperty("id").GetGuid() == routes).ToList();
+        Assert.Equal([routes, stock], groups.Select(g => g.GetProperty("id").GetGuid()));
+        Assert.Equal([term, carrier], groups[0].GetProperty("propertyTemplateIds").EnumerateArray().Select(i => i.GetInt32()));
+
+        var (mapId, _) = await NewMapAsync(client, "Склад и доставка");
+        Assert.Equal(JsonValueKind.Array, (await Json(await client.GetAsync($"api/v0/properties/{mapId}/cascade-values"))).ValueKind);
+        Assert.Contains((await Json(await client.GetAsync("api/v0/resources/get-types"))).EnumerateArray(), r => r.GetProperty("value").GetString() == "PropertyTemplate");
+    }
 }

@@ -11,16 +11,16 @@ namespace WelveLia.Infrastructure.Auditing
     {
         public Guid UserId { get; set; }
         public string Type { get; set; }
-        public string TableName { get; set; }
+        public string? TableName { get; set; }
         public DateTime DateTime { get; set; }
-        public string OldValues { get; set; }
-        public string NewValues { get; set; }
-        public string AffectedColumns { get; set; }
-        public string PrimaryKey { get; set; }
+        public string? OldValues { get; set; }
+        public string? NewValues { get; set; }
+        public string? AffectedColumns { get; set; }
+        public string? PrimaryKey { get; set; }
         public Guid? TransactionId { get; set; }
         public string UserName { get; set; }
         public string OperationResult { get; set; }
         public string Message { get; set; }
-        public string OperationObjectName { get; set; }
+        public string? OperationObjectName { get; set; }
     }
 }

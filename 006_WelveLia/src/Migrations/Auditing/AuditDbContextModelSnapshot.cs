@@ -287,7 +287,6 @@ namespace WelveLia.Migrations.Auditing
                         .HasColumnType("uuid");
 
                     b.Property<string>("AffectedColumns")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<DateTime>("DateTime")
@@ -298,15 +297,12 @@ namespace WelveLia.Migrations.Auditing
                         .HasColumnType("text");
 
                     b.Property<string>("NewValues")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("OldValues")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("OperationObjectName")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("OperationResult")
@@ -314,11 +310,9 @@ namespace WelveLia.Migrations.Auditing
                         .HasColumnType("text");
 
                     b.Property<string>("PrimaryKey")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("TableName")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<Guid?>("TransactionId")

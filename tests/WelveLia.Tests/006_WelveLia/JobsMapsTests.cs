@@ -319,4 +319,29 @@ public class JobsMapsTests
         Assert.Equal(JsonValueKind.Array, (await Json(await client.GetAsync($"api/v0/properties/{mapId}/cascade-values"))).ValueKind);
         Assert.Contains((await Json(await client.GetAsync("api/v0/resources/get-types"))).EnumerateArray(), r => r.GetProperty("value").GetString() == "PropertyTemplate");
     }
+
+    [Fact]
+    public async Task A7_Registry_lists_a_space_maps_with_columns_and_bp_properties()
+    {
+        if (await admin.Value is not { } client) return;
+        var (space, _) = await NewMapAsync(client, "Реестр закупок");
+        var child = (await Json(await client.PostAsJsonAsync("api/v0/maps", new { title = "Закупка сырья", notation = "bpmn", level = 2, parentMapId = space }))).GetProperty("mapId").GetGuid();
+        // the registry reads the tree, which the projection worker fills
+        JsonElement item = default;
+        for (var i = 0; i < 50 && item.ValueKind != JsonValueKind.Object; i++, await Task.Delay(100))
+            item = (await Json(await client.PostAsJsonAsync("api/v0/business-process-registry/items", new { spaceId = space, level = 2 }))).GetProperty("data").EnumerateArray().SingleOrDefault();
+        Assert.Equal(child, item.GetProperty("mapId").GetGuid());
+        Assert.Equal("Закупка сырья", item.GetProperty("process_name").GetString());
+        Assert.Contains((await Json(await client.GetAsync("api/v0/business-process-registry/columns"))).EnumerateArray(), c => c.GetProperty("name").GetString() == "process_name");
+        Assert.Contains((await Json(await client.GetAsync("api/v0/business-process/get-bp-props"))).EnumerateArray(), c => c.GetProperty("name").GetString() == "process_number");
+    }
+
+    [Fact]
+    public async Task A7_Registry_items_without_a_space_are_refused()
+    {
+        if (await admin.Value is not { } client) return;
+        var response = await client.PostAsJsonAsync("api/v0/business-process-registry/items", new { spaceId = Guid.Empty, level = 2 });
+        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+        Assert.Contains("SpaceId is required", await response.Content.ReadAsStringAsync());
+    }
 }

@@ -344,4 +344,39 @@ public class JobsMapsTests
         Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
         Assert.Contains("SpaceId is required", await response.Content.ReadAsStringAsync());
     }
+
+    [Fact]
+    public async Task A8_Matrix_over_two_maps_elements_places_each_element_under_its_performer()
+    {
+        if (await admin.Value is not { } client) return;
+        // a text property "Исполнитель" of BPMN tasks on level 2
+        var group = (await Json(await client.PostAsJsonAsync("api/v0/property-templates/group", new { title = "Ответственность" }))).GetGuid();
+        var text = (await Json(await client.GetAsync("api/v0/types/get-all"))).EnumerateArray().First(t => t.GetProperty("dataType").GetString() == "string").GetProperty("id").GetInt32();
+        var performer = (await Json(await client.PostAsJsonAsync("api/v0/property-templates/create-template", new { name = "performer", displayName = "Исполнитель", typeId = text, propertyTemplateGroupId = group, isRequired = false }))).GetProperty("id").GetInt32();
+        var level = (await Json(await client.GetAsync("api/v0/map-configuration/levels"))).EnumerateArray().First(l => l.GetProperty("levelNumber").GetInt32() == 2).GetProperty("id").GetInt32();
+        var task = (await Json(await client.GetAsync("api/v0/notations/get-with-elements"))).EnumerateArray().SelectMany(n => n.GetProperty("elements").EnumerateArray()).First(e => e.GetProperty("name").GetString() == "task").GetProperty("id").GetInt32();
+        await Json(await client.PutAsJsonAsync("api/v0/notation-elements/property-template/binding", new[] { new { notationElementId = task, levelBindings = new[] { new { levelId = level, bindTemplateIds = new[] { performer }, unbindTemplateIds = Array.Empty<int>() } } } }));
+
+        async Task<Guid> MapAsync(string title, params (string label, string who)[] tasks)
+        {
+            var map = await Json(await client.PostAsJsonAsync("api/v0/maps", new { title, notation = "bpmn", level = 2 }));
+            var (mapId, branchId) = (map.GetProperty("mapId").GetGuid(), map.GetProperty("branchId").GetGuid());
+            await Json(await client.PostAsJsonAsync($"api/v0/maps/{mapId}/branches/{branchId}/track", tasks.Select((t, i) => (id: Guid.NewGuid(), t, i)).SelectMany(n => new object[]
+            {
+                new { commandType = "addNode", actionId = Guid.NewGuid(), nodeId = n.id, x = n.i * 200, y = 0, width = 120, height = 60, type = "task", label = n.t.label },
+                new { commandType = "updatePropertyValueOnNode", actionId = Guid.NewGuid(), nodeId = n.id, propertyId = Guid.Empty, propertyTemplateId = performer, value = n.t.who,
+                      additionalValue = (string?)null, fileEntities = Array.Empty<object>(), catalogRowValues = Array.Empty<object>(), orgStructValues = Array.Empty<object>() }
+            }).ToArray()));
+            return mapId;
+        }
+        var sales = await MapAsync("Продажи", ("Принять заказ", "Менеджер"), ("Выставить счёт", "Бухгалтер"));
+        var stock = await MapAsync("Склад", ("Отгрузить", "Кладовщик"));
+
+        var matrix = await Json(await client.PostAsJsonAsync("api/v0/matrix/create", new { name = "Исполнители", column = new { propertyTemplateId = performer }, cell = new { systemProperty = 1 } }));
+        var id = matrix.GetProperty("id").GetGuid();
+        async Task<string> Cells(Guid mapId) => string.Join(";", (await Json(await client.GetAsync($"api/v0/matrix/build/{id}?mapId={mapId}"))).GetProperty("cells").EnumerateArray()
+            .Select(c => c.GetProperty("columnValue").GetString() + ":" + string.Join(",", c.GetProperty("blocks").EnumerateArray().Select(b => b.GetProperty("cellValue").GetString()))).Order());
+        Assert.Equal("Бухгалтер:Выставить счёт;Менеджер:Принять заказ", await Cells(sales));
+        Assert.Equal("Кладовщик:Отгрузить", await Cells(stock));
+    }
 }

@@ -67,19 +67,6 @@ public class DataSetServiceTests
         return codes;
     }
 
-    // A catalog is stored with its fields and gets a table holding the rows added by field alias.
-    [Fact]
-    public Task CreateCatalog_WithRows() => WithCatalogService(async (service, db) =>
-    {
-        var catalog = Cities();
-        await service.CreateDataSetAsync(catalog, DataSetType.Catalog, default);
-        await service.AddRowsAsync(catalog.Id, [new() { ["Code"] = "B", ["Title"] = "Beta" }, new() { ["Code"] = "A", ["Title"] = "Alpha" }], DataSetType.Catalog, default);
-
-        Assert.Equal(2, (await service.GetDataSetWithFieldsAsync(catalog.Id, default))!.Fields.Count);
-        Assert.Contains(await service.GetAllDataSetsAsync(DataSetType.Catalog, default), d => d.Id == catalog.Id);
-        Assert.Equal(["A", "B"], await Codes(db, catalog.Id));
-    });
-
     // Rows are deleted by their primary key only; deleting all rows empties the table.
     [Fact]
     public Task DeleteRows_ByKey_ThenAll() => WithCatalogService(async (service, db) =>

@@ -68,6 +68,8 @@ public partial class DynamicTableToDataSetsMigration : Migration
             // Persists stages 1 and 2 inside the open transaction before any DDL runs. Stage 3
             // still works from the tracked DataSets in Local.
             _dbContext.SaveChanges();
+            // The copied tags keep their old ids: the identity goes on after the greatest, so a tag added later gets a free one.
+            _dbContext.Database.ExecuteSqlRaw(@"SELECT setval(pg_get_serial_sequence('""BusinessKit"".""DataSetTags""', 'Id'), (SELECT MAX(""Id"") FROM ""BusinessKit"".""DataSetTags""))");
             // Этап 3: Создание физических таблиц и миграция данных
             CreateTablesAndMigrateDataSync();
             transaction.Commit();

@@ -431,15 +431,16 @@ public partial class TableManagementService : ITableManagementService
         }
 
         var dbType = _dataTypeMapper.MapToDatabaseType(field.DataType).ToUpper();
+        var scope = new FieldConversionScope(field);
 
         // DECIMAL is matched by prefix, so any precision such as DECIMAL(18,2) passes; a mapped
-        // type not listed here throws as unsupported.
+        // type not listed here throws as unsupported. A request's values arrive as JsonElement.
         var isValid = dbType switch
         {
-            "INT" or "INTEGER" => value is int or short or long,
-            "VARCHAR(1000)" or "TEXT" => value is string,
-            "BOOLEAN" => value is bool,
-            _ when dbType.StartsWith("DECIMAL") => value is decimal or float or double,
+            "INT" or "INTEGER" => value is short or long || IsValueOfType<int>(value, ref scope),
+            "VARCHAR(1000)" or "TEXT" => IsValueOfType<string>(value, ref scope),
+            "BOOLEAN" => IsValueOfType<bool>(value, ref scope),
+            _ when dbType.StartsWith("DECIMAL") => value is float or double || IsValueOfType<decimal>(value, ref scope),
             _ => throw new BadRequestException(_localizer["UnsupportedFieldDataType", field.DataType, field.Name])
         };
 

@@ -1,0 +1,95 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using QLicenseCore;
+using Xunit;
+
+namespace WelveLia.Tests.Server;
+
+/// <summary>Catalogs, their import, the object repository, the org structure and the external API through requests to the started server.</summary>
+[Collection("Server")]
+public class JobsCatalogsTests
+{
+    static readonly Lazy<Task<(ServerFixture, HttpClient)?>> admin = new(async () =>
+    {
+        if (await ServerFixture.Shared is not { } server) return null;
+        // reads ask for a licence for editing, changes for a Professional one; a sign-in blocks the user's earlier tokens,
+        // and two in one second give the same token
+        await Task.Delay(1000);
+        return (server, await server.AdminClientAsync(PMLicenseTypes.LicensedForEdit, PMLicenseTypes.Professional));
+    });
+
+    static Task<(ServerFixture, HttpClient)?> Admin() => admin.Value;
+
+    static async Task<JsonElement> Json(Task<HttpResponseMessage> request)
+    {
+        var response = await request;
+        var body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode} {response.RequestMessage?.RequestUri}: {body}");
+        return body.Length == 0 ? default : JsonDocument.Parse(body).RootElement;
+    }
+
+    static string Unique(string name) => name + Guid.NewGuid().ToString("N")[..6];
+
+    // A catalog of a text key (the main field) and a number, with the given tags; its id.
+    static async Task<Guid> CreateCatalog(HttpClient client, string name, params int[] tagIds)
+    {
+        await Json(client.PostAsJsonAsync("api/v0/catalogs/create-catalog", new
+        {
+            id = Guid.NewGuid(), name, description = "made by a test", tagIds,
+            fields = new object[]
+            {
+                new { alias = "Code", dataType = "text", isRequired = true, isPrimaryKey = true, isMain = true, displayOrder = 1 },
+                new { alias = "Amount", dataType = "integer", displayOrder = 2 },
+            },
+        }));
+        var catalogs = await Json(client.GetAsync("api/v0/catalogs/get-catalogs"));
+        return catalogs.EnumerateArray().Single(c => c.GetProperty("name").GetString() == name).GetProperty("id").GetGuid();
+    }
+
+    static Task<HttpResponseMessage> AddRows(HttpClient client, Guid id, params object[] rows) =>
+        client.PostAsJsonAsync("api/v0/catalogs/add-rows?dataSetType=Catalog", new { dataSetId = id, rowsData = rows });
+
+    static async Task<string[]> Codes(HttpClient client, Guid id)
+    {
+        var data = await Json(client.GetAsync($"api/v0/catalogs/{id}/get-data?dataSetType=Catalog&pageSize=50"));
+        return [.. data.GetProperty("data").EnumerateArray().Select(r => r.EnumerateObject().Single(p => p.Name.EndsWith(".Code")).Value.GetString()!).Order()];
+    }
+
+    // C1: a tagged catalog is created, two rows are added and read back; the key check answers that a key in use is not unique.
+    [Fact]
+    public async Task C1_Catalog_created_with_tag_rows_added_read_and_key_checked()
+    {
+        if (await Admin() is not var (_, client)) return;
+        var tagName = Unique("Finance");
+        await Json(client.PostAsJsonAsync("api/v0/catalogs/tags", new { removeTagIds = Array.Empty<int>(), tagNamesForAdd = new[] { tagName }, tagsForUpdate = Array.Empty<object>() }));
+        var tag = (await Json(client.GetAsync("api/v0/catalogs/tags"))).EnumerateArray().Single(t => t.GetProperty("name").GetString() == tagName).GetProperty("id").GetInt32();
+        var id = await CreateCatalog(client, Unique("Cost centres "), tag);
+
+        await Json(AddRows(client, id, new Dictionary<string, object> { ["Code"] = "CC-1", ["Amount"] = 10 }, new Dictionary<string, object> { ["Code"] = "CC-2", ["Amount"] = 25 }));
+        var data = await Json(client.GetAsync($"api/v0/catalogs/{id}/get-data?dataSetType=Catalog&pageSize=50"));
+        var rows = data.GetProperty("data").EnumerateArray().ToDictionary(r => r.EnumerateObject().Single(p => p.Name.EndsWith(".Code")).Value.GetString()!,
+            r => r.EnumerateObject().Single(p => p.Name.EndsWith(".Amount")).Value.GetString());
+        Assert.Equal(new Dictionary<string, string?> { ["CC-1"] = "10", ["CC-2"] = "25" }, rows);
+
+        var structure = await Json(client.GetAsync($"api/v0/catalogs/get-catalog/{id}"));
+        Assert.Equal(tag, structure.GetProperty("tagIds").EnumerateArray().Single().GetInt32());
+        var code = structure.GetProperty("fields").EnumerateArray().Single(f => f.GetProperty("alias").GetString() == "Code").GetProperty("id").GetGuid();
+        async Task<bool> IsUnique(string value) => (await Json(client.PostAsJsonAsync("api/v0/catalogs/check-is-unique-value?dataSetType=Catalog", new { dataSetId = id, fieldId = code, value }))).GetBoolean();
+        Assert.False(await IsUnique("CC-1"));
+        Assert.True(await IsUnique("CC-3"));
+    }
+
+    // A row that repeats a key is refused with the key's conflict, and the catalog keeps its rows.
+    [Fact]
+    public async Task C1_Row_repeating_a_key_refused()
+    {
+        if (await Admin() is not var (_, client)) return;
+        var id = await CreateCatalog(client, Unique("Plants "));
+        await Json(AddRows(client, id, new Dictionary<string, object> { ["Code"] = "P-1", ["Amount"] = 1 }));
+        var repeated = await AddRows(client, id, new Dictionary<string, object> { ["Code"] = "P-1", ["Amount"] = 2 });
+        Assert.Equal(HttpStatusCode.Conflict, repeated.StatusCode);
+        Assert.Contains("UniqueConstraintViolation", await repeated.Content.ReadAsStringAsync());
+        Assert.Equal(["P-1"], await Codes(client, id));
+    }
+}

@@ -1,7 +1,14 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.Extensions.DependencyInjection;
 using QLicenseCore;
+using WelveLia.Infrastructure.Persistence.Context;
+using WelveLia.Services.Interfaces.Core.Identity;
 using Xunit;
 
 namespace WelveLia.Tests.Server;
@@ -91,5 +98,52 @@ public class JobsCatalogsTests
         Assert.Equal(HttpStatusCode.Conflict, repeated.StatusCode);
         Assert.Contains("UniqueConstraintViolation", await repeated.Content.ReadAsStringAsync());
         Assert.Equal(["P-1"], await Codes(client, id));
+    }
+
+    // A second start of the server on the same databases that also listens over HTTPS (personal access tokens are read
+    // only from HTTPS requests): Kestrel's endpoint settings name a self-signed certificate made here.
+    static readonly Lazy<Task<HttpClient?>> https = new(async () =>
+    {
+        if (await ServerFixture.Shared is not { } shared) return null;
+        var dir = Directory.CreateTempSubdirectory("tls").FullName;
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        using var cert = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        File.WriteAllText(Path.Combine(dir, "cert.pem"), cert.ExportCertificatePem());
+        File.WriteAllText(Path.Combine(dir, "key.pem"), key.ExportPkcs8PrivateKeyPem());
+        var settings = new Dictionary<string, string>
+        {
+            ["Kestrel__Endpoints__Https__Url"] = "https://127.0.0.1:0",
+            ["Kestrel__Endpoints__Https__Certificate__Path"] = Path.Combine(dir, "cert.pem"),
+            ["Kestrel__Endpoints__Https__Certificate__KeyPath"] = Path.Combine(dir, "key.pem"),
+        };
+        foreach (var (name, value) in settings) Environment.SetEnvironmentVariable(name, value);
+        var server = await ServerFixture.StartAsync(shared.Database);
+        foreach (var name in settings.Keys) Environment.SetEnvironmentVariable(name, null);
+        var address = server!.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.Single(a => a.StartsWith("https"));
+        return new HttpClient(new SocketsHttpHandler { SslOptions = { RemoteCertificateValidationCallback = (_, _, _, _) => true } }) { BaseAddress = new Uri(address + "/") };
+    });
+
+    // C5: the admin's personal access token (made by the token service, as no endpoint makes one) lists a catalog made
+    // through the API with its fields; without a token the listing is refused; the health check answers.
+    [Fact]
+    public async Task C5_External_api_lists_catalogs_for_a_personal_access_token()
+    {
+        if (await Admin() is not var (server, client) || await https.Value is not { } external) return;
+        var name = Unique("Suppliers ");
+        var id = await CreateCatalog(client, name);
+        string token;
+        using (var scope = server.Services.CreateScope())
+        {
+            var admin = Guid.Parse(scope.ServiceProvider.GetRequiredService<PSDatabaseContext>().Users.Single(u => u.UserName == "admin").Id);
+            token = await scope.ServiceProvider.GetRequiredService<IPersonalAccessTokenManager>().CreateToken(admin, admin, DateTime.UtcNow.AddDays(1), default);
+        }
+
+        Assert.Equal(HttpStatusCode.Unauthorized, (await external.GetAsync("api/external/v1/catalogs?pageSize=100")).StatusCode);
+        using var listing = new HttpRequestMessage(HttpMethod.Get, "api/external/v1/catalogs?pageSize=100") { Headers = { { "Personal-Access-Token", token } } };
+        var catalog = (await Json(external.SendAsync(listing))).GetProperty("items").EnumerateArray().Single(c => c.GetProperty("id").GetString() == id.ToString());
+        Assert.Equal(name, catalog.GetProperty("name").GetString());
+        Assert.Equal(["Code", "Amount"], catalog.GetProperty("fields").EnumerateArray().Select(f => f.GetProperty("name").GetString()));
+        Assert.Equal("healthy", (await Json(external.GetAsync("api/external/v1/health"))).GetProperty("status").GetString());
     }
 }

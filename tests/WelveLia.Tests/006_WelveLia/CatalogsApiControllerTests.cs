@@ -76,23 +76,3 @@ public class CatalogsApiControllerTests
         Assert.Same(rows, ev.RowsData);
     });
 }
-
-public class OrgStructureControllerTests
-{
-    // Only one org structure may exist: create-skeleton is refused with 400 while one stands.
-    [Fact]
-    public Task CreateSkeleton_WhileOneExists_IsRefused() => DataSetServiceTests.WithCatalogService(async (_, db) =>
-    {
-        db.OrganizationalStructures.Add(new() { Id = Guid.NewGuid(), OrgStructureTemplate = OrgStructureTemplate.SimplePattern });
-        await db.SaveChangesAsync();
-        var localizer = new StringLocalizer<SharedResource>(new ResourceManagerStringLocalizerFactory(
-            Microsoft.Extensions.Options.Options.Create(new LocalizationOptions()), NullLoggerFactory.Instance));
-        var uow = new UnitOfWork(db, Microsoft.Extensions.Options.Options.Create(new System.Text.Json.JsonSerializerOptions()), NullLogger<UnitOfWork>.Instance);
-        var orgService = new OrgStructureService(localizer, NullLogger<OrgStructureService>.Instance, new Mapper(), uow, null!, null!);
-        var controller = new OrgStructureController(null!, null!, new Mapper(), localizer, orgService, null!, null!, null!, null!);
-
-        var result = Assert.IsType<BadRequestObjectResult>(await controller.CreateSkeleton(new CreateSkeletonRequest(), default));
-        Assert.Single(Assert.IsType<List<string>>(result.Value));
-        Assert.Equal(1, db.OrganizationalStructures.Count());
-    });
-}

@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
@@ -145,5 +146,53 @@ public class JobsCatalogsTests
         Assert.Equal(name, catalog.GetProperty("name").GetString());
         Assert.Equal(["Code", "Amount"], catalog.GetProperty("fields").EnumerateArray().Select(f => f.GetProperty("name").GetString()));
         Assert.Equal("healthy", (await Json(external.GetAsync("api/external/v1/health"))).GetProperty("status").GetString());
+    }
+
+    // The org structure made from the simple template (its tables renamed: the template's Russian names make column aliases
+    // longer than PostgreSQL's 63 bytes): a unit with a sub-unit, a position there and an employee in it; the tables' ids.
+    static readonly Lazy<Task<(Guid units, Guid positions, Guid staff)>> orgStructure = new(async () =>
+    {
+        var client = (await Admin())!.Value.Item2;
+        if ((await client.GetAsync("api/v0/org-struct-catalogs/get-org-structure-skeleton")).StatusCode == HttpStatusCode.OK)
+            await Json(client.DeleteAsync("api/v0/org-struct-catalogs/delete-org-structure-skeleton"));
+        var template = JsonNode.Parse(await client.GetStringAsync("api/v0/org-struct-catalogs/get-template?template=SimplePattern"))!;
+        string[] names = ["Units", "Positions", "Staff"];
+        for (var i = 0; i < 3; i++) template["datasets"]![i]!["name"] = names[i];
+        var created = await Json(client.PostAsJsonAsync("api/v0/org-struct-catalogs/create-skeleton", template));
+        var ids = created.GetProperty("dataSets").EnumerateArray().ToDictionary(d => d.GetProperty("name").GetString()!, d => d.GetProperty("id").GetGuid());
+        Task<JsonElement> Rows(string table, params Dictionary<string, object?>[] rows) =>
+            Json(client.PostAsJsonAsync("api/v0/catalogs/add-rows?dataSetType=OrgStructure", new { dataSetId = ids[table], rowsData = rows }));
+        await Rows("Units", new Dictionary<string, object?> { ["Id"] = "OU-1", ["Наименование"] = "Head office", ["Id родителя"] = null }, new Dictionary<string, object?> { ["Id"] = "OU-2", ["Наименование"] = "Sales", ["Id родителя"] = "OU-1" });
+        await Rows("Positions", new Dictionary<string, object?> { ["Id"] = "P-1", ["Наименование"] = "Manager", ["Организационная единица id"] = "OU-2" });
+        await Rows("Staff", new Dictionary<string, object?> { ["Id"] = "E-1", ["ФИО"] = "Ivan Petrov", ["Должности id"] = "P-1" });
+        return (ids["Units"], ids["Positions"], ids["Staff"]);
+    });
+
+    static string Main(JsonElement item) => item.GetProperty("data").EnumerateObject().Single(p => p.Name.EndsWith(".Наименование")).Value.GetString()!;
+
+    // C4: the skeleton made from the template is read back, a second one is refused; business roles are switched on; a search
+    // finds the employee with its position and unit; the tree expands from the root down to the position.
+    [Fact]
+    public async Task C4_Org_structure_created_from_template_searched_and_expanded()
+    {
+        if (await Admin() is not var (_, client)) return;
+        var (units, positions, _) = await orgStructure.Value;
+        var skeleton = await Json(client.GetAsync("api/v0/org-struct-catalogs/get-org-structure-skeleton"));
+        Assert.Equal(["Positions", "Staff", "Units"], skeleton.GetProperty("dataSets").EnumerateArray().Select(d => d.GetProperty("name").GetString()).Order());
+        var again = await client.PostAsJsonAsync("api/v0/org-struct-catalogs/create-skeleton", JsonNode.Parse(await client.GetStringAsync("api/v0/org-struct-catalogs/get-template?template=SimplePattern")));
+        Assert.Equal(HttpStatusCode.BadRequest, again.StatusCode);
+
+        await Json(client.PatchAsJsonAsync("api/v0/org-struct-catalogs/set-business-roles-enabled", new { isEnabled = true }));
+        Assert.True((await Json(client.GetAsync("api/v0/org-struct-catalogs/get-org-structure-skeleton"))).GetProperty("isBusinessRolesEnabled").GetBoolean());
+
+        var found = (await Json(client.GetAsync("api/v0/org-struct-catalogs/search-dataset-data?value=Petrov"))).EnumerateArray().SelectMany(l => l.GetProperty("rows").EnumerateArray()).Single();
+        Assert.Equal(["Ivan Petrov", "Manager", "Sales"], found.GetProperty("values").EnumerateArray().Select(v => v.GetString()));
+
+        object Step(Guid table, string value) => new { key = table, value = new { value, expanded = true } };
+        var root = (await Json(client.PostAsJsonAsync("api/v0/org-struct-catalogs/expand-tree-to-depth", new { data = new[] { new[] { Step(units, "OU-2"), Step(positions, "P-1") } } }))).EnumerateArray().Single();
+        var unit = root.GetProperty("childrenSelfReference").EnumerateArray().Single();
+        var position = unit.GetProperty("children").EnumerateArray().Single();
+        Assert.Equal(("Head office", "Sales", "Manager"), (Main(root), Main(unit), Main(position)));
+        Assert.True(position.GetProperty("isSelected").GetBoolean());
     }
 }

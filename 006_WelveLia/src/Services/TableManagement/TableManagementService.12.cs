@@ -51,8 +51,8 @@ public partial class TableManagementService : ITableManagementService
         DataSet dataSet, List<string> value, OrganizationalStructure organizationalStructure, CancellationToken cToken)
     {
         // This must run before any GetTableNameWithSchema call, because table names are resolved
-        // against the schema set here.
-        SetSchemaName(DataSetType.Table);
+        // against the schema set here: an org structure's.
+        SetSchemaName(DataSetType.OrgStructure);
 
         // First throws InvalidOperationException when the data set has no primary or foreign key
         // field. The hierarchy walk needs both.
@@ -125,7 +125,8 @@ public partial class TableManagementService : ITableManagementService
             dataSet,
             joinSpecifications,
             firstQuerySubQuerySpecification,
-            organizationalStructure
+            organizationalStructure,
+            DataSetType.OrgStructure
         );
 
         // Строим рекурсивный запрос
@@ -134,12 +135,12 @@ public partial class TableManagementService : ITableManagementService
             .AddCteQuery("pathWithChildren",
                 // first
                 new SelectQueryBuilder(_dialect, recursiveContext)
-                    .Select(BuildSelectFields(dataSet, [], recursiveContext).ToArray())
+                    .Select(BuildSelectFields(dataSet, [], recursiveContext, false).ToArray())
                     .WithTableName("recursive", recursiveAliasPathWithChildren),
                 // second
                 new SelectQueryBuilder(_dialect, pathWithChildrenContext)
                     .WithTableName(notDeletedAliasName, notDeletedAliasPathWithChildrenDoubleQuoted)
-                    .Select(BuildSelectFields(dataSet, [], pathWithChildrenContext).ToArray())
+                    .Select(BuildSelectFields(dataSet, [], pathWithChildrenContext, false).ToArray())
                     .WhereWithOutValue(
                         _dialect.QuoteIdentifier(notDeletedAliasPathWithChildrenDoubleQuoted) + "." +
                         _dialect.QuoteIdentifier(foreignKey.Name),
@@ -160,7 +161,7 @@ public partial class TableManagementService : ITableManagementService
         // --- Anchor Member ---
         builder.AnchorQuery
             .WithTableName(notDeletedAliasName, notDeletedAlias)
-            .Select(BuildSelectFields(dataSet, [], queryContext).ToArray())
+            .Select(BuildSelectFields(dataSet, [], queryContext, false).ToArray())
             .WhereMultiplyValues(
                 _dialect.TryQuoteIdentifier(notDeletedAlias) + "." + _dialect.QuoteIdentifier(primaryKey.Name),
                 FilterOperator.In,
@@ -169,7 +170,7 @@ public partial class TableManagementService : ITableManagementService
 
         // --- Recursive Member ---
         builder.RecursiveQuery
-            .Select(BuildSelectFields(dataSet, [], mainContext).ToArray())
+            .Select(BuildSelectFields(dataSet, [], mainContext, false).ToArray())
             .WithTableName(notDeletedAliasName, mainAlias)
             .Join(JoinTypes.Inner, "recursive", recursiveAlias,
                 $"{_dialect.QuoteIdentifier(recursiveAlias)}.{_dialect.QuoteIdentifier(foreignKey.Name)} = {_dialect.QuoteIdentifier(mainAlias)}.{_dialect.QuoteIdentifier(primaryKey.Name)}");

@@ -321,7 +321,7 @@ namespace WelveLia.Services.TableManagement
                     .QuoteIdentifier(mainContext.RegisterTableAlias(tableNameWithSchema));
 
 
-                var fields = BuildSelectFields(dataSet, [], mainContext);
+                var fields = BuildSelectFields(dataSet, joinDataSets, mainContext);
 
                 var selectQueryBuilder = new SelectQueryBuilder(_dialect)
                     .WithTableName(tableNameWithSchema, mainTableAlias).Select([.. fields]);
@@ -335,7 +335,7 @@ namespace WelveLia.Services.TableManagement
                         // RegisterTableAlias on the same context, so they line up only as long as
                         // it gives one alias per table name.
                         var joinFields = join.Fields.Select(f =>
-                            $"{_dialect.QuoteIdentifier(mainContext.RegisterTableAlias(GetTableNameWithSchema(f.BaseFieldName.DataSet.Id)))}.{f.BaseFieldName.Name} = {_dialect.QuoteIdentifier(mainContext.RegisterTableAlias(GetTableNameWithSchema(f.JoinFieldName.DataSet.Id)))}.{f.JoinFieldName.Name}"
+                            $"{_dialect.QuoteIdentifier(mainContext.RegisterTableAlias(GetTableNameWithSchema(f.BaseFieldName.DataSet.Id)))}.{_dialect.QuoteIdentifier(f.BaseFieldName.Name)} = {_dialect.QuoteIdentifier(mainContext.RegisterTableAlias(GetTableNameWithSchema(f.JoinFieldName.DataSet.Id)))}.{_dialect.QuoteIdentifier(f.JoinFieldName.Name)}"
                         );
 
                         var dataSetJoin = organizationalStructure.DataSets.First(v => v.Id == join.JoinDataSetId);

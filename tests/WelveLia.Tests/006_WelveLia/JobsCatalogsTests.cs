@@ -190,9 +190,61 @@ public class JobsCatalogsTests
 
         object Step(Guid table, string value) => new { key = table, value = new { value, expanded = true } };
         var root = (await Json(client.PostAsJsonAsync("api/v0/org-struct-catalogs/expand-tree-to-depth", new { data = new[] { new[] { Step(units, "OU-2"), Step(positions, "P-1") } } }))).EnumerateArray().Single();
-        var unit = root.GetProperty("childrenSelfReference").EnumerateArray().Single();
+        // the path's siblings come too (other tests add units)
+        var unit = root.GetProperty("childrenSelfReference").EnumerateArray().Single(u => Main(u) == "Sales");
         var position = unit.GetProperty("children").EnumerateArray().Single();
         Assert.Equal(("Head office", "Sales", "Manager"), (Main(root), Main(unit), Main(position)));
         Assert.True(position.GetProperty("isSelected").GetBoolean());
+    }
+
+    // A workbook of the given sheets, each a list of rows.
+    static ByteArrayContent Xlsx(params (string sheet, string[][] rows)[] sheets)
+    {
+        using var book = new ClosedXML.Excel.XLWorkbook();
+        foreach (var (sheet, rows) in sheets)
+        {
+            var ws = book.AddWorksheet(sheet);
+            for (var r = 0; r < rows.Length; r++)
+            for (var c = 0; c < rows[r].Length; c++) ws.Cell(r + 1, c + 1).Value = rows[r][c];
+        }
+        using var stream = new MemoryStream();
+        book.SaveAs(stream);
+        return new ByteArrayContent(stream.ToArray());
+    }
+
+    // Previews an org-structure file and uploads what the preview found; the previewed keys to add.
+    static async Task<string[]> Import(HttpClient client, Guid table, string type, HttpContent file, string fileName)
+    {
+        var preview = await Json(client.PostAsync($"api/v0/catalogs/import-datasets-from-file-preview?datasourceTypeId={type}&isOrgStructImport=true",
+            new MultipartFormDataContent { { file, "file", fileName } }));
+        await Json(client.PostAsJsonAsync("api/v0/catalogs/upload-datasets-data", new { fileName, dataSetsIdToSkipImport = new Dictionary<string, bool> { [table.ToString()] = false }, dataSetsType = 1 }));
+        return [.. preview.GetProperty(table.ToString()).GetProperty("rowsKeysToAdd").EnumerateArray().Select(k => k[0].GetString()!)];
+    }
+
+    // C2: an Excel file and a CSV file of units (the whole table: a unit missing from the file is deleted) are previewed and
+    // uploaded, and their new units land in the org structure's table; the download wizard previews a CSV file's columns; a data file's sheets are listed.
+    [Fact]
+    public async Task C2_Excel_and_csv_files_previewed_and_uploaded()
+    {
+        if (await Admin() is not var (_, client)) return;
+        var (units, _, _) = await orgStructure.Value;
+        string[] header = ["Id", "Наименование", "Id родителя"];
+        Assert.Equal(["OU-4"], await Import(client, units, "Excel", Xlsx(("Units", [header, ["OU-1", "Head office", ""], ["OU-2", "Sales", "OU-1"], ["OU-4", "Finance", "OU-1"]])), "units.xlsx"));
+        var csv = new ByteArrayContent(System.Text.Encoding.UTF8.GetBytes(string.Join(",", header) + "\nOU-1,Head office,\nOU-2,Sales,OU-1\nOU-4,Finance,OU-1\nOU-5,Legal,OU-1\n"));
+        Assert.Equal(["OU-5"], await Import(client, units, "CSV", csv, "Units.csv"));
+        var data = await Json(client.GetAsync($"api/v0/catalogs/{units}/get-data?dataSetType=OrgStructure&pageSize=50"));
+        var rows = data.GetProperty("data").EnumerateArray().Select(r => (r.GetProperty("Units.Id").GetString(), r.GetProperty("Units.Наименование").GetString())).ToList();
+        Assert.Contains(("OU-4", "Finance"), rows);
+        Assert.Contains(("OU-5", "Legal"), rows);
+
+        var wizard = await Json(client.PostAsync("api/v0/download-wizard/upload-file-and-preview", new MultipartFormDataContent
+        {
+            { new StringContent("{\"fileType\":5,\"previewCount\":1}"), "request" }, { new ByteArrayContent("city;people\nOslo;700000\nBergen;290000\n"u8.ToArray()), "file", "cities.csv" }
+        }));
+        Assert.Equal(["city", "people"], wizard.GetProperty("queryData").GetProperty("fieldData").EnumerateArray().Select(f => f.GetProperty("columnName").GetString()));
+        Assert.Equal(2, wizard.GetProperty("totalCount").GetInt32());
+        var datafile = await Json(client.PostAsync("api/v0/files/upload-datafile?datasource_type_id=Excel",
+            new MultipartFormDataContent { { Xlsx(("Cities", [["city"], ["Oslo"]]), ("Towns", [["town"], ["Lom"]])), "file", "places.xlsx" } }));
+        Assert.Equal(["Cities", "Towns"], datafile.GetProperty("parameters").GetProperty("sheet_name").EnumerateArray().Select(n => n.GetString()));
     }
 }

@@ -247,4 +247,30 @@ public class JobsCatalogsTests
             new MultipartFormDataContent { { Xlsx(("Cities", [["city"], ["Oslo"]]), ("Towns", [["town"], ["Lom"]])), "file", "places.xlsx" } }));
         Assert.Equal(["Cities", "Towns"], datafile.GetProperty("parameters").GetProperty("sheet_name").EnumerateArray().Select(n => n.GetString()));
     }
+
+    // C3: a catalog is bound to BPMN's input data element as an object source; a BPMN map lists it among its sources, the
+    // repository search and the source's rows find a row by its name (whole, in any case); no map uses it yet.
+    [Fact]
+    public async Task C3_Catalog_bound_as_object_source_and_searched_in_the_repository()
+    {
+        if (await Admin() is not var (_, client)) return;
+        var id = await CreateCatalog(client, Unique("Systems "));
+        await Json(AddRows(client, id, new Dictionary<string, object> { ["Code"] = "SAP-ERP", ["Amount"] = 1 }, new Dictionary<string, object> { ["Code"] = "CRM", ["Amount"] = 2 }));
+        var bpmn = (await Json(client.GetAsync("api/v0/catalogs/object-source-available-notation-elements"))).EnumerateArray().Single(n => n.GetProperty("name").GetString() == "BPMN");
+        var inputData = bpmn.GetProperty("elements").EnumerateArray().Single(e => e.GetProperty("name").GetString() == "inputData").GetProperty("id").GetInt32();
+        var notation = bpmn.GetProperty("id").GetInt32();
+        await Json(client.PutAsJsonAsync($"api/v0/catalogs/object-source/{id}", new { isEnabled = true, notationElements = new[] { new { notationId = notation, notationElementId = inputData } } }));
+        Assert.True((await Json(client.GetAsync($"api/v0/catalogs/object-source/{id}"))).GetProperty("isEnabled").GetBoolean());
+
+        var map = (await Json(client.PostAsJsonAsync("api/v0/maps", new { title = Unique("Repository map "), notation = "bpmn", level = 1 }))).GetProperty("mapId").GetString();
+        Assert.Contains(id, (await Json(client.GetAsync($"api/v0/catalogs/object-repository-sources?mapId={map}"))).EnumerateArray().Select(s => s.GetProperty("dataSetId").GetGuid()));
+        var group = (await Json(client.GetAsync($"api/v0/catalogs/object-repository-search?mapId={map}&searchText=sap-erp"))).EnumerateArray().Single(g => g.GetProperty("source").GetProperty("dataSetId").GetGuid() == id);
+        Assert.Equal("SAP-ERP", group.GetProperty("rows").EnumerateArray().Single().GetProperty("name").GetString());
+        var rows = await Json(client.GetAsync($"api/v0/catalogs/object-repository-rows/{id}?searchText=crm"));
+        Assert.Equal("CRM", rows.GetProperty("rows").EnumerateArray().Single().GetProperty("rowKey").GetString());
+
+        var usage = await Json(client.GetAsync($"api/v0/catalogs/object-source-usage-count/{id}"));
+        Assert.Equal(0, usage.GetProperty("total").GetInt32());
+        Assert.Equal(inputData, usage.GetProperty("byNotationElement").EnumerateArray().Single().GetProperty("notationElementId").GetInt32());
+    }
 }

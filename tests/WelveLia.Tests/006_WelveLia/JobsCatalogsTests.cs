@@ -121,6 +121,7 @@ public class JobsCatalogsTests
         foreach (var (name, value) in settings) Environment.SetEnvironmentVariable(name, value);
         var server = await ServerFixture.StartAsync(shared.Database);
         foreach (var name in settings.Keys) Environment.SetEnvironmentVariable(name, null);
+        Directory.Delete(dir, true); // read when the server bound its endpoints
         var address = server!.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.Single(a => a.StartsWith("https"));
         return new HttpClient(new SocketsHttpHandler { SslOptions = { RemoteCertificateValidationCallback = (_, _, _, _) => true } }) { BaseAddress = new Uri(address + "/") };
     });

@@ -83,7 +83,7 @@ public class PropertyTemplatesApiController(
         CancellationToken cancellationToken)
     {
         var id = await propertyTemplateService.Create(dto, new UserDto(User).Id, cancellationToken);
-        return CreatedAtAction(nameof(GetById), new { id });
+        return CreatedAtAction("get-template", new { id });
     }
 
     #region PropertyTemplateGroup

@@ -274,4 +274,33 @@ public class JobsCatalogsTests
         Assert.Equal(0, usage.GetProperty("total").GetInt32());
         Assert.Equal(inputData, usage.GetProperty("byNotationElement").EnumerateArray().Single().GetProperty("notationElementId").GetInt32());
     }
+
+    // L6: the employees' names are the org structure's, through a FullName property template bound to its staff table. The
+    // admin claims an employee (a suggestion) and confirms it, so the admin's own employee is that one; the admin links a new
+    // user to another employee, listed with the link and kept as that employee's identity.
+    [Fact]
+    public async Task L6_Users_linked_to_org_structure_employees()
+    {
+        if (await Admin() is not var (_, client)) return;
+        var (_, _, staff) = await orgStructure.Value;
+        await Json(client.PostAsJsonAsync("api/v0/catalogs/add-rows?dataSetType=OrgStructure", new { dataSetId = staff, rowsData = new[] { new Dictionary<string, object?> { ["Id"] = "E-2", ["ФИО"] = "Olga Smirnova", ["Должности id"] = "P-1" } } }));
+        var group = (await Json(client.GetAsync("api/v0/property-templates/group")))[0].GetProperty("id").GetGuid();
+        var name = (await Json(client.GetAsync($"api/v0/catalogs/get-catalog/{staff}"))).GetProperty("fields").EnumerateArray().Single(f => f.GetProperty("isMain").GetBoolean()).GetProperty("id").GetGuid();
+        await Json(client.PostAsJsonAsync("api/v0/property-templates/create-template", new { name = "FullName", displayName = "Full name", propertyTemplateGroupId = group, dataSetPropertyTemplate = new { dataSetId = staff, additionalFieldId = name } }));
+        Assert.Equal("E-1", (await Json(client.GetAsync("api/v0/identity/employees/search?term=Petrov"))).EnumerateArray().Single().GetProperty("employeeRowId").GetString());
+
+        var claim = await Json(client.PostAsync("api/v0/identity/me/claim-employee/E-1", null));
+        Assert.Equal("Suggested", claim.GetProperty("status").GetString());
+        await Json(client.PostAsync($"api/v0/identity/links/{claim.GetProperty("linkId").GetGuid()}/confirm", null));
+        var mine = await Json(client.GetAsync("api/v0/identity/me/employee"));
+        Assert.Equal(("Confirmed", "Ivan Petrov"), (mine.GetProperty("status").GetString(), mine.GetProperty("employee").GetProperty("displayName").GetString()));
+
+        var basic = (await Json(client.GetAsync("api/v0/user-roles/user-roles"))).EnumerateArray().Single(r => r.GetProperty("code").GetString() == "Basic");
+        var olga = Unique("olga");
+        var user = (await Json(client.PostAsJsonAsync("api/v0/users", new { userName = olga, displayName = olga, email = $"{olga}@example.org", password = "Passw0rd!x", password_confirm = "Passw0rd!x", role = basic.GetProperty("id").GetString(), groups = Array.Empty<int>() }))).GetProperty("id").GetString();
+        await Json(client.PostAsJsonAsync("api/v0/identity/links", new { userId = user, employeeRowId = "E-2", reason = "HR record" }));
+        var link = (await Json(client.GetAsync("api/v0/identity/links"))).GetProperty("items").EnumerateArray().Single(l => l.GetProperty("userName").GetString() == olga);
+        Assert.Equal(("E-2", "Olga Smirnova", "Confirmed"), (link.GetProperty("employeeRowId").GetString(), link.GetProperty("employeeDisplayName").GetString(), link.GetProperty("status").GetString()));
+        Assert.Equal(user, (await Json(client.GetAsync("api/v0/identity/employee-identities/E-2"))).GetProperty("identities").EnumerateArray().Single().GetProperty("externalId").GetString());
+    }
 }

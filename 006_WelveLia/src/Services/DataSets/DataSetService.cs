@@ -5,6 +5,7 @@ using WelveLia.Application.Interfaces;
 using WelveLia.Application.Interfaces.DataSets;
 using WelveLia.Application.Interfaces.TableManagement;
 using WelveLia.Domain.Common.Enums;
+using WelveLia.Domain.ProcessModeling.Entities.Configuration;
 using WelveLia.Domain.ProcessModeling.Entities.DataSets;
 
 namespace WelveLia.Services.DataSets;
@@ -20,6 +21,8 @@ public class DataSetService(IUnitOfWork unitOfWork, ITableManagementService tabl
         var tagIds = dataSet.Tags.Select(t => t.Id).ToHashSet();
         dataSet.Tags = tagIds.Count == 0 ? [] : [.. await unitOfWork.DataSetTags.FindAsync(t => tagIds.Contains(t.Id), token)];
         foreach (var field in dataSet.Fields) field.DataSetId = dataSet.Id;
+        // A property template takes its type from the data set (as the seeded tables have theirs).
+        dataSet.PropertyType ??= new PropertyType();
         await unitOfWork.DataSets.AddAsync(dataSet, token);
         await unitOfWork.CommitAsync(token);
         await tableManagementService.CreateTableAsync(dataSet, dataSetType, token);

@@ -432,12 +432,9 @@ public sealed class UserEmployeeLinkService : IUserEmployeeLinkService
 
         var userIdsArray = pageLinks.Select(link => link.UserId).Distinct().ToArray();
         var employeeRowIdsArray = pageLinks.Select(link => link.EmployeeRowId).Distinct(StringComparer.Ordinal).ToArray();
-        // Both lookups are started before either is awaited, so they run concurrently.
-        var infoTask = _userDirectory.GetUsersBatchAsync(userIdsArray, cancellationToken);
-        var summaryTask = _propertyReader.GetSummariesBatchAsync(employeeRowIdsArray, cancellationToken);
-
-        var users = await infoTask;
-        var employees = await summaryTask;
+        // One after the other: both lookups read the same PSDatabaseContext.
+        var users = await _userDirectory.GetUsersBatchAsync(userIdsArray, cancellationToken);
+        var employees = await _propertyReader.GetSummariesBatchAsync(employeeRowIdsArray, cancellationToken);
 
         var items = pageLinks
             .Select(link =>

@@ -48,9 +48,9 @@ public class SearchSettingsService(TaskMiningDbContext context, ModelStore model
         return await context.TraceOperations
             .Where(row => row.RunId == runId && row.App != null && row.App != "" && !excluded.Contains(row.App))
             .GroupBy(row => row.App!)
-            .Select(group => new BlacklistCandidate(group.Key, group.Count()))
-            .OrderByDescending(candidate => candidate.OccurrenceCount).ThenBy(candidate => candidate.ProcessName)
+            .OrderByDescending(group => group.Count()).ThenBy(group => group.Key)
             .Take(limit > 0 ? limit : DefaultCandidateLimit)
+            .Select(group => new BlacklistCandidate(group.Key, group.Count()))
             .ToListAsync(cancellationToken);
     }
 

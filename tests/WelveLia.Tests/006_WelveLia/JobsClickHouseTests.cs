@@ -40,7 +40,7 @@ public class JobsClickHouseTests(ITestOutputHelper output)
         };
     }
 
-    static readonly Lazy<Task<string?>> standIn = new(StartStandInAsync);
+    internal static readonly Lazy<Task<string?>> standIn = new(StartStandInAsync);
 
     /// <summary>Null when the stand-in answers, else why it cannot.</summary>
     static async Task<string?> StartStandInAsync()
@@ -69,7 +69,7 @@ public class JobsClickHouseTests(ITestOutputHelper output)
         return (server, await server.AdminClientAsync(PMLicenseTypes.Professional));
     });
 
-    static readonly Lazy<Task<(ServerFixture server, HttpClient admin, HttpClient agent, int recorder)>> monitored = new(MonitorAsync);
+    internal static readonly Lazy<Task<(ServerFixture server, HttpClient admin, HttpClient agent, int recorder)>> monitored = new(MonitorAsync);
 
     /// <summary>
     /// A recorder registers and authorizes as its agent does; then the admin switches process mining and task monitoring

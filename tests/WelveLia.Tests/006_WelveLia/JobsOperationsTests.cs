@@ -1,0 +1,277 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
+using QLicenseCore;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace WelveLia.Tests.Server;
+
+/// <summary>
+/// Operations analysis (I1–I6) through the started server: three recorders send six days of gray records (the clicks and
+/// typing of three routines) as their agents do, the OA pipeline mines them into an epoch with the LLM stand-in as its
+/// model, and its processes, operations, clusters, employees, maps, hypotheses and automation candidates are read and changed.
+/// Without the ClickHouse stand-in the tests return, saying why.
+/// </summary>
+[Collection("Server")]
+public class JobsOperationsTests(ITestOutputHelper output)
+{
+    static readonly Lazy<Task<string>> llm = new(async () =>
+    {
+        var app = LlmEndpoint.Create(["--Kestrel:Endpoints:Http:Url", "http://127.0.0.1:0"]);
+        await app.StartAsync();
+        return app.Urls.First() + "/v1";
+    });
+
+    static readonly Lazy<Task<(ServerFixture server, HttpClient admin)?>> signedIn = new(async () =>
+    {
+        if (await JobsClickHouseTests.standIn.Value is not null || await ServerFixture.Shared is null) return null;
+        var (server, _, _, _) = await JobsClickHouseTests.monitored.Value;
+        await Task.Delay(1000); // after another class's sign-in, a second apart
+        return (server, await server.AdminClientAsync(PMLicenseTypes.Professional, PMLicenseTypes.LicensedForEdit));
+    });
+
+    static readonly Lazy<Task<Mined>> mined = new(MineAsync);
+
+    record Mined(HttpClient Admin, int[] Recorders, DateOnly From, DateOnly To, JsonElement Health);
+
+    /// <summary>A routine: its application, window and controls (type, name), one event each.</summary>
+    static readonly (string app, string window, (string type, string name)[] controls)[] routines =
+    [
+        ("crm.exe", "CRM — Заявки", [("Button", "Создать заявку"), ("Edit", "Клиент"), ("Edit", "Сумма заявки"), ("Button", "Сохранить заявку")]),
+        ("excel.exe", "Счета.xlsx — Excel", [("Button", "Новый счёт"), ("Edit", "Номер счёта"), ("Edit", "Сумма счёта"), ("Button", "Печать счёта")]),
+        ("outlook.exe", "Новое сообщение — Outlook", [("Button", "Создать сообщение"), ("Edit", "Кому"), ("Edit", "Тема письма"), ("Button", "Отправить письмо")]),
+        ("1cv8.exe", "1С — Платёжные поручения", [("Button", "Создать платёжку"), ("Edit", "Получатель"), ("Edit", "Сумма платежа"), ("Button", "Провести платёжку")]),
+        ("bank.exe", "Клиент-банк — Выписка", [("Button", "Запросить выписку"), ("Edit", "Счёт банка"), ("Edit", "Период выписки"), ("Button", "Загрузить выписку")]),
+        ("sbis.exe", "СБИС — Отчётность", [("Button", "Новый отчёт"), ("Edit", "Налоговый период"), ("Edit", "Инспекция"), ("Button", "Отправить отчёт")]),
+    ];
+
+    /// <summary>
+    /// A recorder, its department and the routines of its rounds. On every third day the last two swap: no run of
+    /// routines is then on most days but the routines themselves, so each routine is an operation of its own.
+    /// </summary>
+    static readonly (string name, string department, int[] routines)[] staff =
+        [("oa-anna", "Продажи", [0, 1, 2]), ("oa-boris", "Бухгалтерия", [3, 4, 5]), ("oa-vera", "Бухгалтерия", [3, 4, 5])];
+
+    /// <summary>
+    /// The AI provider set to the LLM stand-in (chat and embeddings) as an admin sets it; three recorders register and send a
+    /// gray record a day over six days (the pipeline reads processing start .. yesterday); the processing start is set, the
+    /// pipeline run and waited for.
+    /// </summary>
+    static async Task<Mined> MineAsync()
+    {
+        var (server, admin) = (await signedIn.Value)!.Value;
+        var url = await llm.Value;
+        object Group() => new { settings = new Dictionary<string, object>
+        {
+            ["Provider"] = new { value = "openai" }, ["Endpoint"] = new { value = url }, ["ModelID"] = new { value = "stand-in" },
+            ["ApiKey"] = new { type = "password", value = "stand-in-key" }
+        } };
+        await Json(await admin.PostAsJsonAsync("api/v0/settings/save", new Dictionary<string, object>
+        {
+            ["chatAi"] = new { settings = new Dictionary<string, object> { ["Enabled"] = new { value = "true" }, ["Completion"] = Group(), ["Embedding"] = Group() } }
+        }));
+
+        var to = DateOnly.FromDateTime(DateTime.UtcNow).AddDays(-1);
+        var from = to.AddDays(-5);
+        var recorders = new List<int>();
+        foreach (var (name, department, routineIds) in staff)
+        {
+            var agent = server.CreateClient();
+            var registered = await Json(await agent.PostAsJsonAsync($"api/v1/task-recorder-agent/register?machineName={name}", new { machineName = name, timeZoneId = "UTC", deviceId = name + "-device" }));
+            var token = await Json(await agent.PostAsJsonAsync("api/v1/task-recorder-agent/authorize", new { guidIdentifier = registered.GetProperty("guidIdentifier").GetGuid() }));
+            agent.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token.GetProperty("token").GetString());
+            var recorder = registered.GetProperty("id").GetInt32();
+            recorders.Add(recorder);
+            await Json(await admin.PutAsJsonAsync("api/v0/task-recorder/", new { id = recorder, department }));
+            for (var day = from; day <= to; day = day.AddDays(1))
+            {
+                // 25 rounds, ten seconds an event, ten minutes a round
+                var start = day.ToDateTime(new TimeOnly(9, 0), DateTimeKind.Utc);
+                var order = day.DayNumber % 3 == 2 ? [routineIds[0], routineIds[2], routineIds[1]] : routineIds;
+                var events = new List<object>();
+                for (var round = 0; round < 25; round++)
+                {
+                    var time = start.AddMinutes(10 * round);
+                    foreach (var (app, window, controls) in order.Select(i => routines[i]))
+                        foreach (var (type, control) in controls)
+                            events.Add(new
+                            {
+                                eventType = type == "Edit" ? 3 : 0, eventTime = time = time.AddSeconds(10), processName = app, windowTitle = window, controlType = type,
+                                controlContent = control, xPath = $"/Window[@Name='{window}']/{type}[@Name='{control}']", additionalInfo = "{}"
+                            });
+                }
+                var record = new
+                {
+                    startTime = start, endTime = start.AddHours(5), userEvents = events,
+                    recordMetadata = new[] { new { eventTime = start, userName = name, machineName = name, guid = Guid.NewGuid().ToString(), osVersion = "Linux", recorderVersion = "1.0", screenWidth = 1920, screenHeight = 1080, recorderId = recorder } }
+                };
+                Assert.Equal(HttpStatusCode.Accepted, (await agent.PostAsJsonAsync("api/v1/task-recorder-agent/task-record", record)).StatusCode);
+            }
+        }
+
+        await Json(await admin.PutAsJsonAsync("api/v0/oa/search-settings/processing-start", new { startDate = $"{from:yyyy-MM-dd}" }));
+        // the records are written in batches of up to ten seconds
+        await Task.Delay(15000);
+        Assert.Equal(HttpStatusCode.Accepted, (await admin.PostAsync("api/v0/oa/health/run", null)).StatusCode);
+        var health = default(JsonElement);
+        for (var i = 0; i < 600; i++)
+        {
+            await Task.Delay(1000);
+            var response = await admin.GetAsync("api/v0/oa/health");
+            if (response.StatusCode != HttpStatusCode.OK) continue;
+            health = await Json(response);
+            if (health.GetProperty("status").GetString() is not ("queued" or "running" or "Queued" or "Running")) break;
+        }
+        return new Mined(admin, [.. recorders], from, to, health);
+    }
+
+    static async Task<JsonElement> Json(HttpResponseMessage response)
+    {
+        var body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode} {body}");
+        return body.Length == 0 ? default : JsonDocument.Parse(body).RootElement;
+    }
+
+    async Task<Mined?> MinedAsync()
+    {
+        if (await ServerFixture.Shared is null) return null;
+        if (await JobsClickHouseTests.standIn.Value is { } reason)
+        {
+            output.WriteLine("Skipped: " + reason);
+            return null;
+        }
+        return await mined.Value;
+    }
+
+    [Fact]
+    public async Task I1_Pipeline_mines_the_recorders_days_into_an_epoch_a_second_run_is_stopped_prompt_and_blacklist_kept()
+    {
+        if (await MinedAsync() is not { } m) return;
+        var admin = m.Admin;
+        // the three recorders' six days: the six routines are operations, anna's three in a row a process
+        Assert.Equal("completed", m.Health.GetProperty("status").GetString());
+        var counts = m.Health.GetProperty("counts");
+        Assert.Equal((18, 6, 1, 24, 3, 2), (counts.GetProperty("traces").GetInt32(), counts.GetProperty("operations").GetInt32(), counts.GetProperty("processes").GetInt32(),
+            counts.GetProperty("clusters").GetInt32(), counts.GetProperty("employees").GetInt32(), counts.GetProperty("departments").GetInt32()));
+        var latest = await Json(await admin.GetAsync("api/v0/oa/latest"));
+        Assert.Equal((m.From, m.To), (DateOnly.Parse(latest.GetProperty("periodFrom").GetString()!), DateOnly.Parse(latest.GetProperty("periodTo").GetString()!)));
+        Assert.Equal(["Бухгалтерия", "Продажи"], latest.GetProperty("departments").EnumerateArray().Select(d => d.GetString()));
+        var epoch = Assert.Single((await Json(await admin.GetAsync("api/v0/oa/epochs"))).EnumerateArray());
+        Assert.True(epoch.GetProperty("isCurrent").GetBoolean());
+        var firstRun = epoch.GetProperty("runId").GetInt32();
+
+        // the prompt that names clusters, edited; the blacklist (trimmed, repeats dropped) leaves the candidates
+        var text = "Назови группы действий в «{system}», кроме {taken}: {clusters}. Ответь JSON {{\"names\": {{}}}}";
+        Assert.Equal(HttpStatusCode.NoContent, (await admin.PutAsJsonAsync("api/v0/oa/prompts/name_clusters", new { text })).StatusCode);
+        var prompt = (await Json(await admin.GetAsync("api/v0/oa/prompts"))).EnumerateArray().Single(p => p.GetProperty("key").GetString() == "name_clusters");
+        Assert.Equal((text, true), (prompt.GetProperty("effectiveText").GetString(), prompt.GetProperty("isOverridden").GetBoolean()));
+        Assert.Equal(HttpStatusCode.NoContent, (await admin.PutAsJsonAsync("api/v0/oa/search-settings/blacklist", new[] { " sbis.exe ", "SBIS.exe", "" })).StatusCode);
+        Assert.Equal(["sbis.exe"], (await Json(await admin.GetAsync("api/v0/oa/search-settings/blacklist"))).EnumerateArray().Select(n => n.GetString()));
+        var candidates = await Json(await admin.GetAsync("api/v0/oa/search-settings/blacklist/candidates"));
+        Assert.Equal(["1cv8.exe", "bank.exe", "crm.exe", "excel.exe", "outlook.exe"], candidates.EnumerateArray().Select(c => c.GetProperty("processName").GetString()));
+
+        // a second run, stopped while it runs, leaves the first epoch current
+        Assert.Equal(HttpStatusCode.Accepted, (await admin.PostAsync("api/v0/oa/health/run", null)).StatusCode);
+        for (var i = 0; i < 300 && (await admin.GetAsync("api/v0/oa/health")).Content.ReadAsStringAsync().Result is var h && !h.Contains("\"running\""); i++)
+            await Task.Delay(100);
+        Assert.Equal(HttpStatusCode.Conflict, (await admin.PostAsync("api/v0/oa/health/run", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.Accepted, (await admin.PostAsync("api/v0/oa/health/stop", null)).StatusCode);
+        var health = await Json(await admin.GetAsync("api/v0/oa/health"));
+        for (var i = 0; i < 120 && health.GetProperty("status").GetString() == "running"; i++)
+        {
+            await Task.Delay(500);
+            health = await Json(await admin.GetAsync("api/v0/oa/health"));
+        }
+        output.WriteLine(health.ToString());
+        Assert.Equal(("cancelled", "processing_stopped"), (health.GetProperty("status").GetString(), health.GetProperty("errorCode").GetString()));
+        Assert.Equal(firstRun, (await Json(await admin.GetAsync("api/v0/oa/latest"))).GetProperty("runId").GetInt32());
+    }
+
+    [Fact]
+    public async Task I1_A_prompt_without_its_placeholders_or_of_an_unknown_key_is_refused()
+    {
+        if (await signedIn.Value is not var (_, admin)) return;
+        var response = await admin.PutAsJsonAsync("api/v0/oa/prompts/name_clusters", new { text = "Назови группы." });
+        output.WriteLine(await response.Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await admin.PutAsJsonAsync("api/v0/oa/prompts/no_such_prompt", new { text = "x" })).StatusCode);
+    }
+
+    [Fact]
+    public async Task I2_Processes_and_operations_browsed_and_renamed()
+    {
+        if (await MinedAsync() is not { } m) return;
+        var admin = m.Admin;
+        // anna's process: her three routines in a row, each round of each day, in either order of the last two
+        var process = Assert.Single((await Json(await admin.GetAsync("api/v0/oa/processes?department=Продажи"))).GetProperty("items").EnumerateArray());
+        var id = process.GetProperty("localId").GetInt32();
+        Assert.Equal((150, 6), (process.GetProperty("support").GetInt32(), process.GetProperty("distinctDays").GetInt32()));
+        Assert.Equal(["oa-anna"], process.GetProperty("performerNames").EnumerateArray().Select(n => n.GetString()));
+        var composition = await Json(await admin.GetAsync($"api/v0/oa/processes/{id}/composition"));
+        Assert.Equal(routines[..3].SelectMany(r => r.controls.Select(c => c.name)).Order(),
+            composition.GetProperty("actions").EnumerateArray().Select(a => a.GetProperty("name").GetString()!.Split('«', '»')[1]).Order());
+
+        // the operation of the first routine: its 150 occurrences, the first one's events as anna's recorder sent them
+        var operations = (await Json(await admin.GetAsync("api/v0/oa/operations?department=Продажи"))).GetProperty("items").EnumerateArray().ToList();
+        Assert.Equal(3, operations.Count);
+        var crm = operations.Single(o => Json(admin.GetAsync($"api/v0/oa/operations/{o.GetProperty("localId").GetInt32()}").Result).Result
+            .GetProperty("occurrences")[0].GetProperty("app").GetString() == "crm.exe").GetProperty("localId").GetInt32();
+        var details = await Json(await admin.GetAsync($"api/v0/oa/operations/{crm}"));
+        Assert.Equal(150, details.GetProperty("header").GetProperty("occurrenceCount").GetInt32());
+        var first = details.GetProperty("occurrences").EnumerateArray().MinBy(o => o.GetProperty("startEpoch").GetInt64());
+        var events = await Json(await admin.GetAsync($"api/v0/oa/operations/{crm}/occurrences/{first.GetProperty("traceId").GetInt32()}/{first.GetProperty("occurrenceIndex").GetInt32()}/events"));
+        Assert.Equal(routines[0].controls.Select(c => c.name), events.GetProperty("events").EnumerateArray().Select(e => e.GetProperty("controlContent").GetString()));
+        Assert.Equal(m.From.ToDateTime(new TimeOnly(9, 0, 10), DateTimeKind.Utc), events.GetProperty("events")[0].GetProperty("iso").GetDateTime().ToUniversalTime());
+
+        Assert.Equal(HttpStatusCode.NoContent, (await admin.PutAsJsonAsync($"api/v0/oa/processes/{id}/name", new { name = "Оформление продажи" })).StatusCode);
+        Assert.Equal(HttpStatusCode.NoContent, (await admin.PutAsJsonAsync($"api/v0/oa/operations/{crm}/name", new { name = "Заявка в CRM" })).StatusCode);
+        Assert.Equal("Оформление продажи", (await Json(await admin.GetAsync($"api/v0/oa/processes/{id}?department=Продажи"))).GetProperty("header").GetProperty("name").GetString());
+        Assert.Contains((await Json(await admin.GetAsync("api/v0/oa/operations?department=Продажи"))).GetProperty("items").EnumerateArray(),
+            o => o.GetProperty("localId").GetInt32() == crm && o.GetProperty("name").GetString() == "Заявка в CRM");
+    }
+
+    [Fact]
+    public async Task I2_An_empty_name_in_a_rename_is_refused()
+    {
+        if (await signedIn.Value is not var (_, admin)) return;
+        var response = await admin.PutAsJsonAsync("api/v0/oa/operations/0/name", new { name = "  " });
+        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+        Assert.Contains("Название не может быть", await response.Content.ReadAsStringAsync());
+    }
+
+    /// <summary>The labels of a map branch's canvas, which the outbox worker writes after the map is made.</summary>
+    static async Task<List<string>> CanvasLabelsAsync(HttpClient admin, JsonElement map, int count)
+    {
+        var labels = new List<string>();
+        for (var i = 0; i < 100 && labels.Count < count; i++, await Task.Delay(100))
+            if (await admin.GetAsync($"api/v0/query/maps/{map.GetProperty("mapId")}/branches/{map.GetProperty("branchId")}/canvas") is { IsSuccessStatusCode: true } r)
+                labels = (await Json(r)).GetProperty("nodes").EnumerateArray().Select(n => n.GetProperty("data").GetProperty("label").GetString()!).ToList();
+        return labels;
+    }
+
+    [Fact]
+    public async Task I3_A_mined_process_and_an_operation_exported_to_maps_hold_their_steps()
+    {
+        if (await MinedAsync() is not { } m) return;
+        var admin = m.Admin;
+        // the process of anna's three operations: previewed, then made a map whose canvas holds the three tasks
+        var process = (await Json(await admin.GetAsync("api/v0/oa/processes?department=Продажи"))).GetProperty("items")[0];
+        var preview = await Json(await admin.PostAsJsonAsync($"api/v0/oa/processes/{process.GetProperty("localId")}/map-preview", new { department = "Продажи", edgeThresholdPercent = 0 }));
+        var tasks = preview.GetProperty("nodes").EnumerateArray().Where(n => n.GetProperty("type").GetString() == "task").Select(n => n.GetProperty("label").GetString()!).ToList();
+        Assert.Equal(3, tasks.Count);
+        var map = await Json(await admin.PostAsJsonAsync($"api/v0/oa/processes/{process.GetProperty("localId")}/export-to-map", new { department = "Продажи", name = "Продажа", level = 1, edgeThresholdPercent = 0 }));
+        Assert.Superset(tasks.ToHashSet(), (await CanvasLabelsAsync(admin, map, tasks.Count + 2)).ToHashSet());
+
+        // an operation of boris and vera: its four steps in order, on the preview and on the new map's canvas
+        var operation = (await Json(await admin.GetAsync("api/v0/oa/operations?department=Бухгалтерия"))).GetProperty("items").EnumerateArray()
+            .Single(o => Json(admin.GetAsync($"api/v0/oa/operations/{o.GetProperty("localId")}").Result).Result.GetProperty("occurrences")[0].GetProperty("app").GetString() == "1cv8.exe");
+        var steps = routines[3].controls.Select(c => c.name).ToList();
+        preview = await Json(await admin.PostAsJsonAsync($"api/v0/oa/operations/{operation.GetProperty("localId")}/map-preview", new { department = "Бухгалтерия", edgeThresholdPercent = 0 }));
+        Assert.Equal(steps, preview.GetProperty("nodes").EnumerateArray().Where(n => n.GetProperty("type").GetString() == "task").Select(n => n.GetProperty("label").GetString()!.Split('«', '»')[1]));
+        map = await Json(await admin.PostAsJsonAsync($"api/v0/oa/operations/{operation.GetProperty("localId")}/export-to-map", new { department = "Бухгалтерия", name = "Платёжка", level = 1, edgeThresholdPercent = 0 }));
+        var labels = await CanvasLabelsAsync(admin, map, steps.Count + 2);
+        Assert.All(steps, step => Assert.Contains(labels, l => l.Contains($"«{step}»")));
+    }
+}

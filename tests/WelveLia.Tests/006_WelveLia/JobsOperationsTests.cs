@@ -274,4 +274,42 @@ public class JobsOperationsTests(ITestOutputHelper output)
         var labels = await CanvasLabelsAsync(admin, map, steps.Count + 2);
         Assert.All(steps, step => Assert.Contains(labels, l => l.Contains($"«{step}»")));
     }
+
+    [Fact]
+    public async Task I4_Clusters_renamed_employees_day_monitors_and_analytics_count_the_mined_work()
+    {
+        if (await MinedAsync() is not { } m) return;
+        var admin = m.Admin;
+        // a cluster a control of the six routines: 24, each of its 150 or 300 clicks or typings
+        var kpi = await Json(await admin.GetAsync("api/v0/oa/clusters/kpi"));
+        Assert.Equal((24, 5400, 24), (kpi.GetProperty("totalClusters").GetInt32(), kpi.GetProperty("totalEvents").GetInt32(), kpi.GetProperty("totalUniqueTexts").GetInt32()));
+        var cluster = (await Json(await admin.GetAsync("api/v0/oa/clusters?take=50&search=Отправить отчёт"))).GetProperty("items")[0];
+        Assert.Equal(300, cluster.GetProperty("size").GetInt32());
+        var id = cluster.GetProperty("localId").GetInt32();
+        Assert.Equal(HttpStatusCode.NoContent, (await admin.PutAsJsonAsync($"api/v0/oa/clusters/{id}/name", new { name = "Отправка отчёта в ФНС" })).StatusCode);
+        Assert.Contains((await Json(await admin.GetAsync("api/v0/oa/clusters?take=50"))).GetProperty("items").EnumerateArray(),
+            c => c.GetProperty("localId").GetInt32() == id && c.GetProperty("name").GetString() == "Отправка отчёта в ФНС");
+        Assert.Equal(JsonValueKind.Array, (await Json(await admin.GetAsync("api/v0/oa/themes"))).ValueKind);
+
+        // anna's last day: 25 rounds of her three operations, each round one occurrence of her process
+        var day = await Json(await admin.GetAsync($"api/v0/oa/employees/{m.Recorders[0]}/day/{m.To:yyyy-MM-dd}"));
+        var ops = day.GetProperty("operations").EnumerateArray().ToList();
+        Assert.Equal(75, ops.Count);
+        Assert.Equal((m.To.ToDateTime(new TimeOnly(9, 0, 10), DateTimeKind.Utc), "crm.exe"), (ops[0].GetProperty("startIso").GetDateTime().ToUniversalTime(), ops[0].GetProperty("app").GetString()));
+        Assert.Equal(25, day.GetProperty("processes").GetArrayLength());
+
+        var monitors = await Json(await admin.GetAsync("api/v0/oa/monitors"));
+        Assert.Equal(5400, monitors.GetProperty("kpi").GetProperty("eventsTotal").GetInt32());
+        var ours = monitors.GetProperty("monitors").EnumerateArray().Where(r => m.Recorders.Contains(r.GetProperty("recorderId").GetInt32())).ToList();
+        Assert.Equal(["Продажи", "Бухгалтерия", "Бухгалтерия"], ours.Select(r => r.GetProperty("department").GetString()));
+        Assert.Equal([1, 0, 0], ours.Select(r => r.GetProperty("processesCount").GetInt32()));
+        Assert.All(ours, r => Assert.Equal(3, r.GetProperty("operationsCount").GetInt32()));
+
+        var summary = await Json(await admin.GetAsync($"api/v0/oa/analytics/summary?from={m.From:yyyy-MM-dd}&to={m.To:yyyy-MM-dd}"));
+        var header = summary.GetProperty("header").GetProperty("kpi");
+        Assert.Equal((6, 1, 3, 6), (header.GetProperty("operationsCount").GetInt32(), header.GetProperty("processesCount").GetInt32(),
+            header.GetProperty("employeesCount").GetInt32(), summary.GetProperty("workingDays").GetInt32()));
+        Assert.All(summary.GetProperty("operations").GetProperty("countByUser").EnumerateArray(), u => Assert.Equal(450, u.GetProperty("count").GetInt32()));
+        Assert.Equal(["oa-anna"], summary.GetProperty("processes").GetProperty("countByUser").EnumerateArray().Select(u => u.GetProperty("employeeName").GetString()));
+    }
 }

@@ -1,6 +1,7 @@
 // Stand-in for an OpenAI-compatible LLM provider: /v1/chat/completions, /v1/embeddings, /v1/models on 127.0.0.1.
 // It answers from its input: a tool result is handed back, a user text naming an offered tool calls it
-// (arguments: the first JSON object in the text), anything else is answered with the last user text.
+// (arguments: the first JSON object in the text), a JSON schema asked for (response_format) is answered with an object whose
+// string properties hold the last user text, anything else is answered with the last user text.
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -69,6 +70,11 @@ public static class LlmEndpoint
         var text = user is null ? "" : Text(user["content"]);
         var tool = (req["tools"] as JsonArray)?.Select(t => t!["function"]?["name"]?.GetValue<string>())
             .FirstOrDefault(n => n is not null && text.Contains(n, StringComparison.OrdinalIgnoreCase));
+        if (tool is null && req["response_format"]?["json_schema"]?["schema"]?["properties"] is JsonObject properties)
+            return (new JsonObject { ["role"] = "assistant", ["content"] = new JsonObject(properties.Select(p => KeyValuePair.Create(p.Key, (JsonNode?)(p.Value?["type"]?.GetValue<string>() switch
+            {
+                "string" => text, "integer" or "number" => 0, "boolean" => false, "array" => new JsonArray(), _ => new JsonObject()
+            })))).ToJsonString() }, "stop");
         if (tool is null)
             return (new JsonObject { ["role"] = "assistant", ["content"] = text }, "stop");
         var args = "{}";

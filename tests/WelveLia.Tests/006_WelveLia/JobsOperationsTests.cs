@@ -34,7 +34,7 @@ public class JobsOperationsTests(ITestOutputHelper output)
 
     static readonly Lazy<Task<Mined>> mined = new(MineAsync);
 
-    record Mined(HttpClient Admin, int[] Recorders, DateOnly From, DateOnly To, JsonElement Health);
+    record Mined(HttpClient Admin, int[] Recorders, HttpClient[] Agents, DateOnly From, DateOnly To, JsonElement Health);
 
     /// <summary>A routine: its application, window and controls (type, name), one event each.</summary>
     static readonly (string app, string window, (string type, string name)[] controls)[] routines =
@@ -76,6 +76,7 @@ public class JobsOperationsTests(ITestOutputHelper output)
         var to = DateOnly.FromDateTime(DateTime.UtcNow).AddDays(-1);
         var from = to.AddDays(-5);
         var recorders = new List<int>();
+        var agents = new List<HttpClient>();
         foreach (var (name, department, routineIds) in staff)
         {
             var agent = server.CreateClient();
@@ -84,6 +85,7 @@ public class JobsOperationsTests(ITestOutputHelper output)
             agent.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token.GetProperty("token").GetString());
             var recorder = registered.GetProperty("id").GetInt32();
             recorders.Add(recorder);
+            agents.Add(agent);
             await Json(await admin.PutAsJsonAsync("api/v0/task-recorder/", new { id = recorder, department }));
             for (var day = from; day <= to; day = day.AddDays(1))
             {
@@ -124,7 +126,7 @@ public class JobsOperationsTests(ITestOutputHelper output)
             health = await Json(response);
             if (health.GetProperty("status").GetString() is not ("queued" or "running" or "Queued" or "Running")) break;
         }
-        return new Mined(admin, [.. recorders], from, to, health);
+        return new Mined(admin, [.. recorders], [.. agents], from, to, health);
     }
 
     static async Task<JsonElement> Json(HttpResponseMessage response)
@@ -311,5 +313,53 @@ public class JobsOperationsTests(ITestOutputHelper output)
             header.GetProperty("employeesCount").GetInt32(), summary.GetProperty("workingDays").GetInt32()));
         Assert.All(summary.GetProperty("operations").GetProperty("countByUser").EnumerateArray(), u => Assert.Equal(450, u.GetProperty("count").GetInt32()));
         Assert.Equal(["oa-anna"], summary.GetProperty("processes").GetProperty("countByUser").EnumerateArray().Select(u => u.GetProperty("employeeName").GetString()));
+    }
+
+    [Fact]
+    public async Task I6_Automation_candidate_of_an_operation_recorded_an_event_hidden_and_exported_to_DAS()
+    {
+        if (await MinedAsync() is not { } m) return;
+        var admin = m.Admin;
+        // boris's and vera's payment order: a candidate, its series drafted by the model and made, boris records it once
+        var operation = (await Json(await admin.GetAsync("api/v0/oa/operations?department=Бухгалтерия"))).GetProperty("items").EnumerateArray()
+            .Single(o => Json(admin.GetAsync($"api/v0/oa/operations/{o.GetProperty("localId")}").Result).Result.GetProperty("occurrences")[0].GetProperty("app").GetString() == "1cv8.exe");
+        var id = (await Json(await admin.PostAsJsonAsync("api/v0/automation-candidates", new { sourceKind = 1, localId = operation.GetProperty("localId").GetInt32(), department = "Бухгалтерия" })))
+            .GetProperty("candidateId").GetGuid();
+        var candidate = await Json(await admin.GetAsync($"api/v0/automation-candidates/{id}"));
+        var steps = routines[3].controls.Select(c => c.name).ToList();
+        Assert.Equal(steps, candidate.GetProperty("snapshot").GetProperty("flow").EnumerateArray().Select(f => f.GetString()!.Split('«', '»')[1]));
+        var draft = await Json(await admin.PostAsync($"api/v0/automation-candidates/{id}/series-draft", null));
+        // the stand-in answers with the card it is given: the operation's steps
+        Assert.Contains("Провести платёжку", draft.GetProperty("description").GetString());
+        var seriesId = await Json(await admin.PostAsJsonAsync($"api/v0/tr/add-task-record-series?candidateId={id}",
+            new { title = draft.GetProperty("title").GetString(), description = draft.GetProperty("description").GetString(), autorMail = "admin@welvelia.test", seriesCount = 1, recorderIds = new[] { m.Recorders[1] } }));
+        var start = DateTime.UtcNow.AddMinutes(-5);
+        var record = new
+        {
+            taskRecordSeriesId = seriesId.GetInt32(), startTime = start, endTime = start.AddMinutes(1),
+            userEvents = routines[3].controls.Select((c, i) => new { eventType = c.type == "Edit" ? 3 : 0, eventTime = start.AddSeconds(10 * i), processName = routines[3].app,
+                windowTitle = routines[3].window, controlType = c.type, controlContent = c.name, xPath = $"/Window/{c.type}[@Name='{c.name}']", x = 100, y = 40 * i, additionalInfo = "{}" }),
+            recordMetadata = new[] { new { eventTime = start, userName = "oa-boris", machineName = "oa-boris", guid = Guid.NewGuid().ToString(), osVersion = "Linux", recorderVersion = "1.0", screenWidth = 1920, screenHeight = 1080, recorderId = m.Recorders[1] } }
+        };
+        Assert.Equal(HttpStatusCode.Accepted, (await m.Agents[1].PostAsJsonAsync("api/v1/task-recorder-agent/task-record", record)).StatusCode);
+        var records = default(JsonElement);
+        for (var i = 0; i < 40 && (records.ValueKind != JsonValueKind.Array || records.GetArrayLength() == 0); i++, await Task.Delay(1000))
+            records = await Json(await admin.GetAsync($"api/v0/automation-candidates/{id}/records"));
+        var recorded = Assert.Single(records.EnumerateArray());
+        Assert.Equal(("oa-boris", 4), (recorded.GetProperty("recorderName").GetString(), recorded.GetProperty("eventsCount").GetInt32()));
+        var recordId = recorded.GetProperty("recordId").GetInt32();
+
+        // the third step hidden: the DAS document's detailed steps are the other three
+        var events = (await Json(await admin.GetAsync($"api/v0/automation-candidates/{id}/records/{recordId}/events"))).EnumerateArray().ToList();
+        Assert.Equal(steps, events.Select(e => e.GetProperty("controlContent").GetString()));
+        await Json(await admin.PutAsJsonAsync($"api/v0/automation-candidates/{id}/records/{recordId}/hidden-events", new { eventIds = new[] { events[2].GetProperty("eventId").GetInt32() } }));
+        Assert.Equal([false, false, true, false], (await Json(await admin.GetAsync($"api/v0/automation-candidates/{id}/records/{recordId}/events"))).EnumerateArray().Select(e => e.GetProperty("isHidden").GetBoolean()));
+        var das = await admin.PostAsJsonAsync($"api/v0/automation-candidates/{id}/export-das", new { recordId, useAiFilling = false, breakPages = false, numbersInPages = false, imageData = "" });
+        Assert.True(das.IsSuccessStatusCode, await das.Content.ReadAsStringAsync());
+        using var doc = DocumentFormat.OpenXml.Packaging.WordprocessingDocument.Open(new MemoryStream(await das.Content.ReadAsByteArrayAsync()), false);
+        var text = doc.MainDocumentPart!.Document.Body!.InnerText;
+        Assert.Contains("Ввод в поле «Сумма платежа» (1cv8.exe)", text); // the operation's steps
+        foreach (var (type, step) in routines[3].controls)
+            Assert.Equal(step != "Сумма платежа", text.Contains($"{type} «{step}» — {routines[3].window} (1cv8.exe)")); // the record's visible events
     }
 }

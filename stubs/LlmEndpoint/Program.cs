@@ -1,7 +1,8 @@
 // Stand-in for an OpenAI-compatible LLM provider: /v1/chat/completions, /v1/embeddings, /v1/models on 127.0.0.1.
 // It answers from its input: a tool result is handed back, a user text naming an offered tool calls it
-// (arguments: the first JSON object in the text), a JSON schema asked for (response_format) is answered with an object whose
-// string properties hold the last user text, anything else is answered with the last user text.
+// (arguments: the first JSON object in the text), a JSON schema asked for (response_format) is answered with an instance
+// of it whose strings hold the last user text, JSON asked for without a schema with the first JSON object of the system
+// text (the form the instructions give), anything else with the last user text.
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -70,11 +71,11 @@ public static class LlmEndpoint
         var text = user is null ? "" : Text(user["content"]);
         var tool = (req["tools"] as JsonArray)?.Select(t => t!["function"]?["name"]?.GetValue<string>())
             .FirstOrDefault(n => n is not null && text.Contains(n, StringComparison.OrdinalIgnoreCase));
-        if (tool is null && req["response_format"]?["json_schema"]?["schema"]?["properties"] is JsonObject properties)
-            return (new JsonObject { ["role"] = "assistant", ["content"] = new JsonObject(properties.Select(p => KeyValuePair.Create(p.Key, (JsonNode?)(p.Value?["type"]?.GetValue<string>() switch
-            {
-                "string" => text, "integer" or "number" => 0, "boolean" => false, "array" => new JsonArray(), _ => new JsonObject()
-            })))).ToJsonString() }, "stop");
+        if (tool is null && req["response_format"]?["json_schema"]?["schema"] is JsonObject schema)
+            return (new JsonObject { ["role"] = "assistant", ["content"] = Instance(schema, text)!.ToJsonString() }, "stop");
+        var system = string.Join("\n", messages.Where(x => x!["role"]?.GetValue<string>() == "system").Select(x => Text(x!["content"])));
+        if (tool is null && req["response_format"]?["type"]?.GetValue<string>() == "json_object" && FirstObject(system) is { } form)
+            return (new JsonObject { ["role"] = "assistant", ["content"] = form }, "stop");
         if (tool is null)
             return (new JsonObject { ["role"] = "assistant", ["content"] = text }, "stop");
         var args = "{}";
@@ -92,6 +93,26 @@ public static class LlmEndpoint
         JsonValue v => v.ToString(),
         _ => ""
     };
+
+    // An instance of a JSON schema: strings hold the text, an array one item, an object each of its properties.
+    static JsonNode? Instance(JsonNode? schema, string text) => (schema?["type"] as JsonValue)?.GetValue<string>() switch
+    {
+        "string" => text, "integer" or "number" => 0, "boolean" => true, "null" => null,
+        "array" => new JsonArray(Instance(schema!["items"], text)),
+        _ => new JsonObject((schema?["properties"] as JsonObject ?? []).Select(p => KeyValuePair.Create(p.Key, Instance(p.Value, text))))
+    };
+
+    // The first balanced {...} of a text that parses as JSON.
+    static string? FirstObject(string text)
+    {
+        for (var start = text.IndexOf('{'); start >= 0; start = text.IndexOf('{', start + 1))
+            for (int i = start, depth = 0; i < text.Length; i++)
+                if ((depth += text[i] == '{' ? 1 : text[i] == '}' ? -1 : 0) == 0)
+                {
+                    try { return JsonNode.Parse(text[start..(i + 1)])!.ToJsonString(); } catch (JsonException) { break; }
+                }
+        return null;
+    }
 
     static int Words(string s) => Regex.Matches(s, @"\w+").Count;
 

@@ -362,4 +362,47 @@ public class JobsOperationsTests(ITestOutputHelper output)
         foreach (var (type, step) in routines[3].controls)
             Assert.Equal(step != "Сумма платежа", text.Contains($"{type} «{step}» — {routines[3].window} (1cv8.exe)")); // the record's visible events
     }
+
+    [Fact]
+    public async Task I5_Optimization_hypotheses_generated_and_one_rejected_a_task_mining_hypothesis_kept()
+    {
+        if (await MinedAsync() is not { } m) return;
+        var admin = m.Admin;
+        // the stand-in answers with the form the instructions give: one automation hypothesis on the first operation it is sent
+        var before = (await Json(await admin.GetAsync("api/v0/oa/optimization-hypotheses"))).GetProperty("items").EnumerateArray().Select(h => h.GetProperty("id").GetGuid()).ToList();
+        var generated = await Json(await admin.PostAsJsonAsync("api/v0/oa/optimization-hypotheses/generate", new { department = (string?)null }));
+        var hypothesis = Assert.Single(generated.GetProperty("items").EnumerateArray(), h => !before.Contains(h.GetProperty("id").GetGuid()));
+        Assert.Equal(("automation", "new"), (hypothesis.GetProperty("kind").GetString(), hypothesis.GetProperty("status").GetString()));
+        var operation = Assert.Single(hypothesis.GetProperty("operations").EnumerateArray());
+        var steps = operation.GetProperty("steps").EnumerateArray().Select(step => step.GetString()!.Split('«', '»')[1]).ToList();
+        Assert.Contains(routines, r => r.controls.Select(c => c.name).SequenceEqual(steps));
+        var id = hypothesis.GetProperty("id").GetGuid();
+        await Json(await admin.PatchAsJsonAsync($"api/v0/oa/optimization-hypotheses/{id}", new { status = "rejected", rejectionReason = "Платёжки проводит банк-клиент" }));
+        var kept = Assert.Single((await Json(await admin.GetAsync("api/v0/oa/optimization-hypotheses"))).GetProperty("items").EnumerateArray(), h => h.GetProperty("id").GetGuid() == id);
+        Assert.Equal(("rejected", "Платёжки проводит банк-клиент"), (kept.GetProperty("status").GetString(), kept.GetProperty("rejectionReason").GetString()));
+
+        // a task-mining project's hypothesis, written by hand and read back
+        var project = (await Json(await admin.PostAsJsonAsync("api/v0/task-recorder-projects/", new { name = "I5 платёжки" }))).GetGuid();
+        var created = await Json(await admin.PostAsJsonAsync("api/v0/task-mining-hypotheses/create-hypothesis",
+            new { title = "Предзаполнять получателя", justification = "Получатель вводится вручную", recommendation = "Шаблон платёжки", projectId = project }));
+        var read = await Json(await admin.GetAsync($"api/v0/task-mining-hypotheses/get-hypothesis/{created.GetProperty("id").GetGuid()}"));
+        Assert.Equal(("Предзаполнять получателя", "Шаблон платёжки"), (read.GetProperty("title").GetString(), read.GetProperty("recommendation").GetString()));
+    }
+
+    [Fact]
+    public async Task I5_A_rejection_without_a_reason_and_hypotheses_of_a_project_without_processes_are_refused()
+    {
+        if (await MinedAsync() is not { } m) return;
+        var admin = m.Admin;
+        var hypotheses = await Json(await admin.GetAsync("api/v0/oa/optimization-hypotheses"));
+        if (hypotheses.GetProperty("items").GetArrayLength() == 0)
+            hypotheses = await Json(await admin.PostAsJsonAsync("api/v0/oa/optimization-hypotheses/generate", new { department = (string?)null }));
+        var response = await admin.PatchAsJsonAsync($"api/v0/oa/optimization-hypotheses/{hypotheses.GetProperty("items")[0].GetProperty("id")}", new { status = "rejected" });
+        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+        Assert.Contains("Укажите причину отклонения", await response.Content.ReadAsStringAsync());
+        var project = (await Json(await admin.PostAsJsonAsync("api/v0/task-recorder-projects/", new { name = "I5 пустой" }))).GetGuid();
+        response = await admin.PostAsJsonAsync("api/v0/task-mining-hypotheses/generate-hypotheses", new { projectId = project });
+        Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
+        Assert.Contains("Processes in project not found", await response.Content.ReadAsStringAsync());
+    }
 }

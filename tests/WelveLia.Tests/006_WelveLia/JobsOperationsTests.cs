@@ -114,19 +114,24 @@ public class JobsOperationsTests(ITestOutputHelper output)
         }
 
         await Json(await admin.PutAsJsonAsync("api/v0/oa/search-settings/processing-start", new { startDate = $"{from:yyyy-MM-dd}" }));
-        // the records are written in batches of up to ten seconds
-        await Task.Delay(15000);
-        Assert.Equal(HttpStatusCode.Accepted, (await admin.PostAsync("api/v0/oa/health/run", null)).StatusCode);
-        var health = default(JsonElement);
-        for (var i = 0; i < 600; i++)
-        {
+        // the records' events are written in batches of up to ten seconds; the monitors count them
+        for (var i = 0; i < 60 && (await Json(await admin.GetAsync("api/v0/oa/monitors"))).GetProperty("kpi").GetProperty("eventsTotal").GetInt32() < 5400; i++)
             await Task.Delay(1000);
-            var response = await admin.GetAsync("api/v0/oa/health");
-            if (response.StatusCode != HttpStatusCode.OK) continue;
-            health = await Json(response);
-            if (health.GetProperty("status").GetString() is not ("queued" or "running" or "Queued" or "Running")) break;
+        Assert.Equal(HttpStatusCode.Accepted, (await admin.PostAsync("api/v0/oa/health/run", null)).StatusCode);
+        return new Mined(admin, [.. recorders], [.. agents], from, to, await HealthAfterRunAsync(admin));
+    }
+
+    /// <summary>The run's health once it is no longer queued or running.</summary>
+    static async Task<JsonElement> HealthAfterRunAsync(HttpClient admin)
+    {
+        var health = default(JsonElement);
+        for (var i = 0; i < 600 && (health.ValueKind == JsonValueKind.Undefined || health.GetProperty("status").GetString() is "queued" or "running"); i++)
+        {
+            await Task.Delay(500);
+            if (await admin.GetAsync("api/v0/oa/health") is { StatusCode: HttpStatusCode.OK } response)
+                health = await Json(response);
         }
-        return new Mined(admin, [.. recorders], [.. agents], from, to, health);
+        return health;
     }
 
     static async Task<JsonElement> Json(HttpResponseMessage response)
@@ -134,6 +139,17 @@ public class JobsOperationsTests(ITestOutputHelper output)
         var body = await response.Content.ReadAsStringAsync();
         Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode} {body}");
         return body.Length == 0 ? default : JsonDocument.Parse(body).RootElement;
+    }
+
+    /// <summary>The local id of a department's operation whose occurrences are in the given application.</summary>
+    static async Task<int> OperationOfAsync(HttpClient admin, string department, string app)
+    {
+        foreach (var operation in (await Json(await admin.GetAsync($"api/v0/oa/operations?department={department}"))).GetProperty("items").EnumerateArray())
+        {
+            var id = operation.GetProperty("localId").GetInt32();
+            if ((await Json(await admin.GetAsync($"api/v0/oa/operations/{id}"))).GetProperty("occurrences")[0].GetProperty("app").GetString() == app) return id;
+        }
+        throw new InvalidOperationException($"no operation of {app} in {department}");
     }
 
     async Task<Mined?> MinedAsync()
@@ -176,17 +192,11 @@ public class JobsOperationsTests(ITestOutputHelper output)
 
         // a second run, stopped while it runs, leaves the first epoch current
         Assert.Equal(HttpStatusCode.Accepted, (await admin.PostAsync("api/v0/oa/health/run", null)).StatusCode);
-        for (var i = 0; i < 300 && (await admin.GetAsync("api/v0/oa/health")).Content.ReadAsStringAsync().Result is var h && !h.Contains("\"running\""); i++)
+        for (var i = 0; i < 300 && (await Json(await admin.GetAsync("api/v0/oa/health"))).GetProperty("status").GetString() != "running"; i++)
             await Task.Delay(100);
         Assert.Equal(HttpStatusCode.Conflict, (await admin.PostAsync("api/v0/oa/health/run", null)).StatusCode);
         Assert.Equal(HttpStatusCode.Accepted, (await admin.PostAsync("api/v0/oa/health/stop", null)).StatusCode);
-        var health = await Json(await admin.GetAsync("api/v0/oa/health"));
-        for (var i = 0; i < 120 && health.GetProperty("status").GetString() == "running"; i++)
-        {
-            await Task.Delay(500);
-            health = await Json(await admin.GetAsync("api/v0/oa/health"));
-        }
-        output.WriteLine(health.ToString());
+        var health = await HealthAfterRunAsync(admin);
         Assert.Equal(("cancelled", "processing_stopped"), (health.GetProperty("status").GetString(), health.GetProperty("errorCode").GetString()));
         Assert.Equal(firstRun, (await Json(await admin.GetAsync("api/v0/oa/latest"))).GetProperty("runId").GetInt32());
     }
@@ -196,8 +206,8 @@ public class JobsOperationsTests(ITestOutputHelper output)
     {
         if (await signedIn.Value is not var (_, admin)) return;
         var response = await admin.PutAsJsonAsync("api/v0/oa/prompts/name_clusters", new { text = "Назови группы." });
-        output.WriteLine(await response.Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+        Assert.Contains("{clusters}", await response.Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.NotFound, (await admin.PutAsJsonAsync("api/v0/oa/prompts/no_such_prompt", new { text = "x" })).StatusCode);
     }
 
@@ -216,10 +226,8 @@ public class JobsOperationsTests(ITestOutputHelper output)
             composition.GetProperty("actions").EnumerateArray().Select(a => a.GetProperty("name").GetString()!.Split('«', '»')[1]).Order());
 
         // the operation of the first routine: its 150 occurrences, the first one's events as anna's recorder sent them
-        var operations = (await Json(await admin.GetAsync("api/v0/oa/operations?department=Продажи"))).GetProperty("items").EnumerateArray().ToList();
-        Assert.Equal(3, operations.Count);
-        var crm = operations.Single(o => Json(admin.GetAsync($"api/v0/oa/operations/{o.GetProperty("localId").GetInt32()}").Result).Result
-            .GetProperty("occurrences")[0].GetProperty("app").GetString() == "crm.exe").GetProperty("localId").GetInt32();
+        Assert.Equal(3, (await Json(await admin.GetAsync("api/v0/oa/operations?department=Продажи"))).GetProperty("total").GetInt32());
+        var crm = await OperationOfAsync(admin, "Продажи", "crm.exe");
         var details = await Json(await admin.GetAsync($"api/v0/oa/operations/{crm}"));
         Assert.Equal(150, details.GetProperty("header").GetProperty("occurrenceCount").GetInt32());
         var first = details.GetProperty("occurrences").EnumerateArray().MinBy(o => o.GetProperty("startEpoch").GetInt64());
@@ -267,12 +275,11 @@ public class JobsOperationsTests(ITestOutputHelper output)
         Assert.Superset(tasks.ToHashSet(), (await CanvasLabelsAsync(admin, map, tasks.Count + 2)).ToHashSet());
 
         // an operation of boris and vera: its four steps in order, on the preview and on the new map's canvas
-        var operation = (await Json(await admin.GetAsync("api/v0/oa/operations?department=Бухгалтерия"))).GetProperty("items").EnumerateArray()
-            .Single(o => Json(admin.GetAsync($"api/v0/oa/operations/{o.GetProperty("localId")}").Result).Result.GetProperty("occurrences")[0].GetProperty("app").GetString() == "1cv8.exe");
+        var operation = await OperationOfAsync(admin, "Бухгалтерия", "1cv8.exe");
         var steps = routines[3].controls.Select(c => c.name).ToList();
-        preview = await Json(await admin.PostAsJsonAsync($"api/v0/oa/operations/{operation.GetProperty("localId")}/map-preview", new { department = "Бухгалтерия", edgeThresholdPercent = 0 }));
+        preview = await Json(await admin.PostAsJsonAsync($"api/v0/oa/operations/{operation}/map-preview", new { department = "Бухгалтерия", edgeThresholdPercent = 0 }));
         Assert.Equal(steps, preview.GetProperty("nodes").EnumerateArray().Where(n => n.GetProperty("type").GetString() == "task").Select(n => n.GetProperty("label").GetString()!.Split('«', '»')[1]));
-        map = await Json(await admin.PostAsJsonAsync($"api/v0/oa/operations/{operation.GetProperty("localId")}/export-to-map", new { department = "Бухгалтерия", name = "Платёжка", level = 1, edgeThresholdPercent = 0 }));
+        map = await Json(await admin.PostAsJsonAsync($"api/v0/oa/operations/{operation}/export-to-map", new { department = "Бухгалтерия", name = "Платёжка", level = 1, edgeThresholdPercent = 0 }));
         var labels = await CanvasLabelsAsync(admin, map, steps.Count + 2);
         Assert.All(steps, step => Assert.Contains(labels, l => l.Contains($"«{step}»")));
     }
@@ -321,9 +328,8 @@ public class JobsOperationsTests(ITestOutputHelper output)
         if (await MinedAsync() is not { } m) return;
         var admin = m.Admin;
         // boris's and vera's payment order: a candidate, its series drafted by the model and made, boris records it once
-        var operation = (await Json(await admin.GetAsync("api/v0/oa/operations?department=Бухгалтерия"))).GetProperty("items").EnumerateArray()
-            .Single(o => Json(admin.GetAsync($"api/v0/oa/operations/{o.GetProperty("localId")}").Result).Result.GetProperty("occurrences")[0].GetProperty("app").GetString() == "1cv8.exe");
-        var id = (await Json(await admin.PostAsJsonAsync("api/v0/automation-candidates", new { sourceKind = 1, localId = operation.GetProperty("localId").GetInt32(), department = "Бухгалтерия" })))
+        var operation = await OperationOfAsync(admin, "Бухгалтерия", "1cv8.exe");
+        var id = (await Json(await admin.PostAsJsonAsync("api/v0/automation-candidates", new { sourceKind = 1, localId = operation, department = "Бухгалтерия" })))
             .GetProperty("candidateId").GetGuid();
         var candidate = await Json(await admin.GetAsync($"api/v0/automation-candidates/{id}"));
         var steps = routines[3].controls.Select(c => c.name).ToList();

@@ -202,13 +202,15 @@ public class JobsOperationsTests(ITestOutputHelper output)
     }
 
     [Fact]
-    public async Task I1_A_prompt_without_its_placeholders_or_of_an_unknown_key_is_refused()
+    public async Task I1_A_prompt_without_its_placeholders_or_of_an_unknown_key_and_the_fixtures_seed_while_off_are_refused()
     {
         if (await signedIn.Value is not var (_, admin)) return;
         var response = await admin.PutAsJsonAsync("api/v0/oa/prompts/name_clusters", new { text = "Назови группы." });
         Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
         Assert.Contains("{clusters}", await response.Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.NotFound, (await admin.PutAsJsonAsync("api/v0/oa/prompts/no_such_prompt", new { text = "x" })).StatusCode);
+        // the demo fixtures are off unless TaskMiningFixtureSettings:Enabled is set: the seed answers as if absent
+        Assert.Equal(HttpStatusCode.NotFound, (await admin.PostAsync("api/v0/task-mining-fixtures/seed", null)).StatusCode);
     }
 
     [Fact]

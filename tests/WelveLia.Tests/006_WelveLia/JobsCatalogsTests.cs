@@ -101,11 +101,23 @@ public class JobsCatalogsTests
         Assert.Equal(["P-1"], await Codes(client, id));
     }
 
-    // A second start of the server on the same databases that also listens over HTTPS (personal access tokens are read
-    // only from HTTPS requests): Kestrel's endpoint settings name a self-signed certificate made here.
-    static readonly Lazy<Task<HttpClient?>> https = new(async () =>
+    // C5: the admin's personal access token (made by the token service, as no endpoint makes one) lists a catalog made
+    // through the API with its fields; without a token the listing is refused; the health check answers. Personal access
+    // tokens are read only from HTTPS requests: a second start on the same databases also listens over HTTPS, Kestrel's
+    // endpoint settings naming a self-signed certificate made here.
+    [Fact]
+    public async Task C5_External_api_lists_catalogs_for_a_personal_access_token()
     {
-        if (await ServerFixture.Shared is not { } shared) return null;
+        if (await Admin() is not var (server, client)) return;
+        var name = Unique("Suppliers ");
+        var id = await CreateCatalog(client, name);
+        string token;
+        using (var scope = server.Services.CreateScope())
+        {
+            var admin = Guid.Parse(scope.ServiceProvider.GetRequiredService<PSDatabaseContext>().Users.Single(u => u.UserName == "admin").Id);
+            token = await scope.ServiceProvider.GetRequiredService<IPersonalAccessTokenManager>().CreateToken(admin, admin, DateTime.UtcNow.AddDays(1), default);
+        }
+
         var dir = Directory.CreateTempSubdirectory("tls").FullName;
         using var key = RSA.Create(2048);
         var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
@@ -118,35 +130,24 @@ public class JobsCatalogsTests
             ["Kestrel__Endpoints__Https__Certificate__Path"] = Path.Combine(dir, "cert.pem"),
             ["Kestrel__Endpoints__Https__Certificate__KeyPath"] = Path.Combine(dir, "key.pem"),
         };
-        foreach (var (name, value) in settings) Environment.SetEnvironmentVariable(name, value);
-        var server = await ServerFixture.StartAsync(shared.Database);
-        foreach (var name in settings.Keys) Environment.SetEnvironmentVariable(name, null);
-        Directory.Delete(dir, true); // read when the server bound its endpoints
-        var address = server!.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.Single(a => a.StartsWith("https"));
-        return new HttpClient(new SocketsHttpHandler { SslOptions = { RemoteCertificateValidationCallback = (_, _, _, _) => true } }) { BaseAddress = new Uri(address + "/") };
-    });
-
-    // C5: the admin's personal access token (made by the token service, as no endpoint makes one) lists a catalog made
-    // through the API with its fields; without a token the listing is refused; the health check answers.
-    [Fact]
-    public async Task C5_External_api_lists_catalogs_for_a_personal_access_token()
-    {
-        if (await Admin() is not var (server, client) || await https.Value is not { } external) return;
-        var name = Unique("Suppliers ");
-        var id = await CreateCatalog(client, name);
-        string token;
-        using (var scope = server.Services.CreateScope())
+        foreach (var (setting, value) in settings) Environment.SetEnvironmentVariable(setting, value);
+        await server.AgainAsync(async again =>
         {
-            var admin = Guid.Parse(scope.ServiceProvider.GetRequiredService<PSDatabaseContext>().Users.Single(u => u.UserName == "admin").Id);
-            token = await scope.ServiceProvider.GetRequiredService<IPersonalAccessTokenManager>().CreateToken(admin, admin, DateTime.UtcNow.AddDays(1), default);
-        }
+            foreach (var setting in settings.Keys) Environment.SetEnvironmentVariable(setting, null);
+            Directory.Delete(dir, true); // read when the server bound its endpoints
+            var address = again.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.Single(a => a.StartsWith("https"));
+            using var external = new HttpClient(new SocketsHttpHandler { SslOptions = { RemoteCertificateValidationCallback = (_, _, _, _) => true } }) { BaseAddress = new Uri(address + "/") };
 
-        Assert.Equal(HttpStatusCode.Unauthorized, (await external.GetAsync("api/external/v1/catalogs?pageSize=100")).StatusCode);
-        using var listing = new HttpRequestMessage(HttpMethod.Get, "api/external/v1/catalogs?pageSize=100") { Headers = { { "Personal-Access-Token", token } } };
-        var catalog = (await Json(external.SendAsync(listing))).GetProperty("items").EnumerateArray().Single(c => c.GetProperty("id").GetString() == id.ToString());
-        Assert.Equal(name, catalog.GetProperty("name").GetString());
-        Assert.Equal(["Code", "Amount"], catalog.GetProperty("fields").EnumerateArray().Select(f => f.GetProperty("name").GetString()));
-        Assert.Equal("healthy", (await Json(external.GetAsync("api/external/v1/health"))).GetProperty("status").GetString());
+            Assert.Equal(HttpStatusCode.Unauthorized, (await external.GetAsync("api/external/v1/catalogs?pageSize=100")).StatusCode);
+            using var listing = new HttpRequestMessage(HttpMethod.Get, "api/external/v1/catalogs?pageSize=100") { Headers = { { "Personal-Access-Token", token } } };
+            var catalog = (await Json(external.SendAsync(listing))).GetProperty("items").EnumerateArray().Single(c => c.GetProperty("id").GetString() == id.ToString());
+            Assert.Equal(name, catalog.GetProperty("name").GetString());
+            Assert.Equal(["Code", "Amount"], catalog.GetProperty("fields").EnumerateArray().Select(f => f.GetProperty("name").GetString()));
+            Assert.Equal("healthy", (await Json(external.GetAsync("api/external/v1/health"))).GetProperty("status").GetString());
+        });
+        // a start logs out the users signed in before it (it clears their tokens' expiry jobs): the admin signs in again
+        await Task.Delay(1000);
+        client.DefaultRequestHeaders.Authorization = (await server.AdminClientAsync(PMLicenseTypes.LicensedForEdit, PMLicenseTypes.Professional)).DefaultRequestHeaders.Authorization;
     }
 
     // The org structure made from the simple template (its tables renamed: the template's Russian names make column aliases

@@ -42,7 +42,7 @@ public class JobsClickHouseTests(ITestOutputHelper output)
         };
     }
 
-    static readonly Lazy<Task<string?>> standIn = new(StartStandInAsync);
+    internal static readonly Lazy<Task<string?>> standIn = new(StartStandInAsync);
     static Process? node;
 
     /// <summary>Null when the stand-in answers, else why it cannot.</summary>
@@ -71,7 +71,7 @@ public class JobsClickHouseTests(ITestOutputHelper output)
         return (server, await server.AdminClientAsync(PMLicenseTypes.Professional));
     });
 
-    static readonly Lazy<Task<(ServerFixture server, HttpClient admin, HttpClient agent, int recorder)>> monitored = new(MonitorAsync);
+    internal static readonly Lazy<Task<(ServerFixture server, HttpClient admin, HttpClient agent, int recorder)>> monitored = new(MonitorAsync);
 
     /// <summary>
     /// A recorder registers and authorizes as its agent does; then the admin switches process mining and task monitoring

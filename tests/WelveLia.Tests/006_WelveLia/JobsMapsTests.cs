@@ -14,7 +14,13 @@ public class JobsMapsTests
     {
         if (await ServerFixture.Shared is not { } server) return null;
         await Task.Delay(1000); // after another class's sign-in, a second apart
-        return await server.AdminClientAsync(PMLicenseTypes.Pro, PMLicenseTypes.Professional, PMLicenseTypes.LicensedForEdit);
+        var client = await server.AdminClientAsync(PMLicenseTypes.Pro, PMLicenseTypes.Professional, PMLicenseTypes.LicensedForEdit);
+        // drafts are published directly: approval off, as its settings row ships (another class may have switched it on)
+        await Json(await client.PostAsJsonAsync("api/v0/settings/save", new Dictionary<string, object>
+        {
+            ["agreement"] = new { settings = new Dictionary<string, object> { ["Enabled"] = new { value = "false" } } }
+        }));
+        return client;
     });
 
     static async Task<JsonElement> Json(HttpResponseMessage response)

@@ -1,8 +1,9 @@
 // Stand-in for an OpenAI-compatible LLM provider: /v1/chat/completions, /v1/embeddings, /v1/models on 127.0.0.1.
 // It answers from its input: a tool result is handed back, a user text naming an offered tool calls it
-// (arguments: the first JSON object in the text), a JSON schema asked for (response_format) is answered with an instance
-// of it whose strings hold the last user text, JSON asked for without a schema with the first JSON object of the system
-// text (the form the instructions give), anything else with the last user text.
+// (arguments: the first JSON object in the text), a JSON schema asked for (response_format) is answered with the first
+// object of the user text that has the schema's keys, else with an instance of it whose strings hold the last user text;
+// JSON asked for without a schema with the first JSON object of the system text (the form the instructions give),
+// anything else with the last user text.
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -72,9 +73,9 @@ public static class LlmEndpoint
         var tool = (req["tools"] as JsonArray)?.Select(t => t!["function"]?["name"]?.GetValue<string>())
             .FirstOrDefault(n => n is not null && text.Contains(n, StringComparison.OrdinalIgnoreCase));
         if (tool is null && req["response_format"]?["json_schema"]?["schema"] is JsonObject schema)
-            return (new JsonObject { ["role"] = "assistant", ["content"] = Instance(schema, text)!.ToJsonString() }, "stop");
+            return (new JsonObject { ["role"] = "assistant", ["content"] = FirstObject(text, o => Keys(schema).All(o.ContainsKey)) ?? Instance(schema, text)!.ToJsonString() }, "stop");
         var system = string.Join("\n", messages.Where(x => x!["role"]?.GetValue<string>() == "system").Select(x => Text(x!["content"])));
-        if (tool is null && req["response_format"]?["type"]?.GetValue<string>() == "json_object" && FirstObject(system) is { } form)
+        if (tool is null && req["response_format"]?["type"]?.GetValue<string>() == "json_object" && FirstObject(system, _ => true) is { } form)
             return (new JsonObject { ["role"] = "assistant", ["content"] = form }, "stop");
         if (tool is null)
             return (new JsonObject { ["role"] = "assistant", ["content"] = text }, "stop");
@@ -102,14 +103,19 @@ public static class LlmEndpoint
         _ => new JsonObject((schema?["properties"] as JsonObject ?? []).Select(p => KeyValuePair.Create(p.Key, Instance(p.Value, text))))
     };
 
-    // The first balanced {...} of a text that parses as JSON.
-    static string? FirstObject(string text)
+    // The keys that an object of a schema must have: its required ones, else all its properties.
+    static IEnumerable<string> Keys(JsonObject schema) => schema["required"] is JsonArray required
+        ? required.Select(k => k!.GetValue<string>()) : (schema["properties"] as JsonObject ?? []).Select(p => p.Key);
+
+    // The first balanced {...} of a text that parses as a JSON object and is of the form asked for.
+    static string? FirstObject(string text, Func<JsonObject, bool> form)
     {
         for (var start = text.IndexOf('{'); start >= 0; start = text.IndexOf('{', start + 1))
             for (int i = start, depth = 0; i < text.Length; i++)
                 if ((depth += text[i] == '{' ? 1 : text[i] == '}' ? -1 : 0) == 0)
                 {
-                    try { return JsonNode.Parse(text[start..(i + 1)])!.ToJsonString(); } catch (JsonException) { break; }
+                    try { if (JsonNode.Parse(text[start..(i + 1)]) is JsonObject o && form(o)) return o.ToJsonString(); } catch (JsonException) { }
+                    break;
                 }
         return null;
     }

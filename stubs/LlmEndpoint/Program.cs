@@ -1,7 +1,7 @@
 // Stand-in for an OpenAI-compatible LLM provider: /v1/chat/completions, /v1/embeddings, /v1/models on 127.0.0.1.
 // It answers from its input: a tool result is handed back, a user text naming an offered tool calls it
 // (arguments: the first JSON object in the text), a JSON schema asked for (response_format) is answered with the first
-// object of the user text that has the schema's keys, else with an instance of it whose strings hold the last user text;
+// object of the user text that is of the schema's form, else with an instance of it whose strings hold the last user text;
 // JSON asked for without a schema with the first JSON object of the system text (the form the instructions give),
 // anything else with the last user text.
 using System.Text.Json;
@@ -73,7 +73,7 @@ public static class LlmEndpoint
         var tool = (req["tools"] as JsonArray)?.Select(t => t!["function"]?["name"]?.GetValue<string>())
             .FirstOrDefault(n => n is not null && text.Contains(n, StringComparison.OrdinalIgnoreCase));
         if (tool is null && req["response_format"]?["json_schema"]?["schema"] is JsonObject schema)
-            return (new JsonObject { ["role"] = "assistant", ["content"] = FirstObject(text, o => Keys(schema).All(o.ContainsKey)) ?? Instance(schema, text)!.ToJsonString() }, "stop");
+            return (new JsonObject { ["role"] = "assistant", ["content"] = FirstObject(text, o => Fits(o, schema)) ?? Instance(schema, text)!.ToJsonString() }, "stop");
         var system = string.Join("\n", messages.Where(x => x!["role"]?.GetValue<string>() == "system").Select(x => Text(x!["content"])));
         if (tool is null && req["response_format"]?["type"]?.GetValue<string>() == "json_object" && FirstObject(system, _ => true) is { } form)
             return (new JsonObject { ["role"] = "assistant", ["content"] = form }, "stop");
@@ -103,9 +103,17 @@ public static class LlmEndpoint
         _ => new JsonObject((schema?["properties"] as JsonObject ?? []).Select(p => KeyValuePair.Create(p.Key, Instance(p.Value, text))))
     };
 
-    // The keys that an object of a schema must have: its required ones, else all its properties.
-    static IEnumerable<string> Keys(JsonObject schema) => schema["required"] is JsonArray required
-        ? required.Select(k => k!.GetValue<string>()) : (schema["properties"] as JsonObject ?? []).Select(p => p.Key);
+    // Whether a JSON value is of a schema's form: its type, an object's keys (the required ones, else all its properties) and values.
+    static bool Fits(JsonNode? node, JsonNode? schema) => (schema?["type"] as JsonValue)?.GetValue<string>() switch
+    {
+        "string" => node?.GetValueKind() == JsonValueKind.String,
+        "integer" or "number" => node?.GetValueKind() == JsonValueKind.Number,
+        "boolean" => node?.GetValueKind() is JsonValueKind.True or JsonValueKind.False,
+        "array" => node is JsonArray items && items.All(item => Fits(item, schema!["items"])),
+        "object" => node is JsonObject o && (schema!["required"] as JsonArray ?? new JsonArray((schema["properties"] as JsonObject ?? []).Select(p => (JsonNode?)p.Key).ToArray()))
+            .All(k => o.ContainsKey(k!.GetValue<string>())) && o.All(p => schema["properties"]?[p.Key] is not { } property || Fits(p.Value, property)),
+        _ => true
+    };
 
     // The first balanced {...} of a text that parses as a JSON object and is of the form asked for.
     static string? FirstObject(string text, Func<JsonObject, bool> form)

@@ -114,11 +114,6 @@ public class TaskRecorderExportServiceTests
     public Task DasReport_HoldsTheLogsStepsAndEvents() => WithDb(async db =>
     {
         CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
-        var template = Constants.ExportDasWordTemplate.PATH_RU;
-        Directory.CreateDirectory(Path.GetDirectoryName(template)!);
-        using (var t = WordprocessingDocument.Create(template, WordprocessingDocumentType.Document))
-            t.AddMainDocumentPart().Document = new Document(new Body(new[] { "НазваниеПроцесса", "ШагВысокогоУровня",
-                "ШагДействиеИнициализация", "ОписаниеДействия", "ШагИнициализация" }.Select(x => new Paragraph(new Run(new Text(x))))));
         var project = new TaskRecorderProject { Name = "invoices", SearchSettings = new ProcessSearchSettings { ProcessNames = [], EventMask = new() } };
         var log = new TaskRecorderProjectLog { CreatedAt = DateTime.UtcNow };
         project.Logs.Add(log);

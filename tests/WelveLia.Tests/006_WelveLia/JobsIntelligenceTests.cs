@@ -118,6 +118,18 @@ public class JobsIntelligenceTests
         Assert.Contains("no-such-demo", await response.Content.ReadAsStringAsync());
     }
 
+    /// <summary>The ingestion job followed to its end.</summary>
+    static async Task<JsonElement> JobEndAsync(HttpClient client, Guid job)
+    {
+        for (var i = 0; ; i++)
+        {
+            var read = await Json(await client.GetAsync($"api/v0/ingestion/jobs/{job}"));
+            if (read.GetProperty("stage").GetString() == "Done" || read.GetProperty("status").GetString() is "Failed" or "Cancelled" || i == 120)
+                return read;
+            await Task.Delay(500);
+        }
+    }
+
     static async Task<Guid> EmptyProcessAsync(HttpClient client, string name) =>
         (await Json(await client.PostAsJsonAsync("api/v1/business-processes", new { name, defaultWindowDays = 30, mapVersionPolicy = "WindowEnd" }))).GetProperty("id").GetGuid();
 
@@ -204,8 +216,9 @@ public class JobsIntelligenceTests
 
         var job = await Json(await client.PostAsync("api/v0/ingestion/upload", Form(Log(),
             ("businessProcessId", process.ToString()), ("sourceSystemTag", "erp"), ("processName", "Заказы"), ("mappingJson", Mapping), ("mode", "append"))));
-        var read = await Json(await client.GetAsync($"api/v0/ingestion/jobs/{job.GetProperty("id").GetGuid()}"));
+        var read = await JobEndAsync(client, job.GetProperty("id").GetGuid());
         Assert.Equal((process, "orders.csv"), (read.GetProperty("businessProcessId").GetGuid(), read.GetProperty("fileName").GetString()));
+        Assert.Equal(("Done", 28L), (read.GetProperty("stage").GetString(), read.GetProperty("eventsWritten").GetInt64()));
     }
 
     [Fact]

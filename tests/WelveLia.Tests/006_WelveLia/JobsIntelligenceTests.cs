@@ -2,6 +2,8 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
+using ClickHouse.Client.ADO;
+using ClickHouse.Client.Utility;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using QLicenseCore;
@@ -98,15 +100,24 @@ public class JobsIntelligenceTests
     }
 
     [Fact]
-    public async Task J1_Processes_made_with_a_log_and_empty_are_listed()
+    public async Task J1_Processes_made_with_a_log_and_empty_are_listed_and_one_deleted_with_its_events()
     {
         if (await pm.Value is not var (_, client)) return;
-        var (withLog, _) = await ProcessWithLogAsync(client, "Заказы J1", Log());
+        var (withLog, job) = await ProcessWithLogAsync(client, "Заказы J1", Log());
         var empty = await EmptyProcessAsync(client, "Пустой J1");
         var listed = (await Json(await client.GetAsync("api/v1/business-processes"))).EnumerateArray().ToDictionary(p => p.GetProperty("id").GetGuid(), p => p.GetProperty("name").GetString());
         Assert.Equal("Заказы J1", listed[withLog]);
         Assert.Equal("Пустой J1", listed[empty]);
         Assert.Equal("Пустой J1", (await Json(await client.GetAsync($"api/v1/business-processes/{empty}"))).GetProperty("name").GetString());
+
+        var ingested = await JobEndAsync(client, job);
+        Assert.Equal(28L, ingested.GetProperty("eventsWritten").GetInt64());
+        Assert.Equal(28UL, await StoredEventsAsync(withLog));
+        await DiscoveryEndAsync(client, ingested.GetProperty("discoveryContextId").GetGuid());
+        await Json(await client.DeleteAsync($"api/v1/business-processes/{withLog}"));
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"api/v1/business-processes/{withLog}")).StatusCode);
+        Assert.DoesNotContain(withLog, (await Json(await client.GetAsync("api/v1/business-processes"))).EnumerateArray().Select(p => p.GetProperty("id").GetGuid()));
+        Assert.Equal(0UL, await StoredEventsAsync(withLog));
     }
 
     [Fact]
@@ -118,6 +129,16 @@ public class JobsIntelligenceTests
         Assert.Contains("no-such-demo", await response.Content.ReadAsStringAsync());
     }
 
+    /// <summary>The process's events in the OCEL store (the run's ClickHouse database, read by the test).</summary>
+    static async Task<ulong> StoredEventsAsync(Guid process)
+    {
+        await using var c = new ClickHouseConnection(Environment.GetEnvironmentVariable("TaskMiningSettings__ClickhouseConnection"));
+        await using var command = c.CreateCommand();
+        command.CommandText = "SELECT count() FROM ocel_events WHERE business_process_id = {bp:UUID}";
+        command.AddParameter("bp", process);
+        return (ulong)(await command.ExecuteScalarAsync())!;
+    }
+
     /// <summary>The ingestion job followed to its end.</summary>
     static async Task<JsonElement> JobEndAsync(HttpClient client, Guid job)
     {
@@ -125,6 +146,18 @@ public class JobsIntelligenceTests
         {
             var read = await Json(await client.GetAsync($"api/v0/ingestion/jobs/{job}"));
             if (read.GetProperty("stage").GetString() == "Done" || read.GetProperty("status").GetString() is "Failed" or "Cancelled" || i == 120)
+                return read;
+            await Task.Delay(500);
+        }
+    }
+
+    /// <summary>The discovery run followed to its end.</summary>
+    static async Task<JsonElement> DiscoveryEndAsync(HttpClient client, Guid context)
+    {
+        for (var i = 0; ; i++)
+        {
+            var read = await Json(await client.GetAsync($"api/v0/discovery/status/{context}"));
+            if (read.GetProperty("status").GetString() is not ("Pending" or "Running") || i == 120)
                 return read;
             await Task.Delay(500);
         }

@@ -180,7 +180,7 @@ public sealed class DiscoveryController : ControllerBase
     [ActionName("status/{contextId}")]
     [ProducesResponseType(typeof(DiscoveryStatusResponse), 200)]
     [ProducesResponseType(404)]
-    public async Task<ActionResult> GetStatus(Guid contextId)
+    public async Task<ActionResult> GetStatus([FromRoute] Guid contextId)
     {
         var context = _engine.GetContext(contextId);
         if (context is null)
@@ -209,7 +209,7 @@ public sealed class DiscoveryController : ControllerBase
     [ProducesResponseType(202)]
     [ProducesResponseType(404)]
     public async Task<ActionResult> GetResults(
-        Guid contextId,
+        [FromRoute] Guid contextId,
         CancellationToken cancellationToken)
     {
         var context = _engine.GetContext(contextId);
@@ -284,7 +284,7 @@ public sealed class DiscoveryController : ControllerBase
     [ActionName("cancel/{contextId}")]
     [ProducesResponseType(200)]
     [ProducesResponseType(404)]
-    public async Task<ActionResult> Cancel(Guid contextId)
+    public async Task<ActionResult> Cancel([FromRoute] Guid contextId)
     {
         var context = _engine.GetContext(contextId);
         if (context is null)

@@ -27,6 +27,13 @@ public class BusinessProcessPurgeService(AiDbContext db, IOcelEventStore ocelEve
             await biTables.DropAsync(number, cancellationToken);
 
         await ocelEventStore.DeleteByBusinessProcessAsync(businessProcessId, cancellationToken);
+        // the rows whose foreign key restricts the process row's delete go first
+        await db.DiscoveryPipelineRuns.Where(run => run.BusinessProcessId == businessProcessId).ExecuteDeleteAsync(cancellationToken);
+        await db.ObjectTypeDefinitions.Where(type => type.BusinessProcessId == businessProcessId).ExecuteDeleteAsync(cancellationToken);
+        await db.InsightSuppressionRules.Where(rule => rule.BusinessProcessId == businessProcessId).ExecuteDeleteAsync(cancellationToken);
+        await db.NotificationChannels.Where(channel => channel.BusinessProcessId == businessProcessId).ExecuteDeleteAsync(cancellationToken);
+        await db.PigDirectives.Where(directive => directive.BusinessProcessId == businessProcessId).ExecuteDeleteAsync(cancellationToken);
+        await db.PigDriftReports.Where(report => report.BusinessProcessId == businessProcessId).ExecuteDeleteAsync(cancellationToken);
         await db.BusinessProcesses.Where(process => process.Id == businessProcessId).ExecuteDeleteAsync(cancellationToken);
         await audit.RecordAsync(BusinessAuditEvent.ProcessDeleted(businessProcessId, name, actor.Id), cancellationToken);
         return true;

@@ -8,7 +8,7 @@ namespace WelveLia.AI.Models.Ocel
         public required Guid BusinessProcessId { get; init; }
         public DateTime? FromUtc { get; init; }
         public DateTime? ToUtc { get; init; }
-        public WelveLia.Mining.Models.PeriodScopeMode Mode { get; init; }
+        public WelveLia.Mining.Models.PeriodScopeMode Mode { get; init; } = WelveLia.Mining.Models.PeriodScopeMode.All;
         public IReadOnlyCollection<string>? SourceSystems { get; init; }
         public IReadOnlyCollection<string>? ObjectTypes { get; init; }
 

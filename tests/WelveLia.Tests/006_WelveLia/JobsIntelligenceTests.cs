@@ -282,4 +282,31 @@ public class JobsIntelligenceTests
         Assert.Equal(HttpStatusCode.BadRequest, second.StatusCode);
         Assert.Contains("IsCaseIdentifier", await second.Content.ReadAsStringAsync());
     }
+
+    /// <summary>A process made with the log, its job and its first discovery run followed to their ends.</summary>
+    static async Task<(Guid process, Guid job, Guid context)> IngestedAsync(HttpClient client, string name, string csv)
+    {
+        var (process, job) = await ProcessWithLogAsync(client, name, csv);
+        var ingested = await JobEndAsync(client, job);
+        Assert.Equal("Done", ingested.GetProperty("stage").GetString());
+        var context = ingested.GetProperty("discoveryContextId").GetGuid();
+        Assert.Equal("Completed", (await DiscoveryEndAsync(client, context)).GetProperty("status").GetString());
+        return (process, job, context);
+    }
+
+    [Fact]
+    public async Task J3_The_ocel_is_rebuilt_and_its_events_browsed()
+    {
+        if (await pm.Value is not var (_, client)) return;
+        var (process, job, _) = await IngestedAsync(client, "Журнал J3", Log());
+        var rebuilt = await Json(await client.PostAsync($"api/v1/business-processes/{process}/rebuild-ocel", null));
+        Assert.Equal((1, 28, 28), (rebuilt.GetProperty("jobsRebuilt").GetInt32(), rebuilt.GetProperty("events").GetInt32(), rebuilt.GetProperty("eventObjects").GetInt32()));
+
+        var page = await Json(await client.GetAsync($"api/v1/business-processes/{process}/events?limit=5&desc=false"));
+        Assert.Equal((28L, true), (page.GetProperty("total").GetInt64(), page.GetProperty("hasMore").GetBoolean()));
+        var first = page.GetProperty("rows")[0];
+        Assert.Equal(("Register", job), (first.GetProperty("activity").GetString(), first.GetProperty("ingestionJobId").GetGuid()));
+        var fixes = await Json(await client.GetAsync($"api/v1/business-processes/{process}/events?search=Fix"));
+        Assert.Equal(["Fix", "Fix"], fixes.GetProperty("rows").EnumerateArray().Select(r => r.GetProperty("activity").GetString()));
+    }
 }

@@ -309,4 +309,25 @@ public class JobsIntelligenceTests
         var fixes = await Json(await client.GetAsync($"api/v1/business-processes/{process}/events?search=Fix"));
         Assert.Equal(["Fix", "Fix"], fixes.GetProperty("rows").EnumerateArray().Select(r => r.GetProperty("activity").GetString()));
     }
+
+    [Fact]
+    public async Task J4_Discovery_runs_are_started_read_to_their_end_rerun_and_cancelled()
+    {
+        if (await pm.Value is not var (_, client)) return;
+        var (process, job, _) = await IngestedAsync(client, "Открытие J4", Log());
+        var started = await Json(await client.PostAsJsonAsync("api/v0/discovery/start", new { businessProcessId = process }));
+        var context = started.GetProperty("contextId").GetGuid();
+        Assert.Equal("Completed", (await DiscoveryEndAsync(client, context)).GetProperty("status").GetString());
+        var results = await Json(await client.GetAsync($"api/v0/discovery/results/{context}"));
+        Assert.Equal(["Approve", "Check", "Fix", "Register", "Ship"], results.GetProperty("steps").EnumerateArray().Select(s => s.GetProperty("name").GetString()!).Where(n => char.IsLetter(n[0])).Order());
+        Assert.Equal([4, 2], results.GetProperty("variants").EnumerateArray().Select(v => v.GetProperty("caseCount").GetInt32()));
+
+        var rerun = await Json(await client.PostAsync($"api/v0/discovery/rerun-from-ingestion?ingestionJobId={job}", null));
+        Assert.Equal("Completed", (await DiscoveryEndAsync(client, rerun.GetProperty("contextId").GetGuid())).GetProperty("status").GetString());
+
+        var second = (await Json(await client.PostAsJsonAsync($"api/v1/business-processes/{process}/runs", new { }))).GetProperty("discoveryContextId").GetGuid();
+        await Json(await client.PostAsync($"api/v0/discovery/cancel/{second}", null));
+        Assert.Equal("Cancelled", (await Json(await client.GetAsync($"api/v0/discovery/status/{second}"))).GetProperty("status").GetString());
+        Assert.Equal(4, (await Json(await client.GetAsync($"api/v1/business-processes/{process}/runs"))).GetArrayLength());
+    }
 }

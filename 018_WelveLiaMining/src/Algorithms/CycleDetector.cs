@@ -62,7 +62,7 @@ public static class CycleDetector
         {
             // A path never repeats its start node and never has one node, because self-loops are
             // kept out of the adjacency. Two nodes means A → B → A.
-            var kind = path.Count == 2 ? CycleKind.RepeatedPair : CycleKind.Rework;
+            var kind = path.Count == 2 ? CycleKind.ShortLoop : CycleKind.LongLoop;
             cycles.Add(new Cycle(
                 Id: nextId++,
                 Kind: kind,

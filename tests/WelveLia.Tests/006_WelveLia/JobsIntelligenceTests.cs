@@ -330,4 +330,40 @@ public class JobsIntelligenceTests
         Assert.Equal("Cancelled", (await Json(await client.GetAsync($"api/v0/discovery/status/{second}"))).GetProperty("status").GetString());
         Assert.Equal(4, (await Json(await client.GetAsync($"api/v1/business-processes/{process}/runs"))).GetArrayLength());
     }
+
+    static string Url(string action, Guid context, string query = "") => $"api/v0/intelligence/{action}?contextId={context}{query}";
+
+    [Fact]
+    public async Task J5_Dfg_variants_cycles_cases_completeness_and_kpis_are_the_logs()
+    {
+        if (await pm.Value is not var (_, client)) return;
+        var (process, _, _) = await IngestedAsync(client, "Аналитика J5", Log());
+        await Json(await client.PutAsJsonAsync($"api/v1/business-processes/{process}/kpi-targets", new { targets = new[] { new { kind = "case-duration", name = "Срок заказа", targetValue = 48.0 } } }));
+        var context = (await Json(await client.PostAsJsonAsync($"api/v1/business-processes/{process}/runs", new { }))).GetProperty("discoveryContextId").GetGuid();
+        Assert.Equal("Completed", (await DiscoveryEndAsync(client, context)).GetProperty("status").GetString());
+
+        var dfg = await Json(await client.GetAsync(Url("dfg", context)));
+        var nodes = dfg.GetProperty("nodes").EnumerateArray().Where(n => n.GetProperty("type").GetString() == "default")
+            .ToDictionary(n => n.GetProperty("id").GetString()!, n => n.GetProperty("data").GetProperty("frequency").GetInt32());
+        Assert.Equal(new Dictionary<string, int> { ["Register"] = 6, ["Check"] = 8, ["Fix"] = 2, ["Approve"] = 6, ["Ship"] = 6 }, nodes);
+        var edges = dfg.GetProperty("edges").EnumerateArray().Where(e => nodes.ContainsKey(e.GetProperty("source").GetString()!) && nodes.ContainsKey(e.GetProperty("target").GetString()!))
+            .ToDictionary(e => e.GetProperty("id").GetString()!, e => e.GetProperty("data").GetProperty("frequency").GetInt32());
+        Assert.Equal(new Dictionary<string, int> { ["Register->Check"] = 6, ["Check->Approve"] = 6, ["Approve->Ship"] = 6, ["Check->Fix"] = 2, ["Fix->Check"] = 2 }, edges);
+
+        var variants = (await Json(await client.GetAsync(Url("variants", context)))).GetProperty("variants").EnumerateArray()
+            .Select(v => (v.GetProperty("stepSequence").GetString(), v.GetProperty("caseCount").GetInt32()));
+        Assert.Equal([("Register->Check->Approve->Ship", 4), ("Register->Check->Fix->Check->Approve->Ship", 2)], variants);
+        var cycle = Assert.Single((await Json(await client.GetAsync(Url("dfg/cycles", context)))).EnumerateArray());
+        Assert.Equal("short-loop", cycle.GetProperty("kind").GetString());
+        Assert.Equal(["Check", "Fix"], cycle.GetProperty("nodeIds").EnumerateArray().Select(n => n.GetString()).Order());
+        var fixedCase = await Json(await client.GetAsync(Url("dfg/case", context, "&caseId=O5")));
+        Assert.Equal((6, 1), (fixedCase.GetProperty("stepCount").GetInt32(), fixedCase.GetProperty("reworkCount").GetInt32()));
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync(Url("dfg/case", context, "&caseId=O9"))).StatusCode);
+
+        var completeness = await Json(await client.GetAsync(Url("completeness", context)));
+        Assert.Equal((6, 6, "Register", "Ship"), (completeness.GetProperty("totalCases").GetInt32(), completeness.GetProperty("completeCases").GetInt32(),
+            completeness.GetProperty("startActivities")[0].GetString(), completeness.GetProperty("endActivities")[0].GetString()));
+        var kpi = (await Json(await client.GetAsync(Url("kpi/summary", context)))).GetProperty("outcomes")[0];
+        Assert.Equal(("Срок заказа", "met", 0), (kpi.GetProperty("name").GetString(), kpi.GetProperty("status").GetString(), kpi.GetProperty("violatingCaseCount").GetInt32()));
+    }
 }

@@ -105,7 +105,7 @@ public class MiningTests
         var dfg = new DfgBuilder().Build([Trace("r", 0, "A", "B", "A", "B", "B", "C")]);
         var cycles = CycleDetector.Detect(dfg);
         Assert.Contains(cycles, c => c.Kind == CycleKind.SelfLoop && c.NodeIds.SequenceEqual(["B"]));
-        Assert.Contains(cycles, c => c.Kind == CycleKind.RepeatedPair && c.NodeIds.Count == 2);
+        Assert.Contains(cycles, c => c.Kind == CycleKind.ShortLoop && c.NodeIds.Count == 2);
     }
 
     [Fact]

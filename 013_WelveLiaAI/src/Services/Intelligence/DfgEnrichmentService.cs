@@ -413,9 +413,9 @@ public sealed class DfgEnrichmentService : IDfgEnrichmentService
     private static int CountForCycle(CycleKind kind)
         => kind switch
         {
-            CycleKind.Rework => 1,
-            CycleKind.TwoProcess => 2,
-            CycleKind.Triangle => 3,
+            CycleKind.SelfLoop => 1,
+            CycleKind.ShortLoop => 2,
+            CycleKind.LongLoop => 3,
             _ => int.MaxValue,
         };
 

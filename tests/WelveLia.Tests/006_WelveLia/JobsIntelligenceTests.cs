@@ -17,16 +17,20 @@ namespace WelveLia.Tests.Server;
 [Collection("Server")]
 public class JobsIntelligenceTests
 {
-    /// <summary>Six orders over five activities: four run straight through, two loop Check → Fix → Check.</summary>
-    static string Log()
+    /// <summary>
+    /// Six orders over five activities: four run straight through, two loop Check → Fix → Check. The second log
+    /// (for the comparisons) is a month later, and its orders are signed where the first one's are approved.
+    /// </summary>
+    static string Log(bool second = false)
     {
         var csv = new StringBuilder("case,activity,timestamp,resource\n");
-        var t0 = new DateTime(2026, 3, 2, 9, 0, 0);
+        var t0 = new DateTime(2026, second ? 4 : 3, 2, 9, 0, 0);
+        var approve = second ? "Sign" : "Approve";
         for (var c = 1; c <= 6; c++)
         {
-            string[] steps = c <= 4 ? ["Register", "Check", "Approve", "Ship"] : ["Register", "Check", "Fix", "Check", "Approve", "Ship"];
+            string[] steps = c <= 4 ? ["Register", "Check", approve, "Ship"] : ["Register", "Check", "Fix", "Check", approve, "Ship"];
             for (var i = 0; i < steps.Length; i++)
-                csv.Append($"O{c},{steps[i]},{t0.AddDays(c).AddHours(i * (c + 1)):yyyy-MM-dd HH:mm:ss},{(i % 2 == 0 ? "anna" : "boris")}\n");
+                csv.Append($"{(second ? "P" : "O")}{c},{steps[i]},{t0.AddDays(c).AddHours(i * (c + 1)):yyyy-MM-dd HH:mm:ss},{(i % 2 == 0 ? "anna" : "boris")}\n");
         }
         return csv.ToString();
     }
@@ -365,5 +369,34 @@ public class JobsIntelligenceTests
             completeness.GetProperty("startActivities")[0].GetString(), completeness.GetProperty("endActivities")[0].GetString()));
         var kpi = (await Json(await client.GetAsync(Url("kpi/summary", context)))).GetProperty("outcomes")[0];
         Assert.Equal(("Срок заказа", "met", 0), (kpi.GetProperty("name").GetString(), kpi.GetProperty("status").GetString(), kpi.GetProperty("violatingCaseCount").GetInt32()));
+    }
+
+    [Fact]
+    public async Task J6_The_two_logs_are_compared_and_checked_against_the_process_model()
+    {
+        if (await pm.Value is not var (_, client)) return;
+        var (process, _, _) = await IngestedAsync(client, "Сравнение J6", Log());
+        var upload = await Json(await client.PostAsync("api/v0/ingestion/upload", Form(Log(second: true),
+            ("businessProcessId", process.ToString()), ("sourceSystemTag", "orders.csv"), ("processName", "Заказы"), ("mappingJson", Mapping), ("mode", "append"))));
+        var context = (await JobEndAsync(client, upload.GetProperty("id").GetGuid())).GetProperty("discoveryContextId").GetGuid();
+        Assert.Equal("Completed", (await DiscoveryEndAsync(client, context)).GetProperty("status").GetString());
+
+        const string March = "&fromA=2026-03-01T00:00:00Z&toA=2026-04-01T00:00:00Z", April = "&fromB=2026-04-01T00:00:00Z&toB=2026-05-01T00:00:00Z";
+        var compared = (await Json(await client.GetAsync(Url("dfg/compare", context, March + April)))).GetProperty("nodes").EnumerateArray()
+            .Where(n => n.GetProperty("type").GetString() == "default").ToDictionary(n => n.GetProperty("id").GetString()!, n => n.GetProperty("data").GetProperty("diffStatus").GetString());
+        Assert.Equal(new Dictionary<string, string?> { ["Register"] = "common", ["Check"] = "common", ["Fix"] = "common", ["Approve"] = "removed", ["Sign"] = "added", ["Ship"] = "common" }, compared);
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync(Url("dfg/compare", context, "&fromA=2026-04-01T00:00:00Z&toA=2026-03-01T00:00:00Z" + April))).StatusCode);
+        var metrics = (await Json(await client.GetAsync(Url("metrics/compare", context, "&measure=EventCount&splitDate=2026-04-01T00:00:00Z")))).GetProperty("rows").EnumerateArray()
+            .ToDictionary(r => r.GetProperty("key").GetString()!, r => (r.GetProperty("valueBefore").GetDouble(), r.GetProperty("valueAfter").GetDouble()));
+        Assert.Equal(((6.0, 0.0), (0.0, 6.0), (8.0, 8.0)), (metrics["Approve"], metrics["Sign"], metrics["Check"]));
+
+        // the process's model: the BPMN map generated from its case lens (J9's intent map)
+        var map = await Json(await client.PostAsJsonAsync("api/v0/intelligence/ocpm/generate-intent-map", new { businessProcessId = process, objectType = "Case" }));
+        Assert.Equal(6, map.GetProperty("activityCount").GetInt32());
+        Assert.Equal(map.GetProperty("mapId").GetGuid(), (await Json(await client.GetAsync($"api/v1/business-processes/{process}"))).GetProperty("intentMapId").GetGuid());
+        var conformance = await Json(await client.PostAsJsonAsync("api/v0/intelligence/conformance/run", new { businessProcessId = process, fromUtc = new DateTime(2026, 3, 1, 0, 0, 0, DateTimeKind.Utc), toUtc = new DateTime(2026, 5, 1, 0, 0, 0, DateTimeKind.Utc) }));
+        Assert.Equal((12, 1.0, 0), (conformance.GetProperty("traceCount").GetInt32(), conformance.GetProperty("fitness").GetDouble(), conformance.GetProperty("deviationCount").GetInt32()));
+        var quality = (await Json(await client.GetAsync(Url("model-quality", context)))).GetProperty("quality");
+        Assert.Equal(("complete", 1.0), (quality.GetProperty("status").GetString(), quality.GetProperty("fitness").GetDouble()));
     }
 }

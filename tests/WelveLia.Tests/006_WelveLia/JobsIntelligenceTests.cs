@@ -399,4 +399,27 @@ public class JobsIntelligenceTests
         var quality = (await Json(await client.GetAsync(Url("model-quality", context)))).GetProperty("quality");
         Assert.Equal(("complete", 1.0), (quality.GetProperty("status").GetString(), quality.GetProperty("fitness").GetDouble()));
     }
+
+    [Fact]
+    public async Task J11_An_insight_is_dismissed_into_a_suppression_rule_and_a_recommendation_accepted()
+    {
+        if (await pm.Value is not var (_, client)) return;
+        // two orders still open (one registered, one checked): what the recommendations are made for
+        var (process, _, _) = await IngestedAsync(client, "Инсайты J11", Log() + "O7,Register,2026-03-10 09:00:00,anna\nO7,Check,2026-03-10 12:00:00,boris\nO8,Register,2026-03-10 10:00:00,anna\n");
+        var bp = $"api/v1/business-processes/{process}";
+        var insight = Assert.Single((await Json(await client.GetAsync($"{bp}/insights"))).EnumerateArray());
+        var findingKey = insight.GetProperty("findingKey").GetString();
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync($"{bp}/insights?limit=0")).StatusCode);
+        // the reason as its number (FalsePositive): the API takes enums as numbers
+        Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsJsonAsync($"{bp}/insights/{insight.GetProperty("id").GetGuid()}/dismiss", new { reason = 0, comment = "шум" })).StatusCode);
+        Assert.Equal(0, (await Json(await client.GetAsync($"{bp}/insights"))).GetArrayLength());
+        Assert.True((await Json(await client.GetAsync($"{bp}/insights?includeDismissed=true")))[0].GetProperty("isDismissed").GetBoolean());
+        var rule = Assert.Single((await Json(await client.PostAsync($"{bp}/insights/suppression-rules/refresh", null))).EnumerateArray());
+        Assert.Equal((findingKey, "FalsePositive", "Active"), (rule.GetProperty("findingKey").GetString(), rule.GetProperty("reason").GetString(), rule.GetProperty("status").GetString()));
+
+        var recommendations = (await Json(await client.GetAsync($"{bp}/recommendations"))).EnumerateArray().ToDictionary(r => r.GetProperty("key").GetString()!, r => r.GetProperty("id").GetGuid());
+        var accepted = await Json(await client.PostAsync($"{bp}/recommendations/{recommendations["bottleneck-relief:Register"]}/accept", null));
+        Assert.Equal(("accepted", "Register"), (accepted.GetProperty("status").GetString(), accepted.GetProperty("targetActivity").GetString()));
+        Assert.Equal("accepted", (await Json(await client.GetAsync($"{bp}/recommendations"))).EnumerateArray().Single(r => r.GetProperty("key").GetString() == "bottleneck-relief:Register").GetProperty("status").GetString());
+    }
 }

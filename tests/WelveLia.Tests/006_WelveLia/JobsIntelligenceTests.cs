@@ -177,7 +177,7 @@ public class JobsIntelligenceTests
     };
 
     [Fact]
-    public async Task J14_A_monitoring_rule_is_created_paused_resumed_and_its_alerts_listed()
+    public async Task J14_A_monitoring_rule_is_created_paused_resumed_and_its_alert_acknowledged()
     {
         if (await pm.Value is not var (_, client)) return;
         var process = await EmptyProcessAsync(client, "Мониторинг J14");
@@ -189,6 +189,19 @@ public class JobsIntelligenceTests
         await Json(await client.PostAsync($"api/v0/monitoring/rules/{rule}/resume", null));
         Assert.Equal("Active", Status(await Json(await client.GetAsync($"api/v0/monitoring/rules?businessProcessId={process}"))));
         Assert.Equal(0, (await Json(await client.GetAsync($"api/v0/monitoring/alerts?ruleId={rule}"))).GetArrayLength());
+
+        // the first log's run is the baseline, the second's (no Approve) removes an activity: the rule raises its alert
+        foreach (var csv in new[] { Log(), Log(second: true) })
+        {
+            var job = await Json(await client.PostAsync("api/v0/ingestion/upload", Form(csv,
+                ("businessProcessId", process.ToString()), ("sourceSystemTag", "orders.csv"), ("processName", "Заказы"), ("mappingJson", Mapping), ("mode", "append"))));
+            await DiscoveryEndAsync(client, (await JobEndAsync(client, job.GetProperty("id").GetGuid())).GetProperty("discoveryContextId").GetGuid());
+        }
+        var alert = Assert.Single((await Json(await client.GetAsync($"api/v0/monitoring/alerts?ruleId={rule}"))).EnumerateArray());
+        Assert.Equal(("Рост длительности", false), (alert.GetProperty("title").GetString(), alert.GetProperty("acknowledged").GetBoolean()));
+        Assert.StartsWith("removedActivities > 0", alert.GetProperty("body").GetString());
+        await Json(await client.PostAsync($"api/v0/monitoring/alerts/{alert.GetProperty("id").GetGuid()}/acknowledge", null));
+        Assert.True((await Json(await client.GetAsync($"api/v0/monitoring/alerts/{alert.GetProperty("id").GetGuid()}"))).GetProperty("acknowledged").GetBoolean());
     }
 
     [Fact]

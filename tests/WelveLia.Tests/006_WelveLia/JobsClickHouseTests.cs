@@ -40,7 +40,7 @@ public class JobsClickHouseTests(ITestOutputHelper output)
         };
     }
 
-    static readonly Lazy<Task<string?>> standIn = new(StartStandInAsync);
+    internal static readonly Lazy<Task<string?>> standIn = new(StartStandInAsync);
     static Process? node;
 
     /// <summary>Null when the stand-in answers, else why it cannot.</summary>

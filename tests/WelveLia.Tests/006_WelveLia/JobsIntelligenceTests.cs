@@ -21,14 +21,14 @@ public class JobsIntelligenceTests
     /// Six orders over five activities: four run straight through, two loop Check → Fix → Check. The second log
     /// (for the comparisons) is a month later, and its orders are signed where the first one's are approved.
     /// </summary>
-    static string Log(bool second = false)
+    static string Log(bool second = false, int cases = 6)
     {
         var csv = new StringBuilder("case,activity,timestamp,resource\n");
         var t0 = new DateTime(2026, second ? 4 : 3, 2, 9, 0, 0);
         var approve = second ? "Sign" : "Approve";
-        for (var c = 1; c <= 6; c++)
+        for (var c = 1; c <= cases; c++)
         {
-            string[] steps = c <= 4 ? ["Register", "Check", approve, "Ship"] : ["Register", "Check", "Fix", "Check", approve, "Ship"];
+            string[] steps = c % 6 is not (5 or 0) ? ["Register", "Check", approve, "Ship"] : ["Register", "Check", "Fix", "Check", approve, "Ship"];
             for (var i = 0; i < steps.Length; i++)
                 csv.Append($"{(second ? "P" : "O")}{c},{steps[i]},{t0.AddDays(c).AddHours(i * (c + 1)):yyyy-MM-dd HH:mm:ss},{(i % 2 == 0 ? "anna" : "boris")}\n");
         }
@@ -48,6 +48,8 @@ public class JobsIntelligenceTests
 
     static async Task<(ServerFixture server, HttpClient client)?> SetUpAsync()
     {
+        // the OCEL event store: the ClickHouse stand-in, started as the ClickHouse tests start it, before the server (its start makes the database)
+        if (await JobsClickHouseTests.standIn.Value is { } why) { Console.WriteLine($"Process-intelligence tests skipped: {why}"); return null; }
         if (await ServerFixture.Shared is not { } server) return null;
         var url = await llm.Value;
         if (Environment.GetEnvironmentVariable("Features__ProcessMiningModule") is null)
@@ -434,5 +436,23 @@ public class JobsIntelligenceTests
         var accepted = await Json(await client.PostAsync($"{bp}/recommendations/{recommendations["bottleneck-relief:Register"]}/accept", null));
         Assert.Equal(("accepted", "Register"), (accepted.GetProperty("status").GetString(), accepted.GetProperty("targetActivity").GetString()));
         Assert.Equal("accepted", (await Json(await client.GetAsync($"{bp}/recommendations"))).EnumerateArray().Single(r => r.GetProperty("key").GetString() == "bottleneck-relief:Register").GetProperty("status").GetString());
+    }
+
+    [Fact]
+    public async Task J7_A_what_if_without_the_fix_and_a_scenario_plan_are_projected_on_the_log()
+    {
+        if (await pm.Value is not var (_, client)) return;
+        var (_, _, context) = await IngestedAsync(client, "Что если J7", Log());
+        // the two looping orders lose their Fix (6 h and 7 h)
+        var whatIf = await Json(await client.PostAsJsonAsync(Url("whatif", context), new { interventions = new[] { new { type = "eliminate", activity = "Fix", value = 1.0 } } }));
+        Assert.Equal((13.0, 107.0, 94.0), (whatIf.GetProperty("savedHours").GetDouble(), whatIf.GetProperty("baseline").GetProperty("totalCaseHours").GetDouble(), whatIf.GetProperty("projected").GetProperty("totalCaseHours").GetDouble()));
+        var unknown = await client.PostAsJsonAsync(Url("whatif", context), new { interventions = new[] { new { type = "teleport", activity = "Fix", value = 1.0 } } });
+        Assert.Equal(HttpStatusCode.BadRequest, unknown.StatusCode);
+
+        var plan = await Json(await client.PostAsJsonAsync(Url("scenario-plan", context), new { steps = new object[] { new { kind = "exclude", activity = "Fix" },
+            new { kind = "insert", fromActivity = "Approve", toActivity = "Ship", newSteps = new[] { new { name = "Pack", durationMinHours = 1.0, durationModeHours = 2.0, durationMaxHours = 3.0 } } } } }));
+        var nodes = plan.GetProperty("graphDiff").GetProperty("nodes").EnumerateArray().ToDictionary(n => n.GetProperty("id").GetString()!, n => n.GetProperty("diffStatus").GetString());
+        Assert.Equal(("added", "removed", "common"), (nodes["Pack"], nodes["Fix"], nodes["Check"]));
+        Assert.Equal(6, plan.GetProperty("affectedCaseCount").GetInt32());
     }
 }

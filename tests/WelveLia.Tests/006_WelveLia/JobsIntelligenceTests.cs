@@ -455,4 +455,23 @@ public class JobsIntelligenceTests
         Assert.Equal(("added", "removed", "common"), (nodes["Pack"], nodes["Fix"], nodes["Check"]));
         Assert.Equal(6, plan.GetProperty("affectedCaseCount").GetInt32());
     }
+
+    [Fact]
+    public async Task J13_The_performers_graph_a_performers_activities_and_two_periods_compared()
+    {
+        if (await pm.Value is not var (_, client)) return;
+        var (process, _, _) = await IngestedAsync(client, "Люди J13", Log());
+        var bp = $"api/v1/business-processes/{process}/people-graph";
+        var graph = await Json(await client.GetAsync(bp));
+        Assert.Equal(new Dictionary<string, int> { ["anna"] = 14, ["boris"] = 14 }, graph.GetProperty("nodes").EnumerateArray().ToDictionary(n => n.GetProperty("key").GetString()!, n => n.GetProperty("eventCount").GetInt32()));
+        // anna hands over to boris twice in a straight order and three times in a looping one
+        Assert.Equal(new Dictionary<string, int> { ["anna>boris"] = 14, ["boris>anna"] = 8 }, graph.GetProperty("handoverEdges").EnumerateArray()
+            .ToDictionary(e => e.GetProperty("fromKey").GetString() + ">" + e.GetProperty("toKey").GetString(), e => e.GetProperty("count").GetInt32()));
+        Assert.Equal(["Approve", "Fix", "Register"], (await Json(await client.GetAsync($"{bp}/performer-activities?key=anna"))).EnumerateArray().Select(a => a.GetString()).Order());
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync($"{bp}/performer-activities")).StatusCode);
+
+        var compared = await Json(await client.GetAsync($"{bp}/compare?baselineFrom=2026-03-01&baselineTo=2026-03-06&candidateFrom=2026-03-06&candidateTo=2026-03-12"));
+        var anna = compared.GetProperty("nodes").EnumerateArray().Single(n => n.GetProperty("key").GetString() == "anna");
+        Assert.Equal(("common", 6, 8), (anna.GetProperty("status").GetString(), anna.GetProperty("eventCountBefore").GetInt32(), anna.GetProperty("eventCountAfter").GetInt32()));
+    }
 }

@@ -474,4 +474,30 @@ public class JobsIntelligenceTests
         var anna = compared.GetProperty("nodes").EnumerateArray().Single(n => n.GetProperty("key").GetString() == "anna");
         Assert.Equal(("common", 6, 8), (anna.GetProperty("status").GetString(), anna.GetProperty("eventCountBefore").GetInt32(), anna.GetProperty("eventCountAfter").GetInt32()));
     }
+
+    /// <summary>The text of a DOCX's body.</summary>
+    static async Task<string> DocxTextAsync(HttpResponseMessage response)
+    {
+        Assert.Equal("application/vnd.openxmlformats-officedocument.wordprocessingml.document", response.Content.Headers.ContentType?.MediaType);
+        using var zip = new System.IO.Compression.ZipArchive(new MemoryStream(await response.Content.ReadAsByteArrayAsync()));
+        using var reader = new StreamReader(zip.GetEntry("word/document.xml")!.Open());
+        return string.Concat(System.Xml.Linq.XDocument.Parse(await reader.ReadToEndAsync()).Descendants().Where(e => e.Name.LocalName == "t").Select(e => e.Value));
+    }
+
+    [Fact]
+    public async Task J10_The_review_is_read_as_tiptap_and_exported_as_docx_naming_the_slow_activities()
+    {
+        if (await pm.Value is not var (_, client)) return;
+        var (_, _, context) = await IngestedAsync(client, "Обзор J10", Log());
+        var tiptap = await (await client.GetAsync(Url("review/tiptap", context))).Content.ReadAsStringAsync();
+        Assert.Equal("doc", JsonDocument.Parse(tiptap).RootElement.GetProperty("type").GetString());
+        var exported = await DocxTextAsync(await client.GetAsync(Url("review/export", context)));
+        // the review's findings name the log's slow steps: Fix and the reworked Check
+        Assert.Contains("Обзор процесса: Обзор J10", exported);
+        Assert.Contains("«Fix» — узкое место", exported);
+        Assert.Contains("«Check» — повторы", exported);
+        var edited = await client.PostAsJsonAsync(Url("review/export-docx", context), new { tipTapJson = tiptap.Replace("Fix", "Rework") });
+        Assert.Contains("«Rework» — узкое место", await DocxTextAsync(edited));
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync(Url("review/export-docx", context), new { tipTapJson = " " })).StatusCode);
+    }
 }

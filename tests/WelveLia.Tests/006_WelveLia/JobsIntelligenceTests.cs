@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 using ClickHouse.Client.ADO;
+using Microsoft.AspNetCore.SignalR.Client;
 using ClickHouse.Client.Utility;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -499,5 +500,37 @@ public class JobsIntelligenceTests
         var edited = await client.PostAsJsonAsync(Url("review/export-docx", context), new { tipTapJson = tiptap.Replace("Fix", "Rework") });
         Assert.Contains("«Rework» — узкое место", await DocxTextAsync(edited));
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync(Url("review/export-docx", context), new { tipTapJson = " " })).StatusCode);
+    }
+
+    [Fact]
+    public async Task J8_A_replay_and_a_narration_stream_over_the_hub_and_an_element_is_explained()
+    {
+        if (await pm.Value is not var (_, client)) return;
+        var (_, _, context) = await IngestedAsync(client, "Воспроизведение J8", Log());
+        await using var hub = new HubConnectionBuilder()
+            .WithUrl(new Uri(client.BaseAddress!, "hubs/intelligence"), o => o.AccessTokenProvider = () => Task.FromResult(client.DefaultRequestHeaders.Authorization?.Parameter))
+            .Build();
+        var (ticks, segments) = (new List<JsonElement>(), new List<JsonElement>());
+        var (replayEnd, narrationEnd) = (new TaskCompletionSource(), new TaskCompletionSource());
+        hub.On<JsonElement>("replay-tick", tick => { lock (ticks) ticks.Add(tick); });
+        hub.On("replay-end", () => replayEnd.TrySetResult());
+        hub.On<JsonElement>("narration-segment", segment => { lock (segments) segments.Add(segment); });
+        hub.On("narration-end", () => narrationEnd.TrySetResult());
+        await hub.StartAsync();
+        await hub.InvokeAsync("SubscribeReplay", context);
+        await hub.InvokeAsync("SubscribeNarration", context);
+
+        var window = new { contextId = context, from = new DateTime(2026, 3, 1, 0, 0, 0, DateTimeKind.Utc), to = new DateTime(2026, 4, 1, 0, 0, 0, DateTimeKind.Utc) };
+        Assert.Equal(HttpStatusCode.Accepted, (await client.PostAsJsonAsync("api/v0/intelligence/dfg/replay/start", window)).StatusCode);
+        Assert.Equal(HttpStatusCode.Accepted, (await client.PostAsJsonAsync("api/v0/intelligence/dfg/narration/storytelling/start", window)).StatusCode);
+        await Task.WhenAll(replayEnd.Task, narrationEnd.Task).WaitAsync(TimeSpan.FromSeconds(60));
+        // a tick for each step from one activity to the next (28 events of 6 orders), the loop's among them
+        Assert.Equal(22, ticks.Count);
+        Assert.Equal(2, ticks.Count(t => t.GetProperty("source").GetString() == "Check" && t.GetProperty("target").GetString() == "Fix"));
+        Assert.Contains("Check (8)", Assert.Single(segments).GetProperty("text").GetString());
+
+        var explained = await Json(await client.PostAsJsonAsync("api/v0/intelligence/explain", new { elementType = "dfg-node", elementId = "Check", contextId = context }));
+        // the stand-in answers with the prompt: the element's context as the model is given it
+        Assert.Contains("Активность: Check\nЧастота: 8", explained.GetProperty("explanation").GetString());
     }
 }

@@ -533,4 +533,27 @@ public class JobsIntelligenceTests
         // the stand-in answers with the prompt: the element's context as the model is given it
         Assert.Contains("Активность: Check\nЧастота: 8", explained.GetProperty("explanation").GetString());
     }
+
+    [Fact]
+    public async Task J9_A_graph_intent_and_a_scenario_intent_are_compiled_through_the_model()
+    {
+        if (await pm.Value is not var (_, client)) return;
+        var (process, _, context) = await IngestedAsync(client, "Копилот J9", Log());
+        // the stand-in answers with the prompt it is given: the JSON after the words is the model's answer
+        object Graph(string utterance) => new { businessProcessId = process, contextId = context, utterance, snapshot = new { colorBy = "frequency" },
+            availableObjectTypes = new[] { "Case" }, dataSpanStart = "2026-03-03", dataSpanEnd = "2026-03-10" };
+        var graph = await Json(await client.PostAsJsonAsync("api/v0/intelligence/graph-intent",
+            Graph("покажи, где переделки " + """{"colorBy":"rework","narration":"Подсветил переделки","rationale":"просили повторы"}""")));
+        Assert.True(graph.GetProperty("understood").GetBoolean());
+        Assert.Equal(("rework", "Подсветил переделки"), (graph.GetProperty("intent").GetProperty("colorBy").GetString(), graph.GetProperty("intent").GetProperty("narration").GetString()));
+        var empty = await client.PostAsJsonAsync("api/v0/intelligence/graph-intent", Graph("  "));
+        Assert.Equal(HttpStatusCode.BadRequest, empty.StatusCode);
+
+        var scenario = await Json(await client.PostAsJsonAsync("api/v0/intelligence/CompileScenarioIntent/graph-copilot/scenario-intent", new { businessProcessId = process,
+            utterance = "добавь упаковку между Approve и Ship на два часа " + """{"fromActivity":"Approve","toActivity":"Ship","newActivity":"Pack","durationMinHours":1,"durationModeHours":2,"durationMaxHours":3}""",
+            availableActivities = new[] { "Register", "Check", "Fix", "Approve", "Ship" }, dataSpanStart = "2026-03-03", dataSpanEnd = "2026-03-10" }));
+        Assert.True(scenario.GetProperty("understood").GetBoolean());
+        var intent = scenario.GetProperty("intent");
+        Assert.Equal(("Approve", "Ship", "Pack", 2.0), (intent.GetProperty("fromActivity").GetString(), intent.GetProperty("toActivity").GetString(), intent.GetProperty("newActivity").GetString(), intent.GetProperty("durationModeHours").GetDouble()));
+    }
 }

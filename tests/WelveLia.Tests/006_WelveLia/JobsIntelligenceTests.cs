@@ -440,7 +440,7 @@ public class JobsIntelligenceTests
     }
 
     [Fact]
-    public async Task J7_A_what_if_without_the_fix_and_a_scenario_plan_are_projected_on_the_log()
+    public async Task J7_A_what_if_without_the_fix_and_a_scenario_plan_are_projected_on_the_log_and_the_forecast_backtested()
     {
         if (await pm.Value is not var (_, client)) return;
         var (_, _, context) = await IngestedAsync(client, "Что если J7", Log());
@@ -455,6 +455,12 @@ public class JobsIntelligenceTests
         var nodes = plan.GetProperty("graphDiff").GetProperty("nodes").EnumerateArray().ToDictionary(n => n.GetProperty("id").GetString()!, n => n.GetProperty("diffStatus").GetString());
         Assert.Equal(("added", "removed", "common"), (nodes["Pack"], nodes["Fix"], nodes["Check"]));
         Assert.Equal(6, plan.GetProperty("affectedCaseCount").GetInt32());
+
+        // the back-test needs a longer history: 120 finished orders (84 to train on, 36 held out) and two still open
+        var (_, _, longer) = await IngestedAsync(client, "Бэктест J7", Log(cases: 120) + "O121,Register,2026-07-20 09:00:00,anna\nO122,Register,2026-07-20 10:00:00,anna\n");
+        var backtest = await Json(await client.GetAsync(Url("predictive/backtest", longer)));
+        Assert.Equal((84, 36, JsonValueKind.Null), (backtest.GetProperty("trainCases").GetInt32(), backtest.GetProperty("testCases").GetInt32(), backtest.GetProperty("slaHours").ValueKind));
+        Assert.Equal(["ML (FastTree)", "Эмпирика (baseline)"], backtest.GetProperty("models").EnumerateArray().Select(m => m.GetProperty("modelName").GetString()));
     }
 
     [Fact]

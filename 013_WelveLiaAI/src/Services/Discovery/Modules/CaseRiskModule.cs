@@ -86,7 +86,7 @@ public sealed class CaseRiskModule(
         double? slaHours = await dbContext.BusinessProcessKpiTargets
             .Where(target => target.BusinessProcessId == context.BusinessProcessId
                           && target.Kind == "case-duration")
-            .Select(target => target.TargetValue)
+            .Select(target => (double?)target.TargetValue)
             .OrderBy(value => value)
             .FirstOrDefaultAsync(cancellationToken);
 

@@ -98,6 +98,8 @@ const server = http.createServer((req, res) => {
     res.end('Code: 1000. DB::Exception: ' + (e && e.message || e) + '\n');
   });
 });
+// idle connections outlive a client's pool (.NET's closes them after a minute): the client, not the stand-in, ends them
+server.keepAliveTimeout = 120000;
 server.listen(port, '127.0.0.1', () => console.log(`ClickHouse HTTP stand-in (chDB) on http://127.0.0.1:${port}, data in ${dataDir}`));
 const stop = () => { server.close(() => { session.close(); process.exit(0); }); server.closeAllConnections(); };
 process.on('SIGTERM', stop);

@@ -50,7 +50,7 @@ public class BiExportTests
             var dbcs = new NpgsqlConnectionStringBuilder(cs) { Database = name }.ConnectionString;
             await using var db = new AiDbContext(new DbContextOptionsBuilder<AiDbContext>().UseNpgsql(dbcs, o => o.UseVector()).Options);
             // only the tables this job touches (no pgvector here for the rest of the AI schema)
-            var tables = new[] { "BusinessProcesses", "BiExports", "IngestionJobs" };
+            var tables = new[] { "BusinessProcesses", "BiExports", "IngestionJobs", "DiscoveryPipelineRuns", "ObjectTypeDefinitions", "InsightSuppressionRules", "NotificationChannels", "PigDirectives", "PigDriftReports" };
             var script = db.Database.GenerateCreateScript();
             var statements = script.Split(";\n").Where(s => tables.Any(t => Regex.IsMatch(s, $@"CREATE TABLE ai\.""{t}""|CREATE (UNIQUE )?INDEX .* ON ai\.""{t}"""))).Select(s => Regex.Replace(s, @",\s*CONSTRAINT ""FK_[^)]*\)[^,)]*REFERENCES[^,]*?(ON DELETE \w+( \w+)?)?(?=,|\n\))", ""));
             await db.Database.ExecuteSqlRawAsync("CREATE SCHEMA IF NOT EXISTS ai;" + string.Join(";\n", statements) + ";");

@@ -272,6 +272,7 @@ public class JobsIntelligenceTests
         var read = await JobEndAsync(client, job.GetProperty("id").GetGuid());
         Assert.Equal((process, "orders.csv"), (read.GetProperty("businessProcessId").GetGuid(), read.GetProperty("fileName").GetString()));
         Assert.Equal(("Done", 28L), (read.GetProperty("stage").GetString(), read.GetProperty("eventsWritten").GetInt64()));
+        Assert.Equal(28UL, await StoredEventsAsync(process));
     }
 
     [Fact]

@@ -3,8 +3,8 @@ using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 using ClickHouse.Client.ADO;
-using Microsoft.AspNetCore.SignalR.Client;
 using ClickHouse.Client.Utility;
+using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using QLicenseCore;
@@ -19,7 +19,7 @@ namespace WelveLia.Tests.Server;
 public class JobsIntelligenceTests
 {
     /// <summary>
-    /// Six orders over five activities: four run straight through, two loop Check → Fix → Check. The second log
+    /// Six orders (or more, as asked) over five activities: of each six, four run straight through, two loop Check → Fix → Check. The second log
     /// (for the comparisons) is a month later, and its orders are signed where the first one's are approved.
     /// </summary>
     static string Log(bool second = false, int cases = 6)

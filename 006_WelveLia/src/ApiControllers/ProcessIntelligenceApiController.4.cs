@@ -88,10 +88,10 @@ public partial class ProcessIntelligenceApiController
 		}
 
 		// Ascending order makes the smallest case-duration target win when several exist; with
-		// none, the default of the TargetValue type is passed on.
+		// none, null (no SLA) is passed on.
 		var caseDurationTargetHours = await uyp.BusinessProcessKpiTargets
 			.Where(target => target.BusinessProcessId == run.BusinessProcessId && target.Kind == "case-duration")
-			.Select(target => target.TargetValue)
+			.Select(target => (double?)target.TargetValue)
 			.OrderBy(value => value)
 			.FirstOrDefaultAsync(cancellationToken);
 		var result = uzf.Simulate(traces, new WhatIfScenario(modelInterventions), caseDurationTargetHours);

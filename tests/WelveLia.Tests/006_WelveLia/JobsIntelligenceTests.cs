@@ -421,9 +421,12 @@ public class JobsIntelligenceTests
     public async Task J11_An_insight_is_dismissed_into_a_suppression_rule_and_a_recommendation_accepted()
     {
         if (await pm.Value is not var (_, client)) return;
-        // two orders still open (one registered, one checked): what the recommendations are made for
-        var (process, _, _) = await IngestedAsync(client, "Инсайты J11", Log() + "O7,Register,2026-03-10 09:00:00,anna\nO7,Check,2026-03-10 12:00:00,boris\nO8,Register,2026-03-10 10:00:00,anna\n");
+        // two orders still open for days (one registered, one checked): what the recommendations are made for
+        var (process, _, _) = await IngestedAsync(client, "Инсайты J11", Log() + "O7,Register,2026-03-04 09:00:00,anna\nO7,Check,2026-03-04 12:00:00,boris\nO8,Register,2026-03-05 10:00:00,anna\n");
         var bp = $"api/v1/business-processes/{process}";
+        // a day's target for an order: the open ones are at risk of missing it
+        await Json(await client.PutAsJsonAsync($"{bp}/kpi-targets", new { targets = new[] { new { kind = "case-duration", name = "Срок заказа", targetValue = 24.0 } } }));
+        await DiscoveryEndAsync(client, (await Json(await client.PostAsJsonAsync($"{bp}/runs", new { }))).GetProperty("discoveryContextId").GetGuid());
         var insight = Assert.Single((await Json(await client.GetAsync($"{bp}/insights"))).EnumerateArray());
         var findingKey = insight.GetProperty("findingKey").GetString();
         Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync($"{bp}/insights?limit=0")).StatusCode);
@@ -435,9 +438,9 @@ public class JobsIntelligenceTests
         Assert.Equal((findingKey, "FalsePositive", "Active"), (rule.GetProperty("findingKey").GetString(), rule.GetProperty("reason").GetString(), rule.GetProperty("status").GetString()));
 
         var recommendations = (await Json(await client.GetAsync($"{bp}/recommendations"))).EnumerateArray().ToDictionary(r => r.GetProperty("key").GetString()!, r => r.GetProperty("id").GetGuid());
-        var accepted = await Json(await client.PostAsync($"{bp}/recommendations/{recommendations["bottleneck-relief:Register"]}/accept", null));
-        Assert.Equal(("accepted", "Register"), (accepted.GetProperty("status").GetString(), accepted.GetProperty("targetActivity").GetString()));
-        Assert.Equal("accepted", (await Json(await client.GetAsync($"{bp}/recommendations"))).EnumerateArray().Single(r => r.GetProperty("key").GetString() == "bottleneck-relief:Register").GetProperty("status").GetString());
+        var accepted = await Json(await client.PostAsync($"{bp}/recommendations/{recommendations["bottleneck-relief:Check"]}/accept", null));
+        Assert.Equal(("accepted", "Check"), (accepted.GetProperty("status").GetString(), accepted.GetProperty("targetActivity").GetString()));
+        Assert.Equal("accepted", (await Json(await client.GetAsync($"{bp}/recommendations"))).EnumerateArray().Single(r => r.GetProperty("key").GetString() == "bottleneck-relief:Check").GetProperty("status").GetString());
     }
 
     [Fact]

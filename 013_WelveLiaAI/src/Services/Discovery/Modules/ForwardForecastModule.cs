@@ -48,12 +48,12 @@ public sealed class ForwardForecastModule(AiDbContext dbContext, IForwardForecas
             horizonDays = 30;
         }
 
-        // When several case-duration targets exist, the lowest one is used. With none, the default
-        // value of TargetValue's type is passed on.
+        // When several case-duration targets exist, the lowest one is used. With none, null (no SLA)
+        // is passed on.
         var slaTarget = await dbContext.BusinessProcessKpiTargets
             .Where(target => target.BusinessProcessId == context.BusinessProcessId
                              && target.Kind == "case-duration")
-            .Select(target => target.TargetValue)
+            .Select(target => (double?)target.TargetValue)
             .OrderBy(value => value)
             .FirstOrDefaultAsync(cancellationToken);
 

@@ -69,7 +69,7 @@ public sealed class RecommendationModule : IDiscoveryModule
             double? targetCaseHours = await _dbContext.BusinessProcessKpiTargets
                 .Where(target => target.BusinessProcessId == context.BusinessProcessId
                     && target.Kind == "case-duration")
-                .Select(target => target.TargetValue)
+                .Select(target => (double?)target.TargetValue)
                 .OrderBy(value => value)
                 .FirstOrDefaultAsync(cancellationToken);
 

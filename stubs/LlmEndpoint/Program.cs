@@ -1,7 +1,10 @@
 // Stand-in for an OpenAI-compatible LLM provider: /v1/chat/completions, /v1/embeddings, /v1/models on 127.0.0.1.
 // It answers from its input: a tool result is handed back, a user text naming an offered tool calls it
-// (arguments: the first JSON object in the text), a request for a JSON-schema answer whose property has an answer set under
-// Answers:<property> (settable while it runs) gets {"<property>": that JSON}, anything else the last user text.
+// (arguments: the first JSON object in the text), a JSON schema asked for (response_format) is answered with an answer
+// set under Answers:<property> for one of its properties (settable while it runs: {"<property>": that JSON}), else the first
+// object of the user text that is of the schema's form, else with an instance of it whose strings hold the last user text;
+// JSON asked for without a schema with the first JSON object of the system text (the form the instructions give),
+// anything else with the last user text.
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -74,6 +77,11 @@ public static class LlmEndpoint
         var text = user is null ? "" : Text(user["content"]);
         var tool = (req["tools"] as JsonArray)?.Select(t => t!["function"]?["name"]?.GetValue<string>())
             .FirstOrDefault(n => n is not null && text.Contains(n, StringComparison.OrdinalIgnoreCase));
+        if (tool is null && req["response_format"]?["json_schema"]?["schema"] is JsonObject schema)
+            return (new JsonObject { ["role"] = "assistant", ["content"] = FirstObject(text, o => Fits(o, schema)) ?? Instance(schema, text)!.ToJsonString() }, "stop");
+        var system = string.Join("\n", messages.Where(x => x!["role"]?.GetValue<string>() == "system").Select(x => Text(x!["content"])));
+        if (tool is null && req["response_format"]?["type"]?.GetValue<string>() == "json_object" && FirstObject(system, _ => true) is { } form)
+            return (new JsonObject { ["role"] = "assistant", ["content"] = form }, "stop");
         if (tool is null)
             return (new JsonObject { ["role"] = "assistant", ["content"] = text }, "stop");
         var args = "{}";
@@ -91,6 +99,39 @@ public static class LlmEndpoint
         JsonValue v => v.ToString(),
         _ => ""
     };
+
+    // An instance of a JSON schema: strings hold the text, an array one item, an object each of its properties.
+    static JsonNode? Instance(JsonNode? schema, string text) => (schema?["type"] as JsonValue)?.GetValue<string>() switch
+    {
+        "string" => text, "integer" or "number" => 0, "boolean" => true, "null" => null,
+        "array" => new JsonArray(Instance(schema!["items"], text)),
+        _ => new JsonObject((schema?["properties"] as JsonObject ?? []).Select(p => KeyValuePair.Create(p.Key, Instance(p.Value, text))))
+    };
+
+    // Whether a JSON value is of a schema's form: its type, an object's keys (the required ones, else all its properties) and values.
+    static bool Fits(JsonNode? node, JsonNode? schema) => (schema?["type"] as JsonValue)?.GetValue<string>() switch
+    {
+        "string" => node?.GetValueKind() == JsonValueKind.String,
+        "integer" or "number" => node?.GetValueKind() == JsonValueKind.Number,
+        "boolean" => node?.GetValueKind() is JsonValueKind.True or JsonValueKind.False,
+        "array" => node is JsonArray items && items.All(item => Fits(item, schema!["items"])),
+        "object" => node is JsonObject o && (schema!["required"] as JsonArray ?? new JsonArray((schema["properties"] as JsonObject ?? []).Select(p => (JsonNode?)p.Key).ToArray()))
+            .All(k => o.ContainsKey(k!.GetValue<string>())) && o.All(p => schema["properties"]?[p.Key] is not { } property || Fits(p.Value, property)),
+        _ => true
+    };
+
+    // The first balanced {...} of a text that parses as a JSON object and is of the form asked for.
+    static string? FirstObject(string text, Func<JsonObject, bool> form)
+    {
+        for (var start = text.IndexOf('{'); start >= 0; start = text.IndexOf('{', start + 1))
+            for (int i = start, depth = 0; i < text.Length; i++)
+                if ((depth += text[i] == '{' ? 1 : text[i] == '}' ? -1 : 0) == 0)
+                {
+                    try { if (JsonNode.Parse(text[start..(i + 1)]) is JsonObject o && form(o)) return o.ToJsonString(); } catch (JsonException) { }
+                    break;
+                }
+        return null;
+    }
 
     static int Words(string s) => Regex.Matches(s, @"\w+").Count;
 

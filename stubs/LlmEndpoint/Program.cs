@@ -1,7 +1,6 @@
 // Stand-in for an OpenAI-compatible LLM provider: /v1/chat/completions, /v1/embeddings, /v1/models on 127.0.0.1.
 // It answers from its input: a tool result is handed back, a user text naming an offered tool calls it
-// (arguments: the first JSON object in the text), a JSON schema asked for (response_format) is answered with an answer
-// set under Answers:<property> for one of its properties (settable while it runs: {"<property>": that JSON}), else the first
+// (arguments: the first JSON object in the text), a JSON schema asked for (response_format) is answered with the first
 // object of the user text that is of the schema's form, else with an instance of it whose strings hold the last user text;
 // JSON asked for without a schema with the first JSON object of the system text (the form the instructions give),
 // anything else with the last user text.
@@ -23,7 +22,7 @@ public static class LlmEndpoint
         app.MapPost("/v1/chat/completions", async (HttpContext ctx) =>
         {
             var req = (await JsonNode.ParseAsync(ctx.Request.Body))!.AsObject();
-            var (message, finish) = Reply(req, app.Configuration);
+            var (message, finish) = Reply(req);
             var id = "chatcmpl-" + Guid.NewGuid().ToString("N");
             var created = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             var m = req["model"]?.GetValue<string>() ?? model;
@@ -63,12 +62,8 @@ public static class LlmEndpoint
         return app;
     }
 
-    static (JsonObject Message, string Finish) Reply(JsonObject req, IConfiguration config)
+    static (JsonObject Message, string Finish) Reply(JsonObject req)
     {
-        var answer = (req["response_format"]?["json_schema"]?["schema"]?["properties"] as JsonObject)?
-            .Select(p => (p.Key, Value: config["Answers:" + p.Key])).FirstOrDefault(p => p.Value is not null);
-        if (answer?.Value is { } set)
-            return (new JsonObject { ["role"] = "assistant", ["content"] = new JsonObject { [answer.Value.Key] = JsonNode.Parse(set) }.ToJsonString() }, "stop");
         var messages = req["messages"]!.AsArray();
         var last = messages[^1]!;
         if (last["role"]?.GetValue<string>() == "tool")

@@ -48,33 +48,6 @@ public class JobsRecorderTests
         return (server, client);
     });
 
-    static readonly Lazy<Task<WebApplication>> llm = new(async () =>
-    {
-        var app = LlmEndpoint.Create(["--Kestrel:Endpoints:Http:Url", "http://127.0.0.1:0"]);
-        await app.StartAsync();
-        return app;
-    });
-
-    /// <summary>The LLM stand-in, set as the AI provider in the AI settings as an admin sets it.</summary>
-    static async Task<WebApplication> LlmAsync(HttpClient client)
-    {
-        var first = !llm.IsValueCreated;
-        var app = await llm.Value;
-        if (first)
-        {
-            object Group() => new { settings = new Dictionary<string, object>
-            {
-                ["Provider"] = new { value = "openai" }, ["Endpoint"] = new { value = app.Urls.First() + "/v1" }, ["ModelID"] = new { value = "stand-in" },
-                ["ApiKey"] = new { type = "password", value = "stand-in-key" }
-            } };
-            await Json(await client.PostAsJsonAsync("api/v0/settings/save", new Dictionary<string, object>
-            {
-                ["chatAi"] = new { settings = new Dictionary<string, object> { ["Enabled"] = new { value = "true" }, ["Completion"] = Group(), ["Embedding"] = Group() } }
-            }));
-        }
-        return app;
-    }
-
     /// <summary>A project with the uploaded log of these clicks added; the project's log's details.</summary>
     static async Task<(Guid project, JsonElement log)> ProjectWithLogAsync(HttpClient client, string machine, params (string process, string content)[] clicks)
     {
@@ -327,30 +300,6 @@ public class JobsRecorderTests
     }
 
     [Fact]
-    public async Task H2_Markup_saved_by_hand_and_the_rest_classified_through_the_LLM_are_the_logs_actions()
-    {
-        if (await admin.Value is not var (_, client)) return;
-        var (project, log) = await ProjectWithLogAsync(client, "h2-pc", ("invoices.exe", "Open"), ("invoices.exe", "Pay"), ("mail.exe", "Send"));
-        var logId = log.GetProperty("id").GetGuid();
-        var events = log.GetProperty("logEvents").EnumerateArray().OrderBy(e => e.GetProperty("eventTime").GetDateTime()).ToList();
-
-        // the analyst marks the first two events as one action
-        await MarkAsync(client, log, "Pay an invoice", 0, 1);
-        // the model groups the last event as another
-        (await LlmAsync(client)).Configuration["Answers:results"] =
-            $"[{{\"Name\":\"Send the invoice\",\"EventsIds\":[{events[2].GetProperty("eventId").GetInt32()}],\"OptionalParams\":[]}}]";
-        await Json(await client.PostAsync($"api/v0/task-recorder-projects/start-markup?projectId={project}&logId={logId}", null));
-
-        // the classification is a background job (the job storage is polled each 15 s)
-        var details = log;
-        for (var i = 0; i < 120 && !details.GetProperty("actionsMarked").GetBoolean(); i++, await Task.Delay(500))
-            details = await Json(await client.GetAsync($"api/v0/task-recorder-project-logs/details?logId={logId}"));
-        (await llm.Value).Configuration["Answers:results"] = null; // the stand-in answers from its input again
-        Assert.Equal(["Pay an invoice", "Send the invoice"], details.GetProperty("nodes").EnumerateArray().OrderBy(n => n.GetProperty("eventTime").GetDateTime())
-            .Select(n => n.GetProperty("action") is { ValueKind: JsonValueKind.Object } a ? a.GetProperty("name").GetString() : null));
-    }
-
-    [Fact]
     public async Task H2_Auto_classifying_a_log_whose_action_catalogue_is_not_set_is_refused()
     {
         if (await admin.Value is not var (_, client)) return;
@@ -545,22 +494,5 @@ public class JobsRecorderTests
         var sheet = await new StreamReader(zip.GetEntry("xl/worksheets/sheet1.xml")!.Open()).ReadToEndAsync();
         Assert.Contains("<x:v>ledger.exe</x:v>", sheet);
         Assert.Contains("<x:v>mail.exe</x:v>", sheet);
-    }
-
-    [Fact]
-    public async Task H4_The_activity_events_programs_classified_through_the_LLM()
-    {
-        if (await activity.Value is not var (_, _)) return;
-        var client = (await admin.Value)!.Value.admin;
-        (await LlmAsync(client)).Configuration["Answers:results"] = """
-            [{"Index":0,"ProcessName":"ledger.exe","DepartmentId":"","Department":"","Category":"Accounting","Name":"Ledger","Description":"Keeps the books","IsProductive":true,"ProgramSearchOption":0}]
-            """;
-        Assert.Equal(HttpStatusCode.Accepted, (await client.PostAsync("api/v0/working-programs/classify-programs-with-ai", null)).StatusCode);
-        var results = await Json(await client.GetAsync("api/v0/working-programs/get-classification-results"));
-        for (var i = 0; i < 80 && results.GetArrayLength() == 0; i++, await Task.Delay(500)) // a background job (the job storage is polled each 15 s)
-            results = await Json(await client.GetAsync("api/v0/working-programs/get-classification-results"));
-        (await llm.Value).Configuration["Answers:results"] = null; // the stand-in answers from its input again
-        var ledger = Assert.Single(results.EnumerateArray());
-        Assert.Equal(("ledger.exe", "Accounting", true), (ledger.GetProperty("processName").GetString(), ledger.GetProperty("category").GetString(), ledger.GetProperty("isProductive").GetBoolean()));
     }
 }

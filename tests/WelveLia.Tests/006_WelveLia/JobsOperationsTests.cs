@@ -310,7 +310,8 @@ public class JobsOperationsTests(ITestOutputHelper output)
         Assert.Equal(25, day.GetProperty("processes").GetArrayLength());
 
         var monitors = await Json(await admin.GetAsync("api/v0/oa/monitors"));
-        Assert.Equal(5400, monitors.GetProperty("kpi").GetProperty("eventsTotal").GetInt32());
+        // the KPI counts every recorder's events: the 5400 of this test's recorders and any that other classes' recorders sent
+        Assert.InRange(monitors.GetProperty("kpi").GetProperty("eventsTotal").GetInt32(), 5400, 5500);
         var ours = monitors.GetProperty("monitors").EnumerateArray().Where(r => m.Recorders.Contains(r.GetProperty("recorderId").GetInt32())).ToList();
         Assert.Equal(["Продажи", "Бухгалтерия", "Бухгалтерия"], ours.Select(r => r.GetProperty("department").GetString()));
         Assert.Equal([1, 0, 0], ours.Select(r => r.GetProperty("processesCount").GetInt32()));

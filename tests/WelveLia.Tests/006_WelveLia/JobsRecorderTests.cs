@@ -45,6 +45,12 @@ public class JobsRecorderTests
                 db.Add(new MonitorLicense { Name = "recorders", Type = type, LicenseStatus = LicenseStatus.Valid, LicenseUID = Guid.NewGuid().ToString(), StartDate = DateTime.UtcNow.AddDays(-1), EndDate = DateTime.UtcNow.AddDays(30) });
             await db.SaveChangesAsync();
         }
+        // task mining is a module that an admin switches on in the settings (its store, ClickHouse, answering first)
+        await ClickHouseStandInAsync();
+        await Json(await client.PostAsJsonAsync("api/v0/settings/save", new Dictionary<string, object>
+        {
+            ["taskmonitor"] = new { settings = new Dictionary<string, object> { ["Enabled"] = new { value = "true" } } }
+        }));
         return (server, client);
     });
 
@@ -100,9 +106,11 @@ public class JobsRecorderTests
     {
         if (await admin.Value is not var (server, client) || await ClickHouseStandInAsync() is not null) return null;
         // task mining and process mining are modules that an admin switches on in the settings: their ClickHouse migrations follow
-        object On() => new { settings = new Dictionary<string, object> { ["Enabled"] = new { value = "true" } } };
-        await Json(await client.PostAsJsonAsync("api/v0/settings/save", new Dictionary<string, object> { ["processmining"] = On() }));
-        await Json(await client.PostAsJsonAsync("api/v0/settings/save", new Dictionary<string, object> { ["taskmonitor"] = On() }));
+        object Enabled(bool on) => new { settings = new Dictionary<string, object> { ["Enabled"] = new { value = on ? "true" : "false" } } };
+        await Json(await client.PostAsJsonAsync("api/v0/settings/save", new Dictionary<string, object> { ["processmining"] = Enabled(true) }));
+        // a switch of task monitoring to on queues the migrations (it was on before process mining)
+        foreach (var on in new[] { false, true })
+            await Json(await client.PostAsJsonAsync("api/v0/settings/save", new Dictionary<string, object> { ["taskmonitor"] = Enabled(on) }));
         var migrations = 1 + typeof(WelveLia.Services.TaskMining.Migrations.Base.ManualMigration).Assembly.GetTypes()
             .Count(t => t.IsSubclassOf(typeof(WelveLia.Services.TaskMining.Migrations.Base.ManualMigration)) && !t.IsAbstract);
         for (var i = 0; i < 180; i++, await Task.Delay(1000))

@@ -447,7 +447,7 @@ public class JobsRecorderTests
     }
 
     [Fact]
-    public async Task H4_Working_programs_added_exported_imported_and_grouped()
+    public async Task H4_Working_programs_added_exported_imported_grouped_and_deleted()
     {
         if (await admin.Value is not var (_, client)) return;
         async Task<Dictionary<string, JsonElement>> Programs() => (await Json(await client.GetAsync("api/v0/working-programs/get-working-programs")))
@@ -476,6 +476,11 @@ public class JobsRecorderTests
         await Json(await client.PutAsJsonAsync("api/v0/program-groups/assign", new { groupId = group, programIds = new[] { programs["ledger.exe"].GetProperty("id").GetInt32(), programs["books.exe"].GetProperty("id").GetInt32() } }));
         programs = await Programs();
         Assert.Equal(["Finance", "Finance"], new[] { "ledger.exe", "books.exe" }.Select(p => programs[p].GetProperty("group").GetProperty("name").GetString()));
+
+        // and deleted from the catalogue
+        foreach (var p in new[] { "ledger.exe", "books.exe" })
+            await Json(await client.DeleteAsync($"api/v0/working-programs/delete-working-program?id={programs[p].GetProperty("id").GetInt32()}"));
+        Assert.DoesNotContain("books.exe", (await Programs()).Keys);
     }
 
     [Fact]

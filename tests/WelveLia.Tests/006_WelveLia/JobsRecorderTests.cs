@@ -46,7 +46,7 @@ public class JobsRecorderTests
             await db.SaveChangesAsync();
         }
         // task mining is a module that an admin switches on in the settings (its store, ClickHouse, answering first)
-        await ClickHouseStandInAsync();
+        await JobsClickHouseTests.standIn.Value;
         await Json(await client.PostAsJsonAsync("api/v0/settings/save", new Dictionary<string, object>
         {
             ["taskmonitor"] = new { settings = new Dictionary<string, object> { ["Enabled"] = new { value = "true" } } }
@@ -77,34 +77,13 @@ public class JobsRecorderTests
         } }));
     }
 
-    static System.Diagnostics.Process? clickHouseNode;
-
-    /// <summary>
-    /// The ClickHouse stand-in (stubs/ClickHouseHttp) on 127.0.0.1:8123, as appsettings.json names it: reused when it
-    /// answers, else started with node (its packages installed); null when it answers, else why not.
-    /// </summary>
-    static async Task<string?> ClickHouseStandInAsync()
-    {
-        using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(2) };
-        async Task<bool> Up() { try { return (await http.GetAsync("http://127.0.0.1:8123/ping")).IsSuccessStatusCode; } catch (Exception) { return false; } }
-        if (await Up()) return null;
-        var dir = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(dir, "WelveLia.slnx"))) dir = Path.GetDirectoryName(dir)!;
-        dir = Path.Combine(dir, "stubs", "ClickHouseHttp");
-        if (!Directory.Exists(Path.Combine(dir, "node_modules", "chdb")))
-            return "the ClickHouse stand-in is not running and its packages are not installed (npm ci in stubs/ClickHouseHttp)";
-        clickHouseNode = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("node", [Path.Combine(dir, "server.js"), "8123", "--exit-with-stdin"]) { RedirectStandardInput = true });
-        for (var i = 0; i < 60 && !await Up(); i++) await Task.Delay(500);
-        return await Up() ? null : "the ClickHouse stand-in did not start";
-    }
-
     /// <summary>
     /// A recorder's activity events sent by its client (010) once ClickHouse holds its tables (the migrations that task
     /// monitoring and process mining switched on queue): the recorder, its events' day; null without ClickHouse.
     /// </summary>
     static readonly Lazy<Task<(TaskRecorderUnit unit, DateTime day)?>> activity = new(async () =>
     {
-        if (await admin.Value is not var (server, client) || await ClickHouseStandInAsync() is not null) return null;
+        if (await admin.Value is not var (server, client) || await JobsClickHouseTests.standIn.Value is not null) return null;
         // task mining and process mining are modules that an admin switches on in the settings: their ClickHouse migrations follow
         object Enabled(bool on) => new { settings = new Dictionary<string, object> { ["Enabled"] = new { value = on ? "true" : "false" } } };
         await Json(await client.PostAsJsonAsync("api/v0/settings/save", new Dictionary<string, object> { ["processmining"] = Enabled(true) }));

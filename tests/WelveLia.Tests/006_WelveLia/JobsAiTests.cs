@@ -192,6 +192,9 @@ public class JobsAiTests
         await using var mcp = await McpClient.CreateAsync(new HttpClientTransport(options));
         Assert.False(string.IsNullOrEmpty(mcp.ServerInfo.Name));
         Assert.False(string.IsNullOrEmpty(mcp.NegotiatedProtocolVersion));
+        // the server registers no MCP tools (the code declares none): it offers no tools, and tools/list is answered "not available"
+        Assert.Null(mcp.ServerCapabilities.Tools);
+        Assert.Contains("is not available", (await Assert.ThrowsAnyAsync<Exception>(() => mcp.ListToolsAsync().AsTask())).Message);
 
         var anonymous = new HttpClient();
         var refused = await anonymous.PostAsync(endpoint, new StringContent("""{"jsonrpc":"2.0","id":1,"method":"initialize","params":{"protocolVersion":"2025-06-18","capabilities":{},"clientInfo":{"name":"t","version":"1"}}}""", System.Text.Encoding.UTF8, "application/json"));
@@ -242,7 +245,6 @@ public class JobsAiTests
         var organization = await Json(await client.GetAsync("api/v0/ai/memory/organization"));
         Assert.Equal("Логистика", organization.GetProperty("industry").GetString());
         Assert.Equal(3, organization.GetProperty("processMaturity").GetInt32());
-        Assert.Equal(JsonValueKind.Array, (await Json(await client.GetAsync("api/v0/ai/memory/processes"))).ValueKind);
 
         var insight = Guid.NewGuid();
         var feedback = await client.PostAsJsonAsync($"api/v0/ai/memory/insights/{insight}/feedback", new { feedback = 0, comment = "помогло" });
@@ -291,15 +293,18 @@ public class JobsAiTests
         Assert.Equal("error", health.GetProperty("status").GetString());
     }
 
+    /// <summary>Behind the licence check: a process-mining licence row for one business process, as an uploaded licence leaves it.</summary>
+    static async Task AddLicenceAsync(ServerFixture server)
+    {
+        using var scope = server.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<PSDatabaseContext>();
+        db.ProcessMiningLicenses.Add(new ProcessMiningLicense { LicenseUID = Guid.NewGuid().ToString(), LicenseStatus = LicenseStatus.Active, StartDate = DateTime.UtcNow.AddDays(-1), EndDate = DateTime.UtcNow.AddDays(1) });
+        await db.SaveChangesAsync();
+    }
+
     static async Task<Guid> LicensedProcessAsync(ServerFixture server, HttpClient client)
     {
-        // behind the licence check: a process-mining licence row for one business process, as an uploaded licence leaves it
-        using (var scope = server.Services.CreateScope())
-        {
-            var db = scope.ServiceProvider.GetRequiredService<PSDatabaseContext>();
-            db.ProcessMiningLicenses.Add(new ProcessMiningLicense { LicenseUID = Guid.NewGuid().ToString(), LicenseStatus = LicenseStatus.Active, StartDate = DateTime.UtcNow.AddDays(-1), EndDate = DateTime.UtcNow.AddDays(1) });
-            await db.SaveChangesAsync();
-        }
+        await AddLicenceAsync(server);
         return (await Json(await client.PostAsJsonAsync("api/v1/business-processes", new { name = "Закупки", defaultWindowDays = 30, mapVersionPolicy = "WindowEnd" }))).GetProperty("id").GetGuid();
     }
 
@@ -373,5 +378,39 @@ public class JobsAiTests
         var response = await client.PostAsJsonAsync(apply, new { nodes = new[] { new { id = "a", type = "no-such-shape", label = "?" } } });
         Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
         Assert.Contains("no-such-shape", await response.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task K6_Process_knowledge_is_calibrated_from_a_logs_discovery_and_a_metric_threshold_overridden()
+    {
+        if (await JobsClickHouseTests.standIn.Value is not null || await AiClientAsync() is not var (server, client, _)) return;
+        await AddLicenceAsync(server);
+        // three orders of 1, 2 and 3 hours: the median cycle time is 2 hours
+        var csv = "case,activity,timestamp\nK1,Принять,2026-03-02 09:00:00\nK1,Отгрузить,2026-03-02 10:00:00\nK2,Принять,2026-03-03 09:00:00\nK2,Отгрузить,2026-03-03 11:00:00\nK3,Принять,2026-03-04 09:00:00\nK3,Отгрузить,2026-03-04 12:00:00\n";
+        var form = new MultipartFormDataContent { { new StringContent("Заказы K6"), "name" }, { new StringContent("365"), "defaultWindowDays" }, { new StringContent("WindowEnd"), "mapVersionPolicy" },
+            { new StringContent("""{"caseIdColumn":"case","activityColumn":"activity","timestampColumn":"timestamp"}"""), "mappingJson" } };
+        form.Add(new ByteArrayContent(System.Text.Encoding.UTF8.GetBytes(csv)) { Headers = { ContentType = new("text/csv") } }, "file", "k6.csv");
+        await Json(await client.PostAsync("api/v1/business-processes/with-log", form));
+
+        // the discovery that the ingestion starts writes the analysis snapshot that the thresholds are calibrated from
+        var url = "api/v0/ai/memory/processes/" + Uri.EscapeDataString("Заказы K6");
+        var read = await client.GetAsync(url);
+        for (var i = 0; i < 120 && read.StatusCode == HttpStatusCode.NotFound; i++, await Task.Delay(500)) read = await client.GetAsync(url);
+        JsonElement Threshold(JsonElement knowledge) => knowledge.GetProperty("thresholds").EnumerateArray().Single(t => t.GetProperty("metricName").GetString() == "median_cycle_time");
+        Assert.Equal(2, Threshold(await Json(read)).GetProperty("median").GetDouble());
+        Assert.Contains((await Json(await client.GetAsync("api/v0/ai/memory/processes"))).EnumerateArray(), p => p.GetProperty("processName").GetString() == "Заказы K6");
+
+        Assert.Equal(HttpStatusCode.NoContent, (await client.PutAsJsonAsync(url + "/thresholds/median_cycle_time", new { warningBound = 4, criticalBound = 8, reason = "срок по договору" })).StatusCode);
+        var overridden = Threshold(await Json(await client.GetAsync(url))).GetProperty("userOverride");
+        Assert.Equal((4, "срок по договору"), (overridden.GetProperty("warningBound").GetDouble(), overridden.GetProperty("reason").GetString()));
+    }
+
+    [Fact]
+    public async Task K6_A_threshold_of_a_process_never_analysed_is_not_kept()
+    {
+        if (await AiClientAsync() is not var (_, client, _)) return;
+        var url = "api/v0/ai/memory/processes/" + Uri.EscapeDataString("Нет такого процесса");
+        Assert.Equal(HttpStatusCode.NoContent, (await client.PutAsJsonAsync(url + "/thresholds/median_cycle_time", new { warningBound = 4, criticalBound = 8, reason = "?" })).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync(url)).StatusCode);
     }
 }

@@ -1,7 +1,15 @@
+using System.Data.Common;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
+using ClickHouse.Client.ADO;
+using ClickHouse.Client.Utility;
+using Hangfire;
+using Hangfire.AspNetCore;
+using Mapster;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using QLicenseCore;
 using Xunit;
 using Xunit.Abstractions;
@@ -211,6 +219,72 @@ public class JobsOperationsTests(ITestOutputHelper output)
         Assert.Equal(HttpStatusCode.NotFound, (await admin.PutAsJsonAsync("api/v0/oa/prompts/no_such_prompt", new { text = "x" })).StatusCode);
         // the demo fixtures are off unless TaskMiningFixtureSettings:Enabled is set: the seed answers as if absent
         Assert.Equal(HttpStatusCode.NotFound, (await admin.PostAsync("api/v0/task-mining-fixtures/seed", null)).StatusCode);
+    }
+
+    [Fact]
+    public async Task I1_Fixtures_seed_switched_on_in_the_settings_lays_out_its_bundle_as_the_current_epoch()
+    {
+        if (await signedIn.Value is not var (server, _)) return;
+        // a bundle as the engine writes it: a cashier's two days, each with one occurrence of an operation of two clusters
+        var dir = Directory.CreateTempSubdirectory("i1-bundle-").FullName;
+        Directory.CreateDirectory(Path.Combine(dir, "business"));
+        double At(int day, int minute) => new DateTimeOffset(2026, 3, day, 9, minute, 0, TimeSpan.Zero).ToUnixTimeSeconds();
+        var files = new Dictionary<string, object>
+        {
+            ["recorders.json"] = new[] { new { recorder_id = 1, employee = "Ирина Кассирова", department = "Касса", position = "Кассир",
+                traces = new[] { 2, 3 }.Select(d => new { trace_id = 99 + d, first_epoch = At(d, 0), last_epoch = At(d, 30), date = $"2026-03-0{d}" }) } },
+            ["business/clusters.json"] = new[] { new { local_id = 1, size = 2, unique_size = 1, llm_name = "Приём платежа" }, new { local_id = 2, size = 2, unique_size = 1, llm_name = "Печать чека" } },
+            ["business/operations.json"] = new[] { new { local_id = 1, support = 2, length = 2, department = "Касса", llm_name = "Оплата на кассе", sequence = new[] { "1", "2" }, trace_ids = new[] { "101", "102" } } },
+            ["business/trace_time.json"] = new[] { 2, 3 }.Select(d => new { trace_id = $"{99 + d}", routine_seconds = 60, trace_date = $"2026-03-0{d}", first_epoch = At(d, 0), last_epoch = At(d, 30) }),
+            ["business/trace_operations.json"] = new[] { 2, 3 }.Select(d => new { trace_id = $"{99 + d}", operation_local_id = 1, start_epoch = At(d, 10), end_epoch = At(d, 11), duration_s = 60, app = "kassa.exe" }),
+        };
+        foreach (var name in new[] { "cluster_events", "episode_processes", "episode_occurrences", "process_themes", "theme_occurrences" })
+            files[$"business/{name}.json"] = Array.Empty<object>();
+        foreach (var (name, content) in files) File.WriteAllText(Path.Combine(dir, name), JsonSerializer.Serialize(content));
+
+        // switched on in the server's settings (its environment here) of a start on databases of its own (the seed makes its epoch the
+        // current one); what a start sets for the whole process is set back as ServerFixture.AgainAsync does
+        var ch = new DbConnectionStringBuilder { ConnectionString = Environment.GetEnvironmentVariable("TaskMiningSettings__ClickhouseConnection") };
+        ch["Database"] += "_fixtures";
+        var settings = new Dictionary<string, string?>
+        {
+            ["TaskMiningFixtureSettings__Enabled"] = "true", ["TaskMiningFixtureSettings__BundleDirectory"] = dir, ["TaskMiningSettings__ClickhouseConnection"] = ch.ConnectionString
+        };
+        var before = settings.Keys.ToDictionary(k => k, Environment.GetEnvironmentVariable);
+        foreach (var (setting, value) in settings) Environment.SetEnvironmentVariable(setting, value);
+        TypeAdapterConfig.GlobalSettings.RuleMap.Clear();
+        await using (var own = (await ServerFixture.StartAsync())!)
+        {
+            foreach (var (setting, value) in before) Environment.SetEnvironmentVariable(setting, value);
+            var admin = await own.AdminClientAsync(PMLicenseTypes.Professional);
+            // the showcase's reads are task monitoring's, which the admin switches on
+            await Json(await admin.PostAsJsonAsync("api/v0/settings/save", new Dictionary<string, object> { ["taskmonitor"] = new { settings = new Dictionary<string, object> { ["Enabled"] = new { value = "true" } } } }));
+            var seeded = await Json(await admin.PostAsync("api/v0/task-mining-fixtures/seed", null));
+            Assert.Equal((1, 2, 1, 0, 2), (seeded.GetProperty("recorders").GetInt32(), seeded.GetProperty("traces").GetInt32(), seeded.GetProperty("operations").GetInt32(),
+                seeded.GetProperty("processes").GetInt32(), seeded.GetProperty("clusters").GetInt32()));
+
+            // the showcase reads the bundle's epoch: its days, the cashier's department, the operation with its clusters' names and performer
+            var latest = await Json(await admin.GetAsync("api/v0/oa/latest"));
+            Assert.Equal((seeded.GetProperty("runId").GetInt32(), "2026-03-02", "2026-03-03", 1, 1), (latest.GetProperty("runId").GetInt32(), latest.GetProperty("periodFrom").GetString(),
+                latest.GetProperty("periodTo").GetString(), latest.GetProperty("kpi").GetProperty("operationsFound").GetInt32(), latest.GetProperty("kpi").GetProperty("employeesAffected").GetInt32()));
+            Assert.Equal(["Касса"], latest.GetProperty("departments").EnumerateArray().Select(d => d.GetString()));
+            var operation = await Json(await admin.GetAsync("api/v0/oa/operations/1?department=Касса"));
+            Assert.Equal("Оплата на кассе", operation.GetProperty("header").GetProperty("name").GetString());
+            Assert.Equal(["Приём платежа", "Печать чека"], operation.GetProperty("steps").EnumerateArray().Select(s => s.GetProperty("clusterName").GetString()));
+            var performer = Assert.Single(operation.GetProperty("performers").EnumerateArray());
+            Assert.Equal(("Ирина Кассирова", 2), (performer.GetProperty("employeeName").GetString(), performer.GetProperty("sessionsCount").GetInt32()));
+            Assert.Equal(["kassa.exe", "kassa.exe"], operation.GetProperty("occurrences").EnumerateArray().Select(o => o.GetProperty("app").GetString()));
+
+            // seeded again: the first layout is removed, the new one is the only epoch
+            var again = await Json(await admin.PostAsync("api/v0/task-mining-fixtures/seed", null));
+            var epoch = Assert.Single((await Json(await admin.GetAsync("api/v0/oa/epochs"))).EnumerateArray());
+            Assert.Equal(again.GetProperty("runId").GetInt32(), epoch.GetProperty("runId").GetInt32());
+        }
+        GlobalConfiguration.Configuration.UseLogProvider(new AspNetCoreLogProvider(server.Services.GetRequiredService<ILoggerFactory>()))
+            .UseStorage(server.Services.GetRequiredService<JobStorage>());
+        Directory.Delete(dir, true);
+        await using var c = new ClickHouseConnection(before["TaskMiningSettings__ClickhouseConnection"]);
+        await c.ExecuteStatementAsync($"DROP DATABASE IF EXISTS {ch["Database"]}");
     }
 
     [Fact]

@@ -54,6 +54,19 @@ public class JobsRecorderTests
         return (server, client);
     });
 
+    /// <summary>The AI provider set to the LLM stand-in (chat and embeddings), as an admin sets it in the settings.</summary>
+    static readonly Lazy<Task<HttpClient?>> ai = new(async () =>
+    {
+        if (await admin.Value is not var (_, client)) return null;
+        var llm = LlmEndpoint.Create(["--Kestrel:Endpoints:Http:Url", "http://127.0.0.1:0"]);
+        await llm.StartAsync();
+        object Group() => new { settings = new Dictionary<string, object> { ["Provider"] = new { value = "openai" }, ["Endpoint"] = new { value = llm.Urls.First() + "/v1" },
+            ["ModelID"] = new { value = "stand-in" }, ["ApiKey"] = new { type = "password", value = "stand-in-key" } } };
+        await Json(await client.PostAsJsonAsync("api/v0/settings/save", new Dictionary<string, object>
+            { ["chatAi"] = new { settings = new Dictionary<string, object> { ["Enabled"] = new { value = "true" }, ["Completion"] = Group(), ["Embedding"] = Group() } } }));
+        return client;
+    });
+
     /// <summary>A project with the uploaded log of these clicks added; the project's log's details.</summary>
     static async Task<(Guid project, JsonElement log)> ProjectWithLogAsync(HttpClient client, string machine, params (string process, string content)[] clicks)
     {
@@ -486,5 +499,62 @@ public class JobsRecorderTests
         var sheet = await new StreamReader(zip.GetEntry("xl/worksheets/sheet1.xml")!.Open()).ReadToEndAsync();
         Assert.Contains("<x:v>ledger.exe</x:v>", sheet);
         Assert.Contains("<x:v>mail.exe</x:v>", sheet);
+    }
+
+    [Fact]
+    public async Task H2_Markup_started_on_a_log_classifies_its_events_through_the_language_model_into_an_action()
+    {
+        if (await ai.Value is not { } client) return;
+        var (project, log) = await ProjectWithLogAsync(client, "h2-ai", ("invoices.exe", "Open"), ("invoices.exe", "Pay"));
+        var logId = log.GetProperty("id").GetGuid();
+        // the model names events by their numbers (a recorder's are its events' rows, from 1); the stand-in's answer, an
+        // instance of the asked form, names event 0: the log's first event is numbered so
+        using (var scope = (await ServerFixture.Shared)!.Services.CreateScope())
+            await scope.ServiceProvider.GetRequiredService<PSDatabaseContext>().TaskRecorderProjectLogEvents
+                .Where(e => e.SourceLogId == logId && e.Info == "Open").ExecuteUpdateAsync(s => s.SetProperty(e => e.EventId, 0));
+        await Json(await client.PostAsync($"api/v0/task-recorder-projects/start-markup?projectId={project}&logId={logId}", null));
+        // a background job (the job storage is polled each 15 s)
+        var actions = default(JsonElement);
+        for (var i = 0; i < 80 && (actions = await Json(await client.PostAsJsonAsync($"api/v0/task-recorder-projects/action-templates?projectId={project}", Array.Empty<string>()))).GetArrayLength() == 0; i++)
+            await Task.Delay(500);
+        var action = Assert.Single(actions.EnumerateArray());
+        Assert.Equal(1, action.GetProperty("eventsCount").GetDouble());
+        // its name the model's (the stand-in's: the request it was sent, the log's events in it)
+        Assert.Contains("invoices.exe", action.GetProperty("name").GetString());
+        var events = (await Json(await client.GetAsync($"api/v0/task-recorder-project-logs/details?logId={logId}"))).GetProperty("logEvents").EnumerateArray()
+            .OrderBy(e => e.GetProperty("eventTime").GetDateTime()).Select(e => e.GetProperty("markedEventNodeId").ValueKind != JsonValueKind.Null);
+        Assert.Equal([true, false], events);
+    }
+
+    [Fact]
+    public async Task H4_Programs_that_recorders_ran_are_classified_through_the_language_model()
+    {
+        if (await activity.Value is null || await ai.Value is not { } client) return;
+        await Ok(await client.PostAsync("api/v0/working-programs/classify-programs-with-ai", null));
+        for (var i = 0; i < 80 && (await Json(await client.GetAsync("api/v0/working-programs/get-classification-status"))).GetBoolean(); i++) await Task.Delay(500);
+        // one program a batch from the stand-in (an instance of the asked form), its description the request: the programs to describe
+        var program = Assert.Single((await Json(await client.GetAsync("api/v0/working-programs/get-classification-results"))).EnumerateArray());
+        Assert.Contains("ledger.exe", program.GetProperty("description").GetString());
+        Assert.Contains("mail.exe", program.GetProperty("description").GetString());
+    }
+
+    [Fact]
+    public async Task G2_A_recorder_silent_in_its_working_hours_raises_an_inactivity_alert()
+    {
+        if (await activity.Value is null || await admin.Value is not var (server, client)) return;
+        var (_, unit, _) = await RegisteredAsync(client, "g2-silent");
+        await Json(await client.PutAsJsonAsync("api/v0/task-recorder/", new { id = unit.Id, name = "g2-silent", isDarkRecorder = true, isTickModeEnabled = true }));
+        // on duty all day, every day: nothing sent since its registration
+        var day = DateTime.UtcNow.Date;
+        await Json(await client.PutAsJsonAsync("api/v0/task-recorder-calendar", new { recorderIds = new[] { unit.Id }, workStart = day, workEnd = day.AddHours(23).AddMinutes(59),
+            weekendDays = Array.Empty<string>(), vacations = Array.Empty<object>() }));
+        // the recurring health check (each five minutes), run now
+        using (var scope = server.Services.CreateScope())
+            await scope.ServiceProvider.GetRequiredService<ITaskMiningMonitoringService>().CheckHealthTaskMining(CancellationToken.None);
+        var infos = (await Json(await client.GetAsync("api/v0/task-recorder-monitoring/active-alerts"))).EnumerateArray()
+            .SelectMany(a => a.GetProperty("monitoringAlertInfos").EnumerateArray()).Select(i => i.GetProperty("alertInfoKey").GetString()).ToList();
+        Assert.Contains("NoDataFromMonitors", infos);
+        Assert.Contains("NoDataFromMonitorsDarkMode", infos);
+        Assert.True((await Json(await client.GetAsync("api/v0/task-recorder/?searchString=g2-silent"))).GetProperty("data")[0].GetProperty("hasDataIssues").GetBoolean());
     }
 }

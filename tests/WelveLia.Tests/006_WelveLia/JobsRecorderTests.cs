@@ -41,7 +41,7 @@ public class JobsRecorderTests
         using (var scope = server.Services.CreateScope())
         {
             var db = scope.ServiceProvider.GetRequiredService<PSDatabaseContext>();
-            foreach (var type in Enumerable.Repeat(new[] { TaskMonitorType.Light, TaskMonitorType.Dark }, 6).SelectMany(t => t))
+            foreach (var type in Enumerable.Repeat(new[] { TaskMonitorType.Light, TaskMonitorType.Dark }, 16).SelectMany(t => t))
                 db.Add(new MonitorLicense { Name = "recorders", Type = type, LicenseStatus = LicenseStatus.Valid, LicenseUID = Guid.NewGuid().ToString(), StartDate = DateTime.UtcNow.AddDays(-1), EndDate = DateTime.UtcNow.AddDays(30) });
             await db.SaveChangesAsync();
         }
@@ -504,12 +504,12 @@ public class JobsRecorderTests
     [Fact]
     public async Task H2_Markup_started_on_a_log_classifies_its_events_through_the_language_model_into_an_action()
     {
-        if (await ai.Value is not { } client) return;
+        if (await admin.Value is not var (server, _) || await ai.Value is not { } client) return;
         var (project, log) = await ProjectWithLogAsync(client, "h2-ai", ("invoices.exe", "Open"), ("invoices.exe", "Pay"));
         var logId = log.GetProperty("id").GetGuid();
         // the model names events by their numbers (a recorder's are its events' rows, from 1); the stand-in's answer, an
         // instance of the asked form, names event 0: the log's first event is numbered so
-        using (var scope = (await ServerFixture.Shared)!.Services.CreateScope())
+        using (var scope = server.Services.CreateScope())
             await scope.ServiceProvider.GetRequiredService<PSDatabaseContext>().TaskRecorderProjectLogEvents
                 .Where(e => e.SourceLogId == logId && e.Info == "Open").ExecuteUpdateAsync(s => s.SetProperty(e => e.EventId, 0));
         await Json(await client.PostAsync($"api/v0/task-recorder-projects/start-markup?projectId={project}&logId={logId}", null));
@@ -541,6 +541,7 @@ public class JobsRecorderTests
     [Fact]
     public async Task G2_A_recorder_silent_in_its_working_hours_raises_an_inactivity_alert()
     {
+        // (ClickHouse, which the check reaches first, holding its tables)
         if (await activity.Value is null || await admin.Value is not var (server, client)) return;
         var (_, unit, _) = await RegisteredAsync(client, "g2-silent");
         await Json(await client.PutAsJsonAsync("api/v0/task-recorder/", new { id = unit.Id, name = "g2-silent", isDarkRecorder = true, isTickModeEnabled = true }));

@@ -304,4 +304,43 @@ public class JobsCatalogsTests
         Assert.Equal(("E-2", "Olga Smirnova", "Confirmed"), (link.GetProperty("employeeRowId").GetString(), link.GetProperty("employeeDisplayName").GetString(), link.GetProperty("status").GetString()));
         Assert.Equal(user, (await Json(client.GetAsync("api/v0/identity/employee-identities/E-2"))).GetProperty("identities").EnumerateArray().Single().GetProperty("externalId").GetString());
     }
+
+    // L6 (a log's performers): the staff table gets a mail column, the employees' Email property. Of an ingested log's
+    // performers, one whose e-mail names an employee is matched to it and one whose e-mail names none is left unmapped; once
+    // that employee's row has a new key, the auto-match by e-mail moves the identity there; the unmapped one is assigned.
+    [Fact]
+    public async Task L6_Log_performers_matched_by_email_auto_matched_and_an_unmapped_one_assigned()
+    {
+        // the process-mining set-up first (it starts the ClickHouse stand-in before the server); it signs the admin in too:
+        // both classes' clients take one new token
+        if (await JobsIntelligenceTests.pm.Value is not var (_, pm) || await Admin() is not var (server, client)) return;
+        await Task.Delay(1000);
+        client.DefaultRequestHeaders.Authorization = pm.DefaultRequestHeaders.Authorization =
+            (await server.AdminClientAsync(PMLicenseTypes.LicensedForEdit, PMLicenseTypes.Professional)).DefaultRequestHeaders.Authorization;
+        var (_, _, staff) = await orgStructure.Value;
+        await Json(client.PutAsJsonAsync("api/v0/catalogs/update-catalog?dataSetType=OrgStructure", new { dataSetId = staff, fieldsToAdd = new[] { new { alias = "Mail", dataType = "text", displayOrder = 4 } } }));
+        Dictionary<string, object?>[] Vera(string id) => [new() { ["Id"] = id, ["ФИО"] = "Vera Orlova", ["Должности id"] = "P-1", ["Mail"] = "vera@l6.test" }];
+        await Json(client.PostAsJsonAsync("api/v0/catalogs/add-rows?dataSetType=OrgStructure", new { dataSetId = staff, rowsData = Vera("E-3") }));
+        var mail = (await Json(client.GetAsync($"api/v0/catalogs/get-catalog/{staff}"))).GetProperty("fields").EnumerateArray().Single(f => f.GetProperty("alias").GetString() == "Mail").GetProperty("id").GetGuid();
+        var group = (await Json(client.GetAsync("api/v0/property-templates/group")))[0].GetProperty("id").GetGuid();
+        await Json(client.PostAsJsonAsync("api/v0/property-templates/create-template", new { name = "Email", displayName = "E-mail", propertyTemplateGroupId = group, dataSetPropertyTemplate = new { dataSetId = staff, additionalFieldId = mail } }));
+
+        await JobsIntelligenceTests.IngestedAsync(client, "Исполнители L6",
+            "case,activity,timestamp,resource,email\nV1,Register,2026-03-02 09:00:00,vera,vera@l6.test\nV1,Check,2026-03-02 10:00:00,gleb,gleb@l6.test\nV1,Ship,2026-03-02 11:00:00,vera,vera@l6.test\n");
+        async Task<JsonElement> Identity(string employee, string externalId) =>
+            (await Json(client.GetAsync($"api/v0/identity/employee-identities/{employee}"))).GetProperty("identities").EnumerateArray().Single(i => i.GetProperty("externalId").GetString() == externalId);
+        var matched = await Identity("E-3", "vera");
+        Assert.Equal(("AutoMatched", "EmailExact", "vera@l6.test"), (matched.GetProperty("status").GetString(), matched.GetProperty("method").GetString(), matched.GetProperty("email").GetString()));
+        var unmapped = (await Json(client.GetAsync("api/v0/identity/unmapped"))).EnumerateArray().Single(u => u.GetProperty("rawResource").GetString() == "gleb");
+        Assert.Equal(1, unmapped.GetProperty("occurrences").GetInt64());
+
+        await Json(client.PutAsJsonAsync("api/v0/catalogs/update-rows?dataSetType=OrgStructure", new { dataSetId = staff, rowsData = Vera("E-4"), oldPrimaryKeys = new[] { new Dictionary<string, string> { ["Id"] = "E-3" } } }));
+        Assert.Equal(1, (await Json(client.PostAsync("api/v0/identity/auto-match-emails", null))).GetProperty("matchedCount").GetInt32());
+        Assert.Equal("EmailExact", (await Identity("E-4", "vera")).GetProperty("method").GetString());
+
+        Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsJsonAsync($"api/v0/identity/unmapped/{unmapped.GetProperty("id").GetGuid()}/assign", new { employeeRowId = "E-4" })).StatusCode);
+        var assigned = await Identity("E-4", "gleb");
+        Assert.Equal(("Confirmed", "ManualAssignment"), (assigned.GetProperty("status").GetString(), assigned.GetProperty("method").GetString()));
+        Assert.DoesNotContain((await Json(client.GetAsync("api/v0/identity/unmapped"))).EnumerateArray(), u => u.GetProperty("rawResource").GetString() == "gleb");
+    }
 }

@@ -45,7 +45,7 @@ public class JobsIntelligenceTests
         return app.Urls.First() + "/v1";
     });
 
-    static readonly Lazy<Task<(ServerFixture server, HttpClient client)?>> pm = new(SetUpAsync);
+    internal static readonly Lazy<Task<(ServerFixture server, HttpClient client)?>> pm = new(SetUpAsync);
 
     static async Task<(ServerFixture server, HttpClient client)?> SetUpAsync()
     {
@@ -305,7 +305,7 @@ public class JobsIntelligenceTests
     }
 
     /// <summary>A process made with the log, its job and its first discovery run followed to their ends.</summary>
-    static async Task<(Guid process, Guid job, Guid context)> IngestedAsync(HttpClient client, string name, string csv)
+    internal static async Task<(Guid process, Guid job, Guid context)> IngestedAsync(HttpClient client, string name, string csv)
     {
         var (process, job) = await ProcessWithLogAsync(client, name, csv);
         var ingested = await JobEndAsync(client, job);

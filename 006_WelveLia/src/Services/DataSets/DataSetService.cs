@@ -61,7 +61,7 @@ public class DataSetService(IUnitOfWork unitOfWork, ITableManagementService tabl
         foreach (var added in mapper.Map<List<DataSetField>>(updateRequest.FieldsToAdd))
         {
             added.DataSetId = dataSet.Id;
-            dataSet.Fields.Add(added);
+            await unitOfWork.DataSetFields.AddAsync(added, token);
         }
         var tagIds = updateRequest.TagIds.ToHashSet();
         dataSet.Tags = [.. await unitOfWork.DataSetTags.FindAsync(t => tagIds.Contains(t.Id), token)];

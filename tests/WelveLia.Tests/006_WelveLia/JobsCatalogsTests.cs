@@ -101,6 +101,31 @@ public class JobsCatalogsTests
         Assert.Equal(["P-1"], await Codes(client, id));
     }
 
+    // C1 (tree): a catalog made with a relation to itself (a parent field, a foreign key to its own key) is browsed as a tree:
+    // the root row, then its children; a row whose parent is not in the catalog is refused by the foreign key.
+    [Fact]
+    public async Task C1_Catalog_with_a_relation_to_itself_browsed_as_a_tree()
+    {
+        if (await Admin() is not var (_, client)) return;
+        var id = Guid.NewGuid();
+        await Json(client.PostAsJsonAsync("api/v0/catalogs/create-catalog-with-relation", new { id, name = Unique("Regions "), tagIds = Array.Empty<int>(), fields = new object[]
+        {
+            new { alias = "Code", dataType = "text", isRequired = true, isPrimaryKey = true, isMain = true, displayOrder = 1 },
+            new { alias = "Parent", dataType = "text", isForeignKey = true, displayOrder = 2 },
+        } }));
+        static Dictionary<string, object?> Region(string code, string? parent) => new() { ["Code"] = code, ["Parent"] = parent };
+        await Json(AddRows(client, id, Region("EU", null), Region("NO", "EU"), Region("SE", "EU")));
+        var orphan = await AddRows(client, id, Region("US", "NA"));
+        Assert.Equal(HttpStatusCode.BadRequest, orphan.StatusCode);
+        Assert.Contains("ForeignKeyViolation", await orphan.Content.ReadAsStringAsync());
+
+        static string Code(JsonElement item) => item.GetProperty("data").EnumerateObject().Single(p => p.Name.EndsWith(".Code")).Value.GetString()!;
+        var root = (await Json(client.GetAsync($"api/v0/catalogs/get-catalog-tree-data?dataSetId={id}"))).EnumerateArray().Single();
+        Assert.Equal(("EU", true), (Code(root), root.GetProperty("haveSelfReferenceChildren").GetBoolean()));
+        var children = await Json(client.GetAsync($"api/v0/catalogs/get-catalog-tree-children-data?dataSetId={id}&dataSetIdValue=EU&getChildren=false"));
+        Assert.Equal(["NO", "SE"], children.EnumerateArray().Select(Code));
+    }
+
     // C5: the admin's personal access token (made by the token service, as no endpoint makes one) lists a catalog made
     // through the API with its fields; without a token the listing is refused; the health check answers. Personal access
     // tokens are read only from HTTPS requests: a second start on the same databases also listens over HTTPS, Kestrel's

@@ -121,9 +121,8 @@ namespace WelveLia.ApiControllers.Catalogs
         {
             var modelDto = _mapper.Map<DataSetCreateModelDto>(model);
             {
-                var datasetId = await _dataSetFacade.CreateDataSetAsync(
+                var datasetId = await _dataSetFacade.CreateDataSetWithRelationAsync(
                     modelDto,
-                    DataSetType.Catalog,
                     new UserDto(User).Id,
                     cToken);
                 return Ok();

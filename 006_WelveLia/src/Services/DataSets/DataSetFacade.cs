@@ -100,7 +100,7 @@ namespace WelveLia.Services.DataSets
             CancellationToken cancellationToken)
         {
                 var createCommand =
-                    _commandFactory.CreateCreateTableCommand(dataSetDto, DataSetType.OrgStructure, creatorId);
+                    _commandFactory.CreateCreateTableCommand(dataSetDto, DataSetType.Catalog, creatorId);
                 _commandInvoker.AddCommand(createCommand);
 
                 if (dataSetDto.Fields.Any(x => x.IsForeignKey))
@@ -115,7 +115,7 @@ namespace WelveLia.Services.DataSets
                         dataSetDto.Id,
                         [parentPkField],
                         dataSetDto.Id,
-                        [childFkField], ModelRelationshipType.OneToMany, DataSetType.OrgStructure);
+                        [childFkField], ModelRelationshipType.OneToMany, DataSetType.Catalog);
 
                     // The relationship command is queued after the table command, so both run in
                     // the same ExecuteAllAsync call.

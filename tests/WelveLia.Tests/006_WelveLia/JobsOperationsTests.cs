@@ -250,7 +250,9 @@ public class JobsOperationsTests(ITestOutputHelper output)
         {
             ["TaskMiningFixtureSettings__Enabled"] = "true", ["TaskMiningFixtureSettings__BundleDirectory"] = dir, ["TaskMiningSettings__ClickhouseConnection"] = ch.ConnectionString
         };
-        var before = settings.Keys.ToDictionary(k => k, Environment.GetEnvironmentVariable);
+        // the databases that the start points the environment at are set back too (a configuration reload reads them)
+        var before = settings.Keys.Concat(["DatabaseSettings__ConnectionString", "DatabaseSettings__ProtectionKeysConnectionString",
+            "HangfireSettings__Storage__ConnectionString", "Ai__Memory__Postgres__ConnectionString"]).ToDictionary(k => k, Environment.GetEnvironmentVariable);
         foreach (var (setting, value) in settings) Environment.SetEnvironmentVariable(setting, value);
         TypeAdapterConfig.GlobalSettings.RuleMap.Clear();
         await using (var own = (await ServerFixture.StartAsync())!)

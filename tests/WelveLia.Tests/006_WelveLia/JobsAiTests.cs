@@ -320,9 +320,15 @@ public class JobsAiTests
         var cancelled = new TaskCompletionSource<JsonElement>();
         hub.On<JsonElement>("agent-run-cancelled", e => cancelled.TrySetResult(e));
         await hub.StartAsync();
-        var second = (await StartAsync("Оцени режим наблюдения")).GetProperty("id").GetGuid();
-        await hub.InvokeAsync("SubscribeAgentRun", second);
-        await Json(await client.PostAsJsonAsync($"api/v1/agent-runs/{second}/cancel", new { reason = "не нужен" }));
+        // a run that finished before the cancel reached it (the stand-in answers fast) is started anew
+        Guid second;
+        var tries = 0;
+        do
+        {
+            second = (await StartAsync("Оцени режим наблюдения")).GetProperty("id").GetGuid();
+            await hub.InvokeAsync("SubscribeAgentRun", second);
+        }
+        while ((await Json(await client.PostAsJsonAsync($"api/v1/agent-runs/{second}/cancel", new { reason = "не нужен" }))).GetProperty("status").GetString() != "cancelled" && ++tries < 10);
         Assert.Equal(second, (await cancelled.Task.WaitAsync(TimeSpan.FromSeconds(10))).GetProperty("runId").GetGuid());
 
         var status = "running";

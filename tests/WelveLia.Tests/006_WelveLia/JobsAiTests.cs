@@ -15,6 +15,7 @@ using WelveLia.Domain.Core.Licensing.Entity;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.AI.Configuration;
 using Xunit;
+using static WelveLia.Tests.Server.ServerFixture;
 
 namespace WelveLia.Tests.Server;
 
@@ -62,13 +63,6 @@ public class JobsAiTests
         });
         Assert.True(saved.IsSuccessStatusCode, await saved.Content.ReadAsStringAsync());
         return (server, client, url);
-    }
-
-    static async Task<JsonElement> Json(HttpResponseMessage response)
-    {
-        var body = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode} {body}");
-        return body.Length == 0 ? default : JsonDocument.Parse(body).RootElement;
     }
 
     [Fact]

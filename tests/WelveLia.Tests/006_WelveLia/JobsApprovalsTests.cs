@@ -6,6 +6,7 @@ using QLicenseCore;
 using WelveLia.Domain.Core.Licensing.Entity;
 using WelveLia.Infrastructure.Persistence.Context;
 using Xunit;
+using static WelveLia.Tests.Server.ServerFixture;
 
 namespace WelveLia.Tests.Server;
 
@@ -49,25 +50,6 @@ public class JobsApprovalsTests
         user.DefaultRequestHeaders.Authorization = new("Bearer", (await Json(user.PostAsJsonAsync("api/v0/auth/token", new { userName = name, password = "Passw0rd!x" }))).GetProperty("accessToken").GetString());
         return (user, id, name);
     });
-
-    static async Task<JsonElement> Json(Task<HttpResponseMessage> request)
-    {
-        var response = await request;
-        var body = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode} {response.RequestMessage?.RequestUri}: {body}");
-        return body.Length == 0 ? default : JsonDocument.Parse(body).RootElement;
-    }
-
-    // Reads until the server's background work shows the result.
-    static async Task<JsonElement> Until(Func<Task<JsonElement>> read, Func<JsonElement, bool> done)
-    {
-        for (var i = 0; ; i++)
-        {
-            var result = await read();
-            if (done(result) || i == 50) return result;
-            await Task.Delay(200);
-        }
-    }
 
     // A BPMN map with the given task nodes on its first draft; its id and that draft's id.
     static async Task<(Guid map, Guid draft)> MapWith(HttpClient client, string title, params string[] tasks)

@@ -11,6 +11,7 @@ using QLicenseCore;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Services.Interfaces.Core.Identity;
 using Xunit;
+using static WelveLia.Tests.Server.ServerFixture;
 
 namespace WelveLia.Tests.Server;
 
@@ -28,16 +29,6 @@ public class JobsCatalogsTests
     });
 
     static Task<(ServerFixture, HttpClient)?> Admin() => admin.Value;
-
-    static async Task<JsonElement> Json(Task<HttpResponseMessage> request)
-    {
-        var response = await request;
-        var body = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode} {response.RequestMessage?.RequestUri}: {body}");
-        return body.Length == 0 ? default : JsonDocument.Parse(body).RootElement;
-    }
-
-    static string Unique(string name) => name + Guid.NewGuid().ToString("N")[..6];
 
     // A catalog of a text key (the main field) and a number, with the given tags; its id.
     static async Task<Guid> CreateCatalog(HttpClient client, string name, params int[] tagIds)

@@ -13,6 +13,7 @@ using QLicenseCore;
 using WelveLia.Services.TaskMining.Migrations.Base;
 using Xunit;
 using Xunit.Abstractions;
+using static WelveLia.Tests.Server.ServerFixture;
 
 namespace WelveLia.Tests.Server;
 
@@ -117,13 +118,6 @@ public class JobsClickHouseTests(ITestOutputHelper output)
             new BackgroundJobClient(storage).Requeue(job.Key);
         for (var i = 0; i < 60 && (await ClickHouseAsync($"SELECT Name FROM TaskRecorders WHERE Id = {id}")).Count == 0; i++) await Task.Delay(1000);
         return (server, admin, agent, id);
-    }
-
-    static async Task<JsonElement> Json(HttpResponseMessage response)
-    {
-        var body = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode} {body}");
-        return body.Length == 0 ? default : JsonDocument.Parse(body).RootElement;
     }
 
     static async Task<List<string>> ClickHouseAsync(string sql)

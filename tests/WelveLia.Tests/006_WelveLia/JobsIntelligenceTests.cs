@@ -11,6 +11,7 @@ using QLicenseCore;
 using WelveLia.Domain.Core.Licensing.Entity;
 using WelveLia.Infrastructure.Persistence.Context;
 using Xunit;
+using static WelveLia.Tests.Server.ServerFixture;
 
 namespace WelveLia.Tests.Server;
 
@@ -80,13 +81,6 @@ public class JobsIntelligenceTests
         });
         Assert.True(saved.IsSuccessStatusCode, await saved.Content.ReadAsStringAsync());
         return (server, client);
-    }
-
-    static async Task<JsonElement> Json(HttpResponseMessage response)
-    {
-        var body = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode} {response.RequestMessage?.RequestUri} {body}");
-        return body.Length == 0 ? default : JsonDocument.Parse(body).RootElement;
     }
 
     static MultipartFormDataContent Form(string csv, params (string name, string value)[] fields)

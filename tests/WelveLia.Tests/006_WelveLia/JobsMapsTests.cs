@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using QLicenseCore;
 using Xunit;
+using static WelveLia.Tests.Server.ServerFixture;
 
 namespace WelveLia.Tests.Server;
 
@@ -22,13 +23,6 @@ public class JobsMapsTests
         }));
         return client;
     });
-
-    static async Task<JsonElement> Json(HttpResponseMessage response)
-    {
-        var body = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode} {response.RequestMessage?.RequestUri} {body}");
-        return body.Length == 0 ? default : JsonDocument.Parse(body).RootElement;
-    }
 
     static async Task<(Guid mapId, Guid branchId)> NewMapAsync(HttpClient client, string title)
     {

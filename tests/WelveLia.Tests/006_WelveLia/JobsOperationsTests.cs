@@ -13,6 +13,7 @@ using Microsoft.Extensions.Logging;
 using QLicenseCore;
 using Xunit;
 using Xunit.Abstractions;
+using static WelveLia.Tests.Server.ServerFixture;
 
 namespace WelveLia.Tests.Server;
 
@@ -140,13 +141,6 @@ public class JobsOperationsTests(ITestOutputHelper output)
                 health = await Json(response);
         }
         return health;
-    }
-
-    static async Task<JsonElement> Json(HttpResponseMessage response)
-    {
-        var body = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode} {body}");
-        return body.Length == 0 ? default : JsonDocument.Parse(body).RootElement;
     }
 
     /// <summary>The local id of a department's operation whose occurrences are in the given application.</summary>

@@ -22,6 +22,7 @@ using WelveLia.Domain.Core.Licensing.Entity;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Services.TaskMining.Interfaces;
 using Xunit;
+using static WelveLia.Tests.Server.ServerFixture;
 
 namespace WelveLia.Tests.Server;
 
@@ -129,13 +130,6 @@ public class JobsRecorderTests
     {
         Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode} {await response.Content.ReadAsStringAsync()}");
         return response;
-    }
-
-    static async Task<JsonElement> Json(HttpResponseMessage response)
-    {
-        var body = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode} {body}");
-        return body.Length == 0 ? default : JsonDocument.Parse(body).RootElement;
     }
 
     /// <summary>The recorder's client, its server the started one (as config.txt names it).</summary>

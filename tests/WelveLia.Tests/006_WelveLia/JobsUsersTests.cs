@@ -10,6 +10,7 @@ using WelveLia.Infrastructure.Identity;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Services.Interfaces.Core.Identity;
 using Xunit;
+using static WelveLia.Tests.Server.ServerFixture;
 
 namespace WelveLia.Tests.Server;
 
@@ -97,27 +98,6 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
     // A client of the started server that keeps no cookies and follows no redirect.
     static HttpClient Plain(ServerFixture server) =>
         new(new SocketsHttpHandler { UseCookies = false, AllowAutoRedirect = false }) { BaseAddress = server.CreateClient().BaseAddress };
-
-    // Reads until the server's background work shows the result.
-    static async Task<JsonElement> Until(Func<Task<JsonElement>> read, Func<JsonElement, bool> done)
-    {
-        for (var i = 0; ; i++)
-        {
-            var result = await read();
-            if (done(result) || i == 50) return result;
-            await Task.Delay(200);
-        }
-    }
-
-    static async Task<JsonElement> Json(Task<HttpResponseMessage> request)
-    {
-        var response = await request;
-        var body = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode} {response.RequestMessage?.RequestUri}: {body}");
-        return body.Length == 0 ? default : JsonDocument.Parse(body).RootElement;
-    }
-
-    static string Unique(string name) => name + Guid.NewGuid().ToString("N")[..6];
 
     // A user with the built-in Basic role, in the given groups; its id.
     static async Task<string> CreateUser(HttpClient client, string name, params int[] groups)

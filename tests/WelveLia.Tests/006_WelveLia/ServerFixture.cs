@@ -57,6 +57,29 @@ public sealed class ServerFixture : WebApplicationFactory<Program>
         return server;
     }
 
+    /// <summary>A successful answer's JSON (default when it is empty); a failed one fails the test with its status, address and body.</summary>
+    public static async Task<JsonElement> Json(HttpResponseMessage response)
+    {
+        var body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode} {response.RequestMessage?.RequestUri}: {body}");
+        return body.Length == 0 ? default : JsonDocument.Parse(body).RootElement;
+    }
+
+    public static async Task<JsonElement> Json(Task<HttpResponseMessage> request) => await Json(await request);
+
+    /// <summary>Reads until the server's background work shows the result (at most 50 times, 200 ms apart).</summary>
+    public static async Task<JsonElement> Until(Func<Task<JsonElement>> read, Func<JsonElement, bool> done)
+    {
+        for (var i = 0; ; i++)
+        {
+            var result = await read();
+            if (done(result) || i == 50) return result;
+            await Task.Delay(200);
+        }
+    }
+
+    public static string Unique(string name) => name + Guid.NewGuid().ToString("N")[..6];
+
     /// <summary>
     /// A second start on this server's databases, used and then stopped. What the start sets for the whole process is set
     /// back: Mapster's global settings take the second start's mapping scan as a new process's would (a pair mapped once

@@ -393,7 +393,7 @@ public class SettingsApiController : ControllerBase
                 {
                     Application.Exceptions.UserConnector.UserConnectorConnectionFailedException =>
                         ResponseHelper.ErrorResponse(
-                            this._localizer["UserConnectorConnectionFailed"],
+                            this._localizer["UserConnectorConnectionFailed", operation.Exception.Message],
                             StatusCodes.Status400BadRequest),
                     System.DirectoryServices.Protocols.LdapException ldapEx =>
                         ResponseHelper.ErrorResponse(

@@ -12,8 +12,12 @@ public sealed class UserConnectorProfile : IRegister
     /// </summary>
     public void Register(TypeAdapterConfig config)
     {
+        // A connector DTO's id is its connector's (as requests and routes name it), not its settings row's.
         config.NewConfig<LdapUserConnectorSetting, LdapUserConnectorDTO>()
+            .Map(d => d.Id, s => s.Connector.Id)
             .Map(d => d.CronSettings, s => s.Connector.LoadScheduler);
+        config.NewConfig<OpenIdUserConnectorSetting, OpenIdUserConnectorDTO>()
+            .Map(d => d.Id, s => s.Connector.Id);
         // A request keeps the connection fields under Settings and the connector's own at its root.
         config.NewConfig<ViewModels.UserConnectors.InputUserConnectorViewModel, LdapUserConnectorDTO>()
             .MapWith(s => new LdapUserConnectorDTO(s.Id,
@@ -24,6 +28,10 @@ public sealed class UserConnectorProfile : IRegister
             {
                 CronSettings = s.CronSettings == null ? null : new CronSettingsDTO(s.CronSettings.IsEnabled, s.CronSettings.Expression, s.CronSettings.TimeZone)
             });
+        config.NewConfig<ViewModels.UserConnectors.InputUserConnectorViewModel, OpenIdUserConnectorDTO>()
+            .MapWith(s => new OpenIdUserConnectorDTO(s.Id,
+                new UserConnectorDTO(s.Id, s.Name, s.Description, s.IsEnabled, Enum.Parse<Domain.Core.Identity.Enums.UserConnectorType>(s.Type)),
+                s.Settings.Url, s.Settings.UseForceRedirect, s.Settings.ClientId, s.Settings.ClientSecret, s.Settings.ClaimsMapping));
         // And back: the connector's own fields at the root, the connection fields under Settings.
         config.NewConfig<LdapUserConnectorDTO, ViewModels.UserConnectors.LdapUserConnectorViewModel>()
             .Map(d => d.Name, s => s.Connector.Name)

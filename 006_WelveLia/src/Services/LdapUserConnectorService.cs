@@ -285,7 +285,8 @@ public sealed class LdapUserConnectorService(
 			if (connector.Type != UserConnectorType.Ldap)
 				return OperationResult.Error<LdapUserConnectorDTO>(new Exception(localizer["TypeImmutable"].ToString()));
 			
-			mapper.Map(value, existing);
+			// The DTO's id is the connector's; the settings row keeps its own key.
+			mapper.Map(value with { Id = existing.Id }, existing);
 			dbContext.LdapUserConnectorSettings.Update(existing);
 
 			if (cronSettings is not null)

@@ -359,8 +359,8 @@ namespace WelveLia.Services
 			var configuration = await openIdClient.ConfigurationManager.GetConfigurationAsync(cancellationToken);
 
 			// Mapping values are the provider's claim names. Each must appear in claims_supported,
-			// matched exactly. If the metadata lists no claims, every mapping is rejected.
-			var unsupportedClaims = connector.ClaimsMapping.Values.Where(claim => !configuration.ClaimsSupported.Contains(claim)).ToArray();
+			// matched exactly, when the metadata lists claims (the list is optional).
+			var unsupportedClaims = connector.ClaimsMapping.Values.Where(claim => configuration.ClaimsSupported.Count > 0 && !configuration.ClaimsSupported.Contains(claim)).ToArray();
 
 			if (unsupportedClaims.Length > 0)
 			{

@@ -298,16 +298,39 @@ public class JobsApprovalsTests
         ["securityrules"] = new { settings = new Dictionary<string, object> { ["Enabled"] = new { value = enabled ? "true" : "false" } } }
     }));
 
+    // D2: an approval started on a map tells its approver, another user, by mail.
+    [Fact]
+    public async Task D2_Approver_told_by_mail()
+    {
+        if (await admin.Value is not var (_, client, _)) return;
+        using var mail = await TestMailServer.StartAsync();
+        if (mail is null) return;
+        await mail.UseAsync(client);
+        var (_, userId, name) = await second.Value;
+        var title = "D2 mailed " + Guid.NewGuid().ToString("N")[..6];
+        var template = (await Json(client.PostAsJsonAsync("api/v0/approval/template/create-template", Template(title, userId)))).GetProperty("id").GetGuid();
+        var (map, draft) = await MapWith(client, title, "Check stock");
+        await Json(client.PostAsJsonAsync("api/v0/approval/process/start-approval", new { processId = map, approvalTemplateId = template, branchId = draft, comment = "" }));
+
+        // The notice is sent by a background worker.
+        for (var i = 0; i < 50 && mail.Mails.Count == 0; i++) await Task.Delay(200);
+        var notice = Assert.Single(mail.Mails);
+        Assert.Equal($"{name}@example.org", Assert.Single(notice.To.Mailboxes).Address);
+        Assert.Contains(title, notice.HtmlBody);
+    }
+
     static async Task<bool> CanAccess(HttpClient user, Guid map, string role) =>
         (await Json(user.PostAsJsonAsync("api/v0/access-rules/resources/check-access", new { type = "Map", id = map.ToString(), minRole = role }))).GetBoolean();
 
     // D3: with access rules on, the second user, who reads two maps shared with it, asks to edit both; the owner approves one
-    // request and rejects the other, and the user's access follows.
+    // request and rejects the other, and the user's access follows; the approval is mailed to the user, naming the map.
     [Fact]
     public async Task D3_Access_requests_approved_and_rejected()
     {
         if (await admin.Value is not var (_, client, _)) return;
-        var (user, userId, _) = await second.Value;
+        var (user, userId, name) = await second.Value;
+        using var mail = await TestMailServer.StartAsync();
+        if (mail is not null) await mail.UseAsync(client);
         var (granted, _) = await MapWith(client, "D3 granted", "Read me");
         var (refused, _) = await MapWith(client, "D3 refused", "Not for you");
         await SecurityRules(client, true);
@@ -328,6 +351,12 @@ public class JobsApprovalsTests
             Assert.Empty((await Json(client.GetAsync($"api/v0/access-request/map/{granted}"))).EnumerateArray());
             Assert.Empty((await Json(client.GetAsync($"api/v0/access-request/map/{refused}"))).EnumerateArray());
             Assert.Equal((true, false, true), (await CanAccess(user, granted, "Editor"), await CanAccess(user, refused, "Editor"), await CanAccess(user, refused, "Reader")));
+            if (mail is not null)
+            {
+                // The requester's mails: the approval's names the granted map (the rejection's the other).
+                var told = Assert.Single(mail.Mails, m => m.To.Mailboxes.Single().Address == $"{name}@example.org" && m.HtmlBody.Contains("D3 granted"));
+                Assert.Contains("D3 granted", told.Subject);
+            }
         }
         finally { await SecurityRules(client, false); }
     }

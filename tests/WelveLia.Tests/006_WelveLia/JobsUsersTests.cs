@@ -2,6 +2,8 @@ using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.Extensions.DependencyInjection;
@@ -155,6 +157,102 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
         var callback = await client.GetAsync("api/v0/ex-auth/auth-openid-callback/1?error=access_denied");
         var errorId = callback.Headers.Location!.OriginalString.Split("errorId=")[1];
         Assert.Equal("access_denied", await client.GetStringAsync($"api/v0/ex-auth/auth-openid/errors/{errorId}/description"));
+
+        // OpenID: a connector to the test's provider is checked and stored; a licensed user signs in through it (PKCE, state,
+        // nonce), is linked to the provider with its e-mail, reads its own profile with the refreshed token; the state works once.
+        var oidcName = Unique("olga");
+        using var provider = TestOpenIdProvider.Start(oidcName, $"{oidcName}@provider.test");
+        if (provider is null) return;
+        admin = (await Admin())!.Value.Item2;
+        await GiveLicence(server, await CreateUser(admin, oidcName), PMLicenseTypes.LicensedForEdit, LicenseStatus.Valid, TimeSpan.FromDays(1));
+        var connector = new
+        {
+            id = 0, name = "Test provider", description = "oauth2-mock-server", isEnabled = true, type = "OpenId",
+            settings = new { url = $"https://127.0.0.1:{provider.Port}", clientId = "welvelia", clientSecret = "secret", claimsMapping = new Dictionary<string, string> { ["Name"] = "name", ["Email"] = "email" } },
+        };
+        var check = await Json(admin.PostAsJsonAsync("api/v0/settings/user-connector/check-connection", connector));
+        Assert.Equal("User connector connection check success", check.GetProperty("message").GetString());
+        var connectorId = (await Json(admin.PostAsJsonAsync("api/v0/settings/user-connector", connector))).GetProperty("data").GetProperty("id").GetInt32();
+        Assert.Equal(connectorId, (await Json(client.GetAsync("api/v0/login-settings"))).GetProperty("openid").EnumerateArray().Single().GetProperty("id").GetInt32());
+
+        try
+        {
+            var authorize = (await client.GetAsync($"api/v0/ex-auth/auth-openid/{connectorId}")).Headers.Location!;
+            Assert.Equal((provider.Port, "/authorize"), (authorize.Port, authorize.AbsolutePath));
+            using var browser = new HttpClient(new SocketsHttpHandler { AllowAutoRedirect = false });
+            var back = (await browser.GetAsync(authorize)).Headers.Location!;
+            var signedIn = await client.GetAsync(back);
+            Assert.Equal("/login?source=openid", signedIn.Headers.Location!.OriginalString);
+            var oidcCookie = signedIn.Headers.GetValues("Set-Cookie").Single(c => c.StartsWith("RefreshToken=")).Split(';')[0];
+            await Task.Delay(1000);
+            using var oidcRefresh = new HttpRequestMessage(HttpMethod.Post, "api/v0/auth/refresh-token") { Headers = { { "Cookie", oidcCookie } } };
+            client.DefaultRequestHeaders.Authorization = new("Bearer", (await Json(client.SendAsync(oidcRefresh))).GetProperty("accessToken").GetString());
+            var profile = await Json(client.GetAsync("api/v0/profile"));
+            Assert.Equal((oidcName, $"{oidcName}@provider.test"), (profile.GetProperty("userName").GetString(), profile.GetProperty("email").GetString()));
+            client.DefaultRequestHeaders.Authorization = null;
+
+            var again = (await client.GetAsync(back)).Headers.Location!.OriginalString;
+            Assert.Equal("Open ID authorization attempt not found", await client.GetStringAsync($"api/v0/ex-auth/auth-openid/errors/{again.Split("errorId=")[1]}/description"));
+        }
+        finally
+        {
+            // Switched off again: the login page offers every enabled connector.
+            await Json(admin.PutAsJsonAsync($"api/v0/settings/user-connector/{connectorId}", connector with { id = connectorId, isEnabled = false }));
+        }
+    }
+
+    /// <summary>
+    /// npm's oauth2-mock-server (tests/OpenIdProvider, installed by npm ci there) over HTTPS on a free port of 127.0.0.1 (its
+    /// issuer named localhost), its id tokens carrying the given name and e-mail; its certificate is made here and trusted in
+    /// this user's .NET root store while it runs. Null when its packages are not installed.
+    /// </summary>
+    sealed class TestOpenIdProvider : IDisposable
+    {
+        readonly string dir = Directory.CreateTempSubdirectory("oidc").FullName;
+        readonly X509Certificate2 certificate;
+        readonly System.Diagnostics.Process node;
+
+        public int Port { get; }
+
+        TestOpenIdProvider(string script, string name, string email)
+        {
+            using var rsa = RSA.Create(2048);
+            var request = new CertificateRequest("CN=127.0.0.1", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            var san = new SubjectAlternativeNameBuilder();
+            san.AddIpAddress(IPAddress.Loopback);
+            san.AddDnsName("localhost");
+            request.CertificateExtensions.Add(san.Build());
+            using var made = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddHours(1));
+            certificate = X509CertificateLoader.LoadCertificate(made.RawData);
+            File.WriteAllText(Path.Combine(dir, "cert.pem"), made.ExportCertificatePem());
+            File.WriteAllText(Path.Combine(dir, "key.pem"), rsa.ExportPkcs8PrivateKeyPem());
+            using (var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+            {
+                store.Open(OpenFlags.ReadWrite);
+                store.Add(certificate);
+            }
+            node = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("node", [script, Path.Combine(dir, "cert.pem"), Path.Combine(dir, "key.pem"), name, email]) { RedirectStandardOutput = true })!;
+            Port = int.Parse(node.StandardOutput.ReadLine() ?? throw new InvalidOperationException("the OpenID provider did not start"));
+        }
+
+        public static TestOpenIdProvider? Start(string name, string email)
+        {
+            var dir = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "WelveLia.slnx"))) dir = Path.GetDirectoryName(dir)!;
+            dir = Path.Combine(dir, "tests", "OpenIdProvider");
+            return Directory.Exists(Path.Combine(dir, "node_modules", "oauth2-mock-server")) ? new(Path.Combine(dir, "provider.mjs"), name, email) : null;
+        }
+
+        public void Dispose()
+        {
+            node.Kill();
+            using (var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+            {
+                store.Open(OpenFlags.ReadWrite);
+                store.Remove(certificate);
+            }
+            Directory.Delete(dir, true);
+        }
     }
 
     // L1: two users are created and found by their e-mail domain; one's password is changed; the Excel export lists both.
@@ -230,7 +328,7 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
     }
 
     // M1: the mail settings are saved and read back; the SMTP check against a port with nothing listening reports its
-    // failure; the system rules list the allowed file kinds.
+    // failure, against the test's SMTP server it passes; the system rules list the allowed file kinds.
     [Fact]
     public async Task SettingsSavedSmtpCheckedAndSystemRulesRead()
     {
@@ -241,6 +339,14 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
 
         var smtp = await Json(client.GetAsync("api/v0/settings/check-smtp?server=127.0.0.1&port=2599&useAnonymousAuth=true"));
         Assert.Equal("Connect to smtp error", smtp.GetProperty("message").GetString());
+        // Against the test's SMTP server, set as the server's mail server, the check passes (no message).
+        using (var mailServer = await TestMailServer.StartAsync())
+            if (mailServer is not null)
+            {
+                await mailServer.UseAsync(client);
+                smtp = await Json(client.GetAsync($"api/v0/settings/check-smtp?server=127.0.0.1&port={mailServer.Port}&useAnonymousAuth=true"));
+                Assert.Equal(JsonValueKind.Null, smtp.GetProperty("message").ValueKind);
+            }
 
         var rules = await Json(client.GetAsync("api/v0/settings/system-rules"));
         Assert.Contains(".pdf", rules.GetProperty("allowedFileExtensions").EnumerateArray().Select(e => e.GetString()));

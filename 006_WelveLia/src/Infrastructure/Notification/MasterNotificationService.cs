@@ -46,15 +46,8 @@ namespace WelveLia.Infrastructure.Notification
 
 		#region MasterNotificationService
 
-		/// <summary>
-		/// Only ProjectSynchro and ProjectError are handled; any other module returns without a
-		/// notification or email.
-		/// </summary>
 		public async Task SendNotificationAsync(NotificationModule moduleKey, NotificationCreateRequest request, CancellationToken cancellationToken)
 		{
-			if (moduleKey != NotificationModule.ProjectSynchro && moduleKey != NotificationModule.ProjectError)
-				return;
-
 			// The in-app notification is stored before any email is sent. For ProjectError its
 			// description is ErrorDetail, while the emails still receive Description along with
 			// the error fields.

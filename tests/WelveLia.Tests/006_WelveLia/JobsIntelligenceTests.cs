@@ -122,12 +122,49 @@ public class JobsIntelligenceTests
     }
 
     [Fact]
-    public async Task J1_An_unknown_demo_log_is_refused()
+    public async Task J1_An_unknown_demo_log_and_scenario_are_refused()
     {
         if (await pm.Value is not var (_, client)) return;
         var response = await client.PostAsJsonAsync("api/v1/business-processes/from-demo", new { demoKey = "no-such-demo" });
         Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
         Assert.Contains("no-such-demo", await response.Content.ReadAsStringAsync());
+        var scenario = await client.PostAsJsonAsync("api/v1/business-processes/from-scenario", new { scenarioKey = "no-such-scenario" });
+        Assert.Equal(HttpStatusCode.BadRequest, scenario.StatusCode);
+        Assert.Contains("no-such-scenario", await scenario.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task J1_A_process_from_a_demo_log_holds_the_catalogs_cases_and_events()
+    {
+        if (await pm.Value is not var (_, client)) return;
+        var demo = (await Json(await client.GetAsync("api/v0/ingestion/demo-catalog"))).EnumerateArray().Single(d => d.GetProperty("key").GetString() == "manufacturing");
+        var created = await Json(await client.PostAsJsonAsync("api/v1/business-processes/from-demo", new { demoKey = "manufacturing", name = "Демо J1" }));
+        var process = created.GetProperty("businessProcess").GetProperty("id").GetGuid();
+        var ingested = await JobEndAsync(client, created.GetProperty("job").GetProperty("id").GetGuid());
+        Assert.Equal("Done", ingested.GetProperty("stage").GetString());
+        await DiscoveryEndAsync(client, ingested.GetProperty("discoveryContextId").GetGuid());
+        var stored = Assert.Single(await StoreRowsAsync(process,
+            "SELECT uniqExact(object_id), count() FROM ocel_event_objects WHERE business_process_id = {bp:UUID} AND object_type = 'Case'"));
+        Assert.Equal((demo.GetProperty("cases").GetInt32(), demo.GetProperty("events").GetInt32()), (Convert.ToInt32(stored[0]), Convert.ToInt32(stored[1])));
+        Assert.Equal((ulong)demo.GetProperty("events").GetInt32(), await StoredEventsAsync(process));
+    }
+
+    [Fact]
+    public async Task J1_A_process_from_the_order_to_cash_scenario_holds_each_journals_events_and_object_types()
+    {
+        if (await pm.Value is not var (_, client)) return;
+        var created = await Json(await client.PostAsJsonAsync("api/v1/business-processes/from-scenario", new { scenarioKey = "o2c-order-management", name = "Сценарий J1" }));
+        Assert.Equal(56 + 58 + 29, created.GetProperty("eventsCount").GetInt64());
+        await DiscoveryEndAsync(client, created.GetProperty("discoveryContextId").GetGuid());
+        var journals = await StoreRowsAsync(created.GetProperty("businessProcess").GetProperty("id").GetGuid(), """
+            SELECT e.source_system, uniqExact(e.event_id), arrayStringConcat(arraySort(groupUniqArray(o.object_type)), ',')
+            FROM ocel_events AS e INNER JOIN ocel_event_objects AS o ON o.business_process_id = e.business_process_id AND o.event_id = e.event_id
+            WHERE e.business_process_id = {bp:UUID} GROUP BY e.source_system ORDER BY e.source_system
+            """);
+        // the scenario's Employee type (employee_id) is not among them: the discovery run rebuilds the type "Employee" as the employee
+        // overlay (from confirmed identity bindings, none here), which first deletes every Employee link of the process
+        Assert.Equal([("CRM", 29, "Case,Customer,Item,Order,Product"), ("ERP", 56, "Case,Customer,Order,Package"), ("WMS", 58, "Case,Item,Order,Package,Product")],
+            journals.Select(r => ((string)r[0], Convert.ToInt32(r[1]), (string)r[2])));
     }
 
     /// <summary>The process's events in the OCEL store (the run's ClickHouse database, read by the test).</summary>
@@ -138,6 +175,24 @@ public class JobsIntelligenceTests
         command.CommandText = "SELECT count() FROM ocel_events WHERE business_process_id = {bp:UUID}";
         command.AddParameter("bp", process);
         return (ulong)(await command.ExecuteScalarAsync())!;
+    }
+
+    /// <summary>The rows of a query on the OCEL store, with the process as {bp:UUID}.</summary>
+    static async Task<List<object[]>> StoreRowsAsync(Guid process, string sql)
+    {
+        await using var c = new ClickHouseConnection(Environment.GetEnvironmentVariable("TaskMiningSettings__ClickhouseConnection"));
+        await using var command = c.CreateCommand();
+        command.CommandText = sql;
+        command.AddParameter("bp", process);
+        await using var reader = await command.ExecuteReaderAsync();
+        var rows = new List<object[]>();
+        while (await reader.ReadAsync())
+        {
+            var row = new object[reader.FieldCount];
+            reader.GetValues(row);
+            rows.Add(row);
+        }
+        return rows;
     }
 
     /// <summary>The ingestion job followed to its end.</summary>

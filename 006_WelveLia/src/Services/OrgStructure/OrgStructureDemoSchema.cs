@@ -96,23 +96,23 @@ public static class OrgStructureDemoSchema
             // Оргединицы: иерархия parent-child по parent_id.
             new(Guid.NewGuid(), unitsDatasetId, new List<DataSetFieldDto> { unitIdField },
                 unitsDatasetId, new List<DataSetFieldDto> { unitParentField },
-                ModelRelationshipType.OneToMany, DataSetType.Table),
+                ModelRelationshipType.OneToMany, DataSetType.OrgStructure),
             // Оргединицы ↔ должности через таблицу распределения.
             new(Guid.NewGuid(), assignmentsDatasetId,
                 new List<DataSetFieldDto> { assignUnitFk }, new List<DataSetFieldDto> { assignPositionFk },
                 unitsDatasetId, new List<DataSetFieldDto> { unitIdField },
                 positionsDatasetId, new List<DataSetFieldDto> { positionIdField },
-                ModelRelationshipType.ManyToMany, DataSetType.Table),
+                ModelRelationshipType.ManyToMany, DataSetType.OrgStructure),
             // Распределение → назначения по составному ключу (org_unit_id, position_id).
             new(Guid.NewGuid(), assignmentsDatasetId,
                 new List<DataSetFieldDto> { assignUnitFk, assignPositionFk },
                 linksDatasetId,
                 new List<DataSetFieldDto> { linkUnitFk, linkPositionFk },
-                ModelRelationshipType.OneToMany, DataSetType.Table),
+                ModelRelationshipType.OneToMany, DataSetType.OrgStructure),
             // Сотрудники → назначения по employee_id.
             new(Guid.NewGuid(), employeesDatasetId, new List<DataSetFieldDto> { employeeIdField },
                 linksDatasetId, new List<DataSetFieldDto> { linkEmployeeFk },
-                ModelRelationshipType.OneToMany, DataSetType.Table),
+                ModelRelationshipType.OneToMany, DataSetType.OrgStructure),
         };
 
         // The skeleton is created before any row is inserted, so the row plan only needs dataset

@@ -59,7 +59,7 @@ public sealed class OrgStructureDemoSeeder : IOrgStructureDemoSeeder, IScopedSer
         foreach (var insert in plan.Inserts)
         {
             await tableManagementService.InsertRowsAsync(
-                insert.DataSetId, insert.Rows, DataSetType.Catalog, ct);
+                insert.DataSetId, insert.Rows, DataSetType.OrgStructure, ct);
         }
 
         // The assignment count is the number of appointment rows. Distribution rows can be fewer

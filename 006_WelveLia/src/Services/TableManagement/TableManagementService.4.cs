@@ -278,8 +278,8 @@ public partial class TableManagementService : ITableManagementService
         List<DataSetField> fields, 
         CancellationToken cToken)
     {
-        // Composite foreign keys are always created in the catalogs schema.
-        SetSchemaName(DataSetType.Catalog);
+        // Composite foreign keys are made only by the org-structure skeleton, so in its schema.
+        SetSchemaName(DataSetType.OrgStructure);
 
         if (relation == null)
             throw new BusinessValidationException(_localizer["RelationIsInvalid"]);

@@ -416,8 +416,6 @@ public partial class ActionHub : Hub
 
         await Groups.AddToGroupAsync(Context.ConnectionId, ActionHubConstants.GroupNames.MapPresenceById(mapId, branchId));
 
-        var usersPresence = await _presenceTracker.GetUsersOnMapAsync(mapId, branchId, Context.ConnectionAborted);
-
         var accessEvaluationByUserPresence = new List<WelveLia.Services.Interfaces.Core.Identity.Users.AccessEvaluationDto>();
 
         using var scope = _scopeFactory.CreateScope();
@@ -428,6 +426,11 @@ public partial class ActionHub : Hub
             var user = dbContext.Users.FirstOrDefault(u => u.Id == userDto.Id.ToString());
             return user?.GetDisplayName() ?? "Unknown User";
         }
+
+        // The caller's seat, before the users present are read: its updates find it, the others see it.
+        await _presenceTracker.JoinMapAsync(mapId, branchId, Context.ConnectionId, new UserPresenceData { UserId = resourceAccessEvaluation.Id.ToString(), ConnectionId = Context.ConnectionId,
+            UserName = getUserNameById(resourceAccessEvaluation), UserColor = GenerateUserColor(resourceAccessEvaluation.Id) }, Context.ConnectionAborted);
+        var usersPresence = await _presenceTracker.GetUsersOnMapAsync(mapId, branchId, Context.ConnectionAborted);
 
         foreach (var presence in usersPresence)
         {

@@ -364,10 +364,17 @@ public sealed class LdapUserConnectorService(
                                         .Where(x => x.Connector.Id == id).FirstOrDefaultAsync(cToken);
             if (result is null)
                 return OperationResult.NotFound<LdapUserConnectorDTO>();
+            // The answer is mapped before the saves below: after them the settings no longer hold their connector.
+            var deleted = mapper.Map<LdapUserConnectorDTO>(result);
             
-            // The exclusive user ids must be read before the references are removed further down,
-            // because the query works from those references.
+            // The exclusive user ids must be read before the references are removed, because the
+            // query works from those references. The references go before the users: a user that a
+            // reference still names cannot be deleted (the reference's foreign key).
             var deleteIds = await GetNotDuplicatedUserIdsInConnectorAsync(id, cToken);
+            var userConnectors = await dbContext.UserConnectorReferences
+                                                .Where(f => f.Connector.Id == result.Connector.Id).ToListAsync(cToken);
+            dbContext.UserConnectorReferences.RemoveRange(userConnectors);
+            await dbContext.SaveChangesAsync(cToken);
             foreach (var deleteId in deleteIds)
             {
                 try
@@ -377,14 +384,11 @@ public sealed class LdapUserConnectorService(
                 catch (NotFoundException) {}
             }
             
-            // The settings, this connector's user references and the connector itself are removed
-            // together in the single SaveChanges below.
+            // The settings and the connector itself are removed together in the SaveChanges below.
             dbContext.LdapUserConnectorSettings.Remove(result);
-            var userConnectors = await dbContext.UserConnectorReferences
-                                                .Where(f => f.Connector.Id == result.Connector.Id).ToListAsync(cToken);
-            dbContext.UserConnectorReferences.RemoveRange(userConnectors);
             dbContext.UserConnectors.Remove(result.Connector);
             await dbContext.SaveChangesAsync(cToken);
+            return OperationResult.Success(deleted);
         }
         catch (OperationCanceledException)
         {
@@ -394,8 +398,6 @@ public sealed class LdapUserConnectorService(
         {
             return OperationResult.Error<LdapUserConnectorDTO>(e);
         }
-
-        return OperationResult.Success(mapper.Map<LdapUserConnectorDTO>(result));
     }
 
     #endregion

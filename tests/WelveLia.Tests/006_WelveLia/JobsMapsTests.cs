@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.AspNetCore.SignalR.Client;
 using QLicenseCore;
 using Xunit;
 using static WelveLia.Tests.Server.ServerFixture;
@@ -98,6 +99,38 @@ public class JobsMapsTests
         var x = layout.GetProperty("map").GetProperty("nodes").EnumerateArray().Where(n => n.GetProperty("type").GetString() == "task")
             .ToDictionary(n => n.GetProperty("data").GetProperty("label").GetString()!, n => n.GetProperty("position").GetProperty("x").GetDouble());
         Assert.True(x["Принять заказ"] < x["Отгрузить"]);
+    }
+
+    [Fact]
+    public async Task A2_Two_clients_on_a_maps_presence_see_each_other_and_a_cursor_update()
+    {
+        if (await admin.Value is not { } client) return;
+        var (mapId, branchId) = await NewMapAsync(client, "Совместная правка");
+        var profile = await Json(await client.GetAsync("api/v0/profile"));
+        HubConnection Hub() => new HubConnectionBuilder()
+            .WithUrl(new Uri(client.BaseAddress!, "actionhub"), o => o.AccessTokenProvider = () => Task.FromResult(client.DefaultRequestHeaders.Authorization?.Parameter)).Build();
+        await using var first = Hub();
+        await using var second = Hub();
+        var (initialized, updated) = (new TaskCompletionSource<JsonElement>(), new TaskCompletionSource<JsonElement>());
+        second.On<JsonElement>("onPresenceInitialized", e => initialized.TrySetResult(e));
+        second.On<JsonElement>("onPresenceUpdated", e => updated.TrySetResult(e));
+        await first.StartAsync();
+        await second.StartAsync();
+        await first.InvokeAsync("JoinMapPresence", mapId, branchId);
+        await second.InvokeAsync("JoinMapPresence", mapId, branchId);
+
+        var seen = (await initialized.Task.WaitAsync(TimeSpan.FromSeconds(10))).EnumerateArray().Single(p => p.GetProperty("connectionId").GetString() == first.ConnectionId);
+        Assert.Equal(profile.GetProperty("displayName").GetString() is { Length: > 0 } name ? name : "admin", seen.GetProperty("userName").GetString());
+        Assert.Matches(@"^hsl\(\d+, 70%, 50%\)$", seen.GetProperty("userColor").GetString());
+        await first.InvokeAsync("UpdatePresence", mapId, branchId, new { cursor = new { x = 120.5, y = 40 } });
+        var cursor = await updated.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal((first.ConnectionId, 120.5), (cursor.GetProperty("connectionId").GetString(), cursor.GetProperty("cursor").GetProperty("x").GetDouble()));
+
+        // A map id that no map has is joined as any other (the access check lets the admin in): the caller is alone there.
+        var alone = new TaskCompletionSource<JsonElement>();
+        first.On<JsonElement>("onPresenceInitialized", e => alone.TrySetResult(e));
+        await first.InvokeAsync("JoinMapPresence", Guid.NewGuid(), Guid.NewGuid());
+        Assert.Equal([first.ConnectionId], (await alone.Task.WaitAsync(TimeSpan.FromSeconds(10))).EnumerateArray().Select(p => p.GetProperty("connectionId").GetString()));
     }
 
     [Fact]

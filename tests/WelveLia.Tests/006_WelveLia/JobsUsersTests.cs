@@ -122,7 +122,8 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
 
     // L5: the admin signs in, refreshes with the cookie's refresh token and signs out (that token is then refused); a wrong
     // password and a user without a licence are refused, the latter with the licence service's own answer; an OpenID
-    // provider's error is kept under the id that the callback's redirect names.
+    // provider's error is kept under the id that the callback's redirect names. A user's sign-in and sign-out open and close
+    // its Entry in the session log.
     [Fact]
     public async Task SignInRefreshSignOutAndRefusals()
     {
@@ -147,10 +148,22 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
         Assert.Equal(HttpStatusCode.UnprocessableEntity, wrong.StatusCode);
         Assert.Contains("Invalid credentials", await wrong.Content.ReadAsStringAsync());
         var name = Unique("nolic");
-        await CreateUser((await Admin())!.Value.Item2, name);
+        var admin2 = (await Admin())!.Value.Item2;
+        await CreateUser(admin2, name);
         var refused = await SignIn(client, name, "Passw0rd!x");
         Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
         Assert.Contains("UserNotHasLicense", await refused.Content.ReadAsStringAsync());
+
+        // The session log: a user's sign-in opens its Entry, the sign-out sets its exit time.
+        var visitor = Unique("visitor");
+        await GiveLicence(server, await CreateUser(admin2, visitor), PMLicenseTypes.LicensedForEdit, LicenseStatus.Valid, TimeSpan.FromDays(1));
+        client.DefaultRequestHeaders.Authorization = new("Bearer", (await Json(SignIn(client, visitor, "Passw0rd!x"))).GetProperty("accessToken").GetString());
+        async Task<JsonElement> Entry() => (await Json(admin2.PostAsJsonAsync("api/v0/audits/get-records", new { searchText = visitor, pager = new { currentPage = 1, countOnPage = 10 } })))
+            .GetProperty("auditRecords").EnumerateArray().Single(r => r.GetProperty("section").GetString() == "System");
+        Assert.Equal(JsonValueKind.Null, (await Entry()).GetProperty("exitTime").ValueKind);
+        Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsync("api/v0/auth/logout", null)).StatusCode);
+        Assert.NotEqual(JsonValueKind.Null, (await Entry()).GetProperty("exitTime").ValueKind);
+        client.DefaultRequestHeaders.Authorization = null;
 
         var callback = await client.GetAsync("api/v0/ex-auth/auth-openid-callback/1?error=access_denied");
         var errorId = callback.Headers.Location!.OriginalString.Split("errorId=")[1];
@@ -453,7 +466,7 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
     }
 
     // L3: with access rules on, a rule lets one of two users edit a map's org structure and a catalog: each user's own check
-    // of the map says so, and the catalog's access audit lists that user with the rule.
+    // of the map says so, and the catalog's access audit lists that user with the rule, the user's own audit the catalog.
     [Fact]
     public async Task AccessRuleGrantsOneUserOfTwo()
     {
@@ -499,6 +512,10 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
             var audit = (await Json(client.GetAsync($"api/v0/access-audit/resource?resourceId={catalog}&resourceType=Catalogs"))).EnumerateArray().Single();
             Assert.Equal((anna, "Editor"), (audit.GetProperty("userName").GetString(), audit.GetProperty("role").GetString()));
             Assert.Equal(ruleName, audit.GetProperty("accessRules").EnumerateArray().Single().GetProperty("title").GetString());
+            // Anna's own access audit lists the catalog with the rule's role; an unknown user is not found.
+            var resources = (await Json(client.GetAsync($"api/v0/access-audit/user/{ids[0]}"))).GetProperty("allowedResources").EnumerateArray();
+            Assert.Equal("Editor", resources.Single(r => r.GetProperty("resourceId").GetString() == catalog.ToString()).GetProperty("role").GetString());
+            Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"api/v0/access-audit/user/{Guid.NewGuid()}")).StatusCode);
         }
         finally
         {
@@ -547,7 +564,7 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
         Assert.Contains(attributes.GetProperty("data").EnumerateArray(), a => a.GetProperty("label").GetString() == "Account name");
     }
     // L1 (directory import): a connector is saved while the directory holds one person; a second person is added; the
-    // import makes users of both.
+    // import makes users of both; the connector's deletion takes them with it.
     [Fact]
     public async Task UsersImportedFromLdap()
     {
@@ -565,7 +582,9 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
         var found = await Until(() => Json(client.PostAsJsonAsync("api/v0/users/search", new { searchText = "@welvelia.test", pager = new { currentPage = 1, countOnPage = 10 } })),
             r => r.GetProperty("users").GetArrayLength() == 2);
         Assert.Equal(["irina", "oleg"], found.GetProperty("users").EnumerateArray().Select(u => u.GetProperty("userName").GetString()).Order());
-        // Switched off again: an enabled connector takes part in every sign-in.
-        await Json(client.PutAsJsonAsync($"api/v0/settings/user-connector/{id}", LdapConnector(port, "secret", "(objectClass=inetOrgPerson)", false, id)));
+        // Deleted (an enabled connector takes part in every sign-in): the users that only it imported go with it.
+        await Json(client.DeleteAsync($"api/v0/settings/user-connector/{id}"));
+        Assert.Equal(0, (await Json(client.PostAsJsonAsync("api/v0/users/search", new { searchText = "@welvelia.test", pager = new { currentPage = 1, countOnPage = 10 } }))).GetProperty("users").GetArrayLength());
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"api/v0/settings/user-connector/{id}?type=Ldap")).StatusCode);
     }
 }

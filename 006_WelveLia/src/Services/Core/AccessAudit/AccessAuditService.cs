@@ -60,12 +60,12 @@ public class AccessAuditService(
     private readonly IAccessRuleNamingService _accessRuleNamingService = accessRuleNamingService;
 
     /// <summary>
-    /// Throws if the user has no role or the role name matches no role row. A user without licence
+    /// Throws if the user is unknown, has no role or the role name matches no role row. A user without licence
     /// info gets back only basic details, with empty resource and permission lists.
     /// </summary>
     public async Task<AccessAuditByUserDto> GetByUserIdAsync(string userId, CancellationToken cancellationToken = default)
     {
-        var user = await _userService.GetById(userId, cancellationToken);
+        var user = await _userService.GetById(userId, cancellationToken) ?? throw new NotFoundException($"User {userId} is not found");
         if (string.IsNullOrEmpty(user.Role))
         {
             throw new BusinessValidationException("User has no role");
@@ -221,19 +221,19 @@ public class AccessAuditService(
     }
 
     /// <summary>
-    /// Loads every resource id for each AccessRuleResourceType value. The queries run one after
-    /// another because a DbContext cannot run operations at the same time.
+    /// Loads every resource id for each type that GenerateResourcesQuery has a query for (the
+    /// others, Spaces among them, have none to list). The queries run one after another because a
+    /// DbContext cannot run operations at the same time.
     /// </summary>
     private async Task<Dictionary<AccessRuleResourceType, IReadOnlyCollection<string>>> GetAllResources(CancellationToken cancellationToken)
     {
-        var resourceTypes = Enum.GetValues<AccessRuleResourceType>();
+        AccessRuleResourceType[] resourceTypes = [AccessRuleResourceType.DataSet, AccessRuleResourceType.PropertyTemplates, AccessRuleResourceType.Map, AccessRuleResourceType.TaskRecorderProjects,
+            AccessRuleResourceType.TaskRecordSeries, AccessRuleResourceType.BusinessProcesses, AccessRuleResourceType.Departments, AccessRuleResourceType.AutomationCandidates];
 
         var result = new Dictionary<AccessRuleResourceType, IReadOnlyCollection<string>>(resourceTypes.Length);
 
         foreach (var resourceType in resourceTypes)
         {
-            // Throws NotImplementedException for any enum value that has no case in
-            // GenerateResourcesQuery.
             var idsArray = await GenerateResourcesQuery(resourceType)
                 .ToArrayAsync(cancellationToken);
 

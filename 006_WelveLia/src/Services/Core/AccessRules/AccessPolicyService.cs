@@ -317,7 +317,7 @@ public class AccessPolicyService(PSDatabaseContext dbContext) : IAccessPolicySer
     {
         rulesToUpdate = rules.Where(p => p.UserFilters
             .Any(
-                o => o.Type == filterType && (o.Equal.Contains(entityId) || o.NotEqual.Contains(entityId))
+                o => o.Type == filterType && (o.Equal?.Contains(entityId) == true || o.NotEqual?.Contains(entityId) == true)
             )).ToArray();
 
         foreach (var rule in rulesToUpdate)
@@ -326,12 +326,13 @@ public class AccessPolicyService(PSDatabaseContext dbContext) : IAccessPolicySer
             {
                 if (filter.Type == filterType)
                 {
-                    if (filter.Equal.Contains(entityId) || filter.NotEqual.Contains(entityId))
+                    // A filter may hold only one of its lists (the other is null).
+                    if (filter.Equal?.Contains(entityId) == true || filter.NotEqual?.Contains(entityId) == true)
                     {
                         // If this empties a list, an Equal filter then matches no user and a
                         // NotEqual filter matches every user.
-                        filter.Equal.Remove(entityId);
-                        filter.NotEqual.Remove(entityId);
+                        filter.Equal?.Remove(entityId);
+                        filter.NotEqual?.Remove(entityId);
                     }
                 }
             }

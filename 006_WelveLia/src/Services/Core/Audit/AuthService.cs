@@ -456,6 +456,8 @@ public class AuthService : IAuthService
                 ? "User logged in while having active sessions. Previous tokens invalidated."
                 : "User logged in."
         }, cancellationToken);
+        // The session log's Entry, which Logout closes.
+        await _auditService.RestoreUserSessionTracking(user.Id, user.UserName!);
         
         return (response, refreshToken);
     }

@@ -278,12 +278,14 @@ public abstract class BaseResourceAccessesService(PSDatabaseContext dbContext, I
                         orgStructureDataSetsIds = dataSetsIds;
                     }
 
-                    // For OrgStructure every access of the rule is used. For sub-item types only
-                    // accesses whose id is among the requested ids are used.
+                    // For OrgStructure every access of the rule is used. For sub-item types and the
+                    // types the access audit lists only accesses whose id is among the requested ids are used.
                     foreach (var access in accessRule.ResourceAccesses)
                         if (resourceType == AccessRuleResourceType.OrgStructure
                             || resourceIds.Contains(access.ResourceId))
                             switch (access.AccessRuleResourceType) {
+                                case AccessRuleResourceType.Catalogs or AccessRuleResourceType.PropertyTemplates or AccessRuleResourceType.Map or AccessRuleResourceType.TaskRecorderProjects
+                                    or AccessRuleResourceType.TaskRecordSeries or AccessRuleResourceType.BusinessProcesses or AccessRuleResourceType.Departments or AccessRuleResourceType.AutomationCandidates:
                                 case AccessRuleResourceType.Space_AnalyticHierarchy:
                                 case AccessRuleResourceType.Space_Slider:
                                 case AccessRuleResourceType.Space_Story:

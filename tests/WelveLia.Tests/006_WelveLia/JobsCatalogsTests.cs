@@ -9,7 +9,6 @@ using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
 using QLicenseCore;
 using WelveLia.Infrastructure.Persistence.Context;
-using WelveLia.Services.Interfaces.Core.Identity;
 using Xunit;
 using static WelveLia.Tests.Server.ServerFixture;
 
@@ -117,22 +116,27 @@ public class JobsCatalogsTests
         Assert.Equal(["NO", "SE"], children.EnumerateArray().Select(Code));
     }
 
-    // C5: the admin's personal access token (made by the token service, as no endpoint makes one) lists a catalog made
-    // through the API with its fields; without a token the listing is refused; the health check answers. Personal access
-    // tokens are read only from HTTPS requests: a second start on the same databases also listens over HTTPS, Kestrel's
-    // endpoint settings naming a self-signed certificate made here.
+    // C5: the admin makes a user's (its own) personal access token, shown once, which lists a catalog made through the API
+    // with its fields; a token past the allowed expiry (90 days) is refused; without a token the listing is refused; the
+    // health check answers. Personal access tokens are read only from HTTPS requests: a second start on the same databases
+    // also listens over HTTPS, Kestrel's endpoint settings naming a self-signed certificate made here.
     [Fact]
     public async Task C5_External_api_lists_catalogs_for_a_personal_access_token()
     {
         if (await Admin() is not var (server, client)) return;
         var name = Unique("Suppliers ");
         var id = await CreateCatalog(client, name);
-        string token;
+        Guid admin;
         using (var scope = server.Services.CreateScope())
-        {
-            var admin = Guid.Parse(scope.ServiceProvider.GetRequiredService<PSDatabaseContext>().Users.Single(u => u.UserName == "admin").Id);
-            token = await scope.ServiceProvider.GetRequiredService<IPersonalAccessTokenManager>().CreateToken(admin, admin, DateTime.UtcNow.AddDays(1), default);
-        }
+            admin = Guid.Parse(scope.ServiceProvider.GetRequiredService<PSDatabaseContext>().Users.Single(u => u.UserName == "admin").Id);
+        var tokens = $"api/v0/users/{admin}/personal-access-tokens";
+        var tooLong = await client.PostAsJsonAsync(tokens, new { expirationDate = DateTime.UtcNow.AddDays(91) });
+        Assert.Equal(HttpStatusCode.UnprocessableEntity, tooLong.StatusCode);
+        var made = await client.PostAsJsonAsync(tokens, new { expirationDate = DateTime.UtcNow.AddDays(1) });
+        var token = await made.Content.ReadAsStringAsync();
+        Assert.True(made.IsSuccessStatusCode, token);
+        Assert.Matches("^[0-9a-f]{32}$", token);
+        Assert.Equal(admin.ToString(), (await Json(client.GetAsync(tokens))).GetProperty("creatorId").GetString());
 
         var dir = Directory.CreateTempSubdirectory("tls").FullName;
         using var key = RSA.Create(2048);
@@ -264,6 +268,64 @@ public class JobsCatalogsTests
         var datafile = await Json(client.PostAsync("api/v0/files/upload-datafile?datasource_type_id=Excel",
             new MultipartFormDataContent { { Xlsx(("Cities", [["city"], ["Oslo"]]), ("Towns", [["town"], ["Lom"]])), "file", "places.xlsx" } }));
         Assert.Equal(["Cities", "Towns"], datafile.GetProperty("parameters").GetProperty("sheet_name").EnumerateArray().Select(n => n.GetString()));
+    }
+
+    // The import wizard's first steps: a file uploaded (its settings cached: a CSV file's first delimiter, ';', a workbook's
+    // first sheet) and its two columns matched to the catalog's fields; the settings' cache name.
+    static async Task<string> Uploaded(HttpClient client, int type, byte[] file, string fileName)
+    {
+        var upload = await Json(client.PostAsync("api/v0/download-wizard/upload-file",
+            new MultipartFormDataContent { { new StringContent($"{{\"fileType\":{type}}}"), "request" }, { new ByteArrayContent(file), "file", fileName } }));
+        var config = upload.GetProperty("cacheSourceConfigName").GetString()!;
+        await Json(client.PostAsJsonAsync("api/v0/download-wizard/cache-selected-match-columns", new { cacheSourceConfigName = config,
+            matchColumns = new[] { new { columnAlias = "Code", columnName = "Code", fileIndexColumn = 0 }, new { columnAlias = "Amount", columnName = "Amount", fileIndexColumn = 1 } } }));
+        return config;
+    }
+
+    // C2 (a catalog): a CSV file's and a workbook's three rows each, through the import wizard (the file uploaded, its columns
+    // matched, the import previewed, then uploaded), land in a catalog of two fields, read back with the catalog's data.
+    [Fact]
+    public async Task C2_Catalog_rows_imported_from_a_csv_and_an_xlsx_file_through_the_wizard()
+    {
+        if (await Admin() is not var (_, client)) return;
+        foreach (var (type, file, fileName) in new[] { (5, "Code;Amount\nK-1;10\nK-2;20\nK-3;30\n"u8.ToArray(), "kinds.csv"),
+            (4, await Xlsx(("Kinds", [["Code", "Amount"], ["X-1", "1"], ["X-2", "2"], ["X-3", "3"]])).ReadAsByteArrayAsync(), "kinds.xlsx") })
+        {
+            var id = await CreateCatalog(client, Unique("Kinds "));
+            var config = await Uploaded(client, type, file, fileName);
+            var preview = await Json(client.PostAsync("api/v0/catalogs/import-dataset-from-file-preview", new MultipartFormDataContent
+            {
+                { new ByteArrayContent(file), "file", fileName },
+                { new StringContent(JsonSerializer.Serialize(new { datasetId = id, datasourceTypeId = type, isNeedRemoveExistData = false, cacheSourceConfigName = config })), "datasetPreviewImportRequest" },
+            }));
+            Assert.Equal(3, preview.GetProperty("rowsKeysToAdd").GetArrayLength());
+            await Json(client.PostAsJsonAsync("api/v0/catalogs/upload-datasets-data", new { fileName, dataSetsIdToSkipImport = new Dictionary<string, bool> { [id.ToString()] = false }, dataSetsType = 2 }));
+            var prefix = type == 5 ? "K" : "X";
+            Assert.Equal([$"{prefix}-1", $"{prefix}-2", $"{prefix}-3"], await Codes(client, id));
+        }
+    }
+
+    // C2 (a catalog made with a file's data): create-catalog-with-data makes the catalog and imports the file's rows; it is
+    // listed and read back as a catalog.
+    [Fact]
+    public async Task C2_Catalog_created_with_the_data_of_a_file()
+    {
+        if (await Admin() is not var (_, client)) return;
+        var name = Unique("Vendors ");
+        var file = "Code;Amount\nV-1;1\nV-2;2\nV-3;3\n"u8.ToArray();
+        var config = await Uploaded(client, 5, file, "vendors.csv");
+        var id = (await Json(client.PostAsync("api/v0/catalogs/create-catalog-with-data", new MultipartFormDataContent
+        {
+            { new ByteArrayContent(file), "file", "vendors.csv" },
+            { new StringContent(JsonSerializer.Serialize(new { name, tagIds = Array.Empty<int>(), fields = new object[]
+            {
+                new { alias = "Code", dataType = "text", isRequired = true, isPrimaryKey = true, isMain = true, displayOrder = 1 },
+                new { alias = "Amount", dataType = "integer", displayOrder = 2 },
+            } })), "dataSetToCreate" },
+            { new StringContent(JsonSerializer.Serialize(new { cacheSourceConfigName = config })), "datasetPreviewImportRequest" },
+        }))).GetGuid();
+        Assert.Contains(id, (await Json(client.GetAsync("api/v0/catalogs/get-catalogs"))).EnumerateArray().Select(c => c.GetProperty("id").GetGuid()));
+        Assert.Equal(["V-1", "V-2", "V-3"], await Codes(client, id));
     }
 
     // C3: a catalog is bound to BPMN's input data element as an object source; a BPMN map lists it among its sources, the

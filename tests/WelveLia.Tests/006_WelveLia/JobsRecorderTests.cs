@@ -155,14 +155,19 @@ public class JobsRecorderTests
     }
 
     /// <summary>A task record of these clicks (each with a screenshot id) uploaded by the recorder; its log's id, once written.</summary>
+    static Task<(int logId, Guid[] screenshots)> UploadAsync(HttpClient admin, TaskRecorderConnection recorder, TaskRecorderUnit unit, int seriesId,
+        params (string process, string content)[] clicks) => UploadAsync(admin, recorder, unit, seriesId, 0, clicks);
+
+    /// <summary>As above, the clicks at this position (the recorder's default, 0; none, null, when it has no display).</summary>
     static async Task<(int logId, Guid[] screenshots)> UploadAsync(HttpClient admin, TaskRecorderConnection recorder, TaskRecorderUnit unit, int seriesId,
-        params (string process, string content)[] clicks)
+        int? position, params (string process, string content)[] clicks)
     {
         var start = DateTime.UtcNow.AddMinutes(-1);
         var events = clicks.Select((c, i) => new UserEventViewModel
         {
             EventType = EventType.LeftClick, ProcessName = c.process, WindowTitle = c.process + " window", ControlType = "button",
-            ControlContent = c.content, ScreenshotId = Guid.NewGuid(), EventTime = start.AddSeconds(i + 1), RecorderMode = TaskRecorderMode.Dialog
+            ControlContent = c.content, ScreenshotId = Guid.NewGuid(), EventTime = start.AddSeconds(i + 1), RecorderMode = TaskRecorderMode.Dialog,
+            X = position, Y = position
         }).ToList();
         await recorder.SendTaskRecord(new TaskRecord
         {
@@ -197,7 +202,8 @@ public class JobsRecorderTests
         Assert.Null(await recorder.GetTaskRecorderSettings(unit.Id));
         Assert.Contains(await recorder.GetTaskRecordSeries(unit.Id), s => s.Id == seriesId);
 
-        var (logId, shots) = await UploadAsync(client, recorder, unit, seriesId, ("invoices.exe", "Open"), ("invoices.exe", "Pay"));
+        // the record's events carry no cursor position (the recorder sends none without a display): both are stored
+        var (logId, shots) = await UploadAsync(client, recorder, unit, seriesId, null, ("invoices.exe", "Open"), ("invoices.exe", "Pay"));
         await recorder.SendScreenshots(shots.ToDictionary(id => id, _ => Png));
         var log = await Json(await client.GetAsync($"api/v0/task-record/log-details?logId={logId}"));
         var events = log.GetProperty("userEvents").EnumerateArray().OrderBy(e => e.GetProperty("eventTime").GetDateTime()).ToList();
@@ -368,8 +374,19 @@ public class JobsRecorderTests
     [Fact]
     public async Task G2_Fleet_listed_deactivated_activated_linked_to_a_department_hidden_and_restored()
     {
-        if (await admin.Value is not var (_, client)) return;
-        var (_, unit, _) = await RegisteredAsync(client, "g2-pc");
+        if (await admin.Value is not var (server, client)) return;
+        var (recorder, unit, _) = await RegisteredAsync(client, "g2-pc");
+        // the versions the recorders' heartbeats name (written by the recurring job): one newer and one older than the
+        // setting's lowest (the recorder's own, 1.0.0.0); only the older one is flagged obsolete
+        var (older, olderUnit, _) = await RegisteredAsync(client, "g2-old");
+        await recorder.SendHeartbeat(new HeartbeatRequest { RecorderGuid = unit.GuidIdentifier, RecorderVersion = "1.2.0", TimeZoneId = "UTC" });
+        await older.SendHeartbeat(new HeartbeatRequest { RecorderGuid = olderUnit.GuidIdentifier, RecorderVersion = "0.9.5", TimeZoneId = "UTC" });
+        using (var scope = server.Services.CreateScope())
+            await scope.ServiceProvider.GetRequiredService<ITaskRecorderService>().PutRecordersHeartbeatFromCache();
+        var fleet = (await Json(await client.GetAsync("api/v0/task-recorder/?searchString=g2-"))).GetProperty("data").EnumerateArray()
+            .ToDictionary(r => r.GetProperty("name").GetString()!, r => (r.GetProperty("version").GetString(), r.GetProperty("isVersionObsolete").GetBoolean()));
+        Assert.Equal([("1.2.0", false), ("0.9.5", true)], new[] { fleet["g2-pc"], fleet["g2-old"] });
+
         async Task<JsonElement> Listed() => Assert.Single((await Json(await client.GetAsync("api/v0/task-recorder/?searchString=g2-pc"))).GetProperty("data").EnumerateArray());
         Assert.True((await Listed()).GetProperty("activated").GetBoolean());
 

@@ -3,9 +3,11 @@ using Microsoft.AspNetCore.Mvc;
 using WelveLia.DTOs.Core.Identity;
 using WelveLia.Infrastructure.Auth.ActionFilters;
 using WelveLia.Infrastructure.Auth.Licence;
+using WelveLia.Models.Requests.Auth;
 using WelveLia.Models.Responses;
 using WelveLia.SerializationTypes.Responses;
 using WelveLia.Services.Interfaces.Core.Identity;
+using WelveLia.Services.Interfaces.Core.Identity.Users;
 
 namespace WelveLia.ApiControllers.Identity;
 
@@ -32,6 +34,13 @@ public class UserPersonalAccessTokensController : ControllerBase
     public Task<PersonalAccessTokenDto> GetTokenByUser([FromRoute] Guid userId, CancellationToken cancelToken)
     {
         return _tokenProvider.GetUserToken(userId, cancelToken);
+    }
+
+    [HttpPost, ProLicensedResource]
+    [ActionAccessByPermission("ModuleAdminSubModulesUsersPrefixModuleActionsEditKey")]
+    public Task<string> CreateToken([FromRoute] Guid userId, [FromBody] PatCreationRequest request, CancellationToken cancelToken)
+    {
+        return _tokenManager.CreateToken(userId, new UserDto(User).Id, request.ExpirationDate, cancelToken);
     }
 
     [HttpDelete, ProLicensedResource]

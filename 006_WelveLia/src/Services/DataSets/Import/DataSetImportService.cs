@@ -72,7 +72,7 @@ namespace WelveLia.Services.DataSets.Import
         #region 'Catalogs'
 
         /// <summary>
-        /// Imports every Ossdsdl dataset visible to the user from the file tables loaded before
+        /// Imports every org-structure dataset visible to the user from the file tables loaded before
         /// this call. It returns metrics keyed by dataset id, each with its grouped rule
         /// violations.
         /// </summary>
@@ -171,7 +171,7 @@ namespace WelveLia.Services.DataSets.Import
             var dataSetData = await _dataSetQueryFacade.GetDataAsync(catalog.Id, new DataSetDataRequestDto
             {
                 PageSize = int.MaxValue,
-                DataSetType = DataSetType.OrgStructure
+                DataSetType = DataSetType.Catalog
             }, user, cToken);
 
             // Create table for gathering rules violations of datasest
@@ -181,7 +181,7 @@ namespace WelveLia.Services.DataSets.Import
                 _rulesViolations[catalog.Id] = value;
             }
 
-            ValidateAndConvertColumns([dataSetData], DataSetType.OrgStructure, isNeedRemoveExistData);
+            ValidateAndConvertColumns([dataSetData], DataSetType.Catalog, isNeedRemoveExistData);
             var (datasetsDataForCommands, metrics) = PrepareDataToCommands([dataSetData], [catalog], isNeedRemoveExistData);
 
             foreach (var kvp in _rulesViolations)
@@ -223,7 +223,7 @@ namespace WelveLia.Services.DataSets.Import
         {
             // 1. Создаём DataSet
             var dataSetId = await _dataSetFacade
-                .CreateDataSetAsync(dataSetDtoToCreate, DataSetType.OrgStructure, user.Id, cancellationToken);
+                .CreateDataSetAsync(dataSetDtoToCreate, DataSetType.Catalog, user.Id, cancellationToken);
 
             // 2. Проверяем конфиг в cache
             if (cacheSourceConfigName is null)
@@ -255,14 +255,14 @@ namespace WelveLia.Services.DataSets.Import
                 await UploadDataSetsData(file.FileName, new Dictionary<string, bool>
                 {
                     [dataSetId.ToString()] = false
-                }, DataSetType.OrgStructure, cancellationToken);
+                }, DataSetType.Catalog, cancellationToken);
 
                 return dataSetId;
             }
             catch (Exception)
             {
                 // 4. Компенсация — удаляем созданный DataSet при ошибке
-                await _dataSetFacade.DeleteDataSetAsync(dataSetId, DataSetType.OrgStructure, cancellationToken);
+                await _dataSetFacade.DeleteDataSetAsync(dataSetId, DataSetType.Catalog, cancellationToken);
                 throw;
             }
         }
@@ -289,7 +289,7 @@ namespace WelveLia.Services.DataSets.Import
                 , new DataSetDataRequestDto
                 {
                     PageSize = int.MaxValue,
-                    DataSetType = DataSetType.OrgStructure
+                    DataSetType = DataSetType.Catalog
                 }, user, cancellationToken);
 
             // Open File Import
@@ -338,7 +338,7 @@ namespace WelveLia.Services.DataSets.Import
                 request.DataSetImportMetric,
                 fileLetterArray,
                 dataSetChangeRows,
-                DataSetType.OrgStructure,
+                DataSetType.Catalog,
                 cancellationToken);
 
             // TotalItems is the count of the list passed into CalculateDataSetChangeRows, not the

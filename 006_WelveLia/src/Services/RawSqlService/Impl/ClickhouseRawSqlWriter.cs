@@ -462,8 +462,8 @@ public class ClickhouseRawSqlWriter : IRawSqlWriter
                     await npgsqlBinaryImport.WriteAsync(userEvent.ScreenshotId, NpgsqlDbType.Uuid, ct);
                     await npgsqlBinaryImport.WriteAsync(userEvent.AdditionalInfo, NpgsqlDbType.Jsonb, ct);
                     await npgsqlBinaryImport.WriteAsync(userEvent.XPath, NpgsqlDbType.Text, ct);
-                    await npgsqlBinaryImport.WriteAsync(userEvent.X, NpgsqlDbType.Integer, ct);
-                    await npgsqlBinaryImport.WriteAsync(userEvent.Y, NpgsqlDbType.Integer, ct);
+                    await npgsqlBinaryImport.WriteAsync(userEvent.X ?? 0, NpgsqlDbType.Integer, ct);
+                    await npgsqlBinaryImport.WriteAsync(userEvent.Y ?? 0, NpgsqlDbType.Integer, ct);
                     await npgsqlBinaryImport.WriteAsync(userEvent.MetadataId, NpgsqlDbType.Integer, ct);
                     await npgsqlBinaryImport.WriteAsync(userEvent.UserTaskRecordId, NpgsqlDbType.Integer, ct);
                 }
@@ -495,8 +495,8 @@ public class ClickhouseRawSqlWriter : IRawSqlWriter
                     userEvent.ControlType,
                     userEvent.ControlContent,
                     userEvent.XPath,
-                    userEvent.X,
-                    userEvent.Y,
+                    userEvent.X ?? 0,
+                    userEvent.Y ?? 0,
                     userEvent.MetadataId,
                     userEvent.UserTaskRecordId
                 });

@@ -275,16 +275,18 @@ public sealed class PageScreenshotService : IPageScreenshotService, IAsyncDispos
             }
 
             // Runs after navigation and returns the content size. A zero or negative side falls
-            // back to 1920 or 1080 px.
+            // back to 1920 or 1080 px; a handler's (0, 0) is an empty page, which gives no bytes.
             var prepared = prepareAsync is null ? default : await prepareAsync(page);
+            if (handler is not null && prepared == (0, 0))
+                return [];
 
             return format switch
             {
-                ExportFormat.PNG =>
+                ExportFormat.PNG or ExportFormat.JPG =>
                     await page.ScreenshotDataAsync(new ScreenshotOptions
                     {
                         FullPage = true,
-                        Type = ScreenshotType.Png
+                        Type = format == ExportFormat.PNG ? ScreenshotType.Png : ScreenshotType.Jpeg
                     }),
                 ExportFormat.PDF => await page.PdfDataAsync(new PdfOptions
                 {

@@ -53,7 +53,7 @@ public class EventLogIngestionApiController : ControllerBase
 	[ProducesResponseType(StatusCodes.Status400BadRequest)]
 	[ProducesResponseType(StatusCodes.Status403Forbidden)]
 	public async Task<IActionResult> Upload(
-		[FromForm] IFormFile file,
+		IFormFile file,
 		[FromForm] Guid businessProcessId,
 		[FromForm] string sourceSystemTag,
 		[FromForm] string processName,
@@ -166,7 +166,7 @@ public class EventLogIngestionApiController : ControllerBase
 	[RequestSizeLimit(104857600)]
 	[ProducesResponseType(typeof(ManualUploadPreview), StatusCodes.Status200OK)]
 	[ProducesResponseType(StatusCodes.Status400BadRequest)]
-	public async Task<IActionResult> Preview([FromForm] IFormFile file, CancellationToken cancellationToken)
+	public async Task<IActionResult> Preview(IFormFile file, CancellationToken cancellationToken)
 	{
 		if (file == null || file.Length == 0)
 			return BadRequest(new { error = "Файл пуст" });

@@ -54,7 +54,7 @@ public class ExternalStorageApiController : ControllerBase
     [ProLicensedResource]
     [HttpPost("upload")]
     [ActionAccessByPermission("ModuleProcessToolsSubModulesStoragePrefixModuleActionsEditKey")]
-    public async Task<Guid> Upload([FromForm] IFormFile file, CancellationToken cancellationToken)
+    public async Task<Guid> Upload(IFormFile file, CancellationToken cancellationToken)
     {
         return await _storageService.Upload(new UserDto(User).Id.ToString(), file, cancellationToken: cancellationToken);
     }

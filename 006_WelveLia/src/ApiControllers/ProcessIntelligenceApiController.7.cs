@@ -22,7 +22,8 @@ namespace WelveLia.ApiControllers;
 public partial class ProcessIntelligenceApiController : ControllerBase
 {
     // Returns insight cards for one discovery run, only if the caller has read access to the run's
-    // business process.
+    // business process. A read, so GET (without a method it answered every one, and the API document can describe none).
+    [HttpGet]
     public async Task<IActionResult> GetCopilotLane(Guid contextId, CancellationToken cancellationToken)
     {
         var pipelineRun = await this.dbContext.DiscoveryPipelineRuns

@@ -361,12 +361,40 @@ public class JobsApprovalsTests
         finally { await SecurityRules(client, false); }
     }
 
-    // E1: the server finds Debian's chromium (installed by .ci/run), which its map screenshots and PDFs are taken with.
+    // E1: the server finds Debian's chromium (installed by .ci/run), which opens the server's /process-map page (Chromium:BaseUrl)
+    // for a map of two tasks and a connector: a PNG of the map's bounds (320 × 60 at the export's scale 1.5) with drawn pixels,
+    // and a PDF; a map id that no map has gives an empty image and counts no map.
     [Fact]
-    public async Task E1_Chromium_found()
+    public async Task E1_Map_exported_as_png_and_pdf_through_chromium()
     {
         if (await admin.Value is not var (_, client, _)) return;
         Assert.True((await Json(client.GetAsync("api/v0/export/check-chromium-exists"))).GetBoolean());
+        var (map, draft) = await MapWith(client, "E1 shipping", "Take order", "Ship");
+        var canvas = $"api/v0/query/maps/{map}/branches/{draft}/canvas";
+        var nodes = (await Until(() => Json(client.GetAsync(canvas)), c => c.GetProperty("nodes").GetArrayLength() == 2))
+            .GetProperty("nodes").EnumerateArray().OrderBy(n => n.GetProperty("position").GetProperty("x").GetDouble()).Select(n => n.GetProperty("id").GetGuid()).ToArray();
+        await Json(client.PostAsJsonAsync($"api/v0/maps/{map}/branches/{draft}/track", new[] { new { commandType = "addConnector", actionId = Guid.NewGuid(), connectorId = Guid.NewGuid(),
+            fromNodeId = nodes[0], toNodeId = nodes[1], type = 0, sourceAnchor = new { relX = 1, relY = 0.5 }, targetAnchor = new { relX = 0, relY = 0.5 }, label = "order" } }));
+        await Until(() => Json(client.GetAsync(canvas)), c => c.GetProperty("connectors").GetArrayLength() == 1);
+
+        async Task<(JsonElement result, byte[] file)> Export(string kind, object body)
+        {
+            var result = await Json(client.PostAsJsonAsync($"api/v0/export/{kind}", body));
+            return (result, await client.GetByteArrayAsync($"api/v0/export/download-screenshot?token={result.GetProperty("downloadToken").GetString()}"));
+        }
+        var (png, image) = await Export("process-map-screenshot", new { mapId = map, branchId = draft, format = "PNG" });
+        Assert.Equal(1, png.GetProperty("successCount").GetInt32());
+        using (var bitmap = SkiaSharp.SKBitmap.Decode(image))
+        {
+            Assert.Equal((480, 90), (bitmap.Width, bitmap.Height));
+            Assert.True(bitmap.Pixels.Count(p => p.Red < 128) > 500); // the nodes' borders, their labels and the connector
+        }
+        var (pdf, file) = await Export("process-map-pdf", new { mapId = map, branchId = draft, width = 29.7, height = 21, unit = "cm" });
+        Assert.Equal(1, pdf.GetProperty("successCount").GetInt32());
+        Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(file, 0, 4));
+
+        var (unknown, none) = await Export("process-map-screenshot", new { mapId = Guid.NewGuid(), format = "PNG" });
+        Assert.Equal((0, 0, 0, 0), (unknown.GetProperty("successCount").GetInt32(), unknown.GetProperty("emptyMaps").GetArrayLength(), unknown.GetProperty("failedMaps").GetArrayLength(), none.Length));
     }
 
     // E3: a regulation template (a TipTap document: the map's title, then each task's name) with an uploaded style file gives

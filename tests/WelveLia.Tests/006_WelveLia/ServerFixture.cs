@@ -8,6 +8,7 @@ using Mapster;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Npgsql;
@@ -31,13 +32,18 @@ public sealed class ServerFixture : WebApplicationFactory<Program>
 
     public string Database { get; }
 
+    readonly int port;
+
     ServerFixture(string database)
     {
         Database = database;
-        UseKestrel(o => o.Listen(IPAddress.Loopback, 0));
+        using (var free = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0)) { free.Start(); port = ((IPEndPoint)free.LocalEndpoint).Port; }
+        UseKestrel(o => o.Listen(IPAddress.Loopback, port));
     }
 
-    protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseEnvironment("Production");
+    // The map export's browser opens this server's pages (Chromium:BaseUrl).
+    protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseEnvironment("Production")
+        .ConfigureAppConfiguration(c => c.AddInMemoryCollection([new("Chromium:BaseUrl", $"http://127.0.0.1:{port}")]));
 
     /// <summary>Starts the server on the named databases (new ones when none is named) and waits for its start.</summary>
     public static async Task<ServerFixture?> StartAsync(string? database = null)

@@ -7,6 +7,7 @@ using WelveLia.AI.Persistence;
 using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.TaskMining.Persistence;
 using Xunit;
+using static WelveLia.Tests.Server.ServerFixture;
 
 namespace WelveLia.Tests.Server;
 
@@ -35,5 +36,21 @@ public class ServerStartTests
 
         await server.AgainAsync(async again =>
             Assert.Equal(HttpStatusCode.OK, (await again.CreateClient().GetAsync("api/external/v1/health")).StatusCode));
+    }
+
+    // The API documentation (SwaggerSettings:Enable, as appsettings.json ships it, under /swagger): the document of every
+    // action, a file upload beside form values as multipart, the health check its document filter adds, both security schemes.
+    [Fact]
+    public async Task ApiDocumentGenerated()
+    {
+        if (await ServerFixture.Shared is not { } server) return;
+        var document = await Json(server.CreateClient().GetAsync("swagger/v1/swagger.json"));
+        var paths = document.GetProperty("paths");
+        var form = paths.GetProperty("/api/v1/business-processes/with-log").GetProperty("post").GetProperty("requestBody").GetProperty("content")
+            .GetProperty("multipart/form-data").GetProperty("schema").GetProperty("properties");
+        Assert.Equal(("string", "binary"), (form.GetProperty("file").GetProperty("type").GetString(), form.GetProperty("file").GetProperty("format").GetString()));
+        Assert.True(form.TryGetProperty("mappingJson", out _));
+        Assert.True(paths.TryGetProperty("/api/external/v1/health", out _));
+        Assert.Equal(["Bearer", "Personal Access Token"], document.GetProperty("components").GetProperty("securitySchemes").EnumerateObject().Select(s => s.Name).Order());
     }
 }

@@ -223,7 +223,7 @@ public partial class BusinessProcessesController : ControllerBase
     [ProducesResponseType(typeof(BusinessProcessCreatedDto), StatusCodes.Status202Accepted)]
     [ProducesResponseType(StatusCodes.Status400BadRequest)]
     public async Task<IActionResult> CreateWithLog(
-        [FromForm] IFormFile file,
+        IFormFile file,
         [FromForm] string name,
         [FromForm] string? description,
         [FromForm] Guid? intentMapId,

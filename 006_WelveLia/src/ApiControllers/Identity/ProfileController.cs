@@ -58,7 +58,7 @@ public class ProfileController : ControllerBase
     [HttpPut("avatar")]
     [ProducesResponseType(typeof(string), 200)]
     [ProducesResponseType(400)]
-    public async Task<string> UpdateAvatar([FromForm] IFormFile avatar, CancellationToken cancellationToken)
+    public async Task<string> UpdateAvatar(IFormFile avatar, CancellationToken cancellationToken)
     {
         // The URL is wrapped in UserLiteDto only so that EnrichAvatarUrlWithHost can apply the
         // current request's host. The enriched value is what the client gets.

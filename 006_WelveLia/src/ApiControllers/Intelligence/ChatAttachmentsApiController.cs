@@ -48,7 +48,7 @@ public sealed class ChatAttachmentsApiController(
     [ProducesResponseType(StatusCodes.Status422UnprocessableEntity)]
     [RequestSizeLimit(104857600L)]
     public async Task<IActionResult> Upload(
-        [FromForm] IFormFile file,
+        IFormFile file,
         [FromForm] Guid sessionId,
         CancellationToken cancellationToken)
     {

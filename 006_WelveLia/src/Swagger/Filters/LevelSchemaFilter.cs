@@ -29,10 +29,11 @@ public sealed class LevelSchemaFilter : ISchemaFilter
 
         levelSchema.Minimum = min.ToString();
         levelSchema.Maximum = max.ToString();
-        // An existing example is kept. Otherwise the minimum, 1, is shown.
+        // An existing example is kept. Otherwise the minimum, 1, is shown, as an int: the document
+        // writer writes no value for a byte, which left the JSON document invalid.
         if (levelSchema.Example == null)
         {
-            levelSchema.Example = JsonValue.Create(min);
+            levelSchema.Example = JsonValue.Create((int)min);
         }
 
         var constraintHint = $"Allowed range: {min}..{max}";

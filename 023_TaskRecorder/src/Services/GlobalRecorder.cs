@@ -70,6 +70,19 @@ public class GlobalRecorder : IGlobalRecorder, IDataService, IEventRecorder, IEn
             var unit = await connection.RegisterTaskRecorder(
                 new RegisterRequestModel(Environment.MachineName, TimeZoneInfo.Local.Id, deviceId));
             await connection.Authorize(new AuthRequestModel(unit.GuidIdentifier.ToString(), deviceId: deviceId));
+            // The hub sends to the recorders that told it on their connection that they are online; what it sends goes to
+            // the member that does that work here.
+            var signalR = Locator.Current.GetService<ISignalRService>()!;
+            signalR.OnConnected += () => signalR.SetRecorderOnline(unit.GuidIdentifier);
+            signalR.OnReconnected += () => signalR.SetRecorderOnline(unit.GuidIdentifier);
+            signalR.OnTaskRecorderUpdated += updated => UpdateRecorderState(updated);
+            signalR.OnRecorderSeriesUpdate += () => Locator.Current.GetService<ITaskSeriesRepository>()!.LoadTaskSeriesList(unit.Id, true);
+            signalR.OnStartRecordingOnLinked += (seriesId, synchronisationId, _) => StartTaskRecord(seriesId, synchronisationId);
+            signalR.OnPauseRecordingOnLinked += () => PauseTaskRecord();
+            signalR.OnStopRecordingOnLinked += () => StopTaskRecord();
+            signalR.OnCancelRecordingOnLinked += () => { _webRecorder?.Stop(); _desktopCapture?.Cancel(); RecordingSeriesId = null; };
+            signalR.OnConfirmSavingRecordOnLinked += () => _messenger.Send(new RecordingStateChangeMessage(RecordingState.Ended));
+            if (signalR.IsConnectionActive) await signalR.SetRecorderOnline(unit.GuidIdentifier);
             await UpdateRecorderState(unit);
         }
         catch (Exception e)

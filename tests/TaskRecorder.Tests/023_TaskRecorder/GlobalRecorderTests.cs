@@ -29,11 +29,13 @@ public class GlobalRecorderTests : IDisposable
         Locator.CurrentMutable.RegisterConstant<IMessenger>(messenger);
         Locator.CurrentMutable.RegisterConstant<ITaskRecorderConnection>(new TaskRecorderConnection());
         Locator.CurrentMutable.RegisterConstant<ITaskSeriesRepository>(new TaskSeriesRepository());
+        Locator.CurrentMutable.RegisterConstant<ISignalRService>(new SignalRServiceLocalVersion());
         return new GlobalRecorder();
     }
 
     public void Dispose()
     {
+        Locator.CurrentMutable.UnregisterCurrent<ISignalRService>();
         Locator.CurrentMutable.UnregisterCurrent<ITaskSeriesRepository>();
         Locator.CurrentMutable.UnregisterCurrent<ITaskRecorderConnection>();
         Locator.CurrentMutable.UnregisterCurrent<IMessenger>();

@@ -54,7 +54,9 @@ public class LinuxVisualProvider
                         break;
                     element = hit;
                 }
-                return new VisualElementData(application.CreateUiElement(element).GetXPathToElement()) { CursorPositionInfo = cursor };
+                // The XPath's steps wait for their bus replies synchronously: on a thread of its own, as this continuation
+                // runs on the thread that reads the connection's replies (waiting there, no reply was ever read).
+                return new VisualElementData(await Task.Run(() => application.CreateUiElement(element).GetXPathToElement())) { CursorPositionInfo = cursor };
             }
             return null;
         }

@@ -33,7 +33,7 @@ namespace WelveLia.Tests.Server;
 [Collection("Server")]
 public class JobsRecorderTests
 {
-    internal static readonly Lazy<Task<(ServerFixture server, HttpClient admin)?>> admin = new(async () =>
+    static readonly Lazy<Task<(ServerFixture server, HttpClient admin)?>> admin = new(async () =>
     {
         if (await ServerFixture.Shared is not { } server) return null;
         await Task.Delay(1000); // after another class's sign-in, a second apart

@@ -7,6 +7,7 @@ using System.Text.Json;
 using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
+using QLicenseCore;
 using Splat;
 using recorder::TaskRecorder.Core.Api;
 using recorder::TaskRecorder.Core.Linux.Pickers;
@@ -22,6 +23,8 @@ using recorder::TaskRecorder.Shared.Models.Events;
 using recorder::TaskRecorder.Shared.Services.VirtualScreenService;
 using recorder::TaskRecorder.Tests.RecorderCore;
 using recorder::TaskRecorder.Tests.TaskRecorderCoreLinuxX11;
+using WelveLia.Domain.Core.Licensing.Entity;
+using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.Services.TaskMining.Interfaces;
 using Xunit;
 using static WelveLia.Tests.Server.ServerFixture;
@@ -168,7 +171,20 @@ public sealed class RecorderUploadTests : IEventRecorder
     [X11Fact]
     public async Task ServerHubMessagesReachTheRunningRecorder()
     {
-        if (await JobsRecorderTests.admin.Value is not var (server, admin)) return;
+        // its own sign-in, recorder licences of both kinds and task monitoring on (a signed-in client of another class is
+        // blocked by the sign-ins of the classes after it)
+        if (await ServerFixture.Shared is not { } server) return;
+        var admin = await server.AdminClientAsync(PMLicenseTypes.Professional, PMLicenseTypes.LicensedForEdit);
+        using (var scope = server.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<PSDatabaseContext>();
+            db.AddRange(new[] { TaskMonitorType.Light, TaskMonitorType.Dark }.Select(type => new MonitorLicense { Name = "recorders", Type = type,
+                LicenseStatus = LicenseStatus.Valid, LicenseUID = Guid.NewGuid().ToString(), StartDate = DateTime.UtcNow.AddDays(-1), EndDate = DateTime.UtcNow.AddDays(30) }));
+            await db.SaveChangesAsync();
+        }
+        await JobsClickHouseTests.standIn.Value;
+        await Json(admin.PostAsJsonAsync("api/v0/settings/save", new Dictionary<string, object>
+            { ["taskmonitor"] = new { settings = new Dictionary<string, object> { ["Enabled"] = new { value = "true" } } } }));
         SignalRService hub = null!;
         Engine(server, () => hub = new SignalRService());
         var connected = new TaskCompletionSource();

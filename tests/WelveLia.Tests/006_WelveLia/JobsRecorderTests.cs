@@ -59,7 +59,10 @@ public class JobsRecorderTests
     static readonly Lazy<Task<HttpClient?>> ai = new(async () =>
     {
         if (await admin.Value is not var (_, client)) return null;
-        var llm = LlmEndpoint.Create(["--Kestrel:Endpoints:Http:Url", "http://127.0.0.1:0"]);
+        // a hypothesis as a model words it (the stand-in's instance of the form, the request, fits no hypothesis' title)
+        var llm = LlmEndpoint.Create(["--Kestrel:Endpoints:Http:Url", "http://127.0.0.1:0",
+            "--Answers:hypotheses_generation", """{"Hypotheses":[{"Title":"Pay invoices from a template","Justification":"Every run repeats the same clicks","Recommendation":"Prefill the payment"}]}""",
+            "--Answers:hypothesis_approval", """{"IsApproved":true,"Recommendation":"Prefill the payment from the invoice"}"""]);
         await llm.StartAsync();
         object Group() => new { settings = new Dictionary<string, object> { ["Provider"] = new { value = "openai" }, ["Endpoint"] = new { value = llm.Urls.First() + "/v1" },
             ["ModelID"] = new { value = "stand-in" }, ["ApiKey"] = new { type = "password", value = "stand-in-key" } } };
@@ -530,6 +533,89 @@ public class JobsRecorderTests
         var program = Assert.Single((await Json(await client.GetAsync("api/v0/working-programs/get-classification-results"))).EnumerateArray());
         Assert.Contains("ledger.exe", program.GetProperty("description").GetString());
         Assert.Contains("mail.exe", program.GetProperty("description").GetString());
+    }
+
+    [Fact]
+    public async Task H2_Universal_project_finds_its_recorders_processes_in_their_gray_records_exports_them_and_generates_hypotheses()
+    {
+        // (ClickHouse, where the gray records' events go, holding its tables)
+        if (await activity.Value is null || await admin.Value is not var (server, _) || await ai.Value is not { } client) return;
+        // the project's actions, marked on a dialog log of its recorder
+        var (recorder, unit, seriesId) = await RegisteredAsync(client, "h2-universal");
+        var (logId, _) = await UploadAsync(client, recorder, unit, seriesId, ("ledger.exe", "Open"), ("ledger.exe", "Pay"), ("mail.exe", "Send"));
+        var project = (await Json(await client.PostAsJsonAsync("api/v0/task-recorder-projects/", new { name = "H2 universal invoices" }))).GetGuid();
+        await Json(await client.PostAsync($"api/v0/task-record/add-log-to-project?logId={logId}&projectId={project}", null));
+        var log = Assert.Single((await Json(await client.GetAsync($"api/v0/task-recorder-project-logs/?projectId={project}"))).EnumerateArray());
+        log = await Json(await client.GetAsync($"api/v0/task-recorder-project-logs/details?logId={log.GetProperty("id").GetGuid()}"));
+        await MarkAsync(client, log, "Pay an invoice", 0, 1);
+        await MarkAsync(client, log, "Send the invoice", 2, 2);
+        await Ok(await client.PutAsync($"api/v0/task-recorder-universal/projects-recorders?projectId={project}&recorderIds={unit.Id}", null));
+
+        // its gray record (no series) of a day long past, out of the operations analysis' window: the routine three
+        // times, six notes typed between two rounds
+        var start = DateTime.UtcNow.Date.AddDays(-40).AddHours(9);
+        var events = Enumerable.Range(0, 3).SelectMany(round => new[] { ("ledger.exe", "Open"), ("ledger.exe", "Pay"), ("mail.exe", "Send") }
+                .Concat(Enumerable.Range(1, round < 2 ? 6 : 0).Select(n => ("notes.exe", $"Note line {n}"))))
+            .Select((c, i) => new UserEventViewModel { EventType = EventType.LeftClick, ProcessName = c.Item1, WindowTitle = c.Item1 + " window", ControlType = "button",
+                ControlContent = c.Item2, EventTime = start.AddSeconds(i), RecorderMode = TaskRecorderMode.Dark }).ToList();
+        await recorder.SendTaskRecord(new TaskRecord { RecorderId = unit.Id, StartTime = start, EndTime = start.AddSeconds(events.Count),
+            RecordMetadata = [new() { RecorderId = unit.Id }], UserEvents = events });
+        // its events are written in batches of up to ten seconds (to ClickHouse after the record)
+        using (var scope = server.Services.CreateScope())
+        {
+            var gray = scope.ServiceProvider.GetRequiredService<WelveLia.Infrastructure.Clickhouse.Repositories.IGrayLogRepository>();
+            var db = scope.ServiceProvider.GetRequiredService<PSDatabaseContext>();
+            for (var i = 0; i < 60; i++, await Task.Delay(500))
+                if (await db.UserTaskRecords.Where(r => r.IsGrayRecord && r.RecordMetadata.Any(m => m.RecorderId == unit.Id)).Select(r => (int?)r.Id).FirstOrDefaultAsync() is { } record
+                    && await gray.GetEventsCountInLog(record) == events.Count) break;
+            // the daily load of the projects' logs, then their markup (a background job a log), run now
+            await scope.ServiceProvider.GetRequiredService<ITaskRecorderUniversalService>().AddUniversalLogsToProject(project);
+            await scope.ServiceProvider.GetRequiredService<IMarkupService>().MarkupUniversalLogs(project, CancellationToken.None);
+        }
+        var universal = Assert.Single((await Json(await client.GetAsync($"api/v0/task-recorder-universal/logs?projectId={project}"))).GetProperty("data").EnumerateArray());
+        Assert.Equal((events.Count, (double)events.Count), (universal.GetProperty("eventsCount").GetInt32(), TimeSpan.Parse(universal.GetProperty("logDuration").GetString()!).TotalSeconds));
+        var stats = default(JsonElement);
+        for (var i = 0; i < 80 && (stats = await Json(await client.GetAsync($"api/v0/task-recorder-universal/process-stats?projectId={project}"))).GetProperty("total").GetInt32() == 0; i++)
+            await Task.Delay(500);
+
+        // a process a round: the recorder's three clicks, its two actions
+        var processes = stats.GetProperty("data").EnumerateArray().ToList();
+        Assert.Equal(3, processes.Count);
+        Assert.All(processes, p => Assert.Equal(("h2-universal", 3, 2), (p.GetProperty("taskRecorder").GetProperty("name").GetString(),
+            p.GetProperty("processEventsCount").GetInt32(), p.GetProperty("durationInSeconds").GetInt32())));
+        var monitor = Assert.Single((await Json(await client.GetAsync($"api/v0/task-recorder-universal/monitors-list?projectId={project}"))).GetProperty("recorders").EnumerateArray());
+        Assert.Equal((1, 3), (monitor.GetProperty("universalRecordsCount").GetInt32(), monitor.GetProperty("universalProcessesFoundCount").GetInt32()));
+
+        // the project's event log: a row an action of each process, its next action and the recorder
+        var csv = await (await Ok(await client.PostAsJsonAsync("api/v0/task-recorder-project-export/event-log", new { projectsIds = new[] { project }, format = "Csv" }))).Content.ReadAsStringAsync();
+        var rows = csv.Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(r => r.Split(';')).ToList();
+        Assert.Equal(6, rows.Count);
+        Assert.All(processes, p => Assert.Equal([("Pay an invoice", "Send the invoice"), ("Send the invoice", "")],
+            rows.Where(r => r[0] == p.GetProperty("id").GetGuid().ToString()).Select(r => (r[1], r[2]))));
+        Assert.All(rows, r => Assert.Equal("h2-universal", r[5]));
+
+        // hypotheses generated from the processes (the model's as the stand-in is set to word it), one confirmed
+        Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsJsonAsync("api/v0/task-mining-hypotheses/generate-hypotheses", new { projectId = project })).StatusCode);
+        var hypothesis = Assert.Single((await Json(await client.GetAsync($"api/v0/task-mining-hypotheses/get-all-hypotheses?projectId={project}&filter=ai"))).EnumerateArray());
+        Assert.Equal("Pay invoices from a template", hypothesis.GetProperty("title").GetString());
+        var id = hypothesis.GetProperty("id").GetGuid();
+        Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsJsonAsync("api/v0/task-mining-hypotheses/confirm-hypothesis", new { id })).StatusCode);
+        var confirmed = await Json(await client.GetAsync($"api/v0/task-mining-hypotheses/get-hypothesis/{id}"));
+        Assert.Equal((true, "Prefill the payment from the invoice"), (confirmed.GetProperty("isApproved").GetBoolean(), confirmed.GetProperty("recommendation").GetString()));
+    }
+
+    [Fact]
+    public async Task H2_Project_log_deleted_with_its_markup_an_unknown_log_not_found()
+    {
+        if (await admin.Value is not var (_, client)) return;
+        var (project, log) = await ProjectWithLogAsync(client, "h2-delete", ("invoices.exe", "Open"), ("invoices.exe", "Pay"));
+        await MarkAsync(client, log, "Pay an invoice", 0, 1);
+        var logId = log.GetProperty("id").GetGuid();
+        await Ok(await client.DeleteAsync($"api/v0/task-recorder-project-logs/?id={logId}"));
+        Assert.Empty((await Json(await client.GetAsync($"api/v0/task-recorder-project-logs/?projectId={project}"))).EnumerateArray());
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"api/v0/task-recorder-project-logs/details?logId={logId}")).StatusCode);
+        var unknown = await client.DeleteAsync($"api/v0/task-recorder-project-logs/?id={Guid.NewGuid()}");
+        Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
     }
 
     [Fact]

@@ -414,6 +414,21 @@ namespace WelveLia.Migrations.PSDatabaseSchema
                     b.ToTable("TaskRecorderTaskRecorderProjectLog", "BusinessKit");
                 });
 
+            modelBuilder.Entity("TaskRecorderUniversalRecorderLog", b =>
+                {
+                    b.Property<int>("RecordersId")
+                        .HasColumnType("integer");
+
+                    b.Property<Guid>("UniversalRecorderLogId")
+                        .HasColumnType("uuid");
+
+                    b.HasKey("RecordersId", "UniversalRecorderLogId");
+
+                    b.HasIndex("UniversalRecorderLogId");
+
+                    b.ToTable("TaskRecorderUniversalRecorderLog", "BusinessKit");
+                });
+
             modelBuilder.Entity("WelveLia.Domain.Common.Entities.BackgroundJob", b =>
                 {
                     b.Property<Guid>("Id")
@@ -5173,9 +5188,6 @@ namespace WelveLia.Migrations.PSDatabaseSchema
                         .HasMaxLength(64)
                         .HasColumnType("character varying(64)");
 
-                    b.Property<Guid?>("UniversalRecorderLogId")
-                        .HasColumnType("uuid");
-
                     b.Property<DateTime>("UpdatedAt")
                         .HasColumnType("timestamp with time zone");
 
@@ -5195,8 +5207,6 @@ namespace WelveLia.Migrations.PSDatabaseSchema
                     b.HasIndex("DataModelId");
 
                     b.HasIndex("LinkedToMonitorId");
-
-                    b.HasIndex("UniversalRecorderLogId");
 
                     b.ToTable("TaskRecorders", "BusinessKit");
                 });
@@ -6930,6 +6940,21 @@ namespace WelveLia.Migrations.PSDatabaseSchema
                         .IsRequired();
                 });
 
+            modelBuilder.Entity("TaskRecorderUniversalRecorderLog", b =>
+                {
+                    b.HasOne("WelveLia.Domain.TaskRecorder.Entities.TaskRecorder", null)
+                        .WithMany()
+                        .HasForeignKey("RecordersId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.HasOne("WelveLia.Domain.TaskRecorder.Entities.UniversalRecorderLog", null)
+                        .WithMany()
+                        .HasForeignKey("UniversalRecorderLogId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+                });
+
             modelBuilder.Entity("WelveLia.Domain.Core.Identity.Enitities.ApplicationRoleClaim", b =>
                 {
                     b.HasOne("WelveLia.Domain.Core.Identity.Enitities.ApplicationRole", null)
@@ -7858,10 +7883,6 @@ namespace WelveLia.Migrations.PSDatabaseSchema
                         .WithMany("LinkedMonitors")
                         .HasForeignKey("LinkedToMonitorId");
 
-                    b.HasOne("WelveLia.Domain.TaskRecorder.Entities.UniversalRecorderLog", null)
-                        .WithMany("Recorders")
-                        .HasForeignKey("UniversalRecorderLogId");
-
                     b.Navigation("DataModel");
 
                     b.Navigation("LinkedToMonitor");
@@ -8663,11 +8684,6 @@ namespace WelveLia.Migrations.PSDatabaseSchema
             modelBuilder.Entity("WelveLia.Domain.TaskRecorder.Entities.TaskRecorderProjectLogEvent", b =>
                 {
                     b.Navigation("Metas");
-                });
-
-            modelBuilder.Entity("WelveLia.Domain.TaskRecorder.Entities.UniversalRecorderLog", b =>
-                {
-                    b.Navigation("Recorders");
                 });
 
             modelBuilder.Entity("WelveLia.Domain.TaskRecorder.Entities.UniversalRecorderProcess", b =>

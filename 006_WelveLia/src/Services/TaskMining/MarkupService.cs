@@ -36,8 +36,9 @@ public class MarkupService(
 
         foreach (var log in unmarkedUniversalLogs)
         {
-            // Marking the log Pending before it is queued keeps it from being queued again by a
-            // later run, and it makes the completion check wait for this job.
+            // Marking the log Pending before it is queued makes the completion check wait for this
+            // job. A later run queues a log still Pending again; the job's status check skips it
+            // once it is in progress or marked up.
             await ChangeLogMarkupStatus(log, LogMarkupStatus.Pending);
             // Hangfire supplies its own token at run time for a CancellationToken parameter, so
             // None is only a placeholder in the serialized call.
@@ -190,8 +191,8 @@ public class MarkupService(
     }
 
     /// <summary>
-    /// Failed logs are not queued again by a project run. Only Hangfire retries run them again. An
-    /// undefined status throws.
+    /// Failed logs are not queued again by a project run. Only Hangfire retries run them again.
+    /// Pending is a loaded log awaiting its markup. An undefined status throws.
     /// </summary>
     private static bool LogShouldBeMarkedUp(LogMarkupStatus status)
     {
@@ -200,7 +201,7 @@ public class MarkupService(
             LogMarkupStatus.New => true,
             LogMarkupStatus.Failed => false,
             LogMarkupStatus.Cancelled => true,
-            LogMarkupStatus.Pending => false,
+            LogMarkupStatus.Pending => true,
             LogMarkupStatus.InProgress => false,
             LogMarkupStatus.Completed => false,
             LogMarkupStatus.Skipped => false,

@@ -506,29 +506,15 @@ public partial class TaskRecorderProjectLogService: ITaskRecorderProjectLogServi
         if (await _db.TaskRecorderProjectLogs.AnyAsync(x => x.Id == id) == false)
             throw new NotFoundException(_localizer[SharedResourceConsts.TaskMinningLogNotFoundException]);
 
-        const string sqlUpdateActionTemplate = """
-                                               UPDATE task_record_project_action_templates
-                                               SET is_active = false
-                                               WHERE id IN(
-                                                   SELECT action_template_id
-                                                   FROM task_record_project_log_nodes
-                                                   WHERE node_type = 'action' AND log_id = @id AND action_template_id IS NOT NULL
-                                               )
-                                               """;
-
         const string sqlDeleteTaskRecordProjectLogSql =
-            "DELETE FROM task_record_project_logs WHERE id = @id";
+            "DELETE FROM \"BusinessKit\".\"TaskRecorderProjectLogs\" WHERE \"Id\" = @id";
 
         const string sqlDeleteBackgroundJobsRelatedToTheLogVideo =
             "DELETE FROM public.background_jobs WHERE custom_id = @id and type = 'finished' and action = 'process_video'";
 
-        // All three statements share this transaction. If the commit is not reached, disposal
-        // rolls them back.
+        // Both statements share this transaction. If the commit is not reached, disposal rolls
+        // them back.
         await using var transaction = await _db.Database.BeginTransactionAsync();
-
-        // This runs before the log row is deleted, while the log's action nodes can still be read.
-        // It deactivates the templates those nodes reference.
-        await _db.Database.ExecuteSqlRawAsync(sqlUpdateActionTemplate, GetParameter("id", id));
 
         // Only finished process_video jobs whose custom_id is this log id are removed, and other
         // jobs remain.

@@ -250,10 +250,13 @@ namespace WelveLia.Services.TaskMining
 
         public async Task AddUniversalLogsToProject(Guid projectId, bool isManual = false)
         {
-            var project = await this.db.TaskRecorderProjects.FirstOrDefaultAsync(x => x.Id == projectId) ?? throw new Exception("Project not found");
-            // Only recorders not linked to a monitor are processed. ToList takes a snapshot, so
-            // the Remove inside the loop does not alter the sequence being enumerated.
-            foreach (var recorder in project.UniversalRecorders.ToList().Where(x => !x.LinkedToMonitorId.HasValue))
+            var project = await this.db.TaskRecorderProjects
+                .Include(x => x.UniversalRecorders).ThenInclude(x => x.LinkedMonitors)
+                .FirstOrDefaultAsync(x => x.Id == projectId) ?? throw new Exception("Project not found");
+            // Only recorders since linked to a monitor are processed: they leave the project, their
+            // records being the monitor's. ToList takes a snapshot, so the Remove inside the loop
+            // does not alter the sequence being enumerated.
+            foreach (var recorder in project.UniversalRecorders.ToList().Where(x => x.LinkedToMonitorId.HasValue))
             {
                 // Log ids are collected before the logs are deleted. Processes are matched by
                 // UniversalLogId, and those ids cannot be found once the logs are gone.
@@ -278,6 +281,33 @@ namespace WelveLia.Services.TaskMining
                 // removal of the recorder link, once per recorder.
                 await this.db.SaveChangesAsync();
             }
+
+            // Each gray record of the project's recorders (and of the monitors linked to them) that
+            // has no log in the project yet gets one, pending markup. It is added to the project's
+            // collection, whose own link column the markup reads, and carries ProjectId, which the
+            // other readers take.
+            var recorders = project.UniversalRecorders.SelectMany(x => x.LinkedMonitors.Prepend(x)).ToList();
+            var recorderIds = recorders.Select(x => (int?)x.Id).ToList();
+            var loadedIds = await this.db.UniversalRecorderLogs.Where(x => x.ProjectId == project.Id).Select(x => x.SourceRecordId).ToListAsync();
+            var records = await this.db.UserTaskRecords
+                .Include(x => x.RecordMetadata)
+                .Where(x => x.IsGrayRecord && !loadedIds.Contains(x.Id) && x.RecordMetadata.Any(m => recorderIds.Contains(m.RecorderId)))
+                .ToListAsync();
+            foreach (var record in records)
+            {
+                project.UniversalRecorderLogs.Add(new UniversalRecorderLog
+                {
+                    Status = LogMarkupStatus.Pending,
+                    CreatedAt = record.EndTime,
+                    LogDuration = record.EndTime - record.StartTime,
+                    SourceRecordId = record.Id,
+                    EventsCount = await this.grayLogRepository.GetEventsCountInLog(record.Id),
+                    ProjectId = project.Id,
+                    Recorders = recorders.Where(r => record.RecordMetadata.Any(m => m.RecorderId == r.Id)).ToList(),
+                });
+            }
+
+            await this.db.SaveChangesAsync();
         }
 
         public async Task<bool> GetChangeProjectMarkupTypeAvailability(Guid projectId)
@@ -296,27 +326,13 @@ namespace WelveLia.Services.TaskMining
                 var project = await this.db.TaskRecorderProjects
                     .Include(x => x.UniversalRecorders)
                     .FirstOrDefaultAsync(x => x.Id == id) ?? throw new NotFoundException("Project not found");
-                // This follows the same order as RemoveProjectRecorders: collect log ids, delete
-                // processes, delete logs, then unlink the recorder.
-                foreach (var existRecorder in project.UniversalRecorders.ToList().Where(existRecorder => recorderIds.Contains(existRecorder.Id)))
-                {
-                    var logsIds = await this.db.UniversalRecorderLogs
-                        .Where(x => x.Recorders.Any(c => c.Id == existRecorder.Id))
-                        .Where(x => x.ProjectId == project.Id)
-                        .Select(x => x.Id)
-                        .ToListAsync();
-                    await this.db.UniversalRecorderProcesses
-                        .Where(x =>
-                            (x.TaskRecorderId == existRecorder.Id && x.TaskRecorderProjectId == project.Id) ||
-                            (x.UniversalLogId != null && logsIds.Contains(x.UniversalLogId.Value)))
-                        .ExecuteDeleteAsync();
-                    await this.db.UniversalRecorderLogs
-                        .Where(x => x.Recorders.Any(c => c.Id == existRecorder.Id))
-                        .Where(x => x.ProjectId == project.Id)
-                        .ExecuteDeleteAsync();
-                    project.UniversalRecorders.Remove(existRecorder);
-                    await this.db.SaveChangesAsync();
-                }
+                // The named recorders that the project does not have yet are linked to it; their
+                // logs are loaded by the next AddUniversalLogsToProject.
+                var existIds = project.UniversalRecorders.Select(x => x.Id).ToList();
+                project.UniversalRecorders.AddRange(await this.db.TaskRecorders
+                    .Where(x => recorderIds.Contains(x.Id) && !existIds.Contains(x.Id))
+                    .ToListAsync());
+                await this.db.SaveChangesAsync();
             }
         }
 

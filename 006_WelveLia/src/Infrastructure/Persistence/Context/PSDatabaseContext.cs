@@ -285,6 +285,12 @@ public class PSDatabaseContext : BaseDbContext
             .HasForeignKey(connectorRef => connectorRef.UserId)
             .HasPrincipalKey(user => user.Id);
 
+        // A universal log's recorders are linked many-to-many (join table
+        // TaskRecorderUniversalRecorderLog): a recorder's gray records make a log each.
+        modelBuilder.Entity<UniversalRecorderLog>()
+            .HasMany(x => x.Recorders)
+            .WithMany();
+
         modelBuilder.Entity<IdentityUserClaim<string>>(b =>
         {
             // The annotation is attached by its plain string name, so any code that reads it back

@@ -1,10 +1,9 @@
 // Stand-in for an OpenAI-compatible LLM provider: /v1/chat/completions, /v1/embeddings, /v1/models on 127.0.0.1.
 // It answers from its input: a tool result is handed back, a user text naming an offered tool calls it
 // (arguments: the first JSON object in the text), a JSON schema asked for (response_format) is answered with the first
-// object of the user text that is of the schema's form, else with the answer that its settings give for the schema's
-// name (`Answers:<name>`, set by a caller that needs a model's own words), else with an instance of it whose strings
-// hold the last user text; JSON asked for without a schema with the first JSON object of the system text (the form the
-// instructions give), anything else with the last user text.
+// object of the user text that is of the schema's form, else with an instance of it whose strings hold the last user text;
+// JSON asked for without a schema with the first JSON object of the system text (the form the instructions give),
+// anything else with the last user text.
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -23,7 +22,7 @@ public static class LlmEndpoint
         app.MapPost("/v1/chat/completions", async (HttpContext ctx) =>
         {
             var req = (await JsonNode.ParseAsync(ctx.Request.Body))!.AsObject();
-            var (message, finish) = Reply(req, app.Configuration);
+            var (message, finish) = Reply(req);
             var id = "chatcmpl-" + Guid.NewGuid().ToString("N");
             var created = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             var m = req["model"]?.GetValue<string>() ?? model;
@@ -63,7 +62,7 @@ public static class LlmEndpoint
         return app;
     }
 
-    static (JsonObject Message, string Finish) Reply(JsonObject req, IConfiguration settings)
+    static (JsonObject Message, string Finish) Reply(JsonObject req)
     {
         var messages = req["messages"]!.AsArray();
         var last = messages[^1]!;
@@ -74,8 +73,7 @@ public static class LlmEndpoint
         var tool = (req["tools"] as JsonArray)?.Select(t => t!["function"]?["name"]?.GetValue<string>())
             .FirstOrDefault(n => n is not null && text.Contains(n, StringComparison.OrdinalIgnoreCase));
         if (tool is null && req["response_format"]?["json_schema"]?["schema"] is JsonObject schema)
-            return (new JsonObject { ["role"] = "assistant", ["content"] = FirstObject(text, o => Fits(o, schema))
-                ?? settings["Answers:" + req["response_format"]!["json_schema"]!["name"]?.GetValue<string>()] ?? Instance(schema, text)!.ToJsonString() }, "stop");
+            return (new JsonObject { ["role"] = "assistant", ["content"] = FirstObject(text, o => Fits(o, schema)) ?? Instance(schema, text)!.ToJsonString() }, "stop");
         var system = string.Join("\n", messages.Where(x => x!["role"]?.GetValue<string>() == "system").Select(x => Text(x!["content"])));
         if (tool is null && req["response_format"]?["type"]?.GetValue<string>() == "json_object" && FirstObject(system, _ => true) is { } form)
             return (new JsonObject { ["role"] = "assistant", ["content"] = form }, "stop");

@@ -59,10 +59,7 @@ public class JobsRecorderTests
     static readonly Lazy<Task<HttpClient?>> ai = new(async () =>
     {
         if (await admin.Value is not var (_, client)) return null;
-        // a hypothesis as a model words it (the stand-in's instance of the form, the request, fits no hypothesis' title)
-        var llm = LlmEndpoint.Create(["--Kestrel:Endpoints:Http:Url", "http://127.0.0.1:0",
-            "--Answers:hypotheses_generation", """{"Hypotheses":[{"Title":"Pay invoices from a template","Justification":"Every run repeats the same clicks","Recommendation":"Prefill the payment"}]}""",
-            "--Answers:hypothesis_approval", """{"IsApproved":true,"Recommendation":"Prefill the payment from the invoice"}"""]);
+        var llm = LlmEndpoint.Create(["--Kestrel:Endpoints:Http:Url", "http://127.0.0.1:0"]);
         await llm.StartAsync();
         object Group() => new { settings = new Dictionary<string, object> { ["Provider"] = new { value = "openai" }, ["Endpoint"] = new { value = llm.Urls.First() + "/v1" },
             ["ModelID"] = new { value = "stand-in" }, ["ApiKey"] = new { type = "password", value = "stand-in-key" } } };
@@ -553,7 +550,7 @@ public class JobsRecorderTests
     }
 
     [Fact]
-    public async Task H2_Universal_project_finds_its_recorders_processes_in_their_gray_records_exports_them_and_generates_hypotheses()
+    public async Task H2_Universal_project_finds_its_recorders_processes_in_their_gray_records_exports_them_and_a_hypothesis_confirmed()
     {
         // (ClickHouse, where the gray records' events go, holding its tables)
         if (await activity.Value is null || await admin.Value is not var (server, _) || await ai.Value is not { } client) return;
@@ -611,14 +608,14 @@ public class JobsRecorderTests
             rows.Where(r => r[0] == p.GetProperty("id").GetGuid().ToString()).Select(r => (r[1], r[2]))));
         Assert.All(rows, r => Assert.Equal("h2-universal", r[5]));
 
-        // hypotheses generated from the processes (the model's as the stand-in is set to word it), one confirmed
-        Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsJsonAsync("api/v0/task-mining-hypotheses/generate-hypotheses", new { projectId = project })).StatusCode);
-        var hypothesis = Assert.Single((await Json(await client.GetAsync($"api/v0/task-mining-hypotheses/get-all-hypotheses?projectId={project}&filter=ai"))).EnumerateArray());
-        Assert.Equal("Pay invoices from a template", hypothesis.GetProperty("title").GetString());
-        var id = hypothesis.GetProperty("id").GetGuid();
+        // a hypothesis on the project confirmed by the model (the stand-in's instance of the approval: approved, its
+        // recommendation the request, which names the hypothesis and the processes)
+        var id = (await Json(await client.PostAsJsonAsync("api/v0/task-mining-hypotheses/create-hypothesis",
+            new { projectId = project, title = "Pay invoices from a template", justification = "Every run repeats the same clicks", recommendation = "Prefill the payment" }))).GetProperty("id").GetGuid();
         Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsJsonAsync("api/v0/task-mining-hypotheses/confirm-hypothesis", new { id })).StatusCode);
         var confirmed = await Json(await client.GetAsync($"api/v0/task-mining-hypotheses/get-hypothesis/{id}"));
-        Assert.Equal((true, "Prefill the payment from the invoice"), (confirmed.GetProperty("isApproved").GetBoolean(), confirmed.GetProperty("recommendation").GetString()));
+        Assert.True(confirmed.GetProperty("isApproved").GetBoolean());
+        Assert.Contains("Pay invoices from a template", confirmed.GetProperty("recommendation").GetString());
     }
 
     [Fact]

@@ -1,7 +1,5 @@
 using System.Net;
 using System.Net.Http.Json;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Hosting.Server;
@@ -139,11 +137,7 @@ public class JobsCatalogsTests
         Assert.Equal(admin.ToString(), (await Json(client.GetAsync(tokens))).GetProperty("creatorId").GetString());
 
         var dir = Directory.CreateTempSubdirectory("tls").FullName;
-        using var key = RSA.Create(2048);
-        var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        using var cert = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
-        File.WriteAllText(Path.Combine(dir, "cert.pem"), cert.ExportCertificatePem());
-        File.WriteAllText(Path.Combine(dir, "key.pem"), key.ExportPkcs8PrivateKeyPem());
+        using var cert = SelfSignedPem(dir);
         var settings = new Dictionary<string, string>
         {
             ["Kestrel__Endpoints__Https__Url"] = "https://127.0.0.1:0",

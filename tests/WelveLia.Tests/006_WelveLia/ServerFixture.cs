@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using Hangfire;
 using Hangfire.AspNetCore;
@@ -133,5 +135,23 @@ public sealed class ServerFixture : WebApplicationFactory<Program>
         Assert.True(login.IsSuccessStatusCode, body);
         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", JsonDocument.Parse(body).RootElement.GetProperty("accessToken").GetString());
         return client;
+    }
+
+    /// <summary>
+    /// A self-signed certificate for 127.0.0.1 and localhost, written into the folder as cert.pem and key.pem (as Kestrel's
+    /// and Node's HTTPS settings read them).
+    /// </summary>
+    public static X509Certificate2 SelfSignedPem(string dir)
+    {
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var names = new SubjectAlternativeNameBuilder();
+        names.AddIpAddress(IPAddress.Loopback);
+        names.AddDnsName("localhost");
+        request.CertificateExtensions.Add(names.Build());
+        using var made = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(1));
+        File.WriteAllText(Path.Combine(dir, "cert.pem"), made.ExportCertificatePem());
+        File.WriteAllText(Path.Combine(dir, "key.pem"), key.ExportPkcs8PrivateKeyPem());
+        return X509CertificateLoader.LoadCertificate(made.RawData);
     }
 }

@@ -3,7 +3,8 @@
 // (arguments: the first JSON object in the text), a JSON schema asked for (response_format) is answered with the first
 // object of the user text that is of the schema's form, else with an instance of it whose strings hold the last user text;
 // JSON asked for without a schema with the first JSON object of the system text (the form the instructions give),
-// anything else with the last user text.
+// anything else with the last user text. A max_tokens asked for, counted in words, cuts the text of such an answer
+// (an instance's strings share it).
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -70,15 +71,17 @@ public static class LlmEndpoint
             return (new JsonObject { ["role"] = "assistant", ["content"] = Text(last["content"]) }, "stop");
         var user = messages.LastOrDefault(x => x!["role"]?.GetValue<string>() == "user");
         var text = user is null ? "" : Text(user["content"]);
+        var budget = (req["max_completion_tokens"] ?? req["max_tokens"])?.GetValue<int>();
         var tool = (req["tools"] as JsonArray)?.Select(t => t!["function"]?["name"]?.GetValue<string>())
             .FirstOrDefault(n => n is not null && text.Contains(n, StringComparison.OrdinalIgnoreCase));
         if (tool is null && req["response_format"]?["json_schema"]?["schema"] is JsonObject schema)
-            return (new JsonObject { ["role"] = "assistant", ["content"] = FirstObject(text, o => Fits(o, schema)) ?? Instance(schema, text)!.ToJsonString() }, "stop");
+            return (new JsonObject { ["role"] = "assistant", ["content"] = FirstObject(text, o => Fits(o, schema))
+                ?? Instance(schema, Cut(text, budget / Math.Max(1, Strings(Instance(schema, "")))))!.ToJsonString() }, "stop");
         var system = string.Join("\n", messages.Where(x => x!["role"]?.GetValue<string>() == "system").Select(x => Text(x!["content"])));
         if (tool is null && req["response_format"]?["type"]?.GetValue<string>() == "json_object" && FirstObject(system, _ => true) is { } form)
             return (new JsonObject { ["role"] = "assistant", ["content"] = form }, "stop");
         if (tool is null)
-            return (new JsonObject { ["role"] = "assistant", ["content"] = text }, "stop");
+            return (new JsonObject { ["role"] = "assistant", ["content"] = Cut(text, budget) }, "stop");
         var args = "{}";
         var json = Regex.Match(text, @"\{.*\}", RegexOptions.Singleline);
         if (json.Success)
@@ -102,6 +105,15 @@ public static class LlmEndpoint
         "array" => new JsonArray(Instance(schema!["items"], text)),
         _ => new JsonObject((schema?["properties"] as JsonObject ?? []).Select(p => KeyValuePair.Create(p.Key, Instance(p.Value, text))))
     };
+
+    static int Strings(JsonNode? node) => node switch
+    {
+        JsonObject o => o.Sum(p => Strings(p.Value)), JsonArray a => a.Sum(Strings),
+        JsonValue v => v.GetValueKind() == JsonValueKind.String ? 1 : 0, _ => 0
+    };
+
+    // The text up to its (n+1)-th word: whole when it has no more than n.
+    static string Cut(string text, int? words) => words is { } n ? Regex.Match(text, $@"^(\W*\w+){{0,{n}}}\W*").Value : text;
 
     // Whether a JSON value is of a schema's form: its type, an object's keys (the required ones, else all its properties) and values.
     static bool Fits(JsonNode? node, JsonNode? schema) => (schema?["type"] as JsonValue)?.GetValue<string>() switch

@@ -106,6 +106,7 @@ public static class LlmEndpoint
         _ => new JsonObject((schema?["properties"] as JsonObject ?? []).Select(p => KeyValuePair.Create(p.Key, Instance(p.Value, text))))
     };
 
+    // How many strings a JSON value holds.
     static int Strings(JsonNode? node) => node switch
     {
         JsonObject o => o.Sum(p => Strings(p.Value)), JsonArray a => a.Sum(Strings),

@@ -358,7 +358,8 @@ public class JobsRecorderTests
         Guid mapId;
         using (var scope = server.Services.CreateScope())
             mapId = await scope.ServiceProvider.GetRequiredService<PSDatabaseContext>().Maps.Where(m => m.Title == name).Select(m => m.Id).SingleAsync();
-        var canvas = (await Json(await client.GetAsync($"api/v0/query/maps/{mapId}/canvas"))).GetProperty("nodes").EnumerateArray()
+        // the projection worker writes the canvas after the export answers
+        var canvas = (await Until(() => Json(client.GetAsync($"api/v0/query/maps/{mapId}/canvas")), c => c.GetProperty("nodes").EnumerateArray().Count(n => n.GetProperty("type").GetString() == "task") == 2)).GetProperty("nodes").EnumerateArray()
             .Where(n => n.GetProperty("type").GetString() == "task").OrderBy(n => n.GetProperty("position").GetProperty("x").GetDouble());
         Assert.Equal(["Pay an invoice", "Send the invoice"], canvas.Select(n => n.GetProperty("data").GetProperty("label").GetString()));
 

@@ -1007,7 +1007,7 @@ public static class AccessRulesConstants
             { AccessRuleResourceType.Catalogs, SubModules.Catalogs },
             { AccessRuleResourceType.PropertyTemplates, Module.ProcessTools },
 
-            { AccessRuleResourceType.Spaces,  Module.ProcessMap },
+            { AccessRuleResourceType.Map,  Module.ProcessMap },
 
             { AccessRuleResourceType.TaskRecorderProjects, Module.TaskMining },
             { AccessRuleResourceType.TaskRecordSeries, Module.TaskMining },

@@ -561,7 +561,7 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
         await db.SaveChangesAsync();
     }
 
-    // L3: with access rules on, a rule lets one of two users edit a map's org structure and a catalog: each user's own check
+    // L3: with access rules on, a rule lets one of two users edit a map and a catalog: each user's own check
     // of the map says so, and the catalog's access audit lists that user with the rule, the user's own audit the catalog.
     [Fact]
     public async Task AccessRuleGrantsOneUserOfTwo()
@@ -590,7 +590,7 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
         {
             enable = true, name = ruleName, permissionKeys = Array.Empty<string>(),
             userFilters = new[] { new { type = 1, @operator = "Equals", equal = new[] { ids[0] } } },
-            resources = new[] { new { type = "OrgStructure", role = "Editor", resourceId = map }, new { type = "Catalogs", role = "Editor", resourceId = catalog.ToString() } },
+            resources = new[] { new { type = "Map", role = "Editor", resourceId = map }, new { type = "Catalogs", role = "Editor", resourceId = catalog.ToString() } },
         }));
 
         await SaveSettings(client, "securityrules", new Dictionary<string, object> { ["Enabled"] = new { value = "true" } });
@@ -601,7 +601,7 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
             {
                 var user = Plain(server);
                 user.DefaultRequestHeaders.Authorization = new("Bearer", (await Json(SignIn(user, name, "Passw0rd!x"))).GetProperty("accessToken").GetString());
-                allowed.Add((await Json(user.PostAsJsonAsync("api/v0/access-rules/resources/check-access", new { type = "OrgStructure", id = map, minRole = "Editor" }))).GetBoolean());
+                allowed.Add((await Json(user.PostAsJsonAsync("api/v0/access-rules/resources/check-access", new { type = "Map", id = map, minRole = "Editor" }))).GetBoolean());
             }
             Assert.Equal([true, false], allowed);
 
@@ -617,6 +617,75 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
         {
             await SaveSettings(client, "securityrules", new Dictionary<string, object> { ["Enabled"] = new { value = "false" } });
         }
+    }
+
+    // L3 (maps and catalogs), on a start of its own: with access rules off (as seeded) a Basic user reads a map and adds no
+    // node; with them on, a rule lets one of two users read the map, add a node, find the map in the tree and edit a
+    // catalog, the other is refused both; the map shared with the other for reading is read and not edited.
+    [Fact]
+    public async Task AccessRuleAndShareReachMapAndCatalog()
+    {
+        if (await ServerFixture.Shared is not { } shared) return;
+        await shared.AgainAsync(async server =>
+        {
+            var client = await server.AdminClientAsync(PMLicenseTypes.Pro, PMLicenseTypes.Professional, PMLicenseTypes.LicensedForEdit);
+            var (ids, users) = (new List<string>(), new List<HttpClient>());
+            foreach (var name in new[] { Unique("anna"), Unique("boris") })
+            {
+                ids.Add(await CreateUser(client, name));
+                foreach (var type in new[] { PMLicenseTypes.Pro, PMLicenseTypes.Professional, PMLicenseTypes.LicensedForEdit })
+                    await GiveLicence(server, ids[^1], type, LicenseStatus.Valid, TimeSpan.FromDays(1));
+                users.Add(Plain(server));
+                users[^1].DefaultRequestHeaders.Authorization = new("Bearer", (await Json(SignIn(users[^1], name, "Passw0rd!x"))).GetProperty("accessToken").GetString());
+            }
+            var (anna, boris) = (users[0], users[1]);
+            var title = Unique("Purchasing ");
+            var created = await Json(client.PostAsJsonAsync("api/v0/maps", new { title, notation = "bpmn", level = 1 }));
+            var (map, branch) = (created.GetProperty("mapId").GetString(), created.GetProperty("branchId").GetString());
+            bool Listed(JsonElement tree) => tree.EnumerateArray().Any(n => n.GetProperty("mapId").GetString() == map);
+            await Until(() => Json(client.GetAsync("api/v0/Tree/hierarchical")), Listed);
+            // A user's answer for the map's canvas, once the projection worker has written it (not found before).
+            async Task<HttpResponseMessage> Canvas(HttpClient user)
+            {
+                var response = await user.GetAsync($"api/v0/query/maps/{map}/branches/{branch}/canvas");
+                for (var i = 0; i < 50 && response.StatusCode == HttpStatusCode.NotFound; i++, await Task.Delay(200))
+                    response = await user.GetAsync($"api/v0/query/maps/{map}/branches/{branch}/canvas");
+                return response;
+            }
+            Task<HttpResponseMessage> Track(HttpClient user, string label) => user.PostAsJsonAsync($"api/v0/maps/{map}/branches/{branch}/track",
+                new[] { new { commandType = "addNode", actionId = Guid.NewGuid(), nodeId = Guid.NewGuid(), x = 0, y = 0, width = 120, height = 60, type = "task", label } });
+
+            Assert.Equal(title, (await Json(Canvas(anna))).GetProperty("title").GetString());
+            Assert.Equal(HttpStatusCode.Forbidden, (await Track(anna, "Not yet")).StatusCode);
+
+            var catalog = Guid.NewGuid();
+            await Json(client.PostAsJsonAsync("api/v0/catalogs/create-catalog-with-relation", new
+            {
+                id = catalog, name = Unique("Suppliers"), tagIds = Array.Empty<int>(),
+                fields = new object[] { new { alias = "Code", dataType = "text", isPrimaryKey = true, isRequired = true, isMain = true, displayOrder = 0 } },
+            }));
+            await SaveSettings(client, "securityrules", new Dictionary<string, object> { ["Enabled"] = new { value = "true" } });
+            await Json(client.PostAsJsonAsync("api/v0/access-rules", new
+            {
+                enable = true, name = Unique("Anna edits purchasing"), permissionKeys = Array.Empty<string>(),
+                userFilters = new[] { new { type = 1, @operator = "Equals", equal = new[] { ids[0] } } },
+                resources = new[] { new { type = "Map", role = "Editor", resourceId = map }, new { type = "Catalogs", role = "Editor", resourceId = catalog.ToString() } },
+            }));
+
+            Assert.True((await Json(Track(anna, "Check offer"))).GetProperty("isAllCommandsSucceeded").GetBoolean());
+            var nodes = await Until(() => Json(Canvas(anna)), c => c.GetProperty("nodes").GetArrayLength() == 1);
+            Assert.Equal("Check offer", nodes.GetProperty("nodes")[0].GetProperty("data").GetProperty("label").GetString());
+            Assert.True(Listed(await Json(anna.GetAsync("api/v0/Tree/hierarchical"))));
+            await Json(anna.PostAsJsonAsync("api/v0/catalogs/add-rows?dataSetType=Catalog", new { dataSetId = catalog, rowsData = new[] { new Dictionary<string, object> { ["Code"] = "S-1" } } }));
+            var data = await Json(anna.GetAsync($"api/v0/catalogs/{catalog}/get-data?dataSetType=Catalog&pageSize=50"));
+            Assert.Equal((true, "S-1"), (data.GetProperty("isAllowToEdit").GetBoolean(), data.GetProperty("data")[0].EnumerateObject().Single(p => p.Name.EndsWith(".Code")).Value.GetString()));
+
+            Assert.Equal((HttpStatusCode.Forbidden, HttpStatusCode.Forbidden), ((await Canvas(boris)).StatusCode, (await Track(boris, "Mine")).StatusCode));
+            Assert.False((await Json(boris.GetAsync($"api/v0/catalogs/{catalog}/get-data?dataSetType=Catalog&pageSize=50"))).GetProperty("isAllowToEdit").GetBoolean());
+            await Json(client.PostAsJsonAsync($"api/v0/share/map/{map}", new { role = "Reader", userIds = new[] { ids[1] } }));
+            Assert.Equal(1, (await Json(Canvas(boris))).GetProperty("nodes").GetArrayLength());
+            Assert.Equal(HttpStatusCode.Forbidden, (await Track(boris, "Mine")).StatusCode);
+        }, own: true);
     }
     // An LDAP connector request for the test's directory.
     static object LdapConnector(int port, string password, string query, bool isEnabled = true, int id = 0) => new

@@ -53,16 +53,21 @@ public sealed class ServerFixture : WebApplicationFactory<Program>
         var cs = Environment.GetEnvironmentVariable("WELVELIA_TEST_PG");
         if (cs is null) return null;
         database ??= "srv_" + Guid.NewGuid().ToString("N")[..12];
-        string Db(string suffix) => new NpgsqlConnectionStringBuilder(cs) { Database = database + suffix }.ConnectionString;
-        // The server reads its settings file, then the environment: these point it at the test's databases.
-        Environment.SetEnvironmentVariable("DatabaseSettings__ConnectionString", Db(""));
-        Environment.SetEnvironmentVariable("DatabaseSettings__ProtectionKeysConnectionString", Db(""));
-        Environment.SetEnvironmentVariable("HangfireSettings__Storage__ConnectionString", Db("_hangfire"));
-        Environment.SetEnvironmentVariable("Ai__Memory__Postgres__ConnectionString", Db("_ai"));
+        PointAt(cs, database);
         var server = new ServerFixture(database);
         await Task.Run(server.StartServer);
         AppDomain.CurrentDomain.ProcessExit += (_, _) => server.DropDatabases(cs);
         return server;
+    }
+
+    // The server reads its settings file, then the environment: these point it at the test's databases.
+    static void PointAt(string cs, string database)
+    {
+        string Db(string suffix) => new NpgsqlConnectionStringBuilder(cs) { Database = database + suffix }.ConnectionString;
+        Environment.SetEnvironmentVariable("DatabaseSettings__ConnectionString", Db(""));
+        Environment.SetEnvironmentVariable("DatabaseSettings__ProtectionKeysConnectionString", Db(""));
+        Environment.SetEnvironmentVariable("HangfireSettings__Storage__ConnectionString", Db("_hangfire"));
+        Environment.SetEnvironmentVariable("Ai__Memory__Postgres__ConnectionString", Db("_ai"));
     }
 
     /// <summary>A successful answer's JSON (default when it is empty); a failed one fails the test with its status, address and body.</summary>
@@ -89,15 +94,19 @@ public sealed class ServerFixture : WebApplicationFactory<Program>
     public static string Unique(string name) => name + Guid.NewGuid().ToString("N")[..6];
 
     /// <summary>
-    /// A second start on this server's databases, used and then stopped. What the start sets for the whole process is set
-    /// back: Mapster's global settings take the second start's mapping scan as a new process's would (a pair mapped once
-    /// refuses a new two-way rule), and Hangfire's log provider and storage return to this server's.
+    /// A second start on this server's databases (with own, on new databases of its own, which no other test sees), used and
+    /// then stopped. What the start sets for the whole process is set back: the environment points at this server's
+    /// databases, Mapster's global settings take the second start's mapping scan as a new process's would (a pair mapped
+    /// once refuses a new two-way rule), and Hangfire's log provider and storage return to this server's.
     /// </summary>
-    public async Task AgainAsync(Func<ServerFixture, Task> use)
+    public async Task AgainAsync(Func<ServerFixture, Task> use, bool own = false)
     {
         TypeAdapterConfig.GlobalSettings.RuleMap.Clear();
-        await using (var again = await StartAsync(Database))
+        await using (var again = await StartAsync(own ? null : Database))
+        {
+            PointAt(Environment.GetEnvironmentVariable("WELVELIA_TEST_PG")!, Database);
             await use(again!);
+        }
         GlobalConfiguration.Configuration.UseLogProvider(new AspNetCoreLogProvider(Services.GetRequiredService<ILoggerFactory>()))
             .UseStorage(Services.GetRequiredService<JobStorage>());
     }

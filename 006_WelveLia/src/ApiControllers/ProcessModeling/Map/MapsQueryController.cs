@@ -47,12 +47,12 @@ public class MapsQueryController(
 
     [HttpGet("{mapId:guid}/approval-process")]
     [ProducesResponseType(typeof(ApprovalProcessViewModel), 200)]
-    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Editor)]
+    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
     public async Task<ApprovalProcessViewModel> GetApprovalProcess([FromRoute][ResourceId] Guid mapId, CancellationToken cancellationToken)
     {
         var currentUser = new UserDto(User);
 
-        var hasAccess = await _accessEvaluationService.AreResourcesAccessible(currentUser, AccessRuleResourceType.Map, AccessRole.Reader, [mapId.ToString()], cancellationToken);
+        var hasAccess = await _accessEvaluationService.AreResourcesAccessible(currentUser, AccessRuleResourceType.Map, AccessRole.Editor, [mapId.ToString()], cancellationToken);
 
         var usersDictionary = await _userQueryService.GetUsersDictionaryAsync(cancellationToken);
         var approvalProcessQueryResult = await _approvalProcessQuery.GetApprovalProcessWithAccessAsync(mapId, currentUser.Id, usersDictionary, cancellationToken);
@@ -67,7 +67,7 @@ public class MapsQueryController(
 
     [HttpGet("{mapId:guid}/usage")]
     [ProducesResponseType(typeof(IReadOnlyCollection<LinksByProcessDto>), 200)]
-    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Editor)]
+    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
     public Task<IReadOnlyCollection<LinksByProcessDto>> GetMapUsage(
         [FromRoute][ResourceId] Guid mapId,
         [FromQuery] bool includeOriginalNodeParent,
@@ -77,7 +77,7 @@ public class MapsQueryController(
 
     [HttpGet("{mapId:guid}/reference-nodes")]
     [ProducesResponseType(typeof(IReadOnlyCollection<Guid>), 200)]
-    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Editor)]
+    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
     public Task<IReadOnlyCollection<Guid>> GetReferenceNodes(
         [FromRoute][ResourceId] Guid mapId,
         [FromQuery][Required] Guid referencedMapId,
@@ -97,7 +97,7 @@ public class MapsQueryController(
     [HttpGet("{mapId:guid}/active-branch")]
     [ProducesResponseType(typeof(MapBranchDto), 200)]
     [ProducesResponseType(typeof(ProblemDetails), 404)]
-    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Editor)]
+    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
     public async Task<IActionResult> GetActiveBranchByMapId(
         [FromRoute][ResourceId] Guid mapId,
         [FromQuery] TreeType treeType,
@@ -127,7 +127,7 @@ public class MapsQueryController(
     [HttpGet("{mapId:guid}/canvas/by-tree")]
     [ProducesResponseType(typeof(MapDto), 200)]
     [ProducesResponseType(typeof(ProblemDetails), 404)]
-    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Editor)]
+    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
     public async Task<IActionResult> GetCanvasByTree(
         [FromRoute][ResourceId] Guid mapId,
         [FromQuery] TreeType treeType,
@@ -152,7 +152,7 @@ public class MapsQueryController(
     /// Gets the canvas for a map, defaulting to the active branch (Working or Last Published)
     /// </summary>
     [HttpGet("{mapId:guid}/canvas")]
-    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Editor)]
+    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
     [ProducesResponseType(typeof(MapDto), 200)]
     [ProducesResponseType(typeof(ProblemDetails), 404)]
     [ProducesResponseType(typeof(ProblemDetails), 503)]
@@ -180,7 +180,7 @@ public class MapsQueryController(
     [ProducesResponseType(typeof(ValidationProblemDetails), 400)]
     [ProducesResponseType(typeof(ProblemDetails), 404)]
     [ProducesResponseType(typeof(ProblemDetails), 503)]
-    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Editor)]
+    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
     public async Task<IActionResult> GetLevelChangeWarning(
         [FromRoute][ResourceId] Guid mapId,
         [FromQuery][Range(1, 30)] byte targetLevel,
@@ -195,7 +195,7 @@ public class MapsQueryController(
     /// Explicitly specifying a branchId will return the canvas for the specified branch.
     /// </summary>
     [HttpGet("{mapId:guid}/branches/{branchId:guid}/canvas")]
-    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Editor)]
+    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
     [ProducesResponseType(typeof(MapDto), 200)]
     [ProducesResponseType(typeof(ProblemDetails), 404)]
     [ProducesResponseType(typeof(ProblemDetails), 500)]
@@ -208,7 +208,7 @@ public class MapsQueryController(
     /// Gets CanvasPropertyValues for a specific PropertyTemplate in a branch
     /// </summary>
     [HttpGet("{mapId:guid}/branches/{branchId:guid}/canvas-property-values")]
-    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Editor)]
+    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
     [ProducesResponseType(typeof(IReadOnlyCollection<WelveLia.ViewModels.Map.CanvasPropertyValueDto>), 200)]
     [ProducesResponseType(typeof(ProblemDetails), 404)]
     public async Task<IActionResult> GetCanvasPropertyValues(
@@ -232,7 +232,7 @@ public class MapsQueryController(
     }
 
     [HttpGet("{mapId:guid}/versions")]
-    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Editor)]
+    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
     [ProducesResponseType(typeof(List<WelveLia.Application.DTOs.ProcessModeling.Versioning.BranchVersionDto>), 200)]
     public async Task<IActionResult> GetVersions(
         [FromRoute][ResourceId] Guid mapId,
@@ -243,7 +243,7 @@ public class MapsQueryController(
     }
 
     [HttpGet("{mapId:guid}/branches/{branchId:guid}/permissions")]
-    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Editor)]
+    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
     [ProducesResponseType(typeof(WelveLia.Application.DTOs.ProcessModeling.Map.MapPermissionsDto), 200)]
     [ProducesResponseType(typeof(ProblemDetails), 404)]
     public async Task<IActionResult> GetPermissions(
@@ -271,7 +271,7 @@ public class MapsQueryController(
     }
 
     [HttpGet("{mapId:guid}/published-versions")]
-    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Editor)]
+    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
     public async Task<IActionResult> GetPublishedVersions(
         [FromRoute][ResourceId] Guid mapId,
         CancellationToken cancellationToken)
@@ -287,7 +287,7 @@ public class MapsQueryController(
     }
 
     [HttpGet("{mapId:guid}/drafts")]
-    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Editor)]
+    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
     [ProducesResponseType(typeof(List<WelveLia.Application.DTOs.ProcessModeling.Versioning.DraftBranchDto>), 200)]
     public async Task<IActionResult> GetDraftBranches(
         [FromRoute][ResourceId] Guid mapId,
@@ -304,7 +304,7 @@ public class MapsQueryController(
     [ProducesResponseType(200)]
     [ProducesResponseType(typeof(ProblemDetails), 404)]
     [ProducesResponseType(typeof(ProblemDetails), 500)]
-    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Editor)]
+    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
     public async Task<IActionResult> GetNodeProperties(
         [FromRoute][ResourceId] Guid mapId,
         [FromRoute] Guid nodeId,
@@ -343,7 +343,7 @@ public class MapsQueryController(
     [ProducesResponseType(200)]
     [ProducesResponseType(typeof(ProblemDetails), 404)]
     [ProducesResponseType(typeof(ProblemDetails), 500)]
-    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Editor)]
+    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
     public async Task<IActionResult> GetConnectorProperties(
         [FromRoute][ResourceId] Guid mapId,
         [FromRoute] Guid connectorId,
@@ -380,7 +380,7 @@ public class MapsQueryController(
     [HttpGet("{mapId:guid}/published-versions/{versionNumber}/property-templates")]
     [ProducesResponseType(200)]
     [ProducesResponseType(typeof(ProblemDetails), 404)]
-    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Editor)]
+    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
     public async Task<IActionResult> GetPublishedMapPropertyTemplates(
         [FromRoute][ResourceId] Guid mapId,
         [FromRoute] int versionNumber,
@@ -410,7 +410,7 @@ public class MapsQueryController(
     }
     
     [HttpGet("{mapId:guid}/available-for-linking")]
-    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Editor)]
+    [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
     [ProducesResponseType(typeof(IReadOnlyCollection<AvailableMapDto>), 200)]
     public async Task<IReadOnlyCollection<AvailableMapDto>> GetAvailableMapsForLinking(
         [FromRoute][ResourceId] Guid mapId,

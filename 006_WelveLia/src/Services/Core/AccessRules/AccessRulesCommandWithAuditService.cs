@@ -247,7 +247,7 @@ public sealed class AccessRulesCommandWithAuditService(
         {
             // A HierarchyNode id that is not a Guid falls through to the next case and returns
             // false.
-            case AccessRuleResourceType.OrgStructure when Guid.TryParse(resourceId, out var resourceHierarchyLeafId):
+            case AccessRuleResourceType.Map when Guid.TryParse(resourceId, out var resourceHierarchyLeafId):
             {
                 var hierarchy = catalogs.ModuleResourcesHierarchy
                     .FirstOrDefault(p => p.Type == resourceType);
@@ -276,7 +276,7 @@ public sealed class AccessRulesCommandWithAuditService(
 
                 break;
             }
-            case AccessRuleResourceType.OrgStructure:
+            case AccessRuleResourceType.Map:
                 return false;
             default:
             {

@@ -344,9 +344,9 @@ public class AccessRulesQueryService : IAccessRulesQueryService
    {
       switch (resourceType)
       {
-         // Only the analytic/org-structure type has subgroups. 10 and 20 set the analytic tree
+         // Only the map type has subgroups. 10 and 20 set the analytic tree
          // before the product tree, and the keys identify each subgroup.
-         case AccessRuleResourceType.OrgStructure:
+         case AccessRuleResourceType.Map:
          {
             var analyticHierarchies = await BuildMapHierarchyResource<AnalyticHierarchy>(cancellationToken);
             var productHierarchies = await BuildMapHierarchyResource<ProductHierarchy>(cancellationToken);
@@ -461,7 +461,7 @@ public class AccessRulesQueryService : IAccessRulesQueryService
       {
          [AccessRuleResourceType.DataSet] = false,
          [AccessRuleResourceType.PropertyTemplate] = false,
-         [AccessRuleResourceType.OrgStructure] = true,
+         [AccessRuleResourceType.Map] = true,
          [AccessRuleResourceType.TaskRecorderProject] = false,
          [AccessRuleResourceType.TaskRecordSeries] = false,
          [AccessRuleResourceType.Departments] = false,
@@ -498,7 +498,7 @@ public class AccessRulesQueryService : IAccessRulesQueryService
 
             return await unitOfWork.PropertyTemplates.AnyAsync(x => x.Id == intValue, cancellationToken);
          }
-         case AccessRuleResourceType.OrgStructure:
+         case AccessRuleResourceType.Map:
          {
             // A map id is accepted if it exists in either the analytic or the product hierarchy
             // table, matching the two subgroups offered by GetStructure.

@@ -24,7 +24,7 @@ namespace WelveLia.Services.Core.AccessRules.ResourceAccesses.BaseResourceAccess
 
 /// <summary>
 /// Base for resource access checks. Access comes only from enabled rules that have at least one
-/// access of the asked resource type, and only when the rule's user filters match the user. Space
+/// access of the asked resource type, and only when the rule's user filters match the user. Map
 /// rights also reach maps below the granted map in the analytic or product hierarchy.
 /// </summary>
 public abstract class BaseResourceAccessesService(PSDatabaseContext dbContext, IMapRepository mapRepository, IAccessPolicyService accessPolicyService) : IResourceAccessesService {
@@ -39,9 +39,9 @@ public abstract class BaseResourceAccessesService(PSDatabaseContext dbContext, I
         if (userInfo.IsEmpty())
             return false;
 
-        // Space and OrgStructure ids that are not GUIDs are dropped here. The sub-item types keep
+        // Map and OrgStructure ids that are not GUIDs are dropped here. The sub-item types keep
         // an empty list because they compare the raw strings directly.
-        var resourceGuidIds = resourceType is AccessRuleResourceType.Spaces or AccessRuleResourceType.OrgStructure
+        var resourceGuidIds = resourceType is AccessRuleResourceType.Map or AccessRuleResourceType.OrgStructure
             ? resourceIds.Select(id => Guid.TryParse(id, out var guid) ? guid : Guid.Empty)
                 .Where(g => g != Guid.Empty)
                 .ToList()
@@ -65,13 +65,13 @@ public abstract class BaseResourceAccessesService(PSDatabaseContext dbContext, I
                     .Select(x => x.Id)
                     .ToArrayAsync(cancellationToken);
                 break;
-            case AccessRuleResourceType.Spaces:
-                // Collects the GUIDs of Space grants from rules that match this user. This keeps
+            case AccessRuleResourceType.Map:
+                // Collects the GUIDs of Map grants from rules that match this user. This keeps
                 // the hierarchy load small.
                 var availableMapIds = potentialRulesAndResources
                     .Where(p => IsUserInAccessRule(p.UserFilters, userInfo))
                     .SelectMany(p => p.ResourceAccesses)
-                    .Where(p => p.AccessRuleResourceType == AccessRuleResourceType.Spaces && p.Role.HasFlag(role))
+                    .Where(p => p.AccessRuleResourceType == AccessRuleResourceType.Map && p.Role.HasFlag(role))
                     .Select(p => Guid.TryParse(p.ResourceId, out var mapId) ? mapId : Guid.Empty)
                     .Where(p => p != Guid.Empty)
                     .Distinct()
@@ -104,6 +104,8 @@ public abstract class BaseResourceAccessesService(PSDatabaseContext dbContext, I
                         if (resourceIds.Contains(o.ResourceId))
                             return true;
                         break;
+                    case AccessRuleResourceType.Catalogs or AccessRuleResourceType.PropertyTemplates or AccessRuleResourceType.TaskRecorderProjects or AccessRuleResourceType.TaskRecordSeries
+                        or AccessRuleResourceType.BusinessProcesses or AccessRuleResourceType.Departments or AccessRuleResourceType.AutomationCandidates:
                     case AccessRuleResourceType.Space_AnalyticHierarchy:
                     case AccessRuleResourceType.Space_Story:
                     case AccessRuleResourceType.Space_StoryStep:
@@ -113,7 +115,7 @@ public abstract class BaseResourceAccessesService(PSDatabaseContext dbContext, I
                         if (resourceIds.Contains(o.ResourceId))
                             return true;
                         break;
-                    case AccessRuleResourceType.Spaces:
+                    case AccessRuleResourceType.Map:
                         if (Guid.TryParse(o.ResourceId, out var ruleMapId)) {
                             // A rule's map counts only if it has a row in the hierarchy. Example:
                             // granted path "1.2" and requested path "1.2.5" pass the prefix test,
@@ -141,7 +143,7 @@ public abstract class BaseResourceAccessesService(PSDatabaseContext dbContext, I
     }
 
     /// <summary>
-    /// Returns the raw resource ids of matching rules. Space grants are not expanded to maps below
+    /// Returns the raw resource ids of matching rules. Map grants are not expanded to maps below
     /// them.
     /// </summary>
     public virtual async Task<HashSet<string>> GetAccessibleResourceIdsAsync(string userId, AccessRuleResourceType resourceType, AccessRole role, CancellationToken cancellationToken = default) {
@@ -183,7 +185,7 @@ public abstract class BaseResourceAccessesService(PSDatabaseContext dbContext, I
     public virtual Task<Dictionary<string, AccessRole>> GetAllowedOperationsByHierarchy(string userId, IReadOnlyCollection<string> mapIds, TreeType treeType, CancellationToken cancellationToken = default) {
         return GetAllowedOperationsByResources(
             userId,
-            AccessRuleResourceType.Spaces,
+            AccessRuleResourceType.Map,
             mapIds,
             true,
             treeType == TreeType.Analytic,
@@ -210,14 +212,14 @@ public abstract class BaseResourceAccessesService(PSDatabaseContext dbContext, I
         Dictionary<Guid, MapHierarchyDto> availableProductHierarchies = [];
         var parsedRequestedResourceGuids = new List<Guid>();
 
-        if (resourceType is AccessRuleResourceType.OrgStructure or AccessRuleResourceType.Spaces)
+        if (resourceType is AccessRuleResourceType.OrgStructure or AccessRuleResourceType.Map)
             parsedRequestedResourceGuids = resourceIds
                 .Select(x => Guid.TryParse(x, out var guid) ? guid : Guid.Empty)
                 .Where(guid => guid != Guid.Empty)
                 .Distinct()
                 .ToList();
 
-        if (resourceType == AccessRuleResourceType.Spaces) {
+        if (resourceType == AccessRuleResourceType.Map) {
             if (!shouldCheckAnalyticHierarchy && !shouldCheckProductHierarchy)
                 throw new ArgumentException("At least one of shouldCheckAnalyticHierarchy or shouldCheckProductHierarchy must be true");
 
@@ -246,7 +248,7 @@ public abstract class BaseResourceAccessesService(PSDatabaseContext dbContext, I
             switch (resourceType) {
                 // Если это дерево,
                 // то проверяем, может ли пользователь получить доступ к запрашиваемому дереву через одно из правил
-                case AccessRuleResourceType.Spaces: {
+                case AccessRuleResourceType.Map: {
                     var allowedResourceIds = accessRule.ResourceAccesses
                         .Select(x => Guid.TryParse(x.ResourceId, out var guid) ? guid : Guid.Empty)
                         .Where(guid => guid != Guid.Empty)
@@ -383,8 +385,8 @@ public abstract class BaseResourceAccessesService(PSDatabaseContext dbContext, I
     }
 
     /// <summary>
-    /// Keeps only resources whose id string equals a granted id with the role. Space grants are
-    /// skipped, so Space resources are never returned here.
+    /// Keeps only resources whose id string equals a granted id with the role. Map grants are
+    /// skipped, so maps are never returned here.
     /// </summary>
     public virtual async Task<List<T>> GetAccessibleResourcesAsync<T, TK>(UserDto user, AccessRuleResourceType resourceType, IEnumerable<T> resources, AccessRole role, CancellationToken cancellationToken)
         where T : IResource<TK, Guid> {
@@ -416,10 +418,10 @@ public abstract class BaseResourceAccessesService(PSDatabaseContext dbContext, I
                         allowedResourceIdsList.Add(resourceAccess.ResourceId);
                         break;
                     default:
-                        // Case order has no effect in C#. Space still reaches its own case and
+                        // Case order has no effect in C#. Map still reaches its own case and
                         // adds nothing.
                         throw new ArgumentOutOfRangeException();
-                    case AccessRuleResourceType.Spaces:
+                    case AccessRuleResourceType.Map:
                         break;
                 }
         }
@@ -559,11 +561,11 @@ public abstract class BaseResourceAccessesService(PSDatabaseContext dbContext, I
         await GetAccessibleUserIds(resourceType, role, resourceId, cancellationToken);
 
     public async Task<IEnumerable<string>> GetAccessibleUsersFromHierarchyByResourceIdAndType(string resourceId, AccessRuleResourceType resourceType, AccessRole role, CancellationToken cancellationToken = default) =>
-        resourceType == AccessRuleResourceType.Spaces ? await GetAccessibleUserIds(resourceType, role, resourceId, cancellationToken) : [];
+        resourceType == AccessRuleResourceType.Map ? await GetAccessibleUserIds(resourceType, role, resourceId, cancellationToken) : [];
 
     /// <summary>
     /// Maps each user id to the OR of roles granted on resourceId and the rules that grant them.
-    /// For Space, a grant on a map also covers maps below it.
+    /// For Map, a grant on a map also covers maps below it.
     /// </summary>
     private async Task<Dictionary<string, AccessibleResourceInfoDto>> GetAccessibleUserIds(UserRoleGroupDto[] users, AccessRuleResourceType resourceType, string resourceId, CancellationToken cancellationToken = default) {
         if (users.IsEmpty())
@@ -576,13 +578,13 @@ public abstract class BaseResourceAccessesService(PSDatabaseContext dbContext, I
         var analyticHierarchy = new Dictionary<string, HashSet<string>>();
         var productHierarchy = new Dictionary<string, HashSet<string>>();
 
-        var isSpaceResourceType = resourceType == AccessRuleResourceType.Spaces;
+        var isSpaceResourceType = resourceType == AccessRuleResourceType.Map;
 
         if (isSpaceResourceType) {
-            // Space resource ids must be GUIDs here. Guid.Parse throws FormatException otherwise.
+            // Map resource ids must be GUIDs here. Guid.Parse throws FormatException otherwise.
             var allowedMapIds = potentialRulesAndResources
                 .SelectMany(p => p.ResourceAccesses)
-                .Where(p => p.AccessRuleResourceType == AccessRuleResourceType.Spaces)
+                .Where(p => p.AccessRuleResourceType == AccessRuleResourceType.Map)
                 .Select(p => Guid.Parse(p.ResourceId))
                 .Distinct()
                 .ToArray();

@@ -1,7 +1,10 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Hangfire;
+using Hangfire.States;
 using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.Extensions.DependencyInjection;
 using QLicenseCore;
 using Xunit;
 using static WelveLia.Tests.Server.ServerFixture;
@@ -61,12 +64,16 @@ public class JobsMapsTests
         Assert.Contains("Title", await response.Content.ReadAsStringAsync());
     }
 
+    static object Node(Guid id, string label, int x) => new { commandType = "addNode", actionId = Guid.NewGuid(), nodeId = id, x, y = 0, width = 120, height = 60, type = "task", label };
+
+    static HubConnection Hub(HttpClient client) => new HubConnectionBuilder()
+        .WithUrl(new Uri(client.BaseAddress!, "actionhub"), o => o.AccessTokenProvider = () => Task.FromResult(client.DefaultRequestHeaders.Authorization?.Parameter)).Build();
+
     /// <summary>A new map whose draft branch got two tasks and a connector between them through track commands.</summary>
     static async Task<(Guid mapId, Guid branchId, Guid first, Guid second, Guid connector)> DrawnMapAsync(HttpClient client, string title)
     {
         var (mapId, branchId) = await NewMapAsync(client, title);
         var (first, second, connector) = (Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
-        object Node(Guid id, string label, int x) => new { commandType = "addNode", actionId = Guid.NewGuid(), nodeId = id, x, y = 0, width = 120, height = 60, type = "task", label };
         var tracked = await Json(await client.PostAsJsonAsync($"api/v0/maps/{mapId}/branches/{branchId}/track", new object[]
         {
             Node(first, "Принять заказ", 0), Node(second, "Отгрузить", 300),
@@ -107,10 +114,8 @@ public class JobsMapsTests
         if (await admin.Value is not { } client) return;
         var (mapId, branchId) = await NewMapAsync(client, "Совместная правка");
         var profile = await Json(await client.GetAsync("api/v0/profile"));
-        HubConnection Hub() => new HubConnectionBuilder()
-            .WithUrl(new Uri(client.BaseAddress!, "actionhub"), o => o.AccessTokenProvider = () => Task.FromResult(client.DefaultRequestHeaders.Authorization?.Parameter)).Build();
-        await using var first = Hub();
-        await using var second = Hub();
+        await using var first = Hub(client);
+        await using var second = Hub(client);
         var (initialized, updated) = (new TaskCompletionSource<JsonElement>(), new TaskCompletionSource<JsonElement>());
         second.On<JsonElement>("onPresenceInitialized", e => initialized.TrySetResult(e));
         second.On<JsonElement>("onPresenceUpdated", e => updated.TrySetResult(e));
@@ -131,6 +136,32 @@ public class JobsMapsTests
         first.On<JsonElement>("onPresenceInitialized", e => alone.TrySetResult(e));
         await first.InvokeAsync("JoinMapPresence", Guid.NewGuid(), Guid.NewGuid());
         Assert.Equal([first.ConnectionId], (await alone.Task.WaitAsync(TimeSpan.FromSeconds(10))).EnumerateArray().Select(p => p.GetProperty("connectionId").GetString()));
+    }
+
+    [Fact]
+    public async Task A2_Nodes_added_on_a_maps_presence_reach_its_history_once_the_client_left_and_the_sweep_ran()
+    {
+        if (await admin.Value is not { } client) return;
+        var (mapId, branchId) = await NewMapAsync(client, "Сверка остатков");
+        await using var hub = Hub(client);
+        await hub.StartAsync();
+        await hub.InvokeAsync("JoinMapPresence", mapId, branchId);
+        Assert.True((await Json(client.PostAsJsonAsync($"api/v0/maps/{mapId}/branches/{branchId}/track",
+            new[] { Node(Guid.NewGuid(), "Снять остатки", 0), Node(Guid.NewGuid(), "Сверить с учётом", 300) }))).GetProperty("isAllCommandsSucceeded").GetBoolean());
+        async Task<IEnumerable<string?>> AddedAsync()
+        {
+            // the minutely sweep run now, as the Hangfire dashboard's "trigger now", and waited for
+            var storage = (await ServerFixture.Shared)!.Services.GetRequiredService<JobStorage>();
+            var job = new RecurringJobManager(storage).TriggerJob("CompactionService.CompactInactiveAggregates");
+            using var connection = storage.GetConnection();
+            for (var i = 0; i < 50 && connection.GetStateData(job)?.Name != SucceededState.StateName; i++) await Task.Delay(200);
+            return (await Json(client.GetAsync($"api/v0/map/{mapId}/activity-history/{DateTime.UtcNow:yyyy-MM-dd}"))).EnumerateArray()
+                .Select(e => e.GetProperty("eventData").TryGetProperty("nodeLabel", out var label) ? label.GetString() : null).OfType<string>().Order();
+        }
+        // while the client is present the sweep leaves the buffer alone: only the map's creation is in the history
+        Assert.Empty(await AddedAsync());
+        await hub.InvokeAsync("LeaveMapPresence", mapId, branchId);
+        Assert.Equal(["Сверить с учётом", "Снять остатки"], await AddedAsync());
     }
 
     [Fact]

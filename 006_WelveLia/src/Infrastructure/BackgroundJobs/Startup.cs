@@ -258,6 +258,7 @@ namespace WelveLia.Infrastructure.BackgroundJobs
             // Карты
             RecurringJob.AddOrUpdate("MapCollectorService.CleanupDeletedBranchData", () => mapCollectorService.CleanupDeletedBranchData(), Cron.Daily, timeZoneOptions);
             RecurringJob.AddOrUpdate("MapCollectorService.CleanupDeletedMaps", () => mapCollectorService.CleanupDeletedMaps(), Cron.Daily, timeZoneOptions);
+            RecurringJob.AddOrUpdate<WelveLia.Infrastructure.HotLayer.ICompactionService>("CompactionService.CompactInactiveAggregates", job => job.CompactInactiveAggregatesAsync(CancellationToken.None), Cron.Minutely, timeZoneOptions);
         }
 
         private static async Task SetupRecorderJobs(IServiceScope scope, ILicensesService licensesService, RecurringJobOptions timeZoneOptions)

@@ -33,6 +33,7 @@ public class GlobalRecorder : IGlobalRecorder, IDataService, IEventRecorder, IEn
     private bool _hasDisplay;
     private DateTime _startTime;
     private Guid _synchronisationId;
+    private TaskRecorderUnit? _registeredUnit;
 
     public TaskRecorderUnit? TaskRecorderUnit { get; private set; }
     public bool IsTaskRecordPaused { get; private set; }
@@ -71,17 +72,23 @@ public class GlobalRecorder : IGlobalRecorder, IDataService, IEventRecorder, IEn
                 new RegisterRequestModel(Environment.MachineName, TimeZoneInfo.Local.Id, deviceId));
             await connection.Authorize(new AuthRequestModel(unit.GuidIdentifier.ToString(), deviceId: deviceId));
             // The hub sends to the recorders that told it on their connection that they are online; what it sends goes to
-            // the member that does that work here.
+            // the member that does that work here. The handlers are joined at the first registration only (a Settings save
+            // initializes again) and act for the unit that the latest one registered.
             var signalR = Locator.Current.GetService<ISignalRService>()!;
-            signalR.OnConnected += () => signalR.SetRecorderOnline(unit.GuidIdentifier);
-            signalR.OnReconnected += () => signalR.SetRecorderOnline(unit.GuidIdentifier);
-            signalR.OnTaskRecorderUpdated += updated => UpdateRecorderState(updated);
-            signalR.OnRecorderSeriesUpdate += () => Locator.Current.GetService<ITaskSeriesRepository>()!.LoadTaskSeriesList(unit.Id, true);
-            signalR.OnStartRecordingOnLinked += (seriesId, synchronisationId, _) => StartTaskRecord(seriesId, synchronisationId);
-            signalR.OnPauseRecordingOnLinked += () => PauseTaskRecord();
-            signalR.OnStopRecordingOnLinked += () => StopTaskRecord();
-            signalR.OnCancelRecordingOnLinked += () => { _webRecorder?.Stop(); _desktopCapture?.Cancel(); RecordingSeriesId = null; };
-            signalR.OnConfirmSavingRecordOnLinked += () => _messenger.Send(new RecordingStateChangeMessage(RecordingState.Ended));
+            var joined = _registeredUnit is not null;
+            _registeredUnit = unit;
+            if (!joined)
+            {
+                signalR.OnConnected += () => signalR.SetRecorderOnline(_registeredUnit!.GuidIdentifier);
+                signalR.OnReconnected += () => signalR.SetRecorderOnline(_registeredUnit!.GuidIdentifier);
+                signalR.OnTaskRecorderUpdated += updated => UpdateRecorderState(updated);
+                signalR.OnRecorderSeriesUpdate += () => Locator.Current.GetService<ITaskSeriesRepository>()!.LoadTaskSeriesList(_registeredUnit!.Id, true);
+                signalR.OnStartRecordingOnLinked += (seriesId, synchronisationId, _) => StartTaskRecord(seriesId, synchronisationId);
+                signalR.OnPauseRecordingOnLinked += () => PauseTaskRecord();
+                signalR.OnStopRecordingOnLinked += () => StopTaskRecord();
+                signalR.OnCancelRecordingOnLinked += () => { _webRecorder?.Stop(); _desktopCapture?.Cancel(); RecordingSeriesId = null; };
+                signalR.OnConfirmSavingRecordOnLinked += () => _messenger.Send(new RecordingStateChangeMessage(RecordingState.Ended));
+            }
             if (signalR.IsConnectionActive) await signalR.SetRecorderOnline(unit.GuidIdentifier);
             await UpdateRecorderState(unit);
         }

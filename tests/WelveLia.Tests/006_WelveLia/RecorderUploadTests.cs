@@ -93,11 +93,7 @@ public sealed class RecorderUploadTests : IEventRecorder
         _recorder.UploadStatusUpdated += stat => shown = stat;
         Assert.Same(stats[^1], shown);
 
-        // The server writes queued records in batches, at the latest 10 s after the first; read back as its log API reads.
-        var logs = await records.GetTaskRecordLogsList(series);
-        for (var i = 0; i < 60 && logs.Count == 0; i++, await Task.Delay(500))
-            logs = await records.GetTaskRecordLogsList(series);
-        var click = Assert.Single((await records.GetTaskRecordLogWithDetails(Assert.Single(logs).Id)).UserEvents);
+        var click = Assert.Single(await RecordedEvents(records, series));
         Assert.Equal(("button", "Go", "/html/body/button[2]"), (click.ControlType, click.ControlContent, click.XPath));
         var screenshot = await records.GetTaskRecordScreenshot(click.ScreenshotId!.Value);
         Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, screenshot[..4]);
@@ -158,16 +154,14 @@ public sealed class RecorderUploadTests : IEventRecorder
             await _recorder.StopTaskRecord();
             window.Kill();
         }
-        var logs = await records.GetTaskRecordLogsList(series);
-        for (var i = 0; i < 60 && logs.Count == 0; i++, await Task.Delay(500))
-            logs = await records.GetTaskRecordLogsList(series);
-        var clicks = (await records.GetTaskRecordLogWithDetails(Assert.Single(logs).Id)).UserEvents;
+        var clicks = await RecordedEvents(records, series);
         Assert.Equal(2, clicks.Count);
         Assert.All(clicks, click => Assert.Equal(("/frame[@Name='Pay invoices']/push_button[@Name='Pay']", "python3"), (click.XPath, click.ProcessName)));
     }
 
     // Connected to the server's hub, the recorder takes its activation and a task series added on the server into its
-    // task list, and a recording started on the recorder it is linked to starts here, all without a restart.
+    // task list, and a recording started on the recorder it is linked to starts here, all without a restart; initialized
+    // again (as a Settings save does), it takes each click once.
     [X11Fact]
     public async Task ServerHubMessagesReachTheRunningRecorder()
     {
@@ -201,6 +195,8 @@ public sealed class RecorderUploadTests : IEventRecorder
         var series = (await Json(admin.PostAsJsonAsync("api/v0/tr/add-task-record-series",
             new { title = Unique("Approve an order "), autorMail = "author@example.org", seriesCount = 1, recorderIds = new[] { unit.Id } }))).GetInt32();
         await Eventually(() => Locator.Current.GetService<ITaskSeriesRepository>()!.GetTaskSeriesList().Any(s => s.Id == series));
+        // a Settings save initializes the recorder again
+        await _recorder.InitializeRecorderAsync();
 
         // the recorder that this one is linked to starts a recording through the hub
         var web = await new TaskRecorderConnection().RegisterTaskRecorder(new RegisterRequestModel(Unique("hub-web-"), "UTC", Unique("hub-web-device-")));
@@ -208,6 +204,8 @@ public sealed class RecorderUploadTests : IEventRecorder
         await using var webHub = new HubConnectionBuilder().WithUrl(new Uri(admin.BaseAddress!, "trhub")).Build();
         await webHub.StartAsync();
         await webHub.InvokeAsync("SetRecorderOnline", web.GuidIdentifier);
+        var (host, _, port) = await WebRecorderTests.StartHostAsync();
+        using var extension = new ClientWebSocket();
         try
         {
             await webHub.InvokeAsync("OnRecorderStartRecord", web.GuidIdentifier, series, Guid.NewGuid());
@@ -215,11 +213,40 @@ public sealed class RecorderUploadTests : IEventRecorder
             // and cancelled there, it ends here without an upload
             await webHub.InvokeAsync("OnRecorderCancelRecord", web.GuidIdentifier);
             await Eventually(() => _recorder.RecordingSeriesId is null);
+            // started again, paused, resumed, stopped and confirmed there, it is uploaded here with the click made while it ran, once
+            await webHub.InvokeAsync("OnRecorderStartRecord", web.GuidIdentifier, series, Guid.NewGuid());
+            await Eventually(() => _recorder.RecordingSeriesId == series);
+            await extension.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/"), CancellationToken.None);
+            await webHub.InvokeAsync("OnRecorderPauseRecord", web.GuidIdentifier);
+            await Eventually(() => _recorder.IsTaskRecordPaused);
+            await Click(extension, "wait");
+            await webHub.InvokeAsync("OnRecorderPauseRecord", web.GuidIdentifier);
+            await Eventually(() => !_recorder.IsTaskRecordPaused);
+            await Click(extension, "go");
+            await webHub.InvokeAsync("OnRecorderStopRecord", web.GuidIdentifier);
+            await Eventually(() => _recorder.RecordingSeriesId is null);
+            await webHub.InvokeAsync("OnConfirmSaveTaskRecord", web.GuidIdentifier);
         }
         finally
         {
             await _recorder.StopTaskRecord();
+            await host.StopAsync(CancellationToken.None);
         }
+        using var read = server.Services.CreateScope();
+        var click = Assert.Single(await RecordedEvents(read.ServiceProvider.GetRequiredService<ITaskRecordService>(), series));
+        Assert.Equal("/html/body/button[2]", click.XPath);
+    }
+
+    /// <summary>
+    /// The user events of the series' one record: the server writes queued records in batches, at the latest 10 s after
+    /// the first; read back as its log API reads.
+    /// </summary>
+    private static async Task<ICollection<WelveLia.Domain.TaskRecorder.Entities.UserEvent>> RecordedEvents(ITaskRecordService records, int series)
+    {
+        var logs = await records.GetTaskRecordLogsList(series);
+        for (var i = 0; i < 60 && logs.Count == 0; i++, await Task.Delay(500))
+            logs = await records.GetTaskRecordLogsList(series);
+        return (await records.GetTaskRecordLogWithDetails(Assert.Single(logs).Id)).UserEvents;
     }
 
     /// <summary>Waits until the condition holds, at most 20 s (the test fails when it does not).</summary>

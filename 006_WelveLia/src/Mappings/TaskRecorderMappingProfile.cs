@@ -134,7 +134,8 @@ public class TaskRecorderMappingProfile : IRegister
         config.NewConfig<WorkingProgramGroup, WorkingProgramGroupDto>();
         config.NewConfig<WorkingProgram, WorkingProgramDto>();
 
-        config.NewConfig<UniversalRecorderLog, UniversalLogViewModel>();
+        config.NewConfig<UniversalRecorderLog, UniversalLogViewModel>()
+            .Map(dest => dest.TaskRecordProjectId, src => src.ProjectId);
 
         config.NewConfig<UniversalRecorderProcess, UniversalRecorderProcessViewModel>()
             .Map(x => x.ProcessActionsCount, src => src.ProcessActions.Count)

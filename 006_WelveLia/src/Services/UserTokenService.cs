@@ -83,13 +83,23 @@ public class UserTokenService : IUserTokenService
         _logger.LogInformation("UsersService.ClearUserTokensAsync job: Removed {I} old and blocked tokens", count);
     }
 
-    public Task BlockActiveTokensAsync(string userId, CancellationToken cancellationToken) =>
-        _dbContext
+    public async Task BlockActiveTokensAsync(string userId, CancellationToken cancellationToken)
+    {
+        // The update below skips the change tracker and so UserSessionsInterceptor: the sessions
+        // of these tokens are closed here as the interceptor closes them.
+        await _dbContext
+            .UserSessions
+            .Where(s => !s.IsBlocked && s.UserToken!.UserId == userId && !s.UserToken.IsBlocked)
+            .ExecuteUpdateAsync(
+                s => s.SetProperty(x => x.IsBlocked, true).SetProperty(x => x.CompletedAt, _timeProvider.UtcNow),
+                cancellationToken);
+        await _dbContext
             .UserTokens
             .Where(w => w.UserId == userId && !w.IsBlocked)
             .ExecuteUpdateAsync(
                 s => s.SetProperty(x => x.IsBlocked, true),
                 cancellationToken);
+    }
 
     public Task<bool> HasActiveTokensAsync(string userId, CancellationToken cancellationToken) =>
         _dbContext

@@ -597,7 +597,7 @@ public class JobsRecorderTests
             await scope.ServiceProvider.GetRequiredService<IMarkupService>().MarkupUniversalLogs(project, CancellationToken.None);
         }
         var universal = Assert.Single((await Json(await client.GetAsync($"api/v0/task-recorder-universal/logs?projectId={project}"))).GetProperty("data").EnumerateArray());
-        Assert.Equal((events.Count, (double)events.Count), (universal.GetProperty("eventsCount").GetInt32(), TimeSpan.Parse(universal.GetProperty("logDuration").GetString()!).TotalSeconds));
+        Assert.Equal((events.Count, (double)events.Count, project), (universal.GetProperty("eventsCount").GetInt32(), TimeSpan.Parse(universal.GetProperty("logDuration").GetString()!).TotalSeconds, universal.GetProperty("taskRecordProjectId").GetGuid()));
         var stats = default(JsonElement);
         for (var i = 0; i < 80 && (stats = await Json(await client.GetAsync($"api/v0/task-recorder-universal/process-stats?projectId={project}"))).GetProperty("total").GetInt32() == 0; i++)
             await Task.Delay(500);

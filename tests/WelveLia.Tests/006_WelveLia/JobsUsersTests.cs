@@ -131,6 +131,7 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
         if (await Admin() is not var (server, admin)) return;
         await EnableRefreshTokens(admin);
         var client = Plain(server);
+        client.DefaultRequestHeaders.UserAgent.ParseAdd("Mozilla/5.0 (X11; Linux x86_64) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/120.0.0.0 Safari/537.36");
         await Task.Delay(1000);
         var login = await SignIn(client, "admin", "Admin1Default@");
         Assert.True(login.IsSuccessStatusCode);
@@ -150,6 +151,11 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
         Assert.Contains("Invalid credentials", await wrong.Content.ReadAsStringAsync());
         var name = Unique("nolic");
         var admin2 = (await Admin())!.Value.Item2;
+        // The sign-in's session, closed by the refresh, and the refresh's, closed by the sign-out: none of the admin's is active.
+        async Task<JsonElement.ArrayEnumerator> Sessions(string list) =>
+            (await Json(admin2.GetAsync($"api/v0/user-sessions/{list}?SearchText=admin&Pager.CurrentPage=1&Pager.CountOnPage=50"))).GetProperty("data").EnumerateArray();
+        Assert.Empty(await Sessions("active"));
+        Assert.Equal(2, (await Sessions("completed")).Count(s => s.GetProperty("webClient").GetString()!.StartsWith("Chrome")));
         await CreateUser(admin2, name);
         var refused = await SignIn(client, name, "Passw0rd!x");
         Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);

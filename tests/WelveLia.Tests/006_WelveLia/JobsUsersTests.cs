@@ -685,9 +685,12 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
             await Json(anna.PostAsJsonAsync("api/v0/catalogs/add-rows?dataSetType=Catalog", new { dataSetId = catalog, rowsData = new[] { new Dictionary<string, object> { ["Code"] = "S-1" } } }));
             var data = await Json(anna.GetAsync($"api/v0/catalogs/{catalog}/get-data?dataSetType=Catalog&pageSize=50"));
             Assert.Equal((true, "S-1"), (data.GetProperty("isAllowToEdit").GetBoolean(), data.GetProperty("data")[0].EnumerateObject().Single(p => p.Name.EndsWith(".Code")).Value.GetString()));
+            Task<HttpResponseMessage> Rename(HttpClient user) => user.PutAsJsonAsync("api/v0/catalogs/update-catalog?dataSetType=Catalog", new { dataSetId = catalog, name = Unique("Vendors") });
+            await Json(Rename(anna));
 
             Assert.Equal((HttpStatusCode.Forbidden, HttpStatusCode.Forbidden), ((await Canvas(boris)).StatusCode, (await Track(boris, "Mine")).StatusCode));
             Assert.False((await Json(boris.GetAsync($"api/v0/catalogs/{catalog}/get-data?dataSetType=Catalog&pageSize=50"))).GetProperty("isAllowToEdit").GetBoolean());
+            Assert.Equal(HttpStatusCode.Forbidden, (await Rename(boris)).StatusCode);
             await Json(client.PostAsJsonAsync($"api/v0/share/map/{map}", new { role = "Reader", userIds = new[] { ids[1] } }));
             Assert.Equal(1, (await Json(Canvas(boris))).GetProperty("nodes").GetArrayLength());
             Assert.Equal(HttpStatusCode.Forbidden, (await Track(boris, "Mine")).StatusCode);

@@ -36,7 +36,7 @@ public class UserTokenService : IUserTokenService
         AuthenticationType authenticationType,
         CancellationToken cancellationToken = default)
     {
-        // Runs as its own statement before the insert, so the user's earlier tokens stay blocked
+        // Runs as statements of its own before the insert, so the user's earlier tokens stay blocked
         // even if the insert below fails.
         await BlockActiveTokensAsync(userId, cancellationToken);
         var userToken = new UserToken

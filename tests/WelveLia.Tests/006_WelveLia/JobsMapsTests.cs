@@ -64,7 +64,7 @@ public class JobsMapsTests
         Assert.Contains("Title", await response.Content.ReadAsStringAsync());
     }
 
-    static object Node(Guid id, string label, int x) => new { commandType = "addNode", actionId = Guid.NewGuid(), nodeId = id, x, y = 0, width = 120, height = 60, type = "task", label };
+    internal static object Node(Guid id, string label, int x) => new { commandType = "addNode", actionId = Guid.NewGuid(), nodeId = id, x, y = 0, width = 120, height = 60, type = "task", label };
 
     static HubConnection Hub(HttpClient client) => new HubConnectionBuilder()
         .WithUrl(new Uri(client.BaseAddress!, "actionhub"), o => o.AccessTokenProvider = () => Task.FromResult(client.DefaultRequestHeaders.Authorization?.Parameter)).Build();

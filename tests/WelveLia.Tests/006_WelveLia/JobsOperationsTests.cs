@@ -5,11 +5,6 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using ClickHouse.Client.ADO;
 using ClickHouse.Client.Utility;
-using Hangfire;
-using Hangfire.AspNetCore;
-using Mapster;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
 using QLicenseCore;
 using Xunit;
 using Xunit.Abstractions;
@@ -237,19 +232,16 @@ public class JobsOperationsTests(ITestOutputHelper output)
         foreach (var (name, content) in files) File.WriteAllText(Path.Combine(dir, name), JsonSerializer.Serialize(content));
 
         // switched on in the server's settings (its environment here) of a start on databases of its own (the seed makes its epoch the
-        // current one); what a start sets for the whole process is set back as ServerFixture.AgainAsync does
+        // current one), the settings set back once it has read them
         var ch = new DbConnectionStringBuilder { ConnectionString = Environment.GetEnvironmentVariable("TaskMiningSettings__ClickhouseConnection") };
         ch["Database"] += "_fixtures";
         var settings = new Dictionary<string, string?>
         {
             ["TaskMiningFixtureSettings__Enabled"] = "true", ["TaskMiningFixtureSettings__BundleDirectory"] = dir, ["TaskMiningSettings__ClickhouseConnection"] = ch.ConnectionString
         };
-        // the databases that the start points the environment at are set back too (a configuration reload reads them)
-        var before = settings.Keys.Concat(["DatabaseSettings__ConnectionString", "DatabaseSettings__ProtectionKeysConnectionString",
-            "HangfireSettings__Storage__ConnectionString", "Ai__Memory__Postgres__ConnectionString"]).ToDictionary(k => k, Environment.GetEnvironmentVariable);
+        var before = settings.Keys.ToDictionary(k => k, Environment.GetEnvironmentVariable);
         foreach (var (setting, value) in settings) Environment.SetEnvironmentVariable(setting, value);
-        TypeAdapterConfig.GlobalSettings.RuleMap.Clear();
-        await using (var own = (await ServerFixture.StartAsync())!)
+        await server.AgainAsync(async own =>
         {
             foreach (var (setting, value) in before) Environment.SetEnvironmentVariable(setting, value);
             var admin = await own.AdminClientAsync(PMLicenseTypes.Professional);
@@ -275,9 +267,7 @@ public class JobsOperationsTests(ITestOutputHelper output)
             var again = await Json(await admin.PostAsync("api/v0/task-mining-fixtures/seed", null));
             var epoch = Assert.Single((await Json(await admin.GetAsync("api/v0/oa/epochs"))).EnumerateArray());
             Assert.Equal(again.GetProperty("runId").GetInt32(), epoch.GetProperty("runId").GetInt32());
-        }
-        GlobalConfiguration.Configuration.UseLogProvider(new AspNetCoreLogProvider(server.Services.GetRequiredService<ILoggerFactory>()))
-            .UseStorage(server.Services.GetRequiredService<JobStorage>());
+        }, own: true);
         Directory.Delete(dir, true);
         await using var c = new ClickHouseConnection(before["TaskMiningSettings__ClickhouseConnection"]);
         await c.ExecuteStatementAsync($"DROP DATABASE IF EXISTS {ch["Database"]}");

@@ -567,67 +567,10 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
         await db.SaveChangesAsync();
     }
 
-    // L3: with access rules on, a rule lets one of two users edit a map and a catalog: each user's own check
-    // of the map says so, and the catalog's access audit lists that user with the rule, the user's own audit the catalog.
-    [Fact]
-    public async Task AccessRuleGrantsOneUserOfTwo()
-    {
-        if (await Admin() is not var (server, client)) return;
-        var (anna, boris) = (Unique("anna"), Unique("boris"));
-        var ids = new[] { await CreateUser(client, anna), await CreateUser(client, boris) };
-        foreach (var id in ids)
-        {
-            // Signing in and the check take the edit licence; the access audit counts core licences.
-            await GiveLicence(server, id, PMLicenseTypes.LicensedForEdit, LicenseStatus.Valid, TimeSpan.FromDays(1));
-            await GiveLicence(server, id, PMLicenseTypes.CoreLicense, LicenseStatus.Active, TimeSpan.FromHours(12));
-        }
-        var catalog = Guid.NewGuid();
-        await Json(client.PostAsJsonAsync("api/v0/catalogs/create-catalog-with-relation", new
-        {
-            id = catalog, name = Unique("Suppliers"), tagIds = Array.Empty<int>(),
-            fields = new object[] { new { alias = "Code", dataType = "text", isPrimaryKey = true, isRequired = true, displayOrder = 0 }, new { alias = "Title", dataType = "text", isMain = true, displayOrder = 1 } },
-        }));
-        var title = Unique("Purchasing ");
-        var map = (await Json(client.PostAsJsonAsync("api/v0/maps", new { title, notation = "bpmn", level = 1 }))).GetProperty("mapId").GetString();
-        // The map is in the registry (a resource a rule may name) once the server has placed it there.
-        await Until(() => Json(client.PostAsJsonAsync("api/v0/Search/get-search-results", new { search = title.ToLowerInvariant() })), r => r.GetProperty("items").GetArrayLength() > 0);
-        var ruleName = Unique("Anna edits purchasing");
-        await Json(client.PostAsJsonAsync("api/v0/access-rules", new
-        {
-            enable = true, name = ruleName, permissionKeys = Array.Empty<string>(),
-            userFilters = new[] { new { type = 1, @operator = "Equals", equal = new[] { ids[0] } } },
-            resources = new[] { new { type = "Map", role = "Editor", resourceId = map }, new { type = "Catalogs", role = "Editor", resourceId = catalog.ToString() } },
-        }));
-
-        await SaveSettings(client, "securityrules", new Dictionary<string, object> { ["Enabled"] = new { value = "true" } });
-        try
-        {
-            var allowed = new List<bool>();
-            foreach (var name in new[] { anna, boris })
-            {
-                var user = Plain(server);
-                user.DefaultRequestHeaders.Authorization = new("Bearer", (await Json(SignIn(user, name, "Passw0rd!x"))).GetProperty("accessToken").GetString());
-                allowed.Add((await Json(user.PostAsJsonAsync("api/v0/access-rules/resources/check-access", new { type = "Map", id = map, minRole = "Editor" }))).GetBoolean());
-            }
-            Assert.Equal([true, false], allowed);
-
-            var audit = (await Json(client.GetAsync($"api/v0/access-audit/resource?resourceId={catalog}&resourceType=Catalogs"))).EnumerateArray().Single();
-            Assert.Equal((anna, "Editor"), (audit.GetProperty("userName").GetString(), audit.GetProperty("role").GetString()));
-            Assert.Equal(ruleName, audit.GetProperty("accessRules").EnumerateArray().Single().GetProperty("title").GetString());
-            // Anna's own access audit lists the catalog with the rule's role; an unknown user is not found.
-            var resources = (await Json(client.GetAsync($"api/v0/access-audit/user/{ids[0]}"))).GetProperty("allowedResources").EnumerateArray();
-            Assert.Equal("Editor", resources.Single(r => r.GetProperty("resourceId").GetString() == catalog.ToString()).GetProperty("role").GetString());
-            Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"api/v0/access-audit/user/{Guid.NewGuid()}")).StatusCode);
-        }
-        finally
-        {
-            await SaveSettings(client, "securityrules", new Dictionary<string, object> { ["Enabled"] = new { value = "false" } });
-        }
-    }
-
-    // L3 (maps and catalogs), on a start of its own: with access rules off (as seeded) a Basic user reads a map and adds no
-    // node; with them on, a rule lets one of two users read the map, add a node, find the map in the tree and edit a
-    // catalog, the other is refused both; the map shared with the other for reading is read and not edited.
+    // L3, on a start of its own: with access rules off (as seeded) a Basic user reads a map and adds no node; with them on,
+    // a rule lets one of two users read the map, add a node, find the map in the tree and edit a catalog, the other is
+    // refused both (each user's own check of the map says so); the catalog's access audit lists that user with the rule,
+    // the user's own audit the catalog; the map shared with the other for reading is read and not edited.
     [Fact]
     public async Task AccessRuleAndShareReachMapAndCatalog()
     {
@@ -636,11 +579,14 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
         {
             var client = await server.AdminClientAsync(PMLicenseTypes.Pro, PMLicenseTypes.Professional, PMLicenseTypes.LicensedForEdit);
             var (ids, users) = (new List<string>(), new List<HttpClient>());
-            foreach (var name in new[] { Unique("anna"), Unique("boris") })
+            var names = new[] { Unique("anna"), Unique("boris") };
+            foreach (var name in names)
             {
                 ids.Add(await CreateUser(client, name));
                 foreach (var type in new[] { PMLicenseTypes.Pro, PMLicenseTypes.Professional, PMLicenseTypes.LicensedForEdit })
                     await GiveLicence(server, ids[^1], type, LicenseStatus.Valid, TimeSpan.FromDays(1));
+                // the access audit counts core licences
+                await GiveLicence(server, ids[^1], PMLicenseTypes.CoreLicense, LicenseStatus.Active, TimeSpan.FromHours(12));
                 users.Add(Plain(server));
                 users[^1].DefaultRequestHeaders.Authorization = new("Bearer", (await Json(SignIn(users[^1], name, "Passw0rd!x"))).GetProperty("accessToken").GetString());
             }
@@ -659,7 +605,7 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
                 return response;
             }
             Task<HttpResponseMessage> Track(HttpClient user, string label) => user.PostAsJsonAsync($"api/v0/maps/{map}/branches/{branch}/track",
-                new[] { new { commandType = "addNode", actionId = Guid.NewGuid(), nodeId = Guid.NewGuid(), x = 0, y = 0, width = 120, height = 60, type = "task", label } });
+                new[] { JobsMapsTests.Node(Guid.NewGuid(), label, 0) });
 
             Assert.Equal(title, (await Json(Canvas(anna))).GetProperty("title").GetString());
             Assert.Equal(HttpStatusCode.Forbidden, (await Track(anna, "Not yet")).StatusCode);
@@ -671,12 +617,17 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
                 fields = new object[] { new { alias = "Code", dataType = "text", isPrimaryKey = true, isRequired = true, isMain = true, displayOrder = 0 } },
             }));
             await SaveSettings(client, "securityrules", new Dictionary<string, object> { ["Enabled"] = new { value = "true" } });
+            var ruleName = Unique("Anna edits purchasing");
             await Json(client.PostAsJsonAsync("api/v0/access-rules", new
             {
-                enable = true, name = Unique("Anna edits purchasing"), permissionKeys = Array.Empty<string>(),
+                enable = true, name = ruleName, permissionKeys = Array.Empty<string>(),
                 userFilters = new[] { new { type = 1, @operator = "Equals", equal = new[] { ids[0] } } },
                 resources = new[] { new { type = "Map", role = "Editor", resourceId = map }, new { type = "Catalogs", role = "Editor", resourceId = catalog.ToString() } },
             }));
+            var allowed = new List<bool>();
+            foreach (var user in users)
+                allowed.Add((await Json(user.PostAsJsonAsync("api/v0/access-rules/resources/check-access", new { type = "Map", id = map, minRole = "Editor" }))).GetBoolean());
+            Assert.Equal([true, false], allowed);
 
             Assert.True((await Json(Track(anna, "Check offer"))).GetProperty("isAllCommandsSucceeded").GetBoolean());
             var nodes = await Until(() => Json(Canvas(anna)), c => c.GetProperty("nodes").GetArrayLength() == 1);
@@ -691,6 +642,14 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
             Assert.Equal((HttpStatusCode.Forbidden, HttpStatusCode.Forbidden), ((await Canvas(boris)).StatusCode, (await Track(boris, "Mine")).StatusCode));
             Assert.False((await Json(boris.GetAsync($"api/v0/catalogs/{catalog}/get-data?dataSetType=Catalog&pageSize=50"))).GetProperty("isAllowToEdit").GetBoolean());
             Assert.Equal(HttpStatusCode.Forbidden, (await Rename(boris)).StatusCode);
+
+            var audit = (await Json(client.GetAsync($"api/v0/access-audit/resource?resourceId={catalog}&resourceType=Catalogs"))).EnumerateArray().Single();
+            Assert.Equal((names[0], "Editor"), (audit.GetProperty("userName").GetString(), audit.GetProperty("role").GetString()));
+            Assert.Equal(ruleName, audit.GetProperty("accessRules").EnumerateArray().Single().GetProperty("title").GetString());
+            // Anna's own access audit lists the catalog with the rule's role; an unknown user is not found.
+            var resources = (await Json(client.GetAsync($"api/v0/access-audit/user/{ids[0]}"))).GetProperty("allowedResources").EnumerateArray();
+            Assert.Equal("Editor", resources.Single(r => r.GetProperty("resourceId").GetString() == catalog.ToString()).GetProperty("role").GetString());
+            Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"api/v0/access-audit/user/{Guid.NewGuid()}")).StatusCode);
             await Json(client.PostAsJsonAsync($"api/v0/share/map/{map}", new { role = "Reader", userIds = new[] { ids[1] } }));
             Assert.Equal(1, (await Json(Canvas(boris))).GetProperty("nodes").GetArrayLength());
             Assert.Equal(HttpStatusCode.Forbidden, (await Track(boris, "Mine")).StatusCode);

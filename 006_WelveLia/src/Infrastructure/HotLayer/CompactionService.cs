@@ -122,6 +122,10 @@ public class CompactionService : ICompactionService
                 var persistedEvents = await _eventStore.AppendEventsAsync(
                     aggregateId, branchId, compactedEvents, operationId, currentVersion, ct);
 
+                // The buffer is cleared as soon as the append returns, so a later failure does not
+                // leave already appended events to be compacted again.
+                await _hotLayerStore.ClearAsync(aggregateId, branchId, events.LastOrDefault()?.Position, ct);
+
                 _logger.LogInformation(
                     "Saved {Count} compacted events to EventStore: AggregateId={AggregateId}, OperationId={OperationId}",
                     compactedEvents.Count, aggregateId, operationId);
@@ -136,9 +140,10 @@ public class CompactionService : ICompactionService
 
             var lastPosition = events.LastOrDefault()?.Position;
             
-            // Reached only after the append and projection return; an exception before this leaves
-            // the buffer in place for a later run. The position is that of the last event loaded.
-            await _hotLayerStore.ClearAsync(aggregateId, branchId, lastPosition, ct);
+            // When events were appended the buffer was already cleared right after the append;
+            // otherwise it is cleared here. The position is that of the last event loaded.
+            if (compactedEvents.Count == 0)
+                await _hotLayerStore.ClearAsync(aggregateId, branchId, lastPosition, ct);
 
             var duration = DateTimeOffset.UtcNow - startTime;
 

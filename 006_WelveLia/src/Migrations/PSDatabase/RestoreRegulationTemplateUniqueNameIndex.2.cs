@@ -49,5 +49,12 @@ public partial class RestoreRegulationTemplateUniqueNameIndex : Migration
         migrationBuilder.Sql(
             $"DROP INDEX IF EXISTS \"BusinessKit\".\"{IndexName}\";",
             suppressTransaction: false);
+
+        migrationBuilder.Sql(
+            $"""
+            CREATE UNIQUE INDEX IF NOT EXISTS "{OldIndexName}"
+            ON "BusinessKit"."RegulationTemplates" ("TenantId", lower("Name"));
+            """,
+            suppressTransaction: false);
     }
 }

@@ -82,13 +82,19 @@ public class DiscardService
                 throw new ConflictException("Cannot discard a published branch.");
             }
 
+            var allDrafts = await _branchStore.GetAllDraftBranchesAsync(mapId, ct);
+            if (!allDrafts.Any(draft => draft.Id == branchId))
+            {
+                _logger.LogWarning("Draft branch {BranchId} is not a live draft of map {MapId}.", branchId, mapId);
+                throw new BranchNotFoundException(branchId);
+            }
+
             var publishedVersions = await _publishedVersionRepository.GetPublishedVersionsAsync(mapId, ct);
             // A null result from the repository is treated the same as an empty list.
             var mapHasPublishedVersions = publishedVersions != null && publishedVersions.Any();
 
             if (!mapHasPublishedVersions)
             {
-                var allDrafts = await _branchStore.GetAllDraftBranchesAsync(mapId, ct);
                 // The branch being discarded is excluded. An empty list, or one holding only this
                 // branch, both count as no other drafts.
                 var hasOtherDrafts = allDrafts.Any(draft => draft.Id != branchId);

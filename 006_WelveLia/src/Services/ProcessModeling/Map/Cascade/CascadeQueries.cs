@@ -87,10 +87,10 @@ internal sealed class CascadeQueries(PSDatabaseContext db) : ICascadeQueries
 		{
 			var parent = new LTree(parentPath);
 			// The ltree descendant test also matches the parent itself, so the level filter keeps
-			// only the direct children at the input's depth. That set includes the input map along
-			// with its siblings.
+			// the parent and the direct children at the input's depth. That set includes the input
+			// map along with its siblings.
 			var children = await query
-				.Where(h => h.Path.IsDescendantOf(parent) && h.Path.NLevel == depth)
+				.Where(h => h.Path.IsDescendantOf(parent) && (h.Path.NLevel == depth || h.Path.NLevel == depth - 1))
 				.Select(h => new HierarchyInfo
 				{
 					MapId = h.MapId,

@@ -39,16 +39,17 @@ public partial class TableManagementService : ITableManagementService
         // filters this shared list in memory.
         var properties = this._propertyTemplateRepo.ListAsync(new PropertyTemplatesByIdsSpec(propertyIds)).Result; 
         // Each distinct MapId gets exactly one entry, even when none of its requests resolve, in
-        // which case its set is empty. The lookup built below throws if two templates share a
+        // which case its set is empty. The lookup built below keeps every template that shares a
         // ReferencePropertyId.
         foreach (var mapId in mapIds)
         {
             // Get all CatalogPropertyRequestDto2 items for this MapId
             var dto2Items = catalogProperties.Where(x => x.MapId == mapId).ToList();           
 
-            // Create lookup dictionary: catalogPropertyId -> propertyTemplateId
+            // Create lookup dictionary: catalogPropertyId -> propertyTemplateIds
             var catalogPropertyIdToPropertyIdMap = properties .Where(p => p.ReferencePropertyId.HasValue)
-                .ToDictionary(p => p.ReferencePropertyId!.Value, p => p.PropertyId);
+                .GroupBy(p => p.ReferencePropertyId!.Value)
+                .ToDictionary(g => g.Key, g => g.Select(p => p.PropertyId).ToHashSet());
 
             // Extract DataSetIds for catalog-derived branches (using property templates)
             // Use HashSet to automatically eliminate duplicates during extraction
@@ -62,7 +63,7 @@ public partial class TableManagementService : ITableManagementService
 
                 // Find properties matching this property template
                 var matchingProperties = properties
-                    .Where(p => p.PropertyId == propertyTemplateId &&
+                    .Where(p => propertyTemplateId.Contains(p.PropertyId) &&
                                 p.ReferencePropertyId.HasValue)
                     .ToList();
 

@@ -43,21 +43,22 @@ public class TaskRecordConsumerBackgroundService : BackgroundService
                 List<CreateUserTaskRecordRequest> batch = new();
                 var batchStart = DateTime.UtcNow;
 
-                // A batch closes at 30 records or 10 seconds. An empty queue is polled once a
+                // A batch closes at 30 records, 10 seconds or a stop. An empty queue is polled once a
                 // second, so a batch can run about a second past the limit.
-                while (batch.Count < 30 && (DateTime.UtcNow - batchStart) < TimeSpan.FromSeconds(10))
+                while (batch.Count < 30 && (DateTime.UtcNow - batchStart) < TimeSpan.FromSeconds(10) &&
+                       !stoppingToken.IsCancellationRequested)
                 {
                     if (_channelReader.TryRead(out var taskRecord))
                         batch.Add(taskRecord);
                     else
-                        await Task.Delay(1000, stoppingToken);
+                        await Task.Delay(1000, stoppingToken).ContinueWith(_ => { }, TaskScheduler.Default);
                 }
 
                 if (batch.Count > 0)
                 {
                     using var scope = _serviceProvider.CreateScope();
                     var rawSqlWriter = scope.ServiceProvider.GetRequiredService<IRawSqlWriter>();
-                    await rawSqlWriter.InsertTaskRecords(batch, stoppingToken);
+                    await rawSqlWriter.InsertTaskRecords(batch, CancellationToken.None);
                     // Only records with a series id send a notice, one per record, to every
                     // connected recorder named in its metadata.
                     foreach (var recordRequest in batch.Where(x => x.TaskRecordSeriesId.HasValue))
@@ -77,7 +78,7 @@ public class TaskRecordConsumerBackgroundService : BackgroundService
             }
             catch (Exception e)
             {
-                // Any failure here, including notifications or a cancelled delay, marks the store
+                // Any failure here, including notifications, marks the store
                 // unhealthy for six minutes. Records already read are not retried.
                 _logger.LogError(e, "Error while consume task records requests");
                 using var scope = _serviceProvider.CreateScope();

@@ -32,9 +32,10 @@ public class UserActivityConsumerBackgroundService : BackgroundService
                 var batch = new List<CreateUserActivityRequest>();
                 var batchStart = DateTime.UtcNow;
 
-                // A batch closes once it holds at least 1000 items or 10 seconds have passed.
+                // A batch closes once it holds at least 1000 items, 10 seconds have passed or the service stops.
                 // Whole lists are added, so 990 items plus a list of 50 gives a batch of 1040.
-                while (batch.Count < 1000 && DateTime.UtcNow - batchStart < TimeSpan.FromSeconds(10))
+                while (batch.Count < 1000 && DateTime.UtcNow - batchStart < TimeSpan.FromSeconds(10) &&
+                       !stoppingToken.IsCancellationRequested)
                 {
                     if (_channelReader.TryRead(out var request))
                     {
@@ -44,7 +45,7 @@ public class UserActivityConsumerBackgroundService : BackgroundService
                     {
                         // While the channel is empty the loop polls once per second, so a batch
                         // can close up to about a second after the 10 second mark.
-                        await Task.Delay(1000, stoppingToken);
+                        await Task.Delay(1000, stoppingToken).ContinueWith(_ => { }, TaskScheduler.Default);
                     }
                 }
 
@@ -52,7 +53,7 @@ public class UserActivityConsumerBackgroundService : BackgroundService
                 {
                     using var scope = _serviceProvider.CreateScope();
                     var writer = scope.ServiceProvider.GetRequiredService<IRawSqlWriter>();
-                    await writer.InsertActivityEvents(batch, stoppingToken);
+                    await writer.InsertActivityEvents(batch, CancellationToken.None);
                 }
             }
             catch (Exception ex)

@@ -57,6 +57,7 @@ namespace WelveLia.Services
                         _ = enumerator.Current;
                     }
                 }
+                ((DbContext)_dbContext).RemoveRange(await ((IQueryable<IdentityUserClaim<string>>)_dbContext.UserClaims).Where((IdentityUserClaim<string> x) => x.UserId == userId && x.ClaimType == "Groups").ToListAsync<IdentityUserClaim<string>>(default(CancellationToken)));
                 int num = await ((DbContext)_dbContext).SaveChangesAsync(default(CancellationToken));
                 return OperationResult.Success();
             }

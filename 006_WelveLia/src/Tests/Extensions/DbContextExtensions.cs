@@ -10,7 +10,7 @@ public static class DbContextExtensions
     public static async Task<List<string>> GetTableNamesAsync(this PSDatabaseContext dbContext)
     {
         var sql = $"""
-            SELECT tablename
+            SELECT tablename AS "Value"
             FROM pg_tables
             WHERE schemaname = '{SQL.SchemaName}'
             """;

@@ -63,7 +63,7 @@ public class InputUserConnectorViewModelValidator : AbstractValidator<InputUserC
         // The regex is assigned after the rules are declared. The Must delegate reads it only when
         // validation runs, so it is set by then.
         _cronRegex = new Regex(
-            @"(@(annually|yearly|monthly|weekly|daily|hourly|reboot))|(@every (\d+(ns|us|µs|ms|s|m|h))+)|((((\d+,)+\d+|(\d+(\/|-)\d+)|\d+|\*) ?){5,7})");
+            @"^(?:(@(annually|yearly|monthly|weekly|daily|hourly|reboot))|(@every (\d+(ns|us|µs|ms|s|m|h))+)|((((\d+,)+\d+|(\d+(\/|-)\d+)|\d+|\*(\/\d+)?) ?){5,7}))$");
     }
     
     private bool BeAValidCronExpression(string cronExpression)

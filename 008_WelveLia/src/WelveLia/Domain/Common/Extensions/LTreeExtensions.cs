@@ -41,6 +41,11 @@ public static class LTreeExtensions
 
     public static LTree Concat(this LTree path, params string[] labels)
     {
+        if (path.IsNullOrEmpty())
+        {
+            return new LTree(string.Join(LTreeConstants.SEPARATOR, labels));
+        }
+
         return new LTree(string.Join(LTreeConstants.SEPARATOR, [path, string.Join(LTreeConstants.SEPARATOR, labels)]));
     }
 

@@ -111,7 +111,7 @@ public sealed class ChromiumElement : WebElement, IIdentifiable<ChromiumElement>
         }
         else if (tmp2.ToString() == "-1")
         {
-            return null;
+            return result;
         }
         else
         {
@@ -143,7 +143,7 @@ public sealed class ChromiumElement : WebElement, IIdentifiable<ChromiumElement>
         }
         else if (tmp2.ToString() == "-1")
         {
-            return null;
+            return result;
         }
         else
         {

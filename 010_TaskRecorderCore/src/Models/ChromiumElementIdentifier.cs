@@ -6,6 +6,7 @@ namespace TaskRecorder.Core.Models;
 /// Serializable form of ChromiumElement. The DataMember names fix the stored keys, so changing a
 /// Name breaks saved data, while renaming a field does not.
 /// </summary>
+[DataContract]
 public sealed class ChromiumElementIdentifier : ISerializableIdentifier<ChromiumElement>, ISerializableIdentifier
 {
     [DataMember(Name = "BrowserIdentifier")]

@@ -4,7 +4,7 @@ namespace TaskRecorder.WebMessagingHost.Route;
 
 /// <summary>
 /// Maps instance IDs to the sockets, and their tab IDs, bound to them. One socket may be bound to
-/// several instances. Access goes through _lock except in GetInstanceIds.
+/// several instances. Access goes through _lock.
 /// </summary>
 public class Router : IRouter
 {
@@ -131,6 +131,7 @@ public class Router : IRouter
 
     public ICollection<string> GetInstanceIds()
     {
+        using var r = _lock.GetReadLock();
         return _routes.Keys.ToList();
     }
 

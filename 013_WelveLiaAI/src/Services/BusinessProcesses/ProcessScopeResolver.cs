@@ -35,7 +35,7 @@ public sealed class ProcessScopeResolver : IProcessScopeResolver
 
         return new ProcessScope(
             objectScopeActive ? objectType : "Case",
-            false,
+            !objectScopeActive,
             eventTypes);
     }
 }

@@ -44,10 +44,14 @@ public class ChatCompletionService
         var tempChatHistory = new ChatHistory();
 
         if (!string.IsNullOrWhiteSpace(systemContext))
+        {
+            foreach (var message in _chatHistory.Where(message => message.Role == AuthorRole.System).ToList())
+                _chatHistory.Remove(message);
             tempChatHistory.AddSystemMessage(systemContext);
+        }
 
         // The temporary history is copied into the persistent one by CompleteChat, so each call's
-        // system and user messages build up there.
+        // user messages build up there, and a new system context replaces the stored one.
         tempChatHistory.AddUserMessage(prompt);
 
         return await CompleteChat(tempChatHistory, options, cancellationToken);

@@ -34,10 +34,11 @@ internal static partial class AgeCypherSanitizer
 
     /// <summary>
     /// Экранирует строку для Cypher: обратная косая черта, одинарная и двойная кавычки
-    /// экранируются обратной косой чертой.
+    /// экранируются обратной косой чертой; '$', '{' и '}' записываются как \uXXXX.
     /// </summary>
     public static string SanitizeString(string value) =>
-        value.Replace("\\", "\\\\").Replace("'", "\\'").Replace("\"", "\\\"");
+        value.Replace("\\", "\\\\").Replace("'", "\\'").Replace("\"", "\\\"")
+            .Replace("$", "\\u0024").Replace("{", "\\u007B").Replace("}", "\\u007D");
 
     /// <summary>
     /// Форматирует свойства вершины/ребра в Cypher-синтаксис.

@@ -101,9 +101,11 @@ public sealed partial class IntentClassifier : IIntentClassifier
 
     private static bool IsGreeting(string text)
     {
-        // Any message starting with "добр" counts as a greeting, whatever follows it.
+        // A message starting with "добр" counts as a greeting unless it also carries an analysis,
+        // metric or report question.
         return text is "привет" or "здравствуйте" or "добрый день"
-            or "hi" or "hello" || text.StartsWith("добр");
+            or "hi" or "hello" || (text.StartsWith("добр")
+                && !IsComplexAnalysis(text) && !IsMetricQuery(text) && !IsReportRequest(text));
     }
 
     private static bool IsMetricQuery(string text)

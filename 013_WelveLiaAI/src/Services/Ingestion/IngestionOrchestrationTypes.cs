@@ -85,6 +85,12 @@ public sealed class IngestionCancellationRegistry
         // source is disposed. Its token will not be cancelled after that.
         if (_entries.TryRemove(jobId, out var oldEntry))
         {
+            // The earlier worker may still call Complete; that call must not finish the new entry.
+            lock (oldEntry.Gate)
+            {
+                entry.Superseded = oldEntry.Superseded + 1;
+            }
+
             Finish(oldEntry);
         }
 
@@ -99,9 +105,22 @@ public sealed class IngestionCancellationRegistry
     {
         // Only the first Complete for a registration does anything; repeats and unknown ids are
         // no-ops.
-        if (_entries.TryRemove(jobId, out var entry))
+        if (_entries.TryGetValue(jobId, out var entry))
         {
-            Finish(entry);
+            lock (entry.Gate)
+            {
+                // A worker from a replaced registration completes without touching the current one.
+                if (entry.Superseded > 0 && !entry.Finished)
+                {
+                    entry.Superseded--;
+                    return;
+                }
+            }
+
+            if (_entries.TryRemove(new KeyValuePair<Guid, Entry>(jobId, entry)))
+            {
+                Finish(entry);
+            }
         }
     }
 
@@ -171,6 +190,7 @@ public sealed class IngestionCancellationRegistry
     {
         public Lock Gate { get; } = new();
         public bool Finished { get; set; }
+        public int Superseded { get; set; }
     }
 }
 

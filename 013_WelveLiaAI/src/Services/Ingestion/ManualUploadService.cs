@@ -89,7 +89,17 @@ public sealed class ManualUploadService : IManualUploadService
             // then is the worker notified. This way the worker only sees a Pending job whose
             // request is already non-inline. The result of TryTransitionAsync is not checked.
             await claimer.TryTransitionAsync(jobId, IngestionStatus.Processing, IngestionStatus.Pending, cancellationToken);
-            await UpdateRequestAsync(jobId, request with { Inline = false }, cancellationToken);
+            var fileBaseName = Path.GetFileNameWithoutExtension(fileName);
+            await UpdateRequestAsync(
+                jobId,
+                request with
+                {
+                    Inline = false,
+                    FileName = fileName,
+                    ProcessName = request.ProcessName ?? fileBaseName,
+                    SourceSystemTag = string.IsNullOrWhiteSpace(request.SourceSystemTag) ? fileBaseName : request.SourceSystemTag,
+                },
+                cancellationToken);
             queue.Notify();
             return await SnapshotAsync(jobId, cancellationToken);
         }

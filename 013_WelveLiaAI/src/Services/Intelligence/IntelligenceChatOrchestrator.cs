@@ -47,19 +47,24 @@ public sealed class IntelligenceChatOrchestrator
         IntelligenceOrchestratorRequest request,
         [EnumeratorCancellation] CancellationToken ct = default)
     {
-        // The async iterator defers this preparation until enumeration starts. It must finish
-        // before the agent runs, because it sets the ambient call info and token scope that the
-        // agent call follows.
+        // The async iterator defers this preparation until enumeration starts.
         var (context, window) = await PrepareContextAsync(request, ct);
 
-        await foreach (var chunk in agent
+        await using var chunks = agent
             .ProcessMessageStreamingAsync(
                 context,
                 request.Message,
                 window,
-                ct))
+                ct)
+            .GetAsyncEnumerator();
+        // A value set in an async iterator does not flow past its yield return, so the ambient
+        // call info is set again before each step of the agent.
+        while (true)
         {
-            yield return chunk;
+            SetCallContext(request);
+            if (!await chunks.MoveNextAsync())
+                yield break;
+            yield return chunks.Current;
         }
     }
 
@@ -68,6 +73,7 @@ public sealed class IntelligenceChatOrchestrator
         CancellationToken ct = default)
     {
         var (context, window) = await PrepareContextAsync(request, ct);
+        SetCallContext(request);
         var response = await agent.ProcessMessageAsync(
             context,
             request.Message,
@@ -110,10 +116,6 @@ public sealed class IntelligenceChatOrchestrator
             var overview = await descriptions.ReadOverviewAsync(modelRequest, mapIndex, ct);
             selectedMapOverviews.Add(overview);
         }
-
-        IntelligenceCallContext.Current = new IntelligenceCallContext.CallInfo(
-            request.SessionId, request.UserId, request.PageId, request.DiscoveryContextId, request.UserRole,
-            ResolveBusinessProcessId(request.EntityContext));
 
         var context = await contextBuilder.BuildAsync(
             new BuildContextRequest
@@ -163,6 +165,15 @@ public sealed class IntelligenceChatOrchestrator
 
         return (context, window);
     }
+
+    /// <summary>
+    /// Sets the ambient call info that the agent call reads. The method is not async, so the value
+    /// stays set in the caller; one set inside an awaited async method reverts when it returns.
+    /// </summary>
+    private static void SetCallContext(IntelligenceOrchestratorRequest request) =>
+        IntelligenceCallContext.Current = new IntelligenceCallContext.CallInfo(
+            request.SessionId, request.UserId, request.PageId, request.DiscoveryContextId, request.UserRole,
+            ResolveBusinessProcessId(request.EntityContext));
 
     private async Task<string> ResolveModelIdAsync(CancellationToken ct)
     {

@@ -12,7 +12,9 @@ public static class ClickHouseMetricCompiler
     /// Компилируется ли спецификация в агрегат по <c>ocel_events</c> — иначе это трейс-движок.
     /// </summary>
     public static bool CanCompile(MetricQuerySpec spec) =>
-        spec.GraphSelection is null && !ProcessMetricsCatalog.RequiresTraces(spec.Measure);
+        spec.GraphSelection is null && !ProcessMetricsCatalog.RequiresTraces(spec.Measure)
+        && spec.Filters.All(filter => filter.Field is MetricFilterField.Activity
+            or MetricFilterField.CaseId or MetricFilterField.Resource);
 
     /// <summary>
     /// Компилирует спецификацию в параметризованный ClickHouse-SQL: без разреза — одно значение,

@@ -66,7 +66,7 @@ namespace WelveLia.PmmTools
                             serializer.Serialize(entryStream, exDocument.Configuration);
                         }
 
-                        foreach (var map in exDocument.Maps)
+                        foreach (var map in exDocument.Maps ?? Enumerable.Empty<ExportMap>())
                         {
                             // Maps with no nodes get no entry, while the PSExportModel manifest
                             // still holds an override for them.

@@ -355,7 +355,7 @@ public class MapBranchesController : ControllerBase
     {
         var userDto = new UserDto(User);
 
-        await _mapService.DiscardDraftAsync(draftBranchId, userDto.Id, cancellationToken);
+        await _mapService.DiscardDraftAsync(mapId, draftBranchId, userDto.Id, cancellationToken);
 
         return NoContent();
     }

@@ -33,6 +33,7 @@ public interface IMapApplicationService : IScopedService
     // should use ApplyBatchChangesToDraftAsync instead — the batch method
     // pulls the destroy in so a failed batch doesn't leave an orphan draft.
     Task DiscardDraftAsync(
+        Guid mapId,
         Guid draftBranchId,
         Guid userId,
         CancellationToken ct = default);

@@ -542,11 +542,8 @@ public class MapApplicationService(
         CancellationToken ct = default)
      => mergeService.PublishDraftAsync(mapId, targetBranchId, userId, isApproved: false, ct: ct);
 
-    public async Task DiscardDraftAsync(Guid draftBranchId, Guid userId, CancellationToken ct = default)
-    {
-        var info = await branchMetadataStore.GetBranchInfoAsync(draftBranchId, ct);
-        await discardService.DiscardDraftAsync(info.MapId, draftBranchId, userId, ct);
-    }
+    public Task DiscardDraftAsync(Guid mapId, Guid draftBranchId, Guid userId, CancellationToken ct = default)
+        => discardService.DiscardDraftAsync(mapId, draftBranchId, userId, ct);
 
     public async Task<int> CollapseRemainingDraftsAsync(Guid mapId, Guid userId, Guid targetPublishedBranchId, CancellationToken ct = default)
     {

@@ -1,8 +1,10 @@
 using System.Threading.Channels;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging.Abstractions;
 using WelveLia.Application.Common.Caching;
+using WelveLia.Hubs;
 using WelveLia.Infrastructure.Caching;
 using WelveLia.Infrastructure.Caching.Providers;
 using WelveLia.InputModels.TaskRecorder;
@@ -25,8 +27,11 @@ public class UserActivityConsumerTests
             return Task.FromResult((long)userActivity.Count);
         }
 
-        public Task InsertTaskRecords(IReadOnlyCollection<CreateUserTaskRecordRequest> taskRecords, CancellationToken ct = default) =>
-            throw new NotSupportedException();
+        public Task InsertTaskRecords(IReadOnlyCollection<CreateUserTaskRecordRequest> taskRecords, CancellationToken ct = default)
+        {
+            Batches.Add(taskRecords.Count);
+            return Task.CompletedTask;
+        }
     }
 
     private static async Task<ICacheService> Consume(Writer writer, params int[] lists)
@@ -62,5 +67,33 @@ public class UserActivityConsumerTests
 
         Assert.True(cache.TryGetValue<bool>("clickhouse:health:status", out var healthy));
         Assert.False(healthy);
+    }
+
+    // A stop while a batch waits for more input still writes what was read, and marks no failure.
+    [Fact]
+    public async Task StoppingWritesWhatWasAlreadyRead()
+    {
+        var writer = new Writer(false);
+        var cache = new MemoryCacheService(new MemoryCache(new MemoryCacheOptions()), new CacheSyncService());
+        var provider = new ServiceCollection().AddSingleton<IRawSqlWriter>(writer).AddSingleton<ICacheService>(cache).BuildServiceProvider();
+        var activities = Channel.CreateUnbounded<List<CreateUserActivityRequest>>();
+        var records = Channel.CreateUnbounded<CreateUserTaskRecordRequest>();
+        activities.Writer.TryWrite([new CreateUserActivityRequest { TaskRecorderId = 1 }, new CreateUserActivityRequest { TaskRecorderId = 2 }]);
+        records.Writer.TryWrite(new CreateUserTaskRecordRequest());
+
+        async Task RunUntilRead(BackgroundService service, Func<int> queued)
+        {
+            await service.StartAsync(default);
+            while (queued() > 0)
+                await Task.Delay(50);
+            await service.StopAsync(default);
+        }
+        await RunUntilRead(new UserActivityConsumerBackgroundService(provider, activities.Reader,
+            NullLogger<UserActivityConsumerBackgroundService>.Instance), () => activities.Reader.Count);
+        await RunUntilRead(new TaskRecordConsumerBackgroundService(provider, records.Reader,
+            NullLogger<TaskRecordConsumerBackgroundService>.Instance, new TaskRecordersResolver(), null!), () => records.Reader.Count);
+
+        Assert.Equal([2, 1], writer.Batches);
+        Assert.False(cache.TryGetValue<bool>("clickhouse:health:status", out _));
     }
 }

@@ -70,7 +70,7 @@ namespace WelveLia.PmmTools
                         {
                             // Maps with no nodes get no entry, while the PSExportModel manifest
                             // still holds an override for them.
-                            if(map.Nodes.Count == 0)
+                            if(map.Nodes is not { Count: > 0 })
                                 continue;
                             
                             // Two maps with the same Name produce two entries under one path.

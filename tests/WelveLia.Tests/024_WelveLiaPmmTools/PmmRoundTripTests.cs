@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using WelveLia.PmmCore.Schema;
 using WelveLia.PmmTools;
 using Xunit;
@@ -42,4 +43,14 @@ public class PmmRoundTripTests
 
         Assert.Empty(new PSModelFromPmmImport().GetImportModel(new MemoryStream(bytes)).Maps);
     }
+
+    [Fact]
+    public async Task PmmExportWithoutMapsWritesManifestAndConfiguration()
+    {
+        var bytes = await new PSModelToPmmExport().GetExportFileByteArray(PSExportModel.Create(new Configuration(), null));
+
+        using var zip = new ZipArchive(new MemoryStream(bytes));
+        Assert.Equal(["main.xml", "pm/configuration.xml"], zip.Entries.Select(e => e.FullName).Order());
+    }
+
 }

@@ -53,4 +53,11 @@ public class PmmRoundTripTests
         Assert.Equal(["main.xml", "pm/configuration.xml"], zip.Entries.Select(e => e.FullName).Order());
     }
 
+    [Fact]
+    public async Task PmmExportLeavesOutMapsWithNullNodes()
+    {
+        var bytes = await new PSModelToPmmExport().GetExportFileByteArray(PSExportModel.Create(new Configuration(), [new ExportMap { Name = "none", Notation = "bpmn" }]));
+
+        Assert.Empty(new PSModelFromPmmImport().GetImportModel(new MemoryStream(bytes)).Maps);
+    }
 }

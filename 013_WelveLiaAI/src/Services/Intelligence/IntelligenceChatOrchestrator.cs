@@ -58,7 +58,7 @@ public sealed class IntelligenceChatOrchestrator
                 ct)
             .GetAsyncEnumerator();
         // A value set in an async iterator does not flow past its yield return, so the ambient
-        // call info is set again before each step of the agent.
+        // call info and token scope are set again before each step of the agent.
         while (true)
         {
             SetCallContext(request);
@@ -155,25 +155,26 @@ public sealed class IntelligenceChatOrchestrator
             },
             ct);
 
-        // Assigned last, just before the agent call that follows.
+        return (context, window);
+    }
+
+    /// <summary>
+    /// Sets the ambient call info and token scope that the agent call reads. The method is not
+    /// async, so the values stay set in the caller; ones set inside an awaited async method revert
+    /// when it returns.
+    /// </summary>
+    private static void SetCallContext(IntelligenceOrchestratorRequest request)
+    {
+        IntelligenceCallContext.Current = new IntelligenceCallContext.CallInfo(
+            request.SessionId, request.UserId, request.PageId, request.DiscoveryContextId, request.UserRole,
+            ResolveBusinessProcessId(request.EntityContext));
         TokenOperationScope.Current = new TokenOperationScope
         {
             OperationType = "chat",
             UserId = request.UserId,
             SessionId = request.SessionId.ToString()
         };
-
-        return (context, window);
     }
-
-    /// <summary>
-    /// Sets the ambient call info that the agent call reads. The method is not async, so the value
-    /// stays set in the caller; one set inside an awaited async method reverts when it returns.
-    /// </summary>
-    private static void SetCallContext(IntelligenceOrchestratorRequest request) =>
-        IntelligenceCallContext.Current = new IntelligenceCallContext.CallInfo(
-            request.SessionId, request.UserId, request.PageId, request.DiscoveryContextId, request.UserRole,
-            ResolveBusinessProcessId(request.EntityContext));
 
     private async Task<string> ResolveModelIdAsync(CancellationToken ct)
     {

@@ -198,7 +198,7 @@ public class JobsAiTests
     [Fact]
     public async Task K2_Intelligence_chat_keeps_an_attachment_lists_skills_and_answers_with_a_tool_result()
     {
-        if (await AiClientAsync() is not var (_, client, _)) return;
+        if (await AiClientAsync() is not var (server, client, _)) return;
         var session = Guid.NewGuid();
         await Json(await SendAsync(client, session, "Начнём"));
 
@@ -218,6 +218,16 @@ public class JobsAiTests
         bool Answered() { lock (events) return events.Any(e => e.TryGetProperty("message", out var m) && m.GetString()!.Contains("Оператор")); }
         for (var i = 0; i < 100 && !Answered(); i++) await Task.Delay(100);
         Assert.True(Answered());
+
+        // on a process's home page the chat saves an object type: it is the user's, not the AI system's
+        var process = await LicensedProcessAsync(server, client);
+        await hub.InvokeAsync("SendIntelligenceMessage", new { sessionId = session.ToString(), pageContext = new { pageId = "home", entityContext = new { businessProcessId = process } },
+            message = "Вызови SaveObjectTypeDefinition {\"typeName\":\"Order\",\"category\":\"Process\",\"sourceSystem\":\"ERP\",\"idExtractionJson\":\"{\\\"attribute\\\":\\\"order_id\\\"}\"}" });
+        bool Saved() { lock (events) return events.Any(e => e.TryGetProperty("message", out var m) && m.GetString()!.Contains("Order/ERP")); }
+        for (var i = 0; i < 100 && !Saved(); i++) await Task.Delay(100);
+        using var scope = server.Services.CreateScope();
+        var type = await scope.ServiceProvider.GetRequiredService<WelveLia.AI.Persistence.AiDbContext>().ObjectTypeDefinitions.SingleAsync(t => t.BusinessProcessId == process);
+        Assert.NotEqual(WelveLia.AI.Models.Audit.SystemActorIds.AiSystem, type.OwnerUserId);
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using WelveLia.PmmCore.Schema;
 using WelveLia.PmmTools;
 using Xunit;
@@ -39,6 +40,23 @@ public class PmmRoundTripTests
     {
         var empty = new ExportMap { Name = "empty", Notation = "bpmn", Nodes = [] };
         var bytes = await new PSModelToPmmExport().GetExportFileByteArray(PSExportModel.Create(new Configuration(), [empty]));
+
+        Assert.Empty(new PSModelFromPmmImport().GetImportModel(new MemoryStream(bytes)).Maps);
+    }
+
+    [Fact]
+    public async Task PmmExportWithoutMapsWritesManifestAndConfiguration()
+    {
+        var bytes = await new PSModelToPmmExport().GetExportFileByteArray(PSExportModel.Create(new Configuration(), null));
+
+        using var zip = new ZipArchive(new MemoryStream(bytes));
+        Assert.Equal(["main.xml", "pm/configuration.xml"], zip.Entries.Select(e => e.FullName).Order());
+    }
+
+    [Fact]
+    public async Task PmmExportLeavesOutMapsWithNullNodes()
+    {
+        var bytes = await new PSModelToPmmExport().GetExportFileByteArray(PSExportModel.Create(new Configuration(), [new ExportMap { Name = "none", Notation = "bpmn" }]));
 
         Assert.Empty(new PSModelFromPmmImport().GetImportModel(new MemoryStream(bytes)).Maps);
     }

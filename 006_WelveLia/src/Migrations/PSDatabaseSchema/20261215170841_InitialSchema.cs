@@ -6205,7 +6205,7 @@ namespace WelveLia.Migrations.PSDatabaseSchema
             // from 20250213135925_AddEnabledRefreshTokenSetting
             migrationBuilder.Sql($@"update ""BusinessKit"".""Settings"" set ""Value"" = jsonb_insert(""Value""::jsonb, '{{settings,EnabledRefreshToken}}', '{{""title"": ""Включить автоматическое обновление токена"", ""value"": ""false"", ""type"": ""bool""}}'::jsonb, false) WHERE ""Key"" = (SELECT ""Key"" FROM ""BusinessKit"".""Settings"" WHERE ""Key"" = 11); ");
 
-            // from 20250311084857_AddStorageFile (JsonSerializerOptions: the class's static field, from AddStorageFile.2.cs)
+            // from 20250311084857_AddStorageFile (JsonSerializerOptions: the class's static field, from AddStorageFile.JsonOptions.cs)
             {
                 var JsonSerializerOptions = new System.Text.Json.JsonSerializerOptions() {
                     DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull,

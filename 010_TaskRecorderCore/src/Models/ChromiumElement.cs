@@ -42,14 +42,14 @@ public sealed class ChromiumElement : WebElement, IIdentifiable<ChromiumElement>
         var msg = tmp["message"];
         // A reply that has frameId wraps the payload in "response". Otherwise "message" itself is
         // the payload, which may be error text.
-        var tmp2 = msg.HasValues && msg.ToObject<JObject>().ContainsKey("frameId") ? msg["response"] : msg;
+        var payload = msg.HasValues && msg.ToObject<JObject>().ContainsKey("frameId") ? msg["response"] : msg;
         // A payload with children holds "text", while a bare value is error text.
-        if (tmp2.HasValues)
+        if (payload.HasValues)
         {
-            return tmp2["text"].ToString();
+            return payload["text"].ToString();
         }
 
-        throw new Exception($"Frame {_frameId}: {tmp2}");
+        throw new Exception($"Frame {_frameId}: {payload}");
     }
 
     public override string GetProperty(string propertyName)
@@ -65,9 +65,9 @@ public sealed class ChromiumElement : WebElement, IIdentifiable<ChromiumElement>
         };
         var tmp = ChromiumMessagingClient.SendWithResponse(messageSender);
         var msg = tmp["message"];
-        var tmp2 = msg.HasValues && msg.ToObject<JObject>().ContainsKey("frameId") ? msg["response"] : msg;
+        var payload = msg.HasValues && msg.ToObject<JObject>().ContainsKey("frameId") ? msg["response"] : msg;
         // Returns null when the payload has no "property" key.
-        return tmp2["property"]?.ToString();
+        return payload["property"]?.ToString();
     }
 
     public override void SelectOption()
@@ -80,10 +80,10 @@ public sealed class ChromiumElement : WebElement, IIdentifiable<ChromiumElement>
         var tmp = ChromiumMessagingClient.SendWithResponse(messageSender);
         var msg = tmp["message"];
         // Compared as text, so anything but "complete" throws with that text.
-        var tmp2 = msg.HasValues && msg.ToObject<JObject>().ContainsKey("frameId") ? msg["response"].ToString() : msg.ToString();
-        if (tmp2 != "complete")
+        var payload = msg.HasValues && msg.ToObject<JObject>().ContainsKey("frameId") ? msg["response"].ToString() : msg.ToString();
+        if (payload != "complete")
         {
-            throw new Exception($"Frame {_frameId}: {tmp2}");
+            throw new Exception($"Frame {_frameId}: {payload}");
         }
     }
 
@@ -98,24 +98,24 @@ public sealed class ChromiumElement : WebElement, IIdentifiable<ChromiumElement>
         { ElementId = _elementId, FrameId = _frameId };
         var tmp = ChromiumMessagingClient.SendWithResponse(messageSender);
         var msg = tmp["message"];
-        var tmp2 = msg.HasValues && msg.ToObject<JObject>().ContainsKey("frameId") ? msg["response"] : msg;
-        if (tmp2.HasValues)
+        var payload = msg.HasValues && msg.ToObject<JObject>().ContainsKey("frameId") ? msg["response"] : msg;
+        if (payload.HasValues)
         {
             // Ids arrive as an object keyed "0", "1", and so on, with keys contiguous from "0".
             // For example, {"0":"12","1":"15"} gives elements 12 and 15.
-            for (var i = 0; i < tmp2.Count(); i++)
+            for (var i = 0; i < payload.Count(); i++)
             {
-                var id = long.Parse(tmp2[i.ToString()].ToString());
+                var id = long.Parse(payload[i.ToString()].ToString());
                 result.Add(new ChromiumElement(_browser, _tabId, id, _frameId));
             }
         }
-        else if (tmp2.ToString() == "-1")
+        else if (payload.ToString() == "-1")
         {
             return result;
         }
         else
         {
-            throw new Exception($"Frame {_frameId}: {tmp2}");
+            throw new Exception($"Frame {_frameId}: {payload}");
         }
 
         return result;
@@ -132,22 +132,22 @@ public sealed class ChromiumElement : WebElement, IIdentifiable<ChromiumElement>
         { ElementId = _elementId, FrameId = _frameId };
         var tmp = ChromiumMessagingClient.SendWithResponse(messageSender);
         var msg = tmp["message"];
-        var tmp2 = msg.HasValues && msg.ToObject<JObject>().ContainsKey("frameId") ? msg["response"] : msg;
-        if (tmp2.HasValues)
+        var payload = msg.HasValues && msg.ToObject<JObject>().ContainsKey("frameId") ? msg["response"] : msg;
+        if (payload.HasValues)
         {
-            for (var i = 0; i < tmp2.Count(); i++)
+            for (var i = 0; i < payload.Count(); i++)
             {
-                var id = long.Parse(tmp2[i.ToString()].ToString());
+                var id = long.Parse(payload[i.ToString()].ToString());
                 result.Add(new ChromiumElement(_browser, _tabId, id, _frameId));
             }
         }
-        else if (tmp2.ToString() == "-1")
+        else if (payload.ToString() == "-1")
         {
             return result;
         }
         else
         {
-            throw new Exception($"Frame {_frameId}: {tmp2}");
+            throw new Exception($"Frame {_frameId}: {payload}");
         }
 
         return result;

@@ -37,7 +37,7 @@ namespace WelveLia.Services
         public async Task<List<int>> GetUserGroupsIdsAsync(string userId)
         {
             // A user may have several "Groups" claim rows, and each one is read here.
-            List<string> claimValues = await ((IQueryable<IdentityUserClaim<string>>)_dbContext.UserClaims).Where((IdentityUserClaim<string> x) => x.UserId == userId && x.ClaimType == "Groups").Select((IdentityUserClaim<string> x) => x.ClaimValue).ToListAsync<string>(default(CancellationToken));
+            List<string> claimValues = await _dbContext.UserClaims.Where(x => x.UserId == userId && x.ClaimType == "Groups").Select(x => x.ClaimValue).ToListAsync();
             // Each claim value is split on commas, and pieces that are not integers are silently
             // dropped. Duplicates are kept, and int.TryParse accepts surrounding spaces, so "3,
             // 7,x,3" gives [3, 7, 3].
@@ -57,20 +57,19 @@ namespace WelveLia.Services
                         _ = enumerator.Current;
                     }
                 }
-                ((DbContext)_dbContext).RemoveRange(await ((IQueryable<IdentityUserClaim<string>>)_dbContext.UserClaims).Where((IdentityUserClaim<string> x) => x.UserId == userId && x.ClaimType == "Groups").ToListAsync<IdentityUserClaim<string>>(default(CancellationToken)));
-                int num = await ((DbContext)_dbContext).SaveChangesAsync(default(CancellationToken));
+                _dbContext.UserClaims.RemoveRange(await _dbContext.UserClaims.Where(x => x.UserId == userId && x.ClaimType == "Groups").ToListAsync());
+                await _dbContext.SaveChangesAsync();
                 return OperationResult.Success();
             }
-            catch (Exception ex1)
+            catch (Exception ex)
             {
-                Exception ex = ex1;
                 return OperationResult.Error(ex);
             }
         }
 
         public async Task<IList<string>> GetUserGroupNames(string userId)
         {
-            List<string> claimValues = await ((IQueryable<IdentityUserClaim<string>>)_dbContext.UserClaims).Where((IdentityUserClaim<string> x) => x.UserId == userId && x.ClaimType == "Groups").Select((IdentityUserClaim<string> x) => x.ClaimValue).ToListAsync<string>(default(CancellationToken));
+            List<string> claimValues = await _dbContext.UserClaims.Where(x => x.UserId == userId && x.ClaimType == "Groups").Select(x => x.ClaimValue).ToListAsync();
             // This parsing matches GetUserGroupsIdsAsync, so both methods see the same ids.
             List<int> groupIds = (from s in claimValues.SelectMany((string s) => s.Split(","))
                                   where int.TryParse(s, out var _)
@@ -78,7 +77,7 @@ namespace WelveLia.Services
             // Ids with no matching group give no name, and repeated ids give one name each. An
             // empty id list gives an empty result. The names follow database order, not claim
             // order.
-            return await ((IQueryable<Group>)_dbContext.Groups).Where((Group g) => groupIds.Contains(g.Id)).Select((Group g) => g.Name).ToListAsync(default(CancellationToken));
+            return await _dbContext.Groups.Where(g => groupIds.Contains(g.Id)).Select(g => g.Name).ToListAsync();
         }
         public Task<IOperationResult> AddOrUpdateGroupToUserAsync(string userId, int[] groupIds)
             => BulkChangeUsersGroupsAsync([userId], groupIds);

@@ -1,9 +1,38 @@
-using WelveLia.Application.DTOs.ProcessModeling.Snapshots;
-
 namespace WelveLia.AI.Services.ProcessDescriptions;
 
-/// <summary>A pool or a lane; <paramref name="IsMultiple"/> marks a multi-instance participant.</summary>
-public sealed record OutlineParticipant(string Alias, string Name, bool IsMultiple, string ParentAlias);
+/// <summary>
+/// Participant and data links are alias strings, not object references.
+/// </summary>
+public sealed record OutlineStep(
+    string Alias,
+    string Name,
+    string Kind,
+    int Order,
+    string? ParticipantAlias,
+    IReadOnlyList<string> Markers,
+    IReadOnlyList<OutlineBranch> Next,
+    IReadOnlyList<string> ReadsData,
+    IReadOnlyList<string> WritesData);
 
-/// <summary>An outgoing sequence flow: target alias, condition text, whether it is the gateway default.</summary>
-public sealed record OutlineBranch(string ToAlias, string? Condition, bool IsDefault);
+/// <summary>
+/// Both participant aliases are required, but either step alias may be null, so a message can end
+/// at a participant without a step.
+/// </summary>
+public sealed record OutlineMessage(
+    string Name,
+    string FromParticipantAlias,
+    string ToParticipantAlias,
+    string? FromStepAlias,
+    string? ToStepAlias);
+
+public sealed record OutlineData(string Alias, string Name, string Kind);
+
+public sealed record ProcessOutline(
+    string? MapTitle,
+    IReadOnlyList<OutlineParticipant> Participants,
+    IReadOnlyList<OutlineStep> Steps,
+    IReadOnlyList<OutlineMessage> Messages,
+    IReadOnlyList<OutlineData> Data,
+    IReadOnlyList<string> StartStepAliases,
+    IReadOnlyList<string> EndStepAliases,
+    int ComponentCount);

@@ -1,260 +1,163 @@
-using System.Collections.Frozen;
-using System.Text.RegularExpressions;
 using WelveLia.TaskMining.Engine.Common;
-using WelveLia.TaskMining.Engine.Letters;
 using WelveLia.TaskMining.Engine.Preprocessing;
 
 namespace WelveLia.TaskMining.Engine.Naming;
 
-/// <summary>The per-letter evidence the namers read.</summary>
-internal sealed record LetterForNaming(
-    string Key,
-    string Application,
-    string System,
-    string Role,
-    int Work,
-    IReadOnlyList<(string Text, int Count)> Samples,
-    IReadOnlyList<(string Caption, int Count)> Captions,
-    IReadOnlyList<(string Caption, int Count)> Actions,
-    IReadOnlyList<(string Caption, int Count)> Places,
-    string CaptionRole,
-    string SystemLabel);
-
-/// <summary>
-/// How a letter is named. Deliberately per-letter and deterministic: two letters in
-/// different systems get the same name if their screens look alike, and the name must
-/// tell them apart.
-/// </summary>
-internal static class LetterNameRules
+// What a letter is seen doing: the application it types into, the control it deals with,
+// the role that control plays, where it lived.
+internal static class LetterProfiles
 {
-    public const int CaptionInNameMaxChars = 34;
+    // The captions a profile may name: the repertoire is five controls at the most.
+    public const int CaptionsShown = 5;
 
-    public const double PlaceDominance = 0.5;
-
-    const string ElementRole = "элемент";
-
-    const string TrimmedAfterCut = " ,.;:";
-
-    const string Ellipsis = "…";
-
-    const string NameWithCaption = "Выбор «{caption}»";
-
-    static readonly FrozenDictionary<string, string> GenericNameByRole = new Dictionary<string, string>
-    {
-        ["поле"] = "Ввод в поле",
-        ["кнопка"] = "Нажатие кнопки без подписи",
-        ["таблица"] = "Выбор строки в таблице",
-        ["список"] = "Выбор в списке",
-        ["вкладка"] = "Переключение вкладки",
-        ["меню"] = "Выбор пункта меню",
-        ["ссылка"] = "Переход по ссылке",
-        ["значок"] = "Нажатие значка",
-        [ElementRole] = "Действие без подписи",
-    }.ToFrozenDictionary(StringComparer.Ordinal);
-
-    static readonly FrozenDictionary<string, string> GenericNameByRoleInPlace = new Dictionary<string, string>
-    {
-        ["поле"] = "Ввод в поле в разделе «{place}»",
-        ["кнопка"] = "Нажатие кнопки в разделе «{place}»",
-        ["таблица"] = "Выбор строки в таблице раздела «{place}»",
-        ["список"] = "Выбор в списке раздела «{place}»",
-        ["вкладка"] = "Переключение вкладки в разделе «{place}»",
-        ["меню"] = "Выбор пункта меню в разделе «{place}»",
-        ["ссылка"] = "Переход по ссылке в разделе «{place}»",
-        ["значок"] = "Нажатие значка в разделе «{place}»",
-        [ElementRole] = "Действие в разделе «{place}»",
-    }.ToFrozenDictionary(StringComparer.Ordinal);
+    // The share of a letter's working time a caption or a place must account for
+    // before the letter is described by it.
+    public const double MentionFloor = 0.1;
 
     /// <summary>
-    /// Has no ElementRole entry, so that role and unknown roles fall back to NameWithCaption.
+    /// Event texts are split on this exact three-character separator. Field 0 is the action, 1 the
+    /// application, 2 the target, 3 the caption and 4 what goes to ControlRoles first.
     /// </summary>
-    static readonly FrozenDictionary<string, string> NameByRoleWithCaption = new Dictionary<string, string>
-    {
-        ["кнопка"] = "Нажатие кнопки «{caption}»",
-        ["поле"] = "Ввод в поле «{caption}»",
-        ["вкладка"] = "Переход на вкладку «{caption}»",
-        ["меню"] = "Выбор пункта меню «{caption}»",
-        ["список"] = "Выбор «{caption}» в списке",
-        ["таблица"] = "Выбор «{caption}» в таблице",
-        ["ссылка"] = "Переход по ссылке «{caption}»",
-        ["значок"] = "Нажатие значка «{caption}»",
-    }.ToFrozenDictionary(StringComparer.Ordinal);
+    private const string FieldSeparator = " | ";
 
-    public static string GenericClusterName(
-        string role,
-        IReadOnlyList<(string Caption, int Count)>? places = null,
-        int work = 0)
+    // "Which application did this happen in": the application the letter's events
+    // name most often.
+    public static string ApplicationLabel(IEnumerable<string> clusterHashes, IReadOnlyDictionary<string, string> textByHash)
     {
-        var actionRole = GenericNameByRole.ContainsKey(role) ? role : ElementRole;
-        // Only the first non-junk place counts. If it falls below half the work, no place is
-        // named, whatever follows. Work 10 with count 4 (4 < 5) gives the plain generic name. Work
-        // 0 skips the check.
-        foreach (var (caption, count) in places ?? [])
+        var counter = new FirstSeenCounter<string>();
+        foreach (var hash in clusterHashes)
         {
-            if (CaptionLetterKeys.IsJunkCaption(caption))
-                continue;
-            // A place that covers less than half of the letter's work does not name it.
-            if (work != 0 && count < PlaceDominance * work)
-                break;
-            // Indexes the in-place table with a key checked only against GenericNameByRole, so
-            // both tables must keep the same roles or this throws KeyNotFoundException.
-            return GenericNameByRoleInPlace[actionRole].Replace(
-                "{place}",
-                ShortCaption(caption),
-                StringComparison.Ordinal);
-        }
-        return GenericNameByRole[actionRole];
-    }
-
-    public static string ShortCaption(string caption)
-    {
-        // Whitespace runs collapse to single spaces before the length is measured.
-        var text = string.Join(" ", caption.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries));
-        if (text.Length <= CaptionInNameMaxChars)
-            return text;
-        var prefix = TextBudget.Prefix(text, CaptionInNameMaxChars);
-        // The cut goes back to the last space in the prefix so no word is split. A prefix with no
-        // space is kept whole.
-        var clipped = prefix.LastIndexOf(' ');
-        var cut = clipped < 0 ? prefix : prefix[..clipped];
-        // Trailing separators go before the ellipsis, so a cut never ends in ", …".
-        return (cut.Length > 0 ? cut : prefix).TrimEnd(TrimmedAfterCut.ToCharArray()) + Ellipsis;
-    }
-
-    public static string CaptionClusterName(string role, IReadOnlyList<(string Caption, int Count)> captions)
-    {
-        var template = NameByRoleWithCaption.GetValueOrDefault(role, NameWithCaption);
-        // The first non-junk caption wins. If every caption is junk, the name falls back to the
-        // generic one with no place.
-        foreach (var (caption, _) in captions)
-            if (!CaptionLetterKeys.IsJunkCaption(caption))
-                return template.Replace("{caption}", ShortCaption(caption), StringComparison.Ordinal);
-        return GenericClusterName(role);
-    }
-
-    /// <summary>
-    /// CultureInvariant keeps case-insensitive matching of Cyrillic independent of the current
-    /// culture.
-    /// </summary>
-    static readonly Regex VagueName = new(
-        @"работа с|работа в|различн|разны[ех]|разным|прочее|прочие|взаимодействи|элемент\w* интерфейс\w*|с интерфейсом|действия в",
-        RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
-
-    public static bool IsVague(string name)
-    {
-        var words = name.Split(null as char[], StringSplitOptions.RemoveEmptyEntries);
-        // A name of fewer than two words is vague by rule.
-        if (words.Length < 2)
-            return true;
-        // Collapsing whitespace lets patterns written with one space match names that have
-        // several.
-        var normalized = string.Join(" ", words);
-        return VagueName.IsMatch(normalized);
-    }
-
-    public const int DisambiguationMaxWords = 2;
-
-    public const int DisambiguationMaxChars = 24;
-
-    /// <summary>
-    /// The non-junk captions, in short form, that are short enough to serve as a
-    /// distinguishing tail.
-    /// </summary>
-    public static IReadOnlyList<string> DistinguishingCaptions(IReadOnlyList<(string Caption, int Count)> captions)
-    {
-        var short_ = new List<string>();
-        foreach (var (caption, _) in captions)
-        {
-            if (CaptionLetterKeys.IsJunkCaption(caption))
-                continue;
-            var candidate = ShortCaption(caption);
-            // Clipped captions, captions over 24 characters and captions over two words are
-            // dropped. "Сохранить" qualifies, "Сохранить и закрыть" does not.
-            if (!candidate.EndsWith(Ellipsis, StringComparison.Ordinal)
-                && candidate.Length <= DisambiguationMaxChars
-                && candidate.Split(null as char[], StringSplitOptions.RemoveEmptyEntries).Length <= DisambiguationMaxWords)
-                short_.Add(candidate);
-        }
-        return short_;
-    }
-
-    /// <summary>
-    /// Tells apart the letters of one system that share a name: each gets its name plus
-    /// a short caption of its own, when it has one.
-    ///
-    /// Driven by the names that are now in force, system by system — never by the raw,
-    /// per-letter-unique names, where no two letters would ever look alike. The rule
-    /// is mechanical: a short caption that is one of the letter's own, and shows up
-    /// with no other letter of the same name in the system. A letter that has no such
-    /// caption draws none; guessing one would lie.
-    /// </summary>
-    public static IReadOnlyDictionary<string, string> Disambiguate(
-        IReadOnlyDictionary<string, string> names,
-        IReadOnlyList<LetterForNaming> letters)
-    {
-        // Groups keep first-seen order and are keyed by system and current name. A letter without
-        // a name gets "" and is skipped below.
-        var groups = new OrderedDictionary<(string System, string Name), List<LetterForNaming>>();
-        foreach (var letter in letters)
-        {
-            var key = (letter.System, names.GetValueOrDefault(letter.Key, ""));
-            if (!groups.TryGetValue(key, out var group))
+            // A hash with no text splits into a single empty field, so it adds nothing to the
+            // count.
+            var fields = textByHash.GetValueOrDefault(hash, "").Split(FieldSeparator);
+            if (fields.Length > 1 && fields[1].Trim().Length > 0)
             {
-                group = new List<LetterForNaming>();
-                groups.Add(key, group);
-            }
-            group.Add(letter);
-        }
-
-        // Starts as a copy of the names, so letters that gain no caption keep their name
-        // unchanged.
-        var result = new OrderedDictionary<string, string>(names, StringComparer.Ordinal);
-        foreach (var ((_, name), group) in groups)
-        {
-            if (group.Count < 2 || name.Length == 0)
-                continue;
-            // A letter is told apart by the captions of its actions; when those give
-            // none, by the captions of its places.
-            var letterCaptions = new Dictionary<string, IReadOnlyList<string>>(StringComparer.Ordinal);
-            foreach (var letter in group)
-            {
-                // Action captions come first. Place captions are used only when the actions yield
-                // none.
-                var fromActions = DistinguishingCaptions(LetterProfiles.HeavyEnough(letter.Actions, letter));
-                letterCaptions[letter.Key] = fromActions.Count > 0
-                    ? fromActions
-                    : DistinguishingCaptions(LetterProfiles.HeavyEnough(letter.Places, letter));
-            }
-            // A caption that more than one letter of the group shows tells none of
-            // them apart — such captions are no evidence at all.
-            var lettersWith = letterCaptions.Values
-                .SelectMany(captions => captions.Distinct(StringComparer.Ordinal))
-                .CountBy(caption => caption, StringComparer.Ordinal)
-                .ToDictionary(pair => pair.Key, pair => pair.Value, StringComparer.Ordinal);
-            var loweredName = name.ToLowerInvariant();
-            foreach (var letter in group)
-            {
-                // Every caption here was counted in lettersWith, so the lookup cannot miss. The
-                // first caption in the letter's own order shown by no other letter of the group is
-                // taken.
-                var distinguishing = letterCaptions[letter.Key]
-                    .FirstOrDefault(caption => lettersWith[caption] == 1);
-                // A caption the name already contains, ignoring case, is not added again. This
-                // avoids "Нажатие кнопки «Сохранить»: «Сохранить»".
-                if (distinguishing is not null && !loweredName.Contains(distinguishing.ToLowerInvariant(), StringComparison.Ordinal))
-                    result[letter.Key] = $"{name}: «{distinguishing}»";
+                counter.Add(fields[1].Trim());
             }
         }
-        return result;
+        // No event naming an application gives "" rather than null.
+        return counter.MostCommon() ?? "";
     }
 
-    public static string WithSystem(string name, string systemLabel)
+    // The caption is the Name of the control the event landed on. Empty when the
+    // capture had none to take.
+    public static string EventCaption(string eventText)
     {
-        var label = string.Join(" ", systemLabel.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries));
-        // A label that is empty after collapsing, or already contained in the name ignoring case,
-        // leaves the name unchanged.
-        return label.Length == 0 || name.ToLowerInvariant().Contains(label.ToLowerInvariant(), StringComparison.Ordinal)
-            ? name
-            : $"{name} ({label})";
+        var fields = eventText.Split(FieldSeparator);
+        return fields.Length > 3 ? fields[3].Trim() : "";
+    }
+
+    // The control's role falls back to the kind of action when the control is unknown,
+    // so a letter clicked only in chrome still carries something.
+    public static string EventRole(string eventText)
+    {
+        var fields = eventText.Split(FieldSeparator);
+        // With fewer than three fields there is no action or target to fall back on, so
+        // ControlRoles is not asked.
+        if (fields.Length < 3)
+        {
+            return "";
+        }
+        var action = fields[0].Trim();
+        var target = fields[2].Trim();
+        return ControlRoles.ControlRole(fields.Length > 4 ? fields[4].Trim() : "", target, action);
+    }
+
+    // The captions a letter dealt with, most worked first, kept to the five most.
+    public static IReadOnlyList<(string Value, int Mass)> CaptionProfile(IReadOnlyList<string> texts, IReadOnlyList<int> weights, int top = 5)
+    {
+        // Insertion order is kept, and the descending sort in Ranked is stable, so captions of
+        // equal weight stay in first-seen order. The comparison is ordinal, so captions differing
+        // only in case count separately.
+        var totals = new OrderedDictionary<string, int>(StringComparer.Ordinal);
+        // Texts or weights beyond the shorter of the two lists are ignored.
+        for (var position = 0; position < Math.Min(texts.Count, weights.Count); position++)
+        {
+            var caption = EventCaption(texts[position]);
+            if (caption.Length > 0)
+            {
+                totals[caption] = totals.GetValueOrDefault(caption) + weights[position];
+            }
+        }
+        return Ranked(totals, top);
+    }
+
+    // The role behind the letter's most worked caption: the control it dealt with most,
+    // named by the role that control plays.
+    public static string DominantRole(IReadOnlyList<string> texts, IReadOnlyList<int> weights, IReadOnlyList<(string Value, int Mass)> captions)
+    {
+        if (captions.Count == 0)
+        {
+            return "";
+        }
+        var dominant = captions[0].Value;
+        // Starting below zero lets even a zero-weight event supply the role.
+        var mass = -1;
+        var role = "";
+        for (var position = 0; position < Math.Min(texts.Count, weights.Count); position++)
+        {
+            // The role comes from the single heaviest event carrying that caption, not from a sum
+            // per role. With equal weights the first such event wins.
+            if (weights[position] > mass && EventCaption(texts[position]) == dominant)
+            {
+                mass = weights[position];
+                role = EventRole(texts[position]);
+            }
+        }
+        return role;
+    }
+
+    // The places a letter's work was done, weighed by the work done there. With a known
+    // amount of work, a place below the mention floor is left out.
+    public static IReadOnlyList<(string Value, int Mass)> PlaceProfile(IReadOnlyList<string> clusterHashes, IReadOnlyList<int> weights, Func<string, string> placeOf, int work = 0, int top = 5)
+    {
+        var totals = new OrderedDictionary<string, int>(StringComparer.Ordinal);
+        for (var position = 0; position < Math.Min(clusterHashes.Count, weights.Count); position++)
+        {
+            var place = placeOf(clusterHashes[position]);
+            if (place.Length > 0)
+            {
+                totals[place] = totals.GetValueOrDefault(place) + weights[position];
+            }
+        }
+        // Zero work means the amount is unknown, and every place is kept. With work 200 the floor
+        // is 20.0, so a place of mass 19 is dropped.
+        if (work != 0)
+        {
+            var floor = MentionFloor * work;
+            var kept = new OrderedDictionary<string, int>(StringComparer.Ordinal);
+            foreach (var (value, mass) in totals)
+            {
+                if (mass >= floor)
+                {
+                    kept[value] = mass;
+                }
+            }
+            totals = kept;
+        }
+        return Ranked(totals, top);
+    }
+
+    // The captions a profile may say, held to the same mention floor as its places.
+    public static IReadOnlyList<(string Value, int Mass)> HeavyEnough(IReadOnlyList<(string Value, int Mass)> captions, LetterForNaming letter)
+    {
+        if (letter.Work == 0)
+        {
+            return captions;
+        }
+        return captions.Where(pair => pair.Mass >= MentionFloor * letter.Work).ToList();
+    }
+
+    private static IReadOnlyList<(string Value, int Mass)> Ranked(OrderedDictionary<string, int> totals, int top)
+    {
+        if (totals.Count == 0)
+        {
+            return [];
+        }
+        // Example: masses A 60, B 30, C 10 reach 0.9 of 100 at B. The lightest kept mass is 30, so
+        // C is cut before the top is taken.
+        var ordered = totals.OrderByDescending(pair => pair.Value).ToList();
+        var (values, weights) = LetterSamples.WithoutOutliers(ordered.Select(pair => pair.Key).ToList(), ordered.Select(pair => pair.Value).ToList(), 0.9);
+        return values.Zip(weights, (caption, mass) => (caption, mass)).OrderByDescending(pair => pair.Item2).Take(top).ToList();
     }
 }

@@ -126,9 +126,9 @@ public static class LdapUsersConnectorExtensions
             return distinguishedName;
 
         // Выбираем только имя пользователя из строки.
-        var val = distinguishedName.IndexOf(',');
+        var commaIndex = distinguishedName.IndexOf(',');
         // This assumes the DN starts with "CN=". For example,
         // "CN=admin,OU=Users,DC=example,DC=com" gives "admin".
-        return val != -1 ? distinguishedName.Substring(3, val - 3) : distinguishedName.Substring(3);
+        return commaIndex != -1 ? distinguishedName.Substring(3, commaIndex - 3) : distinguishedName.Substring(3);
     }
 }

@@ -6,7 +6,7 @@ namespace WelveLia.Services.MapConfiguration;
 
 public partial class LevelService : WelveLia.Services.Interfaces.ILevelService, WelveLia.Common.Interfaces.IScopedService
 {
-    private Microsoft.Extensions.Localization.IStringLocalizer<WelveLia.SharedResource> swr;
+    private Microsoft.Extensions.Localization.IStringLocalizer<WelveLia.SharedResource> _localizer;
     private const uint MAX_LEVEL_NAME_LENGTH = 255u;
     /// <summary>
     /// Static, so every scoped instance in the process shares one gate, and deletions run one at a
@@ -19,7 +19,7 @@ public partial class LevelService : WelveLia.Services.Interfaces.ILevelService, 
 
     public LevelService(WelveLia.Infrastructure.Persistence.Context.PSDatabaseContext dbContext, WelveLia.Application.Common.Caching.ICacheService cache, WelveLia.Services.Interfaces.ISystemStaticRulesService staticRulesService, Microsoft.Extensions.Localization.IStringLocalizer<WelveLia.SharedResource> localizer)
     {
-        swr = localizer;
+        _localizer = localizer;
         _dbContext = dbContext;
         _cache = cache;
         _staticRulesService = staticRulesService;
@@ -32,7 +32,7 @@ public partial class LevelService : WelveLia.Services.Interfaces.ILevelService, 
         try
         {
             var level = await _dbContext.LevelSettings.FirstOrDefaultAsync(p => p.Id == id, cancellationToken)
-                ?? throw new WelveLia.Application.Exceptions.NotFoundException(swr["LevelNotFound"]);
+                ?? throw new WelveLia.Application.Exceptions.NotFoundException(_localizer["LevelNotFound"]);
 
             // The table holds at least the level found above, so FirstAsync cannot throw on empty.
             var lastLevelId = await _dbContext.LevelSettings
@@ -42,13 +42,13 @@ public partial class LevelService : WelveLia.Services.Interfaces.ILevelService, 
             // Only the level with the highest LevelNumber may be deleted.
             if (level.Id != lastLevelId)
             {
-                throw new WelveLia.Application.Exceptions.BusinessValidationException(swr["CannotDeleteLevel"]);
+                throw new WelveLia.Application.Exceptions.BusinessValidationException(_localizer["CannotDeleteLevel"]);
             }
 
             var usages = await GetUsages(level.Id, cancellationToken);
             if (usages.NotEmpty())
             {
-                throw new WelveLia.Application.Exceptions.BusinessValidationException(swr["CannotDeleteLevelWithUsages"]);
+                throw new WelveLia.Application.Exceptions.BusinessValidationException(_localizer["CannotDeleteLevelWithUsages"]);
             }
 
             _dbContext.LevelSettings.Remove(level);
@@ -73,7 +73,7 @@ public partial class LevelService : WelveLia.Services.Interfaces.ILevelService, 
     public async System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyCollection<WelveLia.Application.DTOs.ProcessModeling.MapConfiguration.LevelUsageDto>> GetUsages(int id, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
     {
         var level = await _dbContext.LevelSettings.FirstOrDefaultAsync(p => p.Id == id, cancellationToken)
-            ?? throw new WelveLia.Application.Exceptions.NotFoundException(swr["LevelNotFound"]);
+            ?? throw new WelveLia.Application.Exceptions.NotFoundException(_localizer["LevelNotFound"]);
 
         // Branches without a map are skipped. Maps with no branches at this level produce no
         // entry.
@@ -106,7 +106,7 @@ public partial class LevelService : WelveLia.Services.Interfaces.ILevelService, 
     public async System.Threading.Tasks.Task Update(int id, WelveLia.Application.DTOs.ProcessModeling.MapConfiguration.LevelCrudDto dto, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
     {
         var level = await _dbContext.LevelSettings.Include(p => p.Notations).FirstOrDefaultAsync(p => p.Id == id, cancellationToken)
-            ?? throw new WelveLia.Application.Exceptions.NotFoundException(swr["LevelNotFound"]);
+            ?? throw new WelveLia.Application.Exceptions.NotFoundException(_localizer["LevelNotFound"]);
         await SetLevel(level, dto, cancellationToken);
         await _dbContext.SaveChangesAsync(cancellationToken);
     }
@@ -116,7 +116,7 @@ public partial class LevelService : WelveLia.Services.Interfaces.ILevelService, 
         if (dto.Name != null)
         {
             if (string.IsNullOrWhiteSpace(dto.Name) || dto.Name.Length > MAX_LEVEL_NAME_LENGTH)
-                throw new WelveLia.Application.Exceptions.BusinessValidationException(swr["InvalidLevelName"]);
+                throw new WelveLia.Application.Exceptions.BusinessValidationException(_localizer["InvalidLevelName"]);
             level.Name = dto.Name;
         }
         var ids = dto.EnabledNotationIds ?? [];

@@ -78,11 +78,11 @@ public partial class TableManagementService : Application.Interfaces.TableManage
         var mainContext = new QueryContext(_dialect);
         string alias = _dialect.QuoteIdentifier(mainContext.RegisterTableAlias(baseTableName));
         // First throws if a join points to a data set that is not part of the structure.
-        List<DataSet> keyValuePairs = [.. joins.Select(v => organizationalStructure.DataSets.First(d => d.Id == v.JoinDataSetId))];
-        await ValidateTablesExistAsync(GetTableName(baseDataSet.Id), keyValuePairs, cToken);
-        List<string> tmp = BuildSelectFieldsWithSubQuery(mainContext, baseDataSet, joins, subQueries,organizationalStructure,dataSetType);
+        List<DataSet> joinedDataSets = [.. joins.Select(v => organizationalStructure.DataSets.First(d => d.Id == v.JoinDataSetId))];
+        await ValidateTablesExistAsync(GetTableName(baseDataSet.Id), joinedDataSets, cToken);
+        List<string> selectFields = BuildSelectFieldsWithSubQuery(mainContext, baseDataSet, joins, subQueries,organizationalStructure,dataSetType);
        
-        var queryBuilder = new SelectQueryBuilder(_dialect).WithTableName(baseTableName, alias).Select([.. tmp]);
+        var queryBuilder = new SelectQueryBuilder(_dialect).WithTableName(baseTableName, alias).Select([.. selectFields]);
         if (joins != null && joins.Length > 0)
             foreach (var join in joins)
             {
@@ -282,7 +282,7 @@ public partial class TableManagementService : Application.Interfaces.TableManage
 
 
         // result
-        var tmp = new Dictionary<int, List<TreePropertyDto>>();
+        var treePropertiesById = new Dictionary<int, List<TreePropertyDto>>();
         List<string?> nameAlias = [];
         foreach (var row in results)
         {
@@ -331,19 +331,19 @@ public partial class TableManagementService : Application.Interfaces.TableManage
             // list.
             if (entity.SelectedEntity.Count == 0)
             {
-                if (!tmp.ContainsKey(propertyId))
+                if (!treePropertiesById.ContainsKey(propertyId))
                 {
-                    tmp.Add(propertyId, []);
+                    treePropertiesById.Add(propertyId, []);
                 }
                 continue;
             }
-            if (tmp.TryGetValue(propertyId, out var list))
+            if (treePropertiesById.TryGetValue(propertyId, out var list))
                 list!.Add(entity!);
             else
-                tmp.Add(propertyId, [entity]);
+                treePropertiesById.Add(propertyId, [entity]);
             #endregion
         }
-        return tmp;
+        return treePropertiesById;
     }
 
         #endregion

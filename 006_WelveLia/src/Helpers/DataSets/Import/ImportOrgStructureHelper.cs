@@ -120,17 +120,17 @@ namespace WelveLia.Helpers.DataSets.Import
                 {
                     // Every spreadsheet column must exist in the stored row under its alias; an
                     // unknown column throws KeyNotFoundException.
-                    var str1 = rowImportMap[kvp.Key];
-                    var str2 = kvp.Value != null ? kvp.Value.ToString() : "";
+                    var storedValue = rowImportMap[kvp.Key];
+                    var importedValue = kvp.Value != null ? kvp.Value.ToString() : "";
                     var dataSetField = dataSetFields.FirstOrDefault(x => x.Alias == kvp.Key);
                     if(dataSetField != null && dataSetField.DataType == "decimal")
                     {
-                        str1 = NormalizeDecimal(str1);
-                        str2 = NormalizeDecimal(str2);
+                        storedValue = NormalizeDecimal(storedValue);
+                        importedValue = NormalizeDecimal(importedValue);
                     }
                     // A null stored value and a null spreadsheet value both compare as "", so null
                     // against empty is not a change.
-                    if ((str1 ?? "") != str2)
+                    if ((storedValue ?? "") != importedValue)
                     {
                         // The same dictionary instance goes into both lists, so a change made
                         // through one list shows in the other.

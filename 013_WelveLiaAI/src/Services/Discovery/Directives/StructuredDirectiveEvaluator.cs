@@ -283,15 +283,15 @@ public sealed class StructuredDirectiveEvaluator : IDirectiveEvaluator
         // also gives 5400 s.
         var body = iso[2..];
         var result = TimeSpan.Zero;
-        var num = 0;
+        var numberStart = 0;
         for (var i = 0; i < body.Length; i++)
         {
             var ch = char.ToUpperInvariant(body[i]);
             if (ch is 'H' or 'M' or 'S')
             {
-                // num marks where the current number starts. An empty number, as in "PTM", fails
-                // to parse and makes the whole value null.
-                if (!double.TryParse(body[num..i], CultureInfo.InvariantCulture, out var val))
+                // numberStart marks where the current number starts. An empty number, as in
+                // "PTM", fails to parse and makes the whole value null.
+                if (!double.TryParse(body[numberStart..i], CultureInfo.InvariantCulture, out var val))
                 {
                     return null;
                 }
@@ -302,7 +302,7 @@ public sealed class StructuredDirectiveEvaluator : IDirectiveEvaluator
                     'S' => TimeSpan.FromSeconds(val),
                     _ => TimeSpan.Zero
                 };
-                num = i + 1;
+                numberStart = i + 1;
             }
         }
 

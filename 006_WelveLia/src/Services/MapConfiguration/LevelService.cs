@@ -12,7 +12,7 @@ public partial class LevelService : WelveLia.Services.Interfaces.ILevelService, 
     /// Static, so every scoped instance in the process shares one gate, and deletions run one at a
     /// time across requests.
     /// </summary>
-    private static readonly System.Threading.SemaphoreSlim _semaphoreSlim = new System.Threading.SemaphoreSlim(1, 1);
+    private static readonly SemaphoreSlim _semaphoreSlim = new SemaphoreSlim(1, 1);
     private readonly WelveLia.Infrastructure.Persistence.Context.PSDatabaseContext _dbContext;
     private readonly WelveLia.Application.Common.Caching.ICacheService _cache;
     private readonly WelveLia.Services.Interfaces.ISystemStaticRulesService _staticRulesService;
@@ -25,10 +25,10 @@ public partial class LevelService : WelveLia.Services.Interfaces.ILevelService, 
         _staticRulesService = staticRulesService;
     }
 
-    public async System.Threading.Tasks.Task Delete(int id, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
+    public async Task Delete(int id, CancellationToken cancellationToken = default)
     {
         // Cancellation throws here, before the try, so there is nothing to release.
-        var locked = await _semaphoreSlim.WaitAsync(System.TimeSpan.FromSeconds(60), cancellationToken);
+        var locked = await _semaphoreSlim.WaitAsync(TimeSpan.FromSeconds(60), cancellationToken);
         try
         {
             var level = await _dbContext.LevelSettings.FirstOrDefaultAsync(p => p.Id == id, cancellationToken)
@@ -65,12 +65,12 @@ public partial class LevelService : WelveLia.Services.Interfaces.ILevelService, 
         }
     }
 
-    public async System.Threading.Tasks.Task<int> GetCount(System.Threading.CancellationToken cancellationToken)
+    public async Task<int> GetCount(CancellationToken cancellationToken)
     {
         return await _dbContext.LevelSettings.CountAsync(cancellationToken);
     }
 
-    public async System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyCollection<WelveLia.Application.DTOs.ProcessModeling.MapConfiguration.LevelUsageDto>> GetUsages(int id, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
+    public async Task<IReadOnlyCollection<WelveLia.Application.DTOs.ProcessModeling.MapConfiguration.LevelUsageDto>> GetUsages(int id, CancellationToken cancellationToken = default)
     {
         var level = await _dbContext.LevelSettings.FirstOrDefaultAsync(p => p.Id == id, cancellationToken)
             ?? throw new WelveLia.Application.Exceptions.NotFoundException(_localizer["LevelNotFound"]);
@@ -92,7 +92,7 @@ public partial class LevelService : WelveLia.Services.Interfaces.ILevelService, 
 
         return [.. usages.Select(p => new WelveLia.Application.DTOs.ProcessModeling.MapConfiguration.LevelUsageDto(p.MapId, p.LastCreated.BranchId, p.LastCreated.MapTitle, p.LastCreated.MapIdentifier))];
     }
-    public async System.Threading.Tasks.Task<int> Create(WelveLia.Application.DTOs.ProcessModeling.MapConfiguration.LevelCrudDto dto, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
+    public async Task<int> Create(WelveLia.Application.DTOs.ProcessModeling.MapConfiguration.LevelCrudDto dto, CancellationToken cancellationToken = default)
     {
         // A new level always goes after the highest one; Delete takes them off from the top.
         var last = await _dbContext.LevelSettings.MaxAsync(p => (int?)p.LevelNumber, cancellationToken) ?? 0;
@@ -103,7 +103,7 @@ public partial class LevelService : WelveLia.Services.Interfaces.ILevelService, 
         return level.Id;
     }
 
-    public async System.Threading.Tasks.Task Update(int id, WelveLia.Application.DTOs.ProcessModeling.MapConfiguration.LevelCrudDto dto, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
+    public async Task Update(int id, WelveLia.Application.DTOs.ProcessModeling.MapConfiguration.LevelCrudDto dto, CancellationToken cancellationToken = default)
     {
         var level = await _dbContext.LevelSettings.Include(p => p.Notations).FirstOrDefaultAsync(p => p.Id == id, cancellationToken)
             ?? throw new WelveLia.Application.Exceptions.NotFoundException(_localizer["LevelNotFound"]);
@@ -111,7 +111,7 @@ public partial class LevelService : WelveLia.Services.Interfaces.ILevelService, 
         await _dbContext.SaveChangesAsync(cancellationToken);
     }
 
-    private async System.Threading.Tasks.Task SetLevel(WelveLia.Domain.ProcessModeling.Entities.Configuration.LevelSetting level, WelveLia.Application.DTOs.ProcessModeling.MapConfiguration.LevelCrudDto dto, System.Threading.CancellationToken cancellationToken)
+    private async Task SetLevel(WelveLia.Domain.ProcessModeling.Entities.Configuration.LevelSetting level, WelveLia.Application.DTOs.ProcessModeling.MapConfiguration.LevelCrudDto dto, CancellationToken cancellationToken)
     {
         if (dto.Name != null)
         {

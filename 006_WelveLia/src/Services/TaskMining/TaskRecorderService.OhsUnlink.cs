@@ -92,7 +92,7 @@ namespace WelveLia.Services.TaskMining
                 ActionResult = AuditOperationResult.Success,
                 Resource = "TaskRecorder",
                 Message = $"Recorders with ids {string.Join(", ", recorders.Select(r => r.Id))} link to OHS is broken."
-            }, default(CancellationToken));
+            }, CancellationToken.None);
         }
     }
 }

@@ -34,41 +34,40 @@ public sealed class MapUpdateProposalService
         this.logger = logger;
     }
 
-    public async System.Threading.Tasks.Task<WelveLia.AI.Models.Comparison.MapUpdateProposal> BuildAsync(System.Guid mapSnapshotId, System.Guid logSnapshotId, System.Threading.CancellationToken cancellationToken)
+    public async Task<MapUpdateProposal> BuildAsync(Guid mapSnapshotId, Guid logSnapshotId, CancellationToken cancellationToken)
     {
         // A missing snapshot throws InvalidOperationException instead of returning null.
-        WelveLia.AI.Persistence.Entities.ProcessSnapshot processSnapshot = (await Microsoft.EntityFrameworkCore.EntityFrameworkQueryableExtensions.FirstOrDefaultAsync(dbContext.ProcessSnapshots, (WelveLia.AI.Persistence.Entities.ProcessSnapshot snapshot) => snapshot.Id == mapSnapshotId, cancellationToken)) ?? throw new System.InvalidOperationException($"Снапшот {mapSnapshotId} не найден");
-        WelveLia.AI.Persistence.Entities.ProcessSnapshot logSnapshot = await Microsoft.EntityFrameworkCore.EntityFrameworkQueryableExtensions.FirstOrDefaultAsync(dbContext.ProcessSnapshots, (WelveLia.AI.Persistence.Entities.ProcessSnapshot snapshot) => snapshot.Id == logSnapshotId, cancellationToken) ?? throw new System.InvalidOperationException($"Снапшот {logSnapshotId} не найден");
+        ProcessSnapshot processSnapshot = (await dbContext.ProcessSnapshots.FirstOrDefaultAsync(snapshot => snapshot.Id == mapSnapshotId, cancellationToken)) ?? throw new InvalidOperationException($"Снапшот {mapSnapshotId} не найден");
+        ProcessSnapshot logSnapshot = await dbContext.ProcessSnapshots.FirstOrDefaultAsync(snapshot => snapshot.Id == logSnapshotId, cancellationToken) ?? throw new InvalidOperationException($"Снапшот {logSnapshotId} не найден");
         // All three checks run before the diff is computed, so a wrong snapshot kind or mixed
         // business processes fails with InvalidOperationException before any diff work.
         if (processSnapshot.SourceKind != "bpmn-derived")
         {
-            throw new System.InvalidOperationException($"Снапшот {mapSnapshotId} не является BPMN-картой (SourceKind={processSnapshot.SourceKind})");
+            throw new InvalidOperationException($"Снапшот {mapSnapshotId} не является BPMN-картой (SourceKind={processSnapshot.SourceKind})");
         }
 
         // This match is exact and case-sensitive.
-        if (!System.MemoryExtensions.Contains(LogSourceKinds, logSnapshot.SourceKind))
+        if (!MemoryExtensions.Contains(LogSourceKinds, logSnapshot.SourceKind))
         {
-            throw new System.InvalidOperationException($"Снапшот {logSnapshotId} не является лог-снапшотом (SourceKind={logSnapshot.SourceKind})");
+            throw new InvalidOperationException($"Снапшот {logSnapshotId} не является лог-снапшотом (SourceKind={logSnapshot.SourceKind})");
         }
 
         if (processSnapshot.BusinessProcessId != logSnapshot.BusinessProcessId)
         {
-            throw new System.InvalidOperationException("Снапшоты принадлежат разным бизнес-процессам");
+            throw new InvalidOperationException("Снапшоты принадлежат разным бизнес-процессам");
         }
 
-        WelveLia.AI.Models.Comparison.ComparisonDiff diff = await diffService.ComputeAsync(mapSnapshotId, logSnapshotId, cancellationToken);
-        System.Collections.Generic.IReadOnlyDictionary<string, System.Collections.Generic.IReadOnlyList<WelveLia.AI.Models.Comparison.MapNodeRef>> anchorMap = await BuildAnchorMapAsync(processSnapshot, cancellationToken);
-        IReadOnlyDictionary<string, IReadOnlyList<MapNodeRef>> anchorByCanonical = anchorMap;
-        var edits = new System.Collections.Generic.List<WelveLia.AI.Models.Comparison.ProposedEdit>();
+        ComparisonDiff diff = await diffService.ComputeAsync(mapSnapshotId, logSnapshotId, cancellationToken);
+        IReadOnlyDictionary<string, IReadOnlyList<MapNodeRef>> anchorByCanonical = await BuildAnchorMapAsync(processSnapshot, cancellationToken);
+        var edits = new List<ProposedEdit>();
         // Edits come out grouped as removed activities, added activities, added transitions, then
         // removed transitions, each group in diff order.
         foreach (string removedActivity in diff.RemovedActivities)
         {
-            System.Collections.Generic.IReadOnlyList<WelveLia.AI.Models.Comparison.MapNodeRef> activityRefs = anchorByCanonical.GetValueOrDefault(removedActivity) ?? System.Array.Empty<WelveLia.AI.Models.Comparison.MapNodeRef>();
+            IReadOnlyList<MapNodeRef> activityRefs = anchorByCanonical.GetValueOrDefault(removedActivity) ?? Array.Empty<MapNodeRef>();
             // MapId is taken from the first anchor. An unanchored removed activity gets a null
             // MapId, empty refs and the alternative rationale.
-            edits.Add(new WelveLia.AI.Models.Comparison.ProposedEdit(WelveLia.AI.Models.Comparison.ProposedEditKind.RemoveActivity, removedActivity, null, (activityRefs.Count > 0) ? activityRefs[0].MapId : ((global::System.Guid?)null), activityRefs, (activityRefs.Count > 0) ? "Активность есть в карте, но не наблюдалась в логе за окно — возможно, устарела либо не использовалась в этот период." : "Активность отсутствует в реальности; узел карты не заякорен."));
+            edits.Add(new ProposedEdit(ProposedEditKind.RemoveActivity, removedActivity, null, (activityRefs.Count > 0) ? activityRefs[0].MapId : ((Guid?)null), activityRefs, (activityRefs.Count > 0) ? "Активность есть в карте, но не наблюдалась в логе за окно — возможно, устарела либо не использовалась в этот период." : "Активность отсутствует в реальности; узел карты не заякорен."));
         }
 
         foreach (string canonical in diff.AddedActivities)
@@ -88,46 +87,46 @@ public sealed class MapUpdateProposalService
             IReadOnlyList<MapNodeRef>? neighbourRefs = anchoredNeighbour.Refs;
             if (neighbourRefs != null && neighbourRefs.Count > 0)
             {
-                edits.Add(new WelveLia.AI.Models.Comparison.ProposedEdit(WelveLia.AI.Models.Comparison.ProposedEditKind.AddActivity, canonical, anchoredNeighbour.Neighbour, neighbourRefs[0].MapId, neighbourRefs, "Активность наблюдается в реальности рядом с '" + anchoredNeighbour.Neighbour + "', но отсутствует в карте — добавить."));
+                edits.Add(new ProposedEdit(ProposedEditKind.AddActivity, canonical, anchoredNeighbour.Neighbour, neighbourRefs[0].MapId, neighbourRefs, "Активность наблюдается в реальности рядом с '" + anchoredNeighbour.Neighbour + "', но отсутствует в карте — добавить."));
             }
             else
             {
-                edits.Add(new WelveLia.AI.Models.Comparison.ProposedEdit(WelveLia.AI.Models.Comparison.ProposedEditKind.AddActivity, canonical, null, null, System.Array.Empty<WelveLia.AI.Models.Comparison.MapNodeRef>(), "Активность наблюдается в реальности, но её соседи также вне карты — разместить вручную."));
+                edits.Add(new ProposedEdit(ProposedEditKind.AddActivity, canonical, null, null, Array.Empty<MapNodeRef>(), "Активность наблюдается в реальности, но её соседи также вне карты — разместить вручную."));
             }
         }
 
         foreach (CanonicalEdge added in diff.AddedEdges)
         {
-            edits.Add(BuildTransitionEdit(WelveLia.AI.Models.Comparison.ProposedEditKind.AddTransition, added, anchorByCanonical, "Переход наблюдается в реальности, но отсутствует в карте."));
+            edits.Add(BuildTransitionEdit(ProposedEditKind.AddTransition, added, anchorByCanonical, "Переход наблюдается в реальности, но отсутствует в карте."));
         }
 
         foreach (CanonicalEdge removed in diff.RemovedEdges)
         {
-            edits.Add(BuildTransitionEdit(WelveLia.AI.Models.Comparison.ProposedEditKind.RemoveTransition, removed, anchorByCanonical, "Переход есть в карте, но не наблюдался в реальности."));
+            edits.Add(BuildTransitionEdit(ProposedEditKind.RemoveTransition, removed, anchorByCanonical, "Переход есть в карте, но не наблюдался в реальности."));
         }
 
         logger.LogInformation("MapUpdateProposal: карта {MapSnapshot} vs лог {LogSnapshot} — {EditCount} правок", mapSnapshotId, logSnapshotId, edits.Count);
-        return new WelveLia.AI.Models.Comparison.MapUpdateProposal(mapSnapshotId, logSnapshotId, edits);
+        return new MapUpdateProposal(mapSnapshotId, logSnapshotId, edits);
     }
 
-    private async System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyDictionary<string, System.Collections.Generic.IReadOnlyList<WelveLia.AI.Models.Comparison.MapNodeRef>>> BuildAnchorMapAsync(WelveLia.AI.Persistence.Entities.ProcessSnapshot mapSnapshot, System.Threading.CancellationToken cancellationToken)
+    private async Task<IReadOnlyDictionary<string, IReadOnlyList<MapNodeRef>>> BuildAnchorMapAsync(ProcessSnapshot mapSnapshot, CancellationToken cancellationToken)
     {
         // Without anchors every edit is still produced, just with no refs and a null MapId.
         if (string.IsNullOrEmpty(mapSnapshot.BpmnAnchorsJson))
         {
             logger.LogWarning("MapUpdateProposal: у снапшота {SnapshotId} нет BpmnAnchorsJson — правки не заякорены", mapSnapshot.Id);
-            return new System.Collections.Generic.Dictionary<string, System.Collections.Generic.IReadOnlyList<WelveLia.AI.Models.Comparison.MapNodeRef>>();
+            return new Dictionary<string, IReadOnlyList<MapNodeRef>>();
         }
 
         // The anchors JSON is keyed by source activity name, not by canonical name. A literal JSON
         // null gives the empty fallback, and malformed JSON throws JsonException.
-        System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<WelveLia.AI.Models.Comparison.MapNodeRef>> refsBySourceName = System.Text.Json.JsonSerializer.Deserialize<System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<WelveLia.AI.Models.Comparison.MapNodeRef>>>(mapSnapshot.BpmnAnchorsJson) ?? new System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<WelveLia.AI.Models.Comparison.MapNodeRef>>();
+        Dictionary<string, List<MapNodeRef>> refsBySourceName = JsonSerializer.Deserialize<Dictionary<string, List<MapNodeRef>>>(mapSnapshot.BpmnAnchorsJson) ?? new Dictionary<string, List<MapNodeRef>>();
         // Only mappings of kind "bpmn-node" for this business process are joined with their
         // canonical names.
-        var nameMappings = await System.Linq.Queryable.Join(from mapping in dbContext.ActivityMappings
+        var nameMappings = await Queryable.Join(from mapping in dbContext.ActivityMappings
                                                             where mapping.BusinessProcessId == mapSnapshot.BusinessProcessId && mapping.SourceKind == "bpmn-node"
                                                             select mapping, dbContext.CanonicalActivities, (ActivityMapping mapping) => mapping.CanonicalActivityId, (CanonicalActivity activity) => activity.Id, (ActivityMapping mapping, CanonicalActivity activity) => new { mapping.SourceActivityName, activity.CanonicalName }).ToListAsync(cancellationToken);
-        var refsByCanonical = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<WelveLia.AI.Models.Comparison.MapNodeRef>>();
+        var refsByCanonical = new Dictionary<string, List<MapNodeRef>>();
         foreach (var nameMapping in nameMappings)
         {
             // A mapped name with no entry in the anchors JSON is skipped, which leaves that
@@ -138,14 +137,14 @@ public sealed class MapUpdateProposalService
                 // into one bucket, so a canonical activity may point at more than one map node.
                 if (!refsByCanonical.TryGetValue(nameMapping.CanonicalName, out var bucket))
                 {
-                    refsByCanonical[nameMapping.CanonicalName] = (bucket = new System.Collections.Generic.List<WelveLia.AI.Models.Comparison.MapNodeRef>());
+                    refsByCanonical[nameMapping.CanonicalName] = (bucket = new List<MapNodeRef>());
                 }
 
                 bucket.AddRange(refs);
             }
         }
 
-        return refsByCanonical.ToDictionary(pair => pair.Key, pair => (System.Collections.Generic.IReadOnlyList<WelveLia.AI.Models.Comparison.MapNodeRef>)pair.Value);
+        return refsByCanonical.ToDictionary(pair => pair.Key, pair => (IReadOnlyList<MapNodeRef>)pair.Value);
     }
 
     /// <summary>
@@ -153,9 +152,9 @@ public sealed class MapUpdateProposalService
     /// both ends are anchored, and from the target only when the source is not. With neither end
     /// anchored, refs is empty and MapId is null.
     /// </summary>
-    private static WelveLia.AI.Models.Comparison.ProposedEdit BuildTransitionEdit(WelveLia.AI.Models.Comparison.ProposedEditKind kind, CanonicalEdge edge, IReadOnlyDictionary<string, IReadOnlyList<MapNodeRef>> anchorByCanonical, string rationale)
+    private static ProposedEdit BuildTransitionEdit(ProposedEditKind kind, CanonicalEdge edge, IReadOnlyDictionary<string, IReadOnlyList<MapNodeRef>> anchorByCanonical, string rationale)
     {
-        var refs = new System.Collections.Generic.List<WelveLia.AI.Models.Comparison.MapNodeRef>();
+        var refs = new List<MapNodeRef>();
         if (anchorByCanonical.TryGetValue(edge.SourceCanonical, out var sourceRefs))
         {
             refs.AddRange(sourceRefs);
@@ -166,6 +165,6 @@ public sealed class MapUpdateProposalService
             refs.AddRange(targetRefs);
         }
 
-        return new WelveLia.AI.Models.Comparison.ProposedEdit(kind, edge.SourceCanonical, edge.TargetCanonical, (refs.Count > 0) ? refs[0].MapId : ((global::System.Guid?)null), refs, rationale);
+        return new ProposedEdit(kind, edge.SourceCanonical, edge.TargetCanonical, (refs.Count > 0) ? refs[0].MapId : ((Guid?)null), refs, rationale);
     }
 }

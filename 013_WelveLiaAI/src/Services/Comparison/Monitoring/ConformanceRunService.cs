@@ -1,14 +1,14 @@
-using global::System;
-using global::System.Linq;
-using global::System.Threading;
-using global::System.Threading.Tasks;
-using global::Microsoft.EntityFrameworkCore;
-using global::Microsoft.Extensions.Logging;
-using global::WelveLia.AI.Models.BusinessProcesses;
-using global::WelveLia.AI.Persistence;
-using global::WelveLia.AI.Persistence.Entities;
-using global::WelveLia.AI.Services.BusinessProcesses;
-using global::WelveLia.Mining.Models;
+using System;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
+using WelveLia.AI.Models.BusinessProcesses;
+using WelveLia.AI.Persistence;
+using WelveLia.AI.Persistence.Entities;
+using WelveLia.AI.Services.BusinessProcesses;
+using WelveLia.Mining.Models;
 
 namespace WelveLia.AI.Services.Comparison.Monitoring;
 

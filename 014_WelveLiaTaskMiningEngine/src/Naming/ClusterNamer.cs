@@ -317,7 +317,7 @@ public static class ClusterNamer
             var work = counts.Sum();
 
             // The role profile only counts the events whose signature is a label.
-            var captions = LetterProfiles.CaptionProfile(texts, counts, 5);
+            var captions = LetterProfiles.CaptionProfile(texts, counts, LetterProfiles.CaptionsShown);
             var labelTexts = new List<string>();
             var labelCounts = new List<int>();
             for (var i = 0; i < hashes.Count; i++)
@@ -329,7 +329,7 @@ public static class ClusterNamer
                 }
             }
 
-            var roleCaptions = LetterProfiles.CaptionProfile(labelTexts, labelCounts, 5);
+            var roleCaptions = LetterProfiles.CaptionProfile(labelTexts, labelCounts, LetterProfiles.CaptionsShown);
 
             // Weight looked up, not searched for: the same text can sit under several hashes.
             var weightOfText = new Dictionary<string, int>(StringComparer.Ordinal);

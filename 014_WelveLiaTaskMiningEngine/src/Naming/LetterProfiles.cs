@@ -64,7 +64,7 @@ internal static class LetterProfiles
     }
 
     // The captions a letter dealt with, most worked first, kept to the five most.
-    public static IReadOnlyList<(string Value, int Mass)> CaptionProfile(IReadOnlyList<string> texts, IReadOnlyList<int> weights, int top = 5)
+    public static IReadOnlyList<(string Value, int Mass)> CaptionProfile(IReadOnlyList<string> texts, IReadOnlyList<int> weights, int top = CaptionsShown)
     {
         // Insertion order is kept, and the descending sort in Ranked is stable, so captions of
         // equal weight stay in first-seen order. The comparison is ordinal, so captions differing

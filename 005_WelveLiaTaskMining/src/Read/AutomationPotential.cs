@@ -10,7 +10,7 @@ namespace WelveLia.TaskMining.Read;
 /// Log-normalised against caller-supplied population maxima (so the score is comparable within one
 /// analytics run, not absolutely across corpora) — byte-parallel with the SQL function so the DB
 /// rollup equivalence test (a later PM retrofit slice) can assert equality. No Clock watermark:
-/// bounded percentages, integer scaling, default <c>Math.Round</c> for the seam (ADR-0005).
+/// bounded percentages, integer scaling, default <c>Math.Round</c> for the seam.
 /// </remarks>
 public static class AutomationPotential
 {

@@ -300,7 +300,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
     }
 
     /// <summary>
-    /// Fn4 Wave 4 — frontend POST, который дёргает auto-BPMN-from-lens для одного object-type.
+    /// Frontend POST, который дёргает auto-BPMN-from-lens для одного object-type.
     /// Тонкая обёртка над <see cref="WelveLia.Infrastructure.Ai.Services.IAutoBpmnFromLensService"/>:
     /// никакой бизнес-логики, только роутинг параметров и HTTP-статусы.
     /// </summary>

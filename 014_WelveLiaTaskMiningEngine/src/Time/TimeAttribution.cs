@@ -4,12 +4,12 @@ using WelveLia.TaskMining.Engine.Preprocessing;
 
 namespace WelveLia.TaskMining.Engine.Time;
 
-/// <summary>Phase 6: time attribution — per-operation and per-trace durations for every event window a letter set spans.</summary>
+/// <summary>Time attribution — per-operation and per-trace durations for every event window a letter set spans.</summary>
 public static class TimeAttribution
 {
     /// <summary>Attributes time over the FULL event timeline: one windows-by-trace series per discovered operation.</summary>
     /// <param name="timeline">The loaded event timeline.</param>
-    /// <param name="operations">Discovered operations (phase 5a), in <c>localId</c> order.</param>
+    /// <param name="operations">Discovered operations, in <c>localId</c> order.</param>
     /// <param name="idleCapSeconds">The Time-tab idle cap, in seconds.</param>
     /// <param name="cancellationToken">Cancels the attribution between per-operation passes.</param>
     /// <returns>The attribution: per-operation averages, per-trace totals, and per-trace occurrence detail.</returns>

@@ -245,16 +245,16 @@ internal static class Startup
         services.AddScoped<MapCollectorService>();
         services.AddScoped<TreeQueryService>();
         
-        // Tree Materializer Service (Layer 2 - Phase 11.4)
+        // Tree Materializer Service
         services.AddScoped<Application.Interfaces.ProcessModeling.Tree.ITreeMaterializerService, TreeMaterializerService>();
         
-        // Property Materializer Service (Layer 2 - Phase 12.5)
+        // Property Materializer Service
         services.AddScoped<IPropertyMaterializerService, PropertyMaterializerService>();
 
-        // Tree Change Notification Service (Layer 2 - Phase 12.5)
+        // Tree Change Notification Service
         services.AddScoped<Application.Interfaces.ProcessModeling.Tree.ITreeChangeNotificationService, TreeChangeNotificationService>();
 
-        // Analytic link reconciler (ADR-019)
+        // Analytic link reconciler
         services.AddScoped<Application.Interfaces.ProcessModeling.Tree.IAnalyticLinkReconciler, AnalyticLinkReconciler>();
 
         // Property Validation & Calculation Services (Platform 2.0)
@@ -338,7 +338,7 @@ internal static class Startup
         // Регистрация через конкретную реализацию
         services.AddScoped<Application.Interfaces.ProcessModeling.Approval.IApprovalProcessService>(sp => 
             sp.GetRequiredService<ApprovalProcessService>());
-        // Регистрация сужённого интерфейса для email-triggered start (ADR-022) и calendar-trigger (JSON-449)
+        // Регистрация сужённого интерфейса для email-triggered start и calendar-trigger
         services.AddScoped<Application.Interfaces.ProcessModeling.Approval.IApprovalStartService>(sp =>
             sp.GetRequiredService<ApprovalProcessService>());
             

@@ -3,7 +3,7 @@ using System;
 namespace WelveLia.Application.DTOs.Intelligence
 {
     /// <summary>
-    /// BC-90: Proses özeti DTO'su. GPT responder ve frontend display context'leri için
+    /// Proses özeti DTO'su. GPT responder ve frontend display context'leri için
     /// proses adı, durum ve metrik özetini taşır.
     /// </summary>
     public sealed record ProcessSummaryDto

@@ -35,8 +35,7 @@ public class AnalysisSnapshot
     /// higher means larger structural shift. Null when no prior snapshot exists.</summary>
     public double? DriftDistance { get; set; }
 
-    /// <summary>FK to <c>ProcessGraphVersion</c> (PIG v2). Optional during Phase 5.B rollout —
-    /// per-process resolution is implemented by Phase 5.D/5.F.</summary>
+    /// <summary>FK to <c>ProcessGraphVersion</c> (PIG v2). Optional: it may be null.</summary>
     public Guid? PigGraphVersionId { get; set; }
 
     /// <summary>

@@ -1,6 +1,6 @@
 namespace WelveLia.AI.Models.Operator;
 
-/// <summary>ING-03: a connection to an Operator instance that events are pulled from.</summary>
+/// <summary>A connection to an Operator instance that events are pulled from.</summary>
 public class OperatorConnection
 {
     public Guid Id { get; set; } = Guid.NewGuid();

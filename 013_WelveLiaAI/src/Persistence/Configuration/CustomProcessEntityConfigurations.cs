@@ -8,7 +8,7 @@ using WelveLia.AI.Persistence.Entities;
 namespace WelveLia.AI.Persistence.Configuration;
 
 /// <summary>
-/// PROCD-02: the generated headlines table, keyed by its composite natural key.
+/// The generated headlines table, keyed by its composite natural key.
 /// </summary>
 public sealed class NarrationHeadlineConfiguration : IEntityTypeConfiguration<NarrationHeadline>, IAiEntityConfiguration
 {
@@ -35,7 +35,7 @@ public sealed class NarrationHeadlineConfiguration : IEntityTypeConfiguration<Na
 }
 
 /// <summary>
-/// PROCD-01: the developer-editable object-type definition semantic layer.
+/// The developer-editable object-type definition semantic layer.
 /// </summary>
 public class ObjectTypeDefinitionConfiguration : IEntityTypeConfiguration<ObjectTypeDefinition>, IAiEntityConfiguration
 {
@@ -82,7 +82,7 @@ public class ObjectTypeDefinitionConfiguration : IEntityTypeConfiguration<Object
 }
 
 /// <summary>
-/// ING-03: connection configuration for Operator extraction.
+/// Connection configuration for Operator extraction.
 /// </summary>
 public class OperatorConnectionConfiguration : IEntityTypeConfiguration<OperatorConnection>, IAiEntityConfiguration
 {

@@ -175,7 +175,7 @@ public class PigDriftReportConfiguration : IEntityTypeConfiguration<PigDriftRepo
         builder.ToTable("PigDriftReports");
         builder.HasKey(r => r.Id);
 
-        // DRIFT-03: every drift report belongs to a business process; restrict
+        // Every drift report belongs to a business process; restrict
         // deletion so a process with reports cannot be removed without first
         // cleaning up the reports.
         builder.Property(r => r.BusinessProcessId).IsRequired();
@@ -184,7 +184,7 @@ public class PigDriftReportConfiguration : IEntityTypeConfiguration<PigDriftRepo
             .HasForeignKey(r => r.BusinessProcessId)
             .OnDelete(DeleteBehavior.Restrict);
 
-        // DRIFT-11: index for efficient per-process recall sorted by recency.
+        // Index for efficient per-process recall sorted by recency.
         builder.HasIndex(r => new { r.BusinessProcessId, r.CreatedAt })
             .IsDescending(false, true);
     }

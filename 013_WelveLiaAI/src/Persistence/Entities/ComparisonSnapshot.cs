@@ -1,6 +1,6 @@
 namespace WelveLia.AI.Persistence.Entities;
 
-/// Link between a comparison process and a process snapshot (FR-01d).
+/// Link between a comparison process and a process snapshot.
 public class ComparisonSnapshot
 {
     public Guid Id { get; set; }

@@ -1,7 +1,7 @@
 namespace WelveLia.AI.Persistence.Entities;
 
-/// Full least-error run-to-model alignment of a run log against the as-is BPMN (FR-15.4). Cached: recomputed
-/// only on source rotation. Completeness and deviations are reported separately (22 p.9).
+/// Full least-error run-to-model alignment of a run log against the as-is BPMN. Cached: recomputed
+/// only on source rotation. Completeness and deviations are reported separately.
 public class ConformanceCheckResult
 {
     public Guid Id { get; set; }

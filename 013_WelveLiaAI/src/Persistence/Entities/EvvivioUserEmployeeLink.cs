@@ -5,7 +5,7 @@ using WelveLia.Domain.Identity.Enums;
 
 namespace WelveLia.AI.Persistence.Entities;
 
-/// Tenant-level link per FR-14.2 — user ↔ internal employee identifier. UserId/EmployeeRowId are opaque;
+/// Tenant-level link — user ↔ internal employee identifier. UserId/EmployeeRowId are opaque;
 /// the table is purely informational grouping, not security-relevant (no tenant filters).
 public sealed class EvvivioUserEmployeeLink : IHasCreatedAt, IConcurrencyVersion
 {

@@ -1,6 +1,6 @@
 namespace WelveLia.AI.Persistence.Entities;
 
-/// Advisory improvement recommendation tied to a business process and optional run (FR-09c).
+/// Advisory improvement recommendation tied to a business process and optional run.
 /// Semantics (actionable state, the accepted run/time baseline, outcome and effect verdict)
 /// live in welvelia-discovery.md §6d.4.
 public sealed class ProcessRecommendation

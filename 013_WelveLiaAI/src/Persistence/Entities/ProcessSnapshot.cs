@@ -36,8 +36,8 @@ public class ProcessSnapshot
     /// Inline interchange representation of the discovered "as-is" process model for this snapshot's window — a Petri net
     /// derived server-side from the converted BPMN document at snapshot-save time, the same process-warehouse JSON shape the
     /// operator returns from processMining (process_tree / initial_marking / final_markings / diagnostics). Holding it here
-    /// is what makes GET /process-snapshots/{id} self-contained: the merged model travels with its snapshot (AI-19,
-    /// archive-design §17.3). Null for legacy snapshots saved before this change — the app's SnapshotResponse omits
-    /// the field then (design/api.md D.1: null/empty→omit).
+    /// is what makes GET /process-snapshots/{id} self-contained: the merged model travels with its snapshot.
+    /// Null for legacy snapshots saved before this change — the app's SnapshotResponse omits
+    /// the field then (null or empty is omitted).
     public string? PetriNetJson { get; set; }
 }

@@ -227,7 +227,7 @@ public sealed class DemoScenarioCatalog : IDemoScenarioCatalog
 
     // Эталон: нормативный O2C-процесс — развилка кредита и все обязательные шаги. Отклоняющиеся
     // кейсы (ожидание/доработка/отказ) — конформанс относительно него. Метки — те же, что и в
-    // журналах CSV, чтобы @mode-конформанса сматчил активности на графе процесса (SPRINT-85).
+    // журналах CSV, чтобы @mode-конформанса сматчил активности на графе процесса.
     private static DemoIntentMap BuildO2cIntentMap()
     {
         // Task labels must match the activity names in the CSV journals exactly, or conformance
@@ -283,8 +283,7 @@ public sealed class DemoScenarioCatalog : IDemoScenarioCatalog
     // Эталон ипотеки: нормативный конвейер — этапы в нужном порядке (проверка кредитной истории
     // до скоринга, проверка документов до оценки залога, серия согласований внутри андеррайтинга,
     // развилка решения) и все обязательные шаги. Отклонения — конформанс относительно него.
-    // Метки — ровно те же, что в журналах CSV, чтобы @mode-конформанса сматчил их на графе
-    // (SPRINT-85).
+    // Метки — ровно те же, что в журналах CSV, чтобы @mode-конформанса сматчил их на графе.
     private static DemoIntentMap BuildMortgageIntentMap()
     {
         // Labels here must match the activity names in the mortgage journals character for
@@ -487,7 +486,7 @@ public sealed class DemoScenarioCatalog : IDemoScenarioCatalog
 
         // Эталон сценария (если есть) не может быть сломан при перенастройке реестров:
         // ровно один start, хотя бы один end, и у каждой задачи непустая метка — иначе
-        // @mode-конформанс молча сматчит ноль активностей и не сработает (SPRINT-85).
+        // @mode-конформанс молча сматчит ноль активностей и не сработает.
         if (scenario.IntentMap is { } intentMap)
         {
             ValidateIntentMap(scenario.Key, intentMap);

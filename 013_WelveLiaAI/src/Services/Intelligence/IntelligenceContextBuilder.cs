@@ -83,7 +83,7 @@ public sealed class IntelligenceContextBuilder(
         // P0.1: верифицируем attachmentIds через БД (владелец + статус), отбрасывая чужие/просроченные/удалённые.
         // Дропнутые ids НЕ уходят дальше — anti-spoofing на границе провайдера.
         var validatedAttachmentIds = await ValidateAttachmentIdsAsync(request.AttachmentIds, request.UserId, cancellationToken);
-        // #9.2 (#187): если в текущем turn вложения не пришли в request, попытка поднять Pending-вложения, привязанные к sessionId — для multi-turn workflow.
+        // Если в текущем turn вложения не пришли в request, попытка поднять Pending-вложения, привязанные к sessionId — для multi-turn workflow.
         if (validatedAttachmentIds.Count == 0)
         {
             // This runs whenever validation leaves nothing. A turn whose sent ids were all dropped
@@ -93,7 +93,7 @@ public sealed class IntelligenceContextBuilder(
 
         var graphContext = ResolveGraphContext(request.EntityContext);
 
-        // #181: model quality (conformance/precision/fitness) прогона, выбранного в снимке графа.
+        // Model quality (conformance/precision/fitness) прогона, выбранного в снимке графа.
         DiscoveredModelQuality? discoveredModelQuality = null;
         // Quality is read only when the page itself names the process. An id resolved from the
         // active discovery run does not qualify. The run id comes from the client snapshot, so the
@@ -268,7 +268,7 @@ public sealed class IntelligenceContextBuilder(
         // At least two distinct non-null tags are needed. One tag, or only null tags, gives false.
         var hasMultipleSources = distinctSourceSystemCount > 1;
 
-        // ADR-021: наличие сопоставлений объектов проверяется только при ≥2 источниках.
+        // Наличие сопоставлений объектов проверяется только при ≥2 источниках.
         bool hasFederatedObjectMatches = false;
         // The OCEL store is queried only when there are at least two sources; otherwise the flag
         // stays false.
@@ -482,7 +482,7 @@ public sealed class IntelligenceContextBuilder(
     }
 
     /// <summary>
-    /// #167: разбирает снимок графа из page-контекста и поля для GraphCopilot — доступные типы объектов
+    /// Разбирает снимок графа из page-контекста и поля для GraphCopilot — доступные типы объектов
     /// и колонки атрибутов. При отсутствии или битом payload возвращает (null, null) — ассистент
     /// продолжает работать без графового слоя.
     /// </summary>
@@ -543,7 +543,7 @@ public sealed class IntelligenceContextBuilder(
         return result;
     }
 
-    // LLM-цепочки с границ чата (#203): нормализация на входе builder-а — фильтр пустых, trim, лимиты
+    // LLM-цепочки с границ чата: нормализация на входе builder-а — фильтр пустых, trim, лимиты
     // (MaxChains × MaxActivitiesPerChain) и отбраковка цепочек короче 2 активностей.
     private static IReadOnlyList<IReadOnlyList<string>> NormalizeChains(IReadOnlyList<IReadOnlyList<string>>? chains)
     {
@@ -576,7 +576,7 @@ public sealed class IntelligenceContextBuilder(
     }
 
     /// <summary>
-    /// #9.2 (#187): подъём Pending-вложений текущей сессии, владелец — пользователь, оставшихся не consumed и не истекших.
+    /// Подъём Pending-вложений текущей сессии, владелец — пользователь, оставшихся не consumed и не истекших.
     /// Закрывает multi-turn workflow «загружаю файл и пишу уточнения в соседних фразах», когда клиент не повторно вставляет
     /// ids второй раз.
     /// </summary>

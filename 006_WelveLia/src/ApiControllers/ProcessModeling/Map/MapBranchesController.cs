@@ -146,10 +146,10 @@ public class MapBranchesController : ControllerBase
             context = freshContext;
         }
 
-        // Step 8: Check if approval mode is enabled
+        // Check if approval mode is enabled
         var isApprovalEnabled = await _settingsService.IsApprovalEnabled(cancellationToken);
 
-        // Step 9: Collapse remaining drafts before branching — but ONLY if parent is published
+        // Collapse remaining drafts before branching — but ONLY if parent is published
         var isPublished = await _mapService.IsBranchPublishedAsync(context.ParentBranchId, cancellationToken);
         if (isPublished)
         {
@@ -157,14 +157,14 @@ public class MapBranchesController : ControllerBase
                 context.MapId, userDto.Id, context.ParentBranchId, cancellationToken);
         }
 
-        // Step 10: If approval mode is enabled, freeze the map before creating draft
+        // If approval mode is enabled, freeze the map before creating draft
         if (isApprovalEnabled)
         {
             await _propertyFreezeService.FreezeAsync(
                 context.MapId, context.ParentBranchId, userDto.Id, cancellationToken);
         }
 
-        // Step 15: Start editing (create new draft branch)
+        // Start editing (create new draft branch)
         var newDraftBranchId = await _mapService.StartEditingAsync(
             context.MapId,
             context.ParentBranchId,
@@ -172,11 +172,11 @@ public class MapBranchesController : ControllerBase
             userDto.Id,
             cancellationToken);
 
-        // Step 16: Reconcile approval state now that a draft exists
+        // Reconcile approval state now that a draft exists
         await _approvalProcessService.ReconcileStateOnDraftCreatedAsync(
             context.MapId, userDto.Id, cancellationToken);
 
-        // Step 20: Apply property actualization
+        // Apply property actualization
         var actualization = context.PropertyActualizationData;
         if (actualization?.NullifyActions?.Count > 0 || actualization?.UpdateActions?.Count > 0)
         {
@@ -196,7 +196,7 @@ public class MapBranchesController : ControllerBase
             ?? User.FindFirst("preferred_username")?.Value // OIDC "preferred_username"
             ?? "Unknown";
 
-        // Step 21: Notify other users via SignalR
+        // Notify other users via SignalR
         await _signalr.VariantCreatedEvent(new VariantCreatedEventView
         {
             MapId = context.MapId,
@@ -207,7 +207,7 @@ public class MapBranchesController : ControllerBase
             Timestamp = DateTimeOffset.UtcNow
         }, cancellationToken);
 
-        // Step 22: Return 201 Created
+        // Return 201 Created
         var response = new ForkBranchResponse
         {
             MapId = context.MapId,

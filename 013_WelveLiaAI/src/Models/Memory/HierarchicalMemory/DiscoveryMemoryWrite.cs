@@ -6,7 +6,7 @@ namespace WelveLia.AI.Models.Memory.HierarchicalMemory;
 /// Payload для записи новых инсайтов и action requests в корпоративную память
 /// после прогона PIG-LLM. <para/>
 /// Конвертируется в <see cref="LlmMemoryContracts.AddInsightRequest"/> / "AddActionRequestRequest"
-/// в <see cref="PigMemoryIntegration.PersistNewInsightsAsync"/> / Phase 4.
+/// в <see cref="PigMemoryIntegration.PersistNewInsightsAsync"/>.
 /// </summary>
 public sealed record DiscoveryMemoryWrite
 {

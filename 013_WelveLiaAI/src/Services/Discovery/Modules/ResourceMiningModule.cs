@@ -8,7 +8,7 @@ namespace WelveLia.AI.Services.Discovery.Modules;
 /// Ресурсный анализ: handover matrix, производительность, workload + правая линия ОШС.
 /// Читает трейсы из DiscoveryContext, запускает ResourceAnalysisService.
 ///
-/// Identity overlay (Phase 4.4): если <see cref="IdentityDiscoveryModule"/> ранее
+/// Identity overlay: если <see cref="IdentityDiscoveryModule"/> ранее
 /// положил в контекст <c>identity.resourceMap</c> (raw → employeeId), инжектим его
 /// в <c>ResourceAnalysisResult.ResourceIdentities</c>: для каждого распознанного
 /// сотрудника подгружаем display name, position, department через

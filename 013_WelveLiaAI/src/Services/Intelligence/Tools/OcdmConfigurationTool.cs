@@ -593,7 +593,7 @@ public sealed class OcdmConfigurationTool
 
     /// <summary>
     /// Cross-system entity resolution для OCEL-типов объектов, появившихся из
-    /// нескольких source-систем (Phase 4.7.4 Multi-source federation).
+    /// нескольких source-систем.
     ///
     /// Типичный сценарий: `Customer` встречается в SAP-extract и в Salesforce-extract
     /// как разные типы (или как разные идентификаторы одного типа). Tool загружает

@@ -4,7 +4,7 @@ namespace WelveLia.Infrastructure.Ai.Services.ImageExtraction
 {
     /// <summary>
     /// One diagram candidate extracted from a source document: the (re-encoded) PNG bytes plus
-    /// the metadata needed to render it through the multimodal LLM (#418).
+    /// the metadata needed to render it through the multimodal LLM.
     /// </summary>
     public sealed class DiagramImage
     {

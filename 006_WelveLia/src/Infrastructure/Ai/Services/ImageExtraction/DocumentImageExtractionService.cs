@@ -13,7 +13,7 @@ namespace WelveLia.Infrastructure.Ai.Services.ImageExtraction
 {
     /// <summary>
     /// Extracts diagram-candidate images (flowcharts, schemes) from a source document so they can
-    /// be shown to the LLM alongside the textual description (#418).
+    /// be shown to the LLM alongside the textual description.
     ///
     /// Extraction pipeline per document type:
     /// - <c>.pdf</c> — native <c>Page.GetImages()</c> via PdfPig;

@@ -66,7 +66,7 @@ public class JobsAiTests
     }
 
     [Fact]
-    public async Task K3_Provider_validated_models_listed_knowledge_base_embedded_and_searched_budget_kept()
+    public async Task Provider_validated_models_listed_knowledge_base_embedded_and_searched_budget_kept()
     {
         if (await AiClientAsync() is not var (server, client, url)) return;
 
@@ -113,7 +113,7 @@ public class JobsAiTests
     }
 
     [Fact]
-    public async Task K3_A_model_the_provider_does_not_serve_is_refused()
+    public async Task A_model_the_provider_does_not_serve_is_refused()
     {
         if (await AiClientAsync() is not var (_, client, url)) return;
         var response = await client.PostAsJsonAsync("api/v0/ai-assistant-settings/validate-completion", new { provider = "openai", endpoint = url, apiKey = "k", modelId = "no-such-model" });
@@ -132,7 +132,7 @@ public class JobsAiTests
         }));
 
     [Fact]
-    public async Task K1_Assistant_answers_two_messages_and_its_sessions_are_listed_renamed_pinned_branched_searched()
+    public async Task Assistant_answers_two_messages_and_its_sessions_are_listed_renamed_pinned_branched_searched()
     {
         if (await AiClientAsync() is not var (_, client, _)) return;
         var session = Guid.NewGuid();
@@ -167,7 +167,7 @@ public class JobsAiTests
     }
 
     [Fact]
-    public async Task K1_A_message_id_that_is_no_guid_is_refused_and_starts_no_session()
+    public async Task A_message_id_that_is_no_guid_is_refused_and_starts_no_session()
     {
         if (await AiClientAsync() is not var (_, client, _)) return;
         var session = Guid.NewGuid();
@@ -196,7 +196,7 @@ public class JobsAiTests
     }
 
     [Fact]
-    public async Task K2_Intelligence_chat_keeps_an_attachment_lists_skills_and_answers_with_a_tool_result()
+    public async Task Intelligence_chat_keeps_an_attachment_lists_skills_and_answers_with_a_tool_result()
     {
         if (await AiClientAsync() is not var (server, client, _)) return;
         var session = Guid.NewGuid();
@@ -231,7 +231,7 @@ public class JobsAiTests
     }
 
     [Fact]
-    public async Task K2_An_empty_attachment_is_refused()
+    public async Task An_empty_attachment_is_refused()
     {
         if (await AiClientAsync() is not var (_, client, _)) return;
         var form = new MultipartFormDataContent { { new StringContent(Guid.NewGuid().ToString()), "sessionId" }, { new ByteArrayContent([]), "file", "empty.csv" } };
@@ -241,7 +241,7 @@ public class JobsAiTests
     }
 
     [Fact]
-    public async Task K6_Memory_keeps_organization_knowledge_and_insight_feedback()
+    public async Task Memory_keeps_organization_knowledge_and_insight_feedback()
     {
         if (await AiClientAsync() is not var (server, client, _)) return;
         var patched = await client.PatchAsJsonAsync("api/v0/ai/memory/organization", new { industry = "Логистика", companySize = "200", processMaturity = 3 });
@@ -275,7 +275,7 @@ public class JobsAiTests
         (await Json(await client.PostAsJsonAsync("api/v0/ai/integrations/operators", new { name = "Оператор " + pat, baseUrl = await operatorMcp.Value, pat }))).GetProperty("id").GetGuid();
 
     [Fact]
-    public async Task K7_An_MCP_operator_is_added_checked_and_lists_its_sources()
+    public async Task An_MCP_operator_is_added_checked_and_lists_its_sources()
     {
         if (await AiClientAsync() is not var (_, client, _)) return;
         var id = await AddOperatorAsync(client, "operator-pat");
@@ -289,7 +289,7 @@ public class JobsAiTests
     }
 
     [Fact]
-    public async Task K7_An_operator_whose_token_the_server_refuses_is_marked_unhealthy()
+    public async Task An_operator_whose_token_the_server_refuses_is_marked_unhealthy()
     {
         if (await AiClientAsync() is not var (_, client, _)) return;
         var id = await AddOperatorAsync(client, "wrong-pat");
@@ -313,7 +313,7 @@ public class JobsAiTests
     }
 
     [Fact]
-    public async Task K5_An_agent_run_is_audited_and_a_second_one_cancelled_with_its_event()
+    public async Task An_agent_run_is_audited_and_a_second_one_cancelled_with_its_event()
     {
         if (await AiClientAsync() is not var (server, client, _)) return;
         var process = await LicensedProcessAsync(server, client);
@@ -346,7 +346,7 @@ public class JobsAiTests
     }
 
     [Fact]
-    public async Task K5_A_skill_that_no_agent_serves_is_refused()
+    public async Task A_skill_that_no_agent_serves_is_refused()
     {
         if (await AiClientAsync() is not var (server, client, _)) return;
         var process = await LicensedProcessAsync(server, client);
@@ -364,7 +364,7 @@ public class JobsAiTests
     }
 
     [Fact]
-    public async Task K4_An_AI_generated_map_applied_to_a_branch_is_on_its_canvas()
+    public async Task An_AI_generated_map_applied_to_a_branch_is_on_its_canvas()
     {
         if (await NewMapAsync() is not var (client, apply, mapId, branchId)) return;
         var applied = await Json(await client.PostAsJsonAsync(apply, new
@@ -382,7 +382,7 @@ public class JobsAiTests
     }
 
     [Fact]
-    public async Task K4_A_map_with_a_node_type_the_notation_lacks_is_refused()
+    public async Task A_map_with_a_node_type_the_notation_lacks_is_refused()
     {
         if (await NewMapAsync() is not var (client, apply, _, _)) return;
         var response = await client.PostAsJsonAsync(apply, new { nodes = new[] { new { id = "a", type = "no-such-shape", label = "?" } } });
@@ -391,7 +391,7 @@ public class JobsAiTests
     }
 
     [Fact]
-    public async Task K6_Process_knowledge_is_calibrated_from_a_logs_discovery_and_a_metric_threshold_overridden()
+    public async Task Process_knowledge_is_calibrated_from_a_logs_discovery_and_a_metric_threshold_overridden()
     {
         if (await JobsClickHouseTests.standIn.Value is not null || await AiClientAsync() is not var (server, client, _)) return;
         await AddLicenceAsync(server);
@@ -416,7 +416,7 @@ public class JobsAiTests
     }
 
     [Fact]
-    public async Task K6_A_threshold_of_a_process_never_analysed_is_not_kept()
+    public async Task A_threshold_of_a_process_never_analysed_is_not_kept()
     {
         if (await AiClientAsync() is not var (_, client, _)) return;
         var url = "api/v0/ai/memory/processes/" + Uri.EscapeDataString("Нет такого процесса");

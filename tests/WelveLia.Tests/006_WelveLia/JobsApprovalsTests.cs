@@ -69,7 +69,7 @@ public class JobsApprovalsTests
 
     // D1: two templates are created and listed; one is deleted and is no longer listed.
     [Fact]
-    public async Task D1_Approval_templates_created_listed_deleted()
+    public async Task Approval_templates_created_listed_deleted()
     {
         if (await admin.Value is not var (_, client, adminId)) return;
         var names = new[] { "D1 quick " + Guid.NewGuid().ToString("N")[..6], "D1 full " + Guid.NewGuid().ToString("N")[..6] };
@@ -87,7 +87,7 @@ public class JobsApprovalsTests
     // D2: a map's draft is sent for approval from a template, the admin approves it, the process moves on to publication;
     // the history tells the run and the map's branches show the published version.
     [Fact]
-    public async Task D2_Draft_approved_and_published()
+    public async Task Draft_approved_and_published()
     {
         if (await admin.Value is not var (_, client, adminId)) return;
         var template = (await Json(client.PostAsJsonAsync("api/v0/approval/template/create-template", Template("D2 " + Guid.NewGuid().ToString("N")[..6], adminId)))).GetProperty("id").GetGuid();
@@ -110,7 +110,7 @@ public class JobsApprovalsTests
 
     // A vote by a user who is not among the approvers is refused with the service's own message, and the approval goes on.
     [Fact]
-    public async Task D2_A_vote_by_someone_who_is_not_an_approver_is_refused()
+    public async Task A_vote_by_someone_who_is_not_an_approver_is_refused()
     {
         if (await admin.Value is not var (_, client, adminId)) return;
         var (user, _, _) = await second.Value;
@@ -127,7 +127,7 @@ public class JobsApprovalsTests
     // D5: an external link to a map is created and listed; its ticket alone (no sign-in) reads the map's canvas until the link
     // is switched off; a deleted link is no longer listed.
     [Fact]
-    public async Task D5_Public_link_created_listed_and_read_without_signing_in()
+    public async Task Public_link_created_listed_and_read_without_signing_in()
     {
         if (await admin.Value is not var (server, client, _)) return;
         var (map, _) = await MapWith(client, "D5 delivery", "Pack parcel", "Ship parcel");
@@ -199,7 +199,7 @@ public class JobsApprovalsTests
     // F1: a .pmm, a BPMN file, a Visio drawing (with its comparison preview) and a Business Studio export are each imported
     // into a new map, whose canvas then holds their elements; a file of another kind is refused.
     [Fact]
-    public async Task F1_Pmm_bpmn_visio_and_business_studio_files_imported_into_maps()
+    public async Task Pmm_bpmn_visio_and_business_studio_files_imported_into_maps()
     {
         if (await admin.Value is not var (_, client, _)) return;
 
@@ -259,7 +259,7 @@ public class JobsApprovalsTests
     // E2: a map is exported to .pmm (with its comment) in the background and downloaded by its token; imported into another
     // map, the file gives the same nodes. The configuration goes out as a .pmc package with the notations; an image export of the map is recorded.
     [Fact]
-    public async Task E2_Map_exported_to_pmm_and_read_back_configuration_exported()
+    public async Task Map_exported_to_pmm_and_read_back_configuration_exported()
     {
         if (await admin.Value is not var (_, client, _)) return;
         var (map, draft) = await MapWith(client, "E2 returns", "Accept return", "Refund money");
@@ -300,7 +300,7 @@ public class JobsApprovalsTests
 
     // D2: an approval started on a map tells its approver, another user, by mail.
     [Fact]
-    public async Task D2_Approver_told_by_mail()
+    public async Task Approver_told_by_mail()
     {
         if (await admin.Value is not var (_, client, _)) return;
         using var mail = await TestMailServer.StartAsync();
@@ -325,7 +325,7 @@ public class JobsApprovalsTests
     // D3: with access rules on, the second user, who reads two maps shared with it, asks to edit both; the owner approves one
     // request and rejects the other, and the user's access follows; the approval is mailed to the user, naming the map.
     [Fact]
-    public async Task D3_Access_requests_approved_and_rejected()
+    public async Task Access_requests_approved_and_rejected()
     {
         if (await admin.Value is not var (_, client, _)) return;
         var (user, userId, name) = await second.Value;
@@ -364,7 +364,7 @@ public class JobsApprovalsTests
     // D4: with access rules on, a map is shared with the second user (found in the share user catalog) for editing, the role
     // is lowered to reading, and the share is revoked; the user's access follows each step.
     [Fact]
-    public async Task D4_Map_shared_changed_and_revoked()
+    public async Task Map_shared_changed_and_revoked()
     {
         if (await admin.Value is not var (_, client, _)) return;
         var (user, userId, name) = await second.Value;
@@ -394,7 +394,7 @@ public class JobsApprovalsTests
     // for a map of two tasks and a connector: a PNG of the map's bounds (320 × 60 at the export's scale 1.5) with drawn pixels,
     // and a PDF; a map id that no map has gives an empty image and counts no map.
     [Fact]
-    public async Task E1_Map_exported_as_png_and_pdf_through_chromium()
+    public async Task Map_exported_as_png_and_pdf_through_chromium()
     {
         if (await admin.Value is not var (_, client, _)) return;
         Assert.True((await Json(client.GetAsync("api/v0/export/check-chromium-exists"))).GetBoolean());
@@ -429,7 +429,7 @@ public class JobsApprovalsTests
     // E3: a regulation template (a TipTap document: the map's title, then each task's name) with an uploaded style file gives
     // a .docx of a map that holds the map's process names and the style file's styles.
     [Fact]
-    public async Task E3_Regulation_exported_to_docx_with_style_file()
+    public async Task Regulation_exported_to_docx_with_style_file()
     {
         if (await admin.Value is not var (_, client, _)) return;
         var (map, draft) = await MapWith(client, "E3 purchasing", "Request quote", "Sign contract");
@@ -473,7 +473,7 @@ public class JobsApprovalsTests
     // E4: a business process is created with an event log (the process-mining module switched on, a process-mining licence
     // row); its BI export is generated from the log, read (ready, one row an event) and deleted.
     [Fact]
-    public async Task E4_Bi_export_of_a_mined_process_created_read_deleted()
+    public async Task Bi_export_of_a_mined_process_created_read_deleted()
     {
         if (await admin.Value is not var (server, client, _)) return;
         if (Environment.GetEnvironmentVariable("Features__ProcessMiningModule") is null)

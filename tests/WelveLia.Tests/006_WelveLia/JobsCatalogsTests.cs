@@ -54,7 +54,7 @@ public class JobsCatalogsTests
 
     // C1: a tagged catalog is created, two rows are added and read back; the key check answers that a key in use is not unique.
     [Fact]
-    public async Task C1_Catalog_created_with_tag_rows_added_read_and_key_checked()
+    public async Task Catalog_created_with_tag_rows_added_read_and_key_checked()
     {
         if (await Admin() is not var (_, client)) return;
         var tagName = Unique("Finance");
@@ -78,7 +78,7 @@ public class JobsCatalogsTests
 
     // A row that repeats a key is refused with the key's conflict, and the catalog keeps its rows.
     [Fact]
-    public async Task C1_Row_repeating_a_key_refused()
+    public async Task Row_repeating_a_key_refused()
     {
         if (await Admin() is not var (_, client)) return;
         var id = await CreateCatalog(client, Unique("Plants "));
@@ -92,7 +92,7 @@ public class JobsCatalogsTests
     // C1 (tree): a catalog made with a relation to itself (a parent field, a foreign key to its own key) is browsed as a tree:
     // the root row, then its children; a row whose parent is not in the catalog is refused by the foreign key.
     [Fact]
-    public async Task C1_Catalog_with_a_relation_to_itself_browsed_as_a_tree()
+    public async Task Catalog_with_a_relation_to_itself_browsed_as_a_tree()
     {
         if (await Admin() is not var (_, client)) return;
         var id = Guid.NewGuid();
@@ -119,7 +119,7 @@ public class JobsCatalogsTests
     // health check answers. Personal access tokens are read only from HTTPS requests: a second start on the same databases
     // also listens over HTTPS, Kestrel's endpoint settings naming a self-signed certificate made here.
     [Fact]
-    public async Task C5_External_api_lists_catalogs_for_a_personal_access_token()
+    public async Task External_api_lists_catalogs_for_a_personal_access_token()
     {
         if (await Admin() is not var (server, client)) return;
         var name = Unique("Suppliers ");
@@ -189,7 +189,7 @@ public class JobsCatalogsTests
     // C4: the skeleton made from the template is read back, a second one is refused; business roles are switched on; a search
     // finds the employee with its position and unit; the tree expands from the root down to the position.
     [Fact]
-    public async Task C4_Org_structure_created_from_template_searched_and_expanded()
+    public async Task Org_structure_created_from_template_searched_and_expanded()
     {
         if (await Admin() is not var (_, client)) return;
         var (units, positions, _) = await orgStructure.Value;
@@ -240,7 +240,7 @@ public class JobsCatalogsTests
     // C2: an Excel file and a CSV file of units (the whole table: a unit missing from the file is deleted) are previewed and
     // uploaded, and their new units land in the org structure's table; the download wizard previews a CSV file's columns; a data file's sheets are listed.
     [Fact]
-    public async Task C2_Excel_and_csv_files_previewed_and_uploaded()
+    public async Task Excel_and_csv_files_previewed_and_uploaded()
     {
         if (await Admin() is not var (_, client)) return;
         var (units, _, _) = await orgStructure.Value;
@@ -279,7 +279,7 @@ public class JobsCatalogsTests
     // C2 (a catalog): a CSV file's and a workbook's three rows each, through the import wizard (the file uploaded, its columns
     // matched, the import previewed, then uploaded), land in a catalog of two fields, read back with the catalog's data.
     [Fact]
-    public async Task C2_Catalog_rows_imported_from_a_csv_and_an_xlsx_file_through_the_wizard()
+    public async Task Catalog_rows_imported_from_a_csv_and_an_xlsx_file_through_the_wizard()
     {
         if (await Admin() is not var (_, client)) return;
         foreach (var (type, file, fileName) in new[] { (5, "Code;Amount\nK-1;10\nK-2;20\nK-3;30\n"u8.ToArray(), "kinds.csv"),
@@ -302,7 +302,7 @@ public class JobsCatalogsTests
     // C2 (a catalog made with a file's data): create-catalog-with-data makes the catalog and imports the file's rows; it is
     // listed and read back as a catalog.
     [Fact]
-    public async Task C2_Catalog_created_with_the_data_of_a_file()
+    public async Task Catalog_created_with_the_data_of_a_file()
     {
         if (await Admin() is not var (_, client)) return;
         var name = Unique("Vendors ");
@@ -325,7 +325,7 @@ public class JobsCatalogsTests
     // C3: a catalog is bound to BPMN's input data element as an object source; a BPMN map lists it among its sources, the
     // repository search and the source's rows find a row by its name (whole, in any case); no map uses it yet.
     [Fact]
-    public async Task C3_Catalog_bound_as_object_source_and_searched_in_the_repository()
+    public async Task Catalog_bound_as_object_source_and_searched_in_the_repository()
     {
         if (await Admin() is not var (_, client)) return;
         var id = await CreateCatalog(client, Unique("Systems "));
@@ -352,7 +352,7 @@ public class JobsCatalogsTests
     // admin claims an employee (a suggestion) and confirms it, so the admin's own employee is that one; the admin links a new
     // user to another employee, listed with the link and kept as that employee's identity.
     [Fact]
-    public async Task L6_Users_linked_to_org_structure_employees()
+    public async Task Users_linked_to_org_structure_employees()
     {
         if (await Admin() is not var (_, client)) return;
         var (_, _, staff) = await orgStructure.Value;
@@ -381,7 +381,7 @@ public class JobsCatalogsTests
     // performers, one whose e-mail names an employee is matched to it and one whose e-mail names none is left unmapped; once
     // that employee's row has a new key, the auto-match by e-mail moves the identity there; the unmapped one is assigned.
     [Fact]
-    public async Task L6_Log_performers_matched_by_email_auto_matched_and_an_unmapped_one_assigned()
+    public async Task Log_performers_matched_by_email_auto_matched_and_an_unmapped_one_assigned()
     {
         // the process-mining set-up first (it starts the ClickHouse stand-in before the server); it signs the admin in too:
         // both classes' clients take one new token

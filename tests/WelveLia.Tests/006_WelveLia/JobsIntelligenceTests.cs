@@ -101,7 +101,7 @@ public class JobsIntelligenceTests
     }
 
     [Fact]
-    public async Task J1_Processes_made_with_a_log_and_empty_are_listed_and_one_deleted_with_its_events()
+    public async Task Processes_made_with_a_log_and_empty_are_listed_and_one_deleted_with_its_events()
     {
         if (await pm.Value is not var (_, client)) return;
         var (withLog, job) = await ProcessWithLogAsync(client, "Заказы J1", Log());
@@ -122,7 +122,7 @@ public class JobsIntelligenceTests
     }
 
     [Fact]
-    public async Task J1_An_unknown_demo_log_and_scenario_are_refused()
+    public async Task An_unknown_demo_log_and_scenario_are_refused()
     {
         if (await pm.Value is not var (_, client)) return;
         var response = await client.PostAsJsonAsync("api/v1/business-processes/from-demo", new { demoKey = "no-such-demo" });
@@ -134,7 +134,7 @@ public class JobsIntelligenceTests
     }
 
     [Fact]
-    public async Task J1_A_process_from_a_demo_log_holds_the_catalogs_cases_and_events()
+    public async Task A_process_from_a_demo_log_holds_the_catalogs_cases_and_events()
     {
         if (await pm.Value is not var (_, client)) return;
         var demo = (await Json(await client.GetAsync("api/v0/ingestion/demo-catalog"))).EnumerateArray().Single(d => d.GetProperty("key").GetString() == "manufacturing");
@@ -150,7 +150,7 @@ public class JobsIntelligenceTests
     }
 
     [Fact]
-    public async Task J1_A_process_from_the_order_to_cash_scenario_holds_each_journals_events_and_object_types()
+    public async Task A_process_from_the_order_to_cash_scenario_holds_each_journals_events_and_object_types()
     {
         if (await pm.Value is not var (_, client)) return;
         var created = await Json(await client.PostAsJsonAsync("api/v1/business-processes/from-scenario", new { scenarioKey = "o2c-order-management", name = "Сценарий J1" }));
@@ -229,7 +229,7 @@ public class JobsIntelligenceTests
     };
 
     [Fact]
-    public async Task J14_A_monitoring_rule_is_created_paused_resumed_and_its_alert_acknowledged()
+    public async Task A_monitoring_rule_is_created_paused_resumed_and_its_alert_acknowledged()
     {
         if (await pm.Value is not var (_, client)) return;
         var process = await EmptyProcessAsync(client, "Мониторинг J14");
@@ -257,7 +257,7 @@ public class JobsIntelligenceTests
     }
 
     [Fact]
-    public async Task J14_A_scheduled_rule_without_an_interval_is_refused()
+    public async Task A_scheduled_rule_without_an_interval_is_refused()
     {
         if (await pm.Value is not var (_, client)) return;
         var process = await EmptyProcessAsync(client, "Мониторинг J14 ошибка");
@@ -268,7 +268,7 @@ public class JobsIntelligenceTests
     }
 
     [Fact]
-    public async Task J12_Kpi_targets_observability_and_reference_period_are_set_and_read()
+    public async Task Kpi_targets_observability_and_reference_period_are_set_and_read()
     {
         if (await pm.Value is not var (_, client)) return;
         var process = await EmptyProcessAsync(client, "Показатели J12");
@@ -290,7 +290,7 @@ public class JobsIntelligenceTests
     }
 
     [Fact]
-    public async Task J12_A_kpi_target_of_an_unknown_kind_is_refused_and_keeps_the_set()
+    public async Task A_kpi_target_of_an_unknown_kind_is_refused_and_keeps_the_set()
     {
         if (await pm.Value is not var (_, client)) return;
         var process = await EmptyProcessAsync(client, "Показатели J12 ошибка");
@@ -301,7 +301,7 @@ public class JobsIntelligenceTests
     }
 
     [Fact]
-    public async Task J2_A_log_is_previewed_its_columns_mapped_through_the_model_and_uploaded()
+    public async Task A_log_is_previewed_its_columns_mapped_through_the_model_and_uploaded()
     {
         if (await pm.Value is not var (_, client)) return;
         var process = await EmptyProcessAsync(client, "Загрузка J2");
@@ -325,7 +325,7 @@ public class JobsIntelligenceTests
     }
 
     [Fact]
-    public async Task J2_A_log_without_a_timestamp_column_is_previewed_with_the_missing_role()
+    public async Task A_log_without_a_timestamp_column_is_previewed_with_the_missing_role()
     {
         if (await pm.Value is not var (_, client)) return;
         var csv = string.Join("\n", Log().Split('\n').Select(l => string.Join(',', l.Split(',').Where((_, i) => i != 2))));
@@ -335,7 +335,7 @@ public class JobsIntelligenceTests
     }
 
     [Fact]
-    public async Task J3_Event_types_and_object_types_are_added_and_read()
+    public async Task Event_types_and_object_types_are_added_and_read()
     {
         if (await pm.Value is not var (_, client)) return;
         var process = await EmptyProcessAsync(client, "Модель J3");
@@ -365,7 +365,7 @@ public class JobsIntelligenceTests
     }
 
     [Fact]
-    public async Task J3_The_ocel_is_rebuilt_and_its_events_browsed()
+    public async Task The_ocel_is_rebuilt_and_its_events_browsed()
     {
         if (await pm.Value is not var (_, client)) return;
         var (process, job, _) = await IngestedAsync(client, "Журнал J3", Log());
@@ -381,7 +381,7 @@ public class JobsIntelligenceTests
     }
 
     [Fact]
-    public async Task J4_Discovery_runs_are_started_read_to_their_end_rerun_and_cancelled()
+    public async Task Discovery_runs_are_started_read_to_their_end_rerun_and_cancelled()
     {
         if (await pm.Value is not var (_, client)) return;
         var (process, job, _) = await IngestedAsync(client, "Открытие J4", Log());
@@ -404,7 +404,7 @@ public class JobsIntelligenceTests
     static string Url(string action, Guid context, string query = "") => $"api/v0/intelligence/{action}?contextId={context}{query}";
 
     [Fact]
-    public async Task J5_Dfg_variants_cycles_cases_completeness_and_kpis_are_the_logs()
+    public async Task Dfg_variants_cycles_cases_completeness_and_kpis_are_the_logs()
     {
         if (await pm.Value is not var (_, client)) return;
         var (process, _, _) = await IngestedAsync(client, "Аналитика J5", Log());
@@ -438,7 +438,7 @@ public class JobsIntelligenceTests
     }
 
     [Fact]
-    public async Task J6_The_two_logs_are_compared_and_checked_against_the_process_model()
+    public async Task The_two_logs_are_compared_and_checked_against_the_process_model()
     {
         if (await pm.Value is not var (_, client)) return;
         var (process, _, _) = await IngestedAsync(client, "Сравнение J6", Log());
@@ -467,7 +467,7 @@ public class JobsIntelligenceTests
     }
 
     [Fact]
-    public async Task J11_An_insight_is_dismissed_into_a_suppression_rule_and_a_recommendation_accepted()
+    public async Task An_insight_is_dismissed_into_a_suppression_rule_and_a_recommendation_accepted()
     {
         if (await pm.Value is not var (_, client)) return;
         // two orders still open for days (one registered, one checked): what the recommendations are made for
@@ -493,7 +493,7 @@ public class JobsIntelligenceTests
     }
 
     [Fact]
-    public async Task J7_A_what_if_without_the_fix_and_a_scenario_plan_are_projected_on_the_log_and_the_forecast_backtested()
+    public async Task A_what_if_without_the_fix_and_a_scenario_plan_are_projected_on_the_log_and_the_forecast_backtested()
     {
         if (await pm.Value is not var (_, client)) return;
         var (_, _, context) = await IngestedAsync(client, "Что если J7", Log());
@@ -517,7 +517,7 @@ public class JobsIntelligenceTests
     }
 
     [Fact]
-    public async Task J13_The_performers_graph_a_performers_activities_and_two_periods_compared()
+    public async Task The_performers_graph_a_performers_activities_and_two_periods_compared()
     {
         if (await pm.Value is not var (_, client)) return;
         var (process, _, _) = await IngestedAsync(client, "Люди J13", Log());
@@ -545,7 +545,7 @@ public class JobsIntelligenceTests
     }
 
     [Fact]
-    public async Task J10_The_review_is_read_as_tiptap_and_exported_as_docx_naming_the_slow_activities()
+    public async Task The_review_is_read_as_tiptap_and_exported_as_docx_naming_the_slow_activities()
     {
         if (await pm.Value is not var (_, client)) return;
         var (_, _, context) = await IngestedAsync(client, "Обзор J10", Log());
@@ -562,7 +562,7 @@ public class JobsIntelligenceTests
     }
 
     [Fact]
-    public async Task J8_A_replay_and_a_narration_stream_over_the_hub_and_an_element_is_explained()
+    public async Task A_replay_and_a_narration_stream_over_the_hub_and_an_element_is_explained()
     {
         if (await pm.Value is not var (_, client)) return;
         var (_, _, context) = await IngestedAsync(client, "Воспроизведение J8", Log());
@@ -594,7 +594,7 @@ public class JobsIntelligenceTests
     }
 
     [Fact]
-    public async Task J9_A_graph_intent_and_a_scenario_intent_are_compiled_through_the_model()
+    public async Task A_graph_intent_and_a_scenario_intent_are_compiled_through_the_model()
     {
         if (await pm.Value is not var (_, client)) return;
         var (process, _, context) = await IngestedAsync(client, "Копилот J9", Log());

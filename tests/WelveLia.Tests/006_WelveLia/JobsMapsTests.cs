@@ -44,7 +44,7 @@ public class JobsMapsTests
     }
 
     [Fact]
-    public async Task A1_Map_created_renamed_deleted_restored_keeps_its_new_title()
+    public async Task Map_created_renamed_deleted_restored_keeps_its_new_title()
     {
         if (await admin.Value is not { } client) return;
         var (mapId, branchId) = await NewMapAsync(client, "Приём заказа");
@@ -56,7 +56,7 @@ public class JobsMapsTests
     }
 
     [Fact]
-    public async Task A1_A_map_with_an_empty_title_is_refused()
+    public async Task A_map_with_an_empty_title_is_refused()
     {
         if (await admin.Value is not { } client) return;
         var response = await client.PostAsJsonAsync("api/v0/maps", new { title = "", notation = "bpmn", level = 1 });
@@ -85,7 +85,7 @@ public class JobsMapsTests
     }
 
     [Fact]
-    public async Task A2_Tracked_nodes_and_connector_are_on_the_canvas_and_auto_layout_places_them()
+    public async Task Tracked_nodes_and_connector_are_on_the_canvas_and_auto_layout_places_them()
     {
         if (await admin.Value is not { } client) return;
         var (mapId, branchId, first, second, connector) = await DrawnMapAsync(client, "Отгрузка");
@@ -109,7 +109,7 @@ public class JobsMapsTests
     }
 
     [Fact]
-    public async Task A2_Two_clients_on_a_maps_presence_see_each_other_and_a_cursor_update()
+    public async Task Two_clients_on_a_maps_presence_see_each_other_and_a_cursor_update()
     {
         if (await admin.Value is not { } client) return;
         var (mapId, branchId) = await NewMapAsync(client, "Совместная правка");
@@ -139,7 +139,7 @@ public class JobsMapsTests
     }
 
     [Fact]
-    public async Task A2_Nodes_added_on_a_maps_presence_reach_its_history_once_the_client_left_and_the_sweep_ran()
+    public async Task Nodes_added_on_a_maps_presence_reach_its_history_once_the_client_left_and_the_sweep_ran()
     {
         if (await admin.Value is not { } client) return;
         var (mapId, branchId) = await NewMapAsync(client, "Сверка остатков");
@@ -165,7 +165,7 @@ public class JobsMapsTests
     }
 
     [Fact]
-    public async Task A3_Canvas_node_properties_versions_and_daily_changes_show_the_edit()
+    public async Task Canvas_node_properties_versions_and_daily_changes_show_the_edit()
     {
         if (await admin.Value is not { } client) return;
         var (mapId, branchId, first, _, _) = await DrawnMapAsync(client, "Склад");
@@ -182,7 +182,7 @@ public class JobsMapsTests
     }
 
     [Fact]
-    public async Task B2_Level_created_is_listed_its_usage_names_its_map_and_while_in_use_it_is_not_deleted()
+    public async Task Level_created_is_listed_its_usage_names_its_map_and_while_in_use_it_is_not_deleted()
     {
         if (await admin.Value is not { } client) return;
         var count = (await Json(await client.GetAsync("api/v0/level/levels"))).GetInt32();
@@ -203,7 +203,7 @@ public class JobsMapsTests
     }
 
     [Fact]
-    public async Task B2_A_level_with_a_blank_name_is_refused()
+    public async Task A_level_with_a_blank_name_is_refused()
     {
         if (await admin.Value is not { } client) return;
         var count = (await Json(await client.GetAsync("api/v0/level/levels"))).GetInt32();
@@ -212,7 +212,7 @@ public class JobsMapsTests
     }
 
     [Fact]
-    public async Task A6_Tree_nests_a_map_under_its_space_before_and_after_a_rebuild_dashboard_shows_the_space_favourite_listed()
+    public async Task Tree_nests_a_map_under_its_space_before_and_after_a_rebuild_dashboard_shows_the_space_favourite_listed()
     {
         if (await admin.Value is not { } client) return;
         var (mapId, _) = await NewMapAsync(client, "Пространство логистики");
@@ -235,7 +235,7 @@ public class JobsMapsTests
     }
 
     [Fact]
-    public async Task A4_Draft_published_forked_and_a_draft_discarded_as_the_overview_shows()
+    public async Task Draft_published_forked_and_a_draft_discarded_as_the_overview_shows()
     {
         if (await admin.Value is not { } client) return;
         var (mapId, d1, _, _, _) = await DrawnMapAsync(client, "Возвраты");
@@ -265,7 +265,7 @@ public class JobsMapsTests
     }
 
     [Fact]
-    public async Task A4_A_published_branch_is_not_published_again()
+    public async Task A_published_branch_is_not_published_again()
     {
         if (await admin.Value is not { } client) return;
         var (mapId, d1) = await NewMapAsync(client, "Рекламации");
@@ -276,7 +276,7 @@ public class JobsMapsTests
     }
 
     [Fact]
-    public async Task A5_Branch_comment_added_and_resolved_node_chat_message_sent_both_read_back()
+    public async Task Branch_comment_added_and_resolved_node_chat_message_sent_both_read_back()
     {
         if (await admin.Value is not { } client) return;
         var (mapId, branchId, first, _, _) = await DrawnMapAsync(client, "Претензии");
@@ -294,7 +294,7 @@ public class JobsMapsTests
     }
 
     [Fact]
-    public async Task A5_An_empty_chat_message_is_refused()
+    public async Task An_empty_chat_message_is_refused()
     {
         if (await admin.Value is not { } client) return;
         var node = Guid.NewGuid();
@@ -303,7 +303,7 @@ public class JobsMapsTests
     }
 
     [Fact]
-    public async Task B1_Notations_listed_with_elements_an_element_restyled_a_notation_enabled_on_a_level()
+    public async Task Notations_listed_with_elements_an_element_restyled_a_notation_enabled_on_a_level()
     {
         if (await admin.Value is not { } client) return;
         var bpmnId = (await Json(await client.GetAsync("api/v0/notations/get-with-elements"))).EnumerateArray()
@@ -330,7 +330,7 @@ public class JobsMapsTests
     }
 
     [Fact]
-    public async Task B1_A_level_id_that_is_no_level_of_the_notation_is_refused()
+    public async Task A_level_id_that_is_no_level_of_the_notation_is_refused()
     {
         if (await admin.Value is not { } client) return;
         var response = await client.PutAsJsonAsync("api/v0/notations/1/enabled-levels", new[] { 999999 });
@@ -339,7 +339,7 @@ public class JobsMapsTests
     }
 
     [Fact]
-    public async Task B3_Display_settings_read_canvas_property_settings_changed_and_read_back_rules_read()
+    public async Task Display_settings_read_canvas_property_settings_changed_and_read_back_rules_read()
     {
         if (await admin.Value is not { } client) return;
         var display = await Json(await client.GetAsync("api/v0/map-configuration/display-settings"));
@@ -356,7 +356,7 @@ public class JobsMapsTests
     }
 
     [Fact]
-    public async Task B4_Template_created_in_a_group_groups_reordered_cascade_values_types_and_resources_listed()
+    public async Task Template_created_in_a_group_groups_reordered_cascade_values_types_and_resources_listed()
     {
         if (await admin.Value is not { } client) return;
         var text = (await Json(await client.GetAsync("api/v0/types/get-all"))).EnumerateArray().First(t => t.GetProperty("dataType").GetString() == "string").GetProperty("id").GetInt32();
@@ -385,7 +385,7 @@ public class JobsMapsTests
     }
 
     [Fact]
-    public async Task A7_Registry_lists_a_space_maps_with_columns_and_bp_properties()
+    public async Task Registry_lists_a_space_maps_with_columns_and_bp_properties()
     {
         if (await admin.Value is not { } client) return;
         var (space, _) = await NewMapAsync(client, "Реестр закупок");
@@ -401,7 +401,7 @@ public class JobsMapsTests
     }
 
     [Fact]
-    public async Task A7_Registry_items_without_a_space_are_refused()
+    public async Task Registry_items_without_a_space_are_refused()
     {
         if (await admin.Value is not { } client) return;
         var response = await client.PostAsJsonAsync("api/v0/business-process-registry/items", new { spaceId = Guid.Empty, level = 2 });
@@ -410,7 +410,7 @@ public class JobsMapsTests
     }
 
     [Fact]
-    public async Task A8_Matrix_over_two_maps_elements_places_each_element_under_its_performer()
+    public async Task Matrix_over_two_maps_elements_places_each_element_under_its_performer()
     {
         if (await admin.Value is not { } client) return;
         // a text property "Исполнитель" of BPMN tasks on level 2

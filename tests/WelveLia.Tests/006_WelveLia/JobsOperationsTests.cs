@@ -161,7 +161,7 @@ public class JobsOperationsTests(ITestOutputHelper output)
     }
 
     [Fact]
-    public async Task I1_Pipeline_mines_the_recorders_days_into_an_epoch_a_second_run_is_stopped_prompt_and_blacklist_kept()
+    public async Task Pipeline_mines_the_recorders_days_into_an_epoch_a_second_run_is_stopped_prompt_and_blacklist_kept()
     {
         if (await MinedAsync() is not { } m) return;
         var admin = m.Admin;
@@ -199,7 +199,7 @@ public class JobsOperationsTests(ITestOutputHelper output)
     }
 
     [Fact]
-    public async Task I1_A_prompt_without_its_placeholders_or_of_an_unknown_key_and_the_fixtures_seed_while_off_are_refused()
+    public async Task A_prompt_without_its_placeholders_or_of_an_unknown_key_and_the_fixtures_seed_while_off_are_refused()
     {
         if (await signedIn.Value is not var (_, admin)) return;
         var response = await admin.PutAsJsonAsync("api/v0/oa/prompts/name_clusters", new { text = "Назови группы." });
@@ -211,7 +211,7 @@ public class JobsOperationsTests(ITestOutputHelper output)
     }
 
     [Fact]
-    public async Task I1_Fixtures_seed_switched_on_in_the_settings_lays_out_its_bundle_as_the_current_epoch()
+    public async Task Fixtures_seed_switched_on_in_the_settings_lays_out_its_bundle_as_the_current_epoch()
     {
         if (await signedIn.Value is not var (server, _)) return;
         // a bundle as the engine writes it: a cashier's two days, each with one occurrence of an operation of two clusters
@@ -274,7 +274,7 @@ public class JobsOperationsTests(ITestOutputHelper output)
     }
 
     [Fact]
-    public async Task I2_Processes_and_operations_browsed_and_renamed()
+    public async Task Processes_and_operations_browsed_and_renamed()
     {
         if (await MinedAsync() is not { } m) return;
         var admin = m.Admin;
@@ -305,7 +305,7 @@ public class JobsOperationsTests(ITestOutputHelper output)
     }
 
     [Fact]
-    public async Task I2_An_empty_name_in_a_rename_is_refused()
+    public async Task An_empty_name_in_a_rename_is_refused()
     {
         if (await signedIn.Value is not var (_, admin)) return;
         var response = await admin.PutAsJsonAsync("api/v0/oa/operations/0/name", new { name = "  " });
@@ -324,7 +324,7 @@ public class JobsOperationsTests(ITestOutputHelper output)
     }
 
     [Fact]
-    public async Task I3_A_mined_process_and_an_operation_exported_to_maps_hold_their_steps()
+    public async Task A_mined_process_and_an_operation_exported_to_maps_hold_their_steps()
     {
         if (await MinedAsync() is not { } m) return;
         var admin = m.Admin;
@@ -347,7 +347,7 @@ public class JobsOperationsTests(ITestOutputHelper output)
     }
 
     [Fact]
-    public async Task I4_Clusters_renamed_employees_day_monitors_and_analytics_count_the_mined_work()
+    public async Task Clusters_renamed_employees_day_monitors_and_analytics_count_the_mined_work()
     {
         if (await MinedAsync() is not { } m) return;
         var admin = m.Admin;
@@ -386,7 +386,7 @@ public class JobsOperationsTests(ITestOutputHelper output)
     }
 
     [Fact]
-    public async Task I6_Automation_candidate_of_an_operation_recorded_an_event_hidden_and_exported_to_DAS()
+    public async Task Automation_candidate_of_an_operation_recorded_an_event_hidden_and_exported_to_DAS()
     {
         if (await MinedAsync() is not { } m) return;
         var admin = m.Admin;
@@ -433,7 +433,7 @@ public class JobsOperationsTests(ITestOutputHelper output)
     }
 
     [Fact]
-    public async Task I5_Optimization_hypotheses_generated_and_one_rejected_a_task_mining_hypothesis_kept()
+    public async Task Optimization_hypotheses_generated_and_one_rejected_a_task_mining_hypothesis_kept()
     {
         if (await MinedAsync() is not { } m) return;
         var admin = m.Admin;
@@ -459,7 +459,7 @@ public class JobsOperationsTests(ITestOutputHelper output)
     }
 
     [Fact]
-    public async Task I5_A_rejection_without_a_reason_and_hypotheses_of_a_project_without_processes_are_refused()
+    public async Task A_rejection_without_a_reason_and_hypotheses_of_a_project_without_processes_are_refused()
     {
         if (await MinedAsync() is not { } m) return;
         var admin = m.Admin;

@@ -193,7 +193,7 @@ public class JobsRecorderTests
     static readonly byte[] Png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==");
 
     [Fact]
-    public async Task G1_Recorder_registers_authorizes_beats_reads_its_policy_and_uploads_a_record_with_two_screenshots()
+    public async Task Recorder_registers_authorizes_beats_reads_its_policy_and_uploads_a_record_with_two_screenshots()
     {
         if (await admin.Value is not var (server, client)) return;
         var (recorder, unit, seriesId) = await RegisteredAsync(client, "g1-pc");
@@ -222,7 +222,7 @@ public class JobsRecorderTests
     }
 
     [Fact]
-    public async Task G1_A_second_authorization_without_the_recorders_secret_is_refused()
+    public async Task A_second_authorization_without_the_recorders_secret_is_refused()
     {
         if (await admin.Value is not var (_, client)) return;
         var recorder = Recorder(client);
@@ -276,7 +276,7 @@ public class JobsRecorderTests
     }
 
     [Fact]
-    public async Task H1_Project_made_with_a_series_imported_and_its_log_added_then_copied_and_archived()
+    public async Task Project_made_with_a_series_imported_and_its_log_added_then_copied_and_archived()
     {
         if (await admin.Value is not var (_, client)) return;
         var (recorder, unit, seriesId) = await RegisteredAsync(client, "h1-pc");
@@ -297,7 +297,7 @@ public class JobsRecorderTests
     }
 
     [Fact]
-    public async Task G4_Series_listed_and_its_logs_RPA_script_holds_the_recorded_actions()
+    public async Task Series_listed_and_its_logs_RPA_script_holds_the_recorded_actions()
     {
         if (await admin.Value is not var (_, client)) return;
         var (recorder, unit, seriesId) = await RegisteredAsync(client, "g4-pc");
@@ -309,7 +309,7 @@ public class JobsRecorderTests
     }
 
     [Fact]
-    public async Task H2_Auto_classifying_a_log_whose_action_catalogue_is_not_set_is_refused()
+    public async Task Auto_classifying_a_log_whose_action_catalogue_is_not_set_is_refused()
     {
         if (await admin.Value is not var (_, client)) return;
         var (_, log) = await ProjectWithLogAsync(client, "h2-other", ("invoices.exe", "Open"));
@@ -319,7 +319,7 @@ public class JobsRecorderTests
     }
 
     [Fact]
-    public async Task H1_Marked_actions_are_the_projects_actions_systems_FTE_and_process_graph()
+    public async Task Marked_actions_are_the_projects_actions_systems_FTE_and_process_graph()
     {
         if (await admin.Value is not var (_, client)) return;
         var (project, log) = await ProjectWithLogAsync(client, "h1-graph", ("invoices.exe", "Open"), ("invoices.exe", "Pay"), ("mail.exe", "Send"));
@@ -342,7 +342,7 @@ public class JobsRecorderTests
     }
 
     [Fact]
-    public async Task H3_Project_exported_to_a_map_a_DAS_document_and_its_logs_marked_actions()
+    public async Task Project_exported_to_a_map_a_DAS_document_and_its_logs_marked_actions()
     {
         if (await admin.Value is not var (server, client)) return;
         var (project, log) = await ProjectWithLogAsync(client, "h3-pc", ("invoices.exe", "Open"), ("invoices.exe", "Pay"), ("mail.exe", "Send"));
@@ -382,7 +382,7 @@ public class JobsRecorderTests
     }
 
     [Fact]
-    public async Task G2_Fleet_listed_deactivated_activated_linked_to_a_department_hidden_and_restored()
+    public async Task Fleet_listed_deactivated_activated_linked_to_a_department_hidden_and_restored()
     {
         if (await admin.Value is not var (server, client)) return;
         var (recorder, unit, _) = await RegisteredAsync(client, "g2-pc");
@@ -417,7 +417,7 @@ public class JobsRecorderTests
     }
 
     [Fact]
-    public async Task H4_Working_programs_added_exported_imported_grouped_and_deleted()
+    public async Task Working_programs_added_exported_imported_grouped_and_deleted()
     {
         if (await admin.Value is not var (_, client)) return;
         async Task<Dictionary<string, JsonElement>> Programs() => (await Json(await client.GetAsync("api/v0/working-programs/get-working-programs")))
@@ -454,7 +454,7 @@ public class JobsRecorderTests
     }
 
     [Fact]
-    public async Task G3_Calendar_set_exported_imported_and_synced_recording_rule_in_the_recorders_policy()
+    public async Task Calendar_set_exported_imported_and_synced_recording_rule_in_the_recorders_policy()
     {
         if (await admin.Value is not var (_, client)) return;
         var (recorder, unit, _) = await RegisteredAsync(client, "g3-pc");
@@ -504,7 +504,7 @@ public class JobsRecorderTests
     }
 
     [Fact]
-    public async Task H5_Activity_events_sent_by_the_recorders_client_are_summarised_by_app_in_the_workday_photo_and_exported_as_programs()
+    public async Task Activity_events_sent_by_the_recorders_client_are_summarised_by_app_in_the_workday_photo_and_exported_as_programs()
     {
         if (await activity.Value is not var (unit, day)) return;
         var client = (await admin.Value)!.Value.admin;
@@ -523,7 +523,7 @@ public class JobsRecorderTests
     }
 
     [Fact]
-    public async Task H2_Markup_started_on_a_log_classifies_its_events_through_the_language_model_into_an_action()
+    public async Task Markup_started_on_a_log_classifies_its_events_through_the_language_model_into_an_action()
     {
         if (await admin.Value is not var (server, _) || await ai.Value is not { } client) return;
         var (project, log) = await ProjectWithLogAsync(client, "h2-ai", ("invoices.exe", "Open"), ("invoices.exe", "Pay"));
@@ -548,7 +548,7 @@ public class JobsRecorderTests
     }
 
     [Fact]
-    public async Task H4_Programs_that_recorders_ran_are_classified_through_the_language_model()
+    public async Task Programs_that_recorders_ran_are_classified_through_the_language_model()
     {
         if (await activity.Value is null || await ai.Value is not { } client) return;
         await Ok(await client.PostAsync("api/v0/working-programs/classify-programs-with-ai", null));
@@ -560,7 +560,7 @@ public class JobsRecorderTests
     }
 
     [Fact]
-    public async Task H2_Universal_project_finds_its_recorders_processes_in_their_gray_records_exports_them_and_a_hypothesis_confirmed()
+    public async Task Universal_project_finds_its_recorders_processes_in_their_gray_records_exports_them_and_a_hypothesis_confirmed()
     {
         // (ClickHouse, where the gray records' events go, holding its tables)
         if (await activity.Value is null || await admin.Value is not var (server, _) || await ai.Value is not { } client) return;
@@ -639,7 +639,7 @@ public class JobsRecorderTests
     }
 
     [Fact]
-    public async Task H2_Project_log_deleted_with_its_markup_an_unknown_log_not_found()
+    public async Task Project_log_deleted_with_its_markup_an_unknown_log_not_found()
     {
         if (await admin.Value is not var (_, client)) return;
         var (project, log) = await ProjectWithLogAsync(client, "h2-delete", ("invoices.exe", "Open"), ("invoices.exe", "Pay"));
@@ -653,7 +653,7 @@ public class JobsRecorderTests
     }
 
     [Fact]
-    public async Task G2_A_recorder_silent_in_its_working_hours_raises_an_inactivity_alert()
+    public async Task A_recorder_silent_in_its_working_hours_raises_an_inactivity_alert()
     {
         // (ClickHouse, which the check reaches first, holding its tables)
         if (await activity.Value is null || await admin.Value is not var (server, client)) return;

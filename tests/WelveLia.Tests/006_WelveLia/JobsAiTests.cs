@@ -19,7 +19,7 @@ using static WelveLia.Tests.Server.ServerFixture;
 
 namespace WelveLia.Tests.Server;
 
-/// <summary>AI jobs (K1–K7, /mcp) through the started server, its AI provider the LLM stand-in set in the AI settings.</summary>
+/// <summary>AI jobs and /mcp through the started server, its AI provider the LLM stand-in set in the AI settings.</summary>
 [Collection("Server")]
 public class JobsAiTests
 {

@@ -10,7 +10,7 @@ using static WelveLia.Tests.Server.ServerFixture;
 
 namespace WelveLia.Tests.Server;
 
-/// <summary>Approvals, access requests, sharing, public links, exports and imports (D1–F1) through requests to the started server.</summary>
+/// <summary>Approvals, access requests, sharing, public links, exports and imports through requests to the started server.</summary>
 [Collection("Server")]
 public class JobsApprovalsTests
 {
@@ -67,7 +67,7 @@ public class JobsApprovalsTests
         stages = new[] { new { stageName = "Check", order = 1, approvalType = 1, successPrinciple = 2, banChangeApprovers = false, approvers = new[] { new { id = approverId, order = 1, deputies = Array.Empty<Guid>() } } } },
     };
 
-    // D1: two templates are created and listed; one is deleted and is no longer listed.
+    // Two templates are created and listed; one is deleted and is no longer listed.
     [Fact]
     public async Task Approval_templates_created_listed_deleted()
     {
@@ -84,7 +84,7 @@ public class JobsApprovalsTests
         Assert.Equal([names[1]], listed.EnumerateArray().Select(t => t.GetProperty("templateName").GetString()).Where(names.Contains));
     }
 
-    // D2: a map's draft is sent for approval from a template, the admin approves it, the process moves on to publication;
+    // A map's draft is sent for approval from a template, the admin approves it, the process moves on to publication;
     // the history tells the run and the map's branches show the published version.
     [Fact]
     public async Task Draft_approved_and_published()
@@ -124,7 +124,7 @@ public class JobsApprovalsTests
         Assert.Equal(2, (await Json(client.GetAsync($"api/v0/query/maps/{map}/approval-process"))).GetProperty("approvalProcess").GetProperty("currentState").GetInt32()); // still in approval
     }
 
-    // D5: an external link to a map is created and listed; its ticket alone (no sign-in) reads the map's canvas until the link
+    // An external link to a map is created and listed; its ticket alone (no sign-in) reads the map's canvas until the link
     // is switched off; a deleted link is no longer listed.
     [Fact]
     public async Task Public_link_created_listed_and_read_without_signing_in()
@@ -196,7 +196,7 @@ public class JobsApprovalsTests
         return stream.ToArray();
     }
 
-    // F1: a .pmm, a BPMN file, a Visio drawing (with its comparison preview) and a Business Studio export are each imported
+    // A .pmm, a BPMN file, a Visio drawing (with its comparison preview) and a Business Studio export are each imported
     // into a new map, whose canvas then holds their elements; a file of another kind is refused.
     [Fact]
     public async Task Pmm_bpmn_visio_and_business_studio_files_imported_into_maps()
@@ -256,7 +256,7 @@ public class JobsApprovalsTests
         Assert.Contains("File extension is not allowed", await unknown.Content.ReadAsStringAsync());
     }
 
-    // E2: a map is exported to .pmm (with its comment) in the background and downloaded by its token; imported into another
+    // A map is exported to .pmm (with its comment) in the background and downloaded by its token; imported into another
     // map, the file gives the same nodes. The configuration goes out as a .pmc package with the notations; an image export of the map is recorded.
     [Fact]
     public async Task Map_exported_to_pmm_and_read_back_configuration_exported()
@@ -298,7 +298,7 @@ public class JobsApprovalsTests
         ["securityrules"] = new { settings = new Dictionary<string, object> { ["Enabled"] = new { value = enabled ? "true" : "false" } } }
     }));
 
-    // D2: an approval started on a map tells its approver, another user, by mail.
+    // An approval started on a map tells its approver, another user, by mail.
     [Fact]
     public async Task Approver_told_by_mail()
     {
@@ -322,7 +322,7 @@ public class JobsApprovalsTests
     static async Task<bool> CanAccess(HttpClient user, Guid map, string role) =>
         (await Json(user.PostAsJsonAsync("api/v0/access-rules/resources/check-access", new { type = "Map", id = map.ToString(), minRole = role }))).GetBoolean();
 
-    // D3: with access rules on, the second user, who reads two maps shared with it, asks to edit both; the owner approves one
+    // With access rules on, the second user, who reads two maps shared with it, asks to edit both; the owner approves one
     // request and rejects the other, and the user's access follows; the approval is mailed to the user, naming the map.
     [Fact]
     public async Task Access_requests_approved_and_rejected()
@@ -361,7 +361,7 @@ public class JobsApprovalsTests
         finally { await SecurityRules(client, false); }
     }
 
-    // D4: with access rules on, a map is shared with the second user (found in the share user catalog) for editing, the role
+    // With access rules on, a map is shared with the second user (found in the share user catalog) for editing, the role
     // is lowered to reading, and the share is revoked; the user's access follows each step.
     [Fact]
     public async Task Map_shared_changed_and_revoked()
@@ -390,7 +390,7 @@ public class JobsApprovalsTests
         finally { await SecurityRules(client, false); }
     }
 
-    // E1: the server finds Debian's chromium (installed by .ci/run), which opens the server's /process-map page (Chromium:BaseUrl)
+    // The server finds Debian's chromium (installed by .ci/run), which opens the server's /process-map page (Chromium:BaseUrl)
     // for a map of two tasks and a connector: a PNG of the map's bounds (320 × 60 at the export's scale 1.5) with drawn pixels,
     // and a PDF; a map id that no map has gives an empty image and counts no map.
     [Fact]
@@ -426,7 +426,7 @@ public class JobsApprovalsTests
         Assert.Equal((0, 0, 0, 0), (unknown.GetProperty("successCount").GetInt32(), unknown.GetProperty("emptyMaps").GetArrayLength(), unknown.GetProperty("failedMaps").GetArrayLength(), none.Length));
     }
 
-    // E3: a regulation template (a TipTap document: the map's title, then each task's name) with an uploaded style file gives
+    // A regulation template (a TipTap document: the map's title, then each task's name) with an uploaded style file gives
     // a .docx of a map that holds the map's process names and the style file's styles.
     [Fact]
     public async Task Regulation_exported_to_docx_with_style_file()
@@ -470,7 +470,7 @@ public class JobsApprovalsTests
         Assert.Contains(document.MainDocumentPart.StyleDefinitionsPart!.Styles!.Elements<DocumentFormat.OpenXml.Wordprocessing.Style>(), st => st.StyleId == "RegulationBody");
     }
 
-    // E4: a business process is created with an event log (the process-mining module switched on, a process-mining licence
+    // A business process is created with an event log (the process-mining module switched on, a process-mining licence
     // row); its BI export is generated from the log, read (ready, one row an event) and deleted.
     [Fact]
     public async Task Bi_export_of_a_mined_process_created_read_deleted()

@@ -52,7 +52,7 @@ public class JobsCatalogsTests
         return [.. data.GetProperty("data").EnumerateArray().Select(r => r.EnumerateObject().Single(p => p.Name.EndsWith(".Code")).Value.GetString()!).Order()];
     }
 
-    // C1: a tagged catalog is created, two rows are added and read back; the key check answers that a key in use is not unique.
+    // A tagged catalog is created, two rows are added and read back; the key check answers that a key in use is not unique.
     [Fact]
     public async Task Catalog_created_with_tag_rows_added_read_and_key_checked()
     {
@@ -89,7 +89,7 @@ public class JobsCatalogsTests
         Assert.Equal(["P-1"], await Codes(client, id));
     }
 
-    // C1 (tree): a catalog made with a relation to itself (a parent field, a foreign key to its own key) is browsed as a tree:
+    // A catalog made with a relation to itself (a parent field, a foreign key to its own key) is browsed as a tree:
     // the root row, then its children; a row whose parent is not in the catalog is refused by the foreign key.
     [Fact]
     public async Task Catalog_with_a_relation_to_itself_browsed_as_a_tree()
@@ -114,7 +114,7 @@ public class JobsCatalogsTests
         Assert.Equal(["NO", "SE"], children.EnumerateArray().Select(Code));
     }
 
-    // C5: the admin makes a user's (its own) personal access token, shown once, which lists a catalog made through the API
+    // The admin makes a user's (its own) personal access token, shown once, which lists a catalog made through the API
     // with its fields; a token past the allowed expiry (90 days) is refused; without a token the listing is refused; the
     // health check answers. Personal access tokens are read only from HTTPS requests: a second start on the same databases
     // also listens over HTTPS, Kestrel's endpoint settings naming a self-signed certificate made here.
@@ -186,7 +186,7 @@ public class JobsCatalogsTests
 
     static string Main(JsonElement item) => item.GetProperty("data").EnumerateObject().Single(p => p.Name.EndsWith(".Наименование")).Value.GetString()!;
 
-    // C4: the skeleton made from the template is read back, a second one is refused; business roles are switched on; a search
+    // The skeleton made from the template is read back, a second one is refused; business roles are switched on; a search
     // finds the employee with its position and unit; the tree expands from the root down to the position.
     [Fact]
     public async Task Org_structure_created_from_template_searched_and_expanded()
@@ -237,7 +237,7 @@ public class JobsCatalogsTests
         return [.. preview.GetProperty(table.ToString()).GetProperty("rowsKeysToAdd").EnumerateArray().Select(k => k[0].GetString()!)];
     }
 
-    // C2: an Excel file and a CSV file of units (the whole table: a unit missing from the file is deleted) are previewed and
+    // An Excel file and a CSV file of units (the whole table: a unit missing from the file is deleted) are previewed and
     // uploaded, and their new units land in the org structure's table; the download wizard previews a CSV file's columns; a data file's sheets are listed.
     [Fact]
     public async Task Excel_and_csv_files_previewed_and_uploaded()
@@ -276,7 +276,7 @@ public class JobsCatalogsTests
         return config;
     }
 
-    // C2 (a catalog): a CSV file's and a workbook's three rows each, through the import wizard (the file uploaded, its columns
+    // A CSV file's and a workbook's three rows each, through the import wizard (the file uploaded, its columns
     // matched, the import previewed, then uploaded), land in a catalog of two fields, read back with the catalog's data.
     [Fact]
     public async Task Catalog_rows_imported_from_a_csv_and_an_xlsx_file_through_the_wizard()
@@ -299,7 +299,7 @@ public class JobsCatalogsTests
         }
     }
 
-    // C2 (a catalog made with a file's data): create-catalog-with-data makes the catalog and imports the file's rows; it is
+    // A catalog made with a file's data: create-catalog-with-data makes the catalog and imports the file's rows; it is
     // listed and read back as a catalog.
     [Fact]
     public async Task Catalog_created_with_the_data_of_a_file()
@@ -322,7 +322,7 @@ public class JobsCatalogsTests
         Assert.Equal(["V-1", "V-2", "V-3"], await Codes(client, id));
     }
 
-    // C3: a catalog is bound to BPMN's input data element as an object source; a BPMN map lists it among its sources, the
+    // A catalog is bound to BPMN's input data element as an object source; a BPMN map lists it among its sources, the
     // repository search and the source's rows find a row by its name (whole, in any case); no map uses it yet.
     [Fact]
     public async Task Catalog_bound_as_object_source_and_searched_in_the_repository()
@@ -348,7 +348,7 @@ public class JobsCatalogsTests
         Assert.Equal(inputData, usage.GetProperty("byNotationElement").EnumerateArray().Single().GetProperty("notationElementId").GetInt32());
     }
 
-    // L6: the employees' names are the org structure's, through a FullName property template bound to its staff table. The
+    // The employees' names are the org structure's, through a FullName property template bound to its staff table. The
     // admin claims an employee (a suggestion) and confirms it, so the admin's own employee is that one; the admin links a new
     // user to another employee, listed with the link and kept as that employee's identity.
     [Fact]
@@ -377,7 +377,7 @@ public class JobsCatalogsTests
         Assert.Equal(user, (await Json(client.GetAsync("api/v0/identity/employee-identities/E-2"))).GetProperty("identities").EnumerateArray().Single().GetProperty("externalId").GetString());
     }
 
-    // L6 (a log's performers): the staff table gets a mail column, the employees' Email property. Of an ingested log's
+    // A log's performers: the staff table gets a mail column, the employees' Email property. Of an ingested log's
     // performers, one whose e-mail names an employee is matched to it and one whose e-mail names none is left unmapped; once
     // that employee's row has a new key, the auto-match by e-mail moves the identity there; the unmapped one is assigned.
     [Fact]

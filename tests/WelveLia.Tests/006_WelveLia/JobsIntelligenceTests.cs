@@ -15,7 +15,7 @@ using static WelveLia.Tests.Server.ServerFixture;
 
 namespace WelveLia.Tests.Server;
 
-/// <summary>Process-intelligence jobs (J1–J14) through the started server, on an event log that the tests write.</summary>
+/// <summary>Process-intelligence jobs through the started server, on an event log that the tests write.</summary>
 [Collection("Server")]
 public class JobsIntelligenceTests
 {
@@ -456,7 +456,7 @@ public class JobsIntelligenceTests
             .ToDictionary(r => r.GetProperty("key").GetString()!, r => (r.GetProperty("valueBefore").GetDouble(), r.GetProperty("valueAfter").GetDouble()));
         Assert.Equal(((6.0, 0.0), (0.0, 6.0), (8.0, 8.0)), (metrics["Approve"], metrics["Sign"], metrics["Check"]));
 
-        // the process's model: the BPMN map generated from its case lens (J9's intent map)
+        // the process's model: the BPMN map generated from its case lens (its intent map)
         var map = await Json(await client.PostAsJsonAsync("api/v0/intelligence/ocpm/generate-intent-map", new { businessProcessId = process, objectType = "Case" }));
         Assert.Equal(6, map.GetProperty("activityCount").GetInt32());
         Assert.Equal(map.GetProperty("mapId").GetGuid(), (await Json(await client.GetAsync($"api/v1/business-processes/{process}"))).GetProperty("intentMapId").GetGuid());

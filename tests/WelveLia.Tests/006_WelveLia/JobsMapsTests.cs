@@ -11,7 +11,7 @@ using static WelveLia.Tests.Server.ServerFixture;
 
 namespace WelveLia.Tests.Server;
 
-/// <summary>Process maps and their configuration (A1–A8, B1–B4) through requests to the started server.</summary>
+/// <summary>Process maps and their configuration through requests to the started server.</summary>
 [Collection("Server")]
 public class JobsMapsTests
 {

@@ -13,7 +13,7 @@ using static WelveLia.Tests.Server.ServerFixture;
 namespace WelveLia.Tests.Server;
 
 /// <summary>
-/// Operations analysis (I1–I6) through the started server: three recorders send six days of gray records (the clicks and
+/// Operations analysis through the started server: three recorders send six days of gray records (the clicks and
 /// typing of three routines) as their agents do, the OA pipeline mines them into an epoch with the LLM stand-in as its
 /// model, and its processes, operations, clusters, employees, maps, hypotheses and automation candidates are read and changed.
 /// Without the ClickHouse stand-in the tests return, saying why.

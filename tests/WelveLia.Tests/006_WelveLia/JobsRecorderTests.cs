@@ -27,7 +27,7 @@ using static WelveLia.Tests.Server.ServerFixture;
 namespace WelveLia.Tests.Server;
 
 /// <summary>
-/// Task-recorder jobs (G1–G4, H1–H5, /trhub) through the started server: the recorder's own client (010) against its
+/// Task-recorder jobs and /trhub through the started server: the recorder's own client (010) against its
 /// agent API and hub, the admin's client against the rest.
 /// </summary>
 [Collection("Server")]

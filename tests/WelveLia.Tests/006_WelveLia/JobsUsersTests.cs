@@ -121,7 +121,7 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
     static Task<JsonElement> EnableRefreshTokens(HttpClient client) =>
         SaveSettings(client, "tokenlifetime", new Dictionary<string, object> { ["EnabledRefreshToken"] = new { value = "true" } });
 
-    // L5: the admin signs in, refreshes with the cookie's refresh token and signs out (that token is then refused); a wrong
+    // The admin signs in, refreshes with the cookie's refresh token and signs out (that token is then refused); a wrong
     // password and a user without a licence are refused, the latter with the licence service's own answer; an OpenID
     // provider's error is kept under the id that the callback's redirect names. A user's sign-in and sign-out open and close
     // its Entry in the session log.
@@ -264,7 +264,7 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
         }
     }
 
-    // L1: two users are created and found by their e-mail domain; one's password is changed; the Excel export lists both.
+    // Two users are created and found by their e-mail domain; one's password is changed; the Excel export lists both.
     [Fact]
     public async Task UsersCreatedFoundExportedAndPasswordChanged()
     {
@@ -310,7 +310,7 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
         Assert.Contains("already taken", await second.Content.ReadAsStringAsync());
     }
 
-    // L2: a role is created with its permissions (a built-in one is not renamed); a group is created and two users are put in it; the group export lists it.
+    // A role is created with its permissions (a built-in one is not renamed); a group is created and two users are put in it; the group export lists it.
     [Fact]
     public async Task RoleWithPermissionsAndGroupOfTwoUsers()
     {
@@ -336,7 +336,7 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
         Assert.Contains($">{groupName}<", sheet);
     }
 
-    // M1: the mail settings are saved and read back; the SMTP check against a port with nothing listening reports its
+    // The mail settings are saved and read back; the SMTP check against a port with nothing listening reports its
     // failure, against the test's SMTP server it passes; the system rules list the allowed file kinds.
     [Fact]
     public async Task SettingsSavedSmtpCheckedAndSystemRulesRead()
@@ -361,7 +361,7 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
         Assert.Contains(".pdf", rules.GetProperty("allowedFileExtensions").EnumerateArray().Select(e => e.GetString()));
     }
 
-    // M3: the version, the login page's settings, the language cookie and an unconfigured feature flag (off).
+    // The version, the login page's settings, the language cookie and an unconfigured feature flag (off).
     [Fact]
     public async Task AppInfoLanguageAndFeatureFlag()
     {
@@ -380,7 +380,7 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
         Assert.False((await Json(client.GetAsync("api/v0/feature-flags/ProcessMiningModule/check"))).GetBoolean());
     }
 
-    // M4: the start's recurring jobs are listed; a sign-in with refresh tokens schedules its expiry job, which is stopped.
+    // The start's recurring jobs are listed; a sign-in with refresh tokens schedules its expiry job, which is stopped.
     [Fact]
     public async Task BackgroundJobsListedAndOneStopped()
     {
@@ -399,7 +399,7 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
         Assert.Equal(6, jobs.EnumerateArray().Single(j => j.GetProperty("id").GetString() == id).GetProperty("history")[0].GetProperty("state").GetInt32());
     }
 
-    // L4: the admin changes the avatar (served back) and display name; a user's personal access token is listed and
+    // The admin changes the avatar (served back) and display name; a user's personal access token is listed and
     // revoked; the admin's own session is listed and terminated, after which its token is refused.
     [Fact]
     public async Task ProfileTokensAndSessions()
@@ -432,7 +432,7 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
         Assert.Equal(HttpStatusCode.Unauthorized, (await browser.GetAsync("api/v0/profile")).StatusCode);
     }
 
-    // Q1: a file is uploaded, counted in the used capacity, and downloaded anonymously with its token, byte for byte.
+    // A file is uploaded, counted in the used capacity, and downloaded anonymously with its token, byte for byte.
     [Fact]
     public async Task ExternalFileUploadedAndDownloadedByToken()
     {
@@ -445,7 +445,7 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
         Assert.Equal(bytes, await Plain(server).GetByteArrayAsync($"api/v0/external-storage/download?token={Uri.EscapeDataString(token)}"));
     }
 
-    // P1: a map created by the test is found by a word of its title.
+    // A map created by the test is found by a word of its title.
     [Fact]
     public async Task SearchFindsMapByTitle()
     {
@@ -457,7 +457,7 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
         Assert.Equal(map, found.GetProperty("items").EnumerateArray().Single().GetProperty("id").GetString());
     }
 
-    // O1: the directory import tells the admins that it started and ended; the admin marks one notice read.
+    // The directory import tells the admins that it started and ended; the admin marks one notice read.
     [Fact]
     public async Task ImportNotificationListedAndRead()
     {
@@ -471,7 +471,7 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
         Assert.True((await Json(client.GetAsync("api/v0/get-notifications"))).EnumerateArray().Single(n => n.GetProperty("id").GetString() == id).GetProperty("isRead").GetBoolean());
     }
 
-    // N1: a failed sign-in and a created group are security records; the group's request is an API-call record; the
+    // A failed sign-in and a created group are security records; the group's request is an API-call record; the
     // technical data archive holds the settings and the log.
     [Fact]
     public async Task AuditRecordsAndTechnicalData()
@@ -500,7 +500,7 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
         Assert.Contains(zip.Cast<ICSharpCode.SharpZipLib.Zip.ZipEntry>(), e => e.Name.StartsWith("logs/"));
     }
 
-    // L7: an uploaded licence file is refused (the stand-in verifies none); usages, details and the upload history show the
+    // An uploaded licence file is refused (the stand-in verifies none); usages, details and the upload history show the
     // licences in force; allocating a PSL licence finds no free one that verifies; a user's licence is collected; an
     // allocation rule is created, read, switched off and deleted.
     [Fact]
@@ -534,7 +534,7 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
         Assert.DoesNotContain((await Json(client.GetAsync("api/v0/license-allocation-rules"))).EnumerateArray(), r => r.GetProperty("id").GetString() == ruleId);
     }
 
-    // M5: two UI events are tracked and the UI settings saved; the UX analysis download lists the events.
+    // Two UI events are tracked and the UI settings saved; the UX analysis download lists the events.
     [Fact]
     public async Task UxEventsTrackedAndAnalysisDownloaded()
     {
@@ -567,7 +567,7 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
         await db.SaveChangesAsync();
     }
 
-    // L3, on a start of its own: with access rules off (as seeded) a Basic user reads a map and adds no node; with them on,
+    // On a start of its own: with access rules off (as seeded) a Basic user reads a map and adds no node; with them on,
     // a rule lets one of two users read the map, add a node, find the map in the tree and edit a catalog, the other is
     // refused both (each user's own check of the map says so); the catalog's access audit lists that user with the rule,
     // the user's own audit the catalog; the map shared with the other for reading is read and not edited.
@@ -668,7 +668,7 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
         entryAttributes = new Dictionary<string, string> { ["Account name"] = "uid", ["ObjectSID"] = "uid", ["Display name"] = "cn", ["Email"] = "mail", ["User Object Class"] = "inetOrgPerson" },
     };
 
-    // M2: an LDAP connector against the test's directory: a wrong password is refused by the check, the right one passes;
+    // An LDAP connector against the test's directory: a wrong password is refused by the check, the right one passes;
     // the connector is saved, read back and deleted; the LDAP entry attributes are listed.
     [Fact]
     public async Task LdapConnectorCheckedSavedAndRead()
@@ -696,7 +696,7 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
         var attributes = await Json(client.GetAsync("api/v0/settings/user-connector/entry-attributes?connectorType=Ldap"));
         Assert.Contains(attributes.GetProperty("data").EnumerateArray(), a => a.GetProperty("label").GetString() == "Account name");
     }
-    // L1 (directory import): a connector is saved while the directory holds one person; a second person is added; the
+    // Directory import: a connector is saved while the directory holds one person; a second person is added; the
     // import makes users of both; the connector's deletion takes them with it.
     [Fact]
     public async Task UsersImportedFromLdap()

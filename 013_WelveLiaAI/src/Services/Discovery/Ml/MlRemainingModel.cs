@@ -6,7 +6,7 @@ using WelveLia.Mining.Models;
 namespace WelveLia.AI.Services.Discovery.Ml;
 
 /// <summary>
-/// Обученная ML.NET-регрессия остатка (ADR-098) + предрассчитанные один раз
+/// Обученная ML.NET-регрессия остатка + предрассчитанные один раз
 /// при обучении драйверы. `PredictionEngine<,>` не потокобезопасен.
 /// </summary>
 public sealed class MlRemainingModel
@@ -17,7 +17,7 @@ public sealed class MlRemainingModel
 
     private readonly PredictionEngine<RiskFeatureRow, RiskPrediction> _engine;
 
-    // ADR-100: per-case engine; `null` — колонка без факторов.
+    // Per-case engine; `null` — колонка без факторов.
     private readonly PredictionEngine<RiskFeatureRow, RiskContribPrediction>? _factorEngine;
 
     // Имена слотов вектора `"Features"` для FCC-объяснений.
@@ -73,7 +73,7 @@ public sealed class MlRemainingModel
         return Math.Clamp(hours, 0, MaxRemainingHours);
     }
 
-    // ADR-100: top-3 драйверов этого кейса по вкладам `FeatureContributions`.
+    // Top-3 драйверов этого кейса по вкладам `FeatureContributions`.
     // Только положительные вклады: положительный вклад удлиняет остаток и
     // является фактором риска.
     public IReadOnlyList<string> TopFactors(IReadOnlyList<ActivityEvent> prefix, DateTime asOfUtc)

@@ -3,13 +3,13 @@ using WelveLia.Mining.Models;
 namespace WelveLia.AI.Services.Discovery.Ml;
 
 /// <summary>
-/// Feature-конвенция ADR-098: обучение и прогноз строятся из одной точки
+/// Feature-конвенция: обучение и прогноз строятся из одной точки
 /// входа, расхождение признаков обучения и прогноза невозможно по
 /// конструкции. Имена — `nameof`, без строковых литералов полей.
 /// </summary>
 internal static class MlRiskFeatures
 {
-    // ADR-099: предел числа сэмплированных префиксов обучения (`MlPrefixSampler`).
+    // Предел числа сэмплированных префиксов обучения (`MlPrefixSampler`).
     public const int MaxTrainingExamples = 40000;
 
     /// <summary>

@@ -8,7 +8,7 @@ using WelveLia.Mining.Models;
 namespace WelveLia.AI.Services.Discovery.Ml;
 
 /// <summary>
-/// ML.NET-регрессия остатка (ADR-098): обучает `FastTree`-регрессор на
+/// ML.NET-регрессия остатка: обучает `FastTree`-регрессор на
 /// лог-времени остатка префикса и возвращает per-case прогноз остатка в часах
 /// вместе с глобальными (PFI) и per-case (FCC) драйверами.
 /// </summary>
@@ -64,7 +64,7 @@ public sealed class MlRiskPredictor : IMlRiskPredictor
 
             remaining[trace.CaseId] = model.Predict(trace.Events, asOfUtc);
 
-            // ADR-100: per-case драйверы этого кейса. Пустой список не пишется.
+            // Per-case драйверы этого кейса. Пустой список не пишется.
             var factors = model.TopFactors(trace.Events, asOfUtc);
             if (factors.Count > 0)
             {
@@ -146,7 +146,7 @@ public sealed class MlRiskPredictor : IMlRiskPredictor
             // Drivers are computed once here, on the training rows, and not on each prediction.
             var drivers = ComputeModelDrivers(mlContext, regressionModel, preprocessed);
 
-            // ADR-100: per-case объяснимость (FCC) — ошибка её построения не
+            // Per-case объяснимость (FCC) — ошибка её построения не
             // ломает обучение.
             var (factorEngine, slotNames) = TryBuildFactorEngine(
                 mlContext, pipeline, regressionModel, preprocessed);
@@ -208,7 +208,7 @@ public sealed class MlRiskPredictor : IMlRiskPredictor
         }
     }
 
-    // ADR-100: per-case объяснимость через FeatureContributionCalculatingTransformer
+    // Per-case объяснимость через FeatureContributionCalculatingTransformer
     // (FCC) — вклады в скор на каждый слот вектора `"Features"`. Имена слотов
     // берутся из того же preprocessed IDataView, на котором обучалась модель.
     private (PredictionEngine<RiskFeatureRow, RiskContribPrediction>? FactorEngine, IReadOnlyList<string> SlotNames)

@@ -1,7 +1,7 @@
 namespace WelveLia.AI.Services.Discovery.Ml;
 
 /// <summary>
-/// ML.NET-строка (ADR-098): 8 признаков префикса + `Label` (log1p остатка,
+/// ML.NET-строка: 8 признаков префикса + `Label` (log1p остатка,
 /// только обучение) + `Breach`.
 /// </summary>
 internal sealed class RiskFeatureRow

@@ -13,7 +13,7 @@ internal sealed class RiskPrediction
 }
 
 /// <summary>
-/// ADR-100: выход трансформации вкладов (`FeatureContributionCalculatingTransformer`)
+/// Выход трансформации вкладов (`FeatureContributionCalculatingTransformer`)
 /// — рядом со Score приходит `FeatureContributions` float[] — signed per-instance
 /// вклад каждого слота вектора `"Features"` для этого префикса.
 /// </summary>

@@ -9,7 +9,7 @@ namespace WelveLia.AI.Services.AdaptiveEngine;
 
 /// <summary>
 /// The Adaptive Engine — the integration point of the Innovation Layer.
-/// ADR-0008. Takes a base system prompt and:
+/// Takes a base system prompt and:
 ///   1. Loads ClientContext for the current user
 ///   2. Finds matching DKL layers (industry, role, function, maturity)
 ///   3. Composes an adapted system prompt with DKL fragments
@@ -40,7 +40,7 @@ public sealed class AdaptiveEngine : IAdaptiveEngine
     /// </summary>
     public async Task<AdaptiveEngineResult> AdaptAsync(string userId, CancellationToken cancellationToken = default)
     {
-        // 1. Load ClientContext (ADR-0004)
+        // 1. Load ClientContext
         WelveLia.AI.Models.Memory.ClientContext? ccg =
             await dbContext.ClientContexts.FirstOrDefaultAsync(c => c.UserId == userId, cancellationToken);
 
@@ -71,7 +71,6 @@ public sealed class AdaptiveEngine : IAdaptiveEngine
 /// <summary>
 /// Composes an adapted system prompt from a base prompt + matching DKL/PKL layers.
 /// Pure computation — no LLM calls, no DB. The caller owns CCG loading.
-/// ADR-0008, ADR-0009, ADR-0012.
 /// </summary>
 public sealed class AdaptivePromptComposer : IAdaptivePromptComposer
 {
@@ -124,7 +123,7 @@ public sealed class AdaptivePromptComposer : IAdaptivePromptComposer
         // PKL. Reordering these blocks changes the prompt text.
         if (clientContext != null)
         {
-            // Industry-specific DKL fragment (ADR-0009)
+            // Industry-specific DKL fragment
             if (clientContext.Industry != null)
             {
                 WelveLia.AI.Models.AdaptiveEngine.IndustryContext? industry = this.dklService.GetIndustryContext(clientContext.Industry);

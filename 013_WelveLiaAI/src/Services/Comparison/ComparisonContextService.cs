@@ -5,7 +5,7 @@ using WelveLia.AI.Persistence.Entities;
 
 namespace WelveLia.AI.Services.Comparison;
 
-/// <summary>ADR-017: создание контекстов сравнения и состав сравнения (снапшоты + порядок).</summary>
+/// <summary>Создание контекстов сравнения и состав сравнения (снапшоты + порядок).</summary>
 public sealed class ComparisonContextService
 {
     private readonly AiDbContext _dbContext;

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 /// <summary>
-/// Logical pipeline milestones per APA-286. The mining engine's modules are
+/// Logical pipeline milestones. The mining engine's modules are
 /// ordered for efficiency; users should see readiness in the pipeline's
 /// natural dependency order.
 /// </summary>

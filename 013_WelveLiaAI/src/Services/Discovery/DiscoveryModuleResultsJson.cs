@@ -8,8 +8,8 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 
 /// <summary>
-/// Canonical serializer for <c>DiscoveryRun.ModuleResultsJson</c> per
-/// APA-280. The convention is a JSON array of <see cref="DiscoveryModuleResult"/>,
+/// Canonical serializer for <c>DiscoveryRun.ModuleResultsJson</c>.
+/// The convention is a JSON array of <see cref="DiscoveryModuleResult"/>,
 /// ordered by <see cref="DiscoveryModuleResult.StartedAtUtc"/>, with camelCase
 /// keys. Consumers reconstruct typed results via <see cref="Parse"/>.
 /// </summary>

@@ -4,7 +4,7 @@ using WelveLia.AI.Services;
 namespace WelveLia.AI.Services.Discovery.Directives;
 
 /// <summary>
-/// Компилирует естественный язык в structured rule (SPEC-AI-001 Section 5).
+/// Компилирует естественный язык в structured rule.
 /// </summary>
 public sealed class DirectiveCompiler : IDirectiveCompiler
 {

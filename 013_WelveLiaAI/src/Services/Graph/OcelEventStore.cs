@@ -7,12 +7,12 @@ using WelveLia.AI.Services.Ocpm;
 namespace WelveLia.AI.Services.Graph;
 
 /// <summary>
-/// OCEL Event Store на ClickHouse (ADR-016). Все запросы параметризованные через
+/// OCEL Event Store на ClickHouse. Все запросы параметризованные через
 /// <c>{name:Type}</c>-синтаксис драйвера — конкатенация пользовательского ввода
 /// в SQL запрещена (CWE-89).
 /// </summary>
 /// <remarks>
-/// P0 использует <see cref="EnsureTablesExistAsync"/> (прямой DDL) вместо
+/// Использует <see cref="EnsureTablesExistAsync"/> (прямой DDL) вместо
 /// EF Core миграций — таблицы живут в отдельной БД ClickHouse и не
 /// интегрируются с PostgreSQL-миграциями.
 /// </remarks>
@@ -65,7 +65,7 @@ public sealed partial class OcelEventStore(
 
     /// <summary>
     /// Открывает соединение. Любой сбой <c>OpenAsync</c> (сеть/аутентификация)
-    /// трактуется как <see cref="OcelStoreUnavailableException"/> (F-15/T14): engine
+    /// трактуется как <see cref="OcelStoreUnavailableException"/>: engine
     /// намеренно держит исключения драйвера ClickHouse вне
     /// Application-слоя, который резолвит HTTP-статусы по типу исключения.
     /// </summary>
@@ -190,16 +190,16 @@ public sealed partial class OcelEventStore(
         }
 
         // Идемпотентная миграция существующих таблиц (если они были созданы
-        // до P6.3 v2). Добирает колонки/индекс, которых нет в CREATE TABLE IF NOT EXISTS.
+        // более ранней версией схемы). Добирает колонки/индекс, которых нет в CREATE TABLE IF NOT EXISTS.
         // Каждый ADD обёрнут в IF NOT EXISTS — повторный запуск не падает.
         string[] migrationStatements =
         [
             "ALTER TABLE ocel_events ADD COLUMN IF NOT EXISTS ingestion_job_id Nullable(UUID) AFTER source_system",
-            // P4.7 — in-event ordering и end_timestamp (OCEL 2.0 LOG.md: time-and-order).
+            // In-event ordering и end_timestamp (OCEL 2.0 LOG.md: time-and-order).
             "ALTER TABLE ocel_events ADD COLUMN IF NOT EXISTS seq UInt32 DEFAULT 0 AFTER duration_seconds",
             "ALTER TABLE ocel_events ADD COLUMN IF NOT EXISTS end_timestamp Nullable(DateTime64(3)) AFTER processed_at",
             // ingestion_job_id в object-таблицах — без колонки
-            // запросы падали с UNKNOWN_IDENTIFIER (T11).
+            // запросы падали с UNKNOWN_IDENTIFIER.
             "ALTER TABLE ocel_event_objects ADD COLUMN IF NOT EXISTS ingestion_job_id Nullable(UUID)",
             "ALTER TABLE ocel_object_relations ADD COLUMN IF NOT EXISTS ingestion_job_id Nullable(UUID)",
             "ALTER TABLE ocel_events ADD INDEX IF NOT EXISTS idx_source_system source_system TYPE bloom_filter GRANULARITY 4",
@@ -233,8 +233,8 @@ public sealed partial class OcelEventStore(
         => GetEventsAsync(businessProcessId, from, to, limit, sourceSystems: null, cancellationToken);
 
     /// <summary>
-    /// Чтение событий с опциональным source-фильтром (ADR-012 IngestionJobList,
-    /// logs P3.2 — «фильтр события по источнику»). <paramref name="sourceSystems"/>
+    /// Чтение событий с опциональным source-фильтром («фильтр события по
+    /// источнику»). <paramref name="sourceSystems"/>
     /// — коллекция имён источников; OR-семантика.
     /// </summary>
     public async Task<IReadOnlyList<OcelEvent>> GetEventsAsync(
@@ -364,7 +364,7 @@ public sealed partial class OcelEventStore(
         if (query.MetadataFilters is { Count: > 0 } metadataFilters)
         {
             // metadata — Map(String, String): пара ключ/значение сопоставляется
-            // индексируемым доступом metadata[key] (P4.2; конкатенация в SQL запрещена).
+            // индексируемым доступом metadata[key] (конкатенация в SQL запрещена).
             for (var i = 0; i < metadataFilters.Count; i++)
             {
                 var filter = metadataFilters[i];
@@ -490,7 +490,7 @@ public sealed partial class OcelEventStore(
     /// <summary>
     /// Значение колонки-Array от драйвера: строгий тип <c>T[]</c> или
     /// совместимая последовательность — без исключения на
-    /// неожиданном типе (F-8).
+    /// неожиданном типе.
     /// </summary>
     private static IReadOnlyList<T> ReadArray<T>(object? value, Func<object?, T> convert) =>
         value switch
@@ -521,7 +521,7 @@ public sealed partial class OcelEventStore(
     private static string EscapeLike(string term) =>
         term.Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_");
 
-    // HasEventsForIngestionJobAsync — проверка наличия событий ingestion-прогона (P5.2).
+    // HasEventsForIngestionJobAsync — проверка наличия событий ingestion-прогона.
     // LIMIT 1 прерывает сканирование на первом match.
     public async Task<bool> HasEventsForIngestionJobAsync(
         Guid businessProcessId,

@@ -4,8 +4,8 @@ using WelveLia.Mining.Models.WhatIf;
 namespace WelveLia.AI.Services.Intelligence.Scenario;
 
 /// <summary>
-/// Механика («как в симуляции») — Parity Rule 3 применённый к контракту
-/// ответа (§9.9.3 Р3; Goal Condition, D-INT-23-С): НЕ ИИ-группа, НЕ на LLM-
+/// Механика («как в симуляции»), применённая к контракту ответа:
+/// НЕ ИИ-группа, НЕ на LLM-
 /// границе. Имена из ПРОЕЦИРОВАННЫХ логов с полей AI-слоя; Mining НЕ чинится.
 /// </summary>
 public sealed record ScenarioMechanics(
@@ -18,9 +18,9 @@ public sealed record ScenarioMechanics(
 /// <summary>
 /// Поведенческий слот модели (Stochastic Survival Worldview) — ВТОРАЯ
 /// противоположность «смоделированный факт». Не рассчитывается инструментами:
-/// обоснование + предположения интерпретатора (Clause 5.3). Ставка сбора из
+/// обоснование + предположения интерпретатора. Ставка сбора из
 /// OD-матрицы РЕАЛИЗУЮЩИХ трасс (возврат блокированного кейса оставляет ВТОРУЮ
-/// реализующую трассу — ReworkCatch): переход в сценарии §9.9 — предположение.
+/// реализующую трассу — ReworkCatch): переход в сценарии — предположение.
 /// </summary>
 public sealed record ScenarioBehavior(
     bool IsAssumption,

@@ -110,7 +110,7 @@ public class AiDbContext : DbContext
     public DbSet<PersonalMemoryEntry> PersonalMemories { get; set; } = null!;
 
     // ======================================================================
-    // Memory Entities — Phase 14
+    // Memory Entities
     // ======================================================================
 
     /// <summary>Client memory — per-client glossary scope, style preferences, schema context</summary>
@@ -159,16 +159,16 @@ public class AiDbContext : DbContext
     /// <summary>Graph nodes — synthesized insight nodes with priority, dedup, and lifecycle</summary>
     public DbSet<PigInsight> PigInsights { get; set; } = null!;
 
-    /// <summary>Graph nodes — insight snapshot artifacts linked to one or more insights (EF-001)</summary>
+    /// <summary>Graph nodes — insight snapshot artifacts linked to one or more insights</summary>
     public DbSet<PigInsightSnapshot> PigInsightSnapshots { get; set; } = null!;
 
-    /// <summary>Rules applied at schema-computation time to bury known false positives (ADR-023D)</summary>
+    /// <summary>Rules applied at schema-computation time to bury known false positives</summary>
     public DbSet<InsightSuppressionRule> InsightSuppressionRules { get; set; } = null!;
 
     /// <summary>Graph nodes — user-requested compliance actions (patch, retrain, regenerate, suppress)</summary>
     public DbSet<PigActionRequest> PigActionRequests { get; set; } = null!;
 
-    /// <summary>Outbound webhook targets (Tasks #02 / #60 / #61)</summary>
+    /// <summary>Outbound webhook targets</summary>
     public DbSet<NotificationChannel> NotificationChannels { get; set; } = null!;
 
     // ======================================================================
@@ -182,16 +182,16 @@ public class AiDbContext : DbContext
     // Corporate Memory — Learning & Calibration
     // ======================================================================
 
-    /// <summary>Append-only baseline snapshots for process intelligence tables (ADR-DEC-002)</summary>
+    /// <summary>Append-only baseline snapshots for process intelligence tables</summary>
     public DbSet<AnalysisSnapshot> AnalysisSnapshots { get; set; } = null!;
 
-    /// <summary>Auto-calibrated per-client detection thresholds (ADR-DEC-002)</summary>
+    /// <summary>Auto-calibrated per-client detection thresholds</summary>
     public DbSet<CalibratedThreshold> CalibratedThresholds { get; set; } = null!;
 
-    /// <summary>Stakeholder feedback on insights and directives (ADR-DEC-002)</summary>
+    /// <summary>Stakeholder feedback on insights and directives</summary>
     public DbSet<InsightFeedback> InsightFeedbacks { get; set; } = null!;
 
-    /// <summary>Action outcome tracking for effectiveness measurement (ADR-DEC-002)</summary>
+    /// <summary>Action outcome tracking for effectiveness measurement</summary>
     public DbSet<ActionOutcome> ActionOutcomes { get; set; } = null!;
 
     // ======================================================================
@@ -217,7 +217,7 @@ public class AiDbContext : DbContext
     public DbSet<DiscoveryPipelineRun> DiscoveryPipelineRuns { get; set; } = null!;
 
     // ======================================================================
-    // Operator #11 — Agent session persistence + Ingestion + Insights
+    // Operator — Agent session persistence + Ingestion + Insights
     // ======================================================================
 
     /// <summary>Ingestion jobs — one per ERP connector pull (ai.IngestionJob)</summary>
@@ -278,11 +278,11 @@ public class AiDbContext : DbContext
     /// </summary>
     public DbSet<Persistence.Entities.ProcessRecommendation> ProcessRecommendations { get; set; } = null!;
 
-    /// <summary>Pluggable BI/AI export targets + schedules (ADR-048).</summary>
+    /// <summary>Pluggable BI/AI export targets + schedules.</summary>
     public DbSet<Persistence.Entities.BiExport> BiExports { get; set; } = null!;
 
     // ======================================================================
-    // Operator #12 — Persistent agent session storage (AgentSession table)
+    // Operator — Persistent agent session storage (AgentSession table)
     // ======================================================================
 
     /// <summary>
@@ -295,10 +295,10 @@ public class AiDbContext : DbContext
     public DbSet<Persistence.Entities.AgentRunAuditEntry> AgentRunAuditEntries { get; set; } = null!;
 
     // ======================================================================
-    // Operator #16 — Cross-mapping comparison (Terraform Plan pattern)
+    // Operator — Cross-mapping comparison (Terraform Plan pattern)
     // ======================================================================
 
-    /// <summary>Point-in-time process comparison snapshots (ADR-042)</summary>
+    /// <summary>Point-in-time process comparison snapshots</summary>
     public DbSet<Persistence.Entities.ComparisonSnapshot> ComparisonSnapshots { get; set; } = null!;
 
     /// <summary>Process snapshots used by the comparison analysis</summary>
@@ -319,7 +319,7 @@ public class AiDbContext : DbContext
     /// </summary>
     public DbSet<Persistence.Entities.ComparisonRuleAlert> ComparisonRuleAlerts { get; set; } = null!;
 
-    /// <summary>Canonical activity names extracted from process step names (ADR-042, Decision 1)</summary>
+    /// <summary>Canonical activity names extracted from process step names</summary>
     public DbSet<Persistence.Entities.CanonicalActivity> CanonicalActivities { get; set; } = null!;
 
     /// <summary>
@@ -425,7 +425,7 @@ public class AiDbContext : DbContext
         // Discovery Pipeline Runs (R1 — durable orchestrator state)
         modelBuilder.ApplyConfiguration(new Configuration.DiscoveryPipelineRunConfiguration());
 
-        // Operator #11 — Ingestion pipeline + agent session persistence
+        // Operator — Ingestion pipeline + agent session persistence
         modelBuilder.ApplyConfiguration(new Configuration.IngestionJobConfiguration());
         modelBuilder.ApplyConfiguration(new Configuration.IngestionEventConfiguration());
         modelBuilder.ApplyConfiguration(new Configuration.ChatAttachmentConfiguration());
@@ -435,7 +435,7 @@ public class AiDbContext : DbContext
         modelBuilder.ApplyConfiguration(new Configuration.UnmappedResourceConfiguration());
         modelBuilder.ApplyConfiguration(new Configuration.ObjectTypeDefinitionConfiguration());
 
-        // Operator #15 — Process comparison analysis (overlap classes, health KPIs)
+        // Operator — Process comparison analysis (overlap classes, health KPIs)
         modelBuilder.ApplyConfiguration(new Persistence.Configuration.ProcessSnapshotConfiguration());
         // Inside this namespace, Persistence.Configuration and Configuration name the same
         // namespace, so the longer prefix changes nothing about which class is used.
@@ -445,7 +445,7 @@ public class AiDbContext : DbContext
         modelBuilder.ApplyConfiguration(new Persistence.Configuration.ComparisonSnapshotConfiguration());
         modelBuilder.ApplyConfiguration(new Persistence.Configuration.ConformanceCheckResultConfiguration());
 
-        // Operator #17 — Comparison rule definitions
+        // Operator — Comparison rule definitions
         modelBuilder.ApplyConfiguration(new Persistence.Configuration.ComparisonRuleConfiguration());
         modelBuilder.ApplyConfiguration(new Persistence.Configuration.ComparisonRuleAlertConfiguration());
 

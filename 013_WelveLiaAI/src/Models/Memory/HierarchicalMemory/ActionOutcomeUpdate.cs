@@ -4,20 +4,20 @@ namespace WelveLia.AI.Models.Memory.HierarchicalMemory;
 
 /// <summary>
 /// Частичная правка записи в corporate_memory_action_outcomes. Append-only через
-/// UDT SCD2 «привязка к причине» (general-call rev.3, 2026-05-02).
+/// UDT SCD2 «привязка к причине».
 ///
-/// <para><b>Hot path</b> — Creator через <see cref="CorporateMemoryActionOutcomeUpdater"/> (B-core 7.3)</para>
-/// <para><b>Контракт</b> — <see cref="LlmMemoryContracts.IActionOutcomeUpdateWriter"/> (B-core 7.4)</para>
+/// <para><b>Hot path</b> — Creator через <see cref="CorporateMemoryActionOutcomeUpdater"/></para>
+/// <para><b>Контракт</b> — <see cref="LlmMemoryContracts.IActionOutcomeUpdateWriter"/></para>
 /// </summary>
 public sealed record ActionOutcomeUpdate
 {
     /// <summary>
     /// Только терминально-новые статусы (Succeeded / Partial / Failed / Cancelled).
-    /// Pending / InProgress → no-op (идемпотентность, Хроника §10 B-core 7.6.A).
+    /// Pending / InProgress → no-op (идемпотентность).
     /// </summary>
     public ActionStatus? Status { get; init; }
 
-    /// <summary>Инициатором P1: actually_applied из approve-страницы merge-ветки apply.</summary>
+    /// <summary>Инициатором: actually_applied из approve-страницы merge-ветки apply.</summary>
     public string? ActionTaken { get; init; }
 
     /// <summary>Измерение через 24-72 ч (отдельный источник, не implementation_eval).</summary>

@@ -6,8 +6,7 @@ namespace WelveLia.AI.Models.Memory.HierarchicalMemory;
 /// Operational state — консолидированное суждение "что сейчас происходит" для конкретного
 /// процесса. Корректируется append-only через триггеры. <para/>
 /// <b>Категория B для PIG-LLM</b> — собирается PigMemoryIntegration из существующих источников
-/// (pig_discovery_insights + directive_execution_logs + serviceability_calculations) в PR1.
-/// Хроника Phase Next §4.4. Этап 4.2 PR1.
+/// (pig_discovery_insights + directive_execution_logs + serviceability_calculations).
 /// </summary>
 public sealed record OperationalState
 {

@@ -317,7 +317,7 @@ internal static class Startup
         // State transition validator
         services.AddScoped<IStateTransitionValidator, StateTransitionValidator>();
         
-        // ApprovalProcessService - Facade Pattern (Platform 2.0 P3.3+)
+        // ApprovalProcessService - Facade Pattern
         services.AddScoped<IApprovalHistoryService, ApprovalHistoryService>();
         // Each approval sub-service is registered on its own so the command and query facades can
         // compose them.
@@ -325,7 +325,7 @@ internal static class Startup
         services.AddScoped<IApprovalStageService, ApprovalStageService>();
         services.AddScoped<IApprovalPublicationService, ApprovalPublicationService>();
         
-        // Read-side facade and Command-side facade (P3.3)
+        // Read-side facade and Command-side facade
         services.AddScoped<Application.Interfaces.ProcessModeling.Approval.IApprovalProcessQueryFacade, 
             ApprovalProcessQueryFacade>();
         // The command facade and the query facade are separate registrations, so each side can
@@ -333,7 +333,7 @@ internal static class Startup
         services.AddScoped<Application.Interfaces.ProcessModeling.Approval.IApprovalProcessCommandFacade, 
             ApprovalProcessCommandFacade>();
         
-        // ApprovalProcessService - фасад, который композитит все сервисы (P3.3+)
+        // ApprovalProcessService - фасад, который композитит все сервисы
         services.AddScoped<ApprovalProcessService>();
         // Регистрация через конкретную реализацию
         services.AddScoped<Application.Interfaces.ProcessModeling.Approval.IApprovalProcessService>(sp => 

@@ -38,7 +38,7 @@ public sealed class ProcessRecommendation
     /// </summary>
     public string Status { get; set; } = "proposed";
 
-    // ===== Actionable state (006; filled by the P2 orchestrator, the columns already exist) =====
+    // ===== Actionable state (006; filled by the orchestrator, the columns already exist) =====
     public DateTime? AcceptedAt { get; set; }
     public Guid? AcceptedByUserId { get; set; }
 

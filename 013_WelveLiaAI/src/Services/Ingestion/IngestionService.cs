@@ -509,7 +509,7 @@ public sealed class IngestionService : IIngestionService
 		var connection = (NpgsqlConnection)this._dbContext.Database.GetDbConnection();
 		var ambientTransaction = this._dbContext.Database.CurrentTransaction;
 
-		// SA-1: если EF-транзакция открыта, а connection нет, COPY прошёл бы мимо транзакции.
+		// Если EF-транзакция открыта, а connection нет, COPY прошёл бы мимо транзакции.
 		// Fail-fast ловит неверный порядок вызовов.
 		if (ambientTransaction is not null && connection.State != System.Data.ConnectionState.Open)
 			throw new InvalidOperationException(
@@ -579,7 +579,7 @@ FROM STDIN BINARY",
 		}
 		finally
 		{
-			// SA-2: close только если МЫ открыли connection и нет внешней транзакции —
+			// Close только если МЫ открыли connection и нет внешней транзакции —
 			// иначе соединением владеет вызывающий код.
 			if (wasClosed && ambientTransaction is null && connection.State == System.Data.ConnectionState.Open)
 				await connection.CloseAsync();

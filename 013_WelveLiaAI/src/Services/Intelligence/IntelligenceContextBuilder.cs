@@ -80,7 +80,7 @@ public sealed class IntelligenceContextBuilder(
             projectState = projectState with { HasAttachedMap = true };
         var availableSkills = await skillRegistry.GetAvailableSkillsAsync(projectState, cancellationToken);
 
-        // P0.1: верифицируем attachmentIds через БД (владелец + статус), отбрасывая чужие/просроченные/удалённые.
+        // Верифицируем attachmentIds через БД (владелец + статус), отбрасывая чужие/просроченные/удалённые.
         // Дропнутые ids НЕ уходят дальше — anti-spoofing на границе провайдера.
         var validatedAttachmentIds = await ValidateAttachmentIdsAsync(request.AttachmentIds, request.UserId, cancellationToken);
         // Если в текущем turn вложения не пришли в request, попытка поднять Pending-вложения, привязанные к sessionId — для multi-turn workflow.
@@ -439,7 +439,7 @@ public sealed class IntelligenceContextBuilder(
     }
 
     /// <summary>
-    /// P0.1: оставляет лишь attachmentIds, владельцем которых является текущий пользователь и которые остаются в активном статусе
+    /// Оставляет лишь attachmentIds, владельцем которых является текущий пользователь и которые остаются в активном статусе
     /// (Pending/Failed/Consumed). Чужие/несуществующие/просроченные/удалённые id отбрасываются — anti-spoofing, иначе злоумышленник
     /// мог бы подсмотреть чужое содержимое через inline-EXTRACT провайдера. Дропнутые ids не уходят в workflow, но логируются для observability.
     /// </summary>

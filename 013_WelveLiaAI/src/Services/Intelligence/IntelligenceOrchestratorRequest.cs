@@ -17,7 +17,7 @@ namespace WelveLia.AI.Services.Intelligence;
 /// per <c>docs/system-identity-and-account-mapping.md</c>, not a service account.
 /// </para>
 /// <para>
-/// <b>Auth/scope (F-23).</b> <see cref="UserRole"/> is the ONE role Core resolved for the
+/// <b>Auth/scope.</b> <see cref="UserRole"/> is the ONE role Core resolved for the
 /// caller (the server-side equivalent of <c>ResolveUserRoleAsync</c>); it reaches the
 /// dispatch-scope seam as <see cref="WelveLia.AI.Models.Tools.CapabilityScope.RequiredRole"/>.
 /// Nothing here is free deliverable scope input: a client-supplied discovery context id
@@ -25,7 +25,7 @@ namespace WelveLia.AI.Services.Intelligence;
 /// </para>
 /// <para>
 /// <b>Selected chain</b> (<see cref="SelectedChains"/>) is the specialist the CALLER
-/// directed, supplied explicitly. It is a tri-state per <c>F-35</c>:
+/// directed, supplied explicitly. It is a tri-state:
 /// <list type="bullet">
 ///   <item><description><c>null</c> — auto-dispatch: consult the router.</description></item>
 ///   <item><description><c>[[]]</c> — explicit direct mode: the bare chat agent runs under

@@ -23,7 +23,7 @@ namespace WelveLia.Infrastructure.Repositories.ProcessModeling
 
         /// <summary>
         /// "Снимок" версий EventStore при последней загрузке/сохранении агрегата.
-        /// Используется для определения expectedVersion при AppendEventsAsync (E-1).
+        /// Используется для определения expectedVersion при AppendEventsAsync (optimistic concurrency).
         /// Ключ: (AggregateId, BranchId), Значение: версия в EventStore.
         /// </summary>
         private readonly Dictionary<(Guid AggregateId, Guid BranchId), long> _eventStoreVersions = new();
@@ -198,7 +198,7 @@ namespace WelveLia.Infrastructure.Repositories.ProcessModeling
                 return;
             }
 
-            // Получить expectedVersion из "снимка" версий EventStore (E-1: Optimistic Concurrency)
+            // Получить expectedVersion из "снимка" версий EventStore (Optimistic Concurrency)
             // Если данные не были загружены через LoadAsync, используем 0 (для нового потока)
             var aggregateKey = (AggregateId: aggregateId, BranchId: branchId);
             // The default is 0 when this instance never loaded the aggregate, so the append

@@ -17,7 +17,7 @@ using WelveLia.Shared.Enums;
 namespace WelveLia.AI.Services.Intelligence.Tools;
 
 /// <summary>
-/// RFC D5 retro-requirement — инструменты агента для загрузки event-log файлов из чата.
+/// Инструменты агента для загрузки event-log файлов из чата.
 ///
 /// Жизненный цикл:
 ///   1. Пользователь drag&drop'ит CSV/XLSX в композер → POST /api/ai/chat/attachments
@@ -79,7 +79,7 @@ public sealed class EventLogAttachmentTool
     public IReadOnlyList<Guid> CurrentAttachmentIds { get; set; }
 
     /// <summary>
-    /// §fix(ai-tool-context): когда агента открыли со страницы Discovery (pageContext),
+    /// Когда агента открыли со страницы Discovery (pageContext),
     /// оркестратор кладёт сюда Id активного BusinessProcess. <c>IngestEventLogFromAttachment</c>
     /// использует его как дефолт, если <c>businessProcessId</c> не передан — раньше модель
     /// на свой страх вызывала <c>ListBusinessProcesses</c>, та возвращала пусто в read-only,
@@ -142,7 +142,7 @@ public sealed class EventLogAttachmentTool
             });
         }
 
-        // §D.6 KAPSPEC: единый column auto-detector (та же эвристика, что в материализаторе).
+        // Единый column auto-detector (та же эвристика, что в материализаторе).
         // null = детектор не уверен — агент предложит явный маппинг вместо "уверенной" записи.
         ColumnMapping? detected;
         // An InvalidOperationException from the detector is treated the same as a null result: no
@@ -433,7 +433,7 @@ public sealed class EventLogAttachmentTool
     };
 
     /// <summary>
-    /// §D.6 KAPSPEC: формат JSON-ввода для явного column mapping, передаваемого
+    /// Формат JSON-ввода для явного column mapping, передаваемого
     /// агентом в <see cref="IngestEventLogFromAttachment"/> через mappingJson.
     /// </summary>
     private sealed record ColumnMappingInput(

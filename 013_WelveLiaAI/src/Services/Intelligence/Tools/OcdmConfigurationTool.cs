@@ -148,7 +148,7 @@ public sealed class OcdmConfigurationTool
             return BuildSuggestionsResult(namesFromJson);
         }
 
-        // P3 fallback: auto-sample already-ingested OCEL events from this BP (optional filter by sourceSystem).
+        // Fallback: auto-sample already-ingested OCEL events from this BP (optional filter by sourceSystem).
         string[]? sourceSystemFilter = string.IsNullOrWhiteSpace(sourceSystem)
             ? null
             : new[] { sourceSystem };
@@ -377,7 +377,7 @@ public sealed class OcdmConfigurationTool
 
     /// <summary>
     /// Выводит список всех типов объектов OCDM-конфигурации текущего проекта.
-    /// P3: вывод группированный — если есть несколько SourceSystem,
+    /// Вывод группированный — если есть несколько SourceSystem,
     /// это сигнал для multi-source OCPM federation (Customer/SAP + Customer/Salesforce).
     /// </summary>
     [Description("List all ObjectTypeDefinitions for the current project's OCDM configuration, grouped by SourceSystem. P3: вывод группированный — если есть несколько SourceSystem, это сигнал для multi-source OCPM federation (Customer/SAP + Customer/Salesforce).")]
@@ -435,7 +435,7 @@ public sealed class OcdmConfigurationTool
 
     /// <summary>
     /// Удаляет тип объекта из OCDM-конфигурации проекта.
-    /// P3: укажи sourceSystem чтобы удалить конкретный source-specific тип.
+    /// Укажи sourceSystem чтобы удалить конкретный source-specific тип.
     /// Если параметр опущен И в BP несколько определений с этим TypeName из разных
     /// SourceSystem — вернётся ошибка с просьбой уточнить.
     /// </summary>

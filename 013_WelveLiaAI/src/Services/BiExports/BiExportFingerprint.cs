@@ -7,7 +7,7 @@ namespace WelveLia.AI.Services.BiExports;
 /// <summary>
 /// Отпечаток состава источников выгрузки: детерминированный SHA-256 от упорядоченных по JobId
 /// пар (jobId, completedAt). В фингерпринт входят только завершённые источники — дочитывание
-/// строк Running-источника не меняет отпечаток (§4.6).
+/// строк Running-источника не меняет отпечаток.
 /// </summary>
 public static class BiExportFingerprint
 {

@@ -6,7 +6,7 @@ namespace WelveLia.AI.Services.BiExports;
 
 /// <summary>
 /// Множество источников выгрузки процесса: всегда только Completed-источники. Running не
-/// фингерпринтируется. Общий резолвер для генератора и gate BI/Ask (§4.3, §4.7).
+/// фингерпринтируется. Общий резолвер для генератора и gate BI/Ask.
 /// </summary>
 public sealed class BiExportSources
 {

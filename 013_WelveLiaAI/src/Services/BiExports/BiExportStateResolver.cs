@@ -3,7 +3,7 @@ using WelveLia.AI.Persistence.Entities;
 namespace WelveLia.AI.Services.BiExports;
 
 /// <summary>
-/// Вычислимое состояние выгрузки (§4.1): Ready при расхождении фингерпринта или версии схемы
+/// Вычислимое состояние выгрузки: Ready при расхождении фингерпринта или версии схемы
 /// означает NeedsRefresh.
 /// </summary>
 public static class BiExportStateResolver

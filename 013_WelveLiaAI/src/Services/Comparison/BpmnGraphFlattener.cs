@@ -4,7 +4,7 @@ using WelveLia.Mining.Models;
 namespace WelveLia.AI.Services.Comparison;
 
 /// <summary>
-/// Анализ §4.3: сворачивает иерархию карт в плоский DFG. Каждый узел получает уникальный идентификатор
+/// Сворачивает иерархию карт в плоский DFG. Каждый узел получает уникальный идентификатор
 /// вида КартаId:УзелId. Подпроцесс с резолвленной подкартой уровня процесса инлайнится через границу
 /// входа/выхода; для задачной карты, нерезолвленной подкарты и цикла вложенности узел подпроцесса сам
 /// становится активностью. События и прочие узлы — pass-through и в DFG не попадают.
@@ -241,7 +241,7 @@ public sealed class BpmnGraphFlattener
         public IReadOnlyList<string> Successors(string sid) => _adjacency.TryGetValue(sid, out var list) ? list : Array.Empty<string>();
         public IReadOnlyList<string> Predecessors(string sid) => _reverse.TryGetValue(sid, out var list) ? list : Array.Empty<string>();
 
-        /// <summary>Обход через pass-through-узлы до ближайших выполнимых активностей (§4.3): forward —
+        /// <summary>Обход через pass-through-узлы до ближайших выполнимых активностей: forward —
         /// по исходящим рёбрам, backward — по входящим.</summary>
         public HashSet<string> SkipWalkToActivities(IEnumerable<string> startSids, bool forward)
         {

@@ -6,7 +6,7 @@ using Microsoft.Extensions.Logging;
 
 namespace WelveLia.AI.Services.Comparison;
 
-/// <summary>§4.3–4.4: resolve иерархии → flatten → конвертация в сеть Петри → замороженный снимок.</summary>
+/// <summary>Resolve иерархии → flatten → конвертация в сеть Петри → замороженный снимок.</summary>
 public sealed class BpmnSnapshotBuilder
 {
     private readonly IProcessMapService _mapService;

@@ -4,7 +4,7 @@ namespace WelveLia.AI.Services.Metrics;
 /// Параметризованный SQL по <c>ocel_events</c>: тот же шейп, что гарантированно собирает
 /// <c>ClickHouseTimeModeResolver</c> (дизайн дашбордов, Решение 2). Значения уходят только
 /// параметрами запроса — в SQL попадает фиксированный индекс над каталогом, никогда значение
-/// (тот же принцип, что в резолвере: §10 Главы 2, разбор §IV.D.13).
+/// (тот же принцип, что в резолвере).
 /// </summary>
 public static class ClickHouseMetricCompiler
 {
@@ -35,7 +35,7 @@ public static class ClickHouseMetricCompiler
             ["to"] = spec.ToUtc,
         };
 
-        // V2 (kanban §9.38): «объекты типа t» (число кейсов) — distinct case_id среди событий
+        // V2: «объекты типа t» (число кейсов) — distinct case_id среди событий
         // с заданной активностью, не все объекты вообще. Activity при CaseId = мера+измерение.
         var caseIdValues = FilterValues(spec, MetricFilterField.CaseId);
         // Each of these cases refers to eo.object_id, which exists only when the join is present.

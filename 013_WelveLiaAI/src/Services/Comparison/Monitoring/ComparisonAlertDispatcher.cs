@@ -13,7 +13,7 @@ using WelveLia.AI.Services.Watcher;
 namespace WelveLia.AI.Services.Comparison.Monitoring;
 
 /// <summary>
-/// §4C: доставляет одно <c>ComparisonRuleAlert</c> по независимым каналам и записывает <c>DeliveryStatus</c>.
+/// Доставляет одно <c>ComparisonRuleAlert</c> по независимым каналам и записывает <c>DeliveryStatus</c>.
 /// </summary>
 public sealed class ComparisonAlertDispatcher : IComparisonAlertDispatcher
 {

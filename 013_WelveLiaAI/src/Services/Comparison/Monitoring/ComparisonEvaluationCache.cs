@@ -3,7 +3,7 @@ using WelveLia.AI.Models.Comparison;
 namespace WelveLia.AI.Services.Comparison.Monitoring;
 
 /// <summary>
-/// §4C: кэш расчётов diff и конформанса. Ключ — только пара снимков (эталон, кандидат),
+/// Кэш расчётов diff и конформанса. Ключ — только пара снимков (эталон, кандидат),
 /// поэтому разные пороги переиспользуют один и тот же расчёт.
 /// </summary>
 public sealed class ComparisonEvaluationCache

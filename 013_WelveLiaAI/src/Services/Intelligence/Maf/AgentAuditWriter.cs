@@ -10,14 +10,14 @@ namespace WelveLia.AI.Services.Intelligence.Maf;
 
 /// <summary>
 /// Реализация <see cref="IAgentAuditWriter"/> поверх <see cref="AiDbContext"/>
-/// (TZ v4 §7.2). Per-call <c>IServiceScope</c> через
+/// Per-call <c>IServiceScope</c> через
 /// <see cref="IServiceScopeFactory"/> — singleton-точка не пинит короткоживущий
 /// scoped DbContext.
 /// </summary>
 /// <remarks>
 /// Каждый write открывает свой own DbContextScope, ловит любую ошибку и логирует
 /// error — persistence НИКОГДА не валит основной flow
-/// (TZ v4 §7.2 «Write-Behind, не блокирует»).
+/// («Write-Behind, не блокирует»).
 /// </remarks>
 public sealed class AgentAuditWriter(
     IServiceScopeFactory scopeFactory,

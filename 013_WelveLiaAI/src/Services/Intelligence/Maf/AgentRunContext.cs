@@ -23,7 +23,7 @@ public sealed class AgentRunContext
     /// </summary>
     public int ToolCallCount { get; set; }
 
-    // Токены (TZ v4 §7.1: InputTokens / OutputTokens + CacheReadTokens /
+    // Токены (InputTokens / OutputTokens + CacheReadTokens /
     // CacheWriteTokens через AdditionalCounts). Считаются только там, где
     // базовый провайдер выдаёт Usage.
     public int InputTokens { get; set; }
@@ -61,7 +61,7 @@ public sealed class AgentRunContext
     /// <see cref="AuditTrailChatClient"/> уже записал через
     /// <see cref="IAgentAuditWriter.AppendAsync"/>. Bespoke writer (Transformation
     /// и др.) читает его вместе с <see cref="CapturedToolResultIds"/>, чтобы НЕ
-    /// дублировать записи (TZ §2.1).
+    /// дублировать записи.
     /// </summary>
     public HashSet<string> CapturedToolCallIds { get; } = new();
 

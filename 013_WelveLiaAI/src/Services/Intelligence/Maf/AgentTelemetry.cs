@@ -3,7 +3,7 @@ using System.Diagnostics;
 namespace WelveLia.AI.Services.Intelligence.Maf;
 
 /// <summary>
-/// ActivitySource well-known имена и тэги для MAF-агентов (TZ v4 §7.3).
+/// ActivitySource well-known имена и тэги для MAF-агентов.
 /// </summary>
 public static class AgentTelemetry
 {

@@ -8,7 +8,7 @@ using Microsoft.Extensions.Logging;
 namespace WelveLia.AI.Services.Intelligence.Maf;
 
 /// <summary>
-/// Decorator над <see cref="IChatClient"/>, trace-ит LLM-вызовы (TZ v4 §7.4):
+/// Decorator над <see cref="IChatClient"/>, trace-ит LLM-вызовы:
 /// каждый <see cref="GetResponseAsync"/> порождает <see cref="AgentTelemetry.LlmCallActivity"/>,
 /// извлекает Function-/ToolCall-content и пишет записи через
 /// <see cref="IAgentAuditWriter"/>. На active Activity добавляет Event
@@ -129,7 +129,7 @@ public sealed class AuditTrailChatClient(
 
         // Instructions hash/preview пишется только на первом непустом LlmCall
         // (последующие LlmCalls не должны затирать hash самого первого instructions —
-        // AuditTrailChatClient может быть вызван N раз в loop-стратегии; TZ v4 §0.8).
+        // AuditTrailChatClient может быть вызван N раз в loop-стратегии).
         string? hash = null;
         string? preview = null;
         // Only the first call with non-empty instructions stores a hash. Later calls pass null
@@ -168,7 +168,7 @@ public sealed class AuditTrailChatClient(
     /// Каждый записан под собственным seq.
     /// </summary>
     /// <remarks>
-    /// TZ v4 §2.1: если <see cref="AgentRunContext.CapturedToolCallIds"/> УЖЕ
+    /// Если <see cref="AgentRunContext.CapturedToolCallIds"/> УЖЕ
     /// содержит ключ вызова — AuditTrailChatClient больше НЕ пишет
     /// (первый capture «выигрывает»). При отсутствии CallId ключом служит
     /// <c>name:ToolCallCount</c>.
@@ -285,7 +285,7 @@ public sealed class AuditTrailChatClient(
 
     private static string HashInstructions(string instructions)
     {
-        // TZ v4 §7.4: SHA256 — InstructionsHash позволяет сравнивать инструкции
+        // SHA256 — InstructionsHash позволяет сравнивать инструкции
         // без хранения их полного текста.
         var bytes = Encoding.UTF8.GetBytes(instructions);
         // Always 64 lowercase hex characters. Identical instructions always give the same hash.

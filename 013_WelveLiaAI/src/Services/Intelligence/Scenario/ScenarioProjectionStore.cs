@@ -6,10 +6,10 @@ namespace WelveLia.AI.Services.Intelligence.Scenario;
 
 /// <summary>
 /// Process-wide RAM-хранилище эфемерных проекций сценариев — парный слайс
-/// <c>ProcessGeometryStore</c>, СЛАЙС 18. Материализация — на клике юзера
-/// (§9.11.5), НЕ в LLM-потоке: контракт LLM-выхода не меняется. Ключ —
+/// <c>ProcessGeometryStore</c>. Материализация — на клике юзера,
+/// НЕ в LLM-потоке: контракт LLM-выхода не меняется. Ключ —
 /// self-validating hash (ScenarioId) от Context.Id, запечатанный в слепке
-/// вывода; факт оспаривает — старая вкладка не перетирается (§9.11.5).
+/// вывода; факт оспаривает — старая вкладка не перетирается.
 /// </summary>
 public sealed class ScenarioProjectionStore : IScenarioProjectionStore
 {
@@ -78,7 +78,7 @@ public sealed class ScenarioProjectionStore : IScenarioProjectionStore
             DateTime.UtcNow <= entry.ExpiresAt)
         {
             // Sequence — монотонный recency-счётчик (свежесть = монотонность,
-            // НЕ часы — §9.11.5): чтение переносит проекцию в хвост очереди
+            // НЕ часы): чтение переносит проекцию в хвост очереди
             // вытеснения.
             _store.TryUpdate(
                 scenarioId,

@@ -1,9 +1,0 @@
-using Microsoft.EntityFrameworkCore.Migrations;
-
-namespace WelveLia.Migrations.PSDatabase
-{
-    /// <inheritdoc />
-    public partial class FixDuplicatedMetadata : Migration
-    {
-    }
-}

@@ -1,8 +1,0 @@
-using Microsoft.EntityFrameworkCore.Migrations;
-using WelveLia.Infrastructure.Persistence.Context;
-
-namespace WelveLia.Migrations.PSDatabase;
-
-public partial class RegulationTemplateUniqueNameIndex : Migration
-{
-}

@@ -136,6 +136,7 @@ public sealed class PageScreenshotService : IPageScreenshotService, IAsyncDispos
         {
             // Everything here is registered before navigation, so the first document request
             // already carries the token.
+            string? inputFillScript = null;
             if (!string.IsNullOrEmpty(jwtToken))
             {
                 var jwtPayload = DecodeJwtPayload(jwtToken);
@@ -200,7 +201,7 @@ public sealed class PageScreenshotService : IPageScreenshotService, IAsyncDispos
                         $"if (el2) {{ el2.value = {JsonSerializer.Serialize(tokenUsername)}; }}");
                 }
                 if (localStorageScriptBuilder.Length > 0)
-                    await page.EvaluateExpressionAsync(localStorageScriptBuilder.ToString());
+                    inputFillScript = localStorageScriptBuilder.ToString();
             }
 
             // Registered after the auth keys, so on a shared key the override's value is the one
@@ -241,6 +242,9 @@ public sealed class PageScreenshotService : IPageScreenshotService, IAsyncDispos
                     null,
                     response.Status);
             }
+
+            if (inputFillScript is not null)
+                await page.EvaluateExpressionAsync(inputFillScript);
 
             // Map requests use their own point-based page size and fixed margins, take the format
             // from mapReq and never run prepareAsync.

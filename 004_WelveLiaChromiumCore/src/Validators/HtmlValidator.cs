@@ -12,7 +12,7 @@ public static class HtmlValidator
     [
         "script", "iframe", "object", "embed", "applet", "link",
         "base", "frame", "frameset", "noframes", "audio", "video",
-        "source", "track", "math"
+        "source", "track", "math", "svg", "style", "meta"
     ];
 
     public static void Validate(string html)
@@ -25,6 +25,9 @@ public static class HtmlValidator
             if (ContainsTag(html, tag))
                 throw new ArgumentException($"Dangerous HTML tag detected: <{tag}>. Only safe static HTML is allowed.");
         }
+
+        if (Regex.IsMatch(html, @"<[^>]*[\s/""']on\w+\s*=", RegexOptions.IgnoreCase))
+            throw new ArgumentException("Dangerous HTML event handler attribute detected. Only safe static HTML is allowed.");
     }
 
     private static bool ContainsTag(string html, string tagName)

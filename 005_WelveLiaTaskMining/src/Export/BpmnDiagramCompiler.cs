@@ -264,8 +264,9 @@ public static class BpmnDiagramCompiler
                             if (bpmnGraph.AdjacentList[currentNode].Count == 1)
                             {
                                 // With a single successor, the successor goes in the next column
-                                // of the parent's row.
-                                bpmnGrid[positionFirstCurrentNode.x + childIndex, positionFirstCurrentNode.y + 1] = continueNode;
+                                // of the parent's row, or the first free row of that column if
+                                // that cell is taken.
+                                bpmnGrid[FindFreeRow(bpmnGrid, positionFirstCurrentNode.x + childIndex, positionFirstCurrentNode.y + 1), positionFirstCurrentNode.y + 1] = continueNode;
                             }
                             else
                             {
@@ -273,10 +274,10 @@ public static class BpmnDiagramCompiler
                                 // row lower than the one before, starting on the parent's row. If
                                 // that cell is taken, the row is mirrored from the bottom. With 8
                                 // rows, a parent on row 0 and row 1 taken, the node goes to row 6.
-                                if (bpmnGrid[positionFirstCurrentNode.x + childIndex, positionFirstCurrentNode.y + 1] == null) // assigns grid cells for iterated node
+                                if (positionFirstCurrentNode.x + childIndex < bpmnGrid.GetLength(0) && bpmnGrid[positionFirstCurrentNode.x + childIndex, positionFirstCurrentNode.y + 1] == null) // assigns grid cells for iterated node
                                     bpmnGrid[positionFirstCurrentNode.x + childIndex, positionFirstCurrentNode.y + 1] = continueNode;
                                 else
-                                    bpmnGrid[bpmnGrid.GetLength(0) - 1 - (positionFirstCurrentNode.x + childIndex), positionFirstCurrentNode.y + 1] = continueNode;
+                                    bpmnGrid[FindFreeRow(bpmnGrid, bpmnGrid.GetLength(0) - 1 - (positionFirstCurrentNode.x + childIndex), positionFirstCurrentNode.y + 1), positionFirstCurrentNode.y + 1] = continueNode;
 
                                 // Counts only successors placed here, so already placed siblings
                                 // leave no empty rows.
@@ -294,6 +295,15 @@ public static class BpmnDiagramCompiler
         allPaths.Sort((a, b) => a.Count != b.Count ? (a.Count > b.Count ? -1 : 1) : 0);
 
         return allPaths;
+    }
+    private static int FindFreeRow(TempExistNode[,] bpmnGrid, int preferredRow, int column)
+    {
+        if (preferredRow >= 0 && preferredRow < bpmnGrid.GetLength(0) && bpmnGrid[preferredRow, column] == null)
+            return preferredRow;
+        for (int row = 0; row < bpmnGrid.GetLength(0); row++)
+            if (bpmnGrid[row, column] == null)
+                return row;
+        return preferredRow;
     }
     private static (int x, int y) GetNodeGridPosition(TempExistNode[,] bpmnGrid, TempExistNode node)
     {
@@ -364,17 +374,28 @@ public static class BpmnDiagramCompiler
                 return 0;
         });
 
+        double sourceCenter = compiledNodes.Count > 0 ? compiledNodes[0].X + compiledNodes[0].Width / 2 : 0;
+        double sourceShift = 0;
         for (int i = 0; i <= compiledNodes.Count - 2; i++)
         {
             var sourceNode = compiledNodes[i];
+            double nextCenter = compiledNodes[i + 1].X + compiledNodes[i + 1].Width / 2;
+            double nextOriginalX = compiledNodes[i + 1].X;
             // Only narrows gaps, and only between neighbours in X order, which may lie in
-            // different rows. Overlapping or stacked nodes are left alone. A node at X 10, 36
+            // different rows. Overlapping nodes are left alone; stacked nodes of one column move
+            // by the same amount. A node at X 10, 36
             // wide, followed by one at X 235 pulls that one to 10 + 36 + 35 = 81. Each step
             // compares against the already moved predecessor.
-            if (compiledNodes[i + 1].X - (sourceNode.X + sourceNode.Width) > 35)
+            if (nextCenter == sourceCenter)
+            {
+                compiledNodes[i + 1].X += sourceShift;
+            }
+            else if (compiledNodes[i + 1].X - (sourceNode.X + sourceNode.Width) > 35)
             {
                 compiledNodes[i + 1].X = sourceNode.X + sourceNode.Width + 35;
             }
+            sourceShift = compiledNodes[i + 1].X - nextOriginalX;
+            sourceCenter = nextCenter;
         }
     }
 

@@ -48,6 +48,7 @@ public static class RunErrorCodes
             : string.IsNullOrWhiteSpace(code)
                 ? null
                 : code is Failed or AiNotConfigured or AiUnavailable or Retrain or InvalidParameters or Stopped
+                    or InvalidOperationSupport or InvalidProcessSupport or InvalidMaxPause
                     ? code
                     : Failed;
 

@@ -59,7 +59,7 @@ public class TraceScopeResolver(TaskMiningDbContext context)
         return new TraceScope(
             [.. traces.Select(trace => trace.TraceId).Distinct()],
             traces.GroupBy(trace => trace.TraceId).ToDictionary(group => group.Key, group => group.First().RecorderId),
-            recorders,
+            traces.Select(trace => trace.RecorderId).Distinct().ToDictionary(id => id, id => recorders[id]),
             traces.Where(trace => trace.TraceDate.HasValue).Select(trace => trace.TraceDate!.Value).Distinct().Count());
     }
 }

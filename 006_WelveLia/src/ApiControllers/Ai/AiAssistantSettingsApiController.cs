@@ -109,6 +109,20 @@ public class AiAssistantSettingsApiController : ControllerBase
             throw new BusinessValidationException(_localizer[ApiKeyUnreadableMessage]);
         }
     }
+
+    /// <summary>
+    /// Проверяет, совпадает ли endpoint с сохранённым в разделе настроек ИИ
+    /// </summary>
+    private async Task<bool> IsStoredEndpointAsync(string section, string? endpoint, CancellationToken ct)
+    {
+        var group = await _settingsService.GetSettingsByKeyAsync(SettingsKey.chatAi, ct);
+
+        return group?.Setting.TryGetValue(section, out var providerSetting) == true
+            && providerSetting?.Settings != null
+            && providerSetting.Settings.TryGetValue("Endpoint", out var endpointSetting)
+            && !string.IsNullOrEmpty(endpointSetting.Value)
+            && string.Equals(endpointSetting.Value.TrimEnd('/'), endpoint?.TrimEnd('/'), StringComparison.Ordinal);
+    }
     
     /// <summary>
     /// Валидация настроек провайдера LLM
@@ -118,7 +132,7 @@ public class AiAssistantSettingsApiController : ControllerBase
     /// <param name="ct">Токен отмены</param>
     /// <returns>Результат валидации</returns>
     /// <remarks>
-    /// При пустом ключе проверка выполняется с ключом, сохранённым ранее
+    /// При пустом ключе и сохранённом ранее endpoint проверка выполняется с ключом, сохранённым ранее
     /// </remarks>
     [BaseLicensedResource]
     [HttpPost]
@@ -135,7 +149,8 @@ public class AiAssistantSettingsApiController : ControllerBase
         if (!string.Equals(request.Provider, "ollama", StringComparison.OrdinalIgnoreCase)
             && string.IsNullOrEmpty(apiKey))
         {
-            apiKey = await ReadStoredApiKeyAsync(CompletionSection, ct);
+            if (await IsStoredEndpointAsync(CompletionSection, request.Endpoint, ct))
+                apiKey = await ReadStoredApiKeyAsync(CompletionSection, ct);
             if (string.IsNullOrEmpty(apiKey))
                 return BadRequest(new ErrorResponse(_localizer[ApiKeyNotFoundMessage]));
         }
@@ -163,7 +178,7 @@ public class AiAssistantSettingsApiController : ControllerBase
     /// </summary>
     /// <param name="provider">Провайдер: openai, ollama, 1bit</param>
     /// <param name="endpoint">Endpoint провайдера</param>
-    /// <param name="apiKey">API ключ (опционально). При пустом значении используется ключ, сохранённый ранее для раздела (<c>source</c>)</param>
+    /// <param name="apiKey">API ключ (опционально). При пустом значении и сохранённом endpoint используется ключ, сохранённый ранее для раздела (<c>source</c>)</param>
     /// <param name="source">Раздел настроек для подстановки сохранённого ключа: completion | embedding</param>
     /// <param name="validationService">Сервис валидации</param>
     /// <param name="ct">Токен отмены</param>
@@ -189,11 +204,13 @@ public class AiAssistantSettingsApiController : ControllerBase
         {
             var isEmbedding = source == "embedding";
             // если в настройках embedding ключ не задан, а задан completion, то нужно подтянуть его
-            resolvedApiKey = await ReadStoredApiKeyAsync(isEmbedding
-                ? EmbeddingSection
-                : CompletionSection, ct);
+            var section = isEmbedding ? EmbeddingSection : CompletionSection;
+            resolvedApiKey = await IsStoredEndpointAsync(section, endpoint, ct)
+                ? await ReadStoredApiKeyAsync(section, ct)
+                : null;
 
-            if (string.IsNullOrEmpty(resolvedApiKey) && isEmbedding)
+            if (string.IsNullOrEmpty(resolvedApiKey) && isEmbedding
+                && await IsStoredEndpointAsync(CompletionSection, endpoint, ct))
             {
                 resolvedApiKey = await ReadStoredApiKeyAsync(CompletionSection, ct);
             }
@@ -232,7 +249,7 @@ public class AiAssistantSettingsApiController : ControllerBase
         CancellationToken ct = default)
     {
         var apiKey = request.ApiKey;
-        if (string.IsNullOrEmpty(apiKey))
+        if (string.IsNullOrEmpty(apiKey) && await IsStoredEndpointAsync(EmbeddingSection, request.Endpoint, ct))
         {
             apiKey = await ReadStoredApiKeyAsync(EmbeddingSection, ct);
         }

@@ -114,7 +114,7 @@ public partial class BusinessProcessesController : ControllerBase
         [FromQuery] DateTime? to = null,
         [FromQuery] string[]? sourceSystems = null,
         [FromQuery] Guid[]? ingestionJobIds = null,
-        [FromQuery] byte[]? tiers = null,
+        [FromQuery] int[]? tiers = null,
         [FromQuery] string? search = null)
     {
         if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
@@ -144,7 +144,7 @@ public partial class BusinessProcessesController : ControllerBase
             to,
             sourceSystems is { Length: > 0 } ? sourceSystems : null,
             ingestionJobIds is { Length: > 0 } ? ingestionJobIds : null,
-            tiers is { Length: > 0 } ? tiers : null,
+            tiers is { Length: > 0 } ? tiers.Select(tier => (byte)tier).ToArray() : null,
             search,
             null);
 

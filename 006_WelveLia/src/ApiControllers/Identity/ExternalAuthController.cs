@@ -68,7 +68,7 @@ public class ExternalAuthController : ControllerBase
         [FromRoute] int connectorId,
         [FromQuery] string code,
         [FromQuery] string state,
-        [FromQuery] string error,
+        [FromQuery] string? error,
         CancellationToken cancellationToken
     )
     {

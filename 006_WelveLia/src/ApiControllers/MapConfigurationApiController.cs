@@ -118,6 +118,8 @@ public class MapConfigurationApiController : ControllerBase
         var nodeTemplatesArray = nodeTemplates.Select(x => x.Value).ToArray();
         // The id must be the key of an available notation. Every later step reads from this value.
         var notationDto = notations.FirstOrDefault(nn => nn.Key == id).Value;
+        if (notationDto == null)
+            return NotFound();
         
         // The notation has no separate display name, so displayName repeats Name.
         var settings = new Dictionary<string, object>

@@ -36,9 +36,9 @@ namespace WelveLia.ApiControllers.TaskMining
     {
       var icon = await _taskRecordService.GetTaskRecordScreenshot(screenshotId, 100);
 
-      // TotalSeconds is 3600, so the header reads "public,max-age=3600" and shared caches may keep
-      // the image for one hour.
-      Response.Headers.CacheControl = $"public,max-age={TimeSpan.FromHours(1).TotalSeconds}";
+      // TotalSeconds is 3600, so the header reads "private,max-age=3600" and only the client's own
+      // cache may keep the image for one hour.
+      Response.Headers.CacheControl = $"private,max-age={TimeSpan.FromHours(1).TotalSeconds}";
       return new FileContentResult(icon, "image/png");
     }
   }

@@ -127,6 +127,7 @@ public class TaskRecorderProjectsApiController : ControllerBase
     /// <returns>Update Project</returns>
     [HttpPut]
     [ActionName("")]
+    [ResourceAccess(AccessRuleResourceType.TaskRecorderProject, AccessRole.Editor)]
     public async Task<ActionResult> UpdateProject([FromBody] CreateTaskRecorderProjectRequest projectRequest,
         CancellationToken cToken)
     {
@@ -174,6 +175,7 @@ public class TaskRecorderProjectsApiController : ControllerBase
 
     [HttpPost]
     [ActionName("dashboard-url")]
+    [ResourceAccess(AccessRuleResourceType.TaskRecorderProject, AccessRole.Editor)]
     public async Task<ActionResult> UpdateProjectDashboardUrl([FromBody] UpdateTaskRecorderProjectDashboardUrl projectRequest,
         CancellationToken cToken)
     {

@@ -1,4 +1,5 @@
 using System.ComponentModel.DataAnnotations;
+using WelveLia.Domain.Common.Interfaces;
 
 namespace WelveLia.InputModels.TaskRecorder;
 
@@ -6,7 +7,7 @@ namespace WelveLia.InputModels.TaskRecorder;
 /// Only Name carries validation. The ids and DashboardSourceUrl may be null, and no attribute
 /// checks the URL's format.
 /// </summary>
-public class CreateTaskRecorderProjectRequest
+public class CreateTaskRecorderProjectRequest : IResourceRequest
 {
     /// <summary>
     /// Не заполнять, если необходимо создать новый проект.
@@ -38,4 +39,6 @@ public class CreateTaskRecorderProjectRequest
     /// Ссылка на расчётный документ с метриками для дашбоарда
     /// </summary>
     public string? DashboardSourceUrl { get; set; }
+
+    public string GetResourceId() => Id.ToString();
 }

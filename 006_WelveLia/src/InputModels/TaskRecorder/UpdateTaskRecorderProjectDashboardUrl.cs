@@ -1,8 +1,9 @@
 namespace WelveLia.InputModels.TaskRecorder;
 
 using System.ComponentModel.DataAnnotations;
+using WelveLia.Domain.Common.Interfaces;
 
-public class UpdateTaskRecorderProjectDashboardUrl
+public class UpdateTaskRecorderProjectDashboardUrl : IResourceRequest
 {
     [Required]
     public Guid Id { get; set; }
@@ -11,4 +12,6 @@ public class UpdateTaskRecorderProjectDashboardUrl
     /// No attribute, so null or empty passes validation.
     /// </summary>
     public string DashboardSourceUrl { get; set; }
+
+    public string GetResourceId() => Id.ToString();
 }

@@ -74,7 +74,10 @@ namespace WelveLia.Application.Handlers.DataHandlers.Implementation
             if (withoutHeaderRow)
             {
                FillQueryDataEmptyColumns(result, items.Length);
-               result.QueryResult.Add(0, items);
+               if (!((page - 1) * pageSize > 0))
+               {
+                  result.QueryResult.Add(0, items);
+               }
             }
             else
             {
@@ -104,16 +107,18 @@ namespace WelveLia.Application.Handlers.DataHandlers.Implementation
                index++;
             }
             long? skippedRowsCount = (page - 1) * pageSize;
-            long counter = 0;
+            long counter = withoutHeaderRow ? 1 : 0;
             while (!streamRdr.EndOfStream && result.QueryResult.Count != pageSize)
             {
                var row = await streamRdr.ReadLineAsync();
                counter++;
-               if (skippedRowsCount > counter)
+               if (skippedRowsCount >= counter)
                {
                   continue;
                }
-               var values = ReplaceQuotationMarks(row.Split(sourceParameter));
+               var rowReader = new CsvReader(new StringReader(row), sourceParameter);
+               rowReader.Read();
+               var values = GetValuesFromCsvReader(rowReader);
                result.QueryResult.Add(result.QueryResult.Count, values);
             }
          }
@@ -213,7 +218,7 @@ namespace WelveLia.Application.Handlers.DataHandlers.Implementation
                   result.FieldData.Add(field);
                }
             }
-            while (csvReader.Read())
+            while ((maxRows == null || result.QueryResult.Count < maxRows) && csvReader.Read())
             {
                result.QueryResult.Add(index, GetValuesFromCsvReader(csvReader));
                index++;

@@ -154,10 +154,11 @@ namespace WelveLia.Application.Handlers.DataHandlers.Implementation
          QueryData result = new QueryData();
 
          Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-         using (var reader = ExcelDataReader.ExcelReaderFactory.CreateOpenXmlReader(stream))
+         using (var reader = ExcelDataReader.ExcelReaderFactory.CreateReader(stream))
          using (var reader2 = ExcelDataReader.ExcelReaderFactory.CreateReader(stream))
          {
             Dictionary<string, int> existsFieldsCount = new Dictionary<string, int>();
+            int rowNumber = 0;
             do
             {
                if (sheetName == null || reader2.Name == sheetName)
@@ -197,7 +198,6 @@ namespace WelveLia.Application.Handlers.DataHandlers.Implementation
                   }
 
                   // add rows
-                  int rowNumber = 0;
                   while (reader2.Read() && (!maxRows.HasValue || rowNumber < maxRows))
                   {
                      List<string> row = new List<string>();
@@ -270,6 +270,7 @@ namespace WelveLia.Application.Handlers.DataHandlers.Implementation
             return row;
          }, async () => {
             reader.Reset();
+            while (reader.Name != sourceConfig.SourceParameter && reader.NextResult()) { }
          });
       }
 

@@ -54,10 +54,10 @@ public static class Constants
     public static class CronConstants
     {
         /// <summary>
-        /// Cron fields are minute 0, hour 0, day 31, month 2, weekday 0. The day and month pair
+        /// Cron fields are minute 0, hour 0, day 31, month 2, weekday any. The day and month pair
         /// names no real date.
         /// </summary>
-        public const string NEVER = "0 0 31 2 0";
+        public const string NEVER = "0 0 31 2 *";
     }
 
     public static class DataSourceParameters

@@ -17,7 +17,7 @@ internal static class AuditExtensions
         var type = propertyEntry.EntityEntry.Entity.GetType();
         var property = type.GetProperty(propertyEntry.Metadata.Name);
 
-        var notAuditable = Attribute.IsDefined(property, typeof(NotAuditableAttribute));
+        var notAuditable = property != null && Attribute.IsDefined(property, typeof(NotAuditableAttribute));
 
         return !notAuditable;
     }

@@ -62,8 +62,9 @@ public static class EntityExtensions
 		var output = await query
 			.Where(p => p.Id == id)
 			.Select(selector)
-			.FirstOrDefaultAsync(cancellationToken);
+			.Take(1)
+			.ToListAsync(cancellationToken);
 		
-		return output ?? throw new Exception("Entity not found");
+		return output.Count > 0 && output[0] != null ? output[0] : throw new Exception("Entity not found");
     }
 }

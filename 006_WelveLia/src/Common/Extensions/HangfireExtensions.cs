@@ -8,7 +8,7 @@ public static class HangfireExtensions
 {
     public static string? GetJobFullName(this IMonitoringApi api, string jobId)
     {
-        return GetJobFullName(api.JobDetails(jobId));
+        return api.JobDetails(jobId) is { } details ? GetJobFullName(details) : null;
     }
     
     public static string? GetJobFullName(this Job? job)

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
@@ -107,7 +108,9 @@ public sealed class ExcelFromTemplateExport : IExport
                 var cell = new Cell
                 {
                     CellReference = $"{GenerateNextColumnName(columnIndex)}{nextRowIndex}",
-                    CellValue = new CellValue(value == null ? null : value.ToString())
+                    CellValue = new CellValue(value == null ? null
+                        : valueTypes.ElementAtOrDefault(columnIndex - 1) == CellValues.String ? value.ToString()
+                        : Convert.ToString(value, CultureInfo.InvariantCulture))
                 };
 
                 var valueIndex = columnIndex - 1;
@@ -165,7 +168,7 @@ public sealed class ExcelFromTemplateExport : IExport
         {
             // Subtracting 1 first is needed because column letters have no zero digit.
             var modulo = (dividend - 1) % 26;
-            columnName.Append(Convert.ToChar(65 + modulo));
+            columnName.Insert(0, Convert.ToChar(65 + modulo));
             dividend = ((dividend - modulo) / 26);
         }
 

@@ -32,6 +32,7 @@ public static class NumberingHelper
         // 创建 AbstractNum（抽象编号定义）
         var abstractNum = new AbstractNum(
             new Level(
+                new StartNumberingValue { Val = 1 },
                 new NumberingFormat { Val = isOrdered ? NumberFormatValues.Decimal : NumberFormatValues.Bullet },
                 new LevelText { Val = isOrdered ? "%1." : "•" })
             { LevelIndex = 0 })

@@ -116,7 +116,7 @@ public static partial class StyleFileIntegrator
         // Added only when absent, so repeated calls never duplicate the element. It is never
         // removed from the target.
         if (!settingsPart.Settings.Elements<EvenAndOddHeaders>().Any())
-            settingsPart.Settings.PrependChild(new EvenAndOddHeaders());
+            settingsPart.Settings.AddChild(new EvenAndOddHeaders());
         settingsPart.Settings.Save();
     }
 

@@ -100,7 +100,7 @@ public static class NPOIHelper
         XWPFRun run = paragraph.CreateRun();
 
         using MemoryStream ms = new MemoryStream(data);
-        run.AddPicture(ms, (int)NPOI.XWPF.UserModel.PictureType.PNG, "image", width * 10857, height * 12857);        
+        run.AddPicture(ms, (int)NPOI.XWPF.UserModel.PictureType.PNG, "image", width * 9525, height * 9525);        
     }
 
     /// <summary>

@@ -25,7 +25,7 @@ public static class RequestExtensions
 		}
 		else
 		{
-			uriResult = new Uri(string.Empty);
+			return $"{request.Scheme}://{request.Host}";
 		}
 
 		return $"{uriResult.Scheme}://{uriResult.Authority}";

@@ -126,9 +126,9 @@ public static class ADHelper
         {
             if (!IsEmpty())
             {
-                return new[] { Subdomain, Domain, Zone }
+                return string.Join(",", new[] { Subdomain, Domain, Zone }
                     .Where(x => !string.IsNullOrEmpty(x))
-                    .Aggregate((a, b) => $"DC={a},DC={b}");
+                    .Select(x => $"DC={x}"));
             }
 
             return string.Empty;
@@ -183,8 +183,8 @@ public static class ADHelper
     }
 
     /// <summary>
-    /// Layout read here: byte 0 goes first, bytes 1-6 are an authority value, byte 7 is the
-    /// sub-authority count, and 4-byte sub-authorities start at offset 8. Any exception returns
+    /// Layout read here: byte 0 goes first, byte 1 is the sub-authority count, bytes 2-7 are a
+    /// big-endian authority value, and 4-byte sub-authorities start at offset 8. Any exception returns
     /// whatever was built so far.
     /// </summary>
     public static string ConvertByteToStringSid(byte[] sidBytes)
@@ -209,15 +209,15 @@ public static class ADHelper
             }
             else
             {
-                // Little-endian over bytes 1-4, so 05 00 00 00 gives "-5".
-                Int64 iVal = (sidBytes[1]) +
-                    (sidBytes[2] << 8) +
-                    (sidBytes[3] << 16) +
+                // Big-endian over bytes 4-7, so 00 00 00 05 gives "-5".
+                Int64 iVal = (sidBytes[7]) +
+                    (sidBytes[6] << 8) +
+                    (sidBytes[5] << 16) +
                     (sidBytes[4] << 24);
 
                 strSid.Append("-").Append(iVal.ToString());
 
-                var iSubAuthorityCount = Convert.ToInt32(sidBytes[7]);
+                var iSubAuthorityCount = Convert.ToInt32(sidBytes[1]);
 
                 var iIndex = 0;
 

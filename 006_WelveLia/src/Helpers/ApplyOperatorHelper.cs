@@ -174,7 +174,7 @@ public static class ApplyOperatorHelper
             users = users.Where(user => !filter.NotEqual.Contains(user.ClaimValue));
         }
 
-        var result = await users.Select(user => user.Id.ToString()).ToListAsync(cancellationToken);
+        var result = await users.Select(user => user.UserId).ToListAsync(cancellationToken);
 
         return result;
     }

@@ -119,7 +119,7 @@ public static class ConvertDataSetsFile
                         else
                         {
                             // Обрабатываем только колонки, указанные в matchColumn
-                            for (var i = 0; i < matchColumn.Length; i++)
+                            for (var i = 0; i < table.Columns.Count; i++)
                             {
                                 // FileIndexColumn is the zero-based column position in the file.
                                 var matchColumnMapping = matchColumn.FirstOrDefault(x => x.FileIndexColumn == i);
@@ -262,7 +262,7 @@ public static class ConvertDataSetsFile
         if (matchColumn != null && matchColumn.Length > 0)
         {
             // Обрабатываем только указанные колонки
-            for (int i = 0; i < Math.Min(rowValues.Length, matchColumn.Length); i++)
+            for (int i = 0; i < rowValues.Length; i++)
             {
                 var columnMapping = matchColumn.FirstOrDefault(x => x.FileIndexColumn == i);
                 if (columnMapping != null && i < rowValues.Length)

@@ -34,9 +34,8 @@ namespace WelveLia.Helpers.DataSets.Import
                 if (!dict2.TryGetValue(key, out var value2))
                     return false;
 
-                // string.Equals(object) is true only when the new value is a string with the same
-                // characters.
-                if (!dict1[key].Equals(value2))
+                // Values are compared as text, so a non-string new value matches its string form.
+                if (dict1[key] != value2?.ToString())
                     return false;
             }
 
@@ -108,7 +107,7 @@ namespace WelveLia.Helpers.DataSets.Import
                 var rowImportMap = existingData.Data.First(x => x[primaryKeyName] == id).ToDictionary(x => dataSetFields.FirstOrDefault(f => f.Name == x.Key).Alias, x => x.Value);
 
                 // When several spreadsheet rows share an ID, only the first is compared.
-                var row = excelData.First(x => x[primaryKeyAlias].ToString() == id);
+                var row = excelData.First(x => (x.TryGetValue(primaryKeyAlias, out var pk) ? pk?.ToString() : "") == id);
                 var rowSafe = row
                 .OrderByDescending(kvp => foreignKeysAlias.Contains(kvp.Key)) // Foreign key columns first
                 .ThenBy(kvp => kvp.Key) // Optional: uniform order for the rest

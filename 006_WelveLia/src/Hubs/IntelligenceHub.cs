@@ -304,32 +304,38 @@ public sealed class IntelligenceHubBroadcaster : IIntelligenceHubBroadcaster
     }
 
     /// <summary>
-    /// Business-process events are sent through the ActionHub context. Replay, narration, context
-    /// and agent events are sent through the IntelligenceHub context.
+    /// Business-process events go to the "bp:{id}" group on both hubs, since both offer
+    /// SubscribeBusinessProcess. Replay, narration, context and agent events are sent through the
+    /// IntelligenceHub context.
     /// </summary>
+    private Task SendBpAsync(Guid businessProcessId, string eventName, object payload, CancellationToken ct)
+        => Task.WhenAll(
+            _hubContext.Clients.Group(BpGroup(businessProcessId)).SendAsync(eventName, payload, ct),
+            _actionHubContext.Clients.Group(BpGroup(businessProcessId)).SendAsync(eventName, payload, ct));
+
     public Task SendBusinessProcessRunStartedAsync(Guid businessProcessId, BusinessProcessRunStartedPayload payload, CancellationToken ct)
-        => _actionHubContext.Clients.Group(BpGroup(businessProcessId)).SendAsync(BpRunStartedEvent, payload, ct);
+        => SendBpAsync(businessProcessId, BpRunStartedEvent, payload, ct);
 
     public Task SendBusinessProcessRunCompletedAsync(Guid businessProcessId, BusinessProcessRunCompletedPayload payload, CancellationToken ct)
-        => _actionHubContext.Clients.Group(BpGroup(businessProcessId)).SendAsync(BpRunCompletedEvent, payload, ct);
+        => SendBpAsync(businessProcessId, BpRunCompletedEvent, payload, ct);
 
     public Task SendBusinessProcessRunMilestoneAsync(Guid businessProcessId, BusinessProcessRunMilestonePayload payload, CancellationToken ct)
-        => _actionHubContext.Clients.Group(BpGroup(businessProcessId)).SendAsync(BpRunMilestoneEvent, payload, ct);
+        => SendBpAsync(businessProcessId, BpRunMilestoneEvent, payload, ct);
 
     public Task SendIngestionProgressAsync(Guid businessProcessId, WelveLia.AI.Services.Ingestion.IngestionJobSnapshot snapshot, CancellationToken ct)
-        => _actionHubContext.Clients.Group(BpGroup(businessProcessId)).SendAsync(BpIngestionProgressEvent, snapshot, ct);
+        => SendBpAsync(businessProcessId, BpIngestionProgressEvent, snapshot, ct);
 
     public Task SendIngestionCompletedAsync(Guid businessProcessId, WelveLia.AI.Services.Ingestion.IngestionJobSnapshot snapshot, CancellationToken ct)
-        => _actionHubContext.Clients.Group(BpGroup(businessProcessId)).SendAsync(BpIngestionCompletedEvent, snapshot, ct);
+        => SendBpAsync(businessProcessId, BpIngestionCompletedEvent, snapshot, ct);
 
     public Task SendIngestionFailedAsync(Guid businessProcessId, WelveLia.AI.Services.Ingestion.IngestionJobSnapshot snapshot, CancellationToken ct)
-        => _actionHubContext.Clients.Group(BpGroup(businessProcessId)).SendAsync(BpIngestionFailedEvent, snapshot, ct);
+        => SendBpAsync(businessProcessId, BpIngestionFailedEvent, snapshot, ct);
 
     public Task SendComparisonAlertRaisedAsync(Guid businessProcessId, ComparisonAlertRaisedPayload payload, CancellationToken ct)
-        => _actionHubContext.Clients.Group(BpGroup(businessProcessId)).SendAsync(BpAlertRaisedEvent, payload, ct);
+        => SendBpAsync(businessProcessId, BpAlertRaisedEvent, payload, ct);
 
     public Task SendObservabilityChangedAsync(Guid businessProcessId, ObservabilityChangedPayload payload, CancellationToken ct)
-        => _actionHubContext.Clients.Group(BpGroup(businessProcessId)).SendAsync(BpObservabilityChangedEvent, payload, ct);
+        => SendBpAsync(businessProcessId, BpObservabilityChangedEvent, payload, ct);
 
     public Task SendAgentRunStartedAsync(Guid runId, AgentRunStartedPayload payload, CancellationToken ct)
         => _hubContext.Clients.Group(AgentRunGroup(runId)).SendAsync(AgentRunStartedEvent, payload, ct);

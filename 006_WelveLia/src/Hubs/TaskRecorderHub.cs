@@ -69,11 +69,13 @@ public class TaskRecorderHub: Hub
 
             if (recorders.Any(x => x.Value.RecorderState == RecorderState.Recording))
             {
-                await Clients.Caller.SendAsync("RecorderStartedRecord", recorders.First().Value.SeriesId, recorders.First().Value.SynchronisationId, _timeProvider.UtcNow);
+                var active = recorders.First(x => x.Value.RecorderState == RecorderState.Recording).Value;
+                await Clients.Caller.SendAsync("RecorderStartedRecord", active.SeriesId, active.SynchronisationId, _timeProvider.UtcNow);
             }
             else if (recorders.Any(x => x.Value.RecorderState == RecorderState.Paused))
             {
-                await Clients.Caller.SendAsync("RecorderStartedRecord", recorders.First().Value.SeriesId, recorders.First().Value.SynchronisationId, _timeProvider.UtcNow);
+                var paused = recorders.First(x => x.Value.RecorderState == RecorderState.Paused).Value;
+                await Clients.Caller.SendAsync("RecorderStartedRecord", paused.SeriesId, paused.SynchronisationId, _timeProvider.UtcNow);
                 await Clients.Caller.SendAsync("RecorderPausedRecord");
             }
         }

@@ -33,8 +33,8 @@ public sealed class TEIEmbeddingProvider : IEmbeddingProvider
     /// A single text goes through the batch path, so it gets the same trimming, 8000-char cut and
     /// single-string payload as a one-item batch.
     /// </summary>
-    public Task<float[]> EmbedAsync(string text, CancellationToken ct = default)
-        => EmbedBatchAsync([text], ct).ContinueWith(t => t.Result[0], ct);
+    public async Task<float[]> EmbedAsync(string text, CancellationToken ct = default)
+        => (await EmbedBatchAsync([text], ct))[0];
 
     public async Task<IReadOnlyList<float[]>> EmbedBatchAsync(
         IEnumerable<string> texts,

@@ -326,7 +326,7 @@ public class AutoEventNamingService : IAutoEventNamingService
 
     private static bool IsAutoEvent(LayoutNode node)
     {
-        if (!node.BpmnElementType.Equals("event", StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(node.BpmnElementType, "event", StringComparison.OrdinalIgnoreCase))
         {
             return false;
         }
@@ -339,7 +339,7 @@ public class AutoEventNamingService : IAutoEventNamingService
 
     private static bool IsAutoFunction(LayoutNode node)
     {
-        if (!node.BpmnElementType.Equals("activity", StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(node.BpmnElementType, "activity", StringComparison.OrdinalIgnoreCase))
         {
             return false;
         }
@@ -350,7 +350,7 @@ public class AutoEventNamingService : IAutoEventNamingService
 
     private static bool IsNamedFunction(LayoutNode node)
     {
-        return node.BpmnElementType.Equals("activity", StringComparison.OrdinalIgnoreCase)
+        return string.Equals(node.BpmnElementType, "activity", StringComparison.OrdinalIgnoreCase)
                && !IsAutoFunction(node)
                && !string.IsNullOrWhiteSpace(node.Label);
     }
@@ -362,7 +362,7 @@ public class AutoEventNamingService : IAutoEventNamingService
             return true;
         }
 
-        return node.BpmnElementType.Equals("event", StringComparison.OrdinalIgnoreCase)
+        return string.Equals(node.BpmnElementType, "event", StringComparison.OrdinalIgnoreCase)
                && !IsAutoEvent(node)
                && !string.IsNullOrWhiteSpace(node.Label);
     }

@@ -312,8 +312,7 @@ public class SectionBlockParser : IRegulationParser
             // resolve to the first node with StepNumber "3". If nothing matches, the edge keeps
             // its UnresolvedTargetRef and has no target.
             var targetNode = ir.Nodes.FirstOrDefault(node =>
-                node.StepNumber == edge.UnresolvedTargetRef ||
-                node.Name.Contains(edge.UnresolvedTargetRef!, StringComparison.OrdinalIgnoreCase));
+                node.StepNumber == edge.UnresolvedTargetRef);
 
             if (targetNode != null)
             {

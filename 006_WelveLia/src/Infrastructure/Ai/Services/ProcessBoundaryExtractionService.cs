@@ -793,7 +793,7 @@ out_of_scope_fragment_ids (оглавления, справочная инфор
                     return location + ".fragment_id must reference a source fragment from this process's in_scope_fragment_ids.";
                 // source[fragmentId] cannot miss here, because scope holds only source IDs. The
                 // quote must match ordinally, so changed case, spacing or punctuation fails.
-                if (string.IsNullOrWhiteSpace(proof.Quote) || !source[fragmentId].ContentPlain.Contains(proof.Quote, StringComparison.Ordinal))
+                if (string.IsNullOrWhiteSpace(proof.Quote) || !(source[fragmentId].ContentPlain ?? "").Contains(proof.Quote, StringComparison.Ordinal))
                     return $"{location}.quote must be an exact substring of source fragment {fragmentId}, preserving whitespace and punctuation.";
                 if (proof.Type is not ("start_signal" or "end_signal" or "goal" or "scope_proof"))
                     return location + ".type must be start_signal, end_signal, goal or scope_proof.";

@@ -97,7 +97,7 @@ namespace WelveLia.Infrastructure.Auth.AD
 				LdapAuth ldapAuth = new LdapAuth();
 				try
 				{
-									var valid = principalContext.ValidateCredentials(userName, password);
+									var valid = !string.IsNullOrEmpty(password) && principalContext.ValidateCredentials(userName, password);
 									if (!valid)
 									{
 											return ldapAuth;
@@ -201,7 +201,7 @@ namespace WelveLia.Infrastructure.Auth.AD
 				// true includes members of nested groups. Users reached through subgroups also get
 				// the top group's name as ParentGroupName and GroupHierarchy.
 				var groupMembers = group.GetMembers(true); //AD-user get users recursive
-				foreach (UserPrincipal groupMember in groupMembers)
+				foreach (UserPrincipal groupMember in groupMembers.OfType<UserPrincipal>())
 				{
 					result.ActiveDirectoryImportedUsers.Add(new ActiveDirectoryUserData()
 					{

@@ -30,11 +30,20 @@ internal sealed class LdapConnectionDecorator : LdapConnection
 
     protected override void Dispose(bool disposing)
     {
-        if (Connector.IsTls)
+        try
         {
-            SessionOptions.StopTransportLayerSecurity();
+            if (Connector.IsTls)
+            {
+                SessionOptions.StopTransportLayerSecurity();
+            }
         }
-
-        base.Dispose(disposing);
+        catch (DirectoryException ex)
+        {
+            Logger.LogDebug(ex, "Stopping transport layer security failed.");
+        }
+        finally
+        {
+            base.Dispose(disposing);
+        }
     }
 }

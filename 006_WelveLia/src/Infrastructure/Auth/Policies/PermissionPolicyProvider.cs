@@ -36,7 +36,7 @@ public class PermissionPolicyProvider : IAuthorizationPolicyProvider
 
         if (policyName.StartsWith("permission", StringComparison.OrdinalIgnoreCase))
         {
-            policyBuilder.RequireAssertion(_ => true);
+            policyBuilder.RequireAuthenticatedUser();
             return policyBuilder.Build();
         }
 

@@ -89,7 +89,11 @@ public class RedisCacheService : ICacheService
             var item = await createItem();
             string value = JsonConvert.SerializeObject(item);
 
-            await _cache.SetStringAsync(key, value, cancellationToken);
+            var options = new DistributedCacheEntryOptions();
+            if (slidingExpiration.HasValue)
+                options.SlidingExpiration = slidingExpiration.Value;
+
+            await _cache.SetStringAsync(key, value, options, cancellationToken);
 
             // Returns the created instance itself rather than a copy deserialized from the stored
             // JSON.

@@ -24,6 +24,10 @@ internal static class Startup
         {
             services.AddDistributedMemoryCache(opt =>
             {
+                if (sizeLimitGb is not null)
+                {
+                    opt.SizeLimit = (long)(sizeLimitGb * 1024L * 1024 * 1024);
+                }
             });
             services.AddScoped<ICacheService, MemoryCacheService>();
         }

@@ -284,12 +284,12 @@ public class GrayLogRepository : IGrayLogRepository
     {
         // IF NOT EXISTS keeps any table left in the session together with its rows, so the drop in
         // the callers' finally is what keeps old ranges out of later joins. StartTime and EndTime
-        // are DateTime columns, which hold whole seconds.
+        // are DateTime64(6) columns, which hold microseconds.
         await connection.ExecuteAsync("""
             CREATE TEMPORARY TABLE IF NOT EXISTS temp_ranges (
                 LogId Int32,
-                StartTime DateTime,
-                EndTime DateTime
+                StartTime DateTime64(6),
+                EndTime DateTime64(6)
             ) ENGINE = Memory
             """);
 

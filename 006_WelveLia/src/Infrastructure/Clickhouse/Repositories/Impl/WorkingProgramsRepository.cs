@@ -58,6 +58,7 @@ FROM (
     FROM ActivityEvents
     WHERE ProcessName ILIKE @Key
 )
+ORDER BY ProcessName
 LIMIT @PageSize OFFSET @Offset";
             var result = await connection.QueryAsync<string>(sql, new 
             {

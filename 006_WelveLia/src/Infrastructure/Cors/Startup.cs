@@ -3,6 +3,7 @@ namespace WelveLia.Infrastructure.Cors
     
     
 
+    using System.Linq;
     using Microsoft.AspNetCore.Builder;
     using Microsoft.Extensions.Configuration;
     using Microsoft.Extensions.DependencyInjection;
@@ -15,11 +16,17 @@ namespace WelveLia.Infrastructure.Cors
             this IServiceCollection services,
             IConfiguration config)
         {
+            string[] origins = config.GetSection("CorsSettings:Origins").GetChildren()
+                .Select(c => c.Value)
+                .Where(v => !string.IsNullOrWhiteSpace(v))
+                .Select(v => v!)
+                .ToArray();
+
             return services.AddCors(opt => opt.AddPolicy(CorsPolicy, policy =>
             {
                 policy.AllowAnyMethod()
                       .AllowAnyHeader()
-                      .SetIsOriginAllowed(_ => true)
+                      .WithOrigins(origins)
                       .AllowCredentials()
                       .WithExposedHeaders("Content-Disposition");
             }));

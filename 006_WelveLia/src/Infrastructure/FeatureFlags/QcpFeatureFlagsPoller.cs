@@ -177,7 +177,8 @@ public sealed class QcpFeatureFlagsLiveConnection : BackgroundService
                 // Fetch before connecting so ProjectId is known when JoinAsync runs. If the fetch
                 // fails, the join is skipped.
                 await _fetcher.RefreshAsync(stoppingToken);
-                await connection.StartAsync(stoppingToken);
+                if (connection.State == HubConnectionState.Disconnected)
+                    await connection.StartAsync(stoppingToken);
                 await JoinAsync(connection, opt, stoppingToken);
                 _logger.LogInformation("QCP feature flags live connection established");
                 break;

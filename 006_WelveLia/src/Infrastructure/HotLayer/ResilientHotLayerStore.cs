@@ -79,9 +79,8 @@ public class ResilientHotLayerStore : IHotLayerStore
     }
 
     /// <summary>
-    /// While Closed, a success does not reset _failureCount. The threshold therefore counts all
-    /// failures since the last recovery, not consecutive ones: with a threshold of 5, the fifth
-    /// failure opens the circuit even with successes in between.
+    /// While Closed, a success resets _failureCount. The threshold therefore counts consecutive
+    /// failures: with a threshold of 5, five failures in a row open the circuit.
     /// </summary>
     private void RecordSuccess()
     {
@@ -92,6 +91,10 @@ public class ResilientHotLayerStore : IHotLayerStore
                 _state = CircuitState.Closed;
                 _failureCount = 0;
                 _logger.LogInformation("Circuit breaker closed - primary store recovered");
+            }
+            else if (_state == CircuitState.Closed)
+            {
+                _failureCount = 0;
             }
         }
     }
@@ -266,7 +269,7 @@ public class ResilientHotLayerStore : IHotLayerStore
         var store = GetActiveStore();
         try
         {
-            // Errors are swallowed unless the fallback retry also throws.
+            // Errors propagate unless a fallback retry is made and succeeds.
             await store.ClearAsync(aggregateId, branchId, upToPosition, ct);
             RecordSuccess();
         }
@@ -278,6 +281,10 @@ public class ResilientHotLayerStore : IHotLayerStore
             if (store == _primary && _fallback != null && _circuitBreakerOptions.EnableFallback)
             {
                 await _fallback.ClearAsync(aggregateId, branchId, upToPosition, ct);
+            }
+            else
+            {
+                throw;
             }
         }
     }

@@ -101,7 +101,7 @@ public class RoleService : IRoleService, ITransientService
 
     public bool Exists(string roleName, string excludeId)
     {
-        return _db.Roles.Any(x => x.Name == roleName);
+        return _db.Roles.Any(x => x.Name == roleName && x.Id != excludeId);
     }
 
     public async Task<RoleViewModel> GetByIdAsync(string id)
@@ -361,7 +361,20 @@ public class RoleService : IRoleService, ITransientService
         // The role row is deleted before the access rules are touched. Rule filters of type Role
         // that point at this id are then removed, and the rules are saved only when some filter
         // was removed.
-        await _roleManager.DeleteAsync(role);
+        var deleteResult = await _roleManager.DeleteAsync(role);
+        if (!deleteResult.Succeeded)
+        {
+            await _securityAuditService.LogWarning(new SecurityLogArguments<LoggableAction>
+            {
+                Action = LoggableAction.Delete,
+                ActionResult = AuditOperationResult.Failed,
+                Resource = "Role",
+                ResourceId = role.Id,
+                Message = "Delete role failed"
+            });
+            throw new InternalServerException(_localizer["Delete role failed"],
+                deleteResult.GetErrors(_localizer));
+        }
         // All access rules are loaded into memory so the policy service can scan their filters.
         var accessRules = await _db.AccessRules.ToArrayAsync();
         if (_accessPolicyService.RemoveEqualFiltersByEntityId(accessRules, PolicyFilterType.Role, id, out var rulesToEdit))

@@ -128,7 +128,7 @@ public partial class UserCrudService : IUserCrudService, IScopedService
                 DisplayName = dto.DisplayName,
                 Email = dto.Email ?? string.Empty,
                 dto.Role,
-                Groups = string.Join(", ", dto.Groups),
+                Groups = dto.Groups == null ? string.Empty : string.Join(", ", dto.Groups),
                 dto.ForceChangeOnLogin
             }
         }, cancellationToken);

@@ -594,7 +594,11 @@ public class UsersService : IUsersService
 			foreach (var user in users)
 			{
 				user.Inactive = inactive;
-				await userManager.UpdateAsync(user);
+				var updateResult = await userManager.UpdateAsync(user);
+				if (!updateResult.Succeeded)
+				{
+					throw new InvalidOperationException(string.Join(", ", updateResult.Errors.Select(err => err.Description)));
+				}
 			}
 
 			// ResourceId lists every requested id, including those not found.

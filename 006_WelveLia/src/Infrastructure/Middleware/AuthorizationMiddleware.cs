@@ -21,13 +21,13 @@ public class AuthorizationMiddleware
         // Runs the rest of the pipeline first, so the check below sees the final status code.
         await _next(context);
 
-        // && binds tighter than ||. Every 403 is rewritten, but a 302 is rewritten only when the
-        // path contains none of the three markers.
-        if (context.Response.StatusCode == StatusCodes.Status403Forbidden ||
+        // && binds tighter than ||. Every 403 is rewritten while the response has not started, but a
+        // 302 is rewritten only when the path contains none of the three markers.
+        if (!context.Response.HasStarted && (context.Response.StatusCode == StatusCodes.Status403Forbidden ||
             context.Response.StatusCode == StatusCodes.Status302Found &&
             !context.Request.Path.Value.Contains("ex-auth") &&
             !context.Request.Path.Value.Contains("signin-vk") &&
-            !context.Request.Path.Value.Contains("signin-yandex"))
+            !context.Request.Path.Value.Contains("signin-yandex")))
         {
             context.Response.StatusCode = StatusCodes.Status403Forbidden;
             context.Response.ContentType = "application/json";

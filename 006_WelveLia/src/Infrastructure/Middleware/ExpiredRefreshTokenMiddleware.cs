@@ -39,7 +39,16 @@ public class ExpiredRefreshTokenMiddleware
 
             // ReadToken only parses the token and checks neither signature nor lifetime, so expiry
             // is compared with UtcNow here.
-            if (handler.ReadToken(refreshToken) is JwtSecurityToken jwtSecurityToken && jwtSecurityToken.ValidTo < DateTime.UtcNow)
+            JwtSecurityToken? jwtSecurityToken = null;
+            try
+            {
+                jwtSecurityToken = handler.ReadToken(refreshToken) as JwtSecurityToken;
+            }
+            catch (Exception)
+            {
+            }
+
+            if (jwtSecurityToken != null && jwtSecurityToken.ValidTo < DateTime.UtcNow)
             {
                 // Null when the name claim is absent, and the audit entry then carries a null
                 // UserName.

@@ -25,11 +25,11 @@ internal sealed class SmtpConnector : ISmtpConnector
 
     public async ValueTask Connect(ISmtpClient smtpClient, SmtpConnectionOptions options, CancellationToken cancellationToken)
     {
-        // UseTls wins when both flags are set. StartTlsWhenAvailable continues unencrypted if the
+        // UseTls wins when both flags are set. StartTls fails the connection if the
         // server offers no STARTTLS.
         var socketOption = options switch
         {
-            { UseTls: true } => SecureSocketOptions.StartTlsWhenAvailable,
+            { UseTls: true } => SecureSocketOptions.StartTls,
             { UseSsl: true } => SecureSocketOptions.SslOnConnect,
             _ => SecureSocketOptions.None
         };

@@ -136,6 +136,7 @@ internal static class Startup
 				// The lambda below captures this variable rather than the dictionary, so the
 				// reassignment after it replaces the dictionary the lambda reads.
 				Dictionary<string, int> usedNames = new Dictionary<string, int>();
+				Dictionary<Type, string> typeIds = new Dictionary<Type, string>();
 
 				options.CustomSchemaIds(type =>
 				{
@@ -156,16 +157,27 @@ internal static class Startup
 						baseName = type.Name;
 					}
 
-					// если имени ещё не было — используем его
-					if (!usedNames.TryGetValue(baseName, out var count))
+					lock (typeIds)
 					{
-						usedNames[baseName] = 1;
-						return baseName;
-					}
+						if (typeIds.TryGetValue(type, out var existingId))
+						{
+							return existingId;
+						}
 
-					// иначе увеличиваем счётчик и возвращаем имя с суффиксом
-					usedNames[baseName] = count + 1;
-					return $"{baseName}{usedNames[baseName]}";
+						// если имени ещё не было — используем его
+						if (!usedNames.TryGetValue(baseName, out var count))
+						{
+							usedNames[baseName] = 1;
+							typeIds[type] = baseName;
+							return baseName;
+						}
+
+						// иначе увеличиваем счётчик и возвращаем имя с суффиксом
+						usedNames[baseName] = count + 1;
+						var schemaId = $"{baseName}{usedNames[baseName]}";
+						typeIds[type] = schemaId;
+						return schemaId;
+					}
 				});
 
 				// IMPORTANT - reset the used names for the next use

@@ -130,8 +130,8 @@ public partial class TableManagementService : ITableManagementService
             case "link":
             case "icon":
             case "list":
-                // Экранируем одинарные кавычки для строковых значений
-                return $"'{defaultValue.Replace("'", "''")}'";
+                // The table builder writes the text as a quoted literal.
+                return defaultValue;
             case "integer":
                 // Parsing and re-formatting means only the normalised number reaches the DDL: " 42
                 // " becomes 42.

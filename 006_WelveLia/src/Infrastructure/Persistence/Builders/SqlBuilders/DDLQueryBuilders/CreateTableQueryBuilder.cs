@@ -8,6 +8,7 @@ using WelveLia.Infrastructure.Persistence.Builders.SqlBuilders.Interfaces;
 using WelveLia.Shared.Helpers;
 using System.Data;
 using System.Data.Common;
+using System.Globalization;
 
 namespace WelveLia.Infrastructure.Persistence.Builders.SqlBuilders.DDLQueryBuilders;
 
@@ -48,7 +49,7 @@ public class CreateTableQueryBuilder : BaseQueryBuilder, ITableQueryBuilder<Crea
     /// <param name="dialect">SQL dialect for the query.</param>
     public CreateTableQueryBuilder(ISqlDialect dialect) : base(dialect)
     {
-        // Parameter numbering for column defaults starts at zero in this builder's own context.
+        // Parameter numbering starts at zero in this builder's own context.
         _queryContext = new QueryContext(dialect);
     }
 
@@ -83,7 +84,7 @@ public class CreateTableQueryBuilder : BaseQueryBuilder, ITableQueryBuilder<Crea
     /// <param name="dataType">Column data type (e.g., INT, VARCHAR, TEXT).</param>
     /// <param name="isNotNull">Adds NOT NULL constraint if true.</param>
     /// <param name="isUnique">Adds UNIQUE constraint if true.</param>
-    /// <param name="defaultValue">Optional default value; supports literals and parameters.</param>
+    /// <param name="defaultValue">Optional default value; written inline as a literal.</param>
     /// <returns>The current <see cref="CreateTableQueryBuilder"/> instance.</returns>
     /// <exception cref="SqlBuilderException">Thrown if <paramref name="columnName"/> is null or empty.</exception>
     public CreateTableQueryBuilder AddColumn(string columnName, string dataType, bool isNotNull = false,
@@ -109,15 +110,14 @@ public class CreateTableQueryBuilder : BaseQueryBuilder, ITableQueryBuilder<Crea
         if (defaultValue != null)
         {
             // Booleans are written inline, giving "DEFAULT True" or "DEFAULT False", which
-            // PostgreSQL reads as boolean literals; every other value goes through a parameter.
+            // PostgreSQL reads as boolean literals; every other value is written as an inline literal.
             if (defaultValue is bool value)
             {
                 columnDefinition.Append($" DEFAULT {value}");
             }
             else
             {
-                var paramIndex = _queryContext.AddParameter(defaultValue);
-                columnDefinition.Append($" DEFAULT {Dialect.FormatParameterName(paramIndex)}");
+                columnDefinition.Append($" DEFAULT {FormatDefaultLiteral(defaultValue)}");
             }
         }
 
@@ -189,6 +189,19 @@ public class CreateTableQueryBuilder : BaseQueryBuilder, ITableQueryBuilder<Crea
     public override IEnumerable<DbParameter> GetParameters()
     {
         return _queryContext.GetParameters();
+    }
+
+    /// <summary>
+    /// Formats a default value as an inline SQL literal, since DDL takes no bind parameters.
+    /// </summary>
+    private static string FormatDefaultLiteral(object value)
+    {
+        return value switch
+        {
+            byte or sbyte or short or ushort or int or uint or long or ulong or float or double or decimal
+                => Convert.ToString(value, CultureInfo.InvariantCulture)!,
+            _ => $"'{Convert.ToString(value, CultureInfo.InvariantCulture)?.Replace("'", "''")}'"
+        };
     }
     
     

@@ -34,7 +34,7 @@ internal static class Startup
                 .Where(t => interfaceType.IsAssignableFrom(t) && t.IsClass && !t.IsAbstract)
                 .Select(t => new
                 {
-                    Service = t.GetInterfaces().FirstOrDefault(),
+                    Service = t.GetInterfaces().FirstOrDefault(i => i != interfaceType && interfaceType.IsAssignableFrom(i)) ?? interfaceType,
                     Implementation = t
                 })
                 .Where(t => t.Service is not null && interfaceType.IsAssignableFrom(t.Service));

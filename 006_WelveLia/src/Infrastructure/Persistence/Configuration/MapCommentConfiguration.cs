@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using WelveLia.Domain.ProcessModeling.Entities.Map;
 using WelveLia.Domain.ProcessModeling.Enums;
@@ -30,7 +31,14 @@ public class MapCommentConfiguration : IEntityTypeConfiguration<MapComment>
             .HasConversion<string>(
                 v => JsonSerializer.Serialize(v, (JsonSerializerOptions?)null),
                 v => JsonSerializer.Deserialize<List<CommentLinkedElement>>(v, (JsonSerializerOptions?)null)
-                    ?? new List<CommentLinkedElement>());
+                    ?? new List<CommentLinkedElement>(),
+                new ValueComparer<List<CommentLinkedElement>>(
+                    (a, b) => JsonSerializer.Serialize(a, (JsonSerializerOptions?)null)
+                        == JsonSerializer.Serialize(b, (JsonSerializerOptions?)null),
+                    v => JsonSerializer.Serialize(v, (JsonSerializerOptions?)null).GetHashCode(),
+                    v => JsonSerializer.Deserialize<List<CommentLinkedElement>>(
+                            JsonSerializer.Serialize(v, (JsonSerializerOptions?)null), (JsonSerializerOptions?)null)
+                        ?? new List<CommentLinkedElement>()));
 
         // Deleting a comment also deletes its replies, and their replies in turn.
         builder.HasOne(e => e.ParentComment)

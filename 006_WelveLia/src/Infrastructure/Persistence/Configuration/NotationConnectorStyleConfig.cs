@@ -16,8 +16,8 @@ public class NotationConnectorStyleConfig : IEntityTypeConfiguration<NotationCon
         builder.Property(p => p.FontColor).IsRequired();
         // An unset value of 0 on insert makes the database store 12.
         builder.Property(p => p.FontSize).HasDefaultValue(12);
-        // A false on insert counts as unset, so the database stores true.
-        builder.Property(p => p.LabelBorderVisible).HasDefaultValue(true);
+        // The value on insert is always sent; the database default true applies only to rows inserted outside this model.
+        builder.Property(p => p.LabelBorderVisible).HasDefaultValue(true).ValueGeneratedNever();
         builder.Property(p => p.LabelBorderColor).IsRequired();
         builder.Property(p => p.LabelBackgroundColor).IsRequired();
         builder.Property(p => p.EdgeType).IsRequired();

@@ -24,7 +24,7 @@ internal class ConnectionStringValidator : IConnectionStringValidator
         {
             NpgsqlConnectionStringBuilder builder;
             // Lower-casing makes "PostgreSQL" and "postgresql" match.
-            var inputDbProvider = dbProvider?.ToLowerInvariant();
+            var inputDbProvider = (dbProvider ?? "postgresql").ToLowerInvariant();
 
                 if (inputDbProvider == "postgresql")
                 {

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Identity.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Logging;
 using WelveLia.Domain.Core.Identity.Enitities;
@@ -22,14 +23,16 @@ namespace WelveLia.Infrastructure.Persistence.Initialization
         private readonly IStringLocalizer<SharedResource> _t;
         private readonly UserManager<ApplicationUser> _userManager;
         private readonly ILogger<ApplicationDbSeeder> _logger;
+        private readonly IConfiguration _configuration;
 
         public ApplicationDbSeeder(CustomSeederRunner seederRunner, IStringLocalizer<SharedResource> t,
-            UserManager<ApplicationUser> userManager, ILogger<ApplicationDbSeeder> logger)
+            UserManager<ApplicationUser> userManager, ILogger<ApplicationDbSeeder> logger, IConfiguration configuration)
         {
             _seederRunner = seederRunner;
             _t = t;
             _userManager = userManager;
             _logger = logger;
+            _configuration = configuration;
         }
 
         /// <summary>
@@ -95,7 +98,7 @@ namespace WelveLia.Infrastructure.Persistence.Initialization
             bool doAny = await _userManager.Users.AnyAsync();
             if (doAny) { return; }
 
-            string password = "Admin1Default@";
+            string password = _configuration["SecuritySettings:DefaultAdminPassword"];
             var adminUser = new ApplicationUser()
             {
                 UserName = "admin",

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Identity;
@@ -30,6 +31,9 @@ internal sealed class PatInvalidationInterceptor
     // ---------------------------------
 
     private IServiceProvider _serviceProvider;
+
+    // User ids whose token cache is invalidated once the save of the keyed context has completed.
+    private readonly ConditionalWeakTable<DbContext, string[]> _pendingCacheInvalidations = new();
 
     // ---------------------
     // CONSTANTS
@@ -89,6 +93,33 @@ internal sealed class PatInvalidationInterceptor
         // statuses.
         await RevokeTokens(context, cancellationToken);
         await InvalidateCache(context.ChangeTracker, cancellationToken);
+
+        return result;
+    }
+
+    public override int SavedChanges(
+        SaveChangesCompletedEventData eventData,
+        int result)
+    {
+        return SavedChangesAsync(eventData, result)
+            .GetAwaiter()
+            .GetResult();
+    }
+
+    public override async ValueTask<int> SavedChangesAsync(
+        SaveChangesCompletedEventData eventData,
+        int result,
+        CancellationToken cancellationToken = default)
+    {
+        var context = eventData.Context;
+
+        if (context is not null && _pendingCacheInvalidations.TryGetValue(context, out var userIds))
+        {
+            _pendingCacheInvalidations.Remove(context);
+
+            if (userIds.Length > 0)
+                await InvalidateCache(userIds, cancellationToken);
+        }
 
         return result;
     }
@@ -208,10 +239,11 @@ internal sealed class PatInvalidationInterceptor
             .Union(userRolesChanged)
             .ToArray();
 
-        if (targetUserIds.Length == 0)
-            return Task.CompletedTask;
+        // The ids are invalidated after the save completes, so a refill cannot read uncommitted
+        // values.
+        _pendingCacheInvalidations.AddOrUpdate(changeTracker.Context, targetUserIds);
 
-        return InvalidateCache(targetUserIds, cancellationToken);
+        return Task.CompletedTask;
     }
 
     private Task InvalidateCache(

@@ -114,9 +114,12 @@ public class BranchMetadataStore(
         return ChangeDeleteFlag(branchId, userId, ct);
     }
 
-    public Task<int> DeleteBranches(Guid parentBranchId, Guid userId, CancellationToken ct)
+    public async Task<int> DeleteBranches(Guid parentBranchId, Guid userId, CancellationToken ct)
     {
-        return ChangeDeleteFlag(parentBranchId, userId, ct);
+        var count = await ChangeDeleteFlag(parentBranchId, userId, ct);
+        foreach (var descendant in await GetDescendantBranchesAsync(parentBranchId, ct))
+            count += await ChangeDeleteFlag(descendant.Id, userId, ct);
+        return count;
     }
 
     public async Task<int> SoftDeleteBranchesByAggregateId(Guid aggregateId, Guid userId, CancellationToken ct = default)

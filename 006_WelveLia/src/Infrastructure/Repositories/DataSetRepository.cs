@@ -135,7 +135,7 @@ public class DataSetRepository : Repository<DataSet>, IDataSetRepository, ICatal
             .Include(ds => ds.ChildRelationships)
             .ThenInclude(rel => rel.ParentFields)
             .ToListAsync(cancellationToken);
-        var local = _dbContext.DataSets.Local.ToList();
+        var local = _dbContext.DataSets.Local.Where(x => x.OrgStructureId != null).ToList();
 
         // Если local.Entries содержит записи, а entityList пуст — возвращаем local
         var allData = local.Count > 0 && entityList.Count == 0

@@ -210,6 +210,7 @@ namespace WelveLia.Infrastructure.Repositories.ProcessModeling
 
             // Пометить события как сохранённые
             aggregate.MarkEventsAsCommitted();
+            _eventStoreVersions[aggregateKey] = aggregate.Version;
 
             // Создать снапшот каждые 50 событий
             if (aggregate.Version % SnapshotFrequency == 0)

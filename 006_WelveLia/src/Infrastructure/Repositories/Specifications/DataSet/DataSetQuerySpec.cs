@@ -43,7 +43,7 @@ namespace WelveLia.Infrastructure.Repositories.Specifications.DataSet
                 .Include(iv => iv.Fields)
              .ThenInclude(riv => riv.RelationDatasetChildFieldRelationships)
                 .Include(iv => iv.Fields)
-             .ThenInclude(riv => riv.RelationDatasetChildFieldRelationships);
+             .ThenInclude(riv => riv.RelationDatasetParentFieldRelationships);
             return this;
         }
 

@@ -30,7 +30,7 @@ internal sealed class OrgStructureQuerySpec : Ardalis.Specification.Specificatio
 		Query.Include(v => v.DataSets).ThenInclude(v => v.Fields).ThenInclude(x => x.ChildRelationships);
 		Query.Include(v => v.DataSets).ThenInclude(v => v.Fields).ThenInclude(x => x.ParentRelationships);
 		Query.Include(v => v.DataSets).ThenInclude(v => v.Fields).ThenInclude(x => x.RelationDatasetChildFieldRelationships);
-		Query.Include(v => v.DataSets).ThenInclude(v => v.Fields).ThenInclude(x => x.RelationDatasetChildFieldRelationships);
+		Query.Include(v => v.DataSets).ThenInclude(v => v.Fields).ThenInclude(x => x.RelationDatasetParentFieldRelationships);
 		return this;
 	}
 

@@ -281,9 +281,16 @@ public class EventStore : IEventStore
         }
         var allBranchIds = branchHistory.Select(b => b.Id).ToList();
 
-        var lastVersion = await _db.Events.AsNoTracking()
-                                        .Where(e => e.AggregateId == aggregateId && allBranchIds.Contains(e.BranchId))
+        long lastVersion = 0;
+        for (int i = 0; i < branchHistory.Count; i++)
+        {
+            var currentBranchId = allBranchIds[i];
+            var upToVersion = i == branchHistory.Count - 1 ? long.MaxValue : branchHistory[i + 1].ForkedAtVersion;
+            var branchMax = await _db.Events.AsNoTracking()
+                                        .Where(e => e.AggregateId == aggregateId && e.BranchId == currentBranchId && e.Version <= upToVersion)
                                         .MaxAsync(e => (long?)e.Version, ct) ?? 0;
+            lastVersion = Math.Max(lastVersion, branchMax);
+        }
 
         _logger.LogDebug(
             "GetLastVersionAsync for Aggregate {AggregateId}, Branch {BranchId}: LastVersion={LastVersion}",

@@ -4,7 +4,7 @@ namespace WelveLia.Infrastructure.Utilities;
 
 public class BasicRandomGenerator : IRandomGenerator
 {
-    private static readonly Random _random = new Random();
+    private static readonly Random _random = Random.Shared;
 
     public int NextPositiveInt()
     {

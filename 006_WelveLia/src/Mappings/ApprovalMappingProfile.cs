@@ -71,6 +71,7 @@ public class ApprovalMappingProfile : IRegister
         // must stay after that call. Each deputy id becomes a new ApprovalStageDeputy with only
         // DeputyId set.
         config.NewConfig<ApproverDto, ApprovalStageApprover>()
+            .Map(dest => dest.ApproverId, src => src.Id)
             .Map(dest => dest.Deputies, 
                 src => src.Deputies.Select(deputyId => new ApprovalStageDeputy
                 {

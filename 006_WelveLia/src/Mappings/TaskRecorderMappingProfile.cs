@@ -103,7 +103,7 @@ public class TaskRecorderMappingProfile : IRegister
                         .ToList();
 
                     dest.SeriesRecordsCount = src.TaskRecords.Count(t =>
-                        t.RecordMetadata
+                        t.RecordMetadata != null && t.RecordMetadata
                             .Any(m => m.RecorderId == recorder.Id || (linkedRecorderIds != null && linkedRecorderIds.Contains(m.RecorderId.GetValueOrDefault()))));
                 }
                 // Each record counts once, under the recorder of its first metadata entry. Records

@@ -91,7 +91,7 @@ public partial class DynamicTableToDataSetsMigration : Migration
 
         foreach (var tag in dynamicTableTags)
         {
-            var dataSetTag = _dbContext.Set<DataSetTag>().AsNoTracking()
+            var dataSetTag = _dbContext.Set<DataSetTag>()
                 .FirstOrDefault(dst => dst.Name == tag.Name);
 
             if (dataSetTag == null)

@@ -29,8 +29,8 @@ WHERE ""{orgColumn}"" IS NOT NULL");
 
         public override void Down()
         {
-            Execute.Sql(@"DROP INDEX IF EXISTS ""IX_DataSet_Name_OrgStructureNull""");
-            Execute.Sql(@"DROP INDEX IF EXISTS ""IX_DataSet_Name_OrgStructureNotNull""");
+            Execute.Sql(@$"DROP INDEX IF EXISTS ""{SchemaNames.BusinessKit}"".""IX_DataSet_Name_OrgStructureNull""");
+            Execute.Sql(@$"DROP INDEX IF EXISTS ""{SchemaNames.BusinessKit}"".""IX_DataSet_Name_OrgStructureNotNull""");
         }
     }
 }

@@ -72,7 +72,7 @@ namespace WelveLia.Migrations.EventSourcing
                 @$"    DROP INDEX IF EXISTS ""{SchemaNames.DataSets}"".""IX_ProperyTable_FK_PropertyGuid"";"
             );
 
-            Execute.Sql($@"    ALTER TABLE ""{SchemaNames.DataSets}"".""ProperyTable""
+            Execute.Sql($@"    ALTER TABLE IF EXISTS ""{SchemaNames.DataSets}"".""ProperyTable""
     DROP COLUMN IF EXISTS ""FK_PropertyGuid"";"
             );
 

@@ -20,7 +20,8 @@ namespace WelveLia.Migrations.PSDatabase
             migrationBuilder.InsertData("Settings",
                 ["Id", "Key", "Value"],
                 [Guid.NewGuid(), 14, 
-                    """{"title":"Настройки правил безопасности","settings":{"Enabled":{"type":"bool","value":"false","title":"Включить правила безопасности"}}}"""]);
+                    """{"title":"Настройки правил безопасности","settings":{"Enabled":{"type":"bool","value":"false","title":"Включить правила безопасности"}}}"""],
+                schema: "BusinessKit");
         }
 
         /// <inheritdoc />

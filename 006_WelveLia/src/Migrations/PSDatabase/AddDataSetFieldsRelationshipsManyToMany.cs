@@ -96,6 +96,7 @@ namespace WelveLia.Migrations.PSDatabase
                 },
                 constraints: table =>
                 {
+                    table.PrimaryKey("PK_DataSetRelationshipChildFields", x => new { x.ChildFieldsId, x.ChildRelationshipsId });
                     // Restrict on the field side means a field cannot be deleted while any row
                     // here still points at it. Its link rows must be removed first.
                     table.ForeignKey(
@@ -126,6 +127,7 @@ namespace WelveLia.Migrations.PSDatabase
                 },
                 constraints: table =>
                 {
+                    table.PrimaryKey("PK_DataSetRelationshipParentFields", x => new { x.ParentFieldsId, x.ParentRelationshipsId });
                     table.ForeignKey(
                         name: "FK_DataSetRelationshipParentFields_DataSetFields_ParentFieldsId",
                         column: x => x.ParentFieldsId,
@@ -154,6 +156,7 @@ namespace WelveLia.Migrations.PSDatabase
                 },
                 constraints: table =>
                 {
+                    table.PrimaryKey("PK_RelationDatasetChildFields", x => new { x.RelationDatasetChildFieldRelationshipsId, x.RelationDatasetChildFieldsId });
                     table.ForeignKey(
                         name: "FK_RelationDatasetChildFields_DataSetFields_RelationDatasetChil~",
                         column: x => x.RelationDatasetChildFieldsId,
@@ -180,6 +183,7 @@ namespace WelveLia.Migrations.PSDatabase
                 },
                 constraints: table =>
                 {
+                    table.PrimaryKey("PK_RelationDatasetParentFields", x => new { x.RelationDatasetParentFieldRelationshipsId, x.RelationDatasetParentFieldsId });
                     table.ForeignKey(
                         name: "FK_RelationDatasetParentFields_DataSetFields_RelationDatasetPa~",
                         column: x => x.RelationDatasetParentFieldsId,

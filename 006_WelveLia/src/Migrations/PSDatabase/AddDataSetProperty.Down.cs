@@ -31,13 +31,16 @@ namespace WelveLia.Migrations.PSDatabase
                 name: "DataSetPropertyTemplates",
                 schema: "BusinessKit");
 
-            // The rename keeps the existing values in the column. Until the key is added below,
-            // they point at no table.
+            // The rename keeps the existing values in the column. They point at no table,
+            // so they are cleared before the key is added below.
             migrationBuilder.RenameColumn(
                 name: "DataSetPropertyTemplateId",
                 schema: "BusinessKit",
                 table: "PropertyTemplates",
                 newName: "DataSetTemplateId");
+
+            migrationBuilder.Sql(
+                "UPDATE \"BusinessKit\".\"PropertyTemplates\" SET \"DataSetTemplateId\" = NULL WHERE \"DataSetTemplateId\" IS NOT NULL;");
 
             migrationBuilder.RenameIndex(
                 name: "IX_PropertyTemplates_DataSetPropertyTemplateId",

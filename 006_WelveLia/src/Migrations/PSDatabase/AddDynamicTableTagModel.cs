@@ -22,10 +22,6 @@ namespace WelveLia.Migrations.PSDatabase
                 schema: "BusinessKit",
                 table: "PropertyTemplates");
 
-            migrationBuilder.DropTable(
-                name: "LevelSettingNodeTemplate",
-                schema: "BusinessKit");
-
             migrationBuilder.DropIndex(
                 name: "IX_PropertyTemplates_NodeTemplateId",
                 schema: "BusinessKit",
@@ -73,8 +69,8 @@ namespace WelveLia.Migrations.PSDatabase
                     table.PrimaryKey("PK_DynamicTableTags", x => x.Id);
                 });
 
-            // This table has no key or foreign keys. The database therefore accepts duplicate
-            // pairs and tag ids with no matching tag.
+            // The composite key rejects duplicate pairs, and links are deleted together with
+            // their tag.
             migrationBuilder.CreateTable(
                 name: "DynamicTableTagRelationships",
                 schema: "BusinessKit",
@@ -85,6 +81,14 @@ namespace WelveLia.Migrations.PSDatabase
                 },
                 constraints: table =>
                 {
+                    table.PrimaryKey("PK_DynamicTableTagRelationships", x => new { x.DynamicTableId, x.DynamicTableTagId });
+                    table.ForeignKey(
+                        name: "FK_DynamicTableTagRelationships_DynamicTableTags_DynamicTableT~",
+                        column: x => x.DynamicTableTagId,
+                        principalSchema: "BusinessKit",
+                        principalTable: "DynamicTableTags",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Cascade);
                 });
 
             migrationBuilder.CreateIndex(
@@ -176,27 +180,11 @@ namespace WelveLia.Migrations.PSDatabase
                 type: "text",
                 nullable: true);
 
-            // The link table comes back empty and without a key.
-            migrationBuilder.CreateTable(
-                name: "LevelSettingNodeTemplate",
-                schema: "BusinessKit",
-                columns: table => new
-                {
-                    LevelSettingsId = table.Column<int>(type: "integer", nullable: false),
-                    NodeTemplatesId = table.Column<int>(type: "integer", nullable: false)
-                });
-
             migrationBuilder.CreateIndex(
                 name: "IX_PropertyTemplates_NodeTemplateId",
                 schema: "BusinessKit",
                 table: "PropertyTemplates",
                 column: "NodeTemplateId");
-
-            migrationBuilder.CreateIndex(
-                name: "IX_LevelSettingNodeTemplate_NodeTemplatesId",
-                schema: "BusinessKit",
-                table: "LevelSettingNodeTemplate",
-                column: "NodeTemplatesId");
 
             // NoAction rejects deleting a NodeTemplate that a PropertyTemplate still references.
             // Rows with a NULL NodeTemplateId are not affected.

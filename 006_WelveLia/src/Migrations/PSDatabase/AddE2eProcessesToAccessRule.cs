@@ -26,7 +26,7 @@ public partial class AddE2eProcessesToAccessRule : Migration
     {
         // Turns every Spaces row into ProcessMaps, including rows that were Spaces before the
         // upgrade.
-        migrationBuilder.Sql(@"    UPDATE ""AccessRuleResources"" 
+        migrationBuilder.Sql(@"    UPDATE ""BusinessKit"".""AccessRuleResources"" 
     SET ""AccessRuleResourceType"" = 'ProcessMaps' 
     WHERE ""AccessRuleResourceType"" = 'Spaces'", suppressTransaction: false);
     }

@@ -1,3 +1,4 @@
+using System;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 using WelveLia.Infrastructure.Persistence.Context;
@@ -25,7 +26,7 @@ namespace WelveLia.Migrations.PSDatabase
                 name: "FileEntityProperty",
                 columns: table => new
                 {
-                    FileEntitiesId = table.Column<int>(type: "integer", nullable: false),
+                    FileEntitiesId = table.Column<Guid>(type: "uuid", nullable: false),
                     PropertiesId = table.Column<int>(type: "integer", nullable: false)
                 },
                 constraints: table =>

@@ -167,6 +167,13 @@ WHERE ""NodeVersion"" is NULL;
 -- Удаляем процесс-ссылки-потеряшки
 DELETE FROM ""BusinessKit"".""Nodes""
 WHERE ""SourceVersion"" is null and ""SourceId"" is not null;
+
+DELETE FROM ""BusinessKit"".""ConnectorInfo""
+WHERE ""NodeId"" NOT IN (SELECT ""Id"" FROM ""BusinessKit"".""Nodes"");
+
+UPDATE ""BusinessKit"".""TaskRecordSeriesList""
+SET ""RecordedProcessId"" = (SELECT ""Id"" FROM ""BusinessKit"".""Nodes"" LIMIT 1)
+WHERE ""RecordedProcessId"" NOT IN (SELECT ""Id"" FROM ""BusinessKit"".""Nodes"");
   
 DROP TABLE IF EXISTS NodesToDelete;
 ");

@@ -19,7 +19,25 @@ namespace WelveLia.Migrations.PSDatabase
                     GrayRecorderLogId = table.Column<System.Guid>(type: "uuid", nullable: false),
                     RecordersId = table.Column<int>(type: "integer", nullable: false)
                 },
-                schema: "BusinessKit");
+                schema: "BusinessKit",
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_GrayRecorderLogTaskRecorder", x => new { x.GrayRecorderLogId, x.RecordersId });
+                    table.ForeignKey(
+                        name: "FK_GrayRecorderLogTaskRecorder_GrayRecorderLogs_GrayRecorderLo~",
+                        column: x => x.GrayRecorderLogId,
+                        principalSchema: "BusinessKit",
+                        principalTable: "GrayRecorderLogs",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Cascade);
+                    table.ForeignKey(
+                        name: "FK_GrayRecorderLogTaskRecorder_TaskRecorders_RecordersId",
+                        column: x => x.RecordersId,
+                        principalSchema: "BusinessKit",
+                        principalTable: "TaskRecorders",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Cascade);
+                });
 
             migrationBuilder.CreateTable(
                 name: "TaskRecorderTaskRecorderProjectLog",
@@ -28,7 +46,25 @@ namespace WelveLia.Migrations.PSDatabase
                     RecordersId = table.Column<int>(type: "integer", nullable: false),
                     TaskRecorderProjectLogId = table.Column<System.Guid>(type: "uuid", nullable: false)
                 },
-                schema: "BusinessKit");
+                schema: "BusinessKit",
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_TaskRecorderTaskRecorderProjectLog", x => new { x.RecordersId, x.TaskRecorderProjectLogId });
+                    table.ForeignKey(
+                        name: "FK_TaskRecorderTaskRecorderProjectLog_TaskRecorders_RecordersId",
+                        column: x => x.RecordersId,
+                        principalSchema: "BusinessKit",
+                        principalTable: "TaskRecorders",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Cascade);
+                    table.ForeignKey(
+                        name: "FK_TaskRecorderTaskRecorderProjectLog_TaskRecorderProjectLogs_~",
+                        column: x => x.TaskRecorderProjectLogId,
+                        principalSchema: "BusinessKit",
+                        principalTable: "TaskRecorderProjectLogs",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Cascade);
+                });
 
             // Copies each non-null single-recorder reference into the link table, so this must run
             // before RecorderId is dropped below. Logs with a null RecorderId get no link row. The

@@ -34,6 +34,20 @@ namespace WelveLia.Migrations.PSDatabase
                     // per recorder, because TaskRecorders holds a single rule id.
                     table.PrimaryKey("PK_GrayRecorderRuleTaskRecorder",
                         x => new { x.GrayRecorderRuleId, x.RecordersId });
+                    table.ForeignKey(
+                        name: "FK_GrayRecorderRuleTaskRecorder_GrayRecorderRules_GrayRecorder~",
+                        column: x => x.GrayRecorderRuleId,
+                        principalSchema: "BusinessKit",
+                        principalTable: "GrayRecorderRules",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Cascade);
+                    table.ForeignKey(
+                        name: "FK_GrayRecorderRuleTaskRecorder_TaskRecorders_RecordersId",
+                        column: x => x.RecordersId,
+                        principalSchema: "BusinessKit",
+                        principalTable: "TaskRecorders",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Cascade);
                 });
 
             // 2. Migrar os dados existentes da tabela TaskRecorders para a tabela de junção.

@@ -54,6 +54,7 @@ namespace WelveLia.Migrations.PSDatabase
                 },
                 constraints: table =>
                 {
+                    table.PrimaryKey("PK_MonitoringAlertMonitoringAlertInfo", x => new { x.MonitoringAlertInfosId, x.MonitoringAlertsId });
                     // Deleting an info or an alert removes only its link rows, never the entry on
                     // the other side.
                     table.ForeignKey(

@@ -36,13 +36,13 @@ namespace WelveLia.Migrations.PSDatabase
                 nullable: true);
             //Copy the recorder id to the metadata events and link click and keyboard events to their metadata before RecorderId is removed from TaskRecords.
             migrationBuilder.Sql("UPDATE \"BusinessKit\".\"MatadataEvents\" mtd SET \"RecorderId\" = (SELECT \"RecorderId\" FROM \"BusinessKit\".\"TaskRecords\" tr WHERE tr.\"Id\" = mtd.\"TaskRecordId\")");
-            // This is a scalar subquery, so each task record may have at most one metadata row, or
-            // PostgreSQL aborts the migration with a "more than one row" error. A click event
+            // This is a scalar subquery, so when a task record has several metadata rows it takes
+            // the one with the lowest Id. A click event
             // whose task record has no metadata row gets NULL.
-            migrationBuilder.Sql("UPDATE \"BusinessKit\".\"UIClickEvents\" uce SET \"MetadataId\" = (SELECT \"Id\" FROM \"BusinessKit\".\"MatadataEvents\" mtd WHERE mtd.\"TaskRecordId\" = uce.\"TaskRecordId\")");
+            migrationBuilder.Sql("UPDATE \"BusinessKit\".\"UIClickEvents\" uce SET \"MetadataId\" = (SELECT \"Id\" FROM \"BusinessKit\".\"MatadataEvents\" mtd WHERE mtd.\"TaskRecordId\" = uce.\"TaskRecordId\" ORDER BY mtd.\"Id\" LIMIT 1)");
             // The same rule applies as for click events. For example, task record 5 with metadata
             // row 12 gives all its keyboard events MetadataId 12.
-            migrationBuilder.Sql("UPDATE \"BusinessKit\".\"KeyboardInputEvents\" ke SET \"MetadataId\" = (SELECT \"Id\" FROM \"BusinessKit\".\"MatadataEvents\" mtd WHERE mtd.\"TaskRecordId\" = ke.\"TaskRecordId\")");
+            migrationBuilder.Sql("UPDATE \"BusinessKit\".\"KeyboardInputEvents\" ke SET \"MetadataId\" = (SELECT \"Id\" FROM \"BusinessKit\".\"MatadataEvents\" mtd WHERE mtd.\"TaskRecordId\" = ke.\"TaskRecordId\" ORDER BY mtd.\"Id\" LIMIT 1)");
             // The foreign key and index go before the column they cover.
             migrationBuilder.DropForeignKey(
                 name: "FK_TaskRecords_TaskRecorders_RecorderId",

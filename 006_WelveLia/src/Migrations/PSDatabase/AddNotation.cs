@@ -69,6 +69,17 @@ namespace WelveLia.Migrations.PSDatabase{
                 {
                     LevelSettingsId = table.Column<int>(type: "integer", nullable: false),
                     NotationsId = table.Column<int>(type: "integer", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_LevelSettingNotation", x => new { x.LevelSettingsId, x.NotationsId });
+                    table.ForeignKey(
+                        name: "FK_LevelSettingNotation_Notations_NotationsId",
+                        column: x => x.NotationsId,
+                        principalSchema: "BusinessKit",
+                        principalTable: "Notations",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Cascade);
                 });
 
             migrationBuilder.CreateTable(
@@ -116,6 +127,7 @@ namespace WelveLia.Migrations.PSDatabase{
                     table.ForeignKey(
                         name: "FK_LevelSettingNotationElement_NotationElements_NotationElementsId",
                         column: x => x.NotationElementsId,
+                        principalSchema: "BusinessKit",
                         principalTable: "NotationElements",
                         principalColumn: "Id",
                         onDelete: ReferentialAction.Cascade);

@@ -22,7 +22,7 @@ namespace WelveLia.Migrations.PSDatabase
                 new[] { "Id", "Key", "Value" },
                 new object[] { Guid.NewGuid(), 15,
                     "{\"title\":\"Настройки журналов событий карты процессов\",\"settings\":{\"MapAuditLogsLifetime\":{\"type\":\"number\",\"value\":\"30\", \"min\":\"1\",\"title\":\"Срок хранения событий карты процессов, дни\"}}}"
-                });
+                }, "BusinessKit");
         }
 
         protected override void Down(MigrationBuilder migrationBuilder)

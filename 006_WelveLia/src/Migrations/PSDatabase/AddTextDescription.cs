@@ -30,13 +30,21 @@ namespace WelveLia.Migrations.PSDatabase
         }
 
         /// <summary>
-        /// Removes only the setting added by Up.
+        /// Removes the setting added by Up and restores the lock column it dropped.
         /// </summary>
         protected override void Down(MigrationBuilder migrationBuilder)
         {
             migrationBuilder.DropColumn(
                 name: "TextPlacement",
                 table: "Nodes",
+                schema: "BusinessKit");
+
+            migrationBuilder.AddColumn<bool>(
+                name: "Locked",
+                table: "Nodes",
+                type: "boolean",
+                nullable: false,
+                defaultValue: false,
                 schema: "BusinessKit");
         }
     }

@@ -58,6 +58,8 @@ public partial class AddUserEventForTaskMining : Migration
             columns: new[] { "Id", "EventType", "ProcessName", "WindowTitle", "ControlType", "ControlContent" },
             values: new object[] { 1, true, false, false, true, true });
 
+        migrationBuilder.Sql("SELECT setval(pg_get_serial_sequence('\"BusinessKit\".\"UserEventMaskSetting\"', 'Id'), (SELECT MAX(\"Id\") FROM \"BusinessKit\".\"UserEventMaskSetting\"))");
+
         // Gives every existing search setting the seeded mask. It must run after the seed row is
         // inserted and before the foreign key below is added, or that constraint would reject rows
         // pointing at Id 1. If the table is empty, nothing changes.

@@ -21,7 +21,7 @@ namespace WelveLia.Migrations.PSDatabase
                 """
                 {"title":"UX-анализ","settings":{"Enabled":{"type":"bool","value":"true","title":"Собирать данные об использовании функционала"}}}
                 """
-            ]);
+            ], "BusinessKit");
         }
 
         /// <inheritdoc />

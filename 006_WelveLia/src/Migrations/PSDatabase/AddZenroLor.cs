@@ -66,12 +66,6 @@ namespace WelveLia.Migrations.PSDatabase
                         principalTable: "GlobalPeople",
                         principalColumn: "IdPerson",
                         onDelete: ReferentialAction.Restrict);
-                    table.ForeignKey(
-                        name: "FK_ZenroLors_Mcdm_Results_IdZenroLor",
-                        column: x => x.IdZenroLor,
-                        principalTable: "Mcdm_Results",
-                        principalColumn: "IdResult",
-                        onDelete: ReferentialAction.Cascade);
                 });
 
             // PostgreSQL does not index referencing columns on its own. Without this index, each

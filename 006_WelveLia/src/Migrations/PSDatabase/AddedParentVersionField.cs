@@ -45,6 +45,7 @@ namespace WelveLia.Migrations.PSDatabase
                 },
                 constraints: table =>
                 {
+                    table.PrimaryKey("PK_NodeNode", x => new { x.GroupsId, x.GroupsVersion, x.SourcesId, x.SourcesVersion });
                     table.ForeignKey(
                         name: "FK_NodeNode_Nodes_GroupsId_GroupsVersion",
                         columns: x => new { x.GroupsId, x.GroupsVersion },

@@ -22,6 +22,8 @@ namespace WelveLia.Migrations.PSDatabase
                 schema: "general_v2",
                 table: "TaskRecorderWorkTime");
 
+            migrationBuilder.Sql("ALTER TABLE general_v2.\"TaskRecorderWorkTime\" ALTER COLUMN \"WorkTime\" DROP NOT NULL;");
+
             // Clears the table comment, which Down writes back.
             migrationBuilder.AlterTable(
                 name: "TaskRecorderWorkTime",

@@ -186,6 +186,16 @@ namespace WelveLia.Migrations.PSDatabase
                 name: "IX_CaseMetrics_ProcessProjectId",
                 schema: "BusinessKit",
                 table: "CaseMetrics");
+
+            migrationBuilder.DropIndex(
+                name: "IX_EventLogAttributes_EventLogId",
+                schema: "BusinessKit",
+                table: "EventLogAttributes");
+
+            migrationBuilder.DropIndex(
+                name: "IX_EventLogAttributes_ProcessProjectId",
+                schema: "BusinessKit",
+                table: "EventLogAttributes");
         }
     }
 }

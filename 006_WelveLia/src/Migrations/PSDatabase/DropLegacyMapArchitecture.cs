@@ -70,7 +70,8 @@ namespace WelveLia.Migrations.PSDatabase
                     dependent_key record;
                 BEGIN
                     FOR dependent_view IN
-                        SELECT DISTINCT view_schema.nspname AS schema_name, view_class.relname AS view_name
+                        SELECT DISTINCT view_schema.nspname AS schema_name, view_class.relname AS view_name,
+                               view_class.relkind AS view_kind
                         FROM pg_depend
                         JOIN pg_rewrite ON pg_rewrite.oid = pg_depend.objid
                         JOIN pg_class view_class ON view_class.oid = pg_rewrite.ev_class
@@ -84,7 +85,9 @@ namespace WelveLia.Migrations.PSDatabase
                     LOOP
                         RAISE NOTICE 'Удаляю представление %.% над таблицами старой архитектуры',
                             dependent_view.schema_name, dependent_view.view_name;
-                        EXECUTE format('DROP VIEW IF EXISTS %I.%I CASCADE',
+                        EXECUTE format(CASE WHEN dependent_view.view_kind = 'm'
+                                            THEN 'DROP MATERIALIZED VIEW IF EXISTS %I.%I CASCADE'
+                                            ELSE 'DROP VIEW IF EXISTS %I.%I CASCADE' END,
                             dependent_view.schema_name, dependent_view.view_name);
                     END LOOP;
 

@@ -29,7 +29,7 @@ WHERE a.""ProjectId"" NOT IN (SELECT ""Id"" FROM ""BusinessKit"".""TaskRecorderP
 AND e.""ActionTemplateId"" = t.""Id"");
 
 DELETE FROM ""BusinessKit"".""TaskRecordProjectTaskTemplateEvent""
-WHERE ""TaskRecorderProjectActionTemplateId"" IS NULL;
+WHERE ""ActionTemplateId"" NOT IN (SELECT ""Id"" FROM ""BusinessKit"".""TaskRecorderProjectActionsTemplates"");
 
 DELETE FROM ""BusinessKit"".""TaskRecordProjectTaskTemplateEvent"" AS e
 WHERE EXISTS

@@ -50,7 +50,24 @@ namespace WelveLia.Migrations.PSDatabase
                     GrayRecorderRuleId = table.Column<Guid>(type: "uuid", nullable: false),
                     ProjectsId = table.Column<Guid>(type: "uuid", nullable: false)
                 },
-                constraints: table => { });
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_GrayRecorderRuleTaskRecorderProject", x => new { x.GrayRecorderRuleId, x.ProjectsId });
+                    table.ForeignKey(
+                        name: "FK_GrayRecorderRuleTaskRecorderProject_GrayRecorderRules_GrayR~",
+                        column: x => x.GrayRecorderRuleId,
+                        principalSchema: "BusinessKit",
+                        principalTable: "GrayRecorderRules",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Cascade);
+                    table.ForeignKey(
+                        name: "FK_GrayRecorderRuleTaskRecorderProject_TaskRecorderProjects_Pr~",
+                        column: x => x.ProjectsId,
+                        principalSchema: "BusinessKit",
+                        principalTable: "TaskRecorderProjects",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Cascade);
+                });
 
             migrationBuilder.CreateIndex(
                 name: "IX_GrayRecorderRuleTaskRecorderProject_ProjectsId",

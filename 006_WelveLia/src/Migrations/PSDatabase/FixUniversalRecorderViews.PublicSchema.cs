@@ -29,14 +29,14 @@ namespace WelveLia.Migrations.PSDatabase
                     AS
                 SELECT
                     ""recording_id"",
-                    MAX(""begin"") OVER () - MIN(""begin"") OVER () AS ""overall_duration"",
+                    MAX(MAX(""begin"")) OVER (PARTITION BY ""recording_id"") - MIN(MIN(""begin"")) OVER (PARTITION BY ""recording_id"") AS ""overall_duration"",
                     SUM(""duration"") AS ""duration"",
                     MIN(""begin"") AS ""begin"",
                     ""hostname"",
                     ""username"",
                     ""task_name"",
                     ""task_label"",
-                    """" AS ""task_type""
+                    '' AS ""task_type""
                 FROM
                     public.""UniversalRecorderNavigatorActivityEntity""
                 GROUP BY

@@ -80,7 +80,7 @@ namespace WelveLia.Migrations.PSDatabase
 		 	// 10:00:47 give 42 seconds. If neither event time matches, the result is NULL.
 		 	migrationBuilder.Sql(@"UPDATE ""BusinessKit"".""TaskRecorderProjectLogNodes"" trpln
 				SET ""SecondsCost""=(
-					SELECT cast(ABS(COALESCE(EXTRACT(EPOCH FROM (uce2.""EventTime"" - uce.""EventTime"")), EXTRACT(EPOCH FROM (kce2.""EventTime"" - kce.""EventTime"")))) as bigint)
+					SELECT cast(ABS(EXTRACT(EPOCH FROM (COALESCE(uce2.""EventTime"", kce2.""EventTime"") - COALESCE(uce.""EventTime"", kce.""EventTime"")))) as bigint)
 					FROM ""BusinessKit"".""TaskRecorderProjectLogNodes"" as ln
 					LEFT JOIN ""BusinessKit"".""TaskRecorderProjectLogEvents"" ple
 					on ln.""StartTaskNodeId"" = ple.""Id""
@@ -103,7 +103,7 @@ namespace WelveLia.Migrations.PSDatabase
 			migrationBuilder.Sql(@"UPDATE ""BusinessKit"".""TaskRecorderProjectActionsTemplates"" as uat
 				   SET ""SecondsCost""=(SELECT ""SecondsCost"" FROM ""BusinessKit"".""TaskRecorderProjectLogNodes"" trln
 				   WHERE trln.""ActionTemplateId"" = uat.""Id""
-				   ORDER BY uat.""SecondsCost"" DESC
+				   ORDER BY trln.""SecondsCost"" DESC NULLS LAST
 				   LIMIT 1);");
 		 	// These three statements repeat the task-recorder backfill on the gray-recorder
 		 	// tables, still matched against task-recorder templates.
@@ -139,7 +139,7 @@ namespace WelveLia.Migrations.PSDatabase
 				WHERE trln.""NodeType"" = 20;");
 		 	migrationBuilder.Sql(@"UPDATE ""BusinessKit"".""GrayRecorderLogNodes"" trpln
 				SET ""SecondsCost""=(
-					SELECT cast(ABS(COALESCE(EXTRACT(EPOCH FROM (uce2.""EventTime"" - uce.""EventTime"")), EXTRACT(EPOCH FROM (kce2.""EventTime"" - kce.""EventTime"")))) as bigint)
+					SELECT cast(ABS(EXTRACT(EPOCH FROM (COALESCE(uce2.""EventTime"", kce2.""EventTime"") - COALESCE(uce.""EventTime"", kce.""EventTime"")))) as bigint)
 					FROM ""BusinessKit"".""GrayRecorderLogNodes"" as ln
 					LEFT JOIN ""BusinessKit"".""GrayRecorderLogEvents"" ple
 					on ln.""StartTaskNodeId"" = ple.""Id""

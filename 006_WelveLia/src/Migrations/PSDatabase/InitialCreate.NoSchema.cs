@@ -1842,7 +1842,7 @@ public partial class InitialCreate : Migration
                 "Id", "ChangeDate", "CompanyId", "CreateDate", "CustomerId", "DateEnd", "DateStart",
                 "Document",
                 "EstimateTime", "IsArchive", "IsDeleted", "IsOpenFolder", "Name", "ParentId", "Path",
-                "CaseId", "FolderOwnerId"
+                "CaseId", "FolderOwnerId", "UserId"
             },
             values: new object[]
             {
@@ -1850,7 +1850,7 @@ public partial class InitialCreate : Migration
                 new DateTime(2012, 9, 13, 11, 43, 13, 324, DateTimeKind.Utc).AddTicks(460), 0, null,
                 new DateTime(2012, 9, 13, 11, 43, 13, 327, DateTimeKind.Utc).AddTicks(7690), null, null,
                 false, false,
-                false, "Local Host", null, "Local Host", null, 0
+                false, "Local Host", null, "Local Host", null, 0, 0
             });
 
         // Ids 1 to 14. Name is what a folder type is known by, and Description holds the label.
@@ -2075,19 +2075,20 @@ public partial class InitialCreate : Migration
            // the date columns keep only the day in the session time zone. The DO block is
            // anonymous PL/pgSQL so the lookups can be held in variables. SELECT INTO without
            // STRICT leaves a variable NULL when no row matches, and UserId and FolderId are NOT
-           // NULL, so each lookup must find its row.
+           // NULL, so the rows are inserted only when their lookups find a row.
            migrationBuilder.Sql(@"
                 -- Перша вставка
                 INSERT INTO ""Processes""
                 (""Title"", ""Content"", ""MaxCost"", ""MinCost"", ""AvgCost"", ""CreateDate"", ""ChangeDate"",
-                ""IsDefined"", ""UserId"", ""FolderId"", ""IsLongProcess"", ""CompanyId"", ""IsLocked"")
-                VALUES
-                ('Custom Process-1', 
+                ""IsDefined"", ""UserId"", ""FolderId"", ""IsLongProcess"", ""CompanyId"", ""IsLocked"", ""UseTemplateForAI"")
+                SELECT
+                'Custom Process-1', 
                  '#### -Method Of Improvement
    ![Method of improvement map](https://media.example/files/190800/0/9912_default_221004.png)',
                  10000, 0, 1000, (SELECT NOW()), (SELECT NOW()), FALSE, 
                  (SELECT ""UserId"" FROM ""Folders"" WHERE ""Id"" = 1), 
-                 (SELECT ""Id"" FROM ""Folders"" WHERE ""Id"" = 1), FALSE, NULL, FALSE);
+                 (SELECT ""Id"" FROM ""Folders"" WHERE ""Id"" = 1), FALSE, NULL, FALSE, FALSE
+                 WHERE EXISTS (SELECT 1 FROM ""Folders"" WHERE ""Id"" = 1);
 
                 DO $$ 
                 DECLARE
@@ -2111,8 +2112,13 @@ public partial class InitialCreate : Migration
                     SELECT ""Id"" INTO v_id8 FROM ""Folders"" WHERE ""Id"" = 8;
                     SELECT ""Id"" INTO v_id9 FROM ""Folders"" WHERE ""Id"" = 9;
 
-                    INSERT INTO ""Processes"" (""Title"", ""Content"", ""MaxCost"", ""MinCost"", ""AvgCost"", ""CreateDate"", ""ChangeDate"", ""IsDefined"", ""UserId"", ""FolderId"", ""IsLongProcess"", ""CompanyId"")
-                    VALUES ('Custom Process-2', 
+                    IF v_id1 IS NULL OR v_id2 IS NULL OR v_id3 IS NULL OR v_id4 IS NULL OR v_id5 IS NULL
+                        OR v_id6 IS NULL OR v_id7 IS NULL OR v_id8 IS NULL OR v_id9 IS NULL THEN
+                        RETURN;
+                    END IF;
+
+                    INSERT INTO ""Processes"" (""IsLocked"", ""UseTemplateForAI"", ""Title"", ""Content"", ""MaxCost"", ""MinCost"", ""AvgCost"", ""CreateDate"", ""ChangeDate"", ""IsDefined"", ""UserId"", ""FolderId"", ""IsLongProcess"", ""CompanyId"")
+                    VALUES (FALSE, FALSE, 'Custom Process-2', 
                             '', 
                             10000, 
                             0, 
@@ -2125,8 +2131,8 @@ public partial class InitialCreate : Migration
                             FALSE,
                             NULL);
 
-                    INSERT INTO ""Processes"" (""Title"", ""Content"", ""MaxCost"", ""MinCost"", ""AvgCost"", ""CreateDate"", ""ChangeDate"", ""IsDefined"", ""UserId"", ""FolderId"", ""IsLongProcess"", ""CompanyId"")
-                    VALUES ('Custom Process-3', 
+                    INSERT INTO ""Processes"" (""IsLocked"", ""UseTemplateForAI"", ""Title"", ""Content"", ""MaxCost"", ""MinCost"", ""AvgCost"", ""CreateDate"", ""ChangeDate"", ""IsDefined"", ""UserId"", ""FolderId"", ""IsLongProcess"", ""CompanyId"")
+                    VALUES (FALSE, FALSE, 'Custom Process-3', 
                             '', 
                             10000, 
                             0, 
@@ -2139,8 +2145,8 @@ public partial class InitialCreate : Migration
                             FALSE,
                             NULL);
 
-                    INSERT INTO ""Processes"" (""Title"", ""Content"", ""MaxCost"", ""MinCost"", ""AvgCost"", ""CreateDate"", ""ChangeDate"", ""IsDefined"", ""UserId"", ""FolderId"", ""IsLongProcess"", ""CompanyId"")
-                    VALUES ('Custom Process-4', 
+                    INSERT INTO ""Processes"" (""IsLocked"", ""UseTemplateForAI"", ""Title"", ""Content"", ""MaxCost"", ""MinCost"", ""AvgCost"", ""CreateDate"", ""ChangeDate"", ""IsDefined"", ""UserId"", ""FolderId"", ""IsLongProcess"", ""CompanyId"")
+                    VALUES (FALSE, FALSE, 'Custom Process-4', 
                             '', 
                             10000, 
                             0, 
@@ -2154,8 +2160,8 @@ public partial class InitialCreate : Migration
                             NULL);
 
 
-                    INSERT INTO ""Processes"" (""Title"", ""Content"", ""MaxCost"", ""MinCost"", ""AvgCost"", ""CreateDate"", ""ChangeDate"", ""IsDefined"", ""UserId"", ""FolderId"", ""IsLongProcess"", ""CompanyId"")
-                    VALUES ('Custom Process-5', 
+                    INSERT INTO ""Processes"" (""IsLocked"", ""UseTemplateForAI"", ""Title"", ""Content"", ""MaxCost"", ""MinCost"", ""AvgCost"", ""CreateDate"", ""ChangeDate"", ""IsDefined"", ""UserId"", ""FolderId"", ""IsLongProcess"", ""CompanyId"")
+                    VALUES (FALSE, FALSE, 'Custom Process-5', 
                             '', 
                             10000, 
                             0, 
@@ -2168,8 +2174,8 @@ public partial class InitialCreate : Migration
                             FALSE, 
                             NULL);
 
-                    INSERT INTO ""Processes"" (""Title"", ""Content"", ""MaxCost"", ""MinCost"", ""AvgCost"", ""CreateDate"", ""ChangeDate"", ""IsDefined"", ""UserId"", ""FolderId"", ""IsLongProcess"", ""CompanyId"")
-                    VALUES ('Custom Process-6', 
+                    INSERT INTO ""Processes"" (""IsLocked"", ""UseTemplateForAI"", ""Title"", ""Content"", ""MaxCost"", ""MinCost"", ""AvgCost"", ""CreateDate"", ""ChangeDate"", ""IsDefined"", ""UserId"", ""FolderId"", ""IsLongProcess"", ""CompanyId"")
+                    VALUES (FALSE, FALSE, 'Custom Process-6', 
                             '', 
                             10000, 
                             0, 

@@ -65,8 +65,8 @@ namespace WelveLia.Migrations.PSDatabase
                     // The key is Id alone, so the same left and right pair may appear in several
                     // rows.
                     table.PrimaryKey("PK_ModelRelationships", x => x.Id);
-                    // Both sides cascade from DynamicFields, so deleting a field removes every
-                    // relationship that names it on either side.
+                    // Only the left side cascades from DynamicFields. A field still named on the
+                    // right side of a relationship can't be deleted until that relationship is removed.
                     table.ForeignKey(
                         name: "FK_ModelRelationships_DynamicFields_LeftFieldId",
                         column: x => x.LeftFieldId,
@@ -80,7 +80,7 @@ namespace WelveLia.Migrations.PSDatabase
                         principalTable: "DynamicFields",
                         principalColumn: "Id",
                         principalSchema: "BusinessKit",
-                        onDelete: ReferentialAction.Cascade);
+                        onDelete: ReferentialAction.Restrict);
                 });
 
             migrationBuilder.CreateTable(

@@ -30,6 +30,11 @@ namespace WelveLia.Migrations.PSDatabase
                 type: "boolean",
                 nullable: false,
                 defaultValue: false);
+
+            migrationBuilder.DropColumn(
+                name: "FontType",
+                schema: "BusinessKit",
+                table: "Connectors");
         }
 
         /// <inheritdoc />

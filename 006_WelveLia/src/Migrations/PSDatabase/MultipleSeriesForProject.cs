@@ -22,6 +22,24 @@ namespace WelveLia.Migrations.PSDatabase
                 {
                     TaskRecordSeriesListId = table.Column<int>(type: "integer", nullable: false),
                     TaskRecorderProjectsId = table.Column<Guid>(type: "uuid", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_TaskRecordSeriesTaskRecorderProject", x => new { x.TaskRecordSeriesListId, x.TaskRecorderProjectsId });
+                    table.ForeignKey(
+                        name: "FK_TaskRecordSeriesTaskRecorderProject_TaskRecordSeriesList_Ta~",
+                        column: x => x.TaskRecordSeriesListId,
+                        principalSchema: "BusinessKit",
+                        principalTable: "TaskRecordSeriesList",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Cascade);
+                    table.ForeignKey(
+                        name: "FK_TaskRecordSeriesTaskRecorderProject_TaskRecorderProjects_Ta~",
+                        column: x => x.TaskRecorderProjectsId,
+                        principalSchema: "BusinessKit",
+                        principalTable: "TaskRecorderProjects",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Cascade);
                 });
 
             // Move NOT NULL values from the TaskRecordSeriesId column.

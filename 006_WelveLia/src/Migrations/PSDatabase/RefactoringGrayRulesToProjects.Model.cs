@@ -574,7 +574,7 @@ namespace WelveLia.Migrations.PSDatabase
             modelBuilder.Entity("WelveLia.Infrastructure.Persistence.BranchIndicator.RosterType.IndicatorBranchRosterType", b =>
                 {
                     b.HasOne("WelveLia.Domain.Entities.Gray.GrayRule", "ByGrayRule")
-                        .WithMany()
+                        .WithMany("ByGrayRuleIndicatorBranchRosterType")
                         .HasForeignKey("ByGrayRuleId");
 
                     b.HasOne("WelveLia.Domain.Entities.Gray.GrayRule", "GrayRule")

@@ -24,6 +24,24 @@ namespace WelveLia.Migrations.PSDatabase
                 {
                     TaskRecorderProjectId = table.Column<Guid>(type: "uuid", nullable: false),
                     UniversalRecordersId = table.Column<int>(type: "integer", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_TaskRecorderTaskRecorderProject", x => new { x.TaskRecorderProjectId, x.UniversalRecordersId });
+                    table.ForeignKey(
+                        name: "FK_TaskRecorderTaskRecorderProject_TaskRecorderProjects_TaskRe~",
+                        column: x => x.TaskRecorderProjectId,
+                        principalSchema: "BusinessKit",
+                        principalTable: "TaskRecorderProjects",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Cascade);
+                    table.ForeignKey(
+                        name: "FK_TaskRecorderTaskRecorderProject_TaskRecorders_UniversalReco~",
+                        column: x => x.UniversalRecordersId,
+                        principalSchema: "BusinessKit",
+                        principalTable: "TaskRecorders",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Cascade);
                 });
 
             migrationBuilder.Sql(@"INSERT INTO ""BusinessKit"".""TaskRecorderTaskRecorderProject"" (""TaskRecorderProjectId"", ""UniversalRecordersId"")
@@ -75,6 +93,24 @@ JOIN ""BusinessKit"".""GrayRecorderRuleTaskRecorder"" as rr ON rp.""GrayRecorder
                 {
                     RecordersId = table.Column<int>(type: "integer", nullable: false),
                     UniversalRecorderLogId = table.Column<Guid>(type: "uuid", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_TaskRecorderUniversalRecorderLog", x => new { x.RecordersId, x.UniversalRecorderLogId });
+                    table.ForeignKey(
+                        name: "FK_TaskRecorderUniversalRecorderLog_TaskRecorders_RecordersId",
+                        column: x => x.RecordersId,
+                        principalSchema: "BusinessKit",
+                        principalTable: "TaskRecorders",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Cascade);
+                    table.ForeignKey(
+                        name: "FK_TaskRecorderUniversalRecorderLog_UniversalRecorderLogs_Univ~",
+                        column: x => x.UniversalRecorderLogId,
+                        principalSchema: "BusinessKit",
+                        principalTable: "UniversalRecorderLogs",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Cascade);
                 });
 
             migrationBuilder.CreateTable(

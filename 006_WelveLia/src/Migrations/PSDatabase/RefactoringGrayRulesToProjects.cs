@@ -107,8 +107,8 @@ namespace WelveLia.Migrations.PSDatabase
                         principalColumn: "Id");
                 });
 
-            // No key or foreign key is declared on this table, so it can be created at any point
-            // in the sequence.
+            // Must come after GrayRecorderRules, which it references. TaskRecorders must already
+            // exist.
             migrationBuilder.CreateTable(
                 name: "GrayRecorderRuleTaskRecorder",
                 schema: "BusinessKit",
@@ -119,10 +119,25 @@ namespace WelveLia.Migrations.PSDatabase
                 },
                 constraints: table =>
                 {
+                    table.PrimaryKey("PK_GrayRecorderRuleTaskRecorder", x => new { x.GrayRecorderRuleId, x.RecordersId });
+                    table.ForeignKey(
+                        name: "FK_GrayRecorderRuleTaskRecorder_GrayRecorderRules_GrayRecorder~",
+                        column: x => x.GrayRecorderRuleId,
+                        principalSchema: "BusinessKit",
+                        principalTable: "GrayRecorderRules",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Cascade);
+                    table.ForeignKey(
+                        name: "FK_GrayRecorderRuleTaskRecorder_TaskRecorders_RecordersId",
+                        column: x => x.RecordersId,
+                        principalSchema: "BusinessKit",
+                        principalTable: "TaskRecorders",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Cascade);
                 });
 
-            // Like the table above, it has no constraints, so its position does not depend on the
-            // other tables.
+            // Like the table above, it must come after GrayRecorderRules. TaskRecorderProjects
+            // must already exist.
             migrationBuilder.CreateTable(
                 name: "GrayRecorderRuleTaskRecorderProject",
                 schema: "BusinessKit",
@@ -133,9 +148,24 @@ namespace WelveLia.Migrations.PSDatabase
                 },
                 constraints: table =>
                 {
+                    table.PrimaryKey("PK_GrayRecorderRuleTaskRecorderProject", x => new { x.GrayRecorderRuleId, x.ProjectsId });
+                    table.ForeignKey(
+                        name: "FK_GrayRecorderRuleTaskRecorderProject_GrayRecorderRules_GrayR~",
+                        column: x => x.GrayRecorderRuleId,
+                        principalSchema: "BusinessKit",
+                        principalTable: "GrayRecorderRules",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Cascade);
+                    table.ForeignKey(
+                        name: "FK_GrayRecorderRuleTaskRecorderProject_TaskRecorderProjects_Pr~",
+                        column: x => x.ProjectsId,
+                        principalSchema: "BusinessKit",
+                        principalTable: "TaskRecorderProjects",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Cascade);
                 });
 
-            // Also unconstrained. RecordersId is integer, while the log side is uuid.
+            // Must come after GrayRecorderLogs. RecordersId is integer, while the log side is uuid.
             migrationBuilder.CreateTable(
                 name: "GrayRecorderLogTaskRecorder",
                 schema: "BusinessKit",
@@ -146,6 +176,21 @@ namespace WelveLia.Migrations.PSDatabase
                 },
                 constraints: table =>
                 {
+                    table.PrimaryKey("PK_GrayRecorderLogTaskRecorder", x => new { x.GrayRecorderLogId, x.RecordersId });
+                    table.ForeignKey(
+                        name: "FK_GrayRecorderLogTaskRecorder_GrayRecorderLogs_GrayRecorderLo~",
+                        column: x => x.GrayRecorderLogId,
+                        principalSchema: "BusinessKit",
+                        principalTable: "GrayRecorderLogs",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Cascade);
+                    table.ForeignKey(
+                        name: "FK_GrayRecorderLogTaskRecorder_TaskRecorders_RecordersId",
+                        column: x => x.RecordersId,
+                        principalSchema: "BusinessKit",
+                        principalTable: "TaskRecorders",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Cascade);
                 });
 
             // Must come after GrayRecorderLogs and GrayRecorderRules, which it references.
@@ -219,9 +264,9 @@ namespace WelveLia.Migrations.PSDatabase
                 constraints: table =>
                 {
                     table.PrimaryKey("PK_GrayRecorderLogActions", x => x.Id);
-                    // This is the only cascading key in the method. Deleting a process removes its
-                    // actions. Deleting a rule, log, recorder or project that is still referenced
-                    // fails instead.
+                    // Outside the link tables, this is the only cascading key in the method. Deleting
+                    // a process removes its actions. Deleting a rule, log, recorder or project that is
+                    // still referenced outside the link tables fails instead.
                     table.ForeignKey(
                         name: "FK_GrayRecorderLogActions_GrayRecorderProcesses_GrayRecorderPr~",
                         column: x => x.GrayRecorderProcessId,

@@ -20,13 +20,13 @@ public partial class RegulationTemplateUniqueNameIndex : Migration
         // Fails if a tenant already has two names differing only by case.
         migrationBuilder.Sql(
             $"CREATE UNIQUE INDEX {UniqueIndexName} " +
-            $"ON public.\"RegulationTemplates\" (\"TenantId\", lower(\"Name\"));",
+            $"ON \"BusinessKit\".\"RegulationTemplates\" (\"TenantId\", lower(\"Name\"));",
             suppressTransaction: true);
     }
 
     /// <inheritdoc />
     protected override void Down(MigrationBuilder migrationBuilder)
     {
-        migrationBuilder.Sql($"DROP INDEX IF EXISTS {UniqueIndexName};");
+        migrationBuilder.Sql($"DROP INDEX IF EXISTS \"BusinessKit\".{UniqueIndexName};");
     }
 }

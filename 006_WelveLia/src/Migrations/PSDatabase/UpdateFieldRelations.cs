@@ -41,7 +41,24 @@ namespace WelveLia.Migrations.PSDatabase
                     BindedRelationsLeftFieldId = table.Column<Guid>(type: "uuid", nullable: false),
                     BindedRelationsRightFieldId = table.Column<Guid>(type: "uuid", nullable: false)
                 },
-                constraints: table => { });
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_DynamicFieldModelRelationship", x => new { x.BindedFieldsId, x.BindedRelationsLeftFieldId, x.BindedRelationsRightFieldId });
+                    table.ForeignKey(
+                        name: "FK_DynamicFieldModelRelationship_DynamicFields_BindedFieldsId",
+                        column: x => x.BindedFieldsId,
+                        principalSchema: "BusinessKit",
+                        principalTable: "DynamicFields",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Cascade);
+                    table.ForeignKey(
+                        name: "FK_DynamicFieldModelRelationship_ModelRelationships_BindedRela~",
+                        columns: x => new { x.BindedRelationsLeftFieldId, x.BindedRelationsRightFieldId },
+                        principalSchema: "BusinessKit",
+                        principalTable: "ModelRelationships",
+                        principalColumns: new[] { "LeftFieldId", "RightFieldId" },
+                        onDelete: ReferentialAction.Cascade);
+                });
 
             // This name is cut to PostgreSQL's 63-character identifier limit.
             migrationBuilder.CreateIndex(

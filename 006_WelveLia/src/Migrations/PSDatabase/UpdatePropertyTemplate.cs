@@ -65,6 +65,24 @@ namespace WelveLia.Migrations.PSDatabase
                 {
                     NodeTemplatesId = table.Column<int>(type: "integer", nullable: false),
                     PropertyTemplatesId = table.Column<int>(type: "integer", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_NodeTemplatePropertyTemplate", x => new { x.NodeTemplatesId, x.PropertyTemplatesId });
+                    table.ForeignKey(
+                        name: "FK_NodeTemplatePropertyTemplate_NodeTemplates_NodeTemplatesId",
+                        column: x => x.NodeTemplatesId,
+                        principalSchema: "BusinessKit",
+                        principalTable: "NodeTemplates",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Cascade);
+                    table.ForeignKey(
+                        name: "FK_NodeTemplatePropertyTemplate_PropertyTemplates_PropertyTemp~",
+                        column: x => x.PropertyTemplatesId,
+                        principalSchema: "BusinessKit",
+                        principalTable: "PropertyTemplates",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Cascade);
                 });
 
             // The index name must match the DropIndex call in Down, or reverting fails.

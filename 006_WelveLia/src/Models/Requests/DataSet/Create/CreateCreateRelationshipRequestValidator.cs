@@ -26,13 +26,13 @@ public class CreateCreateRelationshipRequestValidator : AbstractValidator<Create
                 .WithMessage("RelationDatasetParentFieldIds and RelationDatasetChildFieldIds must have the same length.");
             RuleFor(x => x).Must(x => x.RelationDatasetParentFields?.Count == 1 && x.RelationDatasetChildFields?.Count == 1)
                 .WithMessage("RelationDatasetParentFieldIds and RelationDatasetChildFieldIds must have not composite key.");
-            RuleFor(x => x).Must(x => x.ParentFields.Count == 1 && x.ChildFields.Count == 1)
+            RuleFor(x => x).Must(x => x.ParentFields?.Count == 1 && x.ChildFields?.Count == 1)
                 .WithMessage("ParentFieldIds and ChildFieldIds must have not composite key.");
 		});
 
 		// This applies to every relationship type: parent and child fields pair up by position, so
 		// the counts must match (2 and 2 passes, 2 and 1 fails).
-		RuleFor(x => x).Must(x => x.ParentFields.Count == x.ChildFields.Count)
+		RuleFor(x => x).Must(x => x.ParentFields?.Count == x.ChildFields?.Count)
 			.WithMessage("ParentFieldIds and ChildFieldIds must have the same length.");
 	}
 }

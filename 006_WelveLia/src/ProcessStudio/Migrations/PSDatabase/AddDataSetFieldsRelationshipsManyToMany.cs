@@ -69,7 +69,7 @@ namespace ProcessStudio.Migrations.PSDatabase
             migrationBuilder.Sql(@"
                 INSERT INTO ""BusinessKit"".""DataSetRelationshipParentFields""
                     (""ParentRelationshipsId"", ""ParentFieldsId"")
-                SELECT ""Id"" AS ""ParentRelationshipsId"", ""ParentFieldId"" AS ""ParentFieldsId""
+                SELECT ""Id"" AS ""ParentRelationshipsId"", ""ParentFieldId""::uuid AS ""ParentFieldsId""
                 FROM ""BusinessKit"".""DataSetRelationships""
             ");
 
@@ -131,7 +131,7 @@ namespace ProcessStudio.Migrations.PSDatabase
             migrationBuilder.Sql(@"
                 INSERT INTO ""BusinessKit"".""DataSetRelationshipChildFields""
                     (""ChildRelationshipsId"", ""ChildFieldsId"")
-                SELECT ""Id"" AS ""ChildRelationshipsId"", ""ChildFieldId"" AS ""ChildFieldsId""
+                SELECT ""Id"" AS ""ChildRelationshipsId"", ""ChildFieldId""::uuid AS ""ChildFieldsId""
                 FROM ""BusinessKit"".""DataSetRelationships""
             ");
 

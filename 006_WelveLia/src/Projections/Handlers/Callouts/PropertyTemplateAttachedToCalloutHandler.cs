@@ -45,7 +45,7 @@ public class PropertyTemplateAttachedToCalloutHandler : IDomainEventHandler<Prop
                     var updatedProps = new List<int>(currentProps) { e.PropertyTemplateId };
                     var updatedCallout = callout with
                     {
-                        Data = callout.Data with { CalloutSelectedProps = updatedProps }
+                        Data = (callout.Data ?? new()) with { CalloutSelectedProps = updatedProps }
                     };
 
                     var index = callouts.IndexOf(callout);

@@ -115,6 +115,12 @@ public class ProcessClusteringService : IProcessClusteringService
                     ProcessedMapsCount = 0
                 };
 
+                await _statusManager.MarkAsCompletedAsync(job.JobId, new ProcessingResultDto
+                {
+                    JobId = job.JobId,
+                    ProcessMaps = new List<ProcessMapDto>(),
+                    DocumentFragments = new List<DocumentFragmentDto>()
+                }, ct);
                 await NotifyCompleted(job.JobId, emptyResult, ct);
                 return;
             }
@@ -170,8 +176,8 @@ public class ProcessClusteringService : IProcessClusteringService
             // Cancellation is not rethrown. The job ends normally after marking the status
             // cancelled and sending a failure event.
             _logger.LogWarning("Process clustering was cancelled for job {JobId}", job.JobId);
-            await _statusManager.MarkAsCancelledAsync(job.JobId, ct);
-            await NotifyFailed(job.JobId, "Кластеризация была отменена", ct);
+            await _statusManager.MarkAsCancelledAsync(job.JobId, CancellationToken.None);
+            await NotifyFailed(job.JobId, "Кластеризация была отменена", CancellationToken.None);
         }
         catch (Exception ex)
         {

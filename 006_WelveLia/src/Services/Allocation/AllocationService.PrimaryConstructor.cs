@@ -117,10 +117,14 @@ public partial class AllocationService(
                 ProcessDb.ChangeTracker.AutoDetectChangesEnabled = false;
                 // Only org units in this structure that match a binding's target code and
                 // hierarchy, and that the guard lets the user read, can be bound.
+                var bindCodes = bindings.Select(a => a.TargetCode).Distinct().ToArray();
+                var bindHierarchyIds = bindings.Select(a => a.HierarchyId).Distinct().ToArray();
                 bindOrgUnitIds = (await GuardService.GetReadableOrganizationUnits(
                         ProcessDb.OrganizationUnits.Where(p => p.StructureId == orgStructure.Id
-                            && bindings.Any(a => p.NodeCode == a.TargetCode && p.HierarchyId == a.HierarchyId)),
-                        cancellationToken)).Select(p => p.Id).ToArray();
+                            && bindCodes.Contains(p.NodeCode) && bindHierarchyIds.Contains(p.HierarchyId)),
+                        cancellationToken)).AsEnumerable()
+                    .Where(p => bindings.Any(a => p.NodeCode == a.TargetCode && p.HierarchyId == a.HierarchyId))
+                    .Select(p => p.Id).ToArray();
 
                 if (bindOrgUnitIds.Length > 0)
                 {
@@ -193,7 +197,10 @@ public partial class AllocationService(
             // This delete runs before SaveChangesAsync, so maps created by bindings in this same
             // call cannot be removed by it.
             if (unbinds is not null)
-                await ProcessDb.AllocationMaps.Where(p => unbinds.Any(a => a.Id == p.Id)).ExecuteDeleteAsync(cancellationToken);
+            {
+                var unbindIds = unbinds.Select(a => a.Id).ToArray();
+                await ProcessDb.AllocationMaps.Where(p => unbindIds.Contains(p.Id)).ExecuteDeleteAsync(cancellationToken);
+            }
 
             await ProcessDb.SaveChangesAsync(cancellationToken);
             await transaction.CommitAsync(cancellationToken);

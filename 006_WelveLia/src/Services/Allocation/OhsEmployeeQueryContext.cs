@@ -147,7 +147,7 @@ internal sealed class OhsEmployeeQueryContext
     /// </summary>
     public string? BuildDirectChildrenQuery(IReadOnlyCollection<string> parentIds)
     {
-        if (!_hasSelfRef)
+        if (!_hasSelfRef || parentIds.Count == 0)
             return null;
 
         var inList = string.Join(", ", parentIds.Select(id => $"'{Esc(id)}'"));
@@ -392,8 +392,10 @@ internal sealed class OhsEmployeeQueryContext
             var emplFkFld = _employees.Fields.First(f => f.IsForeignKey);
             return $"SELECT {idx} AS \"Idx\"\r\n" +
                    $"FROM {Tbl(_employees.Id)} e\r\n" +
-                   $"WHERE e.{Q(emplPkFld.Name)} = '{Esc(key.EmployeeId)}'\r\n" +
-                   $"  AND e.{Q(emplFkFld.Name)} = '{Esc(key.PositionId)}'";
+                   $"WHERE e.{Q(emplPkFld.Name)} = '{Esc(key.EmployeeId)}'" +
+                   (key.PositionId != null
+                       ? $"\r\n  AND e.{Q(emplFkFld.Name)} = '{Esc(key.PositionId)}'"
+                       : string.Empty);
         }
 
         if (key.PositionId != null)

@@ -308,6 +308,7 @@ namespace WelveLia.Services.Approval
         private ApprovalStage CreateNewStage(ApprovalStageDto stageDto, Guid templateId, ushort order)
         {
             var newStage = _mapper.Map<ApprovalStageDto, ApprovalStage>(stageDto);
+            newStage.Id = Guid.NewGuid();
             newStage.ApprovalTemplateId = templateId;
             newStage.Order = order;
             // Approver Order here is taken from the DTO as sent. The create and update paths
@@ -317,12 +318,12 @@ namespace WelveLia.Services.Approval
                 ApprovalStageId = newStage.Id,
                 ApproverId = apr.Id,
                 Order = apr.Order,
-                Deputies = apr.Deputies.Select(dpt => new ApprovalStageDeputy
+                Deputies = apr.Deputies?.Select(dpt => new ApprovalStageDeputy
                 {
                     ApproverId = apr.Id,
                     DeputyId = dpt,
                     ApprovalStageId = newStage.Id
-                }).ToList()
+                }).ToList() ?? new List<ApprovalStageDeputy>()
             }).ToList();
 
             return newStage;
@@ -365,12 +366,12 @@ namespace WelveLia.Services.Approval
                     existingApprover.Order = approverOrder++;
                     // The deputies of a kept approver are replaced wholesale by the DTO list,
                     // never merged.
-                    existingApprover.Deputies = approverDto.Deputies.Select(deputyId => new ApprovalStageDeputy
+                    existingApprover.Deputies = approverDto.Deputies?.Select(deputyId => new ApprovalStageDeputy
                     {
                         ApprovalStageId = existingStage.Id,
                         ApproverId = approverDto.Id,
                         DeputyId = deputyId
-                    }).ToList();
+                    }).ToList() ?? new List<ApprovalStageDeputy>();
                 }
             }
             // Удаления согласующего лица из проекта
@@ -385,12 +386,12 @@ namespace WelveLia.Services.Approval
                 ApprovalStageId = stageId,
                 ApproverId = approverDto.Id,
                 Order = order,
-                Deputies = approverDto.Deputies.Select(deputyId => new ApprovalStageDeputy
+                Deputies = approverDto.Deputies?.Select(deputyId => new ApprovalStageDeputy
                 {
                     ApprovalStageId = stageId,
                     ApproverId = approverDto.Id,
                     DeputyId = deputyId
-                }).ToList()
+                }).ToList() ?? new List<ApprovalStageDeputy>()
             };
         }
 

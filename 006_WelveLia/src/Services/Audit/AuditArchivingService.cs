@@ -230,7 +230,7 @@ public class AuditArchivingService(
 
 	/// <summary>
 	/// Produces names like ARCHIVED_AUDIT_&lt;type description&gt;_dd_MM_yyyy. Two runs for the
-	/// same type on the same UTC day give the same path, and File.Create overwrites that file.
+	/// same type on the same UTC day give the same name, so CreateArchive appends a unique suffix.
 	/// </summary>
 	private static string GetFileName(AuditLogType auditLogType, DateTime archivingDate)
 	{
@@ -296,7 +296,7 @@ public class AuditArchivingService(
 		var fileName = GetFileName(logType, DateTime.UtcNow);
 		var archivingPassword = licenseConfigProvider.GetLicenseUid();
 		var archiveFolder = Path.Combine(hostEnvironment.ContentRootPath, "audit-log-archives");
-		var archivePath = Path.Combine(archiveFolder, fileName + ".zip");
+		var archivePath = Path.Combine(archiveFolder, $"{fileName}_{Guid.NewGuid():N}.zip");
 		try
 		{
 			Directory.CreateDirectory(archiveFolder);

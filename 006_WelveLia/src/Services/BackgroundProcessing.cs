@@ -45,7 +45,7 @@ public class BackgroundProcessing : IBackgroundProcessing, IScopedService
     {
         var recurringJobOptions = new RecurringJobOptions();
 
-        var connection = JobStorage.Current.GetConnection();
+        using var connection = JobStorage.Current.GetConnection();
         var currentJob = connection.GetRecurringJobs(new[] { jobId }).FirstOrDefault();
 
         if (currentJob.CreatedAt is null)
@@ -76,7 +76,7 @@ public class BackgroundProcessing : IBackgroundProcessing, IScopedService
 
     public string GetJobState(string jobId)
     {
-        var connection = JobStorage.Current.GetConnection();
+        using var connection = JobStorage.Current.GetConnection();
         var currentJob = connection.GetRecurringJobs(new[] { jobId }).FirstOrDefault();
 
         return currentJob.LastJobState;

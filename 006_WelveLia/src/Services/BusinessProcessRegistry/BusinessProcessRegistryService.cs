@@ -363,6 +363,7 @@ public class BusinessProcessRegistryService : IBusinessProcessRegistryService
                     PropertyId = mp.PropertyId,
                     PropertyTemplateId = mp.PropertyTemplateId,
                     Value = mp.Value,
+                    AdditionalValue = mp.AdditionalValue,
                     CatalogRowValues = mp.CatalogRowValues,
                     OrgStructValues = mp.OrgStructValues,
                     FileEntities = mp.FileEntities
@@ -799,11 +800,12 @@ public class BusinessProcessRegistryService : IBusinessProcessRegistryService
     {
         var childrenMap = new Dictionary<string, List<RegistryRow>>();
         var roots = new List<RegistryRow>();
+        var rowIds = data.Select(r => r.Id.ToString()).ToHashSet();
 
         foreach (var row in data)
         {
             var parent = row.ParentId;
-            if (string.IsNullOrEmpty(parent))
+            if (string.IsNullOrEmpty(parent) || !rowIds.Contains(parent))
             {
                 roots.Add(row);
             }
@@ -818,8 +820,8 @@ public class BusinessProcessRegistryService : IBusinessProcessRegistryService
             }
         }
 
-        // Rows are visited only from roots, so a row whose ParentId names no row in the list is
-        // dropped from the result. An example is a process whose parent is a node without a
+        // Rows are visited only from roots. A row whose ParentId names no row in the list is
+        // treated as a root. An example is a process whose parent is a node without a
         // process number.
         var result = new List<RegistryRow>(data.Count);
         // Recursion depth equals the depth of the row tree.

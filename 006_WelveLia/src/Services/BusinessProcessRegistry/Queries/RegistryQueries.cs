@@ -278,11 +278,11 @@ internal sealed class RegistryQueries : IRegistryQueries
 
         HashSet<Guid> ids = mapIds.ToHashSet();
 
-        // Maps with no PublishedVersions rows are missing from the result rather than mapped to
-        // zero.
+        // Maps with no published PublishedVersions rows are missing from the result rather than
+        // mapped to zero.
         return await _db.PublishedVersions
             .AsNoTracking()
-            .Where(pv => ids.Contains(pv.MapId))
+            .Where(pv => ids.Contains(pv.MapId) && pv.PublishedAt != null)
             .GroupBy(pv => pv.MapId)
             .Select(g => new
             {

@@ -474,7 +474,9 @@ public class AccessAuditService(
                 // A rule role and a share role are combined bitwise, as in GetByUserIdAsync.
                 resourceRole = resourceRole == null ? shareInfoFromDb.Role : resourceRole | shareInfoFromDb.Role;
 
-                shareInfo = new ResourceShareInfoDto(shareInfoFromDb.SharedBy, mapUsers[shareInfoFromDb.SharedBy], shareInfoFromDb.SharedAt);
+                shareInfo = mapUsers.TryGetValue(shareInfoFromDb.SharedBy, out var sharedByName)
+                    ? new ResourceShareInfoDto(shareInfoFromDb.SharedBy, sharedByName, shareInfoFromDb.SharedAt)
+                    : null;
             }
 
             if (resourceRole.HasValue)

@@ -644,8 +644,8 @@ public class AccessEvaluationService : IAccessEvaluationService
         if (user.IsInRole("Admin") || securityRuleDisabled)
         {
             // Admins, and all users under disabled security rules, get the whole input list back
-            // without per-resource checks.
-            return resources.ToList();
+            // without per-resource checks when the requested role fits the capped maximum.
+            return allowedAccessRole.HasFlag(accessRole) ? resources.ToList() : [];
         }
 
         // Outside those cases the requested role must fit within the licence-capped maximum, or
@@ -728,7 +728,7 @@ public class AccessEvaluationService : IAccessEvaluationService
             return false;
         }
 
-        return resourceRoles.All(x => x.Value.HasFlag(accessRole));
+        return resourceIds.Distinct().All(id => resourceRoles.TryGetValue(id, out var grantedRole) && grantedRole.HasFlag(accessRole));
     }
 
     /// <summary>

@@ -60,6 +60,11 @@ namespace WelveLia.Services.Core.AccessRules
 
         public string DecryptCredential(string encryptedCredential)
         {
+            if (string.IsNullOrEmpty(encryptedCredential))
+            {
+                return encryptedCredential;
+            }
+
             try
             {
                 var credentialInfo = RequireCredentialInfo();

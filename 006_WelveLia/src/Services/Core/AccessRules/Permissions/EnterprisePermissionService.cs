@@ -21,6 +21,9 @@ namespace WelveLia.Services.Core.AccessRules.Permissions
 
         public EnterprisePermissionService(PSDatabaseContext dbContext, IAccessPolicyService accessPolicyService) : base(dbContext, accessPolicyService)
         {
+            _permissionsByModule = GetPermissions()
+                .GroupBy(p => p.Split('.')[1])
+                .ToDictionary(g => g.Key, g => g.ToHashSet());
         }
 
         /// <summary>

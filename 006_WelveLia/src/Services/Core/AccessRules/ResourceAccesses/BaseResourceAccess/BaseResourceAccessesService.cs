@@ -122,12 +122,12 @@ public abstract class BaseResourceAccessesService(PSDatabaseContext dbContext, I
                             // so the request is at or below the granted map.
                             var analyticHierarchy = availableAnalyticHierarchies.FirstOrDefault(p => p.Id == ruleMapId);
                             // Проверяем, имеет ли пользователь доступ к запрашиваемому ресурсу
-                            if (analyticHierarchy is not null && requestedAnalyticHierarchies.Any(p => p.Path.ToString().StartsWith(analyticHierarchy.Path)))
+                            if (analyticHierarchy is not null && requestedAnalyticHierarchies.Any(p => IsPathAtOrBelow(p.Path.ToString(), analyticHierarchy.Path.ToString())))
                                 return true;
 
                             var productHierarchy = availableProductHierarchies.FirstOrDefault(p => p.Id == ruleMapId);
                             // Проверяем, имеет ли пользователь доступ к запрашиваемому ресурсу
-                            if (productHierarchy is not null && requestedProductHierarchies.Any(p => p.Path.ToString().StartsWith(productHierarchy.Path)))
+                            if (productHierarchy is not null && requestedProductHierarchies.Any(p => IsPathAtOrBelow(p.Path.ToString(), productHierarchy.Path.ToString())))
                                 return true;
                         }
                         break;
@@ -160,6 +160,11 @@ public abstract class BaseResourceAccessesService(PSDatabaseContext dbContext, I
     }
 
     internal record MapIdWithPath(Guid Id, LTree Path);
+
+    private static bool IsPathAtOrBelow(string path, string parentPath) {
+        return path == parentPath
+               || (path.Length > parentPath.Length && path.StartsWith(parentPath) && path[parentPath.Length] == '.');
+    }
 
     /// <summary>
     ///     Загружает иерархии из карт по их Id
@@ -672,7 +677,7 @@ public abstract class BaseResourceAccessesService(PSDatabaseContext dbContext, I
                 continue;
 
             var rules = relations
-                .Where(p => p.Path.ToString().StartsWith(parent.Path.ToString()))
+                .Where(p => IsPathAtOrBelow(p.Path.ToString(), parent.Path.ToString()))
                 .Select(p => p.MapId.ToString()).ToHashSet();
 
             result.Add(parent.MapId.ToString(), rules);

@@ -4,6 +4,7 @@ using WelveLia.Application.Common.Caching;
 using WelveLia.Application.Interfaces.Core.Utilits;
 using WelveLia.Helpers;
 using WelveLia.Infrastructure.Persistence.Context;
+using WelveLia.Services.Interfaces;
 using WelveLia.Shared.Interfaces.Services;
 
 namespace WelveLia.Services.Core.Audit;
@@ -67,6 +68,7 @@ public class TokenLifetimeService
 
             InactivityTime = timeSpanSettings.GetTokenLifetimeSettingValue("InactivityTime", CancellationToken.None).GetSynchronousResult();
             TokenLifeTime = timeSpanSettings.GetTokenLifetimeSettingValue("TokenLifeTime", CancellationToken.None).GetSynchronousResult();
+            EnabledRefreshToken = scopedProvider.ServiceProvider.GetService<ISettingsService>().GetRefreshTokenEnabled("EnabledRefreshToken", CancellationToken.None).GetSynchronousResult() ? 1 : 0;
 
             _initialized = true;
         }

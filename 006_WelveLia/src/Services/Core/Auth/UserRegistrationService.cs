@@ -136,6 +136,8 @@ public class UserRegistrationService : IUserRegistrationService
                 Payload = new { user.UserName },
                 Message = errors,
             }, cancellationToken);
+
+            throw new InvalidOperationException(errors);
         }
 
         var result = await _userManager.ResetPasswordAsync(user, model.Token, model.NewPassword);

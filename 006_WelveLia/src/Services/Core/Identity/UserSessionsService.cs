@@ -234,12 +234,14 @@ internal sealed class UserSessionsService(IDateTimeProvider timeProvider,
             });
 
         // Filters are applied one after another, so they combine as AND. Keys other than username,
-        // startedAt and completedAt throw NotSupportedException.
+        // sessionId, ipAddress, startedAt and completedAt throw NotSupportedException.
         foreach (var filter in request.Filters)
         {
             dto = filter.Key switch
             {
                 UsernameField => dto.ApplyFilter(obj => obj.User.UserName!, filter),
+                SessionIdField => dto.ApplyFilter(obj => obj.Session.Id.ToString(), filter),
+                IpAddressField => dto.ApplyFilter(obj => obj.Session.IpAddress, filter),
                 StartedAtField => dto.ApplyFilter(obj => obj.Session.StartedAt, filter),
                 CompletedAtField => dto.ApplyFilter(obj => obj.Session.CompletedAt!.Value, filter),
                 _ => throw new NotSupportedException()

@@ -77,10 +77,10 @@ public partial class DataSetImportService : IDataSetImportService
                 // The add metric lists only rows whose foreign key formulas remain unresolved, one
                 // key per entry.
                 var rowsKeysToAdd = rowsWithUnresolvedFkFormulas
-                    .Select(row => new List<string>(){row.TryGetValue(primaryKeyAlias, out var val) ? val.ToString() : string.Empty}).ToList();
+                    .Select(row => new List<string>(){row.TryGetValue(primaryKeyAlias, out var val) ? val?.ToString() : string.Empty}).ToList();
                 
                 var rowsKeysToUpdate = rowsWithUnresolvedUpdateFkFormulas
-                    .Select(row => new List<string>(){row.TryGetValue(primaryKeyAlias, out var val) ? val.ToString() : string.Empty}).ToList();
+                    .Select(row => new List<string>(){row.TryGetValue(primaryKeyAlias, out var val) ? val?.ToString() : string.Empty}).ToList();
                 
                 var rowsKeysToDelete = keysToDelete
                     .Select(x => new List<string>(){x.ToString()}).ToList();

@@ -43,7 +43,8 @@ namespace WelveLia.Services.DataSets.ObjectSource.Validators
 
                 // Validates that iteration DTO contains unique notation (no duplicates for same notation key)
                 RuleFor(context => context.Configuration.NotationElements)
-                    .Must(pairs => pairs.Select(pair => pair.NotationId).Distinct().Count() == pairs.Count)
+                    .Must(pairs => pairs == null
+                        || pairs.Select(pair => pair.NotationId).Distinct().Count() == pairs.Count)
                     .WithMessage(localizer["ObjectSourceDuplicateNotation"]);
 
                 // Validates that iteration DTO contains notation that is available only

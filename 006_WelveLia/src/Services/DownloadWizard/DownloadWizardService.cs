@@ -42,8 +42,8 @@ public class DownloadWizardService : IDownloadWizardService
             DataSourceType.CSV => [".csv"],
         };
 
-        // The extension includes the dot and is compared case-sensitively, so ".XLSX" does not
+        // The extension includes the dot and is compared case-insensitively, so ".XLSX" does
         // match.
-        return extensions.Contains(Path.GetExtension(nameWithExtension));
+        return extensions.Contains(Path.GetExtension(nameWithExtension), StringComparer.OrdinalIgnoreCase);
     }
 }

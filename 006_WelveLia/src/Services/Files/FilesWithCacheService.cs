@@ -107,7 +107,8 @@ public class FilesWithCacheService(
 
     public async Task<string[]> GetSourceFields(string cacheSourceName)
     {
-        var sourceConfig = await GetSourceConfig(cacheSourceName);
+        var sourceConfig = await GetSourceConfig(cacheSourceName)
+                    ?? throw new ArgumentException(_localizer["SourceConfigNotExistInCache"]);
         var fields = Array.Empty<string>();
 
         var source = _dataSetsService.GetDataSourceHandler(sourceConfig.SourceType);

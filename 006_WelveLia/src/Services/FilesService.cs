@@ -24,14 +24,14 @@ public class FilesService
 
         _psTempFolderName = configuration["PSTempFolder"];
 
-        // Throws when the setting is missing or empty, so the service is never built without a
-        // folder name.
-        CheckExistenceFolders();
-
         if (_psTempFolderName != null)
         {
             _psTempFolderPath = Path.Combine(webHostEnvironment.ContentRootPath, _psTempFolderName);
         }
+
+        // Throws when the setting is missing or empty, so the service is never built without a
+        // folder name.
+        CheckExistenceFolders();
     }
 
     public async Task<(string? FileName, Guid FileId)> SaveFormFileToTempFolder(IFormFile formFile)
@@ -64,9 +64,9 @@ public class FilesService
     {
         var filePath = GetTempFilePath(fileName);
 
-        // The folder is named by the text before the first dot, so "model.v1.zip" extracts into
-        // "model".
-        var folderPath = CombineWithTempFolder(fileName.Substring(0, fileName.IndexOf(".")));
+        // The folder is named by the file name without its last extension, so "model.v1.zip"
+        // extracts into "model.v1".
+        var folderPath = CombineWithTempFolder(Path.ChangeExtension(fileName, null));
 
         ZipFile.ExtractToDirectory(filePath, folderPath);
 
@@ -133,9 +133,9 @@ public class FilesService
                 .ToString());
         }
 
-        if (!Directory.Exists(_psTempFolderName))
+        if (!Directory.Exists(_psTempFolderPath))
         {
-            Directory.CreateDirectory(_psTempFolderName);
+            Directory.CreateDirectory(_psTempFolderPath);
         }
     }
 }

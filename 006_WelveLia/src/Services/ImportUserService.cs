@@ -442,6 +442,7 @@ namespace WelveLia.Services
         private async Task ImportCollectionDataAsync(CollectionActiveDirectoryImportData importByConnectors, ActiveDirectoryImportResultData importResultData, CancellationToken cToken = default)
         {
             var importedUsers = new List<ApplicationUser>();
+            var anyUserImportFailed = false;
             
             for (var i = 0; i < importByConnectors.ImportData.Count; i++)
             {
@@ -458,10 +459,13 @@ namespace WelveLia.Services
                     .Where(v => v.Item2.Status == StatusOperation.Success)
                     .Select(v => v.Item2.Result!));
 
+                anyUserImportFailed |= importUsers.Count < importData.ActiveDirectoryImportedUsers.Count;
+
                 GetResultImport(importGroups, importUsers, importResultData);
             }
 
-            await DeactivateDeletedUsersAsync(importByConnectors.Connectors, importedUsers, cToken);
+            if (!anyUserImportFailed)
+                await DeactivateDeletedUsersAsync(importByConnectors.Connectors, importedUsers, cToken);
         }
 
         private async Task DeactivateDeletedUsersAsync(IEnumerable<AbstractUserConnectorDTO> connectors,

@@ -260,6 +260,7 @@ public class MapCommentService :
         // Loaded with tracking so the text and timestamp changes below are written by
         // SaveChangesAsync.
         var comment = await _dbContext.MapComments
+            .Include(c => c.Replies)
             .FirstOrDefaultAsync(c => c.Id == commentId && c.MapId == mapId, ct);
 
         if (comment == null)
@@ -303,18 +304,23 @@ public class MapCommentService :
         await _dbContext.SaveChangesAsync(ct);
 
         // Get user info for return
-        var commentatorInfo = await _dbContext.Users.AsNoTracking()
-            .FirstOrDefaultAsync(u => u.Id == userId.ToString(), ct);
+        var userIds = new[] { comment.AuthorUserId }
+            .Concat(comment.Replies.Select(r => r.AuthorUserId))
+            .Distinct()
+            .Select(id => id.ToString())
+            .ToList();
 
-        var users = new Dictionary<Guid, (string userName, string displayName)>();
-        if (commentatorInfo != null)
-        {
-            users[userId] = (commentatorInfo.UserName!, commentatorInfo.DisplayName);
-        }
+        var users = await _dbContext.Users.AsNoTracking()
+            .Where(u => userIds.Contains(u.Id))
+            .ToDictionaryAsync(u => Guid.Parse(u.Id), u => (u.UserName!, u.DisplayName), ct);
 
-        // Empty sets mark every linked element as not existing in this response. Replies are not
-        // included in the query above.
-        return ToViewModel(comment, users, new(), new());
+        // Existence checks use the projection of the branch the comment was created on.
+        var map = await _dbContext.Set<MapProjection>().AsNoTracking()
+            .FirstOrDefaultAsync(p => p.MapId == mapId && p.BranchId == comment.CreatedOnBranchId, ct);
+        var existingNodeIds = map?.Nodes.Select(n => n.Id).ToHashSet() ?? [];
+        var existingConnectorIds = map?.Connectors.Select(c => c.Id).ToHashSet() ?? [];
+
+        return ToViewModel(comment, users, existingNodeIds, existingConnectorIds);
     }
 
     /// <summary>

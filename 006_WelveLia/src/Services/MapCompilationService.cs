@@ -82,7 +82,7 @@ namespace WelveLia.Services
         /// </summary>
         private class TempExistConnector
         {
-            public Guid Id { get; set; }
+            public Guid Id { get; set; } = Guid.NewGuid();
 
             public CompiledMapNode From { get; set; }
 
@@ -787,7 +787,7 @@ namespace WelveLia.Services
                                     // row counted from the bottom of the grid. Example: a 6-row
                                     // grid, parent at row 1, i = 1, and cell (2, col+1) taken: the
                                     // child goes to row 6-1-2 = 3.
-                                    if (bpmnGraph.AdjacentList[currentNode].Count == 1)
+                                    if (bpmnGraph.AdjacentList[currentNode].Count == 1 && bpmnGrid[row + i, col + 1] == null)
                                     {
                                         bpmnGrid[row + i, col + 1] = childNode;
                                     }

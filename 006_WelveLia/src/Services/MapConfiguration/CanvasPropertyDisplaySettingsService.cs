@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -54,9 +55,13 @@ public class CanvasPropertyDisplaySettingsService : ICanvasPropertyDisplaySettin
     /// <inheritdoc />
     public async Task Save(CanvasPropertyDisplaySettingSaveDto dto, CancellationToken cancellationToken = default)
     {
-        // A level number with no matching level resolves to null, so it reads and writes the same
-        // row as a save without a level.
+        // A level number with no matching level is rejected, so it never reads or writes the
+        // row of a save without a level.
         var levelSettingId = await ResolveLevelSettingId(dto.LevelNumber, cancellationToken);
+        if (dto.LevelNumber.HasValue && !levelSettingId.HasValue)
+        {
+            throw new ArgumentException($"Level {dto.LevelNumber} not found.", nameof(dto));
+        }
         var setting = await _dbContext.CanvasPropertyDisplaySettings.Include(entity => entity.Items)
             .FirstOrDefaultAsync(
                 entity => entity.NotationId == dto.NotationId && entity.LevelSettingId == levelSettingId,

@@ -84,18 +84,20 @@ namespace WelveLia.Services.MapConfiguration
         {
             var processInstances = multiTenantClientService.DbContext().Set<ProcessInstance>()
                 .Include(x => x.ProcessInstanceView).ToList();
-            var processModel = await multiTenantClientService.DbContext().Set<ProcessModel>()
+            var processModel = processInstances.Count == 0 ? null : await multiTenantClientService.DbContext().Set<ProcessModel>()
                 .FindAsync(processInstances.First().ProcessModelId);
             
-            var processCategory = await multiTenantClientService.DbContext().Set<ProcessCategory>()
+            var processCategory = processModel == null ? null : await multiTenantClientService.DbContext().Set<ProcessCategory>()
                     .FindAsync(processModel.ProcessCategoryId);
             
             var settings = await repoWrapper.DisplaySettingsRepository.GetAllDisplaySetting();
             var typeDisplaySettings = settings.FirstOrDefault(x => x.TypeId == typeId);
             processInstanceName = processInstances.FirstOrDefault()?.ProcessInstanceView.First().DisplayName;
-            // Replaces the name read on the previous line with the generated "category \"name\"
-            // v.version " form.
-            processInstanceName = DefaultProcessInstance(processInstanceName, processModel, processCategory);
+            // When a model was found, replaces the name read on the previous line with the generated
+            // "category \"name\" v.version " form.
+            processInstanceName = processModel == null
+                ? processInstanceName
+                : DefaultProcessInstance(processInstanceName, processModel, processCategory);
 
             return new MapConfigurationDto()
             {

@@ -121,6 +121,14 @@ public class JobsAiTests
         Assert.Contains("no-such-model", await response.Content.ReadAsStringAsync());
     }
 
+    [Fact]
+    public async Task The_stored_key_goes_only_to_the_stored_endpoint()
+    {
+        if (await AiClientAsync() is not var (_, client, _)) return;
+        var response = await client.PostAsJsonAsync("api/v0/ai-assistant-settings/validate-completion", new { provider = "openai", endpoint = "http://127.0.0.1:9/v1", modelId = "stand-in" });
+        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+    }
+
     static HubConnection Hub(HttpClient client, string path) => new HubConnectionBuilder()
         .WithUrl(new Uri(client.BaseAddress!, path), o => o.AccessTokenProvider = () => Task.FromResult(client.DefaultRequestHeaders.Authorization?.Parameter))
         .Build();

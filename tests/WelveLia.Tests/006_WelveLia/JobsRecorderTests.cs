@@ -297,6 +297,17 @@ public class JobsRecorderTests
     }
 
     [Fact]
+    public async Task Project_renamed_and_its_dashboard_url_set_by_its_editor()
+    {
+        if (await admin.Value is not var (_, client)) return;
+        var project = (await Json(await client.PostAsJsonAsync("api/v0/task-recorder-projects/", new { name = "H1 orders" }))).GetGuid();
+        Assert.True((await client.PutAsJsonAsync("api/v0/task-recorder-projects/", new { id = project, name = "H1 orders renamed" })).IsSuccessStatusCode);
+        Assert.True((await client.PostAsJsonAsync("api/v0/task-recorder-projects/dashboard-url", new { id = project, dashboardSourceUrl = "https://bi.example/orders" })).IsSuccessStatusCode);
+        var details = await Json(await client.GetAsync($"api/v0/task-recorder-projects/details?projectId={project}"));
+        Assert.Equal(("H1 orders renamed", "https://bi.example/orders"), (details.GetProperty("name").GetString(), details.GetProperty("dashboardSourceUrl").GetString()));
+    }
+
+    [Fact]
     public async Task Series_listed_and_its_logs_RPA_script_holds_the_recorded_actions()
     {
         if (await admin.Value is not var (_, client)) return;

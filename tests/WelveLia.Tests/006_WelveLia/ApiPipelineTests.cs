@@ -62,6 +62,17 @@ public class ApiPipelineTests
         Assert.Equal(["main.xml", "pm/configuration.xml"], zip.Entries.Select(e => e.FullName).Order());
     }
 
+    // A sheet of 28 columns: the spreadsheet exporter names the last header's column AB.
+    [Fact]
+    public async Task DataExporter_Excel_28Columns_LastHeaderInColumnAB()
+    {
+        var headers = Enumerable.Range(1, 28).Select(i => new WelveLia.Export.Excel.ExcelSheetTableHeaderDto($"H{i}", DocumentFormat.OpenXml.Spreadsheet.CellValues.String)).ToList();
+        var bytes = await new DataExporter(PsFileFormat.Excel, new WelveLia.Export.Excel.ExcelSheetDataDto("Wide", headers, [])).GetFileByteArray();
+
+        using var book = new ClosedXML.Excel.XLWorkbook(new MemoryStream(bytes));
+        Assert.Equal("H28", book.Worksheet(1).Cell("AB1").GetString());
+    }
+
     // A format with no importer is refused at construction.
     [Fact]
     public void DataImporter_FormatWithoutImporter_Throws()

@@ -15,6 +15,15 @@ public class DirectoryAuthTests
         Assert.Equal("", ADHelper.WrapLdapFilter(null!));
     }
 
+    // The builtin Administrators group (two sub-authorities) and a domain of three labels.
+    [Fact]
+    public void BuiltinGroupSidAndThreeLabelDomainDnAreRead()
+    {
+        byte[] sid = [1, 2, 0, 0, 0, 0, 0, 5, 32, 0, 0, 0, 32, 2, 0, 0];
+        Assert.Equal("S-1-5-32-544", ADHelper.ConvertByteToStringSid(sid));
+        Assert.Equal("DC=corp,DC=example,DC=com", ADHelper.GetDomainDnStruct("corp.example.com").ToDcString());
+    }
+
     [Fact]
     public async Task OpenIdConnectionCheckReportsAnUnreachableProvider()
     {

@@ -1,6 +1,9 @@
 using System.Text;
+using Microsoft.AspNetCore.Http;
+using WelveLia.Application.DTOs.DataSets;
 using WelveLia.Domain.TaskRecorder.Enums;
 using WelveLia.Helpers;
+using WelveLia.Helpers.DataSets.Import;
 using WelveLia.Helpers.DocPreprocessor;
 using WelveLia.Helpers.DocPreprocessor.Converters;
 using Xunit;
@@ -35,5 +38,28 @@ public class HelpersTests
         Assert.Equal(DateTimeKind.Utc, e.Kind);
 
         Assert.Equal((start, end), ScheduleTimeHelper.NormalizeAbsenceDates(start, end, AbsenceType.Vacation));
+    }
+
+    // A CSV import whose only mapped column is the fourth one keeps that column's values.
+    [Fact]
+    public async Task CsvImportReadsAMappedColumnPastTheMappingCount()
+    {
+        var bytes = Encoding.UTF8.GetBytes("a,b,c,code\n1,2,3,K-1\n4,5,6,K-2\n");
+        var file = new FormFile(new MemoryStream(bytes), 0, bytes.Length, "file", "units.csv");
+
+        var tables = await ConvertDataSetsFile.ConvertCsvFileToData(file, CancellationToken.None,
+            [new MatchDataSetField { ColumnAlias = "Code", FileIndexColumn = 3 }]);
+
+        Assert.Equal(["K-1", "K-2"], tables.Single().Rows.Select(r => r.Columns["Code"]));
+    }
+
+    // A spreadsheet gives its key cells as numbers: the stored key "7" is kept, not marked for deletion.
+    [Fact]
+    public void OrgStructureKeyGivenAsANumberIsNotDeleted()
+    {
+        var existing = new List<Dictionary<string, string>> { new() { ["Id"] = "7", ["ParentId"] = "1" } };
+        var fromFile = new List<Dictionary<string, object>> { new() { ["Id"] = 7, ["ParentId"] = 1 } };
+
+        Assert.Empty(ImportOrgStructureHelper.GetKeysToDelete(existing, fromFile));
     }
 }

@@ -224,6 +224,8 @@ public sealed class LdapProvider : ILdapProvider
         var userNameForLdap = sAmAccountNameClaimValue;
 
         // The bind uses the user's own name and password, not the connector account.
+        if (string.IsNullOrEmpty(password))
+            return OperationResult.Success(ldapUser);
         var credentials = userConnector.CreateCredentials(userNameForLdap, password);
 
         var connectionResult = userConnector.Connect(credentials, _logger);
@@ -310,6 +312,8 @@ public sealed class LdapProvider : ILdapProvider
                 }
             }
 
+            if (string.IsNullOrEmpty(password))
+                return OperationResult.NotFound<LdapAuth>();
             var credentials = connector.CreateCredentials(userNameForLdap, password);
             var connectionResult = connector.Connect(credentials, _logger);
 

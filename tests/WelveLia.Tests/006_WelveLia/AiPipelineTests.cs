@@ -52,6 +52,24 @@ public class AiPipelineTests
         Assert.Equal(1f, map.Confidence);
     }
 
+    // A reference to step 3 reaches step 3, not an earlier step whose name holds the digit 3.
+    [Fact]
+    public void Forward_reference_reaches_the_step_of_that_number()
+    {
+        var ir = new ProcessIR();
+        new SectionBlockParser(NullLogger<SectionBlockParser>.Instance).Parse(
+        [
+            Frag("heading", "Шаг 1. Приём 3 копий заявки"),
+            Frag("heading", "Шаг 2. Проверка заявки"),
+            Frag("paragraph", "Если заявка полна, далее Шаг 3"),
+            Frag("heading", "Шаг 3. Регистрация заявки"),
+        ], ir);
+
+        var step2 = ir.Nodes.Single(n => n.StepNumber == "2");
+        var step3 = ir.Nodes.Single(n => n.StepNumber == "3");
+        Assert.Equal(step3.Id, ir.Edges.Single(e => e.FromNodeId == step2.Id).ToNodeId);
+    }
+
     [Fact]
     public void Verifier_lowers_a_one_outcome_gateway_to_a_direct_link_and_drops_dangling_edges()
     {

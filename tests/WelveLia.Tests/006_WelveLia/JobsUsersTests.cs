@@ -361,6 +361,17 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
         Assert.Contains(".pdf", rules.GetProperty("allowedFileExtensions").EnumerateArray().Select(e => e.GetString()));
     }
 
+    // The SMTP check with TLS against the test's SMTP server, which offers no STARTTLS, fails instead of going on unencrypted.
+    [Fact]
+    public async Task SmtpCheckWithTlsFailsWithoutStartTls()
+    {
+        if (await Admin() is not var (_, client)) return;
+        using var mailServer = await TestMailServer.StartAsync();
+        if (mailServer is null) return;
+        var smtp = await Json(client.GetAsync($"api/v0/settings/check-smtp?server=127.0.0.1&port={mailServer.Port}&useTls=true&useAnonymousAuth=true"));
+        Assert.Equal("Connect to smtp error", smtp.GetProperty("message").GetString());
+    }
+
     // The version, the login page's settings, the language cookie and an unconfigured feature flag (off).
     [Fact]
     public async Task AppInfoLanguageAndFeatureFlag()

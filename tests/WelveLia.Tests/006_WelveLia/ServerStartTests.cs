@@ -38,6 +38,17 @@ public class ServerStartTests
             Assert.Equal(HttpStatusCode.OK, (await again.CreateClient().GetAsync("api/external/v1/health")).StatusCode));
     }
 
+    // A request from another origin is answered without leave for that origin to read it.
+    [Fact]
+    public async Task ForeignOriginNotAllowed()
+    {
+        if (await ServerFixture.Shared is not { } server) return;
+        using var request = new HttpRequestMessage(HttpMethod.Get, "api/external/v1/health") { Headers = { { "Origin", "http://other.example" } } };
+        var response = await server.CreateClient().SendAsync(request);
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.False(response.Headers.Contains("Access-Control-Allow-Origin"));
+    }
+
     // The API documentation (SwaggerSettings:Enable, as appsettings.json ships it, under /swagger): the document of every
     // action, a file upload beside form values as multipart, the health check its document filter adds, both security schemes.
     [Fact]

@@ -49,6 +49,16 @@ public class ServerStartTests
         Assert.False(response.Headers.Contains("Access-Control-Allow-Origin"));
     }
 
+    // The API document asked for again names its schemas as before.
+    [Fact]
+    public async Task ApiDocumentAskedAgainKeepsItsSchemaNames()
+    {
+        if (await ServerFixture.Shared is not { } server) return;
+        async Task<string[]> Names() => (await Json(server.CreateClient().GetAsync("swagger/v1/swagger.json")))
+            .GetProperty("components").GetProperty("schemas").EnumerateObject().Select(s => s.Name).Order().ToArray();
+        Assert.Equal(await Names(), await Names());
+    }
+
     // The API documentation (SwaggerSettings:Enable, as appsettings.json ships it, under /swagger): the document of every
     // action, a file upload beside form values as multipart, the health check its document filter adds, both security schemes.
     [Fact]

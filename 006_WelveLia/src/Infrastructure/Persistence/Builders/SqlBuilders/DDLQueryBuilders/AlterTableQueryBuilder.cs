@@ -105,12 +105,11 @@ namespace WelveLia.Infrastructure.Persistence.Builders.SqlBuilders.DDLQueryBuild
                 columnDefinition.Append(" UNIQUE");
             }
 
-            // A null default adds nothing; any other value becomes a parameter whose index comes
-            // from this builder's context.
+            // A null default adds nothing; any other value is written as an inline literal, since
+            // DDL takes no bind parameters.
             if (defaultValue != null)
             {
-                var paramIndex = _queryContext.AddParameter(defaultValue);
-                columnDefinition.Append($" DEFAULT {Dialect.FormatParameterName(paramIndex)}");
+                columnDefinition.Append($" DEFAULT {CreateTableQueryBuilder.FormatDefaultLiteral(defaultValue)}");
             }
 
             // Actions are kept in call order and emitted in that same order by GenerateSql.

@@ -194,7 +194,7 @@ public class CreateTableQueryBuilder : BaseQueryBuilder, ITableQueryBuilder<Crea
     /// <summary>
     /// Formats a default value as an inline SQL literal, since DDL takes no bind parameters.
     /// </summary>
-    private static string FormatDefaultLiteral(object value)
+    internal static string FormatDefaultLiteral(object value)
     {
         return value switch
         {

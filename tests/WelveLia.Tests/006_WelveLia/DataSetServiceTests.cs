@@ -81,6 +81,23 @@ public class DataSetServiceTests
         Assert.Empty(await Codes(db, catalog.Id));
     });
 
+    // Field defaults reach the created table: a row given only its key gets the text and the number.
+    [Fact]
+    public Task CreateDataSet_FieldDefaults_FillOmittedColumns() => WithCatalogService(async (service, db) =>
+    {
+        var catalog = Cities();
+        catalog.Fields[1].DefaultValue = "Unnamed";
+        catalog.Fields.Add(new() { Id = Guid.NewGuid(), Name = "size", Alias = "Size", DataType = "integer", DefaultValue = "5", DisplayOrder = 2 });
+        await service.CreateDataSetAsync(catalog, DataSetType.Catalog, default);
+        await service.AddRowsAsync(catalog.Id, [new() { ["Code"] = "A" }], DataSetType.Catalog, default);
+
+        var conn = (NpgsqlConnection)db.Database.GetDbConnection();
+        if (conn.State != System.Data.ConnectionState.Open) await conn.OpenAsync();
+        await using var r = await new NpgsqlCommand($"SELECT title, size FROM \"Catalogs\".\"dataset_{catalog.Id}\"", conn).ExecuteReaderAsync();
+        Assert.True(await r.ReadAsync());
+        Assert.Equal(("Unnamed", 5L), (r.GetString(0), Convert.ToInt64(r.GetValue(1))));
+    });
+
     // A row naming a column the catalog does not have is refused before anything is written.
     [Fact]
     public Task AddRows_UnknownField_IsRefused() => WithCatalogService(async (service, db) =>

@@ -8,16 +8,16 @@ namespace WelveLia.Tests.Server;
 public class SqlBuilderTests
 {
     [Fact]
-    public void CreateTableWritesBooleanDefaultsInlineAndOtherDefaultsAsParameters()
+    public void CreateTableWritesBooleanDefaultsInlineAndOtherDefaultsAsLiterals()
     {
         var builder = new CreateTableQueryBuilder(new PostgresDialect())
             .WithTableName("t")
             .AddColumn("flag", "bool", isNotNull: true, defaultValue: true)
             .AddColumn("name", "varchar(50)", isUnique: true, defaultValue: "x");
 
-        Assert.Equal("CREATE TABLE IF NOT EXISTS t (\"flag\" BOOL NOT NULL DEFAULT True, \"name\" VARCHAR(50) NULL UNIQUE DEFAULT @0);",
+        Assert.Equal("CREATE TABLE IF NOT EXISTS t (\"flag\" BOOL NOT NULL DEFAULT True, \"name\" VARCHAR(50) NULL UNIQUE DEFAULT 'x');",
             builder.Build());
-        Assert.Equal("x", Assert.Single(builder.GetParameters()).Value);
+        Assert.Empty(builder.GetParameters());
     }
 
     [Fact]

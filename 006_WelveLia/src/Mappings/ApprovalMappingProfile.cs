@@ -73,7 +73,7 @@ public class ApprovalMappingProfile : IRegister
         config.NewConfig<ApproverDto, ApprovalStageApprover>()
             .Map(dest => dest.ApproverId, src => src.Id)
             .Map(dest => dest.Deputies, 
-                src => src.Deputies.Select(deputyId => new ApprovalStageDeputy
+                src => (src.Deputies ?? new List<Guid>()).Select(deputyId => new ApprovalStageDeputy
                 {
                     DeputyId = deputyId
                 }));

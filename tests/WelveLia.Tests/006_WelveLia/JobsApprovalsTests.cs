@@ -84,6 +84,27 @@ public class JobsApprovalsTests
         Assert.Equal([names[1]], listed.EnumerateArray().Select(t => t.GetProperty("templateName").GetString()).Where(names.Contains));
     }
 
+    // A template is edited: its stage is kept and a second stage is added, both with an approver sent without deputies.
+    [Fact]
+    public async Task Approval_template_edited_with_new_stage()
+    {
+        if (await admin.Value is not var (_, client, adminId)) return;
+        var name = "D1 edit " + Guid.NewGuid().ToString("N")[..6];
+        var id = (await Json(client.PostAsJsonAsync("api/v0/approval/template/create-template", Template(name, adminId)))).GetProperty("id").GetGuid();
+        var stageId = (await Json(client.GetAsync($"api/v0/approval/template/get-templates?search={name}"))).EnumerateArray().Single().GetProperty("stages")[0].GetProperty("id").GetGuid();
+        await Json(client.PutAsJsonAsync("api/v0/approval/template/update-template", new
+        {
+            id, templateName = name, approvalName = name, banChangeApprovers = false,
+            stages = new object[]
+            {
+                new { id = (Guid?)stageId, stageName = "Check", order = 1, approvalType = 1, successPrinciple = 2, banChangeApprovers = false, approvers = new[] { new { id = adminId, order = 1 } } },
+                new { id = (Guid?)null, stageName = "Sign", order = 2, approvalType = 1, successPrinciple = 2, banChangeApprovers = false, approvers = new[] { new { id = adminId, order = 1 } } },
+            },
+        }));
+        var stages = (await Json(client.GetAsync($"api/v0/approval/template/get-templates?search={name}"))).EnumerateArray().Single().GetProperty("stages");
+        Assert.Equal(["Check", "Sign"], stages.EnumerateArray().Select(s => s.GetProperty("stageName").GetString()).Order());
+    }
+
     // A map's draft is sent for approval from a template, the admin approves it, the process moves on to publication;
     // the history tells the run and the map's branches show the published version.
     [Fact]

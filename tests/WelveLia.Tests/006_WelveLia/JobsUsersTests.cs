@@ -443,6 +443,27 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
         Assert.Equal(HttpStatusCode.Unauthorized, (await browser.GetAsync("api/v0/profile")).StatusCode);
     }
 
+    // A user's session is found again by the session id and by the IP address that the list offers as filters.
+    [Fact]
+    public async Task SessionsFilteredBySessionIdAndIpAddress()
+    {
+        if (await Admin() is not var (server, admin)) return;
+        var name = Unique("sess");
+        await GiveLicence(server, await CreateUser(admin, name), PMLicenseTypes.LicensedForEdit, LicenseStatus.Valid, TimeSpan.FromDays(1));
+        var client = Plain(server);
+        client.DefaultRequestHeaders.UserAgent.ParseAdd("Mozilla/5.0 (X11; Linux x86_64) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/120.0.0.0 Safari/537.36");
+        client.DefaultRequestHeaders.Authorization = new("Bearer", (await Json(SignIn(client, name, "Passw0rd!x"))).GetProperty("accessToken").GetString());
+        async Task<JsonElement> Sessions(string query) =>
+            await Json(admin.GetAsync($"api/v0/user-sessions/active?SearchText={name}&{query}Pager.CurrentPage=1&Pager.CountOnPage=50"));
+        var listed = await Sessions("");
+        var own = listed.GetProperty("data").EnumerateArray().Single();
+        var (sessionId, ip) = (own.GetProperty("sessionId").GetString()!, own.GetProperty("ipAddress").GetString()!);
+        Assert.Equal([ip], listed.GetProperty("filters").GetProperty("ipAddress").EnumerateArray().Select(v => v.GetString()));
+        Assert.Equal(sessionId, (await Sessions($"Filters[sessionId]={sessionId}&")).GetProperty("data").EnumerateArray().Single().GetProperty("sessionId").GetString());
+        Assert.Equal(sessionId, (await Sessions($"Filters[ipAddress]={ip}&")).GetProperty("data").EnumerateArray().Single().GetProperty("sessionId").GetString());
+        Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsync("api/v0/auth/logout", null)).StatusCode);
+    }
+
     // A file is uploaded, counted in the used capacity, and downloaded anonymously with its token, byte for byte.
     [Fact]
     public async Task ExternalFileUploadedAndDownloadedByToken()

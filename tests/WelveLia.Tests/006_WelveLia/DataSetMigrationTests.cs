@@ -3,6 +3,7 @@ using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Logging.Abstractions;
 using Npgsql;
 using WelveLia.Domain.ProcessModeling.Entities.Configuration;
+using WelveLia.Domain.ProcessModeling.Entities.DataSets;
 using WelveLia.Domain.ProcessModeling.Entities.DynamicTable;
 using WelveLia.Infrastructure.Persistence.Builders.Impls.Postgres;
 using WelveLia.Infrastructure.Persistence.Context;
@@ -57,6 +58,55 @@ public class DataSetMigrationTests
                 await using var r = await new NpgsqlCommand($"SELECT title FROM \"Catalogs\".\"dataset_{tableId}\" ORDER BY title", conn).ExecuteReaderAsync();
                 while (await r.ReadAsync()) values.Add(r.GetString(0));
                 Assert.Equal(["Alpha", "Beta"], values);
+            }
+        }
+        finally
+        {
+            NpgsqlConnection.ClearAllPools();
+            await using var c = new NpgsqlConnection(cs); await c.OpenAsync();
+            await new NpgsqlCommand($"DROP DATABASE {name} WITH (FORCE)", c).ExecuteNonQueryAsync();
+        }
+    }
+
+    // A tag of the old table whose name a data-set tag already has: the new data set gets that tag, no second one.
+    [Fact]
+    public async Task DynamicTableTag_NamedLikeExistingDataSetTag_ReusesIt()
+    {
+        var cs = Environment.GetEnvironmentVariable("WELVELIA_TEST_PG");
+        if (cs is null) return;
+        var name = "ds_" + Guid.NewGuid().ToString("N")[..12];
+        await using (var c = new NpgsqlConnection(cs)) { await c.OpenAsync(); await new NpgsqlCommand($"CREATE DATABASE {name}", c).ExecuteNonQueryAsync(); }
+        var dbcs = new NpgsqlConnectionStringBuilder(cs) { Database = name }.ConnectionString;
+        try
+        {
+            var options = new DbContextOptionsBuilder<PSDatabaseContext>().UseNpgsql(dbcs).Options;
+            var tableId = Guid.NewGuid();
+            int tagId;
+            await using (var db = new PSDatabaseContext(options))
+            {
+                await db.Database.EnsureCreatedAsync();
+                await db.Database.ExecuteSqlRawAsync("CREATE SCHEMA IF NOT EXISTS \"Catalogs\"");
+                var tag = new DataSetTag { Name = "Финансы" };
+                db.Set<DataSetTag>().Add(tag);
+                var text = new BaseType { Name = "Текст", EditorType = "dxTextBox", DataType = "string", PropertyType = new PropertyType() };
+                var key = new DynamicField { Id = Guid.NewGuid(), Name = "code", Alias = "Код", IsKey = true, BaseType = text, SortOrder = 0, Cells = [] };
+                db.DynamicTables.Add(new DynamicTable { Id = tableId, Name = "Budgets", PropertyType = text.PropertyType, TableNode = new() { Id = Guid.NewGuid() },
+                    DynamicFields = [key], Tags = [new DynamicTableTag { Name = "Финансы" }] });
+                await db.SaveChangesAsync();
+                tagId = tag.Id;
+            }
+            await using (var db = new PSDatabaseContext(options))
+            {
+                var localizer = new StringLocalizer<SharedResource>(new ResourceManagerStringLocalizerFactory(
+                    Microsoft.Extensions.Options.Options.Create(new LocalizationOptions()), NullLoggerFactory.Instance));
+                new DynamicTableToDataSetsMigration(db, NullLogger<DynamicTableToDataSetsMigration>.Instance,
+                    new PostgresDataTypeMapper(localizer), new PostgresDialect()).Up();
+            }
+            await using (var db = new PSDatabaseContext(options))
+            {
+                var ds = await db.DataSets.Include(d => d.Tags).SingleAsync(d => d.Id == tableId);
+                Assert.Equal([tagId], ds.Tags.Select(t => t.Id));
+                Assert.Equal(1, await db.Set<DataSetTag>().CountAsync());
             }
         }
         finally

@@ -21,7 +21,8 @@ namespace WelveLia.Migrations.PSDatabase
             // JSON are stored as strings, and min gives the lowest allowed minutes.
             migrationBuilder.InsertData(table: "Settings"
                                       , columns: ["Id", "Key", "Value"]
-                                      , values: [Guid.NewGuid(), 11, "{\"title\":\"Токен\",\"settings\":{\"InactivityTime\":{\"type\":\"number\",\"value\":\"15\",\"min\":\"2\",\"title\":\"Время неактивности, мин\"},\"TokenLifeTime\":{\"type\":\"number\",\"value\":\"30\",\"min\":\"1\",\"title\":\"Время жизни токена, мин\"}}}"]);
+                                      , values: [Guid.NewGuid(), 11, "{\"title\":\"Токен\",\"settings\":{\"InactivityTime\":{\"type\":\"number\",\"value\":\"15\",\"min\":\"2\",\"title\":\"Время неактивности, мин\"},\"TokenLifeTime\":{\"type\":\"number\",\"value\":\"30\",\"min\":\"1\",\"title\":\"Время жизни токена, мин\"}}}"]
+                                      , schema: "BusinessKit");
         }
 
         /// <inheritdoc />

@@ -54,6 +54,7 @@ public partial class AddUserEventForTaskMining : Migration
         // it. The flags are true for EventType, ControlType and ControlContent, and false for
         // ProcessName and WindowTitle.
         migrationBuilder.InsertData(
+            schema: "BusinessKit",
             table: "UserEventMaskSetting",
             columns: new[] { "Id", "EventType", "ProcessName", "WindowTitle", "ControlType", "ControlContent" },
             values: new object[] { 1, true, false, false, true, true });

@@ -34,7 +34,7 @@ public sealed record ProcessReviewContext(
 /// <param name="TargetActivity">The activity this recommendation targets.</param>
 /// <param name="Status">The current status of the recommendation (e.g., Observed, Pending, Concerning).</param>
 /// <param name="EffectVerdict">Verdict on whether the effect was confirmed, worsened, stable, or not yet measurable.</param>
-/// <param name="CausalAttributableDelta">Causal effect delta in percentage points relative to comparison cohorts (optional).</param>
+/// <param name="CausalAttributableDelta">Causal effect delta in hours relative to comparison cohorts (optional).</param>
 public sealed record ProcessReviewRecommendation(
     string Title, 
     double ExpectedBenefitHours, 

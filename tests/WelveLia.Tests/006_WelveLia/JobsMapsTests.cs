@@ -356,6 +356,17 @@ public class JobsMapsTests
     }
 
     [Fact]
+    public async Task Canvas_property_settings_for_a_level_number_that_is_no_level_are_refused()
+    {
+        if (await admin.Value is not { } client) return;
+        var response = await client.PutAsJsonAsync("api/v0/map-configuration/canvas-property-settings", new
+        {
+            notationId = 2, levelNumber = 999999, isEnabled = true, isShowProperties = true, position = "top", banCustomSettings = false, properties = Array.Empty<object>()
+        });
+        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+    }
+
+    [Fact]
     public async Task Template_created_in_a_group_groups_reordered_cascade_values_types_and_resources_listed()
     {
         if (await admin.Value is not { } client) return;

@@ -276,6 +276,14 @@ public class JobsCatalogsTests
         return config;
     }
 
+    // A file whose extension is written in capitals is taken by the import wizard like any other.
+    [Fact]
+    public async Task Wizard_takes_a_file_whose_extension_is_in_capitals()
+    {
+        if (await Admin() is not var (_, client)) return;
+        Assert.NotEmpty(await Uploaded(client, 5, "Code;Amount\nC-1;1\n"u8.ToArray(), "CODES.CSV"));
+    }
+
     // A CSV file's and a workbook's three rows each, through the import wizard (the file uploaded, its columns
     // matched, the import previewed, then uploaded), land in a catalog of two fields, read back with the catalog's data.
     [Fact]

@@ -294,6 +294,18 @@ public class JobsMapsTests
     }
 
     [Fact]
+    public async Task An_edited_comment_comes_back_with_its_reply()
+    {
+        if (await admin.Value is not { } client) return;
+        var (mapId, branchId) = await NewMapAsync(client, "Возвраты");
+        var comments = $"api/v0/maps/{mapId}/branches/{branchId}/comments";
+        var id = (await Json(await client.PostAsJsonAsync(comments, new { text = "Кто оформляет возврат?", linkedElements = Array.Empty<object>() }))).GetProperty("id").GetGuid();
+        await Json(await client.PostAsJsonAsync(comments, new { text = "Склад", linkedElements = Array.Empty<object>(), parentCommentId = id }));
+        var edited = await Json(await client.PutAsJsonAsync($"{comments}/{id}", new { text = "Кто оформляет возврат товара?" }));
+        Assert.Equal("Склад", edited.GetProperty("replies").EnumerateArray().Single().GetProperty("text").GetString());
+    }
+
+    [Fact]
     public async Task An_empty_chat_message_is_refused()
     {
         if (await admin.Value is not { } client) return;

@@ -294,6 +294,18 @@ public class JobsMapsTests
     }
 
     [Fact]
+    public async Task An_edited_comment_comes_back_with_its_reply()
+    {
+        if (await admin.Value is not { } client) return;
+        var (mapId, branchId) = await NewMapAsync(client, "Возвраты");
+        var comments = $"api/v0/maps/{mapId}/branches/{branchId}/comments";
+        var id = (await Json(await client.PostAsJsonAsync(comments, new { text = "Кто оформляет возврат?", linkedElements = Array.Empty<object>() }))).GetProperty("id").GetGuid();
+        await Json(await client.PostAsJsonAsync(comments, new { text = "Склад", linkedElements = Array.Empty<object>(), parentCommentId = id }));
+        var edited = await Json(await client.PutAsJsonAsync($"{comments}/{id}", new { text = "Кто оформляет возврат товара?" }));
+        Assert.Equal("Склад", edited.GetProperty("replies").EnumerateArray().Single().GetProperty("text").GetString());
+    }
+
+    [Fact]
     public async Task An_empty_chat_message_is_refused()
     {
         if (await admin.Value is not { } client) return;
@@ -353,6 +365,17 @@ public class JobsMapsTests
         Assert.Equal(("bottom", true, true), (saved.GetProperty("position").GetString(), saved.GetProperty("isEnabled").GetBoolean(), saved.GetProperty("banCustomSettings").GetBoolean()));
         var rules = await Json(await client.GetAsync("api/v0/map-configuration/map-configuration-rules"));
         Assert.NotEqual(0, rules.GetProperty("connectionRules").EnumerateObject().Count());
+    }
+
+    [Fact]
+    public async Task Canvas_property_settings_for_a_level_number_that_is_no_level_are_refused()
+    {
+        if (await admin.Value is not { } client) return;
+        var response = await client.PutAsJsonAsync("api/v0/map-configuration/canvas-property-settings", new
+        {
+            notationId = 2, levelNumber = 999999, isEnabled = true, isShowProperties = true, position = "top", banCustomSettings = false, properties = Array.Empty<object>()
+        });
+        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
     }
 
     [Fact]

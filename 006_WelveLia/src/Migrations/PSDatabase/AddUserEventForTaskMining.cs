@@ -54,9 +54,12 @@ public partial class AddUserEventForTaskMining : Migration
         // it. The flags are true for EventType, ControlType and ControlContent, and false for
         // ProcessName and WindowTitle.
         migrationBuilder.InsertData(
+            schema: "BusinessKit",
             table: "UserEventMaskSetting",
             columns: new[] { "Id", "EventType", "ProcessName", "WindowTitle", "ControlType", "ControlContent" },
             values: new object[] { 1, true, false, false, true, true });
+
+        migrationBuilder.Sql("SELECT setval(pg_get_serial_sequence('\"BusinessKit\".\"UserEventMaskSetting\"', 'Id'), (SELECT MAX(\"Id\") FROM \"BusinessKit\".\"UserEventMaskSetting\"))");
 
         // Gives every existing search setting the seeded mask. It must run after the seed row is
         // inserted and before the foreign key below is added, or that constraint would reject rows

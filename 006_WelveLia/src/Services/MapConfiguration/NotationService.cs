@@ -94,8 +94,8 @@ public class NotationService(
                 .Join(_dbContext.LevelSettings.AsNoTracking(),
                     sec => sec.LevelId!.Value,
                     ls => ls.Id,
-                    (sec, ls) => new { ls.LevelNumber })
-                .AnyAsync(x => levelIdsToEnable.Contains(x.LevelNumber), cancellationToken);
+                    (sec, ls) => new { ls.Id })
+                .AnyAsync(x => levelIdsToDisable.Contains(x.Id), cancellationToken);
 
             if (hasRelatedWithEnabledLevels)
                 throw new ArgumentException("Some records for specified levels are related to elements, cannot disable");
@@ -109,8 +109,8 @@ public class NotationService(
                 .Join(_dbContext.LevelSettings.AsNoTracking(),
                     sec => sec.LevelId!.Value,
                     ls => ls.Id,
-                    (sec, ls) => new { ls.LevelNumber })
-                .AnyAsync(x => levelIdsToDisable.Contains(x.LevelNumber), cancellationToken);
+                    (sec, ls) => new { ls.Id })
+                .AnyAsync(x => levelIdsToDisable.Contains(x.Id), cancellationToken);
 
             if (hasRelatedWithDisabledLevels)
                 throw new ArgumentException(

@@ -618,7 +618,7 @@ public class PropertyTemplateService(
             
             // The target group must exist before the templates are reassigned.
             if (!await _dbContext.PropertyTemplateGroups
-                    .AnyAsync(p => p.Id == dto.TemplatesMoveToGroupId, cancellationToken))
+                    .AnyAsync(p => p.Id == dto.TemplatesMoveToGroupId && p.Id != id, cancellationToken))
                 throw new NotFoundException(_localizer["PropertyTemplateGroupNotFound"]);
             
             // Moved templates keep their Order values, so they interleave with the target group's

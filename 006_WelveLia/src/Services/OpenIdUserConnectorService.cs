@@ -293,7 +293,7 @@ namespace WelveLia.Services
 
 		public async Task<bool> IsUserConnectorReferencesExistsAsync(string userId, int connectorId, CancellationToken cToken = default)
 		{
-			return await dbContext.UserConnectorReferences.AnyAsync(x => x.UserId.Equals(userId, StringComparison.OrdinalIgnoreCase) && x.Connector.Id == connectorId, cToken);
+			return await dbContext.UserConnectorReferences.AnyAsync(x => x.UserId.ToLower() == userId.ToLower() && x.Connector.Id == connectorId, cToken);
 		}
 
 		public async Task<IOperationResult<bool>> AddUserConnectorReferenceByUserIdAsync(string userId, int connectorId, bool afterSaveChanges = true, CancellationToken cToken = default)

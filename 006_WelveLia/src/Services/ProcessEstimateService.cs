@@ -89,7 +89,7 @@ namespace WelveLia.Services
                         $" ({mappedFteEstimate.ProjectId})",
                     Payload = new
                     {
-                        ProjectName = mappedFteEstimate.Project.Name,
+                        ProjectName = project?.Name,
                     },
                 });
             }

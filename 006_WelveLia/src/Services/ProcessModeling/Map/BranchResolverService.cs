@@ -146,11 +146,11 @@ namespace WelveLia.Services.ProcessModeling.Map
             if (mapIds.Count == 0)
                 return new Dictionary<Guid, Guid>();
 
-            // Loads every branch of the requested maps, deleted ones included, and picks in
+            // Loads every branch of the requested maps, except deleted drafts, and picks in
             // memory. Maps with no branches get no entry in the result.
             var allBranches = await _dbContext.Branches
                 .AsNoTracking()
-                .Where(b => mapIds.Contains(b.MapId))
+                .Where(b => mapIds.Contains(b.MapId) && (b.DeletedOn == null || b.PublishedVersion != null))
                 .Select(b => new { b.Id, b.MapId, b.CreatedAt, IsPublished = b.PublishedVersion != null, VersionNumber = b.PublishedVersion != null ? (int?)b.PublishedVersion.PublishedVersionNumber : null })
                 .ToListAsync(ct);
 

@@ -369,10 +369,16 @@ internal sealed class MapImportService : IMapImportService, IScopedService
     private IEnumerable<ExportMap> FilterOrphanMaps(List<ExportMap> maps, HashSet<string> importedNodeIds)
     {
         var stack = new Stack<ExportMap>(maps.Where(map => map.ParentNodeId == null));
+        var visited = new HashSet<ExportMap>(ReferenceEqualityComparer.Instance);
 
         while (stack.Count > 0)
         {
             var current = stack.Pop();
+            if (!visited.Add(current))
+            {
+                continue;
+            }
+
             if (current.ParentNodeId == null || importedNodeIds.Contains(current.ParentNodeId))
             {
                 yield return current;

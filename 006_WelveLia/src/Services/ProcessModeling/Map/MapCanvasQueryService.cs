@@ -141,6 +141,8 @@ public sealed class MapCanvasQueryService : IMapCanvasQueryService
             }
         }
         
+        if (map is null) return null;
+
         var allUsers = await userQueryService.GetUsersDictionaryAsync(ct);
         
         var permissions = await mapPermissionsService.ComputePermissionsAsync(mapId, branchId, user, ct);

@@ -122,7 +122,7 @@ public sealed class MapCommandDispatcher
                         @"INSERT INTO ""BusinessKit"".""MapLinkEdges"" (""Id"", ""ParentMapId"", ""ChildMapId"", ""BranchId"", ""LastUpdatedAt"", ""IsDeleted"")
                           VALUES (@p0, @p1, @p2, @p3, @p4, false)
                           ON CONFLICT (""ChildMapId"") WHERE ""IsDeleted"" = false DO NOTHING",
-                        preEdgeId, map.Id, c.NestedMapId.Value, map.CurrentBranchId, DateTimeOffset.UtcNow, ct);
+                        new object[] { preEdgeId, map.Id, c.NestedMapId.Value, map.CurrentBranchId, DateTimeOffset.UtcNow }, ct);
 
                     // Guard: ExecuteSqlRawAsync returns 0 if ON CONFLICT DO NOTHING ignored the insert
                     if (insertedCount == 0)
@@ -283,6 +283,11 @@ public sealed class MapCommandDispatcher
                 // Add inline properties if provided
                 if (c.Properties is { Count: > 0 })
                 {
+                    foreach (var prop in c.Properties)
+                    {
+                        if (!await propertyAccessEvaluationContext.IsAllowedToEdit(prop.PropertyTemplateId)) throw new AccessDeniedException();
+                    }
+
                     foreach (var prop in c.Properties)
                     {
                         map.AddPropertyToConnector(
@@ -449,6 +454,11 @@ public sealed class MapCommandDispatcher
                     break;
                 }
 
+                if (c.Value is not null)
+                {
+                    await ValidatePropertyValueAsync(c.PropertyTemplateId, c.Value, ct);
+                }
+
                 map.UpdatePropertyValue(
                     c.NodeId,
                     c.PropertyId,
@@ -544,7 +554,7 @@ public sealed class MapCommandDispatcher
                     @"INSERT INTO ""BusinessKit"".""MapLinkEdges"" (""Id"", ""ParentMapId"", ""ChildMapId"", ""BranchId"", ""LastUpdatedAt"", ""IsDeleted"")
                       VALUES (@p0, @p1, @p2, @p3, @p4, false)
                       ON CONFLICT (""ChildMapId"") WHERE ""IsDeleted"" = false DO NOTHING",
-                    edgeId, map.Id, c.ChildMapId, map.CurrentBranchId, DateTimeOffset.UtcNow, ct);
+                    new object[] { edgeId, map.Id, c.ChildMapId, map.CurrentBranchId, DateTimeOffset.UtcNow }, ct);
 
                 // Guard: ExecuteSqlRawAsync returns 0 if ON CONFLICT DO NOTHING ignored the insert
                 if (insertResult == 0)
@@ -661,7 +671,7 @@ public sealed class MapCommandDispatcher
             @"UPDATE ""BusinessKit"".""MapLinkEdges""
             SET ""IsDeleted"" = true, ""LastUpdatedAt"" = @p1
             WHERE ""Id"" = @p0 AND ""IsDeleted"" = false",
-            existingEdge.Id, DateTimeOffset.UtcNow, ct);
+            new object[] { existingEdge.Id, DateTimeOffset.UtcNow }, ct);
 
         if (softDeletedRows > 0)
         {
@@ -685,7 +695,7 @@ public sealed class MapCommandDispatcher
             @"UPDATE ""BusinessKit"".""MapLinkEdges""
               SET ""IsDeleted"" = true, ""LastUpdatedAt"" = @p1
               WHERE ""ChildMapId"" = @p0 AND ""IsDeleted"" = false",
-            oldChildId, DateTimeOffset.UtcNow, ct);
+            new object[] { oldChildId, DateTimeOffset.UtcNow }, ct);
 
         if (softDeletedRows > 0)
         {

@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using WelveLia.Application.Commands.Map;
+using WelveLia.Application.Commands.Map.Connectors;
 using WelveLia.Application.Commands.Map.Nodes;
 using WelveLia.Application.Interfaces.Core.Security;
 using WelveLia.Infrastructure.Persistence.Context;
@@ -36,11 +37,13 @@ internal sealed class PropertyAccessEvaluationContext
         PSDatabaseContext dbContext,
         IAccessEvaluationService accessEvaluationService)
     {
-        // Only property add and update commands on nodes and connectors contribute template ids.
+        // Only property add and update commands on nodes and connectors, and the inline properties
+        // of a new connector, contribute template ids.
         var propertyTemplateIds = commands.OfType<AddPropertyToNodeMapCommand>().Select(p => p.PropertyTemplateId)
             .Concat(commands.OfType<UpdatePropertyValueToNodeMapCommand>().Select(p => p.PropertyTemplateId))
             .Concat(commands.OfType<AddPropertyToConnectorMapCommand>().Select(p => p.PropertyTemplateId))
             .Concat(commands.OfType<UpdatePropertyValueToConnectorMapCommand>().Select(p => p.PropertyTemplateId))
+            .Concat(commands.OfType<AddConnectorMapCommand>().SelectMany(c => c.Properties ?? []).Select(p => p.PropertyTemplateId))
             .Distinct()
             .ToArray();
 

@@ -14,10 +14,22 @@ public sealed class MapCommandSerializer : IDisposable
     {
         // One single-permit semaphore per (map, branch) key, so actions on the same branch run one
         // at a time. GetOrAdd keeps concurrent first callers for a key on a single instance.
-        var semaphore = _locks.GetOrAdd((mapId, branchId), _ => new SemaphoreSlim(1, 1));
-        // Waiting happens before the try. If cancellation fires while waiting, no permit was
-        // taken, so the finally block must not release one.
-        await semaphore.WaitAsync(ct);
+        // A semaphore removed by Cleanup before the wait is dropped and a current one is taken.
+        SemaphoreSlim semaphore;
+        while (true)
+        {
+            semaphore = _locks.GetOrAdd((mapId, branchId), _ => new SemaphoreSlim(1, 1));
+            // Waiting happens before the try. If cancellation fires while waiting, no permit was
+            // taken, so the finally block must not release one.
+            await semaphore.WaitAsync(ct);
+            if (_locks.TryGetValue((mapId, branchId), out var current) && ReferenceEquals(current, semaphore))
+            {
+                break;
+            }
+
+            semaphore.Release();
+        }
+
         try
         {
             return await action();
@@ -39,11 +51,16 @@ public sealed class MapCommandSerializer : IDisposable
         var removed = 0;
         foreach (var kvp in _locks)
         {
-            // Only remove when nobody holds the lock and nobody is waiting.
-            // CurrentCount == 1 means the semaphore is free (all permits available).
-            if (kvp.Value.CurrentCount == 1 && _locks.TryRemove(kvp.Key, out var s))
+            // Only remove when nobody holds the lock. The permit is held while removing, so a
+            // caller that acquires it afterwards sees the entry is gone and takes a new one.
+            if (kvp.Value.Wait(0))
             {
-                removed++;
+                if (_locks.TryRemove(kvp))
+                {
+                    removed++;
+                }
+
+                kvp.Value.Release();
             }
         }
 

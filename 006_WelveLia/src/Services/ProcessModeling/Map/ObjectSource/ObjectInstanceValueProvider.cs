@@ -52,7 +52,7 @@ public sealed class ObjectInstanceValueProvider : IObjectInstanceValueProvider, 
         return await _db.PublishedVersions
             .AsNoTracking()
             .Where(version => version.MapId == mapId && version.SourceBranchId == branchId)
-            .Select(version => version.PublishedVersionNumber)
+            .Select(version => (int?)version.PublishedVersionNumber)
             .FirstOrDefaultAsync(cancellationToken);
     }
 

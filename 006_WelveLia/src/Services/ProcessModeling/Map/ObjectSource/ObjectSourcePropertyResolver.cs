@@ -224,7 +224,7 @@ public sealed class ObjectSourcePropertyResolver(
                 exception,
                 "Object instance values are unavailable for data set {DataSetId}",
                 dataSet.Id);
-            return [];
+            throw;
         }
     }
 

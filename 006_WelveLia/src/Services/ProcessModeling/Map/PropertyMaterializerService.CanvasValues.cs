@@ -225,7 +225,7 @@ namespace WelveLia.Services.ProcessModeling.Map
 
             // When properties is not null, this is the caller's list, and it is modified in place.
             var resolvedProperties = properties ?? [];
-            foreach (var value in instance.Properties.Where(
+            foreach (var value in instance.SourceOwnedProperties.Where(
                          v => propertyTemplateIds.Contains(v.PropertyTemplateId)))
             {
                 // Only the first entry with this template id is updated.

@@ -132,8 +132,46 @@ public partial class TreeMaterializerService : ITreeMaterializerService
             .Select(g => g.OrderByDescending(x => x.PublishedVersionNumber).First())
             .ToListAsync(cancellationToken);
 
-        // Edges are matched against the branch of each map's highest published version.
+        // While an approval is in progress the tree must keep using the graph from the
+        // previous published version.
+        var pendingApprovalMapIds = await _db.ApprovalProcesses
+            .AsNoTracking()
+            .Where(ap => activeSet.Contains(ap.MapId)
+                      && ap.CurrentState != ApprovalState.Approved
+                      && ap.CurrentState != ApprovalState.Published
+                      && ap.CurrentState != ApprovalState.Cancelled)
+            .Select(ap => ap.MapId)
+            .ToHashSetAsync(cancellationToken);
+
+        pendingApprovalMapIds.UnionWith(
+            published
+                .Where(pv => pv.IsApproved && !pv.PublishedAt.HasValue)
+                .Select(pv => pv.MapId));
+
+        if (pendingApprovalMapIds.Count > 0)
+        {
+            var publishedByMap = await _db.PublishedVersions
+                .AsNoTracking()
+                .Where(p => pendingApprovalMapIds.Contains(p.MapId))
+                .OrderByDescending(p => p.PublishedVersionNumber)
+                .ToListAsync(cancellationToken);
+
+            var previousByMap = publishedByMap
+                .GroupBy(p => p.MapId)
+                .Where(g => g.Count() > 1)
+                .ToDictionary(g => g.Key, g => g.Skip(1).First());
+
+            published = published
+                .Select(pv => pendingApprovalMapIds.Contains(pv.MapId)
+                    ? previousByMap.GetValueOrDefault(pv.MapId)
+                    : pv)
+                .Where(pv => pv is not null)!
+                .ToList();
+        }
+
+        // Edges are matched against the branch of each map's chosen published version.
         var publishedBranchByMap = published.ToDictionary(p => p.MapId, p => p.SourceBranchId);
+        var publishedMapIds = published.Select(p => p.MapId).ToHashSet();
 
         // 3. فقط یال‌هایی که شعبه منتشر شده را دارند
         var edges = await _db.ProductLinkEdges
@@ -142,7 +180,8 @@ public partial class TreeMaterializerService : ITreeMaterializerService
             .ToListAsync(cancellationToken);
 
         var childrenByParent = edges
-            .Where(e => publishedBranchByMap.TryGetValue(e.ParentMapId, out var b) && b == e.BranchId)
+            .Where(e => publishedBranchByMap.TryGetValue(e.ParentMapId, out var b) && b == e.BranchId
+                     && publishedMapIds.Contains(e.ChildMapId))
             .GroupBy(e => e.ParentMapId)
             .ToDictionary(g => g.Key, g => g.Select(x => x.ChildMapId).Distinct().ToList());
 

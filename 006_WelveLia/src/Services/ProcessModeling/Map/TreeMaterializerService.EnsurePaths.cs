@@ -48,7 +48,7 @@ public partial class TreeMaterializerService : ITreeMaterializerService
                 })
                 .ToArrayAsync(ct);
 
-            if (maps.Length != mapIds.Count)
+            if (maps.Length != mapIds.Distinct().Count())
             {
                 if (attempt < 2)
                 {
@@ -62,10 +62,9 @@ public partial class TreeMaterializerService : ITreeMaterializerService
                 }
 
                 _logger.LogError(
-                    "EnsurePathExistsAsync: Maps {MapId} not found after {MaxRetries} retries, skipping hierarchy creation",
+                    "EnsurePathExistsAsync: Some of maps {MapId} not found after {MaxRetries} retries, creating hierarchy for found maps only",
                     string.Join(", ", mapIds.Select(m => m.ToString())),
                     3);
-                return;
             }
 
             // Exclude soft-deleted maps to prevent materializing them in the tree

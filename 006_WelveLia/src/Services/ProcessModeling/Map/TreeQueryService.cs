@@ -491,12 +491,14 @@ public class TreeQueryService
             rootHierarchies = await IncludeParentsProductAsync(rootHierarchies, ct);
         }
 
-        // The loaded list is both the output and the numbering context. Numbers are therefore
-        // computed only over matched rows plus any parents and siblings added.
-        var allHierarchies = rootHierarchies;
+        // The loaded list is the output. Without WithParents, ancestors and siblings are loaded
+        // into a separate numbering context so numbers match the full tree.
+        var allHierarchies = queryParams.WithParents
+            ? rootHierarchies
+            : await IncludeParentsProductAsync(rootHierarchies.ToList(), ct);
 
         var (hierarchies, accessRolesByMapId) =
-            await GetAvailableHierarchiesAndModifiers(user, allHierarchies, TreeType.Product, ct);
+            await GetAvailableHierarchiesAndModifiers(user, rootHierarchies, TreeType.Product, ct);
         return MapToFullTreeNodes(hierarchies, favoriteMapIds, accessRolesByMapId, allHierarchies);
     }
 
@@ -543,9 +545,11 @@ public class TreeQueryService
 
         // Access + map
         sw.Restart();
-        var allHierarchies = rootHierarchies;
+        var allHierarchies = queryParams.WithParents
+            ? rootHierarchies
+            : await IncludeParentsAnalyticAsync(rootHierarchies.ToList(), ct);
         var (hierarchies, accessRolesByMapId) =
-            await GetAvailableHierarchiesAndModifiers(user, allHierarchies, TreeType.Analytic, ct);
+            await GetAvailableHierarchiesAndModifiers(user, rootHierarchies, TreeType.Analytic, ct);
         var accessMs = sw.ElapsedMilliseconds;
         sw.Restart();
 
@@ -1059,6 +1063,7 @@ public class TreeQueryService
 
         // Контекст нумерации: ancestors+siblings для авто-инкремента ProcessNumber
         var numberingContext = await LoadAncestorsWithSiblingsAsync(root.Path, _dbContext.ProductHierarchies, ct);
+        numberingContext.AddRange(hierarchies);
 
         // Считаем ДО фильтра доступа — всего узлов (level > 1)
         var totalMaps = deniedCount != null
@@ -1109,6 +1114,7 @@ public class TreeQueryService
 
         // Контекст нумерации: ancestors+siblings для авто-инкремента ProcessNumber
         var numberingContext = await LoadAncestorsWithSiblingsAsync(root.Path, _dbContext.AnalyticHierarchies, ct);
+        numberingContext.AddRange(hierarchies);
 
         // Считаем ДО фильтра доступа — всего узлов (level > 1)
         var totalMaps = deniedCount != null ? hierarchies.Count(h => h.Level > 1) : 0;
@@ -1190,9 +1196,10 @@ public class TreeQueryService
             await GetAvailableHierarchiesAndModifiers(user, hierarchies, TreeType.Product, ct);
         hierarchies = hierarchies2;
 
-        // No numbering context is passed, so auto identifiers are computed among the returned
-        // ancestors only.
-        return MapToFullTreeNodes(hierarchies, favoriteMapIds, accessRolesByMapId);
+        // Ancestors and their siblings form the numbering context, so auto identifiers match the
+        // full tree.
+        var numberingContext = await LoadAncestorsWithSiblingsAsync(node.Path, _dbContext.ProductHierarchies, ct);
+        return MapToFullTreeNodes(hierarchies, favoriteMapIds, accessRolesByMapId, numberingContext);
     }
 
     private async Task<IReadOnlyCollection<TreeNodeDto>> GetAnalyticAncestorsAsync(
@@ -1236,7 +1243,8 @@ public class TreeQueryService
         var accessMs = sw.ElapsedMilliseconds;
 
         sw.Restart();
-        var dto = MapToFullTreeNodes(hierarchies, favoriteMapIds, accessRolesByMapId);
+        var numberingContext = await LoadAncestorsWithSiblingsAsync(node.Path, _dbContext.AnalyticHierarchies, ct);
+        var dto = MapToFullTreeNodes(hierarchies, favoriteMapIds, accessRolesByMapId, numberingContext);
         _logger.LogTrace(
             "[DIAG] AncestorsAnalytic: dbNode={DbNodeMs}ms dbAnc={DbAncMs}ms access={AccessMs}ms map={MapMs}ms rows={Rows}",
             dbNodeMs, dbAncMs, accessMs, sw.ElapsedMilliseconds, hierarchies.Count);

@@ -46,11 +46,22 @@ public sealed class ProjectionRebuildService : IProjectionRebuildService
 		string lockKey = $"{mapId}:{branchId}";
 		// The dictionary is static, so the one-at-a-time rule holds across every instance of this
 		// service in the process, keyed per map and branch.
-		SemaphoreSlim semaphore = _rebuildLocks.GetOrAdd(lockKey, _ => new SemaphoreSlim(1, 1));
+		SemaphoreSlim semaphore;
+		bool lockAcquired;
+		while (true)
+		{
+			semaphore = _rebuildLocks.GetOrAdd(lockKey, _ => new SemaphoreSlim(1, 1));
 		
-		// A zero timeout makes this a try-lock. A second request for the same map and branch
-		// returns at once instead of queuing behind the running rebuild.
-		bool lockAcquired = await semaphore.WaitAsync(0, ct);
+			// A zero timeout makes this a try-lock. A second request for the same map and branch
+			// returns at once instead of queuing behind the running rebuild.
+			lockAcquired = await semaphore.WaitAsync(0, ct);
+			// A semaphore that is no longer registered belongs to a finished rebuild; fetch the current one.
+			if (!lockAcquired || (_rebuildLocks.TryGetValue(lockKey, out var current) && current == semaphore))
+			{
+				break;
+			}
+			semaphore.Release();
+		}
 		if (!lockAcquired)
 		{
 			_logger.LogDebug("Projection rebuild already in progress for Map {MapId}, Branch {BranchId}. Skipping.", mapId, branchId);
@@ -114,13 +125,10 @@ public sealed class ProjectionRebuildService : IProjectionRebuildService
 		}
 		finally
 		{
-			semaphore.Release();
-			// Cleanup: remove lock if we had success/failure and no others are waiting for it anymore.
+			// Cleanup: remove this lock while it is still held, so no later caller can run under it.
 			// This prevents memory growth in the dictionary over time for many different maps.
-			if (semaphore.CurrentCount == 1)
-			{
-				_rebuildLocks.TryRemove(lockKey, out _);
-			}
+			_rebuildLocks.TryRemove(new KeyValuePair<string, SemaphoreSlim>(lockKey, semaphore));
+			semaphore.Release();
 		}
 	}
 }

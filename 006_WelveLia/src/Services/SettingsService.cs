@@ -63,12 +63,12 @@ public class SettingsService : ISettingsService, IScopedService, ITokenLifetimeS
 
     public async Task<bool> IsAutoNumber(CancellationToken cancellationToken = default)
     {
-        var settings = await GetSettingByKeyAsync((int)SettingsKey.ProcessModelReturnByFieldId, cancellationToken);
+        var settings = await GetSettingsByKeyAsync(SettingsKey.ProcessModelReturnByFieldId, cancellationToken);
 
-        if (settings != null 
-            && settings.TryGetValue(NUMBER_SETTINGS_KEY, out var numberSetting)
-            && numberSetting?.Setting != null 
-            && numberSetting.Setting.TryGetValue(TYPE_SETTINGS_KEY, out var typeSetting))
+        if (settings?.Setting != null 
+            && settings.Setting.TryGetValue(NUMBER_SETTINGS_KEY, out var numberSetting)
+            && numberSetting?.Settings != null 
+            && numberSetting.Settings.TryGetValue(TYPE_SETTINGS_KEY, out var typeSetting))
         {
             // True only when the "number" group's Type is "0". A missing section, group or Type
             // gives false.
@@ -153,8 +153,7 @@ public class SettingsService : ISettingsService, IScopedService, ITokenLifetimeS
             }
 
             var importanceLevel = Domain.Core.Audit.Enums.ImportanceLevel.Warn;
-            // A key with no arm here throws after SaveChangesAsync has already run, so any
-            // SettingsKey saved through this method needs an arm. For AdLogin the direction is
+            // A key with no arm here is audited as a common settings change. For AdLogin the direction is
             // taken from the first recorded change, compared with the literal "true".
             Domain.Core.Audit.Enums.SecurityLoggableAction action = ((SettingsKey)savedSettings.Key) switch
             {
@@ -180,7 +179,7 @@ public class SettingsService : ISettingsService, IScopedService, ITokenLifetimeS
                 SettingsKey.RedmineApi => Domain.Core.Audit.Enums.SecurityLoggableAction.ChangeRedmineApiSettings,
                 SettingsKey.TaskMiningSettings => Domain.Core.Audit.Enums.SecurityLoggableAction.ChangeTaskMiningSettings,
                 SettingsKey.TmDepartment => Domain.Core.Audit.Enums.SecurityLoggableAction.TmDepartment,
-                _ => throw new ArgumentOutOfRangeException(),
+                _ => Domain.Core.Audit.Enums.SecurityLoggableAction.ChangeCommonSettings,
             };
             // Only the security log section is audited at Info; every other section is audited at
             // Warning.
@@ -471,6 +470,7 @@ public class SettingsService : ISettingsService, IScopedService, ITokenLifetimeS
         }
 
         var dbSettings = await _db.Settings.FirstOrDefaultAsync(s => s.Key == settingsKey, cancellationToken);
+        if (dbSettings == null) return new Dictionary<string, SerializationTypes.Settings>();
         await _cacheService.SetAsync(settingsEnumName, dbSettings, TimeSpan.FromHours(1), cancellationToken);
         var deserializedDbSettings = DeserializeAndCheckPasswordSettingKey(dbSettings.Value);
         return new Dictionary<string, SerializationTypes.Settings> { { ((SettingsKey)settingsKey).ToString(), deserializedDbSettings } };
@@ -896,6 +896,9 @@ public class SettingsService : ISettingsService, IScopedService, ITokenLifetimeS
         RecurringJob.RemoveIfExists("CheckHealthTaskMining");
         RecurringJob.RemoveIfExists("CleanupProcessedProcessNames");
         RecurringJob.RemoveIfExists("SyncCalendar");
+        RecurringJob.RemoveIfExists("LoadUniversalLogsToProjectsAndMarkup");
+        RecurringJob.RemoveIfExists("SyncWithExternalCalendar");
+        RecurringJob.RemoveIfExists("TaskMining.RunScheduled");
     }
 
     public void AddTmRecurringJobs(IServiceScope scope, RecurringJobOptions timeZoneOptions)

@@ -173,8 +173,8 @@ namespace WelveLia.Services.TableManagement
                 )
                 select coalesce(max(
                     case
-                        when emp is not null then ou.level + 2 -- Если нашли должность и сотрудника, то прибавляем 2 уровня
-                        when pos is not null then ou.level + 1 -- Если нашли только должность, то прибавляем 1 уровень
+                        when emp.{Quote(empRelPositionIdField)} is not null then ou.level + 2 -- Если нашли должность и сотрудника, то прибавляем 2 уровня
+                        when pos.{Quote(posRelOrgUnitIdField)} is not null then ou.level + 1 -- Если нашли только должность, то прибавляем 1 уровень
                         else ou.level -- Если не нашли ни должности, ни сотрудника, то возвращаем вложенность орг. единицы
                     end
                 ), 0)
@@ -256,8 +256,8 @@ namespace WelveLia.Services.TableManagement
                 )
                 select coalesce(max(
                     case
-                        when emp is not null then ou.level + 2
-                        when pos is not null then ou.level + 1
+                        when emp.{posRefEmpColumn} is not null then ou.level + 2
+                        when pos.{orgRefPosColumn} is not null then ou.level + 1
                         else ou.level
                     end
                 ), 0)

@@ -85,15 +85,16 @@ namespace WelveLia.Services.TableManagement
                 // Convert value using shared typed conversion method
                 var convertedValue = ConvertValue(field, keyValue);
 
-                // Use field name for parameter naming for better readability
-                whereConditions.Add($"{_dialect.QuoteIdentifier(field.Name)} = @{field.Name}_value");
-                // The parameter name comes from the field name: a field "OrderNo" binds as
-                // @OrderNo_value. Only the column name in the condition is quoted.
-                parameters.Add(new NpgsqlParameter($"@{field.Name}_value", convertedValue));
+                // Use the field's position for parameter naming
+                var paramName = $"@k{parameters.Count}_value";
+                whereConditions.Add($"{_dialect.QuoteIdentifier(field.Name)} = {paramName}");
+                // The parameter name comes from the field's position: the first field binds as
+                // @k0_value. Only the column name in the condition is quoted.
+                parameters.Add(new NpgsqlParameter(paramName, convertedValue));
             }
 
-            // Joined with AND so a row must match every key field, e.g. "A" = @A_value AND "B" =
-            // @B_value.
+            // Joined with AND so a row must match every key field, e.g. "A" = @k0_value AND "B" =
+            // @k1_value.
             var whereClause = string.Join(" AND ", whereConditions);
 
             // Keep parameterized query for existence check
@@ -106,7 +107,7 @@ namespace WelveLia.Services.TableManagement
             );";
 
             var result = await _sqlDatabaseService.ExecuteScalarAsync(sql, cancellationToken, parameters.ToArray());
-            return !Convert.ToBoolean(result);
+            return Convert.ToBoolean(result);
         }
     }
 }

@@ -230,7 +230,7 @@ public partial class TableManagementService(
 
         // A repeated (TableKey, FieldKey) pair makes ToDictionary throw.
         var indexByTableField = preAssignments.ToDictionary(v => (v.Reference.TableKey, v.Reference.FieldKey), v => preAssignments.IndexOf(v));
-        var result = fields.Select(field => new
+        var result = fields.Where(field => indexByTableField.ContainsKey((field.Table.Key, field.Field.Key))).Select(field => new
         {
             Assignment = preAssignments[indexByTableField[(field.Table.Key, field.Field.Key)]],
             Field = field
@@ -310,7 +310,7 @@ public partial class TableManagementService(
             {
                 // Both values are read from the current row, not from the request.
                 var currentExclusionKeyValue = TableManagementService.GetCurrentRowFieldValue(r.Field.Table, TableManagementConstants.ExclusionSchema, r.Assignment.ExclusionKeyValue);
-                var currentAssignmentValue = TableManagementService.GetCurrentRowFieldValue(r.Field.Table, r.Field.Field.Key, r.Assignment.Value);
+                var currentAssignmentValue = TableManagementService.GetCurrentRowFieldValue(r.Field.Table, r.Field.Field.Key, r.Assignment.ExclusionKeyValue);
                 var exclusionSemantics = r.Field.Table.Fields.ResolveExclusionSchemaSemantics(r.Field.Table.Type);
                 return new TableManagementEnrichedAssignment(
                     r.Assignment,
@@ -346,13 +346,13 @@ public partial class TableManagementService(
     }
 
     /// <summary>
-    /// For System tables the base value is used. Other tables must hold at most one row, or
-    /// SingleOrDefault throws. A field missing from that row yields an empty string.
+    /// For System tables the base value is used. Other tables are searched for the row whose
+    /// exclusion key matches the requested value. A field missing from that row yields an empty string.
     /// </summary>
     private static string? GetCurrentRowFieldValue(ProcessJobDataTable table, string fieldKey, string requestedValue)
     {
         return table.Type == ProcessJobDataTableTypes.System
             ? table.GetFieldValue(fieldKey).BaseValue
-            : table.Rows.SingleOrDefault()?.AsFieldDictionary().GetValueOrDefault(fieldKey, string.Empty);
+            : table.Rows.FirstOrDefault(row => string.Equals(row.AsFieldDictionary().GetValueOrDefault(TableManagementConstants.ExclusionSchema, string.Empty), requestedValue, StringComparison.Ordinal))?.AsFieldDictionary().GetValueOrDefault(fieldKey, string.Empty);
     }
 }

@@ -112,6 +112,7 @@ public partial class TableManagementService : ITableManagementService
 
         var parentFields = parentDataSet.Fields
             .Where(f => parentFieldIds.Contains(f.Id))
+            .OrderBy(f => parentFieldIds.IndexOf(f.Id))
             .ToList();
 
         // A requested id that is missing from the data set, or listed twice, makes the counts
@@ -123,6 +124,7 @@ public partial class TableManagementService : ITableManagementService
 
         var childFields = childDataSet.Fields
             .Where(f => childFieldIds.Contains(f.Id))
+            .OrderBy(f => childFieldIds.IndexOf(f.Id))
             .ToList();
 
         if (childFields.Count != childFieldIds.Count)
@@ -134,9 +136,8 @@ public partial class TableManagementService : ITableManagementService
         // data set's fields rather than with the other side.
         if (relationship.RelationshipType != ModelRelationshipType.ManyToMany)
         {
-            // Fields are paired by their position in each data set's field list, not by the order
-            // given in the link. Zip stops at the shorter list, and the type names are compared
-            // without regard to case.
+            // Fields are paired by the order given in the link. Zip stops at the shorter list, and
+            // the type names are compared without regard to case.
             var dataTypeMismatch = parentFields.Zip(childFields, (parent, child) => new { Parent = parent, Child = child })
                 .Where(pair => pair.Parent.DataType.ToUpper() != pair.Child.DataType.ToUpper())
                 .ToList();

@@ -366,7 +366,7 @@ public partial class TableManagementService : ITableManagementService
 					}
 
 					return orgStructValues.Any(orgStruct =>
-						orgStruct.SelectedEntity.Any(selected => selected.Key == dataSetId));
+						orgStruct.SelectedEntity.Any(selected => selected.Key == dataSetId && selected.Value == recordId));
 				}))
 			.ToList();
 
@@ -400,7 +400,7 @@ public partial class TableManagementService : ITableManagementService
 							return !string.IsNullOrEmpty(orgStruct.SelectedBusinessRoleId);
 						}
 
-						return orgStruct.SelectedEntity.Any(selected => selected.Key == dataSetId);
+						return orgStruct.SelectedEntity.Any(selected => selected.Key == dataSetId && selected.Value == recordId);
 					}) ?? false;
 			});
 
@@ -419,7 +419,7 @@ public partial class TableManagementService : ITableManagementService
 								return !string.IsNullOrEmpty(orgStruct.SelectedBusinessRoleId);
 							}
 
-							return orgStruct.SelectedEntity.Any(selected => selected.Key == dataSetId);
+							return orgStruct.SelectedEntity.Any(selected => selected.Key == dataSetId && selected.Value == recordId);
 						});
 
 				foreach (var orgStruct in orgStructItems)

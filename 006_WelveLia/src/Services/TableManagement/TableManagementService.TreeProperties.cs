@@ -95,7 +95,7 @@ public partial class TableManagementService : Application.Interfaces.TableManage
                     var joinTableName = GetTableNameWithSchema(f.JoinFieldName.DataSet.Id);
                     var baseTableAlias = mainContext.RegisterTableAlias(baseTableName);
                     var joinAlias = mainContext.RegisterTableAlias(joinTableName);
-                    return $"{_dialect.QuoteIdentifier(baseTableAlias)}.{f.BaseFieldName.Name} = {_dialect.QuoteIdentifier(joinAlias)}.{f.JoinFieldName.Name}";
+                    return $"{_dialect.QuoteIdentifier(baseTableAlias)}.{_dialect.QuoteIdentifier(f.BaseFieldName.Name)} = {_dialect.QuoteIdentifier(joinAlias)}.{_dialect.QuoteIdentifier(f.JoinFieldName.Name)}";
                 });
                 var on = string.Join(" AND ", onClauses);
                 queryBuilder.Join(join.JoinType, joinTableName, joinTableAlias, on);

@@ -145,7 +145,7 @@ public partial class TableManagementService : ITableManagementService
                 // on the property row and the key the row holds for the previous level.
                 exceptConditions.Add(
                     $"({ConditionHelper.CreateIsNotNullCondition(_dialect, properTableFkColumn)} AND {ConditionHelper.CreateCondition(_dialect, _dialect.TryQuoteIdentifier(tableNameAlias) + "." + _dialect.QuoteIdentifier(previousField.Name),
-                        FilterOperator.Like, previousTableAlias)})");
+                        FilterOperator.NotEqual, previousTableAlias)})");
             }
         }
 
@@ -285,8 +285,8 @@ public partial class TableManagementService : ITableManagementService
                     var shortestPathSecond = organizationalStructure.FindShortestPathWithDetails(dataSet.Id, dataSets[1].Id);
 
                     var joinCondition =
-                        $"{_dialect.QuoteIdentifier(tableNameAlias)}.{shortestPathFirst[0].Relationship.ChildFields[0].Name} = {_dialect.QuoteIdentifier(alias)}.{_dialect.QuoteIdentifier(DataSetConstants.PropertyTable.FkColumnName(dataSets[0].Id))} " +
-                        $"AND {_dialect.QuoteIdentifier(tableNameAlias)}.{shortestPathSecond[0].Relationship.ChildFields[0].Name} = {_dialect.QuoteIdentifier(alias)}.{_dialect.QuoteIdentifier(DataSetConstants.PropertyTable.FkColumnName(dataSets[1].Id))}";
+                        $"{_dialect.QuoteIdentifier(tableNameAlias)}.{_dialect.QuoteIdentifier(shortestPathFirst[0].Relationship.ChildFields[0].Name)} = {_dialect.QuoteIdentifier(alias)}.{_dialect.QuoteIdentifier(DataSetConstants.PropertyTable.FkColumnName(dataSets[0].Id))} " +
+                        $"AND {_dialect.QuoteIdentifier(tableNameAlias)}.{_dialect.QuoteIdentifier(shortestPathSecond[0].Relationship.ChildFields[0].Name)} = {_dialect.QuoteIdentifier(alias)}.{_dialect.QuoteIdentifier(DataSetConstants.PropertyTable.FkColumnName(dataSets[1].Id))}";
                     
                     cteBuilder.Join(JoinTypes.Left, tableName, tableNameAlias, joinCondition);
                     

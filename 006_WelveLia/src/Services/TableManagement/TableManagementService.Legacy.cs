@@ -289,9 +289,9 @@ public partial class TableManagementService : ITableManagementService
                 var previousFkField = currentDs.Fields.First(v => v.IsForeignKey);
 
                 // For each non-root level, the condition holds when the property row references
-                // this level and the level's own FK equals the property table's column for the
-                // previous level.
-                joinOuterConditions.Add($"({ConditionHelper.CreateIsNotNullCondition(_dialect, $"{_dialect.TryQuoteIdentifier(proppertyTableAlias)}.{_dialect.QuoteIdentifier(prevFkCol)}")} AND {ConditionHelper.CreateCondition(_dialect, _dialect.TryQuoteIdentifier(alias) + "." + _dialect.QuoteIdentifier(previousFkField.Name), FilterOperator.Equals, previousFkColQualified)})");
+                // this level and the level's own FK does not equal the property table's column for
+                // the previous level.
+                joinOuterConditions.Add($"({ConditionHelper.CreateIsNotNullCondition(_dialect, $"{_dialect.TryQuoteIdentifier(proppertyTableAlias)}.{_dialect.QuoteIdentifier(prevFkCol)}")} AND NOT ({ConditionHelper.CreateCondition(_dialect, _dialect.TryQuoteIdentifier(alias) + "." + _dialect.QuoteIdentifier(previousFkField.Name), FilterOperator.Equals, previousFkColQualified)}))");
             }
         }
 

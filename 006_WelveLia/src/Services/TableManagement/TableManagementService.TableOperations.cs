@@ -161,7 +161,7 @@ public partial class TableManagementService : ITableManagementService
     /// <summary>
     /// Renames run in two passes through temporary names so that swaps or chains such as a→b and
     /// b→a never collide with a column that still holds the target name. A change only in letter
-    /// case is not treated as a rename.
+    /// case is treated as a rename as well.
     /// </summary>
     private async Task RenameColumnsSafelyAsync(Guid dataSetId, IEnumerable<DataSetFieldDto> fields, CancellationToken cToken)
     {
@@ -174,7 +174,7 @@ public partial class TableManagementService : ITableManagementService
             var oldField = await _unitOfWork.DataSetFields.GetByIdAsync(field.Id, cToken)
                            ?? throw new BusinessValidationException(_localizer["FieldNotFoundInDataset"]);
 
-            if (!string.Equals(oldField.Name, field.Name, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(oldField.Name, field.Name, StringComparison.Ordinal))
             {
                 // The Guid "N" format gives 32 hex digits without hyphens, so each field gets its
                 // own temporary name.
@@ -280,8 +280,7 @@ public partial class TableManagementService : ITableManagementService
         // Обработка значения по умолчанию
         if (field.DefaultValue != null)
         {
-            alterClauses.Add($"ALTER COLUMN {quotedColumnName} SET DEFAULT @defaultValue");
-            sqlParameters.Add(new NpgsqlParameter("@defaultValue", field.DefaultValue));
+            alterClauses.Add($"ALTER COLUMN {quotedColumnName} SET DEFAULT {CreateTableQueryBuilder.FormatDefaultLiteral(field.DefaultValue)}");
         }
         else
         {

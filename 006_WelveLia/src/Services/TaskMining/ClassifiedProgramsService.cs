@@ -31,11 +31,6 @@ public class ClassifiedProgramsService(
 
     public async Task ClassifyProgramsWithAi(CancellationToken cancellationToken)
     {
-        // Old rows are deleted at once, outside the final SaveChanges, so a failed or cancelled AI
-        // call leaves the table empty.
-        if (db.ClassifiedPrograms.Any())
-            await db.ClassifiedPrograms.ExecuteDeleteAsync(cancellationToken);
-
         var programs = await workingProgramsRepository.GetProcessNamesForClassification();
         var aiClassification = await aiClassificationService.ClassifyPrograms(programs, cancellationToken);
         var classificationResult = aiClassification
@@ -52,6 +47,11 @@ public class ClassifiedProgramsService(
                 ProgramSearchOption = dto.ProgramSearchOption
             })
             .ToList();
+
+        // Old rows are removed in the same SaveChanges as the new rows, so a failed or cancelled AI
+        // call leaves them in place.
+        if (db.ClassifiedPrograms.Any())
+            db.ClassifiedPrograms.RemoveRange(await db.ClassifiedPrograms.ToListAsync(cancellationToken));
 
         // All new rows are saved together, and an empty AI result leaves the table empty.
         db.ClassifiedPrograms.AddRange(classificationResult);

@@ -75,7 +75,7 @@ namespace WelveLia.Services.TaskMining.Export
         public class DocumentContext
         {
             /// <summary>
-            /// Actions whose successors have all been walked; a later visit is skipped.
+            /// Actions whose walk has started; a later visit is skipped.
             /// </summary>
             public readonly HashSet<Guid> ProcessedActions = new();
         }
@@ -161,6 +161,7 @@ namespace WelveLia.Services.TaskMining.Export
             if (systems is null || systems.Count == 0)
             {
                 lastRow.FillTableCell("ЦелеваяПрограмма", "");
+                lastRow.FillTableCell("ЦелеваяПрограммаОписание", "");
                 return;
             }
 
@@ -365,6 +366,9 @@ namespace WelveLia.Services.TaskMining.Export
                 return;
             }
 
+            // Marked on entry, so a cycle back to this node stops here.
+            context.ProcessedActions.Add(node.ActionId);
+
             if (!printedActions.Contains(node.ActionId))
             {
                 steps.Add(new FlatStepItem
@@ -419,9 +423,6 @@ namespace WelveLia.Services.TaskMining.Export
                     );
                 }
             }
-
-            // Marked only after all successors are walked.
-            context.ProcessedActions.Add(node.ActionId);
         }
 
         #endregion

@@ -95,6 +95,7 @@ public partial class TaskRecorderOhsConsumerBackgroundService : BackgroundServic
         if (additionalDatasetIds.Contains(taskRecorderOhsUpdatedEvent.DatasetId))
         {
             _logger.LogInformation("Business role datasets updates are not processed for Task Recorder", taskRecorderOhsUpdatedEvent.DatasetId);
+            return;
         }
 
         // Get main dataset IDs (Department, Position, Employee)
@@ -116,7 +117,7 @@ public partial class TaskRecorderOhsConsumerBackgroundService : BackgroundServic
         var dataset = orgStruct.DataSets.FirstOrDefault(ds => ds.Id == taskRecorderOhsUpdatedEvent.DatasetId);
 
         // Any dataset that is not one of the three main ones goes to the additional-dataset path.
-        // This includes business role tables, because the log above does not return.
+        // Business role tables never reach this point, because they return above.
         if (taskRecorderOhsUpdatedEvent.DatasetId == tableDepartmentId)// department
         {
             await ProcessDepartmentUpdate(taskRecorderOhsUpdatedEvent, workingProgramOhsService, taskRecorderService, dataset!);

@@ -202,6 +202,8 @@ public sealed class MarkupLogByActionsAlgorithm : ILogMarkupAlgorithm
                         {
                             // флаг того что события лога закончились, но не закончились события шаблона
                             var logOver = false;
+                            var lastMatchedUserEvent = optionalUserEvent;
+                            var actionEventsBeforeScan = actionEventsCounter;
                             for (int iUserEvent = iStepLogAction; iUserEvent < _log.UserEvents.Count; iUserEvent++)
                             {
                                 var userEvent = _log.UserEvents.ElementAtOrDefault(iStepLogAction + logEventsCounter);
@@ -236,6 +238,14 @@ public sealed class MarkupLogByActionsAlgorithm : ILogMarkupAlgorithm
                             // event is rejected.
                             if (logOver)
                             {
+                                // Only optional template events remain, so the action ends at the
+                                // last matched log event.
+                                if (templateEvent.IsOptional && lastMatchedUserEvent != null)
+                                {
+                                    optionalUserEvent = lastMatchedUserEvent;
+                                    actionEventsCounter = actionEventsBeforeScan;
+                                    break;
+                                }
                                 eventsSquence = false;
                                 localChecked.Add(stepAction.Id);
                                 break;
@@ -288,7 +298,7 @@ public sealed class MarkupLogByActionsAlgorithm : ILogMarkupAlgorithm
                         if (usedEventIndex != -1 && usedEventsEndIndex != -1)
                         {
                             usedEvents.AddRange(
-                                _log.UserEvents.GetRange(usedEventIndex, usedEventsEndIndex - usedEventIndex).Select(x => x.Id));
+                                _log.UserEvents.GetRange(usedEventIndex, usedEventsEndIndex - usedEventIndex + 1).Select(x => x.Id));
                         }
 
                         // Cleared so the next start candidate does not carry over the previous end

@@ -52,6 +52,8 @@ public sealed class MarkupLogByEventsAlgorithm : ILogMarkupAlgorithm
 
             var markupByEventsClusters = new List<UniversalLogCluster>();
             var gap = 0;
+            var trailing = 0;
+            var gapTransitions = 0;
             UniversalLogCluster clusterInProcess = null;
             var previousProcessName = string.Empty;
             foreach (var userEvent in _log.UserEvents)
@@ -64,6 +66,10 @@ public sealed class MarkupLogByEventsAlgorithm : ILogMarkupAlgorithm
                     {
                         clusterInProcess.EventsCount++;
                         clusterInProcess.Events.Add(userEvent);
+                        if (gap > 0)
+                        {
+                            trailing++;
+                        }
                     }
                 }
                 else if (rankedActions.Any(a => EventEquals(a.Event, userEvent)))
@@ -106,6 +112,8 @@ public sealed class MarkupLogByEventsAlgorithm : ILogMarkupAlgorithm
                     }
 
                     gap = 0;
+                    trailing = 0;
+                    gapTransitions = 0;
                     previousProcessName = userEvent.ProcessName;
                 }
                 else if (clusterInProcess != null)
@@ -115,11 +123,13 @@ public sealed class MarkupLogByEventsAlgorithm : ILogMarkupAlgorithm
                     if (gap < projectData.MaxGap)
                     {
                         gap++;
+                        trailing++;
                         clusterInProcess.EventsCount++;
                         clusterInProcess.Events.Add(userEvent);
                         if (TextProcessHelper.ProcessChanged(userEvent.ProcessName, previousProcessName))
                         {
                             clusterInProcess.TransitionSystemCount += 1;
+                            gapTransitions++;
                         }
 
                         previousProcessName = userEvent.ProcessName;
@@ -132,8 +142,9 @@ public sealed class MarkupLogByEventsAlgorithm : ILogMarkupAlgorithm
                             // for the next key action. This relies on EventsCount equalling
                             // Events.Count. With 5 events of which the last 2 are gap events,
                             // EventsCount becomes 3 and RemoveRange(3, 2) removes those two.
-                            clusterInProcess.EventsCount -= gap;
-                            clusterInProcess.Events.RemoveRange(clusterInProcess.EventsCount, gap);
+                            clusterInProcess.EventsCount -= trailing;
+                            clusterInProcess.Events.RemoveRange(clusterInProcess.EventsCount, trailing);
+                            clusterInProcess.TransitionSystemCount -= gapTransitions;
                             markupByEventsClusters.Add(clusterInProcess);
                             clusterInProcess = null;
                         }
@@ -151,8 +162,9 @@ public sealed class MarkupLogByEventsAlgorithm : ILogMarkupAlgorithm
             // check and gap trimming as above.
             if (clusterInProcess is not null && clusterInProcess.Capacity >= projectData.MinClusterSize)
             {
-                clusterInProcess.EventsCount -= gap;
-                clusterInProcess.Events.RemoveRange(clusterInProcess.EventsCount, gap);
+                clusterInProcess.EventsCount -= trailing;
+                clusterInProcess.Events.RemoveRange(clusterInProcess.EventsCount, trailing);
+                clusterInProcess.TransitionSystemCount -= gapTransitions;
                 markupByEventsClusters.Add(clusterInProcess);
             }
 

@@ -98,6 +98,15 @@ public class MarkupService(
             {
                 logger.LogError("Source log with id {sourceLogId} for UniversalLog id {logId} not found.",
                     universalLog.SourceRecordId, universalLogId);
+                await ChangeLogMarkupStatus(universalLog, LogMarkupStatus.Failed);
+                var ownerProjectId = universalLog.ProjectId;
+                if (ownerProjectId != null)
+                {
+                    var ownerProject = await db.TaskRecorderProjects
+                        .FirstOrDefaultAsync(x => x.Id == ownerProjectId, ct);
+                    if (ownerProject != null)
+                        await UpdateProjectIfNecessary(ownerProject, ownerProjectId.Value);
+                }
                 return;
             }
 
@@ -127,6 +136,8 @@ public class MarkupService(
                     // The status is set to Failed before the throw, so the catch below does not
                     // write it again and the retry gets past the status check.
                     await ChangeLogMarkupStatus(universalLog, LogMarkupStatus.Failed);
+                    if (universalLog.ProjectId != null)
+                        await UpdateProjectIfNecessary(project!, universalLog.ProjectId.Value);
                     // The throw counts as a failed attempt for AutomaticRetry, up to 5 attempts.
                     throw markupOperation.Exception;
                 case WelveLia.Shared.Operations.StatusOperation.Aborted:
@@ -248,10 +259,11 @@ public class MarkupService(
             })
             .FirstOrDefaultAsync();
 
-        // If all logs share one CreatedAt, the span is 0 and the ratio below becomes infinity or
-        // NaN.
+        // If all logs share one CreatedAt, the span is 0 and no ratio is computed or saved.
         var totalDays = (minMaxDateAppLogs!.MaxDate - minMaxDateAppLogs.MinDate).TotalDays;
         var totalWorkTime = totalDays * 8 * 3600;
+        if (totalWorkTime <= 0)
+            return;
 
         // Example: a 5-day span gives 5*8*3600 = 144000 s, times 0.6 = 86400. Processes totalling
         // 43200 s give 0.5.

@@ -259,8 +259,8 @@ SET is_applied = $2, started_at = $3, completed_at = $4;", connection)
         
         var tableName = CreateStringConnectionToPostgres(_databaseSettings.ConnectionString, "UserEvents");
         
-        // This table is not truncated first, unlike WorkingPrograms and TaskRecorders, so each run
-        // appends the full source table again.
+        // Rows already in this table, copied by an earlier run or written here since, are
+        // skipped, so a rerun adds only the missing rows.
         var migrateDataQuery = @$"INSERT INTO UserEvents
 SELECT ""EventType"",
        ""EventTime"",
@@ -273,7 +273,8 @@ SELECT ""EventType"",
        ""Y"",
        ""MetadataId"",
        ""UserTaskRecordId""
-FROM {tableName};";
+FROM {tableName}
+WHERE (ifNull(""UserTaskRecordId"", 0), ""EventTime"") NOT IN (SELECT UserTaskRecordId, EventTime FROM UserEvents);";
         
         await using var migrateDataCommand = connection.CreateCommand();
         migrateDataCommand.CommandText = migrateDataQuery;
@@ -314,7 +315,8 @@ FROM {tableName};";
         
         var tableName = CreateStringConnectionToPostgres(_databaseSettings.ConnectionString, "ActivityEvents");
         
-        // Ids are generated during the copy, so every copy gives the same event new ids.
+        // Ids are generated during the copy, so events already in this table, copied by an
+        // earlier run or written here since, are skipped by recorder and time instead.
         // EventWorkingProgram rows are keyed by these ids.
         var migrateDataQuery = @$"INSERT INTO ActivityEvents
 SELECT generateUUIDv4(),
@@ -331,7 +333,8 @@ SELECT generateUUIDv4(),
        ""ExecutablePath"",
        ""MemoryUsage"",
        ""VersionApp""
-FROM {tableName};";
+FROM {tableName}
+WHERE (ifNull(""TaskRecorderId"", 0), ""EventTime"") NOT IN (SELECT TaskRecorderId, EventTime FROM ActivityEvents);";
         
         await using var migrateDataCommand = connection.CreateCommand();
         migrateDataCommand.CommandText = migrateDataQuery;
@@ -474,13 +477,13 @@ FROM {tableName};";
         await createTableCommand.ExecuteNonQueryAsync();
         
         await using var createViewCommand = connection.CreateCommand();
-        // Created without IF NOT EXISTS, so this step requires that the view and the two plain
-        // views below do not exist yet. The refresh rebuilds the mapping into EventWorkingProgram
+        // Created with IF NOT EXISTS, and the two plain views below are created or replaced, so
+        // a rerun passes this step. The refresh rebuilds the mapping into EventWorkingProgram
         // every 10 minutes. Search options 0 to 3 mean exact, prefix, contains and suffix matches
         // on the process name. Any other value never matches. One event can map to several
         // programs when several rules and departments match.
         createViewCommand.CommandText = """
-                                        CREATE MATERIALIZED VIEW EventWorkingProgramMappingMv
+                                        CREATE MATERIALIZED VIEW IF NOT EXISTS EventWorkingProgramMappingMv
 
                                         REFRESH EVERY 10 MINUTE TO EventWorkingProgram AS
 
@@ -509,7 +512,7 @@ FROM {tableName};";
         // Groups by recorder name and department, not by id, so recorders sharing both are merged.
         // The planned day is fixed at 05:00 to 15:00 of each date.
         createViewCommand2.CommandText = """
-                                         CREATE VIEW HoursOfWorkView AS
+                                         CREATE OR REPLACE VIEW HoursOfWorkView AS
                                          SELECT
                                              tr.Name,
                                              tr.Department,
@@ -535,7 +538,7 @@ FROM {tableName};";
         // returns 1 for Monday through 7 for Sunday. The working day length divides seconds by
         // 3600, so 08:00 to 17:30 gives 34200 s, which is 9.5 h.
         createViewCommand3.CommandText = """
-                                         CREATE VIEW bi_view AS
+                                         CREATE OR REPLACE VIEW bi_view AS
                                          WITH
                                              t_events_with_next AS (
                                                  SELECT
@@ -550,7 +553,7 @@ FROM {tableName};";
                                                      ae.ClickCount AS `кликов`,
                                                      ae.KeystrokesCount AS `нажатий_на_клавиши`,
                                                      ae.Distance AS `пробег_мыши`,
-                                                     isNotNull(ewp.WorkingProgramId) AS `рабочая_программа`,
+                                                     (ewp.EventId = ae.Id) AS `рабочая_программа`,
                                                      hw.Date AS `дата`,
                                                      hw.StartWorkTime AS `начало_работы`,
                                                      hw.EndWorkTime AS `окончание_работы`,
@@ -558,7 +561,7 @@ FROM {tableName};";
                                                      toFloat64(toUnixTimestamp(hw.EndWorkTime) - toUnixTimestamp(hw.StartWorkTime)) / 3600 AS `длительность_рабочего_дня`,
 
                                                      -- Используем современную оконную функцию для получения следующего события
-                                                     any(ae.EventTime) OVER (
+                                                     any(toNullable(ae.EventTime)) OVER (
                                                          PARTITION BY tr.Name, hw.Date
                                                          ORDER BY ae.EventTime
                                                          ROWS BETWEEN 1 FOLLOWING AND 1 FOLLOWING
@@ -568,7 +571,7 @@ FROM {tableName};";
                                                  JOIN TaskRecorders AS tr ON tr.Id = ae.TaskRecorderId
                                                  LEFT JOIN EventWorkingProgram AS ewp ON ae.Id = ewp.EventId
                                                  LEFT JOIN WorkingPrograms AS wp ON wp.Id = ewp.WorkingProgramId
-                                                 LEFT JOIN HoursOfWorkView AS hw ON tr.Name = hw.Name AND toDate(ae.EventTime) = hw.Date
+                                                 LEFT JOIN HoursOfWorkView AS hw ON tr.Name = hw.Name AND tr.Department = hw.Department AND toDate(ae.EventTime) = hw.Date
                                          )
                                          -- Вычисляем все остальные поля на основе подготовленных данных
                                          SELECT

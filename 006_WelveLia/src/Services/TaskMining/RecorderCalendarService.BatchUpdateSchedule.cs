@@ -78,11 +78,11 @@ public partial class RecorderCalendarService
                 // который был явно передан или затронут удалениями.
                 if (hasVacationChanges)
                 {
-                    ReplaceAbsences(lm, dto.Vacations, AbsenceType.Vacation);
+                    MirrorAbsences(lm, recorder, AbsenceType.Vacation);
                 }
                 if (hasOtherChanges)
                 {
-                    ReplaceAbsences(lm, dto.OtherAbsences, AbsenceType.Other);
+                    MirrorAbsences(lm, recorder, AbsenceType.Other);
                 }
             }
         }
@@ -245,31 +245,34 @@ public partial class RecorderCalendarService
         return false;
     }
 
-    private void ReplaceAbsences(
-        TaskRecorderEntity recorder,
-        List<ScheduleTypes.AbsenceDto> inputs,
+    private void MirrorAbsences(
+        TaskRecorderEntity target,
+        TaskRecorderEntity source,
         AbsenceType type)
     {
-        var toRemove = recorder.Absences.Where(a => a.AbsenceType == type).ToList();
+        var sourceAbsences = _db.ChangeTracker.Entries<TaskRecorderAbsence>()
+            .Where(e => e.State != EntityState.Deleted && e.State != EntityState.Detached
+                && e.Entity.TaskRecorderId == source.Id && e.Entity.AbsenceType == type)
+            .Select(e => e.Entity)
+            .ToList();
+
+        var toRemove = target.Absences.Where(a => a.AbsenceType == type).ToList();
         _db.TaskRecorderAbsences.RemoveRange(toRemove);
 
-        if (inputs == null) return;
-
-        foreach (var input in inputs)
+        foreach (var absence in sourceAbsences)
         {
-            var (normalizedStart, normalizedEnd) = ScheduleTimeHelper.NormalizeAbsenceDates(input.Start, input.End, type);
             _db.TaskRecorderAbsences.Add(new TaskRecorderAbsence
             {
-                TaskRecorderId = recorder.Id,
+                TaskRecorderId = target.Id,
                 AbsenceType = type,
-                Start = normalizedStart,
-                End = normalizedEnd,
-                Name = input.Name,
-                IsProductive = input.IsProductive,
+                Start = absence.Start,
+                End = absence.End,
+                Name = absence.Name,
+                IsProductive = absence.IsProductive,
             });
         }
     }
-    
+
     private void UpsertAbsences(
         TaskRecorderEntity recorder,
         List<ScheduleTypes.AbsenceDto> inputs,

@@ -69,6 +69,8 @@ public partial class RecorderCalendarService
             
             bool hasSchedule = !string.IsNullOrWhiteSpace(workStartRaw)
                 || !string.IsNullOrWhiteSpace(workEndRaw)
+                || !string.IsNullOrWhiteSpace(breakStartRaw)
+                || !string.IsNullOrWhiteSpace(breakEndRaw)
                 || !string.IsNullOrWhiteSpace(weekendRaw);
             bool hasVacations = vacationsIdx >= 0 && !string.IsNullOrEmpty(vacationsRaw);
             if (!hasSchedule && !hasVacations)

@@ -45,10 +45,18 @@ namespace WelveLia.Services.TaskMining
             else if (type.Equals("deb", StringComparison.OrdinalIgnoreCase)) {
                 var debFiles = Directory.GetFiles(exePath).Where(x => x.EndsWith(".deb"));
                 foreach (var debFile in debFiles) {
-                    string versionString = GetDebVersion(debFile);
+                    string versionString;
+                    try {
+                        versionString = GetDebVersion(debFile);
+                    }
+                    catch (KeyNotFoundException) {
+                        continue;
+                    }
                     if (!string.IsNullOrEmpty(versionString)) {
-                        var currentVersion = Version.Parse(versionString);
-                        if (IsNewer(currentVersion, maxVersion)) {
+                        string upstreamVersion = versionString.Substring(versionString.IndexOf(':') + 1);
+                        int revisionIndex = upstreamVersion.LastIndexOf('-');
+                        if (revisionIndex >= 0) upstreamVersion = upstreamVersion.Substring(0, revisionIndex);
+                        if (Version.TryParse(upstreamVersion, out var currentVersion) && IsNewer(currentVersion, maxVersion)) {
                             maxVersion = currentVersion;
                             actualFileName = debFile;
                         }

@@ -365,7 +365,7 @@ public class RecordingRulesService : IRecordingRulesService
             r.Description,
             r.DateCreated,
             r.RecordersFilters.ToList(),
-            r.ProhibitionKeys.GroupBy(_namingService.GetProhibitionModuleNameByKey)
-            .ToDictionary(g => _namingService.GetUnitDisplayName(g.Key), g => g.Select(_namingService.GetProhibitionKeyDisplayName).ToArray()))).ToList();
+            r.ProhibitionKeys.GroupBy(k => _namingService.GetUnitDisplayName(_namingService.GetProhibitionModuleNameByKey(k)))
+            .ToDictionary(g => g.Key, g => g.Select(_namingService.GetProhibitionKeyDisplayName).ToArray()))).ToList();
     }
 }

@@ -364,6 +364,11 @@ public class TaskMiningHypothesisService : BaseHypothesisService<TaskMiningHypot
             .Where(p => p.TaskRecorderProjectId == hypothesis.TaskRecorderProjectId)
             .ToListAsync(cancellationToken);
 
+        if (processes.Count == 0)
+        {
+            throw new NotFoundException(_localizer["ProcessesInProjectNotFound"]);
+        }
+
         var allActions = processes.SelectMany(p => p.ProcessActions).ToList();
         var totalProcessTime = allActions.Sum(a => (a.EndEventTime - a.StartEventTime).TotalMinutes);
 

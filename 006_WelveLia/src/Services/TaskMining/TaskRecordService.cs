@@ -140,7 +140,8 @@ public class TaskRecordService : ITaskRecordService
             .ThenInclude(x => x.Recorder)
             .OrderBy(x => x.Id)
             .AsSplitQuery()
-            .FirstOrDefaultAsync(x => x.Id == logId);
+            .FirstOrDefaultAsync(x => x.Id == logId)
+            ?? throw new NotFoundException("Log not found");
 
         // Overriding the base behavior of metadata serialization and preventing recording dependent logs
         foreach (var metadata in taskRecord.RecordMetadata)
@@ -480,10 +481,10 @@ public class TaskRecordService : ITaskRecordService
     public async Task<int> CreateTaskRecord(CreateUserTaskRecordRequest userTaskRecordRequest)
     {
         // get metadata dimensional from first record metadata element
-        var metadata = userTaskRecordRequest.RecordMetadata.First();
+        var metadata = userTaskRecordRequest.RecordMetadata.FirstOrDefault();
 
         // get similar metadata from DB
-        var metadataDimensional = await _db.MatadataEvents.FirstOrDefaultAsync(x =>
+        var metadataDimensional = metadata == null ? null : await _db.MatadataEvents.FirstOrDefaultAsync(x =>
             x.RecorderId == metadata.RecorderId &&
             x.ScreenWidth == metadata.ScreenWidth &&
             x.ScreenHeight == metadata.ScreenHeight &&

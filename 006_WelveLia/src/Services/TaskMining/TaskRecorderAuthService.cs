@@ -213,7 +213,7 @@ public class TaskRecorderAuthService : ITaskRecorderAuthService
 
     private async Task<string> GenerateRecorderSecret(Guid guidIdentifier)
     {
-        var recorder = await _db.TaskRecorders.FirstOrDefaultAsync(x => x.GuidIdentifier == guidIdentifier)
+        var recorder = await _db.TaskRecorders.IgnoreQueryFilters().FirstOrDefaultAsync(x => x.GuidIdentifier == guidIdentifier)
                        ?? throw new NotFoundException("Recorder not found");
 
         var secretKey = System.Security.Cryptography.RandomNumberGenerator.GetString(

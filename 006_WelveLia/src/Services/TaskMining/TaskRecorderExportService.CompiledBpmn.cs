@@ -164,6 +164,7 @@ public partial class TaskRecorderExportService : ITaskRecorderExportService
             foreach (var pageBreak in body
                          .Descendants<Break>()
                          .Skip(4)
+                         .ToList()
                      )
             {
                 pageBreak.Remove();

@@ -47,7 +47,7 @@ public partial class TaskRecorderExportService : ITaskRecorderExportService
         var allNodes = logs.SelectMany(x => x.Nodes).Where(x => x.NodeType == LogNodeType.Task).ToList();
 
         // Map ordered nodes
-        var nodes = stepItems.Select(x => allNodes.First(c => c.ActionId == x.ActionId)).ToList();
+        var nodes = stepItems.Select(x => allNodes.First(c => c.ActionId == x.ActionId)).DistinctBy(n => n.Id).ToList();
 
         // Map Action nodes → Events
         var nodeActions = nodes.ToDictionary(n => n.Id,

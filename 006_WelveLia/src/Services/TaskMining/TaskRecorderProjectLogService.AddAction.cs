@@ -198,7 +198,7 @@ public partial class TaskRecorderProjectLogService : ITaskRecorderProjectLogServ
         {
             // A template id was given, so no template is added and the built events are dropped.
             // The node is only pointed at the existing template.
-            action = actions.FirstOrDefault(x => x.Id == createActionModel.ExistActionId);
+            action = actions.FirstOrDefault(x => x.Id == createActionModel.ExistActionId) ?? action;
             action.OptionalParams ??= [];
             action.OptionalParams = action.OptionalParams.Union(createActionModel.OptionalParams).ToList();
             newActionTemplateId = createActionModel.ExistActionTemplateId.Value;

@@ -49,8 +49,10 @@ namespace WelveLia.Services.TaskMining
 
                 // Events before the selected one move, and the selected event starts the next
                 // segment. If the selected event is the first remaining one, nothing moves and
-                // Last() below throws InvalidOperationException.
+                // no new log is created.
                 var toMove = eventsToMove.Skip(fromIndex).Take(endIndex - fromIndex).ToList();
+
+                if (toMove.Count == 0) continue;
 
                 foreach(var subEvent in toMove)
                 {

@@ -191,7 +191,8 @@ public partial class TaskRecorderProjectService : ITaskRecorderProjectService
     {
         var projectForUpdate = await _context.TaskRecorderProjects
             .Include(p => p.TaskRecordSeriesList).ThenInclude(s => s.Recorders)
-            .FirstOrDefaultAsync(proj => proj.Id == projectId);
+            .FirstOrDefaultAsync(proj => proj.Id == projectId)
+            ?? throw new NotFoundException(string.Format(_stringLocalizer["ProjectWithIdNotFound"]!, projectId));
 
         var taskForAdd = await _context.TaskRecordSeriesList.Include(s => s.Recorders)
             .FirstOrDefaultAsync(task => task.Id == seriesId);
@@ -201,7 +202,7 @@ public partial class TaskRecorderProjectService : ITaskRecorderProjectService
 
         // The check makes a repeated import of the same series do nothing; changes are saved only
         // when a series is added.
-        if (!projectForUpdate.TaskRecordSeriesList.Contains(taskForAdd))
+        if (taskForAdd != null && !projectForUpdate.TaskRecordSeriesList.Contains(taskForAdd))
         {
             projectForUpdate.TaskRecordSeriesList.Add(taskForAdd);
             await _context.SaveChangesAsync();
@@ -316,7 +317,8 @@ public partial class TaskRecorderProjectService : ITaskRecorderProjectService
     {
         var projectForUpdate = await _context.TaskRecorderProjects
             .Include(p => p.TaskRecordSeriesList)
-            .FirstOrDefaultAsync(proj => proj.Id == projectId);
+            .FirstOrDefaultAsync(proj => proj.Id == projectId)
+            ?? throw new NotFoundException(string.Format(_stringLocalizer["ProjectWithIdNotFound"]!, projectId));
 
         var taskForDelete = await _context.TaskRecordSeriesList
             .FirstOrDefaultAsync(task => task.Id == seriesId);

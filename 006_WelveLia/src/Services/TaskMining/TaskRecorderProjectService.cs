@@ -125,7 +125,7 @@ public partial class TaskRecorderProjectService : ITaskRecorderProjectService
             .AsSplitQuery()
             .Include(x => x.Nodes)
             .ThenInclude(x => x.Event)
-            .Include(x => x.Logs).ThenInclude(x => x.Nodes)
+            .Include(x => x.Logs).ThenInclude(x => x.Nodes).ThenInclude(x => x.Event)
             .Include(x => x.Logs)
             .ThenInclude(x => x.LogEvents.OrderBy(l => l.EventTime))
             .Include(x => x.Logs.OrderBy(l => l.CreatedAt))

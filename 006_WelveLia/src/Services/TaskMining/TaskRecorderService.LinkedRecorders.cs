@@ -50,14 +50,6 @@ public partial class TaskRecorderService : ITaskRecorderService
     
     recorder.TaskRecordSeriesList.AddRange(extraTasks);
     
-    var client = recordersResolver.ConnectedRecorders.FirstOrDefault(x => x.Value.RecorderId == recorderId);
-    // When no agent is connected, FirstOrDefault returns a default pair whose Key is null, so
-    // nothing is sent.
-    if (client.Key != null)
-    {
-      await recorderHub.Clients.Client(client.Key).SendAsync("RecordSeriesUpdated");
-    }
-
     recorder.LinkedToMonitor = linkedRecorder;
     recorder.IsDarkRecorderEnabled = linkedRecorder.IsDarkRecorderEnabled;
     recorder.IsTickModeEnabled = linkedRecorder.IsTickModeEnabled;
@@ -98,6 +90,14 @@ public partial class TaskRecorderService : ITaskRecorderService
     }
 
     await dbContext.SaveChangesAsync();
+
+    var client = recordersResolver.ConnectedRecorders.FirstOrDefault(x => x.Value.RecorderId == recorderId);
+    // When no agent is connected, FirstOrDefault returns a default pair whose Key is null, so
+    // nothing is sent.
+    if (client.Key != null)
+    {
+      await recorderHub.Clients.Client(client.Key).SendAsync("RecordSeriesUpdated");
+    }
   }
 
   public async Task<List<int>> GetLinkedIds(List<int> recordersIds)
@@ -205,7 +205,8 @@ public partial class TaskRecorderService : ITaskRecorderService
         var recorderWithLinked = await dbContext.TaskRecorders
             .Include(x => x.LinkedMonitors)
             .Include(x => x.LinkedToMonitor)
-            .FirstOrDefaultAsync(x => x.GuidIdentifier == recorderGuid);
+            .FirstOrDefaultAsync(x => x.GuidIdentifier == recorderGuid)
+            ?? throw new NotFoundException("Recorder not found");
         
         if (recorderWithLinked.LinkedToMonitor != null)
         {

@@ -59,6 +59,7 @@ public class TelemetryConsumerBackgroundService : BackgroundService
             catch (Exception ex)
             {
                 _logger.LogError(ex, "An error occurred while processing the background task.");
+                batch.Clear();
             }
         }
     }

@@ -20,6 +20,7 @@ internal sealed class DigitizationMetricsProvider : IAnalyticMetricsProvider<Dig
         // Counts distinct source projects, so several recorder projects from the same source count
         // as one digitized process.
         var digitizedProcesses = await _dataContext.TaskRecorderProjects
+            .Where(x => x.SourceProjectId != null)
             .Select(x => x.SourceProjectId)
             .Distinct()
             .CountAsync(token);

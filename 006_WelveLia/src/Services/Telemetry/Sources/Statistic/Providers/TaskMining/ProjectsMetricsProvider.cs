@@ -39,7 +39,7 @@ internal sealed class ProjectsMetricsProvider(PSDatabaseContext dataContext) : I
    PERCENTILE_CONT(0.5) WITHIN GROUP (ORDER BY ""log_count"") as ""MedianValue"",
    MIN(""log_count"") as ""MinValue""
 FROM (
-   SELECT COUNT(*)::int as ""log_count""
+   SELECT COUNT(m.""UniversalRecorderLogId"")::int as ""log_count""
    FROM ""BusinessKit"".""TaskRecorderProjects"" p
    LEFT JOIN ""BusinessKit"".""TaskRecorderUniversalRecorderLog"" m
        ON m.""UniversalRecorderLogId"" IN (
@@ -67,7 +67,7 @@ FROM (
    PERCENTILE_CONT(0.5) WITHIN GROUP (ORDER BY ""log_count"") as ""MedianValue"",
    MIN(""log_count"") as ""MinValue""
 FROM (
-   SELECT COUNT(*)::int as ""log_count""
+   SELECT COUNT(l.""TaskRecordProjectId"")::int as ""log_count""
    FROM ""BusinessKit"".""TaskRecorderProjects"" p
    LEFT JOIN ""BusinessKit"".""TaskRecorderProjectLogs"" l ON l.""TaskRecordProjectId"" = p.""Id""
    GROUP BY p.""Id""
@@ -88,7 +88,7 @@ FROM (
    PERCENTILE_CONT(0.5) WITHIN GROUP (ORDER BY ""recorder_count"") as ""MedianValue"",
    MIN(""recorder_count"") as ""MinValue""
 FROM (
-   SELECT COUNT(*)::int as ""recorder_count""
+   SELECT COUNT(m.""TaskRecorderProjectsId"")::int as ""recorder_count""
    FROM ""BusinessKit"".""TaskRecorderProjects"" p
    LEFT JOIN ""BusinessKit"".""TaskRecorderTaskRecorderProject"" m
        ON m.""TaskRecorderProjectsId"" = p.""Id""
@@ -132,7 +132,7 @@ FROM (
    PERCENTILE_CONT(0.5) WITHIN GROUP (ORDER BY ""process_count"") as ""MedianValue"",
    MIN(""process_count"") as ""MinValue""
 FROM (
-   SELECT COUNT(*)::int as ""process_count""
+   SELECT COUNT(urp.""TaskRecorderProjectId"")::int as ""process_count""
    FROM ""BusinessKit"".""TaskRecorderProjects"" p
    LEFT JOIN ""BusinessKit"".""UniversalRecorderProcesses"" urp
        ON urp.""TaskRecorderProjectId"" = p.""Id""

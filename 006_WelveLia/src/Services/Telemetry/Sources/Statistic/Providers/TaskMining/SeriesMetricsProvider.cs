@@ -32,7 +32,7 @@ internal sealed class SeriesMetricsProvider(PSDatabaseContext dataContext) : IAn
    PERCENTILE_CONT(0.5) WITHIN GROUP (ORDER BY ""log_count"") as ""MedianValue"",
    MIN(""log_count"") as ""MinValue""
 FROM (
-   SELECT COUNT(*)::int as ""log_count""
+   SELECT COUNT(t.""TaskRecordSeriesId"")::int as ""log_count""
    FROM ""BusinessKit"".""TaskRecordSeriesList"" s
    LEFT JOIN ""BusinessKit"".""UserTaskRecords"" t ON t.""TaskRecordSeriesId"" = s.""Id""
    GROUP BY s.""Id""

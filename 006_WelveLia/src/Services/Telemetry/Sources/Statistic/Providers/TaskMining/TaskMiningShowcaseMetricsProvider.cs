@@ -154,6 +154,11 @@ public class TaskMiningShowcaseMetricsProvider(TaskMiningDbContext context, Mode
             .Where(occurrence => occurrence.RunId == runId && traceIds.Contains(occurrence.TraceId))
             .Select(occurrence => new { occurrence.TraceId, occurrence.EpisodeProcessId }).Distinct()
             .ToListAsync(token);
+        Dictionary<string, int> occurrencesByTrace = (await _db.EpisodeProcessOccurrences
+            .Where(occurrence => occurrence.RunId == runId && traceIds.Contains(occurrence.TraceId))
+            .GroupBy(occurrence => occurrence.TraceId)
+            .Select(group => new { TraceId = group.Key, Count = group.Count() })
+            .ToListAsync(token)).ToDictionary(entry => entry.TraceId, entry => entry.Count);
         List<double> processesPerEmployee = [];
         List<double> daysPerEmployee = [];
         List<double> occurrencesPerEmployeeDay = [];
@@ -166,7 +171,7 @@ public class TaskMiningShowcaseMetricsProvider(TaskMiningDbContext context, Mode
             // instead of a division by zero.
             int days = group.Where(trace => trace.TraceDate != null).Select(trace => trace.TraceDate!.Value).Distinct().Count();
             daysPerEmployee.Add(days);
-            int occurrenceCount = processes;
+            int occurrenceCount = groupTraceIds.Sum(id => occurrencesByTrace.GetValueOrDefault(id, 0));
             occurrencesPerEmployeeDay.Add(days == 0 ? 0 : (double)occurrenceCount / days);
         }
         return new TaskMiningEmployeesMetrics
@@ -189,9 +194,10 @@ public class TaskMiningShowcaseMetricsProvider(TaskMiningDbContext context, Mode
     private async Task<ModelHealthMetrics> BuildModelHealthAsync(int runId, CancellationToken token)
     {
         int total = await _db.Models.Where(model => model.RunId == runId).CountAsync(token);
-        // This is 0 when the selected run has no models. Otherwise it counts the models of every
-        // run whose id is at most the selected one.
-        int upTo = total == 0 ? 0 : await _db.Models.CountAsync(model => model.RunId <= runId, token);
+        // This is 0 when the selected run has no models. Otherwise it counts the runs with models
+        // whose id is at most the selected one.
+        int upTo = total == 0 ? 0 : await _db.Models.Where(model => model.RunId <= runId)
+            .Select(model => model.RunId).Distinct().CountAsync(token);
         return new ModelHealthMetrics
         {
             UnclusteredEventsRatio = null,

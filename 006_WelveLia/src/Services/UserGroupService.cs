@@ -273,10 +273,10 @@ namespace WelveLia.Services
                 // caller gets Error even though the update is already committed.
                 await securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>
                 {
-                    Action = LoggableAction.Create,
+                    Action = LoggableAction.Update,
                     ActionResult = AuditOperationResult.Success,
                     Resource = "Group",
-                    Message = $"Group {entity.Name} was created.",
+                    Message = $"Group {entity.Name} was updated.",
                     Payload = new
                     {
                         OperationObjectName = entity.Name

@@ -36,6 +36,11 @@ public class UserTokenService : IUserTokenService
         AuthenticationType authenticationType,
         CancellationToken cancellationToken = default)
     {
+        if (await _dbContext.UserTokens.AnyAsync(w => w.UserId == userId && w.AccessToken == accessToken && w.RefreshToken == refreshToken && !w.IsBlocked, cancellationToken))
+        {
+            _logger.LogInformation("Current access token is already saved");
+            return;
+        }
         // Runs as statements of its own before the insert, so the user's earlier tokens stay blocked
         // even if the insert below fails.
         await BlockActiveTokensAsync(userId, cancellationToken);
@@ -63,6 +68,7 @@ public class UserTokenService : IUserTokenService
                     _logger.LogInformation("Current access token is already saved");
                     return;
                 }
+                throw;
             }
             else
             {

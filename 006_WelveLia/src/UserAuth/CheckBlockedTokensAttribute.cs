@@ -19,11 +19,8 @@ namespace WelveLia.UserAuth;
 [AttributeUsage(AttributeTargets.Class | AttributeTargets.Method)]
 public class CheckBlockedTokensAttribute : Attribute, IAsyncAuthorizationFilter
 {
-    private AuthorizationFilterContext _context;
-
     public async Task OnAuthorizationAsync(AuthorizationFilterContext context)
     {
-        _context = context;
         var dbContext = context.HttpContext.RequestServices.GetService<PSDatabaseContext>();
 
         // The check matches the exact type, so an attribute derived from AllowAnonymousAttribute
@@ -35,13 +32,13 @@ public class CheckBlockedTokensAttribute : Attribute, IAsyncAuthorizationFilter
         var bearerToken = context.HttpContext.Request.Headers.Authorization.ToString();
 
         // Personal access tokens pass without any lookup in UserTokens or ExternalLinks.
-        var isPAT = _context.HttpContext.User.Identity?.IsAuthenticated == true &&
-                    _context.HttpContext.User.Identity.AuthenticationType == "Personal Access Token";
+        var isPAT = context.HttpContext.User.Identity?.IsAuthenticated == true &&
+                    context.HttpContext.User.Identity.AuthenticationType == "Personal Access Token";
         if (isPAT)
             return;
 
         if (string.IsNullOrEmpty(bearerToken))
-            SetUnauthorized();
+            SetUnauthorized(context);
         else
         {
             // Expects "scheme token" and uses only the second part. A header with no space gets
@@ -49,7 +46,7 @@ public class CheckBlockedTokensAttribute : Attribute, IAsyncAuthorizationFilter
             var parts = bearerToken.Split(" ");
             if (parts.Length < 2)
             {
-                SetUnauthorized();
+                SetUnauthorized(context);
                 return;
             }
 
@@ -72,28 +69,28 @@ public class CheckBlockedTokensAttribute : Attribute, IAsyncAuthorizationFilter
                     !(model.IsDateLimited && model.DateLimit < DateTime.UtcNow)) return;
 
                 // A dead shared link answers 400 rather than 401.
-                SetBadRequest();
+                SetBadRequest(context);
             }
             else
             {
                 var modelToken = await dbContext.UserTokens.FirstOrDefaultAsync(a => a.AccessToken == token);
                 // A token missing from UserTokens or marked blocked gives 401.
-                if (modelToken == null || modelToken.IsBlocked) SetUnauthorized();
+                if (modelToken == null || modelToken.IsBlocked) SetUnauthorized(context);
             }
         }
     }
 
-    private void SetUnauthorized()
+    private static void SetUnauthorized(AuthorizationFilterContext context)
     {
-        _context.Result = new JsonResult(new { Error = "Unauthorized" })
+        context.Result = new JsonResult(new { Error = "Unauthorized" })
         {
             StatusCode = StatusCodes.Status401Unauthorized
         };
     }
 
-    private void SetBadRequest()
+    private static void SetBadRequest(AuthorizationFilterContext context)
     {
-        _context.Result = new JsonResult(new { Error = "Shared resource is no longer accessible" })
+        context.Result = new JsonResult(new { Error = "Shared resource is no longer accessible" })
         {
             StatusCode = StatusCodes.Status400BadRequest
         };

@@ -19,7 +19,6 @@ namespace WelveLia.UserAuth;
 [AttributeUsage(AttributeTargets.Class | AttributeTargets.Method)]
 public class TicketUserAttribute : Attribute, IAsyncAuthorizationFilter
 {
-    private AuthorizationFilterContext _context;
     /// <summary>
     /// One handler is shared by all requests. It is used only to read claims.
     /// </summary>
@@ -27,20 +26,19 @@ public class TicketUserAttribute : Attribute, IAsyncAuthorizationFilter
 
     public async Task OnAuthorizationAsync(AuthorizationFilterContext context)
     {
-        _context = context;
         var dbContext = context.HttpContext.RequestServices.GetRequiredService<PSDatabaseContext>();
 
         var bearerTokenOrTicket = context.HttpContext.Request.Headers.Authorization.ToString();
         if (string.IsNullOrEmpty(bearerTokenOrTicket))
         {
-            SetUnauthorized();
+            SetUnauthorized(context);
             return;
         }
 
         var parts = bearerTokenOrTicket.Split(" ");
         if (parts.Length < 2)
         {
-            SetUnauthorized();
+            SetUnauthorized(context);
             return;
         }
 
@@ -58,7 +56,7 @@ public class TicketUserAttribute : Attribute, IAsyncAuthorizationFilter
             var isValid = await IsValidAndActualExternalLink(dbContext, token);
             if (!isValid)
             {
-                SetBadRequest();
+                SetBadRequest(context);
                 return;
             }
         }
@@ -68,22 +66,22 @@ public class TicketUserAttribute : Attribute, IAsyncAuthorizationFilter
             var exists = await dbContext.UserTokens.AnyAsync(p => p.AccessToken == token && p.IsBlocked == false);
             if (!exists)
             {
-                SetUnauthorized();
+                SetUnauthorized(context);
             }
         }
     }
 
-    private void SetUnauthorized()
+    private static void SetUnauthorized(AuthorizationFilterContext context)
     {
-        _context.Result = new JsonResult(new { Error = "Unauthorized" })
+        context.Result = new JsonResult(new { Error = "Unauthorized" })
         {
             StatusCode = StatusCodes.Status401Unauthorized
         };
     }
 
-    private void SetBadRequest()
+    private static void SetBadRequest(AuthorizationFilterContext context)
     {
-        _context.Result = new JsonResult(new { Error = "Shared resource is no longer accessible" })
+        context.Result = new JsonResult(new { Error = "Shared resource is no longer accessible" })
         {
             StatusCode = StatusCodes.Status400BadRequest
         };

@@ -92,7 +92,7 @@ namespace WelveLia.Application.Commands.DataSets.Implementations
                 DisplayOrder = fieldDto.DisplayOrder,
                 DefaultValue = fieldDto.DefaultValue,
                 IsMain = fieldDto.IsMain,
-                IsForeignKey = fieldDto.IsPrimaryKey,
+                IsForeignKey = fieldDto.IsForeignKey,
                 IsPartOfCompositeForeignKey = fieldDto.IsPartOfCompositeForeignKey,
                 DatasetIdForCompositeForeignKey = fieldDto.DatasetIdForCompositeForeignKey,
                 FieldIdForCompositeForeignKey = fieldDto.FieldIdForCompositeForeignKey

@@ -38,7 +38,17 @@ public static class DomainEventTypeRegistry
 
     public static void RegisterAssembly(Assembly assembly)
     {
-        var types = assembly.GetTypes().Where(t =>
+        Type[] loaded;
+        try
+        {
+            loaded = assembly.GetTypes();
+        }
+        catch (ReflectionTypeLoadException ex)
+        {
+            loaded = ex.Types.OfType<Type>().ToArray();
+        }
+
+        var types = loaded.Where(t =>
             t.IsSubclassOf(typeof(DomainEvent)) &&
             t.GetCustomAttribute<DomainEventTypeAttribute>() is not null);
 

@@ -134,7 +134,7 @@ public class DataSetTreeItemDto
                                     .FirstOrDefault(d => d.Value == nestedId.ToString())?.Expanded ?? false,
                                 Parent = dataSetTreeItemDto
                             };
-                            BuildTree(nestedChild, data, nestedChildDataSet, expandTreeToDepthDto,
+                            BuildTree(nestedChild, [.. expandTreeToDepthDtoFirst.Data], nestedChildDataSet, expandTreeToDepthDto,
                                 organizationalStructure, expandTreeHelper, excludeKeys);
                             return nestedChild;
                         });
@@ -172,7 +172,7 @@ public class DataSetTreeItemDto
                         // Rows carrying PositionId must match this node's key and also the
                         // parent's key via OrgStructId. Other rows match on OrgStructId alone.
                         if (v.TryGetValue("PositionId", out var positionId))
-                            return positionId.ToString() == currentData &&
+                            return positionId?.ToString() == currentData &&
                                    v["OrgStructId"].ToString() == previousData;
                         return v["OrgStructId"].ToString() == currentData;
                     }).ToArray();
@@ -203,7 +203,7 @@ public class DataSetTreeItemDto
                                 d.Value == nextId)?.Expanded ?? false,
                             Parent = dataSetTreeItemDto
                         };
-                        BuildTree(nextChild, data, nextDataSet, expandTreeToDepthDto, organizationalStructure,
+                        BuildTree(nextChild, [.. expandTreeToDepthDtoFirst.Data], nextDataSet, expandTreeToDepthDto, organizationalStructure,
                             expandTreeHelper, excludeKeys);
                         return nextChild;
                     });

@@ -73,6 +73,14 @@ public static class AiMapExtensions
 
         var guidMapping = new Dictionary<Guid, Guid>();
 
+        if (source.Items != null)
+        {
+            foreach (var treeItem in source.Items)
+            {
+                guidMapping.TryAdd(treeItem.Id, Guid.NewGuid());
+            }
+        }
+
         var items = source.Items
                         ?.Select(item =>
                         {

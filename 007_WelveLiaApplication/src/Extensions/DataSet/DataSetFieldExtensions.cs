@@ -75,7 +75,7 @@ namespace WelveLia.Application.Extensions.DataSet
             }
 
             // Default 1:1 mapping
-            return childFieldsArr.Zip(parentFieldsArr, (child, parent) => new JoinFieldSpecification(child, parent));
+            return childFieldsArr.Zip(parentFieldsArr, (child, parent) => new JoinFieldSpecification(parent, child));
         }
     }
 }

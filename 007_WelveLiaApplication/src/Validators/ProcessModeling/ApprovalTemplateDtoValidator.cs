@@ -32,6 +32,11 @@ public class ApprovalTemplateDtoValidator : AbstractValidator<ApprovalTemplateDt
     /// </summary>
     private bool HaveNonDecreasingEndDateTimes(IEnumerable<ApprovalStageDto> stages)
     {
+        if (stages == null)
+        {
+            return true;
+        }
+
         DateTime? previousEndDateTime = null;
         foreach (var stage in stages)
         {

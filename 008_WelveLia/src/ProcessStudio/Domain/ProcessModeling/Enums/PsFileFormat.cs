@@ -18,7 +18,7 @@ namespace WelveLia.Domain.ProcessModeling.Enums
         [Description(".vsdx")]
         vsdx = 6,
         [Description(".xlsx")]
-        xlsx = 6,
+        xlsx = 10,
         [Description(".json")]
         json = 7,
         [Description(".xml")]

@@ -263,7 +263,7 @@ public partial class MapAggregate : IAggregateRoot, IAggregateApplier, IAggregat
             // does not check whether the marker is already there.
             var updatedNode = _nodes[nodeIndex] with
             {
-                Markers = _nodes[nodeIndex].Markers ?? []
+                Markers = _nodes[nodeIndex].Markers?.ToList() ?? []
             };
             updatedNode.Markers.Add(e.Marker);
             _nodes[nodeIndex] = updatedNode;

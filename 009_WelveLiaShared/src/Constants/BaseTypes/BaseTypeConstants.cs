@@ -181,7 +181,7 @@ public static class BaseTypeEditorType
     /// <summary>
     /// DevExtreme Поле с представлением даты
     /// </summary>
-    public const string DxDateBox = "dxDataBox";
+    public const string DxDateBox = "dxDateBox";
 
     /// <summary>
     /// DevExtreme Поле с выбором времени

@@ -566,7 +566,7 @@ public static class NotationRules
 
       AddNewRule("gateway_xor", NotationRuleType.LimitOutgoingEdgeWithoutLabel, rules);
       AddNewRule("gateway_xor", NotationRuleType.MarkedNodeWithUnmarkedEdge, rules);
-      AddNewRule("gateway_or", NotationRuleType.MarkedNodeWithUnmarkedEdge, rules);
+      AddNewRule("gateway_or", NotationRuleType.LimitOutgoingEdgeWithoutLabel, rules);
       AddNewRule("gateway_or", NotationRuleType.MarkedNodeWithUnmarkedEdge, rules);
 
       // The catch and throw link are given the same two rule types.

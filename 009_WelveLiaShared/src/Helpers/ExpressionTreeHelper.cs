@@ -35,10 +35,12 @@ public static class ExpressionTreeHelper
         foreach (var (LeftPropertyName, LeftValue, RightPropertyName, RightValue) in parametersArray)
         {
             // Create conditions for both pairs
-            var leftCondition = Expression.Equal(CreateExpression(parameterExpression, LeftPropertyName), Expression.Constant(LeftValue));
-            // Constant takes the runtime type of the value, and Equal throws when that type
-            // differs from the member type, for example an int value against a long member.
-            var rightCondition = Expression.Equal(CreateExpression(parameterExpression, RightPropertyName), Expression.Constant(RightValue));
+            var leftMember = CreateExpression(parameterExpression, LeftPropertyName);
+            var leftCondition = Expression.Equal(leftMember, Expression.Convert(Expression.Constant(LeftValue), leftMember.Type));
+            // Constant takes the runtime type of the value, so it is converted to the member
+            // type, for example an int value against a long member.
+            var rightMember = CreateExpression(parameterExpression, RightPropertyName);
+            var rightCondition = Expression.Equal(rightMember, Expression.Convert(Expression.Constant(RightValue), rightMember.Type));
 
             // Combine conditions with AND
             var pairCondition = Expression.AndAlso(leftCondition, rightCondition);

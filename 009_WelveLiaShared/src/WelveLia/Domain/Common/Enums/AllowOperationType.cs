@@ -14,7 +14,7 @@ public enum AllowOperationType
   [Description("C")]
   Create = 1 << 1,
   [Description("U")]
-  Update = 3,
+  Update = 1 << 4,
   Any = 1 << 2,
   Modifier = 1 << 3
 }

@@ -399,7 +399,7 @@ namespace TaskRecorder.Core.Models
 
                 // A reply without "frameId" is a top-level status. A reply with "frameId" counts
                 // only once it also carries "response". Any other reply keeps the loop polling.
-                if (!img.ToObject<JObject>().ContainsKey("frameId") || img.ToObject<JObject>().ContainsKey("response"))
+                if (!(img is JObject imgObject) || !imgObject.ContainsKey("frameId") || imgObject.ContainsKey("response"))
                 {
                     status = img.HasValues && img.ToObject<JObject>().ContainsKey("frameId") ? img["response"].ToString() : img.ToString();
                     chromeVersion = chromeVersion ?? (response.HasValues && response.ToObject<JObject>().ContainsKey("version") ? response["version"].ToString() : null);

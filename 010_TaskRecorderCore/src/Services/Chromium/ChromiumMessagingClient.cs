@@ -129,6 +129,11 @@ internal static class ChromiumMessagingClient
 
     public static JObject SendWithResponse(AbstractFunction function)
     {
+        return SendWithResponse(function, true);
+    }
+
+    private static JObject SendWithResponse(AbstractFunction function, bool canRetry)
+    {
         ArgumentNullException.ThrowIfNull(function, "Функция для отправки на Pipe пустая!");
         
         if (string.IsNullOrWhiteSpace(function.PipeName))
@@ -155,9 +160,10 @@ internal static class ChromiumMessagingClient
             // JSON-RPC call over the pipe.
             return (OperatingSystem.IsWindows() ? ExchangeMessageWindows(pipeClient, function) : ExchangeMessageLinuxAsync(pipeClient, function)).GetAwaiter().GetResult();
         }
-        catch (Exception ex)    // Если мы не обработали недостижимость и прочее, то может быть ошибка нотиса в пайпе или прочее. надо переотправить
+        catch (Exception ex) when (canRetry)    // Если мы не обработали недостижимость и прочее, то может быть ошибка нотиса в пайпе или прочее. надо переотправить
         {
-            return SendWithResponse(function);
+            pipeClient.Dispose();
+            return SendWithResponse(function, false);
         }
     }
 

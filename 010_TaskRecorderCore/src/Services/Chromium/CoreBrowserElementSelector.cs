@@ -78,7 +78,8 @@ internal sealed class CoreBrowserElementSelector : IElementSelector, IWebElement
             return;
         }
 
-        // Dispose does not cancel the poll loop, so call Stop first to end it.
+        // Dispose cancels the poll loop before releasing its token source.
+        _clientCancellationTokenSource?.Cancel();
         _clientCancellationTokenSource?.Dispose();
         _channel?.Writer.TryComplete();
         _disposed = true;

@@ -347,7 +347,10 @@ public class SignalRService : ISignalRService, IEnableLogger
                         System.Threading.Thread.Sleep(TimeSpan.FromSeconds(3));
                     }
 
-                    requiredMethod.Start();
+                    if (requiredMethod.Status == TaskStatus.Created)
+                    {
+                        requiredMethod.Start();
+                    }
                     requiredMethod.Wait();
                 }
                 catch (Exception)

@@ -96,10 +96,12 @@ public class WebHostMessageSocketService : IWebHostMessageService
         }
         if (_clientWebSocket is null || _clientWebSocket.State != WebSocketState.Open)
         {
+            _connectedStatus = WebHostConnectStatus.NotConnected;
             _messageProcessingLock.Release();
             // With no open socket the caller gets "{}" rather than an exception.
             return GetDefaultResponse();
         }
+        var lockHeld = true;
         try
         {
             var pipeMessage = message.ToString(); ;
@@ -134,6 +136,8 @@ public class WebHostMessageSocketService : IWebHostMessageService
         catch(WebSocketException)
         {
             await Reconnect().ConfigureAwait(false);
+            _pendingMessageResponse = null;
+            lockHeld = false;
             _messageProcessingLock.Release();
             return await SendAndAwaitPipeResponseAsync(message, cancellationToken);
         }
@@ -144,9 +148,9 @@ public class WebHostMessageSocketService : IWebHostMessageService
         }
         finally
         {
-            _pendingMessageResponse = null;
-            if (_messageProcessingLock.CurrentCount == 0)
+            if (lockHeld)
             {
+                _pendingMessageResponse = null;
                 _messageProcessingLock.Release();
             }
         }
@@ -219,6 +223,7 @@ public class WebHostMessageSocketService : IWebHostMessageService
         _connectedStatus = WebHostConnectStatus.Connecting;
 
         var buffer = ArrayPool<byte>.Shared.Rent(DefaultMessageSize);
+        var readerOwnsBuffer = false;
         // Only the first 16 KiB is cleared, because Rent may return a larger array.
         Array.Clear(buffer, 0, DefaultMessageSize);
         try
@@ -247,9 +252,12 @@ public class WebHostMessageSocketService : IWebHostMessageService
 
             // Long-lived reader: each pass joins frames until EndOfMessage and hands the text to
             // the waiting request. On a receive error it hands over "{}" instead.
+            var readerSocket = _clientWebSocket;
+            var readerToken = _cancellationTokenSourceMessageReader.Token;
+            readerOwnsBuffer = true;
             _ = Task.Run(async () =>
             {
-                while (!_cancellationTokenSourceMessageReader.IsCancellationRequested)
+                while (!readerToken.IsCancellationRequested)
                 {
                     try
                     {
@@ -257,7 +265,7 @@ public class WebHostMessageSocketService : IWebHostMessageService
                         WebSocketReceiveResult result;
                         do
                         {
-                            result = await _clientWebSocket.ReceiveAsync(buffer, _cancellationTokenSourceMessageReader.Token);
+                            result = await readerSocket.ReceiveAsync(buffer, readerToken);
                             var part = Encoding.UTF8.GetString(buffer[..result.Count]);
                             current.Append(part);
                         }
@@ -269,9 +277,14 @@ public class WebHostMessageSocketService : IWebHostMessageService
                     catch
                     {
                         _pendingMessageResponse?.TrySetResult(GetDefaultResponse());
+                        if (readerSocket.State != WebSocketState.Open)
+                        {
+                            break;
+                        }
                     }
                 }
-            }, _cancellationTokenSourceMessageReader.Token);
+                ArrayPool<byte>.Shared.Return(buffer);
+            }, readerToken);
 
             await _pendingMessageResponse.Task.WaitAsync(timeoutConnectCancellation.Token).ConfigureAwait(false);
             _connectedStatus = WebHostConnectStatus.Connected;
@@ -284,7 +297,10 @@ public class WebHostMessageSocketService : IWebHostMessageService
         }
         finally
         {
-            ArrayPool<byte>.Shared.Return(buffer);
+            if (!readerOwnsBuffer)
+            {
+                ArrayPool<byte>.Shared.Return(buffer);
+            }
         }
     }
 

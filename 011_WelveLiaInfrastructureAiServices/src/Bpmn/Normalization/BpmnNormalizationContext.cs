@@ -91,6 +91,7 @@ public sealed class BpmnNormalizationContext
         }
 
         Graph.Nodes.Remove(node);
+        node.ParentNode?.Children.Remove(node);
         Log($"Removed node {node.Id} ({node.BpmnElementType}: {node.Label})");
     }
 

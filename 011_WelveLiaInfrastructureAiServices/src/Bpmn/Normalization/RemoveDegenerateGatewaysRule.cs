@@ -54,7 +54,7 @@ public sealed class RemoveDegenerateGatewaysRule : IBpmnNormalizationRule
                     Id = $"rewired_{Guid.NewGuid():N}",
                     Source = source,
                     Target = target,
-                    Type = EdgeType.SequenceFlow,
+                    Type = incoming.Type == EdgeType.SequenceFlow ? outgoing.Type : incoming.Type,
                     Label = outgoing.Label
                 };
                 context.Graph.AddEdge(newEdge);

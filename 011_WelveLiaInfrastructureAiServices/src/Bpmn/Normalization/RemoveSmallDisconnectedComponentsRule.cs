@@ -62,6 +62,7 @@ public sealed class RemoveSmallDisconnectedComponentsRule : IBpmnNormalizationRu
                         n.Type != NodeType.Lane &&
                         string.IsNullOrEmpty(n.GroupId))
             .ToList();
+        var realNodeSet = new HashSet<LayoutNode>(realNodes);
 
         foreach (var node in realNodes)
         {
@@ -125,6 +126,10 @@ public sealed class RemoveSmallDisconnectedComponentsRule : IBpmnNormalizationRu
         }
 
         // Сортируем по размеру (большая первой)
-        return components.OrderByDescending(c => c.Count).ToList();
+        // A component's size counts every node reached, but only real nodes, and the border events
+        // on them, are returned for removal; nodes in pools, lanes, containers and groups stay.
+        return components.OrderByDescending(c => c.Count)
+            .Select(c => c.Where(n => realNodeSet.Contains(n) || n.IsBorderAttached && realNodeSet.Contains(n.ParentNode!)).ToList())
+            .ToList();
     }
 }

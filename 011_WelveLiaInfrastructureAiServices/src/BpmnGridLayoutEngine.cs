@@ -516,8 +516,7 @@ namespace WelveLia.Infrastructure.Ai.Services.Layout
             }
 
             var maxGroupWidth = 0.0;
-            var lastRowHeight = layoutRows[orderedRows.Last()];
-            var totalHeight = runningTop - VerticalSpacing + lastRowHeight;
+            var totalHeight = runningTop - VerticalSpacing;
 
             foreach (var kvp in nodesByLayer.OrderBy(x => x.Key))
             {
@@ -951,12 +950,12 @@ namespace WelveLia.Infrastructure.Ai.Services.Layout
                     var artifactRight = artifact.X + artifact.Width + 30;
                     var artifactBottom = artifact.Y + artifact.Height + 30;
 
-                    if (artifactRight > poolRight)
+                    if (artifactRight > Math.Max(poolRight, pool.X + pool.Width))
                     {
                         pool.Width = (float)(artifactRight - pool.X);
                     }
 
-                    if (artifactBottom > poolBottom)
+                    if (artifactBottom > Math.Max(poolBottom, pool.Y + pool.Height))
                     {
                         pool.Height = (float)(artifactBottom - pool.Y);
                     }

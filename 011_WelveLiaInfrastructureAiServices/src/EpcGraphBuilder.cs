@@ -263,6 +263,8 @@ public class EpcGraphBuilder
             return NodeType.EndEvent;
         if (type.StartsWith("intermediateevent"))
             return NodeType.IntermediateEvent;
+        if (type == "xor" || type == "and" || type == "or" || type.Contains("gateway") || type == "decision")
+            return NodeType.Gateway;
 
         // Data stereotypes from AI should be mapped to data nodes so they render as EPC data stereotypes
         if (type == "dataobject" || type == "document" || type == "datastorage" || type == "database" || type == "data_storage" || type == "input")

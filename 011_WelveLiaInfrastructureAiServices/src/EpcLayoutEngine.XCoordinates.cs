@@ -105,11 +105,22 @@ public partial class EpcLayoutEngine
             {
                 // For example, nodes of 100, 120 and 100px with a 40px gap need 320 + 2 * 40 =
                 // 400px.
-                float layerTotalWidth = layerFlowNodes.Sum(n => n.Width) + (layerFlowNodes.Count - 1) * _config.NodeGapX;
+                float layerTotalWidth = layerFlowNodes.Sum(branchNode =>
+                {
+                    var rightBranchArtifacts = component.Nodes
+                        .Where(n => ArtifactTypes.Contains(n.BpmnElementType) && n.Layer >= layer.Rank)
+                        .Where(n =>
+                        {
+                            var anchor = FindArtifactAnchor(n, component);
+                            return (anchor == branchNode || IsDescendantOf(anchor, branchNode, component))
+                                && anchor != null && !ShouldPlaceArtifactLeft(n, anchor);
+                        })
+                        .ToList();
+                    return branchNode.Width + (rightBranchArtifacts.Any() ? _config.ArtifactOffset + rightBranchArtifacts.Max(a => a.Width) : 0f);
+                }) + (layerFlowNodes.Count - 1) * _config.NodeGapX;
                 
-                // The first pass adds up bare node widths only. The second pass adds right-side
-                // artifacts to each branch, so a branch row can end up wider than mainColumnWidth
-                // and reach past both column edges.
+                // Like the second pass, each branch counts its right-side artifacts, so the
+                // branch row fits within mainColumnWidth.
                 mainColumnWidth = Math.Max(mainColumnWidth, layerTotalWidth);
                 _logger?.LogDebug("Layer {Rank}: horizontal layout needs {Width:F1}px, updating mainColumnWidth", 
                     layer.Rank, layerTotalWidth);

@@ -427,7 +427,7 @@ public partial class EpcLayoutEngine
         var offsetSource = ApplyOffset(sourcePoint, sourceDir, 16);
         edge.RoutingPoints.Add(offsetSource);
 
-        var offsetTarget = ApplyOffset(targetPoint, ReverseDirection(targetDir), 16);
+        var offsetTarget = ApplyOffset(targetPoint, targetDir, 16);
 
         // Compute collision-avoiding breakpoints between the offset points
         var breakpoints = CalculateBreakpointsAdvanced(offsetSource, offsetTarget, rtree, source, target, sourceDir, targetDir);

@@ -191,28 +191,30 @@ public partial class EpcLayoutEngine
         else
         {
             // Horizontal source flow, avoid vertically
-            // Prefer routing path via TARGET's X position rather than average
-            // This creates cleaner fork layout: gateway -> down -> child's X -> over to child
-            var targetX = endPoint.X;  // Use target/child X position
+            // Turn before the obstacle block (never past the target X, never behind the source)
+            // This keeps the first leg at source height clear of the obstacles
+            var targetX = endPoint.X >= startPoint.X
+                ? Math.Max(startPoint.X, Math.Min(endPoint.X, minObstacleX - 30))
+                : Math.Min(startPoint.X, Math.Max(endPoint.X, maxObstacleX + 30));
             if ((minObstacleY + maxObstacleY) / 2 < (startPoint.Y + endPoint.Y) / 2)
             {
-                // Obstacle is above, route below using target X
+                // Obstacle is above, route below
                 var avoidanceY = maxObstacleY + 30; // 30px buffer
-                path.Add(new RoutingPoint(targetX, startPoint.Y));  // Start at target X
+                path.Add(new RoutingPoint(targetX, startPoint.Y));  // Turn before obstacles
                 path.Add(new RoutingPoint(targetX, avoidanceY));    // Go down
                 path.Add(new RoutingPoint(endPoint.X, avoidanceY));  // Go over to target
                 path.Add(new RoutingPoint(endPoint.X, endPoint.Y));  // Final approach
-                _logger?.LogInformation("Avoidance path for horizontal source with obstacle above: using target X={MidX:F1}, avoiding at Y={AvoidY:F1}", targetX, avoidanceY);
+                _logger?.LogInformation("Avoidance path for horizontal source with obstacle above: turning at X={MidX:F1}, avoiding at Y={AvoidY:F1}", targetX, avoidanceY);
             }
             else
             {
-                // Obstacle is below, route above using target X
+                // Obstacle is below, route above
                 var avoidanceY = minObstacleY - 30; // 30px buffer
-                path.Add(new RoutingPoint(targetX, startPoint.Y));  // Start at target X
+                path.Add(new RoutingPoint(targetX, startPoint.Y));  // Turn before obstacles
                 path.Add(new RoutingPoint(targetX, avoidanceY));    // Go up
                 path.Add(new RoutingPoint(endPoint.X, avoidanceY));  // Go over to target
                 path.Add(new RoutingPoint(endPoint.X, endPoint.Y));  // Final approach
-                _logger?.LogInformation("Avoidance path for horizontal source with obstacle below: using target X={MidX:F1}, avoiding at Y={AvoidY:F1}", targetX, avoidanceY);
+                _logger?.LogInformation("Avoidance path for horizontal source with obstacle below: turning at X={MidX:F1}, avoiding at Y={AvoidY:F1}", targetX, avoidanceY);
             }
         }
 

@@ -233,7 +233,10 @@ public partial class EpcLayoutEngine
 
                 foreach (var edge in current.OutgoingEdges)
                 {
-                    component.Edges.Add(edge);
+                    if (!component.Edges.Contains(edge))
+                    {
+                        component.Edges.Add(edge);
+                    }
                     
                     if (!visited.Contains(edge.Target.Id) && !edge.Target.IsDummy)
                     {

@@ -88,13 +88,10 @@ public class CoordinateAssignment
                 currentPosition += size + config.NodeHorizontalSpacing;
             }
 
-            // Average center of the layer
-            float avgCenterWithNodes = (float)nodeCenterCoords.Average(nc => nc.center);
-
-            foreach (var (node, _, size) in nodeCenterCoords)
+            foreach (var (node, center, size) in nodeCenterCoords)
             {
                 // Final position (top or left edge of node)
-                float finalPosition = avgCenterWithNodes - size / 2;
+                float finalPosition = center - size / 2;
 
                 if (config.FlowDirection == FlowDirection.LeftToRight)
                     node.Y = finalPosition;
@@ -116,7 +113,7 @@ public class CoordinateAssignment
     {
         var config = graph.Config;
 
-        // Dummy nodes keep the shared layer centre.
+        // Dummy nodes keep their stacked position.
         foreach (var node in layer.Nodes.Where(n => !n.IsDummy))
         {
             var connectedPositions = new List<double>();

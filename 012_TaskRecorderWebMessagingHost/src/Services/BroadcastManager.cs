@@ -70,18 +70,22 @@ internal class BroadcastManager
 
   internal void StartHandling(string instanceId, string[] socketIds)
   {
-    _instanceWatcher[instanceId] = new BroadcastAction
+    var watcher = new BroadcastAction
     {
       IsWatch = true,
       SocketIds = socketIds,
     };
+    _instanceWatcher[instanceId] = watcher;
 
     // Automatically remove the watcher if no message has been received after a delay.
     _ = Task.Run(async () =>
     {
       await Task.Delay(TimeSpan.FromSeconds(10));
 
-      StopHandling(instanceId);
+      if (_instanceWatcher.TryGetValue(instanceId, out var current) && ReferenceEquals(current, watcher))
+      {
+        StopHandling(instanceId);
+      }
     });
   }
 

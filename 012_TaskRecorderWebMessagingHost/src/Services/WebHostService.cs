@@ -39,6 +39,10 @@ public class WebHostService : IHostedService
     /// Lets only one instance message at a time be forwarded to extensions.
     /// </summary>
     readonly SemaphoreSlim messageSemaphore = new(1, 1);
+    /// <summary>
+    /// Lets only one send at a time go to instance sockets.
+    /// </summary>
+    readonly SemaphoreSlim sendSemaphore = new(1, 1);
 
     public WebHostService(IWebSocketServer webSocketServer, IRouter router, IConnectionManager connectionManager, ILogger<WebHostService> logger)
     {
@@ -442,6 +446,7 @@ public class WebHostService : IHostedService
         // delivery errors.
         if (_clients.TryGetValue(instanceId, out var instanceSocket))
         {
+            await sendSemaphore.WaitAsync();
             try
             {
                 // The payload's ToString is what is sent, so PipeData must be the JSON text
@@ -449,6 +454,10 @@ public class WebHostService : IHostedService
                 await instanceSocket.SendAsync(Encoding.UTF8.GetBytes(data.PipeData.ToString()!), WebSocketMessageType.Text, true, CancellationToken.None);
             }
             catch { }
+            finally
+            {
+                sendSemaphore.Release();
+            }
         }
     }
 }

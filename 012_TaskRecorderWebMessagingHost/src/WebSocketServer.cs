@@ -73,7 +73,17 @@ public class WebSocketServer : IWebSocketServer
 
       if (listenerContext.Request.IsWebSocketRequest)
       {
-        var webSocketContext = await listenerContext.AcceptWebSocketAsync(null);
+        WebSocketContext webSocketContext;
+        try
+        {
+          webSocketContext = await listenerContext.AcceptWebSocketAsync(null);
+        }
+        catch (Exception ex)
+        {
+          _logger.LogError(ex, "WebSocket handshake failed: {Message}", ex.Message);
+          continue;
+        }
+
         var webSocket = webSocketContext.WebSocket;
 
 #pragma warning disable CS4014 // Hey, we actually want this to happen in a different thread.
@@ -134,6 +144,7 @@ public class WebSocketServer : IWebSocketServer
 
       var buffer = new byte[ClientBufferSize];
       var multiMessageCache = new StringBuilder();
+      var decoder = _messageEncoding.GetDecoder();
 
       while (webSocket.State == WebSocketState.Open)
       {
@@ -143,13 +154,17 @@ public class WebSocketServer : IWebSocketServer
         {
           if (!receiveResult.EndOfMessage)
           {
-            var messageString = _messageEncoding.GetString(buffer, 0, receiveResult.Count);
+            var chunkChars = new char[decoder.GetCharCount(buffer, 0, receiveResult.Count, false)];
+            var chunkCharCount = decoder.GetChars(buffer, 0, receiveResult.Count, chunkChars, 0, false);
+            var messageString = new string(chunkChars, 0, chunkCharCount);
 
             _ = multiMessageCache.Append(messageString);
             continue;
           }
 
-          var messageStringInner = _messageEncoding.GetString(buffer, 0, receiveResult.Count);
+          var lastChars = new char[decoder.GetCharCount(buffer, 0, receiveResult.Count, true)];
+          var lastCharCount = decoder.GetChars(buffer, 0, receiveResult.Count, lastChars, 0, true);
+          var messageStringInner = new string(lastChars, 0, lastCharCount);
           _ = multiMessageCache.Append(messageStringInner);
 
           var message = multiMessageCache.ToString();

@@ -78,7 +78,7 @@ public class AgentExecutionService : IAgentExecutionService
             if (!_settings.EnableStreamingResponses)
             {
                 // Here the reply reaches the client as whole Replace events. The streaming steps
-                // below, including the repository save, are skipped.
+                // below are skipped; the non-streaming path saves the reply itself.
                 await ExecuteNonStreamingAsync(sessionId, messageId, enrichedMessage, agent, thread, cancellationToken);
                 return thread;
             }
@@ -220,6 +220,19 @@ public class AgentExecutionService : IAgentExecutionService
 
         // Выполняем агента с thread
         var response = await agent.ExecuteAsync(userMessage, thread, cancellationToken);
+
+        if (!string.IsNullOrEmpty(response.Text))
+        {
+            await using var dbScope = _serviceProvider.CreateAsyncScope();
+            var repository = dbScope.ServiceProvider.GetRequiredService<IAiMessageRepository>();
+            await repository.SaveOrUpdateMessageAsync(
+                sessionId: sessionId,
+                messageId: messageId,
+                message: response.Text,
+                updateType: MessageUpdateType.Replace,
+                role: AuthorRole.Assistant,
+                cancellationToken: cancellationToken);
+        }
 
         // Отправляем финальный ответ
         var responseEvent = new AiCallbackSignalRDto(

@@ -9,6 +9,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.AI;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Primitives;
 using System.Text;
 
 namespace WelveLia.AI.Services.BusinessProcesses;
@@ -75,13 +76,13 @@ public sealed class BusinessProcessNarrativeService
             var empty = new BusinessProcessNarrativeResult(businessProcessId, windowDays,
                 $"За последние {windowDays} дн. по процессу «{snapshot.ProcessName}» нет данных для анализа.",
                 DateTime.UtcNow, false);
-            memoryCache.Set(cacheKey, empty, CacheTtl);
+            memoryCache.Set(cacheKey, empty, BuildEntryOptions(businessProcessId));
             return empty;
         }
 
         var narrative = await GenerateAsync(snapshot, cancellationToken);
         var result = new BusinessProcessNarrativeResult(businessProcessId, windowDays, narrative, DateTime.UtcNow, false);
-        memoryCache.Set(cacheKey, result, CacheTtl);
+        memoryCache.Set(cacheKey, result, BuildEntryOptions(businessProcessId));
         return result;
     }
 
@@ -314,6 +315,14 @@ public sealed class BusinessProcessNarrativeService
 
     private static string CacheTagKey(Guid businessProcessId)
         => $"bp-narrative-tag:{businessProcessId:N}";
+
+    private MemoryCacheEntryOptions BuildEntryOptions(Guid businessProcessId)
+    {
+        var cts = memoryCache.GetOrCreate(CacheTagKey(businessProcessId), _ => new CancellationTokenSource())!;
+        return new MemoryCacheEntryOptions()
+            .SetAbsoluteExpiration(CacheTtl)
+            .AddExpirationToken(new CancellationChangeToken(cts.Token));
+    }
 
     private sealed record NarrativeSnapshot(
         string ProcessName,

@@ -64,7 +64,7 @@ public sealed class ComparisonContextService
             .Where(link => link.ComparisonContextId == comparisonId)
             .MaxAsync(link => (int?)link.Position, cancellationToken);
 
-        _dbContext.ComparisonSnapshots.Add(new ComparisonSnapshot
+        var entry = _dbContext.ComparisonSnapshots.Add(new ComparisonSnapshot
         {
             Id = Guid.NewGuid(),
             ComparisonContextId = comparisonId,
@@ -73,14 +73,22 @@ public sealed class ComparisonContextService
             AddedAt = DateTime.UtcNow
         });
 
-        // A failed insert is logged and swallowed, so the caller sees success whether or not this
-        // call stored the link.
+        // A failed insert is logged and swallowed only when the same link is already stored; any
+        // other failure reaches the caller.
         try
         {
             await _dbContext.SaveChangesAsync(cancellationToken);
         }
         catch (DbUpdateException)
         {
+            entry.State = EntityState.Detached;
+            var addedConcurrently = await _dbContext.ComparisonSnapshots.AnyAsync(
+                link => link.ComparisonContextId == comparisonId && link.ProcessSnapshotId == snapshotId,
+                cancellationToken);
+            if (!addedConcurrently)
+            {
+                throw;
+            }
             // параллельное добавление того же снапшота — проигравший остаётся безвредным
             _logger.LogWarning("ComparisonContextService: дубль снапшота {SnapshotId} в сравнении {ComparisonId} отклонён", snapshotId, comparisonId);
         }

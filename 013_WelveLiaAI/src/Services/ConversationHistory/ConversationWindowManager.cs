@@ -92,6 +92,14 @@ public sealed class ConversationWindowManager : IConversationWindowManager
             splitIndex = i;
         }
 
+        // A tool result whose call falls before the boundary moves into the summarized part too.
+        while (splitIndex > 0 && splitIndex < allMessages.Count
+            && allMessages[splitIndex].Contents.OfType<FunctionResultContent>().Any())
+        {
+            usedTokens -= _tokenEstimator.EstimateTokens(allMessages[splitIndex]);
+            splitIndex++;
+        }
+
         // Сообщения до splitIndex нужно суммаризовать.
         var recentMessages = allMessages[splitIndex..];
 

@@ -38,16 +38,20 @@ public sealed class TiktokenEstimator : ITokenEstimator
             return size;
 
         // Префиксное совпадение ("gpt-4o-2024-08-06" → "gpt-4o")
+        var bestLength = 0;
+        var bestSize = SafeDefaultContextWindow;
         foreach (var (prefix, windowSize) in ContextWindowSizes)
         {
-            // Returns the first key in enumeration order that starts the id. The longest matching
-            // key is not preferred, so when keys prefix one another, which one matches is not
-            // fixed.
-            if (modelId.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
-                return windowSize;
+            // The longest key that starts the id wins, so when keys prefix one another the most
+            // specific one matches.
+            if (prefix.Length > bestLength && modelId.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+            {
+                bestLength = prefix.Length;
+                bestSize = windowSize;
+            }
         }
 
-        return SafeDefaultContextWindow;
+        return bestSize;
     }
 
     // Неизвестную модель считаем маленькой, а не огромной: лучше лишний раз
@@ -110,7 +114,7 @@ public sealed class TiktokenEstimator : ITokenEstimator
         ["llama3.1:70b"]     = 128_000,
         ["mistral"]          = 32_000,
         ["qwen2.5"]          = 128_000,
-    }.ToFrozenDictionary();
+    }.ToFrozenDictionary(StringComparer.OrdinalIgnoreCase);
 
     private static string SerializeArguments(IDictionary<string, object?>? arguments)
     {

@@ -35,7 +35,7 @@ public sealed class AnalysisSnapshotService : IAnalysisSnapshotService
             ProcessName = context.ProcessName ?? "unknown",
             DataPeriodFrom = context.CreatedAt,
             DataPeriodTo = DateTime.UtcNow,
-            TotalCases = dfg?.Nodes.Max(node => node.Frequency),
+            TotalCases = dfg?.Nodes.Any() == true ? dfg.Nodes.Max(node => node.Frequency) : null,
             TotalVariants = variants?.Count,
             // the metrics that ThresholdCalibrationService calibrates: conformance (token replay) and the case durations
             ConformanceFitness = context.Has("mining.fitness") ? context.GetValueOrDefault<double>("mining.fitness") : null,

@@ -185,7 +185,20 @@ public sealed class DiscoveryEngine : IDiscoveryLauncher
 
         // Трассы подтягиваются из persisted событий активностей BusinessProcess:
         // каждое событие несёт своё имя активности.
-        var preparedTraces = await LoadPersistedTracesAsync(businessProcessId, ct);
+        IReadOnlyList<EventTrace> preparedTraces;
+        try
+        {
+            preparedTraces = await LoadPersistedTracesAsync(businessProcessId, ct);
+        }
+        catch (Exception ex)
+        {
+            // The row already exists, so the run is closed as terminal before rethrowing.
+            context.Status = ex is OperationCanceledException ? DiscoveryStatus.Cancelled : DiscoveryStatus.Failed;
+            context.CompletedAt = DateTime.UtcNow;
+            context.Error = ex.Message;
+            await PersistPipelineRunCompletionAsync(context, CancellationToken.None);
+            throw;
+        }
         // Traces are set before Emit so the first module already sees them. An empty result leaves
         // the key unset rather than set to an empty list.
         if (preparedTraces.Count > 0)

@@ -126,11 +126,10 @@ public sealed class AutonomousRcaModule : IDiscoveryModule
         // Расследование дорогое (агент + детерминированные инструменты): топ-N субъектов
         // за прогон — остальные перейдут в следующих прогонах.
         var subjectsTotal = subjects.Count;
-        // Subjects are not ranked here. The first three in insight order are taken and the rest
-        // wait for later runs.
-        subjects = subjects.Take(MaxSubjectsPerRun).ToList();
+        // Subjects are not ranked here. Only subjects that need a new investigation count toward
+        // the limit; reused ones do not, and the rest wait for later runs.
 
-        if (subjectsTotal > subjects.Count)
+        if (subjectsTotal > MaxSubjectsPerRun)
         {
             logger.LogInformation(
                 "AutonomousRca: BusinessProcessId={BusinessProcessId} критических субъектов {Total}, расследуем топ-{Limit}",
@@ -146,6 +145,7 @@ public sealed class AutonomousRcaModule : IDiscoveryModule
         // A single timestamp is used for every subject's age check in this run.
         var now = DateTime.UtcNow;
         var narrations = new List<FindingNarration>();
+        var investigated = 0;
 
         foreach (var subject in subjects)
         {
@@ -173,6 +173,13 @@ public sealed class AutonomousRcaModule : IDiscoveryModule
 
                 continue;
             }
+
+            if (investigated >= MaxSubjectsPerRun)
+            {
+                continue;
+            }
+
+            investigated++;
 
             var narration = await InvestigateSubjectAsync(
                 context, subject, subjectAnomalies, performance, drift, findingKey, cancellationToken);

@@ -175,8 +175,11 @@ public class AgeGraphRepository : IGraphRepository
             // Each step vertex must exist before its own edges are written.
             await SyncVertexAsync(new DTOs.GraphVertex("ProcessStep", step.Id, new Dictionary<string, object?> { ["name"] = step.Name, ["step_order"] = step.StepOrder, ["map_id"] = map.Id }), cancellationToken);
             await SyncEdgeAsync(new DTOs.GraphEdge("CONTAINS", map.Id, "ProcessMap", step.Id, "ProcessStep", null), cancellationToken);
-            // The FOLLOWS edge is written only if the next step's vertex already exists when this
-            // runs. Steps are visited in map.Steps order.
+        }
+
+        foreach (var step in map.Steps)
+        {
+            // FOLLOWS edges are written after all step vertices exist.
             if (step.NextStepId.HasValue)
                 await SyncEdgeAsync(new DTOs.GraphEdge("FOLLOWS", step.Id, "ProcessStep", step.NextStepId.Value, "ProcessStep", new Dictionary<string, object?> { ["order"] = step.StepOrder }), cancellationToken);
         }

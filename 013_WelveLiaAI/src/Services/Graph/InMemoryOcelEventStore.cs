@@ -994,7 +994,7 @@ public sealed class InMemoryOcelEventStore : IOcelEventStore, IOcpmAggregateRead
         (IReadOnlyList<OcelEvent> events, IReadOnlyList<OcelEventObject> links) = SelectScope(scope);
         // SelectScope keeps only links whose event is in events, so the source lookup below finds
         // every link's event.
-        Dictionary<Guid, string> sourceByEvent = events.ToDictionary(ocelEvent => ocelEvent.EventId, ocelEvent => ocelEvent.SourceSystem);
+        Dictionary<Guid, string> sourceByEvent = events.GroupBy(ocelEvent => ocelEvent.EventId).ToDictionary(group => group.Key, group => group.First().SourceSystem);
 
         // Count is distinct objects and EventLinkCount is every link. The source breakdown counts
         // distinct objects per source, so an object seen from two sources counts in both. The
@@ -1140,7 +1140,7 @@ public sealed class InMemoryOcelEventStore : IOcelEventStore, IOcpmAggregateRead
             {
                 // Keep based on the whole object's observed lifetime. Source filters affect displayed
                 // events/links above, while identity-history predictors intentionally need full case/object history.
-                Dictionary<Guid, DateTime> timestampByEvent = events.ToDictionary(ocelEvent => ocelEvent.EventId, ocelEvent => ocelEvent.Timestamp);
+                Dictionary<Guid, DateTime> timestampByEvent = events.GroupBy(ocelEvent => ocelEvent.EventId).ToDictionary(group => group.Key, group => group.First().Timestamp);
                 // Only links whose event survived the source filter count toward an object's
                 // lifetime, so a source filter can narrow the span that Matches sees.
                 HashSet<(string Type, string Id)> selectedObjects = links

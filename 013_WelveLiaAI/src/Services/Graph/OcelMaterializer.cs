@@ -388,7 +388,7 @@ public sealed class OcelMaterializer : IOcelMaterializer
                         element.TryGetProperty("qualifier", out var qualifier) ? qualifier.GetString() : null));
                 }
             }
-            catch (JsonException)
+            catch (Exception ex) when (ex is JsonException or InvalidOperationException or KeyNotFoundException)
             {
             }
         }

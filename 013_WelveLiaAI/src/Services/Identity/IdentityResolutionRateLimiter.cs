@@ -60,9 +60,9 @@ public sealed class IdentityResolutionRateLimiter : IDisposable
 
     private void CleanupInactiveLimiters(object? state)
     {
-        // Entries idle for more than two hours are removed and disposed. A later claim from the
+        // Entries idle for more than one full window are removed and disposed. A later claim from the
         // same user creates a fresh limiter with the full 5 permits.
-        var cutoff = DateTime.UtcNow - TimeSpan.FromHours(2);
+        var cutoff = DateTime.UtcNow - Window;
         foreach (var key in _limiters.Keys.ToList())
         {
             if (_limiters.TryGetValue(key, out var entry) && entry.LastUsed < cutoff && _limiters.TryRemove(key, out var removed))

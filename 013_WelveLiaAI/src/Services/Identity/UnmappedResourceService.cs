@@ -42,8 +42,10 @@ public sealed class UnmappedResourceService : IUnmappedResourceService
         UnmappedResource? existing = await FindAsync(sourceSystem, sourceContextKey, rawResource, cancellationToken);
         if (existing is not null)
         {
-            ApplyHit(existing, delta, suggestedEmployeeRowId, suggestedConfidence, suggestedMethod);
-            await _dbContext.SaveChangesAsync(cancellationToken);
+            _dbContext.Entry(existing).State = EntityState.Detached;
+            await IncrementAsync(
+                sourceSystem, sourceContextKey, rawResource, delta,
+                suggestedEmployeeRowId, suggestedConfidence, suggestedMethod, cancellationToken);
             return;
         }
 
@@ -157,6 +159,41 @@ public sealed class UnmappedResourceService : IUnmappedResourceService
                 resource => resource.SourceSystem == sourceSystem
                             && resource.SourceContextKey == sourceContextKey
                             && resource.RawResource == rawResource,
+                cancellationToken);
+    }
+
+    /// <summary>
+    /// Adds the hit in a single UPDATE so concurrent callers never overwrite each other's count.
+    /// </summary>
+    private Task<int> IncrementAsync(
+        string sourceSystem,
+        string sourceContextKey,
+        string rawResource,
+        long delta,
+        string? suggestedEmployeeRowId,
+        float? suggestedConfidence,
+        IdentityMatchMethod? suggestedMethod,
+        CancellationToken cancellationToken)
+    {
+        DateTimeOffset now = DateTimeOffset.UtcNow;
+        bool hasSuggestion = suggestedEmployeeRowId is not null;
+        return _dbContext.UnmappedResources
+            .Where(resource => resource.SourceSystem == sourceSystem
+                               && resource.SourceContextKey == sourceContextKey
+                               && resource.RawResource == rawResource)
+            .ExecuteUpdateAsync(
+                setters => setters
+                    .SetProperty(r => r.Occurrences, r => r.Occurrences + delta)
+                    .SetProperty(r => r.LastSeenAt, now)
+                    .SetProperty(
+                        r => r.SuggestedEmployeeRowId,
+                        r => hasSuggestion && r.ResolvedAt == null ? suggestedEmployeeRowId : r.SuggestedEmployeeRowId)
+                    .SetProperty(
+                        r => r.SuggestedConfidence,
+                        r => hasSuggestion && r.ResolvedAt == null ? suggestedConfidence : r.SuggestedConfidence)
+                    .SetProperty(
+                        r => r.SuggestedMethod,
+                        r => hasSuggestion && r.ResolvedAt == null ? suggestedMethod : r.SuggestedMethod),
                 cancellationToken);
     }
 

@@ -49,6 +49,7 @@ public sealed class EventLogIngestionRunner(
         // This is declared outside the try so the generic catch can record Failed for a job that
         // was loaded.
         IngestionJob? job = null;
+        var cancelledByToken = false;
         try
         {
             job = await dbContext.IngestionJobs.FindAsync([jobId], shutdown);
@@ -81,6 +82,7 @@ public sealed class EventLogIngestionRunner(
             }
             catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
             {
+                cancelledByToken = true;
                 // The linked source fires for both host shutdown and a registered cancel request,
                 // so shutdown is checked first to tell them apart.
                 if (shutdown.IsCancellationRequested)
@@ -111,7 +113,7 @@ public sealed class EventLogIngestionRunner(
                 cancellation.Dispose();
             }
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (cancelledByToken || shutdown.IsCancellationRequested)
         {
             // Cancellation is rethrown so the catch below never turns it into Failed.
             throw;

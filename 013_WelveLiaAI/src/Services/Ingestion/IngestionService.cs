@@ -278,6 +278,9 @@ public sealed class IngestionService : IIngestionService
 		if (!exists)
 			return false;
 
+		// Отменить активную задачу (воркер и spool) до удаления, как в пакетном пути.
+		await this.CancelAsync(jobId, cancellationToken);
+
 		await this._dbContext.ChatAttachments.Where(attachment => attachment.ConsumedByJobId == jobId)
 			.ExecuteUpdateAsync(setters => setters
 				.SetProperty(attachment => attachment.ConsumedByJobId, (Guid?)null)

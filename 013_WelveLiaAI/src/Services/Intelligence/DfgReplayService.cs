@@ -209,10 +209,12 @@ public sealed class DfgReplayService : IDfgReplayService
             var scope = await scopeResolver.ResolveAsync(businessProcessId, ct);
             var caseObjectType = scope.MaterializedCaseObjectType;
             // A context that is not in the store always replays from the event store.
+            // The source is bound to the host lifetime because a started replay outlives the
+            // request. Callers pass their own token when they enumerate it.
             IAsyncEnumerable<ReplayTransition> source = context is not null
-                ? ChooseSource(context, fromUtc, toUtc, maxTokens, caseObjectType, ct)
+                ? ChooseSource(context, fromUtc, toUtc, maxTokens, caseObjectType, applicationLifetime.ApplicationStopping)
                 : ocelEventStore.StreamReplayTransitionsAsync(
-                    businessProcessId, fromUtc, toUtc, maxTokens, caseObjectType, ct);
+                    businessProcessId, fromUtc, toUtc, maxTokens, caseObjectType, applicationLifetime.ApplicationStopping);
 
             return SourcePreparation.Ok(source, lease);
         }

@@ -46,7 +46,7 @@ public sealed class DfgWindowService : IDfgWindowService
         IReadOnlySet<string>? includeCases = null,
         IReadOnlySet<string>? excludeCases = null)
     {
-        var exclude = excludeCaseIds is { Count: > 0 };
+        var exclude = CaseTraceFilter.Fingerprint(excludeCaseIds);
         var attrFp = attributeChain?.Fingerprint() ?? string.Empty;
         // The key combines process, object type, window bounds in round-trip format, event cap,
         // scope mode and a fingerprint of each filter, so calls with different filters get

@@ -39,9 +39,11 @@ public sealed class IntelligenceRateLimiter : IDisposable
     {
         // The prefix namespaces keys by scope.
         var userKey = $"user:{userId}";
-        var userEntry = _limiters.GetOrAdd(userKey, _ => (CreateLimiter(UserPermitLimit), DateTime.UtcNow));
         // Refreshes LastUsed on every call so cleanup keeps active users' limiters.
-        _limiters[userKey] = (userEntry.Limiter, DateTime.UtcNow);
+        var userEntry = _limiters.AddOrUpdate(
+            userKey,
+            _ => (CreateLimiter(UserPermitLimit), DateTime.UtcNow),
+            (_, existing) => (existing.Limiter, DateTime.UtcNow));
 
         // QueueLimit is 0, so an exhausted user is rejected at once rather than waiting.
         using var userLease = userEntry.Limiter.AttemptAcquire(1);
@@ -87,7 +89,9 @@ public sealed class IntelligenceRateLimiter : IDisposable
 
         foreach (var key in keysToRemove)
         {
-            if (_limiters.TryRemove(key, out var removed))
+            if (_limiters.TryGetValue(key, out var removed)
+                && removed.LastUsed < threshold
+                && _limiters.TryRemove(KeyValuePair.Create(key, removed)))
             {
                 removed.Limiter.Dispose();
             }

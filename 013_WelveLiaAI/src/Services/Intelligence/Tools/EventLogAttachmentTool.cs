@@ -406,7 +406,7 @@ public sealed class EventLogAttachmentTool
                 "IngestEventLogFromAttachment failed: Attachment={AttachmentId} BP={BpId}",
                 attachment.Id, parsedBusinessProcessId);
 
-            await TransitionToFailedAsync(attachment, cancellationToken);
+            await TransitionToFailedAsync(attachment, CancellationToken.None);
 
             return AnomalyBlock(
                 "Ошибка при материализации",

@@ -489,6 +489,11 @@ public sealed class PeriodComparisonTool
         {
             var before = (TryParseUtc(beforeFrom) ?? DateTime.UnixEpoch, TryParseUtc(beforeTo) ?? now);
             var after = (TryParseUtc(afterFrom) ?? DateTime.UnixEpoch, TryParseUtc(afterTo) ?? now);
+            if (new[] { beforeFrom, beforeTo, afterFrom, afterTo }
+                .Any(bound => !string.IsNullOrWhiteSpace(bound) && TryParseUtc(bound) is null))
+            {
+                return (before, after, "Не удалось разобрать дату периода — укажите её в формате ISO 8601, например 2026-04-01.");
+            }
             // Each side is validated on its own, and a zero-length window is also rejected. For
             // example, passing only beforeTo=2026-04-01 gives "до" from the epoch to 2026-04-01
             // and "после" from the epoch to now.

@@ -38,7 +38,7 @@ public sealed partial class LlmStreamSanitizer
         var tokenStart = text.LastIndexOf("<|", StringComparison.Ordinal);
         if (tokenStart >= 0)
         {
-            var completion = text.IndexOf("|>", tokenStart, StringComparison.Ordinal);
+            var completion = text.IndexOf('>', tokenStart);
             // Only the last "<|" is considered. For example, "Hi <|chan" returns "Hi " and holds
             // "<|chan" for the next chunk.
             if (completion < 0 && text.Length - tokenStart <= MaxPendingTokenLength)

@@ -123,10 +123,10 @@ public sealed class VariantNarrativeService(
                 "Ты — аналитик процессов. Объясняешь варианты исполнения процесса бизнес-пользователю. Используй ТОЛЬКО приведённые числа, НЕ вычисляй и НЕ придумывай новых. Без markdown, на русском.",
                 cancellationToken: cancellationToken);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
-            // Any exception from the model call degrades to raw metrics instead of failing the
-            // request.
+            // Any exception from the model call other than caller cancellation degrades to raw
+            // metrics instead of failing the request.
             logger.LogWarning(ex, "VariantNarrative: LLM-вызов упал для {CacheKey} — деградация к сырым метрикам", cacheKey);
             narrative = null;
         }

@@ -22,7 +22,8 @@ public sealed class PeopleGraphCompareService(ISocialNetworkService socialNetwor
     // The metrics are joined in their given order, so the same metrics in a different order get a
     // separate cache entry. The "O" format keeps full tick precision, so periods that differ by
     // less than a second do not share an entry.
-    var cacheKey = $"people-compare:{businessProcessId}:{template.Level}:{metricsSegment}:{template.IncludeUnresolved}:{baselineFromUtc:O}:{baselineToUtc:O}:{candidateFromUtc:O}:{candidateToUtc:O}";
+    var filterSegment = $"{template.Anonymize}:{string.Join(",", template.SourceSystems ?? Array.Empty<string>())}:{string.Join(",", template.Activities ?? Array.Empty<string>())}:{template.CaseId}";
+    var cacheKey = $"people-compare:{businessProcessId}:{template.Level}:{metricsSegment}:{template.IncludeUnresolved}:{filterSegment}:{baselineFromUtc:O}:{baselineToUtc:O}:{candidateFromUtc:O}:{candidateToUtc:O}";
     if (memoryCache.TryGetValue<PeopleGraphCompareResult>(cacheKey, out var cached) && cached is not null)
     {
       return cached;

@@ -173,6 +173,13 @@ public sealed class ConnectOperatorTool(IServiceProvider serviceProvider)
         try
         {
             await using var scope = serviceProvider.CreateAiToolAsyncScope();
+            var authorizer = scope.ServiceProvider.GetRequiredService<IAiActionAuthorizer>();
+            var denied = await authorizer.CheckAsync(AiProtectedAction.ManageOperatorConnections, cancellationToken);
+            if (denied is not null)
+            {
+                return denied;
+            }
+
             var dbContext = scope.ServiceProvider.GetRequiredService<AiDbContext>();
             var mcpService = scope.ServiceProvider.GetService<IMcpOperatorService>();
 

@@ -58,6 +58,9 @@ public sealed class AiActionAuthorizer : IAiActionAuthorizer
             [AiProtectedAction.ManageEvvivioConnections] = new(
                 "управление подключениями к EVVIVIO Оператору",
                 AccessRulesConstants.PermissionsKeys.ModuleCoreSubModulesArtificialIntelligencePrefixModuleActionsViewKey),
+            [AiProtectedAction.ManageOperatorConnections] = new(
+                "управление подключениями к EVVIVIO Оператору",
+                AccessRulesConstants.PermissionsKeys.ModuleCoreSubModulesArtificialIntelligencePrefixModuleActionsViewKey),
 
             // Загрузка выполнений бизнес-процессов (event log) во внутреннюю модель BusinessProcess.
             [AiProtectedAction.ManageProcessExecutionLoad] = new(

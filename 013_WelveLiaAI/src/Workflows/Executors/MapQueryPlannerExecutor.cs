@@ -100,10 +100,18 @@ public sealed class MapQueryPlannerExecutor : Executor<object, DataCollectionPla
             var response = await _plannerAgent.RunAsync(planningPrompt, cancellationToken: cancellationToken);
 
             // Parse plan
-            var plan = JsonSerializer.Deserialize<DataCollectionPlan>(response.Text);
+            DataCollectionPlan? plan;
+            try
+            {
+                plan = JsonSerializer.Deserialize<DataCollectionPlan>(response.Text);
+            }
+            catch (JsonException)
+            {
+                plan = null;
+            }
 
-            // As with the validator, null comes only from a literal null reply. Unparsable text
-            // throws instead of reaching this summary-only plan.
+            // null comes from a literal null reply or from unparsable text; both reach this
+            // summary-only plan.
             if (plan == null)
             {
                 _logger.LogWarning("Failed to parse plan from agent response");

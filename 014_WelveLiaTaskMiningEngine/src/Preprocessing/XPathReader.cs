@@ -31,7 +31,7 @@ internal static class XPathReader
     private static readonly Regex NameAttribute = new(@"@Name='([^']*)'", Options);
     private static readonly Regex NameStartsWith = new(@"starts-with\(@Name,\s*'([^']*)'", Options);
     private static readonly Regex RootWindowName = new(@"^/Window\[(?=[^\]]*@Name=')[^\]]*?@Name='([^']*)'", Options);
-    private static readonly Regex LeafNode = new(@"/([A-Za-z][A-Za-z0-9_-]*)(?:\[[^\]]*\])*(?=/|$)", Options);
+    private static readonly Regex LeafNode = new(@"/([A-Za-z][A-Za-z0-9_-]*)(?:\[(?:'[^']*'|[^\]'])*\])*(?=/|$)", Options);
 
     // §8.1 — node-name classifications for the inner-part-of co-occurrence rule (decision 60).
     private static readonly FrozenSet<string> DecorationNodes = FrozenSet.ToFrozenSet<string>(

@@ -19,7 +19,7 @@ public record ExportNotation
     /// </summary>
     [XmlAttribute("isActive")]
     [DefaultValue(true)]
-    public bool IsActive { get; set; }
+    public bool IsActive { get; set; } = true;
 
     /// <summary>
     /// Элементы нотации.
@@ -44,7 +44,7 @@ public class ExportNotationElement
     /// </summary>
     [XmlAttribute("isActive")]
     [DefaultValue(true)]
-    public bool IsActive { get; set; }
+    public bool IsActive { get; set; } = true;
 
     /// <summary>
     /// Отображаемое имя элемента нотации.

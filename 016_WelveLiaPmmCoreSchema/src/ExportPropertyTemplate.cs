@@ -39,7 +39,7 @@ namespace WelveLia.PmmCore.Schema
         /// </summary>
         [XmlAttribute("visible")]
         [DefaultValue(true)]
-        public bool Visible { get; set; }
+        public bool Visible { get; set; } = true;
 
         /// <summary>
         /// Группа свойства.

@@ -38,7 +38,7 @@ public static class WebEventHelper
         var identifier = "";
         // Identifier order is trimmed text, then #id, then .class, then a path up to the nearest
         // ancestor with an id or class.
-        if (!string.IsNullOrEmpty(clickedNode.InnerText))
+        if (!string.IsNullOrWhiteSpace(clickedNode.InnerText))
         {
             identifier = clickedNode.InnerText.Trim();
         }
@@ -60,19 +60,20 @@ public static class WebEventHelper
                 var currentNode = clickedNode.ParentNode;
                 string hierarchy = clickedNode.Name;
 
-                // The walk needs some ancestor that has an id or a class attribute.
-                while (string.IsNullOrEmpty(currentNode.Id) && currentNode.Attributes.All(a => a.Name != "class"))
+                // The walk stops at the nearest ancestor that has an id or a class attribute, or at the document.
+                while (currentNode != null && currentNode.NodeType != HtmlNodeType.Document
+                       && string.IsNullOrEmpty(currentNode.Id) && currentNode.Attributes.All(a => a.Name != "class"))
                 {
-                    currentNode = currentNode.ParentNode;
                     // For example, a click on i in <div id="m"><span><i> gives "#m span i".
                     hierarchy = $"{currentNode.Name} {hierarchy}";
+                    currentNode = currentNode.ParentNode;
                 }
 
-                if (!string.IsNullOrEmpty(currentNode.Id))
+                if (currentNode != null && !string.IsNullOrEmpty(currentNode.Id))
                 {
                     hierarchy = $"#{currentNode.Id} {hierarchy}";
                 }
-                else
+                else if (currentNode != null && currentNode.Attributes.Any(a => a.Name == "class"))
                 {
                     var firstClass = currentNode.Attributes.First(a => a.Name == "class");
                     hierarchy = $".{firstClass.Value} {hierarchy}";

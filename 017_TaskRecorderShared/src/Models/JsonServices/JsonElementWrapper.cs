@@ -111,7 +111,11 @@ public class JsonElementWrapper
             return false;
         }
 
-        return _element!.Value.TryGetDateTime(out value);
+        if (_element!.Value.ValueKind == JsonValueKind.String)
+        {
+            return _element!.Value.TryGetDateTime(out value);
+        }
+        return false;
     }
 
     public bool TryGetDecimal(out decimal value)

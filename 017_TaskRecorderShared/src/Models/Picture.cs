@@ -61,7 +61,7 @@ public sealed class Picture : IPicture, IDisposable
         get
         {
             ThrowIfDisposed();
-            return _rawImageData;
+            return _rawImageData is null ? null : new ReadOnlyMemory<byte>(_rawImageData);
         }
     }
 

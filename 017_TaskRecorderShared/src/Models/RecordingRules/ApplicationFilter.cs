@@ -49,17 +49,17 @@ public class ApplicationFilter
         // Example: StartsWith "chrome" matches "Chrome.exe".
         return Operator switch
         {
-            PolicyFilterOperator.Contains when (Contains) is not null =>
+            PolicyFilterOperator.Contains when !string.IsNullOrEmpty(Contains) =>
                 value.Contains(Contains, StringComparison.OrdinalIgnoreCase),
-            PolicyFilterOperator.NotContains when (NotContains) is not null =>
+            PolicyFilterOperator.NotContains when !string.IsNullOrEmpty(NotContains) =>
                 !value.Contains(NotContains, StringComparison.OrdinalIgnoreCase),
-            PolicyFilterOperator.StartsWith when (StartsWith) is not null =>
+            PolicyFilterOperator.StartsWith when !string.IsNullOrEmpty(StartsWith) =>
                 value.StartsWith(StartsWith, StringComparison.OrdinalIgnoreCase),
-            PolicyFilterOperator.NotStartsWith when (NotStartsWith) is not null =>
+            PolicyFilterOperator.NotStartsWith when !string.IsNullOrEmpty(NotStartsWith) =>
                 !value.StartsWith(NotStartsWith, StringComparison.OrdinalIgnoreCase),
-            PolicyFilterOperator.EndsWith when (EndsWith is not null) =>
+            PolicyFilterOperator.EndsWith when !string.IsNullOrEmpty(EndsWith) =>
                 value.EndsWith(EndsWith, StringComparison.OrdinalIgnoreCase),
-            PolicyFilterOperator.NotEndsWith when (NotEndsWith is not null) =>
+            PolicyFilterOperator.NotEndsWith when !string.IsNullOrEmpty(NotEndsWith) =>
                 !value.EndsWith(NotEndsWith, StringComparison.OrdinalIgnoreCase),
             PolicyFilterOperator.Equals when (Equal.Count > 0) =>
                 Equal.Contains(value, StringComparer.OrdinalIgnoreCase),

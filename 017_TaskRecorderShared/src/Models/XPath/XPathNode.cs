@@ -12,7 +12,7 @@ public class XPathNode : IDisposable
     [DataMember(Name = "Name")]
     private string _name;
 
-    public string Name { get; set; }
+    public string Name { get => _name; set => _name = value; }
 
     internal XPathAttribute PositionAttribute =>
         Attributes?.FirstOrDefault(attr => attr.IsPositionAttribute);

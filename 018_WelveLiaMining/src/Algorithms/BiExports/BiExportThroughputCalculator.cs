@@ -37,10 +37,10 @@ internal static class BiExportThroughputCalculator
             // A row counts on every day it touches: it starts there, ends there, or spans the
             // whole day. Days with no rows emit nothing.
             var durations = statusEvents
-                .Where(row => (row.DateFrom >= dayStart && row.DateFrom < dayEnd && row.DateTo > dayEnd)
-                    || (row.DateTo >= dayStart && row.DateTo < dayEnd && row.DateFrom < dayStart)
-                    || (row.DateFrom < dayStart && row.DateTo > dayEnd)
-                    || (row.DateTo >= dayStart && row.DateTo < dayEnd && row.DateFrom >= dayStart && row.DateFrom < dayEnd))
+                .Where(row => (row.DateFrom >= dayStart && row.DateFrom < dayEnd && row.DateTo >= dayEnd)
+                    || (row.DateTo > dayStart && row.DateTo < dayEnd && row.DateFrom < dayStart)
+                    || (row.DateFrom < dayStart && row.DateTo >= dayEnd)
+                    || (row.DateTo >= dayStart && row.DateTo <= dayEnd && row.DateFrom >= dayStart && row.DateFrom < dayEnd))
                 .Select(row => (double)row.Duration)
                 .ToList();
             if (durations.Count == 0)

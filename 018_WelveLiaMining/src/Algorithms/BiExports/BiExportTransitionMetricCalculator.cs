@@ -147,7 +147,7 @@ internal static class BiExportTransitionMetricCalculator
 
     private static List<TimeSpan> BuildPoints(TimeSpan min, TimeSpan max)
     {
-        // Each point is min + k·step rounded down to a whole minute, and the rounding does not
+        // Each point is min + k·step rounded down to a whole minute but not below min, and the rounding does not
         // accumulate. With min 0 and max 150 min the step is 10 min, giving points 0, 10, …, 140,
         // then 150 appended as the 16th.
         var step = (max - min) / (ColumnCount - 1);
@@ -156,7 +156,8 @@ internal static class BiExportTransitionMetricCalculator
         while (points.Count != ColumnCount - 1)
         {
             current += step;
-            points.Add(new TimeSpan(current.Ticks - current.Ticks % TimeSpan.TicksPerMinute));
+            var rounded = new TimeSpan(current.Ticks - current.Ticks % TimeSpan.TicksPerMinute);
+            points.Add(rounded < min ? min : rounded);
         }
 
         points.Add(max);

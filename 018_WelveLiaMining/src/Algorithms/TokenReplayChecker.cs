@@ -124,7 +124,7 @@ public sealed class TokenReplayChecker
         }
 
         // Leftover tokens count everywhere except the final place, including extra tokens there.
-        var remaining = marking.Where(kvp => kvp.Key != model.FinalPlace.Id).Sum(kvp => kvp.Value);
+        var remaining = marking.Sum(kvp => kvp.Key == model.FinalPlace.Id ? Math.Max(0, kvp.Value - 1) : kvp.Value);
         return new TraceReplayResult(produced, consumed, missing, remaining, deviations);
     }
 

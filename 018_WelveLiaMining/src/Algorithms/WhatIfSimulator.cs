@@ -151,9 +151,13 @@ public static class WhatIfSimulator
             .Select(item => item.Activity)
             .ToHashSet();
 
+        // Several speed-ups of one activity do not stack: the strongest one applies.
         var speedUps = interventions
             .Where(item => item.Type == "speed-up")
-            .ToDictionary(item => item.Activity, item => SpeedUpRatio(item, avgSojournByActivity));
+            .GroupBy(item => item.Activity)
+            .ToDictionary(
+                group => group.Key,
+                group => group.Min(item => SpeedUpRatio(item, avgSojournByActivity)));
 
         double projected = 0;
         for (var index = 0; index < steps.Count; index++)

@@ -1282,7 +1282,7 @@ public class PSModelFromBpmnImport : IImport
             ? GetEmptyPoolParticipantsByDiagram(definitions)
             : new Dictionary<string, List<Participant>>();
         //коллаборация---
-        if (definitions.Collaboration?.Id == firstDiagram.Plane.BpmnElement)
+        if (firstDiagram != null && definitions.Collaboration?.Id == firstDiagram.Plane.BpmnElement)
         {
             foreach (var participant in definitions.Collaboration.Participants)
             {
@@ -1330,7 +1330,8 @@ public class PSModelFromBpmnImport : IImport
                     foreach (var lane in childAbstractProcess.LaneSet.Lanes)
                     {
                         var laneNode = ProcessLanesRecursively(lane, child.Id, childAbstractProcess, shapesOnDiagram, nodeIds, out var laneFlows, definitions.Categories, importChildMap);
-                        child.Children.Add(laneNode);
+                        if (laneNode is not null)
+                            child.Children.Add(laneNode);
                         flows.AddRange(laneFlows);
                     }
                     // на этом этапе проверям потенциально связанные участники, связанные с этими процессами
@@ -1392,13 +1393,15 @@ public class PSModelFromBpmnImport : IImport
                 {
                     //текстовые аннотации из процессов
                     var innerMapsAll = GetInnerMaps(definitions.Processes);
-                    associations = innerMapsAll
-                        .Maps
-                        .SelectMany(s => s.Value.Associations)
+                    associations = rootProcess.Associations
+                        .Concat(innerMapsAll
+                            .Maps
+                            .SelectMany(s => s.Value.Associations))
                         .ToList();
-                    textAnnotations = innerMapsAll
-                        .Maps
-                        .SelectMany(s => s.Value.TextAnnotations)
+                    textAnnotations = rootProcess.TextAnnotations
+                        .Concat(innerMapsAll
+                            .Maps
+                            .SelectMany(s => s.Value.TextAnnotations))
                         .ToList();
                 }
 
@@ -1457,7 +1460,8 @@ public class PSModelFromBpmnImport : IImport
                     foreach (var lane in map.Value.LaneSet.Lanes)
                     {
                         var laneNode = ProcessLanesRecursively(lane, exportNode.Id, map.Value, mapShapesOnDiagram, nodeIds, out var nodeFlows, definitions.Categories, importChildMap: importChildMap);
-                        exportNode.Children?.Add(laneNode);
+                        if (laneNode is not null)
+                            exportNode.Children?.Add(laneNode);
                         flows.AddRange(nodeFlows);
                     }
 
@@ -1562,6 +1566,8 @@ public class PSModelFromBpmnImport : IImport
     {
         allDataFlows = [];
         var node = ConvertToExportNode(lane, parentId, shapesOnDiagram);
+        if (node is null)
+            return null!;
         
         GetParentShapeCoordinates(lane.Id, shapesOnDiagram, out var offsetX, out var offsetY);
 
@@ -1571,7 +1577,8 @@ public class PSModelFromBpmnImport : IImport
             foreach (var childLane in firstLaneSet.Lanes)
             {
                 var childNode = ProcessLanesRecursively(childLane, lane.Id, abstractProcess, shapesOnDiagram, nodeIds, out var flows, categories, importChildMap);
-                node.Children.Add(childNode);
+                if (childNode is not null)
+                    node.Children.Add(childNode);
                 
                 allDataFlows.AddRange(flows);
             }

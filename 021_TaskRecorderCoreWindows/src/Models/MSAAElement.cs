@@ -857,6 +857,15 @@ public sealed class MSAAElement
         return xPathBuilder.ToString();
     }
 
+    private static string XPathLiteral(string value)
+    {
+        if (!value.Contains('\''))
+            return $"'{value}'";
+        if (!value.Contains('"'))
+            return $"\"{value}\"";
+        return "concat('" + value.Replace("'", "',\"'\",'") + "')";
+    }
+
     private void AddElementXPath(StringBuilder builder, MSAAElement element)
     {
         // Control is necessary for Xpath to work and correctly identify different elements
@@ -872,7 +881,7 @@ public sealed class MSAAElement
 
         if (!string.IsNullOrWhiteSpace(element.Name))
         {
-            builder.Append($" and @Name='{element.Name}'");
+            builder.Append($" and @Name={XPathLiteral(element.Name)}");
         }
 
         // A zero handle, meaning no window was found, omits the attribute.
@@ -886,7 +895,7 @@ public sealed class MSAAElement
 
         if (!string.IsNullOrWhiteSpace(element.Text))
         {
-            builder.Append($" and @Text='{element.Text}'");
+            builder.Append($" and @Text={XPathLiteral(element.Text)}");
         }
 
         builder.Append($" and @IsFocusable='{element.IsFocusable}'");
@@ -1213,7 +1222,7 @@ public sealed class MSAAElement
             TaskRecorder.Core.Windows.Abstract.External.Win32MSAA.AccessibleChildren(objAccessible, 0, childCount, objChildren, ref obtainedChildren);
         }
 
-        return objChildren;
+        return objChildren.Where(c => c != null).ToArray();
     }
 
     #endregion

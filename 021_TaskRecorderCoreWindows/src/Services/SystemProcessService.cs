@@ -45,7 +45,17 @@ public sealed class SystemProcessService : ISystemProcessService
             }
 
             var procId = Convert.ToInt32(obj.Properties["ProcessId"].Value);
-            yield return Process.GetProcessById(procId);
+            Process process;
+            try
+            {
+                process = Process.GetProcessById(procId);
+            }
+            catch (ArgumentException)
+            {
+                continue;
+            }
+
+            yield return process;
         }
     }
 

@@ -53,7 +53,7 @@ public class SystemUserService : ISystemUserService
         int strLen;
         var username = "SYSTEM";
         if (!Wtsapi32.WTSQuerySessionInformation(IntPtr.Zero, sessionId, WtsInfoClass.WTSUserName, out buffer, out strLen)
-            || strLen <= 1)
+            || strLen <= 2)
             return username;
 
         username = Marshal.PtrToStringUni(buffer);
@@ -61,7 +61,7 @@ public class SystemUserService : ISystemUserService
         Wtsapi32.WTSFreeMemory(buffer);
         if (!prependDomain
             || !Wtsapi32.WTSQuerySessionInformation(IntPtr.Zero, sessionId, WtsInfoClass.WTSDomainName, out buffer, out strLen)
-            || strLen <= 1)
+            || strLen <= 2)
             return username ?? "SYSTEM";
 
         username = Marshal.PtrToStringUni(buffer) + "\\" + username;

@@ -44,6 +44,10 @@ namespace WelveLia.OpenXMLTools.Extensions {
                         var headerPart = mainPart.HeaderParts.FirstOrDefault();
                         if (headerPart is null) {
                             headerPart = mainPart.AddNewPart<HeaderPart>();
+                            AddReferenceToSections(mainPart, new HeaderReference {
+                                Type = HeaderFooterValues.Default,
+                                Id = mainPart.GetIdOfPart(headerPart)
+                            });
                         }
 
                         var newHeader = new Header(para);
@@ -55,6 +59,10 @@ namespace WelveLia.OpenXMLTools.Extensions {
                         var footerPart = mainPart.FooterParts.FirstOrDefault();
                         if (footerPart is null) {
                             footerPart = mainPart.AddNewPart<FooterPart>();
+                            AddReferenceToSections(mainPart, new FooterReference {
+                                Type = HeaderFooterValues.Default,
+                                Id = mainPart.GetIdOfPart(footerPart)
+                            });
                         }
 
                         // Create a footer object that contains a paragraph object.
@@ -238,6 +246,22 @@ namespace WelveLia.OpenXMLTools.Extensions {
             }
 
             return toReturn;
+        }
+
+        /// <summary>
+        /// Puts a copy of the reference at the start of every section, adding a section if the
+        /// body has none.
+        /// </summary>
+        private static void AddReferenceToSections(MainDocumentPart mainPart, OpenXmlElement reference) {
+            var body = mainPart.Document.Body!;
+            var sections = body.Descendants<SectionProperties>().ToList();
+            if (sections.Count == 0) {
+                sections.Add(body.AppendChild(new SectionProperties()));
+            }
+
+            foreach (var section in sections) {
+                section.PrependChild(reference.CloneNode(true));
+            }
         }
 
         /// <summary>

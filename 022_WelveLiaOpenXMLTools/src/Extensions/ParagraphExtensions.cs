@@ -38,7 +38,7 @@ namespace WelveLia.OpenXMLTools.Extensions {
                         toReturn = DocumentHelper.GetRightJustification();
                         break;
                 }
-                paragraphPropertyes.Append(toReturn);
+                paragraphPropertyes.Justification = toReturn;
             });
         }
 
@@ -48,13 +48,19 @@ namespace WelveLia.OpenXMLTools.Extensions {
                     throw new Exception("DocumentFormat.OpenXml.Wordprocessing.Paragraph is null");
                 }
 
-                // An omitted value becomes an empty attribute string rather than being left out.
-                var toReturn = new SpacingBetweenLines {
-                    After = spacingAfter.ToString(),
-                    Before = spacingBefore.ToString()
-                };
+                // An omitted value is left out rather than written as an empty attribute.
+                var toReturn = new SpacingBetweenLines();
+                if (spacingAfter.HasValue) {
+                    toReturn.After = spacingAfter.Value.ToString();
+                }
+                if (spacingBefore.HasValue) {
+                    toReturn.Before = spacingBefore.Value.ToString();
+                }
 
-                paragraph.Append(toReturn);
+                if (paragraph.ParagraphProperties is null) {
+                    paragraph.ParagraphProperties = new ParagraphProperties();
+                }
+                paragraph.ParagraphProperties.SpacingBetweenLines = toReturn;
             });
         }
 

@@ -4,6 +4,7 @@ using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.VariantTypes;
 using WelveLia.OpenXMLTools.Helpers.Exceptions;
+using WelveLia.OpenXMLTools.Models.Results;
 
 namespace WelveLia.OpenXMLTools.Extensions;
 
@@ -15,9 +16,9 @@ public static class WordprocessingDocumentExtensions
     /// <param name="wordDocument"></param>
     /// <param name="propertyName">Наименоване свойства</param>
     /// <param name="newValue">новое значение свойства</param>
-    public static void ReplaceDocumentProperty(this WordprocessingDocument wordDocument, string propertyName, string newValue)
+    public static Result ReplaceDocumentProperty(this WordprocessingDocument wordDocument, string propertyName, string newValue)
     {
-        ExceptionInterceptor.Use(() =>
+        return ExceptionInterceptor.Use(() =>
         {
             // Names are compared exactly and case-sensitively, and only the first of several
             // properties with the same name is changed.

@@ -138,7 +138,7 @@ public partial class RecordingViewModel : ViewModelBase, IParameterReceiver<stri
         if (IsMinimizeWindow)
         {
             // Shrinks to 130 wide and moves 400 px right. For example, X=100 becomes X=500.
-            // Restoring to 450 wide leaves the position unchanged.
+            // Restoring to 450 wide moves it 400 px back left.
             window.Width = 130;
             var x = window.Position.X + 400;
             var y = window.Position.Y;
@@ -147,6 +147,7 @@ public partial class RecordingViewModel : ViewModelBase, IParameterReceiver<stri
         else
         {
             window.Width = 450;
+            window.Position = new Avalonia.PixelPoint(window.Position.X - 400, window.Position.Y);
         }
     }
 }

@@ -25,7 +25,7 @@ public static class XmlExtension1
                     if (value == null)
                         break;
                     else
-                        nodeElement.Add(new XAttribute(xmlAttribute.AttributeName, value));
+                        nodeElement.Add(new XAttribute(string.IsNullOrEmpty(xmlAttribute.AttributeName) ? info.Name : xmlAttribute.AttributeName, value));
                     break;
                 }
             }

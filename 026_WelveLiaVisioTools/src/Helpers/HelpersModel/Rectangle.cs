@@ -17,12 +17,12 @@ namespace WelveLia.VisioTools.Helpers.HelpersModel
 
         public bool Contains(double coordX, double coordY)
         {
-            // X is included at the left edge and excluded at the right. Y is rounded up first and
-            // must lie strictly between both edges, so a y of 2.1 is tested as 3.
+            // X is included at the left edge and excluded at the right. Y must lie strictly
+            // between both edges.
             return VisioCoordX <= coordX 
                 && coordX < VisioCoordX + Width
-                && VisioCoordY < double.Ceiling(coordY)
-                && double.Ceiling(coordY) < VisioCoordY + Height;
+                && VisioCoordY < coordY
+                && coordY < VisioCoordY + Height;
         }
     }
 }

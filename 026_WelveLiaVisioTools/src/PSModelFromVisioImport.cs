@@ -92,7 +92,7 @@ namespace WelveLia.VisioTools
             // RedefineIds runs after allNodesOnMap was built, so that dictionary's keys still hold
             // the old shape ids while the node objects carry the new GUIDs. Anything that looks
             // nodes up by id after this point has to re-key from node.Id.
-            RedefineIds(maps, importAllPages);
+            RedefineIds(maps, importAllPages && vsdxPackage.Pages.Count != 1);
 
             // Centres are captured before ScaleMaps changes node positions and sizes in place.
             var centersBeforeScaling = GetNodeCenters(allNodesOnMap);
@@ -952,12 +952,12 @@ namespace WelveLia.VisioTools
                 {
                     var poolShapes = page.Shapes.Where(s => s.MasterId == poolMaster.ID);
                     var swimLineMaster = vsdxPackage.MastersInfo.FirstOrDefault(m =>
-                        m.NameU.Equals("swimlane list", StringComparison.InvariantCultureIgnoreCase));
+                        string.Equals(m.NameU, "swimlane list", StringComparison.InvariantCultureIgnoreCase));
                     var phaseListMaster = vsdxPackage.MastersInfo.FirstOrDefault(m =>
-                        m.NameU.Equals("phase list", StringComparison.InvariantCultureIgnoreCase));
+                        string.Equals(m.NameU, "phase list", StringComparison.InvariantCultureIgnoreCase));
                     var separatorMaster = vsdxPackage.MastersInfo.FirstOrDefault(m =>
-                        m.NameU.Equals("separator", StringComparison.InvariantCultureIgnoreCase) ||
-                        m.NameU.Equals("separator (vertical)", StringComparison.InvariantCultureIgnoreCase));
+                        string.Equals(m.NameU, "separator", StringComparison.InvariantCultureIgnoreCase) ||
+                        string.Equals(m.NameU, "separator (vertical)", StringComparison.InvariantCultureIgnoreCase));
 
                     // Pools are restructured only when the swimlane list, phase list and separator
                     // masters all exist.

@@ -43,7 +43,7 @@ public class Cell
         }
         else if (typeof(T) == typeof(bool))
         {
-            return bool.TryParse(PropertyValue, out var value) ? (T)(object)value : default;
+            return PropertyValue == "1" ? (T)(object)true : bool.TryParse(PropertyValue, out var value) ? (T)(object)value : default;
         }
         else if (typeof(T) == typeof(string))
         {

@@ -109,6 +109,23 @@ public class JobsMapsTests
     }
 
     [Fact]
+    public async Task A_node_holding_another_map_is_added_and_removed()
+    {
+        if (await admin.Value is not { } client) return;
+        var (mapId, branchId) = await NewMapAsync(client, "Складской учёт");
+        var (childId, _) = await NewMapAsync(client, "Приёмка товара");
+        var node = Guid.NewGuid();
+        var track = $"api/v0/maps/{mapId}/branches/{branchId}/track";
+        var added = await Json(await client.PostAsJsonAsync(track, new object[]
+        {
+            new { commandType = "addNode", actionId = Guid.NewGuid(), nodeId = node, x = 0, y = 0, width = 120, height = 60, type = "task", label = "Приёмка", nestedMapId = childId }
+        }));
+        Assert.True(added.GetProperty("isAllCommandsSucceeded").GetBoolean());
+        var removed = await Json(await client.PostAsJsonAsync(track, new object[] { new { commandType = "removeNode", actionId = Guid.NewGuid(), nodeId = node } }));
+        Assert.True(removed.GetProperty("isAllCommandsSucceeded").GetBoolean());
+    }
+
+    [Fact]
     public async Task Two_clients_on_a_maps_presence_see_each_other_and_a_cursor_update()
     {
         if (await admin.Value is not { } client) return;
@@ -405,6 +422,18 @@ public class JobsMapsTests
         var (mapId, _) = await NewMapAsync(client, "Склад и доставка");
         Assert.Equal(JsonValueKind.Array, (await Json(await client.GetAsync($"api/v0/properties/{mapId}/cascade-values"))).ValueKind);
         Assert.Contains((await Json(await client.GetAsync("api/v0/resources/get-types"))).EnumerateArray(), r => r.GetProperty("value").GetString() == "PropertyTemplate");
+    }
+
+    [Fact]
+    public async Task A_group_named_as_the_target_of_its_own_templates_is_not_deleted()
+    {
+        if (await admin.Value is not { } client) return;
+        var text = (await Json(await client.GetAsync("api/v0/types/get-all"))).EnumerateArray().First(t => t.GetProperty("dataType").GetString() == "string").GetProperty("id").GetInt32();
+        var group = (await Json(await client.PostAsJsonAsync("api/v0/property-templates/group", new { title = "Тара" }))).GetGuid();
+        var template = (await Json(await client.PostAsJsonAsync("api/v0/property-templates/create-template", new { name = "Вес тары", displayName = "Вес тары", typeId = text, propertyTemplateGroupId = group, isRequired = false }))).GetProperty("id").GetInt32();
+        var deleted = await client.SendAsync(new HttpRequestMessage(HttpMethod.Delete, $"api/v0/property-templates/group/{group}") { Content = JsonContent.Create(new { templatesMoveToGroupId = group }) });
+        Assert.Equal(HttpStatusCode.NotFound, deleted.StatusCode);
+        Assert.Equal("Вес тары", (await Json(await client.GetAsync($"api/v0/property-templates/get-template?id={template}"))).GetProperty("name").GetString());
     }
 
     [Fact]

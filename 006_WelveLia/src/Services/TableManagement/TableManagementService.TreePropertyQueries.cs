@@ -306,9 +306,9 @@ public partial class TableManagementService : ITableManagementService
                     var shortestPathThird = organizationalStructure.FindShortestPathWithDetails(dataSet.Id, dataSets[2].Id);
 
                     var joinCondition =
-                        $"{_dialect.QuoteIdentifier(tableNameAlias)}.{shortestPathFirst.Last().Relationship.ChildFields[0].Name} = {_dialect.QuoteIdentifier(alias)}.{_dialect.QuoteIdentifier(DataSetConstants.PropertyTable.FkColumnName(dataSets[0].Id))} " +
-                        $"AND {_dialect.QuoteIdentifier(tableNameAlias)}.{shortestPathSecond.Last().Relationship.ChildFields[0].Name} = {_dialect.QuoteIdentifier(alias)}.{_dialect.QuoteIdentifier(DataSetConstants.PropertyTable.FkColumnName(dataSets[1].Id))} " +
-                        $"AND {_dialect.QuoteIdentifier(tableNameAlias)}.{shortestPathThird.Last().Relationship.ChildFields[0].Name} = {_dialect.QuoteIdentifier(alias)}.{_dialect.QuoteIdentifier(DataSetConstants.PropertyTable.FkColumnName(dataSets[2].Id))}";
+                        $"{_dialect.QuoteIdentifier(tableNameAlias)}.{_dialect.QuoteIdentifier(shortestPathFirst.Last().Relationship.ChildFields[0].Name)} = {_dialect.QuoteIdentifier(alias)}.{_dialect.QuoteIdentifier(DataSetConstants.PropertyTable.FkColumnName(dataSets[0].Id))} " +
+                        $"AND {_dialect.QuoteIdentifier(tableNameAlias)}.{_dialect.QuoteIdentifier(shortestPathSecond.Last().Relationship.ChildFields[0].Name)} = {_dialect.QuoteIdentifier(alias)}.{_dialect.QuoteIdentifier(DataSetConstants.PropertyTable.FkColumnName(dataSets[1].Id))} " +
+                        $"AND {_dialect.QuoteIdentifier(tableNameAlias)}.{_dialect.QuoteIdentifier(shortestPathThird.Last().Relationship.ChildFields[0].Name)} = {_dialect.QuoteIdentifier(alias)}.{_dialect.QuoteIdentifier(DataSetConstants.PropertyTable.FkColumnName(dataSets[2].Id))}";
                     
                     cteBuilder.Join(JoinTypes.Left, tableName, tableNameAlias, joinCondition);
                     

@@ -140,8 +140,8 @@ namespace WelveLia.Services.TableManagement
                         organizationalStructure.FindShortestPathWithDetails(dataSet.Id, dataSets[1].Id);
 
                     var joinCondition =
-                        $"{_dialect.QuoteIdentifier(tableAlias)}.{pathFromDepartment[0].Relationship.ChildFields[0].Name} = {_dialect.QuoteIdentifier(propertyTableAlias)}.{_dialect.QuoteIdentifier(DataSetConstants.PropertyTable.FkColumnName(dataSets[0].Id))} AND " +
-                        $"{_dialect.QuoteIdentifier(tableAlias)}.{pathFromPosition[0].Relationship.ChildFields[0].Name} = {_dialect.QuoteIdentifier(propertyTableAlias)}.{_dialect.QuoteIdentifier(DataSetConstants.PropertyTable.FkColumnName(dataSets[1].Id))}";
+                        $"{_dialect.QuoteIdentifier(tableAlias)}.{_dialect.QuoteIdentifier(pathFromDepartment[0].Relationship.ChildFields[0].Name)} = {_dialect.QuoteIdentifier(propertyTableAlias)}.{_dialect.QuoteIdentifier(DataSetConstants.PropertyTable.FkColumnName(dataSets[0].Id))} AND " +
+                        $"{_dialect.QuoteIdentifier(tableAlias)}.{_dialect.QuoteIdentifier(pathFromPosition[0].Relationship.ChildFields[0].Name)} = {_dialect.QuoteIdentifier(propertyTableAlias)}.{_dialect.QuoteIdentifier(DataSetConstants.PropertyTable.FkColumnName(dataSets[1].Id))}";
                     selectQueryWrapper.Join(JoinTypes.Left, tableNameWithSchema, tableAlias, joinCondition);
 
                     // Flags a property that references both levels while no additional row matched
@@ -159,9 +159,9 @@ namespace WelveLia.Services.TableManagement
                     var pathFromPosition = organizationalStructure.FindShortestPathWithDetails(dataSet.Id, dataSets[1].Id);
                     var pathFromBusinessRole = organizationalStructure.FindShortestPathWithDetails(dataSet.Id, dataSets[2].Id);
 
-                    var join = $"{_dialect.QuoteIdentifier(tableAlias)}.{pathFromDepartment.Last().Relationship.ChildFields[0].Name} = {_dialect.QuoteIdentifier(propertyTableAlias)}.{_dialect.QuoteIdentifier(DataSetConstants.PropertyTable.FkColumnName(dataSets[0].Id))} AND " +
-                               $"{_dialect.QuoteIdentifier(tableAlias)}.{pathFromPosition.Last().Relationship.ChildFields[0].Name} = {_dialect.QuoteIdentifier(propertyTableAlias)}.{_dialect.QuoteIdentifier(DataSetConstants.PropertyTable.FkColumnName(dataSets[1].Id))} AND " +
-                               $"{_dialect.QuoteIdentifier(tableAlias)}.{pathFromBusinessRole.Last().Relationship.ChildFields[0].Name} = {_dialect.QuoteIdentifier(propertyTableAlias)}.{_dialect.QuoteIdentifier(DataSetConstants.PropertyTable.FkColumnName(dataSets[2].Id))}";
+                    var join = $"{_dialect.QuoteIdentifier(tableAlias)}.{_dialect.QuoteIdentifier(pathFromDepartment.Last().Relationship.ChildFields[0].Name)} = {_dialect.QuoteIdentifier(propertyTableAlias)}.{_dialect.QuoteIdentifier(DataSetConstants.PropertyTable.FkColumnName(dataSets[0].Id))} AND " +
+                               $"{_dialect.QuoteIdentifier(tableAlias)}.{_dialect.QuoteIdentifier(pathFromPosition.Last().Relationship.ChildFields[0].Name)} = {_dialect.QuoteIdentifier(propertyTableAlias)}.{_dialect.QuoteIdentifier(DataSetConstants.PropertyTable.FkColumnName(dataSets[1].Id))} AND " +
+                               $"{_dialect.QuoteIdentifier(tableAlias)}.{_dialect.QuoteIdentifier(pathFromBusinessRole.Last().Relationship.ChildFields[0].Name)} = {_dialect.QuoteIdentifier(propertyTableAlias)}.{_dialect.QuoteIdentifier(DataSetConstants.PropertyTable.FkColumnName(dataSets[2].Id))}";
 
                     selectQueryWrapper.Join(JoinTypes.Left, tableNameWithSchema, tableAlias, join);
                     // Flags a property that has all three references set while no additional row

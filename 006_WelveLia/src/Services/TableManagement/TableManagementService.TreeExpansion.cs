@@ -118,8 +118,8 @@ namespace WelveLia.Services.TableManagement
                 foreach (var join in joinDataSetSchema)
                 {
                     var fields = join.Fields.Select(f =>
-                        $"{_dialect.QuoteIdentifier(mainContext.RegisterTableAlias(GetTableNameWithSchema(f.BaseFieldName.DataSet.Id)))}.{f.BaseFieldName.Name} " +
-                        $"= {_dialect.QuoteIdentifier(mainContext.RegisterTableAlias(GetTableNameWithSchema(f.JoinFieldName.DataSet.Id)))}.{f.JoinFieldName.Name}");
+                        $"{_dialect.QuoteIdentifier(mainContext.RegisterTableAlias(GetTableNameWithSchema(f.BaseFieldName.DataSet.Id)))}.{_dialect.QuoteIdentifier(f.BaseFieldName.Name)} " +
+                        $"= {_dialect.QuoteIdentifier(mainContext.RegisterTableAlias(GetTableNameWithSchema(f.JoinFieldName.DataSet.Id)))}.{_dialect.QuoteIdentifier(f.JoinFieldName.Name)}");
                     var joinDataSet = organizationalStructure.DataSets.First(v => v.Id == join.JoinDataSetId);
                     var tableNameOfJoinDataset = GetTableNameWithSchema(joinDataSet.Id);
                     var aliasOfJoinDataSet = mainContext.RegisterTableAlias(tableNameOfJoinDataset);

@@ -349,8 +349,7 @@ public partial class TableManagementService : ITableManagementService
 
 		var activeNodeList = await LoadActiveNodePropertiesAsync(cancelToken);
 
-		// In business-role mode dataSetId plays no part, and any non-empty role id counts as a
-		// match.
+		// In business-role mode dataSetId plays no part, and the role id must equal the record id.
 		var matched = activeNodeList
 			.Where(propertyValue =>
 				propertyValue.Properties.OfType<NodePropertyState>().Any(nodeProp =>
@@ -362,7 +361,7 @@ public partial class TableManagementService : ITableManagementService
 					if(matchByBusinessRoleId)
 					{
 						return orgStructValues.Any(orgStruct =>
-							!string.IsNullOrEmpty(orgStruct.SelectedBusinessRoleId));
+							orgStruct.SelectedBusinessRoleId == recordId);
 					}
 
 					return orgStructValues.Any(orgStruct =>
@@ -397,7 +396,7 @@ public partial class TableManagementService : ITableManagementService
 					{
 						if(matchByBusinessRoleId)
 						{
-							return !string.IsNullOrEmpty(orgStruct.SelectedBusinessRoleId);
+							return orgStruct.SelectedBusinessRoleId == recordId;
 						}
 
 						return orgStruct.SelectedEntity.Any(selected => selected.Key == dataSetId && selected.Value == recordId);
@@ -416,7 +415,7 @@ public partial class TableManagementService : ITableManagementService
 						{
 							if(matchByBusinessRoleId)
 							{
-								return !string.IsNullOrEmpty(orgStruct.SelectedBusinessRoleId);
+								return orgStruct.SelectedBusinessRoleId == recordId;
 							}
 
 							return orgStruct.SelectedEntity.Any(selected => selected.Key == dataSetId && selected.Value == recordId);

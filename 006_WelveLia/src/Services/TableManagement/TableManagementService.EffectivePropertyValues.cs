@@ -55,7 +55,8 @@ public partial class TableManagementService : ITableManagementService
         var mapsWithDraft = candidateBranches.Where(b => !b.IsPublished).Select(b => b.MapId).ToHashSet();
 
         // For Draft branches, check HL AciveAggregate to see if Hot Layer is synced.
-        // If synced (activeAggregate == requestedBranch), use AEPV directly.
+        // An active aggregate on the requested branch has events still pending in the Hot Layer,
+        // so AEPV lags behind it: such a map is dirty (not synced) and skips AEPV.
         var hotLayerDirtyMapIds = new HashSet<Guid>();
         if (_hotLayerStore != null)
         {

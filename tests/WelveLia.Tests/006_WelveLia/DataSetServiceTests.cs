@@ -109,6 +109,18 @@ public class DataSetServiceTests
         Assert.Empty(await Codes(db, catalog.Id));
     });
 
+    // The composite key check answers that a key in use is not unique and a free one is.
+    [Fact]
+    public Task CompositeKey_InUse_IsNotUnique() => WithCatalogService(async (service, _) =>
+    {
+        var catalog = Cities();
+        await service.CreateDataSetAsync(catalog, DataSetType.Catalog, default);
+        await service.AddRowsAsync(catalog.Id, [new() { ["Code"] = "A" }], DataSetType.Catalog, default);
+        var code = catalog.Fields[0].Id.ToString();
+        Assert.False(await service.CheckIsUniqueCompositePrimaryKeyValue(new() { [code] = "A" }, default));
+        Assert.True(await service.CheckIsUniqueCompositePrimaryKeyValue(new() { [code] = "B" }, default));
+    });
+
     // Rows of an unknown data set are refused.
     [Fact]
     public Task AddRows_UnknownDataSet_NotFound() => WithCatalogService(async (service, _) =>

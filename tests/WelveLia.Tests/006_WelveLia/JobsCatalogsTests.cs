@@ -89,6 +89,21 @@ public class JobsCatalogsTests
         Assert.Equal(["P-1"], await Codes(client, id));
     }
 
+    // An update gives a field a default value: a row added without that field gets it.
+    [Fact]
+    public async Task Catalog_field_given_a_default_by_an_update()
+    {
+        if (await Admin() is not var (_, client)) return;
+        var id = await CreateCatalog(client, Unique("Depots "));
+        var amount = (await Json(client.GetAsync($"api/v0/catalogs/get-catalog/{id}"))).GetProperty("fields").EnumerateArray()
+            .Single(f => f.GetProperty("alias").GetString() == "Amount").GetProperty("id").GetGuid();
+        await Json(client.PutAsJsonAsync("api/v0/catalogs/update-catalog?dataSetType=Catalog",
+            new { dataSetId = id, fieldsToUpdate = new[] { new { id = amount, alias = "Amount", dataType = "integer", defaultValue = "7", displayOrder = 2 } } }));
+        await Json(AddRows(client, id, new Dictionary<string, object> { ["Code"] = "D-1" }));
+        var data = await Json(client.GetAsync($"api/v0/catalogs/{id}/get-data?dataSetType=Catalog&pageSize=50"));
+        Assert.Equal("7", data.GetProperty("data").EnumerateArray().Single().EnumerateObject().Single(p => p.Name.EndsWith(".Amount")).Value.GetString());
+    }
+
     // A catalog made with a relation to itself (a parent field, a foreign key to its own key) is browsed as a tree:
     // the root row, then its children; a row whose parent is not in the catalog is refused by the foreign key.
     [Fact]

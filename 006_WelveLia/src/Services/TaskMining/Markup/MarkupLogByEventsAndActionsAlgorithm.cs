@@ -87,6 +87,8 @@ public sealed class MarkupLogByEventsAndActionsAlgorithm : ILogMarkupAlgorithm
     private List<UniversalLogCluster> FindClusterEvents(MarkupByEventsAndActionsProjectData markupProjectData)
     {
         var currentEventInterval = 0;
+        var trailingEvents = 0;
+        var gapTransitions = 0;
 
         UniversalLogCluster? currentCluster = null;
         var foundedClusters = new List<UniversalLogCluster>();
@@ -103,6 +105,10 @@ public sealed class MarkupLogByEventsAndActionsAlgorithm : ILogMarkupAlgorithm
                 {
                     currentCluster.EventsCount++;
                     currentCluster.Events.Add(userEvent);
+                    if (currentEventInterval > 0)
+                    {
+                        trailingEvents++;
+                    }
                 }
 
                 continue;
@@ -156,6 +162,8 @@ public sealed class MarkupLogByEventsAndActionsAlgorithm : ILogMarkupAlgorithm
                 }
 
                 currentEventInterval = 0;
+                trailingEvents = 0;
+                gapTransitions = 0;
                 previousProcess = userEvent.ProcessName;
 
                 continue;
@@ -171,12 +179,14 @@ public sealed class MarkupLogByEventsAndActionsAlgorithm : ILogMarkupAlgorithm
             if (currentEventInterval < _processSearchSettings.MaxGapEventsLength)
             {
                 currentEventInterval++;
+                trailingEvents++;
                 currentCluster.EventsCount++;
                 currentCluster.Events.Add(userEvent);
 
                 if (TextProcessHelper.ProcessChanged(userEvent.ProcessName, previousProcess))
                 {
                     currentCluster.TransitionSystemCount += 1;
+                    gapTransitions++;
                 }
 
                 previousProcess = userEvent.ProcessName;
@@ -189,10 +199,11 @@ public sealed class MarkupLogByEventsAndActionsAlgorithm : ILogMarkupAlgorithm
             if (currentCluster.Capacity >= _processSearchSettings.MinEventsLength &&
                 currentCluster.DurationSeconds >= _processSearchSettings.MinDurationSeconds)
             {
-                // Drops the last currentEventInterval entries, the gap counted since the last
-                // matching event. Three gap events on a 10-entry cluster leave 7.
-                currentCluster.EventsCount = currentCluster.EventsCount - currentEventInterval;
-                currentCluster.Events.RemoveRange(currentCluster.EventsCount, currentEventInterval);
+                // Drops the entries from the first gap event since the last matching event on,
+                // with their transitions. Three gap events on a 10-entry cluster leave 7.
+                currentCluster.EventsCount = currentCluster.EventsCount - trailingEvents;
+                currentCluster.Events.RemoveRange(currentCluster.EventsCount, trailingEvents);
+                currentCluster.TransitionSystemCount -= gapTransitions;
                 foundedClusters.Add(currentCluster);
             }
 
@@ -205,8 +216,9 @@ public sealed class MarkupLogByEventsAndActionsAlgorithm : ILogMarkupAlgorithm
             currentCluster.Capacity >= _processSearchSettings.MinEventsLength &&
             currentCluster.DurationSeconds >= _processSearchSettings.MinDurationSeconds)
         {
-            currentCluster.EventsCount = currentCluster.EventsCount - currentEventInterval;
-            currentCluster.Events.RemoveRange(currentCluster.EventsCount, currentEventInterval);
+            currentCluster.EventsCount = currentCluster.EventsCount - trailingEvents;
+            currentCluster.Events.RemoveRange(currentCluster.EventsCount, trailingEvents);
+            currentCluster.TransitionSystemCount -= gapTransitions;
 
             foundedClusters.Add(currentCluster);
         }

@@ -376,6 +376,8 @@ public sealed class MarkupLogByEventsAndActionsAlgorithm : ILogMarkupAlgorithm
                         if (lastOptionalEvent != null)
                         {
                             var isEndOfLinesToRead = false;
+                            var lastMatchedEvent = lastEventsClusterEvent;
+                            var countSkippedBeforeScan = countSkipped;
                             for (var i = j; i < _log.UserEvents.Count; i++)
                             {
                                 var eventOfEventsCluster = eventsCluster.Events.ElementAtOrDefault(j + eventsInEventsClusterSkipped);
@@ -412,6 +414,14 @@ public sealed class MarkupLogByEventsAndActionsAlgorithm : ILogMarkupAlgorithm
 
                             if (isEndOfLinesToRead)
                             {
+                                // Only optional template events remain, so the action ends at the
+                                // last matched cluster event.
+                                if (templateEvent is { IsOptional: true } && lastMatchedEvent != null)
+                                {
+                                    lastEventsClusterEvent = lastMatchedEvent;
+                                    countSkipped = countSkippedBeforeScan;
+                                    break;
+                                }
                                 isFoundedCluster = false;
                                 localChecked.Add(selectedEvent.Id);
                                 break;
@@ -469,7 +479,7 @@ public sealed class MarkupLogByEventsAndActionsAlgorithm : ILogMarkupAlgorithm
                         {
                             // Events consumed here are skipped as start candidates by later
                             // templates in this cluster.
-                            usedEvents.AddRange(eventsCluster.Events.GetRange(indexOfEnd, indexOfStart - indexOfEnd).Select(x => x.Id));
+                            usedEvents.AddRange(eventsCluster.Events.GetRange(indexOfEnd, indexOfStart - indexOfEnd + 1).Select(x => x.Id));
                         }
                     }
                 }

@@ -101,7 +101,7 @@ public class FixBiViewAbsenceTypeNull_20260727(
                               ae.VersionApp AS `Версия`,
 
                               -- Календарь: рабочий день
-                              ifNull(rc.is_working, true) AS `рабочий_день`,
+                              if(rc.has_row, rc.is_working, true) AS `рабочий_день`,
 
                               -- Календарь: событие в рабочее время
                               if(rc.is_working = true
@@ -123,7 +123,7 @@ public class FixBiViewAbsenceTypeNull_20260727(
                                   1, 0) AS `в_обеденный_перерыв`,
 
                               -- Отсутствия
-                              ra.absence_name IS NOT NULL AS `в_отсутствии`,
+                              ifNull(ra.absence_type, '') != '' AS `в_отсутствии`,
                               ifNull(ra.absence_type, '') AS `тип_отсутствия`,
                               ifNull(ra.absence_name, '') AS `название_отсутствия`,
                               ifNull(ra.is_productive, false) AS `продуктивное_отсутствие`
@@ -133,7 +133,7 @@ public class FixBiViewAbsenceTypeNull_20260727(
                           LEFT JOIN EventWorkingProgram AS ewp ON ae.Id = ewp.EventId
                           LEFT JOIN WorkingPrograms AS wp ON wp.Id = ewp.WorkingProgramId
                           LEFT JOIN HoursOfWorkView AS hw ON tr.Name = hw.Name AND toDate(ae.EventTime) = hw.Date
-                          LEFT JOIN recorder_calendar AS rc ON rc.recorder_id = ae.TaskRecorderId AND rc.date = toDate(ae.EventTime)
+                          LEFT JOIN (SELECT *, true AS has_row FROM recorder_calendar FINAL) AS rc ON rc.recorder_id = ae.TaskRecorderId AND rc.date = toDate(ae.EventTime)
                           LEFT JOIN t_best_absences AS ra ON ra.event_id = ae.Id
                       ),
                       t_split_hours AS (
@@ -164,7 +164,7 @@ public class FixBiViewAbsenceTypeNull_20260727(
                        `длительность_рабочего_дня`,
                        `длительность_рабочего_дня_плановая`,
                        `время_следующего_события`,
-                       `длительность_секунд` <= 300 AS `пользователь_активен`,
+                       dateDiff('second', `время_события`, `время_следующего_события`) <= 300 AS `пользователь_активен`,
                        greatest(`время_события`, toStartOfHour(`время_события`) + INTERVAL hr HOUR) AS chunk_start,
                         least(`время_следующего_события`, toStartOfHour(`время_события`) + INTERVAL (hr + 1) HOUR) AS chunk_end,
                         dateDiff('second', chunk_start, chunk_end) AS `длительность_секунд`,

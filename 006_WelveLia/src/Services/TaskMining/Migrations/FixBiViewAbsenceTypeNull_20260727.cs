@@ -132,7 +132,7 @@ public class FixBiViewAbsenceTypeNull_20260727(
                           INNER JOIN TaskRecorders AS tr ON tr.Id = ae.TaskRecorderId
                           LEFT JOIN EventWorkingProgram AS ewp ON ae.Id = ewp.EventId
                           LEFT JOIN WorkingPrograms AS wp ON wp.Id = ewp.WorkingProgramId
-                          LEFT JOIN HoursOfWorkView AS hw ON tr.Name = hw.Name AND toDate(ae.EventTime) = hw.Date
+                          LEFT JOIN HoursOfWorkView AS hw ON tr.Name = hw.Name AND tr.Department = hw.Department AND toDate(ae.EventTime) = hw.Date
                           LEFT JOIN (SELECT *, true AS has_row FROM recorder_calendar FINAL) AS rc ON rc.recorder_id = ae.TaskRecorderId AND rc.date = toDate(ae.EventTime)
                           LEFT JOIN t_best_absences AS ra ON ra.event_id = ae.Id
                       ),

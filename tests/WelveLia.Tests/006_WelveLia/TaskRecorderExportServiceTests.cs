@@ -100,4 +100,14 @@ public class TaskRecorderExportServiceTests
         Assert.Contains("total-field", visibleXml);
         Assert.Equal(["Export:Success", "Export:Success"], audit.Calls);
     });
+
+    // A log that comes back to an earlier action gives the DAR its steps once each, in the order first met.
+    [Fact]
+    public void DarSteps_LogRevisitingAnAction()
+    {
+        var actions = new[] { "open", "fill", "check" }.Select(n => new TaskRecorderProjectAction { Id = Guid.NewGuid(), Name = n }).ToArray();
+        var log = new TaskRecorderProjectLog { Nodes = new[] { 0, 1, 2, 1 }.Select(i => new TaskRecorderProjectLogNode { Action = actions[i] }).ToList() };
+        var steps = WelveLia.Services.TaskMining.Export.DarDocumentSections.BuildFlatTreeFromMultipleLogs([log]);
+        Assert.Equal(["open", "fill", "check"], steps.Select(s => s.ActionName));
+    }
 }

@@ -664,6 +664,23 @@ public class JobsRecorderTests
     }
 
     [Fact]
+    public async Task A_vacation_deleted_from_a_recorder_leaves_its_other_vacations_on_its_linked_monitor()
+    {
+        if (await admin.Value is not var (server, client)) return;
+        var (_, monitor, _) = await RegisteredAsync(client, "calendar-base");
+        var (_, linked, _) = await RegisteredAsync(client, "calendar-linked");
+        await Ok(await client.PostAsync($"api/v0/task-recorder/link-to-another?recorderId={linked.Id}&linkToRecorderId={monitor.Id}", null));
+        object Vacation(int month) => new { start = new DateTime(2026, month, 1, 0, 0, 0, DateTimeKind.Utc), end = new DateTime(2026, month, 10, 0, 0, 0, DateTimeKind.Utc), name = "", isProductive = false };
+        await Ok(await client.PutAsJsonAsync("api/v0/task-recorder-calendar", new { recorderIds = new[] { monitor.Id }, vacations = new[] { Vacation(6), Vacation(8) } }));
+        using var scope = server.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<PSDatabaseContext>();
+        var june = await db.TaskRecorderAbsences.Where(a => a.TaskRecorderId == monitor.Id && a.Start.Month == 6).Select(a => a.Id).SingleAsync();
+        // the June vacation deleted, no vacations sent
+        await Ok(await client.PutAsJsonAsync("api/v0/task-recorder-calendar", new { recorderIds = new[] { monitor.Id }, deletedAbsenceIds = new[] { june } }));
+        Assert.Equal([8], await db.TaskRecorderAbsences.Where(a => a.TaskRecorderId == linked.Id).Select(a => a.Start.Month).ToListAsync());
+    }
+
+    [Fact]
     public async Task A_recorder_silent_in_its_working_hours_raises_an_inactivity_alert()
     {
         // (ClickHouse, which the check reaches first, holding its tables)

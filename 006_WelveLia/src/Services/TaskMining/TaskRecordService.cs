@@ -566,10 +566,10 @@ public class TaskRecordService : ITaskRecordService
     public async Task<int> UpdateRecordData(CreateUserTaskRecordRequest userTaskRecordRequest)
     {
         // get metadata dimensional from first record metadata element
-        var metadata = userTaskRecordRequest.RecordMetadata.First();
+        var metadata = userTaskRecordRequest.RecordMetadata.FirstOrDefault();
         
         // get existing metadata for task record with the same recorder id
-        var metadataDimensional = await _db.MatadataEvents
+        var metadataDimensional = metadata == null ? null : await _db.MatadataEvents
             .FirstOrDefaultAsync(x => 
                 x.RecorderId == metadata.RecorderId &&
                 x.UserTaskRecordId == userTaskRecordRequest.Id &&

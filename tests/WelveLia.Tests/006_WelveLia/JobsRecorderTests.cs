@@ -234,6 +234,20 @@ public class JobsRecorderTests
     }
 
     [Fact]
+    public async Task A_hidden_recorder_installed_again_is_authorized_and_listed_again()
+    {
+        if (await admin.Value is not var (_, client)) return;
+        var recorder = Recorder(client);
+        var unit = await recorder.RegisterTaskRecorder(new RegisterRequestModel("g1-again", "UTC", "g1-again-device"));
+        await recorder.Authorize(new AuthRequestModel(unit.GuidIdentifier.ToString()));
+        await Json(await client.DeleteAsync($"api/v0/task-recorder/hide-recorders?ids={unit.Id}"));
+        // installed again on that machine: the same recorder, its secret cleared, is authorized anew
+        Assert.Equal(unit.GuidIdentifier, (await recorder.RegisterTaskRecorder(new RegisterRequestModel("g1-again", "UTC", "g1-again-device"))).GuidIdentifier);
+        Assert.Equal(64, (await recorder.Authorize(new AuthRequestModel(unit.GuidIdentifier.ToString()))).SecretKey.Length);
+        Assert.Single((await Json(await client.GetAsync("api/v0/task-recorder/?searchString=g1-again"))).GetProperty("data").EnumerateArray());
+    }
+
+    [Fact]
     public async Task Trhub_A_web_client_linked_to_the_recorder_sees_it_start_pause_stop_and_hand_over_the_upload()
     {
         if (await admin.Value is not var (_, client)) return;

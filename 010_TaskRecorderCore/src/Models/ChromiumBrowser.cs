@@ -419,7 +419,7 @@ namespace TaskRecorder.Core.Models
             // Only a status carried in a "response" field without "frameId" raises here. A
             // cancelled token turns it into the server-unavailable error rather than the frame
             // status.
-            if (status != "complete" && img.ToObject<JObject>().ContainsKey("response") && !img.ToObject<JObject>().ContainsKey("frameId"))
+            if (status != "complete" && img is JObject reply && reply.ContainsKey("response") && !reply.ContainsKey("frameId"))
             {
                 if (linkedCancellationToken.IsCancellationRequested)
                 {

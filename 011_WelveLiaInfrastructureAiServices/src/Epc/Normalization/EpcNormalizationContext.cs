@@ -157,6 +157,7 @@ public sealed class EpcNormalizationContext
 
         // The node is removed from Graph.Nodes directly, after its edges are gone.
         Graph.Nodes.Remove(node);
+        node.ParentNode?.Children.Remove(node);
         Log($"Removed node {node.Id}", node);
     }
 

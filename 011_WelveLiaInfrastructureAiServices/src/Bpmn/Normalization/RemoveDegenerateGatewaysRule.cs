@@ -47,6 +47,7 @@ public sealed class RemoveDegenerateGatewaysRule : IBpmnNormalizationRule
                 context.RemoveEdge(incoming);
                 context.RemoveEdge(outgoing);
                 context.Graph.Nodes.Remove(gateway);
+                gateway.ParentNode?.Children.Remove(gateway);
 
                 // Создаём прямую связь source → target
                 var newEdge = new LayoutEdge

@@ -104,6 +104,7 @@ public sealed class EnsureBoundaryEventsRule : IEpcNormalizationRule
         foreach (LayoutNode node in isolated)
         {
             graph.Nodes.Remove(node);
+            node.ParentNode?.Children.Remove(node);
             context.Log($"Removed isolated node {node.Id}", node);
         }
     }

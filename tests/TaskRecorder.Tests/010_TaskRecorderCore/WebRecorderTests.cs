@@ -1,5 +1,6 @@
 using System.Net.WebSockets;
 using System.Text;
+using System.Threading.Channels;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging.Abstractions;
 using Splat;
@@ -46,6 +47,25 @@ public sealed class WebRecorderTests : IEventRecorder
     }
 
     /// <summary>
+    /// A socket whose host answers every message it is sent with the given reply, until Close.
+    /// </summary>
+    private sealed class FakeHostClient(string reply) : IWebSocketClient
+    {
+        private readonly Channel<string> _replies = Channel.CreateUnbounded<string>();
+        public WebSocketState State { get; private set; }
+        public Task ConnectAsync(Uri uri, CancellationToken ct) { State = WebSocketState.Open; return Task.CompletedTask; }
+        public Task SendAsync(ArraySegment<byte> b, WebSocketMessageType t, bool end, CancellationToken ct) => _replies.Writer.WriteAsync(reply, ct).AsTask();
+        public async Task<WebSocketReceiveResult> ReceiveAsync(ArraySegment<byte> b, CancellationToken ct)
+        {
+            var bytes = Encoding.UTF8.GetBytes(await _replies.Reader.ReadAsync(ct));
+            bytes.AsSpan().CopyTo(b);
+            return new WebSocketReceiveResult(bytes.Length, WebSocketMessageType.Text, true);
+        }
+        public void Close() { State = WebSocketState.Closed; _replies.Writer.TryComplete(); }
+        public void Dispose() { }
+    }
+
+    /// <summary>
     /// The messaging host on a free port, and the recorder's socket service and selector pointed at it.
     /// </summary>
     internal static async Task<(HostService Host, Router Router, int Port)> StartHostAsync()
@@ -59,6 +79,20 @@ public sealed class WebRecorderTests : IEventRecorder
         Locator.CurrentMutable.RegisterConstant<IWebHostMessageService>(new WebHostMessageSocketService { WebSocketClientWrapperFactory = () => new PortClient(port) });
         Locator.CurrentMutable.RegisterConstant(new WebHostService());
         return (host, router, port);
+    }
+
+    // After the host closed the socket, the next request gets the default reply and the one after it connects again.
+    [Fact]
+    public async Task SocketServiceConnectsAgainAfterTheHostClosedTheSocket()
+    {
+        var sockets = new List<FakeHostClient>();
+        var service = new WebHostMessageSocketService { WebSocketClientWrapperFactory = () => { sockets.Add(new FakeHostClient($"{{\"message\":{sockets.Count}}}")); return sockets[^1]; } };
+        Assert.Equal("{\"message\":0}", await service.SendMessageAndWaitSourceAsync("{}"));
+
+        sockets[0].Close();
+
+        Assert.Equal("{}", await service.SendMessageAndWaitSourceAsync("{}"));
+        Assert.Equal("{\"message\":1}", await service.SendMessageAndWaitSourceAsync("{}"));
     }
 
     // The host passes the extension's click as eventType "ClickElement", which the selector parses as

@@ -30,7 +30,11 @@ internal static class Startup
         var interfaceTypes =
             AppDomain.CurrentDomain.GetAssemblies()
                 .Where(assembly => !assembly.IsDynamic)
-                .SelectMany(s => s.GetTypes())
+                .SelectMany(s =>
+                {
+                    try { return s.GetTypes(); }
+                    catch (System.Reflection.ReflectionTypeLoadException ex) { return ex.Types.OfType<Type>().ToArray(); }
+                })
                 .Where(t => interfaceType.IsAssignableFrom(t) && t.IsClass && !t.IsAbstract)
                 .Select(t => new
                 {

@@ -16,7 +16,11 @@ public static class AiServiceExtension
         var ai = typeof(IAiDataModelProvider).Assembly;
         return AppDomain.CurrentDomain.GetAssemblies()
             .Where(a => a == ai || a.GetReferencedAssemblies().Any(n => n.Name == ai.GetName().Name))
-            .SelectMany(a => a.GetTypes())
+            .SelectMany(a =>
+            {
+                try { return a.GetTypes(); }
+                catch (System.Reflection.ReflectionTypeLoadException ex) { return ex.Types.OfType<Type>().ToArray(); }
+            })
             .Where(t => t.IsClass && !t.IsAbstract && typeof(IAiDataModelProvider).IsAssignableFrom(t))
             .Select(t => t.Name)
             .ToHashSet();

@@ -88,6 +88,21 @@ public class MapAggregateTests
     }
 
     [Fact]
+    public void A_marker_added_to_a_new_node_before_saving_is_replayed_once()
+    {
+        var map = NewMap(Guid.NewGuid());
+        var node = Guid.NewGuid();
+        map.AddNode(node, 0, 0, 100, 100, NodeType, markers: []);
+        map.AddMarkerToNode(node, NotationElementMarkerType.Loop);
+
+        var replayed = new MapAggregate();
+        foreach (var e in map.GetUncommittedEvents())
+            ((IAggregateApplier)replayed).ApplyEvent(e);
+
+        Assert.Equal([NotationElementMarkerType.Loop], Assert.Single(replayed.Nodes).Markers);
+    }
+
+    [Fact]
     public void Element_events_report_the_element_they_change()
     {
         var node = Guid.NewGuid();

@@ -46,6 +46,21 @@ public class LayoutTests
     }
 
     [Fact]
+    public void Removing_a_small_fragment_keeps_the_pool_node_it_links_to()
+    {
+        var pool = Guid.NewGuid();
+        var map = Map("bpmn", [(pool.ToString(), "pool"), ("a", "start"), ("b", "task"), ("c", "end"), ("x", "task"), ("p1", "task")],
+            ("a", "b"), ("b", "c"), ("x", "p1"));
+        map.Steps.Single(s => s.Id == "p1").GroupId = pool;
+        var graph = new BpmnGraphBuilder().BuildGraph(map);
+
+        new WelveLia.Infrastructure.Ai.Services.Layout.Bpmn.Normalization.RemoveSmallDisconnectedComponentsRule().Apply(new BpmnNormalizationContext(graph, null), CancellationToken.None);
+
+        Assert.Null(graph.FindNode("x"));
+        Assert.NotNull(graph.FindNode("p1"));
+    }
+
+    [Fact]
     public void Epc_chain_is_laid_out_top_to_bottom_by_EpcLayoutEngine()
     {
         var map = Map("epc",

@@ -88,6 +88,36 @@ public class BpmnImportTests
     }
 
     [Fact]
+    public void DocumentWithoutDiagram_IsImported()
+    {
+        var xml = Head + """<process id="P"><startEvent id="S"/><task id="T" name="Do"/><sequenceFlow id="F" sourceRef="S" targetRef="T"/></process></definitions>""";
+
+        Assert.Single(Import(xml));
+    }
+
+    [Fact]
+    public void LaneWithoutShape_IsLeftOut()
+    {
+        var map = Assert.Single(Import(PoolWithTwoLanes.Replace(Shape("L2", 130, 200, 670, 150), "")));
+
+        Assert.Equal(["Clerk"], Assert.Single(map.Nodes!, n => n.Type == "horizontalRoad").Children.Select(l => l.Text));
+    }
+
+    [Fact]
+    public void AnnotationOnRootTask_BecomesItsCallout()
+    {
+        var xml = Head + """
+            <process id="P"><task id="T" name="Do"/><textAnnotation id="A"><text>Note</text></textAnnotation>
+            <association id="As" sourceRef="T" targetRef="A"/></process>
+            <bpmndi:BPMNDiagram><bpmndi:BPMNPlane bpmnElement="P">
+            """ + Shape("T", 100, 100, 100, 80) + Shape("A", 250, 40, 100, 30) + Edge("As", 200, 120, 250, 55)
+            + "</bpmndi:BPMNPlane></bpmndi:BPMNDiagram></definitions>";
+
+        var task = Assert.Single(Assert.Single(Import(xml)).Nodes!);
+        Assert.Equal("Note", Assert.Single(task.Callouts!).Value);
+    }
+
+    [Fact]
     public void DocumentWithoutDefinitionsRoot_IsRejectedBySchemaValidation()
     {
         var ex = Assert.ThrowsAny<InvalidOperationException>(() => Import("""<process xmlns="http://www.omg.org/spec/BPMN/20100524/MODEL" id="P"/>"""));

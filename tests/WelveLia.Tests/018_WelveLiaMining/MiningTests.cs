@@ -89,6 +89,14 @@ public class MiningTests
     }
 
     [Fact]
+    public void What_if_applies_the_stronger_of_two_speed_ups_of_one_activity()
+    {
+        var result = WhatIfSimulator.Simulate(Log, new WelveLia.Mining.Models.WhatIf.WhatIfScenario(
+            [new("speed-up", "A", 0.5), new("speed-up", "A", 0.2)]), null);
+        Assert.Equal(2.4, result.SavedHours, 6);
+    }
+
+    [Fact]
     public void Dfg_diff_marks_shared_edges_changed_and_new_ones_added()
     {
         var builder = new DfgBuilder();

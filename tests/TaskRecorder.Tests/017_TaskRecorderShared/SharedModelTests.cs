@@ -57,4 +57,14 @@ public class SharedModelTests
 
         Assert.Equal(("button", ".btn", "btn"), (click.ControlType, click.ControlContent, click.NodeClass));
     }
+
+    [Fact]
+    public void ClickWithoutTextIdOrClassIsNamedByItsTagPath()
+    {
+        static string Content(string html) => TaskRecorder.Shared.Helpers.WebEventHelper.ProcessWebEventAsync(
+            new TaskRecorder.Shared.Models.Events.WebUserEvent { FullHtml = html, XPath = "//i" }).ControlContent;
+
+        Assert.Equal("#m span i", Content("<html><body><div id='m'><span><i></i></span></div></body></html>"));
+        Assert.Equal("html body p i", Content("<html><body><p><i></i></p></body></html>"));
+    }
 }

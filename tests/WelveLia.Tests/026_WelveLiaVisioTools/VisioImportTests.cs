@@ -56,6 +56,14 @@ public class VisioImportTests
     }
 
     [Fact]
+    public void OnePageImportedWithAllPagesGetsNewNodeIds()
+    {
+        var model = PSModelFromVisioImport.CreateBpmnImporter(new() { [1] = "task", [2] = "Default" }).GetImportModel(SmallVsdx(), importAllPages: true);
+
+        Assert.All(Assert.Single(model.Maps).Nodes!, n => Guid.Parse(n.Id));
+    }
+
+    [Fact]
     public void WithoutComparisonsNothingIsRead() =>
         Assert.Null(PSModelFromVisioImport.CreateBpmnImporter(null!).GetImportModel(new MemoryStream()).Maps);
 }

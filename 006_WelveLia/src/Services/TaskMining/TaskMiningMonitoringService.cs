@@ -362,7 +362,7 @@ public partial class TaskMiningMonitoringService(
 	/// <summary>
 	/// Определяет, находится ли регистратор в состоянии "на дежурстве" в текущий момент.
 	/// Учитывает расписание, время работы, выходные и отсутствия.
-	/// Время utcTime ожидается в том же формате, что и WorkStart/WorkEnd в расписании (местное время регистратора).
+	/// Время utcTime ожидается в том же формате, что и WorkStart/WorkEnd в расписании (UTC).
 	/// </summary>
 	private static bool IsOnDuty(TaskRecorderEntity recorder, TimeOnly utcTime, DateTime utcNow)
 	{

@@ -30,10 +30,12 @@ public sealed class IdentityResolutionRateLimiter : IDisposable
     public bool TryAcquireClaim(Guid userId)
     {
         var key = $"claim:{userId}";
-        var entry = _limiters.GetOrAdd(key, _ => (CreateLimiter(), DateTime.UtcNow));
         // Refreshing LastUsed on every call keeps active users' limiters out of the hourly
         // cleanup.
-        _limiters[key] = (entry.Limiter, DateTime.UtcNow);
+        var entry = _limiters.AddOrUpdate(
+            key,
+            _ => (CreateLimiter(), DateTime.UtcNow),
+            (_, existing) => (existing.Limiter, DateTime.UtcNow));
 
         // QueueLimit is 0, so a denied claim fails at once instead of waiting for a permit.
         using var lease = entry.Limiter.AttemptAcquire(1);
@@ -65,9 +67,9 @@ public sealed class IdentityResolutionRateLimiter : IDisposable
         var cutoff = DateTime.UtcNow - Window;
         foreach (var key in _limiters.Keys.ToList())
         {
-            if (_limiters.TryGetValue(key, out var entry) && entry.LastUsed < cutoff && _limiters.TryRemove(key, out var removed))
+            if (_limiters.TryGetValue(key, out var entry) && entry.LastUsed < cutoff && _limiters.TryRemove(KeyValuePair.Create(key, entry)))
             {
-                removed.Limiter.Dispose();
+                entry.Limiter.Dispose();
             }
         }
     }

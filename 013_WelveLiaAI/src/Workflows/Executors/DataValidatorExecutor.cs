@@ -47,10 +47,18 @@ public sealed class DataValidatorExecutor : Executor<DataCollectionResult, Valid
             var response = await _validatorAgent.RunAsync(validationPrompt, cancellationToken: cancellationToken);
 
             // Parse validation result
-            var validationResult = JsonSerializer.Deserialize<ValidationResult>(response.Text);
+            ValidationResult? validationResult;
+            try
+            {
+                validationResult = JsonSerializer.Deserialize<ValidationResult>(response.Text);
+            }
+            catch (JsonException)
+            {
+                validationResult = null;
+            }
 
-            // Null comes only from a reply that is the JSON literal null. Text that is not JSON
-            // throws and ends in the catch below instead of this fallback.
+            // null comes from a reply that is the JSON literal null or from text that is not
+            // JSON; both reach this fallback.
             if (validationResult == null)
             {
                 _logger.LogWarning("Failed to parse validation result, assuming data is sufficient");

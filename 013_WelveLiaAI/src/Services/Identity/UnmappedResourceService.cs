@@ -86,16 +86,15 @@ public sealed class UnmappedResourceService : IUnmappedResourceService
             // try the same insert again.
             _dbContext.Entry(entity).State = EntityState.Detached;
 
-            UnmappedResource? redo = await FindAsync(sourceSystem, sourceContextKey, rawResource, cancellationToken);
-            if (redo is null)
+            int updated = await IncrementAsync(
+                sourceSystem, sourceContextKey, rawResource, delta,
+                suggestedEmployeeRowId, suggestedConfidence, suggestedMethod, cancellationToken);
+            if (updated == 0)
             {
                 // If no conflicting row can be found, the violation is not the race handled here,
                 // so the original exception is rethrown.
                 throw;
             }
-
-            ApplyHit(redo, delta, suggestedEmployeeRowId, suggestedConfidence, suggestedMethod);
-            await _dbContext.SaveChangesAsync(cancellationToken);
         }
     }
 
@@ -195,25 +194,5 @@ public sealed class UnmappedResourceService : IUnmappedResourceService
                         r => r.SuggestedMethod,
                         r => hasSuggestion && r.ResolvedAt == null ? suggestedMethod : r.SuggestedMethod),
                 cancellationToken);
-    }
-
-    private static void ApplyHit(
-        UnmappedResource existing,
-        long delta,
-        string? suggestedEmployeeRowId,
-        float? suggestedConfidence,
-        IdentityMatchMethod? suggestedMethod)
-    {
-        // Counts accumulate; for example, an existing 5 plus a delta of 3 gives 8.
-        existing.Occurrences += delta;
-        existing.LastSeenAt = DateTimeOffset.UtcNow;
-        // Resolved rows keep their suggestion, and a null suggested id never erases an earlier
-        // one. Confidence and method are replaced together with the id, even when they are null.
-        if (!existing.ResolvedAt.HasValue && suggestedEmployeeRowId is not null)
-        {
-            existing.SuggestedEmployeeRowId = suggestedEmployeeRowId;
-            existing.SuggestedConfidence = suggestedConfidence;
-            existing.SuggestedMethod = suggestedMethod;
-        }
     }
 }

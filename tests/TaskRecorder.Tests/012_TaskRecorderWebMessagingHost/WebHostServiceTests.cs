@@ -87,6 +87,22 @@ public sealed class WebHostServiceTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task FailedHandshakeAndServerGoesOn()
+    {
+        await RegisterAsync("beforeHandshake");
+        using (var tcp = new TcpClient())
+        {
+            await tcp.ConnectAsync(IPAddress.Loopback, _port);
+            await tcp.GetStream().WriteAsync(Encoding.ASCII.GetBytes($"GET / HTTP/1.1\r\nHost: 127.0.0.1:{_port}\r\nConnection: Upgrade\r\nUpgrade: websocket\r\n\r\n"));
+            await Task.Delay(200);
+        }
+        using var ws = new ClientWebSocket();
+        await ws.ConnectAsync(new Uri($"ws://127.0.0.1:{_port}/"), new CancellationTokenSource(5000).Token);
+        await SendAsync(ws, Frame(2, "afterHandshake"));
+        Assert.Equal("{\"message\":\"complete\"}", await ReceiveAsync(ws));
+    }
+
+    [Fact]
     public async Task RegisteredInstanceGetsComplete() => await RegisterAsync("reg");
 
     [Fact]
@@ -98,6 +114,18 @@ public sealed class WebHostServiceTests : IAsyncLifetime
         Assert.Equal("{\"function\":\"getHtml\",\"tabId\":5}", await ReceiveAsync(ext));
         await SendAsync(ext, "{\"message\":\"<p/>\"}");
         Assert.Equal("{\"message\":\"<p/>\"}", await ReceiveAsync(app));
+    }
+
+    [Fact]
+    public async Task CharacterSplitAcrossFramesArrivesWhole()
+    {
+        var app = await RegisterAsync("utf");
+        var ext = await BindAsync("utf");
+        var bytes = Encoding.UTF8.GetBytes("{\"message\":\"Привет\"}");
+        // the first frame ends inside the two bytes of "П"
+        await ext.SendAsync(bytes.AsMemory(0, 13), WebSocketMessageType.Text, false, CancellationToken.None);
+        await ext.SendAsync(bytes.AsMemory(13), WebSocketMessageType.Text, true, CancellationToken.None);
+        Assert.Equal("{\"message\":\"Привет\"}", await ReceiveAsync(app));
     }
 
     [Fact]

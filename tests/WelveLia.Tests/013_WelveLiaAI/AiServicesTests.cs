@@ -1,5 +1,6 @@
 using System.Text;
 using Microsoft.Agents.AI;
+using Microsoft.Extensions.AI;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -7,11 +8,14 @@ using WelveLia.AI.Models;
 using WelveLia.AI.Models.Discovery;
 using WelveLia.AI.Services;
 using WelveLia.AI.Services.Clients;
+using WelveLia.AI.Services.ConversationHistory;
 using WelveLia.AI.Services.Discovery;
 using WelveLia.AI.Services.Discovery.Modules;
 using WelveLia.AI.Services.Ingestion;
 using WelveLia.AI.Tools;
 using WelveLia.Application.Interfaces.Ai;
+using WelveLia.Domain.Gpt.Entities;
+using WelveLia.Domain.Gpt.Enums;
 using WelveLia.Mining.Abstractions;
 using WelveLia.Mining.Algorithms;
 using WelveLia.Mining.Models;
@@ -119,5 +123,49 @@ public class AiServicesTests
 
         Assert.Equal(["what is BPMN"], kb.Questions);
         Assert.Contains("BPMN is a notation (what is BPMN)", response.Text);
+    }
+
+    private sealed class HistoryStore(List<AiSessionMessage> messages) : IConversationHistoryStore
+    {
+        public Task<List<AiSessionMessage>> LoadMessagesAsync(Guid sessionId, int limit, CancellationToken ct) => Task.FromResult(messages.ToList());
+        public Task<AiSession?> GetSessionAsync(Guid sessionId, CancellationToken ct) => Task.FromResult<AiSession?>(null);
+        public Task UpdateSessionSummaryAsync(Guid sessionId, string summary, Guid summaryUpToMessageId, CancellationToken ct) => Task.CompletedTask;
+        public Task SaveMessagesAsync(Guid sessionId, IEnumerable<ChatMessage> messages, CancellationToken ct) => throw new NotSupportedException();
+    }
+
+    private sealed class TenTokensEach : ITokenEstimator
+    {
+        public int EstimateTokens(string text) => 10;
+        public int EstimateTokens(ChatMessage message) => 10;
+        public int EstimateTokens(IEnumerable<ChatMessage> messages) => 10 * messages.Count();
+        public int GetContextWindowSize(string modelId) => 10_000;
+        public int ReservedForResponse => 0;
+    }
+
+    private sealed class NoSummaries : IChatClient
+    {
+        public Task<ChatResponse> GetResponseAsync(IEnumerable<ChatMessage> messages, ChatOptions? options = null, CancellationToken cancellationToken = default) => throw new InvalidOperationException("no summaries here");
+        public IAsyncEnumerable<ChatResponseUpdate> GetStreamingResponseAsync(IEnumerable<ChatMessage> messages, ChatOptions? options = null, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public object? GetService(Type serviceType, object? serviceKey = null) => null;
+        public void Dispose() { }
+    }
+
+    // With a budget of two messages the boundary falls between a tool call and its result; the result
+    // goes with its call, so the window does not start with a tool result the model endpoint refuses.
+    [Fact]
+    public async Task Conversation_window_keeps_a_tool_result_with_its_call()
+    {
+        var history = new List<AiSessionMessage>
+        {
+            new() { Id = Guid.NewGuid(), Role = AuthorRole.User, Message = "Сколько кейсов?" },
+            new() { Id = Guid.NewGuid(), Role = AuthorRole.Assistant, ContentType = MessageContentType.FunctionCall, ToolCallId = "c1", ToolName = "count_cases", Message = "{}" },
+            new() { Id = Guid.NewGuid(), Role = AuthorRole.Tool, ContentType = MessageContentType.FunctionResult, ToolCallId = "c1", Message = "42" },
+            new() { Id = Guid.NewGuid(), Role = AuthorRole.Assistant, Message = "42 кейса." },
+        };
+        var manager = new ConversationWindowManager(new HistoryStore(history), new TenTokensEach(), new NoSummaries());
+
+        var window = await manager.BuildWindowAsync(Guid.NewGuid(), new ConversationWindowOptions { ModelId = "m", MaxHistoryTokens = 25 });
+
+        Assert.Equal("42 кейса.", Assert.Single(window.Messages).Text);
     }
 }

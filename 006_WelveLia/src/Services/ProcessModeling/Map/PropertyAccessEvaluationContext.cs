@@ -38,12 +38,13 @@ internal sealed class PropertyAccessEvaluationContext
         IAccessEvaluationService accessEvaluationService)
     {
         // Only property add and update commands on nodes and connectors, and the inline properties
-        // of a new connector, contribute template ids.
+        // of a new node or connector, contribute template ids.
         var propertyTemplateIds = commands.OfType<AddPropertyToNodeMapCommand>().Select(p => p.PropertyTemplateId)
             .Concat(commands.OfType<UpdatePropertyValueToNodeMapCommand>().Select(p => p.PropertyTemplateId))
             .Concat(commands.OfType<AddPropertyToConnectorMapCommand>().Select(p => p.PropertyTemplateId))
             .Concat(commands.OfType<UpdatePropertyValueToConnectorMapCommand>().Select(p => p.PropertyTemplateId))
             .Concat(commands.OfType<AddConnectorMapCommand>().SelectMany(c => c.Properties ?? []).Select(p => p.PropertyTemplateId))
+            .Concat(commands.OfType<AddNodeMapCommand>().SelectMany(c => c.Properties ?? []).Select(p => p.PropertyTemplateId))
             .Distinct()
             .ToArray();
 

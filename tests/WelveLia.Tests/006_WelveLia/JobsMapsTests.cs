@@ -437,6 +437,31 @@ public class JobsMapsTests
     }
 
     [Fact]
+    public async Task A_node_and_a_connector_are_added_with_their_inline_properties()
+    {
+        if (await admin.Value is not { } client) return;
+        var text = (await Json(await client.GetAsync("api/v0/types/get-all"))).EnumerateArray().First(t => t.GetProperty("dataType").GetString() == "string").GetProperty("id").GetInt32();
+        var group = (await Json(await client.PostAsJsonAsync("api/v0/property-templates/group", new { title = "Сроки" }))).GetGuid();
+        var template = (await Json(await client.PostAsJsonAsync("api/v0/property-templates/create-template", new { name = "Срок", displayName = "Срок", typeId = text, propertyTemplateGroupId = group, isRequired = false }))).GetProperty("id").GetInt32();
+        var (mapId, branchId) = await NewMapAsync(client, "Сроки поставки");
+        var (first, second) = (Guid.NewGuid(), Guid.NewGuid());
+        var track = $"api/v0/maps/{mapId}/branches/{branchId}/track";
+        var properties = new[] { new { propertyId = Guid.NewGuid(), propertyTemplateId = template, value = "2 дня" } };
+        var node = await Json(await client.PostAsJsonAsync(track, new object[]
+        {
+            new { commandType = "addNode", actionId = Guid.NewGuid(), nodeId = first, x = 0, y = 0, width = 120, height = 60, type = "task", label = "Заказать", properties }
+        }));
+        Assert.True(node.GetProperty("isAllCommandsSucceeded").GetBoolean());
+        var connector = await Json(await client.PostAsJsonAsync(track, new object[]
+        {
+            Node(second, "Получить", 300),
+            new { commandType = "addConnector", actionId = Guid.NewGuid(), connectorId = Guid.NewGuid(), fromNodeId = first, toNodeId = second, type = 0,
+                  sourceAnchor = new { relX = 1, relY = 0.5 }, targetAnchor = new { relX = 0, relY = 0.5 }, properties }
+        }));
+        Assert.True(connector.GetProperty("isAllCommandsSucceeded").GetBoolean());
+    }
+
+    [Fact]
     public async Task Registry_lists_a_space_maps_with_columns_and_bp_properties()
     {
         if (await admin.Value is not { } client) return;

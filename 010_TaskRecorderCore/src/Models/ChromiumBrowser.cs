@@ -399,7 +399,7 @@ namespace TaskRecorder.Core.Models
 
                 // A reply without "frameId" is a top-level status. A reply with "frameId" counts
                 // only once it also carries "response". Any other reply keeps the loop polling.
-                if (!img.ToObject<JObject>().ContainsKey("frameId") || img.ToObject<JObject>().ContainsKey("response"))
+                if (!(img is JObject imgObject) || !imgObject.ContainsKey("frameId") || imgObject.ContainsKey("response"))
                 {
                     status = img.HasValues && img.ToObject<JObject>().ContainsKey("frameId") ? img["response"].ToString() : img.ToString();
                     chromeVersion = chromeVersion ?? (response.HasValues && response.ToObject<JObject>().ContainsKey("version") ? response["version"].ToString() : null);
@@ -419,7 +419,7 @@ namespace TaskRecorder.Core.Models
             // Only a status carried in a "response" field without "frameId" raises here. A
             // cancelled token turns it into the server-unavailable error rather than the frame
             // status.
-            if (status != "complete" && img.ToObject<JObject>().ContainsKey("response") && !img.ToObject<JObject>().ContainsKey("frameId"))
+            if (status != "complete" && img is JObject reply && reply.ContainsKey("response") && !reply.ContainsKey("frameId"))
             {
                 if (linkedCancellationToken.IsCancellationRequested)
                 {

@@ -234,6 +234,20 @@ public class JobsRecorderTests
     }
 
     [Fact]
+    public async Task A_hidden_recorder_installed_again_is_authorized_and_listed_again()
+    {
+        if (await admin.Value is not var (_, client)) return;
+        var recorder = Recorder(client);
+        var unit = await recorder.RegisterTaskRecorder(new RegisterRequestModel("g1-again", "UTC", "g1-again-device"));
+        await recorder.Authorize(new AuthRequestModel(unit.GuidIdentifier.ToString()));
+        await Json(await client.DeleteAsync($"api/v0/task-recorder/hide-recorders?ids={unit.Id}"));
+        // installed again on that machine: the same recorder, its secret cleared, is authorized anew
+        Assert.Equal(unit.GuidIdentifier, (await recorder.RegisterTaskRecorder(new RegisterRequestModel("g1-again", "UTC", "g1-again-device"))).GuidIdentifier);
+        Assert.Equal(64, (await recorder.Authorize(new AuthRequestModel(unit.GuidIdentifier.ToString()))).SecretKey.Length);
+        Assert.Single((await Json(await client.GetAsync("api/v0/task-recorder/?searchString=g1-again"))).GetProperty("data").EnumerateArray());
+    }
+
+    [Fact]
     public async Task Trhub_A_web_client_linked_to_the_recorder_sees_it_start_pause_stop_and_hand_over_the_upload()
     {
         if (await admin.Value is not var (_, client)) return;
@@ -661,6 +675,23 @@ public class JobsRecorderTests
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"api/v0/task-recorder-project-logs/details?logId={logId}")).StatusCode);
         var unknown = await client.DeleteAsync($"api/v0/task-recorder-project-logs/?id={Guid.NewGuid()}");
         Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
+    }
+
+    [Fact]
+    public async Task A_vacation_deleted_from_a_recorder_leaves_its_other_vacations_on_its_linked_monitor()
+    {
+        if (await admin.Value is not var (server, client)) return;
+        var (_, monitor, _) = await RegisteredAsync(client, "calendar-base");
+        var (_, linked, _) = await RegisteredAsync(client, "calendar-linked");
+        await Ok(await client.PostAsync($"api/v0/task-recorder/link-to-another?recorderId={linked.Id}&linkToRecorderId={monitor.Id}", null));
+        object Vacation(int month) => new { start = new DateTime(2026, month, 1, 0, 0, 0, DateTimeKind.Utc), end = new DateTime(2026, month, 10, 0, 0, 0, DateTimeKind.Utc), name = "", isProductive = false };
+        await Ok(await client.PutAsJsonAsync("api/v0/task-recorder-calendar", new { recorderIds = new[] { monitor.Id }, vacations = new[] { Vacation(6), Vacation(8) } }));
+        using var scope = server.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<PSDatabaseContext>();
+        var june = await db.TaskRecorderAbsences.Where(a => a.TaskRecorderId == monitor.Id && a.Start.Month == 6).Select(a => a.Id).SingleAsync();
+        // the June vacation deleted, no vacations sent
+        await Ok(await client.PutAsJsonAsync("api/v0/task-recorder-calendar", new { recorderIds = new[] { monitor.Id }, deletedAbsenceIds = new[] { june } }));
+        Assert.Equal([8], await db.TaskRecorderAbsences.Where(a => a.TaskRecorderId == linked.Id).Select(a => a.Start.Month).ToListAsync());
     }
 
     [Fact]

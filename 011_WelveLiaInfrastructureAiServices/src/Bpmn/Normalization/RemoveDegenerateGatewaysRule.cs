@@ -47,6 +47,7 @@ public sealed class RemoveDegenerateGatewaysRule : IBpmnNormalizationRule
                 context.RemoveEdge(incoming);
                 context.RemoveEdge(outgoing);
                 context.Graph.Nodes.Remove(gateway);
+                gateway.ParentNode?.Children.Remove(gateway);
 
                 // Создаём прямую связь source → target
                 var newEdge = new LayoutEdge
@@ -54,7 +55,7 @@ public sealed class RemoveDegenerateGatewaysRule : IBpmnNormalizationRule
                     Id = $"rewired_{Guid.NewGuid():N}",
                     Source = source,
                     Target = target,
-                    Type = EdgeType.SequenceFlow,
+                    Type = incoming.Type == EdgeType.SequenceFlow ? outgoing.Type : incoming.Type,
                     Label = outgoing.Label
                 };
                 context.Graph.AddEdge(newEdge);

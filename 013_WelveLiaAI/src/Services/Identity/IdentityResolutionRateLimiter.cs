@@ -30,10 +30,12 @@ public sealed class IdentityResolutionRateLimiter : IDisposable
     public bool TryAcquireClaim(Guid userId)
     {
         var key = $"claim:{userId}";
-        var entry = _limiters.GetOrAdd(key, _ => (CreateLimiter(), DateTime.UtcNow));
         // Refreshing LastUsed on every call keeps active users' limiters out of the hourly
         // cleanup.
-        _limiters[key] = (entry.Limiter, DateTime.UtcNow);
+        var entry = _limiters.AddOrUpdate(
+            key,
+            _ => (CreateLimiter(), DateTime.UtcNow),
+            (_, existing) => (existing.Limiter, DateTime.UtcNow));
 
         // QueueLimit is 0, so a denied claim fails at once instead of waiting for a permit.
         using var lease = entry.Limiter.AttemptAcquire(1);
@@ -60,14 +62,14 @@ public sealed class IdentityResolutionRateLimiter : IDisposable
 
     private void CleanupInactiveLimiters(object? state)
     {
-        // Entries idle for more than two hours are removed and disposed. A later claim from the
+        // Entries idle for more than one full window are removed and disposed. A later claim from the
         // same user creates a fresh limiter with the full 5 permits.
-        var cutoff = DateTime.UtcNow - TimeSpan.FromHours(2);
+        var cutoff = DateTime.UtcNow - Window;
         foreach (var key in _limiters.Keys.ToList())
         {
-            if (_limiters.TryGetValue(key, out var entry) && entry.LastUsed < cutoff && _limiters.TryRemove(key, out var removed))
+            if (_limiters.TryGetValue(key, out var entry) && entry.LastUsed < cutoff && _limiters.TryRemove(KeyValuePair.Create(key, entry)))
             {
-                removed.Limiter.Dispose();
+                entry.Limiter.Dispose();
             }
         }
     }

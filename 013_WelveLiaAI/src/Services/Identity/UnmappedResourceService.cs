@@ -42,8 +42,10 @@ public sealed class UnmappedResourceService : IUnmappedResourceService
         UnmappedResource? existing = await FindAsync(sourceSystem, sourceContextKey, rawResource, cancellationToken);
         if (existing is not null)
         {
-            ApplyHit(existing, delta, suggestedEmployeeRowId, suggestedConfidence, suggestedMethod);
-            await _dbContext.SaveChangesAsync(cancellationToken);
+            _dbContext.Entry(existing).State = EntityState.Detached;
+            await IncrementAsync(
+                sourceSystem, sourceContextKey, rawResource, delta,
+                suggestedEmployeeRowId, suggestedConfidence, suggestedMethod, cancellationToken);
             return;
         }
 
@@ -84,16 +86,15 @@ public sealed class UnmappedResourceService : IUnmappedResourceService
             // try the same insert again.
             _dbContext.Entry(entity).State = EntityState.Detached;
 
-            UnmappedResource? redo = await FindAsync(sourceSystem, sourceContextKey, rawResource, cancellationToken);
-            if (redo is null)
+            int updated = await IncrementAsync(
+                sourceSystem, sourceContextKey, rawResource, delta,
+                suggestedEmployeeRowId, suggestedConfidence, suggestedMethod, cancellationToken);
+            if (updated == 0)
             {
                 // If no conflicting row can be found, the violation is not the race handled here,
                 // so the original exception is rethrown.
                 throw;
             }
-
-            ApplyHit(redo, delta, suggestedEmployeeRowId, suggestedConfidence, suggestedMethod);
-            await _dbContext.SaveChangesAsync(cancellationToken);
         }
     }
 
@@ -160,23 +161,38 @@ public sealed class UnmappedResourceService : IUnmappedResourceService
                 cancellationToken);
     }
 
-    private static void ApplyHit(
-        UnmappedResource existing,
+    /// <summary>
+    /// Adds the hit in a single UPDATE so concurrent callers never overwrite each other's count.
+    /// </summary>
+    private Task<int> IncrementAsync(
+        string sourceSystem,
+        string sourceContextKey,
+        string rawResource,
         long delta,
         string? suggestedEmployeeRowId,
         float? suggestedConfidence,
-        IdentityMatchMethod? suggestedMethod)
+        IdentityMatchMethod? suggestedMethod,
+        CancellationToken cancellationToken)
     {
-        // Counts accumulate; for example, an existing 5 plus a delta of 3 gives 8.
-        existing.Occurrences += delta;
-        existing.LastSeenAt = DateTimeOffset.UtcNow;
-        // Resolved rows keep their suggestion, and a null suggested id never erases an earlier
-        // one. Confidence and method are replaced together with the id, even when they are null.
-        if (!existing.ResolvedAt.HasValue && suggestedEmployeeRowId is not null)
-        {
-            existing.SuggestedEmployeeRowId = suggestedEmployeeRowId;
-            existing.SuggestedConfidence = suggestedConfidence;
-            existing.SuggestedMethod = suggestedMethod;
-        }
+        DateTimeOffset now = DateTimeOffset.UtcNow;
+        bool hasSuggestion = suggestedEmployeeRowId is not null;
+        return _dbContext.UnmappedResources
+            .Where(resource => resource.SourceSystem == sourceSystem
+                               && resource.SourceContextKey == sourceContextKey
+                               && resource.RawResource == rawResource)
+            .ExecuteUpdateAsync(
+                setters => setters
+                    .SetProperty(r => r.Occurrences, r => r.Occurrences + delta)
+                    .SetProperty(r => r.LastSeenAt, now)
+                    .SetProperty(
+                        r => r.SuggestedEmployeeRowId,
+                        r => hasSuggestion && r.ResolvedAt == null ? suggestedEmployeeRowId : r.SuggestedEmployeeRowId)
+                    .SetProperty(
+                        r => r.SuggestedConfidence,
+                        r => hasSuggestion && r.ResolvedAt == null ? suggestedConfidence : r.SuggestedConfidence)
+                    .SetProperty(
+                        r => r.SuggestedMethod,
+                        r => hasSuggestion && r.ResolvedAt == null ? suggestedMethod : r.SuggestedMethod),
+                cancellationToken);
     }
 }

@@ -23,8 +23,48 @@ public partial class TreeMaterializerService : ITreeMaterializerService
 
         var activeSet = activeMapIds.ToHashSet();
 
+        var published = await ChooseProductVersionsAsync(activeSet, cancellationToken);
+
+        var publishedBranchByMap = published.ToDictionary(p => p.MapId, p => p.SourceBranchId);
+        var publishedMapIds = published.Select(p => p.MapId).ToHashSet();
+
+        var edges = await _db.ProductLinkEdges
+            .AsNoTracking()
+            .Where(e => !e.IsDeleted)
+            .ToArrayAsync(cancellationToken);
+
+        // An edge counts only if it lies on the branch of the version chosen for its parent map
+        // and the child map also has a chosen version.
+        var allEdges = edges
+            .Where(e => publishedBranchByMap.TryGetValue(e.ParentMapId, out var b) && b == e.BranchId
+                     && publishedMapIds.Contains(e.ChildMapId))
+            .Select(e => (e.ParentMapId, e.ChildMapId));
+        await RebuildFullTreeAsync(_db.ProductHierarchies, allEdges, publishedMapIds, cancellationToken);
+    }
+
+
+
+    public Task RebuildAnalyticTreeAsync(CancellationToken ct)
+        => ExecuteInTreeTransactionAsync<AnalyticHierarchy>(() => RebuildAnalyticTreeCoreAsync(ct), ct);
+
+    private async Task RebuildAnalyticTreeCoreAsync(CancellationToken ct)
+    {
+        var cancellationToken = ct;
+
+        var (childrenByParent, publishedMapIds) = await BuildInheritedAnalyticChildrenByParentAsync(cancellationToken);
+        var allEdges = childrenByParent.SelectMany(kvp => kvp.Value.Select(child => (kvp.Key, child)));
+        await RebuildFullTreeAsync(_db.AnalyticHierarchies, allEdges, publishedMapIds, cancellationToken);
+    }
+
+    /// <summary>
+    /// The published version of each active map that the product tree shows: its highest one, or the one
+    /// before it while that one is pending approval.
+    /// </summary>
+    private async Task<List<PublishedVersionEntity>> ChooseProductVersionsAsync(HashSet<Guid> activeSet,
+        CancellationToken cancellationToken)
+    {
         // This takes the highest version number per active map, so each map appears at most once
-        // and the ToDictionary calls below cannot hit duplicate keys.
+        // and a ToDictionary over the result cannot hit duplicate keys.
         var published = await _db.PublishedVersions
             .AsNoTracking()
             .Where(p => activeSet.Contains(p.MapId))
@@ -79,35 +119,7 @@ public partial class TreeMaterializerService : ITreeMaterializerService
                 .ToList();
         }
 
-        var publishedBranchByMap = published.ToDictionary(p => p.MapId, p => p.SourceBranchId);
-        var publishedMapIds = published.Select(p => p.MapId).ToHashSet();
-
-        var edges = await _db.ProductLinkEdges
-            .AsNoTracking()
-            .Where(e => !e.IsDeleted)
-            .ToArrayAsync(cancellationToken);
-
-        // An edge counts only if it lies on the branch of the version chosen for its parent map
-        // and the child map also has a chosen version.
-        var allEdges = edges
-            .Where(e => publishedBranchByMap.TryGetValue(e.ParentMapId, out var b) && b == e.BranchId
-                     && publishedMapIds.Contains(e.ChildMapId))
-            .Select(e => (e.ParentMapId, e.ChildMapId));
-        await RebuildFullTreeAsync(_db.ProductHierarchies, allEdges, publishedMapIds, cancellationToken);
-    }
-
-
-
-    public Task RebuildAnalyticTreeAsync(CancellationToken ct)
-        => ExecuteInTreeTransactionAsync<AnalyticHierarchy>(() => RebuildAnalyticTreeCoreAsync(ct), ct);
-
-    private async Task RebuildAnalyticTreeCoreAsync(CancellationToken ct)
-    {
-        var cancellationToken = ct;
-
-        var (childrenByParent, publishedMapIds) = await BuildInheritedAnalyticChildrenByParentAsync(cancellationToken);
-        var allEdges = childrenByParent.SelectMany(kvp => kvp.Value.Select(child => (kvp.Key, child)));
-        await RebuildFullTreeAsync(_db.AnalyticHierarchies, allEdges, publishedMapIds, cancellationToken);
+        return published;
     }
 
     public async Task RebuildProductSubtreeAsync(Guid rootMapId, CancellationToken ct)
@@ -125,49 +137,7 @@ public partial class TreeMaterializerService : ITreeMaterializerService
         var activeSet = activeMapIds.ToHashSet();
 
         // 2. آخرین نسخه منتشر شده هر مپ فعال
-        var published = await _db.PublishedVersions
-            .AsNoTracking()
-            .Where(p => activeSet.Contains(p.MapId))
-            .GroupBy(p => p.MapId)
-            .Select(g => g.OrderByDescending(x => x.PublishedVersionNumber).First())
-            .ToListAsync(cancellationToken);
-
-        // While an approval is in progress the tree must keep using the graph from the
-        // previous published version.
-        var pendingApprovalMapIds = await _db.ApprovalProcesses
-            .AsNoTracking()
-            .Where(ap => activeSet.Contains(ap.MapId)
-                      && ap.CurrentState != ApprovalState.Approved
-                      && ap.CurrentState != ApprovalState.Published
-                      && ap.CurrentState != ApprovalState.Cancelled)
-            .Select(ap => ap.MapId)
-            .ToHashSetAsync(cancellationToken);
-
-        pendingApprovalMapIds.UnionWith(
-            published
-                .Where(pv => pv.IsApproved && !pv.PublishedAt.HasValue)
-                .Select(pv => pv.MapId));
-
-        if (pendingApprovalMapIds.Count > 0)
-        {
-            var publishedByMap = await _db.PublishedVersions
-                .AsNoTracking()
-                .Where(p => pendingApprovalMapIds.Contains(p.MapId))
-                .OrderByDescending(p => p.PublishedVersionNumber)
-                .ToListAsync(cancellationToken);
-
-            var previousByMap = publishedByMap
-                .GroupBy(p => p.MapId)
-                .Where(g => g.Count() > 1)
-                .ToDictionary(g => g.Key, g => g.Skip(1).First());
-
-            published = published
-                .Select(pv => pendingApprovalMapIds.Contains(pv.MapId)
-                    ? previousByMap.GetValueOrDefault(pv.MapId)
-                    : pv)
-                .Where(pv => pv is not null)!
-                .ToList();
-        }
+        var published = await ChooseProductVersionsAsync(activeSet, cancellationToken);
 
         // Edges are matched against the branch of each map's chosen published version.
         var publishedBranchByMap = published.ToDictionary(p => p.MapId, p => p.SourceBranchId);

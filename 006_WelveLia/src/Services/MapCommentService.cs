@@ -91,6 +91,14 @@ public class MapCommentService :
             return null;
         }
 
+        return await ToViewModelAsync(comment, mapId, branchId, ct);
+    }
+
+    /// <summary>
+    /// The comment with its replies' authors, and its links checked against the given branch's projection.
+    /// </summary>
+    private async Task<MapCommentViewModel> ToViewModelAsync(MapComment comment, Guid mapId, Guid branchId, CancellationToken ct)
+    {
         // Collect user IDs from comment and all replies
         var userIds = new[] { comment.AuthorUserId }
             .Concat(comment.Replies.Select(r => r.AuthorUserId))
@@ -303,24 +311,9 @@ public class MapCommentService :
 
         await _dbContext.SaveChangesAsync(ct);
 
-        // Get user info for return
-        var userIds = new[] { comment.AuthorUserId }
-            .Concat(comment.Replies.Select(r => r.AuthorUserId))
-            .Distinct()
-            .Select(id => id.ToString())
-            .ToList();
-
-        var users = await _dbContext.Users.AsNoTracking()
-            .Where(u => userIds.Contains(u.Id))
-            .ToDictionaryAsync(u => Guid.Parse(u.Id), u => (u.UserName!, u.DisplayName), ct);
-
-        // Existence checks use the projection of the branch the comment was created on.
-        var map = await _dbContext.Set<MapProjection>().AsNoTracking()
-            .FirstOrDefaultAsync(p => p.MapId == mapId && p.BranchId == comment.CreatedOnBranchId, ct);
-        var existingNodeIds = map?.Nodes.Select(n => n.Id).ToHashSet() ?? [];
-        var existingConnectorIds = map?.Connectors.Select(c => c.Id).ToHashSet() ?? [];
-
-        return ToViewModel(comment, users, existingNodeIds, existingConnectorIds);
+        // Get user info for return. Existence checks use the projection of the branch the comment
+        // was created on.
+        return await ToViewModelAsync(comment, mapId, comment.CreatedOnBranchId, ct);
     }
 
     /// <summary>

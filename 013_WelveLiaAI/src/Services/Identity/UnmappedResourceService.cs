@@ -37,15 +37,12 @@ public sealed class UnmappedResourceService : IUnmappedResourceService
     {
         // Zero or negative deltas count as one hit, so every call records at least one occurrence.
         long delta = occurrencesDelta < 1 ? 1 : occurrencesDelta;
-        // Look up first. An existing row gets the hit added; a new row is inserted only when none
+        // Update first. An existing row gets the hit added; a new row is inserted only when none
         // matches this source system, context key and raw resource.
-        UnmappedResource? existing = await FindAsync(sourceSystem, sourceContextKey, rawResource, cancellationToken);
-        if (existing is not null)
-        {
-            _dbContext.Entry(existing).State = EntityState.Detached;
-            await IncrementAsync(
+        if (await IncrementAsync(
                 sourceSystem, sourceContextKey, rawResource, delta,
-                suggestedEmployeeRowId, suggestedConfidence, suggestedMethod, cancellationToken);
+                suggestedEmployeeRowId, suggestedConfidence, suggestedMethod, cancellationToken) > 0)
+        {
             return;
         }
 

@@ -6,21 +6,6 @@ namespace WelveLia.Infrastructure.Ai.Services.Layout;
 public partial class EpcLayoutEngine
 {
     /// <summary>
-    /// Reverses an edge direction.
-    /// </summary>
-    private Direction ReverseDirection(Direction dir)
-    {
-        // Any value other than the four sides is returned unchanged.
-        return dir switch
-        {
-            Direction.Left => Direction.Right,
-            Direction.Right => Direction.Left,
-            Direction.Top => Direction.Bottom,
-            Direction.Bottom => Direction.Top,
-            _ => dir
-        };
-    }
-    /// <summary>
     /// Advanced path calculation that checks for obstacles and creates paths that go around nodes.
     /// </summary>
     private List<RoutingPoint> CalculateBreakpointsAdvanced(

@@ -62,7 +62,7 @@ public static class BaseDataType
     public class Date : IBaseType
     {
         public string Name => "Дата";
-        public string EditorType => "dxDataBox";
+        public string EditorType => "dxDateBox";
         public string DataType => "date";
         public string? Format => "date";
         public BaseTypeCategory Category => BaseTypeCategory.Simple;

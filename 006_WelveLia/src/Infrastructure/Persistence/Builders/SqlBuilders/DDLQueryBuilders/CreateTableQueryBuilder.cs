@@ -1,6 +1,5 @@
 using Mapster;
 using WelveLia.Infrastructure.Persistence.Builders.SqlBuilders.Base;
-using WelveLia.Infrastructure.Persistence.Builders.SqlBuilders.Context;
 using WelveLia.Infrastructure.Persistence.Builders.SqlBuilders.Enums;
 using WelveLia.Infrastructure.Persistence.Builders.SqlBuilders.Exceptions;
 using WelveLia.Infrastructure.Persistence.Builders.SqlBuilders.Helpers;
@@ -17,11 +16,6 @@ namespace WelveLia.Infrastructure.Persistence.Builders.SqlBuilders.DDLQueryBuild
 /// </summary>
 public class CreateTableQueryBuilder : BaseQueryBuilder, ITableQueryBuilder<CreateTableQueryBuilder>
 {
-    /// <summary>
-    /// Query execution context containing parameters and dialect information.
-    /// </summary>
-    private readonly QueryContext _queryContext;
-
     /// <summary>
     /// Table name retrieved from a class with QueryTableAttribute.
     /// </summary>
@@ -49,8 +43,6 @@ public class CreateTableQueryBuilder : BaseQueryBuilder, ITableQueryBuilder<Crea
     /// <param name="dialect">SQL dialect for the query.</param>
     public CreateTableQueryBuilder(ISqlDialect dialect) : base(dialect)
     {
-        // Parameter numbering starts at zero in this builder's own context.
-        _queryContext = new QueryContext(dialect);
     }
 
     /// <summary>
@@ -188,7 +180,8 @@ public class CreateTableQueryBuilder : BaseQueryBuilder, ITableQueryBuilder<Crea
     /// <returns>Collection of <see cref="DbParameter"/> used in the query.</returns>
     public override IEnumerable<DbParameter> GetParameters()
     {
-        return _queryContext.GetParameters();
+        // Defaults are written inline, so there are never parameters.
+        return Array.Empty<DbParameter>();
     }
 
     /// <summary>

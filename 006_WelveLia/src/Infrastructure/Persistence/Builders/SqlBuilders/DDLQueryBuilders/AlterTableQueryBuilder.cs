@@ -1,6 +1,5 @@
 using Mapster;
 using WelveLia.Infrastructure.Persistence.Builders.SqlBuilders.Base;
-using WelveLia.Infrastructure.Persistence.Builders.SqlBuilders.Context;
 using WelveLia.Infrastructure.Persistence.Builders.SqlBuilders.Enums;
 using WelveLia.Infrastructure.Persistence.Builders.SqlBuilders.Exceptions;
 using WelveLia.Infrastructure.Persistence.Builders.SqlBuilders.Helpers;
@@ -19,11 +18,6 @@ namespace WelveLia.Infrastructure.Persistence.Builders.SqlBuilders.DDLQueryBuild
     /// </summary>
     public class AlterTableQueryBuilder : BaseQueryBuilder, ITableQueryBuilder<AlterTableQueryBuilder>
     {
-        /// <summary>
-        /// Query execution context containing parameters and dialect information.
-        /// </summary>
-        private readonly QueryContext _queryContext;
-
         /// <summary>
         /// Table name retrieved from a class with QueryTableAttribute.
         /// </summary>
@@ -46,9 +40,6 @@ namespace WelveLia.Infrastructure.Persistence.Builders.SqlBuilders.DDLQueryBuild
         /// <param name="dialect">SQL dialect used to format queries.</param>
         public AlterTableQueryBuilder(ISqlDialect dialect) : base(dialect)
         {
-            // Each builder owns its own context, so parameter numbering for column defaults starts
-            // at zero for every ALTER TABLE statement.
-            _queryContext = new QueryContext(dialect);
         }
 
         /// <summary>
@@ -232,7 +223,8 @@ namespace WelveLia.Infrastructure.Persistence.Builders.SqlBuilders.DDLQueryBuild
         /// <returns>Collection of <see cref="DbParameter"/> used in the query.</returns>
         public override IEnumerable<DbParameter> GetParameters()
         {
-            return _queryContext.GetParameters();
+            // Defaults are written inline, so there are never parameters.
+            return Array.Empty<DbParameter>();
         }
 
         /// <summary>

@@ -40,8 +40,7 @@ internal static class Startup
                 {
                     Service = t.GetInterfaces().FirstOrDefault(i => i != interfaceType && interfaceType.IsAssignableFrom(i)) ?? interfaceType,
                     Implementation = t
-                })
-                .Where(t => t.Service is not null && interfaceType.IsAssignableFrom(t.Service));
+                });
 
         foreach (var type in interfaceTypes)
         {

@@ -92,7 +92,7 @@ internal sealed class PatInvalidationInterceptor
         // Revocation is written first, so a cache refilled after invalidation reads revoked
         // statuses.
         await RevokeTokens(context, cancellationToken);
-        await InvalidateCache(context.ChangeTracker, cancellationToken);
+        InvalidateCache(context.ChangeTracker);
 
         return result;
     }
@@ -210,9 +210,8 @@ internal sealed class PatInvalidationInterceptor
         }
     }
 
-    private Task InvalidateCache(
-        ChangeTracker changeTracker,
-        CancellationToken cancellationToken)
+    private void InvalidateCache(
+        ChangeTracker changeTracker)
     {
         // Only properties listed in TrackingProps count, currently the user name.
         var usersModified = changeTracker
@@ -242,8 +241,6 @@ internal sealed class PatInvalidationInterceptor
         // The ids are invalidated after the save completes, so a refill cannot read uncommitted
         // values.
         _pendingCacheInvalidations.AddOrUpdate(changeTracker.Context, targetUserIds);
-
-        return Task.CompletedTask;
     }
 
     private Task InvalidateCache(

@@ -3,6 +3,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using WelveLia.Application.Common.Persistence;
 using Npgsql;
+using WelveLia.Infrastructure.Persistence.Common;
 
 namespace WelveLia.Infrastructure.Persistence.ConnectionString;
 
@@ -24,9 +25,9 @@ internal class ConnectionStringValidator : IConnectionStringValidator
         {
             NpgsqlConnectionStringBuilder builder;
             // Lower-casing makes "PostgreSQL" and "postgresql" match.
-            var inputDbProvider = (dbProvider ?? "postgresql").ToLowerInvariant();
+            var inputDbProvider = (dbProvider ?? DbProviderKeys.Npgsql).ToLowerInvariant();
 
-                if (inputDbProvider == "postgresql")
+                if (inputDbProvider == DbProviderKeys.Npgsql)
                 {
                     // The builder throws on a malformed string, which is caught below, logged and
                     // returned as false instead of being rethrown.

@@ -81,7 +81,6 @@ public class NotationService(
 
         var levelSettings = notation.LevelSettings.ToArray();
 
-        var levelIdsToEnable = enabledLevelIds.Where(id => levelSettings.Any(x => x.Id == id)).ToArray();
         // Any level setting of the notation that is not in the request counts as disabled. An
         // empty request therefore disables every level.
         var levelIdsToDisable = levelSettings.Where(p => !enabledLevelIds.Contains(p.Id)).Select(x => x.Id).ToArray();
@@ -99,22 +98,6 @@ public class NotationService(
 
             if (hasRelatedWithEnabledLevels)
                 throw new ArgumentException("Some records for specified levels are related to elements, cannot disable");
-        }
-
-        if (levelIdsToEnable.Length > 0)
-        {
-            var hasRelatedWithDisabledLevels = await _dbContext.NodeTemplates
-                .AsNoTracking()
-                .Where(x => x.LevelId != null)
-                .Join(_dbContext.LevelSettings.AsNoTracking(),
-                    sec => sec.LevelId!.Value,
-                    ls => ls.Id,
-                    (sec, ls) => new { ls.Id })
-                .AnyAsync(x => levelIdsToDisable.Contains(x.Id), cancellationToken);
-
-            if (hasRelatedWithDisabledLevels)
-                throw new ArgumentException(
-                    "Some records for specified levels are related to elements, cannot enable");
         }
 
         // Distinct model ids, so each model's cache entry is removed only once. Keys are the model

@@ -641,18 +641,17 @@ public class AccessEvaluationService : IAccessEvaluationService
             allowedAccessRole &= AccessRole.Reader;
         }
 
-        if (user.IsInRole("Admin") || securityRuleDisabled)
-        {
-            // Admins, and all users under disabled security rules, get the whole input list back
-            // without per-resource checks when the requested role fits the capped maximum.
-            return allowedAccessRole.HasFlag(accessRole) ? resources.ToList() : [];
-        }
-
-        // Outside those cases the requested role must fit within the licence-capped maximum, or
-        // nothing is returned.
+        // The requested role must fit within the licence-capped maximum, or nothing is returned.
         if (!allowedAccessRole.HasFlag(accessRole))
         {
             return [];
+        }
+
+        if (user.IsInRole("Admin") || securityRuleDisabled)
+        {
+            // Admins, and all users under disabled security rules, get the whole input list back
+            // without per-resource checks.
+            return resources.ToList();
         }
 
         var resourceIds = resources.Select(x => x.Id.ToString()).ToArray();

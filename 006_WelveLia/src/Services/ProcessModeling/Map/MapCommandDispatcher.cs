@@ -416,14 +416,13 @@ public sealed class MapCommandDispatcher
                     var valuesForCatalog = await _dataSetQueryFacade.RefreshCatalogValuesForValuesAsync(c.CatalogRowValues, c.PropertyTemplateId, ct);
                     c = c with { CatalogRowValues = valuesForCatalog };
                 }
+                if (c.Value is not null)
+                {
+                    await ValidatePropertyValueAsync(c.PropertyTemplateId, c.Value, ct);
+                }
                 // Check if value is assigned by property id or property template id, if property id is null then node sure not have assigned value of the template so, add it;
                 if (c.PropertyId == Guid.Empty)
                 {
-                    if (c.Value is not null)
-                    {
-                        await ValidatePropertyValueAsync(c.PropertyTemplateId, c.Value, ct);
-                    }
-
                     var existingProperty = map.Nodes
                         .FirstOrDefault(n => n.NodeId == c.NodeId)?
                         .Properties?
@@ -452,11 +451,6 @@ public sealed class MapCommandDispatcher
                         c.OrgStructValues,
                         c.FileEntities);
                     break;
-                }
-
-                if (c.Value is not null)
-                {
-                    await ValidatePropertyValueAsync(c.PropertyTemplateId, c.Value, ct);
                 }
 
                 map.UpdatePropertyValue(

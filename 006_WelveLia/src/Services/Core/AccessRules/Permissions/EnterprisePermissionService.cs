@@ -22,7 +22,7 @@ namespace WelveLia.Services.Core.AccessRules.Permissions
         public EnterprisePermissionService(PSDatabaseContext dbContext, IAccessPolicyService accessPolicyService) : base(dbContext, accessPolicyService)
         {
             _permissionsByModule = GetPermissions()
-                .GroupBy(p => p.Split('.')[1])
+                .GroupBy(p => p.GetPermissionObject().Module)
                 .ToDictionary(g => g.Key, g => g.ToHashSet());
         }
 

@@ -216,7 +216,6 @@ public partial class TableManagementService : ITableManagementService
         }
 
         var alterClauses = new List<string>();
-        var sqlParameters = new List<NpgsqlParameter>();
 
         // Обработка имени столбца
         bool isNameChanged = !string.Equals(oldField.Name, field.Name, StringComparison.OrdinalIgnoreCase);
@@ -290,7 +289,7 @@ public partial class TableManagementService : ITableManagementService
         if (alterClauses.Any())
         {
             var sql = $"ALTER TABLE {tableName} {string.Join(", ", alterClauses)};";
-            await _sqlDatabaseService.ExecuteNonQueryAsync(sql, cToken, sqlParameters.ToArray());
+            await _sqlDatabaseService.ExecuteNonQueryAsync(sql, cToken);
             _logger.LogInformation("Обновлен столбец \"{ColumnName}\" в таблице \"{TableName}\".",
                 field.Name, tableName);
         }

@@ -107,15 +107,7 @@ public partial class EpcLayoutEngine
                 // 400px.
                 float layerTotalWidth = layerFlowNodes.Sum(branchNode =>
                 {
-                    var rightBranchArtifacts = component.Nodes
-                        .Where(n => ArtifactTypes.Contains(n.BpmnElementType) && n.Layer >= layer.Rank)
-                        .Where(n =>
-                        {
-                            var anchor = FindArtifactAnchor(n, component);
-                            return (anchor == branchNode || IsDescendantOf(anchor, branchNode, component))
-                                && anchor != null && !ShouldPlaceArtifactLeft(n, anchor);
-                        })
-                        .ToList();
+                    var rightBranchArtifacts = GetRightSideBranchArtifacts(branchNode, layer.Rank, component);
                     return branchNode.Width + (rightBranchArtifacts.Any() ? _config.ArtifactOffset + rightBranchArtifacts.Max(a => a.Width) : 0f);
                 }) + (layerFlowNodes.Count - 1) * _config.NodeGapX;
                 
@@ -237,35 +229,16 @@ public partial class EpcLayoutEngine
                 {
                     float branchTotalWidth = branchNode.Width;
                     
-                    // Find artifacts that belong to THIS branch (connected to this node or its descendants)
-                    var branchArtifacts = component.Nodes
-                        .Where(n => ArtifactTypes.Contains(n.BpmnElementType) && n.Layer >= layer.Rank)
-                        .Where(n => 
-                        {
-                            var anchor = FindArtifactAnchor(n, component);
-                            return anchor == branchNode || IsDescendantOf(anchor, branchNode, component);
-                        })
-                        .ToList();
+                    var rightSideBranchArtifacts = GetRightSideBranchArtifacts(branchNode, layer.Rank, component);
                     
-                    if (branchArtifacts.Any())
+                    if (rightSideBranchArtifacts.Any())
                     {
-                        var rightSideBranchArtifacts = branchArtifacts
-                            .Where(a => 
-                            {
-                                var anchor = FindArtifactAnchor(a, component);
-                                return anchor != null && !ShouldPlaceArtifactLeft(a, anchor);
-                            })
-                            .ToList();
-                        
-                        if (rightSideBranchArtifacts.Any())
-                        {
-                            float maxArtifactWidth = rightSideBranchArtifacts.Max(a => a.Width);
-                            // For example, a 100px node with an 80px artifact and a 20px offset
-                            // gets a 200px slot.
-                            branchTotalWidth += _config.ArtifactOffset + maxArtifactWidth;
-                            _logger?.LogDebug("  Branch {Label}: base={BaseW:F1}px + rightArtifacts={ArtW:F1}px = {TotalW:F1}px", 
-                                branchNode.Label, branchNode.Width, maxArtifactWidth + _config.ArtifactOffset, branchTotalWidth);
-                        }
+                        float maxArtifactWidth = rightSideBranchArtifacts.Max(a => a.Width);
+                        // For example, a 100px node with an 80px artifact and a 20px offset
+                        // gets a 200px slot.
+                        branchTotalWidth += _config.ArtifactOffset + maxArtifactWidth;
+                        _logger?.LogDebug("  Branch {Label}: base={BaseW:F1}px + rightArtifacts={ArtW:F1}px = {TotalW:F1}px", 
+                            branchNode.Label, branchNode.Width, maxArtifactWidth + _config.ArtifactOffset, branchTotalWidth);
                     }
                     
                     branchWidths.Add((branchNode, branchTotalWidth));
@@ -411,5 +384,22 @@ public partial class EpcLayoutEngine
 
         // Place artifacts
         PlaceArtifacts(component, layers, artifactPlacementSpace, mainColumnWidth);
+    }
+
+    /// <summary>
+    /// Artifacts that belong to THIS branch (connected to this node or its descendants) and are
+    /// placed to the right of their anchor.
+    /// </summary>
+    private List<Ai.Models.Layout.LayoutNode> GetRightSideBranchArtifacts(Ai.Models.Layout.LayoutNode branchNode, int layerRank, GraphComponent component)
+    {
+        return component.Nodes
+            .Where(n => ArtifactTypes.Contains(n.BpmnElementType) && n.Layer >= layerRank)
+            .Where(n =>
+            {
+                var anchor = FindArtifactAnchor(n, component);
+                return (anchor == branchNode || IsDescendantOf(anchor, branchNode, component))
+                    && anchor != null && !ShouldPlaceArtifactLeft(n, anchor);
+            })
+            .ToList();
     }
 }

@@ -294,7 +294,6 @@ public class EpcGraphBuilder
             "start" => NodeType.StartEvent,
             "end" => NodeType.EndEvent,
             "task" => NodeType.Task,
-            "decision" or "gateway" => NodeType.Gateway,
             "subprocess" => NodeType.SubProcess,
             "event" => NodeType.IntermediateEvent,
             "horizontalroad" => NodeType.Task,

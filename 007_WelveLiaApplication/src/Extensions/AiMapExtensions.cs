@@ -84,12 +84,6 @@ public static class AiMapExtensions
         var items = source.Items
                         ?.Select(item =>
                         {
-                            if (!guidMapping.ContainsKey(item.Id))
-                            {
-                                var newId = Guid.NewGuid();
-                                guidMapping[item.Id] = newId;
-                            }
-
                             return new AiTreeDto.Item
                             {
                                 Id = guidMapping[item.Id],

@@ -144,18 +144,24 @@ public sealed class UnmappedResourceService : IUnmappedResourceService
     /// <summary>
     /// Exact match on all three fields. Upsert and resolve both use this triple to find the row.
     /// </summary>
+    private IQueryable<UnmappedResource> Matching(
+        string sourceSystem,
+        string sourceContextKey,
+        string rawResource)
+    {
+        return _dbContext.UnmappedResources
+            .Where(resource => resource.SourceSystem == sourceSystem
+                               && resource.SourceContextKey == sourceContextKey
+                               && resource.RawResource == rawResource);
+    }
+
     private Task<UnmappedResource?> FindAsync(
         string sourceSystem,
         string sourceContextKey,
         string rawResource,
         CancellationToken cancellationToken)
     {
-        return _dbContext.UnmappedResources
-            .FirstOrDefaultAsync(
-                resource => resource.SourceSystem == sourceSystem
-                            && resource.SourceContextKey == sourceContextKey
-                            && resource.RawResource == rawResource,
-                cancellationToken);
+        return Matching(sourceSystem, sourceContextKey, rawResource).FirstOrDefaultAsync(cancellationToken);
     }
 
     /// <summary>
@@ -173,10 +179,7 @@ public sealed class UnmappedResourceService : IUnmappedResourceService
     {
         DateTimeOffset now = DateTimeOffset.UtcNow;
         bool hasSuggestion = suggestedEmployeeRowId is not null;
-        return _dbContext.UnmappedResources
-            .Where(resource => resource.SourceSystem == sourceSystem
-                               && resource.SourceContextKey == sourceContextKey
-                               && resource.RawResource == rawResource)
+        return Matching(sourceSystem, sourceContextKey, rawResource)
             .ExecuteUpdateAsync(
                 setters => setters
                     .SetProperty(r => r.Occurrences, r => r.Occurrences + delta)

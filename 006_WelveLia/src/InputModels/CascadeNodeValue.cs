@@ -29,7 +29,7 @@ namespace WelveLia.InputModels
             new CascadeNodeSequenceComparer();
 
         public static IComparer<CascadeNodeValue> Comparer { get; } =
-            new CascadeNodeValueEqualityComparer();
+            new CascadeNodeValueComparer();
 
         /// <summary>
         /// Collections of equal size with more than one node compare as equal, so their relative
@@ -59,7 +59,7 @@ namespace WelveLia.InputModels
             }
         }
 
-        private sealed class CascadeNodeValueEqualityComparer : IComparer<CascadeNodeValue>
+        private sealed class CascadeNodeValueComparer : IComparer<CascadeNodeValue>
         {
             public int Compare(CascadeNodeValue x, CascadeNodeValue y)
             {

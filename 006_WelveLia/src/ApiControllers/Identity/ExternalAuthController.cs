@@ -110,8 +110,8 @@ public class ExternalAuthController : ControllerBase
     [AllowAnonymous]
     [ActionName("auth-openid/errors")]
     [HttpGet("{errorId:guid}/description")]
-    [ProducesResponseType<string>(200)]
-    [ProducesResponseType(404)]
+    [ProducesResponseType<string>(StatusCodes.Status200OK)]
+    [ProducesResponseType(StatusCodes.Status404NotFound)]
     public async Task<IActionResult> GetOpenIdErrorDescription([FromRoute] System.Guid errorId, CancellationToken cancellationToken)
     {
         var description = await _errorsStore.GetAsync(errorId, cancellationToken);

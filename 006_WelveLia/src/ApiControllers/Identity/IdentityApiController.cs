@@ -293,7 +293,7 @@ public sealed class IdentityApiController : ControllerBase
     /// </summary>
     [HttpGet("employees/search")]
     [Authorize(Roles = "Admin")]
-    [ProducesResponseType(typeof(IReadOnlyList<EmployeeSummaryResponse>), 200)]
+    [ProducesResponseType(typeof(IReadOnlyList<EmployeeSummaryResponse>), StatusCodes.Status200OK)]
     public async Task<ActionResult<IReadOnlyList<EmployeeSummaryResponse>>> SearchEmployees(
         [FromQuery] string? term,
         [FromQuery] int? limit,

@@ -39,9 +39,9 @@ public class ProfileController : ControllerBase
     /// Получить профиль текущего пользователя со всеми данными
     /// </summary>
     [HttpGet]
-    [ProducesResponseType(typeof(UserProfileDto), 200)]
-    [ProducesResponseType(401)]
-    [ProducesResponseType(403)]
+    [ProducesResponseType(typeof(UserProfileDto), StatusCodes.Status200OK)]
+    [ProducesResponseType(StatusCodes.Status401Unauthorized)]
+    [ProducesResponseType(StatusCodes.Status403Forbidden)]
     public async Task<UserProfileDto> Get(
         [FromServices] IUserCrudService userCrudService,
         [FromServices] WelveLia.Application.Common.Interfaces.ICurrentUser currentUser,
@@ -56,8 +56,8 @@ public class ProfileController : ControllerBase
     /// Обновить фотографию профиля
     /// </summary>
     [HttpPut("avatar")]
-    [ProducesResponseType(typeof(string), 200)]
-    [ProducesResponseType(400)]
+    [ProducesResponseType(typeof(string), StatusCodes.Status200OK)]
+    [ProducesResponseType(StatusCodes.Status400BadRequest)]
     public async Task<string> UpdateAvatar(IFormFile avatar, CancellationToken cancellationToken)
     {
         // The URL is wrapped in UserLiteDto only so that EnrichAvatarUrlWithHost can apply the
@@ -76,8 +76,8 @@ public class ProfileController : ControllerBase
     /// Обновить отображаемое имя
     /// </summary>
     [HttpPut("display-name")]
-    [ProducesResponseType(200)]
-    [ProducesResponseType(400)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
+    [ProducesResponseType(StatusCodes.Status400BadRequest)]
     public async Task<IActionResult> UpdateDisplayName(
         [FromBody] UpdateDisplayNameRequest request, 
         CancellationToken cancellationToken)

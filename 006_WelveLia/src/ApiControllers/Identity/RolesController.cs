@@ -47,9 +47,9 @@ public class RolesController : ControllerBase
     [HttpGet]
     [ActionName("user-roles")]
     [ActionAccessByPermission("ModuleAdminSubModulesRolesPrefixModuleActionsViewKey")]
-    [ProducesResponseType(typeof(List<RoleViewModel>), 200)]
-    [ProducesResponseType(typeof(ErrorResponse), 401)]
-    [ProducesResponseType(typeof(ErrorResponse), 403)]
+    [ProducesResponseType(typeof(List<RoleViewModel>), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status401Unauthorized)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status403Forbidden)]
     public async Task<IReadOnlyCollection<RoleGetDto>> GetListAsync(CancellationToken cancellationToken)
     {
         // Listing and export need the View permission; reading one role, creating and deleting
@@ -87,9 +87,9 @@ public class RolesController : ControllerBase
     [HttpGet]
     [ActionName("user-role")]
     [ActionAccessByPermission("ModuleAdminSubModulesRolesPrefixModuleActionsEditKey")]
-    [ProducesResponseType(typeof(RoleViewModel), 200)]
-    [ProducesResponseType(typeof(ErrorResponse), 401)]
-    [ProducesResponseType(typeof(ErrorResponse), 403)]
+    [ProducesResponseType(typeof(RoleViewModel), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status401Unauthorized)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status403Forbidden)]
     public async Task<IActionResult> GetByIdWithPermissionsAsync(string role_id, CancellationToken cancellationToken)
     {
         // role_id is not in the route template, so it is bound by name from the request, e.g.
@@ -108,9 +108,9 @@ public class RolesController : ControllerBase
     [ProLicensedResource]
     [ActionName("user-role")]
     [ActionAccessByPermission("ModuleAdminSubModulesRolesPrefixModuleActionsEditKey")]
-    [ProducesResponseType(typeof(CreateOrUpdateRoleRequest), 200)]
-    [ProducesResponseType(typeof(ErrorResponse), 401)]
-    [ProducesResponseType(typeof(ErrorResponse), 403)]
+    [ProducesResponseType(typeof(CreateOrUpdateRoleRequest), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status401Unauthorized)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status403Forbidden)]
     public async Task<IActionResult> RegisterRoleAsync([FromBody] CreateOrUpdateRoleRequest request)
     {
         // One service call covers both create and update. Its message and return value are passed
@@ -135,9 +135,9 @@ public class RolesController : ControllerBase
     [ProLicensedResource]
     [ActionAccessByPermission("ModuleAdminSubModulesRolesPrefixModuleActionsEditKey")]
     [ActionName("user-role")]
-    [ProducesResponseType(typeof(string), 200)]
-    [ProducesResponseType(typeof(ErrorResponse), 401)]
-    [ProducesResponseType(typeof(ErrorResponse), 403)]
+    [ProducesResponseType(typeof(string), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status401Unauthorized)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status403Forbidden)]
     public async Task<IActionResult> DeleteAsync(string role_id, [FromServices] IAccessRulesCommandService accessRulesCommandService, CancellationToken cancellationToken)
     {
         // Deletion gets no cancellation token; the token only reaches the notification. Profiles

@@ -74,9 +74,9 @@ public class UserGroupsApiController : ControllerBase
     [HttpGet]
     [ActionName("get-all")]
     [ActionAccessByPermission("ModuleAdminSubModulesGroupsPrefixModuleActionsViewKey")]
-    [ProducesResponseType(typeof(List<UserGroupWithIdViewModel>), 200)]
-    [ProducesResponseType(typeof(ErrorResponse), 401)]
-    [ProducesResponseType(typeof(ErrorResponse), 403)]
+    [ProducesResponseType(typeof(List<UserGroupWithIdViewModel>), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status401Unauthorized)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status403Forbidden)]
     public async Task<IReadOnlyCollection<UserGroupWithIdViewModel>> GetAllUserGroups(CancellationToken cancellationToken)
     {
         var groups = await _groupService.GetList(cancellationToken);
@@ -112,9 +112,9 @@ public class UserGroupsApiController : ControllerBase
     [HttpGet]
     [ActionName("{id}")]
     [ActionAccessByPermission("ModuleAdminSubModulesGroupsPrefixModuleActionsEditKey")]
-    [ProducesResponseType(typeof(UserGroupWithIdViewModel), 200)]
-    [ProducesResponseType(typeof(ErrorResponse), 403)]
-    [ProducesResponseType(typeof(ErrorResponse), 404)]
+    [ProducesResponseType(typeof(UserGroupWithIdViewModel), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status403Forbidden)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status404NotFound)]
     public async Task<IActionResult> GetUserGroup([FromRoute] int id)
     {
         Group? group = await _db.Groups.FirstOrDefaultAsync(g => g.Id == id);
@@ -162,9 +162,9 @@ public class UserGroupsApiController : ControllerBase
     [ActionName("create")]
     [ProLicensedResource]
     [ActionAccessByPermission("ModuleAdminSubModulesGroupsPrefixModuleActionsEditKey")]
-    [ProducesResponseType(typeof(Guid), 200)]
-    [ProducesResponseType(typeof(ErrorResponse), 401)]
-    [ProducesResponseType(typeof(ErrorResponse), 403)]
+    [ProducesResponseType(typeof(Guid), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status401Unauthorized)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status403Forbidden)]
     public async Task<IActionResult> CreateUserGroup(UserGroupViewModel groupParameters)
     {
         var newGroup = new Group
@@ -222,9 +222,9 @@ public class UserGroupsApiController : ControllerBase
     [ActionName("{id}")]
     [ProLicensedResource]
     [ActionAccessByPermission("ModuleAdminSubModulesGroupsPrefixModuleActionsEditKey")]
-    [ProducesResponseType(typeof(SuccessResponse), 204)]
-    [ProducesResponseType(typeof(ErrorResponse), 403)]
-    [ProducesResponseType(typeof(ErrorResponse), 404)]
+    [ProducesResponseType(typeof(SuccessResponse), StatusCodes.Status204NoContent)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status403Forbidden)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status404NotFound)]
     public async Task<IActionResult> UpdateUserGroup([FromRoute] int id, UserGroupViewModel groupParameters)
     {
         var group = await _db.Groups.FirstOrDefaultAsync(g => g.Id == id);
@@ -310,9 +310,9 @@ public class UserGroupsApiController : ControllerBase
     [ActionName("{id}")]
     [ProLicensedResource]
     [ActionAccessByPermission("ModuleAdminSubModulesGroupsPrefixModuleActionsEditKey")]
-    [ProducesResponseType(typeof(SuccessResponse), 204)]
-    [ProducesResponseType(typeof(ErrorResponse), 403)]
-    [ProducesResponseType(typeof(ErrorResponse), 404)]
+    [ProducesResponseType(typeof(SuccessResponse), StatusCodes.Status204NoContent)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status403Forbidden)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status404NotFound)]
     public async Task<IActionResult> DeleteUserGroup([FromRoute] int id,
         [FromServices] IAccessRulesCommandService accessRulesCommandService,
         CancellationToken cancellationToken)

@@ -40,7 +40,7 @@ public class HomeController : ControllerBase
     /// </summary>
     [HttpGet("dashboard")]
     [ActionAccessByPermission("ModuleProcessMapPrefixModuleActionsViewKey")]
-    [ProducesResponseType(typeof(ProcessMapDashboardsDto), 200)]
+    [ProducesResponseType(typeof(ProcessMapDashboardsDto), StatusCodes.Status200OK)]
     public async Task<ProcessMapDashboardsDto> GetDashboard(CancellationToken cancellationToken)
     {
         // Built once and reused for the service call and both log entries, so the logged id
@@ -78,7 +78,7 @@ public class HomeController : ControllerBase
     /// </summary>
     [HttpGet("spaces")]
     [ActionAccessByPermission("ModuleProcessMapPrefixModuleActionsViewKey")]
-    [ProducesResponseType(typeof(IReadOnlyCollection<SpaceDashboardDto>), 200)]
+    [ProducesResponseType(typeof(IReadOnlyCollection<SpaceDashboardDto>), StatusCodes.Status200OK)]
     public async Task<IReadOnlyCollection<SpaceDashboardDto>> GetSpaces(CancellationToken cancellationToken)
     {
         // Unlike GetDashboard, this path neither logs nor times the call.

@@ -26,7 +26,7 @@ public class AutoLayoutApiController : ControllerBase
     /// Applies an automatic layout to the requested nodes.
     /// </summary>
     [HttpPost("apply")]
-    [ProducesResponseType(typeof(ApplyLayoutResponse), 200)]
+    [ProducesResponseType(typeof(ApplyLayoutResponse), StatusCodes.Status200OK)]
     public async Task<ActionResult<ApplyLayoutResponse>> ApplyLayout(
         [FromBody] ApplyLayoutRequest request, CancellationToken ct)
     {
@@ -40,7 +40,7 @@ public class AutoLayoutApiController : ControllerBase
     /// Applies an automatic layout to an existing map.
     /// </summary>
     [HttpPost("apply-to-existing")]
-    [ProducesResponseType(typeof(AutoLayoutExistingMapResponse), 200)]
+    [ProducesResponseType(typeof(AutoLayoutExistingMapResponse), StatusCodes.Status200OK)]
     [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Editor)]
     public async Task<ActionResult<AutoLayoutExistingMapResponse>> ApplyToExistingMap(
         [FromBody] AutoLayoutExistingMapRequest request, CancellationToken ct)

@@ -47,10 +47,10 @@ namespace WelveLia.ApiControllers.ProcessModeling.Map
         }
 
         [HttpGet]
-        [ProducesResponseType(typeof(List<MapCommentViewModel>), 200)]
-        [ProducesResponseType(typeof(ProblemDetails), 401)]
-        [ProducesResponseType(typeof(ProblemDetails), 403)]
-        [ProducesResponseType(typeof(ProblemDetails), 404)]
+        [ProducesResponseType(typeof(List<MapCommentViewModel>), StatusCodes.Status200OK)]
+        [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status401Unauthorized)]
+        [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status403Forbidden)]
+        [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status404NotFound)]
         [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
         public async Task<ActionResult<List<MapCommentViewModel>>> GetComments(
             [FromRoute, ResourceId] Guid mapId,
@@ -64,10 +64,10 @@ namespace WelveLia.ApiControllers.ProcessModeling.Map
         }
 
         [HttpGet("{commentId:guid}")]
-        [ProducesResponseType(typeof(MapCommentViewModel), 200)]
-        [ProducesResponseType(typeof(ProblemDetails), 401)]
-        [ProducesResponseType(typeof(ProblemDetails), 403)]
-        [ProducesResponseType(typeof(ProblemDetails), 404)]
+        [ProducesResponseType(typeof(MapCommentViewModel), StatusCodes.Status200OK)]
+        [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status401Unauthorized)]
+        [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status403Forbidden)]
+        [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status404NotFound)]
         [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
         public async Task<ActionResult<MapCommentViewModel>> GetComment(
             [FromRoute, ResourceId] Guid mapId,
@@ -81,16 +81,16 @@ namespace WelveLia.ApiControllers.ProcessModeling.Map
             // A null result means no comment with this id on this map and branch, and becomes a
             // 404.
             if (comment == null)
-                return NotFound(new ProblemDetails { Title = "Comment not found", Status = 404 });
+                return NotFound(new ProblemDetails { Title = "Comment not found", Status = StatusCodes.Status404NotFound });
 
             return Ok(comment);
         }
 
         [HttpPost]
-        [ProducesResponseType(typeof(MapCommentViewModel), 201)]
-        [ProducesResponseType(typeof(ProblemDetails), 400)]
-        [ProducesResponseType(typeof(ProblemDetails), 401)]
-        [ProducesResponseType(typeof(ProblemDetails), 403)]
+        [ProducesResponseType(typeof(MapCommentViewModel), StatusCodes.Status201Created)]
+        [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status400BadRequest)]
+        [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status401Unauthorized)]
+        [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status403Forbidden)]
         [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
         public async Task<ActionResult<MapCommentViewModel>> CreateComment(
             [FromRoute, ResourceId] Guid mapId,
@@ -117,11 +117,11 @@ namespace WelveLia.ApiControllers.ProcessModeling.Map
         }
 
         [HttpPut("{commentId:guid}")]
-        [ProducesResponseType(typeof(MapCommentViewModel), 200)]
-        [ProducesResponseType(typeof(ProblemDetails), 400)]
-        [ProducesResponseType(typeof(ProblemDetails), 401)]
-        [ProducesResponseType(typeof(ProblemDetails), 403)]
-        [ProducesResponseType(typeof(ProblemDetails), 404)]
+        [ProducesResponseType(typeof(MapCommentViewModel), StatusCodes.Status200OK)]
+        [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status400BadRequest)]
+        [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status401Unauthorized)]
+        [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status403Forbidden)]
+        [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status404NotFound)]
         [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
         public async Task<ActionResult<MapCommentViewModel>> UpdateComment(
             [FromRoute, ResourceId] Guid mapId,
@@ -140,11 +140,11 @@ namespace WelveLia.ApiControllers.ProcessModeling.Map
         }
 
         [HttpDelete("{commentId:guid}")]
-        [ProducesResponseType(204)]
-        [ProducesResponseType(typeof(ProblemDetails), 400)]
-        [ProducesResponseType(typeof(ProblemDetails), 401)]
-        [ProducesResponseType(typeof(ProblemDetails), 403)]
-        [ProducesResponseType(typeof(ProblemDetails), 404)]
+        [ProducesResponseType(StatusCodes.Status204NoContent)]
+        [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status400BadRequest)]
+        [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status401Unauthorized)]
+        [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status403Forbidden)]
+        [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status404NotFound)]
         [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
         public async Task<ActionResult> DeleteComment(
             [FromRoute, ResourceId] Guid mapId,
@@ -159,17 +159,17 @@ namespace WelveLia.ApiControllers.ProcessModeling.Map
             var deleted = await _commentService.DeleteCommentAsync(mapId, commentId, userDto.Id, ct);
 
             if (!deleted)
-                return NotFound(new ProblemDetails { Title = "Comment not found", Status = 404 });
+                return NotFound(new ProblemDetails { Title = "Comment not found", Status = StatusCodes.Status404NotFound });
 
             return NoContent();
         }
 
         [HttpPatch("{commentId:guid}/resolve")]
-        [ProducesResponseType(typeof(MapCommentViewModel), 200)]
-        [ProducesResponseType(typeof(ProblemDetails), 400)]
-        [ProducesResponseType(typeof(ProblemDetails), 401)]
-        [ProducesResponseType(typeof(ProblemDetails), 403)]
-        [ProducesResponseType(typeof(ProblemDetails), 404)]
+        [ProducesResponseType(typeof(MapCommentViewModel), StatusCodes.Status200OK)]
+        [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status400BadRequest)]
+        [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status401Unauthorized)]
+        [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status403Forbidden)]
+        [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status404NotFound)]
         [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
         public async Task<ActionResult<MapCommentViewModel>> ResolveComment(
             [FromRoute, ResourceId] Guid mapId,

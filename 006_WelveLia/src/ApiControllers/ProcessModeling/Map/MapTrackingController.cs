@@ -48,11 +48,11 @@ public class MapTrackingController(
     [HttpPost("track")]
     [Produces("application/json")]
     [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Editor)]
-    [ProducesResponseType(typeof(TrackMapResponse), 200)]
-    [ProducesResponseType(typeof(ValidationProblemDetails), 400)]
-    [ProducesResponseType(typeof(ProblemDetails), 404)]
-    [ProducesResponseType(typeof(ProblemDetails), 409)]
-    [ProducesResponseType(typeof(ProblemDetails), 500)]
+    [ProducesResponseType(typeof(TrackMapResponse), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ValidationProblemDetails), StatusCodes.Status400BadRequest)]
+    [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status404NotFound)]
+    [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status409Conflict)]
+    [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status500InternalServerError)]
     public async Task<IActionResult> TrackMapChanges(
          [FromRoute, ResourceId] Guid mapId,
          [FromRoute] Guid branchId,
@@ -127,10 +127,10 @@ public class MapTrackingController(
     [HttpPost("nodes/{nodeId:guid}/link-with-relevel")]
     // We reuse the track changes rule
     [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Editor)]
-    [ProducesResponseType(204)]
-    [ProducesResponseType(typeof(ProblemDetails), 403)]
-    [ProducesResponseType(typeof(ProblemDetails), 404)]
-    [ProducesResponseType(typeof(ProblemDetails), 422)]
+    [ProducesResponseType(StatusCodes.Status204NoContent)]
+    [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status403Forbidden)]
+    [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status404NotFound)]
+    [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status422UnprocessableEntity)]
     public async Task<IActionResult> LinkNestedMapWithRelevel(
         [FromRoute, ResourceId] Guid mapId,
         [FromRoute] Guid branchId,

@@ -46,7 +46,7 @@ public class MapsQueryController(
 
 
     [HttpGet("{mapId:guid}/approval-process")]
-    [ProducesResponseType(typeof(ApprovalProcessViewModel), 200)]
+    [ProducesResponseType(typeof(ApprovalProcessViewModel), StatusCodes.Status200OK)]
     [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
     public async Task<ApprovalProcessViewModel> GetApprovalProcess([FromRoute][ResourceId] Guid mapId, CancellationToken cancellationToken)
     {
@@ -66,7 +66,7 @@ public class MapsQueryController(
     }
 
     [HttpGet("{mapId:guid}/usage")]
-    [ProducesResponseType(typeof(IReadOnlyCollection<LinksByProcessDto>), 200)]
+    [ProducesResponseType(typeof(IReadOnlyCollection<LinksByProcessDto>), StatusCodes.Status200OK)]
     [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
     public Task<IReadOnlyCollection<LinksByProcessDto>> GetMapUsage(
         [FromRoute][ResourceId] Guid mapId,
@@ -76,7 +76,7 @@ public class MapsQueryController(
         _mapUsage.GetUsageAsync(mapId, includeOriginalNodeParent, includeSpace, cancellationToken);
 
     [HttpGet("{mapId:guid}/reference-nodes")]
-    [ProducesResponseType(typeof(IReadOnlyCollection<Guid>), 200)]
+    [ProducesResponseType(typeof(IReadOnlyCollection<Guid>), StatusCodes.Status200OK)]
     [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
     public Task<IReadOnlyCollection<Guid>> GetReferenceNodes(
         [FromRoute][ResourceId] Guid mapId,
@@ -85,7 +85,7 @@ public class MapsQueryController(
         _mapUsage.GetReferenceNodeIdsAsync(mapId, referencedMapId, cancellationToken);
 
     [HttpGet("children-state")]
-    [ProducesResponseType(typeof(MapChildrenState), 200)]
+    [ProducesResponseType(typeof(MapChildrenState), StatusCodes.Status200OK)]
     public Task<MapChildrenState> GetChildrenState(
         [FromQuery] Guid[] mapIds,
         CancellationToken cancellationToken) =>
@@ -95,8 +95,8 @@ public class MapsQueryController(
     /// Gets the active branch ID for a map
     /// </summary>
     [HttpGet("{mapId:guid}/active-branch")]
-    [ProducesResponseType(typeof(MapBranchDto), 200)]
-    [ProducesResponseType(typeof(ProblemDetails), 404)]
+    [ProducesResponseType(typeof(MapBranchDto), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status404NotFound)]
     [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
     public async Task<IActionResult> GetActiveBranchByMapId(
         [FromRoute][ResourceId] Guid mapId,
@@ -125,8 +125,8 @@ public class MapsQueryController(
     /// Gets the canvas for a map by TreeType (Working or Published).
     /// </summary>
     [HttpGet("{mapId:guid}/canvas/by-tree")]
-    [ProducesResponseType(typeof(MapDto), 200)]
-    [ProducesResponseType(typeof(ProblemDetails), 404)]
+    [ProducesResponseType(typeof(MapDto), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status404NotFound)]
     [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
     public async Task<IActionResult> GetCanvasByTree(
         [FromRoute][ResourceId] Guid mapId,
@@ -153,9 +153,9 @@ public class MapsQueryController(
     /// </summary>
     [HttpGet("{mapId:guid}/canvas")]
     [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
-    [ProducesResponseType(typeof(MapDto), 200)]
-    [ProducesResponseType(typeof(ProblemDetails), 404)]
-    [ProducesResponseType(typeof(ProblemDetails), 503)]
+    [ProducesResponseType(typeof(MapDto), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status404NotFound)]
+    [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status503ServiceUnavailable)]
     public async Task<IActionResult> GetCanvasByMapId(
         [FromRoute][ResourceId] Guid mapId,
         CancellationToken cancellationToken)
@@ -176,10 +176,10 @@ public class MapsQueryController(
     }
 
     [HttpGet("{mapId:guid}/level-change-warning")]
-    [ProducesResponseType(typeof(MapLevelChangeWarningDto), 200)]
-    [ProducesResponseType(typeof(ValidationProblemDetails), 400)]
-    [ProducesResponseType(typeof(ProblemDetails), 404)]
-    [ProducesResponseType(typeof(ProblemDetails), 503)]
+    [ProducesResponseType(typeof(MapLevelChangeWarningDto), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ValidationProblemDetails), StatusCodes.Status400BadRequest)]
+    [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status404NotFound)]
+    [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status503ServiceUnavailable)]
     [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
     public async Task<IActionResult> GetLevelChangeWarning(
         [FromRoute][ResourceId] Guid mapId,
@@ -196,9 +196,9 @@ public class MapsQueryController(
     /// </summary>
     [HttpGet("{mapId:guid}/branches/{branchId:guid}/canvas")]
     [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
-    [ProducesResponseType(typeof(MapDto), 200)]
-    [ProducesResponseType(typeof(ProblemDetails), 404)]
-    [ProducesResponseType(typeof(ProblemDetails), 500)]
+    [ProducesResponseType(typeof(MapDto), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status404NotFound)]
+    [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status500InternalServerError)]
     public Task<IActionResult> GetMapCanvas(
         [FromRoute][ResourceId] Guid mapId,
         [FromRoute] Guid branchId,
@@ -209,8 +209,8 @@ public class MapsQueryController(
     /// </summary>
     [HttpGet("{mapId:guid}/branches/{branchId:guid}/canvas-property-values")]
     [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
-    [ProducesResponseType(typeof(IReadOnlyCollection<WelveLia.ViewModels.Map.CanvasPropertyValueDto>), 200)]
-    [ProducesResponseType(typeof(ProblemDetails), 404)]
+    [ProducesResponseType(typeof(IReadOnlyCollection<WelveLia.ViewModels.Map.CanvasPropertyValueDto>), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status404NotFound)]
     public async Task<IActionResult> GetCanvasPropertyValues(
         [FromRoute][ResourceId] Guid mapId,
         [FromRoute] Guid branchId,
@@ -233,7 +233,7 @@ public class MapsQueryController(
 
     [HttpGet("{mapId:guid}/versions")]
     [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
-    [ProducesResponseType(typeof(List<WelveLia.Application.DTOs.ProcessModeling.Versioning.BranchVersionDto>), 200)]
+    [ProducesResponseType(typeof(List<WelveLia.Application.DTOs.ProcessModeling.Versioning.BranchVersionDto>), StatusCodes.Status200OK)]
     public async Task<IActionResult> GetVersions(
         [FromRoute][ResourceId] Guid mapId,
         CancellationToken cancellationToken)
@@ -244,8 +244,8 @@ public class MapsQueryController(
 
     [HttpGet("{mapId:guid}/branches/{branchId:guid}/permissions")]
     [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
-    [ProducesResponseType(typeof(WelveLia.Application.DTOs.ProcessModeling.Map.MapPermissionsDto), 200)]
-    [ProducesResponseType(typeof(ProblemDetails), 404)]
+    [ProducesResponseType(typeof(WelveLia.Application.DTOs.ProcessModeling.Map.MapPermissionsDto), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status404NotFound)]
     public async Task<IActionResult> GetPermissions(
         [FromRoute][ResourceId] Guid mapId,
         [FromRoute] Guid branchId,
@@ -258,8 +258,8 @@ public class MapsQueryController(
 
     [HttpGet("{mapId:guid}/branches/{branchId:guid}/context")]
     [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
-    [ProducesResponseType(typeof(WelveLia.Application.DTOs.ProcessModeling.Map.MapContextDto), 200)]
-    [ProducesResponseType(typeof(ProblemDetails), 404)]
+    [ProducesResponseType(typeof(WelveLia.Application.DTOs.ProcessModeling.Map.MapContextDto), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status404NotFound)]
     public async Task<IActionResult> GetContext(
         [FromRoute][ResourceId] Guid mapId,
         [FromRoute] Guid branchId,
@@ -288,7 +288,7 @@ public class MapsQueryController(
 
     [HttpGet("{mapId:guid}/drafts")]
     [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
-    [ProducesResponseType(typeof(List<WelveLia.Application.DTOs.ProcessModeling.Versioning.DraftBranchDto>), 200)]
+    [ProducesResponseType(typeof(List<WelveLia.Application.DTOs.ProcessModeling.Versioning.DraftBranchDto>), StatusCodes.Status200OK)]
     public async Task<IActionResult> GetDraftBranches(
         [FromRoute][ResourceId] Guid mapId,
         CancellationToken cancellationToken)
@@ -301,9 +301,9 @@ public class MapsQueryController(
     /// Gets the properties of a Node in a specific branch
     /// </summary>
     [HttpGet("{mapId:guid}/branches/{branchId:guid}/nodes/{nodeId:guid}/properties")]
-    [ProducesResponseType(200)]
-    [ProducesResponseType(typeof(ProblemDetails), 404)]
-    [ProducesResponseType(typeof(ProblemDetails), 500)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status404NotFound)]
+    [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status500InternalServerError)]
     [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
     public async Task<IActionResult> GetNodeProperties(
         [FromRoute][ResourceId] Guid mapId,
@@ -331,7 +331,7 @@ public class MapsQueryController(
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error fetching node properties for Map {MapId}, Node {NodeId}", mapId, nodeId);
-            return StatusCode(500, new ProblemDetails
+            return StatusCode(StatusCodes.Status500InternalServerError, new ProblemDetails
             {
                 Title = "Internal Server Error",
                 Detail = "An unexpected error occurred while fetching element properties."
@@ -340,9 +340,9 @@ public class MapsQueryController(
     }
 
     [HttpGet("{mapId:guid}/branches/{branchId:guid}/connectors/{connectorId:guid}/properties")]
-    [ProducesResponseType(200)]
-    [ProducesResponseType(typeof(ProblemDetails), 404)]
-    [ProducesResponseType(typeof(ProblemDetails), 500)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status404NotFound)]
+    [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status500InternalServerError)]
     [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
     public async Task<IActionResult> GetConnectorProperties(
         [FromRoute][ResourceId] Guid mapId,
@@ -369,7 +369,7 @@ public class MapsQueryController(
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error fetching connector properties for Map {MapId}, Connector {ConnectorId}", mapId, connectorId);
-            return StatusCode(500, new ProblemDetails
+            return StatusCode(StatusCodes.Status500InternalServerError, new ProblemDetails
             {
                 Title = "Internal Server Error",
                 Detail = "An unexpected error occurred while fetching connector properties."
@@ -378,8 +378,8 @@ public class MapsQueryController(
     }
 
     [HttpGet("{mapId:guid}/published-versions/{versionNumber}/property-templates")]
-    [ProducesResponseType(200)]
-    [ProducesResponseType(typeof(ProblemDetails), 404)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status404NotFound)]
     [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
     public async Task<IActionResult> GetPublishedMapPropertyTemplates(
         [FromRoute][ResourceId] Guid mapId,
@@ -401,7 +401,7 @@ public class MapsQueryController(
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error fetching property templates for Map {MapId}, Version {VersionNumber}", mapId, versionNumber);
-            return StatusCode(500, new ProblemDetails
+            return StatusCode(StatusCodes.Status500InternalServerError, new ProblemDetails
             {
                 Title = "Internal Server Error",
                 Detail = "An unexpected error occurred while fetching property templates."
@@ -411,7 +411,7 @@ public class MapsQueryController(
     
     [HttpGet("{mapId:guid}/available-for-linking")]
     [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
-    [ProducesResponseType(typeof(IReadOnlyCollection<AvailableMapDto>), 200)]
+    [ProducesResponseType(typeof(IReadOnlyCollection<AvailableMapDto>), StatusCodes.Status200OK)]
     public async Task<IReadOnlyCollection<AvailableMapDto>> GetAvailableMapsForLinking(
         [FromRoute][ResourceId] Guid mapId,
         [FromQuery] bool includeLevelMismatch,
@@ -427,8 +427,8 @@ public class MapsQueryController(
     }
 
     [HttpGet("linked-map-info/{linkedMapId:guid}")]
-    [ProducesResponseType(typeof(LinkedMapInfoDto), 200)]
-    [ProducesResponseType(typeof(ProblemDetails), 404)]
+    [ProducesResponseType(typeof(LinkedMapInfoDto), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status404NotFound)]
     public async Task<IActionResult> GetLinkedMapInfo(
         [FromRoute] Guid linkedMapId,
         CancellationToken cancellationToken)

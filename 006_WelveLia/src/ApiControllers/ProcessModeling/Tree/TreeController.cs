@@ -47,7 +47,7 @@ public class TreeController : ControllerBase
     /// <param name="ct">Токен отмены.</param>
     /// <returns>Коллекция узлов дерева.</returns>
     [HttpGet("simple")]
-    [ProducesResponseType(typeof(IReadOnlyCollection<TreeQueryService.SimpleTreeNodeDto>), 200)]
+    [ProducesResponseType(typeof(IReadOnlyCollection<TreeQueryService.SimpleTreeNodeDto>), StatusCodes.Status200OK)]
     public async Task<IActionResult> GetSimpleTree(
         [FromQuery] TreeType treeType = TreeType.Analytic,
         CancellationToken ct = default)
@@ -63,7 +63,7 @@ public class TreeController : ControllerBase
     /// <param name="ct">Токен отмены.</param>
     /// <returns>Коллекция узлов дерева.</returns>
     [HttpPost("simple")]
-    [ProducesResponseType(typeof(IReadOnlyCollection<TreeNodeSimpleViewModel>), 200)]
+    [ProducesResponseType(typeof(IReadOnlyCollection<TreeNodeSimpleViewModel>), StatusCodes.Status200OK)]
     public async Task<IActionResult> GetSimpleTreePost(
         [FromBody] TreeSimpleRequest request,
         CancellationToken ct = default)
@@ -82,7 +82,7 @@ public class TreeController : ControllerBase
     /// <param name="ct">Токен отмены.</param>
     /// <returns>Коллекция узлов дерева.</returns>
     [HttpGet("full")]
-    [ProducesResponseType(typeof(IReadOnlyCollection<TreeQueryService.TreeNodeDto>), 200)]
+    [ProducesResponseType(typeof(IReadOnlyCollection<TreeQueryService.TreeNodeDto>), StatusCodes.Status200OK)]
     public async Task<IActionResult> GetFullTree(
         [FromQuery] TreeType treeType = TreeType.Analytic,
         CancellationToken ct = default)
@@ -98,7 +98,7 @@ public class TreeController : ControllerBase
     /// <param name="ct">Токен отмены.</param>
     /// <returns>Коллекция узлов дерева.</returns>
     [HttpPost("dynamic")]
-    [ProducesResponseType(typeof(IReadOnlyCollection<TreeQueryService.TreeNodeDto>), 200)]
+    [ProducesResponseType(typeof(IReadOnlyCollection<TreeQueryService.TreeNodeDto>), StatusCodes.Status200OK)]
     public async Task<IReadOnlyCollection<TreeQueryService.TreeNodeDto>> GetDynamicTree(
         [FromBody] TreeDynamicRequest request,
         CancellationToken ct = default)
@@ -129,7 +129,7 @@ public class TreeController : ControllerBase
     /// <param name="ct">Токен отмены.</param>
     /// <returns>Коллекция корневых узлов с вложенными дочерними.</returns>
     [HttpGet("hierarchical")]
-    [ProducesResponseType(typeof(IReadOnlyCollection<TreeQueryService.MapTreeNodeDto>), 200)]
+    [ProducesResponseType(typeof(IReadOnlyCollection<TreeQueryService.MapTreeNodeDto>), StatusCodes.Status200OK)]
     public async Task<IActionResult> GetHierarchicalTree(
         [FromQuery] TreeType treeType = TreeType.Analytic,
         CancellationToken ct = default)
@@ -147,7 +147,7 @@ public class TreeController : ControllerBase
     /// <param name="ct">Токен отмены.</param>
     /// <returns>Коллекция узлов поддерева.</returns>
     [HttpGet("subtree/{mapId:guid}")]
-    [ProducesResponseType(typeof(IReadOnlyCollection<TreeQueryService.TreeNodeDto>), 200)]
+    [ProducesResponseType(typeof(IReadOnlyCollection<TreeQueryService.TreeNodeDto>), StatusCodes.Status200OK)]
     public async Task<IActionResult> GetSubtree(
         Guid mapId,
         [FromQuery] TreeType treeType = TreeType.Analytic,
@@ -167,7 +167,7 @@ public class TreeController : ControllerBase
     /// <param name="ct">Токен отмены.</param>
     /// <returns>Коллекция узлов-предков включая целевой.</returns>
     [HttpGet("ancestors/{mapId:guid}")]
-    [ProducesResponseType(typeof(IReadOnlyCollection<TreeQueryService.TreeNodeDto>), 200)]
+    [ProducesResponseType(typeof(IReadOnlyCollection<TreeQueryService.TreeNodeDto>), StatusCodes.Status200OK)]
     public async Task<IActionResult> GetAncestors(
         Guid mapId,
         [FromQuery] TreeType treeType = TreeType.Analytic,
@@ -184,7 +184,7 @@ public class TreeController : ControllerBase
     /// <param name="ct">Токен отмены.</param>
     /// <returns>Результат операции.</returns>
     [HttpPost("materialize/rebuild")]
-    [ProducesResponseType(200)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
     public async Task<IActionResult> RebuildTree(
         [FromQuery] TreeType treeType = TreeType.Analytic,
         CancellationToken ct = default)

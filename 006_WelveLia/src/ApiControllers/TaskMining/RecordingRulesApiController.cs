@@ -29,7 +29,7 @@ public class RecordingRulesApiController : ControllerBase
 
     [HttpGet]
     [ActionAccessByPermission("ModuleAdminSubModulesRecordingRulesPrefixModuleActionsViewKey")]
-    [ProducesResponseType(typeof(List<RecordingRuleInfoDto>), 200)]
+    [ProducesResponseType(typeof(List<RecordingRuleInfoDto>), StatusCodes.Status200OK)]
     public async Task<IActionResult> GetList(CancellationToken cancellationToken)
     {
         var result = await recordingRulesService.GetRules(cancellationToken);
@@ -43,8 +43,8 @@ public class RecordingRulesApiController : ControllerBase
     /// </summary>
     [HttpGet("{id:guid}")]
     [ActionAccessByPermission("ModuleAdminSubModulesRecordingRulesPrefixModuleActionsViewKey")]
-    [ProducesResponseType(typeof(RecordingRuleDetailDto), 200)]
-    [ProducesResponseType(typeof(ErrorResponse), 404)]
+    [ProducesResponseType(typeof(RecordingRuleDetailDto), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status404NotFound)]
     public async Task<RecordingRuleDetailDto> GetById(Guid id, CancellationToken cancellationToken)
     {
         var result = await recordingRulesService.GetRuleById(id, cancellationToken);
@@ -57,8 +57,8 @@ public class RecordingRulesApiController : ControllerBase
     /// </summary>
     [HttpGet("structure")]
     [ActionAccessByPermission("ModuleAdminSubModulesRecordingRulesPrefixModuleActionsViewKey")]
-    [ProducesResponseType(typeof(RecordingRuleStructureDto), 200)]
-    [ProducesResponseType(typeof(ErrorResponse), 400)]
+    [ProducesResponseType(typeof(RecordingRuleStructureDto), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status400BadRequest)]
     public RecordingRuleStructureDto GetStructure(CancellationToken cancellationToken)
     {
         var result = recordingRulesService.GetStructure(cancellationToken);
@@ -68,7 +68,7 @@ public class RecordingRulesApiController : ControllerBase
 
     [HttpGet("policy-filter-recorders")]
     [ActionAccessByPermission("ModuleAdminSubModulesRecordingRulesPrefixModuleActionsViewKey")]
-    [ProducesResponseType(typeof(RecorderFilterDto), 200)]
+    [ProducesResponseType(typeof(RecorderFilterDto), StatusCodes.Status200OK)]
     public async Task<RecorderFilterDto> GetUsersFilterCatalog(CancellationToken cancellationToken = default)
     {
         var result = await recordingRulesService.GetRecordersFilter();
@@ -81,9 +81,9 @@ public class RecordingRulesApiController : ControllerBase
     /// </summary>
     [HttpPost]
     [ActionAccessByPermission("ModuleAdminSubModulesRecordingRulesPrefixModuleActionsEditKey")]
-    [ProducesResponseType(typeof(Guid), 200)]
-    [ProducesResponseType(typeof(ErrorResponse), 403)]
-    [ProducesResponseType(typeof(ErrorResponse), 400)]
+    [ProducesResponseType(typeof(Guid), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status403Forbidden)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status400BadRequest)]
     public async Task<Guid> Create([FromBody] CreateRecordingRuleDto request, CancellationToken cancellationToken)
     {
         var result = await recordingRulesService.CreateRule(request, cancellationToken);
@@ -96,8 +96,8 @@ public class RecordingRulesApiController : ControllerBase
     /// </summary>
     [HttpPut("{id:guid}/status")]
     [ActionAccessByPermission("ModuleAdminSubModulesRecordingRulesPrefixModuleActionsEditKey")]
-    [ProducesResponseType(204)]
-    [ProducesResponseType(typeof(ErrorResponse), 404)]
+    [ProducesResponseType(StatusCodes.Status204NoContent)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status404NotFound)]
     public async Task<IActionResult> UpdateStatus(Guid id, [FromBody] ChangeStatusRequest request, CancellationToken cancellationToken)
     {
         await recordingRulesService.UpdateRuleStatus(id, request.Enable, cancellationToken);
@@ -110,9 +110,9 @@ public class RecordingRulesApiController : ControllerBase
     /// </summary>
     [HttpPut("{id:guid}")]
     [ActionAccessByPermission("ModuleAdminSubModulesRecordingRulesPrefixModuleActionsEditKey")]
-    [ProducesResponseType(200)]
-    [ProducesResponseType(typeof(ErrorResponse), 404)]
-    [ProducesResponseType(typeof(ErrorResponse), 400)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status404NotFound)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status400BadRequest)]
     public async Task<IActionResult> Update(Guid id, [FromBody] CreateRecordingRuleDto request, CancellationToken cancellationToken)
     {
         await recordingRulesService.UpdateRule(id, request, cancellationToken);
@@ -122,8 +122,8 @@ public class RecordingRulesApiController : ControllerBase
 
     [HttpDelete("{id:guid}")]
     [ActionAccessByPermission("ModuleAdminSubModulesRecordingRulesPrefixModuleActionsEditKey")]
-    [ProducesResponseType(200)]
-    [ProducesResponseType(typeof(ErrorResponse), 404)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status404NotFound)]
     public async Task<IActionResult> Delete(Guid id, CancellationToken cancellationToken)
     {
         // Success answers 200 with an empty body, unlike the 204 from the status update.

@@ -37,7 +37,7 @@ public class TaskRecorderWorkingProgramApiController(
     IMapper mapper)
     : ControllerBase
 {
-    [ProducesResponseType(typeof(IEnumerable<WorkingProgram>), 200)]
+    [ProducesResponseType(typeof(IEnumerable<WorkingProgram>), StatusCodes.Status200OK)]
     [HttpGet]
     [ActionName("get-working-programs")]
     public async Task<ActionResult> GetWorkingPrograms()
@@ -49,7 +49,7 @@ public class TaskRecorderWorkingProgramApiController(
         return Ok(workingProgramDtos);
     }
 
-    [ProducesResponseType(typeof(IEnumerable<WorkingProgram>), 200)]
+    [ProducesResponseType(typeof(IEnumerable<WorkingProgram>), StatusCodes.Status200OK)]
     [HttpGet]
     [ActionName("get-process-names")]
     [ActionAccessByPermission("ModuleTaskMiningPrefixModuleActionsViewKey")]
@@ -62,7 +62,7 @@ public class TaskRecorderWorkingProgramApiController(
         return Ok(programs);
     }
 
-    [ProducesResponseType(typeof(IEnumerable<WorkingProgram>), 200)]
+    [ProducesResponseType(typeof(IEnumerable<WorkingProgram>), StatusCodes.Status200OK)]
     [HttpGet]
     [ActionName("search-process-names")]
     [ActionAccessByPermission("ModuleTaskMiningPrefixModuleActionsViewKey")]
@@ -74,7 +74,7 @@ public class TaskRecorderWorkingProgramApiController(
         return Ok(programs);
     }
 
-    [ProducesResponseType(typeof(NewProcessNamesDto), 200)]
+    [ProducesResponseType(typeof(NewProcessNamesDto), StatusCodes.Status200OK)]
     [HttpGet]
     [ActionName("get-new-process-names")]
     [ActionAccessByPermission("ModuleTaskMiningPrefixModuleActionsViewKey")]
@@ -86,7 +86,7 @@ public class TaskRecorderWorkingProgramApiController(
         return Ok(result);
     }
 
-    [ProducesResponseType(typeof(int), 200)]
+    [ProducesResponseType(typeof(int), StatusCodes.Status200OK)]
     [HttpPost]
     [ActionName("add-working-program")]
     [ActionAccessByPermission("ModuleTaskMiningFunctionsWorkingProgramActionsEditKey")]
@@ -99,7 +99,7 @@ public class TaskRecorderWorkingProgramApiController(
         return Ok(mapper.Map<WorkingProgramDto>(newProgram));
     }
 
-    [ProducesResponseType(typeof(WorkingProgram), 200)]
+    [ProducesResponseType(typeof(WorkingProgram), StatusCodes.Status200OK)]
     [HttpPut]
     [ActionName("update-working-program")]
     [ActionAccessByPermission("ModuleTaskMiningFunctionsWorkingProgramActionsEditKey")]
@@ -109,7 +109,7 @@ public class TaskRecorderWorkingProgramApiController(
         return Ok(mapper.Map<WorkingProgramDto>(newProgram));
     }
 
-    [ProducesResponseType(200)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
     [HttpDelete]
     [ActionName("delete-working-program")]
     [ActionAccessByPermission("ModuleTaskMiningFunctionsWorkingProgramActionsEditKey")]
@@ -120,7 +120,7 @@ public class TaskRecorderWorkingProgramApiController(
         return Ok();
     }
 
-    [ProducesResponseType(typeof(IEnumerable<string>), 200)]
+    [ProducesResponseType(typeof(IEnumerable<string>), StatusCodes.Status200OK)]
     [HttpGet]
     [ActionName("get-departments")]
     public async Task<ActionResult> GetDepartments()
@@ -135,7 +135,7 @@ public class TaskRecorderWorkingProgramApiController(
     /// get-classification-status and read get-classification-results. cancel-classification
     /// requests cancellation.
     /// </summary>
-    [ProducesResponseType(200)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
     [HttpPost]
     [ActionName("classify-programs-with-ai")]
     [ActionAccessByPermission("ModuleTaskMiningPrefixModuleActionsViewKey")]
@@ -145,7 +145,7 @@ public class TaskRecorderWorkingProgramApiController(
         return Accepted();
     }
 
-    [ProducesResponseType(typeof(IEnumerable<GPT.Core.Models.ClassifiedProgramDto>), 200)]
+    [ProducesResponseType(typeof(IEnumerable<GPT.Core.Models.ClassifiedProgramDto>), StatusCodes.Status200OK)]
     [HttpGet]
     [ActionName("get-classification-results")]
     [ActionAccessByPermission("ModuleTaskMiningPrefixModuleActionsViewKey")]
@@ -156,7 +156,7 @@ public class TaskRecorderWorkingProgramApiController(
         return Ok(result);
     }
 
-    [ProducesResponseType(200)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
     [HttpPost]
     [ActionName("add-classified-programs")]
     [ActionAccessByPermission("ModuleTaskMiningFunctionsWorkingProgramActionsEditKey")]
@@ -167,7 +167,7 @@ public class TaskRecorderWorkingProgramApiController(
         return Ok();
     }
 
-    [ProducesResponseType(typeof(bool), 200)]
+    [ProducesResponseType(typeof(bool), StatusCodes.Status200OK)]
     [HttpGet]
     [ActionName("get-classification-status")]
     [ActionAccessByPermission("ModuleTaskMiningPrefixModuleActionsViewKey")]
@@ -179,7 +179,7 @@ public class TaskRecorderWorkingProgramApiController(
         return Ok(hasJob);
     }
 
-    [ProducesResponseType(typeof(bool), 200)]
+    [ProducesResponseType(typeof(bool), StatusCodes.Status200OK)]
     [HttpPost]
     [ActionName("cancel-classification")]
     [ActionAccessByPermission("ModuleTaskMiningPrefixModuleActionsViewKey")]
@@ -226,7 +226,7 @@ public class TaskRecorderWorkingProgramApiController(
             "workingPrograms.xlsx");
     }
 
-    [ProducesResponseType(typeof(ProcessNameValidationResult), 200)]
+    [ProducesResponseType(typeof(ProcessNameValidationResult), StatusCodes.Status200OK)]
     [HttpPost]
     [ActionName("validate-process-name")]
     [ActionAccessByPermission("ModuleTaskMiningPrefixModuleActionsViewKey")]

@@ -31,7 +31,7 @@ public class OperationsAnalysisPromptController : ControllerBase
     /// </summary>
     [HttpGet]
     [ActionAccessByPermission("ModuleTaskMiningFunctionsProcessSearchSettingsActionsEditKey")]
-    [ProducesResponseType(typeof(IReadOnlyList<PromptDto>), 200)]
+    [ProducesResponseType(typeof(IReadOnlyList<PromptDto>), StatusCodes.Status200OK)]
     public async Task<IActionResult> GetAll(CancellationToken cancellationToken)
     {
         IReadOnlyList<PromptDto> prompts = await _promptService.GetAllAsync(cancellationToken);
@@ -40,7 +40,7 @@ public class OperationsAnalysisPromptController : ControllerBase
 
     [HttpPut("{key}")]
     [ActionAccessByPermission("ModuleTaskMiningFunctionsProcessSearchSettingsActionsEditKey")]
-    [ProducesResponseType(204)]
+    [ProducesResponseType(StatusCodes.Status204NoContent)]
     public async Task<IActionResult> Save(string key, [FromBody] SavePromptRequest request, CancellationToken cancellationToken)
     {
         // Only a successful save is audited. KeyNotFoundException maps to 404 and
@@ -72,7 +72,7 @@ public class OperationsAnalysisPromptController : ControllerBase
 
     [HttpDelete("{key}")]
     [ActionAccessByPermission("ModuleTaskMiningFunctionsProcessSearchSettingsActionsEditKey")]
-    [ProducesResponseType(204)]
+    [ProducesResponseType(StatusCodes.Status204NoContent)]
     public async Task<IActionResult> Reset(string key, CancellationToken cancellationToken)
     {
         // Unlike Save, no exceptions are mapped to status codes here. A service failure propagates

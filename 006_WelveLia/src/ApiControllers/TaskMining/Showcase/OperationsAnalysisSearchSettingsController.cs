@@ -29,7 +29,7 @@ public class OperationsAnalysisSearchSettingsController : ControllerBase
 
     [HttpGet("blacklist")]
     [ActionAccessByPermission("ModuleTaskMiningFunctionsProcessSearchSettingsActionsEditKey")]
-    [ProducesResponseType(typeof(IReadOnlyList<string>), 200)]
+    [ProducesResponseType(typeof(IReadOnlyList<string>), StatusCodes.Status200OK)]
     public async Task<IActionResult> GetBlacklist(CancellationToken cancellationToken)
     {
         IReadOnlyList<string> processNames = await _searchSettingsService.GetBlacklistAsync(cancellationToken);
@@ -42,7 +42,7 @@ public class OperationsAnalysisSearchSettingsController : ControllerBase
     /// </summary>
     [HttpPut("blacklist")]
     [ActionAccessByPermission("ModuleTaskMiningFunctionsProcessSearchSettingsActionsEditKey")]
-    [ProducesResponseType(204)]
+    [ProducesResponseType(StatusCodes.Status204NoContent)]
     public async Task<IActionResult> ReplaceBlacklist([FromBody] IReadOnlyList<string> processNames, CancellationToken cancellationToken)
     {
         // A null body becomes an empty list, which is passed on to the replace; the audited count
@@ -61,7 +61,7 @@ public class OperationsAnalysisSearchSettingsController : ControllerBase
 
     [HttpGet("blacklist/candidates")]
     [ActionAccessByPermission("ModuleTaskMiningFunctionsProcessSearchSettingsActionsEditKey")]
-    [ProducesResponseType(typeof(IReadOnlyList<BlacklistCandidate>), 200)]
+    [ProducesResponseType(typeof(IReadOnlyList<BlacklistCandidate>), StatusCodes.Status200OK)]
     public async Task<IActionResult> Candidates([FromQuery] int limit, CancellationToken cancellationToken)
     {
         // limit is not range-checked here. When it is absent from the query it binds as 0, and
@@ -72,7 +72,7 @@ public class OperationsAnalysisSearchSettingsController : ControllerBase
 
     [HttpGet("processing-start")]
     [ActionAccessByPermission("ModuleTaskMiningFunctionsProcessSearchSettingsActionsEditKey")]
-    [ProducesResponseType(typeof(ProcessingStartDto), 200)]
+    [ProducesResponseType(typeof(ProcessingStartDto), StatusCodes.Status200OK)]
     public async Task<IActionResult> GetProcessingStart(CancellationToken cancellationToken)
     {
         DateOnly value = await _searchSettingsService.GetProcessingStartAsync(cancellationToken);
@@ -83,7 +83,7 @@ public class OperationsAnalysisSearchSettingsController : ControllerBase
 
     [HttpPut("processing-start")]
     [ActionAccessByPermission("ModuleTaskMiningFunctionsProcessSearchSettingsActionsEditKey")]
-    [ProducesResponseType(204)]
+    [ProducesResponseType(StatusCodes.Status204NoContent)]
     public async Task<IActionResult> SetProcessingStart([FromBody] ProcessingStartDto body, CancellationToken cancellationToken)
     {
         // This is an exact parse with DateTimeStyles.None, so surrounding whitespace, a time part

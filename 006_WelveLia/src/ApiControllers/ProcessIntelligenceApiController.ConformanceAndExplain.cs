@@ -125,7 +125,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         {
             "access-denied" => Forbid(),
             "not-found" => NotFound(new { reason = result.Reason }),
-            _ => StatusCode(500, new { reason = result.Reason ?? "unknown" }),
+            _ => StatusCode(StatusCodes.Status500InternalServerError, new { reason = result.Reason ?? "unknown" }),
         };
     }
 
@@ -220,8 +220,8 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         return result.Reason switch
         {
             "not-found-or-denied" => NotFound(new { reason = result.Reason }),
-            "budget-exhausted" => StatusCode(429, new { reason = result.Reason }),
-            _ => StatusCode(500, new { reason = result.Reason ?? "unknown" }),
+            "budget-exhausted" => StatusCode(StatusCodes.Status429TooManyRequests, new { reason = result.Reason }),
+            _ => StatusCode(StatusCodes.Status500InternalServerError, new { reason = result.Reason ?? "unknown" }),
         };
     }
 

@@ -76,7 +76,7 @@ public partial class ProcessIntelligenceApiController
 		}
 		catch (OperationCanceledException) when (loadCts.IsCancellationRequested && !cancellationToken.IsCancellationRequested)
 		{
-			return StatusCode(503, new
+			return StatusCode(StatusCodes.Status503ServiceUnavailable, new
 			{
 				error = "Расчёт «что если» превысил лимит времени: журнал слишком велик для интерактивного расчёта"
 			});
@@ -197,7 +197,7 @@ public partial class ProcessIntelligenceApiController
 		catch (ScenarioProjectionExpiredException)
 		{
 			traces = Array.Empty<EventTrace>();
-			return StatusCode(410, new { error = "Проекция сценария истекла — пересчитайте сценарий." });
+			return StatusCode(StatusCodes.Status410Gone, new { error = "Проекция сценария истекла — пересчитайте сценарий." });
 		}
 	}
 
@@ -246,7 +246,7 @@ public partial class ProcessIntelligenceApiController
 		}
 		if (!rateLimiter.TryAcquire(User.GetUserId()))
 		{
-			return (run, [], null, StatusCode(429, new { error = "Слишком много запросов" }));
+			return (run, [], null, StatusCode(StatusCodes.Status429TooManyRequests, new { error = "Слишком много запросов" }));
 		}
 		var traces = await WindowTraceBuilder.BuildAsync(
 			_ocelEventStore, run.BusinessProcessId, FullSpanWindow.FromUtc, FullSpanWindow.ToUtc(), "Case", WhatIfMaxEvents, cancellationToken);

@@ -26,10 +26,10 @@ namespace WelveLia.ApiControllers.Ai
  public partial class BusinessProcessesController : ControllerBase
  {
  [HttpPost("{id:guid}/object-types", Name = "BusinessProcesses_AddObjectType")]
- [ProducesResponseType(typeof(ObjectTypeView), 200)]
- [ProducesResponseType(typeof(ErrorResponse<string>), 400)]
- [ProducesResponseType(typeof(ErrorResponse<string>), 403)]
- [ProducesResponseType(typeof(ErrorResponse<string>), 404)]
+ [ProducesResponseType(typeof(ObjectTypeView), StatusCodes.Status200OK)]
+ [ProducesResponseType(typeof(ErrorResponse<string>), StatusCodes.Status400BadRequest)]
+ [ProducesResponseType(typeof(ErrorResponse<string>), StatusCodes.Status403Forbidden)]
+ [ProducesResponseType(typeof(ErrorResponse<string>), StatusCodes.Status404NotFound)]
  public async Task<IActionResult> AddObjectType(Guid id, [FromBody] ObjectTypeInput input)
  {
  BusinessProcess? process = await _aiDbContext.BusinessProcesses.FindAsync(new object[] { id }, HttpContext.RequestAborted);

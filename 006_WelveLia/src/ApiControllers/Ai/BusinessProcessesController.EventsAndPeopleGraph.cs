@@ -100,9 +100,9 @@ public partial class BusinessProcessesController : ControllerBase
     /// A page of the filtered event log. Needs at least Viewer access.
     /// </summary>
     [HttpGet("{id:guid}/events")]
-    [ProducesResponseType(typeof(EventLogPageDto), 200)]
-    [ProducesResponseType(400)]
-    [ProducesResponseType(403)]
+    [ProducesResponseType(typeof(EventLogPageDto), StatusCodes.Status200OK)]
+    [ProducesResponseType(StatusCodes.Status400BadRequest)]
+    [ProducesResponseType(StatusCodes.Status403Forbidden)]
     public async Task<IActionResult> GetEventLog(
         [LicenseEntityId] Guid id,
         [FromQuery] int offset = 0,
@@ -168,8 +168,8 @@ public partial class BusinessProcessesController : ControllerBase
     }
 
     [HttpGet("{id:guid}/events/schema")]
-    [ProducesResponseType(typeof(EventLogSchemaDto), 200)]
-    [ProducesResponseType(403)]
+    [ProducesResponseType(typeof(EventLogSchemaDto), StatusCodes.Status200OK)]
+    [ProducesResponseType(StatusCodes.Status403Forbidden)]
     public async Task<IActionResult> GetEventLogSchema([LicenseEntityId] Guid id)
     {
         if (!await _accessGuard.HasAccessIgnoringLicenseAsync(User, id, AccessRole.Reader, HttpContext.RequestAborted))
@@ -189,8 +189,8 @@ public partial class BusinessProcessesController : ControllerBase
     /// A missing or blank key returns an empty page with hasMore false, not 400.
     /// </summary>
     [HttpGet("{id:guid}/events/attribute-values")]
-    [ProducesResponseType(typeof(EventLogAttributeValuesDto), 200)]
-    [ProducesResponseType(403)]
+    [ProducesResponseType(typeof(EventLogAttributeValuesDto), StatusCodes.Status200OK)]
+    [ProducesResponseType(StatusCodes.Status403Forbidden)]
     public async Task<IActionResult> GetEventLogAttributeValues(
         [LicenseEntityId] Guid id,
         [FromQuery] string? attributeKey,
@@ -262,10 +262,10 @@ public partial class BusinessProcessesController : ControllerBase
     }
 
     [HttpGet("{id:guid}/people-graph")]
-    [ProducesResponseType(typeof(PeopleGraphResponseDto), 200)]
-    [ProducesResponseType(400)]
-    [ProducesResponseType(403)]
-    [ProducesResponseType(404)]
+    [ProducesResponseType(typeof(PeopleGraphResponseDto), StatusCodes.Status200OK)]
+    [ProducesResponseType(StatusCodes.Status400BadRequest)]
+    [ProducesResponseType(StatusCodes.Status403Forbidden)]
+    [ProducesResponseType(StatusCodes.Status404NotFound)]
     public async Task<IActionResult> GetPeopleGraph(
         [LicenseEntityId] Guid id,
         [FromQuery] DateTime? from = null,
@@ -319,10 +319,10 @@ public partial class BusinessProcessesController : ControllerBase
     }
 
     [HttpGet("{id:guid}/people-graph/performer-activities")]
-    [ProducesResponseType(typeof(string[]), 200)]
-    [ProducesResponseType(400)]
-    [ProducesResponseType(403)]
-    [ProducesResponseType(404)]
+    [ProducesResponseType(typeof(string[]), StatusCodes.Status200OK)]
+    [ProducesResponseType(StatusCodes.Status400BadRequest)]
+    [ProducesResponseType(StatusCodes.Status403Forbidden)]
+    [ProducesResponseType(StatusCodes.Status404NotFound)]
     public async Task<IActionResult> GetPerformerActivities(
         [LicenseEntityId] Guid id,
         [FromQuery] string? key,
@@ -359,10 +359,10 @@ public partial class BusinessProcessesController : ControllerBase
     }
 
     [HttpGet("{id:guid}/people-graph/compare")]
-    [ProducesResponseType(typeof(PeopleGraphCompareResult), 200)]
-    [ProducesResponseType(400)]
-    [ProducesResponseType(403)]
-    [ProducesResponseType(404)]
+    [ProducesResponseType(typeof(PeopleGraphCompareResult), StatusCodes.Status200OK)]
+    [ProducesResponseType(StatusCodes.Status400BadRequest)]
+    [ProducesResponseType(StatusCodes.Status403Forbidden)]
+    [ProducesResponseType(StatusCodes.Status404NotFound)]
     public async Task<IActionResult> GetPeopleGraphCompare(
         [LicenseEntityId] Guid id,
         [FromServices] IPeopleGraphCompareService compareService,

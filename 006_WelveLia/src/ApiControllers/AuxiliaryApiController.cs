@@ -97,7 +97,7 @@ public class AuxiliaryApiController : ControllerBase
     /// <response code="200">Returns Version information of the WelveLia Application.</response>
     [HttpGet]
     [ActionName("version")]
-    [ProducesResponseType(typeof(AppVersionRecord), 200)]
+    [ProducesResponseType(typeof(AppVersionRecord), StatusCodes.Status200OK)]
     public IActionResult GetVersion()
     {
         // The product key is fixed. Only the version part comes from AppHelper.
@@ -112,7 +112,7 @@ public class AuxiliaryApiController : ControllerBase
     /// <response code="200">Returns login settings data <see cref="LoginPageSettingsViewModel"/>.</response>
     [HttpGet]
     [ActionName("login-settings")]
-    [ProducesResponseType(typeof(LoginPageSettingsViewModel), 200)]
+    [ProducesResponseType(typeof(LoginPageSettingsViewModel), StatusCodes.Status200OK)]
     public async Task<IActionResult> GetSettingsAsync()
     {
         var openIdConnectors = await this._openIdConnectorService.GetActiveConnectorsAsync();

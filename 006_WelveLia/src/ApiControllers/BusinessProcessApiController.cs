@@ -54,9 +54,9 @@ public class BusinessProcessApiController: ControllerBase
     /// <response code="403">Authorization data not found</response>
     [HttpGet]
     [ActionName("business-process/get-bp-props")]
-    [ProducesResponseType(typeof(List<BpPropViewModel>), 200)]
-    [ProducesResponseType(400)]
-    [ProducesResponseType(typeof(ErrorResponse), 403)]
+    [ProducesResponseType(typeof(List<BpPropViewModel>), StatusCodes.Status200OK)]
+    [ProducesResponseType(StatusCodes.Status400BadRequest)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status403Forbidden)]
     [ActionAccessByPermission("ModuleProcessRegistryPrefixModuleActionsViewKey")]
     public Task<List<BpPropViewModel>> GetBpProperties(CancellationToken cancellationToken)
     {

@@ -40,9 +40,9 @@ public class FilesApiController : ControllerBase
     [ProLicensedResource]
     [RequestSizeLimit(1073741824L)]
     [ActionName("upload-datafile")]
-    [ProducesResponseType(typeof(object), 200)]
-    [ProducesResponseType(typeof(object), 400)]
-    [ProducesResponseType(typeof(ErrorResponse), 403)]
+    [ProducesResponseType(typeof(object), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(object), StatusCodes.Status400BadRequest)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status403Forbidden)]
     public async Task<IActionResult> UploadDataFile(
         DataSourceType datasource_type_id
     )

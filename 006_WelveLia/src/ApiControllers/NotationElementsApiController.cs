@@ -26,7 +26,7 @@ public class NotationElementsApiController(
     [ActionAccessByPermission("ModuleProcessToolsSubModulesPropertyTemplatesPrefixModuleActionsEditKey")]
     [ActionName("update-elements")]
     [Produces("application/json")]
-    [ProducesResponseType(200)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
     public async Task<IActionResult> Update(
         [FromBody] List<NotationElementUpdateRequest> notationElementModels)
     {
@@ -41,7 +41,7 @@ public class NotationElementsApiController(
     [ActionAccessByPermission("ModuleProcessToolsSubModulesPropertyTemplatesPrefixModuleActionsEditKey")]
     [ActionName("save-notation-element-style")]
     [Produces("application/json")]
-    [ProducesResponseType(200)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
     public async Task<IActionResult> SaveNotationElementStyle(
         [FromBody] WelveLia.Domain.ProcessModeling.Entities.Configuration.NotationElementStyles request)
     {
@@ -55,7 +55,7 @@ public class NotationElementsApiController(
     [ActionAccessByPermission("ModuleProcessToolsSubModulesPropertyTemplatesPrefixModuleActionsEditKey")]
     [ActionName("style/{styleId}/reset")]
     [Produces("application/json")]
-    [ProducesResponseType(200)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
     public async Task<WelveLia.Application.DTOs.ProcessModeling.MapConfiguration.StylesDTO> ResetNotationElementStyle(
         [FromRoute] Guid styleId, CancellationToken cancellationToken)
     {

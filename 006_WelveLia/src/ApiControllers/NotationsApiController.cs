@@ -25,7 +25,7 @@ public class NotationsApiController(
     [BaseLicensedResource]
     [ActionName("get-with-elements")]
     [Produces("application/json")]
-    [ProducesResponseType(200)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
     public async Task<IActionResult> GetAllWithElements()
     {
         var result = await notationService.GetAllWithElements();
@@ -37,7 +37,7 @@ public class NotationsApiController(
     [ActionAccessByPermission("ModuleProcessToolsSubModulesPropertyTemplatesPrefixModuleActionsEditKey")]
     [ActionName("update-notation/{notationId}")]
     [Produces("application/json")]
-    [ProducesResponseType(200)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
     public async Task<IActionResult> Update(
         [FromRoute] int notationId,
         [FromBody] NotationUpdateRequest model, CancellationToken cancellationToken)
@@ -69,8 +69,8 @@ public class NotationsApiController(
     [HttpGet]
     [ActionName("get-notation-matrix-rules/{notationName}")]
     [Produces("application/json")]
-    [ProducesResponseType(200)]
-    [ProducesResponseType(typeof(WelveLia.SerializationTypes.Responses.ErrorResponse), 400)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(WelveLia.SerializationTypes.Responses.ErrorResponse), StatusCodes.Status400BadRequest)]
     public async Task<IActionResult> GetNotationMatrixRules([FromRoute] string notationName, CancellationToken ct)
     {
         var result = await notationService.GetNotationMatrixRules(notationName, ct);

@@ -78,8 +78,8 @@ public class RegulationTemplatesController : ControllerBase
 
     [ActionAccessByPermission("ModuleProcessMapFunctionsExportTemplatesActionsEditKey")]
     [ProLicensedResource]
-    [ProducesResponseType(200)]
-    [ProducesResponseType(400)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
+    [ProducesResponseType(StatusCodes.Status400BadRequest)]
     [HttpPost]
     public async Task<IActionResult> Create([FromBody] CreateRegulationTemplateRequest request, CancellationToken cancellationToken)
     {
@@ -89,9 +89,9 @@ public class RegulationTemplatesController : ControllerBase
 
     [ActionAccessByPermission("ModuleProcessMapFunctionsExportTemplatesActionsEditKey")]
     [ProLicensedResource]
-    [ProducesResponseType(204)]
-    [ProducesResponseType(400)]
-    [ProducesResponseType(404)]
+    [ProducesResponseType(StatusCodes.Status204NoContent)]
+    [ProducesResponseType(StatusCodes.Status400BadRequest)]
+    [ProducesResponseType(StatusCodes.Status404NotFound)]
     [HttpPut("{id:guid}")]
     public async Task<IActionResult> Update(Guid id, [FromBody] UpdateRegulationTemplateRequest request, CancellationToken cancellationToken)
     {
@@ -101,8 +101,8 @@ public class RegulationTemplatesController : ControllerBase
 
     [ActionAccessByPermission("ModuleProcessMapFunctionsExportTemplatesActionsEditKey")]
     [ProLicensedResource]
-    [ProducesResponseType(204)]
-    [ProducesResponseType(404)]
+    [ProducesResponseType(StatusCodes.Status204NoContent)]
+    [ProducesResponseType(StatusCodes.Status404NotFound)]
     [HttpDelete("{id:guid}")]
     public async Task<IActionResult> Delete(Guid id, CancellationToken cancellationToken)
     {
@@ -123,8 +123,8 @@ public class RegulationTemplatesController : ControllerBase
     /// </summary>
     [ActionAccessByPermission("ModuleProcessMapFunctionsExportTemplatesActionsEditKey")]
     [ProLicensedResource]
-    [ProducesResponseType(200)]
-    [ProducesResponseType(400)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
+    [ProducesResponseType(StatusCodes.Status400BadRequest)]
     [HttpPost("style-files")]
     [RequestSizeLimit(MaxStyleFileSizeBytes)]
     public async Task<IActionResult> UploadStyleFile(IFormFile file, CancellationToken cancellationToken)
@@ -141,7 +141,7 @@ public class RegulationTemplatesController : ControllerBase
 
     [ActionAccessByPermission("ModuleProcessMapFunctionsExportTemplatesActionsEditKey")]
     [ProLicensedResource]
-    [ProducesResponseType(204)]
+    [ProducesResponseType(StatusCodes.Status204NoContent)]
     [HttpDelete("style-files/{fileId:guid}")]
     public async Task<IActionResult> DeleteStyleFile(Guid fileId, CancellationToken cancellationToken)
     {
@@ -184,10 +184,10 @@ public class RegulationTemplatesController : ControllerBase
     /// Формирует регламент по выбранному шаблону для карты и ветки. Если при формировании
     /// возникло предупреждение, оно передаётся в заголовке <see cref="ExportWarningHeader"/>.
     /// </summary>
-    [ProducesResponseType(200)]
-    [ProducesResponseType(400)]
-    [ProducesResponseType(403)]
-    [ProducesResponseType(404)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
+    [ProducesResponseType(StatusCodes.Status400BadRequest)]
+    [ProducesResponseType(StatusCodes.Status403Forbidden)]
+    [ProducesResponseType(StatusCodes.Status404NotFound)]
     [HttpPost("{id:guid}/export")]
     public async Task<IActionResult> Export(Guid id, [FromBody] ExportRegulationRequest request, CancellationToken cancellationToken)
     {

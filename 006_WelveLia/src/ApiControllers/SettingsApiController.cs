@@ -87,9 +87,9 @@ public class SettingsApiController : ControllerBase
     [HttpGet]
     [ActionName("get-allocation-settings")]
     [BaseLicensedResource]
-    [ProducesResponseType(typeof(AllocationSettings), 200)]
-    [ProducesResponseType(typeof(ErrorResponse), 401)]
-    [ProducesResponseType(typeof(ErrorResponse), 403)]
+    [ProducesResponseType(typeof(AllocationSettings), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status401Unauthorized)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status403Forbidden)]
     public async Task<IActionResult> GetAllocationSettingsAsync()
     {
         var result = await this._settingsService.GetTypedAllocationSettings();
@@ -100,7 +100,7 @@ public class SettingsApiController : ControllerBase
     [HttpGet]
     [ActionName("get-ux-analysis-enabled")]
     [AllowAnonymous]
-    [ProducesResponseType(typeof(bool), 200)]
+    [ProducesResponseType(typeof(bool), StatusCodes.Status200OK)]
     public async Task<IActionResult> GetUxAnalysisEnabled()
     {
         var res = await this._settingsService.GetSettingByKeyAsync((int)SettingsKey.UxAnalysis);
@@ -110,9 +110,9 @@ public class SettingsApiController : ControllerBase
     [HttpGet]
     [ActionName("get-agreement-state")]
     [BaseLicensedResource]
-    [ProducesResponseType(typeof(bool), 200)]
-    [ProducesResponseType(typeof(ErrorResponse), 401)]
-    [ProducesResponseType(typeof(ErrorResponse), 403)]
+    [ProducesResponseType(typeof(bool), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status401Unauthorized)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status403Forbidden)]
     public Task<IActionResult> GetAgreementState()
     {
         return Task.FromResult<IActionResult>(Ok(false));
@@ -121,9 +121,9 @@ public class SettingsApiController : ControllerBase
     [HttpGet]
     [ActionName("all")]
     [BaseLicensedResource]
-    [ProducesResponseType(typeof(Dictionary<string, Settings>), 200)]
-    [ProducesResponseType(typeof(ErrorResponse), 401)]
-    [ProducesResponseType(typeof(ErrorResponse), 403)]
+    [ProducesResponseType(typeof(Dictionary<string, Settings>), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status401Unauthorized)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status403Forbidden)]
     public async Task<IActionResult> GetSettingByKey(int? key)
     {
         return key is { } keyValue
@@ -136,9 +136,9 @@ public class SettingsApiController : ControllerBase
     [ActionName("save")]
     [ProLicensedResource]
     [ActionAccessByPermission("ModuleAdminSubModulesSettingsPrefixModuleActionsEditKey", "ModuleProcessToolsSubModulesApprovalPrefixModuleActionsEditKey")]
-    [ProducesResponseType(typeof(string), 200)]
-    [ProducesResponseType(typeof(ErrorResponse), 401)]
-    [ProducesResponseType(typeof(ErrorResponse), 403)]
+    [ProducesResponseType(typeof(string), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status401Unauthorized)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status403Forbidden)]
     public async Task<IActionResult> CreateOrUpdateLSettings(
         [FromBody] Dictionary<string, Settings> settings)
     {
@@ -160,9 +160,9 @@ public class SettingsApiController : ControllerBase
     [Authorize]
     [HttpGet]
     [ActionName("keys")]
-    [ProducesResponseType(typeof(List<SettingsKeyViewModel>), 200)]
-    [ProducesResponseType(typeof(ErrorResponse), 401)]
-    [ProducesResponseType(typeof(ErrorResponse), 403)]
+    [ProducesResponseType(typeof(List<SettingsKeyViewModel>), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status401Unauthorized)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status403Forbidden)]
     public IActionResult GetAllSettingsKeys()
     {
         if (!HttpContext.User.IsAdmin())
@@ -181,9 +181,9 @@ public class SettingsApiController : ControllerBase
     [AllowAnonymous]
     [HttpGet]
     [ActionName("ad")]
-    [ProducesResponseType(200)]
-    [ProducesResponseType(typeof(ErrorResponse), 401)]
-    [ProducesResponseType(typeof(ErrorResponse), 403)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status401Unauthorized)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status403Forbidden)]
     public async Task<IActionResult> GetAdSettings()
     {
         var settings = false;
@@ -209,7 +209,7 @@ public class SettingsApiController : ControllerBase
     [HttpPost]
     [BaseLicensedResource]
     [ActionName("user-connector/list")]
-    [ProducesResponseType(typeof(IEnumerable<LdapUserConnectorViewModel>), 200)]
+    [ProducesResponseType(typeof(IEnumerable<LdapUserConnectorViewModel>), StatusCodes.Status200OK)]
     public async Task<IActionResult> GetUserConnectors(
         [FromBody] UserConnectorsPaginator input,
         CancellationToken cToken = default)
@@ -278,9 +278,9 @@ public class SettingsApiController : ControllerBase
     [HttpPost]
     [ProLicensedResource]
     [ActionName("user-connector")]
-    [ProducesResponseType(typeof(SuccessWithDataResponse<LdapUserConnectorViewModel>), 200)]
-    [ProducesResponseType(typeof(ErrorResponse), 403)]
-    [ProducesResponseType(typeof(ErrorResponse), 404)]
+    [ProducesResponseType(typeof(SuccessWithDataResponse<LdapUserConnectorViewModel>), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status403Forbidden)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status404NotFound)]
     public async Task<IActionResult> CreateUserConnector(
         [FromBody] InputUserConnectorViewModel input,
         CancellationToken cToken = default)
@@ -360,10 +360,10 @@ public class SettingsApiController : ControllerBase
     [HttpPost]
     [Authorize(Roles = "Admin")]
     [ActionName("user-connector/check-connection")]
-    [ProducesResponseType(typeof(SuccessResponse), 200)]
-    [ProducesResponseType(typeof(ErrorResponse), 400)]
-    [ProducesResponseType(typeof(ErrorResponse), 403)]
-    [ProducesResponseType(typeof(ErrorResponse), 404)]
+    [ProducesResponseType(typeof(SuccessResponse), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status400BadRequest)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status403Forbidden)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status404NotFound)]
     public async Task<IActionResult> CheckUserConnectorConnection(
         [FromBody] InputUserConnectorViewModel input,
         CancellationToken cancellationToken)
@@ -415,7 +415,7 @@ public class SettingsApiController : ControllerBase
     [HttpGet]
     [BaseLicensedResource]
     [ActionName("user-connector/{id}")]
-    [ProducesResponseType(typeof(LdapUserConnectorViewModel), 200)]
+    [ProducesResponseType(typeof(LdapUserConnectorViewModel), StatusCodes.Status200OK)]
     public async Task<IActionResult> GetUserConnectorById(
         [FromRoute] int id,
         CancellationToken cToken = default)
@@ -442,9 +442,9 @@ public class SettingsApiController : ControllerBase
     [HttpPut]
     [ProLicensedResource]
     [ActionName("user-connector/{id}")]
-    [ProducesResponseType(typeof(SuccessWithDataResponse<LdapUserConnectorViewModel>), 200)]
-    [ProducesResponseType(typeof(ErrorResponse), 403)]
-    [ProducesResponseType(typeof(ErrorResponse), 404)]
+    [ProducesResponseType(typeof(SuccessWithDataResponse<LdapUserConnectorViewModel>), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status403Forbidden)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status404NotFound)]
     public async Task<IActionResult> UpdateUserConnector(
         [FromRoute] int id,
         [FromBody] InputUserConnectorViewModel input,
@@ -543,9 +543,9 @@ public class SettingsApiController : ControllerBase
     [HttpDelete]
     [ProLicensedResource]
     [ActionName("user-connector/{id}")]
-    [ProducesResponseType(typeof(SuccessWithDataResponse<LdapUserConnectorViewModel>), 200)]
-    [ProducesResponseType(typeof(ErrorResponse), 403)]
-    [ProducesResponseType(typeof(ErrorResponse), 404)]
+    [ProducesResponseType(typeof(SuccessWithDataResponse<LdapUserConnectorViewModel>), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status403Forbidden)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status404NotFound)]
     public async Task<IActionResult> DeleteLdapUserConnector([FromRoute] int id, CancellationToken cToken = default)
     {
         if (!HttpContext.User.IsAdmin())
@@ -567,9 +567,9 @@ public class SettingsApiController : ControllerBase
 
     [HttpGet]
     [ActionName("user-connector/entry-attributes")]
-    [ProducesResponseType(typeof(EntryAttributes), 200)]
-    [ProducesResponseType(typeof(ErrorResponse), 403)]
-    [ProducesResponseType(typeof(ErrorResponse), 404)]
+    [ProducesResponseType(typeof(EntryAttributes), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status403Forbidden)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status404NotFound)]
     public async Task<IActionResult> GetAllEntryAttributes(string connectorType)
     {
         return connectorType switch
@@ -583,8 +583,8 @@ public class SettingsApiController : ControllerBase
     [HttpGet]
     [ActionName("check-smtp")]
     [BaseLicensedResource]
-    [ProducesResponseType(typeof(ErrorResponse), 404)]
-    [ProducesResponseType(typeof(ErrorResponse), 403)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status404NotFound)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status403Forbidden)]
     public Task<Models.Email.SmtpTestResult> CheckSmtpSettings([FromQuery] Models.Email.SmtpTestRequest request,
         CancellationToken cancellationToken)
     {
@@ -720,7 +720,7 @@ public class SettingsApiController : ControllerBase
     [AllowAnonymous]
     [HttpGet]
     [ActionName("assembly-hash")]
-    [ProducesResponseType(typeof(Guid), 200)]
+    [ProducesResponseType(typeof(Guid), StatusCodes.Status200OK)]
     public IActionResult GetAssemblyHash()
     {
         var assembly  = Assembly.GetEntryAssembly();

@@ -33,7 +33,7 @@ namespace WelveLia.ApiControllers
 			_typeService = typeService;
 		}
 
-		[ProducesResponseType(typeof(JsonResult), 200)]
+		[ProducesResponseType(typeof(JsonResult), StatusCodes.Status200OK)]
 		[HttpGet]
 		[ActionName("get-all")]
 		public async Task<IActionResult> GetTypes(CancellationToken cancellationToken)
@@ -42,7 +42,7 @@ namespace WelveLia.ApiControllers
 			return Ok(types);
 		}
 
-		[ProducesResponseType(typeof(JsonResult), 200)]
+		[ProducesResponseType(typeof(JsonResult), StatusCodes.Status200OK)]
 		[HttpGet]
 		[ActionName("get-filter-types")]
 		public JsonResult GetFilterTypes()

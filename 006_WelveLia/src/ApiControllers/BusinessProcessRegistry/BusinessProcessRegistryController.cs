@@ -43,9 +43,9 @@ public class BusinessProcessRegistryController : ControllerBase
     }
 
     [HttpPost("items")]
-    [ProducesResponseType(typeof(BpViewModel), 200)]
-    [ProducesResponseType(400)]
-    [ProducesResponseType(404)]
+    [ProducesResponseType(typeof(BpViewModel), StatusCodes.Status200OK)]
+    [ProducesResponseType(StatusCodes.Status400BadRequest)]
+    [ProducesResponseType(StatusCodes.Status404NotFound)]
     public async Task<IActionResult> GetItems([FromBody] BusinessProcessRegistryRequest request, CancellationToken ct = default)
     {
         // Both checks run before the service is called, so an empty SpaceId or a Level below 1
@@ -62,7 +62,7 @@ public class BusinessProcessRegistryController : ControllerBase
     }
 
     [HttpGet("columns")]
-    [ProducesResponseType(typeof(List<WelveLia.ViewModels.BpPropViewModel>), 200)]
+    [ProducesResponseType(typeof(List<WelveLia.ViewModels.BpPropViewModel>), StatusCodes.Status200OK)]
     public async Task<IActionResult> GetAvailableColumns(CancellationToken ct = default)
     {
         var user = new UserDto(User);
@@ -71,7 +71,7 @@ public class BusinessProcessRegistryController : ControllerBase
     }
 
     [HttpGet("spaces")]
-    [ProducesResponseType(typeof(List<WelveLia.Shared.ViewModels.ProcessModeling.BusinessRegistrySpacesViewModel>), 200)]
+    [ProducesResponseType(typeof(List<WelveLia.Shared.ViewModels.ProcessModeling.BusinessRegistrySpacesViewModel>), StatusCodes.Status200OK)]
     public async Task<IActionResult> GetSpacesByTreeType([FromQuery] TreeType treeType,
         CancellationToken cancellationToken)
     {

@@ -49,9 +49,9 @@ public sealed class DiscoveryController : ControllerBase
 
     [HttpPost]
     [ActionName("start")]
-    [ProducesResponseType(typeof(DiscoveryStatusResponse), 201)]
-    [ProducesResponseType(400)]
-    [ProducesResponseType(404)]
+    [ProducesResponseType(typeof(DiscoveryStatusResponse), StatusCodes.Status201Created)]
+    [ProducesResponseType(StatusCodes.Status400BadRequest)]
+    [ProducesResponseType(StatusCodes.Status404NotFound)]
     public async Task<ActionResult> Start(
         [FromBody] StartDiscoveryRequest request,
         CancellationToken cancellationToken)
@@ -78,7 +78,7 @@ public sealed class DiscoveryController : ControllerBase
                 cancellationToken);
 
             // 201 is sent through StatusCode, so no Location header is set.
-            return StatusCode(201, new DiscoveryStatusResponse(
+            return StatusCode(StatusCodes.Status201Created, new DiscoveryStatusResponse(
                 context.Id,
                 context.Status.ToString(),
                 context.LastCompletedSignal,
@@ -98,9 +98,9 @@ public sealed class DiscoveryController : ControllerBase
 
     [HttpPost]
     [ActionName("rerun-from-ingestion")]
-    [ProducesResponseType(typeof(DiscoveryStatusResponse), 201)]
-    [ProducesResponseType(404)]
-    [ProducesResponseType(409)]
+    [ProducesResponseType(typeof(DiscoveryStatusResponse), StatusCodes.Status201Created)]
+    [ProducesResponseType(StatusCodes.Status404NotFound)]
+    [ProducesResponseType(StatusCodes.Status409Conflict)]
     public async Task<ActionResult> RerunFromIngestion(
         [FromQuery] Guid? ingestionJobId,
         CancellationToken cancellationToken)
@@ -158,7 +158,7 @@ public sealed class DiscoveryController : ControllerBase
                 job.ProcessName,
                 cancellationToken);
 
-            return StatusCode(201, new DiscoveryStatusResponse(
+            return StatusCode(StatusCodes.Status201Created, new DiscoveryStatusResponse(
                 context.Id,
                 context.Status.ToString(),
                 context.LastCompletedSignal,
@@ -178,8 +178,8 @@ public sealed class DiscoveryController : ControllerBase
 
     [HttpGet]
     [ActionName("status/{contextId}")]
-    [ProducesResponseType(typeof(DiscoveryStatusResponse), 200)]
-    [ProducesResponseType(404)]
+    [ProducesResponseType(typeof(DiscoveryStatusResponse), StatusCodes.Status200OK)]
+    [ProducesResponseType(StatusCodes.Status404NotFound)]
     public async Task<ActionResult> GetStatus([FromRoute] Guid contextId)
     {
         var context = _engine.GetContext(contextId);
@@ -205,9 +205,9 @@ public sealed class DiscoveryController : ControllerBase
 
     [HttpGet]
     [ActionName("results/{contextId}")]
-    [ProducesResponseType(typeof(DiscoveryResultsResponse), 200)]
-    [ProducesResponseType(202)]
-    [ProducesResponseType(404)]
+    [ProducesResponseType(typeof(DiscoveryResultsResponse), StatusCodes.Status200OK)]
+    [ProducesResponseType(StatusCodes.Status202Accepted)]
+    [ProducesResponseType(StatusCodes.Status404NotFound)]
     public async Task<ActionResult> GetResults(
         [FromRoute] Guid contextId,
         CancellationToken cancellationToken)
@@ -230,7 +230,7 @@ public sealed class DiscoveryController : ControllerBase
         // those states.
         if (context.Status is DiscoveryStatus.Pending or DiscoveryStatus.Running)
         {
-            return StatusCode(202);
+            return StatusCode(StatusCodes.Status202Accepted);
         }
 
         if (context.Status == DiscoveryStatus.Failed)
@@ -282,8 +282,8 @@ public sealed class DiscoveryController : ControllerBase
 
     [HttpPost]
     [ActionName("cancel/{contextId}")]
-    [ProducesResponseType(200)]
-    [ProducesResponseType(404)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
+    [ProducesResponseType(StatusCodes.Status404NotFound)]
     public async Task<ActionResult> Cancel([FromRoute] Guid contextId)
     {
         var context = _engine.GetContext(contextId);

@@ -46,8 +46,8 @@ namespace WelveLia.ApiControllers.OrgStructureCatalogs;
 /// </summary>
 /// <param name="orgStructureBusinessRolesService">Сервис ролей в оргструктуре.</param>
 [Authorize]
-[ProducesResponseType(typeof(ErrorResponse), 401)]
-[ProducesResponseType(typeof(ErrorResponse), 403)]
+[ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status401Unauthorized)]
+[ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status403Forbidden)]
 [Route("api/v0/org-struct-catalogs/[action]")]
 [Tags("Organization Structure API")]
 [ApiController]
@@ -70,7 +70,7 @@ public class OrgStructureController(
     [HttpGet]
     [ActionName("get-org-structure-catalogs")]
     [BaseLicensedResource]
-    [ProducesResponseType(typeof(List<DataSetStructureDto>), 200)]
+    [ProducesResponseType(typeof(List<DataSetStructureDto>), StatusCodes.Status200OK)]
     public async Task<IActionResult> GetOrgStructureCatalogs(
         CancellationToken cToken)
     {
@@ -92,9 +92,9 @@ public class OrgStructureController(
     [ActionName("get-template")]
     [ProLicensedResource]
     [ActionAccessByPermission("ModuleProcessToolsSubModulesBusinessStructurePrefixModuleActionsViewKey")]
-    [ProducesResponseType(typeof(OrgStructTemplateDto), 200)]
-    [ProducesResponseType(typeof(ErrorResponse), 401)]
-    [ProducesResponseType(typeof(ErrorResponse), 403)]
+    [ProducesResponseType(typeof(OrgStructTemplateDto), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status401Unauthorized)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status403Forbidden)]
     public IActionResult GetTemplate(
         [FromQuery] OrgStructureTemplate template,
         [FromQuery] bool isBusinessRolesEnabled = false)
@@ -112,11 +112,11 @@ public class OrgStructureController(
     [ActionName("get-business-roles-for-node")]
     [BaseLicensedResource]
     [ActionAccessByPermission("ModuleProcessToolsSubModulesBusinessStructurePrefixModuleActionsViewKey")]
-    [ProducesResponseType(typeof(List<BusinessRoleAssignmentDto>), 200)]
-    [ProducesResponseType(typeof(ErrorResponse), 400)]
-    [ProducesResponseType(typeof(ErrorResponse), 401)]
-    [ProducesResponseType(typeof(ErrorResponse), 403)]
-    [ProducesResponseType(typeof(ErrorResponse), 404)]
+    [ProducesResponseType(typeof(List<BusinessRoleAssignmentDto>), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status400BadRequest)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status401Unauthorized)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status403Forbidden)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status404NotFound)]
     public async Task<IActionResult> GetBusinessRolesForNode(
         [FromBody] GetBusinessRolesForNodeRequest request,
         CancellationToken cToken)
@@ -146,8 +146,8 @@ public class OrgStructureController(
     [ActionName("create-skeleton")]
     [ProLicensedResource]
     [ActionAccessByPermission("ModuleProcessToolsSubModulesBusinessStructurePrefixModuleActionsEditKey")]
-    [ProducesResponseType(typeof(CreateOrgStructureSkeletonResponseDto), 200)]
-    [ProducesResponseType(typeof(IEnumerable<string>), 400)]
+    [ProducesResponseType(typeof(CreateOrgStructureSkeletonResponseDto), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(IEnumerable<string>), StatusCodes.Status400BadRequest)]
     [ProducesResponseType(StatusCodes.Status500InternalServerError)]
     public async Task<IActionResult> CreateSkeleton(
         [FromBody] CreateSkeletonRequest request,
@@ -178,9 +178,9 @@ public class OrgStructureController(
     [ActionName("get-org-structure-skeleton")]
     [BaseLicensedResource]
     [ActionAccessByPermission("ModuleProcessToolsSubModulesBusinessStructurePrefixModuleActionsViewKey")]
-    [ProducesResponseType(typeof(OrgStructureDto), 200)]
-    [ProducesResponseType(typeof(ErrorResponse), 401)]
-    [ProducesResponseType(typeof(ErrorResponse), 403)]
+    [ProducesResponseType(typeof(OrgStructureDto), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status401Unauthorized)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status403Forbidden)]
     public async Task<IActionResult> GetOrgStructureSkeleton(
         CancellationToken cToken)
     {
@@ -194,9 +194,9 @@ public class OrgStructureController(
     [HttpGet]
     [ActionName("get-org-structure-datasets-and-relations")]
     [BaseLicensedResource]
-    [ProducesResponseType(typeof(OrgStructRelationsAndDatasetsResponse), 200)]
-    [ProducesResponseType(typeof(ErrorResponse), 401)]
-    [ProducesResponseType(typeof(ErrorResponse), 403)]
+    [ProducesResponseType(typeof(OrgStructRelationsAndDatasetsResponse), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status401Unauthorized)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status403Forbidden)]
     public async Task<IActionResult> GetOrgStructureDatasetsAndRelations(
         CancellationToken cToken)
     {
@@ -216,9 +216,9 @@ public class OrgStructureController(
     [ActionName("set-business-roles-enabled")]
     [ProLicensedResource]
     [ActionAccessByPermission("ModuleProcessToolsSubModulesBusinessStructurePrefixModuleActionsEditKey")]
-    [ProducesResponseType(200)]
-    [ProducesResponseType(typeof(ErrorResponse), 401)]
-    [ProducesResponseType(typeof(ErrorResponse), 403)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status401Unauthorized)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status403Forbidden)]
     [ProducesResponseType(StatusCodes.Status500InternalServerError)]
     public async Task<IActionResult> SetBusinessRolesEnabled(
         [FromBody] SetBusinessRolesEnabledRequest request,
@@ -239,9 +239,9 @@ public class OrgStructureController(
     [ActionName("delete-org-structure-skeleton")]
     [ProLicensedResource]
     [ActionAccessByPermission("ModuleProcessToolsSubModulesBusinessStructurePrefixModuleActionsEditKey")]
-    [ProducesResponseType(typeof(void), 200)]
-    [ProducesResponseType(typeof(ErrorResponse), 401)]
-    [ProducesResponseType(typeof(ErrorResponse), 403)]
+    [ProducesResponseType(typeof(void), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status401Unauthorized)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status403Forbidden)]
     public async Task<IActionResult> DeleteOrgStructureSkeleton(
         CancellationToken cToken)
     {
@@ -259,7 +259,7 @@ public class OrgStructureController(
     [HttpGet]
     [ActionName("get-root-data")]
     [BaseLicensedResource]
-    [ProducesResponseType(typeof(DataSetTreeItemDto), 200)]
+    [ProducesResponseType(typeof(DataSetTreeItemDto), StatusCodes.Status200OK)]
     [ProducesResponseType(StatusCodes.Status500InternalServerError)]
     public async Task<IActionResult> GetRootTreeData(
         CancellationToken cancellationToken)
@@ -279,7 +279,7 @@ public class OrgStructureController(
     [HttpGet]
     [ActionName("get-children-data")]
     [BaseLicensedResource]
-    [ProducesResponseType(typeof(DataSetTreeItemDto), 200)]
+    [ProducesResponseType(typeof(DataSetTreeItemDto), StatusCodes.Status200OK)]
     [ProducesResponseType(StatusCodes.Status500InternalServerError)]
     public async Task<IActionResult> GetTreeLeaf(
         [FromQuery] GetChildDataRequest request,
@@ -316,7 +316,7 @@ public class OrgStructureController(
     [HttpGet]
     [ActionName("search-dataset-data")]
     [BaseLicensedResource]
-    [ProducesResponseType(typeof(IEnumerable<SearchDataResponseDto>), 200)]
+    [ProducesResponseType(typeof(IEnumerable<SearchDataResponseDto>), StatusCodes.Status200OK)]
     [ProducesResponseType(StatusCodes.Status500InternalServerError)]
     [ProducesResponseType(StatusCodes.Status401Unauthorized)]
     [ProducesResponseType(StatusCodes.Status403Forbidden)]
@@ -349,7 +349,7 @@ public class OrgStructureController(
     [HttpPost]
     [ActionName("expand-tree-to-depth")]
     [BaseLicensedResource]
-    [ProducesResponseType(typeof(DataSetTreeItemDto), 200)]
+    [ProducesResponseType(typeof(DataSetTreeItemDto), StatusCodes.Status200OK)]
     [ProducesResponseType(StatusCodes.Status500InternalServerError)]
     [ProducesResponseType(StatusCodes.Status401Unauthorized)]
     [ProducesResponseType(StatusCodes.Status403Forbidden)]

@@ -37,8 +37,8 @@ public class UiTrackingController : Controller
 
     [HttpPost]
     [ActionName("track")]
-    [ProducesResponseType(200)]
-    [ProducesResponseType(typeof(ErrorResponse), 400)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status400BadRequest)]
     public async Task<IActionResult> GetAllocations([FromBody] string[] events,
         CancellationToken cancelToken)
     {
@@ -52,8 +52,8 @@ public class UiTrackingController : Controller
 
     [HttpPost]
     [ActionName("ui-settings")]
-    [ProducesResponseType(200)]
-    [ProducesResponseType(typeof(ErrorResponse), 400)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status400BadRequest)]
     public async Task<IActionResult> SaveUiSettings([FromBody] SaveUiSettingsRequest request, CancellationToken cancellationToken)
     {
         await userUiSettingsService.SaveSettings(new UserDto(User).Id.ToString(), request, cancellationToken);

@@ -12,9 +12,6 @@ using WelveLia.TaskMining.Orchestration;
 using WelveLia.TaskMining.Read;
 using WelveLia.TaskMining.Read.Dtos;
 
-using InsightIntelligenceLoggableAction = WelveLia.Domain.Core.Audit.Enums.LoggableAction;
-using InsightIntelligenceOperationResult = WelveLia.Domain.Core.Audit.Enums.AuditOperationResult;
-
 namespace WelveLia.ApiControllers.TaskMining.Showcase;
 
 /// <summary>
@@ -130,10 +127,10 @@ public class OperationsAnalysisShowcaseController : ControllerBase
 
 		// Audit is written only after the enqueue call returns, so an enqueue that throws leaves
 		// no audit entry.
-		await _securityAuditService.LogInfo(new SecurityLogArguments<InsightIntelligenceLoggableAction>
+		await _securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>
 		{
-			Action = InsightIntelligenceLoggableAction.Update,
-			ActionResult = InsightIntelligenceOperationResult.Success,
+			Action = LoggableAction.Update,
+			ActionResult = AuditOperationResult.Success,
 			Resource = "TaskMiningRun",
 			Message = "Task mining model training started"
 		}, cancellationToken);
@@ -181,10 +178,10 @@ public class OperationsAnalysisShowcaseController : ControllerBase
 		BackgroundJob.Enqueue<ITaskMiningOrchestrationService>(
 			service => service.RunWithParamsAsync(effectiveParamsJson, CancellationToken.None));
 
-		await _securityAuditService.LogInfo(new SecurityLogArguments<InsightIntelligenceLoggableAction>
+		await _securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>
 		{
-			Action = InsightIntelligenceLoggableAction.Update,
-			ActionResult = InsightIntelligenceOperationResult.Success,
+			Action = LoggableAction.Update,
+			ActionResult = AuditOperationResult.Success,
 			Resource = "TaskMiningRun",
 			Message = "Task mining model retraining with custom parameters started"
 		}, cancellationToken);

@@ -19,7 +19,7 @@ using WelveLia.Shared;
 using WelveLia.Shared.Models;
 using WelveLia.ViewModels.Notation;
 
-using PermissionProvider = WelveLia.Shared.Constants.AccessRulesConstants.PermissionsKeys;
+using PermissionsList = WelveLia.Shared.Constants.AccessRulesConstants.PermissionsKeys;
 
 namespace WelveLia.ApiControllers;
 
@@ -74,7 +74,7 @@ public class PropertyTemplatesApiController(
     [HttpPost]
     [ActionName("create-template")]
     [ProLicensedResource]
-    [ActionAccessByPermission(nameof(PermissionProvider.ModuleProcessToolsSubModulesPropertyTemplatesPrefixModuleActionsCreateKey))]
+    [ActionAccessByPermission(nameof(PermissionsList.ModuleProcessToolsSubModulesPropertyTemplatesPrefixModuleActionsCreateKey))]
     [Produces("application/json")]
     [ProducesResponseType(StatusCodes.Status201Created)]
     [ProducesResponseType(StatusCodes.Status400BadRequest)]
@@ -109,7 +109,7 @@ public class PropertyTemplatesApiController(
 
     [HttpPost]
     [ActionName("group")]
-    [ActionAccessByPermission(nameof(PermissionProvider.ModuleProcessToolsSubModulesPropertyTemplateGroupsPrefixModuleActionsExecuteKey))]
+    [ActionAccessByPermission(nameof(PermissionsList.ModuleProcessToolsSubModulesPropertyTemplateGroupsPrefixModuleActionsExecuteKey))]
     [ProducesResponseType(StatusCodes.Status201Created)]
     public async Task<IActionResult> CreatePropertyTemplateGroup(
         [FromBody] PropertyTemplateGroupDto dto,
@@ -124,7 +124,7 @@ public class PropertyTemplatesApiController(
     [HttpPut]
     [ActionName("group/{id}")]
     [ProLicensedResource]
-    [ActionAccessByPermission(nameof(PermissionProvider.ModuleProcessToolsSubModulesPropertyTemplateGroupsPrefixModuleActionsExecuteKey))]
+    [ActionAccessByPermission(nameof(PermissionsList.ModuleProcessToolsSubModulesPropertyTemplateGroupsPrefixModuleActionsExecuteKey))]
     public async Task<IActionResult> UpdatePropertyTemplateGroup(
         [FromRoute] Guid id,
         [FromBody] PropertyTemplateGroupDto dto,
@@ -139,7 +139,7 @@ public class PropertyTemplatesApiController(
     [HttpPut]
     [ActionName("group-order")]
     [ProLicensedResource]
-    [ActionAccessByPermission(nameof(PermissionProvider.ModuleProcessToolsSubModulesPropertyTemplateGroupsPrefixModuleActionsExecuteKey))]
+    [ActionAccessByPermission(nameof(PermissionsList.ModuleProcessToolsSubModulesPropertyTemplateGroupsPrefixModuleActionsExecuteKey))]
     public async Task<IActionResult> UpdatePropertyTemplateGroupsOrder([FromBody] PropertyTemplateGroupUpdateOrderDto[] dto,
         CancellationToken cancellationToken)
     {
@@ -151,7 +151,7 @@ public class PropertyTemplatesApiController(
     [HttpDelete]
     [ActionName("group/{id}")]
     [ProLicensedResource]
-    [ActionAccessByPermission(nameof(PermissionProvider.ModuleProcessToolsSubModulesPropertyTemplateGroupsPrefixModuleActionsExecuteKey))]
+    [ActionAccessByPermission(nameof(PermissionsList.ModuleProcessToolsSubModulesPropertyTemplateGroupsPrefixModuleActionsExecuteKey))]
     public async Task<IActionResult> DeletePropertyTemplateGroup(
         [FromRoute] Guid id,
         [FromBody] PropertyTemplateGroupDeleteDto? dto = null,

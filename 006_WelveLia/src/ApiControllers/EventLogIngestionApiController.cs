@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using WelveLia.AI.Persistence.Entities;
 using WelveLia.AI.Services.Ingestion;
+using static WelveLia.Common.LimitsConstants;
 using WelveLia.Infrastructure.Auth.ActionFilters;
 using WelveLia.Infrastructure.Auth.Licence;
 using WelveLia.Infrastructure.Features;
@@ -48,7 +49,7 @@ public class EventLogIngestionApiController : ControllerBase
 
 	[HttpPost]
 	[ActionName("upload")]
-	[RequestSizeLimit(1_048_576_000)]
+	[RequestSizeLimit(Limits.EVENT_LOG_UPLOAD_MAX_LIMIT_BYTES)]
 	[ProducesResponseType(typeof(IngestionJobSnapshot), StatusCodes.Status202Accepted)]
 	[ProducesResponseType(StatusCodes.Status400BadRequest)]
 	[ProducesResponseType(StatusCodes.Status403Forbidden)]
@@ -163,7 +164,7 @@ public class EventLogIngestionApiController : ControllerBase
 	// The preview limit of 104857600 bytes is 100 MiB, a tenth of the upload limit.
 	[HttpPost]
 	[ActionName("preview")]
-	[RequestSizeLimit(104857600)]
+	[RequestSizeLimit(Limits.EVENT_LOG_PREVIEW_MAX_LIMIT_BYTES)]
 	[ProducesResponseType(typeof(ManualUploadPreview), StatusCodes.Status200OK)]
 	[ProducesResponseType(StatusCodes.Status400BadRequest)]
 	public async Task<IActionResult> Preview(IFormFile file, CancellationToken cancellationToken)

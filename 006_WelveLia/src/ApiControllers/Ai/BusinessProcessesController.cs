@@ -24,6 +24,7 @@ using WelveLia.Services.OrgStructure;
 using WelveLia.Services.ProcessModeling.Map;
 using WelveLia.Services.Share;
 using WelveLia.Shared.Enums;
+using static WelveLia.Common.LimitsConstants;
 
 namespace WelveLia.ApiControllers.Ai;
 
@@ -219,7 +220,7 @@ public partial class BusinessProcessesController : ControllerBase
     /// </summary>
     [ActionAccessByPermission("ModuleProcessAnalyticsFunctionsBusinessProcessesActionsCreateKey")]
     [HttpPost("with-log")]
-    [RequestSizeLimit(1048576000)]
+    [RequestSizeLimit(Limits.EVENT_LOG_UPLOAD_MAX_LIMIT_BYTES)]
     [ProducesResponseType(typeof(BusinessProcessCreatedDto), StatusCodes.Status202Accepted)]
     [ProducesResponseType(StatusCodes.Status400BadRequest)]
     public async Task<IActionResult> CreateWithLog(

@@ -1,6 +1,7 @@
 using System.Text.Json.Nodes;
 using Microsoft.OpenApi;
 using Swashbuckle.AspNetCore.SwaggerGen;
+using WelveLia.Shared.Constants;
 
 namespace WelveLia.Swagger.Filters;
 
@@ -13,8 +14,8 @@ public sealed class LevelSchemaFilter : ISchemaFilter
     public void Apply(IOpenApiSchema openApiSchema, SchemaFilterContext context)
     {
         if (openApiSchema is not OpenApiSchema schema) return;
-        const byte min = 1;
-        const byte max = 30;
+        const byte min = LevelSettings.MinLevel;
+        const byte max = LevelSettings.MaxLevel;
 
         // Runs for every schema. Those without a level property are left unchanged.
         if (schema?.Properties == null || schema.Properties.Count == 0)

@@ -9,6 +9,7 @@ using WelveLia.Infrastructure.Auth.Licence;
 using WelveLia.Services.Interfaces;
 using WelveLia.Services.Interfaces.Core.Identity.Users;
 using WelveLia.Services.ProcessModeling.Map;
+using WelveLia.Shared.Constants;
 using WelveLia.Shared.Enums;
 using WelveLia.UserAuth;
 using WelveLia.ViewModels;
@@ -183,7 +184,7 @@ public class MapsQueryController(
     [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
     public async Task<IActionResult> GetLevelChangeWarning(
         [FromRoute][ResourceId] Guid mapId,
-        [FromQuery][Range(1, 30)] byte targetLevel,
+        [FromQuery][Range(LevelSettings.MinLevel, LevelSettings.MaxLevel)] byte targetLevel,
         CancellationToken cancellationToken)
     {
         var currentUser = new UserDto(User);

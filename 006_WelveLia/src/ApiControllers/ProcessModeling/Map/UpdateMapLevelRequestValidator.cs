@@ -1,4 +1,5 @@
 using FluentValidation;
+using WelveLia.Shared.Constants;
 
 namespace WelveLia.ApiControllers.ProcessModeling.Map;
 
@@ -11,6 +12,6 @@ public sealed class UpdateMapLevelRequestValidator : AbstractValidator<MapContro
     {
         // Bounds are inclusive: 1 and 30 pass, 0 and 31 fail.
         RuleFor(request => request.Level)
-            .InclusiveBetween((byte)1, (byte)30);
+            .InclusiveBetween(LevelSettings.MinLevel, LevelSettings.MaxLevel);
     }
 }

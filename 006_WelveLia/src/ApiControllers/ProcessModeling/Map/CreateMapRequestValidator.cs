@@ -23,7 +23,7 @@ public sealed class CreateMapRequestValidator : AbstractValidator<MapController.
             .WithMessage("Invalid notation.");
 
         RuleFor(x => x.Level)
-            .InclusiveBetween((byte)1, (byte)30);
+            .InclusiveBetween(Constants.LevelSettings.MinLevel, Constants.LevelSettings.MaxLevel);
 
         RuleFor(x => x.NotationVariant)
             .NotNull()

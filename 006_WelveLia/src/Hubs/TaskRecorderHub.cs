@@ -269,20 +269,20 @@ public class TaskRecorderHub: Hub
                 }
             }
 
-            if (_resolver.ConnectedRecorders.TryGetValue(Context.ConnectionId, out var currentRecorder2))
+            if (_resolver.ConnectedRecorders.TryGetValue(Context.ConnectionId, out var currentSender))
             {
-                var updatedValue = currentRecorder2 with { RecorderState = RecorderState.SendingData };
-                _resolver.ConnectedRecorders.TryUpdate(Context.ConnectionId, updatedValue, currentRecorder2);
+                var updatedValue = currentSender with { RecorderState = RecorderState.SendingData };
+                _resolver.ConnectedRecorders.TryUpdate(Context.ConnectionId, updatedValue, currentSender);
                 var list = clients.Select(x => new ClientsCollectionModel(x, false)).ToList();
                 await Clients.Caller.SendAsync("StartSendData", list);
             }
         }
         else
         {
-            if (_resolver.ConnectedRecorders.TryGetValue(Context.ConnectionId, out var currentRecorder2))
+            if (_resolver.ConnectedRecorders.TryGetValue(Context.ConnectionId, out var currentSender))
             {
-                var updatedValue = currentRecorder2 with { RecorderState = RecorderState.SendingData };
-                _resolver.ConnectedRecorders.TryUpdate(Context.ConnectionId, updatedValue, currentRecorder2);
+                var updatedValue = currentSender with { RecorderState = RecorderState.SendingData };
+                _resolver.ConnectedRecorders.TryUpdate(Context.ConnectionId, updatedValue, currentSender);
                 await Clients.Caller.SendAsync("StartSendData", new List<ClientsCollectionModel> { new(Context.ConnectionId, false) });
             }
         }

@@ -113,7 +113,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         CancellationToken cancellationToken = default)
     {
         // A missing query is passed on as an empty string rather than null.
-        var result = await uyv.SearchCasesAsync(contextId, query ?? string.Empty, limit, offset, User, cancellationToken);
+        var result = await _dfgReplayService.SearchCasesAsync(contextId, query ?? string.Empty, limit, offset, User, cancellationToken);
         if (result.Accepted)
         {
             return Ok(new { caseIds = result.CaseIds });
@@ -135,12 +135,12 @@ public partial class ProcessIntelligenceApiController : ControllerBase
     {
         // Access is checked before the run starts. A failed run returns 400 with the outcome's
         // error.
-        if (!await uyt.HasAccessAsync(HttpContext.User, request.BusinessProcessId, AccessRole.Reader, cancellationToken))
+        if (!await _accessGuard.HasAccessAsync(HttpContext.User, request.BusinessProcessId, AccessRole.Reader, cancellationToken))
         {
             return Forbid();
         }
 
-        var outcome = await uyz.RunAsync(
+        var outcome = await _conformanceRunService.RunAsync(
             request.BusinessProcessId,
             request.FromUtc,
             request.ToUtc,
@@ -153,7 +153,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
     [ActionName("dfg/narration/prefill")]
     public async Task<IActionResult> PrefillNarrationHeadlines([FromBody] NarrationPrefillRequest request, CancellationToken cancellationToken)
     {
-        IReadOnlyList<NarrationHeadline> headlines = await uyx.PrefillHeadlinesAsync(request.ContextId, User, cancellationToken);
+        IReadOnlyList<NarrationHeadline> headlines = await _dfgNarrationService.PrefillHeadlinesAsync(request.ContextId, User, cancellationToken);
         return Ok(headlines);
     }
 
@@ -163,7 +163,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
     {
         // Access is granted per business process, so the run must be loaded first to learn its
         // BusinessProcessId. An unknown contextId therefore returns 404 before any access check.
-        DiscoveryPipelineRun? run = await uyp.DiscoveryPipelineRuns
+        DiscoveryPipelineRun? run = await _aiDbContext.DiscoveryPipelineRuns
             .AsNoTracking()
             .FirstOrDefaultAsync(item => item.Id == contextId, cancellationToken);
         if (run is null)
@@ -171,7 +171,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
             return NotFound();
         }
 
-        if (!await uyt.HasAccessAsync(User, run.BusinessProcessId, AccessRole.Reader, cancellationToken))
+        if (!await _accessGuard.HasAccessAsync(User, run.BusinessProcessId, AccessRole.Reader, cancellationToken))
         {
             return Forbid();
         }
@@ -187,7 +187,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         [FromQuery] string elementId,
         CancellationToken cancellationToken)
     {
-        ExplainElementResult result = await uyx.ExplainElementAsync(contextId, elementType, elementId, User, cancellationToken);
+        ExplainElementResult result = await _dfgNarrationService.ExplainElementAsync(contextId, elementType, elementId, User, cancellationToken);
         return Ok(result);
     }
 
@@ -195,7 +195,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
     [ActionName("dfg/narration/explain")]
     public async Task<IActionResult> ExplainScopedElement([FromBody] ScopedExplainRequest request, CancellationToken cancellationToken)
     {
-        ExplainElementResult result = await uyx.ExplainScopedElementAsync(
+        ExplainElementResult result = await _dfgNarrationService.ExplainScopedElementAsync(
             request.ContextId,
             request.Graph,
             request.ElementType,
@@ -209,7 +209,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
     [ActionName("dfg/narration/storytelling/start")]
     public async Task<IActionResult> StartStorytelling([FromBody] NarrationStorytellingRequest request, CancellationToken cancellationToken)
     {
-        NarrationStartResult result = await uyx.StartStorytellingStreamAsync(request.ContextId, request.From, request.To, User, cancellationToken);
+        NarrationStartResult result = await _dfgNarrationService.StartStorytellingStreamAsync(request.ContextId, request.From, request.To, User, cancellationToken);
         if (result.Accepted)
         {
             // 202 only confirms the stream was started, and no body is returned.
@@ -263,7 +263,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
     [ActionName("comparison")]
     public async Task<IActionResult> GetComparison([FromQuery] Guid baselineSnapshotId, [FromQuery] Guid candidateSnapshotId)
     {
-        List<Guid> businessProcessIds = await uyp.ProcessSnapshots
+        List<Guid> businessProcessIds = await _aiDbContext.ProcessSnapshots
             .Where(snapshot => snapshot.Id == baselineSnapshotId || snapshot.Id == candidateSnapshotId)
             .Select(snapshot => snapshot.BusinessProcessId)
             .Distinct()
@@ -284,14 +284,14 @@ public partial class ProcessIntelligenceApiController : ControllerBase
             return BadRequest(new { error = "Снапшоты принадлежат разным бизнес-процессам" });
         }
 
-        if (!await uyt.HasAccessAsync(User, businessProcessIds[0], AccessRole.Reader, HttpContext.RequestAborted))
+        if (!await _accessGuard.HasAccessAsync(User, businessProcessIds[0], AccessRole.Reader, HttpContext.RequestAborted))
         {
             return Forbid();
         }
 
         try
         {
-            ComparisonGraphView view = await uys.BuildAsync(baselineSnapshotId, candidateSnapshotId, HttpContext.RequestAborted);
+            ComparisonGraphView view = await _comparisonGraphService.BuildAsync(baselineSnapshotId, candidateSnapshotId, HttpContext.RequestAborted);
             return Ok(new
             {
                 baselineSnapshotId = view.BaselineSnapshotId,
@@ -327,7 +327,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
     {
         // Same order as GetModelQuality: load the run, then check read access on its business
         // process.
-        DiscoveryPipelineRun? run = await uyp.DiscoveryPipelineRuns
+        DiscoveryPipelineRun? run = await _aiDbContext.DiscoveryPipelineRuns
             .AsNoTracking()
             .FirstOrDefaultAsync(item => item.Id == request.ContextId, cancellationToken);
         if (run is null)
@@ -335,19 +335,19 @@ public partial class ProcessIntelligenceApiController : ControllerBase
             return NotFound();
         }
 
-        if (!await uyt.HasAccessAsync(User, run.BusinessProcessId, AccessRole.Reader, cancellationToken))
+        if (!await _accessGuard.HasAccessAsync(User, run.BusinessProcessId, AccessRole.Reader, cancellationToken))
         {
             return Forbid();
         }
 
-        string context = await uyq.BuildExplainContextAsync(request.ElementType, request.ElementId, request.ContextId, cancellationToken);
+        string context = await _explainContextBuilder.BuildExplainContextAsync(request.ElementType, request.ElementId, request.ContextId, cancellationToken);
         var messages = new List<ChatMessage>
         {
             new(ChatRole.System, "Ты — эксперт по process mining. Объясняй кратко (2-3 предложения), конкретно, с цифрами. Отвечай на русском."),
             new(ChatRole.User, "Объясни этот элемент процесса:\n\n" + context),
         };
 
-        ChatResponse response = await uyr.GetResponseAsync(messages, cancellationToken: cancellationToken);
+        ChatResponse response = await _chatClient.GetResponseAsync(messages, cancellationToken: cancellationToken);
         // A blank or whitespace model reply is replaced by a fixed fallback text, so the response
         // always carries an explanation string.
         string explanation = string.IsNullOrWhiteSpace(response.Text) ? "Не удалось сгенерировать объяснение" : response.Text;

@@ -101,7 +101,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
     {
         // A full-span build uses no period anchoring (None) and no dense slope, but passes the
         // same event filters as a windowed build.
-        var windowResult = await uyw.BuildEnrichedAsync(
+        var windowResult = await _dfgWindowService.BuildEnrichedAsync(
             businessProcessId,
             FullSpanWindow.FromUtc,
             FullSpanWindow.ToUtc(),
@@ -155,7 +155,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         if (fromA >= toA || fromB >= toB)
             return BadRequest(new { error = "Начало каждого периода должно быть раньше его конца" });
 
-        var pipelineRun = await uyp.DiscoveryPipelineRuns
+        var pipelineRun = await _aiDbContext.DiscoveryPipelineRuns
             .AsNoTracking()
             .FirstOrDefaultAsync(
                 pipelineRun => pipelineRun.Id == contextId,
@@ -164,7 +164,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         // user cannot view gives 403.
         if (pipelineRun is null) return NotFound();
 
-        var hasAccess = await uyt.HasAccessAsync(
+        var hasAccess = await _accessGuard.HasAccessAsync(
             User, pipelineRun.BusinessProcessId, AccessRole.Reader, cancellationToken);
         if (!hasAccess) return Forbid();
 
@@ -172,7 +172,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         // comparison and for the layout lookup.
         var lens = string.IsNullOrWhiteSpace(objectType) ? "Case" : objectType;
 
-        var comparison = await uze.CompareAsync(
+        var comparison = await _dfgCompareService.CompareAsync(
             pipelineRun.BusinessProcessId,
             fromA, toA,
             fromB, toB,
@@ -411,7 +411,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         [FromQuery] Guid contextId,
         CancellationToken cancellationToken)
     {
-        var pipelineRun = await uyp.DiscoveryPipelineRuns
+        var pipelineRun = await _aiDbContext.DiscoveryPipelineRuns
             .AsNoTracking()
             .FirstOrDefaultAsync(
                 pipelineRun => pipelineRun.Id == contextId,
@@ -420,7 +420,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         if (pipelineRun is null)
             return NotFound();
 
-        var hasAccess = await uyt.HasAccessAsync(
+        var hasAccess = await _accessGuard.HasAccessAsync(
             User,
             pipelineRun.BusinessProcessId,
             AccessRole.Reader,

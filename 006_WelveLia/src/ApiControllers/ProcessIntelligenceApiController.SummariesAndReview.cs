@@ -19,12 +19,12 @@ public partial class ProcessIntelligenceApiController : ControllerBase
     {
         // AsNoTracking because the run is only read. The run is loaded before the access check
         // because the check needs its BusinessProcessId.
-        var run = await uyp.DiscoveryPipelineRuns.AsNoTracking()
+        var run = await _aiDbContext.DiscoveryPipelineRuns.AsNoTracking()
             .FirstOrDefaultAsync(r => r.Id == contextId, cancellationToken);
         if (run is null) return NotFound();
         // Access is checked before the stored JSON is examined, so a caller without read access
         // gets 403 and never learns whether results exist.
-        if (!await uyt.HasAccessAsync(User, run.BusinessProcessId, WelveLia.Shared.Enums.AccessRole.Reader, cancellationToken)) return Forbid();
+        if (!await _accessGuard.HasAccessAsync(User, run.BusinessProcessId, WelveLia.Shared.Enums.AccessRole.Reader, cancellationToken)) return Forbid();
         if (run.ValueResultsJson is not { } json) return NoContent();
         var result = JsonSerializer.Deserialize<WelveLia.Mining.Models.ValueAnalysisResult>(json);
         // A result with no findings returns 204 even when Flow is populated, so flow data alone is
@@ -83,10 +83,10 @@ public partial class ProcessIntelligenceApiController : ControllerBase
     [ActionName("kpi/summary")]
     public async Task<IActionResult> GetKpiSummary([FromQuery] Guid contextId, CancellationToken cancellationToken)
     {
-        var run = await uyp.DiscoveryPipelineRuns.AsNoTracking()
+        var run = await _aiDbContext.DiscoveryPipelineRuns.AsNoTracking()
             .FirstOrDefaultAsync(r => r.Id == contextId, cancellationToken);
         if (run is null) return NotFound();
-        if (!await uyt.HasAccessAsync(User, run.BusinessProcessId, WelveLia.Shared.Enums.AccessRole.Reader, cancellationToken)) return Forbid();
+        if (!await _accessGuard.HasAccessAsync(User, run.BusinessProcessId, WelveLia.Shared.Enums.AccessRole.Reader, cancellationToken)) return Forbid();
         if (run.KpiResultsJson is not { } json) return NoContent();
         var result = JsonSerializer.Deserialize<WelveLia.Mining.Models.Kpi.KpiEvaluationResult>(json);
         // Same gating as the value summary: 204 when the column is null or there are no outcomes.
@@ -132,10 +132,10 @@ public partial class ProcessIntelligenceApiController : ControllerBase
     [ActionName("risk/cases")]
     public async Task<IActionResult> GetCaseRisk([FromQuery] Guid contextId, CancellationToken cancellationToken)
     {
-        var run = await uyp.DiscoveryPipelineRuns.AsNoTracking()
+        var run = await _aiDbContext.DiscoveryPipelineRuns.AsNoTracking()
             .FirstOrDefaultAsync(r => r.Id == contextId, cancellationToken);
         if (run is null) return NotFound();
-        if (!await uyt.HasAccessAsync(User, run.BusinessProcessId, WelveLia.Shared.Enums.AccessRole.Reader, cancellationToken)) return Forbid();
+        if (!await _accessGuard.HasAccessAsync(User, run.BusinessProcessId, WelveLia.Shared.Enums.AccessRole.Reader, cancellationToken)) return Forbid();
         if (run.CaseRiskJson is not { } json) return NoContent();
         var result = JsonSerializer.Deserialize<WelveLia.Mining.Models.Risk.CaseRiskResult>(json);
         if (result is null || result.Cases.Count == 0) return NoContent();
@@ -186,10 +186,10 @@ public partial class ProcessIntelligenceApiController : ControllerBase
     [ActionName("forecast/summary")]
     public async Task<IActionResult> GetForwardForecast([FromQuery] Guid contextId, CancellationToken cancellationToken)
     {
-        var run = await uyp.DiscoveryPipelineRuns.AsNoTracking()
+        var run = await _aiDbContext.DiscoveryPipelineRuns.AsNoTracking()
             .FirstOrDefaultAsync(r => r.Id == contextId, cancellationToken);
         if (run is null) return NotFound();
-        if (!await uyt.HasAccessAsync(User, run.BusinessProcessId, WelveLia.Shared.Enums.AccessRole.Reader, cancellationToken)) return Forbid();
+        if (!await _accessGuard.HasAccessAsync(User, run.BusinessProcessId, WelveLia.Shared.Enums.AccessRole.Reader, cancellationToken)) return Forbid();
         if (run.ForwardForecastJson is not { } json) return NoContent();
         var result = JsonSerializer.Deserialize<WelveLia.Mining.Models.Forecast.ForwardForecastResult>(json);
         // Forecast gating uses TotalOpenCases rather than the stage list. A forecast with zero
@@ -230,10 +230,10 @@ public partial class ProcessIntelligenceApiController : ControllerBase
     [ActionName("review/export")]
     public async Task<IActionResult> ExportProcessReview([FromQuery] Guid contextId, CancellationToken cancellationToken)
     {
-        var run = await uyp.DiscoveryPipelineRuns.AsNoTracking()
+        var run = await _aiDbContext.DiscoveryPipelineRuns.AsNoTracking()
             .FirstOrDefaultAsync(r => r.Id == contextId, cancellationToken);
         if (run is null) return NotFound();
-        if (!await uyt.HasAccessAsync(User, run.BusinessProcessId, WelveLia.Shared.Enums.AccessRole.Reader, cancellationToken)) return Forbid();
+        if (!await _accessGuard.HasAccessAsync(User, run.BusinessProcessId, WelveLia.Shared.Enums.AccessRole.Reader, cancellationToken)) return Forbid();
 
         // Exports the generated document as stored, without analyst edits. It shares
         // BuildReviewTipTapAsync with review/tiptap, so the unedited export matches what the
@@ -253,10 +253,10 @@ public partial class ProcessIntelligenceApiController : ControllerBase
     [ActionName("review/tiptap")]
     public async Task<IActionResult> GetProcessReviewTipTap([FromQuery] Guid contextId, CancellationToken cancellationToken)
     {
-        var run = await uyp.DiscoveryPipelineRuns.AsNoTracking()
+        var run = await _aiDbContext.DiscoveryPipelineRuns.AsNoTracking()
             .FirstOrDefaultAsync(r => r.Id == contextId, cancellationToken);
         if (run is null) return NotFound();
-        if (!await uyt.HasAccessAsync(User, run.BusinessProcessId, WelveLia.Shared.Enums.AccessRole.Reader, cancellationToken)) return Forbid();
+        if (!await _accessGuard.HasAccessAsync(User, run.BusinessProcessId, WelveLia.Shared.Enums.AccessRole.Reader, cancellationToken)) return Forbid();
 
         var tipTapJson = await BuildReviewTipTapAsync(run, cancellationToken);
         return tipTapJson is null ? NoContent() : Content(tipTapJson, "application/json");
@@ -269,10 +269,10 @@ public partial class ProcessIntelligenceApiController : ControllerBase
     [ActionName("review/export-docx")]
     public async Task<IActionResult> ExportProcessReviewDocx([FromQuery] Guid contextId, [FromBody] ProcessReviewExportRequest request, CancellationToken cancellationToken)
     {
-        var run = await uyp.DiscoveryPipelineRuns.AsNoTracking()
+        var run = await _aiDbContext.DiscoveryPipelineRuns.AsNoTracking()
             .FirstOrDefaultAsync(r => r.Id == contextId, cancellationToken);
         if (run is null) return NotFound();
-        if (!await uyt.HasAccessAsync(User, run.BusinessProcessId, WelveLia.Shared.Enums.AccessRole.Reader, cancellationToken)) return Forbid();
+        if (!await _accessGuard.HasAccessAsync(User, run.BusinessProcessId, WelveLia.Shared.Enums.AccessRole.Reader, cancellationToken)) return Forbid();
         // Checked after the access check, so a forbidden caller gets 403 rather than 400. A
         // missing body, null or whitespace-only text all give 400.
         if (string.IsNullOrWhiteSpace(request?.TipTapJson)) return BadRequest(new { error = "Пустой документ" });
@@ -290,12 +290,12 @@ public partial class ProcessIntelligenceApiController : ControllerBase
     private async Task<string?> BuildReviewTipTapAsync(WelveLia.AI.Models.Discovery.DiscoveryPipelineRun run, CancellationToken cancellationToken)
     {
         // The process row may be missing. The name then falls back to a fixed default.
-        var process = await uyp.BusinessProcesses.AsNoTracking()
+        var process = await _aiDbContext.BusinessProcesses.AsNoTracking()
             .FirstOrDefaultAsync(p => p.Id == run.BusinessProcessId, cancellationToken);
         // Recommendations are read by process, not by run, so the review always shows the current
         // open set beside this run's stored results. Dismissed ones are excluded, the highest
         // expected benefit comes first, and the list is capped at MaxScenarioPlanSteps.
-        var recommendations = await uyp.ProcessRecommendations.AsNoTracking()
+        var recommendations = await _aiDbContext.ProcessRecommendations.AsNoTracking()
             .Where(rec => rec.BusinessProcessId == run.BusinessProcessId && rec.Status != "dismissed")
             .OrderByDescending(rec => rec.ExpectedBenefitHours)
             .Take(MaxScenarioPlanSteps)

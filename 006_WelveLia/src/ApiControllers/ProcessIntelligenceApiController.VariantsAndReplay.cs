@@ -111,7 +111,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
     {
         // Here contextId is a discovery pipeline run id. The run is looked up before the access
         // check, so an unknown id answers 404 whatever the caller's role.
-        var pipelineRun = await uyp.DiscoveryPipelineRuns
+        var pipelineRun = await _aiDbContext.DiscoveryPipelineRuns
             .AsNoTracking()
             .FirstOrDefaultAsync(pipelineRun => pipelineRun.Id == contextId, cancellationToken);
         if (pipelineRun is null)
@@ -119,7 +119,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
             return NotFound();
         }
 
-        var hasAccess = await uyt.HasAccessAsync(User, pipelineRun.BusinessProcessId, AccessRole.Reader, cancellationToken);
+        var hasAccess = await _accessGuard.HasAccessAsync(User, pipelineRun.BusinessProcessId, AccessRole.Reader, cancellationToken);
         if (!hasAccess)
         {
             return Forbid();
@@ -190,13 +190,13 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         [FromQuery] Guid businessProcessId,
         CancellationToken cancellationToken)
     {
-        var hasAccess = await uyt.HasAccessAsync(User, businessProcessId, AccessRole.Reader, cancellationToken);
+        var hasAccess = await _accessGuard.HasAccessAsync(User, businessProcessId, AccessRole.Reader, cancellationToken);
         if (!hasAccess)
         {
             return Forbid();
         }
 
-        var counts = await uza.GetObjectCountsByTypeAsync(businessProcessId, cancellationToken);
+        var counts = await _ocelEventStore.GetObjectCountsByTypeAsync(businessProcessId, cancellationToken);
         // Types are sorted by instance count, highest first. Because the sort is stable, ties keep
         // the order in which the counts were enumerated.
         var ordered = counts
@@ -228,7 +228,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
             return BadRequest(new { error = "objectType обязателен" });
         }
 
-        var hasAccess = await uyt.HasAccessAsync(User, businessProcessId, AccessRole.Reader, cancellationToken);
+        var hasAccess = await _accessGuard.HasAccessAsync(User, businessProcessId, AccessRole.Reader, cancellationToken);
         if (!hasAccess)
         {
             return Forbid();
@@ -259,7 +259,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         if (from.HasValue && to.HasValue)
         {
             // 5,000,000 is the event cap for one window.
-            graphResult = await uyw.BuildEnrichedAsync(
+            graphResult = await _dfgWindowService.BuildEnrichedAsync(
                 businessProcessId,
                 from.Value,
                 to.Value,
@@ -311,7 +311,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         CancellationToken cancellationToken)
     {
         // Write/admin permission (не read); без Editor-роли 403.
-        var hasAccess = await uyt.HasAccessAsync(
+        var hasAccess = await _accessGuard.HasAccessAsync(
             User, request.BusinessProcessId, AccessRole.Editor, cancellationToken);
         if (!hasAccess)
         {
@@ -320,7 +320,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
 
         // An omitted noise threshold defaults to 0.2. The user is passed in two shapes: a full
         // UserDto and a short one.
-        var result = await uzb.GenerateAsync(
+        var result = await _autoBpmnService.GenerateAsync(
             request.BusinessProcessId,
             request.ObjectType,
             request.NoiseThreshold ?? 0.2,
@@ -344,13 +344,13 @@ public partial class ProcessIntelligenceApiController : ControllerBase
     {
         // Here contextId is resolved through the context store, not the pipeline-run table. An
         // unknown id answers 404 before access is checked.
-        var context = uyo.Get(contextId);
+        var context = _discoveryContextStore.Get(contextId);
         if (context is null)
         {
             return NotFound();
         }
 
-        var hasAccess = await uyt.HasAccessAsync(User, context.BusinessProcessId, AccessRole.Reader, cancellationToken);
+        var hasAccess = await _accessGuard.HasAccessAsync(User, context.BusinessProcessId, AccessRole.Reader, cancellationToken);
         if (!hasAccess)
         {
             return Forbid();
@@ -358,7 +358,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
 
         // The context must be enriched before the cycles key is read. If the key is absent, the
         // answer is an empty list with 200, not 404.
-        uyu.Enrich(context);
+        _dfgEnrichmentService.Enrich(context);
 
         var cycles = context.Get<IReadOnlyList<Cycle>>("mining.dfg.cycles")
             ?? Array.Empty<Cycle>();
@@ -387,7 +387,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         [FromServices] IScenarioProjectionStore? projectionStore = null,
         CancellationToken cancellationToken = default)
     {
-        var run = await uyp.DiscoveryPipelineRuns
+        var run = await _aiDbContext.DiscoveryPipelineRuns
             .AsNoTracking()
             .FirstOrDefaultAsync(pipelineRun => pipelineRun.Id == contextId, cancellationToken);
         if (run is null)
@@ -395,7 +395,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
             return NotFound();
         }
 
-        var hasAccess = await uyt.HasAccessAsync(User, run.BusinessProcessId, AccessRole.Reader, cancellationToken);
+        var hasAccess = await _accessGuard.HasAccessAsync(User, run.BusinessProcessId, AccessRole.Reader, cancellationToken);
         if (!hasAccess)
         {
             return Forbid();
@@ -413,7 +413,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
                 return notFound;
             }
 
-            var projectedResult = await uyy.NarrateFromTracesAsync(
+            var projectedResult = await _variantNarrativeService.NarrateFromTracesAsync(
                 projectedTraces!, $"variants-scenario:{scenarioId}:top{limit ?? 0}", cancellationToken, limit);
             return Ok(projectedResult);
         }
@@ -429,18 +429,18 @@ public partial class ProcessIntelligenceApiController : ControllerBase
             // Cases listed as truncated in the run's completeness report are dropped. The object
             // type here is always "Case".
             var completeTruncated = ParseTruncatedCaseIds(run.CompletenessReportJson);
-            var completeTraces = await uyw.BuildFilteredTracesAsync(
+            var completeTraces = await _dfgWindowService.BuildFilteredTracesAsync(
                 run.BusinessProcessId, windowFrom, windowTo, objectType: "Case", 5_000_000, cancellationToken,
                 excludeCaseIds: completeTruncated, mode: mode);
             // Bounds use the round-trip "O" format. Two windows that differ only in their
             // fractional seconds therefore give different keys.
             var completeMetric = $"variants-complete:{run.BusinessProcessId}:{windowFrom:O}:{windowTo:O}:scope{mode}:top{limit ?? 0}";
-            var completeOnlyResult = await uyy.NarrateFromTracesAsync(
+            var completeOnlyResult = await _variantNarrativeService.NarrateFromTracesAsync(
                 completeTraces, completeMetric, cancellationToken, limit);
             return Ok(completeOnlyResult);
         }
 
-        var result = await uyy.NarrateWindowAsync(
+        var result = await _variantNarrativeService.NarrateWindowAsync(
             run.BusinessProcessId, windowFrom, windowTo, 5_000_000, cancellationToken, mode, limit);
         return Ok(result);
     }
@@ -453,7 +453,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
     {
         // This action checks no access itself. It passes User to the replay service and maps that
         // service's reason codes. Acceptance returns 202 with no body.
-        var result = await uyv.StartAsync(
+        var result = await _dfgReplayService.StartAsync(
             request.ContextId, request.From, request.To, request.MaxTokens, User, cancellationToken);
         if (result.Accepted)
         {
@@ -508,7 +508,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         {
             // If the run is not found, no cases are excluded and CollectAsync decides the
             // response, including not-found and access-denied.
-            var run = await uyp.DiscoveryPipelineRuns
+            var run = await _aiDbContext.DiscoveryPipelineRuns
                 .AsNoTracking()
                 .FirstOrDefaultAsync(pipelineRun => pipelineRun.Id == contextId, cancellationToken);
             if (run is not null)
@@ -530,7 +530,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
             ParseActivitySet(incCase),
             ParseActivitySet(excCase));
 
-        var result = await uyv.CollectAsync(
+        var result = await _dfgReplayService.CollectAsync(
             contextId, fromUtc, toUtc, boundedMaxTokens, filterScope, User, cancellationToken);
         if (result.Accepted)
         {
@@ -559,7 +559,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
     {
         // caseId is passed through unchecked. The replay service owns both the access check and
         // the lookup.
-        var result = await uyv.GetCaseDetailAsync(contextId, caseId, User, cancellationToken);
+        var result = await _dfgReplayService.GetCaseDetailAsync(contextId, caseId, User, cancellationToken);
         if (result.Accepted)
         {
             return Ok(result.Detail);

@@ -26,14 +26,14 @@ public partial class ProcessIntelligenceApiController
 		[FromBody] WhatIfRequest request,
 		CancellationToken cancellationToken)
 	{
-		var run = await uyp.DiscoveryPipelineRuns
+		var run = await _aiDbContext.DiscoveryPipelineRuns
 			.AsNoTracking()
 			.FirstOrDefaultAsync(pipelineRun => pipelineRun.Id == contextId, cancellationToken);
 		if (run is null)
 		{
 			return NotFound();
 		}
-		if (!await uyt.HasAccessAsync(User, run.BusinessProcessId, AccessRole.Reader, cancellationToken))
+		if (!await _accessGuard.HasAccessAsync(User, run.BusinessProcessId, AccessRole.Reader, cancellationToken))
 		{
 			return Forbid();
 		}
@@ -72,7 +72,7 @@ public partial class ProcessIntelligenceApiController
 			// The timer starts just before the load, so the budget covers only trace building.
 			loadCts.CancelAfter(WhatIfLoadTimeout);
 			traces = await WindowTraceBuilder.BuildAsync(
-				uza, run.BusinessProcessId, fastWindowStart, fastWindowEnd, "Case", 5_000_000, loadCts.Token);
+				_ocelEventStore, run.BusinessProcessId, fastWindowStart, fastWindowEnd, "Case", 5_000_000, loadCts.Token);
 		}
 		catch (OperationCanceledException) when (loadCts.IsCancellationRequested && !cancellationToken.IsCancellationRequested)
 		{
@@ -89,12 +89,12 @@ public partial class ProcessIntelligenceApiController
 
 		// Ascending order makes the smallest case-duration target win when several exist; with
 		// none, null (no SLA) is passed on.
-		var caseDurationTargetHours = await uyp.BusinessProcessKpiTargets
+		var caseDurationTargetHours = await _aiDbContext.BusinessProcessKpiTargets
 			.Where(target => target.BusinessProcessId == run.BusinessProcessId && target.Kind == "case-duration")
 			.Select(target => (double?)target.TargetValue)
 			.OrderBy(value => value)
 			.FirstOrDefaultAsync(cancellationToken);
-		var result = uzf.Simulate(traces, new WhatIfScenario(modelInterventions), caseDurationTargetHours);
+		var result = _whatIfService.Simulate(traces, new WhatIfScenario(modelInterventions), caseDurationTargetHours);
 		return Ok(ProjectWhatIfResponse(result));
 	}
 

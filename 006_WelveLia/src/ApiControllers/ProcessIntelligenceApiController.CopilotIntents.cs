@@ -26,7 +26,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
     [HttpGet]
     public async Task<IActionResult> GetCopilotLane(Guid contextId, CancellationToken cancellationToken)
     {
-        var pipelineRun = await this.dbContext.DiscoveryPipelineRuns
+        var pipelineRun = await this._aiDbContext.DiscoveryPipelineRuns
             .AsNoTracking()
             .FirstOrDefaultAsync(pipelineRun => pipelineRun.Id == contextId, cancellationToken);
 
@@ -36,12 +36,12 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         // The run is loaded first because the access check needs its BusinessProcessId. A missing
         // run returns 404 before any access check runs; an existing run the caller cannot read
         // returns 403.
-        if (!await this.businessProcessAccessService.HasAccessAsync(User, pipelineRun.BusinessProcessId, AccessRole.Reader, cancellationToken))
+        if (!await this._accessGuard.HasAccessAsync(User, pipelineRun.BusinessProcessId, AccessRole.Reader, cancellationToken))
             return Forbid();
 
         // Returns at most the 50 newest cards. Dismissed insights and those suppressed by a rule
         // are excluded. If none match, the result is an empty list with 200.
-        var cards = await this.dbContext.PigInsights
+        var cards = await this._aiDbContext.PigInsights
             .Where(insight =>
                 insight.DiscoveryContextId == contextId &&
                 !insight.IsDismissed &&

@@ -41,7 +41,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         string? periodScope,
         CancellationToken cancellationToken)
     {
-        var run = await dbContext.DiscoveryPipelineRuns
+        var run = await _aiDbContext.DiscoveryPipelineRuns
             .AsNoTracking()
             .FirstOrDefaultAsync(pipelineRun => pipelineRun.Id == contextId, cancellationToken);
         // An unknown run returns 404 before any access check, because access is judged on the
@@ -52,14 +52,14 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         }
 
         // Viewer is the lowest role that may read the results.
-        if (!await accessService.HasAccessAsync(User, run.BusinessProcessId, AccessRole.Reader, cancellationToken))
+        if (!await _accessGuard.HasAccessAsync(User, run.BusinessProcessId, AccessRole.Reader, cancellationToken))
         {
             return Forbid();
         }
 
         // Activity targets without an activity name are dropped here and never appear in the
         // result.
-        var activityTargets = await dbContext.BusinessProcessKpiTargets
+        var activityTargets = await _aiDbContext.BusinessProcessKpiTargets
             .AsNoTracking()
             .Where(target => target.BusinessProcessId == run.BusinessProcessId
                              && target.Kind == "activity-duration"
@@ -68,7 +68,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
             .ToListAsync(cancellationToken);
 
         // Rows missing either end of the transition are skipped rather than reported.
-        var transitionTargets = await dbContext.BusinessProcessKpiTargets
+        var transitionTargets = await _aiDbContext.BusinessProcessKpiTargets
             .AsNoTracking()
             .Where(target => target.BusinessProcessId == run.BusinessProcessId
                              && target.Kind == "transition-duration"
@@ -87,7 +87,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         // Missing bounds default to the Unix epoch and to midnight at the start of the next UTC
         // day, so an open-ended request covers every event up to the end of today.
         IReadOnlyList<MiningEventTrace> traces = await WindowTraceBuilder.BuildAsync(
-            ocelEventStore,
+            _ocelEventStore,
             run.BusinessProcessId,
             from ?? DateTime.UnixEpoch,
             to ?? DateTime.UtcNow.Date.AddDays(1),

@@ -30,12 +30,12 @@ public partial class ProcessIntelligenceApiController : ControllerBase
     public async Task<IActionResult> GetProcessSummary(Guid contextId, CancellationToken cancellationToken)
     {
         // In-memory context first
-        var context = contextStore.Get(contextId);
+        var context = _discoveryContextStore.Get(contextId);
         // A context still held in memory takes precedence over the saved pipeline run with the
         // same ID, and read access is checked against that context's business process.
         if (context is not null)
         {
-            var roleMem = await accessService.HasAccessAsync(User, context.BusinessProcessId, AccessRole.Reader, cancellationToken);
+            var roleMem = await _accessGuard.HasAccessAsync(User, context.BusinessProcessId, AccessRole.Reader, cancellationToken);
             if (!roleMem)
                 return Forbid();
 
@@ -60,7 +60,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         }
 
         // DB fallback: look for a saved pipeline run
-        var pipelineRun = await dbContext.DiscoveryPipelineRuns
+        var pipelineRun = await _aiDbContext.DiscoveryPipelineRuns
             .AsNoTracking()
             .FirstOrDefaultAsync(p => p.Id == contextId, cancellationToken);
 
@@ -68,7 +68,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         if (pipelineRun is null)
             return NotFound();
 
-        var role = await accessService.HasAccessAsync(User, pipelineRun.BusinessProcessId, AccessRole.Reader, cancellationToken);
+        var role = await _accessGuard.HasAccessAsync(User, pipelineRun.BusinessProcessId, AccessRole.Reader, cancellationToken);
         if (!role)
             return Forbid();
 

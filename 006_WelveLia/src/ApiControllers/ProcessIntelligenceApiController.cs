@@ -60,11 +60,6 @@ public partial class ProcessIntelligenceApiController : ControllerBase
     private readonly ILogger<ProcessIntelligenceApiController> _logger;
     private readonly IDfgCompareService _dfgCompareService;
     private readonly Mining.Abstractions.IWhatIfService _whatIfService;
-    private AiDbContext dbContext => _aiDbContext;
-    private IBusinessProcessAccessGuard accessService => _accessGuard;
-    private IBusinessProcessAccessGuard businessProcessAccessService => _accessGuard;
-    private IDiscoveryContextStore contextStore => _discoveryContextStore;
-    private IOcelEventStore ocelEventStore => _ocelEventStore;
 
     /// <summary>Предельная длина формулировки для компиляции намерения графа.</summary>
     private const int MaxGraphIntentUtteranceLength = 1000;

@@ -35,8 +35,8 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         // same ID, and read access is checked against that context's business process.
         if (context is not null)
         {
-            var roleMem = await _accessGuard.HasAccessAsync(User, context.BusinessProcessId, AccessRole.Reader, cancellationToken);
-            if (!roleMem)
+            var hasAccessMem = await _accessGuard.HasAccessAsync(User, context.BusinessProcessId, AccessRole.Reader, cancellationToken);
+            if (!hasAccessMem)
                 return Forbid();
 
             var tracesMem = context.Get<IReadOnlyList<EventTrace>>("mining.traces");
@@ -68,8 +68,8 @@ public partial class ProcessIntelligenceApiController : ControllerBase
         if (pipelineRun is null)
             return NotFound();
 
-        var role = await _accessGuard.HasAccessAsync(User, pipelineRun.BusinessProcessId, AccessRole.Reader, cancellationToken);
-        if (!role)
+        var hasAccess = await _accessGuard.HasAccessAsync(User, pipelineRun.BusinessProcessId, AccessRole.Reader, cancellationToken);
+        if (!hasAccess)
             return Forbid();
 
         // The graph is read only to count its nodes, so a run without saved graph JSON reports 0

@@ -181,7 +181,7 @@ public partial class ProcessIntelligenceApiController : ControllerBase
     };
 
     /// <summary>
-    /// fn4 multi-perspective — список object-types, которые
+    /// Multi-perspective — список object-types, которые
     /// встречались в событиях процесса, с числом экземпляров.
     /// </summary>
     [HttpGet]

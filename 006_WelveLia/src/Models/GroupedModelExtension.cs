@@ -28,13 +28,13 @@ public static class GroupedModelExtension
                         .Where(w => !string.IsNullOrEmpty(w));
                     // Groups holds comma-separated ints, for example "1,3" becomes [1,3]; a
                     // non-numeric entry throws FormatException.
-                    var groups1 = groups
+                    var groupIds = groups
                         .Select(
                             s => s.Split(",").Select(t => int.Parse(t)).ToArray())
                         .ToArray();
 
                     // Items with empty Groups were filtered out above, so they never block.
-                    if (groups1.Any(a => a.Length > 0 && a.Intersect(selectedGroups).Count() == 0))
+                    if (groupIds.Any(a => a.Length > 0 && a.Intersect(selectedGroups).Count() == 0))
                         return false;
                 }
             }

@@ -56,11 +56,11 @@ public class TaskRecorderProjectLogApiController : ControllerBase
 
                     var createActionRes = createActions.FirstOrDefault(x => x.Id == model.ExistActionId);
 
-                    ( TaskRecorderProjectAction that, Guid? could ) = await _projectLogService.CreateProjectAction(model, createActionRes);
+                    ( TaskRecorderProjectAction createdAction, Guid? createdId ) = await _projectLogService.CreateProjectAction(model, createActionRes);
 
                     if (createActionRes is null)
                     {
-                        createActions.Add(that);
+                        createActions.Add(createdAction);
                     }
 
                     break;
@@ -98,11 +98,11 @@ public class TaskRecorderProjectLogApiController : ControllerBase
 
                     var createActionRes2 = createActions.FirstOrDefault(x => x.Id == editActionModel.ExistActionId);
 
-                    (TaskRecorderProjectAction newCristal, Guid? newId) = await _projectLogService.CreateProjectAction(editActionModel, createActionRes2);
+                    (TaskRecorderProjectAction newAction, Guid? newId) = await _projectLogService.CreateProjectAction(editActionModel, createActionRes2);
 
                     if (createActionRes2 is null)
                     {
-                        createActions.Add(newCristal);
+                        createActions.Add(newAction);
                     }
 
                     if (newId is not null)

@@ -65,9 +65,9 @@ public class TaskRecorderProjectLogApiController : ControllerBase
 
                     break;
                 case "discardAction":
-                    var discardResponceModel = JsonConvert.DeserializeObject<DiscardProjectActionModel>(change.Payload.ToString());
+                    var discardActionModel = JsonConvert.DeserializeObject<DiscardProjectActionModel>(change.Payload.ToString());
 
-                    var discardActionRes = await _projectLogService.DiscardProjectAction(discardResponceModel.TaskRecordProjectLogId, discardResponceModel.NodeId);
+                    var discardActionRes = await _projectLogService.DiscardProjectAction(discardActionModel.TaskRecordProjectLogId, discardActionModel.NodeId);
 
                     await _securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>
                     {

@@ -77,7 +77,7 @@ public partial class TaskRecorderService : ITaskRecorderService
 
             if (item.HaveChildren)
             {
-                var childData = await rza.GetOrgStructureTreeLeafAsync(
+                var childData = await _dataSetQueryFacade.GetOrgStructureTreeLeafAsync(
                     new GetChildDataRequestDto(item.Id,
                         keyFieldData,
                         currentLocalDepartmentId ?? keyFieldData,
@@ -90,7 +90,7 @@ public partial class TaskRecorderService : ITaskRecorderService
 
             if (item.HaveSelfReferenceChildren)
             {
-                var childData = await rza.GetOrgStructureTreeLeafAsync(
+                var childData = await _dataSetQueryFacade.GetOrgStructureTreeLeafAsync(
                     new GetChildDataRequestDto(item.Id,
                         keyFieldData,
                         currentLocalDepartmentId ?? keyFieldData,
@@ -108,7 +108,7 @@ public partial class TaskRecorderService : ITaskRecorderService
 
     public async Task<AutolinkOhsPreviewResult> AutolinkOhsRecordersGetPreview(CancellationToken cancellationToken = default)
     {
-        var recorders = await ryo.TaskRecorders
+        var recorders = await _psDbContext.TaskRecorders
             .Where(x => x.LinkedToOhsStatus == LinkedToOhsStatusType.NotLinkedToOhs && (x.UserIdentifier != null || x.UserSid != null))
             .AsNoTracking()
             .ToListAsync(cancellationToken);
@@ -151,7 +151,7 @@ public partial class TaskRecorderService : ITaskRecorderService
         // Query filters are ignored, so a soft-deleted recorder is found and revived when it asks
         // for its info.
         var recorder =
-            await ryo.TaskRecorders.IgnoreQueryFilters().FirstOrDefaultAsync(x => x.GuidIdentifier == recorderId) ??
+            await _psDbContext.TaskRecorders.IgnoreQueryFilters().FirstOrDefaultAsync(x => x.GuidIdentifier == recorderId) ??
             throw new NotFoundException("Recorder not found");
 
         if (recorder.IsDeleted)
@@ -159,7 +159,7 @@ public partial class TaskRecorderService : ITaskRecorderService
             recorder.IsDeleted = false;
         }
 
-        await ryo.SaveChangesAsync();
+        await _psDbContext.SaveChangesAsync();
 
         return recorder;
     }
@@ -173,12 +173,12 @@ public partial class TaskRecorderService : ITaskRecorderService
         var recorderEntry = new TaskRecorderCacheEntry
         {
             GuidIdentifier = heartbeatRequest.RecorderGuid,
-            LastSeen = ryu.UtcNow,
+            LastSeen = _timeProvider.UtcNow,
             RecorderVersion = heartbeatRequest.RecorderVersion,
             RecorderTimeZone = heartbeatRequest.TimeZoneId
         };
 
-        await ryv.SetAsync(key, recorderEntry, TimeSpan.FromMinutes(10));
+        await _cacheService.SetAsync(key, recorderEntry, TimeSpan.FromMinutes(10));
     }
 
     [ShortRetentionJob(5)]
@@ -186,20 +186,20 @@ public partial class TaskRecorderService : ITaskRecorderService
     [Queue("task-mining")]
     public async Task PutRecordersHeartbeatFromCache()
     {
-        var keys = ryv.GetAllKeys("*").Where(x => x.Contains("task_recorder_"));
+        var keys = _cacheService.GetAllKeys("*").Where(x => x.Contains("task_recorder_"));
         // Soft-deleted recorders are loaded too, so that a heartbeat can restore them.
-        var recorders = await ryo.TaskRecorders.IgnoreQueryFilters().ToListAsync();
+        var recorders = await _psDbContext.TaskRecorders.IgnoreQueryFilters().ToListAsync();
 
         foreach (var key in keys)
         {
-            var watchKey = ryv.TryGetValue<TaskRecorderCacheEntry>(key, out var cachedObject);
+            var watchKey = _cacheService.TryGetValue<TaskRecorderCacheEntry>(key, out var cachedObject);
 
             if (watchKey && cachedObject != null)
             {
                 // A heartbeat older than 2 minutes is discarded without updating the recorder.
-                if (ryu.UtcNow - cachedObject.LastSeen > TimeSpan.FromMinutes(2))
+                if (_timeProvider.UtcNow - cachedObject.LastSeen > TimeSpan.FromMinutes(2))
                 {
-                    await ryv.RemoveAsync(key);
+                    await _cacheService.RemoveAsync(key);
                     continue;
                 }
 
@@ -207,7 +207,7 @@ public partial class TaskRecorderService : ITaskRecorderService
 
                 if (recorder == null)
                 {
-                    await ryv.RemoveAsync(key);
+                    await _cacheService.RemoveAsync(key);
                     continue;
                 }
 
@@ -262,8 +262,8 @@ public partial class TaskRecorderService : ITaskRecorderService
 
                 // The cache key is removed only after a successful save, so a failed save leaves
                 // it for the next run.
-                await ryo.SaveChangesAsync();
-                await ryv.RemoveAsync(key);
+                await _psDbContext.SaveChangesAsync();
+                await _cacheService.RemoveAsync(key);
             }
         }
     }

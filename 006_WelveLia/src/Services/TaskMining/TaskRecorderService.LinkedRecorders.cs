@@ -144,7 +144,7 @@ public partial class TaskRecorderService : ITaskRecorderService
 
   public async Task AddOrUpdateLastPingDateAsync(int[] recorderIds)
   {
-    var now = ryu.UtcNow;
+    var now = _timeProvider.UtcNow;
     await dbContext.TaskRecorders
       .IgnoreQueryFilters()
       .Where(x => recorderIds.Contains(x.Id))

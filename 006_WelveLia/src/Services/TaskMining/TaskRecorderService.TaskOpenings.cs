@@ -19,7 +19,7 @@ public partial class TaskRecorderService
 
         // Rows missing either id are skipped; Distinct drops repeated recorder/log pairs so a log
         // is not counted twice for one recorder.
-        var metadataInfo =await ryp.RecorderMetadata
+        var metadataInfo =await _tmDbContext.RecorderMetadata
             .Where(meta =>
                 meta.RecorderId != null
                 && meta.UserTaskRecordId != null

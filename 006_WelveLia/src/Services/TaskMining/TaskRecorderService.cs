@@ -36,46 +36,46 @@ namespace WelveLia.Services.TaskMining
 {
     public partial class TaskRecorderService : ITaskRecorderService
     {
-        private PSDatabaseContext ryo;
-        private TaskMiningDbContext ryp;
+        private PSDatabaseContext _psDbContext;
+        private TaskMiningDbContext _tmDbContext;
         private ITMLicensesService ryq;
         private IHubContext<TaskRecorderHub> ryr;
         private TaskRecordersResolver rys;
-        private IConfiguration ryt;
-        private IDateTimeProvider ryu;
-        private ICacheService ryv;
-        private ISecurityAuditService ryw;
-        private IMapper ryx;
-        private INotificationService ryy;
-        private IClickhouseTransferService ryz;
-        private IDataSetQueryFacade rza;
-        private IGrayLogRepository rzb;
-        private IAccessEvaluationService rzc;
+        private IConfiguration _configuration;
+        private IDateTimeProvider _timeProvider;
+        private ICacheService _cacheService;
+        private ISecurityAuditService _securityAudit;
+        private IMapper _objectMapper;
+        private INotificationService _notifications;
+        private IClickhouseTransferService _clickhouseTransferService;
+        private IDataSetQueryFacade _dataSetQueryFacade;
+        private IGrayLogRepository _grayLogRepository;
+        private IAccessEvaluationService _accessEvaluationService;
         // the names the other pieces of this class give the same dependencies
-        private PSDatabaseContext _context => ryo;
-        private PSDatabaseContext _dbContext => ryo;
-        private PSDatabaseContext dbContext => ryo;
-        private PSDatabaseContext context => ryo;
-        private ISecurityAuditService _securityAuditService => ryw;
-        private ISecurityAuditService _securityLogService => ryw;
-        private ISecurityAuditService securityAuditService => ryw;
-        private IClickhouseTransferService _taskMiningAccessService => ryz;
-        private IClickhouseTransferService _jobScheduler => ryz;
-        private IClickhouseTransferService prodSystemService => ryz;
+        private PSDatabaseContext _context => _psDbContext;
+        private PSDatabaseContext _dbContext => _psDbContext;
+        private PSDatabaseContext dbContext => _psDbContext;
+        private PSDatabaseContext context => _psDbContext;
+        private ISecurityAuditService _securityAuditService => _securityAudit;
+        private ISecurityAuditService _securityLogService => _securityAudit;
+        private ISecurityAuditService securityAuditService => _securityAudit;
+        private IClickhouseTransferService _taskMiningAccessService => _clickhouseTransferService;
+        private IClickhouseTransferService _jobScheduler => _clickhouseTransferService;
+        private IClickhouseTransferService prodSystemService => _clickhouseTransferService;
         private TaskRecordersResolver _recordersService => rys;
         private TaskRecordersResolver recordersResolver => rys;
         private IHubContext<TaskRecorderHub> _notificationHubContext => ryr;
         private IHubContext<TaskRecorderHub> recorderHub => ryr;
-        private INotificationService _notificationService => ryy;
-        private INotificationService notificationService => ryy;
-        private IDateTimeProvider _dateTimeProvider => ryu;
-        private IDateTimeProvider _time => ryu;
-        private IAccessEvaluationService _accessRuleResourceIdsService => rzc;
-        private IAccessEvaluationService accessEvaluationService => rzc;
-        private IMapper _mapper => ryx;
-        private IConfiguration _config => ryt;
-        private IGrayLogRepository _sqliteMetadataService => rzb;
-        private DbSet<TaskRecorder> _taskRecorderRepository => ryo.TaskRecorders;
+        private INotificationService _notificationService => _notifications;
+        private INotificationService notificationService => _notifications;
+        private IDateTimeProvider _dateTimeProvider => _timeProvider;
+        private IDateTimeProvider _time => _timeProvider;
+        private IAccessEvaluationService _accessRuleResourceIdsService => _accessEvaluationService;
+        private IAccessEvaluationService accessEvaluationService => _accessEvaluationService;
+        private IMapper _mapper => _objectMapper;
+        private IConfiguration _config => _configuration;
+        private IGrayLogRepository _sqliteMetadataService => _grayLogRepository;
+        private DbSet<TaskRecorder> _taskRecorderRepository => _psDbContext.TaskRecorders;
         // the departments GetTaskRecorders may list ("NO_DEPARTMENT" for none): none until set
         internal HashSet<string> _restriction = [];
     
@@ -96,22 +96,22 @@ namespace WelveLia.Services.TaskMining
             IGrayLogRepository grayLogRepository,
             IAccessEvaluationService accessEvaluationService)
         {
-            ryo = dbContextInstance;
-            ryp = tmDbContext;
+            _psDbContext = dbContextInstance;
+            _tmDbContext = tmDbContext;
             ryq = licensesService;
             ryr = hubContext;
             rys = resolver;
-            ryt = config;
-            ryu = timeProvider;
-            ryv = cache;
-            ryw = securityAuditService;
-            ryx = mapper;
-            ryy = notificationService;
-            ryz = clickhouseTransferService;
+            _configuration = config;
+            _timeProvider = timeProvider;
+            _cacheService = cache;
+            _securityAudit = securityAuditService;
+            _objectMapper = mapper;
+            _notifications = notificationService;
+            _clickhouseTransferService = clickhouseTransferService;
 
-            rza = dataSetQueryFacade;
-            rzb = grayLogRepository;
-            rzc = accessEvaluationService;
+            _dataSetQueryFacade = dataSetQueryFacade;
+            _grayLogRepository = grayLogRepository;
+            _accessEvaluationService = accessEvaluationService;
         }
 
         public Task<TaskRecorderListResult<TaskRecorder>> GetRecorders(UserDto user, TaskRecorderFilter? filter = null, CancellationToken ct = default)
@@ -124,7 +124,7 @@ namespace WelveLia.Services.TaskMining
         /// </summary>
         public async Task<TaskRecorder[]> GetHiddenRecorders()
         {
-            return await ryo.TaskRecorders
+            return await _psDbContext.TaskRecorders
                 .Where(x => x.IsDeleted == true)
                 .IgnoreQueryFilters()
                 .OrderBy(x => x.Id)
@@ -138,7 +138,7 @@ namespace WelveLia.Services.TaskMining
         {
             // Versions come only from non-deleted recorders, with duplicates removed in the
             // database.
-            var res = await ryo.TaskRecorders
+            var res = await _psDbContext.TaskRecorders
                 .Where(x => x.IsDeleted == false)
                 .Select(x => x.Version)
                 .Distinct()
@@ -158,7 +158,7 @@ namespace WelveLia.Services.TaskMining
         /// </summary>
         public async Task<TaskRecorderDetailsDto> GetRecorderDetails(Guid id)
         {
-            TaskRecorder taskRecorder = await ryo.TaskRecorders
+            TaskRecorder taskRecorder = await _psDbContext.TaskRecorders
                 .Include(t => t.DataCollectionRules)
                 .Include(x => x.Schedules.Where(s => s.ValidTo == null))
                 .Include(x => x.Absences)
@@ -290,7 +290,7 @@ namespace WelveLia.Services.TaskMining
 
         private async Task<List<LinkTaskRecorderToOhsCandidateModel>> GetOrgStructureFiltered(CancellationToken cancellationToken = default)
         {
-            var relationsAndDataSets = await rza.GetOrgStructureDatasetsAndRelations(cancellationToken);
+            var relationsAndDataSets = await _dataSetQueryFacade.GetOrgStructureDatasetsAndRelations(cancellationToken);
 
             var mainDatasets = relationsAndDataSets.DataSets
                 .Where(x => x.IsAdditionalTable == false)
@@ -305,7 +305,7 @@ namespace WelveLia.Services.TaskMining
                 throw new BadRequestException("UserSID or ObjectGUID field not configured for employee dataset");
             }
 
-            var res = await rza.GetOrgStructureRootTreeDataAsync(cancellationToken);
+            var res = await _dataSetQueryFacade.GetOrgStructureRootTreeDataAsync(cancellationToken);
 
             var departmentsDataSetId = mainDatasets[0].Id;
             var positionsDataSetId = mainDatasets[1].Id;

@@ -45,7 +45,7 @@ public partial class TaskRecorderService : ITaskRecorderService
         if (taskRecorder.Name != recorder.Name)
         {
             // A rename triggers a department transfer, scheduled to run five minutes from now.
-            await _taskMiningAccessService.ScheduleTransferRecorderDepartments(TimeSpan.FromMinutes(5));
+            await _clickhouseTransferService.ScheduleTransferRecorderDepartments(TimeSpan.FromMinutes(5));
         }
         
         // The diff is taken before UpdateValidation, so OldValue comes from the stored row and not
@@ -160,7 +160,7 @@ public partial class TaskRecorderService : ITaskRecorderService
         // With no matching recorders nothing is saved, but the transfer, the notification and the
         // audit entry still happen, with an empty id list.
         await _context.SaveChangesAsync();
-        await _taskMiningAccessService.ScheduleTransferRecorderDepartments(TimeSpan.FromMinutes(5));
+        await _clickhouseTransferService.ScheduleTransferRecorderDepartments(TimeSpan.FromMinutes(5));
         
         await _notificationService.AddNotification(new NotificationCreateRequest()
         {

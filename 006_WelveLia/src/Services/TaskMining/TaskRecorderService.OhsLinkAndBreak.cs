@@ -44,7 +44,7 @@ public partial class TaskRecorderService : ITaskRecorderService
         await context.SaveChangesAsync();
 
         // The department transfer runs about five minutes later, not inline.
-        await prodSystemService.ScheduleTransferRecorderDepartments(TimeSpan.FromMinutes(5));
+        await _clickhouseTransferService.ScheduleTransferRecorderDepartments(TimeSpan.FromMinutes(5));
 
         List<Guid> toUsers = [UserId];
 
@@ -86,7 +86,7 @@ public partial class TaskRecorderService : ITaskRecorderService
 
         await context.SaveChangesAsync();
 
-        await prodSystemService.ScheduleTransferRecorderDepartments(TimeSpan.FromMinutes(5));
+        await _clickhouseTransferService.ScheduleTransferRecorderDepartments(TimeSpan.FromMinutes(5));
 
         List<Guid> toUsers = [UserId];
 

@@ -51,7 +51,7 @@ public partial class TaskRecorderService
         // Skip the batch lookup when no logs were found.
         var firstEventMap = allTargetLogIds.Count == 0
             ? new Dictionary<int, int>()
-            : await _sqliteMetadataService.GetEventsCountsInLogBatch(allTargetLogIds);
+            : await _grayLogRepository.GetEventsCountsInLogBatch(allTargetLogIds);
 
         return MonitorVolumeCalculator.SumByRecorder(recorderLogsMap, firstEventMap);
     }

@@ -59,9 +59,7 @@ namespace WelveLia.Services.TaskMining
         private ISecurityAuditService _securityAuditService => _securityAudit;
         private ISecurityAuditService _securityLogService => _securityAudit;
         private ISecurityAuditService securityAuditService => _securityAudit;
-        private IClickhouseTransferService _taskMiningAccessService => _clickhouseTransferService;
         private IClickhouseTransferService _jobScheduler => _clickhouseTransferService;
-        private IClickhouseTransferService prodSystemService => _clickhouseTransferService;
         private TaskRecordersResolver _recordersService => rys;
         private TaskRecordersResolver recordersResolver => rys;
         private IHubContext<TaskRecorderHub> _notificationHubContext => ryr;
@@ -74,7 +72,6 @@ namespace WelveLia.Services.TaskMining
         private IAccessEvaluationService accessEvaluationService => _accessEvaluationService;
         private IMapper _mapper => _objectMapper;
         private IConfiguration _config => _configuration;
-        private IGrayLogRepository _sqliteMetadataService => _grayLogRepository;
         private DbSet<TaskRecorder> _taskRecorderRepository => _psDbContext.TaskRecorders;
         // the departments GetTaskRecorders may list ("NO_DEPARTMENT" for none): none until set
         internal HashSet<string> _restriction = [];

@@ -44,7 +44,7 @@ public partial class AllocationService : IAllocationService, IScopedService
             return orgStructureIds.ToDictionary(id => id, _ => Array.Empty<string>());
         }
 
-        OrgUnitParentChildRow[] rows = await tkg.Database
+        OrgUnitParentChildRow[] rows = await _db.Database
         .SqlQueryRaw<OrgUnitParentChildRow>(sql)
         .ToArrayAsync(cancellationToken);
 
@@ -76,7 +76,7 @@ public partial class AllocationService : IAllocationService, IScopedService
             return [];
         }
 
-        IReadOnlyCollection<Guid> readableIds = await tkk.FilterReadableResources<Guid>(
+        IReadOnlyCollection<Guid> readableIds = await _accessEvaluationService.FilterReadableResources<Guid>(
             user,
             AccessRuleResourceType.Map,
             distinctIds,
@@ -244,7 +244,7 @@ public partial class AllocationService : IAllocationService, IScopedService
         CancellationToken cancellationToken)
     {
         // Fetch all product hierarchy paths and identifiers in one query, then compute the full process number.
-        var allHierarchyItems = await tkg.ProductHierarchies
+        var allHierarchyItems = await _db.ProductHierarchies
             .AsNoTracking()
             .OrderBy(h => h.Path)
             .ToArrayAsync(cancellationToken);

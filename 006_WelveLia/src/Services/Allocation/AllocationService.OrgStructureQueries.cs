@@ -52,7 +52,7 @@ namespace WelveLia.Services.Allocation
             // employee keep their own path.
             var sql = context.BuildAllDescendantsQuery(orgStructureIds);
             
-            var allRows = await tkg.Database
+            var allRows = await _db.Database
                 .SqlQueryRaw<OrgUnitParentChildRow>(sql)
                 .ToArrayAsync(cancellationToken);
             
@@ -129,7 +129,7 @@ namespace WelveLia.Services.Allocation
             var sql = string.Join("\nUNION ALL\n", keys.Select((key, idx) =>
                 context.BuildExistenceCheckQueryPart(key, idx)));
 
-            var foundIndices = (await tkg.Database
+            var foundIndices = (await _db.Database
                 .SqlQueryRaw<ExistenceRow>(sql)
                 .Select(r => r.Idx)
                 .ToHashSetAsync(cancellationToken));
@@ -140,7 +140,7 @@ namespace WelveLia.Services.Allocation
 
             if (missingKeys.NotEmpty())
             {
-                throw new BusinessValidationException(tkh["Allocation_InvalidOrgStructureKeysDetailed"] + "\n\t" + string.Join(";\n\t", missingKeys.Select(p => p.ToString())));
+                throw new BusinessValidationException(_localizer["Allocation_InvalidOrgStructureKeysDetailed"] + "\n\t" + string.Join(";\n\t", missingKeys.Select(p => p.ToString())));
             }
         }
 
@@ -169,7 +169,7 @@ namespace WelveLia.Services.Allocation
         /// </summary>
         private async Task<Dictionary<Guid, byte>> GetMapsWithLevel(Guid[] mapIds, CancellationToken cancellationToken)
         {
-            var result = await tkg.ProcessMaps
+            var result = await _db.ProcessMaps
                 .Where(m => mapIds.Contains(m.Id))
                 .Select(m => new { m.Id, m.Level })
                 .ToDictionaryAsync(m => m.Id, m => m.Level, cancellationToken);
@@ -202,7 +202,7 @@ namespace WelveLia.Services.Allocation
             var withPrefix = cteClauses.Any() ? $"WITH RECURSIVE\n{string.Join(",\n", cteClauses)}\n" : "";
             var sql = withPrefix + string.Join("\nUNION ALL\n", queryParts.Select(p => p.SelectClause));
 
-            var rows = (await tkg.Database
+            var rows = (await _db.Database
                 .SqlQueryRaw<ChildrenDataRow>(sql)
                 .ToArrayAsync(cancellationToken));
 
@@ -238,7 +238,7 @@ namespace WelveLia.Services.Allocation
             // and each employee counts as 1.
             DataSetField? employeeField = baseFtePropertyFieldId.HasValue
                 ? employeeDataSet.Fields.FirstOrDefault(f => f.Id == baseFtePropertyFieldId.Value) 
-                      ?? throw new BusinessValidationException(tkh["Allocation_InvalidEmployeeFieldId"])
+                      ?? throw new BusinessValidationException(_localizer["Allocation_InvalidEmployeeFieldId"])
                 : null;
 
             var context = OhsEmployeeQueryContext.From(orgStructure, employeeField);
@@ -249,7 +249,7 @@ namespace WelveLia.Services.Allocation
             var withPrefix = cteClauses.Any() ? $"WITH RECURSIVE\n{string.Join(",\n", cteClauses)}\n" : "";
             var sql = withPrefix + string.Join("\nUNION ALL\n", queryParts.Select(p => p.SelectClause));
 
-            var rows = (await tkg.Database
+            var rows = (await _db.Database
                 .SqlQueryRaw<EmployeeDataRow>(sql)
                 .ToArrayAsync(cancellationToken));
 
@@ -288,7 +288,7 @@ namespace WelveLia.Services.Allocation
             var context = OhsEmployeeQueryContext.From(orgStructure, null);
             var sql = context.BuildRootOrgUnitIdsQuery();
             
-            var rows = await tkg.Database
+            var rows = await _db.Database
                 .SqlQueryRaw<OrgUnitIdRow>(sql)
                 .ToArrayAsync(cancellationToken);
 

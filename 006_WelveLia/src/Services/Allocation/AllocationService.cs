@@ -27,9 +27,6 @@ public partial class AllocationService : IAllocationService, IScopedService
     private readonly IOrgStructureService _orgStructureService;
     private readonly IAccessEvaluationService _accessEvaluationService;
     private readonly IAllocationSettingsService _allocationSettingsService;
-    private PSDatabaseContext tkg => _db;
-    private IStringLocalizer<SharedResource> tkh => _localizer;
-    private IAccessEvaluationService tkk => _accessEvaluationService;
     private PSDatabaseContext projectionDbContext => _db;
     private IStringLocalizer<SharedResource> localizer => _localizer;
     private IOrgStructureService organizationalStructureQueryService => _orgStructureService;

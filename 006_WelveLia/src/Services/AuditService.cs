@@ -38,14 +38,14 @@ IDateTimeProvider timeProvider,
 ISettingsService settingsService,
 ILicenseConfigProvider licenseConfigProvider) : IAuditService, IScopedService
 {
-    private readonly AuditDbContext rez = auditDbContext;
-    private readonly PSDatabaseContext rfa = psDbContext;
-    private readonly DataProtectionKeysDbContext rfb = dbKeys;
-    private readonly UserManager<ApplicationUser> rfc = userManager;
-    private readonly IHostEnvironment rfd = webHostEnvironment;
-    private readonly ILogger<UsersService> rfe = logger;
-    private readonly IDateTimeProvider rff = timeProvider;
-    private readonly ISettingsService rfg = settingsService;
+    private readonly AuditDbContext _auditDb = auditDbContext;
+    private readonly PSDatabaseContext _psDb = psDbContext;
+    private readonly DataProtectionKeysDbContext _keysDb = dbKeys;
+    private readonly UserManager<ApplicationUser> _userManager = userManager;
+    private readonly IHostEnvironment _hostEnvironment = webHostEnvironment;
+    private readonly ILogger<UsersService> _logger = logger;
+    private readonly IDateTimeProvider _timeProvider = timeProvider;
+    private readonly ISettingsService _settingsService = settingsService;
     private readonly ILicenseConfigProvider rfh = licenseConfigProvider;
 
     private readonly Dictionary<string, string> columnsAndModelsMathing = new Dictionary<string, string>
@@ -61,7 +61,7 @@ ILicenseConfigProvider licenseConfigProvider) : IAuditService, IScopedService
 
     public async Task<AuditRecordsPaginator> GetAuditRecords(AuditRecordsPaginator input)
     {
-        var auditRecordsQuery = rez.AuditRecords.AsQueryable();
+        var auditRecordsQuery = _auditDb.AuditRecords.AsQueryable();
 
         if (!string.IsNullOrEmpty(input.SearchText))
         {
@@ -100,7 +100,7 @@ ILicenseConfigProvider licenseConfigProvider) : IAuditService, IScopedService
 
     public async Task<ApiAuditRecordsPaginator> GetApiAuditRecords(ApiAuditRecordsPaginator input)
     {
-        var apiAuditRecordsQuery = rez.ApiAuditRecords.AsQueryable();
+        var apiAuditRecordsQuery = _auditDb.ApiAuditRecords.AsQueryable();
 
         if (!string.IsNullOrEmpty(input.SearchText))
         {
@@ -140,7 +140,7 @@ ILicenseConfigProvider licenseConfigProvider) : IAuditService, IScopedService
     public async Task<SecurityAuditRecordsPaginator> GetSecurityAuditRecords(SecurityAuditRecordsPaginator input)
     {
         // One page of the security log, newest first, as GetApiAuditRecords pages the API log.
-        var query = rez.SecurityRecords.AsNoTracking();
+        var query = _auditDb.SecurityRecords.AsNoTracking();
         var records = await query.OrderByDescending(o => o.TimeStamp)
             .Skip(input.Pager.CountOnPage * (input.Pager.CurrentPage - 1))
             .Take(input.Pager.CountOnPage).ToListAsync();
@@ -170,11 +170,11 @@ ILicenseConfigProvider licenseConfigProvider) : IAuditService, IScopedService
         ApplicationUser? user = null;
         try
         {
-            user = await rfc.FindByNameAsync(userName);
+            user = await _userManager.FindByNameAsync(userName);
         }
         catch (Exception ex)
         {
-            rfe.LogError(ex, "An error occured while retrieving user data from database");
+            _logger.LogError(ex, "An error occured while retrieving user data from database");
         }
 
         // When no user is found or the lookup fails, the name itself is stored as the user id.
@@ -183,7 +183,7 @@ ILicenseConfigProvider licenseConfigProvider) : IAuditService, IScopedService
 
     public async Task ClearSecurityAuditRecords()
     {
-        var securityLogsSettings = await rfg.GetSecurityLogsSettings();
+        var securityLogsSettings = await _settingsService.GetSecurityLogsSettings();
         var securityLogLifetime = securityLogsSettings.Setting["SecurityLogsLifetime"];
 
         // A non-numeric, zero or negative lifetime turns purging off. With 90, everything stamped
@@ -194,11 +194,11 @@ ILicenseConfigProvider licenseConfigProvider) : IAuditService, IScopedService
             // ExecuteDeleteAsync runs each delete at once, outside the change tracker and outside
             // any shared transaction, so a failure part-way leaves the earlier tables already
             // purged.
-            var deletedRecordsCount = await rez.AuditRecords.Where(w => w.ActionTime < comparedTime).ExecuteDeleteAsync();
-            deletedRecordsCount += await rez.ApiAuditRecords.Where(w => w.ActionTime < comparedTime).ExecuteDeleteAsync();
-            deletedRecordsCount += await rez.SecurityAuditRecords.Where(w => w.ActionTime < comparedTime).ExecuteDeleteAsync();
-            deletedRecordsCount += await rez.SecurityRecords.Where(w => w.TimeStamp < comparedTime).ExecuteDeleteAsync();
-            rfe.LogInformation("Удалено записей в журналах безопасности: {I}", deletedRecordsCount);
+            var deletedRecordsCount = await _auditDb.AuditRecords.Where(w => w.ActionTime < comparedTime).ExecuteDeleteAsync();
+            deletedRecordsCount += await _auditDb.ApiAuditRecords.Where(w => w.ActionTime < comparedTime).ExecuteDeleteAsync();
+            deletedRecordsCount += await _auditDb.SecurityAuditRecords.Where(w => w.ActionTime < comparedTime).ExecuteDeleteAsync();
+            deletedRecordsCount += await _auditDb.SecurityRecords.Where(w => w.TimeStamp < comparedTime).ExecuteDeleteAsync();
+            _logger.LogInformation("Удалено записей в журналах безопасности: {I}", deletedRecordsCount);
         }
     }
 
@@ -206,7 +206,7 @@ ILicenseConfigProvider licenseConfigProvider) : IAuditService, IScopedService
     {
         // Only the newest open System entry is closed. Older open ones are left for
         // RestoreUserSessionTracking.
-        var latestRecord = await rez.AuditRecords.Where(x =>
+        var latestRecord = await _auditDb.AuditRecords.Where(x =>
                 x.UserId == userId &&
                 x.Section == "System" &&
                 x.Action == LoggableAction.Entry &&
@@ -220,13 +220,13 @@ ILicenseConfigProvider licenseConfigProvider) : IAuditService, IScopedService
 
     public async Task SetExitTimeToAuditRecordAsync(int recordId, CancellationToken cancellationToken = default)
     {
-        var auditRecord = await rez.AuditRecords.FirstOrDefaultAsync(p => p.Id == recordId, cancellationToken);
+        var auditRecord = await _auditDb.AuditRecords.FirstOrDefaultAsync(p => p.Id == recordId, cancellationToken);
 
         if (auditRecord is not null)
-            auditRecord.ExitTime = rff.UtcNow;
+            auditRecord.ExitTime = _timeProvider.UtcNow;
 
         // This saves even when no record matched, which then writes nothing.
-        await rez.SaveChangesAsync(cancellationToken);
+        await _auditDb.SaveChangesAsync(cancellationToken);
     }
 
     /// <summary>
@@ -238,17 +238,17 @@ ILicenseConfigProvider licenseConfigProvider) : IAuditService, IScopedService
     {
         // This is queried before the open sessions below are closed. Otherwise a record closed in
         // that loop would carry a fresh ExitTime and be picked as the one to reopen.
-        var recentlyClosedSession = await rez.AuditRecords
+        var recentlyClosedSession = await _auditDb.AuditRecords
             .Where(w =>
                 w.UserId == userId &&
                 w.Section == "System" &&
                 w.Action == LoggableAction.Entry &&
                 w.ExitTime != null &&
-                w.ExitTime > rff.UtcNow.AddSeconds(-30))
+                w.ExitTime > _timeProvider.UtcNow.AddSeconds(-30))
             .OrderByDescending(o => o.ExitTime)
             .FirstOrDefaultAsync();
 
-        var openSessions = await rez.AuditRecords
+        var openSessions = await _auditDb.AuditRecords
             .Where(x =>
                 x.UserId == userId &&
                 x.Section == "System" &&
@@ -260,14 +260,14 @@ ILicenseConfigProvider licenseConfigProvider) : IAuditService, IScopedService
         // Every dangling System entry for the user is closed, not just the newest one.
         foreach (var record in openSessions)
         {
-            record.ExitTime = rff.UtcNow;
-            rez.Update(record);
+            record.ExitTime = _timeProvider.UtcNow;
+            _auditDb.Update(record);
         }
 
         if (recentlyClosedSession is not null)
         {
             recentlyClosedSession.ExitTime = null;
-            rez.Update(recentlyClosedSession);
+            _auditDb.Update(recentlyClosedSession);
         }
         else
         {
@@ -276,7 +276,7 @@ ILicenseConfigProvider licenseConfigProvider) : IAuditService, IScopedService
             await AddAuditRecordAsync(userName, LoggableAction.Entry, "System", null, null, null);
         }
 
-        await rez.SaveChangesAsync();
+        await _auditDb.SaveChangesAsync();
     }
 
     /// <summary>
@@ -288,24 +288,24 @@ ILicenseConfigProvider licenseConfigProvider) : IAuditService, IScopedService
         AuditRecord auditRecord = new AuditRecord();
         auditRecord.UserId = await GetUserIdByNameAsync(userName);
         auditRecord.UserName = userName;
-        auditRecord.ActionTime = rff.UtcNow;
+        auditRecord.ActionTime = _timeProvider.UtcNow;
         auditRecord.Action = action;
         auditRecord.Section = actionSection;
         auditRecord.EntityId = entityId;
         auditRecord.Comment = comment;
         auditRecord.EntityName = entityName;
 
-        rez.Add(auditRecord);
-        await rez.SaveChangesAsync();
+        _auditDb.Add(auditRecord);
+        await _auditDb.SaveChangesAsync();
         // The Id is read after SaveChangesAsync because it is assigned by the database on insert.
         return auditRecord.Id;
     }
 
     public async Task<UploadDataDto> UploadTechnicalData(string settings)
     {
-        var appSettingsPath = Path.Combine(rfd.ContentRootPath, "appsettings.json");
-        var webConfigPath = Path.Combine(rfd.ContentRootPath, "web.config");
-        var selbeDexLogFolderPath = Path.Combine(rfd.ContentRootPath, "SelbeDexLog");
+        var appSettingsPath = Path.Combine(_hostEnvironment.ContentRootPath, "appsettings.json");
+        var webConfigPath = Path.Combine(_hostEnvironment.ContentRootPath, "web.config");
+        var selbeDexLogFolderPath = Path.Combine(_hostEnvironment.ContentRootPath, "SelbeDexLog");
         var appUid = rfh.GetLicenseUid();
 
         using (var archiveStream = new MemoryStream())
@@ -319,7 +319,7 @@ ILicenseConfigProvider licenseConfigProvider) : IAuditService, IScopedService
             AddAppSettingsFileToArchive(zipOutputStream, appSettingsPath);
             AddFileToArchive(zipOutputStream, "web.config", ReadFileContent(webConfigPath));
             AddFileToArchive(zipOutputStream, "settings.json", settings);
-            AddLogFilesToArchive(zipOutputStream, selbeDexLogFolderPath, rff.UtcNow);
+            AddLogFilesToArchive(zipOutputStream, selbeDexLogFolderPath, _timeProvider.UtcNow);
 
             // Finish writes the zip central directory. The bytes are taken only after it, because
             // without it the archive cannot be opened. MemoryStream.ToArray still works after
@@ -336,7 +336,7 @@ ILicenseConfigProvider licenseConfigProvider) : IAuditService, IScopedService
 
     private async Task<string> GetMigrationVersion()
     {
-        var appliedMigrations = await rez.Database.GetAppliedMigrationsAsync();
+        var appliedMigrations = await _auditDb.Database.GetAppliedMigrationsAsync();
         // Returns null when no migrations have been applied.
         return appliedMigrations.LastOrDefault();
     }
@@ -371,37 +371,37 @@ ILicenseConfigProvider licenseConfigProvider) : IAuditService, IScopedService
     {
         var appVersion = AppHelper.GetAppVersion();
         var appMigrationVersion = await GetMigrationVersion();
-        var appManualMigrationVersion = rfa.AppVersions.FirstOrDefault()?.CurrentVersion;
+        var appManualMigrationVersion = _psDb.AppVersions.FirstOrDefault()?.CurrentVersion;
         var osVersion = Environment.OSVersion.VersionString;
-        var dbVersion = rfa.Database.ProviderName;
-        var dbKeysVersion = rfb.Database.ProviderName;
+        var dbVersion = _psDb.Database.ProviderName;
+        var dbKeysVersion = _keysDb.Database.ProviderName;
 
         // PS лицензии
-        var standardPsLicenseCount = await rfa.UserLicenses.CountAsync(p => p.IsConcurrent == false);
-        var concurrentPsLicenseCount = await rfa.UserLicenses.CountAsync(p => p.IsConcurrent == true);
+        var standardPsLicenseCount = await _psDb.UserLicenses.CountAsync(p => p.IsConcurrent == false);
+        var concurrentPsLicenseCount = await _psDb.UserLicenses.CountAsync(p => p.IsConcurrent == true);
 
-        var usedPsLicenseCount = await rfa.UserLicenseRelationships.CountAsync();
+        var usedPsLicenseCount = await _psDb.UserLicenseRelationships.CountAsync();
         var endDatePsLicenseStandardCount = "-";
         // MaxAsync throws on an empty set, so the end date is queried only when matching licenses
         // exist. "-" means none.
         if (standardPsLicenseCount > 0)
         {
-            var endDatePsLicenseStandard = await rfa.UserLicenses.Where(p => p.IsConcurrent == false).MaxAsync(x => x.EndDate);
+            var endDatePsLicenseStandard = await _psDb.UserLicenses.Where(p => p.IsConcurrent == false).MaxAsync(x => x.EndDate);
             endDatePsLicenseStandardCount = endDatePsLicenseStandard.ToString();
         }
         var endDatePsLicenseConcurrentCount = "-";
         if (concurrentPsLicenseCount > 0)
         {
-            var endDatePsLicenseConcurrent = await rfa.UserLicenses.Where(p => p.IsConcurrent == true).MaxAsync(x => x.EndDate);
+            var endDatePsLicenseConcurrent = await _psDb.UserLicenses.Where(p => p.IsConcurrent == true).MaxAsync(x => x.EndDate);
             endDatePsLicenseConcurrentCount = endDatePsLicenseConcurrent.ToString();
         }
 
         // TM лицензии
-        var allTmLicenseCount = await rfa.MonitorLicenses.CountAsync();
-        var usedTmLicenseCount = await rfa.MonitorLicenses.CountAsync(x => x.TaskRecorderId != null);
+        var allTmLicenseCount = await _psDb.MonitorLicenses.CountAsync();
+        var usedTmLicenseCount = await _psDb.MonitorLicenses.CountAsync(x => x.TaskRecorderId != null);
         // Same empty-set guard as above. A Task Mining license counts as used when it has a
         // TaskRecorderId.
-        var endDateMonitorLicenseCount = allTmLicenseCount != 0 ? (await rfa.MonitorLicenses.MaxAsync(x => x.EndDate)).ToString() : "-";
+        var endDateMonitorLicenseCount = allTmLicenseCount != 0 ? (await _psDb.MonitorLicenses.MaxAsync(x => x.EndDate)).ToString() : "-";
 
 
 

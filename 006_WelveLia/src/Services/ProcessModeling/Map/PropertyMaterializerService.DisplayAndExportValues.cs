@@ -23,7 +23,7 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
         var allNodeIds = allNodes.Select(n => n.Id).ToHashSet();
 
         // Already-materialized AnalyticEffectivePropertyValue rows.
-        var propertyValues = await sjj.AnalyticEffectivePropertyValues
+        var propertyValues = await _db.AnalyticEffectivePropertyValues
             .AsNoTracking()
             .Where(v =>
                 v.MapId == mapId
@@ -42,7 +42,7 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
         // not consulted either.
         if (allTemplates.Count == 0) return new List<NodeDisplayValues>();
 
-        var batchInherited = await sjp.ResolveBatchForCalloutsAsync(
+        var batchInherited = await _inheritanceResolver.ResolveBatchForCalloutsAsync(
             allNodes, allConnectors, mapId, branchId, allNodeIds, allTemplates, ct);
         // Object-source values are applied after inheritance, so their result replaces the
         // inherited set that gets rendered below.
@@ -95,7 +95,7 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
         IReadOnlyList<MapConnectorDto> allConnectors,
         CancellationToken ct = default)
     {
-        var publishedVersion = await sjj.Branches
+        var publishedVersion = await _db.Branches
             .AsNoTracking()
             .Where(branch => branch.Id == branchId)
             .Select(branch => branch.PublishedVersion != null ? (int?)branch.PublishedVersion.PublishedVersionNumber : null)
@@ -110,7 +110,7 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
                 .Concat(allConnectors.Select(connector => connector.Id))
                 .ToHashSet();
 
-            var publishedValues = await sjj.ProductPropertyValues
+            var publishedValues = await _db.ProductPropertyValues
                 .AsNoTracking()
                 .Where(value =>
                     value.MapId == mapId
@@ -130,7 +130,7 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
         // This skips the query entirely when the map has no connectors.
         if (connectorIds.Count > 0)
         {
-            var connectorValues = await sjj.AnalyticEffectivePropertyValues
+            var connectorValues = await _db.AnalyticEffectivePropertyValues
                 .AsNoTracking()
                 .Where(value =>
                     value.MapId == mapId

@@ -32,8 +32,6 @@ public partial class PropertyMaterializerService : IPropertyMaterializerService
     private IPropertyInheritanceResolver propertyInheritanceResolver => _inheritanceResolver;
     private IObjectInstanceValueProvider objectResolver => _objectInstanceValueProvider;
     private IObjectInstanceValueProvider objectInstanceValues => _objectInstanceValueProvider;
-    private PSDatabaseContext sjj => _db;
-    private IPropertyInheritanceResolver sjp => _inheritanceResolver;
 
     /// <summary>
     /// Replaces every snapshot row for this map and published version with fresh rows built from

@@ -28,7 +28,7 @@ public partial class TaskRecorderExportService : ITaskRecorderExportService
     {
         // Logs come in CreatedAt order and their nodes in EventTime order, so the graph sees steps
         // in recorded sequence. A missing project throws NotFoundException.
-        var project = await rxf.TaskRecorderProjects
+        var project = await _dbContext.TaskRecorderProjects
                           .AsNoTracking()
                           .AsSplitQuery()
                           .Include(x => x.Logs.OrderBy(c => c.CreatedAt))
@@ -38,11 +38,11 @@ public partial class TaskRecorderExportService : ITaskRecorderExportService
                       ??
                       throw new NotFoundException("Project not found");
 
-        var settingsObj = await rxe.GetAgreementSettings(ctx);
+        var settingsObj = await _settingsService.GetAgreementSettings(ctx);
 
         _ = bool.TryParse(settingsObj.Setting["Enabled"].Value, out var add);
 
-        var notationElements = await rxf.NotationElements
+        var notationElements = await _dbContext.NotationElements
             .AsNoTracking()
             .ToListAsync(ctx);
 
@@ -56,11 +56,11 @@ public partial class TaskRecorderExportService : ITaskRecorderExportService
             IfElementId = notationElements.FirstOrDefault(x => x.Name == "gateway_xor")?.Id
         };
 
-        var startNodeTemplate = await rxf.NodeTemplates
+        var startNodeTemplate = await _dbContext.NodeTemplates
             .FirstOrDefaultAsync(t => t.NotationElementId == notationElementIds.StartElementId);
-        var endNodeTemplate = await rxf.NodeTemplates
+        var endNodeTemplate = await _dbContext.NodeTemplates
             .FirstOrDefaultAsync(t => t.NotationElementId == notationElementIds.EndElementId);
-        var taskNodeTemplate = await rxf.NodeTemplates
+        var taskNodeTemplate = await _dbContext.NodeTemplates
             .FirstOrDefaultAsync(t => t.NotationElementId == notationElementIds.TaskElementId);
 
         var bpmnDiagramNodeTemplates = new BpmnDiagramNodeTemplates
@@ -75,10 +75,10 @@ public partial class TaskRecorderExportService : ITaskRecorderExportService
         // Action statistics are fetched only when a heatmap or a threshold is requested; otherwise
         // the list stays empty.
         if (parametersModel.ApplyHeatmap is true || parametersModel.AlgorithmicThreshold is not null)
-            stats = await rxg.GetProjectActions(parametersModel.ProjectId, null, ctx);
+            stats = await _projectService.GetProjectActions(parametersModel.ProjectId, null, ctx);
 
         // A missing threshold or view type is sent as 0.
-        var resultGraph = await rxg.GetProjectProcessGraph(parametersModel.ProjectId,
+        var resultGraph = await _projectService.GetProjectProcessGraph(parametersModel.ProjectId,
             new ProcessGraphRequest
             {
                 ExcludedLogIds = parametersModel.ExcludedLogIds,
@@ -93,8 +93,8 @@ public partial class TaskRecorderExportService : ITaskRecorderExportService
             parametersModel.DisableConnections ?? false,
             notationElementIds,
             bpmnDiagramNodeTemplates,
-            rxi["Start"],
-            rxi["End"]);
+            _localizer["Start"],
+            _localizer["End"]);
 
         MapCompilationService.ApplyHeatmap(rootNode, stats, parametersModel.ApplyHeatmap);
 
@@ -109,14 +109,14 @@ public partial class TaskRecorderExportService : ITaskRecorderExportService
     {
         // Only the part before the first '/' is kept, then duplicates are dropped, so
         // "Excel/Book1" and "Excel/Book2" become one "Excel".
-        var systems = (await rxg.GetProjectSystems(dto.ProjectId))
+        var systems = (await _projectService.GetProjectSystems(dto.ProjectId))
             .Select(s => s.Split('/')[0])
             .Distinct()
             .ToList();
 
         if (dto.UseAiFilling)
         {
-            return await rxm.GetProgramsDescription(systems);
+            return await _aiClassificationService.GetProgramsDescription(systems);
         }
 
         return systems.Select(p => new ProjectSystemDto(p, string.Empty)).ToList();

@@ -57,7 +57,7 @@ public partial class TaskRecorderExportService : ITaskRecorderExportService
 
         if (exportParams.UseAiFilling)
         {
-            var processResult = await rxm.ClassifyActionsAndProcess(nodeActions, ct);
+            var processResult = await _aiClassificationService.ClassifyActionsAndProcess(nodeActions, ct);
             body.ReplaceText("ОписаниеПроцесса", processResult.ProcessDescription);
             // DistinctBy keeps only the first entry per ActionId, so ToDictionary cannot throw on
             // repeats.
@@ -109,7 +109,7 @@ public partial class TaskRecorderExportService : ITaskRecorderExportService
                 {
                     // This is one database lookup per event with a screenshot. A missing row just
                     // skips the image.
-                    var screenshot = await rxf.TaskRecordScreenshots
+                    var screenshot = await _dbContext.TaskRecordScreenshots
                         .FirstOrDefaultAsync(x => x.Id == evt.ScreenshotId, ct);
 
                     if (screenshot is not null)
@@ -159,28 +159,28 @@ public partial class TaskRecorderExportService : ITaskRecorderExportService
         switch (eventType)
         {
             case EventType.LeftClick:
-                sb.Append(string.Format(rxi["LeftClickOnTemplate"], logEvent.Info));
+                sb.Append(string.Format(_localizer["LeftClickOnTemplate"], logEvent.Info));
                 // The target name is added only when it says something the info text does not.
                 if (!string.IsNullOrEmpty(logEvent.TargetName) && logEvent.TargetName != logEvent.Info)
                     sb.Append($" ({logEvent.TargetName})");
                 break;
             case EventType.RightClick:
-                sb.Append(string.Format(rxi["RightClickOnTemplate"], logEvent.Info));
+                sb.Append(string.Format(_localizer["RightClickOnTemplate"], logEvent.Info));
                 if (!string.IsNullOrEmpty(logEvent.TargetName) && logEvent.TargetName != logEvent.Info)
                     sb.Append($" ({logEvent.TargetName})");
                 break;
             case EventType.LeftDblClick:
-                sb.Append(string.Format(rxi["DoubleClickOnTemplate"], logEvent.Info));
+                sb.Append(string.Format(_localizer["DoubleClickOnTemplate"], logEvent.Info));
                 if (!string.IsNullOrEmpty(logEvent.TargetName) && logEvent.TargetName != logEvent.Info)
                     sb.Append($" ({logEvent.TargetName})");
                 break;
             case EventType.MouseWheelUp:
             // Both scroll directions produce the same line.
             case EventType.MouseWheelDown:
-                sb.Append(rxi["ScrollingMouseWheel"].Value);
+                sb.Append(_localizer["ScrollingMouseWheel"].Value);
                 break;
             case EventType.TypeInto:
-                sb.Append(string.Format(rxi["KeyboardInputTemplate"], logEvent.Info));
+                sb.Append(string.Format(_localizer["KeyboardInputTemplate"], logEvent.Info));
                 break;
             default:
                 sb.Append(logEvent.EventMask);
@@ -193,7 +193,7 @@ public partial class TaskRecorderExportService : ITaskRecorderExportService
 
     public async Task<List<MapDto>> GetCompletedExportNodesData(Guid projectId, UserDto userDto, CancellationToken ct = default)
     {
-        var mapIds = await rxf.Maps
+        var mapIds = await _dbContext.Maps
             .Include(m => m.TaskRecorderProjects)
             .Where(m => m.TaskRecorderProjects.Any(p => p.Id == projectId))
             .Select(m => m.Id)
@@ -203,7 +203,7 @@ public partial class TaskRecorderExportService : ITaskRecorderExportService
 
         foreach (var mapId in mapIds)
         {
-            var branchId = await rxp.ResolveBranchAsync(mapId, ct);
+            var branchId = await _branchResolver.ResolveBranchAsync(mapId, ct);
 
             // One map without a branch aborts the whole call, and no partial list is returned.
             if (!branchId.HasValue)
@@ -211,7 +211,7 @@ public partial class TaskRecorderExportService : ITaskRecorderExportService
             
             if (branchId.HasValue)
             {
-                var mapDto = await rxo.GetCanvasAsync(mapId, branchId.Value, userDto, ct);
+                var mapDto = await _mapCanvasQueryService.GetCanvasAsync(mapId, branchId.Value, userDto, ct);
                 mapDtos.Add(mapDto);
             }
         }
@@ -233,7 +233,7 @@ public partial class TaskRecorderExportService : ITaskRecorderExportService
 
             if (cur.ScreenshotId != null)
             {
-                var bytesImage = await rxk.GetTaskRecordScreenshot(cur.ScreenshotId.Value);
+                var bytesImage = await _taskRecordService.GetTaskRecordScreenshot(cur.ScreenshotId.Value);
                 doc.AddImage(bytesImage);
                 var img = doc.CreateAndReturnParagraph(ParagraphAlignment.LEFT);
                 img.AddAndReturnText("", 14, underline: UnderlinePatterns.None);
@@ -245,7 +245,7 @@ public partial class TaskRecorderExportService : ITaskRecorderExportService
     /// Processes without a project are never counted. An empty ProjectsIds list gives 0.
     /// </summary>
     public Task<int> CountEventLogProcesses(ExportEventLogRequestDto dto) => 
-        rxf.UniversalRecorderProcesses.Where(x => x.TaskRecorderProjectId != null && dto.ProjectsIds.Contains(x.TaskRecorderProjectId.Value)).CountAsync();
+        _dbContext.UniversalRecorderProcesses.Where(x => x.TaskRecorderProjectId != null && dto.ProjectsIds.Contains(x.TaskRecorderProjectId.Value)).CountAsync();
 
     #endregion
 }

@@ -25,7 +25,7 @@ namespace WelveLia.Services.TaskMining
         {
             // Read without tracking because the project is only read. A missing project throws
             // before any write starts.
-            var project = await rxf.TaskRecorderProjects
+            var project = await _dbContext.TaskRecorderProjects
                 .AsNoTracking()
                 .FirstOrDefaultAsync(x =>
                         x.Id == parametersModel.ProjectId,
@@ -56,7 +56,7 @@ namespace WelveLia.Services.TaskMining
 
             if (compiledConnectors.Count < connectors.Count)
             {
-                rxq.LogWarning(
+                _logger.LogWarning(
                     "При экспорте проекта {ProjectId} отброшено {DroppedCount} " +
                     "коннекторов без начального или конечного узла — карта " +
                     "\"{MapTitle}\" будет создана неполной.",
@@ -68,7 +68,7 @@ namespace WelveLia.Services.TaskMining
                 compiledNodes, compiledConnectors, user, ctx);
 
             // Log successful export completion
-            await rxh.LogInfo(
+            await _securityAuditService.LogInfo(
                 new SecurityLogArguments<LoggableAction>()
                 {
                     Action = LoggableAction.Export,

@@ -45,16 +45,13 @@ public partial class TaskRecorderExportService(
     private IProcessEstimateService _fteProcessEstimateService => fteEstimateService;
     private IStringLocalizer<SharedResource> _localizer => localizer;
     private ITaskRecorderProjectLogService taskRecorderService => projectLogService;
-    private ISettingsService rxe => settingsService;
-    private PSDatabaseContext rxf => db;
-    private ITaskRecorderProjectService rxg => projectService;
-    private ISecurityAuditService rxh => securityAuditService;
-    private ILogger<TaskRecorderExportService> rxq => logger;
-    private IStringLocalizer<SharedResource> rxi => localizer;
-    private ITaskRecordService rxk => taskRecordService;
-    private IAiClassificationService rxm => aiClassificationService;
-    private IMapCanvasQueryService rxo => mapCanvasQueryService;
-    private IBranchResolverService rxp => branchResolver;
+    private ISettingsService _settingsService => settingsService;
+    private ITaskRecorderProjectService _projectService => projectService;
+    private ILogger<TaskRecorderExportService> _logger => logger;
+    private ITaskRecordService _taskRecordService => taskRecordService;
+    private IAiClassificationService _aiClassificationService => aiClassificationService;
+    private IMapCanvasQueryService _mapCanvasQueryService => mapCanvasQueryService;
+    private IBranchResolverService _branchResolver => branchResolver;
     private IStringLocalizer<SharedResource> stringLocalizer => localizer;
     private ITaskRecorderProjectService taskRecorderProjectActionRespository => projectService;
 

@@ -109,7 +109,7 @@ public partial class TaskRecorderProjectLogService : ITaskRecorderProjectLogServ
 
         //проверяем, есть ли уже действие с таким названием в проекте
         TaskRecorderProjectAction existActionByName = null;
-        existActionByName = rxr.TaskRecorderProjectActions
+        existActionByName = _db.TaskRecorderProjectActions
             .Where(x => x.ProjectId == log.TaskRecordProjectId)
             .FirstOrDefault(x => x.Name == createActionModel.Name);
 
@@ -280,25 +280,25 @@ public partial class TaskRecorderProjectLogService : ITaskRecorderProjectLogServ
     public async Task HideEvents(IEnumerable<Guid> eventIds)
     {
         // Ids that match no event are ignored, and all changes are saved in one call.
-        var events = await rxr.TaskRecorderProjectLogEvents.Where(x => eventIds.Contains(x.Id)).ToListAsync();
+        var events = await _db.TaskRecorderProjectLogEvents.Where(x => eventIds.Contains(x.Id)).ToListAsync();
 
         foreach (var logEvent in events)
         {
             logEvent.IsHidden = true;
         }
 
-        await rxr.SaveChangesAsync();
+        await _db.SaveChangesAsync();
     }
 
     public async Task RestoreEvents(IEnumerable<Guid> eventIds)
     {
-        var events = await rxr.TaskRecorderProjectLogEvents.Where(x => eventIds.Contains(x.Id)).ToListAsync();
+        var events = await _db.TaskRecorderProjectLogEvents.Where(x => eventIds.Contains(x.Id)).ToListAsync();
 
         foreach (var logEvent in events)
         {
             logEvent.IsHidden = false;
         }
 
-        await rxr.SaveChangesAsync();
+        await _db.SaveChangesAsync();
     }
 }

@@ -20,7 +20,7 @@ namespace WelveLia.Services.TaskMining {
                 return false;
             }
 
-            TaskRecorderProjectLogNode node = await rxr.TaskRecorderProjectLogNodes
+            TaskRecorderProjectLogNode node = await _db.TaskRecorderProjectLogNodes
                 .Include(x => x.Action)
                 .Include(x => x.ActionTemplate)
                 .ThenInclude(x => x.Events)
@@ -61,7 +61,7 @@ namespace WelveLia.Services.TaskMining {
 
                 node.Action.Name = editProjectActionModel.Name;
 
-                await rxr.SaveChangesAsync();
+                await _db.SaveChangesAsync();
 
                 return true;
             }
@@ -78,7 +78,7 @@ namespace WelveLia.Services.TaskMining {
 
         public async Task<TaskRecorderProjectAction> DiscardProjectAction(Guid? projectLogId, Guid? nodeId)
         {
-            TaskRecorderProjectLog log = await rxr.TaskRecorderProjectLogs
+            TaskRecorderProjectLog log = await _db.TaskRecorderProjectLogs
                 .AsSplitQuery()
                 .Include(x => x.Nodes)
                 .ThenInclude(x => x.Action)
@@ -91,7 +91,7 @@ namespace WelveLia.Services.TaskMining {
             await DiscardProjectActionInLog(log, nodeId);
 
             // Saved before the cleanup so its fresh queries no longer count the removed node.
-            await rxr.SaveChangesAsync();
+            await _db.SaveChangesAsync();
 
             // With a null log id the lookup above finds nothing and throws first.
             if (projectLogId != null)
@@ -181,7 +181,7 @@ namespace WelveLia.Services.TaskMining {
 
                 // The reparenting below is left pending and is saved only by a later
                 // SaveChangesAsync, such as the caller's.
-                await rxr.SaveChangesAsync();
+                await _db.SaveChangesAsync();
 
                 // Child nodes and events move up to the removed node's parent so none still refers
                 // to the removed id.
@@ -203,7 +203,7 @@ namespace WelveLia.Services.TaskMining {
 
         private async Task RemoveEmptyActionsInProjectByLogId(Guid logId)
         {
-            TaskRecorderProjectLog log = await rxr.TaskRecorderProjectLogs.FirstOrDefaultAsync(x => x.Id == logId);
+            TaskRecorderProjectLog log = await _db.TaskRecorderProjectLogs.FirstOrDefaultAsync(x => x.Id == logId);
 
             if (log == null)
             {
@@ -212,12 +212,12 @@ namespace WelveLia.Services.TaskMining {
 
             Guid projectId = log.TaskRecordProjectId;
 
-            List<TaskRecorderProjectLog> projectLogs = await rxr.TaskRecorderProjectLogs
+            List<TaskRecorderProjectLog> projectLogs = await _db.TaskRecorderProjectLogs
                 .Include(x => x.Nodes)
                 .Where(x => x.TaskRecordProjectId == projectId)
                 .ToListAsync();
 
-            List<TaskRecorderProjectAction> actions = await rxr.TaskRecorderProjectActions
+            List<TaskRecorderProjectAction> actions = await _db.TaskRecorderProjectActions
                 .Where(x => x.ProjectId == projectId)
                 .AsSplitQuery()
                 .Include(x => x.Templates)
@@ -231,7 +231,7 @@ namespace WelveLia.Services.TaskMining {
 
                 if (nodesCount == 0)
                 {
-                    rxr.TaskRecorderProjectActions.Remove(act);
+                    _db.TaskRecorderProjectActions.Remove(act);
                 }
 
                 // Templates are checked separately, so an unused template is removed even when its
@@ -242,12 +242,12 @@ namespace WelveLia.Services.TaskMining {
 
                     if (templatesNodesCount == 0)
                     {
-                        rxr.TaskRecorderProjectActionsTemplates.Remove(template);
+                        _db.TaskRecorderProjectActionsTemplates.Remove(template);
                     }
                 }
             });
 
-            await rxr.SaveChangesAsync();
+            await _db.SaveChangesAsync();
         }
     }
 }

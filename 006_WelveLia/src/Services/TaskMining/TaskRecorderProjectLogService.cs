@@ -51,7 +51,6 @@ public partial class TaskRecorderProjectLogService: ITaskRecorderProjectLogServi
     private IAccessEvaluationService _acessEvaluationService => _accessEvaluationService;
     private SignalRService _markupHub => _signalRService;
     private INotificationService notificationService => _notificationService;
-    private PSDatabaseContext rxr => _db;
     private IUsersService _userContext => _usersService;
     private IUsersService recipientService => _usersService;
     private ITaskRecorderProjectService taskRecorderProjectService => _serviceProvider.GetRequiredService<ITaskRecorderProjectService>();

@@ -160,8 +160,8 @@ public class AccessEvaluationService : IAccessEvaluationService
         var userIdsByRole =
             from user in _dbContext.Users.Where(p => p.Inactive == false)
             join role in _dbContext.UserRoles on user.Id equals role.UserId
-            join user1 in _dbContext.Roles on role.RoleId equals user1.Id
-            select new { UserId = user.Id, RoleName = user1.Name };
+            join roleEntity in _dbContext.Roles on role.RoleId equals roleEntity.Id
+            select new { UserId = user.Id, RoleName = roleEntity.Name };
 
         ICollection<string> userIds;
 

@@ -84,7 +84,7 @@ namespace WelveLia.Services.TaskMining
                 // Id.
                 foreach (var node in log.Nodes.Where(x => x.PropertyStatus != PropertyStatus.created))
                 {
-                    await _universalRecorderService.DiscardProjectActionInLog<TaskRecorderProjectLogNode, TaskRecorderProjectLogEvent>(log, node.Id);
+                    await _projectLogService.DiscardProjectActionInLog<TaskRecorderProjectLogNode, TaskRecorderProjectLogEvent>(log, node.Id);
                 }
             }
 

@@ -47,7 +47,6 @@ public partial class TaskRecorderProjectService : ITaskRecorderProjectService
     private IAccessEvaluationService _accessEvaluation => _accessEvaluationService;
     private IUsersService _userService => _usersService;
     private ITaskRecorderProjectLogService _projectLogService => _taskRecorderProjectLogService;
-    private ITaskRecorderProjectLogService _universalRecorderService => _taskRecorderProjectLogService;
     private IProcessEstimateService _fteProjectProvider => _processEstimateService;
     private IStringLocalizer<SharedResource> _stringLocalizer => _localizer;
     private IAccessEvaluationService _resourceControlService => _accessEvaluationService;

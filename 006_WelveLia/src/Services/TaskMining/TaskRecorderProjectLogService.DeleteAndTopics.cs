@@ -19,8 +19,8 @@ public partial class TaskRecorderProjectLogService : ITaskRecorderProjectLogServ
 
         // The join reads the project's auto-update flag in the same query. A missing log throws
         // before anything is deleted.
-        var log = await openProcessDbContext.TaskRecorderProjectLogs.Where(x => x.Id == id)
-            .Join(openProcessDbContext.TaskRecorderProjects, log => log.TaskRecordProjectId, project => project.Id,
+        var log = await _db.TaskRecorderProjectLogs.Where(x => x.Id == id)
+            .Join(_db.TaskRecorderProjects, log => log.TaskRecordProjectId, project => project.Id,
                 (log, project) => new 
                 { 
                     log.Id, 
@@ -32,7 +32,7 @@ public partial class TaskRecorderProjectLogService : ITaskRecorderProjectLogServ
 
         // ExecuteDeleteAsync runs in the database outside the change tracker, so the recalculation
         // below sees the log already removed.
-        await openProcessDbContext.TaskRecorderProjectLogs.Where(x => x.Id == id)
+        await _db.TaskRecorderProjectLogs.Where(x => x.Id == id)
             .ExecuteDeleteAsync();
 
         if(log.EnabledAutoUpdate)
@@ -109,7 +109,7 @@ public partial class TaskRecorderProjectLogService : ITaskRecorderProjectLogServ
         List<string?> topics = [];
 
         var eventsIds = logs.SelectMany(x => x.Nodes.Where(c => c.Event != null && c.NodeType == LogNodeType.TaskRecorderEvent).Select(c => c.Event.EventId));
-        var events = await openProcessDbContext.UserEvents.AsNoTracking().Where(x => eventsIds.Contains(x.Id)).ToListAsync();
+        var events = await _db.UserEvents.AsNoTracking().Where(x => eventsIds.Contains(x.Id)).ToListAsync();
 
         foreach (var log in logs.SelectMany(c => c.Nodes.Where(x => x.Event != null)))
         {

@@ -30,7 +30,7 @@ namespace WelveLia.Services.TaskMining
         {
             // Throws before any notification, job or audit entry, so an unknown id leaves no side
             // effects.
-            var project = await workspaceRepository.TaskRecorderProjects
+            var project = await _db.TaskRecorderProjects
                     .FirstOrDefaultAsync(p => p.Id == projectId)
                 ?? throw new NotFoundException("Project not found");
 
@@ -72,7 +72,7 @@ namespace WelveLia.Services.TaskMining
         {
             // Looked up through its recordings; a recording outside any project throws and queues
             // nothing.
-            var project = await workspaceRepository.TaskRecorderProjects
+            var project = await _db.TaskRecorderProjects
                     .Where(x => x.Logs.Any(c => c.Id == logId))
                     .FirstOrDefaultAsync()
                 ?? throw new NotFoundException($"Project with log id [{logId}] not found");

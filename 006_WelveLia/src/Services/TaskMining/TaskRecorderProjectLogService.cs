@@ -45,8 +45,6 @@ public partial class TaskRecorderProjectLogService: ITaskRecorderProjectLogServi
     private PSDatabaseContext _dbContext => _db;
     private PSDatabaseContext _context => _db;
     private PSDatabaseContext repositoryContext => _db;
-    private PSDatabaseContext openProcessDbContext => _db;
-    private PSDatabaseContext workspaceRepository => _db;
     private ISecurityAuditService securityAuditService => _securityAuditService;
     private IAccessEvaluationService _acessEvaluationService => _accessEvaluationService;
     private SignalRService _markupHub => _signalRService;

@@ -86,7 +86,7 @@ namespace WelveLia.Services.Allocation
                         null))
                     .ToArray();
 
-                var orgUnitsWithNames = await _orgStructDropdownEntryCommunicationService.RefreshOrgStructNamesForValuesAsync(orgUnitByPath.ToList(), cancellationToken);
+                var orgUnitsWithNames = await _dataSetQueryFacade.RefreshOrgStructNamesForValuesAsync(orgUnitByPath.ToList(), cancellationToken);
 
                 // A refreshed unit is paired back to its path by comparing its key ids with the
                 // path's ids, in the same order. Paths with no such unit are left out of the

@@ -37,7 +37,6 @@ public partial class AllocationService : IAllocationService, IScopedService
     private IAccessEvaluationService accessEvaluationService => _accessEvaluationService;
     private IDataSetQueryFacade orgStructurePropertyService => _dataSetQueryFacade;
     private IDataSetQueryFacade _orgStructurePropertyService => _dataSetQueryFacade;
-    private IDataSetQueryFacade _orgStructDropdownEntryCommunicationService => _dataSetQueryFacade;
 
     public AllocationService(PSDatabaseContext db,
         IStringLocalizer<SharedResource> localizer,

@@ -16,7 +16,7 @@ namespace WelveLia.Services.TaskMining
 {
     public partial class TaskRecorderService : ITaskRecorderService
     {
-        async Task<List<global::WelveLia.Domain.TaskRecorder.Entities.TaskRecorder>> ITaskRecorderService.UnlinkTaskRecordersFromOhsAsync(global::WelveLia.InputModels.TaskRecorder.UnlinkTaskRecordersFromOhsRequest request, Guid UserId, CancellationToken cancellationToken)
+        async Task<List<WelveLia.Domain.TaskRecorder.Entities.TaskRecorder>> ITaskRecorderService.UnlinkTaskRecordersFromOhsAsync(WelveLia.InputModels.TaskRecorder.UnlinkTaskRecordersFromOhsRequest request, Guid UserId, CancellationToken cancellationToken)
         {
             // Recorders are loaded once each whatever the number of duplicate ids. Ids with no
             // match are skipped. An empty list still schedules the resync and sends the
@@ -26,7 +26,7 @@ namespace WelveLia.Services.TaskMining
             foreach (var recorder in recorders)
             {
                 // Names and ids are both cleared, so no partial link to the structure remains.
-                recorder.LinkedToOhsStatus = global::WelveLia.Domain.TaskRecorder.Enums.LinkedToOhsStatusType.NotLinkedToOhs;
+                recorder.LinkedToOhsStatus = WelveLia.Domain.TaskRecorder.Enums.LinkedToOhsStatusType.NotLinkedToOhs;
                 recorder.Department = "";
                 recorder.Position = "";
                 recorder.Employee = "";
@@ -45,9 +45,9 @@ namespace WelveLia.Services.TaskMining
 
             await this._notificationService.AddNotification(new NotificationCreateRequest
             {
-                Type = global::WelveLia.Domain.Common.Enums.NotificationType.TaskRecorderOhs,
+                Type = WelveLia.Domain.Common.Enums.NotificationType.TaskRecorderOhs,
                 Title = request.RecorderIds.Count == 1 ? recorders[0].Name : "",
-                Description = request.RecorderIds.Count != 1 ? global::WelveLia.Domain.TaskRecorder.Enums.TaskRecorderOhsUpdateType.RecordersUnlinkedFromOhs.ToString() : global::WelveLia.Domain.TaskRecorder.Enums.TaskRecorderOhsUpdateType.RecordersLinkedToOhs.ToString(),
+                Description = request.RecorderIds.Count != 1 ? WelveLia.Domain.TaskRecorder.Enums.TaskRecorderOhsUpdateType.RecordersUnlinkedFromOhs.ToString() : WelveLia.Domain.TaskRecorder.Enums.TaskRecorderOhsUpdateType.RecordersLinkedToOhs.ToString(),
                 ToUsers = new List<Guid>() { UserId }
             });
 
@@ -66,23 +66,23 @@ namespace WelveLia.Services.TaskMining
         {
             // Recorders with status None are left out, so deliberately unlinked recorders never
             // become Broken.
-            var recorders = await this._context.TaskRecorders.Where(x => x.LinkedToOhsStatus != global::WelveLia.Domain.TaskRecorder.Enums.LinkedToOhsStatusType.NotLinkedToOhs && x.PositionId == positionId).ToListAsync();
+            var recorders = await this._context.TaskRecorders.Where(x => x.LinkedToOhsStatus != WelveLia.Domain.TaskRecorder.Enums.LinkedToOhsStatusType.NotLinkedToOhs && x.PositionId == positionId).ToListAsync();
 
             foreach (var recorder in recorders)
             {
                 // Only the position id is cleared. Department, employee and the stored names stay,
                 // and the Broken status marks the recorder apart from one with status None.
                 recorder.PositionId = "";
-                recorder.LinkedToOhsStatus = global::WelveLia.Domain.TaskRecorder.Enums.LinkedToOhsStatusType.OhsLinkBroken;
+                recorder.LinkedToOhsStatus = WelveLia.Domain.TaskRecorder.Enums.LinkedToOhsStatusType.OhsLinkBroken;
             }
 
             await this._context.SaveChangesAsync();
 
             await this._notificationService.AddNotification(new NotificationCreateRequest
             {
-                Type = global::WelveLia.Domain.Common.Enums.NotificationType.TaskRecorderOhs,
+                Type = WelveLia.Domain.Common.Enums.NotificationType.TaskRecorderOhs,
                 Title = "",
-                Description = global::WelveLia.Domain.TaskRecorder.Enums.TaskRecorderOhsUpdateType.RecordersUnlinkedFromOhs.ToString(),
+                Description = WelveLia.Domain.TaskRecorder.Enums.TaskRecorderOhsUpdateType.RecordersUnlinkedFromOhs.ToString(),
                 ToUsers = new List<Guid>() { UserId }
             });
 

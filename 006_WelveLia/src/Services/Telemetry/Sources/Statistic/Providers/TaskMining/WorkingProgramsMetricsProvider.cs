@@ -20,7 +20,7 @@ internal sealed class WorkingProgramsMetricsProvider : IAnalyticMetricsProvider<
     {
         // This is a tracked query, so a department shared by several programs resolves to one
         // instance, which lets Distinct below count it once.
-        List<global::WelveLia.Domain.TaskRecorder.Entities.WorkingProgram> programs = await _context.WorkingPrograms
+        List<WelveLia.Domain.TaskRecorder.Entities.WorkingProgram> programs = await _context.WorkingPrograms
             .Include(wp => wp.Departments)
             .ToListAsync(token);
 

@@ -73,8 +73,8 @@ namespace WelveLia.Services.ProcessModeling.Map
 
                 // Resolve node types for allowed notation elements filtering
                 var nodeTypeByNodeId = nodes
-                    .Where(n => calloutsByNode.ContainsKey((Guid)n.Id))
-                    .ToDictionary(n => (Guid)n.Id, n => (string)n.Type);
+                    .Where(n => calloutsByNode.ContainsKey(n.Id))
+                    .ToDictionary(n => n.Id, n => n.Type);
 
                 // Load allowed templates per notation element type in separate efficient query
                 var templates = await _db.NodeTemplates

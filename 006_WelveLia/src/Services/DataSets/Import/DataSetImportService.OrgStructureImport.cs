@@ -137,10 +137,8 @@ public partial class DataSetImportService : IDataSetImportService
                 .ToDictionary(x => x.Key, x => x.Value)
         }, TimeSpan.FromMinutes(15), cToken);
 
-		var metricsDatasetDataList = metricsDatasetData;
-		var metricsDatasetsWithCompositeKeysList = metricsDatasetsWithCompositeKeys;
 		// ToDictionary throws if a data set id appears in both metric sets.
-		var metrics = metricsDatasetDataList.Concat(metricsDatasetsWithCompositeKeysList).ToDictionary();
+		var metrics = metricsDatasetData.Concat(metricsDatasetsWithCompositeKeys).ToDictionary();
 
 		// Violations of data sets that have no metric entry are dropped.
 		foreach (var (rId, listRules) in _rulesViolations)

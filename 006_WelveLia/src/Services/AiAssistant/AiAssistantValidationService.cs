@@ -184,18 +184,17 @@ public class AiAssistantValidationService : IAiAssistantValidationService
     public async Task CheckAiInfrastructureAsync(CancellationToken ct = default)
     {
         var connectionString = WelveLia.Common.AiConnectionString.Resolve(_configuration);
-        var secondLocalizer = _localizer;
         
         if (string.IsNullOrWhiteSpace(connectionString))
         {
-            throw new BusinessValidationException(secondLocalizer["AiInfrastructure_ConnectionStringNotConfigured"]);
+            throw new BusinessValidationException(_localizer["AiInfrastructure_ConnectionStringNotConfigured"]);
         }
 
         var vectorExists = await CheckVectorExtensionExistsAsync(connectionString, ct);
         
         if (!vectorExists)
         {
-            throw new BusinessValidationException(secondLocalizer["AiInfrastructure_VectorExtensionNotInstalled"]);
+            throw new BusinessValidationException(_localizer["AiInfrastructure_VectorExtensionNotInstalled"]);
         }
     }
 

@@ -161,8 +161,8 @@ public class ApprovalProcessQueryFacade : IApprovalProcessQueryFacade
         {
             foreach (var deputy in approver.Deputies)
             {
-                if (!usersDictionary.TryGetValue(deputy.ToString(), out var value2)) continue;
-                approverUser = value2;
+                if (!usersDictionary.TryGetValue(deputy.ToString(), out var deputyUser)) continue;
+                approverUser = deputyUser;
                 isDeputy = true;
                 break;
             }

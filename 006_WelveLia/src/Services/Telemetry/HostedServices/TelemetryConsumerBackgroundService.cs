@@ -37,9 +37,9 @@ public class TelemetryConsumerBackgroundService : BackgroundService
         {
             try
             {
-                while (_channelReader.TryRead(out var a))
+                while (_channelReader.TryRead(out var telemetryEvent))
                 {
-                    batch.Add(a);
+                    batch.Add(telemetryEvent);
                     if (batch.Count >= 10)
                     {
                         break;

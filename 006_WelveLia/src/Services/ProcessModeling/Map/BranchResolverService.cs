@@ -20,7 +20,7 @@ namespace WelveLia.Services.ProcessModeling.Map
 
         /// <summary>
         /// Resolves the appropriate branch for a given map following the standard hierarchy:
-        /// draft branch (Step 1-2) -> published version branch (Step 3-4) -> active pointer branch (Step 5) -> latest projection branch -> any branch.
+        /// draft branch -> published version branch -> active pointer branch -> latest projection branch -> any branch.
         /// </summary>
         public async Task<Guid?> ResolveBranchAsync(Guid mapId, CancellationToken ct)
         {
@@ -77,7 +77,7 @@ namespace WelveLia.Services.ProcessModeling.Map
 
         /// <summary>
         /// Resolves the appropriate branch for a given map following the standard hierarchy by tree type:
-        /// - Standard View: latest draft branch (Step 1-2) -> published version branch (Step 3-4) -> active pointer branch (Step 5) -> latest projection branch
+        /// - Standard View: latest draft branch -> published version branch -> active pointer branch -> latest projection branch
         /// - Published View: latest published version branch
         /// </summary>
         public async Task<Guid?> ResolveBranchByTreeTypeAsync(Guid mapId, TreeType treeType, CancellationToken ct)

@@ -44,7 +44,7 @@ public partial class TaskRecorderExportService(
     private ISecurityAuditService securityLogService => securityAuditService;
     private IProcessEstimateService _fteProcessEstimateService => fteEstimateService;
     private IStringLocalizer<SharedResource> _localizer => localizer;
-    private ITaskRecorderProjectLogService taskRecorderService => projectLogService;
+    private ITaskRecorderProjectLogService _projectLogService => projectLogService;
     private ISettingsService _settingsService => settingsService;
     private ITaskRecorderProjectService _projectService => projectService;
     private ILogger<TaskRecorderExportService> _logger => logger;
@@ -53,7 +53,6 @@ public partial class TaskRecorderExportService(
     private IMapCanvasQueryService _mapCanvasQueryService => mapCanvasQueryService;
     private IBranchResolverService _branchResolver => branchResolver;
     private IStringLocalizer<SharedResource> stringLocalizer => localizer;
-    private ITaskRecorderProjectService taskRecorderProjectActionRespository => projectService;
 
     /// <summary>
     /// Builds a map that follows the recorded steps in order and saves it unless a preview is

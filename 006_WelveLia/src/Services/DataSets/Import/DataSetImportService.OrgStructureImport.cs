@@ -210,17 +210,17 @@ public partial class DataSetImportService : IDataSetImportService
                                 {
                                     // If no data set has display order 2, Guid.Empty is passed on.
                                     // BlockByOrder instead skips orders that are not present.
-                                    var displayOrderLocal = dataSetsDisplayOrderOnId.TryGetValue(2, out var dsId2) ? dsId2 : Guid.Empty;
-                                    CreateViolationRuleWithoutSetErrorsDataSet(displayOrderLocal);
+                                    var secondDataSetId = dataSetsDisplayOrderOnId.TryGetValue(2, out var dsId2) ? dsId2 : Guid.Empty;
+                                    CreateViolationRuleWithoutSetErrorsDataSet(secondDataSetId);
 
-                                    var displayOrderLocal3 = dataSetsDisplayOrderOnId.TryGetValue(3, out var dsId3) ? dsId3 : Guid.Empty;
-                                    CreateViolationRuleWithoutSetErrorsDataSet(displayOrderLocal3);
+                                    var thirdDataSetId = dataSetsDisplayOrderOnId.TryGetValue(3, out var dsId3) ? dsId3 : Guid.Empty;
+                                    CreateViolationRuleWithoutSetErrorsDataSet(thirdDataSetId);
                                     break;
                                 }
                             case 2:
                                 {
-                                    var displayOrderLocal = dataSetsDisplayOrderOnId.TryGetValue(3, out var dsId3) ? dsId3 : Guid.Empty;
-                                    CreateViolationRuleWithoutSetErrorsDataSet(displayOrderLocal);
+                                    var thirdDataSetId = dataSetsDisplayOrderOnId.TryGetValue(3, out var dsId3) ? dsId3 : Guid.Empty;
+                                    CreateViolationRuleWithoutSetErrorsDataSet(thirdDataSetId);
                                     break;
                                 }
                         }

@@ -1072,9 +1072,9 @@ public class TreeQueryService
         // The access filter only removes rows, so the difference assigned to deniedCount is never
         // negative. Level-1 spaces are left out of both counts. The ltree descendant test includes
         // the root, so the root row is part of the subtree.
-        var (hierarchies2, accessRolesByMapId) =
+        var (accessibleHierarchies, accessRolesByMapId) =
             await GetAvailableHierarchiesAndModifiers(user, hierarchies, TreeType.Product, ct);
-        hierarchies = hierarchies2;
+        hierarchies = accessibleHierarchies;
 
         // Заполняем счётчик ПОСЛЕ фильтра — только скрытые узлы (level > 1)
         if (deniedCount != null)
@@ -1120,9 +1120,9 @@ public class TreeQueryService
         var totalMaps = deniedCount != null ? hierarchies.Count(h => h.Level > 1) : 0;
         var dbDescMs = sw.ElapsedMilliseconds;
         sw.Restart();
-        var (hierarchies2, accessRolesByMapId) =
+        var (accessibleHierarchies, accessRolesByMapId) =
             await GetAvailableHierarchiesAndModifiers(user, hierarchies, TreeType.Analytic, ct);
-        hierarchies = hierarchies2;
+        hierarchies = accessibleHierarchies;
 
         // Заполняем счётчик ПОСЛЕ фильтра — только скрытые узлы (level > 1)
         if (deniedCount != null)
@@ -1192,9 +1192,9 @@ public class TreeQueryService
 
         // The target node is not in this list. An ancestor survives the access filter only if it
         // or another listed ancestor below it is accessible.
-        var (hierarchies2, accessRolesByMapId) =
+        var (accessibleHierarchies, accessRolesByMapId) =
             await GetAvailableHierarchiesAndModifiers(user, hierarchies, TreeType.Product, ct);
-        hierarchies = hierarchies2;
+        hierarchies = accessibleHierarchies;
 
         // Ancestors and their siblings form the numbering context, so auto identifiers match the
         // full tree.
@@ -1236,9 +1236,9 @@ public class TreeQueryService
         var dbAncMs = sw.ElapsedMilliseconds;
 
         sw.Restart();
-        var (hierarchies2, accessRolesByMapId) =
+        var (accessibleHierarchies, accessRolesByMapId) =
             await GetAvailableHierarchiesAndModifiers(user, hierarchies, TreeType.Analytic, ct);
-        hierarchies = hierarchies2;
+        hierarchies = accessibleHierarchies;
 
         var accessMs = sw.ElapsedMilliseconds;
 

@@ -479,23 +479,23 @@ namespace WelveLia.Services.TaskMining
                 result = query.OrderBy(x => x.Id);
             }
 
-            var query2 = result.ToList();
+            var sortedRecorders = result.ToList();
 
             // With paging, recorders linked to another monitor are excluded from both the count
             // and the page. Without paging, every recorder is returned and counted, linked ones
             // included.
-            var count = query2.Count(x => x.LinkedToMonitorId == null);
+            var count = sortedRecorders.Count(x => x.LinkedToMonitorId == null);
             // Пагинация
             if (filter is { PageSize: not null, PageIndex: not null })
             {
-                result = query2.Where(x => x.LinkedToMonitorId == null)
+                result = sortedRecorders.Where(x => x.LinkedToMonitorId == null)
                     .Skip(filter.PageSize.Value * (filter.PageIndex.Value - 1))
                     .Take(filter.PageSize.Value).ToList();
             }
             else
             {
-                result = query2;
-                count = query2.Count;
+                result = sortedRecorders;
+                count = sortedRecorders.Count;
             }
 
             var resultIds = result.Select(x => x.Id).ToList();

@@ -39,19 +39,19 @@ namespace WelveLia.Services.TaskMining.Markup;
             {
                 case MarkupType.MatchEventsAndActions:
 
-                    ProcessSearchSettings searchSettings2;
+                    ProcessSearchSettings searchSettings;
 
                     // project.SearchSettings must be loaded, since it is read before either
                     // branch. With auto-update on, the recalculated settings are used instead of
                     // the stored ones.
                     if (project.SearchSettings.EnabledAutoUpdate)
                     {
-                        searchSettings2 = await _projectSearchSettingsService
+                        searchSettings = await _projectSearchSettingsService
                             .RecalculateMarkupParametersAsync(project.Id);
                     }
                     else
                     {
-                        searchSettings2 = project.SearchSettings;
+                        searchSettings = project.SearchSettings;
                     }
 
                     // Asks for ranked data with a one-element id list, so the result covers only
@@ -61,7 +61,7 @@ namespace WelveLia.Services.TaskMining.Markup;
 
                     // Takes whichever settings were chosen above, so the algorithm never mixes
                     // stored and recalculated parameters.
-                    return new MarkupLogByEventsAndActionsAlgorithm(project, grayLog, actionsAndEventsPerProject, searchSettings2);
+                    return new MarkupLogByEventsAndActionsAlgorithm(project, grayLog, actionsAndEventsPerProject, searchSettings);
                 default:
                     throw new NotImplementedException("Unknown type of algorithm log markup");
             }

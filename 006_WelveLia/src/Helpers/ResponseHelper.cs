@@ -12,7 +12,7 @@ namespace WelveLia.Helpers;
 /// </summary>
 public static class ResponseHelper
 {
-    public  static IActionResult ErrorResponse(string message, int statusCode = 400)
+    public  static IActionResult ErrorResponse(string message, int statusCode = StatusCodes.Status400BadRequest)
     {
         ErrorResponse payload = new(message);
 
@@ -55,7 +55,7 @@ public static class ResponseHelper
         {
             return new JsonResult(operation.Result)
             {
-                StatusCode = 200,
+                StatusCode = StatusCodes.Status200OK,
             };
         }
 
@@ -90,7 +90,7 @@ public static class ResponseHelper
             TOut? result = func();
             return new JsonResult(result)
             {
-                StatusCode = 200
+                StatusCode = StatusCodes.Status200OK
             };
         }
         catch (Exception ex)
@@ -111,7 +111,7 @@ public static class ResponseHelper
             TOut? result = await func();
             return new JsonResult(result)
             {
-                StatusCode = 200
+                StatusCode = StatusCodes.Status200OK
             };
         }
         catch (Exception ex)

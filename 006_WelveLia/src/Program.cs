@@ -268,7 +268,7 @@ public class Program
 				// 200 instead of 404.
 				if (context.Request.Path.StartsWithSegments("/api"))
 				{
-					context.Response.StatusCode = 404;
+					context.Response.StatusCode = StatusCodes.Status404NotFound;
 					return;
 				}
 

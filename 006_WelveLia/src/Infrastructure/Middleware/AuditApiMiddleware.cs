@@ -279,8 +279,8 @@ public partial class AuditApiMiddleware
                     }
             }
 
-            apiCallRecord.OperationResult = (context.Response.StatusCode == 200
-                                             || context.Response.StatusCode == 201)
+            apiCallRecord.OperationResult = (context.Response.StatusCode == StatusCodes.Status200OK
+                                             || context.Response.StatusCode == StatusCodes.Status201Created)
                                             && operationObject!.Equals(context.Request.Path.Value)
                 ? "Success"
                 : "Failed";

@@ -637,10 +637,10 @@ public partial class UserCrudService : IUserCrudService, IScopedService
         {
             // Only a claim value that bool.TryParse reads as true, such as "True" or "true", turns
             // AD on. A missing claim, an unparsable value or "false" all leave it off.
-            var flag = flags.TryGetValue(userId, out string? flag_val) && bool.TryParse(flag_val, out bool flag_parsed) && flag_parsed;
+            var usesActiveDirectory = flags.TryGetValue(userId, out string? flagValue) && bool.TryParse(flagValue, out bool flagParsed) && flagParsed;
             var activeDirectory = new ActiveDirectoryData
             {
-                UsesActiveDirectory = flag
+                UsesActiveDirectory = usesActiveDirectory
             };
             // Id, UserName and ParentGroup stay unset unless the flag is on and an "Active
             // Directory" login exists. ParentGroup is the first entry of the comma-separated

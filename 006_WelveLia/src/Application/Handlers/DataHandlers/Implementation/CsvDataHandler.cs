@@ -128,7 +128,7 @@ namespace WelveLia.Application.Handlers.DataHandlers.Implementation
 
       public async Task<string[]> GetDataSourceFields(string fileName, string sourceParameter, bool withoutHeaderRow = false)
       {
-         var res = new Dictionary<string, int>();
+         var columnNameCounts = new Dictionary<string, int>();
          long index = 1;
          var filePath = GetFilePath(fileName);
          List<string> fieldsName = new List<string>();
@@ -150,15 +150,15 @@ namespace WelveLia.Application.Handlers.DataHandlers.Implementation
             {
                string column = columns[i];
 
-               var exists = res.TryGetValue(column, out int metaModelIndex);
+               var exists = columnNameCounts.TryGetValue(column, out int seenCount);
                if (exists)
                {
-                  res[column]++;
-                  column = $"{column}_{++metaModelIndex}";
+                  columnNameCounts[column]++;
+                  column = $"{column}_{++seenCount}";
                }
                else
                {
-                  res.Add(column, 1);
+                  columnNameCounts.Add(column, 1);
                }
 
                fieldsName.Add(column);

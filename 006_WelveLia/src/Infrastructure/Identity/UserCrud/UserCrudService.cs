@@ -89,9 +89,9 @@ public partial class UserCrudService : IUserCrudService, IScopedService
             .ToArrayAsync(cancellationToken);
         var usersIds = users.Select(p => p.Id).ToArray();
         var groupsIds = await GetUsersGroupIds(usersIds, cancellationToken);
-        var groundsIds = groupsIds.Values.SelectMany(p => p).Distinct();
-        var grounds = await _dbContext.Groups
-            .Where(p => groundsIds.Contains(p.Id))
+        var distinctGroupIds = groupsIds.Values.SelectMany(p => p).Distinct();
+        var groups = await _dbContext.Groups
+            .Where(p => distinctGroupIds.Contains(p.Id))
             .Select(p => new { p.Id, p.Name })
             .ToArrayAsync(cancellationToken);
         var usersRolesNames = await GetUsersRoleNames(usersIds, cancellationToken);
@@ -112,7 +112,7 @@ public partial class UserCrudService : IUserCrudService, IScopedService
             int x = 1;
             var usersRow = users[i];
             // Group ids with no matching group row are dropped by the join.
-            var groupNames = groupsIds.GetValueOrDefault(usersRow.Id, []).Join(grounds, p => p, p => p.Id, (_, p) => p.Name);
+            var groupNames = groupsIds.GetValueOrDefault(usersRow.Id, []).Join(groups, p => p, p => p.Id, (_, p) => p.Name);
             var roleNames = usersRolesNames.GetValueOrDefault(usersRow.Id, []);
             var ad = activeDirectories.GetValueOrDefault(usersRow.Id) ?? new ActiveDirectoryData();
 
@@ -161,9 +161,9 @@ public partial class UserCrudService : IUserCrudService, IScopedService
         var userIds = users.Select(p => p.Id!).ToArray();
         var usersLicenses = await GetUsersActiveLicenseTypes(userIds, cancellationToken);
         var groupIds = await GetUsersGroupIds(userIds, cancellationToken);
-        var gropsIds = groupIds.Values.SelectMany(p => p).Distinct();
-        var grounds = await _dbContext.Groups
-            .Where(p => gropsIds.Contains(p.Id))
+        var distinctGroupIds = groupIds.Values.SelectMany(p => p).Distinct();
+        var groups = await _dbContext.Groups
+            .Where(p => distinctGroupIds.Contains(p.Id))
             .Select(p => new { p.Id, p.Name })
             .ToArrayAsync(cancellationToken);
         var usersRoleNames = await GetUsersRoleNames(userIds, cancellationToken);
@@ -177,7 +177,7 @@ public partial class UserCrudService : IUserCrudService, IScopedService
             userDto.AdId = ad.Id;
             userDto.AdDirectory = ad.ParentGroup;
             userDto.AdminRoles = usersRoleNames.GetValueOrDefault(userDto.Id!, []);
-            userDto.UserGroups = string.Join(", ", groupIds.GetValueOrDefault(userDto.Id!, []).Join(grounds, p => p, p => p.Id, (_, p) => p.Name));
+            userDto.UserGroups = string.Join(", ", groupIds.GetValueOrDefault(userDto.Id!, []).Join(groups, p => p, p => p.Id, (_, p) => p.Name));
             if (usersLicenses.TryGetValue(userDto.Id!, out var license))
             {
                 userDto.LicenseType = license.LicenseType.GetEnumDescriptionOrName();
@@ -572,7 +572,7 @@ public partial class UserCrudService : IUserCrudService, IScopedService
     {
         var query = _dbContext.Set<IdentityUserRole<string>>()
             .AsNoTracking()
-            .Join(_dbContext.Roles.AsNoTracking(), p => p.RoleId, p => p.Id, (logp, logr) => new { UserRole = logp, Role = logr });
+            .Join(_dbContext.Roles.AsNoTracking(), p => p.RoleId, p => p.Id, (userRole, role) => new { UserRole = userRole, Role = role });
         // Same null/empty convention as GetUsersGroupIds. Users without roles are absent, so
         // callers fall back to an empty array.
         if (userIds is not null)

@@ -103,7 +103,7 @@ public static class PaginationExtensions
         // unparseable bound throws NotSupportedException, so a start-only filter must be sent as
         // [start, null]. Bounds are converted to UTC. For example, 00:00 at +02:00 becomes 22:00
         // of the previous day. A string without an offset is read in the server's local zone.
-        var query1 = filter.Value switch
+        var filteredQuery = filter.Value switch
         {
             [] or [null] or [null, null] => query,
 
@@ -120,7 +120,7 @@ public static class PaginationExtensions
             _ => throw new NotSupportedException()
         };
 
-        return query1;
+        return filteredQuery;
     }
 
     /// <summary>
@@ -131,7 +131,7 @@ public static class PaginationExtensions
         // Same shape and rules as the DateTime overload. start.UtcDateTime converts implicitly
         // back to a DateTimeOffset with a zero offset, which Npgsql requires for timestamp with
         // time zone.
-        var query1 = filter.Value switch
+        var filteredQuery = filter.Value switch
         {
             [] or [null] or [null, null] => query,
 
@@ -148,7 +148,7 @@ public static class PaginationExtensions
             _ => throw new NotSupportedException()
         };
 
-        return query1;
+        return filteredQuery;
     }
 
     #region Predicate builders

@@ -469,7 +469,7 @@ public sealed class LdapProvider : ILdapProvider
         var objectSidKeyword = connectSetting.GetEntryAttribute(EntryAttributeKeyType.ObjectSID);
 
         var distinguishedName = userEntry.DistinguishedName;
-        var baseqUery = LdapHelper.WrapLdapFilter(connectSetting.Query);
+        var baseQuery = LdapHelper.WrapLdapFilter(connectSetting.Query);
 
         //(member:1.2.840.113556.1.4.1941:={USER DN})
         var filterUsersByGroup = $"({memberKeyWord}:1.2.840.113556.1.4.1941:={distinguishedName})";
@@ -478,7 +478,7 @@ public sealed class LdapProvider : ILdapProvider
         var response = await connection.Search(new SearchOptions
         {
             SearchBase = connectSetting.SearchBase,
-            LdapFilter = $"(&{filterUsersByGroup}{baseqUery})"
+            LdapFilter = $"(&{filterUsersByGroup}{baseQuery})"
         }, cancellationToken);
 
         // When the connector query excludes every group of the user, the search is repeated

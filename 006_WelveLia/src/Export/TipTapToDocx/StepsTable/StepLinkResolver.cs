@@ -92,7 +92,7 @@ public sealed class StepLinkResolver
         foreach (var step in steps)
         {
             var texts = new List<string>();
-            var texted = new HashSet<string>(StringComparer.Ordinal);
+            var seenTexts = new HashSet<string>(StringComparer.Ordinal);
 
             foreach (var path in previousByStep[step.Id].Conditions)
             {
@@ -112,7 +112,7 @@ public sealed class StepLinkResolver
 
                 var text = BuildCondition(labels, path.Parallel, path.Boundary);
                 // An empty text is dropped, and identical texts within one step appear once.
-                if (!string.IsNullOrEmpty(text) && texted.Add(text))
+                if (!string.IsNullOrEmpty(text) && seenTexts.Add(text))
                 {
                     texts.Add(text);
                 }

@@ -21,14 +21,14 @@ namespace WelveLia.Common.Helpers
         {
             // Matches each "/Type[...]" step with balanced brackets, so a bracket inside a value
             // doesn't end the step. A step without brackets, such as "/Window", is skipped.
-            var regVal = MyRegex();
+            var regExStep = StepRegex();
 
-            var regExType = MyRegex1();
-            var regExProperties = MyRegex2();
-            var regExPropertyType = MyRegex3();
-            var regExPropertyValue = MyRegex4();
+            var regExType = TypeRegex();
+            var regExProperties = PropertyRegex();
+            var regExPropertyType = PropertyTypeRegex();
+            var regExPropertyValue = PropertyValueRegex();
 
-            for (Match match = regVal.Match(xPath); match.Success; match = match.NextMatch())
+            for (Match match = regExStep.Match(xPath); match.Success; match = match.NextMatch())
             {
                 string elementType = regExType.Match(match.Value).Value;
                 // Strips the leading "/" and the trailing "[", so "/Checkbox[" becomes "Checkbox".
@@ -36,7 +36,7 @@ namespace WelveLia.Common.Helpers
 
                 var properties = new Dictionary<string, string>();
 
-                var matches = regExProperties.Matches(regVal.Match(match.Value).Value);
+                var matches = regExProperties.Matches(regExStep.Match(match.Value).Value);
 
                 foreach (Match m in matches)
                 {
@@ -156,18 +156,18 @@ namespace WelveLia.Common.Helpers
 
         // (?>[^][]+|(?<o>)\[|(?<-o>]))* - рекурсивная структура для обработки вложенных структур в квадратных скобках
         [GeneratedRegex(@"/\w+\[((?>[^][]+|(?<o>)\[|(?<-o>]))*)]")]
-        private static partial Regex MyRegex();
+        private static partial Regex StepRegex();
 
         [GeneratedRegex(@"/.+?\[")]
-        private static partial Regex MyRegex1();
+        private static partial Regex TypeRegex();
 
         [GeneratedRegex(@"@\w+='.+?'")]
-        private static partial Regex MyRegex2();
+        private static partial Regex PropertyRegex();
 
         [GeneratedRegex(@"@\w+")]
-        private static partial Regex MyRegex3();
+        private static partial Regex PropertyTypeRegex();
 
         [GeneratedRegex(@"'.+?'")]
-        private static partial Regex MyRegex4();
+        private static partial Regex PropertyValueRegex();
     }
 }

@@ -197,7 +197,7 @@ public static class ADHelper
 
             if (sidBytes[6] != 0 || sidBytes[5] != 0)
             {
-                string tmpVal = string.Format("0x{0:2x}{1:2x}{2:2x}{3:2x}{4:2x}{5:2x}",
+                string authorityHex = string.Format("0x{0:2x}{1:2x}{2:2x}{3:2x}{4:2x}{5:2x}",
                     (Int16)sidBytes[1],
                     (Int16)sidBytes[2],
                     (Int16)sidBytes[3],
@@ -205,17 +205,17 @@ public static class ADHelper
                     (Int16)sidBytes[5],
                     (Int16)sidBytes[6]);
 
-                strSid.Append("-").Append(tmpVal);
+                strSid.Append("-").Append(authorityHex);
             }
             else
             {
                 // Big-endian over bytes 4-7, so 00 00 00 05 gives "-5".
-                Int64 iVal = (sidBytes[7]) +
+                Int64 authority = (sidBytes[7]) +
                     (sidBytes[6] << 8) +
                     (sidBytes[5] << 16) +
                     (sidBytes[4] << 24);
 
-                strSid.Append("-").Append(iVal.ToString());
+                strSid.Append("-").Append(authority.ToString());
 
                 var iSubAuthorityCount = Convert.ToInt32(sidBytes[1]);
 

@@ -232,34 +232,34 @@ public class ExceptionMiddleware : IMiddleware
     private static int GetStatusCode(Exception exception) =>
         exception switch
         {
-            BusinessValidationException                => 422,
+            BusinessValidationException                => StatusCodes.Status422UnprocessableEntity,
 
-            FluentValidation.ValidationException       => 400,
+            FluentValidation.ValidationException       => StatusCodes.Status400BadRequest,
             System.ComponentModel.DataAnnotations
-                      .ValidationException              => 400,
-            BadRequestException                        => 400,
-            LimitException                             => 413,
-            UnsupportedMediaException                  => 415,
+                      .ValidationException              => StatusCodes.Status400BadRequest,
+            BadRequestException                        => StatusCodes.Status400BadRequest,
+            LimitException                             => StatusCodes.Status413PayloadTooLarge,
+            UnsupportedMediaException                  => StatusCodes.Status415UnsupportedMediaType,
 
 
             NotFoundException or
             KeyNotFoundException or
             BranchNotFoundException or
             EvvivioObjectNotFoundException or
-            UserNotFoundException                      => 404,
+            UserNotFoundException                      => StatusCodes.Status404NotFound,
 
 
-            AccessValidationException                  => 403,
+            AccessValidationException                  => StatusCodes.Status403Forbidden,
 
 
-            CanvasLoadTimeoutException                => 503,
-            OcelStoreUnavailableException             => 503,
+            CanvasLoadTimeoutException                => StatusCodes.Status503ServiceUnavailable,
+            OcelStoreUnavailableException             => StatusCodes.Status503ServiceUnavailable,
 
 
-            NotSupportedException                      => 501,
+            NotSupportedException                      => StatusCodes.Status501NotImplemented,
 
 
-            ArgumentNullException or ArgumentException => 400,
+            ArgumentNullException or ArgumentException => StatusCodes.Status400BadRequest,
 
             PostgresException ex                       => GetPostgresStatusCode(ex),
 
@@ -269,20 +269,20 @@ public class ExceptionMiddleware : IMiddleware
             AgreementRequiredException or
             DraftDiscardNotAllowedException or
             EpochReadOnlyException
-                                                          => 409,
+                                                          => StatusCodes.Status409Conflict,
 
 
             RefreshTokenIsBlockedException or
-            InvalidRefreshTokenException                  => 401,
+            InvalidRefreshTokenException                  => StatusCodes.Status401Unauthorized,
 
             UserInactiveException or
-            UserNotHaveLicenseException                   => 403,
+            UserNotHaveLicenseException                   => StatusCodes.Status403Forbidden,
 
 
             CustomException ce                             => (int)ce.StatusCode,
 
 
-            _                                              => 500
+            _                                              => StatusCodes.Status500InternalServerError
         };
 
     /// <summary>
@@ -291,9 +291,9 @@ public class ExceptionMiddleware : IMiddleware
     private static int GetPostgresStatusCode(PostgresException ex) =>
         ex.SqlState switch
         {
-            "23505" => 409,
-            "23503" or "23502" or "22P02" or "42601" => 400,
-            _ => 500
+            "23505" => StatusCodes.Status409Conflict,
+            "23503" or "23502" or "22P02" or "42601" => StatusCodes.Status400BadRequest,
+            _ => StatusCodes.Status500InternalServerError
         };
 
     private static void AppendResponseHeader(Exception exception, HttpResponse response)

@@ -91,7 +91,7 @@ public class EventStore : IEventStore
             var eventType = domainEvent.GetType();
             var eventTypeName = eventType.Name;
 
-            // الزام(4): نسخه-مبنا with the incrementedVersion
+            // نسخه-مبنا with the incrementedVersion
             var incrementedVersion = domainEvent with { Version = currentVersion };
 
             if (!_knownEventTypes.ContainsKey(eventTypeName))

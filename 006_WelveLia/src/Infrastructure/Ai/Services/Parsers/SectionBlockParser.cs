@@ -223,12 +223,12 @@ public class SectionBlockParser : IRegulationParser
             ir.Nodes.Add(gateway);
             ir.Edges.Add(new IREdge { FromNodeId = stepNode.Id, ToNodeId = gateway.Id, Source = ExtractionSource.Parser, Confidence = 0.95f });
 
-            foreach (var var in variants)
+            foreach (var variant in variants)
             {
-                var fullText = var.Text;
+                var fullText = variant.Text;
                 var condition = fullText;
                 
-                if (var.TargetRef != null)
+                if (variant.TargetRef != null)
                 {
                     // Умная очистка: удаляем "(или переход к Шаг X)", если модель поставила его в скобки или добавила в конец
                     condition = ForwardRefRegex.Replace(condition, "").Trim();
@@ -243,10 +243,10 @@ public class SectionBlockParser : IRegulationParser
                 var edge = new IREdge
                 {
                     FromNodeId = gateway.Id,
-                    Condition = $"Вариант {var.Index}: {condition}",
+                    Condition = $"Вариант {variant.Index}: {condition}",
                     Source = ExtractionSource.Parser,
                     Confidence = 0.95f,
-                    UnresolvedTargetRef = var.TargetRef // Сохраняем как неразрешенную ссылку для post-processing
+                    UnresolvedTargetRef = variant.TargetRef // Сохраняем как неразрешенную ссылку для post-processing
                 };
                 ir.Edges.Add(edge);
 

@@ -647,8 +647,8 @@ public partial class UserCrudService : IUserCrudService, IScopedService
             // hierarchy claim: "Sales,Europe" gives "Sales".
             if (activeDirectory.UsesActiveDirectory && loginInfos.TryGetValue(userId, out var loginInfo))
             {
-                string[] groups = groupHierarchies.TryGetValue(userId, out var o)
-                    ?[.. o.Split(",", StringSplitOptions.RemoveEmptyEntries)]
+                string[] groups = groupHierarchies.TryGetValue(userId, out var hierarchy)
+                    ?[.. hierarchy.Split(",", StringSplitOptions.RemoveEmptyEntries)]
                     :[];
 
                 activeDirectory.Id = loginInfo.ProviderKey;

@@ -166,7 +166,7 @@ public sealed class MlRiskPredictor : IMlRiskPredictor
 
     private IReadOnlyList<string> ComputeModelDrivers(
         MLContext mlContext,
-        global::Microsoft.ML.ITransformer trainedModel,
+        ITransformer trainedModel,
         IDataView preprocessed)
     {
         try
@@ -214,7 +214,7 @@ public sealed class MlRiskPredictor : IMlRiskPredictor
     private (PredictionEngine<RiskFeatureRow, RiskContribPrediction>? FactorEngine, IReadOnlyList<string> SlotNames)
         TryBuildFactorEngine(
             MLContext mlContext,
-            global::Microsoft.ML.ITransformer preprocessor,
+            ITransformer preprocessor,
             ISingleFeaturePredictionTransformer<FastTreeRegressionModelParameters> trainedModel,
             IDataView preprocessed)
     {
@@ -232,7 +232,7 @@ public sealed class MlRiskPredictor : IMlRiskPredictor
             var fccTransformer = fccEstimator.Fit(preprocessed);
             // The FCC transformer reads the Features column, so the chain starts from the fitted
             // preprocessor to accept raw rows.
-            var chain = new TransformerChain<global::Microsoft.ML.ITransformer>(
+            var chain = new TransformerChain<ITransformer>(
                 preprocessor, trainedModel, fccTransformer);
             var engine = mlContext.Model.CreatePredictionEngine<RiskFeatureRow, RiskContribPrediction>(chain);
 

@@ -206,7 +206,7 @@ public static class BpmnGenerationModel
             var pool = parentId ?? Guid.Parse(Node("pool", scenario.Name));
             var roles = graph.Nodes.Select(n => n.Responsible).Where(r => !string.IsNullOrWhiteSpace(r)).Distinct(StringComparer.Ordinal)
                 .ToDictionary(r => r!, r => Guid.Parse(Node("lane", r!, pool)), StringComparer.Ordinal);
-            var map2 = new Dictionary<string, string>(StringComparer.Ordinal);
+            var stepIdByNodeId = new Dictionary<string, string>(StringComparer.Ordinal);
             foreach (var node in graph.Nodes)
             {
                 // A null or blank Responsible has no lane, so the step is placed directly in the
@@ -216,13 +216,13 @@ public static class BpmnGenerationModel
                 var name = node.Type is "task" or "userTask" or "serviceTask" && !string.IsNullOrWhiteSpace(node.Description)
                     ? node.Name + "\n" + node.Description : node.Name;
                 var id = Node(node.Type, name, owner, node.Description, node.Responsible);
-                map2.Add(node.Id, id);
+                stepIdByNodeId.Add(node.Id, id);
                 // Keep source traceability on the generated step.
                 map.Steps[^1].Properties = new Dictionary<string, object?> { ["sourceIds"] = node.SourceIds.ToArray(), ["scenarioId"] = scenario.Id };
             }
             // Relies on the graph having passed ValidateScenario. An endpoint that is not a node
             // id throws here.
-            foreach (var flow in graph.Flows) Flow(map2[flow.Source], map2[flow.Target], flow.Condition);
+            foreach (var flow in graph.Flows) Flow(stepIdByNodeId[flow.Source], stepIdByNodeId[flow.Target], flow.Condition);
         }
         // Only reached for more than one scenario, since "single" passes composition only with
         // one. globalStart then holds the last subprocess.

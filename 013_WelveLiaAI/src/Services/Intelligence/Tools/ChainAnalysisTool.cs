@@ -157,21 +157,21 @@ public sealed class ChainAnalysisTool
             // and B→C, and a one-element chain prints no rows.
             for (var step = 0; step < chain.Count - 1; step++)
             {
-                var from2 = chain[step];
-                var to2 = chain[step + 1];
-                if (edgesByPair.TryGetValue((from2, to2), out var edge))
+                var fromActivity = chain[step];
+                var toActivity = chain[step + 1];
+                if (edgesByPair.TryGetValue((fromActivity, toActivity), out var edge))
                 {
                     // Rework belongs to the pair's target activity and is printed only when its
                     // score is above zero.
-                    var rework = nodesByName.TryGetValue(to2, out var node) && node.ReworkScore > 0
+                    var rework = nodesByName.TryGetValue(toActivity, out var node) && node.ReworkScore > 0
                         ? $", доработка target={node.ReworkScore:F2}"
                         : "";
-                    sb.AppendLine($"  - {from2} → {to2}: {edge.Frequency} раз, " +
+                    sb.AppendLine($"  - {fromActivity} → {toActivity}: {edge.Frequency} раз, " +
                                   $"avg={FormatDuration(edge.AvgDuration)}, median={FormatDuration(edge.MedianDuration)}{rework}");
                 }
                 else
                 {
-                    sb.AppendLine($"  - {from2} → {to2}: прямого перехода в данных НЕТ " +
+                    sb.AppendLine($"  - {fromActivity} → {toActivity}: прямого перехода в данных НЕТ " +
                                   "(в этом периоде кейсы так не ходили).");
                 }
             }

@@ -5,7 +5,7 @@ namespace WelveLia.AI.Models;
 
 /// <summary>
 /// Process document fragment with full-text search (FTS) and vector embedding support.
-/// rag-architecture §6.1 — column <c>Fragment</c> in diagrams aliased to <c>ContentMd</c> (stage 2).
+/// Column <c>Fragment</c> in diagrams aliased to <c>ContentMd</c>.
 /// </summary>
 public class DocFragment
 {
@@ -13,7 +13,7 @@ public class DocFragment
     public Guid DocumentId { get; set; }
 
     public string Lang { get; set; } = "ru";
-    // 'paragraph' | 'row' | 'table' | 'item' | 'step' | 'normative' | 'act' | 'decision' | 'court' | 'role' (rag-architecture §6.2: 'table' = Postgres table sentinel)
+    // 'paragraph' | 'row' | 'table' | 'item' | 'step' | 'normative' | 'act' | 'decision' | 'court' | 'role' ('table' = Postgres table sentinel)
     public string Kind { get; set; } = "paragraph";
     public string ContentMd { get; set; } = "";
     public string ContentPlain { get; set; } = "";

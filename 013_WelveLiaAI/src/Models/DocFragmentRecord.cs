@@ -10,7 +10,7 @@ public class DocFragmentRecord
     public Guid DocumentId { get; set; }
 
     public string Lang { get; set; } = "ru";
-    // 'paragraph' | 'row' | 'table' | 'item' | 'step' | 'normative' | 'act' | 'decision' | 'court' | 'role' (rag-architecture §6.2: 'table' = Postgres table sentinel)
+    // 'paragraph' | 'row' | 'table' | 'item' | 'step' | 'normative' | 'act' | 'decision' | 'court' | 'role' ('table' = Postgres table sentinel)
     public string Kind { get; set; } = "paragraph";
     public string ContentMd { get; set; } = "";
     public string ContentPlain { get; set; } = "";

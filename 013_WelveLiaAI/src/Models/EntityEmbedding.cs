@@ -9,7 +9,6 @@ namespace WelveLia.AI.Models;
 /// Embedding for a graph/map entity (Block or NodeDoc) or for a query-context
 /// string, computed with the SAME text-embedding-3-large model as
 /// doc_fragments so cosine distance is comparable across the whole store.
-/// See metamodel.md §2.6.
 /// </summary>
 public class EntityEmbedding : IHasCreatedAt
 {

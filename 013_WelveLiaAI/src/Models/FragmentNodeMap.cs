@@ -4,7 +4,7 @@ namespace WelveLia.AI.Models;
 
 /// <summary>
 /// Links a document fragment to a specific NodeDoc(step), providing provenance and contextual data
-/// for RAG lookups (see rag-architecture.md §5.4.1).
+/// for RAG lookups.
 /// </summary>
 public class FragmentNodeMap
 {

@@ -51,7 +51,7 @@ public class PreGeneratedFragment
     [JsonPropertyName("id")]
     public Guid Id { get; set; }
 
-    // 'paragraph' | 'row' | 'table' | 'item' | 'step' | 'normative' | 'act' | 'decision' | 'court' | 'role' (rag-architecture §6.2: 'table' = Postgres table sentinel)
+    // 'paragraph' | 'row' | 'table' | 'item' | 'step' | 'normative' | 'act' | 'decision' | 'court' | 'role' ('table' = Postgres table sentinel)
     [JsonPropertyName("kind")]
     public string Kind { get; set; } = "paragraph";
 

@@ -1,4 +1,4 @@
 namespace WelveLia.AI.Models.Comparison;
 
-/// <summary>Summary counters for a log-derived snapshot, per data-model.md.</summary>
+/// <summary>Summary counters for a log-derived snapshot.</summary>
 public sealed record SnapshotMetrics(int NodeCount, int EdgeCount, int TotalEventFrequency, double AvgActivityDurationMinutes);

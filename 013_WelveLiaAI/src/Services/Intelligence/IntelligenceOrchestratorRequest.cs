@@ -14,7 +14,7 @@ namespace WelveLia.AI.Services.Intelligence;
 /// <b>Identity.</b> <see cref="UserId"/> is the platform user resolved server-side from
 /// the authenticated <c>ClaimsPrincipal</c>. It is the ACTING WRITE IDENTITY stamped on
 /// every row rehydration writes — a chat-borne action carries the human's own identity,
-/// per <c>docs/system-identity-and-account-mapping.md</c>, not a service account.
+/// not a service account.
 /// </para>
 /// <para>
 /// <b>Auth/scope.</b> <see cref="UserRole"/> is the ONE role Core resolved for the
@@ -90,8 +90,8 @@ public sealed record IntelligenceOrchestratorRequest
     public Dictionary<string, JsonElement>? EntityContext { get; init; }
 
     /// <summary>
-    /// First-class access to the intended operation BEFORE any orchestration / delegation
-    /// (docs/ai-harness.md). Authored once by the API layer; every downstream routing
+    /// First-class access to the intended operation BEFORE any orchestration / delegation.
+    /// Authored once by the API layer; every downstream routing
     /// boundary reads this, never re-parses the native request.
     /// </summary>
     public AiInteractionContext? Interaction { get; init; }

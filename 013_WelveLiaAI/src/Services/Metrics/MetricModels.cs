@@ -3,7 +3,7 @@ using WelveLia.AI.Models.Graph;
 namespace WelveLia.AI.Services.Metrics;
 
 /// <summary>
-/// DTOs графа метрик v1 (docs/specs/metrics-graph-v1.md). Трёхуровневый вход: линза —
+/// DTOs графа метрик v1. Трёхуровневый вход: линза —
 /// объект воронки из Domain (именно ObjectType в детерминированном data-API),
 /// QMG-процесс — тот же контекст (matching по PM-идентичности набора объектов),
 /// Mining-шаблон — только обёртка запроса внутри контекста.

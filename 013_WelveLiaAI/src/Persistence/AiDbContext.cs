@@ -205,7 +205,7 @@ public class AiDbContext : DbContext
     public DbSet<AiTokenBudget> TokenBudgets { get; set; } = null!;
 
     // ======================================================================
-    // Discovery Pipeline Runs — durable orchestrator state (R1)
+    // Discovery Pipeline Runs — durable orchestrator state
     // ======================================================================
 
     /// <summary>
@@ -370,7 +370,7 @@ public class AiDbContext : DbContext
         // pg_trgm: trigram similarity for fuzzy node matching (Remediation)
         modelBuilder.HasPostgresExtension("pg_trgm");
 
-        // vector: native pgvector HNSW index for ai.HybridRow.Embedding (R2)
+        // vector: native pgvector HNSW index for ai.HybridRow.Embedding
         // — replaces the prior in-memory linear scan bottleneck.
         modelBuilder.HasPostgresExtension("vector");
 
@@ -422,7 +422,7 @@ public class AiDbContext : DbContext
         modelBuilder.ApplyConfiguration(new Configuration.AiTokenUsageConfiguration());
         modelBuilder.ApplyConfiguration(new Configuration.AiTokenBudgetConfiguration());
 
-        // Discovery Pipeline Runs (R1 — durable orchestrator state)
+        // Discovery Pipeline Runs (durable orchestrator state)
         modelBuilder.ApplyConfiguration(new Configuration.DiscoveryPipelineRunConfiguration());
 
         // Operator — Ingestion pipeline + agent session persistence

@@ -22,7 +22,7 @@ public sealed class BiExport : IConcurrencyVersion
     /// Who requested the export. Nullable for non-UI triggers (agent, migration, retry scheduler).
     public Guid? RequestedByUserId { get; set; }
 
-    /// Attribute order of the manifest (ProcessEvent.Properties, Database-Schema-BI.md §7.2). Empty list
+    /// Attribute order of the manifest (ProcessEvent.Properties). Empty list
     /// when log attributes are inconsistent (error E_ATTRIBUTE_INCONSISTENT).
     public string AttributeOrderJson { get; set; } = "[]";
 

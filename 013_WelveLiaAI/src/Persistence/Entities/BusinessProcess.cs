@@ -16,8 +16,8 @@ public class BusinessProcess
     public DateTime CreatedAt { get; set; }
     public DateTime UpdatedAt { get; set; }
 
-    /// Automatic-refresh mode (design #3): Reactive or Active; drives observability decisions (scheduling, auto-refresh).
-    /// ObservabilityMode lives in its own column (archive-design §13.1).
+    /// Automatic-refresh mode: Reactive or Active; drives observability decisions (scheduling, auto-refresh).
+    /// ObservabilityMode lives in its own column.
     public string Observability { get; set; } = "Reactive";
     /// UTC moment when the scheduler/migration automatically returns the process to Reactive; null — no deadline, manual only.
     public DateTime? ObservabilityResumeAt { get; set; }
@@ -37,7 +37,7 @@ public class BusinessProcess
     public Guid? ReferencePeriodSetByUserId { get; set; }
     public DateTime? ReferencePeriodSetAt { get; set; }
 
-    /// Rule for versioning processes of type ProcessType (Database-Design.md §26); method doesn't check a constraint.
+    /// Rule for versioning processes of type ProcessType; method doesn't check a constraint.
     public string MapVersionPolicy { get; set; } = "WindowEnd";
 
     /// <summary>
@@ -49,7 +49,7 @@ public class BusinessProcess
     public List<BusinessProcessKpiTarget> KpiTargets { get; init; } = [];
 }
 
-/// What a business process makes (Database-Design.md §26); multiple events allowed per process.
+/// What a business process makes; multiple events allowed per process.
 public sealed class BusinessProcessEventType
 {
     public Guid Id { get; set; }
@@ -58,7 +58,7 @@ public sealed class BusinessProcessEventType
     /// EventType defaults to an empty string, not null.
     /// </summary>
     public string EventType { get; set; } = string.Empty;
-    /// Appropriate event is a new case for this process (MD §5.1); at least one per process is required.
+    /// Appropriate event is a new case for this process; at least one per process is required.
     public bool IsCaseInitiator { get; set; }
     /// Property filters (ProcessEvent.Properties) narrowing the event type; "[]" = no filter.
     public string AttributeFiltersJson { get; set; } = "[]";
@@ -70,7 +70,7 @@ public sealed class BusinessProcessKpiTarget
 {
     public Guid Id { get; set; }
     public Guid BusinessProcessId { get; set; }
-    /// Metric code per the catalog (api.md, p. 7.4.2), e.g. "p95.throughput", "sojourn.median".
+    /// Metric code per the catalog, e.g. "p95.throughput", "sojourn.median".
     public string Kind { get; set; } = string.Empty;
     public string Name { get; set; } = string.Empty;
     /// Target value (ms for latency metrics). Required, > 0; analysis = current/target.
@@ -86,8 +86,8 @@ public sealed class BusinessProcessKpiTarget
     public DateTime UpdatedAt { get; set; }
 }
 
-/// Append-only audit log of changes to the "automatic refresh" flag of a business process (design #3).
-/// One entry — one change; immutable. The latest element by ChangedAt — the current change (archive-design §13.1).
+/// Append-only audit log of changes to the "automatic refresh" flag of a business process.
+/// One entry — one change; immutable. The latest element by ChangedAt — the current change.
 public sealed class BusinessProcessObservabilityLog
 {
     /// <summary>

@@ -3,7 +3,7 @@ namespace WelveLia.AI.Persistence.Entities;
 /// Outcome of a transition guard check (ComparisonRule.TryChangeStatus).
 public readonly record struct StatusTransitionResult(bool Success, string? Error);
 
-/// A regression rule (archive-design §3.3).
+/// A regression rule.
 public class ComparisonRule
 {
     public Guid Id { get; set; }
@@ -13,7 +13,7 @@ public class ComparisonRule
     /// AI rule for an alert — required, display-only (1..30 characters).
     public string Name { get; set; } = string.Empty;
     /// Created by user (default) or agent. Keeps the source honest; bulk user-only operations act on source != "Agent".
-    /// Exactly one of ComparisonSource: "User" | "Agent" (archive-design §3.3).
+    /// Exactly one of ComparisonSource: "User" | "Agent".
     public string Source { get; set; } = "User";
     public string? Description { get; set; }
     public string Status { get; set; } = "Active";
@@ -31,7 +31,7 @@ public class ComparisonRule
     public int? WindowDays { get; set; }
 
     // --- condition and notification ---
-    /// Threshold conditions — a JSON array of the engine catalog's RuleCondition (archive-design §16.3).
+    /// Threshold conditions — a JSON array of the engine catalog's RuleCondition.
     public string ConditionsJson { get; set; } = "[]";
     /// Non-blocking; delivery is asynchronous, best-effort, UI pulls alerts.
     public string Notify { get; set; } = "None";    // None = alert without notification
@@ -54,7 +54,7 @@ public class ComparisonRule
     public DateTime CreatedAt { get; set; }
     public DateTime UpdatedAt { get; set; }
 
-    /// Guarded status transition (api.md §14.8.3). Success also updates UpdatedAt; failure — rule unchanged.
+    /// Guarded status transition. Success also updates UpdatedAt; failure — rule unchanged.
     public StatusTransitionResult TryChangeStatus(string newStatus, string? expectedFrom)
     {
         // Archived is terminal. This check runs before expectedFrom, so an archived rule is

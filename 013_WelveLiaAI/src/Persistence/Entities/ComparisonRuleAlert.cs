@@ -1,6 +1,6 @@
 namespace WelveLia.AI.Persistence.Entities;
 
-/// An in-product regression-rule alert (archive-design §3.3.7, §6.1.9).
+/// An in-product regression-rule alert.
 public class ComparisonRuleAlert
 {
     public Guid Id { get; set; }

@@ -42,10 +42,10 @@ public class ConformanceCheckResult
     public int? CompleteCaseCount { get; set; }
     public int? IncompleteCaseCount { get; set; }
     /// Ok | TimedOut — TimedOut: every figure below is null, the BPMN's size outran the model-construction budget
-    /// (process-wide cap). alignment-design §6.2.
+    /// (process-wide cap).
     public string Status { get; set; } = "Ok";
-    /// Capped-alignment run shape (s115) — the numbers a support engineer reads first for a stuck check.
-    /// Additive; empty "{}" on every pre-existing row. See model/alignment-diagnostics.md "Colossal models".
+    /// Capped-alignment run shape — the numbers a support engineer reads first for a stuck check.
+    /// Additive; empty "{}" on every pre-existing row.
     public string DiagnosticsJson { get; set; } = "{}";
     public DateTime ComputedAt { get; set; }
 }

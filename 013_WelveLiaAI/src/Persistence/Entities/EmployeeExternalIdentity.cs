@@ -29,7 +29,7 @@ public sealed class EmployeeExternalIdentity : IHasCreatedAt, IConcurrencyVersio
     /// </summary>
     public IdentityMappingStatus Status { get; set; } = IdentityMappingStatus.Proposed; // Proposed | Confirmed | Rejected
 
-    // Receipt info (archive-design §6.2 format-spec.md).
+    // Receipt info.
     public float Confidence { get; set; } = 1.0f;
     public IdentityMatchMethod Method { get; set; }   // email | displayName | record (column values are the enum's lowercase names)
     /// <summary>

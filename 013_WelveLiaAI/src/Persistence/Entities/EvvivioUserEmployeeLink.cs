@@ -28,7 +28,7 @@ public sealed class EvvivioUserEmployeeLink : IHasCreatedAt, IConcurrencyVersion
     public float Confidence { get; set; } = 1.0f;
     public IdentityMatchMethod Method { get; set; }   // email | displayName | record (column values are the enum's lowercase names)
 
-    /// Provenance (design §4). Nullable: rows predating the columns (v1_37) legitimately have no
+    /// Provenance. Nullable: rows predating the columns (v1_37) legitimately have no
     /// attribution. ProposedAt is non-nullable — DEFAULT now() at v1_37, so every row has it.
     public DateTimeOffset ProposedAt { get; set; } = DateTimeOffset.UtcNow;
     public Guid? ProposedByUserId { get; set; }
@@ -39,8 +39,7 @@ public sealed class EvvivioUserEmployeeLink : IHasCreatedAt, IConcurrencyVersion
     public string? RejectReason { get; set; }
 
     /// Reason supplied when the mapping was created by an explicit assignment (AssignLink) rather than a
-    /// name match — null for name-match-created rows. Design owner decision (platform-clickhouse.md §9,
-    /// Q1: assignment reason is required, answered Yes) — the domain contract
+    /// name match — null for name-match-created rows. The assignment reason is required — the domain contract
     /// (AssignUserIdentityRequest.Reason) finally gets a home. Additive, nullable (v1_40 coherence).
     public string? AssignReason { get; set; }
 

@@ -1,6 +1,6 @@
 namespace WelveLia.AI.Persistence.Entities;
 
-/// Single ingestion event. Staging-structure matching EventLogRow (archive-design §4.2.3.2).
+/// Single ingestion event. Staging-structure matching EventLogRow.
 public class IngestionEvent
 {
     public long Id { get; set; }

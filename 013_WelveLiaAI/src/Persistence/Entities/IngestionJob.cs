@@ -2,7 +2,7 @@ using WelveLia.AI.Models.Operator;
 
 namespace WelveLia.AI.Persistence.Entities;
 
-/// Ingestion job for localEventLog files (archive-design §4.2.3.2). File data goes to IngestionEvents,
+/// Ingestion job for localEventLog files. File data goes to IngestionEvents,
 /// metadata — here.
 public class IngestionJob
 {
@@ -22,10 +22,10 @@ public class IngestionJob
     public string? UploadedFileName { get; set; }
     /// Lower-case hex SHA-256 of the normalized CSV content; idempotency key (dedup within a tag).
     public string? ContentHash { get; set; }
-    /// User who uploaded the file, attributed to the observability audit record (Database-Design.md §26).
+    /// User who uploaded the file, attributed to the observability audit record.
     /// Nullable: CLI-path jobs have no user.
     public Guid? UploadedByUserId { get; set; }
-    /// Upper-cased OCEL configuration fingerprint (fingerprint'ology.md) — derived from OcelAttributeRole
+    /// Upper-cased OCEL configuration fingerprint — derived from OcelAttributeRole
     /// assignments alongside Source=OCEL; keys the quality ledger. Null for legacy file imports.
     public string? OcelConfigFingerprint { get; set; }
     public DateTime ExpiresAt { get; set; }
@@ -41,7 +41,7 @@ public class IngestionJob
     public string? FieldMappingJson { get; set; }
     public string? Error { get; set; }
 
-    // Staged-ingestion progress (archive-design §4.6.3, seq-staged-ingestion.md). Stage columns
+    // Staged-ingestion progress. Stage columns
     // are nullable / defaulted: legacy rows and synchronous ingest leave them unset — no backfill.
     public IngestionStage Stage { get; set; }
     public long? BytesTotal { get; set; }

@@ -1,8 +1,7 @@
 namespace WelveLia.AI.Persistence.Entities;
 
 /// Advisory improvement recommendation tied to a business process and optional run.
-/// Semantics (actionable state, the accepted run/time baseline, outcome and effect verdict)
-/// live in welvelia-discovery.md §6d.4.
+/// Semantics: actionable state, the accepted run/time baseline, outcome and effect verdict.
 public sealed class ProcessRecommendation
 {
     public Guid Id { get; set; }

@@ -1,6 +1,6 @@
 namespace WelveLia.AI.Persistence.Entities;
 
-/// Artifact of an analysis result (archive-design §17.2, welvelia-discovery.md §6b.5).
+/// Artifact of an analysis result.
 public class ProcessSnapshot
 {
     public Guid Id { get; set; }
@@ -20,7 +20,7 @@ public class ProcessSnapshot
     public string? VariantsJson { get; set; }
     /// Advisory diagnostics persisted with this snapshot, e.g. unsupported construct handling.
     public string? ConversionDiagnosticsJson { get; set; }
-    /// Structural-safety caps (bpmn-build-performance.md §"Structural scaling and safety caps"):
+    /// Structural-safety caps:
     /// the produced graph is a budgeted subset of what the mined model defines. False for every
     /// legacy row and for every normal-size snapshot — absence means "shown in full".
     public bool IsTruncated { get; set; }

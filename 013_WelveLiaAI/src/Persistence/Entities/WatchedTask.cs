@@ -2,15 +2,14 @@ using WelveLia.Domain.Common.Interfaces;
 
 namespace WelveLia.AI.Persistence.Entities;
 
-/// Row for watching an external task during polling (archive-design §4.9).
+/// Row for watching an external task during polling.
 /// ConversationId is kept as a deliberately-unconstrained historical reference (no FK).
 public sealed class WatchedTask : IConcurrencyVersion
 {
     public Guid Id { get; set; }
-    /// Column name is taskType (the external system has different tasks of different systems —
-    /// DB-Design.md §2).
+    /// Column name is taskType (the external system has different tasks of different systems).
     public string TaskType { get; set; } = string.Empty;
-    /// What the user is working in (conversation-scope design, user-work-table.md §F1) — no FK, kept for the
+    /// What the user is working in — no FK, kept for the
     /// restart-resume fallback path in WorkTableStore.TryFallbackCompletionAsync.
     public Guid ConversationId { get; set; }
     public string ExternalTaskId { get; set; } = string.Empty;

@@ -116,7 +116,7 @@ public sealed class ConformanceCheckingModule : IDiscoveryModule
                 // example, 1200 deviating cases give 500 alignments, and the log below is written.
                 var nonConformingTraces = traces
                     .Where(trace => nonConformingCaseIds.Contains(trace.CaseId))
-                    .Take(500)
+                    .Take(DiscoveryPipelineLimits.MaxAlignmentTraces)
                     .ToList();
 
                 // This also fires when a deviation's case id has no matching trace, not only when

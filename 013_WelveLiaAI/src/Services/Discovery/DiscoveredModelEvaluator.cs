@@ -17,7 +17,7 @@ public static class DiscoveredModelEvaluator
     {
         // Ordering by case count makes the sample cover as many cases as possible.
         // "variant_sample" is added when it still covers fewer than totalCases.
-        var sampled = variants.OrderByDescending(v => v.CaseCount).Take(200).ToList();
+        var sampled = variants.OrderByDescending(v => v.CaseCount).Take(DiscoveryPipelineLimits.MaxPrecisionVariants).ToList();
         var aligned = new List<AlignedVariant>();
         var limitations = new List<string>();
         var boundHits = 0; var alignedCases = 0; var tested = 0;

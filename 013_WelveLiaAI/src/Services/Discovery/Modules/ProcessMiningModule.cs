@@ -59,7 +59,7 @@ public sealed class ProcessMiningModule : IDiscoveryModule
 
         // Извлечь варианты
         var variantsTask = Task.Run(
-            () => _variantAnalysisService.ExtractVariants(traces, 2000),
+            () => _variantAnalysisService.ExtractVariants(traces, DiscoveryPipelineLimits.MaxVariants),
             cancellationToken);
 
         // Both tasks read the same traces concurrently. If either throws, the exception surfaces

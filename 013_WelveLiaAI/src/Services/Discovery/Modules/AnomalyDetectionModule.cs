@@ -74,7 +74,7 @@ public sealed class AnomalyDetectionModule(AiDbContext dbContext) : IDiscoveryMo
         var rareVariants = variants
             .Where(variant => variant.FrequencyPercent < RareVariantThreshold)
             .OrderBy(variant => variant.FrequencyPercent)
-            .Take(100); // Limit to 100 most suspicious
+            .Take(DiscoveryPipelineLimits.MaxRareVariantAnomalies); // Limit to 100 most suspicious
 
         foreach (var variant in rareVariants)
         {

@@ -32,7 +32,7 @@ public static class ContextKeys
     /// <summary>Insights produced.</summary>
     public const string Insights = "insight.results";
 
-    /// <summary>Action requests queued for P19.</summary>
+    /// <summary>Action requests queued.</summary>
     public const string Actions = "action.requests";
 
     /// <summary>The parsed <c>EventTrace</c> list for the run (one per case).</summary>
@@ -56,7 +56,7 @@ public static class ContextKeys
     /// <summary>Per-running-case remaining-time + breach-likelihood risk, ranked.</summary>
     public const string CaseRisk = "risk.cases";
 
-    /// <summary>Forward Monte-Carlo remaining-time forecasts for live cases (P38).</summary>
+    /// <summary>Forward Monte-Carlo remaining-time forecasts for live cases.</summary>
     public const string ForwardForecast = "forecast.forward";
 
     /// <summary>Historical predictive back-test accuracy (RetroCL).</summary>

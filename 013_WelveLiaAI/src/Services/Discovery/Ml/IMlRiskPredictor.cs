@@ -3,7 +3,7 @@ using WelveLia.Mining.Models;
 namespace WelveLia.AI.Services.Discovery.Ml;
 
 /// <summary>
-/// Data-driven per-case prediction (P17): <b>remaining-time regression</b> trained on the run's own
+/// Data-driven per-case prediction: <b>remaining-time regression</b> trained on the run's own
 /// completed reference cases + <b>breach classification</b>.
 /// </summary>
 public interface IMlRiskPredictor

@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
+using WelveLia.AI.Infrastructure.Constants;
 using WelveLia.AI.Models.Narration;
 using WelveLia.AI.Models.Ocel;
 using WelveLia.AI.Models.Operator;
@@ -49,7 +50,7 @@ public class ObjectTypeDefinitionConfiguration : IEntityTypeConfiguration<Object
         // Stored as the enum member name, so renaming a member leaves existing rows unreadable,
         // and a member name longer than 32 characters will not fit.
         builder.Property(definition => definition.Category).HasConversion<string>().HasMaxLength(32);
-        builder.Property(definition => definition.SourceSystem).IsRequired().HasMaxLength(256);
+        builder.Property(definition => definition.SourceSystem).IsRequired().HasMaxLength(AiDatabaseConstants.SourceSystemMaxLength);
         builder.Property(definition => definition.IdExtractionJson).IsRequired();
         builder.Property(definition => definition.AttributeSchemaJson).IsRequired();
         builder.Property(definition => definition.StateAttribute).HasMaxLength(128);

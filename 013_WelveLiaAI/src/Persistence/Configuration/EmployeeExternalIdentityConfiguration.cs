@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
+using WelveLia.AI.Infrastructure.Constants;
 using WelveLia.AI.Models.Ocel;
 using WelveLia.AI.Persistence.Entities;
 
@@ -16,7 +17,7 @@ public sealed class EmployeeExternalIdentityConfiguration : IEntityTypeConfigura
         builder.ToTable("EmployeeExternalIdentities");
         builder.HasKey(identity => identity.Id);
         builder.Property(identity => identity.EmployeeRowId).IsRequired().HasMaxLength(64);
-        builder.Property(identity => identity.SourceSystem).IsRequired().HasMaxLength(256);
+        builder.Property(identity => identity.SourceSystem).IsRequired().HasMaxLength(AiDatabaseConstants.SourceSystemMaxLength);
         builder.Property(identity => identity.ExternalId).IsRequired().HasMaxLength(256);
         builder.Property(identity => identity.DisplayName).HasMaxLength(200);
         builder.Property(identity => identity.Email).HasMaxLength(256);

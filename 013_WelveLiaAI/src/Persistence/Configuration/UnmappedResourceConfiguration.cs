@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
+using WelveLia.AI.Infrastructure.Constants;
 using WelveLia.AI.Models.Ocel;
 using WelveLia.AI.Persistence.Entities;
 
@@ -21,7 +22,7 @@ public sealed class UnmappedResourceConfiguration : IEntityTypeConfiguration<Unm
 
         builder.Property(resource => resource.SourceSystem)
             .IsRequired()
-            .HasMaxLength(256);
+            .HasMaxLength(AiDatabaseConstants.SourceSystemMaxLength);
 
         builder.Property(resource => resource.SourceContextKey)
             .IsRequired()

@@ -68,38 +68,38 @@ public static class ColumnMappingAdviceNormalizer
     /// </summary>
     public static ColumnMappingAdvice Normalize(ColumnMappingAdviceDto dto, IReadOnlyList<string> columns)
     {
-        // Must exist before the first env call, since the local function captures it.
+        // Must exist before the first ClaimColumn call, since the local function captures it.
         var taken = new HashSet<string>(StringComparer.Ordinal);
 
         // Call order sets priority: if the model gives one column for both case id and activity,
         // case id keeps it and activity becomes null.
-        string? CaseIdColumn = env(dto.CaseIdColumn);
-        string? ActivityColumn = env(dto.ActivityColumn);
-        string? TimestampColumn = env(dto.TimestampColumn);
-        string? EndTimestampColumn = env(dto.EndTimestampColumn);
-        string? ResourceColumn = env(dto.ResourceColumn);
+        string? caseIdColumn = ClaimColumn(dto.CaseIdColumn);
+        string? activityColumn = ClaimColumn(dto.ActivityColumn);
+        string? timestampColumn = ClaimColumn(dto.TimestampColumn);
+        string? endTimestampColumn = ClaimColumn(dto.EndTimestampColumn);
+        string? resourceColumn = ClaimColumn(dto.ResourceColumn);
 
         string? rationale = string.IsNullOrWhiteSpace(dto.Rationale) ? null : dto.Rationale.Trim();
 
         return new ColumnMappingAdvice(
-            CaseIdColumn: CaseIdColumn,
-            ActivityColumn: ActivityColumn,
-            TimestampColumn: TimestampColumn,
-            EndTimestampColumn: EndTimestampColumn,
-            ResourceColumn: ResourceColumn,
+            CaseIdColumn: caseIdColumn,
+            ActivityColumn: activityColumn,
+            TimestampColumn: timestampColumn,
+            EndTimestampColumn: endTimestampColumn,
+            ResourceColumn: resourceColumn,
             Rationale: rationale);
 
-        string? env(string? raw)
+        string? ClaimColumn(string? raw)
         {
-            string? c = ResolveColumn(raw, columns);
+            string? column = ResolveColumn(raw, columns);
             // taken compares resolved source names, so two raw spellings that resolve to the same
             // column still collide, and the later role loses.
-            if (c is null || !taken.Add(c))
+            if (column is null || !taken.Add(column))
             {
                 return null; // колонки нет в источнике или она уже занята
             }
 
-            return c;
+            return column;
         }
     }
 

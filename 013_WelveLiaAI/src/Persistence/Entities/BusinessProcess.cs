@@ -78,9 +78,9 @@ public sealed class BusinessProcessKpiTarget
     /// Optional activity filter (DisplayName); null = whole case.
     public string? Activity { get; set; }
     /// Optional second activity for a per-pair sojourn target, e.g. "sojourn.median" for the pair
-    /// (Activity, ToActivity). Null = whole-case metric. Served as the pair-specific target (4.3).
+    /// (Activity, ToActivity). Null = whole-case metric. Served as the pair-specific target.
     public string? ToActivity { get; set; }
-    /// Optional object type (LogObjectInfo.Type); null = the process's case type (4.4); unknown → value null.
+    /// Optional object type (LogObjectInfo.Type); null = the process's case type; unknown → value null.
     public string? ObjectType { get; set; }
     public DateTime CreatedAt { get; set; }
     public DateTime UpdatedAt { get; set; }

@@ -36,10 +36,10 @@ public sealed class EmployeeExternalIdentity : IHasCreatedAt, IConcurrencyVersio
     /// ProposedAt uses DateTimeOffset.UtcNow while CreatedAt uses DateTime.UtcNow. These are
     /// separate clock reads and need not be equal.
     /// </summary>
-    public DateTimeOffset ProposedAt { get; set; } = DateTimeOffset.UtcNow;    // proposed: when name-link analysis made the entry Proposed (2.1, s109)
-    /// Additive, nullable — pre-provenance rows are unrecoverably NULL (2.1 design): the UI shows “—”,
-    /// never a wrong attribution. Filled by AssignResource (UserResource, s110), service paths (s111)
-    /// and operator diagnostics proposals (s119). Provenance is immutable — a changed proposer
+    public DateTimeOffset ProposedAt { get; set; } = DateTimeOffset.UtcNow;    // proposed: when name-link analysis made the entry Proposed
+    /// Additive, nullable — pre-provenance rows are unrecoverably NULL: the UI shows “—”,
+    /// never a wrong attribution. Filled by AssignResource (UserResource), service paths
+    /// and operator diagnostics proposals. Provenance is immutable — a changed proposer
     /// requires a new mapping.
     public Guid? ProposedByUserId { get; set; }
     public DateTimeOffset? ConfirmedAt { get; set; }

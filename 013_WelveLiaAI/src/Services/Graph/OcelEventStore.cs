@@ -411,7 +411,7 @@ public sealed partial class OcelEventStore(
         await using var connection = await OpenConnectionAsync(cancellationToken);
 
         // count() отдельным запросом: итог списка событий = полное совпадение
-        // фильтра, не видимая страница (N.1 spec event-log-filters).
+        // фильтра, не видимая страница.
         long total;
         await using (var countCommand = connection.CreateCommand())
         {

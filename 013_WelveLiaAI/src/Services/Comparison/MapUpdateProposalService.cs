@@ -123,9 +123,9 @@ public sealed class MapUpdateProposalService
         Dictionary<string, List<MapNodeRef>> refsBySourceName = JsonSerializer.Deserialize<Dictionary<string, List<MapNodeRef>>>(mapSnapshot.BpmnAnchorsJson) ?? new Dictionary<string, List<MapNodeRef>>();
         // Only mappings of kind "bpmn-node" for this business process are joined with their
         // canonical names.
-        var nameMappings = await Queryable.Join(from mapping in dbContext.ActivityMappings
-                                                            where mapping.BusinessProcessId == mapSnapshot.BusinessProcessId && mapping.SourceKind == "bpmn-node"
-                                                            select mapping, dbContext.CanonicalActivities, (ActivityMapping mapping) => mapping.CanonicalActivityId, (CanonicalActivity activity) => activity.Id, (ActivityMapping mapping, CanonicalActivity activity) => new { mapping.SourceActivityName, activity.CanonicalName }).ToListAsync(cancellationToken);
+        var nameMappings = await (from mapping in dbContext.ActivityMappings
+                                  where mapping.BusinessProcessId == mapSnapshot.BusinessProcessId && mapping.SourceKind == "bpmn-node"
+                                  select mapping).Join(dbContext.CanonicalActivities, mapping => mapping.CanonicalActivityId, activity => activity.Id, (mapping, activity) => new { mapping.SourceActivityName, activity.CanonicalName }).ToListAsync(cancellationToken);
         var refsByCanonical = new Dictionary<string, List<MapNodeRef>>();
         foreach (var nameMapping in nameMappings)
         {

@@ -1,1 +1,0 @@
-namespace WelveLia.AI.Services.Intelligence.Scenario;

@@ -48,9 +48,9 @@ public sealed class BpmnToPetriNetConverter
                     // Параллельный (AND) шлюз — обычная Petri-транзиция без предиката:
                     // fork разворачивается в несколько выходных arcs, join — в несколько
                     // входных. Отличие от activity — транзиция помечена как скрытая.
-                    var gwPid = $"t_{node.Id}";
-                    transitions.Add(new Transition(gwPid, node.Label, true));
-                    ports[node.Id] = incomingPorts[node.Id] = new Port(gwPid, false);
+                    var gwTid = $"t_{node.Id}";
+                    transitions.Add(new Transition(gwTid, node.Label, true));
+                    ports[node.Id] = incomingPorts[node.Id] = new Port(gwTid, false);
                     break;
                 case BpmnNodeKind.ExclusiveGateway:
                     var gid = $"p_{node.Id}";

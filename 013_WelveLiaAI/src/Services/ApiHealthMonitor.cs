@@ -26,9 +26,8 @@ public class ApiHealthMonitor
 
     public bool CanMakeRequest(string apiName)
     {
-        var key = apiName;
         // An unknown name gets a fresh, closed entry, so its first request is allowed.
-        var status = _apiStatuses.GetOrAdd(key, _ => new ApiStatus());
+        var status = _apiStatuses.GetOrAdd(apiName, _ => new ApiStatus());
 
         if (status.IsCircuitOpen)
         {
@@ -53,16 +52,14 @@ public class ApiHealthMonitor
 
     public void RecordSuccess(string apiName)
     {
-        var key = apiName;
-        var status = _apiStatuses.GetOrAdd(key, _ => new ApiStatus());
+        var status = _apiStatuses.GetOrAdd(apiName, _ => new ApiStatus());
         status.FailureCount = 0;
         status.IsCircuitOpen = false;
     }
 
     public void RecordFailure(string apiName, Exception exception)
     {
-        var key = apiName;
-        var status = _apiStatuses.GetOrAdd(key, _ => new ApiStatus());
+        var status = _apiStatuses.GetOrAdd(apiName, _ => new ApiStatus());
         status.FailureCount++;
         status.LastFailure = DateTime.UtcNow;
 
@@ -81,8 +78,7 @@ public class ApiHealthMonitor
 
     public (int requests, bool isCircuitOpen, DateTime? lastFailure) GetApiStats(string apiName)
     {
-        var key = apiName;
-        var status = _apiStatuses.GetOrAdd(key, _ => new ApiStatus());
+        var status = _apiStatuses.GetOrAdd(apiName, _ => new ApiStatus());
         // The first element is the current failure count. A LastFailure that was never set is
         // reported as null.
         return (status.FailureCount, status.IsCircuitOpen,

@@ -28,7 +28,7 @@ public interface IAggregateRepository<T> where T : class, IAggregateRoot
     /// <summary>
     /// Saves aggregate events to the hot layer (per-event append) with pointer bookkeeping.
     /// Used by the autotrail save action to surface branch heads in the editor without
-    /// advancing the durable cold stream. See .claude/documentation/auto-trail-hot-layer.md.
+    /// advancing the durable cold stream.
     /// </summary>
     /// <param name="aggregate">Aggregate whose uncommitted events should be appended to hot.</param>
     /// <param name="operationId">Operation id propagated into hot-layer rows + pointer.</param>

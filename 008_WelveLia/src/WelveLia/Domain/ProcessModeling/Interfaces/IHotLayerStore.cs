@@ -4,7 +4,7 @@ namespace WelveLia.Domain.ProcessModeling.Interfaces;
 
 /// <summary>
 /// Hot-layer event storage: append-only table <c>mdm.EventStoreHot</c> that holds a single
-/// user's uncommitted events. Spec: <c>.claude/documentation/auto-trail-hot-layer.md</c>.
+/// user's uncommitted events.
 ///
 /// Append path:
 /// 1. Resolver picks the stream id (existing pointer or new UUID).

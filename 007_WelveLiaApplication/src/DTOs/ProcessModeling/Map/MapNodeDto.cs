@@ -34,7 +34,7 @@ public record MapNodeDto : MapBaseNodeDto
             Type = node.Type,
             Width = node.Width,
             Height = node.Height,
-            ZIndex = MapServiceHelpers.IsDetachedGroupElement(node.Type) ? -1000 : null,
+            ZIndex = MapServiceHelpers.IsDetachedGroupElement(node.Type) ? MapStyles.GroupElements.DEFAULT_ZINDEX : null,
             ParentId = node.GroupId?.ToString(),
             Style = new MapNodeStyleDto
             {

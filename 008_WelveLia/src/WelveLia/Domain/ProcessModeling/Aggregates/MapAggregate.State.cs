@@ -399,20 +399,20 @@ public partial class MapAggregate : IAggregateRoot, IAggregateApplier, IAggregat
         if (nodeIndex != -1)
         {
             var node = _nodes[nodeIndex];
-            var propType = node.Properties.FindIndex(p => p.PropertyId == e.PropertyId);
+            var propIndex = node.Properties.FindIndex(p => p.PropertyId == e.PropertyId);
 
-            if (propType != -1)
+            if (propIndex != -1)
             {
-                var sprops = new List<NodePropertyState>(node.Properties);
+                var props = new List<NodePropertyState>(node.Properties);
                 // Every value part is overwritten, nulls included, so the event alone defines the
                 // property's new value.
-                sprops[propType].Value = e.NewValue;
-                sprops[propType].AdditionalValue = e.AdditionalValue;
-                sprops[propType].CatalogRowValues = e.CatalogRowValues;
-                sprops[propType].OrgStructValues = e.OrgStructValues;
-                sprops[propType].FileEntities = e.FileEntities;
+                props[propIndex].Value = e.NewValue;
+                props[propIndex].AdditionalValue = e.AdditionalValue;
+                props[propIndex].CatalogRowValues = e.CatalogRowValues;
+                props[propIndex].OrgStructValues = e.OrgStructValues;
+                props[propIndex].FileEntities = e.FileEntities;
 
-                var updatedNode = node with { Properties = sprops };
+                var updatedNode = node with { Properties = props };
                 _nodes[nodeIndex] = updatedNode;
             }
         }

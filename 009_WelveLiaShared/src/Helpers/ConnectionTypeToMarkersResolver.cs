@@ -29,7 +29,7 @@ namespace WelveLia.Shared.Helpers
         {
             // Lowercasing makes the notation key case-insensitive, but the marker strings below
             // must still match exactly, case included. A null notation throws here.
-            string markers = notation.ToLower();
+            string notationKey = notation.ToLower();
             // Each positional pattern deconstructs the record as (MarkerStart, MarkerEnd,
             // LineStyle, MarkerMiddle, EdgeType). A null props matches none of them and falls to
             // Default. Arms are tried top to bottom. A pattern that names a MarkerMiddle must stay
@@ -40,7 +40,7 @@ namespace WelveLia.Shared.Helpers
             // ArchimateAssociation under archimate but UmlAssociation under both UML notations.
             // Any notation not listed, including an empty one, yields only DataStoreReference or
             // Default.
-            return markers
+            return notationKey
                 switch
             {
                 "archimate" => props switch

@@ -11,6 +11,6 @@ public interface ITokenLifetimeSettingValueExtension
     /// Метод получения значения настройки времени жизни токена.
     /// </summary>
     /// <param name="setting">Любое значение.</param>
-    /// <param name="сancellationToken">Токен отмены.</param>
-    Task<int> GetTokenLifetimeSettingValue(string setting, CancellationToken сancellationToken);    
+    /// <param name="cancellationToken">Токен отмены.</param>
+    Task<int> GetTokenLifetimeSettingValue(string setting, CancellationToken cancellationToken);    
 }

@@ -119,7 +119,7 @@ public class ApprovalStageRun
     {
         var (votesPresent, approveCount, disapproveCount) = votes;
 
-        var wait = votesPresent - approveCount - disapproveCount;
+        var waiting = votesPresent - approveCount - disapproveCount;
         var decided = approveCount + disapproveCount;
 
         switch (SuccessPrinciple)
@@ -129,7 +129,7 @@ public class ApprovalStageRun
                 // waits for every vote, and any remaining rejection still gives false.
                 if (disapproveCount > 0 && !AllowVoteChange)
                     return false;
-                if (wait != 0)
+                if (waiting != 0)
                     return null;
                 return approveCount == votesPresent;
             case ApprovalSuccessPrinciple.Percentage:
@@ -146,7 +146,7 @@ public class ApprovalStageRun
                 // Fails early when even all waiting votes turned into approvals cannot reach the
                 // threshold. Example: 10 approvers, 60 required, 3 approve, 5 reject, 2 wait:
                 // (3+2)/10*100 = 50 < 60, so false.
-                if ((double)(approveCount + wait) / votesPresent * 100 < PercentageRequired.Value)
+                if ((double)(approveCount + waiting) / votesPresent * 100 < PercentageRequired.Value)
                     return false;
                 return null;
         }

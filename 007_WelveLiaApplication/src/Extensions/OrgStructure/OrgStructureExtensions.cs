@@ -165,8 +165,8 @@ namespace WelveLia.Application.Extensions.OrgStructure
             if (orgStructPath.Count == 0)
                 return null;
 
-            var firstEdge = orgStructPath[^1].Relationship;
-            var currentField = firstEdge.ChildFields.FirstOrDefault();
+            var lastEdge = orgStructPath[^1].Relationship;
+            var currentField = lastEdge.ChildFields.FirstOrDefault();
 
             if (currentField == null)
                 return null;

@@ -84,18 +84,18 @@ public static class DataSetProfile
         Dictionary<string, object?>[] data)
     {
         // Depth and keys are compared as strings.
-        var rowHeader = data.FirstOrDefault(v => v["depth"].ToString() == currentDepth.ToString() && currentFk == v[pk]!.ToString());
-        if (rowHeader == null) return values;
+        var parentRow = data.FirstOrDefault(v => v["depth"].ToString() == currentDepth.ToString() && currentFk == v[pk]!.ToString());
+        if (parentRow == null) return values;
 
         // Null and empty foreign keys both end the chain after adding this row's value.
-        if (rowHeader[fk] is string strValues && string.IsNullOrEmpty(strValues) ||
-            rowHeader[fk] == null)
+        if (parentRow[fk] is string fkValue && string.IsNullOrEmpty(fkValue) ||
+            parentRow[fk] == null)
         {
-            values.Add(rowHeader[main]!);
+            values.Add(parentRow[main]!);
             return values;
         }
 
-        values.Add(rowHeader[main]!);
-        return ProcessRecursiveDepth(pk, fk, main, values, currentDepth + 1, rowHeader[fk]!.ToString(), data);
+        values.Add(parentRow[main]!);
+        return ProcessRecursiveDepth(pk, fk, main, values, currentDepth + 1, parentRow[fk]!.ToString(), data);
     }
 }

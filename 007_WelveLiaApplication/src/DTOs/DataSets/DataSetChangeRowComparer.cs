@@ -38,13 +38,13 @@ public class DataSetChangeRowComparer : IEqualityComparer<DataSetChangeRow>
             // ToDictionary throws on a repeated ColumnName, so each row may list a column only
             // once.
             var xMap = xPrimaryKeys.ToDictionary(v => v.ColumnName, v => v.Value);
-            var xMapSource = yPrimaryKeys.ToDictionary(v => v.ColumnName, v => v.Value);
+            var yMap = yPrimaryKeys.ToDictionary(v => v.ColumnName, v => v.Value);
 
             foreach (var kvp in xMap)
             {
                 // With equal counts, finding every x column in y with the same value means both
                 // key sets are identical.
-                if (!xMapSource.TryGetValue(kvp.Key, out var yValue) || yValue != kvp.Value)
+                if (!yMap.TryGetValue(kvp.Key, out var yValue) || yValue != kvp.Value)
                 {
                     return false;
                 }

@@ -9,8 +9,8 @@ public record MapTreeNodeWithCoordinates(Guid Id, string Title, List<MapTreeNode
     /// Y=10) before (X=5, Y=10).
     /// </summary>
     public static IComparer<MapTreeNodeWithCoordinates> ComparerByCoordinates { get; }
-        = new MapTreeNodeWithCoordinatesEqualityComparerByCoordinates();
-    sealed class MapTreeNodeWithCoordinatesEqualityComparerByCoordinates : IComparer<MapTreeNodeWithCoordinates>
+        = new MapTreeNodeWithCoordinatesComparerByCoordinates();
+    sealed class MapTreeNodeWithCoordinatesComparerByCoordinates : IComparer<MapTreeNodeWithCoordinates>
     {
         public int Compare(MapTreeNodeWithCoordinates x, MapTreeNodeWithCoordinates y)
         {

@@ -10,7 +10,7 @@ public static class PermissionKeysHelper
 
         // For example, module "a", submodule "b", function "c" and operation "d" give
         // "permission.a.b.c.d". Without the submodule the key is "permission.a.c.d".
-        return $"{"permission"}.{options.Module}{submodule}.{options.Function}.{options.Operation}";
+        return $"permission.{options.Module}{submodule}.{options.Function}.{options.Operation}";
     }
 
     public static string GetKey(string module, string functionName, string operation, string submodule = null)

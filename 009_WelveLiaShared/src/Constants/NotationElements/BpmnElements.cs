@@ -412,7 +412,7 @@ public static class BpmnElements
         // unknown name throws at first property access. Callers pass nameof, which keeps the names
         // in step with renames.
         var type = typeof(BpmnElements).GetNestedType(className, System.Reflection.BindingFlags.Public) ??
-                   throw new ArgumentException("Class " + className + " not found in BpmnElements."); ;
+                   throw new ArgumentException("Class " + className + " not found in BpmnElements.");
 
         // The select is deferred, so GetValue and the string cast run again on every enumeration
         // of the returned sequence. Every public static field in the nested classes must therefore

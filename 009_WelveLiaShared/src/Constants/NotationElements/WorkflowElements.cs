@@ -76,7 +76,7 @@ public static class WorkflowElements
 
     return targetType.GetFields(BindingFlags.Public | BindingFlags.Static)
       .Where(x => x.FieldType == typeof(string))
-      .Select(field => (string)field.GetValue(null)!); ;
+      .Select(field => (string)field.GetValue(null)!);
   }
 
   public static bool IsResizable(string type)

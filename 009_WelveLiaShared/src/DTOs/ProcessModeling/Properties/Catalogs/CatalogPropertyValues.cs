@@ -26,7 +26,6 @@ public static class CatalogPropertyValues
     {
         return values?
             .Where(IsComplete)
-            .Select(value => value)
             .ToList() ?? [];
     }
 }

@@ -6,26 +6,26 @@ using System.Text.RegularExpressions;
 namespace WelveLia.TaskMining.Engine.Preprocessing;
 
 /// <summary>
-/// Identifiers read off an <c>XPath</c> string (spec §8.1): the window title, the path captions,
-/// and the two recorded strings — the <c>xPathSkeleton</c> and the <c>ControlNode</c>
-/// (§10.2, §10.3). Every step is bounded (§9.4); nothing is logged (§17).
+/// Identifiers read off an <c>XPath</c> string: the window title, the path captions,
+/// and the two recorded strings — the <c>xPathSkeleton</c> and the <c>ControlNode</c>.
+/// Every step is bounded; nothing is logged.
 /// </summary>
 internal static class XPathReader
 {
-    /// <summary>Decision 8 (§8.1): case-sensitive matching throughout.</summary>
+    /// <summary>Case-sensitive matching throughout.</summary>
     private const RegexOptions Options = RegexOptions.CultureInvariant;
     private const int NameMaxChars = 48;
 
-    /// <summary>§8.1, §28: the fallback preprocessed-XPath cap (decision 42).</summary>
+    /// <summary>The fallback preprocessed-XPath cap.</summary>
     private const int SkeletonMaxChars = 400;
 
-    // §8.1 — the three pre-processing rewrites applied before the skeleton is cut (decisions 42/66).
+    // The three pre-processing rewrites applied before the skeleton is cut.
     private static readonly Regex AutomationIdNumber = new(@"@AutomationId='\d+'", Options);
     private static readonly Regex AutomationIdIframe = new(@"@AutomationId='iframe_[a-zA-Z0-9]+'", Options);
     private static readonly Regex AutomationIdEditorInstance = new(@"@AutomationId='mce_\d+_ifr'", Options);
 
-    // §8.1 — an attribute keeps its quoted value only when it is one of these three, or a
-    // starts-with(@Name, 'Text') test, which keeps just the literal (decision 52).
+    // An attribute keeps its quoted value only when it is one of these three, or a
+    // starts-with(@Name, 'Text') test, which keeps just the literal.
     private static readonly Regex ClassNameAttribute = new(@"@ClassName='([^']*)'", Options);
     private static readonly Regex AutomationIdAttribute = new(@"@AutomationId='([^']*)'", Options);
     private static readonly Regex NameAttribute = new(@"@Name='([^']*)'", Options);
@@ -33,7 +33,7 @@ internal static class XPathReader
     private static readonly Regex RootWindowName = new(@"^/Window\[(?=[^\]]*@Name=')[^\]]*?@Name='([^']*)'", Options);
     private static readonly Regex LeafNode = new(@"/([A-Za-z][A-Za-z0-9_-]*)(?:\[(?:'[^']*'|[^\]'])*\])*(?=/|$)", Options);
 
-    // §8.1 — node-name classifications for the inner-part-of co-occurrence rule (decision 60).
+    // Node-name classifications for the inner-part-of co-occurrence rule.
     private static readonly FrozenSet<string> DecorationNodes = FrozenSet.ToFrozenSet<string>(
         ["Text", "Image", "img", "svg", "i", "span", "b", "label", "Thumb"], StringComparer.Ordinal);
     private static readonly FrozenDictionary<string, FrozenSet<string>> InnerPartOf =
@@ -42,14 +42,14 @@ internal static class XPathReader
             ["Edit"] = FrozenSet.ToFrozenSet<string>(["ComboBox", "Edit"], StringComparer.Ordinal),
         }.ToFrozenDictionary(StringComparer.Ordinal);
 
-    /// <summary>§8.1: the title inside the first <c>/Window[…@Name='…']/</c>; empty when absent.</summary>
+    /// <summary>The title inside the first <c>/Window[…@Name='…']/</c>; empty when absent.</summary>
     public static string WindowTitleFromXPath(string xpath) =>
         xpath.Length == 0 ? "" : RootWindowName.Match(xpath) is { Success: true } root ? root.Groups[1].Value.Trim() : "";
 
     /// <summary>
     /// The parsed form: for each node, its type (the <c>PathComponent</c>) and its bracket-group
-    /// strings. A <c>'</c>-quoted value holding a <c>[</c> or <c>]</c> does not open or close a group
-    /// (spec §14 trap); everything is index-bounded (§9.4).
+    /// strings. A <c>'</c>-quoted value holding a <c>[</c> or <c>]</c> does not open or close a group;
+    /// everything is index-bounded.
     /// </summary>
     public static IReadOnlyList<(string NodeType, IReadOnlyList<string> BracketGroups)> XPathNodes(string xpath)
     {
@@ -106,7 +106,7 @@ internal static class XPathReader
         return nodes;
     }
 
-    /// <summary>§8.1: the inner-part-of predicate — consecutive outer duplicates count once.</summary>
+    /// <summary>The inner-part-of predicate — consecutive outer duplicates count once.</summary>
     public static bool IsPartOfParent(string nodeType, string parentType)
     {
         if (DecorationNodes.Contains(nodeType))
@@ -118,9 +118,9 @@ internal static class XPathReader
     }
 
     /// <summary>
-    /// §8.1: one step per node; a bracket group survives when it holds <c>@ClassName</c>,
+    /// One step per node; a bracket group survives when it holds <c>@ClassName</c>,
     /// <c>@AutomationId</c>, or a <c>@Name</c> test whose value is neither a document label nor a
-    /// repeat of the previous name (decision 66).
+    /// repeat of the previous name.
     /// </summary>
     public static string XPathSkeleton(string xpath, string windowTitle)
     {
@@ -183,8 +183,8 @@ internal static class XPathReader
     }
 
     /// <summary>
-    /// §8.1: when the skeleton exceeds the cap, whole leading steps are dropped (never one character
-    /// in half — decision 42), keeping the leaf so <c>ControlNode</c> still reads from it.
+    /// When the skeleton exceeds the cap, whole leading steps are dropped (never one character
+    /// in half), keeping the leaf so <c>ControlNode</c> still reads from it.
     /// </summary>
     public static string TruncateKeepLeaf(IReadOnlyList<string> steps, int maxChars)
     {
@@ -217,7 +217,7 @@ internal static class XPathReader
     }
 
     /// <summary>
-    /// §8.1, decision 66: the <c>Preprocess_XPath</c> value — the three pre-processing rewrites
+    /// The <c>Preprocess_XPath</c> value — the three pre-processing rewrites
     /// neutralise volatile automation ids, then the skeleton is built from the result.
     /// </summary>
     public static string PreprocessXPath(string xpath, string windowTitle)
@@ -235,7 +235,7 @@ internal static class XPathReader
     }
 
     /// <summary>
-    /// §8.1, decision 43: walking the path from the deepest step up, the first step whose group holds
+    /// Walking the path from the deepest step up, the first step whose group holds
     /// a non-title, non-document-label <c>@Name</c> supplies the caption — it is the first segment when
     /// every later node is an inner-part-of the one before it, else the second segment.
     /// </summary>
@@ -289,7 +289,7 @@ internal static class XPathReader
     }
 
     /// <summary>
-    /// §8.1, decisions 55/66: the deepest node type, read off the already-built skeleton
+    /// The deepest node type, read off the already-built skeleton
     /// (empty skeleton → empty <c>ControlNode</c>).
     /// </summary>
     public static string ControlNode(string xpathSkeleton)
@@ -305,7 +305,7 @@ internal static class XPathReader
 
     /// <summary>
     /// The first <c>@Name</c> test inside a bracket group: an exact attribute, else a
-    /// <c>starts-with(@Name …)</c> test (§8.1, decision 52).
+    /// <c>starts-with(@Name …)</c> test.
     /// </summary>
     private static Match FirstNameMatch(string group)
     {

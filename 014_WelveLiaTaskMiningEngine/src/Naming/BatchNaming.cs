@@ -1,19 +1,19 @@
 namespace WelveLia.TaskMining.Engine.Naming;
 
-/// <summary>The batch mechanics every "name these items in batches of <c>N</c>" stage shares: the answer-key-to-batch fitting (§7 – the answer lives
+/// <summary>The batch mechanics every "name these items in batches of <c>N</c>" stage shares: the answer-key-to-batch fitting (the answer lives
 /// under whatever key the model invents, matched to the batch's ids; prefixed keys are reduced to their identifier, values must be non-blank
-/// text), the repeated-request loop (§7.4 – re-send the complete original prompt for leftovers, up to three requests per item), the
-/// duplicate filter (a name another item already has, §7.2 rule 8), and the "what is already taken" prompt block (§7.2
-/// rule 3), capped at the most recent names. An <see cref="ArgumentNullException"/> from a caller's building step is a caller bug and
+/// text), the repeated-request loop (re-send the complete original prompt for leftovers, up to three requests per item), the
+/// duplicate filter (a name another item already has), and the "what is already taken" prompt block,
+/// capped at the most recent names. An <see cref="ArgumentNullException"/> from a caller's building step is a caller bug and
 /// deliberately not caught; the model's own malformations are <see cref="NamingFailedException"/>/<see cref="FormatException"/>, reported
 /// through the result's failure.</summary>
 internal static class BatchNaming
 {
-    private const int RepeatRequests = 2; // §7.4: re-send the complete original prompt for leftovers, to this many more requests, three per item
-    private const string NothingTaken = "  - (пока ничего)"; // for the first batch, before anything is named (§7.2 rule 5)
+    private const int RepeatRequests = 2; // re-send the complete original prompt for leftovers, to this many more requests, three per item
+    private const string NothingTaken = "  - (пока ничего)"; // for the first batch, before anything is named
     private static readonly string[] AnswerKeys = ["names", "названия"]; // the English answer key the instructions point at, else the equivalent under the prompt's own language keys
 
-    /// <summary><paramref name="payload"/> as a <c>id → name</c> mapping (§7): the answer object under whatever language key the model chose
+    /// <summary><paramref name="payload"/> as a <c>id → name</c> mapping: the answer object under whatever language key the model chose
     /// (English and Russian are accepted – <c>names</c>, <c>названия</c>; the one-value-object fallback is the caller's, because it needs
     /// the one-item batch it came from), an id either verbatim or reduced to its identifier when the model prefixes it with a title (a whole
     /// id that merely ends in a space and a number stays whole), non-blank string values only (blank ⇒ absent). Nothing or nonsense fits →
@@ -37,7 +37,7 @@ internal static class BatchNaming
         return names;
     }
 
-    /// <summary>§7.2 rule 3's "this is what is already taken" block: the last <paramref name="cap"/> names assigned so far, sorted ordinally, each
+    /// <summary>The "this is what is already taken" block: the last <paramref name="cap"/> names assigned so far, sorted ordinally, each
     /// on its own line, or the nothing-is-taken line when there are none.</summary>
     public static string TakenNamesBlock(IReadOnlyList<string> taken, int cap)
     {
@@ -49,9 +49,9 @@ internal static class BatchNaming
         return block.Length == 0 ? NothingTaken : block;
     }
 
-    /// <summary>§7.2–§7.4 for one batch: the names the batch got (the names accepted are also added to <paramref name="taken"/>)
-    /// and the first failure, if any (the caller re-sends the <em>whole batch</em> under §7.4's hard rule).
-    /// Repeated-request loop: re-send the complete original prompt for leftovers to two more requests, three per item, keeping earlier answers (§7.4).
+    /// <summary>Naming one batch: the names the batch got (the names accepted are also added to <paramref name="taken"/>)
+    /// and the first failure, if any (the caller re-sends the <em>whole batch</em>).
+    /// Repeated-request loop: re-send the complete original prompt for leftovers to two more requests, three per item, keeping earlier answers.
     /// A request's failure ends the batch at once with what was named so far.
     /// With <paramref name="rejectTaken"/>, a name an earlier batch or another item in the same request already took is rejected, and the item is asked again.
     /// A rejected name counts as the item's last answer when no accepted one follows.</summary>
@@ -62,7 +62,7 @@ internal static class BatchNaming
     {
         var named = new OrderedDictionary<string, string>(StringComparer.Ordinal);
         var repeated = new OrderedDictionary<string, string>(StringComparer.Ordinal);
-        var pending = batch; // §7.4: for the name(s) the model forgot, left out, renamed or could not give, the complete original prompt again
+        var pending = batch; // for the name(s) the model forgot, left out, renamed or could not give, the complete original prompt again
         for (var requestNumber = 0; requestNumber <= RepeatRequests; requestNumber++)
         {
             cancellationToken.ThrowIfCancellationRequested();
@@ -79,10 +79,10 @@ internal static class BatchNaming
                 answered = await chat.CompleteJsonAsync(prompt, maxAttempts, requestLabel,
                     parsed => NamesFromResponse(parsed, allowedIds), cancellationToken);
             }
-            catch (Exception ex) when (ex is NamingFailedException or FormatException) { return (RepeatedThenNamed(repeated, named), NamingFailedException.Describe(ex, requestLabel)); } // §4.9/§7.4: this request's bad attempts are lost; the caller decides what that means
+            catch (Exception ex) when (ex is NamingFailedException or FormatException) { return (RepeatedThenNamed(repeated, named), NamingFailedException.Describe(ex, requestLabel)); } // this request's bad attempts are lost; the caller decides what that means
             // This set is rebuilt on every request from taken. Without rejectTaken it stays empty
             // and nothing is rejected.
-            var filteredOut = rejectTaken ? taken.Select(static name => name.ToLowerInvariant()).ToHashSet(StringComparer.Ordinal) : []; // case-insensitive, trimmed (§7.2 rule 9) – both already are
+            var filteredOut = rejectTaken ? taken.Select(static name => name.ToLowerInvariant()).ToHashSet(StringComparer.Ordinal) : []; // case-insensitive, trimmed – both already are
             foreach (var (id, name) in answered)
             {
                 if (filteredOut.Contains(name.ToLowerInvariant())) { repeated[id] = name; continue; } // another item has it, or an earlier batch took it: try again on a later request

@@ -10,7 +10,7 @@ internal static class AlphabetAxes
     private const double CapFloor = 1e-9;
 
     // Coverage of routine — the share of routine-covered user actions some operation encloses
-    // (`SPEC` §6.3) — from the reference and the mined operations.
+    // — from the reference and the mined operations.
     public static double CoverageOfRoutine(
         RoutineReference reference,
         IReadOnlyList<Operation> operations,
@@ -71,7 +71,7 @@ internal static class AlphabetAxes
     }
 
     // Self-transition — occurred transitions linking two occurrences of the same application,
-    // letter included, over all such transitions (`SPEC` §7.7).
+    // letter included, over all such transitions.
     public static double SelfTransition(
         IReadOnlyList<(long Trace, IReadOnlyList<string> Sequence)> sequences,
         IReadOnlyDictionary<string, int> letterOf,
@@ -129,7 +129,7 @@ internal static class AlphabetAxes
     }
 
     // Headroom — one letter engulfing a large share of the applications, the shortfall in
-    // symbols aside (`SPEC` §7.7). The largest positive excess, else zero.
+    // symbols aside. The largest positive excess, else zero.
     public static double HeadroomMax(
         IReadOnlyDictionary<string, int> occurrencesOf,
         IReadOnlyDictionary<string, string> applicationOf,
@@ -153,7 +153,7 @@ internal static class AlphabetAxes
             members.Add(hash);
         }
 
-        // The applications decide, by input share, whether any cluster engulfs enough of them to count (`SPEC` §6.13)
+        // The applications decide, by input share, whether any cluster engulfs enough of them to count
         var totalOccurrences = occurrencesOf.Values.Sum(count => (double)count);
         // With no occurrences at all, there is no share to measure, so headroom is 0.
         if (totalOccurrences <= 0)
@@ -166,7 +166,7 @@ internal static class AlphabetAxes
         {
             var applicationOccurrences = members.Sum(
                 hash => (double)occurrencesOf.GetValueOrDefault(hash));
-            // Two floors (`SPEC` §6.13) guard the share: too small an input share, or none at all
+            // Two floors guard the share: too small an input share, or none at all
             if (applicationOccurrences < minApplicationShare * totalOccurrences
                 || applicationOccurrences <= 0)
             {
@@ -218,7 +218,7 @@ internal static class AlphabetAxes
         return Math.Max(worst, 0.0);
     }
 
-    // The control objective over the three axes (`SPEC` §7.7): a scalar scoring control
+    // The control objective over the three axes: a scalar scoring control
     // settings — a report with the band reached, and the miss of each exceeded threshold relative to its ceiling.
     public static (double Objective, bool MetBand, double Miss) Objective(
         double coverageOfRoutine,

@@ -11,11 +11,11 @@ namespace WelveLia.TaskMining.Engine.Running;
 /// the quality report, the controls used, and the naming summaries on the same input.
 /// </summary>
 /// <remarks>
-/// Naming summaries: one per operation table (`SPEC` §10.2) — letters, operations, processes — on the
-/// same frozen rows as the quality report, so its counts agree (SPEC §2.4); the letter inventory
-/// training runs (SPEC §11.6), the operation inventory over the operation alphabet (§11.5), and the
-/// process inventory over the process alphabet (§11.4). The naming summaries are measured on the input
-/// and are never engine-model inputs (SPEC §2.4).
+/// Naming summaries: one per operation table — letters, operations, processes — on the
+/// same frozen rows as the quality report, so its counts agree; the letter inventory
+/// training runs, the operation inventory over the operation alphabet, and the
+/// process inventory over the process alphabet. The naming summaries are measured on the input
+/// and are never engine-model inputs.
 /// </remarks>
 public sealed record TrainingResult(
     TrainingRows Rows,

@@ -7,7 +7,7 @@ using WelveLia.TaskMining.Engine.Preprocessing;
 namespace WelveLia.TaskMining.Engine.Naming;
 
 /// <summary>
-/// Names the cluster-letters of the alphabet (spec 7), keyed by <see cref="AlphabetRow.ClusterId"/>.
+/// Names the cluster-letters of the alphabet, keyed by <see cref="AlphabetRow.ClusterId"/>.
 ///
 /// The noise cluster (-1) is not named here. Caption letters (<c>__c000</c>) get their name from
 /// the caption they already carry. The remaining letters are named by a model, which sees the
@@ -446,7 +446,7 @@ public static class ClusterNamer
     }
 
     /// <summary>
-    /// One letter of the batch as the model sees it: counts with percentages (spec 7.2), what is
+    /// One letter of the batch as the model sees it: counts with percentages, what is
     /// clicked, where, the element role, and the sample events.
     ///
     /// The where line is only shown when there is no main-click line.

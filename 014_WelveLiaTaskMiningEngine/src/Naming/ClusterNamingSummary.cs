@@ -1,6 +1,6 @@
 namespace WelveLia.TaskMining.Engine.Naming;
 
-/// <summary>The naming pass's counters (§7.2/§8: how many rows are named/distinct/<c>cluster N</c>/thirty-letter-caption/over-long–template/sentence-disambiguated) plus how many naming calls failed and every failed-call reason.</summary>
+/// <summary>The naming pass's counters (how many rows are named/distinct/<c>cluster N</c>/thirty-letter-caption/over-long–template/sentence-disambiguated) plus how many naming calls failed and every failed-call reason.</summary>
 public sealed record ClusterNamingSummary(
     int NamedCount, int DistinctCount, int FallbackCount, int CaptionLetterCount, int VagueCount, int DisambiguatedCount,
     int FailedBatchCount, int FailedSystemLabelBatchCount, IReadOnlyList<string> FailureReasons)

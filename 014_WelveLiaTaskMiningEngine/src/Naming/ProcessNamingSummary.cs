@@ -5,8 +5,8 @@ namespace WelveLia.TaskMining.Engine.Naming;
 /// <para>
 /// A process name is one short Russian sentence — «<c>&lt;actor&gt; &lt;verb
 /// forms&gt; &lt;object&gt; по шаблону: &lt;pattern codes&gt;</c>», for
-/// example «<c>Оператор проверяет заявку по шаблону: p_efgrm</c>»
-/// (PROCESS.md §6). Every process gets a name, and a process whose naming
+/// example «<c>Оператор проверяет заявку по шаблону: p_efgrm</c>».
+/// Every process gets a name, and a process whose naming
 /// batch failed keeps a template-composed one. Only processes without
 /// operation steps keep no name; that normally means classification produced a
 /// non-linked action type.

@@ -8,8 +8,7 @@ using System.Collections.Frozen;
 /// from the control type it declared.
 /// </summary>
 /// <remarks>
-/// The English names are internal and must not leak into emitted output
-/// (<c>methodology/data-preparation.md §4.1</c>).
+/// The English names are internal and must not leak into emitted output.
 /// </remarks>
 internal static class ControlRoles
 {

@@ -4,7 +4,7 @@ namespace WelveLia.TaskMining.Engine.Preprocessing;
 
 /// <summary>
 /// The vocabulary — distinct <c>(EventHash, EventText)</c> pairs in first-seen order, and the
-/// per-trace token sequences (spec §6.1). "The vocabulary is empty" is NO_EVENTS (§5.2).
+/// per-trace token sequences. "The vocabulary is empty" is NO_EVENTS.
 /// </summary>
 public sealed record TokenizedLog(
     Vocabulary Vocabulary,
@@ -12,7 +12,7 @@ public sealed record TokenizedLog(
     IReadOnlyDictionary<long, int[]> SequenceByTrace);
 
 /// <summary>
-/// §6.1: each distinct <c>(EventHash, EventText)</c> pair gets the next free token, in first-seen
+/// Each distinct <c>(EventHash, EventText)</c> pair gets the next free token, in first-seen
 /// order; the events sequence carries its vocabulary token; traces are ordered by
 /// <c>(TraceId, EventIndex)</c>.
 /// </summary>
@@ -65,7 +65,7 @@ public static class Tokenizer
             at = end;
         }
 
-        // "In ascending TraceId order" (§7.5) — kept on the model so every consumer sees traces
+        // "In ascending TraceId order" — kept on the model so every consumer sees traces
         // in the same order with no re-sort.
         var traceIds = sequences.Keys.ToList();
         // Dictionary key order is not sorted order.

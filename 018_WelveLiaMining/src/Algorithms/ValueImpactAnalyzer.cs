@@ -3,7 +3,7 @@ using WelveLia.Mining.Models;
 namespace WelveLia.Mining.Algorithms;
 
 /// <summary>
-/// Finds impactful bottlenecks and rework from event traces (AnalyzedMethods §4).
+/// Finds impactful bottlenecks and rework from event traces.
 /// The gap from an event to the next within one case is how long the activity kept the
 /// case waiting before moving on (it approximates the step's sojourn time). Bottlenecks
 /// compare each activity's average sojourn to the process's typical step; rework counts
@@ -41,7 +41,7 @@ public static class ValueImpactAnalyzer
 
     /// <summary>
     /// Process-level flow efficiency = Σ processing / (Σ processing + Σ waiting), weighted
-    /// by case count — the overall value‑added share (AnalyzedMethods §5.2). Activities
+    /// by case count — the overall value‑added share. Activities
     /// without processing/waiting durations are excluded; if none qualify, Available = false.
     /// </summary>
     private static FlowEfficiency ComputeFlowEfficiency(PerformanceAnalysisResult performance)

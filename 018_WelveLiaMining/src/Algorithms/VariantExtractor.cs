@@ -28,7 +28,7 @@ public sealed class VariantExtractor
 
     /// <summary>
     /// Finds the process’s typical path — the activity sequence followed by the largest group
-    /// of cases (AnalyzedMethods §3). Returns null when there are no traces.
+    /// of cases. Returns null when there are no traces.
     /// </summary>
     public ProcessVariant? FindHappyPath(IReadOnlyList<EventTrace> traces)
     {

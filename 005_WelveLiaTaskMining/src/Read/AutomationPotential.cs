@@ -1,8 +1,8 @@
 namespace WelveLia.TaskMining.Read;
 
 /// <summary>
-/// The variant-automation-potential score — pure domain math (ProcessMining.md §3
-/// <c>fn_automation_potential</c>). A 0..100 ranking of how much a <c>PathSignature</c> variant is
+/// The variant-automation-potential score — pure domain math
+/// (<c>fn_automation_potential</c>). A 0..100 ranking of how much a <c>PathSignature</c> variant is
 /// worth automating OR testing as an automation target, weighting total 7-counting busy time (0.4),
 /// session support (0.2), the worst 8-counting repetition (0.2), and length sweet spot (0.2).
 /// </summary>

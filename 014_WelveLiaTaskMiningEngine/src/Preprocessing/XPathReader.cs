@@ -314,7 +314,7 @@ internal static class XPathReader
         return exact.Success ? exact : NameStartsWith.Match(group);
     }
 
-    /// <summary>Decision 28: the Unicode general category L or N.</summary>
+    /// <summary>The Unicode general category L or N.</summary>
     private static bool IsAlphanumeric(char symbol)
     {
         if (char.IsLetterOrDigit(symbol))

@@ -1,7 +1,7 @@
 namespace WelveLia.TaskMining.Engine.Showcase;
 
-/// <summary>A discovered Theme: a recurring, stable episode cluster (Source mining,
-/// abstract &#167;4.4). Built by <see cref="TrainingRowsBuilder.ThemeRows"/>.</summary>
+/// <summary>A discovered Theme: a recurring, stable episode cluster (Source mining).
+/// Built by <see cref="TrainingRowsBuilder.ThemeRows"/>.</summary>
 public sealed record ThemeRow(
     int LocalId,
     string Name,

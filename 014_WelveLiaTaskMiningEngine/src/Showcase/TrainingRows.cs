@@ -4,7 +4,7 @@ namespace WelveLia.TaskMining.Engine.Showcase;
 
 /// <summary>
 /// Every analysis-time row a trained model needs to be Applied to a new data source
-/// without re-mining (abstract &#167;5): the symbol dictionary (<see cref="Letters"/>,
+/// without re-mining: the symbol dictionary (<see cref="Letters"/>,
 /// <see cref="LetterTexts"/>, <see cref="Operations"/>), the named processes
 /// (<see cref="Processes"/>), the discovered Themes (<see cref="Themes"/>,
 /// <see cref="ThemeOccurrences"/>), the per-trace timeline rows that let Apply

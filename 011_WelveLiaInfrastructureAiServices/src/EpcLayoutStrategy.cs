@@ -1058,7 +1058,7 @@ public class EpcLayoutStrategy : INotationLayoutStrategy
         float obstacleMaxY = obstacles.Max(o => (float)(o.Y + o.Height));
 
         // For bottom source handle: route below or beside obstacles
-        if (sourcePosition == HandleHelper.HandlePosition.Bottom || (int)sourcePosition == 0)
+        if (sourcePosition == HandleHelper.HandlePosition.Bottom || sourcePosition == HandleHelper.HandlePosition.Top)
         {
             // For a bottom source, the route drops to mid-height, runs sideways to routeX, goes
             // down to endY, then across. Its last point equals the entry point that
@@ -1130,7 +1130,7 @@ public class EpcLayoutStrategy : INotationLayoutStrategy
     /// </summary>
     private bool IsVerticalFlow(HandleHelper.HandlePosition source, HandleHelper.HandlePosition target)
     {
-        return (source == HandleHelper.HandlePosition.Bottom || (int)source == 0) &&
+        return (source == HandleHelper.HandlePosition.Bottom || source == HandleHelper.HandlePosition.Top) &&
             (target == HandleHelper.HandlePosition.Bottom || target == HandleHelper.HandlePosition.Top);
     }
 

@@ -1641,10 +1641,10 @@ public class PSModelFromBpmnImport : IImport
     /// </summary>
     private static void GetParentShapeCoordinates(string participantId, IReadOnlyDictionary<string, BPMNShape> shapesOnDiagram, out double parentX, out double parentY)
     {
-        var res = shapesOnDiagram.TryGetValue(participantId,
+        var found = shapesOnDiagram.TryGetValue(participantId,
             out var parentShape);
-        parentX = res && parentShape != null ? parentShape.Bounds.X : 0;
-        parentY = res && parentShape != null ? parentShape.Bounds.Y : 0;
+        parentX = found && parentShape != null ? parentShape.Bounds.X : 0;
+        parentY = found && parentShape != null ? parentShape.Bounds.Y : 0;
     }
 
     /// <summary>

@@ -62,14 +62,14 @@ public class SugiyamaLayering
             new List<LayoutNode>();
         HashSet<string> visited =
             new HashSet<string>();
-        HashSet<string> temp =
+        HashSet<string> onPath =
             new HashSet<string>();
 
-        // This is a depth-first search. A node still in temp is on the current path, so reaching
+        // This is a depth-first search. A node still in onPath is on the current path, so reaching
         // it again means a cycle of non-feedback edges.
         void Visit(LayoutNode node)
         {
-            if (temp.Contains(node.Id))
+            if (onPath.Contains(node.Id))
                 throw new InvalidOperationException(
                     "Graph has cycles that are not " +
                     "marked as feedback!");
@@ -77,7 +77,7 @@ public class SugiyamaLayering
             if (visited.Contains(node.Id))
                 return;
 
-            temp.Add(node.Id);
+            onPath.Add(node.Id);
 
             foreach (LayoutEdge edge in
                 node.OutgoingEdges
@@ -86,7 +86,7 @@ public class SugiyamaLayering
                 Visit(edge.Target);
             }
 
-            temp.Remove(node.Id);
+            onPath.Remove(node.Id);
             visited.Add(node.Id);
             // Prepending each node when it finishes gives reverse postorder, which is a valid
             // topological order.

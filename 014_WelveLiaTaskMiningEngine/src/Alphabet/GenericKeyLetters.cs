@@ -33,8 +33,8 @@ internal static class GenericKeyLetters
         Func<IReadOnlyList<string>, CancellationToken, Task<IReadOnlyList<float[]>>> vectorsOf,
         int maxDegreeOfParallelism,
         CancellationToken cancellationToken,
-        int maxLeaves = 3000,
-        int pcaDimension = 256)
+        int maxLeaves = LetterSplitter.MaxLeaves,
+        int pcaDimension = LetterSplitter.PcaDimension)
     {
         // At least one worker is required by the split and the reduction below.
         ArgumentOutOfRangeException.ThrowIfLessThan(maxDegreeOfParallelism, 1);
@@ -104,12 +104,12 @@ internal static class GenericKeyLetters
                 if (reduced is null)
                 {
                     IReadOnlyList<float[]> vectors = await VectorsAsync(hashes, vectorsOf, cancellationToken);
-                    reduced = PrincipalSubspace.Reduce(vectors, pcaDimension, 60000, maxDegreeOfParallelism, cancellationToken);
+                    reduced = PrincipalSubspace.Reduce(vectors, pcaDimension, LetterSplitter.PcaSample, maxDegreeOfParallelism, cancellationToken);
                 }
                 groups = LetterSplitter.Split(
                     positions.Select(position => reduced[position]).ToList(),
                     positions.Select(position => weights[position]).ToList(), weightCap,
-                    minLetterOccurrences, maxLeaves, distanceFloor: 0.03, maxDegreeOfParallelism, cancellationToken);
+                    minLetterOccurrences, maxLeaves, distanceFloor: LetterSplitter.DistanceFloor, maxDegreeOfParallelism, cancellationToken);
                 // Only keys that really split into several letters are counted.
                 if (groups.Count > 1) splitKeyCount++;
             }

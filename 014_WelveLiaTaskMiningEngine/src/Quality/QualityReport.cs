@@ -74,7 +74,7 @@ public sealed record QualityReport(
             OperationMiner.SupportThresholdTraces(inputs.Sequences.Count, inputs.MinSupport), cancellationToken);
         var coverage = AlphabetAxes.CoverageOfRoutine(routine, inputs.Operations, cancellationToken);
         var selfTransition = AlphabetAxes.SelfTransition(inputs.Sequences, clusterOf, processNameOf, cancellationToken);
-        var headroomMax = AlphabetAxes.HeadroomMax(supportByHash, processNameOf, clusterOf, signatureOf, 0.02);
+        var headroomMax = AlphabetAxes.HeadroomMax(supportByHash, processNameOf, clusterOf, signatureOf, AlphabetAxes.MinApplicationShare);
         var (score, admissible, _) = AlphabetAxes.Objective(
             coverage, selfTransition, headroomMax, headroomCap, selfTransitionCap);
         return new QualityReport(score, admissible, coverage, selfTransition, headroomMax, headroomCap,

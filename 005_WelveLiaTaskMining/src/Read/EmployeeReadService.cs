@@ -292,7 +292,7 @@ public class EmployeeReadService
                     row.StartTs,
                     row.EndTs,
                     creditedByTrace.GetValueOrDefault(row.TraceId) ?? new List<CreditedOperation>(),
-                    300d)
+                    DaySegmentCalculator.MaxGapSeconds)
                 .Select(piece => new DayProcessDto(
                     row.Id,
                     row.LlmName ?? "Процесс",
@@ -326,7 +326,7 @@ public class EmployeeReadService
                     row.StartTs,
                     row.EndTs,
                     creditedByTrace.GetValueOrDefault(row.TraceId) ?? new List<CreditedOperation>(),
-                    300d)
+                    DaySegmentCalculator.MaxGapSeconds)
                 .Select(piece => new DayThemeDto(
                     row.Id,
                     row.LocalId,

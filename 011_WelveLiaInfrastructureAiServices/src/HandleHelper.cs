@@ -380,7 +380,7 @@ public static class HandleHelper
             var targetHandle = AllHandles.FirstOrDefault(h =>
                 h.Type == HandleType.Target &&
                 h.Position == targetDirection &&
-                h.RelativePosition == null)?.Id ?? 1;
+                h.RelativePosition == null)?.Id ?? TargetTopHandle;
 
             return (finalSourceHandle, targetHandle);
         }
@@ -418,7 +418,7 @@ public static class HandleHelper
             var finalSourceHandle = AllHandles.FirstOrDefault(h =>
                 h.Type == HandleType.Source &&
                 h.Position == sourceDirection &&
-                h.RelativePosition == null)?.Id ?? 4;
+                h.RelativePosition == null)?.Id ?? SourceRightHandle;
 
             return (finalSourceHandle, finalTargetHandle);
         }
@@ -460,12 +460,12 @@ public static class HandleHelper
         var sourceHandleNormal = AllHandles.FirstOrDefault(h =>
             h.Type == HandleType.Source &&
             h.Position == sourceDirectionNormal &&
-            h.RelativePosition == null)?.Id ?? 0;
+            h.RelativePosition == null)?.Id ?? SourceBottomHandle;
 
         var targetHandleNormal = AllHandles.FirstOrDefault(h =>
             h.Type == HandleType.Target &&
             h.Position == targetDirectionNormal &&
-            h.RelativePosition == null)?.Id ?? 1;
+            h.RelativePosition == null)?.Id ?? TargetTopHandle;
 
         // Same collision check as in the vertical branch, using the same alternative table.
         var sourceReverse = GetReverseHandle(sourceHandleNormal);

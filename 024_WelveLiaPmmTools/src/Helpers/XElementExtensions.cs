@@ -3,7 +3,7 @@ using System.Xml.Serialization;
 
 namespace WelveLia.PmmTools.Helpers;
 
-public static class XmlExtension1
+public static class XElementExtensions
 {
     /// <summary>
     /// Reads properties of the runtime type, so a derived type's members are included; null data

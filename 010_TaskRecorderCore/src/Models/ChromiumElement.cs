@@ -38,8 +38,8 @@ public sealed class ChromiumElement : WebElement, IIdentifiable<ChromiumElement>
 
         var messageSender = new ElementGetTextFunction(_browser.CurrentPipeName, _tabId, 15_000)
         { ElementId = _elementId, FrameId = _frameId };
-        var tmp = ChromiumMessagingClient.SendWithResponse(messageSender);
-        var msg = tmp["message"];
+        var response = ChromiumMessagingClient.SendWithResponse(messageSender);
+        var msg = response["message"];
         // A reply that has frameId wraps the payload in "response". Otherwise "message" itself is
         // the payload, which may be error text.
         var payload = msg.HasValues && msg.ToObject<JObject>().ContainsKey("frameId") ? msg["response"] : msg;
@@ -63,8 +63,8 @@ public sealed class ChromiumElement : WebElement, IIdentifiable<ChromiumElement>
             FrameId = _frameId,
             PropertyName = propertyName
         };
-        var tmp = ChromiumMessagingClient.SendWithResponse(messageSender);
-        var msg = tmp["message"];
+        var response = ChromiumMessagingClient.SendWithResponse(messageSender);
+        var msg = response["message"];
         var payload = msg.HasValues && msg.ToObject<JObject>().ContainsKey("frameId") ? msg["response"] : msg;
         // Returns null when the payload has no "property" key.
         return payload["property"]?.ToString();
@@ -77,8 +77,8 @@ public sealed class ChromiumElement : WebElement, IIdentifiable<ChromiumElement>
 
         var messageSender = new ElementSelectOptionFunction(_browser.CurrentPipeName, _tabId, 15_000)
         { ElementId = _elementId, FrameId = _frameId };
-        var tmp = ChromiumMessagingClient.SendWithResponse(messageSender);
-        var msg = tmp["message"];
+        var response = ChromiumMessagingClient.SendWithResponse(messageSender);
+        var msg = response["message"];
         // Compared as text, so anything but "complete" throws with that text.
         var payload = msg.HasValues && msg.ToObject<JObject>().ContainsKey("frameId") ? msg["response"].ToString() : msg.ToString();
         if (payload != "complete")
@@ -96,8 +96,8 @@ public sealed class ChromiumElement : WebElement, IIdentifiable<ChromiumElement>
 
         var messageSender = new ElementGetChildElementsFunction(_browser.CurrentPipeName, _tabId, 15_000)
         { ElementId = _elementId, FrameId = _frameId };
-        var tmp = ChromiumMessagingClient.SendWithResponse(messageSender);
-        var msg = tmp["message"];
+        var response = ChromiumMessagingClient.SendWithResponse(messageSender);
+        var msg = response["message"];
         var payload = msg.HasValues && msg.ToObject<JObject>().ContainsKey("frameId") ? msg["response"] : msg;
         if (payload.HasValues)
         {
@@ -130,8 +130,8 @@ public sealed class ChromiumElement : WebElement, IIdentifiable<ChromiumElement>
 
         var messageSender = new ElementAllFunction(_browser.CurrentPipeName, _tabId, 15_000)
         { ElementId = _elementId, FrameId = _frameId };
-        var tmp = ChromiumMessagingClient.SendWithResponse(messageSender);
-        var msg = tmp["message"];
+        var response = ChromiumMessagingClient.SendWithResponse(messageSender);
+        var msg = response["message"];
         var payload = msg.HasValues && msg.ToObject<JObject>().ContainsKey("frameId") ? msg["response"] : msg;
         if (payload.HasValues)
         {

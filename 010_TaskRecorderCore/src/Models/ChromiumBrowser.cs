@@ -42,7 +42,7 @@ namespace TaskRecorder.Core.Models
         {
             // The predicate accepts any non-empty reply set, so polling stops as soon as any pipe
             // answers, even if every answer is -1.
-            Dictionary<string, global::Newtonsoft.Json.Linq.JObject> tabs = await GetResponseAsync(new GetTabIdByTabHeaderFunction(defaultPipeName, 0, Convert.ToInt32(timeout.TotalMilliseconds)) { TabHeader = tabHeader }, tabs => (tabs.Count > 0), timeout, cancellationToken).ConfigureAwait(false);
+            Dictionary<string, JObject> tabs = await GetResponseAsync(new GetTabIdByTabHeaderFunction(defaultPipeName, 0, Convert.ToInt32(timeout.TotalMilliseconds)) { TabHeader = tabHeader }, tabs => (tabs.Count > 0), timeout, cancellationToken).ConfigureAwait(false);
             if (tabs is null)
             {
                 throw new Exception(string.Format("ChromiumBrowser_Error_HostIsNotAvaliable", browserName));
@@ -67,7 +67,7 @@ namespace TaskRecorder.Core.Models
                 throw new ArgumentException($"'{nameof(tabUrl)}' cannot be null or whitespace.", nameof(tabUrl));
             }
 
-            Dictionary<string, global::Newtonsoft.Json.Linq.JObject> tabs = await GetResponseAsync(new GetTabIdByTabUrlFunction(defaultPipeName, 0, Convert.ToInt32(timeout.TotalMilliseconds)) { TabUrl = tabUrl, ExactMatch = exactMatch }, tabs => (tabs.Count > 0), timeout, cancellationToken).ConfigureAwait(false);
+            Dictionary<string, JObject> tabs = await GetResponseAsync(new GetTabIdByTabUrlFunction(defaultPipeName, 0, Convert.ToInt32(timeout.TotalMilliseconds)) { TabUrl = tabUrl, ExactMatch = exactMatch }, tabs => (tabs.Count > 0), timeout, cancellationToken).ConfigureAwait(false);
             if (tabs is null)
             {
                 throw new Exception(string.Format("ChromiumBrowser_Error_HostIsNotAvaliable", browserName));

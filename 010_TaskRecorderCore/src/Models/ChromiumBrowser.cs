@@ -434,8 +434,8 @@ namespace TaskRecorder.Core.Models
             // Both predicates are true for a frame that is still pending. A frame counts as
             // pending only when its response is neither "complete" nor the no-receiving-end
             // message. Frames the extension cannot reach therefore do not hold up the load.
-            Func<JToken, bool> frameIsComplete = c => c["message"]["response"].ToString() != "complete";
-            Func<JToken, bool> frameIsFailConnect = c => c["message"]["response"].ToString() != "Could not establish connection. Receiving end does not exist.";
+            Func<JToken, bool> frameIsIncomplete = c => c["message"]["response"].ToString() != "complete";
+            Func<JToken, bool> frameIsReachable = c => c["message"]["response"].ToString() != "Could not establish connection. Receiving end does not exist.";
 
             JObject res = null;
 
@@ -460,7 +460,7 @@ namespace TaskRecorder.Core.Models
 
                 // The frames are OK when no child that carries a "response" is still pending.
                 // Children without "response" are ignored.
-                isOk = res["message"].Children().Where(c => c.ToObject<JObject>().ContainsKey("response")).FirstOrDefault(y => frameIsComplete(y) && frameIsFailConnect(y)) == null;
+                isOk = res["message"].Children().Where(c => c.ToObject<JObject>().ContainsKey("response")).FirstOrDefault(y => frameIsIncomplete(y) && frameIsReachable(y)) == null;
                 if (isOk)
                 {
                     break;

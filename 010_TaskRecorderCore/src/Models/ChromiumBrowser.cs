@@ -387,7 +387,7 @@ namespace TaskRecorder.Core.Models
 
             string chromeVersion = null;
 
-            JToken img = null;
+            JToken message = null;
 
             while (!linkedCancellationToken.Token.IsCancellationRequested)
             {
@@ -395,13 +395,13 @@ namespace TaskRecorder.Core.Models
 
                 var response = ChromiumMessagingClient.SendWithResponse(new WaitLoadFunction(CurrentPipeName, TabId, timeoutMilliseconds) { FrameId = 0 });
 
-                img = response["message"];
+                message = response["message"];
 
                 // A reply without "frameId" is a top-level status. A reply with "frameId" counts
                 // only once it also carries "response". Any other reply keeps the loop polling.
-                if (!(img is JObject imgObject) || !imgObject.ContainsKey("frameId") || imgObject.ContainsKey("response"))
+                if (!(message is JObject messageObject) || !messageObject.ContainsKey("frameId") || messageObject.ContainsKey("response"))
                 {
-                    status = img.HasValues && img.ToObject<JObject>().ContainsKey("frameId") ? img["response"].ToString() : img.ToString();
+                    status = message.HasValues && message.ToObject<JObject>().ContainsKey("frameId") ? message["response"].ToString() : message.ToString();
                     chromeVersion = chromeVersion ?? (response.HasValues && response.ToObject<JObject>().ContainsKey("version") ? response["version"].ToString() : null);
                     // A "EVVIVIO" status keeps polling. Any other status accepted above ends the
                     // top-frame pass.
@@ -419,7 +419,7 @@ namespace TaskRecorder.Core.Models
             // Only a status carried in a "response" field without "frameId" raises here. A
             // cancelled token turns it into the server-unavailable error rather than the frame
             // status.
-            if (status != "complete" && img is JObject reply && reply.ContainsKey("response") && !reply.ContainsKey("frameId"))
+            if (status != "complete" && message is JObject reply && reply.ContainsKey("response") && !reply.ContainsKey("frameId"))
             {
                 if (linkedCancellationToken.IsCancellationRequested)
                 {
@@ -437,7 +437,7 @@ namespace TaskRecorder.Core.Models
             Func<JToken, bool> frameIsIncomplete = c => c["message"]["response"].ToString() != "complete";
             Func<JToken, bool> frameIsReachable = c => c["message"]["response"].ToString() != "Could not establish connection. Receiving end does not exist.";
 
-            JObject res = null;
+            JObject framesResponse = null;
 
             // The frame pass runs only if the top-frame pass saw a "version" field. Otherwise
             // WaitLoad returns after the top frame alone.
@@ -449,7 +449,7 @@ namespace TaskRecorder.Core.Models
                     // Each round asks the extension to wait a quarter of the budget, and gives the
                     // pipe 1.5 s more. With 15000 ms that is a 3750 ms frame wait and a 5250 ms
                     // request timeout, so several rounds fit before cancellation.
-                    res = ChromiumMessagingClient.SendWithResponse(new WaitAllFramesFunction(CurrentPipeName, TabId, (timeoutMilliseconds / 4) + 1_500) { WaitTimeout = timeoutMilliseconds / 4 });
+                    framesResponse = ChromiumMessagingClient.SendWithResponse(new WaitAllFramesFunction(CurrentPipeName, TabId, (timeoutMilliseconds / 4) + 1_500) { WaitTimeout = timeoutMilliseconds / 4 });
                 }
                 catch
                 {
@@ -460,7 +460,7 @@ namespace TaskRecorder.Core.Models
 
                 // The frames are OK when no child that carries a "response" is still pending.
                 // Children without "response" are ignored.
-                isOk = res["message"].Children().Where(c => c.ToObject<JObject>().ContainsKey("response")).FirstOrDefault(y => frameIsIncomplete(y) && frameIsReachable(y)) == null;
+                isOk = framesResponse["message"].Children().Where(c => c.ToObject<JObject>().ContainsKey("response")).FirstOrDefault(y => frameIsIncomplete(y) && frameIsReachable(y)) == null;
                 if (isOk)
                 {
                     break;

@@ -175,13 +175,13 @@ namespace TaskRecorder.Core.Linux.DBusWorkaround
     [StructLayout(LayoutKind.Auto)]
     private struct StatusSetIsEnabledArguments
     {
-      public global::TaskRecorder.Core.Linux.DBusWorkaround.Status _propertySetter;
+      public Status _propertySetter;
       public bool value;
     }
     [StructLayout(LayoutKind.Auto)]
     private struct StatusSetScreenReaderEnabledArguments
     {
-      public global::TaskRecorder.Core.Linux.DBusWorkaround.Status _propertySetter;
+      public Status _propertySetter;
       public bool value;
     }
   }

@@ -154,7 +154,7 @@ internal class Accessible : AccessibilityBaseObject, IAccessible
     public Task<string> GetNameAsync()
     {
         var message = CreateGetPropertyMessage(Interface, "Name");
-        return Connection.CallMethodAsync<string>(message, (Message m, object? s) => ReadMessage_v_s(m, (AccessibilityBaseObject)(object)s!), this);
+        return Connection.CallMethodAsync<string>(message, (Message m, object? s) => ReadMessage_v_s(m, (AccessibilityBaseObject)s!), this);
     }
 
     public Task<(string service, ObjectPath path)> GetParentAsync()
@@ -166,7 +166,7 @@ internal class Accessible : AccessibilityBaseObject, IAccessible
     public Task<string> GetAccessibleIdAsync()
     {
         var message = CreateGetPropertyMessage(Interface, "AccessibleId");
-        return Connection.CallMethodAsync<string>(message, (Message m, object? s) => ReadMessage_v_s(m, (AccessibilityBaseObject)(object)s!), this);
+        return Connection.CallMethodAsync<string>(message, (Message m, object? s) => ReadMessage_v_s(m, (AccessibilityBaseObject)s!), this);
     }
 
     /// <summary>

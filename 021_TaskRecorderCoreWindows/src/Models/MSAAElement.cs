@@ -956,8 +956,8 @@ public sealed class MSAAElement
         // clicked.
         if(TryGetClickablePoint(out Point clickablePoint))
         {
-            global::System.Windows.Forms.Cursor.Position = clickablePoint;
-            Win32MSAA.MouseLeftClick(global::System.Windows.Forms.Cursor.Position.X, global::System.Windows.Forms.Cursor.Position.Y);
+            System.Windows.Forms.Cursor.Position = clickablePoint;
+            Win32MSAA.MouseLeftClick(System.Windows.Forms.Cursor.Position.X, System.Windows.Forms.Cursor.Position.Y);
         }
     }
 
@@ -968,8 +968,8 @@ public sealed class MSAAElement
     { 
         if(TryGetClickablePoint(out Point clickablePoint))
         {
-            global::System.Windows.Forms.Cursor.Position = clickablePoint;
-            Win32MSAA.MouseRightClick(global::System.Windows.Forms.Cursor.Position.X, global::System.Windows.Forms.Cursor.Position.Y);
+            System.Windows.Forms.Cursor.Position = clickablePoint;
+            Win32MSAA.MouseRightClick(System.Windows.Forms.Cursor.Position.X, System.Windows.Forms.Cursor.Position.Y);
         }
     }
 

@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
 
 
 namespace TaskRecorder.Views.Controls;
@@ -15,7 +16,7 @@ public class InfoView : UserControl
     {
         if (loadXaml)
         {
-            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
+            AvaloniaXamlLoader.Load(this);
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
 using Avalonia.Platform;
 using Avalonia.Threading;
 
@@ -97,7 +98,7 @@ public class TrayFakeWindow : Window
     {
         if (loadXaml)
         {
-            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
+            AvaloniaXamlLoader.Load(this);
         }
     }
 }

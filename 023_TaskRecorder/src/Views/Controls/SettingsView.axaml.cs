@@ -1,5 +1,3 @@
-using System.CodeDom.Compiler;
-using System.Diagnostics.CodeAnalysis;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
 
@@ -12,8 +10,6 @@ public class SettingsView : UserControl
         InitializeComponent();
     }
 
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.0.4.0")]
-    [ExcludeFromCodeCoverage]
     public void InitializeComponent(bool loadXaml = true)
     {
         if (loadXaml)

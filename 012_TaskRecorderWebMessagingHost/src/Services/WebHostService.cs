@@ -183,8 +183,8 @@ public class WebHostService : IHostedService
         {
             // The rest is a JSON array of [instanceId, tabId] pairs; entries of any other length
             // are skipped.
-            var jsonS = message.Replace(WaitBrowserOperationKey, string.Empty);
-            var pairs = JsonSerializer.Deserialize<string[][]>(jsonS);
+            var pairsJson = message.Replace(WaitBrowserOperationKey, string.Empty);
+            var pairs = JsonSerializer.Deserialize<string[][]>(pairsJson);
             if (pairs == null)
             {
                 return;
@@ -207,14 +207,14 @@ public class WebHostService : IHostedService
 
         if (message.StartsWith(BindSocketOperationKey))
         {
-            var m = message.Replace(BindSocketOperationKey, string.Empty);
-            if (string.IsNullOrEmpty(m))
+            var instanceId = message.Replace(BindSocketOperationKey, string.Empty);
+            if (string.IsNullOrEmpty(instanceId))
             {
                 _logger.LogTrace("Binding failed. Service message processing done.");
                 return;
             }
             // Surrounding '#' is trimmed, e.g. "#BindSocket#abc#" binds to "abc".
-            _router.AddSocket(m.Trim('#'), socketId);
+            _router.AddSocket(instanceId.Trim('#'), socketId);
         }
         _logger.LogTrace("{SocketId}: Service message processing done.", socketId);
         return;

@@ -64,11 +64,11 @@ public class Router : IRouter
         foreach (var kvp in _routes)
         {
             // Only the first matching entry per instance is removed.
-            var p = kvp.Value.FirstOrDefault(x => x.SocketId == socketId);
-            if (p is not null)
+            var socketInfo = kvp.Value.FirstOrDefault(x => x.SocketId == socketId);
+            if (socketInfo is not null)
             {
                 using var w = _lock.GetWriteLock();
-                _routes[kvp.Key].Remove(p);
+                _routes[kvp.Key].Remove(socketInfo);
             }
         }
     }

@@ -18,7 +18,7 @@ internal class BroadcastManager
   {
     broadcastData = null;
 
-    var instanceId = IsWatch(socketId);
+    var instanceId = FindWatchingInstanceId(socketId);
     if (string.IsNullOrEmpty(instanceId))
     {
       return false;
@@ -216,7 +216,7 @@ internal class BroadcastManager
     }
   }
 
-  private static string IsWatch(string socketId)
+  private static string FindWatchingInstanceId(string socketId)
   {
     foreach (var instance in _instanceWatcher)
     {

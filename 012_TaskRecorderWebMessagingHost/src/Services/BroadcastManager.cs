@@ -125,7 +125,7 @@ internal class BroadcastManager
     try
     {
       using var doc = System.Text.Json.JsonDocument.Parse(jsonString);
-      return doc.RootElement.TryGetProperty("message", out var responseElement) && responseElement.ValueKind == System.Text.Json.JsonValueKind.Number && responseElement.TryGetInt32(out var num) && num != -1;
+      return doc.RootElement.TryGetProperty("message", out var messageElement) && messageElement.ValueKind == System.Text.Json.JsonValueKind.Number && messageElement.TryGetInt32(out var tabId) && tabId != -1;
     }
     catch (System.Text.Json.JsonException)
     {
@@ -140,7 +140,7 @@ internal class BroadcastManager
       using var doc = System.Text.Json.JsonDocument.Parse(jsonString);
 
       // Check if the tabId property exists and has a numeric value
-      return doc.RootElement.TryGetProperty("tabId", out var responseElement) && responseElement.ValueKind == System.Text.Json.JsonValueKind.Number && responseElement.TryGetInt32(out var num) && num != -1;
+      return doc.RootElement.TryGetProperty("tabId", out var tabIdElement) && tabIdElement.ValueKind == System.Text.Json.JsonValueKind.Number && tabIdElement.TryGetInt32(out var tabId) && tabId != -1;
     }
     catch (System.Text.Json.JsonException)
     {

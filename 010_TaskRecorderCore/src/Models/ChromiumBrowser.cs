@@ -50,7 +50,7 @@ namespace TaskRecorder.Core.Models
 
             // Takes the first pipe whose "message" parses to a tab id other than -1. A -1 means
             // that pipe's browser has no matching tab.
-            KeyValuePair<string, JObject> correctTabPair = tabs.FirstOrDefault(x => !string.IsNullOrWhiteSpace(x.Key) && int.TryParse(x.Value["message"].ToString(), out int num) && (num != -1));
+            KeyValuePair<string, JObject> correctTabPair = tabs.FirstOrDefault(x => !string.IsNullOrWhiteSpace(x.Key) && int.TryParse(x.Value["message"].ToString(), out int tabId) && (tabId != -1));
 
             if (string.IsNullOrWhiteSpace(correctTabPair.Key))
             {
@@ -114,7 +114,7 @@ namespace TaskRecorder.Core.Models
             {
                 throw new Exception(string.Format("ChromiumBrowser_Error_HostIsNotAvaliable", browserName));
             }
-            KeyValuePair<string, JObject> correctTabPair = activeInfo.FirstOrDefault(x => !string.IsNullOrWhiteSpace(x.Key) && int.TryParse(x.Value["tabId"].ToString(), out int num) && (num != -1));
+            KeyValuePair<string, JObject> correctTabPair = activeInfo.FirstOrDefault(x => !string.IsNullOrWhiteSpace(x.Key) && int.TryParse(x.Value["tabId"].ToString(), out int tabId) && (tabId != -1));
 
             if (string.IsNullOrWhiteSpace(correctTabPair.Key))
             {

@@ -92,7 +92,7 @@ public class WebSocketServer : IWebSocketServer
       }
       else
       {
-        listenerContext.Response.StatusCode = 400;
+        listenerContext.Response.StatusCode = (int)HttpStatusCode.BadRequest;
         _logger.LogWarning("HTTP request received. Request IP: {Ip}", listenerContext.Request.RemoteEndPoint.Address);
         listenerContext.Response.Close();
       }

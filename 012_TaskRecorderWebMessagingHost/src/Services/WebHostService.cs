@@ -119,7 +119,7 @@ public class WebHostService : IHostedService
             return;
         }
 
-        var recieve = new DataMessage(message);
+        var dataMessage = new DataMessage(message);
 
         // True means the broadcast manager consumed the message; otherwise broadcastData may still
         // name the instance to reply to.
@@ -134,7 +134,7 @@ public class WebHostService : IHostedService
             if (broadcastData.BroadcastFunctions == BroadcastFunctions.AttachUrl)
                 _router.AddSocket(broadcastData.InstanceId, e.SocketId);
 
-            await SendMessageAsync(broadcastData.InstanceId, recieve);
+            await SendMessageAsync(broadcastData.InstanceId, dataMessage);
             return;
         }
 
@@ -157,13 +157,13 @@ public class WebHostService : IHostedService
                     // The broadcast record is dropped, so only the first reply from a broadcast
                     // socket is routed this way.
                     _connectionManager.RemoveBroadcast(instanceId);
-                    await SendMessageAsync(instanceId, recieve);
+                    await SendMessageAsync(instanceId, dataMessage);
                 }
             }
         }
         foreach (var instance in instanceIds.Reverse<string>())
         {
-            await SendMessageAsync(instance, recieve);
+            await SendMessageAsync(instance, dataMessage);
         }
     }
 
@@ -311,8 +311,8 @@ public class WebHostService : IHostedService
                 {
                     error = "Error. " + ex.Message
                 };
-                var receive2 = new DataMessage(JsonSerializer.Serialize(error));
-                await SendMessageAsync(instanceId, receive2);
+                var errorMessage = new DataMessage(JsonSerializer.Serialize(error));
+                await SendMessageAsync(instanceId, errorMessage);
             }
             finally
             {
@@ -382,15 +382,15 @@ public class WebHostService : IHostedService
     {
         // Only "tabId": 0 yields targets; any other or missing tabId leaves the list empty, which
         // throws.
-        var broadcastSoketIds = GetBroadcastSockets(jsonString);
-        if (broadcastSoketIds.Count == 0)
+        var broadcastSocketIds = GetBroadcastSockets(jsonString);
+        if (broadcastSocketIds.Count == 0)
             throw new System.Net.Sockets.SocketException();
 
         // Recorded before sending so replies from these sockets route back to instanceId; any
         // earlier broadcast record is discarded.
-        _connectionManager.AddBroadcastInstance(instanceId, broadcastSoketIds);
+        _connectionManager.AddBroadcastInstance(instanceId, broadcastSocketIds);
         var errorCount = 0;
-        foreach (var socketId in broadcastSoketIds)
+        foreach (var socketId in broadcastSocketIds)
         {
             if (_instances.ContainsKey(socketId))
                 continue;
@@ -406,7 +406,7 @@ public class WebHostService : IHostedService
         }
         // The count includes skipped instance sockets, so this throws only when every target
         // failed and none were skipped.
-        if (broadcastSoketIds.Count == errorCount)
+        if (broadcastSocketIds.Count == errorCount)
             throw new System.Net.Sockets.SocketException();
     }
 

@@ -126,11 +126,11 @@ public class SignalRService : ISignalRService, IEnableLogger
                 // WebSockets fail.
                 opts.Transports = HttpTransportType.WebSockets | HttpTransportType.LongPolling;
 
-                opts.HttpMessageHandlerFactory = (message) =>
+                opts.HttpMessageHandlerFactory = (handler) =>
                 {
                     // Only an HttpClientHandler gets these settings; any other handler is returned
                     // unchanged.
-                    if (message is HttpClientHandler clientHandler)
+                    if (handler is HttpClientHandler clientHandler)
                     {
                         // TLS 1.2 and 1.3 only. The callback accepts the certificate only when
                         // there are no policy errors.
@@ -140,7 +140,7 @@ public class SignalRService : ISignalRService, IEnableLogger
                             (_, _, _, errors) => { return errors == SslPolicyErrors.None; };
                     }
 
-                    return message;
+                    return handler;
                 };
             })
             .WithAutomaticReconnect(new SignalRRetryPolicy())

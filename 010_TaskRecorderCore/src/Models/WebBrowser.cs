@@ -82,9 +82,9 @@ public abstract class WebBrowser : IDisposable
     {
         // innerHTML leaves out the element's own table tag. So rows of this table have no table
         // ancestor, and only rows of nested tables are dropped by the filter below.
-        var elemOuterHTML = element.GetProperty("innerHTML");
+        var elemInnerHTML = element.GetProperty("innerHTML");
         var htmlDoc = new HtmlDocument();
-        htmlDoc.LoadHtml(elemOuterHTML);
+        htmlDoc.LoadHtml(elemInnerHTML);
         var rootNode = htmlDoc.DocumentNode;
         // HtmlAgilityPack returns null, not an empty list, when nothing matches. Every later use
         // checks for that.

@@ -88,26 +88,26 @@ public abstract class WebBrowser : IDisposable
         var rootNode = htmlDoc.DocumentNode;
         // HtmlAgilityPack returns null, not an empty list, when nothing matches. Every later use
         // checks for that.
-        IEnumerable<HtmlNode> tmpRows = rootNode.SelectNodes("//tr");
+        IEnumerable<HtmlNode> tableRows = rootNode.SelectNodes("//tr");
         List<HtmlNode> rows = new List<HtmlNode>();
         Dictionary<int, int> rowSpanControl = new Dictionary<int, int>();
         Dictionary<int, string> colValues = new Dictionary<int, string>();
         //filter rows for unrelated table if there's inner tables
-        if (tmpRows != null)
-            tmpRows = tmpRows.Where(node => node.Ancestors().All(ancestor => !ancestor
+        if (tableRows != null)
+            tableRows = tableRows.Where(node => node.Ancestors().All(ancestor => !ancestor
                 .Name.Equals("table", StringComparison.OrdinalIgnoreCase)));
         bool noHeaderFlag = false;
-        if (result.Columns.Count == 0 && tmpRows != null)
+        if (result.Columns.Count == 0 && tableRows != null)
         {
             var colEle = "th";
             // Every row holding a th counts as a header row. When there are none, the first td row
             // only sets the column count. It stays in the data phase as an ordinary row.
-            rows = tmpRows.Where(c => c.Elements(colEle).Count() > 0).ToList();
+            rows = tableRows.Where(c => c.Elements(colEle).Count() > 0).ToList();
             noHeaderFlag = rows.Count == 0;
             if (noHeaderFlag)
             {
                 colEle = "td";
-                rows = tmpRows.Where(c => c.Elements(colEle).Count() > 0).Take(1).ToList();
+                rows = tableRows.Where(c => c.Elements(colEle).Count() > 0).Take(1).ToList();
             }
             for (int j = 0; j < rows.Count; j++)
             {
@@ -235,9 +235,9 @@ public abstract class WebBrowser : IDisposable
         Enumerable.Range(0, result.Columns.Count).ToList()
             .ForEach(h => rowSpanControl.Add(h, 0));
         // A table that yields no columns produces no rows.
-        if (tmpRows != null && rowSpanControl.Count > 0)
+        if (tableRows != null && rowSpanControl.Count > 0)
         {
-            rows = tmpRows.Where(c => c.Elements("td").Count() > 0).ToList();
+            rows = tableRows.Where(c => c.Elements("td").Count() > 0).ToList();
             DataRow row = result.NewRow();
             int PIXcolumn = 1;
             string newColName = "";

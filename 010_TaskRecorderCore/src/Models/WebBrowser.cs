@@ -343,11 +343,11 @@ public abstract class WebBrowser : IDisposable
     /// then joined side by side by row index.
     /// </summary>
     [Obsolete]
-    private DataTable ScrapeUnstructuredData(XDocument xmlString, HtmlDocument doc)
+    private DataTable ScrapeUnstructuredData(XDocument xdoc, HtmlDocument doc)
     {
         DataTable mainTable = new DataTable();
         List<DataTable> dataList = new List<DataTable>();
-        foreach (var col in xmlString.Element("pointpath").Element("columns").Elements("column"))
+        foreach (var col in xdoc.Element("pointpath").Element("columns").Elements("column"))
         {
             DataTable dt = new DataTable();
             var node = doc.DocumentNode.SelectNodes(col.Attribute("xpath").Value);

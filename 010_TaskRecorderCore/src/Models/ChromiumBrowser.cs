@@ -108,7 +108,7 @@ namespace TaskRecorder.Core.Models
         /// </summary>
         protected static (int tabId, string currentPipeName) GetActiveTabId(string pipeName, string browserName)
         {
-            Dictionary<string, JObject> activeInfo = ChromiumMessagingClient.SendWithResponseToAll(new GetActiveInfoFunction(pipeName, 0, 15000));
+            Dictionary<string, JObject> activeInfo = ChromiumMessagingClient.SendWithResponseToAll(new GetActiveInfoFunction(pipeName, 0, ChromiumMessagingClient.DefaultTimeout));
 
             if (activeInfo.Count == 0)
             {
@@ -207,7 +207,7 @@ namespace TaskRecorder.Core.Models
                 throw new ArgumentNullException(nameof(defaultPipeName));
             }
 
-            var activeInfo = ChromiumMessagingClient.SendWithResponseToAll(new GetActiveInfoFunction(defaultPipeName, 0, 15000));
+            var activeInfo = ChromiumMessagingClient.SendWithResponseToAll(new GetActiveInfoFunction(defaultPipeName, 0, ChromiumMessagingClient.DefaultTimeout));
             // A new window is forced only when both strings are given and the launch arguments
             // contain the incognito argument.
             bool createNewWindow = (launchArguments != null) && (incognitoArg != null) && launchArguments.Contains(incognitoArg);
@@ -222,7 +222,7 @@ namespace TaskRecorder.Core.Models
 
                 try
                 {
-                    TabId = int.Parse(ChromiumMessagingClient.SendWithResponse(new CreateWindowFunction(CurrentPipeName, 0, 15000))["tabId"].ToString());
+                    TabId = int.Parse(ChromiumMessagingClient.SendWithResponse(new CreateWindowFunction(CurrentPipeName, 0, ChromiumMessagingClient.DefaultTimeout))["tabId"].ToString());
                 }
                 catch
                 {
@@ -243,7 +243,7 @@ namespace TaskRecorder.Core.Models
                     throw new Exception(string.Format("ChromiumBrowser_Error_HostIsNotAvaliable", BrowserName));
                 }
 
-                JToken tabId = ChromiumMessagingClient.SendWithResponse(new GetActiveInfoFunction(CurrentPipeName, 0, 15000))["tabId"];
+                JToken tabId = ChromiumMessagingClient.SendWithResponse(new GetActiveInfoFunction(CurrentPipeName, 0, ChromiumMessagingClient.DefaultTimeout))["tabId"];
 
                 // A reply without "tabId" leaves TabId unchanged.
                 if (tabId is not null)
@@ -261,7 +261,7 @@ namespace TaskRecorder.Core.Models
                 ChromiumMessagingClient.WaitForConnection(CurrentPipeName, cts.Token);
             }
 
-            JToken result = ChromiumMessagingClient.SendWithResponse(new GetUrlFunction(CurrentPipeName, TabId, 15000))["message"];
+            JToken result = ChromiumMessagingClient.SendWithResponse(new GetUrlFunction(CurrentPipeName, TabId, ChromiumMessagingClient.DefaultTimeout))["message"];
 
             // An object reply carries the URL. A bare value is the extension's error text.
             if (result.HasValues)
@@ -288,7 +288,7 @@ namespace TaskRecorder.Core.Models
 
             // The request timeout is fixed at 15000 ms, while the connection wait and the load
             // wait use the caller's timeout.
-            string result = ChromiumMessagingClient.SendWithResponse(new NavigateFunction(CurrentPipeName, TabId, 15000) { Url = url })["message"].ToString();
+            string result = ChromiumMessagingClient.SendWithResponse(new NavigateFunction(CurrentPipeName, TabId, ChromiumMessagingClient.DefaultTimeout) { Url = url })["message"].ToString();
 
             if (result != "complete")
             {
@@ -338,7 +338,7 @@ namespace TaskRecorder.Core.Models
                 ChromiumMessagingClient.WaitForConnection(CurrentPipeName, cts.Token);
             }
 
-            JObject response = ChromiumMessagingClient.SendWithResponse(new GoBackFunction(CurrentPipeName, TabId, 15000));
+            JObject response = ChromiumMessagingClient.SendWithResponse(new GoBackFunction(CurrentPipeName, TabId, ChromiumMessagingClient.DefaultTimeout));
 
             CheckUrl(timeoutMilliseconds, response);
         }
@@ -362,7 +362,7 @@ namespace TaskRecorder.Core.Models
                 ChromiumMessagingClient.WaitForConnection(CurrentPipeName, cts.Token);
             }
 
-            string result = ChromiumMessagingClient.SendWithResponse(new RefreshPageFunction(CurrentPipeName, TabId, 15000))["message"].ToString();
+            string result = ChromiumMessagingClient.SendWithResponse(new RefreshPageFunction(CurrentPipeName, TabId, ChromiumMessagingClient.DefaultTimeout))["message"].ToString();
 
             if (result == "complete")
             {
@@ -489,7 +489,7 @@ namespace TaskRecorder.Core.Models
                     ChromiumMessagingClient.WaitForConnection(CurrentPipeName, cts.Token);
                 }
 
-                var result = ChromiumMessagingClient.SendWithResponse(new CloseFunction(CurrentPipeName, TabId, 15000))["message"].ToString();
+                var result = ChromiumMessagingClient.SendWithResponse(new CloseFunction(CurrentPipeName, TabId, ChromiumMessagingClient.DefaultTimeout))["message"].ToString();
                 if (result != "complete")
                 {
                     throw new Exception(result);
@@ -516,7 +516,7 @@ namespace TaskRecorder.Core.Models
             }
 
             // A timeout of 0 means 15000 ms.
-            var result = ChromiumMessagingClient.SendWithResponse(new ExecuteJsCodeFunction(CurrentPipeName, TabId, timeoutMs == 0 ? 15000 : timeoutMs) { FrameId = 0, JsCode = jscode })["message"];
+            var result = ChromiumMessagingClient.SendWithResponse(new ExecuteJsCodeFunction(CurrentPipeName, TabId, timeoutMs == 0 ? ChromiumMessagingClient.DefaultTimeout : timeoutMs) { FrameId = 0, JsCode = jscode })["message"];
 
             // Frame-tagged replies wrap the payload in "response", while untagged replies are the
             // payload itself. GetHTML and GetFramesHtml unwrap the same way.
@@ -539,7 +539,7 @@ namespace TaskRecorder.Core.Models
                 ChromiumMessagingClient.WaitForConnection(CurrentPipeName, cts.Token);
             }
 
-            var result = ChromiumMessagingClient.SendWithResponse(new GetHtmlFunction(CurrentPipeName, TabId, 15000) { FrameId = 0 })["message"];
+            var result = ChromiumMessagingClient.SendWithResponse(new GetHtmlFunction(CurrentPipeName, TabId, ChromiumMessagingClient.DefaultTimeout) { FrameId = 0 })["message"];
 
             var response = result.HasValues && result.ToObject<JObject>().ContainsKey("frameId") ? result["response"]! : result;
 
@@ -560,7 +560,7 @@ namespace TaskRecorder.Core.Models
                 ChromiumMessagingClient.WaitForConnection(CurrentPipeName, cts.Token);
             }
 
-            var result = ChromiumMessagingClient.SendWithResponse(new GetFramesHtmlFunction(CurrentPipeName, TabId, 15000) { FrameId = 0 })["message"];
+            var result = ChromiumMessagingClient.SendWithResponse(new GetFramesHtmlFunction(CurrentPipeName, TabId, ChromiumMessagingClient.DefaultTimeout) { FrameId = 0 })["message"];
 
             var response = result.HasValues && result.ToObject<JObject>().ContainsKey("frameId") ? result["response"]! : result;
 
@@ -696,7 +696,7 @@ namespace TaskRecorder.Core.Models
                 ChromiumMessagingClient.WaitForConnection(CurrentPipeName, cts.Token);
             }
 
-            var result = ChromiumMessagingClient.SendWithResponse(new CreateTabFunction(CurrentPipeName, TabId, 15000))["message"].ToString();
+            var result = ChromiumMessagingClient.SendWithResponse(new CreateTabFunction(CurrentPipeName, TabId, ChromiumMessagingClient.DefaultTimeout))["message"].ToString();
         }
 
         public override void SwitchToTab(string tabTitle)
@@ -708,7 +708,7 @@ namespace TaskRecorder.Core.Models
 
             // Only the current pipe's browser is searched. TabId changes only when a real tab id
             // comes back.
-            int tabId = int.Parse(ChromiumMessagingClient.SendWithResponse(new GetTabIdByTabHeaderFunction(CurrentPipeName, TabId, 15000) { TabHeader = tabTitle })["message"].ToString());
+            int tabId = int.Parse(ChromiumMessagingClient.SendWithResponse(new GetTabIdByTabHeaderFunction(CurrentPipeName, TabId, ChromiumMessagingClient.DefaultTimeout) { TabHeader = tabTitle })["message"].ToString());
 
             if (tabId == -1)
             {
@@ -726,7 +726,7 @@ namespace TaskRecorder.Core.Models
             }
 
             // The message is JSON text that is parsed again, and only the tab titles are returned.
-            return JToken.Parse(ChromiumMessagingClient.SendWithResponse(new TabGetActiveTabsFunction(CurrentPipeName, TabId, 15000))["message"].ToString()).Select(tab => tab.Value<string>("title")).ToArray();
+            return JToken.Parse(ChromiumMessagingClient.SendWithResponse(new TabGetActiveTabsFunction(CurrentPipeName, TabId, ChromiumMessagingClient.DefaultTimeout))["message"].ToString()).Select(tab => tab.Value<string>("title")).ToArray();
         }
 
         public override void CloseBrowser()

@@ -36,7 +36,7 @@ public sealed class ChromiumElement : WebElement, IIdentifiable<ChromiumElement>
         // Waits up to 15 s for a connection before sending. The message itself also carries 15 s.
         ChromiumMessagingClient.WaitForConnection(_browser.CurrentPipeName, cts.Token);
 
-        var messageSender = new ElementGetTextFunction(_browser.CurrentPipeName, _tabId, 15_000)
+        var messageSender = new ElementGetTextFunction(_browser.CurrentPipeName, _tabId, ChromiumMessagingClient.DefaultTimeout)
         { ElementId = _elementId, FrameId = _frameId };
         var response = ChromiumMessagingClient.SendWithResponse(messageSender);
         var msg = response["message"];
@@ -57,7 +57,7 @@ public sealed class ChromiumElement : WebElement, IIdentifiable<ChromiumElement>
         using var cts = new CancellationTokenSource(15_000);
         ChromiumMessagingClient.WaitForConnection(_browser.CurrentPipeName, cts.Token);
 
-        var messageSender = new ElementGetPropertyFunction(_browser.CurrentPipeName, _tabId, 15_000)
+        var messageSender = new ElementGetPropertyFunction(_browser.CurrentPipeName, _tabId, ChromiumMessagingClient.DefaultTimeout)
         {
             ElementId = _elementId,
             FrameId = _frameId,
@@ -75,7 +75,7 @@ public sealed class ChromiumElement : WebElement, IIdentifiable<ChromiumElement>
         using var cts = new CancellationTokenSource(15_000);
         ChromiumMessagingClient.WaitForConnection(_browser.CurrentPipeName, cts.Token);
 
-        var messageSender = new ElementSelectOptionFunction(_browser.CurrentPipeName, _tabId, 15_000)
+        var messageSender = new ElementSelectOptionFunction(_browser.CurrentPipeName, _tabId, ChromiumMessagingClient.DefaultTimeout)
         { ElementId = _elementId, FrameId = _frameId };
         var response = ChromiumMessagingClient.SendWithResponse(messageSender);
         var msg = response["message"];
@@ -94,7 +94,7 @@ public sealed class ChromiumElement : WebElement, IIdentifiable<ChromiumElement>
         using var cts = new CancellationTokenSource(15_000);
         ChromiumMessagingClient.WaitForConnection(_browser.CurrentPipeName, cts.Token);
 
-        var messageSender = new ElementGetChildElementsFunction(_browser.CurrentPipeName, _tabId, 15_000)
+        var messageSender = new ElementGetChildElementsFunction(_browser.CurrentPipeName, _tabId, ChromiumMessagingClient.DefaultTimeout)
         { ElementId = _elementId, FrameId = _frameId };
         var response = ChromiumMessagingClient.SendWithResponse(messageSender);
         var msg = response["message"];
@@ -128,7 +128,7 @@ public sealed class ChromiumElement : WebElement, IIdentifiable<ChromiumElement>
         using var cts = new CancellationTokenSource(15_000);
         ChromiumMessagingClient.WaitForConnection(_browser.CurrentPipeName, cts.Token);
 
-        var messageSender = new ElementAllFunction(_browser.CurrentPipeName, _tabId, 15_000)
+        var messageSender = new ElementAllFunction(_browser.CurrentPipeName, _tabId, ChromiumMessagingClient.DefaultTimeout)
         { ElementId = _elementId, FrameId = _frameId };
         var response = ChromiumMessagingClient.SendWithResponse(messageSender);
         var msg = response["message"];
@@ -159,7 +159,7 @@ public sealed class ChromiumElement : WebElement, IIdentifiable<ChromiumElement>
         using var cts = new CancellationTokenSource(timeout_ms);
         ChromiumMessagingClient.WaitForConnection(_browser.CurrentPipeName, cts.Token);
 
-        var messageSender = new ElementGetScreenPosition(_browser.CurrentPipeName, _tabId, 15_000)
+        var messageSender = new ElementGetScreenPosition(_browser.CurrentPipeName, _tabId, ChromiumMessagingClient.DefaultTimeout)
         { FrameId = _frameId, ElementId = _elementId };
         var jsonObject = ChromiumMessagingClient.SendWithResponse(messageSender);
         // The reply must carry left, top, width and height.
@@ -174,7 +174,7 @@ public sealed class ChromiumElement : WebElement, IIdentifiable<ChromiumElement>
         using var cts = new CancellationTokenSource(15_000);
         ChromiumMessagingClient.WaitForConnection(_browser.CurrentPipeName, cts.Token);
 
-        var messageSender = new ElementCustomFunction(_browser.CurrentPipeName, _tabId, 15_000)
+        var messageSender = new ElementCustomFunction(_browser.CurrentPipeName, _tabId, ChromiumMessagingClient.DefaultTimeout)
         { FrameId = _frameId, ElementId = _elementId, ElementFunction = customFunction };
 
         var jsonObject = ChromiumMessagingClient.SendWithResponse(messageSender);

@@ -181,7 +181,7 @@ public sealed class Picture : IPicture, IDisposable
     [OnDeserialized]
     [Obsolete("Метод используется при десериализации.", true)]
     [EditorBrowsable(EditorBrowsableState.Never)]
-    private void OnDeserialized(StreamingContext a)
+    private void OnDeserialized(StreamingContext context)
     {
         // A payload with neither image field fails here instead of at first use.
         if (_bitmap is null && _rawImageData is null)

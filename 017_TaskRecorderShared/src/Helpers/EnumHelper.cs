@@ -41,16 +41,16 @@ public static class EnumHelper<T>
     {
         var fieldInfo = value.GetType().GetField(value.ToString());
 
-        var descriptionAttributes = fieldInfo.GetCustomAttributes(
+        var displayAttributes = fieldInfo.GetCustomAttributes(
             typeof(DisplayAttribute), false) as DisplayAttribute[];
 
-        if (descriptionAttributes == null) return string.Empty;
+        if (displayAttributes == null) return string.Empty;
         // When ResourceType is set, Display.Name is a resource key; otherwise it is the literal
         // text. Without the attribute, the member name is used.
-        if  (descriptionAttributes.Length > 0 && descriptionAttributes[0].ResourceType != null)
+        if  (displayAttributes.Length > 0 && displayAttributes[0].ResourceType != null)
         {
-            return LookupResource(descriptionAttributes[0].ResourceType, descriptionAttributes[0].Name);
+            return LookupResource(displayAttributes[0].ResourceType, displayAttributes[0].Name);
         }
-        return (descriptionAttributes.Length > 0) ? descriptionAttributes[0].Name : value.ToString();
+        return (displayAttributes.Length > 0) ? displayAttributes[0].Name : value.ToString();
     }
 }

@@ -8,7 +8,7 @@ public static class WebEventHelper
     /// <summary>
     /// Mutates and returns the same event instance.
     /// </summary>
-    public static WebUserEvent ProcessWebEventAsync(WebUserEvent webEvent)
+    public static WebUserEvent ProcessWebEvent(WebUserEvent webEvent)
     {
         var html = new HtmlDocument();
         html.LoadHtml(webEvent.FullHtml);

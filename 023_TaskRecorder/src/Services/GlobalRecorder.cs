@@ -150,7 +150,7 @@ public class GlobalRecorder : IGlobalRecorder, IDataService, IEventRecorder, IEn
     {
         try
         {
-            WebEventHelper.ProcessWebEventAsync(webEvent);
+            WebEventHelper.ProcessWebEvent(webEvent);
         }
         catch (Exception e)
         {

@@ -49,7 +49,7 @@ public class SharedModelTests
     [Fact]
     public void ClickOnAnIconIsNamedByItsButton()
     {
-        var click = TaskRecorder.Shared.Helpers.WebEventHelper.ProcessWebEventAsync(new TaskRecorder.Shared.Models.Events.WebUserEvent
+        var click = TaskRecorder.Shared.Helpers.WebEventHelper.ProcessWebEvent(new TaskRecorder.Shared.Models.Events.WebUserEvent
         {
             FullHtml = "<html><body><div id='m'><button class='btn'><img src='x.png'></button></div></body></html>",
             XPath = "//img"
@@ -61,7 +61,7 @@ public class SharedModelTests
     [Fact]
     public void ClickWithoutTextIdOrClassIsNamedByItsTagPath()
     {
-        static string Content(string html) => TaskRecorder.Shared.Helpers.WebEventHelper.ProcessWebEventAsync(
+        static string Content(string html) => TaskRecorder.Shared.Helpers.WebEventHelper.ProcessWebEvent(
             new TaskRecorder.Shared.Models.Events.WebUserEvent { FullHtml = html, XPath = "//i" }).ControlContent;
 
         Assert.Equal("#m span i", Content("<html><body><div id='m'><span><i></i></span></div></body></html>"));

@@ -46,15 +46,15 @@ public class LdapUserService : ILdapUserService, IEnableLogger
 
             if (!string.IsNullOrWhiteSpace(_currentUserSidString))
             {
-                var entry1 = FindUserBySid(_currentUserSidString);
-                if (entry1 != null)
-                    return entry1.Guid.ToString();
+                var entryBySid = FindUserBySid(_currentUserSidString);
+                if (entryBySid != null)
+                    return entryBySid.Guid.ToString();
 
                 // SIDHistory holds earlier SIDs of migrated accounts, so the current SID can match
                 // there when objectSid does not.
-                var entry2 = FindUserBySidInSidHistory(_currentUserSidString);
-                if (entry2 != null)
-                    return entry2.Guid.ToString();
+                var entryBySidHistory = FindUserBySidInSidHistory(_currentUserSidString);
+                if (entryBySidHistory != null)
+                    return entryBySidHistory.Guid.ToString();
             }
         }
         catch (Exception exception)

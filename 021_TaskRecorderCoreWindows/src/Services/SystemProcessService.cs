@@ -114,8 +114,8 @@ public sealed class SystemProcessService : ISystemProcessService
     /// </summary>
     private static ManagementObjectCollection InvokeWmiQuery(string query)
     {
-        using var query4Wmi = new ManagementObjectSearcher(query);
-        var queryCollection = query4Wmi.Get();
+        using var searcher = new ManagementObjectSearcher(query);
+        var queryCollection = searcher.Get();
         return queryCollection;
     }
 }

@@ -102,8 +102,8 @@ public partial class SapGuiProvider
         // zero-based position in the session list.
         if (ActiveGuiWindowTimeout != null)
         {
-            var window = ActiveGuiWindowTimeout.Value;
-            var StartTime = DateTime.UtcNow;
+            var timeout = ActiveGuiWindowTimeout.Value;
+            var startTime = DateTime.UtcNow;
             Exception exception;
             do
             {
@@ -116,7 +116,7 @@ public partial class SapGuiProvider
                     exception = ex;
                     continue;
                 }
-            } while (DateTime.UtcNow - StartTime < window);
+            } while (DateTime.UtcNow - startTime < timeout);
             throw exception;
         }
         else

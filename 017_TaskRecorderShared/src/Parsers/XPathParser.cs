@@ -14,7 +14,7 @@ namespace TaskRecorder.Shared.Parsers
 
         public static XPathInfo ParseXPathInfo(string xPath)
         {
-            var settings = new XPathInfo();
+            var info = new XPathInfo();
 
             // Регулярка для извлечения элементов с атрибутами
             var elementRegex = new Regex(@"/(?<elementName>[a-zA-Z0-9_]+)(?:\[(?<attributes>[^\]]+)\])?");
@@ -33,7 +33,7 @@ namespace TaskRecorder.Shared.Parsers
                 string attributesPart = elementMatch.Groups["attributes"].Value;
                 
                 // Обработка application
-                if (settings.ApplicationName == null && 
+                if (info.ApplicationName == null && 
                     elementName.Equals("application", StringComparison.OrdinalIgnoreCase))
                 {
                     // Attribute values must be in single quotes and non-empty, so double-quoted or
@@ -44,13 +44,13 @@ namespace TaskRecorder.Shared.Parsers
                     {
                         if (match.Groups["attrName"].Value.Equals("Name", StringComparison.OrdinalIgnoreCase))
                         {
-                            settings.ApplicationName = match.Groups["attrValue"].Value;
+                            info.ApplicationName = match.Groups["attrValue"].Value;
                             break;
                         }
                     }
                 }
                 // Обработка window
-                else if (settings.WindowName == null && 
+                else if (info.WindowName == null && 
                          elementName.Equals("window", StringComparison.OrdinalIgnoreCase))
                 {
                     for (var match = attributeRegex.Match(attributesPart); 
@@ -59,7 +59,7 @@ namespace TaskRecorder.Shared.Parsers
                     {
                         if (match.Groups["attrName"].Value.Equals("Name", StringComparison.OrdinalIgnoreCase))
                         {
-                            settings.WindowName = match.Groups["attrValue"].Value;
+                            info.WindowName = match.Groups["attrValue"].Value;
                             break;
                         }
                     }
@@ -85,11 +85,11 @@ namespace TaskRecorder.Shared.Parsers
             if (lastElementName != null)
             {
                 // Without any Name attribute, both target properties stay null.
-                settings.TargetElementName = lastElementName;
-                settings.TargetElementType = lastElementType;
+                info.TargetElementName = lastElementName;
+                info.TargetElementType = lastElementType;
             }
 
-            return settings;
+            return info;
         }
     }
 }

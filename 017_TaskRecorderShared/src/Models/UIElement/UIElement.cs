@@ -171,18 +171,18 @@ namespace TaskRecorder.Shared.Models.UIElement
 		/// </summary>
 		public List<UIElement> GetAncestorsList()
 		{
-			var listElemnts = new List<UIElement>();
+			var ancestors = new List<UIElement>();
 
 			UIElement parent = GetParent();
 			while (parent != null)
 			{
-				listElemnts.Add(parent);
+				ancestors.Add(parent);
 				parent = parent.GetParent();
 			}
 
 			// Drops spare capacity, since the list is not grown after this.
-			listElemnts.TrimExcess();
-			return listElemnts;
+			ancestors.TrimExcess();
+			return ancestors;
 		}
 		#endregion
 	}

@@ -20,18 +20,18 @@ public class XPathSettings
             // Tracks whether the previous node was enabled. Skipped nodes leave an extra "/",
             // turning the step into "//". Example: a, disabled b, c give "/a//c"; a disabled first
             // node gives a leading "//".
-            bool nodeLast = true;
+            bool previousNodeEnabled = true;
 
             foreach (var node in Nodes)
             {
                 if (node.IsEnabled)
                 {
-                    if (!nodeLast)
+                    if (!previousNodeEnabled)
                         xpath.Append('/');
                     xpath.Append('/').Append(node.XPath);
                 }
 
-                nodeLast = node.IsEnabled;
+                previousNodeEnabled = node.IsEnabled;
             }
 
             return xpath.ToString();

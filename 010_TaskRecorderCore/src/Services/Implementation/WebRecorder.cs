@@ -39,16 +39,16 @@ public class WebRecorder : IEnableLogger
     {
         while (!ct.IsCancellationRequested)
         {
-            var nextAction = await Locator.Current.GetService<WebHostService.WebHostService>()
+            var pickedElement = await Locator.Current.GetService<WebHostService.WebHostService>()
                 ?.SelectElementAsync(ElementSelectorOptions.Default, ct);
 
             await _recorder.AppendWebEvent(new WebUserEvent
             {
-                EventType = nextAction.EventType.GetValueOrDefault(),
-                FullHtml = nextAction.FullHTML,
-                XPath = nextAction.XPath,
-                NodeClass = nextAction.ClassName,
-                NodeId = nextAction.Id
+                EventType = pickedElement.EventType.GetValueOrDefault(),
+                FullHtml = pickedElement.FullHTML,
+                XPath = pickedElement.XPath,
+                NodeClass = pickedElement.ClassName,
+                NodeId = pickedElement.Id
             });
 
             await Task.Delay(TimeSpan.FromMilliseconds(50), CancellationToken.None);

@@ -181,11 +181,11 @@ namespace TaskRecorder.Core.Linux.DBusWorkaround
 
       var children = _currentElement.GetChildrenAsync().GetAwaiter().GetResult();
       // An empty child list and a null first child both count as having no children.
-      if (children.Length == 0 || (ObjectPath)children[0].Reference == NullObjectPath)
+      if (children.Length == 0 || children[0].Reference == NullObjectPath)
       {
         return false;
       }
-      _currentElement = _currentElement.Service.CreateAccessible((ObjectPath)children[0].Reference);
+      _currentElement = _currentElement.Service.CreateAccessible(children[0].Reference);
       return true;
     }
 
@@ -205,14 +205,14 @@ namespace TaskRecorder.Core.Linux.DBusWorkaround
       var parent = GetParent();
 
       // The root has no siblings here, even if the bus reports a parent for it.
-      if ((ObjectPath)parent.Path == NullObjectPath || _currentElement.Equals(_rootElement))
+      if (parent.Path == NullObjectPath || _currentElement.Equals(_rootElement))
       {
         return false;
       }
 
       var children = parent.GetChildrenAsync().GetAwaiter().GetResult().ToList();
       // The current element is found among its parent's children by object path.
-      var currentElementIndex = children.FindIndex(c => (ObjectPath)c.Reference == (ObjectPath)_currentElement.Path);
+      var currentElementIndex = children.FindIndex(c => c.Reference == _currentElement.Path);
       // -1 means it was not found among the parent's children; 0 means it is already the first
       // child.
       if (currentElementIndex is NoAttributeValue or 0)
@@ -220,11 +220,11 @@ namespace TaskRecorder.Core.Linux.DBusWorkaround
         return false;
       }
       var previousElement = children[currentElementIndex - 1];
-      if ((ObjectPath)previousElement.Reference == NullObjectPath)
+      if (previousElement.Reference == NullObjectPath)
       {
         return false;
       }
-      _currentElement = _currentElement.Service.CreateAccessible((ObjectPath)previousElement.Reference);
+      _currentElement = _currentElement.Service.CreateAccessible(previousElement.Reference);
       return true;
     }
 
@@ -237,23 +237,23 @@ namespace TaskRecorder.Core.Linux.DBusWorkaround
 
       var parent = GetParent();
 
-      if ((ObjectPath)parent.Path == NullObjectPath || _currentElement.Equals(_rootElement))
+      if (parent.Path == NullObjectPath || _currentElement.Equals(_rootElement))
       {
         return false;
       }
 
       var children = parent.GetChildrenAsync().GetAwaiter().GetResult().ToList();
-      var currentElementIndex = children.FindIndex(c => (ObjectPath)c.Reference == (ObjectPath)_currentElement.Path);
+      var currentElementIndex = children.FindIndex(c => c.Reference == _currentElement.Path);
       if (currentElementIndex == NoAttributeValue || currentElementIndex + 1 >= children.Count)
       {
         return false;
       }
       var nextElement = children[currentElementIndex + 1];
-      if ((ObjectPath)nextElement.Reference == NullObjectPath)
+      if (nextElement.Reference == NullObjectPath)
       {
         return false;
       }
-      _currentElement = _currentElement.Service.CreateAccessible((ObjectPath)nextElement.Reference);
+      _currentElement = _currentElement.Service.CreateAccessible(nextElement.Reference);
       return true;
     }
 
@@ -294,7 +294,7 @@ namespace TaskRecorder.Core.Linux.DBusWorkaround
         _attributeIndex = NoAttributeValue;
         return true;
       }
-      if (_currentElement.Equals(_rootElement) || (ObjectPath)_currentElement.Path == NullObjectPath)
+      if (_currentElement.Equals(_rootElement) || _currentElement.Path == NullObjectPath)
       {
         return false;
       }

@@ -82,32 +82,32 @@ public abstract class WebBrowser : IDisposable
     {
         // innerHTML leaves out the element's own table tag. So rows of this table have no table
         // ancestor, and only rows of nested tables are dropped by the filter below.
-        var elemOuterHTML = element.GetProperty("innerHTML");
+        var elemInnerHTML = element.GetProperty("innerHTML");
         var htmlDoc = new HtmlDocument();
-        htmlDoc.LoadHtml(elemOuterHTML);
+        htmlDoc.LoadHtml(elemInnerHTML);
         var rootNode = htmlDoc.DocumentNode;
         // HtmlAgilityPack returns null, not an empty list, when nothing matches. Every later use
         // checks for that.
-        IEnumerable<HtmlNode> tmpRows = rootNode.SelectNodes("//tr");
+        IEnumerable<HtmlNode> tableRows = rootNode.SelectNodes("//tr");
         List<HtmlNode> rows = new List<HtmlNode>();
         Dictionary<int, int> rowSpanControl = new Dictionary<int, int>();
         Dictionary<int, string> colValues = new Dictionary<int, string>();
         //filter rows for unrelated table if there's inner tables
-        if (tmpRows != null)
-            tmpRows = tmpRows.Where(node => node.Ancestors().All(ancestor => !ancestor
+        if (tableRows != null)
+            tableRows = tableRows.Where(node => node.Ancestors().All(ancestor => !ancestor
                 .Name.Equals("table", StringComparison.OrdinalIgnoreCase)));
         bool noHeaderFlag = false;
-        if (result.Columns.Count == 0 && tmpRows != null)
+        if (result.Columns.Count == 0 && tableRows != null)
         {
             var colEle = "th";
             // Every row holding a th counts as a header row. When there are none, the first td row
             // only sets the column count. It stays in the data phase as an ordinary row.
-            rows = tmpRows.Where(c => c.Elements(colEle).Count() > 0).ToList();
+            rows = tableRows.Where(c => c.Elements(colEle).Count() > 0).ToList();
             noHeaderFlag = rows.Count == 0;
             if (noHeaderFlag)
             {
                 colEle = "td";
-                rows = tmpRows.Where(c => c.Elements(colEle).Count() > 0).Take(1).ToList();
+                rows = tableRows.Where(c => c.Elements(colEle).Count() > 0).Take(1).ToList();
             }
             for (int j = 0; j < rows.Count; j++)
             {
@@ -235,9 +235,9 @@ public abstract class WebBrowser : IDisposable
         Enumerable.Range(0, result.Columns.Count).ToList()
             .ForEach(h => rowSpanControl.Add(h, 0));
         // A table that yields no columns produces no rows.
-        if (tmpRows != null && rowSpanControl.Count > 0)
+        if (tableRows != null && rowSpanControl.Count > 0)
         {
-            rows = tmpRows.Where(c => c.Elements("td").Count() > 0).ToList();
+            rows = tableRows.Where(c => c.Elements("td").Count() > 0).ToList();
             DataRow row = result.NewRow();
             int PIXcolumn = 1;
             string newColName = "";
@@ -343,11 +343,11 @@ public abstract class WebBrowser : IDisposable
     /// then joined side by side by row index.
     /// </summary>
     [Obsolete]
-    private DataTable ScrapeUnstructuredData(XDocument xmlString, HtmlDocument doc)
+    private DataTable ScrapeUnstructuredData(XDocument xdoc, HtmlDocument doc)
     {
         DataTable mainTable = new DataTable();
         List<DataTable> dataList = new List<DataTable>();
-        foreach (var col in xmlString.Element("pointpath").Element("columns").Elements("column"))
+        foreach (var col in xdoc.Element("pointpath").Element("columns").Elements("column"))
         {
             DataTable dt = new DataTable();
             var node = doc.DocumentNode.SelectNodes(col.Attribute("xpath").Value);

@@ -746,8 +746,8 @@ public class SettingsService : ISettingsService, IScopedService, ITokenLifetimeS
     /// Возвращает значение из настроек.
     /// </summary>
     /// <param name="setting">Имя настройки.</param>
-    /// <param name="сancellationToken">CancellationToken.</param>
-    public async Task<int> GetTokenLifetimeSettingValue(string setting, CancellationToken сancellationToken)
+    /// <param name="cancellationToken">CancellationToken.</param>
+    public async Task<int> GetTokenLifetimeSettingValue(string setting, CancellationToken cancellationToken)
     {
         var settings = await GetTokenLifeTimeSettings(); // настройки токенов
         int result;

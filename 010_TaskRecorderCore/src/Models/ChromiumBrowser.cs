@@ -42,7 +42,7 @@ namespace TaskRecorder.Core.Models
         {
             // The predicate accepts any non-empty reply set, so polling stops as soon as any pipe
             // answers, even if every answer is -1.
-            Dictionary<string, global::Newtonsoft.Json.Linq.JObject> tabs = await GetResponseAsync(new GetTabIdByTabHeaderFunction(defaultPipeName, 0, Convert.ToInt32(timeout.TotalMilliseconds)) { TabHeader = tabHeader }, tabs => (tabs.Count > 0), timeout, cancellationToken).ConfigureAwait(false);
+            Dictionary<string, JObject> tabs = await GetResponseAsync(new GetTabIdByTabHeaderFunction(defaultPipeName, 0, Convert.ToInt32(timeout.TotalMilliseconds)) { TabHeader = tabHeader }, tabs => (tabs.Count > 0), timeout, cancellationToken).ConfigureAwait(false);
             if (tabs is null)
             {
                 throw new Exception(string.Format("ChromiumBrowser_Error_HostIsNotAvaliable", browserName));
@@ -50,7 +50,7 @@ namespace TaskRecorder.Core.Models
 
             // Takes the first pipe whose "message" parses to a tab id other than -1. A -1 means
             // that pipe's browser has no matching tab.
-            KeyValuePair<string, JObject> correctTabPair = tabs.FirstOrDefault(x => !string.IsNullOrWhiteSpace(x.Key) && int.TryParse(x.Value["message"].ToString(), out int num) && (num != -1));
+            KeyValuePair<string, JObject> correctTabPair = tabs.FirstOrDefault(x => !string.IsNullOrWhiteSpace(x.Key) && int.TryParse(x.Value["message"].ToString(), out int tabId) && (tabId != -1));
 
             if (string.IsNullOrWhiteSpace(correctTabPair.Key))
             {
@@ -67,7 +67,7 @@ namespace TaskRecorder.Core.Models
                 throw new ArgumentException($"'{nameof(tabUrl)}' cannot be null or whitespace.", nameof(tabUrl));
             }
 
-            Dictionary<string, global::Newtonsoft.Json.Linq.JObject> tabs = await GetResponseAsync(new GetTabIdByTabUrlFunction(defaultPipeName, 0, Convert.ToInt32(timeout.TotalMilliseconds)) { TabUrl = tabUrl, ExactMatch = exactMatch }, tabs => (tabs.Count > 0), timeout, cancellationToken).ConfigureAwait(false);
+            Dictionary<string, JObject> tabs = await GetResponseAsync(new GetTabIdByTabUrlFunction(defaultPipeName, 0, Convert.ToInt32(timeout.TotalMilliseconds)) { TabUrl = tabUrl, ExactMatch = exactMatch }, tabs => (tabs.Count > 0), timeout, cancellationToken).ConfigureAwait(false);
             if (tabs is null)
             {
                 throw new Exception(string.Format("ChromiumBrowser_Error_HostIsNotAvaliable", browserName));
@@ -108,13 +108,13 @@ namespace TaskRecorder.Core.Models
         /// </summary>
         protected static (int tabId, string currentPipeName) GetActiveTabId(string pipeName, string browserName)
         {
-            Dictionary<string, JObject> activeInfo = ChromiumMessagingClient.SendWithResponseToAll(new GetActiveInfoFunction(pipeName, 0, 15000));
+            Dictionary<string, JObject> activeInfo = ChromiumMessagingClient.SendWithResponseToAll(new GetActiveInfoFunction(pipeName, 0, ChromiumMessagingClient.DefaultTimeout));
 
             if (activeInfo.Count == 0)
             {
                 throw new Exception(string.Format("ChromiumBrowser_Error_HostIsNotAvaliable", browserName));
             }
-            KeyValuePair<string, JObject> correctTabPair = activeInfo.FirstOrDefault(x => !string.IsNullOrWhiteSpace(x.Key) && int.TryParse(x.Value["tabId"].ToString(), out int num) && (num != -1));
+            KeyValuePair<string, JObject> correctTabPair = activeInfo.FirstOrDefault(x => !string.IsNullOrWhiteSpace(x.Key) && int.TryParse(x.Value["tabId"].ToString(), out int tabId) && (tabId != -1));
 
             if (string.IsNullOrWhiteSpace(correctTabPair.Key))
             {
@@ -207,7 +207,7 @@ namespace TaskRecorder.Core.Models
                 throw new ArgumentNullException(nameof(defaultPipeName));
             }
 
-            var activeInfo = ChromiumMessagingClient.SendWithResponseToAll(new GetActiveInfoFunction(defaultPipeName, 0, 15000));
+            var activeInfo = ChromiumMessagingClient.SendWithResponseToAll(new GetActiveInfoFunction(defaultPipeName, 0, ChromiumMessagingClient.DefaultTimeout));
             // A new window is forced only when both strings are given and the launch arguments
             // contain the incognito argument.
             bool createNewWindow = (launchArguments != null) && (incognitoArg != null) && launchArguments.Contains(incognitoArg);
@@ -222,7 +222,7 @@ namespace TaskRecorder.Core.Models
 
                 try
                 {
-                    TabId = int.Parse(ChromiumMessagingClient.SendWithResponse(new CreateWindowFunction(CurrentPipeName, 0, 15000))["tabId"].ToString());
+                    TabId = int.Parse(ChromiumMessagingClient.SendWithResponse(new CreateWindowFunction(CurrentPipeName, 0, ChromiumMessagingClient.DefaultTimeout))["tabId"].ToString());
                 }
                 catch
                 {
@@ -243,7 +243,7 @@ namespace TaskRecorder.Core.Models
                     throw new Exception(string.Format("ChromiumBrowser_Error_HostIsNotAvaliable", BrowserName));
                 }
 
-                JToken tabId = ChromiumMessagingClient.SendWithResponse(new GetActiveInfoFunction(CurrentPipeName, 0, 15000))["tabId"];
+                JToken tabId = ChromiumMessagingClient.SendWithResponse(new GetActiveInfoFunction(CurrentPipeName, 0, ChromiumMessagingClient.DefaultTimeout))["tabId"];
 
                 // A reply without "tabId" leaves TabId unchanged.
                 if (tabId is not null)
@@ -261,7 +261,7 @@ namespace TaskRecorder.Core.Models
                 ChromiumMessagingClient.WaitForConnection(CurrentPipeName, cts.Token);
             }
 
-            JToken result = ChromiumMessagingClient.SendWithResponse(new GetUrlFunction(CurrentPipeName, TabId, 15000))["message"];
+            JToken result = ChromiumMessagingClient.SendWithResponse(new GetUrlFunction(CurrentPipeName, TabId, ChromiumMessagingClient.DefaultTimeout))["message"];
 
             // An object reply carries the URL. A bare value is the extension's error text.
             if (result.HasValues)
@@ -288,7 +288,7 @@ namespace TaskRecorder.Core.Models
 
             // The request timeout is fixed at 15000 ms, while the connection wait and the load
             // wait use the caller's timeout.
-            string result = ChromiumMessagingClient.SendWithResponse(new NavigateFunction(CurrentPipeName, TabId, 15000) { Url = url })["message"].ToString();
+            string result = ChromiumMessagingClient.SendWithResponse(new NavigateFunction(CurrentPipeName, TabId, ChromiumMessagingClient.DefaultTimeout) { Url = url })["message"].ToString();
 
             if (result != "complete")
             {
@@ -338,7 +338,7 @@ namespace TaskRecorder.Core.Models
                 ChromiumMessagingClient.WaitForConnection(CurrentPipeName, cts.Token);
             }
 
-            JObject response = ChromiumMessagingClient.SendWithResponse(new GoBackFunction(CurrentPipeName, TabId, 15000));
+            JObject response = ChromiumMessagingClient.SendWithResponse(new GoBackFunction(CurrentPipeName, TabId, ChromiumMessagingClient.DefaultTimeout));
 
             CheckUrl(timeoutMilliseconds, response);
         }
@@ -362,7 +362,7 @@ namespace TaskRecorder.Core.Models
                 ChromiumMessagingClient.WaitForConnection(CurrentPipeName, cts.Token);
             }
 
-            string result = ChromiumMessagingClient.SendWithResponse(new RefreshPageFunction(CurrentPipeName, TabId, 15000))["message"].ToString();
+            string result = ChromiumMessagingClient.SendWithResponse(new RefreshPageFunction(CurrentPipeName, TabId, ChromiumMessagingClient.DefaultTimeout))["message"].ToString();
 
             if (result == "complete")
             {
@@ -387,7 +387,7 @@ namespace TaskRecorder.Core.Models
 
             string chromeVersion = null;
 
-            JToken img = null;
+            JToken message = null;
 
             while (!linkedCancellationToken.Token.IsCancellationRequested)
             {
@@ -395,13 +395,13 @@ namespace TaskRecorder.Core.Models
 
                 var response = ChromiumMessagingClient.SendWithResponse(new WaitLoadFunction(CurrentPipeName, TabId, timeoutMilliseconds) { FrameId = 0 });
 
-                img = response["message"];
+                message = response["message"];
 
                 // A reply without "frameId" is a top-level status. A reply with "frameId" counts
                 // only once it also carries "response". Any other reply keeps the loop polling.
-                if (!(img is JObject imgObject) || !imgObject.ContainsKey("frameId") || imgObject.ContainsKey("response"))
+                if (!(message is JObject messageObject) || !messageObject.ContainsKey("frameId") || messageObject.ContainsKey("response"))
                 {
-                    status = img.HasValues && img.ToObject<JObject>().ContainsKey("frameId") ? img["response"].ToString() : img.ToString();
+                    status = message.HasValues && message.ToObject<JObject>().ContainsKey("frameId") ? message["response"].ToString() : message.ToString();
                     chromeVersion = chromeVersion ?? (response.HasValues && response.ToObject<JObject>().ContainsKey("version") ? response["version"].ToString() : null);
                     // A "EVVIVIO" status keeps polling. Any other status accepted above ends the
                     // top-frame pass.
@@ -419,7 +419,7 @@ namespace TaskRecorder.Core.Models
             // Only a status carried in a "response" field without "frameId" raises here. A
             // cancelled token turns it into the server-unavailable error rather than the frame
             // status.
-            if (status != "complete" && img is JObject reply && reply.ContainsKey("response") && !reply.ContainsKey("frameId"))
+            if (status != "complete" && message is JObject reply && reply.ContainsKey("response") && !reply.ContainsKey("frameId"))
             {
                 if (linkedCancellationToken.IsCancellationRequested)
                 {
@@ -434,10 +434,10 @@ namespace TaskRecorder.Core.Models
             // Both predicates are true for a frame that is still pending. A frame counts as
             // pending only when its response is neither "complete" nor the no-receiving-end
             // message. Frames the extension cannot reach therefore do not hold up the load.
-            Func<JToken, bool> frameIsComplete = c => c["message"]["response"].ToString() != "complete";
-            Func<JToken, bool> frameIsFailConnect = c => c["message"]["response"].ToString() != "Could not establish connection. Receiving end does not exist.";
+            Func<JToken, bool> frameIsIncomplete = c => c["message"]["response"].ToString() != "complete";
+            Func<JToken, bool> frameIsReachable = c => c["message"]["response"].ToString() != "Could not establish connection. Receiving end does not exist.";
 
-            JObject res = null;
+            JObject framesResponse = null;
 
             // The frame pass runs only if the top-frame pass saw a "version" field. Otherwise
             // WaitLoad returns after the top frame alone.
@@ -449,7 +449,7 @@ namespace TaskRecorder.Core.Models
                     // Each round asks the extension to wait a quarter of the budget, and gives the
                     // pipe 1.5 s more. With 15000 ms that is a 3750 ms frame wait and a 5250 ms
                     // request timeout, so several rounds fit before cancellation.
-                    res = ChromiumMessagingClient.SendWithResponse(new WaitAllFramesFunction(CurrentPipeName, TabId, (timeoutMilliseconds / 4) + 1_500) { WaitTimeout = timeoutMilliseconds / 4 });
+                    framesResponse = ChromiumMessagingClient.SendWithResponse(new WaitAllFramesFunction(CurrentPipeName, TabId, (timeoutMilliseconds / 4) + 1_500) { WaitTimeout = timeoutMilliseconds / 4 });
                 }
                 catch
                 {
@@ -460,7 +460,7 @@ namespace TaskRecorder.Core.Models
 
                 // The frames are OK when no child that carries a "response" is still pending.
                 // Children without "response" are ignored.
-                isOk = res["message"].Children().Where(c => c.ToObject<JObject>().ContainsKey("response")).FirstOrDefault(y => frameIsComplete(y) && frameIsFailConnect(y)) == null;
+                isOk = framesResponse["message"].Children().Where(c => c.ToObject<JObject>().ContainsKey("response")).FirstOrDefault(y => frameIsIncomplete(y) && frameIsReachable(y)) == null;
                 if (isOk)
                 {
                     break;
@@ -489,7 +489,7 @@ namespace TaskRecorder.Core.Models
                     ChromiumMessagingClient.WaitForConnection(CurrentPipeName, cts.Token);
                 }
 
-                var result = ChromiumMessagingClient.SendWithResponse(new CloseFunction(CurrentPipeName, TabId, 15000))["message"].ToString();
+                var result = ChromiumMessagingClient.SendWithResponse(new CloseFunction(CurrentPipeName, TabId, ChromiumMessagingClient.DefaultTimeout))["message"].ToString();
                 if (result != "complete")
                 {
                     throw new Exception(result);
@@ -516,7 +516,7 @@ namespace TaskRecorder.Core.Models
             }
 
             // A timeout of 0 means 15000 ms.
-            var result = ChromiumMessagingClient.SendWithResponse(new ExecuteJsCodeFunction(CurrentPipeName, TabId, timeoutMs == 0 ? 15000 : timeoutMs) { FrameId = 0, JsCode = jscode })["message"];
+            var result = ChromiumMessagingClient.SendWithResponse(new ExecuteJsCodeFunction(CurrentPipeName, TabId, timeoutMs == 0 ? ChromiumMessagingClient.DefaultTimeout : timeoutMs) { FrameId = 0, JsCode = jscode })["message"];
 
             // Frame-tagged replies wrap the payload in "response", while untagged replies are the
             // payload itself. GetHTML and GetFramesHtml unwrap the same way.
@@ -539,7 +539,7 @@ namespace TaskRecorder.Core.Models
                 ChromiumMessagingClient.WaitForConnection(CurrentPipeName, cts.Token);
             }
 
-            var result = ChromiumMessagingClient.SendWithResponse(new GetHtmlFunction(CurrentPipeName, TabId, 15000) { FrameId = 0 })["message"];
+            var result = ChromiumMessagingClient.SendWithResponse(new GetHtmlFunction(CurrentPipeName, TabId, ChromiumMessagingClient.DefaultTimeout) { FrameId = 0 })["message"];
 
             var response = result.HasValues && result.ToObject<JObject>().ContainsKey("frameId") ? result["response"]! : result;
 
@@ -560,7 +560,7 @@ namespace TaskRecorder.Core.Models
                 ChromiumMessagingClient.WaitForConnection(CurrentPipeName, cts.Token);
             }
 
-            var result = ChromiumMessagingClient.SendWithResponse(new GetFramesHtmlFunction(CurrentPipeName, TabId, 15000) { FrameId = 0 })["message"];
+            var result = ChromiumMessagingClient.SendWithResponse(new GetFramesHtmlFunction(CurrentPipeName, TabId, ChromiumMessagingClient.DefaultTimeout) { FrameId = 0 })["message"];
 
             var response = result.HasValues && result.ToObject<JObject>().ContainsKey("frameId") ? result["response"]! : result;
 
@@ -696,7 +696,7 @@ namespace TaskRecorder.Core.Models
                 ChromiumMessagingClient.WaitForConnection(CurrentPipeName, cts.Token);
             }
 
-            var result = ChromiumMessagingClient.SendWithResponse(new CreateTabFunction(CurrentPipeName, TabId, 15000))["message"].ToString();
+            var result = ChromiumMessagingClient.SendWithResponse(new CreateTabFunction(CurrentPipeName, TabId, ChromiumMessagingClient.DefaultTimeout))["message"].ToString();
         }
 
         public override void SwitchToTab(string tabTitle)
@@ -708,7 +708,7 @@ namespace TaskRecorder.Core.Models
 
             // Only the current pipe's browser is searched. TabId changes only when a real tab id
             // comes back.
-            int tabId = int.Parse(ChromiumMessagingClient.SendWithResponse(new GetTabIdByTabHeaderFunction(CurrentPipeName, TabId, 15000) { TabHeader = tabTitle })["message"].ToString());
+            int tabId = int.Parse(ChromiumMessagingClient.SendWithResponse(new GetTabIdByTabHeaderFunction(CurrentPipeName, TabId, ChromiumMessagingClient.DefaultTimeout) { TabHeader = tabTitle })["message"].ToString());
 
             if (tabId == -1)
             {
@@ -726,7 +726,7 @@ namespace TaskRecorder.Core.Models
             }
 
             // The message is JSON text that is parsed again, and only the tab titles are returned.
-            return JToken.Parse(ChromiumMessagingClient.SendWithResponse(new TabGetActiveTabsFunction(CurrentPipeName, TabId, 15000))["message"].ToString()).Select(tab => tab.Value<string>("title")).ToArray();
+            return JToken.Parse(ChromiumMessagingClient.SendWithResponse(new TabGetActiveTabsFunction(CurrentPipeName, TabId, ChromiumMessagingClient.DefaultTimeout))["message"].ToString()).Select(tab => tab.Value<string>("title")).ToArray();
         }
 
         public override void CloseBrowser()

@@ -36,10 +36,10 @@ public sealed class ChromiumElement : WebElement, IIdentifiable<ChromiumElement>
         // Waits up to 15 s for a connection before sending. The message itself also carries 15 s.
         ChromiumMessagingClient.WaitForConnection(_browser.CurrentPipeName, cts.Token);
 
-        var messageSender = new ElementGetTextFunction(_browser.CurrentPipeName, _tabId, 15_000)
+        var messageSender = new ElementGetTextFunction(_browser.CurrentPipeName, _tabId, ChromiumMessagingClient.DefaultTimeout)
         { ElementId = _elementId, FrameId = _frameId };
-        var tmp = ChromiumMessagingClient.SendWithResponse(messageSender);
-        var msg = tmp["message"];
+        var response = ChromiumMessagingClient.SendWithResponse(messageSender);
+        var msg = response["message"];
         // A reply that has frameId wraps the payload in "response". Otherwise "message" itself is
         // the payload, which may be error text.
         var payload = msg.HasValues && msg.ToObject<JObject>().ContainsKey("frameId") ? msg["response"] : msg;
@@ -57,14 +57,14 @@ public sealed class ChromiumElement : WebElement, IIdentifiable<ChromiumElement>
         using var cts = new CancellationTokenSource(15_000);
         ChromiumMessagingClient.WaitForConnection(_browser.CurrentPipeName, cts.Token);
 
-        var messageSender = new ElementGetPropertyFunction(_browser.CurrentPipeName, _tabId, 15_000)
+        var messageSender = new ElementGetPropertyFunction(_browser.CurrentPipeName, _tabId, ChromiumMessagingClient.DefaultTimeout)
         {
             ElementId = _elementId,
             FrameId = _frameId,
             PropertyName = propertyName
         };
-        var tmp = ChromiumMessagingClient.SendWithResponse(messageSender);
-        var msg = tmp["message"];
+        var response = ChromiumMessagingClient.SendWithResponse(messageSender);
+        var msg = response["message"];
         var payload = msg.HasValues && msg.ToObject<JObject>().ContainsKey("frameId") ? msg["response"] : msg;
         // Returns null when the payload has no "property" key.
         return payload["property"]?.ToString();
@@ -75,10 +75,10 @@ public sealed class ChromiumElement : WebElement, IIdentifiable<ChromiumElement>
         using var cts = new CancellationTokenSource(15_000);
         ChromiumMessagingClient.WaitForConnection(_browser.CurrentPipeName, cts.Token);
 
-        var messageSender = new ElementSelectOptionFunction(_browser.CurrentPipeName, _tabId, 15_000)
+        var messageSender = new ElementSelectOptionFunction(_browser.CurrentPipeName, _tabId, ChromiumMessagingClient.DefaultTimeout)
         { ElementId = _elementId, FrameId = _frameId };
-        var tmp = ChromiumMessagingClient.SendWithResponse(messageSender);
-        var msg = tmp["message"];
+        var response = ChromiumMessagingClient.SendWithResponse(messageSender);
+        var msg = response["message"];
         // Compared as text, so anything but "complete" throws with that text.
         var payload = msg.HasValues && msg.ToObject<JObject>().ContainsKey("frameId") ? msg["response"].ToString() : msg.ToString();
         if (payload != "complete")
@@ -94,10 +94,10 @@ public sealed class ChromiumElement : WebElement, IIdentifiable<ChromiumElement>
         using var cts = new CancellationTokenSource(15_000);
         ChromiumMessagingClient.WaitForConnection(_browser.CurrentPipeName, cts.Token);
 
-        var messageSender = new ElementGetChildElementsFunction(_browser.CurrentPipeName, _tabId, 15_000)
+        var messageSender = new ElementGetChildElementsFunction(_browser.CurrentPipeName, _tabId, ChromiumMessagingClient.DefaultTimeout)
         { ElementId = _elementId, FrameId = _frameId };
-        var tmp = ChromiumMessagingClient.SendWithResponse(messageSender);
-        var msg = tmp["message"];
+        var response = ChromiumMessagingClient.SendWithResponse(messageSender);
+        var msg = response["message"];
         var payload = msg.HasValues && msg.ToObject<JObject>().ContainsKey("frameId") ? msg["response"] : msg;
         if (payload.HasValues)
         {
@@ -128,10 +128,10 @@ public sealed class ChromiumElement : WebElement, IIdentifiable<ChromiumElement>
         using var cts = new CancellationTokenSource(15_000);
         ChromiumMessagingClient.WaitForConnection(_browser.CurrentPipeName, cts.Token);
 
-        var messageSender = new ElementAllFunction(_browser.CurrentPipeName, _tabId, 15_000)
+        var messageSender = new ElementAllFunction(_browser.CurrentPipeName, _tabId, ChromiumMessagingClient.DefaultTimeout)
         { ElementId = _elementId, FrameId = _frameId };
-        var tmp = ChromiumMessagingClient.SendWithResponse(messageSender);
-        var msg = tmp["message"];
+        var response = ChromiumMessagingClient.SendWithResponse(messageSender);
+        var msg = response["message"];
         var payload = msg.HasValues && msg.ToObject<JObject>().ContainsKey("frameId") ? msg["response"] : msg;
         if (payload.HasValues)
         {
@@ -159,7 +159,7 @@ public sealed class ChromiumElement : WebElement, IIdentifiable<ChromiumElement>
         using var cts = new CancellationTokenSource(timeout_ms);
         ChromiumMessagingClient.WaitForConnection(_browser.CurrentPipeName, cts.Token);
 
-        var messageSender = new ElementGetScreenPosition(_browser.CurrentPipeName, _tabId, 15_000)
+        var messageSender = new ElementGetScreenPosition(_browser.CurrentPipeName, _tabId, ChromiumMessagingClient.DefaultTimeout)
         { FrameId = _frameId, ElementId = _elementId };
         var jsonObject = ChromiumMessagingClient.SendWithResponse(messageSender);
         // The reply must carry left, top, width and height.
@@ -174,7 +174,7 @@ public sealed class ChromiumElement : WebElement, IIdentifiable<ChromiumElement>
         using var cts = new CancellationTokenSource(15_000);
         ChromiumMessagingClient.WaitForConnection(_browser.CurrentPipeName, cts.Token);
 
-        var messageSender = new ElementCustomFunction(_browser.CurrentPipeName, _tabId, 15_000)
+        var messageSender = new ElementCustomFunction(_browser.CurrentPipeName, _tabId, ChromiumMessagingClient.DefaultTimeout)
         { FrameId = _frameId, ElementId = _elementId, ElementFunction = customFunction };
 
         var jsonObject = ChromiumMessagingClient.SendWithResponse(messageSender);

@@ -19,7 +19,7 @@ public partial class TaskRecorderService
 
         // Rows missing either id are skipped; Distinct drops repeated recorder/log pairs so a log
         // is not counted twice for one recorder.
-        var metadataInfo =await ryp.RecorderMetadata
+        var metadataInfo =await _tmDbContext.RecorderMetadata
             .Where(meta =>
                 meta.RecorderId != null
                 && meta.UserTaskRecordId != null
@@ -51,7 +51,7 @@ public partial class TaskRecorderService
         // Skip the batch lookup when no logs were found.
         var firstEventMap = allTargetLogIds.Count == 0
             ? new Dictionary<int, int>()
-            : await _sqliteMetadataService.GetEventsCountsInLogBatch(allTargetLogIds);
+            : await _grayLogRepository.GetEventsCountsInLogBatch(allTargetLogIds);
 
         return MonitorVolumeCalculator.SumByRecorder(recorderLogsMap, firstEventMap);
     }

@@ -9,6 +9,7 @@ using WelveLia.Infrastructure.Auth.Licence;
 using WelveLia.Services.Interfaces;
 using WelveLia.Services.Interfaces.Core.Identity.Users;
 using WelveLia.Services.ProcessModeling.Map;
+using WelveLia.Shared.Constants;
 using WelveLia.Shared.Enums;
 using WelveLia.UserAuth;
 using WelveLia.ViewModels;
@@ -46,7 +47,7 @@ public class MapsQueryController(
 
 
     [HttpGet("{mapId:guid}/approval-process")]
-    [ProducesResponseType(typeof(ApprovalProcessViewModel), 200)]
+    [ProducesResponseType(typeof(ApprovalProcessViewModel), StatusCodes.Status200OK)]
     [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
     public async Task<ApprovalProcessViewModel> GetApprovalProcess([FromRoute][ResourceId] Guid mapId, CancellationToken cancellationToken)
     {
@@ -66,7 +67,7 @@ public class MapsQueryController(
     }
 
     [HttpGet("{mapId:guid}/usage")]
-    [ProducesResponseType(typeof(IReadOnlyCollection<LinksByProcessDto>), 200)]
+    [ProducesResponseType(typeof(IReadOnlyCollection<LinksByProcessDto>), StatusCodes.Status200OK)]
     [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
     public Task<IReadOnlyCollection<LinksByProcessDto>> GetMapUsage(
         [FromRoute][ResourceId] Guid mapId,
@@ -76,7 +77,7 @@ public class MapsQueryController(
         _mapUsage.GetUsageAsync(mapId, includeOriginalNodeParent, includeSpace, cancellationToken);
 
     [HttpGet("{mapId:guid}/reference-nodes")]
-    [ProducesResponseType(typeof(IReadOnlyCollection<Guid>), 200)]
+    [ProducesResponseType(typeof(IReadOnlyCollection<Guid>), StatusCodes.Status200OK)]
     [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
     public Task<IReadOnlyCollection<Guid>> GetReferenceNodes(
         [FromRoute][ResourceId] Guid mapId,
@@ -85,7 +86,7 @@ public class MapsQueryController(
         _mapUsage.GetReferenceNodeIdsAsync(mapId, referencedMapId, cancellationToken);
 
     [HttpGet("children-state")]
-    [ProducesResponseType(typeof(MapChildrenState), 200)]
+    [ProducesResponseType(typeof(MapChildrenState), StatusCodes.Status200OK)]
     public Task<MapChildrenState> GetChildrenState(
         [FromQuery] Guid[] mapIds,
         CancellationToken cancellationToken) =>
@@ -95,8 +96,8 @@ public class MapsQueryController(
     /// Gets the active branch ID for a map
     /// </summary>
     [HttpGet("{mapId:guid}/active-branch")]
-    [ProducesResponseType(typeof(MapBranchDto), 200)]
-    [ProducesResponseType(typeof(ProblemDetails), 404)]
+    [ProducesResponseType(typeof(MapBranchDto), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status404NotFound)]
     [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
     public async Task<IActionResult> GetActiveBranchByMapId(
         [FromRoute][ResourceId] Guid mapId,
@@ -125,8 +126,8 @@ public class MapsQueryController(
     /// Gets the canvas for a map by TreeType (Working or Published).
     /// </summary>
     [HttpGet("{mapId:guid}/canvas/by-tree")]
-    [ProducesResponseType(typeof(MapDto), 200)]
-    [ProducesResponseType(typeof(ProblemDetails), 404)]
+    [ProducesResponseType(typeof(MapDto), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status404NotFound)]
     [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
     public async Task<IActionResult> GetCanvasByTree(
         [FromRoute][ResourceId] Guid mapId,
@@ -153,9 +154,9 @@ public class MapsQueryController(
     /// </summary>
     [HttpGet("{mapId:guid}/canvas")]
     [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
-    [ProducesResponseType(typeof(MapDto), 200)]
-    [ProducesResponseType(typeof(ProblemDetails), 404)]
-    [ProducesResponseType(typeof(ProblemDetails), 503)]
+    [ProducesResponseType(typeof(MapDto), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status404NotFound)]
+    [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status503ServiceUnavailable)]
     public async Task<IActionResult> GetCanvasByMapId(
         [FromRoute][ResourceId] Guid mapId,
         CancellationToken cancellationToken)
@@ -176,14 +177,14 @@ public class MapsQueryController(
     }
 
     [HttpGet("{mapId:guid}/level-change-warning")]
-    [ProducesResponseType(typeof(MapLevelChangeWarningDto), 200)]
-    [ProducesResponseType(typeof(ValidationProblemDetails), 400)]
-    [ProducesResponseType(typeof(ProblemDetails), 404)]
-    [ProducesResponseType(typeof(ProblemDetails), 503)]
+    [ProducesResponseType(typeof(MapLevelChangeWarningDto), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ValidationProblemDetails), StatusCodes.Status400BadRequest)]
+    [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status404NotFound)]
+    [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status503ServiceUnavailable)]
     [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
     public async Task<IActionResult> GetLevelChangeWarning(
         [FromRoute][ResourceId] Guid mapId,
-        [FromQuery][Range(1, 30)] byte targetLevel,
+        [FromQuery][Range(LevelSettings.MinLevel, LevelSettings.MaxLevel)] byte targetLevel,
         CancellationToken cancellationToken)
     {
         var currentUser = new UserDto(User);
@@ -196,9 +197,9 @@ public class MapsQueryController(
     /// </summary>
     [HttpGet("{mapId:guid}/branches/{branchId:guid}/canvas")]
     [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
-    [ProducesResponseType(typeof(MapDto), 200)]
-    [ProducesResponseType(typeof(ProblemDetails), 404)]
-    [ProducesResponseType(typeof(ProblemDetails), 500)]
+    [ProducesResponseType(typeof(MapDto), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status404NotFound)]
+    [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status500InternalServerError)]
     public Task<IActionResult> GetMapCanvas(
         [FromRoute][ResourceId] Guid mapId,
         [FromRoute] Guid branchId,
@@ -209,8 +210,8 @@ public class MapsQueryController(
     /// </summary>
     [HttpGet("{mapId:guid}/branches/{branchId:guid}/canvas-property-values")]
     [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
-    [ProducesResponseType(typeof(IReadOnlyCollection<WelveLia.ViewModels.Map.CanvasPropertyValueDto>), 200)]
-    [ProducesResponseType(typeof(ProblemDetails), 404)]
+    [ProducesResponseType(typeof(IReadOnlyCollection<WelveLia.ViewModels.Map.CanvasPropertyValueDto>), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status404NotFound)]
     public async Task<IActionResult> GetCanvasPropertyValues(
         [FromRoute][ResourceId] Guid mapId,
         [FromRoute] Guid branchId,
@@ -233,7 +234,7 @@ public class MapsQueryController(
 
     [HttpGet("{mapId:guid}/versions")]
     [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
-    [ProducesResponseType(typeof(List<WelveLia.Application.DTOs.ProcessModeling.Versioning.BranchVersionDto>), 200)]
+    [ProducesResponseType(typeof(List<WelveLia.Application.DTOs.ProcessModeling.Versioning.BranchVersionDto>), StatusCodes.Status200OK)]
     public async Task<IActionResult> GetVersions(
         [FromRoute][ResourceId] Guid mapId,
         CancellationToken cancellationToken)
@@ -244,8 +245,8 @@ public class MapsQueryController(
 
     [HttpGet("{mapId:guid}/branches/{branchId:guid}/permissions")]
     [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
-    [ProducesResponseType(typeof(WelveLia.Application.DTOs.ProcessModeling.Map.MapPermissionsDto), 200)]
-    [ProducesResponseType(typeof(ProblemDetails), 404)]
+    [ProducesResponseType(typeof(WelveLia.Application.DTOs.ProcessModeling.Map.MapPermissionsDto), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status404NotFound)]
     public async Task<IActionResult> GetPermissions(
         [FromRoute][ResourceId] Guid mapId,
         [FromRoute] Guid branchId,
@@ -258,8 +259,8 @@ public class MapsQueryController(
 
     [HttpGet("{mapId:guid}/branches/{branchId:guid}/context")]
     [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
-    [ProducesResponseType(typeof(WelveLia.Application.DTOs.ProcessModeling.Map.MapContextDto), 200)]
-    [ProducesResponseType(typeof(ProblemDetails), 404)]
+    [ProducesResponseType(typeof(WelveLia.Application.DTOs.ProcessModeling.Map.MapContextDto), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status404NotFound)]
     public async Task<IActionResult> GetContext(
         [FromRoute][ResourceId] Guid mapId,
         [FromRoute] Guid branchId,
@@ -288,7 +289,7 @@ public class MapsQueryController(
 
     [HttpGet("{mapId:guid}/drafts")]
     [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
-    [ProducesResponseType(typeof(List<WelveLia.Application.DTOs.ProcessModeling.Versioning.DraftBranchDto>), 200)]
+    [ProducesResponseType(typeof(List<WelveLia.Application.DTOs.ProcessModeling.Versioning.DraftBranchDto>), StatusCodes.Status200OK)]
     public async Task<IActionResult> GetDraftBranches(
         [FromRoute][ResourceId] Guid mapId,
         CancellationToken cancellationToken)
@@ -301,9 +302,9 @@ public class MapsQueryController(
     /// Gets the properties of a Node in a specific branch
     /// </summary>
     [HttpGet("{mapId:guid}/branches/{branchId:guid}/nodes/{nodeId:guid}/properties")]
-    [ProducesResponseType(200)]
-    [ProducesResponseType(typeof(ProblemDetails), 404)]
-    [ProducesResponseType(typeof(ProblemDetails), 500)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status404NotFound)]
+    [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status500InternalServerError)]
     [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
     public async Task<IActionResult> GetNodeProperties(
         [FromRoute][ResourceId] Guid mapId,
@@ -331,7 +332,7 @@ public class MapsQueryController(
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error fetching node properties for Map {MapId}, Node {NodeId}", mapId, nodeId);
-            return StatusCode(500, new ProblemDetails
+            return StatusCode(StatusCodes.Status500InternalServerError, new ProblemDetails
             {
                 Title = "Internal Server Error",
                 Detail = "An unexpected error occurred while fetching element properties."
@@ -340,9 +341,9 @@ public class MapsQueryController(
     }
 
     [HttpGet("{mapId:guid}/branches/{branchId:guid}/connectors/{connectorId:guid}/properties")]
-    [ProducesResponseType(200)]
-    [ProducesResponseType(typeof(ProblemDetails), 404)]
-    [ProducesResponseType(typeof(ProblemDetails), 500)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status404NotFound)]
+    [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status500InternalServerError)]
     [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
     public async Task<IActionResult> GetConnectorProperties(
         [FromRoute][ResourceId] Guid mapId,
@@ -369,7 +370,7 @@ public class MapsQueryController(
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error fetching connector properties for Map {MapId}, Connector {ConnectorId}", mapId, connectorId);
-            return StatusCode(500, new ProblemDetails
+            return StatusCode(StatusCodes.Status500InternalServerError, new ProblemDetails
             {
                 Title = "Internal Server Error",
                 Detail = "An unexpected error occurred while fetching connector properties."
@@ -378,8 +379,8 @@ public class MapsQueryController(
     }
 
     [HttpGet("{mapId:guid}/published-versions/{versionNumber}/property-templates")]
-    [ProducesResponseType(200)]
-    [ProducesResponseType(typeof(ProblemDetails), 404)]
+    [ProducesResponseType(StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status404NotFound)]
     [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
     public async Task<IActionResult> GetPublishedMapPropertyTemplates(
         [FromRoute][ResourceId] Guid mapId,
@@ -401,7 +402,7 @@ public class MapsQueryController(
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error fetching property templates for Map {MapId}, Version {VersionNumber}", mapId, versionNumber);
-            return StatusCode(500, new ProblemDetails
+            return StatusCode(StatusCodes.Status500InternalServerError, new ProblemDetails
             {
                 Title = "Internal Server Error",
                 Detail = "An unexpected error occurred while fetching property templates."
@@ -411,7 +412,7 @@ public class MapsQueryController(
     
     [HttpGet("{mapId:guid}/available-for-linking")]
     [ResourceAccess(AccessRuleResourceType.Map, AccessRole.Reader)]
-    [ProducesResponseType(typeof(IReadOnlyCollection<AvailableMapDto>), 200)]
+    [ProducesResponseType(typeof(IReadOnlyCollection<AvailableMapDto>), StatusCodes.Status200OK)]
     public async Task<IReadOnlyCollection<AvailableMapDto>> GetAvailableMapsForLinking(
         [FromRoute][ResourceId] Guid mapId,
         [FromQuery] bool includeLevelMismatch,
@@ -427,8 +428,8 @@ public class MapsQueryController(
     }
 
     [HttpGet("linked-map-info/{linkedMapId:guid}")]
-    [ProducesResponseType(typeof(LinkedMapInfoDto), 200)]
-    [ProducesResponseType(typeof(ProblemDetails), 404)]
+    [ProducesResponseType(typeof(LinkedMapInfoDto), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status404NotFound)]
     public async Task<IActionResult> GetLinkedMapInfo(
         [FromRoute] Guid linkedMapId,
         CancellationToken cancellationToken)

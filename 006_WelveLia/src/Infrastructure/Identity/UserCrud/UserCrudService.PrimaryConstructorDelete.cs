@@ -128,7 +128,9 @@ public partial class UserCrudService : IUserCrudService, IScopedService
                 .Where(p => p.UserId == id)
                 .ExecuteDeleteAsync(cancellationToken);
 
-            await ThrowIfFailed(await userManager.DeleteAsync(user));
+            var deleteResult = await userManager.DeleteAsync(user);
+            if (!deleteResult.Succeeded)
+                throw new InvalidOperationException(deleteResult.ToString());
             await context.SaveChangesAsync(cancellationToken);
 
             // This runs before Complete, so if audit logging fails the deletion is rolled back.

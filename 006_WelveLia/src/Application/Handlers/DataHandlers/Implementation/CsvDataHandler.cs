@@ -197,11 +197,11 @@ namespace WelveLia.Application.Handlers.DataHandlers.Implementation
                {
                   string column = columns[i];
 
-                  var exists = existsFieldsCount.TryGetValue(column, out int metaModelIndex);
+                  var exists = existsFieldsCount.TryGetValue(column, out int seenCount);
                   if (exists)
                   {
                      existsFieldsCount[column]++;
-                     column = $"{column}_{++metaModelIndex}";
+                     column = $"{column}_{++seenCount}";
                   }
                   else
                   {

@@ -136,7 +136,8 @@ public partial class TreeMaterializerService : ITreeMaterializerService
 
         var activeSet = activeMapIds.ToHashSet();
 
-        // 2. آخرین نسخه منتشر شده هر مپ فعال
+        // 2. The published version chosen for each active map: the highest one, or the one before
+        // it while that one is pending approval.
         var published = await ChooseProductVersionsAsync(activeSet, cancellationToken);
 
         // Edges are matched against the branch of each map's chosen published version.

@@ -50,8 +50,7 @@ public class ClassifiedProgramsService(
 
         // Old rows are removed in the same SaveChanges as the new rows, so a failed or cancelled AI
         // call leaves them in place.
-        if (db.ClassifiedPrograms.Any())
-            db.ClassifiedPrograms.RemoveRange(await db.ClassifiedPrograms.ToListAsync(cancellationToken));
+        db.ClassifiedPrograms.RemoveRange(await db.ClassifiedPrograms.ToListAsync(cancellationToken));
 
         // All new rows are saved together, and an empty AI result leaves the table empty.
         db.ClassifiedPrograms.AddRange(classificationResult);

@@ -38,7 +38,7 @@ public partial class TaskRecorderExportService : ITaskRecorderExportService
                       ??
                       throw new NotFoundException("Project not found");
 
-        var settingsObj = await _settingsService.GetAgreementSettings(ctx);
+        var settingsObj = await settingsService.GetAgreementSettings(ctx);
 
         _ = bool.TryParse(settingsObj.Setting["Enabled"].Value, out var add);
 
@@ -75,10 +75,10 @@ public partial class TaskRecorderExportService : ITaskRecorderExportService
         // Action statistics are fetched only when a heatmap or a threshold is requested; otherwise
         // the list stays empty.
         if (parametersModel.ApplyHeatmap is true || parametersModel.AlgorithmicThreshold is not null)
-            stats = await _projectService.GetProjectActions(parametersModel.ProjectId, null, ctx);
+            stats = await projectService.GetProjectActions(parametersModel.ProjectId, null, ctx);
 
         // A missing threshold or view type is sent as 0.
-        var resultGraph = await _projectService.GetProjectProcessGraph(parametersModel.ProjectId,
+        var resultGraph = await projectService.GetProjectProcessGraph(parametersModel.ProjectId,
             new ProcessGraphRequest
             {
                 ExcludedLogIds = parametersModel.ExcludedLogIds,
@@ -109,14 +109,14 @@ public partial class TaskRecorderExportService : ITaskRecorderExportService
     {
         // Only the part before the first '/' is kept, then duplicates are dropped, so
         // "Excel/Book1" and "Excel/Book2" become one "Excel".
-        var systems = (await _projectService.GetProjectSystems(dto.ProjectId))
+        var systems = (await projectService.GetProjectSystems(dto.ProjectId))
             .Select(s => s.Split('/')[0])
             .Distinct()
             .ToList();
 
         if (dto.UseAiFilling)
         {
-            return await _aiClassificationService.GetProgramsDescription(systems);
+            return await aiClassificationService.GetProgramsDescription(systems);
         }
 
         return systems.Select(p => new ProjectSystemDto(p, string.Empty)).ToList();

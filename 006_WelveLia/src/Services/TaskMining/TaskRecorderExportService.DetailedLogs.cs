@@ -57,7 +57,7 @@ public partial class TaskRecorderExportService : ITaskRecorderExportService
 
         if (exportParams.UseAiFilling)
         {
-            var processResult = await _aiClassificationService.ClassifyActionsAndProcess(nodeActions, ct);
+            var processResult = await aiClassificationService.ClassifyActionsAndProcess(nodeActions, ct);
             body.ReplaceText("ОписаниеПроцесса", processResult.ProcessDescription);
             // DistinctBy keeps only the first entry per ActionId, so ToDictionary cannot throw on
             // repeats.
@@ -203,7 +203,7 @@ public partial class TaskRecorderExportService : ITaskRecorderExportService
 
         foreach (var mapId in mapIds)
         {
-            var branchId = await _branchResolver.ResolveBranchAsync(mapId, ct);
+            var branchId = await branchResolver.ResolveBranchAsync(mapId, ct);
 
             // One map without a branch aborts the whole call, and no partial list is returned.
             if (!branchId.HasValue)
@@ -211,7 +211,7 @@ public partial class TaskRecorderExportService : ITaskRecorderExportService
             
             if (branchId.HasValue)
             {
-                var mapDto = await _mapCanvasQueryService.GetCanvasAsync(mapId, branchId.Value, userDto, ct);
+                var mapDto = await mapCanvasQueryService.GetCanvasAsync(mapId, branchId.Value, userDto, ct);
                 mapDtos.Add(mapDto);
             }
         }
@@ -233,7 +233,7 @@ public partial class TaskRecorderExportService : ITaskRecorderExportService
 
             if (cur.ScreenshotId != null)
             {
-                var bytesImage = await _taskRecordService.GetTaskRecordScreenshot(cur.ScreenshotId.Value);
+                var bytesImage = await taskRecordService.GetTaskRecordScreenshot(cur.ScreenshotId.Value);
                 doc.AddImage(bytesImage);
                 var img = doc.CreateAndReturnParagraph(ParagraphAlignment.LEFT);
                 img.AddAndReturnText("", 14, underline: UnderlinePatterns.None);

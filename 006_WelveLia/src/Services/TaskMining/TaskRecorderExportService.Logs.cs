@@ -25,12 +25,12 @@ namespace WelveLia.Services.TaskMining
         /// <returns>A <see cref="byte"/> array containing the document.</returns>
         public async Task<byte[]> ExportLogs(Guid logId, ExportLogsType exportType, ExportLogsFormat exportFormat)
         {
-            var log = await _projectLogService.GetProjectLogDetails(logId);
+            var log = await projectLogService.GetProjectLogDetails(logId);
             // Hidden events are dropped here, before either export mode reads them.
             log.LogEvents = log.LogEvents.Where(l => !l.IsHidden).ToList();
             var markedNodes = log.Nodes.Where(n => n.NodeType == Domain.Common.Enums.LogNodeType.Task).ToArray();
 
-            var actions = await _projectService.GetProjectActions(log.TaskRecordProjectId);
+            var actions = await projectService.GetProjectActions(log.TaskRecordProjectId);
 
             XWPFDocument document = new XWPFDocument();
 

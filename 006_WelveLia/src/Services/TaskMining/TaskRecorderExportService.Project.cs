@@ -56,7 +56,7 @@ namespace WelveLia.Services.TaskMining
 
             if (compiledConnectors.Count < connectors.Count)
             {
-                _logger.LogWarning(
+                logger.LogWarning(
                     "При экспорте проекта {ProjectId} отброшено {DroppedCount} " +
                     "коннекторов без начального или конечного узла — карта " +
                     "\"{MapTitle}\" будет создана неполной.",

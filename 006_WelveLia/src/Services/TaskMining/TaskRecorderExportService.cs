@@ -44,14 +44,6 @@ public partial class TaskRecorderExportService(
     private ISecurityAuditService securityLogService => securityAuditService;
     private IProcessEstimateService _fteProcessEstimateService => fteEstimateService;
     private IStringLocalizer<SharedResource> _localizer => localizer;
-    private ITaskRecorderProjectLogService _projectLogService => projectLogService;
-    private ISettingsService _settingsService => settingsService;
-    private ITaskRecorderProjectService _projectService => projectService;
-    private ILogger<TaskRecorderExportService> _logger => logger;
-    private ITaskRecordService _taskRecordService => taskRecordService;
-    private IAiClassificationService _aiClassificationService => aiClassificationService;
-    private IMapCanvasQueryService _mapCanvasQueryService => mapCanvasQueryService;
-    private IBranchResolverService _branchResolver => branchResolver;
     private IStringLocalizer<SharedResource> stringLocalizer => localizer;
 
     /// <summary>

@@ -178,28 +178,28 @@ public partial class EpcLayoutEngine
             // Horizontal source flow, avoid vertically
             // Turn before the obstacle block (never past the target X, never behind the source)
             // This keeps the first leg at source height clear of the obstacles
-            var targetX = endPoint.X >= startPoint.X
+            var turnX = endPoint.X >= startPoint.X
                 ? Math.Max(startPoint.X, Math.Min(endPoint.X, minObstacleX - 30))
                 : Math.Min(startPoint.X, Math.Max(endPoint.X, maxObstacleX + 30));
             if ((minObstacleY + maxObstacleY) / 2 < (startPoint.Y + endPoint.Y) / 2)
             {
                 // Obstacle is above, route below
                 var avoidanceY = maxObstacleY + 30; // 30px buffer
-                path.Add(new RoutingPoint(targetX, startPoint.Y));  // Turn before obstacles
-                path.Add(new RoutingPoint(targetX, avoidanceY));    // Go down
+                path.Add(new RoutingPoint(turnX, startPoint.Y));  // Turn before obstacles
+                path.Add(new RoutingPoint(turnX, avoidanceY));    // Go down
                 path.Add(new RoutingPoint(endPoint.X, avoidanceY));  // Go over to target
                 path.Add(new RoutingPoint(endPoint.X, endPoint.Y));  // Final approach
-                _logger?.LogInformation("Avoidance path for horizontal source with obstacle above: turning at X={MidX:F1}, avoiding at Y={AvoidY:F1}", targetX, avoidanceY);
+                _logger?.LogInformation("Avoidance path for horizontal source with obstacle above: turning at X={MidX:F1}, avoiding at Y={AvoidY:F1}", turnX, avoidanceY);
             }
             else
             {
                 // Obstacle is below, route above
                 var avoidanceY = minObstacleY - 30; // 30px buffer
-                path.Add(new RoutingPoint(targetX, startPoint.Y));  // Turn before obstacles
-                path.Add(new RoutingPoint(targetX, avoidanceY));    // Go up
+                path.Add(new RoutingPoint(turnX, startPoint.Y));  // Turn before obstacles
+                path.Add(new RoutingPoint(turnX, avoidanceY));    // Go up
                 path.Add(new RoutingPoint(endPoint.X, avoidanceY));  // Go over to target
                 path.Add(new RoutingPoint(endPoint.X, endPoint.Y));  // Final approach
-                _logger?.LogInformation("Avoidance path for horizontal source with obstacle below: turning at X={MidX:F1}, avoiding at Y={AvoidY:F1}", targetX, avoidanceY);
+                _logger?.LogInformation("Avoidance path for horizontal source with obstacle below: turning at X={MidX:F1}, avoiding at Y={AvoidY:F1}", turnX, avoidanceY);
             }
         }
 

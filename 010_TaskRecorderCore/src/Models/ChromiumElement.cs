@@ -32,7 +32,7 @@ public sealed class ChromiumElement : WebElement, IIdentifiable<ChromiumElement>
 
     public override string GetText()
     {
-        using var cts = new CancellationTokenSource(15_000);
+        using var cts = new CancellationTokenSource(ChromiumMessagingClient.DefaultTimeout);
         // Waits up to 15 s for a connection before sending. The message itself also carries 15 s.
         ChromiumMessagingClient.WaitForConnection(_browser.CurrentPipeName, cts.Token);
 
@@ -54,7 +54,7 @@ public sealed class ChromiumElement : WebElement, IIdentifiable<ChromiumElement>
 
     public override string GetProperty(string propertyName)
     {
-        using var cts = new CancellationTokenSource(15_000);
+        using var cts = new CancellationTokenSource(ChromiumMessagingClient.DefaultTimeout);
         ChromiumMessagingClient.WaitForConnection(_browser.CurrentPipeName, cts.Token);
 
         var messageSender = new ElementGetPropertyFunction(_browser.CurrentPipeName, _tabId, ChromiumMessagingClient.DefaultTimeout)
@@ -72,7 +72,7 @@ public sealed class ChromiumElement : WebElement, IIdentifiable<ChromiumElement>
 
     public override void SelectOption()
     {
-        using var cts = new CancellationTokenSource(15_000);
+        using var cts = new CancellationTokenSource(ChromiumMessagingClient.DefaultTimeout);
         ChromiumMessagingClient.WaitForConnection(_browser.CurrentPipeName, cts.Token);
 
         var messageSender = new ElementSelectOptionFunction(_browser.CurrentPipeName, _tabId, ChromiumMessagingClient.DefaultTimeout)
@@ -91,7 +91,7 @@ public sealed class ChromiumElement : WebElement, IIdentifiable<ChromiumElement>
     {
         var result = new List<WebElement>();
 
-        using var cts = new CancellationTokenSource(15_000);
+        using var cts = new CancellationTokenSource(ChromiumMessagingClient.DefaultTimeout);
         ChromiumMessagingClient.WaitForConnection(_browser.CurrentPipeName, cts.Token);
 
         var messageSender = new ElementGetChildElementsFunction(_browser.CurrentPipeName, _tabId, ChromiumMessagingClient.DefaultTimeout)
@@ -125,7 +125,7 @@ public sealed class ChromiumElement : WebElement, IIdentifiable<ChromiumElement>
     {
         var result = new List<WebElement>();
 
-        using var cts = new CancellationTokenSource(15_000);
+        using var cts = new CancellationTokenSource(ChromiumMessagingClient.DefaultTimeout);
         ChromiumMessagingClient.WaitForConnection(_browser.CurrentPipeName, cts.Token);
 
         var messageSender = new ElementAllFunction(_browser.CurrentPipeName, _tabId, ChromiumMessagingClient.DefaultTimeout)
@@ -171,7 +171,7 @@ public sealed class ChromiumElement : WebElement, IIdentifiable<ChromiumElement>
 
     public override string MemberCall(string customFunction)
     {
-        using var cts = new CancellationTokenSource(15_000);
+        using var cts = new CancellationTokenSource(ChromiumMessagingClient.DefaultTimeout);
         ChromiumMessagingClient.WaitForConnection(_browser.CurrentPipeName, cts.Token);
 
         var messageSender = new ElementCustomFunction(_browser.CurrentPipeName, _tabId, ChromiumMessagingClient.DefaultTimeout)

@@ -104,7 +104,7 @@ public class WebHostMessageSocketService : IWebHostMessageService
         var lockHeld = true;
         try
         {
-            var pipeMessage = message.ToString(); ;
+            var pipeMessage = message.ToString();
             // The payload is UTF-8 and then Base64, so "hi" is sent as "aGk=".
             var socketMessage = new WebHostSocketMessage()
             {

@@ -125,15 +125,13 @@ public sealed class AutonomousRcaModule : IDiscoveryModule
 
         // Расследование дорогое (агент + детерминированные инструменты): топ-N субъектов
         // за прогон — остальные перейдут в следующих прогонах.
-        var subjectsTotal = subjects.Count;
         // Subjects are not ranked here. Only subjects that need a new investigation count toward
         // the limit; reused ones do not, and the rest wait for later runs.
-
-        if (subjectsTotal > MaxSubjectsPerRun)
+        if (subjects.Count > MaxSubjectsPerRun)
         {
             logger.LogInformation(
                 "AutonomousRca: BusinessProcessId={BusinessProcessId} критических субъектов {Total}, расследуем топ-{Limit}",
-                context.BusinessProcessId, subjectsTotal, MaxSubjectsPerRun);
+                context.BusinessProcessId, subjects.Count, MaxSubjectsPerRun);
         }
 
         // All of this module's findings for the map are loaded in one query before the loop

@@ -46,12 +46,11 @@ public sealed class DfgWindowService : IDfgWindowService
         IReadOnlySet<string>? includeCases = null,
         IReadOnlySet<string>? excludeCases = null)
     {
-        var exclude = CaseTraceFilter.Fingerprint(excludeCaseIds);
         var attrFp = attributeChain?.Fingerprint() ?? string.Empty;
         // The key combines process, object type, window bounds in round-trip format, event cap,
         // scope mode and a fingerprint of each filter, so calls with different filters get
         // separate entries.
-        var cacheKey = $"dfg-window:{businessProcessId}:{objectType}:{fromUtc:O}:{toUtc:O}:{maxEvents}:scope{mode}:excl{exclude}:inc{ActivityTraceFilter.Fingerprint(includeActivities)}:exc{ActivityTraceFilter.Fingerprint(excludeActivities)}:attr{attrFp}:incv{VariantTraceFilter.Fingerprint(includeVariants)}:excv{VariantTraceFilter.Fingerprint(excludeVariants)}:incc{CaseTraceFilter.Fingerprint(includeCases)}:excc{CaseTraceFilter.Fingerprint(excludeCases)}";
+        var cacheKey = $"dfg-window:{businessProcessId}:{objectType}:{fromUtc:O}:{toUtc:O}:{maxEvents}:scope{mode}:excl{CaseTraceFilter.Fingerprint(excludeCaseIds)}:inc{ActivityTraceFilter.Fingerprint(includeActivities)}:exc{ActivityTraceFilter.Fingerprint(excludeActivities)}:attr{attrFp}:incv{VariantTraceFilter.Fingerprint(includeVariants)}:excv{VariantTraceFilter.Fingerprint(excludeVariants)}:incc{CaseTraceFilter.Fingerprint(includeCases)}:excc{CaseTraceFilter.Fingerprint(excludeCases)}";
         if (_cache.TryGetValue(cacheKey, out WindowGraphResult? cached) && cached is not null)
         {
             return cached;

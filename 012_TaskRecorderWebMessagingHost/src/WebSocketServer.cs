@@ -152,20 +152,16 @@ public class WebSocketServer : IWebSocketServer
 
         if (receiveResult.MessageType == WebSocketMessageType.Text)
         {
+          // The decoder is flushed only at the end of a message, so a character split across
+          // frames is decoded whole.
+          var chunkChars = new char[decoder.GetCharCount(buffer, 0, receiveResult.Count, receiveResult.EndOfMessage)];
+          var chunkCharCount = decoder.GetChars(buffer, 0, receiveResult.Count, chunkChars, 0, receiveResult.EndOfMessage);
+          _ = multiMessageCache.Append(chunkChars, 0, chunkCharCount);
+
           if (!receiveResult.EndOfMessage)
           {
-            var chunkChars = new char[decoder.GetCharCount(buffer, 0, receiveResult.Count, false)];
-            var chunkCharCount = decoder.GetChars(buffer, 0, receiveResult.Count, chunkChars, 0, false);
-            var messageString = new string(chunkChars, 0, chunkCharCount);
-
-            _ = multiMessageCache.Append(messageString);
             continue;
           }
-
-          var lastChars = new char[decoder.GetCharCount(buffer, 0, receiveResult.Count, true)];
-          var lastCharCount = decoder.GetChars(buffer, 0, receiveResult.Count, lastChars, 0, true);
-          var messageStringInner = new string(lastChars, 0, lastCharCount);
-          _ = multiMessageCache.Append(messageStringInner);
 
           var message = multiMessageCache.ToString();
 

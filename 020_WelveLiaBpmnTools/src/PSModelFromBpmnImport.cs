@@ -1553,7 +1553,7 @@ public class PSModelFromBpmnImport : IImport
     /// <param name="allDataFlows"></param>
     /// <param name="importChildMap"></param>
     /// <returns></returns>
-    private static ExportNode ProcessLanesRecursively(
+    private static ExportNode? ProcessLanesRecursively(
         Lane lane,
         string? parentId,
         AbstractProcess abstractProcess,
@@ -1567,7 +1567,7 @@ public class PSModelFromBpmnImport : IImport
         allDataFlows = [];
         var node = ConvertToExportNode(lane, parentId, shapesOnDiagram);
         if (node is null)
-            return null!;
+            return null;
         
         GetParentShapeCoordinates(lane.Id, shapesOnDiagram, out var offsetX, out var offsetY);
 

@@ -19,8 +19,7 @@ namespace WelveLia.OpenXMLTools.Extensions {
                     throw new Exception("DocumentFormat.OpenXml.Wordprocessing.Paragraph is null");
                 }
 
-                // Creates the properties first so the justification has a parent to be appended
-                // to.
+                // Creates the properties first so the justification has a parent to be set on.
                 if (paragraph.ParagraphProperties is null) {
                     paragraph.ParagraphProperties = new ParagraphProperties();
                 }

@@ -1,6 +1,6 @@
 namespace WelveLia.TaskMining.Engine.Showcase;
 
-/// <summary>A discovered Theme: a recurring, stable episode cluster (Source mining).
+/// <summary>A discovered Theme: a recurring, stable episode cluster.
 /// Built by <see cref="TrainingRowsBuilder.ThemeRows"/>.</summary>
 public sealed record ThemeRow(
     int LocalId,

@@ -620,6 +620,7 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
                 // the access audit counts core licences
                 await GiveLicence(server, ids[^1], PMLicenseTypes.CoreLicense, LicenseStatus.Active, TimeSpan.FromHours(12));
                 users.Add(Plain(server));
+                users[^1].DefaultRequestHeaders.UserAgent.ParseAdd("Mozilla/5.0 (X11; Linux x86_64; rv:128.0) Gecko/20100101 Firefox/128.0");
                 users[^1].DefaultRequestHeaders.Authorization = new("Bearer", (await Json(SignIn(users[^1], name, "Passw0rd!x"))).GetProperty("accessToken").GetString());
             }
             var (anna, boris) = (users[0], users[1]);
@@ -685,6 +686,13 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
             await Json(client.PostAsJsonAsync($"api/v0/share/map/{map}", new { role = "Reader", userIds = new[] { ids[1] } }));
             Assert.Equal(1, (await Json(Canvas(boris))).GetProperty("nodes").GetArrayLength());
             Assert.Equal(HttpStatusCode.Forbidden, (await Track(boris, "Mine")).StatusCode);
+
+            // a rule lets the other read the logs: Anna's session is listed to him, and not ended by him
+            await Json(client.PostAsJsonAsync("api/v0/access-rules", new { enable = true, name = Unique("Boris reads logs"), permissionKeys = new[] { "permission.admin.logs.module.view" },
+                userFilters = new[] { new { type = 1, @operator = "Equals", equal = new[] { ids[1] } } }, resources = Array.Empty<object>() }));
+            var session = Assert.Single((await Json(boris.GetAsync($"api/v0/user-sessions/active?SearchText={names[0]}&Pager.CurrentPage=1&Pager.CountOnPage=50"))).GetProperty("data").EnumerateArray());
+            Assert.Equal(HttpStatusCode.Forbidden, (await boris.DeleteAsync($"api/v0/user-sessions/{session.GetProperty("sessionId").GetString()}/terminate")).StatusCode);
+            await Json(anna.GetAsync("api/v0/profile"));
         }, own: true);
     }
     // An LDAP connector request for the test's directory.

@@ -46,7 +46,7 @@ public sealed class UserSessionsController(IUserSessionsService userSessionsServ
     [ProducesResponseType(StatusCodes.Status204NoContent)]
     [ProducesResponseType<ValidationProblemDetails>(StatusCodes.Status400BadRequest)]
     [ProducesResponseType<ProblemDetails>(StatusCodes.Status500InternalServerError)]
-    [ActionAccessByPermission("ModuleAdminSubModulesLogsPrefixModuleActionsViewKey")]
+    [ActionAccessByPermission("ModuleAdminSubModulesUsersPrefixModuleActionsEditKey")]
     public async Task<IActionResult> Terminate([FromRoute] Guid sessionId, CancellationToken cancellationToken)
     {
         await _userSessionsService.TerminateSession(sessionId, cancellationToken);

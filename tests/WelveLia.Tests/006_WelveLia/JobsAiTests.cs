@@ -110,6 +110,11 @@ public class JobsAiTests
         await Json(await client.PostAsJsonAsync("api/v0/ai/statistics/budgets", new { scope = "global", scopeId = "all", monthlyLimitTokens = 100000 }));
         var summary = await Json(await client.GetAsync("api/v0/ai/statistics/summary"));
         Assert.Equal(100000, summary.GetProperty("budget").GetProperty("monthlyLimitTokens").GetInt64());
+
+        // a user who only views the AI module (as every user does) reads the budget and does not change it
+        var (viewer, _) = await server.UserClientAsync(client, PMLicenseTypes.Professional, PMLicenseTypes.LicensedForEdit);
+        Assert.Equal(HttpStatusCode.Forbidden, (await viewer.PostAsJsonAsync("api/v0/ai/statistics/budgets", new { scope = "global", scopeId = "all", monthlyLimitTokens = 1 })).StatusCode);
+        Assert.Equal(100000, (await Json(await viewer.GetAsync("api/v0/ai/statistics/summary"))).GetProperty("budget").GetProperty("monthlyLimitTokens").GetInt64());
     }
 
     [Fact]

@@ -151,6 +151,7 @@ public sealed class AiStatisticsController(AiDbContext dbContext) : ControllerBa
 
     /// <summary>Creates or updates a token budget.</summary>
     [HttpPost("budgets")]
+    [ActionAccessByPermission(["ModuleCoreSubModulesArtificialIntelligencePrefixModuleActionsEditKey"])]
     public async Task<IActionResult> UpsertBudget([FromBody] UpsertBudgetRequest request, CancellationToken cancellationToken)
     {
         var existing = await dbContext.TokenBudgets

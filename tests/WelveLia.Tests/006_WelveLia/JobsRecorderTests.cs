@@ -135,6 +135,19 @@ public class JobsRecorderTests
         return (unit, day);
     });
 
+    /// <summary>A user whom an access rule gives only the task-mining view, used while access rules are switched on.</summary>
+    static async Task AsViewerAsync(ServerFixture server, HttpClient admin, Func<HttpClient, Task> use)
+    {
+        var (viewer, id) = await server.UserClientAsync(admin, PMLicenseTypes.Professional, PMLicenseTypes.LicensedForEdit);
+        await Json(await admin.PostAsJsonAsync("api/v0/access-rules", new { enable = true, name = Unique("Views task mining"), permissionKeys = new[] { "permission.task-mining.module.view" },
+            userFilters = new[] { new { type = 1, @operator = "Equals", equal = new[] { id } } }, resources = Array.Empty<object>() }));
+        Task Rules(bool on) => Json(admin.PostAsJsonAsync("api/v0/settings/save", new Dictionary<string, object>
+            { ["securityrules"] = new { settings = new Dictionary<string, object> { ["Enabled"] = new { value = on ? "true" : "false" } } } }));
+        await Rules(true);
+        try { await use(viewer); }
+        finally { await Rules(false); }
+    }
+
     static async Task<HttpResponseMessage> Ok(HttpResponseMessage response)
     {
         Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode} {await response.Content.ReadAsStringAsync()}");
@@ -481,7 +494,7 @@ public class JobsRecorderTests
     [Fact]
     public async Task Calendar_set_exported_imported_and_synced_recording_rule_in_the_recorders_policy()
     {
-        if (await admin.Value is not var (_, client)) return;
+        if (await admin.Value is not var (server, client)) return;
         var (recorder, unit, _) = await RegisteredAsync(client, "g3-pc");
         async Task<JsonElement> Calendar() => Assert.Single((await Json(await client.GetAsync("api/v0/task-recorder-calendar?searchString=g3-pc"))).GetProperty("data").EnumerateArray());
         var day = DateTime.UtcNow.Date;
@@ -492,6 +505,14 @@ public class JobsRecorderTests
             string.Join(",", c.GetProperty("weekendDays").EnumerateArray().Select(d => d.GetString())), Assert.Single(c.GetProperty("vacations").EnumerateArray()).GetProperty("start").GetDateTime());
         var set = Schedule(await Calendar());
         Assert.Equal(("08:00", "13:00", "Saturday,Sunday", day.AddDays(10)), set);
+        // a user who views task mining reads it, and neither resets nor changes it
+        await AsViewerAsync(server, client, async viewer =>
+        {
+            await Json(await viewer.GetAsync("api/v0/task-recorder-calendar?searchString=g3-pc"));
+            Assert.Equal(HttpStatusCode.Forbidden, (await viewer.DeleteAsync($"api/v0/task-recorder-calendar/{unit.Id}")).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await viewer.PutAsJsonAsync("api/v0/task-recorder-calendar", new { recorderIds = new[] { unit.Id }, workStart = day.AddHours(6) })).StatusCode);
+        });
+        Assert.Equal(set, Schedule(await Calendar()));
 
         // exported, reset, and imported back from the exported workbook (its columns matched in the upload wizard)
         var workbook = await (await Ok(await client.GetAsync("api/v0/task-recorder-calendar/export?searchString=g3-pc"))).Content.ReadAsByteArrayAsync();

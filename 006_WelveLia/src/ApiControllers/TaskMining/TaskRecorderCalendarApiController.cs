@@ -67,7 +67,7 @@ public class TaskRecorderCalendarApiController : ControllerBase
     /// <returns>An <see cref="ActionResult"/> representing the result of the operation.</returns>
     [HttpDelete("{recorderId:int}")]
     [ProLicensedResource]
-    [ActionAccessByPermission("ModuleTaskMiningPrefixModuleActionsViewKey")]
+    [ActionAccessByPermission("ModuleTaskMiningFunctionsTaskRecorderActionsEditKey")]
     public async Task<ActionResult> ResetRecorderSchedule([FromRoute] int recorderId, CancellationToken ct = default)
     {
         await _recorderCalendarService.ResetRecorderSchedule(recorderId);
@@ -80,7 +80,7 @@ public class TaskRecorderCalendarApiController : ControllerBase
     /// <returns>Task representing the asynchronous operation, containing the action result</returns>
     [HttpPut]
     [ProLicensedResource]
-    [ActionAccessByPermission("ModuleTaskMiningPrefixModuleActionsViewKey")]
+    [ActionAccessByPermission("ModuleTaskMiningFunctionsTaskRecorderActionsEditKey")]
     public async Task<ActionResult> BatchUpdateSchedule([FromBody] BatchUpdateScheduleDto dto, CancellationToken ct = default)
     {
         await _recorderCalendarService.BatchUpdateSchedule(dto);
@@ -132,7 +132,7 @@ public class TaskRecorderCalendarApiController : ControllerBase
     /// <param name="ct">Cancellation token.</param>
     [HttpPost("import")]
     [ProLicensedResource]
-    [ActionAccessByPermission("ModuleTaskMiningPrefixModuleActionsViewKey")]
+    [ActionAccessByPermission("ModuleTaskMiningFunctionsTaskRecorderActionsEditKey")]
     public async Task<ActionResult> ImportSchedules([FromBody] ImportScheduleRequest request, CancellationToken ct = default)
     {
         await _recorderCalendarService.ImportSchedules(request);
@@ -149,7 +149,7 @@ public class TaskRecorderCalendarApiController : ControllerBase
     /// <param name="ct">Cancellation token.</param>
     [HttpPost("sync")]
     [ProLicensedResource]
-    [ActionAccessByPermission("ModuleTaskMiningPrefixModuleActionsViewKey")]
+    [ActionAccessByPermission("ModuleTaskMiningFunctionsTaskRecorderActionsEditKey")]
     public async Task<ActionResult> SyncWithExternalCalendar([FromBody] SyncRecordersWithCalendarDto request, CancellationToken ct = default)
     {
         await _recorderCalendarService.AddExternalCalendar(request);

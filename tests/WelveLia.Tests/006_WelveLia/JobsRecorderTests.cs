@@ -359,7 +359,7 @@ public class JobsRecorderTests
     [Fact]
     public async Task Marked_actions_are_the_projects_actions_systems_FTE_and_process_graph()
     {
-        if (await admin.Value is not var (_, client)) return;
+        if (await admin.Value is not var (server, client)) return;
         var (project, log) = await ProjectWithLogAsync(client, "h1-graph", ("invoices.exe", "Open"), ("invoices.exe", "Pay"), ("mail.exe", "Send"));
         await MarkAsync(client, log, "Pay an invoice", 0, 1);
         await MarkAsync(client, log, "Send the invoice", 2, 2);
@@ -377,6 +377,18 @@ public class JobsRecorderTests
         // the process graph of the actions: start, the two actions in their order, end
         var graph = await Json(await client.GetAsync($"api/v0/task-recorder-projects/{project}/process-graph"));
         Assert.Equal(["Start-Pay an invoice", "Pay an invoice-Send the invoice", "Send the invoice-End"], graph.GetProperty("edges").EnumerateArray().Select(e => e.GetProperty("id").GetString()));
+
+        // an action is not deleted by a user who only views task mining, nor under another project
+        var pay = actions.EnumerateArray().Single(a => a.GetProperty("name").GetString() == "Pay an invoice").GetProperty("id").GetGuid();
+        var other = (await Json(await client.PostAsJsonAsync("api/v0/task-recorder-projects/", new { name = Unique("Other project ") }))).GetGuid();
+        await AsViewerAsync(server, client, async viewer =>
+        {
+            await Json(await viewer.PostAsJsonAsync($"api/v0/task-recorder-projects/action-templates?projectId={project}", Array.Empty<string>()));
+            Assert.Equal(HttpStatusCode.Forbidden, (await viewer.DeleteAsync($"api/v0/task-recorder-projects/action?projectId={project}&actionId={pay}")).StatusCode);
+        });
+        await Json(await client.DeleteAsync($"api/v0/task-recorder-projects/action?projectId={other}&actionId={pay}"));
+        Assert.Equal(["Pay an invoice", "Send the invoice"], (await Json(await client.PostAsJsonAsync($"api/v0/task-recorder-projects/action-templates?projectId={project}", Array.Empty<string>())))
+            .EnumerateArray().Select(a => a.GetProperty("name").GetString()).Order());
     }
 
     [Fact]

@@ -261,9 +261,10 @@ public class TaskRecorderProjectsApiController : ControllerBase
     /// </summary>
     [HttpDelete]
     [ActionName("action")]
-    public async Task<ActionResult> DeleteProjectAction(Guid actionId)
+    [ResourceAccess(AccessRuleResourceType.TaskRecorderProject, AccessRole.Editor)]
+    public async Task<ActionResult> DeleteProjectAction([FromQuery][ResourceId] Guid projectId, Guid actionId)
     {
-        await _projectService.DeleteProjectAction(actionId);
+        await _projectService.DeleteProjectAction(projectId, actionId);
         return Ok();
     }
 

@@ -305,11 +305,11 @@ public partial class TaskRecorderProjectService : ITaskRecorderProjectService
         return _mapper.Map<List<TaskRecorderProjectActionViewModel>>(actions);
     }
 
-    public async Task DeleteProjectAction(Guid actionId)
+    public async Task DeleteProjectAction(Guid projectId, Guid actionId)
     {
-        // Deletes directly in the database; a missing id affects no rows and does not throw.
+        // Deletes directly in the database; a missing id, or one of another project, affects no rows and does not throw.
         await _context.TaskRecorderProjectActions
-            .Where(a => a.Id == actionId)
+            .Where(a => a.Id == actionId && a.ProjectId == projectId)
             .ExecuteDeleteAsync();
     }
 

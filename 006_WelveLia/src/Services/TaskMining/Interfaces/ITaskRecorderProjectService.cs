@@ -51,7 +51,7 @@ public interface ITaskRecorderProjectService
         List<string> masksForMatch = null, 
         CancellationToken cToken = default);
 
-    Task DeleteProjectAction(Guid actionId);
+    Task DeleteProjectAction(Guid projectId, Guid actionId);
 
     /// <summary>
     /// The task is addressed by an int series id within a project. Actions are addressed by Guid.

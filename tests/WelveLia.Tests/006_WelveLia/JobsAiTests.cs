@@ -290,7 +290,7 @@ public class JobsAiTests
     [Fact]
     public async Task An_MCP_operator_is_added_checked_and_lists_its_sources()
     {
-        if (await AiClientAsync() is not var (_, client, _)) return;
+        if (await AiClientAsync() is not var (server, client, _)) return;
         var id = await AddOperatorAsync(client, "operator-pat");
         var health = await Json(await client.PostAsync($"api/v0/ai/integrations/operators/{id}/health", null));
         Assert.Equal("healthy", health.GetProperty("status").GetString());
@@ -299,6 +299,17 @@ public class JobsAiTests
         Assert.Equal("Jira", sources[0].GetProperty("name").GetString());
         var listed = (await Json(await client.GetAsync("api/v0/ai/integrations/operators"))).EnumerateArray().Single(o => o.GetProperty("id").GetGuid() == id);
         Assert.Equal("healthy", listed.GetProperty("healthStatus").GetString());
+
+        // a user who only views the AI module lists it, and adds, changes and removes none
+        var (viewer, _) = await server.UserClientAsync(client, PMLicenseTypes.Professional, PMLicenseTypes.LicensedForEdit);
+        Assert.Contains((await Json(await viewer.GetAsync("api/v0/ai/integrations/operators"))).EnumerateArray(), o => o.GetProperty("id").GetGuid() == id);
+        Assert.Equal([HttpStatusCode.Forbidden, HttpStatusCode.Forbidden, HttpStatusCode.Forbidden], new[]
+        {
+            (await viewer.PostAsJsonAsync("api/v0/ai/integrations/operators", new { name = "Оператор", baseUrl = await operatorMcp.Value, pat = "operator-pat" })).StatusCode,
+            (await viewer.PutAsJsonAsync($"api/v0/ai/integrations/operators/{id}", new { pat = "wrong-pat" })).StatusCode,
+            (await viewer.DeleteAsync($"api/v0/ai/integrations/operators/{id}")).StatusCode,
+        });
+        Assert.Equal("healthy", (await Json(await client.PostAsync($"api/v0/ai/integrations/operators/{id}/health", null))).GetProperty("status").GetString());
     }
 
     [Fact]

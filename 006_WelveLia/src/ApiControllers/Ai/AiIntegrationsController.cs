@@ -53,6 +53,7 @@ public sealed class AiIntegrationsController : ControllerBase
 
     /// <summary>Создать подключение к Operator. PAT шифруется через DataProtection.</summary>
     [HttpPost("operators")]
+    [ActionAccessByPermission("ModuleCoreSubModulesArtificialIntelligencePrefixModuleActionsEditKey")]
     public async Task<IActionResult> CreateOperator([FromBody] CreateOperatorRequest request, CancellationToken cancellationToken)
     {
         var protector = _dpProvider.CreateProtector("OperatorPat");
@@ -75,6 +76,7 @@ public sealed class AiIntegrationsController : ControllerBase
 
     /// <summary>Обновить подключение.</summary>
     [HttpPut("operators/{id:guid}")]
+    [ActionAccessByPermission("ModuleCoreSubModulesArtificialIntelligencePrefixModuleActionsEditKey")]
     public async Task<IActionResult> UpdateOperator(Guid id, [FromBody] UpdateOperatorRequest request, CancellationToken cancellationToken)
     {
         var connection = await _db.OperatorConnections.FindAsync([id], cancellationToken);
@@ -94,6 +96,7 @@ public sealed class AiIntegrationsController : ControllerBase
 
     /// <summary>Удалить подключение.</summary>
     [HttpDelete("operators/{id:guid}")]
+    [ActionAccessByPermission("ModuleCoreSubModulesArtificialIntelligencePrefixModuleActionsEditKey")]
     public async Task<IActionResult> DeleteOperator(Guid id, CancellationToken cancellationToken)
     {
         var connection = await _db.OperatorConnections.FindAsync([id], cancellationToken);

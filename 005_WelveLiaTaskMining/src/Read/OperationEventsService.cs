@@ -14,15 +14,24 @@ namespace WelveLia.TaskMining.Read;
 /// <summary>The recorded events behind one operation occurrence of the selected epoch.</summary>
 public class OperationEventsService(TaskMiningDbContext context, ModelStore modelStore, IClickHouseConnectionProvider clickHouse)
 {
-    /// <summary>Null when the epoch has no such occurrence (operation local id, trace, occurrence index).</summary>
-    public async Task<OccurrenceEventsDto?> GetEventsAsync(int localId, int traceId, int occurrenceIndex, CancellationToken cancellationToken)
+    /// <summary>
+    /// Null when the epoch has no such occurrence (operation local id, trace, occurrence index), or when the operation's
+    /// department is not among the allowed ones (null: no policy).
+    /// </summary>
+    public async Task<OccurrenceEventsDto?> GetEventsAsync(int localId, int traceId, int occurrenceIndex, CancellationToken cancellationToken,
+        IReadOnlySet<string>? allowedDepartments = null)
     {
         if (await modelStore.GetSelectedEpochRunIdAsync(cancellationToken) is not { } runId)
             return null;
         var trace = traceId.ToString(CultureInfo.InvariantCulture);
+        var operations = context.Operations.Where(op => op.LocalId == localId);
+        if (allowedDepartments is not null)
+            operations = operations.Where(op => string.IsNullOrEmpty(op.Department)
+                ? allowedDepartments.Contains("NO_DEPARTMENT")
+                : allowedDepartments.Contains(op.Department));
         var occurrence = await context.TraceOperations
             .Where(row => row.RunId == runId && row.TraceId == trace && row.OccurrenceIndex == occurrenceIndex
-                && context.Operations.Any(op => op.Id == row.OperationId && op.LocalId == localId))
+                && operations.Any(op => op.Id == row.OperationId))
             .FirstOrDefaultAsync(cancellationToken);
         if (occurrence is null)
             return null;

@@ -111,6 +111,27 @@ public sealed class TaskMiningTests : IAsyncLifetime
     }
 
     [PostgresFact]
+    public async Task A_process_and_an_operation_of_another_department_are_neither_read_nor_renamed()
+    {
+        var context = Get<TaskMiningDbContext>();
+        var start = new DateTime(2026, 3, 2, 9, 0, 0, DateTimeKind.Utc);
+        context.Models.Add(new TaskMiningModel { RunId = 7, CreatedAt = DateTime.UtcNow });
+        context.TraceTimes.Add(new TraceTimeRecord { RunId = 7, TraceId = "3", Department = "Продажи" });
+        var process = new EpisodeProcessRecord { RunId = 7, LocalId = 5 };
+        var operation = new OperationRecord { RunId = 7, LocalId = 2, Department = "Продажи", Sequence = ["1"] };
+        context.AddRange(process, operation);
+        await context.SaveChangesAsync();
+        context.EpisodeProcessOccurrences.Add(new EpisodeProcessOccurrence { RunId = 7, EpisodeProcessId = process.Id, TraceId = "3", StartTs = start, EndTs = start.AddMinutes(1) });
+        context.TraceOperations.Add(new TraceOperationRecord { RunId = 7, TraceId = "3", OperationId = operation.Id, StartTs = start, EndTs = start.AddMinutes(1), DurationS = 60 });
+        await context.SaveChangesAsync();
+        IReadOnlySet<string> accounting = new HashSet<string> { "Бухгалтерия" }, sales = new HashSet<string> { "Продажи" };
+        var events = new NoEvents(context, Get<ModelStore>());
+
+        Assert.Null(await events.GetEventsAsync(2, 3, 0, None, accounting));
+        Assert.Equal((false, false), (await events.GetEventsAsync(2, 3, 0, None, sales) is null, await events.GetEventsAsync(2, 3, 0, None) is null));
+    }
+
+    [PostgresFact]
     public async Task Blacklisted_applications_stay_out_of_training()
     {
         await Get<SearchSettingsService>().ReplaceBlacklistAsync([" excel.exe ", "EXCEL.EXE", ""], None);
@@ -150,6 +171,13 @@ public sealed class TaskMiningTests : IAsyncLifetime
             foreach (var entity in modelBuilder.Model.GetEntityTypes())
                 entity.SetIsTableExcludedFromMigrations(entity.GetSchema() != "BusinessKit");
         }
+    }
+
+    // An occurrence's events without ClickHouse: none.
+    private sealed class NoEvents(TaskMiningDbContext context, ModelStore modelStore) : OperationEventsService(context, modelStore, null!)
+    {
+        protected override IAsyncEnumerable<RawEvent> ReadEventsAsync(int traceId, DateTime start, DateTime end, CancellationToken cancellationToken) =>
+            AsyncEnumerable.Empty<RawEvent>();
     }
 
     // Trigram embedder and echoing naming chat; no ClickHouse, and 1,000 events for the cold-start gate.

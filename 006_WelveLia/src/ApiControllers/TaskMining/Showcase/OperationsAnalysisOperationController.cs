@@ -104,7 +104,8 @@ public class OperationsAnalysisOperationController : ControllerBase
         CancellationToken cancellationToken)
     {
         var result = await _operationEventsService.GetEventsAsync(
-            localId, traceId, occurrenceIndex, cancellationToken);
+            localId, traceId, occurrenceIndex, cancellationToken,
+            await _dataScopeService.GetAllowedDepartmentsAsync(new UserDto(User), cancellationToken));
         return result is not null ? Ok(result) : NotFound();
     }
 

@@ -22,7 +22,7 @@ public class ProcessCompositionService
     /// Строит состав выбранного процесса по его операциям, углубляя его действиями:
     /// доля каждого действия — доля суммарной длительности процесса.
     /// </summary>
-    public async Task<ProcessCompositionDto?> GetAsync(int localId, CancellationToken cancellationToken)
+    public async Task<ProcessCompositionDto?> GetAsync(int localId, CancellationToken cancellationToken, IReadOnlySet<string>? allowedDepartments = null)
     {
         // With no selected run there is nothing to read, so the result is null.
         var run = await _modelStore.GetSelectedEpochRunIdAsync(cancellationToken);
@@ -31,12 +31,21 @@ public class ProcessCompositionService
             return null;
         }
 
-        var processId = await _context.EpisodeProcesses
-            .Where(process => process.RunId == run.Value && process.LocalId == localId)
+        var processes = _context.EpisodeProcesses
+            .Where(process => process.RunId == run.Value && process.LocalId == localId);
+        // Under a department policy the process needs an occurrence on an allowed-department trace, as its details do.
+        if (allowedDepartments is not null)
+            processes = processes.Where(process => _context.EpisodeProcessOccurrences.Any(occurrence =>
+                occurrence.RunId == run.Value && occurrence.EpisodeProcessId == process.Id
+                && _context.TraceTimes.Any(trace => trace.RunId == run.Value && trace.TraceId == occurrence.TraceId
+                    && (string.IsNullOrEmpty(trace.Department)
+                        ? allowedDepartments.Contains("NO_DEPARTMENT")
+                        : allowedDepartments.Contains(trace.Department)))));
+        var processId = await processes
             .Select(process => (int?)process.Id)
             .FirstOrDefaultAsync(cancellationToken);
 
-        // A local id not found in the selected run also gives null.
+        // A local id not found in the selected run, or outside the allowed departments, also gives null.
         if (processId is null)
         {
             return null;

@@ -129,6 +129,8 @@ public sealed class TaskMiningTests : IAsyncLifetime
 
         Assert.Null(await events.GetEventsAsync(2, 3, 0, None, accounting));
         Assert.Equal((false, false), (await events.GetEventsAsync(2, 3, 0, None, sales) is null, await events.GetEventsAsync(2, 3, 0, None) is null));
+        Assert.Null(await Get<ProcessCompositionService>().GetAsync(5, None, accounting));
+        Assert.NotNull(await Get<ProcessCompositionService>().GetAsync(5, None, sales));
     }
 
     [PostgresFact]

@@ -118,7 +118,8 @@ public class OperationsAnalysisProcessController : ControllerBase
     [ActionAccessByPermission("ModuleTaskMiningFunctionsProcessesActionsEditKey")]
     public async Task<IActionResult> GetComposition(int localId, CancellationToken cancellationToken)
     {
-        var result = await _compositionService.GetAsync(localId, cancellationToken);
+        var result = await _compositionService.GetAsync(localId, cancellationToken,
+            await _dataScopeService.GetAllowedDepartmentsAsync(new UserDto(User), cancellationToken));
         return result is null ? NotFound() : Ok(result);
     }
 

@@ -16,10 +16,12 @@ public class ShowcaseRenameService
     }
 
     /// <summary>
-    /// Renames a process in the current run; returns false on no run, a blank name or no matching
-    /// row, and true only after saving.
+    /// Renames a process in the current run; returns false on no run, a blank name, no matching
+    /// row or, under a department policy, no occurrence on an allowed-department trace, and true
+    /// only after saving.
     /// </summary>
-    public async Task<bool> RenameProcessAsync(int localId, string name, CancellationToken cancellationToken)
+    public async Task<bool> RenameProcessAsync(int localId, string name, CancellationToken cancellationToken,
+        IReadOnlySet<string>? allowedDepartments = null)
     {
         await _modelStore.EnsureCurrentEpochSelectedAsync(cancellationToken);
         var model = await _modelStore.GetCurrentAsync(cancellationToken);
@@ -29,13 +31,22 @@ public class ShowcaseRenameService
         var item = await _context.EpisodeProcesses.FirstOrDefaultAsync(
             x => x.RunId == epoch && x.LocalId == localId, cancellationToken);
         if (item is null) return false;
+        if (allowedDepartments is not null && !await _context.EpisodeProcessOccurrences.AnyAsync(
+                occurrence => occurrence.RunId == epoch && occurrence.EpisodeProcessId == item.Id
+                    && _context.TraceTimes.Any(trace => trace.RunId == epoch && trace.TraceId == occurrence.TraceId
+                        && (string.IsNullOrEmpty(trace.Department)
+                            ? allowedDepartments.Contains("NO_DEPARTMENT")
+                            : allowedDepartments.Contains(trace.Department))),
+                cancellationToken))
+            return false;
         // Stored trimmed, so "  Billing " becomes "Billing".
         item.LlmName = name.Trim();
         await _context.SaveChangesAsync(cancellationToken);
         return true;
     }
 
-    public async Task<bool> RenameOperationAsync(int localId, string name, CancellationToken cancellationToken)
+    public async Task<bool> RenameOperationAsync(int localId, string name, CancellationToken cancellationToken,
+        IReadOnlySet<string>? allowedDepartments = null)
     {
         await _modelStore.EnsureCurrentEpochSelectedAsync(cancellationToken);
         var model = await _modelStore.GetCurrentAsync(cancellationToken);
@@ -43,6 +54,10 @@ public class ShowcaseRenameService
         var item = await _context.Operations.FirstOrDefaultAsync(
             x => x.RunId == epoch && x.LocalId == localId, cancellationToken);
         if (item is null) return false;
+        if (allowedDepartments is not null && !(string.IsNullOrEmpty(item.Department)
+                ? allowedDepartments.Contains("NO_DEPARTMENT")
+                : allowedDepartments.Contains(item.Department)))
+            return false;
         item.LlmName = name.Trim();
         await _context.SaveChangesAsync(cancellationToken);
         return true;

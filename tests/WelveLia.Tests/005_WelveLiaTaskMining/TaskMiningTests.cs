@@ -131,6 +131,9 @@ public sealed class TaskMiningTests : IAsyncLifetime
         Assert.Equal((false, false), (await events.GetEventsAsync(2, 3, 0, None, sales) is null, await events.GetEventsAsync(2, 3, 0, None) is null));
         Assert.Null(await Get<ProcessCompositionService>().GetAsync(5, None, accounting));
         Assert.NotNull(await Get<ProcessCompositionService>().GetAsync(5, None, sales));
+        var rename = Get<ShowcaseRenameService>();
+        Assert.Equal((false, false), (await rename.RenameProcessAsync(5, "Чужой", None, accounting), await rename.RenameOperationAsync(2, "Чужая", None, accounting)));
+        Assert.Equal((true, true), (await rename.RenameProcessAsync(5, "Продажа", None, sales), await rename.RenameOperationAsync(2, "Заявка", None, sales)));
     }
 
     [PostgresFact]

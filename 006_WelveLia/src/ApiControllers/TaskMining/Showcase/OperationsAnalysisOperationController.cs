@@ -122,7 +122,8 @@ public class OperationsAnalysisOperationController : ControllerBase
         if (string.IsNullOrWhiteSpace(request.Name))
             return BadRequest("Название не может быть пустым");
 
-        var ok = await _renameService.RenameOperationAsync(localId, request.Name, cancellationToken);
+        var ok = await _renameService.RenameOperationAsync(localId, request.Name, cancellationToken,
+            await _dataScopeService.GetAllowedDepartmentsAsync(new UserDto(User), cancellationToken));
         if (!ok) return NotFound();
 
         await _securityAuditService.LogInfo(new WelveLia.Models.Audit.SecurityLogArguments<LoggableAction>

@@ -58,7 +58,8 @@ public class OperationsAnalysisProcessController : ControllerBase
         if (string.IsNullOrWhiteSpace(request.Name))
             return BadRequest("Название не может быть пустым");
 
-        var ok = await _renameService.RenameProcessAsync(localId, request.Name, cancellationToken);
+        var ok = await _renameService.RenameProcessAsync(localId, request.Name, cancellationToken,
+            await _dataScopeService.GetAllowedDepartmentsAsync(new UserDto(User), cancellationToken));
         if (!ok) return NotFound();
 
         await _securityAuditService.LogInfo(new SecurityLogArguments<LoggableAction>

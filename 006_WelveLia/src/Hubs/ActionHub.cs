@@ -236,6 +236,9 @@ public partial class ActionHub : Hub
     {
         if (Guid.TryParse(mapId, out var id))
         {
+            if (await CheckMapAccessAsync(id, WelveLia.Shared.Enums.AccessRole.Reader) is null)
+                throw new HubException("Access denied");
+
             var groupName = ActionHubConstants.GroupNames.MapEventsById(id);
             await Groups.AddToGroupAsync(Context.ConnectionId, groupName);
         }

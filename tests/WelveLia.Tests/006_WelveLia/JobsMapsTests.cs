@@ -66,7 +66,7 @@ public class JobsMapsTests
 
     internal static object Node(Guid id, string label, int x) => new { commandType = "addNode", actionId = Guid.NewGuid(), nodeId = id, x, y = 0, width = 120, height = 60, type = "task", label };
 
-    static HubConnection Hub(HttpClient client) => new HubConnectionBuilder()
+    internal static HubConnection Hub(HttpClient client) => new HubConnectionBuilder()
         .WithUrl(new Uri(client.BaseAddress!, "actionhub"), o => o.AccessTokenProvider = () => Task.FromResult(client.DefaultRequestHeaders.Authorization?.Parameter)).Build();
 
     /// <summary>A new map whose draft branch got two tasks and a connector between them through track commands.</summary>

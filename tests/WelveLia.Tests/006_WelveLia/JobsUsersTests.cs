@@ -5,6 +5,7 @@ using System.Net.Http.Json;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using Microsoft.AspNetCore.Identity;
+using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
 using QLicenseCore;
 using WelveLia.Infrastructure.Identity;
@@ -672,6 +673,15 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
             await Json(Rename(anna));
 
             Assert.Equal((HttpStatusCode.Forbidden, HttpStatusCode.Forbidden), ((await Canvas(boris)).StatusCode, (await Track(boris, "Mine")).StatusCode));
+            // the map's events: anna, who reads it, subscribes to them; boris is refused
+            async Task Subscribe(HttpClient user)
+            {
+                await using var hub = JobsMapsTests.Hub(user);
+                await hub.StartAsync();
+                await hub.InvokeAsync("AddMapByIdEventsSubscriber", map);
+            }
+            await Subscribe(anna);
+            await Assert.ThrowsAsync<Microsoft.AspNetCore.SignalR.HubException>(() => Subscribe(boris));
             Assert.False((await Json(boris.GetAsync($"api/v0/catalogs/{catalog}/get-data?dataSetType=Catalog&pageSize=50"))).GetProperty("isAllowToEdit").GetBoolean());
             Assert.Equal(HttpStatusCode.Forbidden, (await Rename(boris)).StatusCode);
 

@@ -143,8 +143,8 @@ public class JobsAiTests
     public async Task Assistant_answers_two_messages_and_its_sessions_are_listed_renamed_pinned_branched_searched()
     {
         if (await AiClientAsync() is not var (_, client, _)) return;
-        var session = Guid.NewGuid();
-        await Json(await SendAsync(client, session, "Как оформить заказ?"));
+        var (session, question) = (Guid.NewGuid(), Guid.NewGuid().ToString());
+        await Json(await SendAsync(client, session, "Как оформить заказ?", question));
 
         await using var hub = Hub(client, "actionhub");
         var answers = new List<JsonElement>();
@@ -172,6 +172,10 @@ public class JobsAiTests
         var found = await Json(await client.GetAsync("api/v0/ai-assistant/search?query=" + Uri.EscapeDataString("согласует")));
         Assert.Contains(found.EnumerateArray(), r => r.ToString().Contains(session.ToString()));
         await Json(await client.PostAsync($"api/v0/ai-assistant/cancel-generation?sessionId={session}", null));
+        // the first question's id sent in another session leaves that question as it was
+        await SendAsync(client, Guid.NewGuid(), "Чужой вопрос", question);
+        Assert.Equal("Как оформить заказ?", (await Json(await client.GetAsync($"api/v0/ai-assistant/get-session?id={session}"))).GetProperty("messages")
+            .EnumerateArray().Single(m => m.GetProperty("id").GetString() == question).GetProperty("message").GetString());
     }
 
     [Fact]

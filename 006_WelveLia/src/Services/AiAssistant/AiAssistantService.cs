@@ -556,7 +556,7 @@ namespace WelveLia.Services.AiAssistant
 				.ToListAsync(ct);
 
 			AiSessionMessage? existingMessage = await _psDatabaseContext.AiSessionMessages
-				.FirstOrDefaultAsync(x => x.Id == messageId, CancellationToken.None);
+				.FirstOrDefaultAsync(x => x.Id == messageId && x.SessionId == sessionId, CancellationToken.None);
 
 			if (existingMessage is null)
 			{

@@ -478,7 +478,7 @@ public class AccessPolicyService(PSDatabaseContext dbContext) : IAccessPolicySer
                                     : filter.NotEqual;
 
                             return userGroups.Any(userGroup =>
-                                filterValues.Contains(userGroup.Trim()));
+                                filterValues.Contains(userGroup.Trim())) == (filter.Operator == PolicyFilterOperator.Equals);
                         }
 
                         // The expression is compiled inside the row lambda, so it is rebuilt for

@@ -49,5 +49,6 @@ public class AccessEvaluationTests
         UserRoleGroupDto[] rows = [new() { UserId = "u1", RoleId = "r1", GroupIds = "g1" }, new() { UserId = "u1", RoleId = "r2", GroupIds = "g1" }, new() { UserId = "u2", RoleId = "r2", GroupIds = "g2" }];
         string[] Kept(PolicyFilterType type, string value) => policy.ApplyFilters([new PolicyFilter { Type = type, Operator = PolicyFilterOperator.NotEquals, NotEqual = [value] }], rows).Select(r => r.UserId).Distinct().ToArray();
         Assert.Equal(["u2"], Kept(PolicyFilterType.Group, "g1"));
+        Assert.Equal(["u2"], Kept(PolicyFilterType.Role, "r1"));
     }
 }

@@ -430,7 +430,8 @@ public class AccessPolicyService(PSDatabaseContext dbContext) : IAccessPolicySer
 
     /// <summary>
     /// Filters are combined with AND within a single row. A user passes a rule when any one of
-    /// their rows passes every filter, so a role filter matches if any of the user's roles matches.
+    /// their rows passes every filter, so a role filter matches if any of the user's roles matches;
+    /// a role NotEqual filter is checked against all of the user's roles.
     /// An empty filter list returns every row, so such a rule matches all users. The result is
     /// lazy, and callers that only need Any() stop at the first passing row.
     /// </summary>
@@ -458,11 +459,21 @@ public class AccessPolicyService(PSDatabaseContext dbContext) : IAccessPolicySer
 
         if (conditionalFilters.Count > 0)
         {
+            var userRoles = query.ToLookup(p => p.UserId, p => p.RoleId);
+
             query = conditionalFilters.Aggregate(
                 query,
                 (current, filter) => current.Where(
                     user =>
                     {
+                        // Each row holds one role, so an excluded role must be looked up on all of
+                        // the user's rows.
+                        if (filter.Type == PolicyFilterType.Role &&
+                            filter.Operator == PolicyFilterOperator.NotEquals)
+                        {
+                            return !userRoles[user.UserId].Any(filter.NotEqual.Contains);
+                        }
+
                         // A non-blank group claim is split on commas and each part is trimmed
                         // before lookup, so a value like "a, b" matches the filter value "b". A
                         // blank claim falls through to the general predicate.

@@ -13,14 +13,6 @@ namespace WelveLia.Migrations.PSDatabase
     {
         protected override void Up(MigrationBuilder migrationBuilder)
         {
-            // The flag is dropped before Status exists, so no token's former on/off value carries
-            // over into the new column.
-            migrationBuilder.DropColumn(
-                name: "IsActive",
-                schema: "BusinessKit",
-                table: "PersonalAccessTokens");
-
-            // Every existing token, whether it was active or not, gets Status 0.
             migrationBuilder.AddColumn<int>(
                 name: "Status",
                 schema: "BusinessKit",
@@ -28,16 +20,18 @@ namespace WelveLia.Migrations.PSDatabase
                 type: "integer",
                 nullable: false,
                 defaultValue: 0);
+
+            // Each token's former on/off value carries over: active (1) or revoked (2).
+            migrationBuilder.Sql(@"UPDATE ""BusinessKit"".""PersonalAccessTokens"" SET ""Status"" = CASE WHEN ""IsActive"" THEN 1 ELSE 2 END;");
+
+            migrationBuilder.DropColumn(
+                name: "IsActive",
+                schema: "BusinessKit",
+                table: "PersonalAccessTokens");
         }
 
         protected override void Down(MigrationBuilder migrationBuilder)
         {
-            migrationBuilder.DropColumn(
-                name: "Status",
-                schema: "BusinessKit",
-                table: "PersonalAccessTokens");
-
-            // Rolling back sets IsActive to false on every row, whatever its Status held.
             migrationBuilder.AddColumn<bool>(
                 name: "IsActive",
                 schema: "BusinessKit",
@@ -45,6 +39,14 @@ namespace WelveLia.Migrations.PSDatabase
                 type: "boolean",
                 nullable: false,
                 defaultValue: false);
+
+            // Rolling back keeps IsActive true on the rows whose Status is active (1).
+            migrationBuilder.Sql(@"UPDATE ""BusinessKit"".""PersonalAccessTokens"" SET ""IsActive"" = ""Status"" = 1;");
+
+            migrationBuilder.DropColumn(
+                name: "Status",
+                schema: "BusinessKit",
+                table: "PersonalAccessTokens");
         }
     }
 }

@@ -151,8 +151,8 @@ public class AuxiliaryApiController : ControllerBase
 
         try
         {
-            var _ = await this._settingsService.GetLoginPageSettings();
-            isSliderDisplayed = false;
+            var loginPageSettings = await this._settingsService.GetLoginPageSettings();
+            isSliderDisplayed = loginPageSettings != null && bool.Parse(loginPageSettings.Setting["DisplaySlider"].Value);
         }
         catch (Exception e)
         {

@@ -382,6 +382,14 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
         var login = await Json(anonymous.GetAsync("api/v0/login-settings"));
         Assert.False(login.GetProperty("ad").GetProperty("useAdAuth").GetBoolean());
         Assert.Empty(login.GetProperty("openid").EnumerateArray());
+        // A stored login page group's DisplaySlider is what the login page gets.
+        using (var scope = server.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<PSDatabaseContext>();
+            db.Settings.Add(new WelveLia.Domain.Core.Settings.Entity.Setting { Key = 16, Value = """{"settings":{"DisplaySlider":{"type":"bool","value":"true"}}}""" });
+            await db.SaveChangesAsync();
+        }
+        Assert.True((await Json(anonymous.GetAsync("api/v0/login-settings"))).GetProperty("slider").GetProperty("enabled").GetBoolean());
 
         // The culture cookie is not essential: it is written once the visitor has consented to cookies.
         using var consented = new HttpRequestMessage(HttpMethod.Post, "api/v0/set-language?culture=en") { Headers = { { "Cookie", ".AspNet.Consent=yes" } } };

@@ -1,11 +1,14 @@
 using System.Text;
 using Microsoft.AspNetCore.Http;
 using WelveLia.Application.DTOs.DataSets;
+using WelveLia.Domain.TaskRecorder.Entities;
 using WelveLia.Domain.TaskRecorder.Enums;
 using WelveLia.Helpers;
 using WelveLia.Helpers.DataSets.Import;
 using WelveLia.Helpers.DocPreprocessor;
 using WelveLia.Helpers.DocPreprocessor.Converters;
+using WelveLia.Helpers.TaskMining;
+using WelveLia.Services.TaskMining;
 using Xunit;
 
 namespace WelveLia.Tests.Server;
@@ -61,5 +64,14 @@ public class HelpersTests
         var fromFile = new List<Dictionary<string, object>> { new() { ["Id"] = 7, ["ParentId"] = 1 } };
 
         Assert.Empty(ImportOrgStructureHelper.GetKeysToDelete(existing, fromFile));
+    }
+
+    // An e-mail with digits in it is masked whole by the markup's and the ranked actions' normalizing.
+    [Fact]
+    public void MailWithDigitsIsMasked()
+    {
+        Assert.Equal("to mail@mail.com at <x>", TextProcessHelper.NormalizeText("To ivan1@mail2.ru at 10"));
+        var normalized = new RankedActionsService(null!, null!).GetNormalizedEvent(new TaskRecorderProjectLogEvent { Info = "To ivan1@mail2.ru", ProcessName = "p" });
+        Assert.Equal("to mail@mail.com", normalized.Info);
     }
 }

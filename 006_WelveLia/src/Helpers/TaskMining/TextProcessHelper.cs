@@ -32,8 +32,8 @@ public static partial class TextProcessHelper
         text = text.ToLower().Trim();
         text = SpecialCharsRegex().Replace(text, string.Empty);
         text = GuidRegex().Replace(text, "<x>");
-        text = DigitRegex().Replace(text, "<x>");
         text = MailRegex().Replace(text, "mail@mail.com");
+        text = DigitRegex().Replace(text, "<x>");
 
         return text;
     }

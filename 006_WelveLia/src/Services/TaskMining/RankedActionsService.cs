@@ -212,8 +212,8 @@ public partial class RankedActionsService : IRankedActionsService
         text = text.ToLower().Trim();
         text = SpecialCharsRegex().Replace(text, string.Empty);
         text = GuidRegex().Replace(text, "<x>");
-        text = DigitRegex().Replace(text, "<x>");
         text = MailRegex().Replace(text, "mail@mail.com");
+        text = DigitRegex().Replace(text, "<x>");
 
         return text;
     }

@@ -75,6 +75,16 @@ public class BiExportTests
             await service.RequestAsync(process.Id, user, default);
             var exportId = Assert.Single(queue.Ids);
 
+            // a generation that fails reads as failed; one a restart cuts short (left Processing) reads as interrupted; each is queued again
+            await new BiExportGenerationJob(db, sources, null!, publisher, audit, clock, NullLogger<BiExportGenerationJob>.Instance).RunAsync(exportId, default);
+            Assert.Equal("failed", (await service.GetAsync(process.Id, default))!.ErrorCode);
+            await service.RequestAsync(process.Id, user, default);
+            (await db.BiExports.SingleAsync()).Status = BiExportStatus.Processing;
+            await db.SaveChangesAsync();
+            Assert.Equal(1, await service.MarkInterruptedAsync(default));
+            Assert.Equal("interrupted", (await service.GetAsync(process.Id, default))!.ErrorCode);
+            await service.RequestAsync(process.Id, user, default);
+
             var t0 = new DateTime(2026, 3, 2, 9, 0, 0, DateTimeKind.Utc);
             var traces = new[]
             {
@@ -87,7 +97,7 @@ public class BiExportTests
             var view = await service.GetAsync(process.Id, default);
             Assert.Equal("ready", view!.State);
             Assert.Equal(BiExportStatus.Ready, (await db.BiExports.AsNoTracking().SingleAsync()).Status);
-            Assert.True(Assert.Single(audit.Events).Outcome == BusinessAuditOutcome.Success);
+            Assert.Equal([BusinessAuditOutcome.Failure, BusinessAuditOutcome.Success], audit.Events.Select(e => e.Outcome));
             await using var read = new NpgsqlConnection(dbcs); await read.OpenAsync();
             var rows = (long)(await new NpgsqlCommand(view.Queries!.EventLog.Replace("SELECT *", "SELECT count(*)"), read).ExecuteScalarAsync())!;
             Assert.Equal(5, rows);

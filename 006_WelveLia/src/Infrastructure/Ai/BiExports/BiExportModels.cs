@@ -73,10 +73,10 @@ public sealed record BiExportView(
     /// An unmapped error code throws instead of producing a blank name.
     /// </summary>
     private static string ErrorCodeName(BiExportError errorCode) => errorCode switch {
-        BiExportError.Failed => "failed",
-        BiExportError.Interrupted => "interrupted",
-        BiExportError.TooLarge => "too_large",
-        BiExportError.BiReading => "bi_reading",
+        BiExportError.Failed or BiExportError.PublishFailed => "failed",
+        BiExportError.Interrupted or BiExportError.InterruptedByRestart => "interrupted",
+        BiExportError.TooLarge or BiExportError.EventLogTooLarge => "too_large",
+        BiExportError.BiReading or BiExportError.PublishLockTimeout => "bi_reading",
         _ => throw new ArgumentOutOfRangeException(
             nameof(errorCode), errorCode, "Unknown BI export error code")
     };

@@ -93,13 +93,13 @@ public sealed class BiExportService(
     }
 
     /// <summary>
-    /// Pending and Running exports are both treated as interrupted; returns how many were marked
+    /// Pending and Processing exports are both treated as interrupted; returns how many were marked
     /// Failed.
     /// </summary>
     public async Task<int> MarkInterruptedAsync(CancellationToken cancellationToken)
     {
         var interrupted = await aiDbContext.BiExports
-            .Where(export => export.Status == BiExportStatus.Pending || export.Status == BiExportStatus.Running)
+            .Where(export => export.Status == BiExportStatus.Pending || export.Status == BiExportStatus.Processing)
             .ToListAsync(cancellationToken);
 
         foreach (var export in interrupted)

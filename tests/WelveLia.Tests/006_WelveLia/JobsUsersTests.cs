@@ -529,6 +529,16 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
 
         var calls = await Json(client.PostAsJsonAsync("api/v0/audits/get-api-calls-records", new { searchText = "groups/create", pager = new { currentPage = 1, countOnPage = 1 } }));
         Assert.Contains(group, calls.GetProperty("auditRecords")[0].GetProperty("operationObjectParams").GetString());
+        // Failed requests are API-call records too: with a JSON error's message, and with a plain-text error.
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("api/v0/groups/999999")).StatusCode);
+        var template = Guid.NewGuid().ToString();
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync($"api/v0/regulation-templates/{template}/export", new { })).StatusCode);
+        using (var auditScope = server.Services.CreateScope())
+        {
+            var apiCalls = auditScope.ServiceProvider.GetRequiredService<AuditDbContext>().ApiAuditRecords;
+            Assert.False(string.IsNullOrEmpty(apiCalls.Single(r => r.OperationObject == "/api/v0/groups" && r.OperationObjectId == "999999").Message));
+            Assert.Equal("Failed", apiCalls.Single(r => r.OperationObjectId == template).OperationResult);
+        }
 
         // The archive is locked with the installation's licence UID.
         var archive = await client.GetAsync("api/v0/audits/upload-technical-data");

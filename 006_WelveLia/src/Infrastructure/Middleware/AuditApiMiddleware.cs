@@ -293,9 +293,13 @@ public partial class AuditApiMiddleware
                 }
                 else if (!string.IsNullOrEmpty(responseBody))
                 {
-                    var errorResp = JsonSerializer.Deserialize<ErrorResponse>(responseBody);
-                    if (errorResp != null)
-                        apiCallRecord.Message = errorResp.Message;
+                    try
+                    {
+                        var errorResp = Deserialize<ErrorResponse>(responseBody);
+                        if (errorResp != null)
+                            apiCallRecord.Message = errorResp.Message;
+                    }
+                    catch (JsonException) { }
                 }
             }
 

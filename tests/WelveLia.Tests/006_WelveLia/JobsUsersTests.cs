@@ -383,6 +383,14 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
         var login = await Json(anonymous.GetAsync("api/v0/login-settings"));
         Assert.False(login.GetProperty("ad").GetProperty("useAdAuth").GetBoolean());
         Assert.Empty(login.GetProperty("openid").EnumerateArray());
+        // A stored login page group's DisplaySlider is what the login page gets.
+        using (var scope = server.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<PSDatabaseContext>();
+            db.Settings.Add(new WelveLia.Domain.Core.Settings.Entity.Setting { Key = 16, Value = """{"settings":{"DisplaySlider":{"type":"bool","value":"true"}}}""" });
+            await db.SaveChangesAsync();
+        }
+        Assert.True((await Json(anonymous.GetAsync("api/v0/login-settings"))).GetProperty("slider").GetProperty("enabled").GetBoolean());
 
         // The culture cookie is not essential: it is written once the visitor has consented to cookies.
         using var consented = new HttpRequestMessage(HttpMethod.Post, "api/v0/set-language?culture=en") { Headers = { { "Cookie", ".AspNet.Consent=yes" } } };
@@ -522,6 +530,16 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
 
         var calls = await Json(client.PostAsJsonAsync("api/v0/audits/get-api-calls-records", new { searchText = "groups/create", pager = new { currentPage = 1, countOnPage = 1 } }));
         Assert.Contains(group, calls.GetProperty("auditRecords")[0].GetProperty("operationObjectParams").GetString());
+        // Failed requests are API-call records too: with a JSON error's message, and with a plain-text error.
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("api/v0/groups/999999")).StatusCode);
+        var template = Guid.NewGuid().ToString();
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync($"api/v0/regulation-templates/{template}/export", new { })).StatusCode);
+        using (var auditScope = server.Services.CreateScope())
+        {
+            var apiCalls = auditScope.ServiceProvider.GetRequiredService<AuditDbContext>().ApiAuditRecords;
+            Assert.False(string.IsNullOrEmpty(apiCalls.Single(r => r.OperationObject == "/api/v0/groups" && r.OperationObjectId == "999999").Message));
+            Assert.Equal("Failed", apiCalls.Single(r => r.OperationObjectId == template).OperationResult);
+        }
 
         // The archive is locked with the installation's licence UID.
         var archive = await client.GetAsync("api/v0/audits/upload-technical-data");

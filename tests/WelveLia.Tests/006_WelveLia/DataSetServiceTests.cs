@@ -126,4 +126,23 @@ public class DataSetServiceTests
     public Task AddRows_UnknownDataSet_NotFound() => WithCatalogService(async (service, _) =>
         await Assert.ThrowsAsync<NotFoundException>(() =>
             service.AddRowsAsync(Guid.NewGuid(), [new() { ["Code"] = "A" }], DataSetType.Catalog, default)));
+
+    // A relationship between fields saved earlier and no longer tracked is saved without inserting the fields again.
+    [Fact]
+    public Task AddRelationship_UntrackedFields_Saved() => WithCatalogService(async (service, db) =>
+    {
+        var parent = Cities();
+        var child = Cities();
+        child.Name = "Towns";
+        await service.CreateDataSetAsync(parent, DataSetType.Catalog, default);
+        await service.CreateDataSetAsync(child, DataSetType.Catalog, default);
+        db.ChangeTracker.Clear();
+        await new DataSetRelationshipRepository(db).AddAsync(new DataSetRelationship
+        {
+            ParentDataSetId = parent.Id, ChildDataSetId = child.Id,
+            ParentFields = [new() { Id = parent.Fields[0].Id }], ChildFields = [new() { Id = child.Fields[0].Id }]
+        }, default);
+        await db.SaveChangesAsync();
+        Assert.Equal(1, await db.DataSetRelationships.CountAsync());
+    });
 }

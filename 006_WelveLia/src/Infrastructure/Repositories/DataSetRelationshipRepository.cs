@@ -59,9 +59,8 @@ private async Task<List<DataSetField>> LoadFieldsAsync(IEnumerable<DataSetField>
     // Determine which fields are not tracked
     var missingFields = fieldIds.Except(localFields.Select(f => f.Id)).ToList();
 
-    // Load missing fields from database without tracking
+    // Load missing fields from database, tracked, so adding the relationship leaves them Unchanged
     var dbFields = missingFields.Any() ? await _dbContext.DataSetFields
-        .AsNoTracking()
         .Where(f => missingFields.Contains(f.Id))
         .ToListAsync(cToken) : new List<DataSetField>();
 

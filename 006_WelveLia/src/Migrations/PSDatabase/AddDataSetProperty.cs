@@ -26,14 +26,17 @@ namespace WelveLia.Migrations.PSDatabase
                 name: "DataSetTemplates",
                 schema: "BusinessKit");
 
-            // The column is renamed rather than dropped, so existing values are kept. Each
-            // non-null value must match a DataSetPropertyTemplates Id by the time the key at the
-            // end is added, or adding that key fails.
+            // The column is renamed rather than dropped. Its values pointed at the dropped
+            // DataSetTemplates, not at the new, empty table, so they are cleared before the key at
+            // the end is added.
             migrationBuilder.RenameColumn(
                 name: "DataSetTemplateId",
                 schema: "BusinessKit",
                 table: "PropertyTemplates",
                 newName: "DataSetPropertyTemplateId");
+
+            migrationBuilder.Sql(
+                "UPDATE \"BusinessKit\".\"PropertyTemplates\" SET \"DataSetPropertyTemplateId\" = NULL WHERE \"DataSetPropertyTemplateId\" IS NOT NULL;");
 
             // This keeps the index name in line with the renamed column so later migrations can
             // find it by name.

@@ -35,8 +35,10 @@ public interface IRerankerService
 public enum AiProtectedAction
 {
     ManageLevelsAndNotations, ManagePropertyTemplates, ManageMonitoringDirectives, ManageOcpmConfiguration,
-    ManageEvvivioConnections, ManageProcessExecutionLoad, ManageOperatorConnections, ManageDirectives,
-    IngestEventLog, ProjectConfiguration, PropertyTemplateCatalog
+    ManageEvvivioConnections, ManageProcessExecutionLoad, ManageOperatorConnections,
+    // The tools' names of the actions above.
+    ManageDirectives = ManageMonitoringDirectives, IngestEventLog = ManageProcessExecutionLoad,
+    ProjectConfiguration = ManageLevelsAndNotations, PropertyTemplateCatalog = ManagePropertyTemplates
 }
 
 public interface IAiActionAuthorizer

@@ -226,6 +226,11 @@ public class JobsAiTests
         bool Answered() { lock (events) return events.Any(e => e.TryGetProperty("message", out var m) && m.GetString()!.Contains("Оператор")); }
         for (var i = 0; i < 100 && !Answered(); i++) await Task.Delay(100);
         Assert.True(Answered());
+        // a tool under the event-log load right creates a business process
+        await hub.InvokeAsync("SendIntelligenceMessage", new { sessionId = session.ToString(), message = "Вызови CreateBusinessProcess {\"name\":\"Orders by agent\"}" });
+        bool Created() { lock (events) return events.Any(e => e.TryGetProperty("message", out var m) && m.GetString()!.Contains("«Orders by agent» создан")); }
+        for (var i = 0; i < 100 && !Created(); i++) await Task.Delay(100);
+        Assert.True(Created());
 
         // on a process's home page the chat saves an object type: it is the user's, not the AI system's
         var process = await LicensedProcessAsync(server, client);

@@ -387,7 +387,7 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
         using (var scope = server.Services.CreateScope())
         {
             var db = scope.ServiceProvider.GetRequiredService<PSDatabaseContext>();
-            db.Settings.Add(new WelveLia.Domain.Core.Settings.Entity.Setting { Key = 16, Value = """{"settings":{"DisplaySlider":{"type":"bool","value":"true"}}}""" });
+            db.Settings.Add(new WelveLia.Domain.Core.Settings.Entity.Setting { Key = 16, Value = """{"title":"Login page","settings":{"DisplaySlider":{"type":"bool","value":"true","title":"Display slider"}}}""" });
             await db.SaveChangesAsync();
         }
         Assert.True((await Json(anonymous.GetAsync("api/v0/login-settings"))).GetProperty("slider").GetProperty("enabled").GetBoolean());

@@ -110,6 +110,11 @@ public class JobsAiTests
         await Json(await client.PostAsJsonAsync("api/v0/ai/statistics/budgets", new { scope = "global", scopeId = "all", monthlyLimitTokens = 100000 }));
         var summary = await Json(await client.GetAsync("api/v0/ai/statistics/summary"));
         Assert.Equal(100000, summary.GetProperty("budget").GetProperty("monthlyLimitTokens").GetInt64());
+
+        // a user who only views the AI module (as every user does) reads the budget and does not change it
+        var (viewer, _) = await server.UserClientAsync(client, PMLicenseTypes.Professional, PMLicenseTypes.LicensedForEdit);
+        Assert.Equal(HttpStatusCode.Forbidden, (await viewer.PostAsJsonAsync("api/v0/ai/statistics/budgets", new { scope = "global", scopeId = "all", monthlyLimitTokens = 1 })).StatusCode);
+        Assert.Equal(100000, (await Json(await viewer.GetAsync("api/v0/ai/statistics/summary"))).GetProperty("budget").GetProperty("monthlyLimitTokens").GetInt64());
     }
 
     [Fact]
@@ -143,8 +148,8 @@ public class JobsAiTests
     public async Task Assistant_answers_two_messages_and_its_sessions_are_listed_renamed_pinned_branched_searched()
     {
         if (await AiClientAsync() is not var (_, client, _)) return;
-        var session = Guid.NewGuid();
-        await Json(await SendAsync(client, session, "Как оформить заказ?"));
+        var (session, question) = (Guid.NewGuid(), Guid.NewGuid().ToString());
+        await Json(await SendAsync(client, session, "Как оформить заказ?", question));
 
         await using var hub = Hub(client, "actionhub");
         var answers = new List<JsonElement>();
@@ -172,6 +177,10 @@ public class JobsAiTests
         var found = await Json(await client.GetAsync("api/v0/ai-assistant/search?query=" + Uri.EscapeDataString("согласует")));
         Assert.Contains(found.EnumerateArray(), r => r.ToString().Contains(session.ToString()));
         await Json(await client.PostAsync($"api/v0/ai-assistant/cancel-generation?sessionId={session}", null));
+        // the first question's id sent in another session leaves that question as it was
+        await SendAsync(client, Guid.NewGuid(), "Чужой вопрос", question);
+        Assert.Equal("Как оформить заказ?", (await Json(await client.GetAsync($"api/v0/ai-assistant/get-session?id={session}"))).GetProperty("messages")
+            .EnumerateArray().Single(m => m.GetProperty("id").GetString() == question).GetProperty("message").GetString());
     }
 
     [Fact]
@@ -226,6 +235,11 @@ public class JobsAiTests
         bool Answered() { lock (events) return events.Any(e => e.TryGetProperty("message", out var m) && m.GetString()!.Contains("Оператор")); }
         for (var i = 0; i < 100 && !Answered(); i++) await Task.Delay(100);
         Assert.True(Answered());
+        // a tool under the event-log load right creates a business process
+        await hub.InvokeAsync("SendIntelligenceMessage", new { sessionId = session.ToString(), message = "Вызови CreateBusinessProcess {\"name\":\"Orders by agent\"}" });
+        bool Created() { lock (events) return events.Any(e => e.TryGetProperty("message", out var m) && m.GetString()!.Contains("«Orders by agent» создан")); }
+        for (var i = 0; i < 100 && !Created(); i++) await Task.Delay(100);
+        Assert.True(Created());
 
         // on a process's home page the chat saves an object type: it is the user's, not the AI system's
         var process = await LicensedProcessAsync(server, client);
@@ -285,7 +299,7 @@ public class JobsAiTests
     [Fact]
     public async Task An_MCP_operator_is_added_checked_and_lists_its_sources()
     {
-        if (await AiClientAsync() is not var (_, client, _)) return;
+        if (await AiClientAsync() is not var (server, client, _)) return;
         var id = await AddOperatorAsync(client, "operator-pat");
         var health = await Json(await client.PostAsync($"api/v0/ai/integrations/operators/{id}/health", null));
         Assert.Equal("healthy", health.GetProperty("status").GetString());
@@ -294,6 +308,17 @@ public class JobsAiTests
         Assert.Equal("Jira", sources[0].GetProperty("name").GetString());
         var listed = (await Json(await client.GetAsync("api/v0/ai/integrations/operators"))).EnumerateArray().Single(o => o.GetProperty("id").GetGuid() == id);
         Assert.Equal("healthy", listed.GetProperty("healthStatus").GetString());
+
+        // a user who only views the AI module lists it, and adds, changes and removes none
+        var (viewer, _) = await server.UserClientAsync(client, PMLicenseTypes.Professional, PMLicenseTypes.LicensedForEdit);
+        Assert.Contains((await Json(await viewer.GetAsync("api/v0/ai/integrations/operators"))).EnumerateArray(), o => o.GetProperty("id").GetGuid() == id);
+        Assert.Equal([HttpStatusCode.Forbidden, HttpStatusCode.Forbidden, HttpStatusCode.Forbidden], new[]
+        {
+            (await viewer.PostAsJsonAsync("api/v0/ai/integrations/operators", new { name = "Оператор", baseUrl = await operatorMcp.Value, pat = "operator-pat" })).StatusCode,
+            (await viewer.PutAsJsonAsync($"api/v0/ai/integrations/operators/{id}", new { pat = "wrong-pat" })).StatusCode,
+            (await viewer.DeleteAsync($"api/v0/ai/integrations/operators/{id}")).StatusCode,
+        });
+        Assert.Equal("healthy", (await Json(await client.PostAsync($"api/v0/ai/integrations/operators/{id}/health", null))).GetProperty("status").GetString());
     }
 
     [Fact]

@@ -5,6 +5,7 @@ using System.Net.Http.Json;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using Microsoft.AspNetCore.Identity;
+using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
 using QLicenseCore;
 using WelveLia.Infrastructure.Identity;
@@ -382,6 +383,14 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
         var login = await Json(anonymous.GetAsync("api/v0/login-settings"));
         Assert.False(login.GetProperty("ad").GetProperty("useAdAuth").GetBoolean());
         Assert.Empty(login.GetProperty("openid").EnumerateArray());
+        // A stored login page group's DisplaySlider is what the login page gets.
+        using (var scope = server.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<PSDatabaseContext>();
+            db.Settings.Add(new WelveLia.Domain.Core.Settings.Entity.Setting { Key = 16, Value = """{"title":"Login page","settings":{"DisplaySlider":{"type":"bool","value":"true","title":"Display slider"}}}""" });
+            await db.SaveChangesAsync();
+        }
+        Assert.True((await Json(anonymous.GetAsync("api/v0/login-settings"))).GetProperty("slider").GetProperty("enabled").GetBoolean());
 
         // The culture cookie is not essential: it is written once the visitor has consented to cookies.
         using var consented = new HttpRequestMessage(HttpMethod.Post, "api/v0/set-language?culture=en") { Headers = { { "Cookie", ".AspNet.Consent=yes" } } };
@@ -521,6 +530,16 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
 
         var calls = await Json(client.PostAsJsonAsync("api/v0/audits/get-api-calls-records", new { searchText = "groups/create", pager = new { currentPage = 1, countOnPage = 1 } }));
         Assert.Contains(group, calls.GetProperty("auditRecords")[0].GetProperty("operationObjectParams").GetString());
+        // Failed requests are API-call records too: with a JSON error's message, and with a plain-text error.
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("api/v0/groups/999999")).StatusCode);
+        var template = Guid.NewGuid().ToString();
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync($"api/v0/regulation-templates/{template}/export", new { })).StatusCode);
+        using (var auditScope = server.Services.CreateScope())
+        {
+            var apiCalls = auditScope.ServiceProvider.GetRequiredService<AuditDbContext>().ApiAuditRecords;
+            Assert.False(string.IsNullOrEmpty(apiCalls.Single(r => r.OperationObject == "/api/v0/groups" && r.OperationObjectId == "999999").Message));
+            Assert.Equal("Failed", apiCalls.Single(r => r.OperationObjectId == template).OperationResult);
+        }
 
         // The archive is locked with the installation's licence UID.
         var archive = await client.GetAsync("api/v0/audits/upload-technical-data");
@@ -620,6 +639,7 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
                 // the access audit counts core licences
                 await GiveLicence(server, ids[^1], PMLicenseTypes.CoreLicense, LicenseStatus.Active, TimeSpan.FromHours(12));
                 users.Add(Plain(server));
+                users[^1].DefaultRequestHeaders.UserAgent.ParseAdd("Mozilla/5.0 (X11; Linux x86_64; rv:128.0) Gecko/20100101 Firefox/128.0");
                 users[^1].DefaultRequestHeaders.Authorization = new("Bearer", (await Json(SignIn(users[^1], name, "Passw0rd!x"))).GetProperty("accessToken").GetString());
             }
             var (anna, boris) = (users[0], users[1]);
@@ -672,6 +692,15 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
             await Json(Rename(anna));
 
             Assert.Equal((HttpStatusCode.Forbidden, HttpStatusCode.Forbidden), ((await Canvas(boris)).StatusCode, (await Track(boris, "Mine")).StatusCode));
+            // the map's events: anna, who reads it, subscribes to them; boris is refused
+            async Task Subscribe(HttpClient user)
+            {
+                await using var hub = JobsMapsTests.Hub(user);
+                await hub.StartAsync();
+                await hub.InvokeAsync("AddMapByIdEventsSubscriber", map);
+            }
+            await Subscribe(anna);
+            await Assert.ThrowsAsync<Microsoft.AspNetCore.SignalR.HubException>(() => Subscribe(boris));
             Assert.False((await Json(boris.GetAsync($"api/v0/catalogs/{catalog}/get-data?dataSetType=Catalog&pageSize=50"))).GetProperty("isAllowToEdit").GetBoolean());
             Assert.Equal(HttpStatusCode.Forbidden, (await Rename(boris)).StatusCode);
 
@@ -685,6 +714,13 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
             await Json(client.PostAsJsonAsync($"api/v0/share/map/{map}", new { role = "Reader", userIds = new[] { ids[1] } }));
             Assert.Equal(1, (await Json(Canvas(boris))).GetProperty("nodes").GetArrayLength());
             Assert.Equal(HttpStatusCode.Forbidden, (await Track(boris, "Mine")).StatusCode);
+
+            // a rule lets the other read the logs: Anna's session is listed to him, and not ended by him
+            await Json(client.PostAsJsonAsync("api/v0/access-rules", new { enable = true, name = Unique("Boris reads logs"), permissionKeys = new[] { "permission.admin.logs.module.view" },
+                userFilters = new[] { new { type = 1, @operator = "Equals", equal = new[] { ids[1] } } }, resources = Array.Empty<object>() }));
+            var session = Assert.Single((await Json(boris.GetAsync($"api/v0/user-sessions/active?SearchText={names[0]}&Pager.CurrentPage=1&Pager.CountOnPage=50"))).GetProperty("data").EnumerateArray());
+            Assert.Equal(HttpStatusCode.Forbidden, (await boris.DeleteAsync($"api/v0/user-sessions/{session.GetProperty("sessionId").GetString()}/terminate")).StatusCode);
+            await Json(anna.GetAsync("api/v0/profile"));
         }, own: true);
     }
     // An LDAP connector request for the test's directory.

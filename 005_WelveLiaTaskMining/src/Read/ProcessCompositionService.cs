@@ -35,12 +35,10 @@ public class ProcessCompositionService
             .Where(process => process.RunId == run.Value && process.LocalId == localId);
         // Under a department policy the process needs an occurrence on an allowed-department trace, as its details do.
         if (allowedDepartments is not null)
-            processes = processes.Where(process => _context.EpisodeProcessOccurrences.Any(occurrence =>
-                occurrence.RunId == run.Value && occurrence.EpisodeProcessId == process.Id
-                && _context.TraceTimes.Any(trace => trace.RunId == run.Value && trace.TraceId == occurrence.TraceId
-                    && (string.IsNullOrEmpty(trace.Department)
-                        ? allowedDepartments.Contains("NO_DEPARTMENT")
-                        : allowedDepartments.Contains(trace.Department)))));
+        {
+            var idsAllowed = ProcessReadService.AllowedDepartmentProcessIds(_context, run.Value, allowedDepartments);
+            processes = processes.Where(process => idsAllowed.Contains(process.Id));
+        }
         var processId = await processes
             .Select(process => (int?)process.Id)
             .FirstOrDefaultAsync(cancellationToken);

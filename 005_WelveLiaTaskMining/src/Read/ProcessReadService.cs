@@ -46,16 +46,16 @@ public class ProcessReadService
     /// Processes of the run that contain at least one occurrence on an
     /// allowed-department trace.
     /// </summary>
-    private IQueryable<int> AllowedDepartmentProcessIds(int runId, IReadOnlySet<string> allowedDepartments)
+    internal static IQueryable<int> AllowedDepartmentProcessIds(TaskMiningDbContext context, int runId, IReadOnlySet<string> allowedDepartments)
     {
         // A trace with a null or empty department is matched only through the "NO_DEPARTMENT"
         // entry, and the same mapping is repeated in GetOccurrenceOperationsAsync. An empty set
         // matches nothing and hides every process. The result stays a composable query that
         // callers use as a subquery.
-        return _context.EpisodeProcessOccurrences
+        return context.EpisodeProcessOccurrences
             .Where(occurrence => occurrence.RunId == runId)
             .Join(
-                _context.TraceTimes.Where(trace => trace.RunId == runId
+                context.TraceTimes.Where(trace => trace.RunId == runId
                     && (string.IsNullOrEmpty(trace.Department)
                         ? allowedDepartments.Contains("NO_DEPARTMENT")
                         : allowedDepartments.Contains(trace.Department))),
@@ -260,7 +260,7 @@ public class ProcessReadService
         // A null set means no department policy applies. An empty set returns no processes.
         if (allowedDepartments is not null)
         {
-            var idsAllowed = AllowedDepartmentProcessIds(run.Value, allowedDepartments);
+            var idsAllowed = AllowedDepartmentProcessIds(_context, run.Value, allowedDepartments);
             query = query.Where(process => idsAllowed.Contains(process.Id));
         }
         if (themeLocalId is int themeFilter)
@@ -355,7 +355,7 @@ public class ProcessReadService
         var query = FilteredProcesses(run.Value, filter);
         if (allowedDepartments is not null)
         {
-            var idsAllowed = AllowedDepartmentProcessIds(run.Value, allowedDepartments);
+            var idsAllowed = AllowedDepartmentProcessIds(_context, run.Value, allowedDepartments);
             query = query.Where(process => idsAllowed.Contains(process.Id));
         }
         var process = await query.FirstOrDefaultAsync(item => item.LocalId == localId, cancellationToken);

@@ -31,13 +31,8 @@ public class ShowcaseRenameService
         var item = await _context.EpisodeProcesses.FirstOrDefaultAsync(
             x => x.RunId == epoch && x.LocalId == localId, cancellationToken);
         if (item is null) return false;
-        if (allowedDepartments is not null && !await _context.EpisodeProcessOccurrences.AnyAsync(
-                occurrence => occurrence.RunId == epoch && occurrence.EpisodeProcessId == item.Id
-                    && _context.TraceTimes.Any(trace => trace.RunId == epoch && trace.TraceId == occurrence.TraceId
-                        && (string.IsNullOrEmpty(trace.Department)
-                            ? allowedDepartments.Contains("NO_DEPARTMENT")
-                            : allowedDepartments.Contains(trace.Department))),
-                cancellationToken))
+        if (allowedDepartments is not null && !await ProcessReadService.AllowedDepartmentProcessIds(_context, epoch, allowedDepartments)
+                .ContainsAsync(item.Id, cancellationToken))
             return false;
         // Stored trimmed, so "  Billing " becomes "Billing".
         item.LlmName = name.Trim();

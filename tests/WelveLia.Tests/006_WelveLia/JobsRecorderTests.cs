@@ -135,10 +135,14 @@ public class JobsRecorderTests
         return (unit, day);
     });
 
-    /// <summary>A user whom an access rule gives only the task-mining view, used while access rules are switched on.</summary>
-    static async Task AsViewerAsync(ServerFixture server, HttpClient admin, Func<HttpClient, Task> use)
+    /// <summary>
+    /// A user whom an access rule gives only the task-mining view, used while access rules are switched on: on a start of its
+    /// own on this server's databases, so that the other tests' server keeps the seeded settings.
+    /// </summary>
+    static Task AsViewerAsync(ServerFixture server, Func<HttpClient, Task> use) => server.AgainAsync(async again =>
     {
-        var (viewer, id) = await server.UserClientAsync(admin, PMLicenseTypes.Professional, PMLicenseTypes.LicensedForEdit);
+        var admin = await again.AdminClientAsync(PMLicenseTypes.Professional, PMLicenseTypes.LicensedForEdit);
+        var (viewer, id) = await again.UserClientAsync(admin, PMLicenseTypes.Professional, PMLicenseTypes.LicensedForEdit);
         await Json(await admin.PostAsJsonAsync("api/v0/access-rules", new { enable = true, name = Unique("Views task mining"), permissionKeys = new[] { "permission.task-mining.module.view" },
             userFilters = new[] { new { type = 1, @operator = "Equals", equal = new[] { id } } }, resources = Array.Empty<object>() }));
         Task Rules(bool on) => Json(admin.PostAsJsonAsync("api/v0/settings/save", new Dictionary<string, object>
@@ -146,7 +150,7 @@ public class JobsRecorderTests
         await Rules(true);
         try { await use(viewer); }
         finally { await Rules(false); }
-    }
+    });
 
     static async Task<HttpResponseMessage> Ok(HttpResponseMessage response)
     {
@@ -381,7 +385,7 @@ public class JobsRecorderTests
         // an action is not deleted by a user who only views task mining, nor under another project
         var pay = actions.EnumerateArray().Single(a => a.GetProperty("name").GetString() == "Pay an invoice").GetProperty("id").GetGuid();
         var other = (await Json(await client.PostAsJsonAsync("api/v0/task-recorder-projects/", new { name = Unique("Other project ") }))).GetGuid();
-        await AsViewerAsync(server, client, async viewer =>
+        await AsViewerAsync(server, async viewer =>
         {
             await Json(await viewer.PostAsJsonAsync($"api/v0/task-recorder-projects/action-templates?projectId={project}", Array.Empty<string>()));
             Assert.Equal(HttpStatusCode.Forbidden, (await viewer.DeleteAsync($"api/v0/task-recorder-projects/action?projectId={project}&actionId={pay}")).StatusCode);
@@ -518,7 +522,7 @@ public class JobsRecorderTests
         var set = Schedule(await Calendar());
         Assert.Equal(("08:00", "13:00", "Saturday,Sunday", day.AddDays(10)), set);
         // a user who views task mining reads it, and neither resets nor changes it
-        await AsViewerAsync(server, client, async viewer =>
+        await AsViewerAsync(server, async viewer =>
         {
             await Json(await viewer.GetAsync("api/v0/task-recorder-calendar?searchString=g3-pc"));
             Assert.Equal(HttpStatusCode.Forbidden, (await viewer.DeleteAsync($"api/v0/task-recorder-calendar/{unit.Id}")).StatusCode);

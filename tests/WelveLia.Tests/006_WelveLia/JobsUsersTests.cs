@@ -102,7 +102,7 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
         new(new SocketsHttpHandler { UseCookies = false, AllowAutoRedirect = false }) { BaseAddress = server.CreateClient().BaseAddress };
 
     // A user with the built-in Basic role, in the given groups; its id.
-    static async Task<string> CreateUser(HttpClient client, string name, params int[] groups)
+    internal static async Task<string> CreateUser(HttpClient client, string name, params int[] groups)
     {
         var basic = (await Json(client.GetAsync("api/v0/user-roles/user-roles"))).EnumerateArray().Single(r => r.GetProperty("code").GetString() == "Basic");
         var created = await Json(client.PostAsJsonAsync("api/v0/users", new
@@ -113,7 +113,7 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
         return created.GetProperty("id").GetString()!;
     }
 
-    static Task<HttpResponseMessage> SignIn(HttpClient client, string userName, string password) =>
+    internal static Task<HttpResponseMessage> SignIn(HttpClient client, string userName, string password) =>
         client.PostAsJsonAsync("api/v0/auth/token", new { userName, password });
 
     static Task<JsonElement> SaveSettings(HttpClient client, string key, object settings) =>
@@ -610,7 +610,7 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
         }
     }
     // A licence row for the user, as an allocation past the licence check would leave it.
-    static async Task GiveLicence(ServerFixture server, string userId, PMLicenseTypes type, LicenseStatus status, TimeSpan lasts)
+    internal static async Task GiveLicence(ServerFixture server, string userId, PMLicenseTypes type, LicenseStatus status, TimeSpan lasts)
     {
         using var scope = server.Services.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<PSDatabaseContext>();

@@ -150,18 +150,11 @@ public sealed class ServerFixture : WebApplicationFactory<Program>
     public async Task<(HttpClient client, string id)> UserClientAsync(HttpClient admin, params PMLicenseTypes[] licences)
     {
         var name = Unique("user");
-        var basic = (await Json(admin.GetAsync("api/v0/user-roles/user-roles"))).EnumerateArray().Single(r => r.GetProperty("code").GetString() == "Basic");
-        var id = (await Json(admin.PostAsJsonAsync("api/v0/users", new { userName = name, displayName = name, email = $"{name}@example.org", password = "Passw0rd!x",
-            password_confirm = "Passw0rd!x", role = basic.GetProperty("id").GetString(), groups = Array.Empty<int>() }))).GetProperty("id").GetString()!;
-        using (var scope = Services.CreateScope())
-        {
-            var db = scope.ServiceProvider.GetRequiredService<PSDatabaseContext>();
-            foreach (var licence in licences)
-                db.Add(new UserLicense { Name = licence.ToString(), LicenseType = licence, LicenseStatus = LicenseStatus.Valid, LicenseUID = Guid.NewGuid().ToString(), EndDate = DateTime.UtcNow.AddDays(1), UserLicenseRelationships = [new() { UserId = id }] });
-            await db.SaveChangesAsync();
-        }
+        var id = await JobsUsersTests.CreateUser(admin, name);
+        foreach (var licence in licences)
+            await JobsUsersTests.GiveLicence(this, id, licence, LicenseStatus.Valid, TimeSpan.FromDays(1));
         var client = CreateClient();
-        client.DefaultRequestHeaders.Authorization = new("Bearer", (await Json(client.PostAsJsonAsync("api/v0/auth/token", new { userName = name, password = "Passw0rd!x" }))).GetProperty("accessToken").GetString());
+        client.DefaultRequestHeaders.Authorization = new("Bearer", (await Json(JobsUsersTests.SignIn(client, name, "Passw0rd!x"))).GetProperty("accessToken").GetString());
         return (client, id);
     }
 

@@ -323,7 +323,7 @@ public class JobsCatalogsTests
     }
 
     // A catalog made with a file's data: create-catalog-with-data makes the catalog and imports the file's rows; it is
-    // listed and read back as a catalog.
+    // listed and read back as a catalog. Without the file's cached settings (no upload step) it is refused and no catalog is made.
     [Fact]
     public async Task Catalog_created_with_the_data_of_a_file()
     {
@@ -331,7 +331,7 @@ public class JobsCatalogsTests
         var name = Unique("Vendors ");
         var file = "Code;Amount\nV-1;1\nV-2;2\nV-3;3\n"u8.ToArray();
         var config = await Uploaded(client, 5, file, "vendors.csv");
-        var id = (await Json(client.PostAsync("api/v0/catalogs/create-catalog-with-data", new MultipartFormDataContent
+        MultipartFormDataContent Form(string name, string? config) => new()
         {
             { new ByteArrayContent(file), "file", "vendors.csv" },
             { new StringContent(JsonSerializer.Serialize(new { name, tagIds = Array.Empty<int>(), fields = new object[]
@@ -340,9 +340,13 @@ public class JobsCatalogsTests
                 new { alias = "Amount", dataType = "integer", displayOrder = 2 },
             } })), "dataSetToCreate" },
             { new StringContent(JsonSerializer.Serialize(new { cacheSourceConfigName = config })), "datasetPreviewImportRequest" },
-        }))).GetGuid();
+        };
+        var id = (await Json(client.PostAsync("api/v0/catalogs/create-catalog-with-data", Form(name, config)))).GetGuid();
         Assert.Contains(id, (await Json(client.GetAsync("api/v0/catalogs/get-catalogs"))).EnumerateArray().Select(c => c.GetProperty("id").GetGuid()));
         Assert.Equal(["V-1", "V-2", "V-3"], await Codes(client, id));
+
+        Assert.False((await client.PostAsync("api/v0/catalogs/create-catalog-with-data", Form(name + " unsent", null))).IsSuccessStatusCode);
+        Assert.DoesNotContain(name + " unsent", (await Json(client.GetAsync("api/v0/catalogs/get-catalogs"))).EnumerateArray().Select(c => c.GetProperty("name").GetString()));
     }
 
     // A catalog is bound to BPMN's input data element as an object source; a BPMN map lists it among its sources, the

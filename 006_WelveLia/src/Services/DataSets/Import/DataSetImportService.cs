@@ -221,11 +221,7 @@ namespace WelveLia.Services.DataSets.Import
             UserDto user,
             CancellationToken cancellationToken)
         {
-            // 1. Создаём DataSet
-            var dataSetId = await _dataSetFacade
-                .CreateDataSetAsync(dataSetDtoToCreate, DataSetType.Catalog, user.Id, cancellationToken);
-
-            // 2. Проверяем конфиг в cache
+            // 1. Проверяем конфиг в cache
             if (cacheSourceConfigName is null)
                 throw new NotFoundException("Cache source config not found");
 
@@ -235,6 +231,10 @@ namespace WelveLia.Services.DataSets.Import
 
             if (!cacheExist)
                 throw new NotFoundException(_localizer["ImportingDataNotFound"].ToString());
+
+            // 2. Создаём DataSet
+            var dataSetId = await _dataSetFacade
+                .CreateDataSetAsync(dataSetDtoToCreate, DataSetType.Catalog, user.Id, cancellationToken);
 
             // Any exception from the import or the upload deletes the dataset created above. It is
             // then rethrown with `throw;`, which keeps the original stack trace.

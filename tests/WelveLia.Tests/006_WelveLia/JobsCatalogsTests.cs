@@ -349,6 +349,32 @@ public class JobsCatalogsTests
         Assert.DoesNotContain(name + " unsent", (await Json(client.GetAsync("api/v0/catalogs/get-catalogs"))).EnumerateArray().Select(c => c.GetProperty("name").GetString()));
     }
 
+    // The import preview of the rows to delete, on a table of a two-field key holding (A, B) and (B, A): each key shows
+    // the stored row whose key fields hold its values in their order.
+    [Fact]
+    public async Task Import_preview_shows_the_rows_to_delete_by_their_keys_in_field_order()
+    {
+        if (await Admin() is not var (_, client)) return;
+        var name = Unique("Routes ");
+        await Json(client.PostAsJsonAsync("api/v0/catalogs/create-catalog", new { id = Guid.NewGuid(), name, tagIds = Array.Empty<int>(), fields = new object[]
+        {
+            new { alias = "From", dataType = "text", isRequired = true, isPrimaryKey = true, isPartOfCompositePrimaryKey = true, isMain = true, displayOrder = 1 },
+            new { alias = "To", dataType = "text", isRequired = true, isPrimaryKey = true, isPartOfCompositePrimaryKey = true, displayOrder = 2 },
+        } }));
+        var id = (await Json(client.GetAsync("api/v0/catalogs/get-catalogs"))).EnumerateArray().Single(c => c.GetProperty("name").GetString() == name).GetProperty("id").GetGuid();
+        await Json(AddRows(client, id, new Dictionary<string, object> { ["From"] = "A", ["To"] = "B" }, new Dictionary<string, object> { ["From"] = "B", ["To"] = "A" }));
+        var preview = await Json(client.PostAsJsonAsync("api/v0/catalogs/get-org-struct-rows-for-import", new { fileDataSetsTablesData = Array.Empty<object>(), getRowsForImportRequest = new
+        {
+            needRemoveExistRows = true, rowsType = 3, dataSetImportMetric = new Dictionary<Guid, object> { [id] = new
+            {
+                dataSetName = name, rowsKeysToAdd = Array.Empty<string[]>(), rowsKeysToUpdate = Array.Empty<string[]>(), rowsKeysToDelete = new[] { new[] { "B", "A" }, new[] { "A", "B" } }, rulesViolation = Array.Empty<object>()
+            } }
+        } }));
+        string Value(JsonElement row, string field) => row.GetProperty("values").EnumerateArray().Single(v => v.GetProperty("columnName").GetString()!.EndsWith(field)).GetProperty("value").GetString()!;
+        var rows = preview.GetProperty(name).GetProperty("result").GetProperty("rows").EnumerateArray().Select(r => Value(r, ".From") + ">" + Value(r, ".To"));
+        Assert.Equal(["B>A", "A>B"], rows);
+    }
+
     // A catalog is bound to BPMN's input data element as an object source; a BPMN map lists it among its sources, the
     // repository search and the source's rows find a row by its name (whole, in any case); no map uses it yet.
     [Fact]

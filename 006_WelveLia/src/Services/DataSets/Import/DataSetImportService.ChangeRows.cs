@@ -126,14 +126,13 @@ namespace WelveLia.Services.DataSets.Import
                                 {
                                     var pkValuesInRow = pkFields
                                         .Select(pk => x.TryGetValue(pk.Name, out var valueJson) ? valueJson : null)
-                                        .Where(v => v != null)
-                                        .ToHashSet();
+                                        .Where(v => v != null);
 
-                                    // A stored row matches only when its non-null key values form
-                                    // the same set as the key, in any order. For example, key
-                                    // ["5","A"] matches a row whose key fields hold "A" and "5".
-                                    return rowToDelete.All(val => pkValuesInRow.Contains(val))
-                                           && pkValuesInRow.Count == rowToDelete.Count;
+                                    // A stored row matches only when its non-null key values equal
+                                    // the key, field by field in the key fields' order. For example,
+                                    // key ["5","A"] matches a row whose key fields hold "5" and "A",
+                                    // not one whose key fields hold "A" and "5".
+                                    return pkValuesInRow.SequenceEqual(rowToDelete);
                                 }) ?? [];
 
                                 var dataSetChangeValues = new List<DataSetValueChange>();
@@ -262,19 +261,17 @@ namespace WelveLia.Services.DataSets.Import
                         // Сейчас мы просто добавляем строки в массив, чтобы с ними можно было дальше работать в повестве в превью данных
                         foreach (var rowToDelete in importMetric.RowsKeysToAdd)
                         {
-                            // Same set-style key match as for deletion, but into an array, so a
-                            // repeated key value counts twice toward the length check.
+                            // Same key match as for deletion, field by field in the key
+                            // fields' order, on the file row's key columns.
                             var excelRow = excelDataSet.Rows.FirstOrDefault(x =>
                             {
                                 var pkValuesInRow = pkFields
                                     .Select(pk => x.Columns.TryGetValue(pk.Alias, out var value)
                                         ? value?.ToString()
                                         : null)
-                                    .Where(v => v != null)
-                                    .ToArray();
+                                    .Where(v => v != null);
 
-                                return rowToDelete.All(val => pkValuesInRow.Contains(val))
-                                       && pkValuesInRow.Length == rowToDelete.Count;
+                                return pkValuesInRow.SequenceEqual(rowToDelete);
                             }) ?? new ExcelRowDataSpecification();
 
 

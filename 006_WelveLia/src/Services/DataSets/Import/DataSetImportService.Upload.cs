@@ -128,7 +128,8 @@ public partial class DataSetImportService : IDataSetImportService
             var fileDataSetsRows = fileDataSetTable.Rows.Select(x => (Dictionary<string, object>)x.Columns).ToArray();
             var dataSetFields = dataSetData.Fields.Where(x => x.IsPrimaryKey).ToArray();
             var primaryKeyIds = dataSetFields.Select(x => x.Id).ToArray();
-            var primaryKeyNames = dataSet.Fields.Where(x => primaryKeyIds.Contains(x.Id)).Select(x => x.Name).ToArray();
+            // In the stored key fields' order, the order in which the preview's rows match the keys.
+            var primaryKeyNames = primaryKeyIds.Select(id => dataSet.Fields.First(x => x.Id == id).Name).ToArray();
             var primaryKeyAliases = dataSetFields.Select(x => x.Alias).ToArray();
             // ToDictionary throws if two key fields share a name or an alias.
             var primaryKeysNamesOnAliases = dataSet.Fields.Where(x => primaryKeyIds.Contains(x.Id)).ToDictionary(x => x.Name, x => x.Alias);

@@ -177,10 +177,7 @@ namespace WelveLia.AI.Services
                 // 3. Compute file hash for change detection
                 var fileHash = ComputeSha256Hash(markdownContent);
 
-                // 4. Delete existing fragments for this file
-                await _vectorStore.DeleteByFilePathAsync(filePath, cancellationToken);
-
-                // 5. Fragment the document using hybrid approach
+                // 4. Fragment the document using hybrid approach
                 var fragments = await _fragmentationService.FragmentDocumentAsync(
                     documentId,
                     markdownContent,
@@ -192,7 +189,7 @@ namespace WelveLia.AI.Services
                     fragments.Count,
                     filePath);
 
-                // 6. Convert to DocFragmentRecord with embeddings
+                // 5. Convert to DocFragmentRecord with embeddings
                 var records = fragments
                      .Where(fragment => 
                             fragment.Embedding != null && 
@@ -211,13 +208,14 @@ namespace WelveLia.AI.Services
                     })
                     .ToList();
 
-                // 7. Upsert fragments to vector store
+                // 6. Delete existing fragments for this file and upsert the new ones to vector store
                 if (records.Count > 0)
                 {
-                    // Old fragments were deleted by file path, not by DocumentId, because many
-                    // files share one id. If this branch is skipped, nothing replaces them and no
-                    // metadata is written. If a later step throws, the deleted fragments are not
-                    // restored.
+                    // Old fragments are deleted through this file's path, and only once new
+                    // fragments with embeddings exist: if this branch is skipped, or fragmentation
+                    // throws, they stay and no metadata is written. If the upsert throws, the
+                    // deleted fragments are not restored.
+                    await _vectorStore.DeleteByFilePathAsync(filePath, cancellationToken);
                     await _vectorStore.UpsertAsync(records, cancellationToken);
 
                     _logger.LogInformation(
@@ -225,7 +223,7 @@ namespace WelveLia.AI.Services
                         records.Count,
                         filePath);
 
-                    // 8. Update file metadata
+                    // 7. Update file metadata
                     var metadata = new IndexedFileMetadata
                     {
                         Id = Guid.NewGuid(),

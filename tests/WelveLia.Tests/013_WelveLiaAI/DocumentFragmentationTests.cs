@@ -1,4 +1,6 @@
 using System.Reflection;
+using Microsoft.Extensions.Logging.Abstractions;
+using WelveLia.AI.Infrastructure;
 using WelveLia.AI.Services;
 using Xunit;
 
@@ -26,5 +28,30 @@ public class DocumentFragmentationTests
         Assert.Equal("Оплата по карте", fragments[2].ContentPlain);
         Assert.Equal(["Доставка"], fragments[4].SectionPath);
         Assert.Equal(fragments[4].ContentPlain.Length, fragments[4].Embedding.ToArray()[0]);
+    }
+
+    public class Down : DispatchProxy
+    {
+        protected override object? Invoke(MethodInfo? method, object?[]? args) => throw new HttpRequestException("embeddings down");
+    }
+
+    public class Store : DispatchProxy
+    {
+        public List<string> Calls { get; } = [];
+        protected override object? Invoke(MethodInfo? method, object?[]? args) { Calls.Add(method!.Name); return Task.CompletedTask; }
+    }
+
+    // A file indexed again while the embedding service fails keeps its indexed fragments: nothing is deleted.
+    [Fact]
+    public async Task Reindex_while_embeddings_fail_keeps_the_indexed_fragments()
+    {
+        var store = DispatchProxy.Create<IVectorStoreService, Store>();
+        var llm = DispatchProxy.Create<ILLMService, Down>();
+        var file = Path.GetTempFileName();
+        await File.WriteAllTextAsync(file, "# Заказ\nТекст");
+        var service = new KnowledgeBaseService(store, llm, new DocumentFragmentationService(llm, store), NullLogger<KnowledgeBaseService>.Instance);
+        await Assert.ThrowsAsync<HttpRequestException>(() => service.IndexDocumentAsync(file));
+        File.Delete(file);
+        Assert.Empty(((Store)(object)store).Calls);
     }
 }

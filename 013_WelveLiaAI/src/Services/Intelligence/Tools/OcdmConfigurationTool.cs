@@ -40,7 +40,7 @@ public sealed class OcdmConfigurationTool
     /// предела 100k x 100k — на порядки больше памяти/времени. Берём разумный
     /// топ по идентификатору; объекты сверх лимита логируются как усечение.
     /// </summary>
-    private const int MaxInstanceCandidates = 100000;
+    private const int MaxInstanceCandidates = 10000;
 
     public OcdmConfigurationTool(
         AiDbContext dbContext,

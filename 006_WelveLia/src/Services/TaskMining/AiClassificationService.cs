@@ -198,7 +198,7 @@ public class AiClassificationService(ILLMService llmService, SignalRService sign
                         required = new[] { "Index", "ProcessName", "Description" }
                     }
                 },
-                required = new[] { "programs" }
+                required = new[] { "results" }
             };
 
             // The response language is the current culture's name, such as ru-RU, so it follows

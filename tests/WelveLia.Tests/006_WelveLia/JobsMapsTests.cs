@@ -452,6 +452,9 @@ public class JobsMapsTests
             new { commandType = "addNode", actionId = Guid.NewGuid(), nodeId = first, x = 0, y = 0, width = 120, height = 60, type = "task", label = "Заказать", properties }
         }));
         Assert.True(node.GetProperty("isAllCommandsSucceeded").GetBoolean());
+        // the node's property is in the map's history as the node is
+        Assert.Contains((await Json(client.GetAsync($"api/v0/map/{mapId}/activity-history/{DateTime.UtcNow:yyyy-MM-dd}"))).EnumerateArray(),
+            e => e.GetProperty("eventData").GetProperty("eventSubject").GetString() == "NodeProperty");
         var connector = await Json(await client.PostAsJsonAsync(track, new object[]
         {
             Node(second, "Получить", 300),

@@ -401,6 +401,7 @@ public partial class MapActivityHistoryService : IMapActivityHistoryService, ISc
         nameof(NestedMapLinked),
         nameof(MarkerAddedToNode),
         nameof(NodeAddedToMap),
+        nameof(PropertyAddedToNode),
         nameof(PropertyTemplateAttachedToCallout),
         nameof(MapReferenced)
     ];

@@ -56,7 +56,7 @@ public class BpmnAutoLayoutService
             if (graph.Nodes.Count == 0)
             {
                 _logger.LogWarning("No nodes in graph for process: {ProcessName}", processMap.Name);
-                return Task.FromResult(ConvertToMapDto(processMap, graph, notationIdByName, notationConnectors!));
+                return Task.FromResult(ConvertToMapDto(processMap, graph, notationIdByName, notationConnectors));
             }
 
             _logger.LogDebug("Assigning layers to nodes...");
@@ -78,14 +78,14 @@ public class BpmnAutoLayoutService
                 "Auto-layout completed for process: {ProcessName}. Objective function: {Objective:F2}",
                 processMap.Name, graph.ComputeObjectiveFunction());
 
-            return Task.FromResult(ConvertToMapDto(processMap, graph, notationIdByName, notationConnectors!));
+            return Task.FromResult(ConvertToMapDto(processMap, graph, notationIdByName, notationConnectors));
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "Failed to apply auto-layout for process: {ProcessName}", processMap.Name);
             // A null graph selects the fallback branch, which ignores any partial layout from the
             // failed pass.
-            return Task.FromResult(ConvertToMapDto(processMap, null, notationIdByName, notationConnectors!));
+            return Task.FromResult(ConvertToMapDto(processMap, null, notationIdByName, notationConnectors));
         }
     }
 
@@ -102,26 +102,28 @@ public class BpmnAutoLayoutService
         return new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(id)));
     }
 
-    private static MapConnectorDataDto BuildConnectorData(List<NotationConnector> notationConnectors)
+    private static MapConnectorDataDto BuildConnectorData(List<NotationConnector>? notationConnectors)
     {
-        // Every connector copies the style of the first SequenceFlow notation connector.
-        var defaultStyle = notationConnectors
-            .FirstOrDefault(nc => nc.ConnectionType == ConnectionType.Default)!.Style;
+        // Every connector copies the style of the first SequenceFlow notation connector. Without
+        // notation connectors, or without a SequenceFlow among them, connectors keep the DTO's
+        // defaults.
+        var defaultStyle = notationConnectors?
+            .FirstOrDefault(nc => nc.ConnectionType == ConnectionType.Default)?.Style;
 
         return new MapConnectorDataDto
         {
-            Color = defaultStyle.LineColor,
-            LineColor = defaultStyle.LineColor,
-            FontSize = defaultStyle.FontSize,
-            FontBold = defaultStyle.FontBold,
-            FontItalic = defaultStyle.FontItalic,
+            Color = defaultStyle?.LineColor,
+            LineColor = defaultStyle?.LineColor,
+            FontSize = defaultStyle?.FontSize ?? 0,
+            FontBold = defaultStyle?.FontBold ?? false,
+            FontItalic = defaultStyle?.FontItalic ?? false,
             LabelPosition = 50,
-            FontUnderline = defaultStyle.FontUnderline,
-            FontStrikethrough = defaultStyle.FontStrikethrough,
-            LabelBorderVisible = defaultStyle.LabelBorderVisible,
-            LabelBorderColor = defaultStyle.LabelBorderColor,
-            LabelBackgroundColor = defaultStyle.LabelBackgroundColor,
-            EdgeType = defaultStyle.EdgeType,
+            FontUnderline = defaultStyle?.FontUnderline ?? false,
+            FontStrikethrough = defaultStyle?.FontStrikethrough ?? false,
+            LabelBorderVisible = defaultStyle?.LabelBorderVisible ?? true,
+            LabelBorderColor = defaultStyle?.LabelBorderColor,
+            LabelBackgroundColor = defaultStyle?.LabelBackgroundColor,
+            EdgeType = defaultStyle?.EdgeType,
             ConnectionType = ConnectionType.Default,
             MarkerMiddle = string.Empty,
             Points = [],
@@ -130,7 +132,7 @@ public class BpmnAutoLayoutService
     }
 
     private MapDto ConvertToMapDto(ProcessMapDto processMap, LayoutGraph? graph,
-        Dictionary<string, Dictionary<string, int>> notationIdByName, List<NotationConnector> notationConnectors)
+        Dictionary<string, Dictionary<string, int>> notationIdByName, List<NotationConnector>? notationConnectors)
     {
         var nodes = new List<MapNodeDto>();
         var connectors = new List<MapConnectorDto>();

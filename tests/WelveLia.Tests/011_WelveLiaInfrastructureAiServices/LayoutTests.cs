@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Logging.Abstractions;
 using WelveLia.Application.DTOs.AiWizard;
 using WelveLia.Infrastructure.Ai.Models.Layout;
 using WelveLia.Infrastructure.Ai.Services.Layout;
@@ -43,6 +44,8 @@ public class LayoutTests
         AssertNoOverlap(graph);
         foreach (var edge in graph.Edges.Where(e => e.Type == EdgeType.SequenceFlow))
             Assert.True(edge.Source.CenterX < edge.Target.CenterX, $"{edge.Source.Id} is not left of {edge.Target.Id}");
+        // laid out without the notation's connectors, the map still comes back
+        Assert.Equal(6, new BpmnAutoLayoutService(NullLogger<BpmnAutoLayoutService>.Instance).ApplyLayoutAsync(map, new()).Result.Nodes.Count);
     }
 
     [Fact]

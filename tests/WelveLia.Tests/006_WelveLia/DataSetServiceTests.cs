@@ -127,6 +127,16 @@ public class DataSetServiceTests
         await Assert.ThrowsAsync<NotFoundException>(() =>
             service.AddRowsAsync(Guid.NewGuid(), [new() { ["Code"] = "A" }], DataSetType.Catalog, default)));
 
+    // Tree properties given a structure without data sets are refused, and the owner keeps its old rows.
+    [Fact]
+    public Task ChangeTreeProperty_Refused_KeepsOldRows() => WithCatalogService(async (_, db) =>
+    {
+        await db.Database.ExecuteSqlRawAsync("CREATE TABLE \"DataSets\".\"ProperyTable\" (\"FK_PropertyId\" integer); INSERT INTO \"DataSets\".\"ProperyTable\" VALUES (5)");
+        var tables = new TableManagementService(null!, new SqlDatabaseService(db), null!, NullLogger<TableManagementService>.Instance, new PostgresDialect(), null!, db, null!, null!);
+        await Assert.ThrowsAsync<NotFoundException>(() => tables.ChangeTreePropertyAsync(new(), new() { [5] = [[]] }, default));
+        Assert.Equal(1, await db.Database.SqlQueryRaw<int>("SELECT count(*)::int AS \"Value\" FROM \"DataSets\".\"ProperyTable\"").SingleAsync());
+    });
+
     // A relationship between fields saved earlier and no longer tracked is saved without inserting the fields again.
     [Fact]
     public Task AddRelationship_UntrackedFields_Saved() => WithCatalogService(async (service, db) =>

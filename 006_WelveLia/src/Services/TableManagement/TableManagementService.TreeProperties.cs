@@ -2,6 +2,7 @@ using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Logging;
 using WelveLia.Application.DTOs.DataSets;
 using WelveLia.Application.Exceptions;
+using WelveLia.Common.Extensions;
 using WelveLia.Domain.Common.Enums;
 using WelveLia.Domain.ProcessModeling.Entities.DataSets;
 using WelveLia.Domain.ProcessModeling.Entities.OHS;
@@ -182,10 +183,14 @@ public partial class TableManagementService : Application.Interfaces.TableManage
         HashSet<int> existedEntity =
             await this.CheckOrgStructPropertiesExist(values.Keys.Cast<object>().ToArray(),cToken);
 
-        if (existedEntity.Count > 0) // old properties existed,remove this first before insert new
-            await this.DeleteTreePropertiesAsync(existedEntity, cToken);
-        //insert new values
-        await this.InsertTreePropertyAsync(organizationalStructure, values, cToken);
+        // Delete and insert share one transaction, so a failed check or insert keeps the old rows.
+        await _databaseContext.ExecuteTransactionAsync(async (_, token) =>
+        {
+            if (existedEntity.Count > 0) // old properties existed,remove this first before insert new
+                await this.DeleteTreePropertiesAsync(existedEntity, token);
+            //insert new values
+            await this.InsertTreePropertyAsync(organizationalStructure, values, token);
+        }, null, cToken);
     }
 
     private async Task InsertTreePropertyAsync(OrganizationalStructure organizationalStructure, Dictionary<int, List<List<KeyValuePair<Guid, string>>>> values, CancellationToken cToken)

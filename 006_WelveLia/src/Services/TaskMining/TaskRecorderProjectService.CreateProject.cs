@@ -80,9 +80,9 @@ namespace WelveLia.Services.TaskMining
 
             foreach (var log in project.Logs)
             {
-                // Nodes whose status is created are skipped; every other node is discarded by its
-                // Id.
-                foreach (var node in log.Nodes.Where(x => x.PropertyStatus != PropertyStatus.created))
+                // Nodes of this action whose status is created are skipped; every other node of
+                // this action is discarded by its Id.
+                foreach (var node in log.Nodes.Where(x => x.ActionId == actionId && x.PropertyStatus != PropertyStatus.created))
                 {
                     await _projectLogService.DiscardProjectActionInLog<TaskRecorderProjectLogNode, TaskRecorderProjectLogEvent>(log, node.Id);
                 }

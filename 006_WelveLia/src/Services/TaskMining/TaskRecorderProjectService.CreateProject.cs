@@ -81,8 +81,9 @@ namespace WelveLia.Services.TaskMining
             foreach (var log in project.Logs)
             {
                 // Nodes of this action whose status is created are skipped; every other node of
-                // this action is discarded by its Id.
-                foreach (var node in log.Nodes.Where(x => x.ActionId == actionId && x.PropertyStatus != PropertyStatus.created))
+                // this action is discarded by its Id. The nodes are listed first, as each discard
+                // removes from log.Nodes.
+                foreach (var node in log.Nodes.Where(x => x.ActionId == actionId && x.PropertyStatus != PropertyStatus.created).ToList())
                 {
                     await _projectLogService.DiscardProjectActionInLog<TaskRecorderProjectLogNode, TaskRecorderProjectLogEvent>(log, node.Id);
                 }

@@ -80,9 +80,10 @@ namespace WelveLia.Services.TaskMining
 
             foreach (var log in project.Logs)
             {
-                // Nodes whose status is created are skipped; every other node is discarded by its
-                // Id.
-                foreach (var node in log.Nodes.Where(x => x.PropertyStatus != PropertyStatus.created))
+                // Nodes of this action whose status is created are skipped; every other node of
+                // this action is discarded by its Id. The nodes are listed first, as each discard
+                // removes from log.Nodes.
+                foreach (var node in log.Nodes.Where(x => x.ActionId == actionId && x.PropertyStatus != PropertyStatus.created).ToList())
                 {
                     await _projectLogService.DiscardProjectActionInLog<TaskRecorderProjectLogNode, TaskRecorderProjectLogEvent>(log, node.Id);
                 }

@@ -473,11 +473,16 @@ public class JobsRecorderTests
     [Fact]
     public async Task Working_programs_added_exported_imported_grouped_and_deleted()
     {
-        if (await admin.Value is not var (_, client)) return;
+        if (await admin.Value is not var (server, client)) return;
         async Task<Dictionary<string, JsonElement>> Programs() => (await Json(await client.GetAsync("api/v0/working-programs/get-working-programs")))
             .EnumerateArray().ToDictionary(p => p.GetProperty("processName").GetString()!);
-        await Json(await client.PostAsJsonAsync("api/v0/working-programs/add-working-program", new { processName = "ledger.exe", name = "Ledger", description = "The ledger", departments = Array.Empty<object>() }));
+        await Json(await client.PostAsJsonAsync("api/v0/working-programs/add-working-program", new { processName = "ledger.exe", name = "Ledger", description = "The ledger", departments = new[] { new { id = "wp-accounts", name = "Accounts" } } }));
         Assert.Equal("Ledger", (await Programs())["ledger.exe"].GetProperty("name").GetString());
+        // the organizational structure deleted: every program unlinked from its departments (the OHS consumer's job, run now)
+        using (var scope = server.Services.CreateScope())
+            await scope.ServiceProvider.GetRequiredService<IWorkingProgramOhsService>().UnlinkAllProgramsFromOhs(
+                Guid.Parse(await scope.ServiceProvider.GetRequiredService<PSDatabaseContext>().Users.Where(u => u.UserName == "admin").Select(u => u.Id).SingleAsync()));
+        Assert.Empty((await Programs())["ledger.exe"].GetProperty("departments").EnumerateArray());
 
         // the catalogue exported: a workbook that names the program
         using (var zip = new System.IO.Compression.ZipArchive(await (await Ok(await client.GetAsync("api/v0/working-programs/export-working-programs"))).Content.ReadAsStreamAsync()))

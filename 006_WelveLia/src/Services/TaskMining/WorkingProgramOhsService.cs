@@ -197,10 +197,10 @@ public class WorkingProgramOhsService(
             program.Departments = [];
         }
 
-        // This runs as its own statement right away, before the cleared links are saved below.
-        await dbContextInstance.WorkingProgramDepartments.ExecuteDeleteAsync();
-
         await dbContextInstance.SaveChangesAsync();
+
+        // This runs as its own statement right away, after the cleared links are saved above.
+        await dbContextInstance.WorkingProgramDepartments.ExecuteDeleteAsync();
         await clickhouseTransferService.ScheduleTransferWorkingPrograms(TimeSpan.FromMinutes(10));
 
         var receivers = new List<Guid> { UserId };

@@ -462,6 +462,10 @@ public class JobsRecorderTests
         await Json(await client.PutAsJsonAsync("api/v0/task-recorder/link-to-ohs", new { recorderId = unit.Id, departmentId = "accounts", departmentValue = "Accounts", positionId = "clerk", positionValue = "Clerk" }));
         Assert.Equal(("Accounts", "Clerk"), ((await Listed()).GetProperty("department").GetString(), (await Listed()).GetProperty("position").GetString()));
         Assert.Contains("Accounts", (await Json(await client.GetAsync("api/v0/task-recorder/departments"))).EnumerateArray().Select(d => d.GetString()));
+        // unlinked, then an id that no recorder has unlinked as well (nothing to unlink)
+        await Json(await client.PutAsJsonAsync("api/v0/task-recorder/unlink-from-ohs", new { recorderIds = new[] { unit.Id } }));
+        Assert.Equal(("", ""), ((await Listed()).GetProperty("department").GetString(), (await Listed()).GetProperty("position").GetString()));
+        await Json(await client.PutAsJsonAsync("api/v0/task-recorder/unlink-from-ohs", new { recorderIds = new[] { -1 } }));
 
         await Json(await client.DeleteAsync($"api/v0/task-recorder/hide-recorders?ids={unit.Id}"));
         Assert.Contains((await Json(await client.GetAsync("api/v0/task-recorder/hidden"))).EnumerateArray(), r => r.GetProperty("recorderName").GetString() == "g2-pc");

@@ -46,7 +46,7 @@ namespace WelveLia.Services.TaskMining
             await this._notificationService.AddNotification(new NotificationCreateRequest
             {
                 Type = WelveLia.Domain.Common.Enums.NotificationType.TaskRecorderOhs,
-                Title = request.RecorderIds.Count == 1 ? recorders[0].Name : "",
+                Title = request.RecorderIds.Count == 1 ? recorders.FirstOrDefault()?.Name ?? "" : "",
                 Description = request.RecorderIds.Count != 1 ? WelveLia.Domain.TaskRecorder.Enums.TaskRecorderOhsUpdateType.RecordersUnlinkedFromOhs.ToString() : WelveLia.Domain.TaskRecorder.Enums.TaskRecorderOhsUpdateType.RecordersLinkedToOhs.ToString(),
                 ToUsers = new List<Guid>() { UserId }
             });

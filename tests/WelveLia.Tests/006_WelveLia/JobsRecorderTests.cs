@@ -465,6 +465,7 @@ public class JobsRecorderTests
         // unlinked, then an id that no recorder has unlinked as well (nothing to unlink)
         await Json(await client.PutAsJsonAsync("api/v0/task-recorder/unlink-from-ohs", new { recorderIds = new[] { unit.Id } }));
         Assert.Equal(("", ""), ((await Listed()).GetProperty("department").GetString(), (await Listed()).GetProperty("position").GetString()));
+        Assert.Equal("RecorderUnlinkedFromOhs", (await Json(await client.GetAsync("api/v0/get-notifications")))[0].GetProperty("description").GetString());
         await Json(await client.PutAsJsonAsync("api/v0/task-recorder/unlink-from-ohs", new { recorderIds = new[] { -1 } }));
 
         await Json(await client.DeleteAsync($"api/v0/task-recorder/hide-recorders?ids={unit.Id}"));

@@ -47,7 +47,7 @@ namespace WelveLia.Services.TaskMining
             {
                 Type = WelveLia.Domain.Common.Enums.NotificationType.TaskRecorderOhs,
                 Title = request.RecorderIds.Count == 1 ? recorders.FirstOrDefault()?.Name ?? "" : "",
-                Description = request.RecorderIds.Count != 1 ? WelveLia.Domain.TaskRecorder.Enums.TaskRecorderOhsUpdateType.RecordersUnlinkedFromOhs.ToString() : WelveLia.Domain.TaskRecorder.Enums.TaskRecorderOhsUpdateType.RecordersLinkedToOhs.ToString(),
+                Description = request.RecorderIds.Count != 1 ? WelveLia.Domain.TaskRecorder.Enums.TaskRecorderOhsUpdateType.RecordersUnlinkedFromOhs.ToString() : WelveLia.Domain.TaskRecorder.Enums.TaskRecorderOhsUpdateType.RecorderUnlinkedFromOhs.ToString(),
                 ToUsers = new List<Guid>() { UserId }
             });
 

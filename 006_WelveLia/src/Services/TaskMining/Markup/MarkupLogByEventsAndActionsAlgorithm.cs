@@ -527,6 +527,8 @@ public sealed class MarkupLogByEventsAndActionsAlgorithm : ILogMarkupAlgorithm
 
                 for (var i = 0; i < sortedActions.Count - 1; i++)
                 {
+                    actions.Add(sortedActions[i]);
+
                     var gapEvents = allEvents.Where(e =>
                             e.EventTime > sortedActions[i].EndEventTime &&
                             e.EventTime < sortedActions[i + 1].StartEventTime)
@@ -544,9 +546,9 @@ public sealed class MarkupLogByEventsAndActionsAlgorithm : ILogMarkupAlgorithm
                             IsNotMatchProjectAction = true
                         });
                     }
-
-                    actions.Add(sortedActions[i]);
                 }
+
+                actions.Add(sortedActions.Last());
 
                 var afterLastEvents = allEvents.SkipWhile(e => e.EventTime <= sortedActions.Last().EndEventTime)
                     .ToList();
@@ -562,8 +564,6 @@ public sealed class MarkupLogByEventsAndActionsAlgorithm : ILogMarkupAlgorithm
                         IsNotMatchProjectAction = true
                     });
                 }
-
-                actions.Add(sortedActions.Last());
 
                 processes.Add(new UniversalRecorderProcess
                 {

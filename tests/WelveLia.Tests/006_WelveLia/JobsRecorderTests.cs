@@ -462,6 +462,11 @@ public class JobsRecorderTests
         await Json(await client.PutAsJsonAsync("api/v0/task-recorder/link-to-ohs", new { recorderId = unit.Id, departmentId = "accounts", departmentValue = "Accounts", positionId = "clerk", positionValue = "Clerk" }));
         Assert.Equal(("Accounts", "Clerk"), ((await Listed()).GetProperty("department").GetString(), (await Listed()).GetProperty("position").GetString()));
         Assert.Contains("Accounts", (await Json(await client.GetAsync("api/v0/task-recorder/departments"))).EnumerateArray().Select(d => d.GetString()));
+        // unlinked, then an id that no recorder has unlinked as well (nothing to unlink)
+        await Json(await client.PutAsJsonAsync("api/v0/task-recorder/unlink-from-ohs", new { recorderIds = new[] { unit.Id } }));
+        Assert.Equal(("", ""), ((await Listed()).GetProperty("department").GetString(), (await Listed()).GetProperty("position").GetString()));
+        Assert.Equal("RecorderUnlinkedFromOhs", (await Json(await client.GetAsync("api/v0/get-notifications")))[0].GetProperty("description").GetString());
+        await Json(await client.PutAsJsonAsync("api/v0/task-recorder/unlink-from-ohs", new { recorderIds = new[] { -1 } }));
 
         await Json(await client.DeleteAsync($"api/v0/task-recorder/hide-recorders?ids={unit.Id}"));
         Assert.Contains((await Json(await client.GetAsync("api/v0/task-recorder/hidden"))).EnumerateArray(), r => r.GetProperty("recorderName").GetString() == "g2-pc");
@@ -473,11 +478,16 @@ public class JobsRecorderTests
     [Fact]
     public async Task Working_programs_added_exported_imported_grouped_and_deleted()
     {
-        if (await admin.Value is not var (_, client)) return;
+        if (await admin.Value is not var (server, client)) return;
         async Task<Dictionary<string, JsonElement>> Programs() => (await Json(await client.GetAsync("api/v0/working-programs/get-working-programs")))
             .EnumerateArray().ToDictionary(p => p.GetProperty("processName").GetString()!);
-        await Json(await client.PostAsJsonAsync("api/v0/working-programs/add-working-program", new { processName = "ledger.exe", name = "Ledger", description = "The ledger", departments = Array.Empty<object>() }));
+        await Json(await client.PostAsJsonAsync("api/v0/working-programs/add-working-program", new { processName = "ledger.exe", name = "Ledger", description = "The ledger", departments = new[] { new { id = "wp-accounts", name = "Accounts" } } }));
         Assert.Equal("Ledger", (await Programs())["ledger.exe"].GetProperty("name").GetString());
+        // the organizational structure deleted: every program unlinked from its departments (the OHS consumer's job, run now)
+        using (var scope = server.Services.CreateScope())
+            await scope.ServiceProvider.GetRequiredService<IWorkingProgramOhsService>().UnlinkAllProgramsFromOhs(
+                Guid.Parse(await scope.ServiceProvider.GetRequiredService<PSDatabaseContext>().Users.Where(u => u.UserName == "admin").Select(u => u.Id).SingleAsync()));
+        Assert.Empty((await Programs())["ledger.exe"].GetProperty("departments").EnumerateArray());
 
         // the catalogue exported: a workbook that names the program
         using (var zip = new System.IO.Compression.ZipArchive(await (await Ok(await client.GetAsync("api/v0/working-programs/export-working-programs"))).Content.ReadAsStreamAsync()))

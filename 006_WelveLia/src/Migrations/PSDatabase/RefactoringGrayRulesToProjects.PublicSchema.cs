@@ -54,40 +54,6 @@ namespace WelveLia.Migrations.PSDatabase
                 constraints: table =>
                 {
                     table.PrimaryKey("PK_GrayRule", x => x.Id);
-                    // The full name,
-                    // FK_GrayRule_IndicatorBranchActivityCategory_IndicatorBranchActivityCategoryId,
-                    // is 77 characters. PostgreSQL allows only 63, so the name is shortened and
-                    // marked with "~". Any later migration that drops or renames this key must use
-                    // the shortened name exactly as written here.
-                    table.ForeignKey(
-                        name: "FK_GrayRule_IndicatorBranchActivityCategory_IndicatorBranchAc~",
-                        column: x => x.IndicatorBranchActivityCategoryId,
-                        principalSchema: "public",
-                        principalTable: "IndicatorBranchActivityCategory",
-                        principalColumn: "Id");
-                    // None of the four indicator branch links sets a delete action. A branch row
-                    // cannot be deleted while any GrayRule still points at it, and clearing the
-                    // column on the rule first allows the delete.
-                    table.ForeignKey(
-                        name: "FK_GrayRule_IndicatorBranchCase_IndicatorBranchCaseId",
-                        column: x => x.IndicatorBranchCaseId,
-                        principalSchema: "public",
-                        principalTable: "IndicatorBranchCase",
-                        principalColumn: "Id");
-                    // This key and the next carry shortened names ending in "~" for the same
-                    // 63-character limit. Refer to them by these exact strings.
-                    table.ForeignKey(
-                        name: "FK_GrayRule_IndicatorBranchGrayWorkplace_IndicatorBranchGrayWo~",
-                        column: x => x.IndicatorBranchGrayWorkplaceId,
-                        principalSchema: "public",
-                        principalTable: "IndicatorBranchGrayWorkplace",
-                        principalColumn: "Id");
-                    table.ForeignKey(
-                        name: "FK_GrayRule_IndicatorBranchRosterType_IndicatorBranchRosterTyp~",
-                        column: x => x.IndicatorBranchRosterTypeId,
-                        principalSchema: "public",
-                        principalTable: "IndicatorBranchRosterType",
-                        principalColumn: "Id");
                     // Deleting a Process deletes its gray rules. That delete then cascades to
                     // every row linked through a cascading GrayRuleId, and a row that still names
                     // one of those rules in ByGrayRuleId stops the whole delete.
@@ -183,16 +149,6 @@ namespace WelveLia.Migrations.PSDatabase
                         column: x => x.GrayRuleId,
                         principalSchema: "public",
                         principalTable: "GrayRule",
-                        principalColumn: "Id",
-                        onDelete: ReferentialAction.Cascade);
-                    // Deleting an IndicatorBranchCase also deletes its steps. A step can therefore
-                    // vanish through either its case or its GrayRuleId rule, whichever is deleted
-                    // first.
-                    table.ForeignKey(
-                        name: "FK_IndicatorBranchCaseStep_IndicatorBranchCase_IndicatorBranch~",
-                        column: x => x.IndicatorBranchCaseId,
-                        principalSchema: "public",
-                        principalTable: "IndicatorBranchCase",
                         principalColumn: "Id",
                         onDelete: ReferentialAction.Cascade);
                 });
@@ -483,13 +439,95 @@ namespace WelveLia.Migrations.PSDatabase
                 schema: "public",
                 table: "IndicatorBranchRosterType",
                 column: "GrayRuleId");
+
+            // GrayRule and the four indicator branch tables point at each other, and a step's
+            // case is created after the step, so these keys are added once both tables exist.
+            // The full name,
+            // FK_GrayRule_IndicatorBranchActivityCategory_IndicatorBranchActivityCategoryId,
+            // is 77 characters. PostgreSQL allows only 63, so the name is shortened and
+            // marked with "~". Any later migration that drops or renames this key must use
+            // the shortened name exactly as written here.
+            migrationBuilder.AddForeignKey(
+                name: "FK_GrayRule_IndicatorBranchActivityCategory_IndicatorBranchAc~",
+                schema: "public",
+                table: "GrayRule",
+                column: "IndicatorBranchActivityCategoryId",
+                principalSchema: "public",
+                principalTable: "IndicatorBranchActivityCategory",
+                principalColumn: "Id");
+
+            // None of the four indicator branch links sets a delete action. A branch row
+            // cannot be deleted while any GrayRule still points at it, and clearing the
+            // column on the rule first allows the delete.
+            migrationBuilder.AddForeignKey(
+                name: "FK_GrayRule_IndicatorBranchCase_IndicatorBranchCaseId",
+                schema: "public",
+                table: "GrayRule",
+                column: "IndicatorBranchCaseId",
+                principalSchema: "public",
+                principalTable: "IndicatorBranchCase",
+                principalColumn: "Id");
+
+            // This key and the next carry shortened names ending in "~" for the same
+            // 63-character limit. Refer to them by these exact strings.
+            migrationBuilder.AddForeignKey(
+                name: "FK_GrayRule_IndicatorBranchGrayWorkplace_IndicatorBranchGrayWo~",
+                schema: "public",
+                table: "GrayRule",
+                column: "IndicatorBranchGrayWorkplaceId",
+                principalSchema: "public",
+                principalTable: "IndicatorBranchGrayWorkplace",
+                principalColumn: "Id");
+
+            migrationBuilder.AddForeignKey(
+                name: "FK_GrayRule_IndicatorBranchRosterType_IndicatorBranchRosterTyp~",
+                schema: "public",
+                table: "GrayRule",
+                column: "IndicatorBranchRosterTypeId",
+                principalSchema: "public",
+                principalTable: "IndicatorBranchRosterType",
+                principalColumn: "Id");
+
+            // Deleting an IndicatorBranchCase also deletes its steps. A step can therefore
+            // vanish through either its case or its GrayRuleId rule, whichever is deleted
+            // first.
+            migrationBuilder.AddForeignKey(
+                name: "FK_IndicatorBranchCaseStep_IndicatorBranchCase_IndicatorBranch~",
+                schema: "public",
+                table: "IndicatorBranchCaseStep",
+                column: "IndicatorBranchCaseId",
+                principalSchema: "public",
+                principalTable: "IndicatorBranchCase",
+                principalColumn: "Id",
+                onDelete: ReferentialAction.Cascade);
         }
 
         /// <inheritdoc />
         protected override void Down(MigrationBuilder migrationBuilder)
         {
             // Rollback drops every table this migration created, including Project, and all rows
-            // in them are lost.
+            // in them are lost. GrayRule's keys to the branch tables go first, and GrayRule last,
+            // as the branch tables and the workflow-schema exceptions point at it.
+            migrationBuilder.DropForeignKey(
+                name: "FK_GrayRule_IndicatorBranchActivityCategory_IndicatorBranchAc~",
+                schema: "public",
+                table: "GrayRule");
+
+            migrationBuilder.DropForeignKey(
+                name: "FK_GrayRule_IndicatorBranchCase_IndicatorBranchCaseId",
+                schema: "public",
+                table: "GrayRule");
+
+            migrationBuilder.DropForeignKey(
+                name: "FK_GrayRule_IndicatorBranchGrayWorkplace_IndicatorBranchGrayWo~",
+                schema: "public",
+                table: "GrayRule");
+
+            migrationBuilder.DropForeignKey(
+                name: "FK_GrayRule_IndicatorBranchRosterType_IndicatorBranchRosterTyp~",
+                schema: "public",
+                table: "GrayRule");
+
             migrationBuilder.DropTable(
                 name: "GrayRuleExceptWorkflowSchema",
                 schema: "public");
@@ -523,11 +561,11 @@ namespace WelveLia.Migrations.PSDatabase
                 schema: "public");
 
             migrationBuilder.DropTable(
-                name: "GrayRule",
+                name: "IndicatorBranchCase",
                 schema: "public");
 
             migrationBuilder.DropTable(
-                name: "IndicatorBranchCase",
+                name: "GrayRule",
                 schema: "public");
         }
     }

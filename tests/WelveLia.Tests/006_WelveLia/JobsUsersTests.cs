@@ -619,8 +619,8 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
     }
 
     // On a start of its own: with access rules off (as seeded) a Basic user reads a map and adds no node; with them on,
-    // a rule lets one of two users read the map, add a node, find the map in the tree and edit a catalog, the other is
-    // refused both (each user's own check of the map says so); the catalog's access audit lists that user with the rule,
+    // a rule lets one of two users read the map, add a node, find the map in the tree and edit a catalog (the rule list
+    // counts both as readable and editable), the other is refused both (each user's own check of the map says so); the catalog's access audit lists that user with the rule,
     // the user's own audit the catalog; the map shared with the other for reading is read and not edited.
     [Fact]
     public async Task AccessRuleAndShareReachMapAndCatalog()
@@ -676,6 +676,10 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
                 userFilters = new[] { new { type = 1, @operator = "Equals", equal = new[] { ids[0] } } },
                 resources = new[] { new { type = "Map", role = "Editor", resourceId = map }, new { type = "Catalogs", role = "Editor", resourceId = catalog.ToString() } },
             }));
+            // the rule list counts both resources as readable and as editable
+            var statistics = (await Json(client.GetAsync("api/v0/access-rules"))).EnumerateArray().Single(r => r.GetProperty("name").GetString() == ruleName).GetProperty("resourceStatistics");
+            int Total(string list) => statistics.GetProperty(list).EnumerateArray().Sum(s => s.GetProperty("totalCount").GetInt32());
+            Assert.Equal((2, 2), (Total("allowToRead"), Total("allowToUpdate")));
             var allowed = new List<bool>();
             foreach (var user in users)
                 allowed.Add((await Json(user.PostAsJsonAsync("api/v0/access-rules/resources/check-access", new { type = "Map", id = map, minRole = "Editor" }))).GetBoolean());

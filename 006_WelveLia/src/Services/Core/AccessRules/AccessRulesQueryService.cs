@@ -147,15 +147,16 @@ public class AccessRulesQueryService : IAccessRulesQueryService
 
       foreach (var rule in accessRules)
       {
-         // The first list counts, per resource type, the accesses whose role includes the Redactor
-         // flag. Type names are localized display names, not enum values.
+         // The first list counts, per resource type, the accesses that allow reading (every role
+         // includes the Reader flag), the second those whose role includes the Editor flag. Type
+         // names are localized display names, not enum values.
          var statistic = new ResourceStatistics(
-                                                rule.ResourceAccesses.Where(p => p.Role.HasFlag(AccessRole.Editor))
+                                                rule.ResourceAccesses.Where(p => p.Role.HasFlag(AccessRole.Reader))
                                                     .GroupBy(x => x.AccessRuleResourceType)
                                                     .Select(x => new AccessAllowedResourceStatistics(_accessRuleNamingService.GetUnitDisplayName(x.Key.GetEnumDescriptionOrName()),
                                                                                                      x.Count()))
                                                     .ToList(),
-                                                rule.ResourceAccesses.Where(p => p.Role.HasFlag(AccessRole.Reader | AccessRole.Editor | AccessRole.FullAccess))
+                                                rule.ResourceAccesses.Where(p => p.Role.HasFlag(AccessRole.Editor))
                                                     .GroupBy(x => x.AccessRuleResourceType)
                                                     .Select(x => new AccessAllowedResourceStatistics(_accessRuleNamingService.GetUnitDisplayName(x.Key.GetEnumDescriptionOrName()), x.Count()))
                                                     .ToList());

@@ -116,11 +116,12 @@ public sealed class LdapUserConnectorService(
 				// Ordering runs in memory after the full match list is loaded. Name prefix matches
 				// come first, then name substring, then description prefix and substring, then
 				// higher Id. These string checks are case-sensitive, and a null description sorts
-				// after a match.
-				resultList = resultList.OrderByDescending(x => x.Connector.Name.StartsWith(paginator.SearchText))
-                                      .ThenByDescending(x => x.Connector.Name.Contains(paginator.SearchText))
-                                      .ThenByDescending(x => x.Connector.Description?.StartsWith(paginator.SearchText))
-                                      .ThenByDescending(x => x.Connector.Description?.Contains(paginator.SearchText))
+				// after a match. No search text is taken as an empty one, which every string holds.
+				var searchText = paginator.SearchText ?? string.Empty;
+				resultList = resultList.OrderByDescending(x => x.Connector.Name.StartsWith(searchText))
+                                      .ThenByDescending(x => x.Connector.Name.Contains(searchText))
+                                      .ThenByDescending(x => x.Connector.Description?.StartsWith(searchText))
+                                      .ThenByDescending(x => x.Connector.Description?.Contains(searchText))
                                       .ThenByDescending(x => x.Connector.Id)
 				                      .Skip(paginator.Pager.CountOnPage * (paginator.Pager.CurrentPage - 1))
 				                      .Take(paginator.Pager.CountOnPage).ToList();

@@ -741,7 +741,7 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
     };
 
     // An LDAP connector against the test's directory: a wrong password is refused by the check, the right one passes;
-    // the connector is saved, read back and deleted; the LDAP entry attributes are listed.
+    // the connector is saved, read back, listed without a search text and deleted; the LDAP entry attributes are listed.
     [Fact]
     public async Task LdapConnectorCheckedSavedAndRead()
     {
@@ -760,6 +760,8 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
             var read = await Json(client.GetAsync($"api/v0/settings/user-connector/{id}?type=Ldap"));
             Assert.Equal(("Test directory", port), (read.GetProperty("name").GetString(), read.GetProperty("settings").GetProperty("port").GetInt32()));
             Assert.Equal("uid", read.GetProperty("settings").GetProperty("entryAttributes").GetProperty("Account name").GetString());
+            var listed = await Json(client.PostAsJsonAsync("api/v0/settings/user-connector/list", new { type = "Ldap", pager = new { currentPage = 1, countOnPage = 50 } }));
+            Assert.Contains(listed.GetProperty("userConnectors").EnumerateArray(), c => c.GetProperty("id").GetInt32() == id);
         }
         finally
         {

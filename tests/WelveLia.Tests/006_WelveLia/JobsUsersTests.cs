@@ -621,7 +621,8 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
     // On a start of its own: with access rules off (as seeded) a Basic user reads a map and adds no node; with them on,
     // a rule lets one of two users read the map, add a node, find the map in the tree and edit a catalog (the rule list
     // counts both as readable and editable), the other is refused both (each user's own check of the map says so); the catalog's access audit lists that user with the rule,
-    // the user's own audit the catalog; the map shared with the other for reading is read and not edited.
+    // the user's own audit the catalog; the map shared with the other for reading is read and not edited, and a second
+    // share row of his for it, for editing, makes him its editor in his and the map's access audit.
     [Fact]
     public async Task AccessRuleAndShareReachMapAndCatalog()
     {
@@ -718,6 +719,17 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
             await Json(client.PostAsJsonAsync($"api/v0/share/map/{map}", new { role = "Reader", userIds = new[] { ids[1] } }));
             Assert.Equal(1, (await Json(Canvas(boris))).GetProperty("nodes").GetArrayLength());
             Assert.Equal(HttpStatusCode.Forbidden, (await Track(boris, "Mine")).StatusCode);
+            // a second share row of his for the map, with another role (the table holds one per role): he has both roles
+            using (var scope = server.Services.CreateScope())
+            {
+                var db = scope.ServiceProvider.GetRequiredService<PSDatabaseContext>();
+                db.Add(new WelveLia.Domain.ProcessModeling.Entities.Share.MapShare { MapId = Guid.Parse(map!), SharedBy = ids[0], SharedTo = ids[1], Role = WelveLia.Shared.Enums.AccessRole.Editor });
+                await db.SaveChangesAsync();
+            }
+            var borisResources = (await Json(client.GetAsync($"api/v0/access-audit/user/{ids[1]}"))).GetProperty("allowedResources").EnumerateArray();
+            Assert.Equal("Editor", borisResources.Single(r => r.GetProperty("resourceId").GetString() == map).GetProperty("role").GetString());
+            var mapAudit = (await Json(client.GetAsync($"api/v0/access-audit/resource?resourceId={map}&resourceType=Map"))).EnumerateArray();
+            Assert.Equal("Editor", mapAudit.Single(u => u.GetProperty("userName").GetString() == names[1]).GetProperty("role").GetString());
 
             // a rule lets the other read the logs: Anna's session is listed to him, and not ended by him
             await Json(client.PostAsJsonAsync("api/v0/access-rules", new { enable = true, name = Unique("Boris reads logs"), permissionKeys = new[] { "permission.admin.logs.module.view" },

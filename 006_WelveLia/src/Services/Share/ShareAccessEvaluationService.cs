@@ -80,18 +80,19 @@ namespace WelveLia.Services.Share
             if (!resourceType.IsSupportSharing()) return new Dictionary<string, AccessRole>();
 
             // Read is the lowest role passed here, so every share row the user has is returned
-            // with its role. ToDictionaryAsync throws if one entity has more than one row for this
-            // user.
-            return await BuildStringKeySelectorQuery(
+            // with its role. Several rows of the user for one entity (one per role) give the union
+            // of their roles.
+            return (await BuildStringKeySelectorQuery(
                     _dbContext,
                     resourceType,
                     [sharedTo],
                     AccessRole.Reader,
                     entityIds)
-                .ToDictionaryAsync(
-                    p => p.EntityId,
-                    p => p.Role,
-                    cancellationToken);
+                .ToArrayAsync(cancellationToken))
+                .GroupBy(p => p.EntityId)
+                .ToDictionary(
+                    p => p.Key,
+                    p => p.Aggregate((AccessRole)0, (role, share) => role | share.Role));
         }
 
         public async Task<HashSet<string>> FilterAccessibleUserIds(
@@ -131,18 +132,19 @@ namespace WelveLia.Services.Share
                 resourceType,
                 entityId);
 
-            // Distinct removes only rows that are identical in every column. Two rows for the same
-            // SharedTo with different role, sharer or time still make ToDictionaryAsync throw on
-            // the duplicate key.
-            return await query
+            // Distinct removes only rows that are identical in every column. Several rows for the
+            // same SharedTo (one per role) give the union of their roles, with the sharer and time
+            // of the latest.
+            return (await query
                 .Distinct()
-                .ToDictionaryAsync(
-                    p => p.SharedTo,
+                .ToArrayAsync(cancellationToken))
+                .GroupBy(p => p.SharedTo)
+                .ToDictionary(
+                    p => p.Key,
                     p => new SharedEntityInfoDto(
-                        p.SharedBy,
-                        p.SharedAt,
-                        p.Role),
-                    cancellationToken);
+                        p.MaxBy(share => share.SharedAt)!.SharedBy,
+                        p.Max(share => share.SharedAt),
+                        p.Aggregate((AccessRole)0, (role, share) => role | share.Role)));
         }
 
         public async Task<SharedEntityInfoDto?> SearchSharedEntityInfo(

@@ -46,8 +46,8 @@ namespace WelveLia.Services.TaskMining
             await this._notificationService.AddNotification(new NotificationCreateRequest
             {
                 Type = WelveLia.Domain.Common.Enums.NotificationType.TaskRecorderOhs,
-                Title = request.RecorderIds.Count == 1 ? recorders[0].Name : "",
-                Description = request.RecorderIds.Count != 1 ? WelveLia.Domain.TaskRecorder.Enums.TaskRecorderOhsUpdateType.RecordersUnlinkedFromOhs.ToString() : WelveLia.Domain.TaskRecorder.Enums.TaskRecorderOhsUpdateType.RecordersLinkedToOhs.ToString(),
+                Title = request.RecorderIds.Count == 1 ? recorders.FirstOrDefault()?.Name ?? "" : "",
+                Description = request.RecorderIds.Count != 1 ? WelveLia.Domain.TaskRecorder.Enums.TaskRecorderOhsUpdateType.RecordersUnlinkedFromOhs.ToString() : WelveLia.Domain.TaskRecorder.Enums.TaskRecorderOhsUpdateType.RecorderUnlinkedFromOhs.ToString(),
                 ToUsers = new List<Guid>() { UserId }
             });
 

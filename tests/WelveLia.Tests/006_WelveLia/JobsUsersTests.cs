@@ -752,17 +752,23 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
         entryAttributes = new Dictionary<string, string> { ["Account name"] = "uid", ["ObjectSID"] = "uid", ["Display name"] = "cn", ["Email"] = "mail", ["User Object Class"] = "inetOrgPerson" },
     };
 
-    // An LDAP connector against the test's directory: a wrong password is refused by the check, the right one passes;
-    // the connector is saved, read back, listed without a search text and deleted; the LDAP entry attributes are listed.
+    // An LDAP connector against the test's directory: a wrong password is refused by the check and leaves no connection
+    // to the directory open, the right one passes; the connector is saved, read back, listed without a search text and
+    // deleted; the LDAP entry attributes are listed.
     [Fact]
     public async Task LdapConnectorCheckedSavedAndRead()
     {
         if (await Admin() is not var (_, client) || await directory.Port.Value is not { } port) return;
         object Connector(string password) => LdapConnector(port, password, "(uid=irina)");
+        // This machine's established TCP connections to the directory.
+        int OpenConnections() => File.ReadLines("/proc/net/tcp").Skip(1).Select(l => l.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+            .Count(f => f[2].EndsWith($":{port:X4}") && f[3] == "01");
 
+        var open = OpenConnections();
         var wrong = await client.PostAsJsonAsync("api/v0/settings/user-connector/check-connection", Connector("not-secret"));
         Assert.Equal(HttpStatusCode.BadRequest, wrong.StatusCode);
         Assert.Contains("49", await wrong.Content.ReadAsStringAsync());
+        Assert.Equal(open, OpenConnections());
         var check = await Json(client.PostAsJsonAsync("api/v0/settings/user-connector/check-connection", Connector("secret")));
         Assert.Equal("User connector connection check success", check.GetProperty("message").GetString());
 

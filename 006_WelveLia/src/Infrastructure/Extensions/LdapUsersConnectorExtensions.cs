@@ -16,12 +16,13 @@ public static class LdapUsersConnectorExtensions
     /// </summary>
     public static IOperationResult<LdapConnection> Connect(this LdapUserConnectorDTO ldapConnector, ILogger logger)
     {
+        Infrastructure.Auth.Ldap.LdapConnectionDecorator? ldapConnection = null;
         try
         {
             var ldapDirectoryIdentifier = new LdapDirectoryIdentifier(ldapConnector.Server, ldapConnector.Port);
 
             // Referral chasing is off, in line with the DomainScope control used by the searches.
-            var ldapConnection = new Infrastructure.Auth.Ldap.LdapConnectionDecorator(ldapDirectoryIdentifier, ldapConnector, logger)
+            ldapConnection = new Infrastructure.Auth.Ldap.LdapConnectionDecorator(ldapDirectoryIdentifier, ldapConnector, logger)
             {
                 AuthType = ldapConnector.GetAuthType(),
                 Timeout = TimeSpan.FromSeconds(ldapConnector.Timeout),
@@ -34,7 +35,7 @@ public static class LdapUsersConnectorExtensions
             };
 
             // StartTLS talks to the server, so connection failures can already surface here and
-            // are caught below.
+            // are caught below, where the connection is disposed.
             if (ldapConnector.IsTls)
                 ldapConnection.SessionOptions.StartTransportLayerSecurity(null);
 
@@ -43,11 +44,13 @@ public static class LdapUsersConnectorExtensions
         catch (LdapException exp)
         {
             logger.LogError(exp, "An error occurred when connecting to a ldap catalog. Username: {EUser} Error code: {EErrorCode}. Error message: {EServerErrorMessage}", ldapConnector.User, exp.ErrorCode, exp.Message);
+            ldapConnection?.Dispose();
             return OperationResult.Error<LdapConnection>(exp);
         }
         catch (Exception exp)
         {
             logger.LogError(exp, "An error occurred when connecting to a ldap catalog. Username: {EUser} Error message: {EServerErrorMessage}", ldapConnector.User, exp.Message);
+            ldapConnection?.Dispose();
             return OperationResult.Error<LdapConnection>(exp);
         }
     }
@@ -58,10 +61,13 @@ public static class LdapUsersConnectorExtensions
         if (connResult.Status == StatusOperation.Exception)
             return connResult;
 
-        // Bind logs its own failure. Only the exception is passed on.
+        // Bind logs its own failure. Only the exception is passed on, and the unbound connection is disposed.
         var bindOperation = connResult.Result.Bind(ldapConnector.BindType, credentials, logger);
         if (bindOperation.Status == StatusOperation.Exception)
+        {
+            connResult.Result.Dispose();
             return OperationResult.Error<LdapConnection>(bindOperation.Exception!);
+        }
 
         return connResult;
     }

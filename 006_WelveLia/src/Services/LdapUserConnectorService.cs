@@ -102,10 +102,10 @@ public sealed class LdapUserConnectorService(
 
 			if (!string.IsNullOrEmpty(paginator.SearchText))
 			{
-				// The search text is used as a regular expression pattern against both name and
+				// The search text is escaped, so it is matched as plain text against both name and
 				// description, ignoring case.
-				query = query.Where(x => Regex.IsMatch(x.Connector.Name, paginator.SearchText, RegexOptions.IgnoreCase) ||
-				                         Regex.IsMatch(x.Connector.Description, paginator.SearchText, RegexOptions.IgnoreCase));
+				query = query.Where(x => Regex.IsMatch(x.Connector.Name, Regex.Escape(paginator.SearchText), RegexOptions.IgnoreCase) ||
+				                         Regex.IsMatch(x.Connector.Description, Regex.Escape(paginator.SearchText), RegexOptions.IgnoreCase));
 			}
 			
 			CancellationTokenHelper.CheckCancellationRequest(cToken);

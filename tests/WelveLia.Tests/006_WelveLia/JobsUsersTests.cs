@@ -753,8 +753,8 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
     };
 
     // An LDAP connector against the test's directory: a wrong password is refused by the check and leaves no connection
-    // to the directory open, the right one passes; the connector is saved, read back, listed without a search text and
-    // deleted; the LDAP entry attributes are listed.
+    // to the directory open, the right one passes; the connector is saved, read back, listed without a search
+    // text and with one that holds a parenthesis (taken as plain text), and deleted; the LDAP entry attributes are listed.
     [Fact]
     public async Task LdapConnectorCheckedSavedAndRead()
     {
@@ -780,6 +780,8 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
             Assert.Equal("uid", read.GetProperty("settings").GetProperty("entryAttributes").GetProperty("Account name").GetString());
             var listed = await Json(client.PostAsJsonAsync("api/v0/settings/user-connector/list", new { type = "Ldap", pager = new { currentPage = 1, countOnPage = 50 } }));
             Assert.Contains(listed.GetProperty("userConnectors").EnumerateArray(), c => c.GetProperty("id").GetInt32() == id);
+            var searched = await Json(client.PostAsJsonAsync("api/v0/settings/user-connector/list", new { type = "Ldap", searchText = "directory (", pager = new { currentPage = 1, countOnPage = 50 } }));
+            Assert.Empty(searched.GetProperty("userConnectors").EnumerateArray());
         }
         finally
         {

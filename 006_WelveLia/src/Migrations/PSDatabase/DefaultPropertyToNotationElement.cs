@@ -15,7 +15,8 @@ namespace WelveLia.Migrations.PSDatabase
         protected override void Up(MigrationBuilder migrationBuilder)
         {
             // Each row pairs one notation element with one property template, and neither id may
-            // be null.
+            // be null. The composite key allows each pair once, and deleting an element or a
+            // template removes its pairings.
             migrationBuilder.CreateTable(
                 name: "NotationElementPropertyTemplate",
                 schema: "BusinessKit",
@@ -23,6 +24,24 @@ namespace WelveLia.Migrations.PSDatabase
                 {
                     NotationElementsId = table.Column<int>(type: "integer", nullable: false),
                     PropertyTemplatesId = table.Column<int>(type: "integer", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_NotationElementPropertyTemplate", x => new { x.NotationElementsId, x.PropertyTemplatesId });
+                    table.ForeignKey(
+                        name: "FK_NotationElementPropertyTemplate_NotationElements_NotationEl~",
+                        column: x => x.NotationElementsId,
+                        principalSchema: "BusinessKit",
+                        principalTable: "NotationElements",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Cascade);
+                    table.ForeignKey(
+                        name: "FK_NotationElementPropertyTemplate_PropertyTemplates_PropertyT~",
+                        column: x => x.PropertyTemplatesId,
+                        principalSchema: "BusinessKit",
+                        principalTable: "PropertyTemplates",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Cascade);
                 });
 
             // The index on the template id lets a lookup of the elements linked to one template

@@ -29,7 +29,8 @@ namespace WelveLia.Migrations.PSDatabase
             // Builds one row per ProcessName. Names, description and flags come from the lowest-Id
             // duplicate, and Departments gathers every department of all duplicates. Example: Id 3
             // {A} and Id 7 {B,A} give Id 3's details with {A,B,A}; repeats are kept and the order
-            // is not fixed.
+            // is not fixed. A program whose Departments is NULL or empty still gets its row, with
+            // NULL Departments when none of its duplicates has any.
             migrationBuilder.Sql(@"
                 INSERT INTO ""BusinessKit"".""WorkingPrograms_Temp"" (""ProcessName"", ""Name"", ""Description"", ""IsUrl"", ""ProgramSearchOption"", ""Departments"")
                 SELECT DISTINCT
@@ -38,10 +39,11 @@ namespace WelveLia.Migrations.PSDatabase
                     first_value(""Description"") OVER (PARTITION BY ""ProcessName"" ORDER BY ""Id""),
                     first_value(""IsUrl"") OVER (PARTITION BY ""ProcessName"" ORDER BY ""Id""),
                     first_value(""ProgramSearchOption"") OVER (PARTITION BY ""ProcessName"" ORDER BY ""Id""),
-                    array_agg(""Department"") OVER (PARTITION BY ""ProcessName"")
+                    array_agg(""Department"") FILTER (WHERE ""DepartmentNo"" IS NOT NULL) OVER (PARTITION BY ""ProcessName"")
                 FROM (
-                    SELECT ""ProcessName"", ""Name"", ""Description"", ""IsUrl"", ""ProgramSearchOption"", unnest(""Departments"") AS ""Department"", ""Id""
+                    SELECT ""ProcessName"", ""Name"", ""Description"", ""IsUrl"", ""ProgramSearchOption"", ""Department"", ""DepartmentNo"", ""Id""
                     FROM ""BusinessKit"".""WorkingPrograms""
+                    LEFT JOIN LATERAL unnest(""Departments"") WITH ORDINALITY AS d(""Department"", ""DepartmentNo"") ON true
                 ) AS ""SplitDepartments"";
             ");
 

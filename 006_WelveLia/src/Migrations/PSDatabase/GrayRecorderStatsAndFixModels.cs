@@ -40,8 +40,9 @@ namespace WelveLia.Migrations.PSDatabase
                 type: "integer",
                 nullable: true);
             // The start event is the first template event by SortSequence whose Type, Info and
-            // TargetName match a log event. Only nodes with NodeType 20 are updated. If nothing
-            // matches, the subquery returns no row and the column is set to NULL.
+            // TargetName match an event of the node's own log. Only nodes with NodeType 20 are
+            // updated. If nothing matches, the subquery returns no row and the column is set to
+            // NULL.
             migrationBuilder.Sql(@"UPDATE ""BusinessKit"".""TaskRecorderProjectLogNodes"" as trln
 				SET ""StartTaskNodeId"" = 
 				(SELECT tle.""Id"" FROM ""BusinessKit"".""TaskRecorderProjectLogNodes"" as tr
@@ -53,6 +54,7 @@ namespace WelveLia.Migrations.PSDatabase
 				 	ON tle.""Type"" = tpe.""Type""
 				 	AND tle.""Info"" = tpe.""Info""
 				 	AND tle.""TargetName"" = tpe.""TargetName""
+				 	AND tle.""SourceLogId"" = tr.""SourceLogId""
 					WHERE tr.""Id"" = trln.""Id""
 					ORDER BY tr.""Id"", tpe.""SortSequence""
 					LIMIT 1)
@@ -70,6 +72,7 @@ namespace WelveLia.Migrations.PSDatabase
 				 	ON tle.""Type"" = tpe.""Type""
 				 	AND tle.""Info"" = tpe.""Info""
 				 	AND tle.""TargetName"" = tpe.""TargetName""
+				 	AND tle.""SourceLogId"" = tr.""SourceLogId""
 					WHERE tr.""Id"" = trln.""Id""
 					ORDER BY tr.""Id"", tpe.""SortSequence"" DESC
 					LIMIT 1)
@@ -118,6 +121,7 @@ namespace WelveLia.Migrations.PSDatabase
 				 	ON tle.""Type"" = tpe.""Type""
 				 	AND tle.""Info"" = tpe.""Info""
 				 	AND tle.""TargetName"" = tpe.""TargetName""
+				 	AND tle.""SourceLogId"" = tr.""SourceLogId""
 					WHERE tr.""Id"" = trln.""Id""
 					ORDER BY tr.""Id"", tpe.""SortSequence""
 					LIMIT 1)
@@ -133,6 +137,7 @@ namespace WelveLia.Migrations.PSDatabase
 				 	ON tle.""Type"" = tpe.""Type""
 				 	AND tle.""Info"" = tpe.""Info""
 				 	AND tle.""TargetName"" = tpe.""TargetName""
+				 	AND tle.""SourceLogId"" = tr.""SourceLogId""
 					WHERE tr.""Id"" = trln.""Id""
 					ORDER BY tr.""Id"", tpe.""SortSequence"" DESC
 					LIMIT 1)

@@ -280,6 +280,30 @@ BEGIN
     END IF;
 END $$;");
 
+            // The recorder logs, their recorder links, processes and actions move to the new tables
+            // with their Ids, before the old tables are dropped. A log takes its rule's project when
+            // the rule is linked to exactly one; otherwise its ProjectId stays NULL.
+            migrationBuilder.Sql(@"INSERT INTO ""BusinessKit"".""UniversalRecorderLogs"" (""Id"", ""Status"", ""CreatedAt"", ""LogDuration"", ""SourceRecordId"", ""ProjectId"", ""MarkedActionsCount"", ""EventsCount"", ""MarkedEventsCount"", ""ProcessesFoundCount"")
+SELECT l.""Id"", l.""Status"", l.""CreatedAt"", l.""LogDuration"", l.""SourceRecordId"",
+   (SELECT (array_agg(rp.""ProjectsId""))[1]
+    FROM ""BusinessKit"".""GrayRecorderRuleTaskRecorderProject"" as rp
+    WHERE rp.""GrayRecorderRuleId"" = l.""GrayRecorderRuleId""
+    HAVING COUNT(*) = 1),
+   l.""MarkedActionsCount"", l.""EventsCount"", l.""MarkedEventsCount"", l.""ProcessesFoundCount""
+FROM ""BusinessKit"".""GrayRecorderLogs"" as l;
+
+INSERT INTO ""BusinessKit"".""TaskRecorderUniversalRecorderLog"" (""RecordersId"", ""UniversalRecorderLogId"")
+SELECT lr.""RecordersId"", lr.""GrayRecorderLogId""
+FROM ""BusinessKit"".""GrayRecorderLogTaskRecorder"" as lr;
+
+INSERT INTO ""BusinessKit"".""UniversalRecorderProcesses"" (""Id"", ""Name"", ""Probability"", ""TaskRecorderId"", ""UniversalLogId"", ""SourceLogId"", ""TaskRecorderProjectId"", ""DurationInSeconds"", ""SystemsCount"", ""TransitionSystemCount"")
+SELECT p.""Id"", p.""Name"", p.""Probability"", p.""TaskRecorderId"", p.""GrayRecorderLogId"", p.""SourceGrayLogId"", p.""TaskRecorderProjectId"", p.""DurationInSeconds"", p.""SystemsCount"", p.""TransitionSystemCount""
+FROM ""BusinessKit"".""GrayRecorderProcesses"" as p;
+
+INSERT INTO ""BusinessKit"".""UniversalRecorderLogActions"" (""Id"", ""Name"", ""StartEventTime"", ""EndEventTime"", ""EventsCount"", ""GrayRecorderProcessId"", ""UniversalRecorderProcessId"", ""SourceLogId"", ""IsNotMatchProjectAction"")
+SELECT a.""Id"", a.""Name"", a.""StartEventTime"", a.""EndEventTime"", a.""EventsCount"", a.""GrayRecorderProcessId"", a.""GrayRecorderProcessId"", a.""SourceGrayLogId"", a.""IsNotMatchProjectAction""
+FROM ""BusinessKit"".""GrayRecorderLogActions"" as a;");
+
             migrationBuilder.DropTable(
                 name: "GrayRecorderLogActions",
                 schema: "BusinessKit");

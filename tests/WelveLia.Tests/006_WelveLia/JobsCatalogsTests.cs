@@ -349,10 +349,10 @@ public class JobsCatalogsTests
         Assert.DoesNotContain(name + " unsent", (await Json(client.GetAsync("api/v0/catalogs/get-catalogs"))).EnumerateArray().Select(c => c.GetProperty("name").GetString()));
     }
 
-    // The import preview of the rows to delete, on a table of a two-field key holding (A, B) and (B, A): each key shows
-    // the stored row whose key fields hold its values in their order.
+    // The import preview of the rows to delete and to update, on a table of a two-field key holding (A, B), (B, A) and
+    // (A, C): each key shows the stored row (and for an update the file's row) whose key fields hold its values in their order.
     [Fact]
-    public async Task Import_preview_shows_the_rows_to_delete_by_their_keys_in_field_order()
+    public async Task Import_preview_shows_the_rows_to_delete_and_update_by_their_keys_in_field_order()
     {
         if (await Admin() is not var (_, client)) return;
         var name = Unique("Routes ");
@@ -360,9 +360,11 @@ public class JobsCatalogsTests
         {
             new { alias = "From", dataType = "text", isRequired = true, isPrimaryKey = true, isPartOfCompositePrimaryKey = true, isMain = true, displayOrder = 1 },
             new { alias = "To", dataType = "text", isRequired = true, isPrimaryKey = true, isPartOfCompositePrimaryKey = true, displayOrder = 2 },
+            new { alias = "Note", dataType = "text", displayOrder = 3 },
         } }));
         var id = (await Json(client.GetAsync("api/v0/catalogs/get-catalogs"))).EnumerateArray().Single(c => c.GetProperty("name").GetString() == name).GetProperty("id").GetGuid();
-        await Json(AddRows(client, id, new Dictionary<string, object> { ["From"] = "A", ["To"] = "B" }, new Dictionary<string, object> { ["From"] = "B", ["To"] = "A" }));
+        await Json(AddRows(client, id, new Dictionary<string, object> { ["From"] = "A", ["To"] = "B", ["Note"] = "ab" }, new Dictionary<string, object> { ["From"] = "B", ["To"] = "A", ["Note"] = "ba" },
+            new Dictionary<string, object> { ["From"] = "A", ["To"] = "C", ["Note"] = "ac" }));
         var preview = await Json(client.PostAsJsonAsync("api/v0/catalogs/get-org-struct-rows-for-import", new { fileDataSetsTablesData = Array.Empty<object>(), getRowsForImportRequest = new
         {
             needRemoveExistRows = true, rowsType = 3, dataSetImportMetric = new Dictionary<Guid, object> { [id] = new
@@ -373,6 +375,21 @@ public class JobsCatalogsTests
         string Value(JsonElement row, string field) => row.GetProperty("values").EnumerateArray().Single(v => v.GetProperty("columnName").GetString()!.EndsWith(field)).GetProperty("value").GetString()!;
         var rows = preview.GetProperty(name).GetProperty("result").GetProperty("rows").EnumerateArray().Select(r => Value(r, ".From") + ">" + Value(r, ".To"));
         Assert.Equal(["B>A", "A>B"], rows);
+
+        // the file's new notes for (A, B) and (A, C): each update shows its own stored note and the file's
+        var update = await Json(client.PostAsJsonAsync("api/v0/catalogs/get-org-struct-rows-for-import", new { fileDataSetsTablesData = new[] { new { name, rows = new[]
+        {
+            new { columns = new Dictionary<string, string> { ["From"] = "A", ["To"] = "B", ["Note"] = "ab2" } }, new { columns = new Dictionary<string, string> { ["From"] = "A", ["To"] = "C", ["Note"] = "ac2" } },
+        } } }, getRowsForImportRequest = new
+        {
+            needRemoveExistRows = true, rowsType = 2, dataSetImportMetric = new Dictionary<Guid, object> { [id] = new
+            {
+                dataSetName = name, rowsKeysToAdd = Array.Empty<string[]>(), rowsKeysToUpdate = new[] { new[] { "A", "B" }, new[] { "A", "C" } }, rowsKeysToDelete = Array.Empty<string[]>(), rulesViolation = Array.Empty<object>()
+            } }
+        } }));
+        string Old(JsonElement row, string field) => row.GetProperty("values").EnumerateArray().Single(v => v.GetProperty("columnName").GetString()!.EndsWith(field)).GetProperty("oldValue").GetString()!;
+        var updated = update.GetProperty(name).GetProperty("result").GetProperty("rows").EnumerateArray().Select(r => Old(r, ".From") + ">" + Old(r, ".To") + ": " + Old(r, ".Note") + ">" + Value(r, ".Note"));
+        Assert.Equal(["A>B: ab>ab2", "A>C: ac>ac2"], updated);
     }
 
     // A catalog is bound to BPMN's input data element as an object source; a BPMN map lists it among its sources, the

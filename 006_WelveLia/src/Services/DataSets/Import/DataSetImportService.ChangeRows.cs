@@ -36,8 +36,8 @@ namespace WelveLia.Services.DataSets.Import
         {
             // Получаем данные о всех PK полях
             var pkField = dataSetData.Fields.FirstOrDefault(x => x.IsPrimaryKey);
-            // The no-type and update paths read pkField.Name, so they need at least one
-            // primary-key field. pkFields serves the composite-key matching for delete and add.
+            // The no-type path reads pkField.Name, so it needs at least one primary-key field.
+            // pkFields serves the composite-key matching for delete, update and add.
             var pkFields = dataSetData.Fields.Where(x => x.IsPrimaryKey).ToList();
 
             // Without a row type the whole table is built: stored rows first unless existing rows
@@ -183,24 +183,28 @@ namespace WelveLia.Services.DataSets.Import
 
                         foreach (var rowToUpdate in importMetric.RowsKeysToUpdate)
                         {
-                            // Получаем первичный ключ
-                            var pkValue = rowToUpdate.First();
-
                             // Получаем строку из БД
                             var dbRowToUpdate = dataSetData.Data.FirstOrDefault(x =>
                             {
-                                // Updates match on the first primary-key field and the first key
-                                // value only, whereas delete and add compare every key field.
-                                x.TryGetValue(pkField.Name, out var value);
-                                return value == pkValue;
+                                // Same key match as for delete and add, field by field in the key
+                                // fields' order.
+                                var pkValuesInRow = pkFields
+                                    .Select(pk => x.TryGetValue(pk.Name, out var valueJson) ? valueJson : null)
+                                    .Where(v => v != null);
+
+                                return pkValuesInRow.SequenceEqual(rowToUpdate);
                             }) ?? [];
 
                             // Получаем строку из Excel
                             var excelRow = excelDataSet.Rows.FirstOrDefault(x =>
                             {
-                                x.Columns.TryGetValue(pkField.Alias, out var value);
+                                var pkValuesInRow = pkFields
+                                    .Select(pk => x.Columns.TryGetValue(pk.Alias, out var value)
+                                        ? value?.ToString()
+                                        : null)
+                                    .Where(v => v != null);
 
-                                return (value?.ToString()) == pkValue;
+                                return pkValuesInRow.SequenceEqual(rowToUpdate);
                             }) ?? new ExcelRowDataSpecification();
 
                             var dataSetChangeValues = new List<DataSetValueChange>();

@@ -222,7 +222,7 @@ config.NewConfig<DataSetFieldCreateModelRequest, DataSetFieldDto>()
 
 
         // Relationship lists are mapped with the DataSetRelationship rule below, so each
-        // relationship in the result carries a newly generated id.
+        // relationship in the result carries its stored id.
         config.NewConfig<DataSet, DataSetDto>()
             .Map(dest => dest.Fields, src => src.Fields)
             .Map(dest => dest.Name, src => src.Name)
@@ -233,12 +233,11 @@ config.NewConfig<DataSetFieldCreateModelRequest, DataSetFieldDto>()
             .Map(dest => dest.IsAdditionalTable, src => src.IsAdditionalTable)
             .Map(dest => dest.DisplayOrder, src => src.DisplayOrder);
 
-        // Every mapping gives the DTO a fresh Guid instead of src.Id, so mapping the same
-        // relationship twice yields two different ids, and the dataset type is always Card
+        // The DTO keeps the stored relationship's id, and the dataset type is always Catalog
         // whatever the source holds.
         config.NewConfig<DataSetRelationship, RelationshipStructureDto>()
         .MapWith(src => new RelationshipStructureDto(
-            Guid.NewGuid(),
+            src.Id,
             src.RelationDatasetId,
             ConvertFieldModelToDtos(src.RelationDatasetParentFields),
             ConvertFieldModelToDtos(src.RelationDatasetChildFields),
@@ -250,7 +249,7 @@ config.NewConfig<DataSetFieldCreateModelRequest, DataSetFieldDto>()
             DatasetType.Catalog));
 
         // The Id taken here is the DTO's own, which for a DTO built by the rule above is the
-        // generated Guid and not the stored relationship's id.
+        // stored relationship's id.
         config.NewConfig<RelationshipStructureDto, DataSetRelationship>()
         .Map(dest => dest.RelationshipType, src => src.RelationshipType)
         .Map(dest => dest.Id, src => src.Id)
@@ -278,7 +277,7 @@ config.NewConfig<DataSetFieldCreateModelRequest, DataSetFieldDto>()
         config.NewConfig<DataSetUpdateModelDto, DataSet>();
 
 
-        // As with the entity rule, the id is new on each call; the type is OrgStructure, as these
+        // Unlike the entity rule, the id is new on each call; the type is OrgStructure, as these
         // come only with a skeleton. The field lists go through ConvertFieldRequestToDtos, so missing lists stay null.
         config.NewConfig<CreateRelationshipRequest, RelationshipStructureDto>()
             .MapWith(src => new RelationshipStructureDto(

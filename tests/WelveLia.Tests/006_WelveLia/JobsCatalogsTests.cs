@@ -201,7 +201,8 @@ public class JobsCatalogsTests
 
     static string Main(JsonElement item) => item.GetProperty("data").EnumerateObject().Single(p => p.Name.EndsWith(".Наименование")).Value.GetString()!;
 
-    // The skeleton made from the template is read back, a second one is refused; business roles are switched on; a search
+    // The skeleton made from the template is read back (its tables' relationships with their stored ids), a second one is
+    // refused; business roles are switched on; a search
     // finds the employee with its position and unit; the tree expands from the root down to the position.
     [Fact]
     public async Task Org_structure_created_from_template_searched_and_expanded()
@@ -210,6 +211,11 @@ public class JobsCatalogsTests
         var (units, positions, _) = await orgStructure.Value;
         var skeleton = await Json(client.GetAsync("api/v0/org-struct-catalogs/get-org-structure-skeleton"));
         Assert.Equal(["Positions", "Staff", "Units"], skeleton.GetProperty("dataSets").EnumerateArray().Select(d => d.GetProperty("name").GetString()).Order());
+        var relations = (await Json(client.GetAsync("api/v0/org-struct-catalogs/get-org-structure-datasets-and-relations"))).GetProperty("relations").EnumerateArray().Select(r => r.GetProperty("id").GetGuid()).ToHashSet();
+        var skeletonRelations = skeleton.GetProperty("dataSets").EnumerateArray()
+            .SelectMany(d => d.GetProperty("childRelationships").EnumerateArray().Concat(d.GetProperty("parentRelationships").EnumerateArray())).Select(r => r.GetProperty("id").GetGuid()).ToHashSet();
+        Assert.NotEmpty(skeletonRelations);
+        Assert.Subset(relations, skeletonRelations);
         var again = await client.PostAsJsonAsync("api/v0/org-struct-catalogs/create-skeleton", JsonNode.Parse(await client.GetStringAsync("api/v0/org-struct-catalogs/get-template?template=SimplePattern")));
         Assert.Equal(HttpStatusCode.BadRequest, again.StatusCode);
 

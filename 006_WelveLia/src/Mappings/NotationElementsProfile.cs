@@ -15,7 +15,7 @@ namespace WelveLia.Mappings
             // empty marker arrays. IsBoundary is true when Name is a BPMN boundary key or in the
             // UML boundary list. AvailableMarkers and DefaultMarkers get the same list. Template,
             // level setting and property template collections are reduced to their ids. MinWidth
-            // and MinHeight are always 0, whatever the source holds.
+            // and MinHeight are always 0, and DefaultText always true, whatever the source holds.
             config.NewConfig<NotationElement, NotationElementDTO>()
                 .Map(dest => dest.Id, src => src.Id)
                 .Map(dest => dest.Name, src => src.Name)
@@ -32,7 +32,7 @@ namespace WelveLia.Mappings
                 .Map(dest => dest.NodeTemplates, src => src.NodeTemplates.Select(v => v.Id))
                 .Map(dest => dest.AvailableMarkers, src => BpmnElements.ELEMENT_MARKERS.GetValueOrDefault(src.Name, Array.Empty<NotationElementMarkerType>()))
                 .Map(dest => dest.DefaultMarkers, src => BpmnElements.ELEMENT_MARKERS.GetValueOrDefault(src.Name, Array.Empty<NotationElementMarkerType>()))
-                .Map(dest => dest.DefaultText, src => src.NodeTemplates.Select(v => v.Id))
+                .Map(dest => dest.DefaultText, src => true)
                 .Map(dest => dest.LevelSettings, src => src.LevelSettings.Select(ls => ls.Id))
                 .Map(dest => dest.PropertyTemplates, src => src.PropertyTemplates.Select(ls => ls.Id))
                 .Map(dest => dest.Styles, src => new StylesDTO(src.Styles.Id, src.Styles.Width, src.Styles.Height, src.Styles.TextColor, src.Styles.FillColor, src.Styles.BorderColor, src.Styles.BorderType, src.Styles.BorderDashed, src.Styles.FontSize, src.Styles.FontBold, src.Styles.FontItalic, src.Styles.FontUnderline, src.Styles.FontStrikethrough))

@@ -119,10 +119,10 @@ public partial class TableManagementService : ITableManagementService
 
         // Phase 2A: PublishedVersions + ProductPropertyValues fallback.
         var missingPublishedOnly = resolvedBranches.Keys
-            .Where(mapId =>
+            .Where(mapId => !mapsWithDraft.Contains(mapId) &&
                 !coveredMapIds.Contains(mapId)).ToHashSet();
 
-        // This includes uncovered draft maps as well, not just published-only ones.
+        // Uncovered draft maps are left out here and go to the event store fallback below.
         if (missingPublishedOnly.Count > 0)
         {
             // Get published versions using the single set-based query

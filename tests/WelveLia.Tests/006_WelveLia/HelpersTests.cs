@@ -74,4 +74,13 @@ public class HelpersTests
         var normalized = new RankedActionsService(null!, null!).GetNormalizedEvent(new TaskRecorderProjectLogEvent { Info = "To ivan1@mail2.ru", ProcessName = "p" });
         Assert.Equal("to mail@mail.com", normalized.Info);
     }
+
+    // Without the public suffix list (offline here) a host is given back as it is, on each call; a program name gives none.
+    [Fact]
+    public void DomainOfAUrlWithOrWithoutTheSuffixList()
+    {
+        Assert.Null(UrlHelper.ExtractDomain("excel"));
+        Assert.EndsWith("example.com", UrlHelper.ExtractDomain("https://mail.example.com/inbox"));
+        Assert.EndsWith("example.com", UrlHelper.ExtractDomain("mail.example.com"));
+    }
 }

@@ -10,7 +10,7 @@ namespace WelveLia.Helpers.TaskMining;
 /// </summary>
 public static class UrlHelper
 {
-    private static readonly DomainParser _domainParser;
+    private static readonly Lazy<DomainParser> _domainParser;
     private static readonly HashSet<string> _commonUrlSchemes;
     private static readonly Regex _urlSchemeRegex;
     private static readonly Regex _domainRegex;
@@ -25,11 +25,14 @@ public static class UrlHelper
         _maxLabelLength = 63;
         _minTldLength = 2;
 
-        // The public suffix list is fetched over HTTP, blocking, on first use of the type. If that
-        // throws, every later use fails with TypeInitializationException.
-        var ruleProvider = new SimpleHttpRuleProvider(null, null, null, Nager.PublicSuffix.Models.TldRuleDivisionFilter.All);
-        ruleProvider.BuildAsync().Wait();
-        _domainParser = new DomainParser(ruleProvider);
+        // The public suffix list is fetched over HTTP, blocking, on the first domain lookup. If
+        // that throws, the exception is kept and each lookup returns the host unchanged.
+        _domainParser = new Lazy<DomainParser>(() =>
+        {
+            var ruleProvider = new SimpleHttpRuleProvider(null, null, null, Nager.PublicSuffix.Models.TldRuleDivisionFilter.All);
+            ruleProvider.BuildAsync().Wait();
+            return new DomainParser(ruleProvider);
+        });
         _commonUrlSchemes = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             "http", "https", "ftp", "ftps", "ssh", "telnet",
@@ -186,7 +189,7 @@ public static class UrlHelper
 
         try
         {
-            var result = _domainParser.Parse(host);
+            var result = _domainParser.Value.Parse(host);
             // A null parse or any parser exception returns the host unchanged.
             return result is null ? host : result.RegistrableDomain;
         }

@@ -406,7 +406,8 @@ namespace WelveLia.Services
 
                         // Only a gap of more than 10 in Y gets a route: a run along the source row
                         // to 10 left of the end node, down or up to the end node's Y, then into
-                        // it. Coordinates are taken as the nodes stand at this moment.
+                        // it. The end node is not placed yet (it stands at 0, 0), so the route's
+                        // points at it are moved to it once it is placed, at the end.
                         if (Math.Abs(prev.CreatedNode.Y - endNode.CreatedNode.Y) > 10)
                         {
                             newConnector.Waypoints.Add(new CompiledMapConnectorWaypoint { X = (int)prev.CreatedNode.X, Y = (int)prev.CreatedNode.Y, Index = 0 });
@@ -529,6 +530,13 @@ namespace WelveLia.Services
             // End node goes 100 + its width + 60 past the right-most child, at the Y of the first
             // child, which is the start node.
             GenerateCoordinate(endCompiledNode, maxX + 100, rootNode.Children.First().Y);
+
+            foreach (var waypoints in existConnectorsList.Where(x => x.ToId == endCompiledNode.Id && x.Waypoints.Count == 4).Select(x => x.Waypoints))
+            {
+                waypoints[1].X = waypoints[2].X = (int)(endCompiledNode.X - 10);
+                waypoints[2].Y = waypoints[3].Y = (int)endCompiledNode.Y;
+                waypoints[3].X = (int)endCompiledNode.X;
+            }
 
             if (parametersModel.DisableConnections == true)
             {

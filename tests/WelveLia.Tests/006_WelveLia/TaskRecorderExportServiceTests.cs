@@ -12,6 +12,7 @@ using WelveLia.Infrastructure.Persistence.Context;
 using WelveLia.InputModels.TaskRecorder;
 using WelveLia.Models.Audit;
 using WelveLia.Domain.Common.Enums;
+using WelveLia.Services;
 using WelveLia.Services.Interfaces;
 using WelveLia.Services.Interfaces.Audit;
 using WelveLia.Services.TaskMining.Interfaces;
@@ -109,5 +110,21 @@ public class TaskRecorderExportServiceTests
         var log = new TaskRecorderProjectLog { Nodes = new[] { 0, 1, 2, 1 }.Select(i => new TaskRecorderProjectLogNode { Action = actions[i] }).ToList() };
         var steps = WelveLia.Services.TaskMining.Export.DarDocumentSections.BuildFlatTreeFromMultipleLogs([log]);
         Assert.Equal(["open", "fill", "check"], steps.Select(s => s.ActionName));
+    }
+
+    // In the algorithmic map, a log that ends below the top row is routed into the end node where it stands.
+    [Fact]
+    public void AlgorithmicMap_RouteFromALowerRowEndsAtTheEndNode()
+    {
+        var actions = new[] { "open", "fill", "check" }.Select(n => new TaskRecorderProjectAction { Id = Guid.NewGuid(), Name = n }).ToArray();
+        TaskRecorderProjectLog Log(params int[] steps) => new() { Nodes = steps.Select(i => new TaskRecorderProjectLogNode { NodeType = LogNodeType.Task, Action = actions[i], ActionId = actions[i].Id }).ToList() };
+        var project = new TaskRecorderProject { Name = "p", Logs = [Log(0, 1), Log(2)] };
+
+        var map = MapCompilationService.GenerateAlgorithmicMap(project, new TaskRecorderProjectExportParametersModel(), new NotationElementIds());
+
+        var end = map.Children.Single(n => n.Type == "end_event_none");
+        var route = map.Connectors.Single(c => c.EndNodeId == end.Id && c.Waypoints.Count > 0).Waypoints;
+        Assert.Equal((end.X, end.Y), (route[^1].X, route[^1].Y));
+        Assert.Equal(end.X - 10, route[1].X);
     }
 }

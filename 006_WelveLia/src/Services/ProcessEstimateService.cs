@@ -183,11 +183,11 @@ namespace WelveLia.Services
                     .Where(x => x.TaskRecordProjectId == projectId)
                     .Sum(x => x.Nodes.Count(c => c.ActionId == taskAction.Id));
 
-                // This stores the summed SecondsCost of the action's nodes over all project logs,
-                // with null costs counted as 0.
-                taskAction.AverageTimeSeconds = _db.TaskRecorderProjectLogs
+                // This stores the mean SecondsCost of the action's nodes over all project logs,
+                // with null costs counted as 0, and 0 for an action without nodes.
+                taskAction.AverageTimeSeconds = taskAction.TotalCount == 0 ? 0 : _db.TaskRecorderProjectLogs
                     .Where(x => x.TaskRecordProjectId == projectId)
-                    .Sum(x => x.Nodes.Where(c => c.ActionId == taskAction.Id).Sum(c => c.SecondsCost ?? 0));
+                    .Sum(x => x.Nodes.Where(c => c.ActionId == taskAction.Id).Sum(c => c.SecondsCost ?? 0)) / taskAction.TotalCount;
             }
 
             extendedFteProcessEstimate.PsuEstimate = mappedTaskActions.Sum(x => x.PsuEstimate) ?? 0;

@@ -393,6 +393,18 @@ public class JobsRecorderTests
         await Json(await client.DeleteAsync($"api/v0/task-recorder-projects/action?projectId={other}&actionId={pay}"));
         Assert.Equal(["Pay an invoice", "Send the invoice"], (await Json(await client.PostAsJsonAsync($"api/v0/task-recorder-projects/action-templates?projectId={project}", Array.Empty<string>())))
             .EnumerateArray().Select(a => a.GetProperty("name").GetString()).Order());
+
+        // the estimate's average time, the mean over the actions of each one's mean node time: "Pay an invoice" found once
+        // more in the log, taking 3 s (after its 1 s), has a mean of 2 s, "Send the invoice" 0 s
+        using (var scope = server.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<PSDatabaseContext>();
+            db.Add(new WelveLia.Domain.TaskRecorder.Entities.TaskRecorderProjectLogNode { Id = Guid.NewGuid(), NodeType = WelveLia.Domain.Common.Enums.LogNodeType.Task, ActionId = pay,
+                SourceLogId = log.GetProperty("id").GetGuid(), SecondsCost = 3, EventTime = DateTime.UtcNow });
+            await db.SaveChangesAsync();
+            Assert.Equal(1, (await scope.ServiceProvider.GetRequiredService<WelveLia.Services.Interfaces.IProcessEstimateService>()
+                .GetExtendedFteProcessEstimateByProjectId(new(), project)).AverageTime);
+        }
     }
 
     [Fact]

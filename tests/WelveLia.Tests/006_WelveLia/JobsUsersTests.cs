@@ -530,15 +530,18 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
 
         var calls = await Json(client.PostAsJsonAsync("api/v0/audits/get-api-calls-records", new { searchText = "groups/create", pager = new { currentPage = 1, countOnPage = 1 } }));
         Assert.Contains(group, calls.GetProperty("auditRecords")[0].GetProperty("operationObjectParams").GetString());
-        // Failed requests are API-call records too: with a JSON error's message, and with a plain-text error.
+        // Failed requests are API-call records too: with a JSON error's message, with a plain-text error, and with a handler's exception.
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("api/v0/groups/999999")).StatusCode);
         var template = Guid.NewGuid().ToString();
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync($"api/v0/regulation-templates/{template}/export", new { })).StatusCode);
+        var missing = Guid.NewGuid().ToString();
+        Assert.Equal(HttpStatusCode.NotFound, (await client.DeleteAsync($"api/v0/regulation-templates/{missing}")).StatusCode);
         using (var auditScope = server.Services.CreateScope())
         {
             var apiCalls = auditScope.ServiceProvider.GetRequiredService<AuditDbContext>().ApiAuditRecords;
             Assert.False(string.IsNullOrEmpty(apiCalls.Single(r => r.OperationObject == "/api/v0/groups" && r.OperationObjectId == "999999").Message));
             Assert.Equal("Failed", apiCalls.Single(r => r.OperationObjectId == template).OperationResult);
+            Assert.Contains(missing, apiCalls.Single(r => r.OperationObjectId == missing && r.OperationResult == "Failed").Message);
         }
 
         // The archive is locked with the installation's licence UID.

@@ -12,6 +12,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Primitives;
+using System.Runtime.ExceptionServices;
 using System.Security.Claims;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -134,6 +135,7 @@ public partial class AuditApiMiddleware
 
             var startTime = timeProvider.UtcNow;
             string? requestBodyForCapture = null;
+            ExceptionDispatchInfo? failure = null;
             try
             {
                 await using (var responseBodyBuffer = new MemoryStream())
@@ -171,7 +173,7 @@ public partial class AuditApiMiddleware
             catch (Exception exception)
             {
                 apiCallRecord.Message = exception.Message;
-                throw;
+                failure = ExceptionDispatchInfo.Capture(exception);
             }
             finally
             {
@@ -279,7 +281,7 @@ public partial class AuditApiMiddleware
                     }
             }
 
-            apiCallRecord.OperationResult = (context.Response.StatusCode == StatusCodes.Status200OK
+            apiCallRecord.OperationResult = failure is null && (context.Response.StatusCode == StatusCodes.Status200OK
                                              || context.Response.StatusCode == StatusCodes.Status201Created)
                                             && operationObject!.Equals(context.Request.Path.Value)
                 ? "Success"
@@ -307,6 +309,7 @@ public partial class AuditApiMiddleware
 
             await auditDbContext.AddAsync(apiCallRecord);
             await auditDbContext.SaveChangesAsync();
+            failure?.Throw();
         }
         else
         {

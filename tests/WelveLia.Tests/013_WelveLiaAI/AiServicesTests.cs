@@ -125,6 +125,22 @@ public class AiServicesTests
         Assert.Contains("BPMN is a notation (what is BPMN)", response.Text);
     }
 
+    // An assistant message with text beside two parallel calls, and the tool message with both results, come back
+    // whole from their stored rows, so each later result still has its call.
+    [Fact]
+    public void Stored_message_keeps_parallel_tool_calls_and_text()
+    {
+        var calls = new ChatMessage(ChatRole.Assistant, [new TextContent("Считаю."), new FunctionCallContent("c1", "count_cases"), new FunctionCallContent("c2", "count_events")]);
+        var results = new ChatMessage(ChatRole.Tool, [new FunctionResultContent("c1", "42"), new FunctionResultContent("c2", "7")]);
+
+        var callsBack = ConversationMessageSerializer.ToChatMessage(ConversationMessageSerializer.ToEntity(calls, Guid.NewGuid()));
+        var resultsBack = ConversationMessageSerializer.ToChatMessage(ConversationMessageSerializer.ToEntity(results, Guid.NewGuid()));
+
+        Assert.Equal("Считаю.", callsBack.Text);
+        Assert.Equal(["c1", "c2"], callsBack.Contents.OfType<FunctionCallContent>().Select(call => call.CallId));
+        Assert.Equal(["c1", "c2"], resultsBack.Contents.OfType<FunctionResultContent>().Select(result => result.CallId));
+    }
+
     private sealed class HistoryStore(List<AiSessionMessage> messages) : IConversationHistoryStore
     {
         public Task<List<AiSessionMessage>> LoadMessagesAsync(Guid sessionId, int limit, CancellationToken ct) => Task.FromResult(messages.ToList());

@@ -25,12 +25,19 @@ public static class ConversationMessageSerializer
             CreatedOn = DateTime.UtcNow
         };
 
-        // Only the first call or result is stored, a call wins over a result, and any other
-        // content in the same message is dropped.
+        // A lone call or result is stored in its own columns. A call or result with other content
+        // beside it (parallel calls, text) is stored whole as the JSON of the content list, with no
+        // ToolCallId; a call wins over a result for the content type.
         var functionCall = chatMessage.Contents.OfType<FunctionCallContent>().FirstOrDefault();
         var functionResult = chatMessage.Contents.OfType<FunctionResultContent>().FirstOrDefault();
 
-        if (functionCall is not null)
+        if (chatMessage.Contents.Count > 1 && (functionCall is not null || functionResult is not null))
+        {
+            entity.ContentType = functionCall is not null ? MessageContentType.FunctionCall : MessageContentType.FunctionResult;
+            entity.Role = MapToAuthorRole(chatMessage.Role);
+            entity.Message = JsonSerializer.Serialize(chatMessage.Contents, AIJsonUtilities.DefaultOptions);
+        }
+        else if (functionCall is not null)
         {
             entity.ContentType = MessageContentType.FunctionCall;
             entity.Role = AuthorRole.Assistant;
@@ -60,6 +67,10 @@ public static class ConversationMessageSerializer
     {
         return entity.ContentType switch
         {
+            MessageContentType.FunctionCall or MessageContentType.FunctionResult when entity.ToolCallId is null => new ChatMessage(
+                MapToChatRole(entity.Role),
+                JsonSerializer.Deserialize<List<AIContent>>(entity.Message ?? "[]", AIJsonUtilities.DefaultOptions)),
+
             MessageContentType.FunctionCall => new ChatMessage(
                 ChatRole.Assistant,
                 [new FunctionCallContent(

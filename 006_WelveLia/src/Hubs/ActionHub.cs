@@ -521,12 +521,13 @@ public partial class ActionHub : Hub
 
     private async Task CleanupPresenceOnDisconnect()
     {
-        var mapBranchPairs = await _presenceTracker.RemoveConnectionFromAllMapsAsync(Context.ConnectionId, Context.ConnectionAborted);
+        // Context.ConnectionAborted is already cancelled once the connection is gone, so the cleanup runs uncancelled.
+        var mapBranchPairs = await _presenceTracker.RemoveConnectionFromAllMapsAsync(Context.ConnectionId, CancellationToken.None);
         
         foreach (var (mapId, branchId, _) in mapBranchPairs)
         {
-            await _presenceTracker.LeaveMapAsync(mapId, branchId, Context.ConnectionId, Context.ConnectionAborted);
-            await Clients.Others.SendAsync("onPresenceRemoved", Context.ConnectionId, Context.ConnectionAborted);
+            await _presenceTracker.LeaveMapAsync(mapId, branchId, Context.ConnectionId, CancellationToken.None);
+            await Clients.Others.SendAsync("onPresenceRemoved", Context.ConnectionId, CancellationToken.None);
         }
     }
 

@@ -153,6 +153,14 @@ public class JobsMapsTests
         first.On<JsonElement>("onPresenceInitialized", e => alone.TrySetResult(e));
         await first.InvokeAsync("JoinMapPresence", Guid.NewGuid(), Guid.NewGuid());
         Assert.Equal([first.ConnectionId], (await alone.Task.WaitAsync(TimeSpan.FromSeconds(10))).EnumerateArray().Select(p => p.GetProperty("connectionId").GetString()));
+
+        // The first client disconnects: the second is told it left.
+        var removed = new TaskCompletionSource<string>();
+        second.On<string>("onPresenceRemoved", id => removed.TrySetResult(id));
+        var firstId = first.ConnectionId;
+        await first.StopAsync();
+        Assert.Equal(firstId, await removed.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.Equal(HubConnectionState.Connected, second.State);
     }
 
     [Fact]

@@ -85,6 +85,8 @@ public sealed class SignalRServiceTests : IDisposable
         var synced = new TaskCompletionSource<DateTime>();
         service.OnConnected += () => connected.TrySetResult();
         service.OnTaskRecordTimeSynced += time => synced.TrySetResult(time);
+        // A call made before the connection is up fails for its caller.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => service.SetRecorderOnline(Guid.NewGuid()));
         service.InitConnection();
         await connected.Task.WaitAsync(TimeSpan.FromSeconds(10));
 

@@ -281,7 +281,7 @@ public class JobsRecorderTests
         await hub.StartAsync();
         await hub.InvokeAsync("SetRecorderOnline", web.GuidIdentifier);
 
-        // the recorder's own hub client (010), its calls sent without waiting for their ends
+        // the recorder's own hub client (010), its calls awaited to their ends
         var recorderHub = new SignalRService();
         var connected = new TaskCompletionSource();
         var sendData = new TaskCompletionSource<List<ClientsCollectionModel>>();

@@ -327,8 +327,9 @@ public class SignalRService : ISignalRService, IEnableLogger
     }
 
     /// <summary>
-    /// The caller's await ends after the 1 ms delay, not when the hub call finishes. A separate
-    /// thread polls every 3 s until connected, and any exception on it is discarded.
+    /// The caller's await ends when the hub call finishes and throws when it failed, at once for a
+    /// call made while the connection is down. A separate thread polls every 3 s until connected,
+    /// and any exception on it is discarded.
     /// </summary>
     private async Task WaitForConnected(Task requiredMethod = null)
     {
@@ -358,6 +359,7 @@ public class SignalRService : ISignalRService, IEnableLogger
                 }
             });
             th.Start();
+            await requiredMethod;
         }
     }
 }

@@ -87,10 +87,10 @@ namespace WelveLia.Services
 
 			if (paginator != null && !string.IsNullOrEmpty(paginator.SearchText))
 			{
-				// Npgsql turns Regex.IsMatch into a PostgreSQL case-insensitive regex match, so
-				// SearchText is used as a pattern, not as literal text.
+				// Npgsql turns Regex.IsMatch into a PostgreSQL case-insensitive regex match; SearchText
+				// is escaped, so it is matched as literal text.
 				rawData = rawData
-					.Where(x => Regex.IsMatch(x.Connector.Name, paginator.SearchText, RegexOptions.IgnoreCase) || Regex.IsMatch(x.Connector.Description, paginator.SearchText, RegexOptions.IgnoreCase));
+					.Where(x => Regex.IsMatch(x.Connector.Name, Regex.Escape(paginator.SearchText), RegexOptions.IgnoreCase) || Regex.IsMatch(x.Connector.Description, Regex.Escape(paginator.SearchText), RegexOptions.IgnoreCase));
 			}
 
 			// The whole filtered set is loaded here; relevance ordering and paging below run in

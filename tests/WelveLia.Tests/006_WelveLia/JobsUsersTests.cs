@@ -193,6 +193,7 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
         Assert.Equal("User connector connection check success", check.GetProperty("message").GetString());
         var connectorId = (await Json(admin.PostAsJsonAsync("api/v0/settings/user-connector", connector))).GetProperty("data").GetProperty("id").GetInt32();
         Assert.Equal(connectorId, (await Json(client.GetAsync("api/v0/login-settings"))).GetProperty("openid").EnumerateArray().Single().GetProperty("id").GetInt32());
+        Assert.Empty((await Json(admin.PostAsJsonAsync("api/v0/settings/user-connector/list", new { type = "OpenId", searchText = "provider (", pager = new { currentPage = 1, countOnPage = 50 } }))).GetProperty("userConnectors").EnumerateArray());
 
         try
         {

@@ -193,6 +193,7 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
         Assert.Equal("User connector connection check success", check.GetProperty("message").GetString());
         var connectorId = (await Json(admin.PostAsJsonAsync("api/v0/settings/user-connector", connector))).GetProperty("data").GetProperty("id").GetInt32();
         Assert.Equal(connectorId, (await Json(client.GetAsync("api/v0/login-settings"))).GetProperty("openid").EnumerateArray().Single().GetProperty("id").GetInt32());
+        Assert.Empty((await Json(admin.PostAsJsonAsync("api/v0/settings/user-connector/list", new { type = "OpenId", searchText = "provider (", pager = new { currentPage = 1, countOnPage = 50 } }))).GetProperty("userConnectors").EnumerateArray());
 
         try
         {
@@ -530,15 +531,18 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
 
         var calls = await Json(client.PostAsJsonAsync("api/v0/audits/get-api-calls-records", new { searchText = "groups/create", pager = new { currentPage = 1, countOnPage = 1 } }));
         Assert.Contains(group, calls.GetProperty("auditRecords")[0].GetProperty("operationObjectParams").GetString());
-        // Failed requests are API-call records too: with a JSON error's message, and with a plain-text error.
+        // Failed requests are API-call records too: with a JSON error's message, with a plain-text error, and with a handler's exception.
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("api/v0/groups/999999")).StatusCode);
         var template = Guid.NewGuid().ToString();
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync($"api/v0/regulation-templates/{template}/export", new { })).StatusCode);
+        var missing = Guid.NewGuid().ToString();
+        Assert.Equal(HttpStatusCode.NotFound, (await client.DeleteAsync($"api/v0/regulation-templates/{missing}")).StatusCode);
         using (var auditScope = server.Services.CreateScope())
         {
             var apiCalls = auditScope.ServiceProvider.GetRequiredService<AuditDbContext>().ApiAuditRecords;
             Assert.False(string.IsNullOrEmpty(apiCalls.Single(r => r.OperationObject == "/api/v0/groups" && r.OperationObjectId == "999999").Message));
             Assert.Equal("Failed", apiCalls.Single(r => r.OperationObjectId == template).OperationResult);
+            Assert.Contains(missing, apiCalls.Single(r => r.OperationObjectId == missing && r.OperationResult == "Failed").Message);
         }
 
         // The archive is locked with the installation's licence UID.
@@ -752,17 +756,23 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
         entryAttributes = new Dictionary<string, string> { ["Account name"] = "uid", ["ObjectSID"] = "uid", ["Display name"] = "cn", ["Email"] = "mail", ["User Object Class"] = "inetOrgPerson" },
     };
 
-    // An LDAP connector against the test's directory: a wrong password is refused by the check, the right one passes;
-    // the connector is saved, read back, listed without a search text and deleted; the LDAP entry attributes are listed.
+    // An LDAP connector against the test's directory: a wrong password is refused by the check and leaves no connection
+    // to the directory open, the right one passes; the connector is saved, read back, listed without a search
+    // text and with one that holds a parenthesis (taken as plain text), and deleted; the LDAP entry attributes are listed.
     [Fact]
     public async Task LdapConnectorCheckedSavedAndRead()
     {
         if (await Admin() is not var (_, client) || await directory.Port.Value is not { } port) return;
         object Connector(string password) => LdapConnector(port, password, "(uid=irina)");
+        // This machine's established TCP connections to the directory.
+        int OpenConnections() => File.ReadLines("/proc/net/tcp").Skip(1).Select(l => l.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+            .Count(f => f[2].EndsWith($":{port:X4}") && f[3] == "01");
 
+        var open = OpenConnections();
         var wrong = await client.PostAsJsonAsync("api/v0/settings/user-connector/check-connection", Connector("not-secret"));
         Assert.Equal(HttpStatusCode.BadRequest, wrong.StatusCode);
         Assert.Contains("49", await wrong.Content.ReadAsStringAsync());
+        Assert.Equal(open, OpenConnections());
         var check = await Json(client.PostAsJsonAsync("api/v0/settings/user-connector/check-connection", Connector("secret")));
         Assert.Equal("User connector connection check success", check.GetProperty("message").GetString());
 
@@ -774,6 +784,8 @@ public class JobsUsersTests(JobsUsersTests.TestDirectory directory) : IClassFixt
             Assert.Equal("uid", read.GetProperty("settings").GetProperty("entryAttributes").GetProperty("Account name").GetString());
             var listed = await Json(client.PostAsJsonAsync("api/v0/settings/user-connector/list", new { type = "Ldap", pager = new { currentPage = 1, countOnPage = 50 } }));
             Assert.Contains(listed.GetProperty("userConnectors").EnumerateArray(), c => c.GetProperty("id").GetInt32() == id);
+            var searched = await Json(client.PostAsJsonAsync("api/v0/settings/user-connector/list", new { type = "Ldap", searchText = "directory (", pager = new { currentPage = 1, countOnPage = 50 } }));
+            Assert.Empty(searched.GetProperty("userConnectors").EnumerateArray());
         }
         finally
         {

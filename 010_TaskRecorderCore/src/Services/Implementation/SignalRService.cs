@@ -328,8 +328,8 @@ public class SignalRService : ISignalRService, IEnableLogger
 
     /// <summary>
     /// The caller's await ends when the hub call finishes and throws when it failed, at once for a
-    /// call made while the connection is down. A separate thread polls every 3 s until connected,
-    /// and any exception on it is discarded.
+    /// call made while the connection is down. A separate background thread polls every 3 s until
+    /// connected, and any exception on it is discarded.
     /// </summary>
     private async Task WaitForConnected(Task requiredMethod = null)
     {
@@ -357,7 +357,7 @@ public class SignalRService : ISignalRService, IEnableLogger
                 catch (Exception)
                 {
                 }
-            });
+            }) { IsBackground = true };
             th.Start();
             await requiredMethod;
         }

@@ -184,6 +184,18 @@ public class JobsAiTests
     }
 
     [Fact]
+    public async Task A_file_sent_with_a_message_is_read_back_on_the_message()
+    {
+        if (await AiClientAsync() is not var (_, client, _)) return;
+        var (session, name) = (Guid.NewGuid(), $"orders-{Guid.NewGuid():N}.txt");
+        var form = new MultipartFormDataContent { { new StringContent(session.ToString()), "sessionId" }, { new StringContent(Guid.NewGuid().ToString()), "messageId" }, { new StringContent("Что в файле?"), "message" } };
+        form.Add(new ByteArrayContent("Номер;Сумма"u8.ToArray()) { Headers = { ContentType = new("text/plain") } }, "files", name);
+        await Json(await client.PostAsync("api/v0/ai-assistant/send", form));
+        var question = (await Json(await client.GetAsync($"api/v0/ai-assistant/get-session?id={session}"))).GetProperty("messages")[0];
+        Assert.Equal(name, question.GetProperty("attachedFiles").EnumerateArray().Single().GetProperty("name").GetString());
+    }
+
+    [Fact]
     public async Task A_message_id_that_is_no_guid_is_refused_and_starts_no_session()
     {
         if (await AiClientAsync() is not var (_, client, _)) return;

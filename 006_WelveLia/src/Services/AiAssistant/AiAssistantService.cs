@@ -205,7 +205,7 @@ namespace WelveLia.Services.AiAssistant
 						AiCallbackStatus.Completed,
 						MessageUpdateType.Replace,
 						message),
-					userDto, ct);
+					userDto, attachedFiles, ct);
 
 				await _serviceProvider.GetRequiredService<AiChatActivityService>().BeginAsync(
 					sessionId, userDto.Id, assistantMessageId, ct);
@@ -343,10 +343,10 @@ namespace WelveLia.Services.AiAssistant
 		/// Saves (or updates) a user message in the database and notifies the frontend via SignalR, BEFORE the AI agent starts streaming.
 		/// This ensures the user message is always persisted even if the AI agent subsequently fails or times out.
 		/// </summary>
-		public async Task SaveUserMessageAndNotifyAsync(AiCallbackDto payload, Services.Interfaces.Core.Identity.Users.UserDto userDto, CancellationToken ct)
+		public async Task SaveUserMessageAndNotifyAsync(AiCallbackDto payload, Services.Interfaces.Core.Identity.Users.UserDto userDto, IEnumerable<AiAttachedFileDto> attachedFiles, CancellationToken ct)
 		{
 			await CreateSessionIfNotExistsAsync(payload.SessionId, userDto.Id, payload.Message, ct);
-			await SaveOrUpdateUserMessageAsync(payload.SessionId, payload.Role, payload.MessageId, payload.Message, userDto.Id, [], ct);
+			await SaveOrUpdateUserMessageAsync(payload.SessionId, payload.Role, payload.MessageId, payload.Message, userDto.Id, attachedFiles, ct);
 
 			var aiPayload = new AiCallbackSignalRDto(
 				payload.MessageId,
@@ -354,7 +354,7 @@ namespace WelveLia.Services.AiAssistant
 				AiCallbackStatus.Completed,
 				MessageUpdateType.Replace,
 				payload.Message,
-				null,
+				attachedFiles,
 				null,
 				payload.Role);
 			await _signalRService.SendAiCallbackEvent(aiPayload, ct);

@@ -70,13 +70,13 @@ public class FilesService
 
         ZipFile.ExtractToDirectory(filePath, folderPath);
 
-        var firstFile = Directory.GetFiles(folderPath).FirstOrDefault();
+        // Top-level files come first; an archive that holds its files in a folder gives that folder's
+        // first file.
+        var firstFile = Directory.GetFiles(folderPath, "*", SearchOption.AllDirectories).FirstOrDefault();
 
-        var splittingPath = firstFile!.Split("\\");
-
-        // Keeps only the last two segments, giving a path relative to the temporary folder. For
-        // example, "C:\app\tmp\model\a.bpmn" becomes "model\a.bpmn".
-        var modelFilePath = string.Join("\\", splittingPath.Where((x, index) => index == splittingPath.Length - 1 || index == splittingPath.Length - 2));
+        // A path relative to the temporary folder. For example, "C:\app\tmp\model\a.bpmn" becomes
+        // "model\a.bpmn" and "C:\app\tmp\model\data\a.bpmn" becomes "model\data\a.bpmn".
+        var modelFilePath = Path.GetRelativePath(_psTempFolderPath, firstFile!);
 
         return modelFilePath;
     }

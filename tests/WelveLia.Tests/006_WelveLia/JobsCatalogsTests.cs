@@ -305,6 +305,21 @@ public class JobsCatalogsTests
         Assert.NotEmpty(await Uploaded(client, 5, "Code;Amount\nC-1;1\n"u8.ToArray(), "CODES.CSV"));
     }
 
+    // A zip archive is taken by the import wizard whether its CSV file lies at its top or in a folder inside it.
+    [Fact]
+    public async Task Wizard_takes_a_zip_whose_file_lies_at_its_top_or_in_a_folder()
+    {
+        if (await Admin() is not var (_, client)) return;
+        foreach (var entryName in new[] { "codes.csv", "export/codes.csv" })
+        {
+            var zip = new MemoryStream();
+            using (var archive = new System.IO.Compression.ZipArchive(zip, System.IO.Compression.ZipArchiveMode.Create, true))
+            using (var entry = new StreamWriter(archive.CreateEntry(entryName).Open()))
+                entry.Write("Code;Amount\nC-1;1\n");
+            Assert.NotEmpty(await Uploaded(client, 5, zip.ToArray(), "codes.zip"));
+        }
+    }
+
     // A CSV file's and a workbook's three rows each, through the import wizard (the file uploaded, its columns
     // matched, the import previewed, then uploaded), land in a catalog of two fields, read back with the catalog's data.
     [Fact]

@@ -376,6 +376,28 @@ public class JobsMapsTests
     }
 
     [Fact]
+    public async Task A_level_left_out_of_the_enabled_levels_is_no_longer_enabled_on_the_notation()
+    {
+        if (await admin.Value is not { } client) return;
+        var id = (await Json(await client.PostAsJsonAsync("api/v0/level", new { enabledNotationIds = new[] { 1 }, name = "Отключаемый" }))).GetInt32();
+        List<int> Enabled(JsonElement notation) => notation.GetProperty("enabledLevelIds").EnumerateArray().Select(l => l.GetInt32()).ToList();
+        var levels = Enabled(await Json(await client.GetAsync("api/v0/map-configuration/notations/1")));
+        Assert.Contains(id, levels);
+        Assert.Equal(HttpStatusCode.NoContent, (await client.PutAsJsonAsync("api/v0/notations/1/enabled-levels", levels.Where(l => l != id))).StatusCode);
+        Assert.Equal(levels.Where(l => l != id).Order(), Enabled(await Json(await client.GetAsync("api/v0/map-configuration/notations/1"))).Order());
+    }
+
+    [Fact]
+    public async Task A_notation_update_stores_its_rules_flag()
+    {
+        if (await admin.Value is not { } client) return;
+        var rules = (await Json(await client.GetAsync("api/v0/map-configuration/notations/1"))).GetProperty("isRulesActive").GetBoolean();
+        Assert.Equal(HttpStatusCode.NoContent, (await client.PutAsJsonAsync("api/v0/notations/update-notation/1", new { isActive = true, isRulesActive = !rules })).StatusCode);
+        Assert.Equal(!rules, (await Json(await client.GetAsync("api/v0/map-configuration/notations/1"))).GetProperty("isRulesActive").GetBoolean());
+        await client.PutAsJsonAsync("api/v0/notations/update-notation/1", new { isActive = true, isRulesActive = rules });
+    }
+
+    [Fact]
     public async Task Display_settings_read_canvas_property_settings_changed_and_read_back_rules_read()
     {
         if (await admin.Value is not { } client) return;

@@ -46,6 +46,8 @@ public class NotationService(
 
         if (notation == null)
             throw new KeyNotFoundException($"Notation {notationId} not found");
+        notation.IsActive = settings.IsActive;
+        notation.IsRulesActive = settings.IsRulesActive ?? notation.IsRulesActive;
         // Matches on LevelNumber, not Id. An empty LevelNumbers list removes nothing.
         var removeLevel = notation.LevelSettings
             .Where(p => settings.LevelNumbers.Contains(p.LevelNumber))
@@ -99,6 +101,9 @@ public class NotationService(
             if (hasRelatedWithEnabledLevels)
                 throw new ArgumentException("Some records for specified levels are related to elements, cannot disable");
         }
+
+        notation.LevelSettings.RemoveAll(p => levelIdsToDisable.Contains(p.Id));
+        await _dbContext.SaveChangesAsync(cancellationToken);
 
         // Distinct model ids, so each model's cache entry is removed only once. Keys are the model
         // id as a string.

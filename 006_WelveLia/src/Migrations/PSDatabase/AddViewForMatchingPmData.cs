@@ -27,7 +27,7 @@ namespace WelveLia.Migrations.PSDatabase
 				"\t\tLEFT JOIN \"BusinessKit\".\"CaseMetrics\" cm ON (el.\"CaseId\" = cm.\"CaseId\" AND el.\"ProcessProjectId\" = cm.\"ProcessProjectId\")\r\n" +
 				"\t\tLEFT JOIN \"BusinessKit\".\"StatusMetrics\" sm ON (el.\"StatusName\" = sm.\"StatusName\" AND el.\"ProcessProjectId\" = sm.\"ProcessProjectId\")\r\n" +
 				"\t\tLEFT JOIN \"BusinessKit\".\"TransitionMetrics\" tm ON (el.\"Id\" = tm.\"EventLogId\")\r\n" +
-				"\t\tLEFT JOIN \"BusinessKit\".\"StatusToProcessSteps\" stps ON (el.\"StatusName\" = stps.\"StatusName\" AND el.\"ProcessProjectId\" = stps.\"ProcessProjectId\");");
+				"\t\tLEFT JOIN (SELECT DISTINCT \"StatusName\", \"ProcessProjectId\" FROM \"BusinessKit\".\"StatusToProcessSteps\") stps ON (el.\"StatusName\" = stps.\"StatusName\" AND el.\"ProcessProjectId\" = stps.\"ProcessProjectId\");");
 		}
 
 		protected override void Down(MigrationBuilder migrationBuilder)

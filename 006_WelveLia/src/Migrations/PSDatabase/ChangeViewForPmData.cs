@@ -49,7 +49,7 @@ namespace WelveLia.Migrations.PSDatabase
 		LEFT JOIN ""BusinessKit"".""CaseMetrics"" cm ON (el.""CaseId"" = cm.""CaseId"" AND el.""ProcessProjectId"" = cm.""ProcessProjectId"")
 		LEFT JOIN ""BusinessKit"".""StatusMetrics"" sm ON (el.""StatusName"" = sm.""StatusName"" AND el.""ProcessProjectId"" = sm.""ProcessProjectId"")
 		LEFT JOIN ""BusinessKit"".""TransitionMetrics"" tm ON (el.""Id"" = tm.""EventLogId"")
-		LEFT JOIN ""BusinessKit"".""StatusToProcessSteps"" stps ON (el.""StatusName"" = stps.""StatusName"" AND el.""ProcessProjectId"" = stps.""ProcessProjectId"");");
+		LEFT JOIN (SELECT DISTINCT ""StatusName"", ""ProcessProjectId"" FROM ""BusinessKit"".""StatusToProcessSteps"") stps ON (el.""StatusName"" = stps.""StatusName"" AND el.""ProcessProjectId"" = stps.""ProcessProjectId"");");
         }
 
         protected override void Down(MigrationBuilder migrationBuilder)
@@ -70,7 +70,7 @@ namespace WelveLia.Migrations.PSDatabase
 		LEFT JOIN ""BusinessKit"".""CaseMetrics"" cm ON (el.""CaseId"" = cm.""CaseId"" AND el.""ProcessProjectId"" = cm.""ProcessProjectId"")
 		LEFT JOIN ""BusinessKit"".""StatusMetrics"" sm ON (el.""StatusName"" = sm.""StatusName"" AND el.""ProcessProjectId"" = sm.""ProcessProjectId"")
 		LEFT JOIN ""BusinessKit"".""TransitionMetrics"" tm ON (el.""Id"" = tm.""EventLogId"")
-		LEFT JOIN ""BusinessKit"".""StatusToProcessSteps"" stps ON (el.""StatusName"" = stps.""StatusName"" AND el.""ProcessProjectId"" = stps.""ProcessProjectId"");
+		LEFT JOIN (SELECT DISTINCT ""StatusName"", ""ProcessProjectId"" FROM ""BusinessKit"".""StatusToProcessSteps"") stps ON (el.""StatusName"" = stps.""StatusName"" AND el.""ProcessProjectId"" = stps.""ProcessProjectId"");
 ");
         }
     }
